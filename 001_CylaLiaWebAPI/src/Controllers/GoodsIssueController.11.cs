@@ -1,0 +1,180 @@
+using CylaLia.Barcode.Decoder;
+using CylaLia.Base.Extensions.Http;
+using CylaLia.Core;
+using CylaLia.Core.DI;
+using CylaLia.Core.Helpers;
+using CylaLia.ProcessForce.API.Core;
+using CylaLia.ProcessForce.API.Documents;
+using CylaLia.ProcessForce.API.Documents.MaterialReservations;
+using CylaLia.ProcessForce.API.Documents.WorkOrders;
+using CylaLia.ProcessForce.API.Exceptions;
+using CylaLia.ProcessForce.API.Queries.WorkOrders;
+using CylaLia.SAP.Streams;
+using CylaLia.Serialization;
+using CylaLia.Server.Tools.Server_Thread;
+using CylaLia.Tools.WMSConfiguration;
+using CylaLia.WebAPI.Model.BusinessItem;
+using CylaLia.WebAPI.Model.Exceptions;
+using CylaLia.WebAPI.Services;
+using CylaLia.WebAPI.Services.Barcode;
+using CylaLia.WebAPI.Services.Posting;
+using CylaLia.WebAPI.Services.Serialization;
+using CylaLia.WebAPI.Services.TransactionJournalEntryCreator;
+using SAPbobsCOM;
+using System;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Web.Http;
+
+using CylaLia.Base.Extensions.BOM;
+using CylaLia.Base.Extensions.Warehouse;
+using CylaLia.Base.Extensions.ProductionOrder;
+
+using CylaLia.WebAPI.LicensePlates;
+using CylaLia.WebAPI.Model.TimeActionFilter;
+
+namespace CylaLia.WebAPI.Controllers
+{
+    [TimeActionFilter]
+    public partial class GoodsIssueController : Base.BaseController
+    {
+        /// <summary>
+        /// Adds every line of the scanned storage unit to the goods issue in the body and returns
+        /// the updated document. A code that does not resolve to a unit leaves the document
+        /// unchanged, apart from any placeholder child, and still returns 200.
+        /// </summary>
+        [HttpPut]
+        [Route("api/goodsissue/selectSU")]
+        public HttpResponseMessage selectSU([FromBody] BusinessItem value, string suCode = "")
+        {
+            var result = new HttpResponseMessage(HttpStatusCode.OK);
+            var connection = Request.GetWMSConnection();
+
+            // Later steps read Childs[0] without checking, so an empty issue gets a placeholder
+            // child first.
+            if (value.Childs.Count == 0) value.Childs.Add(new SubBusinessItem());
+            var subBusinessItem = value.Childs[0];
+
+            double quantity = 0;
+
+
+            if (LicensePlateManager.SUExists(connection, suCode, true, false, false))
+            {
+                var lp = LicensePlateManager.GetLicensePlate(Request.GetWMSConnection(), suCode, false);
+                if (lp != default(BusinessItem))
+                {
+                    string binCode = (string)lp["BinCode"];
+                    string targetWarehouseCode = (string)lp["WhsCode"];
+
+                    // A zero result means no bin was resolved, and the branches below then add no
+                    // bin allocations.
+                    int binAbsEntry = WarehouseExtensions.BinAbsEntry(connection, binCode, targetWarehouseCode);
+
+                    foreach (var item in lp.Childs[0].Properties)
+                    {
+                        // The match ignores case, so "abc" and "ABC" count as the same item line.
+                        var sbi = value.Childs[0].Properties.FirstOrDefault(p => p.Properties["ItemCode"].Equals(item["ItemCode"], StringComparison.InvariantCultureIgnoreCase));
+                        if (sbi == null)
+                        {
+                            // An item not yet on the issue gets a new line in the unit's
+                            // warehouse. The search is repeated because addnewitem returns the
+                            // document rather than the line.
+                            value = addnewitem(value, (string)(item["ItemCode"]), targetWarehouseCode);
+                            sbi = value.Childs[0].Properties.FirstOrDefault(p => p.Properties["ItemCode"].Equals(item["ItemCode"], StringComparison.InvariantCultureIgnoreCase));
+                        }
+                        if (sbi != null)
+                        {
+                            string warehouseCode = sbi["WhsCode"];
+                            // An empty warehouse on the line is accepted and overwritten below. A
+                            // different one rejects the whole scan. Lines already updated in this
+                            // loop keep their changes, but the error response does not carry them
+                            // back.
+                            if (!string.IsNullOrEmpty(warehouseCode) && (!warehouseCode.Equals(targetWarehouseCode, StringComparison.InvariantCultureIgnoreCase)))
+                            {
+                                result = new HttpResponseMessage(HttpStatusCode.InternalServerError);
+                                result.Content = new StringContent("Selected license plate warehouse do not match warehouse for item: " + sbi["ItemCode"]);
+                                return result;
+                            }
+                            double quant = sbi.Properties["Quantity"];
+                            quantity = item["Quantity"];
+                            // ManType selects the tracking mode: N plain, B batch, S serial. Any
+                            // other value adds nothing and only stamps the warehouse.
+                            if ((item["ManType"].ToString().Equals("N", StringComparison.InvariantCultureIgnoreCase)))
+                            {
+                                quant += quantity;
+                                if (binAbsEntry != 0)
+                                {
+                                    var batchsbi = new SubBusinessItemContainer();
+                                    batchsbi["BinAbsEntry"] = binAbsEntry;
+                                    batchsbi["Quantity"] = quantity;
+                                    sbi.BinAllocations.Add(batchsbi);
+                                }
+                            }
+                            else if ((item["ManType"].ToString().Equals("B", StringComparison.InvariantCultureIgnoreCase)))
+                            {
+                                quant += quantity;
+                                int batchAbsEntry = item["ManByAbs"];
+                                string dist = CylaLia.Base.Extensions.Warehouse.WarehouseExtensions.BatchDistNumber(connection, batchAbsEntry);
+
+                                var batchsbi = new SubBusinessItemContainer();
+                                batchsbi["DistNumber"] = dist;
+                                batchsbi["Quantity"] = quantity;
+                                sbi.SubLines.Add(batchsbi);
+                                // LineId is set after Add, so it is the zero-based index of this
+                                // entry in SubLines. The bin allocation below reuses the same
+                                // index to tie the bin to the entry.
+                                batchsbi["LineId"] = sbi.SubLines.Count - 1;
+
+                                if (binAbsEntry != 0)
+                                {
+                                    var batchsbin = new SubBusinessItemContainer();
+                                    batchsbin["BinAbsEntry"] = binAbsEntry;
+                                    batchsbin["Quantity"] = quantity;
+                                    batchsbin["LineId"] = sbi.SubLines.Count - 1;
+                                    sbi.BinAllocations.Add(batchsbin);
+                                }
+                            }
+                            else if ((item["ManType"].ToString().Equals("S", StringComparison.InvariantCultureIgnoreCase)))
+                            {
+                                // Each serial entry counts as one unit, whatever Quantity the unit
+                                // line holds.
+                                quant += 1;
+                                int serialAbsEntry = item["ManByAbs"];
+                                string dist = CylaLia.Base.Extensions.Warehouse.WarehouseExtensions.SerialNumber(connection, serialAbsEntry);
+
+                                var sr = new SubBusinessItemContainer();
+                                sr["SerialNumber"] = dist;
+                                sbi.SubLines.Add(sr);
+                                sr["LineId"] = sbi.SubLines.Count - 1;
+                                if (binAbsEntry != 0)
+                                {
+                                    var batchsbi = new SubBusinessItemContainer();
+                                    batchsbi["BinAbsEntry"] = binAbsEntry;
+                                    batchsbi["Quantity"] = 1;
+                                    batchsbi["LineId"] = sbi.SubLines.Count - 1;
+                                    sbi.BinAllocations.Add(batchsbi);
+                                }
+                            }
+
+                            sbi.Properties["Quantity"] = quant;
+
+                            // The display string shows picked against open quantity, for example
+                            // 12/20 with the SAP quantity format.
+                            sbi.Properties["DisplayQty"] = string.Format("{0}/{1}", quant.ToString(FormattingSapSettings.Manager.QtyNumberFormatInfo), sbi.Properties["OpenQuantity"].ToString(FormattingSapSettings.Manager.QtyNumberFormatInfo));
+                            sbi.Properties["WhsCode"] = targetWarehouseCode;
+                        }
+                    }
+
+                    // The unit is recorded on the document only after all its lines were merged
+                    // without a warehouse conflict.
+                    value.LicensePlates.Add(lp);
+                }
+            }
+
+            result.Content = new ObjectContent<BusinessItem>(value, new System.Net.Http.Formatting.JsonMediaTypeFormatter());
+
+            return result;
+        }
+    }
+}

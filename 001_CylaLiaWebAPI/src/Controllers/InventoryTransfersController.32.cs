@@ -1,0 +1,69 @@
+using CylaLia.Base.Extensions;
+using CylaLia.Base.HttpTools;
+using CylaLia.Core2.Data;
+using CylaLia.Core2.DI.Services;
+using CylaLia.Core2.Fields;
+using CylaLia.Core2.UDO;
+using CylaLia.Core2.UserDefinedObject.General.TX_UDF_TY;
+using CylaLia.Core2.UserDefinedObject.General.TX_UDF_VL;
+using CylaLia.WebAPI.Model.BusinessItem;
+using CylaLia.WebAPI.Model.Response;
+using CylaLia.WebAPI.Model.TimeActionFilter;
+using CylaLia.WebAPI.Tools;
+using CylaLia.WebAPI.Tools.Documents;
+using Newtonsoft.Json;
+using System;
+using System.Linq;
+using System.Web.Http;
+using Action = CylaLia.Core2.Data.Action;
+using ApiContext = CylaLia.WebAPI.Tools.ApiContext;
+using BaseField = CylaLia.Core2.Fields.Field;
+using CylaLia.Core2;
+
+namespace CylaLia.WebAPI.Controllers
+{
+    public partial class InventoryTransfersController : BaseController
+    {
+
+        /// <summary>
+        /// Clears the picked quantity of ItemCodeToUnselect under rootLp, descending into every
+        /// nested SU entry. Only the first child of each plate is scanned, so rootLp.Childs must
+        /// hold at least one entry.
+        /// </summary>
+        private void UnselectItemFromSU(BusinessItem header, LicensePlate rootLp, string ItemCodeToUnselect)
+        {
+            foreach (var item in rootLp.Childs[0].Properties)
+            {
+                string itemType = item["ItemType"];
+                string itemCode = item["ItemCode"];
+                // Rows not of type SU are product lines; SU rows name a nested plate by ItemCode
+                // and are followed instead of cleared.
+                if (!itemType.Equals("SU", StringComparison.InvariantCultureIgnoreCase))
+                {
+                    if (itemCode.EqualsICIC(ItemCodeToUnselect))
+                    {
+                        item["SelectedQty"] = 0;
+
+                        if (item.SubLines != null)
+                        {
+
+                            // Only the first sub-line is reset; First() throws if SubLines is
+                            // non-null but empty.
+                            var subRow = item.SubLines.First();
+                            subRow["SelectedQty"] = 0;
+
+                        }
+                    }
+                }
+                else
+                {
+                    // The nested plate is looked up by the SU row's ItemCode before recursing.
+                    var newLp=DocumentsTools.FindLicencePlate(header, itemCode);
+                    //wywołanie rekurencyjne
+                    UnselectItemFromSU(header, newLp, ItemCodeToUnselect);
+
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using CylaLia.Base;
+using CylaLia.Base.HttpTools;
+
+namespace CylaLia.WebAPI.Controllers
+{
+    [CylaLia.WebAPI.Model.TimeActionFilter.TimeActionFilter]
+    [SemaphorFilterActions]
+    public partial class InventoryTransfersController : BaseController
+    {
+    }
+}

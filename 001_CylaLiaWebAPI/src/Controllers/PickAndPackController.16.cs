@@ -1,0 +1,89 @@
+using CylaLia.Base;
+using CylaLia.Connection;
+using CylaLia.Core2.Base;
+using CylaLia.ProcessForce.API.Accessors.TransactionServices;
+using CylaLia.ProcessForce.API.Core;
+using CylaLia.WebAPI.Model.BusinessItem;
+using CylaLia.WebAPI.Model.Configuration;
+using CylaLia.WebAPI.Model.Labels;
+using CylaLia.WebAPI.Model.Shared;
+using CylaLia.WebAPI.Model.TimeActionFilter;
+using CylaLia.WebAPI.Model.Utils;
+using CylaLia.WMS.Common.SDK.API;
+using CylaLia.WMS.Common.SDK.Core;
+using Force.DeepCloner;
+using Newtonsoft.Json.Linq;
+using System;
+using System.Collections.Generic;
+using System.Dynamic;
+using System.Linq;
+using System.Web.Http;
+using static CylaLia.WebAPI.Model.Shared.Shared;
+
+namespace CylaLia.WebAPI.Controllers
+{
+    public partial class PickAndPackController : BaseController
+    {
+        private void CatchWeightProcess(WMSConnection conn, BusinessItem from, string manageType, dynamic quantityOrg, double numPerMsr, double fromQty, SubBusinessItemContainer itm, SubBusinessItemContainer btn)
+        {
+            if (from["QuantityCatchWeight"] > 0)
+            {
+                // Boxes are built on an emptied deep copy and appended at the end, so existing
+                // sub-lines are left untouched while splitting.
+                var itmOrg = (itm as SubBusinessItemContainer).DeepClone();
+                (itmOrg as SubBusinessItemContainer).SubLines.Clear();
+
+                // The template's picked quantity is reset before it is cloned into the boxes.
+                btn["PickQtty"] = 0.0;
+                (itm as SubBusinessItemContainer).SubLines.ForEach(k => k["InDB"] = true);
+                btn["InDB"] = false;
+
+                this.SplitIntoBoxex(from, numPerMsr, quantityOrg, itmOrg, btn, false);
+                this.CatchWeightProcess(conn, from, fromQty, manageType, itmOrg, btn["DistNumber"]);
+
+                (itm as SubBusinessItemContainer).SubLines.AddRange((itmOrg as SubBusinessItemContainer).SubLines);
+            }
+        }
+
+        private void SplitIntoBoxex(BusinessItem from, double numPerMsr, double fromQty, SubBusinessItemContainer itm, SubBusinessItemContainer btn, bool displayMultiply = true)
+        {
+            var n = (double)(from["QuantityCatchWeight"]);
+            var quantity = (double)fromQty;
+
+            // A positive RelQtty on the template line marks every generated box line as CW_info.
+            var isCWInFO = btn.Properties.GetValue<double>("RelQtty") > 0.0;
+
+            // Rounding each box to QtyPrecision leaves a remainder, and the last box absorbs it.
+            // For example, with fromQty 10, numPerMsr 1, 3 boxes and precision 2, two boxes get
+            // 3.33 and the last gets 3.34.
+            var qtyPerBox = Math.Round(quantity * numPerMsr / (int)n, Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyPrecision);
+
+            for (int i = 0; i < (int)n; i++)
+            {
+                var xyz = btn.Clone() as SubBusinessItemContainer;
+                xyz["QuantityCatchWeight"] = 1;
+                xyz["RelQtty"] = 0;
+                xyz["PickQtty"] = 0;
+                // The last box gets what is left, so the box quantities always add up to fromQty.
+                if (n - 1 == i)
+                    xyz["Quantity"] = (double)fromQty - (n - 1) * (qtyPerBox / numPerMsr);
+                else
+                    xyz["Quantity"] = qtyPerBox / numPerMsr;
+
+                if (isCWInFO)
+                    xyz["LineType"] = "CW_info";
+
+                xyz["InDB"] = false;
+                xyz["DbQty"] = xyz["Quantity"];
+                // The display value is scaled by numPerMsr only when displayMultiply is set.
+                xyz["DisplayQty"] = string.Format("{0}", (double)Math.Round(xyz["Quantity"] * (displayMultiply ? numPerMsr : 1.0), Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyPrecision)).ToString(Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyNumberFormatInfo);
+
+                // Each new box takes the highest existing LineId plus one, so ids stay unique even
+                // as boxes are added in this loop.
+                var m = (from k in itm.SubLines select k["LineId"]).Max();
+                xyz["LineId"] = m + 1;
+                (itm as SubBusinessItemContainer).SubLines.Add(xyz);
+            }
+        }
+    }
+}

@@ -1,0 +1,41 @@
+using CylaLia.Base;
+using CylaLia.Base.Controllers;
+using CylaLia.Base.Extensions;
+using CylaLia.Base.Helpers;
+using CylaLia.MasterData;
+using CylaLia.ProcessForce.API;
+using CylaLia.ProcessForce.API.Items;
+using CylaLia.ProcessForce.API.Items.Parameters;
+using CylaLia.ProcessForce.Query;
+using CylaLia.Scripts;
+using CylaLia.WebAPI.Model.BusinessItem;
+using CylaLia.WebAPI.Model.Exceptions;
+using CylaLia.WebAPI.Model.ItemBarcode;
+using CylaLia.WebAPI.Model.JsonModel.Global.BusinessItem;
+using CylaLia.WebAPI.Model.JsonModel.Global.Documents;
+using CylaLia.WebAPI.Model.JsonModel.Global.Forms;
+using CylaLia.WebAPI.Model.JsonModel.Global.PreparePicklistsRequests;
+using CylaLia.WebAPI.Model.JsonModel.Global.Transactions;
+using CylaLia.WebAPI.Model.JsonModel.Global.Warehouse;
+using CylaLia.WebAPI.Model.JsonModel.ProcessForce.DocumentOperationStatusRequests;
+using CylaLia.WebAPI.Model.JsonModel.ProcessForce.PickupPickListFilters;
+using CylaLia.WebAPI.Model.JsonModel.ProcessForce.Picklists;
+using CylaLia.WebAPI.Model.JsonModel.ProcessForce.ProductionOrderPutaways;
+using CylaLia.WebAPI.Model.JsonModel.Warehouse.PreparePickLists;
+using CylaLia.WebAPI.Model.Responses;
+using CylaLia.WebAPI.Model.Station;
+using CylaLia.WebAPI.Model.TimeActionFilter;
+using CylaLia.WebAPI.Reports.Warehouse;
+using CylaLia.WebAPI.Settings.Base.Attributes;
+using CylaLia.WebAPI.Validators.Responses;
+using CylaLia.WebAPI.Warehouse.API.Barcodes.ItemBarcodes;
+using CylaLia.WebAPI.Warehouse.API.DelayedDocuments;
+using Newtonsoft.Json.Linq;
+using Newtonsoft.Json.Serialization;
+using System.Web;
+using System.Web.Http;
+using StringExtensions = CylaLia.Base.Extensions.StringExtensions;
+namespace CylaLia.WebAPI.Controllers;
+public partial class PickAndPackController : BaseController
+{
+}

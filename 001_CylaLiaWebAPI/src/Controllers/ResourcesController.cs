@@ -1,0 +1,26 @@
+using CylaLia.Base;
+using CylaLia.Tools;
+using System.Net.Http;
+using System.Web.Http;
+
+namespace CylaLia.WebAPI.Controllers
+{
+    /// <summary>
+    /// Reachable without authentication.
+    /// </summary>
+    [AllowAnonymous]
+    public class ResourcesController : BaseController
+    {
+
+        [HttpGet]
+        [Route("api/resources/images/png/{id}")]
+        public string GetImage(string id)
+        {
+            // The id is passed to GetImagePath along with the "png" extension.
+            string path = FileTools.GetImagePath(id, "png");
+            string base64 = FileTools.GetFileAsBase64(path);
+            return base64;
+        }
+
+    }
+}

@@ -1,0 +1,8 @@
+using CylaLia.Base;
+
+namespace CylaLia.WebAPI.Controllers
+{
+    public partial class VDAController : BaseController
+    {
+    }
+}

@@ -1,0 +1,51 @@
+using Advanced.Filter.Search;
+using CylaLia.Core2.Data;
+using CylaLia.Core2.Data.Enumerators;
+using CylaLia.Core2.Data.Objects.Queries;
+using CylaLia.WebAPI.Helper;
+using CylaLia.WebAPI.Model.Helper;
+using CylaLia.WebAPI.Model.Helpers;
+using CylaLia.WebAPI.Model.Services;
+using CylaLia.WebAPI.Model.SqlConditionBuilder;
+using CylaLia.WebAPI.Model.StatusCodes;
+using CylaLia.WebAPI.Services.JsonConverter;
+using Newtonsoft.Json;
+using System;
+using System.Data.SqlClient;
+using CylaLia.WebAPI.Model.BusinessItem;
+using CylaLia.WebAPI.Model.Extension;
+using CylaLia.WebAPI.Model.ObjectQueries;
+using CylaLia.Core2.Data.Objects;
+using CylaLia.WebAPI.Model.Models.Udfs;
+using CylaLia.Core2.Data.Modules.UserDefinedFields;
+
+namespace CylaLia.WebAPI.Model.Helper
+{
+    public class HelperUDF
+    {
+        private bool CheckIfRequiredFieldIsFilled(BusinessProperty udf)
+        {
+            bool iscorrect = true;
+            if (udf.DataType == PropertyDataType.Date)
+            {
+                DateTime UDFRequiredvalue = default(DateTime);
+                DateTime.TryParse(udf.Value?.ToString(), out UDFRequiredvalue);
+                if (udf.Value == null || string.IsNullOrEmpty(udf.Value.ToString()) || false || UDFRequiredvalue.Equals(DateTime.MinValue) || UDFRequiredvalue.Equals(DateTime.FromOADate(0)))
+                    iscorrect = false;
+                else
+                    iscorrect = true;
+            }
+            // Validating if required UDF have a required value
+            else if (udf.DataType == PropertyDataType.Integer || udf.DataType == PropertyDataType.Integer)
+            {
+                if (udf.Value == 0)
+                    iscorrect = false;
+            }
+            else if (string.IsNullOrEmpty(udf.Value.ToString()))
+            {
+                iscorrect = false;
+            }
+            return iscorrect;
+        }
+    }
+}

@@ -1,0 +1,59 @@
+using CylaLia.Base.Extensions;
+using CylaLia.Barcode.Decoder.Models;
+using CylaLia.Core.DI.Database;
+using CylaLia.Core.Services;
+using CylaLia.WebAPI.Enums;
+using CylaLia.WebAPI.Helpers;
+using CylaLia.WebAPI.Managers.Database;
+using CylaLia.WebAPI.Model.BusinessItem;
+using CylaLia.WebAPI.Model.RestApi;
+using CylaLia.WebAPI.Tools.BusinessObjectUpdates;
+using CylaLia.WMS.API.Context;
+using CylaLia.WMS.API.Exceptions;
+using CylaLia.WMS.API.Services.PickAndPack;
+using CylaLia.WMS.API.Services.SUAction;
+using Newtonsoft.Json;
+using System;
+using System.Collections.Generic;
+using static CylaLia.WebAPI.Model.AssemblyResources.AssemblyResourceManager;
+
+namespace CylaLia.WebAPI.Tools.BusinessObjectUpdates
+{
+    public partial class PickAndPackUpdater : BusinessObjectUpdater
+    {
+        private sealed partial class StorageUnitLineFilter
+        {
+            internal bool MatchesItemAndDistNumber(SubBusinessItemContainer x)
+            {
+                // Both item code and batch or serial must equal the storage unit line's values
+                // with a case-sensitive comparison, so codes differing only in letter case do not
+                // match. A null ItemCode or DistNumber value throws here.
+                return x["ItemCode"].ToString().Equals(suactionLine.ItemCode) && x["DistNumber"].ToString().Equals(distNumberInSU);
+            }
+
+            /// <summary>
+            /// Matches on item code alone, ignoring batch, serial and bin.
+            /// </summary>
+            internal bool MatchesItem(SubBusinessItemContainer x)
+            {
+                return x["ItemCode"].ToString().Equals(suactionLine.ItemCode);
+            }
+
+            internal bool MatchesBinBatchAndStorageUnit(SubBusinessItemContainer k)
+            {
+                // A line matches only if it has an ItemDetails property, compared ignoring case,
+                // besides the bin, batch or serial and storage unit checks.
+                return ((List<BusinessProperty>)k.Properties).Exists(q => q.Name.EqualsICIC("ItemDetails"))
+                    && k["BinAbsEntry"] == suactionLine.BinAbs
+                    && k["DistNumber"] == batchOrSerial
+                    && k["SUCode"] == suactionLine.SUCode;
+            }
+        }
+
+        private sealed partial class ItemBinFilter
+        {
+            public string itemCode;
+            public int binAbs;
+        }
+    }
+}

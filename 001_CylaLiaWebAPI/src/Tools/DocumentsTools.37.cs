@@ -1,0 +1,201 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using CylaLia.Tools.Documents;
+using CylaLia.Base;
+using CylaLia.Base.CustomConfig;
+using CylaLia.Base.Extensions;
+using CylaLia.Core;
+using CylaLia.Core.Helpers;
+using CylaLia.Core.Tools.Documents;
+using CylaLia.BaseLayer.DI;
+using CylaLia.Core.DB;
+using CylaLia.Core.Extensions;
+using CylaLia.Connection;
+using CylaLia.WebAPI.Model;
+using CylaLia.WebAPI.Model.BusinessItem;
+using CylaLia.WebAPI.Model.DocumentsWrappers;
+using System.Data.Common;
+using CylaLia.BaseLayer.DI.DataTable;
+using CylaLia.WebAPI.Model.Helpers;
+using CylaLia.WebAPI.Tools.Extensions;
+using CylaLia.WMS.API.Tools;
+using NLog;
+
+namespace CylaLia.WebAPI.Tools
+{
+    internal partial class DocumentsTools : IPickAndPackDocumentsTools
+    {
+
+        internal partial class Common
+        {
+            private Logger _logger = LogManager.GetLogger("WMS");
+            /// <summary>
+            /// Returns the numeric ERP object type as a string, e.g. the integer value of oReturns
+            /// for ARInvoiceCorrection. Several transaction kinds share one object type.
+            /// </summary>
+            public string GetSAPObjectType(TransactionWMS transactionWMS)
+            {
+                switch (transactionWMS)
+                {
+                    case TransactionWMS.StandardDocument:
+                        return ((int)BoObjectTypes.oPurchaseDeliveryNotes).ToString();
+                    case TransactionWMS.ARInvoiceCorrection:
+                        return ((int)BoObjectTypes.oReturns).ToString();
+                    case TransactionWMS.ARInvoiceCorrectionCancellation:
+                        return ((int)BoObjectTypes.oPurchaseReturns).ToString();
+                    
+                    case TransactionWMS.DeliveryNotes:
+                        return ((int)BoObjectTypes.oStockTransfer).ToString();
+                    
+                    case TransactionWMS.PurchaseDeliveryNote:
+                    case TransactionWMS.PurchaseDeliveryRetCost:
+                        return ((int)BoObjectTypes.oDeliveryNotes).ToString();
+                    
+                    case TransactionWMS.ProductionOrderReceipt:
+                    case TransactionWMS.ProductionOrderIssue:
+                    case TransactionWMS.ProductionOrderReversal:
+                        return ((int)BoObjectTypes.oInventoryGenExit).ToString();
+                    
+                    case TransactionWMS.TransferDraft:
+                    case TransactionWMS.StockTransfer:
+                    case TransactionWMS.StandardDocumentCancellation:
+                        return ((int)BoObjectTypes.oInventoryGenEntry).ToString();
+                    
+                    case TransactionWMS.ReceiptFromProduction:
+                    case TransactionWMS.ReceiptFromProductionCancellation:
+                        return ((int)BoObjectTypes.oInventoryTransferRequest).ToString();
+
+                    default:
+                        // Any transaction kind not listed here throws, so a new enum member needs
+                        // its own case.
+                        throw new NotImplementedException();
+                }
+            }
+
+        }
+
+        #region Pick and Pack
+
+        internal partial class PickAndPack
+        {
+            const int DocumentPrecissionCorrect = 1000000;
+
+            private static PickAndPack _manager { get; set; }
+
+            public static PickAndPack Manager
+            {
+                get
+                {
+                    if (_manager == null)
+                        _manager = new PickAndPack();
+                    return _manager;
+                }
+            }
+
+            /// <summary>
+            /// Writes picked batch and serial quantities back onto each source document. Each
+            /// document is saved once, after all of its lines are filled.
+            /// </summary>
+            public void UpdateBaseDocument(WMSConnection conn, SubBusinessItemContainers listItemBatchAndSerial)
+            {
+                // Items are grouped per source document. The document type is read from the first
+                // item of each group, so all items in a group must share that type.
+                var dlnst = listItemBatchAndSerial.GroupBy(pr1 => pr1.GetValue<int>("BaseDocEntry"));
+                foreach (var subItemsPerEntryID in dlnst)
+                {
+                    int baseDocEntry = subItemsPerEntryID.Key;
+                    var baseDocumentType = (BoObjectTypes)subItemsPerEntryID.First().Properties["BaseDocumentType"];
+                    // The business object is disposed when the using block ends, including when
+                    // Update fails.
+                    using (Documents baseDoc = conn.Company.GetBusinessObject(baseDocumentType))
+                    {
+                        baseDoc.GetByKey(baseDocEntry);
+                        var baseDocLines = baseDoc.Lines;
+
+                        var temporaryLines = new SubBusinessItemContainers();
+                        // Only containers of this document are kept, and those with Type "None"
+                        // are dropped. Such containers never touch a line.
+                        temporaryLines.AddRange(listItemBatchAndSerial.Where(prp => prp.Properties.GetValue<int>("BaseDocEntry") == baseDocEntry && !prp.Properties.GetValue<string>("Type").Equals("None")).ToList());
+                        int baseDocumentLinesCount = baseDocLines.Count;
+                        for (Int32 lineIndex = 0; lineIndex < baseDocumentLinesCount; ++lineIndex)
+                        {
+                            baseDocLines.SetCurrentLine(lineIndex);
+                            int baseDocumentLineNum = baseDocLines.LineNum;
+                            // Only the first container whose BaseDocLineNum matches the line is
+                            // used. Lines with no container are left unchanged.
+                            var relatedBinContainers = temporaryLines.FirstOrDefault(prp => prp.Properties["BaseDocLineNum"] == baseDocumentLineNum);
+                            if (relatedBinContainers == null)
+                                continue;
+
+                            // Quantities are converted to the document's sales unit only when
+                            // three things hold: the setting is on, the item is not catch weight,
+                            // and the picked UoM differs from the inventory UoM. Otherwise the
+                            // factor is 1.
+                            bool salesUoMFromBaseDocument = CustomConfigurationManager.GetReader(conn).ReadBoolValue("DeliveryUseSalesUoMFromBaseDocument") && 
+                                                            !conn.IsCatchWeightItem((string)relatedBinContainers.Properties["ItemCode"]) &&
+                                                            !((string) relatedBinContainers["UoM"]).EqualsICIC(conn.GetInventoryUoM((string)relatedBinContainers.Properties["ItemCode"]));
+
+                            double numPerMsr = relatedBinContainers["NumPerMsr"];
+                            string type = relatedBinContainers["Type"];
+                            if (type.Equals("BN", StringComparison.InvariantCultureIgnoreCase) ||
+                                type.Equals("B", StringComparison.InvariantCultureIgnoreCase))
+                            {
+                                var bastches = baseDocLines.BatchNumbers;
+                                
+                                // Sub-lines are summed per batch number so each batch is written
+                                // once per line. For example, picks of 4 and 6 from one batch with
+                                // NumPerMsr 12 and conversion on give (4 + 6) × 12 = 120.
+                                var bn = relatedBinContainers.SubLines.GroupBy(slne => slne.GetValue<string>("DistNumber")).Select(c1 => new SubBusinessItemContainer()
+                                {
+                                    Properties = new BusinessProperties
+                                    {
+                                        new BusinessProperty {Value = c1.Key, Name = "DistNumber"},
+                                        new BusinessProperty
+                                        {
+                                            Value = c1.Sum(s => (double)s["Quantity"] * (salesUoMFromBaseDocument ? numPerMsr : 1d)),
+                                            Name = "Quantity"
+                                        }
+                                    }
+                                });
+                                foreach (var r in bn)
+                                {
+                                    // PreAllocated is passed on so the helper can treat batches
+                                    // already on the line accordingly.
+                                    AddOrUpdateBatchToLine(bastches, r, preAllocated: relatedBinContainers["PreAllocated"]);
+                                }
+                            }
+                            else if (type.Equals("SN", StringComparison.InvariantCultureIgnoreCase) ||
+                                type.Equals("S", StringComparison.InvariantCultureIgnoreCase))
+                            {
+                                var serials = baseDocLines.SerialNumbers;
+                                var bMngMethod = relatedBinContainers.Properties.Exists(z => z.Name.EqualsICIC("MngMethod"));
+                                // The "R" management method is applied only when the MngMethod
+                                // property is present and equals "R". A missing property counts as
+                                // false.
+                                var mngm = bMngMethod && relatedBinContainers.Properties["MngMethod"].Equals("R");
+
+                                // Serials are not grouped or converted. Each sub-line goes to the
+                                // helper on its own.
+                                foreach (var sc in relatedBinContainers.SubLines)
+                                {
+                                    AddOrUpdateSerialToLine(conn, (string)relatedBinContainers["ItemCode"], serials, sc, mngm, preAllocated: relatedBinContainers["PreAllocated"]);
+                                }
+                            }
+                        }
+                        // A non-zero result aborts with the ERP error text. Documents saved in
+                        // earlier loop passes stay saved.
+                        int ret = baseDoc.Update();
+                        if (ret != 0)
+                        {
+                            var err = conn.Company.GetLastErrorDescription();
+                            throw new Exception(err);
+                        }
+                    }
+                }
+            }
+
+        }
+    }
+    #endregion
+}
