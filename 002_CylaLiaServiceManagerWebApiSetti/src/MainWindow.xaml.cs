@@ -15,7 +15,7 @@ namespace CylaLia.ServiceManager.WebApiSettings
     {
         public MainWindow()
         {
-         
+            InitializeComponent();
             this.ShowInTaskbar = true;
             // The embedded icon goes through a GDI bitmap handle because Window.Icon takes a WPF
             // ImageSource, not a System.Drawing.Icon.
@@ -29,6 +29,7 @@ namespace CylaLia.ServiceManager.WebApiSettings
         
         private void MetroWindow_Loaded(object sender, RoutedEventArgs e)
         {
+            MainFrame.Content = new SettingView();
         }
 
        

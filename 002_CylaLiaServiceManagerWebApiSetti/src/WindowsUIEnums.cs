@@ -25,6 +25,13 @@ namespace CylaLia.ServiceManager.WebApiSettings
         ODBC_HANA = 1,
         [System.ComponentModel.Description("ODBC Driver 13 for SQL Server is Missing")]
         ODBC_13 = 13,
+        // The names SettingHelper's checks return, the same values as above.
+        [System.ComponentModel.Description("Installed")]
+        Good = Installed,
+        [System.ComponentModel.Description("SAP HANA ODBC Driver is Missing")]
+        WrongHanaDriverVersion = ODBC_HANA,
+        [System.ComponentModel.Description("ODBC Driver 13 for SQL Server is Missing")]
+        WrongODBCDriverVers = ODBC_13,
     }
 
     /// <summary>

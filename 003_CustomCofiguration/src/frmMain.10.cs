@@ -331,7 +331,8 @@ namespace CustomCofiguration
             this.cmbPFPickReceiptSUDefaulltAction.SelectedIndexChanged += new System.EventHandler(this.CustomConfigSettingChanged);
             this.tbxPFSURequiredFields.Enabled = false;
             this.tbxPFSURequiredFields.Location = new System.Drawing.Point(408, 4);
-            this.tbxPFSURequiredFields.Name = "tbxPFSURequiredFields";
+            this.tbxPFSURequiredFields.Name = "PFPickReceiptDefaultSUActionFields";
+            this.tbxPFSURequiredFields.TextChanged += new System.EventHandler(this.CustomConfigSettingChanged);
             this.tbxPFSURequiredFields.Size = new System.Drawing.Size(120, 20);
             this.tbxPFSURequiredFields.TabIndex = 40;
             this.btnPfPickReceiptSURequiredFields.Location = new System.Drawing.Point(534, 3);

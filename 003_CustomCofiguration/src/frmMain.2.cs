@@ -181,7 +181,7 @@ public partial class frmMain : Form
 			{
 				value3 = 1;
 			}
-			numCommonReleaseConnectionIdleTime.Value = value3;
+			numCommonConnectionPoolCleanupPeriod.Value = value3;
 		}
 		chbScanningGeneralCheckBatchAndSerialWhenScanItem.Checked = _configReader.ReadBoolValue("CommonCheckBatchOrSerialWhenScanItem");
 		chbScanningGeneralConfirmQtyWhenScanData.Checked = _configReader.ReadBoolValue("CommonConfirmQtyWhenScanData");
@@ -214,6 +214,7 @@ public partial class frmMain : Form
 		chbSUCopyCardCodeEveryTimeNewGRPOIsAdded.Checked = _configReader.ReadBoolValue("SUCopyCardCodeEveryTimeNewGRPOIsAdded");
 		chbSUEnableCustomerSelectionOnNewSUInSUOperations.Checked = _configReader.ReadBoolValue("SUEnableCustomerSelectionOnNewSUInSUOperations");
 		tbxSUFIFOAuthorizationOnlyWhs.Text = _configReader.ReadValue("SUFIFOAuthorizationOnlyWhs");
+		chbSUAddOnlyContentWhenAddSuToSu.Checked = _configReader.ReadBoolValue("SUTakeContentWhenAddSUToAnotherSU");
 		cmbSUChooseWhatSeeInMainListItem.DisplayMember = "Key";
 		cmbSUChooseWhatSeeInMainListItem.ValueMember = "Value";
 		cmbSUChooseWhatSeeInMainListItem.DataSource = CylaLia.Tools.EnumUtils<OptionSUQtyShowOnTheList>.GetDescriptionsWithValues<OptionSUQtyShowOnTheList>();
@@ -392,7 +393,7 @@ public partial class frmMain : Form
 		cmbReturnPOSelectWorkflowItemDetailsReturn.ValueMember = "Value";
 		cmbReturnPOSelectWorkflowItemDetailsReturn.DisplayMember = "Key";
 		cmbReturnPOSelectWorkflowItemDetailsReturn.DataSource = CylaLia.Tools.EnumUtils<ReturnWorkflowEnum>.GetDescriptionsWithValues<ReturnWorkflowEnum>();
-		cmbReturnPOSelectWorkflowItemDetailsReturn.SelectedValue = (int)_configReader.ReadEnumValue<ReturnWorkflowEnum>("ReturnSelectWorkflowItemDetailsReturn");
+		cmbReturnPOSelectWorkflowItemDetailsReturn.SelectedValue = (int)_configReader.ReadEnumValue<ReturnWorkflowEnum>("ReturnPOSelectWorkflowItemDetailsReturn");
 		// Bound without setting members, like the goods receipt PO combos above.
 		cmbSAPProductionReceiptSelectWorkflowItemDetailsReturn.DataSource = CylaLia.Tools.EnumUtils<ReturnWorkflowEnum>.GetDescriptionsWithValues<ReturnWorkflowEnum>();
 		cmbSAPProductionReceiptSelectWorkflowItemDetailsReturn.SelectedValue = (int)_configReader.ReadEnumValue<ReturnWorkflowEnum>("SAPProductionReceiptSelectWorkflowItemDetailsReturn");

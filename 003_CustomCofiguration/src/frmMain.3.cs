@@ -1,7 +1,5 @@
 using CylaLia.Base.Managers;
 using CylaLia.Connection;
-using CylaLia.Server.Tools.InformationParsers;
-using CustomCofiguration.DataStructures;
 using CustomCofiguration.Forms;
 using CustomCofiguration.Forms.DataStructures;
 using System;

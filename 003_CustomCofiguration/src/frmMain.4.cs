@@ -4,11 +4,10 @@ using System.Linq;
 using System.Windows.Forms;
 
 using CylaLia.Connection;
-using CylaLia.Tools.Documents.ObjectTypes;
 using CylaLia.WebAPI.Model.BusinessItem;
 using System.IO;
 using CylaLia.Base.UDF;
-using CustomCofiguration.CustomConfig;
+using ExtraFieldSQL = CylaLia.Tools.ExtraFieldSQL;
 using CylaLia.Tools;
 using CylaLia.Tools.Documents.Enums;
 using CustomCofiguration.Forms;

@@ -1,17 +1,14 @@
 using CylaLia.Base.BatchManager;
 using CylaLia.Base.CheckPointValidation.Configuration;
 using CylaLia.Base.CustomQuery.Configuration;
-using CylaLia.Base.FormWrapper;
 using CylaLia.Base.Managers;
 using CylaLia.Base.PopUpOptions.Timer;
 using CylaLia.Base.WorkflowStepSettings;
 using CylaLia.Connection;
 using CylaLia.Server.Tools;
 using CylaLia.Tools;
-using CylaLia.Tools.BatchManager;
 using CylaLia.Tools.Documents;
 using CylaLia.Tools.ExtraFieldSQL;
-using CylaLia.WebAPI.Model.RequestModel.Helper.Dictionary;
 using CustomCofiguration.BatchManager.Forms;
 using CustomCofiguration.BatchManager.Forms.ModelForm;
 using CustomCofiguration.CheckPoinValidation.Forms;
@@ -122,6 +119,7 @@ namespace CustomCofiguration
                 // The template is stored per user under "TemplateWorkflowUser-" followed by the
                 // user code, e.g. "TemplateWorkflowUser-manager".
                 _configWriter.SetValue("TemplateWorkflowUser-" + userName, selectTemplateForUserForm.GetTemplateName());
+                _configWriter.Update();
                 MessageBox.Show("Save successfully");
             }
 
@@ -261,9 +259,9 @@ namespace CustomCofiguration
             else
                 listColumns.RemoveAll(prp => prp.Description.Contains("PF"));
 
-            // ColumnsCopy passes the currently enabled transactions so they appear already
+            // The fourth argument passes the currently enabled transactions so they appear already
             // selected. A null tuple means nothing is saved.
-            var tuple = ShowColumnsSelection(Query: "", Description: "", Title: "Batch Manager Transaction", ColumnsCopy: _batchManagerModel.ListEnableTransaction.ToArray(), BaseDocCodeList: null, IsDataNonStaging: true, ShowOnlyContent: false, PreviouslySavedString: "", FormWidth: 665, FormHeight: 570, ListColumns: listColumns, GetAdvanced: false, showUDF: true, OptionalColumns: "", IsColKeyDevidedBy_: false);
+            var tuple = ShowColumnsSelection("", "", "Batch Manager Transaction", _batchManagerModel.ListEnableTransaction.ToArray(), null, true, false, "", 665, 570, listColumns, false, true, "", false);
             if (tuple != null)
             {
                 // Item1 holds the chosen keys joined by ';', so "A;B" becomes ["A", "B"]. An empty

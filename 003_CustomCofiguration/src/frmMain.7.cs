@@ -1,14 +1,6 @@
-using CustomCofiguration.Enums;
-using CustomCofiguration.Helpers;
-using CustomCofiguration.Menager;
-using CustomCofiguration.Models;
-using CustomCofiguration.Repositories;
-using CustomCofiguration.ResultModels;
-using CustomCofiguration.Services;
 using System;
 using System.Linq;
 using System.Windows.Forms;
-using CustomCofiguration.Properties;
 
 namespace CustomCofiguration
 {

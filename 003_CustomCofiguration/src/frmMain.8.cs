@@ -613,7 +613,7 @@ namespace CustomCofiguration
 			// 
 			this.chbDispatchControlBPVerifyPartNumbers.AutoSize = true;
 			this.chbDispatchControlBPVerifyPartNumbers.Location = new System.Drawing.Point(7, 72);
-			this.chbDispatchControlBPVerifyPartNumbers.Name = "DispatchControlBPVerifyPackageNumber";
+			this.chbDispatchControlBPVerifyPartNumbers.Name = "DispatchControlCustomerVerifyPartNumbers";
 			this.chbDispatchControlBPVerifyPartNumbers.Size = new System.Drawing.Size(250, 17);
 			this.chbDispatchControlBPVerifyPartNumbers.TabIndex = 19;
 			this.chbDispatchControlBPVerifyPartNumbers.Text = "Enable Dispatch Control for Selected BP's only";
@@ -625,7 +625,7 @@ namespace CustomCofiguration
 			// 
 			this.tbxDispatchControlVerifyPartnumberBPs.Enabled = false;
 			this.tbxDispatchControlVerifyPartnumberBPs.Location = new System.Drawing.Point(273, 70);
-			this.tbxDispatchControlVerifyPartnumberBPs.Name = "DispatchControlVerifyPackageNumbersCardCodes";
+			this.tbxDispatchControlVerifyPartnumberBPs.Name = "DispatchControlVerifyPartNumbersCardCodes";
 			this.tbxDispatchControlVerifyPartnumberBPs.Size = new System.Drawing.Size(224, 20);
 			this.tbxDispatchControlVerifyPartnumberBPs.TabIndex = 23;
 			this.tbxDispatchControlVerifyPartnumberBPs.TextChanged += new System.EventHandler(this.CustomConfigSettingChanged);

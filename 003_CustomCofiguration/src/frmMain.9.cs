@@ -447,7 +447,7 @@ namespace CustomCofiguration
             //
             this.tbxCommonVerifySULabels.Enabled = false;
             this.tbxCommonVerifySULabels.Location = new System.Drawing.Point(231, 203);
-            this.tbxCommonVerifySULabels.Name = "CommonSUVerifySULabels";
+            this.tbxCommonVerifySULabels.Name = "CommonSUVerifySuLabelsCardCodes";
             this.tbxCommonVerifySULabels.Size = new System.Drawing.Size(222, 20);
             this.tbxCommonVerifySULabels.TabIndex = 21;
             this.tbxCommonVerifySULabels.TextChanged += new System.EventHandler(this.CustomConfigSettingChanged);
@@ -456,7 +456,7 @@ namespace CustomCofiguration
             //
             this.chbCommonSULabelVerification.AutoSize = true;
             this.chbCommonSULabelVerification.Location = new System.Drawing.Point(4, 205);
-            this.chbCommonSULabelVerification.Name = "CommonVerifyPartNumbersCardCodes";
+            this.chbCommonSULabelVerification.Name = "CommonSUVerifySULabels";
             this.chbCommonSULabelVerification.Size = new System.Drawing.Size(104, 17);
             this.chbCommonSULabelVerification.TabIndex = 20;
             this.chbCommonSULabelVerification.Text = "Verify uniqueness of SU labels";

@@ -422,5 +422,11 @@ namespace CustomCofiguration
             CheckIsSerializationInstalled();
             InitUI();
         }
+
+        /// <summary>The company connection the form was opened with (null when there is none).</summary>
+        private WMSConnection GetConnection()
+        {
+            return _connection;
+        }
     }
 }

@@ -19,7 +19,7 @@ using CylaLia.Base.Tools.Workflows;
 namespace CylaLia.WebAPI.Controllers
 {
     [Model.TimeActionFilter.TimeActionFilter]
-    public class BatchNumbersController : CylaLia.Base.BaseController
+    public partial class BatchNumbersController : CylaLia.Base.BaseController
     {
 
         [System.Web.Http.HttpPut]

@@ -13,7 +13,7 @@ using System.Web.Http;
 namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
-    public class DispatchControlController : BaseController
+    public partial class DispatchControlController : BaseController
     {
         [HttpPut]
         [Route("api/dispatchcontrol/ValidationPackageNumberSU")]

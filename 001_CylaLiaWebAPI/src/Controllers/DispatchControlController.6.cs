@@ -18,7 +18,7 @@ using CylaLia.Core2;
 namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
-    public class DispatchControlController : BaseController
+    public partial class DispatchControlController : BaseController
     {
         [HttpPut]
         [Route("api/dispatchcontrol/Post")]

@@ -28,7 +28,7 @@ using System.Xml.Serialization;
 namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
-    public class DispatchControlController : BaseController
+    public partial class DispatchControlController : BaseController
     {
         private static readonly XmlSerializer serializerWorkflow = new XmlSerializer(typeof(Workflow));
         private static readonly XmlSerializer serializerBusinessobject = new XmlSerializer(typeof(BusinessObject));

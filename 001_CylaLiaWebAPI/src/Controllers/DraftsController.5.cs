@@ -32,7 +32,7 @@ namespace CylaLia.WebAPI.Controllers
     /// </summary>
     [TimeActionFilter]
     [SemaphorFilterActions]
-    public class DraftsController : CylaLia.Base.BaseController
+    public partial class DraftsController : CylaLia.Base.BaseController
     {
         #region HttpMethods
 

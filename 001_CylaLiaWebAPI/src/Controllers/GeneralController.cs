@@ -27,7 +27,7 @@ namespace CylaLia.WebAPI.Controllers
     using System.IO;
 
     [TimeActionFilter]
-    public class GeneralController : BaseController
+    public partial class GeneralController : BaseController
     {
         /// <summary>
         /// Adds one scanned item to the matching line of a goods receipt document and returns the

@@ -26,7 +26,7 @@ using System.Web.Http;
 namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
-    public class GoodsIssueController : BaseController
+    public partial class GoodsIssueController : BaseController
     {
         string logI = "";
 

@@ -16,7 +16,7 @@ using CylaLia.WebAPI.Tools.Extensions;
 namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
-    public class GoodsIssueController : BaseController
+    public partial class GoodsIssueController : BaseController
     {
         [HttpPut]
         [Route("api/goodsissue/editbatch", Name = "EditBatch")]

@@ -36,7 +36,7 @@ namespace CylaLia.WebAPI.Controllers
     using CylaLia.WebAPI.Tools.Extensions;
 
     [TimeActionFilter]
-    public class GoodsIssueController : BaseController
+    public partial class GoodsIssueController : BaseController
     {
         /// <summary>
         /// Builds the handheld workflow for goods issue. "addDocumentItemWorkflow" loads a fixed

@@ -24,7 +24,7 @@ namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
     [System.Web.Mvc.SessionState(System.Web.SessionState.SessionStateBehavior.Disabled)]
-    public class GoodsReceiptPOController : BaseController
+    public partial class GoodsReceiptPOController : BaseController
     {
         [HttpPut]
         [Route("api/GoodsReceiptPO/DoAutomaticCreation")]

@@ -16,7 +16,7 @@ namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
     [System.Web.Mvc.SessionState(System.Web.SessionState.SessionStateBehavior.Disabled)]
-    public class GoodsReceiptPOController : BaseController
+    public partial class GoodsReceiptPOController : BaseController
     {
         [HttpPost]
         [ActionName("AddOrUpdateSilent")]

@@ -2,7 +2,6 @@ using CylaLia.Base;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.Session;
 using CylaLia.Connection;
-using CylaLia.Core2.Services.Localization;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Tools;

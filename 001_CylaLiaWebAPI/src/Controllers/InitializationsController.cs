@@ -3,7 +3,6 @@ using CylaLia.Base;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.Managers;
 using CylaLia.Connection;
-using CylaLia.Core2.Services.Localization;
 using CylaLia.Tools;
 using CylaLia.Tools.StarWorkflowManager;
 using CylaLia.Tools.Translations;

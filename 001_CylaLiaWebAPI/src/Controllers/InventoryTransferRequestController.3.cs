@@ -18,7 +18,7 @@ using CylaLia.WebAPI.Model.TimeActionFilter;
 namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
-    public class InventoryTransferRequestController : BaseController
+    public partial class InventoryTransferRequestController : BaseController
     {
         [HttpPut]
         [Route("api/InventoryTransferRequest/ShowSelectFromWhsLine")]

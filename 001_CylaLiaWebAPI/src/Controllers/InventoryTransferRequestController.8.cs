@@ -23,7 +23,7 @@ using System.Web.Http;
 namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
-    public class InventoryTransferRequestController : BaseController
+    public partial class InventoryTransferRequestController : BaseController
     {
         [HttpPost]
         public BusinessItem StandardGoodsRequest(BusinessItem item)

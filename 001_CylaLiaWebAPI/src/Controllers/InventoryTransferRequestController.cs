@@ -27,7 +27,7 @@ using CylaLia.Tools.WMSConfiguration;
 namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
-    public class InventoryTransferRequestController : BaseController
+    public partial class InventoryTransferRequestController : BaseController
     {
         #region Workflow
 

@@ -27,7 +27,7 @@ namespace CylaLia.WebAPI.Controllers
     /// </summary>
     [SemaphorFilterActions]
     [TimeActionFilter]
-    public class InventoryTransfersController : BaseController
+    public partial class InventoryTransfersController : BaseController
     {
         [HttpPut]
         [Route("api/InventoryTransfers/checkdocdetails")]

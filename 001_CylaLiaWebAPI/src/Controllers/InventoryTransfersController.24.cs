@@ -33,7 +33,7 @@ namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
     [CylaLia.Base.HttpTools.SemaphorFilterActions]
-    public class InventoryTransfersController : BaseController
+    public partial class InventoryTransfersController : BaseController
     {
         [HttpPut]
         [Route("api/inventorytransfers/GetDetailsDocFromRequest/{docEntry}", Name = "inventoryRequestgetdetailsdocfromrequest")]

@@ -31,7 +31,7 @@ using System.Net.Http.Formatting;
 
 namespace CylaLia.WebAPI.Controllers
 {
-    public partial class InventoryTransfersController : CylaLia.Base.BaseController.BaseController
+    public partial class InventoryTransfersController : CylaLia.Base.BaseController
     {
         [HttpPut, Route("api/inventorytransfers/backShowWarehouses")]
         public HttpResponseMessage backShowWarehouses(BusinessItem value)

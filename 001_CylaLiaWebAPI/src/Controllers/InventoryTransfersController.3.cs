@@ -34,7 +34,7 @@ using IOPath = System.IO.Path;
 namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter][SemaphorFilterActions]
-    public class InventoryTransfersController : BaseController
+    public partial class InventoryTransfersController : BaseController
     {
         [HttpPut]
         [Route("api/InventoryTransfers/updatewhs")]

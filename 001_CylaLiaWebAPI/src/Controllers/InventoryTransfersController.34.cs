@@ -20,7 +20,7 @@ namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
     [SemaphorFilterActions]
-    public class InventoryTransfersController : BaseController
+    public partial class InventoryTransfersController : BaseController
     {
         /// <summary>
         /// Removes one temporary line, matched by its WMSLineNum, from the cached document's first

@@ -24,7 +24,7 @@ namespace CylaLia.WebAPI.Controllers
 {
   [CylaLia.WebAPI.Model.TimeActionFilter.TimeActionFilter]
   [SemaphorFilterActions]
-  public class InventoryTransfersController : BaseController
+  public partial class InventoryTransfersController : BaseController
   {
     private double GetQuantityOutFromSU(CylaLia.WebAPI.Model.BusinessItem.BusinessItem parent)
     {

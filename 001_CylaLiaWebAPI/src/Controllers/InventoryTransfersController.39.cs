@@ -38,7 +38,7 @@ namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
 	[SemaphorFilterActions]
-    public class InventoryTransfersController : BaseController
+    public partial class InventoryTransfersController : BaseController
     {
         /// <summary>
         /// Accepts PUT as well as GET so the filter body can be sent with the request.

@@ -20,7 +20,7 @@ namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
     [SemaphorFilterActions]
-    public class InventoryTransfersController : BaseController
+    public partial class InventoryTransfersController : BaseController
     {
         private void CheckFromBin2([FromBody]BusinessItem item, bool fromPickAndPack = false)
         {

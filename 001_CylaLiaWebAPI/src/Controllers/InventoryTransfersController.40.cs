@@ -28,7 +28,7 @@ namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
     [SemaphorFilterActions]
-    public class InventoryTransfersController : BaseController
+    public partial class InventoryTransfersController : BaseController
     {
         [HttpPost]
         public async Task<IHttpActionResult> AddItemBarcode([FromBody] dynamic[] values)

@@ -28,7 +28,7 @@ namespace CylaLia.WebAPI.Controllers
     /// </summary>
     [TimeActionFilter]
     [SemaphorFilterActions]
-    public class InventoryTransfersController : BaseController
+    public partial class InventoryTransfersController : BaseController
     {
         public InventoryTransfersController() : base(false) { }
 

@@ -45,7 +45,7 @@ namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
     [SemaphorFilterActions]
-    public class InventoryTransfersController : BaseController
+    public partial class InventoryTransfersController : BaseController
     {
         /// <summary>
         /// Sample-unit items never take part in transfer generation.

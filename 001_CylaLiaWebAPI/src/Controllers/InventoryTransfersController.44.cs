@@ -29,7 +29,7 @@ namespace CylaLia.WebAPI.Controllers
 {
     [Model.TimeActionFilter.TimeActionFilter()]
     [CylaLia.Base.HttpTools.SemaphorFilterActions]
-    public class InventoryTransfersController : BaseController
+    public partial class InventoryTransfersController : BaseController
     {
         #region InventoryTransfers
         [Model.TimeActionFilter.TimeActionFilter()]

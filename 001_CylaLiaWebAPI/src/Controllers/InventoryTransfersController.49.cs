@@ -32,7 +32,7 @@ namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
     [SemaphorFilterActions]
-    public class InventoryTransfersController : BaseController
+    public partial class InventoryTransfersController : BaseController
     {
         #region Get
         public InventoryTransfersController()

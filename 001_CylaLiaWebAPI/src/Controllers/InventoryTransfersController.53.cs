@@ -30,7 +30,7 @@ namespace CylaLia.WebAPI.Controllers
     /// </summary>
     [TimeActionFilter]
     [SemaphorFilterActions]
-    public class InventoryTransfersController : BaseController
+    public partial class InventoryTransfersController : BaseController
     {
         /// <summary>
         /// Both "from" and "to" must be present in the request. The filters run before the body and

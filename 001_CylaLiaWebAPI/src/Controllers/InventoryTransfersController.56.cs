@@ -24,7 +24,7 @@ namespace CylaLia.WebAPI.Controllers
     /// </summary>
     [TimeActionFilter]
     [SemaphorFilterActions]
-    public class InventoryTransfersController : CylaLia.Base.BaseController
+    public partial class InventoryTransfersController : CylaLia.Base.BaseController
     {
         [AddApplicationHeaderFilter]
         [Route("InventoryTransfers/Item")]

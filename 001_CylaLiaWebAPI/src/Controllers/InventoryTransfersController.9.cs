@@ -24,7 +24,7 @@ namespace CylaLia.WebAPI.Controllers
 {
 	[TimeActionFilter]
 			[Base.HttpTools.SemaphorFilterActions]
-	public class InventoryTransfersController : BaseController
+	public partial class InventoryTransfersController : BaseController
 	{
 		[HttpPut]
 		[Route("api/inventorytransfer/LoadDraft")]

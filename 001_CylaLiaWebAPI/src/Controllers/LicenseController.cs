@@ -48,7 +48,7 @@ namespace CylaLia.WebAPI.Controllers
             }
             // If no license file is found, license stays empty and that empty path is what FromXml
             // receives.
-            License.License cwLicense = License.License.FromXml(license, SignatureVerifier.key);
+            License cwLicense = License.FromXml(license, SignatureVerifier.key);
             if (!cwLicense.IsValid)
             {
                 // An invalid license in its trial period still answers 200 with "Trial", so

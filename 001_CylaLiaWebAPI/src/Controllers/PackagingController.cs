@@ -21,7 +21,7 @@ namespace CylaLia.WebAPI.Controllers
     /// Serves the screen flow for one packing kind chosen by the route id; kinds other than the two
     /// handled get an empty response.
     /// </summary>
-    public class PackagingController : BaseController
+    public partial class PackagingController : BaseController
     {
         [HttpGet]
         [HttpPut]

@@ -39,7 +39,7 @@ using static CylaLia.WebAPI.Tools.DocumentsTools;
 namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
-    public class PickAndPackController : BaseController
+    public partial class PickAndPackController : BaseController
     {
         [HttpPut]
         [Route("api/pickandpack/EditPickListsNone")]

@@ -18,7 +18,7 @@ using CylaLia.WebAPI.Model.TimeActionFilter;
 namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
-    public class PickAndPackController : CylaLia.Base.BaseController
+    public partial class PickAndPackController : CylaLia.Base.BaseController
     {
         /// <summary>
         /// Resolves a scanned batch barcode for a pick-and-pack line and returns either an edited

@@ -36,7 +36,7 @@ namespace CylaLia.WebAPI.Controllers
     using static BaseLayer.DI.BoObjectTypes;
 
     [TimeActionFilter]
-    public class PickAndPackController : BaseController
+    public partial class PickAndPackController : BaseController
     {
         /// <summary>
         /// Records picked quantities on one pick list. Only the first business item is used; its

@@ -22,7 +22,7 @@ namespace CylaLia.WebAPI.Controllers
     /// Every action here is timed by TimeActionFilter.
     /// </summary>
     [TimeActionFilter]
-    public class PickAndPackController : BaseController
+    public partial class PickAndPackController : BaseController
     {
 
         #region Private members

@@ -26,7 +26,7 @@ using NLog;
 namespace CylaLia.WebAPI.Controllers
 {
   [TimeActionFilter]
-  public class PickAndPackController : BaseController
+  public partial class PickAndPackController : BaseController
   {
     private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
 

@@ -28,7 +28,7 @@ using System.Net.Http.Formatting;
 namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
-    public class ReturnController : BaseController
+    public partial class ReturnController : BaseController
     {
         /// <summary>
         /// Handles one scanned return line: derives quantity and unit from the scan, then either

@@ -32,7 +32,7 @@ namespace CylaLia.WebAPI.Controllers
     /// an unhandled exception.
     /// </summary>
     [TimeActionFilter]
-    public class ReturnController : BaseController
+    public partial class ReturnController : BaseController
     {
 
         /// <summary>

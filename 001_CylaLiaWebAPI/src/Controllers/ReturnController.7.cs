@@ -16,7 +16,7 @@ using System.Web.Http;
 namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
-    public class ReturnController : BaseController
+    public partial class ReturnController : BaseController
     {
         [HttpPut]
         [Route("api/Return/RefreshItemData")]

@@ -34,7 +34,7 @@ namespace CylaLia.WebAPI.Controllers
     using System.Collections.Generic;
 
     [TimeActionFilter]
-    public class ReturnPOController : BaseController
+    public partial class ReturnPOController : BaseController
     {
         /// <summary>
         /// Handles one scanned return line: either completes it directly (OK with the updated

@@ -33,7 +33,7 @@ using SAPbobsCOM;
 namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
-    public class ReturnPOController : BaseController
+    public partial class ReturnPOController : BaseController
     {
 
         [Route("STORE/ReturnPO/ValidateWhsCode/{whsCode}/{licenseInfo}")]

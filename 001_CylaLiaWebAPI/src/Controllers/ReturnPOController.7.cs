@@ -20,7 +20,7 @@ using CylaLia.Tools.Documents;
 namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
-    public class ReturnPOController : BaseController
+    public partial class ReturnPOController : BaseController
     {
         /// <summary>
         /// Prepares one scanned sub-line of a return line for quantity editing and returns the

@@ -32,7 +32,7 @@ using static CylaLia.WebAPI.Tools.ResponseTools;
 namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
-    public class ReturnPOController : BaseController
+    public partial class ReturnPOController : BaseController
     {
         [HttpPut, Route("api/ReturnPO/EditLineQty")]
         public HttpResponseMessage EditLineQty(BusinessItemPlaceholder value, bool ignoreQuestion = false, string printerName = "")

@@ -40,7 +40,7 @@ namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
     [RoutePrefix("api/productionorders")]
-    public class SAPProductionOrderController : BaseController
+    public partial class SAPProductionOrderController : BaseController
     {
         [HttpPut]
         [Route("scanner")]

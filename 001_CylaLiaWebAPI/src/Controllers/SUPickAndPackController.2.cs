@@ -31,7 +31,7 @@ namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
     [SemaphorFilterActions]
-    public class SUPickAndPackController : BaseController
+    public partial class SUPickAndPackController : BaseController
     {
         /// <summary>
         /// Prepares one storage-unit line for a partial quantity edit. items.BusinessItems must

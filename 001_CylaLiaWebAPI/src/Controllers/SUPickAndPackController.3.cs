@@ -35,7 +35,7 @@ namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
     [SemaphorFilterActions]
-    public class SUPickAndPackController : BaseController
+    public partial class SUPickAndPackController : BaseController
     {
         /// <summary>
         /// Routes a handheld edit of one batch line to one of three responses: storage-unit

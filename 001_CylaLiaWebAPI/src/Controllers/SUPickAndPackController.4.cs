@@ -24,7 +24,7 @@ namespace CylaLia.WebAPI.Controllers
     /// </summary>
     [TimeActionFilter]
     [SemaphorFilterActions]
-    public class SUPickAndPackController : BaseController
+    public partial class SUPickAndPackController : BaseController
     {
         /// <summary>
         /// Edit Sales Unit Line Quantity

@@ -20,7 +20,7 @@ namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilterAttribute]
     [SemaphorFilterActions]
-    public class SUPickAndPackController : BaseController
+    public partial class SUPickAndPackController : BaseController
     {
         /// <summary>
         /// Adds a whole or partial SU to the document, validates, recalculates line quantities and

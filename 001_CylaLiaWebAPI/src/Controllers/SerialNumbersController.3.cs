@@ -29,7 +29,7 @@ using CylaLia.WebAPI.Model.TimeActionFilter;
 namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
-    public class SerialNumbersController: BaseController
+    public partial class SerialNumbersController: BaseController
     {
         [System.Web.Http.HttpGet, System.Web.Http.HttpPut]
         [System.Web.Http.Route("api/serialnumbers/GetReturnPOSerialListForWhsAndItem", Name = "ReturnPOSerialListForWhsAndItem")]

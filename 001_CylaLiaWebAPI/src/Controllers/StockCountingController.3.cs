@@ -25,7 +25,7 @@ using CylaLia.Base.CatchWeight;
 namespace CylaLia.WebAPI.Controllers
 {
 	[TimeActionFilter]
-	public class StockCountingController: CylaLia.Base.BaseController
+	public partial class StockCountingController: CylaLia.Base.BaseController
 	{
 		[HttpPut]
 		[Route("api/stockcounting/{docEntry}/{lineNum}/AddBatch")]

@@ -30,7 +30,7 @@ namespace CylaLia.WebAPI.Controllers
     /// Translator and CustomConfiguration from BaseController.
     /// </summary>
     [TimeActionFilter]
-    public class StockCountingWMSController : BaseController
+    public partial class StockCountingWMSController : BaseController
     {
 
         /// <summary>

@@ -12,7 +12,7 @@ using System.Web.Http;
 namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
-    public class StorageUnitsController : BaseController
+    public partial class StorageUnitsController : BaseController
     {
         /// <summary>
         /// Copies destination location fields from the child header into the container, only when

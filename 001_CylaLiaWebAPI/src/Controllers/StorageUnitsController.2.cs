@@ -16,7 +16,7 @@ using CylaLia.Base;
 namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
-    public class StorageUnitsController : BaseController
+    public partial class StorageUnitsController : BaseController
     {
         [HttpGet]
         [HttpPut]

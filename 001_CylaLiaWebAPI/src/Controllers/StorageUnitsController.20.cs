@@ -18,7 +18,7 @@ using CylaLia.WebAPI.Tools.Extensions;
 
 namespace CylaLia.WebAPI.Controllers {
 	[TimeActionFilter]
-	public class StorageUnitsController : BaseController {
+	public partial class StorageUnitsController : BaseController {
 
 		/// <summary>
 		///     Procesuje element w SU

@@ -22,7 +22,7 @@ using CylaLia.WebAPI.Filters.Model;
 
 namespace CylaLia.WebAPI.Controllers {
 	[TimeActionFilter]
-	public class StorageUnitsController : BaseController {
+	public partial class StorageUnitsController : BaseController {
 		/// <summary>
 		/// Returns suCount when on-hand stock covers suCount * quantity, otherwise the largest
 		/// whole count that fits. Every branch except bin-level batch and warehouse-level item

@@ -17,7 +17,7 @@ using CylaLia.ProFa.DBObjects.Entities;
 namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
-    public class StorageUnitsController : BaseController
+    public partial class StorageUnitsController : BaseController
     {
         #region [Put]
 

@@ -38,7 +38,7 @@ using System.Web.Http;
 namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
-    public class StorageUnitsController : BaseController
+    public partial class StorageUnitsController : BaseController
     {
         [HttpPut]
         [Route("api/su/suinfo/additem")]

@@ -20,7 +20,7 @@ namespace CylaLia.WebAPI.Controllers
 {
 
     [TimeActionFilter]
-    public class StorageUnitsController : BaseController
+    public partial class StorageUnitsController : BaseController
     {
 
         [HttpGet]

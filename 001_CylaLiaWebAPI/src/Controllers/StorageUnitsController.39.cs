@@ -23,7 +23,7 @@ using CylaLia.Base.Extensions;
 namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
-    public class StorageUnitsController : BaseController
+    public partial class StorageUnitsController : BaseController
     {
         /// <summary>
         /// For bo_UPDATE, links each existing storage unit to a reconciliation document; for

@@ -23,7 +23,7 @@ using CylaLia.WMS.API.Tools;
 namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
-    public class StorageUnitsController : BaseController
+    public partial class StorageUnitsController : BaseController
     {
         [HttpPut]
         [Route("api/su/SUWizard/SelectItemFromBaseDoc")]

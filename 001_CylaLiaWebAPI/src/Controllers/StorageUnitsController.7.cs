@@ -20,7 +20,7 @@ using CylaLia.WebAPI.Model.BusinessItem.Base;
 namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
-    public class StorageUnitsController : global::CylaLia.Base.BaseController
+    public partial class StorageUnitsController : global::CylaLia.Base.BaseController
     {
         [Route("api/su/SUWizard/Execute")]
         [HttpPut]

@@ -24,7 +24,7 @@ using System.Web.Http;
 namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
-    public class StorageUnitsController : Base.BaseController
+    public partial class StorageUnitsController : Base.BaseController
     {
         #region Storage Unit Wizard
         /// <summary>

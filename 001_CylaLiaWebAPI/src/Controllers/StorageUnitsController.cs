@@ -25,7 +25,7 @@ using System.Xml.Serialization;
 namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
-    public class StorageUnitsController : BaseController
+    public partial class StorageUnitsController : BaseController
     {
         static XmlSerializer serWorkflow = new XmlSerializer(typeof(Workflow));
 

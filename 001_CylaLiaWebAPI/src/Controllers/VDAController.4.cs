@@ -21,7 +21,7 @@ using static CylaLia.WebAPI.Tools.ResponseTools;
 namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
-    public class VDAController : BaseController
+    public partial class VDAController : BaseController
     {
         [HttpPut]
         [Route("api/VDA/checkneedvdavalidation", Name = "checkneedvdavalidation")]

@@ -17,7 +17,7 @@ namespace CylaLia
     /// TimeActionFilter wraps every action in this controller.
     /// </summary>
     [TimeActionFilter]
-    public class WarehousesController : BaseController
+    public partial class WarehousesController : BaseController
     {
         /// <summary>
         /// Funkcja pobiera dostępne pojemnością magazynu

@@ -27,7 +27,7 @@ namespace CylaLia.WebAPI.Tools
     public partial class ControllerTools
     {
         #region Return
-        public class Return
+        public partial class Return
         {
             /// <summary>
             /// Created on first access to Manager and then reused for every later call.
@@ -43,7 +43,7 @@ namespace CylaLia.WebAPI.Tools
             }
         }
         #endregion
-        public class StorageUnit
+        public partial class StorageUnit
         {
 
             /// <summary>

@@ -113,7 +113,7 @@ namespace CylaLia.WebAPI.Tools
             }
         }
 
-        public class PFPickReceipt
+        public partial class PFPickReceipt
         {
             private static PFPickReceipt _manager;
             public static PFPickReceipt Manager

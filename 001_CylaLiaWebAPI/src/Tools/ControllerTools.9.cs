@@ -14,7 +14,6 @@ namespace CylaLia.WebAPI.Tools
     {
         public partial class StorageUnit
         {
-            public static ControllerTools.StorageUnit Manager { get; } = new ControllerTools.StorageUnit();
 
             /// <summary>
             /// Rebuilds the first child list of toValue from the open lines of the first child of

@@ -11,7 +11,7 @@ using System;
 
 namespace CylaLia.WebAPI.Tools
 {
-    class DocumentsTools : IPickAndPackDocumentsTools
+    partial class DocumentsTools : IPickAndPackDocumentsTools
     {
         public static void SetLineUdfs(BusinessProperties udfs, Document_Lines lines)
         {

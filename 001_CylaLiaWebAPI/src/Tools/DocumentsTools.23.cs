@@ -17,7 +17,7 @@ using CylaLia.WebAPI.Model.BusinessItem.MasterData;
 
 namespace CylaLia.WebAPI.Tools
 {
-    class DocumentsTools : IPickAndPackDocumentsTools
+    partial class DocumentsTools : IPickAndPackDocumentsTools
     {
         /// <summary>
         /// Collects every license plate under header that passes funcTest, deduplicated by SUCode,

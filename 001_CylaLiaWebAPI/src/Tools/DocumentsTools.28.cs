@@ -9,7 +9,7 @@ using static CylaLia.WebAPI.Tools.BusinessItemTools;
 
 namespace CylaLia.WebAPI.Tools
 {
-    internal class DocumentsTools : IPickAndPackDocumentsTools
+    internal partial class DocumentsTools : IPickAndPackDocumentsTools
     {
         
 

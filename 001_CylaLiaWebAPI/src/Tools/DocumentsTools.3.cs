@@ -6,7 +6,7 @@ using CylaLia.WMS.API.Tools;
 
 namespace CylaLia.WebAPI.Tools
 {
-    internal class DocumentsTools: IPickAndPackDocumentsTools
+    internal partial class DocumentsTools: IPickAndPackDocumentsTools
     {
         /// <summary>
         /// Each ship-to field is copied from the header key with the "S" suffix. The bill-to method

@@ -30,7 +30,7 @@ namespace CylaLia.WebAPI.Tools
     /// Pick-and-pack document helpers; every method reads the document's header, user fields or
     /// first child collection and keeps no state.
     /// </summary>
-    internal class DocumentsTools: CylaLia.WMS.API.Tools.IPickAndPackDocumentsTools
+    internal partial class DocumentsTools: CylaLia.WMS.API.Tools.IPickAndPackDocumentsTools
     {
         public static bool IsOpenArea(BusinessItem value)
         {

@@ -54,13 +54,6 @@ namespace CylaLia.WebAPI.Tools
                 return -1;
             }
 
-            private static string EscapeSqlLiteral(string value)
-            {
-                // Doubles single quotes so the value fits inside an N'...' literal. A null value
-                // stays null.
-                return value?.Replace("'", "''");
-            }
-
             /// <summary>
             /// Adds a batch sub-line that has no bin yet (BinAbs -1) and is marked as on the
             /// document. Catch weight is the quantity times numPerMsr, for example 3 × 2.5 = 7.5.

@@ -17,7 +17,7 @@ using DataAggregator;
 
 namespace CylaLia.WebAPI.Tools
 {
-    class DocumentsTools : IPickAndPackDocumentsTools
+    partial class DocumentsTools : IPickAndPackDocumentsTools
     {
         private List<PickItemLine> ConvertPickItemLines(PickItem pickItem)
         {

@@ -11,7 +11,7 @@ namespace CylaLia.WebAPI.Tools
         /// Nested in the partial DocumentsTools class; it declares no members, so for now it serves
         /// only as a type name.
         /// </summary>
-        internal class Draft
+        internal partial class Draft
         {
            
         }

@@ -11,7 +11,7 @@ namespace CylaLia.WebAPI.Tools
 {
     internal partial class DocumentsTools
     {
-        internal class InventoryTransfer
+        internal partial class InventoryTransfer
         {
             /// <summary>
             /// Private static backing slot, so only this class can set or replace the shared

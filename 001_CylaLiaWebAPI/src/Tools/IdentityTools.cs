@@ -1,7 +1,5 @@
 using CylaLia.ConfigurationWMS;
 using CylaLia.Connection;
-using CylaLia.Server.Tools;
-using CylaLia.WebAPI.Actions;
 using CylaLia.WebAPI.Model;
 using System;
 using System.Net.Http;

@@ -14,6 +14,8 @@ namespace CylaLia.ServiceManager.WebApiSettings.Forms
     public partial class LoginWindow : MetroWindow
     {
         private CompanyModel _companyModel { get; set; }
+        /// <summary>The company connection opened by OK; null until a login succeeds.</summary>
+        public CylaLia.Connection.WMSConnection Connection { get; private set; }
         /// <summary>
         /// Fields are prefilled from the caller. DialogResult becomes true only after a connection
         /// succeeds.

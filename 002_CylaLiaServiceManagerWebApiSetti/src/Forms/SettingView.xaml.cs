@@ -15,7 +15,6 @@ using System.Linq;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
-using CylaLia.ServiceManager.WebApiSettings.Utilities.Enums;
 using System.Diagnostics;
 
 namespace CylaLia.ServiceManager.WebApiSettings.Forms

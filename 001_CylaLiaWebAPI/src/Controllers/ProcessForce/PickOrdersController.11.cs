@@ -34,7 +34,7 @@ using CylaLia.WebAPI.Tools.Extensions;
 namespace CylaLia.WebAPI.Controllers.ProcessForce
 {
     [TimeActionFilter]
-    public class PickOrdersController : BaseController
+    public partial class PickOrdersController : BaseController
     {
         /// <summary>
         /// Resolves one handheld scan against the open pick order in value and returns either the

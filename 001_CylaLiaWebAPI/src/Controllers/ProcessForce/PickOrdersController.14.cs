@@ -29,7 +29,7 @@ using CylaLia.Tools.CheckPointValidation.Configuration;
 namespace CylaLia.WebAPI.Controllers.ProcessForce
 {
     [TimeActionFilter]
-    public class PickOrdersController : BaseController
+    public partial class PickOrdersController : BaseController
     {
         [HttpGet, HttpPut]
         [Route("api/pfpickorder/su/addsu")]

@@ -20,7 +20,7 @@ using System.Web.Http;
 namespace CylaLia.WebAPI.Controllers.ProcessForce
 {
     [TimeActionFilter]
-    public class PickOrdersController : BaseController
+    public partial class PickOrdersController : BaseController
     {
         [HttpPut]
         [Route("api/pickorders/SetSubstituteItem")]

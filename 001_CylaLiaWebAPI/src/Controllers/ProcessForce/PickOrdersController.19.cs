@@ -30,7 +30,7 @@ using System.Web.Http;
 namespace CylaLia.WebAPI.Controllers.ProcessForce
 {
     [TimeActionFilter]
-    public class PickOrdersController : BaseController
+    public partial class PickOrdersController : BaseController
     {
         [HttpGet]
         public SubBusinessItemContainer GetList(int detailsCounterInquiry = 0)

@@ -25,7 +25,7 @@ using CylaLia.ProcessForce.Algorithms.Extensions;
 namespace CylaLia.WebAPI.Controllers.ProcessForce
 {
     [Model.TimeActionFilter.TimeActionFilter]
-    public class PickOrdersController : BaseController
+    public partial class PickOrdersController : BaseController
     {
         [HttpPut]
         [Route("api/pickorders/SetEditLineQty1")]

@@ -19,7 +19,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
     using static CylaLia.Base.Extensions.Warehouse.WarehouseExtensions;
 
     [TimeActionFilter]
-    public class PickOrdersController : BaseController
+    public partial class PickOrdersController : BaseController
     {
         [HttpPut,
          Route("api/pickorders/editbatch", Name = "EditBatch1")]

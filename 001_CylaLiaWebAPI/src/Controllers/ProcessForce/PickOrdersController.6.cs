@@ -34,7 +34,7 @@ using CylaLia.Base.Tools;
 namespace CylaLia.WebAPI.Controllers.ProcessForce
 {
     [TimeActionFilter]
-    public class PickOrdersController : CylaLia.Base.BaseController
+    public partial class PickOrdersController : CylaLia.Base.BaseController
     {
         #region public API
 

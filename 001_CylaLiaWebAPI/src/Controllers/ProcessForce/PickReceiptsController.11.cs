@@ -20,7 +20,7 @@ using System.Web.Http;
 namespace CylaLia.WebAPI.Controllers.ProcessForce
 {
     [TimeActionFilter]
-    public class PickReceiptsController : BaseController
+    public partial class PickReceiptsController : BaseController
     {
         /// <summary>
         /// Books a single pick-receipt line from a scan when quantity, batch or serial and, if

@@ -19,7 +19,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
     [System.Diagnostics.CodeAnalysis.SuppressMessage("StyleCop.CSharp.SpacingRules", "SA1012:OpeningBracesMustBeSpacedCorrectly", Justification = "Reviewed.")]
     [System.Diagnostics.CodeAnalysis.SuppressMessage("StyleCop.CSharp.SpacingRules", "SA1009:ClosingParenthesisMustBeSpacedCorrectly", Justification = "Reviewed.")]
     [TimeActionFilter]
-    public class PickReceiptsController : BaseController
+    public partial class PickReceiptsController : BaseController
     {
         #region Private Fields
 

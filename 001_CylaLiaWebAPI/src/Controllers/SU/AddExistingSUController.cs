@@ -26,7 +26,7 @@ namespace CylaLia.WebAPI.Controllers.SU
     /// is returned with only the empty child added.
     /// </summary>
     [TimeActionFilter]
-    public class AddExistingSUController : BaseController
+    public partial class AddExistingSUController : BaseController
     {
         [HttpPut]
         [Route("api/su/selectExistingSU")]

@@ -21,7 +21,7 @@ using CylaLia.Core2.Data.Modules.UserDefinedFields;
 
 namespace CylaLia.WebAPI.Model.Helper
 {
-    public class HelperUDF
+    public partial class HelperUDF
     {
         private bool CheckIfRequiredFieldIsFilled(BusinessProperty udf)
         {

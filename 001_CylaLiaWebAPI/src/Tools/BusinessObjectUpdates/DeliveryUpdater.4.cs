@@ -17,7 +17,7 @@ using CylaLia.WMS.API.Services.Entities;
 
 namespace CylaLia.WebAPI.Tools.BusinessObjectUpdates
 {
-    public class DeliveryUpdater : BusinessObjectUpdater
+    public partial class DeliveryUpdater : BusinessObjectUpdater
     {
         public override void BeforeCreateLogic(BusinessItem item)
         {

@@ -18,7 +18,7 @@ namespace CylaLia.WebAPI.Tools.BusinessObjectUpdates
     /// Fills in bin entries on delivery lines from the storage-unit actions recorded for the saved
     /// document.
     /// </summary>
-    public class DeliveryUpdater : BusinessObjectUpdater
+    public partial class DeliveryUpdater : BusinessObjectUpdater
     {
         public override string UpdaterName => "DeliveryUpdater";
 

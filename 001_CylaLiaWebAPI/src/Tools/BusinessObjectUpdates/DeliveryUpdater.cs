@@ -11,7 +11,7 @@ using BaseBusinessItemTools = CylaLia.Base.Tools.BusinessItemTools;
 
 namespace CylaLia.WebAPI.Tools.BusinessObjectUpdates
 {
-    public class DeliveryUpdater : BusinessObjectUpdater
+    public partial class DeliveryUpdater : BusinessObjectUpdater
     {
         public DeliveryUpdater(WMSConnection conn) : base(conn)
         {

@@ -17,7 +17,7 @@ using System.Web.Http.Results;
 
 namespace CylaLia.WebAPI.Tools.BusinessObjectUpdates
 {
-    public class InventoryTransferUpdater : BusinessObjectUpdater
+    public partial class InventoryTransferUpdater : BusinessObjectUpdater
     {
         public InventoryTransferUpdater(WMSConnection conn) : base(conn) { }
 

@@ -43,7 +43,7 @@ namespace CylaLia.WebAPI.Tools.BusinessObjectUpdates
     /// Each method loads one business document, changes the quantities or allocations that match
     /// the handled item, and then saves it through the base proxy.
     /// </summary>
-    public class PickAndPackUpdater : BusinessObjectUpdater
+    public partial class PickAndPackUpdater : BusinessObjectUpdater
     {
         #region Delivery (Sales)
 

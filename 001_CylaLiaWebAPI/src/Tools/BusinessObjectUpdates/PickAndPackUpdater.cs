@@ -18,7 +18,7 @@ namespace CylaLia.WebAPI.Tools.BusinessObjectUpdates
     /// Records storage-unit actions of a pick-and-pack document by adding units and their lines to
     /// the business item.
     /// </summary>
-    public class PickAndPackUpdater : BusinessObjectUpdater
+    public partial class PickAndPackUpdater : BusinessObjectUpdater
     {
         public PickAndPackUpdater(WMSConnection conn) : base(conn)
         {

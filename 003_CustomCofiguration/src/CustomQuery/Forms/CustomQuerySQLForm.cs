@@ -165,7 +165,7 @@ namespace CustomCofiguration.CustomQuery.Forms
         void btnCopyFromDefault_Click(object sender, EventArgs e)
         {
             // This overwrites unsaved edits without asking. Nothing is stored until Save.
-            tbxQuery.Text = QueryResourceManager.GetResurce(_model.ResourceName);
+            tbxQuery.Text = QueryResourceManager.GetResource(_model.ResourceName);
             LoadDataToFilterParameters(FilterParameters.Manager.GetFilterParameters(_model.TransactionWMS, _model.QueryTypeEnum));
         }
         void btnTestSQLQuery_Click(object sender, EventArgs e)

@@ -34,7 +34,7 @@ namespace CylaLia.Service.Host
             Bootstrapper.RegisterServices();
 
             var LayoutRenderers = ConfigurationItemFactory.Default.LayoutRenderers;
-            LayoutRenderers.RegisterDefinition("asmver", typeof(AssemblyVersionLayoutRenderer));
+            LayoutRenderers.RegisterDefinition("asmver", typeof(CylaLia.WebAPI.Tools.AssemblyVersionLayoutRenderer));
             // Hangfire storage is in memory, so recurring jobs are rebuilt on each start and lost
             // on shutdown.
             Hangfire.GlobalConfiguration.Configuration.UseMemoryStorage();

@@ -1,0 +1,8 @@
+namespace CylaLia.Base.CustomConfig
+{
+    public interface ICustomConfigWriterDB
+    {
+        void SetValue(string key, string value);
+        void Update();
+    }
+}

@@ -1,0 +1,30 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Web.Http;
+using CylaLia.Connection;
+using OpenNETCF.IoC;
+
+namespace CylaLia.Base.Extensions.Http
+{
+    public static class HttpRequestMessageExtensions
+    {
+        /// The first value of the named header, or null.
+        public static string GetHeader(this HttpRequestMessage request, string name) =>
+            request != null && request.Headers.TryGetValues(name, out IEnumerable<string> values) ? values.FirstOrDefault() : null;
+
+        /// The connection registered under the request's "token" header; with required set, a request without one is answered 401.
+        public static WMSConnection GetWMSConnection(this HttpRequestMessage request, bool required = false)
+        {
+            var conn = RootWorkItem.Services.Get<ConnectionManager>()?.GetConnection(request.GetHeader("token"));
+            if (conn == null && required)
+                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.Unauthorized) { ReasonPhrase = "Not logged in", Content = new StringContent("No connection is registered for this token.") });
+            return conn;
+        }
+
+        /// The value of a query-string parameter, or null.
+        public static string GetQueryString(this HttpRequestMessage request, string key) =>
+            request.GetQueryNameValuePairs().Where(kv => string.Equals(kv.Key, key, System.StringComparison.InvariantCultureIgnoreCase)).Select(kv => kv.Value).FirstOrDefault();
+    }
+}

@@ -1,0 +1,19 @@
+// The project's layer over the ERP's DI API: Attachments2, passed through to SAPbobsCOM.Attachments2.
+using System;
+
+namespace CylaLia.BaseLayer.DI
+{
+    public interface Attachments2 : IDisposable
+    {
+        UserFields UserFields { get; }
+        int Add();
+        int Update();
+        int Remove();
+        string GetAsXML();
+        void SaveToFile(string FileName);
+        int UpdateFromXML(string FileName);
+        int AbsoluteEntry { get; set; }
+        Attachments2_Lines Lines { get; }
+        bool GetByKey(int AbsoluteEntry);
+    }
+}

@@ -1,0 +1,18 @@
+// The project's layer over the ERP's DI API: Attachments2_Lines, passed through to SAPbobsCOM.Attachments2_Lines.
+using System;
+
+namespace CylaLia.BaseLayer.DI
+{
+    public interface Attachments2_Lines : IDisposable
+    {
+        UserFields UserFields { get; }
+        int Count { get; }
+        void SetCurrentLine(int LineNum);
+        void Add();
+        void Delete();
+        string SourcePath { get; set; }
+        string FileName { get; set; }
+        string FileExtension { get; set; }
+        BoYesNoEnum Override { get; set; }
+    }
+}

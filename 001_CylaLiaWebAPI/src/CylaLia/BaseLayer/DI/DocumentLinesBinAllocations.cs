@@ -1,0 +1,19 @@
+// The project's layer over the ERP's DI API: DocumentLinesBinAllocations, passed through to SAPbobsCOM.DocumentLinesBinAllocations.
+using System;
+
+namespace CylaLia.BaseLayer.DI
+{
+    public interface DocumentLinesBinAllocations : IDisposable
+    {
+        UserFields UserFields { get; }
+        int Count { get; }
+        void SetCurrentLine(int LineNum);
+        void Add();
+        void Delete();
+        int BinAbsEntry { get; set; }
+        double Quantity { get; set; }
+        int SerialAndBatchNumbersBaseLine { get; set; }
+        int BaseLineNumber { get; set; }
+        BinActionTypeEnum BinActionType { get; set; }
+    }
+}

@@ -1,0 +1,17 @@
+// The project's layer over the ERP's DI API: DocumentPackages, passed through to SAPbobsCOM.DocumentPackages.
+using System;
+
+namespace CylaLia.BaseLayer.DI
+{
+    public interface DocumentPackages : IDisposable
+    {
+        UserFields UserFields { get; }
+        int Count { get; }
+        void SetCurrentLine(int LineNum);
+        void Add();
+        void Delete();
+        int Number { get; set; }
+        string Type { get; set; }
+        DocumentPackageItems Items { get; }
+    }
+}

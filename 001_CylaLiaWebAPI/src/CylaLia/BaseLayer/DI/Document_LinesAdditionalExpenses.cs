@@ -1,0 +1,19 @@
+// The project's layer over the ERP's DI API: Document_LinesAdditionalExpenses, passed through to SAPbobsCOM.Document_LinesAdditionalExpenses.
+using System;
+
+namespace CylaLia.BaseLayer.DI
+{
+    public interface Document_LinesAdditionalExpenses : IDisposable
+    {
+        UserFields UserFields { get; }
+        int Count { get; }
+        void SetCurrentLine(int LineNum);
+        void Add();
+        void Delete();
+        int ExpenseCode { get; set; }
+        int GroupCode { get; set; }
+        string VatGroup { get; set; }
+        double LineTotal { get; set; }
+        string DistributionRule { get; set; }
+    }
+}

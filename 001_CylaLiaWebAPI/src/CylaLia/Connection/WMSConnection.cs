@@ -1,0 +1,189 @@
+using System;
+using System.Collections.Generic;
+using CylaLia.ConfigurationWMS;
+using CylaLia.WebAPI.Model.BusinessItem;
+using CylaLia.WMS.API.BusinessObjects;
+using SAPbobsCOM;
+
+namespace CylaLia.Connection
+{
+    /// One user's session with an ERP company: the DI API company, SQL on its database, transactions and who is logged in.
+    public class WMSConnection
+    {
+        private readonly object sync = new object();
+        private bool? pfInstalled, serializationInstalled;
+
+        /// Opens (when connect is true) the company database on the server with the ERP user.
+        public WMSConnection(WMSBaseInfo baseInfo, string userName, string password, string serverName, string databaseName, string token, bool connect)
+        {
+            BaseInfo = baseInfo;
+            UserName = userName;
+            Password = password;
+            ServerName = serverName;
+            DatabaseName = databaseName;
+            Token = token;
+            Company = new Company
+            {
+                Server = serverName,
+                CompanyDB = databaseName,
+                UserName = userName,
+                Password = password,
+                DbServerType = (BoDataServerTypes)WMSConfiguration.Manager.DbServerType
+            };
+            if (connect) Connect();
+        }
+
+        public WMSBaseInfo BaseInfo { get; }
+        public Company Company { get; }
+        public string Token { get; set; }
+        public string ServerName { get; }
+        public string DatabaseName { get; }
+        public string UserName { get; }
+        public string Password { get; }
+        public string WMSUserName { get; set; }
+        public DateTime LastUsed { get; set; } = DateTime.Now;
+        public int ConnectResult { get; private set; }
+
+        public bool Connected => Company.Connected;
+        public bool IsHana => Company.DbServerType == BoDataServerTypes.dst_HANADB;
+        public bool InTransaction => Company.InTransaction;
+
+        /// ProcessForce (manufacturing add-on) is installed when its user tables are registered in the company.
+        public bool IsPFInstalled => pfInstalled ?? (pfInstalled = UserTableExists("CT_PF_OMOR")).Value;
+        public bool IsSerializationInstalled => serializationInstalled ?? (serializationInstalled = UserTableExists("CT_SR_OSDO")).Value;
+        /// The ProcessForce company object; the add-on's API is not part of this build, so there is none.
+        public object PFCompany => null;
+
+        public bool Connect()
+        {
+            ConnectResult = Company.Connect();
+            return ConnectResult == 0;
+        }
+
+        public void Disconnect()
+        {
+            if (Company.Connected) Company.Disconnect();
+        }
+
+        public void StartTransaction() => Company.StartTransaction();
+
+        public void EndTransaction(BoWfTransOpt option) => Company.EndTransaction(option);
+
+        /// The table hint for reads without locks: MSSQL only.
+        public string GetWithNoLock() => IsHana ? "" : " WITH (NOLOCK) ";
+
+        public Recordset GetRecordset() => (Recordset)Company.GetBusinessObject(BoObjectTypes.BoRecordset);
+
+        /// Runs the SQL and returns its recordset (also for statements without rows).
+        public Recordset ExecuteQuery(string sql)
+        {
+            lock (sync)
+            {
+                LastUsed = DateTime.Now;
+                var rs = GetRecordset();
+                rs.DoQuery(sql);
+                return rs;
+            }
+        }
+
+        public T ExecuteQuery<T>(string sql) => ExecuteScalar<T>(sql);
+
+        public void ExecuteNonquery(string sql) => ExecuteQuery(sql);
+
+        /// The first column of the first row, converted to T; default(T) when there is no row.
+        public T ExecuteScalar<T>(string sql)
+        {
+            var rs = ExecuteQuery(sql);
+            if (rs.EoF) return default(T);
+            return BusinessProperty.Convert<T>((object)rs.Fields.Item(0).Value);
+        }
+
+        public T ExecuteSqlForObject<T>(string sql) => ExecuteScalar<T>(sql);
+
+        /// The first row as one item (empty when there is no row).
+        public SimpleBusinessItem ExecuteMultiFieldQuery(string sql)
+        {
+            var rs = ExecuteQuery(sql);
+            return rs.EoF ? new SimpleBusinessItem() : ReadRow(rs);
+        }
+
+        public List<SimpleBusinessItem> ExecuteList(string sql)
+        {
+            int count = 0;
+            return ExecuteList(sql, ref count);
+        }
+
+        public List<SimpleBusinessItem> ExecuteList(string sql, ref int count)
+        {
+            var rs = ExecuteQuery(sql);
+            var list = new List<SimpleBusinessItem>();
+            for (; !rs.EoF; rs.MoveNext()) list.Add(ReadRow(rs));
+            count = list.Count;
+            return list;
+        }
+
+        /// One page of the rows: skip rows, then at most take rows (all when take is 0); gives the row count and page count of the whole result.
+        public List<SimpleBusinessItem> ExecuteList(string sql, out int totalRows, out int totalPages, int skip, int take)
+        {
+            int count = 0;
+            var all = ExecuteList(sql, ref count);
+            totalRows = count;
+            totalPages = take > 0 ? (count + take - 1) / take : 1;
+            if (skip < 0) skip = 0;
+            if (skip >= all.Count) return new List<SimpleBusinessItem>();
+            return all.GetRange(skip, take > 0 ? Math.Min(take, all.Count - skip) : all.Count - skip);
+        }
+
+        public bool TestExecuteQuery(string sql, out string error)
+        {
+            try
+            {
+                ExecuteQuery(sql);
+                error = "";
+                return true;
+            }
+            catch (Exception ex)
+            {
+                error = ex.Message;
+                return false;
+            }
+        }
+
+        private bool UserTableExists(string tableName)
+        {
+            try
+            {
+                return ExecuteScalar<int>("SELECT COUNT(*) FROM \"OUTB\" WHERE \"TableName\" = '" + tableName.Replace("'", "''") + "'") > 0;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        private static SimpleBusinessItem ReadRow(Recordset rs)
+        {
+            var row = new SimpleBusinessItem();
+            for (int i = 0; i < rs.Fields.Count; i++)
+            {
+                var field = rs.Fields.Item(i);
+                object value = field.Value;
+                row.Header.Add(new BusinessProperty { Name = field.Name, Value = value is DBNull ? null : value, DataType = DataTypeOf(value) });
+            }
+            return row;
+        }
+
+        private static PropertyDataType DataTypeOf(object value)
+        {
+            switch (Type.GetTypeCode(value?.GetType()))
+            {
+                case TypeCode.Int16: case TypeCode.Int32: return PropertyDataType.Integer;
+                case TypeCode.Int64: return PropertyDataType.pdtLong;
+                case TypeCode.Decimal: case TypeCode.Double: case TypeCode.Single: return PropertyDataType.Double;
+                case TypeCode.DateTime: return PropertyDataType.Date;
+                case TypeCode.Boolean: return PropertyDataType.Boolean;
+                default: return PropertyDataType.String;
+            }
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace CylaLia.ProcessForce.API
+{
+    /// <summary>The manufacturing add-on's company, present when the add-on is installed (WMSConnection.PFCompany).</summary>
+    public interface IProcessForceCompany
+    {
+        string GenerateSerial(string itemCode, string classification, out string id, out string error);
+    }
+}

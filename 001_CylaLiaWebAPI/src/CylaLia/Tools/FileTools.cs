@@ -1,0 +1,31 @@
+using System.IO;
+using System.Reflection;
+
+namespace CylaLia.Tools
+{
+    /// The service's folders beside its executable: Workflows (per platform and screen size), BusinessObjects, Data.
+    public static class FileTools
+    {
+        public static string GetApplicationDirectory() => Path.GetDirectoryName((Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).Location);
+
+        public static string GetBusinessObjectsFolder() => Path.Combine(GetApplicationDirectory(), "BusinessObjects");
+
+        public static string DataFolder => Path.Combine(GetApplicationDirectory(), "Data");
+        public static string DraftDataFolder => Path.Combine(DataFolder, "Drafts");
+        public static string DraftWorkingFolder => Path.Combine(DraftDataFolder, "Working");
+
+        public static string GetWorkflowFolder() => Path.Combine(GetApplicationDirectory(), "Workflows");
+
+        public static string GetWorkflowFolder(int width, int height) => GetWorkflowFolder(width, height, "");
+
+        /// The most specific existing folder of Workflows/{platform}/{width}x{height}, Workflows/{platform}, Workflows.
+        public static string GetWorkflowFolder(int width, int height, string platform)
+        {
+            var root = GetWorkflowFolder();
+            if (string.IsNullOrEmpty(platform)) return root;
+            var platformFolder = Path.Combine(root, platform);
+            var sized = Path.Combine(platformFolder, width + "x" + height);
+            return width > 0 && height > 0 && Directory.Exists(sized) ? sized : Directory.Exists(platformFolder) ? platformFolder : root;
+        }
+    }
+}

@@ -1,0 +1,33 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+
+namespace CylaLia.Tools.Translations
+{
+    /// Translates the server's texts into one language from Translations/{language}.translations beside the service (lines "text=translation"); texts without a translation stay as they are.
+    public class Translator
+    {
+        private readonly Dictionary<string, string> texts = new Dictionary<string, string>(StringComparer.InvariantCultureIgnoreCase);
+
+        public static Translator Manager => TranslatorFactory.GetTranslator(null);
+
+        public Translator(string language)
+        {
+            CurrentLanguage = string.IsNullOrEmpty(language) ? "en" : language;
+            var file = Path.Combine(Path.GetDirectoryName((Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).Location), "Translations", CurrentLanguage + ".translations");
+            if (!File.Exists(file)) return;
+            foreach (var line in File.ReadAllLines(file))
+            {
+                int eq = line.IndexOf('=');
+                if (eq > 0) texts[line.Substring(0, eq)] = line.Substring(eq + 1);
+            }
+        }
+
+        public string CurrentLanguage { get; }
+
+        public string Translate(string text) => text != null && texts.TryGetValue(text, out var t) ? t : text;
+
+        public string GetTranslation(string text) => Translate(text);
+    }
+}

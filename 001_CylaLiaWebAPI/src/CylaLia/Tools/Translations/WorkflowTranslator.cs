@@ -1,0 +1,28 @@
+using System.Linq;
+using System.Xml;
+using CylaLia.WebAPI.Model.UI.Workflows;
+
+namespace CylaLia.Tools.Translations
+{
+    /// Translates the texts a workflow shows (attributes Caption, Text, Title and Description of its steps and their elements).
+    public static class WorkflowTranslator
+    {
+        private static readonly string[] TextAttributes = { "Caption", "Text", "Title", "Description" };
+
+        public static void TranslateWorkflow(Workflow workflow, Translator translator)
+        {
+            if (workflow?.Steps == null || translator == null) return;
+            foreach (var step in workflow.Steps)
+            {
+                foreach (var attribute in step.Attributes ?? new XmlAttribute[0]) Translate(attribute, translator);
+                foreach (var element in step.Content ?? new XmlElement[0])
+                    foreach (XmlAttribute attribute in element.SelectNodes("descendant-or-self::*/@*")) Translate(attribute, translator);
+            }
+        }
+
+        private static void Translate(XmlAttribute attribute, Translator translator)
+        {
+            if (TextAttributes.Contains(attribute.Name)) attribute.Value = translator.Translate(attribute.Value);
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using CylaLia.WebAPI.Model.BusinessItem;
+
+namespace CylaLia.WMS.API.BOCache
+{
+    public interface IBOCacheService
+    {
+        BusinessItem GetCachedBO(BusinessItem bo);
+        void UpdateBO(BusinessItem bo);
+        BusinessItem ThinnerBO(BusinessItem bo);
+    }
+}

@@ -1,0 +1,19 @@
+namespace CylaLia.WebAPI.Model.BusinessItem
+{
+    /// A flat row of named values (list entries, query results).
+    public class SimpleBusinessItem
+    {
+        public BusinessProperties Header { get; set; } = new BusinessProperties();
+
+        public dynamic this[string name]
+        {
+            get => Header[name];
+            set => Header[name] = value;
+        }
+
+        public T GetValue<T>(string name) => Header.GetValue<T>(name);
+        public T GetValue<T>(string name, T defaultValue) => Header.GetValue(name, defaultValue);
+        public void SetValue(string name, object value) => Header.SetValue(name, value);
+        public bool ContainsProperty(string name) => Header.ContainsKey(name);
+    }
+}

@@ -1,0 +1,15 @@
+using System.Xml.Serialization;
+
+namespace CylaLia.WebAPI.Model.UI.Workflows
+{
+    /// A screen flow sent to the terminal: its steps, read from a workflow XML file, bound to a BusinessItem.
+    public class Workflow
+    {
+        [XmlAttribute]
+        public string Uid { get; set; }
+        [XmlAttribute]
+        public string Name { get; set; }
+        public DataBinding DataBinding { get; set; } = new DataBinding();
+        public Step[] Steps { get; set; } = new Step[0];
+    }
+}

@@ -1,0 +1,71 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Http.Formatting;
+using CylaLia.WebAPI.Model.BusinessItem;
+using CylaLia.WebAPI.Model.UI.Workflows;
+using Newtonsoft.Json;
+
+namespace CylaLia.WebAPI.Tools
+{
+    /// The answers the terminals understand; header "WMSContentType" names the kind (Workflow, Error, Confirmation, Options, Message).
+    public static class ResponseTools
+    {
+        public static HttpResponseMessage GetResponse(object value, HttpStatusCode status = HttpStatusCode.OK) =>
+            new HttpResponseMessage(status) { Content = new ObjectContent(value?.GetType() ?? typeof(object), value, new JsonMediaTypeFormatter()) };
+
+        public static HttpResponseMessage GetErrorResponse(string message) => Typed(HttpStatusCode.BadRequest, "Error", message);
+
+        public static HttpResponseMessage GetWorkflowResponse(Workflow workflow)
+        {
+            var response = new HttpResponseMessage(HttpStatusCode.OK) { Content = new ObjectContent<Workflow>(workflow, new JsonMediaTypeFormatter()) };
+            response.Headers.Add("WMSContentType", "Workflow");
+            return response;
+        }
+
+        public static HttpResponseMessage GetNoContentResponse() => new HttpResponseMessage(HttpStatusCode.NoContent);
+
+        public static HttpResponseMessage GetOkMessageResponse(string message) => Typed(HttpStatusCode.OK, "Message", message);
+
+        public static HttpResponseMessage GetMessageAndContinueResponse(string message) => Typed(HttpStatusCode.OK, "MessageAndContinue", message);
+
+        /// A yes/no question; the chosen answer comes back in the named field (default "Confirmation").
+        public static HttpResponseMessage GetConfirmationResponse(string message, string yesText, string noText, string fieldName = "Confirmation")
+        {
+            var item = new SimpleBusinessItem();
+            item["Message"] = message;
+            item["YesText"] = yesText;
+            item["NoText"] = noText;
+            item["FieldName"] = string.IsNullOrEmpty(fieldName) ? "Confirmation" : fieldName;
+            return Typed(HttpStatusCode.OK, "Confirmation", item);
+        }
+
+        /// A choice among options (key = value sent back in the named field, value = text shown).
+        public static HttpResponseMessage GetOptionsResponse(string title, string fieldName, IEnumerable<KeyValuePair<string, string>> options)
+        {
+            var item = new SimpleBusinessItem();
+            item["Title"] = title;
+            item["FieldName"] = fieldName;
+            item["Options"] = options.Select(o => new SimpleBusinessItem { Header = { new BusinessProperty("Key", o.Key), new BusinessProperty("Value", o.Value) } }).ToArray();
+            return Typed(HttpStatusCode.OK, "Options", item);
+        }
+
+        /// The X-Pagination header value: the route it belongs to, page, page size, page count and row count.
+        public static string GetPaginationHeaderString(HttpRequestMessage request, string routeName, int page, int pageSize, int totalPages, int totalCount) =>
+            JsonConvert.SerializeObject(new { RouteName = routeName, Page = page, PageSize = pageSize, TotalPages = totalPages, TotalCount = totalCount, PrevPage = page > 0 ? page - 1 : (int?)null, NextPage = page + 1 < totalPages ? page + 1 : (int?)null });
+
+        public static void AddPaginationHeader(HttpResponseMessage response, string paginationHeader)
+        {
+            response.Headers.Remove("X-Pagination");
+            response.Headers.Add("X-Pagination", paginationHeader);
+        }
+
+        private static HttpResponseMessage Typed(HttpStatusCode status, string kind, object value)
+        {
+            var response = GetResponse(value, status);
+            response.Headers.Add("WMSContentType", kind);
+            return response;
+        }
+    }
+}

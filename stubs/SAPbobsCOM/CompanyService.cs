@@ -1,0 +1,25 @@
+// Stand-in for the ERP's DI API (SAPbobsCOM), backed by PostgreSQL: the entry to the company's services.
+namespace SAPbobsCOM
+{
+    public class CompanyService
+    {
+        private readonly Company company;
+
+        internal CompanyService(Company company)
+        {
+            this.company = company;
+        }
+
+        public dynamic GetBusinessService(ServiceTypes serviceType)
+        {
+            switch (serviceType)
+            {
+                case ServiceTypes.InventoryCountingsService: return new InventoryCountingsService(company);
+                case ServiceTypes.SerialNumberDetailsService: return new SerialNumberDetailsService(company);
+                default: return new BatchNumberDetailsService(company);
+            }
+        }
+
+        public GeneralService GetGeneralService(string sServiceCode) => new GeneralService(company, sServiceCode);
+    }
+}

@@ -1,0 +1,19 @@
+// Stand-in for the ERP's DI API (SAPbobsCOM), backed by PostgreSQL: one line of an inventory counting (INC1).
+namespace SAPbobsCOM
+{
+    public class InventoryCountingLine : RowData
+    {
+        public int LineNumber { get => G<int>("LineNum"); set => S(value, "LineNum"); }
+        public string ItemCode { get => G<string>(); set => S(value); }
+        public string ItemDescription { get => G<string>("ItemDesc"); set => S(value, "ItemDesc"); }
+        public string WarehouseCode { get => G<string>("WhsCode"); set => S(value, "WhsCode"); }
+        public int BinEntry { get => G<int>(); set => S(value); }
+        public double CountedQuantity { get => G<double>("CountQty"); set => S(value, "CountQty"); }
+        public BoYesNoEnum Counted { get => G<BoYesNoEnum>(); set => S(value); }
+        public string UoMCode { get => G<string>("UomCode"); set => S(value, "UomCode"); }
+        public double UoMCountedQuantity { get => G<double>("UomCntQty"); set => S(value, "UomCntQty"); }
+        public string BarCode { get => G<string>(); set => S(value); }
+        public InventoryCountingSerialNumbers InventoryCountingSerialNumbers => Kid<InventoryCountingSerialNumbers>();
+        public InventoryCountingBatchNumbers InventoryCountingBatchNumbers => Kid<InventoryCountingBatchNumbers>();
+    }
+}

@@ -1,0 +1,43 @@
+// Stand-in for the ERP's DI API (SAPbobsCOM), backed by PostgreSQL: the lines of a stock transfer (WTR1/WTQ1).
+namespace SAPbobsCOM
+{
+    public class StockTransfer_Lines : Lines
+    {
+        public int DocEntry { get => G<int>(); set => S(value); }
+        public int LineNum { get => G<int>(); set => S(value); }
+        public string ItemCode { get => G<string>(); set => S(value); }
+        public string ItemDescription { get => G<string>("Dscription"); set => S(value, "Dscription"); }
+        public double Quantity { get => G<double>(); set => S(value); }
+        public double InventoryQuantity { get => G<double>("InvQty"); set => S(value, "InvQty"); }
+        public double RemainingOpenQuantity { get => G<double>("OpenQty"); set => S(value, "OpenQty"); }
+        public double RemainingOpenInventoryQuantity { get => G<double>("OpenInvQty"); set => S(value, "OpenInvQty"); }
+        public string FromWarehouseCode { get => G<string>("FromWhsCod"); set => S(value, "FromWhsCod"); }
+        public string WarehouseCode { get => G<string>("WhsCode"); set => S(value, "WhsCode"); }
+        public int UoMEntry { get => G<int>("UomEntry"); set => S(value, "UomEntry"); }
+        public string UoMCode { get => G<string>("UomCode"); set => S(value, "UomCode"); }
+        public BoYesNoEnum UseBaseUnits { get => G<BoYesNoEnum>("UseBaseUn"); set => S(value, "UseBaseUn"); }
+        public int BaseType { get => G<int>(); set => S(value); }
+        public int BaseEntry { get => G<int>(); set => S(value); }
+        public int BaseLine { get => G<int>(); set => S(value); }
+        public BoStatus LineStatus => G<BoStatus>();
+        public string ProjectCode { get => G<string>("Project"); set => S(value, "Project"); }
+        public string DistributionRule { get => G<string>("OcrCode"); set => S(value, "OcrCode"); }
+        public string DistributionRule2 { get => G<string>("OcrCode2"); set => S(value, "OcrCode2"); }
+        public string DistributionRule3 { get => G<string>("OcrCode3"); set => S(value, "OcrCode3"); }
+        public string DistributionRule4 { get => G<string>("OcrCode4"); set => S(value, "OcrCode4"); }
+        public string DistributionRule5 { get => G<string>("OcrCode5"); set => S(value, "OcrCode5"); }
+        public string CostingCode { get => G<string>("OcrCode"); set => S(value, "OcrCode"); }
+        public string CostingCode2 { get => G<string>("OcrCode2"); set => S(value, "OcrCode2"); }
+        public string CostingCode3 { get => G<string>("OcrCode3"); set => S(value, "OcrCode3"); }
+        public string CostingCode4 { get => G<string>("OcrCode4"); set => S(value, "OcrCode4"); }
+        public string CostingCode5 { get => G<string>("OcrCode5"); set => S(value, "OcrCode5"); }
+        public string COGSCostingCode { get => G<string>("CogsOcrCod"); set => S(value, "CogsOcrCod"); }
+        public string COGSCostingCode2 { get => G<string>("CogsOcrCo2"); set => S(value, "CogsOcrCo2"); }
+        public string COGSCostingCode3 { get => G<string>("CogsOcrCo3"); set => S(value, "CogsOcrCo3"); }
+        public string COGSCostingCode4 { get => G<string>("CogsOcrCo4"); set => S(value, "CogsOcrCo4"); }
+        public string COGSCostingCode5 { get => G<string>("CogsOcrCo5"); set => S(value, "CogsOcrCo5"); }
+        public BatchNumbers BatchNumbers => Kid<BatchNumbers>();
+        public SerialNumbers SerialNumbers => Kid<SerialNumbers>();
+        public StockTransferLinesBinAllocations BinAllocations => Kid<StockTransferLinesBinAllocations>();
+    }
+}

@@ -1,0 +1,151 @@
+-- Stand-in for the ERP's DI API (SAPbobsCOM), backed by PostgreSQL: the company database's ERP tables in their plainest form.
+-- Load into an empty database (psql -f schema.sql); a company database is one that holds OADM.
+
+-- HANA functions the project's SQL uses that PostgreSQL lacks; HANA's DUMMY table.
+CREATE FUNCTION ifnull(anycompatible, anycompatible) RETURNS anycompatible AS 'SELECT COALESCE($1, $2)' LANGUAGE sql IMMUTABLE;
+CREATE FUNCTION isnull(anycompatible, anycompatible) RETURNS anycompatible AS 'SELECT COALESCE($1, $2)' LANGUAGE sql IMMUTABLE;
+CREATE FUNCTION to_varchar(anyelement) RETURNS varchar AS 'SELECT $1::varchar' LANGUAGE sql IMMUTABLE;
+CREATE FUNCTION to_date(text) RETURNS date AS 'SELECT $1::date' LANGUAGE sql IMMUTABLE;
+CREATE VIEW "DUMMY" AS SELECT 'X'::varchar AS "DUMMY";
+
+-- Company, users, user-defined tables and fields.
+CREATE TABLE "OADM" ("CompnyName" varchar(100) NOT NULL, "Version" int, "LawsSet" varchar(2), "MainCurncy" varchar(3));
+CREATE TABLE "OUSR" ("USERID" int PRIMARY KEY, "USER_CODE" varchar(25) NOT NULL UNIQUE, "U_NAME" varchar(155), "PASSWORD" varchar(254),
+    "SUPERUSER" char(1) DEFAULT 'N', "Locked" char(1) DEFAULT 'N', "E_Mail" varchar(100));
+CREATE TABLE "USR3" ("UserLink" int, "PermId" varchar(20), "Permission" varchar(1), PRIMARY KEY ("UserLink", "PermId"));
+CREATE TABLE "OUTB" ("TableName" varchar(20) PRIMARY KEY, "Descr" varchar(30), "ObjectType" int);
+CREATE TABLE "CUFD" ("TableID" varchar(20), "FieldID" int, "AliasID" varchar(50), "Descr" varchar(80), "TypeID" varchar(1), "EditSize" int,
+    "Dflt" varchar(254), PRIMARY KEY ("TableID", "FieldID"));
+CREATE TABLE "UFD1" ("TableID" varchar(20), "FieldID" int, "IndexID" int, "FldValue" varchar(254), "Descr" varchar(254),
+    PRIMARY KEY ("TableID", "FieldID", "IndexID"));
+
+-- Master data.
+CREATE TABLE "OITB" ("ItmsGrpCod" int PRIMARY KEY, "ItmsGrpNam" varchar(20));
+CREATE TABLE "OUOM" ("UomEntry" int PRIMARY KEY, "UomCode" varchar(20), "UomName" varchar(100));
+CREATE TABLE "OUGP" ("UgpEntry" int PRIMARY KEY, "UgpCode" varchar(20), "UgpName" varchar(100), "BaseUom" int);
+CREATE TABLE "UGP1" ("UgpEntry" int, "UomEntry" int, "LineNum" int, "AltQty" numeric(19,6) DEFAULT 1, "BaseQty" numeric(19,6) DEFAULT 1,
+    PRIMARY KEY ("UgpEntry", "UomEntry"));
+CREATE TABLE "OITM" ("ItemCode" varchar(50) PRIMARY KEY, "ItemName" varchar(200), "FrgnName" varchar(200), "ItmsGrpCod" int, "CodeBars" varchar(254),
+    "InvntItem" char(1) DEFAULT 'Y', "SellItem" char(1) DEFAULT 'Y', "PrchseItem" char(1) DEFAULT 'Y', "ManBtchNum" char(1) DEFAULT 'N',
+    "ManSerNum" char(1) DEFAULT 'N', "MngMethod" char(1) DEFAULT 'A', "IssuePriBy" int DEFAULT 0, "InvntryUom" varchar(100), "IUoMEntry" int,
+    "UgpEntry" int DEFAULT -1, "SalUnitMsr" varchar(100), "NumInSale" numeric(19,6) DEFAULT 1, "BuyUnitMsr" varchar(100),
+    "NumInBuy" numeric(19,6) DEFAULT 1, "CntUnitMsr" varchar(100), "LastPurPrc" numeric(19,6), "DfltWH" varchar(8), "OnHand" numeric(19,6) DEFAULT 0,
+    "validFor" char(1) DEFAULT 'Y', "frozenFor" char(1) DEFAULT 'N', "CreateDate" date);
+CREATE TABLE "OWHS" ("WhsCode" varchar(8) PRIMARY KEY, "WhsName" varchar(100), "BinActivat" char(1) DEFAULT 'N', "DftBinAbs" int,
+    "Inactive" char(1) DEFAULT 'N', "Locked" char(1) DEFAULT 'N');
+CREATE TABLE "OITW" ("ItemCode" varchar(50), "WhsCode" varchar(8), "OnHand" numeric(19,6) DEFAULT 0, "IsCommited" numeric(19,6) DEFAULT 0,
+    "OnOrder" numeric(19,6) DEFAULT 0, "MinStock" numeric(19,6) DEFAULT 0, "MaxStock" numeric(19,6) DEFAULT 0, "Locked" char(1) DEFAULT 'N',
+    PRIMARY KEY ("ItemCode", "WhsCode"));
+CREATE TABLE "OBIN" ("AbsEntry" int PRIMARY KEY, "BinCode" varchar(228) NOT NULL, "WhsCode" varchar(8) NOT NULL, "SL1Code" varchar(50),
+    "SL2Code" varchar(50), "SL3Code" varchar(50), "SL4Code" varchar(50), "BarCode" varchar(254), "Descr" varchar(254),
+    "Disabled" char(1) DEFAULT 'N', "SysBin" char(1) DEFAULT 'N', "ReceiveBin" char(1) DEFAULT 'N');
+CREATE TABLE "OCRD" ("CardCode" varchar(15) PRIMARY KEY, "CardName" varchar(100), "CardType" char(1) DEFAULT 'C', "LicTradNum" varchar(32),
+    "validFor" char(1) DEFAULT 'Y', "frozenFor" char(1) DEFAULT 'N');
+CREATE TABLE "OPRJ" ("PrjCode" varchar(20) PRIMARY KEY, "PrjName" varchar(100), "Active" char(1) DEFAULT 'Y', "ValidFrom" date, "ValidTo" date);
+CREATE TABLE "ODIM" ("DimCode" int PRIMARY KEY, "DimName" varchar(50), "DimDesc" varchar(100), "DimActive" char(1) DEFAULT 'Y');
+CREATE TABLE "OOCR" ("OcrCode" varchar(8) PRIMARY KEY, "OcrName" varchar(30), "DimCode" int, "Active" char(1) DEFAULT 'Y');
+CREATE TABLE "OCR1" ("OcrCode" varchar(8), "ValidFrom" date, "ValidTo" date);
+
+-- Batches and serial numbers: master, quantity per warehouse (Md = master AbsEntry), quantity per bin (SnBMDAbs = master AbsEntry).
+CREATE TABLE "OBTN" ("AbsEntry" int PRIMARY KEY, "ItemCode" varchar(50) NOT NULL, "SysNumber" int NOT NULL, "DistNumber" varchar(36) NOT NULL,
+    "MnfSerial" varchar(36), "LotNumber" varchar(36), "ExpDate" date, "MnfDate" date, "InDate" date, "Status" char(1) DEFAULT '0', "Notes" text,
+    "CreateDate" date DEFAULT CURRENT_DATE, UNIQUE ("ItemCode", "DistNumber"));
+CREATE TABLE "OSRN" (LIKE "OBTN" INCLUDING DEFAULTS, PRIMARY KEY ("AbsEntry"), UNIQUE ("ItemCode", "DistNumber"));
+CREATE TABLE "OBTQ" ("AbsEntry" serial PRIMARY KEY, "ItemCode" varchar(50), "SysNumber" int, "WhsCode" varchar(8), "MdAbsEntry" int,
+    "Quantity" numeric(19,6) DEFAULT 0, "CommitQty" numeric(19,6) DEFAULT 0);
+CREATE TABLE "OSRQ" (LIKE "OBTQ" INCLUDING DEFAULTS);
+CREATE TABLE "OIBQ" ("AbsEntry" serial PRIMARY KEY, "ItemCode" varchar(50), "BinAbs" int, "WhsCode" varchar(8), "OnHandQty" numeric(19,6) DEFAULT 0);
+CREATE TABLE "OBBQ" ("AbsEntry" serial PRIMARY KEY, "ItemCode" varchar(50), "SnBMDAbs" int, "BinAbs" int, "WhsCode" varchar(8),
+    "OnHandQty" numeric(19,6) DEFAULT 0);
+CREATE TABLE "OSBQ" (LIKE "OBBQ" INCLUDING DEFAULTS);
+
+-- Inventory transaction log of batch/serial items (OITL, one row per document line and warehouse) and its batches/serials (ITL1).
+CREATE TABLE "OITL" ("LogEntry" int PRIMARY KEY, "ItemCode" varchar(50), "DocEntry" int, "DocLine" int, "DocType" int, "DocNum" int,
+    "BaseEntry" int, "BaseLine" int, "BaseType" int, "LocCode" varchar(8), "StockEff" int, "DocQty" numeric(19,6), "ManagedBy" int,
+    "CreateDate" date DEFAULT CURRENT_DATE);
+CREATE TABLE "ITL1" ("LogEntry" int, "ItemCode" varchar(50), "SysNumber" int, "MdAbsEntry" int, "Quantity" numeric(19,6),
+    "AllocQty" numeric(19,6) DEFAULT 0, "ReleaseQty" numeric(19,6) DEFAULT 0, "PickedQty" numeric(19,6) DEFAULT 0, "OrderedQty" numeric(19,6) DEFAULT 0);
+
+-- Documents: header O<X> and lines <X>1 of the same shape for every kind (DocEntry key, ObjType the object type).
+CREATE TABLE "ODOC" ("DocEntry" int PRIMARY KEY, "DocNum" int, "ObjType" int, "DocType" char(1) DEFAULT 'I', "CANCELED" char(1) DEFAULT 'N',
+    "DocStatus" char(1) DEFAULT 'O', "DocDate" date, "DocDueDate" date, "TaxDate" date, "CardCode" varchar(15), "CardName" varchar(100),
+    "NumAtCard" varchar(100), "Comments" varchar(254), "JrnlMemo" varchar(50), "Ref2" varchar(11), "DocCur" varchar(3), "DocTotal" numeric(19,6),
+    "Series" int, "SlpCode" int, "Project" varchar(20), "BPLId" int, "Filler" varchar(8), "ToWhsCode" varchar(8), "AtcEntry" int,
+    "UserSign" int, "CreateDate" date);
+CREATE TABLE "DOC1" ("DocEntry" int, "LineNum" int, "ObjType" int, "ItemCode" varchar(50), "Dscription" varchar(200), "Text" text,
+    "Quantity" numeric(19,6) DEFAULT 0, "OpenQty" numeric(19,6) DEFAULT 0, "InvQty" numeric(19,6) DEFAULT 0, "OpenInvQty" numeric(19,6) DEFAULT 0,
+    "LineStatus" char(1) DEFAULT 'O', "WhsCode" varchar(8), "FromWhsCod" varchar(8), "BaseType" int DEFAULT -1, "BaseEntry" int, "BaseLine" int,
+    "Price" numeric(19,6), "PriceBefDi" numeric(19,6), "PriceAfVAT" numeric(19,6), "Currency" varchar(3), "NumPerMsr" numeric(19,6) DEFAULT 1,
+    "UomEntry" int, "UomCode" varchar(20), "unitMsr" varchar(100), "UseBaseUn" char(1) DEFAULT 'N', "PackQty" numeric(19,6), "TreeType" char(1) DEFAULT 'N',
+    "Project" varchar(20), "OcrCode" varchar(8), "OcrCode2" varchar(8), "OcrCode3" varchar(8), "OcrCode4" varchar(8), "OcrCode5" varchar(8),
+    "CogsOcrCod" varchar(8), "CogsOcrCo2" varchar(8), "CogsOcrCo3" varchar(8), "CogsOcrCo4" varchar(8), "CogsOcrCo5" varchar(8),
+    "AcctCode" varchar(15), "SlpCode" int, "FreeText" varchar(100), "ShipToCode" varchar(50), "Height1" numeric(19,6), "Width1" numeric(19,6),
+    "Length1" numeric(19,6), "Weight1" numeric(19,6), "Factor1" numeric(19,6), "Factor2" numeric(19,6), "Factor3" numeric(19,6),
+    "Factor4" numeric(19,6), PRIMARY KEY ("DocEntry", "LineNum"));
+DO $$
+DECLARE p text;
+BEGIN
+    FOREACH p IN ARRAY ARRAY['POR', 'PDN', 'PCH', 'RPD', 'RPC', 'PRR', 'QUT', 'RDR', 'DLN', 'INV', 'RDN', 'RIN', 'RRR', 'WTR', 'WTQ', 'IGN', 'IGE', 'DRF'] LOOP
+        EXECUTE format('CREATE TABLE %I (LIKE "ODOC" INCLUDING ALL)', 'O' || p);
+        EXECUTE format('CREATE TABLE %I (LIKE "DOC1" INCLUDING ALL)', p || '1');
+    END LOOP;
+END $$;
+DROP TABLE "ODOC", "DOC1";
+-- Packages of a delivery (DLN7) and their items (DLN8).
+CREATE TABLE "DLN7" ("DocEntry" int, "LineNum" int, "PackageNum" int, "PackageTyp" varchar(30), PRIMARY KEY ("DocEntry", "LineNum"));
+CREATE TABLE "DLN8" ("DocEntry" int, "LineNum" int, "LogInstanc" int, "ItemCode" varchar(50), "Quantity" numeric(19,6), "UomEntry" int,
+    "UnitMsr" varchar(100));
+
+-- Batches (IBT1), serial numbers (SRI1) and bin allocations (OBTL) of the lines of documents and pick lists
+-- (BaseType the object type, DocEntry/LineNum the line, LogInstanc the row; SnBLine the batch/serial row a bin allocation is for).
+CREATE TABLE "IBT1" ("BaseType" int, "DocEntry" int, "LineNum" int, "LogInstanc" int, "ItemCode" varchar(50), "WhsCode" varchar(8),
+    "BatchNum" varchar(36), "Quantity" numeric(19,6), "BaseLinNum" int, "MnfSerial" varchar(36), "LotNumber" varchar(36), "ExpDate" date,
+    "MnfDate" date, "InDate" date, "Location" varchar(100), "Notes" text);
+CREATE TABLE "SRI1" ("BaseType" int, "DocEntry" int, "LineNum" int, "LogInstanc" int, "ItemCode" varchar(50), "WhsCode" varchar(8),
+    "IntrSerial" varchar(36), "SysSerial" int, "SuppSerial" varchar(36), "BatchId" varchar(36), "Quantity" numeric(19,6), "BaseLinNum" int,
+    "ExpDate" date, "PrdDate" date, "InDate" date, "Notes" text);
+CREATE TABLE "OBTL" ("BaseType" int, "DocEntry" int, "LineNum" int, "LogInstanc" int, "ItemCode" varchar(50), "WhsCode" varchar(8),
+    "BinAbs" int, "Quantity" numeric(19,6), "SnBLine" int, "BaseLinNum" int, "ActionType" int);
+
+-- Pick lists: header, lines and their released/picked allocations per bin and batch/serial (SnBEntry = master AbsEntry).
+CREATE TABLE "OPKL" ("AbsEntry" int PRIMARY KEY, "Name" varchar(155), "OwnerCode" int, "PickDate" date, "Remarks" varchar(254),
+    "Status" char(1) DEFAULT 'R', "ObjType" int DEFAULT 156, "UserSign" int, "CreateDate" date);
+CREATE TABLE "PKL1" ("AbsEntry" int, "PickEntry" int, "OrderEntry" int, "OrderLine" int, "BaseObject" int, "PickQtty" numeric(19,6) DEFAULT 0,
+    "RelQtty" numeric(19,6) DEFAULT 0, "PrevReleas" numeric(19,6) DEFAULT 0, "PickStatus" char(1) DEFAULT 'R', PRIMARY KEY ("AbsEntry", "PickEntry"));
+CREATE TABLE "PKL2" ("AbsEntry" int, "PickEntry" int, "Pkl2LinNum" int, "ItemCode" varchar(50), "SnBEntry" int, "BinAbs" int,
+    "RelQtty" numeric(19,6) DEFAULT 0, "PickQtty" numeric(19,6) DEFAULT 0);
+
+-- Production orders.
+CREATE TABLE "OWOR" ("DocEntry" int PRIMARY KEY, "DocNum" int, "ObjType" int DEFAULT 202, "ItemCode" varchar(50), "ProdName" varchar(200),
+    "PlannedQty" numeric(19,6), "CmpltQty" numeric(19,6) DEFAULT 0, "Status" char(1) DEFAULT 'R', "Type" char(1) DEFAULT 'S', "Warehouse" varchar(8),
+    "PostDate" date, "DueDate" date, "CardCode" varchar(15), "Project" varchar(20), "UserSign" int, "CreateDate" date);
+CREATE TABLE "WOR1" ("DocEntry" int, "LineNum" int, "ItemCode" varchar(50), "BaseQty" numeric(19,6), "PlannedQty" numeric(19,6),
+    "IssuedQty" numeric(19,6) DEFAULT 0, "IssueType" char(1) DEFAULT 'M', "wareHouse" varchar(8), PRIMARY KEY ("DocEntry", "LineNum"));
+
+-- Inventory countings: header, lines, counted serial numbers (INC2) and batches (INC3).
+CREATE TABLE "OINC" ("DocEntry" int PRIMARY KEY, "DocNum" int, "Series" int, "CountDate" date, "Remarks" varchar(254), "Status" char(1) DEFAULT 'O',
+    "CountType" int DEFAULT 1, "Taker1Type" int DEFAULT 12, "Taker1Id" int, "UserSign" int, "CreateDate" date);
+CREATE TABLE "INC1" ("DocEntry" int, "LineNum" int, "ItemCode" varchar(50), "ItemDesc" varchar(200), "WhsCode" varchar(8), "BinEntry" int,
+    "InWhsQty" numeric(19,6) DEFAULT 0, "Counted" char(1) DEFAULT 'N', "CountQty" numeric(19,6) DEFAULT 0, "UomCode" varchar(20), "UgpEntry" int,
+    "UomCntQty" numeric(19,6), "BarCode" varchar(254), "Difference" numeric(19,6), PRIMARY KEY ("DocEntry", "LineNum"));
+CREATE TABLE "INC2" ("DocEntry" int, "LineNum" int, "LogInstanc" int, "DistNumber" varchar(36), "MnfSerial" varchar(36), "Quantity" numeric(19,6));
+CREATE TABLE "INC3" (LIKE "INC2");
+
+-- Attachments.
+CREATE TABLE "OATC" ("AbsEntry" int PRIMARY KEY);
+CREATE TABLE "ATC1" ("AbsEntry" int, "Line" int, "srcPath" varchar(254), "trgtPath" varchar(254), "FileName" varchar(254), "FileExt" varchar(8),
+    "Date" date, "Override" char(1) DEFAULT 'N', PRIMARY KEY ("AbsEntry", "Line"));
+
+-- HANA folds unquoted names to upper case (FROM OITM is "OITM"); PostgreSQL to lower case. A lower-case view for every table
+-- lets such SQL run unchanged. Call again after adding tables or columns.
+CREATE FUNCTION hana_names() RETURNS void AS $$
+DECLARE t text;
+BEGIN
+    FOR t IN SELECT u.table_name FROM information_schema.tables u WHERE u.table_schema = current_schema() AND u.table_name <> lower(u.table_name)
+        AND u.table_name !~ '^@' AND NOT EXISTS (SELECT 1 FROM information_schema.tables l WHERE l.table_schema = current_schema()
+        AND l.table_name = lower(u.table_name) AND l.table_type = 'BASE TABLE')
+    LOOP
+        EXECUTE format('CREATE OR REPLACE VIEW %I AS SELECT * FROM %I', lower(t), t);
+    END LOOP;
+END $$ LANGUAGE plpgsql;
+SELECT hana_names();
