@@ -3,15 +3,8 @@ using System;
 
 namespace CylaLia.BaseLayer.DI
 {
-    public interface Attachments2 : IDisposable
+    public interface Attachments2 : BusinessObject
     {
-        UserFields UserFields { get; }
-        int Add();
-        int Update();
-        int Remove();
-        string GetAsXML();
-        void SaveToFile(string FileName);
-        int UpdateFromXML(string FileName);
         int AbsoluteEntry { get; set; }
         Attachments2_Lines Lines { get; }
         bool GetByKey(int AbsoluteEntry);

@@ -3,13 +3,8 @@ using System;
 
 namespace CylaLia.BaseLayer.DI
 {
-    public interface Attachments2_Lines : IDisposable
+    public interface Attachments2_Lines : Lines
     {
-        UserFields UserFields { get; }
-        int Count { get; }
-        void SetCurrentLine(int LineNum);
-        void Add();
-        void Delete();
         string SourcePath { get; set; }
         string FileName { get; set; }
         string FileExtension { get; set; }

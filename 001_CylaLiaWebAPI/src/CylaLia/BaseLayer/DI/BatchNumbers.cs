@@ -3,13 +3,8 @@ using System;
 
 namespace CylaLia.BaseLayer.DI
 {
-    public interface BatchNumbers : IDisposable
+    public interface BatchNumbers : Lines
     {
-        UserFields UserFields { get; }
-        int Count { get; }
-        void SetCurrentLine(int LineNum);
-        void Add();
-        void Delete();
         string BatchNumber { get; set; }
         double Quantity { get; set; }
         int BaseLineNumber { get; set; }

@@ -3,15 +3,8 @@ using System;
 
 namespace CylaLia.BaseLayer.DI
 {
-    public interface BusinessPartners : IDisposable
+    public interface BusinessPartners : BusinessObject
     {
-        UserFields UserFields { get; }
-        int Add();
-        int Update();
-        int Remove();
-        string GetAsXML();
-        void SaveToFile(string FileName);
-        int UpdateFromXML(string FileName);
         string CardCode { get; set; }
         string CardName { get; set; }
         string CardType { get; set; }

@@ -3,13 +3,8 @@ using System;
 
 namespace CylaLia.BaseLayer.DI
 {
-    public interface DocumentPackageItems : IDisposable
+    public interface DocumentPackageItems : Lines
     {
-        UserFields UserFields { get; }
-        int Count { get; }
-        void SetCurrentLine(int LineNum);
-        void Add();
-        void Delete();
         string ItemCode { get; set; }
         double Quantity { get; set; }
         int UoMEntry { get; set; }

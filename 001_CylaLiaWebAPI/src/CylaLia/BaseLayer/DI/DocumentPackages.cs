@@ -3,13 +3,8 @@ using System;
 
 namespace CylaLia.BaseLayer.DI
 {
-    public interface DocumentPackages : IDisposable
+    public interface DocumentPackages : Lines
     {
-        UserFields UserFields { get; }
-        int Count { get; }
-        void SetCurrentLine(int LineNum);
-        void Add();
-        void Delete();
         int Number { get; set; }
         string Type { get; set; }
         DocumentPackageItems Items { get; }

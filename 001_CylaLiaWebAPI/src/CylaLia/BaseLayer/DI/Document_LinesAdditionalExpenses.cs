@@ -3,13 +3,8 @@ using System;
 
 namespace CylaLia.BaseLayer.DI
 {
-    public interface Document_LinesAdditionalExpenses : IDisposable
+    public interface Document_LinesAdditionalExpenses : Lines
     {
-        UserFields UserFields { get; }
-        int Count { get; }
-        void SetCurrentLine(int LineNum);
-        void Add();
-        void Delete();
         int ExpenseCode { get; set; }
         int GroupCode { get; set; }
         string VatGroup { get; set; }

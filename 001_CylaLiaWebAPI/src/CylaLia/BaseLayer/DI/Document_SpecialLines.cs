@@ -3,13 +3,8 @@ using System;
 
 namespace CylaLia.BaseLayer.DI
 {
-    public interface Document_SpecialLines : IDisposable
+    public interface Document_SpecialLines : Lines
     {
-        UserFields UserFields { get; }
-        int Count { get; }
-        void SetCurrentLine(int LineNum);
-        void Add();
-        void Delete();
         int AfterLineNumber { get; set; }
         string LineText { get; set; }
         BoDocSpecialLineType LineType { get; set; }

@@ -3,13 +3,8 @@ using System;
 
 namespace CylaLia.BaseLayer.DI
 {
-    public interface DocumentsAdditionalExpenses : IDisposable
+    public interface DocumentsAdditionalExpenses : Lines
     {
-        UserFields UserFields { get; }
-        int Count { get; }
-        void SetCurrentLine(int LineNum);
-        void Add();
-        void Delete();
         int ExpenseCode { get; set; }
         double LineTotal { get; set; }
         string Project { get; set; }

@@ -3,15 +3,8 @@ using System;
 
 namespace CylaLia.BaseLayer.DI
 {
-    public interface GeneralData : IDisposable
+    public interface GeneralData : BusinessObject
     {
-        UserFields UserFields { get; }
-        int Add();
-        int Update();
-        int Remove();
-        string GetAsXML();
-        void SaveToFile(string FileName);
-        int UpdateFromXML(string FileName);
         void SetProperty(string Name, object Value);
         dynamic GetProperty(string Name);
         GeneralDataCollection Child(string Name);

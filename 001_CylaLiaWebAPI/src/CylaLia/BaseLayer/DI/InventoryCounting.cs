@@ -3,15 +3,8 @@ using System;
 
 namespace CylaLia.BaseLayer.DI
 {
-    public interface InventoryCounting : IDisposable
+    public interface InventoryCounting : BusinessObject
     {
-        UserFields UserFields { get; }
-        int Add();
-        int Update();
-        int Remove();
-        string GetAsXML();
-        void SaveToFile(string FileName);
-        int UpdateFromXML(string FileName);
         int DocumentEntry { get; set; }
         int DocumentNumber { get; set; }
         int Series { get; set; }

@@ -3,13 +3,8 @@ using System;
 
 namespace CylaLia.BaseLayer.DI
 {
-    public interface PickLists_Lines : IDisposable
+    public interface PickLists_Lines : Lines
     {
-        UserFields UserFields { get; }
-        int Count { get; }
-        void SetCurrentLine(int LineNum);
-        void Add();
-        void Delete();
         int AbsoluteEntry { get; set; }
         int LineNumber { get; set; }
         int OrderEntry { get; set; }

@@ -3,15 +3,8 @@ using System;
 
 namespace CylaLia.BaseLayer.DI
 {
-    public interface ProductionOrders : IDisposable
+    public interface ProductionOrders : BusinessObject
     {
-        UserFields UserFields { get; }
-        int Add();
-        int Update();
-        int Remove();
-        string GetAsXML();
-        void SaveToFile(string FileName);
-        int UpdateFromXML(string FileName);
         int AbsoluteEntry { get; set; }
         int DocumentNumber { get; set; }
         string ItemNo { get; set; }

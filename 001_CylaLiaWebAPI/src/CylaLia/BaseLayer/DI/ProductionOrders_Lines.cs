@@ -3,13 +3,8 @@ using System;
 
 namespace CylaLia.BaseLayer.DI
 {
-    public interface ProductionOrders_Lines : IDisposable
+    public interface ProductionOrders_Lines : Lines
     {
-        UserFields UserFields { get; }
-        int Count { get; }
-        void SetCurrentLine(int LineNum);
-        void Add();
-        void Delete();
         int DocumentAbsoluteEntry { get; set; }
         int LineNumber { get; set; }
         string ItemNo { get; set; }

@@ -3,15 +3,8 @@ using System;
 
 namespace CylaLia.BaseLayer.DI
 {
-    public interface SBObob : IDisposable
+    public interface SBObob : BusinessObject
     {
-        UserFields UserFields { get; }
-        int Add();
-        int Update();
-        int Remove();
-        string GetAsXML();
-        void SaveToFile(string FileName);
-        int UpdateFromXML(string FileName);
         Recordset GetFieldValidValues(string TableName, string FieldName);
         Recordset GetSystemPermission(string UserName, string PermissionID);
     }

@@ -3,13 +3,8 @@ using System;
 
 namespace CylaLia.BaseLayer.DI
 {
-    public interface SerialNumbers : IDisposable
+    public interface SerialNumbers : Lines
     {
-        UserFields UserFields { get; }
-        int Count { get; }
-        void SetCurrentLine(int LineNum);
-        void Add();
-        void Delete();
         string InternalSerialNumber { get; set; }
         int SystemSerialNumber { get; set; }
         string ManufacturerSerialNumber { get; set; }

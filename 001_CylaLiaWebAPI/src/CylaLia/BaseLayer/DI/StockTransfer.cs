@@ -3,15 +3,8 @@ using System;
 
 namespace CylaLia.BaseLayer.DI
 {
-    public interface StockTransfer : IDisposable
+    public interface StockTransfer : BusinessObject
     {
-        UserFields UserFields { get; }
-        int Add();
-        int Update();
-        int Remove();
-        string GetAsXML();
-        void SaveToFile(string FileName);
-        int UpdateFromXML(string FileName);
         int DocEntry { get; set; }
         int DocNum { get; set; }
         int Series { get; set; }

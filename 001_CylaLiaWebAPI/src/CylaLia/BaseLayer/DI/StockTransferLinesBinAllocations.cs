@@ -3,13 +3,8 @@ using System;
 
 namespace CylaLia.BaseLayer.DI
 {
-    public interface StockTransferLinesBinAllocations : IDisposable
+    public interface StockTransferLinesBinAllocations : Lines
     {
-        UserFields UserFields { get; }
-        int Count { get; }
-        void SetCurrentLine(int LineNum);
-        void Add();
-        void Delete();
         int BinAbsEntry { get; set; }
         double Quantity { get; set; }
         int SerialAndBatchNumbersBaseLine { get; set; }

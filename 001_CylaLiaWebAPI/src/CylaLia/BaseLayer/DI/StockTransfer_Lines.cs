@@ -3,13 +3,8 @@ using System;
 
 namespace CylaLia.BaseLayer.DI
 {
-    public interface StockTransfer_Lines : IDisposable
+    public interface StockTransfer_Lines : Lines
     {
-        UserFields UserFields { get; }
-        int Count { get; }
-        void SetCurrentLine(int LineNum);
-        void Add();
-        void Delete();
         int DocEntry { get; set; }
         int LineNum { get; set; }
         string ItemCode { get; set; }
