@@ -13,13 +13,13 @@ namespace Backend.Tests
     public static class TestDatabase
     {
         public const string Server = "127.0.0.1";
-        public const string Name = "wms_test_company";
+        public static readonly string Name = Environment.GetEnvironmentVariable("WMS_TEST_DB") ?? "wms_test_company";
         public const string User = "wms";
         public const string Password = "wms";
         private static readonly object Lock = new object();
         private static bool created;
 
-        public static string ConnectionString(string database = Name) => $"Host={Server};Username={User};Password={Password};Database={database};Pooling=false";
+        public static string ConnectionString(string database = null) => $"Host={Server};Username={User};Password={Password};Database={database ?? Name};Pooling=false";
 
         public static void EnsureCreated()
         {
