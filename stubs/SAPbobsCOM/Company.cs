@@ -85,6 +85,17 @@ namespace SAPbobsCOM
             return SetError(0, "");
         }
 
+        /// <summary>Checks a user's name and password against the company's users (the company must be connected).</summary>
+        public AuthenticateUserResultsEnum AuthenticateUser(string UserName, string Password)
+        {
+            if (!Connected)
+                return AuthenticateUserResultsEnum.aturNotConnectedToCompany;
+            var user = Store.Read(this, @"SELECT ""PASSWORD"", ""Locked"" FROM ""OUSR"" WHERE ""USER_CODE"" = @u", ("u", UserName)).FirstOrDefault();
+            if (user == null || (user["PASSWORD"] as string ?? "") != (Password ?? ""))
+                return AuthenticateUserResultsEnum.aturBadUserOrPassword;
+            return Convert.ToString(user["Locked"]) == "Y" ? AuthenticateUserResultsEnum.aturUserHasBeenLocked : AuthenticateUserResultsEnum.aturUsernamePasswordMatch;
+        }
+
         public void Disconnect()
         {
             Tx = null;

@@ -19,6 +19,12 @@ namespace SAPbobsCOM
         dst_MSSQL2014 = 8, dst_HANADB = 9, dst_MSSQL2016 = 10, dst_MSSQL2017 = 11, dst_MSSQL2019 = 15
     }
 
+    public enum AuthenticateUserResultsEnum
+    {
+        aturNotConnectedToCompany = -8033, aturUsernamePasswordMatch = 0, aturLogOnUserNotAdmin = -8031, aturBadUserOrPassword = -8023,
+        aturUserHasBeenLocked = -8024, aturPasswordExpired = -8025, aturDBErrors = -8032, aturWrongDomainName = -8034
+    }
+
     public enum BoYesNoEnum { tNO = 0, tYES = 1 }
 
     public enum BoFieldTypes { db_Alpha = 0, db_Memo = 1, db_Numeric = 2, db_Date = 3, db_Float = 4 }

@@ -27,6 +27,10 @@ namespace SAPbobsCOM
 
         public void DoQuery(string QueryStr) => company.Query(() => Run(LimitForTop(QueryStr)));
 
+        /// <summary>The stand-in's form for values as parameters: @name in the SQL, the value under name.</summary>
+        public void DoQuery(string QueryStr, IDictionary<string, object> parameters) =>
+            company.Query(() => Run(LimitForTop(QueryStr), System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(parameters ?? new Dictionary<string, object>(), p => (p.Key, p.Value)))));
+
         private static readonly Regex top = new Regex(@"\bSELECT(\s+DISTINCT)?\s+TOP\s*\(?\s*(\d+)\s*\)?\s", RegexOptions.IgnoreCase);
 
         /// <summary>HANA's SELECT TOP n, which PostgreSQL lacks, as a LIMIT n at the end of that (sub)query.</summary>

@@ -22,7 +22,7 @@ namespace CylaLia.Connection
             ServerName = serverName;
             DatabaseName = databaseName;
             Token = token;
-            Company = new Company
+            Company = new CylaLia.BaseLayer.DI.Company
             {
                 Server = serverName,
                 CompanyDB = databaseName,
@@ -34,7 +34,7 @@ namespace CylaLia.Connection
         }
 
         public WMSBaseInfo BaseInfo { get; }
-        public Company Company { get; }
+        public CylaLia.BaseLayer.DI.Company Company { get; }
         public string Token { get; set; }
         public string ServerName { get; }
         public string DatabaseName { get; }
@@ -54,6 +54,22 @@ namespace CylaLia.Connection
         /// The ProcessForce company object; the add-on's API is not part of this build, so there is none.
         public object PFCompany => null;
 
+        /// The version of the WMS objects (tables, views) this build expects in the company database.
+        public const string WMSDbVersion = "1";
+
+        /// Whether the company database holds the WMS objects of the current version (row WMSDbVersion of @CT_WMS_OCCT).
+        public bool IfCurrentDbWMSVer()
+        {
+            try
+            {
+                return ExecuteScalar<string>("SELECT \"U_Value\" FROM \"@CT_WMS_OCCT\" WHERE \"Code\" = @p0", Args("WMSDbVersion")) == WMSDbVersion;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
         public bool Connect()
         {
             ConnectResult = Company.Connect();
@@ -68,6 +84,11 @@ namespace CylaLia.Connection
         public void StartTransaction() => Company.StartTransaction();
 
         public void EndTransaction(BoWfTransOpt option) => Company.EndTransaction(option);
+
+        public void EndTransaction(CylaLia.BaseLayer.DI.BoWfTransOpt option) => Company.EndTransaction(option);
+
+        /// Checks the connection's ERP user and password against the company's users.
+        public AuthenticateUserResultsEnum GetAuthenticateUserResults() => Company.AuthenticateUser(UserName, Password);
 
         /// The table hint for reads without locks: MSSQL only.
         public string GetWithNoLock() => IsHana ? "" : " WITH (NOLOCK) ";
@@ -86,17 +107,38 @@ namespace CylaLia.Connection
             }
         }
 
+        /// Runs the SQL with its values as parameters (@name in the SQL, the value under name).
+        public Recordset ExecuteQuery(string sql, IDictionary<string, object> parameters)
+        {
+            lock (sync)
+            {
+                LastUsed = DateTime.Now;
+                var rs = GetRecordset();
+                rs.DoQuery(sql, parameters);
+                return rs;
+            }
+        }
+
         public T ExecuteQuery<T>(string sql) => ExecuteScalar<T>(sql);
 
         public void ExecuteNonquery(string sql) => ExecuteQuery(sql);
 
+        public void ExecuteNonquery(string sql, IDictionary<string, object> parameters) => ExecuteQuery(sql, parameters);
+
         /// The first column of the first row, converted to T; default(T) when there is no row.
-        public T ExecuteScalar<T>(string sql)
+        public T ExecuteScalar<T>(string sql) => Scalar<T>(ExecuteQuery(sql));
+
+        public T ExecuteScalar<T>(string sql, IDictionary<string, object> parameters) => Scalar<T>(ExecuteQuery(sql, parameters));
+
+        /// Parameters @p0, @p1, ... of the values in order.
+        public static Dictionary<string, object> Args(params object[] values)
         {
-            var rs = ExecuteQuery(sql);
-            if (rs.EoF) return default(T);
-            return BusinessProperty.Convert<T>((object)rs.Fields.Item(0).Value);
+            var args = new Dictionary<string, object>();
+            for (int i = 0; i < values.Length; i++) args["p" + i] = values[i];
+            return args;
         }
+
+        private static T Scalar<T>(Recordset rs) => rs.EoF ? default(T) : BusinessProperty.Convert<T>((object)rs.Fields.Item(0).Value);
 
         public T ExecuteSqlForObject<T>(string sql) => ExecuteScalar<T>(sql);
 
@@ -107,15 +149,20 @@ namespace CylaLia.Connection
             return rs.EoF ? new SimpleBusinessItem() : ReadRow(rs);
         }
 
-        public List<SimpleBusinessItem> ExecuteList(string sql)
+        public SimpleBusinessItem ExecuteMultiFieldQuery(string sql, IDictionary<string, object> parameters)
         {
-            int count = 0;
-            return ExecuteList(sql, ref count);
+            var rs = ExecuteQuery(sql, parameters);
+            return rs.EoF ? new SimpleBusinessItem() : ReadRow(rs);
         }
 
-        public List<SimpleBusinessItem> ExecuteList(string sql, ref int count)
+        public List<SimpleBusinessItem> ExecuteList(string sql) => ExecuteList(sql, out int count);
+
+        public List<SimpleBusinessItem> ExecuteList(string sql, out int count) => ReadList(ExecuteQuery(sql), out count);
+
+        public List<SimpleBusinessItem> ExecuteList(string sql, IDictionary<string, object> parameters, out int count) => ReadList(ExecuteQuery(sql, parameters), out count);
+
+        private static List<SimpleBusinessItem> ReadList(Recordset rs, out int count)
         {
-            var rs = ExecuteQuery(sql);
             var list = new List<SimpleBusinessItem>();
             for (; !rs.EoF; rs.MoveNext()) list.Add(ReadRow(rs));
             count = list.Count;
@@ -125,8 +172,7 @@ namespace CylaLia.Connection
         /// One page of the rows: skip rows, then at most take rows (all when take is 0); gives the row count and page count of the whole result.
         public List<SimpleBusinessItem> ExecuteList(string sql, out int totalRows, out int totalPages, int skip, int take)
         {
-            int count = 0;
-            var all = ExecuteList(sql, ref count);
+            var all = ExecuteList(sql, out int count);
             totalRows = count;
             totalPages = take > 0 ? (count + take - 1) / take : 1;
             if (skip < 0) skip = 0;
@@ -153,7 +199,7 @@ namespace CylaLia.Connection
         {
             try
             {
-                return ExecuteScalar<int>("SELECT COUNT(*) FROM \"OUTB\" WHERE \"TableName\" = '" + tableName.Replace("'", "''") + "'") > 0;
+                return ExecuteScalar<int>("SELECT COUNT(*) FROM \"OUTB\" WHERE \"TableName\" = @p0", Args(tableName)) > 0;
             }
             catch (Exception)
             {

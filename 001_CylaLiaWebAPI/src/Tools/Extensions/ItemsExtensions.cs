@@ -1,5 +1,6 @@
 using CylaLia.Connection;
 using CylaLia.WebAPI.Model.BusinessItem;
+using static CylaLia.Connection.WMSConnection;
 
 namespace CylaLia.WebAPI.Tools.Extensions
 {
@@ -7,53 +8,91 @@ namespace CylaLia.WebAPI.Tools.Extensions
     public static class ItemsExtensions
     {
         public static bool ItemExists(this WMSConnection conn, string itemCode) =>
-            conn.ExecuteScalar<int>("SELECT COUNT(*) FROM \"OITM\" WHERE \"ItemCode\" = " + L(itemCode)) > 0;
+            conn.ExecuteScalar<int>("SELECT COUNT(*) FROM \"OITM\" WHERE \"ItemCode\" = @p0", Args(itemCode)) > 0;
 
         public static bool IsItemActive(this WMSConnection conn, string itemCode) =>
-            conn.ExecuteScalar<int>("SELECT COUNT(*) FROM \"OITM\" WHERE \"ItemCode\" = " + L(itemCode) + " AND \"validFor\" = 'Y' AND \"frozenFor\" = 'N'") > 0;
+            conn.ExecuteScalar<int>("SELECT COUNT(*) FROM \"OITM\" WHERE \"ItemCode\" = @p0 AND \"validFor\" = 'Y' AND \"frozenFor\" = 'N'", Args(itemCode)) > 0;
 
         public static bool IsInventoryItem(this WMSConnection conn, string itemCode) => Flag(conn, itemCode, "InvntItem");
+
+        /// Warehouse items are the inventory items (kept in stock).
+        public static bool IsWarehouseItem(this WMSConnection conn, string itemCode) => Flag(conn, itemCode, "InvntItem");
 
         public static bool IsSerializedItem(this WMSConnection conn, string itemCode) => Flag(conn, itemCode, "ManSerNum");
 
         /// Catch-weight items are batch items marked U_CTCatchWeight.
         public static bool IsCatchWeightItem(this WMSConnection conn, string itemCode) =>
-            conn.ExecuteScalar<int>("SELECT COUNT(*) FROM \"OITM\" WHERE \"ItemCode\" = " + L(itemCode) + " AND \"U_CTCatchWeight\" = 'Y' AND \"ManBtchNum\" = 'Y'") > 0;
+            conn.ExecuteScalar<int>("SELECT COUNT(*) FROM \"OITM\" WHERE \"ItemCode\" = @p0 AND \"U_CTCatchWeight\" = 'Y' AND \"ManBtchNum\" = 'Y'", Args(itemCode)) > 0;
 
         /// "B" for batch, "S" for serial, "N" for items managed by neither.
         public static string GetManageType(this WMSConnection conn, string itemCode) =>
             Flag(conn, itemCode, "ManBtchNum") ? "B" : Flag(conn, itemCode, "ManSerNum") ? "S" : "N";
 
+        /// The WMS names of the management types: "BN" batch, "SN" serial, "N" neither.
+        public static string GetManageTypeWMS(this WMSConnection conn, string itemCode)
+        {
+            var type = conn.GetManageType(itemCode);
+            return type == "N" ? type : type + "N";
+        }
+
+        /// The serial management method: "A" on every transaction, "R" on release only.
+        public static string GetManageMethod(this WMSConnection conn, string itemCode) =>
+            conn.ExecuteScalar<string>("SELECT \"MngMethod\" FROM \"OITM\" WHERE \"ItemCode\" = @p0", Args(itemCode));
+
         /// Whether serial numbers are managed on release only (not on every transaction).
         public static bool GetManageSerialMethodOnReleaseOnly(this WMSConnection conn, string itemCode) =>
-            conn.ExecuteScalar<string>("SELECT \"MngMethod\" FROM \"OITM\" WHERE \"ItemCode\" = " + L(itemCode) + " AND \"ManSerNum\" = 'Y'") == "R";
+            conn.ExecuteScalar<string>("SELECT \"MngMethod\" FROM \"OITM\" WHERE \"ItemCode\" = @p0 AND \"ManSerNum\" = 'Y'", Args(itemCode)) == "R";
 
         public static string GetInventoryUoM(this WMSConnection conn, string itemCode) =>
-            conn.ExecuteScalar<string>("SELECT \"InvntryUom\" FROM \"OITM\" WHERE \"ItemCode\" = " + L(itemCode));
+            conn.ExecuteScalar<string>("SELECT \"InvntryUom\" FROM \"OITM\" WHERE \"ItemCode\" = @p0", Args(itemCode));
+
+        /// The inventory unit of a catch-weight item (empty for other items).
+        public static string GetCatchWeightInventoryUoM(this WMSConnection conn, string itemCode) =>
+            conn.IsCatchWeightItem(itemCode) ? conn.GetInventoryUoM(itemCode) : "";
 
         public static int GetItemUomGroupEntry(this WMSConnection conn, string itemCode) =>
-            conn.ExecuteScalar<int>("SELECT \"UgpEntry\" FROM \"OITM\" WHERE \"ItemCode\" = " + L(itemCode));
+            conn.ExecuteScalar<int>("SELECT \"UgpEntry\" FROM \"OITM\" WHERE \"ItemCode\" = @p0", Args(itemCode));
+
+        public static int GetUomEntryByUomCode(this WMSConnection conn, string uomCode) =>
+            conn.ExecuteScalar<int>("SELECT \"UomEntry\" FROM \"OUOM\" WHERE \"UomCode\" = @p0", Args(uomCode));
+
+        /// The base quantity of one unit of the item's unit-of-measure group (1 when the unit is not in it).
+        public static double GetItemBaseQtyCodeFromUom(this WMSConnection conn, string itemCode, string uomCode)
+        {
+            var qty = conn.ExecuteScalar<double>("SELECT T1.\"BaseQty\" / T1.\"AltQty\" FROM \"OITM\" T0 INNER JOIN \"UGP1\" T1 ON T1.\"UgpEntry\" = T0.\"UgpEntry\" "
+                + "INNER JOIN \"OUOM\" T2 ON T2.\"UomEntry\" = T1.\"UomEntry\" WHERE T0.\"ItemCode\" = @p0 AND T2.\"UomCode\" = @p1", Args(itemCode, uomCode));
+            return qty == 0 ? 1 : qty;
+        }
+
+        /// The sales quantity per package of the item.
+        public static double GetQtyPerPackadeForItem(this WMSConnection conn, string itemCode) =>
+            conn.ExecuteScalar<double>("SELECT \"SalPackUn\" FROM \"OITM\" WHERE \"ItemCode\" = @p0", Args(itemCode));
 
         public static SimpleBusinessItem GetItemDetails(this WMSConnection conn, string itemCode) =>
-            conn.ExecuteMultiFieldQuery("SELECT \"ItemCode\", \"ItemName\", \"CodeBars\", \"InvntryUom\", \"UgpEntry\", \"ManBtchNum\", \"ManSerNum\", \"InvntItem\" FROM \"OITM\" WHERE \"ItemCode\" = " + L(itemCode));
+            conn.ExecuteMultiFieldQuery("SELECT \"ItemCode\", \"ItemName\", \"CodeBars\", \"InvntryUom\", \"UgpEntry\", \"ManBtchNum\", \"ManSerNum\", \"InvntItem\" FROM \"OITM\" WHERE \"ItemCode\" = @p0", Args(itemCode));
+
+        /// The minimum stock level of the item and whether it is kept by warehouse / blocks going below it (MinLevel, ByWh, BlockZeroQ).
+        public static SimpleBusinessItem GetMinimumStockAttributes(this WMSConnection conn, string itemCode) =>
+            conn.ExecuteMultiFieldQuery("SELECT \"MinLevel\", \"ByWh\", \"BlockZeroQ\" FROM \"OITM\" WHERE \"ItemCode\" = @p0", Args(itemCode));
 
         /// The item code named by a scan: the item code itself or a barcode of the item (its main barcode or a unit-of-measure barcode).
         public static string GetItemCode(this WMSConnection conn, string scanned, string cardCode = "") =>
-            conn.ExecuteScalar<string>("SELECT \"ItemCode\" FROM \"OITM\" WHERE \"ItemCode\" = " + L(scanned) + " OR \"CodeBars\" = " + L(scanned)
-                + " UNION SELECT \"ItemCode\" FROM \"OBCD\" WHERE \"BcdCode\" = " + L(scanned));
+            conn.ExecuteScalar<string>("SELECT \"ItemCode\" FROM \"OITM\" WHERE \"ItemCode\" = @p0 OR \"CodeBars\" = @p0 UNION SELECT \"ItemCode\" FROM \"OBCD\" WHERE \"BcdCode\" = @p0", Args(scanned));
 
         /// The unit of measure whose barcode was scanned for the item; null when the barcode is no unit barcode of it.
         public static string GetItemUomCodeFromUomBarcode(this WMSConnection conn, string itemCode, string barcode, int uomGroupEntry) =>
-            conn.ExecuteScalar<string>("SELECT T1.\"UomCode\" FROM \"OBCD\" T0 INNER JOIN \"OUOM\" T1 ON T0.\"UomEntry\" = T1.\"UomEntry\" WHERE T0.\"ItemCode\" = " + L(itemCode) + " AND T0.\"BcdCode\" = " + L(barcode));
+            conn.ExecuteScalar<string>("SELECT T1.\"UomCode\" FROM \"OBCD\" T0 INNER JOIN \"OUOM\" T1 ON T0.\"UomEntry\" = T1.\"UomEntry\" WHERE T0.\"ItemCode\" = @p0 AND T0.\"BcdCode\" = @p1", Args(itemCode, barcode));
 
         /// The base quantity of the unit whose barcode was scanned (0 when the barcode is no unit barcode of the item).
         public static double GetItemDefaultQtyFromUomBarcode(this WMSConnection conn, string itemCode, string barcode, int uomGroupEntry) =>
-            conn.ExecuteScalar<double>("SELECT T1.\"BaseQty\" / T1.\"AltQty\" FROM \"OBCD\" T0 INNER JOIN \"UGP1\" T1 ON T1.\"UomEntry\" = T0.\"UomEntry\" AND T1.\"UgpEntry\" = " + uomGroupEntry
-                + " WHERE T0.\"ItemCode\" = " + L(itemCode) + " AND T0.\"BcdCode\" = " + L(barcode));
+            conn.ExecuteScalar<double>("SELECT T1.\"BaseQty\" / T1.\"AltQty\" FROM \"OBCD\" T0 INNER JOIN \"UGP1\" T1 ON T1.\"UomEntry\" = T0.\"UomEntry\" AND T1.\"UgpEntry\" = @p2"
+                + " WHERE T0.\"ItemCode\" = @p0 AND T0.\"BcdCode\" = @p1", Args(itemCode, barcode, uomGroupEntry));
+
+        /// The one bin of the warehouse that holds the item; -1 when none or several do.
+        public static int GetBinAbsItem(this WMSConnection conn, string itemCode, string whsCode) =>
+            conn.ExecuteScalar<int?>("SELECT CASE WHEN COUNT(*) = 1 THEN MAX(\"BinAbs\") ELSE -1 END FROM \"OIBQ\" WHERE \"ItemCode\" = @p0 AND \"WhsCode\" = @p1 AND \"OnHandQty\" > 0", Args(itemCode, whsCode)) ?? -1;
 
         private static bool Flag(WMSConnection conn, string itemCode, string column) =>
-            conn.ExecuteScalar<string>("SELECT \"" + column + "\" FROM \"OITM\" WHERE \"ItemCode\" = " + L(itemCode)) == "Y";
-
-        private static string L(string text) => "'" + (text ?? "").Replace("'", "''") + "'";
+            conn.ExecuteScalar<string>("SELECT \"" + column + "\" FROM \"OITM\" WHERE \"ItemCode\" = @p0", Args(itemCode)) == "Y";
     }
 }

@@ -1,0 +1,40 @@
+using CylaLia;
+using CylaLia.Base.Extensions.Warehouse;
+using CylaLia.Tools.Documents;
+using CylaLia.WebAPI.Tools.Extensions;
+using Xunit;
+
+namespace Backend.Tests
+{
+    /// <summary>Core look-ups the jobs rest on: bins by code or barcode, item scans, batches and their stock.</summary>
+    public class CoreTests
+    {
+        [Fact]
+        public void BinsItemsAndBatchesAreFoundByCodeOrBarcodeWithValuesAsParameters()
+        {
+            var conn = TestDatabase.OpenConnection();
+            TestDatabase.Execute(@"DELETE FROM ""OBIN"" WHERE ""AbsEntry"" IN (9101, 9102); DELETE FROM ""OWHS"" WHERE ""WhsCode"" = 'CT1';
+                DELETE FROM ""OITM"" WHERE ""ItemCode"" = 'CT-I1'; DELETE FROM ""OBCD"" WHERE ""ItemCode"" = 'CT-I1'; DELETE FROM ""OBTN"" WHERE ""AbsEntry"" = 9101;
+                DELETE FROM ""OBBQ"" WHERE ""SnBMDAbs"" = 9101;
+                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"", ""BinActivat"") VALUES ('CT1', 'Core', 'Y');
+                INSERT INTO ""OBIN"" (""AbsEntry"", ""BinCode"", ""WhsCode"", ""BarCode"") VALUES (9101, 'CT1-A''1', 'CT1', 'B9101'), (9102, 'CT1-B', 'CT1', NULL);
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManBtchNum"") VALUES ('CT-I1', 'Core item', 'Y');
+                INSERT INTO ""OBCD"" (""BcdCode"", ""ItemCode"") VALUES ('590CT1', 'CT-I1');
+                INSERT INTO ""OBTN"" (""AbsEntry"", ""ItemCode"", ""SysNumber"", ""DistNumber"") VALUES (9101, 'CT-I1', 1, 'L1');
+                INSERT INTO ""OBBQ"" (""ItemCode"", ""SnBMDAbs"", ""BinAbs"", ""WhsCode"", ""OnHandQty"") VALUES ('CT-I1', 9101, 9101, 'CT1', 12), ('CT-I1', 9101, 9102, 'CT1', 0);");
+
+            Assert.True(conn.BinEnabled("CT1"));
+            Assert.Equal(9101, conn.BinAbsEntry("B9101", "CT1"));
+            Assert.Equal("CT1-A'1", conn.BinCode(9101));
+            Assert.Equal(0, conn.BinAbsEntry("CT1-A'1", "OTHER"));
+            Assert.Equal("CT1", conn.WhsCodeFromBinOrBarOrWhsCode("CT1-B"));
+            Assert.Equal("CT-I1", conn.GetItemCode("590CT1"));
+            Assert.Null(conn.GetItemCode("nothing"));
+            Assert.Equal("B", conn.GetManageType("CT-I1"));
+            Assert.Equal(9101, conn.GetIsOneBinAbsBatchNumber("CT-I1", "L1", "CT1"));
+            Assert.Equal(3, conn.BatchOnHandQuantityForBin(TransactionWMS.InventoryTransfer, "L1", "CT-I1", 9101, 4));
+            conn.ExecuteList("SELECT \"BinCode\" FROM \"OBIN\" WHERE \"WhsCode\" = 'CT1'", out int count);
+            Assert.Equal(2, count);
+        }
+    }
+}
