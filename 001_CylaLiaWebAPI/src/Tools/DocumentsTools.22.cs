@@ -5,12 +5,8 @@ using System.Linq;
 
 using CylaLia.BaseLayer.DI;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.BaseLayer.DI.Queries;
 using CylaLia.Base.Extensions;
-using CylaLia.Core._Internal.ExtensionMethods;
-using QM = CylaLia.WebAPI.Model.DI.Queries;
 using CylaLia.Connection;
-using CylaLia.Core;
 using CylaLia.WMS.API.Tools;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 using DateTime = System.DateTime;

@@ -1,19 +1,9 @@
-using CylaLia.Core2.Data;
-using CylaLia.WebAPI.Controllers.Items;
-using CylaLia.WebAPI.Managers.API;
-using CylaLia.WebAPI.Managers.API.Document;
-using CylaLia.WebAPI.Managers.API.Queue;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.WMS;
 using CylaLia.WMS.API.Tools;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using CylaLia.Base.Extensions;
-using CylaLia.Core2.DI;
-using CylaLia.WMS.API.Models.BusinessModels;
-using CylaLia.WMS.API.Models.BusinessModels.MasterData;
-using CylaLia.WebAPI.Model.BusinessItem.MasterData;
 
 namespace CylaLia.WebAPI.Tools
 {

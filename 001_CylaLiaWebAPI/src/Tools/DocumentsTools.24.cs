@@ -1,7 +1,5 @@
 using CylaLia.Base.Extensions;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.Enum;
-using CylaLia.WebAPI.Registrations;
 using CylaLia.WMS.API.Tools;
 using System.Collections.Generic;
 using System.Linq;

@@ -5,7 +5,7 @@ using CylaLia.Base.Extensions;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 using CylaLia.WMS.API.Tools;
-using static CylaLia.WebAPI.Tools.BusinessItemTools;
+using static CylaLia.Base.Tools.BusinessItemTools;
 
 namespace CylaLia.WebAPI.Tools
 {

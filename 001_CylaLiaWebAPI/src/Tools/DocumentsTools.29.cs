@@ -1,7 +1,6 @@
 using CylaLia.Base.Extensions;
+using CylaLia.Base.SU;
 using CylaLia.Base.Tools;
-using CylaLia.WebAPI.Service.Model.Response;
-using CylaLia.WebAPI.Service.Model.WMS.ListObjects;
 using CylaLia.WMS.API.Tools;
 using System.Collections.Generic;
 using System.Linq;
@@ -9,19 +8,9 @@ using System.Web;
 using CylaLia.WebAPI.Model.BusinessItem;
 using SAPbobsCOM;
 using CylaLia.WebAPI;
-using SERVICE_REF_H = CylaLia.WebAPI.Service.Model.ReferenceHandlers;
 using model = CylaLia.WebAPI.Model;
-using SBOCOMMON = CylaLia.Base.SAPbobsCOM;
-using CylaLia.WebAPI.Service.Model.WMS.PickAndPack;
-using CylaLia.Server.Tools;
-using CylaLia.Core.Core.DocumentObjects;
-using OpenNETCF.ComponentModel;
-using CylaLia.WebAPI.Tools.Common.Enums;
-using CylaLia.Core.Core.DocumentObjects.Marketing;
-using CylaLia.Common.Extensions;
 using Newtonsoft.Json;
 using CylaLia.Connection;
-using CylaLia.Base.SU;
 using CylaLia.Base;
 
 namespace CylaLia.WebAPI.Tools

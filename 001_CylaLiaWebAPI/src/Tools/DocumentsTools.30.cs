@@ -1,40 +1,19 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CylaLia.Base.SU;
 using CylaLia.Connection;
+using CylaLia.Base.SU;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Tools.Extensions;
 using CylaLia.WMS.API.Tools;
 using Microsoft.CSharp.RuntimeBinder;
-using CylaLia.WebAPI.Model.PickAndPackDocuments;
-using CylaLia.WMS.API.LagacyAPI;
 using CylaLia.Base.Extensions;
-using CylaLia.Services.Pick;
-using CylaLia.Services.Pick.Containers;
 using CylaLia.WebAPI.Model;
-using CylaLia.WebAPI.Model.Document;
-using CylaLia.WebAPI.Model.Items;
-using CylaLia.WebAPI.Model.Inventory;
-using CylaLia.WebAPI.Exceptions;
 using CylaLia.Tools;
-using CylaLia.WebAPI.Filter.Services.LicensePlates;
-using CylaLia.WMS.API.LogPick;
-using CylaLia.Services.LogPick.Containers;
-using CylaLia.WMS.API.LogPick.FacadeLogPicking;
-using CylaLia.WMS.API.Tools.ExtensionMethods;
-using CylaLia.WMS.API.Tools.ItemTools;
-using CylaLia.Base.SU.SUsRead;
-using CylaLia.Base.SU.Containers;
-using CylaLia.WMS.API.Tools.DocumentTools;
-using CylaLia.ProcessForce.API.Maintenance;
 
 namespace CylaLia.WebAPI.Tools
 {
     using CylaLia.BaseLayer;
-    using CylaLia.WebAPI.Model.LogPick;
-    using CylaLia.WMS.API.Tools.Exceptions;
-    using Container = Model.Document.Container;
 
     internal partial class DocumentsTools : IPickAndPackDocumentsTools
     {

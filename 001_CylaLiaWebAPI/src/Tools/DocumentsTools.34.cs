@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CylaLia.WMS.API.Tools;
-using CylaLia.WebAPI.Model.Base;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.Base.Automapper;
 using CylaLia.Base.Extensions;
 using Microsoft.CSharp.RuntimeBinder;
 

@@ -1,0 +1,48 @@
+using System.Linq;
+using CylaLia.WebAPI.Model.BusinessItem;
+
+namespace CylaLia.Base.Tools
+{
+    /// Helpers that build and change the document BusinessItems: lines, storage units.
+    public static class BusinessItemTools
+    {
+        /// Attaches the storage unit to the document (in place of an attached unit of the same SUCode); entireSU tells whether the whole unit was taken.
+        public static void AddSUToParent(BusinessItem parent, BusinessItem su, bool entireSU = true)
+        {
+            var plate = su as LicensePlate ?? new LicensePlate { Header = su.Header, UserFields = su.UserFields, Childs = su.Childs, LicensePlates = su.LicensePlates, WorkflowID = su.WorkflowID };
+            plate["EntireSU"] = entireSU;
+            string code = plate.GetValue<string>("SUCode");
+            parent.LicensePlates.RemoveAll(lp => lp != plate && !string.IsNullOrEmpty(code) && lp.GetValue<string>("SUCode") == code);
+            if (!parent.LicensePlates.Contains(plate)) parent.LicensePlates.Add(plate);
+        }
+
+        /// Adds a document line (item "IT" or storage unit "SU") with the next WMSLineNum and returns it.
+        public static SubBusinessItemContainer AddLineToBusinessItem(SubBusinessItem c, string itemCode, string itemName, string whsCode, string toWhsCode, string cardCode,
+            string displayQty, string uom, string itemType, double baseDocEntry, double baseDocLineNum, double quantity, double openQuantity, double quantityBaseUnits,
+            string displayPackQty, string completed, string manageType = "", string highlighted = null, bool isExistingSU = false)
+        {
+            var line = new SubBusinessItemContainer();
+            line["WMSLineNum"] = c.Properties.Count == 0 ? 0 : c.Properties.Max(ln => ln.GetValue<int>("WMSLineNum")) + 1;
+            line["ItemCode"] = itemCode;
+            line["ItemName"] = itemName;
+            line["WhsCode"] = whsCode;
+            line["ToWhsCode"] = toWhsCode;
+            line["CardCode"] = cardCode;
+            line["DisplayQty"] = displayQty;
+            line["UoM"] = uom;
+            line["ItemType"] = itemType;
+            line["BaseDocEntry"] = (int)baseDocEntry;
+            line["BaseDocLineNum"] = (int)baseDocLineNum;
+            line["Quantity"] = quantity;
+            line["OpenQuantity"] = openQuantity;
+            line["QuantityBaseUnits"] = quantityBaseUnits;
+            line["DisplayPackQty"] = displayPackQty;
+            line["Completed"] = completed;
+            line["ManageType"] = manageType;
+            line["Highlighted"] = highlighted == "true";
+            line["IsExistingSU"] = isExistingSU;
+            c.Properties.Add(line);
+            return line;
+        }
+    }
+}
