@@ -1,0 +1,54 @@
+using System;
+using System.Net.Http;
+using System.Threading;
+using System.Threading.Tasks;
+using CylaLia.Connection;
+using CylaLia.Service.Host;
+using Owin;
+
+namespace Backend.Tests
+{
+    /// <summary>
+    /// Hosts the service's own pipeline in memory: Startup.Configuration builds it on an app builder exactly as at the
+    /// service's start (modules loaded first, as Main does), up to the server licence approval, which the licence
+    /// server's stand-in refuses. Tests begin behind the licence checks, with a connection registered as the login does.
+    /// </summary>
+    public static class ServiceHost
+    {
+        private static readonly Lazy<(AppBuilder App, Exception Refusal)> Pipeline = new Lazy<(AppBuilder, Exception)>(() =>
+        {
+            TestDatabase.EnsureCreated();
+            ServiceStart.Modules();
+            var app = new AppBuilder();
+            Exception refusal = null;
+            try { new Startup().Configuration(app); }
+            catch (Exception ex) { refusal = ex; }
+            return (app, refusal);
+        });
+
+        public static Exception LicenceRefusal => Pipeline.Value.Refusal;
+
+        public static HttpClient Client(string token = null)
+        {
+            var client = new HttpClient(new PipelineHandler(Pipeline.Value.App)) { BaseAddress = new Uri("http://localhost/") };
+            if (token != null) client.DefaultRequestHeaders.Add("token", token);
+            return client;
+        }
+
+        /// Opens a connection on the test company and registers it under a new token, as the login does after its checks.
+        public static string Register()
+        {
+            _ = Pipeline.Value;
+            var token = Guid.NewGuid().ToString("N");
+            ConnectionManager.Manager.Register(token, TestDatabase.OpenConnection(), TestDatabase.User);
+            return token;
+        }
+
+        private class PipelineHandler : HttpMessageHandler
+        {
+            private readonly AppBuilder app;
+            public PipelineHandler(AppBuilder app) { this.app = app; }
+            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) => app.Invoke(request, cancellationToken);
+        }
+    }
+}
