@@ -1,6 +1,8 @@
 #!/usr/bin/env bash
 # Installs what the build and the tests need (Debian), starts PostgreSQL on 127.0.0.1 and creates the WMS role.
 set -euo pipefail
+# psql below runs as postgres: drop the role settings a caller may have exported for the tests.
+unset PGUSER PGPASSWORD
 need=()
 for p in mono-complete postgresql xvfb imagemagick; do dpkg -s "$p" >/dev/null 2>&1 || need+=("$p"); done
 if [ ${#need[@]} -gt 0 ]; then

@@ -22,7 +22,13 @@ namespace Microsoft.Owin.Hosting
         {
             var app = new AppBuilder();
             var startup = new TStartup();
-            typeof(TStartup).GetMethod("Configuration").Invoke(startup, new object[] { app });
+            try { typeof(TStartup).GetMethod("Configuration").Invoke(startup, new object[] { app }); }
+            catch
+            {
+                // A failed start stops what the pipeline already started (Hangfire's server), as the host's disposal would.
+                foreach (var started in app.Properties.Values.OfType<IDisposable>()) started.Dispose();
+                throw;
+            }
             var listener = new HttpListener();
             foreach (var url in options.Urls) listener.Prefixes.Add(url.EndsWith("/") ? url : url + "/");
             listener.Start();

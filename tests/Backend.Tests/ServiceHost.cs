@@ -2,6 +2,8 @@ using System;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Web.Http;
+using System.Web.Http.Dispatcher;
 using CylaLia.Connection;
 using CylaLia.Service.Host;
 using Owin;
@@ -23,6 +25,8 @@ namespace Backend.Tests
             Exception refusal = null;
             try { new Startup().Configuration(app); }
             catch (Exception ex) { refusal = ex; }
+            // The plug-in resolver looks beside the entry assembly, which a test runner doesn't have; the Plugins folder is empty here.
+            ((HttpConfiguration)app.Properties["HttpConfiguration"]).Services.Replace(typeof(IAssembliesResolver), new DefaultAssembliesResolver());
             return (app, refusal);
         });
 
