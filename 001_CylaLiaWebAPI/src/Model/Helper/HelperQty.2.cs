@@ -38,8 +38,8 @@ namespace CylaLia.WebAPI.Model.Helper
             if (Props.Count(pr => pr.Name.Equals("SAPQty", StringComparison.InvariantCultureIgnoreCase)) > 0)
             {
                 sapqty = string.Format("{0}/{1}",
-                    Math.Round(rowQty, Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyPrecision).ToString(Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyNumberFormatInfo),
-                    Math.Round((double)Props["SAPQty"], Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyPrecision).ToString(Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyNumberFormatInfo));
+                    Math.Round(rowQty, CylaLia.Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyPrecision).ToString(CylaLia.Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyNumberFormatInfo),
+                    Math.Round((double)Props["SAPQty"], CylaLia.Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyPrecision).ToString(CylaLia.Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyNumberFormatInfo));
             }
             bool SalesUoMFromBaseDocument = Props.Exists(k => k.Name.EqualsICIC("SalesUoMFromBaseDocument") && Props.GetValue<bool>("SalesUoMFromBaseDocument") == true);
             foreach (string prop in PropertyList)
@@ -52,14 +52,14 @@ namespace CylaLia.WebAPI.Model.Helper
                     {
                         if (!SalesUoMFromBaseDocument)
                         {
-                            Props[prop] = string.Format("{0}/{1}", Math.Round(qtyNOTInvSU, Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyPrecision).ToString(Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyNumberFormatInfo),
-                                Math.Round((double)Props["OpenQuantity"], Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyPrecision).ToString(Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyNumberFormatInfo));
+                            Props[prop] = string.Format("{0}/{1}", Math.Round(qtyNOTInvSU, CylaLia.Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyPrecision).ToString(CylaLia.Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyNumberFormatInfo),
+                                Math.Round((double)Props["OpenQuantity"], CylaLia.Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyPrecision).ToString(CylaLia.Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyNumberFormatInfo));
                         }
                         else
                         {
                             Props[prop] = string.Format("{0}/{1}",
-                                Math.Round(GetQtyCatchWeight(Value, ItemCode), Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyPrecision).ToString(Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyNumberFormatInfo),
-                                Math.Round((double)Props["OpenQuantity"], Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyPrecision).ToString(Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyNumberFormatInfo));
+                                Math.Round(GetQtyCatchWeight(Value, ItemCode), CylaLia.Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyPrecision).ToString(CylaLia.Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyNumberFormatInfo),
+                                Math.Round((double)Props["OpenQuantity"], CylaLia.Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyPrecision).ToString(CylaLia.Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyNumberFormatInfo));
                         }
 
                         if (!SalesUoMFromBaseDocument)
@@ -92,8 +92,8 @@ namespace CylaLia.WebAPI.Model.Helper
                             Name = "DisplayQty",
                             Value = string.Format("{0}/{1}",
                                     Math.Round(qtyNOTInvSU,
-                                    Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyPrecision).ToString(Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyNumberFormatInfo),
-                                    Math.Round((double)Props[property], Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyPrecision).ToString(Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyNumberFormatInfo))
+                                    CylaLia.Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyPrecision).ToString(CylaLia.Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyNumberFormatInfo),
+                                    Math.Round((double)Props[property], CylaLia.Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyPrecision).ToString(CylaLia.Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyNumberFormatInfo))
                         });
                     }
                     else

@@ -9,10 +9,11 @@ namespace CylaLia.WebAPI.Model.Helper
 {
     partial class HelperQty
     {
-        private Tools.Translations.Translator _translator = null;
+        private CylaLia.Tools.Translations.Translator _translator = null;
 
         private CylaLia.WebAPI.Model.BusinessItem.BusinessItem Value { get; set; }
         private BusinessProperties Props { get; set; } 
+        private CylaLia.Connection.WMSConnection Conn { get; set; }
         private string ItemCode { get; set; }
         private string UoM { get; set; }
         private Int32 WMSLineNum { get; set; }        
