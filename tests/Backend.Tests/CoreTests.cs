@@ -1,4 +1,7 @@
 using CylaLia;
+using CylaLia.Base.CustomConfig;
+using CylaLia.Base.Managers;
+using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Tools.Extensions;
@@ -35,6 +38,29 @@ namespace Backend.Tests
             Assert.Equal(3, conn.BatchOnHandQuantityForBin(TransactionWMS.InventoryTransfer, "L1", "CT-I1", 9101, 4));
             conn.ExecuteList("SELECT \"BinCode\" FROM \"OBIN\" WHERE \"WhsCode\" = 'CT1'", out int count);
             Assert.Equal(2, count);
+        }
+    
+        [Fact]
+        public void ExtraFieldsComeFromTheTransactionsSqlWithTheLineValuesAsParameters()
+        {
+            var conn = TestDatabase.OpenConnection();
+            TestDatabase.Execute(@"DELETE FROM ""OITM"" WHERE ""ItemCode"" = 'CT-X1'; INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('CT-X1', 'Extra item');");
+            var line = new SubBusinessItemContainer();
+            line["ItemCode"] = "CT-X1";
+            ExtraFieldConfigReader.LoadExtraFieldsValueToLine(TransactionWMS.GoodsIssue, new BusinessItem(), line, conn, null, false);
+            Assert.False(line.Properties.ContainsKey("ExtraFieldOne"));
+
+            ExtraFieldConfigReader.Manager.SaveSQLQueryForTransaction(conn, "GoodsIssue", 1, "SELECT \"ItemName\" FROM \"OITM\" WHERE \"ItemCode\" = @ItemCode");
+            try
+            {
+                ExtraFieldConfigReader.LoadExtraFieldsValueToLine(TransactionWMS.GoodsIssue, new BusinessItem(), line, conn, null, true);
+                Assert.Equal("Extra item", (string)line["ExtraFieldOne"]);
+                Assert.False(line.Properties.ContainsKey("ExtraFieldTwo"));
+            }
+            finally
+            {
+                ExtraFieldConfigReader.Manager.SaveSQLQueryForTransaction(conn, "GoodsIssue", 1, "");
+            }
         }
     }
 }

@@ -1,4 +1,7 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Runtime.CompilerServices;
 using System.Web.Http;
@@ -11,6 +14,7 @@ using CylaLia.Base.Session;
 using CylaLia.Connection;
 using CylaLia.Tools.CustomConfig;
 using CylaLia.Tools.Translations;
+using CylaLia.WebAPI.Model.BO;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.UI.Workflows;
 using NLog;
@@ -76,6 +80,26 @@ namespace CylaLia.Base
             var token = request.GetHeader("token");
             if (token == null) return anonymousLock;
             lock (locks) return locks.GetValue(string.Intern(token), t => new object());
+        }
+
+        public WMSConnection conn => Connection;
+
+        public bool IsHana => Connection.IsHana;
+
+        /// Reads the business object definition file, with the given header defaults (added when the file lacks them); id names the action.
+        public BusinessObject GetBusinessObject(string path, Dictionary<string, object> headerDefaults = null, string id = null)
+        {
+            BusinessObject bo;
+            using (var reader = File.OpenRead(path))
+                bo = (BusinessObject)new XmlSerializer(typeof(BusinessObject)).Deserialize(reader);
+            if (id != null) bo.Id = id;
+            foreach (var pair in headerDefaults ?? new Dictionary<string, object>())
+            {
+                var property = bo.Header.FirstOrDefault(p => string.Equals(p.Name, pair.Key, StringComparison.InvariantCultureIgnoreCase));
+                if (property == null) bo.Header.Add(property = new PropertyInfo { Name = pair.Key });
+                property.DefaultValue = pair.Value;
+            }
+            return bo;
         }
 
         /// Reads the workflow file and binds it to the business item.

@@ -11,6 +11,16 @@ namespace CylaLia.WebAPI.Model.BusinessItem
         public List<SubBusinessItem> Childs { get; set; } = new List<SubBusinessItem>();
         public List<LicensePlate> LicensePlates { get; set; } = new List<LicensePlate>();
 
+        public BusinessItem() { }
+
+        /// An item of the object's definition: its header properties with their default values, its groups of lines empty.
+        public BusinessItem(BO.BusinessObject bo)
+        {
+            WorkflowID = bo.WorkflowID;
+            foreach (var p in bo.Header) Header.Add(new BusinessProperty { Name = p.Name, Value = p.DefaultValue, DataType = p.DataType, Required = p.Required });
+            foreach (var c in bo.Childs) Childs.Add(new SubBusinessItem { Id = c.Id, Name = c.Name });
+        }
+
         [JsonIgnore]
         public BusinessProperties Properties => Header;
     }

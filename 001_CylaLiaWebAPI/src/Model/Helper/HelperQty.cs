@@ -28,6 +28,10 @@ namespace CylaLia.WebAPI.Model.Helper
         private bool? StatusHideSUOptions { get; set; }
         private bool CompletedWhenOpenQuantityIsZero { get; set; }
 
+        /// The same, named with the calling type.
+        public HelperQty(Type caller, BusinessItem.BusinessItem value, BusinessItem.BusinessProperties props, CylaLia.Connection.WMSConnection conn, string itemCode, Int32 wmsLineNum = -1)
+            : this(value, props, conn, itemCode, wmsLineNum) { }
+
         public HelperQty(BusinessItem.BusinessItem value, BusinessItem.BusinessProperties props, CylaLia.Connection.WMSConnection conn,
             string itemCode,
             Int32 wmsLineNum = -1, List<LicensePlate> listSU = null, 

@@ -1,0 +1,14 @@
+using System.Xml.Serialization;
+using CylaLia.WebAPI.Model.BusinessItem;
+
+namespace CylaLia.WebAPI.Model.BO
+{
+    /// One property of a business object definition: its name, type and default value.
+    public class PropertyInfo
+    {
+        [XmlAttribute] public string Name { get; set; }
+        [XmlAttribute] public PropertyDataType DataType { get; set; }
+        [XmlAttribute] public bool Required { get; set; }
+        public object DefaultValue { get; set; }
+    }
+}
