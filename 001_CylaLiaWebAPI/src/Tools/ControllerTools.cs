@@ -1,12 +1,14 @@
+using CylaLia.Base.SU;
+using CylaLia.Base.CustomQuery;
+using CylaLia.Base.ServiceLayer;
+using CylaLia.Base.CheckPointValidation;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using CylaLia.Base;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Managers;
-using CylaLia.Base.SU;
 using CylaLia.Base.Tools;
-using CylaLia.Base.Warehouse;
 using CylaLia.Connection;
 using CylaLia.Tools.CustomQuery.Configuration;
 using CylaLia.Tools.Translations;
@@ -15,18 +17,14 @@ using CylaLia.WebAPI.Model.BusinessItem;
 
 using CylaLia.WebAPI.Tools.Extensions;
 using CylaLia.WMS.API.Queries.Items;
-using CylaLia.Base.CustomQuery;
 using System.Net.Http;
-using CylaLia.Base.ServiceLayer;
 using CylaLia.Base.CustomConfig;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.WebAPI.Model.Helper;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
-using CylaLia.Base.CheckPointValidation;
 using CylaLia.Base.Session;
 using System.Net.Http.Headers;
 using System.Web.Http;
-using CylaLia.WebAPI.Model.Translate;
 
 namespace CylaLia.WebAPI.Tools
 {
@@ -58,6 +56,16 @@ namespace CylaLia.WebAPI.Tools
                 binEnabledDict.Add(whsCode, fnd);
                 return fnd;
 
+            }
+
+            /// Remembers the bin flag of the storage unit's warehouse (a unit with a bin is in a bin warehouse), and of the units inside it.
+            public void SaveBinEnabled(LicensePlate lp)
+            {
+                if (lp == null) return;
+                string whsCode = lp.GetValue<string>("WhsCode");
+                if (!string.IsNullOrEmpty(whsCode) && !binEnabledDict.ContainsKey(whsCode))
+                    binEnabledDict.Add(whsCode, lp.GetValue<int>("BinAbs") > 0);
+                lp.LicensePlates.ForEach(SaveBinEnabled);
             }
         }
 
@@ -163,7 +171,7 @@ namespace CylaLia.WebAPI.Tools
             {
                 Translator translator = conn.Translator();
 
-                Tools.Documents.TransactionWMS transactionWMS = value.GetTransactionWMS();
+                CylaLia.Tools.Documents.TransactionWMS transactionWMS = value.GetTransactionWMS();
 
                 if (String.IsNullOrEmpty(itemCode)) throw new Exception(translator.Translate("Invalid Item Code"));
 
@@ -203,7 +211,7 @@ namespace CylaLia.WebAPI.Tools
                 // installed and with the SU inventory query otherwise.
                 QueryTypeEnum queryType = conn.IsPFInstalled ? QueryTypeEnum.ItemAndBatches : QueryTypeEnum.SUInventoryItems;
 
-                if (!CustomQueryManager.Manager.ValidScannerValue(itemCode, conn, request,Tools.Documents.TransactionWMS.SUTransfer, queryType, value, su, null, value.UserFields, true))
+                if (!CustomQueryManager.Manager.ValidScannerValue(itemCode, conn, request,CylaLia.Tools.Documents.TransactionWMS.SUTransfer, queryType, value, su, null, value.UserFields, true))
                 {
                     throw new Exception(translator.Translate("Incorrect Item Code"));
                 }
@@ -317,14 +325,14 @@ namespace CylaLia.WebAPI.Tools
                         // Validation runs after the line is inserted, so the checkpoint sees the
                         // container already in place. The first location, extra fields and
                         // quantity are then filled on that same container in this order.
-                        CheckPointValidationManager.Manager.ExecuteValidation(conn,request, Tools.Documents.TransactionWMS.SUTransfer, CheckPointValidation.Configuration.CheckPointTypeEnum.QnaLine, value, value, container, null);
+                        CheckPointValidationManager.Manager.ExecuteValidation(conn,request, CylaLia.Tools.Documents.TransactionWMS.SUTransfer, CheckPointValidation.Configuration.CheckPointTypeEnum.QnaLine, value, value, container, null);
 
                         BusinessItemTools.AddFirstLocationProperty(transactionWMS, container, conn, itemCode, whsCode, conn.BinEnabled(whsCode), "", null, null);
                         
-                        ExtraFieldConfigReader.LoadExtraFieldsValueToLine(Tools.Documents.TransactionWMS.SUTransfer, value, container, conn, null, null, "", "");
+                        ExtraFieldConfigReader.LoadExtraFieldsValueToLine(CylaLia.Tools.Documents.TransactionWMS.SUTransfer, value, container, conn, null, null, "", "");
 
                         SUTools tools = new SUTools();
-                        LicensePlate existingSU = tools.GetLicensePlateFromShortValue(conn, value.LicensePlates, true);
+                        var existingSU = tools.GetLicensePlateFromShortValue(conn, value.LicensePlates, true);
                         HelperQty hqty = new HelperQty(value, bp, conn, itemCode, wmsLineNum, existingSU, -1, false, uomToUse);
                         hqty.SetQuantityProperty();
 
@@ -374,7 +382,7 @@ namespace CylaLia.WebAPI.Tools
         /// Maps a pick-list status code to its translated label. Unknown codes give an empty
         /// string.
         /// </summary>
-        public static string TranslateStatusPickList(string status, Tools.Translations.Translator translator)
+        public static string TranslateStatusPickList(string status, CylaLia.Tools.Translations.Translator translator)
         {
             switch (status)
             {
@@ -396,7 +404,7 @@ namespace CylaLia.WebAPI.Tools
         /// Maps a base object type number to its translated document label. Unknown types give an
         /// empty string.
         /// </summary>
-        public static string TranslateBaseDocumentPickList(int baseObject, Tools.Translations.Translator translator)
+        public static string TranslateBaseDocumentPickList(int baseObject, CylaLia.Tools.Translations.Translator translator)
         {
             switch (baseObject)
             {

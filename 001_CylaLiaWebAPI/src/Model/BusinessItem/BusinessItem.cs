@@ -23,5 +23,8 @@ namespace CylaLia.WebAPI.Model.BusinessItem
 
         [JsonIgnore]
         public BusinessProperties Properties => Header;
+
+        /// The transaction the item belongs to (its TransactionWMS value, number or name).
+        public CylaLia.Tools.Documents.TransactionWMS GetTransactionWMS() => GetValue<CylaLia.Tools.Documents.TransactionWMS>("TransactionWMS");
     }
 }
