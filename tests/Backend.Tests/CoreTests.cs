@@ -36,6 +36,7 @@ namespace Backend.Tests
             Assert.Equal("B", conn.GetManageType("CT-I1"));
             Assert.Equal(9101, conn.GetIsOneBinAbsBatchNumber("CT-I1", "L1", "CT1"));
             Assert.Equal(3, conn.BatchOnHandQuantityForBin(TransactionWMS.InventoryTransfer, "L1", "CT-I1", 9101, 4));
+            Assert.Equal(7, CylaLia.Base.Tools.SSCC.SSCCTools.CheckDigit("10614141123456789"));
             conn.ExecuteList("SELECT \"BinCode\" FROM \"OBIN\" WHERE \"WhsCode\" = 'CT1'", out int count);
             Assert.Equal(2, count);
         }

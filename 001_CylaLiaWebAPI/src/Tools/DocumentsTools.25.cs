@@ -66,7 +66,7 @@ namespace CylaLia.WebAPI.Tools
             return null;
         }
 
-        public static void RenumerateLines(SubBusinessItemContainers subBisnessItem)
+        public static void RenumerateLines(List<SubBusinessItemContainer> subBisnessItem)
         {
             int loop = 0;
             // Numbering starts at 0 and follows the enumeration order of the container, so three

@@ -28,5 +28,8 @@ namespace CylaLia.WebAPI.Model.BusinessItem
         public void SetValue(string name, object value) => Properties.SetValue(name, value);
         public void AddUserMember(string name, object value) => UserFields.SetValue(name, value);
         public bool HasUserField(string name) => UserFields.ContainsKey(name);
+
+        /// A deep copy of the line.
+        public object Clone() => Force.DeepCloner.DeepClonerExtensions.DeepClone(this);
     }
 }

@@ -7,9 +7,6 @@ namespace CylaLia.WebAPI.Tools.Extensions
     /// Item master data look-ups on the company database (OITM, its unit-of-measure groups and barcodes).
     public static class ItemsExtensions
     {
-        public static bool ItemExists(this WMSConnection conn, string itemCode) =>
-            conn.ExecuteScalar<int>("SELECT COUNT(*) FROM \"OITM\" WHERE \"ItemCode\" = @p0", Args(itemCode)) > 0;
-
         public static bool IsItemActive(this WMSConnection conn, string itemCode) =>
             conn.ExecuteScalar<int>("SELECT COUNT(*) FROM \"OITM\" WHERE \"ItemCode\" = @p0 AND \"validFor\" = 'Y' AND \"frozenFor\" = 'N'", Args(itemCode)) > 0;
 

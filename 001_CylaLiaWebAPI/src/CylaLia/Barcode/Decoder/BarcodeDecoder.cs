@@ -46,7 +46,10 @@ namespace CylaLia.Barcode.Decoder
             return copy;
         }
 
-        public void Parse(string data)
+        /// Decodes a scan; true when it gave identifiers.
+        public bool Parse(char[] data) => Parse(new string(data ?? new char[0]));
+
+        public bool Parse(string data)
         {
             data = data ?? "";
             if (prefix.Length > 0 && data.StartsWith(prefix)) data = data.Substring(prefix.Length);
@@ -59,6 +62,7 @@ namespace CylaLia.Barcode.Decoder
             else if (data.StartsWith("]C1") || data.StartsWith("]d2") || data.StartsWith("]Q3")) ParseGS1(data.Substring(3));
             else if (data.Length > 0 && (data[0] == GS || data[0] == groupSeparator)) ParseGS1(data.Substring(1));
             else if (data.StartsWith("(") && data.IndexOf(')') > 1) ParseBracketed(data);
+            return RecognizedIdentificationKeys.Count > 0;
         }
 
         public bool HasValue(SupportedApplicationIdentifier id) => RecognizedIdentificationKeys.ContainsKey(Key(id));

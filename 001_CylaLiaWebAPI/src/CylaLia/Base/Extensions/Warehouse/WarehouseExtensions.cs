@@ -69,6 +69,29 @@ namespace CylaLia.Base.Extensions.Warehouse
         public static bool IsWarehouseEnabledForItem(this WMSConnection conn, string whsCode, string itemCode) =>
             conn.ExecuteScalar<int>("SELECT COUNT(*) FROM \"OITW\" WHERE \"WhsCode\" = @p0 AND \"ItemCode\" = @p1 AND \"Locked\" = 'N'", Args(whsCode, itemCode)) > 0;
 
+        public static bool ItemExists(this WMSConnection conn, string itemCode) =>
+            conn.ExecuteScalar<int>("SELECT COUNT(*) FROM \"OITM\" WHERE \"ItemCode\" = @p0", Args(itemCode)) > 0;
+
+        /// Whether a storage unit has that code.
+        public static bool IsLicensePlate(this WMSConnection conn, string code) =>
+            conn.ExecuteScalar<int>("SELECT COUNT(*) FROM \"@CT_WMS_OSTU\" WHERE \"U_Code\" = @p0", Args(code)) > 0;
+
+        /// Whether the company lets a pick list be released without bin locations.
+        public static bool IsAllowPickListWithEmptyBinLocation(this WMSConnection conn) =>
+            conn.ExecuteScalar<string>("SELECT \"AllowPickListEmptyBin\" FROM \"OADM\"") == "Y";
+
+        /// The bin code of the first bin row of the pick list line ("" when none).
+        public static string FirstBinCodeLineForPickAndPack(this WMSConnection conn, int pickAbsEntry, int pickLineNum) =>
+            conn.ExecuteScalar<string>("SELECT T1.\"BinCode\" FROM \"PKL2\" T0 INNER JOIN \"OBIN\" T1 ON T1.\"AbsEntry\" = T0.\"BinAbs\" "
+                + "WHERE T0.\"AbsEntry\" = @p0 AND T0.\"PickEntry\" = @p1 ORDER BY T0.\"Pkl2LinNum\"", Args(pickAbsEntry, pickLineNum)) ?? "";
+
+        /// How many batches have that number (of the item, when one is given).
+        public static int CountOfBatchNumber(this WMSConnection conn, string distNumber, string itemCode = "") =>
+            conn.ExecuteScalar<int>("SELECT COUNT(*) FROM \"OBTN\" WHERE \"DistNumber\" = @p0" + ItemFilter(itemCode), Args(distNumber, itemCode));
+
+        public static int CountOfSerialNumber(this WMSConnection conn, string distNumber, string itemCode = "") =>
+            conn.ExecuteScalar<int>("SELECT COUNT(*) FROM \"OSRN\" WHERE \"DistNumber\" = @p0" + ItemFilter(itemCode), Args(distNumber, itemCode));
+
         /// Whether a batch of that number exists (of the item, when one is given).
         public static bool IsBatchNumber(this WMSConnection conn, string distNumber, string itemCode = "") =>
             conn.ExecuteScalar<int>("SELECT COUNT(*) FROM \"OBTN\" WHERE \"DistNumber\" = @p0" + ItemFilter(itemCode), Args(distNumber, itemCode)) > 0;

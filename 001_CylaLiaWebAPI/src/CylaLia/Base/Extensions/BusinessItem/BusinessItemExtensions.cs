@@ -1,0 +1,11 @@
+using CylaLia.WebAPI.Tools;
+
+namespace CylaLia.Base.Extensions.BusinessItem
+{
+    /// Document helpers in the extension form the controllers call them in.
+    public static class BusinessItemExtensions
+    {
+        /// The title line of the document (DocumentsTools.SetTitleInfo).
+        public static void SetTitleInfo(this CylaLia.WebAPI.Model.BusinessItem.BusinessItem value) => DocumentsTools.SetTitleInfo(value);
+    }
+}

@@ -1,0 +1,31 @@
+using System.Linq;
+using CylaLia.Base.CustomConfig;
+using CylaLia.Connection;
+using static CylaLia.Connection.WMSConnection;
+
+namespace CylaLia.Base.Tools.SSCC
+{
+    /// GS1 serial shipping container codes of the storage units: extension digit 0, the company prefix (custom configuration
+    /// "SSCCCompanyPrefix", digits), a serial one past the highest of that prefix in "@CT_WMS_OSTU", and the mod-10 check digit.
+    public class SSCCTools
+    {
+        public string GenerateSSCC(WMSConnection conn, string docType, string baseEntry, string cardCode, string whsCode)
+        {
+            string prefix = "0" + new string((CustomConfigurationManager.GetReader(conn).ReadValue("SSCCCompanyPrefix") ?? "").Where(char.IsDigit).ToArray());
+            if (prefix.Length > 16) throw new SSCCException("SSCC - Invalid company prefix");
+            string last = conn.ExecuteScalar<string>("SELECT MAX(\"U_SSCC\") FROM \"@CT_WMS_OSTU\" WHERE \"U_SSCC\" LIKE @p0 AND LENGTH(\"U_SSCC\") = 18", Args(prefix + "%"));
+            long serial = last == null ? 1 : long.Parse(last.Substring(prefix.Length, 17 - prefix.Length)) + 1;
+            string body = prefix + serial.ToString().PadLeft(17 - prefix.Length, '0');
+            if (body.Length > 17) throw new SSCCException("SSCC - No free serial for the company prefix");
+            return body + CheckDigit(body);
+        }
+
+        /// The GS1 mod-10 check digit: weights 3 and 1 from the right.
+        public static int CheckDigit(string digits)
+        {
+            int sum = 0;
+            for (int i = 0; i < digits.Length; i++) sum += (digits[digits.Length - 1 - i] - '0') * (i % 2 == 0 ? 3 : 1);
+            return (10 - sum % 10) % 10;
+        }
+    }
+}
