@@ -15,5 +15,8 @@ namespace CylaLia.WebAPI.Model.BusinessItem
         public T GetValue<T>(string name, T defaultValue) => Header.GetValue(name, defaultValue);
         public void SetValue(string name, object value) => Header.SetValue(name, value);
         public bool ContainsProperty(string name) => Header.ContainsKey(name);
+
+        /// A row taken as a line (sharing its values).
+        public static implicit operator SubBusinessItemContainer(SimpleBusinessItem row) => row == null ? null : new SubBusinessItemContainer { Properties = row.Header };
     }
 }

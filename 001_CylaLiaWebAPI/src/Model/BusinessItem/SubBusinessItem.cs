@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 
 namespace CylaLia.WebAPI.Model.BusinessItem
 {
@@ -8,5 +9,19 @@ namespace CylaLia.WebAPI.Model.BusinessItem
         public string Id { get; set; }
         public string Name { get; set; }
         public List<SubBusinessItemContainer> Properties { get; set; } = new SubBusinessItemContainers();
+
+        /// A value of the group's first line (the group taken as one line).
+        public dynamic this[string name]
+        {
+            get => Properties.FirstOrDefault()?[name];
+            set
+            {
+                if (Properties.Count == 0) Properties.Add(new SubBusinessItemContainer());
+                Properties[0][name] = value;
+            }
+        }
+
+        /// The group taken as its first line.
+        public static implicit operator SubBusinessItemContainer(SubBusinessItem group) => group?.Properties.FirstOrDefault();
     }
 }

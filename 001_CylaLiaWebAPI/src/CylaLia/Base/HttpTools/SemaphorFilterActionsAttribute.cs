@@ -14,6 +14,7 @@ namespace CylaLia.Base.HttpTools
 {
     /// With the custom option ManagerSemaphorEnable, the marked actions of one company run one at a time; a request waits
     /// ManagerSemaphorWaitTimeValue seconds (default 5) when ManagerSemaphorWaitTimeEnable is set, else until its turn.
+    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Method, AllowMultiple = true)]
     public class SemaphorFilterActionsAttribute : FilterAttribute, IActionFilter
     {
         private static readonly ConcurrentDictionary<string, SemaphoreSlim> semaphores = new ConcurrentDictionary<string, SemaphoreSlim>();

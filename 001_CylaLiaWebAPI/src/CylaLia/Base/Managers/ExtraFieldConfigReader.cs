@@ -45,6 +45,9 @@ namespace CylaLia.Base.Managers
         public string GetSQLQueryForTransaction(WMSConnection conn, TransactionWMS transaction, int managerType) =>
             GetSQLQueryForTransaction(conn, transaction.ToString(), managerType);
 
+        public string GetSQLQueryForTransaction(WMSConnection conn, TransactionWMS transaction, ExtraFieldLevel level) =>
+            GetSQLQueryForTransaction(conn, transaction.ToString(), (int)level);
+
         public void SaveSQLQueryForTransaction(WMSConnection conn, string transactionType, int managerType, string sql)
         {
             var writer = CustomConfigurationManager.GetWriter(conn);

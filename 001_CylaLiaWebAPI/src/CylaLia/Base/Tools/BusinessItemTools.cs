@@ -29,7 +29,7 @@ namespace CylaLia.Base.Tools
         /// Attaches the storage unit to the document (in place of an attached unit of the same SUCode); entireSU tells whether the whole unit was taken.
         public static void AddSUToParent(BusinessItem parent, BusinessItem su, bool entireSU = true)
         {
-            var plate = su as LicensePlate ?? new LicensePlate(su);
+            var plate = su as LicensePlate ?? new LicensePlate { Header = su.Header, UserFields = su.UserFields, Childs = su.Childs, LicensePlates = su.LicensePlates, WorkflowID = su.WorkflowID };
             plate["EntireSU"] = entireSU;
             string code = plate.GetValue<string>("SUCode");
             parent.LicensePlates.RemoveAll(lp => lp != plate && !string.IsNullOrEmpty(code) && lp.GetValue<string>("SUCode") == code);
