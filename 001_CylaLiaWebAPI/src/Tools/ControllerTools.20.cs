@@ -4,11 +4,7 @@ using CylaLia.Base.Extensions;
 using CylaLia.Connection;
 using CylaLia.Tools;
 using CylaLia.Tools.Documents;
-using CylaLia.WMS.BusinessObjects;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.EntityConfig;
-using CylaLia.WebAPI.Model.EntityConfigBase;
-using CylaLia.WebAPI.Model.Models;
 namespace CylaLia.WebAPI.Tools
 {
     public partial class ControllerTools

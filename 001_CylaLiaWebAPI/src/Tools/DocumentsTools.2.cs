@@ -2,7 +2,6 @@ using CylaLia.Base.CustomConfig;
 using CylaLia.BaseLayer;
 using CylaLia.BaseLayer.DI;
 using CylaLia.Connection;
-using CylaLia.Core2.Core;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 using CylaLia.WMS.API.Tools;

@@ -1,11 +1,5 @@
 using CylaLia.BaseLayer.DI;
-using CylaLia.Core2.Extensions;
-using CylaLia.Core2.DI.Query;
-using CylaLia.Core2.DI.Query.Conditions;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.Configuration;
-using CylaLia.WMS.API.Enums;
-using CylaLia.WMS.API.Models;
 using CylaLia.WMS.API.Tools;
 using System;
 using System.Linq;

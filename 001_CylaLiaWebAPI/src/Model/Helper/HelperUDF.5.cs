@@ -1,23 +1,8 @@
-using Advanced.Filter.Search;
-using CylaLia.Core2.Data;
-using CylaLia.Core2.Data.Enumerators;
-using CylaLia.Core2.Data.Objects.Queries;
-using CylaLia.WebAPI.Helper;
 using CylaLia.WebAPI.Model.Helper;
-using CylaLia.WebAPI.Model.Helpers;
-using CylaLia.WebAPI.Model.Services;
-using CylaLia.WebAPI.Model.SqlConditionBuilder;
-using CylaLia.WebAPI.Model.StatusCodes;
-using CylaLia.WebAPI.Services.JsonConverter;
 using Newtonsoft.Json;
 using System;
 using System.Data.SqlClient;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.Extension;
-using CylaLia.WebAPI.Model.ObjectQueries;
-using CylaLia.Core2.Data.Objects;
-using CylaLia.WebAPI.Model.Models.Udfs;
-using CylaLia.Core2.Data.Modules.UserDefinedFields;
 
 namespace CylaLia.WebAPI.Model.Helper
 {
