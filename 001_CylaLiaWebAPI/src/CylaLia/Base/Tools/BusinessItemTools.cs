@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using CylaLia.Connection;
 using CylaLia.Tools.Documents;
@@ -25,6 +26,59 @@ namespace CylaLia.Base.Tools
 
         public static void AddFirstLocationProperty(SubBusinessItemContainer line, WMSConnection conn, string itemCode, string whsCode, bool binEnabled) =>
             AddFirstLocationProperty(TransactionWMS.None, line, conn, itemCode, whsCode, binEnabled);
+
+        /// The line's bin allocations in the bin, of its sub line lineId (any when -1) and of the batch/serial distNumber (any when empty).
+        public static List<SubBusinessItemContainer> GetBinsFromLine(SubBusinessItemContainer line, int binAbs, int lineId, string distNumber)
+        {
+            var subLineIds = string.IsNullOrEmpty(distNumber) ? null
+                : line.SubLines.Where(s => string.Equals(s.GetValue<string>("DistNumber"), distNumber, System.StringComparison.InvariantCultureIgnoreCase)).Select(s => s.GetValue<int>("LineId")).ToList();
+            return line.BinAllocations.Where(b => b.GetValue<int>("BinAbsEntry") == binAbs && (lineId == -1 || b.GetValue<int>("LineId") == lineId)
+                && (subLineIds == null || subLineIds.Contains(b.GetValue<int>("LineId")))).ToList();
+        }
+
+        public static SubBusinessItemContainer GetBinFromLine(SubBusinessItemContainer line, int binAbs, int lineId) => GetBinsFromLine(line, binAbs, lineId, null).FirstOrDefault();
+
+        /// The sub line of the batch/serial (allocated to the bin, when one is given).
+        public static SubBusinessItemContainer GetExistingSubLine(SubBusinessItemContainer line, string distNumber, int binAbs) =>
+            line.SubLines.FirstOrDefault(s => string.Equals(s.GetValue<string>("DistNumber"), distNumber, System.StringComparison.InvariantCultureIgnoreCase)
+                && (binAbs <= 0 || GetBinFromLine(line, binAbs, s.GetValue<int>("LineId")) != null));
+
+        /// The sub line (of an item managed by neither batch nor serial) of the bin.
+        public static SubBusinessItemContainer GetExistingSubLineNoneItem(SubBusinessItemContainer line, int binAbs) =>
+            line.SubLines.FirstOrDefault(s => s.GetValue<int>("BinAbsEntry") == binAbs || GetBinFromLine(line, binAbs, s.GetValue<int>("LineId")) != null);
+
+        /// Adds qty (in the line's unit; uomFactor base units each) to the sub line, or sets it when replace is true.
+        public static void ModifyExistingSubLineQuantity(SubBusinessItemContainer subLine, double qty, bool replace, double uomFactor, double qtyCW)
+        {
+            double quantity = (replace ? 0 : subLine.GetValue<double>("Quantity")) + qty;
+            subLine["Quantity"] = quantity;
+            subLine["QuantityBaseUnits"] = quantity * (uomFactor == 0 ? 1 : uomFactor);
+            if (qtyCW != 0) subLine["QuantityCW"] = (replace ? 0 : subLine.GetValue<double>("QuantityCW")) + qtyCW;
+        }
+
+        /// Adds qty to the line's allocation in the bin for the sub line lineId (a new allocation when there is none).
+        public static void ModifyLineBinAllocations(SubBusinessItemContainer line, double qty, int binAbs, int lineId, double qtyCW = 0, string binCode = null, string distNumber = null)
+        {
+            var bin = GetBinFromLine(line, binAbs, lineId);
+            if (bin == null)
+            {
+                bin = new SubBusinessItemContainer();
+                bin["LineId"] = lineId;
+                bin["BinAbsEntry"] = binAbs;
+                bin["Quantity"] = 0d;
+                if (binCode != null) bin["BinCode"] = binCode;
+                if (distNumber != null) bin["DistNumber"] = distNumber;
+                line.BinAllocations.Add(bin);
+            }
+            bin["Quantity"] = bin.GetValue<double>("Quantity") + qty;
+            if (qtyCW != 0) bin["QuantityCW"] = bin.GetValue<double>("QuantityCW") + qtyCW;
+        }
+
+        /// Copies the cost dimensions and project (OcrCode..OcrCode5, Project) found among the properties onto the line.
+        public static void CopyDimensions(SubBusinessItemContainer line, IEnumerable<BusinessProperty> from)
+        {
+            foreach (var p in from.Where(p => p.Name != null && (p.Name.StartsWith("OcrCode") || p.Name == "Project"))) line[p.Name] = p.Value;
+        }
 
         /// Attaches the storage unit to the document (in place of an attached unit of the same SUCode); entireSU tells whether the whole unit was taken.
         public static void AddSUToParent(BusinessItem parent, BusinessItem su, bool entireSU = true)
