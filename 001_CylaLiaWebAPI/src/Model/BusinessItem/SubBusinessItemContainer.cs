@@ -32,6 +32,8 @@ namespace CylaLia.WebAPI.Model.BusinessItem
 
         public bool Exists(string name) => Properties.ContainsKey(name);
 
+        public void Add(string name, object value) => Properties.Add(new BusinessProperty(name, value));
+
         [JsonIgnore] public string DistNumber { get => GetValue<string>("DistNumber"); set => this["DistNumber"] = value; }
         [JsonIgnore] public string NewRow { get => GetValue<string>("NewRow"); set => this["NewRow"] = value; }
         [JsonIgnore] public string IsRow { get => GetValue<string>("IsRow"); set => this["IsRow"] = value; }

@@ -80,6 +80,32 @@ namespace CylaLia.Base.Tools
             foreach (var p in from.Where(p => p.Name != null && (p.Name.StartsWith("OcrCode") || p.Name == "Project"))) line[p.Name] = p.Value;
         }
 
+        /// A line holding a copy of the row's values (a SimpleBusinessItem, a line or a list of properties).
+        public static SubBusinessItemContainer CreateSubBusinessItemContainerCopy(object row)
+        {
+            var values = row is SimpleBusinessItem s ? s.Header : row is SubBusinessItemContainer c ? c.Properties : row as IEnumerable<BusinessProperty> ?? new BusinessProperties();
+            var line = new SubBusinessItemContainer();
+            foreach (var p in values) line.Properties.Add(new BusinessProperty { Name = p.Name, Value = p.Value, DataType = p.DataType, FormatString = p.FormatString, Required = p.Required });
+            return line;
+        }
+
+        /// Adds the scanned batch quantity to the line's batch sub line (a new sub line with the next LineId when the batch is not on it yet); false without a batch.
+        public static bool AddSubLineFromScanForReceipt(WMSConnection conn, SubBusinessItemContainer line, string batch, double qty)
+        {
+            if (string.IsNullOrEmpty(batch)) return false;
+            var sub = line.SubLines.FirstOrDefault(s => string.Equals(s.GetValue<string>("DistNumber"), batch, System.StringComparison.InvariantCultureIgnoreCase));
+            if (sub == null)
+            {
+                sub = new SubBusinessItemContainer();
+                sub["LineId"] = line.SubLines.Count == 0 ? 0 : line.SubLines.Max(s => s.GetValue<int>("LineId")) + 1;
+                sub["DistNumber"] = batch;
+                sub["Quantity"] = 0d;
+                line.SubLines.Add(sub);
+            }
+            sub["Quantity"] = sub.GetValue<double>("Quantity") + qty;
+            return true;
+        }
+
         /// Attaches the storage unit to the document (in place of an attached unit of the same SUCode); entireSU tells whether the whole unit was taken.
         public static void AddSUToParent(BusinessItem parent, BusinessItem su, bool entireSU = true)
         {
