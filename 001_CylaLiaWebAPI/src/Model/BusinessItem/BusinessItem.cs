@@ -29,6 +29,9 @@ namespace CylaLia.WebAPI.Model.BusinessItem
         [JsonIgnore]
         public BusinessProperties Properties => Header;
 
+        /// The item as the answer of a request.
+        public System.Net.Http.HttpResponseMessage GetResponse(System.Net.HttpStatusCode status = System.Net.HttpStatusCode.OK) => CylaLia.WebAPI.Tools.ResponseTools.GetResponse(this, status);
+
         /// The transaction the item belongs to (its TransactionWMS value, number or name).
         public CylaLia.Tools.Documents.TransactionWMS GetTransactionWMS() => GetValue<CylaLia.Tools.Documents.TransactionWMS>("TransactionWMS");
     }
