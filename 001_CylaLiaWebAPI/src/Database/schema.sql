@@ -7,3 +7,31 @@ CREATE TABLE IF NOT EXISTS "@CT_WMS_OCCT" (
     "Name"    varchar(100),
     "U_Value" text
 );
+
+-- su
+-- Storage units: header and content (ItemType IT an item, SU a unit inside it).
+CREATE TABLE IF NOT EXISTS "@CT_WMS_OSTU" (
+    "Code" varchar(50) PRIMARY KEY, "Name" varchar(100), "DocEntry" integer, "U_Code" varchar(50), "U_SSCC" varchar(50),
+    "U_Status" varchar(5), "U_WhsCode" varchar(8), "U_BinAbs" integer, "U_BinCode" varchar(228), "U_Parent" varchar(50),
+    "U_CardCode" varchar(15), "U_Type" varchar(50), "U_NetWgt" numeric(19,6), "U_GrossWgt" numeric(19,6), "U_BPPackageNo" varchar(50),
+    "CreateDate" timestamp, "CreateTime" integer
+);
+CREATE TABLE IF NOT EXISTS "@CT_WMS_STU1" (
+    "Code" varchar(50), "LineId" integer, "U_ItemCode" varchar(50), "U_Quantity" numeric(19,6), "U_ItemType" varchar(5),
+    "U_ManageType" varchar(1), "U_DistNumber" varchar(100), "U_SnOrBtnAbs" integer, "U_UoM" varchar(100)
+);
+-- Inventory register: what a document (U_TrgDocEnt/U_TrgDocType) did to storage units.
+CREATE TABLE IF NOT EXISTS "@CT_WMS_OIRG" (
+    "Code" varchar(50) PRIMARY KEY, "Name" varchar(100), "U_TrgDocEnt" integer, "U_TrgDocType" integer, "U_DocType" varchar(50),
+    "U_Status" varchar(1), "U_CreateDate" timestamp
+);
+CREATE TABLE IF NOT EXISTS "@CT_WMS_IRG1" (
+    "Code" varchar(50), "LineId" integer, "U_LplCode" varchar(50), "U_ItemCode" varchar(50), "U_ItemType" varchar(5),
+    "U_DistNumber" varchar(100), "U_Quantity" numeric(19,6), "U_WhsCode" varchar(8), "U_BinAbs" integer, "U_OperType" varchar(5)
+);
+-- Storage-unit actions of transactions (pick lists, documents).
+CREATE TABLE IF NOT EXISTS "@CT_WMS_OSUA" (
+    "Code" integer PRIMARY KEY, "U_TrnEntry" integer, "U_ActionType" varchar(50), "U_SUCode" varchar(50), "U_RootSU" varchar(50),
+    "U_NewSUMaster" varchar(50), "U_ItemCode" varchar(50), "U_BatchNum" varchar(100), "U_SerialNum" varchar(100), "U_AbsEntry" integer,
+    "U_BinAbs" integer, "U_Quantity" numeric(19,6), "U_MaxQty" numeric(19,6), "U_BaseEntry" integer, "U_Status" varchar(1)
+);

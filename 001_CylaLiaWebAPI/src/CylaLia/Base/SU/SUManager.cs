@@ -1,0 +1,281 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using CylaLia.Base.Session;
+using CylaLia.Connection;
+using CylaLia.Tools.Documents;
+using CylaLia.WebAPI.Model.BusinessItem;
+using SAPbobsCOM;
+
+namespace CylaLia.Base.SU
+{
+    /// Reads, saves, moves and closes storage units (@CT_WMS_OSTU header, @CT_WMS_STU1 content). Every change gives
+    /// inventory-register lines (SUCode, ItemCode, SULineQty = quantity change) that IRManager writes.
+    public class SUManager
+    {
+        public const string Table = "CT_WMS_OSTU", LinesTable = "CT_WMS_STU1";
+
+        /// Header values and the @CT_WMS_OSTU column each is kept in.
+        private static readonly string[][] HeaderColumns =
+        {
+            new[] { "SUCode", "U_Code" }, new[] { "SSCC", "U_SSCC" }, new[] { "Status", "U_Status" }, new[] { "WhsCode", "U_WhsCode" },
+            new[] { "BinAbs", "U_BinAbs" }, new[] { "BinCode", "U_BinCode" }, new[] { "Parent", "U_Parent" }, new[] { "CardCode", "U_CardCode" },
+            new[] { "Type", "U_Type" }, new[] { "NetWgt", "U_NetWgt" }, new[] { "GrossWgt", "U_GrossWgt" }
+        };
+
+        /// Line values and the @CT_WMS_STU1 column each is kept in.
+        private static readonly string[][] LineColumns =
+        {
+            new[] { "ItemCode", "U_ItemCode" }, new[] { "Quantity", "U_Quantity" }, new[] { "ItemType", "U_ItemType" },
+            new[] { "ManageType", "U_ManageType" }, new[] { "DistNumber", "U_DistNumber" }, new[] { "SnOrBtnAbs", "U_SnOrBtnAbs" }, new[] { "UoM", "U_UoM" }
+        };
+
+        /// Columns of @CT_WMS_OSTU that are not user fields of the storage unit.
+        public static readonly List<string> IgnoredUDFColumns = new List<string> { "Code", "Name", "DocEntry", "CreateDate", "CreateTime" }
+            .Concat(HeaderColumns.Select(c => c[1])).ToList();
+
+        public enum Type
+        {
+            SellDocuments = 1
+        }
+
+        public SUManager()
+        {
+        }
+
+        public SUManager(WMSConnection connection)
+        {
+            Connection = connection;
+        }
+
+        public WMSConnection Connection { get; set; }
+
+        private GeneralService Service => Connection.Company.GetCompanyService().GetGeneralService(Table);
+
+        /// The stored row of a storage unit found by its code or SSCC (with its content lines), or null.
+        internal GeneralData Load(string suCode)
+        {
+            if (string.IsNullOrEmpty(suCode)) return null;
+            var head = Find("U_Code", suCode) ?? Find("U_SSCC", suCode);
+            return head == null ? null : Find("Code", (string)head.GetProperty("Code"));
+        }
+
+        private GeneralData Find(string column, string value)
+        {
+            var p = (GeneralDataParams)Service.GetDataInterface(GeneralServiceDataInterfaces.gsGeneralDataParams);
+            p.SetProperty(column, value);
+            try
+            {
+                return Service.GetByParams(p);
+            }
+            catch (System.Runtime.InteropServices.COMException)
+            {
+                return null;
+            }
+        }
+
+        public bool SUExists(string suCode) => Load(suCode) != null;
+
+        /// The storage unit with its content (Childs[0]) and, when withSubSUs, the units inside it (LicensePlates);
+        /// null when no unit has that code, or when onlyOpen and the unit is closed.
+        public LicensePlate GetSU(string suCode, bool withSubSUs = true, bool onlyOpen = false)
+        {
+            var row = Load(suCode);
+            if (row == null || (onlyOpen && (string)row.GetProperty("U_Status") == "C")) return null;
+            var su = new LicensePlate();
+            su["Code"] = (string)row.GetProperty("Code");
+            su["DocEntry"] = Convert.ToInt32(row.GetProperty("DocEntry") ?? 0);
+            foreach (var c in HeaderColumns) su[c[0]] = (object)row.GetProperty(c[1]);
+            su["InDb"] = true;
+            var content = new SubBusinessItem { Id = "Content" };
+            su.Childs.Add(content);
+            var lines = row.Child(LinesTable);
+            for (int i = 0; i < lines.Count; i++)
+            {
+                var line = new SubBusinessItemContainer();
+                foreach (var c in LineColumns) line[c[0]] = (object)lines.Item(i).GetProperty(c[1]);
+                line["WhsCode"] = su["WhsCode"];
+                content.Properties.Add(line);
+                if (withSubSUs && line.GetValue<string>("ItemType") == "SU")
+                {
+                    var sub = GetSU(line.GetValue<string>("ItemCode"), true);
+                    if (sub != null) su.LicensePlates.Add(sub);
+                }
+            }
+            return su;
+        }
+
+        public LicensePlate GetShortSU(string suCode, TransactionWMS transaction) => GetSU(suCode, false);
+
+        /// A new, not yet saved storage unit with a fresh code.
+        public LicensePlate NewSU(bool generateSSCC = false, string transaction = "", string baseDocEntry = "", string whsCode = "")
+        {
+            var su = new LicensePlate();
+            su["SUCode"] = NewSUCode(Connection);
+            su["SSCC"] = "";
+            su["Status"] = "O";
+            su["WhsCode"] = whsCode ?? "";
+            su["Transaction"] = transaction ?? "";
+            su["BaseDocEntry"] = baseDocEntry ?? "";
+            su.Childs.Add(new SubBusinessItem { Id = "Content" });
+            return su;
+        }
+
+        private static readonly object codeLock = new object();
+        private static int lastCode;
+
+        /// A code no storage unit has yet: SU followed by a number above every saved unit's and every code handed out before.
+        public static string NewSUCode(WMSConnection conn)
+        {
+            int max = conn.ExecuteScalar<int>("SELECT COALESCE(MAX(\"DocEntry\"), 0) FROM \"@CT_WMS_OSTU\"");
+            lock (codeLock) return "SU" + (lastCode = Math.Max(lastCode, max) + 1).ToString(CultureInfo.InvariantCulture);
+        }
+
+        /// Saves the unit's header and content (and the units inside it) and returns the register lines of what changed.
+        public List<SimpleBusinessItem> SaveSU(BusinessItem su, bool persistData = true, bool addDigitalSign = false, bool checkSign = false, WMSSession session = null,
+            bool skipMergeCheck = false, bool enableRecalculateInventoryRegisters = true, string status = null, bool saveInInventoryRegister = false,
+            bool isHardIntegrationHandle = false, bool execute = true)
+        {
+            var irLines = new List<SimpleBusinessItem>();
+            string code = su.GetValue<string>("SUCode");
+            if (string.IsNullOrEmpty(code)) su["SUCode"] = code = NewSUCode(Connection);
+            foreach (var sub in su.LicensePlates)
+            {
+                sub["Parent"] = code;
+                if (string.IsNullOrEmpty(sub.GetValue<string>("WhsCode"))) sub["WhsCode"] = su["WhsCode"];
+                if (sub.GetValue<int>("BinAbs") == 0) sub["BinAbs"] = su["BinAbs"];
+                irLines.AddRange(SaveSU(sub, persistData, false, false, session, skipMergeCheck, enableRecalculateInventoryRegisters, status));
+            }
+            var row = Load(code);
+            var old = row == null ? new List<SubBusinessItemContainer>() : GetSU(code, false).Childs[0].Properties;
+            var lines = su.Childs.Count > 0 ? su.Childs[0].Properties.Where(l => l.GetValue<double>("Quantity") != 0 || l.GetValue<string>("ItemType") == "SU").ToList() : old;
+            bool isNew = row == null;
+            if (isNew)
+            {
+                row = (GeneralData)Service.GetDataInterface(GeneralServiceDataInterfaces.gsGeneralData);
+                int entry = Connection.ExecuteScalar<int>("SELECT COALESCE(MAX(\"DocEntry\"), 0) + 1 FROM \"@CT_WMS_OSTU\"");
+                row.SetProperty("Code", entry.ToString(CultureInfo.InvariantCulture));
+                row.SetProperty("DocEntry", entry);
+                row.SetProperty("CreateDate", DateTime.Today);
+                row.SetProperty("CreateTime", DateTime.Now.Hour * 100 + DateTime.Now.Minute);
+            }
+            foreach (var c in HeaderColumns)
+                if (su.Header.ContainsKey(c[0])) row.SetProperty(c[1], Column(c[1], (object)su[c[0]]));
+            row.SetProperty("U_Status", status ?? su.GetValue("Status", (string)row.GetProperty("U_Status") ?? "O"));
+            var kids = row.Child(LinesTable);
+            while (kids.Count > 0) kids.Remove(0);
+            foreach (var line in lines)
+            {
+                var kid = kids.Add();
+                foreach (var c in LineColumns) kid.SetProperty(c[1], Column(c[1], (object)line[c[0]]));
+                if (string.IsNullOrEmpty(line.GetValue<string>("ItemType"))) kid.SetProperty("U_ItemType", "IT");
+            }
+            if (isNew) Service.Add(row);
+            else Service.Update(row);
+            irLines.AddRange(Difference(su, old, lines));
+            if (saveInInventoryRegister) new IRManager(Connection).SaveInventoryRegister(irLines);
+            return irLines;
+        }
+
+        public List<SimpleBusinessItem> SaveSU(BusinessItem su, List<LicensePlate> subSUs)
+        {
+            su.LicensePlates = subSUs ?? su.LicensePlates;
+            return SaveSU(su);
+        }
+
+        private static object Column(string column, object value)
+        {
+            if (value is Newtonsoft.Json.Linq.JValue j) value = j.Value;
+            if (column == "U_BinAbs" || column == "U_SnOrBtnAbs") return BusinessProperty.Convert<int>(value);
+            if (column == "U_Quantity" || column == "U_NetWgt" || column == "U_GrossWgt") return BusinessProperty.Convert<double>(value);
+            return value == null ? "" : Convert.ToString(value, CultureInfo.InvariantCulture);
+        }
+
+        private static string Key(SubBusinessItemContainer l) =>
+            l.GetValue<string>("ItemType") + "|" + l.GetValue<string>("ItemCode") + "|" + l.GetValue<string>("DistNumber") + "|" + l.GetValue<string>("UoM");
+
+        /// Register lines for the change of content from old to now, one per item (and batch/serial) whose quantity changed.
+        private static IEnumerable<SimpleBusinessItem> Difference(BusinessItem su, List<SubBusinessItemContainer> old, List<SubBusinessItemContainer> now)
+        {
+            var keys = old.Concat(now).GroupBy(Key);
+            foreach (var k in keys)
+            {
+                double qty = now.Where(l => Key(l) == k.Key).Sum(l => l.GetValue<double>("Quantity")) - old.Where(l => Key(l) == k.Key).Sum(l => l.GetValue<double>("Quantity"));
+                if (qty != 0) yield return IRLine(su, k.First(), qty, qty > 0 ? "A" : "R");
+            }
+        }
+
+        internal static SimpleBusinessItem IRLine(BusinessItem su, SubBusinessItemContainer line, double qty, string operation)
+        {
+            var ir = new SimpleBusinessItem();
+            ir["SUCode"] = su.GetValue<string>("SUCode");
+            ir["ItemCode"] = line.GetValue<string>("ItemCode");
+            ir["ItemType"] = line.GetValue("ItemType", "IT");
+            ir["DistNumber"] = line.GetValue<string>("DistNumber") ?? "";
+            ir["SULineQty"] = qty;
+            ir["WhsCode"] = su.GetValue<string>("WhsCode") ?? "";
+            ir["BinAbs"] = su.GetValue<int>("BinAbs");
+            ir["OperType"] = operation;
+            return ir;
+        }
+
+        /// Closes the unit (status C, content emptied) and, with closeSubSUs, the units inside it; gives the register lines that take its content out.
+        public List<SimpleBusinessItem> CloseSU(BusinessItem su, bool closeSubSUs = false)
+        {
+            var irLines = new List<SimpleBusinessItem>();
+            var stored = GetSU(su.GetValue<string>("SUCode"), closeSubSUs);
+            if (stored == null) return irLines;
+            if (closeSubSUs) stored.LicensePlates.ForEach(s => irLines.AddRange(CloseSU(s, true)));
+            irLines.AddRange(stored.Childs[0].Properties.Where(l => l.GetValue<double>("Quantity") != 0)
+                .Select(l => IRLine(stored, l, -l.GetValue<double>("Quantity"), "C")));
+            stored.LicensePlates.Clear();
+            stored.Childs[0].Properties.Clear();
+            SaveSU(stored, status: "C");
+            su["Status"] = "C";
+            return irLines;
+        }
+
+        /// Moves the unit and the units inside it to another warehouse/bin; gives register lines of the content moved.
+        public List<SimpleBusinessItem> TransferSU(BusinessItem su, string whsCode, object binAbs, string binCode)
+        {
+            var stored = GetSU(su.GetValue<string>("SUCode"), true) ?? throw new InvalidOperationException("SU " + su.GetValue<string>("SUCode") + " does not exist");
+            var irLines = stored.Childs[0].Properties.Where(l => l.GetValue<double>("Quantity") != 0)
+                .Select(l => IRLine(stored, l, -l.GetValue<double>("Quantity"), "T")).ToList();
+            foreach (var s in new[] { stored, (LicensePlate)su })
+            {
+                s["WhsCode"] = whsCode;
+                s["BinAbs"] = BusinessProperty.Convert<int>(binAbs is Newtonsoft.Json.Linq.JValue j ? j.Value : binAbs);
+                s["BinCode"] = binCode ?? "";
+            }
+            stored.LicensePlates.ForEach(s => irLines.AddRange(TransferSU(s, whsCode, binAbs, binCode)));
+            stored.LicensePlates.Clear();
+            SaveSU(stored);
+            irLines.AddRange(stored.Childs[0].Properties.Where(l => l.GetValue<double>("Quantity") != 0)
+                .Select(l => IRLine(stored, l, l.GetValue<double>("Quantity"), "T")));
+            return irLines;
+        }
+
+        /// Writes the header values of the unit (not its content).
+        public void UpdateSUHeader(BusinessItem su)
+        {
+            var stored = GetSU(su.GetValue<string>("SUCode"), false) ?? throw new InvalidOperationException("SU " + su.GetValue<string>("SUCode") + " does not exist");
+            foreach (var c in HeaderColumns)
+                if (su.Header.ContainsKey(c[0])) stored[c[0]] = su[c[0]];
+            SaveSU(stored);
+        }
+
+        public void UpdateSUStatus(string suCode, string status)
+        {
+            var stored = GetSU(suCode, false) ?? throw new InvalidOperationException("SU " + suCode + " does not exist");
+            SaveSU(stored, status: status);
+        }
+
+        /// Copies the storage unit's user fields (properties named U_...) onto its @CT_WMS_OSTU row.
+        public static void SetUDFForSuHeader(BusinessProperty prop, GeneralData data)
+        {
+            if (prop?.Name == null || IgnoredUDFColumns.Contains(prop.Name)) return;
+            data.SetProperty(prop.Name, (object)prop.Value is Newtonsoft.Json.Linq.JValue j ? j.Value : (object)prop.Value);
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace CylaLia.WMS.API.Services.SUAction.Options
+{
+    public class PickFromExistingSUOptions : SUActionOptions
+    {
+    }
+}

@@ -1,0 +1,90 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using CylaLia.Barcode.Decoder;
+using CylaLia.Base.SU;
+using CylaLia.Connection;
+using CylaLia.WebAPI.Model.BusinessItem;
+
+namespace CylaLia.WebAPI.LicensePlates
+{
+    /// Storage units (licence plates) as the controllers ask for them: by scanned barcode, code or SSCC.
+    public static class LicensePlateManager
+    {
+        /// Status of a storage unit (U_Status): O open, C closed, CR created and not yet on a document, PR picked/reserved.
+        public const string Open = "O", Closed = "C";
+
+        /// The storage unit code the scan names: the SU found by the barcode's SSCC (AI 00) or by the raw value as code or SSCC;
+        /// when existingSu is false and none is found, the value itself.
+        public static string GetSUCodeFromScanner(BarcodeDecoder decoder, string scannerValue, WMSConnection conn, bool existingSu = true)
+        {
+            string value = decoder != null && decoder.HasValue(SupportedApplicationIdentifier.SSCC) ? decoder.GetValue(SupportedApplicationIdentifier.SSCC) : scannerValue;
+            var su = new SUManager(conn).GetSU(value, false);
+            return su != null ? su.GetValue<string>("SUCode") : value;
+        }
+
+        /// Whether a storage unit with that code (or SSCC) exists; onlyOpen: and is open; notInSU: and is not inside another unit;
+        /// sellDocument: a unit already given out (closed) counts too.
+        public static bool SUExists(WMSConnection conn, string suCode, bool onlyOpen = false, bool notInSU = false, bool withContent = false, bool sellDocument = false)
+        {
+            var su = new SUManager(conn).GetSU(suCode, false);
+            if (su == null) return false;
+            string status = su.GetValue<string>("Status");
+            if (onlyOpen && status != Open && !(sellDocument && status == Closed)) return false;
+            if (notInSU && !string.IsNullOrEmpty(su.GetValue<string>("Parent"))) return false;
+            return !withContent || su.Childs[0].Properties.Any();
+        }
+
+        /// An open unit not inside another unit can be worked with; with allowInSU a unit inside another one too.
+        public static bool IsSUAvailbleForOperation(WMSConnection conn, string suCode, bool allowInSU = true) => SUExists(conn, suCode, true, !allowInSU);
+
+        /// The message why the unit's status forbids working with it ("" when allowed): a closed unit, or a unit not yet on a document (CR).
+        public static string BlockSUActionByStatus(WMSConnection conn, string suCode, bool allowCreated = true, bool allowPicked = false)
+        {
+            var su = new SUManager(conn).GetSU(suCode, false);
+            if (su == null) return "";
+            switch (su.GetValue<string>("Status"))
+            {
+                case Closed: return "SU is closed";
+                case "CR": return allowCreated ? "" : "SU is not yet received";
+                case "PR": return allowPicked ? "" : "SU is picked";
+                default: return "";
+            }
+        }
+
+        public static string BlockSUActionByStatus(BarcodeDecoder decoder, string scannerValue, WMSConnection conn) =>
+            BlockSUActionByStatus(conn, GetSUCodeFromScanner(decoder, scannerValue, conn), false);
+
+        public static LicensePlate GetLicensePlate(WMSConnection conn, string suCode, bool withSubSUs = true) => new SUManager(conn).GetSU(suCode, withSubSUs);
+
+        /// A new storage unit (not saved) with a new code, for the transaction and document it is made on.
+        public static LicensePlate GetNewLicensePlate(WMSConnection conn, bool assignTransaction = true, string transaction = "", string doc = "", string cardCode = "", string whsCode = "")
+        {
+            var su = new SUManager(conn).NewSU(false, assignTransaction ? transaction : "", doc, whsCode);
+            su["CardCode"] = cardCode ?? "";
+            su["BinAbs"] = 0;
+            su["NetWgt"] = 0d;
+            su["GrossWgt"] = 0d;
+            return su;
+        }
+
+        /// Saves the units with the given status, outside any document.
+        public static List<SimpleBusinessItem> SaveLplWithoutDocument(WMSConnection conn, IEnumerable<BusinessItem> licensePlates, string status)
+        {
+            var manager = new SUManager(conn);
+            return licensePlates.SelectMany(lp => manager.SaveSU(lp, status: status)).ToList();
+        }
+
+        /// Saves a unit being made on a document as created (CR) until the document is posted.
+        public static void SaveTmpLpl(WMSConnection conn, LicensePlate licensePlate) => new SUManager(conn).SaveSU(licensePlate, status: "CR");
+
+        /// Puts the unit suCode inside the unit parentCode.
+        public static void UpdateSUParent(WMSConnection conn, string suCode, string parentCode)
+        {
+            var manager = new SUManager(conn);
+            var su = manager.GetSU(suCode, false) ?? throw new InvalidOperationException("SU " + suCode + " does not exist");
+            su["Parent"] = parentCode ?? "";
+            manager.UpdateSUHeader(su);
+        }
+    }
+}
