@@ -33,5 +33,6 @@ CREATE TABLE IF NOT EXISTS "@CT_WMS_IRG1" (
 CREATE TABLE IF NOT EXISTS "@CT_WMS_OSUA" (
     "Code" integer PRIMARY KEY, "U_TrnEntry" integer, "U_ActionType" varchar(50), "U_SUCode" varchar(50), "U_RootSU" varchar(50),
     "U_NewSUMaster" varchar(50), "U_ItemCode" varchar(50), "U_BatchNum" varchar(100), "U_SerialNum" varchar(100), "U_AbsEntry" integer,
-    "U_BinAbs" integer, "U_Quantity" numeric(19,6), "U_MaxQty" numeric(19,6), "U_BaseEntry" integer, "U_Status" varchar(1)
+    "U_BinAbs" integer, "U_Quantity" numeric(19,6), "U_MaxQty" numeric(19,6), "U_BaseEntry" integer, "U_BaseLine" integer, "U_BaseType" integer,
+    "U_PkLine" integer, "U_WhsCode" varchar(8), "U_SSCC" varchar(50), "U_Status" varchar(1)
 );

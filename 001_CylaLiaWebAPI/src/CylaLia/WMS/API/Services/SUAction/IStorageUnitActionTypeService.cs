@@ -6,7 +6,7 @@ namespace CylaLia.WMS.API.Services.SUAction
     /// Records and reads the storage-unit actions of transactions.
     public interface IStorageUnitActionTypeService
     {
-        void Add(StorageUnitAction action, WMSConnection conn);
+        StorageUnitAction Add(StorageUnitAction action, WMSConnection conn);
         IEnumerable<StorageUnitAction> GetByTransactionAll(string rootSU, int transactionNum, WMSConnection conn);
         IEnumerable<StorageUnitAction> GetByTransactionGroupped(int transactionNum, WMSConnection conn);
         IEnumerable<StorageUnitAction> GetByTransactionGroupped(string rootSU, int transactionNum, WMSConnection conn);

@@ -1,3 +1,5 @@
+using CylaLia.WebAPI.Model.BusinessItem;
+
 namespace CylaLia.WMS.API.Services.SUAction
 {
     /// One recorded move of stock into, out of or with a storage unit within a transaction (a pick list, a document).
@@ -17,5 +19,12 @@ namespace CylaLia.WMS.API.Services.SUAction
         public double QuantityBaseUnit { get; set; }
         public double MaxQuantityBaseUnit { get; set; }
         public int BaseDocEntry { get; set; }
+        public int BaseDocLineNum { get; set; }
+        public int BaseDocumentType { get; set; }
+        public int PickAndPackLineNum { get; set; }
+        public string WhsCode { get; set; }
+        public string SSCC { get; set; }
+        public BusinessProperties BinAllocationProperties { get; set; } = new BusinessProperties();
+        public StorageUnitActionStatus ActionStatus { get; set; }
     }
 }

@@ -11,7 +11,7 @@ namespace CylaLia.WMS.API.Services.SUAction
     /// Storage-unit actions kept in @CT_WMS_OSUA; a cancelled action keeps its row with U_Status C.
     public class StorageUnitActionTypeService : IStorageUnitActionTypeService
     {
-        public void Add(StorageUnitAction a, WMSConnection conn)
+        public StorageUnitAction Add(StorageUnitAction a, WMSConnection conn)
         {
             var service = conn.Company.GetCompanyService().GetGeneralService("CT_WMS_OSUA");
             var row = (GeneralData)service.GetDataInterface(GeneralServiceDataInterfaces.gsGeneralData);
@@ -30,19 +30,30 @@ namespace CylaLia.WMS.API.Services.SUAction
             row.SetProperty("U_Quantity", a.QuantityBaseUnit);
             row.SetProperty("U_MaxQty", a.MaxQuantityBaseUnit);
             row.SetProperty("U_BaseEntry", a.BaseDocEntry);
-            row.SetProperty("U_Status", "O");
+            row.SetProperty("U_WhsCode", a.WhsCode ?? "");
+            row.SetProperty("U_BaseLine", a.BaseDocLineNum);
+            row.SetProperty("U_BaseType", a.BaseDocumentType);
+            row.SetProperty("U_PkLine", a.PickAndPackLineNum);
+            row.SetProperty("U_SSCC", a.SSCC ?? "");
+            row.SetProperty("U_Status", Status[(int)a.ActionStatus]);
             service.Add(row);
+            return a;
         }
 
+        private static readonly string[] Status = { "O", "D", "C" };
+
         private static IEnumerable<StorageUnitAction> Read(int transactionNum, WMSConnection conn) =>
-            conn.ExecuteList(string.Format(CultureInfo.InvariantCulture, "SELECT * FROM \"@CT_WMS_OSUA\" WHERE \"U_TrnEntry\" = {0} AND \"U_Status\" = 'O' ORDER BY \"Code\"", transactionNum))
+            conn.ExecuteList(string.Format(CultureInfo.InvariantCulture, "SELECT * FROM \"@CT_WMS_OSUA\" WHERE \"U_TrnEntry\" = {0} AND \"U_Status\" <> 'C' ORDER BY \"Code\"", transactionNum))
                 .Select(r => new StorageUnitAction
                 {
                     Code = r.GetValue<int>("Code"), TransactionNum = r.GetValue<int>("U_TrnEntry"), ActionType = r.GetValue<SuActionType>("U_ActionType"),
                     SUCode = r.GetValue<string>("U_SUCode"), RootSU = r.GetValue<string>("U_RootSU"), NewSUMaster = r.GetValue<string>("U_NewSUMaster"),
                     ItemCode = r.GetValue<string>("U_ItemCode"), BatchNumber = r.GetValue<string>("U_BatchNum"), SerialNumber = r.GetValue<string>("U_SerialNum"),
                     AbsEntry = r.GetValue<int>("U_AbsEntry"), BinAbs = r.GetValue<int>("U_BinAbs"), QuantityBaseUnit = r.GetValue<double>("U_Quantity"),
-                    MaxQuantityBaseUnit = r.GetValue<double>("U_MaxQty"), BaseDocEntry = r.GetValue<int>("U_BaseEntry")
+                    MaxQuantityBaseUnit = r.GetValue<double>("U_MaxQty"), BaseDocEntry = r.GetValue<int>("U_BaseEntry"),
+                    WhsCode = r.GetValue<string>("U_WhsCode"), BaseDocLineNum = r.GetValue<int>("U_BaseLine"), BaseDocumentType = r.GetValue<int>("U_BaseType"),
+                    PickAndPackLineNum = r.GetValue<int>("U_PkLine"), SSCC = r.GetValue<string>("U_SSCC"),
+                    ActionStatus = (StorageUnitActionStatus)System.Array.IndexOf(Status, r.GetValue<string>("U_Status"))
                 });
 
         public IEnumerable<StorageUnitAction> GetByTransactionAll(string rootSU, int transactionNum, WMSConnection conn) =>
@@ -54,12 +65,13 @@ namespace CylaLia.WMS.API.Services.SUAction
         public IEnumerable<StorageUnitAction> GetByTransactionGroupped(string rootSU, int transactionNum, WMSConnection conn) => Group(GetByTransactionAll(rootSU, transactionNum, conn));
 
         private static IEnumerable<StorageUnitAction> Group(IEnumerable<StorageUnitAction> actions) =>
-            actions.GroupBy(a => new { a.SUCode, a.RootSU, a.NewSUMaster, a.ItemCode, a.BatchNumber, a.SerialNumber, a.AbsEntry, a.BinAbs, a.ActionType, a.BaseDocEntry, a.TransactionNum })
+            actions.GroupBy(a => new { a.SUCode, a.RootSU, a.NewSUMaster, a.ItemCode, a.BatchNumber, a.SerialNumber, a.AbsEntry, a.BinAbs, a.ActionType, a.BaseDocEntry, a.BaseDocLineNum, a.BaseDocumentType, a.PickAndPackLineNum, a.WhsCode, a.TransactionNum })
                 .Select(g => new StorageUnitAction
                 {
                     Code = g.First().Code, TransactionNum = g.Key.TransactionNum, ActionType = g.Key.ActionType, SUCode = g.Key.SUCode, RootSU = g.Key.RootSU,
                     NewSUMaster = g.Key.NewSUMaster, ItemCode = g.Key.ItemCode, BatchNumber = g.Key.BatchNumber, SerialNumber = g.Key.SerialNumber,
-                    AbsEntry = g.Key.AbsEntry, BinAbs = g.Key.BinAbs, BaseDocEntry = g.Key.BaseDocEntry,
+                    AbsEntry = g.Key.AbsEntry, BinAbs = g.Key.BinAbs, BaseDocEntry = g.Key.BaseDocEntry, BaseDocLineNum = g.Key.BaseDocLineNum,
+                    BaseDocumentType = g.Key.BaseDocumentType, PickAndPackLineNum = g.Key.PickAndPackLineNum, WhsCode = g.Key.WhsCode, SSCC = g.First().SSCC,
                     QuantityBaseUnit = g.Sum(a => a.QuantityBaseUnit), MaxQuantityBaseUnit = g.Max(a => a.MaxQuantityBaseUnit)
                 })
                 .Where(a => a.QuantityBaseUnit != 0 || a.ActionType == SuActionType.Create || a.ActionType == SuActionType.NewSU).ToList();
