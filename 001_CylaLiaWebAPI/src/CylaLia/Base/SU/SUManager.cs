@@ -6,7 +6,7 @@ using CylaLia.Base.Session;
 using CylaLia.Connection;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Model.BusinessItem;
-using SAPbobsCOM;
+using CylaLia.BaseLayer.DI;
 
 namespace CylaLia.Base.SU
 {
@@ -57,22 +57,12 @@ namespace CylaLia.Base.SU
         internal GeneralData Load(string suCode)
         {
             if (string.IsNullOrEmpty(suCode)) return null;
-            var head = Find("U_Code", suCode) ?? Find("U_SSCC", suCode);
-            return head == null ? null : Find("Code", (string)head.GetProperty("Code"));
-        }
-
-        private GeneralData Find(string column, string value)
-        {
+            string code = Connection.ExecuteScalar<string>("SELECT \"Code\" FROM \"@CT_WMS_OSTU\" WHERE \"U_Code\" = @p0 OR \"U_SSCC\" = @p0 ORDER BY CASE WHEN \"U_Code\" = @p0 THEN 0 ELSE 1 END",
+                WMSConnection.Args(suCode));
+            if (string.IsNullOrEmpty(code)) return null;
             var p = (GeneralDataParams)Service.GetDataInterface(GeneralServiceDataInterfaces.gsGeneralDataParams);
-            p.SetProperty(column, value);
-            try
-            {
-                return Service.GetByParams(p);
-            }
-            catch (System.Runtime.InteropServices.COMException)
-            {
-                return null;
-            }
+            p.SetProperty("Code", code);
+            return Service.GetByParams(p);
         }
 
         public bool SUExists(string suCode) => Load(suCode) != null;

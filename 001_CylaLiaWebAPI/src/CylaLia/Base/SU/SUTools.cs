@@ -112,21 +112,6 @@ namespace CylaLia.Base.SU
         public void AddSUItemsToDocument(LicensePlate su, BusinessItem document, string cardCode = "", int wmsLineNum = -1, string uom = "") =>
             AddSUContentToDocument(su, document, cardCode, wmsLineNum, uom);
 
-        /// Checks the unit against the document by the configured rule; throws with the message shown to the user.
-        public void ValidateSuForDelivery(LicensePlate su, BusinessItem document, DeliverySUValidation validation)
-        {
-            if (validation == DeliverySUValidation.None) return;
-            var docLines = document.Childs.Count == 0 ? new List<SubBusinessItemContainer>() : document.Childs[0].Properties;
-            foreach (var g in ItemLines(su).GroupBy(l => l.GetValue<string>("ItemCode"), StringComparer.InvariantCultureIgnoreCase))
-            {
-                var lines = docLines.Where(d => d.GetValue<string>("ItemCode").EqualsICIC(g.Key)).ToList();
-                if (lines.Count == 0)
-                    throw new Exception(Connection.Translator().Translate("SU contains item which is not on the document: ") + g.Key);
-                if (validation == DeliverySUValidation.NotMoreThanDocument && g.Sum(l => l.GetValue<double>("Quantity")) > lines.Sum(d => d.GetValue<double>("OpenQty", d.GetValue<double>("Quantity"))))
-                    throw new Exception(Connection.Translator().Translate("SU quantity is greater than document quantity for item: ") + g.Key);
-            }
-        }
-
         /// Gives the units inside su the warehouse and bin of su (recursively).
         public void CopyBinAbsFromParentToChildSU(BusinessItem su)
         {

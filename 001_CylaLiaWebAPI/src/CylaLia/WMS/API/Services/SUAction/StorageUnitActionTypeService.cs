@@ -4,7 +4,7 @@ using System.Globalization;
 using System.Linq;
 using CylaLia.Connection;
 using CylaLia.WebAPI.Model.BusinessItem;
-using SAPbobsCOM;
+using CylaLia.BaseLayer.DI;
 
 namespace CylaLia.WMS.API.Services.SUAction
 {

@@ -1,0 +1,50 @@
+using System.Linq;
+using CylaLia.Base.SU;
+using CylaLia.WebAPI.LicensePlates;
+using CylaLia.WebAPI.Model.BusinessItem;
+using Xunit;
+
+namespace Backend.Tests
+{
+    /// <summary>Storage units: saving, moving and closing them with their inventory register, and the checks scans rest on.</summary>
+    public class StorageUnitTests
+    {
+        private static SubBusinessItemContainer Line(string itemCode, double qty)
+        {
+            var l = new SubBusinessItemContainer();
+            l["ItemCode"] = itemCode;
+            l["Quantity"] = qty;
+            return l;
+        }
+
+        [Fact]
+        public void SavingMovingAndClosingAUnitWritesItsContentAndRegister()
+        {
+            var conn = TestDatabase.OpenConnection();
+            var manager = new SUManager(conn);
+            var su = LicensePlateManager.GetNewLicensePlate(conn, true, "CT_WMS_OSTU", "", "", "SUW1");
+            su.Childs[0].Properties.Add(Line("SU-I1", 5));
+            su.Childs[0].Properties.Add(Line("SU-I2", 2));
+            string code = su["SUCode"];
+            var ir = manager.SaveSU(su);
+            Assert.Equal(new[] { 5d, 2d }, ir.Select(l => l.GetValue<double>("SULineQty")));
+
+            var stored = manager.GetSU(code);
+            stored.Childs[0].Properties[0]["Quantity"] = 3d;
+            ir = manager.SaveSU(stored);
+            Assert.Equal(-2d, ir.Single().GetValue<double>("SULineQty"));
+            string irCode = new IRManager(conn).SaveInventoryRegister(ir, 77, 67);
+            Assert.Equal(new[] { code }, new IRManager(conn).GetSUCodesFromIR(irCode));
+
+            manager.TransferSU(stored, "SUW2", 0, "");
+            Assert.Equal("SUW2", (string)manager.GetSU(code)["WhsCode"]);
+            Assert.True(LicensePlateManager.IsSUAvailbleForOperation(conn, code));
+
+            ir = manager.CloseSU(stored);
+            Assert.Equal(-5d, ir.Sum(l => l.GetValue<double>("SULineQty")));
+            Assert.False(LicensePlateManager.SUExists(conn, code, true));
+            Assert.Equal("SU is closed", LicensePlateManager.BlockSUActionByStatus(conn, code));
+            Assert.Empty(manager.GetSU(code).Childs[0].Properties);
+        }
+    }
+}
