@@ -55,6 +55,17 @@ namespace CylaLia.WebAPI.LicensePlates
         public static string BlockSUActionByStatus(BarcodeDecoder decoder, string scannerValue, WMSConnection conn) =>
             BlockSUActionByStatus(conn, GetSUCodeFromScanner(decoder, scannerValue, conn), false);
 
+        /// False when another open unit of the warehouse, not among suCodesTaken, holds the item and was made before suCode (first in, first out).
+        public static bool IsSUFIFOFirst(WMSConnection conn, string whsCode, string itemCode, string suCode, string[] suCodesTaken)
+        {
+            var older = conn.ExecuteList(@"SELECT DISTINCT T0.""U_Code"" FROM ""@CT_WMS_OSTU"" T0 INNER JOIN ""@CT_WMS_STU1"" T1 ON T1.""Code"" = T0.""Code""
+                INNER JOIN ""@CT_WMS_OSTU"" T2 ON T2.""U_Code"" = @p2
+                WHERE T0.""U_WhsCode"" = @p0 AND T0.""U_Status"" = 'O' AND T1.""U_ItemCode"" = @p1 AND T1.""U_Quantity"" > 0 AND T0.""U_Code"" <> @p2
+                AND (T0.""CreateDate"" < T2.""CreateDate"" OR (T0.""CreateDate"" = T2.""CreateDate"" AND T0.""DocEntry"" < T2.""DocEntry""))",
+                WMSConnection.Args(whsCode, itemCode, suCode), out _);
+            return older.All(r => (suCodesTaken ?? new string[0]).Contains(r.GetValue<string>("U_Code"), StringComparer.InvariantCultureIgnoreCase));
+        }
+
         public static LicensePlate GetLicensePlate(WMSConnection conn, string suCode, bool withSubSUs = true) => new SUManager(conn).GetSU(suCode, withSubSUs);
 
         /// A new storage unit (not saved) with a new code, for the transaction and document it is made on.
