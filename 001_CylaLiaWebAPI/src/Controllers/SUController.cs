@@ -1,5 +1,4 @@
 using CylaLia.Base;
-using CylaLia.WebAPI.Model.BO;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.UI.Workflows;
 using System;
@@ -11,19 +10,12 @@ using System.Web.Http;
 using System.Xml.Serialization;
 using Newtonsoft.Json.Linq;
 using CylaLia.WebAPI.Model.Placeholders;
-using CylaLia.WebAPI.Query;
-using Wix = CylaLia.Server.CommonModules;
 using Newtonsoft.Json;
-using CylaLia.Base.WorkflowStepSettings;
 using System.IO;
 using CylaLia.Tools;
-using CylaLia.BaseLayer.Managers;
 using CylaLia.Configuration;
 using CylaLia.WebAPI.Model;
 using CylaLia.BaseLayer;
-using CylaLia.WebAPI.Model.UI.Forms;
-using CylaLia.WebAPI.Model.UI.Forms.UI;
-using Ext = CylaLia.WebAPI.Model.Controls.Extensions;
 using CylaLia.WebAPI.LicensePlates;
 
 namespace CylaLia.WebAPI.Controllers

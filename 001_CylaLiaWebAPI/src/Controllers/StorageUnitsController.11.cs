@@ -7,21 +7,15 @@ using System.Web.Http;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.SU;
 using CylaLia.Base.Tools;
-using CylaLia.Base.Tools.SSCC;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Tools;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WMS.API.BOCache;
 using OpenNETCF.IoC;
-using CylaLia.Base.Managers;
 using CylaLia.Tools.Documents;
 using System.Collections.Generic;
-using CylaLia.WebAPI.Model.BusinessItem.Validators;
-using CylaLia.Base.UDF;
 using CylaLia.WebAPI.Model.Helper;
-using CylaLia.Base.CheckPointValidation;
-using CylaLia.Tools.CheckPointValidation.Configuration;
 
 namespace CylaLia.WebAPI.Controllers
 {

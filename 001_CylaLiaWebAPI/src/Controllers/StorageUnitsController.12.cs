@@ -2,7 +2,6 @@ using CylaLia.Base;
 
 using CylaLia.Base.SU;
 
-using CylaLia.CacheService;
 
 using CylaLia.Connection;
 
@@ -23,7 +22,6 @@ using CylaLia.WebAPI.Model.TimeActionFilter;
 
 using System.Web.Http.Results;
 
-using CylaLia.Base.Exceptions;
 using CylaLia.BaseLayer;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 using CylaLia.Base.Extensions.Warehouse;

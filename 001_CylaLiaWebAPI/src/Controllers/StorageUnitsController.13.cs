@@ -1,9 +1,7 @@
 using CylaLia.Base;
-using CylaLia.Base.Caches;
 using CylaLia.Base.Extensions;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
-using CylaLia.WebAPI.Model.ResponseModel;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using OpenNETCF.IoC;
 using System.Net.Http;

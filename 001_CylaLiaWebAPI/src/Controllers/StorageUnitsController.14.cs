@@ -5,11 +5,6 @@ using System.Web.Http;
 using CylaLia.Barcode.Decoder;
 using CylaLia.Base;
 using CylaLia.Base.Extensions;
-using CylaLia.Core1.Exceptions;
-using CylaLia.Infrastructure.Interfaces.Database;
-using CylaLia.SAP.Models.APIResponse;
-using CylaLia.WebAPI.Dictionaries;
-using CylaLia.WebAPI.Enums;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Tools;
@@ -20,10 +15,6 @@ using System.Net;
 using System.Net.Http;
 using NLog;
 using System.Text;
-using CylaLia.Core2.Data;
-using CylaLia.Core2.SQL.MSSQL.Queries;
-using CylaLia.WebAPI.Classes;
-using CylaLia.WebAPI.Constants;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 #endregion
 

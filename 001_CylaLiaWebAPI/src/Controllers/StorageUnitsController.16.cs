@@ -1,15 +1,9 @@
 using CylaLia.Barcode.Decoder;
-using CylaLia.Barcode.Decoder.Tools;
 using CylaLia.Base;
 using CylaLia.Connection;
 using CylaLia.WebAPI.Controllers;
-using CylaLia.WebAPI.DataAccess.Tools;
-using CylaLia.WebAPI.Facade;
-using CylaLia.WebAPI.Model.Action;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.Configuration;
 using CylaLia.WebAPI.Model.Placeholders;
-using CylaLia.WebAPI.Model.StorageUnit.Controller;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Tools;
 using System;

@@ -9,38 +9,26 @@ using System.Web.Http;
 
 using CylaLia.Base;
 using CylaLia.Base.Extensions;
-using CylaLia.Base.Extensions.HANA;
-using CylaLia.Base.Extensions.Oracle;
 using CylaLia.Base.Extensions.Http;
-using CylaLia.Base.CheckPointValidation;
-using CylaLia.Base.Deserializator;
 using CylaLia.Base.SU;
 using CylaLia.Base.Tools;
 
 using CylaLia.Barcode.Decoder;
-using CylaLia.Barcode.Decoder.Base;
 
-using CylaLia.WebAPI.ApplicationIdentifiers;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.LicensePlates;
 using CylaLia.WebAPI.Tools.Extensions;
 
 using CylaLia.Connection;
-using CylaLia.Connection.Model.Base.DI;
 
 using CylaLia.WMS.API.Attributes.Barcoder;
 using CylaLia.WMS.API.Services.Barcoder;
 
-using CylaLia.Processforce.API.Extensions;
 
-using CylaLia.Tools.CheckPointValidation.Configuration;
 using CylaLia.Tools.Documents;
-using CylaLia.Tools.Transactions;
-using CylaLia.WebAPI.Operations.Transfer;
 using CylaLia.WebAPI.Tools;
-using CylaLia.WebAPI.Tools.Barcoder;
-using CylaLia.WebAPI.Tools.Constatnts;
+using CylaLia.WebAPI.ApplicationIdentifiers;
 
 namespace CylaLia.WebAPI.Controllers
 { 

@@ -1,14 +1,8 @@
 using CylaLia.Base;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Base.Tools;
-using CylaLia.Core.DI.Database;
-using CylaLia.Core.DI.Tools;
 using CylaLia.Tools.Documents;
-using CylaLia.WebAPI.Actions.ActionsGenericListView;
-using CylaLia.WebAPI.Model.ActionSequence;
-using CylaLia.WebAPI.Model.ActionsGenericListView;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.ResponseStatus;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Tools;
 using System.Linq;
@@ -174,11 +168,6 @@ namespace CylaLia.WebAPI.Controllers
 			response.Content = new ObjectContent<BusinessItem>(bi, new System.Net.Http.Formatting.JsonMediaTypeFormatter());
 
 			return response;
-		}
-
-		private static string EscapeSql(string value)
-		{
-			return value?.Replace("'", "''");
 		}
 
 		[HttpPut, Route("api/su/assembly/wizard/sucontent", Name = "sucontentwizard")]

@@ -8,7 +8,6 @@ using CylaLia.WebAPI.Model.BusinessItem.Base;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Tools;
 using System.Web.Http;
-using CylaLia.Base.CustomQuery;
 using CylaLia.Tools.CustomQuery.Configuration;
 using CylaLia.Tools.Documents;
 using CylaLia.Base;

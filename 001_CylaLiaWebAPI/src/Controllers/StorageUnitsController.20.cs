@@ -3,7 +3,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Web.Http;
 using CylaLia.Base;
-using CylaLia.Base.CheckPointValidation;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Base.Tools;
@@ -11,9 +10,7 @@ using CylaLia.Tools.WMSConfiguration;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Tools;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
-using CylaLia.WebAPI.Model.Attributes;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.Core.DI.Tools;
 using CylaLia.WebAPI.Tools.Extensions;
 
 namespace CylaLia.WebAPI.Controllers {

@@ -1,8 +1,5 @@
 using CylaLia.Base;
-using CylaLia.Base.CheckPointValidation;
 using CylaLia.Base.Tools;
-using CylaLia.Core.DI.Tools;
-using CylaLia.Tools.CheckPointValidation.Configuration;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
@@ -16,7 +13,6 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Http.Formatting;
 using System.Web.Http;
-using CylaLia.WebAPI.Model.Validations;
 using CylaLia.WebAPI.Tools;
 
 namespace CylaLia.WebAPI.Controllers

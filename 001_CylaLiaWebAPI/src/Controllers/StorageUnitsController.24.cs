@@ -1,12 +1,7 @@
-using CylaLia.Base.CheckPointValidation;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.SU;
-using CylaLia.Base.Sync;
-using CylaLia.Base.UDF;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.Exceptions;
 using CylaLia.WebAPI.Model.Helper;
-using CylaLia.WebAPI.Model.Helper.Documents;
 using CylaLia.WebAPI.Model.Printer;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using System;
@@ -17,12 +12,11 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using System.Web.Http;
 using CylaLia.Tools.Documents;
-using CylaLia.WebAPI.Filters.Model;
 
 
 namespace CylaLia.WebAPI.Controllers {
 	[TimeActionFilter]
-	public partial class StorageUnitsController : BaseController {
+	public partial class StorageUnitsController : CylaLia.Base.BaseController {
 		/// <summary>
 		/// Returns suCount when on-hand stock covers suCount * quantity, otherwise the largest
 		/// whole count that fits. Every branch except bin-level batch and warehouse-level item

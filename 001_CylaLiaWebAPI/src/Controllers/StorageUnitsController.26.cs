@@ -1,17 +1,14 @@
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.DBObjects;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Tools;
 using CylaLia.WebAPI.Tools.Extensions;
 using CylaLia.WMS;
-using CylaLia.WMS.Functions;
 using System;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Web.Http;
 using CylaLia.Base;
-using CylaLia.ProFa.DBObjects.Entities;
 
 
 namespace CylaLia.WebAPI.Controllers

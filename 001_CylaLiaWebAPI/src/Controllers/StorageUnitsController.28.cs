@@ -7,17 +7,10 @@ using System.Net.Http;
 using System.Web.Http;
 
 using CylaLia.Base;
-using CylaLia.Base.Constans;
-using CylaLia.Base.Controllers2;
-using CylaLia.Base.Controllers2.Attributes;
-using CylaLia.Base.Exceptions;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Warehouse;
-using CylaLia.Base.Object;
 using CylaLia.Base.Session;
-using CylaLia.Base.Validators.ValidationItems;
 using CylaLia.BaseLayer.DI;
-using CylaLia.Tools.CheckPointValidation.Configuration;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
@@ -27,7 +20,6 @@ using CylaLia.WebAPI.Tools;
 using CylaLia.Base.SU;
 using CylaLia.Base.Tools;
 using CylaLia.WMS.API.Services.SU;
-using CylaLia.Base.CheckPointValidation;
 
 namespace CylaLia.WebAPI.Controllers
 {

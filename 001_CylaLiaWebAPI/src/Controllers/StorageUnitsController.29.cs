@@ -1,21 +1,15 @@
 using CylaLia.Base;
-using CylaLia.Base.CheckPointValidation;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CylaLia.WebAPI.Model.HTTPResult;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.Base.Response;
 using CylaLia.Base.Extensions;
 using CylaLia.BaseLayer.DI;
 using CylaLia.Base.Tools;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using ILogger = CylaLia.Base.Logger.ILogger;
 using CylaLia.Base.SU;
 using CylaLia.Base.Extensions.Warehouse;
-using CylaLia.WebAPI.Model.Processes;
-using static CylaLia.Base.Logger.Logger;
 using System.Web.Http;
 
 namespace CylaLia.WebAPI.Controllers

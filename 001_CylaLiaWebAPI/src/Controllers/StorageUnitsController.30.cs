@@ -6,8 +6,6 @@ using System.Net.Http.Formatting;
 using CylaLia.Base;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.Extensions.Warehouse;
-using CylaLia.Base.Extensions.BusinessItem;
-using CylaLia.Base.BatchManager;
 using CylaLia.Base.Tools;
 using CylaLia.Connection;
 using CylaLia.Tools.WMSConfiguration;

@@ -1,13 +1,9 @@
 using CylaLia.Base;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Http;
-using CylaLia.Base.Greenbox;
 using CylaLia.Base.SU;
-using CylaLia.Base.UDF;
-using CylaLia.Core.DI;
 using CylaLia.Tools;
 using CylaLia.Tools.Documents;
-using CylaLia.Tools.Exceptions;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;

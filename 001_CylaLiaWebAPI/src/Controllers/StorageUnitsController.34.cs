@@ -1,13 +1,11 @@
 using CylaLia.Base;
 using CylaLia.Base.Extensions;
-using CylaLia.Base.Extensions.SU;
 using CylaLia.Base.SU;
 using CylaLia.Barcode.Decoder;
 using CylaLia.Connection;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 using CylaLia.WebAPI.Model.Placeholders;
-using CylaLia.WebAPI.Model.Scanner;
 using CylaLia.WebAPI.Tools;
 using CylaLia.WMS.API.Attributes.Barcoder;
 using CylaLia.WMS.API.Services.Barcoder;

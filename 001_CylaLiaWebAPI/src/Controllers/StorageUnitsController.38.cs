@@ -5,13 +5,12 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using CylaLia.Base;
-using CylaLia.Base.Serialization.Extensions;
-using CylaLia.Base.ServiceLayer;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 using CylaLia.WebAPI.Model.Printer;
 using Force.DeepCloner;
+using JetBrains.Annotations;
 using JetBrains.Annotations;
 using NLog;
 

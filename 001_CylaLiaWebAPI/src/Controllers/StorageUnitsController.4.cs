@@ -3,35 +3,26 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using Fai = CylaLia.WebAPI.Model.FormattedSearch.FormattedSearchItem;
 using C = CylaLia.WebAPI.Model.BusinessItem;
-using BO = CylaLia.WebAPI.Model.BO;
 using UDF = CylaLia.WebAPI.Tools.UDF;
-using DIB = CylaLia.WebAPI.Model.DataInstanceBase;
 using ExtensionsTool = CylaLia.WebAPI.Tools.Extensions;
 using C2 = CylaLia.WebAPI.Model.BusinessItem.BusinessItem;
 using System.Web.Http;
 using System.Web;
 using System.IO;
 using WMSDocuments = CylaLia.Tools.Documents;
-using WebUtils = CylaLia.WebAPI.Tools.WebUtils;
 using CylaLia.WebAPI.Model;
-using CylaLia.WebAPI.Model.BO;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.FormattedSearch;
 using CylaLia.WebAPI.Model.UI.Workflows;
 using CylaLia.WebAPI.Tools;
 using System.Xml.Serialization;
 
 using CylaLia.WebAPI.Model.Placeholders;
 using Newtonsoft.Json;
-using CylaLia.WMS.API.Document.SU;
-using CylaLia.WMS.API.Document.PO;
 
 using CTQ = CylaLia.WebAPI.Tools.ControllerTools.StorageUnit;
 using CylaLia.Base;
 using CylaLia.WMS.API.BOCache;
-using CylaLia.WMS.API.Document;
 using OpenNETCF.IoC;
 using CylaLia.Base.Extensions;
 

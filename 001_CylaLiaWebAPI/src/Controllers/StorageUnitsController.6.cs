@@ -1,8 +1,6 @@
 using CylaLia.Base;
-using CylaLia.Base.CheckPointValidation;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Tools;
-using CylaLia.Tools.CheckPointValidation.Configuration;
 using CylaLia.Tools.Documents;
 using CylaLia.Tools.WMSConfiguration;
 using CylaLia.WebAPI.Model.BusinessItem;
@@ -15,7 +13,6 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Http.Formatting;
 using System.Web.Http;
-using static CylaLia.Base.Tools.BusinessItemTools;
 using static CylaLia.WebAPI.Tools.ResponseTools;
 using System.Collections.Generic;
 using CylaLia.WMS.API.Tools;

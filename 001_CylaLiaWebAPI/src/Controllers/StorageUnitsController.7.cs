@@ -1,6 +1,5 @@
 using CylaLia.Base.CustomConfig;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.BusinessLogic.StorageUnits;
 using CylaLia.WebAPI.Tools;
 using System.Net;
 using System.Net.Http;
@@ -11,9 +10,6 @@ using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.Base.Extensions.Warehouse;
 using Newtonsoft.Json;
-using Hangfire.Scheduler;
-using CylaLia.WebAPI.Model.TimeActionFilter.FilterLog;
-using CylaLia.Base.UDF;
 using CylaLia.WebAPI.LicensePlates;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 

@@ -1,26 +1,9 @@
 using CylaLia.Base;
-using CylaLia.Base.CheckPointValidation;
-using CylaLia.Base.CheckPointValidation.Configuration;
-using CylaLia.Base.Dates;
-using CylaLia.Base.Exceptions;
-using CylaLia.Base.Ranges;
 using CylaLia.Base.SU;
 using CylaLia.Base.Tools;
-using CylaLia.Base.FS;
-using CylaLia.Base.Tools.SSCC;
 using CylaLia.Connection;
-using CylaLia.CoreLibrary.DataBinding;
-using CylaLia.CoreLibrary.DataBinding.Conditions;
-using CylaLia.CoreLibrary.DataBinding.Join;
-using CylaLia.CoreLibrary.DataBinding.Order;
-using CylaLia.CoreLibrary.Searching;
-using CylaLia.CoreLibrary.Translations;
-using CylaLia.Server.Tools.Collections;
 using CylaLia.Tools;
-using CylaLia.Tools.CheckPointValidation.Configuration;
-using CylaLia.Tools.Core;
 using CylaLia.Tools.Documents;
-using CylaLia.Tools.Serialization.MiscCollections;
 using CylaLia.WMS.API.Attributes.Barcoder;
 using CylaLia.WMS.API.Services;
 using CylaLia.WMS.API.Services.Barcoder;
@@ -42,17 +25,11 @@ using System.Web.Http;
 using Item = CylaLia.WebAPI.Model.BusinessItem.BusinessItem;
 using SimpleItem = CylaLia.WebAPI.Model.BusinessItem.SimpleBusinessItem;
 using Barcoder = CylaLia.Barcode.Decoder.BarcodeDecoder;
-using CylaLia.Core;
 using TransactionWMS = CylaLia.Tools.Documents.TransactionWMS;
-using static CylaLia.WebAPI.Model.Const;
-using TreeType = CylaLia.WebAPI.Model.Helper.TreeType;
 using CylaLia.Barcode.Decoder;
 
 #region FS
 
-using CylaLia.WebAPI.Model.Authentication;
-using CylaLia.WebAPI.Model.DTO;
-using CylaLia.Base.Tools.BIWizardGeneratedList;
 
 #endregion
 

@@ -1,7 +1,4 @@
-using CylaLia.Base.Extensions.SU;
 using CylaLia.Connection;
-using CylaLia.Connection.Versioning;
-using CylaLia.Server.Tools;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Model.TimeActionFilter;
@@ -9,8 +6,6 @@ using CylaLia.WebAPI.Model.UI.Workflows;
 using CylaLia.WebAPI.Tools;
 using CylaLia.WMS.API.Attributes.Barcoder;
 using CylaLia.WMS.API.Services.Barcoder;
-using CylaLia.WMS.CoreSettings.Model.UI.Workflows.Parameters;
-using CylaLia.WMS.DBTables;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;

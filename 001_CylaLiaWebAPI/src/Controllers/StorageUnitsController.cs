@@ -1,5 +1,4 @@
 using CylaLia.Base;
-using CylaLia.Base.DBTools.SQL;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Base.Tools.Http;

@@ -1,4 +1,3 @@
-using CylaLia.Core2.Add_On.Items;
 
 namespace CylaLia.WebAPI.Managers
 {

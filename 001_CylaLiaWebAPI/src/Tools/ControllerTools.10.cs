@@ -3,19 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using CylaLia.Base.Extensions;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.BusinessItem.Interfaces;
-using CylaLia.WebAPI.Model.Documents;
 using CylaLia.WebAPI.Model.UI.Workflows;
-using CylaLia.WebAPI.Tools.FileReaders;
-using CylaLia.WMS.DTO;
-using CylaLia.WMS.DTO.Workflows.UI;
-using CylaLia.WMS.DTO.Workflows.UI.Area;
-using CylaLia.WMS.DTO.Workflows.UI.Attributes;
-using CylaLia.WMS.DTO.Workflows.UI.Grid;
-using CylaLia.WMS.DTO.Workflows.UI.ListItem;
-using CylaLia.WMS.DTO.Workflows.UI.ListItem.Attributes;
-using CylaLia.WMS.DTO.Workflows.UI.PickingList;
-using Field = CylaLia.WMS.DTO.Workflows.UI.Field;
 
 namespace CylaLia.WebAPI.Tools
 {

@@ -1,14 +1,10 @@
 using CylaLia.Base;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.SU;
-using CylaLia.Base.WorkflowStepSettings;
 using CylaLia.Connection;
-using CylaLia.Tools.CheckPointValidation.Configuration;
 using CylaLia.Tools.Documents;
-using CylaLia.WebAPI.Api.Middlewares;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
-using CylaLia.WebAPI.Model.Configuration;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -20,7 +16,6 @@ using System.Web.Http;
 
 namespace CylaLia.WebAPI.Tools
 {
-    using Base.CheckPointValidation;
 
     public partial class ControllerTools
     {

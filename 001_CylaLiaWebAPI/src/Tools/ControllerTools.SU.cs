@@ -1,14 +1,9 @@
 using CylaLia.Barcode.Decoder;
 using CylaLia.Base.CustomConfig;
-using CylaLia.Base.Item;
 using CylaLia.Base.SU;
-using CylaLia.Base.UDF;
 using CylaLia.Tools.Documents;
-using CylaLia.Tools.Documents.Enums;
 using CylaLia.Connection;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.Docs;
-using CylaLia.WebAPI.Model.FileManagement;
 using CylaLia.WebAPI.Model.UI.Workflows;
 using CylaLiaSAPModelObject = CylaLia.WebAPI.Model.BusinessItem.BusinessItem;
 using System;

@@ -1,32 +1,14 @@
 #region Using Directives
 
 using CylaLia.Barcode.Decoder;
-using CylaLia.Connection.Models;
-using CylaLia.Core2.AppEngine.Helpers;
-using CylaLia.ProcessForce.API.Slots;
-using CylaLia.UIModels.Containers.Tools;
-using CylaLia.WebAPI.Attributes;
-using CylaLia.WebAPI.Controllers.SO;
-using CylaLia.WebAPI.Exceptions;
 using CylaLia.WebAPI.LicensePlates;
-using CylaLia.WebAPI.Logic;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.Cookies;
-using CylaLia.WebAPI.Model.Enums;
-using CylaLia.WebAPI.Model.Exceptions;
 using CylaLia.WebAPI.Model.Placeholders;
-using CylaLia.WebAPI.Model.Scanner;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Tools.Extensions;
 using CylaLia.WMS.API.Attributes.Barcoder;
-using CylaLia.WMS.API.Services.App;
 using CylaLia.WMS.API.Services.Barcoder;
-using CylaLia.WMS.API.Services.BatchSerial;
-using CylaLia.WMS.API.Services.Extensions;
-using CylaLia.WMS.API.Services.WMS;
-using Core;
-using Core.Units;
 using NLog;
 using System;
 using System.Linq;
@@ -38,10 +20,11 @@ using System.Web.Http;
 using CylaLia.Connection;
 
 #endregion Using Directives
+using CylaLia.WebAPI.Attributes;
 
 namespace CylaLia.WebAPI.Controllers.SU
 {
-    public partial class AddExistingSUController : BaseController
+    public partial class AddExistingSUController : CylaLia.Base.BaseController
     {
         private static Logger _log = LogManager.GetLogger("CylaLia WMS Server");
 

@@ -6,18 +6,9 @@ using System.Web.Http;
 using System.Web.Http.Description;
 using CylaLia.Base;
 using CylaLia.Base.Extensions;
-using CylaLia.BaseLayer.Documents.Search;
-using CylaLia.WebAPI.BLL.Document;
-using CylaLia.WebAPI.BLL.DocumentType;
-using CylaLia.WebAPI.Model.BaseLayer.Documents;
-using CylaLia.WebAPI.Model.BaseLayer.Documents.Base;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
-using CylaLia.WebAPI.Model.Extensions;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.WebAPI.Model.WebAPIDocument;
-using CylaLia.WebAPI.SessionStorage;
-using CylaLia.WMS.API.Documents.GoodsIssue;
 
 namespace CylaLia.WebAPI.Controllers.SU
 {

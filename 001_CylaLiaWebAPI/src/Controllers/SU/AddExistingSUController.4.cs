@@ -5,7 +5,6 @@ using System.Net.Http;
 using System.Web.Http;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.Base.Enums;
 using CylaLia.Base.Extensions;
 using System.Linq;
 using CylaLia.Base;

@@ -1,12 +1,7 @@
 using CylaLia.Barcode.Decoder;
 using CylaLia.Base;
 using CylaLia.Base.Extensions;
-using CylaLia.Server.Model.WMS.Operations;
-using CylaLia.WebAPI.Events;
-using CylaLia.WebAPI.Events.Args;
-using CylaLia.WebAPI.Events.Data;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.DocumentSettings;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Tools;
 using CylaLia.WMS.API;
@@ -16,7 +11,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Web.Http;
-using SessionCompletedEventArgs = CylaLia.WebAPI.Events.Args.SessionCompletedEventArgs;
 namespace CylaLia.WebAPI.Controllers.SU
 {
     /// <summary>

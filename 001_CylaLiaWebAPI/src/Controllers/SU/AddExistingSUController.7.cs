@@ -6,13 +6,11 @@ using System.Runtime.Serialization.Json;
 using System.Security.Principal;
 using System.Web.Http;
 using CylaLia.Base;
-using CylaLia.Base.Extensions.BusinessItem;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Connection;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Tools;
-using Constants = CylaLia.WebAPI.Model.Constants;
 
 namespace CylaLia.WebAPI.Controllers.SU
 {

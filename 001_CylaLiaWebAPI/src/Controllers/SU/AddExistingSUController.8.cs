@@ -8,7 +8,6 @@ using CylaLia.Base;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Core2;
-using CylaLia.WebAPI.Extensions;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.Connection;
 using CylaLia.WebAPI.Tools;

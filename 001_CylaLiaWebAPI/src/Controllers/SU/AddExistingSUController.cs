@@ -10,7 +10,6 @@ namespace CylaLia.WebAPI.Controllers.SU
     using CylaLia.WebAPI.LicensePlates;
     using CylaLia.WebAPI.Model.BusinessItem;
     using CylaLia.Base.SU;
-    using CylaLia.WebAPI.Model.ErrorAggregator;
     using CylaLia.Base;
     using System.Linq;
     using CylaLia.WebAPI.Tools;
@@ -18,8 +17,6 @@ namespace CylaLia.WebAPI.Controllers.SU
     using CylaLia.Base.Extensions;
     using CylaLia.Tools.Documents;
     using CylaLia.WebAPI.Tools.Extensions;
-    using CylaLia.WebAPI.Model.CustomConfiguration;
-    using CylaLia.Base.Extensions.Json;
 
     /// <summary>
     /// Every check below is skipped when the code does not match an existing unit, and the document
