@@ -69,9 +69,9 @@ namespace CylaLia.WebAPI.LicensePlates
         public static LicensePlate GetLicensePlate(WMSConnection conn, string suCode, bool withSubSUs = true) => new SUManager(conn).GetSU(suCode, withSubSUs);
 
         /// A new storage unit (not saved) with a new code, for the transaction and document it is made on.
-        public static LicensePlate GetNewLicensePlate(WMSConnection conn, bool assignTransaction = true, string transaction = "", string doc = "", string cardCode = "", string whsCode = "")
+        public static LicensePlate GetNewLicensePlate(WMSConnection conn, bool generateSSCC = false, string transaction = "", string doc = "", string cardCode = "", string whsCode = "")
         {
-            var su = new SUManager(conn).NewSU(false, assignTransaction ? transaction : "", doc, whsCode);
+            var su = new SUManager(conn).NewSU(generateSSCC, transaction, doc, whsCode);
             su["CardCode"] = cardCode ?? "";
             su["BinAbs"] = 0;
             su["NetWgt"] = 0d;

@@ -92,7 +92,7 @@ namespace CylaLia.WebAPI.Tools
                     // The plate is created with the transaction already assigned, so all later
                     // assignments only adjust its fields.
                     controlPlate = CylaLia.WebAPI.LicensePlates.LicensePlateManager.GetNewLicensePlate(conn: conn,
-                        assignTransaction: true, transaction: transaction, doc: doc, cardCode: bicardcode, whs: whsCode);
+                        generateSSCC: true, transaction: transaction, doc: doc, cardCode: bicardcode, whsCode: whsCode);
 
                     #region UI ATTRIBUTES
                     controlPlate["ParentWorkflowID"] = bi["WorkflowID"];

@@ -17,6 +17,8 @@ namespace CylaLia.WebAPI.Tools
             Connection = connection;
         }
 
+        public WMSConnection Connection { get; }
+
         public void LoadSUsToDocument(BusinessItem bi, TransactionWMS transaction, int pickAndPackdocEntry, bool hideSuOnList, bool updateParent = true)
         {
             var manager = StorageUnitActionServiceFactory.GetStorageUnitActionTypeService(Connection);
