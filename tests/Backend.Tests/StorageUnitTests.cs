@@ -42,7 +42,9 @@ namespace Backend.Tests
 
             ir = manager.CloseSU(stored);
             Assert.Equal(-5d, ir.Sum(l => l.GetValue<double>("SULineQty")));
-            Assert.False(LicensePlateManager.SUExists(conn, code, true));
+            Assert.True(LicensePlateManager.SUExists(conn, code));
+            Assert.False(LicensePlateManager.SUExists(conn, code, false, true));
+            Assert.False(LicensePlateManager.IsSUAvailbleForOperation(conn, code));
             Assert.Equal("SU is closed", LicensePlateManager.BlockSUActionByStatus(conn, code));
             Assert.Empty(manager.GetSU(code).Childs[0].Properties);
         }

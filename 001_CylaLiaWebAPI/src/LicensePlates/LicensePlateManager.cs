@@ -23,20 +23,23 @@ namespace CylaLia.WebAPI.LicensePlates
             return su != null ? su.GetValue<string>("SUCode") : value;
         }
 
-        /// Whether a storage unit with that code (or SSCC) exists; onlyOpen: and is open; notInSU: and is not inside another unit;
-        /// sellDocument: a unit already given out (closed) counts too.
-        public static bool SUExists(WMSConnection conn, string suCode, bool onlyOpen = false, bool notInSU = false, bool withContent = false, bool sellDocument = false)
+        /// Whether a storage unit has that code (withSSCC: or that SSCC); onlyOpen: and is open; onlyRoot: and is not inside another unit;
+        /// sellDocument: with onlyOpen, a unit already given out (closed) counts too.
+        public static bool SUExists(WMSConnection conn, string suCode, bool withSSCC = false, bool onlyOpen = false, bool onlyRoot = false, bool sellDocument = false)
         {
             var su = new SUManager(conn).GetSU(suCode, false);
-            if (su == null) return false;
+            if (su == null || (!withSSCC && !suCode.Equals(su.GetValue<string>("SUCode"), StringComparison.InvariantCultureIgnoreCase))) return false;
             string status = su.GetValue<string>("Status");
             if (onlyOpen && status != Open && !(sellDocument && status == Closed)) return false;
-            if (notInSU && !string.IsNullOrEmpty(su.GetValue<string>("Parent"))) return false;
-            return !withContent || su.Childs[0].Properties.Any();
+            return !onlyRoot || string.IsNullOrEmpty(su.GetValue<string>("Parent"));
         }
 
-        /// An open unit not inside another unit can be worked with; with allowInSU a unit inside another one too.
-        public static bool IsSUAvailbleForOperation(WMSConnection conn, string suCode, bool allowInSU = true) => SUExists(conn, suCode, true, !allowInSU);
+        /// An open unit can be worked with; with allowCreated also one made on a document not yet posted (CR).
+        public static bool IsSUAvailbleForOperation(WMSConnection conn, string suCode, bool allowCreated = false)
+        {
+            string status = new SUManager(conn).GetSU(suCode, false)?.GetValue<string>("Status");
+            return status == Open || (allowCreated && status == "CR");
+        }
 
         /// The message why the unit's status forbids working with it ("" when allowed): a closed unit, or a unit not yet on a document (CR).
         public static string BlockSUActionByStatus(WMSConnection conn, string suCode, bool allowCreated = true, bool allowPicked = false)

@@ -159,6 +159,7 @@ namespace CylaLia.Base.SU
             {
                 var kid = kids.Add();
                 foreach (var c in LineColumns) kid.SetProperty(c[1], Column(c[1], (object)line[c[0]]));
+                if (string.IsNullOrEmpty(line.GetValue<string>("ManageType"))) kid.SetProperty("U_ManageType", Column("U_ManageType", (object)line["ManType"]));
                 if (string.IsNullOrEmpty(line.GetValue<string>("ItemType"))) kid.SetProperty("U_ItemType", "IT");
             }
             if (isNew) Service.Add(row);
