@@ -1,0 +1,152 @@
+using System.Collections.Generic;
+using CylaLia.Connection;
+using CylaLia.Tools.Extensions;
+
+namespace CylaLia.Base.UDF
+{
+    /// Which user-defined fields each transaction shows (the UDF manager's lists in the custom configuration) and where their definitions are.
+    public class UDFConfigReader
+    {
+        public enum ConfigTransactionType
+        {
+            Batch,
+            BatchSerial,
+            Batches,
+            ConfigCommon,
+            DispatchControl,
+            DispatchIssue,
+            DocumentLine,
+            GoodsIssue,
+            GoodsIssueLine,
+            GoodsReceipt,
+            GoodsReceiptLine,
+            GoodsReceiptPO,
+            GoodsReceiptQuery,
+            GoodsReceiptSubLineBatch,
+            GoodsReceiptSubLineSerialNumber,
+            InventoryTransfer,
+            InventoryTransferRequest,
+            InventoryTransferRequestLine,
+            Issue,
+            IssueGoodsDocument,
+            Lot,
+            OPDN,
+            PF_Content,
+            PF_PickReceipt,
+            PO,
+            PRDR_DR12,
+            PRDR_DR20,
+            PRDR_DR28,
+            PRDR_DR36,
+            PickList,
+            PickOrder,
+            PickOrders,
+            PickReceipt,
+            PickReceiptBatch,
+            PickReceiptLine,
+            PickReceiptSerial,
+            ProductionIssue,
+            ProductionReceipt,
+            ReceiptPO,
+            ReceiptTransactionSubline,
+            Return,
+            ReturnPO,
+            SAPProductionReceipt,
+            SAPProductionReceipt_Batch,
+            SAPProductionReceipt_Line,
+            SAPProductionReceipt_Serial,
+            SAP_PRODUCTION_ISSUE_LINE,
+            SUInfo,
+            SU_Creation,
+            SU_Delivery,
+            SU_New,
+            SU_PickAndPack,
+            SU_ProductionOrder,
+            SU_Wizard,
+            Serial,
+            SerialCatchWeight,
+            SerialNumber,
+            Serials,
+            SuInfo,
+            SubLine,
+            WMSProductionReceiptSNSubLine,
+            WMSProductionReceiptSubLine,
+            attStockTransferRequest,
+            pWMS_GoodsReceipt,
+            pWMS_GoodsReceiptPO_DepReservation,
+            pWMS_GoodsReceiptPO_StockTransfer,
+            pWMS_GoodsReturn,
+            pWMS_GoodsReturn_DepReservation,
+            sdcttInventoryTransferRequestMor,
+            stockTransferRequest,
+            ttBatchSerialInfoWMS,
+            ttDelivery,
+            ttGoodsIssue,
+            ttGoodsReceipt,
+            ttGoodsReceiptEx,
+            ttInventoryTransferRequestFromMOR,
+            ttPFPickReceipt,
+            ttPFPikcOrder,
+            ttPickList,
+            ttReserveInvoice,
+            ttReturn,
+            ttReturnPO,
+            ttSapProdductionReceipt,
+            ttSapProductionIssue,
+            ttStock,
+            ttStockCounting,
+            ttStockCountingDocRow,
+            ttgBinPicking
+        }
+
+        /// The transactions the UDF manager configures: Key = the ConfigTransactionType name, Value = its description.
+        public List<KeyValuePair<string, string>> ListTransaction => new List<KeyValuePair<string, string>>
+        {
+            new KeyValuePair<string, string>(nameof(ConfigTransactionType.GoodsIssueLine), "Goods Issue Line"),
+            new KeyValuePair<string, string>(nameof(ConfigTransactionType.GoodsIssue), "Goods Issue Document"),
+            new KeyValuePair<string, string>(nameof(ConfigTransactionType.GoodsReceiptLine), "Goods Receipt Line"),
+            new KeyValuePair<string, string>(nameof(ConfigTransactionType.GoodsReceipt), "Goods Receipt Document"),
+            new KeyValuePair<string, string>(nameof(ConfigTransactionType.GoodsReceiptSubLineBatch), "Goods Receipt Batch Creation"),
+            new KeyValuePair<string, string>(nameof(ConfigTransactionType.GoodsReceiptSubLineSerialNumber), "Goods Receipt Serial Creation"),
+            new KeyValuePair<string, string>(nameof(ConfigTransactionType.PickReceiptBatch), "PF Pick Receipt Batch Creation"),
+            new KeyValuePair<string, string>(nameof(ConfigTransactionType.PickReceiptSerial), "PF Pick Receipt Serial Creation"),
+            new KeyValuePair<string, string>(nameof(ConfigTransactionType.SAPProductionReceipt_Serial), "SAP Receipt from Production Serial Creation"),
+            new KeyValuePair<string, string>(nameof(ConfigTransactionType.InventoryTransferRequestLine), "Inventory Transfer MOR Request Line"),
+            new KeyValuePair<string, string>(nameof(ConfigTransactionType.InventoryTransferRequest), "Inventory Transfer MOR Request Document"),
+            new KeyValuePair<string, string>(nameof(ConfigTransactionType.GoodsReceiptPO), "Goods Receipt PO SU Header"),
+            new KeyValuePair<string, string>(nameof(ConfigTransactionType.SU_PickAndPack), "SU Pick And Pack SU Header"),
+            new KeyValuePair<string, string>(nameof(ConfigTransactionType.SU_Delivery), "Delivery SU Header"),
+            new KeyValuePair<string, string>(nameof(ConfigTransactionType.SU_Creation), "SU Creation SU Header"),
+            new KeyValuePair<string, string>(nameof(ConfigTransactionType.SU_New), "New SU Header"),
+            new KeyValuePair<string, string>(nameof(ConfigTransactionType.SU_Wizard), "SU Wizard SU Header")
+        };
+
+        /// The file (under UDFDataNoShow) listing the UDF aliases never shown for the transaction.
+        public string GetFileUDFNoShow(string transactionTypeName) => transactionTypeName + ".txt";
+
+        /// The table whose field definitions (CUFD) apply to the object.
+        public string GetTableName(string objectCode)
+        {
+            switch (objectCode)
+            {
+                case "GoodsIssue": return "OIGE";
+                case "GoodsReceipt": return "OIGN";
+                case "PFReceiptBatch": return "OBTN";
+                case "PFReceiptSerial": return "OSRN";
+                case "SAPProductionReceipt": return "OSRN";
+                case "MOR": return "OWTQ";
+                default: return "@CT_WMS_OSTU";
+            }
+        }
+
+        /// The custom-configuration key holding the ';'-joined fields shown for the transaction.
+        public string GetConfigKey(string transactionKey) => "UDFManager_" + transactionKey;
+
+        /// True when the UDF manager is on and shows fields for the transaction.
+        public static bool ShowUDFButton(WMSConnection conn, ConfigTransactionType type)
+        {
+            var config = conn.Config();
+            return config.ReadBoolValue("UDFEnableUDFManager") && config.ReadValue(new UDFConfigReader().GetConfigKey(type.ToString())).Length > 0;
+        }
+    }
+}

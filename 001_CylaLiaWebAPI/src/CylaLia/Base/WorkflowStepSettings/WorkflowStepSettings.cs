@@ -1,0 +1,40 @@
+using System;
+using System.Collections.Generic;
+using CylaLia.Connection;
+using CylaLia.Tools.Documents;
+using CylaLia.Tools.Extensions;
+
+namespace CylaLia.Base.WorkflowStepSettings
+{
+    /// Per-transaction options of the workflow steps, kept in the custom configuration (value = the number of the option's enum member).
+    public class WorkflowStepSettings
+    {
+        public static WorkflowStepSettings Manager { get; } = new WorkflowStepSettings();
+
+        public List<KeyValuePair<TransactionWMS, string>> GetListSupportedTransaction() => new List<KeyValuePair<TransactionWMS, string>>
+        {
+            new KeyValuePair<TransactionWMS, string>(TransactionWMS.GoodsIssue, "Goods Issue"),
+            new KeyValuePair<TransactionWMS, string>(TransactionWMS.InventoryTransfer, "Inventory Transfer"),
+            new KeyValuePair<TransactionWMS, string>(TransactionWMS.Delivery, "Delivery"),
+            new KeyValuePair<TransactionWMS, string>(TransactionWMS.PickList, "Pick List"),
+            new KeyValuePair<TransactionWMS, string>(TransactionWMS.SAPProductionIssue, "SAP Production Issue"),
+            new KeyValuePair<TransactionWMS, string>(TransactionWMS.ProductionIssue, "PF Production Issue"),
+            new KeyValuePair<TransactionWMS, string>(TransactionWMS.PickOrder, "PF Pick Order")
+        };
+
+        /// The settings of a transaction's workflow: name and the enum of its options.
+        public List<KeyValuePair<string, Type>> GetListSettings(TransactionWMS transaction) => new List<KeyValuePair<string, Type>>
+        {
+            new KeyValuePair<string, Type>("ItemDetailsBatchWorkflow", typeof(ItemDetailsBatchWorkflowEnum))
+        };
+
+        public string GetKey(TransactionWMS transaction, string settingName) => "WorkflowStep_" + transaction + "_" + settingName;
+
+        /// The stored option (number or name), default(T) when none is set.
+        public T GetValue<T>(WMSConnection conn, TransactionWMS transaction, string settingName) where T : struct =>
+            conn.Config().ReadEnumValue<T>(GetKey(transaction, settingName));
+
+        public ItemDetailsBatchWorkflowEnum GetItemDetailsBatchWorkflowEnum(WMSConnection conn, TransactionWMS transaction) =>
+            GetValue<ItemDetailsBatchWorkflowEnum>(conn, transaction, "ItemDetailsBatchWorkflow");
+    }
+}
