@@ -5,7 +5,6 @@ using CylaLia.Base.Managers;
 using CylaLia.Base.PopUpOptions.Timer;
 using CylaLia.Base.WorkflowStepSettings;
 using CylaLia.Connection;
-using CylaLia.Server.Tools;
 using CylaLia.Tools;
 using CylaLia.Tools.Documents;
 using CylaLia.Tools.ExtraFieldSQL;

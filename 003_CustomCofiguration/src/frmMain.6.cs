@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
 using CylaLia.Connection;
-using CylaLia.Connection.Exceptions;
-using CylaLia.WebAPI.Model.Request;
 using CylaLia.Tools;
 using CylaLia.Tools.Documents;
 using Microsoft.AspNet.SignalR.Client;
