@@ -2,7 +2,7 @@ using System.IO;
 
 namespace CylaLia.Base.Resources
 {
-    /// The service's own named queries: the files src/Database/Queries/<name>.sql, built in as resources.
+    /// The service's own named queries: the files Queries/<name>.sql beside this class, built in as resources.
     public static class QueryResourceManager
     {
         /// The query text of that name, "" when there is none.

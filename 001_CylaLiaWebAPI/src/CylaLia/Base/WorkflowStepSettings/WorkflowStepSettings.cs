@@ -1,8 +1,13 @@
 using System;
+using System.Linq;
 using System.Collections.Generic;
+using System.IO;
+using System.Net.Http;
 using CylaLia.Connection;
 using CylaLia.Tools.Documents;
+using CylaLia.Tools;
 using CylaLia.Tools.Extensions;
+using CylaLia.Tools.SQL;
 
 namespace CylaLia.Base.WorkflowStepSettings
 {
@@ -25,7 +30,8 @@ namespace CylaLia.Base.WorkflowStepSettings
         /// The settings of a transaction's workflow: name and the enum of its options.
         public List<KeyValuePair<string, Type>> GetListSettings(TransactionWMS transaction) => new List<KeyValuePair<string, Type>>
         {
-            new KeyValuePair<string, Type>("ItemDetailsBatchWorkflow", typeof(ItemDetailsBatchWorkflowEnum))
+            new KeyValuePair<string, Type>("ItemDetailsBatchWorkflow", typeof(ItemDetailsBatchWorkflowEnum)),
+            new KeyValuePair<string, Type>("ShowBatchStatus", typeof(SwitchEnum))
         };
 
         public string GetKey(TransactionWMS transaction, string settingName) => "WorkflowStep_" + transaction + "_" + settingName;
@@ -36,5 +42,22 @@ namespace CylaLia.Base.WorkflowStepSettings
 
         public ItemDetailsBatchWorkflowEnum GetItemDetailsBatchWorkflowEnum(WMSConnection conn, TransactionWMS transaction) =>
             GetValue<ItemDetailsBatchWorkflowEnum>(conn, transaction, "ItemDetailsBatchWorkflow");
+
+        public bool GetValueShowBatchStatus(WMSConnection conn, TransactionWMS transaction) => GetValue<SwitchEnum>(conn, transaction, "ShowBatchStatus") == SwitchEnum.On;
+
+        /// The workflow of the batch step after the item details, as the transaction's ItemDetailsBatchWorkflow setting chooses.
+        public string GetFileWorkflowItemDetailsBatch(WMSConnection conn, TransactionWMS transaction) =>
+            Path.Combine(FileTools.GetWorkflowFolder(10, 10), "ItemDetailsBatch\\" + GetItemDetailsBatchWorkflowEnum(conn, transaction) + ".xml");
+
+        /// Sets BlockManualQty on the step's values: with CommonBlockManualChangeQuantity on, what the SQL CommonBlockManualChangeQuantitySQL
+        /// gives for them (and the document's values) as true/false.
+        public void SetOptionBlockManualQty(WMSConnection conn, object target, object value, HttpRequestMessage request)
+        {
+            var config = conn.Config();
+            var sql = config.ReadValue("CommonBlockManualChangeQuantitySQL");
+            bool block = config.ReadBoolValue("CommonBlockManualChangeQuantity") && sql.Trim().Length > 0
+                && new[] { "true", "y", "1" }.Contains((conn.ExecuteScalar<string>(SQLTools.Manager.GetSQLQuery(conn, sql, target, value)) ?? "").Trim().ToLowerInvariant());
+            ((dynamic)target)["BlockManualQty"] = block;
+        }
     }
 }
