@@ -10,7 +10,6 @@ using System.Dynamic;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.Base;
 using CylaLia.Base.CustomConfig;
-using CylaLia.SAP.Logic.BusinessObject.Document;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.Scanner;
 using CylaLia.WebAPI.Model.TimeActionFilter;

@@ -21,10 +21,8 @@ namespace CylaLia.WebAPI.Controllers
     using CylaLia.WebAPI.Tools;
     using CylaLia.Base.UDF.UDFConfigReader;
     using CylaLia.WebAPI.Model.Helper;
-    using CylaLia.Base.Filters;
     using CylaLia.WebAPI.Model.Placeholders;
     using CylaLia.WMS.API.Services.Barcoder;
-    using CylaLia.WMS.API.Services.Binder;
     using CylaLia.WMS.API.Attributes.Barcoder;
 
     public partial class InventoryTransferRequestController : BaseController

@@ -1,7 +1,5 @@
 using CylaLia.Barcode.Decoder;
-using CylaLia.Server.Tools.BusinessLogic.Infrastructure;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.DataBinding;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Model.UI.Workflows;
 using CylaLia.WebAPI.Tools.Extensions;

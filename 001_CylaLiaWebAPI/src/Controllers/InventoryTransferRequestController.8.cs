@@ -1,16 +1,8 @@
 using CylaLia.Base;
 using CylaLia.Base.CheckPointValidation;
 using CylaLia.Base.CheckPointValidation.Models;
-using CylaLia.Base.Helpers;
-using CylaLia.BaseLayer.Model;
-using CylaLia.BaseLayer.Model.Documents.Transactions;
-using CylaLia.Common.BaseLayer.Extensions;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.BusinessItem.DI;
-using CylaLia.WebAPI.Model.DI;
-using CylaLia.WebAPI.Model.Http;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.Windows8.Helpers.ExtensionMethods;
 using MoreLinq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;

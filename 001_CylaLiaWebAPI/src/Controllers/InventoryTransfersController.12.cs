@@ -3,8 +3,6 @@ using CylaLia.Base.Extensions;
 using CylaLia.Base.HttpTools;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.Completion;
-using CylaLia.WebAPI.Model.ProcessForce;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Tools;
 using CylaLia.WMS.API.BOCache;

@@ -3,24 +3,15 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Web.Http;
-using CylaLia.Base.BaseEntity;
-using CylaLia.Base.DataTools;
-using CylaLia.Base.Helpers;
 using CylaLia.Base.HttpTools;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
-using CylaLia.WebAPI.Model.BusinessObject.ImportLineIterator;
-using CylaLia.WebAPI.Model.Extensions;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.WebAPI.PluginInformation;
 using CylaLia.WebAPI.Tools;
 using CylaLia.WMS.API.BOCache;
-using CylaLia.WMS.API.CacheTools;
-using CylaLia.WMS.API.CacheTools.BatchPools;
 using OpenNETCF.IoC;
 using SAPbobsCOM;
-using Warehouse = CylaLia.WebAPI.Model.BusinessItem.Warehouse;
 
 namespace CylaLia.WebAPI.Controllers
 {

@@ -8,7 +8,6 @@ namespace CylaLia.WebAPI.Controllers
     using CylaLia.WebAPI.Configuration;
     using CylaLia.WebAPI.Model.BusinessItem;
     using CylaLia.WebAPI.Model.BusinessItem.Base;
-    using CylaLia.WebAPI.Model.Constants;
     using CylaLia.WebAPI.Model.TimeActionFilter;
     using CylaLia.WebAPI.Tools;
     using CylaLia.WMS.API.BOCache;

@@ -3,16 +3,13 @@ using System.Linq;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.BusinessItem.ActionResults;
 using CylaLia.WebAPI.Model.BO;
 using System.Web.Http;
 using CylaLia.WebAPI.Tools.Extensions;
 using CylaLia.WebAPI.Model;
-using CylaLia.WMS.API.Structures;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.Extensions.Warehouse;
-using CylaLia.WMS.API.Services.InventoryBucket.Inventory.Unreleased.Enums;
 using CylaLia.Base.Managers;
 
 namespace CylaLia.WebAPI.Controllers

@@ -1,46 +1,23 @@
-using CylaLia.WebAPI.Model.Interfaces;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.Placeholders;
-using CylaLia.WebAPI.Tools.ControllerTools.InventoryTransfer;
 using System.Net.Http;
 using System.Web.Http;
-using DeepCloner.Core;
 using CylaLia.WMS.API.BOCache;
-using CylaLia.WMS.API.Services.DocumentsTools;
-using CylaLia.WMS.API.Logging;
 using CylaLia.WMS.API;
 using CylaLia.WMS.API.Services.Barcoder;
 using CylaLia.WMS.API.Attributes.Barcoder;
-using CylaLia.WMS.API.Services.Scanner;
 using CylaLia.Base.HttpTools;
 using CylaLia.WebAPI.Tools.DocumentsTools.InventoryTransfers;
 using CylaLia.ProcessForce.API.Documents.StockTransfers;
 using CylaLia.ProcessForce.API.Core.MonitorQueue.Tags;
-using CylaLia.WMS.API.CommonData;
 using CylaLia.ProcessForce.API.Core;
 using CylaLia.ProcessForce.API;
-using CylaLia.WebAPI.Tools.IAutofac;
 using CylaLia.WebAPI.Tools.DocumentsTools.Common;
-using CylaLia.WMS.API.CommonData.Helpers.Exceptions;
 using static CylaLia.WMS.API.Logging.LoggingService;
-using CylaLia.Core2.Data;
-using CylaLia.Core2.DBConnections;
 
-using CylaLia.Core;
 using CylaLia.Base;
-using CylaLia.Base.Context;
-using CylaLia.Base.HttpTools.IAutofac;
-using CylaLia.Connection.Helpers;
-using CylaLia.WMS.API.Services.Connection;
 using CylaLia.Base.Extensions.Http;
-using CylaLia.Base.BusinessRuleEngine;
-using CylaLia.WMS.API.BusinessRuleEngine;
-using CylaLia.WMS.API.CommonData.Helpers.ExternalPlugins;
-using CylaLia.WMS.API.BusinessRuleEngine.ExtendedPlugins.Entities;
-using CylaLia.WMS.API.BusinessRuleEngine.ExtendedPlugins.EntityPlugin;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.WebAPI.Tools.Interfaces.DocumentTools;
-using CylaLia.Core.DataBinding;
 using CylaLia.Barcode.Decoder;
 
 namespace CylaLia.WebAPI.Controllers

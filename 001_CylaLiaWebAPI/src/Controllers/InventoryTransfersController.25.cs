@@ -12,30 +12,21 @@ using CylaLia.Base;
 using CylaLia.Base.CustomConfig;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Http;
-using CylaLia.Base.Export;
 using CylaLia.Base.HttpTools;
 using CylaLia.Base.SU;
 using CylaLia.Base.Tools;
 using CylaLia.Base.Tools.Http;
 using CylaLia.Connection;
-using CylaLia.Core;
-using CylaLia.Core2.Common;
-using CylaLia.Core2.Documents;
-using CylaLia.Core2.RecommendedBins;
 using CylaLia.ProcessForce.API.Items;
 using CylaLia.Tools;
-using CylaLia.Tools.DataInterface;
 using CylaLia.Tools.Documents;
-using CylaLia.Tools.Exceptions.DataExceptions;
 using CylaLia.Tools.Translations;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.Helper;
-using CylaLia.WebAPI.Model.ModelExceptions;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Model.UI.Workflows;
 using CylaLia.WebAPI.Tools;
 using CylaLia.WMS.API.BOCache;
-using CylaLia.WMS.API.Resources;
 
 namespace CylaLia.WebAPI.Controllers
 {

@@ -1,14 +1,5 @@
-using CylaLia.Base.Extensions.JSON;
-using CylaLia.Base.Services;
-using CylaLia.Base.Services.WMSLogService;
-using CylaLia.Server.Tools;
-using CylaLia.Server.Tools.Callers;
 
 using FormattingSapSettings = CylaLia.Tools.WMSConfiguration.FormattingSapSettings;
-using CylaLia.WebAPI.Helpers;
-using CylaLia.WebAPI.Helpers.API.BusinessItemRepository.ConversionHelpers;
-using CylaLia.WebAPI.Helpers.API.Deposit;
-using CylaLia.WebAPI.Helpers.Utils;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
@@ -18,8 +9,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web.Http;
 
-using CylaLia.Base.BaseController;
-using CylaLia.Base.Controllers;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Connection;
 using CylaLia.WebAPI.Model.TimeActionFilter;

@@ -1,9 +1,7 @@
 using CylaLia.Base;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Warehouse;
-using CylaLia.WebAPI.Model.BatchTools;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.CommandTemplates.MessageTemplates;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Tools;

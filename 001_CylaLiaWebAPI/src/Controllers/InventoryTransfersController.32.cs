@@ -1,23 +1,13 @@
 using CylaLia.Base.Extensions;
 using CylaLia.Base.HttpTools;
-using CylaLia.Core2.Data;
-using CylaLia.Core2.DI.Services;
-using CylaLia.Core2.Fields;
-using CylaLia.Core2.UDO;
-using CylaLia.Core2.UserDefinedObject.General.TX_UDF_TY;
-using CylaLia.Core2.UserDefinedObject.General.TX_UDF_VL;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.Response;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Tools;
-using CylaLia.WebAPI.Tools.Documents;
 using Newtonsoft.Json;
 using System;
 using System.Linq;
 using System.Web.Http;
-using Action = CylaLia.Core2.Data.Action;
-using ApiContext = CylaLia.WebAPI.Tools.ApiContext;
-using BaseField = CylaLia.Core2.Fields.Field;
 using CylaLia.Core2;
 
 namespace CylaLia.WebAPI.Controllers

@@ -1,11 +1,9 @@
 using CylaLia.Base;
-using CylaLia.Base.DocumentBuilders;
 using CylaLia.Base.HttpTools;
 using CylaLia.Base.SU;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
-using CylaLia.WebAPI.Model.BusinessItem.Document;
 using CylaLia.WebAPI.Model.Helper;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Model.TimeActionFilter;
@@ -17,9 +15,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Web.Http;
 using System.Net;
-using CylaLia.Base.Banners;
 using CylaLia.Base.Extensions;
-using CylaLia.WebAPI.Model.Rules;
 using OpenNETCF.IoC;
 using Newtonsoft.Json;
 

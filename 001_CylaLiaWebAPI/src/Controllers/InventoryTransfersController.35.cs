@@ -11,8 +11,6 @@ using System.Xml;
 using CylaLia.Base;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Http;
-using CylaLia.Base.Extensions.SU;
-using CylaLia.Base.Service.Validators;
 using CylaLia.Connection;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
@@ -20,8 +18,6 @@ using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Tools;
 using CylaLia.WebAPI.Tools.Extensions;
-using CylaLia.WebAPI.Tools.HandlingUnits;
-using CylaLia.WebAPI.Tools.Linq;
 using CylaLia.WMS.API.BOCache;
 using OpenNETCF.IoC;
 

@@ -1,17 +1,13 @@
 using CylaLia.Base;
 using CylaLia.Base.CustomConfig;
 using CylaLia.Base.Extensions;
-using CylaLia.Base.Extensions.Collections;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Base.HttpTools;
-using CylaLia.Base.SBOObjects;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
-using CylaLia.WebAPI.Model.Extensions;
 using CylaLia.WebAPI.Model.Placeholders;
-using CylaLia.WebAPI.Model.SBOObjects;
 using CylaLia.WebAPI.Tools;
 using CylaLia.WMS.API.BOCache;
 using System;

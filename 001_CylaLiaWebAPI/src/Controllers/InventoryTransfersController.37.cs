@@ -3,7 +3,6 @@ using CylaLia.Barcode.Decoder;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.WebAPI.Model.User;
 using System.Net;
 using System.Net.Http;
 using System.Web.Http;

@@ -12,23 +12,14 @@ using System.Web.Http;
 using System.Xml.Serialization;
 
 using CylaLia.Base;
-using WMS = CylaLia.WMS.DB;
-using CylaLia.Base.Helpers;
-using CylaLia.Base.Authorization;
 using CylaLia.Base.CustomQuery;
 using CylaLia.Base.HttpTools;
 using CylaLia.Base.Session;
-using CylaLia.Business;
 using CylaLia.Connection;
-using CylaLia.WebAPI.Provider;
 
 using CylaLia.WebAPI.Tools;
 using CylaLia.Tools.Documents;
-using CylaLia.Tools.GenericDocument.Interface.Events;
-using CylaLia.Tools.GenericDocuments;
-using CylaLia.Tools.WebAPI.TimeAction;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.Tools.Enumerators;
 using CylaLia.Tools.Translations;
 
 using CylaLia.ProcessForce.API.Documents.InventoryGenEntries;

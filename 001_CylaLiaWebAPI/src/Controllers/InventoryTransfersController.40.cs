@@ -1,11 +1,7 @@
 using CylaLia.Base;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.HttpTools;
-using CylaLia.WebAPI.Helpers;
 using CylaLia.WebAPI.Model;
-using CylaLia.WebAPI.Model.Inventory;
-using CylaLia.WebAPI.Model.Inventory.StockTransferData;
-using CylaLia.WebAPI.Model.Terminal;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using Newtonsoft.Json;
 using System;
@@ -13,16 +9,10 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Web.Http;
-using CylaLia.Server.Tools.License.Framework.Constants;
 using static CylaLia.Server.Tools.License.Framework.Constants.CommonSettings;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
-using CylaLia.WebAPI.Model.Helpers.WarehouseConfiguration;
-using CylaLia.WebAPI.Model.Configuration;
-using CylaLia.Server.Components.DB;
-using CylaLia.WebAPI.Model.Helpers.Queries;
 using SAPbobsCOM;
-using CylaLia.WebAPI.Model.ExtensionMethods;
 
 namespace CylaLia.WebAPI.Controllers
 {

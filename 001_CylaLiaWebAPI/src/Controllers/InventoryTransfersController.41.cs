@@ -8,17 +8,8 @@ using System.Web.Http;
 using CylaLia.Base;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.HttpTools;
-using CylaLia.SAP.Semaphor;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.WebAPI.Services;
-using CylaLia.WebAPI.Services.Diagnostics;
-using CylaLia.WebAPI.Services.InventoryTransfers;
-using CylaLia.WebAPI.Services.ItemGroupsThatAllowNegativeQuantity;
-using CylaLia.WebAPI.Services.WarehouseHandlers;
-using CylaLia.WebAPI.Services.WarehouseLocationsService;
-using CylaLia.WMS.API.Services.Requests;
-using CylaLia.WMS.API.Services.Requests.WarehouseLocations;
 using Newtonsoft.Json;
 
 namespace CylaLia.WebAPI.Controllers

@@ -1,26 +1,9 @@
 using CylaLia.Base;
-using CylaLia.Base.Attributes;
-using CylaLia.Base.Extensions.DIAPI;
 using CylaLia.Base.HttpTools;
-using CylaLia.Base.Iog;
-using CylaLia.Base.Iog.InventoryTransferIOG;
-using CylaLia.Base.MasterData.Query;
 using CylaLia.Base.Tools;
 using CylaLia.ProcessForce.API.Documents.Recipe;
-using CylaLia.Server.Tools.Configuration;
-using CylaLia.Server.Tools.Log;
-using CylaLia.WebAPI.Extensions.Controller;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.Exceptions;
-using CylaLia.WebAPI.Model.Managers;
-using CylaLia.WebAPI.Model.MasterData.MasterBin.Queries;
-using CylaLia.WebAPI.Model.MasterData.MasterItem.Queries;
-using CylaLia.WebAPI.Model.MasterData.MasterItem.Queries.MasterItem;
-using CylaLia.WebAPI.Model.MasterData.MasterWarehouse.Queries;
-using CylaLia.WebAPI.Model.Responses;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.WebAPI.Scripts;
-using CylaLia.WMS.API.Queries.Items;
 using Microsoft.CSharp.RuntimeBinder;
 using Newtonsoft.Json;
 using SAPbobsCOM;
@@ -30,15 +13,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Web.Http;
 
-using CylaLia.WebAPI.Model.Exceptions.SystemCOMException;
-using ObjectType = CylaLia.WebAPI.Model.DocumentType;
-using CylaLia.WMS.API.Queries.Handlers;
-using CylaLia.WMS.API.Models;
-using CylaLia.Base.Extensions.Transactions;
-using CylaLia.WebAPI.Model.Extensions.Transactions;
-using CylaLia.Base.Models;
 using CylaLia.Configuration;
-using CylaLia.Base.Deployment.Sql;
 using CylaLia.Base.Extensions;
 
 namespace CylaLia.WebAPI.Controllers

@@ -1,10 +1,7 @@
 using CylaLia.Base;
 using CylaLia.Base.Extensions;
-using CylaLia.WebAPI.BLL.BusinessItem;
-using CylaLia.WebAPI.Controllers.Helpers;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.Documents;
 using SAPbobsCOM;
 using System;
 using System.Collections.Generic;
@@ -13,17 +10,11 @@ using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Web.Http;
-using CylaLia.Core.DI;
-using CylaLia.Core.DocumentExtension;
 using CylaLia.ProcessForce.API.Converters;
 using CylaLia.ProcessForce.API.DTO;
-using CylaLia.Core;
 using CylaLia.ProcessForce.API.Extensions;
 using CylaLia.ProcessForce.API;
-using Stock;
 using System.Collections.Concurrent;
-using CylaLia.WebAPI.BLL.Documents.InventoryTransfer;
-using CylaLia.WebAPI.BLL.Documents.InventoryTransfer.New;
 
 namespace CylaLia.WebAPI.Controllers
 {

@@ -4,19 +4,13 @@ using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.HttpTools;
 using CylaLia.Base.SU;
 using CylaLia.Base.UDF;
-using CylaLia.Core.UDF;
-using CylaLia.Core.UDF.Controls;
 using CylaLia.Tools;
-using CylaLia.Tools.Barcode;
 using CylaLia.Tools.CustomConfig;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.LicensePlates;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
-using CylaLia.WebAPI.Model.BusinessItem.Services;
-using CylaLia.WebAPI.Model.REA;
-using CylaLia.WebAPI.Model.REA.Enums;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Model.UI.Workflows;
 using CylaLia.WebAPI.Tools;
@@ -28,8 +22,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Web.Http;
 using OpenNETCF.IoC;
-using WMSDatabaseMaintenanceAPI;
-using CylaLia.WebAPI.Model.BusinessItem.Validation;
 
 namespace CylaLia.WebAPI.Controllers
 {

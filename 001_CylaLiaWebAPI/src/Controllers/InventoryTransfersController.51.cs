@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using CylaLia.Base.Extensions;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WMS.API.Queries.Items;
 
 namespace CylaLia.WebAPI.Controllers
 {

@@ -7,8 +7,6 @@ using CylaLia.Connection;
 using CylaLia.Tools.Documents;
 using CylaLia.Tools.WMSConfiguration;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WMS.API.Queries.Items;
-using BusinessItemTools = CylaLia.Base.Tools.BusinessItemTools;
 
 namespace CylaLia.WebAPI.Controllers
 {

@@ -2,7 +2,6 @@ using CylaLia.Base.Extensions;
 using CylaLia.Base.HttpTools;
 using CylaLia.ProcessForce.API;
 using CylaLia.ProcessForce.API.General;
-using CylaLia.WebAPI.Executors.InventoryTransfer;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Tools;
@@ -13,7 +12,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Web.Http;
 using CylaLia.Base;
-using CylaLia.WebAPI.Executors;
 namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]

@@ -9,12 +9,7 @@ using CylaLia.Base.HttpTools;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.ActionFilter;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.Constants;
-using CylaLia.WebAPI.Model.Context;
-using CylaLia.WebAPI.Model.Context.DbContexts;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.WebAPI.Model.Validation;
-using SBO_SAP_Connector;
 
 namespace CylaLia.WebAPI.Controllers
 {

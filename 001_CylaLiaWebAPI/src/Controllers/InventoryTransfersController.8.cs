@@ -2,7 +2,6 @@ using CylaLia.Base.Extensions;
 using CylaLia.Base.HttpTools;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.WebAPI.Tools.DocumentsTools;
 using System;
 using System.Collections.Generic;
 using System.Linq;

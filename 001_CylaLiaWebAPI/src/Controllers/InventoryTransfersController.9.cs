@@ -2,7 +2,6 @@ using Microsoft.Win32.SafeHandles;
 using NLog;
 using System;
 using System.Collections.Generic;
-using System.ComponentModel.DataAnnotations.Schema;
 using System.Data;
 using System.Linq;
 using System.Web.Http;

@@ -13,8 +13,6 @@ using CylaLia.Base.Extensions.Http;
 using CylaLia.Tools.CustomQuery.Configuration;
 using CylaLia.WMS.API.BOCache;
 using CylaLia.Base.HttpTools;
-using CylaLia.Base.Documents.Inventory;
-    using CylaLia.WebAPI.Tools.DocumentsTools;
     using CylaLia.Base.Tools;
 
 namespace CylaLia.WebAPI.Controllers

@@ -1,26 +1,14 @@
 using CylaLia.Base;
 using CylaLia.Base.Extensions.Http;
-using CylaLia.WMS.API.BaseInfo.Entities.BusinessPartners;
-using CylaLia.WMS.API.BaseInfo.Entities.Warehouse.Warehouse;
-using CylaLia.WMS.API.Filters;
-using CylaLia.WMS.API.QueryParameters;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using CylaLia.WMS.API.BaseInfo.Services.Warehouses;
 using System.Web.Http;
 using System.Collections.Generic;
-using CylaLia.WMS.API.BaseInfo.Entities.Documents.Receipt.ReceiptPallet;
-using CylaLia.WMS.API.DocumentsServices.Services.Documents.InventoryIn;
-using CylaLia.WMS.API.BaseInfo.Entities.Documents.InventoryIn;
 using CylaLia.Tools.Documents;
-using CylaLia.WMS.API.BaseInfo.Entities.Address;
 using System;
-using CylaLia.Tools.Services;
-using CylaLia.WMS.API.BaseInfo.QueryParameters;
 using System.Transactions;
-using CylaLia.Core.FieldPicker;
 using NLog;
 
 namespace CylaLia

@@ -7,7 +7,6 @@ using CylaLia.Base.Extensions;
 using CylaLia.Base.SU;
 using CylaLia.BaseLayer;
 using CylaLia.Connection;
-using CylaLia.ServerTools;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
 using System.Collections.Generic;

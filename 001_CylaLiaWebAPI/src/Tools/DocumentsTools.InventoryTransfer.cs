@@ -1,11 +1,5 @@
-using CylaLia.Core.DI;
-using CylaLia.Core.DI.Document;
 using CylaLia.WMS.API;
-using CylaLia.WMS.API.Integration;
 using CylaLia.WMS.API.Tools;
-using SAPbouiCOM;
-using COREDI = CylaLia.Core.DI;
-using CORECOM = CylaLia.Core.Common;
 
 namespace CylaLia.WebAPI.Tools
 {

@@ -1,18 +1,13 @@
 using CylaLia.WebAPI.Model.BusinessItem;
 using BusinessItem = CylaLia.WebAPI.Model.BusinessItem.BusinessItem;
 
-using CylaLia.AppEngine.SerializationPlugin.Models;
 using CylaLia.Base.Extensions;
 using CylaLia.WMS.API.Services.SUAction;
 using CylaLia.WMS.API.Tools;
-using CylaLia.WMS.Attributes;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using CylaLia.Base.Extensions.Warehouse;
-using Protos = CylaLia.AppEngine.SerializationPlugin;
-using CylaLia.Base.Serialization;
-using CylaLia.Base.Serialization.Warehouse;
 
 namespace CylaLia.WebAPI.Tools.BusinessObjectUpdates
 {

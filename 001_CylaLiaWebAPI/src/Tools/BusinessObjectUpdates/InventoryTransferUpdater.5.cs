@@ -2,8 +2,6 @@ using System;
 using System.Collections.Immutable;
 using CylaLia.Base.Extensions;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.Lookup;
-using CylaLia.WebAPI.Model.WMS;
 using CylaLia.WMS.API.Services.SUAction;
 
 namespace CylaLia.WebAPI.Tools.BusinessObjectUpdates

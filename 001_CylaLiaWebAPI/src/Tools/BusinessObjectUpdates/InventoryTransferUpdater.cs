@@ -1,18 +1,12 @@
 using System;
 using System.Linq;
 using System.Net.Http;
-using CylaLia.Base.Constants;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Tools;
 using CylaLia.Connection;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WMS.API.Services.ItemStatus;
 using CylaLia.Base.SU;
 using CylaLia.WMS.API.Services.SUAction;
-using CylaLia.Base.ItemTrackingDetail;
-using CylaLia.WebAPI.Services;
-using CylaLia.WebAPI.Services.Constants;
-using CylaLia.WebAPI.Model.BaseSender;
 using System.Web.Http.Results;
 
 namespace CylaLia.WebAPI.Tools.BusinessObjectUpdates
