@@ -14,8 +14,6 @@ namespace CylaLia.WebAPI.Controllers
     [TimeActionFilter]
     public partial class InventoryTransferRequestController : CylaLia.Base.BaseController
     {
-        private static XmlSerializer serializerWorkflow = new XmlSerializer(typeof(Model.UI.Workflows.Workflow));
-        private static XmlSerializer serializerBusinessobject = new XmlSerializer(typeof(Model.BO.BusinessObject));
         private static Logger _log = LogManager.GetLogger("CylaLia WMS Server");
 
         private HttpResponseMessage ActionDoWithLine(BusinessItem value, SubBusinessItemContainer line, BarcodeDecoder preferredDecoder, string scanValueRawData = "", bool ignoreQuestion = false)

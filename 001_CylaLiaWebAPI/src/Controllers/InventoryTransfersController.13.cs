@@ -15,7 +15,7 @@ using SAPbobsCOM;
 
 namespace CylaLia.WebAPI.Controllers
 {
-    public partial class InventoryTransfersController : BaseController
+    public partial class InventoryTransfersController : CylaLia.Base.BaseController
     {
         [HttpPut,Route("api/InventoryTransfers/clearsingleputaway")]
         public HttpResponseMessage ClearSinglePutAway([FromBody] BusinessItemPlaceholder items, bool ignoreQuestion = false)

@@ -8,6 +8,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Web.Http;
 using CylaLia.Base;
+using CylaLia.Base.HttpTools;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Base.WorkflowStepSettings.Tools.Transaction.AddExistingSU;

@@ -12,7 +12,7 @@ using CylaLia.Core2;
 
 namespace CylaLia.WebAPI.Controllers
 {
-    public partial class InventoryTransfersController : BaseController
+    public partial class InventoryTransfersController : CylaLia.Base.BaseController
     {
 
         /// <summary>
