@@ -12,7 +12,6 @@ using CylaLia.Tools.WMSConfiguration;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.WMS.API.BusinessObjects.DispatchControl;
 using CylaLia.Core2;
 
 namespace CylaLia.WebAPI.Controllers

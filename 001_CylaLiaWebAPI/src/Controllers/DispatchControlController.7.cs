@@ -7,20 +7,16 @@ namespace CylaLia.WebAPI.Controllers
 	using System.Web.Http;
 	using CylaLia.Base;
 	using CylaLia.Base.CustomQuery;
-	using CylaLia.Base.DBTools.SQL;
 	using CylaLia.BaseLayer.DI;
 	using CylaLia.Connection;
 	using CylaLia.WebAPI.Model.BusinessItem;
 	using CylaLia.WebAPI.Model.Placeholders;
 	using CylaLia.WebAPI.Tools.ControllerTools;
 	using CylaLia.WMS.API.Attributes.Barcoder;
-	using CylaLia.WMS.API.BusinessObjects.DispatchControl;
 	using CylaLia.WMS.API.Services.Barcoder;
 	using CylaLia.Barcode.Decoder;
 	using CylaLia.Core2;
 	using CylaLia.Tools.Documents;
-	using CylaLia.Tools.LocalizationManager;
-	using CylaLia.Core2.Beans;
 
 	using NLog;
 	using CylaLia.WebAPI.Tools;

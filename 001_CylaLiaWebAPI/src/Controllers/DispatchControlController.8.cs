@@ -1,15 +1,12 @@
 using CylaLia.Barcode.Decoder;
 using CylaLia.Base;
 using CylaLia.Base.Extensions.Warehouse;
-using CylaLia.Base.Statuses.Enumerations;
-using CylaLia.Base.Statuses.Objects;
 using CylaLia.Connection;
-using CylaLia.WebAPI.LicensePlates;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Tools;
-using CylaLia.WebAPI.Tools.ControllerTools;
+using static CylaLia.WebAPI.Tools.ControllerTools;
 using CylaLia.WebAPI.Tools.Extensions;
 using CylaLia.WMS.API.Attributes.Barcoder;
 using CylaLia.WMS.API.Services.Barcoder;

@@ -3,10 +3,8 @@ using CylaLia.Base.Tools;
 using CylaLia.WebAPI.Model.BO;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
-using CylaLia.WebAPI.Model.Config;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.WebAPI.Model.UI.Documents;
 using CylaLia.WebAPI.Model.UI.Workflows;
 using CylaLia.WebAPI.Tools;
 using NLog;
@@ -16,7 +14,6 @@ using System.Net;
 using System.Net.Http;
 using System.Web.Http;
 using System.Xml.Serialization;
-using CylaLia.WebAPI.Model.License;
 using PropertyInfo = CylaLia.WebAPI.Model.BO.PropertyInfo;
 
 namespace CylaLia.WebAPI.Controllers

@@ -1,6 +1,5 @@
 using CylaLia.Base;
 using CylaLia.Base.CustomQuery;
-using CylaLia.Base.DBTools.SQL;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Base.Tools;
 using CylaLia.Connection;

@@ -2,14 +2,11 @@ using System.Net.Http;
 
 using System.Web.Http;
 
-using CylaLia.WebAPI.Extensions;
 
 using CylaLia.Base;
 using CylaLia.Base.SU;
 using CylaLia.WMS;
 
-using CylaLia.Core2.UI.DataTable;
-using CylaLia.Core2.UI.DataTable.DataSources;
 
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.Response;
@@ -20,37 +17,15 @@ using System.Linq;
 
 using System.Web.Http.Results;
 
-using CylaLia.WebAPI.Model.DocumentItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 using SAPbobsCOM;
 
 using CylaLia.WebAPI.Model;
-using CylaLia.WebAPI.Model.Enums;
-using CylaLia.WebAPI.Model.Exceptions;
-using CylaLia.WebAPI.Model.Logging;
-using CylaLia.WebAPI.Model.Printing;
-using CylaLia.WebAPI.Model.SLDocumentItem;
 
-using Request;
-using CylaLia.WebAPI.QueryDataSource;
-using CylaLia.WebAPI.Services;
 using CylaLia.WebAPI.Model.Response.Pallet;
 using CylaLia.WebAPI.Model.Warehouse;
-using CylaLia.BarcodeDecoder;
-using CylaLia.WebAPI.Model.Logging.Base;
-using CylaLia.WebAPI.ProcessForceService;
-using CylaLia.WMS.Common;
-using CylaLia.WebAPI.Services.Abstractions;
 using Newtonsoft.Json;
-using CylaLia.WMS.Enums;
-using CylaLia.WebAPI.Model.Request;
-using CylaLia.WebAPI.Services.Abstractions.Items;
-using CylaLia.Server.Tools.Hangfire;
 using System.Runtime.ExceptionServices;
-using CylaLia.WebAPI.Services.Services.Items;
-using CylaLia.WebAPI.Services.Services.PackageTraySystem;
-using CylaLia.WebAPI.Services.Services;
-using CylaLia.WebAPI.Model.BusinessItem.PackingTray;
 
 namespace CylaLia.WebAPI.Controllers
 {

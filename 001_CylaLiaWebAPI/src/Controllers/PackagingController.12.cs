@@ -4,14 +4,11 @@ namespace CylaLia.WebAPI.Controllers
     using System.Linq;
     using System.Net;
     using CylaLia.WebAPI.Model.BusinessItem;
-    using CylaLia.WebAPI.Model.Parameters;
     using System.Web.Http;
-    using CylaLia.Base.TransactionCallService;
     using CylaLia.Tools.Documents;
     using CylaLia.WebAPI.Model.Placeholders;
     using CylaLia.Base.CheckPointValidation;
     using CylaLia.Base;
-    using CylaLia.Tools.CheckPointValidation.Configuration;
     using CylaLia.WebAPI.Tools;
 
     public partial class PackagingController : global::CylaLia.Base.BaseController

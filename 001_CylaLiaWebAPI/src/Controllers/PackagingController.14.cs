@@ -6,31 +6,12 @@ using System.Web.Http;
 using CylaLia.Barcode;
 using CylaLia.Barcode.Decoder;
 using CylaLia.Base;
-using CylaLia.Base.Common.Exception;
-using CylaLia.Base.Documents;
-using CylaLia.Base.Documents.Common.Helpers;
-using CylaLia.Base.Documents.Common.Interfaces;
-using CylaLia.eBarcode;
-using CylaLia.eBarcode.Models;
-using CylaLia.eBarcode.Models.Business;
-using CylaLia.eBarcode.Models.Documents;
-using CylaLia.eBarcode.Models.GenericModel;
-using CylaLia.eBarcode.PackagingSettings;
-using CylaLia.eBarcode.Utils;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.Tools.Documents;
-using CylaLia.Tools.Templates.Model;
-using CylaLia.WebAPI.Calculators;
-using CylaLia.WebAPI.Models;
-using CylaLia.WebAPI.Utils;
 using CylaLia.Base.SU;
 using CylaLia.WebAPI.Model.Response;
-using CylaLia.Base.Common.SerializationPlugin;
 using System.Web.Http.Results;
-using CylaLia.WebAPI.Packaging;
-using CylaLia.WebAPI.Model.Documents;
-using CylaLia.Tools.Templates;
 
 namespace CylaLia.WebAPI.Controllers
 {

@@ -2,7 +2,6 @@ using CylaLia.Base;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
-using CylaLia.WebAPI.Validators;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;

@@ -6,13 +6,10 @@ using System.Linq;
 using System.Net;
 using System.Web.Http;
 using CylaLia.Base;
-using CylaLia.Base.Security;
 using CylaLia.Base.Tools;
-using CylaLia.Core;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Tools;
-using CylaLia.Server.Tools;
 
 namespace CylaLia.WebAPI.Controllers
 {

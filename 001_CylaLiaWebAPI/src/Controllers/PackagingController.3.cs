@@ -1,12 +1,7 @@
-using CylaLia.AppEngine.Common.ORDR_Linked;
 using CylaLia.WMS.API;
-using CylaLia.WMS.API.Models;
 using CylaLia.Base;
-using ProcessForceWrapper;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.ProcessForceProxies;
 using CylaLia.WebAPI.Tools.Extensions;
-using CylaLia.WebAPI.WmsProxies;
 using System;
 using System.Linq;
 using System.Text;
@@ -14,9 +9,6 @@ using System.Web.Http;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 using System.Net;
-using ProcessForceWrapper.Documents;
-using CylaLia.WMS.API.Models.Documents;
-using CylaLia.WmsAppEngine.Common.Storage.GridParams;
 
 using SAPbobsCOM;
 

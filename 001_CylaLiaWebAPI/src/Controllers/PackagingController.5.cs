@@ -4,9 +4,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Web.Http;
-using CylaLia.Base.Exports.SU;
-using CylaLia.Base.Packaging;
-using CylaLia.Base.Researches;
 using CylaLia.Base.Session;
 using CylaLia.Base.SU;
 using CylaLia.WebAPI.Model.BusinessItem;
@@ -16,7 +13,6 @@ using CylaLia.Base.Tools.SSCC;
 using CylaLia.WebAPI.Model;
 using SAPbobsCOM;
 using SaveOptions = CylaLia.WebAPI.Model.SaveOptions;
-using CylaLia.Base.Sessions;
 using System.Net.NetworkInformation;
 
 namespace CylaLia.WebAPI.Controllers

@@ -6,20 +6,11 @@ using System.Net.Http;
 using System.Net.Http.Formatting;
 using System.Web.Http;
 using CylaLia.Base;
-using CylaLia.Base.Exceptions;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.SU;
-using CylaLia.CoreX.MessageResource;
-using CylaLia.WebAPI.Business.Logistics;
-using CylaLia.WebAPI.Business.ProcessForce.BusinessObject;
-using CylaLia.WebAPI.Business.WMS.Factories;
-using CylaLia.WebAPI.Business.WMS.Models;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
-using CylaLia.WebAPI.Model.Tools.Response;
 using CylaLia.WebAPI.Model.UI.Workflows;
-using CylaLia.WebAPI.Model.UI.Workflows.Response;
-using CylaLia.WebAPI.Models;
 using CylaLia.WebAPI.Tools;
 namespace CylaLia.WebAPI.Controllers 
 {

@@ -1,6 +1,5 @@
 using CylaLia.Base;
 using CylaLia.Base.CheckPointValidation;
-using CylaLia.Tools.CheckPointValidation.Configuration;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;

@@ -1,10 +1,7 @@
-using CylaLia.Core.DI.Database;
 using CylaLia.Tools;
 using CylaLia.WebAPI.Model.BO;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
-using CylaLia.WebAPI.Model.BusinessItem.SearchCriterias;
-using CylaLia.WebAPI.Model.CommandEngine.Commands;
 using CylaLia.WebAPI.Model.UI.Workflows;
 using CylaLia.WebAPI.Tools;
 using System.Collections.Generic;

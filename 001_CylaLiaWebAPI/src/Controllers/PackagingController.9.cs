@@ -8,22 +8,14 @@ using NLog;
 using System;
 using System.Linq;
 using System.Web.Http;
-using CylaLia.WebAPI.Resources;
 using System.Net;
 using CylaLia.WebAPI.Tools;
-using CylaLia.WebAPI.Tools.FormationTools;
-using CylaLia.Model;
 using CylaLia.ProcessForce.API.Documents;
 using CylaLia.ProcessForce.API.Documents.Transactions;
 using CylaLia.ProcessForce.API.Core;
 using CylaLia.ProcessForce.API.Items.Resources;
 using System.Web.Http.Results;
 using static CylaLia.ProcessForce.API.Items.Resources.Resource;
-using static CylaLia.WMS.API.Documents.StatusSerialBatch;
-using static CylaLia.WebAPI.Tools.Extensions.JSONExtension;
-using static CylaLia.WebAPI.Tools.Extensions.BusinessItemExtensions;
-using static CylaLia.WebAPI.Tools.ReceiptFromProductionTool.ReceiptFromProductionLineTool;
-using CylaLia.WMS.API.Settings;
 namespace CylaLia.WebAPI.Controllers
 {
     public partial class PackagingController : BaseController

@@ -1,16 +1,9 @@
 using CylaLia.Base;
 using CylaLia.Base.Extensions;
-using CylaLia.Base.Report.Result;
 using CylaLia.Base.Tools.ObjectDictionaries.UserQueries;
-using CylaLia.Core2.Data;
-using CylaLia.Core2.Data.Parameters;
-using CylaLia.Core2.DI;
-using CylaLia.WebAPI.Errors;
-using CylaLia.WebAPI.Helpers;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 using CylaLia.WebAPI.Model.Placeholders;
-using CylaLia.WebAPI.Model.ServiceHeader;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Tools;
 using System;

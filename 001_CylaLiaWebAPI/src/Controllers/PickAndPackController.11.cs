@@ -6,29 +6,17 @@ using System.Net.Http;
 using System.Web.Http;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Warehouse;
-using CylaLia.WebAPI.Core.Factories;
-using CylaLia.Core2.Utils;
-using CylaLia.Model;
 using CylaLia.WebAPI.Model.Response;
-using CylaLia.WMS.API.Model.Response;
 using CylaLia.WMS.API.Services;
-using CylaLia.WMS.API.Models;
-using CylaLia.WMS.API.Settings;
-using CylaLia.WebAPI.Core.Logger;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 
-using CylaLia.WMS.API.Queries.Jobs;
-using CylaLia.WMS.API.Queries.Documents;
-
-using CylaLia.WMS.API.Models.Documents.Queries;
 
 
-using CylaLia.WebAPI.PlaceHolder;
+
 using CylaLia.Barcode.Decoder;
 using CylaLia.WMS.API.Services.Barcoder;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.Placeholders;
-using CylaLia.Core2.Serialization;
 using CylaLia.WebAPI.Tools;
 
 namespace CylaLia.WebAPI.Controllers

@@ -9,33 +9,13 @@ using CylaLia.Base.Extensions;
 using CylaLia.Connection;
 using CylaLia.Tools.WMSConfiguration.FormattingSapSettings;
 using CylaLia.Tools.WMSConfiguration.Printing;
-using CylaLia.Web.Plugin;
-using CylaLia.WMS.Common;
-using CylaLia.WMS.DocumentsWorkflow;
-using CylaLia.WMS.DocumentsWorkflow.Item;
-using CylaLia.WMS.DocumentsWorkflow.Items;
-using CylaLia.WMS.DocumentsWorkflow.Placeholders;
-using CylaLia.WMS.DocumentsWorkflow.Printing;
-using CylaLia.WMS.DocumentsWorkflow.Validations;
-using CylaLia.Base.Exceptions;
-using CylaLia.BatchCalculator.NET.Workflow;
-using CylaLia.Web.Context;
 using System.Security.Principal;
 using CylaLia.WebAPI.Model.Placeholders;
-using CylaLia.WebAPI.Helpers;
 using System.Web.Http.Filters;
-using CylaLia.Web.Exceptions.HttpStatusCode;
-using CylaLia.Web.Responses.BasicResponses;
-using CylaLia.Web.Responses.BasicResponses.Warning;
-using CylaLia.Web.Responses.ResponseData;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WMS.DocumentsWorkflow.Reports;
-using CylaLia.WMS.DocumentsWorkflow.Workflows;
-using CylaLia.WMS.DocumentsWorkflow.Workflows.Base;
 using BusinessItem = CylaLia.WebAPI.Model.BusinessItem.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
-using CylaLia.Base.Exceptions.HttpStatusCode;
 
 namespace CylaLia.WebAPI.Controllers
 {

@@ -1,16 +1,9 @@
 using CylaLia.Base;
 using CylaLia.Connection;
-using CylaLia.Core2.Base;
 using CylaLia.ProcessForce.API.Accessors.TransactionServices;
 using CylaLia.ProcessForce.API.Core;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.Configuration;
-using CylaLia.WebAPI.Model.Labels;
-using CylaLia.WebAPI.Model.Shared;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.WebAPI.Model.Utils;
-using CylaLia.WMS.Common.SDK.API;
-using CylaLia.WMS.Common.SDK.Core;
 using Force.DeepCloner;
 using Newtonsoft.Json.Linq;
 using System;
@@ -18,7 +11,6 @@ using System.Collections.Generic;
 using System.Dynamic;
 using System.Linq;
 using System.Web.Http;
-using static CylaLia.WebAPI.Model.Shared.Shared;
 
 namespace CylaLia.WebAPI.Controllers
 {

@@ -16,23 +16,16 @@ using CylaLia.Base.Tools;
 using CylaLia.BaseLayer.DI;
 using CylaLia.BaseLayer.WS;
 using CylaLia.Tools.Documents;
-using CylaLia.Tools.PickAndPack;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
-using CylaLia.WebAPI.Model.BusinessItem.Extensions;
-using CylaLia.WebAPI.Model.BusinessItem.PickAndPack;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Tools;
-using CylaLia.WebAPI.Tools.CustomFieldManager;
-using CylaLia.WMS.API.Model.BusinessItem;
 using CylaLia.WMS.API.Services;
 using CylaLia.WMS.API.Services.PickAndPack;
-using CylaLia.WMS.API.ServicesManager;
 
 namespace CylaLia.WebAPI.Controllers
 {
     using System.Web.Http;
-    using Model.PickAndPack;
 
     public partial class PickAndPackController : CylaLia.Base.BaseController
     {

@@ -1,8 +1,6 @@
 using CylaLia.Base;
 using CylaLia.Base.Extensions;
-using CylaLia.Core2.WebAPI.Model;
 using CylaLia.Tools;
-using CylaLia.WebAPI.Controllers.SU;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BO;
 using CylaLia.WebAPI.Model.BusinessItem;
@@ -11,7 +9,6 @@ using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Model.UI;
 using CylaLia.WebAPI.Model.UI.Workflows;
 using CylaLia.WebAPI.Tools;
-using CylaLia.WMS.API.Services.PF;
 using CylaLia.WMS.API.Services.SU;
 using Newtonsoft.Json;
 using OpenNETCF.IoC;

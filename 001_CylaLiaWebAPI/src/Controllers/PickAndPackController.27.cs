@@ -1,9 +1,7 @@
-using CylaLia.WebAPI.Model.BinLocation;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Model.Printer;
-using CylaLia.WebAPI.Model.SQL;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Tools.DocumentsTools.PickAndPack;
 
@@ -13,7 +11,6 @@ namespace CylaLia.WebAPI.Controllers
     using Base;
     using Connection;
     using Model.BusinessItem;
-    using Model.SQL.Base;
     using System;
     using System.Linq;
     using System.Net;
@@ -22,17 +19,9 @@ namespace CylaLia.WebAPI.Controllers
 
     using Tools;
 
-    using Tools.Documents.Base;
-    using Base.CatchWeight;
-    using Base.CheckPointValidation;
-    using Tools.CheckPointValidation.Configuration;
-    using Tools.Documents;
     using Base.Extensions.Warehouse;
-    using Tools.Extensions.ItemsExtensions;
-    using Extensions;
+    using static Tools.Extensions.ItemsExtensions;
     using System.Threading.Tasks;
-    using static Model.BusinessItem.BusinessItemConst;
-    using static Model.BusinessItem.Base.BusinessItemBaseConst;
     using static BaseLayer.DI.BoObjectTypes;
 
     [TimeActionFilter]

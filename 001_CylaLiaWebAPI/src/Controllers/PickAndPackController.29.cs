@@ -9,7 +9,6 @@ using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
-using CylaLia.WebAPI.Model.Headers.BinAllocationLine;
 using CylaLia.WebAPI.Tools;
 using CylaLia.Tools.Documents;
 

@@ -1,24 +1,15 @@
-using CylaLia.Base.Attributes;
 using CylaLia.Base.CustomQuery;
 using CylaLia.Base.CustomQuery.FiltersManagement;
-using CylaLia.Base.Exceptions;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Warehouse;
-using CylaLia.Collections;
 using CylaLia.Connection;
-using CylaLia.SAPQuery;
-using CylaLia.SAPQuery.Service;
-using CylaLia.Tools.Application.Service;
 using CylaLia.Tools.CustomQuery.Configuration;
 using CylaLia.Tools.Documents;
 using CylaLia.WMS.API.Attributes.Barcoder;
-using CylaLia.WebAPI.Messages;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 using CylaLia.WebAPI.Model.Placeholders;
-using CylaLia.WebAPI.Services.QueryManager;
-using CylaLia.WebAPI.Services.Wizards;
 using CylaLia.WebAPI.Tools;
 using System;
 using System.Data;
@@ -29,11 +20,8 @@ using System.Web.Http;
 namespace CylaLia.WebAPI.Controllers
 {
     using Base;
-    using CylaLia.SAPQuery.SAPQueryResult;
     using CylaLia.WebAPI.Model.TimeActionFilter;
-    using CylaLia.WebAPI.PlaceHolders;
     using WMS.API.Services.Barcoder;
-    using WMS.DI.Controllers;
 
 
     public partial class PickAndPackController : BaseController

@@ -5,21 +5,16 @@ using CylaLia.Connection;
 using CylaLia.Tools;
 using CylaLia.Tools.CustomConfig;
 using CylaLia.Tools.Documents;
-using CylaLia.Tools.LockSystem;
-using CylaLia.Tools.Logging;
 using CylaLia.Tools.Translations;
-using CylaLia.WebAPI.Model.ActionFilter;
 using CylaLia.WebAPI.Model.BO;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
-using CylaLia.WebAPI.Model.Response;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Model.UI;
 using CylaLia.WebAPI.Model.UI.Workflows;
 using CylaLia.WebAPI.Tools;
-using CylaLia.WebAPI.Tools.ControllerTools;
+using static CylaLia.WebAPI.Tools.ControllerTools;
 using CylaLia.WebAPI.Tools.Extensions;
-using CylaLia.WMS.API.DBTools;
 using CylaLia.WMS.API.Services.PickAndPack;
 using CylaLia.WMS.API.Services.SU;
 using CylaLia.WMS.API.Services.SUAction;
@@ -112,12 +107,12 @@ namespace CylaLia.WebAPI.Controllers
 					distinctPickListLinesInfo.AddRange(documentLinesInfo.Where(x=>x.PickAbsEntry >0).Select(x => new PickLineInfo() { PickAbsEntry = x.PickAbsEntry, PickLineNum = x.PickLineNum }));
 					return true;
 
-					void AllocationForSUProcessForSubLine(LicensePlate paramLP, SubBusinessItem paramSBI)
+					void AllocationForSUProcessForSubLine(LicensePlate paramLP, SubBusinessItemContainer paramSBI)
 					{
 						if (paramSBI.GetValue<float>("SelectedQty") == 0.0) return;
 					}
 
-					void AllocationForSUProcessForLine(LicensePlate paramLP, SubBusinessItem paramSBI)
+					void AllocationForSUProcessForLine(LicensePlate paramLP, SubBusinessItemContainer paramSBI)
 					{
 						if (paramSBI.GetValue<float>("SelectedQty") == 0.0)
 							return;
@@ -272,6 +267,16 @@ namespace CylaLia.WebAPI.Controllers
 			ret.Content = new ObjectContent<BusinessItem>(transaction.ParentTransactionBI, new JsonMediaTypeFormatter());
 			return ret;
 
+		}
+
+		/// Orders the pick list lines as after each pick: item lines before SU lines, open before completed, then by first location.
+		private static void SortItems(BusinessItem bi)
+		{
+			if (bi.Childs.Count == 0) return;
+			var ordered = bi.Childs[0].Properties.OrderBy(k => k.Properties.Exists(w => w.Name.EqualsICIC("ItemType")) && k.GetValue<string>("ItemType").EqualsICIC("SU"))
+				.ThenBy(k => k.GetValue<string>("Completed", "0")).ThenBy(k => k.GetValue<string>("FirstLocation", string.Empty)).ToList();
+			bi.Childs[0].Properties.Clear();
+			bi.Childs[0].Properties.AddRange(ordered);
 		}
 
 

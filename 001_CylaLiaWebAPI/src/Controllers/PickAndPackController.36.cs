@@ -8,12 +8,9 @@ using System.Web.Http;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.Base;
 using NLog;
-using CylaLia.Base.Models;
 using CylaLia.WMS.API;
-using CylaLia.WMS.API.Dtos;
 using CylaLia.WMS.API.Services;
 using CylaLia.WMS.API.Services.PickAndPack;
-using CylaLia.WMS.API.Services.ReallocationPackageAndSU;
 using CylaLia.Base.Extensions;
 
 namespace CylaLia.WebAPI.Controllers

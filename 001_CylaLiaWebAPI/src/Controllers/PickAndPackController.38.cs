@@ -7,20 +7,10 @@ using System.Web.Http;
 using CylaLia.Base;
 using CylaLia.Base.Extensions;
 using CylaLia.Barcode.Decoder;
-using CylaLia.Server.Tools.ServerBase;
 using CylaLia.WebAPI.Model;
-using CylaLia.WebAPI.Model.BarcodePowers;
-using CylaLia.WebAPI.Model.BarcodePowers.Base;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
-using CylaLia.WebAPI.Model.Events.Args;
-using CylaLia.WebAPI.Model.Exceptions;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.WebAPI.Operation.API;
-using CylaLia.WebAPI.Operation.API.Exceptions;
-using CylaLia.WebAPI.Operation.API.Factories;
-using CylaLia.WebAPI.Operation.PickAndPack.Factories;
-using CylaLia.WebAPI.Storage;
 using NLog;
 
 namespace CylaLia.WebAPI.Controllers

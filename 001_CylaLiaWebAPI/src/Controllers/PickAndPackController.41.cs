@@ -1,9 +1,7 @@
 using CylaLia.Base;
 using CylaLia.Base.Extensions;
-using CylaLia.Base.QueryManager;
 using CylaLia.Connection;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.Messages;
 using CylaLia.WebAPI.Model.Printer;
 using CylaLia.WebAPI.Tools;
 using System;

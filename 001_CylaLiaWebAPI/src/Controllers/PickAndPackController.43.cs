@@ -2,12 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using OpenNETCF.Desktop;
 
 using CylaLia.Base;
 
-using CylaLia.Core.DI;
-using CylaLia.Core.DI.Database;
 
 
 using CylaLia.Tools.Extensions;
@@ -17,13 +14,10 @@ using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
 
 using CylaLia.WebAPI.Tools;
-using CylaLia.WebAPI.Tools.ControllerTools;
+using static CylaLia.WebAPI.Tools.ControllerTools;
 
 using CylaLia.WMS.API;
-using CylaLia.WMS.API.DataLayer.Commands;
 using CylaLia.WMS.API.Services;
-using CylaLia.WMS.API.Services.Base;
-using CylaLia.WMS.API.Services.Tools;
 using CylaLia.WMS.API.Services.PickAndPack;
 
 using CylaLia.WebAPI.Model.TimeActionFilter;

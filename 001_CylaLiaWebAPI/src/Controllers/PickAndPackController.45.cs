@@ -1,15 +1,9 @@
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Warehouse;
-using CylaLia.WebAPI.Exceptions;
-using CylaLia.WebAPI.Model.Attribute;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.ConnectionInfo;
-using CylaLia.WebAPI.Model.RequestMessage.Requests.PickAndPack;
-using CylaLia.WebAPI.Model.ResponseMessage.Responses.PickAndPack;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Tools;
 using CylaLia.WebAPI.Tools.Extensions;
-using CylaLia.WebAPI.Tools.Managers;
 using CylaLia.WMS.API.Services.PickAndPack;
 using CylaLia.WMS.API.Services.SUAction;
 using SAPbobsCOM;

@@ -1,23 +1,16 @@
 #region using
 using CylaLia.Base;
 using CylaLia.Connection;
-using CylaLia.Core2.Data;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using System;
 using CylaLia.Tools;
 using System.Net.Http;
 using System.Web.Http;
 using Tools = CylaLia.Tools;
-using CylaLia.Server.Tools.Services.Ols.TableModels;
-using CylaLia.Server.Tools.Data;
 using CylaLia.BaseLayer.DI;
-using CylaLia.Server.Tools.Services;
-using CylaLia.Server.Tools.DataServices;
 using CylaLia.WMS.API;
-using CylaLia.WMS.API.Commands;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.Tools.Query;
 using CylaLia.Base.CatchWeight;
 using CylaLia.BaseLayer.DI.Enums;
 #endregion

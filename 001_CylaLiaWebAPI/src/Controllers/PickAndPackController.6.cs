@@ -5,26 +5,12 @@ using CylaLia.Base.Extensions.Database;
 using CylaLia.Base.Extensions.RepositoryFactory;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Connection;
-using CylaLia.Core2.Exceptions.Base;
-using CylaLia.Server.Tools;
 using CylaLia.Tools;
 using CylaLia.Tools.WMSConfiguration;
 using CylaLia.Tools.WMSConfiguration.Settings;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.BusinessItem.Extensions;
-using CylaLia.WebAPI.Model.Repository.RepositoryFactory;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.WMS.API.Repository.PickAndPack;
-using CylaLia.WMS.API.Services.Bins;
-using CylaLia.WMS.API.Services.GoodsIssue;
-using CylaLia.WMS.API.Services.InventoryCounting;
 using CylaLia.WMS.API.Services.PickAndPack;
-using CylaLia.WMS.API.Services.PickAndPack.ListView;
-using CylaLia.WMS.API.Services.PickAndPack.Repository;
-using CylaLia.WMS.API.Services.StockTransfers;
-using CylaLia.WMS.API.Settings;
-using CylaLia.WMS.API.Settings.ListView;
-using CylaLia.WMS.API.Settings.ListView.Repository;
 using PickAndPackDelta = CylaLia.WMS.API.Services.PickAndPack.PickAndPackDelta;
 using System;
 using System.Collections.Generic;
@@ -32,7 +18,6 @@ using System.Data;
 using System.Linq;
 using System.Threading;
 using System.Web.Http;
-using CylaLia.WMS.API.Settings.AsyncTasks;
 
 namespace CylaLia.WebAPI.Controllers
 

@@ -1,12 +1,8 @@
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.WebAPI.Model.ValidationException;
 using CylaLia.WebAPI.Tools;
-using CylaLia.WebAPI.Tools.Controller;
-using CylaLia.WebAPI.Tools.Database;
 using CylaLia.WebAPI.Tools.Extensions;
-using CylaLia.WebAPI.Tools.Logging;
 using SAPbobsCOM;
 using System;
 using System.Collections.Generic;
@@ -17,20 +13,16 @@ using System.Net.Http;
 using System.Web.Http;
 using System.Xml;
 using CylaLia.Base.Extensions.SAPbobsCOM;
-using CylaLia.Core2.Data;
-using CylaLia.Core2.Data.BaseObjects;
 using B1WSFault = CylaLia.Core2.Data.BaseObjects.B1WSFault;
 using System.Web.Http.ModelBinding;
 using System.ComponentModel.Design;
 using CylaLia.WebAPI.Model;
 using System.CodeDom;
-using CylaLia.Labels.Services.DataConnectors;
 using Newtonsoft.Json;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Base.Extensions.WMS.PickList;
 using CylaLia.Tools.Documents;
-using CylaLia.WebAPI.Tools.BaseTools;
 
 namespace CylaLia.WebAPI.Controllers
 {

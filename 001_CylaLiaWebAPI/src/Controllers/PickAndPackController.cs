@@ -1,10 +1,6 @@
-using CylaLia.WebAPI.Bl.PickerPacker;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.Exceptions;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.WMS.API.Objects;
-using CylaLia.WMS.API.Objects.Logic;
 using CylaLia.ProcessForce.API.Session;
 using System;
 using System.Linq;

@@ -1,7 +1,6 @@
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.WebAPI.PickAndPackTransactionTypeValidators.BusinessObjects;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -11,19 +10,15 @@ using System.Text;
 using System.Web.Http;
 using CylaLia.WebAPI.Tools;
 using CylaLia.WebAPI.Tools.Extensions;
-using CylaLia.WebAPI.WMSTransactions.Validators;
 using CylaLia.Base.Tools;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Warehouse;
-using CylaLia.Base.Synchronization;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 using Newtonsoft.Json;
 using System.Dynamic;
 using CylaLia.Base.CheckPointValidation;
-using CylaLia.Tools.CheckPointValidation.Configuration;
 using CylaLia.Tools.Documents;
-using CylaLia.Core.DI.Tools;
 
 namespace CylaLia.WebAPI.Controllers
 {

@@ -7,7 +7,6 @@ using System.Web;
 using System.Web.Http;
 using CylaLia.Barcode.Decoder;
 using CylaLia.Base.HttpTools;
-using CylaLia.WebAPI.Logger;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 using CylaLia.WebAPI.Model.TimeActionFilter;

@@ -1,7 +1,4 @@
 using CylaLia.Base;
-using CylaLia.Base.DI;
-using CylaLia.Base.DI.HANA;
-using CylaLia.Base.DI.SQL;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Base.HttpTools;
@@ -19,24 +16,15 @@ using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Managers;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.Parameter;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.WebAPI.Model.Tools;
 using CylaLia.WebAPI.Tools;
-using CylaLia.WebAPI.Tools.ControllerTools;
+using static CylaLia.WebAPI.Tools.ControllerTools;
 using CylaLia.BaseLayer.Strings;
-using CylaLia.WebAPI.Tools.Managers;
-using CylaLia.WMS.API.Extensions;
-using CylaLia.WMS.API.Extensions.Picking;
-using CylaLia.WMS.API.Processes;
-using DeepCloner.Core;
 using System.Collections.Generic;
 using System.Data;
-using CylaLia.WMS.API.Helpers;
 using System.Net.Http;
 using CylaLia.ProcessForce.API;
 using WMS = CylaLia.WMS.API;
-using CylaLia.WMS.API.Extensions.Pallets;
 
 namespace CylaLia.WebAPI.Controllers
 {

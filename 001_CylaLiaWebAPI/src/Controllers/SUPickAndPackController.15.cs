@@ -10,7 +10,6 @@ namespace CylaLia.WebAPI.Controllers
     using CylaLia.Base;
     using CylaLia.Base.Extensions;
     using CylaLia.Base.HttpTools;
-    using CylaLia.Base.SLD;
     using CylaLia.Base.SU;
     using CylaLia.WebAPI.Model;
     using CylaLia.WebAPI.Model.BusinessItem;

@@ -8,7 +8,6 @@ using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Tools;
-using CylaLia.Tools.CheckPointValidation.Configuration;
 using System;
 using System.Collections.Generic;
 using System.Linq;

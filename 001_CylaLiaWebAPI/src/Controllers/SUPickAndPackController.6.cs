@@ -1,5 +1,4 @@
 using CylaLia.Barcode.Decoder;
-using CylaLia.Core.DI.Database;
 using CylaLia.WebAPI.Model.BusinessItem;
 using System;
 using System.Collections.Generic;
@@ -8,7 +7,6 @@ using System.Net;
 using System.Net.Http;
 using System.Web;
 using System.Web.Http;
-using CylaLia.WebAPI.Model.Models;
 
 using CylaLia.WebAPI.Tools;
 using OpenNETCF.IoC;
@@ -17,7 +15,6 @@ using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Model.Printer;
 using CylaLia.Base;
 using CylaLia.Base.CheckPointValidation;
-using CylaLia.Tools.CheckPointValidation.Configuration;
 
 namespace CylaLia.WebAPI.Controllers
 {

@@ -6,13 +6,11 @@ using System.Web.Http;
 using System.Web.Http.Controllers;
 using CylaLia.WMS.API;
 using CylaLia.Connection;
-using CylaLia.Core2.Exceptions;
 using System.Web.Http.Filters;
 using CylaLia.WebAPI.Tools;
 using System.Collections;
 using CylaLia.WebAPI.Model;
 using Objects = CylaLia.Core2.Objects;
-using CylaLia.Core2.Monitor.Impl;
 using CylaLia.WebAPI.Model.Helper;
 using CylaLia.Base.SU;
 using CylaLia.Base.SU.Cost;
@@ -21,14 +19,12 @@ using CylaLia.Core2;
 using DI = CylaLia.BaseLayer.DI;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.Base;
-using CylaLia.WebAPI.Model.Results;
 using CylaLia.Base.UDF;
 using PF = CylaLia.ProcessForce.API.PFTools;
 using CylaLia.ProcessForce.API.Constants;
 using CylaLia.ProcessForce.API.Documents.MachineTimeRegistration;
 using CylaLia.Base.Session;
 using CylaLia.Base.CustomConfig;
-using CylaLia.Base.ServiceLayer;
 using CylaLia.Base.Extensions.Warehouse;
 
 namespace CylaLia.WebAPI.Controllers

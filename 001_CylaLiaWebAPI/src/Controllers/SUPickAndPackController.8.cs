@@ -2,7 +2,6 @@
 
 #region usings
 
-using CylaLia.AppEngine.SerializationPlugin.Models.Models.SerializationMasterData;
 using CylaLia.Base;
 using CylaLia.Base.BatchManager;
 using CylaLia.Base.CheckPointValidation;
@@ -13,19 +12,14 @@ using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.Extensions.SU;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Base.HttpTools;
-using CylaLia.Base.ServiceLayer;
-using CylaLia.Base.Serialization.Extensions;
 using CylaLia.Base.SU;
 using CylaLia.Base.Tools;
 using CylaLia.Base.WorkflowStepSettings;
 using CylaLia.Barcode.Decoder;
 using CylaLia.Connection;
-using CylaLia.Core.DI;
 using CylaLia.Tools;
-using CylaLia.Tools.CheckPointValidation.Configuration;
 using CylaLia.Tools.CustomQuery.Configuration;
 using CylaLia.Tools.Documents;
-using CylaLia.WebAPI.LicensePlates;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BO;
 using CylaLia.WebAPI.Model.BusinessItem;

@@ -1,12 +1,8 @@
 using CylaLia.Base;
-using CylaLia.Base.Documents.WMS;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Base.HttpTools;
 using CylaLia.Base.Tools;
-using CylaLia.Base.TransactionWMSCommands.UpdateOperations;
-using CylaLia.Base.TransactionWMSCommands.UpdateOperations.UpdateOperationsBuilders;
 using CylaLia.Connection;
-using CylaLia.WebAPI.Model.BinActionFilter;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 using CylaLia.WebAPI.Model.Helper;

@@ -1,22 +1,12 @@
 using CylaLia.Base;
 using CylaLia.ProcessForce;
 using CylaLia.ProcessForce.API;
-using CylaLia.WMS.API.Models.PRP;
 using CylaLia.WMS.Database;
 using CylaLia.WMS.Database.Serialization;
-using CylaLia.WMS.Serialization;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.WebAPI.Optimalization;
 using CylaLia.WebAPI.Tools;
-using ProductionOrderAPI;
-using ProductionOrderAPI.Storage.InMemory;
-using StockRelocationAPI.Collections.Container;
-using StockRelocationAPI.Collections.Session;
-using StockRelocationAPI.Storage;
-using StockRelocationAPI.Storage.InMemory;
-using StockRelocationAPI.Utilities.DataContent;
 using System;
 using System.Data.SqlClient;
 using System.Linq;
@@ -26,9 +16,7 @@ using System.Web.Http;
 using System.Web.Http.ModelBinding;
 using Newtonsoft.Json;
 using System.Web;
-using CylaLia.WebAPI.Model.PRP;
 using CylaLia.Connection;
-using static CylaLia.WebAPI.Tools.Log;
 
 namespace CylaLia.WebAPI.Controllers
 {

@@ -5,11 +5,9 @@ using System.Net.Http;
 using CylaLia.WebAPI.Model.BusinessItem;
 using OpenNETCF.IoC;
 using CylaLia.WebAPI.Model.Placeholders;
-using CylaLia.WebAPI.Factories;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Tools;
 using System.Net.Http.Headers;
-using CylaLia.Core.Helpers;
 using System.Net.Http.Formatting;
 
 namespace CylaLia.WebAPI.Controllers

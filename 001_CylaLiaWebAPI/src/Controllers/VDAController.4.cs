@@ -1,12 +1,7 @@
 using CylaLia.Base;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.BusinessItem.Collections;
-using CylaLia.WebAPI.Model.Core.ScanningService;
-using CylaLia.WebAPI.Model.FilterParser;
 using CylaLia.WebAPI.Model.Placeholders;
-using CylaLia.WebAPI.Model.Query;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.WebAPI.Services;
 using CylaLia.WebAPI.Tools;
 using System;
 using System.Collections.Generic;

@@ -6,7 +6,6 @@ using System.Net.Http.Formatting;
 using System.Web.Http;
 using CylaLia.WebAPI.Model.BusinessItem;
 using System.Linq;
-using CylaLia.WebAPI.SUOperations;
 using CylaLia.WebAPI.Tools;
 
 namespace CylaLia.WebAPI.Controllers

@@ -1,12 +1,7 @@
 using CylaLia.Base;
 using CylaLia.BaseLayer;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.GeneratedSPNames;
-using CylaLia.WebAPI.Model.GoodsExtraction;
-using CylaLia.WebAPI.Model.Manufacturing;
-using CylaLia.WebAPI.Model.Setup;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.WebAPI.Model.VisualManagement;
 using System;
 using System.Web.Http;
 

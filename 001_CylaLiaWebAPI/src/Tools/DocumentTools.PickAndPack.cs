@@ -7,7 +7,6 @@ namespace CylaLia.WebAPI.Tools
     using CylaLia.Base.Extensions;
     using CylaLia.WebAPI.Model.BusinessItem;
     using CylaLia.Base.Extensions.Warehouse;
-    using CylaLia.WebAPI.Model.Extensions;
     using System.Net.Http;
     using CylaLia.WebAPI.Tools.Extensions;
     using CylaLia.Tools.WMSConfiguration;

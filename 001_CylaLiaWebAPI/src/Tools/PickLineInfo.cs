@@ -1,9 +1,5 @@
-using CylaLia.Core2;
-using CylaLia.Core2.DI;
-using CylaLia.Core2.DI.Inventory;
 using CylaLia.WebAPI.Model.BusinessItem;
 using SAPbobsCOM;
-using CylaLia.WebAPI.Actions;
 
 namespace CylaLia.WebAPI.Tools
 {

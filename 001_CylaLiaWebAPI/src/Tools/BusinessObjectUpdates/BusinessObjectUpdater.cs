@@ -13,6 +13,18 @@ namespace CylaLia.WebAPI.Tools.BusinessObjectUpdates
             Connection = conn;
         }
 
+        protected WMSConnection Connection { get; }
+
+        protected static double GetTotal(CylaLia.Tools.Documents.TransactionWMS transactionType, SubBusinessItemContainer subLine)
+        {
+            if (subLine == null)
+                return 0;
+
+            // For a take-out only the released quantity counts; otherwise picked plus released,
+            // e.g. PickQtty 3 and RelQtty 2 give 5. A null sub-line gives 0.
+            return (transactionType != CylaLia.Tools.Documents.TransactionWMS.TakeoutFromSU ? subLine.GetValue<double>("PickQtty", 0) : 0) + subLine.GetValue<double>("RelQtty", 0);
+        }
+
         /// <summary>
         /// Dispatches one storage unit action to the matching abstract handler.
         /// </summary>

@@ -3,7 +3,6 @@ using System.Linq;
 
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
-using CylaLia.WebAPI.Tools.BusinessItems;
 
 using CylaLia.Tools.WMSConfiguration;
 

@@ -1,51 +1,19 @@
-using CylaLia.ProcessForce.API.Tools;
 using System;
 using System.Linq;
 using System.Collections.Generic;
 using SAPbobsCOM;
 using System.Data;
 using CylaLia.BaseLayer;
-using CylaLia.BaseLayer.Extensions;
-using CylaLia.Core.Exceptions;
-using CylaLia.Core.Query.Common;
-using CylaLia.Model;
-using CylaLia.Tools.Constants;
-using CylaLia.Tools.DataProviders;
-using CylaLia.Tools.Documents.BaseDocumentClasses;
-using CylaLia.Tools.Documents.WMS.TransactionDocuments;
-using CylaLia.Tools.Documents.WMS.SULines;
-using CylaLia.Tools.Queries.pfQry;
-using CylaLia.Tools.Tools;
-using CylaLia.Tools.Constants.WMS;
-using CylaLia.Tools.Documents.WMS.StorageUnit;
 using CylaLia.Tools.Documents;
-using CylaLia.Tools.Tools.WMS;
 using CylaLia.Tools.WMSConfiguration;
-using CylaLia.Core.Classes;
-using CylaLia.Core.DI;
-using CylaLia.Core.Tools;
 using CylaLia.Tools;
 using CylaLia.WMS.API.Tools;
 using CylaLia.WMS.API.Services.SUAction;
-using CylaLia.LicensePlate.API;
-using CylaLia.LicensePlate.API.Controller.OrderManagement.Tools;
-using QttyItemsToAdd = System.Collections.Generic.Dictionary<CylaLia.Core2.BusinessObjects.ProcessForce.ProductionOrder.ProductionOrderLine, System.Collections.Generic.IList<CylaLia.WMS.API.Model.Allocation.Contract.AllocationDetail>>;
-using BinAllocCreator = CylaLia.WMS.API.Tools.BinAllocationTools;
-using CylaLia.BarcodeDecoder.Structures;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.ProcessForce.API.Controllers.ProductionOrderManagement;
-using CylaLia.Tools.Validation;
-using CylaLia.WebAPI.DataAccess.Connection;
-using CylaLia.LicensePlate.API.Controller.ProductionOrderManagement.Tools.BatchAllocationTools;
 
-using SLCategory = CylaLia.WebAPI.DataAccess.Constants.Categories.StorageLocation;
 using System.Net.Http;
-using CylaLia.WebAPI.DataAccess;
-using CylaLia.WebAPI.Model.Extensions;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 using CylaLia.Base.Extensions;
-using CylaLia.WebAPI.DataAccess.ViewModel;
-using CylaLia.WebAPI.DataAccess.ViewModel.Base;
 namespace CylaLia.WebAPI.Tools.BusinessObjectUpdates
 {
 	public partial class DeliveryUpdater : BusinessObjectUpdater

@@ -1,21 +1,11 @@
 using CylaLia.Base.Extensions;
-using CylaLia.Barcode.Decoder.Models;
-using CylaLia.Core.DI.Database;
-using CylaLia.Core.Services;
-using CylaLia.WebAPI.Enums;
-using CylaLia.WebAPI.Helpers;
-using CylaLia.WebAPI.Managers.Database;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.RestApi;
 using CylaLia.WebAPI.Tools.BusinessObjectUpdates;
-using CylaLia.WMS.API.Context;
-using CylaLia.WMS.API.Exceptions;
 using CylaLia.WMS.API.Services.PickAndPack;
 using CylaLia.WMS.API.Services.SUAction;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
-using static CylaLia.WebAPI.Model.AssemblyResources.AssemblyResourceManager;
 
 namespace CylaLia.WebAPI.Tools.BusinessObjectUpdates
 {
@@ -23,6 +13,10 @@ namespace CylaLia.WebAPI.Tools.BusinessObjectUpdates
     {
         private sealed partial class StorageUnitLineFilter
         {
+            public StorageUnitAction suactionLine;
+            public string distNumberInSU;
+            public string batchOrSerial;
+
             internal bool MatchesItemAndDistNumber(SubBusinessItemContainer x)
             {
                 // Both item code and batch or serial must equal the storage unit line's values

@@ -5,10 +5,6 @@ using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.Connection;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Tools;
-using CylaLia.Base.BusinessItemSerialisation.SUSerialisation.Containers;
-using CylaLia.WebAPI.WMS.Model.BusinessItem.SAP;
-using CylaLia.WebAPI.WMS.Model.Extensions;
-using CylaLia.WebAPI.WMS.Tools.SUPickAndPack;
 
 using CylaLia.WMS.API.Services.SUAction;
 
@@ -126,16 +122,6 @@ namespace CylaLia.WebAPI.Tools.BusinessObjectUpdates
             // Runs for both found and newly attached units, so item details are added on every
             // pick or take-out action.
             AddItemDetailsToBusinessItemExistingSU(Connection, bi, updateParent, line);
-        }
-
-        private double GetTotal(CylaLia.Tools.Documents.TransactionWMS transactionType, SubBusinessItemContainer subLine)
-        {
-            if (subLine == null)
-                return 0;
-
-            // For a take-out only the released quantity counts; otherwise picked plus released,
-            // e.g. PickQtty 3 and RelQtty 2 give 5. A null sub-line gives 0.
-            return (transactionType != CylaLia.Tools.Documents.TransactionWMS.TakeoutFromSU ? subLine.GetValue<double>("PickQtty", 0) : 0) + subLine.GetValue<double>("RelQtty", 0);
         }
     }
 }
