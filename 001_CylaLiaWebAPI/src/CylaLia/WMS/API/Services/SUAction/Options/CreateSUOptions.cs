@@ -2,7 +2,7 @@ using CylaLia.WebAPI.Model.BusinessItem;
 
 namespace CylaLia.WMS.API.Services.SUAction.Options
 {
-    /// Options of a push that creates a new (empty) storage unit for a pick and pack document.
+    /// A new storage unit's values.
     public class CreateSUOptions : SUActionOptions
     {
         public string SSCC { get; set; }

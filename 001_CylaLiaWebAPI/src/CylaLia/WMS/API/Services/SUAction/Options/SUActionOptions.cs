@@ -4,7 +4,7 @@ using CylaLia.WMS.API.Tools;
 
 namespace CylaLia.WMS.API.Services.SUAction.Options
 {
-    /// What a storage-unit push needs besides the delta: texts, the SU code generator, the SU record (Code) and the document tools.
+    /// What every storage-unit action needs besides its delta: texts, the register code generator, the unit's row code.
     public class SUActionOptions
     {
         public Translator Translator { get; set; }
