@@ -1,4 +1,3 @@
-using CylaLia.Base.Enums;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Tools;
 using CylaLia.Connection;

@@ -30,8 +30,8 @@ namespace CylaLia.WebAPI.Tools.BusinessObjectUpdates
                     var unassignedPickList = ((SubBusinessItem)bi.Childs[0]).Properties.FirstOrDefault(
                         (SubBusinessItemContainer p) =>
                         p.Properties["ItemCode"] == itemCode
-                        && ((bool)(p.Properties.FirstOrDefault((BusinessProperty prop) => prop.Name.Equals("PKL2BinAbs", StringComparison.InvariantCultureIgnoreCase)).Value == binAbs)
-                            || p.Properties.FirstOrDefault((BusinessProperty prop) => prop.Name.Equals("Unassigned", StringComparison.InvariantCultureIgnoreCase)) != null && bool.TryParse(p.Properties.FirstOrDefault((BusinessProperty prop) => prop.Name.Equals("Unassigned", StringComparison.InvariantCultureIgnoreCase)).Value.ToString(), out bool unassigned) && unassigned));
+                        && (p.Properties.FirstOrDefault((BusinessProperty prop) => prop.Name.Equals("PKL2BinAbs", StringComparison.InvariantCultureIgnoreCase)).Value == binAbs
+                            || p.Properties.FirstOrDefault((BusinessProperty prop) => prop.Name.Equals("Unassigned", StringComparison.InvariantCultureIgnoreCase)) != null && bool.TryParse((string)p.Properties.FirstOrDefault((BusinessProperty prop) => prop.Name.Equals("Unassigned", StringComparison.InvariantCultureIgnoreCase)).Value.ToString(), out bool unassigned) && unassigned));
 
                     if (unassignedPickList != null)
                     {
