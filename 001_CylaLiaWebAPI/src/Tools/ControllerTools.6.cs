@@ -39,7 +39,17 @@ namespace CylaLia.WebAPI.Tools
     {
         public partial class InventoryTransfer
         {
-            
+            private static InventoryTransfer _manager;
+
+            public static InventoryTransfer Manager
+            {
+                get
+                {
+                    if (_manager == null)
+                        _manager = new InventoryTransfer();
+                    return _manager;
+                }
+            }
         }
 
         public partial class InventoryTransferRequest

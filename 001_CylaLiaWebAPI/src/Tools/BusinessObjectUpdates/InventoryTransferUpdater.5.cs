@@ -10,6 +10,11 @@ namespace CylaLia.WebAPI.Tools.BusinessObjectUpdates
     {
         private sealed partial class StorageUnitLineMatch
         {
+            public StorageUnitAction suactionLine;
+            public string distNumberInSU;
+            public dynamic batchOrSerial;
+            public SubBusinessItemContainer subLineParent;
+
             internal bool MatchesItemAndDistNumber(SubBusinessItemContainer x)
             {
                 // These comparisons are case-sensitive, unlike the case-insensitive storage-unit
