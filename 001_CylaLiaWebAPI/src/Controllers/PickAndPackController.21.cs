@@ -1,12 +1,10 @@
 using CylaLia.Base.Extensions.Warehouse;
-using CylaLia.BaseLayer.General;
 using CylaLia.Connection;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Tools;
 using static CylaLia.WebAPI.Tools.ControllerTools;
-using CylaLia.WebAPI.Tools.ControllerTools.Extensions;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -115,10 +113,11 @@ WHERE
 
             var lines = new SubBusinessItem() { Id = "Items" };
 
-            binEnabledCached = new BinEnabledCached();
-            deliveryUseSalesUoMFromBaseDocument = base.CustomConfiguration.ReadBoolValue("DeliveryUseSalesUoMFromBaseDocument");
-            distinctPickListLines = new List<PickLineInfo>();
-            resultSet.ForEach(item => ParseResultLine(item, lines));
+            var binEnabledCached = new BinEnabledCached();
+            var deliveryUseSalesUoMFromBaseDocument = base.CustomConfiguration.ReadBoolValue("DeliveryUseSalesUoMFromBaseDocument");
+            var distinctPickListLines = new List<PickLineInfo>();
+            resultSet.ForEach(new bbn { uyh = this, conn = conn, bi = bi, lines = lines, transactionWMS = transactionWMS, IsPFInstalled = IsPFInstalled, allowPickListWithEmptyBinLocations = allowPickListWithEmptyBinLocations,
+                deliveryUseSalesUoMFromBaseDocument = deliveryUseSalesUoMFromBaseDocument, binEnabledCached = binEnabledCached, distinctPickListLines = distinctPickListLines }.uyi);
             if (lines.Properties.Count == 0)
             {
                 throw new Exception(Translator.Translate("Pick List is empty"));

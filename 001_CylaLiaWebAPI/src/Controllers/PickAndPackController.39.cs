@@ -9,7 +9,7 @@ using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 using CylaLia.WebAPI.Tools;
-using CylaLia.WebAPI.Tools.DocumentsTools;
+using static CylaLia.WebAPI.Tools.DocumentsTools;
 using CylaLia.WebAPI.Tools.Extensions;
 using System;
 using System.Linq;
@@ -23,6 +23,15 @@ namespace CylaLia.WebAPI.Controllers
     {
         private sealed partial class bbn
         {
+            internal PickAndPackController uyh;
+            internal CylaLia.Connection.WMSConnection conn;
+            internal BusinessItem bi;
+            internal SubBusinessItem lines;
+            internal TransactionWMS transactionWMS;
+            internal bool IsPFInstalled, allowPickListWithEmptyBinLocations, deliveryUseSalesUoMFromBaseDocument;
+            internal ControllerTools.BinEnabledCached binEnabledCached;
+            internal System.Collections.Generic.List<PickLineInfo> distinctPickListLines;
+
             /// <summary>
             /// Builds the full line for a picking candidate.
             /// </summary>

@@ -12,12 +12,6 @@ namespace CylaLia.WebAPI.Tools
     using CylaLia.Tools.WMSConfiguration;
 
     using CylaLia.WMS.API.Tools;
-    using CylaLia.WMS.API.Tools.Model.PickAndPack.Request;
-    using CylaLia.WMS.API.Tools.Model.StockTransfer.Response;
-    using CylaLia.WMS.API.Tools.Model.StockTransfer.Request;
-    using CylaLia.WMS.API.Tools.Model;
-    using CylaLia.WMS.API.Tools.Model.ControlWMS.Request;
-    using CylaLia.WMS.API.Tools.Model.ControlWMS.Response;
 
     internal partial class DocumentsTools 
     {
@@ -32,7 +26,7 @@ namespace CylaLia.WebAPI.Tools
             {
                 var quantity = serialEntry["Quantity"];
                 if (quantity == 0) return -1;
-                var distNumber = serialEntry["DistNumber"];
+                string distNumber = serialEntry["DistNumber"];
 
 
                 if (itemCode != null && itemCode.EqualsICIC(serials.ItemCode) && serialEntry.Properties.Exists(k => k.Name.EqualsICIC("AbsEntry")))

@@ -6,17 +6,12 @@ using CylaLia.BaseLayer.DI;
 using CylaLia.Tools;
 using CylaLia.Tools.WMSConfiguration;
 using System.Transactions;
-using CylaLia.WMS.API.DI;
 using CylaLia.WMS.API;
-using CylaLia.Base.Extensions.Base;
 using CylaLia.Base.Extensions;
-using CylaLia.Base.Extensions.Item;
 using CylaLia.Base.Extensions.Warehouse;
 using System.Data;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.Base.Extensions.BaseLayer;
-using CylaLia.WebAPI.Utilities;
 
 namespace CylaLia.WebAPI.Tools
 {

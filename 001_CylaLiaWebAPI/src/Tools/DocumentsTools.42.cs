@@ -2,26 +2,14 @@ using System;
 using System.Linq;
 using CylaLia.WMS.API.Tools;
 using CylaLia.Connection;
-using CylaLia.WebAPI.Model.SpecialPickDocuments;
 using CylaLia.BaseLayer.DI;
 using CylaLia.Base.Extensions;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.Base.Tools;
 using CylaLia.Base.Extensions.Warehouse;
-using CylaLia.Core2.DI.Database;
-using CylaLia.Core2.DI.SBOCOM;
-using CylaLia.WebAPI.Model.Item;
-using CylaLia.WebAPI.ActionFilters;
-using CylaLia.WebAPI.Tools.Database.Queries;
-using CylaLia.WMS.API.Tools.Database.Queries;
-using CylaLia.WMS.API.Model.BusinessItem;
 using System.Net.Http;
 using System.Web.Http;
-using CylaLia.Integration.Tools;
 using System.ComponentModel.DataAnnotations;
-using CylaLia.Base.Model.Database;
-using CylaLia.WebAPI.Model.Custom;
-using CylaLia.WebAPI.Model.Custom.Pick;
 using CylaLia.WebAPI.Tools.Extensions;
 
 namespace CylaLia.WebAPI.Tools

@@ -18,6 +18,8 @@ namespace CylaLia.WebAPI.Tools
     {
         internal partial class PickAndPack
         {
+            public static PickAndPack Manager { get; } = new PickAndPack();
+
             /// <summary>
             /// Fills the sublines of one pick-list line and reports the total picked quantity
             /// through assigned. Warehouses with bin locations read the picked rows from PKL2, one
