@@ -3,19 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using CylaLia.Base.Extensions;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.BusinessItem.Interfaces;
-using CylaLia.WebAPI.Model.Documents;
 using CylaLia.WebAPI.Model.UI.Workflows;
-using CylaLia.WebAPI.Tools.FileReaders;
-using CylaLia.WMS.DTO;
-using CylaLia.WMS.DTO.Workflows.UI;
-using CylaLia.WMS.DTO.Workflows.UI.Area;
-using CylaLia.WMS.DTO.Workflows.UI.Attributes;
-using CylaLia.WMS.DTO.Workflows.UI.Grid;
-using CylaLia.WMS.DTO.Workflows.UI.ListItem;
-using CylaLia.WMS.DTO.Workflows.UI.ListItem.Attributes;
-using CylaLia.WMS.DTO.Workflows.UI.PickingList;
-using Field = CylaLia.WMS.DTO.Workflows.UI.Field;
 
 namespace CylaLia.WebAPI.Tools
 {
@@ -104,7 +92,7 @@ namespace CylaLia.WebAPI.Tools
                     // The plate is created with the transaction already assigned, so all later
                     // assignments only adjust its fields.
                     controlPlate = CylaLia.WebAPI.LicensePlates.LicensePlateManager.GetNewLicensePlate(conn: conn,
-                        assignTransaction: true, transaction: transaction, doc: doc, cardCode: bicardcode, whs: whsCode);
+                        generateSSCC: true, transaction: transaction, doc: doc, cardCode: bicardcode, whsCode: whsCode);
 
                     #region UI ATTRIBUTES
                     controlPlate["ParentWorkflowID"] = bi["WorkflowID"];
