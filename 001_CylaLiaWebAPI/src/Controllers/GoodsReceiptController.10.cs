@@ -1,25 +1,23 @@
 namespace CylaLia.WebAPI.Controllers
 {
     using CylaLia.Barcode.Decoder;
+    using System.Web.Mvc;
     using CylaLia.Base;
     using CylaLia.WebAPI.Model.BusinessItem;
-    using CylaLia.WebAPI.Model.Delivery;
     using CylaLia.WebAPI.Model.Placeholders;
     using CylaLia.WebAPI.Model.TimeActionFilter;
     using CylaLia.WebAPI.Model.UI.Workflows;
-    using CylaLia.WebAPI.Tools.CustomConfiguration;
     using CylaLia.WebAPI.Tools.Extensions;
     using NLog;
     using System;
     using System.Collections.Generic;
     using System.Net.Http;
     using System.Web.Http;
-    using System.Web.Mvc;
     using System.Web.SessionState;
 
     [TimeActionFilter]
     [SessionState(SessionStateBehavior.Disabled)]
-    public partial class GoodsReceiptController : BaseController
+    public partial class GoodsReceiptController : CylaLia.Base.BaseController
     {
         private HttpResponseMessage ActionDoWithLine(BusinessItem value, SubBusinessItemContainer line, BarcodeDecoder preferredDecoder, string scanValueRawData = "", string printerName = "")
         {

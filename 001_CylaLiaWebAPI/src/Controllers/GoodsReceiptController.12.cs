@@ -1,40 +1,18 @@
-using CylaLia.Base.CheckPointValidation;
-using CylaLia.Base.CustomConfigurationManager;
-using CylaLia.Base.CustomQuery;
-using CylaLia.Base.Documents;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Barcode.Decoder;
 using CylaLia.Connection;
-using CylaLia.Core2.CustomConfiguration;
-using CylaLia.Tools.CheckPointValidation.Configuration;
 using CylaLia.Tools.CustomQuery.Configuration;
 using CylaLia.Tools.Documents;
-using CylaLia.WebAPI.Model.BO;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
-using CylaLia.WebAPI.Model.GoodsReceipt;
-using CylaLia.WebAPI.Model.IB;
 using CylaLia.WebAPI.Model.Placeholders;
-using CylaLia.WebAPI.Model.Scanner;
 using CylaLia.WebAPI.Model.UI.Workflows;
-using CylaLia.WebAPI.Model.UI.Workflows.Actions.BusinessActions;
-using CylaLia.WebAPI.Model.UI.Workflows.Actions.UserActions;
-using CylaLia.WebAPI.Model.UI.Workflows.Enums;
 using CylaLia.WebAPI.Tools;
-using CylaLia.WebAPI.Tools.ControllerTools.Common;
+using static CylaLia.WebAPI.Tools.ControllerTools.Common;
 using CylaLia.WebAPI.Tools.Extensions;
 using CylaLia.Base;
 using CylaLia.Base.Extensions;
-using CylaLia.Performance;
-using CylaLia.WebAPI.Model.Defaults;
-using CylaLia.WebAPI.Model.Exceptions;
-using CylaLia.WebAPI.Model.RecordsCountBox;
-using CylaLia.WebAPI.Model.Sap.Object;
-using CylaLia.WebAPI.Model.Settings;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.WebAPI.Model.UI.Printer.PrinterSettings;
-using CylaLia.WebAPI.Model.UI.Printer.ValueProvider;
-using CylaLia.WebAPI.Tools.Extensions.ProductionOrders.ProductionOrderItems;
 using CylaLia.WMS.API.Attributes.Barcoder;
 using CylaLia.WMS.API.Services.Barcoder;
 using Newtonsoft.Json;
@@ -50,7 +28,7 @@ using System.Xml.Serialization;
 
 namespace CylaLia.WebAPI.Controllers
 {
-    public partial class GoodsReceiptController : BaseController
+    public partial class GoodsReceiptController : CylaLia.Base.BaseController
     {
         private static XmlSerializer serializerWorkflow = new XmlSerializer(typeof(Workflow));
         private static XmlSerializer serializerBusinessobject = new XmlSerializer(typeof(BusinessObject));

@@ -1,25 +1,17 @@
 using System;
+using System.Web.Mvc;
 using System.Collections.Generic;
 using System.Linq;
 using System.Dynamic;
-using System.Web.Mvc;
 using CylaLia.WebAPI.Model.BusinessItem;
 using System.Data;
 using CylaLia.Base.Extensions;
-using CylaLia.Base.Functions;
 using System.Web;
 using System.Web.Http;
-using CylaLia.Base.Exceptions;
 using Newtonsoft.Json;
-using CylaLia.Base.Serialization.Extensions;
-using CylaLia.Base.Serialization.Helpers;
-using CylaLia.Base.ServiceLayer;
 using CylaLia.Base.Session;
-using CylaLia.AppEngine.SerializationPlugin.Models.Models.SerializationTemplate;
 using CylaLia.WebAPI.Model.Printer;
-using CylaLia.WebAPI.Tools.DocumentsTools.Draft;
-using CylaLia.WebAPI.Model.Filters;
-using CylaLia.Core2.BusinessObjects.StockTransfer;
+using static CylaLia.WebAPI.Tools.DocumentsTools.Draft;
 
 namespace CylaLia.WebAPI.Controllers
 {

@@ -1,18 +1,13 @@
 using System;
+using System.Web.Mvc;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
-using System.Web.Mvc;
 using CylaLia.Base;
-using CylaLia.Base.Extensions.System;
 using CylaLia.Base.Extensions.Warehouse;
-using CylaLia.Core.DI;
 using CylaLia.Tools;
-using CylaLia.Tools.Logger.Extensions;
 using CylaLia.Tools.WMSConfiguration;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.CylaLiaAction;
-using CylaLia.WebAPI.Model.Exceptions;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using SAPbobsCOM;
 
@@ -20,7 +15,7 @@ namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
     [System.Web.Mvc.SessionStateAttribute(System.Web.SessionState.SessionStateBehavior.Disabled)]
-    public partial class GoodsReceiptController : Base.BaseController
+    public partial class GoodsReceiptController : CylaLia.Base.BaseController
     {
         /// <summary>
         /// Fills in display properties on the line, or on each of its sub-lines when SubLines is

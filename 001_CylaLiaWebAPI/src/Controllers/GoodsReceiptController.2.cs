@@ -8,31 +8,16 @@ using System.Web.Http;
 using CylaLia.Base;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Http;
-using CylaLia.Base.WorkflowStepSettings.CustomFieldWorkflow;
-using CylaLia.BinLocation;
-using CylaLia.Core.Helpers;
 using CylaLia.Tools.Documents;
-using CylaLia.Tools.Documents.Enums;
 using Newtonsoft.Json.Linq;
-using CylaLia.Barcode.Decoder.BarcodeFormats;
-using CylaLia.Barcode.Decoder.BarcodeFormats.EAN128;
 using System.Linq;
-using BarcodeType = CylaLia.Barcode.Decoder.Barcode.BarcodeType;
 using CylaLia.WebAPI.Model;
-using CylaLia.WebAPI.Model.AssignStep;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
-using CylaLia.WebAPI.Model.Document;
+using static CylaLia.WebAPI.Model.Document;
 using CylaLia.WebAPI.Tools;
 using CylaLia.WebAPI.Tools.Extensions;
-using CylaLia.WebAPI.Tools.Extensions.ItemsExtensions;
-using CylaLia.WebAPI.Tools.IoC;
-using CylaLia.WMS.DAL;
-using Connection = CylaLia.Core2.Connection;
-using BarcodeInformation = CylaLia.Core2.DataDecoder.BarcodeInformation.BarcodeInformation;
-using StepBusinessProperties = CylaLia.WebAPI.Model.BusinessItem.StepBusinessProperties;
-using UoMPicker = CylaLia.WMS.DAL.UOMPicker;
-using WorkflowStep = CylaLia.WebAPI.Model.WorkflowStep;
+using static CylaLia.WebAPI.Tools.Extensions.ItemsExtensions;
 
 namespace CylaLia.WebAPI.Controllers
 {

@@ -1,35 +1,24 @@
 using System;
+using System.Web.Mvc;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Formatting;
 using System.Web.Http;
-using System.Web.Mvc;
 using CylaLia.Base;
-using CylaLia.Base.Exceptions;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.Extensions.Warehouse;
-using CylaLia.Base.CatchWeight;
-using CylaLia.Base.CheckPointValidation;
-using CylaLia.Base.UDF;
-using CylaLia.Base.WorkflowStepSettings.CustomFieldWorkflow;
 using CylaLia.WebAPI.Tools;
-using CylaLia.WebAPI.Model.APIRequestCacheManager;
-using CylaLia.WebAPI.Model.APIRequestInfoManager;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
-using CylaLia.WebAPI.Model.Errors;
 using CylaLia.WebAPI.Model.Helper;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Tools.Extensions;
-using CylaLia.WebAPI.Tools.Filtering;
 using CylaLia.Connection;
 using CylaLia.Tools.Documents;
 using CylaLia.Tools.WMSConfiguration;
-using CylaLia.Tools.Documents.Enums;
-using EditLinePlaceholder = CylaLia.WebAPI.Model.Placeholders.EditLinePlaceholder;
 using Exception = System.Exception;
 using HttpGetAttribute = System.Web.Http.HttpGetAttribute;
 using HttpPutAttribute = System.Web.Http.HttpPutAttribute;
@@ -39,7 +28,7 @@ namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
     [SessionState(System.Web.SessionState.SessionStateBehavior.Disabled)]
-    public partial class GoodsReceiptController : BaseController
+    public partial class GoodsReceiptController : CylaLia.Base.BaseController
     {
 
         [Route("api/GoodsReceipt/EditLineQty")]

@@ -2,8 +2,6 @@ using CylaLia.Base;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Barcode.Decoder;
 using CylaLia.Connection;
-using CylaLia.Model.Barcode;
-using CylaLia.WebAPI.Model.BaseLayer.Route;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.Helper;
 using CylaLia.WebAPI.Model.Placeholders;
@@ -16,7 +14,7 @@ using System.Web.Http;
 
 namespace CylaLia.WebAPI.Controllers
 {
-    public partial class GoodsReceiptController : BaseController
+    public partial class GoodsReceiptController : CylaLia.Base.BaseController
     {
         /// <summary>
         /// Raises the line quantity by exactly one and returns the same item; ignoreQuestion and

@@ -1,28 +1,23 @@
 using CylaLia.Base;
+using System.Web.Mvc;
 using CylaLia.Base.Extensions;
-using CylaLia.Base.Localization.Extensions;
 using CylaLia.Base.Session;
 using CylaLia.Connection;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.Query;
-using CylaLia.WebAPI.Tools.ControllerTools;
+using static CylaLia.WebAPI.Tools.ControllerTools;
 using System;
 using System.Linq;
 using System.Net.Http;
 using System.Web;
-using System.Web.Mvc;
 using HttpGetAttribute = System.Web.Http.HttpGetAttribute;
 using HttpPostAttribute = System.Web.Http.HttpPostAttribute;
-using JsonResult = System.Web.Mvc.JsonResult;
-using SerializationDocument = CylaLia.Base.Serialization.SerializationDocument;
-using SessionStateAttribute = System.Web.Mvc.SessionStateAttribute;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using System.Web.SessionState;
 using CylaLia.WebAPI.Model;
 
 namespace CylaLia.WebAPI.Controllers
 {
-    public partial class GoodsReceiptController : BaseController
+    public partial class GoodsReceiptController : CylaLia.Base.BaseController
     {
         private static void AddSerializationData(WMSConnection conn, WMSSession session, BusinessItem from, SubBusinessItemContainer subItem)
         {

@@ -4,19 +4,11 @@ using CylaLia.Base.Extensions;
 using CylaLia.Barcode.Decoder;
 using CylaLia.Connection;
 using CylaLia.ProcessForce.API;
-using CylaLia.ProcessForce.API.ProcessResources.ProductionOrders;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.Documents.DocumentTypes;
 using CylaLia.WebAPI.Model.Placeholders;
-using CylaLia.WebAPI.Model.ReturnObject;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.WebAPI.Models.Workplace;
 using CylaLia.WebAPI.Tools;
 using CylaLia.WebAPI.Tools.Extensions;
-using CylaLia.WebAPI.Tools.Extensions.DeepCloner;
-using CylaLia.WebAPI.Tools.ModelConverters.DynamicXmlConverter;
-using CylaLia.WebAPI.Tools.ReleaseProdOrder;
-using CylaLia.WebAPI.Tools.Workplace;
 using CylaLia.WMS.API;
 using System;
 using System.Collections.Generic;
@@ -27,16 +19,12 @@ using System.Net.Http.Formatting;
 using System.Web.Http;
 using System.Xml;
 
-using GoodsReceiptHelper = CylaLia.WebAPI.Tools.GenerateDocuments.GoodsReceiptHelper;
 
-using WOH = CylaLia.WebAPI.Tools.Helpers.WorkOrderHelper;
-using CylaLia.WebAPI.Tools.Helpers;
-using CylaLia.WMS.API.Helpers;
 #endregion
 
 namespace CylaLia.WebAPI.Controllers
 {
-    public partial class GoodsReceiptController : BaseController
+    public partial class GoodsReceiptController : CylaLia.Base.BaseController
     {
         #region Serialization
         [HttpGet]

@@ -1,7 +1,4 @@
-using CylaLia.WebAPI.Model.AppConfiguration;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.WebAPI.Document;
-using CylaLia.WebAPI.Service;
 using System.Net;
 using System.Web.Http;
 using CylaLia.WebAPI.Tools;
@@ -14,14 +11,11 @@ using CylaLia.WebAPI.Model.Helper;
 using CylaLia.Base.Tools;
 using CylaLia.Connection;
 using System.Linq;
-using CylaLia.WebAPI.Model.AdditionalData;
-using CylaLia.Base.CheckPointValidation.CheckPointValidationManager;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
-using CylaLia.WebAPI.Model.BinLocation.Base;
 
 namespace CylaLia.WebAPI.Controllers
 {
-    public partial class GoodsReceiptController : BaseController
+    public partial class GoodsReceiptController : CylaLia.Base.BaseController
     {
         /// <summary>
         /// PUT endpoint that generates batch or serial numbers for one receipt line, runs the

@@ -1,17 +1,12 @@
 using CylaLia.Base;
-using CylaLia.Base.Branches;
-using CylaLia.Base.CatchWeight;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Http;
-using CylaLia.Base.Managers;
-using CylaLia.Base.Serialization.Extensions;
-using CylaLia.Base.ServiceLayer;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 using CylaLia.WebAPI.Model.Helper;
 using CylaLia.WebAPI.Model.Printer;
 using CylaLia.WebAPI.Tools;
-using CylaLia.WebAPI.Tools.ControllerTools;
+using static CylaLia.WebAPI.Tools.ControllerTools;
 using NLog;
 using System;
 using System.Collections.Generic;
@@ -25,7 +20,7 @@ using System.Web.Http;
 
 namespace CylaLia.WebAPI.Controllers
 {
-    public partial class GoodsReceiptController : BaseController
+    public partial class GoodsReceiptController : CylaLia.Base.BaseController
     {
         /// <summary>
         /// Books a goods receipt in one request. The document is built outside the lock and saved

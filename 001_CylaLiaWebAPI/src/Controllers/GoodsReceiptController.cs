@@ -17,20 +17,12 @@ namespace CylaLia.WebAPI.Controllers
     using CylaLia.Base;
     using CylaLia.Base.Extensions.Http;
     using CylaLia.Base.Extensions.Warehouse;
-    using CylaLia.Base.Managers;
-    using CylaLia.Base.Serialization;
     using CylaLia.Base.Tools.Http;
-    using CylaLia.Base.UDF;
-    using CylaLia.Base.WorkflowStepSettings;
-    using CylaLia.Base.WorkflowStepSettings.Tools;
     using CylaLia.Connection;
-    using CylaLia.Model.Documents;
-    using CylaLia.Model.Scanner;
     using CylaLia.Tools;
     using CylaLia.Tools.Documents;
     using CylaLia.Tools.Translations;
     using CylaLia.Tools.WMSConfiguration;
-    using CylaLia.WebAPI.Model.BO;
     using CylaLia.WebAPI.Model.BusinessItem;
     using CylaLia.WebAPI.Model.BusinessItem.Base;
     using CylaLia.WebAPI.Model.Placeholders;
@@ -41,7 +33,7 @@ namespace CylaLia.WebAPI.Controllers
 
     [TimeActionFilter]
     [System.Web.Mvc.SessionState(System.Web.SessionState.SessionStateBehavior.Disabled)]
-    public partial class GoodsReceiptController : BaseController
+    public partial class GoodsReceiptController : CylaLia.Base.BaseController
     {
 
         [HttpGet]

@@ -1,8 +1,3 @@
-using CylaLia.ProcessForce.API.Documents;
-using CylaLia.ProcessForce.API.Items;
-using CylaLia.ProcessForce.API.Queries;
-using CylaLia.ProcessForce.API.References.Admin;
-using CylaLia.ProcessForce.API.Services;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using System.Data;
@@ -12,22 +7,18 @@ using System.Net.Http;
 using System.Web.Http;
 using Force.DeepCloner;
 
-using GenericService = CylaLia.ProcessForce.API.Services.GenericService<CylaLia.ProcessForce.API.Items.PPItem>;
-using CylaLia.Core2.Data.Sql;
 using System.Data.Common;
 using System.Threading.Tasks;
-using CylaLia.WebAPI.Validators;
 using CylaLia.WebAPI.Tools;
 using CylaLia.WebAPI.Model.Placeholders;
 using Newtonsoft.Json;
 using CylaLia.ProcessForce.API;
-using CylaLia.Core2.Utils;
 using CylaLia.Base.Extensions;
 using CylaLia.WebAPI.Model;
 
 namespace CylaLia.WebAPI.Controllers
 {
-    public partial class GoodsReceiptPOController : Base.BaseController
+    public partial class GoodsReceiptPOController : CylaLia.Base.BaseController
     {
         /// <summary>
         /// Checks the storage unit first, then the first child's sub-lines. Returns true if either

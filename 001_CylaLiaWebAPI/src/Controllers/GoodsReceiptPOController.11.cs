@@ -1,33 +1,15 @@
 using CylaLia.Base;
-using CylaLia.Base.Attributes;
 using CylaLia.Base.Extensions;
-using CylaLia.Base.Models.ExtendedBusinessModel;
-using CylaLia.Base.Models.Header;
-using CylaLia.Base.Models.IntegrationChecklist;
-using CylaLia.Base.Models.Reasons;
 using CylaLia.Base.Tools;
-using CylaLia.Barcode.ScanValues;
 using CylaLia.Connection;
-using CylaLia.WMS.API.Models;
-using CylaLia.WebAPI.Docs;
-using CylaLia.WebAPI.Extensions;
 using CylaLia.WebAPI.Model;
-using CylaLia.WebAPI.Model.AutoNumbering;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
-using CylaLia.WebAPI.Model.Config;
-using CylaLia.WebAPI.Model.Enums;
-using CylaLia.WebAPI.Model.Exceptions;
-using CylaLia.WebAPI.Model.ExpressionFilter;
 using CylaLia.WebAPI.Model.Placeholders;
-using CylaLia.WebAPI.Model.Prints;
 using CylaLia.WebAPI.Model.Printer;
-using CylaLia.WebAPI.Model.Search;
-using CylaLia.WebAPI.Model.ServiceQueues;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Model.UI.Workflows;
 using CylaLia.WebAPI.Tools;
-using CylaLia.WebAPI.Tools.EnumExtension;
 using Microsoft.CSharp.RuntimeBinder;
 using System;
 using System.Diagnostics.Contracts;
@@ -40,7 +22,7 @@ using Task = System.Threading.Tasks.Task;
 
 namespace CylaLia.WebAPI.Controllers
 {
-    public partial class GoodsReceiptPOController : BaseController
+    public partial class GoodsReceiptPOController : CylaLia.Base.BaseController
     {
         #region GET
 

@@ -18,7 +18,7 @@ namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
     [System.Web.Mvc.SessionState(SessionStateBehavior.Disabled)]
-    public partial class GoodsReceiptPOController : BaseController
+    public partial class GoodsReceiptPOController : CylaLia.Base.BaseController
     {
         #region API PUT
 

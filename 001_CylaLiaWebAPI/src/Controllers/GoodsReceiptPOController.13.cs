@@ -1,21 +1,19 @@
 using CylaLia.Base;
-using CylaLia.Base.Autostock;
+using System.Web.Mvc;
 using CylaLia.Base.Extensions;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
-using CylaLia.WebAPI.Model.Documents.GRPO;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Tools.Extensions;
 using System.Net;
 using System.Net.Http;
 using System.Web;
 using System.Web.Http;
-using System.Web.Mvc;
 
 
 namespace CylaLia.WebAPI.Controllers
 {
-    public partial class GoodsReceiptPOController : BaseController
+    public partial class GoodsReceiptPOController : CylaLia.Base.BaseController
     {
         /// <summary>
         /// Always answers 200 with the same item echoed back; only the AllowAutoPick flag is

@@ -1,8 +1,5 @@
 using CylaLia.Base;
 using CylaLia.Base.Extensions;
-using CylaLia.Base.Managers;
-using CylaLia.Base.PopUpOptions;
-using CylaLia.Base.SU;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.Helper;
@@ -16,7 +13,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Web.Http;
-using CylaLia.Base.CheckPointValidation;
 using BatchGenerator = CylaLia.Base.Tools.BatchTools.Generator;
 using SerialGenerator = CylaLia.Base.Tools.SerialTools.Generator;
 
@@ -24,7 +20,7 @@ namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
     [System.Web.Mvc.SessionState(System.Web.SessionState.SessionStateBehavior.Disabled)]
-    public partial class GoodsReceiptPOController : BaseController
+    public partial class GoodsReceiptPOController : CylaLia.Base.BaseController
     {
         [HttpPut]
         [Route("api/GoodsReceiptPO/DoAutomaticCreation")]

@@ -1,27 +1,17 @@
 using CylaLia.Base;
-using CylaLia.Base.CatchWeight;
-using CylaLia.Base.CheckPointValidation;
-using CylaLia.Base.DocumentExpansion.Managers;
-using CylaLia.Base.Documents;
+using System.Web.Mvc;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Http;
-using CylaLia.Base.Managers;
-using CylaLia.Base.SU;
-using CylaLia.Base.UDF;
 using CylaLia.WebAPI.Managers;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.Helper;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Tools;
-using CylaLia.WebAPI.Tools.SUConfiguration;
 
 using CylaLia.BaseLayer.DI;
 using CylaLia.Tools;
-using CylaLia.Tools.CheckPointValidation.Configuration;
-using CylaLia.Tools.Database;
 using CylaLia.Tools.Documents;
 
-using DeepCloner.Core;
 
 using NLog;
 
@@ -32,12 +22,11 @@ using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Web.Http;
-using System.Web.Mvc;
 using System.Xml.XPath;
 
 namespace CylaLia.WebAPI.Controllers
 {
-    public partial class GoodsReceiptPOController : BaseController
+    public partial class GoodsReceiptPOController : CylaLia.Base.BaseController
     {
         /// <summary>
         /// Records a goods receipt, either by converting a saved draft or by building a new receipt

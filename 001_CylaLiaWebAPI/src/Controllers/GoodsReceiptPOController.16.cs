@@ -1,38 +1,28 @@
 using CylaLia.Barcode.Decoder;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
-using CylaLia.WebAPI.Model.BusinessItem.Enums;
-using CylaLia.WebAPI.Model.BusinessItem.PrintingDocuments;
-using CylaLia.WebAPI.Model.SAP;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using System;
 using CylaLia.Base;
-using CylaLia.Base.SU;
 using System.Collections.Generic;
 using CylaLia.Connection;
 using System.Linq;
 using CylaLia.Tools;
-using CylaLia.WebAPI.Model.Scanner;
 using System.Net;
 using System.Net.Http;
 using System.Web.Http;
-using CylaLia.Base.CustomQuery;
 using CylaLia.Tools.CustomQuery;
 using CylaLia.WebAPI.Tools;
 using CylaLia.Tools.CustomQuery.Configuration;
 using CylaLia.Tools.Documents;
-using CylaLia.WebAPI.LicensePlates;
-using CylaLia.WebAPI.Model.OrderDom;
 using CylaLia.WMS.API.Attributes.Barcoder;
 using CylaLia.WMS.API.Services.Barcoder;
-using SU = CylaLia.Server.Tools.SingleUnit;
 using CylaLia.WebAPI.Model.Placeholders;
 using System.Web;
-using CylaLia.Server.Tools;
 
 namespace CylaLia.WebAPI.Controllers
 {
-    public partial class GoodsReceiptPOController : BaseController
+    public partial class GoodsReceiptPOController : CylaLia.Base.BaseController
     {
         /// <summary>
         /// Copies data from a storage unit that is not yet stored in the database into the receipt

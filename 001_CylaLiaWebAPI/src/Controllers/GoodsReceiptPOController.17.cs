@@ -1,31 +1,13 @@
 using CylaLia.Base;
-using CylaLia.Base.Advanced;
-using CylaLia.Base.CheckPointValidation;
 using CylaLia.Base.Extensions.Warehouse;
-using CylaLia.Base.Logging;
-using CylaLia.Base.Managers;
 using CylaLia.SAP;
-using CylaLia.SAP.Tools.Extensions;
-using CylaLia.SAP.Tools.Extensions.Item;
-using CylaLia.Service.ProcessForce.Contracts.ServiceAgents;
 using CylaLia.Tools.Documents;
-using CylaLia.Tools.CheckPointValidation.Configuration;
-using CylaLia.WebAPI.LicensePlates;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.Exceptions;
 using CylaLia.WebAPI.Model.Placeholders;
-using CylaLia.WebAPI.Model.Response;
-using CylaLia.WebAPI.Model.Scanner;
-using CylaLia.WebAPI.Model.SelectionStep;
-using CylaLia.WebAPI.Model.SelectionStep.SelectionOptions;
-using CylaLia.WebAPI.Model.Settings;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.WebAPI.Model.ValueFormatter;
-using CylaLia.WebAPI.Services;
 using CylaLia.WebAPI.Tools;
-using CylaLia.WebAPI.Tools.ControllerTools.StorageUnit;
+using static CylaLia.WebAPI.Tools.ControllerTools.StorageUnit;
 using CylaLia.WebAPI.Tools.Extensions;
-using CylaLia.WebAPI.Tools.Translation;
 using CylaLia.WMS.API.Attributes.Barcoder;
 using CylaLia.WMS.API.Services.Barcoder;
 using System;
@@ -34,26 +16,21 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Formatting;
-using CylaLia.WebAPI.Tools.Extensions.ObservableExtensions;
-using CylaLia.WebAPI.Tools.ControllerTools;
+using static CylaLia.WebAPI.Tools.ControllerTools;
 
 using System.Web.Http;
 using System.Web.Http.Results;
 using CylaLia.Barcode.Decoder;
-using CylaLia.WebAPI.Tools.ControllerTools.Common;
-using CylaLia.Base.Extensions.SU;
-using CylaLia.Base.PopUpOptions;
+using static CylaLia.WebAPI.Tools.ControllerTools.Common;
 using CylaLia.Base.Extensions;
-using CylaLia.Base.Managers.SelectOrAdd;
 using CylaLia.WebAPI.Model.UI.Workflows;
-using WorkflowManager = CylaLia.WebAPI.Tools.ControllerTools.Common.WorkflowManager;
 using StorageUnitManager = CylaLia.WebAPI.Tools.ControllerTools.StorageUnit.Manager;
 using BusinessItem = CylaLia.WebAPI.Model.BusinessItem;
 
 namespace CylaLia.WebAPI.Controllers
 {
     public partial class GoodsReceiptPOController :
-        BaseController
+        CylaLia.Base.BaseController
     {
         /// <summary>
         /// Funkcja skanujƒÖca dla GRPO

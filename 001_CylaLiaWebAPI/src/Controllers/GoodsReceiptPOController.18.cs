@@ -1,23 +1,18 @@
 using CylaLia.Base;
+using System.Web.Mvc;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using System.Web.Mvc;
 using System.Web.Http;
 using System.Web.SessionState;
-using CylaLia.WebAPI.Model.Documents;
 using Newtonsoft.Json;
-using CylaLia.WebAPI.Model.BusinessItem.SPLFamily;
-using CylaLia.Core2.ORM.Extensions;
-using CylaLia.WebAPI.Model.Global;
-using CylaLia.WebAPI.Model.Constants;
 
 namespace CylaLia.WebAPI.Controllers
 {
-    public partial class GoodsReceiptPOController : BaseController
+    public partial class GoodsReceiptPOController : CylaLia.Base.BaseController
     {
         /// <summary>
         /// Picks the first line of the first child collection, skipping lines that have sub-lines,

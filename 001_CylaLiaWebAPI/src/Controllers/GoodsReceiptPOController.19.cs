@@ -1,53 +1,22 @@
 using CylaLia.Base;
-using CylaLia.Base.BarcodeReader.Decoder.Abstract;
-using CylaLia.Base.CheckPointValidation;
-using CylaLia.Base.Config.Enum;
-using CylaLia.Base.CustomFields;
+using System.Web.Mvc;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.Extensions.Warehouse;
-using CylaLia.Base.JSON;
-using CylaLia.Base.Managers;
-using CylaLia.Base.Messages;
-using CylaLia.Base.ScannerActions.Structures;
-using CylaLia.Base.SO;
-using CylaLia.Base.SU;
 using CylaLia.Base.Tools;
 using CylaLia.BaseLayer;
 using CylaLia.Connection;
-using CylaLia.Connection.Copy.Managers;
-using CylaLia.Connection.EventArgsObjects.SBO;
-using CylaLia.Core2.DDM;
-using CylaLia.Core2.Data;
-using CylaLia.Core2.DataWrappers;
-using CylaLia.Core2.Logging;
-using CylaLia.Core2.Queries;
-using CylaLia.CSharp.Extensions;
-using CylaLia.SAP.DIApi;
-using CylaLia.Tools.AddOn.SBO.Connection.Exceptions;
-using CylaLia.Tools.Barcode.Impl;
-using CylaLia.Tools.CheckPointValidation.Configuration;
 using CylaLia.Tools.Documents;
-using CylaLia.Tools.Expections;
 using CylaLia.WebAPI.Controllers;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
-using CylaLia.WebAPI.Model.DataBase;
-using CylaLia.WebAPI.Model.DataBinding;
-using CylaLia.WebAPI.Model.ExternalValue;
 using CylaLia.WebAPI.Model.Helper;
-using CylaLia.WebAPI.Model.Scanner;
-using CylaLia.WebAPI.Model.Shared.Lists;
-using CylaLia.WebAPI.Model.Sys;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Model.UI;
-using CylaLia.WebAPI.Model.UI.Choose;
 using CylaLia.WebAPI.Model.UI.Workflows;
 using CylaLia.WebAPI.Tools;
-using CylaLia.WebAPI.Tools.ControllerTools;
-using CylaLia.WebAPI.Tools.MemoryData.Extensions;
-using DeepCloner;
+using static CylaLia.WebAPI.Tools.ControllerTools;
 using Hangfire;
 using Hangfire.Storage;
 using Newtonsoft.Json;
@@ -64,16 +33,14 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Http.Formatting;
 using System.Web.Http;
-using System.Web.Mvc;
 using System.Xml;
 using System.Xml.Serialization;
 using static CylaLia.Base.Extensions.Http.HttpRequestMessageExtensions;
 using static CylaLia.Tools.TranslationTools.GetFieldData.Base;
-using TimeAction = CylaLia.WebAPI.Model.TimeActionFilter.TimeActionFilter;
 
 namespace CylaLia.WebAPI.Controllers
 {
-    public partial class GoodsReceiptPOController : BaseController
+    public partial class GoodsReceiptPOController : CylaLia.Base.BaseController
     {
         #region licensePlate
 

@@ -3,37 +3,25 @@
 #region Usings
 
 using CylaLia.Base;
+using System.Web.Mvc;
 using CylaLia.Base.Extensions;
-using CylaLia.Base.Extensions.BusinessItem;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.Extensions.Warehouse;
-using CylaLia.Base.Managers;
-using CylaLia.Base.PopUpOptions;
-using CylaLia.Base.UDF;
-using CylaLia.Base.WorkflowStepSettings;
-using CylaLia.Base.WorkflowStepSettings.Tools;
 using CylaLia.Barcode.Decoder;
-using CylaLia.Barcode.Decoder.BarcodeDecoders;
-using CylaLia.Barcode.Decoder.Details;
 using CylaLia.Connection;
 using CylaLia.Tools;
 using CylaLia.Tools.Documents;
-using CylaLia.Tools.Documents.Enums;
 using CylaLia.Tools.Translations;
-using CylaLia.Tools.Validations.Exceptions;
-using CylaLia.WebAPI.Model.BO;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Model.UI.Workflows;
 using CylaLia.WebAPI.Tools;
-using CylaLia.WebAPI.Tools.ControllerTools;
+using static CylaLia.WebAPI.Tools.ControllerTools;
 using CylaLia.WebAPI.Tools.Extensions;
-using CylaLia.WebAPI.Tools.Extensions.Items;
 using CylaLia.WebAPI.Tools.UDF;
 using Newtonsoft.Json;
-using OpenNETCF.ComponentModel;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -42,7 +30,6 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Http.Formatting;
 using System.Security;
-using System.Web.Mvc;
 using System.Xml;
 using Action = System.Action;
 using String = System.String;
@@ -53,7 +40,7 @@ namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
     [SessionState(System.Web.SessionState.SessionStateBehavior.Disabled)]
-    public partial class GoodsReceiptPOController : BaseController
+    public partial class GoodsReceiptPOController : CylaLia.Base.BaseController
     {
         /// <summary>
         /// Builds the screen returned for one handheld step, chosen by id. "changewhs" and

@@ -6,43 +6,29 @@ using System.Web.Http;
 using System.Data;
 
 using CylaLia.WebAPI.Model.Placeholders;
-using CylaLia.WebAPI.Model.DocumentsDetails;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.WebAPI.Model.Parameters;
 
-using CylaLia.WebAPI.Model.Constants;
 using CylaLia.WebAPI.Tools;
 
 using CylaLia.WMS.API.Services;
-using CylaLia.WMS.API.Repositories;
 using CylaLia.WMS.API.Attributes.Barcoder;
 using CylaLia.WMS.API.Services.Barcoder;
-using CylaLia.WMS.API.Services.Companies;
 
-using CylaLia.ProcessForce.API.Services.Workflow.Standard;
 
-using CylaLia.Core.Helpers.Sorting;
-using CylaLia.Core.Translations.Documentation;
 
 using CylaLia.Barcode.Decoder;
-using CylaLia.Barcode.Decoder.Segments;
-using CylaLia.Connection.Models;
 
-using CylaLia.WMS.API.Exceptions;
 
 using CylaLia.Base.Extensions;
 
 using NLog;
 using Logger = NLog.Logger;
-using CylaLia.WebAPI.Statics;
 using CylaLia.Base;
-using CylaLia.ProcessForce.API.Documents.ReleaseOrders;
-using CylaLia.ProcessForce.API.Models;
 
 namespace CylaLia.WebAPI.Controllers
 {
-    public partial class GoodsReceiptPOController : BaseController
+    public partial class GoodsReceiptPOController : CylaLia.Base.BaseController
     {
         /// <summary>
         /// Method tries to get item from SU or adds: new line, quantity is 0 and not from SU!

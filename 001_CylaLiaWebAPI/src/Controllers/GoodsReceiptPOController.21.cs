@@ -1,4 +1,5 @@
 using CylaLia.Barcode.Decoder;
+using System.Web.Mvc;
 using CylaLia.Base;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Warehouse;
@@ -6,15 +7,12 @@ using CylaLia.Connection;
 using CylaLia.Tools.Documents;
 using CylaLia.Tools.WMSConfiguration;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.Identification;
-using CylaLia.WebAPI.Model.Scanner;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.WebAPI.Tools.ControllerTools.Common;
+using static CylaLia.WebAPI.Tools.ControllerTools.Common;
 using CylaLia.WebAPI.Tools.Extensions;
 using System;
 using System.Globalization;
 using System.Linq;
-using System.Web.Mvc;
 
 namespace CylaLia.WebAPI.Controllers
 {

@@ -1,4 +1,5 @@
 using System;
+using System.Web.Mvc;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
@@ -8,16 +9,11 @@ using System.Web.Http.Controllers;
 using System.Web.Http.Dispatcher;
 using System.Web.Http.Description;
 using CylaLia.WebAPI.Model.UI.Workflows;
-using CylaLia.WebAPI.Model.UI.Wellcome;
 using CylaLia.WebAPI.Tools;
 using CylaLia.WebAPI.Tools.Extensions;
-using System.Web.Mvc;
 using CylaLia.Base;
 using CylaLia.Base.Extensions;
-using CylaLia.WebAPI.Tools.UIItems;
-using CylaLia.WebAPI.Tools.UIItems.Grids;
 using CylaLia.Barcode.Decoder;
-using CylaLia.WebAPI.Tools.Tasks.AutoMessages;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
@@ -26,7 +22,7 @@ using CylaLia.WebAPI.Model.TimeActionFilter;
 
 namespace CylaLia.WebAPI.Controllers
 {
-    public partial class GoodsReceiptPOController : BaseController
+    public partial class GoodsReceiptPOController : CylaLia.Base.BaseController
     {
         /// <summary>
         /// Handles a scanned receipt line: either adds the item directly or returns the line form.

@@ -1,17 +1,13 @@
-using CylaLia.Base.WorkflowStepSettings.CustomFieldWorkflow;
-using CylaLia.Base.WorkflowStepSettings;
 using CylaLia.WebAPI.Model.Helper;
+using System.Web.Mvc;
 using System;
 using System.Net.Http;
-using System.Web.Mvc;
-using CylaLia.Models;
 using CylaLia.WebAPI.Model.BusinessItem;
 using System.Web.Http.Results;
 using System.Collections.Generic;
 using SAPbobsCOM;
 using System.ServiceModel;
 using System.Linq;
-using CylaLia.Core2.DI;
 using System.Security.Cryptography;
 using System.Transactions;
 using CylaLia.WebAPI.Model.TimeActionFilter;
@@ -23,18 +19,13 @@ using CylaLia.Base.Tools;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 using CylaLia.Base;
 using Item = CylaLia.WebAPI.Model.BusinessItem.BusinessItem;
-using CylaLia.ProcessForce.API.Serialization;
 using CylaLia.Core2;
-using CylaLia.Core2.Serializer.Deserializer;
-using CylaLia.Core2.Serializer.Serializer;
-using DeepCloner.Core;
-using CylaLia.Base.UDF;
 using CylaLia.WebAPI.Tools;
 using CylaLia.WebAPI.Tools.Extensions;
 
 namespace CylaLia.WebAPI.Controllers
 {
-    public partial class GoodsReceiptPOController : BaseController
+    public partial class GoodsReceiptPOController : CylaLia.Base.BaseController
     {
         /// <summary>
         /// Builds the "BinData" view of a line's stored batch or serial entries. The sub-lines are

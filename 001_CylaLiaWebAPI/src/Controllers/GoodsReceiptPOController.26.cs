@@ -1,17 +1,13 @@
 using System;
 using System.Web.Mvc;
-using CylaLia.WebAPI.Model.Attributes;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 using CylaLia.WebAPI.Model.Helper;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.Base;
 using CylaLia.Base.Extensions;
-using CylaLia.Base.Managers;
-using CylaLia.WebAPI.Model.Service;
 using CylaLia.WebAPI.Model;
 using CylaLia.Connection;
-using CylaLia.Base.Helpers;
 using System.Collections.Generic;
 using CylaLia.WebAPI.Tools;
 using CylaLia.WebAPI.Tools.Extensions;
@@ -23,7 +19,7 @@ namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
     [SessionState(System.Web.SessionState.SessionStateBehavior.Disabled)]
-    public partial class GoodsReceiptPOController : BaseController
+    public partial class GoodsReceiptPOController : CylaLia.Base.BaseController
     {
         private SimpleBusinessItem ProcessHeader(PurchaseInformation Data, List<SimpleBusinessItem> lines)
         {

@@ -1,21 +1,18 @@
 using CylaLia.Base;
 using CylaLia.Base.Extensions;
-using CylaLia.Base.Managers;
 using CylaLia.Base.Tools;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.Enums;
 using CylaLia.WebAPI.Model.Helper;
-using CylaLia.WebAPI.Model.Model;
 using CylaLia.WebAPI.Tools;
-using CylaLia.WebAPI.Tools.ControllerTools;
+using static CylaLia.WebAPI.Tools.ControllerTools;
 using CylaLia.WebAPI.Tools.Extensions;
 using CylaLia.Tools.Documents;
 using System;
 
 namespace CylaLia.WebAPI.Controllers
 {
-    public partial class GoodsReceiptPOController : BaseController
+    public partial class GoodsReceiptPOController : CylaLia.Base.BaseController
     {
         private sealed partial class ClosedOrderLineBuilder
         {

@@ -1,19 +1,15 @@
 using CylaLia.Base;
+using System.Web.Mvc;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.Controller;
-using CylaLia.WebAPI.Model.MessageException;
-using CylaLia.WebAPI.Model.ModelBinder;
-using CylaLia.WebAPI.Model.ObjectOperation;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Web.Http;
-using System.Web.Mvc;
 
 namespace CylaLia.WebAPI.Controllers
 {
-    public partial class GoodsReceiptPOController : BaseController
+    public partial class GoodsReceiptPOController : CylaLia.Base.BaseController
     {
         /// <summary>
         /// For multi-batch items that carry a WMS line number, this rebuilds the parent's batch

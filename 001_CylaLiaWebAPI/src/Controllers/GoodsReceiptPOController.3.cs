@@ -2,7 +2,6 @@ using System.Web.SessionState;
 
 namespace CylaLia.WebAPI.Controllers
 {
-    using CylaLia.ProcessForce.API.DataManager.Utils;
     using System;
     using System.Collections.Generic;
     using System.Linq;
@@ -11,39 +10,27 @@ namespace CylaLia.WebAPI.Controllers
     using System.Web.Http;
     using Base;
     using Base.Extensions;
-    using Base.Extensions.BusinessItem;
-    using Base.Extensions.Documents;
-    using Base.Extensions.Query;
-    using Base.Extensions.Various;
     using Base.Extensions.Warehouse;
     using CylaLia.Base.CustomConfig;
-    using CylaLia.Base.PopUpOptions;
     using CylaLia.Base.Tools;
-    using CylaLia.Core.Documents;
-    using CylaLia.Core2.Resources;
     using CylaLia.ProcessForce.API;
     using CylaLia.Tools.Documents;
     using CylaLia.WebAPI.Model;
     using CylaLia.WebAPI.Model.BusinessItem;
     using CylaLia.WebAPI.Model.BusinessItem.Base;
-    using CylaLia.WebAPI.Model.CustomConfiguration;
     using CylaLia.WebAPI.Model.Placeholders;
     using CylaLia.WebAPI.Model.TimeActionFilter;
-    using CylaLia.WebAPI.Model.View;
     using CylaLia.WebAPI.Tools;
-    using CylaLia.WebAPI.Tools.ControllerTools;
+    using static CylaLia.WebAPI.Tools.ControllerTools;
     using Newtonsoft.Json;
-    using Resources;
 
     using CylaLia.WMS.API.BOCache;
 
     using OpenNETCF.IoC;
 
-    using StringExtensions = CylaLia.WebAPI.Model.Various.StringExtensions;
 
     [TimeActionFilter]
-    [System.Web.Mvc.SessionState(System.Web.SessionState.SessionStateBehavior.Disabled)]
-    public partial class GoodsReceiptPOController : BaseController
+    public partial class GoodsReceiptPOController : CylaLia.Base.BaseController
     {
         [Route("api/GoodsReceiptPO/changeDefaultWhs")]
         [HttpPost, HttpPut]

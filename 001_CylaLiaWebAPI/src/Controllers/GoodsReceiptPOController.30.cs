@@ -7,7 +7,7 @@ namespace CylaLia.WebAPI.Controllers {
     using BusinessItem = Model.BusinessItem;
     [Model.TimeActionFilter.TimeActionFilter]
     [System.Web.Mvc.SessionStateAttribute(System.Web.SessionState.SessionStateBehavior.Disabled)]
-    public partial class GoodsReceiptPOController : Base.BaseController
+    public partial class GoodsReceiptPOController : CylaLia.Base.BaseController
     {
         /// <summary>
         /// Takes one scanned batch/serial entry (matched by DistNumber) back from the item line

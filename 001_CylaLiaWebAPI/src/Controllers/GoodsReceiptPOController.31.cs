@@ -1,18 +1,9 @@
 using CylaLia.Base;
-using CylaLia.Base.Exceptions;
 using CylaLia.Base.Extensions.Http;
-using CylaLia.Base.RuleManagers;
-using CylaLia.WebAPI.Barcode;
-using CylaLia.WebAPI.LicensePlates;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.Printer;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Tools;
-using CylaLia.WebAPI.Tools.BusinessItemTools;
-using CylaLia.WebAPI.Tools.RequestTools;
-using CylaLia.WebAPI.Tools.Rest;
-using CylaLia.WebAPI.Tools.ServiceLayerTools.Model.HTTP;
-using CylaLia.WebAPI.Tools.ServiceLayerTools.Model.Tools;
 using NLog;
 using System;
 using System.Collections.Generic;
@@ -29,7 +20,7 @@ namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
     [System.Web.Mvc.SessionState(SessionStateBehavior.Disabled)]
-    public partial class GoodsReceiptPOController : BaseController
+    public partial class GoodsReceiptPOController : CylaLia.Base.BaseController
     {
         [Route("Document/GoodsReceiptPO/CreateSU")]
         [HttpPost]

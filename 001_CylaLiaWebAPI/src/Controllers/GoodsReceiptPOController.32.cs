@@ -1,12 +1,7 @@
 using System.Net.Http;
 using System.Web.Http;
 using CylaLia.Base;
-using CylaLia.Base.BusinessItem;
-using CylaLia.Base.Controller;
-using CylaLia.BaseLayer.Document.Query;
 using CylaLia.SAP;
-using CylaLia.ServerTools;
-using CylaLia.ServerTools.Operations;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 using CylaLia.WebAPI.Model.TimeActionFilter;
@@ -16,7 +11,7 @@ namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
     [System.Web.Mvc.SessionState(System.Web.SessionState.SessionStateBehavior.Disabled)]
-    public partial class GoodsReceiptPOController : BaseController
+    public partial class GoodsReceiptPOController : CylaLia.Base.BaseController
     {
         [HttpPost]
         [ActionName("AddOrUpdateSilent")]

@@ -1,15 +1,14 @@
 using CylaLia.Base;
+using System.Web.Mvc;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.WebAPI.Processors.Controllers;
 using CylaLia.WebAPI.Tools;
 using System.Linq;
 using System.Net.Http;
 using System.Web.Http;
-using System.Web.Mvc;
 namespace CylaLia.WebAPI.Controllers
 {
-    public partial class GoodsReceiptPOController : BaseController
+    public partial class GoodsReceiptPOController : CylaLia.Base.BaseController
     {
 
         private void newSUNotInDocument(BusinessItem businessItem)

@@ -1,4 +1,5 @@
 using System;
+using System.Web.Mvc;
 using System.Collections.Generic;
 using System.Net.Http;
 using System.Web.Http;
@@ -6,17 +7,15 @@ using System.Linq;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.Base.Extensions;
 using CylaLia.Base;
-using CylaLia.Core.DI;
 using SAPbobsCOM;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using System.Web.Mvc;
 using System.Web.SessionState;
 
 namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
     [SessionState(SessionStateBehavior.Disabled)]
-    public partial class GoodsReceiptPOController : BaseController
+    public partial class GoodsReceiptPOController : CylaLia.Base.BaseController
     {
         public override HttpResponseMessage Post()
         {

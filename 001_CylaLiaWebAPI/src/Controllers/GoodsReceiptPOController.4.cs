@@ -8,29 +8,19 @@ using System.Net.Http;
 using System.Net.Http.Formatting;
 using System.Web.Http;
 using CylaLia.WebAPI.Tools;
-using CylaLia.WebAPI.Tools.Process;
-using CylaLia.ProcessForce.API.Tools;
 using CylaLia.WebAPI.Model;
 using CylaLia.ProcessForce.API;
-using CylaLia.Core.DI.Database;
-using CylaLia.ProcessForce.API.ClassExtensions;
-using CylaLia.ProcessForce.API.Models;
-using CylaLia.Core.DI.Database.QueryManager;
 using CylaLia.Base.Tools;
 using CylaLia.Base;
-using CylaLia.Base.PopUpOptions;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.WebAPI.Tools.ControllerTools;
+using static CylaLia.WebAPI.Tools.ControllerTools;
 using CylaLia.WebAPI.Tools.Extensions;
 using CylaLia.Barcode.Decoder;
 using CylaLia.Base.Extensions;
-using CylaLia.Core.DI.Database.QueryManager.QueryStructure;
-using CylaLia.WMS.API.Common;
-using CylaLia.Tools.Documents.Enums;
 
 namespace CylaLia.WebAPI.Controllers
 {
-    public partial class GoodsReceiptPOController : Base.BaseController
+    public partial class GoodsReceiptPOController : CylaLia.Base.BaseController
     {
         [HttpPut]
         [Route("api/GoodsReceiptPO/GetDetailsDocFromAPReserveInvoice")]

@@ -1,22 +1,11 @@
 using CylaLia.Base;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Http;
-using CylaLia.Base.WorkflowStepSettings.CustomFieldWorkflow;
 using CylaLia.BaseLayer;
 using CylaLia.Connection;
-using CylaLia.Core.Extensions.OSWSM.Base;
-using CylaLia.Core.Extensions.OSWSM.ServiceArea.ItemsArea;
 using CylaLia.ProcessForce.API;
-using CylaLia.Server.Tools;
-using CylaLia.Tools.CommonTools;
-using CylaLia.Tools.CommonTools.DistributionRules.Enums;
-using CylaLia.Tools.CommonTools.DistributionRules.Information;
 using CylaLia.Tools.Documents;
-using CylaLia.Tools.Documents.APIStructures;
-using CylaLia.Tools.Documents.Enums;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.BusinessItem.SAPBatch;
-using CylaLia.WebAPI.Model.Constants;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Tools.Extensions;
 using System;
@@ -27,7 +16,7 @@ using System.Web.Http;
 
 namespace CylaLia.WebAPI.Controllers
 {
-    public partial class GoodsReceiptPOController : BaseController
+    public partial class GoodsReceiptPOController : CylaLia.Base.BaseController
     {
         /// <summary>
         /// Takes a scanned line and one of its sub-lines, chosen by LineId, and returns the line

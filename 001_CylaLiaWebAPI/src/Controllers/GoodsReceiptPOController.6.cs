@@ -1,40 +1,22 @@
 using CylaLia.Base;
-using CylaLia.Base.CatchWeight;
-using CylaLia.Base.CheckPointValidation;
-using CylaLia.Base.Exceptions;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.Extensions.Warehouse;
-using CylaLia.Base.PopUpOptions;
 using CylaLia.Base.Tools;
-using CylaLia.Base.Translations;
-using CylaLia.Base.UDF;
-using CylaLia.Base.WorkflowStepSettings;
 using CylaLia.BaseLayer;
-using CylaLia.BaseLayer.DataProcesses;
-using CylaLia.BaseLayer.DataProcesses.SqlProduct;
 using CylaLia.Configuration;
 using CylaLia.Connection;
-using CylaLia.CustomEventArgs;
-using CylaLia.CustomEventArgs.Transactions;
-using CylaLia.CustomEventArgs.Transactions.Helpers;
-using CylaLia.CustomEventArgs.Transactions.WMS.GoodsReceiptPO;
 using CylaLia.Tools;
 using CylaLia.Tools.Documents;
-using CylaLia.Tools.Documents.Enums;
 using CylaLia.Tools.WMSConfiguration;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.ErrorHandler;
 using CylaLia.WebAPI.Model.Helper;
 using CylaLia.WebAPI.Model.Placeholders;
-using CylaLia.WebAPI.Model.Wrappers;
 using CylaLia.WebAPI.Tools;
 using CylaLia.WebAPI.Tools.Extensions;
 using CylaLia.WebAPI.Tools.UDF;
-using CylaLia.WMS.API.Tools.Managers;
 using Force.DeepCloner;
-using GeneratedClass;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -42,17 +24,12 @@ using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Formatting;
 using System.Web.Http;
-using Item = CylaLia.Tools.Documents.BusinessItem.Item;
-using CylaLia.Base.SU;
-using Unit = GeneratedClass.Unit;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.WebAPI.Model.ErrorHandler.Custom;
-using CylaLia.WebAPI.Model.ErrorHandler.Base;
 using System.ComponentModel.DataAnnotations;
 
 namespace CylaLia.WebAPI.Controllers
 {
-    public partial class GoodsReceiptPOController : BaseController
+    public partial class GoodsReceiptPOController : CylaLia.Base.BaseController
     {
         [HttpPut]
         [Route("api/GoodsReceiptPO/EditLineQty")]

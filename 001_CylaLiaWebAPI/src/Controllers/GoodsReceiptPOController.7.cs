@@ -12,7 +12,7 @@ using CylaLia.WebAPI.Tools;
 
 namespace CylaLia.WebAPI.Controllers
 {
-    public partial class GoodsReceiptPOController : BaseController
+    public partial class GoodsReceiptPOController : CylaLia.Base.BaseController
     {
         /// <summary>
         /// Resolves the storage-unit sub-line and bin allocation for a line whose location text

@@ -13,7 +13,7 @@ using System.Web.Http;
 
 namespace CylaLia.WebAPI.Controllers
 {
-	public partial class GoodsReceiptPOController : BaseController
+	public partial class GoodsReceiptPOController : CylaLia.Base.BaseController
 	{
 		[HttpPut]
 		[Route("api/GoodsReceiptPO/RemoveSubLine")]

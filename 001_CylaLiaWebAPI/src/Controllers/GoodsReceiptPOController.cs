@@ -1,22 +1,19 @@
 using CylaLia.WebAPI.Model.BusinessItem;
-using System.Web;
 using System.Web.Mvc;
+using System.Web;
 using CylaLia.Base;
 using CylaLia.BaseLayer;
 using System.Net.Http;
 using System.Web.Http;
-using CylaLia.Server.Tools;
 using CylaLia.Connection;
 using CylaLia.Configuration;
 using System.Security.AccessControl;
-using CylaLia.WebAPI.Model.DocumentModels;
-using CylaLia.WebAPI.Model.BusinessItem.BusinessItemRender.BusinessItemRenderArguments;
 
 namespace CylaLia.WebAPI.Controllers
 {
     [Model.TimeActionFilter.TimeActionFilter]
     [System.Web.Mvc.SessionState(System.Web.SessionState.SessionStateBehavior.Disabled)]
-    public partial class GoodsReceiptPOController : BaseController
+    public partial class GoodsReceiptPOController : CylaLia.Base.BaseController
     {
         /// <summary>
         /// Reachable by both GET and PUT on the same route. Defaults apply when the query omits

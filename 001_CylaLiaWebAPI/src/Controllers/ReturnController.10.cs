@@ -1,10 +1,6 @@
 using CylaLia.Base;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
-using CylaLia.WebAPI.Model.Data;
-using CylaLia.WebAPI.Model.Events.EventsContainers;
-using CylaLia.WebAPI.Model.Exceptions;
-using CylaLia.WebAPI.Model.Extensions;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Tools;
 using System;
@@ -18,16 +14,12 @@ using System.Xml.Linq;
 
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Warehouse;
-using CylaLia.Base.Managers;
 using CylaLia.Tools.Documents;
-using CylaLia.WebAPI.Model.UI.UIRenderer;
 using CylaLia.WebAPI.Model.UI.Workflows;
-using CylaLia.WebAPI.Model.WMS;
-using CylaLia.WebAPI.Tools.ViewElementTools;
 
 namespace CylaLia.WebAPI.Controllers
 {
-	public partial class ReturnController : BaseController
+	public partial class ReturnController : CylaLia.Base.BaseController
 	{
 
 		#region private static methods

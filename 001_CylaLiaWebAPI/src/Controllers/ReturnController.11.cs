@@ -10,25 +10,17 @@ namespace CylaLia.WebAPI.Controllers
     using System.Web.Http;
 
     using CylaLia.Base;
-    using CylaLia.Base.Branches;
-    using CylaLia.Base.CatchWeight;
-    using CylaLia.Base.CheckPointValidation;
     using CylaLia.Base.CustomConfig;
-    using CylaLia.Base.CustomQuery;
     using CylaLia.Base.Extensions.Http;
-    using CylaLia.Base.Managers;
-    using CylaLia.Base.UDF;
     using CylaLia.Barcode.Decoder;
     using CylaLia.BaseLayer.DI;
     using CylaLia.Connection;
-    using CylaLia.Tools.CheckPointValidation.Configuration;
     using CylaLia.Tools.CustomQuery.Configuration;
     using CylaLia.WebAPI.Model;
     using CylaLia.WebAPI.Model.BusinessItem;
     using CylaLia.WebAPI.Model.BusinessItem.Base;
     using CylaLia.WebAPI.Model.Helper;
     using CylaLia.WebAPI.Model.Placeholders;
-    using CylaLia.WebAPI.Model.Scanner;
     using CylaLia.WebAPI.Tools;
     using CylaLia.WMS.API.Attributes.Barcoder;
     using CylaLia.WMS.API.Services.Barcoder;
@@ -39,7 +31,7 @@ namespace CylaLia.WebAPI.Controllers
 
     #endregion
 
-    public partial class ReturnController : BaseController
+    public partial class ReturnController : CylaLia.Base.BaseController
     {
         #region Public Methods
 

@@ -2,18 +2,12 @@
 
 using CylaLia.Barcode.Decoder;
 using CylaLia.Base;
-using CylaLia.Base.CheckPointValidation;
-using CylaLia.Base.Enums.Serialization;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.Extensions.Warehouse;
-using CylaLia.Base.Serialization.Extensions;
-using CylaLia.Base.ServiceLayer;
 using CylaLia.Connection;
-using CylaLia.Tools.CheckPointValidation.Configuration;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.Placeholders;
-using CylaLia.WebAPI.Model.Scanner;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Tools;
 using CylaLia.WebAPI.Tools.Extensions;

@@ -7,17 +7,14 @@ using System.Web.Http;
 using System.Collections;
 using System.Text;
 using CylaLia.Base;
-using CylaLia.Base.CustomQuery;
 using CylaLia.Base.Tools;
 using CylaLia.Barcode.Decoder;
 using CylaLia.Connection;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.WebAPI.Model.QueryFilter;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.Core2;
-using CylaLia.Core2.Models;
 using CylaLia.WebAPI.Tools;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
@@ -29,7 +26,7 @@ using CylaLia.WMS.API.Attributes.Barcoder;
 
 namespace CylaLia.WebAPI.Controllers
 {
-    public partial class ReturnController : BaseController
+    public partial class ReturnController : CylaLia.Base.BaseController
     {
         #region Return
 

@@ -1,13 +1,8 @@
 using CylaLia.Barcode.Decoder;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Warehouse;
-using CylaLia.Base.WBF;
-using CylaLia.Core.DI;
 using CylaLia.Tools.CustomQuery.Configuration;
-using CylaLia.Tools.CustomQuery.Connection;
-using CylaLia.Tools.CustomQuery.Extension;
 using CylaLia.Tools.Documents;
-using CylaLia.Tools.WBF.Base;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using System;
 using System.Linq;
@@ -18,11 +13,8 @@ using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.Placeholders;
 using System.Dynamic;
 using CylaLia.Connection;
-using CylaLia.Base.CustomQuery.CustomQuery;
-using CylaLia.Base.CustomQuery;
 using CylaLia.WMS.API.Services.Barcoder;
 using CylaLia.WMS.API.Attributes.Barcoder;
-using CylaLia.Tools.Documents.JointDocuments;
 
 namespace CylaLia.WebAPI.Controllers
 {

@@ -8,11 +8,11 @@ using DI = CylaLia.BaseLayer.DI;
 using CylaLia.WebAPI.Tools.Extensions;
 using CylaLia.Connection;
 using CylaLia.Base.Extensions.Warehouse;
-using CylaLia.WebAPI.Tools.ControllerTools;
+using static CylaLia.WebAPI.Tools.ControllerTools;
 
 namespace CylaLia.WebAPI.Controllers
 {
-    public partial class ReturnController : Base.BaseController
+    public partial class ReturnController : CylaLia.Base.BaseController
     {
         /// <summary>
         /// Builds return sub-lines and bin allocations in container for one source line, split by

@@ -5,9 +5,6 @@ using CylaLia.BaseLayer.DI;
 using CylaLia.Connection;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.Requests.Package;
-using CylaLia.WebAPI.Model.Response.Package;
-using CylaLia.WebAPI.Model.Response.Package.Status;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using Hangfire;
 using Newtonsoft.Json;
@@ -16,7 +13,7 @@ using CylaLia.Base.Extensions.Warehouse;
 
 namespace CylaLia.WebAPI.Controllers
 {
-    public partial class ReturnController : BaseController
+    public partial class ReturnController : CylaLia.Base.BaseController
     {
         private SubBusinessItemContainer PreparingSubLine(WMSConnection conn, string distNumber,
             int defaultBinAbs, double openQty, bool binEnabled, string whsCode, int binRefLineId)

@@ -1,15 +1,8 @@
 using CylaLia.Barcode.Decoder;
 using CylaLia.Base;
-using CylaLia.Base.CustomQuery;
-using CylaLia.Base.Framework;
-using CylaLia.Base.Serialization;
-using CylaLia.Base.Tools.BatchTools;
 using CylaLia.Connection;
-using CylaLia.Core2.DI;
 using CylaLia.Tools.CustomQuery.Configuration;
 using CylaLia.Tools.Documents;
-using CylaLia.WebAPI.BusinessHelpers;
-using CylaLia.WebAPI.IoCContainers;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.Helper;
@@ -28,7 +21,7 @@ using System.Net.Http.Formatting;
 namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
-    public partial class ReturnController : BaseController
+    public partial class ReturnController : CylaLia.Base.BaseController
     {
         /// <summary>
         /// Handles one scanned return line: derives quantity and unit from the scan, then either

@@ -1,22 +1,15 @@
 using CylaLia.Base;
-using CylaLia.WebAPI.Model.BO;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Model.UI.Workflows;
 using NLog;
 using System.Xml.Serialization;
-using CylaLia.Core.Database;
-using CylaLia.WMS.BusinessLogic.Processes;
-using CylaLia.WMS.BusinessLogic.Sys;
-using CylaLia.WMS.BusinessLogic.Tools.QueryGeneration;
-using CylaLia.WMS.DataAccessLayer.Processes.DataContainers;
-using CylaLia.Core.DataBinding.Filter;
 using static CylaLia.WMS.DataAccessLayer.Processes.DataContainers.ReturnDataContainer;
 using static CylaLia.WMS.BusinessLogic.Processes.ReturnProcess;
 
 namespace CylaLia.WebAPI.Controllers
 {
-    public partial class ReturnController : BaseController
+    public partial class ReturnController : CylaLia.Base.BaseController
     {
         /// <summary>
         /// Static so every request shares one serializer; Web API builds a new controller per

@@ -11,11 +11,6 @@ using CylaLia.Base.Extensions;
 using System.Web;
 using System.Collections.Specialized;
 using WmsApi = CylaLia.WMS.API;
-using WMWare.Entities.WorkStations;
-using WMWare.Entities.BinLocations;
-using CylaLia.WMS.API.WorkStations;
-using CylaLia.WMS.API.BinLocations;
-using WMWare.Entities;
 using Newtonsoft.Json;
 using BL = CylaLia.BaseLayer;
 using System.Net.Http;
@@ -32,7 +27,7 @@ namespace CylaLia.WebAPI.Controllers
     /// an unhandled exception.
     /// </summary>
     [TimeActionFilter]
-    public partial class ReturnController : BaseController
+    public partial class ReturnController : CylaLia.Base.BaseController
     {
 
         /// <summary>

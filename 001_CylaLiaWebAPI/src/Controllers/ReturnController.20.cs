@@ -1,6 +1,4 @@
 using CylaLia.Base;
-using CylaLia.Base.Serialization.Extensions;
-using CylaLia.Base.ServiceLayer;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.Printer;
 using CylaLia.WebAPI.Model.TimeActionFilter;
@@ -14,7 +12,7 @@ using System.Web.Http;
 
 namespace CylaLia.WebAPI.Controllers
 {
-    public partial class ReturnController : BaseController
+    public partial class ReturnController : CylaLia.Base.BaseController
     {
         /// <summary>
         /// Posts a return. Type "21" rewrites the sub lines and sets the transaction type only. Any

@@ -1,7 +1,6 @@
 using CylaLia.Barcode.Decoder;
 using CylaLia.Base;
 using CylaLia.Base.CustomConfig;
-using CylaLia.Base.Managers;
 using CylaLia.Connection;
 using CylaLia.Tools;
 using CylaLia.Tools.Documents;
@@ -11,14 +10,13 @@ using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WMS.API.Attributes.Barcoder;
 using System.Linq;
 using System.Web.Http;
-using CylaLia.WebAPI.Model.BusinessProperty;
 using CylaLia.WebAPI.Tools.Extensions;
 using BaseTools = CylaLia.Base.Tools;
 using DIBase = CylaLia.BaseLayer.DI;
 
 namespace CylaLia.WebAPI.Controllers
 {
-    public partial class ReturnController : BaseController
+    public partial class ReturnController : CylaLia.Base.BaseController
     {
         [HttpPut]
         [Route("api/Return/GetDeliveryItemListLine/{docEntry}")]

@@ -1,21 +1,17 @@
 using CylaLia.Base;
 using CylaLia.Connection;
-using CylaLia.Connection.DataTypes;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.Translator;
-using CylaLia.WebAPI.Services;
-using CylaLia.WebAPI.Tools.ControllerTools;
+using static CylaLia.WebAPI.Tools.ControllerTools;
 using System;
 using System.Net;
 using System.Net.Http;
 using System.Web.Http;
 using System.Web.Http.ModelBinding;
-using CylaLia.WebAPI.Model.Reflection;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 
 namespace CylaLia.WebAPI.Controllers
 {
-    public partial class ReturnController : BaseController
+    public partial class ReturnController : CylaLia.Base.BaseController
     {
 
         /// <summary>

@@ -8,43 +8,25 @@ using System.Web.Http;
 using System.Xml;
 using CylaLia.Base;
 using CylaLia.Base.Extensions.Http;
-using CylaLia.Base.ServiceLayer;
 using CylaLia.Base.Session;
 using CylaLia.Base.Tools;
-using CylaLia.Server.WorkflowEngine.Core.Processing.Data;
 using CylaLia.WebAPI.Tools;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.Helper;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.WebAPI.Tools.OCode;
-using CylaLia.ProcessForce.API.Exceptions;
-using CylaLia.WebAPI.Core.DAO;
 using CylaLia.Base.Extensions;
 using CylaLia.Tools.WMSConfiguration;
 using CylaLia.WebAPI.Tools.Extensions;
 using CylaLia.Base.Extensions.Warehouse;
-using CylaLia.WebAPI.Tools.ControllerTools;
-using CylaLia.WMS.Object.SBO.Classes.Exceptions;
+using static CylaLia.WebAPI.Tools.ControllerTools;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 using CylaLia.Tools;
 using CylaLia.Tools.Documents;
-using CylaLia.Base.DimensionHelper;
-using CylaLia.ProcessForce.API.Items;
-using CylaLia.Base.CatchWeight;
-using CylaLia.Core2.Common;
-using CylaLia.Core2.Data;
 using System.Data;
-using CylaLia.Base.Serialization;
-using CylaLia.Base.Tools.UserFields;
-using CylaLia.Base.UDF.UDFConfigReader;
-using CylaLia.Base.UDF;
-using CylaLia.WebAPI.Model.UI.Menu;
 using Newtonsoft.Json.Linq;
 using CylaLia.WebAPI.Model.UI.Workflows;
-using CylaLia.Base.Serialization.Models;
 using SAPbobsCOM;
-using CylaLia.Base.CheckPointValidation;
 
 #pragma warning restore 1591
 
@@ -53,7 +35,7 @@ namespace CylaLia.WebAPI.Controllers
     /// <summary>
     /// ReturnController class
     /// </summary>
-    public partial class ReturnController : BaseController
+    public partial class ReturnController : CylaLia.Base.BaseController
     {
         /// <summary>
         /// Adds one scanned item, batch or serial to a return line and answers with the updated

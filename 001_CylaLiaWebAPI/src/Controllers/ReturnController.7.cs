@@ -3,7 +3,7 @@ using CylaLia.Connection;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.WebAPI.Tools.ControllerTools;
+using static CylaLia.WebAPI.Tools.ControllerTools;
 using CylaLia.WebAPI.Tools.Extensions;
 using System;
 using System.Collections.Generic;
@@ -16,7 +16,7 @@ using System.Web.Http;
 namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
-    public partial class ReturnController : BaseController
+    public partial class ReturnController : CylaLia.Base.BaseController
     {
         [HttpPut]
         [Route("api/Return/RefreshItemData")]

@@ -1,41 +1,12 @@
 using CylaLia.Barcode.Decoder;
-using CylaLia.Barcode.Decoder.Items;
 using CylaLia.Base;
-using CylaLia.Base.Cache;
-using CylaLia.Base.Common.Defaults;
-using CylaLia.Base.Common.Exceptions;
-using CylaLia.Base.Constants;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Http;
-using CylaLia.Base.Extensions.Items;
 using CylaLia.Base.Extensions.Warehouse;
-using CylaLia.Base.Models;
-using CylaLia.Base.Services;
-using CylaLia.Base.Utils;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
-using CylaLia.WebAPI.Model.Constants;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.WMS.API.CompleteTransaction.Vertical.Inbound;
-using CylaLia.WMS.API.CompleteTransaction.Vertical.Outbound;
-using CylaLia.WMS.API.Operations;
-using CylaLia.WMS.API.Operations.Inbound;
-using CylaLia.WMS.API.Operations.Outbound;
-using CylaLia.WMS.API.Operations.OutboundReceipt;
-using CylaLia.WMS.API.Operations.SalesReturnGoodsReceipt;
-using CylaLia.WMS.API.ST;
-using CylaLia.WMS.API.STCNF.SODraftImport;
-using CylaLia.WMS.API.TCNF;
-using CylaLia.WMS.API.TCNF.CreateOutbound;
-using CylaLia.WMS.API.TCNF.CreateOutbound.SalesOrder;
-using CylaLia.WMS.API.TCNF.CreateOutbound.TransferRequest;
-using CylaLia.WMS.API.TCNF.Models;
-using CylaLia.WMS.Core;
-using CylaLia.WMS.Core.ST;
-using CylaLia.WMS.Core.STCNF.Models;
-using CylaLia.WMS.Core.TCNF;
-using CylaLia.WMS.Core.TCNF.SAP.Models;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -49,7 +20,7 @@ using System.Web.Http;
 
 namespace CylaLia.WebAPI.Controllers
 {
-    public partial class ReturnController : BaseController
+    public partial class ReturnController : CylaLia.Base.BaseController
     {
         [Route("api/Return/SetEditLineQty")]
         [HttpPut]

@@ -7,15 +7,10 @@ using System.Security.Principal;
 using System.Web.Http;
 
 using CylaLia.Base;
-using CylaLia.Base.CatchWeight;
-using CylaLia.Base.CheckPointValidation;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.Extensions.Warehouse;
-using CylaLia.Base.Serialization;
-using CylaLia.Base.ServiceLayer;
 using CylaLia.Base.Tools;
-using CylaLia.Base.UDF;
 using CylaLia.Connection;
 using CylaLia.Tools.Documents;
 using CylaLia.Tools.WMSConfiguration;
@@ -28,7 +23,7 @@ using CylaLia.WebAPI.Tools.Extensions;
 
 namespace CylaLia.WebAPI.Controllers
 {
-    public partial class ReturnController : BaseController
+    public partial class ReturnController : CylaLia.Base.BaseController
     {
         /// <summary>
         /// Changes one return line's quantity and returns the whole document, an error, a

@@ -1,28 +1,14 @@
 using System.Web.Http;
-using CylaLia.AppEngine.Core.Serialization;
-using CylaLia.AppEngine.Serialization.Attributes;
 using CylaLia.Barcode.Decoder;
 using CylaLia.Base;
-using CylaLia.Core.DI;
-using CylaLia.Core.Logging;
-using CylaLia.ProcessForce.API.Items.Administration;
-using CylaLia.ProcessForce.API.Warehouse;
-using CylaLia.ProcessForce.Service.CriteriaFields.Default;
 using CylaLia.WMS.API.Services;
-using CylaLia.WMS.API.Services.Document;
-using CylaLia.WMS.API.Services.WarehouseGoodsReturn;
-using CylaLia.WMS.API.Settings;
-using CylaLia.WMS.API.StoredProcedures;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.Common;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.WebAPI.Shared.Constants;
-using Message.Localization;
 
 namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
-    public partial class ReturnController : BaseController
+    public partial class ReturnController : CylaLia.Base.BaseController
     {
         /// <summary>
         /// Bound to both GET and PUT on one route; the route supplies only id, so value, wmsLineNum

@@ -5,18 +5,16 @@ using System.Web.Http;
 using CylaLia.Connection;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.Placeholders;
-using CylaLia.WebAPI.Model.Scanner;
 using CylaLia.WMS.API.Attributes.Barcoder;
 using CylaLia.WMS.API.Services.Barcoder;
 using CylaLia.Base;
-using CylaLia.Base.CustomQuery;
 using CylaLia.Tools.CustomQuery.Configuration;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Tools;
 
 namespace CylaLia.WebAPI.Controllers
 {
-    public partial class ReturnPOController : BaseController
+    public partial class ReturnPOController : CylaLia.Base.BaseController
     {
         [HttpPut]
         [Route("api/ReturnPO/Scanner/GRPO")]

@@ -1,32 +1,12 @@
 using CylaLia.Barcode.Decoder;
 using CylaLia.Base;
-using CylaLia.Base.Attributes.Paramaters;
-using CylaLia.Base.CheckPointValidation;
-using CylaLia.Base.Documents.BaseDocuments;
-using CylaLia.Base.Enums;
-using CylaLia.Base.Enums.Serialization;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Http;
-using CylaLia.Base.Extensions.SAP;
-using CylaLia.Base.Extensions.SAP.Orders.OPCH;
-using CylaLia.Base.Extensions.SAP.Orders.OPDN;
-using CylaLia.Base.Extensions.SAP.Orders.ORDN;
 using CylaLia.Base.Extensions.Warehouse;
-using CylaLia.Base.Items;
-using CylaLia.Base.Serialization;
-using CylaLia.Base.Serialization.Extensions;
-using CylaLia.Base.ServiceLayer;
-using CylaLia.Base.SU;
-using CylaLia.ProcessForce.API.Documents.ReceiptWMS;
-using CylaLia.ProcessForce.API.Tools.ItemUtils;
-using CylaLia.Server.Tools;
-using CylaLia.Tools.CheckPointValidation.Configuration;
 using CylaLia.Tools.CustomQuery.Configuration;
 using CylaLia.Tools.Documents;
-using CylaLia.WebAPI.LicensePlates;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.Placeholders;
-using CylaLia.WebAPI.Model.Scanner;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Tools;
 using CylaLia.WebAPI.Tools.Extensions;
@@ -41,15 +21,10 @@ using System.Net.Http;
 using System.Web.Http;
 using CylaLia.WMS.API.Attributes.Barcoder;
 using CylaLia.WMS.API.Services.Barcoder;
-using CylaLia.WMS.API.Controllers.BaseControllers.DocumentsControllers;
-using CylaLia.Base.CustomQuery;
-using CylaLia.WebAPI.Attributes.SAP;
-using MessageBox = CylaLia.Server.Tools.MessageBox;
-using CylaLia.WebAPI.Tools.Logger.Wrappers;
 
 namespace CylaLia.WebAPI.Controllers
 {
-    public partial class ReturnPOController : BaseController
+    public partial class ReturnPOController : CylaLia.Base.BaseController
     {
         [HttpPut()]
         [Route("api/ReturnPO/Scanner")]

@@ -2,42 +2,25 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System;
-using CylaLia.Core.Auth;
-using CylaLia.Core.Auth.Roles.SystemWMS;
-using CylaLia.Tools.BusinessProcesses;
-using CylaLia.Tools.Documents.Base;
-using CylaLia.Tools.Messages;
 using CylaLia.WebAPI.Controllers;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
-using CylaLia.WebAPI.Model.Layout.Types;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Tools;
 using CylaLia.Barcode.Decoder;
-using CylaLia.Base.BatchManager;
-using CylaLia.Base.BusinessWMSAdministration;
-using CylaLia.Base.Extensions.Batches;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Base.Tools;
-using CylaLia.Base.Tools.Connection;
 using CylaLia.Connection;
-using CylaLia.Base.CustomQuery;
-using CylaLia.Base.FunctionFlow;
-using CylaLia.SeriesManager;
-using CylaLia.SeriesManager.Configuration.Types;
 using CylaLia.Tools.CustomQuery.Configuration;
 using CylaLia.Tools.Documents;
-using CylaLia.WebAPI.Model.Layout.PreparingMethods;
-using CylaLia.WebAPI.Tools.ActivityLogger;
 using CylaLia.Base;
 using CylaLia.Base.Extensions;
-using CylaLia.WebAPI.Model.Layout.Factories.LayoutWorkflow;
 
     namespace CylaLia.WebAPI.Controllers
     {
         [TimeActionFilter]
-        public partial class ReturnPOController : BaseController
+        public partial class ReturnPOController : CylaLia.Base.BaseController
         {
             /// <summary>
             /// Handles a batch scan on a return line: edits an existing batch line, asks which one

@@ -1,6 +1,4 @@
 using CylaLia.Base;
-using CylaLia.Base.BatchManager;
-using CylaLia.Base.CustomQuery;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Base.Tools;
 using CylaLia.Barcode.Decoder;
@@ -20,7 +18,7 @@ using System.Web.Http;
 
 namespace CylaLia.WebAPI.Controllers
 {
-    public partial class ReturnPOController : BaseController
+    public partial class ReturnPOController : CylaLia.Base.BaseController
     {
         #region Scanners
         /// <summary>

@@ -7,24 +7,13 @@ using System.Net;
 using System.Net.Http;
 using System.Web.Http;
 using CylaLia.Barcode.Decoder;
-using CylaLia.Base.CustomControllers;
-using CylaLia.Base.CustomQuery.CustomQuery.Package;
-using CylaLia.Base.CustomQuery.CustomQueryManager;
-using CylaLia.Base.Tools.ItemQuantityTools;
-using CylaLia.SAP.Model.RecordSet;
 using CylaLia.Tools.CustomQuery.Configuration;
 using CylaLia.Tools.Documents;
-using CylaLia.Tools.Documents.PickReceipt;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.Placeholders;
-using CylaLia.WebAPI.Model.ScanBatchLog;
-using CylaLia.WebAPI.Tools.ControllerTools;
+using static CylaLia.WebAPI.Tools.ControllerTools;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.WebAPI.Tools.ConfigurationTools;
-using CylaLia.WMS.PickReceipt;
-using SAPBusinessItem = CylaLia.SAP.DataModel.ItemManagement.Classes.BusinessItem;
-using SAPSubBusinessItem = CylaLia.SAP.DataModel.ItemManagement.Classes.SubBusinessItem;
 using static CylaLia.Base.CustomQuery.CustomQueryManager.ManagerProperties;
 
 #endregion

@@ -2,24 +2,15 @@ namespace CylaLia.WebAPI.Controllers
 {
     using CylaLia.Barcode.Decoder;
     using CylaLia.Base;
-    using CylaLia.Base.CustomQuery;
-    using CylaLia.Base.Serialization;
     using CylaLia.Connection;
-    using CylaLia.Connection.Enums;
-    using CylaLia.Server.Tools.Configuration;
-    using CylaLia.Server.Tools.Connection;
     using CylaLia.Tools.CustomQuery.Configuration;
     using CylaLia.WebAPI.Model;
     using CylaLia.WebAPI.Model.BusinessItem;
-    using CylaLia.WebAPI.Model.DataBinding;
     using CylaLia.WebAPI.Model.Helper;
     using CylaLia.WebAPI.Model.Placeholders;
-    using CylaLia.WebAPI.Model.Placeholders.Props;
     using CylaLia.WebAPI.Model.TimeActionFilter;
-    using CylaLia.WebAPI.Services;
     using CylaLia.WebAPI.Tools;
     using CylaLia.WebAPI.Tools.Extensions;
-    using CylaLia.WebAPI.Tools.Extensions.Workflows;
     using System.Linq;
     using System.Web.Http;
     using System;
@@ -29,12 +20,11 @@ namespace CylaLia.WebAPI.Controllers
     using System.Net;
     using System.Net.Http.Formatting;
     using CylaLia.Tools.Documents;
-    using CylaLia.WebAPI.Tools.Controllers;
     using CylaLia.WebAPI.Model.UI.Workflows;
     using System.Collections.Generic;
 
     [TimeActionFilter]
-    public partial class ReturnPOController : BaseController
+    public partial class ReturnPOController : CylaLia.Base.BaseController
     {
         /// <summary>
         /// Handles one scanned return line: either completes it directly (OK with the updated

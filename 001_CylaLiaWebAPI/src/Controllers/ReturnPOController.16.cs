@@ -1,30 +1,23 @@
-using CylaLia.Base.CheckPointValidation;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Http;
-using CylaLia.Base.Managers;
-using CylaLia.Base.SU;
 using CylaLia.Base.Tools;
-using CylaLia.Tools.CheckPointValidation.Configuration;
 using CylaLia.Tools.CustomQuery.Configuration;
 using CylaLia.Tools.Documents;
-using CylaLia.WebAPI.LicensePlates;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.Helper;
 using CylaLia.WebAPI.Tools;
-using CylaLia.WebAPI.Tools.ControllerTools;
+using static CylaLia.WebAPI.Tools.ControllerTools;
 using Force;
 using System.Linq;
 using System.Net.Http;
 using System.Collections.Generic;
 using System.Web.Http;
 using CylaLia.Base;
-using CylaLia.Base.CustomQuery;
-using ControllersOverride;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 
 namespace CylaLia.WebAPI.Controllers
 {
-    public partial class ReturnPOController : BaseController
+    public partial class ReturnPOController : CylaLia.Base.BaseController
     {
         [HttpGet, HttpPut]
         [Route("api/ReturnPO/GetSUListForBaseDoc", Name = "GetSUListForBaseDoc")]

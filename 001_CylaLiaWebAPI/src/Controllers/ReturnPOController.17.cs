@@ -1,35 +1,16 @@
-using CylaLia.Base.CustomQuery;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Http;
-using CylaLia.Base.LicensePlates;
-using CylaLia.Server.Tools;
-using CylaLia.Tools.BO.Attributes;
 using CylaLia.Tools.CustomQuery.Configuration;
-using CylaLia.Tools.CustomQuery.Enums;
 using CylaLia.Tools.Documents;
-using CylaLia.Tools.GlobalParameters;
-using CylaLia.WebAPI.Model.BO;
-using CylaLia.WebAPI.Model.BO.MasterData;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.ActionResults;
 using CylaLia.WebAPI.Model.Placeholders;
-using CylaLia.Tools.DocumentsTools;
-using CylaLia.Tools.Documents.Batch.V2.Quantity;
-using CylaLia.Tools.Documents.License_Plates;
-using CylaLia.Tools.Documents.Serial.V2.Quantity;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Model.UI;
 using CylaLia.WebAPI.Model.UI.Workflows;
-using CylaLia.WebAPI.Services;
 using CylaLia.WebAPI.Tools;
-using CylaLia.WebAPI.Validators;
-using CylaLia.WebAPI.Validators.Containers;
 using CylaLia.WMS.API;
 using CylaLia.WMS.API.Attributes.Barcoder;
-using CylaLia.WMS.API.Checkers;
-using CylaLia.WMS.API.Queries.Return;
 using CylaLia.WMS.API.Services.Barcoder;
-using CylaLia.WMS.API.Services.Checkers;
 using Force.DeepCloner;
 using System;
 using System.Collections.Generic;
@@ -40,34 +21,18 @@ using System.Text;
 using System.Web;
 using System.Web.Http;
 using System.Xml.Serialization;
-using CylaLia.WMS.API.Services.License_Plates;
-using CylaLia.Tools.Documents.License_Plates.Enums;
 
-using CylaLia.WMS.API.Services.StockTransfer;
 
-using CylaLia.Base.ExpiryDate;
-using CylaLia.Base.Settings;
-using CylaLia.Base.SU;
-using CylaLia.Tools.Calculations;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
-using CylaLia.Barcode.Decoder.ItemInfo.Keybord.Parts;
-using CylaLia.WebAPI.LicensePlates;
-using CylaLia.WMS.API.ExpiryDate;
-using CylaLia.Tools.Configuration;
-using CylaLia.WMS.API.Queries.Base;
-using CylaLia.WMS.API.Queries;
 
 using SimpleEntry = CylaLia.WebAPI.Model.BusinessItem.SubBusinessItemContainer;
-using AddingResult = CylaLia.Base.Addons.AddingResult;
 
 namespace CylaLia.WebAPI.Controllers
 {
     using CylaLia.WebAPI.Model;
-    using CylaLia.WMS.API.Services.Common;
-    using CylaLia.WMS.API.Store;
     using NLog;
 
-    public partial class ReturnPOController : BaseController
+    public partial class ReturnPOController : CylaLia.Base.BaseController
     {
         private static XmlSerializer serializerWorkflow = new XmlSerializer(typeof(Workflow));
         private static XmlSerializer serializerBusinessobject = new XmlSerializer(typeof(BusinessObject));

@@ -3,7 +3,6 @@ using CylaLia.Base.Extensions;
 using CylaLia.BaseLayer;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.Exceptions;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using SAPbobsCOM;
 using System;
@@ -14,7 +13,7 @@ using static CylaLia.Base.VALBETORLogger;
 namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
-    public partial class ReturnPOController : BaseController
+    public partial class ReturnPOController : CylaLia.Base.BaseController
     {
         public override List<BusinessProperty> PreAddItem(BusinessItem item)
         {

@@ -1,17 +1,8 @@
-using CylaLia.AppEngine.SerializationPlugin.Extensions.Extensions.Queries;
-using CylaLia.AppEngine.SerializationPlugin.Models.Models.Storage;
-using CylaLia.AppEngine.SerializationPlugin.Models.Models.Proforce;
-using CylaLia.AppEngine.SerializationPlugin.Models.Models.SerializationMasterData;
 using CylaLia.Base;
-using CylaLia.Base.Serialization.Extensions;
-using CylaLia.ProcessForce.API.Production.PF2;
 using CylaLia.SAP;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.ModelEventArgs;
 using CylaLia.WebAPI.Model.Printer;
-using CylaLia.WebAPI.Model.Returns;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.WebAPI.Model.Utils;
 using SAPbobsCOM;
 using System;
 using System.Collections.Generic;
@@ -20,14 +11,6 @@ using System.Net;
 using System.Net.Http;
 using System.Web.Http;
 using CylaLia.WebAPI.Model;
-using CylaLia.Base.ServiceLayer;
-using CylaLia.WMS.API.StockTransfers;
-using CylaLia.WebAPI.Model.DocumentStatus;
-using CylaLia.ProcessForce.API.Documents.Common;
-using CylaLia.WMS.API.PickLists;
-using CylaLia.WMS.API.ReceiptPurchase;
-using CylaLia.Core2.DI.Database;
-using CylaLia.Base.Events;
 
 namespace CylaLia.WebAPI.Controllers
 {
@@ -35,7 +18,7 @@ namespace CylaLia.WebAPI.Controllers
     /// Api Controller that manages all methods related to Returns operations
     /// </summary>
     [TimeActionFilter]
-    public partial class ReturnPOController : BaseController
+    public partial class ReturnPOController : CylaLia.Base.BaseController
     {
         #region public
         #region GET

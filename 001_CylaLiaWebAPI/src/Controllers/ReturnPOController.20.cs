@@ -5,35 +5,16 @@ using System.Linq;
 using System.Web.Http;
 using CylaLia.Base;
 using CylaLia.Base.Extensions;
-using CylaLia.Base.Extensions.Common;
-using CylaLia.Base.Extensions.InventoryGenEntry;
-using CylaLia.Base.Extensions.PurchaseOrder;
-using CylaLia.Base.Extensions.PurchaseReturn;
 using CylaLia.Base.Extensions.Warehouse;
-using CylaLia.Base.Log.Database;
-using CylaLia.Core2.Base.Exceptions;
-using CylaLia.Core2.Base.Extensions;
-using CylaLia.WebAPI.Authorization;
-using CylaLia.WebAPI.Model.BarcodeDecoder;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.Connection;
-using CylaLia.WebAPI.Model.Global;
-using CylaLia.WebAPI.Model.Global.Models;
-using CylaLia.WebAPI.Model.Helpers;
-using CylaLia.WebAPI.Model.Holders;
-using CylaLia.WebAPI.Model.Managers;
-using CylaLia.WebAPI.Model.NamedActivityProperty;
-using CylaLia.WebAPI.Model.Settings;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.WebAPI.Model.Utils;
-using LanguageId = CylaLia.WebAPI.Model.Utils.WebProperties.LanguageId;
 using Activity = CylaLia.WebAPI.Model.Settings.Activity;
 using SAPbobsCOM;
 
 namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
-    public partial class ReturnPOController : BaseController
+    public partial class ReturnPOController : CylaLia.Base.BaseController
     {
 
         [Route("STORE/ReturnPO/ValidateWhsCode/{whsCode}/{licenseInfo}")]

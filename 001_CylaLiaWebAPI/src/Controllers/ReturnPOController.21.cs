@@ -12,7 +12,7 @@ using CylaLia.WebAPI.Tools.Extensions;
 
 namespace CylaLia.WebAPI.Controllers
 {
-    public partial class ReturnPOController : BaseController
+    public partial class ReturnPOController : CylaLia.Base.BaseController
     {
         private static bool IsLicensePlate(LicensePlate licensePlate, string lplCode)
         {

@@ -1,13 +1,12 @@
 using CylaLia.Base;
 using CylaLia.Base.Extensions;
-using CylaLia.Base.SU;
 using CylaLia.WebAPI.Model.BusinessItem;
 using System;
 using System.Linq;
 
 namespace CylaLia.WebAPI.Controllers
 {
-    public partial class ReturnPOController : BaseController
+    public partial class ReturnPOController : CylaLia.Base.BaseController
     {
         private void AddSubLines(SubBusinessItemContainer subSource, BusinessItem item, dynamic su, double numPerMsr, bool isCatchWeightItem, ref double addedQuantity)
         {

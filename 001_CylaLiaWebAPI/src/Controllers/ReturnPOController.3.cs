@@ -1,4 +1,3 @@
-using CylaLia.Base.Extensions.DocumentHeader;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
@@ -11,12 +10,10 @@ using System.Net.Http.Formatting;
 using System.Web.Http;
 using SAPbobsCOM;
 using CylaLia.Base;
-using CylaLia.WMS.ModelObjects.Placeholders;
-using CylaLia.WMS.Common.Imports;
 
 namespace CylaLia.WebAPI.Controllers
 {
-    public partial class ReturnPOController : BaseController
+    public partial class ReturnPOController : CylaLia.Base.BaseController
     {
 
         [HttpPut, Route("api/ReturnPO/DoAddBatch")]

@@ -6,7 +6,6 @@ using System.Web.Http;
 
 using CylaLia.Base;
 using CylaLia.Base.Extensions.Http;
-using CylaLia.Base.Serialization;
 using CylaLia.Base.Tools;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.Placeholders;
@@ -14,7 +13,7 @@ using CylaLia.WebAPI.Model.TimeActionFilter;
 
 namespace CylaLia.WebAPI.Controllers
 {
-    public partial class ReturnPOController : BaseController
+    public partial class ReturnPOController : CylaLia.Base.BaseController
     {
 
         #region SetSerialBatchNumbers

@@ -1,37 +1,24 @@
 namespace CylaLia.WebAPI.Controllers
 {
    using CylaLia.Base;
-   using CylaLia.Base.CatchWeight;
-   using CylaLia.Base.CheckPointValidation;
    using CylaLia.Base.Extensions;
-   using CylaLia.Base.Extensions.Business;
-   using CylaLia.Base.Extensions.Data;
    using CylaLia.Base.Extensions.Http;
-   using CylaLia.Base.Extensions.String;
    using CylaLia.Base.Extensions.Warehouse;
-   using CylaLia.Base.Printing;
-   using CylaLia.Base.Serialization;
-   using CylaLia.Base.ServiceLayer;
    using CylaLia.Base.Session;
    using CylaLia.Base.Tools;
-   using CylaLia.Base.UDF.UDFAutoSelectManager;
-   using CylaLia.Base.UDF.UDFConfigReader;
    using CylaLia.Connection;
-   using CylaLia.Constants;
-   using CylaLia.Models.IU.Http.Responses;
    using CylaLia.Tools;
    using CylaLia.Tools.Documents;
-   using CylaLia.Tools.WMSConfiguration.FormattingSapSettings;
+   using static CylaLia.Tools.WMSConfiguration.FormattingSapSettings;
    using CylaLia.WebAPI.Model;
    using CylaLia.WebAPI.Model.BusinessItem;
    using CylaLia.WebAPI.Model.BusinessItem.Base;
    using CylaLia.WebAPI.Model.Helper;
-   using CylaLia.WebAPI.Model.Http.Responses;
    using CylaLia.WebAPI.Model.Placeholders;
    using CylaLia.WebAPI.Model.TimeActionFilter;
    using CylaLia.WebAPI.Model.UI.Workflows;
    using CylaLia.WebAPI.Tools;
-   using CylaLia.WebAPI.Tools.ControllerTools;
+   using static CylaLia.WebAPI.Tools.ControllerTools;
    using CylaLia.WebAPI.Tools.Extensions;
    using System;
    using System.Collections.Generic;
@@ -42,7 +29,7 @@ namespace CylaLia.WebAPI.Controllers
    using System.Web.Http;
    using static CylaLia.WebAPI.Model.Globals;
 
-   public partial class ReturnPOController : BaseController
+   public partial class ReturnPOController : CylaLia.Base.BaseController
    {
       /// <summary>
       /// Handles one scan in the PO return workflow. BusinessItems[0] is the document state that is

@@ -15,7 +15,7 @@ using CylaLia.WebAPI.Tools.Extensions;
 
 namespace CylaLia.WebAPI.Controllers
 {
-    public partial class ReturnPOController : BaseController
+    public partial class ReturnPOController : CylaLia.Base.BaseController
     {
         #region HttpPut
         [HttpPut]

@@ -14,13 +14,12 @@ using CylaLia.Base.Tools;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.Extensions.Warehouse;
-using CylaLia.Base.Serialization;
 using CylaLia.Tools.Documents;
 
 namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
-    public partial class ReturnPOController : BaseController
+    public partial class ReturnPOController : CylaLia.Base.BaseController
     {
         /// <summary>
         /// Prepares one scanned sub-line of a return line for quantity editing and returns the

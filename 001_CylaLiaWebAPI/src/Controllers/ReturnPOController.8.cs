@@ -5,15 +5,10 @@ using System.Net;
 using System.Net.Http;
 using System.Web.Http;
 using CylaLia.Base;
-using CylaLia.Base.CatchWeight;
-using CylaLia.Base.CheckPointValidation;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.Extensions.Warehouse;
-using CylaLia.Base.ServiceLayer;
-using CylaLia.Base.Serialization;
 using CylaLia.Base.Tools;
-using CylaLia.Base.UDF;
 using CylaLia.Connection;
 using CylaLia.Tools.Documents;
 using CylaLia.Tools.WMSConfiguration;
@@ -22,7 +17,6 @@ using CylaLia.WebAPI.Model.Helper;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Model.UI.Workflows;
-using CylaLia.WebAPI.Model.UI.Workflows.Steps;
 using CylaLia.WebAPI.Tools.Extensions;
 using Newtonsoft.Json;
 using static CylaLia.Base.UDF.UDFAutoSelectManager;
@@ -32,7 +26,7 @@ using static CylaLia.WebAPI.Tools.ResponseTools;
 namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
-    public partial class ReturnPOController : BaseController
+    public partial class ReturnPOController : CylaLia.Base.BaseController
     {
         [HttpPut, Route("api/ReturnPO/EditLineQty")]
         public HttpResponseMessage EditLineQty(BusinessItemPlaceholder value, bool ignoreQuestion = false, string printerName = "")

@@ -4,16 +4,11 @@ namespace CylaLia.WebAPI.Controllers
 
     using CylaLia.BaseLayer.DI;
     using CylaLia.Connection;
-    using CylaLia.Core.Connection;
-    using CylaLia.Core.Serialization;
-    using CylaLia.Core2.DI.Database;
-    using CylaLia.Core2.License.Validation;
-    using CylaLia.Tools.Serialization;
     using CylaLia.WebAPI.Model.BusinessItem;
     using CylaLia.WebAPI.Model.Helper;
     using CylaLia.WebAPI.Model.Printer;
     using CylaLia.WebAPI.Tools;
-    using CylaLia.WebAPI.Tools.ControllerTools;
+    using static CylaLia.WebAPI.Tools.ControllerTools;
 
     using NLog;
 
@@ -26,23 +21,12 @@ namespace CylaLia.WebAPI.Controllers
     using System.Web.Http;
     using CylaLia.Base;
     using CylaLia.Base.Extensions.Http;
-    using CylaLia.Base.Helpers;
-    using CylaLia.SAP.Helpers;
-    using CylaLia.Base.CheckPointValidation;
-    using CylaLia.Tools.CheckPointValidation.Configuration;
-    using CylaLia.Base.Managers;
-    using CylaLia.Base.CatchWeight;
     using CylaLia.Tools.Documents;
     #endregion Using
 
-    using CylaLia.Base.SU;
-    using CylaLia.Base.ServiceLayer;
-    using CylaLia.Base.Serialization.Extensions;
-    using CylaLia.Base.Serialization.Document;
-    using CylaLia.Base.Domain.ProcessForce;
     using CylaLia.Base.CustomConfig;
 
-    public partial class ReturnPOController : BaseController
+    public partial class ReturnPOController : CylaLia.Base.BaseController
     {
         [HttpPut]
         [Route("api/ReturnPO/RemoveItemFromList")]

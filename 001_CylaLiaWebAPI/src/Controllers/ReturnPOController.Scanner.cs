@@ -1,4 +1,3 @@
-using CylaLia.BaseLayer.DI.DB;
 using CylaLia.Barcode.Decoder;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Warehouse;
@@ -6,7 +5,7 @@ using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Tools;
-using CylaLia.WebAPI.Tools.ControllerTools.ReturnPO;
+using static CylaLia.WebAPI.Tools.ControllerTools.ReturnPO;
 using CylaLia.WMS.API.Attributes.Barcoder;
 using CylaLia.WMS.API.Services.Barcoder;
 using System;

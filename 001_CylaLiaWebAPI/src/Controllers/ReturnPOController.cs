@@ -8,20 +8,12 @@ using System.Net.Http;
 using System.Xml;
 using CylaLia.Base;
 using CylaLia.Barcode.Decoder;
-using CylaLia.Base.Barcode;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.Extensions.Warehouse;
-using CylaLia.Base.Managers;
-using CylaLia.Base.ServiceLayer;
 using CylaLia.Base.Tools;
-using CylaLia.Base.UDF;
-using CylaLia.Base.Workflows;
-using CylaLia.Base.WorkflowStepSettings;
-using CylaLia.Base.WorkflowStepSettings.Tools;
 using CylaLia.Connection;
 using CylaLia.Configuration;
-using CylaLia.Model.Scanner;
 using CylaLia.Tools;
 using CylaLia.Tools.CustomConfig;
 using CylaLia.Tools.Documents;
@@ -29,7 +21,6 @@ using CylaLia.Tools.Translations;
 using CylaLia.Tools.WMSConfiguration;
 using CylaLia.WebAPI.Controllers;
 using CylaLia.WebAPI.Managers;
-using CylaLia.WebAPI.Model.BO;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 using CylaLia.WebAPI.Model.Placeholders;
@@ -42,7 +33,7 @@ using CylaLia.WebAPI.Tools.Extensions;
 
 namespace CylaLia.WebAPI.Controllers
 {
-    public partial class ReturnPOController : BaseController
+    public partial class ReturnPOController : CylaLia.Base.BaseController
     {
         HttpResponseMessage Workflow(Item value, string id, BarcodeDecoder preferredDecoder, int wmsLineNum = -1, string scanValueRawData = "")
         {

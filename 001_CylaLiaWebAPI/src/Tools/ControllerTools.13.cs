@@ -1,23 +1,17 @@
 using System;
 using System.Linq;
 using System.Net.Http;
-using CylaLia.Base.CheckPointValidation;
 using CylaLia.Base.CustomConfig;
-using CylaLia.Base.CustomQuery;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Warehouse;
-using CylaLia.Base.Managers;
-using CylaLia.Base.ServiceLayer;
 using CylaLia.Base.Session;
 using CylaLia.Connection;
-using CylaLia.Core.DI.Tools;
-using CylaLia.Tools.CheckPointValidation.Configuration;
 using CylaLia.Tools.CustomQuery.Configuration;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.Helper;
 using CylaLia.WebAPI.Tools.Extensions;
-using PropertyDataType = CylaLia.WebAPI.Model.BusinessItem.BusinessProperty.PropertyDataType;
+using PropertyDataType = CylaLia.WebAPI.Model.BusinessItem.PropertyDataType;
 
 namespace CylaLia.WebAPI.Tools
 {

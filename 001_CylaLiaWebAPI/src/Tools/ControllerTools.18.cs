@@ -1,26 +1,12 @@
-using CylaLia.AppEngine.SerializationPlugin.Models;
 using CylaLia.Base.Extensions;
 using CylaLia.BaseLayer;
 using CylaLia.Connection;
-using CylaLia.Core.ListServiceWrapper;
-using CylaLia.Core2.DI.Database;
-using CylaLia.Tools.FieldsManager;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.Filters;
 using Hangfire;
 using System;
 using System.Linq;
 using BaseLayer = CylaLia.BaseLayer;
-using CylaLia.WebAPI.Tools.TypeResolver;
-using CylaLia.Tools.Exceptions;
-using WMSExceptions = CylaLia.WMS.API.Exceptions;
 using CylaLia.SAP;
-using TaskStatus = CylaLia.ProcessForce.API.Model.TaskStatus;
-using FromStockExtensions = CylaLia.WebAPI.Tools.Extensions.FromStockExtensions;
-using ToStockExtensions = CylaLia.WebAPI.Tools.Extensions.ToStockExtensions;
-using CylaLia.WebAPI.Model.ValueProperties;
-using CylaLia.WebAPI.Model.Extensions;
-using BaseWarehouse = CylaLia.WebAPI.Tools.BaseWarehouse;
 
 namespace CylaLia.WebAPI.Tools
 {

@@ -1,12 +1,7 @@
 using CylaLia.Base.Tools;
 using CylaLia.Connection;
 using CylaLia.Tools.Documents;
-using CylaLia.WebAPI.Common.BusinessClasses.Transaction;
-using CylaLia.WebAPI.Common.Common;
-using CylaLia.WebAPI.Common.Models;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.QueriesModels;
-using CylaLia.WebAPI.Tools.SerialNumberTools;
 using System.Collections.Generic;
 
 

@@ -1,13 +1,8 @@
 using System;
 using System.Linq;
 using System.Net.Http;
-using CylaLia.Base.CheckPointValidation;
-using CylaLia.Base.CustomQuery;
-using CylaLia.Base.Exceptions;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Warehouse;
-using CylaLia.Base.Managers;
-using CylaLia.Tools.CheckPointValidation.Configuration;
 using CylaLia.Tools.CustomQuery.Configuration;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Model.BusinessItem;

@@ -1,19 +1,9 @@
-using CylaLia.Base.CheckPointValidation;
 using CylaLia.Base.CustomConfig;
-using CylaLia.Base.CustomQuery;
-using CylaLia.Base.DBUpgradeScripts;
-using CylaLia.Base.Exceptions;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Warehouse;
-using CylaLia.Base.Managers;
-using CylaLia.Base.ServiceLayer;
 using CylaLia.Base.Session;
 using CylaLia.Connection;
-using CylaLia.Core;
-using CylaLia.Core.DI;
-using CylaLia.Core.DI.Database;
 using CylaLia.Tools.Documents;
-using CylaLia.Tools.ObjectWrapper._Documents;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 using CylaLia.WebAPI.Model.Helper;
@@ -22,7 +12,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
-using CylaLia.Tools.CheckPointValidation.Configuration;
 using CylaLia.Tools.CustomQuery.Configuration;
 using CylaLia.Tools;
 
