@@ -1,4 +1,5 @@
 using CylaLia.Barcode.Decoder;
+using CylaLia.WebAPI.Model.Scanner;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Connection;
 using CylaLia.Tools.WMSConfiguration;

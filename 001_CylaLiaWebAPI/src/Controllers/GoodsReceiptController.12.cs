@@ -1,4 +1,5 @@
 using CylaLia.Base.Extensions.Warehouse;
+using CylaLia.WebAPI.Model.Scanner;
 using CylaLia.Barcode.Decoder;
 using CylaLia.Connection;
 using CylaLia.Tools.CustomQuery.Configuration;

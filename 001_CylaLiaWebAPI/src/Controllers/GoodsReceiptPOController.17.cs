@@ -1,4 +1,5 @@
 using CylaLia.Base;
+using CylaLia.WebAPI.Model.Scanner;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.SAP;
 using CylaLia.Tools.Documents;

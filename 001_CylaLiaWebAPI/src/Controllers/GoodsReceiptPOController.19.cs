@@ -1,4 +1,5 @@
 using CylaLia.Base;
+using CylaLia.WebAPI.Model.Scanner;
 using System.Web.Mvc;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Http;

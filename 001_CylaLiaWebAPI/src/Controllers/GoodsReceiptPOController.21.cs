@@ -1,4 +1,5 @@
 using CylaLia.Barcode.Decoder;
+using CylaLia.WebAPI.Model.Scanner;
 using System.Web.Mvc;
 using CylaLia.Base;
 using CylaLia.Base.Extensions;

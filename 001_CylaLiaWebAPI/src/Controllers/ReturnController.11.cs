@@ -3,6 +3,7 @@ namespace CylaLia.WebAPI.Controllers
     #region Using
 
     using System;
+    using CylaLia.WebAPI.Model.Scanner;
     using System.Linq;
     using System.Net;
     using System.Net.Http;

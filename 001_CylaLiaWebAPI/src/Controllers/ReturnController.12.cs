@@ -1,6 +1,7 @@
 #region using
 
 using CylaLia.Barcode.Decoder;
+using CylaLia.WebAPI.Model.Scanner;
 using CylaLia.Base;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.Extensions.Warehouse;

@@ -1,4 +1,5 @@
 using System;
+using CylaLia.WebAPI.Model.Scanner;
 using System.Net;
 using System.Net.Http;
 using System.Web.Http;

@@ -1,4 +1,6 @@
 using CylaLia.Base.Extensions;
+using CylaLia.WMS.API.Queries;
+using CylaLia.WMS.API.Queries.Return;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Tools.CustomQuery.Configuration;
 using CylaLia.Tools.Documents;
