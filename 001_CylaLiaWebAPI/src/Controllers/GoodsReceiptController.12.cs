@@ -1,4 +1,7 @@
 using CylaLia.Base.Extensions.Warehouse;
+using CylaLia.Tools.CheckPointValidation.Configuration;
+using CylaLia.Base.CustomQuery;
+using CylaLia.Base.CheckPointValidation;
 using CylaLia.WebAPI.Model.Scanner;
 using CylaLia.Barcode.Decoder;
 using CylaLia.Connection;

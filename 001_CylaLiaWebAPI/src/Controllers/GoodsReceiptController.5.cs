@@ -1,4 +1,6 @@
 using CylaLia.Base.Extensions;
+using CylaLia.Base.UDF;
+using CylaLia.Base.CheckPointValidation;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Base.Tools;

@@ -1,6 +1,8 @@
 namespace CylaLia.WebAPI.Controllers
 {
     using System;
+    using CylaLia.Base.WorkflowStepSettings;
+    using CylaLia.Base.UDF;
     using System.Collections.Generic;
     using System.ComponentModel;
     using System.Globalization;

@@ -1,4 +1,6 @@
 using CylaLia.Base;
+using CylaLia.Base.CheckPointValidation;
+using CylaLia.Base.PopUpOptions;
 using CylaLia.Base.Extensions;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Model.BusinessItem;

@@ -1,4 +1,7 @@
 using CylaLia.Base;
+using CylaLia.Tools.CheckPointValidation.Configuration;
+using CylaLia.Base.UDF;
+using CylaLia.Base.CheckPointValidation;
 using System.Web.Mvc;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Http;

@@ -1,4 +1,5 @@
 using CylaLia.Barcode.Decoder;
+using CylaLia.Base.CustomQuery;
 using CylaLia.WebAPI.Model.Scanner;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;

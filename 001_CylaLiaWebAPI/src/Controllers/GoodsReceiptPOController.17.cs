@@ -1,4 +1,7 @@
 using CylaLia.Base;
+using CylaLia.Base.PopUpOptions;
+using CylaLia.Tools.CheckPointValidation.Configuration;
+using CylaLia.Base.CheckPointValidation;
 using CylaLia.WebAPI.Model.Scanner;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.SAP;

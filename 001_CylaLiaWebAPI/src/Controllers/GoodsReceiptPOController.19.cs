@@ -1,4 +1,6 @@
 using CylaLia.Base;
+using CylaLia.Tools.CheckPointValidation.Configuration;
+using CylaLia.Base.CheckPointValidation;
 using CylaLia.WebAPI.Model.Scanner;
 using System.Web.Mvc;
 using CylaLia.Base.Extensions;

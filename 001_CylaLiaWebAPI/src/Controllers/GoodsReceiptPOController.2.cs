@@ -3,6 +3,9 @@
 #region Usings
 
 using CylaLia.Base;
+using CylaLia.Base.WorkflowStepSettings;
+using CylaLia.Base.UDF;
+using CylaLia.Base.PopUpOptions;
 using System.Web.Mvc;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Http;

@@ -1,4 +1,6 @@
 using CylaLia.WebAPI.Model.Helper;
+using CylaLia.Base.UDF;
+using CylaLia.Base.WorkflowStepSettings;
 using System.Web.Mvc;
 using System;
 using System.Net.Http;

@@ -1,4 +1,5 @@
 using System.Web.SessionState;
+using CylaLia.Base.PopUpOptions;
 
 namespace CylaLia.WebAPI.Controllers
 {

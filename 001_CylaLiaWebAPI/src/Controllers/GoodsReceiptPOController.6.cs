@@ -1,4 +1,8 @@
 using CylaLia.Base;
+using CylaLia.Base.WorkflowStepSettings;
+using CylaLia.Base.UDF;
+using CylaLia.Base.PopUpOptions;
+using CylaLia.Base.CheckPointValidation;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.Extensions.Warehouse;

@@ -1,4 +1,7 @@
 using System;
+using CylaLia.Base.UDF;
+using CylaLia.Base.PopUpOptions;
+using CylaLia.Base.CheckPointValidation;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;

@@ -3,6 +3,10 @@ namespace CylaLia.WebAPI.Controllers
     #region Using
 
     using System;
+    using CylaLia.Tools.CheckPointValidation.Configuration;
+    using CylaLia.Base.UDF;
+    using CylaLia.Base.CustomQuery;
+    using CylaLia.Base.CheckPointValidation;
     using CylaLia.WebAPI.Model.Scanner;
     using System.Linq;
     using System.Net;

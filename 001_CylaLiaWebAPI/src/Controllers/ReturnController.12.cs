@@ -1,6 +1,8 @@
 #region using
 
 using CylaLia.Barcode.Decoder;
+using CylaLia.Tools.CheckPointValidation.Configuration;
+using CylaLia.Base.CheckPointValidation;
 using CylaLia.WebAPI.Model.Scanner;
 using CylaLia.Base;
 using CylaLia.Base.Extensions.Http;

@@ -1,4 +1,5 @@
 using System;
+using CylaLia.Base.CustomQuery;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;

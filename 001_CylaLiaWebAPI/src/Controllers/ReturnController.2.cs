@@ -1,4 +1,6 @@
 using CylaLia.Barcode.Decoder;
+using CylaLia.Base.WorkflowStepSettings;
+using CylaLia.Base.UDF;
 using CylaLia.Base;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.Extensions.Warehouse;

@@ -1,6 +1,8 @@
 #pragma warning disable 1591
 
 using System;
+using CylaLia.Base.CheckPointValidation;
+using CylaLia.Base.UDF;
 using System.Linq;
 using System.Net;
 using System.Net.Http;

@@ -1,4 +1,5 @@
 using System;
+using CylaLia.Base.CustomQuery;
 using CylaLia.WebAPI.Model.Scanner;
 using System.Net;
 using System.Net.Http;

@@ -1,4 +1,8 @@
 using CylaLia.Barcode.Decoder;
+using CylaLia.Base.CustomQuery;
+using CylaLia.Tools.CheckPointValidation.Configuration;
+using CylaLia.Base.Enums;
+using CylaLia.Base.CheckPointValidation;
 using CylaLia.WebAPI.Model.Scanner;
 using CylaLia.Base;
 using CylaLia.Base.Extensions;

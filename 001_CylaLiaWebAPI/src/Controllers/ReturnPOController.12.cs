@@ -1,4 +1,6 @@
 using System.Linq;
+using CylaLia.Base.CustomQuery;
+using CylaLia.Base.BatchManager;
 using System.Net;
 using System.Net.Http;
 using System;

@@ -1,4 +1,6 @@
 using CylaLia.Base;
+using CylaLia.Base.CustomQuery;
+using CylaLia.Base.BatchManager;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Base.Tools;
 using CylaLia.Barcode.Decoder;

@@ -1,6 +1,7 @@
 namespace CylaLia.WebAPI.Controllers
 {
     using CylaLia.Barcode.Decoder;
+    using CylaLia.Base.CustomQuery;
     using CylaLia.Base;
     using CylaLia.Connection;
     using CylaLia.Tools.CustomQuery.Configuration;

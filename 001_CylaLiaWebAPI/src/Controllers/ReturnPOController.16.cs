@@ -1,4 +1,7 @@
 using CylaLia.Base.Extensions;
+using CylaLia.Base.CustomQuery;
+using CylaLia.Tools.CheckPointValidation.Configuration;
+using CylaLia.Base.CheckPointValidation;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.Tools;
 using CylaLia.Tools.CustomQuery.Configuration;

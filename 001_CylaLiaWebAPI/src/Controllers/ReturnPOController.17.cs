@@ -1,4 +1,5 @@
 using CylaLia.Base.Extensions;
+using CylaLia.Base.CustomQuery;
 using CylaLia.WMS.API.Queries;
 using CylaLia.WMS.API.Queries.Return;
 using CylaLia.Base.Extensions.Http;

@@ -1,4 +1,6 @@
 using System;
+using CylaLia.Base.UDF;
+using CylaLia.Base.CheckPointValidation;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;

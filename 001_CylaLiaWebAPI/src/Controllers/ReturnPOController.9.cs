@@ -3,6 +3,8 @@ namespace CylaLia.WebAPI.Controllers
     #region Using
 
     using CylaLia.BaseLayer.DI;
+    using CylaLia.Tools.CheckPointValidation.Configuration;
+    using CylaLia.Base.CheckPointValidation;
     using CylaLia.Connection;
     using CylaLia.WebAPI.Model.BusinessItem;
     using CylaLia.WebAPI.Model.Helper;

@@ -1,4 +1,6 @@
 using System;
+using CylaLia.Base.WorkflowStepSettings;
+using CylaLia.Base.UDF;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;

@@ -1,4 +1,7 @@
 using System;
+using CylaLia.Tools.CheckPointValidation.Configuration;
+using CylaLia.Base.CustomQuery;
+using CylaLia.Base.CheckPointValidation;
 using System.Linq;
 using System.Net.Http;
 using CylaLia.Base.Extensions;

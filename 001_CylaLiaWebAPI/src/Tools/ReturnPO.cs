@@ -1,4 +1,7 @@
 using CylaLia.Base.CustomConfig;
+using CylaLia.Tools.CheckPointValidation.Configuration;
+using CylaLia.Base.CustomQuery;
+using CylaLia.Base.CheckPointValidation;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Base.Session;
