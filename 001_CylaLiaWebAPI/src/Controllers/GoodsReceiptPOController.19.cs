@@ -1,4 +1,5 @@
 using CylaLia.Base;
+using Force.DeepCloner;
 using CylaLia.Tools.CheckPointValidation.Configuration;
 using CylaLia.Base.CheckPointValidation;
 using CylaLia.WebAPI.Model.Scanner;
