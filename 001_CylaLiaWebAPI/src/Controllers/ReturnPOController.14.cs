@@ -14,7 +14,6 @@ using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.Placeholders;
 using static CylaLia.WebAPI.Tools.ControllerTools;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using static CylaLia.Base.CustomQuery.CustomQueryManager.ManagerProperties;
 
 #endregion
 
