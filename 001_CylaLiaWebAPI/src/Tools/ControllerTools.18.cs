@@ -7,6 +7,7 @@ using System;
 using System.Linq;
 using BaseLayer = CylaLia.BaseLayer;
 using CylaLia.SAP;
+using CylaLia.Core2.DI.Database;
 
 namespace CylaLia.WebAPI.Tools
 {
