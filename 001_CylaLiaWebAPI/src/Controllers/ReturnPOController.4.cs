@@ -1,4 +1,5 @@
 using System;
+using CylaLia.Base.Extensions.Warehouse;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
