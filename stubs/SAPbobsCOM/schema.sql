@@ -154,4 +154,9 @@ ALTER TABLE "OITM" ADD COLUMN IF NOT EXISTS "U_CTCatchWeight" char(1) DEFAULT 'N
     ADD COLUMN IF NOT EXISTS "ByWh" char(1) DEFAULT 'N', ADD COLUMN IF NOT EXISTS "BlockZeroQ" char(1) DEFAULT 'N', ADD COLUMN IF NOT EXISTS "SalPackUn" numeric(19,6) DEFAULT 1;
 ALTER TABLE "OADM" ADD COLUMN IF NOT EXISTS "BlockNegInv" char(1) DEFAULT 'N';
 
+-- grpo: the columns the goods receipt PO and return queries read.
+ALTER TABLE "POR1" ADD COLUMN IF NOT EXISTS "U_UpQty" numeric(19,6);
+ALTER TABLE "OPOR" ADD COLUMN IF NOT EXISTS "U_CTSPWhsCode" varchar(8), ADD COLUMN IF NOT EXISTS "U_CTSPBinCode" varchar(228);
+ALTER TABLE "OITM" ADD COLUMN IF NOT EXISTS "U_CTSRSerialization" char(1) DEFAULT 'N';
+
 SELECT hana_names();

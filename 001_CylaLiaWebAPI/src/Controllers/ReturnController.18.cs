@@ -4,8 +4,6 @@ using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Model.UI.Workflows;
 using NLog;
 using System.Xml.Serialization;
-using static CylaLia.WMS.DataAccessLayer.Processes.DataContainers.ReturnDataContainer;
-using static CylaLia.WMS.BusinessLogic.Processes.ReturnProcess;
 
 namespace CylaLia.WebAPI.Controllers
 {

@@ -1,0 +1,71 @@
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Text;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Backend.Tests
+{
+    /// <summary>Goods receipt against a purchase order (A18), customer return (A37), return to supplier (A38).</summary>
+    public class GoodsReceiptTests
+    {
+        private static HttpResponseMessage Put(string route, string body = "{\"Header\":[],\"Childs\":[]}")
+        {
+            using (var client = ServiceHost.Client(ServiceHost.Register()))
+                return client.PutAsync(route, new StringContent(body, Encoding.UTF8, "application/json")).Result;
+        }
+
+        private static JArray Lines(HttpResponseMessage response)
+        {
+            var text = response.Content.ReadAsStringAsync().Result;
+            Assert.True(response.IsSuccessStatusCode, text);
+            return (JArray)JObject.Parse(text)["Childs"][0]["Properties"];
+        }
+
+        private static string Value(JToken line, string name) => (string)line["Properties"].First(p => (string)p["Name"] == name)["Value"];
+
+        /// Two items, a warehouse and a vendor; a document of the given kind (POR/PDN/DLN) with one open and one closed line.
+        private static void Document(string kind, int docEntry)
+        {
+            TestDatabase.Execute($@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('GR{docEntry}A', 'Item A'), ('GR{docEntry}B', 'Item B') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('GR01', 'Receipt') ON CONFLICT DO NOTHING;
+                INSERT INTO ""O{kind}"" (""DocEntry"", ""DocNum"", ""CardCode"", ""DocDueDate"") VALUES ({docEntry}, {docEntry}, 'V100', CURRENT_DATE);
+                INSERT INTO ""{kind}1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""Dscription"", ""Quantity"", ""OpenQty"", ""InvQty"", ""OpenInvQty"", ""WhsCode"")
+                VALUES ({docEntry}, 0, 'GR{docEntry}A', 'Item A', 5, 5, 5, 5, 'GR01'), ({docEntry}, 1, 'GR{docEntry}B', 'Item B', 3, 0, 3, 0, 'GR01');");
+        }
+
+        [Fact]
+        public void A18_OrderLinesWithOpenQuantityAreListedForTheReceipt()
+        {
+            Document("POR", 9801);
+            var lines = Lines(Put("api/GoodsReceiptPO/GetDetailsDocFromPO?ordersIds=9801;abc"));
+            Assert.Equal("GR9801A", Value(lines.Single(), "ItemCode"));
+            Assert.Equal(5, double.Parse(Value(lines.Single(), "WMSOpenQty")));
+        }
+
+        [Fact]
+        public void A18_WithoutAnOrderTheCodeAsksForOne()
+        {
+            var response = Put("api/GoodsReceiptPO/GetDetailsDocFromPO?ordersIds=-1");
+            Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
+            Assert.Equal("Must select at least one order", response.Content.ReadAsStringAsync().Result);
+        }
+
+        [Fact]
+        public void A38_ReceiptLinesAreListedForTheReturnToSupplier()
+        {
+            Document("PDN", 9802);
+            var lines = Lines(Put("api/ReturnPO/GetGRPOItemListLine/9802"));
+            Assert.Equal(new[] { "GR9802A" }, lines.Select(l => Value(l, "ItemCode")));
+        }
+
+        [Fact]
+        public void A37_DeliveryLinesAreListedForTheCustomerReturn()
+        {
+            Document("DLN", 9803);
+            var lines = Lines(Put("api/Return/GetDeliveryItemListLine/9803"));
+            Assert.Contains("GR9803A", lines.Select(l => Value(l, "ItemCode")));
+        }
+    }
+}
