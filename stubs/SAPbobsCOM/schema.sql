@@ -148,4 +148,8 @@ BEGIN
         EXECUTE format('CREATE OR REPLACE VIEW %I AS SELECT * FROM %I', lower(t), t);
     END LOOP;
 END $$ LANGUAGE plpgsql;
+-- gi
+-- The client's id of a posted goods issue form (POST api/GI), so that posting it again adds no second document.
+ALTER TABLE "OIGE" ADD COLUMN IF NOT EXISTS "U_CT_WMS_ObjId" varchar(100);
+
 SELECT hana_names();
