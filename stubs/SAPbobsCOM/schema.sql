@@ -158,4 +158,12 @@ ALTER TABLE "OADM" ADD COLUMN IF NOT EXISTS "BlockNegInv" char(1) DEFAULT 'N';
 -- The client's id of a posted goods issue form (POST api/GI), so that posting it again adds no second document.
 ALTER TABLE "OIGE" ADD COLUMN IF NOT EXISTS "U_CT_WMS_ObjId" varchar(100);
 
+-- The manufacturing add-on's tables (its documents are user-defined objects): manufacturing orders (@CT_PF_OMOR, U_Status RL released,
+-- ST started, C closed) and pick orders (@CT_PF_OPOR with lines @CT_PF_POR1, U_BaseEntry the manufacturing order).
+CREATE TABLE IF NOT EXISTS "@CT_PF_OMOR" ("DocEntry" int PRIMARY KEY, "DocNum" int, "U_Status" varchar(2) DEFAULT 'RL', "U_ItemCode" varchar(50),
+    "U_Revision" varchar(20), "U_PlannedQty" numeric(19,6), "U_Warehouse" varchar(8), "U_DistNumber" varchar(36), "U_DueDate" date);
+CREATE TABLE IF NOT EXISTS "@CT_PF_OPOR" ("DocEntry" int PRIMARY KEY, "DocNum" int, "U_Status" varchar(2) DEFAULT 'O');
+CREATE TABLE IF NOT EXISTS "@CT_PF_POR1" ("DocEntry" int, "LineId" int, "U_LineNum" int, "U_BaseEntry" int, "U_BaseLineNo" int, "U_ItemCode" varchar(50),
+    "U_Revision" varchar(20), "U_PlannedQty" numeric(19,6), "U_PickedQty" numeric(19,6) DEFAULT 0, "U_IssuedQty" numeric(19,6) DEFAULT 0,
+    "U_SrcWhsCode" varchar(8), PRIMARY KEY ("DocEntry", "LineId"));
 SELECT hana_names();

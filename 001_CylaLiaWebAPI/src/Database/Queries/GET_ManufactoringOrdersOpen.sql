@@ -1,0 +1,5 @@
+SELECT T0."DocEntry", T0."DocNum", T0."U_ItemCode" AS "ItemCode", T1."ItemName", T0."U_Revision" AS "Revision", T0."U_PlannedQty" AS "PlannedQty",
+    T0."U_Warehouse" AS "WhsCode", T0."U_Status" AS "Status", T0."U_DueDate" AS "DueDate"
+FROM "@CT_PF_OMOR" T0 INNER JOIN "OITM" T1 ON T1."ItemCode" = T0."U_ItemCode"
+WHERE T0."U_Status" IN ('RL', 'ST')
+ORDER BY T0."DocNum"
