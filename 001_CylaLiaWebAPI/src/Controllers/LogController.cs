@@ -3,8 +3,6 @@ using System.Web.Http;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http;
-using CylaLia.WebAPI.Model.License;
-using CylaLia.WebAPI.Interfaces;
 using CylaLia.WebAPI.Tools;
 using CylaLia.Tools;
 using CylaLia.WebAPI.Model;

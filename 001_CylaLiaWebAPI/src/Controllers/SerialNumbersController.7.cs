@@ -3,7 +3,6 @@ using CylaLia.Base;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.Base.Extensions;
-using CylaLia.WebAPI.Model.Extentions;
 
 
 namespace CylaLia.WebAPI.Controllers

@@ -7,16 +7,13 @@ using System.Net.Http.Headers;
 using System.Web.Http;
 using System.Web.Http.Results;
 using CylaLia.Barcode.Decoder;
-using CylaLia.ProcessForce.API.Scenario.ResultEvents;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.BusinessItem.BusinessObject;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Model.UI;
 using CylaLia.WebAPI.Tools;
 using CylaLia.WebAPI.Tools.Extensions;
-using CylaLia.WebApi.View.Models;
 using System.Xml.Linq;
 using CylaLia.WebAPI.Model.UI.Workflows;
 using CylaLia.Connection;
@@ -26,7 +23,6 @@ using CylaLia.Tools.CustomQuery.Configuration;
 using CylaLia.Base;
 using CylaLia.Base.CustomQuery;
 using CylaLia.Tools;
-using CylaLia.WebAPI.Model.BO;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 
@@ -38,7 +34,7 @@ namespace CylaLia.WebAPI.Controllers
         [HttpGet()]
         [HttpPut()]
         [Route("api/whsinfo/workflow/{id}")]
-        public HttpResponseMessage Workflow([FromBody] BusinessItem.BusinessItem bi, string id = "")
+        public HttpResponseMessage Workflow([FromBody] Model.BusinessItem.BusinessItem bi, string id = "")
         {
 
 
@@ -47,7 +43,7 @@ namespace CylaLia.WebAPI.Controllers
             {
                 var boPath = System.IO.Path.Combine(Tools.FileTools.GetBusinessObjectsFolder(), "BOWarehouseInfo.xml");
                 var bo = GetBusinessObject(boPath, null, "iteminfo");
-                var item = new BusinessItem.BusinessItem(bo);
+                var item = new Model.BusinessItem.BusinessItem(bo);
                 item["TransactionWMS"] = TransactionWMS.ItemInfo;
                 var workflowPath = System.IO.Path.Combine(Tools.FileTools.GetWorkflowFolder(-1, -1, ""), "WarehouseInfo/ItemInfo.xml");
                 var w = GetWorkflow(workflowPath, item);
@@ -58,7 +54,7 @@ namespace CylaLia.WebAPI.Controllers
             {
                 var boPath = System.IO.Path.Combine(Tools.FileTools.GetBusinessObjectsFolder(), "BOWarehouseInfo.xml");
                 var bo = GetBusinessObject(boPath, null, "");
-                var item = new BusinessItem.BusinessItem(bo);
+                var item = new Model.BusinessItem.BusinessItem(bo);
                 item["TransactionWMS"] = TransactionWMS.ItemInfoMultipleBins;
                 var workflowPath = System.IO.Path.Combine(Tools.FileTools.GetWorkflowFolder(-1, -1, ""), "WarehouseInfo/WarehouseInfo.xml");
                 var w = GetWorkflow(workflowPath, item);
@@ -88,7 +84,7 @@ namespace CylaLia.WebAPI.Controllers
                 }
 
                 var bo = GetBusinessObject(boPath, dictionary, "iteminfoitemdetails");
-                var bi1 = new BusinessItem.BusinessItem(bo);
+                var bi1 = new Model.BusinessItem.BusinessItem(bo);
                 bi1["TransactionWMS"] = TransactionWMS.ItemInfo;
                 var workflowPath = System.IO.Path.Combine(Tools.FileTools.GetWorkflowFolder(-1, -1, ""), "WarehouseInfo/iteminfoitemdetails.xml");
                 var w1 = GetWorkflow(workflowPath, bi1);
@@ -97,7 +93,7 @@ namespace CylaLia.WebAPI.Controllers
             }
             else if (id.Equals("serializationinfo", StringComparison.InvariantCultureIgnoreCase))
             {
-                var item = new BusinessItem.BusinessItem();
+                var item = new Model.BusinessItem.BusinessItem();
                 item["TransactionWMS"] = TransactionWMS.SerialNumberDetails;
                 // The serial code starts empty so the screen opens with nothing looked up yet.
                 item["SerialCode"] = "";
@@ -116,7 +112,7 @@ namespace CylaLia.WebAPI.Controllers
         [HttpGet()]
         [HttpPut()]
         [Route("api/whsinfo/GetItemInfoLocationsListWithQty", Name = "ItemInfoLocationsListWithQty")]
-        public HttpResponseMessage GetItemInfoLocationsListWithQty([FromBody]BusinessItem.BusinessItem value, int page = 0, int pageSize = 10)
+        public HttpResponseMessage GetItemInfoLocationsListWithQty([FromBody]Model.BusinessItem.BusinessItem value, int page = 0, int pageSize = 10)
         {
             HttpResponseMessage response = new HttpResponseMessage();
 
@@ -161,7 +157,7 @@ namespace CylaLia.WebAPI.Controllers
         [SupportedScanningSegments("ItemCode")]
         public HttpResponseMessage ItemScan([FromBody] ScannerPlaceholder scannerData)
         {
-            BusinessItem.BusinessItem d = scannerData.BusinessItem;
+            Model.BusinessItem.BusinessItem d = scannerData.BusinessItem;
 
             var barcodeDecoder = BarcoderSelector.SelectBarcoder(Decoder, scannerData, Connection.Token, Connection.IsHana);
             barcodeDecoder.Parse(scannerData.ScannerData.RawDataString);
