@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -17,14 +18,18 @@ namespace Backend.Tests
         private static AuthenticationHeaderValue Credentials(string key) =>
             new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes($"{key}'T1'{TestDatabase.Server}'{TestDatabase.Name}'{TestDatabase.User}'{TestDatabase.Password}'")));
 
+        /// The settings name a licence server (its stand-in refuses every licence).
+        private static void LicenceServer()
+        {
+            if (!string.IsNullOrEmpty(WMSConfiguration.Manager.LicenseServerCylaLia)) return;
+            WMSConfiguration.Manager.LicenseServerCylaLia = "127.0.0.1:8081";
+            LicenceServerConnection.Manager.Reload();
+        }
+
         [Fact]
         public void LoginStopsAtTheTerminalLicenceCheck()
         {
-            if (string.IsNullOrEmpty(WMSConfiguration.Manager.LicenseServerCylaLia))
-            {
-                WMSConfiguration.Manager.LicenseServerCylaLia = "127.0.0.1:8081";
-                LicenceServerConnection.Manager.Reload();
-            }
+            LicenceServer();
             var client = ServiceHost.Client();
             var confirm = new HttpRequestMessage(HttpMethod.Post, "api/ConfirmationUser");
             confirm.Headers.Authorization = Credentials("HW-1");
@@ -38,6 +43,17 @@ namespace Backend.Tests
             Assert.Equal(HttpStatusCode.Unauthorized, refused.StatusCode);
             Assert.Equal("Terminal not licensed", refused.Content.ReadAsStringAsync().Result);
             Assert.Equal(HttpStatusCode.Unauthorized, client.PutAsync("api/binlocations/fillbincode", new StringContent("{}", Encoding.UTF8, "application/json")).Result.StatusCode);
+        }
+
+        [Fact]
+        public void CompanyListNamesTheCompaniesOfTheLandscapeServer()
+        {
+            LicenceServer();
+            WMSConfiguration.Manager.SLDServerSAP = TestDatabase.Server + ":40000";
+            var companies = JArray.Parse(ServiceHost.Client().GetAsync("api/CompanyList").Result.Content.ReadAsStringAsync().Result);
+            var test = companies.Single(c => c["Header"].Any(p => (string)p["Name"] == "DatabaseName" && (string)p["Value"] == TestDatabase.Name));
+            Assert.Contains(test["Header"], p => (string)p["Name"] == "CompanyName" && (string)p["Value"] == "Test company");
+            Assert.Contains(test["Header"], p => (string)p["Name"] == "ServerName" && (string)p["Value"] == TestDatabase.Server);
         }
 
         [Fact]

@@ -8,8 +8,6 @@ using CylaLia.Tools.StarWorkflowManager;
 using CylaLia.Tools.Translations;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.Tools.SQLQueryProducer;
-using CylaLia.WebAPI.Model.Tools.SQLQueryProducer.CommonParameters;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Model.UI;
 using CylaLia.WebAPI.Model.UI.AppDescription;
@@ -247,7 +245,7 @@ namespace CylaLia.WebAPI.Controllers
 			{
 				// Only the last recordset is still held here, so this release covers that one
 				// alone.
-				if (records != null)
+				if (records != null && System.Runtime.InteropServices.Marshal.IsComObject(records))
 				{
 					System.Runtime.InteropServices.Marshal.ReleaseComObject(records);
 					System.Runtime.InteropServices.Marshal.FinalReleaseComObject(records);
@@ -255,9 +253,12 @@ namespace CylaLia.WebAPI.Controllers
 				}
 
 				// COM objects are released explicitly so DI API resources are freed on every path,
-				// including after an exception.
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(oSAPDIAPICompany);
-				System.Runtime.InteropServices.Marshal.FinalReleaseComObject(oSAPDIAPICompany);
+				// including after an exception (the stand-ins of the DI API are no COM objects).
+				if (System.Runtime.InteropServices.Marshal.IsComObject(oSAPDIAPICompany))
+				{
+					System.Runtime.InteropServices.Marshal.ReleaseComObject(oSAPDIAPICompany);
+					System.Runtime.InteropServices.Marshal.FinalReleaseComObject(oSAPDIAPICompany);
+				}
 				oSAPDIAPICompany = null;
 			}
 

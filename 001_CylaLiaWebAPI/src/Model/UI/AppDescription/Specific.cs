@@ -1,0 +1,10 @@
+namespace CylaLia.WebAPI.Model.UI.AppDescription
+{
+    /// The settings of a control that depend on its type: its title, row height and data binding.
+    public class Specific
+    {
+        public string Title { get; set; }
+        public int RowHeight { get; set; }
+        public DatabindDescription Databind { get; set; }
+    }
+}
