@@ -1,0 +1,100 @@
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using CylaLia.Tools.Documents;
+using CylaLia.WebAPI.Model.BusinessItem;
+using CylaLia.WebAPI.Model.Placeholders;
+using Xunit;
+
+namespace Backend.Tests
+{
+    /// <summary>Jobs A39-A44 (storage units) through the service's pipeline, on units put into the test company.</summary>
+    public class StorageUnitJobTests
+    {
+        /// A storage unit row with one item line (qty of SUJ-I1).
+        private static void Unit(string code, string status, string whsCode, double qty) => TestDatabase.Execute($@"
+            DELETE FROM ""@CT_WMS_STU1"" WHERE ""Code"" IN (SELECT ""Code"" FROM ""@CT_WMS_OSTU"" WHERE ""U_Code"" = '{code}' OR ""U_Parent"" = '{code}');
+            DELETE FROM ""@CT_WMS_OSTU"" WHERE ""U_Code"" = '{code}' OR ""U_Parent"" = '{code}';
+            DELETE FROM ""OITM"" WHERE ""ItemCode"" = 'SUJ-I1';
+            INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""InvntryUom"") VALUES ('SUJ-I1', 'SU job item', 'pcs');
+            INSERT INTO ""@CT_WMS_OSTU"" (""Code"", ""DocEntry"", ""U_Code"", ""U_SSCC"", ""U_Status"", ""U_WhsCode"", ""U_BinAbs"", ""U_Parent"", ""CreateDate"", ""CreateTime"")
+                VALUES ('{code}', (SELECT COALESCE(MAX(""DocEntry""), 0) + 1 FROM ""@CT_WMS_OSTU""), '{code}', '', '{status}', '{whsCode}', 0, '', now(), 1200);
+            INSERT INTO ""@CT_WMS_STU1"" (""Code"", ""LineId"", ""U_ItemCode"", ""U_Quantity"", ""U_ItemType"", ""U_ManageType"", ""U_DistNumber"", ""U_SnOrBtnAbs"")
+                VALUES ('{code}', 0, 'SUJ-I1', {qty}, 'IT', 'N', '', 0);");
+
+        private static SubBusinessItemContainer Line(double qty, string typeName = "ItemType")
+        {
+            var l = new SubBusinessItemContainer();
+            l["ItemCode"] = "SUJ-I1";
+            l["Quantity"] = qty;
+            l[typeName] = "IT";
+            return l;
+        }
+
+        private static HttpResponseMessage Put(string url, object body) => ServiceHost.Client(ServiceHost.Register()).PutAsJsonAsync(url, body).Result;
+
+        private static string Text(HttpResponseMessage r) => r.Content.ReadAsStringAsync().Result;
+
+        [Fact]
+        public void A39_NewSUFirstOffersTheOptionsOfANewUnit()
+        {
+            var r = Put("api/su/newsu", new BusinessItem());
+            Assert.Contains("selectedOption", Text(r));
+            Assert.Contains("New SU", Text(r));
+        }
+
+        [Fact]
+        public void A41_DisassemblyListsTheContentAndMovesThePickedPartToANewUnit()
+        {
+            Unit("SUJ41", "O", "SUJW", 10);
+            var details = Put("api/su/disassembly/details?scannerValue=SUJ41&decodeBarcode=false", new BusinessItem());
+            Assert.Equal(HttpStatusCode.OK, details.StatusCode);
+            var bi = details.Content.ReadAsAsync<BusinessItem>().Result;
+            Assert.Equal(10d, bi.Childs[0].Properties.Single().GetValue<double>("Quantity"));
+            Assert.Contains("SU was not found", Text(Put("api/su/disassembly/details?scannerValue=SUJ-NONE&decodeBarcode=false", new BusinessItem())));
+
+            bi.Childs[0].Properties.Single()["Quantity"] = 6d;
+            bi.Childs.Add(new SubBusinessItem { Id = "Target", Properties = { Line(4) } });
+            bi["NewSU"] = true;
+            using (var client = ServiceHost.Client(ServiceHost.Register()))
+            {
+                var saved = client.PostAsJsonAsync("api/su/sudisassembly", bi).Result;
+                Assert.Equal(HttpStatusCode.Created, saved.StatusCode);
+                bi.Childs.RemoveAll(c => c.Id == "Target");
+                Assert.Contains("Please pick any item", Text(client.PostAsJsonAsync("api/su/sudisassembly", bi).Result));
+            }
+            Assert.Equal(6m, TestDatabase.Scalar(@"SELECT ""U_Quantity"" FROM ""@CT_WMS_STU1"" WHERE ""Code"" = 'SUJ41'"));
+            Assert.Equal(4m, TestDatabase.Scalar(@"SELECT T1.""U_Quantity"" FROM ""@CT_WMS_OSTU"" T0 JOIN ""@CT_WMS_STU1"" T1 ON T1.""Code"" = T0.""Code""
+                WHERE T0.""U_WhsCode"" = 'SUJW' AND T0.""U_Code"" <> 'SUJ41' AND T0.""U_Status"" = 'O' ORDER BY T0.""DocEntry"" DESC LIMIT 1"));
+        }
+
+        [Fact]
+        public void A42_AnExistingUnitIsAddedToTheDocumentOfItsWarehouseOnly()
+        {
+            Unit("SUJ42", "O", "SUJW", 3);
+            var doc = new BusinessItem();
+            doc["WhsCode"] = "SUJW";
+            doc["TransactionWMS"] = (int)TransactionWMS.InventoryTransfer;
+            var r = Put("api/su/selectExistingSU?code=SUJ42", doc);
+            Assert.Equal(HttpStatusCode.OK, r.StatusCode);
+            Assert.Equal("SUJ42", (string)r.Content.ReadAsAsync<BusinessItem>().Result.LicensePlates.Single()["SUCode"]);
+
+            doc["WhsCode"] = "OTHER";
+            r = Put("api/su/selectExistingSU?code=SUJ42", doc);
+            Assert.Equal(HttpStatusCode.InternalServerError, r.StatusCode);
+            Assert.Contains("Selected storage unit warehouse do not match selected warehouse: OTHER", Text(r));
+        }
+
+        [Fact]
+        public void A44_ScannedUnitForCountingMustExistAndBeOpen()
+        {
+            Unit("SUJ44", "O", "SUJW", 1);
+            Unit("SUJ44C", "C", "SUJW", 1);
+            var scan = new ScannerPlaceholder { BusinessItem = new BusinessItem() };
+            var r = Put("api/su/stockcounting/searchSU?suCodeOrSSCC=SUJ44&decode=false", scan);
+            Assert.Equal("SUJ44", (string)r.Content.ReadAsAsync<BusinessItem>().Result["SUCode"]);
+            Assert.Contains("SU is closed", Text(Put("api/su/stockcounting/searchSU?suCodeOrSSCC=SUJ44C&decode=false", scan)));
+            Assert.Contains("SU was not found", Text(Put("api/su/stockcounting/searchSU?suCodeOrSSCC=SUJ-NONE&decode=false", scan)));
+        }
+    }
+}
