@@ -1,8 +1,6 @@
 using CylaLia.Base.Extensions;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
-using CylaLia.WebAPI.Tools.Filters.Core;
-using CylaLia.WebAPI.Tools.Filters.Core.Attributes;
 using System.Collections.Generic;
 
 namespace CylaLia.WebAPI.Tools

@@ -5,7 +5,6 @@ using Force.DeepCloner;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CylaLia.WebAPI.API.BusinessItem;
 
 namespace CylaLia.WebAPI.Tools
 {
