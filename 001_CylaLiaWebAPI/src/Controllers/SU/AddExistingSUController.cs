@@ -74,12 +74,12 @@ namespace CylaLia.WebAPI.Controllers.SU
                 {
                     SUTools tools = new SUTools();
                     tools.Connection = this.Connection;
-                    DeliverySUValidation validation = this.CustomConfiguration.ReadEnumValue<DeliverySUValidation>(nameof(CustomConfigurationModel.licensePlate.DeliverySUValidationRule));
+                    DeliverySUValidation validation = this.CustomConfiguration.ReadEnumValue<DeliverySUValidation>("DeliverySUValidationRule");
                     tools.ValidateSuForDelivery(licensePlate, value, validation);
                 }
 
                 value.LicensePlates.Add(licensePlate);
-                this.PrepareSUContentForDisplay(value, licensePlate);
+                PrepareSUContentForDisplay(value, licensePlate);
             }
 
             response.Content = new ObjectContent<BusinessItem>(value, new JsonMediaTypeFormatter());

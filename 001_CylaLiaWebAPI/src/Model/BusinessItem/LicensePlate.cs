@@ -1,7 +1,40 @@
+using Force.DeepCloner;
+using Newtonsoft.Json;
+
 namespace CylaLia.WebAPI.Model.BusinessItem
 {
     /// A storage unit (licence plate): a BusinessItem whose lines are its content and whose LicensePlates are the units inside it.
+    /// The named properties read and write the header values of the same name.
     public class LicensePlate : BusinessItem
     {
+        public LicensePlate()
+        {
+        }
+
+        /// A unit with the values, lines, units and user fields of source (shared, not copied).
+        public LicensePlate(BusinessItem source)
+        {
+            Header = source.Header;
+            UserFields = source.UserFields;
+            WorkflowID = source.WorkflowID;
+            Childs = source.Childs;
+            LicensePlates = source.LicensePlates;
+        }
+
+        [JsonIgnore] public string SUCode { get => GetValue<string>(nameof(SUCode)); set => SetValue(nameof(SUCode), value); }
+        [JsonIgnore] public string WhsCode { get => GetValue<string>(nameof(WhsCode)); set => SetValue(nameof(WhsCode), value); }
+        [JsonIgnore] public int BinAbs { get => GetValue<int>(nameof(BinAbs)); set => SetValue(nameof(BinAbs), value); }
+        [JsonIgnore] public string BinCode { get => GetValue<string>(nameof(BinCode)); set => SetValue(nameof(BinCode), value); }
+        [JsonIgnore] public string CardCode { get => GetValue<string>(nameof(CardCode)); set => SetValue(nameof(CardCode), value); }
+        [JsonIgnore] public string ToWhsCode { get => GetValue<string>(nameof(ToWhsCode)); set => SetValue(nameof(ToWhsCode), value); }
+        [JsonIgnore] public int ToBinAbs { get => GetValue<int>(nameof(ToBinAbs)); set => SetValue(nameof(ToBinAbs), value); }
+        [JsonIgnore] public string ToBinCode { get => GetValue<string>(nameof(ToBinCode)); set => SetValue(nameof(ToBinCode), value); }
+        [JsonIgnore] public double QuantityBaseUnits { get => GetValue<double>(nameof(QuantityBaseUnits)); set => SetValue(nameof(QuantityBaseUnits), value); }
+        [JsonIgnore] public bool EnableArea { get => GetValue<bool>(nameof(EnableArea)); set => SetValue(nameof(EnableArea), value); }
+        [JsonIgnore] public bool NewSU { get => GetValue<bool>(nameof(NewSU)); set => SetValue(nameof(NewSU), value); }
+        [JsonIgnore] public bool Save { get => GetValue<bool>(nameof(Save)); set => SetValue(nameof(Save), value); }
+
+        /// A deep copy of the unit.
+        public LicensePlate Clone() => this.DeepClone();
     }
 }
