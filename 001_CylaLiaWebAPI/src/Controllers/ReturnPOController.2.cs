@@ -1,4 +1,5 @@
 using System;
+using CylaLia.WMS.API.Queries.Return;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
@@ -6,39 +7,19 @@ using System.Web.Http;
 using CylaLia.BaseLayer;
 using CylaLia.BaseLayer.DI;
 using CylaLia.Barcode.Decoder;
-using CylaLia.Base.Constants;
-using CylaLia.Core.Collections;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.Connection;
-using CylaLia.SAP.Base;
-using CylaLia.WMS.API.Transactions.Validation;
-using CylaLia.WebAPI.Tools.ControllerTools;
-using CylaLia.WebAPIBase.Controllers;
+using static CylaLia.WebAPI.Tools.ControllerTools;
 using CylaLia.WMS.API.Attributes.Barcoder;
-using CylaLia.WMS.API.Transactions.Return;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 using System.Net.Http;
-using CylaLia.WMS.Transactions.StateController;
-using CylaLia.Base.Managers;
-using CylaLia.Base.Forms.Managers;
-using CylaLia.Base.OptimizationDecision;
-using CylaLia.WebAPI.Decode;
-using CylaLia.WebAPI.Model.BusinessItem.BusinessItemList;
 using CylaLia.Core2;
-using CylaLia.WebAPI.Model.BusinessItem.Winner;
 using CylaLia.WebAPI.Model.Helper;
 using CylaLia.WebAPI.Tools.Extensions;
-using CylaLia.WebAPI.Tools.Helpers;
-using CylaLia.WMS.Transactions;
-using CylaLia.WMS.API.Queries.Return;
 using System.Net.Http.Formatting;
-using CylaLia.WebAPIBase.Cache;
 using CylaLia.Base.CustomConfig;
-using CylaLia.Base.Managers.SN;
 using CylaLia.Tools.Documents;
-using CylaLia.WMS.API.Transactions.Return.Validation;
-using CylaLia.WMS.API.Services.Validation;
 
 namespace CylaLia.WebAPI.Controllers
 {

@@ -9,10 +9,11 @@ namespace CylaLia.WebAPI.Model.Helper
 {
     partial class HelperQty
     {
-        private Tools.Translations.Translator _translator = null;
+        private CylaLia.Tools.Translations.Translator _translator = null;
 
         private CylaLia.WebAPI.Model.BusinessItem.BusinessItem Value { get; set; }
         private BusinessProperties Props { get; set; } 
+        private CylaLia.Connection.WMSConnection Conn { get; set; }
         private string ItemCode { get; set; }
         private string UoM { get; set; }
         private Int32 WMSLineNum { get; set; }        
@@ -26,6 +27,10 @@ namespace CylaLia.WebAPI.Model.Helper
         private Boolean ForceUseOpenQuantity { get; set; }
         private bool? StatusHideSUOptions { get; set; }
         private bool CompletedWhenOpenQuantityIsZero { get; set; }
+
+        /// The same, named with the calling type.
+        public HelperQty(Type caller, BusinessItem.BusinessItem value, BusinessItem.BusinessProperties props, CylaLia.Connection.WMSConnection conn, string itemCode, Int32 wmsLineNum = -1)
+            : this(value, props, conn, itemCode, wmsLineNum) { }
 
         public HelperQty(BusinessItem.BusinessItem value, BusinessItem.BusinessProperties props, CylaLia.Connection.WMSConnection conn,
             string itemCode,
