@@ -116,6 +116,25 @@ namespace CylaLia.WebAPI.Controllers
 					{
 						if (paramSBI.GetValue<float>("SelectedQty") == 0.0)
 							return;
+						// The selected quantity is picked on the document's line of that item, one with quantity still open first.
+						var itemLines = parent.Childs[0].Properties.Where(k => !k.GetValue<string>("ItemType", string.Empty).EqualsICIC("SU") && k.GetValue<string>("ItemCode").EqualsICIC(paramSBI.GetValue<string>("ItemCode"))).ToList();
+						var pickLine = itemLines.FirstOrDefault(k => k.GetValue<double>("OpenQuantity", 0) > 0) ?? itemLines.FirstOrDefault();
+						if (pickLine == null) return;
+						double numPerMsr = pickLine.GetValue<double>("NumPerMsr", 1) > 0 ? pickLine.GetValue<double>("NumPerMsr", 1) : 1;
+						string manageType = conn.GetManageType(pickLine.GetValue<string>("ItemCode"));
+						string distNumber = paramSBI.GetValue<string>("DistNumber", string.Empty);
+						paramSBI["PickAbsEntry"] = pickLine.GetValue<int>("PickAbsEntry");
+						paramSBI["PickLineNum"] = pickLine.GetValue<int>("PickLineNum");
+						pickAndPackDeltaCollection.Add(new PickAndPackDelta
+						{
+							PickAndPackEntry = pickLine.GetValue<int>("PickAbsEntry"), PickAndPackLineNum = pickLine.GetValue<int>("PickLineNum"),
+							BaseDocEntry = pickLine.GetValue<int>("BaseDocEntry"), BaseDocLineNum = pickLine.GetValue<int>("BaseDocLineNum"), BaseDocumentType = pickLine.GetValue<int>("BaseDocumentType"),
+							ItemCode = pickLine.GetValue<string>("ItemCode"), MngMethod = manageType, UoMCode = pickLine.GetValue<string>("UoM", null), NumPerMsr = numPerMsr,
+							BatchNumber = manageType == "B" ? distNumber : string.Empty, SerialNumber = manageType == "S" ? distNumber : string.Empty,
+							DeltaQuantityBaseUnit = paramSBI.GetValue<double>("SelectedQty"), DeltaQuantity = paramSBI.GetValue<double>("SelectedQty") / numPerMsr,
+							BinAbs = suBinAbs, WhsCode = suWhsCode, SUCode = paramLP.GetValue<string>("SUCode"), RootSU = rootSU, ActionType = SuActionType.PickFromExistingSU,
+							Pkl2LinNum = pkl2LineNum, WMSLineNum = wmsLineNumForSingleItem, UseSalesUoMFromBaseDocument = salesUomFromBaseDocConfigValue
+						});
 					}
 				}
 

@@ -63,7 +63,8 @@ namespace CylaLia.WMS.API.Services.PickAndPack
         private static SuActionType ActionTypeOf(PickAndPackDelta delta, SUActionOptions options)
         {
             if (options is CreateSUOptions || delta.ActionType == SuActionType.NewSU) return SuActionType.CreateNewSU;
-            if (options is PickFromExistingSUOptions) return delta.DeltaQuantity < 0 ? SuActionType.TakeOutFromExistingSU : SuActionType.PickFromExistingSU;
+            // Picks from an existing unit keep one action type with signed quantities, so their sums net out per unit.
+            if (options is PickFromExistingSUOptions) return SuActionType.PickFromExistingSU;
             return delta.ActionType == SuActionType.Issue ? SuActionType.Issue : SuActionType.InsertToNewSU;
         }
 
