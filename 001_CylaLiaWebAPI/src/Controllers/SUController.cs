@@ -18,6 +18,8 @@ using CylaLia.WebAPI.Model;
 using CylaLia.BaseLayer;
 using CylaLia.WebAPI.LicensePlates;
 
+using CylaLia.WebAPI.Model.BO;
+using CylaLia.Base.WorkflowStepSettings;
 namespace CylaLia.WebAPI.Controllers
 {
     [Model.TimeActionFilter.TimeActionFilter]

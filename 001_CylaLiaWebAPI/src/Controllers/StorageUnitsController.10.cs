@@ -25,6 +25,8 @@ using System.Net.Http.Formatting;
 using System.Web.Http;
 using System.Xml;
 
+using CylaLia.Base.UDF;
+using CylaLia.WebAPI.Model.BO;
 namespace CylaLia.WebAPI.Controllers
 {
     public partial class StorageUnitsController : BaseController

@@ -17,6 +17,10 @@ using CylaLia.Tools.Documents;
 using System.Collections.Generic;
 using CylaLia.WebAPI.Model.Helper;
 
+using CylaLia.Base.Managers;
+using CylaLia.Base.UDF;
+using CylaLia.Base.CheckPointValidation;
+using CylaLia.Tools.CheckPointValidation.Configuration;
 namespace CylaLia.WebAPI.Controllers
 {
     public partial class StorageUnitsController : Base.BaseController

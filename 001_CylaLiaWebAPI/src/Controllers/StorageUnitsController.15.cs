@@ -27,6 +27,11 @@ using System.Net.Http;
 using System.Net.Http.Formatting;
 using System.Web.Http;
 
+using CylaLia.Base.Managers;
+using CylaLia.Base.UDF;
+using CylaLia.Base.WorkflowStepSettings;
+using CylaLia.WebAPI.Model.BO;
+using CylaLia.WMS.API.Queries.Items;
 namespace CylaLia.WebAPI.Controllers
 {
     public partial class StorageUnitsController : BaseController

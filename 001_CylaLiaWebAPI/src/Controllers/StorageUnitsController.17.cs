@@ -18,6 +18,8 @@ using System.Net;
 using System.Net.Http;
 using System.Web.Http;
 
+using CylaLia.Base.CheckPointValidation;
+using CylaLia.Tools.CheckPointValidation.Configuration;
 namespace CylaLia.WebAPI.Controllers
 {
     public partial class StorageUnitsController : BaseController

@@ -30,6 +30,8 @@ using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Tools;
 using CylaLia.WebAPI.ApplicationIdentifiers;
 
+using CylaLia.Base.CheckPointValidation;
+using CylaLia.Tools.CheckPointValidation.Configuration;
 namespace CylaLia.WebAPI.Controllers
 { 
     public partial class StorageUnitsController : BaseController

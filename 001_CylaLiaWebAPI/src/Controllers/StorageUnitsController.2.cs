@@ -12,6 +12,7 @@ using CylaLia.Tools.CustomQuery.Configuration;
 using CylaLia.Tools.Documents;
 using CylaLia.Base;
 
+using CylaLia.Base.CustomQuery;
 namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]

@@ -13,6 +13,7 @@ using CylaLia.WebAPI.Model.BusinessItem.Base;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Tools.Extensions;
 
+using CylaLia.Base.CheckPointValidation;
 namespace CylaLia.WebAPI.Controllers {
 	[TimeActionFilter]
 	public partial class StorageUnitsController : BaseController {

@@ -18,6 +18,9 @@ using System.Net.Http.Formatting;
 using SubBusinessItem = CylaLia.WebAPI.Model.BusinessItem.SubBusinessItem;
 using BusinessItem = CylaLia.WebAPI.Model.BusinessItem.BusinessItem;
 
+using CylaLia.Base.UDF;
+using CylaLia.Base.CheckPointValidation;
+using CheckPointTypeEnum = CylaLia.Tools.CheckPointValidation.Configuration.CheckPointTypeEnum;
 namespace CylaLia.WebAPI.Controllers
 {
     [CylaLia.WebAPI.Model.TimeActionFilter.TimeActionFilter]

@@ -15,6 +15,8 @@ using System.Net.Http.Formatting;
 using System.Web.Http;
 using CylaLia.WebAPI.Tools;
 
+using CylaLia.Base.CheckPointValidation;
+using CylaLia.Tools.CheckPointValidation.Configuration;
 namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]

@@ -14,6 +14,8 @@ using System.Web.Http;
 using CylaLia.Tools.Documents;
 
 
+using CylaLia.Base.CheckPointValidation;
+using CylaLia.Base.UDF;
 namespace CylaLia.WebAPI.Controllers {
 	[TimeActionFilter]
 	public partial class StorageUnitsController : CylaLia.Base.BaseController {

@@ -21,6 +21,8 @@ using CylaLia.Base.SU;
 using CylaLia.Base.Tools;
 using CylaLia.WMS.API.Services.SU;
 
+using CylaLia.Tools.CheckPointValidation.Configuration;
+using CylaLia.Base.CheckPointValidation;
 namespace CylaLia.WebAPI.Controllers
 {
     public partial class StorageUnitsController : BaseController

@@ -12,6 +12,7 @@ using CylaLia.Base.SU;
 using CylaLia.Base.Extensions.Warehouse;
 using System.Web.Http;
 
+using CylaLia.Base.CheckPointValidation;
 namespace CylaLia.WebAPI.Controllers
 {
     public partial class StorageUnitsController : BaseController

@@ -24,6 +24,7 @@ using CylaLia.WebAPI.Tools.Extensions;
 using CylaLia.WMS.API.Services.SU;
 using OpenNETCF.IoC;
 
+using CylaLia.WebAPI.Model.BO;
 namespace CylaLia.WebAPI.Controllers
 {
     public partial class StorageUnitsController : BaseController

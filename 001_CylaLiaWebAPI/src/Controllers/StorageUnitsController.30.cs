@@ -19,6 +19,7 @@ using CylaLia.Base.Extensions;
 using CylaLia.Tools.Documents;
 using CylaLia.WMS.API.Tools;
 
+using CylaLia.Base.BatchManager;
 namespace CylaLia.WebAPI.Controllers
 {
     public partial class StorageUnitsController : BaseController

@@ -22,6 +22,8 @@ using System.Net.Http;
 using System.Net.Http.Formatting;
 using System.Web.Http;
 
+using CylaLia.Base.CheckPointValidation;
+using CylaLia.Tools.CheckPointValidation.Configuration;
 namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]

@@ -23,6 +23,7 @@ using System.Net;
 using System.Net.Http;
 using System.Web.Http;
 
+using CylaLia.Base.UDF;
 namespace CylaLia.WebAPI.Controllers
 {
     public partial class StorageUnitsController : BaseController

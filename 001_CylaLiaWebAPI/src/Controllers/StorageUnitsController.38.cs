@@ -16,6 +16,7 @@ using NLog;
 
 #endregion
 
+using CylaLia.Base.ServiceLayer;
 namespace CylaLia.WebAPI.Controllers
 {
 	[Model.TimeActionFilter.TimeActionFilter]

@@ -26,6 +26,8 @@ using CylaLia.WMS.API.BOCache;
 using OpenNETCF.IoC;
 using CylaLia.Base.Extensions;
 
+using BO = CylaLia.WebAPI.Model.BO;
+using CylaLia.WebAPI.Model.BO;
 namespace CylaLia.WebAPI.Controllers
 {
     public partial class StorageUnitsController : BaseController

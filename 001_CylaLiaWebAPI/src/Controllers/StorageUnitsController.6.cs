@@ -17,6 +17,9 @@ using static CylaLia.WebAPI.Tools.ResponseTools;
 using System.Collections.Generic;
 using CylaLia.WMS.API.Tools;
 
+using CylaLia.Base.CheckPointValidation;
+using CylaLia.Tools.CheckPointValidation.Configuration;
+using static CylaLia.Base.Tools.BusinessItemTools;
 namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]

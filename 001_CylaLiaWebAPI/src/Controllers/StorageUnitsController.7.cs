@@ -13,6 +13,7 @@ using Newtonsoft.Json;
 using CylaLia.WebAPI.LicensePlates;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 
+using CylaLia.Base.UDF;
 namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]

@@ -33,6 +33,9 @@ using CylaLia.Barcode.Decoder;
 
 #endregion
 
+using CylaLia.Base.CheckPointValidation;
+using CylaLia.Base.CheckPointValidation.Configuration;
+using CylaLia.Tools.CheckPointValidation.Configuration;
 namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]

@@ -14,6 +14,8 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Web.Http;
 
+using CylaLia.Base.WorkflowStepSettings;
+using CylaLia.Tools.CheckPointValidation.Configuration;
 namespace CylaLia.WebAPI.Tools
 {
 

@@ -23,6 +23,7 @@ using NLog.LayoutRenderers;
 
 #endregion
 
+using CylaLia.Tools.CheckPointValidation.Configuration;
 namespace CylaLia.WebAPI.Tools
 {
     public partial class ControllerTools

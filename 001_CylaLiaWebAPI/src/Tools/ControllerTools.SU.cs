@@ -14,6 +14,8 @@ using CylaLia.WebAPI.LicensePlates;
 using CylaLia.Base.Tools;
 using CylaLia.Base.Extensions.Warehouse;
 
+using CylaLia.Base.UDF;
+using CylaLia.Tools.Documents.Enums;
 namespace CylaLia.WebAPI.Tools
 {
     public partial class ControllerTools

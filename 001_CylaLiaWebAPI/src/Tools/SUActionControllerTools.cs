@@ -3,7 +3,6 @@ using CylaLia.Connection;
 using CylaLia.Tools.Documents;
 using CylaLia.WMS.API.Services.SUAction;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Tools.BusinessObjectUpdates;
 using System.Collections.Generic;
 using System.Linq;
 

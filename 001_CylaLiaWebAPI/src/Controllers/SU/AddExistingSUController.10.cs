@@ -19,6 +19,7 @@ using System.Net.Http.Formatting;
 using System.Text;
 using System.Web.Http;
 
+using CylaLia.Base.Enums;
 namespace CylaLia.WebAPI.Controllers.SU
 {
     public partial class AddExistingSUController : BaseController

@@ -22,6 +22,7 @@ using CylaLia.Connection;
 #endregion Using Directives
 using CylaLia.WebAPI.Attributes;
 
+using CylaLia.WebAPI.Model.Enums;
 namespace CylaLia.WebAPI.Controllers.SU
 {
     public partial class AddExistingSUController : CylaLia.Base.BaseController

@@ -10,6 +10,7 @@ using System.Linq;
 using CylaLia.Base;
 using CylaLia.WebAPI.Tools;
 
+using CylaLia.Base.Enums;
 namespace CylaLia.WebAPI.Controllers.SU
 {
     public partial class AddExistingSUController : BaseController

@@ -6,8 +6,6 @@ using CylaLia.Base.Enums;
 using CylaLia.Base.Extensions;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.Base.SU;
-using CylaLia.WebAPI.Model.Environment;
-using CylaLia.Core2.Utilities;
 using CylaLia.Base;
 
 namespace CylaLia.WebAPI.Controllers.SU

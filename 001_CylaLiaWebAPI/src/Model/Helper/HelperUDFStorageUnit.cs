@@ -8,6 +8,7 @@ using CylaLia.Base.SU;
 using System.Data.SqlClient;
 using CylaLia.WebAPI.Model.BusinessItem;
 
+using CylaLia.Base.UDF;
 namespace CylaLia.WebAPI.Model.Helper
 {
     public class HelperUDFStorageUnit
