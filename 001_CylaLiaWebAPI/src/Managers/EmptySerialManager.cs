@@ -45,7 +45,7 @@ namespace CylaLia.WebAPI.Managers
 
         public bool IsSerialEmpty(string serial)
         {
-            return serial.StartsWith(Base.Managers.EmptySerialManager.EmptySerialName);
+            return serial.StartsWith(EmptySerialManager.EmptySerialName);
         }
     }
 }
