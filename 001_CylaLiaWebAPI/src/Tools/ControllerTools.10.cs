@@ -135,7 +135,7 @@ namespace CylaLia.WebAPI.Tools
                     // The cast to bool assumes EnableArea holds a boolean whenever the property
                     // exists.
                     if (selectedOption.Equals("2") &&
-                        bi.Header.Exists(k =>k.Name.EqualsICIC(nameof(ListItem.EnableArea))) && (bool)bi[nameof(ListItem.EnableArea)])
+                        bi.Header.Exists(k =>k.Name.EqualsICIC("EnableArea")) && (bool)bi["EnableArea"])
                         controlPlate["Parent"] =
                             bi.GetValue<string>("EnableAreaCode", null).Trim();
                     // A parent unit takes precedence: its warehouse and bin overwrite the defaults
@@ -183,11 +183,11 @@ namespace CylaLia.WebAPI.Tools
                     controlPlate[nameof(controlPlate.NewSU)] = true;
                     // A base document counts when its entry is either a comma-separated string
                     // (several documents) or a positive number.
-                    if (bi.Header.Exists(k => k.Name.EqualsICIC(nameof(ListItem.BaseDocType))) &&
-                        !String.IsNullOrEmpty(bi[nameof(ListItem.BaseDocType)]) &&
-                        bi.Header.Exists(k => k.Name.EqualsICIC(nameof(ListItem.BaseDocEntry))) &&
-                        (((bi.Header[nameof(ListItem.BaseDocEntry)]) is string && !String.IsNullOrEmpty(bi.Header.GetValue<string>(nameof(ListItem.BaseDocEntry))) && bi.Header.GetValue<string>(nameof(ListItem.BaseDocEntry)).Contains(",")) ||
-                         Convert.ToInt32(bi[nameof(ListItem.BaseDocEntry)]) > 0))
+                    if (bi.Header.Exists(k => k.Name.EqualsICIC("BaseDocType")) &&
+                        !String.IsNullOrEmpty(bi["BaseDocType"]) &&
+                        bi.Header.Exists(k => k.Name.EqualsICIC("BaseDocEntry")) &&
+                        (((bi.Header["BaseDocEntry"]) is string && !String.IsNullOrEmpty(bi.Header.GetValue<string>("BaseDocEntry")) && bi.Header.GetValue<string>("BaseDocEntry").Contains(",")) ||
+                         Convert.ToInt32(bi["BaseDocEntry"]) > 0))
                     {
                         // Uses only the first sub-item. First throws if bi has no SubBusinessItem
                         // child.

@@ -16,6 +16,8 @@ using System.Web.Http;
 
 using CylaLia.Base.WorkflowStepSettings;
 using CylaLia.Tools.CheckPointValidation.Configuration;
+using CylaLia.Base.CheckPointValidation;
+
 namespace CylaLia.WebAPI.Tools
 {
 

@@ -23,6 +23,8 @@ using CylaLia.Connection;
 using CylaLia.WebAPI.Attributes;
 
 using CylaLia.WebAPI.Model.Enums;
+using CylaLia.WebAPI.Tools;
+
 namespace CylaLia.WebAPI.Controllers.SU
 {
     public partial class AddExistingSUController : CylaLia.Base.BaseController
