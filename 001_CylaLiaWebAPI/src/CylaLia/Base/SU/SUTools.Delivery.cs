@@ -9,6 +9,13 @@ namespace CylaLia.Base.SU
 {
     public partial class SUTools
     {
+        /// Puts the storage-unit FIFO rule and the units already on the document into the item's header, the parameters of the SU scan validation query.
+        public static void AddSuScanValidationQueryParamaters(BusinessItem value, SUFIFOTypeEnum fifoType, string suCodes = "")
+        {
+            value["SUFIFOType"] = (int)fifoType;
+            value["SUCodesOnDocument"] = suCodes ?? "";
+        }
+
         /// Checks the unit against the document by the configured rule; throws with the message shown to the user.
         public void ValidateSuForDelivery(LicensePlate su, BusinessItem document, DeliverySUValidation validation)
         {
