@@ -14,7 +14,7 @@ if ! psql -d "$db" -tAc 'SELECT 1 FROM "OADM"' >/dev/null 2>&1; then
     INSERT INTO \"OUSR\" (\"USERID\", \"USER_CODE\", \"U_NAME\", \"PASSWORD\", \"SUPERUSER\") VALUES (1, '$PGUSER', 'Test manager', '$PGPASSWORD', 'Y');" || exit 1
 fi
 if [ -z "${DISPLAY:-}" ]; then
-  Xvfb :91 -screen 0 1280x1024x24 >/dev/null 2>&1 & xvfb=$!
+  Xvfb :91 -screen 0 1600x1200x24 >/dev/null 2>&1 & xvfb=$!
   trap 'kill $xvfb' EXIT
   export DISPLAY=:91
   sleep 1

@@ -33,9 +33,10 @@ namespace CustomCofiguration.Example
                     timer.Tick += (s2, e2) =>
                     {
                         timer.Stop();
-                        using (var bitmap = new Bitmap(form.Width, form.Height))
+                        var area = Rectangle.Intersect(form.Bounds, Screen.PrimaryScreen.Bounds);
+                        using (var bitmap = new Bitmap(area.Width, area.Height))
                         {
-                            form.DrawToBitmap(bitmap, new Rectangle(0, 0, form.Width, form.Height));
+                            using (var g = Graphics.FromImage(bitmap)) g.CopyFromScreen(area.Location, Point.Empty, area.Size);
                             bitmap.Save(args[4], ImageFormat.Png);
                         }
                         form.Close();

@@ -1,0 +1,173 @@
+using System;
+using System.Diagnostics;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using CustomCofiguration;
+using CylaLia.Base.BatchManager;
+using CylaLia.Base.CheckPointValidation;
+using CylaLia.Base.CheckPointValidation.Configuration;
+using CylaLia.Base.CustomQuery;
+using CylaLia.Connection;
+using CylaLia.Tools.CheckPointValidation.Configuration;
+using CylaLia.Tools.CustomQuery.Configuration;
+using CylaLia.Tools.Documents;
+using CylaLia.Tools.Extensions;
+using CylaLia.WebAPI.Model.BusinessItem;
+using Xunit;
+
+namespace Backend.Tests
+{
+    /// <summary>003 Custom Configuration on the test company (C jobs) and the framework rules its options drive; modal dialogs are answered by a timer.</summary>
+    [Collection("003")]
+    public class CustomConfigurationTests
+    {
+        static CustomConfigurationTests()
+        {
+            // WinForms needs an X display: without one, start Xvfb for this run.
+            if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY"))) return;
+            Process.Start(new ProcessStartInfo("Xvfb", ":93 -screen 0 1280x1024x24") { UseShellExecute = false });
+            Environment.SetEnvironmentVariable("DISPLAY", ":93");
+            System.Threading.Thread.Sleep(1500);
+        }
+
+        public CustomConfigurationTests() => TestDatabase.EnsureCreated();
+
+        private static void Invoke(frmMain form, string handler) =>
+            typeof(frmMain).GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { null, EventArgs.Empty });
+
+        private static T Control<T>(frmMain form, string field) where T : Control =>
+            (T)typeof(frmMain).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
+
+        /// Runs action; every modal dialog that opens meanwhile is given to answer.
+        private static void WithDialogs(Action action, Action<Form> answer)
+        {
+            var timer = new Timer { Interval = 100 };
+            timer.Tick += (s, e) => { foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList()) answer(f); };
+            timer.Start();
+            try { action(); } finally { timer.Stop(); timer.Dispose(); }
+        }
+
+        [Fact] // C1, C2, C3: an option ticked and saved is in @CT_WMS_OCCT and ticked on reopening; one closed without Save is not
+        public void Form_saves_option_and_loads_it_on_reopen()
+        {
+            var conn = TestDatabase.OpenConnection();
+            TestDatabase.Execute("DELETE FROM \"@CT_WMS_OCCT\" WHERE \"Code\" IN ('GRPOForceManualQty', 'StockTransferForceManualQty')");
+            using (var form = new frmMain(conn))
+            {
+                Control<CheckBox>(form, "chbStockTransferForceManualQty").Checked = true;
+                form.Close();
+            }
+            frmMain.SettingsToSave.Clear();
+            using (var form = new frmMain(conn))
+            {
+                Assert.False(Control<CheckBox>(form, "chbStockTransferForceManualQty").Checked);
+                Control<CheckBox>(form, "chbGRPOForceManualQty").Checked = true;
+                WithDialogs(() => { Invoke(form, "btnSave_Click"); while (frmMain.SettingsToSave.Count > 0) Application.DoEvents(); }, f => f.DialogResult = DialogResult.OK);
+            }
+            Assert.Equal("True", TestDatabase.Scalar("SELECT \"U_Value\" FROM \"@CT_WMS_OCCT\" WHERE \"Code\" = 'GRPOForceManualQty'"));
+            using (var form = new frmMain(conn))
+                Assert.True(Control<CheckBox>(form, "chbGRPOForceManualQty").Checked);
+        }
+
+        [Fact] // C4: the project picker lists the company's projects and puts the chosen code in the box
+        public void Project_picker_lists_projects()
+        {
+            TestDatabase.Execute("DELETE FROM \"OPRJ\"; INSERT INTO \"OPRJ\" (\"PrjCode\", \"PrjName\") VALUES ('P1', 'Project one'), ('P2', 'Project two')");
+            using (var form = new frmMain(TestDatabase.OpenConnection()))
+            {
+                string[] listed = null;
+                WithDialogs(() => Invoke(form, "btnGRPODefaultProject_Click"), f =>
+                {
+                    var lv = f.Controls.OfType<ListView>().Single();
+                    listed = lv.Items.Cast<ListViewItem>().Select(i => i.Text).ToArray();
+                    lv.Items[1].Selected = true;
+                    f.Controls.OfType<Button>().Single(b => b.Text == "OK").PerformClick();
+                });
+                Assert.Equal(new[] { "P1", "P2" }, listed);
+                Assert.Equal("P2", Control<TextBox>(form, "tbxGRPODefaultProject").Text);
+            }
+        }
+
+        [Fact] // C12: an SQL hook is written to @CT_WMS_OCCT when its editor is saved
+        public void Sql_hook_is_saved()
+        {
+            using (var form = new frmMain(TestDatabase.OpenConnection()))
+                WithDialogs(() => Invoke(form, "btnCommonBlockManualChangeQuantity_Click"), f =>
+                {
+                    f.Controls.OfType<TextBox>().Single(t => t.Name == "tbxQuery").Text = "SELECT 'True'";
+                    f.Controls.OfType<Button>().Single(b => b.Name == "btnSave").PerformClick();
+                });
+            Assert.Equal("SELECT 'True'", TestDatabase.Scalar("SELECT \"U_Value\" FROM \"@CT_WMS_OCCT\" WHERE \"Code\" = 'CommonBlockManualChangeQuantitySQL'"));
+        }
+
+        [Fact] // C10, C11: the label-server and weight-service tests fail when nothing answers at the address set
+        public void Connection_tests_fail_when_nothing_answers()
+        {
+            var port = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            port.Start();
+            int free = ((System.Net.IPEndPoint)port.LocalEndpoint).Port;
+            port.Stop();
+            using (var form = new frmMain(TestDatabase.OpenConnection()))
+            {
+                Control<TextBox>(form, "tbxCommonWebAdressCTLabel").Text = "http://127.0.0.1:" + free + "/";
+                Assert.False((bool)typeof(frmMain).GetMethod("TestConnectCTLabel", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, null));
+                bool connected;
+                try { connected = (bool)typeof(frmMain).GetMethod("ConnectCTWeightService", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { "127.0.0.1:" + free }); }
+                catch (TargetInvocationException) { connected = false; }
+                Assert.False(connected);
+            }
+        }
+
+        private static WMSConnection WithOptions(params (string Key, string Value)[] options)
+        {
+            var conn = TestDatabase.OpenConnection();
+            foreach (var o in options) conn.SetConfig(o.Key, o.Value);
+            conn.SaveConfig();
+            return conn;
+        }
+
+        [Fact] // C21: a custom query switched on decides which scanned values pass (its Code column, @ScannerValue filled); switched off, all pass
+        public void Custom_query_checks_scanned_value()
+        {
+            var conn = WithOptions(("ManagerCustomQueryEnabled", "True"), (CustomQueryConfigReader.Key(TransactionWMS.ReturnPO, QueryTypeEnum.ReturnPOSUScanValidation, "Use"), "True"),
+                (CustomQueryConfigReader.Key(TransactionWMS.ReturnPO, QueryTypeEnum.ReturnPOSUScanValidation, "SQL"), "SELECT '@ScannerValue' AS \"Code\" WHERE '@ScannerValue' LIKE 'SU%' AND '@ItemCode' = 'I''1'"));
+            var item = new BusinessItem();
+            item["ItemCode"] = "I'1";
+            Assert.True(CustomQueryManager.Manager.ValidScannerValue("SU1", conn, null, TransactionWMS.ReturnPO, QueryTypeEnum.ReturnPOSUScanValidation, item));
+            Assert.False(CustomQueryManager.Manager.ValidScannerValue("X1", conn, null, TransactionWMS.ReturnPO, QueryTypeEnum.ReturnPOSUScanValidation, item));
+            Assert.True(CustomQueryManager.Manager.ValidScannerValue("X1", conn, null, TransactionWMS.Return, QueryTypeEnum.AddRecord, item));
+        }
+
+        [Fact] // C22: a check-point validation whose result differs from the compare value stops the transaction with the query's message
+        public void Check_point_validation_stops_with_message()
+        {
+            var conn = WithOptions(("ManagerCheckPointValidationEnabled", "True"));
+            var config = CheckPointValidationConfigReader.Manager;
+            config.SetStatusUseValidation(conn, TransactionWMS.GoodsIssue, CheckPointTypeEnum.OnLine, true);
+            config.SetValueCompare(conn, TransactionWMS.GoodsIssue, CheckPointTypeEnum.OnLine, "OK");
+            config.SetValueSQL(conn, TransactionWMS.GoodsIssue, CheckPointTypeEnum.OnLine, "SELECT CASE WHEN @Quantity > 5 THEN 'NO' ELSE 'OK' END, 'Too many'");
+            config.Save(conn);
+            var line = new SubBusinessItemContainer();
+            line["Quantity"] = 3;
+            CheckPointValidationManager.Manager.ExecuteValidation(conn, null, TransactionWMS.GoodsIssue, CheckPointTypeEnum.OnLine, null, null, line);
+            line["Quantity"] = 7;
+            Assert.Equal("Too many", Assert.Throws<Exception>(() => CheckPointValidationManager.Manager.ExecuteValidation(conn, null, TransactionWMS.GoodsIssue, CheckPointTypeEnum.OnLine, null, null, line)).Message);
+        }
+
+        [Fact] // C18: with the batch queue manager on for a transaction, a batch other than the first received asks first
+        public void Batch_queue_asks_for_a_later_batch()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"") VALUES ('BQ1'); INSERT INTO ""OWHS"" (""WhsCode"") VALUES ('BQW');
+                INSERT INTO ""OBTN"" (""AbsEntry"", ""ItemCode"", ""SysNumber"", ""DistNumber"", ""InDate"") VALUES (70101, 'BQ1', 1, 'OLD', '2026-01-01'), (70102, 'BQ1', 2, 'NEW', '2026-02-01');
+                INSERT INTO ""OBTQ"" (""ItemCode"", ""SysNumber"", ""WhsCode"", ""MdAbsEntry"", ""Quantity"") VALUES ('BQ1', 1, 'BQW', 70101, 1), ('BQ1', 2, 'BQW', 70102, 1)");
+            var conn = WithOptions(("ManagerBatchQueueManagerEnable", "True"));
+            var model = new BatchManagerModel(conn) { ListEnableTransaction = { "GoodsIssue" } };
+            model.Save();
+            Assert.False(BatchManager.Manager.CheckBatchQueue(conn, null, null, TransactionWMS.GoodsIssue, "BQ1", "OLD", false, "BQW").StatusReturnMessage);
+            Assert.True(BatchManager.Manager.CheckBatchQueue(conn, null, null, TransactionWMS.GoodsIssue, "BQ1", "NEW", false, "BQW").StatusReturnMessage);
+            Assert.False(BatchManager.Manager.CheckBatchQueue(conn, null, null, TransactionWMS.GoodsIssue, "BQ1", "NEW", true, "BQW").StatusReturnMessage);
+            Assert.False(BatchManager.Manager.CheckBatchQueue(conn, null, null, TransactionWMS.PickList, "BQ1", "NEW", false, "BQW").StatusReturnMessage);
+        }
+    }
+}
