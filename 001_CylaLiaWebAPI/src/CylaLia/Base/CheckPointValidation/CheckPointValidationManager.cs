@@ -19,13 +19,13 @@ namespace CylaLia.Base.CheckPointValidation
 
         /// Throws with the query's second column (or a general text) when the validation set for the point fails; gives back the business item.
         public BusinessItem ExecuteValidation(WMSConnection connection, HttpRequestMessage request, TransactionWMS transaction, CheckPointTypeEnum type, object businessItem = null,
-            object detail = null, object lineProperties = null, BusinessProperties udf = null)
+            object detail = null, object lineProperties = null, BusinessProperties udf = null, BusinessProperties userFields = null)
         {
             var config = CheckPointValidationConfigReader.Manager;
             var sql = config.ReadValueSQL(connection, transaction, type);
             if (!connection.Config().ReadBoolValue("ManagerCheckPointValidationEnabled") || !config.ReadStatusUseValidation(connection, transaction, type) || sql.Trim().Length == 0)
                 return businessItem as BusinessItem;
-            var row = connection.ExecuteMultiFieldQuery(SQLTools.Manager.GetSQLQuery(connection, sql, businessItem, detail, lineProperties, udf));
+            var row = connection.ExecuteMultiFieldQuery(SQLTools.Manager.GetSQLQuery(connection, sql, businessItem, detail, lineProperties, udf ?? userFields));
             var result = row.Header.Count > 0 ? Convert.ToString((object)row.Header[0].Value) : "";
             if (!string.Equals(result?.Trim(), config.ReadValueCompare(connection, transaction, type).Trim(), StringComparison.OrdinalIgnoreCase))
                 throw new Exception(row.Header.Count > 1 ? Convert.ToString((object)row.Header[1].Value) : connection.Translator().Translate("Validation failed") + ": " + type);
