@@ -99,6 +99,9 @@ namespace CylaLia.Base.UDF
             ttgBinPicking
         }
 
+        /// Names of values the screens send with the user fields for their own work; they are no user fields.
+        public static List<string> ListWorkingParameters { get; } = new List<string> { "Code", "Name", "TransactionWMS", "ObjectType", "WMSLineNum", "Type", "Guid", "DeviceId", "ShowUDF", "ConfigTransactionType" };
+
         /// The transactions the UDF manager configures: Key = the ConfigTransactionType name, Value = its description.
         public List<KeyValuePair<string, string>> ListTransaction => new List<KeyValuePair<string, string>>
         {
