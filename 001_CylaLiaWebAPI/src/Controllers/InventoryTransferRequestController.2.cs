@@ -1,8 +1,6 @@
 using CylaLia.Base;
-using CylaLia.Base.CheckPointValidation;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.Extensions.Warehouse;
-using CylaLia.Base.UDF.UDFConfigReader;
 using CylaLia.Connection;
 using CylaLia.Tools;
 using CylaLia.Tools.Documents;
@@ -10,7 +8,6 @@ using CylaLia.Tools.WMSConfiguration;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 using CylaLia.WebAPI.Model.Helper;
-using CylaLia.WebAPI.Model.Helper.DateTimeHelper;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Tools;

@@ -6,7 +6,6 @@ using System.Web.Http;
 using CylaLia.Base;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.Extensions.Warehouse;
-using CylaLia.Base.Managers;
 using CylaLia.Base.Tools;
 using CylaLia.Connection;
 using CylaLia.Tools.Documents;

@@ -1,11 +1,7 @@
 using CylaLia.Base;
-using CylaLia.Base.CheckPointValidation;
 using CylaLia.Base.Extensions.Http;
-using CylaLia.Base.Managers;
-using CylaLia.Base.UDF;
 using CylaLia.BaseLayer.DI;
 using CylaLia.Connection;
-using CylaLia.Tools.CheckPointValidation.Configuration;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;

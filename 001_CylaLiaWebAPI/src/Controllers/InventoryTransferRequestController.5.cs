@@ -11,15 +11,11 @@ using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.Base;
 using CylaLia.Base.CustomConfig;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.Scanner;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Tools.Extensions;
 using CylaLia.WebAPI.Tools;
-using CylaLia.Base.CheckPointValidation;
-using CylaLia.Base.CustomQuery;
 using CylaLia.Tools.Documents;
 using CustomQuery = CylaLia.Tools.CustomQuery;
-using CheckPointValidation = CylaLia.Tools.CheckPointValidation;
 
 namespace CylaLia.WebAPI.Controllers
 {

@@ -8,7 +8,6 @@ namespace CylaLia.WebAPI.Controllers
     using System.Net.Http.Formatting;
     using System.Web.Http;
     using CylaLia.Base;
-    using CylaLia.Base.CustomQuery;
     using CylaLia.Barcode.Decoder;
     using CylaLia.Base.Extensions.Http;
     using CylaLia.Connection;
@@ -16,10 +15,8 @@ namespace CylaLia.WebAPI.Controllers
     using CylaLia.Tools.CustomQuery.Configuration;
     using CylaLia.Tools.Documents;
     using CylaLia.WebAPI.Model.BusinessItem;
-    using CylaLia.WebAPI.Model.Scanner;
     using CylaLia.WebAPI.Model.TimeActionFilter;
     using CylaLia.WebAPI.Tools;
-    using CylaLia.Base.UDF.UDFConfigReader;
     using CylaLia.WebAPI.Model.Helper;
     using CylaLia.WebAPI.Model.Placeholders;
     using CylaLia.WMS.API.Services.Barcoder;

@@ -1,6 +1,4 @@
 using CylaLia.Base;
-using CylaLia.Base.CheckPointValidation;
-using CylaLia.Base.CheckPointValidation.Models;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using MoreLinq;

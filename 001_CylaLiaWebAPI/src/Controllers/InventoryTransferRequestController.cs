@@ -1,8 +1,6 @@
 using CylaLia.Base;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.Extensions.Warehouse;
-using CylaLia.Tools.Extensions;
-using CylaLia.WebAPI.Model.BO;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Model.UI.Workflows;
@@ -15,7 +13,6 @@ using System.Net.Http;
 using System.Web.Http;
 using System.Xml;
 using System.Xml.Serialization;
-using CylaLia.WebAPI.Model.BO.Templates;
 using CylaLia.Tools.Documents;
 using CylaLia.Tools;
 using CylaLia.WebAPI.Tools.Extensions;

@@ -7,8 +7,6 @@ using CylaLia.Base.HttpTools;
 using CylaLia.Base.Tools;
 using CylaLia.Connection;
 using CylaLia.ProcessForce.API;
-using CylaLia.ProcessForce.API.Exceptions;
-using CylaLia.ProcessForce.API.Extensions;
 using CylaLia.Tools;
 using CylaLia.Tools.WMSConfiguration;
 using CylaLia.WebAPI.Model.BusinessItem;

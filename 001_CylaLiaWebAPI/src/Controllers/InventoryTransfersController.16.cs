@@ -10,7 +10,6 @@ using System.Net;
 using System.Net.Http;
 using System.Web.Http;
 using CylaLia.Base.Extensions;
-using CylaLia.Base.Extensions.BusinessItem;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WMS.API;
 using CylaLia.WMS.API.BOCache;

@@ -3,14 +3,12 @@ using System.Linq;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.BO;
 using System.Web.Http;
 using CylaLia.WebAPI.Tools.Extensions;
 using CylaLia.WebAPI.Model;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.Extensions.Warehouse;
-using CylaLia.Base.Managers;
 
 namespace CylaLia.WebAPI.Controllers
 {

@@ -7,13 +7,7 @@ using CylaLia.WMS.API;
 using CylaLia.WMS.API.Services.Barcoder;
 using CylaLia.WMS.API.Attributes.Barcoder;
 using CylaLia.Base.HttpTools;
-using CylaLia.WebAPI.Tools.DocumentsTools.InventoryTransfers;
-using CylaLia.ProcessForce.API.Documents.StockTransfers;
-using CylaLia.ProcessForce.API.Core.MonitorQueue.Tags;
-using CylaLia.ProcessForce.API.Core;
 using CylaLia.ProcessForce.API;
-using CylaLia.WebAPI.Tools.DocumentsTools.Common;
-using static CylaLia.WMS.API.Logging.LoggingService;
 
 using CylaLia.Base;
 using CylaLia.Base.Extensions.Http;

@@ -4,8 +4,6 @@ using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.HttpTools;
 using CylaLia.Base.SU;
 using CylaLia.Connection;
-using CylaLia.ProcessForce.API.Items.InventoryMoves;
-using CylaLia.ProcessForce.API.Material.Transactions.BatchAllocation;
 using CylaLia.WebAPI.LicensePlates;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;

@@ -13,12 +13,10 @@ using CylaLia.Connection;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.Base.Extensions.Warehouse;
-using CylaLia.Base.Extensions.BusinessItem;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.BaseLayer.DI;
 using CylaLia.Base;
 using CylaLia.Base.HttpTools;
-using CylaLia.Base.WorkflowStepSettings;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 using CylaLia.WebAPI.Tools.Extensions;
 

@@ -4,7 +4,6 @@ using System.Net.Http.Formatting;
 using System.Web.Http;
 using CylaLia.Barcode.Decoder;
 using CylaLia.Base;
-using CylaLia.Base.CustomQuery;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Base.Tools;

@@ -1,7 +1,5 @@
 using CylaLia.Barcode.Decoder;
 using CylaLia.Base;
-using CylaLia.Base.BatchManager;
-using CylaLia.Base.CustomQuery;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.Extensions.Warehouse;

@@ -17,7 +17,6 @@ using CylaLia.Base.SU;
 using CylaLia.Base.Tools;
 using CylaLia.Base.Tools.Http;
 using CylaLia.Connection;
-using CylaLia.ProcessForce.API.Items;
 using CylaLia.Tools;
 using CylaLia.Tools.Documents;
 using CylaLia.Tools.Translations;

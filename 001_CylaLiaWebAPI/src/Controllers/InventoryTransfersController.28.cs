@@ -5,22 +5,18 @@ using System.Linq;
 using System.Web.Http;
 using CylaLia.Barcode.Decoder;
 using CylaLia.Base;
-using CylaLia.Base.BatchManager;
-using CylaLia.Base.CheckPointValidation;
 using CylaLia.Base.CustomConfig;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Base.HttpTools;
 using CylaLia.Base.Tools;
 using CylaLia.Base.SU;
-using CylaLia.Base.WorkflowStepSettings;
 using CylaLia.Connection;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 using CylaLia.WebAPI.Model.Helper;
-using CylaLia.WebAPI.Model.Scanner;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Tools;
 using CylaLia.WebAPI.Tools.Extensions;
@@ -30,7 +26,6 @@ using SAPbobsCOM;
 using CylaLia.WMS.API.BOCache;
 using System.Net.Http;
 using System.Net.Http.Formatting;
-using static CylaLia.WebAPI.Tools.Extensions.CustomConfigurationExtensions;
 
 namespace CylaLia.WebAPI.Controllers
 {

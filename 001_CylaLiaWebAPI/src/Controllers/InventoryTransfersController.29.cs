@@ -27,7 +27,6 @@ namespace CylaLia.WebAPI.Controllers
   using CylaLia.Base.Extensions;
   using CylaLia.Base.Extensions.Warehouse;
   using CylaLia.Tools.CustomQuery.Configuration;
-  using CylaLia.Base.CustomQuery;
   #endregion
 
   public partial class InventoryTransfersController : BaseController

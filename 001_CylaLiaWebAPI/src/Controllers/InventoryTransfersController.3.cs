@@ -11,7 +11,6 @@ using CylaLia.Base;
 using CylaLia.Base.HttpTools;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Warehouse;
-using CylaLia.Base.WorkflowStepSettings.Tools.Transaction.AddExistingSU;
 using CylaLia.Tools;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Model.BusinessItem;

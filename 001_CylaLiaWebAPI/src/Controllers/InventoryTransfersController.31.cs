@@ -1,6 +1,5 @@
 using CylaLia.Base;
 using CylaLia.Base.Extensions;
-using CylaLia.Base.Managers;
 using CylaLia.Base.SU;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Model.BusinessItem;

@@ -1,7 +1,6 @@
 using CylaLia.Base.Extensions;
 using CylaLia.Base.HttpTools;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.Response;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Tools;
 using Newtonsoft.Json;

@@ -10,7 +10,6 @@ using CylaLia.Base;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Base.HttpTools;
-using CylaLia.Base.Managers;
 using CylaLia.Base.SU;
 using CylaLia.Base.Tools;
 using CylaLia.Connection;

@@ -12,7 +12,6 @@ using System.Web.Http;
 using System.Xml.Serialization;
 
 using CylaLia.Base;
-using CylaLia.Base.CustomQuery;
 using CylaLia.Base.HttpTools;
 using CylaLia.Base.Session;
 using CylaLia.Connection;
@@ -22,7 +21,6 @@ using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.Tools.Translations;
 
-using CylaLia.ProcessForce.API.Documents.InventoryGenEntries;
 using System.Dynamic;
 
 namespace CylaLia.WebAPI.Controllers

@@ -6,7 +6,6 @@ using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using System.Web.Http;
-using CylaLia.ProcessForce.API.Tools.Extensions;
 using System.Web.Http.Results;
 using CylaLia.Base.HttpTools;
 using CylaLia.Base;

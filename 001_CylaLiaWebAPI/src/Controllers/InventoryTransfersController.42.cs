@@ -1,7 +1,6 @@
 using CylaLia.Base;
 using CylaLia.Base.HttpTools;
 using CylaLia.Base.Tools;
-using CylaLia.ProcessForce.API.Documents.Recipe;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using Microsoft.CSharp.RuntimeBinder;

@@ -1,10 +1,6 @@
 using CylaLia.Base;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.HttpTools;
-using CylaLia.ProcessForce.API.InventoryTransfer;
-using CylaLia.ProcessForce.API.Models;
-using CylaLia.ProcessForce.API.Models.Attributes;
-using CylaLia.ProcessForce.API.Models.InventoryTransaction;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 using CylaLia.WMS.API;
@@ -17,7 +13,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Web.Http;
 using CutP = CylaLia.ProcessForce.API;
-using IT = CylaLia.ProcessForce.API.InventoryTransfer;
 
 namespace CylaLia.WebAPI.Controllers
 {

@@ -10,9 +10,6 @@ using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Web.Http;
-using CylaLia.ProcessForce.API.Converters;
-using CylaLia.ProcessForce.API.DTO;
-using CylaLia.ProcessForce.API.Extensions;
 using CylaLia.ProcessForce.API;
 using System.Collections.Concurrent;
 

@@ -5,8 +5,6 @@ using CylaLia.Base.HttpTools;
 using CylaLia.Base.Session;
 using CylaLia.Base.SU;
 using CylaLia.Connection;
-using CylaLia.ProcessForce.API.Items.InventoryMoves;
-using CylaLia.ProcessForce.API.Material.Transactions.Issue;
 using CylaLia.WebAPI.LicensePlates;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;

@@ -3,7 +3,6 @@ using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.HttpTools;
 using CylaLia.Base.SU;
-using CylaLia.Base.UDF;
 using CylaLia.Tools;
 using CylaLia.Tools.CustomConfig;
 using CylaLia.Tools.Documents;

@@ -1,11 +1,9 @@
 using CylaLia.Base;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.HttpTools;
-using CylaLia.Base.Managers;
 using CylaLia.Base.Tools;
 using CylaLia.Connection;
 using CylaLia.ProcessForce.API;
-using CylaLia.ProcessForce.API.Documents.Base;
 using CylaLia.Tools.Documents;
 using CylaLia.Tools.WMSConfiguration;
 using CylaLia.WebAPI.Model.BusinessItem;

@@ -5,8 +5,6 @@ using CylaLia.Base;
 // ReSharper disable once RedundantUsingDirective
 using CylaLia.Base.HttpTools;
 using CylaLia.ProcessForce.API;
-using CylaLia.ProcessForce.API.Documents.InventoryTransfer;
-using CylaLia.ProcessForce.API.Items;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.TimeActionFilter;

@@ -1,7 +1,6 @@
 using CylaLia.Base.Extensions;
 using CylaLia.Base.HttpTools;
 using CylaLia.ProcessForce.API;
-using CylaLia.ProcessForce.API.General;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Tools;

@@ -7,7 +7,6 @@ using System.Web.Http;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.HttpTools;
 using CylaLia.WebAPI.Model;
-using CylaLia.WebAPI.Model.ActionFilter;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 

@@ -11,7 +11,6 @@ using System.Net.Http.Headers;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Warehouse;
 using System.Net.Http.Formatting;
-using CylaLia.ProcessForce.API.Validation.Enums;
 using System.Web.Http.Results;
 using Force.DeepCloner;
 using Hangfire;

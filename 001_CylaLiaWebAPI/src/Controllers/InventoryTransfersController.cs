@@ -8,7 +8,6 @@ using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.Connection;
 using CylaLia.WebAPI.Tools;
 using CylaLia.Base;
-using CylaLia.Base.CustomQuery;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Tools.CustomQuery.Configuration;
 using CylaLia.WMS.API.BOCache;

@@ -1,31 +1,11 @@
 using CylaLia.Connection;
-using CylaLia.Core.BusinessLogic.BusinessObjects.General;
-using CylaLia.Core.Common;
-using CylaLia.Repository;
 using CylaLia.WMS;
 using CylaLia.WMS.API;
-using CylaLia.WMS.API.Inbound;
-using CylaLia.WMS.API.Layout;
-using CylaLia.WMS.API.Outbound;
-using CylaLia.WMS.API.WhsActions;
-using CylaLia.WMS.Services;
-using CylaLia.WMS.Services.DataSet;
-using CylaLia.WMS.Services.DataSet.Inbound;
-using CylaLia.WMS.Services.DataSet.Layout;
-using CylaLia.WMS.Services.DataSet.Outbound;
-using CylaLia.WMS.Services.DataSet.WhsActions;
-using CylaLia.WebAPI.Constants;
-using CylaLia.ProcessForce.API.Core;
-using CylaLia.ProcessForce.API.OrderActions;
-using CylaLia.ProcessForce.API.Production.Component;
-using CylaLia.ProcessForce.API.Production.Operation.Execution;
-using CylaLia.ProcessForce.API.Production.Operation.Execution.Input;
 using BusinessItem = CylaLia.WebAPI.Model.BusinessItem;
 using Newtonsoft.Json;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using CylaLia.WebAPI.Utils;
 
 namespace CylaLia.WebAPI.Tools
 {

@@ -2,7 +2,6 @@
 
 using CylaLia;
 using CylaLia.Base;
-using CylaLia.Base.Enums;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.SU;
 using CylaLia.BaseLayer;

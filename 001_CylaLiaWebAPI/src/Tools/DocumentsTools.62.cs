@@ -7,8 +7,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CylaLia.Tools.WMSConfiguration;
-using CylaLia.WebAPI.Model.Error;
-using CylaLia.WMS.API.DocumentStatuses;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Tools;
