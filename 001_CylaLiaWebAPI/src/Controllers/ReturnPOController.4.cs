@@ -1,4 +1,5 @@
 using System;
+using CylaLia.Base.Extensions.Warehouse;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -6,7 +7,6 @@ using System.Web.Http;
 
 using CylaLia.Base;
 using CylaLia.Base.Extensions.Http;
-using CylaLia.Base.Serialization;
 using CylaLia.Base.Tools;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.Placeholders;
@@ -14,7 +14,7 @@ using CylaLia.WebAPI.Model.TimeActionFilter;
 
 namespace CylaLia.WebAPI.Controllers
 {
-    public partial class ReturnPOController : BaseController
+    public partial class ReturnPOController : CylaLia.Base.BaseController
     {
 
         #region SetSerialBatchNumbers
