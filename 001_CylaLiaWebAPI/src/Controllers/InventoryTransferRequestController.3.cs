@@ -1,3 +1,4 @@
+using CylaLia.Base.Managers;
 using System;
 using System.Linq;
 using System.Net;

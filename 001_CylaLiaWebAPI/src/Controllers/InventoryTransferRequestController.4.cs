@@ -1,3 +1,7 @@
+using CylaLia.Base.CheckPointValidation;
+using CylaLia.Base.Managers;
+using CylaLia.Base.UDF;
+using CylaLia.Tools.CheckPointValidation.Configuration;
 using CylaLia.Base;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.BaseLayer.DI;

@@ -1,3 +1,5 @@
+using CylaLia.Base.CheckPointValidation;
+using CylaLia.Base.CustomQuery;
 using CylaLia.WMS.API.Attributes.Barcoder;
 using CylaLia.WMS.API.Services.Barcoder;
 using System;

@@ -1,3 +1,4 @@
+using CylaLia.Base.CustomQuery;
 namespace CylaLia.WebAPI.Controllers
 {
     using System;

@@ -1,3 +1,4 @@
+using CylaLia.Base.CheckPointValidation;
 using CylaLia.Base;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.TimeActionFilter;

@@ -1,3 +1,5 @@
+using CylaLia.Tools.Extensions;
+using CylaLia.WebAPI.Model.BO;
 using CylaLia.Base;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.Extensions.Warehouse;

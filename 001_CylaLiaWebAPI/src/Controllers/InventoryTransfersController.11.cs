@@ -1,3 +1,4 @@
+using CylaLia.Core2.DI;
 using System;
 using System.Linq;
 using System.Net.Http;

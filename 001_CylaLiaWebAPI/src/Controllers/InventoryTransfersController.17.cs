@@ -1,3 +1,5 @@
+using CylaLia.WebAPI.Model.BO;
+using CylaLia.Base.Managers;
 using System;
 using System.Linq;
 using CylaLia.WebAPI.Model.TimeActionFilter;

@@ -1,3 +1,5 @@
+using CylaLia.Tools.Documents.Enums;
+using CylaLia.Base.WorkflowStepSettings;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,3 +1,8 @@
+using CylaLia.Base.Managers;
+using CylaLia.Base.CustomQuery;
+using CylaLia.Base.CheckPointValidation;
+using CylaLia.Tools.CheckPointValidation.Configuration;
+using CylaLia.Base.UDF;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,3 +1,4 @@
+using CylaLia.Base.CustomQuery;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Formatting;

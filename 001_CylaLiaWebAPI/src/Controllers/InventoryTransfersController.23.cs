@@ -1,3 +1,5 @@
+using CylaLia.Base.BatchManager;
+using CylaLia.Base.CustomQuery;
 using CylaLia.Barcode.Decoder;
 using CylaLia.Base;
 using CylaLia.Base.Extensions;

@@ -1,3 +1,6 @@
+using CylaLia.Base.BatchManager;
+using CylaLia.Base.CheckPointValidation;
+using CylaLia.Base.WorkflowStepSettings;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -1,3 +1,4 @@
+using CylaLia.Base.Managers;
 #region Prerequisites
 
 using System;

@@ -1,3 +1,4 @@
+using CylaLia.Base.CustomQuery;
 using CylaLia.Base.Extensions;
 
 using CylaLia.Tools.CustomQuery.Configuration;

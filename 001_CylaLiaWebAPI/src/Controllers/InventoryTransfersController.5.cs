@@ -1,3 +1,4 @@
+using CylaLia.Base.UDF;
 using CylaLia.Base;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Http;

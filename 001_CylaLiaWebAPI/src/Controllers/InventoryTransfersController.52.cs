@@ -1,3 +1,4 @@
+using CylaLia.Base.Managers;
 using System.Collections.Generic;
 using System.Linq;
 using CylaLia.Base;

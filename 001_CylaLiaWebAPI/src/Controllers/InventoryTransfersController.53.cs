@@ -1,3 +1,4 @@
+using CylaLia.Base.Managers;
 using CylaLia.Base;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.HttpTools;

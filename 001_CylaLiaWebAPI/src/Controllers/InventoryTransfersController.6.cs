@@ -1,3 +1,4 @@
+using CylaLia.WebAPI.Model.BO;
 using CylaLia.Base;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Base.HttpTools;

@@ -1,3 +1,4 @@
+using CylaLia.Base.CustomQuery;
 using System;
 using System.Linq;
 using System.Collections.Generic;

@@ -1,3 +1,7 @@
+using CylaLia.WebAPI.Model.BO;
+using CylaLia.Core2.DI;
+using CylaLia.Core2.DI.Database;
+using CylaLia.Base.CustomQuery;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,3 +1,7 @@
+using CylaLia.Base.CheckPointValidation;
+using CylaLia.Base.CustomQuery;
+using CylaLia.Base.Managers;
+using CylaLia.Tools.CheckPointValidation.Configuration;
 using System;
 using System.Linq;
 using System.Net.Http;

@@ -1,3 +1,4 @@
+using CylaLia.Base.Enums;
 #region using
 
 using CylaLia;
