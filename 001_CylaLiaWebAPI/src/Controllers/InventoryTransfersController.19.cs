@@ -7,6 +7,7 @@ using CylaLia.WMS.API;
 using CylaLia.WMS.API.Services.Barcoder;
 using CylaLia.WMS.API.Attributes.Barcoder;
 using CylaLia.Base.HttpTools;
+using CylaLia.WebAPI.Tools;
 using CylaLia.ProcessForce.API;
 
 using CylaLia.Base;
@@ -44,8 +45,8 @@ namespace CylaLia.WebAPI.Controllers
             // A WMS connection is required here; it is opened before the check and passed on to
             // the manager.
             var wmsConnection = Request.GetWMSConnection(true);
-            InventoryTransfersHelper.CheckEnableAddingNewItem(value);
-            return InventoryTransferToWarehouseManager.AddNewItem(Request, value, itemCode, whsCode, wmsConnection, Session, uom);
+            DocumentsTools.Common.Manager.CheckEnableAddingNewItem(value);
+            return ControllerTools.InventoryTransfer.Manager.AddNewItem(Request, value, itemCode, whsCode, wmsConnection, Session, uom);
         }
 
         /// <summary>

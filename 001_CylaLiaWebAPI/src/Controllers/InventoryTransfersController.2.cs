@@ -136,7 +136,7 @@ namespace CylaLia.WebAPI.Controllers
                     SimpleBusinessItem itemDetails = ItemsExtensions.GetItemDetails(connection, itemCode);
                     bool binEnabled = connection.BinEnabled(whsCode);
                     double stockQuantity = connection.ItemOnHandQuantityForWhs(TransactionWMS.InventoryTransfer, itemCode, whsCode);
-                    float quantityFromDocument = line.GetValue("ManageType", string.Empty).EqualsICIC("N") ? this.GetQuantityItemFromSUs(value, itemCode, whsCode) : 0;
+                    float quantityFromDocument = line.GetValue("ManageType", string.Empty).EqualsICIC("N") ? GetQuantityItemFromSUs(value, itemCode, whsCode) : 0;
                     // Subtracts what this document already takes from the warehouse, so the screen
                     // shows stock still available. For items with ManageType "N", quantities
                     // already packed into storage units on the document are subtracted too.

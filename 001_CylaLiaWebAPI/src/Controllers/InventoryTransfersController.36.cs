@@ -50,7 +50,7 @@ namespace CylaLia.WebAPI.Controllers
       ).ToList();
       return quantityOutFromSU;
     }
-    private static void SetStockQuantity(CylaLia.Connection.WMSConnection conn, CylaLia.WebAPI.Model.BusinessItem.BusinessItem parent, CylaLia.WebAPI.Model.BusinessItem.BusinessItem item, string itemCode, string distNumber, string whsCode, int binAbsEntry, bool useBatchAllocated)
+    private static void SetStockQuantity(CylaLia.Connection.WMSConnection conn, CylaLia.WebAPI.Model.BusinessItem.BusinessItem parent, CylaLia.WebAPI.Model.BusinessItem.BusinessItem item, string itemCode, string distNumber, string whsCode, int binAbsEntry, bool useBatchAllocated = false)
     {
       var OnHand = 0.0;
       var StockQuantity = 0.0;

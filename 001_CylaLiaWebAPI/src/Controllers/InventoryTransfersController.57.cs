@@ -37,7 +37,7 @@ namespace CylaLia.WebAPI.Controllers
             newChild["FirstLocation"] = string.Empty;
             // The new line is numbered one above the current highest WMSLineNum, so it never
             // duplicates an existing number.
-            var max = parent.Childs[0].Properties.Max(z => z.GetValue("WMSLineNum"));
+            var max = parent.Childs[0].Properties.Max(z => z.GetValue<int>("WMSLineNum"));
             newChild["WMSLineNum"] = ++max;
             if (suChild != null)
             {

@@ -90,7 +90,7 @@ namespace CylaLia.WebAPI.Controllers
 				BusinessItem tempSu = new BusinessItem();
 				tempSu.LicensePlates.Add(sucopy);
 				List<SubBusinessItemContainer> lines = null;
-				lines = DocumentsTools.IterateActionOverItemsLicencePlates<List<SubBusinessItemContainer>>(tempSu, lines, (kk) =>
+				lines = DocumentsTools.IterateActionOverItemsLicencePlates(tempSu, lines, (kk) =>
 				{
 					return kk.Properties.Exists((k) => k.Name.EqualsICIC("SelectedQty")) && kk["Quantity"] != kk["SelectedQty"];
 

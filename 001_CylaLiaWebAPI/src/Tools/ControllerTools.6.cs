@@ -1,23 +1,34 @@
-using CylaLia.Base.CheckPointValidation;
-using CylaLia.Base.CustomQuery;
-using CylaLia.Base.Managers;
-using CylaLia.Tools.CheckPointValidation.Configuration;
 using System;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Web.Http;
 using CylaLia.Base;
+using CylaLia.Base.CheckPointValidation;
 using CylaLia.Base.CustomConfig;
+using CylaLia.Base.CustomQuery;
 using CylaLia.Base.Extensions;
+using CylaLia.Base.Managers;
+using CylaLia.Base.Services.Reverse.Business.BusinessLogic.Serialization;
+using CylaLia.Base.Services.Reverse.Business.Parameters;
 using CylaLia.Configuration;
 using CylaLia.Connection;
+using CylaLia.SAP.Model.BusinessProperty;
+using CylaLia.Tools.CheckPointValidation.Configuration;
 using CylaLia.Tools.CustomQuery.Configuration;
+using CylaLia.Tools.DocumentCreator.Config;
 using CylaLia.Tools.Documents;
+using CylaLia.Tools.Documents.Managers;
+using CylaLia.Tools.Filtering.Configuration;
+using CylaLia.Tools.Processing;
 using CylaLia.Tools.Translations;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Tools.Extensions;
 
+using CommandAs = CylaLia.Base.Commands.CommandAs;
+using Constants = CylaLia.Base.Constants;
+using ICacheManager = CylaLia.Tools.Cache.ICacheManager;
+using SAPFieldSourceManager = CylaLia.Base.Managers.SAPFieldSourceManager;
 
 
 
@@ -28,17 +39,7 @@ namespace CylaLia.WebAPI.Tools
     {
         public partial class InventoryTransfer
         {
-            private static InventoryTransfer _manager;
-
-            public static InventoryTransfer Manager
-            {
-                get
-                {
-                    if (_manager == null)
-                        _manager = new InventoryTransfer();
-                    return _manager;
-                }
-            }
+            
         }
 
         public partial class InventoryTransferRequest

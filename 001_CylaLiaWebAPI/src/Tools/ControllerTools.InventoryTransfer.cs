@@ -23,6 +23,18 @@ namespace CylaLia.WebAPI.Tools
 
         public partial class InventoryTransfer
         {
+            private static InventoryTransfer _manager;
+
+            public static InventoryTransfer Manager
+            {
+                get
+                {
+                    if (_manager == null)
+                        _manager = new InventoryTransfer();
+                    return _manager;
+                }
+            }
+
             /// <summary>
             /// Adds stock detail lines for one item's storage units to childsToAdd, tags each with
             /// its storage unit and direction, then renumbers every line in childsToAdd.
@@ -61,15 +73,15 @@ namespace CylaLia.WebAPI.Tools
                         {
                             case "BN":
                             case "B":
-                                res = Manager.AddStorageInfoForBatch(conn, line, fromWhsBinEnabled, create: true); break;
+                                res = Manager.AddStorageInfoForBatch(conn, line, fromWhsBinEnabled, includeOutFromSU: true); break;
 
                             case "SN":
                             case "S":
-                                res = Manager.AddStorageInfoForSerial(conn, line, fromWhsBinEnabled, create: true); break;
+                                res = Manager.AddStorageInfoForSerial(conn, line, fromWhsBinEnabled, includeOutFromSU: true); break;
 
                             case "N":
                             case "None":
-                                res = Manager.AddStorageInfoForNonItem(conn, line, fromWhsBinEnabled, create: true); break;
+                                res = Manager.AddStorageInfoForNonItem(conn, line, fromWhsBinEnabled, includeOutFromSU: true); break;
 
                             default: break;
                         }
@@ -92,6 +104,35 @@ namespace CylaLia.WebAPI.Tools
                 // starting from 0.
                 int lineId = 0;
                 childsToAdd.Properties.ForEach(k => k.Properties["LineId"] = lineId++);
+            }
+
+            /// Builds a "StorageInfo" item with one entry per batch sub-line (per bin allocation of that batch when bins are used).
+            public SubBusinessItem AddStorageInfoForBatch(WMSConnection conn, SubBusinessItemContainer line, bool binEnabled, bool includeOutFromSU = false)
+            {
+                var storageInfo = new SubBusinessItem { Id = "StorageInfo" };
+                int lineId = 0;
+                foreach (var batch in line.SubLines.Where(k => !string.IsNullOrEmpty(k.GetValue<string>("DistNumber")) && (includeOutFromSU || !k.Properties.Exists(z => z.Name.EqualsICIC("OutFromSU")))).ToList())
+                {
+                    var bins = binEnabled ? line.BinAllocations.Where(b => b.GetValue<string>("DistNumber").EqualsICIC(batch.GetValue<string>("DistNumber"))).ToList() : new List<SubBusinessItemContainer>();
+                    if (bins.Count == 0) bins.Add(null);
+                    foreach (var bin in bins)
+                    {
+                        var source = bin ?? batch;
+                        var container = new SubBusinessItemContainer();
+                        container.Properties.Add(new BusinessProperty { Name = "DistNumber", Value = batch["DistNumber"] });
+                        container.Properties.Add(new BusinessProperty { Name = "DisplayQty", Value = source.Properties.Exists(k => k.Name.EqualsICIC("SelectedQty")) ? source["SelectedQty"] : source["Quantity"] });
+                        container.Properties.Add(new BusinessProperty { Name = "Quantity", Value = source.Properties.Exists(k => k.Name.EqualsICIC("SelectedQty")) ? source["SelectedQty"] : source["Quantity"] });
+                        if (source.Properties.Exists(k => k.Name.EqualsICIC("QuantityBaseUnits")))
+                            container.Properties.Add(new BusinessProperty { Name = "QuantityBaseUnits", Value = source["QuantityBaseUnits"] });
+                        container.Properties.Add(new BusinessProperty { Name = "BinAbsEntry", Value = bin == null ? -1 : bin["BinAbsEntry"] });
+                        container.Properties.Add(new BusinessProperty { Name = "SerialAbsEntry", Value = -1 });
+                        container.Properties.Add(new BusinessProperty { Name = "Location", Value = bin == null ? string.Empty : bin["BinCode"] });
+                        container.Properties.Add(new BusinessProperty { Name = "LineId", Value = lineId++ });
+                        container.UserFields.AddRange(line.UserFields);
+                        storageInfo.Properties.Add(container);
+                    }
+                }
+                return storageInfo;
             }
 
             #endregion Classes
