@@ -1,12 +1,9 @@
 #region Using
 
 using CylaLia.Barcode.Decoder;
-using CylaLia.Barcode.Decoder.Output.DispatchControl;
-using CylaLia.Barcode.Decoder.Output.ProdOrder;
 using CylaLia.Base;
 using CylaLia.Base.Managers;
 using CylaLia.Base.Tools;
-using CylaLia.Connection.Services;
 using CylaLia.ProcessForce.API.Exceptions;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.TimeActionFilter;

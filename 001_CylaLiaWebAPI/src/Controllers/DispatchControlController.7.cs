@@ -11,7 +11,7 @@ namespace CylaLia.WebAPI.Controllers
 	using CylaLia.Connection;
 	using CylaLia.WebAPI.Model.BusinessItem;
 	using CylaLia.WebAPI.Model.Placeholders;
-	using CylaLia.WebAPI.Tools.ControllerTools;
+	using static CylaLia.WebAPI.Tools.ControllerTools;
 	using CylaLia.WMS.API.Attributes.Barcoder;
 	using CylaLia.WMS.API.Services.Barcoder;
 	using CylaLia.Barcode.Decoder;

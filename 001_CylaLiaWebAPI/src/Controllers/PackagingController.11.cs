@@ -22,7 +22,6 @@ using SAPbobsCOM;
 
 using CylaLia.WebAPI.Model;
 
-using CylaLia.WebAPI.Model.Response.Pallet;
 using CylaLia.WebAPI.Model.Warehouse;
 using Newtonsoft.Json;
 using System.Runtime.ExceptionServices;

@@ -3,8 +3,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Web.Http;
-using CylaLia.Connection.Framework.Client;
-using CylaLia.Connection.Framework.Client.DataBaseConnection;
 using CylaLia.WebAPI.Model.UI;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model;

@@ -9,7 +9,6 @@ using CylaLia.Base.SU;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Tools;
-using CylaLia.Base.Tools.SSCC;
 using CylaLia.WebAPI.Model;
 using SAPbobsCOM;
 using SaveOptions = CylaLia.WebAPI.Model.SaveOptions;

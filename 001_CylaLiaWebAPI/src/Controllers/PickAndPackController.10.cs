@@ -1,6 +1,5 @@
 using CylaLia.Base;
 using CylaLia.Base.Extensions;
-using CylaLia.Base.Tools.ObjectDictionaries.UserQueries;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 using CylaLia.WebAPI.Model.Placeholders;

@@ -7,7 +7,6 @@ using System.Net;
 using System.Net.Http;
 using System.Web.Http;
 using CylaLia.Base.Extensions;
-using CylaLia.Base.Extensions.Auth;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Connection;
 using CylaLia.WebAPI.Model.Placeholders;

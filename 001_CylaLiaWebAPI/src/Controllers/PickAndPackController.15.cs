@@ -8,7 +8,6 @@ using CylaLia.Base;
 using CylaLia.Base.Extensions;
 using CylaLia.Connection;
 using CylaLia.Tools.WMSConfiguration.FormattingSapSettings;
-using CylaLia.Tools.WMSConfiguration.Printing;
 using System.Security.Principal;
 using CylaLia.WebAPI.Model.Placeholders;
 using System.Web.Http.Filters;

@@ -5,7 +5,6 @@ using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Base.WorkflowStepSettings;
-using CylaLia.Base.WorkflowStepSettings.Tools;
 using CylaLia.Tools;
 using CylaLia.Tools.CustomConfig;
 using CylaLia.Tools.Documents;

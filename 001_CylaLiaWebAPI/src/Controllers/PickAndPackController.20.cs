@@ -4,7 +4,6 @@ using CylaLia.Barcode.Decoder;
 using CylaLia.Base;
 using CylaLia.Base.CustomQuery;
 using CylaLia.Base.Extensions;
-using CylaLia.Base.Extensions.Batches;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Base.Tools;
 using CylaLia.Connection;

@@ -14,7 +14,6 @@ using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Base.Tools;
 using CylaLia.BaseLayer.DI;
-using CylaLia.BaseLayer.WS;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;

@@ -12,7 +12,6 @@ using CylaLia.Tools;
 using MenuOption = CylaLia.Tools.UI.MenuOption;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.Extensions;
-using CylaLia.Base.Tools.LineManager;
 using CylaLia.Base.UDF;
 using CylaLia.Tools.Documents;
 using CylaLia.Base.Tools;

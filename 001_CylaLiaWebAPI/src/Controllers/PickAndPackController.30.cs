@@ -1,16 +1,8 @@
 using CylaLia.Base.BatchManager;
 using CylaLia.Base.Extensions;
-using CylaLia.Base.Extensions.BusinessLifeCycle;
-using CylaLia.Base.Extensions.BusinessLifeCycle.Helpers;
-using CylaLia.Base.Extensions.DocumentLifeCycle;
-using CylaLia.Base.Extensions.Exceptions;
 using CylaLia.Base.Extensions.Http;
-using CylaLia.Base.Extensions.PickAndPack;
-using CylaLia.Base.Extensions.String;
-using CylaLia.Base.Extensions.SubBusinessItem;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Base.Tools;
-using CylaLia.Base.Tools.BusinessItemContainer;
 using CylaLia.ProcessForce.API.Documents.Tasks;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Model;

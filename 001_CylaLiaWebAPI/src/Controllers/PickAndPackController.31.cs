@@ -1,5 +1,4 @@
 using CylaLia.Base.CustomQuery;
-using CylaLia.Base.CustomQuery.FiltersManagement;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Connection;

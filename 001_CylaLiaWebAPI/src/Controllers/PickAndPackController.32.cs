@@ -1,11 +1,7 @@
 using CylaLia.Base;
 using CylaLia.Barcode.Decoder;
 using CylaLia.Base.Extensions;
-using CylaLia.Base.Extensions.Item;
-using CylaLia.Base.Tools.ItemQuantityTools;
-using CylaLia.Base.Extensions.Barcode;
 using CylaLia.Base.Extensions.Warehouse;
-using CylaLia.Base.Extensions.System;
 using CylaLia.Connection;
 using CylaLia.Core2;
 using CylaLia.ProcessForce.API;

@@ -6,8 +6,6 @@ using System.Web.Http;
 using CylaLia.Base;
 using CylaLia.Base.CustomQuery;
 using CylaLia.Base.Extensions;
-using CylaLia.Base.Extensions.DocumentLine;
-using CylaLia.Base.Extensions.Ext;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Base.Tools;

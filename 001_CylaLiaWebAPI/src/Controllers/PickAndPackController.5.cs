@@ -12,7 +12,6 @@ using CylaLia.WMS.API;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.Base.CatchWeight;
-using CylaLia.BaseLayer.DI.Enums;
 #endregion
 namespace CylaLia.WebAPI.Controllers
 {

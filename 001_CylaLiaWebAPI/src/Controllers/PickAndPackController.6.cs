@@ -1,13 +1,9 @@
 using CylaLia.Base;
 using CylaLia.Base.Extensions;
-using CylaLia.Base.Extensions.BusinessItem;
-using CylaLia.Base.Extensions.Database;
-using CylaLia.Base.Extensions.RepositoryFactory;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Connection;
 using CylaLia.Tools;
 using CylaLia.Tools.WMSConfiguration;
-using CylaLia.Tools.WMSConfiguration.Settings;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WMS.API.Services.PickAndPack;

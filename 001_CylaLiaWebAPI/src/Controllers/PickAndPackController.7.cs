@@ -1,13 +1,8 @@
 #region using CylaLia.Base;
 using CylaLia.Base;
 using CylaLia.Base.Extensions;
-using CylaLia.Base.Extensions.ItemMaster;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.BaseLayer;
-using CylaLia.BaseLayer.WMS;
-using CylaLia.BaseLayer.WMS.General;
-using CylaLia.BaseLayer.WMS.WMSDocuments;
-using CylaLia.BaseLayer.WMS.WMSDocuments.WMSDocumentLines;
 using CylaLia.Connection;
 using CylaLia.Core2;
 using CylaLia.WebAPI.Model.BusinessItem;

@@ -12,7 +12,6 @@ using System.Net;
 using System.Net.Http;
 using System.Web.Http;
 using System.Xml;
-using CylaLia.Base.Extensions.SAPbobsCOM;
 using B1WSFault = CylaLia.Core2.Data.BaseObjects.B1WSFault;
 using System.Web.Http.ModelBinding;
 using System.ComponentModel.Design;
@@ -21,7 +20,6 @@ using System.CodeDom;
 using Newtonsoft.Json;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Warehouse;
-using CylaLia.Base.Extensions.WMS.PickList;
 using CylaLia.Tools.Documents;
 
 namespace CylaLia.WebAPI.Controllers

@@ -8,7 +8,6 @@ using CylaLia.WebAPI.Model.Placeholders;
 using System.Linq;
 using System.Xml;
 using CylaLia.Base.WorkflowStepSettings;
-using CylaLia.Base.WorkflowStepSettings.SettingTypes;
 using System.IO;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.Base.HttpTools;

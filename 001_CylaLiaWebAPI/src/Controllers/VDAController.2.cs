@@ -2,7 +2,6 @@ using CylaLia.Base;
 using CylaLia.ProcessForce;
 using CylaLia.ProcessForce.API;
 using CylaLia.WMS.Database;
-using CylaLia.WMS.Database.Serialization;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.TimeActionFilter;

@@ -10,7 +10,6 @@ using CylaLia.WebAPI.Model;
 using System.Data;
 using CylaLia.WebAPI.Tools.Extensions;
 using CylaLia.Base.Extensions;
-using CylaLia.Base.Extensions.SU;
 #endregion
 
 namespace CylaLia.WebAPI.Tools
