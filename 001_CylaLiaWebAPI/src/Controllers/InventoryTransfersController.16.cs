@@ -1,3 +1,4 @@
+using CylaLia.Base.Extensions.BusinessItem;
 using CylaLia.Base;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.Extensions.Warehouse;

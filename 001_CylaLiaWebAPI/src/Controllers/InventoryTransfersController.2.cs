@@ -1,3 +1,4 @@
+using CylaLia.Base.Extensions.BusinessItem;
 using CylaLia.Tools.Documents.Enums;
 using CylaLia.Base.WorkflowStepSettings;
 using System;

@@ -1,3 +1,4 @@
+using CylaLia.Base.ServiceLayer;
 using CylaLia.Base.Managers;
 using CylaLia.Base.CustomQuery;
 using CylaLia.Base.CheckPointValidation;

@@ -1,3 +1,4 @@
+using CylaLia.WMS.API.Queries.Items;
 #region Using
 
 using CylaLia.Base;

@@ -1,3 +1,4 @@
+using CylaLia.Base.Extensions.SU;
 #region
 
 using System;

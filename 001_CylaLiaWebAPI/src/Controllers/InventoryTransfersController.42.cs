@@ -1,3 +1,4 @@
+using CylaLia.WMS.API.Queries.Items;
 using CylaLia.Base;
 using CylaLia.Base.HttpTools;
 using CylaLia.Base.Tools;

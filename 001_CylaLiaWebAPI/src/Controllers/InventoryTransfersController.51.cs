@@ -1,3 +1,4 @@
+using CylaLia.WMS.API.Queries.Items;
 using System;
 using System.Collections.Generic;
 using CylaLia.Base.Extensions;

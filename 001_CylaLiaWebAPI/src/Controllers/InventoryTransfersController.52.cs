@@ -1,3 +1,4 @@
+using CylaLia.WMS.API.Queries.Items;
 using CylaLia.Base.Managers;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,3 +1,4 @@
+using CylaLia.Base.ServiceLayer;
 using CylaLia.WebAPI.Model.BO;
 using CylaLia.Core2.DI;
 using CylaLia.Core2.DI.Database;
