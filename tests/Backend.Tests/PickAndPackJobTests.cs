@@ -1,0 +1,101 @@
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Text;
+using CylaLia.Connection;
+using CylaLia.Tools.Documents;
+using CylaLia.Tools.Translations;
+using CylaLia.WebAPI.Model.BusinessItem;
+using CylaLia.WMS.API.Services.SU;
+using Newtonsoft.Json.Linq;
+using OpenNETCF.IoC;
+using Xunit;
+
+namespace Backend.Tests
+{
+    /// <summary>Pick and pack jobs (A29, A30, A35) through the service's routes and its registered storage-unit handler.</summary>
+    public class PickAndPackJobTests
+    {
+        public PickAndPackJobTests() => TestDatabase.EnsureCreated();
+
+        private static HttpResponseMessage Send(string url, string json)
+        {
+            using (var client = ServiceHost.Client(ServiceHost.Register()))
+                return client.SendAsync(new HttpRequestMessage(HttpMethod.Put, url) { Content = new StringContent(json, Encoding.UTF8, "application/json") }).Result;
+        }
+
+        private static string Header(params (string Name, object Value)[] values) =>
+            "{\"Header\":[" + string.Join(",", values.Select(v => new JObject { ["Name"] = v.Name, ["Value"] = JToken.FromObject(v.Value) }.ToString())) + "]}";
+
+        [Fact]
+        public void A29_ReleasedPickListsOfACustomerComeAsOneListWithTheirBins()
+        {
+            int abs = PickAndPackTests.PickList("PPJ-I1", "PPJW1");
+            TestDatabase.Execute($@"UPDATE ""OWHS"" SET ""BinActivat"" = 'Y' WHERE ""WhsCode"" = 'PPJW1';
+                INSERT INTO ""OBIN"" (""AbsEntry"", ""BinCode"", ""WhsCode"") VALUES ({abs}, 'PPJW1-A1', 'PPJW1');
+                INSERT INTO ""ORDR"" (""DocEntry"", ""DocNum"", ""ObjType"", ""CardCode"") VALUES ({abs}, {abs}, 17, 'PPJ-C1');
+                INSERT INTO ""RDR1"" (""DocEntry"", ""LineNum"", ""ObjType"", ""ItemCode"", ""Quantity"", ""OpenQty"", ""OpenInvQty"", ""WhsCode"") VALUES ({abs}, 0, 17, 'PPJ-I1', 5, 5, 5, 'PPJW1');
+                INSERT INTO ""PKL2"" (""AbsEntry"", ""PickEntry"", ""Pkl2LinNum"", ""ItemCode"", ""BinAbs"", ""RelQtty"") VALUES ({abs}, 0, 0, 'PPJ-I1', {abs}, 5);");
+            var ok = Send("api/PickAndPack/picklists/all", Header(("TransactionWMS", (int)TransactionWMS.PickAndPack), ("CardCode", "PPJ-C1")));
+            Assert.Equal(HttpStatusCode.OK, ok.StatusCode);
+            var line = JObject.Parse(ok.Content.ReadAsStringAsync().Result).SelectToken("Childs[0].Properties[0]").ToString();
+            Assert.Contains("PPJ-I1", line);
+            Assert.Contains("PPJW1-A1", line);
+
+            var none = Send("api/PickAndPack/picklists/all", Header(("TransactionWMS", (int)TransactionWMS.PickAndPack), ("CardCode", "PPJ-NOBODY")));
+            Assert.NotEqual(HttpStatusCode.OK, none.StatusCode);
+            Assert.Contains("Pick List is empty", none.Content.ReadAsStringAsync().Result);
+        }
+
+        [Fact]
+        public void A30_AnExistingUnitAddedToAPickListIsPickedAndRemovedAgain()
+        {
+            _ = ServiceHost.Client();
+            int abs = PickAndPackTests.PickList("PPJ-I2", "PPJW2");
+            var parent = new BusinessItem();
+            parent["CardCode"] = "PPJ-C2";
+            var line = new SubBusinessItemContainer();
+            line["ItemCode"] = "PPJ-I2"; line["PickAbsEntry"] = abs; line["PickLineNum"] = 0; line["OpenQuantity"] = 5d; line["BaseDocEntry"] = abs; line["BaseDocumentType"] = 17;
+            parent.Childs.Add(new SubBusinessItem { Id = "Items", Properties = { line } });
+            var su = new LicensePlate();
+            su["SUCode"] = "PPJ-SU2"; su["WhsCode"] = "PPJW2"; su["BinAbs"] = 0;
+            var content = new SubBusinessItemContainer();
+            content["ItemCode"] = "PPJ-I2"; content["Quantity"] = 4d; content["SelectedQty"] = 4d;
+            su.Childs.Add(new SubBusinessItem { Properties = { content } });
+            var service = RootWorkItem.Services.Get<ISUTransactionService>();
+            WMSConnection conn = TestDatabase.OpenConnection();
+            var reader = CylaLia.Base.CustomConfig.CustomConfigurationManager.GetReader(conn);
+
+            var add = new AddOrDeleteExistingSUTransaction(TransactionWMS.PickAndPack, parent) { LicensePlates = { su } };
+            Assert.Equal(HttpStatusCode.OK, service.Complete(service.RegisterTransaction(add), conn, Translator.Manager, reader).StatusCode);
+            Assert.Equal(4m, TestDatabase.Scalar($@"SELECT ""PickQtty"" FROM ""PKL1"" WHERE ""AbsEntry"" = {abs}"));
+
+            var remove = new AddOrDeleteExistingSUTransaction(TransactionWMS.PickAndPack, parent) { LicensePlates = { su }, IsDelete = true };
+            Assert.Equal(HttpStatusCode.OK, service.Complete(service.RegisterTransaction(remove), conn, Translator.Manager, reader).StatusCode);
+            Assert.Equal(0m, TestDatabase.Scalar($@"SELECT ""PickQtty"" FROM ""PKL1"" WHERE ""AbsEntry"" = {abs}"));
+
+            content["SelectedQty"] = 0d;
+            var empty = new AddOrDeleteExistingSUTransaction(TransactionWMS.PickAndPack, parent) { LicensePlates = { su } };
+            Assert.Equal("Must select at least one item", service.Complete(service.RegisterTransaction(empty), conn, Translator.Manager, reader).Content.ReadAsStringAsync().Result);
+        }
+
+        [Fact]
+        public void A35_TwoEqualVdaLabelsAreAcceptedOnceAndSavedOnTheUnit()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""@CT_WMS_OCCT"" (""Code"", ""Name"", ""U_Value"") VALUES ('CommonSUVerifySuLabelsCardCodes', 'CommonSUVerifySuLabelsCardCodes', 'PPJ-C3')
+                ON CONFLICT (""Code"") DO UPDATE SET ""U_Value"" = 'PPJ-C3';
+                INSERT INTO ""@CT_WMS_OSTU"" (""Code"", ""U_Code"", ""U_BPPackageNo"") VALUES ('PPJ-SU3-USED', 'PPJ-SU3-USED', 'PPJ-L3') ON CONFLICT DO NOTHING;");
+            string Scan(string vda1, string vda2) => "{\"BusinessItem\":" + Header(("CardCode", "PPJ-C3"), ("VDA1", vda1), ("VDA2", vda2)) + "}";
+
+            var ok = Send("api/VDA/ScanVdaValidation", Scan("PPJ-L1", "PPJ-L1"));
+            Assert.Equal(HttpStatusCode.OK, ok.StatusCode);
+            Assert.Contains("PPJ-L1", JObject.Parse(ok.Content.ReadAsStringAsync().Result).SelectToken("Header[?(@.Name=='BPPackageNo')].Value").ToString());
+            Assert.Contains("You have two different labels on SU", Send("api/VDA/ScanVdaValidation", Scan("PPJ-L1", "PPJ-L2")).Content.ReadAsStringAsync().Result);
+            Assert.Contains("This number is already used in another SU", Send("api/VDA/ScanVdaValidation", Scan("PPJ-L3", "PPJ-L3")).Content.ReadAsStringAsync().Result);
+
+            var saved = Send("api/VDA/savesuvda?suCode=PPJ-SU4", "{\"Header\":[{\"Name\":\"VDA1\",\"Value\":\"PPJ-L4\"}],\"LicensePlates\":[" + Header(("SUCode", "PPJ-SU4")) + "]}");
+            var unit = JObject.Parse(saved.Content.ReadAsStringAsync().Result).SelectToken("LicensePlates[0]").ToString();
+            Assert.Contains("PPJ-L4", unit);
+        }
+    }
+}
