@@ -57,13 +57,16 @@ namespace Backend.Tests
             var line = new SubBusinessItemContainer();
             line["ItemCode"] = "PPJ-I2"; line["PickAbsEntry"] = abs; line["PickLineNum"] = 0; line["OpenQuantity"] = 5d; line["BaseDocEntry"] = abs; line["BaseDocumentType"] = 17;
             parent.Childs.Add(new SubBusinessItem { Id = "Items", Properties = { line } });
-            var su = new LicensePlate();
-            su["SUCode"] = "PPJ-SU2"; su["WhsCode"] = "PPJW2"; su["BinAbs"] = 0;
-            var content = new SubBusinessItemContainer();
-            content["ItemCode"] = "PPJ-I2"; content["Quantity"] = 4d; content["SelectedQty"] = 4d;
-            su.Childs.Add(new SubBusinessItem { Properties = { content } });
-            var service = RootWorkItem.Services.Get<ISUTransactionService>();
             WMSConnection conn = TestDatabase.OpenConnection();
+            var stock = CylaLia.WebAPI.LicensePlates.LicensePlateManager.GetNewLicensePlate(conn, true, "CT_WMS_OSTU", "", "", "PPJW2");
+            var stocked = new SubBusinessItemContainer();
+            stocked["ItemCode"] = "PPJ-I2"; stocked["Quantity"] = 4d;
+            stock.Childs[0].Properties.Add(stocked);
+            new CylaLia.Base.SU.SUManager(conn).SaveSU(stock);
+            var su = new CylaLia.Base.SU.SUManager(conn).GetSU((string)stock["SUCode"]);
+            var content = su.Childs[0].Properties[0];
+            content["SelectedQty"] = 4d;
+            var service = RootWorkItem.Services.Get<ISUTransactionService>();
             var reader = CylaLia.Base.CustomConfig.CustomConfigurationManager.GetReader(conn);
 
             var add = new AddOrDeleteExistingSUTransaction(TransactionWMS.PickAndPack, parent) { LicensePlates = { su } };
