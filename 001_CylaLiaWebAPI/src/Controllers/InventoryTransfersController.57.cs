@@ -11,7 +11,6 @@ using System.Net.Http.Headers;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Warehouse;
 using System.Net.Http.Formatting;
-using CylaLia.ProcessForce.API.Validation.Enums;
 using System.Web.Http.Results;
 using Force.DeepCloner;
 using Hangfire;
@@ -38,7 +37,7 @@ namespace CylaLia.WebAPI.Controllers
             newChild["FirstLocation"] = string.Empty;
             // The new line is numbered one above the current highest WMSLineNum, so it never
             // duplicates an existing number.
-            var max = parent.Childs[0].Properties.Max(z => z.GetValue("WMSLineNum"));
+            var max = parent.Childs[0].Properties.Max(z => z.GetValue<int>("WMSLineNum"));
             newChild["WMSLineNum"] = ++max;
             if (suChild != null)
             {
