@@ -1,4 +1,5 @@
 using System;
+using CylaLia.Tools.Documents.Enums;
 using System.Collections.Generic;
 using System.Data;
 using System.Net;

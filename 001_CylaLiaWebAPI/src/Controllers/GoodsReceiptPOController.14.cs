@@ -1,4 +1,5 @@
 using CylaLia.Base;
+using CylaLia.Base.SU;
 using CylaLia.Base.CheckPointValidation;
 using CylaLia.Base.PopUpOptions;
 using CylaLia.Base.Extensions;

@@ -1,4 +1,5 @@
 using CylaLia.Base;
+using CylaLia.WebAPI.LicensePlates;
 using CylaLia.Base.PopUpOptions;
 using CylaLia.Tools.CheckPointValidation.Configuration;
 using CylaLia.Base.CheckPointValidation;

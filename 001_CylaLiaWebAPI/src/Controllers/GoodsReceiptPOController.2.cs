@@ -3,6 +3,7 @@
 #region Usings
 
 using CylaLia.Base;
+using CylaLia.Tools.Documents.Enums;
 using CylaLia.Base.WorkflowStepSettings;
 using CylaLia.Base.UDF;
 using CylaLia.Base.PopUpOptions;

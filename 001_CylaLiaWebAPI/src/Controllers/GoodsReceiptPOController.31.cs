@@ -1,4 +1,5 @@
 using CylaLia.Base;
+using CylaLia.WebAPI.LicensePlates;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.Printer;

@@ -1,4 +1,5 @@
 using CylaLia.WebAPI.Model.BusinessItem;
+using CylaLia.Tools.Documents.Enums;
 using CylaLia.Base.PopUpOptions;
 using System;
 using System.Collections.Generic;

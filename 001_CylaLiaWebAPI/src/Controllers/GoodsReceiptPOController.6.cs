@@ -1,4 +1,6 @@
 using CylaLia.Base;
+using CylaLia.Base.SU;
+using CylaLia.Tools.Documents.Enums;
 using CylaLia.Base.WorkflowStepSettings;
 using CylaLia.Base.UDF;
 using CylaLia.Base.PopUpOptions;

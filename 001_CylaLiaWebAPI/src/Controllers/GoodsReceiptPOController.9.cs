@@ -1,4 +1,6 @@
 using System;
+using CylaLia.Tools.Documents.Enums;
+using CylaLia.Base.SU;
 using CylaLia.Base.UDF;
 using CylaLia.Base.PopUpOptions;
 using CylaLia.Base.CheckPointValidation;

@@ -1,4 +1,6 @@
 using CylaLia.Barcode.Decoder;
+using CylaLia.WebAPI.LicensePlates;
+using CylaLia.Base.SU;
 using CylaLia.Base.CustomQuery;
 using CylaLia.Tools.CheckPointValidation.Configuration;
 using CylaLia.Base.Enums;

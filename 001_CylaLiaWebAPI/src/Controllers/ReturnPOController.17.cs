@@ -1,4 +1,6 @@
 using CylaLia.Base.Extensions;
+using CylaLia.WebAPI.LicensePlates;
+using CylaLia.Base.SU;
 using CylaLia.Base.CustomQuery;
 using CylaLia.WMS.API.Queries;
 using CylaLia.WMS.API.Queries.Return;

@@ -1,4 +1,5 @@
 using CylaLia.Base;
+using CylaLia.Base.SU;
 using CylaLia.Base.Extensions;
 using CylaLia.WebAPI.Model.BusinessItem;
 using System;

@@ -3,6 +3,8 @@ namespace CylaLia.WebAPI.Controllers
     #region Using
 
     using CylaLia.BaseLayer.DI;
+    using CylaLia.Base.SU;
+    using CylaLia.Core2.DI.Database;
     using CylaLia.Tools.CheckPointValidation.Configuration;
     using CylaLia.Base.CheckPointValidation;
     using CylaLia.Connection;
