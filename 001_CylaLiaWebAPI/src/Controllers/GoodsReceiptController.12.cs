@@ -1,4 +1,5 @@
 using CylaLia.Base.Extensions.Warehouse;
+using CylaLia.WebAPI.Model.BO;
 using CylaLia.Tools.CheckPointValidation.Configuration;
 using CylaLia.Base.CustomQuery;
 using CylaLia.Base.CheckPointValidation;

@@ -1,4 +1,5 @@
 using CylaLia.Base;
+using CylaLia.Base.Managers;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.WebAPI.Model.BusinessItem;

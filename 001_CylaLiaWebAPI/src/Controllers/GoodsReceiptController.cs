@@ -1,6 +1,8 @@
 namespace CylaLia.WebAPI.Controllers
 {
     using System;
+    using CylaLia.WebAPI.Model.BO;
+    using CylaLia.Base.Managers;
     using CylaLia.Base.WorkflowStepSettings;
     using CylaLia.Base.UDF;
     using System.Collections.Generic;

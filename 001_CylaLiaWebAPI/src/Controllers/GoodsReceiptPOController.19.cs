@@ -1,4 +1,5 @@
 using CylaLia.Base;
+using CylaLia.Base.Managers;
 using CylaLia.Base.SU;
 using Force.DeepCloner;
 using CylaLia.Tools.CheckPointValidation.Configuration;

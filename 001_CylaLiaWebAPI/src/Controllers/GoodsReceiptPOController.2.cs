@@ -3,6 +3,8 @@
 #region Usings
 
 using CylaLia.Base;
+using CylaLia.WebAPI.Model.BO;
+using CylaLia.Base.Managers;
 using CylaLia.Tools.Documents.Enums;
 using CylaLia.Base.WorkflowStepSettings;
 using CylaLia.Base.UDF;

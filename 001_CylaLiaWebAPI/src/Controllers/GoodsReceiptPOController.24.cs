@@ -1,4 +1,6 @@
 using System;
+using CylaLia.WebAPI.Model.BO;
+using CylaLia.Base.Managers;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;

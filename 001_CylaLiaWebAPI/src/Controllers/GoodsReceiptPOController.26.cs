@@ -1,4 +1,5 @@
 using System;
+using CylaLia.Base.Managers;
 using System.Web.Mvc;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;

@@ -1,4 +1,5 @@
 using CylaLia.Base;
+using CylaLia.Base.Managers;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 using CylaLia.WebAPI.Model.TimeActionFilter;

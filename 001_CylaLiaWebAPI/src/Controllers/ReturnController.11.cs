@@ -3,6 +3,7 @@ namespace CylaLia.WebAPI.Controllers
     #region Using
 
     using System;
+    using CylaLia.Base.Managers;
     using CylaLia.Tools.CheckPointValidation.Configuration;
     using CylaLia.Base.UDF;
     using CylaLia.Base.CustomQuery;

@@ -1,4 +1,5 @@
 using CylaLia.Barcode.Decoder;
+using CylaLia.Base.Managers;
 using CylaLia.Base;
 using CylaLia.Base.CustomConfig;
 using CylaLia.Connection;

@@ -1,4 +1,5 @@
 using CylaLia.Base.Extensions;
+using CylaLia.Base.Managers;
 using CylaLia.WebAPI.LicensePlates;
 using CylaLia.Base.SU;
 using CylaLia.Base.CustomQuery;

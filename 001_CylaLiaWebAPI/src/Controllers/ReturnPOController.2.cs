@@ -1,4 +1,5 @@
 using System;
+using CylaLia.Base.Managers;
 using CylaLia.WMS.API.Queries.Return;
 using System.Collections.Generic;
 using System.Data;

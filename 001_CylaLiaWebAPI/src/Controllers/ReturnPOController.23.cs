@@ -1,4 +1,6 @@
 using CylaLia.Base;
+using CylaLia.WebAPI.Model.BO;
+using CylaLia.Base.Managers;
 using System.Net.Http;
 using System.Web.Http;
 using CylaLia.WebAPI.Model.UI;

@@ -1,4 +1,6 @@
 using System;
+using CylaLia.WebAPI.Model.BO;
+using CylaLia.Base.Managers;
 using CylaLia.Base.WorkflowStepSettings;
 using CylaLia.Base.UDF;
 using System.Collections.Generic;
