@@ -23,6 +23,9 @@ namespace CylaLia.WebAPI.Tools
     {
         public partial class Return
         {
+            static Return _manager;
+            public static Return Manager => _manager ?? (_manager = new Return());
+
             /// <summary>
             /// Adds a return line for the scanned item, or finds the matching line, and gives its
             /// number in wmsLineNum. Throws when the scan is invalid or serialization cannot be
