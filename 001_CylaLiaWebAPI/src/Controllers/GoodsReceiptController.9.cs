@@ -1,4 +1,5 @@
 using CylaLia.Base;
+using CylaLia.Base.ServiceLayer;
 using CylaLia.Base.Managers;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Http;

@@ -1,4 +1,5 @@
 using CylaLia.Base;
+using CylaLia.WebAPI.Model.Enums;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Tools;
 using CylaLia.Connection;

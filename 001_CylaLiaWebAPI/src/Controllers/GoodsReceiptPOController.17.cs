@@ -1,4 +1,5 @@
 using CylaLia.Base;
+using CylaLia.Base.Extensions.SU;
 using CylaLia.Base.Managers;
 using CylaLia.WebAPI.LicensePlates;
 using CylaLia.Base.PopUpOptions;

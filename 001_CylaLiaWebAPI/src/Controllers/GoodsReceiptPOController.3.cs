@@ -1,4 +1,6 @@
 using System.Web.SessionState;
+using CylaLia.Base.Extensions.BusinessItem;
+using Base.Extensions.BusinessItem;
 using CylaLia.Base.PopUpOptions;
 
 namespace CylaLia.WebAPI.Controllers

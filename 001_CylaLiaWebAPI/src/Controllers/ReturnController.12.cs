@@ -1,6 +1,7 @@
 #region using
 
 using CylaLia.Barcode.Decoder;
+using CylaLia.Base.ServiceLayer;
 using CylaLia.Tools.CheckPointValidation.Configuration;
 using CylaLia.Base.CheckPointValidation;
 using CylaLia.WebAPI.Model.Scanner;

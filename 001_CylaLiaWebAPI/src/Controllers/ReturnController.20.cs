@@ -1,4 +1,5 @@
 using CylaLia.Base;
+using CylaLia.Base.ServiceLayer;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.Printer;
 using CylaLia.WebAPI.Model.TimeActionFilter;

@@ -1,6 +1,7 @@
 #pragma warning disable 1591
 
 using System;
+using CylaLia.Base.ServiceLayer;
 using CylaLia.Base.CheckPointValidation;
 using CylaLia.Base.UDF;
 using System.Linq;

@@ -1,4 +1,5 @@
 using System;
+using CylaLia.Base.ServiceLayer;
 using CylaLia.Base.UDF;
 using CylaLia.Base.CheckPointValidation;
 using System.Collections.Generic;

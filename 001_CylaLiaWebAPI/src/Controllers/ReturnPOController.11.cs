@@ -1,4 +1,5 @@
 using CylaLia.Barcode.Decoder;
+using CylaLia.Base.ServiceLayer;
 using CylaLia.WebAPI.LicensePlates;
 using CylaLia.Base.SU;
 using CylaLia.Base.CustomQuery;

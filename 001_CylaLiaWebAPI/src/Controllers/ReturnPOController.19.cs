@@ -1,4 +1,5 @@
 using CylaLia.Base;
+using CylaLia.Base.ServiceLayer;
 using CylaLia.Core2.DI.Database;
 using CylaLia.SAP;
 using CylaLia.WebAPI.Model.BusinessItem;

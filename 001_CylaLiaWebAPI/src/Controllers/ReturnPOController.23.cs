@@ -1,4 +1,5 @@
 using CylaLia.Base;
+using CylaLia.WebAPI.Model.UI.AppDescription;
 using CylaLia.WebAPI.Model.BO;
 using CylaLia.Base.Managers;
 using System.Net.Http;

@@ -1,6 +1,7 @@
 namespace CylaLia.WebAPI.Controllers
 {
    using CylaLia.Base;
+   using CylaLia.Base.ServiceLayer;
    using CylaLia.Base.CheckPointValidation;
    using CylaLia.Base.Extensions;
    using CylaLia.Base.Extensions.Http;

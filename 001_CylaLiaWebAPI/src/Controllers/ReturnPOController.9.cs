@@ -3,6 +3,7 @@ namespace CylaLia.WebAPI.Controllers
     #region Using
 
     using CylaLia.BaseLayer.DI;
+    using CylaLia.Base.ServiceLayer;
     using CylaLia.Base.Managers;
     using CylaLia.Base.SU;
     using CylaLia.Core2.DI.Database;

@@ -1,4 +1,5 @@
 using System;
+using CylaLia.Base.ServiceLayer;
 using CylaLia.Base.Managers;
 using CylaLia.Tools.CheckPointValidation.Configuration;
 using CylaLia.Base.CustomQuery;
