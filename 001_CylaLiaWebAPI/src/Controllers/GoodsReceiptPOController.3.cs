@@ -1,6 +1,4 @@
 using System.Web.SessionState;
-using CylaLia.Base.Extensions.BusinessItem;
-using Base.Extensions.BusinessItem;
 using CylaLia.Base.PopUpOptions;
 
 namespace CylaLia.WebAPI.Controllers
@@ -13,6 +11,7 @@ namespace CylaLia.WebAPI.Controllers
     using System.Web.Http;
     using Base;
     using Base.Extensions;
+    using Base.Extensions.BusinessItem;
     using Base.Extensions.Warehouse;
     using CylaLia.Base.CustomConfig;
     using CylaLia.Base.Tools;
