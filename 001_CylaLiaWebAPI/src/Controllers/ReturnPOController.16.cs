@@ -145,7 +145,7 @@ namespace CylaLia.WebAPI.Controllers
             SUManager SUM = new SUManager(Connection);
             SUTools tools = new SUTools();
             tools.Connection = Connection;
-            HttpRequestMessageExtensions.ClientType client = Request.GetClientType();
+            CylaLia.Base.Extensions.Http.HttpRequestMessageExtensions.ClientType client = Request.GetClientType();
 
             var su = SUM.GetSU(lplCode);
             var shortSU = SUM.GetShortSU(lplCode, TransactionWMS.Return);
