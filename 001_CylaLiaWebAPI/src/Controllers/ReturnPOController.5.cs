@@ -1,6 +1,9 @@
 namespace CylaLia.WebAPI.Controllers
 {
    using CylaLia.Base;
+   using static CylaLia.Base.UDF.UDFConfigReader;
+   using static CylaLia.Base.UDF.UDFAutoSelectManager;
+   using CylaLia.Constants;
    using CylaLia.Base.ServiceLayer;
    using CylaLia.Base.CheckPointValidation;
    using CylaLia.Base.Extensions;
