@@ -36,9 +36,15 @@ namespace CylaLia.WebAPI.Controllers
         /// </summary>
         private class AddSUReturnType
         {
-            public object Content;
+            public dynamic Content;
 
             public int ContentType;
+        }
+
+        /// ContentType of an AddSUReturnType whose Content is a finished response.
+        private static class AddSUReturnTypeContentType
+        {
+            public const int Response = 1;
         }
 
         private static XmlSerializer serWorkflow = new XmlSerializer(typeof(Workflow));

@@ -116,7 +116,7 @@ namespace CylaLia.WebAPI.Controllers
 
                 if (itm == null)
                 {
-                    documentBusinessItem = CylaLia.WebAPI.Tools.ControllerTools.GoodsReceiptPO.Manager.AddNewItem(Request, documentBusinessItem, ((BusinessItemBase)lineBusinessItem).Header["ItemCode"], ((BusinessItemBase)lineBusinessItem).Header["WhsCode"], wmsConnection, ref wmsLineNum, uomGroup: ((BusinessItemBase)lineBusinessItem).Header["UoM"]);
+                    documentBusinessItem = CylaLia.WebAPI.Tools.ControllerTools.GoodsReceiptPO.Manager.AddNewItem(Request, documentBusinessItem, ((BusinessItemBase)lineBusinessItem).Header["ItemCode"], ((BusinessItemBase)lineBusinessItem).Header["WhsCode"], wmsConnection, out wmsLineNum, uomGroup: ((BusinessItemBase)lineBusinessItem).Header["UoM"]);
                     itm = documentBusinessItem.Childs[0].Properties.FirstOrDefault(p => p.Properties["WMSLineNum"] == wmsLineNum);
                     DocumentsTools.SynchronizeSUExistingItemWithNewAdded(documentBusinessItem, wmsLineNum, ((BusinessItemBase)lineBusinessItem).Header["ItemCode"]);
                 }

@@ -96,7 +96,7 @@ namespace CylaLia.WebAPI.Controllers
 
                 if (subPickLine == null)
                 {
-                    parameters = Return.Manager.AddNewItem(Request, parameters, BinItem.Header["ItemCode"], BinItem.Header["WhsCode"], wmsConnection, ref wmsLineNum, Session);
+                    parameters = Return.Manager.AddNewItem(Request, parameters, BinItem.Header["ItemCode"], BinItem.Header["WhsCode"], wmsConnection, out wmsLineNum, Session);
                     subPickLine = parameters.Childs[0].Properties.FirstOrDefault(p => p.Properties["WMSLineNum"] == wmsLineNum);
                 }
             }

@@ -85,9 +85,9 @@ namespace CylaLia.WebAPI.Controllers
             poLine = whStateItem.Childs[0].Properties.FirstOrDefault(p => p.Properties[Fields.WMSLineNum] == wmsLineNum);
             if (poLine == null)
             {
-               // wmsLineNum is passed by ref and is updated to the new line's number. The lookup
+               // wmsLineNum is an out argument set to the new line's number. The lookup
                // on the next line depends on that updated value.
-               whStateItem = ReturnPO.Manager.AddNewItem(Request, whStateItem, header.Header[BusinessObjectInfo.prpItemCode], header.Header[BusinessObjectInfo.prpWhsCode], wmsConnection, ref wmsLineNum, Session);
+               whStateItem = ReturnPO.Manager.AddNewItem(Request, whStateItem, header.Header[BusinessObjectInfo.prpItemCode], header.Header[BusinessObjectInfo.prpWhsCode], wmsConnection, out wmsLineNum, Session);
                poLine = whStateItem.Childs[0].Properties.FirstOrDefault(p => p.Properties[Fields.WMSLineNum] == wmsLineNum);
             }
          }
