@@ -22,6 +22,9 @@ using CylaLia.Connection;
 #endregion Using Directives
 using CylaLia.WebAPI.Attributes;
 
+using CylaLia.WebAPI.Model.Enums;
+using CylaLia.WebAPI.Tools;
+
 namespace CylaLia.WebAPI.Controllers.SU
 {
     public partial class AddExistingSUController : CylaLia.Base.BaseController
