@@ -1,4 +1,6 @@
 using CylaLia.Base;
+using CylaLia.Base.Managers;
+using CylaLia.Base.SU;
 using CylaLia.Tools.CheckPointValidation.Configuration;
 using CylaLia.Base.UDF;
 using CylaLia.Base.CheckPointValidation;
