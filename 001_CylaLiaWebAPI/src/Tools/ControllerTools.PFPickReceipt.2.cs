@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using CylaLia.Connection;
 using CylaLia.WebAPI.Model.BusinessItem;
-using static CylaLia.Base.Extensions.BusinessItemExtensions;
 using static CylaLia.Base.Extensions.ConnectionExtensions;
 using static CylaLia.Base.Extensions.Warehouse.WarehouseExtensions;
 using CylaLia.Tools.WMSConfiguration;
@@ -13,19 +12,10 @@ using System.Net.Http;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 using CylaLia.WebAPI.Model.UI.Workflows;
-using CylaLia.WebAPI.Model.Resources;
-using CylaLia.WebAPI.Model.UI;
 using CylaLia.WebAPI.Model.BO;
 using static CylaLia.Base.Extensions.StringExtensions;
-using static CylaLia.Tools.Documents.DocumentGenericValidations;
-using CylaLia.WebAPI.Model.Database;
-using CylaLia.WebAPI.Core.Database.CylaLia;
-using CylaLia.WebAPI.DB;
-using CylaLia.WebAPI.Model.PackageItem;
-using static CylaLia.Base.Extensions.JsonExtensions;
 using CylaLia.Base.CustomQuery;
 using Newtonsoft.Json;
-using static CylaLia.Base.Extensions.FormattingExtensions;
 
 namespace CylaLia.WebAPI.Tools
 {

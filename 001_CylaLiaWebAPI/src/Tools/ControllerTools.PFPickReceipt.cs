@@ -1,15 +1,9 @@
 using CylaLia.Connection;
-using CylaLia.Tools.SAP;
 using CylaLia.Tools.WMSConfiguration;
-using CylaLia.WebAPI.Controllers.Services;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BO;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
-using CylaLia.WebAPI.Model.Stock;
-using CylaLia.WebAPI.Model.WMSConfiguration;
-using CylaLia.WebAPI.Service.Controllers.Services;
-using CylaLia.WMS.API.Model;
 using System;
 using System.Collections.Generic;
 using System.Linq;
