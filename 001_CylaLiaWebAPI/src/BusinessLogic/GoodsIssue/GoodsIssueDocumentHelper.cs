@@ -51,9 +51,10 @@ namespace CylaLia.WebAPI.BusinessLogic.GoodsIssue
             return SetKeys(form, docEntry, Row(conn, "SELECT \"DocNum\" FROM \"OIGE\" WHERE \"DocEntry\" = @entry", "entry", docEntry).GetValue<int>("DocNum"));
         }
 
-        private static void AddBatchesSerialsAndBins(Document_Lines lines, SubBusinessItemContainer line, double qty, bool batches, bool serials)
+        private static void AddBatchesSerialsAndBins(Document_Lines lines, BusinessItem<BusinessProperty>.Container line, double qty, bool batches, bool serials)
         {
-            var subs = (line.Containers ?? new List<SubBusinessItemContainer>()).Where(s => !string.IsNullOrEmpty(s.GetValue<string>("DistNumber")) || s.GetValue<int>("BinAbsEntry") > 0).ToList();
+            // Storage units (SUCode) are not batches: their content is in the line's quantity.
+            var subs = line.Containers.Where(s => !s.Header.ContainsKey("SUCode") && (!string.IsNullOrEmpty(s.GetValue<string>("DistNumber")) || s.GetValue<int>("BinAbsEntry") > 0)).ToList();
             int lineBin = line.GetValue<int>("BinAbsEntry");
             int row = 0, bin = 0;
             foreach (var sub in subs)
