@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text;
@@ -15,6 +16,52 @@ namespace Backend.Tests
         {
             using (var client = ServiceHost.Client(ServiceHost.Register()))
                 return client.SendAsync(new HttpRequestMessage(method, url) { Content = new StringContent(json ?? "{}", Encoding.UTF8, "application/json") }).Result;
+        }
+
+        private static string P(string name, object value) => "{\"Name\":\"" + name + "\",\"Value\":" + Newtonsoft.Json.JsonConvert.SerializeObject(value) + "}";
+
+        /// Two items in warehouse GI1: GI-I1 (10 on hand) and batch item GI-B1 with batch GI-L1 (3 on hand).
+        private static void GoodsIssueStock()
+        {
+            TestDatabase.Execute(@"DELETE FROM ""OITM"" WHERE ""ItemCode"" IN ('GI-I1', 'GI-B1'); DELETE FROM ""OWHS"" WHERE ""WhsCode"" = 'GI1';
+                DELETE FROM ""OITW"" WHERE ""WhsCode"" = 'GI1'; DELETE FROM ""OBTN"" WHERE ""ItemCode"" = 'GI-B1'; DELETE FROM ""OBTQ"" WHERE ""ItemCode"" = 'GI-B1';
+                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('GI1', 'Goods issue');
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManBtchNum"") VALUES ('GI-I1', 'Plain item', 'N'), ('GI-B1', 'Batch item', 'Y');
+                INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('GI-I1', 'GI1', 10), ('GI-B1', 'GI1', 3);
+                INSERT INTO ""OBTN"" (""AbsEntry"", ""ItemCode"", ""SysNumber"", ""DistNumber"") VALUES (9601, 'GI-B1', 1, 'GI-L1');
+                INSERT INTO ""OBTQ"" (""ItemCode"", ""SysNumber"", ""WhsCode"", ""MdAbsEntry"", ""Quantity"") VALUES ('GI-B1', 1, 'GI1', 9601, 3);");
+        }
+
+        private static string Form(double batchQty) => "{\"Header\":[" + P("Comments", "Scrap") + "],\"Containers\":[" +
+            "{\"Properties\":[" + P("ItemCode", "GI-I1") + "," + P("WhsCode", "GI1") + "," + P("Quantity", 4) + "]}," +
+            "{\"Properties\":[" + P("ItemCode", "GI-B1") + "," + P("WhsCode", "GI1") + "," + P("Quantity", batchQty) + "],\"Containers\":[{\"Properties\":[" + P("DistNumber", "GI-L1") + "," + P("Quantity", batchQty) + "]}]}]}";
+
+        [Fact]
+        public void A36_GoodsIssueFormIsPostedOnceAsAnErpGoodsIssueThatTakesTheStock()
+        {
+            GoodsIssueStock();
+            var created = Send(HttpMethod.Post, "api/GI?objectId=gi-test-1", Form(2));
+            Assert.Equal(HttpStatusCode.Created, created.StatusCode);
+            int docEntry = JObject.Parse(created.Content.ReadAsStringAsync().Result)["Header"].First(p => (string)p["Name"] == "DocEntry")["Value"].Value<int>();
+            Assert.Equal(2L, TestDatabase.Scalar($@"SELECT COUNT(*) FROM ""IGE1"" WHERE ""DocEntry"" = {docEntry}"));
+            Assert.Equal(6m, TestDatabase.Scalar(@"SELECT ""OnHand"" FROM ""OITW"" WHERE ""ItemCode"" = 'GI-I1' AND ""WhsCode"" = 'GI1'"));
+            Assert.Equal(1m, TestDatabase.Scalar(@"SELECT ""Quantity"" FROM ""OBTQ"" WHERE ""ItemCode"" = 'GI-B1'"));
+
+            // The same object id posted again gives back that document and takes no more stock.
+            Assert.Equal(HttpStatusCode.Created, Send(HttpMethod.Post, "api/GI?objectId=gi-test-1", Form(2)).StatusCode);
+            Assert.Equal(1L, TestDatabase.Scalar(@"SELECT COUNT(*) FROM ""OIGE"" WHERE ""U_CT_WMS_ObjId"" = 'gi-test-1'"));
+            Assert.Equal(6m, TestDatabase.Scalar(@"SELECT ""OnHand"" FROM ""OITW"" WHERE ""ItemCode"" = 'GI-I1' AND ""WhsCode"" = 'GI1'"));
+        }
+
+        [Fact]
+        public void A36_MoreThanTheBatchHoldsIsRefusedAndNothingIsIssued()
+        {
+            GoodsIssueStock();
+            var refused = Send(HttpMethod.Post, "api/GI?objectId=gi-test-2", Form(5));
+            Assert.Equal(HttpStatusCode.InternalServerError, refused.StatusCode);
+            Assert.Contains("negative inventory", refused.Content.ReadAsStringAsync().Result);
+            Assert.Equal(10m, TestDatabase.Scalar(@"SELECT ""OnHand"" FROM ""OITW"" WHERE ""ItemCode"" = 'GI-I1' AND ""WhsCode"" = 'GI1'"));
+            Assert.Equal(0L, TestDatabase.Scalar(@"SELECT COUNT(*) FROM ""OIGE"" WHERE ""U_CT_WMS_ObjId"" = 'gi-test-2'"));
         }
 
         [Fact]
