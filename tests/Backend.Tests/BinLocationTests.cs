@@ -20,9 +20,9 @@ namespace Backend.Tests
         [Fact]
         public void ScanBinResolvesBinCodeOrBarcodeAndRejectsUnknownOrShared()
         {
+            var client = ServiceHost.Client(ServiceHost.Register());
             TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"", ""BinActivat"") VALUES ('A9W', 'A9', 'Y'), ('A9X', 'A9 X', 'Y');
                 INSERT INTO ""OBIN"" (""AbsEntry"", ""BinCode"", ""WhsCode"", ""BarCode"") VALUES (9001, 'A9W-01', 'A9W', 'BC9001'), (9002, 'A9W-02', 'A9W', 'BC9SHARED'), (9003, 'A9X-01', 'A9X', 'BC9SHARED');");
-            var client = ServiceHost.Client(ServiceHost.Register());
             JToken Scan(string raw, string whs) => JToken.Parse(client.PutAsync("api/binlocations/scanbin?scannerValue=" + raw,
                 Json("{\"ScannerData\":{\"RawData\":\"" + raw + "\"},\"BusinessItem\":{\"Header\":[{\"Name\":\"WhsCode\",\"Value\":\"" + whs + "\"}]}}")).Result.Content.ReadAsStringAsync().Result);
 

@@ -1,0 +1,1 @@
+SELECT DISTINCT T0."WhsCode", T0."WhsName", T0."BinActivat" FROM "OWHS" T0 INNER JOIN "OITW" T3 ON T3."WhsCode" = T0."WhsCode" WHERE T0."Inactive" = 'N' AND T3."Locked" = 'N' @ItemCodeCondition ORDER BY T0."WhsCode"

@@ -1,0 +1,1 @@
+SELECT T0."WhsCode", T0."WhsName", T0."BinActivat", T3."ItemCode", T3."OnHand", T3."IsCommited", T3."OnHand" - T3."IsCommited" AS "Available" FROM "OWHS" T0 INNER JOIN "OITW" T3 ON T3."WhsCode" = T0."WhsCode" WHERE T0."Inactive" = 'N' AND T3."ItemCode" = '@ItemCode' AND T3."OnHand" > 0 ORDER BY T0."WhsCode"

@@ -1,0 +1,45 @@
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Backend.Tests
+{
+    /// <summary>A10 warehouse and bin lists; A12 item and warehouse stock info.</summary>
+    public class WarehouseTests
+    {
+        private static JArray Put(HttpClient client, string route, string json, out string pagination)
+        {
+            var response = client.PutAsync(route, new StringContent(json, Encoding.UTF8, "application/json")).Result;
+            pagination = response.Headers.TryGetValues("X-Pagination", out var values) ? values.First() : null;
+            return JArray.Parse(response.Content.ReadAsStringAsync().Result);
+        }
+
+        private static string[] Column(JArray rows, string name) =>
+            rows.Select(r => (string)r["Header"].First(p => (string)p["Name"] == name)["Value"]).ToArray();
+
+        [Fact]
+        public void WarehouseListsAllOrThoseHoldingTheItemAndBinsOfAWarehouse()
+        {
+            var client = ServiceHost.Client(ServiceHost.Register());
+            TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"", ""BinActivat"", ""Inactive"") VALUES ('A10A', 'A10 A', 'Y', 'N'), ('A10B', 'A10 B', 'N', 'N'), ('A10C', 'A10 C', 'N', 'Y');
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('A10-I1', 'A10 item');
+                INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('A10-I1', 'A10B', 5);
+                INSERT INTO ""OBIN"" (""AbsEntry"", ""BinCode"", ""WhsCode"") VALUES (10001, 'A10A-01', 'A10A'), (10002, 'A10A-02', 'A10A');");
+            var all = Put(client, "api/Warehouses?pageSize=1000", "{\"Header\":[{\"Name\":\"TransactionWMS\",\"Value\":0}]}", out var pagination);
+            Assert.Contains("A10A", Column(all, "WhsCode"));
+            Assert.DoesNotContain("A10C", Column(all, "WhsCode"));
+            Assert.NotNull(pagination);
+
+            var forItem = Put(client, "api/Warehouses/Item", "{\"Header\":[{\"Name\":\"TransactionWMS\",\"Value\":0},{\"Name\":\"ItemCode\",\"Value\":\"A10-I1\"}]}", out _);
+            Assert.Equal(new[] { "A10B" }, Column(forItem, "WhsCode"));
+            var unknownItem = Put(client, "api/Warehouses/Item?pageSize=1000", "{\"Header\":[{\"Name\":\"TransactionWMS\",\"Value\":0},{\"Name\":\"ItemCode\",\"Value\":\"A10-NONE\"}]}", out _);
+            // An unknown item code drops the item filter: every warehouse holding any item.
+            Assert.Contains("A10B", Column(unknownItem, "WhsCode"));
+
+            var bins = Put(client, "api/warehouses/GetBinLocationListForWarehouse", "{\"BusinessItems\":[{\"Header\":[{\"Name\":\"TransactionWMS\",\"Value\":0},{\"Name\":\"WhsCode\",\"Value\":\"A10A\"}]}]}", out _);
+            Assert.Equal(new[] { "A10A-01", "A10A-02" }, Column(bins, "BinCode"));
+        }
+    }
+}
