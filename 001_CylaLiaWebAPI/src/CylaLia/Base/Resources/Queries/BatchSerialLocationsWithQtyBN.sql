@@ -1,0 +1,1 @@
+SELECT T0."WhsCode", T1."BinAbs", T2."BinCode", COALESCE(T1."OnHandQty", T0."Quantity") AS "Quantity" FROM "OBTQ" T0 LEFT JOIN "OBBQ" T1 ON T1."SnBMDAbs" = T0."MdAbsEntry" AND T1."WhsCode" = T0."WhsCode" AND T1."OnHandQty" > 0 LEFT JOIN "OBIN" T2 ON T2."AbsEntry" = T1."BinAbs" WHERE T0."MdAbsEntry" = @AbsEntry AND T0."Quantity" > 0 ORDER BY T0."WhsCode", T2."BinCode"
