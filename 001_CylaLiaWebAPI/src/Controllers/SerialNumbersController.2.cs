@@ -24,7 +24,6 @@ using CylaLia.WebAPI.Model.Queries;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using static CylaLia.WebAPI.Model.Placeholders.RequestPlaceholder;
 
-using ProductionOrdersQueryManager = CylaLia.Base.CustomQuery.ProductionOrders.ProductionOrdersQueryManager;
 
 namespace CylaLia.WebAPI.Controllers
 {

@@ -1,6 +1,5 @@
 using CylaLia.Base;
 using CylaLia.Base.CustomQuery;
-using CylaLia.Core2.BusinessObjects;
 using CylaLia.Tools.CustomQuery.Configuration;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Model.BusinessItem;
@@ -12,18 +11,10 @@ using System.Linq;
 using System.Net.Http;
 using System.Transactions;
 using System.Web.Http;
-using CylaLia.ProcessForce.API.Document;
 using System.Web.UI;
-using CylaLia.AppEngine.SerializationPlugin.Models;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.Placeholders;
-using CylaLia.WebAPI.Model.Responses;
 using CylaLia.WebAPI.Tools;
-using CylaLia.WebAPI.Tools.iOverrideable;
-using CylaLia.WebAPI.Tools.StaticMethods;
-using CylaLia.WebAPI.Tools.Validators;
-using CylaLia.WMS.API.Bin;
-using CylaLia.WMS.API.Document;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 
 namespace CylaLia.WebAPI.Controllers
