@@ -21,6 +21,7 @@ using CylaLia.Base.Managers;
 using CylaLia.Base.UDF;
 using CylaLia.Base.CheckPointValidation;
 using CylaLia.Tools.CheckPointValidation.Configuration;
+using CylaLia.Base.Tools.SSCC;
 namespace CylaLia.WebAPI.Controllers
 {
     public partial class StorageUnitsController : Base.BaseController

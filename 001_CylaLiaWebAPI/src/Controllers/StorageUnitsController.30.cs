@@ -20,6 +20,7 @@ using CylaLia.Tools.Documents;
 using CylaLia.WMS.API.Tools;
 
 using CylaLia.Base.BatchManager;
+using CylaLia.Base.Extensions.BusinessItem;
 namespace CylaLia.WebAPI.Controllers
 {
     public partial class StorageUnitsController : BaseController

@@ -17,6 +17,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Web.Http;
 
+using CylaLia.Base.Extensions.SU;
 namespace CylaLia.WebAPI.Controllers
 {
     public partial class StorageUnitsController: BaseController

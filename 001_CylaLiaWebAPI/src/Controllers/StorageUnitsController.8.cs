@@ -36,6 +36,7 @@ using CylaLia.Barcode.Decoder;
 using CylaLia.Base.CheckPointValidation;
 using CylaLia.Base.CheckPointValidation.Configuration;
 using CylaLia.Tools.CheckPointValidation.Configuration;
+using CylaLia.Base.Tools.SSCC;
 namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]

@@ -16,6 +16,7 @@ using System.Net.Http;
 using System.Web;
 using System.Web.Http;
 
+using CylaLia.Base.Extensions.SU;
 namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]

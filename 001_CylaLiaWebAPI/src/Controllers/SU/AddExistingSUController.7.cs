@@ -12,6 +12,7 @@ using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Tools;
 
+using CylaLia.Base.Extensions.BusinessItem;
 namespace CylaLia.WebAPI.Controllers.SU
 {
     public partial class AddExistingSUController : BaseController
