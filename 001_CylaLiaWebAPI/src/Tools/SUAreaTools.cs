@@ -247,7 +247,7 @@ namespace CylaLia.WebAPI.Tools
                         // The stored entry is read back to get the matching bin code, so code and
                         // entry always agree.
                         value.UserFields["CTSPBinAbsEntry"] = conn.DefaultBinAbsForWarehouse(whsCode);
-                        binCode = conn.BinCode(Convert.ToInt32(value.UserFields["CTSPBinAbsEntry"]));
+                        binCode = conn.BinCode((int)Convert.ToInt32(value.UserFields["CTSPBinAbsEntry"]));
 
                         value.UserFields["CTSPBinCode"] = binCode;
                     }
