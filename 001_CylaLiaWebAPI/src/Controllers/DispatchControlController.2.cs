@@ -4,7 +4,6 @@ using CylaLia.Barcode.Decoder;
 using CylaLia.Base;
 using CylaLia.Base.Managers;
 using CylaLia.Base.Tools;
-using CylaLia.ProcessForce.API.Exceptions;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using static CylaLia.WebAPI.Tools.ControllerTools;

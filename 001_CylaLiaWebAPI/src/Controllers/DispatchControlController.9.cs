@@ -20,8 +20,6 @@ namespace CylaLia.WebAPI.Controllers
 {
     public partial class DispatchControlController : BaseController
     {
-        private static XmlSerializer serializerWorkflow = new XmlSerializer(typeof(Workflow));
-        private static XmlSerializer serializerBusinessobject = new XmlSerializer(typeof(BusinessObject));
         private static Logger _log = LogManager.GetLogger("CylaLia WMS Server");
 
         [HttpPut]

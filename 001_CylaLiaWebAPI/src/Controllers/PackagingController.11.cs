@@ -22,7 +22,7 @@ using SAPbobsCOM;
 
 using CylaLia.WebAPI.Model;
 
-using CylaLia.WebAPI.Model.Warehouse;
+using static CylaLia.WebAPI.Model.Warehouse;
 using Newtonsoft.Json;
 using System.Runtime.ExceptionServices;
 

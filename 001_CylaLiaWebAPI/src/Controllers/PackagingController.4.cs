@@ -11,17 +11,11 @@ using CylaLia.WebAPI.Tools;
 using CylaLia.Base;
 using System.Web;
 using CylaLia.Core2;
-using CylaLia.ProcessForce.API.Item;
-using CylaLia.ProcessForce.API.Editors;
 using CylaLia.WebAPI.Model.Placeholders;
-using CylaLia.ProcessForce.API.Documents.ProductionOrder;
 using Hangfire;
 using CylaLia.WMS.API;
-using CylaLia.ProcessForce.API.Exceptions;
-using CylaLia.ProcessForce.API.Documents.Base;
 using CylaLia.ProcessForce.API;
 using ProcessForce = CylaLia.ProcessForce.API;
-using CylaLia.ProcessForce.API.Common;
 using CylaLia.Barcode.Decoder;
 
 namespace CylaLia.WebAPI.Controllers

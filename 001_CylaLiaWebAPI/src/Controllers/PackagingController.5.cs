@@ -11,7 +11,6 @@ using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Tools;
 using CylaLia.WebAPI.Model;
 using SAPbobsCOM;
-using SaveOptions = CylaLia.WebAPI.Model.SaveOptions;
 using System.Net.NetworkInformation;
 
 namespace CylaLia.WebAPI.Controllers

@@ -10,12 +10,7 @@ using System.Linq;
 using System.Web.Http;
 using System.Net;
 using CylaLia.WebAPI.Tools;
-using CylaLia.ProcessForce.API.Documents;
-using CylaLia.ProcessForce.API.Documents.Transactions;
-using CylaLia.ProcessForce.API.Core;
-using CylaLia.ProcessForce.API.Items.Resources;
 using System.Web.Http.Results;
-using static CylaLia.ProcessForce.API.Items.Resources.Resource;
 namespace CylaLia.WebAPI.Controllers
 {
     public partial class PackagingController : BaseController

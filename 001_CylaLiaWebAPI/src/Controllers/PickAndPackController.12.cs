@@ -1,7 +1,5 @@
 using CylaLia.Base;
 using CylaLia.Core2;
-using CylaLia.ProcessForce.API.Exceptions;
-using CylaLia.ProcessForce.API.Documents;
 using Hangfire;
 using System;
 using System.Linq;
@@ -14,9 +12,7 @@ using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Tools;
-using BusinessItemExtensions = CylaLia.Base.Extensions.BusinessItemExtensions;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
-using SQL = CylaLia.Core.Db.Database.SQL;
 using CylaLia.Base.Extensions.Warehouse;
 using static CylaLia.WebAPI.Tools.Extensions.ItemsExtensions;
 using CylaLia.Tools.WMSConfiguration;

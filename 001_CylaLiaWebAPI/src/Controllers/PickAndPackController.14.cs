@@ -15,7 +15,6 @@ using System.Xml;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.Tools.WMSConfiguration;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
-using dtObjects = CylaLia.Tools.WMSConfiguration.DataAccessTier.SqlHandler.DataTableObjects;
 
 namespace CylaLia.WebAPI.Controllers
 {

@@ -7,7 +7,7 @@ using System.Web.Http;
 using CylaLia.Base;
 using CylaLia.Base.Extensions;
 using CylaLia.Connection;
-using CylaLia.Tools.WMSConfiguration.FormattingSapSettings;
+using static CylaLia.Tools.WMSConfiguration.FormattingSapSettings;
 using System.Security.Principal;
 using CylaLia.WebAPI.Model.Placeholders;
 using System.Web.Http.Filters;

@@ -1,7 +1,5 @@
 using CylaLia.Base;
 using CylaLia.Connection;
-using CylaLia.ProcessForce.API.Accessors.TransactionServices;
-using CylaLia.ProcessForce.API.Core;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using Force.DeepCloner;

@@ -4,7 +4,6 @@ using System.Net.Http;
 using System.Web.Http;
 using CylaLia.Base;
 using CylaLia.Base.Extensions.Warehouse;
-using Logger = OpenNETCF.Logging.Log;
 
 namespace CylaLia.WebAPI.Controllers {
 public partial class PickAndPackController : BaseController {

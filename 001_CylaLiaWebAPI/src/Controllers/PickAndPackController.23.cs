@@ -9,13 +9,11 @@ using CylaLia.WebAPI.Tools;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.UI.Workflows;
 using CylaLia.Tools;
-using MenuOption = CylaLia.Tools.UI.MenuOption;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.UDF;
 using CylaLia.Tools.Documents;
 using CylaLia.Base.Tools;
-using ConfigTools = CylaLia.Tools.Configuration;
 using CylaLia.Base.SU;
 
 namespace CylaLia.WebAPI.Controllers

@@ -3,7 +3,7 @@ using CylaLia.WebAPI.Model.BusinessItem.Base;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Model.Printer;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.WebAPI.Tools.DocumentsTools.PickAndPack;
+using static CylaLia.WebAPI.Tools.DocumentsTools.PickAndPack;
 
 namespace CylaLia.WebAPI.Controllers
 {

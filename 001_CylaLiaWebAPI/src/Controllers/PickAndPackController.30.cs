@@ -3,7 +3,6 @@ using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Base.Tools;
-using CylaLia.ProcessForce.API.Documents.Tasks;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.Placeholders;
@@ -18,9 +17,6 @@ using System.Web;
 using System.Web.Http;
 using BusinessItem = CylaLia.WebAPI.Model.BusinessItem.BusinessItem;
 using DataTable = System.Data.DataTable;
-using IProgressResult = CylaLia.Base.Tools.ParameterObjects.IProgressResult;
-using PickAndPackManager = CylaLia.Base.Tools.BusinessLifeCycle.PickAndPack.PickAndPackManager;
-using ProgressResult = CylaLia.Base.Tools.ParameterObjects.ProgressResult;
 using WMSConnection = CylaLia.Connection.WMSConnection;
 
 namespace CylaLia.WebAPI.Controllers

@@ -13,7 +13,7 @@ using CylaLia.Barcode.Decoder;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.Document;
+using static CylaLia.WebAPI.Model.Document;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Tools;

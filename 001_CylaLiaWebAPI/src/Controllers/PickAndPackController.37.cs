@@ -1,8 +1,6 @@
 using CylaLia.Base;
 using CylaLia.Base.Extensions;
 using CylaLia.ProcessForce.API;
-using CylaLia.ProcessForce.API.Items;
-using CylaLia.ProcessForce.API.Items.Parameters;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using Newtonsoft.Json.Linq;

@@ -18,7 +18,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Web.Http;
-using ProductionOrder = CylaLia.BaseLayer.WMS.WMSDocuments.ProductionOrder;
 #endregion
 
 namespace CylaLia.WebAPI.Controllers

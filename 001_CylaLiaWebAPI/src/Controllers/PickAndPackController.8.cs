@@ -12,7 +12,6 @@ using System.Net;
 using System.Net.Http;
 using System.Web.Http;
 using System.Xml;
-using B1WSFault = CylaLia.Core2.Data.BaseObjects.B1WSFault;
 using System.Web.Http.ModelBinding;
 using System.ComponentModel.Design;
 using CylaLia.WebAPI.Model;

@@ -1,13 +1,11 @@
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.ProcessForce.API.Session;
 using System;
 using System.Linq;
 using System.Net.Http;
 using CylaLia.WMS.API;
 using Newtonsoft.Json.Linq;
-using ProductionOrder = CylaLia.WMS.API.Objects.ProductionOrder;
 using System.Web.Http;
 using CylaLia.Base;
 using System.Web.Http.Results;

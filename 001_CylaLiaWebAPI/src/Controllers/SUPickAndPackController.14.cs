@@ -5,8 +5,6 @@ using CylaLia.Base.HttpTools;
 using CylaLia.Base.Managers;
 using CylaLia.Base.Tools;
 using CylaLia.Connection;
-using CylaLia.ProcessForce.API.Extensions.BomExpander;
-using CylaLia.ProcessForce.API.Managers;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Managers;
 using CylaLia.WebAPI.Model;

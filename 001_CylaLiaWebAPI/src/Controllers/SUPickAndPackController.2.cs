@@ -3,8 +3,6 @@ using CylaLia.Base.CheckPointValidation;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.HttpTools;
 using CylaLia.Connection;
-using CylaLia.ProcessForce.API.Documents.Base;
-using CylaLia.ProcessForce.API.Queries;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;

@@ -39,7 +39,6 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Http.Formatting;
 using System.Web.Http;
-using ModelLanguageResources = CylaLia.WebAPI.Model.LanguageResources;
 #endregion
 #endregion
 

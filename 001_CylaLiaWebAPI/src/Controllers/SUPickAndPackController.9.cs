@@ -14,7 +14,6 @@ using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 using CylaLia.WebAPI.Model.Helper;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.WebAPI.Tools.ControllerTools.PickAndPack;
 using CylaLia.WebAPI.Tools.Extensions;
 using System;
 using System.Linq;

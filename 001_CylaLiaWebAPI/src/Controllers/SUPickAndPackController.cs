@@ -20,12 +20,11 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Web.Http;
-using ReceiptWarehouse = CylaLia.Base.ReceiptOperations.ReceiptWarehouse;
 
 
 namespace CylaLia.WebAPI.Controllers
 {
-    public partial class SUPickAndPackController : BaseController
+    public partial class SUPickAndPackController : CylaLia.Base.BaseController
     {
         [HttpGet]
         [HttpPut]
