@@ -3,6 +3,10 @@
 #region Usings
 
 using CylaLia.Base;
+using CylaLia.Base.Extensions.BusinessItem;
+using CylaLia.WebAPI.Model.BO;
+using CylaLia.Base.Managers;
+using CylaLia.Tools.Documents.Enums;
 using CylaLia.Base.WorkflowStepSettings;
 using CylaLia.Base.UDF;
 using CylaLia.Base.PopUpOptions;

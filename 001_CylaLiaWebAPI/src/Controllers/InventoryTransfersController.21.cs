@@ -1,10 +1,10 @@
+using CylaLia.Base.CustomQuery;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Formatting;
 using System.Web.Http;
 using CylaLia.Barcode.Decoder;
 using CylaLia.Base;
-using CylaLia.Base.CustomQuery;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Base.Tools;

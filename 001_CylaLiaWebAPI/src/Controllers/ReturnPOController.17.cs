@@ -1,4 +1,7 @@
 using CylaLia.Base.Extensions;
+using CylaLia.WebAPI.Model.BO;
+using CylaLia.WebAPI.LicensePlates;
+using CylaLia.Base.SU;
 using CylaLia.Base.CustomQuery;
 using CylaLia.WMS.API.Queries;
 using CylaLia.WMS.API.Queries.Return;

@@ -1,4 +1,7 @@
 using CylaLia.Base;
+using CylaLia.WebAPI.Model.UI.AppDescription;
+using CylaLia.WebAPI.Model.BO;
+using CylaLia.Base.Managers;
 using System.Net.Http;
 using System.Web.Http;
 using CylaLia.WebAPI.Model.UI;
