@@ -1,17 +1,8 @@
 using CylaLia.Base.BatchManager;
 using CylaLia.Base.Extensions;
-using CylaLia.Base.Extensions.BusinessLifeCycle;
-using CylaLia.Base.Extensions.BusinessLifeCycle.Helpers;
-using CylaLia.Base.Extensions.DocumentLifeCycle;
-using CylaLia.Base.Extensions.Exceptions;
 using CylaLia.Base.Extensions.Http;
-using CylaLia.Base.Extensions.PickAndPack;
-using CylaLia.Base.Extensions.String;
-using CylaLia.Base.Extensions.SubBusinessItem;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Base.Tools;
-using CylaLia.Base.Tools.BusinessItemContainer;
-using CylaLia.ProcessForce.API.Documents.Tasks;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.Placeholders;
@@ -26,9 +17,6 @@ using System.Web;
 using System.Web.Http;
 using BusinessItem = CylaLia.WebAPI.Model.BusinessItem.BusinessItem;
 using DataTable = System.Data.DataTable;
-using IProgressResult = CylaLia.Base.Tools.ParameterObjects.IProgressResult;
-using PickAndPackManager = CylaLia.Base.Tools.BusinessLifeCycle.PickAndPack.PickAndPackManager;
-using ProgressResult = CylaLia.Base.Tools.ParameterObjects.ProgressResult;
 using WMSConnection = CylaLia.Connection.WMSConnection;
 
 namespace CylaLia.WebAPI.Controllers

@@ -1,4 +1,7 @@
 using CylaLia.Base.Extensions;
+using CylaLia.Base.Managers;
+using CylaLia.WebAPI.LicensePlates;
+using CylaLia.Base.SU;
 using CylaLia.Base.CustomQuery;
 using CylaLia.Tools.CheckPointValidation.Configuration;
 using CylaLia.Base.CheckPointValidation;
@@ -142,7 +145,7 @@ namespace CylaLia.WebAPI.Controllers
             SUManager SUM = new SUManager(Connection);
             SUTools tools = new SUTools();
             tools.Connection = Connection;
-            HttpRequestMessageExtensions.ClientType client = Request.GetClientType();
+            CylaLia.Base.Extensions.Http.HttpRequestMessageExtensions.ClientType client = Request.GetClientType();
 
             var su = SUM.GetSU(lplCode);
             var shortSU = SUM.GetShortSU(lplCode, TransactionWMS.Return);

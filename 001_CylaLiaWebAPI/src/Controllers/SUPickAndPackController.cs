@@ -3,9 +3,6 @@ using CylaLia.Base.HttpTools;
 using CylaLia.Base.Managers;
 using CylaLia.Base.Tools;
 using CylaLia.Base.Tools.Http;
-using CylaLia.Base.Tools.MultipleBinLocationFilters;
-using CylaLia.Base.Tools.ObjectTools;
-using CylaLia.Base.Tools.SemaphorTools;
 using CylaLia.BaseLayer.DI;
 using CylaLia.Connection;
 using CylaLia.Tools;
@@ -23,12 +20,11 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Web.Http;
-using ReceiptWarehouse = CylaLia.Base.ReceiptOperations.ReceiptWarehouse;
 
 
 namespace CylaLia.WebAPI.Controllers
 {
-    public partial class SUPickAndPackController : BaseController
+    public partial class SUPickAndPackController : CylaLia.Base.BaseController
     {
         [HttpGet]
         [HttpPut]

@@ -1,4 +1,6 @@
 using System;
+using CylaLia.Base.ServiceLayer;
+using CylaLia.Base.Managers;
 using CylaLia.Tools.CheckPointValidation.Configuration;
 using CylaLia.Base.CustomQuery;
 using CylaLia.Base.CheckPointValidation;
@@ -22,6 +24,9 @@ namespace CylaLia.WebAPI.Tools
     {
         public partial class Return
         {
+            static Return _manager;
+            public static Return Manager => _manager ?? (_manager = new Return());
+
             /// <summary>
             /// Adds a return line for the scanned item, or finds the matching line, and gives its
             /// number in wmsLineNum. Throws when the scan is invalid or serialization cannot be
