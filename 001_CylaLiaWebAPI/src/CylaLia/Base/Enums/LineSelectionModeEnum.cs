@@ -4,6 +4,9 @@ namespace CylaLia.Base.Enums
     public enum LineSelectionModeEnum
     {
         SelectAll,
-        NoSelection
+        NoSelection,
+        SELECT,
+        UNSELECT,
+        Line
     }
 }

@@ -31,7 +31,8 @@ namespace CylaLia.Base.WorkflowStepSettings
         public List<KeyValuePair<string, Type>> GetListSettings(TransactionWMS transaction) => new List<KeyValuePair<string, Type>>
         {
             new KeyValuePair<string, Type>("ItemDetailsBatchWorkflow", typeof(ItemDetailsBatchWorkflowEnum)),
-            new KeyValuePair<string, Type>("ShowBatchStatus", typeof(SwitchEnum))
+            new KeyValuePair<string, Type>("ShowBatchStatus", typeof(SwitchEnum)),
+            new KeyValuePair<string, Type>("StepsNewHUWorkflowWithBin", typeof(StepsNewHUWorkflowWithBinEnum))
         };
 
         public string GetKey(TransactionWMS transaction, string settingName) => "WorkflowStep_" + transaction + "_" + settingName;
@@ -48,6 +49,13 @@ namespace CylaLia.Base.WorkflowStepSettings
         /// The workflow of the batch step after the item details, as the transaction's ItemDetailsBatchWorkflow setting chooses.
         public string GetFileWorkflowItemDetailsBatch(WMSConnection conn, TransactionWMS transaction) =>
             Path.Combine(FileTools.GetWorkflowFolder(10, 10), "ItemDetailsBatch\\" + GetItemDetailsBatchWorkflowEnum(conn, transaction) + ".xml");
+
+        /// The workflow of a new storage unit in a bin, as the transaction's StepsNewHUWorkflowWithBin setting orders its steps.
+        public string GetFileWorkflowStepsNewHUWithBin(WMSConnection conn, TransactionWMS transaction, out StepsNewHUWorkflowWithBinEnum step)
+        {
+            step = GetValue<StepsNewHUWorkflowWithBinEnum>(conn, transaction, "StepsNewHUWorkflowWithBin");
+            return Path.Combine(FileTools.GetWorkflowFolder(10, 10), "NewHUWithBin\\" + step + ".xml");
+        }
 
         /// Sets BlockManualQty on the step's values: with CommonBlockManualChangeQuantity on, what the SQL CommonBlockManualChangeQuantitySQL
         /// gives for them (and the document's values) as true/false.
