@@ -24,9 +24,9 @@ namespace Backend.Tests
     {
         static CustomConfigurationTests()
         {
-            // WinForms needs an X display: without one, start Xvfb for this run.
+            // WinForms needs an X display: without one, start Xvfb (detached) for this run.
             if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY"))) return;
-            Process.Start(new ProcessStartInfo("Xvfb", ":93 -screen 0 1280x1024x24") { UseShellExecute = false });
+            Process.Start(new ProcessStartInfo("sh", "-c \"Xvfb :93 -screen 0 1280x1024x24 >/dev/null 2>&1 </dev/null &\"") { UseShellExecute = false }).WaitForExit();
             Environment.SetEnvironmentVariable("DISPLAY", ":93");
             System.Threading.Thread.Sleep(1500);
         }
