@@ -9,14 +9,12 @@ using CylaLia.WebAPI.Model.BusinessItem.Base;
 
 namespace CylaLia.Base.UDF
 {
-    /// Fills empty user fields of a transaction from SQL set per field (UDFAutoSelect_<transaction>_<field>), with the item's and line's values as parameters.
+    /// Fills empty user fields of a transaction from the SQL set per field (UDFConfigReader.GetConfigUDFTypeSQL), with the item's and line's values as parameters.
     public class UDFAutoSelectManager
     {
         public enum ConfigShowType { None, Nothing, All, ShowInMainAndInitialTab }
 
         public static UDFAutoSelectManager Manager { get; } = new UDFAutoSelectManager();
-
-        public static string Key(UDFConfigReader.ConfigTransactionType type, string field) => "UDFAutoSelect_" + type + "_" + field;
 
         /// The user fields of the line (or else of the item) shown for the transaction get the first value of their SQL where they are empty.
         public void Execute(HttpRequestMessage request, WMSConnection conn, object item, UDFConfigReader.ConfigTransactionType type, object line = null, object extra = null,
@@ -28,7 +26,7 @@ namespace CylaLia.Base.UDF
             var fields = config.ReadValue(new UDFConfigReader().GetConfigKey(type.ToString())).Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
             foreach (var field in fields.Where(f => string.IsNullOrEmpty(Convert.ToString((object)userFields.GetProperty(f)?.Value))))
             {
-                var sql = config.ReadValue(Key(type, field));
+                var sql = config.ReadValue(UDFConfigReader.Manager.GetConfigUDFTypeSQL(type, field));
                 if (sql.Trim().Length > 0)
                     userFields.SetValue(field, conn.ExecuteScalar<object>(SQLTools.Manager.GetSQLQuery(conn, sql, line, item, extra)));
             }

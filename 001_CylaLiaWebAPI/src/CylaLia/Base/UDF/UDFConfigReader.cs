@@ -99,6 +99,8 @@ namespace CylaLia.Base.UDF
             ttgBinPicking
         }
 
+        public static UDFConfigReader Manager { get; } = new UDFConfigReader();
+
         /// Names of values the screens send with the user fields for their own work; they are no user fields.
         public static List<string> ListWorkingParameters { get; } = new List<string> { "Code", "Name", "TransactionWMS", "ObjectType", "WMSLineNum", "Type", "Guid", "DeviceId", "ShowUDF", "ConfigTransactionType" };
 
@@ -144,6 +146,34 @@ namespace CylaLia.Base.UDF
 
         /// The custom-configuration key holding the ';'-joined fields shown for the transaction.
         public string GetConfigKey(string transactionKey) => "UDFManager_" + transactionKey;
+
+        /// The custom-configuration key of the ';'-joined fields the transaction requires.
+        public string GetConfigTransactionTypeRequired(string transactionKey) => "UDFManagerRequired_" + transactionKey;
+
+        public string GetConfigTransactionTypeRequired(ConfigTransactionType type) => GetConfigTransactionTypeRequired(type.ToString());
+
+        /// The custom-configuration key of the ';'-joined fields the transaction shows on its main screen.
+        public string GetUDFTransactionConfigTypeShowInMain(string transactionKey) => "UDFManagerShowInMain_" + transactionKey;
+
+        public string GetUDFTransactionConfigTypeShowInMain(ConfigTransactionType type) => GetUDFTransactionConfigTypeShowInMain(type.ToString());
+
+        /// The custom-configuration key of the SQL that gives a field of the transaction its value.
+        public string GetConfigUDFTypeSQL(object transactionType, string field) => "UDFManagerSQL_" + transactionType + "_" + field;
+
+        /// The transaction whose field lists apply to a row of the table (the WMS's own tables by their name, documents by object code).
+        public string GetUDFTransactionConfigType(string table, string objectCode)
+        {
+            switch (objectCode)
+            {
+                case "59": return nameof(ConfigTransactionType.GoodsReceipt);
+                case "60": return nameof(ConfigTransactionType.GoodsIssue);
+                case "20": return nameof(ConfigTransactionType.GoodsReceiptPO);
+                case "15": return nameof(ConfigTransactionType.ttDelivery);
+                case "67": return nameof(ConfigTransactionType.InventoryTransfer);
+                case "1250000001": return nameof(ConfigTransactionType.InventoryTransferRequest);
+                default: return table == "@CT_WMS_OSTU" ? nameof(ConfigTransactionType.SUInfo) : table;
+            }
+        }
 
         /// True when the UDF manager is on and shows fields for the transaction.
         public static bool ShowUDFButton(WMSConnection conn, ConfigTransactionType type)
