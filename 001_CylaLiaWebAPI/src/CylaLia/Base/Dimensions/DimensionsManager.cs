@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using CylaLia.Connection;
 using CylaLia.Tools.Documents;
 using CylaLia.Tools.Extensions;
+using CylaLia.Tools.SQL;
 
 namespace CylaLia.Base.Dimensions
 {
@@ -26,6 +27,13 @@ namespace CylaLia.Base.Dimensions
         private static string Key(TransactionWMS transaction, DimensionsTypeEnum type) => "Dimensions_" + transaction + "_" + type;
 
         public string GetSQLValue(WMSConnection conn, TransactionWMS transaction, DimensionsTypeEnum type) => conn.Config().ReadValue(Key(transaction, type));
+
+        /// The value the dimension's SQL gives for the line (its values filled in), null when no SQL is set.
+        public string ReadDimensionValue(WMSConnection conn, object line, TransactionWMS transaction, DimensionsTypeEnum type)
+        {
+            var sql = GetSQLValue(conn, transaction, type);
+            return sql.Trim().Length == 0 ? null : conn.ExecuteScalar<string>(SQLTools.Manager.GetSQLQuery(conn, sql, line));
+        }
 
         public void SaveSQLValue(WMSConnection conn, TransactionWMS transaction, DimensionsTypeEnum type, string sql)
         {
