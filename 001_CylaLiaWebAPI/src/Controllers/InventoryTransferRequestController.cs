@@ -1,6 +1,7 @@
 using CylaLia.Tools.Extensions;
 using CylaLia.WebAPI.Model.BO;
 using CylaLia.Base;
+using CylaLia.WebAPI.Tools;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.WebAPI.Model.BusinessItem;
@@ -157,7 +158,7 @@ namespace CylaLia.WebAPI.Controllers
         {
             // The source warehouse is always taken from the posted item, never from a query
             // argument.
-            return InventoryTransferRequest.Manager.AddNewItem(Request, value, itemCode, value["WhsCode"], Connection, uom);
+            return ControllerTools.InventoryTransferRequest.Manager.AddNewItem(Request, value, itemCode, value["WhsCode"], Connection, uom);
         }
 
         #endregion

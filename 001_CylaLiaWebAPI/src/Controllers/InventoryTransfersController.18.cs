@@ -34,7 +34,7 @@ namespace CylaLia.WebAPI.Controllers
         /// included, so with no selection and no bin data the result is "-1". The incoming current
         /// value is ignored: the result is always rebuilt from the lines and the plates.
         /// </summary>
-        private string UpdatePutAwaySelectedBinAbs(SubBusinessItemContainers properties, List<LicensePlate> licensePlates, string currentPutAwaySelectedBinAbs, int selectedToBinAbs)
+        private string UpdatePutAwaySelectedBinAbs(List<SubBusinessItemContainer> properties, List<LicensePlate> licensePlates, string currentPutAwaySelectedBinAbs, int selectedToBinAbs)
         {
 
             string ret = currentPutAwaySelectedBinAbs;

@@ -1,3 +1,4 @@
+using OpenNETCF;
 using CylaLia.Base;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Warehouse;

@@ -13,6 +13,8 @@ namespace CylaLia.WebAPI.Controllers
     {
         private sealed partial class BatchSelector
         {
+            public string batch;
+
             internal bool HasBatch(SubBusinessItemContainer x)
             {
                 // If the indexer yields null for DistNumber, ToString throws instead of returning

@@ -9,26 +9,15 @@ using CylaLia.Base.CustomConfig;
 using CylaLia.Base.CustomQuery;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Managers;
-using CylaLia.Base.Services.Reverse.Business.BusinessLogic.Serialization;
-using CylaLia.Base.Services.Reverse.Business.Parameters;
 using CylaLia.Configuration;
 using CylaLia.Connection;
-using CylaLia.SAP.Model.BusinessProperty;
 using CylaLia.Tools.CheckPointValidation.Configuration;
 using CylaLia.Tools.CustomQuery.Configuration;
-using CylaLia.Tools.DocumentCreator.Config;
 using CylaLia.Tools.Documents;
-using CylaLia.Tools.Documents.Managers;
-using CylaLia.Tools.Filtering.Configuration;
-using CylaLia.Tools.Processing;
 using CylaLia.Tools.Translations;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Tools.Extensions;
 
-using CommandAs = CylaLia.Base.Commands.CommandAs;
-using Constants = CylaLia.Base.Constants;
-using ICacheManager = CylaLia.Tools.Cache.ICacheManager;
-using SAPFieldSourceManager = CylaLia.Base.Managers.SAPFieldSourceManager;
 
 
 
