@@ -1,3 +1,4 @@
+using CylaLia.WebAPI.Model.Services;
 using CylaLia.Base.Extensions.BusinessItem;
 using CylaLia.Core2.DI;
 using System;
