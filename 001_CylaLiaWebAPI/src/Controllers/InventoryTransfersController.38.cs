@@ -143,10 +143,10 @@ namespace CylaLia.WebAPI.Controllers
                 DocumentsTools.RemoveSublinesOutedFromSU(parent, DocumentsTools.GetSUsWithAllSubSU(tempBI));
 
                 // Add missing itemcodes (first from SU then more from BOMs)
-                var itemCodesAdded = DocumentsTools.AddMissingItemsFromSU(conn, parent, suToAdd as BusinessItem.BusinessItem, child, false);
+                var itemCodesAdded = DocumentsTools.AddMissingItemsFromSU(conn, parent, suToAdd, child, false);
 
                 // Based on added lines create reference to WMSLineNum in SU or MSU and to set pick and pack column = SU or MSU (matrix UoM)
-                DocumentsTools.ChangeUoMsToExisting(conn, parent, suToAdd as BusinessItem.BusinessItem);
+                DocumentsTools.ChangeUoMsToExisting(conn, parent, suToAdd);
 
                 // Add SU
                 BusinessItemTools.AddSUToParent(parent, suToAdd as BusinessItem.BusinessItem, false);
