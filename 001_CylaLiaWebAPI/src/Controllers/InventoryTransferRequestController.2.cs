@@ -1,3 +1,4 @@
+using static CylaLia.Base.UDF.UDFConfigReader;
 using CylaLia.Base.CheckPointValidation;
 using CylaLia.Base;
 using CylaLia.Base.Extensions.Http;

@@ -1,3 +1,4 @@
+using CylaLia.WebAPI.Managers;
 using CylaLia.WebAPI.Model.BO;
 using CylaLia.Base.Managers;
 using System;

@@ -1,4 +1,3 @@
-using OpenNETCF;
 using CylaLia.Base;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Warehouse;
@@ -31,7 +30,7 @@ namespace CylaLia.WebAPI.Controllers
             var response = new HttpResponseMessage(HttpStatusCode.OK);
             var wmsConnection = Connection;
             var editedBusinessItem = bItems.BusinessItems[0];
-            var BOCache = IoC.RootWorkItem.Services.Get<IBOCacheService>();
+            var BOCache = OpenNETCF.IoC.RootWorkItem.Services.Get<IBOCacheService>();
             editedBusinessItem = BOCache.GetCachedBO(editedBusinessItem);
             // The second placeholder item carries the operation data (line number, sub-row number,
             // bin, quantity), not a business object.
@@ -117,7 +116,7 @@ namespace CylaLia.WebAPI.Controllers
             var response = new HttpResponseMessage(HttpStatusCode.OK);
             var wmsConnection = Connection;
             var editedBusinessItem = bItems.BusinessItems[0];
-            var BOCache = IoC.RootWorkItem.Services.Get<IBOCacheService>();
+            var BOCache = OpenNETCF.IoC.RootWorkItem.Services.Get<IBOCacheService>();
             editedBusinessItem = BOCache.GetCachedBO(editedBusinessItem);
             var operationInfo = bItems.BusinessItems[1];
             int wmsLineNum = operationInfo["WMSLineNum"];
@@ -140,7 +139,7 @@ namespace CylaLia.WebAPI.Controllers
         public HttpResponseMessage ClearFilter([FromBody]BusinessItem value)
         {
             var response = new HttpResponseMessage(HttpStatusCode.OK);
-            var BOCache = IoC.RootWorkItem.Services.Get<IBOCacheService>();
+            var BOCache = OpenNETCF.IoC.RootWorkItem.Services.Get<IBOCacheService>();
             value = BOCache.GetCachedBO(value);
             // Clearing the value to an empty string resets the scanner filter in the cached
             // document.

@@ -143,5 +143,11 @@ namespace CylaLia.WebAPI.Controllers
             response.Content = new ObjectContent<BusinessItem>(to, new System.Net.Http.Formatting.JsonMediaTypeFormatter());
             return response;
         }
+
+        /// Drops the bin allocations of a line that leaves the document.
+        private static void RemoveBinAllocations(BusinessItem document, SubBusinessItemContainer line) => line.BinAllocations.Clear();
+
+        /// Drops the sub-lines (batches, serials, SU parts) of a line that leaves the document.
+        private static void RemoveSubLines(BusinessItem document, SubBusinessItemContainer line) => line.SubLines.Clear();
     }
 }

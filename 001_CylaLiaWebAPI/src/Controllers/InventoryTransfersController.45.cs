@@ -15,6 +15,9 @@ namespace CylaLia.WebAPI.Controllers
     {
         private sealed partial class ary
         {
+            public dynamic riy;
+            public int binRefLineId;
+
             internal bool MatchesFromBinLine(SubBusinessItemContainer x)
             {
                 // The Exists check comes before the BinAction indexer, and && stops at the first

@@ -1,5 +1,6 @@
 using CylaLia.Base.Extensions;
 using CylaLia.Base.HttpTools;
+using CylaLia.WebAPI.Tools;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using System;
@@ -181,7 +182,7 @@ namespace CylaLia.WebAPI.Controllers
             // draft holds the cached version.
             value = bOCacheService.GetCachedBO(value); 
 
-            var result = Draft.Manager.SaveDraftToFile(value, CylaLia.Tools.Documents.TransactionWMS.ipcInventoryTransfers,
+            var result = DocumentsTools.Draft.Manager.SaveDraftToFile(value, CylaLia.Tools.Documents.TransactionWMS.ipcInventoryTransfers,
                 timeService, CylaLia.Base.Tools.Http.RequestTools.GetUserNameWMS(Request), out errMsg, out fileName);
             // On failure the error message from the draft manager is returned; on success the
             // status is 201 with the draft file name.
@@ -204,7 +205,7 @@ namespace CylaLia.WebAPI.Controllers
             // The skip count is page times pageSize, so pages start at 0. Example: page 2 with
             // size 10 skips 20 drafts. The header reports both the returned count and the total
             // number of drafts.
-            var simpleBusinessItems = Draft.Manager.GetDraftListFromFiles(out totalNumerOfLines, out count, page * pageSize, pageSize);
+            var simpleBusinessItems = DocumentsTools.Draft.Manager.GetDraftListFromFiles(out totalNumerOfLines, out count, page * pageSize, pageSize);
 
             response.Headers.Add("X-Pagination", Tools.ResponseTools.GetPaginationHeaderString(Request, "InventoryTransferDraftList", page, pageSize, count, totalNumerOfLines));
             response.Content = new ObjectContent(typeof(SimpleBusinessItem[]), simpleBusinessItems.ToArray(), new System.Net.Http.Formatting.JsonMediaTypeFormatter());
