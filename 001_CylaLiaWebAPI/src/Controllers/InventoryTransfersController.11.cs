@@ -1,3 +1,5 @@
+using CylaLia.Core;
+using CylaLia.Core.DI;
 using CylaLia.WebAPI.Model.Services;
 using CylaLia.Base.Extensions.BusinessItem;
 using CylaLia.Core2.DI;

@@ -1,3 +1,4 @@
+using CylaLia.Core;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.Placeholders;
 using System.Net.Http;

@@ -1,3 +1,4 @@
+using CylaLia.Core;
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;

@@ -1,3 +1,5 @@
+using CylaLia.Core.DI;
+using CylaLia.Core;
 using CylaLia.Base;
 using CylaLia.Base.Extensions;
 using CylaLia.WebAPI.Model;

@@ -1,3 +1,4 @@
+using CylaLia.Core;
 using CylaLia.Base.Managers;
 using CylaLia.Base;
 using CylaLia.Base.Extensions;

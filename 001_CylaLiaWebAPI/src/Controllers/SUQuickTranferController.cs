@@ -1,3 +1,4 @@
+using CylaLia.Core.DI.Tools;
 using CylaLia.Base.ServiceLayer;
 using CylaLia.WebAPI.Model.BO;
 using CylaLia.Core2.DI;

@@ -1,3 +1,4 @@
+using CylaLia.Core.DI;
 using CylaLia.WMS.API;
 using CylaLia.WMS.API.Tools;
 

@@ -1,3 +1,5 @@
+using CylaLia.Core;
+using CylaLia.Core.DI;
 using CylaLia.Base;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Warehouse;
