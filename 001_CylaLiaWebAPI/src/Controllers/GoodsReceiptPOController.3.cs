@@ -255,7 +255,7 @@ WHERE
 
                 if (managerExtraFieldSQLInMainListItemOnTransaction)
                 {
-                    conn.SetManagerExtraFields(sbs, sbs, sbs["ItemCode"], transactionWMS);
+                    conn.SetManagerExtraFields(sbs, sbs, (string)sbs["ItemCode"], transactionWMS);
                 }
 
                 if (hideSUOptions)
@@ -279,7 +279,7 @@ WHERE
             value["HideSU"] = this.CustomConfiguration.ReadBoolValue("GRPOHideSU");
 
             value.SetTitleInfo();
-            value.SetDefaultWhsAndBinCodeAfterDocumentLoad(conn, res, this.Translator, true);
+            SUAreaTools.SetDefaultWhsAndBinCodeAfterDocumentLoad(value, conn, res, this.Translator, true);
 
             var returnValue = new HttpResponseMessage() { StatusCode = HttpStatusCode.OK };
             returnValue.Content = new ObjectContent<BusinessItem>(value, new System.Net.Http.Formatting.JsonMediaTypeFormatter());
