@@ -31,45 +31,6 @@ namespace CylaLia.WebAPI.Tools
     public partial class ControllerTools
     {
         /// <summary>
-        /// Caches the bin-enabled flag per warehouse code for the lifetime of this instance, so
-        /// each code hits the connection once. Lookups are case-sensitive, and the dictionary is
-        /// not synchronized.
-        /// </summary>
-        public class BinEnabledCached
-        {
-            Dictionary<string, bool> binEnabledDict = null;
-            public BinEnabledCached()
-            {
-                binEnabledDict = new Dictionary<string, bool>();
-            }
-
-            public bool BinEnabled(WMSConnection conn, string whsCode)
-            {
-                bool fnd;
-                if (binEnabledDict.ContainsKey(whsCode))
-                {
-                    binEnabledDict.TryGetValue(whsCode, out fnd);
-                    return fnd;
-                }
-
-                fnd = conn.BinEnabled(whsCode);
-                binEnabledDict.Add(whsCode, fnd);
-                return fnd;
-
-            }
-
-            /// Remembers the bin flag of the storage unit's warehouse (a unit with a bin is in a bin warehouse), and of the units inside it.
-            public void SaveBinEnabled(LicensePlate lp)
-            {
-                if (lp == null) return;
-                string whsCode = lp.GetValue<string>("WhsCode");
-                if (!string.IsNullOrEmpty(whsCode) && !binEnabledDict.ContainsKey(whsCode))
-                    binEnabledDict.Add(whsCode, lp.GetValue<int>("BinAbs") > 0);
-                lp.LicensePlates.ForEach(SaveBinEnabled);
-            }
-        }
-
-        /// <summary>
         /// Copies the client's DefaultWhs, DefaultWhsDestination and Show* settings from the query
         /// into defaultBValues. Keys match case-insensitively, and the first match wins. Returns
         /// the source warehouse, or empty if absent, with the ShowWarehouses flag.
