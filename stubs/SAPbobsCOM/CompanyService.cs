@@ -1,7 +1,7 @@
 // Stand-in for the ERP's DI API (SAPbobsCOM), backed by PostgreSQL: the entry to the company's services.
 namespace SAPbobsCOM
 {
-    public class CompanyService
+    public class CompanyService : System.IDisposable
     {
         private readonly Company company;
 
@@ -21,5 +21,10 @@ namespace SAPbobsCOM
         }
 
         public GeneralService GetGeneralService(string sServiceCode) => new GeneralService(company, sServiceCode);
+
+        /// <summary>Holds nothing beyond the company's connection, so there is nothing to free.</summary>
+        public void Dispose()
+        {
+        }
     }
 }

@@ -70,6 +70,18 @@ namespace CylaLia.Connection
             }
         }
 
+        /// The connection itself (callers that take "the default ERP connection").
+        public WMSConnection DefaultSAPConnection => this;
+
+        /// The database server's current date and time.
+        public DateTime GetDBDateTime() => ExecuteScalar<DateTime>("SELECT CURRENT_TIMESTAMP FROM \"DUMMY\"");
+
+        /// The unit of measure whose barcode this is (OBCD).
+        public string GetItemUomCodeFromBarCode(string barcode) =>
+            ExecuteScalar<string>("SELECT T1.\"UomCode\" FROM \"OBCD\" T0 INNER JOIN \"OUOM\" T1 ON T1.\"UomEntry\" = T0.\"UomEntry\" WHERE T0.\"BcdCode\" = @p0", Args(barcode));
+
+        public bool SSCCCodeExist(string sscc) => CylaLia.Base.Extensions.SU.SUExtensions.SSCCCodeExist(this, sscc);
+
         public bool Connect()
         {
             ConnectResult = Company.Connect();

@@ -10,5 +10,8 @@ namespace CylaLia.WebAPI.Model.BO
         [XmlAttribute] public PropertyDataType DataType { get; set; }
         [XmlAttribute] public bool Required { get; set; }
         public object DefaultValue { get; set; }
+
+        /// User-defined fields are named U_...
+        [XmlIgnore] public bool IsUdf => Name != null && Name.StartsWith("U_");
     }
 }

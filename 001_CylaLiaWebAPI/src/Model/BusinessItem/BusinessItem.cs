@@ -13,9 +13,14 @@ namespace CylaLia.WebAPI.Model.BusinessItem
 
         public BusinessItem() { }
 
+        /// The definition the item was made from (null for items the clients send).
+        [JsonIgnore]
+        public BO.BusinessObject BusinessObject { get; set; }
+
         /// An item of the object's definition: its header properties with their default values, its groups of lines empty.
         public BusinessItem(BO.BusinessObject bo)
         {
+            BusinessObject = bo;
             WorkflowID = bo.WorkflowID;
             foreach (var p in bo.Header) Header.Add(new BusinessProperty { Name = p.Name, Value = p.DefaultValue, DataType = p.DataType, Required = p.Required });
             foreach (var c in bo.Childs) Childs.Add(new SubBusinessItem { Id = c.Id, Name = c.Name });

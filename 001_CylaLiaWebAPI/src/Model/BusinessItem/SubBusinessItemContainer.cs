@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using Newtonsoft.Json;
 
@@ -28,6 +29,21 @@ namespace CylaLia.WebAPI.Model.BusinessItem
         public void SetValue(string name, object value) => Properties.SetValue(name, value);
         public void AddUserMember(string name, object value) => UserFields.SetValue(name, value);
         public bool HasUserField(string name) => UserFields.ContainsKey(name);
+
+        public bool Exists(string name) => Properties.ContainsKey(name);
+
+        [JsonIgnore] public string DistNumber { get => GetValue<string>("DistNumber"); set => this["DistNumber"] = value; }
+        [JsonIgnore] public string NewRow { get => GetValue<string>("NewRow"); set => this["NewRow"] = value; }
+        [JsonIgnore] public string IsRow { get => GetValue<string>("IsRow"); set => this["IsRow"] = value; }
+        [JsonIgnore] public int BinAbs { get => GetValue<int>("BinAbs"); set => this["BinAbs"] = value; }
+
+        /// The quantity still to pick: OpenQty (else Quantity) less PickedQty (else SelectedQty), not below 0.
+        public double GetRemainingQuantity()
+        {
+            double total = Exists("OpenQty") ? GetValue<double>("OpenQty") : GetValue<double>("Quantity");
+            double done = Exists("PickedQty") ? GetValue<double>("PickedQty") : GetValue<double>("SelectedQty");
+            return Math.Max(0, total - done);
+        }
 
         /// A deep copy of the line.
         public object Clone() => Force.DeepCloner.DeepClonerExtensions.DeepClone(this);

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
@@ -14,11 +15,19 @@ namespace CylaLia.Base.Extensions.Http
         public static string GetHeader(this HttpRequestMessage request, string name) =>
             request != null && request.Headers.TryGetValues(name, out IEnumerable<string> values) ? values.FirstOrDefault() : null;
 
-        /// The connection registered under the request's "token" header; with required set, a request without one is answered 401.
-        public static WMSConnection GetWMSConnection(this HttpRequestMessage request, bool required = false)
+        /// The kinds of client, named by the request's "ClientType" header.
+        public enum ClientType { Unknown, Web, webClient, VCL, wdaC }
+
+        public static ClientType GetClientType(this HttpRequestMessage request) =>
+            Enum.TryParse(request.GetHeader("ClientType"), true, out ClientType type) ? type : ClientType.Unknown;
+
+        /// The connection registered under the request's "token" header; with required (or create) set, a request without one is answered 401.
+        /// logHeader logs the token at debug level; skipForceSLDConnect changes nothing here (no landscape server connection is forced).
+        public static WMSConnection GetWMSConnection(this HttpRequestMessage request, bool required = false, bool create = false, bool skipForceSLDConnect = false, bool logHeader = false)
         {
+            if (logHeader) NLog.LogManager.GetLogger("CylaLia WMS Server").Debug("token: " + request.GetHeader("token"));
             var conn = RootWorkItem.Services.Get<ConnectionManager>()?.GetConnection(request.GetHeader("token"));
-            if (conn == null && required)
+            if (conn == null && (required || create))
                 throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.Unauthorized) { ReasonPhrase = "Not logged in", Content = new StringContent("No connection is registered for this token.") });
             return conn;
         }
