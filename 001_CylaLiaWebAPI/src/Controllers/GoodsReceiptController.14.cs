@@ -1,4 +1,5 @@
 using System;
+using CylaLia.Core.DI;
 using System.Web.Mvc;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,4 +1,5 @@
 using System.Web.Http;
+using CylaLia.Core.DI;
 using CylaLia.Barcode.Decoder;
 using CylaLia.Base;
 using CylaLia.WMS.API.Services;

@@ -1,4 +1,5 @@
 using System;
+using CylaLia.Core.DI.Tools;
 using CylaLia.Base.ServiceLayer;
 using CylaLia.Base.Managers;
 using CylaLia.Tools.CheckPointValidation.Configuration;

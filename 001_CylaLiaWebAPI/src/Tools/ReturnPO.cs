@@ -1,4 +1,6 @@
 using CylaLia.Base.CustomConfig;
+using CylaLia.Core.DI;
+using CylaLia.Core;
 using CylaLia.Base.ServiceLayer;
 using CylaLia.Base.Managers;
 using CylaLia.Tools.CheckPointValidation.Configuration;
