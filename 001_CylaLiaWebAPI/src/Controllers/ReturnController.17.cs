@@ -127,7 +127,7 @@ namespace CylaLia.WebAPI.Controllers
                                         item["WMSSettingQueueByBatch"] = BatchTools.Manager.GetOrderByQueryBatchQueue(conn, ItemCode, "T2");
                                         // The batch queue order is set on the item before the
                                         // batch validation query, which receives the item.
-                                        if (!CustomQueryManager.Manager.ValidScannerValue(item["DistNumber"], conn, Request, TransactionWMS.WindowsServiceInventoryCountingIn, QueryTypeEnum.CS_BatchValidation, parent, item, udf: item.UserFields))
+                                        if (!CustomQueryManager.Manager.ValidScannerValue(item["DistNumber"], conn, Request, TransactionWMS.WindowsServiceInventoryCountingIn, QueryTypeEnum.CS_BatchValidation, parent, item, userFields: item.UserFields))
                                             throw new Exception(Translator.Translate("Incorrect BatchNumber"));
 
                                         item["SerializationDataSelected"] = true;
@@ -166,7 +166,7 @@ namespace CylaLia.WebAPI.Controllers
                                     {
                                         // Serial Validation
                                         if (item["Type"].ToString().Equals("SN", StringComparison.InvariantCultureIgnoreCase))
-                                            if (!CustomQueryManager.Manager.ValidScannerValue(item["DistNumber"], conn, Request, TransactionWMS.WindowsServiceInventoryCountingIn, QueryTypeEnum.CS_SerialValidation, parent, item, udf: item.UserFields))
+                                            if (!CustomQueryManager.Manager.ValidScannerValue(item["DistNumber"], conn, Request, TransactionWMS.WindowsServiceInventoryCountingIn, QueryTypeEnum.CS_SerialValidation, parent, item, userFields: item.UserFields))
                                             {
                                                 throw new Exception(Translator.Translate("Incorrect Serial Number"));
                                             }

@@ -58,7 +58,7 @@ using CylaLia.Base.Extensions;
                 // Validation runs before any branching, so an edit of an existing line also needs
                 // a batch value that passes the custom query check.
                 if (!CustomQueryManager.Manager.ValidScannerValue(distNumber, service, base.Request, TransactionWMS.ProductionReceive, mdtId,
-                        transactionDocument, line,customerContainer: null,generalParameters:line.UserFields))
+                        transactionDocument, line,line: null, userFields: line.UserFields))
                     throw new Exception(Translator.Translate("Incorrect BatchNumber"));
                 
                 int linesCount = batches.Count();

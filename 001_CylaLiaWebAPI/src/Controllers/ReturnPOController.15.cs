@@ -118,7 +118,7 @@ namespace CylaLia.WebAPI.Controllers
                                     // The batch-validation query depends on whether the PF
                                     // component is installed.
                                     QueryTypeEnum queryType = conn.IsPFInstalled ? QueryTypeEnum.ReturnItemFromPFBatch : QueryTypeEnum.ReturnItemBatchFromPO;
-                                    if (!CustomQueryManager.Manager.ValidScannerValue(workflowValue["DistNumber"], conn, Request, TransactionWMS.Return, queryType, parent, workflowValue, udf: workflowValue.UserFields))
+                                    if (!CustomQueryManager.Manager.ValidScannerValue(workflowValue["DistNumber"], conn, Request, TransactionWMS.Return, queryType, parent, workflowValue, userFields: workflowValue.UserFields))
                                         throw new Exception(Translator.Translate("Incorrect BatchNumber"));
                                     workflowValue["SerializationDataSelected"] = true;
 
@@ -161,7 +161,7 @@ namespace CylaLia.WebAPI.Controllers
                                         }
                                     }
                                 }
-                                else if (workflowValue["Type"].ToString().Equals("SN", StringComparison.InvariantCultureIgnoreCase) && !CustomQueryManager.Manager.ValidScannerValue(workflowValue["DistNumber"], conn, Request, TransactionWMS.Return, QueryTypeEnum.ReturnItemSNFromPO, parent, workflowValue, udf: workflowValue.UserFields))
+                                else if (workflowValue["Type"].ToString().Equals("SN", StringComparison.InvariantCultureIgnoreCase) && !CustomQueryManager.Manager.ValidScannerValue(workflowValue["DistNumber"], conn, Request, TransactionWMS.Return, QueryTypeEnum.ReturnItemSNFromPO, parent, workflowValue, userFields: workflowValue.UserFields))
                                 {
                                     throw new Exception(Translator.Translate("Incorrect Serial Number"));
                                 }
