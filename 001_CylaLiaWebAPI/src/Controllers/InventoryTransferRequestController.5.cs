@@ -1,3 +1,5 @@
+using CylaLia.Base.CheckPointValidation;
+using CylaLia.Base.CustomQuery;
 using CylaLia.WMS.API.Attributes.Barcoder;
 using CylaLia.WMS.API.Services.Barcoder;
 using System;
@@ -11,15 +13,11 @@ using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.Base;
 using CylaLia.Base.CustomConfig;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.Scanner;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Tools.Extensions;
 using CylaLia.WebAPI.Tools;
-using CylaLia.Base.CheckPointValidation;
-using CylaLia.Base.CustomQuery;
 using CylaLia.Tools.Documents;
 using CustomQuery = CylaLia.Tools.CustomQuery;
-using CheckPointValidation = CylaLia.Tools.CheckPointValidation;
 
 namespace CylaLia.WebAPI.Controllers
 {

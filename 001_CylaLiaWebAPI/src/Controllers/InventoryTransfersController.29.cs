@@ -1,3 +1,4 @@
+using CylaLia.Base.CustomQuery;
 namespace CylaLia.WebAPI.Controllers
 {
   #region Imports
@@ -27,7 +28,6 @@ namespace CylaLia.WebAPI.Controllers
   using CylaLia.Base.Extensions;
   using CylaLia.Base.Extensions.Warehouse;
   using CylaLia.Tools.CustomQuery.Configuration;
-  using CylaLia.Base.CustomQuery;
   #endregion
 
   public partial class InventoryTransfersController : BaseController

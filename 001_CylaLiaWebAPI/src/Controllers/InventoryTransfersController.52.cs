@@ -1,8 +1,9 @@
+using CylaLia.WMS.API.Queries.Items;
+using CylaLia.Base.Managers;
 using System.Collections.Generic;
 using System.Linq;
 using CylaLia.Base;
 using CylaLia.Base.Extensions;
-using CylaLia.Base.Managers;
 using CylaLia.Connection;
 using CylaLia.Tools.Documents;
 using CylaLia.Tools.WMSConfiguration;

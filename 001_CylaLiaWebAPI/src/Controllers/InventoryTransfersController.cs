@@ -1,3 +1,4 @@
+using CylaLia.Base.CustomQuery;
 using System;
 using System.Linq;
 using System.Collections.Generic;
@@ -8,7 +9,6 @@ using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.Connection;
 using CylaLia.WebAPI.Tools;
 using CylaLia.Base;
-using CylaLia.Base.CustomQuery;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Tools.CustomQuery.Configuration;
 using CylaLia.WMS.API.BOCache;
