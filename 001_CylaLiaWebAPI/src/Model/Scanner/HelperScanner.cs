@@ -36,6 +36,7 @@ namespace CylaLia.WebAPI.Model.Scanner
     public partial class HelperScanner
     {
         private BarcodeDecoder barcodeDecoder { get; set; }
+        private WMSConnection WMSConnection { get; set; }
         Translator _translator;
 
         public HelperScanner(BarcodeDecoder barcodeDecoder, WMSConnection WMSConnection)
