@@ -3,6 +3,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Formatting;
+using CylaLia.Tools.Translations;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.UI.Workflows;
 using Newtonsoft.Json;
@@ -50,6 +51,29 @@ namespace CylaLia.WebAPI.Tools
             item["Options"] = options.Select(o => new SimpleBusinessItem { Header = { new BusinessProperty("Key", o.Key), new BusinessProperty("Value", o.Value) } }).ToArray();
             return Typed(HttpStatusCode.OK, "Options", item);
         }
+
+        public static HttpResponseMessage GetOptionsResponse(string title, string fieldName, params KeyValuePair<string, string>[] options) =>
+            GetOptionsResponse(title, fieldName, (IEnumerable<KeyValuePair<string, string>>)options);
+
+        /// Which of several matching document lines to edit (the choice comes back as WMSLineNum).
+        public static HttpResponseMessage GetOptionsSelectLineItemToEditResponse(IEnumerable<SubBusinessItemContainer> lines, Translator translator) =>
+            GetOptionsResponse(translator.Translate("Select line"), "WMSLineNum", lines.Select(LineOption));
+
+        public static HttpResponseMessage GetOptionsSelectLineItemToEditResponseInPickList(IEnumerable<SubBusinessItemContainer> lines, Translator translator) =>
+            GetOptionsSelectLineItemToEditResponse(lines, translator);
+
+        /// The same, led by the proposed line as "Continue".
+        public static HttpResponseMessage GetOptionsSelectLineItemToEditResponseWithContinue(IEnumerable<SubBusinessItemContainer> lines, SubBusinessItemContainer proposed, Translator translator) =>
+            GetOptionsResponse(translator.Translate("Select line"), "WMSLineNum",
+                new[] { new KeyValuePair<string, string>(proposed.GetValue<string>("WMSLineNum"), translator.Translate("Continue")) }.Concat(lines.Select(LineOption)));
+
+        /// Which batch line to edit (the choice comes back in the named field).
+        public static HttpResponseMessage GetOptionsSelectLineBatchToEditResponse(string fieldName, IEnumerable<SubBusinessItemContainer> batches, Translator translator) =>
+            GetOptionsResponse(translator.Translate("Select batch"), fieldName, batches.Select(b => new KeyValuePair<string, string>(b.GetValue<string>(fieldName),
+                b.GetValue<string>("DistNumber") + " " + b.GetValue<double>("Quantity").ToString(System.Globalization.CultureInfo.InvariantCulture))));
+
+        private static KeyValuePair<string, string> LineOption(SubBusinessItemContainer l) => new KeyValuePair<string, string>(l.GetValue<string>("WMSLineNum"),
+            string.Join(" ", new[] { l.GetValue<string>("ItemCode"), l.GetValue<string>("ItemName"), l.GetValue<string>("DisplayQty") ?? l.GetValue<double>("Quantity").ToString(System.Globalization.CultureInfo.InvariantCulture), l.GetValue<string>("UoM") }.Where(s => !string.IsNullOrEmpty(s))));
 
         /// The X-Pagination header value: the route it belongs to, page, page size, page count and row count.
         public static string GetPaginationHeaderString(HttpRequestMessage request, string routeName, int page, int pageSize, int totalPages, int totalCount) =>

@@ -326,7 +326,7 @@ namespace CylaLia.WebAPI.Model.Scanner
             if (lines.Count() == 0) return null;
             else if (!string.IsNullOrEmpty(uom))
             {
-                bool isBasedOn = Manager.IsBasedOn(parent);
+                bool isBasedOn = CylaLia.WebAPI.Tools.ControllerTools.Common.Manager.IsBasedOn(parent);
                 var item = lines.FirstOrDefault(prp => prp.Properties.GetValue<string>("UoM").Equals(uom, StringComparison.InvariantCultureIgnoreCase) &&
                                                        (prp.Properties["BaseDocEntry"] == -1 || prp.Properties.GetValue<string>("Completed").Equals("0")));
                 if (isBasedOn)

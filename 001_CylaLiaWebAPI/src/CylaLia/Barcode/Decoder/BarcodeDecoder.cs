@@ -69,6 +69,10 @@ namespace CylaLia.Barcode.Decoder
 
         public string GetValue(SupportedApplicationIdentifier id) => RecognizedIdentificationKeys.TryGetValue(Key(id), out var v) ? v : null;
 
+        public bool HasValue(CustomDecoderAdditionalIdentifiers id) => HasValue((SupportedApplicationIdentifier)(int)id);
+
+        public string GetValue(CustomDecoderAdditionalIdentifiers id) => GetValue((SupportedApplicationIdentifier)(int)id);
+
         public double GetQuantity()
         {
             var q = Value("30") ?? Value("37");
