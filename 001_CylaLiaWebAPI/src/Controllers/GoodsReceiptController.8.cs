@@ -1,4 +1,5 @@
 using CylaLia.WebAPI.Model.TimeActionFilter;
+using static CylaLia.Base.CheckPointValidation.CheckPointValidationManager;
 using System.Net;
 using System.Web.Http;
 using CylaLia.WebAPI.Tools;

@@ -1,6 +1,7 @@
 #pragma warning disable 1591
 
 using System;
+using static CylaLia.Base.UDF.UDFConfigReader;
 using CylaLia.Base.ServiceLayer;
 using CylaLia.Base.CheckPointValidation;
 using CylaLia.Base.UDF;
