@@ -154,6 +154,11 @@ ALTER TABLE "OITM" ADD COLUMN IF NOT EXISTS "U_CTCatchWeight" char(1) DEFAULT 'N
     ADD COLUMN IF NOT EXISTS "ByWh" char(1) DEFAULT 'N', ADD COLUMN IF NOT EXISTS "BlockZeroQ" char(1) DEFAULT 'N', ADD COLUMN IF NOT EXISTS "SalPackUn" numeric(19,6) DEFAULT 1;
 ALTER TABLE "OADM" ADD COLUMN IF NOT EXISTS "BlockNegInv" char(1) DEFAULT 'N', ADD COLUMN IF NOT EXISTS "AllowPickListEmptyBin" char(1) DEFAULT 'N';
 
+-- grpo: the columns the goods receipt PO and return queries read.
+ALTER TABLE "POR1" ADD COLUMN IF NOT EXISTS "U_UpQty" numeric(19,6);
+ALTER TABLE "OPOR" ADD COLUMN IF NOT EXISTS "U_CTSPWhsCode" varchar(8), ADD COLUMN IF NOT EXISTS "U_CTSPBinCode" varchar(228);
+ALTER TABLE "OITM" ADD COLUMN IF NOT EXISTS "U_CTSRSerialization" char(1) DEFAULT 'N';
+
 -- gi
 -- The client's id of a posted goods issue form (POST api/GI), so that posting it again adds no second document.
 ALTER TABLE "OIGE" ADD COLUMN IF NOT EXISTS "U_CT_WMS_ObjId" varchar(100);

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Immutable;
 using CylaLia.Base.Extensions;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.Lookup;
-using CylaLia.WebAPI.Model.WMS;
 using CylaLia.WMS.API.Services.SUAction;
 
 namespace CylaLia.WebAPI.Tools.BusinessObjectUpdates
@@ -12,6 +10,11 @@ namespace CylaLia.WebAPI.Tools.BusinessObjectUpdates
     {
         private sealed partial class StorageUnitLineMatch
         {
+            public StorageUnitAction suactionLine;
+            public string distNumberInSU;
+            public dynamic batchOrSerial;
+            public SubBusinessItemContainer subLineParent;
+
             internal bool MatchesItemAndDistNumber(SubBusinessItemContainer x)
             {
                 // These comparisons are case-sensitive, unlike the case-insensitive storage-unit

@@ -31,7 +31,7 @@ namespace CylaLia.WebAPI.Tools.BusinessObjectUpdates
                         (SubBusinessItemContainer p) =>
                         p.Properties["ItemCode"] == itemCode
                         && (p.Properties.FirstOrDefault((BusinessProperty prop) => prop.Name.Equals("PKL2BinAbs", StringComparison.InvariantCultureIgnoreCase)).Value == binAbs
-                            || p.Properties.FirstOrDefault((BusinessProperty prop) => prop.Name.Equals("Unassigned", StringComparison.InvariantCultureIgnoreCase)) != null && bool.TryParse(p.Properties.FirstOrDefault((BusinessProperty prop) => prop.Name.Equals("Unassigned", StringComparison.InvariantCultureIgnoreCase)).Value.ToString(), out bool unassigned) && unassigned));
+                            || p.Properties.FirstOrDefault((BusinessProperty prop) => prop.Name.Equals("Unassigned", StringComparison.InvariantCultureIgnoreCase)) != null && bool.TryParse((string)p.Properties.FirstOrDefault((BusinessProperty prop) => prop.Name.Equals("Unassigned", StringComparison.InvariantCultureIgnoreCase)).Value.ToString(), out bool unassigned) && unassigned));
 
                     if (unassignedPickList != null)
                     {
