@@ -1,4 +1,7 @@
 using CylaLia.Base;
+using CylaLia.Base.Extensions.SU;
+using CylaLia.Base.Managers;
+using CylaLia.WebAPI.LicensePlates;
 using CylaLia.Base.PopUpOptions;
 using CylaLia.Tools.CheckPointValidation.Configuration;
 using CylaLia.Base.CheckPointValidation;

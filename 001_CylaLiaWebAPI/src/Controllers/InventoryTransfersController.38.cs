@@ -1,3 +1,4 @@
+using CylaLia.Base.Managers;
 #region Prerequisites
 
 using System;
@@ -10,7 +11,6 @@ using CylaLia.Base;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Base.HttpTools;
-using CylaLia.Base.Managers;
 using CylaLia.Base.SU;
 using CylaLia.Base.Tools;
 using CylaLia.Connection;

@@ -1,7 +1,7 @@
+using CylaLia.WMS.API.Queries.Items;
 using CylaLia.Base;
 using CylaLia.Base.HttpTools;
 using CylaLia.Base.Tools;
-using CylaLia.ProcessForce.API.Documents.Recipe;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using Microsoft.CSharp.RuntimeBinder;
