@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-<<<<<<< HEAD
 using System.Xml.Serialization;
 using CylaLia.Connection;
 using CylaLia.Tools;
@@ -12,34 +11,18 @@ using CylaLia.WebAPI.Model.UI.Workflows;
 namespace CylaLia.Base.Managers
 {
     /// Workflow templates: one folder each under Workflows/Templates (its Start.xml and its containers); a user's template is the custom configuration value "TemplateWorkflowUser-{user}".
-=======
-using CylaLia.Base.CustomConfig;
-using CylaLia.Connection;
-using CylaLia.Tools;
-
-namespace CylaLia.Base.Managers
-{
-    /// Workflow templates: folders under Workflows/Templates; the template of each ERP user is kept in the custom
-    /// configuration under "TemplateWorkflowUser-{user}".
->>>>>>> core
     public class WorkflowTemplateManager
     {
         public static WorkflowTemplateManager Manager { get; } = new WorkflowTemplateManager();
 
         public string TemplatesFolder => Path.Combine(FileTools.GetWorkflowFolder(), "Templates");
 
-<<<<<<< HEAD
         public string GetTemplateFolder(string templateName) => Path.Combine(TemplatesFolder, templateName ?? "");
-=======
-        public string GetTemplateNameForUser(WMSConnection conn) =>
-            CustomConfigurationManager.GetReader(conn).ReadValue("TemplateWorkflowUser-" + conn.UserName) ?? "";
->>>>>>> core
 
         public List<string> GetTemplateList(WMSConnection conn) =>
             Directory.Exists(TemplatesFolder) ? Directory.GetDirectories(TemplatesFolder).Select(Path.GetFileName).OrderBy(n => n).ToList() : new List<string>();
 
-<<<<<<< HEAD
-        public string GetTemplateNameForUser(WMSConnection conn) => CustomConfig.CustomConfigurationManager.GetReader(conn).ReadValue("TemplateWorkflowUser-" + conn.UserName);
+        public string GetTemplateNameForUser(WMSConnection conn) => CustomConfig.CustomConfigurationManager.GetReader(conn).ReadValue("TemplateWorkflowUser-" + conn.UserName) ?? "";
 
         public bool TemplateExist(WMSConnection conn, string templateName) => !string.IsNullOrEmpty(templateName) && Directory.Exists(GetTemplateFolder(templateName));
 
@@ -67,10 +50,5 @@ namespace CylaLia.Base.Managers
             if (!File.Exists(path)) return null;
             using (var reader = File.OpenRead(path)) return (T)new XmlSerializer(typeof(T)).Deserialize(reader);
         }
-=======
-        public string GetTemplateFolder(string templateName) => Path.Combine(TemplatesFolder, templateName ?? "");
-
-        public bool TemplateExist(WMSConnection conn, string templateName) => !string.IsNullOrEmpty(templateName) && Directory.Exists(GetTemplateFolder(templateName));
->>>>>>> core
     }
 }
