@@ -172,4 +172,8 @@ CREATE TABLE IF NOT EXISTS "@CT_PF_OPOR" ("DocEntry" int PRIMARY KEY, "DocNum" i
 CREATE TABLE IF NOT EXISTS "@CT_PF_POR1" ("DocEntry" int, "LineId" int, "U_LineNum" int, "U_BaseEntry" int, "U_BaseLineNo" int, "U_ItemCode" varchar(50),
     "U_Revision" varchar(20), "U_PlannedQty" numeric(19,6), "U_PickedQty" numeric(19,6) DEFAULT 0, "U_IssuedQty" numeric(19,6) DEFAULT 0,
     "U_SrcWhsCode" varchar(8), PRIMARY KEY ("DocEntry", "LineId"));
+-- The add-on's item details (@CT_PF_OIDT) and item revisions (@CT_PF_IDT1, U_Default 'Y' the default one).
+CREATE TABLE IF NOT EXISTS "@CT_PF_OIDT" ("Code" varchar(50) PRIMARY KEY, "U_ItemCode" varchar(50));
+CREATE TABLE IF NOT EXISTS "@CT_PF_IDT1" ("Code" varchar(50), "LineId" int, "U_ParentItemCode" varchar(50), "U_Code" varchar(20), "U_Description" varchar(100),
+    "U_Default" char(1) DEFAULT 'N', PRIMARY KEY ("Code", "LineId"));
 SELECT hana_names();
