@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Backend.Tests
 {
-    /// <summary>A5 client log upload, A58 scales, A59 attachment upload, A60 values/test/purchase orders.</summary>
+    /// <summary>A3 menu tree, A5 client log upload, A58 scales, A59 attachment upload, A60 values/test/purchase orders.</summary>
     public class MiscTests
     {
         private static MultipartFormDataContent File(string name, string text, string hardwareKey = null)
@@ -31,6 +31,25 @@ namespace Backend.Tests
             Assert.Contains("HW-A5", message);
             Assert.Equal("client log A5", System.IO.File.ReadAllText(message.Substring(12, message.Length - 13)));
             Assert.Equal("", client.PostAsync("api/log/savelog", File("x.log", "x", "..")).Result.Content.ReadAsStringAsync().Result);
+        }
+
+        [Fact]
+        public void MenuTreeBuildsTheAddNewItemWorkflowFromItsFiles()
+        {
+            var client = ServiceHost.Client(ServiceHost.Register());
+            var workflows = Path.Combine(CylaLia.Tools.FileTools.GetWorkflowFolder(10, 10, ""), "MenuTree");
+            var objects = Path.Combine(CylaLia.Tools.FileTools.GetBusinessObjectsFolder(), "MenuTree");
+            Directory.CreateDirectory(workflows);
+            Directory.CreateDirectory(objects);
+            System.IO.File.WriteAllText(Path.Combine(workflows, "addnewitem.xml"), "<Workflow Uid=\"A3-ADD\" Name=\"Add new item\"><Steps><Step Name=\"Item\" Uid=\"s1\" /></Steps></Workflow>");
+            System.IO.File.WriteAllText(Path.Combine(objects, "BOAddNewItem.xml"), "<BusinessObject Id=\"AddNewItem\"><Header><PropertyInfo Name=\"ItemCode\" DataType=\"String\"><DefaultValue xmlns:q1=\"http://www.w3.org/2001/XMLSchema\" p2:type=\"q1:string\" xmlns:p2=\"http://www.w3.org/2001/XMLSchema-instance\">A3-ITEM</DefaultValue></PropertyInfo></Header></BusinessObject>");
+
+            var workflow = JObject.Parse(client.PutAsync("api/menutree/AddNewItem", new StringContent("{}", Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
+            Assert.Equal("A3-ADD", (string)workflow["Uid"]);
+            Assert.Equal("A3-ITEM", (string)workflow["DataBinding"]["Object"]["Header"][0]["Value"]);
+            var other = client.PutAsync("api/menutree/other", new StringContent("{}", Encoding.UTF8, "application/json")).Result;
+            Assert.Equal(HttpStatusCode.OK, other.StatusCode);
+            Assert.True(other.Content == null || other.Content.ReadAsStringAsync().Result == "");
         }
 
         [Fact]

@@ -41,7 +41,7 @@ namespace CylaLia.WebAPI.Controllers
             // this key.
             TransactionWMS transaction = (TransactionWMS)value["TransactionWMS"];
 
-            var qry = CustomQueryManager.Manager.GetQuery(con, Request, transaction, Tools.CustomQuery.Configuration.QueryTypeEnum.ProjectSetting, value, null, null, value.UserFields);
+            var qry = CustomQueryManager.Manager.GetQuery(con, Request, transaction, CylaLia.Tools.CustomQuery.Configuration.QueryTypeEnum.ProjectSetting, value, null, null, value.UserFields);
 
             int rowCount;
             int pageCount;
@@ -80,7 +80,7 @@ namespace CylaLia.WebAPI.Controllers
 
             // The code is checked with the same ProjectSetting query type that lists active
             // projects, so only a code that query accepts can be set.
-            if (!CustomQueryManager.Manager.ValidScannerValue(projectValue, con, Request, transaction, Tools.CustomQuery.Configuration.QueryTypeEnum.ProjectSetting, currentBusinessItem, null, null, null))
+            if (!CustomQueryManager.Manager.ValidScannerValue(projectValue, con, Request, transaction, CylaLia.Tools.CustomQuery.Configuration.QueryTypeEnum.ProjectSetting, currentBusinessItem, null, null, null))
                 return ResponseTools.GetErrorResponse(Translator.Translate("Incorrect Project Code"));
 
             // PrjCode is only set after the check passes; a rejected code returns an error and
