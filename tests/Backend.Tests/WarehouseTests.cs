@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Backend.Tests
 {
-    /// <summary>A10 warehouse and bin lists; A12 item and warehouse stock info.</summary>
+    /// <summary>A10 warehouse and bin lists; A12 item stock by location.</summary>
     public class WarehouseTests
     {
         private static JArray Put(HttpClient client, string route, string json, out string pagination)
@@ -40,6 +40,24 @@ namespace Backend.Tests
 
             var bins = Put(client, "api/warehouses/GetBinLocationListForWarehouse", "{\"BusinessItems\":[{\"Header\":[{\"Name\":\"TransactionWMS\",\"Value\":0},{\"Name\":\"WhsCode\",\"Value\":\"A10A\"}]}]}", out _);
             Assert.Equal(new[] { "A10A-01", "A10A-02" }, Column(bins, "BinCode"));
+        }
+    
+        [Fact]
+        public void ItemInfoListsStockByWarehouseAndBinAndRefusesAnUnknownItem()
+        {
+            var client = ServiceHost.Client(ServiceHost.Register());
+            TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"", ""BinActivat"") VALUES ('A12A', 'A12 A', 'Y'), ('A12B', 'A12 B', 'N');
+                INSERT INTO ""OBIN"" (""AbsEntry"", ""BinCode"", ""WhsCode"") VALUES (12001, 'A12A-01', 'A12A'), (12002, 'A12A-02', 'A12A');
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('A12-I', 'A12 item');
+                INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('A12-I', 'A12A', 5), ('A12-I', 'A12B', 2);
+                INSERT INTO ""OIBQ"" (""ItemCode"", ""BinAbs"", ""WhsCode"", ""OnHandQty"") VALUES ('A12-I', 12001, 'A12A', 3), ('A12-I', 12002, 'A12A', 2);");
+            var rows = Put(client, "api/whsinfo/GetItemInfoLocationsListWithQty", "{\"Header\":[{\"Name\":\"TransactionWMS\",\"Value\":0},{\"Name\":\"ItemCode\",\"Value\":\"A12-I\"}]}", out _);
+            Assert.Equal(new[] { "A12A/A12A-01/3", "A12A/A12A-02/2", "A12B//2" },
+                rows.Select(r => Column(new JArray(r), "WhsCode")[0] + "/" + Column(new JArray(r), "BinCode")[0] + "/" + decimal.Parse(Column(new JArray(r), "OnHand")[0]).ToString("0")).ToArray());
+
+            var scan = client.PutAsync("api/whsinfo/scan/item", new StringContent("{\"ScannerData\":{\"RawData\":\"A12-NONE\"},\"BusinessItem\":{\"Header\":[]}}", Encoding.UTF8, "application/json")).Result;
+            Assert.False(scan.IsSuccessStatusCode);
+            Assert.Contains("Invalid Item Code", scan.ReasonPhrase + scan.Content.ReadAsStringAsync().Result);
         }
     }
 }

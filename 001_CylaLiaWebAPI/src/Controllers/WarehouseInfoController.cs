@@ -41,22 +41,22 @@ namespace CylaLia.WebAPI.Controllers
             // id is matched ignoring case; any unknown id gets 204 No Content and no workflow.
             if (id.Equals("ItemInfo", StringComparison.InvariantCultureIgnoreCase))
             {
-                var boPath = System.IO.Path.Combine(Tools.FileTools.GetBusinessObjectsFolder(), "BOWarehouseInfo.xml");
+                var boPath = System.IO.Path.Combine(CylaLia.Tools.FileTools.GetBusinessObjectsFolder(), "BOWarehouseInfo.xml");
                 var bo = GetBusinessObject(boPath, null, "iteminfo");
                 var item = new Model.BusinessItem.BusinessItem(bo);
                 item["TransactionWMS"] = TransactionWMS.ItemInfo;
-                var workflowPath = System.IO.Path.Combine(Tools.FileTools.GetWorkflowFolder(-1, -1, ""), "WarehouseInfo/ItemInfo.xml");
+                var workflowPath = System.IO.Path.Combine(CylaLia.Tools.FileTools.GetWorkflowFolder(-1, -1, ""), "WarehouseInfo/ItemInfo.xml");
                 var w = GetWorkflow(workflowPath, item);
 
                 return ResponseTools.GetWorkflowResponse(w);
             }
             else if (id.Equals("whsinfo", StringComparison.InvariantCultureIgnoreCase))
             {
-                var boPath = System.IO.Path.Combine(Tools.FileTools.GetBusinessObjectsFolder(), "BOWarehouseInfo.xml");
+                var boPath = System.IO.Path.Combine(CylaLia.Tools.FileTools.GetBusinessObjectsFolder(), "BOWarehouseInfo.xml");
                 var bo = GetBusinessObject(boPath, null, "");
                 var item = new Model.BusinessItem.BusinessItem(bo);
                 item["TransactionWMS"] = TransactionWMS.ItemInfoMultipleBins;
-                var workflowPath = System.IO.Path.Combine(Tools.FileTools.GetWorkflowFolder(-1, -1, ""), "WarehouseInfo/WarehouseInfo.xml");
+                var workflowPath = System.IO.Path.Combine(CylaLia.Tools.FileTools.GetWorkflowFolder(-1, -1, ""), "WarehouseInfo/WarehouseInfo.xml");
                 var w = GetWorkflow(workflowPath, item);
 
                 return ResponseTools.GetWorkflowResponse(w);
@@ -64,7 +64,7 @@ namespace CylaLia.WebAPI.Controllers
             else if (id.Equals("iteminfoitemdetails", StringComparison.InvariantCultureIgnoreCase))
 
             {
-                var boPath = System.IO.Path.Combine(Tools.FileTools.GetBusinessObjectsFolder(), "BOWarehouseInfo.xml");
+                var boPath = System.IO.Path.Combine(CylaLia.Tools.FileTools.GetBusinessObjectsFolder(), "BOWarehouseInfo.xml");
                 var dictionary = new Dictionary<string, object>();
                 // A null item means the code is unknown; no workflow is built and an error
                 // response is returned.
@@ -86,7 +86,7 @@ namespace CylaLia.WebAPI.Controllers
                 var bo = GetBusinessObject(boPath, dictionary, "iteminfoitemdetails");
                 var bi1 = new Model.BusinessItem.BusinessItem(bo);
                 bi1["TransactionWMS"] = TransactionWMS.ItemInfo;
-                var workflowPath = System.IO.Path.Combine(Tools.FileTools.GetWorkflowFolder(-1, -1, ""), "WarehouseInfo/iteminfoitemdetails.xml");
+                var workflowPath = System.IO.Path.Combine(CylaLia.Tools.FileTools.GetWorkflowFolder(-1, -1, ""), "WarehouseInfo/iteminfoitemdetails.xml");
                 var w1 = GetWorkflow(workflowPath, bi1);
                 return ResponseTools.GetWorkflowResponse(w1);
 
@@ -97,7 +97,7 @@ namespace CylaLia.WebAPI.Controllers
                 item["TransactionWMS"] = TransactionWMS.SerialNumberDetails;
                 // The serial code starts empty so the screen opens with nothing looked up yet.
                 item["SerialCode"] = "";
-                var workflowPath = System.IO.Path.Combine(Tools.FileTools.GetWorkflowFolder(-1, -1, ""), "WarehouseInfo/serialization/serializationinfo.xml");
+                var workflowPath = System.IO.Path.Combine(CylaLia.Tools.FileTools.GetWorkflowFolder(-1, -1, ""), "WarehouseInfo/serialization/serializationinfo.xml");
                 var w = GetWorkflow(workflowPath, item);
 
                 return ResponseTools.GetWorkflowResponse(w);
