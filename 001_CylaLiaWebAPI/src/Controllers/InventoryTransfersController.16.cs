@@ -1,3 +1,4 @@
+using CylaLia.Base.Extensions.BusinessItem;
 using CylaLia.Base;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.Extensions.Warehouse;
@@ -10,7 +11,6 @@ using System.Net;
 using System.Net.Http;
 using System.Web.Http;
 using CylaLia.Base.Extensions;
-using CylaLia.Base.Extensions.BusinessItem;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WMS.API;
 using CylaLia.WMS.API.BOCache;

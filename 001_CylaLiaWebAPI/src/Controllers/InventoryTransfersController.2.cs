@@ -1,3 +1,6 @@
+using CylaLia.Base.Extensions.BusinessItem;
+using CylaLia.Tools.Documents.Enums;
+using CylaLia.Base.WorkflowStepSettings;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -13,12 +16,10 @@ using CylaLia.Connection;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.Base.Extensions.Warehouse;
-using CylaLia.Base.Extensions.BusinessItem;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.BaseLayer.DI;
 using CylaLia.Base;
 using CylaLia.Base.HttpTools;
-using CylaLia.Base.WorkflowStepSettings;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 using CylaLia.WebAPI.Tools.Extensions;
 
@@ -136,7 +137,7 @@ namespace CylaLia.WebAPI.Controllers
                     SimpleBusinessItem itemDetails = ItemsExtensions.GetItemDetails(connection, itemCode);
                     bool binEnabled = connection.BinEnabled(whsCode);
                     double stockQuantity = connection.ItemOnHandQuantityForWhs(TransactionWMS.InventoryTransfer, itemCode, whsCode);
-                    float quantityFromDocument = line.GetValue("ManageType", string.Empty).EqualsICIC("N") ? this.GetQuantityItemFromSUs(value, itemCode, whsCode) : 0;
+                    float quantityFromDocument = line.GetValue("ManageType", string.Empty).EqualsICIC("N") ? GetQuantityItemFromSUs(value, itemCode, whsCode) : 0;
                     // Subtracts what this document already takes from the warehouse, so the screen
                     // shows stock still available. For items with ManageType "N", quantities
                     // already packed into storage units on the document are subtracted too.

@@ -14,6 +14,10 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Web.Http;
 
+using CylaLia.Base.WorkflowStepSettings;
+using CylaLia.Tools.CheckPointValidation.Configuration;
+using CylaLia.Base.CheckPointValidation;
+
 namespace CylaLia.WebAPI.Tools
 {
 
