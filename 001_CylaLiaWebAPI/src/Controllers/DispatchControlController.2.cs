@@ -1,27 +1,12 @@
 #region Using
 
 using CylaLia.Barcode.Decoder;
-using CylaLia.Barcode.Decoder.Output.DispatchControl;
-using CylaLia.Barcode.Decoder.Output.ProdOrder;
 using CylaLia.Base;
-using CylaLia.Base.Models.BarcodeScanInvntType;
 using CylaLia.Base.Managers;
-using CylaLia.Base.Models.BarcodeScanInvnt;
-using CylaLia.Base.Models.BarcodeScanInvnt.DataModels;
-using CylaLia.Base.Models.Identity.LocalData;
-using CylaLia.Base.Models.LocationConfig;
 using CylaLia.Base.Tools;
-using CylaLia.Connection.Services;
-using CylaLia.Core2.User;
-using CylaLia.Core2.Utils;
-using CylaLia.ProcessForce.API.Exceptions;
-using CylaLia.WebAPI.Cache;
-using CylaLia.WebAPI.Helpers;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.WebAPI.Tools.ConfigurationTools;
-using CylaLia.WebAPI.Tools.ControllerTools;
-using DeepCloner.Core;
+using static CylaLia.WebAPI.Tools.ControllerTools;
 using Hangfire;
 using Hangfire.Client;
 using Hangfire.States;
@@ -38,8 +23,6 @@ using System.Web.ModelBinding;
 
 using System.Web.UI;
 using CylaLia.BaseLayer.DI;
-using CylaLia.Configuration.Tools;
-using CylaLia.Core2.Data;
 using CylaLia.Tools.WMSConfiguration;
 using CylaLia.Tools.CustomConfig;
 

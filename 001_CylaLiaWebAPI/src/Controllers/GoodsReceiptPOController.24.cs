@@ -1,4 +1,6 @@
 using System;
+using CylaLia.WebAPI.Model.BO;
+using CylaLia.Base.Managers;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -11,12 +13,10 @@ using CylaLia.Base;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.Extensions.Warehouse;
-using CylaLia.Base.Managers;
 using CylaLia.Connection;
 using CylaLia.Tools;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Model;
-using CylaLia.WebAPI.Model.BO;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 using CylaLia.WebAPI.Model.Placeholders;
@@ -29,16 +29,22 @@ using Newtonsoft.Json;
 
 namespace CylaLia.WebAPI.Controllers
 {
-    public partial class GoodsReceiptPOController : BaseController
+    public partial class GoodsReceiptPOController : CylaLia.Base.BaseController
     {
         /// <summary>
         /// Pairs returned content with a numeric code telling its kind.
         /// </summary>
         private class AddSUReturnType
         {
-            public object Content;
+            public dynamic Content;
 
             public int ContentType;
+        }
+
+        /// ContentType of an AddSUReturnType whose Content is a finished response.
+        private static class AddSUReturnTypeContentType
+        {
+            public const int Response = 1;
         }
 
         private static XmlSerializer serWorkflow = new XmlSerializer(typeof(Workflow));

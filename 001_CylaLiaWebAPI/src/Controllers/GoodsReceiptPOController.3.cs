@@ -1,8 +1,8 @@
 using System.Web.SessionState;
+using CylaLia.Base.PopUpOptions;
 
 namespace CylaLia.WebAPI.Controllers
 {
-    using CylaLia.ProcessForce.API.DataManager.Utils;
     using System;
     using System.Collections.Generic;
     using System.Linq;
@@ -12,38 +12,27 @@ namespace CylaLia.WebAPI.Controllers
     using Base;
     using Base.Extensions;
     using Base.Extensions.BusinessItem;
-    using Base.Extensions.Documents;
-    using Base.Extensions.Query;
-    using Base.Extensions.Various;
     using Base.Extensions.Warehouse;
     using CylaLia.Base.CustomConfig;
-    using CylaLia.Base.PopUpOptions;
     using CylaLia.Base.Tools;
-    using CylaLia.Core.Documents;
-    using CylaLia.Core2.Resources;
     using CylaLia.ProcessForce.API;
     using CylaLia.Tools.Documents;
     using CylaLia.WebAPI.Model;
     using CylaLia.WebAPI.Model.BusinessItem;
     using CylaLia.WebAPI.Model.BusinessItem.Base;
-    using CylaLia.WebAPI.Model.CustomConfiguration;
     using CylaLia.WebAPI.Model.Placeholders;
     using CylaLia.WebAPI.Model.TimeActionFilter;
-    using CylaLia.WebAPI.Model.View;
     using CylaLia.WebAPI.Tools;
-    using CylaLia.WebAPI.Tools.ControllerTools;
+    using static CylaLia.WebAPI.Tools.ControllerTools;
     using Newtonsoft.Json;
-    using Resources;
 
     using CylaLia.WMS.API.BOCache;
 
     using OpenNETCF.IoC;
 
-    using StringExtensions = CylaLia.WebAPI.Model.Various.StringExtensions;
 
     [TimeActionFilter]
-    [System.Web.Mvc.SessionState(System.Web.SessionState.SessionStateBehavior.Disabled)]
-    public partial class GoodsReceiptPOController : BaseController
+    public partial class GoodsReceiptPOController : CylaLia.Base.BaseController
     {
         [Route("api/GoodsReceiptPO/changeDefaultWhs")]
         [HttpPost, HttpPut]
@@ -266,7 +255,7 @@ WHERE
 
                 if (managerExtraFieldSQLInMainListItemOnTransaction)
                 {
-                    conn.SetManagerExtraFields(sbs, sbs, sbs["ItemCode"], transactionWMS);
+                    conn.SetManagerExtraFields(sbs, sbs, (string)sbs["ItemCode"], transactionWMS);
                 }
 
                 if (hideSUOptions)
@@ -290,7 +279,7 @@ WHERE
             value["HideSU"] = this.CustomConfiguration.ReadBoolValue("GRPOHideSU");
 
             value.SetTitleInfo();
-            value.SetDefaultWhsAndBinCodeAfterDocumentLoad(conn, res, this.Translator, true);
+            SUAreaTools.SetDefaultWhsAndBinCodeAfterDocumentLoad(value, conn, res, this.Translator, true);
 
             var returnValue = new HttpResponseMessage() { StatusCode = HttpStatusCode.OK };
             returnValue.Content = new ObjectContent<BusinessItem>(value, new System.Net.Http.Formatting.JsonMediaTypeFormatter());

@@ -1,26 +1,22 @@
 using System;
+using CylaLia.Base.Managers;
+using CylaLia.Tools.Documents.Enums;
+using CylaLia.Base.SU;
+using CylaLia.Base.UDF;
+using CylaLia.Base.PopUpOptions;
+using CylaLia.Base.CheckPointValidation;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Web.Http;
 using CylaLia.Base;
-using CylaLia.Base.CatchWeight;
-using CylaLia.Base.CheckPointValidation;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.Extensions.Warehouse;
-using CylaLia.Base.Interfaces.BusinessItem;
-using CylaLia.Base.Interfaces.BusinessItem.Settings;
-using CylaLia.Base.Managers;
-using CylaLia.Base.PopUpOptions;
-using CylaLia.Base.SU;
 using CylaLia.Base.Tools;
-using CylaLia.Base.UDF;
-using CylaLia.Base.WorkflowStepSettings.CustomFieldWorkflow;
 using CylaLia.Connection;
 using CylaLia.Tools.Documents;
-using CylaLia.Tools.Documents.Enums;
 using CylaLia.Tools.WMSConfiguration;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
@@ -120,7 +116,7 @@ namespace CylaLia.WebAPI.Controllers
 
                 if (itm == null)
                 {
-                    documentBusinessItem = CylaLia.WebAPI.Tools.ControllerTools.GoodsReceiptPO.Manager.AddNewItem(Request, documentBusinessItem, ((BusinessItemBase)lineBusinessItem).Header["ItemCode"], ((BusinessItemBase)lineBusinessItem).Header["WhsCode"], wmsConnection, ref wmsLineNum, uomGroup: ((BusinessItemBase)lineBusinessItem).Header["UoM"]);
+                    documentBusinessItem = CylaLia.WebAPI.Tools.ControllerTools.GoodsReceiptPO.Manager.AddNewItem(Request, documentBusinessItem, ((BusinessItemBase)lineBusinessItem).Header["ItemCode"], ((BusinessItemBase)lineBusinessItem).Header["WhsCode"], wmsConnection, out wmsLineNum, uomGroup: ((BusinessItemBase)lineBusinessItem).Header["UoM"]);
                     itm = documentBusinessItem.Childs[0].Properties.FirstOrDefault(p => p.Properties["WMSLineNum"] == wmsLineNum);
                     DocumentsTools.SynchronizeSUExistingItemWithNewAdded(documentBusinessItem, wmsLineNum, ((BusinessItemBase)lineBusinessItem).Header["ItemCode"]);
                 }

@@ -1,12 +1,11 @@
-using CylaLia.Base;
-using CylaLia.Base.Extensions.Http;
-using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Tools.Extensions;
 using CylaLia.WebAPI.Model.BO;
+using CylaLia.Base;
+using CylaLia.WebAPI.Tools;
+using CylaLia.Base.Extensions.Http;
+using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.ResponseManager;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.WebAPI.Tools.ControllerTools;
 using CylaLia.WebAPI.Model.UI.Workflows;
 using System;
 using System.Collections.Generic;
@@ -17,7 +16,6 @@ using System.Net.Http;
 using System.Web.Http;
 using System.Xml;
 using System.Xml.Serialization;
-using CylaLia.WebAPI.Model.BO.Templates;
 using CylaLia.Tools.Documents;
 using CylaLia.Tools;
 using CylaLia.WebAPI.Tools.Extensions;
@@ -160,7 +158,7 @@ namespace CylaLia.WebAPI.Controllers
         {
             // The source warehouse is always taken from the posted item, never from a query
             // argument.
-            return InventoryTransferRequest.Manager.AddNewItem(Request, value, itemCode, value["WhsCode"], Connection, uom);
+            return ControllerTools.InventoryTransferRequest.Manager.AddNewItem(Request, value, itemCode, value["WhsCode"], Connection, uom);
         }
 
         #endregion

@@ -1,11 +1,9 @@
+using CylaLia.Base.Extensions.BusinessItem;
 using CylaLia.Base;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Base.HttpTools;
-using CylaLia.BaseLayer.Core.Repositories;
 using CylaLia.Connection;
-using CylaLia.Core.Extensions.BusinessObject;
-using CylaLia.Core.Extensions.DependencyInjection;
 using CylaLia.ProcessForce.API;
 using System;
 using System.Linq;
@@ -13,14 +11,9 @@ using System.Net;
 using System.Net.Http;
 using System.Web.Http;
 using CylaLia.Base.Extensions;
-using CylaLia.Base.Extensions.BusinessItem;
-using CylaLia.Base.Utils;
-using CylaLia.Core.DependencyInjection;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WMS.API;
 using CylaLia.WMS.API.BOCache;
-using CylaLia.WMS.API.Warehouse;
-using CylaLia.WMS.Extensions.InventoryTransfers;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using OpenNETCF.IoC;
 

@@ -1,25 +1,19 @@
+using CylaLia.WMS.API.Queries.Items;
 #region Using
 
 using CylaLia.Base;
 using CylaLia.Base.CustomConfig;
 using CylaLia.Base.Extensions.Http;
-using CylaLia.Base.SAP;
 using CylaLia.Base.SU;
 using CylaLia.Base.Tools;
 using CylaLia.Base.Tools.Http;
-using CylaLia.Core.Logging;
-using CylaLia.Core.Misc;
-using CylaLia.Server.Tools;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 using CylaLia.WebAPI.Model.Helper;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.WebAPI.Properties;
 using CylaLia.WebAPI.Tools;
 using CylaLia.WMS.API.BOCache;
-using CylaLia.WMS.API.Queries.Items;
-using CylaLia.WMS.API.Queries.WhsAndBins;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;

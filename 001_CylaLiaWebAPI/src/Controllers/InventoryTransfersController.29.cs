@@ -1,18 +1,16 @@
+using CylaLia.Base.CustomQuery;
 namespace CylaLia.WebAPI.Controllers
 {
   #region Imports
   using CylaLia.Base;
   using CylaLia.Base.HttpTools;
   using CylaLia.Connection;
-  using CylaLia.Core2.Documents;
   using CylaLia.BaseLayer.DI;
   using CylaLia.WMS.API;
   using CylaLia.WMS.API.BOCache;
   using CylaLia.WMS.API.Services.Barcoder;
-  using CylaLia.WebAPI.Model.Ticket;
   using CylaLia.WebAPI.Model.Placeholders;
   using CylaLia.WebAPI.Model.TimeActionFilter;
-  using CylaLia.WebAPI.Model.UserMessages;
   using System;
   using System.Linq;
   using System.Net;
@@ -22,31 +20,14 @@ namespace CylaLia.WebAPI.Controllers
   using System.Data;
   using System.Net.Http.Headers;
   using CylaLia.WebAPI.Model.BusinessItem;
-  using CylaLia.WebAPI.Model.Packages;
-  using CylaLia.WebAPI.Model.Wave;
   using OpenNETCF.IoC;
-  using CylaLia.WebAPI.Model.IoC.CommonServices.BatchPackageStockSelectionService;
-  using CylaLia.WebAPI.Model.Package;
   using System.Dynamic;
   using Newtonsoft.Json;
-  using CylaLia.WebAPI.Model.Cache;
-  using CylaLia.WebAPI.Model.ChangeDetector;
-  using CylaLia.WebAPI.Model.BundleCalculator;
-  using CylaLia.WebAPI.Model.CostCenter;
-  using CylaLia.WebAPI.Model.Settings_Audit;
-  using CylaLia.WMS.API.SchemaService;
-  using CylaLia.WebAPI.Model.ReferenceDataModel.ReferenceData.TransactionProcessors;
-  using CylaLia.WebAPI.Model.Authentication;
-  using CylaLia.WebAPI.Model.Header;
   using NLog;
-  using CylaLia.Core2.Core;
-  using CylaLia.WMS.API.Services.CommonServices;
-  using CylaLia.WebAPI.Model.AppEngine;
   using CylaLia.Base.Extensions.Http;
   using CylaLia.Base.Extensions;
   using CylaLia.Base.Extensions.Warehouse;
   using CylaLia.Tools.CustomQuery.Configuration;
-  using CylaLia.Base.CustomQuery;
   #endregion
 
   public partial class InventoryTransfersController : BaseController

@@ -1,17 +1,13 @@
 using CylaLia.Base;
 using CylaLia.Base.CustomConfig;
 using CylaLia.Base.Extensions;
-using CylaLia.Base.Extensions.Collections;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Base.HttpTools;
-using CylaLia.Base.SBOObjects;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
-using CylaLia.WebAPI.Model.Extensions;
 using CylaLia.WebAPI.Model.Placeholders;
-using CylaLia.WebAPI.Model.SBOObjects;
 using CylaLia.WebAPI.Tools;
 using CylaLia.WMS.API.BOCache;
 using System;
@@ -54,7 +50,7 @@ namespace CylaLia.WebAPI.Controllers
       ).ToList();
       return quantityOutFromSU;
     }
-    private static void SetStockQuantity(CylaLia.Connection.WMSConnection conn, CylaLia.WebAPI.Model.BusinessItem.BusinessItem parent, CylaLia.WebAPI.Model.BusinessItem.BusinessItem item, string itemCode, string distNumber, string whsCode, int binAbsEntry, bool useBatchAllocated)
+    private static void SetStockQuantity(CylaLia.Connection.WMSConnection conn, CylaLia.WebAPI.Model.BusinessItem.BusinessItem parent, CylaLia.WebAPI.Model.BusinessItem.BusinessItem item, string itemCode, string distNumber, string whsCode, int binAbsEntry, bool useBatchAllocated = false)
     {
       var OnHand = 0.0;
       var StockQuantity = 0.0;

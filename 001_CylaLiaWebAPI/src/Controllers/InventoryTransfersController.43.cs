@@ -1,27 +1,9 @@
 using CylaLia.Base;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.HttpTools;
-using CylaLia.Core2.UoM;
-using CylaLia.ProcessForce.API.InventoryTransfer;
-using CylaLia.ProcessForce.API.Models;
-using CylaLia.ProcessForce.API.Models.Attributes;
-using CylaLia.ProcessForce.API.Models.InventoryTransaction;
-using CylaLia.ProcessForce.Models;
-using CylaLia.ProcessForce.Models.Constants;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
-using CylaLia.WebAPI.Model.Dto;
-using CylaLia.WebAPI.Model.Extensions;
-using CylaLia.WebAPI.Model.Helpers;
-using CylaLia.WebAPI.Model.HibridHelpers;
-using CylaLia.WebAPI.Model.IoC;
-using CylaLia.WebAPI.Model.JobHelpers;
-using CylaLia.WebAPI.Model.PFMessageException;
-using CylaLia.WebAPI.Model.Result;
 using CylaLia.WMS.API;
-using CylaLia.WMS.API.Document.StockTransfer;
-using CylaLia.WMS.API.InventoryTransfer;
-using CylaLia.WMS.API.Model.Session;
 using Hangfire;
 using Hangfire.Common;
 using Newtonsoft.Json;
@@ -30,9 +12,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Web.Http;
-using CU = CylaLia.Core2.Utils.CUConversion;
 using CutP = CylaLia.ProcessForce.API;
-using IT = CylaLia.ProcessForce.API.InventoryTransfer;
 
 namespace CylaLia.WebAPI.Controllers
 {

@@ -1,14 +1,13 @@
+using CylaLia.WMS.API.Queries.Items;
+using CylaLia.Base.Managers;
 using System.Collections.Generic;
 using System.Linq;
 using CylaLia.Base;
 using CylaLia.Base.Extensions;
-using CylaLia.Base.Managers;
 using CylaLia.Connection;
 using CylaLia.Tools.Documents;
 using CylaLia.Tools.WMSConfiguration;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WMS.API.Queries.Items;
-using BusinessItemTools = CylaLia.Base.Tools.BusinessItemTools;
 
 namespace CylaLia.WebAPI.Controllers
 {

@@ -5,48 +5,15 @@ using System.Linq;
 using System.Net.Http;
 using System.Web.Http;
 using CylaLia.WebAPI.Model;
-using CylaLia.WebAPI.Model.Query;
-using CylaLia.Core2.Data;
-using CylaLia.WebAPI.Model.Exceptions;
 using Microsoft.Owin;
-using CylaLia.WebAPI.Model.Annotations;
-using CylaLia.WebAPI.Model.SBO;
-using CylaLia.WebAPI.Tools.Managers;
 using CylaLia.Base;
 using System.Net.Http.Headers;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Warehouse;
-using CylaLia.Core.Tools;
-using CylaLia.Core2.Collections.Generic;
-using CylaLia.Core2.MD.Granulations;
-using CylaLia.WebAPI.Model.Exceptions.IStock;
-using CylaLia.WebAPI.Model.Exceptions.Unecxpected;
-using CylaLia.WMS.API.SU.ValueObjects;
-using CylaLia.WMS.API.SU.Vitria;
-using CylaLia.WMS.API.SU.Vitria.CreationMessages;
-using CylaLia.WMS.API.SU.Vitria.Exceptions;
-using CylaLia.Core2.SBO.ItemWarehouse;
-using CylaLia.WebAPI.Model.Exceptions.Unexpected;
-using CylaLia.WebAPI.Model.Exceptions.CylaLia;
-using CylaLia.Core2.BatchNumberDetailsOperations;
-using CylaLia.Core2.BinLocations;
-using CylaLia.Core2.SBO.Allocations.BinAllocations;
-using CylaLia.Core2.SlipsForSerialBatchSelection;
-using CylaLia.Bussiness.AllocationMany;
-using CylaLia.Core2.Collections;
-using CylaLia.Core2.BatchNumberDetails;
-using CylaLia.Core2.SerialNumberDetails;
-using CylaLia.Core2.SerialNumberDetailsTransactionOperations.IRecordParser;
-using CylaLia.Data;
-using CylaLia.WebAPI.Tools.Documents;
 using System.Net.Http.Formatting;
-using CylaLia.ProcessForce.API.Validation.Enums;
 using System.Web.Http.Results;
 using Force.DeepCloner;
 using Hangfire;
-using CylaLia.AppEngine.SerializationPlugin.Models;
-using CylaLia.Server.Common.Licenses;
-using WhsCode = CylaLia.WebAPI.Model.SBO.WhsCode;
 
 namespace CylaLia.WebAPI.Controllers
 {
@@ -70,7 +37,7 @@ namespace CylaLia.WebAPI.Controllers
             newChild["FirstLocation"] = string.Empty;
             // The new line is numbered one above the current highest WMSLineNum, so it never
             // duplicates an existing number.
-            var max = parent.Childs[0].Properties.Max(z => z.GetValue("WMSLineNum"));
+            var max = parent.Childs[0].Properties.Max(z => z.GetValue<int>("WMSLineNum"));
             newChild["WMSLineNum"] = ++max;
             if (suChild != null)
             {

@@ -2,7 +2,6 @@ using Microsoft.Win32.SafeHandles;
 using NLog;
 using System;
 using System.Collections.Generic;
-using System.ComponentModel.DataAnnotations.Schema;
 using System.Data;
 using System.Linq;
 using System.Web.Http;
@@ -91,7 +90,7 @@ namespace CylaLia.WebAPI.Controllers
 				BusinessItem tempSu = new BusinessItem();
 				tempSu.LicensePlates.Add(sucopy);
 				List<SubBusinessItemContainer> lines = null;
-				lines = DocumentsTools.IterateActionOverItemsLicencePlates<List<SubBusinessItemContainer>>(tempSu, lines, (kk) =>
+				lines = DocumentsTools.IterateActionOverItemsLicencePlates(tempSu, lines, (kk) =>
 				{
 					return kk.Properties.Exists((k) => k.Name.EqualsICIC("SelectedQty")) && kk["Quantity"] != kk["SelectedQty"];
 

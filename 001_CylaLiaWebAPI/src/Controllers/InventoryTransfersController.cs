@@ -1,3 +1,4 @@
+using CylaLia.Base.CustomQuery;
 using System;
 using System.Linq;
 using System.Collections.Generic;
@@ -8,13 +9,10 @@ using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.Connection;
 using CylaLia.WebAPI.Tools;
 using CylaLia.Base;
-using CylaLia.Base.CustomQuery;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Tools.CustomQuery.Configuration;
 using CylaLia.WMS.API.BOCache;
 using CylaLia.Base.HttpTools;
-using CylaLia.Base.Documents.Inventory;
-    using CylaLia.WebAPI.Tools.DocumentsTools;
     using CylaLia.Base.Tools;
 
 namespace CylaLia.WebAPI.Controllers

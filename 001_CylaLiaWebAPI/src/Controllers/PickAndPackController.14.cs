@@ -2,33 +2,19 @@ using System;
 using System.Collections.Generic;
 using CylaLia.Base;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Tools.Helpers;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Web.Http;
-using CylaLia.Base.Authorization;
 using CylaLia.Base.Extensions;
-using CylaLia.Base.Extensions.Auth;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Connection;
-using CylaLia.Core.Extensions.Buffers;
-using CylaLia.WebAPI.Model.Inventory;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Tools.Extensions;
-using CylaLia.WebAPI.Tools.Helpers.Transfer;
-using CylaLia.WebAPI.Tools.Helpers.WMSDocuments;
 using System.Xml;
-using CylaLia.Web.Connection;
-using CylaLia.WebAPI.Extensions;
-using CylaLia.WebAPI.Helpers;
-using CylaLia.WebAPI.Model.SAP;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.Tools.WMSConfiguration;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
-using CylaLia.Base.Events;
-using CylaLia.WebAPI.Model.SAP.Base;
-using dtObjects = CylaLia.Tools.WMSConfiguration.DataAccessTier.SqlHandler.DataTableObjects;
 
 namespace CylaLia.WebAPI.Controllers
 {

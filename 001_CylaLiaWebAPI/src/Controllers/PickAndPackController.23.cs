@@ -4,24 +4,16 @@ using System.Linq;
 using System.Net.Http;
 using System.Web.Http;
 using System.IO;
-using CylaLia.WebAPI.LicensePlates;
 using WebApiikRequest = System.Net.Http.HttpRequestMessage;
-using CylaLia.Tools.Connections;
-using CylaLia.API.Configuration;
 using CylaLia.WebAPI.Tools;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.UI.Workflows;
 using CylaLia.Tools;
-using MenuOption = CylaLia.Tools.UI.MenuOption;
-using CylaLia.Base.ControllerTools;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.Extensions;
-using CylaLia.Base.Tools.LineManager;
 using CylaLia.Base.UDF;
-using CylaLia.CustomConfiguration;
 using CylaLia.Tools.Documents;
 using CylaLia.Base.Tools;
-using ConfigTools = CylaLia.Tools.Configuration;
 using CylaLia.Base.SU;
 
 namespace CylaLia.WebAPI.Controllers

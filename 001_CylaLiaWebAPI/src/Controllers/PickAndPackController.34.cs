@@ -5,21 +5,16 @@ using CylaLia.Connection;
 using CylaLia.Tools;
 using CylaLia.Tools.CustomConfig;
 using CylaLia.Tools.Documents;
-using CylaLia.Tools.LockSystem;
-using CylaLia.Tools.Logging;
 using CylaLia.Tools.Translations;
-using CylaLia.WebAPI.Model.ActionFilter;
 using CylaLia.WebAPI.Model.BO;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
-using CylaLia.WebAPI.Model.Response;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Model.UI;
 using CylaLia.WebAPI.Model.UI.Workflows;
 using CylaLia.WebAPI.Tools;
-using CylaLia.WebAPI.Tools.ControllerTools;
+using static CylaLia.WebAPI.Tools.ControllerTools;
 using CylaLia.WebAPI.Tools.Extensions;
-using CylaLia.WMS.API.DBTools;
 using CylaLia.WMS.API.Services.PickAndPack;
 using CylaLia.WMS.API.Services.SU;
 using CylaLia.WMS.API.Services.SUAction;
@@ -112,15 +107,34 @@ namespace CylaLia.WebAPI.Controllers
 					distinctPickListLinesInfo.AddRange(documentLinesInfo.Where(x=>x.PickAbsEntry >0).Select(x => new PickLineInfo() { PickAbsEntry = x.PickAbsEntry, PickLineNum = x.PickLineNum }));
 					return true;
 
-					void AllocationForSUProcessForSubLine(LicensePlate paramLP, SubBusinessItem paramSBI)
+					void AllocationForSUProcessForSubLine(LicensePlate paramLP, SubBusinessItemContainer paramSBI)
 					{
 						if (paramSBI.GetValue<float>("SelectedQty") == 0.0) return;
 					}
 
-					void AllocationForSUProcessForLine(LicensePlate paramLP, SubBusinessItem paramSBI)
+					void AllocationForSUProcessForLine(LicensePlate paramLP, SubBusinessItemContainer paramSBI)
 					{
 						if (paramSBI.GetValue<float>("SelectedQty") == 0.0)
 							return;
+						// The selected quantity is picked on the document's line of that item, one with quantity still open first.
+						var itemLines = parent.Childs[0].Properties.Where(k => !k.GetValue<string>("ItemType", string.Empty).EqualsICIC("SU") && k.GetValue<string>("ItemCode").EqualsICIC(paramSBI.GetValue<string>("ItemCode"))).ToList();
+						var pickLine = itemLines.FirstOrDefault(k => k.GetValue<double>("OpenQuantity", 0) > 0) ?? itemLines.FirstOrDefault();
+						if (pickLine == null) return;
+						double numPerMsr = pickLine.GetValue<double>("NumPerMsr", 1) > 0 ? pickLine.GetValue<double>("NumPerMsr", 1) : 1;
+						string manageType = conn.GetManageType(pickLine.GetValue<string>("ItemCode"));
+						string distNumber = paramSBI.GetValue<string>("DistNumber", string.Empty);
+						paramSBI["PickAbsEntry"] = pickLine.GetValue<int>("PickAbsEntry");
+						paramSBI["PickLineNum"] = pickLine.GetValue<int>("PickLineNum");
+						pickAndPackDeltaCollection.Add(new PickAndPackDelta
+						{
+							PickAndPackEntry = pickLine.GetValue<int>("PickAbsEntry"), PickAndPackLineNum = pickLine.GetValue<int>("PickLineNum"),
+							BaseDocEntry = pickLine.GetValue<int>("BaseDocEntry"), BaseDocLineNum = pickLine.GetValue<int>("BaseDocLineNum"), BaseDocumentType = pickLine.GetValue<int>("BaseDocumentType"),
+							ItemCode = pickLine.GetValue<string>("ItemCode"), MngMethod = manageType, UoMCode = pickLine.GetValue<string>("UoM", null), NumPerMsr = numPerMsr,
+							BatchNumber = manageType == "B" ? distNumber : string.Empty, SerialNumber = manageType == "S" ? distNumber : string.Empty,
+							DeltaQuantityBaseUnit = paramSBI.GetValue<double>("SelectedQty"), DeltaQuantity = paramSBI.GetValue<double>("SelectedQty") / numPerMsr,
+							BinAbs = suBinAbs, WhsCode = suWhsCode, SUCode = paramLP.GetValue<string>("SUCode"), RootSU = rootSU, ActionType = SuActionType.PickFromExistingSU,
+							Pkl2LinNum = pkl2LineNum, WMSLineNum = wmsLineNumForSingleItem, UseSalesUoMFromBaseDocument = salesUomFromBaseDocConfigValue
+						});
 					}
 				}
 
@@ -272,6 +286,16 @@ namespace CylaLia.WebAPI.Controllers
 			ret.Content = new ObjectContent<BusinessItem>(transaction.ParentTransactionBI, new JsonMediaTypeFormatter());
 			return ret;
 
+		}
+
+		/// Orders the pick list lines as after each pick: item lines before SU lines, open before completed, then by first location.
+		private static void SortItems(BusinessItem bi)
+		{
+			if (bi.Childs.Count == 0) return;
+			var ordered = bi.Childs[0].Properties.OrderBy(k => k.Properties.Exists(w => w.Name.EqualsICIC("ItemType")) && k.GetValue<string>("ItemType").EqualsICIC("SU"))
+				.ThenBy(k => k.GetValue<string>("Completed", "0")).ThenBy(k => k.GetValue<string>("FirstLocation", string.Empty)).ToList();
+			bi.Childs[0].Properties.Clear();
+			bi.Childs[0].Properties.AddRange(ordered);
 		}
 
 

@@ -1,27 +1,13 @@
 #region using CylaLia.Base;
 using CylaLia.Base;
 using CylaLia.Base.Extensions;
-using CylaLia.Base.Extensions.ItemMaster;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.BaseLayer;
-using CylaLia.BaseLayer.WMS;
-using CylaLia.BaseLayer.WMS.General;
-using CylaLia.BaseLayer.WMS.WMSDocuments;
-using CylaLia.BaseLayer.WMS.WMSDocuments.WMSDocumentLines;
 using CylaLia.Connection;
 using CylaLia.Core2;
-using CylaLia.Core2.CoreUtils;
-using CylaLia.Core2.Lib.Database;
-using CylaLia.Core2.Lib.Validation;
-using CylaLia.Core2.Logging;
-using CylaLia.Core2.Utils;
-using CylaLia.SmartBarcode.Core2.Helpers;
-using CylaLia.SmartBarcode.Core2.Process;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WMS.API;
-using CylaLia.WMS.API.Model;
-using CylaLia.WMS.Utils;
 using Force.DeepCloner;
 using Hangfire;
 using Hangfire.Common;
@@ -32,7 +18,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Web.Http;
-using ProductionOrder = CylaLia.BaseLayer.WMS.WMSDocuments.ProductionOrder;
 #endregion
 
 namespace CylaLia.WebAPI.Controllers

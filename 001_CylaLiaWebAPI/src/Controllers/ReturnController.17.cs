@@ -1,15 +1,10 @@
 using CylaLia.Barcode.Decoder;
-using CylaLia.Base;
-using CylaLia.Base.CustomQuery;
-using CylaLia.Base.Framework;
-using CylaLia.Base.Serialization;
-using CylaLia.Base.Tools.BatchTools;
-using CylaLia.Connection;
 using CylaLia.Core2.DI;
+using CylaLia.Base.CustomQuery;
+using CylaLia.Base;
+using CylaLia.Connection;
 using CylaLia.Tools.CustomQuery.Configuration;
 using CylaLia.Tools.Documents;
-using CylaLia.WebAPI.BusinessHelpers;
-using CylaLia.WebAPI.IoCContainers;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.Helper;
@@ -28,7 +23,7 @@ using System.Net.Http.Formatting;
 namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
-    public partial class ReturnController : BaseController
+    public partial class ReturnController : CylaLia.Base.BaseController
     {
         /// <summary>
         /// Handles one scanned return line: derives quantity and unit from the scan, then either
@@ -132,7 +127,7 @@ namespace CylaLia.WebAPI.Controllers
                                         item["WMSSettingQueueByBatch"] = BatchTools.Manager.GetOrderByQueryBatchQueue(conn, ItemCode, "T2");
                                         // The batch queue order is set on the item before the
                                         // batch validation query, which receives the item.
-                                        if (!CustomQueryManager.Manager.ValidScannerValue(item["DistNumber"], conn, Request, TransactionWMS.WindowsServiceInventoryCountingIn, QueryTypeEnum.CS_BatchValidation, parent, item, udf: item.UserFields))
+                                        if (!CustomQueryManager.Manager.ValidScannerValue(item["DistNumber"], conn, Request, TransactionWMS.WindowsServiceInventoryCountingIn, QueryTypeEnum.CS_BatchValidation, parent, item, userFields: item.UserFields))
                                             throw new Exception(Translator.Translate("Incorrect BatchNumber"));
 
                                         item["SerializationDataSelected"] = true;
@@ -171,7 +166,7 @@ namespace CylaLia.WebAPI.Controllers
                                     {
                                         // Serial Validation
                                         if (item["Type"].ToString().Equals("SN", StringComparison.InvariantCultureIgnoreCase))
-                                            if (!CustomQueryManager.Manager.ValidScannerValue(item["DistNumber"], conn, Request, TransactionWMS.WindowsServiceInventoryCountingIn, QueryTypeEnum.CS_SerialValidation, parent, item, udf: item.UserFields))
+                                            if (!CustomQueryManager.Manager.ValidScannerValue(item["DistNumber"], conn, Request, TransactionWMS.WindowsServiceInventoryCountingIn, QueryTypeEnum.CS_SerialValidation, parent, item, userFields: item.UserFields))
                                             {
                                                 throw new Exception(Translator.Translate("Incorrect Serial Number"));
                                             }

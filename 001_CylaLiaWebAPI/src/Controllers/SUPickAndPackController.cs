@@ -1,32 +1,18 @@
-using CylaLia.Base.BaseDocument;
-using CylaLia.Base.Enumerators.Document;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Base.HttpTools;
 using CylaLia.Base.Managers;
-using CylaLia.Base.Models.Sessions;
 using CylaLia.Base.Tools;
 using CylaLia.Base.Tools.Http;
-using CylaLia.Base.Tools.MultipleBinLocationFilters;
-using CylaLia.Base.Tools.ObjectTools;
-using CylaLia.Base.Tools.SemaphorTools;
 using CylaLia.BaseLayer.DI;
 using CylaLia.Connection;
-using CylaLia.Core.Extensions.String;
 using CylaLia.Tools;
-using CylaLia.Tools.ConfigurationEntities;
 using CylaLia.Tools.Documents;
 using CylaLia.Tools.WMSConfiguration;
 using CylaLia.WebAPI.Model;
-using CylaLia.WebAPI.Model.BarcodeOperations;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.Extensions;
 using CylaLia.WebAPI.Model.Helper;
-using CylaLia.WebAPI.Model.Path;
-using CylaLia.WebAPI.Model.ReceiptOperations;
-using CylaLia.WebAPI.Model.RetailReceiptOperations;
 using CylaLia.WebAPI.Tools;
-using CylaLia.WebAPI.Tools.ControllerTools;
-using CylaLia.WebAPI.Tools.DestinationType;
+using static CylaLia.WebAPI.Tools.ControllerTools;
 using NLog;
 using System;
 using System.Collections.Generic;
@@ -34,12 +20,11 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Web.Http;
-using ReceiptWarehouse = CylaLia.Base.ReceiptOperations.ReceiptWarehouse;
 
 
 namespace CylaLia.WebAPI.Controllers
 {
-    public partial class SUPickAndPackController : BaseController
+    public partial class SUPickAndPackController : CylaLia.Base.BaseController
     {
         [HttpGet]
         [HttpPut]

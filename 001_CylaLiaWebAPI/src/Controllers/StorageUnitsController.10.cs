@@ -1,33 +1,15 @@
 using CylaLia.Base;
-using CylaLia.Base.Attributes;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Http;
-using CylaLia.Base.Extensions.Documents;
 using CylaLia.Base.Extensions.Warehouse;
-using CylaLia.Base.ItemsSelection;
-using CylaLia.Base.LicensePlate;
 using CylaLia.Base.SU;
 using CylaLia.Base.Tools;
-using CylaLia.Base.UDF;
-using CylaLia.BusinessLayer.BOTypes.Interfaces;
-using CylaLia.BusinessLayer.Providers;
-using CylaLia.BusinessLayer.SAPTypes;
-using CylaLia.BusinessLayer.Tools;
-using CylaLia.Core;
-using CylaLia.Core.BusinessLayer;
-using CylaLia.Core.Constants;
-using CylaLia.Core.DI.Database.TableRelatedServices;
-using CylaLia.Core.DI.Database.UDT;
-using CylaLia.Core.Helpers;
-using CylaLia.Core.UDO.Exceptions;
 using CylaLia.Tools;
 using CylaLia.Tools.CustomConfig;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.LicensePlates;
-using CylaLia.WebAPI.Model.BO;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.WebAPI.Model.UI.ValidationItems;
 using CylaLia.WebAPI.Model.UI.Workflows;
 using CylaLia.WebAPI.Tools;
 using CylaLia.WMS.API.Services.SU;
@@ -43,6 +25,8 @@ using System.Net.Http.Formatting;
 using System.Web.Http;
 using System.Xml;
 
+using CylaLia.Base.UDF;
+using CylaLia.WebAPI.Model.BO;
 namespace CylaLia.WebAPI.Controllers
 {
     public partial class StorageUnitsController : BaseController

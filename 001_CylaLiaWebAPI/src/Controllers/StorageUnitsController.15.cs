@@ -1,37 +1,20 @@
 using CylaLia.Base;
-using CylaLia.Base.Elements.ItemsElements;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.Extensions.Warehouse;
-using CylaLia.Base.Managers;
 using CylaLia.Base.SU;
 using CylaLia.Base.Tools;
-using CylaLia.Base.UDF;
-using CylaLia.Base.WorkflowStepSettings;
 using CylaLia.Connection;
-using CylaLia.Core.DI.Data;
-using CylaLia.Core.DI.Tools;
-using CylaLia.Server.Tools.Formula.Parsers;
-using CylaLia.Server.Tools.Formula.Parsers.Model;
-using CylaLia.Services;
 using CylaLia.Tools;
 using CylaLia.Tools.Documents;
-using CylaLia.WebAPI.Base;
-using CylaLia.WebAPI.Base.ApiTools;
 using CylaLia.WebAPI.LicensePlates;
-using CylaLia.WebAPI.Model.BO;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
-using CylaLia.WebAPI.Model.Filters;
-using CylaLia.WebAPI.Model.PickupList;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Model.UI;
-using CylaLia.WebAPI.Model.UI.BoundControls;
 using CylaLia.WebAPI.Model.UI.Workflows;
 using CylaLia.WebAPI.Tools;
 using CylaLia.WebAPI.Tools.UDF;
-using CylaLia.WebAPI.Warehouses;
-using CylaLia.WMS.API.Queries.Items;
 using Newtonsoft.Json;
 using OpenNETCF.IoC;
 using System;
@@ -44,6 +27,11 @@ using System.Net.Http;
 using System.Net.Http.Formatting;
 using System.Web.Http;
 
+using CylaLia.Base.Managers;
+using CylaLia.Base.UDF;
+using CylaLia.Base.WorkflowStepSettings;
+using CylaLia.WebAPI.Model.BO;
+using CylaLia.WMS.API.Queries.Items;
 namespace CylaLia.WebAPI.Controllers
 {
     public partial class StorageUnitsController : BaseController

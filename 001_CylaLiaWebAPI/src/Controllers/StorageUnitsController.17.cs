@@ -1,23 +1,11 @@
 using CylaLia.Base;
-using CylaLia.Base.CheckPointValidation;
-using CylaLia.Base.Communication;
-using CylaLia.Base.Controller;
-using CylaLia.Base.Documents;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.SU;
 using CylaLia.Connection;
-using CylaLia.Core;
-using CylaLia.Core.Extensions;
-using CylaLia.Core.Messages;
-using CylaLia.Core2.Data;
-using CylaLia.Tools.CheckPointValidation.Configuration;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.LicensePlates;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.Configuration;
-using CylaLia.WebAPI.Model.Configuration.Base;
-using CylaLia.WebAPI.Model.Configuration.Models;
 using CylaLia.WebAPI.Tools;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -30,6 +18,8 @@ using System.Net;
 using System.Net.Http;
 using System.Web.Http;
 
+using CylaLia.Base.CheckPointValidation;
+using CylaLia.Tools.CheckPointValidation.Configuration;
 namespace CylaLia.WebAPI.Controllers
 {
     public partial class StorageUnitsController : BaseController

@@ -8,11 +8,11 @@ using CylaLia.WebAPI.Model.BusinessItem.Base;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Tools;
 using System.Web.Http;
-using CylaLia.Base.CustomQuery;
 using CylaLia.Tools.CustomQuery.Configuration;
 using CylaLia.Tools.Documents;
 using CylaLia.Base;
 
+using CylaLia.Base.CustomQuery;
 namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]

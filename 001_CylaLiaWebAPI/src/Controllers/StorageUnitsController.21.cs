@@ -4,14 +4,10 @@ using System.Linq;
 using System.Web.Http;
 using System.Net.Http;
 using CylaLia.Connection;
-using CylaLia.Core.DI.Tools;
 using CylaLia.Tools.Documents;
 using CylaLia.Base;
 using CylaLia.Base.SU;
 using CylaLia.Base.Tools;
-using CylaLia.Base.UDF;
-using CylaLia.Base.CheckPointValidation;
-using CheckPointTypeEnum = CylaLia.Tools.CheckPointValidation.Configuration.CheckPointTypeEnum;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.Helper;
@@ -22,6 +18,9 @@ using System.Net.Http.Formatting;
 using SubBusinessItem = CylaLia.WebAPI.Model.BusinessItem.SubBusinessItem;
 using BusinessItem = CylaLia.WebAPI.Model.BusinessItem.BusinessItem;
 
+using CylaLia.Base.UDF;
+using CylaLia.Base.CheckPointValidation;
+using CheckPointTypeEnum = CylaLia.Tools.CheckPointValidation.Configuration.CheckPointTypeEnum;
 namespace CylaLia.WebAPI.Controllers
 {
     [CylaLia.WebAPI.Model.TimeActionFilter.TimeActionFilter]

@@ -10,15 +10,10 @@ using CylaLia.Base;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.Extensions.Warehouse;
-using CylaLia.Base.WorkflowStepSettings.Tools.Documents;
-using CylaLia.Base.WorkflowStepSettings.Tools.Placeholders;
-using CylaLia.Base.WorkflowStepSettings.Tools.Transaction.AddExistingSU;
 using CylaLia.Connection;
-using CylaLia.ProcessForce.API.Core;
 using CylaLia.Tools;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.LicensePlates;
-using CylaLia.WebAPI.Model.BO;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 using CylaLia.WebAPI.Model.Placeholders;
@@ -26,10 +21,10 @@ using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Model.UI.Workflows;
 using CylaLia.WebAPI.Tools;
 using CylaLia.WebAPI.Tools.Extensions;
-using CylaLia.WebAPI.Tools.Http.Extensions;
 using CylaLia.WMS.API.Services.SU;
 using OpenNETCF.IoC;
 
+using CylaLia.WebAPI.Model.BO;
 namespace CylaLia.WebAPI.Controllers
 {
     public partial class StorageUnitsController : BaseController

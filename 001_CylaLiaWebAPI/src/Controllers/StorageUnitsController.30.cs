@@ -6,8 +6,6 @@ using System.Net.Http.Formatting;
 using CylaLia.Base;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.Extensions.Warehouse;
-using CylaLia.Base.Extensions.BusinessItem;
-using CylaLia.Base.BatchManager;
 using CylaLia.Base.Tools;
 using CylaLia.Connection;
 using CylaLia.Tools.WMSConfiguration;
@@ -21,6 +19,8 @@ using CylaLia.Base.Extensions;
 using CylaLia.Tools.Documents;
 using CylaLia.WMS.API.Tools;
 
+using CylaLia.Base.BatchManager;
+using CylaLia.Base.Extensions.BusinessItem;
 namespace CylaLia.WebAPI.Controllers
 {
     public partial class StorageUnitsController : BaseController

@@ -1,24 +1,11 @@
 using CylaLia.Base;
-using CylaLia.Base.CheckPointValidation;
 using CylaLia.Base.Extensions;
-using CylaLia.Base.Logger;
-using CylaLia.Base.MemCache;
 using CylaLia.Connection;
-using CylaLia.Core.DI.StructConvertors.ObjectModel;
-using CylaLia.Core.DI.Tools;
-using CylaLia.SAP.StructConvertors.ObjectModel.Tables;
-using CylaLia.Tools.CheckPointValidation.Configuration;
 using CylaLia.Tools.Documents;
-using CylaLia.Tools.Exceptions;
-using CylaLia.Tools.Interfaces;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
-using CylaLia.WebAPI.Model.Configuration;
-using CylaLia.WebAPI.Model.DBUtils;
 using CylaLia.WebAPI.Model.Placeholders;
-using CylaLia.WebAPI.Model.QueryTemplate;
-using CylaLia.WebAPI.Model.Responses;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Tools;
 using CylaLia.WebAPI.Tools.Extensions;
@@ -35,6 +22,8 @@ using System.Net.Http;
 using System.Net.Http.Formatting;
 using System.Web.Http;
 
+using CylaLia.Base.CheckPointValidation;
+using CylaLia.Tools.CheckPointValidation.Configuration;
 namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]

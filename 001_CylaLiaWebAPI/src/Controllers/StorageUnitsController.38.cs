@@ -5,18 +5,18 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using CylaLia.Base;
-using CylaLia.Base.Serialization.Extensions;
-using CylaLia.Base.ServiceLayer;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 using CylaLia.WebAPI.Model.Printer;
 using Force.DeepCloner;
 using JetBrains.Annotations;
+using JetBrains.Annotations;
 using NLog;
 
 #endregion
 
+using CylaLia.Base.ServiceLayer;
 namespace CylaLia.WebAPI.Controllers
 {
 	[Model.TimeActionFilter.TimeActionFilter]

@@ -1,6 +1,5 @@
 using CylaLia.Base.CustomConfig;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.BusinessLogic.StorageUnits;
 using CylaLia.WebAPI.Tools;
 using System.Net;
 using System.Net.Http;
@@ -11,12 +10,10 @@ using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.Base.Extensions.Warehouse;
 using Newtonsoft.Json;
-using Hangfire.Scheduler;
-using CylaLia.WebAPI.Model.TimeActionFilter.FilterLog;
-using CylaLia.Base.UDF;
 using CylaLia.WebAPI.LicensePlates;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 
+using CylaLia.Base.UDF;
 namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]

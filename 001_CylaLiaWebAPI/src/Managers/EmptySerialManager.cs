@@ -1,4 +1,3 @@
-using CylaLia.Core2.Add_On.Items;
 
 namespace CylaLia.WebAPI.Managers
 {
@@ -46,7 +45,7 @@ namespace CylaLia.WebAPI.Managers
 
         public bool IsSerialEmpty(string serial)
         {
-            return serial.StartsWith(Base.Managers.EmptySerialManager.EmptySerialName);
+            return serial.StartsWith(EmptySerialManager.EmptySerialName);
         }
     }
 }

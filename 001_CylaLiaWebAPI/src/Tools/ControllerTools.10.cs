@@ -3,19 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using CylaLia.Base.Extensions;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.BusinessItem.Interfaces;
-using CylaLia.WebAPI.Model.Documents;
 using CylaLia.WebAPI.Model.UI.Workflows;
-using CylaLia.WebAPI.Tools.FileReaders;
-using CylaLia.WMS.DTO;
-using CylaLia.WMS.DTO.Workflows.UI;
-using CylaLia.WMS.DTO.Workflows.UI.Area;
-using CylaLia.WMS.DTO.Workflows.UI.Attributes;
-using CylaLia.WMS.DTO.Workflows.UI.Grid;
-using CylaLia.WMS.DTO.Workflows.UI.ListItem;
-using CylaLia.WMS.DTO.Workflows.UI.ListItem.Attributes;
-using CylaLia.WMS.DTO.Workflows.UI.PickingList;
-using Field = CylaLia.WMS.DTO.Workflows.UI.Field;
 
 namespace CylaLia.WebAPI.Tools
 {
@@ -104,7 +92,7 @@ namespace CylaLia.WebAPI.Tools
                     // The plate is created with the transaction already assigned, so all later
                     // assignments only adjust its fields.
                     controlPlate = CylaLia.WebAPI.LicensePlates.LicensePlateManager.GetNewLicensePlate(conn: conn,
-                        assignTransaction: true, transaction: transaction, doc: doc, cardCode: bicardcode, whs: whsCode);
+                        generateSSCC: true, transaction: transaction, doc: doc, cardCode: bicardcode, whsCode: whsCode);
 
                     #region UI ATTRIBUTES
                     controlPlate["ParentWorkflowID"] = bi["WorkflowID"];
@@ -147,7 +135,7 @@ namespace CylaLia.WebAPI.Tools
                     // The cast to bool assumes EnableArea holds a boolean whenever the property
                     // exists.
                     if (selectedOption.Equals("2") &&
-                        bi.Header.Exists(k =>k.Name.EqualsICIC(nameof(ListItem.EnableArea))) && (bool)bi[nameof(ListItem.EnableArea)])
+                        bi.Header.Exists(k =>k.Name.EqualsICIC("EnableArea")) && (bool)bi["EnableArea"])
                         controlPlate["Parent"] =
                             bi.GetValue<string>("EnableAreaCode", null).Trim();
                     // A parent unit takes precedence: its warehouse and bin overwrite the defaults
@@ -195,11 +183,11 @@ namespace CylaLia.WebAPI.Tools
                     controlPlate[nameof(controlPlate.NewSU)] = true;
                     // A base document counts when its entry is either a comma-separated string
                     // (several documents) or a positive number.
-                    if (bi.Header.Exists(k => k.Name.EqualsICIC(nameof(ListItem.BaseDocType))) &&
-                        !String.IsNullOrEmpty(bi[nameof(ListItem.BaseDocType)]) &&
-                        bi.Header.Exists(k => k.Name.EqualsICIC(nameof(ListItem.BaseDocEntry))) &&
-                        (((bi.Header[nameof(ListItem.BaseDocEntry)]) is string && !String.IsNullOrEmpty(bi.Header.GetValue<string>(nameof(ListItem.BaseDocEntry))) && bi.Header.GetValue<string>(nameof(ListItem.BaseDocEntry)).Contains(",")) ||
-                         Convert.ToInt32(bi[nameof(ListItem.BaseDocEntry)]) > 0))
+                    if (bi.Header.Exists(k => k.Name.EqualsICIC("BaseDocType")) &&
+                        !String.IsNullOrEmpty(bi["BaseDocType"]) &&
+                        bi.Header.Exists(k => k.Name.EqualsICIC("BaseDocEntry")) &&
+                        (((bi.Header["BaseDocEntry"]) is string && !String.IsNullOrEmpty(bi.Header.GetValue<string>("BaseDocEntry")) && bi.Header.GetValue<string>("BaseDocEntry").Contains(",")) ||
+                         Convert.ToInt32(bi["BaseDocEntry"]) > 0))
                     {
                         // Uses only the first sub-item. First throws if bi has no SubBusinessItem
                         // child.

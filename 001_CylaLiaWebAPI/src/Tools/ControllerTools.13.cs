@@ -1,23 +1,23 @@
 using System;
+using CylaLia.Core.DI.Tools;
+using CylaLia.Base.ServiceLayer;
+using CylaLia.Base.Managers;
+using CylaLia.Tools.CheckPointValidation.Configuration;
+using CylaLia.Base.CustomQuery;
+using CylaLia.Base.CheckPointValidation;
 using System.Linq;
 using System.Net.Http;
-using CylaLia.Base.CheckPointValidation;
 using CylaLia.Base.CustomConfig;
-using CylaLia.Base.CustomQuery;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Warehouse;
-using CylaLia.Base.Managers;
-using CylaLia.Base.ServiceLayer;
 using CylaLia.Base.Session;
 using CylaLia.Connection;
-using CylaLia.Core.DI.Tools;
-using CylaLia.Tools.CheckPointValidation.Configuration;
 using CylaLia.Tools.CustomQuery.Configuration;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.Helper;
 using CylaLia.WebAPI.Tools.Extensions;
-using PropertyDataType = CylaLia.WebAPI.Model.BusinessItem.BusinessProperty.PropertyDataType;
+using PropertyDataType = CylaLia.WebAPI.Model.BusinessItem.PropertyDataType;
 
 namespace CylaLia.WebAPI.Tools
 {
@@ -25,6 +25,9 @@ namespace CylaLia.WebAPI.Tools
     {
         public partial class Return
         {
+            static Return _manager;
+            public static Return Manager => _manager ?? (_manager = new Return());
+
             /// <summary>
             /// Adds a return line for the scanned item, or finds the matching line, and gives its
             /// number in wmsLineNum. Throws when the scan is invalid or serialization cannot be

@@ -8,49 +8,22 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Net.Http;
 using CylaLia.Base;
-using CylaLia.Base.AISAutomation;
-using CylaLia.Base.HandlingUnits;
-using CylaLia.Base.Orders;
 using CylaLia.Base.SU;
 using CylaLia.Connection;
 using CylaLia.Core2;
-using CylaLia.Core2.Data;
 using CylaLia.ProcessForce;
-using CylaLia.Tools.CheckPointValidation.Configuration;
-using CylaLia.Tools.CheckPointValidation.Exceptions;
 using CylaLia.Tools.Documents;
-using CylaLia.Tools.TagTypes;
-using CylaLia.Tools.TagTypes.Exceptions;
-using CylaLia.WebAPI.Extensions;
-using CylaLia.WebAPI.Model.ArticleContract.Request;
-using CylaLia.WebAPI.Model.BatchManager.Response;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
-using CylaLia.WebAPI.Model.Picking;
-using CylaLia.WebAPI.Model.Pickup.Request;
-using CylaLia.WebAPI.Model.Pickup.Response;
-using CylaLia.WebAPI.Model.Release;
-using CylaLia.WebAPI.Model.Relocation.Common;
-using CylaLia.WebAPI.Model.Router.Response;
-using CylaLia.WebAPI.Model.Sales;
-using CylaLia.WebAPI.Model.TransportOrder.Response;
-using CylaLia.WebAPI.Controllers.Autoidentification;
-using CylaLia.WebAPI.DynamicOrder;
-using CylaLia.WebAPI.DynamicOrder.Releases;
-using CylaLia.WebAPI.Interfaces;
 using CylaLia.WebAPI.LicensePlates;
-using CylaLia.WebAPI.ProcessForceWizard.AutoAssign.BatchManager;
-using CylaLia.WebAPI.Responses;
-using CylaLia.WebAPI.StorageUnits.StorageUnitRelocation;
-using CylaLia.WebAPI.StorageUnits.StorageUnitRelocation.Modules;
 using CylaLia.WebAPI.Tools;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NLog.LayoutRenderers;
-using BatchBusinessItem = CylaLia.WebAPI.Model.BusinessItem.BatchBusinessItem;
 
 #endregion
 
+using CylaLia.Tools.CheckPointValidation.Configuration;
 namespace CylaLia.WebAPI.Tools
 {
     public partial class ControllerTools

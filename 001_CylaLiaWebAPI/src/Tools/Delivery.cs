@@ -4,22 +4,12 @@ using System;
 using System.Linq;
 using CylaLia.BaseLayer.DI;
 using CylaLia.Connection;
-using CylaLia.SAP.UID;
-using CylaLia.Server;
-using CylaLia.Tools.SAP;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.Delivery;
-using CylaLia.WebAPI.Model.DomainObjects;
-using CylaLia.WebAPI.Tools.DocumentsConstructors;
 using CylaLia.WebAPI.Tools.DocumentsTools.ExtenededInfo;
-using CylaLia.WebAPI.Tools.Queries;
 using CylaLia.WebAPI.Model;
 using System.Data;
-using CylaLia.WebAPI.Tools.Constructors;
 using CylaLia.WebAPI.Tools.Extensions;
-using CylaLia.Base.Common.Constants;
 using CylaLia.Base.Extensions;
-using CylaLia.Base.Extensions.SU;
 #endregion
 
 namespace CylaLia.WebAPI.Tools

@@ -3,7 +3,6 @@ using CylaLia.Connection;
 using CylaLia.Tools.Documents;
 using CylaLia.WMS.API.Services.SUAction;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Tools.BusinessObjectUpdates;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -16,6 +15,8 @@ namespace CylaLia.WebAPI.Tools
         {
             Connection = connection;
         }
+
+        public WMSConnection Connection { get; }
 
         public void LoadSUsToDocument(BusinessItem bi, TransactionWMS transaction, int pickAndPackdocEntry, bool hideSuOnList, bool updateParent = true)
         {

@@ -1,18 +1,11 @@
 using CylaLia.Base;
-using CylaLia.Base.BusinessEnums;
 using CylaLia.WMS.API.Attributes.Barcoder;
 using CylaLia.WMS.API.Services.SU;
 using CylaLia.WMS.API.Tools;
 using CylaLia.WebAPI.Tools;
-using CylaLia.Base.Doc;
-using CylaLia.Base.Enums;
 using CylaLia.Base.Extensions;
-using CylaLia.WMS.API.ServiceProvider;
-using CylaLia.WMS.API.Services.Common;
 using CylaLia.WebAPI.Model;
-using CylaLia.WebAPI.Model.Business;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.Common.Messages;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using Newtonsoft.Json;
@@ -26,6 +19,7 @@ using System.Net.Http.Formatting;
 using System.Text;
 using System.Web.Http;
 
+using CylaLia.Base.Enums;
 namespace CylaLia.WebAPI.Controllers.SU
 {
     public partial class AddExistingSUController : BaseController

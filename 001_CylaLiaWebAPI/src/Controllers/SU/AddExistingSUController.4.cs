@@ -5,12 +5,12 @@ using System.Net.Http;
 using System.Web.Http;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.Base.Enums;
 using CylaLia.Base.Extensions;
 using System.Linq;
 using CylaLia.Base;
 using CylaLia.WebAPI.Tools;
 
+using CylaLia.Base.Enums;
 namespace CylaLia.WebAPI.Controllers.SU
 {
     public partial class AddExistingSUController : BaseController

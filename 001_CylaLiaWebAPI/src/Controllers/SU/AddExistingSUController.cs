@@ -10,7 +10,6 @@ namespace CylaLia.WebAPI.Controllers.SU
     using CylaLia.WebAPI.LicensePlates;
     using CylaLia.WebAPI.Model.BusinessItem;
     using CylaLia.Base.SU;
-    using CylaLia.WebAPI.Model.ErrorAggregator;
     using CylaLia.Base;
     using System.Linq;
     using CylaLia.WebAPI.Tools;
@@ -18,8 +17,6 @@ namespace CylaLia.WebAPI.Controllers.SU
     using CylaLia.Base.Extensions;
     using CylaLia.Tools.Documents;
     using CylaLia.WebAPI.Tools.Extensions;
-    using CylaLia.WebAPI.Model.CustomConfiguration;
-    using CylaLia.Base.Extensions.Json;
 
     /// <summary>
     /// Every check below is skipped when the code does not match an existing unit, and the document
@@ -77,12 +74,12 @@ namespace CylaLia.WebAPI.Controllers.SU
                 {
                     SUTools tools = new SUTools();
                     tools.Connection = this.Connection;
-                    DeliverySUValidation validation = this.CustomConfiguration.ReadEnumValue<DeliverySUValidation>(nameof(CustomConfigurationModel.licensePlate.DeliverySUValidationRule));
+                    DeliverySUValidation validation = this.CustomConfiguration.ReadEnumValue<DeliverySUValidation>("DeliverySUValidationRule");
                     tools.ValidateSuForDelivery(licensePlate, value, validation);
                 }
 
                 value.LicensePlates.Add(licensePlate);
-                this.PrepareSUContentForDisplay(value, licensePlate);
+                PrepareSUContentForDisplay(value, licensePlate);
             }
 
             response.Content = new ObjectContent<BusinessItem>(value, new JsonMediaTypeFormatter());
