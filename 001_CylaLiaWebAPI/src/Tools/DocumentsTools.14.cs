@@ -2,30 +2,13 @@ using CylaLia.BaseLayer.DI;
 using CylaLia.Connection;
 using System;
 using System.Linq;
-using CylaLia.Core2.EnumerationLayer.Inventory;
-using CylaLia.BaseLayer.Model;
-using CylaLia.Core2.EnumerationLayer.Sales;
-using CylaLia.Contracts.Payment;
-using CylaLia.Server.Tools.Models.Payment;
-using CylaLia.WMS.API.Models.Pick;
-using CylaLia.WMS.API.Models.Pack;
-using CylaLia.BaseLayer.SP.Serial;
-using CylaLia.Core2.Interfaces;
 
 
 namespace CylaLia.WebAPI.Tools
 {
-    using CylaLia.BaseLayer.DI.Inventory.Serials;
     using CylaLia.WebAPI.Model;
     using CylaLia.WebAPI.Model.BusinessItem;
-    using CylaLia.WebAPI.Tools.Extensions.HanaToEntityFramework;
-    using CylaLia.WebAPI.Tools.Extensions.Reflection;
-    using CylaLia.WMS.API.Data;
-    using CylaLia.WMS.API.Models.Pick.DocumentDocEntries;
-    using CylaLia.WMS.API.Providers;
     using CylaLia.WMS.API.Tools;
-    using Models.Documents;
-    using System.Data.Entity;
     using System.Dynamic;
 
     internal partial class DocumentsTools : IPickAndPackDocumentsTools

@@ -1,33 +1,9 @@
-using CylaLia.Core2.Data;
 using CylaLia.Core2.DI.Database;
-using CylaLia.WebAPI.Common;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.Menu;
-using CylaLia.WebAPI.Model.Soap;
-using CylaLia.WebAPI.Model.Soap.Exceptions;
-using CylaLia.WebAPI.Service.InventoryPostings;
 using CylaLia.WMS.API.Tools;
 using SAPbobsCOM;
 using System.Collections.Generic;
-using SapItemsQuery = CylaLia.WebAPI.Model.SqlQuery.Items;
 using System.Linq;
-using CylaLia.WebAPI.Model.SqlQuery;
-using CylaLia.WMS.API.Tools.XMLCreatorTools.PickListModelWay;
-using CylaLia.WMS.API.Model.Documents.Pick;
-using CylaLia.WMS.API.Model.Objects.Transport;
-using CylaLia.WMS.API.Tools.XMLReaderTools.BinAbsEntryTool;
-using CylaLia.WMS.API.Model.Statements;
-using CylaLia.WMS.API.Tools.XMLCreatorTools;
-using CylaLia.WebAPI.Model.Soap.WarehouseData;
-using CylaLia.WMS.API.Model.Objects;
-using CylaLia.WMS.API.Tools.XMLCreatorTools.DocumentsModelWay.Inventory.Transfer;
-using CylaLia.WMS.API.Tools.XMLCreatorTools.DocumentsModelWay.Inventory;
-using CylaLia.WebAPI.Model.SerialBatchFifo;
-using CylaLia.WMS.API.Model.Documents;
-using SapTransferDocument = CylaLia.WebAPI.Model.SqlQuery.TransferDocument;
-using SapWinQuery = CylaLia.WebAPI.Model.SqlQuery.WinQuery;
-using CylaLia.ProcessForce.API.Collections;
-using CylaLia.WebAPI.Model.StockDifference;
 
 namespace CylaLia.WebAPI.Tools
 {

@@ -1,8 +1,5 @@
-using CylaLia.Core.UI.Mvc.SBOForm;
 using COREDI = CylaLia.Core.DI;
-using CORECOM = CylaLia.Core.Common;
 using SAPbobsCOM;
-using static CylaLia.WMS.API.Tools.SystemInformation;
 namespace CylaLia.WebAPI.Tools
 {
     internal partial class DocumentsTools
