@@ -286,7 +286,7 @@ namespace CylaLia.WebAPI.Tools
                         // Validation runs after the line is inserted, so the checkpoint sees the
                         // container already in place. The first location, extra fields and
                         // quantity are then filled on that same container in this order.
-                        CheckPointValidationManager.Manager.ExecuteValidation(conn,request, CylaLia.Tools.Documents.TransactionWMS.SUTransfer, CheckPointValidation.Configuration.CheckPointTypeEnum.QnaLine, value, value, container, null);
+                        CheckPointValidationManager.Manager.ExecuteValidation(conn,request, CylaLia.Tools.Documents.TransactionWMS.SUTransfer, CylaLia.Tools.CheckPointValidation.Configuration.CheckPointTypeEnum.QnaLine, value, value, container, null);
 
                         BusinessItemTools.AddFirstLocationProperty(transactionWMS, container, conn, itemCode, whsCode, conn.BinEnabled(whsCode), "", null, null);
                         

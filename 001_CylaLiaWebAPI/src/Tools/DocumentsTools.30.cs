@@ -31,7 +31,7 @@ namespace CylaLia.WebAPI.Tools
             // Wraps the plate in a temporary BusinessItem so the iterator collects only this
             // plate's item lines, skipping nested SU entries and lines whose SelectedQty is
             // explicitly zero.
-            var regenList = IterateActionOverItemsLicencePlates(dd, null, kk => (kk["ItemType"] != "SU") &&
+            var regenList = IterateActionOverItemsLicencePlates(dd, (List<SubBusinessItemContainer>)null, kk => (kk["ItemType"] != "SU") &&
                                                                                 (!kk.Properties.Exists(h =>
                                                                                     h.Name.EqualsICIC("SelectedQty")) ||
                                                                                  kk["SelectedQty"] != 0f));

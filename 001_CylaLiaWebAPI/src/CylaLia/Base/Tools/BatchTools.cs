@@ -1,4 +1,8 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using CylaLia.Connection;
+using CylaLia.WebAPI.Model.BusinessItem;
 
 namespace CylaLia.Base.Tools
 {
@@ -6,6 +10,37 @@ namespace CylaLia.Base.Tools
     public class BatchTools
     {
         public static BatchTools Manager { get; } = new BatchTools();
+
+        /// The batch's quantity already on the document's lines of the item and warehouse (in the bin, when binAbs > 0).
+        public double BatchQtyExistInLines(BusinessItem parent, string itemCode, string whsCode, string distNumber, int binAbs) =>
+            Sum(parent, itemCode, whsCode, distNumber, binAbs, (line, sub, qty) => qty);
+
+        /// The same in base units (QuantityBaseUnits, else the quantity times the line's NumPerMsr).
+        public double BatchQtyBaseUnitsExistInLines(BusinessItem parent, string itemCode, string whsCode, string distNumber, int binAbs) =>
+            Sum(parent, itemCode, whsCode, distNumber, binAbs, (line, sub, qty) => binAbs <= 0 && sub.Exists("QuantityBaseUnits") ? sub.GetValue<double>("QuantityBaseUnits") : qty * line.GetValue("NumPerMsr", 1d));
+
+        /// The batch's quantity on the lines' sub lines marked Preselected.
+        public double BatchQtyPreselectedExistInLines(BusinessItem parent, string itemCode, string whsCode, string distNumber, int binAbs) =>
+            Sum(parent, itemCode, whsCode, distNumber, binAbs, (line, sub, qty) => sub.GetValue<bool>("Preselected") ? qty : 0);
+
+        private static double Sum(BusinessItem parent, string itemCode, string whsCode, string distNumber, int binAbs, Func<SubBusinessItemContainer, SubBusinessItemContainer, double, double> value)
+        {
+            double sum = 0;
+            foreach (var line in parent.Childs.Count == 0 ? new List<SubBusinessItemContainer>() : parent.Childs[0].Properties)
+            {
+                if (!Same(line.GetValue<string>("ItemCode"), itemCode) || !string.IsNullOrEmpty(whsCode) && !Same(line.GetValue<string>("WhsCode"), whsCode)) continue;
+                foreach (var sub in line.SubLines.Where(s => Same(s.GetValue<string>("DistNumber"), distNumber)))
+                {
+                    double qty = binAbs > 0
+                        ? line.BinAllocations.Where(b => b.GetValue<int>("LineId") == sub.GetValue<int>("LineId") && b.GetValue<int>("BinAbsEntry") == binAbs).Sum(b => b.GetValue<double>("Quantity"))
+                        : sub.GetValue<double>("Quantity");
+                    sum += value(line, sub, qty);
+                }
+            }
+            return sum;
+        }
+
+        private static bool Same(string a, string b) => string.Equals(a, b, StringComparison.InvariantCultureIgnoreCase);
 
         /// First in, first out: the ORDER BY of batch rows (alias of the batch table OBTN) by admission date.
         public string GetOrderByQueryBatchQueue(WMSConnection conn, string itemCode, string alias = "T0") =>
