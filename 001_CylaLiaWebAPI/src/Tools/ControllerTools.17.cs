@@ -177,7 +177,7 @@ namespace CylaLia.WebAPI.Tools
                     // The line is attached before quantities, validation and extra fields run,
                     // because the validation call reads it back as the last container.
                     subBusinessItem1.Properties.Add(businessItemContainer1);
-                    new HelperQty(value, businessProperties, conn, itemCode, wmsLineNum, (List<LicensePlate>)null, -1, false, "", false, false, true, false, new bool?(), false).SetQuantityProperty();
+                    new HelperQty(value, businessProperties, conn, itemCode, wmsLineNum, (System.Collections.Generic.List<LicensePlate>)null, -1, false, "", false, false, true, false, new bool?(), false).SetQuantityProperty();
                     // Last() is the container added just above, provided nothing in the quantity
                     // helper appends another line.
                     CheckPointValidationManager.Manager.ExecuteValidation(conn, request, TransactionWMS.ProductionGoodsReceipt, CheckPointTypeEnum.OnSubBusinessItemModification, value, (BusinessItem)null, subBusinessItem1.Properties.Last<SubBusinessItemContainer>(), (BusinessProperties)null);

@@ -101,18 +101,18 @@ namespace CylaLia.WebAPI.Tools
 
         public void PickAndpackUpdateBaseDocument(WMSConnection conn, SubBusinessItemContainers listItemBatchAndSerial)
         {
-            PickAndPack.PickAndPack.Manager.UpdateBaseDocument(conn, listItemBatchAndSerial);
+            PickAndPack.Manager.UpdateBaseDocument(conn, listItemBatchAndSerial);
         }
 
 
         public void PickAndpackUpdateBaseStockTransferDocument(WMSConnection conn, SubBusinessItemContainers listItemBatchAndSerial)
         {
-            PickAndPack.PickAndPack.Manager.UpdateBaseStockTransferDocument(conn, listItemBatchAndSerial);
+            PickAndPack.Manager.UpdateBaseStockTransferDocument(conn, listItemBatchAndSerial);
         }
 
         public void PickAndpackUpdateBaseProductionOrder(WMSConnection conn, SubBusinessItemContainers listItemBatchAndSerial)
         {
-            PickAndPack.PickAndPack.Manager.UpdateBaseProductionOrder(conn, listItemBatchAndSerial);
+            PickAndPack.Manager.UpdateBaseProductionOrder(conn, listItemBatchAndSerial);
         }
 
         public static void EditSUDisplayQtyInDocumentLines(BusinessItem value, string suCode, string displayQty)

@@ -80,6 +80,9 @@ namespace CylaLia.Connection
         public string GetItemUomCodeFromBarCode(string barcode) =>
             ExecuteScalar<string>("SELECT T1.\"UomCode\" FROM \"OBCD\" T0 INNER JOIN \"OUOM\" T1 ON T1.\"UomEntry\" = T0.\"UomEntry\" WHERE T0.\"BcdCode\" = @p0", Args(barcode));
 
+        /// The DocEntry of the storage unit with that code (0 when there is none).
+        public int GetSUDocEntry(string suCode) => ExecuteScalar<int>("SELECT \"DocEntry\" FROM \"@CT_WMS_OSTU\" WHERE \"U_Code\" = @p0", Args(suCode));
+
         public bool SSCCCodeExist(string sscc) => CylaLia.Base.Extensions.SU.SUExtensions.SSCCCodeExist(this, sscc);
 
         /// The manufacturing add-on's quality-test documents for a posted document; they come from the add-on's API, which
