@@ -9,11 +9,9 @@ using System.Web.Http;
 using CylaLia.Base.Managers;
 using CylaLia.WebAPI.Tools.Extensions;
 using CylaLia.Base.CustomQuery;
-using CylaLia.Tools.Configuration;
 using CylaLia.Base.CheckPointValidation;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Tools.Documents;
-using CylaLia.Base.CustomQuery.CustomQueryParams;
 using CylaLia.Tools.CustomQuery.Configuration;
 using CylaLia.Tools.CheckPointValidation.Configuration;
 
