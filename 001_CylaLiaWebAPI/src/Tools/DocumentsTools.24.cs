@@ -13,10 +13,10 @@ namespace CylaLia.WebAPI.Tools
             var lines = ((List<SubBusinessItem>)value.Childs)[0].Properties.Where(k => {  return (k.Properties.Exists(z => z.Name.EqualsICIC("ItemType")) && k["ItemType"] == "IT") || !k.Properties.Exists(z => z.Name.EqualsICIC("ItemType")); }).ToList();
             // Open total counts only item lines: rows with ItemType "IT" or rows that carry no
             // ItemType property at all.
-            double sum = lines.Select(k => ((double)k.Properties["OpenQuantity"])).Sum(q => q);
+            double sum = lines.Select(k => k.Properties.GetValue<double>("OpenQuantity")).Sum(q => q);
 
 
-            double sumQuanity = lines.Select(k => ((double)k.Properties["Quantity"])).Sum(q => q);
+            double sumQuanity = lines.Select(k => k.Properties.GetValue<double>("Quantity")).Sum(q => q);
 
             // Sub-line quantities already taken from another storage unit are subtracted here,
             // because the nested-unit pass below adds those quantities back from the units

@@ -13,6 +13,17 @@ namespace CylaLia.WebAPI.Model.BusinessItem
 
         public BusinessItem() { }
 
+        /// A copy with lists of its own holding the source's entries.
+        public BusinessItem(BusinessItem source)
+        {
+            Header = new BusinessProperties(source.Header);
+            UserFields = new BusinessProperties(source.UserFields);
+            Childs = new List<SubBusinessItem>(source.Childs);
+            LicensePlates = new List<LicensePlate>(source.LicensePlates);
+            WorkflowID = source.WorkflowID;
+            BusinessObject = source.BusinessObject;
+        }
+
         /// The definition the item was made from (null for items the clients send).
         [JsonIgnore]
         public BO.BusinessObject BusinessObject { get; set; }

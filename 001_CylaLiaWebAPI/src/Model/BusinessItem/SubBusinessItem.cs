@@ -10,6 +10,9 @@ namespace CylaLia.WebAPI.Model.BusinessItem
         public string Name { get; set; }
         public List<SubBusinessItemContainer> Properties { get; set; } = new SubBusinessItemContainers();
 
+        /// Adds a line holding the properties.
+        public void Add(BusinessProperties properties) => Properties.Add(new SubBusinessItemContainer { Properties = properties });
+
         /// A value of the group's first line (the group taken as one line).
         public dynamic this[string name]
         {

@@ -40,6 +40,10 @@ namespace CylaLia.WebAPI.Tools.Extensions
         public static bool GetManageSerialMethodOnReleaseOnly(this WMSConnection conn, string itemCode) =>
             conn.ExecuteScalar<string>("SELECT \"MngMethod\" FROM \"OITM\" WHERE \"ItemCode\" = @p0 AND \"ManSerNum\" = 'Y'", Args(itemCode)) == "R";
 
+        /// The item's issue method (OITM.IssuePriBy: 0 manual, 1 backflush).
+        public static int GetIssuePriBy(this WMSConnection conn, string itemCode) =>
+            conn.ExecuteScalar<int>("SELECT \"IssuePriBy\" FROM \"OITM\" WHERE \"ItemCode\" = @p0", Args(itemCode));
+
         public static string GetInventoryUoM(this WMSConnection conn, string itemCode) =>
             conn.ExecuteScalar<string>("SELECT \"InvntryUom\" FROM \"OITM\" WHERE \"ItemCode\" = @p0", Args(itemCode));
 

@@ -1,0 +1,5 @@
+namespace CylaLia.Tools.Documents.Enums
+{
+    /// Kinds of workflow file.
+    public enum WorkflowFileName { Transactions }
+}
