@@ -153,6 +153,8 @@ CREATE TABLE "OBCD" ("BcdEntry" serial PRIMARY KEY, "BcdCode" varchar(254), "Bcd
 ALTER TABLE "OITM" ADD COLUMN IF NOT EXISTS "U_CTCatchWeight" char(1) DEFAULT 'N', ADD COLUMN IF NOT EXISTS "MinLevel" numeric(19,6) DEFAULT 0,
     ADD COLUMN IF NOT EXISTS "ByWh" char(1) DEFAULT 'N', ADD COLUMN IF NOT EXISTS "BlockZeroQ" char(1) DEFAULT 'N', ADD COLUMN IF NOT EXISTS "SalPackUn" numeric(19,6) DEFAULT 1;
 ALTER TABLE "OITW" ADD COLUMN IF NOT EXISTS "DftBinAbs" int;
+CREATE TABLE "ONNM" ("ObjectCode" varchar(20) PRIMARY KEY, "DfltSeries" int);
+CREATE TABLE "NNM2" ("ObjectCode" varchar(20), "Series" int, "UserSign" int, PRIMARY KEY ("ObjectCode", "UserSign"));
 ALTER TABLE "OADM" ADD COLUMN IF NOT EXISTS "BlockNegInv" char(1) DEFAULT 'N', ADD COLUMN IF NOT EXISTS "AllowPickListEmptyBin" char(1) DEFAULT 'N';
 
 -- grpo: the columns the goods receipt PO and return queries read.

@@ -34,6 +34,15 @@ namespace CylaLia.WebAPI.Model.BusinessItem
 
         public void Add(string name, object value) => Properties.Add(new BusinessProperty(name, value));
 
+        /// A line given as its values (one property per entry).
+        public static implicit operator SubBusinessItemContainer(System.Collections.Generic.Dictionary<string, object> values)
+        {
+            if (values == null) return null;
+            var line = new SubBusinessItemContainer();
+            foreach (var pair in values) line.Add(pair.Key, pair.Value);
+            return line;
+        }
+
         [JsonIgnore] public string DistNumber { get => GetValue<string>("DistNumber"); set => this["DistNumber"] = value; }
         [JsonIgnore] public string NewRow { get => GetValue<string>("NewRow"); set => this["NewRow"] = value; }
         [JsonIgnore] public string IsRow { get => GetValue<string>("IsRow"); set => this["IsRow"] = value; }

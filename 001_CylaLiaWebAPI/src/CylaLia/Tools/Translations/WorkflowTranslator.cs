@@ -20,6 +20,18 @@ namespace CylaLia.Tools.Translations
             }
         }
 
+        /// Translates each form's title and its items' titles.
+        public static void TranslateForms(CylaLia.WebAPI.Model.UI.ApplicationDescription.FormDescription[] forms, Translator translator)
+        {
+            if (forms == null || translator == null) return;
+            foreach (var form in forms)
+            {
+                form.Title = translator.Translate(form.Title);
+                foreach (var item in form.Items ?? new CylaLia.WebAPI.Model.UI.AppDescription.Item[0])
+                    if (item.Specyfic != null) item.Specyfic.Title = translator.Translate(item.Specyfic.Title);
+            }
+        }
+
         private static void Translate(XmlAttribute attribute, Translator translator)
         {
             if (TextAttributes.Contains(attribute.Name)) attribute.Value = translator.Translate(attribute.Value);

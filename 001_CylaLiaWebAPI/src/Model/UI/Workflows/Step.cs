@@ -10,6 +10,10 @@ namespace CylaLia.WebAPI.Model.UI.Workflows
         public string Name { get; set; }
         [XmlAttribute]
         public string Uid { get; set; }
+        /// The step's controls.
+        [XmlArray("Items"), XmlArrayItem("Item")]
+        public AppDescription.Item[] Items { get; set; } = new AppDescription.Item[0];
+
         [XmlAnyElement]
         public XmlElement[] Content { get; set; }
         [XmlAnyAttribute]
