@@ -204,36 +204,5 @@ namespace CylaLia.WebAPI.Tools
             // Close the last package line if it holds a package number.
             if (doc.Packages.Number > 0) doc.Packages.Add();
         }
-
-
-        internal partial class Common
-        {
-            static Common _manager { get; set; }
-
-
-            public static Common Manager
-            {
-
-                get
-                {
-                    // The instance is created lazily and without locking, so concurrent first
-                    // calls may each create one.
-                    if (_manager == null) _manager = new Common();
-                    return _manager;
-                }
-            }
-
-
-            public void CheckEnableAddingNewItem(BusinessItem value)
-            {
-                // New items are blocked only when the header has an EnableAddItem field and it is
-                // false; with no such field, adding is allowed.
-                if (value.Header.Exists(k => k.Name.EqualsICIC("EnableAddItem")) && !value["EnableAddItem"])
-                    throw new Exception("Blocked adding new Item");
-            }
-
-
-
-        }
     }
 }

@@ -27,54 +27,6 @@ namespace CylaLia.WebAPI.Tools
     internal partial class DocumentsTools : IPickAndPackDocumentsTools
     {
 
-        internal partial class Common
-        {
-            private Logger _logger = LogManager.GetLogger("WMS");
-            /// <summary>
-            /// Returns the numeric ERP object type as a string, e.g. the integer value of oReturns
-            /// for ARInvoiceCorrection. Several transaction kinds share one object type.
-            /// </summary>
-            public string GetSAPObjectType(TransactionWMS transactionWMS)
-            {
-                switch (transactionWMS)
-                {
-                    case TransactionWMS.StandardDocument:
-                        return ((int)BoObjectTypes.oPurchaseDeliveryNotes).ToString();
-                    case TransactionWMS.ARInvoiceCorrection:
-                        return ((int)BoObjectTypes.oReturns).ToString();
-                    case TransactionWMS.ARInvoiceCorrectionCancellation:
-                        return ((int)BoObjectTypes.oPurchaseReturns).ToString();
-                    
-                    case TransactionWMS.DeliveryNotes:
-                        return ((int)BoObjectTypes.oStockTransfer).ToString();
-                    
-                    case TransactionWMS.PurchaseDeliveryNote:
-                    case TransactionWMS.PurchaseDeliveryRetCost:
-                        return ((int)BoObjectTypes.oDeliveryNotes).ToString();
-                    
-                    case TransactionWMS.ProductionOrderReceipt:
-                    case TransactionWMS.ProductionOrderIssue:
-                    case TransactionWMS.ProductionOrderReversal:
-                        return ((int)BoObjectTypes.oInventoryGenExit).ToString();
-                    
-                    case TransactionWMS.TransferDraft:
-                    case TransactionWMS.StockTransfer:
-                    case TransactionWMS.StandardDocumentCancellation:
-                        return ((int)BoObjectTypes.oInventoryGenEntry).ToString();
-                    
-                    case TransactionWMS.ReceiptFromProduction:
-                    case TransactionWMS.ReceiptFromProductionCancellation:
-                        return ((int)BoObjectTypes.oInventoryTransferRequest).ToString();
-
-                    default:
-                        // Any transaction kind not listed here throws, so a new enum member needs
-                        // its own case.
-                        throw new NotImplementedException();
-                }
-            }
-
-        }
-
         #region Pick and Pack
 
         internal partial class PickAndPack
