@@ -51,6 +51,9 @@ namespace CylaLia.Connection
         /// ProcessForce (manufacturing add-on) is installed when its user tables are registered in the company.
         public bool IsPFInstalled => pfInstalled ?? (pfInstalled = UserTableExists("CT_PF_OMOR")).Value;
         public bool IsSerializationInstalled => serializationInstalled ?? (serializationInstalled = UserTableExists("CT_SR_OSDO")).Value;
+        /// The manufacturing add-on's table of production order operations.
+        public string MOR5TableName => "@CT_PF_MOR5";
+
         /// The ProcessForce company object; the add-on's API is not part of this build, so there is none.
         public object PFCompany => null;
 

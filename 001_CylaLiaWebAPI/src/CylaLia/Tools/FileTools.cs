@@ -14,6 +14,16 @@ namespace CylaLia.Tools
         public static string DraftDataFolder => Path.Combine(DataFolder, "Drafts");
         public static string DraftWorkingFolder => Path.Combine(DraftDataFolder, "Working");
 
+        /// The client builds kept beside the service, per platform.
+        public static string GetAndroidBuildsDirectory() => Path.Combine(GetApplicationDirectory(), "Builds", "Android");
+        public static string GetDesktopBuildsDirectory() => Path.Combine(GetApplicationDirectory(), "Builds", "Desktop");
+        public static string GetWinCEBuildsDirectory() => Path.Combine(GetApplicationDirectory(), "Builds", "WinCE");
+
+        /// The image (png) of that id in the Images folder.
+        public static string GetImagePath(string id) => Path.Combine(GetApplicationDirectory(), "Images", id + ".png");
+
+        public static string GetFileAsBase64(string path) => System.Convert.ToBase64String(File.ReadAllBytes(path));
+
         public static string GetWorkflowFolder() => Path.Combine(GetApplicationDirectory(), "Workflows");
 
         public static string GetWorkflowFolder(int width, int height) => GetWorkflowFolder(width, height, "");

@@ -24,7 +24,7 @@ namespace CylaLia.WebAPI.Model.Placeholders
         }
 
         public string ScannerValue { get; set; }
-        public string WMSTransaction { get; set; }
+        public int WMSTransaction { get; set; }
         public string WMSFormId { get; set; }
         public bool IsFromCompleteContainer { get; set; }
 

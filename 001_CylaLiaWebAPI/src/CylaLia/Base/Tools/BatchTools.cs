@@ -12,7 +12,7 @@ namespace CylaLia.Base.Tools
         public static BatchTools Manager { get; } = new BatchTools();
 
         /// The batch's quantity already on the document's lines of the item and warehouse (in the bin, when binAbs > 0).
-        public double BatchQtyExistInLines(BusinessItem parent, string itemCode, string whsCode, string distNumber, int binAbs, bool baseUnits = false) =>
+        public double BatchQtyExistInLines(BusinessItem parent, string itemCode, string whsCode, string distNumber, int binAbs = 0, bool baseUnits = false) =>
             baseUnits ? BatchQtyBaseUnitsExistInLines(parent, itemCode, whsCode, distNumber, binAbs) : Sum(parent, itemCode, whsCode, distNumber, binAbs, (line, sub, qty) => qty);
 
         /// The same in base units (QuantityBaseUnits, else the quantity times the line's NumPerMsr).

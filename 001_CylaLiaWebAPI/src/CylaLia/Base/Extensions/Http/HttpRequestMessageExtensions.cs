@@ -22,13 +22,15 @@ namespace CylaLia.Base.Extensions.Http
             Enum.TryParse(request.GetHeader("ClientType"), true, out ClientType type) ? type : ClientType.Unknown;
 
         /// The connection registered under the request's "token" header; with required (or create) set, a request without one is answered 401.
-        /// logHeader logs the token at debug level; skipForceSLDConnect changes nothing here (no landscape server connection is forced).
-        public static WMSConnection GetWMSConnection(this HttpRequestMessage request, bool required = false, bool create = false, bool skipForceSLDConnect = false, bool logHeader = false)
+        /// forceNewConnection gives a connection of its own (same company and user); logHeader logs the token at debug level; skipForceSLDConnect changes nothing here (no landscape server connection is forced).
+        public static WMSConnection GetWMSConnection(this HttpRequestMessage request, bool required = false, bool create = false, bool skipForceSLDConnect = false, bool logHeader = false, bool forceNewConnection = false)
         {
             if (logHeader) NLog.LogManager.GetLogger("CylaLia WMS Server").Debug("token: " + request.GetHeader("token"));
             var conn = RootWorkItem.Services.Get<ConnectionManager>()?.GetConnection(request.GetHeader("token"));
             if (conn == null && (required || create))
                 throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.Unauthorized) { ReasonPhrase = "Not logged in", Content = new StringContent("No connection is registered for this token.") });
+            if (conn != null && forceNewConnection)
+                conn = new WMSConnection(conn.BaseInfo, conn.UserName, conn.Password, conn.ServerName, conn.DatabaseName, conn.Token, true) { WMSUserName = conn.WMSUserName };
             return conn;
         }
 

@@ -15,6 +15,12 @@ namespace CylaLia.Base.Extensions.SU
 
         public static string GetSUCodeAnyStatus(this WMSConnection conn, string codeOrSscc) => Code(conn, codeOrSscc, "");
 
+        /// Whether an open unit has that SSCC.
+        public static bool SSCCCodeOpenExist(this WMSConnection conn, string sscc) =>
+            conn.ExecuteScalar<int>("SELECT COUNT(*) FROM \"@CT_WMS_OSTU\" WHERE \"U_SSCC\" = @p0 AND \"U_Status\" = 'O'", Args(sscc)) > 0;
+
+        public static bool SUExistsSUCode(this WMSConnection conn, string suCode) => conn.SUExistsCode(suCode);
+
         public static bool SUExistsCode(this WMSConnection conn, string suCode) =>
             conn.ExecuteScalar<int>("SELECT COUNT(*) FROM \"@CT_WMS_OSTU\" WHERE \"U_Code\" = @p0", Args(suCode)) > 0;
 

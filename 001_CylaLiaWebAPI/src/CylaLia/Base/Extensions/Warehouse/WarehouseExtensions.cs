@@ -72,6 +72,17 @@ namespace CylaLia.Base.Extensions.Warehouse
         public static bool ItemExists(this WMSConnection conn, string itemCode) =>
             conn.ExecuteScalar<int>("SELECT COUNT(*) FROM \"OITM\" WHERE \"ItemCode\" = @p0", Args(itemCode)) > 0;
 
+        /// Whether the bin holds stock of the item.
+        public static bool ItemExistsInBin(this WMSConnection conn, string itemCode, int binAbs) =>
+            conn.ExecuteScalar<int>("SELECT COUNT(*) FROM \"OIBQ\" WHERE \"ItemCode\" = @p0 AND \"BinAbs\" = @p1 AND \"OnHandQty\" > 0", Args(itemCode, binAbs)) > 0;
+
+        /// Whether the warehouse holds stock of the item.
+        public static bool ItemExistsInWhs(this WMSConnection conn, string itemCode, string whsCode) =>
+            conn.ExecuteScalar<int>("SELECT COUNT(*) FROM \"OITW\" WHERE \"ItemCode\" = @p0 AND \"WhsCode\" = @p1 AND \"OnHand\" > 0", Args(itemCode, whsCode)) > 0;
+
+        /// The AbsEntry of the item's serial number.
+        public static int GetAbsEntryForItemSerialNumber(this WMSConnection conn, string itemCode, string serial) => conn.SerialAbs(itemCode, serial);
+
         /// Whether a storage unit has that code.
         public static bool IsLicensePlate(this WMSConnection conn, string code) =>
             conn.ExecuteScalar<int>("SELECT COUNT(*) FROM \"@CT_WMS_OSTU\" WHERE \"U_Code\" = @p0", Args(code)) > 0;
