@@ -12,12 +12,10 @@ using CylaLia.Base.Extensions;
 using CylaLia.Tools.SQL;
 using CylaLia.Tools;
 using CylaLia.SAP;
-using CylaLia.Core.Application;
 using CylaLia.Tools.CustomConfig;
 using System.Collections.Immutable;
 using System.Data;
 using CylaLia.Core;
-using CylaLia.Core.Tools;
 
 namespace CylaLia.WebAPI.Tools
 {
