@@ -277,7 +277,7 @@ SELECT SUM(""Quantity"") FROM (
             /// Refreshes quantity and package number for each distinct SU already confirmed on the
             /// document, only when an SU verification option is on.
             /// </summary>
-            public void RecalculationQuantity(WMSConnection conn, ICustomConfigReaderDB config, BusinessItem.BusinessItem value, int docEntry)
+            public void RecalculationQuantity(WMSConnection conn, ICustomConfigReaderDB config, BusinessItem value, int docEntry)
             {
                 //check if there is SU for document then calculate quantityfrom that sus from DispatchControlVerifyBPPartNumberForFirstItemInSU
                 if (config.ReadBoolValue("DispatchControlVerifyBPPartNumberForFirstItemInSU") || config.ReadBoolValue("DispatchControlBPVerifyPackageNumber"))
@@ -297,7 +297,7 @@ SELECT SUM(""Quantity"") FROM (
                 }
             }
 
-            public void ClearSULogicFields(BusinessItem.BusinessItem value, ICustomConfigReaderDB config)
+            public void ClearSULogicFields(BusinessItem value, ICustomConfigReaderDB config)
             {
                 int numberOfScan = 0;
                 // If the setting is missing or not a number, TryParse leaves 0, which is then used
@@ -348,7 +348,7 @@ WHERE
                 return true;
             }
 
-            public void SaveExtraField(IDispatchControl dispatchControl, BusinessItem.BusinessItem value)
+            public void SaveExtraField(IDispatchControl dispatchControl, BusinessItem value)
             {
                 var extraFieldCode = (string)value["ExtraFieldName"];
                 // Nothing is written when no extra field name is given. The field is addressed as

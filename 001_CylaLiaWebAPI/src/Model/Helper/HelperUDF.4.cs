@@ -1,4 +1,5 @@
 using System;
+using CylaLia.WebAPI.Model.BusinessItem;
 
 
 namespace CylaLia.WebAPI.Model.Helper
