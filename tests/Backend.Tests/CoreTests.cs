@@ -1,6 +1,8 @@
+using System.Linq;
 using CylaLia;
 using CylaLia.Base.CustomConfig;
 using CylaLia.Base.Managers;
+using CylaLia.Base.Tools;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Tools.Documents;
@@ -62,6 +64,30 @@ namespace Backend.Tests
             {
                 ExtraFieldConfigReader.Manager.SaveSQLQueryForTransaction(conn, "GoodsIssue", 1, "");
             }
+        }
+    
+        [Fact]
+        public void BinAllocationsOfALineAddUpPerBinAndBatchAndTheNextLineNumberFollowsTheHighest()
+        {
+            var line = new SubBusinessItemContainer();
+            Assert.True(BusinessItemTools.AddSubLineFromScanForReceipt(null, line, "B1", 2));
+            Assert.True(BusinessItemTools.AddSubLineFromScanForReceipt(null, line, "B2", 1));
+            Assert.True(BusinessItemTools.AddSubLineFromScanForReceipt(null, line, "b1", 3));
+            Assert.False(BusinessItemTools.AddSubLineFromScanForReceipt(null, line, "", 3));
+            Assert.Equal(2, line.SubLines.Count);
+            Assert.Equal(5d, line.SubLines[0].GetValue<double>("Quantity"));
+
+            BusinessItemTools.ModifyLineBinAllocations(line, 4, 7, 0);
+            BusinessItemTools.ModifyLineBinAllocations(line, 1, 7, 0);
+            BusinessItemTools.ModifyLineBinAllocations(line, 1, 7, 1);
+            Assert.Equal(5d, BusinessItemTools.GetBinsFromLine(line, 7, -1, "B1").Sum(b => b.GetValue<double>("Quantity")));
+            Assert.Equal(6d, BusinessItemTools.GetBinsFromLine(line, 7, -1, null).Sum(b => b.GetValue<double>("Quantity")));
+            Assert.Same(line.SubLines[1], BusinessItemTools.GetExistingSubLine(line, "B2", 7));
+
+            var group = new SubBusinessItem();
+            BusinessItemTools.AddLineToBusinessItem(group, "A", "a", "W", "W", "", "0/0", "ST", "IT", -1, -1, 0, 0, 0, "", "0");
+            group.Properties[0]["WMSLineNum"] = 4;
+            Assert.Equal(5, BusinessItemTools.AddLineToBusinessItem(group, "B", "b", "W", "W", "", "0/0", "ST", "IT", -1, -1, 0, 0, 0, "", "0").GetValue<int>("WMSLineNum"));
         }
     }
 }
