@@ -3,6 +3,7 @@ using CylaLia.Connection;
 using CylaLia.Tools.Documents;
 using CylaLia.WMS.API.Services.SUAction;
 using CylaLia.WebAPI.Model.BusinessItem;
+using CylaLia.WebAPI.Tools.BusinessObjectUpdates;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -62,27 +63,6 @@ namespace CylaLia.WebAPI.Tools
             // susToRemove list.
             parent.LicensePlates.RemoveAll(x => x.Header.GetValue<string>("SUCode").EqualsICIC(rootSU));
 
-        }
-    }
-
-    public class AreaInfo
-    {
-        public int BinAbs;
-        public string WhsCode;
-    }
-    public class SUAreaInfo
-    {
-        public string SUCode;
-        public int BinAbs;
-        public string WhsCode;
-        public bool IsNewSU;
-        public SUAreaInfo()
-        {
-            SUCode = string.Empty;
-            // -1 marks a bin not yet assigned.
-            BinAbs = -1;
-            WhsCode = string.Empty;
-            IsNewSU = false;
         }
     }
 }

@@ -1,0 +1,8 @@
+namespace CylaLia.WebAPI.Tools
+{
+    public class AreaInfo
+    {
+        public int BinAbs;
+        public string WhsCode;
+    }
+}
