@@ -1,3 +1,9 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Http;
+using CylaLia.Connection;
+using CylaLia.Tools.Documents;
+using CylaLia.WebAPI.Model.BusinessItem;
 
 namespace CylaLia.WebAPI.Managers
 {
@@ -41,6 +47,19 @@ namespace CylaLia.WebAPI.Managers
             }
 
             return absNum;
+        }
+
+        /// AbsEntries of serial numbers of the item without a number (DistNumber empty) in stock in the bin (BinAbsEntry, when the
+        /// warehouse uses bins) or the warehouse, not among excludedAbs, lowest first, at most quantity of them.
+        public List<int> GetListEmptySerialAbs(WMSConnection conn, HttpRequestMessage request, TransactionWMS transaction, BusinessItem inputData, BusinessItem line, List<int> excludedAbs, double quantity)
+        {
+            int binAbs = inputData.GetValue<int>("BinAbsEntry");
+            string stock = binAbs > 0
+                ? @"EXISTS (SELECT 1 FROM ""OSBQ"" Q WHERE Q.""SnBMDAbs"" = T0.""AbsEntry"" AND Q.""BinAbs"" = @p1 AND Q.""OnHandQty"" > 0)"
+                : @"EXISTS (SELECT 1 FROM ""OSRQ"" Q WHERE Q.""MdAbsEntry"" = T0.""AbsEntry"" AND Q.""WhsCode"" = @p2 AND Q.""Quantity"" > 0)";
+            return conn.ExecuteList(@"SELECT T0.""AbsEntry"" FROM ""OSRN"" T0 WHERE T0.""ItemCode"" = @p0 AND COALESCE(T0.""DistNumber"", '') = '' AND " + stock + @" ORDER BY T0.""AbsEntry""",
+                    WMSConnection.Args(inputData.GetValue<string>("ItemCode"), binAbs, inputData.GetValue<string>("WhsCode")), out _)
+                .Select(r => r.GetValue<int>("AbsEntry")).Where(a => excludedAbs == null || !excludedAbs.Contains(a)).Take((int)quantity).ToList();
         }
 
         public bool IsSerialEmpty(string serial)
