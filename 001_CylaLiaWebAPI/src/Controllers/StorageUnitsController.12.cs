@@ -1,6 +1,7 @@
 using CylaLia.Base;
 
 using CylaLia.Base.SU;
+using CylaLia.Base.Tools.SSCC;
 
 
 using CylaLia.Connection;
@@ -42,6 +43,7 @@ namespace CylaLia.WebAPI.Controllers
 {
     public partial class StorageUnitsController : BaseController
     {
+        private static Logger _log = LogManager.GetLogger("CylaLia WMS Server");
         [HttpPut]
         [Route("api/su/saveSuHeader", Name = "SaveSUHeader")]
         public HttpResponseMessage SaveSUHeader(BusinessItemPlaceholder bis)
@@ -216,8 +218,8 @@ namespace CylaLia.WebAPI.Controllers
                 var index = FindBussinesPropertyIndex(child.Header, fieldName);
                 if (index >= 0)
                 {
-                    var oldSeparator = WMSConfiguration.FormattingSapSettings.Manager.DecSeparatorSystem;
-                    var newSeparator       = WMSConfiguration.FormattingSapSettings.Manager.DecSeparator;
+                    var oldSeparator = CylaLia.Tools.WMSConfiguration.FormattingSapSettings.Manager.DecSeparatorSystem;
+                    var newSeparator       = CylaLia.Tools.WMSConfiguration.FormattingSapSettings.Manager.DecSeparator;
 
                     var localValue = child.Header[index].Value.ToString();
 

@@ -58,7 +58,7 @@ namespace CylaLia.WebAPI.Controllers
                         var distNumber = new SubBusinessItemContainer();
                         distNumber["DistNumber"] = bNumber["DistNumber"];
                         distNumber["Quantity"] = bNumber.GetValue<double>("Quantity");
-                        distNumber["AbsEntry"] = ExecuteScalar<int>(this.Connection, string.Format("SELECT \"AbsEntry\" FROM \"OBTN\" WHERE \"ItemCode\" = '{0}' AND \"DistNumber\" = '{1}'", QuoteSqlValue(itemCode), QuoteSqlValue((object)bNumber["DistNumber"])));
+                        distNumber["AbsEntry"] = this.Connection.ExecuteScalar<int>(string.Format("SELECT \"AbsEntry\" FROM \"OBTN\" WHERE \"ItemCode\" = '{0}' AND \"DistNumber\" = '{1}'", QuoteSqlValue(itemCode), QuoteSqlValue((object)bNumber["DistNumber"])));
                         tempSUItem.SubLines.Add(distNumber);
                     }
                 }
@@ -69,7 +69,7 @@ namespace CylaLia.WebAPI.Controllers
                         var distNumber = new SubBusinessItemContainer();
                         distNumber["DistNumber"] = sNumber["SerialNumber"];
                         distNumber["Quantity"] = 1;
-                        distNumber["AbsEntry"] = ExecuteScalar<int>(this.Connection, string.Format("SELECT \"AbsEntry\" FROM \"OSRN\" WHERE \"ItemCode\" = '{0}' AND \"DistNumber\" = '{1}'", QuoteSqlValue(itemCode), QuoteSqlValue((object)sNumber["SerialNumber"])));
+                        distNumber["AbsEntry"] = this.Connection.ExecuteScalar<int>(string.Format("SELECT \"AbsEntry\" FROM \"OSRN\" WHERE \"ItemCode\" = '{0}' AND \"DistNumber\" = '{1}'", QuoteSqlValue(itemCode), QuoteSqlValue((object)sNumber["SerialNumber"])));
                         tempSUItem.SubLines.Add(distNumber);
                     }
                 }

@@ -56,7 +56,6 @@ namespace CylaLia.WebAPI.Controllers
     public partial class StorageUnitsController : BaseController
     {
         private static XmlSerializer serWorkflow = new XmlSerializer(typeof(CylaLia.WebAPI.Model.UI.Workflows.Workflow));
-        private static Logger _log = LogManager.GetLogger("CylaLia WMS Server");
 
         [HttpPut]
         [Route("api/su/OpenSUArea")]
