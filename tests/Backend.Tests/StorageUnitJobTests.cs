@@ -54,13 +54,13 @@ namespace Backend.Tests
             Assert.Contains("SU was not found", Text(Put("api/su/disassembly/details?scannerValue=SUJ-NONE&decodeBarcode=false", new BusinessItem())));
 
             bi.Childs[0].Properties.Single()["Quantity"] = 6d;
-            bi.Childs.Add(new SubBusinessItem { Id = "Target", Properties = { Line(4) } });
+            bi.Childs.Single(c => c.Id == "Target").Properties.Add(Line(4));
             bi["NewSU"] = true;
             using (var client = ServiceHost.Client(ServiceHost.Register()))
             {
                 var saved = client.PostAsJsonAsync("api/su/sudisassembly", bi).Result;
                 Assert.Equal(HttpStatusCode.Created, saved.StatusCode);
-                bi.Childs.RemoveAll(c => c.Id == "Target");
+                bi.Childs.Single(c => c.Id == "Target").Properties.Clear();
                 Assert.Contains("Please pick any item", Text(client.PostAsJsonAsync("api/su/sudisassembly", bi).Result));
             }
             Assert.Equal(6m, TestDatabase.Scalar(@"SELECT ""U_Quantity"" FROM ""@CT_WMS_STU1"" WHERE ""Code"" = 'SUJ41'"));
