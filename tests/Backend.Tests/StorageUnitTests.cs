@@ -72,13 +72,13 @@ namespace Backend.Tests
             Assert.Equal(new[] { 5d, 2d }, ir.Select(l => l.GetValue<double>("SULineQty")));
 
             var stored = manager.GetSU(code);
-            stored.Childs[0].Properties[0]["Quantity"] = 3d;
+            stored.Childs[0].Properties[0].SubLines[0]["Quantity"] = 3d;
             ir = manager.SaveSU(stored);
             Assert.Equal(-2d, ir.Single().GetValue<double>("SULineQty"));
             string irCode = new IRManager(conn).SaveInventoryRegister(ir, 77, 67);
             Assert.Equal(new[] { code }, new IRManager(conn).GetSUCodesFromIR(irCode));
 
-            manager.TransferSU(stored, "SUW2", 0, "");
+            Assert.Equal(3d, manager.TransferSU(stored, "SUW2", 0, "").Single(l => l.GetValue<string>("ItemCode") == "SU-I1").GetValue<double>("SULineQty"));
             Assert.Equal("SUW2", (string)manager.GetSU(code)["WhsCode"]);
             Assert.True(LicensePlateManager.IsSUAvailbleForOperation(conn, code));
 

@@ -80,18 +80,34 @@ namespace CylaLia.Base.SU
             su["InDb"] = true;
             var content = new SubBusinessItem { Id = "Content" };
             su.Childs.Add(content);
-            var lines = row.Child(LinesTable);
-            for (int i = 0; i < lines.Count; i++)
+            var rows = row.Child(LinesTable);
+            for (int i = 0; i < rows.Count; i++)
             {
-                var line = new SubBusinessItemContainer();
-                foreach (var c in LineColumns) line[c[0]] = (object)lines.Item(i).GetProperty(c[1]);
-                line["WhsCode"] = su["WhsCode"];
-                content.Properties.Add(line);
-                if (withSubSUs && line.GetValue<string>("ItemType") == "SU")
+                var r = new SubBusinessItemContainer();
+                foreach (var c in LineColumns) r[c[0]] = (object)rows.Item(i).GetProperty(c[1]);
+                r["ItemType"] = r.GetValue("ItemType", "IT");
+                if (r.GetValue<string>("ItemType") == "SU")
                 {
-                    var sub = GetSU(line.GetValue<string>("ItemCode"), true);
+                    r["WMSLineNum"] = content.Properties.Count + 1;
+                    content.Properties.Add(r);
+                    var sub = withSubSUs ? GetSU(r.GetValue<string>("ItemCode"), true) : null;
                     if (sub != null) su.LicensePlates.Add(sub);
+                    continue;
                 }
+                var line = content.Properties.FirstOrDefault(l => l.GetValue<string>("ItemType") == "IT" && l.GetValue<string>("ItemCode") == r.GetValue<string>("ItemCode")
+                    && l.GetValue<string>("UoM") == r.GetValue<string>("UoM"));
+                if (line == null)
+                {
+                    line = new SubBusinessItemContainer();
+                    foreach (var c in new[] { "ItemCode", "ItemType", "ManageType", "UoM" }) line[c] = r[c];
+                    line["Quantity"] = 0d;
+                    line["WhsCode"] = su["WhsCode"];
+                    line["WMSLineNum"] = content.Properties.Count + 1;
+                    content.Properties.Add(line);
+                }
+                line["Quantity"] = line.GetValue<double>("Quantity") + r.GetValue<double>("Quantity");
+                r["WMSLineNum"] = line["WMSLineNum"];
+                line.SubLines.Add(r);
             }
             return su;
         }
@@ -138,8 +154,8 @@ namespace CylaLia.Base.SU
                 irLines.AddRange(SaveSU(sub, persistData, false, false, session, skipMergeCheck, enableRecalculateInventoryRegisters, status));
             }
             var row = Load(code);
-            var old = row == null ? new List<SubBusinessItemContainer>() : GetSU(code, false).Childs[0].Properties;
-            var lines = su.Childs.Count > 0 ? su.Childs[0].Properties.Where(l => l.GetValue<double>("Quantity") != 0 || l.GetValue<string>("ItemType") == "SU").ToList() : old;
+            var old = row == null ? new List<SubBusinessItemContainer>() : Rows(GetSU(code, false).Childs[0].Properties);
+            var lines = su.Childs.Count > 0 ? Rows(su.Childs[0].Properties) : old;
             bool isNew = row == null;
             if (isNew)
             {
@@ -168,6 +184,17 @@ namespace CylaLia.Base.SU
             if (saveInInventoryRegister) new IRManager(Connection).SaveInventoryRegister(irLines);
             return irLines;
         }
+
+        /// The content as stored: one row per batch/serial sub line of an item line (the line itself when it has none) and one per unit inside;
+        /// rows without quantity left out.
+        private static List<SubBusinessItemContainer> Rows(List<SubBusinessItemContainer> lines) =>
+            lines.SelectMany(l => l.GetValue<string>("ItemType") == "SU" || l.SubLines.Count == 0 ? new[] { l } : l.SubLines.Select(sub =>
+            {
+                var r = new SubBusinessItemContainer();
+                foreach (var c in LineColumns) r[c[0]] = (object)(sub.Header.ContainsKey(c[0]) ? sub[c[0]] : l[c[0]]);
+                r["ManType"] = l["ManType"];
+                return r;
+            }).ToArray()).Where(r => r.GetValue<double>("Quantity") != 0 || r.GetValue<string>("ItemType") == "SU").ToList();
 
         public List<SimpleBusinessItem> SaveSU(BusinessItem su, List<LicensePlate> subSUs)
         {
@@ -227,12 +254,14 @@ namespace CylaLia.Base.SU
             return irLines;
         }
 
-        /// Moves the unit and the units inside it to another warehouse/bin; gives register lines of the content moved.
+        /// Moves the unit and the units inside it to another warehouse/bin; gives one register line per content line moved
+        /// (SULineQty the quantity moved, FromWhsCode/FromBinAbs where it was).
         public List<SimpleBusinessItem> TransferSU(BusinessItem su, string whsCode, object binAbs, string binCode)
         {
             var stored = GetSU(su.GetValue<string>("SUCode"), true) ?? throw new InvalidOperationException("SU " + su.GetValue<string>("SUCode") + " does not exist");
-            var irLines = stored.Childs[0].Properties.Where(l => l.GetValue<double>("Quantity") != 0)
-                .Select(l => IRLine(stored, l, -l.GetValue<double>("Quantity"), "T")).ToList();
+            string fromWhs = stored.GetValue<string>("WhsCode");
+            int fromBin = stored.GetValue<int>("BinAbs");
+            var irLines = new List<SimpleBusinessItem>();
             foreach (var s in new[] { stored, (LicensePlate)su })
             {
                 s["WhsCode"] = whsCode;
@@ -242,8 +271,13 @@ namespace CylaLia.Base.SU
             stored.LicensePlates.ForEach(s => irLines.AddRange(TransferSU(s, whsCode, binAbs, binCode)));
             stored.LicensePlates.Clear();
             SaveSU(stored);
-            irLines.AddRange(stored.Childs[0].Properties.Where(l => l.GetValue<double>("Quantity") != 0)
-                .Select(l => IRLine(stored, l, l.GetValue<double>("Quantity"), "T")));
+            foreach (var l in stored.Childs[0].Properties.Where(l => l.GetValue<double>("Quantity") != 0))
+            {
+                var ir = IRLine(stored, l, l.GetValue<double>("Quantity"), "T");
+                ir["FromWhsCode"] = fromWhs ?? "";
+                ir["FromBinAbs"] = fromBin;
+                irLines.Add(ir);
+            }
             return irLines;
         }
 

@@ -99,12 +99,15 @@ namespace CylaLia.Base.SU
                     lines.Add(line);
                 }
                 line["Quantity"] = line.GetValue<double>("Quantity") + qty;
-                var sub = new SubBusinessItemContainer();
-                sub["SUCode"] = su["SUCode"];
-                sub["Quantity"] = qty;
-                sub["DistNumber"] = l.GetValue<string>("DistNumber") ?? "";
-                sub["BinAbs"] = su["BinAbs"];
-                line.SubLines.Add(sub);
+                foreach (var part in l.SubLines.Count > 0 ? l.SubLines : new List<SubBusinessItemContainer> { l })
+                {
+                    var sub = new SubBusinessItemContainer();
+                    sub["SUCode"] = su["SUCode"];
+                    sub["Quantity"] = part.GetValue<double>("Quantity");
+                    sub["DistNumber"] = part.GetValue<string>("DistNumber") ?? "";
+                    sub["BinAbs"] = su["BinAbs"];
+                    line.SubLines.Add(sub);
+                }
             }
             if (!document.LicensePlates.Any(s => s.GetValue<string>("SUCode").EqualsICIC(su.GetValue<string>("SUCode")))) document.LicensePlates.Add(su);
         }
