@@ -152,6 +152,7 @@ END $$ LANGUAGE plpgsql;
 CREATE TABLE "OBCD" ("BcdEntry" serial PRIMARY KEY, "BcdCode" varchar(254), "BcdName" varchar(100), "ItemCode" varchar(50), "UomEntry" int);
 ALTER TABLE "OITM" ADD COLUMN IF NOT EXISTS "U_CTCatchWeight" char(1) DEFAULT 'N', ADD COLUMN IF NOT EXISTS "MinLevel" numeric(19,6) DEFAULT 0,
     ADD COLUMN IF NOT EXISTS "ByWh" char(1) DEFAULT 'N', ADD COLUMN IF NOT EXISTS "BlockZeroQ" char(1) DEFAULT 'N', ADD COLUMN IF NOT EXISTS "SalPackUn" numeric(19,6) DEFAULT 1;
+ALTER TABLE "OITW" ADD COLUMN IF NOT EXISTS "DftBinAbs" int;
 ALTER TABLE "OADM" ADD COLUMN IF NOT EXISTS "BlockNegInv" char(1) DEFAULT 'N', ADD COLUMN IF NOT EXISTS "AllowPickListEmptyBin" char(1) DEFAULT 'N';
 
 -- grpo: the columns the goods receipt PO and return queries read.
@@ -171,4 +172,8 @@ CREATE TABLE IF NOT EXISTS "@CT_PF_OPOR" ("DocEntry" int PRIMARY KEY, "DocNum" i
 CREATE TABLE IF NOT EXISTS "@CT_PF_POR1" ("DocEntry" int, "LineId" int, "U_LineNum" int, "U_BaseEntry" int, "U_BaseLineNo" int, "U_ItemCode" varchar(50),
     "U_Revision" varchar(20), "U_PlannedQty" numeric(19,6), "U_PickedQty" numeric(19,6) DEFAULT 0, "U_IssuedQty" numeric(19,6) DEFAULT 0,
     "U_SrcWhsCode" varchar(8), PRIMARY KEY ("DocEntry", "LineId"));
+-- The add-on's item details (@CT_PF_OIDT) and item revisions (@CT_PF_IDT1, U_Default 'Y' the default one).
+CREATE TABLE IF NOT EXISTS "@CT_PF_OIDT" ("Code" varchar(50) PRIMARY KEY, "U_ItemCode" varchar(50));
+CREATE TABLE IF NOT EXISTS "@CT_PF_IDT1" ("Code" varchar(50), "LineId" int, "U_ParentItemCode" varchar(50), "U_Code" varchar(20), "U_Description" varchar(100),
+    "U_Default" char(1) DEFAULT 'N', PRIMARY KEY ("Code", "LineId"));
 SELECT hana_names();

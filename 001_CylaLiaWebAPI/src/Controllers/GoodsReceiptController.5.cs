@@ -1,4 +1,6 @@
 using CylaLia.Base.Extensions;
+using CylaLia.Base.Managers;
+using CylaLia.Tools.Documents.Enums;
 using CylaLia.Base.UDF;
 using CylaLia.Base.CheckPointValidation;
 using CylaLia.Base.Extensions.Http;

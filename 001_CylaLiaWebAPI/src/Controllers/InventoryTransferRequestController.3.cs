@@ -1,3 +1,4 @@
+using CylaLia.Base.Managers;
 using System;
 using System.Linq;
 using System.Net;
@@ -6,7 +7,6 @@ using System.Web.Http;
 using CylaLia.Base;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.Extensions.Warehouse;
-using CylaLia.Base.Managers;
 using CylaLia.Base.Tools;
 using CylaLia.Connection;
 using CylaLia.Tools.Documents;

@@ -1,16 +1,17 @@
+using CylaLia.WebAPI.Managers;
+using CylaLia.WebAPI.Model.BO;
+using CylaLia.Base.Managers;
 using System;
 using System.Linq;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.BO;
 using System.Web.Http;
 using CylaLia.WebAPI.Tools.Extensions;
 using CylaLia.WebAPI.Model;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.Extensions.Warehouse;
-using CylaLia.Base.Managers;
 
 namespace CylaLia.WebAPI.Controllers
 {

@@ -1,3 +1,4 @@
+using CylaLia.Core;
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
@@ -17,7 +18,6 @@ using CylaLia.Base.SU;
 using CylaLia.Base.Tools;
 using CylaLia.Base.Tools.Http;
 using CylaLia.Connection;
-using CylaLia.ProcessForce.API.Items;
 using CylaLia.Tools;
 using CylaLia.Tools.Documents;
 using CylaLia.Tools.Translations;

@@ -1,3 +1,5 @@
+using CylaLia.Core.DI;
+using CylaLia.Core;
 using CylaLia.Base;
 using CylaLia.Base.Extensions;
 using CylaLia.WebAPI.Model;
@@ -10,9 +12,6 @@ using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Web.Http;
-using CylaLia.ProcessForce.API.Converters;
-using CylaLia.ProcessForce.API.DTO;
-using CylaLia.ProcessForce.API.Extensions;
 using CylaLia.ProcessForce.API;
 using System.Collections.Concurrent;
 

@@ -22,8 +22,7 @@ using SAPbobsCOM;
 
 using CylaLia.WebAPI.Model;
 
-using CylaLia.WebAPI.Model.Response.Pallet;
-using CylaLia.WebAPI.Model.Warehouse;
+using static CylaLia.WebAPI.Model.Warehouse;
 using Newtonsoft.Json;
 using System.Runtime.ExceptionServices;
 

@@ -7,7 +7,6 @@ using System.Net;
 using System.Net.Http;
 using System.Web.Http;
 using CylaLia.Base.Extensions;
-using CylaLia.Base.Extensions.Auth;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Connection;
 using CylaLia.WebAPI.Model.Placeholders;
@@ -16,7 +15,6 @@ using System.Xml;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.Tools.WMSConfiguration;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
-using dtObjects = CylaLia.Tools.WMSConfiguration.DataAccessTier.SqlHandler.DataTableObjects;
 
 namespace CylaLia.WebAPI.Controllers
 {

@@ -1,4 +1,7 @@
 using System;
+using CylaLia.Base.ServiceLayer;
+using CylaLia.WebAPI.Model.BO;
+using CylaLia.Base.Managers;
 using CylaLia.Base.WorkflowStepSettings;
 using CylaLia.Base.UDF;
 using System.Collections.Generic;

@@ -7,9 +7,7 @@ using CylaLia.Base.BatchManager;
 using CylaLia.Base.CheckPointValidation;
 using CylaLia.Base.Enums;
 using CylaLia.Base.Extensions;
-using CylaLia.Base.Extensions.Batches;
 using CylaLia.Base.Extensions.Http;
-using CylaLia.Base.Extensions.SU;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Base.HttpTools;
 using CylaLia.Base.SU;
@@ -41,7 +39,6 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Http.Formatting;
 using System.Web.Http;
-using ModelLanguageResources = CylaLia.WebAPI.Model.LanguageResources;
 #endregion
 #endregion
 

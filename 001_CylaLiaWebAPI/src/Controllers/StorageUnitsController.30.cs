@@ -19,6 +19,8 @@ using CylaLia.Base.Extensions;
 using CylaLia.Tools.Documents;
 using CylaLia.WMS.API.Tools;
 
+using CylaLia.Base.BatchManager;
+using CylaLia.Base.Extensions.BusinessItem;
 namespace CylaLia.WebAPI.Controllers
 {
     public partial class StorageUnitsController : BaseController

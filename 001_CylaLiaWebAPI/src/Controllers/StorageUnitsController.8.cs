@@ -33,6 +33,10 @@ using CylaLia.Barcode.Decoder;
 
 #endregion
 
+using CylaLia.Base.CheckPointValidation;
+using CylaLia.Base.CheckPointValidation.Configuration;
+using CylaLia.Tools.CheckPointValidation.Configuration;
+using CylaLia.Base.Tools.SSCC;
 namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
