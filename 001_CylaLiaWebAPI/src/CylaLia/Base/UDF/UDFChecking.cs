@@ -3,6 +3,7 @@ using System.Linq;
 using CylaLia.Base.Extensions;
 using CylaLia.Connection;
 using CylaLia.WebAPI.Model.BusinessItem;
+using CylaLia.WebAPI.Model.BusinessItem.Base;
 
 namespace CylaLia.Base.UDF
 {
@@ -10,6 +11,9 @@ namespace CylaLia.Base.UDF
     public class UDFChecking
     {
         public static UDFChecking Manager { get; } = new UDFChecking();
+
+        /// Checks the user fields of an item being saved.
+        public void CheckingValidData(WMSConnection conn, BusinessItemBase item) => ValidatingUDFData(conn, default(UDFConfigReader.ConfigTransactionType), item.UserFields);
 
         /// Throws for the first filled field whose value is not one of its field's valid values (fields without a list take any value).
         public void ValidatingUDFData(WMSConnection conn, UDFConfigReader.ConfigTransactionType type, BusinessProperties userFields)
