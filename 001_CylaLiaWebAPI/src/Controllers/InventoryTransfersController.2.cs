@@ -93,7 +93,7 @@ namespace CylaLia.WebAPI.Controllers
                 // document is written back to the cache before returning.
                 if (uom.Equals("STU", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    _fileToLoad = WorkflowStepSettings.Manager.GetFileWorkflowStepsNewHUWithBin(connection, TransactionWMS.InventoryTransfer, ref step1);
+                    _fileToLoad = WorkflowStepSettings.Manager.GetFileWorkflowStepsNewHUWithBin(connection, TransactionWMS.InventoryTransfer, out step1);
                     LicensePlate lp = value.LicensePlates.FirstOrDefault(prp => ((string)prp["SUCode"]).Equals((string)line["ItemCode"], StringComparison.InvariantCultureIgnoreCase));
                     lp["ShowWarehouses"] = false;
                     lp["ShowBinEntry"] = false;

@@ -1,3 +1,4 @@
+using OpenNETCF.IoC;
 using CylaLia.WMS.API.Queries.Items;
 #region Using
 

@@ -1,3 +1,4 @@
+using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.Base.CustomQuery;
 using CylaLia.Base.Extensions;
 

@@ -739,7 +739,7 @@ namespace CylaLia.WebAPI.Controllers
                         _detailedLog.Error("=====================================================");
                         _log.Error("Error when saving inventory transfer. SAP Code: {0}, SAP Message: {1}", conn.Company.GetLastErrorCode(), conn.Company.GetLastErrorDescription());
                         response = new HttpResponseMessage(HttpStatusCode.InternalServerError);
-                        response.Content = new StringContent(Common.Manager.AddInformationBinCode(conn, conn.Company.GetLastErrorDescription()));
+                        response.Content = new StringContent(ControllerTools.Common.Manager.AddInformationBinCode(conn, conn.Company.GetLastErrorDescription()));
 
                         return response;
                     }

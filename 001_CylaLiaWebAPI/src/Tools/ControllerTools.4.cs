@@ -24,7 +24,7 @@ namespace CylaLia.WebAPI.Tools
                 {
                     // Without bins only sub-lines with a DistNumber and a SerialNumber are kept;
                     // others are skipped.
-                    var serials = line.SubLines.Where(x => !x.DistNumber.IsEmptyOrNull() && x.Exists("SerialNumber")).ToList();
+                    var serials = line.SubLines.Where(x => !string.IsNullOrEmpty(x.DistNumber) && x.Exists("SerialNumber")).ToList();
                     foreach (var serial in serials)
                     {
                         var serialModel = new BusinessItem.SubBusinessItemContainer();
@@ -57,7 +57,7 @@ namespace CylaLia.WebAPI.Tools
                 {
                     // With bins the second filter key is ManBtchNum instead of SerialNumber, so
                     // the two branches can select different sub-lines.
-                    var serials = line.SubLines.Where(x => !x.DistNumber.IsEmptyOrNull() && x.Exists("ManBtchNum")).ToList();
+                    var serials = line.SubLines.Where(x => !string.IsNullOrEmpty(x.DistNumber) && x.Exists("ManBtchNum")).ToList();
                     foreach (var serial in serials)
                     {
                         var serialModel = new BusinessItem.SubBusinessItemContainer
