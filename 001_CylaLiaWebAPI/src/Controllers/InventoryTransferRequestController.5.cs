@@ -1,3 +1,4 @@
+using CylaLia.WebAPI.Model.Scanner;
 using CylaLia.Base.CheckPointValidation;
 using CylaLia.Base.CustomQuery;
 using CylaLia.WMS.API.Attributes.Barcoder;

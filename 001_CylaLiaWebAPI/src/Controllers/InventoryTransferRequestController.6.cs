@@ -1,3 +1,4 @@
+using CylaLia.WebAPI.Model.Scanner;
 using static CylaLia.Base.UDF.UDFConfigReader;
 using CylaLia.Base.CustomQuery;
 namespace CylaLia.WebAPI.Controllers

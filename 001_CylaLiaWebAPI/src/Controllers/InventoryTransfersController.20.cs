@@ -1,3 +1,4 @@
+using CylaLia.WebAPI.Model.Scanner;
 using CylaLia.Base.Extensions.Batches;
 using CylaLia.Base.ServiceLayer;
 using CylaLia.Base.Managers;

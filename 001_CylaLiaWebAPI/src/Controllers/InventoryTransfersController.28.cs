@@ -1,3 +1,4 @@
+using CylaLia.WebAPI.Model.Scanner;
 using CylaLia.Base.BatchManager;
 using CylaLia.Base.CheckPointValidation;
 using CylaLia.Base.WorkflowStepSettings;
