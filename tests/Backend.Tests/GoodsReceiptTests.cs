@@ -10,6 +10,8 @@ namespace Backend.Tests
     /// <summary>Goods receipt against a purchase order (A18), customer return (A37), return to supplier (A38).</summary>
     public class GoodsReceiptTests
     {
+        public GoodsReceiptTests() => TestDatabase.EnsureCreated();
+
         private static HttpResponseMessage Put(string route, string body = "{\"Header\":[],\"Childs\":[]}")
         {
             using (var client = ServiceHost.Client(ServiceHost.Register()))
@@ -50,6 +52,19 @@ namespace Backend.Tests
             var response = Put("api/GoodsReceiptPO/GetDetailsDocFromPO?ordersIds=-1");
             Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
             Assert.Equal("Must select at least one order", response.Content.ReadAsStringAsync().Result);
+        }
+
+        [Fact]
+        public void A19_AutomaticStorageUnitsNeedTheSettingAWarehouseAndABinWhereBinsAreManaged()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"", ""BinActivat"") VALUES ('GR02', 'No bins', 'N'), ('GR03', 'Bins', 'Y') ON CONFLICT DO NOTHING;
+                INSERT INTO ""@CT_WMS_OCCT"" (""Code"", ""Name"", ""U_Value"") VALUES ('GRPOSkipStorageUnitDetails', 'GRPOSkipStorageUnitDetails', 'Y') ON CONFLICT (""Code"") DO UPDATE SET ""U_Value"" = 'Y';");
+            bool AutoSU(string userFields) =>
+                (bool)JObject.Parse(Put("api/GoodsReceiptPO/checkautosu", "{\"Header\":[],\"UserFields\":[" + userFields + "]}").Content.ReadAsStringAsync().Result)["Header"].First(p => (string)p["Name"] == "AutoSUEnabled")["Value"];
+            Assert.True(AutoSU("{\"Name\":\"CTSPWhsCode\",\"Value\":\"GR02\"}"));
+            Assert.False(AutoSU("{\"Name\":\"CTSPWhsCode\",\"Value\":\"GR03\"}"));
+            Assert.True(AutoSU("{\"Name\":\"CTSPWhsCode\",\"Value\":\"GR03\"},{\"Name\":\"CTSPBinAbsEntry\",\"Value\":5}"));
+            Assert.False(AutoSU(""));
         }
 
         [Fact]
