@@ -1,3 +1,6 @@
+using CylaLia.Core;
+using CylaLia.Core.DI;
+using CylaLia.WebAPI.Model.Services;
 using CylaLia.Base.Extensions.BusinessItem;
 using CylaLia.Core2.DI;
 using System;
