@@ -1,4 +1,5 @@
 using CylaLia.WebAPI.Model.BusinessItem;
+using CylaLia.ProcessForce.API.Tools;
 using CylaLia.Tools.Documents.Enums;
 using CylaLia.Base.PopUpOptions;
 using System;

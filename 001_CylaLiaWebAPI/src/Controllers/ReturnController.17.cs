@@ -1,4 +1,5 @@
 using CylaLia.Barcode.Decoder;
+using static CylaLia.Base.Tools.BatchTools;
 using CylaLia.Core2.DI;
 using CylaLia.Base.CustomQuery;
 using CylaLia.Base;

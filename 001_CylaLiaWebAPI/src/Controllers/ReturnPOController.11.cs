@@ -1,4 +1,5 @@
 using CylaLia.Barcode.Decoder;
+using CylaLia.ProcessForce.API.Tools.ItemUtils;
 using CylaLia.Base.ServiceLayer;
 using CylaLia.WebAPI.LicensePlates;
 using CylaLia.Base.SU;

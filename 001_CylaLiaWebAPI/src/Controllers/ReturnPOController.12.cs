@@ -1,4 +1,5 @@
 using System.Linq;
+using CylaLia.Base.Extensions.Batches;
 using CylaLia.Base.CustomQuery;
 using CylaLia.Base.BatchManager;
 using System.Net;

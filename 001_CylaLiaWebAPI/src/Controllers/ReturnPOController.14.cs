@@ -1,6 +1,7 @@
 #region
 
 using System;
+using static CylaLia.Base.Tools.ItemQuantityTools;
 using static CylaLia.Base.CustomQuery.CustomQueryManager;
 using System.Data;
 using System.Linq;
