@@ -1,4 +1,5 @@
 using CylaLia.Base;
+using CylaLia.Base.DocumentExpansion.Managers;
 using CylaLia.Base.Managers;
 using CylaLia.Base.SU;
 using CylaLia.Tools.CheckPointValidation.Configuration;
