@@ -1,4 +1,5 @@
 using System;
+using CylaLia.Base.WorkflowStepSettings.CustomFieldWorkflow;
 using CylaLia.Tools.Documents.Enums;
 using System.Collections.Generic;
 using System.Data;

@@ -1,4 +1,5 @@
 using System;
+using CylaLia.Base.WorkflowStepSettings.CustomFieldWorkflow;
 using CylaLia.Tools.Documents.Enums;
 using CylaLia.Base.UDF;
 using CylaLia.Base.CheckPointValidation;

@@ -1,4 +1,5 @@
 using CylaLia.Base.Extensions;
+using CylaLia.Base.WorkflowStepSettings.CustomFieldWorkflow;
 using CylaLia.Base.Managers;
 using CylaLia.Tools.Documents.Enums;
 using CylaLia.Base.UDF;

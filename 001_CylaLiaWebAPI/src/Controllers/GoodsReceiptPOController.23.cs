@@ -1,4 +1,5 @@
 using CylaLia.WebAPI.Model.Helper;
+using CylaLia.Base.WorkflowStepSettings.CustomFieldWorkflow;
 using CylaLia.Core2.DI;
 using CylaLia.Base.UDF;
 using CylaLia.Base.WorkflowStepSettings;

@@ -1,4 +1,5 @@
 using CylaLia.Base;
+using CylaLia.Base.WorkflowStepSettings.CustomFieldWorkflow;
 using CylaLia.Tools.Documents.Enums;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Http;

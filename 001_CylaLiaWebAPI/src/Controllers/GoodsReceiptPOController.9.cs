@@ -1,4 +1,5 @@
 using System;
+using CylaLia.Base.WorkflowStepSettings.CustomFieldWorkflow;
 using CylaLia.Base.Managers;
 using CylaLia.Tools.Documents.Enums;
 using CylaLia.Base.SU;
