@@ -2,7 +2,7 @@ namespace CylaLia.WebAPI.Controllers
 {
    using CylaLia.Base;
    using static CylaLia.Base.UDF.UDFConfigReader;
-   using static CylaLia.Base.UDF.UDFAutoSelectManager;
+   using CylaLia.Base.UDF;
    using CylaLia.Constants;
    using CylaLia.Base.ServiceLayer;
    using CylaLia.Base.CheckPointValidation;
@@ -14,7 +14,7 @@ namespace CylaLia.WebAPI.Controllers
    using CylaLia.Connection;
    using CylaLia.Tools;
    using CylaLia.Tools.Documents;
-   using static CylaLia.Tools.WMSConfiguration.FormattingSapSettings;
+   using CylaLia.Tools.WMSConfiguration;
    using CylaLia.WebAPI.Model;
    using CylaLia.WebAPI.Model.BusinessItem;
    using CylaLia.WebAPI.Model.BusinessItem.Base;
@@ -32,7 +32,6 @@ namespace CylaLia.WebAPI.Controllers
    using System.Net;
    using System.Net.Http;
    using System.Web.Http;
-   using static CylaLia.WebAPI.Model.Globals;
 
    public partial class ReturnPOController : CylaLia.Base.BaseController
    {
