@@ -90,6 +90,26 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void A47_ScannedProductionOrderListsItsComponentsToIssue()
+        {
+            TestDatabase.Execute(@"DELETE FROM ""OWOR"" WHERE ""DocEntry"" = 9701; DELETE FROM ""WOR1"" WHERE ""DocEntry"" = 9701;
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('GI-PO-P', 'Product'), ('GI-PO-C1', 'Component 1'), ('GI-PO-C2', 'Component 2') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OWOR"" (""DocEntry"", ""DocNum"", ""ItemCode"", ""PlannedQty"", ""Status"", ""Warehouse"") VALUES (9701, 9701, 'GI-PO-P', 2, 'R', 'GI1');
+                INSERT INTO ""WOR1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""PlannedQty"", ""IssuedQty"", ""IssueType"", ""wareHouse"") VALUES
+                    (9701, 0, 'GI-PO-C1', 4, 1, 'M', 'GI1'), (9701, 1, 'GI-PO-C2', 6, 0, 'M', 'GI1'), (9701, 2, 'GI-PO-P', 1, 0, 'B', 'GI1');");
+            string Scan(string code) => "{\"BusinessItem\":{\"Header\":[" + P("TransactionWMS", (int)CylaLia.Tools.Documents.TransactionWMS.ProductionIssue) + "]},\"ScannerData\":{\"RawData\":\"" + code + "\"}}";
+
+            var found = Send(HttpMethod.Put, "api/productionorders/issue/scanpo", Scan("9701"));
+            Assert.Equal(HttpStatusCode.OK, found.StatusCode);
+            var lines = JObject.Parse(found.Content.ReadAsStringAsync().Result)["Childs"][0]["Properties"].ToString();
+            Assert.Contains("GI-PO-C1", lines);
+            Assert.Contains("GI-PO-C2", lines);
+            Assert.DoesNotContain("\"GI-PO-P\"", lines);
+
+            Assert.Contains("Production Order not found", Send(HttpMethod.Put, "api/productionorders/issue/scanpo", Scan("9799")).Content.ReadAsStringAsync().Result);
+        }
+
+        [Fact]
         public void A51_OpenManufacturingOrdersAndThoseWithAnOpenPickOrderAreListed()
         {
             TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('GI-MOR-P', 'Product') ON CONFLICT DO NOTHING;

@@ -14,7 +14,7 @@ using CylaLia.Tools.CustomQuery.Configuration;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.WebAPI.Tools.ControllerTools;
+using static CylaLia.WebAPI.Tools.ControllerTools;
 using static CylaLia.WebAPI.Tools.ResponseTools;
 
 namespace CylaLia.WebAPI.Controllers
@@ -119,7 +119,7 @@ WHERE T0.""DocEntry"" IN ({prodOrders})
                 int lineNum = o2i(po_data["LineNum"]);
                 double plannedQuantity = o2d(po_data["OpenQty"]);
 
-                SubBusinessItemContainer newRow = Tools.BusinessItemTools.CreateSubBusinessItemContainerCopy(po_data["Item"]);
+                SubBusinessItemContainer newRow = BusinessItemTools.CreateSubBusinessItemContainerCopy(po_data);
                 newRow["ProductionOrderDocEntry"] = po_data["DocEntry"];
                 newRow["ProductionOrderLine"] = po_data["LineNum"];
                 newRow["PlannedQuantity"] = po_data["OpenQty"];
