@@ -11,13 +11,9 @@ using System.Net.Http;
 using System.Net;
 using CylaLia.WebAPI.Tools;
 using CylaLia.WebAPI.Tools.Extensions;
-using CylaLia.Core2;
 using CylaLia.WebAPI.Model.Helper;
 using CylaLia.Base.Extensions;
-using CylaLia.Models.Documents;
 using CylaLia.Tools.Documents;
-using CylaLia.WMS.Common.Interfaces.Item;
-using CylaLia.WebAPI.Helper.BusinessItem;
 using CylaLia.Base.CheckPointValidation;
 
 namespace CylaLia.WebAPI.Controllers

@@ -7,14 +7,10 @@ using CylaLia.Connection;
 using CylaLia.WebAPI.Model.BO;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
-using CylaLia.WebAPI.Model.Exceptions;
 using CylaLia.WebAPI.Model.Placeholders;
-using CylaLia.WebAPI.Model.SAP;
 using CylaLia.WebAPI.Model.UI.Workflows;
-using CylaLia.WebAPI.Model.WaitingJobs;
 using CylaLia.WebAPI.Tools;
-using CylaLia.WebAPI.Tools.ControllerTools;
-using CylaLia.WebAPI.Tools.SAP;
+using static CylaLia.WebAPI.Tools.ControllerTools;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -23,9 +19,7 @@ using System.Web;
 using System.Web.Http;
 using System.Xml.Serialization;
 using NLog;
-using CylaLia.Core.Extensions;
 using System.Net.Http.Formatting;
-using CylaLia.WebAPI.Tools.IoC;
 
 namespace CylaLia.WebAPI.Controllers
 {
