@@ -6,6 +6,7 @@ using CylaLia.Base.CustomQuery;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.Extensions.Warehouse;
+using CylaLia.Core2.DI.Database;
 using CylaLia.Tools.CustomQuery.Configuration;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Model.BusinessItem;
@@ -23,7 +24,7 @@ namespace CylaLia
     /// </summary>
     [TimeActionFilter]
 
-    public partial class WarehousesController : CylaLia.Base.BaseController
+    public class WarehousesController : CylaLia.Base.BaseController
     {
 
         public WarehousesController()
