@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text;
@@ -8,7 +9,7 @@ using Xunit;
 
 namespace Backend.Tests
 {
-    /// <summary>A3 menu tree, A5 client log upload, A58 scales, A59 attachment upload, A60 values/test/purchase orders.</summary>
+    /// <summary>A3 menu tree, A5 client log upload, A54 projects, A58 scales, A59 attachment upload, A60 values/test/purchase orders.</summary>
     public class MiscTests
     {
         private static MultipartFormDataContent File(string name, string text, string hardwareKey = null)
@@ -50,6 +51,18 @@ namespace Backend.Tests
             var other = client.PutAsync("api/menutree/other", new StringContent("{}", Encoding.UTF8, "application/json")).Result;
             Assert.Equal(HttpStatusCode.OK, other.StatusCode);
             Assert.True(other.Content == null || other.Content.ReadAsStringAsync().Result == "");
+        }
+
+        [Fact]
+        public void ActiveProjectsListsValidProjectsAndTheScanSetsOne()
+        {
+            var client = ServiceHost.Client(ServiceHost.Register());
+            TestDatabase.Execute(@"INSERT INTO ""OPRJ"" (""PrjCode"", ""PrjName"", ""Active"", ""ValidTo"") VALUES ('A54-P1', 'A54 one', 'Y', NULL), ('A54-P2', 'A54 off', 'N', NULL), ('A54-P3', 'A54 old', 'Y', '2000-01-01')");
+            var projects = JArray.Parse(client.PutAsync("api/projects/active?pageSize=500", new StringContent("{\"Header\":[{\"Name\":\"TransactionWMS\",\"Value\":0}]}", Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
+            var codes = projects.Select(p => (string)p["Header"].First(h => (string)h["Name"] == "PrjCode")["Value"]).Where(c => c.StartsWith("A54")).ToArray();
+            Assert.Equal(new[] { "A54-P1" }, codes);
+            var item = JObject.Parse(client.PutAsync("api/projects/scanner/SelectProject", new StringContent("{\"ScannerData\":{\"RawData\":\"A54-P1\"},\"BusinessItem\":{\"Header\":[{\"Name\":\"TransactionWMS\",\"Value\":0}]}}", Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
+            Assert.Contains(item["Header"], h => (string)h["Name"] == "PrjCode" && (string)h["Value"] == "A54-P1");
         }
 
         [Fact]

@@ -1,0 +1,1 @@
+SELECT T0."PrjCode", T0."PrjName" FROM "OPRJ" T0 WHERE T0."Active" = 'Y' AND (T0."ValidFrom" IS NULL OR T0."ValidFrom" <= CURRENT_DATE) AND (T0."ValidTo" IS NULL OR T0."ValidTo" >= CURRENT_DATE) ORDER BY T0."PrjCode"
