@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Backend.Tests
 {
-    /// <summary>A3 menu tree, A5 client log upload, A54 projects, A58 scales, A59 attachment upload, A60 values/test/purchase orders.</summary>
+    /// <summary>A3 menu tree, A5 client log upload, A8 quantity scan, A54 projects, A58 scales, A59 attachment upload, A60 values/test/purchase orders.</summary>
     public class MiscTests
     {
         private static MultipartFormDataContent File(string name, string text, string hardwareKey = null)
@@ -63,6 +63,22 @@ namespace Backend.Tests
             Assert.Equal(new[] { "A54-P1" }, codes);
             var item = JObject.Parse(client.PutAsync("api/projects/scanner/SelectProject", new StringContent("{\"ScannerData\":{\"RawData\":\"A54-P1\"},\"BusinessItem\":{\"Header\":[{\"Name\":\"TransactionWMS\",\"Value\":0}]}}", Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
             Assert.Contains(item["Header"], h => (string)h["Name"] == "PrjCode" && (string)h["Value"] == "A54-P1");
+        }
+
+        [Fact]
+        public void QuantityScanTakesQuantityAndBatchAndItsOnlyBinOrRefusesABatchNotInTheWarehouse()
+        {
+            var client = ServiceHost.Client(ServiceHost.Register());
+            TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"", ""BinActivat"") VALUES ('A8W', 'A8', 'Y');
+                INSERT INTO ""OBIN"" (""AbsEntry"", ""BinCode"", ""WhsCode"") VALUES (8001, 'A8W-01', 'A8W');
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManBtchNum"") VALUES ('A8-I', 'A8 item', 'Y');
+                INSERT INTO ""OBTN"" (""AbsEntry"", ""ItemCode"", ""SysNumber"", ""DistNumber"") VALUES (8101, 'A8-I', 1, 'A8-LOT');
+                INSERT INTO ""OBBQ"" (""ItemCode"", ""SnBMDAbs"", ""BinAbs"", ""WhsCode"", ""OnHandQty"") VALUES ('A8-I', 8101, 8001, 'A8W', 4);");
+            JToken Scan(string raw) => JToken.Parse(client.PutAsync("api/documents/qtyscan", new StringContent("{\"ScannerData\":{\"RawData\":\"" + raw + "\"},\"BusinessItem\":{\"Header\":[{\"Name\":\"WhsCode\",\"Value\":\"A8W\"},{\"Name\":\"ItemCode\",\"Value\":\"A8-I\"}]}}", Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
+            var item = Scan("(30)3(10)A8-LOT");
+            string Value(string name) => (string)item["Header"].First(h => (string)h["Name"] == name)["Value"];
+            Assert.Equal(new[] { "3", "A8-LOT", "8001" }, new[] { Value("Quantity"), Value("DistNumber"), Value("BinAbsEntry") });
+            Assert.Contains("There is no such batch 'A8-NONE' on warehouse 'A8W'", Scan("(30)3(10)A8-NONE").ToString());
         }
 
         [Fact]

@@ -6,26 +6,19 @@ using System.Web.Http;
 using CylaLia.Barcode.Decoder;
 using CylaLia.Base;
 using CylaLia.Base.Extensions.Http;
-using CylaLia.Base.Extensions.Tools;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Base.Tools;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Tools;
-using CylaLia.WebAPI.Tools.DocumentsTools;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.Base.CustomQuery;
 using CylaLia.Tools.CustomQuery.Configuration;
 using CylaLia.Tools.Documents;
-using CylaLia.WebAPI.Model.PluginProviders;
 using CylaLia.WMS.API.Services.Barcoder;
 using CylaLia.WMS.API.Attributes.Barcoder;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 using CylaLia.Connection;
-using CylaLia.WebAPI.Tools.Plugin.Interface;
-using CylaLia.ProcessForce.API.Services.Pipe.PickListPipeServices;
-using CylaLia.ProcessForce.API.Services.Settings;
-using CylaLia.Core2.DI.Am.ResourceOperation;
 
 namespace CylaLia.WebAPI.Controllers
 {
