@@ -54,3 +54,7 @@ CREATE TABLE IF NOT EXISTS "@CT_WMS_OBDC" ("Code" varchar(50) PRIMARY KEY, "Name
 CREATE TABLE IF NOT EXISTS "@CT_WMS_BDC1" ("Code" varchar(50) PRIMARY KEY, "Name" varchar(100), "U_DecoderCode" varchar(50), "U_UserCode" varchar(50));
 -- The version of the WMS objects in this company (WMSConnection.IfCurrentDbWMSVer).
 INSERT INTO "@CT_WMS_OCCT" ("Code", "Name", "U_Value") VALUES ('WMSDbVersion', 'WMSDbVersion', '1') ON CONFLICT ("Code") DO NOTHING;
+-- misc
+-- The transaction and form a decoder assignment is for (empty: all).
+ALTER TABLE "@CT_WMS_BDC1" ADD COLUMN IF NOT EXISTS "U_Transaction" varchar(50);
+ALTER TABLE "@CT_WMS_BDC1" ADD COLUMN IF NOT EXISTS "U_FormId" varchar(50);
