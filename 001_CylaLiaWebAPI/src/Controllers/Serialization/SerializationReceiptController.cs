@@ -1,7 +1,9 @@
 using CylaLia.Barcode.Decoder;
 using CylaLia.Base;
 using CylaLia.Base.CustomQuery;
+using CylaLia.Base.ErrorHandling;
 using CylaLia.Base.Extensions.Warehouse;
+using CylaLia.Base.Serialization.SerializationReceipt;
 using CylaLia.Base.Tools;
 using CylaLia.Connection;
 using CylaLia.Tools.CustomQuery.Configuration;
