@@ -22,7 +22,7 @@ namespace CylaLia.Base.Managers
         public List<string> GetTemplateList(WMSConnection conn) =>
             Directory.Exists(TemplatesFolder) ? Directory.GetDirectories(TemplatesFolder).Select(Path.GetFileName).OrderBy(n => n).ToList() : new List<string>();
 
-        public string GetTemplateNameForUser(WMSConnection conn) => CustomConfig.CustomConfigurationManager.GetReader(conn).ReadValue("TemplateWorkflowUser-" + conn.UserName) ?? "";
+        public string GetTemplateNameForUser(WMSConnection conn) => CustomConfig.CustomConfigurationManager.GetReader(conn).ReadValue("TemplateWorkflowUser-" + conn.UserName);
 
         public bool TemplateExist(WMSConnection conn, string templateName) => !string.IsNullOrEmpty(templateName) && Directory.Exists(GetTemplateFolder(templateName));
 
