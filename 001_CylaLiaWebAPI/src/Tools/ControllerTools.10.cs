@@ -123,7 +123,7 @@ namespace CylaLia.WebAPI.Tools
                             // binCode is assigned inside the condition and is only read when the
                             // lookup returns a code.
                             if (defaultStorageBin > 0 && 
-                                !string.IsNullOrEmpty(binCode = CylaLia.Base.Extensions.Warehouse.WarehouseExtensions.BinCode(conn:conn, binCodeAbsEntry:defaultStorageBin)))
+                                !string.IsNullOrEmpty(binCode = CylaLia.Base.Extensions.Warehouse.WarehouseExtensions.BinCode(conn:conn, binAbs:defaultStorageBin)))
                             {
                                 controlPlate["BinAbs"] = defaultStorageBin;
                                 controlPlate["BinCode"] = binCode;
@@ -217,7 +217,7 @@ namespace CylaLia.WebAPI.Tools
                     {
                         controlBusinessItem["DefaultBinCode"] = bi["DefaultBinCode"];
                         controlBusinessItem["BinAbsEntry"] = CylaLia.Base.Extensions.Warehouse.WarehouseExtensions.BinAbsEntry(conn:conn, 
-                            binCode:bi.Header.GetValue<string>("DefaultBinCode"),
+                            binCodeOrBarcode:bi.Header.GetValue<string>("DefaultBinCode"),
                             whsCode:whsCode);
                         // A preset default bin fixes the bin, so bin selection is turned off even
                         // in a bin-enabled warehouse.
