@@ -27,6 +27,7 @@ using System.Xml;
 
 using CylaLia.Base.UDF;
 using CylaLia.WebAPI.Model.BO;
+using CylaLia.Core;
 namespace CylaLia.WebAPI.Controllers
 {
     public partial class StorageUnitsController : BaseController

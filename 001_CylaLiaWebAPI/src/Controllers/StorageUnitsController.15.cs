@@ -32,6 +32,7 @@ using CylaLia.Base.UDF;
 using CylaLia.Base.WorkflowStepSettings;
 using CylaLia.WebAPI.Model.BO;
 using CylaLia.WMS.API.Queries.Items;
+using CylaLia.Core.DI.Tools;
 namespace CylaLia.WebAPI.Controllers
 {
     public partial class StorageUnitsController : BaseController

@@ -20,6 +20,7 @@ using System.Web.Http;
 
 using CylaLia.Base.CheckPointValidation;
 using CylaLia.Tools.CheckPointValidation.Configuration;
+using CylaLia.Core;
 namespace CylaLia.WebAPI.Controllers
 {
     public partial class StorageUnitsController : BaseController

@@ -10,6 +10,7 @@ using System.Net;
 using System.Net.Http;
 using System.Web.Http;
 
+using CylaLia.Core.DI.Tools;
 namespace CylaLia.WebAPI.Controllers
 {
 	public partial class StorageUnitsController : BaseController

@@ -14,6 +14,7 @@ using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Tools.Extensions;
 
 using CylaLia.Base.CheckPointValidation;
+using CylaLia.Core.DI.Tools;
 namespace CylaLia.WebAPI.Controllers {
 	[TimeActionFilter]
 	public partial class StorageUnitsController : BaseController {

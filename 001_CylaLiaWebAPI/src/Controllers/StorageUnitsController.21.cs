@@ -21,6 +21,7 @@ using BusinessItem = CylaLia.WebAPI.Model.BusinessItem.BusinessItem;
 using CylaLia.Base.UDF;
 using CylaLia.Base.CheckPointValidation;
 using CheckPointTypeEnum = CylaLia.Tools.CheckPointValidation.Configuration.CheckPointTypeEnum;
+using CylaLia.Core.DI.Tools;
 namespace CylaLia.WebAPI.Controllers
 {
     [CylaLia.WebAPI.Model.TimeActionFilter.TimeActionFilter]

@@ -17,6 +17,7 @@ using CylaLia.WebAPI.Tools;
 
 using CylaLia.Base.CheckPointValidation;
 using CylaLia.Tools.CheckPointValidation.Configuration;
+using CylaLia.Core.DI.Tools;
 namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]

@@ -24,6 +24,7 @@ using System.Web.Http;
 
 using CylaLia.Base.CheckPointValidation;
 using CylaLia.Tools.CheckPointValidation.Configuration;
+using CylaLia.Core.DI.Tools;
 namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]

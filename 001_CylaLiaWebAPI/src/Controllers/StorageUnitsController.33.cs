@@ -24,6 +24,7 @@ using System.Net.Http;
 using System.Web.Http;
 
 using CylaLia.Base.UDF;
+using CylaLia.Core.DI;
 namespace CylaLia.WebAPI.Controllers
 {
     public partial class StorageUnitsController : BaseController

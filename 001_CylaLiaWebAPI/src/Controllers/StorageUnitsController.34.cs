@@ -18,6 +18,7 @@ using System.Net.Http;
 using System.Web.Http;
 
 using CylaLia.Base.Extensions.SU;
+using CylaLia.WebAPI.Model.Scanner;
 namespace CylaLia.WebAPI.Controllers
 {
     public partial class StorageUnitsController: BaseController

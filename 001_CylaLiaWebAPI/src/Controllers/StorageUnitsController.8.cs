@@ -37,6 +37,7 @@ using CylaLia.Base.CheckPointValidation;
 using CylaLia.Base.CheckPointValidation.Configuration;
 using CylaLia.Tools.CheckPointValidation.Configuration;
 using CylaLia.Base.Tools.SSCC;
+using CylaLia.Core;
 namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]

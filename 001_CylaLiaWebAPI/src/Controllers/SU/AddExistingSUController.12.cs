@@ -25,6 +25,7 @@ using CylaLia.WebAPI.Attributes;
 using CylaLia.WebAPI.Model.Enums;
 using CylaLia.WebAPI.Tools;
 
+using CylaLia.WebAPI.Model.Scanner;
 namespace CylaLia.WebAPI.Controllers.SU
 {
     public partial class AddExistingSUController : CylaLia.Base.BaseController

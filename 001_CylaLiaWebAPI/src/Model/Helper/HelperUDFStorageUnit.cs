@@ -9,6 +9,8 @@ using System.Data.SqlClient;
 using CylaLia.WebAPI.Model.BusinessItem;
 
 using CylaLia.Base.UDF;
+using CylaLia.Core;
+using CylaLia.Core.DI;
 namespace CylaLia.WebAPI.Model.Helper
 {
     public class HelperUDFStorageUnit
