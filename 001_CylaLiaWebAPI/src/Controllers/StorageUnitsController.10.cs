@@ -121,7 +121,7 @@ namespace CylaLia.WebAPI.Controllers
                     licensePlate["TransactionWMS"] = transactionWMS;
                     licensePlate["ShowUDF"] = UDFConfigReader.ShowUDFButton(
                         Connection,
-                        transactionWMS.GetUDFConfigTransactionTypeForSUHeader()
+                        SUTools.GetUDFConfigTransactionTypeForSUHeader(transactionWMS)
                     );
 
                     // A new unit starts with one base unit.

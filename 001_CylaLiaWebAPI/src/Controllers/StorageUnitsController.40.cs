@@ -9,6 +9,8 @@ namespace CylaLia.WebAPI.Controllers
     {
         private sealed partial class btt
         {
+            internal BusinessItem suToSave;
+
             /// <summary>
             /// A line counts as foreign only when it is not a "STU" line, has LineId -2, and its
             /// FromWhsCode (ignoring case) or BinAbsEntry differs from the unit being saved.

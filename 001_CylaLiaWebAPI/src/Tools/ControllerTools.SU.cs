@@ -16,6 +16,8 @@ using CylaLia.Base.Extensions.Warehouse;
 
 using CylaLia.Base.UDF;
 using CylaLia.Tools.Documents.Enums;
+using CylaLia.Base.WorkflowStepSettings;
+
 namespace CylaLia.WebAPI.Tools
 {
     public partial class ControllerTools
