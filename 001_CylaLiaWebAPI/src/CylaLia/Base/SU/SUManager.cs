@@ -107,6 +107,8 @@ namespace CylaLia.Base.SU
                 }
                 line["Quantity"] = line.GetValue<double>("Quantity") + r.GetValue<double>("Quantity");
                 r["WMSLineNum"] = line["WMSLineNum"];
+                r["BinAbs"] = su["BinAbs"];
+                r["SUCode"] = su["SUCode"];
                 line.SubLines.Add(r);
             }
             return su;
