@@ -149,7 +149,7 @@ namespace CylaLia.WebAPI.Controllers
 
             if (connection.IsPFInstalled)
             {
-                ProcessForce.API.Tools.CodeDescriptionContainer defaultRevision = ProcessForce.API.Tools.ItemUtils.ItemDetails.GetDefaultRevision(connection.Token, itemCode);
+                CylaLia.ProcessForce.API.Tools.CodeDescriptionContainer defaultRevision = CylaLia.ProcessForce.API.Tools.ItemUtils.ItemDetails.GetDefaultRevision(connection.Token, itemCode);
                 revision = defaultRevision.Code;
             }
 
