@@ -278,7 +278,7 @@ namespace CylaLia.WebAPI.Controllers
 
                     // The warehouse checkpoint validation runs before the line is changed, so a
                     // failing check stops the scan before ActionDoWithLine updates the line.
-                    CheckPointValidationManager.Manager.ExecuteValidation(this.Connection, this.Request, (TransactionWMS)bo["TransactionWMS"], CheckPointValidation.Configuration.CheckPointTypeEnum.InventoryTransferWhs, bo, null, container, bo.UserFields);
+                    CheckPointValidationManager.Manager.ExecuteValidation(this.Connection, this.Request, (TransactionWMS)bo["TransactionWMS"], CylaLia.Tools.CheckPointValidation.Configuration.CheckPointTypeEnum.InventoryTransferWhs, bo, null, container, bo.UserFields);
                     return ActionDoWithLine(bo, container, barcoder, scannerData.ScannerData.RawDataString, false);
                 }
                 else
