@@ -37,7 +37,7 @@ namespace Backend.Tests
                 INSERT INTO ""RDR1"" (""DocEntry"", ""LineNum"", ""ObjType"", ""ItemCode"", ""Quantity"", ""OpenQty"", ""OpenInvQty"", ""WhsCode"") VALUES ({abs}, 0, 17, 'PPJ-I1', 5, 5, 5, 'PPJW1');
                 INSERT INTO ""PKL2"" (""AbsEntry"", ""PickEntry"", ""Pkl2LinNum"", ""ItemCode"", ""BinAbs"", ""RelQtty"") VALUES ({abs}, 0, 0, 'PPJ-I1', {abs}, 5);");
             var ok = Send("api/PickAndPack/picklists/all", Header(("TransactionWMS", (int)TransactionWMS.PickAndPack), ("CardCode", "PPJ-C1")));
-            Assert.Equal(HttpStatusCode.OK, ok.StatusCode);
+            Assert.True(HttpStatusCode.OK == ok.StatusCode, ok.Content.ReadAsStringAsync().Result);
             var line = JObject.Parse(ok.Content.ReadAsStringAsync().Result).SelectToken("Childs[0].Properties[0]").ToString();
             Assert.Contains("PPJ-I1", line);
             Assert.Contains("PPJW1-A1", line);
@@ -55,7 +55,8 @@ namespace Backend.Tests
             var parent = new BusinessItem();
             parent["CardCode"] = "PPJ-C2";
             var line = new SubBusinessItemContainer();
-            line["ItemCode"] = "PPJ-I2"; line["PickAbsEntry"] = abs; line["PickLineNum"] = 0; line["OpenQuantity"] = 5d; line["BaseDocEntry"] = abs; line["BaseDocumentType"] = 17;
+            line["ItemCode"] = "PPJ-I2"; line["PickAbsEntry"] = abs; line["PickLineNum"] = 0; line["OpenQuantity"] = 5d; line["Ordered"] = 5d; line["Quantity"] = 0d; line["NumPerMsr"] = 1d;
+            line["WhsCode"] = "PPJW2"; line["BaseDocEntry"] = abs; line["BaseDocLineNum"] = 0; line["BaseDocumentType"] = 17;
             parent.Childs.Add(new SubBusinessItem { Id = "Items", Properties = { line } });
             WMSConnection conn = TestDatabase.OpenConnection();
             var stock = CylaLia.WebAPI.LicensePlates.LicensePlateManager.GetNewLicensePlate(conn, true, "CT_WMS_OSTU", "", "", "PPJW2");

@@ -6,6 +6,7 @@ using CylaLia.BaseLayer.DI;
 using CylaLia.Base.Extensions;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.Base.Tools;
+using CylaLia.Core2.DI.Database;
 using CylaLia.Base.Extensions.Warehouse;
 using System.Net.Http;
 using System.Web.Http;

@@ -68,7 +68,7 @@ FROM ""PKL2"" T0
 WHERE T0.""AbsEntry"" = {pickAbsEntry} 
     AND T0.""PickEntry"" = {pickLineNum} {strBin}";
                     }
-                    else if (ManageType.Equals("SN") || (issuePriBy && (mngMethod == "R" || mngMethod=="A"))) // Serial & IssuePriBy
+                    else if (ManageType.Equals("SN") || (Convert.ToBoolean(issuePriBy) && (mngMethod == "R" || mngMethod=="A"))) // Serial & IssuePriBy
                     {
                         query = $@"SELECT 
 T0.""ItemCode""
@@ -163,8 +163,8 @@ WHERE T0.""AbsEntry"" = {pickAbsEntry}
                     if (pkl2BinAbs != 0)
                     {
                         line["DisplayQty"] = $"{(Math.Round(splitedQty, CylaLia.Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyPrecision)).ToString(CylaLia.Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyNumberFormatInfo)}/{(Math.Round(splitedQty, CylaLia.Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyPrecision)).ToString(CylaLia.Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyNumberFormatInfo)}";
-                        line["OpenQuantity"] = splittedTotalQty;
-                        line["Quantity"] = splitedQty;
+                        line["OpenQuantity"] = (double)splittedTotalQty;
+                        line["Quantity"] = (double)splitedQty;
                     }
                     // assigned is always the converted picked total, whether or not a bin filter
                     // applied.

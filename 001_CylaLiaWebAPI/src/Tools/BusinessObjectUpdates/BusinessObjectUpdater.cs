@@ -70,8 +70,12 @@ namespace CylaLia.WebAPI.Tools.BusinessObjectUpdates
             switch (transaction)
             {
                 case TransactionWMS.PAP:
+                case TransactionWMS.PickList:
+                case TransactionWMS.tw_Issue:
+                case TransactionWMS.ProcessStorageUnit:
                     return new PickAndPackUpdater(conn);
                 case TransactionWMS.INT:
+                case TransactionWMS.InventoryTransferRequest:
                     return new InventoryTransferUpdater(conn);
                 case TransactionWMS.DLN:
                     return new DeliveryUpdater(conn);
