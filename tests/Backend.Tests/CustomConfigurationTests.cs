@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
@@ -8,6 +9,7 @@ using CylaLia.Base.BatchManager;
 using CylaLia.Base.CheckPointValidation;
 using CylaLia.Base.CheckPointValidation.Configuration;
 using CylaLia.Base.CustomQuery;
+using CylaLia.Base.UDF;
 using CylaLia.Connection;
 using CylaLia.Tools.CheckPointValidation.Configuration;
 using CylaLia.Tools.CustomQuery.Configuration;
@@ -168,6 +170,36 @@ namespace Backend.Tests
             Assert.True(BatchManager.Manager.CheckBatchQueue(conn, null, null, TransactionWMS.GoodsIssue, "BQ1", "NEW", false, "BQW").StatusReturnMessage);
             Assert.False(BatchManager.Manager.CheckBatchQueue(conn, null, null, TransactionWMS.GoodsIssue, "BQ1", "NEW", true, "BQW").StatusReturnMessage);
             Assert.False(BatchManager.Manager.CheckBatchQueue(conn, null, null, TransactionWMS.PickList, "BQ1", "NEW", false, "BQW").StatusReturnMessage);
+        }
+
+        private static void Click(Form form, string handler) =>
+            form.GetType().GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { null, EventArgs.Empty });
+
+        [Fact] // C15: the UDF manager lists the table's user fields; those chosen make the transaction show its UDF button
+        public void Udf_manager_choice_shows_the_udf_button()
+        {
+            TestDatabase.Execute("INSERT INTO \"CUFD\" (\"TableID\", \"FieldID\", \"AliasID\", \"Descr\") VALUES ('OIGE', 9015, 'C15Field', 'C15 field')");
+            var conn = WithOptions(("UDFEnableUDFManager", "True"));
+            Assert.False(UDFConfigReader.ShowUDFButton(conn, UDFConfigReader.ConfigTransactionType.GoodsIssue));
+            using (var form = new CustomCofiguration.Forms.UDFManagerForm("GoodsIssue", "GoodsIssue", conn))
+            {
+                var list = form.Controls.OfType<CheckedListBox>().Single();
+                list.SetItemChecked(list.Items.Cast<KeyValuePair<string, string>>().ToList().FindIndex(i => i.Key == "U_C15Field"), true);
+                Click(form, "btnSave_Click");
+            }
+            Assert.True(UDFConfigReader.ShowUDFButton(TestDatabase.OpenConnection(), UDFConfigReader.ConfigTransactionType.GoodsIssue));
+        }
+
+        [Fact] // C20: the packaging rules grid replaces the stored rules (values as parameters)
+        public void Packaging_rules_are_saved()
+        {
+            using (var form = new CustomCofiguration.PackagingSettings.PackagingRulesForm(TestDatabase.OpenConnection()))
+            {
+                var grid = form.Controls.OfType<DataGridView>().Single();
+                grid.Rows.Add("C'20", "", "I20", "BOX", "L1");
+                WithDialogs(() => Click(form, "btnSave_Click"), f => f.Close());
+            }
+            Assert.Equal("BOX", TestDatabase.Scalar("SELECT \"U_PackId\" FROM \"@CT_WMS_OPCR\" WHERE \"U_CardCode\" = 'C''20'"));
         }
     }
 }
