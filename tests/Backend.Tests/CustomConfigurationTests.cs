@@ -201,5 +201,20 @@ namespace Backend.Tests
             }
             Assert.Equal("BOX", TestDatabase.Scalar("SELECT \"U_PackId\" FROM \"@CT_WMS_OPCR\" WHERE \"U_CardCode\" = 'C''20'"));
         }
+
+        [Fact] // C13: the transactions ticked in the semaphore list are saved ';'-joined under ManagerSemaphorTransactions
+        public void Semaphore_transactions_are_saved()
+        {
+            using (var form = new frmMain(TestDatabase.OpenConnection()))
+                WithDialogs(() => Invoke(form, "btnManagerSemaphorLoad_Click"), f =>
+                {
+                    var grid = f.Controls.OfType<DataGridView>().SingleOrDefault();
+                    if (grid == null) { f.Close(); return; }
+                    foreach (DataGridViewRow row in grid.Rows)
+                        row.Cells["colDisplay"].Value = row.Cells["colName"].Value.ToString() == "Delivery" || row.Cells["colName"].Value.ToString() == "PickList";
+                    f.Controls.OfType<Button>().Single(b => b.Name == "btnOK").PerformClick();
+                });
+            Assert.Equal("Delivery;PickList", TestDatabase.Scalar("SELECT \"U_Value\" FROM \"@CT_WMS_OCCT\" WHERE \"Code\" = 'ManagerSemaphorTransactions'"));
+        }
     }
 }
