@@ -1,5 +1,6 @@
 using CylaLia.Barcode.Decoder;
 using static CylaLia.Base.Tools.BatchTools;
+using CylaLia.Base.Tools;
 using CylaLia.Core2.DI;
 using CylaLia.Base.CustomQuery;
 using CylaLia.Base;

@@ -3,6 +3,7 @@
 using System;
 using static CylaLia.Base.Tools.ItemQuantityTools;
 using static CylaLia.Base.CustomQuery.CustomQueryManager;
+using CylaLia.Base.CustomQuery;
 using System.Data;
 using System.Linq;
 using System.Net;
