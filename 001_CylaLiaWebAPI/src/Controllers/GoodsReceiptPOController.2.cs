@@ -195,7 +195,7 @@ namespace CylaLia.WebAPI.Controllers
                 // the shared steps below.
                 if (uom.Equals("STU", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    xmlPath = WorkflowStepSettings.Manager.GetFileWorkflowStepsNewHUWithBin(con, TransactionWMS.None, ref newHuStepData);
+                    xmlPath = WorkflowStepSettings.Manager.GetFileWorkflowStepsNewHUWithBin(con, TransactionWMS.None, out newHuStepData);
 
                     LicensePlate item = DocumentsTools.FindLicencePlate(value, line.GetValue<string>("ItemCode").Trim());
 

@@ -271,5 +271,8 @@ WHERE T0.""DocEntry"" = {docEntry}
             result.Content = new ObjectContent<BusinessItem>(bi, new JsonMediaTypeFormatter());
             return result;
         }
+
+        /// Whether the item is managed by batches or by serial numbers.
+        private bool ManageItemBatchesOrSerialsDetails(string itemCode) => Connection.GetManageType(itemCode) != "N";
     }
 }
