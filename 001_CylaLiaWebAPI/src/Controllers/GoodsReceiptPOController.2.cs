@@ -3,6 +3,7 @@
 #region Usings
 
 using CylaLia.Base;
+using CylaLia.Base.WorkflowStepSettings.Tools;
 using CylaLia.Base.Extensions.BusinessItem;
 using CylaLia.WebAPI.Model.BO;
 using CylaLia.Base.Managers;

@@ -1,4 +1,5 @@
 using CylaLia.Barcode.Decoder;
+using CylaLia.Base.WorkflowStepSettings.Tools;
 using CylaLia.Base.ServiceLayer;
 using CylaLia.WebAPI.Model.BO;
 using CylaLia.Base.Managers;

@@ -1,6 +1,7 @@
 namespace CylaLia.WebAPI.Controllers
 {
    using CylaLia.Base;
+   using static CylaLia.Base.UDF.UDFAutoSelectManager;
    using static CylaLia.Base.UDF.UDFConfigReader;
    using CylaLia.Base.UDF;
    using CylaLia.Constants;
