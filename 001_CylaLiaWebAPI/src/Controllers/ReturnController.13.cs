@@ -1,4 +1,5 @@
 using System;
+using CylaLia.WebAPI.Tools.Extensions;
 using CylaLia.Base.CustomQuery;
 using System.Collections.Generic;
 using System.Linq;

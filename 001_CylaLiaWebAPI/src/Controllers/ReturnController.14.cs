@@ -1,4 +1,5 @@
 using CylaLia.Barcode.Decoder;
+using CylaLia.WebAPI.Tools.Extensions;
 using CylaLia.Core.DI;
 using CylaLia.Base.CustomQuery;
 using CylaLia.Base.Extensions;

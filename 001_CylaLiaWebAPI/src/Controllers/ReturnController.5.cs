@@ -1,4 +1,5 @@
 using CylaLia.Base;
+using CylaLia.WebAPI.Tools.Extensions;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Base.Tools;

@@ -1,4 +1,5 @@
 using CylaLia.Barcode.Decoder;
+using CylaLia.WebAPI.Tools.Extensions;
 using CylaLia.Base;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Http;
