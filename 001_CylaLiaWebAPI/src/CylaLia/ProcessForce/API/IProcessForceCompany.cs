@@ -4,5 +4,8 @@ namespace CylaLia.ProcessForce.API
     public interface IProcessForceCompany
     {
         string GenerateSerial(string itemCode, string classification, out string id, out string error);
+
+        /// Makes the add-on's additional batch details (@CT_PF_OABT) of the batches a posted document brought in.
+        void GenerateAdditionalBatchDetails(int docEntry, int objectType);
     }
 }
