@@ -79,6 +79,11 @@ namespace Backend.Tests
             string Value(string name) => (string)item["Header"].First(h => (string)h["Name"] == name)["Value"];
             Assert.Equal(new[] { "3", "A8-LOT", "8001" }, new[] { Value("Quantity"), Value("DistNumber"), Value("BinAbsEntry") });
             Assert.Contains("There is no such batch 'A8-NONE' on warehouse 'A8W'", Scan("(30)3(10)A8-NONE").ToString());
+
+            HttpResponseMessage Qty(string raw) => client.PutAsync("api/scanner/ScanQty", new StringContent("{\"ScannerData\":{\"RawData\":\"" + raw + "\",\"ScannerValue\":\"" + raw + "\"},\"BusinessItem\":{\"Header\":[{\"Name\":\"Quantity\",\"Value\":1}]}}", Encoding.UTF8, "application/json")).Result;
+            Assert.Contains("{\"Name\":\"Quantity\",\"Value\":7.0", Qty("(30)7").Content.ReadAsStringAsync().Result);
+            Assert.Contains("{\"Name\":\"Quantity\",\"Value\":12.0", Qty("12").Content.ReadAsStringAsync().Result);
+            Assert.Equal(HttpStatusCode.BadRequest, Qty("").StatusCode);
         }
 
         [Fact]
