@@ -4,7 +4,7 @@ namespace CylaLia.WebAPI.Controllers
   using CylaLia.Base.CustomQuery;
   using CylaLia.Base.Extensions;
   using CylaLia.Base.Tools;
-  using CylaLia.Base.Tools.BatchTools;
+  using static CylaLia.Base.Tools.BatchTools;
   using CylaLia.Connection;
   using CylaLia.Tools.CustomQuery.Configuration;
   using CylaLia.Tools.Documents;
