@@ -24,7 +24,7 @@ namespace CylaLia
     /// </summary>
     [TimeActionFilter]
 
-    public class WarehousesController : CylaLia.Base.BaseController
+    public partial class WarehousesController : CylaLia.Base.BaseController
     {
 
         public WarehousesController()
