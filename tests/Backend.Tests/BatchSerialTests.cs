@@ -71,5 +71,22 @@ namespace Backend.Tests
             item = Put(client, "api/BatchNumbers/Generate", Header(("ItemCode", "A15-I")));
             Assert.Equal(System.DateTime.Now.ToString("yyyy-MM-dd"), (string)item["Header"].First(p => (string)p["Name"] == "BatchNumber")["Value"]);
         }
+    
+        [Fact]
+        public void EditedSerialIsAcceptedUnlessItRepeatsOneOnTheLinesOrInTheCompany()
+        {
+            var client = ServiceHost.Client(ServiceHost.Register());
+            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManSerNum"") VALUES ('A16-I', 'A16 item', 'Y');
+                INSERT INTO ""OSRN"" (""AbsEntry"", ""ItemCode"", ""SysNumber"", ""DistNumber"") VALUES (16001, 'A16-I', 1, 'A16-OLD');");
+            string Body(string edit) => Header(("EmptySerialEdit", edit), ("Position", 1), ("Quantity", 2)).TrimEnd('}') +
+                ",\"Childs\":[{\"Id\":\"BinData\",\"Properties\":[{\"Properties\":[{\"Name\":\"LineId\",\"Value\":1},{\"Name\":\"DistNumber\",\"Value\":\"A16-SN1\"}]},{\"Properties\":[{\"Name\":\"LineId\",\"Value\":2},{\"Name\":\"DistNumber\",\"Value\":\"\"}]}]}]}";
+            var accepted = Put(client, "api/SerialNumbers/AcceptEditSerials", Body("A16-SN2"));
+            Assert.Equal("A16-SN2", (string)accepted["Childs"][0]["Properties"][1]["Properties"].First(p => (string)p["Name"] == "DistNumber")["Value"]);
+            Assert.Contains("This serial number entry already exists", Put(client, "api/SerialNumbers/AcceptEditSerials", Body("A16-SN1")).ToString());
+            Assert.Contains("This serial number entry already exists", Put(client, "api/SerialNumbers/AcceptEditSerials", Body("A16-OLD")).ToString());
+
+            var selected = Put(client, "api/serialnumbers/accept", "{\"BusinessItems\":[" + Header(("ItemCode", "A16-I")) + "," + Header(("ItemCode", "A16-X")) + "]}");
+            Assert.Equal("A16-I", (string)selected["Header"][0]["Value"]);
+        }
     }
 }

@@ -4,25 +4,17 @@ using System.Linq;
 using System.Web.Http;
 using System.Net;
 using CylaLia.WebAPI.Model.Placeholders;
-using CylaLia.WebAPI.Model.AppConfiguration;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 using System.Net.Http;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.Reports.WMSReportDesigners;
 using System.Data;
-using CylaLia.WebAPI.Model.Permissions;
 using CylaLia.Base;
 using CylaLia.Tools;
-using CylaLia.Tools.Exceptions;
 using CylaLia.Base.CustomQuery;
 using CylaLia.Tools.CustomQuery.Configuration;
 using CylaLia.Tools.Documents;
-using CylaLia.WebAPI.Model.Placeholders.Extensions;
-using CylaLia.WebAPI.Controllers.Contexts;
 using CylaLia.WebAPI.Tools;
-using CylaLia.WebAPI.Model.Queries;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using static CylaLia.WebAPI.Model.Placeholders.RequestPlaceholder;
 
 
 namespace CylaLia.WebAPI.Controllers

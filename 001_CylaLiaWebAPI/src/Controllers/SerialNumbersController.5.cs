@@ -9,18 +9,15 @@ using System.Net.Http.Formatting;
 using System.Web.Http;
 
 
-using CylaLia.Base.Extensions.SBOObjects;
 
 using CylaLia.Base.Extensions.Warehouse;
 
 using CylaLia.Base.Managers;
+using CylaLia.WebAPI.Managers;
 
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
-using CylaLia.WebAPI.Model.BusinessItem.CommandHandlers;
-using CylaLia.WebAPI.Model.BusinessItem.Validation;
-using CylaLia.WebAPI.Model.Parameters;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Tools;

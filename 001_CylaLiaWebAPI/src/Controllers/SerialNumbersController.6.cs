@@ -5,23 +5,16 @@ using System.Web.Http;
 
 namespace CylaLia.WebAPI.Controllers
 {
-    using CylaLia.WebAPI.Model.PickList;
     using System.Linq;
     using CylaLia.WebAPI.Model.Placeholders;
     using CylaLia.Base;
     using CylaLia.Base.Extensions;
-    using CylaLia.WebAPI.Model.Session;
     using CylaLia.WebAPI.Tools;
     using CylaLia.WebAPI.Model.BusinessItem;
     using CylaLia.Connection;
-    using CylaLia.ProcessForce.API.Documents.ProcessOrders;
     using CylaLia.WebAPI.Model.TimeActionFilter;
-    using CylaLia.ProcessForce.API.Master.Items;
     using CylaLia.WebAPI.Model.BusinessItem.Base;
     using CylaLia.Core2;
-    using CylaLia.WMS.API.BusinessLogic.Documents;
-    using CylaLia.WMS.API.BusinessLogic.Master;
-    using CylaLia.ProcessForce.API.Collections;
 
     /// <summary>
     /// SerialNumbers Controller
