@@ -73,7 +73,7 @@ namespace Backend.Tests
         }
     
         [Fact]
-        public void EditedSerialIsAcceptedUnlessItRepeatsOneOnTheLinesOrInTheCompany()
+        public void SerialsOfBinAreListedAndAnEditedSerialIsAcceptedUnlessItRepeatsOne()
         {
             var client = ServiceHost.Client(ServiceHost.Register());
             TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManSerNum"") VALUES ('A16-I', 'A16 item', 'Y');
@@ -84,6 +84,14 @@ namespace Backend.Tests
             Assert.Equal("A16-SN2", (string)accepted["Childs"][0]["Properties"][1]["Properties"].First(p => (string)p["Name"] == "DistNumber")["Value"]);
             Assert.Contains("This serial number entry already exists", Put(client, "api/SerialNumbers/AcceptEditSerials", Body("A16-SN1")).ToString());
             Assert.Contains("This serial number entry already exists", Put(client, "api/SerialNumbers/AcceptEditSerials", Body("A16-OLD")).ToString());
+
+            TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"", ""BinActivat"") VALUES ('A16W', 'A16', 'Y');
+                INSERT INTO ""OBIN"" (""AbsEntry"", ""BinCode"", ""WhsCode"") VALUES (16101, 'A16W-01', 'A16W'), (16102, 'A16W-02', 'A16W');
+                INSERT INTO ""OSRN"" (""AbsEntry"", ""ItemCode"", ""SysNumber"", ""DistNumber"") VALUES (16002, 'A16-I', 2, 'A16-S2'), (16003, 'A16-I', 3, 'A16-S3');
+                INSERT INTO ""OSRQ"" (""ItemCode"", ""SysNumber"", ""WhsCode"", ""MdAbsEntry"", ""Quantity"") VALUES ('A16-I', 2, 'A16W', 16002, 1), ('A16-I', 3, 'A16W', 16003, 1);
+                INSERT INTO ""OSBQ"" (""ItemCode"", ""SnBMDAbs"", ""BinAbs"", ""WhsCode"", ""OnHandQty"") VALUES ('A16-I', 16002, 16101, 'A16W', 1), ('A16-I', 16003, 16102, 'A16W', 1);");
+            var serials = Put(client, "api/SerialNumbers/GetSerialListForWhsAndItem", "{\"BusinessItems\":[" + Header(("TransactionWMS", 0)) + "," + Header(("ItemCode", "A16-I"), ("WhsCode", "A16W"), ("BinAbsEntry", 16102), ("BinEnabled", true)) + "]}");
+            Assert.Equal(new[] { "A16-S3" }, Column(serials, "DistNumber"));
 
             var selected = Put(client, "api/serialnumbers/accept", "{\"BusinessItems\":[" + Header(("ItemCode", "A16-I")) + "," + Header(("ItemCode", "A16-X")) + "]}");
             Assert.Equal("A16-I", (string)selected["Header"][0]["Value"]);

@@ -58,7 +58,7 @@ namespace CylaLia.WebAPI.Controllers
                     ? QueryTypeEnum.SerialListForWhsAndItem
                     : QueryTypeEnum.SerialListForWhsAndItemNoPF;
                 line["IncludePickAlloc"] = !Connection.DisplayBatchAllocatedFromPFPickOrderQuery(tran);
-                line["SerialAllocQty"] = tran.GetAllocValueSQL(Connection);
+                line["SerialAllocQty"] = SerialTools.GetAllocValueSQL(tran, Connection);
                 if (line.Header.Exists(prp => prp.Name.Equals("BaseDocType")))
                 {
                     int baseDocType;
@@ -98,7 +98,7 @@ namespace CylaLia.WebAPI.Controllers
                     licensePlates.AddRange(objects.BusinessItems);
                     // License plates of every business item that hold this item are scanned along
                     // with the business items themselves.
-                    objects.BusinessItems.ForEach(businessItem => licensePlates.AddRange(businessItem.LicensePlates.ToList().GetLicensePlatesByItemCode(itemCode)));
+                    objects.BusinessItems.ForEach(businessItem => licensePlates.AddRange(DocumentsTools.GetLicensePlatesByItemCode(businessItem.LicensePlates.ToList(), itemCode)));
 
                     foreach (var bi2 in licensePlates)
                     {
