@@ -60,6 +60,26 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void A40_EditingAQuantityInSUInfoIsCheckedAgainstTheStock()
+        {
+            var conn = TestDatabase.OpenConnection();
+            var su = LicensePlateManager.GetNewLicensePlate(conn, false, "", "", "", "SUTW");
+            su.Childs[0].Properties.Add(Line("SUT-I2", 6));
+            new SUManager(conn).SaveSU(su);
+            var info = new SUManager(conn).GetSU((string)su["SUCode"]);
+            info["StockQuantity"] = 8d;
+            info["WMSLineNum"] = 1;
+            info["Quantity"] = 9d;
+            Assert.Contains("Cannot pick more than 8", Controller<StorageUnitsController>().SaveSuInfoQtyEdit(info).Content.ReadAsStringAsync().Result);
+            info["Quantity"] = 4d;
+            var edited = (BusinessItem)((ObjectContent)Controller<StorageUnitsController>().SaveSuInfoQtyEdit(info).Content).Value;
+            var line = edited.Childs[0].Properties.Single();
+            Assert.Equal(new[] { 4d, 6d, 4d }, new[] { line.GetValue<double>("Quantity"), line.GetValue<double>("OriginalQty"), line.SubLines[0].GetValue<double>("Quantity") });
+            new SUManager(conn).SaveSU(edited);
+            Assert.Equal(4d, new SUManager(conn).GetSU((string)su["SUCode"]).Childs[0].Properties.Single().GetValue<double>("Quantity"));
+        }
+
+        [Fact]
         public void SavingMovingAndClosingAUnitWritesItsContentAndRegister()
         {
             var conn = TestDatabase.OpenConnection();
