@@ -95,6 +95,14 @@ namespace Backend.Tests
             Assert.Equal("SUJ44", (string)r.Content.ReadAsAsync<BusinessItem>().Result["SUCode"]);
             Assert.Contains("SU is closed", Text(Put("api/su/stockcounting/searchSU?suCodeOrSSCC=SUJ44C&decode=false", scan)));
             Assert.Contains("SU was not found", Text(Put("api/su/stockcounting/searchSU?suCodeOrSSCC=SUJ-NONE&decode=false", scan)));
+
+            var filter = new BusinessItem();
+            filter["WhsCode"] = "SUJW";
+            filter["SpecificMORQuery"] = "";
+            filter["ExcludeSUCodes"] = "";
+            var codes = Put("api/su/GetSULocationsList?pageSize=100&suCodes=SUJ41", filter).Content.ReadAsAsync<SimpleBusinessItem[]>().Result.Select(l => (string)l["SUCode"]).ToList();
+            Assert.Contains("SUJ44", codes);
+            Assert.DoesNotContain("SUJ44C", codes);
         }
     }
 }

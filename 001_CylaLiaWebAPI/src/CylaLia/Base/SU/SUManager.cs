@@ -10,7 +10,7 @@ using CylaLia.BaseLayer.DI;
 
 namespace CylaLia.Base.SU
 {
-    /// Reads, saves, moves and closes storage units (@CT_WMS_OSTU header, @CT_WMS_STU1 content). Every change gives
+    /// Reads, saves, moves and closes storage units (@CT_WMS_OSTU header, its Code the unit's code; @CT_WMS_STU1 content). Every change gives
     /// inventory-register lines (SUCode, ItemCode, SULineQty = quantity change) that IRManager writes.
     public class SUManager
     {
@@ -163,7 +163,7 @@ namespace CylaLia.Base.SU
             {
                 row = (GeneralData)Service.GetDataInterface(GeneralServiceDataInterfaces.gsGeneralData);
                 int entry = Connection.ExecuteScalar<int>("SELECT COALESCE(MAX(\"DocEntry\"), 0) + 1 FROM \"@CT_WMS_OSTU\"");
-                row.SetProperty("Code", entry.ToString(CultureInfo.InvariantCulture));
+                row.SetProperty("Code", code);
                 row.SetProperty("DocEntry", entry);
                 row.SetProperty("CreateDate", DateTime.Today);
                 row.SetProperty("CreateTime", DateTime.Now.Hour * 100 + DateTime.Now.Minute);

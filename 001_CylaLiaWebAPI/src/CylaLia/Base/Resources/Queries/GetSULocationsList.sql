@@ -1,0 +1,1 @@
+SELECT T0."U_Code" AS "SUCode", T0."U_SSCC" AS "SSCC", T0."U_WhsCode" AS "WhsCode", T0."U_BinAbs" AS "BinAbs", T0."U_BinCode" AS "BinCode" FROM "@CT_WMS_OSTU" T0 WHERE T0."U_Status" = 'O' AND (T0."U_WhsCode" = '@WhsCode' OR '@WhsCode' = '') @SpecificMORQuery @ExcludeSUCodes ORDER BY T0."U_Code"
