@@ -178,4 +178,7 @@ CREATE TABLE IF NOT EXISTS "@CT_PF_POR1" ("DocEntry" int, "LineId" int, "U_LineN
 CREATE TABLE IF NOT EXISTS "@CT_PF_OIDT" ("Code" varchar(50) PRIMARY KEY, "U_ItemCode" varchar(50));
 CREATE TABLE IF NOT EXISTS "@CT_PF_IDT1" ("Code" varchar(50), "LineId" int, "U_ParentItemCode" varchar(50), "U_Code" varchar(20), "U_Description" varchar(100),
     "U_Default" char(1) DEFAULT 'N', PRIMARY KEY ("Code", "LineId"));
+-- it
+-- Source and target bins of transfer-request lines (read when a transfer takes the request's lines).
+ALTER TABLE "WTQ1" ADD COLUMN IF NOT EXISTS "U_FromBinCode" varchar(228), ADD COLUMN IF NOT EXISTS "U_ToBinCode" varchar(228);
 SELECT hana_names();
