@@ -213,7 +213,7 @@ namespace CylaLia.Base.SU
         }
 
         private static string Key(SubBusinessItemContainer l) =>
-            l.GetValue<string>("ItemType") + "|" + l.GetValue<string>("ItemCode") + "|" + l.GetValue<string>("DistNumber") + "|" + l.GetValue<string>("UoM");
+            l.GetValue("ItemType", "IT") + "|" + l.GetValue<string>("ItemCode") + "|" + l.GetValue<string>("DistNumber") + "|" + l.GetValue<string>("UoM");
 
         /// Register lines for the change of content from old to now, one per item (and batch/serial) whose quantity changed.
         private static IEnumerable<SimpleBusinessItem> Difference(BusinessItem su, List<SubBusinessItemContainer> old, List<SubBusinessItemContainer> now)
