@@ -45,15 +45,6 @@ CREATE TABLE IF NOT EXISTS "@CT_WMS_OSUA" (
     "U_BinAbs" integer, "U_Quantity" numeric(19,6), "U_MaxQty" numeric(19,6), "U_BaseEntry" integer, "U_BaseLine" integer, "U_BaseType" integer,
     "U_PkLine" integer, "U_WhsCode" varchar(8), "U_SSCC" varchar(50), "U_Status" varchar(1)
 );
--- fw
--- Packaging rules (003's packaging tab; the service reads the pack of a customer, ship-to and item).
-CREATE TABLE IF NOT EXISTS "@CT_WMS_OPCR" ("Code" varchar(50) PRIMARY KEY, "Name" varchar(100), "U_CardCode" varchar(15), "U_CardLocation" varchar(50),
-    "U_ItemCode" varchar(50), "U_PackId" varchar(50), "U_LogBoxes" varchar(254));
--- Barcode decoders (definition as the decoder editor saves it) and their assignments to users.
-CREATE TABLE IF NOT EXISTS "@CT_WMS_OBDC" ("Code" varchar(50) PRIMARY KEY, "Name" varchar(100), "U_Definition" text);
-CREATE TABLE IF NOT EXISTS "@CT_WMS_BDC1" ("Code" varchar(50) PRIMARY KEY, "Name" varchar(100), "U_DecoderCode" varchar(50), "U_UserCode" varchar(50));
--- The version of the WMS objects in this company (WMSConnection.IfCurrentDbWMSVer).
-INSERT INTO "@CT_WMS_OCCT" ("Code", "Name", "U_Value") VALUES ('WMSDbVersion', 'WMSDbVersion', '1') ON CONFLICT ("Code") DO NOTHING;
 -- misc
 -- The transaction and form a decoder assignment is for (empty: all).
 ALTER TABLE "@CT_WMS_BDC1" ADD COLUMN IF NOT EXISTS "U_Transaction" varchar(50);
