@@ -23,10 +23,11 @@ namespace CylaLia.Base.CustomQuery
 
         /// The query (custom or own) with its placeholders filled from the items, line and user fields. The last flag is the callers' and changes nothing here.
         public string GetQuery(WMSConnection connection, HttpRequestMessage request, TransactionWMS documentType, QueryTypeEnum queryType, object header = null, object lines = null,
-            object line = null, BusinessProperties userFields = null, bool isList = false, BusinessProperties CustomQueryCustomParametersContainer = null)
+            object line = null, BusinessProperties userFields = null, bool isList = false, BusinessProperties CustomQueryCustomParametersContainer = null,
+            object pBusinessItem = null, BusinessProperties pUserFields = null)
         {
             var sql = IsCustomQuery(connection, documentType, queryType) ? CustomQueryConfigReader.Manager.ReadValueSQL(connection, documentType, queryType) : QueryResourceManager.GetResource(queryType.ToString());
-            return SQLTools.Manager.GetSQLQuery(connection, sql, header, lines, line, userFields ?? CustomQueryCustomParametersContainer);
+            return SQLTools.Manager.GetSQLQuery(connection, sql, header ?? pBusinessItem, lines, line, userFields ?? CustomQueryCustomParametersContainer ?? pUserFields);
         }
 
         /// With a custom query set, whether the scanned value (@ScannerValue) is in the bind field of one of its rows; without one every value passes.
