@@ -350,7 +350,7 @@ namespace CylaLia.WebAPI.Controllers
         public HttpResponseMessage ScannerCheckFromBin(ScannerPlaceholder scannerData)
         {
             // Delegates to the shared bin check using the placeholder only.
-            return base.CheckFromBin(scannerData.PlaceHolder);
+            return CheckFromBin(scannerData.PlaceHolder);
         }
 
         [HttpPut()]
@@ -359,7 +359,7 @@ namespace CylaLia.WebAPI.Controllers
         public HttpResponseMessage ScannnerBatchInfo(ScannerPlaceholder scannerData, string scannerAdditionalInfo = "")
         {
             // No decoder is passed, so the base method decodes the batch info itself.
-            return base.ScannnerBatchInfo(scannerData, (BarcodeDecoder)null, scannerAdditionalInfo);
+            return ScannnerBatchInfo(scannerData, (BarcodeDecoder)null, scannerAdditionalInfo);
         }
     }
 }
