@@ -75,7 +75,7 @@ namespace CylaLia.WebAPI.Controllers
 				}
 
 				// Revaluation of quantities.
-				var helper = new HelperQty(parent, headerWMSLineNum.Properties, Connection, (string)headerWMSLineNum["ItemCode"], (int)item.Header["WMSLineNum"]);
+				var helper = new HelperQty(parent, headerWMSLineNum.Properties, Connection, headerWMSLineNum["ItemCode"], item.Header["WMSLineNum"]);
 
 				// This runs after the removal so it recalculates from the reduced quantity.
 				helper.SetQuantityProperty();
