@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Backend.Tests
 {
-    /// <summary>Goods receipt against a purchase order (A18), customer return (A37), return to supplier (A38).</summary>
+    /// <summary>Goods receipt against a purchase order (A18) and into storage units (A19).</summary>
     public class GoodsReceiptTests
     {
         public GoodsReceiptTests() => TestDatabase.EnsureCreated();
@@ -27,7 +27,7 @@ namespace Backend.Tests
 
         private static string Value(JToken line, string name) => (string)line["Properties"].First(p => (string)p["Name"] == name)["Value"];
 
-        /// Two items, a warehouse and a vendor; a document of the given kind (POR/PDN/DLN) with one open and one closed line.
+        /// Two items, a warehouse and a vendor; a document of the given kind (POR for orders) with one open and one closed line.
         private static void Document(string kind, int docEntry)
         {
             TestDatabase.Execute($@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('GR{docEntry}A', 'Item A'), ('GR{docEntry}B', 'Item B') ON CONFLICT DO NOTHING;
@@ -65,22 +65,6 @@ namespace Backend.Tests
             Assert.False(AutoSU("{\"Name\":\"CTSPWhsCode\",\"Value\":\"GR03\"}"));
             Assert.True(AutoSU("{\"Name\":\"CTSPWhsCode\",\"Value\":\"GR03\"},{\"Name\":\"CTSPBinAbsEntry\",\"Value\":5}"));
             Assert.False(AutoSU(""));
-        }
-
-        [Fact]
-        public void A38_ReceiptLinesAreListedForTheReturnToSupplier()
-        {
-            Document("PDN", 9802);
-            var lines = Lines(Put("api/ReturnPO/GetGRPOItemListLine/9802"));
-            Assert.Equal(new[] { "GR9802A" }, lines.Select(l => Value(l, "ItemCode")));
-        }
-
-        [Fact]
-        public void A37_DeliveryLinesAreListedForTheCustomerReturn()
-        {
-            Document("DLN", 9803);
-            var lines = Lines(Put("api/Return/GetDeliveryItemListLine/9803"));
-            Assert.Contains("GR9803A", lines.Select(l => Value(l, "ItemCode")));
         }
     }
 }

@@ -82,7 +82,7 @@ namespace CylaLia.WebAPI.Controllers
             var dbConnection = Connection;
            var suCode = (string)baseSU.Header["SUCode"];
             var dbSuCode = dbConnection.ExecuteScalar<int>($@"SELECT ""DocEntry"" FROM ""@CT_WMS_OSTU"" WHERE ""U_Code"" = '{suCode?.Replace("'", "''")}' ");
-            var Printer = new Printer(DocumentType.StorageUnit, dbConnection, printerName);
+            var Printer = new Model.Printer.Printer(DocumentType.StorageUnit, dbConnection, printerName);
             Printer.PrintAfterAddDoc(dbSuCode);
 
             var response = new HttpResponseMessage(HttpStatusCode.OK);
