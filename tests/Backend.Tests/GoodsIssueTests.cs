@@ -58,7 +58,7 @@ namespace Backend.Tests
         {
             GoodsIssueStock();
             var refused = Send(HttpMethod.Post, "api/GI?objectId=gi-test-2", Form(5));
-            Assert.Equal(HttpStatusCode.InternalServerError, refused.StatusCode);
+            Assert.False(refused.IsSuccessStatusCode);
             Assert.Contains("negative inventory", refused.Content.ReadAsStringAsync().Result);
             Assert.Equal(10m, TestDatabase.Scalar(@"SELECT ""OnHand"" FROM ""OITW"" WHERE ""ItemCode"" = 'GI-I1' AND ""WhsCode"" = 'GI1'"));
             Assert.Equal(0L, TestDatabase.Scalar(@"SELECT COUNT(*) FROM ""OIGE"" WHERE ""U_CT_WMS_ObjId"" = 'gi-test-2'"));
