@@ -24,7 +24,7 @@ namespace CylaLia.WebAPI.Controllers
         /// Takes two business items: [0] is the document being edited and is returned, [1] carries
         /// the line number, sub-line id and the new quantity.
         /// </summary>
-        [HttpPut(), Route("editLineQty", Name = "editLineQty")]
+        [HttpPut(), Route("api/productionorders/editLineQty", Name = "editLineQty")]
         public HttpResponseMessage EditLineQty(BusinessItemPlaceholder value)
         {
             var connection = this.Connection;

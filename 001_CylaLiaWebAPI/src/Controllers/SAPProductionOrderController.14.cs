@@ -31,7 +31,7 @@ namespace CylaLia.WebAPI.Controllers
   [Route("api/productionorders")]
   public partial class SAPProductionOrderController : BaseController
   {
-    [Route("{productionOrderID}", Name = "SAPProductionOrder, GetDetails")]
+    [Route("api/productionorders/{productionOrderID}", Name = "SAPProductionOrder, GetDetails")]
     [HttpOptions]
     [HttpGet]
     public HttpResponseMessage GetDetails(string productionOrderID)
@@ -75,7 +75,7 @@ namespace CylaLia.WebAPI.Controllers
       return returnMessage;
     }
 
-    [Route("verify", Name = "SAPProductionOrder, VerifyOrderExists")]
+    [Route("api/productionorders/verify", Name = "SAPProductionOrder, VerifyOrderExists")]
     [HttpGet]
     [HttpOptions]
     public HttpResponseMessage PostOrderExist(string orderId)
@@ -87,7 +87,7 @@ namespace CylaLia.WebAPI.Controllers
       return Request.CreateResponse((Result) ? HttpStatusCode.OK : HttpStatusCode.InternalServerError, results);
     }
 
-    [Route("verify-open", Name = "SAPProductionOrder, VerifyOrderExistsAndOpened")]
+    [Route("api/productionorders/verify-open", Name = "SAPProductionOrder, VerifyOrderExistsAndOpened")]
     [HttpOptions]
     [HttpGet]
     public HttpResponseMessage PostOrderExistAndOpened(string orderId)
@@ -104,7 +104,7 @@ namespace CylaLia.WebAPI.Controllers
       return Request.CreateResponse((Result) ? HttpStatusCode.OK : HttpStatusCode.InternalServerError, results);
     }
 
-        [Route("{orderId}/bin-allocations", Name = "SAPProductionOrder, DeletePickListBinAllocations")]
+        [Route("api/productionorders/{orderId}/bin-allocations", Name = "SAPProductionOrder, DeletePickListBinAllocations")]
         [HttpDelete]
         public HttpResponseMessage DeleteLineBinAllocations(string OrderId, DeleteBinAllocationsActions deleteBinAllocationsActions, int lineNumber)
         {
@@ -128,7 +128,7 @@ namespace CylaLia.WebAPI.Controllers
             return Request.CreateResponse(HttpStatusCode.OK);
         }
 
-        [Route("{orderId}", Name = "SAPProductionOrder,PingForGoodIssuePost")]
+        [Route("api/productionorders/{orderId}", Name = "SAPProductionOrder,PingForGoodIssuePost")]
     [HttpGet]
     [HttpOptions]
     public HttpResponseMessage PingForGoodIssuePost(string orderId)
@@ -138,7 +138,7 @@ namespace CylaLia.WebAPI.Controllers
       return Request.CreateResponse(HttpStatusCode.OK, "pinged");
     }
 
-    [Route("{orderId}", Name = "SAPProductionOrder,ClearGoodReceiptPosQty")]
+    [Route("api/productionorders/{orderId}", Name = "SAPProductionOrder,ClearGoodReceiptPosQty")]
     [HttpDelete]
     [HttpOptions]
     public HttpResponseMessage ClearPickReceiptGoodQty(string orderId)
@@ -148,7 +148,7 @@ namespace CylaLia.WebAPI.Controllers
       return Request.CreateResponse(HttpStatusCode.OK, "cleared");
     }
 
-    [Route("{orderId}", Name = "SAPProductionOrder, AllocateBin")]
+    [Route("api/productionorders/{orderId}", Name = "SAPProductionOrder, AllocateBin")]
     [HttpPost]
     [HttpOptions]
     [HttpPut]
@@ -161,7 +161,7 @@ namespace CylaLia.WebAPI.Controllers
       return Request.CreateResponse(result.Code, result.ResultString);
     }
 
-    [Route("{productionOrderID}/issue", Name = "SAPProductionOrder, IssueToProduction")]
+    [Route("api/productionorders/{productionOrderID}/issue", Name = "SAPProductionOrder, IssueToProduction")]
     [HttpOptions]
     [HttpPut]
     [HttpPost]
@@ -189,7 +189,7 @@ namespace CylaLia.WebAPI.Controllers
 
     #region confirm, issue unconfirmed and scrape
 
-    [Route("{productionOrderID}", Name = "SAPProductionOrder, ProductionConfirm")]
+    [Route("api/productionorders/{productionOrderID}", Name = "SAPProductionOrder, ProductionConfirm")]
     [HttpPut]
     [HttpOptions]
     public HttpResponseMessage Put(string productionOrderID, [FromBody] ProductionConfirm data)
@@ -233,7 +233,7 @@ namespace CylaLia.WebAPI.Controllers
 
     #endregion confirm, issue unconfirmed and scrape
 
-    [Route("{productionorderid}/items/allocation", Name = "SAPProductionOrder, PostPayload")]
+    [Route("api/productionorders/{productionorderid}/items/allocation", Name = "SAPProductionOrder, PostPayload")]
     [HttpOptions]
     [HttpPost]
     public HttpResponseMessage PostPayload(string productionorderid, ItemAllocation itemAllocation)
@@ -245,7 +245,7 @@ namespace CylaLia.WebAPI.Controllers
       return Request.CreateResponse((HttpStatusCode)httpStatusCode, (httpStatusCode == 200) ? result.ResultString : result.ResultMessage);
     }
 
-    [Route("{productionOrderId}/lines/{lineNum}/batch", Name = "SAPProductionOrder, PostSetBatch")]
+    [Route("api/productionorders/{productionOrderId}/lines/{lineNum}/batch", Name = "SAPProductionOrder, PostSetBatch")]
     [HttpOptions]
     [HttpPost]
     public HttpResponseMessage PostSetBatch(string productionOrderId, string lineNum, BatchItem batchItem)
@@ -257,7 +257,7 @@ namespace CylaLia.WebAPI.Controllers
       return Request.CreateResponse((HttpStatusCode)httpStatusCode, (httpStatusCode == 200) ? result.ResultString : result.ResultMessage);
     }
 
-    [Route("{pickListEntry}", Name = "SAPProductionOrder, updatePlannedQty")]
+    [Route("api/productionorders/{pickListEntry}", Name = "SAPProductionOrder, updatePlannedQty")]
     [HttpOptions]
     [HttpPut]
     public HttpResponseMessage UpdatePlannedQty(int pickListEntry)
@@ -269,7 +269,7 @@ namespace CylaLia.WebAPI.Controllers
       return Request.CreateResponse((HttpStatusCode)httpStatusCode, (httpStatusCode == 200) ? result.ResultString : result.ResultMessage);
     }
 
-    [Route("{productionOrderID}/pickListLines/dismantling", Name = "SAPProductionOrder, dismantleLine")]
+    [Route("api/productionorders/{productionOrderID}/pickListLines/dismantling", Name = "SAPProductionOrder, dismantleLine")]
     [HttpOptions]
     [HttpPost]
     public HttpResponseMessage DismantleLine(string productionOrderID, ProductionOrderRequests.PickListDismantling details)
@@ -280,7 +280,7 @@ namespace CylaLia.WebAPI.Controllers
       return Request.CreateResponse((HttpStatusCode)httpStatusCode, (httpStatusCode == 200)? result.ResultString : result.ResultMessage);
     }  
 
-    [Route("status/{productionOrderID}/{statusCode}", Name = "SAPProductionOrder, SetStatus")]
+    [Route("api/productionorders/status/{productionOrderID}/{statusCode}", Name = "SAPProductionOrder, SetStatus")]
     [HttpPut]
     [HttpOptions]
     public HttpResponseMessage SetStatus(string productionOrderID, string statusCode)

@@ -69,7 +69,7 @@ namespace CylaLia.WebAPI.Controllers
         }
 
         [HttpGet]
-        [Route("getBatchesSummary")]
+        [Route("api/productionorders/getBatchesSummary")]
         public IExecutionResult getBatchesSummary([FromBody] BatchesSummary param)
         {
             BatchesSummaryResult result = new BatchesSummaryResult(CompanyService, ApplicationService);
@@ -114,7 +114,7 @@ namespace CylaLia.WebAPI.Controllers
             return result;
         }
         [HttpGet]
-        [Route("getSerialsSummary")]
+        [Route("api/productionorders/getSerialsSummary")]
         public IExecutionResult getSerialsSummary([FromBody] SerialsSummary param)
         {
             SerialsSummaryResult result = new SerialsSummaryResult(CompanyService, ApplicationService);
@@ -152,7 +152,7 @@ namespace CylaLia.WebAPI.Controllers
         }
 
         [HttpGet]
-        [Route("getBatches")]
+        [Route("api/productionorders/getBatches")]
         public IExecutionResult getBatches([FromBody] BatchesRequest param)
         {
             BatchesResult result = new BatchesResult();
@@ -176,7 +176,7 @@ namespace CylaLia.WebAPI.Controllers
         }
 
         [HttpGet]
-        [Route("getSerials")]
+        [Route("api/productionorders/getSerials")]
         public IExecutionResult getSerials([FromBody] SerialsRequest param)
         {
             SerialsResult result = new SerialsResult();

@@ -24,7 +24,7 @@ namespace CylaLia.WebAPI.Controllers
     public partial class SAPProductionOrderController : BaseController
     {
         [HttpGet]
-        [Route("{pickno}")]
+        [Route("api/productionorders/{pickno}")]
         public HttpResponseMessage Get(int pickno)
         {
             var item = new BusinessItem();
@@ -33,7 +33,7 @@ namespace CylaLia.WebAPI.Controllers
         }
 
         [HttpGet]
-        [Route("{pickno}/worksheet")]
+        [Route("api/productionorders/{pickno}/worksheet")]
         public HttpResponseMessage Worksheet(int pickno)
         {
             var item = GetWorksheetBI(pickno, new int[] { });
@@ -109,7 +109,7 @@ namespace CylaLia.WebAPI.Controllers
         }
     
         [HttpGet]
-        [Route("{pickno}/worksheet/manuallysplitted")]
+        [Route("api/productionorders/{pickno}/worksheet/manuallysplitted")]
         public HttpResponseMessage ManuallySplittedWorksheet(int pickno,string itemCode)
         {
             var item = GetWorksheetBI(pickno, new int[] { });

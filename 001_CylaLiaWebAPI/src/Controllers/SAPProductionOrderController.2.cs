@@ -45,7 +45,7 @@ namespace CylaLia.WebAPI.Controllers
         /// fills item, quantity, bin and stock defaults. The other known ids only load their forms.
         /// </summary>
         [HttpPut, HttpGet]
-        [Route("Workflow/{id}")]
+        [Route("api/productionorders/Workflow/{id}")]
         public HttpResponseMessage Workflow(Model.BusinessItem.BusinessItem value, string id, string itemCode = "", double quantity = 0, string whsCode = "", double openQty = 0, int baseDocEntry = 0, int lineId = 0, int wmsLineNum = -1)
         {
             Model.UI.Workflows.Workflow workflow = new Model.UI.Workflows.Workflow();

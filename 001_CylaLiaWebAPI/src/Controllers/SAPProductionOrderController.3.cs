@@ -32,7 +32,7 @@ namespace CylaLia.WebAPI.Controllers
 
         #region ProcessWorkflow
 
-        [Route("processworkflow")]
+        [Route("api/productionorders/processworkflow")]
         [HttpPut]
         public HttpResponseMessage ProcessItemWorkflow([FromBody] BusinessItemPlaceholder items,
             string printerName = "")

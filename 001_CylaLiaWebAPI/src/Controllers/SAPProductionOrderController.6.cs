@@ -39,11 +39,10 @@ using CylaLia.Tools.WMSConfiguration;
 namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
-    [RoutePrefix("api/productionorders")]
     public partial class SAPProductionOrderController : BaseController
     {
         [HttpPut]
-        [Route("scanner")]
+        [Route("api/productionorders/scanner")]
         [SupportedScanningSegments("ItemCode", "Quantity", "SUCode", "SSCC", "BatchNumber", "SerialNumber", "BinOrWhs")]
         public HttpResponseMessage scanner([FromBody] ScannerPlaceholder scannerData, string scannerValue = "", string printerName = "")
         {
