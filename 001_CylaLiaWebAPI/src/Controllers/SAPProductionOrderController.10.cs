@@ -5,21 +5,17 @@ using System.Net.Http;
 using System.Web.Http;
 
 using CylaLia.Base;
+using CylaLia.Base.Extensions.BusinessItem;
 using CylaLia.Base.Extensions;
-using CylaLia.Base.Extensions.Item;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Base.Tools;
-using CylaLia.Core.DI.Database;
 using CylaLia.Core.DI.Tools;
 using CylaLia.Tools.Documents;
-using CylaLia.Tools.Documents.ProductionOrders;
 using CylaLia.WMS.API.Attributes.Barcoder;
 using CylaLia.WMS.API.Services.Barcoder;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.Interfaces;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.WebAPI.Tools.Interfaces;
 using CylaLia.WebAPI.Tools;
 
 namespace CylaLia.WebAPI.Controllers
