@@ -176,4 +176,8 @@ CREATE TABLE IF NOT EXISTS "@CT_PF_POR1" ("DocEntry" int, "LineId" int, "U_LineN
 CREATE TABLE IF NOT EXISTS "@CT_PF_OIDT" ("Code" varchar(50) PRIMARY KEY, "U_ItemCode" varchar(50));
 CREATE TABLE IF NOT EXISTS "@CT_PF_IDT1" ("Code" varchar(50), "LineId" int, "U_ParentItemCode" varchar(50), "U_Code" varchar(20), "U_Description" varchar(100),
     "U_Default" char(1) DEFAULT 'N', PRIMARY KEY ("Code", "LineId"));
+-- misc
+-- Document numbering: the object's default series (ONNM) and a user's default series (NNM2).
+CREATE TABLE IF NOT EXISTS "ONNM" ("ObjectCode" varchar(20) PRIMARY KEY, "DfltSeries" int);
+CREATE TABLE IF NOT EXISTS "NNM2" ("ObjectCode" varchar(20), "UserSign" int, "Series" int, PRIMARY KEY ("ObjectCode", "UserSign"));
 SELECT hana_names();

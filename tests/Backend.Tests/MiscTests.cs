@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Backend.Tests
 {
-    /// <summary>A3 menu tree, A5 client log upload, A8 quantity scan, A54 projects, A58 scales, A59 attachment upload, A60 values/test/purchase orders.</summary>
+    /// <summary>A3 menu tree, A5 client log upload, A8 quantity scan, A54 projects, A55 check points, A58 scales, A59 attachment upload, A60 values/test/purchase orders.</summary>
     public class MiscTests
     {
         private static MultipartFormDataContent File(string name, string text, string hardwareKey = null)
@@ -84,6 +84,33 @@ namespace Backend.Tests
             Assert.Contains("{\"Name\":\"Quantity\",\"Value\":7.0", Qty("(30)7").Content.ReadAsStringAsync().Result);
             Assert.Contains("{\"Name\":\"Quantity\",\"Value\":12.0", Qty("12").Content.ReadAsStringAsync().Result);
             Assert.Equal(HttpStatusCode.BadRequest, Qty("").StatusCode);
+        }
+
+        [Fact]
+        public void CheckPointRefusesWithItsQueryMessageAndBatchNumbersRefuseForbiddenCharacters()
+        {
+            var token = ServiceHost.Register();
+            var client = ServiceHost.Client(token);
+            var connection = CylaLia.Connection.ConnectionManager.Manager.GetConnection(token);
+            TestDatabase.Execute(@"INSERT INTO ""@CT_WMS_OCCT"" (""Code"", ""Name"", ""U_Value"") VALUES ('ManagerCheckPointValidationEnabled', 'A55', 'true'),
+                ('CheckPoint_None_BinSelection_Use', 'A55', 'true'), ('CheckPoint_None_BinSelection_Compare', 'A55', 'OK'),
+                ('CheckPoint_None_BinSelection_SQL', 'A55', 'SELECT CASE WHEN ''@BinCode'' = ''A55-01'' THEN ''OK'' ELSE ''NO'' END, ''Bin @BinCode is closed''')");
+            CylaLia.Base.CustomConfig.CustomConfigurationManager.RemoveCustomConfigurationReader(connection);
+            HttpResponseMessage Put(string route, string name, string value) => client.PutAsync(route, new StringContent("{\"Header\":[{\"Name\":\"TransactionWMS\",\"Value\":0},{\"Name\":\"" + name + "\",\"Value\":\"" + value + "\"}]}", Encoding.UTF8, "application/json")).Result;
+            try
+            {
+                Assert.Equal(HttpStatusCode.NoContent, Put("api/validation/checkpoint/binselection", "BinCode", "A55-01").StatusCode);
+                var refused = Put("api/validation/checkpoint/binselection", "BinCode", "A55-02");
+                Assert.Contains("Bin A55-02 is closed", refused.ReasonPhrase + refused.Content.ReadAsStringAsync().Result);
+            }
+            finally
+            {
+                TestDatabase.Execute(@"DELETE FROM ""@CT_WMS_OCCT"" WHERE ""Name"" = 'A55'");
+                CylaLia.Base.CustomConfig.CustomConfigurationManager.RemoveCustomConfigurationReader(connection);
+            }
+            Assert.Equal(HttpStatusCode.NoContent, Put("api/validation/BatchNumberCheckCharacters", "BatchNumber", "A55-L1").StatusCode);
+            var forbidden = Put("api/validation/BatchNumberCheckCharacters", "BatchNumber", "A55;L1");
+            Assert.Contains("Forbidden character", forbidden.ReasonPhrase + forbidden.Content.ReadAsStringAsync().Result);
         }
 
         [Fact]
