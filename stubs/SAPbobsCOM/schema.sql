@@ -180,4 +180,7 @@ CREATE TABLE IF NOT EXISTS "@CT_PF_IDT1" ("Code" varchar(50), "LineId" int, "U_P
 -- Document numbering: the object's default series (ONNM) and a user's default series (NNM2).
 CREATE TABLE IF NOT EXISTS "ONNM" ("ObjectCode" varchar(20) PRIMARY KEY, "DfltSeries" int);
 CREATE TABLE IF NOT EXISTS "NNM2" ("ObjectCode" varchar(20), "UserSign" int, "Series" int, PRIMARY KEY ("ObjectCode", "UserSign"));
+-- Employees (their ERP user) and the user's label printer (a user field).
+CREATE TABLE IF NOT EXISTS "OHEM" ("empID" int PRIMARY KEY, "userId" int, "firstName" varchar(50), "lastName" varchar(50));
+ALTER TABLE "OUSR" ADD COLUMN IF NOT EXISTS "U_PrinterName" varchar(100);
 SELECT hana_names();

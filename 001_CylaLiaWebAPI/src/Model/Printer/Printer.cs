@@ -104,6 +104,24 @@ namespace CylaLia.WebAPI.Model.Printer
                 throw new Exception(e.Message, e);
             }
         }
+        /// A printer of a given data type, with the raw values its caller has for the labels.
+        public Printer(string documentType, WMSConnection conn, string printerName, bool printAlways, PrinterDataType dataType, BusinessProperties rawValues = null)
+            : this(documentType, conn, printerName, printAlways)
+        {
+            DataType = dataType;
+            RawValues = rawValues;
+        }
+
+        public PrinterDataType DataType { get; private set; }
+        public BusinessProperties RawValues { get; private set; }
+
+        /// Prints the labels of the document (or of the key text) the given number of times, also when the settings don't print after adding.
+        public void PrintAfterAddDoc(int docEntry, string itemInfoCode, int numberOfCopies, bool dontConsiderSettings)
+        {
+            if (dontConsiderSettings && StatusConnect) StatusAdd = true;
+            for (int i = 0; i < numberOfCopies; i++) PrintAfterAddDoc(docEntry, itemInfoCode);
+        }
+
         public Task PrintingItemLabel(string itemCode, double quantity, string distNumber, string supplierBatch, DateTime expiryDate,DateTime vendorMnfDate, double weight, string UoM, string cardCode)
         {
             if (StatusConnect)
