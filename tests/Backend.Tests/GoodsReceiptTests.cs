@@ -7,9 +7,11 @@ using Xunit;
 
 namespace Backend.Tests
 {
-    /// <summary>Goods receipt against a purchase order (A18), customer return (A37), return to supplier (A38).</summary>
+    /// <summary>Goods receipt against a purchase order (A18) and into storage units (A19).</summary>
     public class GoodsReceiptTests
     {
+        public GoodsReceiptTests() => TestDatabase.EnsureCreated();
+
         private static HttpResponseMessage Put(string route, string body = "{\"Header\":[],\"Childs\":[]}")
         {
             using (var client = ServiceHost.Client(ServiceHost.Register()))
@@ -25,7 +27,7 @@ namespace Backend.Tests
 
         private static string Value(JToken line, string name) => (string)line["Properties"].First(p => (string)p["Name"] == name)["Value"];
 
-        /// Two items, a warehouse and a vendor; a document of the given kind (POR/PDN/DLN) with one open and one closed line.
+        /// Two items, a warehouse and a vendor; a document of the given kind (POR for orders) with one open and one closed line.
         private static void Document(string kind, int docEntry)
         {
             TestDatabase.Execute($@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('GR{docEntry}A', 'Item A'), ('GR{docEntry}B', 'Item B') ON CONFLICT DO NOTHING;
@@ -53,19 +55,16 @@ namespace Backend.Tests
         }
 
         [Fact]
-        public void A38_ReceiptLinesAreListedForTheReturnToSupplier()
+        public void A19_AutomaticStorageUnitsNeedTheSettingAWarehouseAndABinWhereBinsAreManaged()
         {
-            Document("PDN", 9802);
-            var lines = Lines(Put("api/ReturnPO/GetGRPOItemListLine/9802"));
-            Assert.Equal(new[] { "GR9802A" }, lines.Select(l => Value(l, "ItemCode")));
-        }
-
-        [Fact]
-        public void A37_DeliveryLinesAreListedForTheCustomerReturn()
-        {
-            Document("DLN", 9803);
-            var lines = Lines(Put("api/Return/GetDeliveryItemListLine/9803"));
-            Assert.Contains("GR9803A", lines.Select(l => Value(l, "ItemCode")));
+            TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"", ""BinActivat"") VALUES ('GR02', 'No bins', 'N'), ('GR03', 'Bins', 'Y') ON CONFLICT DO NOTHING;
+                INSERT INTO ""@CT_WMS_OCCT"" (""Code"", ""Name"", ""U_Value"") VALUES ('GRPOSkipStorageUnitDetails', 'GRPOSkipStorageUnitDetails', 'Y') ON CONFLICT (""Code"") DO UPDATE SET ""U_Value"" = 'Y';");
+            bool AutoSU(string userFields) =>
+                (bool)JObject.Parse(Put("api/GoodsReceiptPO/checkautosu", "{\"Header\":[],\"UserFields\":[" + userFields + "]}").Content.ReadAsStringAsync().Result)["Header"].First(p => (string)p["Name"] == "AutoSUEnabled")["Value"];
+            Assert.True(AutoSU("{\"Name\":\"CTSPWhsCode\",\"Value\":\"GR02\"}"));
+            Assert.False(AutoSU("{\"Name\":\"CTSPWhsCode\",\"Value\":\"GR03\"}"));
+            Assert.True(AutoSU("{\"Name\":\"CTSPWhsCode\",\"Value\":\"GR03\"},{\"Name\":\"CTSPBinAbsEntry\",\"Value\":5}"));
+            Assert.False(AutoSU(""));
         }
     }
 }

@@ -54,13 +54,13 @@ namespace Backend.Tests
             Assert.Contains("SU was not found", Text(Put("api/su/disassembly/details?scannerValue=SUJ-NONE&decodeBarcode=false", new BusinessItem())));
 
             bi.Childs[0].Properties.Single()["Quantity"] = 6d;
-            bi.Childs.Add(new SubBusinessItem { Id = "Target", Properties = { Line(4) } });
+            bi.Childs.Single(c => c.Id == "Target").Properties.Add(Line(4));
             bi["NewSU"] = true;
             using (var client = ServiceHost.Client(ServiceHost.Register()))
             {
                 var saved = client.PostAsJsonAsync("api/su/sudisassembly", bi).Result;
                 Assert.Equal(HttpStatusCode.Created, saved.StatusCode);
-                bi.Childs.RemoveAll(c => c.Id == "Target");
+                bi.Childs.Single(c => c.Id == "Target").Properties.Clear();
                 Assert.Contains("Please pick any item", Text(client.PostAsJsonAsync("api/su/sudisassembly", bi).Result));
             }
             Assert.Equal(6m, TestDatabase.Scalar(@"SELECT ""U_Quantity"" FROM ""@CT_WMS_STU1"" WHERE ""Code"" = 'SUJ41'"));
@@ -95,6 +95,14 @@ namespace Backend.Tests
             Assert.Equal("SUJ44", (string)r.Content.ReadAsAsync<BusinessItem>().Result["SUCode"]);
             Assert.Contains("SU is closed", Text(Put("api/su/stockcounting/searchSU?suCodeOrSSCC=SUJ44C&decode=false", scan)));
             Assert.Contains("SU was not found", Text(Put("api/su/stockcounting/searchSU?suCodeOrSSCC=SUJ-NONE&decode=false", scan)));
+
+            var filter = new BusinessItem();
+            filter["WhsCode"] = "SUJW";
+            filter["SpecificMORQuery"] = "";
+            filter["ExcludeSUCodes"] = "";
+            var codes = Put("api/su/GetSULocationsList?pageSize=100&suCodes=SUJ41", filter).Content.ReadAsAsync<SimpleBusinessItem[]>().Result.Select(l => (string)l["SUCode"]).ToList();
+            Assert.Contains("SUJ44", codes);
+            Assert.DoesNotContain("SUJ44C", codes);
         }
     }
 }

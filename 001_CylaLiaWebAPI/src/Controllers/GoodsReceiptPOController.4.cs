@@ -1,4 +1,5 @@
 using CylaLia.WebAPI.Model.BusinessItem;
+using CylaLia.ProcessForce.API.Tools;
 using CylaLia.Tools.Documents.Enums;
 using CylaLia.Base.PopUpOptions;
 using System;
@@ -270,5 +271,8 @@ WHERE T0.""DocEntry"" = {docEntry}
             result.Content = new ObjectContent<BusinessItem>(bi, new JsonMediaTypeFormatter());
             return result;
         }
+
+        /// Whether the item is managed by batches or by serial numbers.
+        private bool ManageItemBatchesOrSerialsDetails(string itemCode) => Connection.GetManageType(itemCode) != "N";
     }
 }

@@ -27,6 +27,8 @@ namespace CylaLia.WebAPI.Controllers
 {
     public partial class InventoryTransfersController : BaseController
     {
+        private static System.Xml.Serialization.XmlSerializer serWorkflow = new System.Xml.Serialization.XmlSerializer(typeof(Model.UI.Workflows.Workflow));
+        private static System.Xml.Serialization.XmlSerializer serBusinessobject = new System.Xml.Serialization.XmlSerializer(typeof(Model.BO.BusinessObject));
         /// <summary>
         /// Builds the handheld screen for one inventory-transfer step chosen by id: add a document
         /// line, add a storage unit, pick an item (TransferItem) or put it away (PutAwayItem). It
@@ -93,7 +95,7 @@ namespace CylaLia.WebAPI.Controllers
                 // document is written back to the cache before returning.
                 if (uom.Equals("STU", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    _fileToLoad = WorkflowStepSettings.Manager.GetFileWorkflowStepsNewHUWithBin(connection, TransactionWMS.InventoryTransfer, ref step1);
+                    _fileToLoad = WorkflowStepSettings.Manager.GetFileWorkflowStepsNewHUWithBin(connection, TransactionWMS.InventoryTransfer, out step1);
                     LicensePlate lp = value.LicensePlates.FirstOrDefault(prp => ((string)prp["SUCode"]).Equals((string)line["ItemCode"], StringComparison.InvariantCultureIgnoreCase));
                     lp["ShowWarehouses"] = false;
                     lp["ShowBinEntry"] = false;

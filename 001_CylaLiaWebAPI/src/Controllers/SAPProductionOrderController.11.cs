@@ -11,13 +11,9 @@ using System.Net.Http;
 using System.Net;
 using CylaLia.WebAPI.Tools;
 using CylaLia.WebAPI.Tools.Extensions;
-using CylaLia.Core2;
 using CylaLia.WebAPI.Model.Helper;
 using CylaLia.Base.Extensions;
-using CylaLia.Models.Documents;
 using CylaLia.Tools.Documents;
-using CylaLia.WMS.Common.Interfaces.Item;
-using CylaLia.WebAPI.Helper.BusinessItem;
 using CylaLia.Base.CheckPointValidation;
 
 namespace CylaLia.WebAPI.Controllers
@@ -28,7 +24,7 @@ namespace CylaLia.WebAPI.Controllers
         /// Takes two business items: [0] is the document being edited and is returned, [1] carries
         /// the line number, sub-line id and the new quantity.
         /// </summary>
-        [HttpPut(), Route("editLineQty", Name = "editLineQty")]
+        [HttpPut(), Route("api/productionorders/editLineQty", Name = "editLineQty")]
         public HttpResponseMessage EditLineQty(BusinessItemPlaceholder value)
         {
             var connection = this.Connection;
