@@ -176,11 +176,6 @@ namespace CylaLia.WebAPI.Controllers
             return rsp;
         }
 
-        private static string EscapeSql(string value)
-        {
-            return value?.Replace("'", "''");
-        }
-
         /// <summary>
         /// Scans from index 0 with a do/while, so header[0] is read before the count is checked; an
         /// empty header therefore fails on the indexer rather than returning -1. Returns -1 only

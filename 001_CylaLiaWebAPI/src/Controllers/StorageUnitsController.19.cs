@@ -171,6 +171,11 @@ namespace CylaLia.WebAPI.Controllers
 			return response;
 		}
 
+		private static string EscapeSql(string value)
+		{
+			return value?.Replace("'", "''");
+		}
+
 		[HttpPut, Route("api/su/assembly/wizard/sucontent", Name = "sucontentwizard")]
 		public HttpResponseMessage SUAssemblyWizardSUContent(BusinessItem bi, int wmsLineNum)
 		{
