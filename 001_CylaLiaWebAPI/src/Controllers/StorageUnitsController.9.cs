@@ -131,7 +131,7 @@ namespace CylaLia.WebAPI.Controllers
             // "-1" cancels. The client then calls again with selectedOption set.
             if (string.IsNullOrEmpty(selectedOption))
             {
-                return ResponseTools.GetOptionsResponse<string, string>(
+                return ResponseTools.GetOptionsResponse(
                     Translator.Translate("SU Options"),
                   "selectedOption",
                   new KeyValuePair<string, string>("0", Translator.Translate("New SU")),
