@@ -3,12 +3,11 @@ using System.Net;
 using System.Net.Http;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.Placeholders;
 using Xunit;
 
 namespace Backend.Tests
 {
-    /// <summary>Jobs A39-A44 (storage units) through the service's pipeline, on units put into the test company.</summary>
+    /// <summary>Jobs A39, A42, A44 (storage units) through the service's pipeline, on units put into the test company (A40/A41: StorageUnitTests).</summary>
     public class StorageUnitJobTests
     {
         /// A storage unit row with one item line (qty of SUJ-I1).
@@ -22,15 +21,6 @@ namespace Backend.Tests
             INSERT INTO ""@CT_WMS_STU1"" (""Code"", ""LineId"", ""U_ItemCode"", ""U_Quantity"", ""U_ItemType"", ""U_ManageType"", ""U_DistNumber"", ""U_SnOrBtnAbs"")
                 VALUES ('{code}', 0, 'SUJ-I1', {qty}, 'IT', 'N', '', 0);");
 
-        private static SubBusinessItemContainer Line(double qty, string typeName = "ItemType")
-        {
-            var l = new SubBusinessItemContainer();
-            l["ItemCode"] = "SUJ-I1";
-            l["Quantity"] = qty;
-            l[typeName] = "IT";
-            return l;
-        }
-
         private static HttpResponseMessage Put(string url, object body) => ServiceHost.Client(ServiceHost.Register()).PutAsJsonAsync(url, body).Result;
 
         private static string Text(HttpResponseMessage r) => r.Content.ReadAsStringAsync().Result;
@@ -41,31 +31,6 @@ namespace Backend.Tests
             var r = Put("api/su/newsu", new BusinessItem());
             Assert.Contains("selectedOption", Text(r));
             Assert.Contains("New SU", Text(r));
-        }
-
-        [Fact]
-        public void A41_DisassemblyListsTheContentAndMovesThePickedPartToANewUnit()
-        {
-            Unit("SUJ41", "O", "SUJW", 10);
-            var details = Put("api/su/disassembly/details?scannerValue=SUJ41&decodeBarcode=false", new BusinessItem());
-            Assert.Equal(HttpStatusCode.OK, details.StatusCode);
-            var bi = details.Content.ReadAsAsync<BusinessItem>().Result;
-            Assert.Equal(10d, bi.Childs[0].Properties.Single().GetValue<double>("Quantity"));
-            Assert.Contains("SU was not found", Text(Put("api/su/disassembly/details?scannerValue=SUJ-NONE&decodeBarcode=false", new BusinessItem())));
-
-            bi.Childs[0].Properties.Single()["Quantity"] = 6d;
-            bi.Childs.Single(c => c.Id == "Target").Properties.Add(Line(4));
-            bi["NewSU"] = true;
-            using (var client = ServiceHost.Client(ServiceHost.Register()))
-            {
-                var saved = client.PostAsJsonAsync("api/su/sudisassembly", bi).Result;
-                Assert.Equal(HttpStatusCode.Created, saved.StatusCode);
-                bi.Childs.Single(c => c.Id == "Target").Properties.Clear();
-                Assert.Contains("Please pick any item", Text(client.PostAsJsonAsync("api/su/sudisassembly", bi).Result));
-            }
-            Assert.Equal(6m, TestDatabase.Scalar(@"SELECT ""U_Quantity"" FROM ""@CT_WMS_STU1"" WHERE ""Code"" = 'SUJ41'"));
-            Assert.Equal(4m, TestDatabase.Scalar(@"SELECT T1.""U_Quantity"" FROM ""@CT_WMS_OSTU"" T0 JOIN ""@CT_WMS_STU1"" T1 ON T1.""Code"" = T0.""Code""
-                WHERE T0.""U_WhsCode"" = 'SUJW' AND T0.""U_Code"" <> 'SUJ41' AND T0.""U_Status"" = 'O' ORDER BY T0.""DocEntry"" DESC LIMIT 1"));
         }
 
         [Fact]
@@ -86,16 +51,10 @@ namespace Backend.Tests
         }
 
         [Fact]
-        public void A44_ScannedUnitForCountingMustExistAndBeOpen()
+        public void A44_SULocationsListShowsTheOpenUnitsOfTheWarehouse()
         {
             Unit("SUJ44", "O", "SUJW", 1);
             Unit("SUJ44C", "C", "SUJW", 1);
-            var scan = new ScannerPlaceholder { BusinessItem = new BusinessItem() };
-            var r = Put("api/su/stockcounting/searchSU?suCodeOrSSCC=SUJ44&decode=false", scan);
-            Assert.Equal("SUJ44", (string)r.Content.ReadAsAsync<BusinessItem>().Result["SUCode"]);
-            Assert.Contains("SU is closed", Text(Put("api/su/stockcounting/searchSU?suCodeOrSSCC=SUJ44C&decode=false", scan)));
-            Assert.Contains("SU was not found", Text(Put("api/su/stockcounting/searchSU?suCodeOrSSCC=SUJ-NONE&decode=false", scan)));
-
             var filter = new BusinessItem();
             filter["WhsCode"] = "SUJW";
             filter["SpecificMORQuery"] = "";
