@@ -1,3 +1,5 @@
+using System;
+using System.Linq;
 using Force.DeepCloner;
 using Newtonsoft.Json;
 
@@ -33,6 +35,13 @@ namespace CylaLia.WebAPI.Model.BusinessItem
         [JsonIgnore] public bool EnableArea { get => GetValue<bool>(nameof(EnableArea)); set => SetValue(nameof(EnableArea), value); }
         [JsonIgnore] public bool NewSU { get => GetValue<bool>(nameof(NewSU)); set => SetValue(nameof(NewSU), value); }
         [JsonIgnore] public bool Save { get => GetValue<bool>(nameof(Save)); set => SetValue(nameof(Save), value); }
+
+        /// Whether the unit (in warehouse whsCode, when given) holds some of the item; withSubSUs: or a unit inside it does.
+        public bool IsItemInSU(string itemCode, string whsCode, bool withSubSUs = false) =>
+            (string.IsNullOrEmpty(whsCode) || string.Equals(WhsCode, whsCode, StringComparison.InvariantCultureIgnoreCase))
+            && Childs.Count > 0 && Childs[0].Properties.Any(l => l.GetValue("ItemType", "IT") == "IT" && l.GetValue<double>("Quantity") > 0
+                && string.Equals(l.GetValue<string>("ItemCode"), itemCode, StringComparison.InvariantCultureIgnoreCase))
+            || withSubSUs && LicensePlates.Any(s => s.IsItemInSU(itemCode, whsCode, true));
 
         /// A deep copy of the unit.
         public LicensePlate Clone() => this.DeepClone();
