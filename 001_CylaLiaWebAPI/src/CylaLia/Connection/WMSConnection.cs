@@ -51,6 +51,9 @@ namespace CylaLia.Connection
         /// ProcessForce (manufacturing add-on) is installed when its user tables are registered in the company.
         public bool IsPFInstalled => pfInstalled ?? (pfInstalled = UserTableExists("CT_PF_OMOR")).Value;
         public bool IsSerializationInstalled => serializationInstalled ?? (serializationInstalled = UserTableExists("CT_SR_OSDO")).Value;
+        /// The manufacturing add-on's table of production order operations.
+        public string MOR5TableName => "@CT_PF_MOR5";
+
         /// The ProcessForce company object; the add-on's API is not part of this build, so there is none.
         public object PFCompany => null;
 
@@ -79,6 +82,9 @@ namespace CylaLia.Connection
         /// The unit of measure whose barcode this is (OBCD).
         public string GetItemUomCodeFromBarCode(string barcode) =>
             ExecuteScalar<string>("SELECT T1.\"UomCode\" FROM \"OBCD\" T0 INNER JOIN \"OUOM\" T1 ON T1.\"UomEntry\" = T0.\"UomEntry\" WHERE T0.\"BcdCode\" = @p0", Args(barcode));
+
+        /// The DocEntry of the storage unit with that code (0 when there is none).
+        public int GetSUDocEntry(string suCode) => ExecuteScalar<int>("SELECT \"DocEntry\" FROM \"@CT_WMS_OSTU\" WHERE \"U_Code\" = @p0", Args(suCode));
 
         public bool SSCCCodeExist(string sscc) => CylaLia.Base.Extensions.SU.SUExtensions.SSCCCodeExist(this, sscc);
 
