@@ -3,6 +3,7 @@
 #region Usings
 
 using CylaLia.Base;
+using CylaLia.Base.WorkflowStepSettings.Tools;
 using CylaLia.Base.Extensions.BusinessItem;
 using CylaLia.WebAPI.Model.BO;
 using CylaLia.Base.Managers;
@@ -195,7 +196,7 @@ namespace CylaLia.WebAPI.Controllers
                 // the shared steps below.
                 if (uom.Equals("STU", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    xmlPath = WorkflowStepSettings.Manager.GetFileWorkflowStepsNewHUWithBin(con, TransactionWMS.None, ref newHuStepData);
+                    xmlPath = WorkflowStepSettings.Manager.GetFileWorkflowStepsNewHUWithBin(con, TransactionWMS.None, out newHuStepData);
 
                     LicensePlate item = DocumentsTools.FindLicencePlate(value, line.GetValue<string>("ItemCode").Trim());
 
