@@ -2,6 +2,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using CylaLia.Base.CustomConfig;
+using CylaLia.Base.Tools;
 using CylaLia.Base.SU;
 using CylaLia.Connection;
 using CylaLia.Tools.Documents;
@@ -147,6 +148,27 @@ namespace Backend.Tests
             var doc = r.Content.ReadAsAsync<BusinessItem>().Result;
             Assert.Equal((string)su["SUCode"], (string)doc.LicensePlates.Single()["SUCode"]);
             Assert.Contains(doc.Childs[0].Properties, l => (string)l["ItemCode"] == (string)su["SUCode"] && (string)l["UoM"] == "STU");
+        }
+
+        [Fact]
+        public void ABaseDocumentIsWorkedOnByOneTerminalUntilItIsFreed()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""@CT_WMS_OCCT"" (""Code"", ""Name"", ""U_Value"") VALUES ('ManagerSemaphorEnable', 'ManagerSemaphorEnable', 'Y')
+                ON CONFLICT (""Code"") DO UPDATE SET ""U_Value"" = 'Y';");
+            WMSConnection conn = TestDatabase.OpenConnection();
+            try
+            {
+                SemaphorTools.Manager.ToPassBySemaphorWithValidation(conn, "10.0.0.1", "ann", "1250000001", 990031);
+                SemaphorTools.Manager.ToPassBySemaphorWithValidation(conn, "10.0.0.1", "ann", "1250000001", 990031);
+                Assert.Contains("ann", Assert.ThrowsAny<System.Exception>(() => SemaphorTools.Manager.ToPassBySemaphorWithValidation(conn, "10.0.0.2", "bob", "1250000001", 990031)).Message);
+                SemaphorTools.Manager.DecelerateSemaphorForUserAndDevId(conn, "10.0.0.1", "ann");
+                SemaphorTools.Manager.ToPassBySemaphorWithValidation(conn, "10.0.0.2", "bob", "1250000001", 990031);
+            }
+            finally
+            {
+                SemaphorTools.Manager.DecelerateSemaphorForUserAndDevId(conn, "10.0.0.2", "bob");
+                TestDatabase.Execute(@"DELETE FROM ""@CT_WMS_OCCT"" WHERE ""Code"" = 'ManagerSemaphorEnable';");
+            }
         }
     }
 }
