@@ -153,9 +153,9 @@ namespace Backend.Tests
         [Fact]
         public void ABaseDocumentIsWorkedOnByOneTerminalUntilItIsFreed()
         {
+            WMSConnection conn = TestDatabase.OpenConnection();
             TestDatabase.Execute(@"INSERT INTO ""@CT_WMS_OCCT"" (""Code"", ""Name"", ""U_Value"") VALUES ('ManagerSemaphorEnable', 'ManagerSemaphorEnable', 'Y')
                 ON CONFLICT (""Code"") DO UPDATE SET ""U_Value"" = 'Y';");
-            WMSConnection conn = TestDatabase.OpenConnection();
             try
             {
                 SemaphorTools.Manager.ToPassBySemaphorWithValidation(conn, "10.0.0.1", "ann", "1250000001", 990031);
