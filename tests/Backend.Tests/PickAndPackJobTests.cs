@@ -14,7 +14,7 @@ using Xunit;
 namespace Backend.Tests
 {
     /// <summary>Pick and pack jobs (A29, A30, A35) through the service's routes and its registered storage-unit handler.</summary>
-    public class PickAndPackJobTests
+    public partial class PickAndPackJobTests
     {
         public PickAndPackJobTests() => TestDatabase.EnsureCreated();
 
@@ -26,26 +26,6 @@ namespace Backend.Tests
 
         private static string Header(params (string Name, object Value)[] values) =>
             "{\"Header\":[" + string.Join(",", values.Select(v => new JObject { ["Name"] = v.Name, ["Value"] = JToken.FromObject(v.Value) }.ToString())) + "]}";
-
-        [Fact]
-        public void A29_ReleasedPickListsOfACustomerComeAsOneListWithTheirBins()
-        {
-            int abs = PickAndPackTests.PickList("PPJ-I1", "PPJW1");
-            TestDatabase.Execute($@"UPDATE ""OWHS"" SET ""BinActivat"" = 'Y' WHERE ""WhsCode"" = 'PPJW1';
-                INSERT INTO ""OBIN"" (""AbsEntry"", ""BinCode"", ""WhsCode"") VALUES ({abs}, 'PPJW1-A1', 'PPJW1');
-                INSERT INTO ""ORDR"" (""DocEntry"", ""DocNum"", ""ObjType"", ""CardCode"") VALUES ({abs}, {abs}, 17, 'PPJ-C1');
-                INSERT INTO ""RDR1"" (""DocEntry"", ""LineNum"", ""ObjType"", ""ItemCode"", ""Quantity"", ""OpenQty"", ""OpenInvQty"", ""WhsCode"") VALUES ({abs}, 0, 17, 'PPJ-I1', 5, 5, 5, 'PPJW1');
-                INSERT INTO ""PKL2"" (""AbsEntry"", ""PickEntry"", ""Pkl2LinNum"", ""ItemCode"", ""BinAbs"", ""RelQtty"") VALUES ({abs}, 0, 0, 'PPJ-I1', {abs}, 5);");
-            var ok = Send("api/PickAndPack/picklists/all", Header(("TransactionWMS", (int)TransactionWMS.PickAndPack), ("CardCode", "PPJ-C1")));
-            Assert.True(HttpStatusCode.OK == ok.StatusCode, ok.Content.ReadAsStringAsync().Result);
-            var line = JObject.Parse(ok.Content.ReadAsStringAsync().Result).SelectToken("Childs[0].Properties[0]").ToString();
-            Assert.Contains("PPJ-I1", line);
-            Assert.Contains("PPJW1-A1", line);
-
-            var none = Send("api/PickAndPack/picklists/all", Header(("TransactionWMS", (int)TransactionWMS.PickAndPack), ("CardCode", "PPJ-NOBODY")));
-            Assert.NotEqual(HttpStatusCode.OK, none.StatusCode);
-            Assert.Contains("Pick List is empty", none.Content.ReadAsStringAsync().Result);
-        }
 
         [Fact]
         public void A30_AnExistingUnitAddedToAPickListIsPickedAndRemovedAgain()
