@@ -1,3 +1,4 @@
+using CylaLia.WebAPI.Controllers.SU;
 #region
 
 using System;
