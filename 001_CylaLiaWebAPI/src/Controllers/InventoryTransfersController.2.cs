@@ -27,8 +27,6 @@ namespace CylaLia.WebAPI.Controllers
 {
     public partial class InventoryTransfersController : BaseController
     {
-        private static System.Xml.Serialization.XmlSerializer serWorkflow = new System.Xml.Serialization.XmlSerializer(typeof(Model.UI.Workflows.Workflow));
-        private static System.Xml.Serialization.XmlSerializer serBusinessobject = new System.Xml.Serialization.XmlSerializer(typeof(Model.BO.BusinessObject));
         /// <summary>
         /// Builds the handheld screen for one inventory-transfer step chosen by id: add a document
         /// line, add a storage unit, pick an item (TransferItem) or put it away (PutAwayItem). It

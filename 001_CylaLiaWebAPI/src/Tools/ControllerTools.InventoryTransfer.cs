@@ -23,18 +23,6 @@ namespace CylaLia.WebAPI.Tools
 
         public partial class InventoryTransfer
         {
-            private static InventoryTransfer _manager;
-
-            public static InventoryTransfer Manager
-            {
-                get
-                {
-                    if (_manager == null)
-                        _manager = new InventoryTransfer();
-                    return _manager;
-                }
-            }
-
             /// <summary>
             /// Adds stock detail lines for one item's storage units to childsToAdd, tags each with
             /// its storage unit and direction, then renumbers every line in childsToAdd.
