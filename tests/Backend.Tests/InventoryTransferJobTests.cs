@@ -1,0 +1,152 @@
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using CylaLia.Base.CustomConfig;
+using CylaLia.Base.SU;
+using CylaLia.Connection;
+using CylaLia.Tools.Documents;
+using CylaLia.Tools.Translations;
+using CylaLia.WebAPI.LicensePlates;
+using CylaLia.WebAPI.Model.BusinessItem;
+using CylaLia.WMS.API.Services.SU;
+using OpenNETCF.IoC;
+using Xunit;
+
+namespace Backend.Tests
+{
+    /// <summary>Jobs A21-A28 (inventory transfers, requests, put-away, quick SU transfer) through the service's pipeline.</summary>
+    public class InventoryTransferJobTests
+    {
+        /// Item <paramref name="item"/> with <paramref name="qty"/> on hand in warehouse FROM of the pair (from, to), neither bin-enabled.
+        private static void Stock(string item, string from, string to, double qty) => TestDatabase.Execute($@"
+            DELETE FROM ""OITM"" WHERE ""ItemCode"" = '{item}';
+            DELETE FROM ""OITW"" WHERE ""ItemCode"" = '{item}';
+            DELETE FROM ""OWHS"" WHERE ""WhsCode"" IN ('{from}', '{to}');
+            INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""InvntryUom"") VALUES ('{item}', 'IT test item', 'pcs');
+            INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('{from}', '{from}'), ('{to}', '{to}');
+            INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('{item}', '{from}', {qty}), ('{item}', '{to}', 0);");
+
+        private static decimal OnHand(string item, string whs) => (decimal)TestDatabase.Scalar($@"SELECT ""OnHand"" FROM ""OITW"" WHERE ""ItemCode"" = '{item}' AND ""WhsCode"" = '{whs}'");
+
+        private static SubBusinessItemContainer Line(string item, string from, string to, double qty)
+        {
+            var l = new SubBusinessItemContainer();
+            l["ItemCode"] = item; l["WhsCode"] = from; l["ToWhsCode"] = to; l["Quantity"] = qty; l["UoM"] = "pcs";
+            return l;
+        }
+
+        private static string Text(HttpResponseMessage r) => r.Content.ReadAsStringAsync().Result;
+
+        [Fact]
+        public void A21_TransferRequestIsWrittenToOWTQ()
+        {
+            Stock("ITR-I1", "ITR-A", "ITR-B", 10);
+            var bi = new BusinessItem();
+            bi["TransactionWMS"] = (int)TransactionWMS.InventoryTransferRequest;
+            bi["MorDocEntry"] = "-1";
+            bi["Series"] = -1;
+            bi.Childs.Add(new SubBusinessItem { Id = "Items", Properties = { Line("ITR-I1", "ITR-A", "ITR-B", 4) } });
+            var r = ServiceHost.Client(ServiceHost.Register()).PostAsJsonAsync("api/InventoryTransferRequest", bi).Result;
+            Assert.Equal(HttpStatusCode.Created, r.StatusCode);
+            Assert.Equal(4m, TestDatabase.Scalar(@"SELECT T1.""Quantity"" FROM ""OWTQ"" T0 JOIN ""WTQ1"" T1 ON T1.""DocEntry"" = T0.""DocEntry""
+                WHERE T1.""ItemCode"" = 'ITR-I1' AND T1.""FromWhsCod"" = 'ITR-A' AND T1.""WhsCode"" = 'ITR-B' ORDER BY T0.""DocEntry"" DESC LIMIT 1"));
+            Assert.Equal(10m, OnHand("ITR-I1", "ITR-A"));
+        }
+
+        [Fact]
+        public void A22_AddNewItemPutsALineOnTheTransferAndRefusesAnEmptyCode()
+        {
+            Stock("ITS-I1", "ITS-A", "ITS-B", 5);
+            using (var client = ServiceHost.Client(ServiceHost.Register()))
+            {
+                var doc = new BusinessItem();
+                doc["WhsCode"] = "ITS-A";
+                doc["TransactionWMS"] = (int)TransactionWMS.InventoryTransfer;
+                var r = client.PutAsJsonAsync("api/inventorytransfer/AddNewItem?itemCode=ITS-I1&whsCode=ITS-A", doc).Result;
+                Assert.Equal(HttpStatusCode.OK, r.StatusCode);
+                Assert.Equal("ITS-I1", (string)r.Content.ReadAsAsync<BusinessItem>().Result.Childs[0].Properties.Single()["ItemCode"]);
+                Assert.Contains("Invalid Item Code", Text(client.PutAsJsonAsync("api/inventorytransfer/AddNewItem?itemCode=&whsCode=ITS-A", doc).Result));
+            }
+        }
+
+        [Fact]
+        public void A24_TransferTakesTheOpenLinesOfARequest()
+        {
+            Stock("ITQ-I1", "ITQ-A", "ITQ-B", 8);
+            TestDatabase.Execute(@"DELETE FROM ""WTQ1"" WHERE ""DocEntry"" = 990024; DELETE FROM ""OWTQ"" WHERE ""DocEntry"" = 990024;
+                INSERT INTO ""OWTQ"" (""DocEntry"", ""DocNum"", ""ObjType"", ""Filler"", ""ToWhsCode"") VALUES (990024, 990024, 1250000001, 'ITQ-A', 'ITQ-B');
+                INSERT INTO ""WTQ1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""Quantity"", ""OpenQty"", ""OpenInvQty"", ""FromWhsCod"", ""WhsCode"", ""unitMsr"")
+                    VALUES (990024, 0, 'ITQ-I1', 3, 3, 3, 'ITQ-A', 'ITQ-B', 'pcs'), (990024, 1, 'ITQ-I1', 2, 0, 0, 'ITQ-A', 'ITQ-B', 'pcs');");
+            using (var client = ServiceHost.Client(ServiceHost.Register()))
+            {
+                var doc = new BusinessItem();
+                doc["TransactionWMS"] = (int)TransactionWMS.InventoryTransfer;
+                var r = client.PutAsJsonAsync("api/inventorytransfers/GetDetailsDocFromRequest/990024?ignoreQuestion=false", doc).Result;
+                Assert.Equal(HttpStatusCode.OK, r.StatusCode);
+                var bi = r.Content.ReadAsAsync<BusinessItem>().Result;
+                Assert.Equal("ITQ-A", (string)bi["WhsCode"]);
+                Assert.Equal("ITQ-B", (string)bi["ToWhsCode"]);
+                Assert.Single(bi.Childs.Single(c => c.Id == "Items").Properties);
+                Assert.Equal(HttpStatusCode.NoContent, client.PutAsJsonAsync("api/inventorytransfers/GetDetailsDocFromRequest/0", doc).Result.StatusCode);
+            }
+        }
+
+        [Fact]
+        public void A28_QuickTransferMovesTheWholeUnitAndItsStock()
+        {
+            Stock("ITU-I1", "ITU-A", "ITU-B", 6);
+            TestDatabase.Execute(@"
+                DELETE FROM ""@CT_WMS_STU1"" WHERE ""Code"" = 'ITU28'; DELETE FROM ""@CT_WMS_OSTU"" WHERE ""U_Code"" = 'ITU28';
+                INSERT INTO ""@CT_WMS_OSTU"" (""Code"", ""DocEntry"", ""U_Code"", ""U_SSCC"", ""U_Status"", ""U_WhsCode"", ""U_BinAbs"", ""U_Parent"", ""CreateDate"", ""CreateTime"")
+                    VALUES ('ITU28', (SELECT COALESCE(MAX(""DocEntry""), 0) + 1 FROM ""@CT_WMS_OSTU""), 'ITU28', '', 'O', 'ITU-A', 0, '', now(), 1200);
+                INSERT INTO ""@CT_WMS_STU1"" (""Code"", ""LineId"", ""U_ItemCode"", ""U_Quantity"", ""U_ItemType"", ""U_ManageType"", ""U_DistNumber"", ""U_SnOrBtnAbs"")
+                    VALUES ('ITU28', 0, 'ITU-I1', 6, 'IT', 'N', '', 0);");
+            using (var client = ServiceHost.Client(ServiceHost.Register()))
+            {
+                var doc = new BusinessItem();
+                Assert.Contains("SU does not exists", Text(client.PutAsJsonAsync("api/suquicktransfer/selectexistingsu?code=ITU-NONE", doc).Result));
+                doc = client.PutAsJsonAsync("api/suquicktransfer/selectexistingsu?code=ITU28", doc).Result.Content.ReadAsAsync<BusinessItem>().Result;
+                Assert.Equal("ITU-A", (string)doc["WhsCode"]);
+                Assert.Contains("Destination warehouse must be different from source",
+                    Text(client.PutAsJsonAsync("api/suquicktransfer/selectwhs?ToWhsCode=ITU-A", doc).Result));
+                doc = client.PutAsJsonAsync("api/suquicktransfer/selectwhs?ToWhsCode=ITU-B", doc).Result.Content.ReadAsAsync<BusinessItem>().Result;
+                Assert.Equal(HttpStatusCode.Created, client.PostAsJsonAsync("api/suquicktransfer", doc).Result.StatusCode);
+            }
+            Assert.Equal(6m, TestDatabase.Scalar(@"SELECT T1.""Quantity"" FROM ""OWTR"" T0 JOIN ""WTR1"" T1 ON T1.""DocEntry"" = T0.""DocEntry""
+                WHERE T1.""ItemCode"" = 'ITU-I1' ORDER BY T0.""DocEntry"" DESC LIMIT 1"));
+            Assert.Equal(0m, OnHand("ITU-I1", "ITU-A"));
+            Assert.Equal(6m, OnHand("ITU-I1", "ITU-B"));
+            Assert.Equal("ITU-B", TestDatabase.Scalar(@"SELECT ""U_WhsCode"" FROM ""@CT_WMS_OSTU"" WHERE ""U_Code"" = 'ITU28'"));
+        }
+
+        [Fact]
+        public void ExistingSUAddedToATransferBringsItsSelectedLinesAndRefusesNoneSelected()
+        {
+            Stock("ITX-I1", "ITX-A", "ITX-B", 5);
+            ServiceHost.Register();
+            WMSConnection conn = TestDatabase.OpenConnection();
+            var unit = LicensePlateManager.GetNewLicensePlate(conn, true, "CT_WMS_OSTU", "", "", "ITX-A");
+            var stocked = new SubBusinessItemContainer();
+            stocked["ItemCode"] = "ITX-I1"; stocked["Quantity"] = 5d;
+            unit.Childs[0].Properties.Add(stocked);
+            new SUManager(conn).SaveSU(unit);
+            var su = new SUManager(conn).GetSU((string)unit["SUCode"]);
+            var service = RootWorkItem.Services.Get<ISUTransactionService>();
+            var reader = CustomConfigurationManager.GetReader(conn);
+            var parent = new BusinessItem();
+            parent["TransactionWMS"] = (int)TransactionWMS.InventoryTransfer;
+
+            su.Childs[0].Properties[0]["SelectedQty"] = 0d;
+            var none = new AddOrDeleteExistingSUTransaction(TransactionWMS.Add, parent) { LicensePlates = { su } };
+            Assert.Equal("Must select at least one item", service.Complete(service.RegisterTransaction(none), conn, Translator.Manager, reader).Content.ReadAsStringAsync().Result);
+
+            su.Childs[0].Properties[0]["SelectedQty"] = 3d;
+            var add = new AddOrDeleteExistingSUTransaction(TransactionWMS.Add, parent) { LicensePlates = { su } };
+            var r = service.Complete(service.RegisterTransaction(add), conn, Translator.Manager, reader);
+            Assert.Equal(HttpStatusCode.OK, r.StatusCode);
+            var doc = r.Content.ReadAsAsync<BusinessItem>().Result;
+            Assert.Equal((string)su["SUCode"], (string)doc.LicensePlates.Single()["SUCode"]);
+            Assert.Contains(doc.Childs[0].Properties, l => (string)l["ItemCode"] == (string)su["SUCode"] && (string)l["UoM"] == "STU");
+        }
+    }
+}
