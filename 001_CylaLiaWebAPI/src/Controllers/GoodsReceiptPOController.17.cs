@@ -31,7 +31,6 @@ using CylaLia.Barcode.Decoder;
 using static CylaLia.WebAPI.Tools.ControllerTools.Common;
 using CylaLia.Base.Extensions;
 using CylaLia.WebAPI.Model.UI.Workflows;
-using StorageUnitManager = CylaLia.WebAPI.Tools.ControllerTools.StorageUnit.Manager;
 using BusinessItem = CylaLia.WebAPI.Model.BusinessItem;
 
 namespace CylaLia.WebAPI.Controllers
@@ -388,7 +387,7 @@ namespace CylaLia.WebAPI.Controllers
                         }
                         if (!skipDetails || !checkWhsCode)
                         {
-                            var workflow = StorageUnitManager.PrepareWorkFlowCreateNewSUINSUWitchSUWizard(wConnection, bC, GetWorkflow, "0", "", sscc);
+                            var workflow = StorageUnit.Manager.PrepareWorkFlowCreateNewSUINSUWitchSUWizard(wConnection, bC, GetWorkflow, "0", "", sscc);
                             response.Content = new ObjectContent<Workflow>(workflow, new JsonMediaTypeFormatter());
                             response.Headers.Add("WMSContentType", "Workflow");
                             return response;
