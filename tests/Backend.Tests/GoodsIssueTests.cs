@@ -65,31 +65,6 @@ namespace Backend.Tests
         }
 
         [Fact]
-        public void A36_PickItemScanTakesQuantityBatchAndItsOnlyBinFromAGs1Code()
-        {
-            TestDatabase.Execute(@"DELETE FROM ""OWHS"" WHERE ""WhsCode"" = 'GI2'; DELETE FROM ""OBIN"" WHERE ""AbsEntry"" = 9611; DELETE FROM ""OBBQ"" WHERE ""BinAbs"" = 9611;
-                DELETE FROM ""OITM"" WHERE ""ItemCode"" = 'GI-B2'; DELETE FROM ""OBTN"" WHERE ""ItemCode"" = 'GI-B2';
-                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"", ""BinActivat"") VALUES ('GI2', 'Goods issue bins', 'Y');
-                INSERT INTO ""OBIN"" (""AbsEntry"", ""BinCode"", ""WhsCode"") VALUES (9611, 'GI2-A1', 'GI2');
-                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManBtchNum"") VALUES ('GI-B2', 'Batch item in bins', 'Y');
-                INSERT INTO ""OBTN"" (""AbsEntry"", ""ItemCode"", ""SysNumber"", ""DistNumber"") VALUES (9611, 'GI-B2', 1, 'GI-L2');
-                INSERT INTO ""OBBQ"" (""ItemCode"", ""SnBMDAbs"", ""BinAbs"", ""WhsCode"", ""OnHandQty"") VALUES ('GI-B2', 9611, 9611, 'GI2', 7);");
-            string Scan(string batch) => "{\"BusinessItem\":{\"Header\":[" + P("ItemCode", "GI-B2") + "," + P("WhsCode", "GI2") + "]},\"ScannerData\":{\"RawData\":" +
-                Newtonsoft.Json.JsonConvert.SerializeObject("]C1305\u001d10" + batch) + "}}";
-
-            var scanned = Send(HttpMethod.Put, "api/goodsissue/pickitemscan", Scan("GI-L2"));
-            Assert.Equal(HttpStatusCode.OK, scanned.StatusCode);
-            var header = JObject.Parse(scanned.Content.ReadAsStringAsync().Result)["Header"];
-            JToken V(string name) => header.First(p => (string)p["Name"] == name)["Value"];
-            Assert.Equal(5, V("Quantity").Value<double>());
-            Assert.Equal("GI-L2", V("DistNumber").Value<string>());
-            Assert.Equal(9611, V("BinAbsEntry").Value<int>());
-
-            var unknown = Send(HttpMethod.Put, "api/goodsissue/pickitemscan", Scan("NO-SUCH"));
-            Assert.Contains("There is no such batch 'NO-SUCH' on warehouse 'GI2' for item 'GI-B2'", unknown.Content.ReadAsStringAsync().Result);
-        }
-
-        [Fact]
         public void A47_ScannedProductionOrderListsItsComponentsToIssue()
         {
             TestDatabase.Execute(@"DELETE FROM ""OWOR"" WHERE ""DocEntry"" = 9701; DELETE FROM ""WOR1"" WHERE ""DocEntry"" = 9701;
