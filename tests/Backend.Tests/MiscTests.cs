@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text;
@@ -8,7 +9,7 @@ using Xunit;
 
 namespace Backend.Tests
 {
-    /// <summary>A3 menu tree, A5 client log upload, A58 scales, A59 attachment upload, A60 values/test/purchase orders.</summary>
+    /// <summary>A3 menu tree, A5 client log upload, A8 quantity scan, A54 projects, A55 check points, A58 scales, A59 attachment upload, A60 values/test/purchase orders.</summary>
     public class MiscTests
     {
         private static MultipartFormDataContent File(string name, string text, string hardwareKey = null)
@@ -50,6 +51,66 @@ namespace Backend.Tests
             var other = client.PutAsync("api/menutree/other", new StringContent("{}", Encoding.UTF8, "application/json")).Result;
             Assert.Equal(HttpStatusCode.OK, other.StatusCode);
             Assert.True(other.Content == null || other.Content.ReadAsStringAsync().Result == "");
+        }
+
+        [Fact]
+        public void ActiveProjectsListsValidProjectsAndTheScanSetsOne()
+        {
+            var client = ServiceHost.Client(ServiceHost.Register());
+            TestDatabase.Execute(@"INSERT INTO ""OPRJ"" (""PrjCode"", ""PrjName"", ""Active"", ""ValidTo"") VALUES ('A54-P1', 'A54 one', 'Y', NULL), ('A54-P2', 'A54 off', 'N', NULL), ('A54-P3', 'A54 old', 'Y', '2000-01-01')");
+            var projects = JArray.Parse(client.PutAsync("api/projects/active?pageSize=500", new StringContent("{\"Header\":[{\"Name\":\"TransactionWMS\",\"Value\":0}]}", Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
+            var codes = projects.Select(p => (string)p["Header"].First(h => (string)h["Name"] == "PrjCode")["Value"]).Where(c => c.StartsWith("A54")).ToArray();
+            Assert.Equal(new[] { "A54-P1" }, codes);
+            var item = JObject.Parse(client.PutAsync("api/projects/scanner/SelectProject", new StringContent("{\"ScannerData\":{\"RawData\":\"A54-P1\"},\"BusinessItem\":{\"Header\":[{\"Name\":\"TransactionWMS\",\"Value\":0}]}}", Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
+            Assert.Contains(item["Header"], h => (string)h["Name"] == "PrjCode" && (string)h["Value"] == "A54-P1");
+        }
+
+        [Fact]
+        public void QuantityScanTakesQuantityAndBatchAndItsOnlyBinOrRefusesABatchNotInTheWarehouse()
+        {
+            var client = ServiceHost.Client(ServiceHost.Register());
+            TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"", ""BinActivat"") VALUES ('A8W', 'A8', 'Y');
+                INSERT INTO ""OBIN"" (""AbsEntry"", ""BinCode"", ""WhsCode"") VALUES (8001, 'A8W-01', 'A8W');
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManBtchNum"") VALUES ('A8-I', 'A8 item', 'Y');
+                INSERT INTO ""OBTN"" (""AbsEntry"", ""ItemCode"", ""SysNumber"", ""DistNumber"") VALUES (8101, 'A8-I', 1, 'A8-LOT');
+                INSERT INTO ""OBBQ"" (""ItemCode"", ""SnBMDAbs"", ""BinAbs"", ""WhsCode"", ""OnHandQty"") VALUES ('A8-I', 8101, 8001, 'A8W', 4);");
+            JToken Scan(string raw) => JToken.Parse(client.PutAsync("api/documents/qtyscan", new StringContent("{\"ScannerData\":{\"RawData\":\"" + raw + "\"},\"BusinessItem\":{\"Header\":[{\"Name\":\"WhsCode\",\"Value\":\"A8W\"},{\"Name\":\"ItemCode\",\"Value\":\"A8-I\"}]}}", Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
+            var item = Scan("(30)3(10)A8-LOT");
+            string Value(string name) => (string)item["Header"].First(h => (string)h["Name"] == name)["Value"];
+            Assert.Equal(new[] { "3", "A8-LOT", "8001" }, new[] { Value("Quantity"), Value("DistNumber"), Value("BinAbsEntry") });
+            Assert.Contains("There is no such batch 'A8-NONE' on warehouse 'A8W'", Scan("(30)3(10)A8-NONE").ToString());
+
+            HttpResponseMessage Qty(string raw) => client.PutAsync("api/scanner/ScanQty", new StringContent("{\"ScannerData\":{\"RawData\":\"" + raw + "\",\"ScannerValue\":\"" + raw + "\"},\"BusinessItem\":{\"Header\":[{\"Name\":\"Quantity\",\"Value\":1}]}}", Encoding.UTF8, "application/json")).Result;
+            Assert.Contains("{\"Name\":\"Quantity\",\"Value\":7.0", Qty("(30)7").Content.ReadAsStringAsync().Result);
+            Assert.Contains("{\"Name\":\"Quantity\",\"Value\":12.0", Qty("12").Content.ReadAsStringAsync().Result);
+            Assert.Equal(HttpStatusCode.BadRequest, Qty("").StatusCode);
+        }
+
+        [Fact]
+        public void CheckPointRefusesWithItsQueryMessageAndBatchNumbersRefuseForbiddenCharacters()
+        {
+            var token = ServiceHost.Register();
+            var client = ServiceHost.Client(token);
+            var connection = CylaLia.Connection.ConnectionManager.Manager.GetConnection(token);
+            TestDatabase.Execute(@"INSERT INTO ""@CT_WMS_OCCT"" (""Code"", ""Name"", ""U_Value"") VALUES ('ManagerCheckPointValidationEnabled', 'A55', 'true'),
+                ('CheckPoint_None_BinSelection_Use', 'A55', 'true'), ('CheckPoint_None_BinSelection_Compare', 'A55', 'OK'),
+                ('CheckPoint_None_BinSelection_SQL', 'A55', 'SELECT CASE WHEN ''@BinCode'' = ''A55-01'' THEN ''OK'' ELSE ''NO'' END, ''Bin @BinCode is closed''')");
+            CylaLia.Base.CustomConfig.CustomConfigurationManager.RemoveCustomConfigurationReader(connection);
+            HttpResponseMessage Put(string route, string name, string value) => client.PutAsync(route, new StringContent("{\"Header\":[{\"Name\":\"TransactionWMS\",\"Value\":0},{\"Name\":\"" + name + "\",\"Value\":\"" + value + "\"}]}", Encoding.UTF8, "application/json")).Result;
+            try
+            {
+                Assert.Equal(HttpStatusCode.NoContent, Put("api/validation/checkpoint/binselection", "BinCode", "A55-01").StatusCode);
+                var refused = Put("api/validation/checkpoint/binselection", "BinCode", "A55-02");
+                Assert.Contains("Bin A55-02 is closed", refused.ReasonPhrase + refused.Content.ReadAsStringAsync().Result);
+            }
+            finally
+            {
+                TestDatabase.Execute(@"DELETE FROM ""@CT_WMS_OCCT"" WHERE ""Name"" = 'A55'");
+                CylaLia.Base.CustomConfig.CustomConfigurationManager.RemoveCustomConfigurationReader(connection);
+            }
+            Assert.Equal(HttpStatusCode.NoContent, Put("api/validation/BatchNumberCheckCharacters", "BatchNumber", "A55-L1").StatusCode);
+            var forbidden = Put("api/validation/BatchNumberCheckCharacters", "BatchNumber", "A55;L1");
+            Assert.Contains("Forbidden character", forbidden.ReasonPhrase + forbidden.Content.ReadAsStringAsync().Result);
         }
 
         [Fact]

@@ -14,7 +14,7 @@ using Xunit;
 namespace Backend.Tests
 {
     /// <summary>Pick and pack jobs (A29, A30, A35) through the service's routes and its registered storage-unit handler.</summary>
-    public class PickAndPackJobTests
+    public partial class PickAndPackJobTests
     {
         public PickAndPackJobTests() => TestDatabase.EnsureCreated();
 
@@ -28,26 +28,6 @@ namespace Backend.Tests
             "{\"Header\":[" + string.Join(",", values.Select(v => new JObject { ["Name"] = v.Name, ["Value"] = JToken.FromObject(v.Value) }.ToString())) + "]}";
 
         [Fact]
-        public void A29_ReleasedPickListsOfACustomerComeAsOneListWithTheirBins()
-        {
-            int abs = PickAndPackTests.PickList("PPJ-I1", "PPJW1");
-            TestDatabase.Execute($@"UPDATE ""OWHS"" SET ""BinActivat"" = 'Y' WHERE ""WhsCode"" = 'PPJW1';
-                INSERT INTO ""OBIN"" (""AbsEntry"", ""BinCode"", ""WhsCode"") VALUES ({abs}, 'PPJW1-A1', 'PPJW1');
-                INSERT INTO ""ORDR"" (""DocEntry"", ""DocNum"", ""ObjType"", ""CardCode"") VALUES ({abs}, {abs}, 17, 'PPJ-C1');
-                INSERT INTO ""RDR1"" (""DocEntry"", ""LineNum"", ""ObjType"", ""ItemCode"", ""Quantity"", ""OpenQty"", ""OpenInvQty"", ""WhsCode"") VALUES ({abs}, 0, 17, 'PPJ-I1', 5, 5, 5, 'PPJW1');
-                INSERT INTO ""PKL2"" (""AbsEntry"", ""PickEntry"", ""Pkl2LinNum"", ""ItemCode"", ""BinAbs"", ""RelQtty"") VALUES ({abs}, 0, 0, 'PPJ-I1', {abs}, 5);");
-            var ok = Send("api/PickAndPack/picklists/all", Header(("TransactionWMS", (int)TransactionWMS.PickAndPack), ("CardCode", "PPJ-C1")));
-            Assert.Equal(HttpStatusCode.OK, ok.StatusCode);
-            var line = JObject.Parse(ok.Content.ReadAsStringAsync().Result).SelectToken("Childs[0].Properties[0]").ToString();
-            Assert.Contains("PPJ-I1", line);
-            Assert.Contains("PPJW1-A1", line);
-
-            var none = Send("api/PickAndPack/picklists/all", Header(("TransactionWMS", (int)TransactionWMS.PickAndPack), ("CardCode", "PPJ-NOBODY")));
-            Assert.NotEqual(HttpStatusCode.OK, none.StatusCode);
-            Assert.Contains("Pick List is empty", none.Content.ReadAsStringAsync().Result);
-        }
-
-        [Fact]
         public void A30_AnExistingUnitAddedToAPickListIsPickedAndRemovedAgain()
         {
             _ = ServiceHost.Client();
@@ -55,7 +35,8 @@ namespace Backend.Tests
             var parent = new BusinessItem();
             parent["CardCode"] = "PPJ-C2";
             var line = new SubBusinessItemContainer();
-            line["ItemCode"] = "PPJ-I2"; line["PickAbsEntry"] = abs; line["PickLineNum"] = 0; line["OpenQuantity"] = 5d; line["BaseDocEntry"] = abs; line["BaseDocumentType"] = 17;
+            line["ItemCode"] = "PPJ-I2"; line["PickAbsEntry"] = abs; line["PickLineNum"] = 0; line["OpenQuantity"] = 5d; line["Ordered"] = 5d; line["Quantity"] = 0d; line["NumPerMsr"] = 1d;
+            line["WhsCode"] = "PPJW2"; line["BaseDocEntry"] = abs; line["BaseDocLineNum"] = 0; line["BaseDocumentType"] = 17;
             parent.Childs.Add(new SubBusinessItem { Id = "Items", Properties = { line } });
             WMSConnection conn = TestDatabase.OpenConnection();
             var stock = CylaLia.WebAPI.LicensePlates.LicensePlateManager.GetNewLicensePlate(conn, true, "CT_WMS_OSTU", "", "", "PPJW2");

@@ -27,6 +27,7 @@ using System.Xml;
 
 using CylaLia.Base.UDF;
 using CylaLia.WebAPI.Model.BO;
+using CylaLia.Core;
 namespace CylaLia.WebAPI.Controllers
 {
     public partial class StorageUnitsController : BaseController
@@ -120,7 +121,7 @@ namespace CylaLia.WebAPI.Controllers
                     licensePlate["TransactionWMS"] = transactionWMS;
                     licensePlate["ShowUDF"] = UDFConfigReader.ShowUDFButton(
                         Connection,
-                        transactionWMS.GetUDFConfigTransactionTypeForSUHeader()
+                        SUTools.GetUDFConfigTransactionTypeForSUHeader(transactionWMS)
                     );
 
                     // A new unit starts with one base unit.
