@@ -9,8 +9,19 @@ namespace CylaLia.WebAPI.Controllers
     {
         private class AddSUReturnType
         {
-            public object Content;
+            public dynamic Content;
             public int ContentType;
+
+            /// ContentType: Content is the answer to send (read as HttpResponseMessage, set as AddSUReturnEnum.ResponseType.HttpResponse) or the document with the SU.
+            public const int HttpResponseMessage = 0, SUDocument = 1;
+
+            public static class AddSUReturnEnum
+            {
+                public static class ResponseType
+                {
+                    public const int HttpResponse = AddSUReturnType.HttpResponseMessage, SUDocument = AddSUReturnType.SUDocument;
+                }
+            }
         }
 
         #region Xml Serializers

@@ -64,7 +64,7 @@ namespace CylaLia.WebAPI.Controllers
 
 			SUManager SUM = new SUManager(this.Connection);
 			SUTools st = new SUTools() { Connection = this.Connection };
-			HttpRequestMessageExtensions.ClientType type = Request.GetClientType();
+			CylaLia.Base.Extensions.Http.HttpRequestMessageExtensions.ClientType type = Request.GetClientType();
 
 
 
@@ -209,7 +209,7 @@ namespace CylaLia.WebAPI.Controllers
 			// with the header location fields copied in. Every other case adds the full SU copy.
 			if (value.WorkflowID.EqualsICIC("GOODSRECEIPTPO") ||
 			  ((value.WorkflowID.EqualsICIC("DELIVERY") || value.WorkflowID.EqualsICIC("SUCREATOR")) &&
-				(type == HttpRequestMessageExtensions.ClientType.Web || type == HttpRequestMessageExtensions.ClientType.VCL))
+				(type == CylaLia.Base.Extensions.Http.HttpRequestMessageExtensions.ClientType.Web || type == CylaLia.Base.Extensions.Http.HttpRequestMessageExtensions.ClientType.VCL))
 			   )
 			{
 				shortSu["WhsCode"] = suHeaderObject["WhsCode"];
@@ -292,8 +292,8 @@ namespace CylaLia.WebAPI.Controllers
 					// Web, VCL and non-DELIVERY callers hold short SU records, which are expanded
 					// to full plates first. GOODSRECEIPTPO is excluded and keeps its plates as
 					// they are.
-					bool loadFromShortValue = type == HttpRequestMessageExtensions.ClientType.Web
-						|| type == HttpRequestMessageExtensions.ClientType.VCL
+					bool loadFromShortValue = type == CylaLia.Base.Extensions.Http.HttpRequestMessageExtensions.ClientType.Web
+						|| type == CylaLia.Base.Extensions.Http.HttpRequestMessageExtensions.ClientType.VCL
 						|| !value.WorkflowID.Equals("DELIVERY");
 					if (loadFromShortValue && !value.WorkflowID.Equals("GOODSRECEIPTPO"))
 					{
@@ -326,8 +326,8 @@ namespace CylaLia.WebAPI.Controllers
 				if (itemFound != null)
 				{
 					var suLicensePlate = value.LicensePlates;
-					bool loadFromShortValue = type == HttpRequestMessageExtensions.ClientType.Web
-						|| type == HttpRequestMessageExtensions.ClientType.VCL
+					bool loadFromShortValue = type == CylaLia.Base.Extensions.Http.HttpRequestMessageExtensions.ClientType.Web
+						|| type == CylaLia.Base.Extensions.Http.HttpRequestMessageExtensions.ClientType.VCL
 						|| !value.WorkflowID.Equals("DELIVERY");
 
 					if (loadFromShortValue && !value.WorkflowID.Equals("GOODSRECEIPTPO"))
