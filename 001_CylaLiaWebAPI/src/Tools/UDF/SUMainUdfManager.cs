@@ -190,6 +190,8 @@ namespace CylaLia.WebAPI.Tools.UDF
         /// </summary>
         private TransactionWMS _transaction;
 
+        private WMSConnection _conn;
+
         /// <summary>
         /// The udf manager model.
         /// </summary>
