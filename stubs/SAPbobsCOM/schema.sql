@@ -153,6 +153,8 @@ CREATE TABLE "OBCD" ("BcdEntry" serial PRIMARY KEY, "BcdCode" varchar(254), "Bcd
 ALTER TABLE "OITM" ADD COLUMN IF NOT EXISTS "U_CTCatchWeight" char(1) DEFAULT 'N', ADD COLUMN IF NOT EXISTS "MinLevel" numeric(19,6) DEFAULT 0,
     ADD COLUMN IF NOT EXISTS "ByWh" char(1) DEFAULT 'N', ADD COLUMN IF NOT EXISTS "BlockZeroQ" char(1) DEFAULT 'N', ADD COLUMN IF NOT EXISTS "SalPackUn" numeric(19,6) DEFAULT 1;
 ALTER TABLE "OITW" ADD COLUMN IF NOT EXISTS "DftBinAbs" int;
+CREATE TABLE "ONNM" ("ObjectCode" varchar(20) PRIMARY KEY, "DfltSeries" int);
+CREATE TABLE "NNM2" ("ObjectCode" varchar(20), "Series" int, "UserSign" int, PRIMARY KEY ("ObjectCode", "UserSign"));
 ALTER TABLE "OADM" ADD COLUMN IF NOT EXISTS "BlockNegInv" char(1) DEFAULT 'N', ADD COLUMN IF NOT EXISTS "AllowPickListEmptyBin" char(1) DEFAULT 'N';
 
 -- grpo: the columns the goods receipt PO and return queries read.
@@ -177,9 +179,6 @@ CREATE TABLE IF NOT EXISTS "@CT_PF_OIDT" ("Code" varchar(50) PRIMARY KEY, "U_Ite
 CREATE TABLE IF NOT EXISTS "@CT_PF_IDT1" ("Code" varchar(50), "LineId" int, "U_ParentItemCode" varchar(50), "U_Code" varchar(20), "U_Description" varchar(100),
     "U_Default" char(1) DEFAULT 'N', PRIMARY KEY ("Code", "LineId"));
 -- misc
--- Document numbering: the object's default series (ONNM) and a user's default series (NNM2).
-CREATE TABLE IF NOT EXISTS "ONNM" ("ObjectCode" varchar(20) PRIMARY KEY, "DfltSeries" int);
-CREATE TABLE IF NOT EXISTS "NNM2" ("ObjectCode" varchar(20), "UserSign" int, "Series" int, PRIMARY KEY ("ObjectCode", "UserSign"));
 -- Employees (their ERP user) and the user's label printer (a user field).
 CREATE TABLE IF NOT EXISTS "OHEM" ("empID" int PRIMARY KEY, "userId" int, "firstName" varchar(50), "lastName" varchar(50));
 ALTER TABLE "OUSR" ADD COLUMN IF NOT EXISTS "U_PrinterName" varchar(100);
