@@ -13,7 +13,6 @@ using CylaLia.Tools.Documents;
 using System.Web.Http;
 using CylaLia.BaseLayer.DI;
 using CylaLia.WebAPI.Tools;
-using CylaLia.WebAPI.Tools.Mappers;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 using System;
 using CylaLia.Connection;

@@ -9,7 +9,6 @@ using CylaLia.WebAPI.Model.TimeActionFilter;
 using Newtonsoft.Json;
 using CylaLia.Base.Managers;
 using CylaLia.WebAPI.Model.UI.AppDescription;
-using CylaLia.Base.DataModel;
 using System.Data;
 using System.Linq;
 using CylaLia.Core2;
