@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Backend.Tests
 {
-    /// <summary>A3 menu tree, A5 client log upload, A8 quantity scan, A54 projects, A55 check points, A58 scales, A59 attachment upload, A60 values/test/purchase orders.</summary>
+    /// <summary>A3 menu tree, A4 client download, A5 client log upload, A8 quantity scan, A54 projects, A55 check points, A58 scales, A59 attachment upload, A60 values/test/purchase orders.</summary>
     public class MiscTests
     {
         private static MultipartFormDataContent File(string name, string text, string hardwareKey = null)
@@ -111,6 +111,32 @@ namespace Backend.Tests
             Assert.Equal(HttpStatusCode.NoContent, Put("api/validation/BatchNumberCheckCharacters", "BatchNumber", "A55-L1").StatusCode);
             var forbidden = Put("api/validation/BatchNumberCheckCharacters", "BatchNumber", "A55;L1");
             Assert.Contains("Forbidden character", forbidden.ReasonPhrase + forbidden.Content.ReadAsStringAsync().Result);
+        }
+
+        [Fact]
+        public void ClientDownloadGivesTheLatestBuildOrSaysThereIsNone()
+        {
+            var client = ServiceHost.Client();
+            var android = CylaLia.Tools.FileTools.GetAndroidBuildsDirectory();
+            Directory.CreateDirectory(android);
+            System.IO.File.WriteAllText(Path.Combine(android, "wms-a4-1.0.apk"), "old");
+            System.IO.File.WriteAllText(Path.Combine(android, "wms-a4-1.1.apk"), "new");
+            var download = client.GetAsync("download/getlatestandroidapp").Result;
+            Assert.Equal("wms-a4-1.1.apk", download.Content.Headers.ContentDisposition.FileName);
+            Assert.Equal("new", download.Content.ReadAsStringAsync().Result);
+            Directory.CreateDirectory(CylaLia.Tools.FileTools.GetDesktopBuildsDirectory());
+            Assert.Contains("No .msi file found", client.GetAsync("download/getlatestdesktopapp").Result.Content.ReadAsStringAsync().Result);
+        }
+
+        [Fact]
+        public void DefaultDocumentSeriesIsTheUsersElseTheObjects()
+        {
+            var client = ServiceHost.Client(ServiceHost.Register());
+            TestDatabase.Execute(@"INSERT INTO ""ONNM"" (""ObjectCode"", ""DfltSeries"") VALUES ('A54A', 12), ('A54B', 13);
+                INSERT INTO ""NNM2"" (""ObjectCode"", ""UserSign"", ""Series"") VALUES ('A54B', 1, 15);");
+            Assert.Equal("12", client.GetAsync("api/documentseries/default/A54A").Result.Content.ReadAsStringAsync().Result);
+            Assert.Equal("15", client.GetAsync("api/documentseries/default/A54B").Result.Content.ReadAsStringAsync().Result);
+            Assert.Equal("0", client.GetAsync("api/documentseries/default/A54C").Result.Content.ReadAsStringAsync().Result);
         }
 
         [Fact]
