@@ -140,6 +140,20 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void DimensionListsValidActiveCentresAndSaveCopiesTheChosenOnesIntoTheDocument()
+        {
+            var client = ServiceHost.Client(ServiceHost.Register());
+            TestDatabase.Execute(@"INSERT INTO ""OOCR"" (""OcrCode"", ""OcrName"", ""DimCode"", ""Active"") VALUES ('A54C1', 'A54 one', 1, 'Y'), ('A54C2', 'A54 off', 1, 'N'), ('A54C3', 'A54 old', 1, 'Y');
+                INSERT INTO ""OCR1"" (""OcrCode"", ""ValidFrom"", ""ValidTo"") VALUES ('A54C3', '2000-01-01', '2000-12-31');");
+            var centres = JArray.Parse(client.GetAsync("api/dimensions/1").Result.Content.ReadAsStringAsync().Result)
+                .Select(c => (string)c["Header"].First(h => (string)h["Name"] == "OcrCode")["Value"]).Where(c => c.StartsWith("A54")).ToArray();
+            Assert.Equal(new[] { "A54C1" }, centres);
+            var saved = JObject.Parse(client.PutAsync("api/dimensions/save", new StringContent("{\"BusinessItems\":[{\"Header\":[{\"Name\":\"DocNum\",\"Value\":54}]},{\"Header\":[{\"Name\":\"OcrCode\",\"Value\":\"A54C1\"},{\"Name\":\"OcrCode2\",\"Value\":null}]}]}", Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
+            Assert.Contains(saved["Header"], h => (string)h["Name"] == "OcrCode" && (string)h["Value"] == "A54C1");
+            Assert.Contains(saved["Header"], h => (string)h["Name"] == "OcrCode2" && (string)h["Value"] == "");
+        }
+
+        [Fact]
         public void ScalesSetTheWeighedQuantity()
         {
             var response = ServiceHost.Client(ServiceHost.Register()).PutAsync("api/scales/setweight?value=12.5",
