@@ -39,7 +39,7 @@ namespace SAPbobsCOM
                     {
                         var row = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
                         for (int i = 0; i < r.FieldCount; i++)
-                            row[r.GetName(i)] = r.IsDBNull(i) ? null : r.GetValue(i);
+                            row[r.GetName(i)] = r.IsDBNull(i) ? null : r.GetValue(i) is decimal d ? (double)d : r.GetValue(i);
                         result.Add(row);
                     }
             }

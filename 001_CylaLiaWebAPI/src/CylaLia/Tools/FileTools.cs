@@ -20,7 +20,7 @@ namespace CylaLia.Tools
         public static string GetWinCEBuildsDirectory() => Path.Combine(GetApplicationDirectory(), "Builds", "WinCE");
 
         /// The image (png) of that id in the Images folder.
-        public static string GetImagePath(string id) => Path.Combine(GetApplicationDirectory(), "Images", id + ".png");
+        public static string GetImagePath(string id, string extension = "png") => Path.Combine(GetApplicationDirectory(), "Images", id + "." + extension);
 
         public static string GetFileAsBase64(string path) => System.Convert.ToBase64String(File.ReadAllBytes(path));
 

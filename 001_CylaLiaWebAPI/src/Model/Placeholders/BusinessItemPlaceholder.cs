@@ -6,10 +6,9 @@ using Newtonsoft.Json;
 namespace CylaLia.WebAPI.Model.Placeholders
 {
     /// Several BusinessItems sent together; the first is usually the document, the second the edited line.
-    public class BusinessItemPlaceholder
+    public class BusinessItemPlaceholder : PlaceholderBase
     {
         public string WorkflowID { get; set; }
-        public List<BI.BusinessItem> BusinessItems { get; set; } = new List<BI.BusinessItem>();
 
         [JsonIgnore]
         public BI.BusinessItem First => BusinessItems.FirstOrDefault();
