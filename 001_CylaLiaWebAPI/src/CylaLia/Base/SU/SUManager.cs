@@ -76,7 +76,7 @@ namespace CylaLia.Base.SU
             var su = new LicensePlate();
             su["Code"] = (string)row.GetProperty("Code");
             su["DocEntry"] = Convert.ToInt32(row.GetProperty("DocEntry") ?? 0);
-            foreach (var c in HeaderColumns) su[c[0]] = (object)row.GetProperty(c[1]);
+            foreach (var c in HeaderColumns) su[c[0]] = Value((object)row.GetProperty(c[1]));
             su["InDb"] = true;
             var content = new SubBusinessItem { Id = "Content" };
             su.Childs.Add(content);
@@ -84,7 +84,7 @@ namespace CylaLia.Base.SU
             for (int i = 0; i < rows.Count; i++)
             {
                 var r = new SubBusinessItemContainer();
-                foreach (var c in LineColumns) r[c[0]] = (object)rows.Item(i).GetProperty(c[1]);
+                foreach (var c in LineColumns) r[c[0]] = Value((object)rows.Item(i).GetProperty(c[1]));
                 r["ItemType"] = r.GetValue("ItemType", "IT");
                 if (r.GetValue<string>("ItemType") == "SU")
                 {
@@ -113,6 +113,9 @@ namespace CylaLia.Base.SU
             }
             return su;
         }
+
+        /// A stored value as the screens compute with it (numbers as double).
+        private static object Value(object v) => v is decimal d ? (double)d : v;
 
         public LicensePlate GetShortSU(string suCode, TransactionWMS transaction) => GetSU(suCode, false);
 
