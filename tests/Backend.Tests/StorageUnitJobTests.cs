@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Backend.Tests
 {
-    /// <summary>Jobs A39, A42, A44 (storage units) through the service's pipeline, on units put into the test company (A40/A41: StorageUnitTests).</summary>
+    /// <summary>Jobs A39-A42, A44 (storage units) through the service's pipeline, on units put into the test company.</summary>
     public class StorageUnitJobTests
     {
         /// A storage unit row with one item line (qty of SUJ-I1).
@@ -21,6 +21,15 @@ namespace Backend.Tests
             INSERT INTO ""@CT_WMS_STU1"" (""Code"", ""LineId"", ""U_ItemCode"", ""U_Quantity"", ""U_ItemType"", ""U_ManageType"", ""U_DistNumber"", ""U_SnOrBtnAbs"")
                 VALUES ('{code}', 0, 'SUJ-I1', {qty}, 'IT', 'N', '', 0);");
 
+        private static SubBusinessItemContainer Line(double qty)
+        {
+            var l = new SubBusinessItemContainer();
+            l["ItemCode"] = "SUJ-I1";
+            l["Quantity"] = qty;
+            l["ItemType"] = "IT";
+            return l;
+        }
+
         private static HttpResponseMessage Put(string url, object body) => ServiceHost.Client(ServiceHost.Register()).PutAsJsonAsync(url, body).Result;
 
         private static string Text(HttpResponseMessage r) => r.Content.ReadAsStringAsync().Result;
@@ -31,6 +40,42 @@ namespace Backend.Tests
             var r = Put("api/su/newsu", new BusinessItem());
             Assert.Contains("selectedOption", Text(r));
             Assert.Contains("New SU", Text(r));
+        }
+
+        [Fact]
+        public void A40_EditingAQuantityInSUInfoIsCheckedAgainstTheStock()
+        {
+            Unit("SUJ40", "O", "SUJW", 6);
+            var info = new CylaLia.Base.SU.SUManager(TestDatabase.OpenConnection()).GetSU("SUJ40");
+            info["StockQuantity"] = 8d;
+            info["WMSLineNum"] = 1;
+            info["Quantity"] = 9d;
+            Assert.Contains("Cannot pick more than 8", Text(Put("api/su/suinfo/saveeditqty", info)));
+            info["Quantity"] = 4d;
+            var line = Put("api/su/suinfo/saveeditqty", info).Content.ReadAsAsync<BusinessItem>().Result.Childs[0].Properties.Single();
+            Assert.Equal(new[] { 4d, 6d, 4d }, new[] { line.GetValue<double>("Quantity"), line.GetValue<double>("OriginalQty"), line.SubLines[0].GetValue<double>("Quantity") });
+        }
+
+        [Fact]
+        public void A41_DisassemblyListsTheContentAndMovesThePickedPartToANewUnit()
+        {
+            Unit("SUJ41", "O", "SUJW41", 10);
+            var bi = Put("api/su/disassembly/details?scannerValue=SUJ41&decodeBarcode=false", new BusinessItem()).Content.ReadAsAsync<BusinessItem>().Result;
+            Assert.Equal(10d, bi.Childs[0].Properties.Single().GetValue<double>("Quantity"));
+            Assert.Contains("SU was not found", Text(Put("api/su/disassembly/details?scannerValue=SUJ-NONE&decodeBarcode=false", new BusinessItem())));
+
+            bi.Childs[0].Properties.Single()["Quantity"] = 6d;
+            bi.Childs.Single(c => c.Id == "Target").Properties.Add(Line(4));
+            bi["NewSU"] = true;
+            using (var client = ServiceHost.Client(ServiceHost.Register()))
+            {
+                Assert.Equal(HttpStatusCode.Created, client.PostAsJsonAsync("api/su/sudisassembly", bi).Result.StatusCode);
+                bi.Childs.Single(c => c.Id == "Target").Properties.Clear();
+                Assert.Contains("Please pick any item", Text(client.PostAsJsonAsync("api/su/sudisassembly", bi).Result));
+            }
+            Assert.Equal(6m, TestDatabase.Scalar(@"SELECT ""U_Quantity"" FROM ""@CT_WMS_STU1"" WHERE ""Code"" = 'SUJ41'"));
+            Assert.Equal(4m, TestDatabase.Scalar(@"SELECT T1.""U_Quantity"" FROM ""@CT_WMS_OSTU"" T0 JOIN ""@CT_WMS_STU1"" T1 ON T1.""Code"" = T0.""Code""
+                WHERE T0.""U_WhsCode"" = 'SUJW41' AND T0.""U_Code"" <> 'SUJ41' ORDER BY T0.""DocEntry"" DESC LIMIT 1"));
         }
 
         [Fact]
