@@ -56,7 +56,10 @@ namespace Backend.Tests
         [Fact]
         public void ActiveProjectsListsValidProjectsAndTheScanSetsOne()
         {
-            var client = ServiceHost.Client(ServiceHost.Register());
+            var token = ServiceHost.Register();
+            // The login gives the terminal its scanner's decoder, which this scan uses as it is.
+            CylaLia.WebAPI.Tools.IdentityTools.Manager.RegisterBarCodeScanner(new HttpRequestMessage(), CylaLia.Connection.ConnectionManager.Manager.GetConnection(token), token);
+            var client = ServiceHost.Client(token);
             TestDatabase.Execute(@"INSERT INTO ""OPRJ"" (""PrjCode"", ""PrjName"", ""Active"", ""ValidTo"") VALUES ('A54-P1', 'A54 one', 'Y', NULL), ('A54-P2', 'A54 off', 'N', NULL), ('A54-P3', 'A54 old', 'Y', '2000-01-01')");
             var projects = JArray.Parse(client.PutAsync("api/projects/active?pageSize=500", new StringContent("{\"Header\":[{\"Name\":\"TransactionWMS\",\"Value\":0}]}", Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
             var codes = projects.Select(p => (string)p["Header"].First(h => (string)h["Name"] == "PrjCode")["Value"]).Where(c => c.StartsWith("A54")).ToArray();
