@@ -15,7 +15,7 @@ namespace CylaLia.WebAPI.LicensePlates
         public const string Open = "O", Closed = "C";
 
         /// The storage unit code the scan names: the SU found by the barcode's SSCC (AI 00) or by the raw value as code or SSCC;
-        /// when existingSu is false and none is found, the value itself.
+        /// the value itself when no unit has it (a code for a new unit).
         public static string GetSUCodeFromScanner(BarcodeDecoder decoder, string scannerValue, WMSConnection conn, bool existingSu = true)
         {
             string value = decoder != null && decoder.HasValue(SupportedApplicationIdentifier.SSCC) ? decoder.GetValue(SupportedApplicationIdentifier.SSCC) : scannerValue;
