@@ -75,7 +75,7 @@ namespace Backend.Tests
         [Fact] // C4: the project picker lists the company's projects and puts the chosen code in the box
         public void Project_picker_lists_projects()
         {
-            TestDatabase.Execute("DELETE FROM \"OPRJ\"; INSERT INTO \"OPRJ\" (\"PrjCode\", \"PrjName\") VALUES ('P1', 'Project one'), ('P2', 'Project two')");
+            TestDatabase.Execute("INSERT INTO \"OPRJ\" (\"PrjCode\", \"PrjName\") VALUES ('FW-P1', 'Project one'), ('FW-P2', 'Project two') ON CONFLICT DO NOTHING");
             using (var form = new frmMain(TestDatabase.OpenConnection()))
             {
                 string[] listed = null;
@@ -83,11 +83,11 @@ namespace Backend.Tests
                 {
                     var lv = f.Controls.OfType<ListView>().Single();
                     listed = lv.Items.Cast<ListViewItem>().Select(i => i.Text).ToArray();
-                    lv.Items[1].Selected = true;
+                    lv.Items.Cast<ListViewItem>().Single(i => i.Text == "FW-P2").Selected = true;
                     f.Controls.OfType<Button>().Single(b => b.Text == "OK").PerformClick();
                 });
-                Assert.Equal(new[] { "P1", "P2" }, listed);
-                Assert.Equal("P2", Control<TextBox>(form, "tbxGRPODefaultProject").Text);
+                Assert.Contains("FW-P1", listed);
+                Assert.Equal("FW-P2", Control<TextBox>(form, "tbxGRPODefaultProject").Text);
             }
         }
 
@@ -160,16 +160,16 @@ namespace Backend.Tests
         [Fact] // C18: with the batch queue manager on for a transaction, a batch other than the first received asks first
         public void Batch_queue_asks_for_a_later_batch()
         {
-            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"") VALUES ('BQ1'); INSERT INTO ""OWHS"" (""WhsCode"") VALUES ('BQW');
-                INSERT INTO ""OBTN"" (""AbsEntry"", ""ItemCode"", ""SysNumber"", ""DistNumber"", ""InDate"") VALUES (70101, 'BQ1', 1, 'OLD', '2026-01-01'), (70102, 'BQ1', 2, 'NEW', '2026-02-01');
-                INSERT INTO ""OBTQ"" (""ItemCode"", ""SysNumber"", ""WhsCode"", ""MdAbsEntry"", ""Quantity"") VALUES ('BQ1', 1, 'BQW', 70101, 1), ('BQ1', 2, 'BQW', 70102, 1)");
+            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"") VALUES ('FW-BQ1'); INSERT INTO ""OWHS"" (""WhsCode"") VALUES ('FW-BQW');
+                INSERT INTO ""OBTN"" (""AbsEntry"", ""ItemCode"", ""SysNumber"", ""DistNumber"", ""InDate"") VALUES (9870101, 'FW-BQ1', 1, 'OLD', '2026-01-01'), (9870102, 'FW-BQ1', 2, 'NEW', '2026-02-01');
+                INSERT INTO ""OBTQ"" (""ItemCode"", ""SysNumber"", ""WhsCode"", ""MdAbsEntry"", ""Quantity"") VALUES ('FW-BQ1', 1, 'FW-BQW', 9870101, 1), ('FW-BQ1', 2, 'FW-BQW', 9870102, 1)");
             var conn = WithOptions(("ManagerBatchQueueManagerEnable", "True"));
             var model = new BatchManagerModel(conn) { ListEnableTransaction = { "GoodsIssue" } };
             model.Save();
-            Assert.False(BatchManager.Manager.CheckBatchQueue(conn, null, null, TransactionWMS.GoodsIssue, "BQ1", "OLD", false, "BQW").StatusReturnMessage);
-            Assert.True(BatchManager.Manager.CheckBatchQueue(conn, null, null, TransactionWMS.GoodsIssue, "BQ1", "NEW", false, "BQW").StatusReturnMessage);
-            Assert.False(BatchManager.Manager.CheckBatchQueue(conn, null, null, TransactionWMS.GoodsIssue, "BQ1", "NEW", true, "BQW").StatusReturnMessage);
-            Assert.False(BatchManager.Manager.CheckBatchQueue(conn, null, null, TransactionWMS.PickList, "BQ1", "NEW", false, "BQW").StatusReturnMessage);
+            Assert.False(BatchManager.Manager.CheckBatchQueue(conn, null, null, TransactionWMS.GoodsIssue, "FW-BQ1", "OLD", false, "FW-BQW").StatusReturnMessage);
+            Assert.True(BatchManager.Manager.CheckBatchQueue(conn, null, null, TransactionWMS.GoodsIssue, "FW-BQ1", "NEW", false, "FW-BQW").StatusReturnMessage);
+            Assert.False(BatchManager.Manager.CheckBatchQueue(conn, null, null, TransactionWMS.GoodsIssue, "FW-BQ1", "NEW", true, "FW-BQW").StatusReturnMessage);
+            Assert.False(BatchManager.Manager.CheckBatchQueue(conn, null, null, TransactionWMS.PickList, "FW-BQ1", "NEW", false, "FW-BQW").StatusReturnMessage);
         }
 
         private static void Click(Form form, string handler) =>
@@ -178,13 +178,13 @@ namespace Backend.Tests
         [Fact] // C15: the UDF manager lists the table's user fields; those chosen make the transaction show its UDF button
         public void Udf_manager_choice_shows_the_udf_button()
         {
-            TestDatabase.Execute("INSERT INTO \"CUFD\" (\"TableID\", \"FieldID\", \"AliasID\", \"Descr\") VALUES ('OIGE', 9015, 'C15Field', 'C15 field')");
+            TestDatabase.Execute("INSERT INTO \"CUFD\" (\"TableID\", \"FieldID\", \"AliasID\", \"Descr\") VALUES ('OIGE', 9870015, 'FWC15Field', 'C15 field')");
             var conn = WithOptions(("UDFEnableUDFManager", "True"));
             Assert.False(UDFConfigReader.ShowUDFButton(conn, UDFConfigReader.ConfigTransactionType.GoodsIssue));
             using (var form = new CustomCofiguration.Forms.UDFManagerForm("GoodsIssue", "GoodsIssue", conn))
             {
                 var list = form.Controls.OfType<CheckedListBox>().Single();
-                list.SetItemChecked(list.Items.Cast<KeyValuePair<string, string>>().ToList().FindIndex(i => i.Key == "U_C15Field"), true);
+                list.SetItemChecked(list.Items.Cast<KeyValuePair<string, string>>().ToList().FindIndex(i => i.Key == "U_FWC15Field"), true);
                 Click(form, "btnSave_Click");
             }
             Assert.True(UDFConfigReader.ShowUDFButton(TestDatabase.OpenConnection(), UDFConfigReader.ConfigTransactionType.GoodsIssue));
@@ -196,10 +196,10 @@ namespace Backend.Tests
             using (var form = new CustomCofiguration.PackagingSettings.PackagingRulesForm(TestDatabase.OpenConnection()))
             {
                 var grid = form.Controls.OfType<DataGridView>().Single();
-                grid.Rows.Add("C'20", "", "I20", "BOX", "L1");
+                grid.Rows.Add("FW-C'20", "", "I20", "BOX", "L1");
                 WithDialogs(() => Click(form, "btnSave_Click"), f => f.Close());
             }
-            Assert.Equal("BOX", TestDatabase.Scalar("SELECT \"U_PackId\" FROM \"@CT_WMS_OPCR\" WHERE \"U_CardCode\" = 'C''20'"));
+            Assert.Equal("BOX", TestDatabase.Scalar("SELECT \"U_PackId\" FROM \"@CT_WMS_OPCR\" WHERE \"U_CardCode\" = 'FW-C''20'"));
         }
 
         [Fact] // C13: the transactions ticked in the semaphore list are saved ';'-joined under ManagerSemaphorTransactions

@@ -64,7 +64,7 @@ namespace Backend.Tests
         {
             var conn = TestDatabase.OpenConnection();
             var service = new CustomConfigSettingsService();
-            TestDatabase.Execute("INSERT INTO \"@CT_WMS_OCCT\" VALUES ('B14Option', 'B14Option', 'True'), ('WorkflowStep_Delivery_B14', 'WorkflowStep_Delivery_B14', '2') ON CONFLICT DO NOTHING");
+            TestDatabase.Execute("INSERT INTO \"@CT_WMS_OCCT\" VALUES ('FW-B14Option', 'FW-B14Option', 'True'), ('WorkflowStep_Delivery_FWB14', 'WorkflowStep_Delivery_FWB14', '2') ON CONFLICT DO NOTHING");
             var json = JsonConvert.SerializeObject(service.GetCurrentCustomConfigSettings(conn));
             conn.StartTransaction();
             service.SaveCustomConfigSettings(conn, service.GetDefaultSettings(conn));
@@ -72,8 +72,8 @@ namespace Backend.Tests
             Assert.Equal("WMSDbVersion", TestDatabase.Scalar("SELECT string_agg(\"Code\", ',') FROM \"@CT_WMS_OCCT\""));
             var imported = JsonConvert.DeserializeObject<CustomConfigSettings>(json);
             service.SaveCustomConfigSettings(conn, imported);
-            Assert.Contains(service.GetCurrentCustomConfigSettings(conn).Settings, s => s.Code == "B14Option" && s.Value == "True");
-            Assert.Equal("2", service.GetCurrentCustomConfigSettings(conn).WorkflowSettings.Single(s => s.Code == "WorkflowStep_Delivery_B14").Value);
+            Assert.Contains(service.GetCurrentCustomConfigSettings(conn).Settings, s => s.Code == "FW-B14Option" && s.Value == "True");
+            Assert.Equal("2", service.GetCurrentCustomConfigSettings(conn).WorkflowSettings.Single(s => s.Code == "WorkflowStep_Delivery_FWB14").Value);
             Assert.Throws<JsonReaderException>(() => JsonConvert.DeserializeObject<CustomConfigSettings>("{ no json"));
         }
 
@@ -82,12 +82,12 @@ namespace Backend.Tests
         {
             var conn = TestDatabase.OpenConnection();
             var service = new CustomConfigSettingsService();
-            TestDatabase.Execute("INSERT INTO \"@CT_WMS_OBDC\" VALUES ('D16', 'GS1 16', '{\"Type\":1}'); INSERT INTO \"@CT_WMS_BDC1\" VALUES ('A16', 'A16', 'D16', 'anna')");
+            TestDatabase.Execute("INSERT INTO \"@CT_WMS_OBDC\" VALUES ('FW-D16', 'GS1 16', '{\"Type\":1}'); INSERT INTO \"@CT_WMS_BDC1\" VALUES ('FW-A16', 'FW-A16', 'FW-D16', 'fw-anna')");
             var json = JsonConvert.SerializeObject(service.GetDecoderSettings(conn));
             TestDatabase.Execute("DELETE FROM \"@CT_WMS_OBDC\"; DELETE FROM \"@CT_WMS_BDC1\"");
             service.SaveDecoderSettings(conn, JsonConvert.DeserializeObject<BarcodeDecoderCCSettings>(json));
-            Assert.Equal("{\"Type\":1}", TestDatabase.Scalar("SELECT \"U_Definition\" FROM \"@CT_WMS_OBDC\" WHERE \"Code\" = 'D16'"));
-            Assert.Equal("D16", TestDatabase.Scalar("SELECT \"U_DecoderCode\" FROM \"@CT_WMS_BDC1\" WHERE \"U_UserCode\" = 'anna'"));
+            Assert.Equal("{\"Type\":1}", TestDatabase.Scalar("SELECT \"U_Definition\" FROM \"@CT_WMS_OBDC\" WHERE \"Code\" = 'FW-D16'"));
+            Assert.Equal("FW-D16", TestDatabase.Scalar("SELECT \"U_DecoderCode\" FROM \"@CT_WMS_BDC1\" WHERE \"U_UserCode\" = 'fw-anna'"));
         }
     }
 }
