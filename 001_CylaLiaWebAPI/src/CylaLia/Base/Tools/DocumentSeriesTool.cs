@@ -1,16 +1,12 @@
 using CylaLia.Connection;
-using static CylaLia.Connection.WMSConnection;
 
 namespace CylaLia.Base.Tools
 {
     public static class DocumentSeriesTool
     {
-        /// The user's default series for the object type (NNM2), else the object's default series (ONNM.DfltSeries).
-        public static int DefaultSeriesForUer(WMSConnection conn, string objectType)
-        {
-            int series = conn.ExecuteScalar<int>("SELECT T0.\"Series\" FROM \"NNM2\" T0 INNER JOIN \"OUSR\" T1 ON T1.\"USERID\" = T0.\"UserSign\" WHERE T0.\"ObjectCode\" = @p0 AND T1.\"USER_CODE\" = @p1",
-                Args(objectType, conn.UserName));
-            return series != 0 ? series : conn.ExecuteScalar<int>("SELECT \"DfltSeries\" FROM \"ONNM\" WHERE \"ObjectCode\" = @p0", Args(objectType));
-        }
+        /// The series a new document of the object type takes for the connection's user: the user's default (NNM2), else the object's (ONNM), else 0.
+        public static int DefaultSeriesForUer(WMSConnection conn, string objectType) =>
+            conn.ExecuteScalar<int>(@"SELECT COALESCE((SELECT MIN(T1.""Series"") FROM ""NNM2"" T1 INNER JOIN ""OUSR"" T2 ON T2.""USERID"" = T1.""UserSign"" WHERE T1.""ObjectCode"" = @p0 AND T2.""USER_CODE"" = @p1),
+                (SELECT MIN(T0.""DfltSeries"") FROM ""ONNM"" T0 WHERE T0.""ObjectCode"" = @p0), 0)", WMSConnection.Args(objectType, conn.UserName));
     }
 }
