@@ -1,10 +1,15 @@
+using System.Linq;
+using System.Net;
+using System.Net.Http;
 using CylaLia.Base.Tools;
+using CylaLia.Tools.Documents;
+using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.Connection;
 using Xunit;
 
 namespace Backend.Tests
 {
-    /// <summary>Rules the inventory-transfer jobs rest on (the base-document semaphore).</summary>
+    /// <summary>Inventory-transfer jobs through the service's pipeline and the rules they rest on (the base-document semaphore).</summary>
     public class InventoryTransferTests
     {
         [Fact]
@@ -25,6 +30,25 @@ namespace Backend.Tests
             {
                 SemaphorTools.Manager.DecelerateSemaphorForUserAndDevId(conn, "10.0.0.2", "bob");
                 TestDatabase.Execute(@"DELETE FROM ""@CT_WMS_OCCT"" WHERE ""Code"" = 'ManagerSemaphorEnable';");
+            }
+        }
+
+        [Fact]
+        public void A25_ATransferSavedAsDraftIsInTheDraftList()
+        {
+            using (var client = ServiceHost.Client(ServiceHost.Register()))
+            {
+                var doc = new BusinessItem();
+                doc["TransactionWMS"] = (int)TransactionWMS.InventoryTransfer;
+                doc["BaseDocEntry"] = 42025;
+                doc["WhsCode"] = "ITD-A";
+                var saved = client.PutAsJsonAsync("api/inventorytransfer/SaveDraft", doc).Result;
+                Assert.Equal(HttpStatusCode.Created, saved.StatusCode);
+                string message = saved.Content.ReadAsStringAsync().Result;
+                Assert.Contains("successfully created", message);
+                string file = message.Split(' ').First(w => w.EndsWith(".json"));
+                var list = client.PutAsJsonAsync("api/inventorytransfer/GetDraftsList?page=0&pageSize=1000", doc).Result;
+                Assert.Contains(list.Content.ReadAsAsync<SimpleBusinessItem[]>().Result, d => ((string)d.Header.GetValue<string>("FullFilePath")).EndsWith(file));
             }
         }
     }
