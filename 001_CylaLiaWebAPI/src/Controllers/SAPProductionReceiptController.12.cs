@@ -17,7 +17,6 @@ using CylaLia.BaseLayer.Tools;
 using Hangfire;
 using CylaLia.WebAPI.Model.Services;
 using CylaLia.ProcessForce.BusinessLayer.Monitoring;
-using EnumCPFProcessingOrderStatuses = CylaLia.ProcessForce.API.Enumerators.CPFProcessingOrderStatuses;
 using CylaLia.Tools.SAP.LookupTables;
 using CylaLia.WebAPI.Model.ExceptionHandling;
 using CylaLia.WebAPI.Model.SAP;

@@ -16,7 +16,7 @@
   {
       [TimeActionFilter.TimeActionFilter]
       [System.Web.Mvc.SessionState(System.Web.SessionState.SessionStateBehavior.Disabled)]
-      public class SAPProductionReceiptController : BaseController
+      public partial class SAPProductionReceiptController : BaseController
       {
           [HttpPut]
           [Route("api/SAPProductionReceipt/RemoveSubLine")]

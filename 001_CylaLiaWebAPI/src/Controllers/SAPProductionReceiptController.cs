@@ -44,7 +44,6 @@ using CylaLia.WebAPI.Model.UI.Workflows;
 using CylaLia.WebAPI.Tools.ControllerTools;
 using CylaLia.WebAPI.Tools.Extensions;
 using CylaLia.WebAPI.Tools.Helpers;
-using ProductionOrderStatusEnum = CylaLia.CoreTools.BaseClasses.SBODocuments.Enums.ProductionOrderStatusEnum;
 
 namespace CylaLia.WebAPI.Controllers
 {
