@@ -73,14 +73,14 @@ namespace Backend.Tests
         {
             var client = ServiceHost.Client(ServiceHost.Register());
             TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"", ""BinActivat"") VALUES ('A8W', 'A8', 'Y');
-                INSERT INTO ""OBIN"" (""AbsEntry"", ""BinCode"", ""WhsCode"") VALUES (8001, 'A8W-01', 'A8W');
+                INSERT INTO ""OBIN"" (""AbsEntry"", ""BinCode"", ""WhsCode"") VALUES (98001, 'A8W-01', 'A8W');
                 INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManBtchNum"") VALUES ('A8-I', 'A8 item', 'Y');
-                INSERT INTO ""OBTN"" (""AbsEntry"", ""ItemCode"", ""SysNumber"", ""DistNumber"") VALUES (8101, 'A8-I', 1, 'A8-LOT');
-                INSERT INTO ""OBBQ"" (""ItemCode"", ""SnBMDAbs"", ""BinAbs"", ""WhsCode"", ""OnHandQty"") VALUES ('A8-I', 8101, 8001, 'A8W', 4);");
+                INSERT INTO ""OBTN"" (""AbsEntry"", ""ItemCode"", ""SysNumber"", ""DistNumber"") VALUES (98101, 'A8-I', 1, 'A8-LOT');
+                INSERT INTO ""OBBQ"" (""ItemCode"", ""SnBMDAbs"", ""BinAbs"", ""WhsCode"", ""OnHandQty"") VALUES ('A8-I', 98101, 98001, 'A8W', 4);");
             JToken Scan(string raw) => JToken.Parse(client.PutAsync("api/documents/qtyscan", new StringContent("{\"ScannerData\":{\"RawData\":\"" + raw + "\"},\"BusinessItem\":{\"Header\":[{\"Name\":\"WhsCode\",\"Value\":\"A8W\"},{\"Name\":\"ItemCode\",\"Value\":\"A8-I\"}]}}", Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
             var item = Scan("(30)3(10)A8-LOT");
             string Value(string name) => (string)item["Header"].First(h => (string)h["Name"] == name)["Value"];
-            Assert.Equal(new[] { "3", "A8-LOT", "8001" }, new[] { Value("Quantity"), Value("DistNumber"), Value("BinAbsEntry") });
+            Assert.Equal(new[] { "3", "A8-LOT", "98001" }, new[] { Value("Quantity"), Value("DistNumber"), Value("BinAbsEntry") });
             Assert.Contains("There is no such batch 'A8-NONE' on warehouse 'A8W'", Scan("(30)3(10)A8-NONE").ToString());
 
             HttpResponseMessage Qty(string raw) => client.PutAsync("api/scanner/ScanQty", new StringContent("{\"ScannerData\":{\"RawData\":\"" + raw + "\",\"ScannerValue\":\"" + raw + "\"},\"BusinessItem\":{\"Header\":[{\"Name\":\"Quantity\",\"Value\":1}]}}", Encoding.UTF8, "application/json")).Result;
@@ -97,7 +97,8 @@ namespace Backend.Tests
             var connection = CylaLia.Connection.ConnectionManager.Manager.GetConnection(token);
             TestDatabase.Execute(@"INSERT INTO ""@CT_WMS_OCCT"" (""Code"", ""Name"", ""U_Value"") VALUES ('ManagerCheckPointValidationEnabled', 'A55', 'true'),
                 ('CheckPoint_None_BinSelection_Use', 'A55', 'true'), ('CheckPoint_None_BinSelection_Compare', 'A55', 'OK'),
-                ('CheckPoint_None_BinSelection_SQL', 'A55', 'SELECT CASE WHEN ''@BinCode'' = ''A55-01'' THEN ''OK'' ELSE ''NO'' END, ''Bin @BinCode is closed''')");
+                ('CheckPoint_None_BinSelection_SQL', 'A55', 'SELECT CASE WHEN ''@BinCode'' = ''A55-01'' THEN ''OK'' ELSE ''NO'' END, ''Bin @BinCode is closed''')
+                ON CONFLICT (""Code"") DO UPDATE SET ""U_Value"" = EXCLUDED.""U_Value""");
             CylaLia.Base.CustomConfig.CustomConfigurationManager.RemoveCustomConfigurationReader(connection);
             HttpResponseMessage Put(string route, string name, string value) => client.PutAsync(route, new StringContent("{\"Header\":[{\"Name\":\"TransactionWMS\",\"Value\":0},{\"Name\":\"" + name + "\",\"Value\":\"" + value + "\"}]}", Encoding.UTF8, "application/json")).Result;
             try
@@ -108,7 +109,7 @@ namespace Backend.Tests
             }
             finally
             {
-                TestDatabase.Execute(@"DELETE FROM ""@CT_WMS_OCCT"" WHERE ""Name"" = 'A55'");
+                TestDatabase.Execute(@"DELETE FROM ""@CT_WMS_OCCT"" WHERE ""Code"" LIKE 'CheckPoint_None_BinSelection_%'");
                 CylaLia.Base.CustomConfig.CustomConfigurationManager.RemoveCustomConfigurationReader(connection);
             }
             Assert.Equal(HttpStatusCode.NoContent, Put("api/validation/BatchNumberCheckCharacters", "BatchNumber", "A55-L1").StatusCode);

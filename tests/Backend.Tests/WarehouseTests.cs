@@ -26,7 +26,7 @@ namespace Backend.Tests
             TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"", ""BinActivat"", ""Inactive"") VALUES ('A10A', 'A10 A', 'Y', 'N'), ('A10B', 'A10 B', 'N', 'N'), ('A10C', 'A10 C', 'N', 'Y');
                 INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('A10-I1', 'A10 item');
                 INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('A10-I1', 'A10B', 5);
-                INSERT INTO ""OBIN"" (""AbsEntry"", ""BinCode"", ""WhsCode"") VALUES (10001, 'A10A-01', 'A10A'), (10002, 'A10A-02', 'A10A');");
+                INSERT INTO ""OBIN"" (""AbsEntry"", ""BinCode"", ""WhsCode"") VALUES (910001, 'A10A-01', 'A10A'), (910002, 'A10A-02', 'A10A');");
             var all = Put(client, "api/Warehouses?pageSize=1000", "{\"Header\":[{\"Name\":\"TransactionWMS\",\"Value\":0}]}", out var pagination);
             Assert.Contains("A10A", Column(all, "WhsCode"));
             Assert.DoesNotContain("A10C", Column(all, "WhsCode"));
@@ -47,10 +47,10 @@ namespace Backend.Tests
         {
             var client = ServiceHost.Client(ServiceHost.Register());
             TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"", ""BinActivat"") VALUES ('A12A', 'A12 A', 'Y'), ('A12B', 'A12 B', 'N');
-                INSERT INTO ""OBIN"" (""AbsEntry"", ""BinCode"", ""WhsCode"") VALUES (12001, 'A12A-01', 'A12A'), (12002, 'A12A-02', 'A12A');
+                INSERT INTO ""OBIN"" (""AbsEntry"", ""BinCode"", ""WhsCode"") VALUES (912001, 'A12A-01', 'A12A'), (912002, 'A12A-02', 'A12A');
                 INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('A12-I', 'A12 item');
                 INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('A12-I', 'A12A', 5), ('A12-I', 'A12B', 2);
-                INSERT INTO ""OIBQ"" (""ItemCode"", ""BinAbs"", ""WhsCode"", ""OnHandQty"") VALUES ('A12-I', 12001, 'A12A', 3), ('A12-I', 12002, 'A12A', 2);");
+                INSERT INTO ""OIBQ"" (""ItemCode"", ""BinAbs"", ""WhsCode"", ""OnHandQty"") VALUES ('A12-I', 912001, 'A12A', 3), ('A12-I', 912002, 'A12A', 2);");
             var rows = Put(client, "api/whsinfo/GetItemInfoLocationsListWithQty", "{\"Header\":[{\"Name\":\"TransactionWMS\",\"Value\":0},{\"Name\":\"ItemCode\",\"Value\":\"A12-I\"}]}", out _);
             Assert.Equal(new[] { "A12A/A12A-01/3", "A12A/A12A-02/2", "A12B//2" },
                 rows.Select(r => Column(new JArray(r), "WhsCode")[0] + "/" + Column(new JArray(r), "BinCode")[0] + "/" + decimal.Parse(Column(new JArray(r), "OnHand")[0]).ToString("0")).ToArray());
