@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Backend.Tests
 {
-    /// <summary>A3 menu tree, A4 client download, A5 client log upload, A8 quantity scan, A54 projects, A55 check points, A58 scales, A59 attachment upload, A60 values/test/purchase orders.</summary>
+    /// <summary>A3 menu tree, A4 client download, A5 client log upload, A6 images, A8 quantity scan, A54 projects, A55 check points, A58 scales, A59 attachment upload, A60 values/test/purchase orders.</summary>
     public class MiscTests
     {
         private static MultipartFormDataContent File(string name, string text, string hardwareKey = null)
@@ -155,6 +155,16 @@ namespace Backend.Tests
             var saved = JObject.Parse(client.PutAsync("api/dimensions/save", new StringContent("{\"BusinessItems\":[{\"Header\":[{\"Name\":\"DocNum\",\"Value\":54}]},{\"Header\":[{\"Name\":\"OcrCode\",\"Value\":\"A54C1\"},{\"Name\":\"OcrCode2\",\"Value\":null}]}]}", Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
             Assert.Contains(saved["Header"], h => (string)h["Name"] == "OcrCode" && (string)h["Value"] == "A54C1");
             Assert.Contains(saved["Header"], h => (string)h["Name"] == "OcrCode2" && (string)h["Value"] == "");
+        }
+
+        [Fact]
+        public void ImageIsServedAsBase64()
+        {
+            var path = CylaLia.Tools.FileTools.GetImagePath("a6-logo", "png");
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            System.IO.File.WriteAllBytes(path, new byte[] { 137, 80, 78, 71 });
+            var image = (string)JToken.Parse(ServiceHost.Client(ServiceHost.Register()).GetAsync("api/resources/images/png/a6-logo").Result.Content.ReadAsStringAsync().Result);
+            Assert.Equal(new byte[] { 137, 80, 78, 71 }, Convert.FromBase64String(image));
         }
 
         [Fact]
