@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -10,10 +11,13 @@ namespace Backend.Tests
     /// <summary>A7 barcode decoder settings, assignment and test scan.</summary>
     public class BarcodeDecoderTests
     {
+        /// One registered connection for the class: the test company allows few connections.
+        private static readonly Lazy<string> Token = new Lazy<string>(ServiceHost.Register);
+
         [Fact]
         public void DecoderWithSqlRuleIsSavedTestedAndAssigned()
         {
-            var client = ServiceHost.Client(ServiceHost.Register());
+            var client = ServiceHost.Client(Token.Value);
             TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""CodeBars"") VALUES ('A7-I', 'A7 item', 'A7-EAN')");
             StringContent Json(string json) => new StringContent(json, Encoding.UTF8, "application/json");
             var saved = JObject.Parse(client.PutAsync("api/BarcodeDecoder/Save", Json(@"{""Name"":""A7"",""Type"":0,""Rules"":[{""$type"":""BarcodeSQLRule"",""SQL"":""SELECT '(01)' || \""ItemCode\"" || '(10)' || '@DistNumber' FROM \""OITM\"" WHERE \""CodeBars\"" = '@Barcode'""}]}")).Result.Content.ReadAsStringAsync().Result);

@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
@@ -9,6 +10,9 @@ namespace Backend.Tests
     /// <summary>A15 batch generation (in once BatchNumbersController.cs compiles).</summary>
     public class BatchNumberTests
     {
+        /// One registered connection for the class: the test company allows few connections.
+        private static readonly Lazy<string> Token = new Lazy<string>(ServiceHost.Register);
+
         private static JToken Put(HttpClient client, string route, string json) =>
             JToken.Parse(client.PutAsync(route, new StringContent(json, Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
 
@@ -21,7 +25,7 @@ namespace Backend.Tests
         [Fact]
         public void GenerateTakesTheBatchFromThePluginsProcedureTheConfiguredOneElseTheDate()
         {
-            var client = ServiceHost.Client(ServiceHost.Register());
+            var client = ServiceHost.Client(Token.Value);
             TestDatabase.Execute(@"CREATE OR REPLACE PROCEDURE ""CT_WMS_BatchGenerator""(INOUT ""Batch"" text DEFAULT NULL) LANGUAGE plpgsql AS $$ BEGIN ""Batch"" := 'A15-STD'; END $$;
                 CREATE OR REPLACE PROCEDURE ""A15_Generator""(INOUT ""Batch"" text DEFAULT NULL) LANGUAGE plpgsql AS $$ BEGIN ""Batch"" := 'A15-OWN'; END $$;");
             var item = Put(client, "api/BatchNumbers/Generate", Header(("ItemCode", "A15-I"), ("DistNumber", "")));

@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
@@ -9,6 +10,9 @@ namespace Backend.Tests
     /// <summary>A14 batch and serial info; A16 serial selection and accept.</summary>
     public class BatchSerialTests
     {
+        /// One registered connection for the class: the test company allows few connections.
+        private static readonly Lazy<string> Token = new Lazy<string>(ServiceHost.Register);
+
         private static JToken Put(HttpClient client, string route, string json) =>
             JToken.Parse(client.PutAsync(route, new StringContent(json, Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
 
@@ -21,7 +25,7 @@ namespace Backend.Tests
         [Fact]
         public void BatchInfoListsBatchesOfItemInBinTheirLocationsAndNumbersSharedByItems()
         {
-            var client = ServiceHost.Client(ServiceHost.Register());
+            var client = ServiceHost.Client(Token.Value);
             TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"", ""BinActivat"") VALUES ('A14W', 'A14', 'Y'), ('A14V', 'A14 V', 'N');
                 INSERT INTO ""OBIN"" (""AbsEntry"", ""BinCode"", ""WhsCode"") VALUES (914001, 'A14W-01', 'A14W'), (914002, 'A14W-02', 'A14W');
                 INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManBtchNum"") VALUES ('A14-B', 'A14 batch item', 'Y'), ('A14-C', 'A14 other', 'Y');
@@ -54,7 +58,7 @@ namespace Backend.Tests
         [Fact]
         public void SerialsOfBinAreListedAndAnEditedSerialIsAcceptedUnlessItRepeatsOne()
         {
-            var client = ServiceHost.Client(ServiceHost.Register());
+            var client = ServiceHost.Client(Token.Value);
             TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManSerNum"") VALUES ('A16-I', 'A16 item', 'Y');
                 INSERT INTO ""OSRN"" (""AbsEntry"", ""ItemCode"", ""SysNumber"", ""DistNumber"") VALUES (916001, 'A16-I', 1, 'A16-OLD');");
             string Body(string edit) => Header(("EmptySerialEdit", edit), ("Position", 1), ("Quantity", 2)).TrimEnd('}') +

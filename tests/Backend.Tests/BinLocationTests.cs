@@ -1,3 +1,4 @@
+using System;
 using System.Net;
 using System.Net.Http;
 using System.Text;
@@ -9,6 +10,9 @@ namespace Backend.Tests
     /// <summary>A9 scan a bin location, fill its code; A10 warehouse and bin lists.</summary>
     public class BinLocationTests
     {
+        /// One registered connection for the class: the test company allows few connections.
+        private static readonly Lazy<string> Token = new Lazy<string>(ServiceHost.Register);
+
         private static StringContent Json(string json) => new StringContent(json, Encoding.UTF8, "application/json");
 
         private static string Value(JToken item, string name)
@@ -20,7 +24,7 @@ namespace Backend.Tests
         [Fact]
         public void ScanBinResolvesBinCodeOrBarcodeAndRejectsUnknownOrShared()
         {
-            var client = ServiceHost.Client(ServiceHost.Register());
+            var client = ServiceHost.Client(Token.Value);
             TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"", ""BinActivat"") VALUES ('A9W', 'A9', 'Y'), ('A9X', 'A9 X', 'Y');
                 INSERT INTO ""OBIN"" (""AbsEntry"", ""BinCode"", ""WhsCode"", ""BarCode"") VALUES (99001, 'A9W-01', 'A9W', 'BC9001'), (99002, 'A9W-02', 'A9W', 'BC9SHARED'), (99003, 'A9X-01', 'A9X', 'BC9SHARED');");
             JToken Scan(string raw, string whs) => JToken.Parse(client.PutAsync("api/binlocations/scanbin?scannerValue=" + raw,

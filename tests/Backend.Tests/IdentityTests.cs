@@ -15,6 +15,9 @@ namespace Backend.Tests
     /// <summary>A1 login, company list, logout; A2 licence.</summary>
     public class IdentityTests
     {
+        /// One registered connection for the class: the test company allows few connections.
+        private static readonly Lazy<string> Token = new Lazy<string>(ServiceHost.Register);
+
         private static AuthenticationHeaderValue Credentials(string key) =>
             new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes($"{key}'T1'{TestDatabase.Server}'{TestDatabase.Name}'{TestDatabase.User}'{TestDatabase.Password}'")));
 
@@ -73,7 +76,7 @@ namespace Backend.Tests
             var response = ServiceHost.Client().SendAsync(request).Result;
             Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
 
-            var token = ServiceHost.Register();
+            var token = Token.Value;
             request = new HttpRequestMessage(HttpMethod.Post, "api/License");
             request.Headers.Add("HardwareKey", "HW-1");
             response = ServiceHost.Client(token).SendAsync(request).Result;

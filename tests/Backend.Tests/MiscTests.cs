@@ -12,6 +12,9 @@ namespace Backend.Tests
     /// <summary>A3 menu tree, A4 client download, A5 client log upload, A6 images, A8 quantity scan, A54 projects, A55 check points, A58 scales, A59 attachment upload, A60 values/test/purchase orders.</summary>
     public class MiscTests
     {
+        /// One registered connection for the class: the test company allows few connections.
+        private static readonly Lazy<string> Token = new Lazy<string>(ServiceHost.Register);
+
         private static MultipartFormDataContent File(string name, string text, string hardwareKey = null)
         {
             var form = new MultipartFormDataContent();
@@ -37,7 +40,7 @@ namespace Backend.Tests
         [Fact]
         public void MenuTreeBuildsTheAddNewItemWorkflowFromItsFiles()
         {
-            var client = ServiceHost.Client(ServiceHost.Register());
+            var client = ServiceHost.Client(Token.Value);
             var workflows = Path.Combine(CylaLia.Tools.FileTools.GetWorkflowFolder(10, 10, ""), "MenuTree");
             var objects = Path.Combine(CylaLia.Tools.FileTools.GetBusinessObjectsFolder(), "MenuTree");
             Directory.CreateDirectory(workflows);
@@ -56,7 +59,7 @@ namespace Backend.Tests
         [Fact]
         public void ActiveProjectsListsValidProjectsAndTheScanSetsOne()
         {
-            var token = ServiceHost.Register();
+            var token = Token.Value;
             // The login gives the terminal its scanner's decoder, which this scan uses as it is.
             CylaLia.WebAPI.Tools.IdentityTools.Manager.RegisterBarCodeScanner(new HttpRequestMessage(), CylaLia.Connection.ConnectionManager.Manager.GetConnection(token), token);
             var client = ServiceHost.Client(token);
@@ -71,7 +74,7 @@ namespace Backend.Tests
         [Fact]
         public void QuantityScanTakesQuantityAndBatchAndItsOnlyBinOrRefusesABatchNotInTheWarehouse()
         {
-            var client = ServiceHost.Client(ServiceHost.Register());
+            var client = ServiceHost.Client(Token.Value);
             TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"", ""BinActivat"") VALUES ('A8W', 'A8', 'Y');
                 INSERT INTO ""OBIN"" (""AbsEntry"", ""BinCode"", ""WhsCode"") VALUES (98001, 'A8W-01', 'A8W');
                 INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManBtchNum"") VALUES ('A8-I', 'A8 item', 'Y');
@@ -92,7 +95,7 @@ namespace Backend.Tests
         [Fact]
         public void CheckPointRefusesWithItsQueryMessageAndBatchNumbersRefuseForbiddenCharacters()
         {
-            var token = ServiceHost.Register();
+            var token = Token.Value;
             var client = ServiceHost.Client(token);
             var connection = CylaLia.Connection.ConnectionManager.Manager.GetConnection(token);
             TestDatabase.Execute(@"INSERT INTO ""@CT_WMS_OCCT"" (""Code"", ""Name"", ""U_Value"") VALUES ('ManagerCheckPointValidationEnabled', 'A55', 'true'),
@@ -135,7 +138,7 @@ namespace Backend.Tests
         [Fact]
         public void DefaultDocumentSeriesIsTheUsersElseTheObjects()
         {
-            var client = ServiceHost.Client(ServiceHost.Register());
+            var client = ServiceHost.Client(Token.Value);
             TestDatabase.Execute(@"INSERT INTO ""ONNM"" (""ObjectCode"", ""DfltSeries"") VALUES ('A54A', 12), ('A54B', 13);
                 INSERT INTO ""NNM2"" (""ObjectCode"", ""UserSign"", ""Series"") VALUES ('A54B', 1, 15);");
             Assert.Equal("12", client.GetAsync("api/documentseries/default/A54A").Result.Content.ReadAsStringAsync().Result);
@@ -146,7 +149,7 @@ namespace Backend.Tests
         [Fact]
         public void DimensionListsValidActiveCentresAndSaveCopiesTheChosenOnesIntoTheDocument()
         {
-            var client = ServiceHost.Client(ServiceHost.Register());
+            var client = ServiceHost.Client(Token.Value);
             TestDatabase.Execute(@"INSERT INTO ""OOCR"" (""OcrCode"", ""OcrName"", ""DimCode"", ""Active"") VALUES ('A54C1', 'A54 one', 1, 'Y'), ('A54C2', 'A54 off', 1, 'N'), ('A54C3', 'A54 old', 1, 'Y');
                 INSERT INTO ""OCR1"" (""OcrCode"", ""ValidFrom"", ""ValidTo"") VALUES ('A54C3', '2000-01-01', '2000-12-31');");
             var centres = JArray.Parse(client.GetAsync("api/dimensions/1").Result.Content.ReadAsStringAsync().Result)
@@ -163,14 +166,14 @@ namespace Backend.Tests
             var path = CylaLia.Tools.FileTools.GetImagePath("a6-logo", "png");
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             System.IO.File.WriteAllBytes(path, new byte[] { 137, 80, 78, 71 });
-            var image = (string)JToken.Parse(ServiceHost.Client(ServiceHost.Register()).GetAsync("api/resources/images/png/a6-logo").Result.Content.ReadAsStringAsync().Result);
+            var image = (string)JToken.Parse(ServiceHost.Client(Token.Value).GetAsync("api/resources/images/png/a6-logo").Result.Content.ReadAsStringAsync().Result);
             Assert.Equal(new byte[] { 137, 80, 78, 71 }, Convert.FromBase64String(image));
         }
 
         [Fact]
         public void ScalesSetTheWeighedQuantity()
         {
-            var response = ServiceHost.Client(ServiceHost.Register()).PutAsync("api/scales/setweight?value=12.5",
+            var response = ServiceHost.Client(Token.Value).PutAsync("api/scales/setweight?value=12.5",
                 new StringContent("{\"Header\":[{\"Name\":\"ItemCode\",\"Value\":\"A58\"}]}", Encoding.UTF8, "application/json")).Result;
             Assert.Contains("{\"Name\":\"Quantity\",\"Value\":12.5", response.Content.ReadAsStringAsync().Result);
         }
@@ -178,7 +181,7 @@ namespace Backend.Tests
         [Fact]
         public void AttachmentIsStoredInTheTempFolderAndNonMultipartIsRefused()
         {
-            var client = ServiceHost.Client(ServiceHost.Register());
+            var client = ServiceHost.Client(Token.Value);
             var path = (string)JToken.Parse(client.PostAsync("api/attachments/loafile", File("a59.txt", "attachment A59")).Result.Content.ReadAsStringAsync().Result);
             Assert.Equal(Path.Combine(Path.GetTempPath(), "a59.txt"), path);
             Assert.Equal("attachment A59", System.IO.File.ReadAllText(path));
@@ -190,7 +193,7 @@ namespace Backend.Tests
         public void TestCalvezoAndPurchaseOrdersAnswer()
         {
             Assert.Equal("\"OK\"", ServiceHost.Client().GetAsync("api/Test").Result.Content.ReadAsStringAsync().Result);
-            var client = ServiceHost.Client(ServiceHost.Register());
+            var client = ServiceHost.Client(Token.Value);
             Assert.Equal("test1", client.GetAsync("api/calvezo1").Result.Content.ReadAsStringAsync().Result);
             var orders = JArray.Parse(client.GetAsync("api/purchaseorders/details?orderId=1").Result.Content.ReadAsStringAsync().Result);
             Assert.Equal(4, orders.Count);

@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
@@ -9,6 +10,9 @@ namespace Backend.Tests
     /// <summary>A10 warehouse and bin lists; A12 item stock by location.</summary>
     public class WarehouseTests
     {
+        /// One registered connection for the class: the test company allows few connections.
+        private static readonly Lazy<string> Token = new Lazy<string>(ServiceHost.Register);
+
         private static JArray Put(HttpClient client, string route, string json, out string pagination)
         {
             var response = client.PutAsync(route, new StringContent(json, Encoding.UTF8, "application/json")).Result;
@@ -22,7 +26,7 @@ namespace Backend.Tests
         [Fact]
         public void WarehouseListsAllOrThoseHoldingTheItemAndBinsOfAWarehouse()
         {
-            var client = ServiceHost.Client(ServiceHost.Register());
+            var client = ServiceHost.Client(Token.Value);
             TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"", ""BinActivat"", ""Inactive"") VALUES ('A10A', 'A10 A', 'Y', 'N'), ('A10B', 'A10 B', 'N', 'N'), ('A10C', 'A10 C', 'N', 'Y');
                 INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('A10-I1', 'A10 item');
                 INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('A10-I1', 'A10B', 5);
@@ -45,7 +49,7 @@ namespace Backend.Tests
         [Fact]
         public void ItemInfoListsStockByWarehouseAndBinAndRefusesAnUnknownItem()
         {
-            var client = ServiceHost.Client(ServiceHost.Register());
+            var client = ServiceHost.Client(Token.Value);
             TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"", ""BinActivat"") VALUES ('A12A', 'A12 A', 'Y'), ('A12B', 'A12 B', 'N');
                 INSERT INTO ""OBIN"" (""AbsEntry"", ""BinCode"", ""WhsCode"") VALUES (912001, 'A12A-01', 'A12A'), (912002, 'A12A-02', 'A12A');
                 INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('A12-I', 'A12 item');
