@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
@@ -6,9 +7,12 @@ using Xunit;
 
 namespace Backend.Tests
 {
-    /// <summary>A16 serial selection and accept.</summary>
+    /// <summary>A14 batch and serial info; A16 serial selection and accept.</summary>
     public class BatchSerialTests
     {
+        /// One registered connection for the class: the test company allows few connections.
+        private static readonly Lazy<string> Token = new Lazy<string>(ServiceHost.Register);
+
         private static JToken Put(HttpClient client, string route, string json) =>
             JToken.Parse(client.PutAsync(route, new StringContent(json, Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
 
@@ -19,11 +23,44 @@ namespace Backend.Tests
             rows.Select(r => (string)r["Header"].First(p => (string)p["Name"] == name)["Value"]).ToArray();
 
         [Fact]
+        public void BatchInfoListsBatchesOfItemInBinTheirLocationsAndNumbersSharedByItems()
+        {
+            var client = ServiceHost.Client(Token.Value);
+            TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"", ""BinActivat"") VALUES ('A14W', 'A14', 'Y'), ('A14V', 'A14 V', 'N');
+                INSERT INTO ""OBIN"" (""AbsEntry"", ""BinCode"", ""WhsCode"") VALUES (914001, 'A14W-01', 'A14W'), (914002, 'A14W-02', 'A14W');
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManBtchNum"") VALUES ('A14-B', 'A14 batch item', 'Y'), ('A14-C', 'A14 other', 'Y');
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManSerNum"") VALUES ('A14-S', 'A14 serial item', 'Y');
+                INSERT INTO ""OBTN"" (""AbsEntry"", ""ItemCode"", ""SysNumber"", ""DistNumber"", ""InDate"") VALUES (914101, 'A14-B', 1, 'A14-L1', '2026-01-02'), (914102, 'A14-B', 2, 'A14-L2', '2026-01-02'), (914103, 'A14-C', 1, 'A14-L1', '2026-01-02');
+                INSERT INTO ""OSRN"" (""AbsEntry"", ""ItemCode"", ""SysNumber"", ""DistNumber"") VALUES (914201, 'A14-S', 1, 'A14-L1');
+                INSERT INTO ""OBTQ"" (""ItemCode"", ""SysNumber"", ""WhsCode"", ""MdAbsEntry"", ""Quantity"") VALUES ('A14-B', 1, 'A14W', 914101, 7), ('A14-B', 2, 'A14W', 914102, 3), ('A14-B', 1, 'A14V', 914101, 2);
+                INSERT INTO ""OBBQ"" (""ItemCode"", ""SnBMDAbs"", ""BinAbs"", ""WhsCode"", ""OnHandQty"") VALUES ('A14-B', 914101, 914001, 'A14W', 4), ('A14-B', 914101, 914002, 'A14W', 3), ('A14-B', 914102, 914002, 'A14W', 3);");
+
+            var inBin = Put(client, "api/BatchSerialInfo/GetBatchList", Header(("TransactionWMS", 0), ("ItemCode", "A14-B"), ("WhsCode", "A14W"), ("BinAbsEntry", 914001)));
+            Assert.Equal(new[] { "A14-L1" }, Column(inBin, "DistNumber"));
+            Assert.Equal(new[] { "4" }, Column(inBin, "Quantity").Select(q => decimal.Parse(q).ToString("0")).ToArray());
+            var noBins = Put(client, "api/BatchSerialInfo/GetBatchList", Header(("TransactionWMS", 0), ("ItemCode", "A14-B"), ("WhsCode", "A14V")));
+            Assert.Equal(new[] { "A14-L1" }, Column(noBins, "DistNumber"));
+
+            var locations = Put(client, "api/BatchSerialInfo/GetBatchSerialLocationsWithQty", Header(("TransactionWMS", 0), ("Type", "BN"), ("AbsEntry", 914101)));
+            Assert.Equal(new[] { "A14V/", "A14W/A14W-01", "A14W/A14W-02" }, locations.Select(r => Column(new JArray(r), "WhsCode")[0] + "/" + Column(new JArray(r), "BinCode")[0]).ToArray());
+
+            var shared = Put(client, "api/BatchSerialInfo/GetBatchAndSerialList?pageSize=50", Header(("TransactionWMS", 0), ("DistNumber", "A14-L1")));
+            Assert.Equal(new[] { "A14-B/BN", "A14-C/BN", "A14-S/SN" }, shared.Select(r => Column(new JArray(r), "ItemCode")[0] + "/" + Column(new JArray(r), "Type")[0]).OrderBy(x => x).ToArray());
+
+            // A scanned number several items share asks which one; an unknown one is refused.
+            var token = client.DefaultRequestHeaders.GetValues("token").First();
+            CylaLia.WebAPI.Tools.IdentityTools.Manager.RegisterBarCodeScanner(new HttpRequestMessage(), CylaLia.Connection.ConnectionManager.Manager.GetConnection(token), token);
+            JToken Scan(string raw) => Put(client, "api/BatchesSerialsInfo/Scanner", "{\"ScannerData\":{\"RawData\":\"" + raw + "\"},\"BusinessItem\":" + Header(("TransactionWMS", 0)) + "}");
+            Assert.Contains(Scan("A14-L1")["Header"], h => (string)h["Name"] == "ShowMultiBatch" && (bool)h["Value"]);
+            Assert.Contains("Not valid batch/serial", Scan("A14-NONE").ToString());
+        }
+    
+        [Fact]
         public void SerialsOfBinAreListedAndAnEditedSerialIsAcceptedUnlessItRepeatsOne()
         {
-            var client = ServiceHost.Client(ServiceHost.Register());
+            var client = ServiceHost.Client(Token.Value);
             TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManSerNum"") VALUES ('A16-I', 'A16 item', 'Y');
-                INSERT INTO ""OSRN"" (""AbsEntry"", ""ItemCode"", ""SysNumber"", ""DistNumber"") VALUES (16001, 'A16-I', 1, 'A16-OLD');");
+                INSERT INTO ""OSRN"" (""AbsEntry"", ""ItemCode"", ""SysNumber"", ""DistNumber"") VALUES (916001, 'A16-I', 1, 'A16-OLD');");
             string Body(string edit) => Header(("EmptySerialEdit", edit), ("Position", 1), ("Quantity", 2)).TrimEnd('}') +
                 ",\"Childs\":[{\"Id\":\"BinData\",\"Properties\":[{\"Properties\":[{\"Name\":\"LineId\",\"Value\":1},{\"Name\":\"DistNumber\",\"Value\":\"A16-SN1\"}]},{\"Properties\":[{\"Name\":\"LineId\",\"Value\":2},{\"Name\":\"DistNumber\",\"Value\":\"\"}]}]}]}";
             var accepted = Put(client, "api/SerialNumbers/AcceptEditSerials", Body("A16-SN2"));
@@ -32,11 +69,11 @@ namespace Backend.Tests
             Assert.Contains("This serial number entry already exists", Put(client, "api/SerialNumbers/AcceptEditSerials", Body("A16-OLD")).ToString());
 
             TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"", ""BinActivat"") VALUES ('A16W', 'A16', 'Y');
-                INSERT INTO ""OBIN"" (""AbsEntry"", ""BinCode"", ""WhsCode"") VALUES (16101, 'A16W-01', 'A16W'), (16102, 'A16W-02', 'A16W');
-                INSERT INTO ""OSRN"" (""AbsEntry"", ""ItemCode"", ""SysNumber"", ""DistNumber"") VALUES (16002, 'A16-I', 2, 'A16-S2'), (16003, 'A16-I', 3, 'A16-S3');
-                INSERT INTO ""OSRQ"" (""ItemCode"", ""SysNumber"", ""WhsCode"", ""MdAbsEntry"", ""Quantity"") VALUES ('A16-I', 2, 'A16W', 16002, 1), ('A16-I', 3, 'A16W', 16003, 1);
-                INSERT INTO ""OSBQ"" (""ItemCode"", ""SnBMDAbs"", ""BinAbs"", ""WhsCode"", ""OnHandQty"") VALUES ('A16-I', 16002, 16101, 'A16W', 1), ('A16-I', 16003, 16102, 'A16W', 1);");
-            var serials = Put(client, "api/SerialNumbers/GetSerialListForWhsAndItem", "{\"BusinessItems\":[" + Header(("TransactionWMS", 0)) + "," + Header(("ItemCode", "A16-I"), ("WhsCode", "A16W"), ("BinAbsEntry", 16102), ("BinEnabled", true)) + "]}");
+                INSERT INTO ""OBIN"" (""AbsEntry"", ""BinCode"", ""WhsCode"") VALUES (916101, 'A16W-01', 'A16W'), (916102, 'A16W-02', 'A16W');
+                INSERT INTO ""OSRN"" (""AbsEntry"", ""ItemCode"", ""SysNumber"", ""DistNumber"") VALUES (916002, 'A16-I', 2, 'A16-S2'), (916003, 'A16-I', 3, 'A16-S3');
+                INSERT INTO ""OSRQ"" (""ItemCode"", ""SysNumber"", ""WhsCode"", ""MdAbsEntry"", ""Quantity"") VALUES ('A16-I', 2, 'A16W', 916002, 1), ('A16-I', 3, 'A16W', 916003, 1);
+                INSERT INTO ""OSBQ"" (""ItemCode"", ""SnBMDAbs"", ""BinAbs"", ""WhsCode"", ""OnHandQty"") VALUES ('A16-I', 916002, 916101, 'A16W', 1), ('A16-I', 916003, 916102, 'A16W', 1);");
+            var serials = Put(client, "api/SerialNumbers/GetSerialListForWhsAndItem", "{\"BusinessItems\":[" + Header(("TransactionWMS", 0)) + "," + Header(("ItemCode", "A16-I"), ("WhsCode", "A16W"), ("BinAbsEntry", 916102), ("BinEnabled", true)) + "]}");
             Assert.Equal(new[] { "A16-S3" }, Column(serials, "DistNumber"));
 
             var selected = Put(client, "api/serialnumbers/accept", "{\"BusinessItems\":[" + Header(("ItemCode", "A16-I")) + "," + Header(("ItemCode", "A16-X")) + "]}");
