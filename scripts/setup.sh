@@ -11,5 +11,11 @@ if [ ${#need[@]} -gt 0 ]; then
 fi
 pg_lsclusters -h | while read -r ver name _; do pg_ctlcluster "$ver" "$name" start 2>/dev/null || true; done
 for i in $(seq 1 30); do pg_isready -q -h 127.0.0.1 && break; sleep 1; done
+# Each test registers its own company connection, as each login opens one: room for a whole run.
+if [ "$(su postgres -c "psql -tAc 'SHOW max_connections'")" -lt 500 ]; then
+  su postgres -c "psql -q -c 'ALTER SYSTEM SET max_connections = 500'"
+  pg_lsclusters -h | while read -r ver name _; do pg_ctlcluster "$ver" "$name" restart; done
+  for i in $(seq 1 30); do pg_isready -q -h 127.0.0.1 && break; sleep 1; done
+fi
 su postgres -c "psql -q -tAc \"SELECT 1 FROM pg_roles WHERE rolname='wms'\"" | grep -q 1 \
   || su postgres -c "psql -q -c \"CREATE ROLE wms LOGIN CREATEDB PASSWORD 'wms'\""
