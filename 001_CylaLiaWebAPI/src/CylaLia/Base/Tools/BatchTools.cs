@@ -11,6 +11,26 @@ namespace CylaLia.Base.Tools
     {
         public static BatchTools Manager { get; } = new BatchTools();
 
+        /// Batch numbers from the generator the modules register (IGenerator).
+        public class Generator
+        {
+            public static Generator Manager { get; } = new Generator();
+
+            /// Sets the item's BatchNumber and DistNumber to a new batch number, one request at a time per lock.
+            public void GenerateBatchNumber(WMSConnection conn, object lockObject, BusinessItem bi, string itemCode, string classification, string revisionCode,
+                string revisionName, string morDocEntry, string morLineNum, string documentLastBatch, bool withQuestion = true)
+            {
+                var generator = OpenNETCF.IoC.RootWorkItem.Services.Get<IGenerator>() ?? throw new InvalidOperationException("No batch number generator is registered.");
+                lock (lockObject ?? this)
+                {
+                    generator.Connection = conn;
+                    string batch = generator.GenerateBatchNumber(bi).GetValue<string>("BatchNumber");
+                    bi["BatchNumber"] = batch;
+                    bi["DistNumber"] = batch;
+                }
+            }
+        }
+
         /// The batch's quantity already on the document's lines of the item and warehouse (in the bin, when binAbs > 0).
         public double BatchQtyExistInLines(BusinessItem parent, string itemCode, string whsCode, string distNumber, int binAbs = 0, bool baseUnits = false) =>
             baseUnits ? BatchQtyBaseUnitsExistInLines(parent, itemCode, whsCode, distNumber, binAbs) : Sum(parent, itemCode, whsCode, distNumber, binAbs, (line, sub, qty) => qty);
