@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Net.Http;
 using CylaLia.Base.Extensions.Http;
 
@@ -11,5 +14,14 @@ namespace CylaLia.Base.Tools.Http
         public static string GetScannerSufix(HttpRequestMessage request) => request.GetHeader("ScannerSufix") ?? "";
         public static string GetScannerGroupSeparator(HttpRequestMessage request) => request.GetHeader("ScannerGroupSeparator") ?? "";
         public static string GetUserNameWMS(HttpRequestMessage request) => request.GetWMSConnection()?.WMSUserName;
+
+        /// The client's address: the first X-Forwarded-For entry, else the host's "RemoteIpAddress" request property, else "".
+        public static string GetAddressIPv4(HttpRequestMessage request) =>
+            request.GetHeader("X-Forwarded-For")?.Split(',')[0].Trim() ?? (request.Properties.TryGetValue("RemoteIpAddress", out var ip) ? ip?.ToString() : null) ?? "";
+
+        /// The list filter values of the query string (all its values but the paging ones).
+        public static Dictionary<string, string> GetFilterValues(HttpRequestMessage request) =>
+            request.GetQueryNameValuePairs().Where(kv => !kv.Key.Equals("page", StringComparison.InvariantCultureIgnoreCase) && !kv.Key.Equals("pageSize", StringComparison.InvariantCultureIgnoreCase))
+                .GroupBy(kv => kv.Key, StringComparer.InvariantCultureIgnoreCase).ToDictionary(g => g.Key, g => g.First().Value, StringComparer.InvariantCultureIgnoreCase);
     }
 }

@@ -32,6 +32,9 @@ namespace CylaLia.WMS.API.BOCache
             return full;
         }
 
+        /// The cached document as it was stored (a copy), without the client's values; null when none is cached.
+        public BusinessItem GetCachedBORaw(BusinessItem bo) => bo == null ? null : repository.Get(bo.Header.GetValue<string>(KeyName))?.DeepClone();
+
         public void UpdateBO(BusinessItem bo)
         {
             if (bo == null) return;
