@@ -106,6 +106,29 @@ namespace CylaLia.Base.Tools
             return true;
         }
 
+        /// The warehouse stock of the line's item (StockQuantity; with the storage units' stock, which the warehouse figure already holds)
+        /// and whether it covers the quantity (StockStatus 1, else 0).
+        public static void SetStockStatusProperty(SubBusinessItemContainer line, WMSConnection conn, TransactionWMS transactionWMS, string itemCode, string whsCode, double quantity, bool includeAlsoSUQty = false)
+        {
+            double stock = conn.ExecuteScalar<double>("SELECT \"OnHand\" FROM \"OITW\" WHERE \"ItemCode\" = @p0 AND \"WhsCode\" = @p1", Args(itemCode, whsCode));
+            line["StockQuantity"] = stock;
+            line["StockStatus"] = stock >= quantity ? 1 : 0;
+        }
+
+        /// Adds the scanned batch (or serial) quantity to the line's sub line and, in a bin, to its bin allocation; false without a batch or serial.
+        public static bool AddSubLineFromScan(TransactionWMS transactionWMS, WMSConnection conn, SubBusinessItemContainer line, string distNumber, double qty, int binAbs,
+            string serial = "", double uomFactor = 1, params object[] more)
+        {
+            string number = string.IsNullOrEmpty(distNumber) ? serial : distNumber;
+            if (!AddSubLineFromScanForReceipt(conn, line, number, qty)) return false;
+            if (binAbs > 0)
+            {
+                var sub = line.SubLines.First(s => string.Equals(s.GetValue<string>("DistNumber"), number, System.StringComparison.InvariantCultureIgnoreCase));
+                ModifyLineBinAllocations(line, qty, binAbs, sub.GetValue<int>("LineId"));
+            }
+            return true;
+        }
+
         /// Attaches the storage unit to the document (in place of an attached unit of the same SUCode); entireSU tells whether the whole unit was taken.
         public static void AddSUToParent(BusinessItem parent, BusinessItem su, bool entireSU = true)
         {
