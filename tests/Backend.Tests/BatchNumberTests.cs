@@ -1,0 +1,53 @@
+using System;
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Backend.Tests
+{
+    /// <summary>A15 batch generation (in once BatchNumbersController.cs compiles).</summary>
+    public class BatchNumberTests
+    {
+        /// One registered connection for the class: the test company allows few connections.
+        private static readonly Lazy<string> Token = new Lazy<string>(ServiceHost.Register);
+
+        private static JToken Put(HttpClient client, string route, string json) =>
+            JToken.Parse(client.PutAsync(route, new StringContent(json, Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
+
+        private static string Header(params (string Name, object Value)[] values) =>
+            "{\"Header\":[" + string.Join(",", values.Select(v => "{\"Name\":\"" + v.Name + "\",\"Value\":" + JToken.FromObject(v.Value).ToString(Newtonsoft.Json.Formatting.None) + "}")) + "]}";
+
+        private static string[] Column(JToken rows, string name) =>
+            rows.Select(r => (string)r["Header"].First(p => (string)p["Name"] == name)["Value"]).ToArray();
+
+        [Fact]
+        public void GenerateTakesTheBatchFromThePluginsProcedureTheConfiguredOneElseTheDate()
+        {
+            var client = ServiceHost.Client(Token.Value);
+            TestDatabase.Execute(@"CREATE OR REPLACE PROCEDURE ""CT_WMS_BatchGenerator""(INOUT ""Batch"" text DEFAULT NULL) LANGUAGE plpgsql AS $$ BEGIN ""Batch"" := 'A15-STD'; END $$;
+                CREATE OR REPLACE PROCEDURE ""A15_Generator""(INOUT ""Batch"" text DEFAULT NULL) LANGUAGE plpgsql AS $$ BEGIN ""Batch"" := 'A15-OWN'; END $$;");
+            var item = Put(client, "api/BatchNumbers/Generate", Header(("ItemCode", "A15-I"), ("DistNumber", "")));
+            Assert.Equal(new[] { "A15-STD", "A15-STD" }, new[] { "BatchNumber", "DistNumber" }.Select(n => (string)item["Header"].First(p => (string)p["Name"] == n)["Value"]));
+
+            TestDatabase.Execute(@"INSERT INTO ""@CT_WMS_OCCT"" (""Code"", ""Name"", ""U_Value"") VALUES ('BatchGeneratorSP', 'BatchGeneratorSP', 'A15_Generator')");
+            var connection = CylaLia.Connection.ConnectionManager.Manager.GetConnection(client.DefaultRequestHeaders.GetValues("token").First());
+            CylaLia.Base.CustomConfig.CustomConfigurationManager.RemoveCustomConfigurationReader(connection);
+            try
+            {
+                item = Put(client, "api/BatchNumbers/Generate", Header(("ItemCode", "A15-I")));
+                Assert.Equal("A15-OWN", (string)item["Header"].First(p => (string)p["Name"] == "BatchNumber")["Value"]);
+            }
+            finally
+            {
+                TestDatabase.Execute(@"DELETE FROM ""@CT_WMS_OCCT"" WHERE ""Code"" = 'BatchGeneratorSP'");
+                CylaLia.Base.CustomConfig.CustomConfigurationManager.RemoveCustomConfigurationReader(connection);
+            }
+            // A procedure that gives no number leaves the date.
+            TestDatabase.Execute(@"CREATE OR REPLACE PROCEDURE ""CT_WMS_BatchGenerator""(INOUT ""Batch"" text DEFAULT NULL) LANGUAGE plpgsql AS $$ BEGIN ""Batch"" := NULL; END $$;");
+            item = Put(client, "api/BatchNumbers/Generate", Header(("ItemCode", "A15-I")));
+            Assert.Equal(System.DateTime.Now.ToString("yyyy-MM-dd"), (string)item["Header"].First(p => (string)p["Name"] == "BatchNumber")["Value"]);
+        }
+    }
+}
