@@ -26,6 +26,9 @@ namespace CylaLia.Tools.CustomConfig
             return v.Equals("true", StringComparison.OrdinalIgnoreCase) || v.Equals("Y", StringComparison.OrdinalIgnoreCase) || v == "1";
         }
 
+        /// The value as ReadBoolValue reads it, or defaultValue when the key is not set.
+        public bool ReadBoolValue(string key, bool defaultValue) => string.IsNullOrWhiteSpace(ReadValue(key)) ? defaultValue : ReadBoolValue(key);
+
         public T ReadEnumValue<T>(string key) where T : struct => ReadEnumValueIfExists(key, out T value) ? value : default(T);
 
         /// The value as a member of T, given by name or number; false when the key is not set or names no member.
