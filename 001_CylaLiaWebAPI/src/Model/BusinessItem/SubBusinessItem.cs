@@ -13,6 +13,9 @@ namespace CylaLia.WebAPI.Model.BusinessItem
         /// Adds a line holding the properties.
         public void Add(BusinessProperties properties) => Properties.Add(new SubBusinessItemContainer { Properties = properties });
 
+        /// A deep copy of the group.
+        public SubBusinessItem Clone() => Force.DeepCloner.DeepClonerExtensions.DeepClone(this);
+
         /// A value of the group's first line (the group taken as one line).
         public dynamic this[string name]
         {
