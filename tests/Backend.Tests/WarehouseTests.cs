@@ -47,6 +47,29 @@ namespace Backend.Tests
         }
     
         [Fact]
+        public void StockCountingBinListRunsTheCompanysOwnQuery()
+        {
+            var client = ServiceHost.Client(Token.Value);
+            TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"", ""BinActivat"") VALUES ('A10S', 'A10 S', 'Y');
+                INSERT INTO ""OBIN"" (""AbsEntry"", ""BinCode"", ""WhsCode"") VALUES (910101, 'A10S-01', 'A10S');
+                INSERT INTO ""@CT_WMS_OCCT"" (""Code"", ""Name"", ""U_Value"") VALUES ('ManagerCustomQueryEnabled', 'A10', 'true'), ('CustomQuery_None_PlainSql_Use', 'A10', 'true'),
+                    ('CustomQuery_None_PlainSql_SQL', 'A10', 'SELECT ""BinCode"" FROM ""OBIN"" WHERE ""WhsCode"" = ''@WhsCode''')
+                ON CONFLICT (""Code"") DO UPDATE SET ""U_Value"" = EXCLUDED.""U_Value"";");
+            var connection = CylaLia.Connection.ConnectionManager.Manager.GetConnection(Token.Value);
+            CylaLia.Base.CustomConfig.CustomConfigurationManager.RemoveCustomConfigurationReader(connection);
+            try
+            {
+                var bins = Put(client, "api/warehouses/GetBinLocationListForWarehouseSC", "{\"BusinessItems\":[{\"Header\":[{\"Name\":\"TransactionWMS\",\"Value\":0},{\"Name\":\"WhsCode\",\"Value\":\"A10S\"}]}]}", out _);
+                Assert.Equal(new[] { "A10S-01" }, Column(bins, "BinCode"));
+            }
+            finally
+            {
+                TestDatabase.Execute(@"DELETE FROM ""@CT_WMS_OCCT"" WHERE ""Code"" LIKE 'CustomQuery_None_PlainSql_%'");
+                CylaLia.Base.CustomConfig.CustomConfigurationManager.RemoveCustomConfigurationReader(connection);
+            }
+        }
+
+        [Fact]
         public void ItemInfoListsStockByWarehouseAndBinAndRefusesAnUnknownItem()
         {
             var client = ServiceHost.Client(Token.Value);
