@@ -7,7 +7,7 @@ namespace CylaLia.Core.DI.Tools
     public static class ItemUtils
     {
         /// "B" batch, "S" serial, "N" neither.
-        public static string GetItemManageType(string token, string itemCode) => Conn(token).GetManageType(itemCode);
+        public static string GetItemManageType(string token, string ItemCode) => Conn(token).GetManageType(ItemCode);
 
         public static string GetItemName(string token, string itemCode) =>
             Conn(token).ExecuteScalar<string>("SELECT \"ItemName\" FROM \"OITM\" WHERE \"ItemCode\" = @p0", WMSConnection.Args(itemCode));
