@@ -116,7 +116,7 @@ namespace CylaLia.Base.Tools
         }
 
         /// Adds the scanned batch (or serial) quantity to the line's sub line and, in a bin, to its bin allocation; false without a batch or serial.
-        public static bool AddSubLineFromScan(TransactionWMS transactionWMS, WMSConnection conn, SubBusinessItemContainer line, string distNumber, double qty, int binAbs,
+        public static bool AddSubLineFromScan(this TransactionWMS transactionWMS, WMSConnection conn, SubBusinessItemContainer line, string distNumber, double qty, int binAbs,
             string serial = "", double uomFactor = 1, params object[] more)
         {
             string number = string.IsNullOrEmpty(distNumber) ? serial : distNumber;
