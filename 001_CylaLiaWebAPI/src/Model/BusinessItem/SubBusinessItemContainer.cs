@@ -57,6 +57,14 @@ namespace CylaLia.WebAPI.Model.BusinessItem
             return Math.Max(0, total - done);
         }
 
+        /// DisplayQty ("done/target") with quantity taken off its done part, e.g. "7/10" less 2 gives "5/10".
+        public string GetRemainingDisplayQuantity(double quantity)
+        {
+            var parts = Convert.ToString(this["DisplayQty"] ?? "").Split('/');
+            double.TryParse(parts[0], out double done);
+            return parts.Length > 1 ? (done - quantity) + "/" + parts[1] : (done - quantity).ToString();
+        }
+
         /// A deep copy of the line.
         public object Clone() => Force.DeepCloner.DeepClonerExtensions.DeepClone(this);
     }
