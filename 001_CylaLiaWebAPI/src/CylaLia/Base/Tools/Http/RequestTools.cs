@@ -23,5 +23,10 @@ namespace CylaLia.Base.Tools.Http
         public static Dictionary<string, string> GetFilterValues(HttpRequestMessage request) =>
             request.GetQueryNameValuePairs().Where(kv => !kv.Key.Equals("page", StringComparison.InvariantCultureIgnoreCase) && !kv.Key.Equals("pageSize", StringComparison.InvariantCultureIgnoreCase))
                 .GroupBy(kv => kv.Key, StringComparer.InvariantCultureIgnoreCase).ToDictionary(g => g.Key, g => g.First().Value, StringComparer.InvariantCultureIgnoreCase);
+
+        /// The list filter as SQL: each filter value searched in its column (of alias) ignoring case, joined with AND; "" without filter.
+        public static string ComposeWhereQuery(HttpRequestMessage request, string alias = "") =>
+            string.Join(" AND ", GetFilterValues(request).Where(kv => !string.IsNullOrEmpty(kv.Value)).Select(kv =>
+                $"UPPER({(string.IsNullOrEmpty(alias) ? "" : alias + ".")}\"{kv.Key.Replace("\"", "\"\"")}\") LIKE UPPER(N'%{kv.Value.Replace("'", "''")}%')"));
     }
 }
