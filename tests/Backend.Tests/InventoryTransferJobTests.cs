@@ -119,34 +119,5 @@ namespace Backend.Tests
             Assert.Equal("ITU-B", TestDatabase.Scalar(@"SELECT ""U_WhsCode"" FROM ""@CT_WMS_OSTU"" WHERE ""U_Code"" = 'ITU28'"));
         }
 
-        [Fact]
-        public void ExistingSUAddedToATransferBringsItsSelectedLinesAndRefusesNoneSelected()
-        {
-            Stock("ITX-I1", "ITX-A", "ITX-B", 5);
-            ServiceHost.Register();
-            WMSConnection conn = TestDatabase.OpenConnection();
-            var unit = LicensePlateManager.GetNewLicensePlate(conn, true, "CT_WMS_OSTU", "", "", "ITX-A");
-            var stocked = new SubBusinessItemContainer();
-            stocked["ItemCode"] = "ITX-I1"; stocked["Quantity"] = 5d;
-            unit.Childs[0].Properties.Add(stocked);
-            new SUManager(conn).SaveSU(unit);
-            var su = new SUManager(conn).GetSU((string)unit["SUCode"]);
-            var service = RootWorkItem.Services.Get<ISUTransactionService>();
-            var reader = CustomConfigurationManager.GetReader(conn);
-            var parent = new BusinessItem();
-            parent["TransactionWMS"] = (int)TransactionWMS.InventoryTransfer;
-
-            su.Childs[0].Properties[0]["SelectedQty"] = 0d;
-            var none = new AddOrDeleteExistingSUTransaction(TransactionWMS.Add, parent) { LicensePlates = { su } };
-            Assert.Equal("Must select at least one item", service.Complete(service.RegisterTransaction(none), conn, Translator.Manager, reader).Content.ReadAsStringAsync().Result);
-
-            su.Childs[0].Properties[0]["SelectedQty"] = 3d;
-            var add = new AddOrDeleteExistingSUTransaction(TransactionWMS.Add, parent) { LicensePlates = { su } };
-            var r = service.Complete(service.RegisterTransaction(add), conn, Translator.Manager, reader);
-            Assert.Equal(HttpStatusCode.OK, r.StatusCode);
-            var doc = r.Content.ReadAsAsync<BusinessItem>().Result;
-            Assert.Equal((string)su["SUCode"], (string)doc.LicensePlates.Single()["SUCode"]);
-            Assert.Contains(doc.Childs[0].Properties, l => (string)l["ItemCode"] == (string)su["SUCode"] && (string)l["UoM"] == "STU");
-        }
     }
 }

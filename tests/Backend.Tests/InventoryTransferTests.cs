@@ -5,6 +5,12 @@ using CylaLia.Base.Tools;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.Connection;
+using OpenNETCF.IoC;
+using CylaLia.WMS.API.Services.SU;
+using CylaLia.WebAPI.LicensePlates;
+using CylaLia.Tools.Translations;
+using CylaLia.Base.SU;
+using CylaLia.Base.CustomConfig;
 using Xunit;
 
 namespace Backend.Tests
@@ -12,6 +18,15 @@ namespace Backend.Tests
     /// <summary>Inventory-transfer jobs through the service's pipeline and the rules they rest on (the base-document semaphore).</summary>
     public class InventoryTransferTests
     {
+        /// Item <paramref name="item"/> with <paramref name="qty"/> on hand in warehouse FROM of the pair (from, to), neither bin-enabled.
+        private static void Stock(string item, string from, string to, double qty) => TestDatabase.Execute($@"
+            DELETE FROM ""OITM"" WHERE ""ItemCode"" = '{item}';
+            DELETE FROM ""OITW"" WHERE ""ItemCode"" = '{item}';
+            DELETE FROM ""OWHS"" WHERE ""WhsCode"" IN ('{from}', '{to}');
+            INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""InvntryUom"") VALUES ('{item}', 'IT test item', 'pcs');
+            INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('{from}', '{from}'), ('{to}', '{to}');
+            INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('{item}', '{from}', {qty}), ('{item}', '{to}', 0);");
+
         [Fact]
         public void ABaseDocumentIsWorkedOnByOneTerminalUntilItIsFreed()
         {
@@ -50,6 +65,36 @@ namespace Backend.Tests
                 var list = client.PutAsJsonAsync("api/inventorytransfer/GetDraftsList?page=0&pageSize=1000", doc).Result;
                 Assert.Contains(list.Content.ReadAsAsync<SimpleBusinessItem[]>().Result, d => ((string)d.Header.GetValue<string>("FullFilePath")).EndsWith(file));
             }
+        }
+
+        [Fact]
+        public void ExistingSUAddedToATransferBringsItsSelectedLinesAndRefusesNoneSelected()
+        {
+            Stock("ITX-I1", "ITX-A", "ITX-B", 5);
+            ServiceHost.Register();
+            WMSConnection conn = TestDatabase.OpenConnection();
+            var unit = LicensePlateManager.GetNewLicensePlate(conn, true, "CT_WMS_OSTU", "", "", "ITX-A");
+            var stocked = new SubBusinessItemContainer();
+            stocked["ItemCode"] = "ITX-I1"; stocked["Quantity"] = 5d;
+            unit.Childs[0].Properties.Add(stocked);
+            new SUManager(conn).SaveSU(unit);
+            var su = new SUManager(conn).GetSU((string)unit["SUCode"]);
+            var service = RootWorkItem.Services.Get<ISUTransactionService>();
+            var reader = CustomConfigurationManager.GetReader(conn);
+            var parent = new BusinessItem();
+            parent["TransactionWMS"] = (int)TransactionWMS.InventoryTransfer;
+
+            su.Childs[0].Properties[0]["SelectedQty"] = 0d;
+            var none = new AddOrDeleteExistingSUTransaction(TransactionWMS.Add, parent) { LicensePlates = { su } };
+            Assert.Equal("Must select at least one item", service.Complete(service.RegisterTransaction(none), conn, Translator.Manager, reader).Content.ReadAsStringAsync().Result);
+
+            su.Childs[0].Properties[0]["SelectedQty"] = 3d;
+            var add = new AddOrDeleteExistingSUTransaction(TransactionWMS.Add, parent) { LicensePlates = { su } };
+            var r = service.Complete(service.RegisterTransaction(add), conn, Translator.Manager, reader);
+            Assert.Equal(HttpStatusCode.OK, r.StatusCode);
+            var doc = r.Content.ReadAsAsync<BusinessItem>().Result;
+            Assert.Equal((string)su["SUCode"], (string)doc.LicensePlates.Single()["SUCode"]);
+            Assert.Contains(doc.Childs[0].Properties, l => (string)l["ItemCode"] == (string)su["SUCode"] && (string)l["UoM"] == "STU");
         }
     }
 }
