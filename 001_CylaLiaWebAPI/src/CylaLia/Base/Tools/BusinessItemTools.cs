@@ -129,6 +129,15 @@ namespace CylaLia.Base.Tools
             return true;
         }
 
+        /// The line's pick counters after a change of diff (qty the changed quantity): PickNumber counts the scans that added to it,
+        /// one less for a change that took away (not below 0); LineCount its sub lines.
+        public static void SetPickNumer(this SubBusinessItemContainer line, double qty, double diff)
+        {
+            int picks = line.GetValue("PickNumber", 0);
+            line["PickNumber"] = diff > 0 ? picks + 1 : diff < 0 ? System.Math.Max(0, picks - 1) : picks;
+            line["LineCount"] = line.SubLines.Count;
+        }
+
         /// Attaches the storage unit to the document (in place of an attached unit of the same SUCode); entireSU tells whether the whole unit was taken.
         public static void AddSUToParent(BusinessItem parent, BusinessItem su, bool entireSU = true)
         {
