@@ -49,3 +49,7 @@ CREATE TABLE IF NOT EXISTS "@CT_WMS_OSUA" (
 -- The transaction and form a decoder assignment is for (empty: all).
 ALTER TABLE "@CT_WMS_BDC1" ADD COLUMN IF NOT EXISTS "U_Transaction" varchar(50);
 ALTER TABLE "@CT_WMS_BDC1" ADD COLUMN IF NOT EXISTS "U_FormId" varchar(50);
+-- pnp
+-- Catch-weight boxes picked for a pick list line (CatchWeightManager.GetPickedBoxForPickAndPack).
+CREATE TABLE IF NOT EXISTS "@CT_WMS_CWPB" ("Code" varchar(50) PRIMARY KEY, "Name" varchar(100), "U_PickEntry" integer, "U_PickLine" integer,
+    "U_DistNumber" varchar(100), "U_BoxCode" varchar(50), "U_Quantity" numeric(19,6));
