@@ -68,10 +68,33 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void A24_TransferTakesTheOpenLinesOfARequest()
+        {
+            var token = ServiceHost.Register();
+            Stock("ITQ-I1", "ITQ-A", "ITQ-B", 8);
+            TestDatabase.Execute(@"DELETE FROM ""WTQ1"" WHERE ""DocEntry"" = 990024; DELETE FROM ""OWTQ"" WHERE ""DocEntry"" = 990024;
+                INSERT INTO ""OWTQ"" (""DocEntry"", ""DocNum"", ""ObjType"", ""Filler"", ""ToWhsCode"") VALUES (990024, 990024, 1250000001, 'ITQ-A', 'ITQ-B');
+                INSERT INTO ""WTQ1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""Quantity"", ""OpenQty"", ""OpenInvQty"", ""FromWhsCod"", ""WhsCode"", ""unitMsr"")
+                    VALUES (990024, 0, 'ITQ-I1', 3, 3, 3, 'ITQ-A', 'ITQ-B', 'pcs'), (990024, 1, 'ITQ-I1', 2, 0, 0, 'ITQ-A', 'ITQ-B', 'pcs');");
+            using (var client = ServiceHost.Client(token))
+            {
+                var doc = new BusinessItem();
+                doc["TransactionWMS"] = (int)TransactionWMS.InventoryTransfer;
+                var r = client.PutAsJsonAsync("api/inventorytransfers/GetDetailsDocFromRequest/990024?ignoreQuestion=false", doc).Result;
+                Assert.Equal(HttpStatusCode.OK, r.StatusCode);
+                var bi = r.Content.ReadAsAsync<BusinessItem>().Result;
+                Assert.Equal("ITQ-A", (string)bi["WhsCode"]);
+                Assert.Equal("ITQ-B", (string)bi["ToWhsCode"]);
+                Assert.Single(bi.Childs.Single(c => c.Id == "Items").Properties);
+                Assert.Equal(HttpStatusCode.NoContent, client.PutAsJsonAsync("api/inventorytransfers/GetDetailsDocFromRequest/0", doc).Result.StatusCode);
+            }
+        }
+
+        [Fact]
         public void ExistingSUAddedToATransferBringsItsSelectedLinesAndRefusesNoneSelected()
         {
-            Stock("ITX-I1", "ITX-A", "ITX-B", 5);
             ServiceHost.Register();
+            Stock("ITX-I1", "ITX-A", "ITX-B", 5);
             WMSConnection conn = TestDatabase.OpenConnection();
             var unit = LicensePlateManager.GetNewLicensePlate(conn, true, "CT_WMS_OSTU", "", "", "ITX-A");
             var stocked = new SubBusinessItemContainer();

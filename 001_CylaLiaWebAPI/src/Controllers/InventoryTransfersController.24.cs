@@ -149,6 +149,7 @@ ORDER BY T1.""LineNum"" ", isPFInstalledAdd, dbName, dbName, dbName, dbName, dbN
                         if (dl["ManageType"] == "B")
                         {
                         }
+                        AddTransferLine(l, ref i, itemFIFOBinsWitnOnHandQty, value, from, conn, docEntry, isPFInstalled, transactionWMS, StockTransferSkipSAPAllocationQuantity, DeliverySkipSAPAllocationQuantity, managerExtraFieldSQLInMainListItemOnTransaction, sqlQueryOne, sqlQueryTwo);
                     }
                 );
 

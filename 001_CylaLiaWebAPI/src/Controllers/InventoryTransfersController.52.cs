@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using CylaLia.Base;
 using CylaLia.Base.Extensions;
+using CylaLia.Base.Tools;
 using CylaLia.Connection;
 using CylaLia.Tools.Documents;
 using CylaLia.Tools.WMSConfiguration;
