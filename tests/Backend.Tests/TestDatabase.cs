@@ -32,12 +32,12 @@ namespace Backend.Tests
                     new NpgsqlCommand($"DROP DATABASE IF EXISTS \"{Name}\" WITH (FORCE)", admin).ExecuteNonQuery();
                     new NpgsqlCommand($"CREATE DATABASE \"{Name}\"", admin).ExecuteNonQuery();
                 }
+                created = true;
                 var data = Path.Combine(Path.GetDirectoryName(typeof(TestDatabase).Assembly.Location), "Data");
                 Execute(File.ReadAllText(Path.Combine(data, "erp-schema.sql")));
                 Execute(File.ReadAllText(Path.Combine(data, "wms-schema.sql")));
                 Execute($@"INSERT INTO ""OADM"" (""CompnyName"", ""Version"", ""LawsSet"", ""MainCurncy"") VALUES ('Test company', 1000190, 'PL', 'PLN');
                     INSERT INTO ""OUSR"" (""USERID"", ""USER_CODE"", ""U_NAME"", ""PASSWORD"", ""SUPERUSER"") VALUES (1, '{User}', 'Test manager', '{Password}', 'Y');");
-                created = true;
             }
         }
 
@@ -52,6 +52,7 @@ namespace Backend.Tests
 
         public static void Execute(string sql)
         {
+            EnsureCreated();
             using (var connection = new NpgsqlConnection(ConnectionString()))
             {
                 connection.Open();
@@ -61,6 +62,7 @@ namespace Backend.Tests
 
         public static object Scalar(string sql)
         {
+            EnsureCreated();
             using (var connection = new NpgsqlConnection(ConnectionString()))
             {
                 connection.Open();
