@@ -26,6 +26,7 @@ namespace Backend.Tests
             su.Childs[0].Properties.Add(Line("SU-I1", 5));
             su.Childs[0].Properties.Add(Line("SU-I2", 2));
             string code = su["SUCode"];
+            Assert.Equal(18, ((string)su["SSCC"]).Length);
             var ir = manager.SaveSU(su);
             Assert.Equal(new[] { 5d, 2d }, ir.Select(l => l.GetValue<double>("SULineQty")));
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using CylaLia.Base.Session;
+using CylaLia.Base.Tools.SSCC;
 using CylaLia.Connection;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Model.BusinessItem;
@@ -119,12 +120,12 @@ namespace CylaLia.Base.SU
 
         public LicensePlate GetShortSU(string suCode, TransactionWMS transaction) => GetSU(suCode, false);
 
-        /// A new, not yet saved storage unit with a fresh code.
+        /// A new, not yet saved storage unit with a fresh code (and a new SSCC when asked).
         public LicensePlate NewSU(bool generateSSCC = false, string transaction = "", string baseDocEntry = "", string whsCode = "")
         {
             var su = new LicensePlate();
             su["SUCode"] = NewSUCode(Connection);
-            su["SSCC"] = "";
+            su["SSCC"] = generateSSCC ? new SSCCTools().GenerateSSCC(Connection, Table, baseDocEntry ?? "", "", whsCode ?? "") : "";
             su["Status"] = "O";
             su["WhsCode"] = whsCode ?? "";
             su["Transaction"] = transaction ?? "";

@@ -14,7 +14,7 @@ namespace CylaLia.Base.Tools.SSCC
             string prefix = "0" + new string((CustomConfigurationManager.GetReader(conn).ReadValue("SSCCCompanyPrefix") ?? "").Where(char.IsDigit).ToArray());
             if (prefix.Length > 16) throw new SSCCException("SSCC - Invalid company prefix");
             string last = conn.ExecuteScalar<string>("SELECT MAX(\"U_SSCC\") FROM \"@CT_WMS_OSTU\" WHERE \"U_SSCC\" LIKE @p0 AND LENGTH(\"U_SSCC\") = 18", Args(prefix + "%"));
-            long serial = last == null ? 1 : long.Parse(last.Substring(prefix.Length, 17 - prefix.Length)) + 1;
+            long serial = string.IsNullOrEmpty(last) ? 1 : long.Parse(last.Substring(prefix.Length, 17 - prefix.Length)) + 1;
             string body = prefix + serial.ToString().PadLeft(17 - prefix.Length, '0');
             if (body.Length > 17) throw new SSCCException("SSCC - No free serial for the company prefix");
             return body + CheckDigit(body);
