@@ -4,6 +4,7 @@ using System.Net.Http;
 using System.Text;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static Backend.Tests.ServiceHost;
 
 namespace Backend.Tests
 {
@@ -12,15 +13,6 @@ namespace Backend.Tests
     {
         /// One registered connection for the class: the test company allows few connections.
         private static readonly Lazy<string> Token = new Lazy<string>(ServiceHost.Register);
-
-        private static JToken Put(HttpClient client, string route, string json) =>
-            JToken.Parse(client.PutAsync(route, new StringContent(json, Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
-
-        private static string Header(params (string Name, object Value)[] values) =>
-            "{\"Header\":[" + string.Join(",", values.Select(v => "{\"Name\":\"" + v.Name + "\",\"Value\":" + JToken.FromObject(v.Value).ToString(Newtonsoft.Json.Formatting.None) + "}")) + "]}";
-
-        private static string[] Column(JToken rows, string name) =>
-            rows.Select(r => (string)r["Header"].First(p => (string)p["Name"] == name)["Value"]).ToArray();
 
         [Fact]
         public void GenerateTakesTheBatchFromThePluginsProcedureTheConfiguredOneElseTheDate()

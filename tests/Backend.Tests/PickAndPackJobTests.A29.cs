@@ -2,6 +2,7 @@ using System.Net;
 using CylaLia.Tools.Documents;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static Backend.Tests.ServiceHost;
 
 namespace Backend.Tests
 {

@@ -10,6 +10,7 @@ using CylaLia.WMS.API.Services.SU;
 using Newtonsoft.Json.Linq;
 using OpenNETCF.IoC;
 using Xunit;
+using static Backend.Tests.ServiceHost;
 
 namespace Backend.Tests
 {
@@ -23,9 +24,6 @@ namespace Backend.Tests
             using (var client = ServiceHost.Client(ServiceHost.Register()))
                 return client.SendAsync(new HttpRequestMessage(HttpMethod.Put, url) { Content = new StringContent(json, Encoding.UTF8, "application/json") }).Result;
         }
-
-        private static string Header(params (string Name, object Value)[] values) =>
-            "{\"Header\":[" + string.Join(",", values.Select(v => new JObject { ["Name"] = v.Name, ["Value"] = JToken.FromObject(v.Value) }.ToString())) + "]}";
 
         [Fact]
         public void A30_AnExistingUnitAddedToAPickListIsPickedAndRemovedAgain()

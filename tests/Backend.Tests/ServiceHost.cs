@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using System.Text;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
@@ -6,6 +8,7 @@ using System.Web.Http;
 using System.Web.Http.Dispatcher;
 using CylaLia.Connection;
 using CylaLia.Service.Host;
+using Newtonsoft.Json.Linq;
 using Owin;
 
 namespace Backend.Tests
@@ -47,6 +50,18 @@ namespace Backend.Tests
             ConnectionManager.Manager.Register(token, TestDatabase.OpenConnection(), TestDatabase.User);
             return token;
         }
+
+        /// A route's JSON answer to a PUT of the given JSON body.
+        public static JToken Put(HttpClient client, string route, string json) =>
+            JToken.Parse(client.PutAsync(route, new StringContent(json, Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
+
+        /// A business item body with the given header properties.
+        public static string Header(params (string Name, object Value)[] values) =>
+            "{\"Header\":[" + string.Join(",", values.Select(v => "{\"Name\":\"" + v.Name + "\",\"Value\":" + JToken.FromObject(v.Value).ToString(Newtonsoft.Json.Formatting.None) + "}")) + "]}";
+
+        /// One header property's values over a list of returned business items.
+        public static string[] Column(JToken rows, string name) =>
+            rows.Select(r => (string)r["Header"].First(p => (string)p["Name"] == name)["Value"]).ToArray();
 
         private class PipelineHandler : HttpMessageHandler
         {

@@ -4,6 +4,7 @@ using System.Net.Http;
 using System.Text;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static Backend.Tests.ServiceHost;
 
 namespace Backend.Tests
 {
@@ -19,9 +20,6 @@ namespace Backend.Tests
             pagination = response.Headers.TryGetValues("X-Pagination", out var values) ? values.First() : null;
             return JArray.Parse(response.Content.ReadAsStringAsync().Result);
         }
-
-        private static string[] Column(JArray rows, string name) =>
-            rows.Select(r => (string)r["Header"].First(p => (string)p["Name"] == name)["Value"]).ToArray();
 
         [Fact]
         public void WarehouseListsAllOrThoseHoldingTheItemAndBinsOfAWarehouse()
