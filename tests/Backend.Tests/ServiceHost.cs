@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Reflection;
 using System.Linq;
 using System.Text;
 using System.Net.Http;
@@ -29,7 +31,7 @@ namespace Backend.Tests
             try { new Startup().Configuration(app); }
             catch (Exception ex) { refusal = ex; }
             // The plug-in resolver looks beside the entry assembly, which a test runner doesn't have; the Plugins folder is empty here.
-            ((HttpConfiguration)app.Properties["HttpConfiguration"]).Services.Replace(typeof(IAssembliesResolver), new DefaultAssembliesResolver());
+            ((HttpConfiguration)app.Properties["HttpConfiguration"]).Services.Replace(typeof(IAssembliesResolver), new ServiceAssemblies());
             return (app, refusal);
         });
 
@@ -62,6 +64,13 @@ namespace Backend.Tests
         /// One header property's values over a list of returned business items.
         public static string[] Column(JToken rows, string name) =>
             rows.Select(r => (string)r["Header"].First(p => (string)p["Name"] == name)["Value"]).ToArray();
+
+        /// The assemblies loaded in the run, as the service has them: without the settings program's WPF ones, whose types Mono cannot load.
+        private class ServiceAssemblies : DefaultAssembliesResolver
+        {
+            public override ICollection<Assembly> GetAssemblies() =>
+                base.GetAssemblies().Where(a => !a.GetReferencedAssemblies().Any(r => r.Name == "PresentationFramework")).ToList();
+        }
 
         private class PipelineHandler : HttpMessageHandler
         {
