@@ -8,7 +8,7 @@ using static Backend.Tests.ServiceHost;
 
 namespace Backend.Tests
 {
-    /// <summary>A15 batch generation (in once BatchNumbersController.cs compiles).</summary>
+    /// <summary>A15 batch generation through the 004 plug-in's generator (D2).</summary>
     public class BatchNumberTests
     {
         /// One registered connection for the class: the test company allows few connections.
