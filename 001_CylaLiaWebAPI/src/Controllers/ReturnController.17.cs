@@ -22,6 +22,7 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Http.Formatting;
 
+using CylaLia.Base.Serialization;
 namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]

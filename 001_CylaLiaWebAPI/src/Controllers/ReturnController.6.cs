@@ -34,6 +34,7 @@ using SAPbobsCOM;
 
 #pragma warning restore 1591
 
+using CylaLia.Base.Serialization;
 namespace CylaLia.WebAPI.Controllers
 {
     /// <summary>

@@ -24,6 +24,7 @@ using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Tools;
 using CylaLia.WebAPI.Tools.Extensions;
 
+using CylaLia.Base.Serialization;
 namespace CylaLia.WebAPI.Controllers
 {
     public partial class ReturnController : CylaLia.Base.BaseController

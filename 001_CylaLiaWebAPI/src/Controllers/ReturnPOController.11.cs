@@ -31,6 +31,7 @@ using System.Web.Http;
 using CylaLia.WMS.API.Attributes.Barcoder;
 using CylaLia.WMS.API.Services.Barcoder;
 
+using CylaLia.Base.Serialization;
 namespace CylaLia.WebAPI.Controllers
 {
     public partial class ReturnPOController : CylaLia.Base.BaseController

@@ -16,6 +16,7 @@ using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Tools.Documents;
 
+using CylaLia.Base.Serialization;
 namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]

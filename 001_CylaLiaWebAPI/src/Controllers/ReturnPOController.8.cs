@@ -26,6 +26,7 @@ using static CylaLia.Base.UDF.UDFAutoSelectManager;
 using static CylaLia.WebAPI.Model.Helper.HelperUDF;
 using static CylaLia.WebAPI.Tools.ResponseTools;
 
+using CylaLia.Base.Serialization;
 namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
