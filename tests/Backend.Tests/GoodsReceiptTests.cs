@@ -1,3 +1,5 @@
+using CylaLia.Base.Serialization;
+using CylaLia.WebAPI.Model.BusinessItem;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -65,6 +67,23 @@ namespace Backend.Tests
             Assert.False(AutoSU("{\"Name\":\"CTSPWhsCode\",\"Value\":\"GR03\"}"));
             Assert.True(AutoSU("{\"Name\":\"CTSPWhsCode\",\"Value\":\"GR03\"},{\"Name\":\"CTSPBinAbsEntry\",\"Value\":5}"));
             Assert.False(AutoSU(""));
+        }
+
+        /// Serials selected in the serialization workflow go to the batch line once; the selection must match the quantity.
+        [Fact]
+        public void SelectedSerialsAreCopiedOnceAndMustMatchTheQuantity()
+        {
+            var item = new BusinessItem();
+            item["DistNumber"] = "B1"; item["Quantity"] = 2d; item["SerializationEnabled"] = true; item["SerializationDataSelected"] = true;
+            var serials = new SubBusinessItem { Id = "Serials" };
+            serials.Properties.Add(new SubBusinessItemContainer { ["SN"] = "S1" });
+            item.Childs.Add(serials);
+            var line = new SubBusinessItemContainer();
+            Assert.Throws<System.Exception>(() => SerializationTool.VerifySerializationDataFullSelection(item, line, true));
+            Assert.True(SerializationTool.VerifySerializationData(line, item));
+            SerializationTool.CopySerializationData(line, item);
+            Assert.Equal("B1", (string)line.SerialNumbers.Single()["DistNumber"]);
+            Assert.Throws<System.Exception>(() => SerializationTool.VerifySerializationData(line, item));
         }
     }
 }
