@@ -1,29 +1,14 @@
-using CylaLia.Base.BusinessItem;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Connection;
-using CylaLia.Core.DI.Database;
-using CylaLia.Core2.Data;
-using CylaLia.Server.Tools;
-using CylaLia.Server.Tools.Parameters;
-using CylaLia.WebAPI.Model.Base;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.ConditionsEngine;
-using CylaLia.WebAPI.Model.DataObject;
-using CylaLia.WebAPI.Model.DataTable;
-using CylaLia.WebAPI.Model.DataTable.ConvertFunction;
-using CylaLia.WebAPI.Model.DataTable.JsonConverter;
-using CylaLia.WebAPI.Model.Extensions;
-using CylaLia.WebAPI.Model.StoredProcedure;
-using CylaLia.WebAPI.Model.UpdateModel;
-using CylaLia.WMS.API.Models.Documents;
+using Parameters = CylaLia.Core2.DI.Database.ParamBuilder;
 using Hangfire;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using NLog;
 using System.Linq;
 using System.Net.Http;
-using SystemPreferencesFunction = CylaLia.WebAPI.Model.StoredProcedure.SystemPreferencesFunction;
 
 
 namespace CylaLia.WebAPI.Model.Helper

@@ -1,14 +1,10 @@
 using System.Linq;
 using System.Web;
 using CylaLia.Base.CustomConfig;
-using CylaLia.Base.DI;
 using CylaLia.Base.Extensions;
 using CylaLia.Connection;
-using CylaLia.Core.DI.Database;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
-using CylaLia.WebAPI.Model.BusinessItem.Document;
-using CylaLia.WebAPI.Model.Services.Default;
 using CylaLia.WMS.API.Services.InventoryCounting.UDF;
 using NLog.Fluent;
 using System;
@@ -18,6 +14,7 @@ using System.Diagnostics.Eventing.Reader;
 
 using static System.Net.WebRequestMethods;
 using CylaLia.Base.UDF;
+using Parameters = CylaLia.Core2.DI.Database.ParamBuilder;
 
 namespace CylaLia.WebAPI.Model.Helper
 {
