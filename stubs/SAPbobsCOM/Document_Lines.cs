@@ -35,6 +35,11 @@ namespace SAPbobsCOM
         public string CostingCode3 { get => G<string>("OcrCode3"); set => S(value, "OcrCode3"); }
         public string CostingCode4 { get => G<string>("OcrCode4"); set => S(value, "OcrCode4"); }
         public string CostingCode5 { get => G<string>("OcrCode5"); set => S(value, "OcrCode5"); }
+        public string COGSCostingCode { get => G<string>("CogsOcrCod"); set => S(value, "CogsOcrCod"); }
+        public string COGSCostingCode2 { get => G<string>("CogsOcrCo2"); set => S(value, "CogsOcrCo2"); }
+        public string COGSCostingCode3 { get => G<string>("CogsOcrCo3"); set => S(value, "CogsOcrCo3"); }
+        public string COGSCostingCode4 { get => G<string>("CogsOcrCo4"); set => S(value, "CogsOcrCo4"); }
+        public string COGSCostingCode5 { get => G<string>("CogsOcrCo5"); set => S(value, "CogsOcrCo5"); }
         public string AccountCode { get => G<string>("AcctCode"); set => S(value, "AcctCode"); }
         public string FreeText { get => G<string>(); set => S(value); }
         public string ShipToCode { get => G<string>(); set => S(value); }

@@ -21,6 +21,7 @@ namespace SAPbobsCOM
         public string DocCurrency { get => G<string>("DocCur"); set => S(value, "DocCur"); }
         public int SalesPersonCode { get => G<int>("SlpCode"); set => S(value, "SlpCode"); }
         public int BPL_IDAssignedToInvoice { get => G<int>("BPLId"); set => S(value, "BPLId"); }
+        public int AttachmentEntry { get => G<int>("AtcEntry"); set => S(value, "AtcEntry"); }
         public BoObjectTypes DocObjectCode { get => G<BoObjectTypes>("ObjType"); set => S(value, "ObjType"); }
         public BoStatus DocumentStatus => G<BoStatus>("DocStatus");
         public Document_Lines Lines => Kid<Document_Lines>();

@@ -7,22 +7,13 @@ using System.Linq;
 using CylaLia.WMS.API.Tools;
 
 using CylaLia.BaseLayer.DI;
-using CylaLia.BaseLayer.SQL;
-using CylaLia.ServiceTools;
-using CylaLia.WebAPI.Model.InventoryTransferRequest;
 using CylaLia.Tools.Documents;
-using CylaLia.Groupware.API.Tools;
-using CylaLia.Tools.WMS;
 using CylaLia.Connection;
 using CylaLia.Configuration;
 using Newtonsoft.Json;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Fallback;
-using CylaLia.Core.General;
-using CylaLia.Core.Contracts.Documents;
 using CylaLia.Base.CustomConfig;
 using CylaLia.Base.Dimensions;
-using CylaLia.WMS.API.Dimensions;
 
 #endregion using
 

@@ -7,27 +7,13 @@ using System.Data;
 using CylaLia.Base.Extensions;
 using DataTable = System.Data.DataTable;
 using CylaLia.WMS.API.Tools;
-using CylaLia.WebAPI.Services;
-using WSDocument = CylaLia.WebAPI.Model.Document.Document;
 using WSBusinessItem = CylaLia.WebAPI.Model.BusinessItem.BusinessItem;
 using WSSubBusinessItem = CylaLia.WebAPI.Model.BusinessItem.SubBusinessItem;
 using WSLicensePlate = CylaLia.WebAPI.Model.BusinessItem.LicensePlate;
 using WSSubBusinessItemContainer = CylaLia.WebAPI.Model.BusinessItem.SubBusinessItemContainer;
 using WSBusinessProperty = CylaLia.WebAPI.Model.BusinessItem.BusinessProperty;
-using WSBusinessDocumentLine = CylaLia.WebAPI.Model.BusinessItem.BusinessDocumentLine;
-using WSDocumentLine = CylaLia.WebAPI.Model.BusinessItem.DocumentLine;
-using WSSubLine = CylaLia.WebAPI.Model.BusinessItem.SubLine;
-using WSUom = CylaLia.WebAPI.Model.BusinessItem.Uom;
-using WSUomGroup = CylaLia.WebAPI.Model.BusinessItem.UomGroup;
-using WSOperation = CylaLia.WebAPI.Model.BusinessItem.Operation;
-using WSWarehouse = CylaLia.WebAPI.Model.HeadWarehouse.Warehouse;
-using WSWarehouseLocation = CylaLia.WebAPI.Model.HeadWarehouse.WarehouseLocation;
-using CylaLia.WebAPI.WMS2SLPlugin;
-using CylaLia.WebAPI.ProcessForce2SLAPI;
 using System.Data.OleDb;
-using CylaLia.WebAPI.ProcessForce2SLAPI.Processes;
 using CylaLia.ProcessForce.API.Tools;
-using CylaLia.ProcessForce.API.Items.ProductionOrder;
 using CylaLia.WMS.API;
 namespace CylaLia.WebAPI.Tools
 {

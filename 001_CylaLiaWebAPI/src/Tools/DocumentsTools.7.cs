@@ -1,38 +1,21 @@
 #region "using"
-using CylaLia.WebAPI.Model.Exceptions;
-using CylaLia.WebAPI.Model.Line;
 
 #endregion
 
 using CylaLia.BaseLayer.DI;
-using CylaLia.BaseLayer.Service.DI.Dto;
 using CylaLia.Connection;
-using CylaLia.Core.DI.Database;
-using CylaLia.Core.DI.Database.CompanyServices;
 using CylaLia.Core.DI.Tools;
-using CylaLia.FileSystem;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.Document;
-using CylaLia.WebAPI.Model.Enumerations;
 using CylaLia.WebAPI.Tools.Extensions;
-using CylaLia.WMS.API.DI.Actions;
-using CylaLia.WMS.API.DI.Services;
-using CylaLia.WMS.API.Model.Additions;
-using CylaLia.WMS.API.Model.BusinessItem;
-using CylaLia.WMS.API.Model.Document;
 using Force.DeepCloner;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Base.Extensions;
-using CylaLia.Base.Extensions.BaseLayer;
-using CylaLia.WebAPI.DL.ErrorHandling;
-using CylaLia.WebAPI.Model.DI;
 using NLog;
 using CylaLia.Tools.Documents;
-using CylaLia.WebAPI.Tools.BatchLogic;
 
 
 namespace CylaLia.WebAPI.Tools

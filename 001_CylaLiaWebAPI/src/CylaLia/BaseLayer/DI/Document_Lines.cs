@@ -37,6 +37,11 @@ namespace CylaLia.BaseLayer.DI
         string CostingCode3 { get; set; }
         string CostingCode4 { get; set; }
         string CostingCode5 { get; set; }
+        string COGSCostingCode { get; set; }
+        string COGSCostingCode2 { get; set; }
+        string COGSCostingCode3 { get; set; }
+        string COGSCostingCode4 { get; set; }
+        string COGSCostingCode5 { get; set; }
         string AccountCode { get; set; }
         string FreeText { get; set; }
         string ShipToCode { get; set; }

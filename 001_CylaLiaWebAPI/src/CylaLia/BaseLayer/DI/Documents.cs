@@ -21,6 +21,7 @@ namespace CylaLia.BaseLayer.DI
         string DocCurrency { get; set; }
         int SalesPersonCode { get; set; }
         int BPL_IDAssignedToInvoice { get; set; }
+        int AttachmentEntry { get; set; }
         BoObjectTypes DocObjectCode { get; set; }
         BoStatus DocumentStatus { get; }
         Document_Lines Lines { get; }
