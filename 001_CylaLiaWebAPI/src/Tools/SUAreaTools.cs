@@ -13,6 +13,8 @@ namespace CylaLia.WebAPI.Tools
 {
     public class SUAreaTools
     {
+        /// <summary>The root unit of suCode among the document's licence plates (the caller names its tools type).</summary>
+        public static LicensePlate FindLicencePlateRoot(Type tools, BusinessItem value, string suCode) => DocumentsTools.FindLicencePlateRoot(value, suCode);
 
 
         /// <summary>
