@@ -1,17 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CylaLia.Core2.Data;
 using CylaLia.WebAPI.Model.BusinessItem;
 using System.Xml.Serialization;
-using CylaLia.Core2.Documents;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 using CylaLia.Base;
-using CylaLia.WebAPI.Helpers;
-using DeepCloner.Core;
+using Force.DeepCloner;
 using CylaLia.Base.Extensions;
-using CylaLia.AppEngine.SerializationPlugin.Models;
 using System.Net.Http;
 using CylaLia.Barcode.Decoder;
 using System.Data;
@@ -22,7 +18,6 @@ using CylaLia.Configuration;
 using CylaLia.WebAPI.Tools;
 using CylaLia.WMS.API;
 using NLog.Targets;
-using WMSWebAPIService.DomainModels.Settings;
 
 namespace CylaLia.WebAPI.Tools
 {

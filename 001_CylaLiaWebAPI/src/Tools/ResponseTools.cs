@@ -68,7 +68,7 @@ namespace CylaLia.WebAPI.Tools
                 new[] { new KeyValuePair<string, string>(proposed.GetValue<string>("WMSLineNum"), translator.Translate("Continue")) }.Concat(lines.Select(LineOption)));
 
         /// Which line to take: keyed by the first of the columns, shown as the values of them all (the choice comes back in fieldName).
-        public static HttpResponseMessage GetOptionsSelectLineItemResponse(Translator translator, IEnumerable<SubBusinessItemContainer> lines, string fieldName, string title, string[] columns) =>
+        public static HttpResponseMessage GetOptionsSelectLineItemResponse(Translator translator, IEnumerable<SubBusinessItemContainer> lines, string fieldName, string title, params string[] columns) =>
             GetOptionsResponse(title, fieldName, lines.Select(l => new KeyValuePair<string, string>(l.GetValue<string>(columns[0]),
                 string.Join(" ", columns.Select(c => l.GetValue<string>(c)).Where(s => !string.IsNullOrEmpty(s))))));
 

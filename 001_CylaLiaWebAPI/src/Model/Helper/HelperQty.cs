@@ -39,7 +39,8 @@ namespace CylaLia.WebAPI.Model.Helper
             string uom = "", Boolean allowNegativeQuantity = false,
             Boolean doNotUseQtyWithoutSU = false,
             Boolean useWMSLineNumInSU = true, Boolean forceUseOpenQuantity = false,
-            bool? statusHideSUOptions = null, bool completedWhenOpenQuantityIsZero=false)
+            bool? statusHideSUOptions = null, bool completedWhenOpenQuantityIsZero=false,
+            bool onVirtual = false, bool setProperty = true, bool isReference = false)
         {
             this.Value = value;
             this.Props = props;
