@@ -148,6 +148,23 @@ namespace CylaLia.Base.Tools
             if (!parent.LicensePlates.Contains(plate)) parent.LicensePlates.Add(plate);
         }
 
+        /// Adds a scanned item line (goods issue form) with the next WMSLineNum and returns it; manageMethod is the line's ManageType.
+        public static SubBusinessItemContainer AddLineToBusinessItem(SubBusinessItem c, string itemCode, string itemName, string whsCode, string distNumber, string binCode, string factorCode,
+            string uoM, string unitMsr, double numPerMsr, double numPerMsr2, double quantity, double weight, double weightMisured, string systemBinPickDescriptor, string integralQuantity,
+            string manageMethod, int lineParentId, int linePosition, int selectionParentId, string barcode, bool defaultMeasureUnitEnabled, double fullConversion)
+        {
+            var line = new SubBusinessItemContainer();
+            line["WMSLineNum"] = c.Properties.Count == 0 ? 0 : c.Properties.Max(ln => ln.GetValue<int>("WMSLineNum")) + 1;
+            var values = new object[] { itemCode, itemName, whsCode, distNumber, binCode, factorCode, uoM, unitMsr, numPerMsr, numPerMsr2, quantity, weight, weightMisured,
+                systemBinPickDescriptor, integralQuantity, manageMethod, lineParentId, linePosition, selectionParentId, barcode, defaultMeasureUnitEnabled, fullConversion };
+            var names = new[] { "ItemCode", "ItemName", "WhsCode", "DistNumber", "BinCode", "FactorCode", "UoM", "UnitMsr", "NumPerMsr", "NumPerMsr2", "Quantity", "Weight", "WeightMisured",
+                "SystemBinPickDescriptor", "IntegralQuantity", "ManageType", "LineParentId", "LinePosition", "SelectionParentId", "Barcode", "DefaultMeasureUnitEnabled", "FullConversion" };
+            for (int i = 0; i < names.Length; i++)
+                line[names[i]] = values[i];
+            c.Properties.Add(line);
+            return line;
+        }
+
         /// Adds a document line (item "IT" or storage unit "SU") with the next WMSLineNum and returns it.
         public static SubBusinessItemContainer AddLineToBusinessItem(SubBusinessItem c, string itemCode, string itemName, string whsCode, string toWhsCode, string cardCode,
             string displayQty, string uom, string itemType, double baseDocEntry, double baseDocLineNum, double quantity, double openQuantity, double quantityBaseUnits,
