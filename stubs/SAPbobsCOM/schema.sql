@@ -185,4 +185,6 @@ ALTER TABLE "WTQ1" ADD COLUMN IF NOT EXISTS "U_FromBinCode" varchar(228), ADD CO
 -- Employees (their ERP user) and the user's label printer (a user field).
 CREATE TABLE IF NOT EXISTS "OHEM" ("empID" int PRIMARY KEY, "userId" int, "firstName" varchar(50), "lastName" varchar(50));
 ALTER TABLE "OUSR" ADD COLUMN IF NOT EXISTS "U_PrinterName" varchar(100);
+-- core: receiving bin locations of a warehouse.
+ALTER TABLE "OWHS" ADD COLUMN IF NOT EXISTS "RecBinEnab" char(1) DEFAULT 'N';
 SELECT hana_names();

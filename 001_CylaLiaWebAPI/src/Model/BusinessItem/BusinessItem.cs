@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Collections.Generic;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 using Newtonsoft.Json;
@@ -45,5 +46,10 @@ namespace CylaLia.WebAPI.Model.BusinessItem
 
         /// The transaction the item belongs to (its TransactionWMS value, number or name).
         public CylaLia.Tools.Documents.TransactionWMS GetTransactionWMS() => GetValue<CylaLia.Tools.Documents.TransactionWMS>("TransactionWMS");
+
+        /// The quantity of the batch already on the item's lines (their sub-lines) of that item.
+        public double GetSelectedBatchQty(string itemCode, string distNumber) =>
+            Childs.Count == 0 ? 0 : Childs[0].Properties.Where(l => string.Equals(l.GetValue<string>("ItemCode"), itemCode, System.StringComparison.InvariantCultureIgnoreCase))
+                .SelectMany(l => l.SubLines).Where(s => s.GetValue<string>("DistNumber") == distNumber).Sum(s => s.GetValue<double>("Quantity"));
     }
 }

@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
+using CylaLia.Base.Extensions;
+using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Connection;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Model.BusinessItem;
@@ -12,6 +14,27 @@ namespace CylaLia.Base.Tools
     {
         /// The transaction the item belongs to (its TransactionWMS value).
         public static TransactionWMS GetTransactionWMS(BusinessItem bi) => bi.GetTransactionWMS();
+
+        /// Whether the scanned selection (Type N/B/S, ItemCode, DistNumber, WhsCode, BinAbsEntry, Quantity, PreviousQuantity) can be taken:
+        /// 2 = the quantity did not change (nothing to do), 1 = the stock of the bin or warehouse is short of what the document then holds, 0 = ok.
+        public static int CheckAvailableQty(TransactionWMS transactionWMS, WMSConnection conn, BusinessItem scanned, double qtySelected)
+        {
+            double qty = scanned.GetValue<double>("Quantity"), previous = scanned.GetValue<double>("PreviousQuantity");
+            string type = scanned.GetValue<string>("Type"), itemCode = scanned.GetValue<string>("ItemCode"), distNumber = scanned.GetValue<string>("DistNumber"), whsCode = scanned.GetValue<string>("WhsCode");
+            int binAbs = scanned.GetValue<int>("BinAbsEntry", 0);
+            if (type.EqualsICIC("S"))
+                qty = 1;
+            else if (qty == previous)
+                return 2;
+            double onHand;
+            if (type.EqualsICIC("N"))
+                onHand = binAbs > 0 ? conn.ItemOnHandQuantityForBin(binAbs, itemCode) : conn.ItemOnHandQuantityForWhs(transactionWMS, itemCode, whsCode);
+            else if (type.EqualsICIC("B"))
+                onHand = binAbs > 0 ? conn.BatchOnHandQuantityForBin(transactionWMS, distNumber, itemCode, binAbs) : conn.BatchOnHandQuantityForWhs(transactionWMS, distNumber, itemCode, whsCode);
+            else
+                onHand = conn.GetWarehouseForSerialNumber(itemCode, distNumber) == whsCode ? 1 : 0;
+            return qtySelected - previous + qty > onHand ? 1 : 0;
+        }
 
         /// Sets the line's FirstLocation: in a bin warehouse the first bin (by code) holding the item, else the warehouse.
         public static void AddFirstLocationProperty(TransactionWMS transactionWMS, SubBusinessItemContainer line, WMSConnection conn, string itemCode, string whsCode,

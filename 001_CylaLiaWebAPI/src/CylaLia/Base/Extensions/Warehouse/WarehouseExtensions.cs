@@ -12,6 +12,10 @@ namespace CylaLia.Base.Extensions.Warehouse
         public static bool BinEnabled(this WMSConnection conn, string whsCode) =>
             conn.ExecuteScalar<string>("SELECT \"BinActivat\" FROM \"OWHS\" WHERE \"WhsCode\" = @p0", Args(whsCode)) == "Y";
 
+        /// The warehouse has receiving bin locations on.
+        public static bool ReceivingBinEnabled(WMSConnection conn, string whsCode) =>
+            conn.ExecuteScalar<string>("SELECT \"RecBinEnab\" FROM \"OWHS\" WHERE \"WhsCode\" = @p0", Args(whsCode)) == "Y";
+
         public static bool IsWarehouse(this WMSConnection conn, string whsCode) =>
             conn.ExecuteScalar<int>("SELECT COUNT(*) FROM \"OWHS\" WHERE \"WhsCode\" = @p0", Args(whsCode)) > 0;
 
