@@ -187,4 +187,8 @@ CREATE TABLE IF NOT EXISTS "OHEM" ("empID" int PRIMARY KEY, "userId" int, "first
 ALTER TABLE "OUSR" ADD COLUMN IF NOT EXISTS "U_PrinterName" varchar(100);
 -- core: receiving bin locations of a warehouse.
 ALTER TABLE "OWHS" ADD COLUMN IF NOT EXISTS "RecBinEnab" char(1) DEFAULT 'N';
+-- core: branches (the company setting, the user's branches, the branch of a warehouse).
+ALTER TABLE "OADM" ADD COLUMN IF NOT EXISTS "MltpBrnchs" char(1) DEFAULT 'N';
+ALTER TABLE "OWHS" ADD COLUMN IF NOT EXISTS "BPLid" int;
+CREATE TABLE IF NOT EXISTS "USR6" ("UserCode" varchar(25), "BPLId" int);
 SELECT hana_names();
