@@ -4,6 +4,8 @@ using CylaLia.Base.CustomConfig;
 using CylaLia.Base.Managers;
 using CylaLia.Base.Tools;
 using CylaLia.WebAPI.Model.BusinessItem;
+using CylaLia.WebAPI.Model.Helper;
+using CylaLia.Tools.Extensions;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Tools.Extensions;
@@ -88,6 +90,29 @@ namespace Backend.Tests
             BusinessItemTools.AddLineToBusinessItem(group, "A", "a", "W", "W", "", "0/0", "ST", "IT", -1, -1, 0, 0, 0, "", "0");
             group.Properties[0]["WMSLineNum"] = 4;
             Assert.Equal(5, BusinessItemTools.AddLineToBusinessItem(group, "B", "b", "W", "W", "", "0/0", "ST", "IT", -1, -1, 0, 0, 0, "", "0").GetValue<int>("WMSLineNum"));
+        }
+
+        [Fact]
+        public void RequiredUdfsAndTheSignatureStopADocumentUntilFilled()
+        {
+            var conn = TestDatabase.OpenConnection();
+            conn.SetConfig("UDFEnableUDFManager", "True");
+            conn.SetConfig("UDFManagerRequired_DispatchIssue", "CTReason;CTDate");
+            conn.SetConfig("SignatureRequired_" + TransactionWMS.DispatchSingle, "True");
+            conn.SaveConfig();
+            var udfs = new BusinessProperties { new BusinessProperty { Name = "CTReason", Value = "", DataType = PropertyDataType.String } };
+            var type = CylaLia.Base.UDF.UDFConfigReader.ConfigTransactionType.DispatchIssue;
+            Assert.Contains("must be filled", Assert.Throws<System.Exception>(() => HelperUDF.Manager.CheckRequiredUDF(conn, type, null, udfs)).Message);
+            udfs[0].Value = "R1";
+            Assert.Equal("UDFs must be filled", Assert.Throws<System.Exception>(() => HelperUDF.Manager.CheckRequiredUDF(conn, type, null, udfs)).Message);
+            udfs.Add(new BusinessProperty { Name = "CTDate", Value = new System.DateTime(2026, 1, 2), DataType = PropertyDataType.Date });
+            HelperUDF.Manager.CheckRequiredUDF(conn, type, null, udfs);
+
+            var doc = new BusinessItem();
+            doc["TransactionWMS"] = (int)TransactionWMS.DispatchSingle;
+            Assert.Throws<System.Exception>(() => SignatureDocumentManager.Manager.CheckRequiredSignature(conn, doc));
+            doc["DocSignature"] = typeof(CoreTests).Assembly.Location;
+            SignatureDocumentManager.Manager.CheckRequiredSignature(conn, doc);
         }
     }
 }
