@@ -1,12 +1,10 @@
 using System.Linq;
-using CylaLia.WebAPI.Entity.Implementation.Controllers.DocumentStreams;
 using CylaLia.WebAPI.Model;
 using CylaLia.Base.Extensions;
 using CylaLia.WMS.API.Services;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WMS.API.Tools;
 using CylaLia.WebAPI.Tools;
-using CylaLia.ProcessForce.API.Documents;
 using System.Collections.Immutable;
 
 namespace CylaLia.WebAPI.Tools
@@ -25,9 +23,9 @@ namespace CylaLia.WebAPI.Tools
             bi.LicensePlates.Add(su);
 
             IterateActionOverItemsLicencePlates(
-                bi: bi,
-                licensePlates: null,
-                action: (stu) =>
+                header: bi,
+                items: (System.Collections.Generic.List<LicensePlate>)null,
+                funcTest: (stu) =>
                 {
                     var bits = stu.Childs[0].Properties
         .ToList();

@@ -44,6 +44,10 @@ namespace CylaLia.WebAPI.Model.BusinessItem
         /// The item as the answer of a request.
         public System.Net.Http.HttpResponseMessage GetResponse(System.Net.HttpStatusCode status = System.Net.HttpStatusCode.OK) => CylaLia.WebAPI.Tools.ResponseTools.GetResponse(this, status);
 
+        /// The document's DocEntry (0 when not set).
+        [JsonIgnore]
+        public int DocEntry => GetValue<int>("DocEntry", 0);
+
         /// The transaction the item belongs to (its TransactionWMS value, number or name).
         public CylaLia.Tools.Documents.TransactionWMS GetTransactionWMS() => GetValue<CylaLia.Tools.Documents.TransactionWMS>("TransactionWMS");
 

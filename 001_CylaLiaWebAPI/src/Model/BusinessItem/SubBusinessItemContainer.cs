@@ -46,6 +46,7 @@ namespace CylaLia.WebAPI.Model.BusinessItem
         [JsonIgnore] public string DistNumber { get => GetValue<string>("DistNumber"); set => this["DistNumber"] = value; }
         [JsonIgnore] public string NewRow { get => GetValue<string>("NewRow"); set => this["NewRow"] = value; }
         [JsonIgnore] public string IsRow { get => GetValue<string>("IsRow"); set => this["IsRow"] = value; }
+        [JsonIgnore] public string ItemType { get => GetValue<string>("ItemType"); set => this["ItemType"] = value; }
         [JsonIgnore] public string ContainerID { get => GetValue<string>("ContainerID"); set => this["ContainerID"] = value; }
         [JsonIgnore] public int BinAbs { get => GetValue<int>("BinAbs"); set => this["BinAbs"] = value; }
 

@@ -151,7 +151,8 @@ namespace CylaLia.Base.Extensions.Warehouse
                 + "AND T1.\"DistNumber\" = @p2 AND T0.\"OnHandQty\" > 0", Args(whsCode, itemCode, distNumber));
 
         /// The item's stock in the warehouse, in units of qtyToAdd base units (the quantity per unit of the line; 1 = base units).
-        public static double ItemOnHandQuantityForWhs(this WMSConnection conn, TransactionWMS transactionWMS, string itemCode, string whsCode, bool withCommitted = false, double qtyToAdd = 1, bool skipNoneItem = false) =>
+        public static double ItemOnHandQuantityForWhs(this WMSConnection conn, TransactionWMS transactionWMS, string itemCode, string whsCode, bool withCommitted = false, double qtyToAdd = 1, bool skipNoneItem = false,
+            bool forceIgnorebAllocationQuantity = false) =>
             PerUnit(conn.ExecuteScalar<double>("SELECT \"OnHand\" FROM \"OITW\" WHERE \"ItemCode\" = @p0 AND \"WhsCode\" = @p1", Args(itemCode, whsCode)), qtyToAdd);
 
         /// The item's stock in the bin, in units of qtyToAdd base units.
@@ -160,7 +161,8 @@ namespace CylaLia.Base.Extensions.Warehouse
 
         /// The batch's stock in the bin, in units of qtyToAdd base units.
         public static double BatchOnHandQuantityForBin(this WMSConnection conn, TransactionWMS transactionWMS, string distNumber, string itemCode, int binAbs, double qtyToAdd = 1,
-            int exceptBaseDocEntry = -1, bool excludeInventoryCount = true, bool always = true, int isPreselection = -1, string docSubType = "", bool getBatchAllocated = false) =>
+            int exceptBaseDocEntry = -1, bool excludeInventoryCount = true, bool always = true, int isPreselection = -1, string docSubType = "", bool getBatchAllocated = false,
+            bool forceBinLocationVerySpecificCheck = false, bool useBatchAllocated = false) =>
             PerUnit(conn.ExecuteScalar<double>("SELECT SUM(T0.\"OnHandQty\") FROM \"OBBQ\" T0 INNER JOIN \"OBTN\" T1 ON T1.\"AbsEntry\" = T0.\"SnBMDAbs\" "
                 + "WHERE T1.\"DistNumber\" = @p0 AND T1.\"ItemCode\" = @p1 AND T0.\"BinAbs\" = @p2", Args(distNumber, itemCode, binAbs)), qtyToAdd);
 

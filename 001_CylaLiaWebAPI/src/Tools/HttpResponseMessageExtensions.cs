@@ -1,0 +1,18 @@
+using System;
+using System.Net.Http;
+using NLog;
+
+namespace CylaLia.WebAPI.Tools
+{
+    /// The response helpers in extension form.
+    public static class HttpResponseMessageExtensions
+    {
+        private static readonly Logger log = LogManager.GetLogger("CylaLia WMS Server");
+
+        public static void AddPaginationHeader(this HttpResponseMessage response, string paginationHeader) => ResponseTools.AddPaginationHeader(response, paginationHeader);
+
+        /// Logs how many rows the request's query gave and how long it took since queryStart.
+        public static void BusinessLoggingData(this HttpResponseMessage response, int rowCount, DateTime queryStart) =>
+            log.Debug("{0}: {1} rows in {2} ms", response.RequestMessage?.RequestUri, rowCount, (DateTime.Now - queryStart).TotalMilliseconds);
+    }
+}
