@@ -26,6 +26,7 @@ namespace SAPbobsCOM
     }
 
     public enum BoYesNoEnum { tNO = 0, tYES = 1 }
+    public enum MultipleCounterRoleEnum { mcrRole1 = 1, mcrRole2 = 2, mcrRole3 = 3 }
 
     public enum BoFieldTypes { db_Alpha = 0, db_Memo = 1, db_Numeric = 2, db_Date = 3, db_Float = 4 }
 

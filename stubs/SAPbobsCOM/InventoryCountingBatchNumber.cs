@@ -5,5 +5,6 @@ namespace SAPbobsCOM
     {
         public string BatchNumber { get => G<string>("DistNumber"); set => S(value, "DistNumber"); }
         public double Quantity { get => G<double>(); set => S(value); }
+        public MultipleCounterRoleEnum MultipleCounterRole { get => G<MultipleCounterRoleEnum>("CounterRole"); set => S(value, "CounterRole"); }
     }
 }

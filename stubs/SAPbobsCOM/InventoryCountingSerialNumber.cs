@@ -6,5 +6,6 @@ namespace SAPbobsCOM
         public string InternalSerialNumber { get => G<string>("DistNumber"); set => S(value, "DistNumber"); }
         public string ManufacturerSerialNumber { get => G<string>("MnfSerial"); set => S(value, "MnfSerial"); }
         public double Quantity { get => G<double>(); set => S(value); }
+        public MultipleCounterRoleEnum MultipleCounterRole { get => G<MultipleCounterRoleEnum>("CounterRole"); set => S(value, "CounterRole"); }
     }
 }

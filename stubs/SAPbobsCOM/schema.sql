@@ -191,4 +191,7 @@ ALTER TABLE "OWHS" ADD COLUMN IF NOT EXISTS "RecBinEnab" char(1) DEFAULT 'N';
 ALTER TABLE "OADM" ADD COLUMN IF NOT EXISTS "MltpBrnchs" char(1) DEFAULT 'N';
 ALTER TABLE "OWHS" ADD COLUMN IF NOT EXISTS "BPLid" int;
 CREATE TABLE IF NOT EXISTS "USR6" ("UserCode" varchar(25), "BPLId" int);
+-- core: the counter role of a counted batch / serial number.
+ALTER TABLE "INC2" ADD COLUMN IF NOT EXISTS "CounterRole" int;
+ALTER TABLE "INC3" ADD COLUMN IF NOT EXISTS "CounterRole" int;
 SELECT hana_names();

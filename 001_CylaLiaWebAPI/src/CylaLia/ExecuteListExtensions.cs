@@ -11,5 +11,12 @@ namespace CylaLia
 
         public static List<SimpleBusinessItem> ExecuteList(this WMSConnection conn, string sql, ref int totalRows, ref int totalPages, int skip, int take) =>
             conn.ExecuteList(sql, out totalRows, out totalPages, skip, take);
+
+        /// The same with the row type named (the rows are SimpleBusinessItems).
+        public static List<T> ExecuteList<T>(this WMSConnection conn, string sql, ref int count) where T : SimpleBusinessItem =>
+            conn.ExecuteList(sql, out count).ConvertAll(r => (T)r);
+
+        public static List<T> ExecuteList<T>(this WMSConnection conn, string sql, ref int totalRows, ref int totalPages, int skip, int take) where T : SimpleBusinessItem =>
+            conn.ExecuteList(sql, out totalRows, out totalPages, skip, take).ConvertAll(r => (T)r);
     }
 }

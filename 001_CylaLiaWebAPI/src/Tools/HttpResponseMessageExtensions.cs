@@ -11,8 +11,8 @@ namespace CylaLia.WebAPI.Tools
 
         public static void AddPaginationHeader(this HttpResponseMessage response, string paginationHeader) => ResponseTools.AddPaginationHeader(response, paginationHeader);
 
-        /// Logs how many rows the request's query gave and how long it took since queryStart.
-        public static void BusinessLoggingData(this HttpResponseMessage response, int rowCount, DateTime queryStart) =>
-            log.Debug("{0}: {1} rows in {2} ms", response.RequestMessage?.RequestUri, rowCount, (DateTime.Now - queryStart).TotalMilliseconds);
+        /// Logs how many rows the request's query gave and (with queryStart) how long it took.
+        public static void BusinessLoggingData(this HttpResponseMessage response, int rowCount, DateTime? queryStart = null) =>
+            log.Debug("{0}: {1} rows{2}", response.RequestMessage?.RequestUri, rowCount, queryStart.HasValue ? $" in {(DateTime.Now - queryStart.Value).TotalMilliseconds} ms" : "");
     }
 }

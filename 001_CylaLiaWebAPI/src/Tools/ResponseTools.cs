@@ -88,6 +88,14 @@ namespace CylaLia.WebAPI.Tools
         public static string GetPaginationHeaderString(HttpRequestMessage request, string routeName, Dictionary<string, object> previousPageValues, Dictionary<string, object> nextPageValues, int totalPages, int totalCount) =>
             JsonConvert.SerializeObject(new { RouteName = routeName, PreviousPage = previousPageValues, NextPage = nextPageValues, TotalPages = totalPages, TotalCount = totalCount });
 
+        /// The previous page's request values (null on the first page).
+        public static Dictionary<string, object> GetPrevParams(int page, int pageSize) =>
+            page > 0 ? new Dictionary<string, object> { ["page"] = page - 1, ["pageSize"] = pageSize } : null;
+
+        /// The next page's request values (null on the last page).
+        public static Dictionary<string, object> GetNextParams(int page, int pageSize, int totalPages) =>
+            page < totalPages - 1 ? new Dictionary<string, object> { ["page"] = page + 1, ["pageSize"] = pageSize } : null;
+
         public static void AddPaginationHeader(HttpResponseMessage response, string paginationHeader)
         {
             response.Headers.Remove("X-Pagination");

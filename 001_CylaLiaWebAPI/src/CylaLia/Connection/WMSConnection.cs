@@ -193,15 +193,15 @@ namespace CylaLia.Connection
             return list;
         }
 
-        /// One page of the rows: skip rows, then at most take rows (all when take is 0); gives the row count and page count of the whole result.
-        public List<SimpleBusinessItem> ExecuteList(string sql, out int totalRows, out int totalPages, int skip, int take)
+        /// One page of the rows: skip startRow rows, then at most pageSize rows (all when pageSize is 0); gives the row count and page count of the whole result.
+        public List<SimpleBusinessItem> ExecuteList(string sql, out int totalRows, out int totalPages, int startRow, int pageSize)
         {
             var all = ExecuteList(sql, out int count);
             totalRows = count;
-            totalPages = take > 0 ? (count + take - 1) / take : 1;
-            if (skip < 0) skip = 0;
-            if (skip >= all.Count) return new List<SimpleBusinessItem>();
-            return all.GetRange(skip, take > 0 ? Math.Min(take, all.Count - skip) : all.Count - skip);
+            totalPages = pageSize > 0 ? (count + pageSize - 1) / pageSize : 1;
+            if (startRow < 0) startRow = 0;
+            if (startRow >= all.Count) return new List<SimpleBusinessItem>();
+            return all.GetRange(startRow, pageSize > 0 ? Math.Min(pageSize, all.Count - startRow) : all.Count - startRow);
         }
 
         public bool TestExecuteQuery(string sql, out string error)

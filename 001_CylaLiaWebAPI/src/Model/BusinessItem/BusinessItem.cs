@@ -25,8 +25,7 @@ namespace CylaLia.WebAPI.Model.BusinessItem
             BusinessObject = source.BusinessObject;
         }
 
-        /// The definition the item was made from (null for items the clients send).
-        [JsonIgnore]
+        /// The definition the item was made from; it travels with the item to the client and back.
         public BO.BusinessObject BusinessObject { get; set; }
 
         /// An item of the object's definition: its header properties with their default values, its groups of lines empty.

@@ -191,7 +191,7 @@ namespace CylaLia.Base.Tools
         /// Adds a document line (item "IT" or storage unit "SU") with the next WMSLineNum and returns it.
         public static SubBusinessItemContainer AddLineToBusinessItem(SubBusinessItem c, string itemCode, string itemName, string whsCode, string toWhsCode, string cardCode,
             string displayQty, string uom, string itemType, double baseDocEntry, double baseDocLineNum, double quantity, double openQuantity, double quantityBaseUnits,
-            string displayPackQty, string completed, string manageType = "", string highlighted = null, bool isExistingSU = false)
+            object displayPackQty, string completed = "0", string manageType = "", string highlighted = null, bool isExistingSU = false)
         {
             var line = new SubBusinessItemContainer();
             line["WMSLineNum"] = c.Properties.Count == 0 ? 0 : c.Properties.Max(ln => ln.GetValue<int>("WMSLineNum")) + 1;

@@ -8,5 +8,6 @@ namespace CylaLia.BaseLayer.DI
         UserFields UserFields { get; }
         string BatchNumber { get; set; }
         double Quantity { get; set; }
+        MultipleCounterRoleEnum MultipleCounterRole { get; set; }
     }
 }

@@ -9,5 +9,6 @@ namespace CylaLia.BaseLayer.DI
         string InternalSerialNumber { get; set; }
         string ManufacturerSerialNumber { get; set; }
         double Quantity { get; set; }
+        MultipleCounterRoleEnum MultipleCounterRole { get; set; }
     }
 }
