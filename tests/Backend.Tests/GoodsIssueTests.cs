@@ -51,6 +51,11 @@ namespace Backend.Tests
             Assert.Equal(HttpStatusCode.Created, Send(HttpMethod.Post, "api/GI?objectId=gi-test-1", Form(2)).StatusCode);
             Assert.Equal(1L, TestDatabase.Scalar(@"SELECT COUNT(*) FROM ""OIGE"" WHERE ""U_CT_WMS_ObjId"" = 'gi-test-1'"));
             Assert.Equal(6m, TestDatabase.Scalar(@"SELECT ""OnHand"" FROM ""OITW"" WHERE ""ItemCode"" = 'GI-I1' AND ""WhsCode"" = 'GI1'"));
+
+            // The browse list finds it by its item; the keyword is a value, a quote in it just matches nothing.
+            JObject Browse(string keyword) => JObject.Parse(Send(HttpMethod.Get, "api/GI/Browse?Limit=100&searchKeyword=" + System.Uri.EscapeDataString(keyword), null).Content.ReadAsStringAsync().Result);
+            Assert.Contains(docEntry.ToString(), ServiceHost.Column(Browse("ItemCode:gi-i1")["data"], "Id"));
+            Assert.Equal("0", (string)Browse("GI-I1' OR '1'='1")["__count"]);
         }
 
         [Fact]

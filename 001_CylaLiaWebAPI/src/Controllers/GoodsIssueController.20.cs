@@ -43,7 +43,7 @@ namespace CylaLia.WebAPI.Controllers
                 string search;
                 if (!String.IsNullOrEmpty(searchKeyword))
                     using (new FormattingUtil(conn, Formatting.GoodsIssue, true))
-                        search = SearchHelper.GetSearchQuery(searchKeyword, new List<KeyValuePair<string, string>>() { qOrder, qItem, qCustomer });
+                        search = SearchHelper.GetSearchQuery(searchKeyword, new List<KeyValuePair<string, string>>() { qOrder, qItem, qCustomer }, service.SearchArgs);
                 else
                     search = "";
 

@@ -16,6 +16,9 @@ namespace CylaLia.WebAPI.Model.Services
 
         private readonly WMSConnection conn;
 
+        /// The values of the browse filter's parameters (filled by SearchHelper.GetSearchQuery).
+        public readonly Dictionary<string, object> SearchArgs = new Dictionary<string, object>();
+
         public GoodsIssueService(WMSConnection conn)
         {
             this.conn = conn;
@@ -25,10 +28,10 @@ namespace CylaLia.WebAPI.Model.Services
         public bool CheckServerCompatibility(string clientVersion) =>
             Version.TryParse(clientVersion ?? "", out var client) && client.Major == Assembly.GetExecutingAssembly().GetName().Version.Major;
 
-        public int GetResultsCount(string search) => conn.ExecuteScalar<int>("SELECT COUNT(*) FROM (" + IndexSql + ") X" + Where(search));
+        public int GetResultsCount(string search) => conn.ExecuteScalar<int>("SELECT COUNT(*) FROM (" + IndexSql + ") X" + Where(search), SearchArgs);
 
         public List<SimpleBusinessItem> GetIndexTable(int limit, int offset, string search) =>
-            conn.ExecuteList("SELECT * FROM (" + IndexSql + ") X" + Where(search) + string.Format(" ORDER BY X.\"DocNum\" DESC LIMIT {0} OFFSET {1}", Math.Max(limit, 0), Math.Max(offset, 0)));
+            conn.ExecuteList("SELECT * FROM (" + IndexSql + ") X" + Where(search) + string.Format(" ORDER BY X.\"DocNum\" DESC LIMIT {0} OFFSET {1}", Math.Max(limit, 0), Math.Max(offset, 0)), SearchArgs, out _);
 
         public List<BusinessItem<BusinessProperty>> PreparePrefsBatch(List<SimpleBusinessItem> rows) => rows.Select(row =>
         {

@@ -6,7 +6,7 @@ namespace CylaLia.WebAPI.Model.BusinessItem.Helpers
     /// Builds the filter of a list search: "Field:text" (field or column name) searches that column, plain text any of them.
     public static class SearchHelper
     {
-        public static string GetSearchQuery(string keyword, List<KeyValuePair<string, string>> columns)
+        public static string GetSearchQuery(string keyword, List<KeyValuePair<string, string>> columns, IDictionary<string, object> parameters)
         {
             var used = columns;
             int colon = keyword.IndexOf(':');
@@ -20,9 +20,9 @@ namespace CylaLia.WebAPI.Model.BusinessItem.Helpers
                     keyword = keyword.Substring(colon + 1);
                 }
             }
-            // The text is a literal of the filter: quotes doubled, LIKE wildcards of the user kept.
-            string text = keyword.Trim().Replace("'", "''");
-            return "(" + string.Join(" OR ", used.Select(c => string.Format("UPPER(CAST(\"{0}\" AS VARCHAR(100))) LIKE UPPER(N'%{1}%')", c.Value, text))) + ")";
+            // The text goes in as the parameter @search, LIKE wildcards of the user kept.
+            parameters["search"] = "%" + keyword.Trim() + "%";
+            return "(" + string.Join(" OR ", used.Select(c => string.Format("UPPER(CAST(\"{0}\" AS VARCHAR(100))) LIKE UPPER(@search)", c.Value))) + ")";
         }
     }
 }
