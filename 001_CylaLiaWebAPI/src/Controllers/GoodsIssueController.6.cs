@@ -14,7 +14,7 @@ using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
-using CylaLia.WebAPI.Tools.ControllerTools;
+using static CylaLia.WebAPI.Tools.ControllerTools;
 
 namespace CylaLia.WebAPI.Controllers
 {

@@ -1,0 +1,13 @@
+using CylaLia.ProcessForce.API.Core;
+
+namespace CylaLia.ProcessForce.API.Documents.PickReceipt
+{
+    /// A line of a pick receipt's items to receive.
+    public interface IPickReceiptRequiredItems
+    {
+        double U_Price { get; set; }
+        string U_Classification { get; set; }
+        string U_SuppRef { get; set; }
+        IUDFItems UDFItems { get; }
+    }
+}
