@@ -12,9 +12,9 @@ namespace Backend.Tests
     {
         public GoodsIssueTests() => TestDatabase.EnsureCreated();
 
-        private static HttpResponseMessage Send(HttpMethod method, string url, string json)
+        private static HttpResponseMessage Send(HttpMethod method, string url, string json, string token = null)
         {
-            using (var client = ServiceHost.Client(ServiceHost.Register()))
+            using (var client = ServiceHost.Client(token ?? ServiceHost.Register()))
                 return client.SendAsync(new HttpRequestMessage(method, url) { Content = new StringContent(json ?? "{}", Encoding.UTF8, "application/json") }).Result;
         }
 
@@ -87,6 +87,28 @@ namespace Backend.Tests
             Assert.DoesNotContain("\"GI-PO-P\"", lines);
 
             Assert.Contains("Production Order not found", Send(HttpMethod.Put, "api/productionorders/issue/scanpo", Scan("9799")).Content.ReadAsStringAsync().Result);
+        }
+
+        [Fact]
+        public void A48_ScannedProductOfAProductionOrderIsAddedToItsReceiptLineAsABatch()
+        {
+            TestDatabase.Execute(@"DELETE FROM ""OWOR"" WHERE ""DocEntry"" = 9711; DELETE FROM ""OITM"" WHERE ""ItemCode"" = 'GI-RC-P';
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""CodeBars"", ""ManBtchNum"") VALUES ('GI-RC-P', 'Received product', '09990000097111', 'Y');
+                INSERT INTO ""OWOR"" (""DocEntry"", ""DocNum"", ""ItemCode"", ""PlannedQty"", ""CmpltQty"", ""Status"", ""Warehouse"") VALUES (9711, 9711, 'GI-RC-P', 5, 1, 'R', 'GI1');");
+            string header = @"{""Header"":[{""Name"":""TransactionWMS"",""Value"":" + (int)CylaLia.Tools.Documents.TransactionWMS.ProductionReceipt + "}]}";
+            var order = JObject.Parse(Send(HttpMethod.Put, "api/productionorders/receiptdetails?prodOrders=9711", header).Content.ReadAsStringAsync().Result);
+            ((JArray)order["Childs"][0]["Properties"][0]["Properties"]).Add(JObject.Parse(P("OpenQuantity", 5))); // as the receipt screen shows the line
+            string Scan(string gtin) => "{\"BusinessItem\":" + order.ToString(Newtonsoft.Json.Formatting.None) + ",\"ScannerData\":{\"RawData\":" + Newtonsoft.Json.JsonConvert.SerializeObject("]C101" + gtin + "302\u001d10GI-RB1") + "}}";
+
+            string token = ServiceHost.Register();
+            CylaLia.WebAPI.Tools.IdentityTools.Manager.RegisterBarCodeScanner(new HttpRequestMessage(), CylaLia.Connection.ConnectionManager.Manager.GetConnection(token), token);
+            var scanned = Send(HttpMethod.Put, "api/productionorders/receipt/scandetails", Scan("09990000097111"), token);
+            Assert.Equal(HttpStatusCode.OK, scanned.StatusCode);
+            var batch = JObject.Parse(scanned.Content.ReadAsStringAsync().Result)["Childs"][0]["Properties"][0]["SubLines"][0]["Properties"];
+            Assert.Equal("GI-RB1", (string)batch.First(p => (string)p["Name"] == "DistNumber")["Value"]);
+            Assert.Equal(2d, (double)batch.First(p => (string)p["Name"] == "Quantity")["Value"]);
+
+            Assert.Contains("Item not found on the list", Send(HttpMethod.Put, "api/productionorders/receipt/scandetails", Scan("09990000097128"), token).Content.ReadAsStringAsync().Result);
         }
 
         [Fact]
