@@ -53,3 +53,6 @@ ALTER TABLE "@CT_WMS_BDC1" ADD COLUMN IF NOT EXISTS "U_FormId" varchar(50);
 -- Catch-weight boxes picked for a pick list line (CatchWeightManager.GetPickedBoxForPickAndPack).
 CREATE TABLE IF NOT EXISTS "@CT_WMS_CWPB" ("Code" varchar(50) PRIMARY KEY, "Name" varchar(100), "U_PickEntry" integer, "U_PickLine" integer,
     "U_DistNumber" varchar(100), "U_BoxCode" varchar(50), "U_Quantity" numeric(19,6));
+-- Catch weights of the document lines added (CatchWeightDocumentExecuter).
+CREATE TABLE IF NOT EXISTS "@CT_WMS_CWDL" ("Code" varchar(50) PRIMARY KEY, "Name" varchar(100), "U_ObjType" varchar(20), "U_DocEntry" varchar(20),
+    "U_LineNum" integer, "U_ItemCode" varchar(50), "U_DistNumber" varchar(100), "U_Quantity" numeric(19,6), "U_QuantityCW" numeric(19,6));

@@ -1,6 +1,11 @@
+using System;
 using System.Collections.Generic;
+using System.Linq;
 using CylaLia.Connection;
+using CylaLia.Tools.Translations;
 using CylaLia.WebAPI.Model.BusinessItem;
+using CylaLia.WebAPI.Model.Printer;
+using CylaLia.WebAPI.Tools.Extensions;
 
 namespace CylaLia.Base.CatchWeight
 {
@@ -25,5 +30,59 @@ namespace CylaLia.Base.CatchWeight
                 WHERE p.""OrderEntry"" = @p0 AND p.""OrderLine"" = @p1 AND p.""BaseObject"" = 17 AND COALESCE(b.""U_DistNumber"", '') = @p2 ORDER BY b.""U_BoxCode""",
                 WMSConnection.Args(docEntry, lineNum, distNumber ?? ""), out int count);
         }
+
+        /// Marks the document lines of catch-weight items ("CatchWeightItem") before the document is added.
+        public void SetCatchItems(WMSConnection conn, BusinessItem value)
+        {
+            foreach (var line in value.Childs.SelectMany(c => c.Properties))
+                if (line.Exists("ItemCode"))
+                    line["CatchWeightItem"] = conn.IsCatchWeightItem(line.GetValue<string>("ItemCode"));
+        }
+
+        /// Catch-weight sub lines without a box count get one box.
+        public void SetDefaultVariables(WMSConnection conn, BusinessItem value)
+        {
+            foreach (var line in value.Childs.SelectMany(c => c.Properties).Where(l => l.GetValue("CatchWeightItem", false)))
+                foreach (var sub in line.SubLines.Where(s => s.GetValue("QuantityCatchWeight", 0d) == 0d))
+                    sub["QuantityCatchWeight"] = 1d;
+        }
+
+        /// Fills a batch workflow object for a catch-weight item: its catch-weight UoM and one box to start with.
+        public void PrepareWorkflowObject(WMSConnection conn, Dictionary<string, object> values, string itemCode)
+        {
+            bool catchWeight = conn.IsCatchWeightItem(itemCode);
+            values["CatchWeightItem"] = catchWeight;
+            if (!catchWeight)
+                return;
+            values["UoMCatchWeight"] = conn.GetCatchWeightInventoryUoM(itemCode);
+            values["QuantityCatchWeight"] = 1;
+        }
+
+        /// A received catch-weight box: a new sub line (and its bin allocation) for each scan, and its label.
+        public void AddSubLineReceiptTransaction(WMSConnection conn, BusinessItem header, BusinessItem item, SubBusinessItemContainer line,
+            Func<WMSConnection, BusinessItem, BusinessItem, SubBusinessItemContainer, SubBusinessItemContainer> addNewSubLine, string printerName, Translator translator)
+        {
+            var subLine = addNewSubLine(conn, header, item, line);
+            line.SubLines.Add(subLine);
+            int binAbsEntry = subLine.GetValue("BinAbs", 0);
+            if (binAbsEntry > 0)
+                line.BinAllocations.Add(new Dictionary<string, object> { { "BinAbsEntry", binAbsEntry }, { "BinCode", item.GetValue<string>("BinCode") },
+                    { "Quantity", subLine.GetValue<double>("Quantity") }, { "LineId", subLine.GetValue<int>("LineId") } });
+            if (!string.IsNullOrEmpty(printerName))
+                PrintingCatchWeightLabel(conn, item.GetValue("ObjType", ""), printerName, item.GetValue<string>("ItemCode"), subLine.GetValue<double>("Quantity"),
+                    subLine.GetValue("QuantityCatchWeight", 1d), subLine.GetValue<string>("DistNumber"), item.GetValue("CardCode", ""));
+        }
+
+        /// Prints the label of a catch-weight box (weight = quantity, boxes = quantityCW) on the label server.
+        public void PrintingCatchWeightLabel(WMSConnection conn, string documentType, string printerName, string itemCode, double quantity, double quantityCW,
+            string distNumber, object cardCode = null, BusinessProperties udfs = null)
+        {
+            new Printer(documentType, conn, printerName).PrintingItemLabel(itemCode, quantityCW, distNumber, "", DateTime.Today, DateTime.Today, quantity,
+                conn.GetCatchWeightInventoryUoM(itemCode), Convert.ToString(cardCode));
+        }
+
+        /// Writes the catch weights of the document just added (or, for pick lists "156", the picked boxes).
+        public CatchWeightDocumentExecuter GetCatchWeightDocumentExecuter(WMSConnection conn, BusinessItem value, string objType) =>
+            new CatchWeightDocumentExecuter(conn, value, objType);
     }
 }
