@@ -185,4 +185,7 @@ ALTER TABLE "WTQ1" ADD COLUMN IF NOT EXISTS "U_FromBinCode" varchar(228), ADD CO
 -- Employees (their ERP user) and the user's label printer (a user field).
 CREATE TABLE IF NOT EXISTS "OHEM" ("empID" int PRIMARY KEY, "userId" int, "firstName" varchar(50), "lastName" varchar(50));
 ALTER TABLE "OUSR" ADD COLUMN IF NOT EXISTS "U_PrinterName" varchar(100);
+-- gi
+-- The manufacturing add-on's additional batch details (one row per batch: item and batch number).
+CREATE TABLE IF NOT EXISTS "@CT_PF_OABT" ("DocEntry" int PRIMARY KEY, "Code" varchar(50), "U_ItemCode" varchar(50), "U_DistNumber" varchar(100));
 SELECT hana_names();
