@@ -3,12 +3,18 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
+using System.IO;
 using System.Windows.Forms;
 using CustomCofiguration;
+using CustomCofiguration.Dimensions;
+using CustomCofiguration.Forms;
 using CylaLia.Base.BatchManager;
 using CylaLia.Base.CheckPointValidation;
 using CylaLia.Base.CheckPointValidation.Configuration;
 using CylaLia.Base.CustomQuery;
+using CylaLia.Base.Dimensions;
+using CylaLia.Base.Managers;
+using CylaLia.Base.WorkflowStepSettings;
 using CylaLia.Base.UDF;
 using CylaLia.Connection;
 using CylaLia.Tools.CheckPointValidation.Configuration;
@@ -215,6 +221,159 @@ namespace Backend.Tests
                     f.Controls.OfType<Button>().Single(b => b.Name == "btnOK").PerformClick();
                 });
             Assert.Equal("Delivery;PickList", TestDatabase.Scalar("SELECT \"U_Value\" FROM \"@CT_WMS_OCCT\" WHERE \"Code\" = 'ManagerSemaphorTransactions'"));
+        }
+
+        /// Answers a list picker: ticks (or selects) the wanted codes, adds every listed code to listed, presses OK.
+        private static Action<Form> Pick(List<string> listed, params string[] wanted) => f =>
+        {
+            var lv = f.Controls.OfType<ListView>().Single();
+            listed.AddRange(lv.Items.Cast<ListViewItem>().Select(i => i.Text));
+            foreach (var i in lv.Items.Cast<ListViewItem>().Where(i => wanted.Contains(i.Text))) i.Checked = i.Selected = true;
+            f.Controls.OfType<Button>().Single(b => b.Text == "OK").PerformClick();
+        };
+
+        /// Answers a column picker by ticking Display on the named columns; any other dialog (the save message) is closed.
+        private static Action<Form> Tick(params string[] names) => f =>
+        {
+            if (!(f is ColumnSelectionForm)) { f.Close(); return; }
+            foreach (DataGridViewRow row in f.Controls.OfType<DataGridView>().Single().Rows)
+                if (names.Contains((string)row.Cells["colName"].Value)) row.Cells["colDisplay"].Value = true;
+            f.Controls.OfType<Button>().Single(b => b.Name == "btnOK").PerformClick();
+        };
+
+        /// Answers an SQL editor with sql and Save; any other dialog (the save message) is closed.
+        private static void Sql(Form f, string sql)
+        {
+            if (!(f is QuerySQLForm)) { f.Close(); return; }
+            f.Controls.OfType<TextBox>().Single(t => t.Name == "tbxQuery").Text = sql;
+            f.Controls.OfType<Button>().Single(b => b.Name == "btnSave").PerformClick();
+        }
+
+        private static void Press(frmMain form, string handler, string button) =>
+            typeof(frmMain).GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { Control<Button>(form, button), EventArgs.Empty });
+
+        [Fact] // C5, C6, C7: the partner picker lists valid partners only and gives the ticked codes ';'-joined; the warehouse and dispatch-control field pickers fill their boxes
+        public void Pickers_fill_partners_warehouses_and_scan_field()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OCRD"" (""CardCode"", ""validFor"") VALUES ('FW-BP1', 'Y'), ('FW-BP2', 'Y'), ('FW-BP3', 'N');
+                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('FW-W6', 'C6');
+                INSERT INTO ""CUFD"" (""TableID"", ""FieldID"", ""AliasID"", ""Descr"") VALUES ('@CT_WMS_OVDA', 9870007, 'FWC7Field', 'C7 field')");
+            var listed = new List<string>();
+            using (var form = new frmMain(TestDatabase.OpenConnection()))
+            {
+                WithDialogs(() => Invoke(form, "btnCommonVerifyPartNubersBPs_Click"), Pick(listed, "FW-BP1", "FW-BP2"));
+                Assert.Equal("FW-BP1;FW-BP2", Control<TextBox>(form, "tbxCommonVarifyPartnumberBPs").Text);
+                Assert.DoesNotContain("FW-BP3", listed);
+                WithDialogs(() => Invoke(form, "btnSUFIFOAuthorizationOnlyWhs_Click"), Pick(listed, "FW-W6"));
+                Assert.Equal("FW-W6", Control<TextBox>(form, "tbxSUFIFOAuthorizationOnlyWhs").Text);
+                WithDialogs(() => Invoke(form, "btnDispatchControlExtraVieldOfScan_Click"), Pick(listed, "FWC7Field"));
+                Assert.Equal("FWC7Field", Control<TextBox>(form, "tbxDispatchControlExtraVieldOfScan").Text);
+            }
+        }
+
+        [Fact] // C8, C9: the SU user fields are offered as required fields on pick receipt and as the field a barcode key fills ("key,field")
+        public void Su_field_pickers_fill_their_settings()
+        {
+            TestDatabase.Execute("INSERT INTO \"CUFD\" (\"TableID\", \"FieldID\", \"AliasID\", \"Descr\") VALUES ('@CT_WMS_OSTU', 9870008, 'FWC8Field', 'C8 field')");
+            using (var form = new frmMain(TestDatabase.OpenConnection()))
+            {
+                WithDialogs(() => Invoke(form, "btnPfPickReceiptSURequiredFields_Click"), Tick("U_FWC8Field"));
+                Assert.Equal("U_FWC8Field", Control<TextBox>(form, "tbxPFSURequiredFields").Text);
+                WithDialogs(() => Invoke(form, "btnSUBarCodeExtraFieldScanSUInfo_Click"), f =>
+                {
+                    f.Controls.OfType<ComboBox>().Single(c => c.Name == "cmbIdentifier").Text = "10";
+                    f.Controls.OfType<ComboBox>().Single(c => c.Name == "cmbField").SelectedValue = "U_FWC8Field";
+                    f.Controls.OfType<Button>().Single(b => b.Name == "btnOK").PerformClick();
+                });
+                Assert.Equal("10,U_FWC8Field", Control<TextBox>(form, "tbxSUBarCodeExtraFieldScanSUInfo").Text);
+            }
+        }
+
+        [Fact] // C14: the ERP line fields ticked for a document type are saved at once under SAPLineFields-{document}
+        public void Line_fields_are_saved_per_document()
+        {
+            using (var form = new frmMain(TestDatabase.OpenConnection()))
+            {
+                Control<ComboBox>(form, "cmbManagerSapLineFields").SelectedValue = "ORPD";
+                WithDialogs(() => Invoke(form, "btnManagerSapLineFields_Click"), Tick("FreeText", "ProjectCode"));
+            }
+            Assert.Equal("FreeText;ProjectCode", TestDatabase.Scalar("SELECT \"U_Value\" FROM \"@CT_WMS_OCCT\" WHERE \"Code\" = 'SAPLineFields-ORPD'"));
+        }
+
+        [Fact] // C16, C23: the line extra-field, header-field and dimension SQL editors save where the service reads them
+        public void Extra_field_header_and_dimension_sql_are_saved()
+        {
+            using (var form = new frmMain(TestDatabase.OpenConnection()))
+            {
+                Invoke(form, "cmbManagerExtraFieldSQLInMainListItemOnTransaction_Click");
+                Control<ComboBox>(form, "cmbManagerExtraFieldSQLInMainListItemOnTransaction").SelectedValue = "DispatchSingle";
+                WithDialogs(() => Press(form, "btnManagerExtraFieldSQLInMainListItemOnTransactionLoad_Click", "btnManagerExtraFieldSQLInMainListItemOnTransactionLoadTwo"), f => Sql(f, "SELECT 'C16'"));
+                Invoke(form, "chbManagerHeaderAdditionalFields_Click");
+                Control<ComboBox>(form, "cmbManagerHeaderAdditionalFields").SelectedValue = "Return";
+                WithDialogs(() => Press(form, "btnManagerExtraFieldSQLInMainListItemOnTransactionLoad_Click", "btnManagerHeaderAddtionalFields"), f => Sql(f, "SELECT 'H16'"));
+                Control<ComboBox>(form, "cmbManagerEnableDimensionsSQL").SelectedValue = TransactionWMS.Pick;
+                bool opened = false;
+                WithDialogs(() => Invoke(form, "btnManagerEnableDimensionsSQLLoad_Click"), f =>
+                {
+                    if (!(f is DimensionsForm)) Sql(f, "SELECT 'D23'");
+                    else if (!opened) { opened = true; var b = (Button)f.Controls.Find("Dimension2", true).Single(); f.BeginInvoke((Action)b.PerformClick); }
+                    else if (!Application.OpenForms.OfType<QuerySQLForm>().Any()) f.DialogResult = DialogResult.OK;
+                });
+            }
+            var conn = TestDatabase.OpenConnection();
+            Assert.Equal("SELECT 'C16'", ExtraFieldConfigReader.Manager.GetSQLQueryForTransaction(conn, TransactionWMS.DispatchSingle, 2));
+            Assert.Equal("SELECT 'H16'", ExtraFieldConfigReader.Manager.GetSQLQueryForTransaction(conn, TransactionWMS.Return, 3));
+            Assert.Equal("SELECT 'D23'", DimensionsManager.Manager.GetSQLValue(conn, TransactionWMS.Pick, DimensionsTypeEnum.Dimension2));
+        }
+
+        [Fact] // C17: a workflow template chosen for a user is saved under TemplateWorkflowUser-{user}
+        public void Workflow_template_is_set_for_user()
+        {
+            Directory.CreateDirectory(Path.Combine(WorkflowTemplateManager.Manager.TemplatesFolder, "FW-C17"));
+            TestDatabase.Execute("INSERT INTO \"OUSR\" (\"USERID\", \"USER_CODE\") VALUES (9870017, 'fw-c17')");
+            using (var form = new frmMain(TestDatabase.OpenConnection()))
+            {
+                Invoke(form, "btnManagerWorkflowManagerSetTemplateForUser_Click");
+                Control<ComboBox>(form, "cmbManagerWorkflowManagerUsers").SelectedItem = "fw-c17";
+                WithDialogs(() => Invoke(form, "btnManagerWorkflowManagerSetTemplateForUser_Click"), f =>
+                {
+                    if (!(f is SelectTemplateForm)) { f.Close(); return; }
+                    f.Controls.OfType<ListBox>().Single().SelectedItem = "FW-C17";
+                    f.Controls.OfType<Button>().Single(b => b.Name == "btnOK").PerformClick();
+                });
+            }
+            Assert.Equal("FW-C17", TestDatabase.Scalar("SELECT \"U_Value\" FROM \"@CT_WMS_OCCT\" WHERE \"Code\" = 'TemplateWorkflowUser-fw-c17'"));
+        }
+
+        [Fact] // C19: a workflow step setting chosen for a transaction is saved as its option's number and read by the service
+        public void Workflow_step_setting_is_saved()
+        {
+            using (var form = new frmMain(TestDatabase.OpenConnection()))
+            {
+                Invoke(form, "cmbManagerWorkflowStepSettingsTransaction_Click");
+                Control<ComboBox>(form, "cmbManagerWorkflowStepSettingsTransaction").SelectedValue = TransactionWMS.PickList;
+                WithDialogs(() => Invoke(form, "btnManagerWorkflowStepSettingsLoad_Click"), f =>
+                {
+                    if (!(f is WorkflowStepSettingForm)) { f.Close(); return; }
+                    ((ComboBox)f.Controls.Find("WorkflowStep_PickList_ShowBatchStatus", true).Single()).SelectedValue = (int)SwitchEnum.On;
+                    ((Button)f.Controls.Find("btnSave", true).Single()).PerformClick();
+                });
+            }
+            Assert.True(WorkflowStepSettings.Manager.GetValueShowBatchStatus(TestDatabase.OpenConnection(), TransactionWMS.PickList));
+        }
+
+        [Fact] // C24: the batch copy field list shows the stored choice; another choice is queued for Save under the key the service reads
+        public void Batch_copy_field_shows_stored_choice()
+        {
+            using (var form = new frmMain(WithOptions(("ScanningGeneralScanningGeneralCopyFieldBatchToEnum", "1"))))
+            {
+                var cmb = Control<ComboBox>(form, "cmbScanningGeneralCopyFieldBatchToEnum");
+                Invoke(form, "cmbScanningGeneralCopyFieldBatchToEnum_Click");
+                Assert.Equal(1, cmb.SelectedValue);
+                cmb.SelectedValue = 0;
+                Assert.Equal("0", frmMain.SettingsToSave["ScanningGeneralScanningGeneralCopyFieldBatchToEnum"]);
+            }
+            frmMain.SettingsToSave.Clear();
         }
     }
 }

@@ -1,4 +1,7 @@
+using System.Linq;
+using CylaLia.Configuration;
 using CylaLia.ConfigurationWMS;
+using CylaLia.Connection;
 using CylaLia.ServiceManager.WebApiSettings.Models;
 using CylaLia.ServiceManager.WebApiSettings.Utilities.Exceptions;
 using Xunit;
@@ -29,6 +32,34 @@ namespace Backend.Tests
                 manager.Port = port;
                 manager.ServiceLayerAddress = serviceLayer;
             }
+        }
+
+        [Fact] // B4: the registered tenant servers come into the register window's rows with their Enable flag
+        public void Registered_servers_load_into_the_model()
+        {
+            var servers = WMSConfiguration.Manager.ServerAdresses;
+            servers.Add(new ServerAdressConfig { ServerAdress = "fw-b4:30015", Enable = false });
+            try
+            {
+                var model = new WMSSettingViewModel();
+                SettingHelper.Manager.PreparingSettingViewModel(model);
+                Assert.False(model.ListServerAdressModel.Single(s => s.ServerAdress == "fw-b4:30015").Enable);
+            }
+            finally { servers.RemoveAll(s => s.ServerAdress == "fw-b4:30015"); }
+        }
+
+        [Fact] // B12: the per-user settings of a company decide the login: a user listed but disabled is refused
+        public void User_settings_decide_who_may_log_in()
+        {
+            var company = new CompanyConfig { ServerName = "127.0.0.1", DatabaseName = "fw_b12", Users = { new WMSUserSSettings { Name = "fw-on", Enable = true }, new WMSUserSSettings { Name = "fw-off" } } };
+            WMSConfiguration.Manager.Companies.Add(company);
+            try
+            {
+                Assert.True(Validation.Manager.UserEnableInCompany("127.0.0.1", "fw_b12", "FW-ON"));
+                Assert.True(Validation.Manager.UserInCompany("127.0.0.1", "fw_b12", "fw-off"));
+                Assert.False(Validation.Manager.UserEnableInCompany("127.0.0.1", "fw_b12", "fw-off"));
+            }
+            finally { WMSConfiguration.Manager.Companies.Remove(company); }
         }
     }
 }

@@ -10,7 +10,8 @@ using Xunit;
 
 namespace Backend.Tests
 {
-    /// <summary>002's jobs through the classes its handlers call: settings (B5, B6), WMS objects install (B9), custom configuration and decoders (B13-B16).</summary>
+    /// <summary>002's jobs through the classes its handlers call: settings (B5, B6), login (B8), WMS objects install (B9), custom configuration and decoders (B13-B16).</summary>
+    [Collection("003")] // B13 resets the custom configuration that 003's tests write
     public class SettingsTests
     {
         public SettingsTests() => TestDatabase.EnsureCreated();
@@ -88,6 +89,15 @@ namespace Backend.Tests
             service.SaveDecoderSettings(conn, JsonConvert.DeserializeObject<BarcodeDecoderCCSettings>(json));
             Assert.Equal("{\"Type\":1}", TestDatabase.Scalar("SELECT \"U_Definition\" FROM \"@CT_WMS_OBDC\" WHERE \"Code\" = 'FW-D16'"));
             Assert.Equal("FW-D16", TestDatabase.Scalar("SELECT \"U_DecoderCode\" FROM \"@CT_WMS_BDC1\" WHERE \"U_UserCode\" = 'fw-anna'"));
+        }
+
+        [Fact] // B8: the login window's connection signs the company's user in; with a wrong password it stays unconnected and the ERP's answer is shown
+        public void Login_needs_the_users_password()
+        {
+            Assert.True(TestDatabase.OpenConnection().Connected);
+            var wrong = new CylaLia.Connection.WMSConnection(CylaLia.WMS.API.BusinessObjects.WMSBaseInfo.Manager, TestDatabase.User, "fw-wrong", TestDatabase.Server, TestDatabase.Name, "", true);
+            Assert.False(wrong.Connected);
+            Assert.Equal("aturNotConnectedToCompany", wrong.GetAuthenticateUserResults().ToString());
         }
     }
 }
