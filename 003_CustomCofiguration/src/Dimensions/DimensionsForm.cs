@@ -47,6 +47,7 @@ namespace CustomCofiguration.Dimensions {
                 pnlControl.RowStyles.Add(new RowStyle(SizeType.AutoSize, 24f));
                 a += 25;
             }
+            btnSave.Top = btnCancel.Top = pnlControl.Top + pnlControl.PreferredSize.Height + 8;
 
         }
 

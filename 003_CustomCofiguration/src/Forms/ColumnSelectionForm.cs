@@ -92,9 +92,9 @@ namespace CustomCofiguration.Forms
             btnOK = new Button { Name = "btnOK", Text = "OK", Location = new Point(416, 420), Size = new Size(75, 26), Anchor = AnchorStyles.Bottom | AnchorStyles.Right };
             btnOK.Click += btnOK_Click;
             btnCancel = new Button { Name = "btnCancel", Text = "Cancel", DialogResult = DialogResult.Cancel, Location = new Point(497, 420), Size = new Size(75, 26), Anchor = AnchorStyles.Bottom | AnchorStyles.Right };
+            ClientSize = new Size(584, 456);
             Controls.AddRange(new Control[] { dgvColumns, btnOK, btnCancel });
             CancelButton = btnCancel;
-            ClientSize = new Size(584, 456);
             ShowInTaskbar = false;
             Text = "Columns";
         }

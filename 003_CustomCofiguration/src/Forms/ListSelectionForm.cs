@@ -51,10 +51,10 @@ namespace CustomCofiguration.Forms
             btnOK = new Button { Text = "OK", Location = new Point(316, 380), Size = new Size(75, 26), Anchor = AnchorStyles.Bottom | AnchorStyles.Right, Name = "btnOK" };
             btnOK.Click += btnOK_Click;
             btnCancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel, Location = new Point(397, 380), Size = new Size(75, 26), Anchor = AnchorStyles.Bottom | AnchorStyles.Right, Name = "btnCancel" };
+            ClientSize = new Size(484, 416);
             Controls.AddRange(new Control[] { lvItems, btnOK, btnCancel });
             AcceptButton = btnOK;
             CancelButton = btnCancel;
-            ClientSize = new Size(484, 416);
             StartPosition = FormStartPosition.CenterParent;
             MinimizeBox = false;
             ShowInTaskbar = false;

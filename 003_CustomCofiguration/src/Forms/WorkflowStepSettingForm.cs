@@ -41,6 +41,7 @@ namespace CustomCofiguration.Forms
                     cmb.SelectedValue = stored;
                 _combos.Add(new KeyValuePair<string, ComboBox>(key, cmb));
             }
+            ClientSize = new Size(Math.Max(396, pnlSettings.PreferredSize.Width + 24), pnlSettings.PreferredSize.Height + 60);
         }
 
         private static string Description(Type enumType, object value)
@@ -65,8 +66,6 @@ namespace CustomCofiguration.Forms
             Controls.Add(pnlSettings);
             Controls.Add(pnlButtons);
             CancelButton = btnCancel;
-            AutoSize = true;
-            AutoSizeMode = AutoSizeMode.GrowAndShrink;
             MinimumSize = new Size(420, 120);
             StartPosition = FormStartPosition.CenterParent;
             ShowInTaskbar = false;

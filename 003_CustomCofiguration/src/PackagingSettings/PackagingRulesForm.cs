@@ -55,9 +55,9 @@ namespace CustomCofiguration.PackagingSettings
             btnSave = new Button { Name = "btnSave", Text = "Save", Location = new Point(516, 380), Size = new Size(75, 26), Anchor = AnchorStyles.Bottom | AnchorStyles.Right };
             btnSave.Click += btnSave_Click;
             btnClose = new Button { Name = "btnClose", Text = "Close", DialogResult = DialogResult.Cancel, Location = new Point(597, 380), Size = new Size(75, 26), Anchor = AnchorStyles.Bottom | AnchorStyles.Right };
+            ClientSize = new Size(684, 416);
             Controls.AddRange(new Control[] { dgvRules, btnSave, btnClose });
             CancelButton = btnClose;
-            ClientSize = new Size(684, 416);
             StartPosition = FormStartPosition.CenterParent;
             ShowInTaskbar = false;
             Text = "Packaging Rules";
