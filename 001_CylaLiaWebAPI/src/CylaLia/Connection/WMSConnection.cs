@@ -54,8 +54,9 @@ namespace CylaLia.Connection
         /// The manufacturing add-on's table of production order operations.
         public string MOR5TableName => "@CT_PF_MOR5";
 
-        /// The ProcessForce company object; the add-on's API is not part of this build, so there is none.
-        public object PFCompany => null;
+        /// The ProcessForce company object (the manufacturing add-on's API) when the add-on is installed, else null.
+        public object PFCompany => IsPFInstalled ? pfCompany ?? (pfCompany = new CylaLia.ProcessForce.API.ProcessForceCompany(this)) : null;
+        private object pfCompany;
 
         /// The version of the WMS objects (tables, views) this build expects in the company database.
         public const string WMSDbVersion = "1";

@@ -2,15 +2,8 @@ namespace CylaLia.WebAPI.Model.Helper
 {
     using CylaLia.ProcessForce.API.Documents;
     using CylaLia.ProcessForce.API.Documents._Other_;
-    using CylaLia.ProcessForce.API.Documents.ExpectedGoodsReceipt;
-    using CylaLia.ProcessForce.API.Documents.LaborReport;
     using CylaLia.ProcessForce.API.Documents.PickReceipt;
-    using CylaLia.ProcessForce.API.Documents.ProductionOrder;
-    using CylaLia.ProcessForce.API.Documents.ReceiptFromProduction;
-    using CylaLia.ProcessForce.API.Documents.WarehouseDocument;
-    using CylaLia.ProcessForce.API.Exceptions;
     using CylaLia.WebAPI.Model.BusinessItem;
-    using CylaLia.WebAPI.Model.DataType;
     using System;
     using System.Linq;
 

@@ -1,6 +1,6 @@
 using CylaLia.Base.Session;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Tools.ControllerTools;
+using static CylaLia.WebAPI.Tools.ControllerTools;
 using System.Net.Http;
 using System.Linq;
 using CylaLia.Connection;
