@@ -47,6 +47,10 @@ namespace CylaLia.WebAPI.Model.BusinessItem
         [JsonIgnore]
         public int DocEntry => GetValue<int>("DocEntry", 0);
 
+        /// The base document's key (the BaseDocEntry header value, 0 when not set).
+        [JsonIgnore]
+        public int BaseDocumentId => GetValue<int>("BaseDocEntry", 0);
+
         /// The transaction the item belongs to (its TransactionWMS value, number or name).
         public CylaLia.Tools.Documents.TransactionWMS GetTransactionWMS() => GetValue<CylaLia.Tools.Documents.TransactionWMS>("TransactionWMS");
 

@@ -7,7 +7,9 @@ namespace CylaLia.WebAPI.Model.BusinessItem
     public class BusinessProperty
     {
         public string Name { get; set; }
-        public dynamic Value { get; set; }
+        /// A whole number that fits into Int32 is kept as int (JSON bodies give long), as the callers read it.
+        public dynamic Value { get => value; set => this.value = value is long l && l >= int.MinValue && l <= int.MaxValue ? (int)l : value; }
+        private dynamic value;
         public PropertyDataType DataType { get; set; }
         public string FormatString { get; set; }
         public bool Required { get; set; }

@@ -188,6 +188,11 @@ namespace CylaLia.Base.Tools
             return line;
         }
 
+        /// The same without the item name.
+        public static SubBusinessItemContainer AddLineToBusinessItem(SubBusinessItem c, string itemCode, string whsCode, string toWhsCode, string cardCode, string displayQty, string uom, string itemType,
+            double baseDocEntry, double baseDocLineNum, double quantity, double openQuantity, double quantityBaseUnits, string displayPackQty, string completed) =>
+            AddLineToBusinessItem(c, itemCode, "", whsCode, toWhsCode, cardCode, displayQty, uom, itemType, baseDocEntry, baseDocLineNum, quantity, openQuantity, quantityBaseUnits, displayPackQty, completed);
+
         /// Adds a document line (item "IT" or storage unit "SU") with the next WMSLineNum and returns it.
         public static SubBusinessItemContainer AddLineToBusinessItem(SubBusinessItem c, string itemCode, string itemName, string whsCode, string toWhsCode, string cardCode,
             string displayQty, string uom, string itemType, double baseDocEntry, double baseDocLineNum, double quantity, double openQuantity, double quantityBaseUnits,
