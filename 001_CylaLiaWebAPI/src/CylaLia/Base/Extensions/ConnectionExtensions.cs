@@ -1,3 +1,4 @@
+using System.Linq;
 using CylaLia.Base.Managers;
 using CylaLia.Connection;
 using CylaLia.Tools.Documents;
@@ -21,6 +22,17 @@ namespace CylaLia.Base.Extensions
             ExtraFieldConfigReader.LoadExtraFieldsValueToLine(transaction, null, values, conn);
             foreach (var name in new[] { "ExtraFieldOne", "ExtraFieldTwo" })
                 if (values.Properties.ContainsKey(name)) target[name] = values[name];
+        }
+
+        /// Adds one row of a master-data UDO from a model: its UdoCode property names the table ("@" + UdoCode); Code and Name
+        /// go to those columns, each other property to U_<name>; the values as parameters.
+        public static void SaveMasterDataUdo(this WMSConnection conn, object model)
+        {
+            var props = model.GetType().GetProperties().Where(p => p.CanRead && p.Name != "UdoCode").ToList();
+            var columns = props.Select(p => p.Name == "Code" || p.Name == "Name" ? p.Name : "U_" + p.Name);
+            var args = props.Select((p, i) => new { i, v = p.GetValue(model) }).ToDictionary(a => "p" + a.i, a => a.v);
+            conn.ExecuteNonquery($"INSERT INTO \"@{model.GetType().GetProperty("UdoCode").GetValue(model)}\" ({string.Join(", ", columns.Select(c => "\"" + c + "\""))}) "
+                + $"VALUES ({string.Join(", ", args.Keys.Select(k => "@" + k))})", args);
         }
     }
 }

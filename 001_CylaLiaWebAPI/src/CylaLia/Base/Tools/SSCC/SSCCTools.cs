@@ -9,6 +9,15 @@ namespace CylaLia.Base.Tools.SSCC
     /// "SSCCCompanyPrefix", digits), a serial one past the highest of that prefix in "@CT_WMS_OSTU", and the mod-10 check digit.
     public class SSCCTools
     {
+        /// The one SSCC definition there is (the company prefix).
+        public string DefaultSSCCTemplateCode => "Default";
+
+        /// An SSCC can be made: the company prefix is configured.
+        public bool ExistSSCCDefinition(WMSConnection conn, string templateCode) =>
+            (CustomConfigurationManager.GetReader(conn).ReadValue("SSCCCompanyPrefix") ?? "").Any(char.IsDigit);
+
+        public string GenerateSSCC(WMSConnection conn, string templateCode) => GenerateSSCC(conn, null, null, null, null);
+
         public string GenerateSSCC(WMSConnection conn, string docType, string baseEntry, string cardCode, string whsCode)
         {
             string prefix = "0" + new string((CustomConfigurationManager.GetReader(conn).ReadValue("SSCCCompanyPrefix") ?? "").Where(char.IsDigit).ToArray());
