@@ -58,6 +58,9 @@ namespace CylaLia.Connection
         public object PFCompany => IsPFInstalled ? pfCompany ?? (pfCompany = new CylaLia.ProcessForce.API.ProcessForceCompany(this)) : null;
         private object pfCompany;
 
+        /// Batches are picked by revision (the manufacturing add-on with custom configuration "RevisionBasedPicking" on).
+        public bool IsRevisionBasedPicking() => IsPFInstalled && CylaLia.Base.CustomConfig.CustomConfigurationManager.GetReader(this).ReadBoolValue("RevisionBasedPicking");
+
         /// The version of the WMS objects (tables, views) this build expects in the company database.
         public const string WMSDbVersion = "1";
 

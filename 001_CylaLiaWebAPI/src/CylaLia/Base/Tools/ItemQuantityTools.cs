@@ -1,3 +1,8 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using CylaLia.Base.Extensions.Warehouse;
+using CylaLia.Base.WorkflowStepSettings;
 using CylaLia.Connection;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Model.BusinessItem;
@@ -16,7 +21,41 @@ namespace CylaLia.Base.Tools
             public string GetNextBinForItemWithFIFO(TransactionWMS transactionWMS, WMSConnection conn, string itemCode, string whsCode, BusinessItem parent) =>
                 conn.ExecuteScalar<string>("SELECT T2.\"BinCode\" FROM \"OBBQ\" T0 INNER JOIN \"OBTN\" T1 ON T1.\"AbsEntry\" = T0.\"SnBMDAbs\" INNER JOIN \"OBIN\" T2 ON T2.\"AbsEntry\" = T0.\"BinAbs\" "
                     + "WHERE T0.\"ItemCode\" = @p0 AND T0.\"WhsCode\" = @p1 AND T0.\"OnHandQty\" > 0 ORDER BY T1.\"InDate\", T1.\"AbsEntry\", T2.\"BinCode\"", Args(itemCode, whsCode)) ?? "";
+
+            /// The first bin (AbsEntry) of the warehouse holding the batch, in bin code order; 0 when none.
+            public int GetFirstBinAbsForBatchBasedOnQueueType(TransactionWMS transactionWMS, WMSConnection conn, string itemCode, string distNumber, string whsCode, BusinessItem screen, int wmsLineNum = -1) =>
+                conn.ExecuteScalar<int>("SELECT T0.\"BinAbs\" FROM \"OBBQ\" T0 INNER JOIN \"OBTN\" T1 ON T1.\"AbsEntry\" = T0.\"SnBMDAbs\" INNER JOIN \"OBIN\" T2 ON T2.\"AbsEntry\" = T0.\"BinAbs\" "
+                    + "WHERE T1.\"ItemCode\" = @p0 AND T1.\"DistNumber\" = @p1 AND T0.\"WhsCode\" = @p2 AND T0.\"OnHandQty\" > 0 ORDER BY T2.\"BinCode\"", Args(itemCode, distNumber, whsCode));
+
+            /// Each batch row's quantity columns become the batch's real stock in the bin.
+            public void PrepareListBatchForBinRealAvailableQty(TransactionWMS transactionWMS, WMSConnection conn, List<SimpleBusinessItem> list, string itemCode, string whsCode, int binAbs,
+                BusinessItem doc, int lineNum, string x, ItemDetailsBatchWorkflowEnum details) =>
+                SetQty(list, row => conn.BatchOnHandQuantityForBin(transactionWMS, row.GetValue<string>("DistNumber"), itemCode, binAbs));
+
+            /// Each batch row's quantity columns become the batch's real stock in the warehouse.
+            public void PrepareListBatchForWhsRealAvailableQty(TransactionWMS transactionWMS, WMSConnection conn, List<SimpleBusinessItem> list, string itemCode, string whsCode,
+                BusinessItem doc = null, int lineNum = -1, string x = "") =>
+                SetQty(list, row => conn.BatchOnHandQuantityForWhs(transactionWMS, row.GetValue<string>("DistNumber"), itemCode, whsCode));
+
+            /// The item's rows get the item's real stock in the warehouse in their quantity columns.
+            public void PrepareListForWhsRealAvailableQty(TransactionWMS transactionWMS, WMSConnection conn, List<SimpleBusinessItem> list, string itemCode, string whsCode, BusinessItem bo) =>
+                SetQty(list.Where(r => string.Equals(r.GetValue<string>("ItemCode"), itemCode, StringComparison.InvariantCultureIgnoreCase)).ToList(),
+                    row => conn.ItemOnHandQuantityForWhs(transactionWMS, itemCode, whsCode));
+
+            private static void SetQty(List<SimpleBusinessItem> list, Func<SimpleBusinessItem, double> qty)
+            {
+                var columns = ListFieldsNameToChangeQty(list).ToList();
+                foreach (var row in list)
+                {
+                    var value = qty(row);
+                    columns.ForEach(c => row.Header[c] = value);
+                }
+            }
         }
+
+        /// The list's quantity columns (names ending in Qty or Quantity) that carry the stock to show.
+        public static IEnumerable<string> ListFieldsNameToChangeQty(List<SimpleBusinessItem> list) =>
+            list.SelectMany(r => r.Header.Select(p => p.Name)).Distinct().Where(n => n.EndsWith("Qty", StringComparison.InvariantCultureIgnoreCase) || n.EndsWith("Quantity", StringComparison.InvariantCultureIgnoreCase));
 
         public class ManageSerial
         {
