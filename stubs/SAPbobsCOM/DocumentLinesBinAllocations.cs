@@ -8,5 +8,6 @@ namespace SAPbobsCOM
         public int SerialAndBatchNumbersBaseLine { get => R.V.ContainsKey("SnBLine") ? G<int>("SnBLine") : -1; set => S(value, "SnBLine"); }
         public int BaseLineNumber { get => G<int>("BaseLinNum"); set => S(value, "BaseLinNum"); }
         public BinActionTypeEnum BinActionType { get => G<BinActionTypeEnum>("ActionType"); set => S(value, "ActionType"); }
+        public BoYesNoEnum AllowNegativeQuantity { get => G<BoYesNoEnum>("AllowNegQty"); set => S(value, "AllowNegQty"); }
     }
 }

@@ -5,6 +5,8 @@ namespace CylaLia.WebAPI.Model
     public static class NumberParser
     {
         /// A number as the terminals send it: '.' or ',' as decimal separator; empty is 0.
+        public static double ParseToDouble(object value) => ParseToDouble(value?.ToString());
+
         public static double ParseToDouble(string text)
         {
             if (string.IsNullOrWhiteSpace(text)) return 0;

@@ -27,5 +27,10 @@ namespace CylaLia.WebAPI.Tools
         {
 
         }
+
+        /// One key with a single value.
+        public DataAggregator(T key, T value) : base(key, new[] { value })
+        {
+        }
     }
 }

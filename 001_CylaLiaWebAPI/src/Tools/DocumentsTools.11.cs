@@ -5,41 +5,15 @@ using CylaLia.Connection;
 using CylaLia.ProcessForce.API;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.ProcessForce.API.Documents._Other_.AdditionalBatchDetails;
-using CylaLia.ProcessForce.API.Master;
-using CylaLia.ProcessForce.API.Master.Forms;
-using CylaLia.ProcessForce.API.Master.Forms._Other_;
 
-using CylaLia.WMS.API.Models.WmsProcess;
-using processWizardControllers = CylaLia.ProcessForce.API.Controllers.Wizard;
-using processWizard = CylaLia.ProcessForce.API.Wizard;
-using CylaLia.ProcessForce.API.Wizard.Controllers;
-using CylaLia.ProcessForce.API.Wizard.Models;
 using Newtonsoft.Json;
-using CylaLia.ProcessForce.API.Objects;
 
-using static CylaLia.WebAPI.Tools.Tools;
-using CylaLia.WebAPI.Model.WMS;
-using CylaLia.WebAPI.Model.WMS.Documents.Picking;
-using CylaLia.WebAPI.Model.WMS.Documents.Putaway;
-using CylaLia.WebAPI.Model.WMS.Documents.Transfer;
-using CylaLia.WebAPI.Model.WMS.Documents.RepackingMagement;
-using CylaLia.WebAPI.Model.WMS.Documents.StockTake;
-using CylaLia.WebAPI.Model.WMS.Documents.GoodAndIssueManagement;
-using CylaLia.WebAPI.Model.WMS.Documents.GoodsTransfers;
-using CylaLia.ProcessForce.API.Items;
-using CylaLia.WebAPI.Tools.Exceptions.Processes;
-using CylaLia.Core2.Data;
 using System.Web.Mvc;
-using CylaLia.ProcessForce.API.Documents.StockTake;
-using CylaLia.WebAPI.Model.PF.Result;
-using CylaLia.WebAPI.Model.PF.Result.Production;
 using System.Collections;
 using CylaLia.ProcessForce.API.Documents;
-using CylaLia.ProcessForce.API.Relations;
+using static CylaLia.ProcessForce.API.Documents._Other_.AdditionalBatchDetails;
 using WMSAPI = CylaLia.WMS.API;
 using PFAPI = CylaLia.ProcessForce.API;
-using CylaLia.WebAPI.Model.WMS.Documents.GoodAndIssueManagement.ServiceModels;
 
 namespace CylaLia.WebAPI.Tools
 {

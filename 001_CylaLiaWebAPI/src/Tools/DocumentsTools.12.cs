@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using CylaLia.WebAPI.Model.BusinessItem;
 
 namespace CylaLia.WebAPI.Tools
 {

@@ -1,5 +1,4 @@
 using CylaLia.Base.Extensions;
-using CylaLia.WebAPI.Model.Common;
 using CylaLia.WMS.API;
 using CylaLia.WMS.API.Tools;
 using System;
@@ -7,7 +6,6 @@ using System.Linq;
 using CylaLia.BaseLayer.DI;
 using CylaLia.Connection;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.BaseLayer.Manager;
 using NLog;
 using CylaLia.Base.Extensions.Warehouse;
 

@@ -10,5 +10,6 @@ namespace CylaLia.BaseLayer.DI
         int SerialAndBatchNumbersBaseLine { get; set; }
         int BaseLineNumber { get; set; }
         BinActionTypeEnum BinActionType { get; set; }
+        BoYesNoEnum AllowNegativeQuantity { get; set; }
     }
 }

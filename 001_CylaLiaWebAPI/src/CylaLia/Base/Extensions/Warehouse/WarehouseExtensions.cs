@@ -123,6 +123,10 @@ namespace CylaLia.Base.Extensions.Warehouse
 
         public static int SysNumberForSerialNumber(this WMSConnection conn, string itemCode, string distNumber) => Master(conn, "OSRN", "SysNumber", itemCode, distNumber);
 
+        /// The serial numbers of the item among distNumbers (SysNumber, DistNumber).
+        public static List<SimpleBusinessItem> SysNumberForSerialNumber(this WMSConnection conn, string itemCode, List<string> distNumbers) =>
+            conn.ExecuteList("SELECT \"SysNumber\", \"DistNumber\" FROM \"OSRN\" WHERE \"ItemCode\" = @p0 AND \"DistNumber\" = ANY(@p1) ORDER BY \"SysNumber\"", Args(itemCode, distNumbers.ToArray()), out _);
+
         public static int SysNumberForSerialAbsEntry(this WMSConnection conn, string itemCode, int absEntry) =>
             conn.ExecuteScalar<int>("SELECT \"SysNumber\" FROM \"OSRN\" WHERE \"ItemCode\" = @p0 AND \"AbsEntry\" = @p1", Args(itemCode, absEntry));
 
