@@ -13,6 +13,12 @@ namespace SAPbobsCOM
         public string UoMCode { get => G<string>("UomCode"); set => S(value, "UomCode"); }
         public double UoMCountedQuantity { get => G<double>("UomCntQty"); set => S(value, "UomCntQty"); }
         public string BarCode { get => G<string>(); set => S(value); }
+        public string ProjectCode { get => G<string>("Project"); set => S(value, "Project"); }
+        public string CostingCode { get => G<string>("OcrCode"); set => S(value, "OcrCode"); }
+        public string CostingCode2 { get => G<string>("OcrCode2"); set => S(value, "OcrCode2"); }
+        public string CostingCode3 { get => G<string>("OcrCode3"); set => S(value, "OcrCode3"); }
+        public string CostingCode4 { get => G<string>("OcrCode4"); set => S(value, "OcrCode4"); }
+        public string CostingCode5 { get => G<string>("OcrCode5"); set => S(value, "OcrCode5"); }
         public InventoryCountingSerialNumbers InventoryCountingSerialNumbers => Kid<InventoryCountingSerialNumbers>();
         public InventoryCountingBatchNumbers InventoryCountingBatchNumbers => Kid<InventoryCountingBatchNumbers>();
     }

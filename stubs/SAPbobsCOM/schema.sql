@@ -197,4 +197,6 @@ ALTER TABLE "INC3" ADD COLUMN IF NOT EXISTS "CounterRole" int;
 -- gi
 -- The manufacturing add-on's additional batch details (one row per batch: item and batch number).
 CREATE TABLE IF NOT EXISTS "@CT_PF_OABT" ("DocEntry" int PRIMARY KEY, "Code" varchar(50), "U_ItemCode" varchar(50), "U_DistNumber" varchar(100));
+-- core: the dimensions and project of a counting line.
+ALTER TABLE "INC1" ADD COLUMN IF NOT EXISTS "Project" varchar(20), ADD COLUMN IF NOT EXISTS "OcrCode" varchar(8), ADD COLUMN IF NOT EXISTS "OcrCode2" varchar(8), ADD COLUMN IF NOT EXISTS "OcrCode3" varchar(8), ADD COLUMN IF NOT EXISTS "OcrCode4" varchar(8), ADD COLUMN IF NOT EXISTS "OcrCode5" varchar(8);
 SELECT hana_names();

@@ -195,8 +195,8 @@ namespace CylaLia.Base.Tools
 
         /// Adds a document line (item "IT" or storage unit "SU") with the next WMSLineNum and returns it.
         public static SubBusinessItemContainer AddLineToBusinessItem(SubBusinessItem c, string itemCode, string itemName, string whsCode, string toWhsCode, string cardCode,
-            string displayQty, string uom, string itemType, double baseDocEntry, double baseDocLineNum, double quantity, double openQuantity, double quantityBaseUnits,
-            object displayPackQty, string completed = "0", string manageType = "", string highlighted = null, bool isExistingSU = false)
+            string displayQty, string uom, string itemType, double baseDocEntry = 0, double baseDocLineNum = 0, double quantity = 0, double openQuantity = 0, double quantityBaseUnits = 0,
+            object displayPackQty = null, string completed = "0", string manageType = "", string highlighted = null, bool isExistingSU = false)
         {
             var line = new SubBusinessItemContainer();
             line["WMSLineNum"] = c.Properties.Count == 0 ? 0 : c.Properties.Max(ln => ln.GetValue<int>("WMSLineNum")) + 1;
@@ -213,7 +213,7 @@ namespace CylaLia.Base.Tools
             line["Quantity"] = quantity;
             line["OpenQuantity"] = openQuantity;
             line["QuantityBaseUnits"] = quantityBaseUnits;
-            line["DisplayPackQty"] = displayPackQty;
+            line["DisplayPackQty"] = displayPackQty ?? "";
             line["Completed"] = completed;
             line["ManageType"] = manageType;
             line["Highlighted"] = highlighted == "true";

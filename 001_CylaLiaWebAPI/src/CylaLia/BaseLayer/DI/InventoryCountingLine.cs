@@ -16,6 +16,12 @@ namespace CylaLia.BaseLayer.DI
         string UoMCode { get; set; }
         double UoMCountedQuantity { get; set; }
         string BarCode { get; set; }
+        string ProjectCode { get; set; }
+        string CostingCode { get; set; }
+        string CostingCode2 { get; set; }
+        string CostingCode3 { get; set; }
+        string CostingCode4 { get; set; }
+        string CostingCode5 { get; set; }
         InventoryCountingSerialNumbers InventoryCountingSerialNumbers { get; }
         InventoryCountingBatchNumbers InventoryCountingBatchNumbers { get; }
     }

@@ -19,10 +19,13 @@ namespace CylaLia.Base.Tools.Http
         public static string GetAddressIPv4(HttpRequestMessage request) =>
             request.GetHeader("X-Forwarded-For")?.Split(',')[0].Trim() ?? (request.Properties.TryGetValue("RemoteIpAddress", out var ip) ? ip?.ToString() : null) ?? "";
 
-        /// The list filter values of the query string (all its values but the paging ones).
-        public static Dictionary<string, string> GetFilterValues(HttpRequestMessage request) =>
-            request.GetQueryNameValuePairs().Where(kv => !kv.Key.Equals("page", StringComparison.InvariantCultureIgnoreCase) && !kv.Key.Equals("pageSize", StringComparison.InvariantCultureIgnoreCase))
+        /// The list filter values of the query string (all its values but the paging ones and those the action binds itself).
+        public static Dictionary<string, string> GetFilterValues(HttpRequestMessage request)
+        {
+            var bound = new HashSet<string>(request.GetActionDescriptor()?.GetParameters().Select(p => p.ParameterName) ?? Enumerable.Empty<string>(), StringComparer.InvariantCultureIgnoreCase) { "page", "pageSize" };
+            return request.GetQueryNameValuePairs().Where(kv => !bound.Contains(kv.Key))
                 .GroupBy(kv => kv.Key, StringComparer.InvariantCultureIgnoreCase).ToDictionary(g => g.Key, g => g.First().Value, StringComparer.InvariantCultureIgnoreCase);
+        }
 
         /// The list filter as SQL: each filter value searched in its column (of alias) ignoring case, joined with AND; "" without filter.
         public static string ComposeWhereQuery(HttpRequestMessage request, string alias = "") =>
