@@ -3,6 +3,7 @@ namespace SAPbobsCOM
 {
     public class DocumentsAdditionalExpenses : Lines
     {
+        public int LineNum => G<int>();
         public int ExpenseCode { get => G<int>("ExpnsCode"); set => S(value, "ExpnsCode"); }
         public double LineTotal { get => G<double>(); set => S(value); }
         public string Project { get => G<string>(); set => S(value); }

@@ -36,7 +36,7 @@ namespace SAPbobsCOM
 
     public enum BoItemSerialType { bost_AvailableItems = 0, bost_Autmatic = 1 }
 
-    public enum BoItemTreeTypes { iNotATree = 0, iAssemblyTree = 1, iSalesTree = 2, iProductionTree = 3, iTemplateTree = 4, iIngredient = 5 }
+    public enum BoItemTreeTypes { iNotATree = 0, iAssemblyTree = 1, iSalesTree = 2, iParentItemTree = 2, iProductionTree = 3, iTemplateTree = 4, iIngredient = 5 }
 
     public enum BoDocSpecialLineType { dslt_Text = 0, dslt_Subtotal = 1 }
 

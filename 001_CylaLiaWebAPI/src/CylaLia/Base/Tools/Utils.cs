@@ -8,6 +8,14 @@ namespace CylaLia.Base.Tools
         private static readonly Random random = new Random();
         private const string Chars = "ABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789";
 
+        /// Exchanges the two values.
+        public static void SwapDoubleVariables(ref double a, ref double b)
+        {
+            var t = a;
+            a = b;
+            b = t;
+        }
+
         /// Random capital letters and digits.
         public static string RandomString(int length)
         {

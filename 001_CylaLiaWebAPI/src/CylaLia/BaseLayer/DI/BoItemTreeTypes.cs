@@ -3,6 +3,6 @@ namespace CylaLia.BaseLayer.DI
 {
     public enum BoItemTreeTypes
     {
-        iNotATree = 0, iAssemblyTree = 1, iSalesTree = 2, iProductionTree = 3, iTemplateTree = 4, iIngredient = 5
+        iNotATree = 0, iAssemblyTree = 1, iSalesTree = 2, iParentItemTree = 2, iProductionTree = 3, iTemplateTree = 4, iIngredient = 5
     }
 }

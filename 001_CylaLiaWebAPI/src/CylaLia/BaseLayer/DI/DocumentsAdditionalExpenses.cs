@@ -5,6 +5,7 @@ namespace CylaLia.BaseLayer.DI
 {
     public interface DocumentsAdditionalExpenses : Lines
     {
+        int LineNum { get; }
         int ExpenseCode { get; set; }
         double LineTotal { get; set; }
         string Project { get; set; }
