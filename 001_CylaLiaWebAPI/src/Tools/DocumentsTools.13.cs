@@ -227,7 +227,7 @@ namespace CylaLia.WebAPI.Tools
                     ? afterLineNumberBase : afterLineNumberBase == -1 ? listBaseLineNumWithTargetLineNum.Min(prp => prp.Value) - 1 : listBaseLineNumWithTargetLineNum.Max(prp => prp.Value);
         }
 
-        private void UpdateBatchesSerialsToDocumentLine(WMSConnection conn, Document_Lines lines, SubBusinessItemContainer itm, string itemCode, string whsCode)
+        private static void UpdateBatchesSerialsToDocumentLine(WMSConnection conn, Document_Lines lines, SubBusinessItemContainer itm, string itemCode, string whsCode)
         {
             var IsBinEnabled = WarehouseExtensions.BinEnabled(conn,whsCode);
             var manageType = ItemUtils.GetItemManageType(conn.Token, itemCode);

@@ -20,7 +20,7 @@ namespace CylaLia.WebAPI.Tools
         /// <param name="batches"></param>
         /// <param name="batchEntry"></param>
         /// <returns>Index of the Batch Row on Document, or -1 when no quantity is available</returns>
-        private int UpdateBatchAlreadyOnDocument(WMSConnection conn, BatchNumbers batches, SubBusinessItemContainer batchEntry)
+        private static int UpdateBatchAlreadyOnDocument(WMSConnection conn, BatchNumbers batches, SubBusinessItemContainer batchEntry)
         {
             // Available batch quantity; a zero means nothing can be placed, so no line is touched
             // and -1 is returned.

@@ -11,7 +11,6 @@ using CylaLia.WebAPI.Tools.Extensions;
 using TransactionWMS = CylaLia.Tools.Documents.TransactionWMS;
 using CylaLia.Tools.WMSConfiguration;
 using CylaLia.Base;
-using CylaLia.WebAPI.Tools.DocumentManager;
 using CylaLia.WebAPI.Model.Helper;
 using System.Net.Http;
 using CylaLia.Base.UDF;

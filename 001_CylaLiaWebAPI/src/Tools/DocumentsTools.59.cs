@@ -1,10 +1,11 @@
 using CylaLia.BaseLayer.DI;
 using CylaLia.Base.Extensions.Batches;
 using CylaLia.Base.Extensions;
+using CylaLia.Base.Extensions.Warehouse;
+using Force.DeepCloner;
 using CylaLia.Connection;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WMS.API.Tools;
-using DeepCloner;
 using System;
 using System.Collections.Generic;
 using System.Linq;

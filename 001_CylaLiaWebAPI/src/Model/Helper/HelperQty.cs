@@ -40,7 +40,7 @@ namespace CylaLia.WebAPI.Model.Helper
             Boolean doNotUseQtyWithoutSU = false,
             Boolean useWMSLineNumInSU = true, Boolean forceUseOpenQuantity = false,
             bool? statusHideSUOptions = null, bool completedWhenOpenQuantityIsZero=false,
-            bool onVirtual = false, bool setProperty = true, bool isReference = false)
+            bool onVirtual = false, bool setProperty = true, bool isReference = false, bool checkForItemConfiguration = false)
         {
             this.Value = value;
             this.Props = props;
