@@ -1,8 +1,11 @@
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using CylaLia.Base.Session;
+using CylaLia.Connection;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Model.BusinessItem;
+using OpenNETCF.IoC;
 using Xunit;
 
 namespace Backend.Tests
@@ -54,6 +57,36 @@ namespace Backend.Tests
             info["Quantity"] = 4d;
             var line = Put("api/su/suinfo/saveeditqty", info).Content.ReadAsAsync<BusinessItem>().Result.Childs[0].Properties.Single();
             Assert.Equal(new[] { 4d, 6d, 4d }, new[] { line.GetValue<double>("Quantity"), line.GetValue<double>("OriginalQty"), line.SubLines[0].GetValue<double>("Quantity") });
+        }
+
+        [Fact]
+        public void A40_AddSUPutsTheSelectedPartOfTheUnitOnTheDocument()
+        {
+            Unit("SUJ40A", "O", "SUJW", 6);
+            var token = ServiceHost.Register();
+            var conn = ConnectionManager.Manager.GetConnection(token);
+            var info = new BusinessItem();
+            info["SUCode"] = "SUJ40A";
+            info.Childs.Add(new SubBusinessItem());
+            info.Childs[0].Properties.Add(Line(6));
+            info.Childs[0].Properties[0]["WMSLineNum"] = 0;
+            info.Childs[0].Properties[0]["SelectedQty"] = 0d;
+            var session = RootWorkItem.Items.Get<SessionManager>("SessionManager_" + conn.ServerName + "_" + conn.DatabaseName).CreateSession(token);
+            session.Set("SUJ40A-info", info);
+            var doc = new BusinessItem();
+            doc["TransactionWMS"] = (int)TransactionWMS.InventoryTransfer;
+            doc.Childs.Add(new SubBusinessItem());
+            doc.Childs[0].Properties.Add(Line(1));
+            doc.Childs[0].Properties[0]["WMSLineNum"] = 3;
+            using (var client = ServiceHost.Client(token))
+            {
+                Assert.Contains("There must be at least one item with quantity greater than 0.", Text(client.PutAsJsonAsync("api/su/suinfo/addsu?biUid=SUJ40A-info", doc).Result));
+                info.Childs[0].Properties[0]["SelectedQty"] = 2d;
+                var result = client.PutAsJsonAsync("api/su/suinfo/addsu?biUid=SUJ40A-info", doc).Result.Content.ReadAsAsync<BusinessItem>().Result;
+                var added = result.Childs[0].Properties.Last();
+                Assert.Equal(new object[] { 2d, 4, -2, "SUJW" }, new object[] { added.GetValue<double>("Quantity"), added.GetValue<int>("WMSLineNum"), added.GetValue<int>("LineId"), added.GetValue<string>("FromWhsCode") });
+                Assert.False(result.LicensePlates.Single(lp => lp.GetValue<string>("SUCode") == "SUJ40A").GetValue<bool>("EntireSU"));
+            }
         }
 
         [Fact]
