@@ -34,6 +34,12 @@ namespace CylaLia.WebAPI.Model.BusinessItem
         [JsonIgnore] public double QuantityBaseUnits { get => GetValue<double>(nameof(QuantityBaseUnits)); set => SetValue(nameof(QuantityBaseUnits), value); }
         [JsonIgnore] public bool EnableArea { get => GetValue<bool>(nameof(EnableArea)); set => SetValue(nameof(EnableArea), value); }
         [JsonIgnore] public bool NewSU { get => GetValue<bool>(nameof(NewSU)); set => SetValue(nameof(NewSU), value); }
+        [JsonIgnore] public string SSCC { get => GetValue<string>(nameof(SSCC)); set => SetValue(nameof(SSCC), value); }
+        [JsonIgnore] public string NewRow { get => GetValue<string>(nameof(NewRow)); set => SetValue(nameof(NewRow), value); }
+        [JsonIgnore] public string IsRow { get => GetValue<string>(nameof(IsRow)); set => SetValue(nameof(IsRow), value); }
+        /// The unit's code (header SUCode), as a scanned SU code is compared with.
+        [JsonIgnore] public string LicensePlateNumber { get => GetValue(nameof(SUCode), ""); set => SetValue(nameof(SUCode), value); }
+        [JsonIgnore] public string LicensePlateCode { get => LicensePlateNumber; set => LicensePlateNumber = value; }
         [JsonIgnore] public bool Save { get => GetValue<bool>(nameof(Save)); set => SetValue(nameof(Save), value); }
 
         /// Whether the unit (in warehouse whsCode, when given) holds some of the item; withSubSUs: or a unit inside it does.

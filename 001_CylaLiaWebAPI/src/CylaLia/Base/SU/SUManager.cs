@@ -22,7 +22,8 @@ namespace CylaLia.Base.SU
         {
             new[] { "SUCode", "U_Code" }, new[] { "SSCC", "U_SSCC" }, new[] { "Status", "U_Status" }, new[] { "WhsCode", "U_WhsCode" },
             new[] { "BinAbs", "U_BinAbs" }, new[] { "BinCode", "U_BinCode" }, new[] { "Parent", "U_Parent" }, new[] { "CardCode", "U_CardCode" },
-            new[] { "Type", "U_Type" }, new[] { "NetWgt", "U_NetWgt" }, new[] { "GrossWgt", "U_GrossWgt" }
+            new[] { "Type", "U_Type" }, new[] { "NetWgt", "U_NetWgt" }, new[] { "GrossWgt", "U_GrossWgt" },
+            new[] { "BPPackageNo", "U_BPPackageNo" }
         };
 
         /// Line values and the @CT_WMS_STU1 column each is kept in.
@@ -78,6 +79,7 @@ namespace CylaLia.Base.SU
             su["Code"] = (string)row.GetProperty("Code");
             su["DocEntry"] = Convert.ToInt32(row.GetProperty("DocEntry") ?? 0);
             foreach (var c in HeaderColumns) su[c[0]] = Value((object)row.GetProperty(c[1]));
+            su["BPPackageNo"] = su.GetValue<string>("BPPackageNo") ?? ""; // the ERP gives "" for an empty alpha field
             su["InDb"] = true;
             var content = new SubBusinessItem { Id = "Content" };
             su.Childs.Add(content);
