@@ -26,7 +26,6 @@ namespace CylaLia.WebAPI.Controllers
     [TimeActionFilter]
     public partial class StorageUnitsController : BaseController
     {
-        static XmlSerializer serWorkflow = new XmlSerializer(typeof(Workflow));
 
         [HttpPut]
         [Route("api/licenseplates/workflow", Name = "lplworkflow")]
