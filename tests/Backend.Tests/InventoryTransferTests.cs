@@ -91,6 +91,30 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void A21_ARequestLineIsAddedOnceAndAnUnknownScanIsRefused()
+        {
+            var token = ServiceHost.Register();
+            var conn = ConnectionManager.Manager.GetConnection(token);  // the terminal's decoder, as the login sets it
+            RootWorkItem.Items.Get<CylaLia.Base.Session.SessionManager>("SessionManager_" + conn.ServerName + "_" + conn.DatabaseName).CreateSession(token)
+                .Set("BarcodeDecoder", CylaLia.Barcode.Decoder.BarcodeFactory.CreateDecoder(CylaLia.ConfigurationWMS.WMSConfiguration.Manager.DecoderType, "", "", ""));
+            Stock("ITR-I2", "ITR-C", "ITR-D", 4);
+            using (var client = ServiceHost.Client(token))
+            {
+                var doc = new BusinessItem();
+                doc["TransactionWMS"] = (int)TransactionWMS.InventoryTransferRequest;
+                doc["WhsCode"] = "ITR-C";
+                for (int i = 0; i < 2; i++)
+                    doc = Newtonsoft.Json.JsonConvert.DeserializeObject<BusinessItem>(client.PutAsJsonAsync("api/InventoryTransferRequest/AddNewItem?itemCode=ITR-I2&uom=pcs", doc).Result.Content.ReadAsStringAsync().Result);
+                var line = doc.Childs[0].Properties.Single();
+                Assert.Equal("ITR-I2", (string)line["ItemCode"]);
+                Assert.Equal("ITR-C", (string)line["WhsCode"]);
+                var scan = client.PutAsync("api/InventoryTransferRequest/Scanner", new StringContent("{\"ScannerData\":{\"RawData\":\"ITR-NONE\",\"ScannerValue\":\"ITR-NONE\"},\"BusinessItem\":"
+                    + ServiceHost.Header(("TransactionWMS", (int)TransactionWMS.InventoryTransferRequest)) + "}", System.Text.Encoding.UTF8, "application/json")).Result;
+                Assert.Equal("Invalid barCode", scan.Content.ReadAsStringAsync().Result);
+            }
+        }
+
+        [Fact]
         public void ExistingSUAddedToATransferBringsItsSelectedLinesAndRefusesNoneSelected()
         {
             ServiceHost.Register();

@@ -33,6 +33,7 @@ using System.Web.Http.Results;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Managers;
 using CylaLia.Base.SU;
+using CylaLia.Base.CatchWeight;
 using CylaLia.WebAPI.LicensePlates;
 using CylaLia.Base.HttpTools;
 using CylaLia.WebAPI.Model.Helper;

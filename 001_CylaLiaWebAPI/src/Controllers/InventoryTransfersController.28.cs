@@ -14,6 +14,7 @@ using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Base.HttpTools;
 using CylaLia.Base.Tools;
+using static CylaLia.Base.Tools.ItemQuantityTools;
 using CylaLia.Base.SU;
 using CylaLia.Connection;
 using CylaLia.Tools.Documents;

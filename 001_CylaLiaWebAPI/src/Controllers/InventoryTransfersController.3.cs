@@ -14,6 +14,7 @@ using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Tools;
 using CylaLia.Tools.Documents;
+using CylaLia.Tools.Documents.Enums;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 using CylaLia.WebAPI.Model.TimeActionFilter;
