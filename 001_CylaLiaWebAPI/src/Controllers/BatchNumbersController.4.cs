@@ -8,7 +8,6 @@ using CylaLia.Connection;
 using CylaLia.Core2;
 using CylaLia.Tools.CustomQuery.Configuration;
 using CylaLia.Tools.WMSConfiguration;
-using CylaLia.WebAPI.Exceptions;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WMS.API.BOCache;

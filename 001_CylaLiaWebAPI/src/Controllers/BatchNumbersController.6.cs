@@ -5,9 +5,7 @@ using CylaLia.Connection;
 using CylaLia.Tools.CustomQuery.Configuration;
 using CylaLia.Tools.Documents;
 using CylaLia.WMS.API.BOCache;
-using CylaLia.WebAPI.Model.Common;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.Shared;
 using CylaLia.WebAPI.Tools;
 using OpenNETCF.IoC;
 using System;
@@ -77,7 +75,7 @@ namespace CylaLia.WebAPI.Controllers
             int totalRecords = 0;
             int totalPages = 0;
 
-            List<SimpleBusinessItem> list = mainConnection.ExecuteList(query, ref totalRecords, ref totalPages, page * pageSize, pageSize);
+            List<SimpleBusinessItem> list = mainConnection.ExecuteList(query, out totalRecords, out totalPages, page * pageSize, pageSize);
 
 
             var details = Base.WorkflowStepSettings.WorkflowStepSettings.Manager.GetItemDetailsBatchWorkflowEnum(mainConnection, transactionWMS);

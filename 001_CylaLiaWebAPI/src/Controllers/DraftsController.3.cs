@@ -7,7 +7,6 @@ using System.Web;
 using System.Web.Http;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.BaseLayer.DI;
-using CylaLia.WebAPI.Model.Job;
 using CylaLia.WebAPI.Model.Printer;
 using CylaLia.WebAPI.Tools;
 using CylaLia.Base.Tools;
@@ -19,7 +18,6 @@ using System.Threading.Tasks;
 using CylaLia.Base.Managers;
 using CylaLia.Base.CatchWeight;
 using CylaLia.Base.Extensions;
-using CylaLia.Base.Branches;
 using CylaLia.Connection;
 using CylaLia.Base.CustomConfig;
 

@@ -1,9 +1,7 @@
 #region Using
 
 using CylaLia.Base;
-using CylaLia.Base.Common;
 using CylaLia.Base.HttpTools;
-using CylaLia.Core.DI.Database.QueriesAndRecordset;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
@@ -11,7 +9,6 @@ using CylaLia.WebAPI.Model.Printer;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using System;
 using System.Collections.Generic;
-using System.ComponentModel.DataAnnotations.Schema;
 using System.Linq;
 using System.Net;
 using System.Net.Http;

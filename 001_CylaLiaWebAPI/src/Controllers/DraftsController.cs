@@ -5,21 +5,17 @@ using CylaLia.Base;
 using System.Net.Http.Formatting;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.CustomQuery;
-using CylaLia.Base.Extensions.DataSet;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.WebAPI.Adapters.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Tools;
-using CylaLia.WebAPI.Tools.DocumentsTools.Common;
-using CylaLia.WebAPI.Tools.OADM;
+using static CylaLia.WebAPI.Tools.DocumentsTools.Common;
 
-using CylaLia.Base.Tools.SemaphorTools;
-using CylaLia.WebAPI.Tools.ServerToolsTools;
+using static CylaLia.Base.Tools.SemaphorTools;
 using CylaLia.Base.HttpTools;
 
 namespace CylaLia.WebAPI.Controllers
 {
-    [TimeActionFilter.TimeActionFilter]
+    [Model.TimeActionFilter.TimeActionFilter]
     [SemaphorFilterActions]
     public partial class DraftsController : CylaLia.Base.BaseController
     {

@@ -1,4 +1,3 @@
-using CylaLia.Base.Connection.Tools;
 using CylaLia.WebAPI.Model.BO;
 using CylaLia.WebAPI.Model.BusinessItem;
 using System.Collections.Generic;
@@ -13,11 +12,8 @@ using System.Net.Http;
 using System.Net;
 using System.Net.Http.Formatting;
 using CylaLia.SAP;
-using CylaLia.Connection.Enums;
-using CylaLia.WMS.BusinessObjects;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 using CylaLia.WebAPI.Tools.Extensions;
-using CylaLia.PF.BusinessObjects;
 using CylaLia.WebAPI.LicensePlates;
 using CylaLia.Tools.WMSConfiguration;
 

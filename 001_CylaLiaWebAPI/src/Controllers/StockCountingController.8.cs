@@ -2,20 +2,12 @@ using System;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.Tools.Documents;
-using CylaLia.WebAPI.Model.Tools;
-using CylaLia.WebAPI.Model.Tools.Shelves;
 using System.Net.Http;
-using CylaLia.Core2.Serialization;
 using static CylaLia.WebAPI.Model.Tools.BusinessItemBuilderTool;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
-using CylaLia.WebAPI.Model.Http;
-using CylaLia.WebAPI.Model.BusinessItem.Base.ValidRule;
-using CylaLia.WebAPI.Model.BaseLayerModels;
 using System.Net.Http.Headers;
 using Newtonsoft.Json;
-using CylaLia.ProcessForce.API.Documents;
 using static CylaLia.WebAPI.Model.BusinessItem.BusinessItemWorkflow;
-using CylaLia.WebAPI.Model.Barcodes;
 
 namespace CylaLia.WebAPI.Controllers
 {

@@ -1,16 +1,9 @@
 using CylaLia.Barcode.Decoder;
 using CylaLia.Connection;
-using CylaLia.Core2.Data;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Tools;
-using CylaLia.WMS.API.BaseSAP;
-using CylaLia.WMS.API.Base;
-using CylaLia.WMS.API.Queries.InventoryCounting;
-using CylaLia.WMS.API.Services.InventoryCounting;
-using CylaLia.WMS.API.Services.InventoryCounting.Actions;
 using CylaLia.WMS.API.Attributes.Barcoder;
-using CylaLia.WMS.API.Exceptions;
 using NLog;
 using CylaLia.WMS.API.Services.Barcoder;
 using CylaLia.WebAPI.Model.TimeActionFilter;

@@ -2,14 +2,8 @@ using CylaLia.Base;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Connection;
 using CylaLia.Tools.Documents;
-using CylaLia.WMS.API.Model;
-using CylaLia.WMS.API.Queries.InventoryCounting;
-using CylaLia.WMS.API.Queries.Picking.BatchPicking;
-using CylaLia.WMS.API.Services.InventoryCounting;
-using CylaLia.WMS.API.Services.MSSQLTransactionWMSService;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.WebAPI.Model.Tools;
 using CylaLia.WebAPI.Tools;
 using System;
 using System.Net;
@@ -17,8 +11,6 @@ using System.Net.Http;
 using System.Net.Http.Formatting;
 using System.Web.Http;
 
-using CylaLia.WebAPI.Model.HttpResponseFactory.HttpResponseProvider.API;
-using CylaLia.WebAPI.Model.HttpResponseFactory.HttpResponseProvider;
 using CylaLia.WebAPI.Model.Placeholders;
 namespace CylaLia.WebAPI.Controllers
 {

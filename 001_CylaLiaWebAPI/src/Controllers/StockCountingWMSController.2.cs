@@ -8,7 +8,6 @@ using System.Net.Http.Formatting;
 using System.Web.Http;
 using CylaLia.Base;
 using CylaLia.Base.Managers;
-using CylaLia.Base.SequenceGenerator;
 using CylaLia.Base.WorkflowStepSettings;
 using CylaLia.Base.WorkflowStepSettings.Tools;
 using CylaLia.Core.DI.Tools;
@@ -16,19 +15,14 @@ using CylaLia.Tools;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Model.BO;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.DataSource;
-using CylaLia.WebAPI.Model.DataSource.Preperations;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Model.UI.Workflows;
 using CylaLia.WebAPI.Tools;
-using CylaLia.WMS.API.Services.InventoryCounting;
-using CylaLia.WMS.API.Services.InventoryCounting.Actions;
 
 namespace CylaLia.WebAPI.Controllers
 {
     using Base.Extensions.Batches;
-    using Base.Extensions.Configuration;
     using Base.Extensions.Warehouse;
 
     public partial class StockCountingWMSController : BaseController

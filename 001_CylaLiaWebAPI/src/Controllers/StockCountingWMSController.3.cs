@@ -5,20 +5,12 @@ using System.Net;
 using System.Net.Http;
 using System.Web.Http;
 using CylaLia.Base;
-using CylaLia.Base.Tools.Extensions;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Tools;
 using CylaLia.WebAPI.Model.Placeholders;
-using CylaLia.WebAPI.WMSController;
-using CylaLia.WMS.API.Services.InventoryCounting;
-using CylaLia.WMS.API.Exceptions;
 using CylaLia.WebAPI.Tools.Extensions;
-using CylaLia.WebAPI.Model.Exceptions;
 using CylaLia.Connection;
-using CylaLia.SmartUI.Base;
-using CylaLia.WMS.API.Services.InventoryCounting.Actions;
-using CylaLia.WMS.API.DataContracts.StockCounting.Types;
 
 namespace CylaLia.WebAPI.Controllers
 {

@@ -2,15 +2,10 @@ using CylaLia.Connection;
 using CylaLia.Tools;
 using CylaLia.WebAPI.Model.BO;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.Constants;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Tools;
-using CylaLia.WMS.API.BusinessObjects.InventoryCounting.Actions;
-using CylaLia.WMS.API.BusinessObjects.InventoryCounting.Lines;
 using CylaLia.WMS.API.Services;
-using CylaLia.WMS.API.Services.InventoryCounting;
 
-using CylaLia.WMS.API.Services.InventoryCounting.Actions;
 using System;
 using System.Collections.Generic;
 using System.Linq;

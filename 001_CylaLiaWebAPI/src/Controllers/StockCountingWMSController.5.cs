@@ -2,20 +2,17 @@
 using CylaLia.Barcode.Decoder;
 using CylaLia.WMS.API.Attributes.Barcoder;
 using CylaLia.WMS.API.Services.Barcoder;
-using CylaLia.WMS.API.Services.InventoryCounting;
 using CylaLia.Base;
 using CylaLia.Base.Extensions;
-using CylaLia.Base.Extensions.Database;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.Extensions.Warehouse;
-using CylaLia.WebAPI.Model.AppEngine;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Model.Scanner;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Tools;
-using CylaLia.WebAPI.Tools.Extensions.ItemsExtensions;
+using static CylaLia.WebAPI.Tools.Extensions.ItemsExtensions;
 
 using System;
 using System.Net;

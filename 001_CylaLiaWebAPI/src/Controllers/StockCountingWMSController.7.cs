@@ -14,23 +14,16 @@ using CylaLia.Base.Tools.Http;
 using CylaLia.Base.WorkflowStepSettings.Tools;
 using CylaLia.Connection;
 using CylaLia.Core.DI.Tools;
-using CylaLia.Core.DI.Tools.Base;
 using CylaLia.Tools;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.LicensePlates;
 using CylaLia.WebAPI.Model.BO;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.Licensing;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Model.UI.Workflows;
 using CylaLia.WebAPI.Tools;
 using CylaLia.WebAPI.Tools.Extensions;
-using CylaLia.WMS.API.Model;
-using CylaLia.WMS.API.Queries.InventoryCounting;
-using CylaLia.WMS.API.Services.InventoryCounting;
-using CylaLia.WMS.API.Services.InventoryCounting.Actions;
-using CylaLia.WMS.API.Services.InventoryCounting.ItemDetails;
 
 namespace CylaLia.WebAPI.Controllers
 {

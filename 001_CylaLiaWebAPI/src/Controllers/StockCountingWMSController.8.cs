@@ -1,13 +1,8 @@
-using CylaLia.Base.BatchProvider;
 using CylaLia.Base.Extensions.Batches;
-using CylaLia.Base.Models;
 using CylaLia.Base.Tools;
 using CylaLia.Base.Tools.Http;
 using CylaLia.Connection;
-using CylaLia.ProcessForce.Base.Tools;
-using CylaLia.SP.Logger.Services;
 using CylaLia.Tools.Documents;
-using CylaLia.Tools.Encoding;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.TimeActionFilter;
@@ -19,8 +14,6 @@ using System.Diagnostics.Eventing;
 using System.Linq;
 using System.Net.Http;
 using System.Web.Http;
-using CylaLia.WMS.API.Services.InventoryCounting;
-using CylaLia.WMS.API.Services.InventoryCounting.Actions;
 
 namespace CylaLia.WebAPI.Controllers
 {

@@ -1,7 +1,5 @@
 using CylaLia.WebAPI.Tools.Extensions;
 using CylaLia.Connection;
-using CylaLia.WMS.API.Services.InventoryCounting.Actions;
-using CylaLia.WMS.API.Services.InventoryCounting;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Tools;
@@ -13,7 +11,6 @@ using System.Net;
 using CylaLia.Tools.Documents;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Base;
-using CylaLia.Connection.SAPConnection;
 using CylaLia.WebAPI.Model.Placeholders;
 
 namespace CylaLia.WebAPI.Controllers

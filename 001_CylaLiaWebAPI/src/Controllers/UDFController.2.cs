@@ -7,12 +7,10 @@ using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.UDF;
 using CylaLia.ProcessForce.API;
 using CylaLia.ProcessForce.API.Core;
-using CylaLia.ProcessForce.API.Documents.AdditionalBatchDetails;
 using CylaLia.WebAPI.Model.Helper;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Model.Printer;
 using CylaLia.WMS.API.BOCache;
-using CylaLia.WMS.API.Services.PickAndPack.UDF;
 
 namespace CylaLia.WebAPI.Controllers
 {

@@ -11,7 +11,6 @@ using CylaLia.Core2.DI.Setup.UDO.Model;
 using CylaLia.Core2.DI.Tools;
 using CylaLia.ProcessForce.API;
 using CylaLia.ProcessForce.API.Core;
-using CylaLia.ProcessForce.API.Documents.AdditionalBatchDetails;
 using CylaLia.Tools.UDF;
 using CylaLia.WebAPI.Model.BO;
 using CylaLia.WebAPI.Model.BusinessItem;
