@@ -1,0 +1,1 @@
+SELECT T0."DocEntry", T0."DocNum", T0."CountDate", T0."Remarks" FROM "OINC" T0 WHERE T0."Status" = 'O' ORDER BY T0."DocEntry"
