@@ -75,7 +75,7 @@ namespace CylaLia.WebAPI.Controllers
             int totalRecords = 0;
             int totalPages = 0;
 
-            List<SimpleBusinessItem> list = mainConnection.ExecuteList(query, out totalRecords, out totalPages, page * pageSize, pageSize);
+            List<SimpleBusinessItem> list = mainConnection.ExecuteList(query, ref totalRecords, ref totalPages, page * pageSize, pageSize);
 
 
             var details = Base.WorkflowStepSettings.WorkflowStepSettings.Manager.GetItemDetailsBatchWorkflowEnum(mainConnection, transactionWMS);
