@@ -1,3 +1,4 @@
+using CylaLia.WebAPI.Tools.Extensions;
 using System.Linq;
 using CylaLia.Base.Extensions.Batches;
 using CylaLia.Base.CustomQuery;

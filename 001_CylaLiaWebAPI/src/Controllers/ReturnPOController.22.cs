@@ -9,7 +9,7 @@ namespace CylaLia.WebAPI.Controllers
 {
     public partial class ReturnPOController : CylaLia.Base.BaseController
     {
-        private void AddSubLines(SubBusinessItemContainer subSource, BusinessItem item, dynamic su, double numPerMsr, bool isCatchWeightItem, ref double addedQuantity)
+        private void AddSubLines(SubBusinessItemContainer subSource, SubBusinessItemContainer item, dynamic su, double numPerMsr, bool isCatchWeightItem, ref double addedQuantity)
         {
             // The value -1 means no line matched the batch or serial number.
             int lineId = -1;

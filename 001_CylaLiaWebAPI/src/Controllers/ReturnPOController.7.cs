@@ -1,3 +1,4 @@
+using CylaLia.WebAPI.Tools.Extensions;
 using System;
 using System.Net;
 using System.Net.Http;

@@ -1,4 +1,6 @@
+using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Connection;
+using CylaLia.Tools.Documents;
 using static CylaLia.Connection.WMSConnection;
 
 namespace CylaLia.WebAPI.Tools.Extensions
@@ -18,5 +20,16 @@ WHERE T0.""BaseType"" = {objType} AND T1.""CardCode"" = @p1 AND T0.""ItemCode"" 
 
         public static double ReturnAvailableSerialOnHandQTy(this WMSConnection conn, string itemCode, string cardCode, string serialNumber) =>
             Held(conn, "SRI1", "IntrSerial", itemCode, cardCode, serialNumber);
+
+        /// The batch's stock in the bin or warehouse, what storage units hold there included (their stock is the bin's).
+        public static double BatchOnHandQuantityForBinsWithSU(this WMSConnection conn, TransactionWMS transaction, string distNumber, string itemCode, int binAbs, double qtyToAdd = 1) =>
+            conn.BatchOnHandQuantityForBin(transaction, distNumber, itemCode, binAbs, qtyToAdd);
+
+        public static double BatchOnHandQuantityForWhsWithSU(this WMSConnection conn, TransactionWMS transaction, string distNumber, string itemCode, string whsCode, double qtyToAdd = 1) =>
+            conn.BatchOnHandQuantityForWhs(transaction, distNumber, itemCode, whsCode, qtyToAdd);
+
+        /// The one bin of the warehouse that holds the batch; -1 when none or several do.
+        public static int BatchSingleBinLocationOnWhs(this WMSConnection conn, string whsCode, string itemCode, string distNumber) =>
+            conn.GetIsOneBinAbsBatchNumber(itemCode, distNumber, whsCode);
     }
 }
