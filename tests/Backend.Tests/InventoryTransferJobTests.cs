@@ -14,7 +14,7 @@ using Xunit;
 
 namespace Backend.Tests
 {
-    /// <summary>Jobs A21-A28 (inventory transfers, requests, put-away, quick SU transfer) through the service's pipeline.</summary>
+    /// <summary>Jobs A22-A28 (A21 is in InventoryTransferTests) (inventory transfers, requests, put-away, quick SU transfer) through the service's pipeline.</summary>
     public class InventoryTransferJobTests
     {
         /// Item <paramref name="item"/> with <paramref name="qty"/> on hand in warehouse FROM of the pair (from, to), neither bin-enabled.
@@ -36,22 +36,6 @@ namespace Backend.Tests
         }
 
         private static string Text(HttpResponseMessage r) => r.Content.ReadAsStringAsync().Result;
-
-        [Fact]
-        public void A21_TransferRequestIsWrittenToOWTQ()
-        {
-            Stock("ITR-I1", "ITR-A", "ITR-B", 10);
-            var bi = new BusinessItem();
-            bi["TransactionWMS"] = (int)TransactionWMS.InventoryTransferRequest;
-            bi["MorDocEntry"] = "-1";
-            bi["Series"] = -1;
-            bi.Childs.Add(new SubBusinessItem { Id = "Items", Properties = { Line("ITR-I1", "ITR-A", "ITR-B", 4) } });
-            var r = ServiceHost.Client(ServiceHost.Register()).PostAsJsonAsync("api/InventoryTransferRequest", bi).Result;
-            Assert.Equal(HttpStatusCode.Created, r.StatusCode);
-            Assert.Equal(4m, TestDatabase.Scalar(@"SELECT T1.""Quantity"" FROM ""OWTQ"" T0 JOIN ""WTQ1"" T1 ON T1.""DocEntry"" = T0.""DocEntry""
-                WHERE T1.""ItemCode"" = 'ITR-I1' AND T1.""FromWhsCod"" = 'ITR-A' AND T1.""WhsCode"" = 'ITR-B' ORDER BY T0.""DocEntry"" DESC LIMIT 1"));
-            Assert.Equal(10m, OnHand("ITR-I1", "ITR-A"));
-        }
 
         [Fact]
         public void A22_AddNewItemPutsALineOnTheTransferAndRefusesAnEmptyCode()

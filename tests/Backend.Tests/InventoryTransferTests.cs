@@ -91,7 +91,7 @@ namespace Backend.Tests
         }
 
         [Fact]
-        public void A21_ARequestLineIsAddedOnceAndAnUnknownScanIsRefused()
+        public void A21_ARequestIsBuiltLineByLineAndWrittenToOWTQ()
         {
             var token = ServiceHost.Register();
             var conn = ConnectionManager.Manager.GetConnection(token);  // the terminal's decoder, as the login sets it
@@ -111,7 +111,12 @@ namespace Backend.Tests
                 var scan = client.PutAsync("api/InventoryTransferRequest/Scanner", new StringContent("{\"ScannerData\":{\"RawData\":\"ITR-NONE\",\"ScannerValue\":\"ITR-NONE\"},\"BusinessItem\":"
                     + ServiceHost.Header(("TransactionWMS", (int)TransactionWMS.InventoryTransferRequest)) + "}", System.Text.Encoding.UTF8, "application/json")).Result;
                 Assert.Equal("Invalid barCode", scan.Content.ReadAsStringAsync().Result);
+                line["ToWhsCode"] = "ITR-D"; line["Quantity"] = 3d; line["UoM"] = "pcs";
+                doc["MorDocEntry"] = "-1"; doc["Series"] = "-1";
+                Assert.Equal(HttpStatusCode.Created, client.PostAsJsonAsync("api/InventoryTransferRequest", doc).Result.StatusCode);
             }
+            Assert.Equal(3m, TestDatabase.Scalar(@"SELECT T1.""Quantity"" FROM ""OWTQ"" T0 JOIN ""WTQ1"" T1 ON T1.""DocEntry"" = T0.""DocEntry""
+                WHERE T1.""ItemCode"" = 'ITR-I2' AND T1.""FromWhsCod"" = 'ITR-C' AND T1.""WhsCode"" = 'ITR-D' ORDER BY T0.""DocEntry"" DESC LIMIT 1"));
         }
 
         [Fact]
