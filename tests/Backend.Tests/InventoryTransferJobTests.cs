@@ -65,7 +65,8 @@ namespace Backend.Tests
                     VALUES ('ITU28', 0, 'ITU-I1', 6, 'IT', 'N', '', 0);");
             using (var client = ServiceHost.Client(ServiceHost.Register()))
             {
-                var doc = new BusinessItem();
+                var doc = new BusinessItem();  // the header of the quick transfer screen
+                doc["SUSelectByScanOnly"] = false; doc["SUScan"] = false; doc["WhsCode"] = ""; doc["BinAbs"] = 0; doc["BinCode"] = "";
                 Assert.Contains("SU does not exists", Text(client.PutAsJsonAsync("api/suquicktransfer/selectexistingsu?code=ITU-NONE", doc).Result));
                 doc = client.PutAsJsonAsync("api/suquicktransfer/selectexistingsu?code=ITU28", doc).Result.Content.ReadAsAsync<BusinessItem>().Result;
                 Assert.Equal("ITU-A", (string)doc["WhsCode"]);
