@@ -69,6 +69,22 @@ namespace Backend.Tests
             Assert.False(AutoSU(""));
         }
 
+        /// A37: a delivery's lines for the customer return; a serial the customer already returned is not offered again.
+        [Fact]
+        public void A37_DeliveryLinesOfferWhatTheCustomerStillHolds()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManSerNum"") VALUES ('RT9851A', 'Plain', 'N'), ('RT9851S', 'Serial', 'Y');
+                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('RT01', 'Returns') ON CONFLICT DO NOTHING;
+                INSERT INTO ""ODLN"" (""DocEntry"", ""DocNum"", ""CardCode"") VALUES (9851, 9851, 'C-RT');
+                INSERT INTO ""DLN1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""Quantity"", ""InvQty"", ""WhsCode"") VALUES (9851, 0, 'RT9851A', 4, 4, 'RT01'), (9851, 1, 'RT9851S', 2, 2, 'RT01');
+                INSERT INTO ""ORDN"" (""DocEntry"", ""DocNum"", ""CardCode"") VALUES (9851, 9851, 'C-RT');
+                INSERT INTO ""SRI1"" (""BaseType"", ""DocEntry"", ""LineNum"", ""ItemCode"", ""IntrSerial"", ""Quantity"") VALUES
+                (15, 9851, 1, 'RT9851S', 'RT-S1', 1), (15, 9851, 1, 'RT9851S', 'RT-S2', 1), (16, 9851, 0, 'RT9851S', 'RT-S1', 1);");
+            var lines = Lines(Put("api/Return/GetDeliveryItemListLine/9851"));
+            Assert.Equal(new[] { "4", "1" }, lines.Select(l => Value(l, "OpenQuantity")).ToArray());
+            Assert.Equal("RT-S2", Value(lines[1]["SubLines"].Single(), "DistNumber"));
+        }
+
         /// Serials selected in the serialization workflow go to the batch line once; the selection must match the quantity.
         [Fact]
         public void SelectedSerialsAreCopiedOnceAndMustMatchTheQuantity()

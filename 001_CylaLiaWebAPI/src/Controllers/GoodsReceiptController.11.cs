@@ -131,7 +131,7 @@ namespace CylaLia.WebAPI.Controllers
                 line.UserFields.Clear();
                 line.UserFields.AddRange(from.UserFields);
 
-                var batchReader = new CylaLia.Base.WorkflowStepSettings.CustomFieldWorkflow.CustomFieldWorkflowReader(conn, Tools.Documents.TransactionWMS.GoodsReceipt, Tools.Documents.Enums.CustomFieldItemTypeEnum.Batch);
+                var batchReader = new CylaLia.Base.WorkflowStepSettings.CustomFieldWorkflow.CustomFieldWorkflowReader(conn, CylaLia.Tools.Documents.TransactionWMS.GoodsReceipt, CylaLia.Tools.Documents.Enums.CustomFieldItemTypeEnum.Batch);
                 batchReader.CheckRequiredFields(from);
                 batchReader.UpdateSubLine(conn, line, from);
 
@@ -150,7 +150,7 @@ namespace CylaLia.WebAPI.Controllers
                 HelperUDF.Manager.CheckRequiredUDF(conn, CylaLia.Base.UDF.UDFConfigReader.ConfigTransactionType.GoodsReceiptSubLineSerialNumber, null, from.UserFields);
                 line.UserFields.Clear();
                 line.UserFields.AddRange(from.UserFields);
-                var snReader = new CylaLia.Base.WorkflowStepSettings.CustomFieldWorkflow.CustomFieldWorkflowReader(conn, Tools.Documents.TransactionWMS.GoodsReceipt, Tools.Documents.Enums.CustomFieldItemTypeEnum.SerialNumber);
+                var snReader = new CylaLia.Base.WorkflowStepSettings.CustomFieldWorkflow.CustomFieldWorkflowReader(conn, CylaLia.Tools.Documents.TransactionWMS.GoodsReceipt, CylaLia.Tools.Documents.Enums.CustomFieldItemTypeEnum.SerialNumber);
                 snReader.CheckRequiredFields(from);
                 snReader.UpdateSubLine(conn, line, from);
             }

@@ -1,3 +1,4 @@
+using CylaLia.Base.CatchWeight;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.WorkflowStepSettings.CustomFieldWorkflow;
 using CylaLia.Base.Managers;
@@ -28,7 +29,6 @@ using System.Web.Http.Description;
 using static CylaLia.Base.UDF.UDFAutoSelectManager;
 using static CylaLia.Base.UDF.UDFConfigReader;
 using static CylaLia.Tools.Documents.Enums.CustomFieldItemTypeEnum;
-using static CylaLia.Tools.Documents.Enums.ExtraFieldItemTypeEnum;
 using static CylaLia.WebAPI.Tools.ControllerTools;
 using TransactionWMS = CylaLia.Tools.Documents.TransactionWMS;
 

@@ -1,3 +1,5 @@
+using CylaLia.Base.Serialization.Extensions;
+using CylaLia.Base.CatchWeight;
 using CylaLia.Base;
 using CylaLia.Base.ServiceLayer;
 using CylaLia.Base.Managers;

@@ -1,6 +1,7 @@
 namespace CylaLia.WebAPI.Controllers
 {
     using System;
+    using CylaLia.Base.Serialization;
     using CylaLia.Base.WorkflowStepSettings.Tools;
     using CylaLia.WebAPI.Model.BO;
     using CylaLia.Base.Managers;

@@ -1,3 +1,4 @@
+using CylaLia.Base.CatchWeight;
 using CylaLia.Base;
 using CylaLia.Base.DocumentExpansion.Managers;
 using CylaLia.Base.Managers;

@@ -1,3 +1,4 @@
+using CylaLia.Base.CatchWeight;
 using CylaLia.Base;
 using CylaLia.Base.SU;
 using CylaLia.Tools.Documents.Enums;

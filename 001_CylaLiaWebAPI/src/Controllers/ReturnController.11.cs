@@ -2,6 +2,8 @@ namespace CylaLia.WebAPI.Controllers
 {
     #region Using
 
+    using CylaLia.Base.Serialization.Extensions;
+    using CylaLia.Base.CatchWeight;
     using System;
     using CylaLia.Base.Managers;
     using CylaLia.Tools.CheckPointValidation.Configuration;

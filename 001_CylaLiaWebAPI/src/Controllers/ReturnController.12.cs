@@ -1,5 +1,6 @@
 #region using
 
+using CylaLia.Base.Enums.Serialization;
 using CylaLia.Barcode.Decoder;
 using CylaLia.Base.ServiceLayer;
 using CylaLia.Tools.CheckPointValidation.Configuration;
@@ -258,7 +259,7 @@ where T0.""DistNumber"" = '{sn.Replace("'", "''")}' and T1.""Quantity"" > 0");
                 if (string.IsNullOrEmpty(whsCode) || CustomConfiguration.ReadBoolValue("ReturnEnableAddingItemDifferentWarehouse"))
                 {
                     bi["ItemCode"] = itemCode;
-                    return Workflow(bi, "AddDocumentItemWorkflow", barcoder, scannerAdditionalInfo: scannerData.ScannerData.RawDataString);
+                    return Workflow(bi, "AddDocumentItemWorkflow", barcoder, scanValueRawData: scannerData.ScannerData.RawDataString);
                 }
                 else
                 {

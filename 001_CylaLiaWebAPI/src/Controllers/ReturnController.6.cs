@@ -1,5 +1,6 @@
 #pragma warning disable 1591
 
+using CylaLia.Base.CatchWeight;
 using System;
 using static CylaLia.Base.UDF.UDFConfigReader;
 using CylaLia.Base.ServiceLayer;
@@ -259,7 +260,7 @@ namespace CylaLia.WebAPI.Controllers
                     {
                         // Bin allocations are keyed by bin and sub-line, so repeated scans into
                         // the same bin add to a single allocation.
-                        var binSubLine = subPickLine.GetBinFromLine(binAbsEntry, lineId);
+                        var binSubLine = BusinessItemTools.GetBinFromLine(subPickLine, binAbsEntry, lineId);
                         if (binSubLine != null)
                         {
                             binSubLine["Quantity"] += fQty;
@@ -285,7 +286,7 @@ namespace CylaLia.WebAPI.Controllers
                     // not once per number.
                     subPickLine.Properties["Quantity"] += bittype.Equals("SN") ? distNumbersList.Count : fQty;
 
-                    subPickLine.CopyDimensions(BinItem.Header.Where(pr => pr.Name.StartsWith("OcrCode")));
+                    BusinessItemTools.CopyDimensions(subPickLine, BinItem.Header.Where(pr => pr.Name.StartsWith("OcrCode")));
                     // HelperQty recomputes the line's quantity properties from the new total. It
                     // must therefore run after the increment above.
                     HelperQty helperQty = new HelperQty(parameters, subPickLine.Properties, Connection, subPickLine["ItemCode"], subPickLine["WMSLineNum"]);

@@ -1,3 +1,5 @@
+using CylaLia.Base.Serialization.Extensions;
+using CylaLia.Base.Enums.Serialization;
 using CylaLia.Barcode.Decoder;
 using CylaLia.ProcessForce.API.Tools.ItemUtils;
 using CylaLia.Base.ServiceLayer;

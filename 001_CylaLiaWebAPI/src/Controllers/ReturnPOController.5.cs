@@ -1,3 +1,4 @@
+using CylaLia.Base.CatchWeight;
 using CylaLia.Base.Serialization;
 namespace CylaLia.WebAPI.Controllers
 {

@@ -1,3 +1,4 @@
+using CylaLia.Base.CatchWeight;
 using System;
 using CylaLia.Base.ServiceLayer;
 using CylaLia.Base.UDF;

@@ -2,6 +2,8 @@ namespace CylaLia.WebAPI.Controllers
 {
     #region Using
 
+    using CylaLia.Base.Serialization.Extensions;
+    using CylaLia.Base.CatchWeight;
     using CylaLia.BaseLayer.DI;
     using CylaLia.Base.ServiceLayer;
     using CylaLia.Base.Managers;
