@@ -34,6 +34,8 @@ using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Managers;
 using CylaLia.Base.SU;
 using CylaLia.Base.CatchWeight;
+using CylaLia.Base.Serialization.Extensions;
+using CylaLia.AppEngine.SerializationPlugin.Models.Models.SerializationMasterData;
 using CylaLia.WebAPI.LicensePlates;
 using CylaLia.Base.HttpTools;
 using CylaLia.WebAPI.Model.Helper;

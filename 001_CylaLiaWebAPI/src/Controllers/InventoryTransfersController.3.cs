@@ -15,6 +15,7 @@ using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Tools;
 using CylaLia.Tools.Documents;
 using CylaLia.Tools.Documents.Enums;
+using CylaLia.Base.WorkflowStepSettings.Tools.Transaction.AddExistingSU;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 using CylaLia.WebAPI.Model.TimeActionFilter;

@@ -30,6 +30,7 @@ using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base;
 using CylaLia.Base.SU;
+using CylaLia.Base.Serialization.Extensions;
 using CylaLia.Base.CustomConfig;
 using CylaLia.Barcode.Decoder;
 
