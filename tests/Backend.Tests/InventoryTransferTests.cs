@@ -91,6 +91,35 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void A21_ARequestIsBuiltLineByLineAndWrittenToOWTQ()
+        {
+            var token = ServiceHost.Register();
+            var conn = ConnectionManager.Manager.GetConnection(token);  // the terminal's decoder, as the login sets it
+            RootWorkItem.Items.Get<CylaLia.Base.Session.SessionManager>("SessionManager_" + conn.ServerName + "_" + conn.DatabaseName).CreateSession(token)
+                .Set("BarcodeDecoder", CylaLia.Barcode.Decoder.BarcodeFactory.CreateDecoder(CylaLia.ConfigurationWMS.WMSConfiguration.Manager.DecoderType, "", "", ""));
+            Stock("ITR-I2", "ITR-C", "ITR-D", 4);
+            using (var client = ServiceHost.Client(token))
+            {
+                var doc = new BusinessItem();
+                doc["TransactionWMS"] = (int)TransactionWMS.InventoryTransferRequest;
+                doc["WhsCode"] = "ITR-C";
+                for (int i = 0; i < 2; i++)
+                    doc = Newtonsoft.Json.JsonConvert.DeserializeObject<BusinessItem>(client.PutAsJsonAsync("api/InventoryTransferRequest/AddNewItem?itemCode=ITR-I2&uom=pcs", doc).Result.Content.ReadAsStringAsync().Result);
+                var line = doc.Childs[0].Properties.Single();
+                Assert.Equal("ITR-I2", (string)line["ItemCode"]);
+                Assert.Equal("ITR-C", (string)line["WhsCode"]);
+                var scan = client.PutAsync("api/InventoryTransferRequest/Scanner", new StringContent("{\"ScannerData\":{\"RawData\":\"ITR-NONE\",\"ScannerValue\":\"ITR-NONE\"},\"BusinessItem\":"
+                    + ServiceHost.Header(("TransactionWMS", (int)TransactionWMS.InventoryTransferRequest)) + "}", System.Text.Encoding.UTF8, "application/json")).Result;
+                Assert.Equal("Invalid barCode", scan.Content.ReadAsStringAsync().Result);
+                line["ToWhsCode"] = "ITR-D"; line["Quantity"] = 3d; line["UoM"] = "pcs";
+                doc["MorDocEntry"] = "-1"; doc["Series"] = "-1";
+                Assert.Equal(HttpStatusCode.Created, client.PostAsJsonAsync("api/InventoryTransferRequest", doc).Result.StatusCode);
+            }
+            Assert.Equal(3m, TestDatabase.Scalar(@"SELECT T1.""Quantity"" FROM ""OWTQ"" T0 JOIN ""WTQ1"" T1 ON T1.""DocEntry"" = T0.""DocEntry""
+                WHERE T1.""ItemCode"" = 'ITR-I2' AND T1.""FromWhsCod"" = 'ITR-C' AND T1.""WhsCode"" = 'ITR-D' ORDER BY T0.""DocEntry"" DESC LIMIT 1"));
+        }
+
+        [Fact]
         public void ExistingSUAddedToATransferBringsItsSelectedLinesAndRefusesNoneSelected()
         {
             ServiceHost.Register();

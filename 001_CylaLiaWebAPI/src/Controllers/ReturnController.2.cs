@@ -1,3 +1,4 @@
+using CylaLia.Base.CatchWeight;
 using CylaLia.Barcode.Decoder;
 using CylaLia.Base.WorkflowStepSettings.Tools;
 using CylaLia.Base.ServiceLayer;
@@ -21,9 +22,7 @@ using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Model.UI.Workflows;
 using CylaLia.WebAPI.Tools;
-using static CylaLia.WebAPI.Tools.ControllerTools.DeliveryManager;
 using static CylaLia.WebAPI.Tools.ControllerTools.Return;
-using static CylaLia.WebAPI.Tools.ControllerTools.WhsInBound;
 using CylaLia.WebAPI.Tools.Extensions;
 using Hangfire;
 using Newtonsoft.Json;
