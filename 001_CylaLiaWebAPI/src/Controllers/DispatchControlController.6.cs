@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using CylaLia.WMS.API.BusinessObjects.DispatchControl;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Formatting;

@@ -17,6 +17,7 @@ namespace CylaLia.WebAPI.Controllers
 	using CylaLia.Barcode.Decoder;
 	using CylaLia.Core2;
 	using CylaLia.Tools.Documents;
+	using CylaLia.WMS.API.BusinessObjects.DispatchControl;
 
 	using NLog;
 	using CylaLia.WebAPI.Tools;

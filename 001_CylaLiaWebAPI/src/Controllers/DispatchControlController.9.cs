@@ -27,7 +27,7 @@ namespace CylaLia.WebAPI.Controllers
         public HttpResponseMessage ScannerPackageNumberInSU(ScannerPlaceholder scannerData)
         {
             var response = new HttpResponseMessage(HttpStatusCode.OK);
-            BusinessItem.BusinessItem busPack = scannerData.BusinessItem;
+            Model.BusinessItem.BusinessItem busPack = scannerData.BusinessItem;
             // The decoded result is read back from the static Decoder, so this parse must come
             // before any use of RawData or RecognizedIdentificationKeys.
             Decoder.Parse(scannerData.ScannerData.RawData);
@@ -67,7 +67,7 @@ namespace CylaLia.WebAPI.Controllers
                 }
             }
 
-            response.Content = new ObjectContent<BusinessItem.BusinessItem>(busPack, new System.Net.Http.Formatting.JsonMediaTypeFormatter());
+            response.Content = new ObjectContent<Model.BusinessItem.BusinessItem>(busPack, new System.Net.Http.Formatting.JsonMediaTypeFormatter());
 
             return response;
         }

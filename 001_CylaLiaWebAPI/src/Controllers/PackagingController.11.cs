@@ -9,7 +9,6 @@ using CylaLia.WMS;
 
 
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.Response;
 
 using System;
 using System.Collections.Generic;

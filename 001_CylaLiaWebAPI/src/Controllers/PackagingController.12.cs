@@ -8,6 +8,7 @@ namespace CylaLia.WebAPI.Controllers
     using CylaLia.Tools.Documents;
     using CylaLia.WebAPI.Model.Placeholders;
     using CylaLia.Base.CheckPointValidation;
+    using CylaLia.Tools.CheckPointValidation.Configuration;
     using CylaLia.Base;
     using CylaLia.WebAPI.Tools;
 

@@ -10,7 +10,6 @@ using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.Tools.Documents;
 using CylaLia.Base.SU;
-using CylaLia.WebAPI.Model.Response;
 using System.Web.Http.Results;
 
 namespace CylaLia.WebAPI.Controllers

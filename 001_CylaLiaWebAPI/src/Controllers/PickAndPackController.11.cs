@@ -6,7 +6,6 @@ using System.Net.Http;
 using System.Web.Http;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Warehouse;
-using CylaLia.WebAPI.Model.Response;
 using CylaLia.WMS.API.Services;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 

@@ -1,5 +1,4 @@
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.WebAPI.Model.Response;
 using System.Net.Http;
 using System.Web.Http;
 using System.Web.Http.Results;

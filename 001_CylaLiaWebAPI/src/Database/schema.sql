@@ -56,3 +56,7 @@ CREATE TABLE IF NOT EXISTS "@CT_WMS_CWPB" ("Code" varchar(50) PRIMARY KEY, "Name
 -- Catch weights of the document lines added (CatchWeightDocumentExecuter).
 CREATE TABLE IF NOT EXISTS "@CT_WMS_CWDL" ("Code" varchar(50) PRIMARY KEY, "Name" varchar(100), "U_ObjType" varchar(20), "U_DocEntry" varchar(20),
     "U_LineNum" integer, "U_ItemCode" varchar(50), "U_DistNumber" varchar(100), "U_Quantity" numeric(19,6), "U_QuantityCW" numeric(19,6));
+-- Dispatch control records: checked delivery lines, storage units and document headers (UserDefinedObject "CT_WMS_OVDA").
+CREATE TABLE IF NOT EXISTS "@CT_WMS_OVDA" ("Code" varchar(50) PRIMARY KEY, "Name" varchar(100), "U_LineNum" varchar(20), "U_Status" varchar(1),
+    "U_Header" varchar(1), "U_DocBaseEntry" varchar(20), "U_Type" varchar(20), "U_SUCode" varchar(50), "U_DistNumber" varchar(100),
+    "U_DocQty" numeric(19,6), "U_CheckQty" numeric(19,6));
