@@ -61,5 +61,32 @@ namespace Backend.Tests
             Assert.Equal("Storage unit code is missing", service.Push(Delta(1, "PP-I2", "PPW1", 1, null), conn, new AddItemToSUOptions()).ErrorMessage);
             Assert.Equal("Pick list 987654 not found", service.Push(Delta(987654, "PP-I2", "PPW1", 1, "PP-SU2"), conn, new AddItemToSUOptions()).ErrorMessage);
         }
+
+        [Fact]
+        public void CatchWeightBoxesArePickedOnlyForCatchWeightLinesAndReadBackPerBatch()
+        {
+            var conn = TestDatabase.OpenConnection();
+            int abs = PickList("PP-CW1", "PPW3");
+            TestDatabase.Execute(@"UPDATE ""OITM"" SET ""U_CTCatchWeight"" = 'Y', ""ManBtchNum"" = 'Y' WHERE ""ItemCode"" = 'PP-CW1';");
+            var bi = new CylaLia.WebAPI.Model.BusinessItem.BusinessItem();
+            var group = new CylaLia.WebAPI.Model.BusinessItem.SubBusinessItem();
+            bi.Childs.Add(group);
+            foreach (var item in new[] { "PP-CW1", "PP-I9" })
+            {
+                var line = new CylaLia.WebAPI.Model.BusinessItem.SubBusinessItemContainer();
+                line["ItemCode"] = item; line["PickAbsEntry"] = abs; line["PickLineNum"] = 0;
+                foreach (var q in new[] { 2.5, 3.0 })
+                    line.SubLines.Add(new System.Collections.Generic.Dictionary<string, object> { { "DistNumber", "PP-B1" }, { "Quantity", q }, { "LineId", line.SubLines.Count } });
+                group.Properties.Add(line);
+            }
+            CylaLia.Base.CatchWeight.CatchWeightManager.Manager.SetCatchItems(conn, bi);
+            Assert.True((bool)group.Properties[0]["CatchWeightItem"]);
+            Assert.False((bool)group.Properties[1]["CatchWeightItem"]);
+            CylaLia.Base.CatchWeight.CatchWeightManager.Manager.GetCatchWeightDocumentExecuter(conn, bi, "156").Execute();
+
+            var boxes = CylaLia.Base.CatchWeight.CatchWeightManager.Manager.GetPickedBoxForPickAndPack(conn, abs, 0, "PP-B1");
+            Assert.Equal(new[] { 2.5, 3.0 }, boxes.Select(b => Convert.ToDouble((object)b.Header["Quantity"])).OrderBy(q => q));
+            Assert.Empty(CylaLia.Base.CatchWeight.CatchWeightManager.Manager.GetPickedBoxForPickAndPack(conn, abs, 0, "PP-B2"));
+        }
     }
 }
