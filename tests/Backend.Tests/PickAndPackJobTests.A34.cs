@@ -10,7 +10,7 @@ namespace Backend.Tests
     public partial class PickAndPackJobTests
     {
         [Fact]
-        public void A34_AScannedDeliveryListsItsLinesAndAUnitCheckedForItIsRecorded()
+        public void A34_AScannedDeliveryListsItsLinesAndAUnitCheckedForItIsRecordedWithItsPackageNumber()
         {
             TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('PPD-I1', 'Item PPD-I1') ON CONFLICT DO NOTHING;
                 INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('PPDW1', 'W PPDW1') ON CONFLICT DO NOTHING;
@@ -35,9 +35,12 @@ namespace Backend.Tests
             string Post(params (string, object)[] package) => Header(new[] { ("DocEntry", (object)"93401"), ("SUCode", suCode) }.Concat(package).ToArray()).TrimEnd('}') +
                 ",\"Childs\":[{\"Id\":\"Items\",\"Properties\":[" + line.ToString(Newtonsoft.Json.Formatting.None) + "]}]}";
 
-            var posted = Send("api/dispatchcontrol/PostSU", Post());
+            var posted = Send("api/dispatchcontrol/PostSU", Post(("PackageNumber1", "PPD-PK1")));
             Assert.True(HttpStatusCode.OK == posted.StatusCode, posted.Content.ReadAsStringAsync().Result);
             Assert.Equal(2L, TestDatabase.Scalar(@"SELECT COUNT(*) FROM ""@CT_WMS_OVDA"" WHERE ""U_DocBaseEntry"" = '93401'"));
+            Assert.Equal("PPD-PK1", TestDatabase.Scalar($@"SELECT ""U_BPPackageNo"" FROM ""@CT_WMS_OSTU"" WHERE ""U_Code"" = '{suCode}'"));
+            var other = Send("api/dispatchcontrol/PostSU", Post(("PackageNumber1", "PPD-PK2")));
+            Assert.Contains("This SU has already assigned different Package Number", other.Content.ReadAsStringAsync().Result);
         }
     }
 }
