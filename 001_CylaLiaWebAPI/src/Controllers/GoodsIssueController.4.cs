@@ -1,19 +1,11 @@
 using CylaLia.Base;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Barcode.Decoder;
-using CylaLia.Core.DI.Database;
-using CylaLia.ProcessForce.API.Exceptions;
-using CylaLia.Server.Tools.Authorization;
-using CylaLia.Server.Tools.Logs;
-using CylaLia.WebAPI.Exceptions;
-using CylaLia.WebAPI.Model.ActionFilter;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.ItemSearch;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Tools;
 using System.Web.Http.Description;
-using CylaLia.WebAPI.Model.ErrorResponse;
 using CylaLia.WMS.API.Attributes.Barcoder;
 using CylaLia.WMS.API.Services.Barcoder;
 using NLog;
@@ -22,9 +14,7 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Http.Formatting;
 using System.Web.Http;
-using CylaLia.WebAPI.Model.Inventory;
-using CylaLia.WebAPI.Tools.ControllerTools;
-using Logger = CylaLia.Server.Tools.Logs.Logger;
+using static CylaLia.WebAPI.Tools.ControllerTools;
 
 namespace CylaLia.WebAPI.Controllers
 {
