@@ -19,6 +19,8 @@ using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Tools;
 using CylaLia.Base.Tools.Http;
 using System.IO;
+using CylaLia.WMS.API.Services.InventoryCounting;
+using CylaLia.WMS.API.BusinessObjects.InventoryCounting.Header;
 using CylaLia.Base.Extensions;
 
 namespace CylaLia.WebAPI.Controllers

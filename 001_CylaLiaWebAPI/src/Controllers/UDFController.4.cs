@@ -25,9 +25,6 @@ using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using System.Web;
 using System.Web.Http;
-using CollectionExtension = CylaLia.WebAPI.Model.Extensions.CollectionExtension;
-using Task = CylaLia.WebAPI.Model.UI.Workflows.Task;
-using WSParser = CylaLia.WebAPI.Model.BusinessItem.WSParser;
 
 namespace CylaLia.WebAPI.Controllers
 {

@@ -49,6 +49,10 @@ CREATE TABLE IF NOT EXISTS "@CT_WMS_OSUA" (
 -- The transaction and form a decoder assignment is for (empty: all).
 ALTER TABLE "@CT_WMS_BDC1" ADD COLUMN IF NOT EXISTS "U_Transaction" varchar(50);
 ALTER TABLE "@CT_WMS_BDC1" ADD COLUMN IF NOT EXISTS "U_FormId" varchar(50);
+-- WMS stock countings (header) and their counted lines.
+CREATE TABLE IF NOT EXISTS "@CT_WMS_OSCH" ("Code" varchar(50) PRIMARY KEY, "Name" varchar(100), "U_Status" varchar(1));
+CREATE TABLE IF NOT EXISTS "@CT_WMS_SCH1" ("Code" varchar(50) PRIMARY KEY, "LineId" integer, "U_Code" varchar(50), "U_ItemCode" varchar(50), "U_WhsCode" varchar(8),
+    "U_BinAbs" integer, "U_DistNumber" varchar(100), "U_Quantity" numeric(19,6));
 -- pnp
 -- Catch-weight boxes picked for a pick list line (CatchWeightManager.GetPickedBoxForPickAndPack).
 CREATE TABLE IF NOT EXISTS "@CT_WMS_CWPB" ("Code" varchar(50) PRIMARY KEY, "Name" varchar(100), "U_PickEntry" integer, "U_PickLine" integer,

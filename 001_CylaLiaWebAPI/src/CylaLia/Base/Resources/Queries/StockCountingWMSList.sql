@@ -1,0 +1,1 @@
+SELECT T0."Code", T0."Name", T0."U_Status" AS "Status" FROM "@CT_WMS_OSCH" T0 WHERE T0."U_Status" = 'I' ORDER BY T0."Name"
