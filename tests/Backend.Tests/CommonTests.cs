@@ -1,0 +1,35 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Text;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using static Backend.Tests.ServiceHost;
+
+namespace Backend.Tests
+{
+    /// <summary>A57 common UI helpers (general: existing item selection).</summary>
+    public class CommonTests
+    {
+        /// One registered connection for the class: the test company allows few connections.
+        private static readonly Lazy<string> Token = new Lazy<string>(ServiceHost.Register);
+
+        private static string Value(JToken props, string name) => (string)props.First(p => (string)p["Name"] == name)["Value"];
+
+        [Fact]
+        public void SelectingAnExistingItemSetsItsLineOrRefusesMoreThanTheStock()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('A57-I', 'A57 item');
+                INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('A57-I', 'A57W', 4);");
+            HttpResponseMessage Select(double qty) => Client(Token.Value).PutAsync("api/general/selectExistingItem", new StringContent("{\"BusinessItems\":["
+                + "{\"Header\":[{\"Name\":\"TransactionWMS\",\"Value\":0}],\"Childs\":[{\"Id\":\"Items\",\"Properties\":[{\"Properties\":[{\"Name\":\"WMSLineNum\",\"Value\":0},"
+                + "{\"Name\":\"ItemCode\",\"Value\":\"A57-I\"},{\"Name\":\"Quantity\",\"Value\":0.0},{\"Name\":\"OpenQuantity\",\"Value\":10.0},{\"Name\":\"Ordered\",\"Value\":10.0}]}]}]},"
+                + Header(("Type", "N"), ("ItemCode", "A57-I"), ("WhsCode", "A57W"), ("Quantity", qty), ("PreviousQuantity", 0.0), ("DistNumber", ""), ("WMSLineNum", 0)) + "]}", Encoding.UTF8, "application/json")).Result;
+
+            Assert.Contains("Not enough stock quantity", Select(5).Content.ReadAsStringAsync().Result);
+            var line = JToken.Parse(Select(3).Content.ReadAsStringAsync().Result)["Childs"][0]["Properties"][0]["Properties"];
+            Assert.Equal(new[] { "3", "7", "A57W" }, new[] { Value(line, "Quantity"), Value(line, "OpenQuantity"), Value(line, "WhsCode") });
+        }
+    }
+}
