@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Http;
 using System.Web.Http;
 using CylaLia.Connection;
+using CylaLia.Tools;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Model.BO;
 using CylaLia.WebAPI.Model.BusinessItem;
@@ -74,7 +75,7 @@ namespace CylaLia.WebAPI.Controllers
             }
             // For any id other than addinventoryitemtolist, bo and wf stay empty and are passed on
             // as they are.
-            BOBase businessObject = GetBusinessObject(bo, parameters);
+            BusinessObject businessObject = GetBusinessObject(bo, parameters);
             BusinessItem workflowBO = new BusinessItem(businessObject);
 
             var w = GetWorkflow(wf, workflowBO);
@@ -86,7 +87,7 @@ namespace CylaLia.WebAPI.Controllers
         [Route("api/common/setadditemdata", Name = "SetAddItemData")]
         public IHttpActionResult SetAddItemData(BusinessItem bi, string itemCode)
         {
-            var itemDetails = itemCode.GetItemDetails(Connection);
+            var itemDetails = Connection.GetItemDetails(itemCode);
 
             TransactionWMS trans = bi.GetTransactionWMS();
 
@@ -496,7 +497,7 @@ namespace CylaLia.WebAPI.Controllers
 
             if (lineWms == null)
             {
-                lineWms = CylaLia.WebAPI.Tools.ControllerTools.GoodsReceiptPO.Manager.AddNewItem(bi, Request, item.Header["ItemCode"], item.Header["WhsCode"],
+                lineWms = CylaLia.WebAPI.Tools.ControllerTools.GoodsReceiptPO.Manager.AddNewItem(Request, bi, item.Header["ItemCode"], item.Header["WhsCode"],
                    connection, out WMSLineNum);
                 // The line is looked up again by the requested WMSLineNum, not by the number
                 // AddNewItem returns, so the lookup finds the new line only when those numbers are
