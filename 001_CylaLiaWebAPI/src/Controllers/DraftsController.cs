@@ -10,7 +10,7 @@ using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Tools;
 using static CylaLia.WebAPI.Tools.DocumentsTools.Common;
 
-using static CylaLia.Base.Tools.SemaphorTools;
+using SemaphorTools = CylaLia.Base.Tools.SemaphorTools;
 using CylaLia.Base.HttpTools;
 
 namespace CylaLia.WebAPI.Controllers
@@ -33,7 +33,7 @@ namespace CylaLia.WebAPI.Controllers
             var response = new HttpResponseMessage();
 
             var connection = Request.GetWMSConnection(true);
-            var sapObject = (value["TransactionWMS"] as CylaLia.Tools.Documents.TransactionWMS);
+            var sapObject = (CylaLia.Tools.Documents.TransactionWMS)value["TransactionWMS"];
             // Stores the object type back into the item before building the query, so the query
             // sees it as BaseDocumentType.
             value["BaseDocumentType"] = Manager.GetSAPObjectType(sapObject);

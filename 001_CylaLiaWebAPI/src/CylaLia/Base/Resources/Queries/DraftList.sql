@@ -1,0 +1,1 @@
+SELECT T0."DocEntry", T0."DocNum", T0."ObjType", T0."CardCode", T0."CardName", T0."DocDate", T0."Comments" FROM "ODRF" T0 WHERE T0."DocStatus" = 'O' AND T0."ObjType" = @BaseDocumentType ORDER BY T0."DocEntry"
