@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CylaLia.Connection;
+using System.Net.Http;
 using CylaLia.WebAPI.Model.BusinessItem;
+using CylaLia.WebAPI.Model.Placeholders;
 
 namespace CylaLia.Base.Tools
 {
@@ -28,6 +30,25 @@ namespace CylaLia.Base.Tools
                     bi["BatchNumber"] = batch;
                     bi["DistNumber"] = batch;
                 }
+            }
+
+            /// Creates noOfCreate new batches on the line to add (items' second item, its Quantity each), each added to the document
+            /// (the first item) through the screen's item workflow; a refused one stops with its message.
+            public void GenerateBatchNumberAutoCreation(WMSConnection conn, object lockObject, BusinessItemPlaceholder items, bool ignoreQuestion,
+                Func<BusinessItemPlaceholder, bool, string, HttpResponseMessage> processItemWorkflow, string itemCode, int noOfCreate, string classification,
+                string revision = "", string revisionName = "", string morDocEntry = "", string morLineNum = "", string printerName = "")
+            {
+                for (int i = 0; i < noOfCreate; i++)
+                {
+                    GenerateBatchNumber(conn, lockObject, items.BusinessItems[1], itemCode, classification, revision, revisionName, morDocEntry, morLineNum, "", !ignoreQuestion);
+                    Process(processItemWorkflow(items, ignoreQuestion, printerName));
+                }
+            }
+
+            internal static void Process(HttpResponseMessage response)
+            {
+                if (!response.IsSuccessStatusCode)
+                    throw new Exception(response.Content?.ReadAsStringAsync().Result);
             }
         }
 
