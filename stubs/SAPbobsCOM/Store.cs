@@ -212,7 +212,7 @@ namespace SAPbobsCOM
                         continue;
                     row.V[key] = keyValue;
                     if (ord != null && !row.V.ContainsKey(ord))
-                        row.V[ord] = i;
+                        row.V[ord] = kt == "INC1" ? i + 1 : i; // the ERP numbers inventory counting lines from 1
                     Insert(c, kt, row.V);
                     foreach (var sub in row.Kids)
                     {
