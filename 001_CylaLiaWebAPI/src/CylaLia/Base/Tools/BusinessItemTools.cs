@@ -161,6 +161,24 @@ namespace CylaLia.Base.Tools
             line["LineCount"] = line.SubLines.Count;
         }
 
+        /// The storage unit's contents in the document's units: each content line of an item the document has in another unit
+        /// (NumPerMsr base units per unit) gets its quantities (and its batches') divided by NumPerMsr and the document line's UoM.
+        public static void RecalculateSUQtyForDifferentUoM(BusinessItem doc, BusinessItem su)
+        {
+            if (doc.Childs.Count == 0 || su.Childs.Count == 0) return;
+            foreach (var line in su.Childs[0].Properties)
+            {
+                var docLine = doc.Childs[0].Properties.FirstOrDefault(l => string.Equals(l.GetValue<string>("ItemCode"), line.GetValue<string>("ItemCode"), System.StringComparison.InvariantCultureIgnoreCase));
+                double perUnit = docLine?.GetValue("NumPerMsr", 1d) ?? 1;
+                if (perUnit <= 0 || perUnit == 1) continue;
+                if (!line.Properties.ContainsKey("QuantityBaseUnits")) line["QuantityBaseUnits"] = line.GetValue<double>("Quantity");
+                line["Quantity"] = line.GetValue<double>("Quantity") / perUnit;
+                line["NumPerMsr"] = perUnit;
+                line["UoM"] = docLine.GetValue<string>("UoM");
+                line.SubLines.ForEach(sub => sub["Quantity"] = sub.GetValue<double>("Quantity") / perUnit);
+            }
+        }
+
         /// Attaches the storage unit to the document (in place of an attached unit of the same SUCode); entireSU tells whether the whole unit was taken.
         public static void AddSUToParent(BusinessItem parent, BusinessItem su, bool entireSU = true)
         {
