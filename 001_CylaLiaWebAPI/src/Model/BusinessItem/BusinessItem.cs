@@ -51,6 +51,16 @@ namespace CylaLia.WebAPI.Model.BusinessItem
         [JsonIgnore]
         public int BaseDocumentId => GetValue<int>("BaseDocEntry", 0);
 
+        /// Extra properties for the client, sent in the response header "EXP" (e.g. "RO" = the read-only field).
+        [JsonIgnore]
+        public System.Collections.Generic.Dictionary<string, string> EXP { get; set; } = new System.Collections.Generic.Dictionary<string, string>();
+
+        /// The EXP header value: the properties as JSON.
+        public static class EXPConversion
+        {
+            public static string Serialize(System.Collections.Generic.Dictionary<string, string> exp) => JsonConvert.SerializeObject(exp ?? new System.Collections.Generic.Dictionary<string, string>());
+        }
+
         /// The transaction the item belongs to (its TransactionWMS value, number or name).
         public CylaLia.Tools.Documents.TransactionWMS GetTransactionWMS() => GetValue<CylaLia.Tools.Documents.TransactionWMS>("TransactionWMS");
 

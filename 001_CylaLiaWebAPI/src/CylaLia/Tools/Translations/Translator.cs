@@ -29,5 +29,24 @@ namespace CylaLia.Tools.Translations
         public string Translate(string text) => text != null && texts.TryGetValue(text, out var t) ? t : text;
 
         public string GetTranslation(string text) => Translate(text);
+
+        /// Translates in place the item's header texts that have a translation.
+        public void TranslateFields(ref CylaLia.WebAPI.Model.BusinessItem.BusinessItem item)
+        {
+            if (item == null) return;
+            foreach (var p in item.Header)
+                if (p.Value is string text && texts.ContainsKey(text))
+                    p.Value = Translate(text);
+        }
+
+        /// The same for every item of the placeholder.
+        public void TranslateFields(ref CylaLia.WebAPI.Model.Placeholders.BusinessItemPlaceholder items)
+        {
+            for (int i = 0; i < (items?.BusinessItems?.Count ?? 0); i++)
+            {
+                var item = items.BusinessItems[i];
+                TranslateFields(ref item);
+            }
+        }
     }
 }
