@@ -8,6 +8,18 @@ namespace CylaLia.WebAPI.Model.BusinessItem
     public class SubBusinessItemContainer
     {
         public string Name { get; set; }
+        public string Id { get; set; }
+
+        public SubBusinessItemContainer() { }
+
+        /// A line of a transaction's screen.
+        public SubBusinessItemContainer(CylaLia.Tools.Documents.TransactionWMS transaction)
+        {
+            Transaction = transaction;
+        }
+
+        [JsonIgnore]
+        public CylaLia.Tools.Documents.TransactionWMS Transaction { get; }
         public BusinessProperties Properties { get; set; } = new BusinessProperties();
         public List<SubBusinessItemContainer> SubLines { get; set; } = new List<SubBusinessItemContainer>();
         public List<SubBusinessItemContainer> BinAllocations { get; set; } = new List<SubBusinessItemContainer>();
@@ -27,6 +39,13 @@ namespace CylaLia.WebAPI.Model.BusinessItem
         public T GetValue<T>(string name) => Properties.GetValue<T>(name);
         public T GetValue<T>(string name, T defaultValue) => Properties.GetValue(name, defaultValue);
         public void SetValue(string name, object value) => Properties.SetValue(name, value);
+
+        /// The value converted to type (invariant culture).
+        public void SetValue(string name, object value, Type type) =>
+            SetValue(name, typeof(BusinessProperty).GetMethod(nameof(BusinessProperty.Convert)).MakeGenericMethod(type).Invoke(null, new[] { value }));
+
+        /// The row's value of the same name, converted to type.
+        public void SetValue(string name, SimpleBusinessItem row, Type type) => SetValue(name, (object)row.Header[name], type);
         public void AddUserMember(string name, object value) => UserFields.SetValue(name, value);
         public bool HasUserField(string name) => UserFields.ContainsKey(name);
 
