@@ -92,8 +92,7 @@ namespace CylaLia.Connection
 
         public bool SSCCCodeExist(string sscc) => CylaLia.Base.Extensions.SU.SUExtensions.SSCCCodeExist(this, sscc);
 
-        /// The manufacturing add-on's quality-test documents for a posted document; they come from the add-on's API, which
-        /// this build does not hold (PFCompany is null), so there are none to make.
+        /// The manufacturing add-on's quality-test documents for a posted document; the add-on (stubs/ProcessForce) makes none.
         public void PFGenerateQCTestDocuments(string objectType, int docEntry)
         {
         }
