@@ -5,6 +5,7 @@ using CylaLia.Base.Session;
 using CylaLia.Connection;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Model.BusinessItem;
+using CylaLia.WebAPI.Model.Placeholders;
 using OpenNETCF.IoC;
 using Xunit;
 
@@ -43,6 +44,29 @@ namespace Backend.Tests
             var r = Put("api/su/newsu", new BusinessItem());
             Assert.Contains("selectedOption", Text(r));
             Assert.Contains("New SU", Text(r));
+        }
+
+        [Fact]
+        public void A39_AssemblySaveStoresTheUnitAndMarksItCompleted()
+        {
+            Unit("SUJ39X", "O", "SUJW", 1);
+            TestDatabase.Execute(@"DELETE FROM ""@CT_WMS_STU1"" WHERE ""Code"" = 'SUJ39'; DELETE FROM ""@CT_WMS_OSTU"" WHERE ""U_Code"" = 'SUJ39';");
+            var su = new LicensePlate();
+            su["SUCode"] = "SUJ39";
+            su["WhsCode"] = "SUJW";
+            su["SSCC"] = "SSCC-J39";
+            su.Childs.Add(new SubBusinessItem());
+            su.Childs[0].Properties.Add(Line(5));
+            var doc = new BusinessItem();
+            doc["TransactionWMS"] = (int)TransactionWMS.SUAssembly;
+            doc.Childs.Add(new SubBusinessItem { Id = "SUList" });
+            doc.Childs[0].Properties.Add(new SubBusinessItemContainer());
+            doc.Childs[0].Properties[0]["ItemCode"] = "SUJ39";
+            doc.Childs[0].Properties[0]["ItemName"] = "";
+            doc.LicensePlates.Add(su);
+            var r = Put("api/su/assembly/save", new BusinessItemPlaceholder { BusinessItems = { doc, su } }).Content.ReadAsAsync<BusinessItem>().Result;
+            Assert.Equal(new object[] { 1, "SSCC-J39" }, new object[] { r.Childs[0].Properties[0].GetValue<int>("Completed"), r.Childs[0].Properties[0].GetValue<string>("ItemName") });
+            Assert.Equal(5m, TestDatabase.Scalar(@"SELECT T1.""U_Quantity"" FROM ""@CT_WMS_OSTU"" T0 JOIN ""@CT_WMS_STU1"" T1 ON T1.""Code"" = T0.""Code"" WHERE T0.""U_Code"" = 'SUJ39' AND T1.""U_ItemCode"" = 'SUJ-I1'"));
         }
 
         [Fact]
