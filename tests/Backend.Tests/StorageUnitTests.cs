@@ -49,5 +49,14 @@ namespace Backend.Tests
             Assert.Equal("SU is closed", LicensePlateManager.BlockSUActionByStatus(conn, code));
             Assert.Empty(manager.GetSU(code).Childs[0].Properties);
         }
+
+        [Fact]
+        public void DeletingTheSUContentsOfADocumentLineCancelsItsOpenActionsOnly()
+        {
+            TestDatabase.Execute(@"DELETE FROM ""@CT_WMS_OSUA"" WHERE ""Code"" IN (-990101, -990102, -990103);
+                INSERT INTO ""@CT_WMS_OSUA"" (""Code"", ""U_BaseEntry"", ""U_BaseLine"", ""U_Status"") VALUES (-990101, 9901, 1, 'O'), (-990102, 9901, 1, 'D'), (-990103, 9901, 2, 'O');");
+            new SUTools { Connection = TestDatabase.OpenConnection() }.DeleteSUContents(9901, 1, true);
+            Assert.Equal("O,D,C", TestDatabase.Scalar(@"SELECT string_agg(""U_Status"", ',' ORDER BY ""Code"") FROM ""@CT_WMS_OSUA"" WHERE ""U_BaseEntry"" = 9901"));
+        }
     }
 }

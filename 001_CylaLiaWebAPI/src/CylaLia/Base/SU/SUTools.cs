@@ -15,6 +15,11 @@ namespace CylaLia.Base.SU
 
         public static SUTools GetManager() => new SUTools();
 
+        /// Drops the SU content recorded for a line of a base document: its SU action rows (@CT_WMS_OSUA) are cancelled; onlyOpen: the open ones only.
+        public void DeleteSUContents(int baseDocumentId, int wmsLineNum, bool onlyOpen) =>
+            Connection.ExecuteNonquery("UPDATE \"@CT_WMS_OSUA\" SET \"U_Status\" = 'C' WHERE \"U_BaseEntry\" = @p0 AND \"U_BaseLine\" = @p1"
+                + (onlyOpen ? " AND \"U_Status\" = 'O'" : " AND \"U_Status\" <> 'C'"), WMSConnection.Args(baseDocumentId, wmsLineNum));
+
         /// A new, empty storage unit (no code yet: it gets one when saved).
         public static LicensePlate GetEmptyStorageUnit()
         {
