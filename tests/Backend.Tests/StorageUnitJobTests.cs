@@ -150,6 +150,13 @@ namespace Backend.Tests
             r = Put("api/su/selectExistingSU?code=SUJ42", doc);
             Assert.Equal(HttpStatusCode.InternalServerError, r.StatusCode);
             Assert.Contains("Selected storage unit warehouse do not match selected warehouse: OTHER", Text(r));
+
+            Unit("SUJ42C", "C", "SUJW", 3);
+            doc["WhsCode"] = "SUJW";
+            string Scan(string code) => Text(Put("api/existingsu/scannersulist?scannerValue=" + code, new ScannerPlaceholder { BusinessItem = doc }));
+            Assert.Contains("SU is closed", Scan("SUJ42C"));
+            Assert.Contains("Incorrect SU Code or SSCC", Scan("SUJ42-NONE"));
+            Assert.Contains("\"SUScan\"", Scan("SUJ42"));
         }
 
         [Fact]
