@@ -1,5 +1,6 @@
 using CylaLia.Base;
 using CylaLia.Base.CheckPointValidation;
+using CylaLia.Tools.CheckPointValidation.Configuration;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;

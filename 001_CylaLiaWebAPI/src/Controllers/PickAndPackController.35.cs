@@ -7,7 +7,6 @@ using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Model.Printer;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Tools;
-using CylaLia.WMS.API.DBTools;
 using CylaLia.WMS.API.Services.PickAndPack;
 using CylaLia.WMS.API.Services.SUAction;
 using CylaLia.WMS.API.Services.SUAction.Options;

@@ -18,6 +18,7 @@ using CylaLia.WebAPI.Model.BusinessItem.Base;
 using Newtonsoft.Json;
 using System.Dynamic;
 using CylaLia.Base.CheckPointValidation;
+using CylaLia.Tools.CheckPointValidation.Configuration;
 using CylaLia.Tools.Documents;
 
 namespace CylaLia.WebAPI.Controllers

@@ -1,5 +1,6 @@
 using CylaLia.Base;
 using CylaLia.Base.CheckPointValidation;
+using CylaLia.Tools.CheckPointValidation.Configuration;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.HttpTools;
 using CylaLia.Connection;
@@ -53,7 +54,7 @@ namespace CylaLia.WebAPI.Controllers
                     screenQty = quantity;
                 // Serial-tracked items cannot be split. Only the whole storage unit can be added
                 // for them.
-                bool enabled = ((BusinessItemBase)itemDetails).Header["SerializationEnabled"].ToString().Equals("Y", StringComparison.InvariantCultureIgnoreCase);
+                bool enabled = itemDetails.Header["SerializationEnabled"].ToString().Equals("Y", StringComparison.InvariantCultureIgnoreCase);
                 if (enabled)
                     throw new Exception(Translator.Translate("To add this serialization index add whole SU to the document"));
 

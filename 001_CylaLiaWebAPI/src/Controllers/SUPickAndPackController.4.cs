@@ -15,6 +15,7 @@ using System.Net.Http;
 using System.Net.Http.Formatting;
 using System.Web.Http;
 using CylaLia.Tools.Documents;
+using CylaLia.Base.Serialization;
 
 namespace CylaLia.WebAPI.Controllers
 {
@@ -156,7 +157,7 @@ namespace CylaLia.WebAPI.Controllers
         {
             bi = bi ?? Session.Get<BusinessItem>(biUID);
             bi["EditBatchQty"] = false;
-            SubBusinessItemContainers props = bi.Childs[0].Properties;
+            var props = bi.Childs[0].Properties;
             SubBusinessItemContainer subBusinessItem = props[(int)bi.Header["WMSLineNum"]];
             if (subBusinessItem.Properties.Exists(k => k.Name.EqualsICIC("BeforeSelectedQty")))
             {

@@ -1,5 +1,6 @@
 using CylaLia.Base;
 using CylaLia.Base.CheckPointValidation;
+using CylaLia.Tools.CheckPointValidation.Configuration;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.HttpTools;
 using CylaLia.Base.SU;

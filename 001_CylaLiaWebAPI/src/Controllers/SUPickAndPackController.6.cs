@@ -15,6 +15,7 @@ using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Model.Printer;
 using CylaLia.Base;
 using CylaLia.Base.CheckPointValidation;
+using CylaLia.Tools.CheckPointValidation.Configuration;
 
 namespace CylaLia.WebAPI.Controllers
 {

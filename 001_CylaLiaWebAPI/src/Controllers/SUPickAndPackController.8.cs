@@ -5,6 +5,7 @@
 using CylaLia.Base;
 using CylaLia.Base.BatchManager;
 using CylaLia.Base.CheckPointValidation;
+using CylaLia.Tools.CheckPointValidation.Configuration;
 using CylaLia.Base.Enums;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Http;

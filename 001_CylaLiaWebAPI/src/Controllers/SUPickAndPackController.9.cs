@@ -1,5 +1,6 @@
 using CylaLia.Base;
 using CylaLia.Base.CheckPointValidation;
+using CylaLia.Tools.CheckPointValidation.Configuration;
 using CylaLia.Base.CustomQuery;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Base.HttpTools;
