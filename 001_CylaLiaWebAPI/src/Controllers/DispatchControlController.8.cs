@@ -8,6 +8,7 @@ using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Tools;
 using static CylaLia.WebAPI.Tools.ControllerTools;
 using CylaLia.WebAPI.Tools.Extensions;
+using CylaLia.WebAPI.LicensePlates;
 using CylaLia.WMS.API.Attributes.Barcoder;
 using CylaLia.WMS.API.Services.Barcoder;
 using Newtonsoft.Json.Serialization;

@@ -6,6 +6,7 @@ using System.Net.Http;
 using System.Web.Http;
 using CylaLia.Base.Session;
 using CylaLia.Base.SU;
+using CylaLia.Base.Tools.SSCC;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Tools;

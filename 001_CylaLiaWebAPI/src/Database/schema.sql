@@ -60,3 +60,6 @@ CREATE TABLE IF NOT EXISTS "@CT_WMS_CWDL" ("Code" varchar(50) PRIMARY KEY, "Name
 CREATE TABLE IF NOT EXISTS "@CT_WMS_OVDA" ("Code" varchar(50) PRIMARY KEY, "Name" varchar(100), "U_LineNum" varchar(20), "U_Status" varchar(1),
     "U_Header" varchar(1), "U_DocBaseEntry" varchar(20), "U_Type" varchar(20), "U_SUCode" varchar(50), "U_DistNumber" varchar(100),
     "U_DocQty" numeric(19,6), "U_CheckQty" numeric(19,6));
+-- Boxes packed into storage units (PackagingController SaveSUToDb, BoxesModel).
+CREATE TABLE IF NOT EXISTS "@CT_WMS_OPBX" ("Code" varchar(50) PRIMARY KEY, "Name" varchar(100), "U_SUCode" varchar(50), "U_SULineId" integer,
+    "U_ItemCode" varchar(50), "U_BoxCode" varchar(100), "U_LastBox" varchar(1));
