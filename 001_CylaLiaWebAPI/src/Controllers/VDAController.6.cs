@@ -42,7 +42,7 @@ namespace CylaLia.WebAPI.Controllers
                 return ResponseTools.GetErrorResponse("BP must be filled");
             }
 
-            if (CustomConfiguration.ReadBoolValue("DispatchControlVerificationAllBusinessPartners") && !CommonVerifyPartNumbersCardCodes(this, Connection, cardCode))
+            if (CustomConfiguration.ReadBoolValue("DispatchControlVerificationAllBusinessPartners") && !CommonVerifyPartNumbersCardCodes(Connection, cardCode))
             {
                 response.Content = new ObjectContent<BusinessItem>(vdaBusinessItem, new JsonMediaTypeFormatter());
                 return response;
