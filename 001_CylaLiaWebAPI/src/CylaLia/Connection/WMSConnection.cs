@@ -54,8 +54,12 @@ namespace CylaLia.Connection
         /// The manufacturing add-on's table of production order operations.
         public string MOR5TableName => "@CT_PF_MOR5";
 
-        /// The ProcessForce company object; the add-on's API is not part of this build, so there is none.
-        public object PFCompany => null;
+        /// The ProcessForce company object (the manufacturing add-on's API) when the add-on is installed, else null.
+        public object PFCompany => IsPFInstalled ? pfCompany ?? (pfCompany = new CylaLia.ProcessForce.API.ProcessForceCompany(this)) : null;
+        private object pfCompany;
+
+        /// Batches are picked by revision (the manufacturing add-on with custom configuration "RevisionBasedPicking" on).
+        public bool IsRevisionBasedPicking() => IsPFInstalled && CylaLia.Base.CustomConfig.CustomConfigurationManager.GetReader(this).ReadBoolValue("RevisionBasedPicking");
 
         /// The version of the WMS objects (tables, views) this build expects in the company database.
         public const string WMSDbVersion = "1";
@@ -193,15 +197,15 @@ namespace CylaLia.Connection
             return list;
         }
 
-        /// One page of the rows: skip rows, then at most take rows (all when take is 0); gives the row count and page count of the whole result.
-        public List<SimpleBusinessItem> ExecuteList(string sql, out int totalRows, out int totalPages, int skip, int take)
+        /// One page of the rows: skip startRow rows, then at most pageSize rows (all when pageSize is 0); gives the row count and page count of the whole result.
+        public List<SimpleBusinessItem> ExecuteList(string sql, out int totalRows, out int totalPages, int startRow, int pageSize)
         {
             var all = ExecuteList(sql, out int count);
             totalRows = count;
-            totalPages = take > 0 ? (count + take - 1) / take : 1;
-            if (skip < 0) skip = 0;
-            if (skip >= all.Count) return new List<SimpleBusinessItem>();
-            return all.GetRange(skip, take > 0 ? Math.Min(take, all.Count - skip) : all.Count - skip);
+            totalPages = pageSize > 0 ? (count + pageSize - 1) / pageSize : 1;
+            if (startRow < 0) startRow = 0;
+            if (startRow >= all.Count) return new List<SimpleBusinessItem>();
+            return all.GetRange(startRow, pageSize > 0 ? Math.Min(pageSize, all.Count - startRow) : all.Count - startRow);
         }
 
         public bool TestExecuteQuery(string sql, out string error)

@@ -25,8 +25,7 @@ namespace CylaLia.WebAPI.Model.BusinessItem
             BusinessObject = source.BusinessObject;
         }
 
-        /// The definition the item was made from (null for items the clients send).
-        [JsonIgnore]
+        /// The definition the item was made from; it travels with the item to the client and back.
         public BO.BusinessObject BusinessObject { get; set; }
 
         /// An item of the object's definition: its header properties with their default values, its groups of lines empty.
@@ -43,6 +42,14 @@ namespace CylaLia.WebAPI.Model.BusinessItem
 
         /// The item as the answer of a request.
         public System.Net.Http.HttpResponseMessage GetResponse(System.Net.HttpStatusCode status = System.Net.HttpStatusCode.OK) => CylaLia.WebAPI.Tools.ResponseTools.GetResponse(this, status);
+
+        /// The document's DocEntry (0 when not set).
+        [JsonIgnore]
+        public int DocEntry => GetValue<int>("DocEntry", 0);
+
+        /// The base document's key (the BaseDocEntry header value, 0 when not set).
+        [JsonIgnore]
+        public int BaseDocumentId => GetValue<int>("BaseDocEntry", 0);
 
         /// The transaction the item belongs to (its TransactionWMS value, number or name).
         public CylaLia.Tools.Documents.TransactionWMS GetTransactionWMS() => GetValue<CylaLia.Tools.Documents.TransactionWMS>("TransactionWMS");
