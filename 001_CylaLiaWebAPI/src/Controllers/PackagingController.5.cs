@@ -7,6 +7,7 @@ using System.Web.Http;
 using CylaLia.Base.Session;
 using CylaLia.Base.SU;
 using CylaLia.Base.Tools.SSCC;
+using CylaLia.Base.Extensions;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Tools;
