@@ -41,6 +41,9 @@ namespace Backend.Tests
             Assert.True(done.Success, done.ErrorMessage);
             Assert.Equal(3m, TestDatabase.Scalar($@"SELECT ""PickQtty"" FROM ""PKL1"" WHERE ""AbsEntry"" = {abs}"));
             Assert.Equal(3d, actions.GetByTransactionGroupped("PP-SU1", abs, conn).Single().QuantityBaseUnit);
+            string token = ServiceHost.Register();
+            Assert.True(new CylaLia.WebAPI.Tools.PickAndPackQueries().SUExistsInPickAndPack(token, "PP-SU1"));
+            Assert.False(new CylaLia.WebAPI.Tools.PickAndPackQueries().SUExistsInPickAndPack(token, "PP-SU-NONE"));
 
             var refused = service.PushBulkForExistingSU(new[] { Delta(abs, "PP-I1", "PPW1", 4, "PP-SU1") }.ToList(), conn, new PickFromExistingSUOptions());
             Assert.False(refused.Success);
