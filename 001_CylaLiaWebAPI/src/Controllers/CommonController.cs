@@ -4,9 +4,8 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Web.Http;
-using CylaLia.Base.BOCache;
-using CylaLia.Base.Models;
 using CylaLia.Connection;
+using CylaLia.Tools;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Model.BO;
 using CylaLia.WebAPI.Model.BusinessItem;
@@ -15,17 +14,12 @@ using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Model.UI;
 using CylaLia.WebAPI.Tools;
 using CylaLia.WebAPI.Tools.Extensions;
-using CylaLia.WebAPI.Tools.ModelBinders;
 using CylaLia.Base.Tools;
 using System.IO;
-using CylaLia.Base.Controllers.Placeholders;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.Extensions.Warehouse;
-using CylaLia.Base.PopUpOptions.Messages;
 using CylaLia.Base.PopUpOptions.Timer;
-using CylaLia.Base.Controllers.ControllerTools;
-using CylaLia.Base.Controllers.Helpers;
 using CylaLia.WMS.API.Attributes.Barcoder;
 using CylaLia.Base.Tools.Http;
 using System.Web.Http.Controllers;
@@ -81,7 +75,7 @@ namespace CylaLia.WebAPI.Controllers
             }
             // For any id other than addinventoryitemtolist, bo and wf stay empty and are passed on
             // as they are.
-            BOBase businessObject = GetBusinessObject(bo, parameters);
+            BusinessObject businessObject = GetBusinessObject(bo, parameters);
             BusinessItem workflowBO = new BusinessItem(businessObject);
 
             var w = GetWorkflow(wf, workflowBO);
@@ -93,7 +87,7 @@ namespace CylaLia.WebAPI.Controllers
         [Route("api/common/setadditemdata", Name = "SetAddItemData")]
         public IHttpActionResult SetAddItemData(BusinessItem bi, string itemCode)
         {
-            var itemDetails = itemCode.GetItemDetails(Connection);
+            var itemDetails = Connection.GetItemDetails(itemCode);
 
             TransactionWMS trans = bi.GetTransactionWMS();
 
@@ -503,7 +497,7 @@ namespace CylaLia.WebAPI.Controllers
 
             if (lineWms == null)
             {
-                lineWms = CylaLia.WebAPI.Tools.ControllerTools.GoodsReceiptPO.Manager.AddNewItem(bi, Request, item.Header["ItemCode"], item.Header["WhsCode"],
+                lineWms = CylaLia.WebAPI.Tools.ControllerTools.GoodsReceiptPO.Manager.AddNewItem(Request, bi, item.Header["ItemCode"], item.Header["WhsCode"],
                    connection, out WMSLineNum);
                 // The line is looked up again by the requested WMSLineNum, not by the number
                 // AddNewItem returns, so the lookup finds the new line only when those numbers are
