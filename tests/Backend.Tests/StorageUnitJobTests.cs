@@ -172,5 +172,16 @@ namespace Backend.Tests
             Assert.Contains("SUJ44", codes);
             Assert.DoesNotContain("SUJ44C", codes);
         }
+
+        [Fact]
+        public void A44_LicencePlateListGivesTheOpenUnitsOfTheWarehouseNotAlreadyTaken()
+        {
+            Unit("SUJ45A", "O", "SUJLP", 1);
+            Unit("SUJ45B", "O", "SUJLP", 1);
+            Unit("SUJ45C", "C", "SUJLP", 1);
+            var r = Put("api/licenseplates?status=O&suCodes=SUJ45B&whsCode=SUJLP&pageSize=50", new BusinessItem());
+            var codes = r.Content.ReadAsAsync<SimpleBusinessItem[]>().Result.Select(l => (string)l["Code"]);
+            Assert.Equal(new[] { "SUJ45A" }, codes);
+        }
     }
 }
