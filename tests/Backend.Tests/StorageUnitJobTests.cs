@@ -114,6 +114,34 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void A40_MoveIntoSubSUNestsTheUnitUnderItsParentOnTheDocument()
+        {
+            var doc = new BusinessItem();
+            doc.Childs.Add(new SubBusinessItem());
+            LicensePlate Plate(string code)
+            {
+                var lp = new LicensePlate();
+                lp["Code"] = lp["SUCode"] = code;
+                lp.Childs.Add(new SubBusinessItem());
+                doc.LicensePlates.Add(lp);
+                var line = new SubBusinessItemContainer();
+                line["ItemCode"] = line["ItemName"] = code;
+                doc.Childs[0].Properties.Add(line);
+                return lp;
+            }
+            Plate("SUJ40P");
+            Plate("SUJ40X");
+            var child = Plate("SUJ40C");
+            child["DocumentType"] = "SU";
+            child["Parent"] = "SUJ40P ";
+            var r = Put("api/su/moveintosubsu", new BusinessItemPlaceholder { BusinessItems = { doc, child } }).Content.ReadAsAsync<BusinessItem>().Result;
+            Assert.Equal(new[] { "SUJ40P", "SUJ40X" }, r.LicensePlates.Select(lp => (string)lp["SUCode"]));
+            Assert.Equal("SUJ40C", (string)r.LicensePlates[0].LicensePlates.Single()["Code"]);
+            Assert.Equal("SU", (string)r.LicensePlates[0].Childs[0].Properties.Single()["ItemType"]);
+            Assert.Equal(new[] { "SUJ40P", "  SUJ40C", "SUJ40X" }, r.Childs[0].Properties.Select(l => (string)l["ItemCode"]));
+        }
+
+        [Fact]
         public void A41_DisassemblyListsTheContentAndMovesThePickedPartToANewUnit()
         {
             Unit("SUJ41", "O", "SUJW41", 10);
