@@ -25,6 +25,7 @@ using CylaLia.WMS.API.Services.SU;
 using OpenNETCF.IoC;
 
 using CylaLia.WebAPI.Model.BO;
+using CylaLia.Base.WorkflowStepSettings.Tools.Transaction.AddExistingSU;
 namespace CylaLia.WebAPI.Controllers
 {
     public partial class StorageUnitsController : BaseController
