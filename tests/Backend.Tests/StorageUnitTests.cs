@@ -58,5 +58,18 @@ namespace Backend.Tests
             new SUTools { Connection = TestDatabase.OpenConnection() }.DeleteSUContents(9901, 1, true);
             Assert.Equal("O,D,C", TestDatabase.Scalar(@"SELECT string_agg(""U_Status"", ',' ORDER BY ""Code"") FROM ""@CT_WMS_OSUA"" WHERE ""U_BaseEntry"" = 9901"));
         }
+
+        [Fact]
+        public void AUnitGoesOnADocumentOnlyWithItemsOfItsLines()
+        {
+            var doc = new BusinessItem();
+            doc.Childs.Add(new SubBusinessItem());
+            doc.Childs[0].Properties.Add(Line("SU-D1", 4));
+            var su = SUTools.GetEmptyStorageUnit();
+            su.Childs[0].Properties.Add(Line("SU-D1", 2));
+            new SUTools().CheckSUForDocument(doc, su);
+            su.Childs[0].Properties.Add(Line("SU-D2", 1));
+            Assert.Equal("SU contains item which is not on the document: SU-D2", Assert.ThrowsAny<System.Exception>(() => new SUTools().CheckSUForDocument(doc, su)).Message);
+        }
     }
 }

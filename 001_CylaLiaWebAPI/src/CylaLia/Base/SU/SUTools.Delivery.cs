@@ -25,10 +25,15 @@ namespace CylaLia.Base.SU
             {
                 var lines = docLines.Where(d => d.GetValue<string>("ItemCode").EqualsICIC(g.Key)).ToList();
                 if (lines.Count == 0)
-                    throw new Exception(Connection.Translator().Translate("SU contains item which is not on the document: ") + g.Key);
+                    throw new Exception(Translate("SU contains item which is not on the document: ") + g.Key);
                 if (validation == DeliverySUValidation.NotMoreThanDocument && g.Sum(l => l.GetValue<double>("Quantity")) > lines.Sum(d => d.GetValue<double>("OpenQty", d.GetValue<double>("Quantity"))))
-                    throw new Exception(Connection.Translator().Translate("SU quantity is greater than document quantity for item: ") + g.Key);
+                    throw new Exception(Translate("SU quantity is greater than document quantity for item: ") + g.Key);
             }
         }
+
+        /// Checks that the unit may go on the document (a receipt, a draft): it holds only items of the document's lines.
+        public void CheckSUForDocument(BusinessItem document, LicensePlate su) => ValidateSuForDelivery(su, document, DeliverySUValidation.OnlyDocumentItems);
+
+        private string Translate(string text) => Connection == null ? text : Connection.Translator().Translate(text);
     }
 }
