@@ -5,21 +5,17 @@ using CylaLia.Base;
 using System.Net.Http.Formatting;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.CustomQuery;
-using CylaLia.Base.Extensions.DataSet;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.WebAPI.Adapters.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Tools;
-using CylaLia.WebAPI.Tools.DocumentsTools.Common;
-using CylaLia.WebAPI.Tools.OADM;
+using static CylaLia.WebAPI.Tools.DocumentsTools.Common;
 
-using CylaLia.Base.Tools.SemaphorTools;
-using CylaLia.WebAPI.Tools.ServerToolsTools;
+using SemaphorTools = CylaLia.Base.Tools.SemaphorTools;
 using CylaLia.Base.HttpTools;
 
 namespace CylaLia.WebAPI.Controllers
 {
-    [TimeActionFilter.TimeActionFilter]
+    [Model.TimeActionFilter.TimeActionFilter]
     [SemaphorFilterActions]
     public partial class DraftsController : CylaLia.Base.BaseController
     {
@@ -37,7 +33,7 @@ namespace CylaLia.WebAPI.Controllers
             var response = new HttpResponseMessage();
 
             var connection = Request.GetWMSConnection(true);
-            var sapObject = (value["TransactionWMS"] as CylaLia.Tools.Documents.TransactionWMS);
+            var sapObject = (CylaLia.Tools.Documents.TransactionWMS)value["TransactionWMS"];
             // Stores the object type back into the item before building the query, so the query
             // sees it as BaseDocumentType.
             value["BaseDocumentType"] = Manager.GetSAPObjectType(sapObject);
