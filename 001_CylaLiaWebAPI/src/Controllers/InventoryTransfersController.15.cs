@@ -176,7 +176,7 @@ namespace CylaLia.WebAPI.Controllers
                     .Sum(p => p.BinAllocations.Where(b => b.GetValue<int>("BinAbsEntry") == binAbs).Sum(pr => pr.Properties.Exists(prp => prp.Name.EqualsICIC("QuantityBaseUnits")) ? pr.GetValue<double>("QuantityBaseUnits") : pr.GetValue<double>("Quantity")));
                     // Quantities held in storage-unit lines for the same bin are also counted as
                     // taken.
-                    onHandParent = batchInHeader + headerDocument.BatchQtyBaseUnitsExistInSULines(itemCode, whsCode, string.Empty, binAbs, true, "");
+                    onHandParent = batchInHeader + DocumentsTools.BatchQtyBaseUnitsExistInSULines(headerDocument, itemCode, whsCode, string.Empty, binAbs, true, "");
                 }
 
                 // A document tied to a pick list (PickAbsEntry above zero), or the configuration

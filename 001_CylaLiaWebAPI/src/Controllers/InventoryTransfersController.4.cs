@@ -3,6 +3,7 @@ using System;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.Extensions.Warehouse;
+using CylaLia.WebAPI.Tools.Extensions;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.TimeActionFilter;
