@@ -37,7 +37,7 @@ namespace Backend.Tests
 
         private static string Text(HttpResponseMessage r) => r.Content.ReadAsStringAsync().Result;
 
-        [Fact(Skip = "api/inventorytransfer/AddNewItem (InventoryTransfersController.19) is not in the build yet: .19 calls .20's scanner, whose file waits on core's ExistingSUActionTools and ITC.2/.7's missing pieces")]
+        [Fact(Skip = "api/inventorytransfer/AddNewItem (InventoryTransfersController.19) is not in the build yet: it calls .20's scanner, which waits on ExistingSUActionTools, SUMainUdfManager (.2) and .7's undefined ProcessItemWorkflow form")]
         public void A22_AddNewItemPutsALineOnTheTransferAndRefusesAnEmptyCode()
         {
             Stock("ITS-I1", "ITS-A", "ITS-B", 5);
