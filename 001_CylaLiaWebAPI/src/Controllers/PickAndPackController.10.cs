@@ -56,7 +56,7 @@ namespace CylaLia.WebAPI.Controllers
 
 
             // The storage unit item is updated before the quantities are read from the bin row.
-            this.UpdateSUItem(targetPickList, plScrWithoutSUs, binData);
+            UpdateSUItem(targetPickList, plScrWithoutSUs, binData);
             // Open quantity is the bin row's released quantity plus any over-pick allowance, less
             // what already sits in storage units. Example: RelQtty 10, overpick 4, QuantityInSu 3
             // gives 17.

@@ -81,7 +81,7 @@ namespace CylaLia.WebAPI.Controllers
             // If the scanned document number cannot be parsed, docNumber stays 0, and that value
             // is still passed to the pick-list validation.
             int.TryParse(barcoder.GetDocNumber(), out docNumber);
-            var isValid = CustomQueryManager.Manager.ValidScannerValue(docNumber.ToString(),_conn, Request, transactionWMS, CylaLia.Tools.CustomQuery.Configuration.QueryTypeEnum.PickList, valueItemWorkflow: valueItemWorkflow, response: valueItemWorkflow.UserFields);
+            var isValid = CustomQueryManager.Manager.ValidScannerValue(docNumber.ToString(),_conn, Request, transactionWMS, CylaLia.Tools.CustomQuery.Configuration.QueryTypeEnum.PickList, header: valueItemWorkflow, userFields: valueItemWorkflow.UserFields);
 
             if (!isValid)
                 return ResponseTools.GetErrorResponse("Pick list was not found");
