@@ -40,7 +40,9 @@ namespace CylaLia.WMS.API.BusinessObjects.UDO
 
         public IUDFItems UDFItems => this;
 
-        public bool Contains(string name) => true;
+        /// Whether the table has the user field (U_ prefix optional), as the ERP's field definitions (CUFD) list it.
+        public bool Contains(string name) => conn.ExecuteScalar<int>("SELECT COUNT(*) FROM \"CUFD\" WHERE \"TableID\" = @p0 AND \"AliasID\" = @p1",
+            WMSConnection.Args("@" + code, name.StartsWith("U_") ? name.Substring(2) : name)) > 0;
 
         public Field Item(string name) => data.UserFields.Item(name);
 
@@ -54,8 +56,15 @@ namespace CylaLia.WMS.API.BusinessObjects.UDO
         {
             var p = (GeneralDataParams)Service.GetDataInterface(GeneralServiceDataInterfaces.gsGeneralDataParams);
             p.SetProperty("Code", key);
-            data = Service.GetByParams(p);
-            return true;
+            try
+            {
+                data = Service.GetByParams(p);
+                return true;
+            }
+            catch (System.Runtime.InteropServices.COMException)
+            {
+                return false;
+            }
         }
 
         public int Update() => data.Update();
