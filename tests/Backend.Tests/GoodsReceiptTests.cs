@@ -10,7 +10,7 @@ using Xunit;
 namespace Backend.Tests
 {
     /// <summary>Goods receipt against a purchase order (A18) and into storage units (A19).</summary>
-    public class GoodsReceiptTests
+    public partial class GoodsReceiptTests
     {
         public GoodsReceiptTests() => TestDatabase.EnsureCreated();
 
@@ -67,6 +67,20 @@ namespace Backend.Tests
             Assert.False(AutoSU("{\"Name\":\"CTSPWhsCode\",\"Value\":\"GR03\"}"));
             Assert.True(AutoSU("{\"Name\":\"CTSPWhsCode\",\"Value\":\"GR03\"},{\"Name\":\"CTSPBinAbsEntry\",\"Value\":5}"));
             Assert.False(AutoSU(""));
+        }
+
+        /// A20: a receipt without base document takes scanned batches only with a batch number and a quantity.
+        [Fact]
+        public void A20_AReceivedItemNeedsABatchNumberAndAQuantity()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManBtchNum"") VALUES ('GRN-B', 'Batch item', 'Y') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('GRN1', 'In') ON CONFLICT DO NOTHING;");
+            string Receive(string batch, double qty) => Put("api/GoodsReceipt/ProcessWorkflow", "{\"BusinessItems\":[{\"Header\":[{\"Name\":\"TransactionWMS\",\"Value\":" + (int)CylaLia.Tools.Documents.TransactionWMS.GoodsReceipt
+                + "}],\"Childs\":[{\"Id\":\"Items\",\"Properties\":[{\"Properties\":[{\"Name\":\"ItemCode\",\"Value\":\"GRN-B\"},{\"Name\":\"WhsCode\",\"Value\":\"GRN1\"},{\"Name\":\"WMSLineNum\",\"Value\":0},{\"Name\":\"Quantity\",\"Value\":0}]}]}]},"
+                + "{\"Header\":[{\"Name\":\"ItemCode\",\"Value\":\"GRN-B\"},{\"Name\":\"WhsCode\",\"Value\":\"GRN1\"},{\"Name\":\"WMSLineNum\",\"Value\":0},{\"Name\":\"Type\",\"Value\":\"BN\"},"
+                + "{\"Name\":\"BinEnabled\",\"Value\":false},{\"Name\":\"Quantity\",\"Value\":" + qty + "},{\"Name\":\"DistNumber\",\"Value\":\"" + batch + "\"}]}]}").Content.ReadAsStringAsync().Result;
+            Assert.Contains("DistNumber cannot be empty", Receive("", 1));
+            Assert.Contains("Quantity must be greater than zero", Receive("GRN-B1", 0));
         }
 
         /// A37: a delivery's lines for the customer return; a serial the customer already returned is not offered again.
