@@ -99,6 +99,21 @@ namespace Backend.Tests
             Assert.Equal("RT-S2", Value(lines[1]["SubLines"].Single(), "DistNumber"));
         }
 
+        /// A38: a goods receipt's lines for the return to the supplier, only what is still open; a receipt with nothing open is refused.
+        [Fact]
+        public void A38_ReceiptLinesStillOpenAreOfferedForTheReturnToTheSupplier()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('RP9861A', 'Open'), ('RP9861B', 'Returned');
+                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('RT01', 'Returns') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OPDN"" (""DocEntry"", ""DocNum"", ""CardCode"") VALUES (9861, 9861, 'V-RP'), (9862, 9862, 'V-RP');
+                INSERT INTO ""PDN1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""Quantity"", ""OpenQty"", ""InvQty"", ""WhsCode"") VALUES
+                (9861, 0, 'RP9861A', 6, 6, 6, 'RT01'), (9861, 1, 'RP9861B', 2, 0, 2, 'RT01'), (9862, 0, 'RP9861B', 2, 0, 2, 'RT01');");
+            var lines = Lines(Put("api/ReturnPO/GetGRPOItemListLine/9861"));
+            Assert.Equal("RP9861A", Value(lines.Single(), "ItemCode"));
+            Assert.Equal(6, double.Parse(Value(lines.Single(), "OpenQuantity")));
+            Assert.Equal("List is empty. Items are not available", Put("api/ReturnPO/GetGRPOItemListLine/9862").Content.ReadAsStringAsync().Result);
+        }
+
         /// Serials selected in the serialization workflow go to the batch line once; the selection must match the quantity.
         [Fact]
         public void SelectedSerialsAreCopiedOnceAndMustMatchTheQuantity()
