@@ -74,8 +74,8 @@ namespace CylaLia.WebAPI.Controllers
                 document = conn.Company.GetBusinessObject(BaseLayer.DI.BoObjectTypes.oInventoryGenEntry);
                 lines = document.Lines;
                 DocumentsTools.SetDocumentProject(conn, document, value, "GoodsReceiptDefaultProject");
-                DocumentsTools DocumentsTools = new DocumentsTools();
-                DocumentsTools.AddDocumentLinesWithoutBaseDocumentNew(CylaLia.Tools.Documents.TransactionWMS.GoodsReceipt, value, conn, lines, DocumentOperationType.Sales, false);
+                DocumentsTools documentsTools = new DocumentsTools();
+                documentsTools.AddDocumentLinesWithoutBaseDocumentNew(CylaLia.Tools.Documents.TransactionWMS.GoodsReceipt, value, conn, lines, DocumentOperationType.Sales, false);
             }
 
             document.DocDueDate = DateTime.Today;

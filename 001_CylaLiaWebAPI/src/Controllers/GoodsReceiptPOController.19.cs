@@ -42,7 +42,6 @@ using System.Web.Http;
 using System.Xml;
 using System.Xml.Serialization;
 using static CylaLia.Base.Extensions.Http.HttpRequestMessageExtensions;
-using static CylaLia.Tools.TranslationTools.GetFieldData.Base;
 
 namespace CylaLia.WebAPI.Controllers
 {

@@ -522,7 +522,7 @@ namespace CylaLia.WebAPI.Controllers
                         BusinessItemPlaceholder udf = new BusinessItemPlaceholder();
                         udf.BusinessItems.Add(value);
                         udf.BusinessItems.Add(workflow.DataBinding.Object);
-                        ScannnerStorageInfo(new ScannerPlaceholder() { PlaceHolder = udf, ScannerData = new CylaLia.Model.Scanner.ScannerData() { RawData = scanValueRawData.ToCharArray() } }, preferredDecoder, "AddNew");
+                        ScannnerStorageInfo(new ScannerPlaceholder() { PlaceHolder = udf, ScannerData = new ScannerData() { RawData = scanValueRawData.ToCharArray() } }, preferredDecoder, "AddNew");
                     }
                 }
             }

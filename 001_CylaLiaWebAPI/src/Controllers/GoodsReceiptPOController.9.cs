@@ -240,7 +240,7 @@ namespace CylaLia.WebAPI.Controllers
             // With ManageMethodOnReleaseOnly there is no DistNumber to match, so a new sub line is
             // always created.
             if (!manageMethodOnReleaseOnly)
-                subLine = itm.GetExistingSubLine(distNumber, binAbsEntry);
+                subLine = BusinessItemTools.GetExistingSubLine(itm, distNumber, binAbsEntry);
 
             SUAreaTools.SetDefaultWhsAndLocationOnFirst(wmsConnection, documentBusinessItem, lineBusinessItem, whsCode, binAbsEntry);
 
@@ -312,7 +312,7 @@ namespace CylaLia.WebAPI.Controllers
                 // resolved.
                 if (binEnabled)
                 {
-                    var existingBinAllocationInLine = itm.GetBinFromLine(binAbsEntry, lineId);
+                    var existingBinAllocationInLine = BusinessItemTools.GetBinFromLine(itm, binAbsEntry, lineId);
                     if (existingBinAllocationInLine != null)
                     {
                         existingBinAllocationInLine["Quantity"] += quantity;
@@ -376,7 +376,7 @@ namespace CylaLia.WebAPI.Controllers
                 }
 
             }
-            itm.CopyDimensions(((BusinessItemBase)lineBusinessItem).Header.Where(pr => pr.Name.StartsWith("OcrCode")));
+            BusinessItemTools.CopyDimensions(itm, ((BusinessItemBase)lineBusinessItem).Header.Where(pr => pr.Name.StartsWith("OcrCode")));
 
             ExtraFieldConfigReader.LoadExtraFieldsValueToLine(TransactionWMS.PDN, documentBusinessItem, itm, wmsConnection);
             // Completed is read before the quantities are recalculated, so a line that has just

@@ -4,6 +4,7 @@ namespace CylaLia.WebAPI.Controllers
 
     using CylaLia.Base.Serialization.Extensions;
     using CylaLia.Base.CatchWeight;
+    using CylaLia.Base.Branches;
     using System;
     using CylaLia.Base.Managers;
     using CylaLia.Tools.CheckPointValidation.Configuration;
