@@ -1,37 +1,19 @@
 using CylaLia.Base;
-using CylaLia.Base.Attributes;
 using CylaLia.Base.Extensions;
-using CylaLia.BaseLayer.Connection;
 using CylaLia.BaseLayer.DI;
 using CylaLia.Connection;
-using CylaLia.Core2.DI.Setup.UDO.Managers;
-using CylaLia.ProcessForce.API.Documents;
-using CylaLia.ProcessForce.API.Documents.AdditionalBatchDetails;
-using CylaLia.ProcessForce.BO.Services;
 using CylaLia.Tools;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Model;
-using CylaLia.WebAPI.Model.Adapters;
-using CylaLia.WebAPI.Model.AddDocumentQueries;
-using CylaLia.WebAPI.Model.AssemblySession;
-using CylaLia.WebAPI.Model.Attributes;
 using CylaLia.WebAPI.Model.BO;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
-using CylaLia.WebAPI.Model.Configuration;
-using CylaLia.WebAPI.Model.Extensions;
 using CylaLia.WebAPI.Model.Helper;
-using CylaLia.WebAPI.Model.HttpActionResult;
-using CylaLia.WebAPI.Model.Managers;
-using CylaLia.WebAPI.Model.Sessions;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Model.UI;
 using CylaLia.WebAPI.Model.UI.AppDescription;
-using CylaLia.WebAPI.Model.UI.AppDescription.Constants;
-using CylaLia.WebAPI.Model.UI.AppDescription.Factories;
 using CylaLia.WebAPI.Model.UI.Workflows;
-using CylaLia.WebAPI.Model.UI.Workflows.ActionArguments;
-using DeepCloner.Core;
+using Force.DeepCloner;
 using Microsoft.CSharp.RuntimeBinder;
 using Microsoft.Owin;
 using Newtonsoft.Json;
@@ -43,9 +25,6 @@ using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using System.Web;
 using System.Web.Http;
-using CollectionExtension = CylaLia.WebAPI.Model.Extensions.CollectionExtension;
-using Task = CylaLia.WebAPI.Model.UI.Workflows.Task;
-using WSParser = CylaLia.WebAPI.Model.BusinessItem.WSParser;
 
 namespace CylaLia.WebAPI.Controllers
 {
