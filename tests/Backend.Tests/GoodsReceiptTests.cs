@@ -116,6 +116,17 @@ namespace Backend.Tests
             Assert.Equal("RT-S2", Value(lines[1]["SubLines"].Single(), "DistNumber"));
         }
 
+        /// A37: a returned batch quantity may not exceed what the customer holds; a quantity must be given.
+        [Fact]
+        public void A37_AReturnedBatchQuantityIsCheckedAgainstTheStock()
+        {
+            string Return(double qty) => Put("api/Return/ProcessWorkflow", "{\"BusinessItems\":[{\"Header\":[],\"Childs\":[]},{\"Header\":[{\"Name\":\"ItemCode\",\"Value\":\"RT9851A\"},"
+                + "{\"Name\":\"WhsCode\",\"Value\":\"RT01\"},{\"Name\":\"WMSLineNum\",\"Value\":0},{\"Name\":\"Type\",\"Value\":\"BN\"},{\"Name\":\"DistNumber\",\"Value\":\"RB1\"},"
+                + "{\"Name\":\"Quantity\",\"Value\":" + qty + "},{\"Name\":\"StockQuantity\",\"Value\":2},{\"Name\":\"BinEnabled\",\"Value\":false}]}]}").Content.ReadAsStringAsync().Result;
+            Assert.Contains("Not enough stock quantity", Return(5));
+            Assert.Contains("Quantity must be greater than zero", Return(0));
+        }
+
         /// A38: a goods receipt's lines for the return to the supplier, only what is still open; a receipt with nothing open is refused.
         [Fact]
         public void A38_ReceiptLinesStillOpenAreOfferedForTheReturnToTheSupplier()

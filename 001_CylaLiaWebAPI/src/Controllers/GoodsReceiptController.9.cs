@@ -1,3 +1,4 @@
+using CylaLia.WMS.API.BusinessObjects.BaseDocuments;
 using CylaLia.Base.Serialization.Extensions;
 using CylaLia.Base.CatchWeight;
 using CylaLia.Base;

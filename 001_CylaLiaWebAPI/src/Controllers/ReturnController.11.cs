@@ -2,6 +2,7 @@ namespace CylaLia.WebAPI.Controllers
 {
     #region Using
 
+    using CylaLia.WMS.API.BusinessObjects.BaseDocuments;
     using CylaLia.Base.Serialization.Extensions;
     using CylaLia.Base.CatchWeight;
     using CylaLia.Base.Branches;

@@ -2,6 +2,7 @@ namespace CylaLia.WebAPI.Controllers
 {
     #region Using
 
+    using CylaLia.WMS.API.BusinessObjects.BaseDocuments;
     using CylaLia.Base.Serialization.Extensions;
     using CylaLia.Base.CatchWeight;
     using CylaLia.BaseLayer.DI;
@@ -159,7 +160,7 @@ namespace CylaLia.WebAPI.Controllers
 
                 // Runs after the base-document loop, so lines without a usable base entry follow
                 // the copied base lines.
-                docTools.AddDocumentLinesWithoutBaseDocumentNew(TransactionWMS.ReturnGoodsPurchase, value, conn, documentLines, CylaLia.WebAPI.Tools.DocumentOperationType.Purchase, false);
+                docTools.AddDocumentLinesWithoutBaseDocumentNew(TransactionWMS.ReturnGoodsPurchase, value, conn, documentLines, DocumentOperationType.Purchase, false);
             }
 
             var returnPO = document;
