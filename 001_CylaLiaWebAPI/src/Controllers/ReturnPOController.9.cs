@@ -112,7 +112,7 @@ namespace CylaLia.WebAPI.Controllers
                 if (document.GetByKey(int.Parse(draftDocEntry)))
                 {
                     documentLines = document.Lines;
-                    DocumentsTools.Draft.Manager.UpdateDocumentLines(TransactionWMS.ReturnGoodsPurchase, value, base.Connection, documentLines);
+                    DocumentsTools.Draft.Manager.UpdateDocumentLines(TransactionWMS.ReturnGoodsPurchase, value, base.Connection, documentLines, true);
                 }
                 else
                 {
