@@ -116,6 +116,32 @@ namespace Backend.Tests
             Assert.Equal("RT-S2", Value(lines[1]["SubLines"].Single(), "DistNumber"));
         }
 
+        /// A37: the customer return posted on the delivery's lines: a return document and the stock back in the warehouse; a series is required.
+        [Fact]
+        public void A37_TheReturnIsPostedAndTheStockComesBack()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('RT9871A', 'Plain');
+                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('RT01', 'Returns') ON CONFLICT DO NOTHING;
+                INSERT INTO ""ODLN"" (""DocEntry"", ""DocNum"", ""CardCode"") VALUES (9871, 9871, 'C-RT71');
+                INSERT INTO ""DLN1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""Quantity"", ""InvQty"", ""OpenQty"", ""WhsCode"") VALUES (9871, 0, 'RT9871A', 4, 4, 4, 'RT01');");
+            var doc = JObject.Parse(Put("api/Return/GetDeliveryItemListLine/9871").Content.ReadAsStringAsync().Result);
+            var line = doc["Childs"][0]["Properties"][0];
+            foreach (var quantity in new[] { line["Properties"], line["SubLines"][0]["Properties"] })
+                quantity.First(p => (string)p["Name"] == "Quantity")["Value"] = 2;
+            string Post(string series)
+            {
+                var body = (JObject)doc.DeepClone();
+                ((JArray)body["Header"]).Add(JObject.FromObject(new { Name = "UseDrafts", Value = false }));
+                ((JArray)body["Header"]).Add(JObject.FromObject(new { Name = "Series", Value = series }));
+                using (var client = ServiceHost.Client(ServiceHost.Register()))
+                    return client.PostAsync("api/Return", new StringContent(body.ToString(), Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
+            }
+            Assert.Contains("You must select Document Series", Post(""));
+            Assert.Matches("Return [0-9]+ successfully created", Post("1"));
+            Assert.Equal(1L, System.Convert.ToInt64(TestDatabase.Scalar(@"SELECT COUNT(*) FROM ""ORDN"" WHERE ""CardCode"" = 'C-RT71'")));
+            Assert.Equal(2m, System.Convert.ToDecimal(TestDatabase.Scalar(@"SELECT ""OnHand"" FROM ""OITW"" WHERE ""ItemCode"" = 'RT9871A' AND ""WhsCode"" = 'RT01'")));
+        }
+
         /// A37: a returned batch quantity may not exceed what the customer holds; a quantity must be given.
         [Fact]
         public void A37_AReturnedBatchQuantityIsCheckedAgainstTheStock()
