@@ -168,6 +168,30 @@ namespace Backend.Tests
             Assert.Equal("List is empty. Items are not available", Put("api/ReturnPO/GetGRPOItemListLine/9862").Content.ReadAsStringAsync().Result);
         }
 
+        /// A38: the return to the supplier posted on the goods receipt's lines: a purchase return document and the stock leaves the warehouse.
+        [Fact]
+        public void A38_TheReturnToTheSupplierIsPostedAndTheStockLeaves()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('RP9881A', 'Plain');
+                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('RT01', 'Returns') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('RP9881A', 'RT01', 6);
+                INSERT INTO ""OPDN"" (""DocEntry"", ""DocNum"", ""CardCode"") VALUES (9881, 9881, 'V-RP81');
+                INSERT INTO ""PDN1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""Quantity"", ""OpenQty"", ""InvQty"", ""WhsCode"") VALUES (9881, 0, 'RP9881A', 6, 6, 6, 'RT01');");
+            var doc = JObject.Parse(Put("api/ReturnPO/GetGRPOItemListLine/9881").Content.ReadAsStringAsync().Result);
+            var line = doc["Childs"][0]["Properties"][0];
+            foreach (var quantity in new[] { line["Properties"], line["SubLines"][0]["Properties"] })
+                quantity.First(p => (string)p["Name"] == "Quantity")["Value"] = 4;
+            ((JArray)doc["Header"]).Add(JObject.FromObject(new { Name = "UseDrafts", Value = false }));
+            ((JArray)doc["Header"]).Add(JObject.FromObject(new { Name = "Series", Value = "1" }));
+            using (var client = ServiceHost.Client(ServiceHost.Register()))
+            {
+                var response = client.PostAsync("api/ReturnPO", new StringContent(doc.ToString(), Encoding.UTF8, "application/json")).Result;
+                Assert.True(response.IsSuccessStatusCode, response.Content.ReadAsStringAsync().Result);
+            }
+            Assert.Equal(1L, System.Convert.ToInt64(TestDatabase.Scalar(@"SELECT COUNT(*) FROM ""ORPD"" WHERE ""CardCode"" = 'V-RP81'")));
+            Assert.Equal(2m, System.Convert.ToDecimal(TestDatabase.Scalar(@"SELECT ""OnHand"" FROM ""OITW"" WHERE ""ItemCode"" = 'RP9881A' AND ""WhsCode"" = 'RT01'")));
+        }
+
         /// Serials selected in the serialization workflow go to the batch line once; the selection must match the quantity.
         [Fact]
         public void SelectedSerialsAreCopiedOnceAndMustMatchTheQuantity()
