@@ -79,7 +79,7 @@ namespace CylaLia.WebAPI.Controllers
                 {
                     var businessItem = new BusinessItem();
                     businessItem.LicensePlates.Add(licencePlates);
-                    DocumentsTools.IterateActionOverItemsLicencePlates(businessItem, null, (stu) => { stu["CardCode"] = string.Empty; return false; });
+                    DocumentsTools.IterateActionOverItemsLicencePlates(businessItem, (List<LicensePlate>)null, (stu) => { stu["CardCode"] = string.Empty; return false; });
                 }
             }
 
@@ -197,7 +197,7 @@ namespace CylaLia.WebAPI.Controllers
 
                             var businessItem = new BusinessItem();
                             businessItem.LicensePlates.Add(licensePlates);
-                            List<LicensePlate> iteratedLicensePlates = DocumentsTools.IterateActionOverItemsLicencePlates(businessItem, null, (stu) => { return false; });
+                            List<LicensePlate> iteratedLicensePlates = DocumentsTools.IterateActionOverItemsLicencePlates(businessItem, (List<LicensePlate>)null, (stu) => { return false; });
                             suTools.CheckSUForDocument(value, licensePlates);
 
                             var licensePlateBusinessObject = licensePlates;
