@@ -69,6 +69,37 @@ namespace Backend.Tests
             Assert.False(AutoSU(""));
         }
 
+        /// A20: a received batch goes onto its line as a sub-line; a second scan of it adds to that sub-line.
+        [Fact]
+        public void A20_ReceivedBatchesAreAddedToTheLineOfTheReceiptWithoutBaseDocument()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManBtchNum"") VALUES ('GRN-B', 'Batch item', 'Y') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('GRN1', 'In') ON CONFLICT DO NOTHING;");
+            string Item(string batch, double qty) => "{\"Header\":[{\"Name\":\"ItemCode\",\"Value\":\"GRN-B\"},{\"Name\":\"WhsCode\",\"Value\":\"GRN1\"},{\"Name\":\"WMSLineNum\",\"Value\":0},"
+                + "{\"Name\":\"Type\",\"Value\":\"BN\"},{\"Name\":\"BinEnabled\",\"Value\":false},{\"Name\":\"QuantityCatchWeight\",\"Value\":0},{\"Name\":\"Quantity\",\"Value\":" + qty + "},{\"Name\":\"DistNumber\",\"Value\":\"" + batch + "\"}]}";
+            string doc = "{\"Header\":[{\"Name\":\"TransactionWMS\",\"Value\":" + (int)CylaLia.Tools.Documents.TransactionWMS.GoodsReceipt + "},{\"Name\":\"WhsCode\",\"Value\":\"GRN1\"}],\"Childs\":[{\"Id\":\"Items\",\"Properties\":[]}]}";
+            var first = Put("api/GoodsReceipt/ProcessWorkflow", "{\"BusinessItems\":[" + doc + "," + Item("GRN-B1", 3) + "]}");
+            var placeholder = first.Content.ReadAsStringAsync().Result;
+            Assert.True(first.IsSuccessStatusCode, placeholder);
+            var line = Lines(Put("api/GoodsReceipt/ProcessWorkflow", "{\"BusinessItems\":[" + placeholder + "," + Item("GRN-B1", 2) + "]}")).Single();
+            Assert.Equal(5, double.Parse(Value(line, "Quantity")));
+            Assert.Equal("5", Value(line["SubLines"].Single(), "Quantity"));
+        }
+
+        /// A20: a receipt without base document takes scanned batches only with a batch number and a quantity.
+        [Fact]
+        public void A20_AReceivedItemNeedsABatchNumberAndAQuantity()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManBtchNum"") VALUES ('GRN-B', 'Batch item', 'Y') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('GRN1', 'In') ON CONFLICT DO NOTHING;");
+            string Receive(string batch, double qty) => Put("api/GoodsReceipt/ProcessWorkflow", "{\"BusinessItems\":[{\"Header\":[{\"Name\":\"TransactionWMS\",\"Value\":" + (int)CylaLia.Tools.Documents.TransactionWMS.GoodsReceipt
+                + "}],\"Childs\":[{\"Id\":\"Items\",\"Properties\":[{\"Properties\":[{\"Name\":\"ItemCode\",\"Value\":\"GRN-B\"},{\"Name\":\"WhsCode\",\"Value\":\"GRN1\"},{\"Name\":\"WMSLineNum\",\"Value\":0},{\"Name\":\"Quantity\",\"Value\":0}]}]}]},"
+                + "{\"Header\":[{\"Name\":\"ItemCode\",\"Value\":\"GRN-B\"},{\"Name\":\"WhsCode\",\"Value\":\"GRN1\"},{\"Name\":\"WMSLineNum\",\"Value\":0},{\"Name\":\"Type\",\"Value\":\"BN\"},"
+                + "{\"Name\":\"BinEnabled\",\"Value\":false},{\"Name\":\"Quantity\",\"Value\":" + qty + "},{\"Name\":\"DistNumber\",\"Value\":\"" + batch + "\"}]}]}").Content.ReadAsStringAsync().Result;
+            Assert.Contains("DistNumber cannot be empty", Receive("", 1));
+            Assert.Contains("Quantity must be greater than zero", Receive("GRN-B1", 0));
+        }
+
         /// A37: a delivery's lines for the customer return; a serial the customer already returned is not offered again.
         [Fact]
         public void A37_DeliveryLinesOfferWhatTheCustomerStillHolds()
@@ -83,6 +114,82 @@ namespace Backend.Tests
             var lines = Lines(Put("api/Return/GetDeliveryItemListLine/9851"));
             Assert.Equal(new[] { "4", "1" }, lines.Select(l => Value(l, "OpenQuantity")).ToArray());
             Assert.Equal("RT-S2", Value(lines[1]["SubLines"].Single(), "DistNumber"));
+        }
+
+        /// A37: the customer return posted on the delivery's lines: a return document and the stock back in the warehouse; a series is required.
+        [Fact]
+        public void A37_TheReturnIsPostedAndTheStockComesBack()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('RT9871A', 'Plain');
+                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('RT01', 'Returns') ON CONFLICT DO NOTHING;
+                INSERT INTO ""ODLN"" (""DocEntry"", ""DocNum"", ""CardCode"") VALUES (9871, 9871, 'C-RT71');
+                INSERT INTO ""DLN1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""Quantity"", ""InvQty"", ""OpenQty"", ""WhsCode"") VALUES (9871, 0, 'RT9871A', 4, 4, 4, 'RT01');");
+            var doc = JObject.Parse(Put("api/Return/GetDeliveryItemListLine/9871").Content.ReadAsStringAsync().Result);
+            var line = doc["Childs"][0]["Properties"][0];
+            foreach (var quantity in new[] { line["Properties"], line["SubLines"][0]["Properties"] })
+                quantity.First(p => (string)p["Name"] == "Quantity")["Value"] = 2;
+            string Post(string series)
+            {
+                var body = (JObject)doc.DeepClone();
+                ((JArray)body["Header"]).Add(JObject.FromObject(new { Name = "UseDrafts", Value = false }));
+                ((JArray)body["Header"]).Add(JObject.FromObject(new { Name = "Series", Value = series }));
+                using (var client = ServiceHost.Client(ServiceHost.Register()))
+                    return client.PostAsync("api/Return", new StringContent(body.ToString(), Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
+            }
+            Assert.Contains("You must select Document Series", Post(""));
+            Assert.Matches("Return [0-9]+ successfully created", Post("1"));
+            Assert.Equal(1L, System.Convert.ToInt64(TestDatabase.Scalar(@"SELECT COUNT(*) FROM ""ORDN"" WHERE ""CardCode"" = 'C-RT71'")));
+            Assert.Equal(2m, System.Convert.ToDecimal(TestDatabase.Scalar(@"SELECT ""OnHand"" FROM ""OITW"" WHERE ""ItemCode"" = 'RT9871A' AND ""WhsCode"" = 'RT01'")));
+        }
+
+        /// A37: a returned batch quantity may not exceed what the customer holds; a quantity must be given.
+        [Fact]
+        public void A37_AReturnedBatchQuantityIsCheckedAgainstTheStock()
+        {
+            string Return(double qty) => Put("api/Return/ProcessWorkflow", "{\"BusinessItems\":[{\"Header\":[],\"Childs\":[]},{\"Header\":[{\"Name\":\"ItemCode\",\"Value\":\"RT9851A\"},"
+                + "{\"Name\":\"WhsCode\",\"Value\":\"RT01\"},{\"Name\":\"WMSLineNum\",\"Value\":0},{\"Name\":\"Type\",\"Value\":\"BN\"},{\"Name\":\"DistNumber\",\"Value\":\"RB1\"},"
+                + "{\"Name\":\"Quantity\",\"Value\":" + qty + "},{\"Name\":\"StockQuantity\",\"Value\":2},{\"Name\":\"BinEnabled\",\"Value\":false}]}]}").Content.ReadAsStringAsync().Result;
+            Assert.Contains("Not enough stock quantity", Return(5));
+            Assert.Contains("Quantity must be greater than zero", Return(0));
+        }
+
+        /// A38: a goods receipt's lines for the return to the supplier, only what is still open; a receipt with nothing open is refused.
+        [Fact]
+        public void A38_ReceiptLinesStillOpenAreOfferedForTheReturnToTheSupplier()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('RP9861A', 'Open'), ('RP9861B', 'Returned');
+                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('RT01', 'Returns') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OPDN"" (""DocEntry"", ""DocNum"", ""CardCode"") VALUES (9861, 9861, 'V-RP'), (9862, 9862, 'V-RP');
+                INSERT INTO ""PDN1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""Quantity"", ""OpenQty"", ""InvQty"", ""WhsCode"") VALUES
+                (9861, 0, 'RP9861A', 6, 6, 6, 'RT01'), (9861, 1, 'RP9861B', 2, 0, 2, 'RT01'), (9862, 0, 'RP9861B', 2, 0, 2, 'RT01');");
+            var lines = Lines(Put("api/ReturnPO/GetGRPOItemListLine/9861"));
+            Assert.Equal("RP9861A", Value(lines.Single(), "ItemCode"));
+            Assert.Equal(6, double.Parse(Value(lines.Single(), "OpenQuantity")));
+            Assert.Equal("List is empty. Items are not available", Put("api/ReturnPO/GetGRPOItemListLine/9862").Content.ReadAsStringAsync().Result);
+        }
+
+        /// A38: the return to the supplier posted on the goods receipt's lines: a purchase return document and the stock leaves the warehouse.
+        [Fact]
+        public void A38_TheReturnToTheSupplierIsPostedAndTheStockLeaves()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('RP9881A', 'Plain');
+                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('RT01', 'Returns') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('RP9881A', 'RT01', 6);
+                INSERT INTO ""OPDN"" (""DocEntry"", ""DocNum"", ""CardCode"") VALUES (9881, 9881, 'V-RP81');
+                INSERT INTO ""PDN1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""Quantity"", ""OpenQty"", ""InvQty"", ""WhsCode"") VALUES (9881, 0, 'RP9881A', 6, 6, 6, 'RT01');");
+            var doc = JObject.Parse(Put("api/ReturnPO/GetGRPOItemListLine/9881").Content.ReadAsStringAsync().Result);
+            var line = doc["Childs"][0]["Properties"][0];
+            foreach (var quantity in new[] { line["Properties"], line["SubLines"][0]["Properties"] })
+                quantity.First(p => (string)p["Name"] == "Quantity")["Value"] = 4;
+            ((JArray)doc["Header"]).Add(JObject.FromObject(new { Name = "UseDrafts", Value = false }));
+            ((JArray)doc["Header"]).Add(JObject.FromObject(new { Name = "Series", Value = "1" }));
+            using (var client = ServiceHost.Client(ServiceHost.Register()))
+            {
+                var response = client.PostAsync("api/ReturnPO", new StringContent(doc.ToString(), Encoding.UTF8, "application/json")).Result;
+                Assert.True(response.IsSuccessStatusCode, response.Content.ReadAsStringAsync().Result);
+            }
+            Assert.Equal(1L, System.Convert.ToInt64(TestDatabase.Scalar(@"SELECT COUNT(*) FROM ""ORPD"" WHERE ""CardCode"" = 'V-RP81'")));
+            Assert.Equal(2m, System.Convert.ToDecimal(TestDatabase.Scalar(@"SELECT ""OnHand"" FROM ""OITW"" WHERE ""ItemCode"" = 'RP9881A' AND ""WhsCode"" = 'RT01'")));
         }
 
         /// Serials selected in the serialization workflow go to the batch line once; the selection must match the quantity.

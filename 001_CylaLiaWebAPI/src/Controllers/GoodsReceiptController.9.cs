@@ -1,3 +1,4 @@
+using CylaLia.WMS.API.BusinessObjects.BaseDocuments;
 using CylaLia.Base.Serialization.Extensions;
 using CylaLia.Base.CatchWeight;
 using CylaLia.Base;
@@ -74,8 +75,8 @@ namespace CylaLia.WebAPI.Controllers
                 document = conn.Company.GetBusinessObject(BaseLayer.DI.BoObjectTypes.oInventoryGenEntry);
                 lines = document.Lines;
                 DocumentsTools.SetDocumentProject(conn, document, value, "GoodsReceiptDefaultProject");
-                DocumentsTools DocumentsTools = new DocumentsTools();
-                DocumentsTools.AddDocumentLinesWithoutBaseDocumentNew(CylaLia.Tools.Documents.TransactionWMS.GoodsReceipt, value, conn, lines, DocumentOperationType.Sales, false);
+                DocumentsTools documentsTools = new DocumentsTools();
+                documentsTools.AddDocumentLinesWithoutBaseDocumentNew(CylaLia.Tools.Documents.TransactionWMS.GoodsReceipt, value, conn, lines, DocumentOperationType.Sales, false);
             }
 
             document.DocDueDate = DateTime.Today;

@@ -2,8 +2,10 @@ namespace CylaLia.WebAPI.Controllers
 {
     #region Using
 
+    using CylaLia.WMS.API.BusinessObjects.BaseDocuments;
     using CylaLia.Base.Serialization.Extensions;
     using CylaLia.Base.CatchWeight;
+    using CylaLia.Base.Branches;
     using System;
     using CylaLia.Base.Managers;
     using CylaLia.Tools.CheckPointValidation.Configuration;
