@@ -1,8 +1,5 @@
-using CylaLia.Base.BinInMemory;
 using CylaLia.Base.CatchWeight;
 using CylaLia.SAP;
-using CylaLia.WebAPI.CatchWeight;
-using CylaLia.WebAPI.Exceptions;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.Helper;
 using CylaLia.WebAPI.Model.Placeholders;
@@ -16,7 +13,6 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Http.Formatting;
 using System.Web.Http;
-using CylaLia.SAP.PrintingLabel;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Base.CheckPointValidation;
