@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Collections.Generic;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 using Newtonsoft.Json;
@@ -24,8 +25,7 @@ namespace CylaLia.WebAPI.Model.BusinessItem
             BusinessObject = source.BusinessObject;
         }
 
-        /// The definition the item was made from (null for items the clients send).
-        [JsonIgnore]
+        /// The definition the item was made from; it travels with the item to the client and back.
         public BO.BusinessObject BusinessObject { get; set; }
 
         /// An item of the object's definition: its header properties with their default values, its groups of lines empty.
@@ -43,7 +43,16 @@ namespace CylaLia.WebAPI.Model.BusinessItem
         /// The item as the answer of a request.
         public System.Net.Http.HttpResponseMessage GetResponse(System.Net.HttpStatusCode status = System.Net.HttpStatusCode.OK) => CylaLia.WebAPI.Tools.ResponseTools.GetResponse(this, status);
 
+        /// The document's DocEntry (0 when not set).
+        [JsonIgnore]
+        public int DocEntry => GetValue<int>("DocEntry", 0);
+
         /// The transaction the item belongs to (its TransactionWMS value, number or name).
         public CylaLia.Tools.Documents.TransactionWMS GetTransactionWMS() => GetValue<CylaLia.Tools.Documents.TransactionWMS>("TransactionWMS");
+
+        /// The quantity of the batch already on the item's lines (their sub-lines) of that item.
+        public double GetSelectedBatchQty(string itemCode, string distNumber) =>
+            Childs.Count == 0 ? 0 : Childs[0].Properties.Where(l => string.Equals(l.GetValue<string>("ItemCode"), itemCode, System.StringComparison.InvariantCultureIgnoreCase))
+                .SelectMany(l => l.SubLines).Where(s => s.GetValue<string>("DistNumber") == distNumber).Sum(s => s.GetValue<double>("Quantity"));
     }
 }
