@@ -97,7 +97,7 @@ namespace Backend.Tests
                 INSERT INTO ""OWOR"" (""DocEntry"", ""DocNum"", ""ItemCode"", ""PlannedQty"", ""CmpltQty"", ""Status"", ""Warehouse"") VALUES (9711, 9711, 'GI-RC-P', 5, 1, 'R', 'GI1');");
             string header = @"{""Header"":[{""Name"":""TransactionWMS"",""Value"":" + (int)CylaLia.Tools.Documents.TransactionWMS.ProductionReceipt + "}]}";
             var order = JObject.Parse(Send(HttpMethod.Put, "api/productionorders/receiptdetails?prodOrders=9711", header).Content.ReadAsStringAsync().Result);
-            ((JArray)order["Childs"][0]["Properties"][0]["Properties"]).Add(JObject.Parse(P("OpenQuantity", 5))); // as the receipt screen shows the line
+            ((JArray)order["Childs"][0]["Properties"][0]["Properties"]).Add(JObject.Parse(P("OpenQuantity", 5))); // the open quantity the scan counts the line against (HelperQty reads OpenQuantity)
             string Scan(string gtin) => "{\"BusinessItem\":" + order.ToString(Newtonsoft.Json.Formatting.None) + ",\"ScannerData\":{\"RawData\":" + Newtonsoft.Json.JsonConvert.SerializeObject("]C101" + gtin + "302\u001d10GI-RB1") + "}}";
 
             string token = ServiceHost.Register();

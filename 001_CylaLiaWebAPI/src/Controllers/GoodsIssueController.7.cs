@@ -6,6 +6,7 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using System.Web.Http;
 using CylaLia.Base;
+using CylaLia.Base.Branches;
 using CylaLia.Base.CatchWeight;
 using CylaLia.Base.CheckPointValidation;
 using CylaLia.Base.CustomConfig;

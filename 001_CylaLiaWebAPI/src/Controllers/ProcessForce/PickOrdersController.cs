@@ -8,17 +8,32 @@ using System.Web.Http;
 using CylaLia.Base;
 using CylaLia.Base.CustomQuery;
 using CylaLia.Base.Extensions;
+using CylaLia.Base.GRPO;
+using CylaLia.Base.InventoryTransfer;
 using CylaLia.Base.PopUpOptions.Timer;
+using CylaLia.Base.ProductionIssue;
 using CylaLia.Base.Resources;
 using CylaLia.Base.Tools;
+using CylaLia.Digital2Dynamic.WebAPI.ViewModel;
+using CylaLia.ProcessForce.API.BillOfMaterials;
+using CylaLia.ProcessForce.API.BillOfMaterials.Node;
+using CylaLia.ProcessForce.API.Documents.Interfaces;
+using CylaLia.ProcessForce.API.Extensions;
+using CylaLia.ProcessForce.API.Services;
+using CylaLia.ProcessForce.API.Services.PlanningLoad;
+using CylaLia.ProcessForce.API.Users;
 using CylaLia.Tools;
 using CylaLia.Tools.Documents;
+using CylaLia.Tools.Reports;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
+using CylaLia.WebAPI.Model.Extensions;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Tools;
+using CylaLia.WMS.API.Extensions;
 using CylaLia.WMS.API.Services;
 using NLog;
+using ProductionIssue = CylaLia.Base.ProductionIssue.ProductionIssue;
 
 namespace CylaLia.WebAPI.Controllers.ProcessForce
 {
