@@ -161,6 +161,24 @@ namespace CylaLia.Base.Tools
             line["LineCount"] = line.SubLines.Count;
         }
 
+        /// The storage unit's contents in the document's units: each content line of an item the document has in another unit
+        /// (NumPerMsr base units per unit) gets its quantities (and its batches') divided by NumPerMsr and the document line's UoM.
+        public static void RecalculateSUQtyForDifferentUoM(BusinessItem doc, BusinessItem su)
+        {
+            if (doc.Childs.Count == 0 || su.Childs.Count == 0) return;
+            foreach (var line in su.Childs[0].Properties)
+            {
+                var docLine = doc.Childs[0].Properties.FirstOrDefault(l => string.Equals(l.GetValue<string>("ItemCode"), line.GetValue<string>("ItemCode"), System.StringComparison.InvariantCultureIgnoreCase));
+                double perUnit = docLine?.GetValue("NumPerMsr", 1d) ?? 1;
+                if (perUnit <= 0 || perUnit == 1) continue;
+                if (!line.Properties.ContainsKey("QuantityBaseUnits")) line["QuantityBaseUnits"] = line.GetValue<double>("Quantity");
+                line["Quantity"] = line.GetValue<double>("Quantity") / perUnit;
+                line["NumPerMsr"] = perUnit;
+                line["UoM"] = docLine.GetValue<string>("UoM");
+                line.SubLines.ForEach(sub => sub["Quantity"] = sub.GetValue<double>("Quantity") / perUnit);
+            }
+        }
+
         /// Attaches the storage unit to the document (in place of an attached unit of the same SUCode); entireSU tells whether the whole unit was taken.
         public static void AddSUToParent(BusinessItem parent, BusinessItem su, bool entireSU = true)
         {
@@ -188,10 +206,15 @@ namespace CylaLia.Base.Tools
             return line;
         }
 
+        /// The same without the item name.
+        public static SubBusinessItemContainer AddLineToBusinessItem(SubBusinessItem c, string itemCode, string whsCode, string toWhsCode, string cardCode, string displayQty, string uom, string itemType,
+            double baseDocEntry, double baseDocLineNum, double quantity, double openQuantity, double quantityBaseUnits, string displayPackQty, string completed) =>
+            AddLineToBusinessItem(c, itemCode, "", whsCode, toWhsCode, cardCode, displayQty, uom, itemType, baseDocEntry, baseDocLineNum, quantity, openQuantity, quantityBaseUnits, displayPackQty, completed);
+
         /// Adds a document line (item "IT" or storage unit "SU") with the next WMSLineNum and returns it.
         public static SubBusinessItemContainer AddLineToBusinessItem(SubBusinessItem c, string itemCode, string itemName, string whsCode, string toWhsCode, string cardCode,
-            string displayQty, string uom, string itemType, double baseDocEntry, double baseDocLineNum, double quantity, double openQuantity, double quantityBaseUnits,
-            object displayPackQty, string completed = "0", string manageType = "", string highlighted = null, bool isExistingSU = false)
+            string displayQty, string uom, string itemType, double baseDocEntry = 0, double baseDocLineNum = 0, double quantity = 0, double openQuantity = 0, double quantityBaseUnits = 0,
+            object displayPackQty = null, string completed = "0", string manageType = "", string highlighted = null, bool isExistingSU = false)
         {
             var line = new SubBusinessItemContainer();
             line["WMSLineNum"] = c.Properties.Count == 0 ? 0 : c.Properties.Max(ln => ln.GetValue<int>("WMSLineNum")) + 1;
@@ -208,7 +231,7 @@ namespace CylaLia.Base.Tools
             line["Quantity"] = quantity;
             line["OpenQuantity"] = openQuantity;
             line["QuantityBaseUnits"] = quantityBaseUnits;
-            line["DisplayPackQty"] = displayPackQty;
+            line["DisplayPackQty"] = displayPackQty ?? "";
             line["Completed"] = completed;
             line["ManageType"] = manageType;
             line["Highlighted"] = highlighted == "true";
