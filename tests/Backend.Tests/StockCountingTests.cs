@@ -1,5 +1,8 @@
 using System;
 using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Text;
 using Xunit;
 using static Backend.Tests.ServiceHost;
 
@@ -18,6 +21,18 @@ namespace Backend.Tests
             var rows = Put(Client(Token.Value), "api/stockcounting/list?pageSize=1000", Header(("TransactionWMS", 0)));
             var remarks = Column(rows, "Remarks").Where(r => r != null && r.StartsWith("A45")).ToArray();
             Assert.Equal(new[] { "A45 open" }, remarks);
+        }
+
+        [Fact]
+        public void WmsCountingHeaderIsAddedOnceUnderItsNameAndListed()
+        {
+            var client = Client(Token.Value);
+            HttpResponseMessage Add(string name) => client.PostAsync("api/stockcountingwms/addheader?headerName=" + name, new StringContent(Header(("TransactionWMS", 0)), Encoding.UTF8, "application/json")).Result;
+            Assert.Equal(HttpStatusCode.Created, Add("A46-COUNT").StatusCode);
+            Assert.Contains("Stock counting with that name already exists", Add("A46-COUNT").Content.ReadAsStringAsync().Result);
+            Assert.Contains("Stock counting name cannot be empty", Add("").Content.ReadAsStringAsync().Result);
+            var names = Column(Put(client, "api/stockcountingwms/list?pageSize=1000", Header(("TransactionWMS", 0))), "Name");
+            Assert.Single(names, n => n == "A46-COUNT");
         }
     }
 }
