@@ -9,7 +9,7 @@ using static Backend.Tests.ServiceHost;
 
 namespace Backend.Tests
 {
-    /// <summary>A57 common UI helpers (general: existing item selection).</summary>
+    /// <summary>A57 common UI helpers (general: process workflow, existing item selection).</summary>
     public class CommonTests
     {
         /// One registered connection for the class: the test company allows few connections.
@@ -30,6 +30,20 @@ namespace Backend.Tests
             Assert.Contains("Not enough stock quantity", Select(5).Content.ReadAsStringAsync().Result);
             var line = JToken.Parse(Select(3).Content.ReadAsStringAsync().Result)["Childs"][0]["Properties"][0]["Properties"];
             Assert.Equal(new[] { "3", "7", "A57W" }, new[] { Value(line, "Quantity"), Value(line, "OpenQuantity"), Value(line, "WhsCode") });
+        }
+
+        [Fact]
+        public void ProcessWorkflowAddsTheScannedBatchToItsLineOrLeavesTheDocumentWhenSavingIsOff()
+        {
+            JToken Process(bool canSave) => Put(Client(Token.Value), "api/general/processworkflow", "{\"BusinessItems\":[{\"Header\":[{\"Name\":\"ItemCode\",\"Value\":\"A57-P\"}],"
+                + "\"BusinessObject\":{\"Childs\":[]},\"Childs\":[{\"Id\":\"Items\",\"Properties\":[{\"Properties\":[{\"Name\":\"WMSLineNum\",\"Value\":0},{\"Name\":\"ItemCode\",\"Value\":\"A57-P\"},"
+                + "{\"Name\":\"Quantity\",\"Value\":1.0},{\"Name\":\"OpenQuantity\",\"Value\":3.0}]}]}]}," + Header(("CanSave", canSave), ("ItemCode", "A57-P"), ("WMSLineNum", 0), ("BinEnabled", false),
+                ("LplEnabled", false), ("Type", "BN"), ("Quantity", 2.0), ("WhsCode", "A57W"), ("BatchNumber", "A57-LOT"), ("SupplierBatch", "")) + "]}");
+            var line = Process(true)["Childs"][0]["Properties"][0];
+            Assert.Equal(new[] { "3", "1" }, new[] { Value(line["Properties"], "Quantity"), Value(line["Properties"], "Completed") });
+            Assert.Equal("A57-LOT", Value(line["BatchNumbers"][0]["Properties"], "DistNumber"));
+            var untouched = Process(false);
+            Assert.Equal(new[] { "A57-P", "1" }, new[] { Value(untouched["Header"], "ItemCode"), Value(untouched["Childs"][0]["Properties"][0]["Properties"], "Quantity") });
         }
     }
 }
