@@ -1,4 +1,5 @@
 using System;
+using CylaLia.WMS.API.Services.InventoryCounting;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;

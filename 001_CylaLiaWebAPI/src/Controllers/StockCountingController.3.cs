@@ -5,6 +5,7 @@ using System.Net.Http;
 using System.Web.Http;
 using CylaLia.BaseLayer.DI;
 using CylaLia.Connection;
+using CylaLia.WMS.API.Services.InventoryCounting;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Model;

@@ -10,6 +10,7 @@ using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.Tools.Documents;
 using CylaLia.Tools.CheckPointValidation.Configuration;
 using System.Diagnostics;
+using CylaLia.WMS.API.Services.InventoryCounting;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Base;
@@ -100,7 +101,7 @@ namespace CylaLia.WebAPI.Controllers
                         var itemCode1 = line.ItemCode;
                         var warehouseCode = line.WarehouseCode;
                         bool isWarehouseManagedByBins =
-                            Connection.BinEnabled(warehouseCode);
+                            Connection.BinEnabled((string)warehouseCode);
                         if (linesDimensions != null && isWarehouseManagedByBins)
                         {
                             int baseEntry = line.BinEntry;

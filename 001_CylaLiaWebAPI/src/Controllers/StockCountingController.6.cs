@@ -74,7 +74,7 @@ namespace CylaLia.WebAPI.Controllers
                 if (string.IsNullOrEmpty(batch))
                 { // Try Parse Text
                     itemCode = CylaLia.WebAPI.Tools.Extensions.ItemsExtensions.GetItemCode(Connection, decoder.RawData);
-                    businessItem["DistNumber"] = decoder.RawData.IsBatchNumber(Connection) ? decoder.RawData : "";
+                    businessItem["DistNumber"] = Connection.IsBatchNumber(decoder.RawData) ? decoder.RawData : "";
                 }
                 // Without an item code from the identifier, the batch or the raw text, the scan
                 // cannot be counted.
@@ -147,7 +147,7 @@ namespace CylaLia.WebAPI.Controllers
                 // item code they left empty and overwrites DistNumber with the raw text only when
                 // that text is itself a known batch number, or with an empty string otherwise.
                 itemCode = CylaLia.WebAPI.Tools.Extensions.ItemsExtensions.GetItemCode(Connection, decoder.RawData);
-                businessItem["DistNumber"] = decoder.RawData.IsBatchNumber(Connection) ? decoder.RawData : "";
+                businessItem["DistNumber"] = Connection.IsBatchNumber(decoder.RawData) ? decoder.RawData : "";
             }
 
             int binAbsEntry;

@@ -3,11 +3,9 @@ using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.Tools.Documents;
 using System.Net.Http;
-using static CylaLia.WebAPI.Model.Tools.BusinessItemBuilderTool;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 using System.Net.Http.Headers;
 using Newtonsoft.Json;
-using static CylaLia.WebAPI.Model.BusinessItem.BusinessItemWorkflow;
 
 namespace CylaLia.WebAPI.Controllers
 {

@@ -8,7 +8,7 @@ using CylaLia.WebAPI.Model.BusinessItem;
 namespace CylaLia.WMS.API.Services.InventoryCounting
 {
     /// One WMS stock counting (header @CT_WMS_OSCH of that Code) and its counted lines (@CT_WMS_SCH1).
-    public class InventoryCountingSerivice
+    public partial class InventoryCountingSerivice
     {
         private readonly WMSConnection conn;
 
