@@ -41,5 +41,24 @@ namespace Backend.Tests
             item = Put(client, "api/BatchNumbers/Generate", Header(("ItemCode", "A15-I")));
             Assert.Equal(System.DateTime.Now.ToString("yyyy-MM-dd"), (string)item["Header"].First(p => (string)p["Name"] == "BatchNumber")["Value"]);
         }
+
+        [Fact]
+        public void BatchScanWithBinTakesTheBatchesFirstBinOrRefusesAnUnknownBatch()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"", ""BinActivat"") VALUES ('A15W', 'A15', 'Y');
+                INSERT INTO ""OBIN"" (""AbsEntry"", ""BinCode"", ""WhsCode"") VALUES (915001, 'A15W-01', 'A15W');
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManBtchNum"") VALUES ('A15-BI', 'A15 item', 'Y');
+                INSERT INTO ""OBTN"" (""AbsEntry"", ""ItemCode"", ""SysNumber"", ""DistNumber"") VALUES (915101, 'A15-BI', 1, 'A15-LOT');
+                INSERT INTO ""OBBQ"" (""ItemCode"", ""SnBMDAbs"", ""BinAbs"", ""WhsCode"", ""OnHandQty"") VALUES ('A15-BI', 915101, 915001, 'A15W', 5);
+                INSERT INTO ""@CT_WMS_OCCT"" (""Code"", ""Name"", ""U_Value"") VALUES ('WorkflowStep_ARInvoiceCorrection_ItemDetailsBatchWorkflow', 'A15', 'Mixed');");
+            // The settings are read when the connection opens.
+            var token = ServiceHost.Register();
+            CylaLia.WebAPI.Tools.IdentityTools.Manager.RegisterBarCodeScanner(new HttpRequestMessage(), CylaLia.Connection.ConnectionManager.Manager.GetConnection(token), token);
+            JToken Scan(string raw) => Put(ServiceHost.Client(token), "api/BatchNumbers/Scanner/BatchWithBin", "{\"ScannerData\":{\"RawData\":\"" + raw + "\"},\"PlaceHolder\":{\"BusinessItems\":["
+                + Header(("TransactionWMS", (int)CylaLia.Tools.Documents.TransactionWMS.ARInvoiceCorrection)) + "," + Header(("ItemCode", "A15-BI"), ("WhsCode", "A15W"), ("BinAbsEntry", 0)) + "]}}");
+            var item = Scan("A15-LOT");
+            Assert.Equal(new[] { "A15-LOT", "915001" }, new[] { "DistNumber", "BinAbsEntry" }.Select(n => (string)item["Header"].First(h => (string)h["Name"] == n)["Value"]));
+            Assert.Contains("Batch doesn't exist", Scan("A15-NONE").ToString());
+        }
     }
 }
