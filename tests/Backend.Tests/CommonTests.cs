@@ -9,7 +9,7 @@ using static Backend.Tests.ServiceHost;
 
 namespace Backend.Tests
 {
-    /// <summary>A57 common UI helpers (general: process workflow, existing item selection).</summary>
+    /// <summary>A57 common UI helpers (common: add item; general: process workflow, existing item selection).</summary>
     public class CommonTests
     {
         /// One registered connection for the class: the test company allows few connections.
@@ -44,6 +44,20 @@ namespace Backend.Tests
             Assert.Equal("A57-LOT", Value(line["BatchNumbers"][0]["Properties"], "DistNumber"));
             var untouched = Process(false);
             Assert.Equal(new[] { "A57-P", "1" }, new[] { Value(untouched["Header"], "ItemCode"), Value(untouched["Childs"][0]["Properties"][0]["Properties"], "Quantity") });
+        }
+
+        [Fact]
+        public void AddItemPutsTheItemOnTheDocumentOrRefusesMoreThanTheStock()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('A57-A', 'A57 add');
+                INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('A57-A', 'A57W', 4);");
+            string Add(double qty) => Client(Token.Value).PutAsync("api/common/additem", new StringContent("{\"BusinessItems\":[" + Header(("TransactionWMS", 0)) + ","
+                + Header(("ItemCode", "A57-A"), ("ItemName", "A57 add"), ("WhsCode", "A57W"), ("Quantity", qty), ("ManageType", "N"), ("DistNumber", ""), ("BinAbs", 0), ("UoM", "")) + "]}",
+                Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
+            Assert.Contains("Not enough stock quantity", Add(5));
+            var line = JToken.Parse(Add(3))["Childs"][0]["Properties"][0];
+            Assert.Equal("A57-A", Value(line["Properties"], "ItemCode"));
+            Assert.Equal("3", Value(line["SubLines"][0]["Properties"], "Quantity"));
         }
     }
 }
