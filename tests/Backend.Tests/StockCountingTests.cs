@@ -8,7 +8,7 @@ using static Backend.Tests.ServiceHost;
 
 namespace Backend.Tests
 {
-    /// <summary>A45 inventory counting (ERP), A46 WMS stock counting.</summary>
+    /// <summary>A45 inventory counting (ERP): list, adding an item; A46 WMS stock counting headers.</summary>
     public class StockCountingTests
     {
         /// One registered connection for the class: the test company allows few connections.
@@ -33,6 +33,19 @@ namespace Backend.Tests
             Assert.Contains("Stock counting name cannot be empty", Add("").Content.ReadAsStringAsync().Result);
             var names = Column(Put(client, "api/stockcountingwms/list?pageSize=1000", Header(("TransactionWMS", 0))), "Name");
             Assert.Single(names, n => n == "A46-COUNT");
+        }
+
+        [Fact]
+        public void AddingAnItemToACountingAddsItsLineAndCountsTheQuantity()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('A45W', 'A45');
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('A45-I', 'A45 item'), ('A45-J', 'A45 other');
+                INSERT INTO ""OINC"" (""DocEntry"", ""DocNum"", ""Status"") VALUES (945010, 945010, 'O');
+                INSERT INTO ""INC1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""WhsCode"") VALUES (945010, 0, 'A45-J', 'A45W');");
+            var response = Client(Token.Value).PostAsync("api/stockcounting?docEntry=945010&itemCode=A45-I&whsCode=A45W", new StringContent("{\"WorkflowID\":\"StockCounting\"," + Header(("ItemCode", "A45-I"), ("DocEntry", 945010),
+                ("Quantity", 2.0), ("InvUoM", "Y"), ("DistNumber", "")).Substring(1), Encoding.UTF8, "application/json")).Result;
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Equal(2.0, Convert.ToDouble(TestDatabase.Scalar(@"SELECT ""CountQty"" FROM ""INC1"" WHERE ""DocEntry"" = 945010 AND ""ItemCode"" = 'A45-I'")));
         }
     }
 }
