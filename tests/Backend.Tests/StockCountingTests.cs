@@ -47,5 +47,22 @@ namespace Backend.Tests
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             Assert.Equal(2.0, Convert.ToDouble(TestDatabase.Scalar(@"SELECT ""CountQty"" FROM ""INC1"" WHERE ""DocEntry"" = 945010 AND ""ItemCode"" = 'A45-I'")));
         }
+
+        [Fact]
+        public void ScanningAnItemCountsItOnItsLineAndAnUnknownCodeChangesNothing()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('A45V', 'A45');
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""CodeBars"") VALUES ('A45-S', 'A45 scanned', '09450000000019');
+                INSERT INTO ""OINC"" (""DocEntry"", ""DocNum"", ""Status"") VALUES (945020, 945020, 'O');
+                INSERT INTO ""INC1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""WhsCode"") VALUES (945020, 0, 'A45-J', 'A45V');");
+            var token = ServiceHost.Register();
+            CylaLia.WebAPI.Tools.IdentityTools.Manager.RegisterBarCodeScanner(new HttpRequestMessage(), CylaLia.Connection.ConnectionManager.Manager.GetConnection(token), token);
+            string Scan(string raw, string whs) => Client(token).PutAsync("api/stockcounting/scanner", new StringContent("{\"ScannerData\":{\"RawData\":\"" + raw + "\"},\"BusinessItem\":{\"WorkflowID\":\"StockCounting\","
+                + Header(("DocEntry", 945020), ("WhsCode", whs), ("InvUoM", "Y"), ("DistNumber", "")).Substring(1) + "}", Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
+            Assert.Contains("\"ScanAction\"", Scan("(01)09450000000019(30)2", "A45V"));
+            Assert.Equal(2.0, Convert.ToDouble(TestDatabase.Scalar(@"SELECT ""CountQty"" FROM ""INC1"" WHERE ""DocEntry"" = 945020 AND ""ItemCode"" = 'A45-S'")));
+            // A code that is no item, unit or warehouse is taken for an unknown unit: the item comes back untouched.
+            Assert.DoesNotContain("\"ItemCode\"", Scan("A45-NOTHING", ""));
+        }
     }
 }
