@@ -13,11 +13,13 @@ namespace CylaLia.WebAPI.Controllers
     using CylaLia.Connection;
     using CylaLia.Core2.DI.Setup.UDO.Model;
     using CylaLia.Tools.SQL;
+    using CylaLia.Tools.UDF;
     using CylaLia.WebAPI.Model.BusinessItem;
     using CylaLia.WebAPI.Model.Helper;
     using CylaLia.WebAPI.Model.Placeholders;
     using CylaLia.WebAPI.Tools;
     using CylaLia.WMS.API.BOCache;
+    using CylaLia.WMS.API.Services.InventoryCounting.UDF;
     using Model.TimeActionFilter;
     using Newtonsoft.Json.Linq;
     using OpenNETCF.IoC;

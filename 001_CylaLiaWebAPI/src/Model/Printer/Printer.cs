@@ -116,7 +116,7 @@ namespace CylaLia.WebAPI.Model.Printer
         public BusinessProperties RawValues { get; private set; }
 
         /// Prints the labels of the document (or of the key text) the given number of times, also when the settings don't print after adding.
-        public void PrintAfterAddDoc(int docEntry, string itemInfoCode, int numberOfCopies, bool dontConsiderSettings)
+        public void PrintAfterAddDoc(int docEntry, string itemInfoCode, int numberOfCopies, bool dontConsiderSettings = false)
         {
             if (dontConsiderSettings && StatusConnect) StatusAdd = true;
             for (int i = 0; i < numberOfCopies; i++) PrintAfterAddDoc(docEntry, itemInfoCode);

@@ -10,7 +10,7 @@ namespace CylaLia.WebAPI.Model.UI.AppDescription
         public int Top { get; set; }
         public int Width { get; set; }
         public int Height { get; set; }
-        public float FontSize { get; set; }
+        public double FontSize { get; set; }
         public string BackgroundColor { get; set; }
         public int ForeColor { get; set; }
         public string CustomPropertyBinding { get; set; }
