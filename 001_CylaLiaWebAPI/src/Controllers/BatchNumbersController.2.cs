@@ -6,9 +6,7 @@ using CylaLia.Connection;
 
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.Extensions;
 using CylaLia.WebAPI.Model.Placeholders;
-using CylaLia.WebAPI.Model.SAP;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Tools;
 using Newtonsoft.Json;
@@ -54,10 +52,10 @@ namespace CylaLia.WebAPI.Controllers
 
             // GoodsReceiptPO is the reader used when WorkflowID matches none of the three known
             // workflows.
-            var reader = new CustomFieldWorkflowReader(connection, Tools.Documents.TransactionWMS.GoodsReceiptPO);
-            if (header.WorkflowID.Equals("GoodsReceipt", StringComparison.InvariantCultureIgnoreCase)) reader = new CustomFieldWorkflowReader(connection, Tools.Documents.TransactionWMS.GoodsReceipt);
-            else if (header.WorkflowID.Equals("GoodsReceiptPO", StringComparison.InvariantCultureIgnoreCase)) reader = new CustomFieldWorkflowReader(connection, Tools.Documents.TransactionWMS.GoodsReceiptPO);
-            else if (header.WorkflowID.Equals("SAPProductionReceipt", StringComparison.InvariantCultureIgnoreCase)) reader = new CustomFieldWorkflowReader(connection, Tools.Documents.TransactionWMS.SAPProductionReceipt);
+            var reader = new CustomFieldWorkflowReader(connection, CylaLia.Tools.Documents.TransactionWMS.GoodsReceiptPO);
+            if (header.WorkflowID.Equals("GoodsReceipt", StringComparison.InvariantCultureIgnoreCase)) reader = new CustomFieldWorkflowReader(connection, CylaLia.Tools.Documents.TransactionWMS.GoodsReceipt);
+            else if (header.WorkflowID.Equals("GoodsReceiptPO", StringComparison.InvariantCultureIgnoreCase)) reader = new CustomFieldWorkflowReader(connection, CylaLia.Tools.Documents.TransactionWMS.GoodsReceiptPO);
+            else if (header.WorkflowID.Equals("SAPProductionReceipt", StringComparison.InvariantCultureIgnoreCase)) reader = new CustomFieldWorkflowReader(connection, CylaLia.Tools.Documents.TransactionWMS.SAPProductionReceipt);
 
             // Matches the header's first child line by WMSLineNum; if none matches, selectedLine
             // is null and null is passed as the sub line.

@@ -2,10 +2,8 @@
 using CylaLia.Base;
 using CylaLia.Base.BatchManager;
 using CylaLia.Base.CustomQuery;
-using CylaLia.Base.CustomQuery.FunctionBinders;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Batches;
-using CylaLia.Base.Extensions.ItemQuantityTools;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Connection;
 using CylaLia.Tools.CustomQuery;
@@ -42,7 +40,7 @@ namespace CylaLia.WebAPI.Controllers
                     if (bi != null)
                         objects.BusinessItems[i] = bi;
                 }
-            uint RecordCount = 0;
+            int RecordCount = 0;
             int LimitRecordCount = 0;
 
             var response = new HttpResponseMessage();

@@ -1,4 +1,5 @@
 using CylaLia.Base.BatchManager;
+using CylaLia.Base.WorkflowStepSettings;
 using CylaLia.Base.CustomQuery;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Batches;
@@ -6,7 +7,6 @@ using CylaLia.Base.Tools;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
-using CylaLia.WebAPI.Model.Queries.Items;
 using System.Collections.Generic;
 using System.Linq;
 using CylaLia.Tools.Documents;

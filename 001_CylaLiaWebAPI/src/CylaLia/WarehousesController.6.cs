@@ -96,7 +96,7 @@ namespace CylaLia
 							batchNr = BusinessItem2.GetValue<string>("DistNumber", null);
 						else if (BusinessItem2.Header.Exists(k => k.Name.EqualsICIC("SerialNumber")))
 							batchNr = BusinessItem2.GetValue<string>("SerialNumber", null);
-						sum = connection.BatchOnHandQuantityForBin(transactionType, batchNr, itemcode, binAbsEntry: binAbsEntry,
+						sum = connection.BatchOnHandQuantityForBin(transactionType, batchNr, itemcode, binAbs: binAbsEntry,
 							itemNumPerMsr: numPerMsr, ignoreCurrentDocument: true);
 
 						bool ignoreReleease = transactionType == TransactionWMS.KindOfBatchRelease;
