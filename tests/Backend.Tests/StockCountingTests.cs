@@ -1,11 +1,14 @@
 using System;
 using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Text;
 using Xunit;
 using static Backend.Tests.ServiceHost;
 
 namespace Backend.Tests
 {
-    /// <summary>A45 inventory counting (ERP), A46 WMS stock counting.</summary>
+    /// <summary>A45 inventory counting (ERP): list, adding an item; A46 WMS stock counting headers.</summary>
     public class StockCountingTests
     {
         /// One registered connection for the class: the test company allows few connections.
@@ -18,6 +21,48 @@ namespace Backend.Tests
             var rows = Put(Client(Token.Value), "api/stockcounting/list?pageSize=1000", Header(("TransactionWMS", 0)));
             var remarks = Column(rows, "Remarks").Where(r => r != null && r.StartsWith("A45")).ToArray();
             Assert.Equal(new[] { "A45 open" }, remarks);
+        }
+
+        [Fact]
+        public void WmsCountingHeaderIsAddedOnceUnderItsNameAndListed()
+        {
+            var client = Client(Token.Value);
+            HttpResponseMessage Add(string name) => client.PostAsync("api/stockcountingwms/addheader?headerName=" + name, new StringContent(Header(("TransactionWMS", 0)), Encoding.UTF8, "application/json")).Result;
+            Assert.Equal(HttpStatusCode.Created, Add("A46-COUNT").StatusCode);
+            Assert.Contains("Stock counting with that name already exists", Add("A46-COUNT").Content.ReadAsStringAsync().Result);
+            Assert.Contains("Stock counting name cannot be empty", Add("").Content.ReadAsStringAsync().Result);
+            var names = Column(Put(client, "api/stockcountingwms/list?pageSize=1000", Header(("TransactionWMS", 0))), "Name");
+            Assert.Single(names, n => n == "A46-COUNT");
+        }
+
+        [Fact]
+        public void AddingAnItemToACountingAddsItsLineAndCountsTheQuantity()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('A45W', 'A45');
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('A45-I', 'A45 item'), ('A45-J', 'A45 other');
+                INSERT INTO ""OINC"" (""DocEntry"", ""DocNum"", ""Status"") VALUES (945010, 945010, 'O');
+                INSERT INTO ""INC1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""WhsCode"") VALUES (945010, 0, 'A45-J', 'A45W');");
+            var response = Client(Token.Value).PostAsync("api/stockcounting?docEntry=945010&itemCode=A45-I&whsCode=A45W", new StringContent("{\"WorkflowID\":\"StockCounting\"," + Header(("ItemCode", "A45-I"), ("DocEntry", 945010),
+                ("Quantity", 2.0), ("InvUoM", "Y"), ("DistNumber", "")).Substring(1), Encoding.UTF8, "application/json")).Result;
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Equal(2.0, Convert.ToDouble(TestDatabase.Scalar(@"SELECT ""CountQty"" FROM ""INC1"" WHERE ""DocEntry"" = 945010 AND ""ItemCode"" = 'A45-I'")));
+        }
+
+        [Fact]
+        public void ScanningAnItemCountsItOnItsLineAndAnUnknownCodeChangesNothing()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('A45V', 'A45');
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""CodeBars"") VALUES ('A45-S', 'A45 scanned', '09450000000019');
+                INSERT INTO ""OINC"" (""DocEntry"", ""DocNum"", ""Status"") VALUES (945020, 945020, 'O');
+                INSERT INTO ""INC1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""WhsCode"") VALUES (945020, 0, 'A45-J', 'A45V');");
+            var token = ServiceHost.Register();
+            CylaLia.WebAPI.Tools.IdentityTools.Manager.RegisterBarCodeScanner(new HttpRequestMessage(), CylaLia.Connection.ConnectionManager.Manager.GetConnection(token), token);
+            string Scan(string raw, string whs) => Client(token).PutAsync("api/stockcounting/scanner", new StringContent("{\"ScannerData\":{\"RawData\":\"" + raw + "\"},\"BusinessItem\":{\"WorkflowID\":\"StockCounting\","
+                + Header(("DocEntry", 945020), ("WhsCode", whs), ("InvUoM", "Y"), ("DistNumber", "")).Substring(1) + "}", Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
+            Assert.Contains("\"ScanAction\"", Scan("(01)09450000000019(30)2", "A45V"));
+            Assert.Equal(2.0, Convert.ToDouble(TestDatabase.Scalar(@"SELECT ""CountQty"" FROM ""INC1"" WHERE ""DocEntry"" = 945020 AND ""ItemCode"" = 'A45-S'")));
+            // A code that is no item, unit or warehouse is taken for an unknown unit: the item comes back untouched.
+            Assert.DoesNotContain("\"ItemCode\"", Scan("A45-NOTHING", ""));
         }
     }
 }
