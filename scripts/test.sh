@@ -14,6 +14,9 @@ python3 - "$out" <<'PY'
 import re, sys
 t = open(sys.argv[1]).read()
 m = re.search(r'Failed:\s*(\d+),\s*Passed:\s*(\d+)', t)
-print('%s passed, %s failed' % (m.group(2), m.group(1)) if m else '0 passed, 1 failed')
+aborted = 'Test Run Aborted' in t
+print('%s passed, %d failed' % (m.group(2), int(m.group(1)) + aborted) if m else '0 passed, 1 failed')
+sys.exit(1 if aborted or not m else 0)
 PY
+[ $? -ne 0 ] && rc=1
 exit $rc
