@@ -17,15 +17,6 @@ namespace Backend.Tests
     /// <summary>Jobs A22-A28 (A21 is in InventoryTransferTests) (inventory transfers, requests, put-away, quick SU transfer) through the service's pipeline.</summary>
     public class InventoryTransferJobTests
     {
-        /// Item <paramref name="item"/> with <paramref name="qty"/> on hand in warehouse FROM of the pair (from, to), neither bin-enabled.
-        private static void Stock(string item, string from, string to, double qty) => TestDatabase.Execute($@"
-            DELETE FROM ""OITM"" WHERE ""ItemCode"" = '{item}';
-            DELETE FROM ""OITW"" WHERE ""ItemCode"" = '{item}';
-            DELETE FROM ""OWHS"" WHERE ""WhsCode"" IN ('{from}', '{to}');
-            INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""InvntryUom"") VALUES ('{item}', 'IT test item', 'pcs');
-            INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('{from}', '{from}'), ('{to}', '{to}');
-            INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('{item}', '{from}', {qty}), ('{item}', '{to}', 0);");
-
         private static decimal OnHand(string item, string whs) => (decimal)TestDatabase.Scalar($@"SELECT ""OnHand"" FROM ""OITW"" WHERE ""ItemCode"" = '{item}' AND ""WhsCode"" = '{whs}'");
 
         private static SubBusinessItemContainer Line(string item, string from, string to, double qty)
@@ -40,7 +31,7 @@ namespace Backend.Tests
         [Fact(Skip = "api/inventorytransfer/AddNewItem (InventoryTransfersController.19) is not in the build yet: it calls .20's scanner, which waits on ExistingSUActionTools, SUMainUdfManager (.2) and .7's undefined ProcessItemWorkflow form")]
         public void A22_AddNewItemPutsALineOnTheTransferAndRefusesAnEmptyCode()
         {
-            Stock("ITS-I1", "ITS-A", "ITS-B", 5);
+            InventoryTransferTests.Stock("ITS-I1", "ITS-A", "ITS-B", 5);
             using (var client = ServiceHost.Client(ServiceHost.Register()))
             {
                 var doc = new BusinessItem();
@@ -56,7 +47,7 @@ namespace Backend.Tests
         [Fact]
         public void A28_QuickTransferMovesTheWholeUnitAndItsStock()
         {
-            Stock("ITU-I1", "ITU-A", "ITU-B", 6);
+            InventoryTransferTests.Stock("ITU-I1", "ITU-A", "ITU-B", 6);
             TestDatabase.Execute(@"
                 DELETE FROM ""@CT_WMS_STU1"" WHERE ""Code"" = 'ITU28'; DELETE FROM ""@CT_WMS_OSTU"" WHERE ""U_Code"" = 'ITU28';
                 INSERT INTO ""@CT_WMS_OSTU"" (""Code"", ""DocEntry"", ""U_Code"", ""U_SSCC"", ""U_Status"", ""U_WhsCode"", ""U_BinAbs"", ""U_Parent"", ""CreateDate"", ""CreateTime"")

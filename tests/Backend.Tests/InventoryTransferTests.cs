@@ -19,7 +19,7 @@ namespace Backend.Tests
     public class InventoryTransferTests
     {
         /// Item <paramref name="item"/> with <paramref name="qty"/> on hand in warehouse FROM of the pair (from, to), neither bin-enabled.
-        private static void Stock(string item, string from, string to, double qty) => TestDatabase.Execute($@"
+        internal static void Stock(string item, string from, string to, double qty) => TestDatabase.Execute($@"
             DELETE FROM ""OITM"" WHERE ""ItemCode"" = '{item}';
             DELETE FROM ""OITW"" WHERE ""ItemCode"" = '{item}';
             DELETE FROM ""OWHS"" WHERE ""WhsCode"" IN ('{from}', '{to}');
