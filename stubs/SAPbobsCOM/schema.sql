@@ -197,6 +197,11 @@ ALTER TABLE "INC3" ADD COLUMN IF NOT EXISTS "CounterRole" int;
 -- gi
 -- The manufacturing add-on's additional batch details (one row per batch: item and batch number).
 CREATE TABLE IF NOT EXISTS "@CT_PF_OABT" ("DocEntry" int PRIMARY KEY, "Code" varchar(50), "U_ItemCode" varchar(50), "U_DistNumber" varchar(100));
+-- The pick order line (its U_LineNum) a document line was made for.
+ALTER TABLE "IGE1" ADD COLUMN IF NOT EXISTS "U_PickOrderLineNum" int;
+ALTER TABLE "IGN1" ADD COLUMN IF NOT EXISTS "U_PickOrderLineNum" int;
+ALTER TABLE "PDN1" ADD COLUMN IF NOT EXISTS "U_PickOrderLineNum" int;
+ALTER TABLE "WTR1" ADD COLUMN IF NOT EXISTS "U_PickOrderLineNum" int;
 -- core: the dimensions and project of a counting line.
 ALTER TABLE "INC1" ADD COLUMN IF NOT EXISTS "Project" varchar(20), ADD COLUMN IF NOT EXISTS "OcrCode" varchar(8), ADD COLUMN IF NOT EXISTS "OcrCode2" varchar(8), ADD COLUMN IF NOT EXISTS "OcrCode3" varchar(8), ADD COLUMN IF NOT EXISTS "OcrCode4" varchar(8), ADD COLUMN IF NOT EXISTS "OcrCode5" varchar(8);
 SELECT hana_names();

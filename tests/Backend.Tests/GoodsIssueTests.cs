@@ -111,6 +111,37 @@ namespace Backend.Tests
             Assert.Contains("Item not found on the list", Send(HttpMethod.Put, "api/productionorders/receipt/scandetails", Scan("09990000097128"), token).Content.ReadAsStringAsync().Result);
         }
 
+        [Fact(Skip = "waits on WMSConnection.SBODataBase (core)")]
+        public void A49_ScannedPickOrderListsWhatIsLeftToPickOfItsLines()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('GIPO', 'Pick orders') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('GI-PO-P', 'Product'), ('GI-PO-C1', 'Component 1'), ('GI-PO-C2', 'Component 2') ON CONFLICT DO NOTHING;
+                DELETE FROM ""@CT_PF_OMOR"" WHERE ""DocEntry"" = 9521; DELETE FROM ""@CT_PF_OPOR"" WHERE ""DocEntry"" IN (9521, 9522);
+                DELETE FROM ""@CT_PF_POR1"" WHERE ""DocEntry"" = 9521; DELETE FROM ""PDN1"" WHERE ""DocEntry"" = 9521;
+                INSERT INTO ""@CT_PF_OMOR"" (""DocEntry"", ""DocNum"", ""U_Status"", ""U_ItemCode"", ""U_PlannedQty"") VALUES (9521, 9521, 'RL', 'GI-PO-P', 2);
+                INSERT INTO ""@CT_PF_OPOR"" (""DocEntry"", ""DocNum"", ""U_Status"") VALUES (9521, 9521, 'O'), (9522, 9522, 'C');
+                INSERT INTO ""@CT_PF_POR1"" (""DocEntry"", ""LineId"", ""U_LineNum"", ""U_BaseEntry"", ""U_BaseLineNo"", ""U_ItemCode"", ""U_PlannedQty"", ""U_PickedQty"", ""U_IssuedQty"", ""U_SrcWhsCode"")
+                    VALUES (9521, 1, 95211, 9521, 0, 'GI-PO-C1', 4, 3, 1, 'GIPO'), (9521, 2, 95212, 9521, 1, 'GI-PO-C2', 6, 0, 0, 'GIPO');
+                INSERT INTO ""PDN1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""Quantity"", ""WhsCode"", ""U_PickOrderLineNum"") VALUES (9521, 0, 'GI-PO-C2', 6, 'GIPO', 95212);");
+            string Scan(CylaLia.Tools.Documents.TransactionWMS tr, string code) => "{\"BusinessItem\":{\"WorkflowID\":\"gi-pick\",\"Header\":[" + P("TransactionWMS", (int)tr) + "]},\"ScannerData\":{\"RawData\":\"" + code + "\"}}";
+            JToken[] Lines(CylaLia.Tools.Documents.TransactionWMS tr) =>
+                JObject.Parse(Send(HttpMethod.Put, "api/PickOrder/ScannerPickOrder", Scan(tr, "9521")).Content.ReadAsStringAsync().Result)["Childs"][0]["Properties"].Select(l => l["Properties"]).ToArray();
+            double Value(JToken line, string name) => (double)line.First(p => (string)p["Name"] == name)["Value"];
+
+            // Each line of the order with what was picked and not yet issued (3 - 1) as its quantity.
+            var lines = Lines(CylaLia.Tools.Documents.TransactionWMS.PickOrder);
+            Assert.Equal(new[] { "GI-PO-C1", "GI-PO-C2" }, lines.Select(l => (string)l.First(p => (string)p["Name"] == "ItemCode")["Value"]));
+            Assert.Equal(2d, Value(lines[0], "Quantity"));
+            Assert.Equal(0d, Value(lines[1], "Quantity"));
+            // For a goods receipt PO, the line a receipt already took in full is not listed.
+            Assert.Single(Lines(CylaLia.Tools.Documents.TransactionWMS.GRPO));
+
+            // A closed order is not found: the scan comes back as text to filter the order list by, with no lines.
+            var closed = JObject.Parse(Send(HttpMethod.Put, "api/PickOrder/ScannerPickOrder", Scan(CylaLia.Tools.Documents.TransactionWMS.PickOrder, "9522")).Content.ReadAsStringAsync().Result);
+            Assert.Empty(closed["Childs"]);
+            Assert.Equal("9522", (string)closed["Header"].First(p => (string)p["Name"] == "FilterText")["Value"]);
+        }
+
         [Fact]
         public void A51_OpenManufacturingOrdersAndThoseWithAnOpenPickOrderAreListed()
         {

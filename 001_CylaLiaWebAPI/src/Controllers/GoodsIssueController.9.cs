@@ -1,6 +1,5 @@
 using CylaLia.Base;
 using CylaLia.Base.CheckPointValidation;
-using CylaLia.Base.Exceptions;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.Extensions.Warehouse;
@@ -8,15 +7,10 @@ using CylaLia.Base.Managers;
 using CylaLia.Base.SU;
 using CylaLia.Base.Tools;
 using CylaLia.Connection;
-using CylaLia.WebAPI.Model.BarcodeManager;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.Exceptions;
 using CylaLia.WebAPI.Model.Helper;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.WebAPI.Model.UI.SBO;
-using CylaLia.WebAPI.Model.UI.SBO.Form;
 using CylaLia.WebAPI.Model.UI.Workflows;
-using CylaLia.WebAPI.Model.WMS.CustomConfiguration;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -31,14 +25,8 @@ using System.Xml;
 using CylaLia.Tools;
 using CylaLia.Tools.Documents;
 using CylaLia.Tools.CheckPointValidation.Configuration;
-using CylaLia.WebAPI.Model.BusinessObjects;
 using Newtonsoft.Json;
-using CylaLia.Base.SBO.Translation.TranslationStrategies;
-using CylaLia.WebAPI.Core.Controllers;
-using CylaLia.WebAPI.Model.WMS.Constants;
 using CylaLia.WebAPI.Tools;
-using IValidationValue = CylaLia.WebAPI.Tools.IValidationValue;
-using SearchCriteria = CylaLia.WebAPI.Tools.SearchCriteria;
 
 namespace CylaLia.WebAPI.Controllers
 {

@@ -23,14 +23,12 @@ namespace CylaLia.WebAPI.Controllers
     using CylaLia.Base.WorkflowStepSettings;
     using CylaLia.Base.WorkflowStepSettings.Tools;
     using CylaLia.Connection;
-    using CylaLia.Core2.Document;
     using CylaLia.Tools;
     using CylaLia.Tools.Documents;
     using CylaLia.Tools.Translations;
     using CylaLia.Tools.WMSConfiguration;
     using CylaLia.WebAPI.Model.BusinessItem;
     using CylaLia.WebAPI.Model.BO;
-    using CylaLia.WebAPI.Model.UI.Vue.Components;
     using CylaLia.WebAPI.Model.UI.Workflows;
     using CylaLia.WebAPI.Tools;
     using CylaLia.WebAPI.Tools.Extensions;

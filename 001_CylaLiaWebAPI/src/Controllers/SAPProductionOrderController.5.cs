@@ -2,32 +2,13 @@ using System.Net.Http;
 using System.Web.Http;
 using CylaLia.Base;
 using CylaLia.Base.Extensions;
-using CylaLia.Core2.Unity;
-using CylaLia.Model;
-using CylaLia.Model.Scanner;
 using CylaLia.ProcessForce.API;
-using CylaLia.ProcessForce.API.Items.ProductionOrders;
-using CylaLia.ProcessForce.API.Items.ResourceCapacities;
-using CylaLia.ProcessForce.API.Items.Scale;
-using CylaLia.ProcessForce.API.Items.Tools;
-using CylaLia.ProcessForce.API.Scanner;
-using CylaLia.ProcessForce.API.Settings.Account;
-using CylaLia.ProcessForce.API.Transactions;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.QuerryFilters;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.WebAPI.QueryFilters;
-using CylaLia.WMS.API.Items.Storage;
-using CylaLia.WMS.API.Transactions;
 using Newtonsoft.Json;
 using System.Web.UI.WebControls;
 using CylaLia.Core2;
 using CylaLia.WebAPI.Model.Placeholders;
-using CylaLia.ProcessForce.API.Items.ProductionOrders.Notifiers;
-using CylaLia.ProcessForce.API.Items.ProductionOrders.Others;
-using CylaLia.WebAPI.Model.Placeholders.Base;
-using CylaLia.ProcessForce.API.Items.BOM;
-using CylaLia.WebAPI.Model.QuerryFilters.DateRange;
 
 namespace CylaLia.WebAPI.Controllers
 {

@@ -3,18 +3,15 @@ using CylaLia.Base.Extensions.Http;
 namespace CylaLia.WebAPI.Controllers
 {
     using CylaLia.BaseLayer.DI;
-    using CylaLia.Server.Tools.Collections;
     using CylaLia.Tools.CheckPointValidation.Configuration;
     using CylaLia.Tools.CustomQuery.Configuration;
     using CylaLia.Tools.Documents;
     using CylaLia.WebAPI.Model.BusinessItem;
-    using CylaLia.WebAPI.Model.Exceptions;
     using CylaLia.WebAPI.Model.Helper;
     using CylaLia.WebAPI.Model.Placeholders;
     using CylaLia.WebAPI.Model.Printer;
     using CylaLia.WebAPI.Tools;
-    using CylaLia.WebAPI.Tools.ControllerTools;
-    using CylaLia.WebAPI.Tools.SchedulerProcess;
+    using static CylaLia.WebAPI.Tools.ControllerTools;
     using System;
     using System.Linq;
     using System.Net;
@@ -28,14 +25,10 @@ namespace CylaLia.WebAPI.Controllers
     using NLog;
     using WMS.API.Attributes.Barcoder;
     using CylaLia.Base.Managers;
-    using Base.Managers.KeyManaging.Model.LicenseServerCommunicationModels;
     using Base.CatchWeight;
     using Base.Branches;
     using CylaLia.Base.CustomQuery;
     using CylaLia.WMS.API.Services.Barcoder;
-    using CylaLia.Base.Managers.KeyManaging;
-    using CylaLia.WebAPI.Services;
-    using CylaLia.WebAPI.Services.Models;
 
     public partial class SAPProductionReceiptController : Base.BaseController
     {

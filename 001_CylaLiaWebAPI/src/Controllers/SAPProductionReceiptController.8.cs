@@ -1,17 +1,13 @@
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.WebAPI.Model.UI.Common;
 using System;
 using System.Net.Http;
 using System.Web.Http;
 using CylaLia.Base;
 using CylaLia.Barcode.Decoder;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.UI.Validations;
 using CylaLia.WebAPI.Model.UI.Workflows;
 using System.Collections.Generic;
-using CylaLia.WebAPI.Services;
-using CylaLia.WebAPI.Model.WorkflowResponse.SAP;
 using CylaLia.WebAPI.Tools.Extensions;
 
 namespace CylaLia.WebAPI.Controllers

@@ -9,28 +9,18 @@ using System.Web.Mvc;
 using System.Xml;
 using System.Xml.Serialization;
 using CylaLia.Base;
-using CylaLia.Base.Data;
-using CylaLia.Base.Documents;
-using CylaLia.Base.Document;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Base.Managers;
-using CylaLia.Base.SBODocuments;
 using CylaLia.Base.Tools;
 using CylaLia.Base.UDF;
 using CylaLia.Base.WorkflowStepSettings;
 using CylaLia.Base.WorkflowStepSettings.CustomFieldWorkflow;
-using CylaLia.Base.WorkflowStepSettings.Extensions.BusinessItem;
 using CylaLia.Base.WorkflowStepSettings.Tools;
 using CylaLia.Barcode.Decoder;
 using CylaLia.Connection;
-using CylaLia.CoreTools.BaseClasses;
-using CylaLia.CoreTools.BaseClasses.Extensions;
-using CylaLia.CoreTools.BaseClasses.Workflows;
-using CylaLia.CoreTools.Converter;
-using CylaLia.Model.Scanner;
-using CylaLia.Tools.BusinessItemTools;
 using CylaLia.Tools.Documents;
+using CylaLia.Tools.Documents.Enums;
 using CylaLia.Tools.Extensions;
 using CylaLia.Tools.Resolver;
 using CylaLia.Tools.Translations;
@@ -41,9 +31,9 @@ using CylaLia.WebAPI.Model.Helper;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Model.UI.Workflows;
-using CylaLia.WebAPI.Tools.ControllerTools;
+using static CylaLia.WebAPI.Tools.ControllerTools;
 using CylaLia.WebAPI.Tools.Extensions;
-using CylaLia.WebAPI.Tools.Helpers;
+using BO = CylaLia.WebAPI.Model.BO;
 
 namespace CylaLia.WebAPI.Controllers
 {
@@ -132,7 +122,7 @@ namespace CylaLia.WebAPI.Controllers
 
                 // Must run after ParentValues is filled, since the manual-quantity block option is
                 // stored into the same dictionary.
-                WorkflowStepSettings.WorkflowStepSettings.Manager.SetOptionBlockManualQty(conn, ParentValues, value, this.Request);
+                Base.WorkflowStepSettings.WorkflowStepSettings.Manager.SetOptionBlockManualQty(conn, ParentValues, value, this.Request);
                 // Management type picks the entry screen: "B" batch, "S" serial, "N" plain; any
                 // other value leaves Type unset.
                 if (managementType.Equals("B", StringComparison.InvariantCultureIgnoreCase))

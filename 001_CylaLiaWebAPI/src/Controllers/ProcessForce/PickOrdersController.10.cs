@@ -6,14 +6,11 @@ using System.Web.Http;
 
 using CylaLia.BaseLayer.DI;
 using CylaLia.Base;
-using CylaLia.Base.Exceptions;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Connection;
 using CylaLia.ProcessForce.API;
 using CylaLia.ProcessForce.API.Core;
-using CylaLia.ProcessForce.API.Documents.PickOrder;
-using CylaLia.ProcessForce.API.Actions.CreatePickOrderForProductionIssue;
 using CylaLia.WMS.API.Attributes.Barcoder;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Model.BusinessItem;

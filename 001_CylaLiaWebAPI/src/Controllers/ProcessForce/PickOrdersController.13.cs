@@ -5,8 +5,8 @@ using System.Net.Http;
 using System.Web.Http;
 using CylaLia.Base;
 using CylaLia.Base.CustomQuery;
-using CylaLia.Base.Decorators;
 using CylaLia.Base.Extensions;
+using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Base.Tools;
 using CylaLia.Connection;
@@ -16,12 +16,9 @@ using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.WebAPI.Model.Translation;
 using CylaLia.WebAPI.Tools;
 using CylaLia.WMS.API.Attributes.Barcoder;
 using CylaLia.WMS.API.Services.Barcoder;
-using CylaLia.WMS.API.Services.SboServices;
-using CylaLia.WMS.API.Services.Validators;
 namespace CylaLia.WebAPI.Controllers.ProcessForce {
     [TimeActionFilter]
     public partial class PickOrdersController : BaseController {

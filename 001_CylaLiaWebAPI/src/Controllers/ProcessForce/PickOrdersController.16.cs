@@ -7,7 +7,6 @@ using CylaLia.ProcessForce.API.Documents;
 using CylaLia.ProcessForce.API.Tools.ItemUtils;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.BusinessItem.Json;
 using CylaLia.WebAPI.Model.Helper;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Model.TimeActionFilter;

@@ -12,21 +12,10 @@ using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.Placeholders;
-using CylaLia.WebAPI.Tools.ControllerTools;
-using CylaLia.WMS.API.Results;
-using CylaLia.WMS.DB;
+using static CylaLia.WebAPI.Tools.ControllerTools;
 using NLog;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
-using CylaLia.Tools.Documents.PickOrdersTransaction;
-using CylaLia.WebAPI.Model.Input.PickOrders;
-using CylaLia.WebAPI.Model.BusinessItem.Printing;
-using CylaLia.Core2.EDoc.Integration.Annotations;
-using CylaLia.Base.Tools.Filters;
-using CylaLia.Tools.Common.Select;
-using CylaLia.WebAPI.Repository.Builders;
-using CylaLia.Base.Extensions.Management;
-using CylaLia.Base.Extensions.Model;
 using System.Data;
 
 namespace CylaLia.WebAPI.Controllers.ProcessForce

@@ -4,23 +4,14 @@ using CylaLia.Base.Extensions.BusinessItem;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Connection;
-using CylaLia.WebAPI.Auxl.Enumerations;
-using CylaLia.WebAPI.Controllers.ProcessForce.Results;
-using CylaLia.WebAPI.Controllers.ProcessForce.Results.PickOrder;
-using CylaLia.WebAPI.Extensions;
-using CylaLia.WebAPI.Logic.ItemLogic;
-using CylaLia.WebAPI.Model.BarcodeFilter;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.FilterForm;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.Connection.Extensions;
 using NLog;
 using System;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Web.Http;
-using CylaLia.ProcessForce.Algorithms.Extensions;
 
 namespace CylaLia.WebAPI.Controllers.ProcessForce
 {

@@ -10,7 +10,6 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
     using CylaLia.Base;
     using CylaLia.Base.Extensions;
     using CylaLia.Base.Tools;
-    using CylaLia.WebAPI.Authorization;
     using CylaLia.WebAPI.Model.BusinessItem;
     using CylaLia.WebAPI.Model.BusinessItem.Base;
     using CylaLia.WebAPI.Model.TimeActionFilter;

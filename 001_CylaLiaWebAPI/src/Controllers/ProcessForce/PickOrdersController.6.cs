@@ -13,23 +13,14 @@ using CylaLia.WebAPI.Tools.Extensions;
 using CylaLia.WebAPI;
 using CylaLia.BaseLayer;
 using CylaLia.Tools.Documents;
-using CylaLia.Tools.ProcessForce.ServiceCalls;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 
-using CylaLia.PF.Common.Warehouse;
 using CylaLia.Base.Extensions.Warehouse;
-using StringExtensions = CylaLia.Base.Extensions.StringExtensions;
-using BusinessItemExtensions = CylaLia.Base.Extensions.BusinessItemExtensions;
 
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
-using CylaLia.WebAPI.Model.BaseInput;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Tools;
-using CylaLia.WebAPI.Tools.Config;
-using CylaLia.WebAPI.Tools.Logging;
-using CylaLia.WebAPI.Tools.Web;
-using CylaLia.WebAPI.Tools.ItemProperties;
 using CylaLia.Base.Tools;
 namespace CylaLia.WebAPI.Controllers.ProcessForce
 {

@@ -14,26 +14,16 @@ using CylaLia.Base.PopUpOptions.Timer;
 using CylaLia.Base.ProductionIssue;
 using CylaLia.Base.Resources;
 using CylaLia.Base.Tools;
-using CylaLia.Digital2Dynamic.WebAPI.ViewModel;
-using CylaLia.ProcessForce.API.BillOfMaterials;
-using CylaLia.ProcessForce.API.BillOfMaterials.Node;
-using CylaLia.ProcessForce.API.Documents.Interfaces;
-using CylaLia.ProcessForce.API.Extensions;
 using CylaLia.ProcessForce.API.Services;
-using CylaLia.ProcessForce.API.Services.PlanningLoad;
-using CylaLia.ProcessForce.API.Users;
 using CylaLia.Tools;
 using CylaLia.Tools.Documents;
-using CylaLia.Tools.Reports;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.Extensions;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Tools;
 using CylaLia.WMS.API.Extensions;
 using CylaLia.WMS.API.Services;
 using NLog;
-using ProductionIssue = CylaLia.Base.ProductionIssue.ProductionIssue;
 
 namespace CylaLia.WebAPI.Controllers.ProcessForce
 {
@@ -191,10 +181,10 @@ WHERE T0.""DocEntry"" = {docEntry} ORDER BY T0.""U_LineNum""";
                             itemWithPickedQty = (0 < (itemExisting.GetValue<decimal>("Quantity") - itemExisting.GetValue<decimal>("BaseQty")));
                         // Pending quantity is Quantity minus BaseQty from the not-issued query,
                         // e.g. 8 minus 5 gives 3.
-                        item.Add("Quantity", itemExisting.GetValue<decimal>("Quantity") - itemExisting.GetValue<decimal>("BaseQty"));
+                        item.SetValue("Quantity", itemExisting.GetValue<decimal>("Quantity") - itemExisting.GetValue<decimal>("BaseQty"));
                     }
 
-                    if (binEnabledCached[sCode])
+                    if (binEnabledCached.BinEnabled(base.Connection, sCode))
                     {
                         // This check is always true here, because the enclosing branch already
                         // requires production issue.
@@ -254,17 +244,17 @@ WHERE T0.""DocEntry"" = {docEntry} ORDER BY T0.""U_LineNum""";
                 {
                     if (!itemWithPickedQty)
                         itemWithPickedQty = (0 < (itemExisting.GetValue<decimal>("Quantity") - itemExisting.GetValue<decimal>("BaseQty")));
-                    subItem.Properties.Add("Quantity", itemExisting.GetValue<decimal>("Quantity") - itemExisting.GetValue<decimal>("BaseQty"));
+                    subItem["Quantity"] = itemExisting.GetValue<decimal>("Quantity") - itemExisting.GetValue<decimal>("BaseQty");
                 }
                 else
                 {
                     // Lines without a matching not-issued row start with quantity 0.
-                    subItem.Properties.Add("Quantity", 0);
+                    subItem["Quantity"] = 0;
                 }
 
                 mainSubBusinessItem.Properties.Add(subItem);
 
-                if (binEnabledCached[sCode])
+                if (binEnabledCached.BinEnabled(base.Connection, sCode))
                 {
                     // For receipt, transfer and linking the batch details come from the order
                     // line's license plate, then bins already recorded for the line are added to
@@ -334,6 +324,45 @@ WHERE T0.""DocEntry"" = {docEntry} ORDER BY T0.""U_LineNum""";
             Log.Info("end GetOpenPickOrderDetails, id={0}, docEntry={1}", id, value["DocEntry"]);
 
             return responseMessage;
+        }
+
+        /// The bins already recorded for the order line (the not-issued rows of the pick order) that the list lacks, added to it.
+        private static List<CylaLia.Core2.DI.Inventory.BinLocationInfo> AddExistingBos(List<CylaLia.Core2.DI.Inventory.BinLocationInfo> bins, List<SimpleBusinessItem> existingBins,
+            int morDocEntry, int baseEntry, int pickEntry, int lineNum, string whsCode)
+        {
+            foreach (var row in ExistingBinRows(existingBins, morDocEntry, lineNum, whsCode).Where(r => !bins.Any(b => b.BinAbsEntry == r.GetValue<int>("BinAbsEntry"))))
+                bins.Add(new CylaLia.Core2.DI.Inventory.BinLocationInfo { BinAbsEntry = row.GetValue<int>("BinAbsEntry"), BinCode = row.GetValue<string>("BinCode"),
+                    OnHandQty = row.GetValue<double>("Quantity"), BOSQuantity = row.GetValue<double>("Quantity"), BOSOnHandQty = row.GetValue<double>("Quantity") });
+            return bins;
+        }
+
+        /// The bins already recorded for the order line, as bin allocations of the line.
+        private static void AddExistingBinsDetails(List<SimpleBusinessItem> existingBins, SubBusinessItem line, int morDocEntry, string itemCode, string whsCode, int lineNum)
+        {
+            foreach (var row in ExistingBinRows(existingBins, morDocEntry, lineNum, whsCode).Where(r => r.GetValue<string>("ItemCode") == itemCode))
+            {
+                var bin = new SubBusinessItemContainer();
+                bin.Add("BinAbsEntry", row.GetValue<int>("BinAbsEntry"));
+                bin.Add("BinCode", row.GetValue<string>("BinCode"));
+                bin.Add("Quantity", row.GetValue<double>("Quantity"));
+                ((SubBusinessItemContainer)line).SubLines.Add(bin);
+            }
+        }
+
+        private static IEnumerable<SimpleBusinessItem> ExistingBinRows(List<SimpleBusinessItem> existingBins, int morDocEntry, int lineNum, string whsCode) =>
+            existingBins.Where(r => r.GetValue<int>("MorDocEntry") == morDocEntry && r.GetValue<int>("LineNum") == lineNum && r.GetValue<string>("Whscode") == whsCode);
+
+        /// The batches of the order line's licence plate, as sub-lines of the line.
+        private static void AddBatchNumberDetailsForMorLine(int lineNum, LicensePlate plate, SubBusinessItem items) => AddPlateDetails(lineNum, plate, items);
+
+        /// The serial numbers of the order line's licence plate, as sub-lines of the line.
+        private static void AddSerialNumberDetailsForMorLine(int lineNum, LicensePlate plate, SubBusinessItem items) => AddPlateDetails(lineNum, plate, items);
+
+        private static void AddPlateDetails(int lineNum, LicensePlate plate, SubBusinessItem items)
+        {
+            var line = items.Properties.LastOrDefault(p => p.GetValue<int>("LineNum") == lineNum);
+            if (line != null)
+                line.SubLines.AddRange(plate.Childs.SelectMany(c => c.Properties).Select(p => (SubBusinessItemContainer)p.Clone()));
         }
 
         private static void SortLines(BusinessItem value)

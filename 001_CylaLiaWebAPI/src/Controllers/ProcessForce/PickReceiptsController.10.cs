@@ -4,7 +4,6 @@ using CylaLia.Connection;
 using CylaLia.ProcessForce.API;
 using CylaLia.ProcessForce.API.Core;
 using CylaLia.ProcessForce.API.Documents;
-using CylaLia.ProcessForce.API.Documents.Base;
 using CylaLia.ProcessForce.API.Documents.PickReceipt;
 using CylaLia.Tools.CheckPointValidation.Configuration;
 using CylaLia.Tools.CustomQuery.Configuration;

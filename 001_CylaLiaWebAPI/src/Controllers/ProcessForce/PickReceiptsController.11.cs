@@ -2,7 +2,6 @@ using CylaLia.Barcode.Decoder;
 using CylaLia.Base;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Warehouse;
-using CylaLia.Base.Extensions.CompanyPreferences;
 using CylaLia.Base.Tools;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;

@@ -10,8 +10,6 @@ using CylaLia.WebAPI.Model.Helper;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Model.Printer;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.WebAPI.Settings;
-using CylaLia.WebAPI.Settings.Resources;
 using CylaLia.WebAPI.Tools;
 using CylaLia.WebAPI.Tools.Extensions;
 using NLog;

@@ -8,7 +8,6 @@ using System.Xml.Serialization;
 using CylaLia.Barcode.Decoder;
 using CylaLia.Base;
 using CylaLia.Base.CustomQuery;
-using CylaLia.Base.DBTools.SQL;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Managers;
 using CylaLia.Base.Resources;
@@ -17,9 +16,7 @@ using CylaLia.Base.UDF;
 using CylaLia.Base.WorkflowStepSettings.Tools;
 using CylaLia.ProcessForce.API;
 using CylaLia.ProcessForce.API.Core;
-using CylaLia.ProcessForce.API.Actions.CreatePickReceiptForProductionReceipt;
 using CylaLia.Connection;
-using CylaLia.Model.Scanner;
 using CylaLia.Tools;
 using CylaLia.Tools.SQL;
 using CylaLia.Tools.CustomQuery.Configuration;
@@ -32,7 +29,7 @@ using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Model.UI.Workflows;
 using CylaLia.WebAPI.Tools;
-using CylaLia.WebAPI.Tools.ControllerTools;
+using static CylaLia.WebAPI.Tools.ControllerTools;
 using static CylaLia.Base.UDF.UDFConfigReader;
 
 namespace CylaLia.WebAPI.Controllers.ProcessForce
