@@ -111,7 +111,7 @@ namespace Backend.Tests
             Assert.Contains("Item not found on the list", Send(HttpMethod.Put, "api/productionorders/receipt/scandetails", Scan("09990000097128"), token).Content.ReadAsStringAsync().Result);
         }
 
-        [Fact(Skip = "waits on WMSConnection.SBODataBase (core)")]
+        [Fact]
         public void A49_ScannedPickOrderListsWhatIsLeftToPickOfItsLines()
         {
             TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('GIPO', 'Pick orders') ON CONFLICT DO NOTHING;
