@@ -4,12 +4,9 @@ using CylaLia.WebAPI.Model.BusinessItem;
 using System.Linq;
 using CylaLia.WMS.API.Tools;
 using CylaLia.Connection;
-using CylaLia.WebAPI.PickAndPack;
 using SAPbobsCOM;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.SU;
-using CylaLia.WebAPI.Model.SL;
-using CylaLia.Server.Tools;
 using CylaLia.BaseLayer;
 
 namespace CylaLia.WebAPI.Tools

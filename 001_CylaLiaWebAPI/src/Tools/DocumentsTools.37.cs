@@ -6,18 +6,11 @@ using CylaLia.Base;
 using CylaLia.Base.CustomConfig;
 using CylaLia.Base.Extensions;
 using CylaLia.Core;
-using CylaLia.Core.Helpers;
-using CylaLia.Core.Tools.Documents;
 using CylaLia.BaseLayer.DI;
-using CylaLia.Core.DB;
-using CylaLia.Core.Extensions;
 using CylaLia.Connection;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.DocumentsWrappers;
 using System.Data.Common;
-using CylaLia.BaseLayer.DI.DataTable;
-using CylaLia.WebAPI.Model.Helpers;
 using CylaLia.WebAPI.Tools.Extensions;
 using CylaLia.WMS.API.Tools;
 using NLog;
@@ -32,18 +25,6 @@ namespace CylaLia.WebAPI.Tools
         internal partial class PickAndPack
         {
             const int DocumentPrecissionCorrect = 1000000;
-
-            private static PickAndPack _manager { get; set; }
-
-            public static PickAndPack Manager
-            {
-                get
-                {
-                    if (_manager == null)
-                        _manager = new PickAndPack();
-                    return _manager;
-                }
-            }
 
             /// <summary>
             /// Writes picked batch and serial quantities back onto each source document. Each
