@@ -6,6 +6,6 @@ namespace SAPbobsCOM
         public string ItemCode { get => G<string>(); set => S(value); }
         public double Quantity { get => G<double>(); set => S(value); }
         public int UoMEntry { get => G<int>("UomEntry"); set => S(value, "UomEntry"); }
-        public string UnitsOfMeasurement { get => G<string>("UnitMsr"); set => S(value, "UnitMsr"); }
+        public double UnitsOfMeasurement { get => G<double>("NumPerMsr"); set => S(value, "NumPerMsr"); }
     }
 }

@@ -25,7 +25,7 @@ namespace SAPbobsCOM
         public int BaseType { get => G<int>(); set => S(value); }
         public int BaseEntry { get => G<int>(); set => S(value); }
         public int BaseLine { get => G<int>(); set => S(value); }
-        public BoStatus LineStatus => G<BoStatus>();
+        public BoStatus LineStatus { get => G<BoStatus>(); set => S(value); }
         public int SalesPersonCode { get => G<int>("SlpCode"); set => S(value, "SlpCode"); }
         public double PackageQuantity { get => G<double>("PackQty"); set => S(value, "PackQty"); }
         public BoItemTreeTypes TreeType { get => G<BoItemTreeTypes>(); set => S(value); }

@@ -94,7 +94,7 @@ DROP TABLE "ODOC", "DOC1";
 -- Packages of a delivery (DLN7) and their items (DLN8).
 CREATE TABLE "DLN7" ("DocEntry" int, "LineNum" int, "PackageNum" int, "PackageTyp" varchar(30), PRIMARY KEY ("DocEntry", "LineNum"));
 CREATE TABLE "DLN8" ("DocEntry" int, "LineNum" int, "LogInstanc" int, "ItemCode" varchar(50), "Quantity" numeric(19,6), "UomEntry" int,
-    "UnitMsr" varchar(100));
+    "NumPerMsr" numeric(19,6));
 
 -- Batches (IBT1), serial numbers (SRI1) and bin allocations (OBTL) of the lines of documents and pick lists
 -- (BaseType the object type, DocEntry/LineNum the line, LogInstanc the row; SnBLine the batch/serial row a bin allocation is for).
@@ -199,4 +199,7 @@ ALTER TABLE "INC3" ADD COLUMN IF NOT EXISTS "CounterRole" int;
 CREATE TABLE IF NOT EXISTS "@CT_PF_OABT" ("DocEntry" int PRIMARY KEY, "Code" varchar(50), "U_ItemCode" varchar(50), "U_DistNumber" varchar(100));
 -- core: the dimensions and project of a counting line.
 ALTER TABLE "INC1" ADD COLUMN IF NOT EXISTS "Project" varchar(20), ADD COLUMN IF NOT EXISTS "OcrCode" varchar(8), ADD COLUMN IF NOT EXISTS "OcrCode2" varchar(8), ADD COLUMN IF NOT EXISTS "OcrCode3" varchar(8), ADD COLUMN IF NOT EXISTS "OcrCode4" varchar(8), ADD COLUMN IF NOT EXISTS "OcrCode5" varchar(8);
+-- core: the company's post-transaction notice procedure (empty, as the ERP ships it; companies fill it in).
+CREATE OR REPLACE PROCEDURE "SBO_SP_PostTransactionNotice"(object_type varchar, transaction_type varchar, num_of_cols_in_key int,
+    list_of_key_cols_tab_del varchar, list_of_cols_val_tab_del varchar) LANGUAGE plpgsql AS $$ BEGIN END $$;
 SELECT hana_names();

@@ -1,4 +1,7 @@
 using CylaLia.Base.Extensions;
+using CylaLia.Base.Extensions.SU;
+using CylaLia.Base.Extensions.Warehouse;
+using SAPbobsCOM;
 using CylaLia.Base.SU;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.Helper;
@@ -73,7 +76,7 @@ namespace CylaLia.WebAPI.Controllers {
 
 						new UDFAutoSelectManager().Execute(Request, Connection, licensePlate, SUTools.GetUDFConfigTransactionTypeForSUHeader((TransactionWMS)bi["TransactionWMS"]));
 						HelperUDF.Manager.CheckRequiredUDF(Connection, SUTools.GetUDFConfigTransactionTypeForSUHeader((TransactionWMS)bi["TransactionWMS"]), null, licensePlate.UserFields);
-						CheckPointValidationManager.Manager.ExecuteValidation(Connection, Request, (TransactionWMS)bi["TransactionWMS"], Tools.CheckPointValidation.Configuration.CheckPointTypeEnum.StorageUnit, licensePlate);
+						CheckPointValidationManager.Manager.ExecuteValidation(Connection, Request, (TransactionWMS)bi["TransactionWMS"], CylaLia.Tools.CheckPointValidation.Configuration.CheckPointTypeEnum.StorageUnit, licensePlate);
 						var suCode = licensePlate.Header.GetValue<string>("SUCode");
 						// SUs whose code already exists are skipped, so a resent batch does not
 						// duplicate units or inventory entries.
@@ -87,7 +90,7 @@ namespace CylaLia.WebAPI.Controllers {
 					Connection.EndTransaction((BaseLayer.DI.BoWfTransOpt)BoWfTransOpt.wf_Commit);
 					// Events fire only after the commit and are not awaited, so a failure there
 					// does not undo the saved units.
-					Task.Run(() => new ERPEvents(Connection).CheckPointInvoker(new[] { Tools.CheckPointValidation.Configuration.CheckPointTypeEnum.StorageUnit }, bi.GetValue<string>("PackageNo"), DocumentSource.WMS, ActionCheckPoint.Add, Tools.Documents.FrontEndDocumentType.BaseSU));
+					Task.Run(() => new ERPEvents(Connection).CheckPointInvoker(new[] { CylaLia.Tools.CheckPointValidation.Configuration.CheckPointTypeEnum.StorageUnit }, bi.GetValue<string>("PackageNo"), DocumentSource.WMS, ActionCheckPoint.Add, CylaLia.Tools.Documents.FrontEndDocumentType.BaseSU));
 				} catch {
 					// Rollback runs only while a transaction is still open, and the original
 					// exception is rethrown.
@@ -106,7 +109,7 @@ namespace CylaLia.WebAPI.Controllers {
 			if (bi["DocumentType"].ToString().Equals("BaseSU", StringComparison.InvariantCultureIgnoreCase)) {
 				new UDFAutoSelectManager().Execute(Request, Connection, bi, SUTools.GetUDFConfigTransactionTypeForSUHeader(TransactionWMS.BaseSU));
 				HelperUDF.Manager.CheckRequiredUDF(Connection, SUTools.GetUDFConfigTransactionTypeForSUHeader(TransactionWMS.BaseSU), null, bi.UserFields);
-				CheckPointValidationManager.Manager.ExecuteValidation(Connection, Request, TransactionWMS.BaseSU, Tools.CheckPointValidation.Configuration.CheckPointTypeEnum.StorageUnit, bi, null, null, bi.UserFields);
+				CheckPointValidationManager.Manager.ExecuteValidation(Connection, Request, TransactionWMS.BaseSU, CylaLia.Tools.CheckPointValidation.Configuration.CheckPointTypeEnum.StorageUnit, bi, null, null, bi.UserFields);
 				var suManager = new SUManager(Connection);
 				var irManager = new IRManager(Connection);
 				var licensePlatesFromBi = bi.LicensePlates;
@@ -153,7 +156,7 @@ namespace CylaLia.WebAPI.Controllers {
 				var docKey = Connection.ExecuteScalar<int>($@"SELECT ""DocEntry"" FROM ""@CT_WMS_OSTU"" WHERE ""U_Code"" = '{suCode?.Replace("'", "''")}' ");
 				Printer printer = new Printer(Model.Printer.DocumentType.StorageUnit, Connection, printerName, false);
 				printer.PrintAfterAddDoc(docKey, "", 1);
-                Task.Run(() => new ERPEvents(Connection).CheckPointInvoker(new[] { Tools.CheckPointValidation.Configuration.CheckPointTypeEnum.StorageUnit }, bi.GetValue<string>("PackageNo"), DocumentSource.WMS, ActionCheckPoint.Add, Tools.Documents.FrontEndDocumentType.BaseSU));
+                Task.Run(() => new ERPEvents(Connection).CheckPointInvoker(new[] { CylaLia.Tools.CheckPointValidation.Configuration.CheckPointTypeEnum.StorageUnit }, bi.GetValue<string>("PackageNo"), DocumentSource.WMS, ActionCheckPoint.Add, CylaLia.Tools.Documents.FrontEndDocumentType.BaseSU));
 				var sscc = bi.GetValue<string>("SSCC");
 				response.Content = new StringContent(string.Format(Translator.Translate("Storage Unit with SSCC {0}, successfully created"), sscc));
 			} else {

@@ -1,9 +1,7 @@
 using CylaLia.Base;
 using CylaLia.Base.Extensions;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.Exceptions;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.WMS.API.Model;
 using OpenNETCF.IoC;
 using System;
 using System.Collections.Generic;

@@ -1,11 +1,8 @@
 using CylaLia.Base;
-using CylaLia.Base.BusinessLogic;
 using CylaLia.Base.Extensions;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
-using CylaLia.WebAPI.Model.HelperModels;
-using CylaLia.WebAPI.Model.RequestModels;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using Newtonsoft.Json;
 using System;

@@ -6,18 +6,11 @@ using System.Net.Http;
 using System.Web.Http;
 using System.Web.Http.Results;
 using SAPbobsCOM;
-using CylaLia.WebAPI.Model.BusinessItem.ParameterContext;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.BusinessItem.StoreProcedures;
-using CylaLia.WebAPI.Model.Serialization;
 using static CylaLia.WebAPI.AfterStartup;
-using CylaLia.WebAPI.Model.BusinessItem.Provider.Base;
 using CylaLia.Base;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.Configuration;
-using PF_WEB_API_R;
-using WMSOrderBarcode;
-using CylaLia.WebAPI.Model.BusinessItem.WMS;
 using CylaLia.Base.Extensions;
 
 namespace CylaLia.WebAPI.Controllers

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using CylaLia.Base;
 using CylaLia.Base.SU;
-using CylaLia.Core.CS;
-using CylaLia.Core.General.Items;
 using CylaLia.Tools;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Model.BusinessItem;
@@ -16,11 +14,8 @@ using System.Web.UI.WebControls;
 using System.Web.Http;
 using System.Web;
 using System.Security.Cryptography;
-using CylaLia.Core2.General.Base;
-using CylaLia.Core2.Master;
 using System.Web.Http.ModelBinding;
 using CylaLia.BaseLayer;
-using CylaLia.Core.Handover.Systems;
 
 namespace CylaLia.WebAPI.Tools
 {

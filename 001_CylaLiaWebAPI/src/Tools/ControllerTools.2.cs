@@ -7,12 +7,8 @@ namespace CylaLia.WebAPI.Tools
     using CylaLia.Base.Extensions;
     using CylaLia.BaseLayer;
     using CylaLia.Connection;
-    using CylaLia.WebAPI.Manager.Controllers;
     using CylaLia.WebAPI.Model;
     using CylaLia.WebAPI.Model.BusinessItem;
-    using CylaLia.WebAPI.Model.Query;
-    using CylaLia.WebAPI.Model.Queues;
-    using CylaLia.WebAPI.Tools.MessageHelper;
 
     public partial class ControllerTools
     {

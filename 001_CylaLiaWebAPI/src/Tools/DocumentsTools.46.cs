@@ -1,31 +1,21 @@
-using CylaLia.Base.SO;
 using CylaLia.Connection;
 using CylaLia.WMS.API.Tools;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using CylaLia.WebAPI.Model.BinLocation;
 using CylaLia.WebAPI.Model.Printer;
-using CylaLia.WebAPI.Model.Warehouse;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.SU;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.ProcessForce.API.Documents.PickReceipt;
-using CylaLia.WebAPI.Model.Recipe;
 using CylaLia.Base.Session;
-using CylaLia.WebAPI.Helpers.DataModel;
 using CylaLia.WebAPI.Tools.Extensions;
-using CylaLia.Base.DIAPI;
 using CylaLia.Base.Tools.SSCC;
-using CylaLia.Core2.Base;
 using Newtonsoft.Json;
-using CylaLia.WebAPI.Helpers;
-using CylaLia.Base.BPU;
 using CylaLia.Barcode.Decoder;
 using SAPbobsCOM;
 using CylaLia.Core;
-using CylaLia.WebAPI.Helpers.Filters;
 
 namespace CylaLia.WebAPI.Tools
 {

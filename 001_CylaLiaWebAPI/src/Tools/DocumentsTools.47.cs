@@ -1,11 +1,4 @@
-using CylaLia.ProcessForce.API.Documents.GoodsIssue;
-using CylaLia.ProcessForce.API.Documents.GoodsReceipt;
-using CylaLia.ProcessForce.API.Documents.PickList;
 using CylaLia.ProcessForce.API.Documents.PickReceipt;
-using CylaLia.WebAPI.Exceptions;
-using CylaLia.WMS.API.Services.RequestedItems.BinsAllocation;
-using CylaLia.WMS.API.Services.RequestedItems.Packaging;
-using CylaLia.WMS.API.Snapshots.RequestedDocument;
 using CylaLia.WMS.API.Tools;
 using System;
 using System.Linq.Expressions;

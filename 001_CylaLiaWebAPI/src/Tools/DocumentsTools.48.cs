@@ -3,18 +3,13 @@ using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Connection;
 using CylaLia.ProcessForce.API.Core;
 using CylaLia.ProcessForce.API.Documents.PickReceipt;
-using CylaLia.WebAPI.Logic.BusinessItemFields;
-using CylaLia.WebAPI.Logic.Documents;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
-using CylaLia.WebAPI.Model.WMS.Documents;
 using CylaLia.WMS.API.Tools;
 using Hangfire.States;
 using NLog;
 using System;
 using System.Linq;
-using CylaLia.ProcessForce.API.Documents.ManufacturingOrder;
 using CylaLia.ProcessForce.API;
-using CylaLia.Wrappers.Documents;
 
 namespace CylaLia.WebAPI.Tools
 {

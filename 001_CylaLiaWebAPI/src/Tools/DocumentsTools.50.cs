@@ -2,7 +2,6 @@ using CylaLia.Base.CustomConfig;
 using CylaLia.Base.Extensions;
 using CylaLia.BaseLayer.DI;
 using CylaLia.Connection;
-using CylaLia.Connection.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 using CylaLia.WebAPI.Tools.Extensions;

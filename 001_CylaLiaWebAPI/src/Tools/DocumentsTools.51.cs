@@ -1,14 +1,10 @@
 namespace CylaLia.WebAPI.Tools
 {
     using CylaLia.Base;
-    using CylaLia.Base.Backorder;
     using CylaLia.Base.Extensions;
-    using CylaLia.Base.Linq;
-    using CylaLia.Base.MD;
     using CylaLia.Base.SU;
     using CylaLia.Core;
     using CylaLia.Core.DI;
-    using CylaLia.Core.Services;
     using CylaLia.Tools.WMSConfiguration;
     using CylaLia.WebAPI.Model.BusinessItem;
     using CylaLia.WebAPI.Model.BusinessItem.Base;

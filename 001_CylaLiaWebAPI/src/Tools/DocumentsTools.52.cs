@@ -3,11 +3,9 @@ using CylaLia.Base.CustomConfig;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.BaseLayer;
-using CylaLia.BaseLayer.Collections;
 using CylaLia.BaseLayer.DI;
 using CylaLia.Connection;
 using CylaLia.Core2.DI;
-using CylaLia.Core2.DI.Documents;
 using CylaLia.Tools.WMSConfiguration;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.PackingSlip;
@@ -17,7 +15,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using static CylaLia.WebAPI.Tools.ExceptionTracer;
 
 namespace CylaLia.WebAPI.Tools
 {

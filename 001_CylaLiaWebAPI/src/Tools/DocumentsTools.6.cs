@@ -17,7 +17,6 @@ namespace CylaLia.WebAPI.Tools
     using CylaLia.Base.Extensions;
     using CylaLia.BaseLayer.DI;
     using CylaLia.Connection;
-    using CylaLia.Tools.BusinessOne.Documents;
     using CylaLia.Tools.Documents;
     using CylaLia.WebAPI.Tools.Extensions;
     using CylaLia.WMS.API.Tools;

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Warehouse;
+using CylaLia.Base.Extensions.BusinessItem;
 using CylaLia.BaseLayer.DI;
 using CylaLia.Connection;
 using CylaLia.Core.DI.Tools;

@@ -1,10 +1,7 @@
 using CylaLia.Base.Extensions;
-using CylaLia.WebAPI.Login;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.SearchCriteria;
 using CylaLia.WMS.API.BusinessObjects.BaseDocuments;
-using CylaLia.WMS.API.BusinessObjects.Criteria;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -5,15 +5,8 @@ using System.Linq;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 using CylaLia.WMS.API.BusinessObjects.BaseDocuments;
-using CylaLia.WMS.API.BusinessObjects.Entities;
-using CylaLia.WMS.API.BusinessObjects.Pick;
 using CylaLia.WMS.API.BusinessObjects.UDO;
-using CylaLia.WMS.API.Data.CylaLia.WMS.API.Data.Structures;
-using CylaLia.WMS.API.DocumentQueries;
-using CylaLia.WMS.API.Helpers;
-using CylaLia.WMS.API.LogicProxies.PickAndPackPL.Events.Document;
 using CylaLia.WMS.API.Tools;
-using DataAggregator;
 
 namespace CylaLia.WebAPI.Tools
 {

@@ -8,25 +8,12 @@ using CylaLia.Tools.WMSConfiguration;
 using CylaLia.Base.Extensions;
 using CylaLia.Tools;
 using CylaLia.WebAPI.Tools.Extensions;
-using CylaLia.WMS.Model.ItemWarehouse;
 using CylaLia.WMS;
-using CylaLia.WMS.ItemWarehouse;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.BusinessItem.Serializations;
 using CylaLia.Connection;
-using CylaLia.WebAPI.Model.BusinessItem.Serialization;
-using CylaLia.WMS.Model.Warehouse;
 using CylaLia.WMS.API;
-using CylaLia.WebAPI.Helpers;
-using CylaLia.BaseLayer.DI.DiObjects.LotsAndSerial;
-using CylaLia.WMS.Documents;
-using CylaLia.WebAPI.Helpers.Services;
 using CylaLia.Base.CustomConfig;
 using System.Net.Http;
-using CylaLia.WMS.Model.Document;
-using CylaLia.WMS.Model.Document.PickAndPack;
-using CylaLia.Core.Helpers;
-using CylaLia.SAP.Warehouses.DistributionRules;
 
 namespace CylaLia.WebAPI.Tools
 {

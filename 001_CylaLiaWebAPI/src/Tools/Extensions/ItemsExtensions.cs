@@ -44,6 +44,10 @@ namespace CylaLia.WebAPI.Tools.Extensions
         public static int GetIssuePriBy(this WMSConnection conn, string itemCode) =>
             conn.ExecuteScalar<int>("SELECT \"IssuePriBy\" FROM \"OITM\" WHERE \"ItemCode\" = @p0", Args(itemCode));
 
+        /// The serial number record (OSRN.AbsEntry) of the item's system number, 0 when none.
+        public static int GetAbsEntryForItemSysNumber(this WMSConnection conn, string itemCode, int sysNumber) =>
+            conn.ExecuteScalar<int>("SELECT \"AbsEntry\" FROM \"OSRN\" WHERE \"ItemCode\" = @p0 AND \"SysNumber\" = @p1", Args(itemCode, sysNumber));
+
         public static string GetInventoryUoM(this WMSConnection conn, string itemCode) =>
             conn.ExecuteScalar<string>("SELECT \"InvntryUom\" FROM \"OITM\" WHERE \"ItemCode\" = @p0", Args(itemCode));
 

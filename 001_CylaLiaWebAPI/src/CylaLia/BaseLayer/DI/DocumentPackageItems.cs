@@ -8,6 +8,6 @@ namespace CylaLia.BaseLayer.DI
         string ItemCode { get; set; }
         double Quantity { get; set; }
         int UoMEntry { get; set; }
-        string UnitsOfMeasurement { get; set; }
+        double UnitsOfMeasurement { get; set; }
     }
 }

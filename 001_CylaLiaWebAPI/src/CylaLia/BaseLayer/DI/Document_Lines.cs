@@ -27,7 +27,7 @@ namespace CylaLia.BaseLayer.DI
         int BaseType { get; set; }
         int BaseEntry { get; set; }
         int BaseLine { get; set; }
-        BoStatus LineStatus { get; }
+        BoStatus LineStatus { get; set; }
         int SalesPersonCode { get; set; }
         double PackageQuantity { get; set; }
         BoItemTreeTypes TreeType { get; set; }

@@ -166,7 +166,7 @@ namespace CylaLia.Base.Extensions.Warehouse
         /// The batch's stock in the bin, in units of qtyToAdd base units.
         public static double BatchOnHandQuantityForBin(this WMSConnection conn, TransactionWMS transactionWMS, string distNumber, string itemCode, int binAbs, double qtyToAdd = 1,
             int exceptBaseDocEntry = -1, bool excludeInventoryCount = true, bool always = true, int isPreselection = -1, string docSubType = "", bool getBatchAllocated = false,
-            bool forceBinLocationVerySpecificCheck = false, bool useBatchAllocated = false) =>
+            bool forceBinLocationVerySpecificCheck = false, bool useBatchAllocated = false, bool ignoreDocEntry = false, bool ignoreDocType = false) =>
             PerUnit(conn.ExecuteScalar<double>("SELECT SUM(T0.\"OnHandQty\") FROM \"OBBQ\" T0 INNER JOIN \"OBTN\" T1 ON T1.\"AbsEntry\" = T0.\"SnBMDAbs\" "
                 + "WHERE T1.\"DistNumber\" = @p0 AND T1.\"ItemCode\" = @p1 AND T0.\"BinAbs\" = @p2", Args(distNumber, itemCode, binAbs)), qtyToAdd);
 
