@@ -202,4 +202,7 @@ ALTER TABLE "INC1" ADD COLUMN IF NOT EXISTS "Project" varchar(20), ADD COLUMN IF
 -- core: the company's post-transaction notice procedure (empty, as the ERP ships it; companies fill it in).
 CREATE OR REPLACE PROCEDURE "SBO_SP_PostTransactionNotice"(object_type varchar, transaction_type varchar, num_of_cols_in_key int,
     list_of_key_cols_tab_del varchar, list_of_cols_val_tab_del varchar) LANGUAGE plpgsql AS $$ BEGIN END $$;
+-- core: the user's defaults group and its default warehouse.
+ALTER TABLE "OUSR" ADD COLUMN IF NOT EXISTS "DfltsGroup" varchar(20);
+CREATE TABLE IF NOT EXISTS "OUDG" ("Code" varchar(20) PRIMARY KEY, "Warehouse" varchar(8));
 SELECT hana_names();

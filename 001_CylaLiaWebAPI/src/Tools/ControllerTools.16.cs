@@ -21,6 +21,14 @@ namespace CylaLia.WebAPI.Tools
 
             private static NLog.Logger _log = NLog.LogManager.GetLogger("CylaLia WMS Server");
 
+            /// The user's workspace: both warehouses are the default warehouse of the ERP user's defaults group (OUSR.DfltsGroup → OUDG), empty when none.
+            public Model.UI.Workflows.Workspace.WorkSpaceConfiguration GetWorkSpaceConfigurationObject(WMSConnection conn, bool forCurrentUser)
+            {
+                var whs = conn.ExecuteScalar<string>("SELECT T1.\"Warehouse\" FROM \"OUSR\" T0 INNER JOIN \"OUDG\" T1 ON T1.\"Code\" = T0.\"DfltsGroup\" WHERE T0.\"USER_CODE\" = @p0",
+                    WMSConnection.Args(conn.UserName)) ?? "";
+                return new Model.UI.Workflows.Workspace.WorkSpaceConfiguration { FromWarehouse = whs, ToWarehouse = whs };
+            }
+
             public bool AutoIssueEnabled(WMSConnection conn)
             {
                 var autoIssueQuery = @"SELECT TOP 1 ""U_AutoIssue"" FROM ""@CT_PF_CONFIG""";

@@ -80,6 +80,11 @@ namespace CylaLia.Connection
         /// The connection itself (callers that take "the default ERP connection").
         public WMSConnection DefaultSAPConnection => this;
 
+        /// The company database and its DI connection are the connection itself.
+        public WMSConnection SBODataBase => this;
+        public WMSConnection SboConnection => this;
+        public WMSConnection DiServerConnection => this;
+
         /// The database server's current date and time.
         public DateTime GetDBDateTime() => ExecuteScalar<DateTime>("SELECT CURRENT_TIMESTAMP FROM \"DUMMY\"");
 

@@ -4,8 +4,9 @@ using Newtonsoft.Json;
 
 namespace CylaLia.WebAPI.Model.BusinessItem
 {
-    /// One line: its values, sub lines (batches, serials, storage), bin allocations and user fields.
-    public class SubBusinessItemContainer
+    /// One line: its values, sub lines (batches, serials, storage), bin allocations and user fields; enumerable over its values (initializer form).
+    [JsonObject]
+    public class SubBusinessItemContainer : System.Collections.IEnumerable
     {
         public string Name { get; set; }
         public string Id { get; set; }
@@ -52,6 +53,8 @@ namespace CylaLia.WebAPI.Model.BusinessItem
         public bool Exists(string name) => Properties.ContainsKey(name);
 
         public void Add(string name, object value) => Properties.Add(new BusinessProperty(name, value));
+
+        public System.Collections.IEnumerator GetEnumerator() => Properties.GetEnumerator();
 
         /// A line given as its values (one property per entry).
         public static implicit operator SubBusinessItemContainer(System.Collections.Generic.Dictionary<string, object> values)
