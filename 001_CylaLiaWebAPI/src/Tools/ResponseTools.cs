@@ -16,6 +16,9 @@ namespace CylaLia.WebAPI.Tools
         public static HttpResponseMessage GetResponse(object value, HttpStatusCode status = HttpStatusCode.OK) =>
             new HttpResponseMessage(status) { Content = new ObjectContent(value?.GetType() ?? typeof(object), value, new JsonMediaTypeFormatter()) };
 
+        /// 200 with the value as JSON, serialized as T.
+        public static HttpResponseMessage GetResponse<T>(T value) => new HttpResponseMessage(HttpStatusCode.OK) { Content = new ObjectContent<T>(value, new JsonMediaTypeFormatter()) };
+
         public static HttpResponseMessage GetErrorResponse(string message) => Typed(HttpStatusCode.BadRequest, "Error", message);
 
         public static HttpResponseMessage GetWorkflowResponse(Workflow workflow)

@@ -42,16 +42,25 @@ namespace CylaLia.Base.Tools
                 SetQty(list.Where(r => string.Equals(r.GetValue<string>("ItemCode"), itemCode, StringComparison.InvariantCultureIgnoreCase)).ToList(),
                     row => conn.ItemOnHandQuantityForWhs(transactionWMS, itemCode, whsCode));
 
-            private static void SetQty(List<SimpleBusinessItem> list, Func<SimpleBusinessItem, double> qty)
+            /// Each location row's quantity columns become the batch's real stock in the row's bin (in the warehouse for rows without a bin).
+            public void PrepareListLocationRealAvailableQty(TransactionWMS transactionWMS, WMSConnection conn, List<SimpleBusinessItem> list, string itemCode, string whsCode, string distNumber,
+                BusinessItem doc) =>
+                SetQty(list, row => BinOf(row) > 0 ? conn.BatchOnHandQuantityForBin(transactionWMS, row.GetValue("DistNumber", distNumber), itemCode, BinOf(row))
+                    : conn.BatchOnHandQuantityForWhs(transactionWMS, row.GetValue("DistNumber", distNumber), itemCode, whsCode));
+        }
+
+        private static void SetQty(List<SimpleBusinessItem> list, Func<SimpleBusinessItem, double> qty)
+        {
+            var columns = ListFieldsNameToChangeQty(list).ToList();
+            foreach (var row in list)
             {
-                var columns = ListFieldsNameToChangeQty(list).ToList();
-                foreach (var row in list)
-                {
-                    var value = qty(row);
-                    columns.ForEach(c => row.Header[c] = value);
-                }
+                var value = qty(row);
+                columns.ForEach(c => row.Header[c] = value);
             }
         }
+
+        /// The bin (AbsEntry) of a location row: its BinAbs, else its AbsEntry.
+        private static int BinOf(SimpleBusinessItem row) => row.GetValue("BinAbs", row.GetValue("AbsEntry", 0));
 
         /// The list's quantity columns (names ending in Qty or Quantity) that carry the stock to show.
         public static IEnumerable<string> ListFieldsNameToChangeQty(List<SimpleBusinessItem> list) =>
@@ -70,6 +79,22 @@ namespace CylaLia.Base.Tools
             public double GetRealAvailableQtyForSerialAndWhs(WMSConnection conn, string itemCode, string distNumber, string whsCode, bool isRequest = false) =>
                 conn.ExecuteScalar<double>("SELECT SUM(T0.\"Quantity\") FROM \"OSRQ\" T0 INNER JOIN \"OSRN\" T1 ON T1.\"AbsEntry\" = T0.\"MdAbsEntry\" "
                     + "WHERE T1.\"ItemCode\" = @p0 AND T1.\"DistNumber\" = @p1 AND T0.\"WhsCode\" = @p2", Args(itemCode, distNumber, whsCode));
+
+            /// Each location row's quantity columns become its serial number's real stock in the row's bin (in the warehouse for rows without a bin).
+            public void PrepareListLocationRealAvailableQty(TransactionWMS transactionWMS, WMSConnection conn, List<SimpleBusinessItem> list, string itemCode, string whsCode, BusinessItem doc) =>
+                SetQty(list, row => BinOf(row) > 0 ? GetRealAvailableQtyForSerialAndBin(conn, itemCode, row.GetValue("DistNumber", ""), BinOf(row))
+                    : GetRealAvailableQtyForSerialAndWhs(conn, itemCode, row.GetValue("DistNumber", ""), whsCode));
+        }
+
+        /// Stock of items managed by neither batch nor serial number.
+        public class ManageNone
+        {
+            public static ManageNone Manager { get; } = new ManageNone();
+
+            /// Each location row's quantity columns become the item's real stock in the row's bin (in the warehouse for rows without a bin).
+            public void PrepareListLocationRealAvailableQty(TransactionWMS transactionWMS, WMSConnection conn, List<SimpleBusinessItem> list, string itemCode, string whsCode, BusinessItem doc,
+                bool allowFIFO) =>
+                SetQty(list, row => BinOf(row) > 0 ? conn.ItemOnHandQuantityForBin(BinOf(row), itemCode) : conn.ItemOnHandQuantityForWhs(transactionWMS, itemCode, whsCode));
         }
     }
 }

@@ -166,15 +166,33 @@ namespace CylaLia.Base.Extensions.Warehouse
         /// The batch's stock in the bin, in units of qtyToAdd base units.
         public static double BatchOnHandQuantityForBin(this WMSConnection conn, TransactionWMS transactionWMS, string distNumber, string itemCode, int binAbs, double qtyToAdd = 1,
             int exceptBaseDocEntry = -1, bool excludeInventoryCount = true, bool always = true, int isPreselection = -1, string docSubType = "", bool getBatchAllocated = false,
-            bool forceBinLocationVerySpecificCheck = false, bool useBatchAllocated = false, bool ignoreDocEntry = false, bool ignoreDocType = false) =>
+            bool forceBinLocationVerySpecificCheck = false, bool useBatchAllocated = false, bool ignoreDocEntry = false, bool ignoreDocType = false, double itemNumPerMsr = 1,
+            bool ignoreCurrentDocument = false) =>
             PerUnit(conn.ExecuteScalar<double>("SELECT SUM(T0.\"OnHandQty\") FROM \"OBBQ\" T0 INNER JOIN \"OBTN\" T1 ON T1.\"AbsEntry\" = T0.\"SnBMDAbs\" "
-                + "WHERE T1.\"DistNumber\" = @p0 AND T1.\"ItemCode\" = @p1 AND T0.\"BinAbs\" = @p2", Args(distNumber, itemCode, binAbs)), qtyToAdd);
+                + "WHERE T1.\"DistNumber\" = @p0 AND T1.\"ItemCode\" = @p1 AND T0.\"BinAbs\" = @p2", Args(distNumber, itemCode, binAbs)), qtyToAdd * itemNumPerMsr);
 
         /// The batch's stock in the warehouse, in units of qtyToAdd base units.
         public static double BatchOnHandQuantityForWhs(this WMSConnection conn, TransactionWMS transactionWMS, string distNumber, string itemCode, string whsCode, double qtyToAdd = 1,
             int exceptBaseDocEntry = -1, string docSubType = "") =>
             PerUnit(conn.ExecuteScalar<double>("SELECT SUM(T0.\"Quantity\") FROM \"OBTQ\" T0 INNER JOIN \"OBTN\" T1 ON T1.\"AbsEntry\" = T0.\"MdAbsEntry\" "
                 + "WHERE T1.\"DistNumber\" = @p0 AND T1.\"ItemCode\" = @p1 AND T0.\"WhsCode\" = @p2", Args(distNumber, itemCode, whsCode)), qtyToAdd);
+
+        /// How many bins of the warehouse hold the item's batch.
+        public static int CountBinWhereItemBatchInWhs(this WMSConnection conn, string itemCode, string distNumber, string whsCode) =>
+            conn.BatchBinLocationOnWhsCount(whsCode, itemCode, distNumber);
+
+        /// The bins of that code (AbsEntry, BinCode, WhsCode).
+        public static List<SimpleBusinessItem> BinDataList(this WMSConnection conn, string binCode) =>
+            conn.ExecuteList("SELECT \"AbsEntry\", \"BinCode\", \"WhsCode\" FROM \"OBIN\" WHERE \"BinCode\" = @p0 ORDER BY \"WhsCode\"", Args(binCode), out _);
+
+        /// The item's default bin in the warehouse, else the warehouse's default bin (0 when none).
+        public static int GetDfltBinForItem(this WMSConnection conn, string whsCode, string itemCode) =>
+            conn.ExecuteScalar<int>("SELECT COALESCE(NULLIF(T0.\"DftBinAbs\", 0), T1.\"DftBinAbs\", 0) FROM \"OWHS\" T1 LEFT JOIN \"OITW\" T0 ON T0.\"WhsCode\" = T1.\"WhsCode\" "
+                + "AND T0.\"ItemCode\" = @p1 WHERE T1.\"WhsCode\" = @p0", Args(whsCode, itemCode));
+
+        /// Whether a serial number of that name exists (OSRN).
+        public static bool SerialExists(this WMSConnection conn, string serialNumber) =>
+            conn.ExecuteScalar<int>("SELECT COUNT(*) FROM \"OSRN\" WHERE \"DistNumber\" = @p0", Args(serialNumber)) > 0;
 
         /// The warehouses that hold the batch (WhsCode, Quantity).
         public static List<SimpleBusinessItem> GetWarehouseListForBatchNumber(this WMSConnection conn, string itemCode, string distNumber) =>
