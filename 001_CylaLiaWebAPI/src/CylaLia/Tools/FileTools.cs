@@ -26,6 +26,11 @@ namespace CylaLia.Tools
 
         public static string GetWorkflowFolder() => Path.Combine(GetApplicationDirectory(), "Workflows");
 
+        /// The standard and the generic starter workflows are in the Workflows folder itself.
+        public static string GetWorkflowFolder(Documents.Enums.WorkflowFolder folder, Documents.Enums.WorkFlowType type) => GetWorkflowFolder();
+
+        public static string GetWorkflowFolder(Documents.Enums.WorkFlowType type, Documents.Enums.WorkflowSurface surface) => GetWorkflowFolder();
+
         public static string GetWorkflowFolder(int width, int height) => GetWorkflowFolder(width, height, "");
 
         /// The most specific existing folder of Workflows/{platform}/{width}x{height}, Workflows/{platform}, Workflows.

@@ -16,6 +16,9 @@ namespace CylaLia.WebAPI.Model.BusinessItem
             set => SetValue(name, (object)value);
         }
 
+        /// A line kept as a value under its Id.
+        public void Add(SubBusinessItemContainer line) => Add(new BusinessProperty(line.Id, line));
+
         public BusinessProperty GetProperty(string name) => Find(p => string.Equals(p.Name, name, StringComparison.InvariantCultureIgnoreCase));
         public bool ContainsKey(string name) => GetProperty(name) != null;
         public T GetValue<T>(string name) => BusinessProperty.Convert<T>((object)GetProperty(name)?.Value);

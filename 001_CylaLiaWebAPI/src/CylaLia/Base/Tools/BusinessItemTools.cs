@@ -61,9 +61,9 @@ namespace CylaLia.Base.Tools
 
         public static SubBusinessItemContainer GetBinFromLine(SubBusinessItemContainer line, int binAbs, int lineId) => GetBinsFromLine(line, binAbs, lineId, null).FirstOrDefault();
 
-        /// The sub line of the batch/serial (allocated to the bin, when one is given).
-        public static SubBusinessItemContainer GetExistingSubLine(SubBusinessItemContainer line, string distNumber, int binAbs) =>
-            line.SubLines.FirstOrDefault(s => string.Equals(s.GetValue<string>("DistNumber"), distNumber, System.StringComparison.InvariantCultureIgnoreCase)
+        /// The sub line of the batch/serial (allocated to the bin, when one is given; with that LineId, when one is given).
+        public static SubBusinessItemContainer GetExistingSubLine(SubBusinessItemContainer line, string distNumber, int binAbs, int lineId = -1) =>
+            line.SubLines.FirstOrDefault(s => (lineId < 0 || s.GetValue<int>("LineId") == lineId) && string.Equals(s.GetValue<string>("DistNumber"), distNumber, System.StringComparison.InvariantCultureIgnoreCase)
                 && (binAbs <= 0 || GetBinFromLine(line, binAbs, s.GetValue<int>("LineId")) != null));
 
         /// The sub line (of an item managed by neither batch nor serial) of the bin.

@@ -5,6 +5,9 @@ namespace CylaLia.WebAPI.Model.UI.Workflows
     /// A screen flow sent to the terminal: its steps, read from a workflow XML file, bound to a BusinessItem.
     public class Workflow
     {
+        /// 200 with the workflow as JSON (ResponseTools.GetWorkflowResponse).
+        public System.Net.Http.HttpResponseMessage GetWorkflowResponse() => CylaLia.WebAPI.Tools.ResponseTools.GetWorkflowResponse(this);
+
         [XmlAttribute]
         public string Uid { get; set; }
         [XmlAttribute]

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using CylaLia.Connection;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Model.BusinessItem;
@@ -193,6 +194,17 @@ namespace CylaLia.Base.Extensions.Warehouse
         /// Whether a serial number of that name exists (OSRN).
         public static bool SerialExists(this WMSConnection conn, string serialNumber) =>
             conn.ExecuteScalar<int>("SELECT COUNT(*) FROM \"OSRN\" WHERE \"DistNumber\" = @p0", Args(serialNumber)) > 0;
+
+        /// The move of the instance's lines (values kept under their Ids): from FromBinAbs/FromWhsCode to ToBinAbs (BinAbs)/ToWhsCode (WhsCode); Unknown without a target warehouse.
+        public static StockTransferTypeEnum GetStockTransferType(SubBusinessItemContainer instance)
+        {
+            var line = instance.Properties.Select(p => (object)p.Value).OfType<SubBusinessItemContainer>().FirstOrDefault() ?? instance;
+            var to = line.GetValue("ToWhsCode", line.GetValue("WhsCode", ""));
+            if (string.IsNullOrEmpty(to)) return StockTransferTypeEnum.Unknown;
+            var fromBin = line.GetValue("FromBinAbs", 0) > 0;
+            var toBin = line.GetValue("ToBinAbs", line.GetValue("BinAbs", 0)) > 0;
+            return fromBin ? (toBin ? StockTransferTypeEnum.BinToBin : StockTransferTypeEnum.BinToWarehouse) : (toBin ? StockTransferTypeEnum.WarehouseToBin : StockTransferTypeEnum.WarehouseToWarehouse);
+        }
 
         /// The warehouses that hold the batch (WhsCode, Quantity).
         public static List<SimpleBusinessItem> GetWarehouseListForBatchNumber(this WMSConnection conn, string itemCode, string distNumber) =>
