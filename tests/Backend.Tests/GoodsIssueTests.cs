@@ -143,6 +143,29 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void A48_ScanOnAReceiptLineFillsBatchExpiryAndQuantityOrAsksWhichBatchLineToEdit()
+        {
+            TestDatabase.Execute(@"DELETE FROM ""OITM"" WHERE ""ItemCode"" = 'GI-SI-P';
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""CodeBars"", ""ManBtchNum"") VALUES ('GI-SI-P', 'Received product', '09990000097210', 'Y');");
+            string line = "{\"Header\":[" + P("ItemCode", "GI-SI-P") + "," + P("Type", "BN") + "," + P("WhsCode", "GI1") + "," + P("Quantity", 0) + "],\"Childs\":[{\"Properties\":[{\"Properties\":[" +
+                P("LineId", 1) + "," + P("DistNumber", "GI-RB7") + "," + P("Quantity", 1) + "]}]}]}";
+            string Scan(string gtin, string batch) => "{\"PlaceHolder\":{\"BusinessItems\":[{\"Header\":[" + P("TransactionWMS", (int)CylaLia.Tools.Documents.TransactionWMS.SAPProductionReceipt) + "]}," + line +
+                "]},\"ScannerData\":{\"RawData\":" + Newtonsoft.Json.JsonConvert.SerializeObject("]C101" + gtin + "17271231302\u001d10" + batch) + "}}";
+            string token = ServiceHost.Register();
+            CylaLia.WebAPI.Tools.IdentityTools.Manager.RegisterBarCodeScanner(new HttpRequestMessage(), CylaLia.Connection.ConnectionManager.Manager.GetConnection(token), token);
+            string Put(string body) => Send(HttpMethod.Put, "api/SAPProductionReceipt/Scanner/StorageInfo", body, token).Content.ReadAsStringAsync().Result;
+
+            var header = JObject.Parse(Put(Scan("09990000097210", "GI-RB9")))["Header"];
+            JToken Value(string name) => header.First(p => (string)p["Name"] == name)["Value"];
+            Assert.Equal("GI-RB9", (string)Value("DistNumber"));
+            Assert.Equal(2d, (double)Value("Quantity"));
+            Assert.Equal(new System.DateTime(2027, 12, 31), (System.DateTime)Value("ExpDate"));
+
+            Assert.Contains("Select batch", Put(Scan("09990000097210", "GI-RB7"))); // the line has that batch already: which line to edit
+            Assert.Contains("Scanned item does not match selected item", Put(Scan("09990000097227", "GI-RB9")));
+        }
+
+        [Fact]
         public void A51_OpenManufacturingOrdersAndThoseWithAnOpenPickOrderAreListed()
         {
             TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('GI-MOR-P', 'Product') ON CONFLICT DO NOTHING;

@@ -16,6 +16,7 @@ using CylaLia.Base.Tools;
 using CylaLia.Base.UDF;
 using CylaLia.Base.WorkflowStepSettings;
 using CylaLia.Base.WorkflowStepSettings.CustomFieldWorkflow;
+using CylaLia.Base.WorkflowStepSettings.Extensions.BusinessItem;
 using CylaLia.Base.WorkflowStepSettings.Tools;
 using CylaLia.Barcode.Decoder;
 using CylaLia.Connection;
@@ -68,7 +69,7 @@ namespace CylaLia.WebAPI.Controllers
             if (id.Equals("SAPProductionReceiptItem",
                 StringComparison.InvariantCultureIgnoreCase))
             {
-                wfPath = System.IO.Path.Combine(CylaLia.Tools.FileTools.GetWorkflowFolder((CylaLia.Tools.Documents.Enums.WorkflowFolder.Standard),(CylaLia.Tools.Documents.Enums.WorkflowType.Standard)),
+                wfPath = System.IO.Path.Combine(CylaLia.Tools.FileTools.GetWorkflowFolder((CylaLia.Tools.Documents.Enums.WorkflowFolder.Standard),(CylaLia.Tools.Documents.Enums.WorkFlowType.Standard)),
                     @"SAPProductionReceipt\SAPProductionReceiptItem.xml");
                 boPath = System.IO.Path.Combine(CylaLia.Tools.FileTools.GetBusinessObjectsFolder(),
                     @"SAPProductionReceipt\BOSAPProductionReceiptItem.xml");
