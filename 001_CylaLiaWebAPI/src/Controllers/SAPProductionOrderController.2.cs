@@ -133,7 +133,7 @@ namespace CylaLia.WebAPI.Controllers
 
             using (XmlReader xreader = XmlReader.Create(pathToBo))
             {
-                objBo = serBusinessobject.Deserialize(xreader) as BusinessObject;
+                objBo = serBusinessobject.Deserialize(xreader) as Model.BO.BusinessObject;
             }
             // Keys are matched to header property names ignoring case. Keys that have no matching
             // property are skipped without error.

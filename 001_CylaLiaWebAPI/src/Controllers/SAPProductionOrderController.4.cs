@@ -35,7 +35,7 @@ namespace CylaLia.WebAPI.Controllers
 
             CylaLia.Connection.WMSConnection wmsSetup = Request.GetWMSConnection();
             UDFAutoSelectManager.Manager.Execute(Request, wmsSetup, value, UDFConfigReader.ConfigTransactionType.DispatchIssue);
-            HelperUDF.Manager.CheckRequiredUDF(wmsSetup, UDFConfigReader.ConfigTransactionType.DispatchIssue, value: value.UserFields);
+            HelperUDF.Manager.CheckRequiredUDF(wmsSetup, UDFConfigReader.ConfigTransactionType.DispatchIssue, docUserFields: value.UserFields);
             UDFChecking.Manager.ValidatingUDFData(wmsSetup, UDFConfigReader.ConfigTransactionType.DispatchIssue, value.UserFields);
             CheckPointValidationManager.Manager.ExecuteValidation(wmsSetup, Request, CylaLia.Tools.Documents.TransactionWMS.Issue, CylaLia.Tools.CheckPointValidation.Configuration.CheckPointTypeEnum.After_execution_form_new_document, userFields: value.UserFields, businessItem: value);
             SignatureDocumentManager.Manager.CheckRequiredSignature(wmsSetup, value);

@@ -54,7 +54,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
             string suWhsCode = (string)su["WhsCode"];
             // The SU's warehouse must match the warehouse of at least one pick order line, so an
             // SU stored elsewhere is rejected before any item check.
-            if (!parent.Childs[0].Properties.Any(l => l.GetValue<string>("Whscode").Equal(suWhsCode)))
+            if (!parent.Childs[0].Properties.Any(l => l.GetValue<string>("Whscode").Equals(suWhsCode)))
                 throw new Exception(Translator.Translate("Selected SU could not be used on this pick order"));
             var suItems = ((BusinessItem)su).Childs[0].Properties.Select(l => l.GetValue<string>("ItemCode")).ToList();
             var pickOrderitems = parent.Childs[0].Properties.Select(l => l.GetValue<string>("ItemCode")).ToList();
@@ -69,15 +69,15 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
             // QuantityInSU becomes the sum of the matching SU lines. Units are compared after
             // trimming. For example, two SU lines of 4 and 6 for the same item give 10.
             parent.Childs[0].Properties.Where(l => listItemCodeInSU.Contains(new ItemIndex(l.GetValue<string>("ItemCode"), l.GetValue<string>("WhsCode"), l.GetValue<string>("Uom"))))
-                .ToList().ForEach(l => l["QuantityInSU"] = ((BusinessItem)su).Childs[0].Properties.Where(n => n.GetValue<string>("ItemCode").Equal(l.GetValue<string>("ItemCode"))
-                                                                                   && l.GetValue<string>("WhsCode").Equal(n.GetValue<string>("WhsCode"))
-                                                                                   && l.GetValue<string>("Uom").Trim().Equal(n.GetValue<string>("Uom").Trim()))
+                .ToList().ForEach(l => l["QuantityInSU"] = ((BusinessItem)su).Childs[0].Properties.Where(n => n.GetValue<string>("ItemCode").Equals(l.GetValue<string>("ItemCode"))
+                                                                                   && l.GetValue<string>("WhsCode").Equals(n.GetValue<string>("WhsCode"))
+                                                                                   && l.GetValue<string>("Uom").Trim().Equals(n.GetValue<string>("Uom").Trim()))
                                                                                  .Sum(n => n.GetValue<double>("Quantity")));
             // This looks only at the SU's first line and picks the first order line for that item
             // that is not yet scanned. If every matching line is already scanned, a new SU line is
             // added below.
-            var selectedItem = parent.Childs[0].Properties.FirstOrDefault(l => l.GetValue<string>("ItemCode").Equal(((BusinessItem)su).Childs[0].Properties.FirstOrDefault().GetValue<string>("ItemCode"))
-                                                                               && !l.GetValue<string>("ScannedState").Equal("1"));
+            var selectedItem = parent.Childs[0].Properties.FirstOrDefault(l => l.GetValue<string>("ItemCode").Equals(((BusinessItem)su).Childs[0].Properties.FirstOrDefault().GetValue<string>("ItemCode"))
+                                                                               && !l.GetValue<string>("ScannedState").Equals("1"));
             if (selectedItem == null)
             {
                 BusinessItemTools.AddLineToBusinessItem(parent.Childs[0], su["SUCode"], ((BusinessItem)su).Childs[0].Properties.FirstOrDefault()["ItemCode"], su["WhsCode"], su["WhsCode"],

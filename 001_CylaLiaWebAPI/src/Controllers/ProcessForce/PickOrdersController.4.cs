@@ -6,6 +6,7 @@ using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Connection;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.TimeActionFilter;
+using CylaLia.WebAPI.Tools.Extensions;
 using NLog;
 using System;
 using System.Linq;

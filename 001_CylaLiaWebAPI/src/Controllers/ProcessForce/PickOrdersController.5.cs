@@ -15,6 +15,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
     using CylaLia.WebAPI.Model.TimeActionFilter;
     using CylaLia.WebAPI.Tools.Extensions;
 
+    using CylaLia.Base.Extensions.Warehouse;
     using static CylaLia.Base.Extensions.Warehouse.WarehouseExtensions;
 
     [TimeActionFilter]
@@ -70,9 +71,9 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
 
             double onHandQty = 0;
             if (binAbsEntry > 0)
-                onHandQty = BatchOnHandQuantityForBin(this.Connection, transaction, distNumber, itemCode, binAbsEntry, 1);
+                onHandQty = WarehouseExtensions.BatchOnHandQuantityForBin(this.Connection, transaction, distNumber, itemCode, binAbsEntry, 1);
             else
-                onHandQty = BatchOnHandQuantityForWhs(this.Connection, transaction, distNumber, itemCode, whsCode, 1);
+                onHandQty = WarehouseExtensions.BatchOnHandQuantityForWhs(this.Connection, transaction, distNumber, itemCode, whsCode, 1);
 
             // Bin and warehouse lookups return stock units; with sales units from the base
             // document this converts on-hand to those units so it matches the line quantity, e.g.
@@ -95,7 +96,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
                 bi["StockQuantity"] += stockQty;
             }
             if (binAbsEntry > 0)
-                bi["BinCode"] = BinCode(wmsConn, binAbsEntry);
+                bi["BinCode"] = WarehouseExtensions.BinCode(wmsConn, binAbsEntry);
             bi["WMSLineNumChild"] = wmsLineNum;
             bi["DistNumber"] = distNumber;
             bi["BinAbsEntry"] = binAbsEntry;
