@@ -1,5 +1,11 @@
 using CylaLia.Base;
+using CylaLia.Models.SAP.ProductionOrders;
 using CylaLia.WebAPI.Model.BusinessItem;
+using CylaLia.WebAPI.Model.BusinessSource;
+using CylaLia.WebAPI.Model.DTO;
+using CylaLia.WebAPI.Model.DTO.SAPStaging;
+using CylaLia.WebAPI.Model.ExecutionResult;
+using CylaLia.WebAPI.Model.ExecutionResult.Impl;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using System;
 using System.Dynamic;

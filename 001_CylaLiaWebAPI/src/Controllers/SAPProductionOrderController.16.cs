@@ -7,9 +7,13 @@ using System.Web.Http;
 using CylaLia.Base;
 using CylaLia.Base.Tools;
 using CylaLia.WebAPI.Model.BusinessItem;
+using CylaLia.Core.DI.Database;
 using CylaLia.WebAPI.Model.TimeActionFilter;
+using CylaLia.WebAPI.Model.UDOs;
 using CylaLia.WebAPI.Tools;
+using CylaLia.WebAPI.Tools.Host;
 using CylaLia.Tools.Documents;
+using CylaLia.Model.Base;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 
 namespace CylaLia.WebAPI.Controllers

@@ -1,18 +1,30 @@
 using CylaLia.Barcode.Decoder;
 using CylaLia.Base;
 using CylaLia.Base.Extensions;
+using CylaLia.WebAPI.Models;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.Printer;
 using System;
 using System.Collections.Generic;
 using System.Web.Http;
 using System.Linq;
+using CylaLia.WebAPI.Model.Exceptions.Websocket;
+using CylaLia.WebAPI.Model.Exceptions.PickOrder;
+using CylaLia.WebAPI.Model.DataBrowserFilterPlugin;
+using CylaLia.ProcessForce.API.Documents.PickOrder;
 using CylaLia.ProcessForce.API.Core;
+using CylaLia.ProcessForce.API.Documents.ManufacturingOrder;
+using CylaLia.WebAPI.Model.BusinessLogic;
 using CylaLia.ProcessForce.API;
+using CylaLia.WebAPI.Model.BusinessLogic.ProcessForceExtension;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
+using CylaLia.WebAPI.Model.Exceptions;
+using CylaLia.WebAPI.Model.Exceptions.ProcessForce;
+using CylaLia.ProcessForce.API.Exceptions;
 
 namespace CylaLia.WebAPI.Controllers.ProcessForce
 {
+    using WebAPI.Model.RegisterItem;
     using Model.TimeActionFilter;
 
     [TimeActionFilter]
