@@ -337,7 +337,7 @@ namespace CylaLia.WebAPI.Controllers
 
                         Session.Set<BusinessItem>(uid, addSUResult);
 
-                        return AddPartialSUToDocument(value, uid, quantityVaraibles: string.Empty);
+                        return AddPartialSUToDocument(value, uid, suAction: string.Empty);
                     }
                     else
                     {

@@ -248,7 +248,7 @@ namespace CylaLia.WebAPI.Controllers
             // The reservation level defaults to Default here but to DoNotReserve in the per-item
             // loop below. Both are overridden only when the setting exists.
             var reservationLevel = DeliverySUMaterialReservationLevel.Default;
-            var deliverySUMaterialReservationLevel = CustomConfiguration.ReadEnumValueIfExists<DeliverySUMaterialReservationLevel>("DeliverySUMaterialReservationLevel", out var res);
+            var res = CustomConfiguration.ReadEnumValueIfExists<DeliverySUMaterialReservationLevel>("DeliverySUMaterialReservationLevel", out var deliverySUMaterialReservationLevel);
             if (res)
             {
                 reservationLevel = deliverySUMaterialReservationLevel;
@@ -289,7 +289,7 @@ namespace CylaLia.WebAPI.Controllers
 					}
 
                     var reservationLevel = DeliverySUMaterialReservationLevel.Default;
-                    var deliverySUMaterialReservationLevel = CustomConfiguration.ReadEnumValueIfExists<DeliverySUMaterialReservationLevel>("DeliverySUMaterialReservationLevel", out var res);
+                    var res = CustomConfiguration.ReadEnumValueIfExists<DeliverySUMaterialReservationLevel>("DeliverySUMaterialReservationLevel", out var deliverySUMaterialReservationLevel);
                     if (res)
                     {
                         reservationLevel = deliverySUMaterialReservationLevel;
@@ -327,11 +327,11 @@ namespace CylaLia.WebAPI.Controllers
 					// the SU just scanned.
 					itemFound["SUCode"] = ((BusinessItem)suLicensePlate.FirstOrDefault())["SUCode"];
 					CylaLia.WebAPI.Tools.ControllerTools.Delivery.Manager.LoadLineExtraFieldValue(this.Connection, value);
-					((TransactionWMS)value["TransactionWMS"]).LoadExtraFieldsValueToLine(value, itemFound, Connection);
+					ExtraFieldConfigReader.LoadExtraFieldsValueToLine((TransactionWMS)value["TransactionWMS"], value, itemFound, Connection);
 
 
 					var reservationLevel = DeliverySUMaterialReservationLevel.DoNotReserve;
-					var deliverySUMaterialReservationLevel = CustomConfiguration.ReadEnumValueIfExists<DeliverySUMaterialReservationLevel>("DeliverySUMaterialReservationLevel", out var res);
+					var res = CustomConfiguration.ReadEnumValueIfExists<DeliverySUMaterialReservationLevel>("DeliverySUMaterialReservationLevel", out var deliverySUMaterialReservationLevel);
 					if (res)
 					{
 						reservationLevel = deliverySUMaterialReservationLevel;
