@@ -1,9 +1,11 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
+using CylaLia.Base;
 using CylaLia.Connection;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Model.BusinessItem;
+using CylaLia.WebAPI.Model.UI.Workflows;
 
 namespace CylaLia.WebAPI.Managers
 {
@@ -60,6 +62,17 @@ namespace CylaLia.WebAPI.Managers
             return conn.ExecuteList(@"SELECT T0.""AbsEntry"" FROM ""OSRN"" T0 WHERE T0.""ItemCode"" = @p0 AND COALESCE(T0.""DistNumber"", '') = '' AND " + stock + @" ORDER BY T0.""AbsEntry""",
                     WMSConnection.Args(inputData.GetValue<string>("ItemCode"), binAbs, inputData.GetValue<string>("WhsCode")), out _)
                 .Select(r => r.GetValue<int>("AbsEntry")).Where(a => excludedAbs == null || !excludedAbs.Contains(a)).Take((int)quantity).ToList();
+        }
+
+        /// The empty-serial wizard (workflowFile in Workflows/Serialization) bound to the line, with the stock, open, selected quantity and the storage unit (SUAbsEntry, -1 none).
+        public Workflow GetStandardSerializationWorkflow(BaseController controller, BusinessItem line, int onHandQuantity, int openQuantity, int selectedQuantity, string workflowFile,
+            bool readOnly, int suAbsEntry, bool fromSU)
+        {
+            line["OnHandQuantity"] = onHandQuantity;
+            line["OpenQuantity"] = openQuantity;
+            line["SelectedQuantity"] = selectedQuantity;
+            line["SUAbsEntry"] = suAbsEntry;
+            return controller.GetWorkflow(System.IO.Path.Combine(CylaLia.Tools.FileTools.GetWorkflowFolder(), "Serialization", workflowFile), line);
         }
 
         public bool IsSerialEmpty(string serial)

@@ -10,6 +10,14 @@ namespace CylaLia.WebAPI.Model.BusinessItem
         public BusinessProperties() { }
         public BusinessProperties(IEnumerable<BusinessProperty> properties) : base(properties) { }
 
+        /// A document line from a query row: the row's values, WMSLineNum = index, the document's WhsCode/ToWhsCode where the row has none.
+        public BusinessProperties(SimpleBusinessItem row, BusinessItem document, int index) : base(row.Header.Select(p => new BusinessProperty(p.Name, (object)p.Value)))
+        {
+            SetValue("WMSLineNum", index);
+            foreach (var name in new[] { "WhsCode", "ToWhsCode" })
+                if (!ContainsKey(name) && document.Header.ContainsKey(name)) SetValue(name, (object)document[name]);
+        }
+
         public dynamic this[string name]
         {
             get => GetProperty(name)?.Value;

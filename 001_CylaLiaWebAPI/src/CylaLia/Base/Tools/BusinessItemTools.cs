@@ -12,6 +12,27 @@ namespace CylaLia.Base.Tools
     /// Helpers that build and change the document BusinessItems: lines, storage units.
     public static class BusinessItemTools
     {
+        /// Whether the line goes into a storage unit: the document's area (EnableArea/UseArea) is on with an EnableAreaCode, or the line names its own (EnableAreaCodeLine, which then becomes enableAreaCode).
+        public static bool IsInsideSU(BusinessItem doc, BusinessItem line, ref string enableAreaCode)
+        {
+            var lineCode = line.GetValue("EnableAreaCodeLine", "");
+            if (!string.IsNullOrEmpty(lineCode))
+            {
+                enableAreaCode = lineCode;
+                return true;
+            }
+            return (doc.GetValue("EnableArea", false) || doc.GetValue("UseArea", false)) && !string.IsNullOrEmpty(doc.GetValue("EnableAreaCode", ""));
+        }
+
+        /// The DocEntry of the document's storage unit of its open area (EnableAreaCode; any, without one) that holds the item, -1 when none.
+        public static int GetSUAbsEntry(BusinessItem doc, string itemCode)
+        {
+            var area = doc.GetValue("EnableAreaCode", "");
+            var su = doc.LicensePlates.FirstOrDefault(lp => (string.IsNullOrEmpty(area) || lp.GetValue("SUCode", "").EqualsICIC(area))
+                && lp.Childs.Count > 0 && lp.Childs[0].Properties.Any(l => l.GetValue("ItemCode", "").EqualsICIC(itemCode)));
+            return su == null ? -1 : su.GetValue("DocEntry", -1);
+        }
+
         /// The transaction the item belongs to (its TransactionWMS value).
         public static TransactionWMS GetTransactionWMS(BusinessItem bi) => bi.GetTransactionWMS();
 

@@ -13,6 +13,7 @@ namespace CylaLia.WebAPI.Model.UI.Workflows
         [XmlAttribute]
         public string Name { get; set; }
         public DataBinding DataBinding { get; set; } = new DataBinding();
+        [XmlArrayItem("Step", typeof(Step)), XmlArrayItem("WebForm", typeof(CylaLia.WebAPI.Model.UI.Workflows.Steps.WebForm))]
         public Step[] Steps { get; set; } = new Step[0];
     }
 }

@@ -12,6 +12,9 @@ namespace CylaLia.Base.Tools.Workflows
         /// The folder of customised workflows: Workflows/Customization beside the service, one file per workflow (Uid.xml).
         public static string CustomizationFolder => Path.Combine(Path.GetDirectoryName((Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).Location), "Workflows", "Customization");
 
+        /// The workflow's first step (null when it has none).
+        public static Step GetWFStepDefinition(Workflow workflow) => workflow?.Steps?.FirstOrDefault();
+
         /// Replaces the workflow's steps by the customised steps of the same name, when the workflow has a customisation file.
         public void LoadCustomization(Workflow workflow)
         {
