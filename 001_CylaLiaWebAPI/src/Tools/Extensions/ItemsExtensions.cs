@@ -58,6 +58,9 @@ namespace CylaLia.WebAPI.Tools.Extensions
         public static int GetItemUomGroupEntry(this WMSConnection conn, string itemCode) =>
             conn.ExecuteScalar<int>("SELECT \"UgpEntry\" FROM \"OITM\" WHERE \"ItemCode\" = @p0", Args(itemCode));
 
+        public static string GetUomCodeByUomEntry(this WMSConnection conn, int uomEntry) =>
+            conn.ExecuteScalar<string>("SELECT \"UomCode\" FROM \"OUOM\" WHERE \"UomEntry\" = @p0", Args(uomEntry)) ?? "";
+
         public static int GetUomEntryByUomCode(this WMSConnection conn, string uomCode) =>
             conn.ExecuteScalar<int>("SELECT \"UomEntry\" FROM \"OUOM\" WHERE \"UomCode\" = @p0", Args(uomCode));
 

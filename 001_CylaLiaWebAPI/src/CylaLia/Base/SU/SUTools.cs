@@ -117,6 +117,37 @@ namespace CylaLia.Base.SU
             if (!document.LicensePlates.Any(s => s.GetValue<string>("SUCode").EqualsICIC(su.GetValue<string>("SUCode")))) document.LicensePlates.Add(su);
         }
 
+        /// Adds the unit's item lines (nested units too) to the transfer's lines (Childs[0]): from the unit's warehouse (WhsCode) to toWhsCode,
+        /// batches as sub lines (DistNumber, Quantity), the unit's bin (BinAbs) as the bin allocation of the whole quantity.
+        public void AddSUContentToInventoryTransfer(LicensePlate su, BusinessItem transfer, string toWhsCode, string toBinCode, WMSSession session)
+        {
+            if (transfer.Childs.Count == 0) transfer.Childs.Add(new SubBusinessItem());
+            foreach (var l in ItemLines(su))
+            {
+                var line = new SubBusinessItemContainer();
+                line["ItemCode"] = l.GetValue<string>("ItemCode");
+                line["WhsCode"] = su["WhsCode"];
+                line["ToWhsCode"] = toWhsCode;
+                line["SUCode"] = su["SUCode"];
+                foreach (var part in l.SubLines.Count > 0 ? l.SubLines : new List<SubBusinessItemContainer> { l })
+                {
+                    var sub = new SubBusinessItemContainer();
+                    sub["DistNumber"] = part.GetValue<string>("DistNumber") ?? "";
+                    sub["Quantity"] = part.GetValue<double>("Quantity");
+                    line.SubLines.Add(sub);
+                }
+                line["Quantity"] = line.SubLines.Sum(s => s.GetValue<double>("Quantity"));
+                if (su.GetValue("BinAbs", 0) > 0)
+                {
+                    var bin = new SubBusinessItemContainer();
+                    bin["BinAbsEntry"] = su.GetValue("BinAbs", 0);
+                    bin["Quantity"] = line["Quantity"];
+                    line.BinAllocations.Add(bin);
+                }
+                transfer.Childs[0].Properties.Add(line);
+            }
+        }
+
         public void AddSUItemsToDocument(LicensePlate su, BusinessItem document, string cardCode = "", int wmsLineNum = -1, string uom = "") =>
             AddSUContentToDocument(su, document, cardCode, wmsLineNum, uom);
 

@@ -34,6 +34,10 @@ namespace CylaLia.Base.Extensions.Http
             return conn;
         }
 
+        /// All query-string parameters (the first value of a name given twice).
+        public static System.Collections.Generic.Dictionary<string, string> GetQueryStrings(this HttpRequestMessage request) =>
+            request.GetQueryNameValuePairs().GroupBy(kv => kv.Key, System.StringComparer.InvariantCultureIgnoreCase).ToDictionary(g => g.Key, g => g.First().Value, System.StringComparer.InvariantCultureIgnoreCase);
+
         /// The value of a query-string parameter, or null.
         public static string GetQueryString(this HttpRequestMessage request, string key) =>
             request.GetQueryNameValuePairs().Where(kv => string.Equals(kv.Key, key, System.StringComparison.InvariantCultureIgnoreCase)).Select(kv => kv.Value).FirstOrDefault();
