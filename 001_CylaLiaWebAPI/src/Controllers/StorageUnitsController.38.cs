@@ -17,6 +17,7 @@ using NLog;
 #endregion
 
 using CylaLia.Base.ServiceLayer;
+using CylaLia.Base.Serialization.Extensions;
 namespace CylaLia.WebAPI.Controllers
 {
 	[Model.TimeActionFilter.TimeActionFilter]

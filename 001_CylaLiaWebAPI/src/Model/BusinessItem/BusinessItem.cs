@@ -61,6 +61,18 @@ namespace CylaLia.WebAPI.Model.BusinessItem
             public static string Serialize(System.Collections.Generic.Dictionary<string, string> exp) => JsonConvert.SerializeObject(exp ?? new System.Collections.Generic.Dictionary<string, string>());
         }
 
+        /// The document lines (the first group of Childs; a detached empty list when there is none).
+        [JsonIgnore]
+        public List<SubBusinessItemContainer> Lines => Childs.Count > 0 ? Childs[0].Properties : new List<SubBusinessItemContainer>();
+
+        /// Throws when a required value (of the header, the lines or the storage units) is empty.
+        public void ValidateData()
+        {
+            var missing = Header.Concat(Lines.SelectMany(l => l.Properties)).FirstOrDefault(p => p.Required && string.IsNullOrEmpty(System.Convert.ToString((object)p.Value)));
+            if (missing != null) throw new System.Exception(missing.Name + " is required");
+            LicensePlates.ForEach(lp => lp.ValidateData());
+        }
+
         /// The transaction the item belongs to (its TransactionWMS value, number or name).
         public CylaLia.Tools.Documents.TransactionWMS GetTransactionWMS() => GetValue<CylaLia.Tools.Documents.TransactionWMS>("TransactionWMS");
 
