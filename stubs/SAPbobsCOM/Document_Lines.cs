@@ -20,6 +20,10 @@ namespace SAPbobsCOM
         public BoYesNoEnum UseBaseUnits { get => G<BoYesNoEnum>("UseBaseUn"); set => S(value, "UseBaseUn"); }
         public double UnitPrice { get => G<double>("PriceBefDi"); set => S(value, "PriceBefDi"); }
         public double Price { get => G<double>(); set => S(value); }
+        public double LineTotal { get => G<double>(); set => S(value); }
+        public double StockInmPrice => G<double>("StockPrice");
+        public int GrossBase => G<int>();
+        public double GrossBuyPrice => G<double>("GrossBuyPr");
         public double PriceAfterVAT { get => G<double>("PriceAfVAT"); set => S(value, "PriceAfVAT"); }
         public string Currency { get => G<string>(); set => S(value); }
         public int BaseType { get => G<int>(); set => S(value); }

@@ -429,6 +429,8 @@ namespace SAPbobsCOM
                 if (!line.V.ContainsKey("InvQty"))
                     line.V["InvQty"] = qty * perUnit;
                 line.V["OpenQty"] = qty;
+                if (!line.V.ContainsKey("LineTotal"))
+                    line.V["LineTotal"] = qty * Num(line, "Price");
                 line.V["OpenInvQty"] = line.V["InvQty"];
                 line.V["LineStatus"] = "O";
                 if (!line.V.ContainsKey("WhsCode") && v.ContainsKey("ToWhsCode"))

@@ -75,7 +75,7 @@ CREATE TABLE "ODOC" ("DocEntry" int PRIMARY KEY, "DocNum" int, "ObjType" int, "D
 CREATE TABLE "DOC1" ("DocEntry" int, "LineNum" int, "ObjType" int, "ItemCode" varchar(50), "Dscription" varchar(200), "Text" text,
     "Quantity" numeric(19,6) DEFAULT 0, "OpenQty" numeric(19,6) DEFAULT 0, "InvQty" numeric(19,6) DEFAULT 0, "OpenInvQty" numeric(19,6) DEFAULT 0,
     "LineStatus" char(1) DEFAULT 'O', "WhsCode" varchar(8), "FromWhsCod" varchar(8), "BaseType" int DEFAULT -1, "BaseEntry" int, "BaseLine" int,
-    "Price" numeric(19,6), "PriceBefDi" numeric(19,6), "PriceAfVAT" numeric(19,6), "Currency" varchar(3), "NumPerMsr" numeric(19,6) DEFAULT 1,
+    "Price" numeric(19,6), "LineTotal" numeric(19,6), "StockPrice" numeric(19,6), "GrossBase" int, "GrossBuyPr" numeric(19,6), "PriceBefDi" numeric(19,6), "PriceAfVAT" numeric(19,6), "Currency" varchar(3), "NumPerMsr" numeric(19,6) DEFAULT 1,
     "UomEntry" int, "UomCode" varchar(20), "unitMsr" varchar(100), "UseBaseUn" char(1) DEFAULT 'N', "PackQty" numeric(19,6), "TreeType" char(1) DEFAULT 'N',
     "Project" varchar(20), "OcrCode" varchar(8), "OcrCode2" varchar(8), "OcrCode3" varchar(8), "OcrCode4" varchar(8), "OcrCode5" varchar(8),
     "CogsOcrCod" varchar(8), "CogsOcrCo2" varchar(8), "CogsOcrCo3" varchar(8), "CogsOcrCo4" varchar(8), "CogsOcrCo5" varchar(8),

@@ -22,6 +22,10 @@ namespace CylaLia.BaseLayer.DI
         BoYesNoEnum UseBaseUnits { get; set; }
         double UnitPrice { get; set; }
         double Price { get; set; }
+        double LineTotal { get; set; }
+        double StockInmPrice { get; }
+        int GrossBase { get; }
+        double GrossBuyPrice { get; }
         double PriceAfterVAT { get; set; }
         string Currency { get; set; }
         int BaseType { get; set; }
