@@ -70,6 +70,26 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void A39_NewSUFinishSavesABaseSUAndLeavesOtherDocumentsUnsaved()
+        {
+            TestDatabase.Execute(@"DELETE FROM ""@CT_WMS_STU1"" WHERE ""Code"" = 'SUJ39N'; DELETE FROM ""@CT_WMS_OSTU"" WHERE ""U_Code"" = 'SUJ39N';");
+            var bi = new BusinessItem();
+            bi["DocumentType"] = "Delivery";
+            var client = ServiceHost.Client(ServiceHost.Register());
+            Assert.Equal(HttpStatusCode.NoContent, client.PostAsJsonAsync("api/su/NewSU/Finish", bi).Result.StatusCode);
+            bi["DocumentType"] = "BaseSU";
+            bi["SUCode"] = "SUJ39N";
+            bi["WhsCode"] = "SUJW";
+            bi["SSCC"] = "SSCC-J39N";
+            bi.Childs.Add(new SubBusinessItem());
+            bi.Childs[0].Properties.Add(Line(2));
+            var r = client.PostAsJsonAsync("api/su/NewSU/Finish", bi).Result;
+            Assert.Equal(HttpStatusCode.Created, r.StatusCode);
+            Assert.Contains("SSCC-J39N", Text(r));
+            Assert.Equal(2m, TestDatabase.Scalar(@"SELECT T1.""U_Quantity"" FROM ""@CT_WMS_OSTU"" T0 JOIN ""@CT_WMS_STU1"" T1 ON T1.""Code"" = T0.""Code"" WHERE T0.""U_Code"" = 'SUJ39N'"));
+        }
+
+        [Fact]
         public void A40_EditingAQuantityInSUInfoIsCheckedAgainstTheStock()
         {
             Unit("SUJ40", "O", "SUJW", 6);
