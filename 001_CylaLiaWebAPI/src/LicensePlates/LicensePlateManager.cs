@@ -82,6 +82,16 @@ namespace CylaLia.WebAPI.LicensePlates
             return su;
         }
 
+        /// Saves a new empty unit at the warehouse and bin (inside masterSUCode when given) for a stock counting; returns its code.
+        public static string CreateNewSUFromStockCounting(WMSConnection conn, string whsCode, int binAbs, string masterSUCode)
+        {
+            var su = GetNewLicensePlate(conn, whsCode: whsCode);
+            su["BinAbs"] = binAbs > 0 ? binAbs : 0;
+            su["Parent"] = masterSUCode ?? "";
+            new SUManager(conn).SaveSU(su);
+            return su.GetValue<string>("SUCode");
+        }
+
         /// Saves the units with the given status, outside any document.
         public static List<SimpleBusinessItem> SaveLplWithoutDocument(WMSConnection conn, IEnumerable<BusinessItem> licensePlates, string status)
         {

@@ -87,6 +87,9 @@ namespace CylaLia.WebAPI.Tools
         public static string GetPaginationHeaderString(HttpRequestMessage request, string routeName, int page, int pageSize, int totalPages, int totalCount) =>
             JsonConvert.SerializeObject(new { RouteName = routeName, Page = page, PageSize = pageSize, TotalPages = totalPages, TotalCount = totalCount, PrevPage = page > 0 ? page - 1 : (int?)null, NextPage = page + 1 < totalPages ? page + 1 : (int?)null });
 
+        /// The X-Pagination header value of a list given whole (one page; page size and count 0: not paged).
+        public static string GetPaginationHeaderString(this HttpRequestMessage request, string routeName) => GetPaginationHeaderString(request, routeName, 0, 0, 1, 0);
+
         /// The X-Pagination header value with the values of the previous and next page's requests.
         public static string GetPaginationHeaderString(HttpRequestMessage request, string routeName, Dictionary<string, object> previousPageValues, Dictionary<string, object> nextPageValues, int totalPages, int totalCount) =>
             JsonConvert.SerializeObject(new { RouteName = routeName, PreviousPage = previousPageValues, NextPage = nextPageValues, TotalPages = totalPages, TotalCount = totalCount });

@@ -31,6 +31,9 @@ namespace CylaLia.Tools
 
         public static string GetWorkflowFolder(Documents.Enums.WorkFlowType type, Documents.Enums.WorkflowSurface surface) => GetWorkflowFolder();
 
+        /// A transaction's workflows are in the Workflows folder itself (platform as in the size form).
+        public static string GetWorkflowFolder(Documents.TransactionWMS transaction, Documents.TransactionWMSType type, string platform) => GetWorkflowFolder(0, 0, platform);
+
         public static string GetWorkflowFolder(int width, int height) => GetWorkflowFolder(width, height, "");
 
         /// The most specific existing folder of Workflows/{platform}/{width}x{height}, Workflows/{platform}, Workflows.

@@ -20,6 +20,11 @@ namespace CylaLia.Base.SU
             Connection.ExecuteNonquery("UPDATE \"@CT_WMS_OSUA\" SET \"U_Status\" = 'C' WHERE \"U_BaseEntry\" = @p0 AND \"U_BaseLine\" = @p1"
                 + (onlyOpen ? " AND \"U_Status\" = 'O'" : " AND \"U_Status\" <> 'C'"), WMSConnection.Args(baseDocumentId, wmsLineNum));
 
+        /// Releases the storage-unit content taken for a line of a document in progress: its open SU action rows (@CT_WMS_OSUA, no base document yet) are cancelled.
+        public void RemoveAlloced(WMSConnection conn, int wmsLineNum) =>
+            conn.ExecuteNonquery("UPDATE \"@CT_WMS_OSUA\" SET \"U_Status\" = 'C' WHERE \"U_BaseLine\" = @p0 AND COALESCE(\"U_BaseEntry\", 0) <= 0 AND \"U_Status\" = 'O'",
+                WMSConnection.Args(wmsLineNum));
+
         /// A new, empty storage unit (no code yet: it gets one when saved).
         public static LicensePlate GetEmptyStorageUnit()
         {
