@@ -105,8 +105,12 @@ namespace CylaLia.Connection
         public bool Connect()
         {
             ConnectResult = Company.Connect();
+            InitErrorMessage = ConnectResult == 0 ? "" : Company.GetLastErrorDescription();
             return ConnectResult == 0;
         }
+
+        /// Why the company database could not be opened ("" when it was).
+        public string InitErrorMessage { get; private set; } = "";
 
         public void Disconnect()
         {

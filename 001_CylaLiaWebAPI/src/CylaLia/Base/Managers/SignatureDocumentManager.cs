@@ -14,6 +14,13 @@ namespace CylaLia.Base.Managers
     {
         public static SignatureDocumentManager Manager { get; } = new SignatureDocumentManager();
 
+        /// Puts the transaction's signature setting on the document a workflow is bound to (SignatureRequired).
+        public void LoadDocumentManagerSettings(WMSConnection conn, BusinessItem value)
+        {
+            if (value.Header.Any(p => p.Name.Equals("TransactionWMS", StringComparison.InvariantCultureIgnoreCase)))
+                value["SignatureRequired"] = CustomConfigurationManager.GetReader(conn).ReadBoolValue("SignatureRequired_" + (TransactionWMS)value.GetValue<int>("TransactionWMS"));
+        }
+
         public void CheckRequiredSignature(WMSConnection conn, BusinessItem value)
         {
             if (!value.Header.Any(p => p.Name.Equals("TransactionWMS", StringComparison.InvariantCultureIgnoreCase)))
