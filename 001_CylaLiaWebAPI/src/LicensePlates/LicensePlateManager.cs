@@ -92,6 +92,25 @@ namespace CylaLia.WebAPI.LicensePlates
             return su.GetValue<string>("SUCode");
         }
 
+        /// The units in the inventory register of the document (object type, DocEntry).
+        public static List<string> GetSUCodesForDocument(WMSConnection conn, int objType, int docEntry) =>
+            conn.ExecuteList("SELECT DISTINCT T1.\"U_LplCode\" FROM \"@CT_WMS_OIRG\" T0 INNER JOIN \"@CT_WMS_IRG1\" T1 ON T1.\"Code\" = T0.\"Code\" "
+                + "WHERE T0.\"U_TrgDocType\" = @p0 AND T0.\"U_TrgDocEnt\" = @p1 ORDER BY 1", WMSConnection.Args(objType, docEntry), out _)
+                .Select(r => r.GetValue<string>("U_LplCode")).Where(c => !string.IsNullOrEmpty(c)).ToList();
+
+        /// The outermost units holding the given units (each unit's chain of parents followed up), once each.
+        public static List<string> GetRootSUCodes(WMSConnection conn, IEnumerable<string> suCodes) =>
+            suCodes.Select(code =>
+            {
+                for (int depth = 0; depth < 100; depth++)
+                {
+                    var parent = conn.ExecuteScalar<string>("SELECT \"U_Parent\" FROM \"@CT_WMS_OSTU\" WHERE \"U_Code\" = @p0", WMSConnection.Args(code));
+                    if (string.IsNullOrEmpty(parent)) break;
+                    code = parent;
+                }
+                return code;
+            }).Distinct().ToList();
+
         /// Saves the units with the given status, outside any document.
         public static List<SimpleBusinessItem> SaveLplWithoutDocument(WMSConnection conn, IEnumerable<BusinessItem> licensePlates, string status)
         {

@@ -117,6 +117,32 @@ namespace CylaLia.Base.SU
             return su;
         }
 
+        /// The inventory-register lines of the unit's content as it stands against its stored content (all of it for a new unit).
+        public IEnumerable<SimpleBusinessItem> GetIREntries(LicensePlate su)
+        {
+            var stored = GetSU(su.GetValue<string>("SUCode"), false);
+            var old = stored == null ? new List<SubBusinessItemContainer>() : Rows(stored.Childs[0].Properties);
+            return Difference(su, old, su.Childs.Count > 0 ? Rows(su.Childs[0].Properties) : old).ToList();
+        }
+
+        /// The unit read without the units inside it, with those units (its "SU" content lines) as plates holding only their header
+        /// (SUCode, Parent, WhsCode, BinAbs), for GetLicensePlateFromShortValue to fill.
+        public static BusinessItem DeFlatten(BusinessItem su)
+        {
+            foreach (var line in su.Childs.SelectMany(c => c.Properties).Where(l => l.GetValue<string>("ItemType") == "SU").ToList())
+            {
+                var code = line.GetValue<string>("ItemCode");
+                if (su.LicensePlates.Any(lp => lp.GetValue<string>("SUCode") == code)) continue;
+                var sub = new LicensePlate();
+                sub["SUCode"] = code;
+                sub["Parent"] = su["SUCode"];
+                sub["WhsCode"] = su["WhsCode"];
+                sub["BinAbs"] = su["BinAbs"];
+                su.LicensePlates.Add(sub);
+            }
+            return su;
+        }
+
         /// A stored value as the screens compute with it (numbers as double).
         private static object Value(object v) => v is decimal d ? (double)d : v;
 

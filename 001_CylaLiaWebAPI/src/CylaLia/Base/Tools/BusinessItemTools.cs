@@ -233,7 +233,7 @@ namespace CylaLia.Base.Tools
             AddLineToBusinessItem(c, itemCode, "", whsCode, toWhsCode, cardCode, displayQty, uom, itemType, baseDocEntry, baseDocLineNum, quantity, openQuantity, quantityBaseUnits, displayPackQty, completed);
 
         /// Adds a document line (item "IT" or storage unit "SU") with the next WMSLineNum and returns it.
-        public static SubBusinessItemContainer AddLineToBusinessItem(SubBusinessItem c, string itemCode, string itemName, string whsCode, string toWhsCode, string cardCode,
+        public static SubBusinessItemContainer AddLineToBusinessItem(this SubBusinessItem c, string itemCode, string itemName, string whsCode, string toWhsCode, string cardCode,
             string displayQty, string uom, string itemType, double baseDocEntry = 0, double baseDocLineNum = 0, double quantity = 0, double openQuantity = 0, double quantityBaseUnits = 0,
             object displayPackQty = null, string completed = "0", string manageType = "", string highlighted = null, bool isExistingSU = false)
         {
