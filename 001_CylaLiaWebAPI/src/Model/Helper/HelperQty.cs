@@ -40,7 +40,8 @@ namespace CylaLia.WebAPI.Model.Helper
             Boolean doNotUseQtyWithoutSU = false,
             Boolean useWMSLineNumInSU = true, Boolean forceUseOpenQuantity = false,
             bool? statusHideSUOptions = null, bool completedWhenOpenQuantityIsZero=false,
-            bool onVirtual = false, bool setProperty = true, bool isReference = false, bool checkForItemConfiguration = false)
+            bool onVirtual = false, bool setProperty = true, bool isReference = false, bool checkForItemConfiguration = false,
+            DeliverySUMaterialReservationLevel reservationLevel = DeliverySUMaterialReservationLevel.Default, bool delayBinAbsLoad = false)
         {
             this.Value = value;
             this.Props = props;
@@ -77,7 +78,8 @@ namespace CylaLia.WebAPI.Model.Helper
             return qtyWOSU + qtyWithSU;
         }     
 
-        public void SetQuantityProperty()
+        /// Gives back the helper, so SetQuantityInSU can follow.
+        public HelperQty SetQuantityProperty()
         {
             // The call does nothing at all when the item, its properties or the item code is
             // missing.
@@ -93,6 +95,7 @@ namespace CylaLia.WebAPI.Model.Helper
                 else
                     SetQuantityIfShowSUOptions();
             }
+            return this;
         }
     }
 }
