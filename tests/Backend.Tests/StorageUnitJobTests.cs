@@ -90,6 +90,27 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void A39_WizardOffersFewerUnitsWhenTheStockIsShort()
+        {
+            Unit("SUJ39W", "O", "SUJWZ", 1);
+            TestDatabase.Execute(@"DELETE FROM ""OITW"" WHERE ""ItemCode"" = 'SUJ-I1' AND ""WhsCode"" = 'SUJWZ';
+                INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('SUJ-I1', 'SUJWZ', 10);");
+            var head = new BusinessItem();
+            head["TransactionWMS"] = (int)TransactionWMS.SUAssembly;
+            var row = new BusinessItem();
+            row["WhsCode"] = "SUJWZ";
+            row["ItemCode"] = "SUJ-I1";
+            row["Quantity"] = 4d;
+            row["ManageType"] = "N";
+            row["SUCount"] = 3;
+            var r = Put("api/su/assembly/wizard/addnewitem", new BusinessItemPlaceholder { BusinessItems = { head, row } });
+            Assert.Contains("Not enough stock. It is possible to create less SUs", Text(r));
+            Assert.Contains("Create 2 SUs", Text(r));
+            var done = Put("api/su/assembly/wizard/addnewitem?suOption=0", new BusinessItemPlaceholder { BusinessItems = { head, row } }).Content.ReadAsAsync<BusinessItem>().Result;
+            Assert.Equal(new object[] { 2, 4d }, new object[] { done.GetValue<int>("SUCount"), done.Childs[0].Properties[0].GetValue<double>("Quantity") });
+        }
+
+        [Fact]
         public void A40_EditingAQuantityInSUInfoIsCheckedAgainstTheStock()
         {
             Unit("SUJ40", "O", "SUJW", 6);
