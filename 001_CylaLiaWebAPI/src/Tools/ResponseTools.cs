@@ -87,6 +87,21 @@ namespace CylaLia.WebAPI.Tools
         public static string GetPaginationHeaderString(HttpRequestMessage request, string routeName, int page, int pageSize, int totalPages, int totalCount) =>
             JsonConvert.SerializeObject(new { RouteName = routeName, Page = page, PageSize = pageSize, TotalPages = totalPages, TotalCount = totalCount, PrevPage = page > 0 ? page - 1 : (int?)null, NextPage = page + 1 < totalPages ? page + 1 : (int?)null });
 
+        /// One page (page from 0) of the query's rows on the request's connection, with the X-Pagination header of the route.
+        public static HttpResponseMessage GetListResponse(HttpRequestMessage request, string routeName, string query, int pageSize, int page)
+        {
+            var rows = CylaLia.Base.Extensions.Http.HttpRequestMessageExtensions.GetWMSConnection(request).ExecuteList(query, out int count, out int totalPages, page * pageSize, pageSize);
+            return GetListResponse(request, routeName, query, pageSize, page, rows, totalPages, count);
+        }
+
+        /// The rows of one page already read, with the X-Pagination header of the route.
+        public static HttpResponseMessage GetListResponse(HttpRequestMessage request, string routeName, string query, int pageSize, int page, List<SimpleBusinessItem> items, int totalPages, int count)
+        {
+            var response = new HttpResponseMessage(HttpStatusCode.OK) { Content = new ObjectContent<SimpleBusinessItem[]>(items.ToArray(), new JsonMediaTypeFormatter()) };
+            AddPaginationHeader(response, GetPaginationHeaderString(request, routeName, page, pageSize, totalPages, count));
+            return response;
+        }
+
         /// The X-Pagination header value of a list given whole (one page; page size and count 0: not paged).
         public static string GetPaginationHeaderString(this HttpRequestMessage request, string routeName) => GetPaginationHeaderString(request, routeName, 0, 0, 1, 0);
 

@@ -191,9 +191,9 @@ namespace CylaLia.Base.Extensions.Warehouse
             conn.ExecuteScalar<int>("SELECT COALESCE(NULLIF(T0.\"DftBinAbs\", 0), T1.\"DftBinAbs\", 0) FROM \"OWHS\" T1 LEFT JOIN \"OITW\" T0 ON T0.\"WhsCode\" = T1.\"WhsCode\" "
                 + "AND T0.\"ItemCode\" = @p1 WHERE T1.\"WhsCode\" = @p0", Args(whsCode, itemCode));
 
-        /// Whether a serial number of that name exists (OSRN).
-        public static bool SerialExists(this WMSConnection conn, string serialNumber) =>
-            conn.ExecuteScalar<int>("SELECT COUNT(*) FROM \"OSRN\" WHERE \"DistNumber\" = @p0", Args(serialNumber)) > 0;
+        /// Whether a serial number of that name exists (OSRN; of that item, when one is given).
+        public static bool SerialExists(this WMSConnection conn, string serialNumber, string itemCode = null) =>
+            conn.ExecuteScalar<int>("SELECT COUNT(*) FROM \"OSRN\" WHERE \"DistNumber\" = @p0 AND (@p1 = '' OR \"ItemCode\" = @p1)", Args(serialNumber, itemCode ?? "")) > 0;
 
         /// The move of the instance's lines (values kept under their Ids): from FromBinAbs/FromWhsCode to ToBinAbs (BinAbs)/ToWhsCode (WhsCode); Unknown without a target warehouse.
         public static StockTransferTypeEnum GetStockTransferType(SubBusinessItemContainer instance)

@@ -97,6 +97,7 @@ namespace CylaLia.Tools.CustomQuery.Configuration
         PickDescription,
         PickList,
         PickListBatchesQuery,
+        PickListValidateBinCode,
         PickOrder,
         PickOrderOpenRows,
         PlainSql,
