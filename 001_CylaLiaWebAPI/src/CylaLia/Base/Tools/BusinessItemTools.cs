@@ -233,6 +233,17 @@ namespace CylaLia.Base.Tools
             AddLineToBusinessItem(c, itemCode, "", whsCode, toWhsCode, cardCode, displayQty, uom, itemType, baseDocEntry, baseDocLineNum, quantity, openQuantity, quantityBaseUnits, displayPackQty, completed);
 
         /// Adds a document line (item "IT" or storage unit "SU") with the next WMSLineNum and returns it.
+        /// The line of a storage unit scanned onto a document (quantity 1, completed; BinAbs when given). The other options are taken and change nothing here.
+        public static SubBusinessItemContainer AddLineToBusinessItem(SubBusinessItem c, string suCode, string itemCode, string whsCode, string toWhsCode, string cardCode, string displayQty,
+            string uom, string itemType, bool QtyWithoutReservationOrAssigned, int averageFunds = 0, int BinAbs = 0, bool WITChild = false, bool highlighted = false,
+            CylaLia.WebAPI.Model.Helper.DeliverySUMaterialReservationLevel reservationLevel = CylaLia.WebAPI.Model.Helper.DeliverySUMaterialReservationLevel.Default,
+            bool delayBinAbsLoad = false, bool headerBinAbs = false, bool callDocumentDeliveryStatAgentDuringSUScan = false)
+        {
+            var line = AddLineToBusinessItem(c, suCode, itemCode, whsCode, toWhsCode, cardCode, displayQty, uom, itemType, -1, -1, 1, 0, 1, "", "1", highlighted: highlighted ? "true" : null);
+            if (BinAbs > 0) line["BinAbs"] = BinAbs;
+            return line;
+        }
+
         public static SubBusinessItemContainer AddLineToBusinessItem(this SubBusinessItem c, string itemCode, string itemName, string whsCode, string toWhsCode, string cardCode,
             string displayQty, string uom, string itemType, double baseDocEntry = 0, double baseDocLineNum = 0, double quantity = 0, double openQuantity = 0, double quantityBaseUnits = 0,
             object displayPackQty = null, string completed = "0", string manageType = "", string highlighted = null, bool isExistingSU = false)

@@ -14,6 +14,9 @@ namespace CylaLia.WebAPI.Model.UI.Workflows
         [XmlArray("Items"), XmlArrayItem("Item")]
         public AppDescription.Item[] Items { get; set; } = new AppDescription.Item[0];
 
+        /// The step's condition (null when it has none).
+        public Condition Condition { get; set; }
+
         [XmlAnyElement]
         public XmlElement[] Content { get; set; }
         [XmlAnyAttribute]

@@ -178,6 +178,17 @@ namespace CylaLia.Base.Extensions.Warehouse
             PerUnit(conn.ExecuteScalar<double>("SELECT SUM(T0.\"Quantity\") FROM \"OBTQ\" T0 INNER JOIN \"OBTN\" T1 ON T1.\"AbsEntry\" = T0.\"MdAbsEntry\" "
                 + "WHERE T1.\"DistNumber\" = @p0 AND T1.\"ItemCode\" = @p1 AND T0.\"WhsCode\" = @p2", Args(distNumber, itemCode, whsCode)), qtyToAdd);
 
+        /// The ERP's own on-hand figures (no WMS allocations taken off): batch in a bin, batch in a warehouse, item in a bin, item in a warehouse.
+        public static double BatchSAPOnHandQtyForBin(this WMSConnection conn, string distNumber, string itemCode, int binAbs) =>
+            conn.BatchOnHandQuantityForBin(TransactionWMS.None, distNumber, itemCode, binAbs);
+
+        public static double BatchSAPOnHandQtyforWhs(this WMSConnection conn, string distNumber, string itemCode, string whsCode) =>
+            conn.BatchOnHandQuantityForWhs(TransactionWMS.None, distNumber, itemCode, whsCode);
+
+        public static double ItemSAPOnHandQuantityForBin(this WMSConnection conn, int binAbs, string itemCode) => conn.ItemOnHandQuantityForBin(binAbs, itemCode);
+
+        public static double ItemSAPOnHandQuantityForWhs(this WMSConnection conn, string itemCode, string whsCode) => conn.ItemOnHandQuantityForWhs(TransactionWMS.None, itemCode, whsCode);
+
         /// How many bins of the warehouse hold the item's batch.
         public static int CountBinWhereItemBatchInWhs(this WMSConnection conn, string itemCode, string distNumber, string whsCode) =>
             conn.BatchBinLocationOnWhsCount(whsCode, itemCode, distNumber);

@@ -1,0 +1,9 @@
+namespace CylaLia.WebAPI.Model
+{
+    /// The places of a placeholder's BusinessItems: the document (header) first, then the content or component.
+    public enum BusinessItemType
+    {
+        Header = 0,
+        ContentOrComponent = 1
+    }
+}
