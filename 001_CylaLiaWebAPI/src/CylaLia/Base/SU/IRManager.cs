@@ -104,6 +104,11 @@ namespace CylaLia.Base.SU
             return codes;
         }
 
+        /// The storage units of all register entries of the document, each once.
+        public List<string> GetSUCodesForReceipt(int docEntry, int docType) =>
+            Connection.ExecuteList("SELECT \"Code\" FROM \"@CT_WMS_OIRG\" WHERE \"U_TrgDocEnt\" = @p0 AND \"U_TrgDocType\" = @p1 ORDER BY CAST(\"Code\" AS INTEGER)",
+                WMSConnection.Args(docEntry, docType), out _).SelectMany(r => GetSUCodesFromIR(r.GetValue<string>("Code"))).Distinct().ToList();
+
         /// The last storage unit of the document's register entries whose status is suStatus, or "".
         public string GetLastSUCodeForPickReceipt(int docEntry, int docType, string suStatus)
         {
