@@ -1,3 +1,4 @@
+using CylaLia.WebAPI.Model.UI.Workflows.Response;
 using System;
 using System.Collections.Generic;
 using System.Linq;

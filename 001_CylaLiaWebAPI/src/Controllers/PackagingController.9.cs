@@ -6,6 +6,7 @@ using CylaLia.WebAPI.Tools.Extensions;
 using CylaLia.WMS.API;
 using NLog;
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Web.Http;
 using System.Net;
@@ -86,5 +87,19 @@ namespace CylaLia.WebAPI.Controllers
             Session.Set<BusinessItem>(bi.WorkflowID, bi);
             return Content(HttpStatusCode.OK, dataToSend);
         }
+
+        /// Every row of the clicked row's merged SU (same MergeId) takes its selection; header rows keep the "Header" marker.
+        private static void SelectAllHeaderChildren(List<SubBusinessItemContainer> lines, int row)
+        {
+            bool selected = lines[row]["Selected"];
+            foreach (var line in lines.Where(l => l.Properties.Exists(p => p.Name == "MergeId") && l["MergeId"] == lines[row]["MergeId"] && l["Highlighted"].ToString().StartsWith("mergedSU")))
+            {
+                line["Selected"] = selected;
+                line["Highlighted"] = (selected ? "mergedSUSelected" : "mergedSU") + (line["Highlighted"].ToString().EndsWith("Header") ? "Header" : "");
+            }
+        }
+
+        /// The rows under a merged SU's header row are the same group as the header's children.
+        private static void SelectAllUnderHeader(List<SubBusinessItemContainer> lines, int row) => SelectAllHeaderChildren(lines, row);
     }
 }

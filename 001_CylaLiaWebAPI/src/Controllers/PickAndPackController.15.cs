@@ -1,3 +1,5 @@
+using CylaLia.Base.Extensions.Http;
+using CylaLia.Tools.WMSConfiguration;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -6,6 +8,7 @@ using System.Web;
 using System.Web.Http;
 using CylaLia.Base;
 using CylaLia.Base.Extensions;
+using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Connection;
 using static CylaLia.Tools.WMSConfiguration.FormattingSapSettings;
 using System.Security.Principal;

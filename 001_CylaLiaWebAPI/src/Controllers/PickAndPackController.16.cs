@@ -46,7 +46,7 @@ namespace CylaLia.WebAPI.Controllers
             // Rounding each box to QtyPrecision leaves a remainder, and the last box absorbs it.
             // For example, with fromQty 10, numPerMsr 1, 3 boxes and precision 2, two boxes get
             // 3.33 and the last gets 3.34.
-            var qtyPerBox = Math.Round(quantity * numPerMsr / (int)n, Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyPrecision);
+            var qtyPerBox = Math.Round(quantity * numPerMsr / (int)n, CylaLia.Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyPrecision);
 
             for (int i = 0; i < (int)n; i++)
             {
@@ -66,7 +66,7 @@ namespace CylaLia.WebAPI.Controllers
                 xyz["InDB"] = false;
                 xyz["DbQty"] = xyz["Quantity"];
                 // The display value is scaled by numPerMsr only when displayMultiply is set.
-                xyz["DisplayQty"] = string.Format("{0}", (double)Math.Round(xyz["Quantity"] * (displayMultiply ? numPerMsr : 1.0), Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyPrecision)).ToString(Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyNumberFormatInfo);
+                xyz["DisplayQty"] = string.Format("{0}", (double)Math.Round(xyz["Quantity"] * (displayMultiply ? numPerMsr : 1.0), CylaLia.Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyPrecision)).ToString(CylaLia.Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyNumberFormatInfo);
 
                 // Each new box takes the highest existing LineId plus one, so ids stay unique even
                 // as boxes are added in this loop.

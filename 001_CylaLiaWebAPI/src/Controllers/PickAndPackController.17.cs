@@ -1,3 +1,5 @@
+using CylaLia.Tools.CheckPointValidation.Configuration;
+using CylaLia.WebAPI.LicensePlates;
 using CylaLia.Barcode.Decoder;
 using CylaLia.Base;
 using CylaLia.Base.BatchManager;
@@ -319,6 +321,10 @@ WHERE T0.""AbsEntry"" = {0} AND T0.""ItemCode"" = '{1}' AND T1.""DistNumber"" = 
             #endregion
         }
         #endregion
+
+        /// An available SU that the pick list does not hold yet: the existing-SU wizard opens on it.
+        private HttpResponseMessage ScannerAddExistingSU(WMSConnection conn, Model.BusinessItem.BusinessItem businessItem, string suCode) =>
+            StartExistingSUWorkflow(businessItem, suCode, businessItem["WhsCode"]);
 
         /// <summary>
         /// Doubles single quotes for use inside a SQL string literal. Null becomes an empty string.

@@ -1,3 +1,4 @@
+using CylaLia.Base.WorkflowStepSettings.Tools;
 using CylaLia.Barcode.Decoder;
 using CylaLia.Base;
 using CylaLia.Base.CatchWeight;
@@ -315,7 +316,7 @@ namespace CylaLia.WebAPI.Controllers
                     this.ScanBatchInfo(new ScannerPlaceholder()
                     {
                         PlaceHolder = placeHolder,
-                        ScannerData = new CylaLia.Model.Scanner.ScannerData() { RawData = scanValueRawData.ToCharArray() }
+                        ScannerData = new Model.Placeholders.ScannerData() { RawData = scanValueRawData.ToCharArray() }
                     }, decoder, "", scannerAdditionalInfo, true);
                     // The batch was applied straight from the scan, so the batch info panel that
                     // would otherwise open for a BN line is hidden.
@@ -328,7 +329,7 @@ namespace CylaLia.WebAPI.Controllers
                         this.ScanSerialInfo(new ScannerPlaceholder()
                         {
                             PlaceHolder = placeHolder,
-                            ScannerData = new CylaLia.Model.Scanner.ScannerData() { RawData = scanValueRawData.ToCharArray() }
+                            ScannerData = new Model.Placeholders.ScannerData() { RawData = scanValueRawData.ToCharArray() }
                         }, decoder);
                         // Likewise the serial info panel is hidden once the scanned serial has
                         // been applied.

@@ -1,5 +1,6 @@
 #region
 
+using CylaLia.Base.Extensions.Batches;
 using CylaLia.Barcode.Decoder;
 using CylaLia.Base;
 using CylaLia.Base.CustomQuery;

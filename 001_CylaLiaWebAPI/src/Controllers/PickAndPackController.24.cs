@@ -133,7 +133,7 @@ namespace CylaLia.WebAPI.Controllers
 
             newBI["DocumentLastBatch"] = "";
 
-			string relativeFilename = System.IO.Path.Combine(FileTools.GetWorkflowFolder(Modules.PickAndPack, PickAndPackModules.SUArea), "PickAndpack/SUArea.xml");
+			string relativeFilename = System.IO.Path.Combine(FileTools.GetWorkflowFolder(10, 10), "PickAndpack/SUArea.xml");
 
 			Model.UI.Workflows.Workflow workflow = GetWorkflow(relativeFilename, newBI);
 			// Each workflow instance gets its own 20-character identifier.

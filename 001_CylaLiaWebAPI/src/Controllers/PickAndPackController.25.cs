@@ -1,3 +1,5 @@
+using CylaLia.WebAPI.Controllers.SU;
+using CylaLia.Base.Tools.Workflows;
 using CylaLia.Base;
 using CylaLia.Base.Extensions;
 using CylaLia.Tools;

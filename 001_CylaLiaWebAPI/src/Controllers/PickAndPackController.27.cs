@@ -1,3 +1,10 @@
+using CylaLia.Base.Extensions.Http;
+using CylaLia.Tools.Documents;
+using CylaLia.Base.CheckPointValidation;
+using CylaLia.Tools.CheckPointValidation.Configuration;
+using CylaLia.Base.CatchWeight;
+using CylaLia.Base.Extensions.BusinessItem;
+using CylaLia.Base.Tools;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 using CylaLia.WebAPI.Model.Placeholders;

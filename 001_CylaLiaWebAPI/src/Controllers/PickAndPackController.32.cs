@@ -1,3 +1,4 @@
+using CylaLia.Base.Tools;
 using CylaLia.Base;
 using CylaLia.Barcode.Decoder;
 using CylaLia.Base.Extensions;
@@ -149,7 +150,7 @@ namespace CylaLia.WebAPI.Controllers
                         {
                             if (pickListType.Equals("BN", StringComparison.InvariantCultureIgnoreCase))
                             {
-                                int batchFirstBinAbs = ManageBatch.Manager.GetFirstBinAbsForBatchBasedOnQueueType(TransactionWMS.Outgoing, conn, itemCode, distNumber, whsCodeInLine);
+                                int batchFirstBinAbs = ItemQuantityTools.ManageBatch.Manager.GetFirstBinAbsForBatchBasedOnQueueType(TransactionWMS.Outgoing, conn, itemCode, distNumber, whsCodeInLine, parent);
                                 if (batchFirstBinAbs > 0)
                                     absEntry = batchFirstBinAbs;
                             }

@@ -1,3 +1,4 @@
+using CylaLia.WebAPI.Managers;
 using CylaLia.Base;
 using CylaLia.Base.CheckPointValidation;
 using CylaLia.Base.CustomConfig;
@@ -457,7 +458,7 @@ namespace CylaLia.WebAPI.Controllers
 
                         SplitIntoBoxex(line, numPerMsr, newLineQty, line2, subLine, false);
 
-                        CatchWeightProcess(this, connection, line, fromQty, mngMethod, line2, subLine["DistNumber"]);
+                        CatchWeightProcess(connection, line, fromQty, mngMethod, line2, subLine["DistNumber"]);
                     }
 
                     // pickQuantity is in base units for non-catch-weight items, so it is converted

@@ -58,7 +58,7 @@ namespace CylaLia.WebAPI.Controllers
             if (!string.IsNullOrEmpty(sUCode))
             {
 
-                var licensePlate = start.LicensePlates.GetMasterLicensePlate(sUCode);
+                var licensePlate = DocumentsTools.GetMasterLicensePlate(start.LicensePlates, sUCode);
 
                 if (licensePlate != null)
                 {

@@ -1,3 +1,4 @@
+using CylaLia.Base.ServiceLayer;
 using System;
 using System.Collections.Generic;
 using System.Linq;

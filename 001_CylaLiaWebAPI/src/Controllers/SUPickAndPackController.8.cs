@@ -2,6 +2,11 @@
 
 #region usings
 
+using CylaLia.WebAPI.LicensePlates;
+using CylaLia.Base.Extensions.SU;
+using CylaLia.AppEngine.SerializationPlugin.Models.Models.SerializationMasterData;
+using CylaLia.Base.ServiceLayer;
+using CylaLia.Base.Serialization.Extensions;
 using CylaLia.Base;
 using CylaLia.Base.BatchManager;
 using CylaLia.Base.CheckPointValidation;

@@ -1,3 +1,4 @@
+using CylaLia.Core.DI.Tools;
 using CylaLia.Base;
 using CylaLia.Base.CheckPointValidation;
 using CylaLia.Tools.CheckPointValidation.Configuration;
