@@ -58,7 +58,7 @@ namespace CylaLia.WebAPI.Controllers
                     // The U_Count value is read from index 2 of the returned list, so the shape of
                     // ExecuteList's result is relied on here. Box content times boxes gives the
                     // moved quantity, e.g. 4 boxes of 12.5 give 50.
-                    var boxContent = (packagingBI[2] as BusinessItemBase).Header.GetValue<double>("U_Count");
+                    var boxContent = packagingBI[2].Header.GetValue<double>("U_Count");
                     //next row, palette
                     var newRow = sourcePallet.Clone() as LicensePlate;
                     var suManager = new SUManager(Connection);

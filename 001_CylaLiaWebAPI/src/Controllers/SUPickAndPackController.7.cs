@@ -218,17 +218,17 @@ namespace CylaLia.WebAPI.Controllers
                             // This is one register row for the whole unit. It has an empty item
                             // code, SULine -1, quantity 1 and direction OUT.
                             SimpleBusinessItem slineSU = new SimpleBusinessItem();
-                            ((BusinessItem)slineSU).Header.Add(new BusinessProperty { Name = "ItemCode", Value = "" });
-                            ((BusinessItem)slineSU).Header.Add(new BusinessProperty { Name = "WhsCode", Value = ((BusinessItem)su).Header.GetValue<string>("WhsCode") });
-                            ((BusinessItem)slineSU).Header.Add(new BusinessProperty { Name = "SUCode", Value = ((BusinessItem)su).Header.GetValue<string>("Code") });
-                            ((BusinessItem)slineSU).Header.Add(new BusinessProperty { Name = "SULine", Value = -1 });
-                            ((BusinessItem)slineSU).Header.Add(new BusinessProperty { Name = "SULineQty", Value = 1 });
-                            ((BusinessItem)slineSU).Header.Add(new BusinessProperty { Name = "Direction", Value = "OUT" });
-                            ((BusinessItem)slineSU).Header.Add(new BusinessProperty { Name = "DocLineNum", Value = -1 });
-                            ((BusinessItem)slineSU).Header.Add(new BusinessProperty { Name = "OriginalSU", Value = "" });
-                            ((BusinessItem)slineSU).Header.Add(new BusinessProperty { Name = "OriginalSULn", Value = -1 });
-                            ((BusinessItem)slineSU).Header.Add(new BusinessProperty { Name = "OriginalSUQty", Value = -1 });
-                            ((BusinessItem)slineSU).Header.Add(new BusinessProperty { Name = "DistNumber", Value = "" });
+                            slineSU.Header.Add(new BusinessProperty { Name = "ItemCode", Value = "" });
+                            slineSU.Header.Add(new BusinessProperty { Name = "WhsCode", Value = ((BusinessItem)su).Header.GetValue<string>("WhsCode") });
+                            slineSU.Header.Add(new BusinessProperty { Name = "SUCode", Value = ((BusinessItem)su).Header.GetValue<string>("Code") });
+                            slineSU.Header.Add(new BusinessProperty { Name = "SULine", Value = -1 });
+                            slineSU.Header.Add(new BusinessProperty { Name = "SULineQty", Value = 1 });
+                            slineSU.Header.Add(new BusinessProperty { Name = "Direction", Value = "OUT" });
+                            slineSU.Header.Add(new BusinessProperty { Name = "DocLineNum", Value = -1 });
+                            slineSU.Header.Add(new BusinessProperty { Name = "OriginalSU", Value = "" });
+                            slineSU.Header.Add(new BusinessProperty { Name = "OriginalSULn", Value = -1 });
+                            slineSU.Header.Add(new BusinessProperty { Name = "OriginalSUQty", Value = -1 });
+                            slineSU.Header.Add(new BusinessProperty { Name = "DistNumber", Value = "" });
                             sus.Add(slineSU);
                         }
                     }
@@ -248,17 +248,17 @@ namespace CylaLia.WebAPI.Controllers
                             {
                                 whsCode = WarehouseExtensions.BinCode(Connection, binLine.GetValue<int>("BinAbsEntry"));
                             }
-                            ((BusinessItem)lineSU).Header.Add(new BusinessProperty { Name = "ItemCode", Value = line.GetValue<string>("ItemCode") });
-                            ((BusinessItem)lineSU).Header.Add(new BusinessProperty { Name = "WhsCode", Value = whsCode });
-                            ((BusinessItem)lineSU).Header.Add(new BusinessProperty { Name = "SUCode", Value = "" });
-                            ((BusinessItem)lineSU).Header.Add(new BusinessProperty { Name = "SULine", Value = -1 });
-                            ((BusinessItem)lineSU).Header.Add(new BusinessProperty { Name = "SULineQty", Value = subLine.GetValue<double>("Quantity") });
-                            ((BusinessItem)lineSU).Header.Add(new BusinessProperty { Name = "Direction", Value = "OUT" });
-                            ((BusinessItem)lineSU).Header.Add(new BusinessProperty { Name = "DocLineNum", Value = line.GetValue<int>("WMSLineNum") });
-                            ((BusinessItem)lineSU).Header.Add(new BusinessProperty { Name = "OriginalSU", Value = subLine.Properties.Count(ln => ln.Name.Equals("OriginalSU", StringComparison.InvariantCultureIgnoreCase)) > 0 ? subLine.GetValue<string>("OriginalSU") : "" });
-                            ((BusinessItem)lineSU).Header.Add(new BusinessProperty { Name = "OriginalSULn", Value = subLine.Properties.Count(ln => ln.Name.Equals("OriginalSULn", StringComparison.InvariantCultureIgnoreCase)) > 0 ? subLine.GetValue<int>("OriginalSULn") : -1 });
-                            ((BusinessItem)lineSU).Header.Add(new BusinessProperty { Name = "OriginalSUQty", Value = subLine.Properties.Count(ln => ln.Name.Equals("OriginalSUQty", StringComparison.InvariantCultureIgnoreCase)) > 0 ? subLine.GetValue<double>("OriginalSUQty") : -1.0 });
-                            ((BusinessItem)lineSU).Header.Add(new BusinessProperty { Name = "DistNumber", Value = subLine.GetValue<string>("DistNumber") });
+                            lineSU.Header.Add(new BusinessProperty { Name = "ItemCode", Value = line.GetValue<string>("ItemCode") });
+                            lineSU.Header.Add(new BusinessProperty { Name = "WhsCode", Value = whsCode });
+                            lineSU.Header.Add(new BusinessProperty { Name = "SUCode", Value = "" });
+                            lineSU.Header.Add(new BusinessProperty { Name = "SULine", Value = -1 });
+                            lineSU.Header.Add(new BusinessProperty { Name = "SULineQty", Value = subLine.GetValue<double>("Quantity") });
+                            lineSU.Header.Add(new BusinessProperty { Name = "Direction", Value = "OUT" });
+                            lineSU.Header.Add(new BusinessProperty { Name = "DocLineNum", Value = line.GetValue<int>("WMSLineNum") });
+                            lineSU.Header.Add(new BusinessProperty { Name = "OriginalSU", Value = subLine.Properties.Count(ln => ln.Name.Equals("OriginalSU", StringComparison.InvariantCultureIgnoreCase)) > 0 ? subLine.GetValue<string>("OriginalSU") : "" });
+                            lineSU.Header.Add(new BusinessProperty { Name = "OriginalSULn", Value = subLine.Properties.Count(ln => ln.Name.Equals("OriginalSULn", StringComparison.InvariantCultureIgnoreCase)) > 0 ? subLine.GetValue<int>("OriginalSULn") : -1 });
+                            lineSU.Header.Add(new BusinessProperty { Name = "OriginalSUQty", Value = subLine.Properties.Count(ln => ln.Name.Equals("OriginalSUQty", StringComparison.InvariantCultureIgnoreCase)) > 0 ? subLine.GetValue<double>("OriginalSUQty") : -1.0 });
+                            lineSU.Header.Add(new BusinessProperty { Name = "DistNumber", Value = subLine.GetValue<string>("DistNumber") });
                             sus.Add(lineSU);
 
 
@@ -284,7 +284,7 @@ namespace CylaLia.WebAPI.Controllers
                         if (nsus.Count > 0)
                             irManager.SaveInventoryRegister(nsus, -1, -1, true, irCodeResult);
                     }
-                    Connection.EndTransaction();
+                    Connection.EndTransaction(DI.BoWfTransOpt.wf_Commit);
                     // Printing happens after the commit. If printing fails, the catch block finds
                     // no open transaction and returns an error even though the data is already
                     // saved.

@@ -2,6 +2,7 @@
 
 #region usings
 
+using CylaLia.Base.Extensions.Batches;
 using CylaLia.WebAPI.LicensePlates;
 using CylaLia.Base.Extensions.SU;
 using CylaLia.AppEngine.SerializationPlugin.Models.Models.SerializationMasterData;

@@ -1,3 +1,4 @@
+using static CylaLia.WebAPI.Tools.ControllerTools;
 using CylaLia.Core.DI.Tools;
 using CylaLia.Base;
 using CylaLia.Base.CheckPointValidation;
