@@ -1,4 +1,6 @@
 using System.Net;
+using System.Net.Http;
+using System.Text;
 using CylaLia.Tools.Documents;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -26,6 +28,24 @@ namespace Backend.Tests
             var none = Send("api/PickAndPack/picklists/all", Header(("TransactionWMS", (int)TransactionWMS.PickAndPack), ("CardCode", "PPJ-NOBODY")));
             Assert.NotEqual(HttpStatusCode.OK, none.StatusCode);
             Assert.Contains("Pick List is empty", none.Content.ReadAsStringAsync().Result);
+        }
+
+        [Fact]
+        public void A29_PostingAPickListBooksThePickedQuantityOnItsLines()
+        {
+            int abs = PickAndPackTests.PickList("PPJ-I3", "PPJW3");
+            string Body(int docEntry) => "{\"BusinessItems\":[" + Header(("DocEntry", docEntry.ToString())).TrimEnd('}') + ",\"Childs\":[{\"Id\":\"Items\",\"Properties\":[{\"Properties\":"
+                + JObject.Parse(Header(("Type", "None"), ("PickLineNum", 0), ("ItemCode", "PPJ-I3"), ("WhsCode", "PPJW3"), ("UoM", "")))["Header"]
+                + ",\"SubLines\":[{\"Properties\":[{\"Name\":\"Quantity\",\"Value\":3.0}]}]}]}]}]}";
+            HttpResponseMessage Post(string json)
+            {
+                using (var client = ServiceHost.Client(ServiceHost.Register()))
+                    return client.PostAsync("api/PickAndPack", new StringContent(json, Encoding.UTF8, "application/json")).Result;
+            }
+
+            var posted = Post(Body(abs));
+            Assert.True(posted.IsSuccessStatusCode, posted.Content.ReadAsStringAsync().Result);
+            Assert.Equal(3m, TestDatabase.Scalar($@"SELECT ""PickQtty"" FROM ""PKL1"" WHERE ""AbsEntry"" = {abs}"));
         }
     }
 }
