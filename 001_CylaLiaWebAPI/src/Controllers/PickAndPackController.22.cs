@@ -292,7 +292,6 @@ WHERE
                 Id = "Items"
             };
 
-            // This value is read here but not used later in the method.
             var deliveryUseSalesUoMFromBaseDocument = CustomConfiguration.ReadBoolValue("DeliveryUseSalesUoMFromBaseDocument");
             var allowPickListWithEmptyBinLocations = conn.IsAllowPickListWithEmptyBinLocation();
             value["AllowPickListWithEmptyBinLocations"] = allowPickListWithEmptyBinLocations;
@@ -303,27 +302,8 @@ WHERE
 
             var pickAndPackUnassignedManager = new PickAndPackUnassignedManager();
             var distinctPickListLines = new List<PickLineInfo>();
-            distLines.ForEach(distLine =>
-            {
-
-
-                SimpleBusinessItem sbi = null;
-                if (distLine.Childs.Count > 0)
-                {
-                    if (distLine.Childs[0].Childs.Count > 0)
-                    {
-                        sbi = distLine.Childs[0].Childs[0] as SimpleBusinessItem;
-                    }
-                }
-
-                if (sbi == null)
-                    return;
-
-            });
-
-            // The lines returned in the response come from the document service for this pick
-            // list, not from the query rows above.
-            lines = PickAndPackFactory.GetPickAndPackDocumentService(conn, pickListNum, Translator).GetBussinesDocument(lines);
+            distLines.ForEach(new LineBuilder { controller = this, conn = conn, value = value, lines = lines, transactionWMS = transactionWMS, IsPFInstalled = IsPFInstalled, allowPickListWithEmptyBinLocations = allowPickListWithEmptyBinLocations,
+                deliveryUseSalesUoMFromBaseDocument = deliveryUseSalesUoMFromBaseDocument, binEnabledCached = binEnabledCached, distinctPickListLines = distinctPickListLines }.AddLine);
 
             // A list with no lines is reported as an exception, not as an empty result. The header
             // code further down needs at least one line to exist.
@@ -331,7 +311,7 @@ WHERE
                 throw new Exception(Translator.Translate("Pick List is empty"));
 
             // LINQ ordering is stable. Lines are sorted by Completed, then by FirstLocation, and
-            // lines that tie on both keep the order the service returned.
+            // lines that tie on both keep the order of the query rows.
             var tmpSchema = lines.Properties
                 .OrderBy(prp => prp.Properties["Completed"])
                 .ThenBy(prp => prp.Properties["FirstLocation"])

@@ -16,6 +16,15 @@ namespace CylaLia.WebAPI.Controllers
     {
         private sealed partial class LineBuilder
         {
+            internal PickAndPackController controller;
+            internal CylaLia.Connection.WMSConnection conn;
+            internal BusinessItem value;
+            internal SubBusinessItem lines;
+            internal TransactionWMS transactionWMS;
+            internal bool IsPFInstalled, allowPickListWithEmptyBinLocations, deliveryUseSalesUoMFromBaseDocument;
+            internal ControllerTools.BinEnabledCached binEnabledCached;
+            internal System.Collections.Generic.List<PickLineInfo> distinctPickListLines;
+
             internal void AddLine(SimpleBusinessItem line)
             {
                 var itemCode = line.Header.GetValue<string>("ItemCode");

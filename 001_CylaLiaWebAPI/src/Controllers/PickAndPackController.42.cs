@@ -9,6 +9,9 @@ namespace CylaLia.WebAPI.Controllers
     {
        private sealed partial class BinContentData
         {
+           internal string itemCode;
+           internal int binAbs, pickAbsEntry, pickListLineNum;
+
            internal bool filterFunction(SubBusinessItemContainer subline)
            {
                // All four keys must match; "PKL2BinAbs" is read through the indexer rather than
