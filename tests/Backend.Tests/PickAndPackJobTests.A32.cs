@@ -1,6 +1,8 @@
 using System.Linq;
 using System.Net;
 using CylaLia.Tools.Documents;
+using CylaLia.WebAPI.Model.BusinessItem;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using static Backend.Tests.ServiceHost;
@@ -31,6 +33,32 @@ namespace Backend.Tests
             string Prop(string name) => (string)line["Properties"].First(p => (string)p["Name"] == name)["Value"];
             Assert.Equal("PPS-I1", Prop("ItemCode"));
             Assert.Equal("4", Prop("SelectedQty"));
+        }
+
+        [Fact]
+        public void A32_SavingAPickedUnitRegistersItAsLeavingForTheDocument()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('PPS-I2', 'Item PPS-I2') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('PPSW2', 'W PPSW2') ON CONFLICT DO NOTHING;");
+            var conn = TestDatabase.OpenConnection();
+            var su = CylaLia.WebAPI.LicensePlates.LicensePlateManager.GetNewLicensePlate(conn, true, "CT_WMS_OSTU", "", "", "PPSW2");
+            var content = new SubBusinessItemContainer();
+            content["ItemCode"] = "PPS-I2"; content["Quantity"] = 2d; content["WhsCode"] = "PPSW2";
+            su.Childs[0].Properties.Add(content);
+            new CylaLia.Base.SU.SUManager(conn).SaveSU(su);
+            var doc = new BusinessItem();
+            doc["TransactionWMS"] = (int)TransactionWMS.SUPicking; doc["DocEntry"] = 93201; doc["DocType"] = 1;
+            var line = new SubBusinessItemContainer();
+            line["ItemCode"] = "PPS-I2"; line["Quantity"] = 0d; line["WhsCode"] = "PPSW2";
+            doc.Childs.Add(new SubBusinessItem { Id = "Items", Properties = { line } });
+            string Save() => Send("api/supickandpack/save?printerName=", JsonConvert.SerializeObject(doc)).Content.ReadAsStringAsync().Result;
+
+            Assert.Contains("Cannot save empty document", Save());
+            line["Quantity"] = 2d;
+            doc.LicensePlates.Add(new CylaLia.Base.SU.SUManager(conn).GetSU((string)su["SUCode"]));
+            Assert.Contains("SU Pick And Pack successfully saved", Save());
+            string ir = new CylaLia.Base.SU.IRManager(conn).GetIRCode(93201, -4);
+            Assert.Equal((string)su["SUCode"], (string)TestDatabase.Scalar($@"SELECT MAX(""U_LplCode"") FROM ""@CT_WMS_IRG1"" WHERE ""Code"" = '{ir}'"));
         }
     }
 }
