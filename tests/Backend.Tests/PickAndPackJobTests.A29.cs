@@ -2,6 +2,8 @@ using System.Net;
 using System.Net.Http;
 using System.Text;
 using CylaLia.Tools.Documents;
+using CylaLia.WebAPI.Model.BusinessItem;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using static Backend.Tests.ServiceHost;
@@ -46,6 +48,30 @@ namespace Backend.Tests
             var posted = Post(Body(abs));
             Assert.True(posted.IsSuccessStatusCode, posted.Content.ReadAsStringAsync().Result);
             Assert.Equal(3m, TestDatabase.Scalar($@"SELECT ""PickQtty"" FROM ""PKL1"" WHERE ""AbsEntry"" = {abs}"));
+        }
+
+        [Fact]
+        public void A29_APickedQuantityIsBookedOnThePickListAndTheLineRefilled()
+        {
+            int abs = PickAndPackTests.PickList("PPJ-I4", "PPJW4");
+            var doc = new BusinessItem();
+            doc["DocEntry"] = abs; doc["EnableAreaCode"] = ""; doc["AllowPickListWithEmptyBinLocations"] = false;
+            var docLine = new SubBusinessItemContainer();
+            foreach (var (name, value) in new (string, object)[] { ("WMSLineNum", 1), ("PickAbsEntry", abs), ("PickLineNum", 0), ("ItemCode", "PPJ-I4"), ("WhsCode", "PPJW4"), ("Type", "None"), ("UoM", ""),
+                ("Quantity", 0d), ("OpenQuantity", 5d), ("Ordered", 5d), ("NumPerMsr", 1d), ("BaseDocEntry", abs), ("BaseDocLineNum", 0), ("BaseDocumentType", 17), ("PKL2BinAbs", 0), ("MngMethod", "A"), ("IssuePriBy", 0) })
+                docLine[name] = value;
+            doc.Childs.Add(new SubBusinessItem { Id = "Items", Properties = { docLine } });
+            var line = new BusinessItem();
+            foreach (var (name, value) in new (string, object)[] { ("ItemCode", "PPJ-I4"), ("WhsCode", "PPJW4"), ("WMSLineNum", 1), ("Type", "None"), ("Quantity", 2d), ("PreviousQuantity", 0d), ("DistNumber", ""), ("BinEnabled", false), ("BinAbsEntry", -1), ("StockQuantity", 10d) })
+                line[name] = value;
+            string Update() => Send("api/pickandpack/updatepicklist", JsonConvert.SerializeObject(new { BusinessItems = new[] { doc, line } })).Content.ReadAsStringAsync().Result;
+
+            string text = Update();
+            Assert.Equal(2m, TestDatabase.Scalar($@"SELECT ""PickQtty"" FROM ""PKL1"" WHERE ""AbsEntry"" = {abs}"));
+            Assert.Contains("2/5", text);
+            line["PreviousQuantity"] = 2d; line["Quantity"] = 14d; line["BinEnabled"] = true;
+            Assert.Contains("Cannot pick more than 10", Update());
+            Assert.Equal(2m, TestDatabase.Scalar($@"SELECT ""PickQtty"" FROM ""PKL1"" WHERE ""AbsEntry"" = {abs}"));
         }
     }
 }

@@ -4,6 +4,7 @@ using System.Net.Http;
 using System.Net.Http.Formatting;
 using System.Threading.Tasks;
 using CylaLia.Base;
+using CylaLia.Connection;
 using CylaLia.Tools.WMSConfiguration;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Tools;
@@ -23,15 +24,19 @@ namespace CylaLia.WebAPI.Controllers
             if (line == null)
                 return ResponseTools.GetErrorResponse(Translator.Translate("Line was not found"));
 
-            line.SubLines.Clear();
-            DocumentsTools.PickAndPack.Manager.FillLineDetails(conn, line, line.GetValue("SalesUoMFromBaseDocument", false), bip.GetValue("AllowPickListWithEmptyBinLocations", false), out double picked);
-            line.SubLines.ForEach(z => z["WMSLineNum"] = z["LineId"]);
-            line["OpenQuantity"] = line.GetValue("OpenQuantity", 0d) + line.GetValue("Quantity", 0d) - picked;
+            // As the pick list details build a line: Quantity and OpenQuantity are the stored picked and released quantities.
+            int pickAbs = line.GetValue<int>("PickAbsEntry"), pickLine = line.GetValue<int>("PickLineNum");
+            bool salesUoM = line.GetValue("SalesUoMFromBaseDocument", false);
+            double numPerMsr = salesUoM ? line.GetValue("NumPerMsr", 1d) : 1d;
+            double picked = conn.ExecuteScalar<double>("SELECT \"PickQtty\" FROM \"PKL1\" WHERE \"AbsEntry\" = @p0 AND \"PickEntry\" = @p1", WMSConnection.Args(pickAbs, pickLine)) / numPerMsr;
+            line["OpenQuantity"] = conn.ExecuteScalar<double>("SELECT \"RelQtty\" FROM \"PKL1\" WHERE \"AbsEntry\" = @p0 AND \"PickEntry\" = @p1", WMSConnection.Args(pickAbs, pickLine)) / numPerMsr;
             line["Quantity"] = picked;
+            line.SubLines.Clear();
+            DocumentsTools.PickAndPack.Manager.FillLineDetails(conn, line, salesUoM, bip.GetValue("AllowPickListWithEmptyBinLocations", false), out _);
+            line.SubLines.ForEach(z => z["WMSLineNum"] = z["LineId"]);
             line["DisplayQty"] = $"{Math.Round(picked, FormattingSapSettings.Manager.QtyPrecision).ToString(FormattingSapSettings.Manager.QtyNumberFormatInfo)}/{Math.Round(line.GetValue("Ordered", 0d), FormattingSapSettings.Manager.QtyPrecision).ToString(FormattingSapSettings.Manager.QtyNumberFormatInfo)}";
             line["Completed"] = picked >= line.GetValue("Ordered", 0d) ? "1" : "0";
 
-            int pickAbs = line.GetValue<int>("PickAbsEntry");
             Task.Run(() =>
             {
                 try

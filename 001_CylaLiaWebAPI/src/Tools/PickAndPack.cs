@@ -269,7 +269,7 @@ AND T1.""PickEntry"" = {pickLineNum}
                             }
                         }
                     }
-                    else if (ManageType.Equals("SN") || (issuePriBy && (mngMethod == "R" || mngMethod == "A"))) // Serial & IssuePriBy
+                    else if (ManageType.Equals("SN") || (Convert.ToBoolean(issuePriBy) && (mngMethod == "R" || mngMethod == "A"))) // Serial & IssuePriBy
                     {
                         // Same log aggregation as the batch query, joined to OSRN instead.
                         // SerialAbs is returned so a serial that has no readable number can still
