@@ -5,7 +5,7 @@ using System.Linq;
 using CylaLia.BaseLayer.DI;
 using CylaLia.Connection;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Tools.DocumentsTools.ExtenededInfo;
+using PackingSlip = CylaLia.WebAPI.Model.PackingSlip;
 using CylaLia.WebAPI.Model;
 using System.Data;
 using CylaLia.WebAPI.Tools.Extensions;

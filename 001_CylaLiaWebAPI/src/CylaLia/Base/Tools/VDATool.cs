@@ -2,7 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CylaLia.Tools.CustomConfig;
+using CylaLia.Connection;
 using CylaLia.WebAPI.Model.BusinessItem;
+using CylaLia.WebAPI.Model.UI.AppDescription;
+using CylaLia.WebAPI.Model.UI.Workflows;
 
 namespace CylaLia.Base.Tools
 {
@@ -32,6 +35,37 @@ namespace CylaLia.Base.Tools
         /// customer listed in DispatchControlVerifyPackageNumbersCardCodes).
         public static bool DispachControlSUPackageNumberValidationEnabled(ICustomConfigReaderDB config, string cardCode) =>
             config.ReadBoolValue("DispatchControlBPVerifyPackageNumber") && Listed(config.ReadValue("DispatchControlVerifyPackageNumbersCardCodes"), cardCode);
+
+        /// The step gets the CommonVDANumberOfScan part-number scan fields (MnfCatalogNo1..n), each bound to its property on bi.
+        public static void SetVDAFields(ICustomConfigReaderDB config, Step step, BusinessItem bi, string workflowId)
+        {
+            int.TryParse(config.ReadValue("CommonVDANumberOfScan"), out int count);
+            AddScanFields(step, bi, "MnfCatalogNo", count, workflowId);
+        }
+
+        /// The step named PackageNumber gets the DispatchControlPackageCodeNumberOfScan package-number scan fields (PackageNumber1..n).
+        public static void SetPackageNumberFields(WMSConnection conn, ICustomConfigReaderDB config, Workflow workflow)
+        {
+            int.TryParse(config.ReadValue("DispatchControlPackageCodeNumberOfScan"), out int count);
+            AddScanFields(workflow.Steps.FirstOrDefault(s => "PackageNumber".Equals(s.Name, StringComparison.InvariantCultureIgnoreCase)), workflow.DataBinding.Object, "PackageNumber", count, workflow.Name);
+        }
+
+        /// A label and a text box bound to the header property per scan field, below the step's last control; bi gets the properties it lacks.
+        private static void AddScanFields(Step step, BusinessItem bi, string prefix, int count, string uidPrefix)
+        {
+            if (step == null) return;
+            var items = new List<Item>(step.Items);
+            int top = items.Count == 0 ? 55 : items.Max(i => i.Top + i.Height) + 5;
+            foreach (var name in GetVdaProperties(prefix, count))
+            {
+                if (bi != null && !bi.Header.Exists(p => p.Name == name)) bi[name] = "";
+                items.Add(new Item { Enabled = 1, FontSize = 8, Height = 20, Left = 5, Top = top, Type = 15, Uid = $"lbl{uidPrefix}{name}", Width = 100, BackgroundColor = "255;255;255;", Specyfic = new Specific { Title = name } });
+                items.Add(new Item { Enabled = 1, FontSize = 9, Height = 20, Left = 110, Top = top, Type = (int)ControlType.ttEdit, Uid = $"e{uidPrefix}{name}", Width = 120, BackgroundColor = "255;255;255;",
+                    Specyfic = new Specific { Title = "", Databind = new DatabindDescription { BindField = name, Type = "local", DatasourceId = "Header" } } });
+                top += 25;
+            }
+            step.Items = items.ToArray();
+        }
 
         private static bool Listed(string cardCodes, string cardCode) =>
             !string.IsNullOrEmpty(cardCode) && (cardCodes ?? "").Split(';').Any(c => c.Trim().Equals(cardCode, StringComparison.InvariantCultureIgnoreCase));
