@@ -2,6 +2,12 @@
 
 #region usings
 
+using CylaLia.Base.Extensions.Batches;
+using CylaLia.WebAPI.LicensePlates;
+using CylaLia.Base.Extensions.SU;
+using CylaLia.AppEngine.SerializationPlugin.Models.Models.SerializationMasterData;
+using CylaLia.Base.ServiceLayer;
+using CylaLia.Base.Serialization.Extensions;
 using CylaLia.Base;
 using CylaLia.Base.BatchManager;
 using CylaLia.Base.CheckPointValidation;
