@@ -7,5 +7,8 @@ namespace CylaLia.ProcessForce.API
 
         /// Makes the add-on's additional batch details (@CT_PF_OABT) of the batches a posted document brought in.
         void GenerateAdditionalBatchDetails(int docEntry, int objectType);
+
+        /// A new object of the add-on of that type (e.g. IAdditionalBatchDetails).
+        dynamic CreatePFObject(Core.ObjectTypes objectType);
     }
 }

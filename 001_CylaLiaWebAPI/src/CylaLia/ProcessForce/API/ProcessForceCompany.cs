@@ -1,3 +1,4 @@
+using System;
 using CylaLia.Connection;
 using CylaLia.ProcessForce.AddOn;
 
@@ -7,14 +8,29 @@ namespace CylaLia.ProcessForce.API
     public class ProcessForceCompany : IProcessForceCompany
     {
         private readonly ProcessForceAddOn addOn;
+        private readonly WMSConnection conn;
 
         public ProcessForceCompany(WMSConnection conn)
         {
+            this.conn = conn;
             addOn = new ProcessForceAddOn(conn.Company);
         }
 
         public string GenerateSerial(string itemCode, string classification, out string id, out string error) => addOn.GenerateSerial(itemCode, classification, out id, out error);
 
         public void GenerateAdditionalBatchDetails(int docEntry, int objectType) => addOn.GenerateAdditionalBatchDetails(docEntry, objectType);
+
+        /// The add-on's objects are its user-defined objects in the company, kept through the ERP's general service.
+        public dynamic CreatePFObject(Core.ObjectTypes objectType)
+        {
+            switch (objectType)
+            {
+                case Core.ObjectTypes.AdditionalBatchDetails:
+                case Core.ObjectTypes.VirtualGroupAdditionalBatchNumberDetails:
+                    return new Documents._Other_.AdditionalBatchDetails(conn);
+                default:
+                    throw new NotSupportedException(objectType.ToString());
+            }
+        }
     }
 }
