@@ -199,6 +199,8 @@ ALTER TABLE "INC3" ADD COLUMN IF NOT EXISTS "CounterRole" int;
 CREATE TABLE IF NOT EXISTS "@CT_PF_OABT" ("DocEntry" int PRIMARY KEY, "Code" varchar(50), "U_ItemCode" varchar(50), "U_DistNumber" varchar(100));
 -- Their status and QC status (the add-on API's enum values: 0 released / pending).
 ALTER TABLE "@CT_PF_OABT" ADD COLUMN IF NOT EXISTS "U_Status" int DEFAULT 0, ADD COLUMN IF NOT EXISTS "U_QCStatus" int DEFAULT 0;
+-- The add-on's configuration (one row; U_AutoIssue Y: the add-on issues picked components itself).
+CREATE TABLE IF NOT EXISTS "@CT_PF_CONFIG" ("Code" varchar(50) PRIMARY KEY, "U_AutoIssue" char(1) DEFAULT 'N');
 -- The pick order line (its U_LineNum) a document line was made for.
 ALTER TABLE "IGE1" ADD COLUMN IF NOT EXISTS "U_PickOrderLineNum" int;
 ALTER TABLE "IGN1" ADD COLUMN IF NOT EXISTS "U_PickOrderLineNum" int;
