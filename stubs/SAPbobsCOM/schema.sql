@@ -201,6 +201,21 @@ CREATE TABLE IF NOT EXISTS "@CT_PF_OABT" ("DocEntry" int PRIMARY KEY, "Code" var
 ALTER TABLE "@CT_PF_OABT" ADD COLUMN IF NOT EXISTS "U_Status" int DEFAULT 0, ADD COLUMN IF NOT EXISTS "U_QCStatus" int DEFAULT 0;
 -- The add-on's configuration (one row; U_AutoIssue Y: the add-on issues picked components itself).
 CREATE TABLE IF NOT EXISTS "@CT_PF_CONFIG" ("Code" varchar(50) PRIMARY KEY, "U_AutoIssue" char(1) DEFAULT 'N');
+-- Pick receipts (@CT_PF_OPRE): items to receive (PRE1, U_BaseEntry the manufacturing order), items received with their batch/serial
+-- details (PRE2, U_ReqItmLn the item line), their bins (PRE3, U_SnAndBnLine the received line) and line relations (PRE4).
+CREATE TABLE IF NOT EXISTS "@CT_PF_OPRE" ("DocEntry" int PRIMARY KEY, "DocNum" int, "U_Status" varchar(2) DEFAULT 'O', "U_Remarks" varchar(254));
+CREATE TABLE IF NOT EXISTS "@CT_PF_PRE1" ("DocEntry" int, "LineId" int, "U_LineNum" int, "U_BaseEntry" int, "U_ItemCode" varchar(50),
+    "U_WhsCode" varchar(8), "U_PlannedQty" numeric(19,6), "U_PickedQty" numeric(19,6) DEFAULT 0, "U_Price" numeric(19,6), "U_Classification" varchar(50),
+    "U_SuppRef" varchar(100), PRIMARY KEY ("DocEntry", "LineId"));
+CREATE TABLE IF NOT EXISTS "@CT_PF_PRE2" ("DocEntry" int, "LineId" int, "U_LineNum" int, "U_ReqItmLn" int, "U_ItemCode" varchar(50), "U_Revision" varchar(20),
+    "U_Quantity" numeric(19,6) DEFAULT 0, "U_Receipted" char(1) DEFAULT 'N', "U_BnDistNumber" varchar(36), "U_SnDistNumber" varchar(36), "U_SnMnfNumber" varchar(36),
+    "U_SnLotNumber" varchar(36), "U_BnMnfSerial" varchar(36), "U_BnLotNumber" varchar(36), "U_BnExpDate" timestamp, "U_BnExpTime" timestamp, "U_BnMnfDate" timestamp,
+    "U_BnInDate" timestamp, "U_BnConsDate" timestamp, "U_BnWConsDate" timestamp, "U_BnWExpDate" timestamp, "U_BnInspDate" timestamp, "U_BnLInspDate" timestamp,
+    "U_BnNInspDate" timestamp, "U_BestBefDate" timestamp, "U_BnNotes" varchar(254), "U_BnStatus" int DEFAULT 0, "U_BnQCStatus" int DEFAULT 0,
+    "U_SupNumber" varchar(36), "U_Location" varchar(100), "U_Remarks" varchar(254), PRIMARY KEY ("DocEntry", "LineId"));
+CREATE TABLE IF NOT EXISTS "@CT_PF_PRE3" ("DocEntry" int, "LineId" int, "U_LineNum" int, "U_BinAbsEntry" int, "U_SnAndBnLine" int, "U_Quantity" numeric(19,6),
+    PRIMARY KEY ("DocEntry", "LineId"));
+CREATE TABLE IF NOT EXISTS "@CT_PF_PRE4" ("DocEntry" int, "LineId" int, "U_LineNum" int, "U_ReqItemLineNo" int, "U_PickItemLineNo" int, PRIMARY KEY ("DocEntry", "LineId"));
 -- The pick order line (its U_LineNum) a document line was made for.
 ALTER TABLE "IGE1" ADD COLUMN IF NOT EXISTS "U_PickOrderLineNum" int;
 ALTER TABLE "IGN1" ADD COLUMN IF NOT EXISTS "U_PickOrderLineNum" int;

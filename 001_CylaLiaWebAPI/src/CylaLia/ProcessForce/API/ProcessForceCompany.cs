@@ -28,6 +28,9 @@ namespace CylaLia.ProcessForce.API
                 case Core.ObjectTypes.AdditionalBatchDetails:
                 case Core.ObjectTypes.VirtualGroupAdditionalBatchNumberDetails:
                     return new Documents._Other_.AdditionalBatchDetails(conn);
+                case Core.ObjectTypes.PickReceipt:
+                case Core.ObjectTypes.otPickReceipt:
+                    return new Documents.PickReceipt.PickReceiptDocument(conn);
                 default:
                     throw new NotSupportedException(objectType.ToString());
             }

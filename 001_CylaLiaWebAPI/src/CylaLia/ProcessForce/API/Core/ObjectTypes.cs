@@ -4,6 +4,8 @@ namespace CylaLia.ProcessForce.API.Core
     public enum ObjectTypes
     {
         AdditionalBatchDetails,
-        VirtualGroupAdditionalBatchNumberDetails
+        VirtualGroupAdditionalBatchNumberDetails,
+        PickReceipt,
+        otPickReceipt
     }
 }

@@ -7,6 +7,17 @@ namespace CylaLia.ProcessForce.API.Documents.PickReceipt
     /// A line of a pick receipt's received items, with the batch details the receipt gives a new batch.
     public interface IPickReceiptPickedItems
     {
+        int U_LineNum { get; set; }
+        string U_ItemCode { get; set; }
+        double U_Quantity { get; set; }
+        int U_ReqItmLn { get; set; }
+        string U_Receipted { get; set; }
+        string U_Revision { get; set; }
+        string U_BnDistNumber { get; set; }
+        DateTime? U_BnExpTime { get; set; }
+        string U_SnDistNumber { get; set; }
+        string U_SnMnfNumber { get; set; }
+        string U_SnLotNumber { get; set; }
         string U_BnMnfSerial { get; set; }
         string U_BnLotNumber { get; set; }
         DateTime? U_BnExpDate { get; set; }
