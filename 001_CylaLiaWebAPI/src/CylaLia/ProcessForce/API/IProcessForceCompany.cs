@@ -10,5 +10,8 @@ namespace CylaLia.ProcessForce.API
 
         /// A new object of the add-on of that type (e.g. IAdditionalBatchDetails).
         dynamic CreatePFObject(Core.ObjectTypes objectType);
+
+        /// A new action of the add-on of that type (e.g. ICreatePickReceiptForProductionReceipt).
+        dynamic CreatePFAction(Core.ActionType actionType);
     }
 }

@@ -31,9 +31,16 @@ namespace CylaLia.ProcessForce.API
                 case Core.ObjectTypes.PickReceipt:
                 case Core.ObjectTypes.otPickReceipt:
                     return new Documents.PickReceipt.PickReceiptDocument(conn);
+                case Core.ObjectTypes.ManufacturingOrder:
+                    return new Documents.ManufacturingOrder.ManufacturingOrderDocument(conn);
                 default:
                     throw new NotSupportedException(objectType.ToString());
             }
         }
+
+        /// The add-on's actions.
+        public dynamic CreatePFAction(Core.ActionType actionType) =>
+            actionType == Core.ActionType.CreatePickReceiptForProductionReceipt ? new Actions.CreatePickReceiptForProductionReceipt.CreatePickReceiptForProductionReceiptAction(conn)
+                : throw new NotSupportedException(actionType.ToString());
     }
 }

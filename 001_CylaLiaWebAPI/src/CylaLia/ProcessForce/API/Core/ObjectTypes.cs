@@ -6,6 +6,7 @@ namespace CylaLia.ProcessForce.API.Core
         AdditionalBatchDetails,
         VirtualGroupAdditionalBatchNumberDetails,
         PickReceipt,
-        otPickReceipt
+        otPickReceipt,
+        ManufacturingOrder
     }
 }

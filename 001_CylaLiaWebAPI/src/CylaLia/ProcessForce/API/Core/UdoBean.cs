@@ -42,6 +42,11 @@ namespace CylaLia.ProcessForce.API.Core
 
         public void Update() => data.Update();
 
+        /// Adds the document as a new record; its DocEntry.
+        internal int Add() => Convert.ToInt32(Service.Add(data).GetProperty("DocEntry"));
+
+        protected double Number([CallerMemberName] string name = null) => Convert.ToDouble(data.GetProperty(name) ?? 0d);
+
         /// Forgets what was read of the previous document's lines.
         protected abstract void Loaded();
 

@@ -10,6 +10,9 @@ namespace CylaLia.ProcessForce.API.Documents.PickReceipt
         protected override IPickReceiptRequiredItems At(int index) => new PickReceiptRequiredItems(Owner, index);
 
         public string U_ItemCode { get => Get(); set => Set(value); }
+        public int U_BaseEntry { get => Int(); set => Set(value); }
+        public string U_WhsCode { get => Get(); set => Set(value); }
+        public double U_PlannedQty { get => Number(); set => Set(value); }
         public double U_PickedQty { get => Number(); set => Set(value); }
         public double U_Price { get => Number(); set => Set(value); }
         public string U_Classification { get => Get(); set => Set(value); }
