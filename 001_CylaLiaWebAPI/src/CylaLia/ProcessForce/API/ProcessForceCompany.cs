@@ -30,6 +30,7 @@ namespace CylaLia.ProcessForce.API
                     return new Documents._Other_.AdditionalBatchDetails(conn);
                 case Core.ObjectTypes.PickReceipt:
                 case Core.ObjectTypes.otPickReceipt:
+                case Core.ObjectTypes.pf_PickReceipt:
                     return new Documents.PickReceipt.PickReceiptDocument(conn);
                 case Core.ObjectTypes.ManufacturingOrder:
                     return new Documents.ManufacturingOrder.ManufacturingOrderDocument(conn);

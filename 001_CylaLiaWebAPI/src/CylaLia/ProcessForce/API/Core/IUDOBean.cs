@@ -6,6 +6,6 @@ namespace CylaLia.ProcessForce.API.Core
         int DocEntry { get; }
         IUDFItems UDFItems { get; }
         bool GetByKey(object docEntry);
-        void Update();
+        int Update();
     }
 }

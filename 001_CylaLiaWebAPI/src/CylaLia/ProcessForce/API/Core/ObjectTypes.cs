@@ -7,6 +7,7 @@ namespace CylaLia.ProcessForce.API.Core
         VirtualGroupAdditionalBatchNumberDetails,
         PickReceipt,
         otPickReceipt,
+        pf_PickReceipt,
         ManufacturingOrder
     }
 }

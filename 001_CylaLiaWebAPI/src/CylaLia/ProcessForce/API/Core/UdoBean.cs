@@ -40,7 +40,7 @@ namespace CylaLia.ProcessForce.API.Core
             return true;
         }
 
-        public void Update() => data.Update();
+        public int Update() => data.Update();
 
         /// Adds the document as a new record; its DocEntry.
         internal int Add() => Convert.ToInt32(Service.Add(data).GetProperty("DocEntry"));
