@@ -1,9 +1,10 @@
-namespace CylaLia.WMS.API
+namespace CylaLia.Base.Managers
 {
     /// Where the pick receipt screen goes after a scan (setting PFPickReceipAfterScanningReturn).
     public enum PFPickReceiptScanningReturnWorkflowEnum
     {
-        Default,
-        ToRemarks
+        ReturnToDocDetails,
+        ReturnToRemarks,
+        ToRemarks = ReturnToRemarks
     }
 }
