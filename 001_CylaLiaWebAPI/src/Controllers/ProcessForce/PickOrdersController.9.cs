@@ -1,5 +1,6 @@
 using CylaLia.ProcessForce.API;
 using CylaLia.ProcessForce.API.Core;
+using CylaLia.ProcessForce.API.Documents.ManufacturingOrder;
 using CylaLia.Tools.Documents;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Base.Extensions.Http;

@@ -16,6 +16,7 @@ using CylaLia.Base.UDF;
 using CylaLia.Base.WorkflowStepSettings.Tools;
 using CylaLia.ProcessForce.API;
 using CylaLia.ProcessForce.API.Core;
+using CylaLia.ProcessForce.API.Actions.CreatePickReceiptForProductionReceipt;
 using CylaLia.Connection;
 using CylaLia.Tools;
 using CylaLia.Tools.SQL;
