@@ -41,7 +41,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
             // Goods receipt mode applies only when auto receipt is off and the do-not-create
             // setting is on. In that mode storage units are turned off even if SkipSUOptions is
             // set.
-            bool asnCreateGoodsReceipt = !PickReceiptTools.Manager.AutoReceiptEnabled(Connection) && CustomConfiguration.ReadBoolValue("PFPickReceiptDoNotCreateGoodsReceipt");
+            bool asnCreateGoodsReceipt = !ControllerTools.PFPickReceipt.Manager.AutoReceiptEnabled(Connection) && CustomConfiguration.ReadBoolValue("PFPickReceiptDoNotCreateGoodsReceipt");
             if (parent.GetValue<bool>("SkipSUOptions", false) && !asnCreateGoodsReceipt)
             {
                 return ResponseTools.GetNoContentResponse();

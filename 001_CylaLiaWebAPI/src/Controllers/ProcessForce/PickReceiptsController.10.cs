@@ -369,5 +369,9 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
             }
             return ResponseTools.GetErrorResponse("Invalid barcode");
         }
+
+        /// The pick receipt's line (the first business item's lines) that the second business item works on, by WMSLineNum; null when none.
+        private static SubBusinessItemContainer GetExistingLineFromDocument(BusinessItemPlaceholder items) =>
+            items.BusinessItems[0].Childs[0].Properties.FirstOrDefault(l => l.GetValue<int>("WMSLineNum") == items.BusinessItems[1].GetValue<int>("WMSLineNum"));
     }
 }
