@@ -1,3 +1,4 @@
+using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Connection;
 using CylaLia.Tools;

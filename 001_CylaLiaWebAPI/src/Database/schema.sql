@@ -67,3 +67,8 @@ CREATE TABLE IF NOT EXISTS "@CT_WMS_OVDA" ("Code" varchar(50) PRIMARY KEY, "Name
 -- Boxes packed into storage units (PackagingController SaveSUToDb, BoxesModel).
 CREATE TABLE IF NOT EXISTS "@CT_WMS_OPBX" ("Code" varchar(50) PRIMARY KEY, "Name" varchar(100), "U_SUCode" varchar(50), "U_SULineId" integer,
     "U_ItemCode" varchar(50), "U_BoxCode" varchar(100), "U_LastBox" varchar(1));
+-- misc
+-- The label printing add-on's tables: print triggers per object type (U_WMS Add/OnChange), the print query per transaction type, printing templates.
+CREATE TABLE IF NOT EXISTS "@CT_LP_ETRG" ("Code" varchar(50) PRIMARY KEY, "Name" varchar(100), "U_ObjectType" varchar(50), "U_WMS" varchar(20));
+CREATE TABLE IF NOT EXISTS "@CT_LP_RQRY" ("Code" varchar(50) PRIMARY KEY, "Name" varchar(100), "U_TransactionType" varchar(50), "U_AddQuery" text);
+CREATE TABLE IF NOT EXISTS "@CT_LP_TMPL" ("Code" varchar(50) PRIMARY KEY, "Name" varchar(100), "U_ObjectType" varchar(50));

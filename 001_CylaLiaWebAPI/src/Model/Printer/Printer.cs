@@ -50,13 +50,15 @@ namespace CylaLia.WebAPI.Model.Printer
             SetValueDocumentType(documentType);
             this.UserPrinter = userPrinter;
         }
-        public Printer(string documentType, WMSConnection WMSConnection, string printerName = "", bool printAlways = false)
+        public Printer(string documentType, WMSConnection conn, string printerName = "", bool considerPrinterSettings = false, BusinessProperties rawValues = null)
         {
+            GivenDocumentType = documentType;
+            RawValues = rawValues;
             try
             {
                 _log = LogManager.GetLogger("CylaLia WMS Server");
-                _WMSConnection = WMSConnection;
-                var reader = CustomConfigurationManager.GetReader(WMSConnection);
+                _WMSConnection = conn;
+                var reader = CustomConfigurationManager.GetReader(conn);
                 // Both settings must be non-empty. If either is missing, nothing is configured and
                 // nothing is logged, because the availability check below sits inside this block.
                 if (!string.IsNullOrEmpty(reader.ReadValue("CommonCheckWebAdressCTLabel")) && !string.IsNullOrEmpty(reader.ReadValue("CommonWebAdressCTLabel")))
@@ -81,7 +83,7 @@ namespace CylaLia.WebAPI.Model.Printer
 
                         // This depends on listRowsEventTrigerForWMS being filled by the query just
                         // above.
-                        SetStatusPrinter(printAlways);
+                        SetStatusPrinter(considerPrinterSettings);
                         // UserPrinter has to exist before SetPrinterName, which may read
                         // PrinterNameInSAP from it.
                         this.UserPrinter = new UserPrinter(_WMSConnection);
@@ -106,20 +108,52 @@ namespace CylaLia.WebAPI.Model.Printer
         }
         /// A printer of a given data type, with the raw values its caller has for the labels.
         public Printer(string documentType, WMSConnection conn, string printerName, bool printAlways, PrinterDataType dataType, BusinessProperties rawValues = null)
-            : this(documentType, conn, printerName, printAlways)
+            : this(documentType, conn, printerName, printAlways, rawValues)
         {
             DataType = dataType;
-            RawValues = rawValues;
         }
 
         public PrinterDataType DataType { get; private set; }
         public BusinessProperties RawValues { get; private set; }
+        private string GivenDocumentType { get; set; }
+        private string Template { get; set; }
 
-        /// Prints the labels of the document (or of the key text) the given number of times, also when the settings don't print after adding.
+        public void SetTemplate(string template) => Template = template;
+        public void SetRawValues(BusinessProperties rawValues) => RawValues = rawValues;
+
+        /// The printing templates of the document type (@CT_LP_TMPL), as FldValue/Descr rows.
+        public List<SimpleBusinessItem> GetTemplates()
+        {
+            if (DocumentType == null) SetValueDocumentType(GivenDocumentType ?? "");
+            return _WMSConnection.ExecuteList("SELECT \"Code\" AS \"FldValue\", \"Name\" AS \"Descr\" FROM \"@CT_LP_TMPL\" WHERE \"U_ObjectType\" = @p0 ORDER BY \"Code\"",
+                WMSConnection.Args(DocumentType ?? GivenDocumentType), out int _);
+        }
+
+        /// Prints the labels of the document (or of the key text) the given number of times, also when the settings don't print after adding;
+        /// with raw values set, those values are the label instead of the rows of the print query.
         public void PrintAfterAddDoc(int docEntry, string itemInfoCode, int numberOfCopies, bool dontConsiderSettings = false)
         {
             if (dontConsiderSettings && StatusConnect) StatusAdd = true;
-            for (int i = 0; i < numberOfCopies; i++) PrintAfterAddDoc(docEntry, itemInfoCode);
+            for (int i = 0; i < numberOfCopies; i++)
+                if (RawValues != null) PrintValues(RawValues, docEntry);
+                else PrintAfterAddDoc(docEntry, itemInfoCode);
+        }
+
+        public void PrintAfterAddDoc(int docEntry, int numberOfCopies, bool dontConsiderSettings) => PrintAfterAddDoc(docEntry, "", numberOfCopies, dontConsiderSettings);
+
+        /// Prints the values of the business item's header (its DocEntry is the document key).
+        public void PrintAfterAddDoc(BusinessItem.BusinessItem businessItem, WMSConnection conn, string documentType, string printerName) =>
+            PrintValues(businessItem.Header, businessItem.Header.GetValue<int>("DocEntry", 0));
+
+        /// One print request of the given values when printing after adding is on: the reserved names fill the request, the others go as parameters.
+        private void PrintValues(BusinessProperties values, int docKey)
+        {
+            if (!StatusConnect || !StatusAdd) return;
+            var parameters = values.Where(v => IsExtraFields(v.Name) && v.Value != null)
+                .Select(v => new DictionaryKeyValue { ParameterKey = v.Name, ParameterType = ((object)v.Value).GetType().Name, ParameterValue = Convert.ToString(v.Value, System.Globalization.CultureInfo.InvariantCulture) }).ToList();
+            PrintingItemLabel(values.GetValue<string>("ItemCode", ""), values.GetValue<double>("Quantity", 0), values.GetValue<string>("DistNumber", ""), "", new DateTime(1, 1, 1), new DateTime(1, 1, 1),
+                values.GetValue<double>("Weight", 0), values.GetValue<string>("UoM", ""), values.GetValue<string>("CardCode", ""), parameters, docKey, values.GetValue<int>("DocumentSubKey", 0),
+                values.GetValue<string>("Header", ""), DocumentType, GivenDocumentType).Wait();
         }
 
         public Task PrintingItemLabel(string itemCode, double quantity, string distNumber, string supplierBatch, DateTime expiryDate,DateTime vendorMnfDate, double weight, string UoM, string cardCode)
@@ -155,6 +189,7 @@ namespace CylaLia.WebAPI.Model.Printer
                     {
                         // Exceptions are logged and not rethrown, so the returned task never
                         // faults.
+                        if (!string.IsNullOrEmpty(Template) && Template != "None") lista.Add(new DictionaryKeyValue { ParameterKey = "Template", ParameterType = "String", ParameterValue = Template });
                         _printingClient.InsertARequest(UserPrinter.CompanyName, PrinterName, DocumentType, Requester, UserPrinter.EmployeeId, UserPrinter.UserId, documentType, docKey, subDocKey, cardCode, distNumber, header, itemCode, quantity, UoM, weight, "", "C", lista);
                     }
                     catch (Exception e)
