@@ -2,14 +2,6 @@ namespace CylaLia.WebAPI.Controllers
 {
     using CylaLia.Base;
     using CylaLia.Base.Extensions;
-    using CylaLia.Core2.SAP;
-    using CylaLia.Core2.SAP.Tools;
-    using CylaLia.CTCOM;
-    using CylaLia.Server;
-    using CylaLia.Server.Tools;
-    using CylaLia.WebAPI.Controllers.ParamsLimitations;
-    using CylaLia.WebAPI.Managers.StocktakingBatchItem;
-    using CylaLia.WebAPI.Managers.StocktakingBatchItem.Base;
     using CylaLia.WebAPI.Model;
     using CylaLia.WebAPI.Model.BusinessItem;
     using CylaLia.WebAPI.Model.TimeActionFilter;
@@ -18,8 +10,6 @@ namespace CylaLia.WebAPI.Controllers
     using System.Collections.Generic;
     using System.Dynamic;
     using System.Linq;
-    using CylaLia.Tools.FormattingSapSettings.Service;
-    using CylaLia.Tools.Console;
     using CylaLia.Tools.WMSConfiguration;
 
     public partial class BatchNumbersController : BaseController

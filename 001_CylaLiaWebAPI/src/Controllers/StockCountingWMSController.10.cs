@@ -1,3 +1,4 @@
+using CylaLia.WMS.API.Services.InventoryCounting;
 using CylaLia.Barcode.Decoder;
 using CylaLia.Connection;
 using CylaLia.WebAPI.Model.BusinessItem;

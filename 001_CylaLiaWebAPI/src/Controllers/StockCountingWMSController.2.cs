@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Http.Formatting;
 using System.Web.Http;
+using CylaLia.WMS.API.Services.InventoryCounting;
 using CylaLia.Base;
 using CylaLia.Base.Managers;
 using CylaLia.Base.WorkflowStepSettings;

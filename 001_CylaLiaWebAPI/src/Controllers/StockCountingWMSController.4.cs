@@ -1,3 +1,4 @@
+using CylaLia.WMS.API.Services.InventoryCounting;
 using CylaLia.Connection;
 using CylaLia.Tools;
 using CylaLia.WebAPI.Model.BO;

@@ -1,4 +1,5 @@
 #region Using
+using CylaLia.WMS.API.Services.InventoryCounting;
 using CylaLia.Barcode.Decoder;
 using CylaLia.WMS.API.Attributes.Barcoder;
 using CylaLia.WMS.API.Services.Barcoder;

@@ -1,3 +1,4 @@
+using CylaLia.WMS.API.Services.InventoryCounting;
 using CylaLia.Barcode.Decoder;
 using CylaLia.Base;
 using CylaLia.Base.Extensions.Warehouse;

@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Http;
 using System.Web.Http;
 using System.Web.Http.Description;
+using CylaLia.WMS.API.Services.InventoryCounting;
 using CylaLia.Base;
 using CylaLia.Base.CatchWeight;
 using CylaLia.Base.Extensions.Batches;

@@ -1,3 +1,4 @@
+using CylaLia.WMS.API.Services.InventoryCounting;
 using CylaLia.Base.Extensions.Batches;
 using CylaLia.Base.Tools;
 using CylaLia.Base.Tools.Http;

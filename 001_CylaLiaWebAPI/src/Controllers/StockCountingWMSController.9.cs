@@ -1,3 +1,4 @@
+using CylaLia.WMS.API.Services.InventoryCounting;
 using CylaLia.WebAPI.Tools.Extensions;
 using CylaLia.Connection;
 using CylaLia.WebAPI.Model.TimeActionFilter;

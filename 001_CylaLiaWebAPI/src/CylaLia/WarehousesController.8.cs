@@ -9,14 +9,11 @@ namespace CylaLia
     using System.Web.Http.Results;
     using CylaLia.Base;
     using CylaLia.Base.Extensions;
-    using CylaLia.Core2.Exceptions;
     using CylaLia.Tools.Documents;
     using CylaLia.Tools.WMSConfiguration;
-    using CylaLia.WMS.API.PalletValidator;
     using CylaLia.WebAPI.Model.BO;
     using CylaLia.WebAPI.Model.BusinessItem;
     using CylaLia.WebAPI.Model.BusinessItem.Base;
-    using CylaLia.WebAPI.Model.FormResults;
 
     public partial class WarehousesController : BaseController
     {

@@ -1,15 +1,10 @@
 using CylaLia.Base;
-using CylaLia.Base.Exceptions;
 using CylaLia.Base.Extensions;
-using CylaLia.DevTools.Attributes;
-using CylaLia.Server.Tools.AutoConfiguration;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Model.BO;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
-using CylaLia.WebAPI.Model.JSONWithComma;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using ManualTransactions.BusinessItems;
 using SAPbobsCOM;
 using System;
 using System.Collections.Generic;
