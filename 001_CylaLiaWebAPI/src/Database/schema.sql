@@ -72,3 +72,8 @@ CREATE TABLE IF NOT EXISTS "@CT_WMS_OPBX" ("Code" varchar(50) PRIMARY KEY, "Name
 CREATE TABLE IF NOT EXISTS "@CT_LP_ETRG" ("Code" varchar(50) PRIMARY KEY, "Name" varchar(100), "U_ObjectType" varchar(50), "U_WMS" varchar(20));
 CREATE TABLE IF NOT EXISTS "@CT_LP_RQRY" ("Code" varchar(50) PRIMARY KEY, "Name" varchar(100), "U_TransactionType" varchar(50), "U_AddQuery" text);
 CREATE TABLE IF NOT EXISTS "@CT_LP_TMPL" ("Code" varchar(50) PRIMARY KEY, "Name" varchar(100), "U_ObjectType" varchar(50));
+-- The serialization add-on's documents (U_Status AC/CL, U_BaseType 20/59, U_BaseEntry its purchase order), their internal batches and serials.
+CREATE TABLE IF NOT EXISTS "@CT_SR_OSDO" ("DocEntry" integer PRIMARY KEY, "DocNum" integer, "U_Status" varchar(2), "U_CardCode" varchar(15), "U_BaseType" varchar(20), "U_BaseEntry" integer);
+CREATE TABLE IF NOT EXISTS "@CT_SR_OSDB" ("Code" varchar(50) PRIMARY KEY, "Name" varchar(100), "U_BaseEntry" integer, "U_ItemCode" varchar(50), "U_DistNumber" varchar(100), "U_Quantity" numeric(19,6));
+CREATE TABLE IF NOT EXISTS "@CT_SR_OSMD" ("Code" varchar(50) PRIMARY KEY, "Name" varchar(100), "U_SN" varchar(100), "U_ItemCode" varchar(50), "U_DistNumber" varchar(100),
+    "U_LStatus" integer, "U_WhsCode" varchar(8), "U_BinCode" varchar(228), "U_SSCC" varchar(50));

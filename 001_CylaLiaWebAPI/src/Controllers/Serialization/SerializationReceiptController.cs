@@ -1,7 +1,6 @@
 using CylaLia.Barcode.Decoder;
 using CylaLia.Base;
 using CylaLia.Base.CustomQuery;
-using CylaLia.Base.ErrorHandling;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Base.Serialization.SerializationReceipt;
 using CylaLia.Base.Tools;
@@ -13,7 +12,7 @@ using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Tools;
-using CylaLia.WebAPI.Tools.ControllerTools;
+using static CylaLia.WebAPI.Tools.ControllerTools;
 using NLog;
 using System;
 using System.Collections.Generic;

@@ -1,0 +1,1 @@
+SELECT T0."DocEntry", T0."DocNum", T0."U_CardCode" AS "CardCode", T0."U_BaseType" AS "BaseDocumentType", T0."U_BaseEntry" AS "BaseEntry" FROM "@CT_SR_OSDO" T0 WHERE T0."U_Status" = '@Status' ORDER BY T0."DocEntry"
