@@ -3,6 +3,7 @@ using CylaLia.Base.Extensions.Http;
 using CylaLia.Connection;
 using CylaLia.Tools;
 using CylaLia.Tools.Documents;
+using CylaLia.Tools.Documents.Enums;
 using CylaLia.WebAPI.Model.BO;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
@@ -307,7 +308,7 @@ namespace CylaLia.WebAPI.Controllers
         [Route(@"api/Printer/OpenPrintingOptions")]
         public HttpResponseMessage OpenPrintingOptions(BusinessItem value, string codeName, string codeValueFromHeader, string url, string documentType = "")
         {
-            string workflowPath = System.IO.Path.Combine(FileTools.GetWorkflowFolder(WorkflowType.Starter, WorkflowSurface.Generic), @"Printing\PrintingOptions.xml");
+            string workflowPath = System.IO.Path.Combine(FileTools.GetWorkflowFolder(WorkFlowType.Starter, WorkflowSurface.Generic), @"Printing\PrintingOptions.xml");
             string businessObjectPath = System.IO.Path.Combine(FileTools.GetBusinessObjectsFolder(), @"Printing\BOPrintingOptions.xml");
             BusinessObject businessObject = GetBusinessObject(businessObjectPath);
             BusinessItem bi = new BusinessItem(businessObject);
@@ -377,7 +378,7 @@ namespace CylaLia.WebAPI.Controllers
         {
             var boservice = OpenNETCF.IoC.RootWorkItem.Services.Get<CylaLia.WMS.API.BOCache.IBOCacheService>();
             value = boservice.GetCachedBO(value);
-            string workflowPath = System.IO.Path.Combine(FileTools.GetWorkflowFolder(WorkflowType.Starter, WorkflowSurface.Generic), @"Printing\PrintingOptionsBoth.xml");
+            string workflowPath = System.IO.Path.Combine(FileTools.GetWorkflowFolder(WorkFlowType.Starter, WorkflowSurface.Generic), @"Printing\PrintingOptionsBoth.xml");
             string businessObjectPath = System.IO.Path.Combine(FileTools.GetBusinessObjectsFolder(), @"Printing\BOPrintingOptionsBoth.xml");
             BusinessObject businessObject = GetBusinessObject(businessObjectPath);
             BusinessItem bi = new BusinessItem(businessObject);
