@@ -45,6 +45,21 @@ namespace Backend.Tests
         }
     
         [Fact]
+        public void WarehouseOrBinScanTakesABinWithItsWarehouseOrAWarehouseAndRefusesAnUnknownCode()
+        {
+            var token = Token.Value;
+            CylaLia.WebAPI.Tools.IdentityTools.Manager.RegisterBarCodeScanner(new HttpRequestMessage(), CylaLia.Connection.ConnectionManager.Manager.GetConnection(token), token);
+            var client = ServiceHost.Client(token);
+            TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"", ""BinActivat"") VALUES ('A10D', 'A10 D', 'Y');
+                INSERT INTO ""OBIN"" (""AbsEntry"", ""BinCode"", ""WhsCode"") VALUES (910201, 'A10D-01', 'A10D');");
+            HttpResponseMessage Scan(string raw) => client.PutAsync("api/warehouses/scan/whsorbinscan", new StringContent("{\"ScannerData\":{\"RawData\":\"" + raw + "\"},\"BusinessItem\":{\"Header\":[]}}", Encoding.UTF8, "application/json")).Result;
+            string Display(string raw) => Column(new JArray(JObject.Parse(Scan(raw).Content.ReadAsStringAsync().Result)), "WhsDisplay")[0];
+            Assert.Equal("A10D: A10 D - A10D-01", Display("A10D-01"));
+            Assert.Equal("A10D: A10 D", Display("A10D"));
+            Assert.Equal("Incorrect WhsCode", Scan("A10-NONE").Content.ReadAsStringAsync().Result);
+        }
+
+        [Fact]
         public void StockCountingBinListRunsTheCompanysOwnQuery()
         {
             var client = ServiceHost.Client(Token.Value);
