@@ -6,6 +6,7 @@ using System.Net.Http;
 using System.Web.Http;
 using CylaLia.Base;
 using CylaLia.Base.CatchWeight;
+using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.Managers;
 using CylaLia.Base.SU;

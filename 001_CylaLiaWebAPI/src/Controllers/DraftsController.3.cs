@@ -20,6 +20,7 @@ using CylaLia.Base.CatchWeight;
 using CylaLia.Base.Extensions;
 using CylaLia.Connection;
 using CylaLia.Base.CustomConfig;
+using CylaLia.Base.Branches;
 
 namespace CylaLia.WebAPI.Controllers
 {
@@ -33,6 +34,7 @@ namespace CylaLia.WebAPI.Controllers
 			HttpResponseMessage responseMessage = new HttpResponseMessage(HttpStatusCode.Created);
 
 			var conn = Connection;
+			string draftDocEntry = null;
 			using (Documents documents = Connection.Company.GetBusinessObject(BoObjectTypes.oDrafts))
 			{
 				Document_Lines draftLines;
@@ -69,7 +71,7 @@ namespace CylaLia.WebAPI.Controllers
 				// Direct casts on header values throw when UseDrafts or DraftDocEntry is missing
 				// or of another type.
 				bool isDraft = (bool)value.Header["UseDrafts"];
-				string draftDocEntry = (string)value.Header["DraftDocEntry"];
+				draftDocEntry = (string)value.Header["DraftDocEntry"];
 				// Without TaxDate, DateTime.MinValue is passed on to SetTaxDate.
 				DateTime postingDate = value.Header.Exists(prp => prp.Name.Equals("TaxDate", StringComparison.CurrentCultureIgnoreCase)) ? value["TaxDate"] : DateTime.MinValue;
 				int rcode = 0;

@@ -27,6 +27,7 @@ using CylaLia.Tools.Documents.Enums;
 using CylaLia.Tools.Translations;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BO;
+using PropertyInfo = CylaLia.WebAPI.Model.BO.PropertyInfo;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 using CylaLia.WebAPI.Model.TimeActionFilter;
