@@ -309,7 +309,7 @@ namespace CylaLia.WebAPI.Controllers
             string workflowfilePath = string.Empty;
             Dictionary<string, object> additionalParameters = new Dictionary<string, object>();
 
-            bool catchWeight = connection.IsCatchWeightItem(itemCode);
+            bool catchWeight = connection.IsCatchWeightItem((string)itemCode);
             bool setValuesForCatchWeightItem = false;
 
             switch (bi.WorkflowID)

@@ -38,7 +38,7 @@ namespace CylaLia.WebAPI.Controllers
             var serial = Convert.ToString(bi["SerialNumber"]);
 
             var transactionType = BusinessItemTools.GetTransactionWMS(bi);
-            bool isCatchWeight = connection.IsCatchWeightItem(itemCode);
+            bool isCatchWeight = connection.IsCatchWeightItem((string)itemCode);
             bool isSalesDeliveryTransaction = transactionType == TransactionWMS.SalesDelivery;
             // Catch-weight items cannot be put into a storage unit during a sales delivery. This
             // check runs before any counting data is touched.
@@ -91,7 +91,7 @@ namespace CylaLia.WebAPI.Controllers
             var batch = Convert.ToString(bi["DistNumber"]);
 
             var transactionType = BusinessItemTools.GetTransactionWMS(bi);
-            bool isCatchWeight = connection.IsCatchWeightItem(itemCode);
+            bool isCatchWeight = connection.IsCatchWeightItem((string)itemCode);
             bool isSalesDeliveryTransaction = transactionType == TransactionWMS.SalesDelivery;
             if (isCatchWeight && isSalesDeliveryTransaction)
                 return ResponseTools.GetErrorResponse(Translator.Translate("Adding Catch Weight item to SU is forbidden"));
@@ -162,7 +162,7 @@ namespace CylaLia.WebAPI.Controllers
             var binAbsEntry = Convert.ToInt32(value["BinAbsEntry"]);
             // Unlike the endpoints that add items, this resolves the entry to its bin code for
             // display. An empty string means no bin.
-            var binCode = binAbsEntry <= 0 ? string.Empty : connection.BinCode(binAbsEntry);
+            var binCode = binAbsEntry <= 0 ? string.Empty : connection.BinCode((int)binAbsEntry);
             value["WhsCode"] = whsCode;
             value["BinAbsEntry"] = binAbsEntry;
             value["AreaInfo"] = GetWmsAndBinToDisplayInAreaInfo(whsCode, binCode);
@@ -184,7 +184,7 @@ namespace CylaLia.WebAPI.Controllers
 
             var whsCode = Convert.ToString(businessItemToUse["WhsCode"]);
             var binAbsEntry = Convert.ToInt32(businessItemToUse["BinAbsEntry"]);
-            var binCode = binAbsEntry <= 0 ? string.Empty : connection.BinCode(binAbsEntry);
+            var binCode = binAbsEntry <= 0 ? string.Empty : connection.BinCode((int)binAbsEntry);
             businessItemToMaintain["WhsCode"] = whsCode;
             businessItemToMaintain["BinAbsEntry"] = binAbsEntry;
             businessItemToMaintain["AreaInfo"] = GetWmsAndBinToDisplayInAreaInfo(whsCode, binCode);

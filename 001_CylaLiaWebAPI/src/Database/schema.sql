@@ -52,7 +52,8 @@ ALTER TABLE "@CT_WMS_BDC1" ADD COLUMN IF NOT EXISTS "U_FormId" varchar(50);
 -- WMS stock countings (header) and their counted lines.
 CREATE TABLE IF NOT EXISTS "@CT_WMS_OSCH" ("Code" varchar(50) PRIMARY KEY, "Name" varchar(100), "U_Status" varchar(1));
 CREATE TABLE IF NOT EXISTS "@CT_WMS_SCH1" ("Code" varchar(50) PRIMARY KEY, "LineId" integer, "U_Code" varchar(50), "U_ItemCode" varchar(50), "U_WhsCode" varchar(8),
-    "U_BinAbs" integer, "U_DistNumber" varchar(100), "U_Quantity" numeric(19,6));
+    "U_BinAbs" integer, "U_DistNumber" varchar(100), "U_Quantity" numeric(19,6),
+    "U_ItemType" varchar(2) DEFAULT 'IT', "U_ManageType" varchar(1), "U_SUCode" varchar(50), "U_MasterSU" varchar(50), "U_AutoFill" varchar(1));
 -- pnp
 -- Catch-weight boxes picked for a pick list line (CatchWeightManager.GetPickedBoxForPickAndPack).
 CREATE TABLE IF NOT EXISTS "@CT_WMS_CWPB" ("Code" varchar(50) PRIMARY KEY, "Name" varchar(100), "U_PickEntry" integer, "U_PickLine" integer,

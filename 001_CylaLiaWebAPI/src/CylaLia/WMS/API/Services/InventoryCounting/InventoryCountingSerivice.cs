@@ -25,7 +25,7 @@ namespace CylaLia.WMS.API.Services.InventoryCounting
         {
             var rows = conn.ExecuteList("SELECT T0.\"U_ItemCode\" AS \"ItemCode\", T1.\"ItemName\", T0.\"U_WhsCode\" AS \"WhsCode\", T0.\"U_BinAbs\" AS \"BinAbs\", T0.\"U_DistNumber\" AS \"DistNumber\", T0.\"U_Quantity\" AS \"Quantity\", "
                 + "COALESCE(T2.\"OnHand\", 0) AS \"InWhsQty\" FROM \"@CT_WMS_SCH1\" T0 LEFT JOIN \"OITM\" T1 ON T1.\"ItemCode\" = T0.\"U_ItemCode\" "
-                + "LEFT JOIN \"OITW\" T2 ON T2.\"ItemCode\" = T0.\"U_ItemCode\" AND T2.\"WhsCode\" = T0.\"U_WhsCode\" WHERE T0.\"U_Code\" = @p0 ORDER BY T0.\"LineId\"", WMSConnection.Args(Code), out int count);
+                + "LEFT JOIN \"OITW\" T2 ON T2.\"ItemCode\" = T0.\"U_ItemCode\" AND T2.\"WhsCode\" = T0.\"U_WhsCode\" WHERE T0.\"U_Code\" = @p0 AND COALESCE(T0.\"U_ItemType\", 'IT') = 'IT' ORDER BY T0.\"LineId\"", WMSConnection.Args(Code), out int count);
             if (hideZero)
                 rows = rows.Where(r => Convert.ToDouble((object)r.Header["Quantity"] ?? 0) != 0).ToList();
             foreach (var filter in filters ?? new Dictionary<string, string>())

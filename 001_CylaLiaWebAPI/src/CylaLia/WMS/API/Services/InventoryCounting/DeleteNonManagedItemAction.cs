@@ -1,0 +1,21 @@
+using CylaLia.Connection;
+
+namespace CylaLia.WMS.API.Services.InventoryCounting
+{
+    /// Takes the count of an item without batches or serials at a warehouse and bin (in a storage unit or loose) off the counting.
+    public class DeleteNonManagedItemAction : StockCountingAction
+    {
+        private readonly string itemCode, whsCode, binAbs, suCode;
+
+        public DeleteNonManagedItemAction(string itemCode, string whsCode, string binAbs, string suCode)
+        {
+            this.itemCode = itemCode;
+            this.whsCode = whsCode;
+            this.binAbs = binAbs;
+            this.suCode = suCode;
+        }
+
+        public override void Apply(WMSConnection conn, string code) =>
+            conn.ExecuteNonquery("DELETE FROM \"@CT_WMS_SCH1\" WHERE " + Place, WMSConnection.Args(code, "IT", itemCode, whsCode, Bin(binAbs), suCode ?? ""));
+    }
+}

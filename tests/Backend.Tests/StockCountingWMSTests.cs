@@ -1,0 +1,38 @@
+using System;
+using System.Net.Http;
+using System.Text;
+using Xunit;
+using static Backend.Tests.ServiceHost;
+
+namespace Backend.Tests
+{
+    /// <summary>A46 WMS stock counting of storage units: a scanned unit counted with its content.</summary>
+    public class StockCountingWMSTests
+    {
+        private static readonly Lazy<string> Token = new Lazy<string>(Register);
+
+        private static string Text(HttpResponseMessage response) => response.StatusCode + (response.Content == null ? "" : " " + response.Content.ReadAsStringAsync().Result);
+
+        [Fact]
+        public void ScannedStorageUnitIsCountedWithItsContentAndNestedUnitsOnceOnOpenCountings()
+        {
+            var token = Token.Value;
+            TestDatabase.Execute(@"INSERT INTO ""@CT_WMS_OSCH"" (""Code"", ""Name"", ""U_Status"") VALUES ('946001', 'A46-C1', 'I'), ('946002', 'A46-C2', 'I');
+                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"", ""BinActivat"") VALUES ('A46W', 'A46', 'Y');
+                INSERT INTO ""OBIN"" (""AbsEntry"", ""BinCode"", ""WhsCode"") VALUES (946101, 'A46W-01', 'A46W');
+                INSERT INTO ""@CT_WMS_OSTU"" (""Code"", ""U_Code"", ""U_WhsCode"") VALUES ('A46-SU1', 'A46-SU1', 'A46W'), ('A46-SU2', 'A46-SU2', 'A46W');
+                INSERT INTO ""@CT_WMS_STU1"" (""Code"", ""LineId"", ""U_ItemCode"", ""U_Quantity"", ""U_ItemType"", ""U_ManageType"", ""U_DistNumber"") VALUES
+                    ('A46-SU1', 1, 'A46-I', 4, 'IT', 'N', NULL), ('A46-SU1', 2, 'A46-B', 2, 'IT', 'B', 'A46-L1'), ('A46-SU1', 3, 'A46-SU2', 1, 'SU', NULL, NULL), ('A46-SU2', 1, 'A46-I', 1, 'IT', 'N', NULL);
+                INSERT INTO ""@CT_WMS_OCCT"" (""Code"", ""Name"", ""U_Value"") VALUES ('StockCountingAutoAddSUContent', 'A46', 'true') ON CONFLICT (""Code"") DO UPDATE SET ""U_Value"" = 'true'");
+            CylaLia.Base.CustomConfig.CustomConfigurationManager.RemoveCustomConfigurationReader(CylaLia.Connection.ConnectionManager.Manager.GetConnection(token));
+            string Add(string code) => Text(Client(token).PutAsync("api/stockcountingwms/addSUfromScanner", new StringContent("{\"ScannerData\":{\"RawData\":\"A46-SU1\"},\"BusinessItem\":"
+                + Header(("Code", code), ("SUCodeOrSSCC", "A46-SU1"), ("WhsCode", "A46W"), ("BinAbsEntry", 946101)) + "}", Encoding.UTF8, "application/json")).Result);
+            Assert.Equal("Created", Add("946001"));
+            var lines = CylaLia.Connection.ConnectionManager.Manager.GetConnection(token).ExecuteScalar<string>(@"SELECT STRING_AGG(""U_ItemType"" || ' ' || ""U_ItemCode"" || ' ' || ""U_DistNumber"" || ' '
+                || ""U_SUCode"" || ' ' || ""U_MasterSU"" || ' ' || CAST(CAST(""U_Quantity"" AS int) AS varchar) || ' ' || ""U_BinAbs"", ';' ORDER BY ""LineId"") FROM ""@CT_WMS_SCH1"" WHERE ""U_Code"" = '946001'");
+            Assert.Equal("SU A46-SU1  A46-SU1  0 946101;IT A46-I  A46-SU1  4 946101;IT A46-B A46-L1 A46-SU1  2 946101;SU A46-SU2  A46-SU2 A46-SU1 0 946101;IT A46-I  A46-SU2  1 946101", lines);
+            Assert.Contains("This SU already exists on the list", Add("946001"));
+            Assert.Contains("This SU already exists in another open stock counting", Add("946002"));
+        }
+    }
+}
