@@ -100,6 +100,27 @@ namespace Backend.Tests
             Assert.Contains("Quantity must be greater than zero", Receive("GRN-B1", 0));
         }
 
+        /// A20 posting: the receipt without base document is added with its lines and the stock comes in; an unknown item is refused.
+        [Fact]
+        public void A20_TheReceiptIsPostedAndTheStockComesIn()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('GRN20A', 'Plain A'), ('GRN20B', 'Plain B');
+                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('GRN1', 'In') ON CONFLICT DO NOTHING;");
+            string Line(string item, int qty) => "{\"Properties\":[{\"Name\":\"ItemCode\",\"Value\":\"" + item + "\"},{\"Name\":\"WhsCode\",\"Value\":\"GRN1\"},{\"Name\":\"UoM\",\"Value\":\"\"},"
+                + "{\"Name\":\"Quantity\",\"Value\":" + qty + "}],\"SubLines\":[{\"Properties\":[{\"Name\":\"Quantity\",\"Value\":" + qty + "}]}]}";
+            string Post(params string[] lines)
+            {
+                var body = "{\"Header\":[{\"Name\":\"UseDrafts\",\"Value\":false},{\"Name\":\"Series\",\"Value\":\"1\"},{\"Name\":\"Remarks\",\"Value\":\"GRN20\"}],"
+                    + "\"Childs\":[{\"Id\":\"Items\",\"Properties\":[" + string.Join(",", lines) + "]}]}";
+                using (var client = ServiceHost.Client(ServiceHost.Register()))
+                    return client.PostAsync("api/GoodsReceipt", new StringContent(body, Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
+            }
+            Assert.Contains("Item GRN20X is inactive", Post(Line("GRN20X", 1)));
+            Assert.Matches("Goods Receipt [0-9]+ successfully created", Post(Line("GRN20A", 3), Line("GRN20B", 2)));
+            Assert.Equal(2L, System.Convert.ToInt64(TestDatabase.Scalar(@"SELECT COUNT(*) FROM ""IGN1"" l JOIN ""OIGN"" d ON d.""DocEntry"" = l.""DocEntry"" WHERE d.""Comments"" = 'GRN20'")));
+            Assert.Equal(3m, System.Convert.ToDecimal(TestDatabase.Scalar(@"SELECT ""OnHand"" FROM ""OITW"" WHERE ""ItemCode"" = 'GRN20A' AND ""WhsCode"" = 'GRN1'")));
+        }
+
         /// A37: a delivery's lines for the customer return; a serial the customer already returned is not offered again.
         [Fact]
         public void A37_DeliveryLinesOfferWhatTheCustomerStillHolds()

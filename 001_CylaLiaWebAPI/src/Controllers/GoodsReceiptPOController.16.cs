@@ -8,6 +8,7 @@ using CylaLia.WebAPI.Model.BusinessItem.Base;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using System;
 using CylaLia.Base;
+using CylaLia.Base.Extensions;
 using System.Collections.Generic;
 using CylaLia.Connection;
 using System.Linq;
@@ -60,6 +61,18 @@ namespace CylaLia.WebAPI.Controllers
                 // The caller persists the manager's unit, not the plate from the request.
                 lplToSave = su;
             }
+        }
+
+        /// A unit of the stored SU takes the content and place of the same unit received on the document; false when the document lacks it.
+        private static bool SynchroniseSingleUnit(LicensePlate unit, BusinessItem value)
+        {
+            var received = DocumentsTools.FindLicencePlate(value, unit.LicensePlateCode);
+            if (received == null || ReferenceEquals(received, unit))
+                return received != null;
+            unit.Childs = received.Childs;
+            foreach (var name in new[] { "WhsCode", "BinAbs", "BinCode", "CardCode", "Status" }.Where(n => received.Header.Exists(p => p.Name.EqualsICIC(n))))
+                unit[name] = received[name];
+            return true;
         }
 
         [HttpPut, Route("api/GoodsReceiptPO/SelectExistingSUFromList")]

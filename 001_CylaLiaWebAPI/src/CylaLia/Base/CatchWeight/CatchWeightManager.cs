@@ -1,11 +1,16 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net.Http;
+using System.Text;
+using CylaLia.Base.Serialization.Extensions;
+using CylaLia.Base.ServiceLayer;
 using CylaLia.Connection;
 using CylaLia.Tools.Translations;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.Printer;
 using CylaLia.WebAPI.Tools.Extensions;
+using Newtonsoft.Json;
 
 namespace CylaLia.Base.CatchWeight
 {
@@ -84,5 +89,17 @@ namespace CylaLia.Base.CatchWeight
         /// Writes the catch weights of the document just added (or, for pick lists "156", the picked boxes).
         public CatchWeightDocumentExecuter GetCatchWeightDocumentExecuter(WMSConnection conn, BusinessItem value, string objType) =>
             new CatchWeightDocumentExecuter(conn, value, objType);
+
+        /// Posts the weighed boxes of a serialized catch-weight line to the serialization add-on as that document line's catch weights
+        /// (no Service Layer session, i.e. no add-on: nothing to post).
+        public void SerializeCatchWeightsForTransactionLine(int userId, SubBusinessItemContainer line, int docEntry, int objType, ServiceLayerConnection sl)
+        {
+            if (sl == null || !line.GetValue("CatchWeightItem", false) || line.SubLines.Count == 0)
+                return;
+            var body = JsonConvert.SerializeObject(new { U_DocEntry = docEntry, U_ObjType = objType.ToString(), U_LineNum = line.GetValue("LineNum", line.GetValue("WMSLineNum", 0)),
+                U_ItemCode = line.GetValue<string>("ItemCode"), U_UserSign = userId, Lines = line.SubLines.Select(s => new { U_DistNumber = s.GetValue("DistNumber", ""),
+                U_Quantity = s.GetValue<double>("Quantity"), U_QuantityCW = s.GetValue("QuantityCatchWeight", 1d) }) });
+            SerializationExtensions.Send(sl, new HttpRequestMessage(HttpMethod.Post, "SerializationCatchWeights") { Content = new StringContent(body, Encoding.UTF8, "application/json") });
+        }
     }
 }

@@ -52,7 +52,7 @@ namespace CylaLia.Base.Serialization.Extensions
         public void PostSerializationDataForST(ServiceLayerConnection sl, BusinessItem doc, List<SimpleBusinessItem> irLines, int docEntry, string objType, int userId, int lineNo) =>
             PostSerializationData(sl, doc, irLines, docEntry, objType, userId, lineNo);
 
-        private static string Send(ServiceLayerConnection sl, HttpRequestMessage request)
+        internal static string Send(ServiceLayerConnection sl, HttpRequestMessage request)
         {
             using (var client = new HttpClient { BaseAddress = new Uri(WMSConfiguration.Manager.ServiceLayerAddress.TrimEnd('/') + "/b1s/v1/") })
             {
