@@ -96,7 +96,7 @@ namespace CylaLia.WebAPI.Controllers
             HttpResponseMessage resp = new HttpResponseMessage(HttpStatusCode.OK);
             var conn = this.Connection;
 
-            var Barcoder = BarcoderSelector.SelectBarcoder(this.Decoder, scannerData, conn.DefaultSAPConnection);
+            var Barcoder = BarcoderSelector.SelectBarcoder(this.Decoder, scannerData, conn.Token, conn.IsHana);
             Barcoder.Parse(scannerData.ScannerData.RawData);
 
             // Index 0 holds the last broken business item and index 1 the document; the same
@@ -114,7 +114,7 @@ namespace CylaLia.WebAPI.Controllers
         [SupportedScanningSegments(new string[] { "BatchNumber", "SerialNumber", "BinOrWhs" })]
         public HttpResponseMessage ScannnerStorageInfo(ScannerPlaceholder scannerData, string scannerAdditionalInfo = "")
         {
-            var _Barcoder = BarcoderSelector.SelectBarcoder(Decoder, scannerData, Connection.DefaultSAPConnection);
+            var _Barcoder = BarcoderSelector.SelectBarcoder(Decoder, scannerData, Connection.Token, Connection.IsHana);
             return ScannnerStorageInfo(scannerData, _Barcoder, scannerAdditionalInfo);
         }
 
@@ -188,7 +188,7 @@ namespace CylaLia.WebAPI.Controllers
 
                 if (rowsWithDistNumber.Count() > 1 || addNew)
                 {
-                    return ResponseTools.GetOptionsSelectLineBatchToEditResponse(GoodsReceiptPODEData.lineId, rowsWithDistNumber, Connection.DefaultSAPConnection);
+                    return ResponseTools.GetOptionsSelectLineBatchToEditResponse("LineId", rowsWithDistNumber, Translator);
                 }
             }
             else if (!scannerAdditionalInfo.Equals("AddNew"))
@@ -197,29 +197,13 @@ namespace CylaLia.WebAPI.Controllers
                 // earlier options response; anything else makes int.Parse throw.
                 int lineId = int.Parse(scannerAdditionalInfo);
 
-                string warehouse = "";
-                string bin = "";
-
-                // Warehouse and bin are read only when a location segment was decoded, otherwise
-                // both stay empty.
-                if (_Decoder.GetDecodedSegment<LocationSegment>() != null)
-                {
-                    warehouse = _Decoder.GetWarehouse();
-                    bin = _Decoder.GetBin();
-                }
-
-                var scannerInfo = new GoodsReceiptPOScannerInfo(_Decoder.RawData, _Decoder.GetBatch(), _Decoder.GetSerial(),
-                _Decoder.GetDecodedSegment<DateSegment>() == null ? string.Empty : _Decoder.GetDecodedSegment<DateSegment>().Value, DateSegmentType.ExpiryDate, Connection.DefaultSAPConnection.IsHana,
-                _Decoder.CancelBinEntry(), scannerData.ScannerData.IsFromCompleteContainer, warehouse, bin);
-
-                // Quantity evaluated from the scan goes to the chosen line instead of creating a
-                // new sub-line.
-                return SetEditLineQty(DocumentBusinessItem, lineId, "", scannerInfo, null, _Decoder.EvaluatedQuantity);
+// The chosen line is opened for editing (SetEditLineQty takes the line, not the scan's values).
+                return SetEditLineQty(DocumentBusinessItem, lineId);
             }
 
             // Reached when no line matched, or when the user answered "AddNew".
-            BeforeAddNewSubLine(DocumentBusinessItem, preferredDecoder);
-            HandleScan(Connection, _Decoder, scannerData.PlaceHolder.BusinessItems[0], DocumentBusinessItem, scannerData.ScannerData.RawDataString, true);
+            BeforeAddNewSubLine(DocumentBusinessItem);
+            HandleScan(Connection, _Decoder, scannerData.PlaceHolder.BusinessItems[0], DocumentBusinessItem, scannerData.ScannerData.RawDataString);
             resp.Content = new ObjectContent<BusinessItem>(DocumentBusinessItem, new System.Net.Http.Formatting.JsonMediaTypeFormatter());
             return resp;
         }
