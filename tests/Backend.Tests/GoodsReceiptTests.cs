@@ -20,6 +20,16 @@ namespace Backend.Tests
                 return client.PutAsync(route, new StringContent(body, Encoding.UTF8, "application/json")).Result;
         }
 
+        /// A token whose session has the terminal's barcode decoder, as the login sets it.
+        private static string TokenWithDecoder()
+        {
+            var token = ServiceHost.Register();
+            var conn = CylaLia.Connection.ConnectionManager.Manager.GetConnection(token);
+            OpenNETCF.IoC.RootWorkItem.Items.Get<CylaLia.Base.Session.SessionManager>("SessionManager_" + conn.ServerName + "_" + conn.DatabaseName).CreateSession(token)
+                .Set("BarcodeDecoder", CylaLia.Barcode.Decoder.BarcodeFactory.CreateDecoder(CylaLia.ConfigurationWMS.WMSConfiguration.Manager.DecoderType, "", "", ""));
+            return token;
+        }
+
         private static JArray Lines(HttpResponseMessage response)
         {
             var text = response.Content.ReadAsStringAsync().Result;
@@ -54,6 +64,47 @@ namespace Backend.Tests
             var response = Put("api/GoodsReceiptPO/GetDetailsDocFromPO?ordersIds=-1");
             Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
             Assert.Equal("Must select at least one order", response.Content.ReadAsStringAsync().Result);
+        }
+
+        /// A18 posting: the received lines of two order lines make a goods receipt PO on the order; the stock comes in and the order line is served.
+        [Fact]
+        public void A18_TheReceiptIsPostedOnTheOrder()
+        {
+            Document("POR", 9821);
+            TestDatabase.Execute(@"UPDATE ""POR1"" SET ""OpenQty"" = 3, ""OpenInvQty"" = 3 WHERE ""DocEntry"" = 9821 AND ""LineNum"" = 1;");
+            string Line(int lineNum, string item, int qty) => "{\"Properties\":[{\"Name\":\"ItemCode\",\"Value\":\"" + item + "\"},{\"Name\":\"WhsCode\",\"Value\":\"GR01\"},{\"Name\":\"UoM\",\"Value\":\"\"},"
+                + "{\"Name\":\"BaseDocEntry\",\"Value\":9821},{\"Name\":\"BaseDocLineNum\",\"Value\":" + lineNum + "},{\"Name\":\"WMSLineNum\",\"Value\":" + (lineNum + 1) + "},{\"Name\":\"Quantity\",\"Value\":" + qty + "}],"
+                + "\"SubLines\":[{\"Properties\":[{\"Name\":\"Quantity\",\"Value\":" + qty + "}]}]}";
+            string Post(string series)
+            {
+                var body = "{\"Header\":[{\"Name\":\"UseDrafts\",\"Value\":false},{\"Name\":\"Series\",\"Value\":\"" + series + "\"},{\"Name\":\"CardCode\",\"Value\":\"V100\"},"
+                    + "{\"Name\":\"TaxDate\",\"Value\":\"2026-12-13T00:00:00\"},{\"Name\":\"BaseDocumentType\",\"Value\":22},{\"Name\":\"Remarks\",\"Value\":\"GR9821\"}],"
+                    + "\"Childs\":[{\"Id\":\"Items\",\"Properties\":[" + Line(0, "GR9821A", 4) + "," + Line(1, "GR9821B", 2) + "]}]}";
+                using (var client = ServiceHost.Client(ServiceHost.Register()))
+                    return client.PostAsync("api/GoodsReceiptPO", new StringContent(body, Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
+            }
+            Assert.Contains("You must select Document Series", Post(""));
+            Assert.Matches("Goods Receipt PO [0-9]+ successfully created", Post("1"));
+            Assert.Equal("GR9821A 4 9821/0;GR9821B 2 9821/1", TestDatabase.Scalar(@"SELECT string_agg(l.""ItemCode"" || ' ' || l.""Quantity""::int || ' ' || l.""BaseEntry"" || '/' || l.""BaseLine"", ';' ORDER BY l.""LineNum"")
+                FROM ""PDN1"" l JOIN ""OPDN"" d ON d.""DocEntry"" = l.""DocEntry"" WHERE d.""Comments"" = 'Based On Purchase Order 9821 GR9821' AND l.""BaseType"" = 22"));
+            Assert.Equal(4m, System.Convert.ToDecimal(TestDatabase.Scalar(@"SELECT ""OnHand"" FROM ""OITW"" WHERE ""ItemCode"" = 'GR9821A' AND ""WhsCode"" = 'GR01'")));
+            Assert.Equal(1m, System.Convert.ToDecimal(TestDatabase.Scalar(@"SELECT ""OpenQty"" FROM ""POR1"" WHERE ""DocEntry"" = 9821 AND ""LineNum"" = 0")));
+        }
+
+        /// A18 scan: a scanned order number loads the order's open lines; a scanned code that is neither an item nor a unit is refused.
+        [Fact]
+        public void A18_AScannedOrderIsLoadedAndAnUnknownCodeRefused()
+        {
+            Document("POR", 9811);
+            var token = TokenWithDecoder();
+            HttpResponseMessage Scan(string route, string raw)
+            {
+                using (var client = ServiceHost.Client(token))
+                    return client.PutAsync(route, new StringContent("{\"ScannerData\":{\"RawData\":\"" + raw + "\"},\"BusinessItem\":{\"Header\":[{\"Name\":\"TransactionWMS\",\"Value\":"
+                        + (int)CylaLia.Tools.Documents.TransactionWMS.GoodsReceiptPO + "}]}}", Encoding.UTF8, "application/json")).Result;
+            }
+            Assert.Equal("GR9811A", Value(Lines(Scan("api/GoodsReceiptPO/Scanner/ScannerPurchaseOrder", "9811")).Single(), "ItemCode"));
+            Assert.Equal("\"Invalid barcode\"", Scan("api/GoodsReceiptPO/Scanner", "GR-NOSUCH").Content.ReadAsStringAsync().Result);
         }
 
         [Fact]
