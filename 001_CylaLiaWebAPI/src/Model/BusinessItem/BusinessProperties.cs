@@ -10,11 +10,22 @@ namespace CylaLia.WebAPI.Model.BusinessItem
         public BusinessProperties() { }
         public BusinessProperties(IEnumerable<BusinessProperty> properties) : base(properties) { }
 
+        /// A document line from a query row: the row's values, WMSLineNum = index, the document's WhsCode/ToWhsCode where the row has none.
+        public BusinessProperties(SimpleBusinessItem row, BusinessItem document, int index) : base(row.Header.Select(p => new BusinessProperty(p.Name, (object)p.Value)))
+        {
+            SetValue("WMSLineNum", index);
+            foreach (var name in new[] { "WhsCode", "ToWhsCode" })
+                if (!ContainsKey(name) && document.Header.ContainsKey(name)) SetValue(name, (object)document[name]);
+        }
+
         public dynamic this[string name]
         {
             get => GetProperty(name)?.Value;
             set => SetValue(name, (object)value);
         }
+
+        /// A line kept as a value under its Id.
+        public void Add(SubBusinessItemContainer line) => Add(new BusinessProperty(line.Id, line));
 
         public BusinessProperty GetProperty(string name) => Find(p => string.Equals(p.Name, name, StringComparison.InvariantCultureIgnoreCase));
         public bool ContainsKey(string name) => GetProperty(name) != null;
