@@ -120,6 +120,21 @@ namespace Backend.Tests
             Assert.False(AutoSU(""));
         }
 
+        /// A20 scan: an item scanned that is on several lines of the receipt asks which line to take.
+        [Fact]
+        public void A20_AnItemOnSeveralLinesAsksForTheLine()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('GRN-S2', 'Plain') ON CONFLICT DO NOTHING;");
+            string Line(int n) => "{\"Properties\":[{\"Name\":\"ItemCode\",\"Value\":\"GRN-S2\"},{\"Name\":\"WhsCode\",\"Value\":\"GRN" + n + "\"},{\"Name\":\"WMSLineNum\",\"Value\":" + n + "}]}";
+            using (var client = ServiceHost.Client(TokenWithDecoder()))
+            {
+                var text = client.PutAsync("api/GoodsReceipt/Scanner", new StringContent("{\"ScannerData\":{\"RawData\":\"GRN-S2\"},\"BusinessItem\":{\"Header\":[],\"Childs\":[{\"Id\":\"Items\",\"Properties\":["
+                    + Line(1) + "," + Line(2) + "]}]}}", Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
+                var options = JObject.Parse(text)["Header"].First(p => (string)p["Name"] == "Options")["Value"];
+                Assert.Equal(new[] { "1", "2" }, options.Select(o => (string)o["Header"][0]["Value"]).ToArray());
+            }
+        }
+
         /// A20: a received batch goes onto its line as a sub-line; a second scan of it adds to that sub-line.
         [Fact]
         public void A20_ReceivedBatchesAreAddedToTheLineOfTheReceiptWithoutBaseDocument()
