@@ -91,6 +91,30 @@ namespace Backend.Tests
             Assert.Equal(1m, System.Convert.ToDecimal(TestDatabase.Scalar(@"SELECT ""OpenQty"" FROM ""POR1"" WHERE ""DocEntry"" = 9821 AND ""LineNum"" = 0")));
         }
 
+        /// A19 posting: a stored storage unit received on the order takes the received content and is registered on the new receipt.
+        [Fact]
+        public void A19_AStorageUnitReceivedOnTheOrderIsSaved()
+        {
+            Document("POR", 9831);
+            TestDatabase.Execute(@"INSERT INTO ""@CT_WMS_OSTU"" (""Code"", ""DocEntry"", ""U_Code"", ""U_SSCC"", ""U_Status"", ""U_WhsCode"", ""U_BinAbs"", ""U_Parent"")
+                VALUES ('GR-SU31', (SELECT COALESCE(MAX(""DocEntry""), 0) + 1 FROM ""@CT_WMS_OSTU""), 'GR-SU31', '', 'O', 'GR01', 0, '');
+                INSERT INTO ""@CT_WMS_STU1"" (""Code"", ""LineId"", ""U_ItemCode"", ""U_Quantity"", ""U_ItemType"", ""U_ManageType"", ""U_DistNumber"", ""U_SnOrBtnAbs"") VALUES ('GR-SU31', 0, 'GR9831A', 1, 'IT', 'N', '', 0);");
+            string Line(int qty, string subLines) => "{\"Properties\":[{\"Name\":\"ItemCode\",\"Value\":\"GR9831A\"},{\"Name\":\"WhsCode\",\"Value\":\"GR01\"},{\"Name\":\"UoM\",\"Value\":\"\"},"
+                + "{\"Name\":\"ItemType\",\"Value\":\"IT\"},{\"Name\":\"BaseDocEntry\",\"Value\":9831},{\"Name\":\"BaseDocLineNum\",\"Value\":0},{\"Name\":\"WMSLineNum\",\"Value\":1},"
+                + "{\"Name\":\"Quantity\",\"Value\":" + qty + "}],\"SubLines\":[" + subLines + "]}";
+            var body = "{\"Header\":[{\"Name\":\"UseDrafts\",\"Value\":false},{\"Name\":\"Series\",\"Value\":\"1\"},{\"Name\":\"CardCode\",\"Value\":\"V100\"},"
+                + "{\"Name\":\"TaxDate\",\"Value\":\"2026-12-13T00:00:00\"},{\"Name\":\"BaseDocumentType\",\"Value\":22},{\"Name\":\"Remarks\",\"Value\":\"GR9831\"}],"
+                + "\"Childs\":[{\"Id\":\"Items\",\"Properties\":[" + Line(0, "") + "]}],\"LicensePlates\":[{\"Header\":[{\"Name\":\"SUCode\",\"Value\":\"GR-SU31\"},"
+                + "{\"Name\":\"WhsCode\",\"Value\":\"GR01\"},{\"Name\":\"InDB\",\"Value\":false}],\"Childs\":[{\"Id\":\"Items\",\"Properties\":[" + Line(3, "{\"Properties\":[{\"Name\":\"Quantity\",\"Value\":3}]}") + "]}]}]}";
+            using (var client = ServiceHost.Client(ServiceHost.Register()))
+                Assert.Matches("Goods Receipt PO [0-9]+ successfully created", client.PostAsync("api/GoodsReceiptPO", new StringContent(body, Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
+            var docEntry = TestDatabase.Scalar(@"SELECT ""DocEntry"" FROM ""OPDN"" WHERE ""Comments"" LIKE '%GR9831'");
+            Assert.Equal(3m, System.Convert.ToDecimal(TestDatabase.Scalar($@"SELECT SUM(""Quantity"") FROM ""PDN1"" WHERE ""DocEntry"" = {docEntry} AND ""BaseEntry"" = 9831")));
+            Assert.Equal("GR9831A 3", TestDatabase.Scalar(@"SELECT string_agg(""U_ItemCode"" || ' ' || ""U_Quantity""::int, ';') FROM ""@CT_WMS_STU1"" WHERE ""Code"" = 'GR-SU31'"));
+            Assert.Equal(1L, System.Convert.ToInt64(TestDatabase.Scalar($@"SELECT COUNT(*) FROM ""@CT_WMS_OIRG"" o JOIN ""@CT_WMS_IRG1"" l ON l.""Code"" = o.""Code""
+                WHERE o.""U_TrgDocEnt"" = {docEntry} AND o.""U_TrgDocType"" = 20 AND l.""U_LplCode"" = 'GR-SU31'")));
+        }
+
         /// A18 scan: a scanned order number loads the order's open lines; a scanned code that is neither an item nor a unit is refused.
         [Fact]
         public void A18_AScannedOrderIsLoadedAndAnUnknownCodeRefused()
