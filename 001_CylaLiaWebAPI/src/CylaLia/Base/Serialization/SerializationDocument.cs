@@ -33,5 +33,9 @@ namespace CylaLia.Base.Serialization
             foreach (var property in values.Header.Where(p => new[] { "DocEntry", "ItemCode", "RevisionCode", "SSCC", "BaseDocumentType", "BaseDocEntry" }.Contains(p.Name)))
                 target[property.Name] = property.Value;
         }
+
+        /// The DocEntry of the add-on's storage-unit document (CT_SR_ODSU) of that SSCC, the latest; 0 when none or no add-on.
+        public int GetStorageUnitOutDocEntry(WMSConnection conn, string sscc) => !conn.IsSerializationInstalled ? 0
+            : conn.ExecuteScalar<int>("SELECT COALESCE(MAX(\"DocEntry\"), 0) FROM \"@CT_SR_ODSU\" WHERE \"U_SSCC\" = @p0", WMSConnection.Args(sscc));
     }
 }
