@@ -6,7 +6,7 @@ using static Backend.Tests.ServiceHost;
 
 namespace Backend.Tests
 {
-    /// <summary>A46 WMS stock counting of storage units: a scanned unit counted with its content.</summary>
+    /// <summary>A46 WMS stock counting of storage units: a scanned unit counted with its content, the counting saved to the ERP.</summary>
     public class StockCountingWMSTests
     {
         private static readonly Lazy<string> Token = new Lazy<string>(Register);
@@ -14,7 +14,7 @@ namespace Backend.Tests
         private static string Text(HttpResponseMessage response) => response.StatusCode + (response.Content == null ? "" : " " + response.Content.ReadAsStringAsync().Result);
 
         [Fact]
-        public void ScannedStorageUnitIsCountedWithItsContentAndNestedUnitsOnceOnOpenCountings()
+        public void ScannedStorageUnitIsCountedWithItsContentOnceOnOpenCountingsAndTheCountingIsSavedToTheErpOnce()
         {
             var token = Token.Value;
             TestDatabase.Execute(@"INSERT INTO ""@CT_WMS_OSCH"" (""Code"", ""Name"", ""U_Status"") VALUES ('946001', 'A46-C1', 'I'), ('946002', 'A46-C2', 'I');
@@ -33,6 +33,13 @@ namespace Backend.Tests
             Assert.Equal("SU A46-SU1  A46-SU1  0 946101;IT A46-I  A46-SU1  4 946101;IT A46-B A46-L1 A46-SU1  2 946101;SU A46-SU2  A46-SU2 A46-SU1 0 946101;IT A46-I  A46-SU2  1 946101", lines);
             Assert.Contains("This SU already exists on the list", Add("946001"));
             Assert.Contains("This SU already exists in another open stock counting", Add("946002"));
+
+            string Save() => Text(Client(token).PostAsync("api/stockcountingwms/savetosap?code=946001&ignoreQuestion=true", new StringContent(Header(("TransactionWMS", 0)), Encoding.UTF8, "application/json")).Result);
+            Assert.Equal("Created Save successfull", Save());
+            Assert.Equal("A46-B 2 A46-L1 2;A46-I 5  ", CylaLia.Connection.ConnectionManager.Manager.GetConnection(token).ExecuteScalar<string>(@"SELECT STRING_AGG(L.""ItemCode"" || ' ' || CAST(CAST(L.""CountQty"" AS int) AS varchar)
+                || ' ' || COALESCE(B.""DistNumber"", '') || ' ' || COALESCE(CAST(CAST(B.""Quantity"" AS int) AS varchar), ''), ';' ORDER BY L.""ItemCode"") FROM ""OINC"" D JOIN ""INC1"" L ON L.""DocEntry"" = D.""DocEntry""
+                LEFT JOIN ""INC3"" B ON B.""DocEntry"" = L.""DocEntry"" AND B.""LineNum"" = L.""LineNum"" WHERE D.""Remarks"" = 'A46-C1' AND L.""BinEntry"" = 946101"));
+            Assert.Contains("This Stock Counting is closed in SAP", Save());
         }
     }
 }

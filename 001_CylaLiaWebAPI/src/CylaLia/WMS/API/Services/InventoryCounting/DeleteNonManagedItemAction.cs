@@ -7,7 +7,7 @@ namespace CylaLia.WMS.API.Services.InventoryCounting
     {
         private readonly string itemCode, whsCode, binAbs, suCode;
 
-        public DeleteNonManagedItemAction(string itemCode, string whsCode, string binAbs, string suCode)
+        public DeleteNonManagedItemAction(string itemCode, string whsCode, string binAbs, string suCode = null)
         {
             this.itemCode = itemCode;
             this.whsCode = whsCode;
@@ -15,7 +15,6 @@ namespace CylaLia.WMS.API.Services.InventoryCounting
             this.suCode = suCode;
         }
 
-        public override void Apply(WMSConnection conn, string code) =>
-            conn.ExecuteNonquery("DELETE FROM \"@CT_WMS_SCH1\" WHERE " + Place, WMSConnection.Args(code, "IT", itemCode, whsCode, Bin(binAbs), suCode ?? ""));
+        public override void Apply(WMSConnection conn, string code) => DeleteLines(conn, code, itemCode, whsCode, binAbs, "", suCode);
     }
 }

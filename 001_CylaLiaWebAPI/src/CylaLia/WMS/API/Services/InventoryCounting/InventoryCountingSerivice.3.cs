@@ -12,15 +12,9 @@ namespace CylaLia.WMS.API.Services.InventoryCounting
         public void Execute(StockCountingAction action, string token) => action.Apply(ConnectionManager.Manager.GetConnection(token), Code);
 
         /// The unit's line of this counting, null when it is not on it.
-        public StockCountingLine GetSUInfo(string suCode)
-        {
-            var row = conn.ExecuteMultiFieldQuery("SELECT \"U_SUCode\", \"U_MasterSU\", \"U_WhsCode\", \"U_BinAbs\", \"U_AutoFill\" FROM \"@CT_WMS_SCH1\" WHERE \"U_Code\" = @p0 AND \"U_ItemType\" = 'SU' AND \"U_SUCode\" = @p1",
-                WMSConnection.Args(Code, suCode));
-            if (row.Header.Count == 0) return null;
-            int binAbs = row.GetValue("U_BinAbs", 0);
-            return new StockCountingLine { SUCode = suCode, MasterSUCode = row.GetValue("U_MasterSU", ""), Whs = row.GetValue<string>("U_WhsCode"), BinAbs = binAbs > 0 ? binAbs.ToString() : null,
-                AutoFillSUContent = row.GetValue<string>("U_AutoFill") == "Y" };
-        }
+        public StockCountingLine GetSUInfo(string suCode) =>
+            Line(conn.ExecuteMultiFieldQuery("SELECT \"U_SUCode\", \"U_MasterSU\", \"U_WhsCode\", \"U_BinAbs\", \"U_AutoFill\" FROM \"@CT_WMS_SCH1\" WHERE \"U_Code\" = @p0 AND \"U_ItemType\" = 'SU' AND \"U_SUCode\" = @p1",
+                WMSConnection.Args(Code, suCode)));
 
         /// The units of this counting (SUCode, MasterSUCode, WhsCode, BinAbsEntry, BinCode), filtered by column values.
         public List<SimpleBusinessItem> GetSUList(Dictionary<string, string> filters) =>

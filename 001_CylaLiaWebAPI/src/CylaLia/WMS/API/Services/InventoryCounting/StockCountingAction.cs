@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Linq;
 using CylaLia.Connection;
 
 namespace CylaLia.WMS.API.Services.InventoryCounting
@@ -10,6 +12,25 @@ namespace CylaLia.WMS.API.Services.InventoryCounting
         protected const string Place = "\"U_Code\" = @p0 AND \"U_ItemType\" = @p1 AND \"U_ItemCode\" = @p2 AND \"U_WhsCode\" = @p3 AND COALESCE(\"U_BinAbs\", 0) = @p4 AND COALESCE(\"U_SUCode\", '') = @p5";
 
         protected static int Bin(string binAbs) => string.IsNullOrEmpty(binAbs) ? 0 : int.Parse(binAbs);
+
+        /// Takes the lines of the item at that place, batch or serial ("" for none) and unit off the counting.
+        protected static void DeleteLines(WMSConnection conn, string code, string itemCode, string whsCode, string binAbs, string distNumber, string suCode) =>
+            conn.ExecuteNonquery("DELETE FROM \"@CT_WMS_SCH1\" WHERE " + Place + " AND COALESCE(\"U_DistNumber\", '') = @p6",
+                WMSConnection.Args(code, "IT", itemCode, whsCode, Bin(binAbs), suCode ?? "", distNumber ?? ""));
+
+        /// The unit and the units inside it (at any depth) on the counting.
+        protected static HashSet<string> UnitsWithin(WMSConnection conn, string code, string suCode)
+        {
+            var units = new HashSet<string> { suCode };
+            var nested = conn.ExecuteList("SELECT \"U_SUCode\", \"U_MasterSU\" FROM \"@CT_WMS_SCH1\" WHERE \"U_Code\" = @p0 AND \"U_ItemType\" = 'SU'", WMSConnection.Args(code), out int _);
+            int before;
+            do
+            {
+                before = units.Count;
+                units.UnionWith(nested.Where(n => units.Contains(n.GetValue<string>("U_MasterSU"))).Select(n => n.GetValue<string>("U_SUCode")).ToList());
+            } while (units.Count != before);
+            return units;
+        }
 
         /// Adds the quantity to the line of that item (or unit), place, batch or serial and unit; makes the line when there is none.
         protected static void AddToLine(WMSConnection conn, string code, string itemType, string itemCode, string manageType, string whsCode, string binAbs, string distNumber,
