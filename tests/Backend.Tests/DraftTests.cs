@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Net.Http;
+using System.Text;
 using Xunit;
 using static Backend.Tests.ServiceHost;
 
@@ -19,6 +21,22 @@ namespace Backend.Tests
             var rows = Put(Client(Token.Value), "api/Drafts/GetDraftList?pageSize=1000", Header(("TransactionWMS", (int)CylaLia.Tools.Documents.TransactionWMS.PurchaseDeliveryNote)));
             var entries = Column(rows, "DocEntry").Zip(Column(rows, "CardCode"), (e, c) => c == "A52-C" ? e : null).Where(e => e != null);
             Assert.Equal(new[] { "952001" }, entries);
+        }
+
+        [Fact]
+        public void DraftOfAGoodsReceiptIsSavedWithItsLinesAndAnInactiveItemIsRefused()
+        {
+            var client = Client(Token.Value);
+            TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('A52W', 'A52');
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""frozenFor"") VALUES ('A52-I1', 'A52 one', 'N'), ('A52-I2', 'A52 two', 'N'), ('A52-OFF', 'A52 off', 'Y')");
+            string Line(string item, int qty) => "{\"Properties\":[{\"Name\":\"ItemCode\",\"Value\":\"" + item + "\"},{\"Name\":\"UoM\",\"Value\":\"\"},{\"Name\":\"Quantity\",\"Value\":" + qty
+                + "},{\"Name\":\"WhsCode\",\"Value\":\"A52W\"}],\"SubLines\":[{\"Properties\":[{\"Name\":\"Quantity\",\"Value\":" + qty + "}]}]}";
+            string Save(params string[] lines) => client.PostAsync("api/drafts/59", new StringContent(Header(("UseDrafts", true), ("DraftDocEntry", ""), ("Series", -1), ("Remarks", "A52-D"), ("TransactionWMS", 0)).TrimEnd('}')
+                + ",\"Childs\":[{\"Id\":\"Items\",\"Properties\":[" + string.Join(",", lines) + "]}]}", Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
+            Assert.Contains("Item A52-OFF is inactive", Save(Line("A52-OFF", 1)));
+            Assert.Contains("Draft Document successfully created", Save(Line("A52-I1", 2), Line("A52-I2", 3)));
+            Assert.Equal("59 A52-I1 2 A52W;59 A52-I2 3 A52W", CylaLia.Connection.ConnectionManager.Manager.GetConnection(Token.Value).ExecuteScalar<string>(@"SELECT STRING_AGG(D.""ObjType"" || ' ' || L.""ItemCode"" || ' '
+                || CAST(CAST(L.""InvQty"" AS int) AS varchar) || ' ' || L.""WhsCode"", ';' ORDER BY L.""ItemCode"") FROM ""ODRF"" D JOIN ""DRF1"" L ON L.""DocEntry"" = D.""DocEntry"" WHERE L.""ItemCode"" LIKE 'A52-%'"));
         }
     }
 }

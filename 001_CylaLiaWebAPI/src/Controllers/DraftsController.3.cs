@@ -21,6 +21,7 @@ using CylaLia.Base.Extensions;
 using CylaLia.Connection;
 using CylaLia.Base.CustomConfig;
 using CylaLia.Base.Branches;
+using CylaLia.WMS.API.BusinessObjects.BaseDocuments;
 
 namespace CylaLia.WebAPI.Controllers
 {
