@@ -40,23 +40,31 @@ namespace CylaLia.Base.Tools
         public static void SetVDAFields(ICustomConfigReaderDB config, Step step, BusinessItem bi, string workflowId)
         {
             int.TryParse(config.ReadValue("CommonVDANumberOfScan"), out int count);
-            AddScanFields(step, bi, "MnfCatalogNo", count, workflowId);
+            AddScanFields(step, bi, GetVdaProperties("MnfCatalogNo", count), workflowId);
+        }
+
+        /// With DispatchControlExtraVieldOfScan set, the step gets a scan field for that field of the VDA record too.
+        public static void SetVDAExtraFieldScan(ICustomConfigReaderDB config, Step step, BusinessItem bi)
+        {
+            var field = config.ReadValue("DispatchControlExtraVieldOfScan");
+            if (!string.IsNullOrEmpty(field))
+                AddScanFields(step, bi, new[] { field }, "Extra");
         }
 
         /// The step named PackageNumber gets the DispatchControlPackageCodeNumberOfScan package-number scan fields (PackageNumber1..n).
         public static void SetPackageNumberFields(WMSConnection conn, ICustomConfigReaderDB config, Workflow workflow)
         {
             int.TryParse(config.ReadValue("DispatchControlPackageCodeNumberOfScan"), out int count);
-            AddScanFields(workflow.Steps.FirstOrDefault(s => "PackageNumber".Equals(s.Name, StringComparison.InvariantCultureIgnoreCase)), workflow.DataBinding.Object, "PackageNumber", count, workflow.Name);
+            AddScanFields(workflow.Steps.FirstOrDefault(s => "PackageNumber".Equals(s.Name, StringComparison.InvariantCultureIgnoreCase)), workflow.DataBinding.Object, GetVdaProperties("PackageNumber", count), workflow.Name);
         }
 
         /// A label and a text box bound to the header property per scan field, below the step's last control; bi gets the properties it lacks.
-        private static void AddScanFields(Step step, BusinessItem bi, string prefix, int count, string uidPrefix)
+        private static void AddScanFields(Step step, BusinessItem bi, IEnumerable<string> names, string uidPrefix)
         {
             if (step == null) return;
             var items = new List<Item>(step.Items);
             int top = items.Count == 0 ? 55 : items.Max(i => i.Top + i.Height) + 5;
-            foreach (var name in GetVdaProperties(prefix, count))
+            foreach (var name in names)
             {
                 if (bi != null && !bi.Header.Exists(p => p.Name == name)) bi[name] = "";
                 items.Add(new Item { Enabled = 1, FontSize = 8, Height = 20, Left = 5, Top = top, Type = 15, Uid = $"lbl{uidPrefix}{name}", Width = 100, BackgroundColor = "255;255;255;", Specyfic = new Specific { Title = name } });
