@@ -11,6 +11,7 @@ using CylaLia.WebAPI.Model.Helper;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Model.Printer;
 using CylaLia.WMS.API.BOCache;
+using CylaLia.WMS.API.Services.PickAndPack.UDF;
 
 namespace CylaLia.WebAPI.Controllers
 {
