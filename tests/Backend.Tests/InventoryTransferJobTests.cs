@@ -28,19 +28,19 @@ namespace Backend.Tests
 
         private static string Text(HttpResponseMessage r) => r.Content.ReadAsStringAsync().Result;
 
-        [Fact(Skip = "api/inventorytransfer/AddNewItem (InventoryTransfersController.19) is not in the build yet: it calls .20's scanner, which waits on ExistingSUActionTools, SUMainUdfManager (.2) and .7's undefined ProcessItemWorkflow form")]
+        [Fact]
         public void A22_AddNewItemPutsALineOnTheTransferAndRefusesAnEmptyCode()
         {
             InventoryTransferTests.Stock("ITS-I1", "ITS-A", "ITS-B", 5);
             using (var client = ServiceHost.Client(ServiceHost.Register()))
             {
                 var doc = new BusinessItem();
-                doc["WhsCode"] = "ITS-A";
+                doc["WhsCode"] = "ITS-A"; doc["EnableArea"] = false;
                 doc["TransactionWMS"] = (int)TransactionWMS.InventoryTransfer;
-                var r = client.PutAsJsonAsync("api/inventorytransfer/AddNewItem?itemCode=ITS-I1&whsCode=ITS-A", doc).Result;
+                var r = client.PutAsJsonAsync("api/inventorytransfer/AddNewItem?itemCode=ITS-I1&whsCode=ITS-A&uom=pcs", doc).Result;
                 Assert.Equal(HttpStatusCode.OK, r.StatusCode);
                 Assert.Equal("ITS-I1", (string)r.Content.ReadAsAsync<BusinessItem>().Result.Childs[0].Properties.Single()["ItemCode"]);
-                Assert.Contains("Invalid Item Code", Text(client.PutAsJsonAsync("api/inventorytransfer/AddNewItem?itemCode=&whsCode=ITS-A", doc).Result));
+                Assert.Contains("Invalid Item Code", Text(client.PutAsJsonAsync("api/inventorytransfer/AddNewItem?itemCode=&whsCode=ITS-A&uom=pcs", doc).Result));
             }
         }
 

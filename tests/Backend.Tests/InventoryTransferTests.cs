@@ -27,6 +27,16 @@ namespace Backend.Tests
             INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('{from}', '{from}'), ('{to}', '{to}');
             INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('{item}', '{from}', {qty}), ('{item}', '{to}', 0);");
 
+        /// A registered token whose session holds the terminal's barcode decoder, as the login sets it.
+        internal static string Login()
+        {
+            var token = ServiceHost.Register();
+            var conn = ConnectionManager.Manager.GetConnection(token);
+            RootWorkItem.Items.Get<CylaLia.Base.Session.SessionManager>("SessionManager_" + conn.ServerName + "_" + conn.DatabaseName).CreateSession(token)
+                .Set("BarcodeDecoder", CylaLia.Barcode.Decoder.BarcodeFactory.CreateDecoder(CylaLia.ConfigurationWMS.WMSConfiguration.Manager.DecoderType, "", "", ""));
+            return token;
+        }
+
         [Fact]
         public void ABaseDocumentIsWorkedOnByOneTerminalUntilItIsFreed()
         {
@@ -93,10 +103,7 @@ namespace Backend.Tests
         [Fact]
         public void A21_ARequestIsBuiltLineByLineAndWrittenToOWTQ()
         {
-            var token = ServiceHost.Register();
-            var conn = ConnectionManager.Manager.GetConnection(token);  // the terminal's decoder, as the login sets it
-            RootWorkItem.Items.Get<CylaLia.Base.Session.SessionManager>("SessionManager_" + conn.ServerName + "_" + conn.DatabaseName).CreateSession(token)
-                .Set("BarcodeDecoder", CylaLia.Barcode.Decoder.BarcodeFactory.CreateDecoder(CylaLia.ConfigurationWMS.WMSConfiguration.Manager.DecoderType, "", "", ""));
+            var token = Login();
             Stock("ITR-I2", "ITR-C", "ITR-D", 4);
             using (var client = ServiceHost.Client(token))
             {

@@ -11,6 +11,11 @@ using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 using CylaLia.WebAPI.Model.TimeActionFilter;
+using CylaLia.Base.Tools;
+using CylaLia.Base.Extensions.Http;
+using CylaLia.WebAPI.Model.Helper;
+using CylaLia.WebAPI.Tools;
+using CylaLia.WMS.API.BOCache;
 using SAPbobsCOM;
 using Formatting = Newtonsoft.Json.Formatting;
 using static System.Net.WebUtility;
@@ -80,6 +85,47 @@ namespace CylaLia.WebAPI.Controllers
             string printerName = "")
         {
             return ProcessItemWorkflow(scannerData.PlaceHolder, printerName, "");
+        }
+
+        /// <summary>
+        /// Adds the result of the TransferItem workflow to the transfer: BusinessItems[0] is the document, [1] the
+        /// scanned item (Type None/BN/SN, Quantity in the line's unit, DistNumber, source BinAbs). Returns the document.
+        /// </summary>
+        private HttpResponseMessage ProcessItemWorkflow(BusinessItemPlaceholder items, string printerName, string documentNbr)
+        {
+            var conn = Request.GetWMSConnection();
+            var cacheService = OpenNETCF.IoC.RootWorkItem.Services.Get<IBOCacheService>();
+            var value = cacheService.GetCachedBO(items.BusinessItems[0]);
+            var item = items.BusinessItems[1];
+            string type = item.GetValue("Type", "None");
+            string itemCode = item["ItemCode"];
+            var serials = type.EqualsICIC("SN") ? item.GetValue("DistNumber", "").Split(';').Where(k => k.Length > 0).ToList() : null;
+            double qty = serials != null ? serials.Count : item.GetValue("Quantity", 0d);
+            if (qty <= 0)
+                return ResponseTools.GetErrorResponse(Translator.Translate("Quantity must be greater than zero"));
+            if (qty > item.GetValue("StockQuantity", 0d))
+                return ResponseTools.GetErrorResponse(Translator.Translate("Not enough stock quantity"));
+            int wmsLineNum = item.GetValue("WMSLineNum", -1);
+            var line = value.Childs[0].Properties.FirstOrDefault(k => k.GetValue<int>("WMSLineNum") == wmsLineNum && k.GetValue<string>("ItemCode").EqualsICIC(itemCode));
+            if (line == null)
+                return ResponseTools.GetErrorResponse(Translator.Translate("Invalid Item Code"));
+            line = SelectOrAddEmptyItemFromSU(value, item, line);
+            int binAbs = item.GetValue("FromBinEnabled", false) ? item.GetValue("BinAbs", -1) : -1;
+            double numPerMsr = line.GetValue("NumPerMsr", 1d);
+            var transaction = BusinessItemTools.GetTransactionWMS(value);
+            if (serials != null)
+                serials.ForEach(serial => transaction.AddSubLineFromScan(conn, line, "", 1, binAbs, serial));
+            else if (!transaction.AddSubLineFromScan(conn, line, item.GetValue("DistNumber", ""), qty, binAbs) && binAbs > 0)
+                BusinessItemTools.ModifyLineBinAllocations(line, qty, binAbs, -1);
+            line["Quantity"] = line.GetValue("Quantity", 0d) + qty;
+            line["QuantityBaseUnits"] = line.GetValue("QuantityBaseUnits", 0d) + qty * numPerMsr;
+            line.SetPickNumer(qty, qty);
+            new HelperQty(value, line.Properties, conn, itemCode, wmsLineNum, value.LicensePlates).SetQuantityProperty();
+            DocumentsTools.SetTitleInfo(value);
+            cacheService.UpdateBO(value);
+            var response = new HttpResponseMessage(HttpStatusCode.OK);
+            response.Content = new ObjectContent<BusinessItem>(cacheService.ThinnerBO(value), new System.Net.Http.Formatting.JsonMediaTypeFormatter());
+            return response;
         }
     }
 }
