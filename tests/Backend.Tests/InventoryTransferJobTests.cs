@@ -7,7 +7,9 @@ using CylaLia.Connection;
 using CylaLia.Tools.Documents;
 using CylaLia.Tools.Translations;
 using CylaLia.WebAPI.LicensePlates;
+using CylaLia.WebAPI.Model.BO;
 using CylaLia.WebAPI.Model.BusinessItem;
+using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WMS.API.Services.SU;
 using OpenNETCF.IoC;
 using Xunit;
@@ -28,19 +30,65 @@ namespace Backend.Tests
 
         private static string Text(HttpResponseMessage r) => r.Content.ReadAsStringAsync().Result;
 
+        private static BusinessItem Read(HttpResponseMessage r) => Newtonsoft.Json.JsonConvert.DeserializeObject<BusinessItem>(Text(r));
+
+        /// The scanned item of the TransferItem workflow (in the line's unit, from bin binAbs when > 0), sent with the document to processworkflow.
+        private static HttpResponseMessage Pick(HttpClient client, BusinessItem doc, string item, double qty, double stock, int binAbs = -1)
+        {
+            var it = new BusinessItem();
+            it["ItemCode"] = item; it["WMSLineNum"] = 0; it["Type"] = "None"; it["Quantity"] = qty; it["StockQuantity"] = stock;
+            it["FromBinEnabled"] = binAbs > 0; it["BinAbs"] = binAbs;
+            var scan = new ScannerPlaceholder();
+            scan.PlaceHolder.BusinessItems.AddRange(new[] { doc, it });
+            return client.PutAsJsonAsync("api/inventoryTransfers/scan/processworkflow", scan).Result;
+        }
+
+        /// A transfer from warehouse whs with one line of the item (AddNewItem); its form knows the put-away step.
+        private static BusinessItem NewTransfer(HttpClient client, string item, string whs)
+        {
+            var doc = new BusinessItem { BusinessObject = new BusinessObject() };
+            doc.BusinessObject.Childs.Add(new SubBusinessObject { Name = "PutAwayItem" });
+            doc["WhsCode"] = whs; doc["EnableArea"] = false; doc["TransactionWMS"] = (int)TransactionWMS.InventoryTransfer;
+            return Read(client.PutAsJsonAsync($"api/inventorytransfer/AddNewItem?itemCode={item}&whsCode={whs}&uom=pcs", doc).Result);
+        }
+
         [Fact]
-        public void A22_AddNewItemPutsALineOnTheTransferAndRefusesAnEmptyCode()
+        public void A22_ScannedQuantitiesGoOnTheTransferLineWithinTheStock()
         {
             InventoryTransferTests.Stock("ITS-I1", "ITS-A", "ITS-B", 5);
-            using (var client = ServiceHost.Client(ServiceHost.Register()))
+            using (var client = ServiceHost.Client(InventoryTransferTests.Login()))
             {
-                var doc = new BusinessItem();
-                doc["WhsCode"] = "ITS-A"; doc["EnableArea"] = false;
-                doc["TransactionWMS"] = (int)TransactionWMS.InventoryTransfer;
-                var r = client.PutAsJsonAsync("api/inventorytransfer/AddNewItem?itemCode=ITS-I1&whsCode=ITS-A&uom=pcs", doc).Result;
-                Assert.Equal(HttpStatusCode.OK, r.StatusCode);
-                Assert.Equal("ITS-I1", (string)r.Content.ReadAsAsync<BusinessItem>().Result.Childs[0].Properties.Single()["ItemCode"]);
+                var doc = NewTransfer(client, "ITS-I1", "ITS-A");
+                Assert.Equal("ITS-I1", (string)doc.Childs[0].Properties.Single()["ItemCode"]);
                 Assert.Contains("Invalid Item Code", Text(client.PutAsJsonAsync("api/inventorytransfer/AddNewItem?itemCode=&whsCode=ITS-A&uom=pcs", doc).Result));
+                Assert.Contains("Incorrect SU Code or SSCC", Text(client.PutAsJsonAsync("api/inventorytransfer/scanner?scannerValue=ITS-NONE", doc).Result));
+                Assert.Contains("Not enough stock quantity", Text(Pick(client, doc, "ITS-I1", 9, 5)));
+                var r = Pick(client, doc, "ITS-I1", 2, 5);
+                Assert.Equal(HttpStatusCode.OK, r.StatusCode);
+                Assert.Equal(2d, (double)Read(r).Childs[0].Properties.Single()["Quantity"]);
+            }
+        }
+
+        [Fact]
+        public void A23_PutAwayTakesThePickedLineToTheTargetWarehouseButNotToItsOwnBin()
+        {
+            InventoryTransferTests.Stock("ITP-I1", "ITP-A", "ITP-B", 5);
+            using (var client = ServiceHost.Client(InventoryTransferTests.Login()))
+            {
+                var doc = Read(Pick(client, NewTransfer(client, "ITP-I1", "ITP-A"), "ITP-I1", 3, 5, 990023));
+                doc["ToWhsCode"] = "ITP-B"; doc["ToBinAbs"] = 990023; doc["PutAwaySelectedBinAbs"] = "";
+                Assert.Contains("From and To Bin Location can not be the same.", Text(client.PutAsJsonAsync("api/InventoryTransfers/DoPutAway", doc).Result));
+                doc["ToBinAbs"] = -1;
+                doc = Read(client.PutAsJsonAsync("api/InventoryTransfers/DoPutAway", doc).Result);
+                var put = new BusinessItem();
+                put["Completed"] = true; put["ItemCode"] = "ITP-I1"; put["WMSLineNum"] = 0; put["Type"] = "None"; put["Quantity"] = 3d; put["ToWhsCode"] = "ITP-B";
+                put["FromBinEnabled"] = false; put["ToBinEnabled"] = false; put["PutAwaySelectedBinAbs"] = ""; put["QuantityCatchWeight"] = 0d;
+                var items = new BusinessItemPlaceholder();
+                items.BusinessItems.AddRange(new[] { doc, put });
+                var line = client.PutAsJsonAsync("api/InventoryTransfers/processPutAway?itemCode=ITP-I1", items).Result.Content.ReadAsAsync<BusinessItem>().Result.Childs[1].Properties.Single();
+                Assert.Equal("ITP-B", (string)line["WhsCode"]);
+                Assert.Equal(3d, (double)line["PutQuantity"]);
+                Assert.Equal("1", (string)line["Completed"]);
             }
         }
 
