@@ -32,40 +32,41 @@ namespace Backend.Tests
 
         private static BusinessItem Read(HttpResponseMessage r) => Newtonsoft.Json.JsonConvert.DeserializeObject<BusinessItem>(Text(r));
 
-        /// The scanned item of the TransferItem workflow (in the line's unit, from bin binAbs when > 0), sent with the document to processworkflow.
+        /// The scanned item of the item workflow (in the line's unit, from bin binAbs when > 0), sent with the document to processworkflow.
         private static HttpResponseMessage Pick(HttpClient client, BusinessItem doc, string item, double qty, double stock, int binAbs = -1)
         {
             var it = new BusinessItem();
-            it["ItemCode"] = item; it["WMSLineNum"] = 0; it["Type"] = "None"; it["Quantity"] = qty; it["StockQuantity"] = stock;
+            it["ItemCode"] = item; it["WMSLineNum"] = -1; it["Type"] = "None"; it["Quantity"] = qty; it["StockQuantity"] = stock;
             it["FromBinEnabled"] = binAbs > 0; it["BinAbs"] = binAbs;
             var scan = new ScannerPlaceholder();
             scan.PlaceHolder.BusinessItems.AddRange(new[] { doc, it });
             return client.PutAsJsonAsync("api/inventoryTransfers/scan/processworkflow", scan).Result;
         }
 
-        /// A transfer from warehouse whs with one line of the item (AddNewItem); its form knows the put-away step.
-        private static BusinessItem NewTransfer(HttpClient client, string item, string whs)
+        /// An empty transfer from warehouse whs whose form knows the put-away step.
+        private static BusinessItem NewTransfer(string whs)
         {
             var doc = new BusinessItem { BusinessObject = new BusinessObject() };
             doc.BusinessObject.Childs.Add(new SubBusinessObject { Name = "PutAwayItem" });
             doc["WhsCode"] = whs; doc["EnableArea"] = false; doc["TransactionWMS"] = (int)TransactionWMS.InventoryTransfer;
-            return Read(client.PutAsJsonAsync($"api/inventorytransfer/AddNewItem?itemCode={item}&whsCode={whs}&uom=pcs", doc).Result);
+            return doc;
         }
 
         [Fact]
-        public void A22_ScannedQuantitiesGoOnTheTransferLineWithinTheStock()
+        public void A22_ScannedItemsGoOnTheTransferWithinTheStock()
         {
             InventoryTransferTests.Stock("ITS-I1", "ITS-A", "ITS-B", 5);
             using (var client = ServiceHost.Client(InventoryTransferTests.Login()))
             {
-                var doc = NewTransfer(client, "ITS-I1", "ITS-A");
-                Assert.Equal("ITS-I1", (string)doc.Childs[0].Properties.Single()["ItemCode"]);
-                Assert.Contains("Invalid Item Code", Text(client.PutAsJsonAsync("api/inventorytransfer/AddNewItem?itemCode=&whsCode=ITS-A&uom=pcs", doc).Result));
+                var doc = NewTransfer("ITS-A");
                 Assert.Contains("Incorrect SU Code or SSCC", Text(client.PutAsJsonAsync("api/inventorytransfer/scanner?scannerValue=ITS-NONE", doc).Result));
+                Assert.Contains("Invalid Item Code", Text(Pick(client, doc, "ITS-NONE", 1, 5)));
                 Assert.Contains("Not enough stock quantity", Text(Pick(client, doc, "ITS-I1", 9, 5)));
                 var r = Pick(client, doc, "ITS-I1", 2, 5);
                 Assert.Equal(HttpStatusCode.OK, r.StatusCode);
-                Assert.Equal(2d, (double)Read(r).Childs[0].Properties.Single()["Quantity"]);
+                var line = Read(r).Childs[0].Properties.Single();
+                Assert.Equal("ITS-I1", (string)line["ItemCode"]);
+                Assert.Equal(2d, (double)line["Quantity"]);
             }
         }
 
@@ -75,7 +76,7 @@ namespace Backend.Tests
             InventoryTransferTests.Stock("ITP-I1", "ITP-A", "ITP-B", 5);
             using (var client = ServiceHost.Client(InventoryTransferTests.Login()))
             {
-                var doc = Read(Pick(client, NewTransfer(client, "ITP-I1", "ITP-A"), "ITP-I1", 3, 5, 990023));
+                var doc = Read(Pick(client, NewTransfer("ITP-A"), "ITP-I1", 3, 5, 990023));
                 doc["ToWhsCode"] = "ITP-B"; doc["ToBinAbs"] = 990023; doc["PutAwaySelectedBinAbs"] = "";
                 Assert.Contains("From and To Bin Location can not be the same.", Text(client.PutAsJsonAsync("api/InventoryTransfers/DoPutAway", doc).Result));
                 doc["ToBinAbs"] = -1;

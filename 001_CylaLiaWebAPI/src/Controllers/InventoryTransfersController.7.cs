@@ -106,9 +106,14 @@ namespace CylaLia.WebAPI.Controllers
             if (qty > item.GetValue("StockQuantity", 0d))
                 return ResponseTools.GetErrorResponse(Translator.Translate("Not enough stock quantity"));
             int wmsLineNum = item.GetValue("WMSLineNum", -1);
-            var line = value.Childs[0].Properties.FirstOrDefault(k => k.GetValue<int>("WMSLineNum") == wmsLineNum && k.GetValue<string>("ItemCode").EqualsICIC(itemCode));
+            var line = value.Childs.FirstOrDefault()?.Properties.FirstOrDefault(k => k.GetValue<int>("WMSLineNum") == wmsLineNum && k.GetValue<string>("ItemCode").EqualsICIC(itemCode));
+            // An item not yet on the document (the add-item workflow) gets its line first.
             if (line == null)
-                return ResponseTools.GetErrorResponse(Translator.Translate("Invalid Item Code"));
+            {
+                value = AddNewItem(value, itemCode, item.GetValue("WhsCode", (string)value.GetValue("WhsCode", "")), item.GetValue("UoM", ""));
+                line = value.Childs[0].Properties.First();
+                wmsLineNum = line.GetValue<int>("WMSLineNum");
+            }
             line = SelectOrAddEmptyItemFromSU(value, item, line);
             int binAbs = item.GetValue("FromBinEnabled", false) ? item.GetValue("BinAbs", -1) : -1;
             double numPerMsr = line.GetValue("NumPerMsr", 1d);
