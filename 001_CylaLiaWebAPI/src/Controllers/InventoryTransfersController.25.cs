@@ -70,7 +70,7 @@ namespace CylaLia.WebAPI.Controllers
             // it takes the first non-null of T3, T5, T7, otherwise an empty string.
             if (isPFInstalled) additionalColumnsPF = ", COALESCE(T3.\"U_Revision\", T5.\"U_Revision\", T7.\"U_Revision\", '') AS \"Revision\" ";
             else additionalColumnsPF = ", '' AS \"Revision\" ";
-            var sql = WMSAPIResourceManager.GetResource(conn.IsHana, "InventoryTransferPickListData");
+            var sql = CylaLia.Base.Resources.QueryResourceManager.GetResource("InventoryTransferPickListData");
             sql = sql.Replace("ADDITIONAL_PF_COLUMNS", additionalColumnsPF);
             // docEntry is an int, so only digits are substituted into the SQL text.
             sql = sql.Replace("@PickListAbsEntry", docEntry.ToString());
