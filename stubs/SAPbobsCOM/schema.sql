@@ -75,7 +75,7 @@ CREATE TABLE "ODOC" ("DocEntry" int PRIMARY KEY, "DocNum" int, "ObjType" int, "D
 CREATE TABLE "DOC1" ("DocEntry" int, "LineNum" int, "ObjType" int, "ItemCode" varchar(50), "Dscription" varchar(200), "Text" text,
     "Quantity" numeric(19,6) DEFAULT 0, "OpenQty" numeric(19,6) DEFAULT 0, "InvQty" numeric(19,6) DEFAULT 0, "OpenInvQty" numeric(19,6) DEFAULT 0,
     "LineStatus" char(1) DEFAULT 'O', "WhsCode" varchar(8), "FromWhsCod" varchar(8), "BaseType" int DEFAULT -1, "BaseEntry" int, "BaseLine" int,
-    "Price" numeric(19,6), "PriceBefDi" numeric(19,6), "PriceAfVAT" numeric(19,6), "Currency" varchar(3), "NumPerMsr" numeric(19,6) DEFAULT 1,
+    "Price" numeric(19,6), "LineTotal" numeric(19,6), "StockPrice" numeric(19,6), "GrossBase" int, "GrossBuyPr" numeric(19,6), "PriceBefDi" numeric(19,6), "PriceAfVAT" numeric(19,6), "Currency" varchar(3), "NumPerMsr" numeric(19,6) DEFAULT 1,
     "UomEntry" int, "UomCode" varchar(20), "unitMsr" varchar(100), "UseBaseUn" char(1) DEFAULT 'N', "PackQty" numeric(19,6), "TreeType" char(1) DEFAULT 'N',
     "Project" varchar(20), "OcrCode" varchar(8), "OcrCode2" varchar(8), "OcrCode3" varchar(8), "OcrCode4" varchar(8), "OcrCode5" varchar(8),
     "CogsOcrCod" varchar(8), "CogsOcrCo2" varchar(8), "CogsOcrCo3" varchar(8), "CogsOcrCo4" varchar(8), "CogsOcrCo5" varchar(8),
@@ -94,7 +94,7 @@ DROP TABLE "ODOC", "DOC1";
 -- Packages of a delivery (DLN7) and their items (DLN8).
 CREATE TABLE "DLN7" ("DocEntry" int, "LineNum" int, "PackageNum" int, "PackageTyp" varchar(30), PRIMARY KEY ("DocEntry", "LineNum"));
 CREATE TABLE "DLN8" ("DocEntry" int, "LineNum" int, "LogInstanc" int, "ItemCode" varchar(50), "Quantity" numeric(19,6), "UomEntry" int,
-    "UnitMsr" varchar(100));
+    "NumPerMsr" numeric(19,6));
 
 -- Batches (IBT1), serial numbers (SRI1) and bin allocations (OBTL) of the lines of documents and pick lists
 -- (BaseType the object type, DocEntry/LineNum the line, LogInstanc the row; SnBLine the batch/serial row a bin allocation is for).
@@ -199,4 +199,10 @@ ALTER TABLE "INC3" ADD COLUMN IF NOT EXISTS "CounterRole" int;
 CREATE TABLE IF NOT EXISTS "@CT_PF_OABT" ("DocEntry" int PRIMARY KEY, "Code" varchar(50), "U_ItemCode" varchar(50), "U_DistNumber" varchar(100));
 -- core: the dimensions and project of a counting line.
 ALTER TABLE "INC1" ADD COLUMN IF NOT EXISTS "Project" varchar(20), ADD COLUMN IF NOT EXISTS "OcrCode" varchar(8), ADD COLUMN IF NOT EXISTS "OcrCode2" varchar(8), ADD COLUMN IF NOT EXISTS "OcrCode3" varchar(8), ADD COLUMN IF NOT EXISTS "OcrCode4" varchar(8), ADD COLUMN IF NOT EXISTS "OcrCode5" varchar(8);
+-- core: the company's post-transaction notice procedure (empty, as the ERP ships it; companies fill it in).
+CREATE OR REPLACE PROCEDURE "SBO_SP_PostTransactionNotice"(object_type varchar, transaction_type varchar, num_of_cols_in_key int,
+    list_of_key_cols_tab_del varchar, list_of_cols_val_tab_del varchar) LANGUAGE plpgsql AS $$ BEGIN END $$;
+-- core: the user's defaults group and its default warehouse.
+ALTER TABLE "OUSR" ADD COLUMN IF NOT EXISTS "DfltsGroup" varchar(20);
+CREATE TABLE IF NOT EXISTS "OUDG" ("Code" varchar(20) PRIMARY KEY, "Warehouse" varchar(8));
 SELECT hana_names();

@@ -44,6 +44,10 @@ namespace CylaLia.WebAPI.Tools.Extensions
         public static int GetIssuePriBy(this WMSConnection conn, string itemCode) =>
             conn.ExecuteScalar<int>("SELECT \"IssuePriBy\" FROM \"OITM\" WHERE \"ItemCode\" = @p0", Args(itemCode));
 
+        /// The serial number record (OSRN.AbsEntry) of the item's system number, 0 when none.
+        public static int GetAbsEntryForItemSysNumber(this WMSConnection conn, string itemCode, int sysNumber) =>
+            conn.ExecuteScalar<int>("SELECT \"AbsEntry\" FROM \"OSRN\" WHERE \"ItemCode\" = @p0 AND \"SysNumber\" = @p1", Args(itemCode, sysNumber));
+
         public static string GetInventoryUoM(this WMSConnection conn, string itemCode) =>
             conn.ExecuteScalar<string>("SELECT \"InvntryUom\" FROM \"OITM\" WHERE \"ItemCode\" = @p0", Args(itemCode));
 
@@ -53,6 +57,9 @@ namespace CylaLia.WebAPI.Tools.Extensions
 
         public static int GetItemUomGroupEntry(this WMSConnection conn, string itemCode) =>
             conn.ExecuteScalar<int>("SELECT \"UgpEntry\" FROM \"OITM\" WHERE \"ItemCode\" = @p0", Args(itemCode));
+
+        public static string GetUomCodeByUomEntry(this WMSConnection conn, int uomEntry) =>
+            conn.ExecuteScalar<string>("SELECT \"UomCode\" FROM \"OUOM\" WHERE \"UomEntry\" = @p0", Args(uomEntry)) ?? "";
 
         public static int GetUomEntryByUomCode(this WMSConnection conn, string uomCode) =>
             conn.ExecuteScalar<int>("SELECT \"UomEntry\" FROM \"OUOM\" WHERE \"UomCode\" = @p0", Args(uomCode));

@@ -22,12 +22,16 @@ namespace CylaLia.BaseLayer.DI
         BoYesNoEnum UseBaseUnits { get; set; }
         double UnitPrice { get; set; }
         double Price { get; set; }
+        double LineTotal { get; set; }
+        double StockInmPrice { get; }
+        int GrossBase { get; }
+        double GrossBuyPrice { get; }
         double PriceAfterVAT { get; set; }
         string Currency { get; set; }
         int BaseType { get; set; }
         int BaseEntry { get; set; }
         int BaseLine { get; set; }
-        BoStatus LineStatus { get; }
+        BoStatus LineStatus { get; set; }
         int SalesPersonCode { get; set; }
         double PackageQuantity { get; set; }
         BoItemTreeTypes TreeType { get; set; }
