@@ -78,14 +78,18 @@ namespace Backend.Tests
         }
 
         [Fact]
-        public void A24_TransferTakesTheOpenLinesOfARequest()
+        public void A24_TransferTakesTheOpenLinesOfARequestOrPickList()
         {
             var token = ServiceHost.Register();
             Stock("ITQ-I1", "ITQ-A", "ITQ-B", 8);
             TestDatabase.Execute(@"DELETE FROM ""WTQ1"" WHERE ""DocEntry"" = 990024; DELETE FROM ""OWTQ"" WHERE ""DocEntry"" = 990024;
                 INSERT INTO ""OWTQ"" (""DocEntry"", ""DocNum"", ""ObjType"", ""Filler"", ""ToWhsCode"") VALUES (990024, 990024, 1250000001, 'ITQ-A', 'ITQ-B');
                 INSERT INTO ""WTQ1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""Quantity"", ""OpenQty"", ""OpenInvQty"", ""FromWhsCod"", ""WhsCode"", ""unitMsr"")
-                    VALUES (990024, 0, 'ITQ-I1', 3, 3, 3, 'ITQ-A', 'ITQ-B', 'pcs'), (990024, 1, 'ITQ-I1', 2, 0, 0, 'ITQ-A', 'ITQ-B', 'pcs');");
+                    VALUES (990024, 0, 'ITQ-I1', 3, 3, 3, 'ITQ-A', 'ITQ-B', 'pcs'), (990024, 1, 'ITQ-I1', 2, 0, 0, 'ITQ-A', 'ITQ-B', 'pcs');
+                DELETE FROM ""PKL1"" WHERE ""AbsEntry"" = 990024; DELETE FROM ""OPKL"" WHERE ""AbsEntry"" = 990024;
+                INSERT INTO ""OPKL"" (""AbsEntry"", ""Name"") VALUES (990024, 'ITQ');
+                INSERT INTO ""PKL1"" (""AbsEntry"", ""PickEntry"", ""OrderEntry"", ""OrderLine"", ""BaseObject"", ""RelQtty"", ""PickQtty"")
+                    VALUES (990024, 0, 990024, 0, 1250000001, 3, 1), (990024, 1, 990024, 1, 1250000001, 2, 2);");
             using (var client = ServiceHost.Client(token))
             {
                 var doc = new BusinessItem();
@@ -97,6 +101,8 @@ namespace Backend.Tests
                 Assert.Equal("ITQ-B", (string)bi["ToWhsCode"]);
                 Assert.Single(bi.Childs.Single(c => c.Id == "Items").Properties);
                 Assert.Equal(HttpStatusCode.NoContent, client.PutAsJsonAsync("api/inventorytransfers/GetDetailsDocFromRequest/0", doc).Result.StatusCode);
+                var line = client.PutAsJsonAsync("api/inventorytransfers/GetDetailsDocFromPickList/990024", doc).Result.Content.ReadAsAsync<BusinessItem>().Result.Childs.Single().Properties.Single();
+                Assert.Equal(("ITQ-A", "ITQ-B", 2d), ((string)line["WhsCode"], (string)line["ToWhsCode"], (double)line["OpenQuantity"]));
             }
         }
 

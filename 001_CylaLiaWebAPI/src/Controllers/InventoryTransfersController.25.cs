@@ -104,7 +104,7 @@ namespace CylaLia.WebAPI.Controllers
             value.Childs.Add(from);
             // If the query returned no rows, BaseDocType was never set here, so the session key
             // depends on whatever the incoming item already held.
-            string sessionKey = value["BaseDocType"];
+            string sessionKey = Convert.ToString((object)value["BaseDocType"]);
 
             // The pick-list entry is locked through the semaphore before storage units are loaded,
             // so the document is only built once it passes that validation.
