@@ -70,7 +70,7 @@ namespace CylaLia.WebAPI.Controllers
             // it takes the first non-null of T3, T5, T7, otherwise an empty string.
             if (isPFInstalled) additionalColumnsPF = ", COALESCE(T3.\"U_Revision\", T5.\"U_Revision\", T7.\"U_Revision\", '') AS \"Revision\" ";
             else additionalColumnsPF = ", '' AS \"Revision\" ";
-            var sql = WMSAPIResourceManager.GetResource(conn.IsHana, "InventoryTransferPickListData");
+            var sql = CylaLia.Base.Resources.QueryResourceManager.GetResource("InventoryTransferPickListData");
             sql = sql.Replace("ADDITIONAL_PF_COLUMNS", additionalColumnsPF);
             // docEntry is an int, so only digits are substituted into the SQL text.
             sql = sql.Replace("@PickListAbsEntry", docEntry.ToString());
@@ -104,7 +104,7 @@ namespace CylaLia.WebAPI.Controllers
             value.Childs.Add(from);
             // If the query returned no rows, BaseDocType was never set here, so the session key
             // depends on whatever the incoming item already held.
-            string sessionKey = value["BaseDocType"];
+            string sessionKey = Convert.ToString((object)value["BaseDocType"]);
 
             // The pick-list entry is locked through the semaphore before storage units are loaded,
             // so the document is only built once it passes that validation.
