@@ -112,6 +112,60 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void A49_ScannedPickOrderListsWhatIsLeftToPickOfItsLines()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('GIPO', 'Pick orders') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('GI-PO-P', 'Product'), ('GI-PO-C1', 'Component 1'), ('GI-PO-C2', 'Component 2') ON CONFLICT DO NOTHING;
+                DELETE FROM ""@CT_PF_OMOR"" WHERE ""DocEntry"" = 9521; DELETE FROM ""@CT_PF_OPOR"" WHERE ""DocEntry"" IN (9521, 9522);
+                DELETE FROM ""@CT_PF_POR1"" WHERE ""DocEntry"" = 9521; DELETE FROM ""PDN1"" WHERE ""DocEntry"" = 9521;
+                INSERT INTO ""@CT_PF_OMOR"" (""DocEntry"", ""DocNum"", ""U_Status"", ""U_ItemCode"", ""U_PlannedQty"") VALUES (9521, 9521, 'RL', 'GI-PO-P', 2);
+                INSERT INTO ""@CT_PF_OPOR"" (""DocEntry"", ""DocNum"", ""U_Status"") VALUES (9521, 9521, 'O'), (9522, 9522, 'C');
+                INSERT INTO ""@CT_PF_POR1"" (""DocEntry"", ""LineId"", ""U_LineNum"", ""U_BaseEntry"", ""U_BaseLineNo"", ""U_ItemCode"", ""U_PlannedQty"", ""U_PickedQty"", ""U_IssuedQty"", ""U_SrcWhsCode"")
+                    VALUES (9521, 1, 95211, 9521, 0, 'GI-PO-C1', 4, 3, 1, 'GIPO'), (9521, 2, 95212, 9521, 1, 'GI-PO-C2', 6, 0, 0, 'GIPO');
+                INSERT INTO ""PDN1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""Quantity"", ""WhsCode"", ""U_PickOrderLineNum"") VALUES (9521, 0, 'GI-PO-C2', 6, 'GIPO', 95212);");
+            string Scan(CylaLia.Tools.Documents.TransactionWMS tr, string code) => "{\"BusinessItem\":{\"WorkflowID\":\"gi-pick\",\"Header\":[" + P("TransactionWMS", (int)tr) + "]},\"ScannerData\":{\"RawData\":\"" + code + "\"}}";
+            JToken[] Lines(CylaLia.Tools.Documents.TransactionWMS tr) =>
+                JObject.Parse(Send(HttpMethod.Put, "api/PickOrder/ScannerPickOrder", Scan(tr, "9521")).Content.ReadAsStringAsync().Result)["Childs"][0]["Properties"].Select(l => l["Properties"]).ToArray();
+            double Value(JToken line, string name) => (double)line.First(p => (string)p["Name"] == name)["Value"];
+
+            // Each line of the order with what was picked and not yet issued (3 - 1) as its quantity.
+            var lines = Lines(CylaLia.Tools.Documents.TransactionWMS.PickOrder);
+            Assert.Equal(new[] { "GI-PO-C1", "GI-PO-C2" }, lines.Select(l => (string)l.First(p => (string)p["Name"] == "ItemCode")["Value"]));
+            Assert.Equal(2d, Value(lines[0], "Quantity"));
+            Assert.Equal(0d, Value(lines[1], "Quantity"));
+            // For a goods receipt PO, the line a receipt already took in full is not listed.
+            Assert.Single(Lines(CylaLia.Tools.Documents.TransactionWMS.GRPO));
+
+            // A closed order is not found: the scan comes back as text to filter the order list by, with no lines.
+            var closed = JObject.Parse(Send(HttpMethod.Put, "api/PickOrder/ScannerPickOrder", Scan(CylaLia.Tools.Documents.TransactionWMS.PickOrder, "9522")).Content.ReadAsStringAsync().Result);
+            Assert.Empty(closed["Childs"]);
+            Assert.Equal("9522", (string)closed["Header"].First(p => (string)p["Name"] == "FilterText")["Value"]);
+        }
+
+        [Fact]
+        public void A48_ScanOnAReceiptLineFillsBatchExpiryAndQuantityOrAsksWhichBatchLineToEdit()
+        {
+            TestDatabase.Execute(@"DELETE FROM ""OITM"" WHERE ""ItemCode"" = 'GI-SI-P';
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""CodeBars"", ""ManBtchNum"") VALUES ('GI-SI-P', 'Received product', '09990000097210', 'Y');");
+            string line = "{\"Header\":[" + P("ItemCode", "GI-SI-P") + "," + P("Type", "BN") + "," + P("WhsCode", "GI1") + "," + P("Quantity", 0) + "],\"Childs\":[{\"Properties\":[{\"Properties\":[" +
+                P("LineId", 1) + "," + P("DistNumber", "GI-RB7") + "," + P("Quantity", 1) + "]}]}]}";
+            string Scan(string gtin, string batch) => "{\"PlaceHolder\":{\"BusinessItems\":[{\"Header\":[" + P("TransactionWMS", (int)CylaLia.Tools.Documents.TransactionWMS.SAPProductionReceipt) + "]}," + line +
+                "]},\"ScannerData\":{\"RawData\":" + Newtonsoft.Json.JsonConvert.SerializeObject("]C101" + gtin + "17271231302\u001d10" + batch) + "}}";
+            string token = ServiceHost.Register();
+            CylaLia.WebAPI.Tools.IdentityTools.Manager.RegisterBarCodeScanner(new HttpRequestMessage(), CylaLia.Connection.ConnectionManager.Manager.GetConnection(token), token);
+            string Put(string body) => Send(HttpMethod.Put, "api/SAPProductionReceipt/Scanner/StorageInfo", body, token).Content.ReadAsStringAsync().Result;
+
+            var header = JObject.Parse(Put(Scan("09990000097210", "GI-RB9")))["Header"];
+            JToken Value(string name) => header.First(p => (string)p["Name"] == name)["Value"];
+            Assert.Equal("GI-RB9", (string)Value("DistNumber"));
+            Assert.Equal(2d, (double)Value("Quantity"));
+            Assert.Equal(new System.DateTime(2027, 12, 31), (System.DateTime)Value("ExpDate"));
+
+            Assert.Contains("Select batch", Put(Scan("09990000097210", "GI-RB7"))); // the line has that batch already: which line to edit
+            Assert.Contains("Scanned item does not match selected item", Put(Scan("09990000097227", "GI-RB9")));
+        }
+
+        [Fact]
         public void A51_OpenManufacturingOrdersAndThoseWithAnOpenPickOrderAreListed()
         {
             TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('GI-MOR-P', 'Product') ON CONFLICT DO NOTHING;
