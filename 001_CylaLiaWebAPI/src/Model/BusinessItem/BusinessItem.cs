@@ -26,7 +26,7 @@ namespace CylaLia.WebAPI.Model.BusinessItem
         }
 
         /// The definition the item was made from; it travels with the item to the client and back.
-        public BO.BusinessObject BusinessObject { get; set; }
+        public BO.BusinessObject BusinessObject { get; set; } = new BO.BusinessObject();
 
         /// An item of the object's definition: its header properties with their default values, its groups of lines empty.
         public BusinessItem(BO.BusinessObject bo)

@@ -162,17 +162,13 @@ namespace CylaLia.WebAPI.Model.Helper
                 if (!UDFConfigReader.ListWorkingParameters.Contains(prpUDF.Name))
                 {
                     var fieldName = prpUDF.Name?.Replace("\"", "\"\"");
-                    query = $@"{query}""U_{fieldName}"" AS ""{fieldName}""";
-                    isWorkingArguments = true;
-                    // The comma is added whenever the property is not the last in the whole
-                    // collection, counting skipped working parameters too. So if the last property
-                    // is skipped, a trailing comma is left. Example: UDFs [A, B, W], where W is a
-                    // working parameter, give "SELECT "U_A" AS "A", "U_B" AS "B", ".
-                    if (i != udfsCount)
-                    {
-
+                    // The comma goes before every field but the first, so skipped working
+                    // parameters leave none behind. A name that already starts with U_ is the
+                    // column's own name.
+                    if (isWorkingArguments)
                         query = $"{query}{", "}";
-                    }
+                    query = $@"{query}""{(fieldName.StartsWith("U_") ? "" : "U_")}{fieldName}"" AS ""{fieldName}""";
+                    isWorkingArguments = true;
                 }
                 i++;
             }

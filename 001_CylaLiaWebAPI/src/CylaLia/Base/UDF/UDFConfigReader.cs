@@ -102,7 +102,8 @@ namespace CylaLia.Base.UDF
         public static UDFConfigReader Manager { get; } = new UDFConfigReader();
 
         /// Names of values the screens send with the user fields for their own work; they are no user fields.
-        public static List<string> ListWorkingParameters { get; } = new List<string> { "Code", "Name", "TransactionWMS", "ObjectType", "WMSLineNum", "Type", "Guid", "DeviceId", "ShowUDF", "ConfigTransactionType" };
+        public static List<string> ListWorkingParameters { get; } = new List<string> { "Code", "Name", "TransactionWMS", "ObjectType", "WMSLineNum", "Type", "Guid", "DeviceId", "ShowUDF", "ConfigTransactionType",
+            "ParentWorkflowID", "Table", "Id", "ItemCode", "WhsCode", "PrinterName", "ObjectCode" };
 
         /// The transactions the UDF manager configures: Key = the ConfigTransactionType name, Value = its description.
         public List<KeyValuePair<string, string>> ListTransaction => new List<KeyValuePair<string, string>>
