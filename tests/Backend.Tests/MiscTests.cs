@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Backend.Tests
 {
-    /// <summary>A3 menu tree, A4 client download, A5 client log upload, A6 images, A8 quantity scan, A54 projects, A55 check points, A58 scales, A59 attachment upload, A60 values/test/purchase orders.</summary>
+    /// <summary>A3 menu tree and workflow definitions, A4 client download, A5 client log upload, A6 images, A8 quantity scan, A54 projects, A55 check points, A58 scales, A59 attachment upload, A60 values/test/purchase orders.</summary>
     public class MiscTests
     {
         /// One registered connection for the class: the test company allows few connections.
@@ -54,6 +54,20 @@ namespace Backend.Tests
             var other = client.PutAsync("api/menutree/other", new StringContent("{}", Encoding.UTF8, "application/json")).Result;
             Assert.Equal(HttpStatusCode.OK, other.StatusCode);
             Assert.True(other.Content == null || other.Content.ReadAsStringAsync().Result == "");
+        }
+
+        [Fact]
+        public void WorkflowDefinitionIsReadWithItsObjectAndAnUnknownOneIsRefused()
+        {
+            var client = ServiceHost.Client(Token.Value);
+            Directory.CreateDirectory(CylaLia.Tools.FileTools.GetWorkflowFolder());
+            Directory.CreateDirectory(CylaLia.Tools.FileTools.GetBusinessObjectsFolder());
+            System.IO.File.WriteAllText(Path.Combine(CylaLia.Tools.FileTools.GetWorkflowFolder(), "SUDisassembly.xml"), "<Workflow Uid=\"A3-SUD\" Name=\"SU disassembly\"><Steps><Step Name=\"SU\" Uid=\"s1\" /></Steps></Workflow>");
+            System.IO.File.WriteAllText(Path.Combine(CylaLia.Tools.FileTools.GetBusinessObjectsFolder(), "BOSUdisassembly.xml"), "<BusinessObject Id=\"SUDisassembly\"><Header><PropertyInfo Name=\"SUCode\" DataType=\"String\" /></Header></BusinessObject>");
+            var workflow = JObject.Parse(client.GetAsync("api/Workflows/SUDisassembly").Result.Content.ReadAsStringAsync().Result);
+            Assert.Equal("A3-SUD", (string)workflow["Uid"]);
+            Assert.Equal("SUCode", (string)workflow["DataBinding"]["Object"]["Header"][0]["Name"]);
+            Assert.Contains("Workflow not found", client.GetAsync("api/Workflows/A3-NONE").Result.Content.ReadAsStringAsync().Result);
         }
 
         [Fact]
