@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Net;
+using System.Net.Http;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Model.BusinessItem;
 using Newtonsoft.Json;
@@ -59,6 +60,26 @@ namespace Backend.Tests
             Assert.Contains("SU Pick And Pack successfully saved", Save());
             string ir = new CylaLia.Base.SU.IRManager(conn).GetIRCode(93201, -4);
             Assert.Equal((string)su["SUCode"], (string)TestDatabase.Scalar($@"SELECT MAX(""U_LplCode"") FROM ""@CT_WMS_IRG1"" WHERE ""Code"" = '{ir}'"));
+        }
+
+        [Fact]
+        public void A32_AUnitIsValidatedAgainstTheStockOnHand()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('PPS-I3', 'Item PPS-I3') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('PPSW3', 'W PPSW3') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('PPS-I3', 'PPSW3', 3);");
+            var content = new BusinessItem();
+            content["WhsCode"] = "PPSW3";
+            var line = new SubBusinessItemContainer();
+            line["ItemCode"] = "PPS-I3"; line["Quantity"] = 2d; line["ManageType"] = "N";
+            content.Childs.Add(new SubBusinessItem { Id = "Items", Properties = { line } });
+            var header = new BusinessItem();
+            header.Childs.Add(new SubBusinessItem { Id = "Items" });
+            HttpResponseMessage Validate() => Send("api/supickandpack/validatesu", JsonConvert.SerializeObject(new { BusinessItems = new[] { header, content } }));
+
+            Assert.Equal(HttpStatusCode.NoContent, Validate().StatusCode);
+            line["Quantity"] = 5d;
+            Assert.Contains("Not enough stock quantity for Item PPS-I3 in quantity 2", Validate().Content.ReadAsStringAsync().Result);
         }
     }
 }
