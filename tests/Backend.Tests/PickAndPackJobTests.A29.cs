@@ -27,6 +27,10 @@ namespace Backend.Tests
             Assert.Contains("PPJ-I1", line);
             Assert.Contains("PPJW1-A1", line);
 
+            var details = Send($"api/pickandpack/picklists/details/{abs}", Header(("TransactionWMS", (int)TransactionWMS.PickAndPack)));
+            Assert.True(HttpStatusCode.OK == details.StatusCode, details.Content.ReadAsStringAsync().Result);
+            Assert.Contains("PPJW1-A1", JObject.Parse(details.Content.ReadAsStringAsync().Result).SelectToken("Childs[0].Properties[0]").ToString());
+
             var none = Send("api/PickAndPack/picklists/all", Header(("TransactionWMS", (int)TransactionWMS.PickAndPack), ("CardCode", "PPJ-NOBODY")));
             Assert.NotEqual(HttpStatusCode.OK, none.StatusCode);
             Assert.Contains("Pick List is empty", none.Content.ReadAsStringAsync().Result);
