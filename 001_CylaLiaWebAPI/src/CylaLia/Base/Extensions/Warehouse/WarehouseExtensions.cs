@@ -178,6 +178,17 @@ namespace CylaLia.Base.Extensions.Warehouse
             PerUnit(conn.ExecuteScalar<double>("SELECT SUM(T0.\"Quantity\") FROM \"OBTQ\" T0 INNER JOIN \"OBTN\" T1 ON T1.\"AbsEntry\" = T0.\"MdAbsEntry\" "
                 + "WHERE T1.\"DistNumber\" = @p0 AND T1.\"ItemCode\" = @p1 AND T0.\"WhsCode\" = @p2", Args(distNumber, itemCode, whsCode)), qtyToAdd);
 
+        /// The ERP's own on-hand figures (no WMS allocations taken off): batch in a bin, batch in a warehouse, item in a bin, item in a warehouse.
+        public static double BatchSAPOnHandQtyForBin(this WMSConnection conn, string distNumber, string itemCode, int binAbs) =>
+            conn.BatchOnHandQuantityForBin(TransactionWMS.None, distNumber, itemCode, binAbs);
+
+        public static double BatchSAPOnHandQtyforWhs(this WMSConnection conn, string distNumber, string itemCode, string whsCode) =>
+            conn.BatchOnHandQuantityForWhs(TransactionWMS.None, distNumber, itemCode, whsCode);
+
+        public static double ItemSAPOnHandQuantityForBin(this WMSConnection conn, int binAbs, string itemCode) => conn.ItemOnHandQuantityForBin(binAbs, itemCode);
+
+        public static double ItemSAPOnHandQuantityForWhs(this WMSConnection conn, string itemCode, string whsCode) => conn.ItemOnHandQuantityForWhs(TransactionWMS.None, itemCode, whsCode);
+
         /// How many bins of the warehouse hold the item's batch.
         public static int CountBinWhereItemBatchInWhs(this WMSConnection conn, string itemCode, string distNumber, string whsCode) =>
             conn.BatchBinLocationOnWhsCount(whsCode, itemCode, distNumber);
@@ -191,9 +202,9 @@ namespace CylaLia.Base.Extensions.Warehouse
             conn.ExecuteScalar<int>("SELECT COALESCE(NULLIF(T0.\"DftBinAbs\", 0), T1.\"DftBinAbs\", 0) FROM \"OWHS\" T1 LEFT JOIN \"OITW\" T0 ON T0.\"WhsCode\" = T1.\"WhsCode\" "
                 + "AND T0.\"ItemCode\" = @p1 WHERE T1.\"WhsCode\" = @p0", Args(whsCode, itemCode));
 
-        /// Whether a serial number of that name exists (OSRN).
-        public static bool SerialExists(this WMSConnection conn, string serialNumber) =>
-            conn.ExecuteScalar<int>("SELECT COUNT(*) FROM \"OSRN\" WHERE \"DistNumber\" = @p0", Args(serialNumber)) > 0;
+        /// Whether a serial number of that name exists (OSRN; of that item, when one is given).
+        public static bool SerialExists(this WMSConnection conn, string serialNumber, string itemCode = null) =>
+            conn.ExecuteScalar<int>("SELECT COUNT(*) FROM \"OSRN\" WHERE \"DistNumber\" = @p0 AND (@p1 = '' OR \"ItemCode\" = @p1)", Args(serialNumber, itemCode ?? "")) > 0;
 
         /// The move of the instance's lines (values kept under their Ids): from FromBinAbs/FromWhsCode to ToBinAbs (BinAbs)/ToWhsCode (WhsCode); Unknown without a target warehouse.
         public static StockTransferTypeEnum GetStockTransferType(SubBusinessItemContainer instance)
