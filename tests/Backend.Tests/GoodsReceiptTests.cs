@@ -20,6 +20,16 @@ namespace Backend.Tests
                 return client.PutAsync(route, new StringContent(body, Encoding.UTF8, "application/json")).Result;
         }
 
+        /// A token whose session has the terminal's barcode decoder, as the login sets it.
+        private static string TokenWithDecoder()
+        {
+            var token = ServiceHost.Register();
+            var conn = CylaLia.Connection.ConnectionManager.Manager.GetConnection(token);
+            OpenNETCF.IoC.RootWorkItem.Items.Get<CylaLia.Base.Session.SessionManager>("SessionManager_" + conn.ServerName + "_" + conn.DatabaseName).CreateSession(token)
+                .Set("BarcodeDecoder", CylaLia.Barcode.Decoder.BarcodeFactory.CreateDecoder(CylaLia.ConfigurationWMS.WMSConfiguration.Manager.DecoderType, "", "", ""));
+            return token;
+        }
+
         private static JArray Lines(HttpResponseMessage response)
         {
             var text = response.Content.ReadAsStringAsync().Result;
@@ -56,6 +66,71 @@ namespace Backend.Tests
             Assert.Equal("Must select at least one order", response.Content.ReadAsStringAsync().Result);
         }
 
+        /// A18 posting: the received lines of two order lines make a goods receipt PO on the order; the stock comes in and the order line is served.
+        [Fact]
+        public void A18_TheReceiptIsPostedOnTheOrder()
+        {
+            Document("POR", 9821);
+            TestDatabase.Execute(@"UPDATE ""POR1"" SET ""OpenQty"" = 3, ""OpenInvQty"" = 3 WHERE ""DocEntry"" = 9821 AND ""LineNum"" = 1;");
+            string Line(int lineNum, string item, int qty) => "{\"Properties\":[{\"Name\":\"ItemCode\",\"Value\":\"" + item + "\"},{\"Name\":\"WhsCode\",\"Value\":\"GR01\"},{\"Name\":\"UoM\",\"Value\":\"\"},"
+                + "{\"Name\":\"BaseDocEntry\",\"Value\":9821},{\"Name\":\"BaseDocLineNum\",\"Value\":" + lineNum + "},{\"Name\":\"WMSLineNum\",\"Value\":" + (lineNum + 1) + "},{\"Name\":\"Quantity\",\"Value\":" + qty + "}],"
+                + "\"SubLines\":[{\"Properties\":[{\"Name\":\"Quantity\",\"Value\":" + qty + "}]}]}";
+            string Post(string series)
+            {
+                var body = "{\"Header\":[{\"Name\":\"UseDrafts\",\"Value\":false},{\"Name\":\"Series\",\"Value\":\"" + series + "\"},{\"Name\":\"CardCode\",\"Value\":\"V100\"},"
+                    + "{\"Name\":\"TaxDate\",\"Value\":\"2026-12-13T00:00:00\"},{\"Name\":\"BaseDocumentType\",\"Value\":22},{\"Name\":\"Remarks\",\"Value\":\"GR9821\"}],"
+                    + "\"Childs\":[{\"Id\":\"Items\",\"Properties\":[" + Line(0, "GR9821A", 4) + "," + Line(1, "GR9821B", 2) + "]}]}";
+                using (var client = ServiceHost.Client(ServiceHost.Register()))
+                    return client.PostAsync("api/GoodsReceiptPO", new StringContent(body, Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
+            }
+            Assert.Contains("You must select Document Series", Post(""));
+            Assert.Matches("Goods Receipt PO [0-9]+ successfully created", Post("1"));
+            Assert.Equal("GR9821A 4 9821/0;GR9821B 2 9821/1", TestDatabase.Scalar(@"SELECT string_agg(l.""ItemCode"" || ' ' || l.""Quantity""::int || ' ' || l.""BaseEntry"" || '/' || l.""BaseLine"", ';' ORDER BY l.""LineNum"")
+                FROM ""PDN1"" l JOIN ""OPDN"" d ON d.""DocEntry"" = l.""DocEntry"" WHERE d.""Comments"" = 'Based On Purchase Order 9821 GR9821' AND l.""BaseType"" = 22"));
+            Assert.Equal(4m, System.Convert.ToDecimal(TestDatabase.Scalar(@"SELECT ""OnHand"" FROM ""OITW"" WHERE ""ItemCode"" = 'GR9821A' AND ""WhsCode"" = 'GR01'")));
+            Assert.Equal(1m, System.Convert.ToDecimal(TestDatabase.Scalar(@"SELECT ""OpenQty"" FROM ""POR1"" WHERE ""DocEntry"" = 9821 AND ""LineNum"" = 0")));
+        }
+
+        /// A19 posting: a stored storage unit received on the order takes the received content and is registered on the new receipt.
+        [Fact]
+        public void A19_AStorageUnitReceivedOnTheOrderIsSaved()
+        {
+            Document("POR", 9831);
+            TestDatabase.Execute(@"INSERT INTO ""@CT_WMS_OSTU"" (""Code"", ""DocEntry"", ""U_Code"", ""U_SSCC"", ""U_Status"", ""U_WhsCode"", ""U_BinAbs"", ""U_Parent"")
+                VALUES ('GR-SU31', (SELECT COALESCE(MAX(""DocEntry""), 0) + 1 FROM ""@CT_WMS_OSTU""), 'GR-SU31', '', 'O', 'GR01', 0, '');
+                INSERT INTO ""@CT_WMS_STU1"" (""Code"", ""LineId"", ""U_ItemCode"", ""U_Quantity"", ""U_ItemType"", ""U_ManageType"", ""U_DistNumber"", ""U_SnOrBtnAbs"") VALUES ('GR-SU31', 0, 'GR9831A', 1, 'IT', 'N', '', 0);");
+            string Line(int qty, string subLines) => "{\"Properties\":[{\"Name\":\"ItemCode\",\"Value\":\"GR9831A\"},{\"Name\":\"WhsCode\",\"Value\":\"GR01\"},{\"Name\":\"UoM\",\"Value\":\"\"},"
+                + "{\"Name\":\"ItemType\",\"Value\":\"IT\"},{\"Name\":\"BaseDocEntry\",\"Value\":9831},{\"Name\":\"BaseDocLineNum\",\"Value\":0},{\"Name\":\"WMSLineNum\",\"Value\":1},"
+                + "{\"Name\":\"Quantity\",\"Value\":" + qty + "}],\"SubLines\":[" + subLines + "]}";
+            var body = "{\"Header\":[{\"Name\":\"UseDrafts\",\"Value\":false},{\"Name\":\"Series\",\"Value\":\"1\"},{\"Name\":\"CardCode\",\"Value\":\"V100\"},"
+                + "{\"Name\":\"TaxDate\",\"Value\":\"2026-12-13T00:00:00\"},{\"Name\":\"BaseDocumentType\",\"Value\":22},{\"Name\":\"Remarks\",\"Value\":\"GR9831\"}],"
+                + "\"Childs\":[{\"Id\":\"Items\",\"Properties\":[" + Line(0, "") + "]}],\"LicensePlates\":[{\"Header\":[{\"Name\":\"SUCode\",\"Value\":\"GR-SU31\"},"
+                + "{\"Name\":\"WhsCode\",\"Value\":\"GR01\"},{\"Name\":\"InDB\",\"Value\":false}],\"Childs\":[{\"Id\":\"Items\",\"Properties\":[" + Line(3, "{\"Properties\":[{\"Name\":\"Quantity\",\"Value\":3}]}") + "]}]}]}";
+            using (var client = ServiceHost.Client(ServiceHost.Register()))
+                Assert.Matches("Goods Receipt PO [0-9]+ successfully created", client.PostAsync("api/GoodsReceiptPO", new StringContent(body, Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
+            var docEntry = TestDatabase.Scalar(@"SELECT ""DocEntry"" FROM ""OPDN"" WHERE ""Comments"" LIKE '%GR9831'");
+            Assert.Equal(3m, System.Convert.ToDecimal(TestDatabase.Scalar($@"SELECT SUM(""Quantity"") FROM ""PDN1"" WHERE ""DocEntry"" = {docEntry} AND ""BaseEntry"" = 9831")));
+            Assert.Equal("GR9831A 3", TestDatabase.Scalar(@"SELECT string_agg(""U_ItemCode"" || ' ' || ""U_Quantity""::int, ';') FROM ""@CT_WMS_STU1"" WHERE ""Code"" = 'GR-SU31'"));
+            Assert.Equal(1L, System.Convert.ToInt64(TestDatabase.Scalar($@"SELECT COUNT(*) FROM ""@CT_WMS_OIRG"" o JOIN ""@CT_WMS_IRG1"" l ON l.""Code"" = o.""Code""
+                WHERE o.""U_TrgDocEnt"" = {docEntry} AND o.""U_TrgDocType"" = 20 AND l.""U_LplCode"" = 'GR-SU31'")));
+        }
+
+        /// A18 scan: a scanned order number loads the order's open lines; a scanned code that is neither an item nor a unit is refused.
+        [Fact]
+        public void A18_AScannedOrderIsLoadedAndAnUnknownCodeRefused()
+        {
+            Document("POR", 9811);
+            var token = TokenWithDecoder();
+            HttpResponseMessage Scan(string route, string raw)
+            {
+                using (var client = ServiceHost.Client(token))
+                    return client.PutAsync(route, new StringContent("{\"ScannerData\":{\"RawData\":\"" + raw + "\"},\"BusinessItem\":{\"Header\":[{\"Name\":\"TransactionWMS\",\"Value\":"
+                        + (int)CylaLia.Tools.Documents.TransactionWMS.GoodsReceiptPO + "}]}}", Encoding.UTF8, "application/json")).Result;
+            }
+            Assert.Equal("GR9811A", Value(Lines(Scan("api/GoodsReceiptPO/Scanner/ScannerPurchaseOrder", "9811")).Single(), "ItemCode"));
+            Assert.Equal("\"Invalid barcode\"", Scan("api/GoodsReceiptPO/Scanner", "GR-NOSUCH").Content.ReadAsStringAsync().Result);
+        }
+
         [Fact]
         public void A19_AutomaticStorageUnitsNeedTheSettingAWarehouseAndABinWhereBinsAreManaged()
         {
@@ -67,6 +142,21 @@ namespace Backend.Tests
             Assert.False(AutoSU("{\"Name\":\"CTSPWhsCode\",\"Value\":\"GR03\"}"));
             Assert.True(AutoSU("{\"Name\":\"CTSPWhsCode\",\"Value\":\"GR03\"},{\"Name\":\"CTSPBinAbsEntry\",\"Value\":5}"));
             Assert.False(AutoSU(""));
+        }
+
+        /// A20 scan: an item scanned that is on several lines of the receipt asks which line to take.
+        [Fact]
+        public void A20_AnItemOnSeveralLinesAsksForTheLine()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('GRN-S2', 'Plain') ON CONFLICT DO NOTHING;");
+            string Line(int n) => "{\"Properties\":[{\"Name\":\"ItemCode\",\"Value\":\"GRN-S2\"},{\"Name\":\"WhsCode\",\"Value\":\"GRN" + n + "\"},{\"Name\":\"WMSLineNum\",\"Value\":" + n + "}]}";
+            using (var client = ServiceHost.Client(TokenWithDecoder()))
+            {
+                var text = client.PutAsync("api/GoodsReceipt/Scanner", new StringContent("{\"ScannerData\":{\"RawData\":\"GRN-S2\"},\"BusinessItem\":{\"Header\":[],\"Childs\":[{\"Id\":\"Items\",\"Properties\":["
+                    + Line(1) + "," + Line(2) + "]}]}}", Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
+                var options = JObject.Parse(text)["Header"].First(p => (string)p["Name"] == "Options")["Value"];
+                Assert.Equal(new[] { "1", "2" }, options.Select(o => (string)o["Header"][0]["Value"]).ToArray());
+            }
         }
 
         /// A20: a received batch goes onto its line as a sub-line; a second scan of it adds to that sub-line.
@@ -98,6 +188,27 @@ namespace Backend.Tests
                 + "{\"Name\":\"BinEnabled\",\"Value\":false},{\"Name\":\"Quantity\",\"Value\":" + qty + "},{\"Name\":\"DistNumber\",\"Value\":\"" + batch + "\"}]}]}").Content.ReadAsStringAsync().Result;
             Assert.Contains("DistNumber cannot be empty", Receive("", 1));
             Assert.Contains("Quantity must be greater than zero", Receive("GRN-B1", 0));
+        }
+
+        /// A20 posting: the receipt without base document is added with its lines and the stock comes in; an unknown item is refused.
+        [Fact]
+        public void A20_TheReceiptIsPostedAndTheStockComesIn()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('GRN20A', 'Plain A'), ('GRN20B', 'Plain B');
+                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('GRN1', 'In') ON CONFLICT DO NOTHING;");
+            string Line(string item, int qty) => "{\"Properties\":[{\"Name\":\"ItemCode\",\"Value\":\"" + item + "\"},{\"Name\":\"WhsCode\",\"Value\":\"GRN1\"},{\"Name\":\"UoM\",\"Value\":\"\"},"
+                + "{\"Name\":\"Quantity\",\"Value\":" + qty + "}],\"SubLines\":[{\"Properties\":[{\"Name\":\"Quantity\",\"Value\":" + qty + "}]}]}";
+            string Post(params string[] lines)
+            {
+                var body = "{\"Header\":[{\"Name\":\"UseDrafts\",\"Value\":false},{\"Name\":\"Series\",\"Value\":\"1\"},{\"Name\":\"Remarks\",\"Value\":\"GRN20\"}],"
+                    + "\"Childs\":[{\"Id\":\"Items\",\"Properties\":[" + string.Join(",", lines) + "]}]}";
+                using (var client = ServiceHost.Client(ServiceHost.Register()))
+                    return client.PostAsync("api/GoodsReceipt", new StringContent(body, Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
+            }
+            Assert.Contains("Item GRN20X is inactive", Post(Line("GRN20X", 1)));
+            Assert.Matches("Goods Receipt [0-9]+ successfully created", Post(Line("GRN20A", 3), Line("GRN20B", 2)));
+            Assert.Equal(2L, System.Convert.ToInt64(TestDatabase.Scalar(@"SELECT COUNT(*) FROM ""IGN1"" l JOIN ""OIGN"" d ON d.""DocEntry"" = l.""DocEntry"" WHERE d.""Comments"" = 'GRN20'")));
+            Assert.Equal(3m, System.Convert.ToDecimal(TestDatabase.Scalar(@"SELECT ""OnHand"" FROM ""OITW"" WHERE ""ItemCode"" = 'GRN20A' AND ""WhsCode"" = 'GRN1'")));
         }
 
         /// A37: a delivery's lines for the customer return; a serial the customer already returned is not offered again.

@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Http;
 using System.Web.Http;
 using System.Web.Http.Description;
+using CylaLia.WMS.API.Services.InventoryCounting;
 using CylaLia.Base;
 using CylaLia.Base.CatchWeight;
 using CylaLia.Base.Extensions.Batches;
@@ -308,7 +309,7 @@ namespace CylaLia.WebAPI.Controllers
             string workflowfilePath = string.Empty;
             Dictionary<string, object> additionalParameters = new Dictionary<string, object>();
 
-            bool catchWeight = connection.IsCatchWeightItem(itemCode);
+            bool catchWeight = connection.IsCatchWeightItem((string)itemCode);
             bool setValuesForCatchWeightItem = false;
 
             switch (bi.WorkflowID)

@@ -52,7 +52,8 @@ ALTER TABLE "@CT_WMS_BDC1" ADD COLUMN IF NOT EXISTS "U_FormId" varchar(50);
 -- WMS stock countings (header) and their counted lines.
 CREATE TABLE IF NOT EXISTS "@CT_WMS_OSCH" ("Code" varchar(50) PRIMARY KEY, "Name" varchar(100), "U_Status" varchar(1));
 CREATE TABLE IF NOT EXISTS "@CT_WMS_SCH1" ("Code" varchar(50) PRIMARY KEY, "LineId" integer, "U_Code" varchar(50), "U_ItemCode" varchar(50), "U_WhsCode" varchar(8),
-    "U_BinAbs" integer, "U_DistNumber" varchar(100), "U_Quantity" numeric(19,6));
+    "U_BinAbs" integer, "U_DistNumber" varchar(100), "U_Quantity" numeric(19,6),
+    "U_ItemType" varchar(2) DEFAULT 'IT', "U_ManageType" varchar(1), "U_SUCode" varchar(50), "U_MasterSU" varchar(50), "U_AutoFill" varchar(1));
 -- pnp
 -- Catch-weight boxes picked for a pick list line (CatchWeightManager.GetPickedBoxForPickAndPack).
 CREATE TABLE IF NOT EXISTS "@CT_WMS_CWPB" ("Code" varchar(50) PRIMARY KEY, "Name" varchar(100), "U_PickEntry" integer, "U_PickLine" integer,
@@ -67,3 +68,13 @@ CREATE TABLE IF NOT EXISTS "@CT_WMS_OVDA" ("Code" varchar(50) PRIMARY KEY, "Name
 -- Boxes packed into storage units (PackagingController SaveSUToDb, BoxesModel).
 CREATE TABLE IF NOT EXISTS "@CT_WMS_OPBX" ("Code" varchar(50) PRIMARY KEY, "Name" varchar(100), "U_SUCode" varchar(50), "U_SULineId" integer,
     "U_ItemCode" varchar(50), "U_BoxCode" varchar(100), "U_LastBox" varchar(1));
+-- misc
+-- The label printing add-on's tables: print triggers per object type (U_WMS Add/OnChange), the print query per transaction type, printing templates.
+CREATE TABLE IF NOT EXISTS "@CT_LP_ETRG" ("Code" varchar(50) PRIMARY KEY, "Name" varchar(100), "U_ObjectType" varchar(50), "U_WMS" varchar(20));
+CREATE TABLE IF NOT EXISTS "@CT_LP_RQRY" ("Code" varchar(50) PRIMARY KEY, "Name" varchar(100), "U_TransactionType" varchar(50), "U_AddQuery" text);
+CREATE TABLE IF NOT EXISTS "@CT_LP_TMPL" ("Code" varchar(50) PRIMARY KEY, "Name" varchar(100), "U_ObjectType" varchar(50));
+-- The serialization add-on's documents (U_Status AC/CL, U_BaseType 20/59, U_BaseEntry its purchase order), their internal batches and serials.
+CREATE TABLE IF NOT EXISTS "@CT_SR_OSDO" ("DocEntry" integer PRIMARY KEY, "DocNum" integer, "U_Status" varchar(2), "U_CardCode" varchar(15), "U_BaseType" varchar(20), "U_BaseEntry" integer);
+CREATE TABLE IF NOT EXISTS "@CT_SR_OSDB" ("Code" varchar(50) PRIMARY KEY, "Name" varchar(100), "U_BaseEntry" integer, "U_ItemCode" varchar(50), "U_DistNumber" varchar(100), "U_Quantity" numeric(19,6));
+CREATE TABLE IF NOT EXISTS "@CT_SR_OSMD" ("Code" varchar(50) PRIMARY KEY, "Name" varchar(100), "U_SN" varchar(100), "U_ItemCode" varchar(50), "U_DistNumber" varchar(100),
+    "U_LStatus" integer, "U_WhsCode" varchar(8), "U_BinCode" varchar(228), "U_SSCC" varchar(50));
