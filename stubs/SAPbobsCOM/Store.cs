@@ -55,11 +55,11 @@ namespace SAPbobsCOM
         }
 
         /// <summary>Columns (name, data type) of a table of the company database; empty if there is no such table.</summary>
-        private static Dictionary<string, string> Columns(Company c, string table)
+        private static Dictionary<string, string> Columns(Company c, string table, bool reload = false)
         {
             string key = c.Db.Database + "|" + table;
             lock (columns)
-                if (columns.TryGetValue(key, out var known))
+                if (!reload && columns.TryGetValue(key, out var known))
                     return known;
             var cols = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             foreach (var r in Read(c, "SELECT column_name, data_type FROM information_schema.columns WHERE table_schema = current_schema() AND table_name = @t", ("t", table)))
@@ -93,6 +93,9 @@ namespace SAPbobsCOM
         private static void Insert(Company c, string table, Dictionary<string, object> values)
         {
             var cols = Columns(c, table);
+            // A user field added to the table after its columns were read (a new UDF) is found by reading them again.
+            if (values.Keys.Any(k => k.StartsWith("U_") && !cols.ContainsKey(k)))
+                cols = Columns(c, table, true);
             var used = values.Where(kv => cols.ContainsKey(kv.Key)).ToList();
             var args = used.Select((kv, i) => ("p" + i, ToColumn(kv.Value, cols[kv.Key]))).ToArray();
             Exec(c, $"INSERT INTO {Q(table)} ({string.Join(", ", used.Select(kv => Q(cols.Keys.First(k => k.Equals(kv.Key, StringComparison.OrdinalIgnoreCase)))))}) VALUES ({string.Join(", ", args.Select(a => "@" + a.Item1))})", args);
