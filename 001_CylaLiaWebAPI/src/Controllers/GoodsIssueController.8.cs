@@ -1,11 +1,8 @@
 using CylaLia.Base;
 using CylaLia.Barcode.Decoder;
-using CylaLia.Base.ApplicationAndWorkflow;
-using CylaLia.Base.Billing;
 using CylaLia.Base.CatchWeight;
 using CylaLia.Base.CheckPointValidation;
 using CylaLia.Base.CustomQuery;
-using CylaLia.Base.DataOperations;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Batches;
 using CylaLia.Base.Extensions.Http;
@@ -14,21 +11,16 @@ using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Base.Serialization.Extensions;
 using CylaLia.Base.SU;
 using CylaLia.Base.Tools;
-using CylaLia.Base.Utils;
 using CylaLia.Base.WorkflowStepSettings;
 using CylaLia.Connection;
 using CylaLia.Tools.CheckPointValidation.Configuration;
-using CylaLia.Tools.Configuration;
 using CylaLia.Tools.CustomQuery.Configuration;
-using CylaLia.Tools.DTO.GoodsReceipt;
 using CylaLia.WebAPI.LicensePlates;
-using CylaLia.WebAPI.LicensePlates.Stock;
 using CylaLia.WebAPI.Model.BO;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.Helper;
 using CylaLia.WebAPI.Model.Scanner;
 using CylaLia.WebAPI.Model.TimeActionFilter;
-using CylaLia.WebAPI.Model.UI.Page;
 using CylaLia.WebAPI.Model.UI.Workflows;
 using CylaLia.WebAPI.Tools;
 using CylaLia.WebAPI.Tools.Extensions;
@@ -40,20 +32,14 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Http.Formatting;
 using System.Web.Http;
-using CylaLia.Tools.Extensions.IEnumerable;
 using CylaLia.Tools;
-using CylaLia.WebAPI.Model.UI.Grid;
-using CylaLia.WebAPI.Model.Grid;
-using CylaLia.WebAPI.Model.Pager;
 using Microsoft.CSharp.RuntimeBinder;
 using Binder = Microsoft.CSharp.RuntimeBinder.Binder;
 using DTOTransactionWMS = CylaLia.Tools.Documents.TransactionWMS;
 using CylaLia.Base.ServiceLayer;
 using CylaLia.AppEngine.SerializationPlugin.Models.Models.SerializationMasterData;
-using CylaLia.Core.Monads;
 using System.Web;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
-using CylaLia.Core.DependencyInjection;
 
 namespace CylaLia.WebAPI.Controllers
 {
@@ -351,7 +337,7 @@ namespace CylaLia.WebAPI.Controllers
 
                         Session.Set<BusinessItem>(uid, addSUResult);
 
-                        return AddPartialSUToDocument(value, uid, quantityVaraibles: string.Empty);
+                        return AddPartialSUToDocument(value, uid, suAction: string.Empty);
                     }
                     else
                     {

@@ -4,36 +4,23 @@ using System.Xml;
 using System.Xml.Serialization;
 using System.Web.Http;
 using System;
-using CylaLia.Base.Controllers.Transaction;
 using CylaLia.Tools;
 using CylaLia.Tools.Documents;
-using CylaLia.Tools.WebApi.Extensions;
 using System.Collections.Generic;
-using CylaLia.Base.Extensions.Http.Sap;
 using CylaLia.Connection;
 using CylaLia.WebAPI.Model.BO;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.Extensions.Http;
-using CylaLia.WebAPI.Model.Extensions.DotNet;
-using CylaLia.WebAPI.Model.Settings;
 using CylaLia.WebAPI.Tools;
-using CylaLia.Base.Shared;
-using CylaLia.WebAPI.Tools.WorkflowStepSettings;
-using CylaLia.WebAPI.DAO;
 using CylaLia.WebAPI.Tools.Extensions;
 using CylaLia.WebAPI.Model.UI.AppDescription;
 using CylaLia.Tools.WMSConfiguration;
 using System.Linq;
-using CylaLia.Base.Extensions.Barcode;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Base.Extensions.Http;
 using CylaLia.Base.UDF;
-using CylaLia.Base.Workflows;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
-using CylaLia.WebAPI.Model.Response;
 using CylaLia.WebAPI.Model.UI.Workflows;
 using SAPbobsCOM;
-using Document = CylaLia.WebAPI.Model.BusinessItem.Document;
 using TransactionWMS = CylaLia.Tools.Documents.TransactionWMS;
 
 namespace CylaLia.WebAPI.Controllers
@@ -146,7 +133,7 @@ namespace CylaLia.WebAPI.Controllers
 
             using (XmlReader xreader = XmlReader.Create(pathToBo))
             {
-                objBo = serBusinessobject.Deserialize(xreader) as BusinessObject;
+                objBo = serBusinessobject.Deserialize(xreader) as Model.BO.BusinessObject;
             }
             // Keys are matched to header property names ignoring case. Keys that have no matching
             // property are skipped without error.

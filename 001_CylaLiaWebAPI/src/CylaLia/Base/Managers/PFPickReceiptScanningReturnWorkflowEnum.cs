@@ -1,0 +1,10 @@
+namespace CylaLia.Base.Managers
+{
+    /// Where the pick receipt screen goes after a scan (setting PFPickReceipAfterScanningReturn).
+    public enum PFPickReceiptScanningReturnWorkflowEnum
+    {
+        ReturnToDocDetails,
+        ReturnToRemarks,
+        ToRemarks = ReturnToRemarks
+    }
+}
