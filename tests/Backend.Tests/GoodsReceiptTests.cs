@@ -303,6 +303,25 @@ namespace Backend.Tests
             Assert.Equal(2m, System.Convert.ToDecimal(TestDatabase.Scalar(@"SELECT ""OnHand"" FROM ""OITW"" WHERE ""ItemCode"" = 'RP9881A' AND ""WhsCode"" = 'RT01'")));
         }
 
+        /// A38 batch scan: a scanned batch in stock is offered with its stock quantity; a batch without stock is refused.
+        [Fact]
+        public void A38_AScannedBatchIsOfferedWithItsStock()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManBtchNum"") VALUES ('RP98B', 'Batch', 'Y');
+                INSERT INTO ""OBTN"" (""AbsEntry"", ""ItemCode"", ""SysNumber"", ""DistNumber"") VALUES (98901, 'RP98B', 1, 'RP98B-4'), (98902, 'RP98B', 2, 'RP98B-0');
+                INSERT INTO ""OBTQ"" (""ItemCode"", ""SysNumber"", ""WhsCode"", ""MdAbsEntry"", ""Quantity"") VALUES ('RP98B', 1, 'RT01', 98901, 4);");
+            string Scan(string batch)
+            {
+                using (var client = ServiceHost.Client(TokenWithDecoder()))
+                    return client.PutAsync("api/ReturnPO/Scanner/BatchInfo", new StringContent("{\"ScannerData\":{\"RawData\":\"" + batch + "\",\"ScannerValue\":\"" + batch + "\"},\"PlaceHolder\":{\"BusinessItems\":[{\"Header\":[]},"
+                        + "{\"Header\":[{\"Name\":\"ItemCode\",\"Value\":\"RP98B\"},{\"Name\":\"WhsCode\",\"Value\":\"RT01\"},{\"Name\":\"BinEnabled\",\"Value\":false},{\"Name\":\"FromBaseDoc\",\"Value\":false}],"
+                        + "\"Childs\":[{\"Id\":\"Batches\",\"Properties\":[]}]}]}}", Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
+            }
+            var line = JObject.Parse(Scan("RP98B-4"));
+            Assert.Equal(new[] { "RP98B-4", "4" }, new[] { "DistNumber", "StockQuantity" }.Select(n => (string)line["Header"].First(p => (string)p["Name"] == n)["Value"]).ToArray());
+            Assert.Equal("Not enough stock quantity", Scan("RP98B-0"));
+        }
+
         /// Serials selected in the serialization workflow go to the batch line once; the selection must match the quantity.
         [Fact]
         public void SelectedSerialsAreCopiedOnceAndMustMatchTheQuantity()
