@@ -207,6 +207,7 @@ CREATE TABLE IF NOT EXISTS "@CT_PF_OPRE" ("DocEntry" int PRIMARY KEY, "DocNum" i
 CREATE TABLE IF NOT EXISTS "@CT_PF_PRE1" ("DocEntry" int, "LineId" int, "U_LineNum" int, "U_BaseEntry" int, "U_ItemCode" varchar(50),
     "U_WhsCode" varchar(8), "U_PlannedQty" numeric(19,6), "U_PickedQty" numeric(19,6) DEFAULT 0, "U_Price" numeric(19,6), "U_Classification" varchar(50),
     "U_SuppRef" varchar(100), PRIMARY KEY ("DocEntry", "LineId"));
+ALTER TABLE "@CT_PF_PRE1" ADD COLUMN IF NOT EXISTS "U_BaseLineNo" int, ADD COLUMN IF NOT EXISTS "U_ItemType" varchar(2) DEFAULT 'FG';
 CREATE TABLE IF NOT EXISTS "@CT_PF_PRE2" ("DocEntry" int, "LineId" int, "U_LineNum" int, "U_ReqItmLn" int, "U_ItemCode" varchar(50), "U_Revision" varchar(20),
     "U_Quantity" numeric(19,6) DEFAULT 0, "U_Receipted" char(1) DEFAULT 'N', "U_BnDistNumber" varchar(36), "U_SnDistNumber" varchar(36), "U_SnMnfNumber" varchar(36),
     "U_SnLotNumber" varchar(36), "U_BnMnfSerial" varchar(36), "U_BnLotNumber" varchar(36), "U_BnExpDate" timestamp, "U_BnExpTime" timestamp, "U_BnMnfDate" timestamp,

@@ -233,7 +233,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
             // invalid-scan case.
             int pickReceiptDocEntry = validDocNumber ? conn.ExecuteScalar<int>(query) : 0;
 
-            if (pickReceiptDocEntry != 0 && CustomQueryManager.Manager.ValidScannerValue(pickReceiptDocEntry.ToString(), conn, Request, TransactionWMS.Picking, QueryTypeEnum.PFPickReceiptScannerSelectPickReceipt, header, dataCSStorage: header.UserFields))
+            if (pickReceiptDocEntry != 0 && CustomQueryManager.Manager.ValidScannerValue(pickReceiptDocEntry.ToString(), conn, Request, TransactionWMS.Picking, QueryTypeEnum.PFPickReceiptScannerSelectPickReceipt, header, userFields: header.UserFields))
             {
                 header["DocEntry"] = pickReceiptDocEntry;
                 return GetPickReceiptDetails(header, pickReceiptDocEntry.ToString());
@@ -265,7 +265,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
 
             int morDocEntry = validDocNumber ? conn.ExecuteScalar<int>(query) : 0;
 
-            if (morDocEntry != 0 && CustomQueryManager.Manager.ValidScannerValue(morDocEntry.ToString(), conn, Request, TransactionWMS.Picking, QueryTypeEnum.PFPickReceiptScannerSelectMOR, header, dataCSStorage: header.UserFields))
+            if (morDocEntry != 0 && CustomQueryManager.Manager.ValidScannerValue(morDocEntry.ToString(), conn, Request, TransactionWMS.Picking, QueryTypeEnum.PFPickReceiptScannerSelectMOR, header, userFields: header.UserFields))
             {
                 // The block check comes after a valid order is found. The scan is still
                 // recognised, but no new pick receipt is created from it.

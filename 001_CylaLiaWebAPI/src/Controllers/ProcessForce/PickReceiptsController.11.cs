@@ -56,7 +56,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
                 decoder.Parse(scannerRawDataString);
                 qty = decoder.GetQuantity();
                 binCode = decoder.GetBinOrWhsCode();
-                var culture = CustomConfiguration.GetCultureInfoForScannedDateParsing();
+                var culture = CylaLia.Base.Tools.DateTools.GetCultureInfoForScannedDateParsing(CustomConfiguration);
 
                 if (decoder.HasValue(SupportedApplicationIdentifier.ApiManufacturingDate))
                 {

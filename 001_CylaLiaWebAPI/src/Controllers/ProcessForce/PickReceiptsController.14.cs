@@ -33,29 +33,29 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce {
             }
             // The start timer is stamped with the server clock, while the checkpoint timer uses
             // the client-supplied TimeStampCheckPoint value.
-            PopUpTimerManager.Manager.PreparingDataToUseTimer(this.Connection, parent, value, null, DocumentStatuses.Action.ProcessForce_PickReceipt, DocumentStatuses.CheckPointTimerEnum.Start, DateTime.Now);
-            PopUpTimerManager.Manager.PreparingDataToUseTimer(this.Connection, parent, value, null, DocumentStatuses.Action.ProcessForce_PickReceipt, DocumentStatuses.CheckPointTimerEnum.CheckPoint, value["TimeStampCheckPoint"]);
-            CheckPointValidationManager.Manager.ExecuteValidation(Connection, Request, DocumentStatuses.Action.ProcessForce_PickReceipt, CheckPointValidationManager.Manager.GetCheckPointPickedType(itemType), parent, value, line);
+            PopUpTimerManager.Manager.PreparingDataToUseTimer(this.Connection, parent, value, null, CylaLia.Tools.Documents.TransactionWMS.PickReceipt, CheckPointTimerEnum.Start, DateTime.Now);
+            PopUpTimerManager.Manager.PreparingDataToUseTimer(this.Connection, parent, value, null, CylaLia.Tools.Documents.TransactionWMS.PickReceipt, CheckPointTimerEnum.CheckPoint, value["TimeStampCheckPoint"]);
+            CheckPointValidationManager.Manager.ExecuteValidation(Connection, Request, CylaLia.Tools.Documents.TransactionWMS.PickReceipt, CheckPointValidationManager.Manager.GetCheckPointPickedType(itemType), parent, value, line);
         }
         private void PostUpdateValidation(BusinessItem value) {
             var conn = Connection;
             var Series = value.GetValue<string>("Series");
             // A series of "0" is treated the same as a missing one.
             if (string.IsNullOrEmpty(Series) || Series.Equals("0", StringComparison.InvariantCultureIgnoreCase))
-                throw new Exception(Translator.Translate(nameof(UserMessages.UserDoesNotHaveInventoryReceiptSeries)));
+                throw new Exception(Translator.Translate("UserDoesNotHaveInventoryReceiptSeries"));
             var JESeries = value.GetValue<int>("JESeries", 0);
             // A zero or absent journal entry series falls back to the user's default; the receipt
             // is refused only when no default exists either.
             if (JESeries == 0)
-                JESeries = CylaLia.Base.Tools.DocumentSeriesTool.DefaultSeriesForUer(conn, DocumentStatuses.DocumentType.JournalVoucher);
+                JESeries = CylaLia.Base.Tools.DocumentSeriesTool.DefaultSeriesForUer(conn, "30");
             if (JESeries == 0)
-                throw new Exception(Translator.Translate(nameof(UserMessages.UserDoesNotHaveJournalEntrySeries)));
+                throw new Exception(Translator.Translate("UserDoesNotHaveJournalEntrySeries"));
             UDFAutoSelectManager.Manager.Execute(this.Request, Connection, value, UDFConfigReader.ConfigTransactionType.PRDR_DR28, null, null);
             HelperUDF.Manager.CheckRequiredUDF(conn, UDFConfigReader.ConfigTransactionType.PRDR_DR28, null, value.UserFields);
             // Required fields are checked first, then the values of all header user fields are
             // validated.
             UDFChecking.Manager.ValidatingUDFData(conn, UDFConfigReader.ConfigTransactionType.PRDR_DR28, value.UserFields);
-            CheckPointValidationManager.Manager.ExecuteValidation(conn, Request, DocumentStatuses.Action.ProcessForce_PickReceipt, CheckPointTypeEnum.Save, value, null, null, value.UserFields);
+            CheckPointValidationManager.Manager.ExecuteValidation(conn, Request, CylaLia.Tools.Documents.TransactionWMS.PickReceipt, CheckPointTypeEnum.Save, value, null, null, value.UserFields);
         }
         
         private void ValidateItemWorkflow(BusinessItemPlaceholder items) {

@@ -55,7 +55,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
                 // A serial is rejected when it is already picked on this document (compared
                 // without regard to case) or already exists for the item. The check runs before
                 // anything is added, so a duplicate leaves the pick and the line unchanged.
-                if (pick.PickedItems.Where(pi => pi.U_SnDistNumber.Equals(distNumber, StringComparison.InvariantCultureIgnoreCase)).Count() > 0 || SerialExtensions.SerialExists(Connection, distNumber, value.GetValue<string>("ItemCode")))
+                if (pick.PickedItems.Where(pi => pi.U_SnDistNumber.Equals(distNumber, StringComparison.InvariantCultureIgnoreCase)).Count() > 0 || Connection.SerialExists(distNumber, value.GetValue<string>("ItemCode")))
                     throw new Exception(Translator.Translate("This serial number entry already exists"));
                 var mnf = value.GetValue("MnfSerial", null as string);
                 var lot = value.GetValue("LotNumber", null as string);
@@ -186,7 +186,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
                         // This is the same duplicate-serial rule as for a single scan, applied to
                         // each subline. If one subline fails, the exception is thrown after
                         // earlier sublines have already been added to the pick.
-                        if (pick.PickedItems.Where(pi => pi.U_SnDistNumber.Equals(distNumber, StringComparison.InvariantCultureIgnoreCase)).Count() > 0 || SerialExtensions.SerialExists(Connection, distNumber, line.GetValue<string>("ItemCode")))
+                        if (pick.PickedItems.Where(pi => pi.U_SnDistNumber.Equals(distNumber, StringComparison.InvariantCultureIgnoreCase)).Count() > 0 || Connection.SerialExists(distNumber, line.GetValue<string>("ItemCode")))
                             throw new Exception(Translator.Translate("This serial number entry already exists"));
 
                         // Serial sublines take their data and user fields from the parent line

@@ -33,7 +33,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
             lines.Properties.Add(new SubBusinessItemContainer { Properties = properties });
             // The base document is found by the item's DocEntry and LineNum, so both header keys
             // must be present.
-            lines.Properties.Last().UserFields.AddRange(BusinessItemTools.GetUDFBaseDocLine(UDFLoading.Manager, conn, ConfigTransactionType.PickReceiptLine, item.Header["DocEntry"], item.Header["LineNum"]).Header);
+            lines.Properties.Last().UserFields.AddRange(UDFLoading.Manager.GetUDFBaseDocLine(conn, ConfigTransactionType.PickReceiptLine, item.Header["DocEntry"], item.Header["LineNum"]).Header);
             // The bin-enabled flag for the warehouse comes from binEnabledCached, so warehouses
             // that repeat across items share one cached answer.
             BusinessItemTools.AddFirstLocationProperty(TransactionWMS.PickReceiptLine, lines.Properties.Last(), conn, item.Header["ItemCode"], item.Header["WhsCode"], binEnabledCached.BinEnabled(conn, item.Header["WhsCode"]));

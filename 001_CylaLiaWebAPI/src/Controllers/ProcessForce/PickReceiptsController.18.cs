@@ -15,7 +15,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
     /// </summary>
     private void UpdateProperties(SubBusinessItemContainer line)
     {
-      line.Childs.ForEach(
+      line.SubLines.ForEach(
           item =>
           {
             if (!item.Properties.Exists(prp => prp.Name.Equals("Highlighted")))

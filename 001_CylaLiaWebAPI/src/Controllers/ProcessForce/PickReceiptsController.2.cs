@@ -102,7 +102,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
             int pickBatchDocEntry;
             // Adds the batch to the pick receipt and returns the batch entry that the storage-unit
             // action below needs, so this call must run first.
-            HandleAddingBatchToDocumentAndWorkflow(additionalData, existingItemLineInSap, pickList: pickList, batchNumberUUID: batchNumber, returnedDocEntry: out pickBatchDocEntry, skipQuantityChecking: false);
+            HandleAddingBatchToDocumentAndWorkflow(additionalData, existingItemLineInSap, pickList, batchNumber, out pickBatchDocEntry);
 
             var hasSUAction = !string.IsNullOrEmpty(additionalData.GetValue<string>("SUAction"));
             if (hasSUAction)

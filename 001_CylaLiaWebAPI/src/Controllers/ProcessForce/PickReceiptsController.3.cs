@@ -187,7 +187,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
             // Appends to the running list of entry numbers, each followed by a semicolon.
             b["LastDocEntry"] += value.GetValue<int>("DocEntry") + ";";
 
-            return ResponseTools.GetResponse(b, HttpStatusCode.OK, null);
+            return ResponseTools.GetResponse(b, HttpStatusCode.OK);
         }
 
         

@@ -69,7 +69,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
                         pickLine["AbsEntry"] = AbsEntry;
                     }
 
-                    Tools.DocumentsTools.PFPickReceipt.Manager.HandleStorageUnit(pick, value, connection, line, lstPickReceipt);
+                    Tools.DocumentsTools.PFPickReceipt.Manager.HandleSUActions(pick, value, connection, line, lstPickReceipt);
                     if (ControllerTools.PFPickReceipt.Manager.AutoReceiptEnabled(connection))
                     {
                         var lst = pick.GetCreatedDocumentReferences();

@@ -450,5 +450,19 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
             return ResponseTools.GetResponse(line, HttpStatusCode.OK);
             
         }
+
+        /// Saves the header user fields onto each pick receipt of the request (its DocEntry, else those listed in LastDocEntry).
+        private void UpdateUDFForPickReceiptDocument(BusinessItem value)
+        {
+            string docEntry = value.GetValue<string>("DocEntry");
+            var entries = String.IsNullOrEmpty(docEntry) ? value.GetValue("LastDocEntry", "").Split(';').Where(f => !String.IsNullOrEmpty(f)).Distinct() : new[] { docEntry };
+            foreach (var entry in entries)
+            {
+                var udo = (Connection.PFCompany as CylaLia.ProcessForce.API.IProcessForceCompany).CreatePFObject(CylaLia.ProcessForce.API.Core.ObjectTypes.pf_PickReceipt) as CylaLia.ProcessForce.API.Documents.PickReceipt.IPickReceipt;
+                udo.GetByKey(entry);
+                HelperUDF.Manager.SaveUDFForPickReceiptDoc(udo, value.UserFields);
+                if (udo.Update() != 0) throw new Exception(Connection.Company.GetLastErrorDescription());
+            }
+        }
     }
 }

@@ -238,5 +238,20 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
 
             return ResponseTools.GetResponse(value, HttpStatusCode.OK);
         }
+
+        /// A new batch number for the row's item from the add-on's generator (with its manufacturing order and pick receipt numbers).
+        private string GenerateNewBatch(BusinessItem value) =>
+            DocumentsTools.GenBatchNumber(Connection, value.GetValue<string>("ItemCode"), value.GetValue<string>("Classification"), value.GetValue("Revision", ""),
+                value.GetValue("RevisionName", ""), false, value.GetValue("MorDocNum", ""), value.GetValue("DocNum", ""))?.DistNumber;
+
+        /// The batch row's extra field: what the PFPickReceiptPickBatchExtraFieldSqlQuery query gives for the row (shown only when it gives something).
+        private void SetExtraFieldForBatch(BusinessItem value)
+        {
+            var sqlquery = CustomConfiguration.ReadValue("PFPickReceiptPickBatchExtraFieldSqlQuery");
+            if (String.IsNullOrEmpty(sqlquery)) return;
+            var extraField = Connection.ExecuteScalar<object>(CylaLia.Tools.SQL.SQLTools.Manager.GetSQLQuery(Connection, sqlquery, value, null, null, value.UserFields));
+            value["ShowExtraField"] = !String.IsNullOrEmpty(extraField?.ToString());
+            if (!String.IsNullOrEmpty(extraField?.ToString())) value["ExtraField"] = extraField;
+        }
     }
 }

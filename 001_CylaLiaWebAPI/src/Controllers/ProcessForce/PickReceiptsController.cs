@@ -42,6 +42,9 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
     [TimeActionFilter]
     public partial class PickReceiptsController : CylaLia.Base.BaseController
     {
+        private static readonly XmlSerializer serWorkflow = new XmlSerializer(typeof(Workflow));
+        private static readonly XmlSerializer serBusinessobject = new XmlSerializer(typeof(BusinessObject));
+
         /// <summary>
         ///     Get Pick Receipt workflow for ProcessForce Manufacturing Order
         /// </summary>
@@ -173,7 +176,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
         {
             string query = CustomQueryManager.Manager.GetQuery(Connection, Request, TransactionWMS.PFPickReceipt,
                 QueryTypeEnum.OpenPickReceipts, value,
-                businessProperties: value.UserFields);
+                userFields: value.UserFields);
 
             return ResponseTools.GetListResponse(Request, "OpenPickReceiptList", query, pageSize, page);
         }
@@ -223,7 +226,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
 
                 // Last() is the container just added above; user fields come from the base
                 // document line identified by DocEntry and LineNum.
-                newItem.Properties.Last().UserFields.Header.AddRange(CylaLia.Base.UDF.UDFLoading.Manager.GetUDFBaseDocLine(conn, ConfigTransactionType.PF_PickReceipt, item.Header["DocEntry"], item.Header["LineNum"]));
+                newItem.Properties.Last().UserFields.AddRange(CylaLia.Base.UDF.UDFLoading.Manager.GetUDFBaseDocLine(conn, ConfigTransactionType.PF_PickReceipt, item.Header["DocEntry"], item.Header["LineNum"]).Header);
                 BusinessItemTools.AddFirstLocationProperty(TransactionWMS.PFPickReceipt, newItem.Properties.Last(), conn, item.Header["ItemCode"], item.Header["WhsCode"],
                     binEnabledCached.BinEnabled(conn, item.Header["WhsCode"]));
                 ExtraFieldConfigReader.LoadExtraFieldsValueToLine(TransactionWMS.PFPickReceipt, value, newItem.Properties.Last(), conn);
@@ -303,13 +306,13 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
             BinEnabledCached binEnabledCached = new BinEnabledCached();
             summaryItems.ForEach(item =>
             {
-                var businessPropertie = CylaLia.WebAPI.Tools.ControllerTools.PFPickReceipt.Manager.GetBusinessPropertiesFromItem(item, connection);
-                businessPropertie.UserFields.Header.AddRange(CylaLia.Base.UDF.UDFLoading.Manager.GetUDFBaseDocLine(connection, ConfigTransactionType.PF_PickReceipt, item.Header["DocEntry"], item.Header["LineNum"]));
+                var businessPropertie = new SubBusinessItemContainer { Properties = CylaLia.WebAPI.Tools.ControllerTools.PFPickReceipt.Manager.GetBusinessPropertiesFromItem(item, connection) };
+                businessPropertie.UserFields.AddRange(CylaLia.Base.UDF.UDFLoading.Manager.GetUDFBaseDocLine(connection, ConfigTransactionType.PF_PickReceipt, item.Header["DocEntry"], item.Header["LineNum"]).Header);
 
                 BusinessItemTools.AddFirstLocationProperty(TransactionWMS.PFPickReceipt, businessPropertie, connection, item.Header["ItemCode"], item.Header["WhsCode"],
                     binEnabledCached.BinEnabled(connection, item.Header["WhsCode"]));
                 ExtraFieldConfigReader.LoadExtraFieldsValueToLine(TransactionWMS.PFPickReceipt, value, businessPropertie, connection);
-                var quantityOnPickAndOpenQuantitys = new HelperQty(typeof(HelperQty), value, businessPropertie, connection, item.Header["ItemCode"], item.Header["WMSLineNum"]);
+                var quantityOnPickAndOpenQuantitys = new HelperQty(typeof(HelperQty), value, businessPropertie.Properties, connection, item.Header["ItemCode"], item.Header["WMSLineNum"]);
                 quantityOnPickAndOpenQuantitys.SetQuantityProperty();
             });
             // The already fetched page and both counts are handed over so the list is not queried

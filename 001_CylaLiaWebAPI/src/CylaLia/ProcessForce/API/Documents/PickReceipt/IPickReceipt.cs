@@ -10,5 +10,7 @@ namespace CylaLia.ProcessForce.API.Documents.PickReceipt
         PickReceiptPickedItems PickedItems { get; }
         PickReceiptBinAllocations BinAllocations { get; }
         PickReceiptRelations Relations { get; }
+        /// The ERP documents the add-on made when the pick receipt was last saved.
+        System.Collections.Generic.IEnumerable<DocumentReference> GetCreatedDocumentReferences();
     }
 }

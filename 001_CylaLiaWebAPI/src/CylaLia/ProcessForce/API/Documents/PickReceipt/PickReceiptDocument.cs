@@ -18,6 +18,9 @@ namespace CylaLia.ProcessForce.API.Documents.PickReceipt
         public PickReceiptBinAllocations BinAllocations => bins ?? (bins = new PickReceiptBinAllocations(this));
         public PickReceiptRelations Relations => relations ?? (relations = new PickReceiptRelations(this));
 
+        /// The stand-in posts no documents of its own when a pick receipt is saved (no automatic receipt), so it has none to name.
+        public System.Collections.Generic.IEnumerable<DocumentReference> GetCreatedDocumentReferences() => new DocumentReference[0];
+
         protected override void Loaded()
         {
             required = null;
