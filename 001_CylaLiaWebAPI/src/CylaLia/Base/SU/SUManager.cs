@@ -117,6 +117,19 @@ namespace CylaLia.Base.SU
             return su;
         }
 
+        /// Takes back the last numOfCreates picks put into the stored unit: its last numOfCreates content rows (batch/serial or item rows) are removed
+        /// and the unit saved again; gives the register lines of what was taken out.
+        public List<SimpleBusinessItem> UndoLastSU(BusinessItem parent, string suCode, int numOfCreates)
+        {
+            var su = GetSU(suCode, false);
+            if (su == null || numOfCreates <= 0) return new List<SimpleBusinessItem>();
+            var rows = Rows(su.Childs[0].Properties);
+            var items = rows.Where(r => r.GetValue<string>("ItemType") != "SU").ToList();
+            foreach (var r in items.Skip(Math.Max(0, items.Count - numOfCreates)).ToList()) rows.Remove(r);
+            su.Childs[0].Properties = rows;
+            return SaveSU(su);
+        }
+
         /// The inventory-register lines of the unit's content as it stands against its stored content (all of it for a new unit).
         public IEnumerable<SimpleBusinessItem> GetIREntries(LicensePlate su)
         {
