@@ -7,6 +7,7 @@ namespace CylaLia.ProcessForce.API.Documents.PickReceipt
     {
         int U_LineNum { get; set; }
         string U_ItemCode { get; set; }
+        string U_WhsCode { get; set; }
         double U_PickedQty { get; set; }
         double U_Price { get; set; }
         string U_Classification { get; set; }

@@ -1,0 +1,53 @@
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Backend.Tests
+{
+    /// <summary>The manufacturing add-on's pick receipts (A50): a scanned pick receipt opens with what is left to receive of its lines.</summary>
+    public class PickReceiptTests
+    {
+        public PickReceiptTests() => TestDatabase.EnsureCreated();
+
+        private static string Put(string url, string json, string token = null)
+        {
+            using (var client = ServiceHost.Client(token ?? ServiceHost.Register()))
+                return client.PutAsync(url, new StringContent(json, Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
+        }
+
+        [Fact]
+        public void A50_ScannedPickReceiptListsItsProductsWithWhatIsLeftToReceive()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('GIPR', 'Pick receipts') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""InvntryUom"") VALUES ('GI-PR-P', 'Received product', 'pcs') ON CONFLICT DO NOTHING;
+                DELETE FROM ""@CT_PF_OMOR"" WHERE ""DocEntry"" = 9531; DELETE FROM ""@CT_PF_OPRE"" WHERE ""DocEntry"" IN (9531, 9532);
+                DELETE FROM ""@CT_PF_PRE1"" WHERE ""DocEntry"" = 9531; DELETE FROM ""@CT_PF_PRE2"" WHERE ""DocEntry"" = 9531;
+                INSERT INTO ""@CT_PF_OMOR"" (""DocEntry"", ""DocNum"", ""U_Status"", ""U_ItemCode"", ""U_PlannedQty"") VALUES (9531, 9531, 'RL', 'GI-PR-P', 5);
+                INSERT INTO ""@CT_PF_OPRE"" (""DocEntry"", ""DocNum"", ""U_Status"") VALUES (9531, 9531, 'O'), (9532, 9532, 'C');
+                INSERT INTO ""@CT_PF_PRE1"" (""DocEntry"", ""LineId"", ""U_LineNum"", ""U_BaseEntry"", ""U_BaseLineNo"", ""U_ItemCode"", ""U_WhsCode"", ""U_PlannedQty"", ""U_PickedQty"")
+                    VALUES (9531, 1, 0, 9531, 0, 'GI-PR-P', 'GIPR', 5, 2);
+                INSERT INTO ""@CT_PF_PRE2"" (""DocEntry"", ""LineId"", ""U_LineNum"", ""U_ReqItmLn"", ""U_ItemCode"", ""U_Quantity"", ""U_Receipted"") VALUES (9531, 1, 0, 0, 'GI-PR-P', 1, 'Y');");
+            string token = ServiceHost.Register();
+            string Scan(string code) => "{\"BusinessItem\":{\"Header\":[{\"Name\":\"TransactionWMS\",\"Value\":" + (int)CylaLia.Tools.Documents.TransactionWMS.PFPickReceipt +
+                "}]},\"ScannerData\":{\"RawData\":\"" + code + "\"}}";
+            JToken Value(JToken line, string name) => line.First(p => (string)p["Name"] == name)["Value"];
+
+            // The one product line: 2 picked of the 4 left (5 planned, 1 received already).
+            var items = JObject.Parse(Put("api/PFPickReceipts/Scanner/SelectPickReceipt", Scan("9531"), token))["Childs"][0]["Properties"];
+            var line = Assert.Single(items)["Properties"];
+            Assert.Equal("GI-PR-P", (string)Value(line, "ItemCode"));
+            Assert.Equal(4d, (double)Value(line, "OpenQuantity"));
+            Assert.Equal("2/4", (string)Value(line, "DisplayQty"));
+            Assert.Equal(9531, (int)Value(line, "MorDocEntry"));
+
+            // The details route gives the same line for the receipt's id.
+            var details = JObject.Parse(Put("api/PickReceipts/Details?id=9531", "{\"Header\":[]}", token))["Childs"][0]["Properties"];
+            Assert.Equal("2/4", (string)Value(Assert.Single(details)["Properties"], "DisplayQty"));
+
+            // A closed pick receipt is not found.
+            Assert.Contains("Not valid Pick Receipt number scanned", Put("api/PFPickReceipts/Scanner/SelectPickReceipt", Scan("9532"), token));
+        }
+    }
+}
