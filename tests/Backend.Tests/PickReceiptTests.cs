@@ -7,6 +7,7 @@ using Xunit;
 namespace Backend.Tests
 {
     /// <summary>The manufacturing add-on's pick receipts (A50): a scanned pick receipt opens with what is left to receive of its lines.</summary>
+    [Collection("003")] // the posting marks the manufacturing add-on installed (OUTB), as SettingsTests' install test does
     public class PickReceiptTests
     {
         public PickReceiptTests() => TestDatabase.EnsureCreated();
@@ -48,6 +49,28 @@ namespace Backend.Tests
 
             // A closed pick receipt is not found.
             Assert.Contains("Not valid Pick Receipt number scanned", Put("api/PFPickReceipts/Scanner/SelectPickReceipt", Scan("9532"), token));
+        }
+
+        [Fact]
+        public void A50_PostedPickReceiptBecomesAGoodsReceiptOfItsReceivedBatch()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('GIPR', 'Pick receipts') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManBtchNum"") VALUES ('GI-PR-B', 'Batch product', 'Y') ON CONFLICT DO NOTHING;
+                DELETE FROM ""@CT_PF_OPRE"" WHERE ""DocEntry"" = 9541; DELETE FROM ""@CT_PF_PRE1"" WHERE ""DocEntry"" = 9541; DELETE FROM ""@CT_PF_PRE2"" WHERE ""DocEntry"" = 9541;
+                INSERT INTO ""@CT_PF_OPRE"" (""DocEntry"", ""DocNum"", ""U_Status"") VALUES (9541, 9541, 'O');
+                INSERT INTO ""@CT_PF_PRE1"" (""DocEntry"", ""LineId"", ""U_LineNum"", ""U_ItemCode"", ""U_WhsCode"", ""U_PlannedQty"", ""U_PickedQty"") VALUES (9541, 1, 0, 'GI-PR-B', 'GIPR', 5, 3);
+                INSERT INTO ""@CT_PF_PRE2"" (""DocEntry"", ""LineId"", ""U_LineNum"", ""U_ReqItmLn"", ""U_ItemCode"", ""U_Quantity"", ""U_Receipted"", ""U_BnDistNumber"")
+                    VALUES (9541, 1, 0, 0, 'GI-PR-B', 3, 'N', 'GI-PRB-1');");
+            string body = "{\"Header\":[{\"Name\":\"DocEntry\",\"Value\":9541},{\"Name\":\"Series\",\"Value\":\"-1\"},{\"Name\":\"JESeries\",\"Value\":1}]}";
+            TestDatabase.Execute(@"INSERT INTO ""OUTB"" (""TableName"") VALUES ('CT_PF_OMOR')");
+            try
+            {
+                using (var client = ServiceHost.Client(ServiceHost.Register()))
+                    Assert.Contains("successfully created", client.PostAsync("api/PickReceipts", new StringContent(body, Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
+            }
+            finally { TestDatabase.Execute(@"DELETE FROM ""OUTB"" WHERE ""TableName"" = 'CT_PF_OMOR'"); }
+            Assert.Equal(3m, TestDatabase.Scalar(@"SELECT T1.""Quantity"" FROM ""OBTN"" T0 JOIN ""OBTQ"" T1 ON T1.""MdAbsEntry"" = T0.""AbsEntry"" WHERE T0.""DistNumber"" = 'GI-PRB-1' AND T1.""WhsCode"" = 'GIPR'"));
+            Assert.Equal("Y", TestDatabase.Scalar(@"SELECT ""U_Receipted"" FROM ""@CT_PF_PRE2"" WHERE ""DocEntry"" = 9541"));
         }
     }
 }

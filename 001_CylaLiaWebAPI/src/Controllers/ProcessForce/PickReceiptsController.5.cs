@@ -23,7 +23,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
     {
         #region Private Fields
 
-        private static Logger _log;
+        private static Logger _log = LogManager.GetLogger("CylaLia WMS Server");
 
         #endregion Private Fields
 
