@@ -201,7 +201,7 @@ CREATE TABLE IF NOT EXISTS "@CT_PF_OABT" ("DocEntry" int PRIMARY KEY, "Code" var
 ALTER TABLE "@CT_PF_OABT" ADD COLUMN IF NOT EXISTS "U_Status" int DEFAULT 0, ADD COLUMN IF NOT EXISTS "U_QCStatus" int DEFAULT 0;
 -- The add-on's configuration (one row; U_AutoIssue Y: the add-on issues picked components itself).
 CREATE TABLE IF NOT EXISTS "@CT_PF_CONFIG" ("Code" varchar(50) PRIMARY KEY, "U_AutoIssue" char(1) DEFAULT 'N');
-ALTER TABLE "@CT_PF_CONFIG" ADD COLUMN IF NOT EXISTS "U_AutoReceipt" char(1) DEFAULT 'N';
+ALTER TABLE "@CT_PF_CONFIG" ADD COLUMN IF NOT EXISTS "U_AutoReceipt" char(1) DEFAULT 'N', ADD COLUMN IF NOT EXISTS "U_BatchCreate" char(1) DEFAULT 'N';
 -- The add-on's one configuration row, as it is installed.
 INSERT INTO "@CT_PF_CONFIG" ("Code") VALUES ('1') ON CONFLICT DO NOTHING;
 -- Pick receipts (@CT_PF_OPRE): items to receive (PRE1, U_BaseEntry the manufacturing order), items received with their batch/serial
