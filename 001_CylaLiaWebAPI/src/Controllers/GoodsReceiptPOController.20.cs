@@ -197,7 +197,7 @@ namespace CylaLia.WebAPI.Controllers
                 // earlier options response; anything else makes int.Parse throw.
                 int lineId = int.Parse(scannerAdditionalInfo);
 
-// The chosen line is opened for editing (SetEditLineQty takes the line, not the scan's values).
+                // The chosen line is opened for editing (SetEditLineQty takes the line, not the scan's values).
                 return SetEditLineQty(DocumentBusinessItem, lineId);
             }
 
