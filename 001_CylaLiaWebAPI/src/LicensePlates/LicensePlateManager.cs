@@ -102,12 +102,9 @@ namespace CylaLia.WebAPI.LicensePlates
         public static List<string> GetRootSUCodes(WMSConnection conn, IEnumerable<string> suCodes) =>
             suCodes.Select(code =>
             {
-                for (int depth = 0; depth < 100; depth++)
-                {
-                    var parent = conn.ExecuteScalar<string>("SELECT \"U_Parent\" FROM \"@CT_WMS_OSTU\" WHERE \"U_Code\" = @p0", WMSConnection.Args(code));
-                    if (string.IsNullOrEmpty(parent)) break;
+                string parent;
+                while (!string.IsNullOrEmpty(parent = conn.ExecuteScalar<string>("SELECT \"U_Parent\" FROM \"@CT_WMS_OSTU\" WHERE \"U_Code\" = @p0", WMSConnection.Args(code))))
                     code = parent;
-                }
                 return code;
             }).Distinct().ToList();
 

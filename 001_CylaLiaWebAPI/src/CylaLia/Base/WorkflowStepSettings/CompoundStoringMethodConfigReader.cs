@@ -9,12 +9,9 @@ namespace CylaLia.Base.WorkflowStepSettings
     {
         readonly WMSConnection conn;
 
-        public TransactionWMS Transaction { get; }
-
         public CompoundStoringMethodConfigReader(WMSConnection conn, TransactionWMS transaction)
         {
             this.conn = conn;
-            Transaction = transaction;
         }
 
         public string GetManageType(string itemCode) => conn.GetManageType(itemCode);
