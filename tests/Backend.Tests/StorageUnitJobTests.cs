@@ -69,6 +69,29 @@ namespace Backend.Tests
             Assert.Equal(5m, TestDatabase.Scalar(@"SELECT T1.""U_Quantity"" FROM ""@CT_WMS_OSTU"" T0 JOIN ""@CT_WMS_STU1"" T1 ON T1.""Code"" = T0.""Code"" WHERE T0.""U_Code"" = 'SUJ39' AND T1.""U_ItemCode"" = 'SUJ-I1'"));
         }
 
+        [Fact] // A19: the units the SU wizard built for a receipt are saved and become the receipt's "STU" lines
+        public void A19_WizardFromReceiptSavesItsUnitsAndPutsThemOnTheReceipt()
+        {
+            Unit("SUJ19X", "O", "SUJW", 1);
+            TestDatabase.Execute(@"DELETE FROM ""@CT_WMS_STU1"" WHERE ""Code"" = 'SUJ19'; DELETE FROM ""@CT_WMS_OSTU"" WHERE ""U_Code"" = 'SUJ19';");
+            var su = new LicensePlate();
+            su["SUCode"] = "SUJ19";
+            su["WhsCode"] = "SUJW";
+            su["SSCC"] = "SSCC-J19";
+            su.Childs.Add(new SubBusinessItem());
+            su.Childs[0].Properties.Add(Line(4));
+            su.Childs[0].Properties[0]["OpenQuantity"] = 6d;
+            su.Childs[0].Properties[0]["UoM"] = "pcs";
+            var doc = new BusinessItem();
+            doc["TransactionWMS"] = (int)TransactionWMS.GoodsReceiptPO;
+            var wizard = new BusinessItem();
+            wizard.LicensePlates.Add(su);
+            var r = Put("api/su/SUWizard/FromGRPOFinish", new BusinessItemPlaceholder { BusinessItems = { doc, wizard } });
+            var lines = r.Content.ReadAsAsync<BusinessItem>().Result.Childs[0].Properties;
+            Assert.Contains(lines, l => l.GetValue<string>("ItemCode") == "SUJ19" && l.GetValue<string>("UoM") == "STU");
+            Assert.Equal(4m, TestDatabase.Scalar(@"SELECT T1.""U_Quantity"" FROM ""@CT_WMS_OSTU"" T0 JOIN ""@CT_WMS_STU1"" T1 ON T1.""Code"" = T0.""Code"" WHERE T0.""U_Code"" = 'SUJ19' AND T1.""U_ItemCode"" = 'SUJ-I1'"));
+        }
+
         [Fact]
         public void A39_NewSUFinishSavesABaseSUAndLeavesOtherDocumentsUnsaved()
         {
