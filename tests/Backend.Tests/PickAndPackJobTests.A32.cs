@@ -12,17 +12,24 @@ namespace Backend.Tests
 {
     public partial class PickAndPackJobTests
     {
+        /// A new storage unit in warehouse PPSW{n} holding qty of item PPS-I{n}, saved.
+        private static LicensePlate SavedUnit(int n, double qty)
+        {
+            TestDatabase.Execute($@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('PPS-I{n}', 'Item PPS-I{n}') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('PPSW{n}', 'W PPSW{n}') ON CONFLICT DO NOTHING;");
+            var conn = TestDatabase.OpenConnection();
+            var su = CylaLia.WebAPI.LicensePlates.LicensePlateManager.GetNewLicensePlate(conn, true, "CT_WMS_OSTU", "", "", "PPSW" + n);
+            var content = new SubBusinessItemContainer();
+            content["ItemCode"] = "PPS-I" + n; content["Quantity"] = qty; content["WhsCode"] = "PPSW" + n;
+            su.Childs[0].Properties.Add(content);
+            new CylaLia.Base.SU.SUManager(conn).SaveSU(su);
+            return su;
+        }
+
         [Fact]
         public void A32_AScannedUnitComesWithItsWholeContentSelectedToPick()
         {
-            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('PPS-I1', 'Item PPS-I1') ON CONFLICT DO NOTHING;
-                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('PPSW1', 'W PPSW1') ON CONFLICT DO NOTHING;");
-            var conn = TestDatabase.OpenConnection();
-            var su = CylaLia.WebAPI.LicensePlates.LicensePlateManager.GetNewLicensePlate(conn, true, "CT_WMS_OSTU", "", "", "PPSW1");
-            var content = new CylaLia.WebAPI.Model.BusinessItem.SubBusinessItemContainer();
-            content["ItemCode"] = "PPS-I1"; content["Quantity"] = 4d; content["WhsCode"] = "PPSW1";
-            su.Childs[0].Properties.Add(content);
-            new CylaLia.Base.SU.SUManager(conn).SaveSU(su);
+            var su = SavedUnit(1, 4);
             string suCode = su["SUCode"];
             string doc = Header(("TransactionWMS", (int)TransactionWMS.SUPicking)).TrimEnd('}') + ",\"WorkflowID\":\"PPS-WF1\",\"Childs\":[{\"Id\":\"Items\",\"Properties\":[]}]}";
             string Scan(string raw) => "{\"ScannerData\":{\"RawData\":\"" + raw + "\",\"ScannerValue\":\"" + raw + "\"},\"BusinessItem\":" + doc + ",\"PlaceHolder\":{\"BusinessItems\":[" + doc + "]}}";
@@ -39,14 +46,8 @@ namespace Backend.Tests
         [Fact]
         public void A32_SavingAPickedUnitRegistersItAsLeavingForTheDocument()
         {
-            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('PPS-I2', 'Item PPS-I2') ON CONFLICT DO NOTHING;
-                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('PPSW2', 'W PPSW2') ON CONFLICT DO NOTHING;");
+            var su = SavedUnit(2, 2);
             var conn = TestDatabase.OpenConnection();
-            var su = CylaLia.WebAPI.LicensePlates.LicensePlateManager.GetNewLicensePlate(conn, true, "CT_WMS_OSTU", "", "", "PPSW2");
-            var content = new SubBusinessItemContainer();
-            content["ItemCode"] = "PPS-I2"; content["Quantity"] = 2d; content["WhsCode"] = "PPSW2";
-            su.Childs[0].Properties.Add(content);
-            new CylaLia.Base.SU.SUManager(conn).SaveSU(su);
             var doc = new BusinessItem();
             doc["TransactionWMS"] = (int)TransactionWMS.SUPicking; doc["DocEntry"] = 93201; doc["DocType"] = 1;
             var line = new SubBusinessItemContainer();

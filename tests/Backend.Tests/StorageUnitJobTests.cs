@@ -34,6 +34,18 @@ namespace Backend.Tests
             return l;
         }
 
+        /// A unit SUCode in warehouse SUJW (SSCC "SSCC-J" and the code's digits) holding a line of qty.
+        private static LicensePlate NewUnit(string code, double qty)
+        {
+            var su = new LicensePlate();
+            su["SUCode"] = code;
+            su["WhsCode"] = "SUJW";
+            su["SSCC"] = "SSCC-J" + code.Substring(3);
+            su.Childs.Add(new SubBusinessItem());
+            su.Childs[0].Properties.Add(Line(qty));
+            return su;
+        }
+
         private static HttpResponseMessage Put(string url, object body) => ServiceHost.Client(ServiceHost.Register()).PutAsJsonAsync(url, body).Result;
 
         private static string Text(HttpResponseMessage r) => r.Content.ReadAsStringAsync().Result;
@@ -51,12 +63,7 @@ namespace Backend.Tests
         {
             Unit("SUJ39X", "O", "SUJW", 1);
             TestDatabase.Execute(@"DELETE FROM ""@CT_WMS_STU1"" WHERE ""Code"" = 'SUJ39'; DELETE FROM ""@CT_WMS_OSTU"" WHERE ""U_Code"" = 'SUJ39';");
-            var su = new LicensePlate();
-            su["SUCode"] = "SUJ39";
-            su["WhsCode"] = "SUJW";
-            su["SSCC"] = "SSCC-J39";
-            su.Childs.Add(new SubBusinessItem());
-            su.Childs[0].Properties.Add(Line(5));
+            var su = NewUnit("SUJ39", 5);
             var doc = new BusinessItem();
             doc["TransactionWMS"] = (int)TransactionWMS.SUAssembly;
             doc.Childs.Add(new SubBusinessItem { Id = "SUList" });
@@ -74,12 +81,7 @@ namespace Backend.Tests
         {
             Unit("SUJ19X", "O", "SUJW", 1);
             TestDatabase.Execute(@"DELETE FROM ""@CT_WMS_STU1"" WHERE ""Code"" = 'SUJ19'; DELETE FROM ""@CT_WMS_OSTU"" WHERE ""U_Code"" = 'SUJ19';");
-            var su = new LicensePlate();
-            su["SUCode"] = "SUJ19";
-            su["WhsCode"] = "SUJW";
-            su["SSCC"] = "SSCC-J19";
-            su.Childs.Add(new SubBusinessItem());
-            su.Childs[0].Properties.Add(Line(4));
+            var su = NewUnit("SUJ19", 4);
             su.Childs[0].Properties[0]["OpenQuantity"] = 6d;
             su.Childs[0].Properties[0]["UoM"] = "pcs";
             var doc = new BusinessItem();
