@@ -28,8 +28,9 @@ namespace CylaLia.WebAPI.Controllers
             int pickAbs = line.GetValue<int>("PickAbsEntry"), pickLine = line.GetValue<int>("PickLineNum");
             bool salesUoM = line.GetValue("SalesUoMFromBaseDocument", false);
             double numPerMsr = salesUoM ? line.GetValue("NumPerMsr", 1d) : 1d;
-            double picked = conn.ExecuteScalar<double>("SELECT \"PickQtty\" FROM \"PKL1\" WHERE \"AbsEntry\" = @p0 AND \"PickEntry\" = @p1", WMSConnection.Args(pickAbs, pickLine)) / numPerMsr;
-            line["OpenQuantity"] = conn.ExecuteScalar<double>("SELECT \"RelQtty\" FROM \"PKL1\" WHERE \"AbsEntry\" = @p0 AND \"PickEntry\" = @p1", WMSConnection.Args(pickAbs, pickLine)) / numPerMsr;
+            var stored = conn.ExecuteMultiFieldQuery("SELECT \"PickQtty\", \"RelQtty\" FROM \"PKL1\" WHERE \"AbsEntry\" = @p0 AND \"PickEntry\" = @p1", WMSConnection.Args(pickAbs, pickLine));
+            double picked = stored.Header.GetValue("PickQtty", 0d) / numPerMsr;
+            line["OpenQuantity"] = stored.Header.GetValue("RelQtty", 0d) / numPerMsr;
             line["Quantity"] = picked;
             line.SubLines.Clear();
             DocumentsTools.PickAndPack.Manager.FillLineDetails(conn, line, salesUoM, bip.GetValue("AllowPickListWithEmptyBinLocations", false), out _);
