@@ -82,6 +82,10 @@ namespace CylaLia.Connection
 
         /// The company database and its DI connection are the connection itself.
         public WMSConnection SBODataBase => this;
+        public WMSConnection Connection => this;
+        public WMSConnection Database => this;
+        public WMSConnection WMSCompany => this;
+        public SAPDBServerType ServerType => IsHana ? SAPDBServerType.dst_HANADB : SAPDBServerType.dst_POSTGRESQL;
         public WMSConnection SboConnection => this;
         public WMSConnection DiServerConnection => this;
 
@@ -158,6 +162,7 @@ namespace CylaLia.Connection
         public T ExecuteQuery<T>(string sql) => ExecuteScalar<T>(sql);
 
         public void ExecuteNonquery(string sql) => ExecuteQuery(sql);
+        public void ExecuteNonQuery(string sql) => ExecuteNonquery(sql);
 
         public void ExecuteNonquery(string sql, IDictionary<string, object> parameters) => ExecuteQuery(sql, parameters);
 

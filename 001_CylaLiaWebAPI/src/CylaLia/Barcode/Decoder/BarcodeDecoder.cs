@@ -6,7 +6,7 @@ using System.Linq;
 namespace CylaLia.Barcode.Decoder
 {
     /// Splits a scan into its values: GS1 application identifiers ("]C1..." / FNC1 / "(01)...(10)..."), Odette data identifiers ("[)>..."), or the plain code.
-    public class BarcodeDecoder
+    public partial class BarcodeDecoder
     {
         private const char GS = '\u001d';
         private static readonly Dictionary<string, int> FixedLengths = new Dictionary<string, int>

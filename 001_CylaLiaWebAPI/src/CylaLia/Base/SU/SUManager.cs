@@ -53,6 +53,9 @@ namespace CylaLia.Base.SU
 
         public WMSConnection Connection { get; set; }
 
+        /// The transaction type's parameters that steer where units go, read from the custom configuration.
+        public TransactionTypeParameters DestinationLogicOwner => new TransactionTypeParameters(Connection);
+
         private GeneralService Service => Connection.Company.GetCompanyService().GetGeneralService(Table);
 
         /// The stored row of a storage unit found by its code or SSCC (with its content lines), or null.
