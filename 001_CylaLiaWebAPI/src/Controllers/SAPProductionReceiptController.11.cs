@@ -1,28 +1,24 @@
 using CylaLia.Base;
 using CylaLia.Barcode.Decoder;
 using CylaLia.Barcode.Decoder.Data;
-using CylaLia.Base.Extensions.CFL;
 using CylaLia.Base.Extensions.Items;
 using CylaLia.Base.Extensions.Warehouse;
-using CylaLia.Tools.WMSConfiguration.FormattingSapSettings;
-using CylaLia.WebAPI.Common;
 using CylaLia.WebAPI.ConnectionManagement;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
-using CylaLia.WebAPI.Model.BusinessItem.Decoders;
-using CylaLia.WebAPI.Model.BusinessItem.QueryGenerator.Filters;
 using CylaLia.WebAPI.Model.DataContracts;
 using CylaLia.WebAPI.Model.Printer;
-using CylaLia.WebAPI.Tools.ControllerTools;
 using CylaLia.WMS.API;
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Web.Http;
 using WMSModel = CylaLia.WebAPI.Model;
+using DataContracts = CylaLia.WebAPI.Model.DataContracts;
 
 namespace CylaLia.WebAPI.Controllers
 {
@@ -30,7 +26,7 @@ namespace CylaLia.WebAPI.Controllers
     [System.Web.Mvc.SessionState(System.Web.SessionState.SessionStateBehavior.Disabled)]
     public partial class SAPProductionReceiptController : BaseController
     {
-        [HttpPost]
+        [HttpPost, Route("api/SAPProductionReceipt/AddToDocument")]
         public IHttpActionResult AddToDocument([FromBody] ProductionReceiptDataContract document)
         {
             try
@@ -567,7 +563,7 @@ namespace CylaLia.WebAPI.Controllers
                     // This runs after the print attempt, whether printing succeeded or not,
                     // because print errors are caught and logged above. It sits outside that try,
                     // so its own exceptions are not logged here.
-                    CylaLia.WebAPI.Tools.ControllerTools.Common.Manager.GenerateAdditionalBatchDetails(conn, sapProductionReceiptDocEntry, receiptTransactionType);
+                    CylaLia.WebAPI.Tools.ControllerTools.Common.Manager.GenerateAdditionalBatchDetails(conn, sapProductionReceiptDocEntry.ToString(), receiptTransactionType);
                 }));
                 tprint.Start();
                 // Gives up the current time slice so the new thread has a chance to start before

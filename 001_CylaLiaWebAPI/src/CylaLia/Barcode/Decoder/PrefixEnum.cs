@@ -1,0 +1,8 @@
+namespace CylaLia.Barcode.Decoder
+{
+    /// The values a decoder's prefix marks in a barcode.
+    public enum PrefixEnum
+    {
+        TransactionNumber
+    }
+}
