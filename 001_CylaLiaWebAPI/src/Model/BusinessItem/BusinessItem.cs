@@ -6,13 +6,37 @@ using Newtonsoft.Json;
 namespace CylaLia.WebAPI.Model.BusinessItem
 {
     /// A document or object as the clients send it: header values, groups of lines, storage units and user fields.
-    public class BusinessItem : BusinessItemBase
+    public class BusinessItem : BusinessItemBase, IBusinessItem
     {
         public string WorkflowID { get; set; }
         public List<SubBusinessItem> Childs { get; set; } = new List<SubBusinessItem>();
         public List<LicensePlate> LicensePlates { get; set; } = new List<LicensePlate>();
 
         public BusinessItem() { }
+
+        /// An empty item that keeps the connection it was made for.
+        public BusinessItem(CylaLia.Connection.WMSConnection conn) { ConnectionContext = conn; }
+
+        [JsonIgnore]
+        public CylaLia.Connection.WMSConnection ConnectionContext { get; }
+
+        /// Items nested under this item (a unit's lines and related units); left out of JSON when empty.
+        public List<BusinessItem> SubElements { get; set; } = new List<BusinessItem>();
+        public bool ShouldSerializeSubElements() => SubElements?.Count > 0;
+
+        [JsonIgnore]
+        public string Code { get => GetValue<string>("Code"); set => SetValue("Code", value); }
+
+        /// The groups of lines by their Id: the groups of Childs (a view; the lines are the groups' own).
+        [JsonIgnore]
+        public SubItemCollection SubItems => new SubItemCollection(Childs);
+
+        /// Listeners told that a sub item changed (null = none).
+        [JsonIgnore]
+        public System.EventHandler OnSubItemModified { get; set; }
+
+        /// The path of a sub item inside item as the listeners get it.
+        public static string GetTrackingPath(BusinessItem item, string path) => (item?.WorkflowID ?? "BusinessItem") + "." + path;
 
         /// A copy with lists of its own holding the source's entries.
         public BusinessItem(BusinessItem source)
@@ -64,6 +88,12 @@ namespace CylaLia.WebAPI.Model.BusinessItem
         /// The document lines (the first group of Childs; a detached empty list when there is none).
         [JsonIgnore]
         public List<SubBusinessItemContainer> Lines => Childs.Count > 0 ? Childs[0].Properties : new List<SubBusinessItemContainer>();
+
+        [JsonIgnore]
+        public List<SubBusinessItemContainer> LinesOfBusinessType => Lines;
+
+        [JsonIgnore]
+        public List<SubBusinessItemContainer> Rows => Lines;
 
         /// Throws when a required value (of the header, the lines or the storage units) is empty.
         public void ValidateData()

@@ -27,6 +27,9 @@ namespace CylaLia.WebAPI.Model.BusinessItem
         /// A line kept as a value under its Id.
         public void Add(SubBusinessItemContainer line) => Add(new BusinessProperty(line.Id, line));
 
+        /// Adds a property of that name and value with the data type given as its number.
+        public void Add(string name, object value, int dataType) => Add(new BusinessProperty(name, value) { DataType = (PropertyDataType)dataType });
+
         public BusinessProperty GetProperty(string name) => Find(p => string.Equals(p.Name, name, StringComparison.InvariantCultureIgnoreCase));
         public bool ContainsKey(string name) => GetProperty(name) != null;
         public T GetValue<T>(string name) => BusinessProperty.Convert<T>((object)GetProperty(name)?.Value);

@@ -41,6 +41,27 @@ namespace CylaLia.WebAPI.Model.BusinessItem
         [JsonIgnore] public string LicensePlateNumber { get => GetValue(nameof(SUCode), ""); set => SetValue(nameof(SUCode), value); }
         [JsonIgnore] public string LicensePlateCode { get => LicensePlateNumber; set => LicensePlateNumber = value; }
         [JsonIgnore] public bool Save { get => GetValue<bool>(nameof(Save)); set => SetValue(nameof(Save), value); }
+        [JsonIgnore] public double Height { get => GetValue<double>(nameof(Height)); set => SetValue(nameof(Height), value); }
+        [JsonIgnore] public double Weight { get => GetValue<double>(nameof(Weight)); set => SetValue(nameof(Weight), value); }
+
+        /// The other codes or labels attached to the plate (null when none).
+        [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
+        public System.Collections.Generic.List<string> Attachments { get; set; }
+
+        /// The unit's containers (e.g. a "BinToBin" move added to it).
+        [JsonIgnore] public SubBusinessItemContainers AllContainers { get; } = new SubBusinessItemContainers();
+
+        /// A unit made of a selected row: the row's values as its header (IsMain true unless the row has it), the row its one content line.
+        public static explicit operator LicensePlate(SubBusinessItemContainer row)
+        {
+            if (row == null) return null;
+            var su = new LicensePlate();
+            foreach (var p in row.Properties) su.SetValue(p.Name, (object)p.Value);
+            if (!su.Header.ContainsKey("IsMain")) su["IsMain"] = true;
+            su.Childs.Add(new SubBusinessItem { Id = "Content" });
+            su.Childs[0].Properties.Add(row);
+            return su;
+        }
 
         /// Whether the unit (in warehouse whsCode, when given) holds some of the item; withSubSUs: or a unit inside it does.
         public bool IsItemInSU(string itemCode, string whsCode, bool withSubSUs = false) =>

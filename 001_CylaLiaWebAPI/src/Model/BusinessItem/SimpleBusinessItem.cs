@@ -5,6 +5,10 @@ namespace CylaLia.WebAPI.Model.BusinessItem
     {
         public BusinessProperties Header { get; set; } = new BusinessProperties();
 
+        /// Groups of lines under the row (e.g. a pick list's lines), null when none.
+        [Newtonsoft.Json.JsonProperty(NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore)]
+        public System.Collections.Generic.List<System.Collections.Generic.List<SubBusinessItemContainer>> SubBusinessItems { get; set; }
+
         public dynamic this[string name]
         {
             get => Header[name];

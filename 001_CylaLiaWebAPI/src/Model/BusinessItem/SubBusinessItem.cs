@@ -13,6 +13,9 @@ namespace CylaLia.WebAPI.Model.BusinessItem
         /// Adds a line holding the properties.
         public void Add(BusinessProperties properties) => Properties.Add(new SubBusinessItemContainer { Properties = properties });
 
+        /// The group's lines, as foreach walks them.
+        public IEnumerator<SubBusinessItemContainer> GetEnumerator() => Properties.GetEnumerator();
+
         /// A deep copy of the group.
         public SubBusinessItem Clone() => Force.DeepCloner.DeepClonerExtensions.DeepClone(this);
 

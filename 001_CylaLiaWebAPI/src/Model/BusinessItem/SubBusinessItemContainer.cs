@@ -22,7 +22,7 @@ namespace CylaLia.WebAPI.Model.BusinessItem
         [JsonIgnore]
         public CylaLia.Tools.Documents.TransactionWMS Transaction { get; }
         public BusinessProperties Properties { get; set; } = new BusinessProperties();
-        public List<SubBusinessItemContainer> SubLines { get; set; } = new List<SubBusinessItemContainer>();
+        public SubBusinessItemContainers SubLines { get; set; } = new SubBusinessItemContainers();
         public List<SubBusinessItemContainer> BinAllocations { get; set; } = new List<SubBusinessItemContainer>();
         public List<SubBusinessItemContainer> BatchNumbers { get; set; } = new List<SubBusinessItemContainer>();
         public List<SubBusinessItemContainer> SerialNumbers { get; set; } = new List<SubBusinessItemContainer>();
@@ -71,6 +71,10 @@ namespace CylaLia.WebAPI.Model.BusinessItem
         [JsonIgnore] public string ItemType { get => GetValue<string>("ItemType"); set => this["ItemType"] = value; }
         [JsonIgnore] public string ContainerID { get => GetValue<string>("ContainerID"); set => this["ContainerID"] = value; }
         [JsonIgnore] public int BinAbs { get => GetValue<int>("BinAbs"); set => this["BinAbs"] = value; }
+        [JsonIgnore] public bool Highlighted { get => GetValue<bool>("Highlighted"); set => this["Highlighted"] = value; }
+
+        /// The kinds of the container (e.g. "BinToBin" for a bin move).
+        [JsonIgnore] public List<string> Types { get; } = new List<string>();
 
         /// The quantity still to pick: OpenQty (else Quantity) less PickedQty (else SelectedQty), not below 0.
         public double GetRemainingQuantity()
