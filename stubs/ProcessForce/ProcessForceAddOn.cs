@@ -1,6 +1,8 @@
 // Stand-in for the manufacturing add-on (ProcessForce, not to be had): the work the WMS asks of it, done on the company database
 // through the ERP stand-in (its tables @CT_PF_* sit beside the ERP's).
+using System;
 using System.Collections.Generic;
+using System.Linq;
 using SAPbobsCOM;
 
 namespace CylaLia.ProcessForce.AddOn
@@ -27,6 +29,71 @@ namespace CylaLia.ProcessForce.AddOn
             id = itemCode + "-" + (System.Convert.ToInt32(rs.Fields.Item(0).Value) + 1).ToString("0000");
             error = "";
             return id;
+        }
+
+        /// Issues the picked lines of the pick order (@CT_PF_POR2, bins @CT_PF_POR3) as one goods issue to its manufacturing orders: each
+        /// material line (@CT_PF_POR1) gets the quantity as issued and no longer as picked, and the picked lines are cleared. False when the
+        /// ERP refuses the goods issue (its error stays on the company); docEntry 0 when nothing was picked.
+        public bool IssuePickOrder(int pickOrder, int series, DateTime docDate, DateTime taxDate, string memo, string journalMemo, out int docEntry)
+        {
+            docEntry = 0;
+            var service = company.GetCompanyService().GetGeneralService("CT_PF_OPOR");
+            var key = (GeneralDataParams)service.GetDataInterface(GeneralServiceDataInterfaces.gsGeneralDataParams);
+            key.SetProperty("DocEntry", pickOrder);
+            var pick = service.GetByParams(key);
+            GeneralDataCollection required = pick.Child("CT_PF_POR1"), picked = pick.Child("CT_PF_POR2"), bins = pick.Child("CT_PF_POR3");
+            double Num(GeneralData d, string name) => Convert.ToDouble(d.GetProperty(name) ?? 0d);
+            int Int(GeneralData d, string name) => Convert.ToInt32(d.GetProperty(name) ?? 0);
+            var lines = Enumerable.Range(0, picked.Count).Select(i => picked.Item(i)).Where(p => Num(p, "U_Quantity") > 0).ToList();
+            if (lines.Count == 0)
+                return true;
+            var issue = (Documents)company.GetBusinessObject(BoObjectTypes.oInventoryGenExit);
+            issue.Series = series;
+            issue.DocDate = docDate;
+            issue.TaxDate = taxDate;
+            issue.Comments = memo;
+            issue.JournalMemo = journalMemo;
+            for (int n = 0; n < lines.Count; n++)
+            {
+                var p = lines[n];
+                var material = Enumerable.Range(0, required.Count).Select(i => required.Item(i)).First(r => Int(r, "U_LineNum") == Int(p, "U_ReqItmLn"));
+                if (n > 0) issue.Lines.Add();
+                issue.Lines.ItemCode = Convert.ToString(p.GetProperty("U_ItemCode"));
+                issue.Lines.Quantity = Num(p, "U_Quantity");
+                issue.Lines.WarehouseCode = Convert.ToString(material.GetProperty("U_SrcWhsCode"));
+                if (!string.IsNullOrEmpty(Convert.ToString(material.GetProperty("U_AccCode"))))
+                    issue.Lines.AccountCode = Convert.ToString(material.GetProperty("U_AccCode"));
+                issue.Lines.UserFields.Fields.Item("U_PickOrderLineNum").Value = Int(material, "U_LineNum");
+                if (!string.IsNullOrEmpty(Convert.ToString(p.GetProperty("U_BnDistNumber"))))
+                {
+                    issue.Lines.BatchNumbers.BatchNumber = Convert.ToString(p.GetProperty("U_BnDistNumber"));
+                    issue.Lines.BatchNumbers.Quantity = Num(p, "U_Quantity");
+                }
+                else if (!string.IsNullOrEmpty(Convert.ToString(p.GetProperty("U_SnDistNumber"))))
+                {
+                    issue.Lines.SerialNumbers.InternalSerialNumber = Convert.ToString(p.GetProperty("U_SnDistNumber"));
+                    issue.Lines.SerialNumbers.Quantity = 1;
+                }
+                int b = 0;
+                foreach (var bin in Enumerable.Range(0, bins.Count).Select(i => bins.Item(i)).Where(x => Int(x, "U_SnAndBnLine") == Int(p, "U_LineNum") && Int(x, "U_BinAbsEntry") > 0))
+                {
+                    if (b++ > 0) issue.Lines.BinAllocations.Add();
+                    issue.Lines.BinAllocations.BinAbsEntry = Int(bin, "U_BinAbsEntry");
+                    issue.Lines.BinAllocations.Quantity = Num(bin, "U_Quantity");
+                    issue.Lines.BinAllocations.SerialAndBatchNumbersBaseLine = 0;
+                }
+                material.SetProperty("U_IssuedQty", Num(material, "U_IssuedQty") + Num(p, "U_Quantity"));
+                material.SetProperty("U_PickedQty", Math.Max(0, Num(material, "U_PickedQty") - Num(p, "U_Quantity")));
+            }
+            if (issue.Add() != 0)
+                return false;
+            docEntry = int.Parse(company.GetNewObjectKey());
+            for (int i = bins.Count - 1; i >= 0; i--)
+                bins.Remove(i);
+            for (int i = picked.Count - 1; i >= 0; i--)
+                picked.Remove(i);
+            service.Update(pick);
+            return true;
         }
 
         private Recordset Run(string sql, IDictionary<string, object> parameters)

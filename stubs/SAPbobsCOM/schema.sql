@@ -236,4 +236,15 @@ CREATE OR REPLACE PROCEDURE "SBO_SP_PostTransactionNotice"(object_type varchar, 
 -- core: the user's defaults group and its default warehouse.
 ALTER TABLE "OUSR" ADD COLUMN IF NOT EXISTS "DfltsGroup" varchar(20);
 CREATE TABLE IF NOT EXISTS "OUDG" ("Code" varchar(20) PRIMARY KEY, "Warehouse" varchar(8));
+-- gi: pick orders' remarks, their material lines' posting fields, their picked lines (@CT_PF_POR2, U_ReqItmLn the material line) and
+-- the bins of those (@CT_PF_POR3, U_SnAndBnLine the picked line); a warehouse's decrease account (the account a material is issued to).
+ALTER TABLE "@CT_PF_OPOR" ADD COLUMN IF NOT EXISTS "U_Remarks" varchar(254);
+ALTER TABLE "@CT_PF_POR1" ADD COLUMN IF NOT EXISTS "U_DocType" varchar(10), ADD COLUMN IF NOT EXISTS "U_BaseRef" varchar(20), ADD COLUMN IF NOT EXISTS "U_BaseType" varchar(20),
+    ADD COLUMN IF NOT EXISTS "U_AccCode" varchar(15), ADD COLUMN IF NOT EXISTS "U_OcrCode" varchar(8), ADD COLUMN IF NOT EXISTS "U_OcrCode2" varchar(8), ADD COLUMN IF NOT EXISTS "U_OcrCode3" varchar(8),
+    ADD COLUMN IF NOT EXISTS "U_OcrCode4" varchar(8), ADD COLUMN IF NOT EXISTS "U_OcrCode5" varchar(8), ADD COLUMN IF NOT EXISTS "U_Project" varchar(20), ADD COLUMN IF NOT EXISTS "U_BPCode" varchar(15);
+CREATE TABLE IF NOT EXISTS "@CT_PF_POR2" ("DocEntry" int, "LineId" int, "U_LineNum" int, "U_ReqItmLn" int, "U_ItemCode" varchar(50), "U_Quantity" numeric(19,6) DEFAULT 0,
+    "U_BnDistNumber" varchar(36), "U_SnDistNumber" varchar(36), "U_SnSysNumber" int, PRIMARY KEY ("DocEntry", "LineId"));
+CREATE TABLE IF NOT EXISTS "@CT_PF_POR3" ("DocEntry" int, "LineId" int, "U_LineNum" int, "U_BinAbsEntry" int, "U_SnAndBnLine" int, "U_Quantity" numeric(19,6),
+    PRIMARY KEY ("DocEntry", "LineId"));
+ALTER TABLE "OWHS" ADD COLUMN IF NOT EXISTS "DecreasGlAc" varchar(15);
 SELECT hana_names();

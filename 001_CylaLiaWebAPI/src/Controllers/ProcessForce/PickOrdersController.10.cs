@@ -46,7 +46,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
         public HttpResponseMessage AddNewMor([FromBody] BusinessItem item, int morDocEntry=0)
         {
             HttpResponseMessage response = new HttpResponseMessage(HttpStatusCode.OK);
-            WMSConnection wmsConnection = Request.GetWMSConnection(addToCache: true);
+            WMSConnection wmsConnection = Request.GetWMSConnection(true);
 
             string pickOrderDocEntry = item.Header["DocEntry"].ToString();
 

@@ -228,7 +228,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
                 // ShowBatchQueue is cast directly to bool, so the selected item must carry this
                 // property.
                 if ((bool)selectedItem["ShowBatchQueue"] && conn.BinEnabled(whsCode))
-                    selectedItem["BinAbsEntry"] = CylaLia.Base.Tools.ItemQuantityTools.ManageBatch.Manager.GetFirstBinAbsForBatchBasedOnQueueType(transaction, conn, itemCode, batch, whsCode);
+                    selectedItem["BinAbsEntry"] = CylaLia.Base.Tools.ItemQuantityTools.ManageBatch.Manager.GetFirstBinAbsForBatchBasedOnQueueType(transaction, conn, itemCode, batch, whsCode, selectedItem);
 
                 msg.Content = new ObjectContent<BusinessItem>(selectedItem, new JsonMediaTypeFormatter());
                 return msg;
@@ -275,7 +275,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
 
             // The draft is saved only after the SU has passed all the checks. An exception from
             // ProcessScannedSU skips this save.
-            Post(selectedItem, "", "", saveDraft: true, silentSave: true);
+            Post(selectedItem, "", "", Draft: true);
             return msg;
         }
 

@@ -181,7 +181,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
                             }
                             if (m_line != null)
                             {
-                                BusinessItemTools.ModifyExistingSubLineQuantity(m_line, diff);
+                                BusinessItemTools.ModifyExistingSubLineQuantity(m_line, diff, false, 1d, 0d);
                                 if (isLocationEnabled)
                                 {
                                     BusinessItemTools.ModifyLineBinAllocations(itm, diff, (int)fromItem.Header["BinAbsEntry"], m_line.Properties.GetValue<int>("LineId"));
@@ -260,7 +260,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
                                 }
                                 // A change of 0 is passed so the helper runs its follow-up on the
                                 // subline without changing the quantity again.
-                                BusinessItemTools.ModifyExistingSubLineQuantity(m_line, 0);
+                                BusinessItemTools.ModifyExistingSubLineQuantity(m_line, 0, false, 1d, 0d);
                             }
                             else
                             {
@@ -294,7 +294,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
                                         m_line["Quantity"] = CylaLia.WebAPI.Model.NumberParser.ParseToDouble(m_line["Quantity"].ToString()) + quantity;
                                         lineID = m_line["LineId"];
 
-                                        BusinessItemTools.ModifyExistingSubLineQuantity(m_line, 0);
+                                        BusinessItemTools.ModifyExistingSubLineQuantity(m_line, 0, false, 1d, 0d);
                                     }
                                     else
                                     {

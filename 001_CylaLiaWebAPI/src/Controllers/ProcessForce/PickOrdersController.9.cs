@@ -37,7 +37,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
             var response = new HttpResponseMessage(HttpStatusCode.Created);
             string docEntry = "";
 
-            WmsCompanyConnection conn = this.Request.GetWMSConnection(true);            
+            var conn = this.Request.GetWMSConnection(true);            
 
             // A missing or 0 issue series stops the request before anything is changed.
             if (string.IsNullOrEmpty(((dynamic)value.Header["Series"]).ToString()) || ((dynamic)value.Header["Series"]) == "0")
@@ -94,7 +94,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
                 {
                     // With no DocEntry in the header, the pick order key is taken from the first
                     // child's first property.
-                    if (value.Childs[0].Properties[0].Properties.Count(x => x.PropertyName == "PickOrderDocEntry") > 0)
+                    if (value.Childs[0].Properties[0].Properties.Count(x => x.Name == "PickOrderDocEntry") > 0)
                         docEntry = value.Childs[0].Properties[0].Properties["PickOrderDocEntry"];
                 }
                 Log.Info(string.Format("middle post: docEntry={0}", docEntry));
@@ -105,7 +105,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
                 }
                 pick.GetByKey(docEntry);            
 
-                (value.UserFields).SetPFUdfs(pick.UDFItems);
+                DocumentsTools.SetPFUdfs(value.UserFields, pick.UDFItems);
 
                 pick.U_Remarks = value["Remarks"];
 
@@ -210,7 +210,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
                     itm["PickedQty"] = pickLine.U_PickedQty;
                     itm["Picked"] = string.Format("{0} {1}", Translator.Translate("Picked:"), itm["PickedQty"]);
 
-                    (itm.UserFields).SetPFUdfs(pickLine.UDFItems);
+                    DocumentsTools.SetPFUdfs(itm.UserFields, pickLine.UDFItems);
                     var binned = conn.BinEnabled(pickLine.U_SrcWhsCode);
                     var itemManageType = ItemUtils.GetItemManageType(conn.Token, pickLine.U_ItemCode);
                     if (itemManageType == "B")
@@ -479,7 +479,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
                         // SUAction 3 saves the storage unit and keeps its deltas for the inventory
                         // register. Any other unit is set to status PR and gets an Issue action
                         // pushed against this pick order.
-                        if (lp.Header.Count(x => x.PropertyName == "SUAction") > 0 && ((BusinessItem)lp)["SUAction"].ToString() == "3")
+                        if (lp.Header.Count(x => x.Name == "SUAction") > 0 && ((BusinessItem)lp)["SUAction"].ToString() == "3")
                             deltasToUpdate.AddRange(suManager.SaveSU(lp, false, false, false, null, false, true, null));
                         else
                         {

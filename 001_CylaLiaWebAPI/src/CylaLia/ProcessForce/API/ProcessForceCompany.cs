@@ -34,14 +34,27 @@ namespace CylaLia.ProcessForce.API
                     return new Documents.PickReceipt.PickReceiptDocument(conn);
                 case Core.ObjectTypes.ManufacturingOrder:
                     return new Documents.ManufacturingOrder.ManufacturingOrderDocument(conn);
+                case Core.ObjectTypes.PickOrder:
+                    return new Documents.PickOrder.PickOrderDocument(conn);
                 default:
                     throw new NotSupportedException(objectType.ToString());
             }
         }
 
         /// The add-on's actions.
-        public dynamic CreatePFAction(Core.ActionType actionType) =>
-            actionType == Core.ActionType.CreatePickReceiptForProductionReceipt ? new Actions.CreatePickReceiptForProductionReceipt.CreatePickReceiptForProductionReceiptAction(conn)
-                : throw new NotSupportedException(actionType.ToString());
+        public dynamic CreatePFAction(Core.ActionType actionType)
+        {
+            switch (actionType)
+            {
+                case Core.ActionType.CreatePickReceiptForProductionReceipt:
+                    return new Actions.CreatePickReceiptForProductionReceipt.CreatePickReceiptForProductionReceiptAction(conn);
+                case Core.ActionType.CreatePickOrderForProductionIssue:
+                    return new Actions.CreatePickOrderForProductionIssue.CreatePickOrderForProductionIssueAction(conn);
+                case Core.ActionType.CreateGoodsIssueBasedOnProductionIssue:
+                    return new Actions.CreateGoodsIssueFromPickOrderBasedOnProductionIssue.CreateGoodsIssueFromPickOrderBasedOnProductionIssueAction(addOn);
+                default:
+                    throw new NotSupportedException(actionType.ToString());
+            }
+        }
     }
 }

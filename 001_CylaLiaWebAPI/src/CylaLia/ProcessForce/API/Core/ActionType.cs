@@ -3,6 +3,8 @@ namespace CylaLia.ProcessForce.API.Core
     /// The manufacturing add-on's actions the WMS asks its company for (IProcessForceCompany.CreatePFAction).
     public enum ActionType
     {
-        CreatePickReceiptForProductionReceipt
+        CreatePickReceiptForProductionReceipt,
+        CreatePickOrderForProductionIssue,
+        CreateGoodsIssueBasedOnProductionIssue
     }
 }

@@ -8,6 +8,7 @@ namespace CylaLia.ProcessForce.API.Core
         PickReceipt,
         otPickReceipt,
         pf_PickReceipt,
-        ManufacturingOrder
+        ManufacturingOrder,
+        PickOrder
     }
 }

@@ -31,13 +31,15 @@ namespace CylaLia.ProcessForce.API.Core
 
         public void SetCurrentLine(int index) => current = index;
 
-        /// A new last line, made current, numbered after the others.
+        /// A new last line, made current, numbered (and keyed) after the others.
         public void Add()
         {
             int next = this.Cast<IUDOChildBean>().Select(l => l.U_LineNum).DefaultIfEmpty(0).Max() + 1;
+            int lineId = Enumerable.Range(0, rows.Count).Select(i => Convert.ToInt32(rows.Item(i).GetProperty("LineId") ?? 0)).DefaultIfEmpty(0).Max() + 1;
             rows.Add();
             current = rows.Count - 1;
             U_LineNum = next;
+            Set(lineId, "LineId");
         }
 
         public void DelRowAtPos(int index) => rows.Remove(index);

@@ -12,6 +12,18 @@ namespace CylaLia.ProcessForce.API.Documents.ManufacturingOrder
 
         public string U_ItemCode { get => Get(); set => Set(value); }
         public string U_IssueType { get => Get(); set => Set(value); }
+        /// The line's key in its table (LineId).
+        public int U_LineID => Int("LineId");
+        public string U_WhsCode => Get();
+        public double U_PlannedQty => Number();
+        public double U_ActualQty => Number();
+        public double U_Result => Number();
+        public string U_OcrCode => Get();
+        public string U_OcrCode2 => Get();
+        public string U_OcrCode3 => Get();
+        public string U_OcrCode4 => Get();
+        public string U_OcrCode5 => Get();
+        public string U_Project => Get();
         public YesNoType U_Locked { get => Get() == "Y" ? YesNoType.ynYes : YesNoType.ynNo; set => Set(value == YesNoType.ynYes ? "Y" : "N"); }
     }
 }
