@@ -31,9 +31,10 @@ namespace CylaLia.ProcessForce.AddOn
             return id;
         }
 
-        /// Issues the picked lines of the pick order (@CT_PF_POR2, bins @CT_PF_POR3) as one goods issue to its manufacturing orders: each
-        /// material line (@CT_PF_POR1) gets the quantity as issued and no longer as picked, and the picked lines are cleared. False when the
-        /// ERP refuses the goods issue (its error stays on the company); docEntry 0 when nothing was picked.
+        /// Issues what the pick order's material lines (@CT_PF_POR1) have picked as one goods issue to its manufacturing orders: a line per picked
+        /// batch/serial line (@CT_PF_POR2, bins @CT_PF_POR3), or the picked quantity where the material has none; the material lines get it as
+        /// issued and no longer as picked, and the picked lines are cleared. False when the ERP refuses the goods issue (its error stays on the
+        /// company); docEntry 0 when nothing was picked.
         public bool IssuePickOrder(int pickOrder, int series, DateTime docDate, DateTime taxDate, string memo, string journalMemo, out int docEntry)
         {
             docEntry = 0;
@@ -44,8 +45,10 @@ namespace CylaLia.ProcessForce.AddOn
             GeneralDataCollection required = pick.Child("CT_PF_POR1"), picked = pick.Child("CT_PF_POR2"), bins = pick.Child("CT_PF_POR3");
             double Num(GeneralData d, string name) => Convert.ToDouble(d.GetProperty(name) ?? 0d);
             int Int(GeneralData d, string name) => Convert.ToInt32(d.GetProperty(name) ?? 0);
-            var lines = Enumerable.Range(0, picked.Count).Select(i => picked.Item(i)).Where(p => Num(p, "U_Quantity") > 0).ToList();
-            if (lines.Count == 0)
+            string Text(GeneralData d, string name) => Convert.ToString(d.GetProperty(name));
+            IEnumerable<GeneralData> Rows(GeneralDataCollection c) => Enumerable.Range(0, c.Count).Select(i => c.Item(i));
+            var materials = Rows(required).Where(r => Num(r, "U_PickedQty") > 0).ToList();
+            if (materials.Count == 0)
                 return true;
             var issue = (Documents)company.GetBusinessObject(BoObjectTypes.oInventoryGenExit);
             issue.Series = series;
@@ -53,37 +56,42 @@ namespace CylaLia.ProcessForce.AddOn
             issue.TaxDate = taxDate;
             issue.Comments = memo;
             issue.JournalMemo = journalMemo;
-            for (int n = 0; n < lines.Count; n++)
+            int n = 0;
+            foreach (var material in materials)
             {
-                var p = lines[n];
-                var material = Enumerable.Range(0, required.Count).Select(i => required.Item(i)).First(r => Int(r, "U_LineNum") == Int(p, "U_ReqItmLn"));
-                if (n > 0) issue.Lines.Add();
-                issue.Lines.ItemCode = Convert.ToString(p.GetProperty("U_ItemCode"));
-                issue.Lines.Quantity = Num(p, "U_Quantity");
-                issue.Lines.WarehouseCode = Convert.ToString(material.GetProperty("U_SrcWhsCode"));
-                if (!string.IsNullOrEmpty(Convert.ToString(material.GetProperty("U_AccCode"))))
-                    issue.Lines.AccountCode = Convert.ToString(material.GetProperty("U_AccCode"));
-                issue.Lines.UserFields.Fields.Item("U_PickOrderLineNum").Value = Int(material, "U_LineNum");
-                if (!string.IsNullOrEmpty(Convert.ToString(p.GetProperty("U_BnDistNumber"))))
+                var lines = Rows(picked).Where(p => Int(p, "U_ReqItmLn") == Int(material, "U_LineNum") && Num(p, "U_Quantity") > 0).ToList();
+                foreach (var p in lines.Count > 0 ? lines : new List<GeneralData> { null })
                 {
-                    issue.Lines.BatchNumbers.BatchNumber = Convert.ToString(p.GetProperty("U_BnDistNumber"));
-                    issue.Lines.BatchNumbers.Quantity = Num(p, "U_Quantity");
+                    if (n++ > 0) issue.Lines.Add();
+                    issue.Lines.ItemCode = Text(material, "U_ItemCode");
+                    issue.Lines.Quantity = p == null ? Num(material, "U_PickedQty") : Num(p, "U_Quantity");
+                    issue.Lines.WarehouseCode = Text(material, "U_SrcWhsCode");
+                    if (!string.IsNullOrEmpty(Text(material, "U_AccCode")))
+                        issue.Lines.AccountCode = Text(material, "U_AccCode");
+                    issue.Lines.UserFields.Fields.Item("U_PickOrderLineNum").Value = Int(material, "U_LineNum");
+                    if (p == null)
+                        continue;
+                    if (!string.IsNullOrEmpty(Text(p, "U_BnDistNumber")))
+                    {
+                        issue.Lines.BatchNumbers.BatchNumber = Text(p, "U_BnDistNumber");
+                        issue.Lines.BatchNumbers.Quantity = Num(p, "U_Quantity");
+                    }
+                    else if (!string.IsNullOrEmpty(Text(p, "U_SnDistNumber")))
+                    {
+                        issue.Lines.SerialNumbers.InternalSerialNumber = Text(p, "U_SnDistNumber");
+                        issue.Lines.SerialNumbers.Quantity = 1;
+                    }
+                    int b = 0;
+                    foreach (var bin in Rows(bins).Where(x => Int(x, "U_SnAndBnLine") == Int(p, "U_LineNum") && Int(x, "U_BinAbsEntry") > 0))
+                    {
+                        if (b++ > 0) issue.Lines.BinAllocations.Add();
+                        issue.Lines.BinAllocations.BinAbsEntry = Int(bin, "U_BinAbsEntry");
+                        issue.Lines.BinAllocations.Quantity = Num(bin, "U_Quantity");
+                        issue.Lines.BinAllocations.SerialAndBatchNumbersBaseLine = 0;
+                    }
                 }
-                else if (!string.IsNullOrEmpty(Convert.ToString(p.GetProperty("U_SnDistNumber"))))
-                {
-                    issue.Lines.SerialNumbers.InternalSerialNumber = Convert.ToString(p.GetProperty("U_SnDistNumber"));
-                    issue.Lines.SerialNumbers.Quantity = 1;
-                }
-                int b = 0;
-                foreach (var bin in Enumerable.Range(0, bins.Count).Select(i => bins.Item(i)).Where(x => Int(x, "U_SnAndBnLine") == Int(p, "U_LineNum") && Int(x, "U_BinAbsEntry") > 0))
-                {
-                    if (b++ > 0) issue.Lines.BinAllocations.Add();
-                    issue.Lines.BinAllocations.BinAbsEntry = Int(bin, "U_BinAbsEntry");
-                    issue.Lines.BinAllocations.Quantity = Num(bin, "U_Quantity");
-                    issue.Lines.BinAllocations.SerialAndBatchNumbersBaseLine = 0;
-                }
-                material.SetProperty("U_IssuedQty", Num(material, "U_IssuedQty") + Num(p, "U_Quantity"));
-                material.SetProperty("U_PickedQty", Math.Max(0, Num(material, "U_PickedQty") - Num(p, "U_Quantity")));
+                material.SetProperty("U_IssuedQty", Num(material, "U_IssuedQty") + Num(material, "U_PickedQty"));
+                material.SetProperty("U_PickedQty", 0d);
             }
             if (issue.Add() != 0)
                 return false;

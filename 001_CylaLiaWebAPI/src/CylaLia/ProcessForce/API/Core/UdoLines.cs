@@ -23,7 +23,8 @@ namespace CylaLia.ProcessForce.API.Core
             this.current = current;
         }
 
-        private GeneralData Row => rows.Item(current);
+        /// The current line; none when the cursor is before the first or past the last (a document without lines).
+        private GeneralData Row => current >= 0 && current < rows.Count ? rows.Item(current) : null;
 
         public int Count => rows.Count;
         public int U_LineNum { get => Int(); set => Set(value); }
@@ -53,11 +54,17 @@ namespace CylaLia.ProcessForce.API.Core
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
-        protected string Get([CallerMemberName] string name = null) => Convert.ToString(Row.GetProperty(name));
-        protected int Int([CallerMemberName] string name = null) => Convert.ToInt32(Row.GetProperty(name) ?? 0);
-        protected double Number([CallerMemberName] string name = null) => Convert.ToDouble(Row.GetProperty(name) ?? 0d);
-        protected DateTime? Date([CallerMemberName] string name = null) => Row.GetProperty(name) is DateTime d ? d : (DateTime?)null;
-        protected void Set(object value, [CallerMemberName] string name = null) => Row.SetProperty(name, value);
+        protected string Get([CallerMemberName] string name = null) => Convert.ToString(Row?.GetProperty(name));
+        protected int Int([CallerMemberName] string name = null) => Convert.ToInt32(Row?.GetProperty(name) ?? 0);
+        protected double Number([CallerMemberName] string name = null) => Convert.ToDouble(Row?.GetProperty(name) ?? 0d);
+        protected DateTime? Date([CallerMemberName] string name = null) => Row?.GetProperty(name) is DateTime d ? d : (DateTime?)null;
+        /// Writes the current line's field; with no current line, a new line is added first.
+        protected void Set(object value, [CallerMemberName] string name = null)
+        {
+            if (Row == null)
+                Add();
+            Row.SetProperty(name, value);
+        }
 
         public bool Contains(string name) => Owner.HasField(ChildCode, name);
 
