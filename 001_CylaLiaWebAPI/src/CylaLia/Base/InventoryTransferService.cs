@@ -1,0 +1,77 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using CylaLia.BaseLayer.DI;
+using CylaLia.Base.Extensions;
+using CylaLia.Base.Tools;
+using CylaLia.Connection;
+using CylaLia.WebAPI.Model.BusinessItem;
+using Newtonsoft.Json.Linq;
+
+namespace CylaLia.Base
+{
+    /// Saves a posted inventory transfer (groups PickItems and PutAwayItems) as the ERP's stock transfer.
+    public class InventoryTransferService
+    {
+        private readonly WMSConnection conn;
+
+        public InventoryTransferService(WMSConnection conn)
+        {
+            this.conn = conn;
+        }
+
+        /// Adds the stock transfer (OWTR/WTR1 with bin allocations) and returns its DocEntry. Each pick line is a transfer line from
+        /// its FromWhsCode (else WhsCode) and bin to the warehouse and bins of the put-away lines of its item (else its ToWhsCode);
+        /// without pick lines each put-away line is a transfer line of its own.
+        public int SaveDocument(BusinessItem document)
+        {
+            var picks = document.SubItems[ContainerItems.PickItems];
+            var putAways = document.SubItems[ContainerItems.PutAwayItems] ?? new List<SubBusinessItemContainer>();
+            var transfer = (StockTransfer)conn.Company.GetBusinessObject(BoObjectTypes.oStockTransfer);
+            try
+            {
+                transfer.Series = DocumentSeriesTool.DefaultSeriesForUer(conn, ((int)BoObjectTypes.oStockTransfer).ToString());
+                foreach (var line in picks ?? putAways)
+                {
+                    var itemCode = line.GetValue<string>("ItemCode");
+                    var quantity = line.GetValue<double>("Quantity");
+                    var targets = picks == null ? new List<SubBusinessItemContainer> { line } : putAways.FindAll(p => p.GetValue<string>("ItemCode").EqualsICIC(itemCode)
+                        && (!p.Exists("WMSLineNum") || !line.Exists("WMSLineNum") || p.GetValue<int>("WMSLineNum") == line.GetValue<int>("WMSLineNum")));
+                    var lines = transfer.Lines;
+                    lines.ItemCode = itemCode;
+                    lines.Quantity = quantity;
+                    lines.FromWarehouseCode = line.GetValue("FromWhsCode", line.GetValue<string>("WhsCode"));
+                    lines.WarehouseCode = targets.Select(p => p.GetValue<string>("ToWhsCode")).FirstOrDefault(w => !string.IsNullOrEmpty(w)) ?? line.GetValue<string>("ToWhsCode");
+                    if (string.IsNullOrEmpty(transfer.FromWarehouse)) transfer.FromWarehouse = lines.FromWarehouseCode;
+                    if (string.IsNullOrEmpty(transfer.ToWarehouse)) transfer.ToWarehouse = lines.WarehouseCode;
+
+                    // Source bins: the line's BinAllocation ({"BinAbsEntry", "Quantity"}), else its bin allocations, else its BinAbs.
+                    var allocation = line.GetValue<JObject>("BinAllocation");
+                    var fromBins = allocation?["BinAbsEntry"] != null ? new List<(int, double)> { ((int)allocation["BinAbsEntry"], (double?)allocation["Quantity"] ?? quantity) }
+                        : line.BinAllocations.Select(b => (b.GetValue<int>("BinAbsEntry"), b.GetValue("Quantity", quantity))).ToList();
+                    if (fromBins.Count == 0) fromBins.Add((line.GetValue("BinAbs", 0), quantity));
+                    foreach (var (bin, qty) in fromBins.Where(b => b.Item1 > 0))
+                        AddBin(lines.BinAllocations, BinActionTypeEnum.batFromWarehouse, bin, qty);
+                    foreach (var target in targets.Where(p => p.GetValue("ToBinAbs", 0) > 0))
+                        AddBin(lines.BinAllocations, BinActionTypeEnum.batToWarehouse, target.GetValue<int>("ToBinAbs"), target.GetValue("Quantity", quantity));
+                    lines.Add();
+                }
+                if (transfer.Add() != 0)
+                    throw new Exception(conn.Company.GetLastErrorDescription());
+                return int.Parse(conn.Company.GetNewObjectKey());
+            }
+            finally
+            {
+                transfer.Dispose();
+            }
+        }
+
+        private static void AddBin(StockTransferLinesBinAllocations bins, BinActionTypeEnum action, int binAbs, double quantity)
+        {
+            bins.BinActionType = action;
+            bins.BinAbsEntry = binAbs;
+            bins.Quantity = quantity;
+            bins.Add();
+        }
+    }
+}
