@@ -44,6 +44,9 @@ namespace CylaLia.WebAPI.Model.BusinessItem
         [JsonIgnore] public double Height { get => GetValue<double>(nameof(Height)); set => SetValue(nameof(Height), value); }
         [JsonIgnore] public double Weight { get => GetValue<double>(nameof(Weight)); set => SetValue(nameof(Weight), value); }
 
+        /// A storage unit, or a bare SSCC when the plate has an SSCC but no SUCode.
+        [JsonIgnore] public SBIType Type => string.IsNullOrEmpty(SUCode) && !string.IsNullOrEmpty(SSCC) ? SBIType.SSCC : SBIType.LicensePlate;
+
         /// The other codes or labels attached to the plate (null when none).
         [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
         public System.Collections.Generic.List<string> Attachments { get; set; }

@@ -73,6 +73,9 @@ namespace CylaLia.WebAPI.Model.BusinessItem
         [JsonIgnore] public int BinAbs { get => GetValue<int>("BinAbs"); set => this["BinAbs"] = value; }
         [JsonIgnore] public bool Highlighted { get => GetValue<bool>("Highlighted"); set => this["Highlighted"] = value; }
 
+        /// A container when the line is a storage unit line (ItemType SU) or has no ItemCode, else an item line.
+        [JsonIgnore] public SBOType Type => GetValue("ItemType", "IT") == "SU" || string.IsNullOrEmpty(GetValue<string>("ItemCode")) ? SBOType.Container : SBOType.SubItem;
+
         /// The kinds of the container (e.g. "BinToBin" for a bin move).
         [JsonIgnore] public List<string> Types { get; } = new List<string>();
 
