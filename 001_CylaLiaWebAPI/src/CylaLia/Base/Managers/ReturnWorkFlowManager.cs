@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using CylaLia.Base.CustomConfig;
 using CylaLia.Base.Enums;
 using CylaLia.Connection;
+using CylaLia.WebAPI.Model.BusinessItem;
 
 namespace CylaLia.Base.Managers
 {
@@ -19,5 +20,18 @@ namespace CylaLia.Base.Managers
             values["ReturnToList"] = step == ReturnWorkflowEnum.ReturnToList;
             values["ReturnToScanNextItem"] = step == ReturnWorkflowEnum.ScanNextItem;
         }
+
+        /// The same steps set on the scanned item, from the setting settingName.
+        public void SetReturnWorkflowSteps(WMSConnection conn, BusinessItem item, string settingName)
+        {
+            var values = new Dictionary<string, object>();
+            SetReturnWorkflowSteps(conn, values, settingName);
+            foreach (var value in values)
+                item[value.Key] = value.Value;
+        }
+
+        public void SetPickAndPackScanningReturnWorkflow(WMSConnection conn, BusinessItem item) => SetReturnWorkflowSteps(conn, item, "PickAndPackSelectWorkflowItemDetailsReturn");
+
+        public void SetPFPickOrderScanningReturnWorkflow(WMSConnection conn, BusinessItem item) => SetReturnWorkflowSteps(conn, item, "PFPickOrderSelectWorkflowItemDetailsReturn");
     }
 }

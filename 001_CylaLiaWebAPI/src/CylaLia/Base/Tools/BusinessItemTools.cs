@@ -82,6 +82,17 @@ namespace CylaLia.Base.Tools
 
         public static SubBusinessItemContainer GetBinFromLine(SubBusinessItemContainer line, int binAbs, int lineId) => GetBinsFromLine(line, binAbs, lineId, null).FirstOrDefault();
 
+        /// Stamps each sub line with the BinAbsEntry of the line's bin allocation of the same LineId (a sub line without one is left as it is).
+        public static void AddBinAbsToSublines(SubBusinessItemContainer line)
+        {
+            foreach (var subLine in line.SubLines)
+            {
+                var bin = line.BinAllocations.FirstOrDefault(b => b.GetValue<int>("LineId") == subLine.GetValue<int>("LineId"));
+                if (bin != null)
+                    subLine["BinAbsEntry"] = bin.GetValue<int>("BinAbsEntry");
+            }
+        }
+
         /// The sub line of the batch/serial (allocated to the bin, when one is given; with that LineId, when one is given).
         public static SubBusinessItemContainer GetExistingSubLine(SubBusinessItemContainer line, string distNumber, int binAbs, int lineId = -1) =>
             line.SubLines.FirstOrDefault(s => (lineId < 0 || s.GetValue<int>("LineId") == lineId) && string.Equals(s.GetValue<string>("DistNumber"), distNumber, System.StringComparison.InvariantCultureIgnoreCase)
