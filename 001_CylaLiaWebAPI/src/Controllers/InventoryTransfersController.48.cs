@@ -137,7 +137,7 @@ FROM ""@CT_WMS_OWSP"" WHERE ""U_CT_WMS_Selected""='S'");
         /// connection lock.
         /// </summary>
         [HttpGet]
-        [Route("inventoryTransfers/BinToBinFromSU/{ToBin}")]
+        [Route("inventoryTransfers/BinToBinFromSU/{toBinAbs}")]
         public APIResponseMessage BinToBinFromSU(int toBinAbs)
         {
             using (Connection.Lock())
@@ -189,7 +189,7 @@ FROM ""@CT_WMS_OWSP"" WHERE ""U_CT_WMS_Selected""='S'");
                             // units before the SU is saved, so the saved quantities are in
                             // inventory units.
                             DocumentsTools.ChangeWmsLineNumToSU(su);
-                            DocumentsTools.ChangeUoMsToInventory(singleDocument.Key, su, true);
+                            DocumentsTools.ChangeUoMsToInventory(su, su, true);
 
                             //for detached SUS do not save detached suses in sap--> from inventory universal save or sap validations,it is interpreted as transfer lines doesn't sum to su line!!
                             if (!(bool) su["IsMain"])
@@ -204,12 +204,12 @@ FROM ""@CT_WMS_OWSP"" WHERE ""U_CT_WMS_Selected""='S'");
                                     detachedAndDecomposedSus.susDecomposed.LicensePlates.ForEach(lpl =>
                                     {
                                         DocumentsTools.ChangeWmsLineNumToSU(lpl);
-                                        DocumentsTools.ChangeUoMsToInventory(singleDocument.Key, lpl, true);
+                                        DocumentsTools.ChangeUoMsToInventory(lpl, lpl, true);
                                     });
                                     detachedAndDecomposedSus.susDetached.LicensePlates.ForEach(lpl =>
                                     {
                                         DocumentsTools.ChangeWmsLineNumToSU(lpl);
-                                        DocumentsTools.ChangeUoMsToInventory(singleDocument.Key, lpl, true);
+                                        DocumentsTools.ChangeUoMsToInventory(lpl, lpl, true);
                                     });
 
                                     //transfer

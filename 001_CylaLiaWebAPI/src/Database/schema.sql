@@ -78,3 +78,9 @@ CREATE TABLE IF NOT EXISTS "@CT_SR_OSDO" ("DocEntry" integer PRIMARY KEY, "DocNu
 CREATE TABLE IF NOT EXISTS "@CT_SR_OSDB" ("Code" varchar(50) PRIMARY KEY, "Name" varchar(100), "U_BaseEntry" integer, "U_ItemCode" varchar(50), "U_DistNumber" varchar(100), "U_Quantity" numeric(19,6));
 CREATE TABLE IF NOT EXISTS "@CT_SR_OSMD" ("Code" varchar(50) PRIMARY KEY, "Name" varchar(100), "U_SN" varchar(100), "U_ItemCode" varchar(50), "U_DistNumber" varchar(100),
     "U_LStatus" integer, "U_WhsCode" varchar(8), "U_BinCode" varchar(228), "U_SSCC" varchar(50));
+-- it
+-- Rows selected for a bin-to-bin move of storage units (U_CT_WMS_Selected 'S'): item ("Object"), unit (U_CT_WMS_AbsEntry), batch/serial, quantity, bins.
+CREATE TABLE IF NOT EXISTS "@CT_WMS_OWSP" ("Code" varchar(50) PRIMARY KEY, "Name" varchar(100), "Object" varchar(50), "U_CT_WMS_AbsEntry" integer,
+    "U_CT_WMS_BatchNumber" varchar(36), "U_CT_WMS_SystemSerialNumber" integer, "U_CT_WMS_Qty" numeric(19,6), "U_CT_WMS_DecimalPlaces" integer,
+    "U_CT_WMS_FromBinAbsEntry" integer, "U_CT_WMS_WhsCode" varchar(8), "U_CT_WMS_BinAbsEntry" integer, "U_CT_WMS_UomCode" varchar(20),
+    "U_CT_WMS_Selected" varchar(1), "U_CT_WMS_ToBinAbsEntry" integer);
