@@ -114,11 +114,11 @@ FROM ""@CT_WMS_OWSP"" WHERE ""U_CT_WMS_Selected""='S'");
                 parsedSelToBin.Add(new SubBusinessItemContainer
                 {
                     ["ItemCode"] = records.Fields.Item("ItemCode").Value,
-                    ["WMSLineNum"] = records.Fields.Item("WMSLineNum").Value.ToInt(),
+                    ["WMSLineNum"] = Convert.ToInt32(records.Fields.Item("WMSLineNum").Value),
                     ["BatchNumber"] = records.Fields.Item("BatchNumber").Value,
                     ["SystemSerialNumber"] = records.Fields.Item("SystemSerialNumber").Value,
                     ["Qty"] = Convert.ToDouble(records.Fields.Item("Qty").Value),
-                    ["DecimalPlaces"] = records.Fields.Item("DecimalPlaces").Value.ToInt(),
+                    ["DecimalPlaces"] = Convert.ToInt32(records.Fields.Item("DecimalPlaces").Value),
                     ["FromBinAbsEntry"] = records.Fields.Item("FromBinAbsEntry").Value,
                     ["WhsCode"] = Convert.ToString(records.Fields.Item("WhsCode").Value),
                     ["BinAbsEntry"] = Convert.ToInt32(records.Fields.Item("BinAbsEntry").Value),
