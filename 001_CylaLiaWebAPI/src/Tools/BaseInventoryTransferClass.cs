@@ -70,8 +70,6 @@ namespace CylaLia.WebAPI.Tools
                         connection.ExecuteScalar<string>("SELECT \"BinCode\" FROM \"OBIN\" WHERE \"AbsEntry\" = @p0", WMSConnection.Args(toBin))));
             }
             if (irLines.Count > 0) new IRManager(connection).SaveInventoryRegister(irLines, docEntry, (int)BoObjectTypes.oStockTransfer);
-            foreach (var row in rows)
-                connection.ExecuteNonquery("UPDATE \"@CT_WMS_OWSP\" SET \"U_CT_WMS_Selected\" = 'T' WHERE \"Code\" = @p0", WMSConnection.Args(row.GetValue<string>("Code")));
         }
     }
 }
