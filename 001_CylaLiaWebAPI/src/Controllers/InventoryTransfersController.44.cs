@@ -14,6 +14,7 @@ using System.Threading.Tasks;
 using System.Web.Http;
 using CylaLia.ProcessForce.API;
 using System.Collections.Concurrent;
+using Documents = CylaLia.ProcessForce.API.Documents;
 
 namespace CylaLia.WebAPI.Controllers
 {

@@ -1,0 +1,8 @@
+namespace CylaLia.WebAPI.DataModel.Launchpad.Interfaces
+{
+    /// The data layer of documents of a non-SAP (launchpad) session.
+    public interface IL
+    {
+        CylaLia.Core.InventoryTransfer GetInventoryTransfer();
+    }
+}
