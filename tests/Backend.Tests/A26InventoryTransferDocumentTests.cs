@@ -11,7 +11,7 @@ namespace Backend.Tests
     /// <summary>Job A26: the inventory transfer document API (Documents/InventoryTransfer/*) posts an ERP stock transfer.</summary>
     public class A26InventoryTransferDocumentTests
     {
-        private static string Transfer(string item, string from, string to, double qty) => $@"{{""Interactive"":true,""DocumentDate"":""2026-12-13T00:00:00"",""Warehouse"":""{to}"",
+        private static string Transfer(string item, string from, string to, double qty, bool interactive = true) => $@"{{""Interactive"":{(interactive ? "true" : "false")},""DocumentDate"":""2026-12-13T00:00:00"",""Warehouse"":""{to}"",
             ""Lines"":[{{""ItemCode"":""{item}"",""Warehouse"":""{from}"",""Uom"":""pcs"",""ManagedBy"":""Bin"",""Uoms"":[{{""UomCode"":""pcs""}}],
             ""Details"":[{{""ItemCode"":""{item}"",""Warehouse"":""{from}"",""Uom"":""pcs"",""FromUoM"":""pcs"",""Quantity"":{qty},""DistNumber"":""""}}]}}]}}";
 
@@ -24,16 +24,17 @@ namespace Backend.Tests
         private static double OnHand(string item, string whs) => Convert.ToDouble(TestDatabase.Scalar($@"SELECT ""OnHand"" FROM ""OITW"" WHERE ""ItemCode"" = '{item}' AND ""WhsCode"" = '{whs}'"));
 
         [Fact]
-        public void CreateInventoryTransferPostsTheStockTransferAndMovesTheStock()
+        public void CreateInventoryTransferPostsANonInteractiveStockTransferAndMovesTheStock()
         {
             InventoryTransferTests.Stock("A26-I1", "A26-A", "A26-B", 10);
-            var r = Post("Documents/InventoryTransfer/CreateInventoryTransfer", Transfer("A26-I1", "A26-A", "A26-B", 4));
+            var r = Post("Documents/InventoryTransfer/CreateInventoryTransfer", Transfer("A26-I1", "A26-A", "A26-B", 4, false));
             var message = r.Content.ReadAsStringAsync().Result;
             Assert.True(r.StatusCode == HttpStatusCode.OK, message);
             var docEntry = Convert.ToInt32(TestDatabase.Scalar(@"SELECT MAX(""DocEntry"") FROM ""WTR1"" WHERE ""ItemCode"" = 'A26-I1'"));
             Assert.EndsWith(" - " + docEntry + "\"", message);
             Assert.Equal("A26-A|A26-B|4", (string)TestDatabase.Scalar($@"SELECT ""FromWhsCod"" || '|' || ""WhsCode"" || '|' || CAST(""Quantity"" AS int) FROM ""WTR1"" WHERE ""DocEntry"" = {docEntry}"));
-            Assert.Equal("A26-B", TestDatabase.Scalar($@"SELECT ""ToWhsCode"" FROM ""OWTR"" WHERE ""DocEntry"" = {docEntry}"));
+            // A non-interactive transfer is posted today, approved by the default approver (none configured).
+            Assert.Equal("A26-B|DEFAULTAPPROVER|true", TestDatabase.Scalar($@"SELECT ""ToWhsCode"" || '|' || ""JrnlMemo"" || '|' || CAST(""DocDate"" = CURRENT_DATE AS text) FROM ""OWTR"" WHERE ""DocEntry"" = {docEntry}"));
             Assert.Equal((6d, 4d), (OnHand("A26-I1", "A26-A"), OnHand("A26-I1", "A26-B")));
         }
 
