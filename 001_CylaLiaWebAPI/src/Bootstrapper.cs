@@ -29,6 +29,10 @@ namespace CylaLia.WebAPI
             IBOCacheRepository iBOCacheRepository = new BOCacheDictionaryRepository();
             BOCacheService bOCacheService = new BOCacheService(iBOCacheRepository);
             RootWorkItem.Services.Add(typeof(IBOCacheService), bOCacheService);
+
+            // The data layers the inventory transfer document API resolves (IoC).
+            RootWorkItem.Services.Add(typeof(DataModel.InventoryTransfer.Interfaces.IL), new DataModel.InventoryTransfer.Implementation.L.L());
+            RootWorkItem.Services.Add(typeof(DataModel.Launchpad.Interfaces.IL), new DataModel.Launchpad.Implementation.L.L());
         }
     }
 }
