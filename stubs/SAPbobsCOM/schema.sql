@@ -236,4 +236,8 @@ CREATE OR REPLACE PROCEDURE "SBO_SP_PostTransactionNotice"(object_type varchar, 
 -- core: the user's defaults group and its default warehouse.
 ALTER TABLE "OUSR" ADD COLUMN IF NOT EXISTS "DfltsGroup" varchar(20);
 CREATE TABLE IF NOT EXISTS "OUDG" ("Code" varchar(20) PRIMARY KEY, "Warehouse" varchar(8));
+-- misc
+-- User fields of a warehouse: reserved for some use (Y/N) and the business partner it is bound to (the warehouses' REST lists).
+ALTER TABLE "OWHS" ADD COLUMN IF NOT EXISTS "U_Reserved" char(1) DEFAULT 'N';
+ALTER TABLE "OWHS" ADD COLUMN IF NOT EXISTS "U_CardCode" varchar(15);
 SELECT hana_names();

@@ -10,6 +10,11 @@ using CylaLia.Tools.Documents;
 using System;
 using System.Transactions;
 using NLog;
+using CylaLia.WMS.API;
+using CylaLia.WMS.API.BaseInfo;
+using CylaLia.WMS.API.DocumentsServices;
+using CylaLia.WMS.API.Filters;
+using TransactionWMS = CylaLia.WMS.API.Transactions.TransactionWMS;
 
 namespace CylaLia
 {
@@ -155,7 +160,7 @@ namespace CylaLia
         /// The bin is matched by warehouse code and document entry together, so a bin id from
         /// another warehouse gives 404.
         /// </summary>
-        [Route("api/warehouses/{whCode}/binlocations/{id: int}")]
+        [Route("api/warehouses/{whCode}/binlocations/{id:int}")]
         public HttpResponseMessage GetBinLocationById(string whCode, int id)
         {
             var WMSConnection = Request.GetWMSConnection();

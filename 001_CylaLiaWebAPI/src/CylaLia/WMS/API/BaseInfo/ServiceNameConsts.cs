@@ -1,0 +1,7 @@
+namespace CylaLia.WMS.API.BaseInfo
+{
+    public static class ServiceNameConsts
+    {
+        public const string BasicInfoWarehouseService = "BasicInfoWarehouseService";
+    }
+}
