@@ -14,7 +14,8 @@ namespace Backend.Tests
         public void ReceiptPalletIsListedItsPutAwaysMatchedAndPostedOnceAsAStockTransfer()
         {
             var client = ServiceHost.Client(ServiceHost.Register());
-            TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"", ""BinActivat"") VALUES ('A11R', 'A11 receipt', 'Y');
+            TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"", ""BinActivat"", ""U_CardCode"") VALUES ('A11R', 'A11 receipt', 'Y', 'A11-S');
+                INSERT INTO ""OCRD"" (""CardCode"", ""CardName"", ""CardType"") VALUES ('A11-S', 'A11 supplier', 'S');
                 INSERT INTO ""OBIN"" (""AbsEntry"", ""BinCode"", ""WhsCode"") VALUES (911101, 'A11R-REC', 'A11R'), (911102, 'A11R-01', 'A11R');
                 INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManBtchNum"") VALUES ('A11-I1', 'A11 item', 'N'), ('A11-B1', 'A11 batch item', 'Y');
                 INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('A11-I1', 'A11R', 5), ('A11-B1', 'A11R', 3);
@@ -57,6 +58,8 @@ namespace Backend.Tests
             // The bins of a warehouse; an unknown warehouse is not found.
             Assert.Equal(2, Send(HttpMethod.Get, "api/warehouses/A11R/binlocations")["List"].Count());
             Send(HttpMethod.Get, "api/warehouses/A11-NONE/binlocations", status: HttpStatusCode.NotFound);
+            // A warehouse bound to a supplier.
+            Assert.Equal("A11R", (string)Send(HttpMethod.Get, "api/warehouses/businesspartner_type=Supplier/A11R")["WhsCode"]);
         }
     }
 }

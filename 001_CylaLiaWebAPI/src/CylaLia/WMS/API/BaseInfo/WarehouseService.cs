@@ -23,7 +23,7 @@ namespace CylaLia.WMS.API.BaseInfo
             Warehouses(new Filter().Add(FilterConsts.Warehouse.Fields.WhsCode, whsCode ?? ""), new Sorter(), "LEFT").List.FirstOrDefault();
 
         public ListResult<BinLocation> GetListOfBinLocations(Filter filter, Sorter sorter) =>
-            Read(filter, "SELECT T0.\"AbsEntry\", T0.\"BinCode\", T0.\"WhsCode\" FROM \"OBIN\" T0 WHERE T0.\"SysBin\" = 'N'", sorter.ToSql("T0.\"BinCode\""), r => new BinLocation(r));
+            Read(filter, "SELECT T0.\"AbsEntry\", T0.\"BinCode\", T0.\"WhsCode\" FROM \"OBIN\" T0 WHERE 1 = 1", sorter.ToSql("T0.\"BinCode\""), r => new BinLocation(r));
 
         public ListResult<Warehouse> GetListOfBindedWarehouses(Filter filter, Sorter sorter) => Warehouses(filter, sorter, "INNER");
 

@@ -6,7 +6,6 @@ using CylaLia.Base.SU;
 using CylaLia.BaseLayer.DI;
 using CylaLia.Connection;
 using CylaLia.WMS.API.DocumentsServices;
-using Newtonsoft.Json;
 
 namespace CylaLia.WMS.API.Transactions
 {
@@ -16,7 +15,6 @@ namespace CylaLia.WMS.API.Transactions
         private InventoryIn document;
 
         /// Post even when a warehouse of the rows is locked (OWHS.Locked).
-        [JsonIgnore]
         public bool ByPassTransactionLockValidation { get; set; }
         public DocumentType DocumentType { get; private set; }
         public List<InventoryInRow> Rows { get; } = new List<InventoryInRow>();
