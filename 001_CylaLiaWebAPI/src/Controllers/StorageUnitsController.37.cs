@@ -3,6 +3,7 @@ using CylaLia.Base.Extensions;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
+using CylaLia.WebAPI.Model.StorageUnit;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using Newtonsoft.Json;
 using System;
@@ -174,7 +175,7 @@ namespace CylaLia.WebAPI.Controllers
 
         [HttpPost]
         [ResponseType(typeof(BusinessItem))]
-        public HttpResponseMessage Create(StorageUnit.StorageUnit storageUnit)
+        public HttpResponseMessage Create(Model.StorageUnit.StorageUnit storageUnit)
         {
             if (storageUnit == null)
                 throw new CTWebAPIException("Bad Request", HttpStatusCode.BadRequest);
@@ -182,7 +183,7 @@ namespace CylaLia.WebAPI.Controllers
             // A missing line list is replaced with an empty one so that Add always receives a
             // non-null collection.
             if (storageUnit.Lines == null)
-                storageUnit.Lines = new List<StorageUnit.StorageUnitLine>();
+                storageUnit.Lines = new List<Model.StorageUnit.StorageUnitLine>();
 
 
             // A new unit may carry only header and lines. Any children or license plates are
@@ -212,13 +213,13 @@ namespace CylaLia.WebAPI.Controllers
 
         [HttpPatch]
         [ResponseType(typeof(BusinessItem))]
-        public HttpResponseMessage Update(StorageUnit.StorageUnit storageUnit)
+        public HttpResponseMessage Update(Model.StorageUnit.StorageUnit storageUnit)
         {
             if (storageUnit == null)
                 throw new CTWebAPIException("Bad Request", HttpStatusCode.BadRequest);
 
             if (storageUnit.Lines == null)
-                storageUnit.Lines = new List<StorageUnit.StorageUnitLine>();
+                storageUnit.Lines = new List<Model.StorageUnit.StorageUnitLine>();
 
 
             // The unit to update is located by Code, not by DocEntry, and the incoming object is
@@ -363,7 +364,7 @@ namespace CylaLia.WebAPI.Controllers
         [ResponseType(typeof(LicensePlate))]
         public HttpResponseMessage UpdateLicensePlate(StorageUnitsController.UpdateLicensePlateInStorageUnit updateLicensePlateInStorageUnit)
         {
-            var SUCode = updateLicensePlateInStorageUnit.SUHeader["SUCode"].ToValueString();
+            var SUCode = ((object)updateLicensePlateInStorageUnit.SUHeader["SUCode"]).ToValueString();
             StorageUnit suExisting = StorageUnit.FindBySUCode(SUCode);
             LicensePlate container = (LicensePlate)updateLicensePlateInStorageUnit.NewElement;
 
@@ -378,12 +379,12 @@ namespace CylaLia.WebAPI.Controllers
                 throw new CTWebAPIException($"Could not find Container LP: {container.Code} in Storage Unit: {SUCode}", HttpStatusCode.OK);
             }
             // Only license plates whose status is "C" may be updated; any other status is refused.
-            if (!"C".Equals(existing["Status"].ToValueString()))
+            if (!"C".Equals(((object)existing["Status"]).ToValueString()))
             {
                 throw new CTWebAPIException($"Cannot  update Closed Container or License Plate", HttpStatusCode.OK);
             };
 
-            if ((!(container["Code"].IsObjectNull())) && (!(container["Code"]).Equals(existing["Code"])))
+            if ((!(((object)container["Code"]).IsObjectNull())) && (!(container["Code"]).Equals(existing["Code"])))
             {
                 existing["Code"] = container["Code"];
             };
@@ -512,6 +513,17 @@ namespace CylaLia.WebAPI.Controllers
                 return Request.CreateResponse(HttpStatusCode.OK, result.ToPlainObject());
             }
         }
+
+        private const StorageUnitType atCreator = StorageUnit.atCreator;
+
+        /// The BO classes of this API read and save over this request's connection.
+        protected override void Initialize(System.Web.Http.Controllers.HttpControllerContext controllerContext)
+        {
+            base.Initialize(controllerContext);
+            BOManager.Request = controllerContext.Request;
+        }
+
+        private HttpResponseMessage Create(HttpStatusCode status, object value) => Request.CreateResponse(status, value);
 
         public class UpdateLicensePlateInStorageUnit
         {
