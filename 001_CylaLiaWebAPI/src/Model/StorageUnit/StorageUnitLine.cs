@@ -31,7 +31,7 @@ namespace CylaLia.WebAPI.Model.StorageUnit
             Row.Properties = Header;
             if (Type == StorageUnitType.atContainer) Row["ItemType"] = "SU";
             var details = SerialDetails.Cast<SubBusinessItemContainer>().Concat(BatchDetails).Where(d => !string.IsNullOrEmpty(d.GetValue<string>("DistNumber"))).ToList();
-            if (details.Count > 0) Row.SubLines = details;
+            if (details.Count > 0) Row.SubLines = new SubBusinessItemContainers(details);
             return Row;
         }
     }
