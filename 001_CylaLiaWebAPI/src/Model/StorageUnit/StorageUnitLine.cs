@@ -25,13 +25,14 @@ namespace CylaLia.WebAPI.Model.StorageUnit
         public List<SerialNumberDetail> SerialDetails { get; set; } = new List<SerialNumberDetail>();
         public List<BatchDetail> BatchDetails { get; set; } = new List<BatchDetail>();
 
-        /// The content row the line is saved as.
+        /// The content row the line is saved as (a line without batches/serials from its own values).
         internal SubBusinessItemContainer ToRow()
         {
             Row.Properties = Header;
             if (Type == StorageUnitType.atContainer) Row["ItemType"] = "SU";
             var details = SerialDetails.Cast<SubBusinessItemContainer>().Concat(BatchDetails).Where(d => !string.IsNullOrEmpty(d.GetValue<string>("DistNumber"))).ToList();
             if (details.Count > 0) Row.SubLines = new SubBusinessItemContainers(details);
+            else if (Row.SubLines.All(r => string.IsNullOrEmpty(r.GetValue<string>("DistNumber")))) Row.SubLines = new SubBusinessItemContainers();
             return Row;
         }
     }
