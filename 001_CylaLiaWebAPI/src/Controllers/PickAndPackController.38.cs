@@ -11,6 +11,7 @@ using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 using CylaLia.WebAPI.Model.TimeActionFilter;
+using CylaLia.WMS.API.Services.PickAndPack;
 using NLog;
 
 namespace CylaLia.WebAPI.Controllers
@@ -118,6 +119,8 @@ namespace CylaLia.WebAPI.Controllers
       return (IHttpActionResult) this.Ok((object) new GuiEngineSettings(GuiEngine, this.UserName));
     }
 
+    // Routed apart: on the conventional api/PickAndPack the three Post overloads and .27's Post(BusinessItemPlaceholder) are ambiguous.
+    [Route("api/PickAndPack/Requests")]
     public IHttpActionResult Post(
       PickAndPackRequest pickAndPackRequest)
     {
@@ -261,6 +264,7 @@ namespace CylaLia.WebAPI.Controllers
       return (IHttpActionResult) this.Ok((object) obj);
     }
 
+    [Route("api/PickAndPack/Packs")]
     public IHttpActionResult Post(PackCreationRequest packCreationRequest)
     {
       if (packCreationRequest == null)
@@ -426,6 +430,7 @@ namespace CylaLia.WebAPI.Controllers
       }
     }
 
+    [Route("api/PickAndPack/WarehouseDocuments")]
     public IHttpActionResult Post(
       WarehouseDocumentPackRequest warehouseDocumentPackRequest)
     {

@@ -1,0 +1,8 @@
+namespace CylaLia.WebAPI.Enums
+{
+    /// Whether batch numbers are collected while picking.
+    public enum BatchNumberMode
+    {
+        None, Collect
+    }
+}

@@ -1,0 +1,8 @@
+namespace CylaLia.WebAPI.Rest
+{
+    /// The documents unrelated documents are searched among.
+    public enum BusinessModel
+    {
+        PickList, WarehouseDocuments
+    }
+}

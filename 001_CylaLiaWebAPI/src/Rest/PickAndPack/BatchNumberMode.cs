@@ -1,0 +1,8 @@
+namespace CylaLia.WebAPI.Rest.PickAndPack
+{
+    /// Asks for the stored batch number mode.
+    public enum BatchNumberMode
+    {
+        None, Collect
+    }
+}

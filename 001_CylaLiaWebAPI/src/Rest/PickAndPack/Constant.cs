@@ -1,0 +1,8 @@
+namespace CylaLia.WebAPI.Rest.PickAndPack
+{
+    /// The pick and pack settings readable one by one.
+    public enum Constant
+    {
+        ScanMode, PickItemMode, ShowBinContentMode
+    }
+}

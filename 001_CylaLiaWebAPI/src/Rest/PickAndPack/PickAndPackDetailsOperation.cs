@@ -1,0 +1,8 @@
+namespace CylaLia.WebAPI.Rest.PickAndPack
+{
+    /// What is read of a pack.
+    public enum PickAndPackDetailsOperation
+    {
+        loadByPack, loadPackRelationInfo
+    }
+}

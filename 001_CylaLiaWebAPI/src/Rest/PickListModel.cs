@@ -1,0 +1,8 @@
+namespace CylaLia.WebAPI.Rest
+{
+    /// The tree a pick list is shown as.
+    public enum PickListModel
+    {
+        Normal, Warehouse, Location
+    }
+}
