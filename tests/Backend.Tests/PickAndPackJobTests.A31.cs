@@ -9,7 +9,7 @@ namespace Backend.Tests
     public partial class PickAndPackJobTests
     {
         [Fact]
-        public void A31_APackCreatedForAPickListIsReadBackByThePickList()
+        public void A31_APackCreatedForAPickListIsReadBackClosedAndTakenOff()
         {
             int abs = PickAndPackTests.PickList("PPJ-I31", "PPJW31");
             HttpResponseMessage Call(HttpMethod method, string url, string body = null)
@@ -25,6 +25,11 @@ namespace Backend.Tests
             Assert.Equal(ServiceHost.Column(new JArray(JObject.Parse(created)), "PackAbsEntry"), ServiceHost.Column(packs, "PackAbsEntry"));
             Assert.Equal(new[] { "PPJW31" }, ServiceHost.Column(packs, "WhsCode"));
             Assert.Equal(1L, TestDatabase.Scalar($@"SELECT COUNT(*) FROM ""@CT_WMS_OSUA"" WHERE ""U_TrnEntry"" = {abs} AND ""U_ActionType"" = 'NewSU'"));
+            string pack = $"\"PickListAbsEntry\":{abs},\"PackAbsEntry\":{ServiceHost.Column(packs, "PackAbsEntry")[0]}";
+            var closed = Call(HttpMethod.Put, "api/PickAndPack/Packs/Status", "{" + pack + ",\"Open\":false}");
+            Assert.Equal(new[] { "C" }, ServiceHost.Column(new JArray(JObject.Parse(closed.Content.ReadAsStringAsync().Result)), "Status"));
+            Assert.Equal(HttpStatusCode.OK, Call(HttpMethod.Delete, "api/PickAndPack", "{" + pack + "}").StatusCode);
+            Assert.Empty(JArray.Parse(Call(HttpMethod.Get, $"api/PickAndPack/Packs/{abs}").Content.ReadAsStringAsync().Result));
 
             var unknown = Call(HttpMethod.Get, $"api/PickAndPack/Packs/{abs + 500000}");
             Assert.Equal(HttpStatusCode.InternalServerError, unknown.StatusCode);

@@ -88,6 +88,9 @@ namespace CylaLia.WebAPI.Controllers
       return (IHttpActionResult) this.Ok((object) new GuiEngineSettings(GuiEngine, this.UserName));
     }
 
+    // Routed apart: on the conventional api/PickAndPack the three Post overloads and .27's Post(BusinessItemPlaceholder) are ambiguous,
+    // and so are the four Put overloads taking only a body.
+    [Route("api/PickAndPack/Settings")]
     public IHttpActionResult Put(
       GuiEngineSettings guiEngineSettings)
     {
@@ -119,7 +122,6 @@ namespace CylaLia.WebAPI.Controllers
       return (IHttpActionResult) this.Ok((object) new GuiEngineSettings(GuiEngine, this.UserName));
     }
 
-    // Routed apart: on the conventional api/PickAndPack the three Post overloads and .27's Post(BusinessItemPlaceholder) are ambiguous.
     [Route("api/PickAndPack/Requests")]
     public IHttpActionResult Post(
       PickAndPackRequest pickAndPackRequest)
@@ -277,6 +279,7 @@ namespace CylaLia.WebAPI.Controllers
       return (IHttpActionResult) this.Ok((object) PickAndPackFactory.Get().CreatePack(packCreationRequest.PickListAbsEntry, packCreationRequest.PackTypeAbsEntry, packCreationRequest.RelatedToId, packCreationRequest.WarehouseCode, packCreationRequest.BinCode, packCreationRequest.BinAbsEntry));
     }
 
+    [Route("api/PickAndPack/Packs/Status")]
     public IHttpActionResult Put(PackStatusUpdateRequest packStatusUpdateRequest)
     {
       if (packStatusUpdateRequest == null)
@@ -294,6 +297,7 @@ namespace CylaLia.WebAPI.Controllers
       PickAndPackFactory.Get().ChangePackStatus(request.PickListAbsEntry, request.PackAbsEntry, request.Open);
     }
 
+    [Route("api/PickAndPack/Packs/BarCode")]
     public IHttpActionResult Put(PackageBarCodeUpdateRequest packageBarCodeUpdateRequest)
     {
       if (packageBarCodeUpdateRequest == null)
@@ -315,6 +319,7 @@ namespace CylaLia.WebAPI.Controllers
       return (IHttpActionResult) this.Ok((object) PickAndPackFactory.Get().EnsurePackMetadata(this.RequestGuid, new int?(packageBarCodeUpdateRequest.PickListAbsEntry), new int?(packageBarCodeUpdateRequest.PackAbsEntry), new int?(), new int?(), new int?(), out bool _));
     }
 
+    [Route("api/PickAndPack/Packs/RelationInfo")]
     public IHttpActionResult Put(PackRelationInfoUpdateRequest packRelationInfoUpdateRequest)
     {
       if (packRelationInfoUpdateRequest == null)
