@@ -247,4 +247,8 @@ CREATE TABLE IF NOT EXISTS "@CT_PF_POR2" ("DocEntry" int, "LineId" int, "U_LineN
 CREATE TABLE IF NOT EXISTS "@CT_PF_POR3" ("DocEntry" int, "LineId" int, "U_LineNum" int, "U_BinAbsEntry" int, "U_SnAndBnLine" int, "U_Quantity" numeric(19,6),
     PRIMARY KEY ("DocEntry", "LineId"));
 ALTER TABLE "OWHS" ADD COLUMN IF NOT EXISTS "DecreasGlAc" varchar(15);
+-- misc
+-- User fields of a warehouse: reserved for some use (Y/N) and the business partner it is bound to (the warehouses' REST lists).
+ALTER TABLE "OWHS" ADD COLUMN IF NOT EXISTS "U_Reserved" char(1) DEFAULT 'N';
+ALTER TABLE "OWHS" ADD COLUMN IF NOT EXISTS "U_CardCode" varchar(15);
 SELECT hana_names();
