@@ -30,8 +30,8 @@ namespace Backend.Tests
                 INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('GIPP', 'Production');
                 INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManBtchNum"") VALUES ('GI-PP-B', 'Batch material', 'Y');
                 INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('GI-PP-B', 'GIPP', 5);
-                INSERT INTO ""OBTN"" (""AbsEntry"", ""ItemCode"", ""SysNumber"", ""DistNumber"") VALUES (9611, 'GI-PP-B', 1, 'GI-PP-L1');
-                INSERT INTO ""OBTQ"" (""ItemCode"", ""SysNumber"", ""WhsCode"", ""MdAbsEntry"", ""Quantity"") VALUES ('GI-PP-B', 1, 'GIPP', 9611, 5);
+                INSERT INTO ""OBTN"" (""AbsEntry"", ""ItemCode"", ""SysNumber"", ""DistNumber"") VALUES (9649, 'GI-PP-B', 1, 'GI-PP-L1');
+                INSERT INTO ""OBTQ"" (""ItemCode"", ""SysNumber"", ""WhsCode"", ""MdAbsEntry"", ""Quantity"") VALUES ('GI-PP-B', 1, 'GIPP', 9649, 5);
                 INSERT INTO ""@CT_PF_OMOR"" (""DocEntry"", ""DocNum"", ""U_Status"", ""U_ItemCode"", ""U_PlannedQty"", ""U_Warehouse"") VALUES (9531, 9531, 'RL', 'GI-PP-B', 1, 'GIPP');
                 INSERT INTO ""@CT_PF_MOR1"" (""DocEntry"", ""LineId"", ""U_LineNum"", ""U_ItemCode"", ""U_WhsCode"", ""U_PlannedQty"") VALUES (9531, 1, 0, 'GI-PP-B', 'GIPP', 4);");
 
