@@ -56,7 +56,7 @@ namespace CylaLia.WebAPI.Controllers
             if (irMgr.ExistsOpenedIR(docEntry, -6))
             {
                 IRCode = irMgr.GetIRCode(docEntry, -6);
-                var existingSUs = irMgr.GetSUCodes(docEntry, -6);
+                var existingSUs = irMgr.GetSUCodesForReceipt(docEntry, -6);
                 int lineId = 0;
                 foreach (string existingSU in existingSUs)
                 {
@@ -217,7 +217,7 @@ namespace CylaLia.WebAPI.Controllers
                         rows.Properties.Add(line);
                     }
                     // Incremented once per pallet, so all lines of one pallet share a number and
-                    // pallets are numbered 1, 2, 3 in the order of GetSUCodes.
+                    // pallets are numbered 1, 2, 3 in the order of GetSUCodesForReceipt.
                     palleteNum++;
 
                     // The loaded pallet is kept on the item so the recalculation and the session

@@ -1,0 +1,8 @@
+namespace CylaLia.Base.Tools
+{
+    /// Symbologies ImageHandler draws.
+    public enum BarCodeType
+    {
+        EAN128
+    }
+}
