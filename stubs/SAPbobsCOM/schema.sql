@@ -240,4 +240,7 @@ CREATE TABLE IF NOT EXISTS "OUDG" ("Code" varchar(20) PRIMARY KEY, "Warehouse" v
 -- User fields of a warehouse: reserved for some use (Y/N) and the business partner it is bound to (the warehouses' REST lists).
 ALTER TABLE "OWHS" ADD COLUMN IF NOT EXISTS "U_Reserved" char(1) DEFAULT 'N';
 ALTER TABLE "OWHS" ADD COLUMN IF NOT EXISTS "U_CardCode" varchar(15);
+-- The ship-to address of a sales order and the customer a sales order line is for (sales order packaging).
+ALTER TABLE "ORDR" ADD COLUMN IF NOT EXISTS "ShipToCode" varchar(50);
+ALTER TABLE "RDR1" ADD COLUMN IF NOT EXISTS "BaseCard" varchar(15);
 SELECT hana_names();
