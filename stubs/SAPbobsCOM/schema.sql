@@ -251,4 +251,7 @@ ALTER TABLE "OWHS" ADD COLUMN IF NOT EXISTS "DecreasGlAc" varchar(15);
 -- User fields of a warehouse: reserved for some use (Y/N) and the business partner it is bound to (the warehouses' REST lists).
 ALTER TABLE "OWHS" ADD COLUMN IF NOT EXISTS "U_Reserved" char(1) DEFAULT 'N';
 ALTER TABLE "OWHS" ADD COLUMN IF NOT EXISTS "U_CardCode" varchar(15);
+-- The ship-to address of a sales order and the customer a sales order line is for (sales order packaging).
+ALTER TABLE "ORDR" ADD COLUMN IF NOT EXISTS "ShipToCode" varchar(50);
+ALTER TABLE "RDR1" ADD COLUMN IF NOT EXISTS "BaseCard" varchar(15);
 SELECT hana_names();
