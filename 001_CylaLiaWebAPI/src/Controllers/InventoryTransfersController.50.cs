@@ -23,7 +23,7 @@ namespace CylaLia.WebAPI.Controllers
             }
         }
 
-        private sealed class TransferContext
+        private sealed partial class TransferContext
         {
             public string suCode;
 
@@ -73,7 +73,7 @@ namespace CylaLia.WebAPI.Controllers
             }
         }
 
-        private sealed class WmsLineFilter
+        private sealed partial class WmsLineFilter
         {
             public int wmslinenum;
 

@@ -101,7 +101,7 @@ namespace CylaLia.WebAPI.Controllers
             }
         }
 
-        private sealed class WmsLineFilter
+        private sealed partial class WmsLineFilter
         {
             public int wmsLineNum;
 
@@ -127,7 +127,7 @@ namespace CylaLia.WebAPI.Controllers
             }
         }
 
-        private sealed class TransferContext
+        private sealed partial class TransferContext
         {
             /// <summary>
             /// Shared state for one transfer; each filter reads fields set before it runs.
@@ -137,8 +137,6 @@ namespace CylaLia.WebAPI.Controllers
             public bool isPFInstalled;
 
             public TransactionWMS transactionWMS;
-
-            public InventoryTransfersController controller;
 
             public bool stockTransferSkipSAPAllocationQuantity;
 
