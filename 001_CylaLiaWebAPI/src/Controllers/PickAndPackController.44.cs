@@ -15,8 +15,25 @@ namespace CylaLia.WebAPI.Controllers
     [TimeActionFilter]
     public partial class PickAndPackController : BaseController
     {
+        /// The state the SU assignment shares with the request it serves (the locals of UpdateSingleItemOnPaPFromSU).
+        private sealed class LicensePlateAssignmentContext
+        {
+            internal CylaLia.Connection.WMSConnection conn;
+            internal BusinessItem parent;
+            internal CylaLia.Tools.Translations.Translator translator;
+            internal ControllerTools.BinEnabledCached binEnabledCached;
+            internal List<PickLineInfo> distinctPickListLinesInfo;
+            internal List<CylaLia.WMS.API.Services.PickAndPack.PickAndPackDelta> pickAndPackDeltaCollection;
+            internal string suWhsCode, rootSU;
+            internal int suBinAbs, wmsLineNumForSingleItem, pkl2LineNum;
+            internal bool binEnabled, suWhsBinEnabled, salesUomFromBaseDocConfigValue;
+        }
+
         private sealed partial class LicensePlateAssignment
         {
+            internal LicensePlateAssignmentContext context;
+            internal string errorMsg;
+
             /// <summary>
             /// Returns false on every path that does not throw. Per-line failures are reported only
             /// through errorMsg, and a later failing line overwrites an earlier message.
