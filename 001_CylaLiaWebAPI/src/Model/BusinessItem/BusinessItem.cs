@@ -20,6 +20,32 @@ namespace CylaLia.WebAPI.Model.BusinessItem
         [JsonIgnore]
         public CylaLia.Connection.WMSConnection ConnectionContext { get; }
 
+        /// An item of an ERP stock transfer: the document's own simple values as header, its lines with an ItemCode as Childs[0] ("Lines").
+        public BusinessItem(BO.BusinessObject bo, SAPbobsCOM.StockTransfer document, CylaLia.Connection.WMSConnection conn, string workflowId, object api) : this(conn)
+        {
+            BusinessObject = bo ?? BusinessObject;
+            WorkflowID = workflowId;
+            CopySimpleValues(document, Header);
+            var lines = new SubBusinessItem { Id = "Lines" };
+            for (int i = 0; i < document.Lines.Count; i++)
+            {
+                document.Lines.SetCurrentLine(i);
+                if (string.IsNullOrEmpty(document.Lines.ItemCode)) continue;
+                var line = new SubBusinessItemContainer();
+                CopySimpleValues(document.Lines, line.Properties);
+                lines.Properties.Add(line);
+            }
+            Childs.Add(lines);
+        }
+
+        /// The source's own public properties of simple type (text, number, bool, date, enum) as values of the same names.
+        private static void CopySimpleValues(object source, BusinessProperties target)
+        {
+            foreach (var p in source.GetType().GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.DeclaredOnly))
+                if (p.CanRead && p.GetIndexParameters().Length == 0 && (p.PropertyType.IsPrimitive || p.PropertyType.IsEnum || p.PropertyType == typeof(string) || p.PropertyType == typeof(System.DateTime)))
+                    target.SetValue(p.Name, p.GetValue(source));
+        }
+
         /// Items nested under this item (a unit's lines and related units); left out of JSON when empty.
         public List<BusinessItem> SubElements { get; set; } = new List<BusinessItem>();
         public bool ShouldSerializeSubElements() => SubElements?.Count > 0;

@@ -6,7 +6,7 @@ namespace CylaLia.WebAPI.Model.BusinessItem
 {
     /// One line: its values, sub lines (batches, serials, storage), bin allocations and user fields; enumerable over its values (initializer form).
     [JsonObject]
-    public class SubBusinessItemContainer : System.Collections.IEnumerable
+    public class SubBusinessItemContainer : System.Collections.IEnumerable, IEnumerable<SubBusinessItemContainer>
     {
         public string Name { get; set; }
         public string Id { get; set; }
@@ -55,6 +55,9 @@ namespace CylaLia.WebAPI.Model.BusinessItem
         public void Add(string name, object value) => Properties.Add(new BusinessProperty(name, value));
 
         public System.Collections.IEnumerator GetEnumerator() => Properties.GetEnumerator();
+
+        /// The line taken as a collection: its sub lines (e.g. the serials of a "SerialDetails" value).
+        IEnumerator<SubBusinessItemContainer> IEnumerable<SubBusinessItemContainer>.GetEnumerator() => SubLines.GetEnumerator();
 
         /// A line given as its values (one property per entry).
         public static implicit operator SubBusinessItemContainer(System.Collections.Generic.Dictionary<string, object> values)
