@@ -25,6 +25,12 @@ namespace CylaLia.Base.SU
             conn.ExecuteNonquery("UPDATE \"@CT_WMS_OSUA\" SET \"U_Status\" = 'C' WHERE \"U_BaseLine\" = @p0 AND COALESCE(\"U_BaseEntry\", 0) <= 0 AND \"U_Status\" = 'O'",
                 WMSConnection.Args(wmsLineNum));
 
+        /// Clears the enabled flag of a document line after its unit was taken off. The only such flags are the document's own
+        /// (EnableArea, which the caller resets on every line), so there is nothing left to clear here.
+        public void ClearEnabled(int wmsLineNum)
+        {
+        }
+
         /// A new, empty storage unit (no code yet: it gets one when saved).
         public static LicensePlate GetEmptyStorageUnit()
         {
