@@ -56,6 +56,13 @@ namespace Backend.Tests
             Assert.Equal(HttpStatusCode.OK, service.Complete(service.RegisterTransaction(remove), conn, Translator.Manager, reader).StatusCode);
             Assert.Equal(0m, TestDatabase.Scalar($@"SELECT ""PickQtty"" FROM ""PKL1"" WHERE ""AbsEntry"" = {abs}"));
 
+            parent["WhsCode"] = "PPJW2";
+            var existing = JObject.Parse(Send("api/PickAndPack/existingsu", Newtonsoft.Json.JsonConvert.SerializeObject(parent)).Content.ReadAsStringAsync().Result);
+            Assert.Equal("Reference SU", (string)existing.SelectToken("Steps[0].Caption"));
+            var created = Send("api/PickAndPack/newsu", Header(("CardCode", "PPJ-C2"), ("WhsCode", "PPJW2"), ("TransactionWMS", 0)));
+            Assert.Equal(HttpStatusCode.OK, created.StatusCode);
+            Assert.Equal("SU", (string)JObject.Parse(created.Content.ReadAsStringAsync().Result).SelectToken("DataBinding.Object.Header[?(@.Name=='DocumentType')].Value"));
+
             content["SelectedQty"] = 0d;
             var empty = new AddOrDeleteExistingSUTransaction(TransactionWMS.PickAndPack, parent) { LicensePlates = { su } };
             Assert.Equal("Must select at least one item", service.Complete(service.RegisterTransaction(empty), conn, Translator.Manager, reader).Content.ReadAsStringAsync().Result);
