@@ -56,8 +56,17 @@ namespace Backend.Tests
         public void A22_ScannedItemsGoOnTheTransferWithinTheStock()
         {
             InventoryTransferTests.Stock("ITS-I1", "ITS-A", "ITS-B", 5);
+            InventoryTransferTests.Stock("ITS-I2", "ITS-C", "ITS-D", 4);
+            TestDatabase.Execute(@"UPDATE ""OITM"" SET ""InvntryUom"" = 'ITSU' WHERE ""ItemCode"" = 'ITS-I2';
+                INSERT INTO ""OUOM"" (""UomEntry"", ""UomCode"", ""UomName"") VALUES (990221, 'ITSU', 'ITSU') ON CONFLICT DO NOTHING;");
             using (var client = ServiceHost.Client(InventoryTransferTests.Login()))
             {
+                // A scanned known item opens its item step (Workflows/InventoryTransfer/TransferItem.xml bound to BOInventoryTransfer.xml's TransferItem).
+                var step = client.PutAsJsonAsync("api/inventorytransfer/scanner?scannerValue=ITS-I2", NewTransfer("ITS-C")).Result;
+                Assert.Equal(HttpStatusCode.OK, step.StatusCode);
+                var bound = Newtonsoft.Json.Linq.JObject.Parse(Text(step))["DataBinding"]["Object"]["Header"];
+                Assert.Equal(4d, (double)bound.Single(p => (string)p["Name"] == "StockQuantity")["Value"]);
+
                 var doc = NewTransfer("ITS-A");
                 Assert.Contains("Incorrect SU Code or SSCC", Text(client.PutAsJsonAsync("api/inventorytransfer/scanner?scannerValue=ITS-NONE", doc).Result));
                 Assert.Contains("Invalid Item Code", Text(Pick(client, doc, "ITS-NONE", 1, 5)));

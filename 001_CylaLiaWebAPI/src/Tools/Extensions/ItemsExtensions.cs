@@ -76,10 +76,10 @@ namespace CylaLia.WebAPI.Tools.Extensions
         public static double GetQtyPerPackadeForItem(this WMSConnection conn, string itemCode) =>
             conn.ExecuteScalar<double>("SELECT \"SalPackUn\" FROM \"OITM\" WHERE \"ItemCode\" = @p0", Args(itemCode));
 
-        /// The item's master data; UoM (inventory unit), RealSalesUoM and ManageType (B batch, S serial, N none) as the lines name them.
+        /// The item's master data; UoM (inventory unit), RealSalesUoM, SerializationEnabled (the serialization add-on's flag) and ManageType (B batch, S serial, N none) as the lines name them.
         public static SimpleBusinessItem GetItemDetails(this WMSConnection conn, string itemCode) =>
             conn.ExecuteMultiFieldQuery("SELECT \"ItemCode\", \"ItemName\", \"CodeBars\", \"InvntryUom\", \"InvntryUom\" AS \"UoM\", \"SalUnitMsr\" AS \"RealSalesUoM\", \"UgpEntry\", \"ManBtchNum\", \"ManSerNum\", \"InvntItem\", "
-            + "CASE WHEN \"ManBtchNum\" = 'Y' THEN 'B' WHEN \"ManSerNum\" = 'Y' THEN 'S' ELSE 'N' END AS \"ManageType\" FROM \"OITM\" WHERE \"ItemCode\" = @p0", Args(itemCode));
+            + "COALESCE(\"U_CTSRSerialization\", 'N') AS \"SerializationEnabled\", CASE WHEN \"ManBtchNum\" = 'Y' THEN 'B' WHEN \"ManSerNum\" = 'Y' THEN 'S' ELSE 'N' END AS \"ManageType\" FROM \"OITM\" WHERE \"ItemCode\" = @p0", Args(itemCode));
 
         /// The minimum stock level of the item and whether it is kept by warehouse / blocks going below it (MinLevel, ByWh, BlockZeroQ).
         public static SimpleBusinessItem GetMinimumStockAttributes(this WMSConnection conn, string itemCode) =>
