@@ -5,7 +5,8 @@ using CylaLia.Base.SU;
 using CylaLia.Connection;
 using CylaLia.WebAPI.Model;
 using CylaLia.WebAPI.Model.BusinessItem;
-using SAPbobsCOM;
+using CylaLia.Base.Extensions;
+using CylaLia.BaseLayer.DI;
 
 namespace CylaLia.WebAPI.Tools
 {
@@ -47,14 +48,8 @@ namespace CylaLia.WebAPI.Tools
                     line.SerialNumbers.Add();
                     snb = 0;
                 }
-                foreach (var bin in new[] { (row.GetValue<int>("ToBin"), BinActionTypeEnum.batToWarehouse), (row.GetValue<int>("FromBin"), BinActionTypeEnum.batFromWarehouse) })
-                {
-                    line.BinAllocations.BinAbsEntry = bin.Item1;
-                    line.BinAllocations.BinActionType = bin.Item2;
-                    line.BinAllocations.Quantity = qty;
-                    line.BinAllocations.SerialAndBatchNumbersBaseLine = snb;
-                    line.BinAllocations.Add();
-                }
+                line.BinAllocations.AddBin(BinActionTypeEnum.batToWarehouse, row.GetValue<int>("ToBin"), qty, snb);
+                line.BinAllocations.AddBin(BinActionTypeEnum.batFromWarehouse, row.GetValue<int>("FromBin"), qty, snb);
                 line.Add();
             }
             if (transfer.Add() != 0) return;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
+using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.BaseLayer.DI;
 using CylaLia.Connection;
@@ -160,11 +161,7 @@ namespace CylaLia.WebAPI.Tools
             {
                 if (side.Bin <= 0 || !company.BinEnabled(side.Whs))
                     continue;
-                bins.BinAbsEntry = side.Bin;
-                bins.Quantity = quantity;
-                bins.BinActionType = side.Action;
-                bins.SerialAndBatchNumbersBaseLine = numberLine;
-                bins.Add();
+                bins.AddBin(side.Action, side.Bin, quantity, numberLine);
             }
         }
     }

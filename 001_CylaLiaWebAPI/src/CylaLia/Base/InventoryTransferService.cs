@@ -51,9 +51,9 @@ namespace CylaLia.Base
                         : line.BinAllocations.Select(b => (b.GetValue<int>("BinAbsEntry"), b.GetValue("Quantity", quantity))).ToList();
                     if (fromBins.Count == 0) fromBins.Add((line.GetValue("BinAbs", 0), quantity));
                     foreach (var (bin, qty) in fromBins.Where(b => b.Item1 > 0))
-                        AddBin(lines.BinAllocations, BinActionTypeEnum.batFromWarehouse, bin, qty);
+                        lines.BinAllocations.AddBin(BinActionTypeEnum.batFromWarehouse, bin, qty);
                     foreach (var target in targets.Where(p => p.GetValue("ToBinAbs", 0) > 0))
-                        AddBin(lines.BinAllocations, BinActionTypeEnum.batToWarehouse, target.GetValue<int>("ToBinAbs"), target.GetValue("Quantity", quantity));
+                        lines.BinAllocations.AddBin(BinActionTypeEnum.batToWarehouse, target.GetValue<int>("ToBinAbs"), target.GetValue("Quantity", quantity));
                     lines.Add();
                 }
                 if (transfer.Add() != 0)
@@ -66,12 +66,5 @@ namespace CylaLia.Base
             }
         }
 
-        private static void AddBin(StockTransferLinesBinAllocations bins, BinActionTypeEnum action, int binAbs, double quantity)
-        {
-            bins.BinActionType = action;
-            bins.BinAbsEntry = binAbs;
-            bins.Quantity = quantity;
-            bins.Add();
-        }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Base.SU;
 using CylaLia.BaseLayer.DI;
@@ -67,16 +68,9 @@ namespace CylaLia.WMS.API.Transactions
                     }
                     else if (row.ManageType == "S")
                         line.SerialNumbers.InternalSerialNumber = row.DistNumber;
-                    var allocations = 0;
                     foreach (var (bin, action) in new[] { (row.FromBinAbs, BinActionTypeEnum.batFromWarehouse), (row.ToBinAbs, BinActionTypeEnum.batToWarehouse) })
-                    {
-                        if (bin <= 0) continue;
-                        if (allocations++ > 0) line.BinAllocations.Add();
-                        line.BinAllocations.BinAbsEntry = bin;
-                        line.BinAllocations.Quantity = row.Quantity;
-                        line.BinAllocations.BinActionType = action;
-                        line.BinAllocations.SerialAndBatchNumbersBaseLine = row.ManageType == "N" ? -1 : 0;
-                    }
+                        if (bin > 0)
+                            line.BinAllocations.AddBin(action, bin, row.Quantity, row.ManageType == "N" ? -1 : 0);
                 }
                 if (transfer.Add() != 0) throw new InvalidOperationException(conn.Company.GetLastErrorDescription());
                 var docEntry = int.Parse(conn.Company.GetNewObjectKey());
