@@ -8,7 +8,7 @@ using SAPbobsCOM;
 namespace CylaLia.Connection
 {
     /// One user's session with an ERP company: the DI API company, SQL on its database, transactions and who is logged in.
-    public class WMSConnection
+    public partial class WMSConnection
     {
         private readonly object sync = new object();
         private bool? pfInstalled, serializationInstalled;

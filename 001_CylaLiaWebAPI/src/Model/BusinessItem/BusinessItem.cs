@@ -6,7 +6,7 @@ using Newtonsoft.Json;
 namespace CylaLia.WebAPI.Model.BusinessItem
 {
     /// A document or object as the clients send it: header values, groups of lines, storage units and user fields.
-    public class BusinessItem : BusinessItemBase, IBusinessItem
+    public partial class BusinessItem : BusinessItemBase, IBusinessItem
     {
         public string WorkflowID { get; set; }
         public List<SubBusinessItem> Childs { get; set; } = new List<SubBusinessItem>();

@@ -7,7 +7,7 @@ namespace CylaLia.WebAPI.Model.BusinessItem
 {
     /// A storage unit (licence plate): a BusinessItem whose lines are its content and whose LicensePlates are the units inside it.
     /// The named properties read and write the header values of the same name.
-    public class LicensePlate : BusinessItem
+    public partial class LicensePlate : BusinessItem
     {
         public LicensePlate()
         {

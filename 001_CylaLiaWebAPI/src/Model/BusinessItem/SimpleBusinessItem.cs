@@ -1,7 +1,7 @@
 namespace CylaLia.WebAPI.Model.BusinessItem
 {
     /// A flat row of named values (list entries, query results).
-    public class SimpleBusinessItem
+    public partial class SimpleBusinessItem
     {
         public BusinessProperties Header { get; set; } = new BusinessProperties();
 

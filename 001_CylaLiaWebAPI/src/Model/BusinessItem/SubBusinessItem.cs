@@ -4,7 +4,7 @@ using System.Linq;
 namespace CylaLia.WebAPI.Model.BusinessItem
 {
     /// A named group of lines of a BusinessItem (Childs[0] holds the document lines).
-    public class SubBusinessItem
+    public partial class SubBusinessItem
     {
         public string Id { get; set; }
         public string Name { get; set; }

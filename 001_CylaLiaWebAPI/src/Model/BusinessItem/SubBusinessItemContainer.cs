@@ -6,7 +6,7 @@ namespace CylaLia.WebAPI.Model.BusinessItem
 {
     /// One line: its values, sub lines (batches, serials, storage), bin allocations and user fields; enumerable over its values (initializer form).
     [JsonObject]
-    public class SubBusinessItemContainer : System.Collections.IEnumerable, IEnumerable<SubBusinessItemContainer>
+    public partial class SubBusinessItemContainer : System.Collections.IEnumerable, IEnumerable<SubBusinessItemContainer>
     {
         public string Name { get; set; }
         public string Id { get; set; }

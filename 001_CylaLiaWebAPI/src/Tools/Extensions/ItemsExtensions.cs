@@ -5,7 +5,7 @@ using static CylaLia.Connection.WMSConnection;
 namespace CylaLia.WebAPI.Tools.Extensions
 {
     /// Item master data look-ups on the company database (OITM, its unit-of-measure groups and barcodes).
-    public static class ItemsExtensions
+    public static partial class ItemsExtensions
     {
         public static bool IsItemActive(this WMSConnection conn, string itemCode) =>
             conn.ExecuteScalar<int>("SELECT COUNT(*) FROM \"OITM\" WHERE \"ItemCode\" = @p0 AND \"validFor\" = 'Y' AND \"frozenFor\" = 'N'", Args(itemCode)) > 0;

@@ -5,7 +5,7 @@ using Newtonsoft.Json;
 namespace CylaLia.WebAPI.Model.BusinessItem.Base
 {
     /// The header values and user fields every business item has.
-    public abstract class BusinessItemBase : IBusinessItemBase
+    public abstract partial class BusinessItemBase : IBusinessItemBase
     {
         public BusinessProperties Header { get; set; } = new BusinessProperties();
         public BusinessProperties UserFields { get; set; } = new BusinessProperties();
