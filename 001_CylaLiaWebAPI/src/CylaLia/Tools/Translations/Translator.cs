@@ -5,7 +5,7 @@ using System.Reflection;
 
 namespace CylaLia.Tools.Translations
 {
-    /// Translates the server's texts into one language from Translations/{language}.translations beside the service (lines "text=translation"); texts without a translation stay as they are.
+    /// Translates the server's texts into one language from Translations/{language name}.translations beside the service (lines "text=translation"); texts without a translation stay as they are.
     public class Translator
     {
         private readonly Dictionary<string, string> texts = new Dictionary<string, string>(StringComparer.InvariantCultureIgnoreCase);
@@ -15,7 +15,9 @@ namespace CylaLia.Tools.Translations
         public Translator(string language)
         {
             CurrentLanguage = string.IsNullOrEmpty(language) ? "en" : language;
-            var file = Path.Combine(Path.GetDirectoryName((Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).Location), "Translations", CurrentLanguage + ".translations");
+            // The files are named as the settings program lists them: the ERP language without "ln_" (ln_English: English.translations); English when none is set.
+            var name = string.IsNullOrEmpty(language) ? "English" : language.StartsWith("ln_") ? language.Substring(3) : language;
+            var file = Path.Combine(Path.GetDirectoryName((Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).Location), "Translations", name + ".translations");
             if (!File.Exists(file)) return;
             foreach (var line in File.ReadAllLines(file))
             {
