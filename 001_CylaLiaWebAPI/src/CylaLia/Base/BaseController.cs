@@ -102,11 +102,11 @@ namespace CylaLia.Base
             return bo;
         }
 
-        /// Reads the workflow file and binds it to the business item.
+        /// Reads the workflow file (a relative path is under the Workflows folder) and binds it to the business item.
         public Workflow GetWorkflow(string path, BusinessItem bi)
         {
             Workflow workflow;
-            using (var reader = File.OpenRead(path))
+            using (var reader = File.OpenRead(Path.Combine(CylaLia.Tools.FileTools.GetWorkflowFolder(), path)))
                 workflow = (Workflow)new XmlSerializer(typeof(Workflow)).Deserialize(reader);
             workflow.DataBinding.Object = bi ?? new BusinessItem();
             return workflow;

@@ -1,0 +1,1 @@
+SELECT T0."Series", T0."SeriesName", T0."NextNumber" FROM "NNM1" T0 WHERE T0."ObjectCode" = '{0}' AND T0."Locked" = 'N' AND ',{1},' LIKE '%,' || CAST(T0."GroupCode" AS varchar(10)) || ',%' ORDER BY T0."Series"
