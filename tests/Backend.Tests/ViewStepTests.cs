@@ -3,6 +3,8 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
+using CylaLia.Tools.Documents;
+using CylaLia.WebAPI.Model.BusinessItem;
 using Xunit;
 
 namespace Backend.Tests
@@ -37,6 +39,24 @@ namespace Backend.Tests
             P("A45 itemdetails", () => Put(c, "api/stockcounting/workflow/itemdetails?lineNum=0", ServiceHost.Header(("DocEntry", 1), ("Quantity", 1))));
             P("A40 suinfo", () => c.GetAsync("api/Workflows/SUInfo").Result);
             P("A39 newsu", () => Put(c, "api/su/newsu", "{}"));
+            BusinessItem Doc(TransactionWMS t, params (string, object)[] line)
+            {
+                var d = new BusinessItem(); d["TransactionWMS"] = (int)t; d["CardCode"] = "V18C"; d.WorkflowID = "X";
+                var l = new SubBusinessItemContainer();
+                l["ItemCode"] = "V18-I"; l["ItemName"] = "V18 item"; l["WhsCode"] = "V18A"; l["ToWhsCode"] = "V18A"; l["ManageType"] = "N"; l["Type"] = "None"; l["UoM"] = "pcs"; l["UOM"] = "pcs";
+                l["Quantity"] = 0d; l["QuantityBaseUnits"] = 0d; l["OpenQuantity"] = 5d; l["Ordered"] = 5d; l["DisplayQty"] = "0/5"; l["NumPerMsr"] = 1d; l["WMSLineNum"] = 1; l["BaseDocEntry"] = 0; l["BaseDocLineNum"] = 0;
+                foreach (var (n, v) in line) l[n] = v;
+                d.Childs.Add(new SubBusinessItem { Id = "Items" }); d.Childs[0].Properties.Add(l);
+                return d;
+            }
+            P("A18 grpo item", () => c.PutAsJsonAsync("api/GoodsReceiptPO/Workflow/GoodsReceiptPOItem?wmsLineNum=1", Doc(TransactionWMS.GoodsReceiptPO)).Result);
+            P("A20 gr item", () => c.PutAsJsonAsync("api/GoodsReceipt/Workflow/GoodsReceiptItem?wmsLineNum=1", Doc(TransactionWMS.GoodsReceipt)).Result);
+            P("A37 return item", () => c.PutAsJsonAsync("api/Return/Workflow/ReturnItem?wmsLineNum=1", Doc(TransactionWMS.Return)).Result);
+            P("A29 pick item", () => c.PutAsJsonAsync("api/PickAndPack/Workflow/PickItem?wmsLineNum=1", Doc(TransactionWMS.PickList)).Result);
+            P("A21 req details", () => c.PutAsJsonAsync("api/InventoryTransferRequest/Workflow/InvReqDetails?wmsLineNum=1", Doc(TransactionWMS.InventoryTransferRequest)).Result);
+            P("A54 linefields2", () => c.PutAsJsonAsync("api/SAPLineAdditionalFields?key=x&wmsLineNum=1", Doc(TransactionWMS.GoodsReceiptPO)).Result);
+            P("A39 option0", () => Put(c, "api/su/newsu?selectedOption=0", ServiceHost.Header(("WhsCode", "V18A"))));
+            P("A39 standalone", () => Put(c, "api/su/newsu?selectedOption=0&creatorType=standalone", ServiceHost.Header(("WhsCode", "V18A"))));
             File.WriteAllText("/tmp/views/probe.txt", log.ToString());
         }
     }
