@@ -254,4 +254,19 @@ ALTER TABLE "OWHS" ADD COLUMN IF NOT EXISTS "U_CardCode" varchar(15);
 -- The ship-to address of a sales order and the customer a sales order line is for (sales order packaging).
 ALTER TABLE "ORDR" ADD COLUMN IF NOT EXISTS "ShipToCode" varchar(50);
 ALTER TABLE "RDR1" ADD COLUMN IF NOT EXISTS "BaseCard" varchar(15);
+-- erp
+-- The company's display formats: quantity decimals, decimal and thousands separators, date format (0..6, 1 dd/MM/yyyy), date separator,
+-- time format (0 24-hour, 1 12-hour).
+ALTER TABLE "OADM" ADD COLUMN IF NOT EXISTS "QtyDec" int DEFAULT 2, ADD COLUMN IF NOT EXISTS "DecSep" varchar(1) DEFAULT '.',
+    ADD COLUMN IF NOT EXISTS "ThousSep" varchar(1) DEFAULT ',', ADD COLUMN IF NOT EXISTS "DateFormat" int DEFAULT 1, ADD COLUMN IF NOT EXISTS "DateSep" varchar(1) DEFAULT '.',
+    ADD COLUMN IF NOT EXISTS "TimeFormat" int DEFAULT 0;
+-- A counting line's counted quantity in its unit (UomQty) and whether it is counted in the inventory unit (InvUoM Y/N).
+ALTER TABLE "INC1" ADD COLUMN IF NOT EXISTS "InvUoM" char(1) DEFAULT 'Y', ADD COLUMN IF NOT EXISTS "UomQty" numeric(19,6) DEFAULT 0;
+-- Addresses of business partners (AdresType S ship-to, B bill-to).
+CREATE TABLE IF NOT EXISTS "CRD1" ("CardCode" varchar(15), "Address" varchar(50), "AdresType" char(1) DEFAULT 'S', PRIMARY KEY ("CardCode", "Address", "AdresType"));
+-- Document numbering series of an object type (GroupCode the series group 1..10).
+CREATE TABLE IF NOT EXISTS "NNM1" ("Series" int PRIMARY KEY, "ObjectCode" varchar(20), "SeriesName" varchar(8), "InitialNum" int DEFAULT 1, "NextNumber" int DEFAULT 1,
+    "LastNum" int, "GroupCode" int DEFAULT 1, "Locked" char(1) DEFAULT 'N', "Indicator" varchar(10) DEFAULT 'Default');
+-- The total quantity of a saved draft line without bins (a user field of the WMS: without bin rows nothing else holds it).
+ALTER TABLE "DRF1" ADD COLUMN IF NOT EXISTS "U_NoItmQtyDrf" numeric(19,6);
 SELECT hana_names();
