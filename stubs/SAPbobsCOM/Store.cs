@@ -425,10 +425,32 @@ namespace SAPbobsCOM
                 v["DocDate"] = DateTime.Today;
             v["CreateDate"] = DateTime.Today;
             v["UserSign"] = bo.Company.UserSignature;
+            var c = bo.Company;
+            // A line based on a production order (202) without an item is its product: item and (if none is given) warehouse come from the order.
+            foreach (var line in bo.R.Kids.TryGetValue("Lines", out var l) ? ((Lines)l).All.Where(r => !r.IsEmpty && (int)Num(r, "BaseType") == 202 && string.IsNullOrEmpty(Str(r, "ItemCode"))) : Enumerable.Empty<Row>())
+            {
+                var order = Read(c, @"SELECT ""ItemCode"", ""Warehouse"" FROM ""OWOR"" WHERE ""DocEntry"" = @e", ("e", (int)Num(line, "BaseEntry"))).FirstOrDefault();
+                if (order == null)
+                    throw new StoreException(-2028, $"Base document not found (202, {(int)Num(line, "BaseEntry")})");
+                line.V["ItemCode"] = order["ItemCode"];
+                if (string.IsNullOrEmpty(Str(line, "WhsCode")))
+                    line.V["WhsCode"] = order["Warehouse"];
+            }
             foreach (var line in DocLines(bo))
             {
-                double qty = Num(line, "Quantity");
+                string item = Str(line, "ItemCode");
+                var itm = Read(c, @"SELECT ""UgpEntry"" FROM ""OITM"" WHERE ""ItemCode"" = @i", ("i", item)).FirstOrDefault();
+                if (itm == null)
+                    throw new StoreException(-10, $"Item {item} not found");
+                // The unit's quantity in inventory units: given, else the item's unit group's (UGP1) for the line's unit.
+                if (Num(line, "NumPerMsr") <= 0 && Num(line, "UomEntry") > 0)
+                    line.V["NumPerMsr"] = Scalar(c, @"SELECT ""BaseQty"" / ""AltQty"" FROM ""UGP1"" WHERE ""UgpEntry"" = @g AND ""UomEntry"" = @u",
+                        ("g", itm["UgpEntry"]), ("u", (int)Num(line, "UomEntry"))) ?? 1.0;
                 double perUnit = Str(line, "UseBaseUn") == "Y" || Num(line, "NumPerMsr") <= 0 ? 1 : Num(line, "NumPerMsr");
+                // The ERP fills the quantity from the inventory quantity and the unit when only the latter is given.
+                if (Num(line, "Quantity") == 0 && Num(line, "InvQty") != 0)
+                    line.V["Quantity"] = Num(line, "InvQty") / perUnit;
+                double qty = Num(line, "Quantity");
                 if (!line.V.ContainsKey("InvQty"))
                     line.V["InvQty"] = qty * perUnit;
                 line.V["OpenQty"] = qty;
@@ -478,6 +500,9 @@ namespace SAPbobsCOM
             foreach (var line in DocLines(bo))
             {
                 int baseType = (int)Num(line, "BaseType");
+                // A receipt from production adds its quantity to the order's completed quantity.
+                if (baseType == 202 && bo.ObjectType == BoObjectTypes.oInventoryGenEntry)
+                    Exec(c, @"UPDATE ""OWOR"" SET ""CmpltQty"" = COALESCE(""CmpltQty"", 0) + @q WHERE ""DocEntry"" = @e", ("q", (decimal)Num(line, "InvQty")), ("e", (int)Num(line, "BaseEntry")));
                 if (baseType <= 0 || !DocTables.TryGetValue(baseType, out var head) || Num(line, "BaseEntry") <= 0)
                     continue;
                 string lines = head.Substring(1) + "1";
@@ -495,12 +520,12 @@ namespace SAPbobsCOM
             var c = bo.Company;
             bool transfer = bo.ObjectType == BoObjectTypes.oStockTransfer;
             int sign = transfer ? 0 : StockSign[(int)bo.ObjectType];
+            // Warehouse stock may fall below zero only where the company allows it (OADM.BlockNegInv N).
+            bool blockNegative = Convert.ToString(Scalar(c, @"SELECT ""BlockNegInv"" FROM ""OADM""")) != "N";
             foreach (var line in DocLines(bo))
             {
                 string item = Str(line, "ItemCode");
-                var itm = Read(c, @"SELECT ""ManBtchNum"", ""ManSerNum"", ""InvntItem"" FROM ""OITM"" WHERE ""ItemCode"" = @i", ("i", item)).FirstOrDefault();
-                if (itm == null)
-                    throw new StoreException(-10, $"Item {item} not found");
+                var itm = Read(c, @"SELECT ""ManBtchNum"", ""ManSerNum"", ""InvntItem"" FROM ""OITM"" WHERE ""ItemCode"" = @i", ("i", item)).First();
                 if (Convert.ToString(itm["InvntItem"]) == "N")
                     continue;
                 double qty = Num(line, "InvQty");
@@ -534,7 +559,7 @@ namespace SAPbobsCOM
                 {
                     if (string.IsNullOrEmpty(side.Whs))
                         throw new StoreException(-10, $"Line {Str(line, "LineNum")}: no warehouse");
-                    Upsert(c, "OITW", Keys(("ItemCode", item), ("WhsCode", side.Whs)), "OnHand", side.Sign * qty, false);
+                    Upsert(c, "OITW", Keys(("ItemCode", item), ("WhsCode", side.Whs)), "OnHand", side.Sign * qty, blockNegative);
                     var whs = Read(c, @"SELECT ""BinActivat"", ""DftBinAbs"" FROM ""OWHS"" WHERE ""WhsCode"" = @w", ("w", side.Whs)).FirstOrDefault();
                     if (whs == null)
                         throw new StoreException(-10, $"Warehouse {side.Whs} not found");

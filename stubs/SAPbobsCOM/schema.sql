@@ -155,7 +155,7 @@ ALTER TABLE "OITM" ADD COLUMN IF NOT EXISTS "U_CTCatchWeight" char(1) DEFAULT 'N
 ALTER TABLE "OITW" ADD COLUMN IF NOT EXISTS "DftBinAbs" int;
 CREATE TABLE "ONNM" ("ObjectCode" varchar(20) PRIMARY KEY, "DfltSeries" int);
 CREATE TABLE "NNM2" ("ObjectCode" varchar(20), "Series" int, "UserSign" int, PRIMARY KEY ("ObjectCode", "UserSign"));
-ALTER TABLE "OADM" ADD COLUMN IF NOT EXISTS "BlockNegInv" char(1) DEFAULT 'N', ADD COLUMN IF NOT EXISTS "AllowPickListEmptyBin" char(1) DEFAULT 'N';
+ALTER TABLE "OADM" ADD COLUMN IF NOT EXISTS "BlockNegInv" char(1) DEFAULT 'Y', ADD COLUMN IF NOT EXISTS "AllowPickListEmptyBin" char(1) DEFAULT 'N';
 
 -- grpo: the columns the goods receipt PO and return queries read.
 ALTER TABLE "POR1" ADD COLUMN IF NOT EXISTS "U_UpQty" numeric(19,6);
