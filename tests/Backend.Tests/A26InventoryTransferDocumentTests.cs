@@ -30,6 +30,7 @@ namespace Backend.Tests
             var r = Post("Documents/InventoryTransfer/CreateInventoryTransfer", Transfer("A26-I1", "A26-A", "A26-B", 4, false));
             var message = r.Content.ReadAsStringAsync().Result;
             Assert.True(r.StatusCode == HttpStatusCode.OK, message);
+            Assert.Contains("Inventory transfer created - ", message);
             var docEntry = Convert.ToInt32(TestDatabase.Scalar(@"SELECT MAX(""DocEntry"") FROM ""WTR1"" WHERE ""ItemCode"" = 'A26-I1'"));
             Assert.EndsWith(" - " + docEntry + "\"", message);
             Assert.Equal("A26-A|A26-B|4", (string)TestDatabase.Scalar($@"SELECT ""FromWhsCod"" || '|' || ""WhsCode"" || '|' || CAST(""Quantity"" AS int) FROM ""WTR1"" WHERE ""DocEntry"" = {docEntry}"));
