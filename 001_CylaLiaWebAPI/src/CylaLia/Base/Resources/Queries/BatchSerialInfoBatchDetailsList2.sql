@@ -1,0 +1,1 @@
+SELECT T0."WhsCode" || ': ' || REPLACE(CAST(ROUND(T0."Quantity", @DecimalPrecision) AS varchar(30)), '.', '@DecimalSeparator') AS "Field1" FROM "OBTQ" T0 WHERE T0."MdAbsEntry" = @AbsEntry AND T0."Quantity" > 0 ORDER BY T0."WhsCode"

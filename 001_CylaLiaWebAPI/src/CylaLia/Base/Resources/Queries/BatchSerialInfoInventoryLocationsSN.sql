@@ -1,0 +1,1 @@
+SELECT T0."AbsEntry", T0."ItemCode", T1."ItemName", T0."DistNumber", T2."WhsCode", T2."Quantity" FROM "OSRN" T0 INNER JOIN "OITM" T1 ON T1."ItemCode" = T0."ItemCode" INNER JOIN "OSRQ" T2 ON T2."MdAbsEntry" = T0."AbsEntry" WHERE T0."DistNumber" = '@DistNumber' AND T2."Quantity" > 0 ORDER BY T0."ItemCode", T2."WhsCode"

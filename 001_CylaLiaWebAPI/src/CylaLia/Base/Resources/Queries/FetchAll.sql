@@ -1,0 +1,1 @@
+SELECT T0."DocEntry", T0."DocNum", T0."CardCode", T0."Filler" AS "WhsCode", T0."ToWhsCode", T0."DocDate", T0."Comments" FROM "OWTQ" T0 WHERE T0."DocStatus" = 'O' AND T0."CANCELED" = 'N' ORDER BY T0."DocNum"

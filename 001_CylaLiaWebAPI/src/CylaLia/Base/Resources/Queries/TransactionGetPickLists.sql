@@ -1,0 +1,1 @@
+SELECT T0."AbsEntry", T0."Name", T0."PickDate", T0."Status", (SELECT MIN(T1."BaseObject") FROM "PKL1" T1 WHERE T1."AbsEntry" = T0."AbsEntry") AS "BaseObject", T0."Remarks" FROM "OPKL" T0 WHERE T0."Status" IN ('R', 'P') ORDER BY T0."AbsEntry"
