@@ -1,0 +1,1 @@
+SELECT T0."AbsEntry", T0."DistNumber", T0."MnfSerial", T0."ExpDate", T1."WhsCode", T1."Quantity" FROM "OSRN" T0 INNER JOIN "OSRQ" T1 ON T1."MdAbsEntry" = T0."AbsEntry" WHERE T0."ItemCode" = '@ItemCode' AND T1."WhsCode" = '@WhsCode' AND T1."Quantity" > 0 ORDER BY T0."DistNumber"

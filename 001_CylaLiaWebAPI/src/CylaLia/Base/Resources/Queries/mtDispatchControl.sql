@@ -1,0 +1,1 @@
+SELECT T0."DocEntry", T0."DocNum", T0."CardCode", T0."CardName", T0."DocDate" FROM "ODLN" T0 WHERE T0."DocStatus" = 'O' AND T0."CANCELED" = 'N' AND ('@DispatchAllCustomers' = '' OR T0."CardCode" IN (@DispatchCardCodes)) ORDER BY T0."DocNum"
