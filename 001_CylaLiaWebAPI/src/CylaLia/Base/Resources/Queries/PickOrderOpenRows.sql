@@ -1,0 +1,1 @@
+SELECT DISTINCT T0."DocEntry", T0."DocNum", T0."U_Status" AS "Status", T0."U_Remarks" AS "Remarks" FROM "@CT_PF_OPOR" T0 INNER JOIN "@CT_PF_POR1" T1 ON T1."DocEntry" = T0."DocEntry" WHERE T0."U_Status" <> 'C' ORDER BY T0."DocNum"

@@ -1,0 +1,1 @@
+SELECT T0."ItemCode", T0."ItemName", T0."ManBtchNum", T0."ManSerNum", T1."OnHand" FROM "OITM" T0 INNER JOIN "OITW" T1 ON T1."ItemCode" = T0."ItemCode" AND T1."WhsCode" = '@WhsCode' WHERE T0."SellItem" = 'Y' AND T0."InvntItem" = 'Y' AND T1."OnHand" > 0 @SerializationFilter ORDER BY T0."ItemCode"
