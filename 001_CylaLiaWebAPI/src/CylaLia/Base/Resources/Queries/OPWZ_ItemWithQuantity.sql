@@ -1,0 +1,1 @@
+SELECT T0."ItemCode", T0."ItemName", T0."ManBtchNum", T0."ManSerNum", COALESCE(T1."OnHand", 0) AS "OnHand" FROM "OITM" T0 LEFT JOIN "OITW" T1 ON T1."ItemCode" = T0."ItemCode" AND T1."WhsCode" = '@WhsCode' WHERE T0."InvntItem" = 'Y' @InventoryTransferExistsCondition ORDER BY T0."ItemCode"
