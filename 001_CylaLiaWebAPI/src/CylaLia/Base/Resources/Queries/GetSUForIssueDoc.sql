@@ -1,0 +1,1 @@
+SELECT DISTINCT T1."U_LplCode" AS "SUCode", T2."U_SSCC" AS "SSCC", T2."U_WhsCode" AS "WhsCode" FROM "@CT_WMS_OIRG" T0 INNER JOIN "@CT_WMS_IRG1" T1 ON T1."Code" = T0."Code" INNER JOIN "@CT_WMS_OSTU" T2 ON T2."U_Code" = T1."U_LplCode" WHERE T0."U_TrgDocEnt" = @BaseDocEntry AND T0."U_TrgDocType" = @BaseDocumentType AND T2."U_Status" = 'O' ORDER BY T1."U_LplCode"

@@ -1,0 +1,1 @@
+SELECT T0."DocEntry", T0."DocNum", T0."U_ItemCode" AS "ItemCode", T0."U_PlannedQty" AS "PlannedQty", T0."U_Warehouse" AS "Warehouse", T0."U_DueDate" AS "DueDate" FROM "@CT_PF_OMOR" T0 WHERE T0."U_Status" IN ('RL', 'ST') ORDER BY T0."DocNum"
