@@ -1,0 +1,1 @@
+SELECT T0."AbsEntry", T0."BinCode", T0."WhsCode", T1."ItemCode", T1."OnHandQty" FROM "OBIN" T0 INNER JOIN "OIBQ" T1 ON T1."BinAbs" = T0."AbsEntry" WHERE T1."ItemCode" = '@ItemCode' AND T0."WhsCode" = '@WhsCode' AND T1."OnHandQty" > 0 ORDER BY T0."BinCode"
