@@ -267,6 +267,7 @@ CREATE TABLE IF NOT EXISTS "CRD1" ("CardCode" varchar(15), "Address" varchar(50)
 -- Document numbering series of an object type (GroupCode the series group 1..10).
 CREATE TABLE IF NOT EXISTS "NNM1" ("Series" int PRIMARY KEY, "ObjectCode" varchar(20), "SeriesName" varchar(8), "InitialNum" int DEFAULT 1, "NextNumber" int DEFAULT 1,
     "LastNum" int, "GroupCode" int DEFAULT 1, "Locked" char(1) DEFAULT 'N', "Indicator" varchar(10) DEFAULT 'Default');
--- The total quantity of a saved draft line without bins (a user field of the WMS: without bin rows nothing else holds it).
-ALTER TABLE "DRF1" ADD COLUMN IF NOT EXISTS "U_NoItmQtyDrf" numeric(19,6);
+-- User fields of the WMS on draft lines: the total quantity of a saved line without bins (without bin rows nothing else holds it),
+-- and the line's UpQty, as on purchase order lines.
+ALTER TABLE "DRF1" ADD COLUMN IF NOT EXISTS "U_NoItmQtyDrf" numeric(19,6), ADD COLUMN IF NOT EXISTS "U_UpQty" numeric(19,6);
 SELECT hana_names();

@@ -59,6 +59,10 @@ namespace Backend.Tests
             Assert.True(r.StatusCode == HttpStatusCode.OK, docEntry);
             Assert.Equal("A26-E|A26-F|3", (string)TestDatabase.Scalar($@"SELECT ""FromWhsCod"" || '|' || ""WhsCode"" || '|' || CAST(""Quantity"" AS int) FROM ""WTR1"" WHERE ""DocEntry"" = {docEntry} AND ""ItemCode"" = 'A26-I3'"));
             Assert.Equal((7d, 3d), (OnHand("A26-I3", "A26-E"), OnHand("A26-I3", "A26-F")));
+            // The ERP refuses what would leave the warehouse's stock below zero (the company blocks negative stock).
+            r = Post("api/InventoryTransfers/AddDocument", @"{""FromWarehouse"":""A26-E"",""ToWarehouse"":""A26-F"",""Lines"":{""ItemCode"":""A26-I3"",""Quantity"":500,""FromWarehouseCode"":""A26-E"",""WarehouseCode"":""A26-F""}}");
+            Assert.Contains("Quantity falls into negative inventory", r.Content.ReadAsStringAsync().Result);
+            Assert.Equal((7d, 3d), (OnHand("A26-I3", "A26-E"), OnHand("A26-I3", "A26-F")));
         }
 
         [Fact]

@@ -45,6 +45,8 @@ namespace Backend.Tests
             JToken Scan(string raw) => Put(client, "api/BatchesSerialsInfo/Scanner", "{\"ScannerData\":{\"RawData\":\"" + raw + "\"},\"BusinessItem\":" + Header(("TransactionWMS", 0)) + "}");
             Assert.Contains(Scan("A14-L1")["Header"], h => (string)h["Name"] == "ShowMultiBatch" && (bool)h["Value"]);
             Assert.Contains("Not valid batch/serial", Scan("A14-NONE").ToString());
+            // A number only one item has is that item's batch.
+            Assert.Equal("914102|A14-B", string.Join("|", new[] { "AbsEntry", "ItemCode" }.Select(n => (string)Scan("A14-L2")["Header"].First(h => (string)h["Name"] == n)["Value"])));
         }
     
         [Fact]

@@ -36,7 +36,12 @@ namespace Backend.Tests
             Assert.Contains("Item A52-OFF is inactive", Save(Line("A52-OFF", 1)));
             Assert.Contains("Draft Document successfully created", Save(Line("A52-I1", 2), Line("A52-I2", 3)));
             Assert.Equal("59 A52-I1 2 A52W;59 A52-I2 3 A52W", CylaLia.Connection.ConnectionManager.Manager.GetConnection(Token.Value).ExecuteScalar<string>(@"SELECT STRING_AGG(D.""ObjType"" || ' ' || L.""ItemCode"" || ' '
-                || CAST(CAST(L.""InvQty"" AS int) AS varchar) || ' ' || L.""WhsCode"", ';' ORDER BY L.""ItemCode"") FROM ""ODRF"" D JOIN ""DRF1"" L ON L.""DocEntry"" = D.""DocEntry"" WHERE L.""ItemCode"" LIKE 'A52-%'"));
+                || CAST(CAST(L.""Quantity"" AS int) AS varchar) || ' ' || L.""WhsCode"", ';' ORDER BY L.""ItemCode"") FROM ""ODRF"" D JOIN ""DRF1"" L ON L.""DocEntry"" = D.""DocEntry"" WHERE L.""ItemCode"" LIKE 'A52-%'"));
+            // Reopened, the draft gives back its lines with their quantities.
+            var docEntry = TestDatabase.Scalar(@"SELECT MAX(""DocEntry"") FROM ""DRF1"" WHERE ""ItemCode"" = 'A52-I2'");
+            var reopened = client.PutAsync("api/drafts/" + docEntry, new StringContent(Header(("TransactionWMS", 0)).TrimEnd('}') + ",\"WorkflowID\":\"GoodsReceipt\"}", Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
+            Assert.Equal("A52-I1 2;A52-I2 3", string.Join(";", Newtonsoft.Json.Linq.JObject.Parse(reopened)["Childs"][0]["Properties"].Select(l => string.Join(" ",
+                new[] { "ItemCode", "Quantity" }.Select(n => (string)l["Properties"].First(p => (string)p["Name"] == n)["Value"])))));
         }
     }
 }

@@ -207,7 +207,7 @@ namespace Backend.Tests
             }
             Assert.Contains("Item GRN20X is inactive", Post(Line("GRN20X", 1)));
             Assert.Matches("Goods Receipt [0-9]+ successfully created", Post(Line("GRN20A", 3), Line("GRN20B", 2)));
-            Assert.Equal(2L, System.Convert.ToInt64(TestDatabase.Scalar(@"SELECT COUNT(*) FROM ""IGN1"" l JOIN ""OIGN"" d ON d.""DocEntry"" = l.""DocEntry"" WHERE d.""Comments"" = 'GRN20'")));
+            Assert.Equal("GRN20A 3;GRN20B 2", TestDatabase.Scalar(@"SELECT STRING_AGG(l.""ItemCode"" || ' ' || CAST(l.""Quantity"" AS int), ';' ORDER BY l.""ItemCode"") FROM ""IGN1"" l JOIN ""OIGN"" d ON d.""DocEntry"" = l.""DocEntry"" WHERE d.""Comments"" = 'GRN20'"));
             Assert.Equal(3m, System.Convert.ToDecimal(TestDatabase.Scalar(@"SELECT ""OnHand"" FROM ""OITW"" WHERE ""ItemCode"" = 'GRN20A' AND ""WhsCode"" = 'GRN1'")));
         }
 

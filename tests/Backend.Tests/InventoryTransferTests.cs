@@ -127,7 +127,10 @@ namespace Backend.Tests
                 line["ToWhsCode"] = "ITR-D"; line["Quantity"] = 3d; line["UoM"] = "pcs";
                 doc["MorDocEntry"] = "-1"; doc["Series"] = "-1";
                 Assert.Equal(HttpStatusCode.Created, client.PostAsJsonAsync("api/InventoryTransferRequest", doc).Result.StatusCode);
+                line["ItemCode"] = "ITR-UNKNOWN";
+                Assert.Contains("Item ITR-UNKNOWN not found", client.PostAsJsonAsync("api/InventoryTransferRequest", doc).Result.Content.ReadAsStringAsync().Result);
             }
+            Assert.Equal(0L, TestDatabase.Scalar(@"SELECT COUNT(*) FROM ""WTQ1"" WHERE ""ItemCode"" = 'ITR-UNKNOWN'"));
             Assert.Equal(3m, TestDatabase.Scalar(@"SELECT T1.""Quantity"" FROM ""OWTQ"" T0 JOIN ""WTQ1"" T1 ON T1.""DocEntry"" = T0.""DocEntry""
                 WHERE T1.""ItemCode"" = 'ITR-I2' AND T1.""FromWhsCod"" = 'ITR-C' AND T1.""WhsCode"" = 'ITR-D' ORDER BY T0.""DocEntry"" DESC LIMIT 1"));
         }

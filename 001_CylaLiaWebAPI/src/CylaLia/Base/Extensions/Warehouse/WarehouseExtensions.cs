@@ -115,7 +115,7 @@ namespace CylaLia.Base.Extensions.Warehouse
         public static bool IsSerialNumber(this WMSConnection conn, string distNumber, string itemCode = "") =>
             conn.ExecuteScalar<int>("SELECT COUNT(*) FROM \"OSRN\" WHERE \"DistNumber\" = @p0" + ItemFilter(itemCode), Args(distNumber, itemCode)) > 0;
 
-        /// The AbsEntry of the item's batch; 0 when there is none.
+        /// The AbsEntry of the batch of that number (of the item, when one is given); 0 when there is none.
         public static int BatchAbs(this WMSConnection conn, string itemCode, string distNumber) => Master(conn, "OBTN", "AbsEntry", itemCode, distNumber);
 
         public static int SerialAbs(this WMSConnection conn, string itemCode, string distNumber) => Master(conn, "OSRN", "AbsEntry", itemCode, distNumber);
@@ -232,7 +232,7 @@ namespace CylaLia.Base.Extensions.Warehouse
             conn.ExecuteScalar<int>("SELECT COUNT(*) FROM \"OIBQ\" WHERE \"ItemCode\" = @p0 AND \"WhsCode\" = @p1 AND \"OnHandQty\" > 0", Args(itemCode, whsCode));
 
         private static int Master(WMSConnection conn, string table, string column, string itemCode, string distNumber) =>
-            conn.ExecuteScalar<int>("SELECT \"" + column + "\" FROM \"" + table + "\" WHERE \"ItemCode\" = @p0 AND \"DistNumber\" = @p1", Args(itemCode, distNumber));
+            conn.ExecuteScalar<int>("SELECT \"" + column + "\" FROM \"" + table + "\" WHERE \"DistNumber\" = @p0" + ItemFilter(itemCode), Args(distNumber, itemCode));
 
         private static int OneBin(WMSConnection conn, string binTable, string masterTable, string itemCode, string distNumber, string whsCode) =>
             conn.ExecuteScalar<int>("SELECT CASE WHEN COUNT(*) = 1 THEN MAX(T0.\"BinAbs\") ELSE -1 END FROM \"" + binTable + "\" T0 INNER JOIN \"" + masterTable
