@@ -11,7 +11,7 @@ namespace SAPbobsCOM
         public double CountedQuantity { get => G<double>("CountQty"); set => S(value, "CountQty"); }
         public BoYesNoEnum Counted { get => G<BoYesNoEnum>(); set => S(value); }
         public string UoMCode { get => G<string>("UomCode"); set => S(value, "UomCode"); }
-        public double UoMCountedQuantity { get => G<double>("UomCntQty"); set => S(value, "UomCntQty"); }
+        public double UoMCountedQuantity { get => G<double>("UomQty"); set => S(value, "UomQty"); }
         public string BarCode { get => G<string>(); set => S(value); }
         public string ProjectCode { get => G<string>("Project"); set => S(value, "Project"); }
         public string CostingCode { get => G<string>("OcrCode"); set => S(value, "OcrCode"); }

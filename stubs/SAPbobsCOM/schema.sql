@@ -127,7 +127,7 @@ CREATE TABLE "OINC" ("DocEntry" int PRIMARY KEY, "DocNum" int, "Series" int, "Co
     "CountType" int DEFAULT 1, "Taker1Type" int DEFAULT 12, "Taker1Id" int, "UserSign" int, "CreateDate" date);
 CREATE TABLE "INC1" ("DocEntry" int, "LineNum" int, "ItemCode" varchar(50), "ItemDesc" varchar(200), "WhsCode" varchar(8), "BinEntry" int,
     "InWhsQty" numeric(19,6) DEFAULT 0, "Counted" char(1) DEFAULT 'N', "CountQty" numeric(19,6) DEFAULT 0, "UomCode" varchar(20), "UgpEntry" int,
-    "UomCntQty" numeric(19,6), "BarCode" varchar(254), "Difference" numeric(19,6), PRIMARY KEY ("DocEntry", "LineNum"));
+    "UomQty" numeric(19,6), "BarCode" varchar(254), "Difference" numeric(19,6), PRIMARY KEY ("DocEntry", "LineNum"));
 CREATE TABLE "INC2" ("DocEntry" int, "LineNum" int, "LogInstanc" int, "DistNumber" varchar(36), "MnfSerial" varchar(36), "Quantity" numeric(19,6));
 CREATE TABLE "INC3" (LIKE "INC2");
 
@@ -260,8 +260,8 @@ ALTER TABLE "RDR1" ADD COLUMN IF NOT EXISTS "BaseCard" varchar(15);
 ALTER TABLE "OADM" ADD COLUMN IF NOT EXISTS "QtyDec" int DEFAULT 2, ADD COLUMN IF NOT EXISTS "DecSep" varchar(1) DEFAULT '.',
     ADD COLUMN IF NOT EXISTS "ThousSep" varchar(1) DEFAULT ',', ADD COLUMN IF NOT EXISTS "DateFormat" int DEFAULT 1, ADD COLUMN IF NOT EXISTS "DateSep" varchar(1) DEFAULT '.',
     ADD COLUMN IF NOT EXISTS "TimeFormat" int DEFAULT 0;
--- A counting line's counted quantity in its unit (UomQty) and whether it is counted in the inventory unit (InvUoM Y/N).
-ALTER TABLE "INC1" ADD COLUMN IF NOT EXISTS "InvUoM" char(1) DEFAULT 'Y', ADD COLUMN IF NOT EXISTS "UomQty" numeric(19,6) DEFAULT 0;
+-- Whether a counting line is counted in the item's inventory unit (InvUoM Y/N).
+ALTER TABLE "INC1" ADD COLUMN IF NOT EXISTS "InvUoM" char(1) DEFAULT 'Y';
 -- Addresses of business partners (AdresType S ship-to, B bill-to).
 CREATE TABLE IF NOT EXISTS "CRD1" ("CardCode" varchar(15), "Address" varchar(50), "AdresType" char(1) DEFAULT 'S', PRIMARY KEY ("CardCode", "Address", "AdresType"));
 -- Document numbering series of an object type (GroupCode the series group 1..10).
