@@ -11,7 +11,7 @@ using Newtonsoft.Json;
 namespace CylaLia.WebAPI.Tools
 {
     /// The answers the terminals understand; header "WMSContentType" names the kind (Workflow, Error, Confirmation, Options, Message).
-    public static class ResponseTools
+    public static partial class ResponseTools
     {
         public static HttpResponseMessage GetResponse(object value, HttpStatusCode status = HttpStatusCode.OK) =>
             new HttpResponseMessage(status) { Content = new ObjectContent(value?.GetType() ?? typeof(object), value, new JsonMediaTypeFormatter()) };
