@@ -1,0 +1,64 @@
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Backend.Tests
+{
+    /// <summary>
+    /// The manufacturing add-on's handlers brought in with A64-A66: the add-on's web API process manager, pick receipts
+    /// made and undone, the batches and serials of a production order.
+    /// </summary>
+    [Collection("003")] // marks the manufacturing add-on installed (OUTB) while it runs, as PickReceiptTests does
+    public class A64A66AddOnTests
+    {
+        public A64A66AddOnTests() => TestDatabase.EnsureCreated();
+
+        private static string Send(HttpMethod method, string url, string json, string token = null)
+        {
+            using (var client = ServiceHost.Client(token ?? ServiceHost.Register()))
+                return client.SendAsync(new HttpRequestMessage(method, url) { Content = new StringContent(json, Encoding.UTF8, "application/json") }).Result.Content.ReadAsStringAsync().Result;
+        }
+
+        private static JToken Value(JToken properties, string name) => properties.First(p => (string)p["Name"] == name)["Value"];
+
+        private static string Props(params (string Name, object Value)[] values) =>
+            "[" + string.Join(",", values.Select(v => "{\"Name\":\"" + v.Name + "\",\"Value\":" + JToken.FromObject(v.Value).ToString(Newtonsoft.Json.Formatting.None) + "}")) + "]";
+
+        private static void WithAddOnInstalled(System.Action run)
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OUTB"" (""TableName"") VALUES ('CT_PF_OMOR')");
+            try { run(); }
+            finally { TestDatabase.Execute(@"DELETE FROM ""OUTB"" WHERE ""TableName"" = 'CT_PF_OMOR'"); }
+        }
+
+        [Fact]
+        public void A65_UndoLastPickTakesTheLastPickOffTheReceiptLine()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('A65-U', 'Undone product') ON CONFLICT DO NOTHING;
+                DELETE FROM ""@CT_PF_OPRE"" WHERE ""DocEntry"" = 9651; DELETE FROM ""@CT_PF_PRE1"" WHERE ""DocEntry"" = 9651; DELETE FROM ""@CT_PF_PRE2"" WHERE ""DocEntry"" = 9651;
+                INSERT INTO ""@CT_PF_OPRE"" (""DocEntry"", ""DocNum"", ""U_Status"") VALUES (9651, 9651, 'O');
+                INSERT INTO ""@CT_PF_PRE1"" (""DocEntry"", ""LineId"", ""U_LineNum"", ""U_ItemCode"", ""U_PlannedQty"", ""U_PickedQty"") VALUES (9651, 1, 0, 'A65-U', 10, 5);
+                INSERT INTO ""@CT_PF_PRE2"" (""DocEntry"", ""LineId"", ""U_LineNum"", ""U_ReqItmLn"", ""U_ItemCode"", ""U_Quantity"", ""U_Receipted"")
+                    VALUES (9651, 1, 1, 0, 'A65-U', 3, 'N'), (9651, 2, 2, 0, 'A65-U', 2, 'N');");
+            string line = Props(("ItemCode", "A65-U"), ("MorDocEntry", 9650), ("MorLineNum", 0), ("DocEntry", 9651), ("LineNum", 0), ("Quantity", 5d), ("OpenQuantity", 10d), ("QtyWithSU", "5 SU"));
+            string Body(bool allow) => "{\"BusinessItems\":[{\"Header\":" + Props(("AllowLastEntryDelete", allow), ("NoOfCreated", 1)) + ",\"Childs\":[{\"Id\":\"Items\",\"Properties\":[{\"Properties\":" + line + "}]}]},"
+                + "{\"Header\":" + Props(("UpdatePickListLastWorkflow", false), ("Type", "IT"), ("MorDocEntry", 9650), ("MorLineNum", 0), ("LplEnabled", false)) + "}]}";
+            WithAddOnInstalled(() =>
+            {
+                // Without the permission the last pick stays.
+                Assert.Contains("Only last pick can be removed", Send(HttpMethod.Put, "api/PickReceipts/UndoLastPick", Body(false)));
+
+                var answer = JObject.Parse(Send(HttpMethod.Put, "api/PickReceipts/UndoLastPick", Body(true)));
+                var undone = answer["Childs"][0]["Properties"][0]["Properties"];
+                Assert.Equal(3d, (double)Value(undone, "Quantity"));
+                Assert.Equal("3/10", (string)Value(undone, "DisplayQty"));
+                Assert.StartsWith("3 ", (string)Value(undone, "QtyWithSU"));
+                Assert.False((bool)Value(answer["Header"], "AllowLastEntryDelete"));
+            });
+            Assert.Equal(1L, TestDatabase.Scalar(@"SELECT COUNT(*) FROM ""@CT_PF_PRE2"" WHERE ""DocEntry"" = 9651"));
+            Assert.Equal(3m, TestDatabase.Scalar(@"SELECT ""U_PickedQty"" FROM ""@CT_PF_PRE1"" WHERE ""DocEntry"" = 9651"));
+        }
+    }
+}
