@@ -60,5 +60,32 @@ namespace Backend.Tests
             Assert.Equal(1L, TestDatabase.Scalar(@"SELECT COUNT(*) FROM ""@CT_PF_PRE2"" WHERE ""DocEntry"" = 9651"));
             Assert.Equal(3m, TestDatabase.Scalar(@"SELECT ""U_PickedQty"" FROM ""@CT_PF_PRE1"" WHERE ""DocEntry"" = 9651"));
         }
+        [Fact]
+        public void A65_PickReceiptCreatedForAProductionOrderIsReadBack()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('A65W', 'Pick receipts') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""InvntryUom"", ""ManBtchNum"") VALUES ('A65-P', 'Received product', 'pcs', 'Y') ON CONFLICT DO NOTHING;
+                DELETE FROM ""@CT_PF_OMOR"" WHERE ""DocEntry"" IN (9661, 9662);
+                INSERT INTO ""@CT_PF_OMOR"" (""DocEntry"", ""DocNum"", ""U_Status"", ""U_ItemCode"", ""U_PlannedQty"", ""U_Warehouse"") VALUES (9661, 9661, 'RL', 'A65-P', 4, 'A65W'), (9662, 9662, 'C', 'A65-P', 1, 'A65W');");
+            string token = ServiceHost.Register();
+            string body = @"{""Data"":{""DocEntry"":9661,""Batches"":[{""DistNumber"":""A65-B1"",""Quantity"":2,""Positions"":[{""BinAbsEntry"":9661,""Quantity"":2}]},{""DistNumber"":""A65-B2"",""Quantity"":1}]}}";
+            var answer = JObject.Parse(Send(HttpMethod.Post, "ProcessForce/CreatePickReceiptForProductionOrder/", body, token));
+            int docEntry = (int)answer["Data"][0]["PickReceipt"]["DocEntry"];
+            Assert.True(docEntry > 0);
+            Assert.Equal(2L, TestDatabase.Scalar($@"SELECT COUNT(*) FROM ""@CT_PF_PRE2"" WHERE ""DocEntry"" = {docEntry} AND ""U_BnDistNumber"" LIKE 'A65-B%'"));
+            Assert.Equal(2m, TestDatabase.Scalar($@"SELECT ""U_Quantity"" FROM ""@CT_PF_PRE3"" WHERE ""DocEntry"" = {docEntry} AND ""U_BinAbsEntry"" = 9661"));
+
+            // The pick receipt's details give the order's product: 3 received of the 4 planned.
+            var details = JObject.Parse(Send(HttpMethod.Put, "api/PickReceipts/Details?id=" + docEntry, "{\"Header\":[]}", token))["Childs"][0]["Properties"];
+            var line = Assert.Single(details)["Properties"];
+            Assert.Equal("A65-P", (string)Value(line, "ItemCode"));
+            Assert.Equal("3/4", (string)Value(line, "DisplayQty"));
+
+            // A closed order is given back as the error, and no pick receipt is made for it.
+            long before = (long)TestDatabase.Scalar(@"SELECT COUNT(*) FROM ""@CT_PF_OPRE""");
+            var refused = JObject.Parse(Send(HttpMethod.Post, "ProcessForce/CreatePickReceiptForProductionOrder/", @"{""Data"":{""DocEntry"":9662,""Quantity"":1}}", token));
+            Assert.Contains("is closed", (string)refused["Errors"][0]["Message"]);
+            Assert.Equal(before, (long)TestDatabase.Scalar(@"SELECT COUNT(*) FROM ""@CT_PF_OPRE"""));
+        }
     }
 }

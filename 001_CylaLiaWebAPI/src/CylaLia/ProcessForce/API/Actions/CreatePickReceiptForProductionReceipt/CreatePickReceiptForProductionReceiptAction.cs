@@ -6,7 +6,7 @@ using CylaLia.ProcessForce.API.Documents.PickReceipt;
 namespace CylaLia.ProcessForce.API.Actions.CreatePickReceiptForProductionReceipt
 {
     /// The add-on's action: a line to receive (@CT_PF_PRE1) for each manufacturing order's product, on a new or a given pick receipt.
-    public class CreatePickReceiptForProductionReceiptAction : ICreatePickReceiptForProductionReceipt
+    public partial class CreatePickReceiptForProductionReceiptAction : ICreatePickReceiptForProductionReceipt
     {
         private readonly WMSConnection conn;
         private readonly List<int> orders = new List<int>();

@@ -1,7 +1,7 @@
 namespace CylaLia.ProcessForce.API.Actions.CreatePickReceiptForProductionReceipt
 {
     /// Makes a pick receipt for the products of manufacturing orders (or adds them to one: DoAction(ref IPickReceipt)).
-    public interface ICreatePickReceiptForProductionReceipt
+    public partial interface ICreatePickReceiptForProductionReceipt
     {
         PickOrderdReceiptType ReceiptType { get; set; }
         void AddManufacturingOrderDocEntry(int docEntry);
