@@ -87,5 +87,17 @@ namespace Backend.Tests
             Assert.Contains("is closed", (string)refused["Errors"][0]["Message"]);
             Assert.Equal(before, (long)TestDatabase.Scalar(@"SELECT COUNT(*) FROM ""@CT_PF_OPRE"""));
         }
+        [Fact]
+        public void A64_ValuesAnswerAfterTheProcessManagersQuery()
+        {
+            // The maker's configuration table that the query reads (its DDL belongs in the WMS schema).
+            TestDatabase.Execute(@"CREATE TABLE IF NOT EXISTS ""@CT_NG_CONFIG"" (""Code"" varchar(50) PRIMARY KEY, ""Name"" varchar(100));
+                INSERT INTO ""@CT_NG_CONFIG"" (""Code"", ""Name"") VALUES ('A64', 'Values') ON CONFLICT DO NOTHING;");
+            using (var client = ServiceHost.Client(ServiceHost.Register()))
+            {
+                Assert.Equal(new[] { "value1", "value2" }, JArray.Parse(client.GetStringAsync("api/Values").Result).Select(v => (string)v));
+                Assert.Equal("value", JToken.Parse(client.GetStringAsync("api/Values/5").Result));
+            }
+        }
     }
 }

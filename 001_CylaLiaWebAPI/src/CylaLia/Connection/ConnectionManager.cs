@@ -11,7 +11,7 @@ using OpenNETCF.IoC;
 namespace CylaLia.Connection
 {
     /// The logged-in terminals: each client token maps to a connection; terminals of the same ERP user, company and WMS user share one.
-    public class ConnectionManager
+    public partial class ConnectionManager
     {
         private readonly Dictionary<string, ConnectionData> byToken = new Dictionary<string, ConnectionData>();
 
