@@ -6,36 +6,13 @@ using System.Web.Http;
 using CylaLia.Base;
 using CylaLia.Base.Extensions;
 using CylaLia.Connection;
-using CylaLia.Core.DI.Database;
-using CylaLia.Core.DI.Database.QueryManagers;
-using CylaLia.Core.DI.PF;
-using CylaLia.Core.DI.PF.PickReceipts;
-using CylaLia.Core.PF.Batches;
 using CylaLia.Tools;
 using CylaLia.Tools.WMSConfiguration;
-using CylaLia.WebAPI.Caching;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
-using CylaLia.WebAPI.Model.BusinessItem.Datatable;
 using CylaLia.WebAPI.Model.Placeholders;
 using CylaLia.WebAPI.Model.TimeActionFilter;
 using CylaLia.WebAPI.Tools;
-using CylaLia.WMS.DocumentTracker.Code;
-using CylaLia.WMS.DocumentTracker.Model;
-using CylaLia.WMS.DocumentTracker.Model.Batches;
-using CylaLia.WMS.DocumentTracker.Model.Placeholders;
-using CylaLia.WMS.DocumentTracker.Model.Quantities;
-using CylaLia.WMS.DocumentTracker.Model.Storages;
-using ODBC.Queries.WMS;
-using Constants = CylaLia.WebAPI.Model.UOMConverter.Constants;
-using DIDocumentContainer = CylaLia.WMS.DocumentTracker.DI.Controllers.Documents.DIDocumentContainer;
-using DIQueryExecuter = CylaLia.WMS.DocumentTracker.DI.Controllers.Queries.DIQueryExecuter;
-using PickReceiptsCacheManager = CylaLia.WebAPI.Caching.PickReceiptsCacheManager;
-using DocumentControllerManager = CylaLia.WMS.DocumentTracker.DI.Controllers.Documents.DocumentControllerManager;
-using Query = ODBC.Requests.ODBC.Query.Query;
-using ApplicationExceptionType = CylaLia.Base.General.ApplicationExceptionType;
-using DIPFQueryParametersContainer = CylaLia.WMS.DocumentTracker.DI.Controllers.Queries.DIPFQueryParametersContainer;
-using PickReceiptManager = CylaLia.Core.PF.PickReceiptManager;
 
 namespace CylaLia.WebAPI.Controllers.ProcessForce
 {

@@ -1,7 +1,0 @@
-// Named only by the using lines of PickReceiptsController.9 (the pick receipt handlers of another edition); nothing in this edition calls it.
-namespace CylaLia.WMS.DocumentTracker.DI.Controllers.Documents
-{
-    internal static class DIDocumentContainer
-    {
-    }
-}
