@@ -90,9 +90,7 @@ namespace Backend.Tests
         [Fact]
         public void A64_ValuesAnswerAfterTheProcessManagersQuery()
         {
-            // The maker's configuration table that the query reads (its DDL belongs in the WMS schema).
-            TestDatabase.Execute(@"CREATE TABLE IF NOT EXISTS ""@CT_NG_CONFIG"" (""Code"" varchar(50) PRIMARY KEY, ""Name"" varchar(100));
-                INSERT INTO ""@CT_NG_CONFIG"" (""Code"", ""Name"") VALUES ('A64', 'Values') ON CONFLICT DO NOTHING;");
+            TestDatabase.Execute(@"INSERT INTO ""@CT_NG_CONFIG"" (""Code"", ""Name"") VALUES ('A64', 'Values') ON CONFLICT DO NOTHING;");
             using (var client = ServiceHost.Client(ServiceHost.Register()))
             {
                 Assert.Equal(new[] { "value1", "value2" }, JArray.Parse(client.GetStringAsync("api/Values").Result).Select(v => (string)v));

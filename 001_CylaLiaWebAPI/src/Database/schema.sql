@@ -88,3 +88,6 @@ CREATE TABLE IF NOT EXISTS "@CT_WMS_OWSP" ("Code" varchar(50) PRIMARY KEY, "Name
     "U_CT_WMS_BatchNumber" varchar(36), "U_CT_WMS_SystemSerialNumber" integer, "U_CT_WMS_Qty" numeric(19,6), "U_CT_WMS_DecimalPlaces" integer,
     "U_CT_WMS_FromBinAbsEntry" integer, "U_CT_WMS_WhsCode" varchar(8), "U_CT_WMS_BinAbsEntry" integer, "U_CT_WMS_UomCode" varchar(20),
     "U_CT_WMS_Selected" varchar(1), "U_CT_WMS_ToBinAbsEntry" integer);
+-- addon
+-- The add-on's web API configuration that the process manager's query reads (ValuesController).
+CREATE TABLE IF NOT EXISTS "@CT_NG_CONFIG" ("Code" varchar(50) PRIMARY KEY, "Name" varchar(100));
