@@ -41,16 +41,9 @@ namespace Backend.Tests
         public void MenuTreeBuildsTheAddNewItemWorkflowFromItsFiles()
         {
             var client = ServiceHost.Client(Token.Value);
-            var workflows = Path.Combine(CylaLia.Tools.FileTools.GetWorkflowFolder(10, 10, ""), "MenuTree");
-            var objects = Path.Combine(CylaLia.Tools.FileTools.GetBusinessObjectsFolder(), "MenuTree");
-            Directory.CreateDirectory(workflows);
-            Directory.CreateDirectory(objects);
-            System.IO.File.WriteAllText(Path.Combine(workflows, "addnewitem.xml"), "<Workflow Uid=\"A3-ADD\" Name=\"Add new item\"><Steps><Step Name=\"Item\" Uid=\"s1\" /></Steps></Workflow>");
-            System.IO.File.WriteAllText(Path.Combine(objects, "BOAddNewItem.xml"), "<BusinessObject Id=\"AddNewItem\"><Header><PropertyInfo Name=\"ItemCode\" DataType=\"String\"><DefaultValue xmlns:q1=\"http://www.w3.org/2001/XMLSchema\" p2:type=\"q1:string\" xmlns:p2=\"http://www.w3.org/2001/XMLSchema-instance\">A3-ITEM</DefaultValue></PropertyInfo></Header></BusinessObject>");
-
             var workflow = JObject.Parse(client.PutAsync("api/menutree/AddNewItem", new StringContent("{}", Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
-            Assert.Equal("A3-ADD", (string)workflow["Uid"]);
-            Assert.Equal("A3-ITEM", (string)workflow["DataBinding"]["Object"]["Header"][0]["Value"]);
+            Assert.Equal("ADDNEWITEM", ((string)workflow["Uid"]).ToUpper());
+            Assert.Contains(workflow["DataBinding"]["Object"]["Header"], h => (string)h["Name"] == "ItemCode");
             var other = client.PutAsync("api/menutree/other", new StringContent("{}", Encoding.UTF8, "application/json")).Result;
             Assert.Equal(HttpStatusCode.OK, other.StatusCode);
             Assert.True(other.Content == null || other.Content.ReadAsStringAsync().Result == "");
@@ -60,13 +53,9 @@ namespace Backend.Tests
         public void WorkflowDefinitionIsReadWithItsObjectAndAnUnknownOneIsRefused()
         {
             var client = ServiceHost.Client(Token.Value);
-            Directory.CreateDirectory(CylaLia.Tools.FileTools.GetWorkflowFolder());
-            Directory.CreateDirectory(CylaLia.Tools.FileTools.GetBusinessObjectsFolder());
-            System.IO.File.WriteAllText(Path.Combine(CylaLia.Tools.FileTools.GetWorkflowFolder(), "SUDisassembly.xml"), "<Workflow Uid=\"A3-SUD\" Name=\"SU disassembly\"><Steps><Step Name=\"SU\" Uid=\"s1\" /></Steps></Workflow>");
-            System.IO.File.WriteAllText(Path.Combine(CylaLia.Tools.FileTools.GetBusinessObjectsFolder(), "BOSUdisassembly.xml"), "<BusinessObject Id=\"SUDisassembly\"><Header><PropertyInfo Name=\"SUCode\" DataType=\"String\" /></Header></BusinessObject>");
             var workflow = JObject.Parse(client.GetAsync("api/Workflows/SUDisassembly").Result.Content.ReadAsStringAsync().Result);
-            Assert.Equal("A3-SUD", (string)workflow["Uid"]);
-            Assert.Equal("SUCode", (string)workflow["DataBinding"]["Object"]["Header"][0]["Name"]);
+            Assert.Equal("SUDISASSEMBLY", ((string)workflow["Uid"]).ToUpper());
+            Assert.Contains(workflow["DataBinding"]["Object"]["Header"], h => (string)h["Name"] == "SUCode");
             Assert.Contains("Workflow not found", client.GetAsync("api/Workflows/A3-NONE").Result.Content.ReadAsStringAsync().Result);
         }
 

@@ -16,8 +16,6 @@ namespace Backend.Tests
         public void FormListsTheTablesFieldsAndSaveWritesValidValuesOntoThePickList()
         {
             var client = Client(Token.Value);
-            Directory.CreateDirectory("udf");
-            File.WriteAllText(Path.Combine("udf", "udf.xml"), "<Workflow Uid=\"UDF\" Name=\"UDF\"><Steps><Step Name=\"UDF\" Uid=\"s1\"><Items /></Step></Steps></Workflow>");
             TestDatabase.Execute(@"ALTER TABLE ""OPKL"" ADD COLUMN IF NOT EXISTS ""U_A53Note"" varchar(20);
                 INSERT INTO ""OPKL"" (""AbsEntry"", ""Name"") VALUES (953001, 'A53');
                 INSERT INTO ""CUFD"" (""TableID"", ""FieldID"", ""AliasID"", ""Descr"", ""TypeID"") VALUES ('OPKL', 953, 'A53Note', 'A53 note', 'A');
