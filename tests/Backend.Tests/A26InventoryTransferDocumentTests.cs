@@ -50,18 +50,6 @@ namespace Backend.Tests
         }
 
         [Fact]
-        public void AddDocumentPostsTheStockTransferItWasGivenAndMovesTheStock()
-        {
-            InventoryTransferTests.Stock("A26-I3", "A26-E", "A26-F", 10);
-            var r = Post("api/InventoryTransfers/AddDocument", @"{""FromWarehouse"":""A26-E"",""ToWarehouse"":""A26-F"",""Comments"":""A26 AddDocument"",
-                ""Lines"":{""ItemCode"":""A26-I3"",""Quantity"":3,""FromWarehouseCode"":""A26-E"",""WarehouseCode"":""A26-F""}}");
-            var docEntry = r.Content.ReadAsStringAsync().Result;
-            Assert.True(r.StatusCode == HttpStatusCode.OK, docEntry);
-            Assert.Equal("A26-E|A26-F|3", (string)TestDatabase.Scalar($@"SELECT ""FromWhsCod"" || '|' || ""WhsCode"" || '|' || CAST(""Quantity"" AS int) FROM ""WTR1"" WHERE ""DocEntry"" = {docEntry} AND ""ItemCode"" = 'A26-I3'"));
-            Assert.Equal((7d, 3d), (OnHand("A26-I3", "A26-E"), OnHand("A26-I3", "A26-F")));
-        }
-
-        [Fact]
         public void GenerateSUFromSLRefusesAnUnknownStockTransfer()
         {
             var r = Post("api/InventoryTransfers/GenerateSUFromSL?codeForSearch=-26", "{}");

@@ -20,15 +20,12 @@ namespace CylaLia.WebAPI.Controllers
     public partial class InventoryTransfersController : BaseController
     {
         [HttpPost]
-        // The host maps only api/{controller}/{id}: each action has the api/{controller}/{action} address as its route.
-        [Route("api/InventoryTransfers/AddItemBarcode")]
         public async Task<IHttpActionResult> AddItemBarcode([FromBody] dynamic[] values)
         {
             return await WrappedResultActionAsync(BusinessLogic.AddItemToStockTransfer(values));
         }
 
         [HttpPost]
-        [Route("api/InventoryTransfers/AddSerialNumberBarcode")]
         public async Task<IHttpActionResult> AddSerialNumberBarcode([FromBody] dynamic[] values)
         {
              
@@ -38,7 +35,6 @@ namespace CylaLia.WebAPI.Controllers
         }
 
         [HttpPost]
-        [Route("api/InventoryTransfers/AddBatchBarcode")]
         public async Task<IHttpActionResult> AddBatchBarcode([FromBody] dynamic[] values)
         {
             return await WrappedResultActionAsync(BusinessLogic.AddBatchToStockTransfer(values, MyApi));
@@ -50,7 +46,6 @@ namespace CylaLia.WebAPI.Controllers
         /// </summary>
         [HttpPost]
         [HttpLock]
-        [Route("api/InventoryTransfers/AddSingleUnitBarcode")]
         public async Task<IHttpActionResult> AddSingleUnitBarcode([FromBody] dynamic[] values)
         {
             BusinessLogic.SetMyCompany(MyCompany);
@@ -88,7 +83,6 @@ namespace CylaLia.WebAPI.Controllers
         }
 
         [HttpPost]
-        [Route("api/InventoryTransfers/AddLineToStockTransfer")]
         public async Task<IHttpActionResult> AddLineToStockTransfer([FromBody] StockTransfer stockTransfer)
         {
             var bi = new BusinessItem(null, stockTransfer, MyCompany, StockTransferData.BI_Code, MyApi);
@@ -97,7 +91,6 @@ namespace CylaLia.WebAPI.Controllers
         }
 
         [HttpPost]
-        [Route("api/InventoryTransfers/AddDocument")]
         public async Task<IHttpActionResult> AddDocument(StockTransfer stockTransfer)
         {
             var bi = new BusinessItem(null, stockTransfer, MyCompany, StockTransferData.BI_Code, MyApi);
@@ -105,7 +98,6 @@ namespace CylaLia.WebAPI.Controllers
         }
 
         [HttpPost]
-        [Route("api/InventoryTransfers/UpdateDocument")]
         public async Task<IHttpActionResult> UpdateDocument(StockTransfer stockTransfer, bool update = true)
         {
             _Logger.Debug("Update juz");
@@ -118,7 +110,6 @@ namespace CylaLia.WebAPI.Controllers
         }
 
         [HttpPost]
-        [Route("api/InventoryTransfers/SendPostedDocument")]
         public async Task<IHttpActionResult> SendPostedDocument(int docEntry)
         {
             _Logger.Debug("SendPostedDocument...");
@@ -127,7 +118,6 @@ namespace CylaLia.WebAPI.Controllers
 
         [HttpPost]
         [HttpTimeout]
-        [Route("api/InventoryTransfers/CloseDocument")]
         public async Task<IHttpActionResult> CloseDocument(int docEntry)
         {
             _Logger.Debug("CloseDocument...");
@@ -135,7 +125,6 @@ namespace CylaLia.WebAPI.Controllers
         }
 
         [HttpPost]
-        [Route("api/InventoryTransfers/ReopenDocument")]
         public async Task<IHttpActionResult> ReopenDocument(int docEntry)
         {
             _Logger.Debug("ReopenDocument...");
@@ -145,7 +134,6 @@ namespace CylaLia.WebAPI.Controllers
 
         [HttpPost]
         [HttpTimeout]
-        [Route("api/InventoryTransfers/GenerateSUFromSL")]
         public async Task<IHttpActionResult> GenerateSUFromSL(int codeForSearch)
         {
             string code;
@@ -184,7 +172,6 @@ namespace CylaLia.WebAPI.Controllers
 
         [HttpPost]
         [HttpTimeout]
-        [Route("api/InventoryTransfers/GenerateExcelFile")]
         public async Task<IHttpActionResult> GenerateExcelFile(ExportStockTransfer exportStockTransfer)
         {
             BaseExportExcel baseExportExcel = new BaseExportExcel();

@@ -88,9 +88,6 @@ namespace CylaLia.WebAPI.Controllers
       return (IHttpActionResult) this.Ok((object) new GuiEngineSettings(GuiEngine, this.UserName));
     }
 
-    // Routed apart: on the conventional api/PickAndPack the three Post overloads and .27's Post(BusinessItemPlaceholder) are ambiguous,
-    // and so are the four Put overloads taking only a body.
-    [Route("api/PickAndPack/Settings")]
     public IHttpActionResult Put(
       GuiEngineSettings guiEngineSettings)
     {
@@ -122,7 +119,6 @@ namespace CylaLia.WebAPI.Controllers
       return (IHttpActionResult) this.Ok((object) new GuiEngineSettings(GuiEngine, this.UserName));
     }
 
-    [Route("api/PickAndPack/Requests")]
     public IHttpActionResult Post(
       PickAndPackRequest pickAndPackRequest)
     {
@@ -266,7 +262,6 @@ namespace CylaLia.WebAPI.Controllers
       return (IHttpActionResult) this.Ok((object) obj);
     }
 
-    [Route("api/PickAndPack/Packs")]
     public IHttpActionResult Post(PackCreationRequest packCreationRequest)
     {
       if (packCreationRequest == null)
@@ -279,7 +274,6 @@ namespace CylaLia.WebAPI.Controllers
       return (IHttpActionResult) this.Ok((object) PickAndPackFactory.Get().CreatePack(packCreationRequest.PickListAbsEntry, packCreationRequest.PackTypeAbsEntry, packCreationRequest.RelatedToId, packCreationRequest.WarehouseCode, packCreationRequest.BinCode, packCreationRequest.BinAbsEntry));
     }
 
-    [Route("api/PickAndPack/Packs/Status")]
     public IHttpActionResult Put(PackStatusUpdateRequest packStatusUpdateRequest)
     {
       if (packStatusUpdateRequest == null)
@@ -297,7 +291,6 @@ namespace CylaLia.WebAPI.Controllers
       PickAndPackFactory.Get().ChangePackStatus(request.PickListAbsEntry, request.PackAbsEntry, request.Open);
     }
 
-    [Route("api/PickAndPack/Packs/BarCode")]
     public IHttpActionResult Put(PackageBarCodeUpdateRequest packageBarCodeUpdateRequest)
     {
       if (packageBarCodeUpdateRequest == null)
@@ -319,7 +312,6 @@ namespace CylaLia.WebAPI.Controllers
       return (IHttpActionResult) this.Ok((object) PickAndPackFactory.Get().EnsurePackMetadata(this.RequestGuid, new int?(packageBarCodeUpdateRequest.PickListAbsEntry), new int?(packageBarCodeUpdateRequest.PackAbsEntry), new int?(), new int?(), new int?(), out bool _));
     }
 
-    [Route("api/PickAndPack/Packs/RelationInfo")]
     public IHttpActionResult Put(PackRelationInfoUpdateRequest packRelationInfoUpdateRequest)
     {
       if (packRelationInfoUpdateRequest == null)
@@ -435,7 +427,6 @@ namespace CylaLia.WebAPI.Controllers
       }
     }
 
-    [Route("api/PickAndPack/WarehouseDocuments")]
     public IHttpActionResult Post(
       WarehouseDocumentPackRequest warehouseDocumentPackRequest)
     {

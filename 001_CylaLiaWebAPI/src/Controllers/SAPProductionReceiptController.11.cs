@@ -26,7 +26,7 @@ namespace CylaLia.WebAPI.Controllers
     [System.Web.Mvc.SessionState(System.Web.SessionState.SessionStateBehavior.Disabled)]
     public partial class SAPProductionReceiptController : BaseController
     {
-        [HttpPost, Route("api/SAPProductionReceipt/AddToDocument")]
+        [HttpPost]
         public IHttpActionResult AddToDocument([FromBody] ProductionReceiptDataContract document)
         {
             try

@@ -78,10 +78,6 @@ CREATE TABLE IF NOT EXISTS "@CT_SR_OSDO" ("DocEntry" integer PRIMARY KEY, "DocNu
 CREATE TABLE IF NOT EXISTS "@CT_SR_OSDB" ("Code" varchar(50) PRIMARY KEY, "Name" varchar(100), "U_BaseEntry" integer, "U_ItemCode" varchar(50), "U_DistNumber" varchar(100), "U_Quantity" numeric(19,6));
 CREATE TABLE IF NOT EXISTS "@CT_SR_OSMD" ("Code" varchar(50) PRIMARY KEY, "Name" varchar(100), "U_SN" varchar(100), "U_ItemCode" varchar(50), "U_DistNumber" varchar(100),
     "U_LStatus" integer, "U_WhsCode" varchar(8), "U_BinCode" varchar(228), "U_SSCC" varchar(50));
--- pnp
--- The document a pick list's pack (a storage unit) is packed for (PackService.EditPackRelationInfo).
-ALTER TABLE "@CT_WMS_OSTU" ADD COLUMN IF NOT EXISTS "U_RelBaseEntry" integer;
-ALTER TABLE "@CT_WMS_OSTU" ADD COLUMN IF NOT EXISTS "U_RelType" varchar(20);
 -- it
 -- Rows selected for a bin-to-bin move of storage units (U_CT_WMS_Selected 'S'): item ("Object"), unit (U_CT_WMS_AbsEntry), batch/serial, quantity, bins.
 CREATE TABLE IF NOT EXISTS "@CT_WMS_OWSP" ("Code" varchar(50) PRIMARY KEY, "Name" varchar(100), "Object" varchar(50), "U_CT_WMS_AbsEntry" integer,

@@ -1,8 +1,0 @@
-namespace CylaLia.WebAPI.Enums
-{
-    /// Whether batch numbers are collected while picking.
-    public enum BatchNumberMode
-    {
-        None, Collect
-    }
-}

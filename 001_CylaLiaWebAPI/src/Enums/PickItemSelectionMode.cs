@@ -1,8 +1,0 @@
-namespace CylaLia.WebAPI.Enums
-{
-    /// How the item to pick is chosen.
-    public enum PickItemSelectionMode
-    {
-        List, Scan
-    }
-}

@@ -1,8 +1,0 @@
-namespace CylaLia.WebAPI.Rest
-{
-    /// How pick lists are searched for (GET api/PickAndPack).
-    public enum CollectSearchType
-    {
-        SSCC
-    }
-}

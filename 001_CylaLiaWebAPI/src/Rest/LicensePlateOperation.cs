@@ -1,8 +1,0 @@
-namespace CylaLia.WebAPI.Rest
-{
-    /// Licence-plate look-ups of a pick list.
-    public enum LicensePlateOperation
-    {
-        CreateIdentifierCount
-    }
-}

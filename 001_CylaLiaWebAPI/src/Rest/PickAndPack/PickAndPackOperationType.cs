@@ -1,8 +1,0 @@
-namespace CylaLia.WebAPI.Rest.PickAndPack
-{
-    /// How the documents of a pack operation are given.
-    public enum PickAndPackOperationType
-    {
-        Id, List
-    }
-}
