@@ -72,7 +72,7 @@ namespace Backend.Tests
         [Fact]
         public void A47_ScannedProductionOrderListsItsComponentsToIssue()
         {
-            TestDatabase.Execute(@"DELETE FROM ""OWOR"" WHERE ""DocEntry"" = 9701; DELETE FROM ""WOR1"" WHERE ""DocEntry"" = 9701;
+            TestDatabase.Execute(@"DELETE FROM ""OWOR"" WHERE ""DocEntry"" = 9701; DELETE FROM ""WOR1"" WHERE ""DocEntry"" = 9701; DELETE FROM ""IGE1"" WHERE ""BaseEntry"" = 9701;
                 INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('GI-PO-P', 'Product'), ('GI-PO-C1', 'Component 1'), ('GI-PO-C2', 'Component 2') ON CONFLICT DO NOTHING;
                 INSERT INTO ""OWOR"" (""DocEntry"", ""DocNum"", ""ItemCode"", ""PlannedQty"", ""Status"", ""Warehouse"") VALUES (9701, 9701, 'GI-PO-P', 2, 'R', 'GI1');
                 INSERT INTO ""WOR1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""PlannedQty"", ""IssuedQty"", ""IssueType"", ""wareHouse"") VALUES
@@ -87,6 +87,19 @@ namespace Backend.Tests
             Assert.DoesNotContain("\"GI-PO-P\"", lines);
 
             Assert.Contains("Production Order not found", Send(HttpMethod.Put, "api/productionorders/issue/scanpo", Scan("9799")).Content.ReadAsStringAsync().Result);
+
+            // Two of the first component picked on the listed lines, then the order's components issued.
+            TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('GI1', 'Goods issue') ON CONFLICT DO NOTHING;
+                DELETE FROM ""OITW"" WHERE ""ItemCode"" = 'GI-PO-C1'; INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('GI-PO-C1', 'GI1', 10);");
+            string pick = "{\"Header\":[" + P("ItemCode", "GI-PO-C1") + "," + P("Quantity", 2) + "," + P("BaseDocEntry", 9701) + "," + P("LineNum", 0) + "," + P("Type", "None") + ","
+                + P("WhsCode", "GI1") + "," + P("StockQuantity", 10) + "," + P("WMSLineNum", 0) + "," + P("QuantityCatchWeight", 0) + "," + P("DistNumber", "") + "]}";
+            var picked = Send(HttpMethod.Put, "api/productionorders/processworkflow", "{\"BusinessItems\":[" + found.Content.ReadAsStringAsync().Result + "," + pick + "]}");
+            var order = JObject.Parse(picked.Content.ReadAsStringAsync().Result);
+            Assert.True(picked.StatusCode == HttpStatusCode.OK, order.ToString());
+            ((JArray)order["Header"]).Add(JObject.Parse(P("Series", "60"))); // the series chosen on the issue form
+            var issued = Send(HttpMethod.Post, "api/productionorders", order.ToString());
+            Assert.True(issued.StatusCode == HttpStatusCode.Created, issued.Content.ReadAsStringAsync().Result);
+            Assert.Equal("2.000000|9701|0|202|GI1", TestDatabase.Scalar(@"SELECT string_agg(""Quantity"" || '|' || ""BaseEntry"" || '|' || ""BaseLine"" || '|' || ""BaseType"" || '|' || ""WhsCode"", ',') FROM ""IGE1"" WHERE ""BaseEntry"" = 9701"));
         }
 
         [Fact]

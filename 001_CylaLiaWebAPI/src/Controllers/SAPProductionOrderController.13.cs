@@ -24,7 +24,6 @@ using System.Net.Http.Formatting;
 namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
-    [Route("api/productionorders")]
     public partial class SAPProductionOrderController : CylaLia.Base.BaseController
     {
         private static XmlSerializer serWorkflow = new XmlSerializer(typeof(Workflow));

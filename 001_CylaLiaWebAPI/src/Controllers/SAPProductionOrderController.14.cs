@@ -28,7 +28,6 @@ using System.Web.Http;
 namespace CylaLia.WebAPI.Controllers
 {
   [TimeActionFilter]
-  [Route("api/productionorders")]
   public partial class SAPProductionOrderController : BaseController
   {
     [Route("api/productionorders/{productionOrderID}", Name = "SAPProductionOrder, GetDetails")]

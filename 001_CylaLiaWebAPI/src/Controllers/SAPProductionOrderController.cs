@@ -123,6 +123,7 @@ WHERE T0.""DocEntry"" IN ({prodOrders})
                 newRow["ProductionOrderDocEntry"] = po_data["DocEntry"];
                 newRow["ProductionOrderLine"] = po_data["LineNum"];
                 newRow["PlannedQuantity"] = po_data["OpenQty"];
+                newRow["OpenQuantity"] = po_data["OpenQty"];
                 // A header WhsCode overrides each line's warehouse, unless it is empty or "-1", in
                 // which case the line keeps its own warehouse.
                 newRow["WhsCode"] = (string.IsNullOrEmpty(whsCode) || whsCode == "-1") ? po_data["WhsCode"] : whsCode;
