@@ -277,6 +277,18 @@ namespace Backend.Tests
             Assert.Equal("RP9861A", Value(lines.Single(), "ItemCode"));
             Assert.Equal(6, double.Parse(Value(lines.Single(), "OpenQuantity")));
             Assert.Equal("List is empty. Items are not available", Put("api/ReturnPO/GetGRPOItemListLine/9862").Content.ReadAsStringAsync().Result);
+
+            // A batch line: what is still open is what its received batches hold in the warehouse.
+            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManBtchNum"") VALUES ('RP9863B', 'Batch', 'Y');
+                INSERT INTO ""OPDN"" (""DocEntry"", ""DocNum"", ""CardCode"") VALUES (9863, 9863, 'V-RP');
+                INSERT INTO ""PDN1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""Quantity"", ""OpenQty"", ""InvQty"", ""WhsCode"") VALUES (9863, 0, 'RP9863B', 5, 5, 5, 'RT01');
+                INSERT INTO ""OBTN"" (""AbsEntry"", ""ItemCode"", ""SysNumber"", ""DistNumber"") VALUES (98631, 'RP9863B', 1, 'RP9863-L1'), (98632, 'RP9863B', 2, 'RP9863-L2');
+                INSERT INTO ""OBTQ"" (""ItemCode"", ""SysNumber"", ""WhsCode"", ""MdAbsEntry"", ""Quantity"") VALUES ('RP9863B', 1, 'RT01', 98631, 3), ('RP9863B', 2, 'RT01', 98632, 2);
+                INSERT INTO ""OITL"" (""LogEntry"", ""ItemCode"", ""DocEntry"", ""DocLine"", ""DocType"") VALUES (98631, 'RP9863B', 9863, 0, 20);
+                INSERT INTO ""ITL1"" (""LogEntry"", ""ItemCode"", ""SysNumber"", ""MdAbsEntry"", ""Quantity"") VALUES (98631, 'RP9863B', 1, 98631, 3), (98631, 'RP9863B', 2, 98632, 2);");
+            var batchLine = Lines(Put("api/ReturnPO/GetGRPOItemListLine/9863")).Single();
+            Assert.Equal(5, double.Parse(Value(batchLine, "OpenQuantity")));
+            Assert.Equal(new[] { "RP9863-L1", "RP9863-L2" }, batchLine["SubLines"].Select(b => (string)b["Properties"].First(p => (string)p["Name"] == "DistNumber")["Value"]).OrderBy(d => d).ToArray());
         }
 
         /// A38: the return to the supplier posted on the goods receipt's lines: a purchase return document and the stock leaves the warehouse.

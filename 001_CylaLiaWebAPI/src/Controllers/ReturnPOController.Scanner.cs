@@ -164,7 +164,7 @@ namespace CylaLia.WebAPI.Controllers
                     Name = "Revision",
                     Value = lines.UserFields.Fields.Item("U_Revision").Value
                 });
-                bAll.ForEach(b => { container.SubLines.Add(b);});
+                bAll.ForEach(b => { b.Header["OpenQuantity"] = b.Header["OnHandQty"]; container.SubLines.Add(b);});
             }
             else if (manageType.Equals("S", StringComparison.InvariantCultureIgnoreCase))
             {
