@@ -99,7 +99,7 @@ namespace Backend.Tests
             ((JArray)order["Header"]).Add(JObject.Parse(P("Series", "60"))); // the series chosen on the issue form
             var issued = Send(HttpMethod.Post, "api/productionorders", order.ToString());
             Assert.True(issued.StatusCode == HttpStatusCode.Created, issued.Content.ReadAsStringAsync().Result);
-            Assert.Equal("2.000000|9701|0|202|GI1", TestDatabase.Scalar(@"SELECT string_agg(""Quantity"" || '|' || ""BaseEntry"" || '|' || ""BaseLine"" || '|' || ""BaseType"" || '|' || ""WhsCode"", ',') FROM ""IGE1"" WHERE ""BaseEntry"" = 9701"));
+            Assert.Equal("GI-PO-C1|2.000000|9701|0|202|GI1", TestDatabase.Scalar(@"SELECT string_agg(""ItemCode"" || '|' || ""Quantity"" || '|' || ""BaseEntry"" || '|' || ""BaseLine"" || '|' || ""BaseType"" || '|' || ""WhsCode"", ',') FROM ""IGE1"" WHERE ""BaseEntry"" = 9701"));
         }
 
         [Fact]

@@ -82,16 +82,34 @@ namespace Backend.Tests
             Unit("SUJ19X", "O", "SUJW", 1);
             TestDatabase.Execute(@"DELETE FROM ""@CT_WMS_STU1"" WHERE ""Code"" = 'SUJ19'; DELETE FROM ""@CT_WMS_OSTU"" WHERE ""U_Code"" = 'SUJ19';");
             var su = NewUnit("SUJ19", 4);
+            su["SSCC"] = ""; // a unit without SSCC gets one
             su.Childs[0].Properties[0]["OpenQuantity"] = 6d;
             su.Childs[0].Properties[0]["UoM"] = "pcs";
             var doc = new BusinessItem();
             doc["TransactionWMS"] = (int)TransactionWMS.GoodsReceiptPO;
+            doc["DocEntry"] = 9190; // the purchase order the scan chose
             var wizard = new BusinessItem();
             wizard.LicensePlates.Add(su);
             var r = Put("api/su/SUWizard/FromGRPOFinish", new BusinessItemPlaceholder { BusinessItems = { doc, wizard } });
             var lines = r.Content.ReadAsAsync<BusinessItem>().Result.Childs[0].Properties;
             Assert.Contains(lines, l => l.GetValue<string>("ItemCode") == "SUJ19" && l.GetValue<string>("UoM") == "STU");
             Assert.Equal(4m, TestDatabase.Scalar(@"SELECT T1.""U_Quantity"" FROM ""@CT_WMS_OSTU"" T0 JOIN ""@CT_WMS_STU1"" T1 ON T1.""Code"" = T0.""Code"" WHERE T0.""U_Code"" = 'SUJ19' AND T1.""U_ItemCode"" = 'SUJ-I1'"));
+            Assert.Matches("^[0-9]{18}$", (string)TestDatabase.Scalar(@"SELECT ""U_SSCC"" FROM ""@CT_WMS_OSTU"" WHERE ""U_Code"" = 'SUJ19'"));
+        }
+
+        [Fact] // A19: a new unit asked for on the receipt comes back as the receipt's new-SU step
+        public void A19_AddNewItemSUAnswersTheNewUnitStep()
+        {
+            var doc = new BusinessItem();
+            doc["TransactionWMS"] = (int)TransactionWMS.GoodsReceiptPO;
+            doc["CardCode"] = "SUJ-C19";
+            doc["WhsCode"] = "SUJW";
+            var r = Put("api/GoodsReceiptPO/AddNewItemSU?itemCode=SUJ-I1&whsCode=SUJW", doc);
+            Assert.True(r.StatusCode == HttpStatusCode.OK, Text(r));
+            var answer = r.Content.ReadAsAsync<BusinessItem>().Result;
+            var su = answer.LicensePlates.Single();
+            Assert.Equal(new object[] { "SUJW", true }, new object[] { su.GetValue<string>("WhsCode"), answer.GetValue<bool>("UseArea") });
+            Assert.Contains(answer.Childs[0].Properties, l => l.GetValue<string>("ItemCode") == su.GetValue<string>("SUCode") && l.GetValue<string>("UoM") == "STU");
         }
 
         [Fact]

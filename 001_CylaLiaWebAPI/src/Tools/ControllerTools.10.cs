@@ -20,7 +20,7 @@ namespace CylaLia.WebAPI.Tools
                 CylaLia.Connection.WMSConnection conn,
                 BusinessItem bi,
                 Func<string, BusinessItem, Workflow> GetWorkflow,
-                string selectedOption = "",
+                string selectedOption = "0",
                 string creatorType = "",
                 string sscc = "")
             {

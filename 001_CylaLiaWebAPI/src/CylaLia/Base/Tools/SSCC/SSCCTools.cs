@@ -18,7 +18,7 @@ namespace CylaLia.Base.Tools.SSCC
 
         public string GenerateSSCC(WMSConnection conn, string templateCode) => GenerateSSCC(conn, null, null, null, null);
 
-        public string GenerateSSCC(WMSConnection conn, string docType, string baseEntry, string cardCode, string whsCode)
+        public string GenerateSSCC(WMSConnection conn, string docType, object baseEntry, string cardCode, string whsCode)
         {
             string prefix = "0" + new string((CustomConfigurationManager.GetReader(conn).ReadValue("SSCCCompanyPrefix") ?? "").Where(char.IsDigit).ToArray());
             if (prefix.Length > 16) throw new SSCCException("SSCC - Invalid company prefix");
