@@ -61,5 +61,34 @@ namespace Backend.Tests
             // A warehouse bound to a supplier.
             Assert.Equal("A11R", (string)Send(HttpMethod.Get, "api/warehouses/businesspartner_type=Supplier/A11R")["WhsCode"]);
         }
+
+        [Fact]
+        public void APartialPutAwayLeavesThePalletWhereItsRemainingStockIs()
+        {
+            var client = ServiceHost.Client(ServiceHost.Register());
+            TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"", ""BinActivat"") VALUES ('A11P', 'A11 partial', 'Y');
+                INSERT INTO ""OBIN"" (""AbsEntry"", ""BinCode"", ""WhsCode"") VALUES (911111, 'A11P-REC', 'A11P'), (911112, 'A11P-01', 'A11P');
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManBtchNum"") VALUES ('A11-I2', 'A11 item 2', 'N');
+                INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('A11-I2', 'A11P', 6);
+                INSERT INTO ""OIBQ"" (""ItemCode"", ""BinAbs"", ""WhsCode"", ""OnHandQty"") VALUES ('A11-I2', 911111, 'A11P', 6);
+                INSERT INTO ""@CT_WMS_OSTU"" (""Code"", ""DocEntry"", ""U_Code"", ""U_Status"", ""U_WhsCode"", ""U_BinAbs"", ""U_BinCode"") VALUES ('A11-SU2', 911111, 'A11-SU2', 'O', 'A11P', 911111, 'A11P-REC');
+                INSERT INTO ""@CT_WMS_STU1"" (""Code"", ""LineId"", ""U_ItemCode"", ""U_Quantity"", ""U_ItemType"", ""U_ManageType"", ""U_DistNumber"") VALUES ('A11-SU2', 1, 'A11-I2', 6, 'IT', 'N', '');
+                INSERT INTO ""@CT_WMS_OIRG"" (""Code"", ""U_TrgDocEnt"", ""U_TrgDocType"", ""U_Status"") VALUES ('911111', 911111, 20, 'O');
+                INSERT INTO ""@CT_WMS_IRG1"" (""Code"", ""LineId"", ""U_LplCode"", ""U_ItemCode"", ""U_Quantity"", ""U_WhsCode"", ""U_BinAbs"") VALUES ('911111', 1, 'A11-SU2', 'A11-I2', 6, 'A11P', 911111);");
+            HttpResponseMessage PutAway(string model) => client.PostAsync("api/warehouses/putaway_receiptpallet/911111/Document/InventoryIn/Transaction",
+                new StringContent(model, Encoding.UTF8, "application/json")).Result;
+            string Pallet() => (string)TestDatabase.Scalar(@"SELECT T0.""U_BinAbs"" || '|' || T1.""U_Quantity"" FROM ""@CT_WMS_OSTU"" T0 LEFT JOIN ""@CT_WMS_STU1"" T1 ON T1.""Code"" = T0.""Code"" WHERE T0.""Code"" = 'A11-SU2'");
+
+            // 2 of 6 put away: the pallet stays in its bin with the 4 left, and is still to be put away.
+            Assert.Equal(HttpStatusCode.Created, PutAway("{\"ToBinAbs\":911112,\"Lines\":[{\"LineId\":1,\"Quantity\":2}]}").StatusCode);
+            Assert.Equal(2m, TestDatabase.Scalar(@"SELECT ""OnHandQty"" FROM ""OIBQ"" WHERE ""ItemCode"" = 'A11-I2' AND ""BinAbs"" = 911112"));
+            Assert.Equal("911111|4.000000", Pallet());
+            var listed = JToken.Parse(client.GetAsync("api/warehouses/putaway_receiptpallet?WhsCode=A11P").Result.Content.ReadAsStringAsync().Result)["List"];
+            Assert.Equal(new[] { "A11-SU2" }, listed.Select(p => (string)p["SUCode"]));
+
+            // The rest put away: the pallet moves with it.
+            Assert.Equal(HttpStatusCode.Created, PutAway("{\"ToBinAbs\":911112}").StatusCode);
+            Assert.Equal("911112|4.000000", Pallet());
+        }
     }
 }

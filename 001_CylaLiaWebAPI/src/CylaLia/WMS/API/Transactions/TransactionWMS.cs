@@ -78,8 +78,21 @@ namespace CylaLia.WMS.API.Transactions
                 var last = Rows[Rows.Count - 1];
                 var su = suManager.GetSU(last.SUCode);
                 if (su != null)
-                    new IRManager(conn).SaveInventoryRegister(suManager.TransferSU(su, last.ToWhsCode, last.ToBinAbs, last.ToBinAbs > 0 ? conn.BinCode(last.ToBinAbs) : ""),
-                        docEntry, (int)BoObjectTypes.oStockTransfer);
+                {
+                    // What the rows took out of the unit; with some of its content left, the unit stays where that is.
+                    var content = su.Childs[0].Properties.SelectMany(l => l.SubLines).ToList();
+                    foreach (var row in Rows.Where(r => r.SUCode == last.SUCode))
+                    {
+                        var sub = content.FirstOrDefault(c => c.GetValue<string>("ItemCode") == row.ItemCode && (c.GetValue<string>("DistNumber") ?? "") == (row.DistNumber ?? "")
+                            && c.GetValue<double>("Quantity") > 0);
+                        if (sub != null) sub["Quantity"] = sub.GetValue<double>("Quantity") - row.Quantity;
+                    }
+                    if (content.Any(c => c.GetValue<double>("Quantity") > 0))
+                        suManager.SaveSU(su);
+                    else
+                        new IRManager(conn).SaveInventoryRegister(suManager.TransferSU(su, last.ToWhsCode, last.ToBinAbs, last.ToBinAbs > 0 ? conn.BinCode(last.ToBinAbs) : ""),
+                            docEntry, (int)BoObjectTypes.oStockTransfer);
+                }
                 conn.EndTransaction(test ? BoWfTransOpt.wf_RollBack : BoWfTransOpt.wf_Commit);
                 if (!test) document.DocEntry = docEntry;
                 Error = null;
