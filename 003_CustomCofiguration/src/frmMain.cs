@@ -18,9 +18,8 @@ namespace CustomCofiguration
         private CylaLia.Base.CustomConfig.ICustomConfigWriterDB _configWriter;
         private WMSConnection _connection;
         /// <summary>
-        /// Static, so one dictionary is shared by every frmMain created in the process and keeps
-        /// its entries after a form is closed. Reach it through SettingsToSave, which creates it on
-        /// first use.
+        /// Static, so one dictionary is shared by every frmMain created in the process; each new
+        /// form starts it empty. Reach it through SettingsToSave, which creates it on first use.
         /// </summary>
         private static Dictionary<String, String> _settings;
 
@@ -421,6 +420,8 @@ namespace CustomCofiguration
             // manager line and InitUI.
             CheckIsSerializationInstalled();
             InitUI();
+            // The form starts with nothing to save: not the values it loaded, nor an edit of a form closed without Save.
+            SettingsToSave.Clear();
         }
 
         /// <summary>The company connection the form was opened with (null when there is none).</summary>

@@ -66,7 +66,7 @@ namespace Backend.Tests
                 Control<CheckBox>(form, "chbStockTransferForceManualQty").Checked = true;
                 form.Close();
             }
-            frmMain.SettingsToSave.Clear();
+            var rows = TestDatabase.Scalar("SELECT COUNT(*) FROM \"@CT_WMS_OCCT\"");
             using (var form = new frmMain(conn))
             {
                 Assert.False(Control<CheckBox>(form, "chbStockTransferForceManualQty").Checked);
@@ -74,6 +74,9 @@ namespace Backend.Tests
                 WithDialogs(() => { Invoke(form, "btnSave_Click"); while (frmMain.SettingsToSave.Count > 0) Application.DoEvents(); }, f => f.DialogResult = DialogResult.OK);
             }
             Assert.Equal("True", TestDatabase.Scalar("SELECT \"U_Value\" FROM \"@CT_WMS_OCCT\" WHERE \"Code\" = 'GRPOForceManualQty'"));
+            // The edit closed without Save is not written by the later Save, and neither are the values the form loaded.
+            Assert.Null(TestDatabase.Scalar("SELECT \"U_Value\" FROM \"@CT_WMS_OCCT\" WHERE \"Code\" = 'StockTransferForceManualQty'"));
+            Assert.Equal((long)rows + 1, TestDatabase.Scalar("SELECT COUNT(*) FROM \"@CT_WMS_OCCT\""));
             using (var form = new frmMain(conn))
                 Assert.True(Control<CheckBox>(form, "chbGRPOForceManualQty").Checked);
         }
@@ -289,15 +292,22 @@ namespace Backend.Tests
             }
         }
 
-        [Fact] // C14: the ERP line fields ticked for a document type are saved at once under SAPLineFields-{document}
+        [Fact] // C14: the ERP line fields ticked for a document type are saved at once under SAPLineFields-{document}; the switch is saved and read back
         public void Line_fields_are_saved_per_document()
         {
-            using (var form = new frmMain(TestDatabase.OpenConnection()))
+            var conn = TestDatabase.OpenConnection();
+            TestDatabase.Execute("DELETE FROM \"@CT_WMS_OCCT\" WHERE \"Code\" = 'ManagerEnableAdditionalSapLineFields'");
+            using (var form = new frmMain(conn))
             {
                 Control<ComboBox>(form, "cmbManagerSapLineFields").SelectedValue = "ORPD";
                 WithDialogs(() => Invoke(form, "btnManagerSapLineFields_Click"), Tick("FreeText", "ProjectCode"));
+                Control<CheckBox>(form, "chbManagerSapLineFields").Checked = true;
+                WithDialogs(() => { Invoke(form, "btnSave_Click"); while (frmMain.SettingsToSave.Count > 0) Application.DoEvents(); }, f => f.DialogResult = DialogResult.OK);
             }
             Assert.Equal("FreeText;ProjectCode", TestDatabase.Scalar("SELECT \"U_Value\" FROM \"@CT_WMS_OCCT\" WHERE \"Code\" = 'SAPLineFields-ORPD'"));
+            Assert.True(new SAPLineFieldsManager().Enabled(conn));
+            using (var form = new frmMain(conn))
+                Assert.True(Control<CheckBox>(form, "chbManagerSapLineFields").Checked);
         }
 
         [Fact] // C16, C23: the line extra-field, header-field and dimension SQL editors save where the service reads them

@@ -6,12 +6,12 @@ using CylaLia.Connection;
 namespace CylaLia.Base.Managers
 {
     /// The additional ERP line fields shown per document type (custom configuration "SAPLineFields-{doc}", ';'-joined;
-    /// on when "ManagerSapLineFields" is set). Changes are kept until Save.
+    /// on when "ManagerEnableAdditionalSapLineFields" is set). Changes are kept until Save.
     public class SAPLineFieldsManager
     {
         private readonly Dictionary<string, string> changes = new Dictionary<string, string>();
 
-        public bool Enabled(WMSConnection conn) => CustomConfigurationManager.GetReader(conn).ReadBoolValue("ManagerSapLineFields");
+        public bool Enabled(WMSConnection conn) => CustomConfigurationManager.GetReader(conn).ReadBoolValue("ManagerEnableAdditionalSapLineFields");
 
         /// The document types (table of the lines' document) and their names.
         public List<KeyValuePair<string, string>> SupportedDocuments => new List<KeyValuePair<string, string>>
