@@ -48,6 +48,21 @@ namespace Backend.Tests
             finally { servers.RemoveAll(s => s.ServerAdress == "fw-b4:30015"); }
         }
 
+        [Fact] // B5: an import fills the open screen's model again from the settings: each server address once
+        public void Import_lists_each_server_address_once()
+        {
+            var servers = WMSConfiguration.Manager.ServerAdresses;
+            servers.Add(new ServerAdressConfig { ServerAdress = "fw-b5:30015", Enable = true });
+            try
+            {
+                var model = new WMSSettingViewModel();
+                SettingHelper.Manager.PreparingSettingViewModel(model); // the screen opens
+                SettingHelper.Manager.PreparingSettingViewModel(model); // the import reloads it
+                Assert.Single(model.ListServerAdressModel, s => s.ServerAdress == "fw-b5:30015");
+            }
+            finally { servers.RemoveAll(s => s.ServerAdress == "fw-b5:30015"); }
+        }
+
         [Fact] // B12: the per-user settings of a company decide the login: a user listed but disabled is refused
         public void User_settings_decide_who_may_log_in()
         {

@@ -95,11 +95,9 @@ namespace CylaLia.ServiceManager.WebApiSettings.Models
 
 
         }
-        /// <summary>
-        /// Appends without clearing, so a second call on the same model duplicates every address.
-        /// </summary>
         private void LoadServerAdresses(WMSSettingViewModel model)
         {
+            model.ListServerAdressModel.Clear();
             foreach (var server in CylaLia.ConfigurationWMS.WMSConfiguration.Manager.ServerAdresses)
             {
                 model.ListServerAdressModel.Add(new ServerAdressModel
