@@ -89,7 +89,8 @@ namespace Backend.Tests
             Assert.Contains("Production Order not found", Send(HttpMethod.Put, "api/productionorders/issue/scanpo", Scan("9799")).Content.ReadAsStringAsync().Result);
 
             // Two of the first component picked on the listed lines, then the order's components issued.
-            TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('GI1', 'Goods issue') ON CONFLICT DO NOTHING;
+            TestDatabase.Execute(@"DELETE FROM ""@CT_WMS_OCCT"" WHERE ""Code"" = 'UDFManagerRequired_DispatchIssue'; -- no user field required on the issue
+                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('GI1', 'Goods issue') ON CONFLICT DO NOTHING;
                 DELETE FROM ""OITW"" WHERE ""ItemCode"" = 'GI-PO-C1'; INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('GI-PO-C1', 'GI1', 10);");
             string pick = "{\"Header\":[" + P("ItemCode", "GI-PO-C1") + "," + P("Quantity", 2) + "," + P("BaseDocEntry", 9701) + "," + P("LineNum", 0) + "," + P("Type", "None") + ","
                 + P("WhsCode", "GI1") + "," + P("StockQuantity", 10) + "," + P("WMSLineNum", 0) + "," + P("QuantityCatchWeight", 0) + "," + P("DistNumber", "") + "]}";
