@@ -57,7 +57,7 @@ namespace CylaLia.WebAPI.Controllers
             string binCodeFiltered = item.Header.Exists(k => k.Name.EqualsICIC("BinCodeFiltered")) ? item["BinCodeFiltered"] : string.Empty;
             if (objects != null && objects.BusinessItems.Any())
                 objects.BusinessItems[0] = document;
-            var TransactionType = (Tools.Documents.TransactionWMS)document["TransactionWMS"];
+            var TransactionType = (CylaLia.Tools.Documents.TransactionWMS)document["TransactionWMS"];
             QueryTypeEnum queryType = connection.IsPFInstalled ? QueryTypeEnum.GetBatchesInWhsForItemCodePF : QueryTypeEnum.GetBatchesInWhsForItemCode;
             var showSelectedBatches = item.GetValue<bool>("ShowSelectedBatches");
             // These item fields feed placeholders in the custom query template, so they must be
@@ -92,7 +92,7 @@ namespace CylaLia.WebAPI.Controllers
                 list = list.Where((x) => ((SimpleBusinessItem)x).Header.GetValue<string>("Loc").EqualsICIC(binCodeFiltered)).ToList();
 
 
-            ItemQuantityTools.ManageBatch.Manager.PrepareListBatchForWhsRealAvailableQty((Tools.Documents.TransactionWMS)TransactionType, connection, list, itemCode, warehouseCode);
+            ItemQuantityTools.ManageBatch.Manager.PrepareListBatchForWhsRealAvailableQty((CylaLia.Tools.Documents.TransactionWMS)TransactionType, connection, list, itemCode, warehouseCode);
 
             if (objects != null)
             {
@@ -205,10 +205,10 @@ namespace CylaLia.WebAPI.Controllers
                 {
                     // Example: 25 inventory units with NumPerMsr 12 and precision 2 gives 2.08;
                     // midpoints round away from zero.
-                    item2.Header["OnHandQty"] = Math.Round(item2.Header["OnHandQty"] / numPerMsr, Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyPrecision, MidpointRounding.AwayFromZero);
+                    item2.Header["OnHandQty"] = Math.Round(item2.Header["OnHandQty"] / numPerMsr, CylaLia.Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyPrecision, MidpointRounding.AwayFromZero);
                     foreach (var queryField in listFieldsToChangeQty)
                     {
-                        item2.Header[queryField] = Math.Round(item2.Header[queryField] / numPerMsr, Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyPrecision, MidpointRounding.AwayFromZero);
+                        item2.Header[queryField] = Math.Round(item2.Header[queryField] / numPerMsr, CylaLia.Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyPrecision, MidpointRounding.AwayFromZero);
                     }
                 });
             }

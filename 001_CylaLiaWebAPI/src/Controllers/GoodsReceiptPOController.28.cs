@@ -33,7 +33,7 @@ namespace CylaLia.WebAPI.Controllers
                 // item's WMS manage type is not "SN"; serial-managed items always stay in
                 // inventory units.
                 bool useBaseUoMFromBaseDoc = controller.CustomConfiguration.ReadBoolValue("GRPOUsePurchaseUoMFromBaseDocument")
-                    && conn.GetManageTypeWMS(itemCode).EqualsICIC("SN") == false;
+                    && controller.conn.GetManageTypeWMS(itemCode).EqualsICIC("SN") == false;
                 // Open quantity and unit must come from the same branch: "OpenQty" pairs with the
                 // order's purchase unit, "OpenInvQty" with the inventory unit. Changing one
                 // condition without the other mixes units.
@@ -116,7 +116,7 @@ namespace CylaLia.WebAPI.Controllers
                 businessProperties.Add(new BusinessProperty
                 {
                     Name = "ManageType",
-                    Value = conn.GetManageType(itemCode)
+                    Value = controller.conn.GetManageType(itemCode)
                 });
                 businessProperties.Add(new BusinessProperty
                 {
@@ -176,7 +176,7 @@ namespace CylaLia.WebAPI.Controllers
 
                     // Classification is added only on this branch, so lines lack the property
                     // entirely when IsPFInstalled is false.
-                    string classification = conn.ExecuteScalar<string>(string.Format("SELECT \"U_Classification\" FROM \"PCH1\" WHERE \"DocEntry\" = {0} AND \"LineNum\" = {1}", (object)item.Header["DocEntry"], (object)item.Header["LineNum"]));
+                    string classification = controller.conn.ExecuteScalar<string>(string.Format("SELECT \"U_Classification\" FROM \"PCH1\" WHERE \"DocEntry\" = {0} AND \"LineNum\" = {1}", (object)item.Header["DocEntry"], (object)item.Header["LineNum"]));
                     businessProperties.Add(new BusinessProperty
                     {
                         Name = "Classification",
@@ -207,13 +207,13 @@ namespace CylaLia.WebAPI.Controllers
                 // and quantity settings are applied, and those steps all write into this same
                 // container.
                 c.Properties.Add(subBusinessItemContainer);
-                ExtraFieldConfigReader.LoadExtraFieldsValueToLine(TransactionWMS.GRPO, value, subBusinessItemContainer, conn);
+                ExtraFieldConfigReader.LoadExtraFieldsValueToLine(TransactionWMS.GRPO, value, subBusinessItemContainer, controller.conn);
                 BusinessItemTools.AddFirstLocationProperty(transactionWMS,
                     subBusinessItemContainer, controller.Connection, itemCode, whsCode, binEnabledCached.BinEnabled(controller.Connection, whsCode));
                 // HelperQty works on the finished property list, so it runs after all properties,
                 // extra fields and the location are in place.
                 HelperQty helperQty = new HelperQty(value, subBusinessItemContainer.Properties,
-                    controller.Connection, itemCode, -1, default(int?), -1, false, "", false, false, true, false);
+                    controller.Connection, itemCode, -1, null, -1, false, "", false, false, true, false);
                 helperQty.SetQuantityProperty();
                 // Incremented last so an exception above leaves the counter unchanged and the next
                 // line reuses the number.

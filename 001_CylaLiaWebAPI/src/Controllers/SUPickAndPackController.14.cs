@@ -76,7 +76,7 @@ namespace CylaLia.WebAPI.Controllers
                 };
                 // The first bin location is added only after Properties is set on the container.
                 // Whether the warehouse is bin-enabled is resolved through the cache.
-                BusinessItemTools.AddFirstLocationProperty(subBusinessItemContainer, transactionWMS, this.Connection, item.Header["ItemCode"], item.Header["WhsCode"], this.binEnabledCached.BinEnabled(this.Connection, item.Header.GetValue<string>("WhsCode")));
+                BusinessItemTools.AddFirstLocationProperty(transactionWMS, subBusinessItemContainer, this.Connection, item.Header["ItemCode"], item.Header["WhsCode"], this.binEnabledCached.BinEnabled(this.Connection, item.Header.GetValue<string>("WhsCode")));
                 var quantity = this.Connection.ItemOnHandQuantityForWhs(this.transactionWMS, itemCode, whsCode, false, 1, false);
                 // The stock status is checked against the open quantity, not the picked quantity,
                 // which is still 0.

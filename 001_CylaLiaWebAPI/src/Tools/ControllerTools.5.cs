@@ -20,7 +20,7 @@ namespace CylaLia.WebAPI.Tools
             /// Builds transfer lines for one storage unit, but childsToAdd is never attached to
             /// parent and nothing is returned, so the built lines stay local to this method.
             /// </summary>
-            public static void AddLp(Connection conn, SubBusinessItem parent, LicensePlate lp, DataTable dt, string itemCode, bool useWMSLineNum, int wmsLineNum, bool fromWhsBinEnabled)
+            public static void AddLp(Connection.WMSConnection conn, SubBusinessItem parent, LicensePlate lp, DataTable dt, string itemCode, bool useWMSLineNum, int wmsLineNum, bool fromWhsBinEnabled)
             {
                 var childsToAdd = new SubBusinessItem()
                 {
@@ -84,7 +84,7 @@ namespace CylaLia.WebAPI.Tools
             /// Returns one item holding the lines of every unit that has itemCode, numbered by
             /// LineId across all units together.
             /// </summary>
-            public static SubBusinessItem AddLicensePlates(Connection conn, IEnumerable<LicensePlate> licensePlates, string itemCode, bool useWMSLineNum, int wmsLineNum, bool fromWhsBinEnabled)
+            public static SubBusinessItem AddLicensePlates(Connection.WMSConnection conn, IEnumerable<LicensePlate> licensePlates, string itemCode, bool useWMSLineNum, int wmsLineNum, bool fromWhsBinEnabled)
             {
                 var childsToAdd = new SubBusinessItem();
                 int lineId = 0;

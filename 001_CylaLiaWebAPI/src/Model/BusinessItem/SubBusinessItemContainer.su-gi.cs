@@ -1,0 +1,25 @@
+using Newtonsoft.Json;
+
+namespace CylaLia.WebAPI.Model.BusinessItem
+{
+    public partial class SubBusinessItemContainer
+    {
+        /// The line's sub lines (SubLines).
+        [JsonIgnore]
+        public SubBusinessItemContainers SubBusinessItemContainerLines => SubLines;
+
+        /// What the line took from its base document line.
+        [JsonIgnore]
+        public BaseDocumentLine baseDocumentLines => new BaseDocumentLine(this);
+
+        public class BaseDocumentLine
+        {
+            private readonly SubBusinessItemContainer line;
+
+            public BaseDocumentLine(SubBusinessItemContainer line) => this.line = line;
+
+            /// The base document's units per unit of measure (NumPerMsr), 1 when the line has none.
+            public double UnitsOfMeasurment => line.GetValue("NumPerMsr", 1d);
+        }
+    }
+}
