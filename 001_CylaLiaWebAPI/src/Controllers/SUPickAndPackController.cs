@@ -87,7 +87,7 @@ namespace CylaLia.WebAPI.Controllers
                         Fn = new LineParametersHelper(conn)
                     };
 
-                    var arguments = new ParameterCollector(new List<BusinessProperty>(), value);
+                    var arguments = new ParameterCollector(new List<BusinessProperty>(i.Header), value);
                     var parameter = parameters.Fn.GetParameters(arguments);
 
                     var line = CreateSO(conn, value, root, parameters.Fn, parameter);
