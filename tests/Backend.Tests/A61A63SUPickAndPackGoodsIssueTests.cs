@@ -42,5 +42,43 @@ namespace Backend.Tests
                 Assert.All(lines, l => Assert.Equal("0", Prop(l, "Completed")));
             }
         }
+
+        [Fact]
+        public void A63_AGoodsIssueIsPostedAndItsContentIsReadBackByItsLines()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('SG63', 'SG63') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('SG63-A', 'Item A'), ('SG63-B', 'Item B') ON CONFLICT DO NOTHING;
+                DELETE FROM ""OITW"" WHERE ""WhsCode"" = 'SG63';
+                INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('SG63-A', 'SG63', 10);
+                DELETE FROM ""OIGE"" WHERE ""DocEntry"" = 96301; DELETE FROM ""IGE1"" WHERE ""DocEntry"" = 96301; DELETE FROM ""OINC"" WHERE ""DocEntry"" = 96301;
+                INSERT INTO ""OIGE"" (""DocEntry"", ""DocNum"", ""ObjType"") VALUES (96301, 96301, 60);
+                INSERT INTO ""IGE1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""Dscription"", ""WhsCode"", ""Quantity"", ""OpenQty"") VALUES
+                    (96301, 0, 'SG63-A', 'Item A', 'SG63', 4, 3), (96301, 1, 'SG63-B', 'Item B', 'SG63', 2, 0);");
+            var doc = new BusinessItem();
+            doc["Series"] = 0; doc["Remarks"] = "SG63 issue";
+            var line = new SubBusinessItemContainer();
+            line["ItemCode"] = "SG63-A"; line["WhsCode"] = "SG63"; line["Quantity"] = 4d; line["UoM"] = "";
+            var sub = new SubBusinessItemContainer();
+            sub["Quantity"] = 4d;
+            line.SubLines.Add(sub);
+            doc.Childs.Add(new SubBusinessItem { Id = "Items", Properties = { line } });
+            var token = ServiceHost.Register();
+            using (var client = ServiceHost.Client(token))
+            {
+                var posted = client.PostAsync("api/GoodsIssue", new StringContent(JsonConvert.SerializeObject(doc), Encoding.UTF8, "application/json")).Result;
+                Assert.True(HttpStatusCode.Created == posted.StatusCode, posted.Content.ReadAsStringAsync().Result);
+                Assert.Equal("SG63-A|4.000000", TestDatabase.Scalar(@"SELECT L.""ItemCode"" || '|' || L.""InvQty"" FROM ""IGE1"" L WHERE L.""DocEntry"" = (SELECT MAX(""DocEntry"") FROM ""OIGE"" WHERE ""Comments"" = 'SG63 issue')"));
+                Assert.Equal(6m, TestDatabase.Scalar(@"SELECT ""OnHand"" FROM ""OITW"" WHERE ""ItemCode"" = 'SG63-A' AND ""WhsCode"" = 'SG63'"));
+
+                // A goods issue's content: a line with nothing open is neither highlighted nor selectable.
+                var request = new BusinessItem { WMSInstance = token };
+                request["DocEntry"] = 96301;
+                var content = client.PostAsync("GoodsIssue/GetContent", new StringContent(JsonConvert.SerializeObject(request), Encoding.UTF8, "application/json")).Result;
+                string text = content.Content.ReadAsStringAsync().Result;
+                Assert.True(HttpStatusCode.OK == content.StatusCode, text);
+                var lines = JObject.Parse(text).SelectToken("Childs[0].Properties").ToList();
+                Assert.Equal(new[] { "SG63-A|3/4|", "SG63-B|0/2|False" }, lines.Select(l => Prop(l, "ItemCode") + "|" + Prop(l, "DisplayQty") + "|" + (l["Properties"].Any(p => (string)p["Name"] == "Selectable") ? Prop(l, "Selectable") : "")).ToArray());
+            }
+        }
     }
 }

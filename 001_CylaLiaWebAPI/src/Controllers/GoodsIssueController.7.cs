@@ -71,7 +71,7 @@ namespace CylaLia.WebAPI.Controllers
             DocumentsTools.SetDocumentRemarks(remarks, doc);
             DocumentsTools.SetDocumentSeries(value["Series"].ToString(), doc);
             DocumentsTools.AddDocumentSignature(Connection, doc, value);
-            DocumentsTools.SetDocumentProject(_conn, doc, value,projectDefault:"GoodsIssueDefaultProject");
+            DocumentsTools.SetDocumentProject(_conn, doc, value,defaultProjectConfigKey:"GoodsIssueDefaultProject");
             var docLine = doc.Lines;
             var documentsTools = RootWorkItem.Services.GetOrCreate<DocumentsTools>();
 
@@ -88,7 +88,7 @@ namespace CylaLia.WebAPI.Controllers
                 suTools.AddSUContentToDocument(lp, value, "", -1, "", Session);
             }
 
-            documentsTools.AddDocumentLinesWithoutBaseDocumentNew(TransactionWMS.CompleteGoodsReceipt, value, _conn, docLine, CylaLia.WebAPI.Tools.DocumentOperationType.Sales,
+            documentsTools.AddDocumentLinesWithoutBaseDocumentNew(TransactionWMS.CompleteGoodsReceipt, value, _conn, docLine, CylaLia.WMS.API.BusinessObjects.BaseDocuments.DocumentOperationType.Sales,
                 false);
             List<CylaLia.WebAPI.Model.BusinessItem.SimpleBusinessItem> suIrData = new List<SimpleBusinessItem>();
 
