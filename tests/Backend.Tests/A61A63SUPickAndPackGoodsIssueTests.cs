@@ -44,6 +44,52 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void A62_ABatchPickedFromAUnitIsCheckedOnItsPickOrderLine()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('SG62', 'SG62') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManBtchNum"") VALUES ('SG62-B', 'Batch item', 'Y') ON CONFLICT DO NOTHING;
+                DELETE FROM ""@CT_PF_OPOR"" WHERE ""DocEntry"" = 962; DELETE FROM ""@CT_PF_POR1"" WHERE ""DocEntry"" = 962; DELETE FROM ""@CT_PF_POR2"" WHERE ""DocEntry"" = 962;
+                INSERT INTO ""@CT_PF_OPOR"" (""DocEntry"", ""DocNum"", ""U_Status"") VALUES (962, 962, 'O');
+                INSERT INTO ""@CT_PF_POR1"" (""DocEntry"", ""LineId"", ""U_LineNum"", ""U_ItemCode"", ""U_PlannedQty"", ""U_SrcWhsCode"") VALUES (962, 1, 1, 'SG62-B', 5, 'SG62');");
+            var conn = TestDatabase.OpenConnection();
+            var su = CylaLia.WebAPI.LicensePlates.LicensePlateManager.GetNewLicensePlate(conn, true, "CT_WMS_OSTU", "", "", "SG62");
+            var content = new SubBusinessItemContainer();
+            content["ItemCode"] = "SG62-B"; content["Quantity"] = 3d; content["WhsCode"] = "SG62"; content["ManageType"] = "B";
+            var batch = new SubBusinessItemContainer();
+            batch["ItemCode"] = "SG62-B"; batch["DistNumber"] = "SG62-L1"; batch["Quantity"] = 3d; batch["ManageType"] = "B";
+            content.SubLines.Add(batch);
+            su.Childs[0].Properties.Add(content);
+            new CylaLia.Base.SU.SUManager(conn).SaveSU(su);
+            string suCode = su["SUCode"];
+            // The WMS service posts in a session of its own on the company, on the server the configuration gives it.
+            var company = new CylaLia.Configuration.CompanyConfig { ServerName = TestDatabase.Server, DatabaseName = TestDatabase.Name };
+            CylaLia.ConfigurationWMS.WMSConfiguration.Manager.Companies.Add(company);
+            try
+            {
+                using (var client = ServiceHost.Client(ServiceHost.Register()))
+                {
+                    HttpResponseMessage Submit(double qty) => client.PostAsync($"api/SUPickAndPack?suCode={suCode}&lineId=962001&itemCode=SG62-B&batchNumber=SG62-L1&quantity={qty}", new StringContent("")).Result;
+                    var answer = Submit(2);
+                    string text = answer.Content.ReadAsStringAsync().Result;
+                    Assert.True(HttpStatusCode.OK == answer.StatusCode, text);
+                    Assert.Equal("1", (string)JObject.Parse(text)["LineId"]);
+                    Assert.Equal("2.000000|SG62-L1|2.000000", TestDatabase.Scalar(@"SELECT L.""U_PickedQty"" || '|' || P.""U_BnDistNumber"" || '|' || P.""U_Quantity""
+                        FROM ""@CT_PF_POR1"" L JOIN ""@CT_PF_POR2"" P ON P.""DocEntry"" = L.""DocEntry"" AND P.""U_ReqItmLn"" = L.""LineId"" WHERE L.""DocEntry"" = 962"));
+
+                    // More than the line plans is refused, and nothing more is picked.
+                    var refused = Submit(4);
+                    Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
+                    Assert.Contains("more than planned", refused.Content.ReadAsStringAsync().Result);
+                    Assert.Equal(2m, TestDatabase.Scalar(@"SELECT ""U_PickedQty"" FROM ""@CT_PF_POR1"" WHERE ""DocEntry"" = 962"));
+                }
+            }
+            finally
+            {
+                CylaLia.ConfigurationWMS.WMSConfiguration.Manager.Companies.Remove(company);
+            }
+        }
+
+        [Fact]
         public void A63_AGoodsIssueIsPostedAndItsContentIsReadBackByItsLines()
         {
             TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('SG63', 'SG63') ON CONFLICT DO NOTHING;

@@ -618,7 +618,7 @@ namespace CylaLia.WebAPI.Controllers
 
                 foreach (var line in deserialized)
                 {
-                    var strLine = line.Value;
+                    string strLine = line.Value;
 
                     var wmsLine = this.GetWmsLineById(strLine);
                     if (wmsLine != null)

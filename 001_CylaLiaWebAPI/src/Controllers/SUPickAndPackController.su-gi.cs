@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net.Http;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Warehouse;
+using CylaLia.Base.SU;
 using CylaLia.Connection;
 using CylaLia.Tools;
 using CylaLia.Tools.Documents;
@@ -20,6 +21,13 @@ namespace CylaLia.WebAPI.Controllers
         /// The transaction and the document that AddBatchLinesFromSubBusinessItem builds lines for.
         private TransactionWMS transactionWMS;
         private BusinessItem value;
+
+        /// The storage units' line data, read on this request's connection.
+        private SULDHelper suldHelper;
+        private SULDHelper SULDHelper => suldHelper ?? (suldHelper = new SULDHelper(Connection));
+
+        /// The company of this request's connection.
+        private CylaLia.BaseLayer.DI.Company SBOCompany => Connection.Company;
 
         /// A line of the delivery from a sales order line's row, added to root with the next WMSLineNum.
         private SubBusinessItemContainer CreateSO(WMSConnection conn, BusinessItem document, SubBusinessItem root, IParametersHelper<LineParameters> fn, LineParameters parameter)

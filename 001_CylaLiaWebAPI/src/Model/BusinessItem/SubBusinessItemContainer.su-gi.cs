@@ -8,6 +8,14 @@ namespace CylaLia.WebAPI.Model.BusinessItem
         [JsonIgnore]
         public SubBusinessItemContainers SubBusinessItemContainerLines => SubLines;
 
+        /// Whether the line's item is managed in batches (ManageType B or BN).
+        [JsonIgnore]
+        public bool AreBatchesManaged => GetValue("ManageType", "") == "B" || GetValue("ManageType", "") == "BN";
+
+        /// The line's batches (its sub lines).
+        [JsonIgnore]
+        public SubBusinessItemContainers Batches => SubLines;
+
         /// What the line took from its base document line.
         [JsonIgnore]
         public BaseDocumentLine baseDocumentLines => new BaseDocumentLine(this);
