@@ -126,5 +126,49 @@ namespace Backend.Tests
                 Assert.Equal(new[] { "SG63-A|3/4|", "SG63-B|0/2|False" }, lines.Select(l => Prop(l, "ItemCode") + "|" + Prop(l, "DisplayQty") + "|" + (l["Properties"].Any(p => (string)p["Name"] == "Selectable") ? Prop(l, "Selectable") : "")).ToArray());
             }
         }
+
+        [Fact]
+        public void A63_ABinActionMovesTheMarkedLinesIntoTheBinOfItsOwnWarehouseOnly()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"", ""BinActivat"") VALUES ('SG63W', 'SG63W', 'Y'), ('SG63X', 'SG63X', 'Y') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OBIN"" (""AbsEntry"", ""BinCode"", ""WhsCode"") VALUES (96311, 'SG63W-A', 'SG63W'), (96312, 'SG63W-T', 'SG63W'), (96313, 'SG63X-A', 'SG63X') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('SG63-C', 'Item C') ON CONFLICT DO NOTHING;
+                DELETE FROM ""OITW"" WHERE ""ItemCode"" = 'SG63-C'; DELETE FROM ""OIBQ"" WHERE ""ItemCode"" = 'SG63-C';
+                INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('SG63-C', 'SG63W', 5);
+                INSERT INTO ""OIBQ"" (""ItemCode"", ""BinAbs"", ""WhsCode"", ""OnHandQty"") VALUES ('SG63-C', 96311, 'SG63W', 5);");
+            var token = ServiceHost.Register();
+            SubBusinessItemContainer Line(int n, double qty)
+            {
+                var line = new SubBusinessItemContainer();
+                line["WMSLineNum"] = n; line["ItemCode"] = "SG63-C"; line["WhsCode"] = "SG63W"; line["Quantity"] = qty;
+                return line;
+            }
+            var marked = Line(0, 2);
+            marked["Marked"] = true;
+            var from = new SubBusinessItemContainer();
+            from["BinAbsEntry"] = 96311; from["Quantity"] = 2d;
+            marked.BinAllocations.Add(from);
+            var content = new BusinessItem { WMSInstance = token };
+            content.Childs.Add(new SubBusinessItem { Id = "Items", Properties = { marked, Line(1, 3) } });
+            string Action(int bin)
+            {
+                content["BinAbsEntry"] = bin;
+                return JsonConvert.SerializeObject(new { Release = false, IsPartial = true, Content = content });
+            }
+            object BinQty(int bin) => TestDatabase.Scalar($@"SELECT ""OnHandQty"" FROM ""OIBQ"" WHERE ""ItemCode"" = 'SG63-C' AND ""BinAbs"" = {bin}");
+            using (var client = ServiceHost.Client(token))
+            {
+                JObject Do(int bin) => JObject.Parse(client.PostAsync("GoodsIssue/DoAction", new StringContent(Action(bin), Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
+
+                // A bin of another warehouse is refused and nothing moves.
+                var refused = Do(96313);
+                Assert.False((bool)refused["Result"]);
+                Assert.Equal(5m, BinQty(96311));
+                // Only the marked line's quantity moves, from its bin into the action's bin.
+                Assert.True((bool)Do(96312)["Result"]);
+                Assert.Equal(3m, BinQty(96311));
+                Assert.Equal(2m, BinQty(96312));
+            }
+        }
     }
 }
