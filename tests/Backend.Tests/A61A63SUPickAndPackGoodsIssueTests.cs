@@ -18,10 +18,20 @@ namespace Backend.Tests
         private static HttpResponseMessage Put(HttpClient client, string url, string json) =>
             client.PutAsync(url, new StringContent(json, Encoding.UTF8, "application/json")).Result;
 
-        private static string Prop(JToken line, string name) => (string)line["Properties"].First(p => (string)p["Name"] == name)["Value"];
+        /// A token whose session has the terminal's barcode decoder, as the login sets it.
+        private static string TokenWithDecoder()
+        {
+            var token = ServiceHost.Register();
+            var conn = CylaLia.Connection.ConnectionManager.Manager.GetConnection(token);
+            OpenNETCF.IoC.RootWorkItem.Items.Get<CylaLia.Base.Session.SessionManager>("SessionManager_" + conn.ServerName + "_" + conn.DatabaseName).CreateSession(token)
+                .Set("BarcodeDecoder", CylaLia.Barcode.Decoder.BarcodeFactory.CreateDecoder(CylaLia.ConfigurationWMS.WMSConfiguration.Manager.DecoderType, "", "", ""));
+            return token;
+        }
+
+        private static string Prop(JToken line, string name, bool header = false) => (string)(header ? line : line["Properties"]).First(p => (string)p["Name"] == name)["Value"];
 
         [Fact]
-        public void A61_ASalesOrdersOpenLinesBecomeTheDeliverysLines()
+        public void A61_ASalesOrdersOpenLinesBecomeTheDeliverysLinesAndAScannedItemOpensItsLine()
         {
             TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('SG61', 'SG61') ON CONFLICT DO NOTHING;
                 INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""InvntryUom"") VALUES ('SG61-A', 'Item A', 'pcs'), ('SG61-B', 'Item B', 'pcs') ON CONFLICT DO NOTHING;
@@ -31,7 +41,7 @@ namespace Backend.Tests
                     (96101, 0, 'SG61-A', 5, 5, 'SG61', 'SG61-C'), (96101, 1, 'SG61-B', 3, 0, 'SG61', 'SG61-C'), (96101, 2, 'SG61-B', 4, 2, 'SG61', 'SG61-C');");
             var doc = new BusinessItem { WorkflowID = "SG61-WF" };
             doc["TransactionWMS"] = (int)TransactionWMS.SUPicking; doc["WhsCode"] = "SG61"; doc["DocEntry"] = 96101; doc["BaseDocType"] = "SUPickAndPack";
-            using (var client = ServiceHost.Client(ServiceHost.Register()))
+            using (var client = ServiceHost.Client(TokenWithDecoder()))
             {
                 var answer = Put(client, "api/supickandpack/basedocumentdetails/1?ordersIds=96101;x", JsonConvert.SerializeObject(doc));
                 string text = answer.Content.ReadAsStringAsync().Result;
@@ -40,6 +50,16 @@ namespace Backend.Tests
                 var lines = JObject.Parse(text).SelectToken("Childs[0].Properties").ToList();
                 Assert.Equal(new[] { "SG61-A|5|0|0", "SG61-B|2|2|1" }, lines.Select(l => Prop(l, "ItemCode") + "|" + Prop(l, "OpenQuantity") + "|" + Prop(l, "BaseDocLineNum") + "|" + Prop(l, "WMSLineNum")).ToArray());
                 Assert.All(lines, l => Assert.Equal("0", Prop(l, "Completed")));
+
+                var shown = JObject.Parse(text);
+                foreach (JObject l in shown.SelectToken("Childs[0].Properties"))
+                    ((JArray)l["Properties"]).Add(new JObject { ["Name"] = "sAbsID", ["Value"] = 1 }); // the terminal's own line field
+                var scan = Put(client, "api/supickandpack/scanner/docdetails?biUid=SG61-WF", "{\"ScannerData\":{\"RawData\":\"SG61-A\"},\"BusinessItem\":" + shown + "}");
+                string scanned = scan.Content.ReadAsStringAsync().Result;
+                Assert.True(HttpStatusCode.OK == scan.StatusCode, scanned);
+                // A scanned item of the document opens its line's item step.
+                var step = JObject.Parse(scanned).SelectToken("DataBinding.Object");
+                Assert.Equal("SG61-A|5", Prop(step["Header"], "ItemCode", true) + "|" + Prop(step["Header"], "OpenQuantity", true));
             }
         }
 
