@@ -429,7 +429,9 @@ namespace SAPbobsCOM
             // A line based on a production order (202) without an item is its product: item and (if none is given) warehouse come from the order.
             foreach (var line in bo.R.Kids.TryGetValue("Lines", out var l) ? ((Lines)l).All.Where(r => !r.IsEmpty && (int)Num(r, "BaseType") == 202 && string.IsNullOrEmpty(Str(r, "ItemCode"))) : Enumerable.Empty<Row>())
             {
-                var order = Read(c, @"SELECT ""ItemCode"", ""Warehouse"" FROM ""OWOR"" WHERE ""DocEntry"" = @e", ("e", (int)Num(line, "BaseEntry"))).FirstOrDefault();
+                var order = Num(line, "BaseLine") >= 0 && bo.ObjectType != BoObjectTypes.oInventoryGenEntry
+                    ? Read(c, @"SELECT ""ItemCode"", ""wareHouse"" AS ""Warehouse"" FROM ""WOR1"" WHERE ""DocEntry"" = @e AND ""LineNum"" = @l", ("e", (int)Num(line, "BaseEntry")), ("l", (int)Num(line, "BaseLine"))).FirstOrDefault()
+                    : Read(c, @"SELECT ""ItemCode"", ""Warehouse"" FROM ""OWOR"" WHERE ""DocEntry"" = @e", ("e", (int)Num(line, "BaseEntry"))).FirstOrDefault();
                 if (order == null)
                     throw new StoreException(-2028, $"Base document not found (202, {(int)Num(line, "BaseEntry")})");
                 line.V["ItemCode"] = order["ItemCode"];

@@ -1,0 +1,194 @@
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Text;
+using CylaLia.Tools.Documents;
+using CylaLia.WebAPI.Model.BusinessItem;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Backend.Tests
+{
+    /// <summary>A61 SU pick and pack document details, A62 SU pick and pack posting, A63 goods issue content and bin actions.</summary>
+    public class A61A63SUPickAndPackGoodsIssueTests
+    {
+        public A61A63SUPickAndPackGoodsIssueTests() => TestDatabase.EnsureCreated();
+
+        private static HttpResponseMessage Put(HttpClient client, string url, string json) =>
+            client.PutAsync(url, new StringContent(json, Encoding.UTF8, "application/json")).Result;
+
+        /// A token whose session has the terminal's barcode decoder, as the login sets it.
+        private static string TokenWithDecoder()
+        {
+            var token = ServiceHost.Register();
+            var conn = CylaLia.Connection.ConnectionManager.Manager.GetConnection(token);
+            OpenNETCF.IoC.RootWorkItem.Items.Get<CylaLia.Base.Session.SessionManager>("SessionManager_" + conn.ServerName + "_" + conn.DatabaseName).CreateSession(token)
+                .Set("BarcodeDecoder", CylaLia.Barcode.Decoder.BarcodeFactory.CreateDecoder(CylaLia.ConfigurationWMS.WMSConfiguration.Manager.DecoderType, "", "", ""));
+            return token;
+        }
+
+        private static string Prop(JToken line, string name, bool header = false) => (string)(header ? line : line["Properties"]).First(p => (string)p["Name"] == name)["Value"];
+
+        [Fact]
+        public void A61_ASalesOrdersOpenLinesBecomeTheDeliverysLinesAndAScannedItemOpensItsLine()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('SG61', 'SG61') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""InvntryUom"") VALUES ('SG61-A', 'Item A', 'pcs'), ('SG61-B', 'Item B', 'pcs') ON CONFLICT DO NOTHING;
+                DELETE FROM ""ORDR"" WHERE ""DocEntry"" = 96101; DELETE FROM ""RDR1"" WHERE ""DocEntry"" = 96101;
+                INSERT INTO ""ORDR"" (""DocEntry"", ""DocNum"", ""ObjType"", ""CardCode"") VALUES (96101, 96101, 17, 'SG61-C');
+                INSERT INTO ""RDR1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""Quantity"", ""OpenInvQty"", ""WhsCode"", ""BaseCard"") VALUES
+                    (96101, 0, 'SG61-A', 5, 5, 'SG61', 'SG61-C'), (96101, 1, 'SG61-B', 3, 0, 'SG61', 'SG61-C'), (96101, 2, 'SG61-B', 4, 2, 'SG61', 'SG61-C');");
+            var doc = new BusinessItem { WorkflowID = "SG61-WF" };
+            doc["TransactionWMS"] = (int)TransactionWMS.SUPicking; doc["WhsCode"] = "SG61"; doc["DocEntry"] = 96101; doc["BaseDocType"] = "SUPickAndPack";
+            using (var client = ServiceHost.Client(TokenWithDecoder()))
+            {
+                var answer = Put(client, "api/supickandpack/basedocumentdetails/1?ordersIds=96101;x", JsonConvert.SerializeObject(doc));
+                string text = answer.Content.ReadAsStringAsync().Result;
+                Assert.True(HttpStatusCode.OK == answer.StatusCode, text);
+                // The fully delivered line stays out; the open ones come with their open quantity, nothing picked yet.
+                var lines = JObject.Parse(text).SelectToken("Childs[0].Properties").ToList();
+                Assert.Equal(new[] { "SG61-A|5|0|0", "SG61-B|2|2|1" }, lines.Select(l => Prop(l, "ItemCode") + "|" + Prop(l, "OpenQuantity") + "|" + Prop(l, "BaseDocLineNum") + "|" + Prop(l, "WMSLineNum")).ToArray());
+                Assert.All(lines, l => Assert.Equal("0", Prop(l, "Completed")));
+
+                var shown = JObject.Parse(text);
+                foreach (JObject l in shown.SelectToken("Childs[0].Properties"))
+                    ((JArray)l["Properties"]).Add(new JObject { ["Name"] = "sAbsID", ["Value"] = 1 }); // the terminal's own line field
+                var scan = Put(client, "api/supickandpack/scanner/docdetails?biUid=SG61-WF", "{\"ScannerData\":{\"RawData\":\"SG61-A\"},\"BusinessItem\":" + shown + "}");
+                string scanned = scan.Content.ReadAsStringAsync().Result;
+                Assert.True(HttpStatusCode.OK == scan.StatusCode, scanned);
+                // A scanned item of the document opens its line's item step.
+                var step = JObject.Parse(scanned).SelectToken("DataBinding.Object");
+                Assert.Equal("SG61-A|5", Prop(step["Header"], "ItemCode", true) + "|" + Prop(step["Header"], "OpenQuantity", true));
+            }
+        }
+
+        [Fact]
+        public void A62_ABatchPickedFromAUnitIsCheckedOnItsPickOrderLine()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('SG62', 'SG62') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManBtchNum"") VALUES ('SG62-B', 'Batch item', 'Y') ON CONFLICT DO NOTHING;
+                DELETE FROM ""@CT_PF_OPOR"" WHERE ""DocEntry"" = 962; DELETE FROM ""@CT_PF_POR1"" WHERE ""DocEntry"" = 962; DELETE FROM ""@CT_PF_POR2"" WHERE ""DocEntry"" = 962;
+                INSERT INTO ""@CT_PF_OPOR"" (""DocEntry"", ""DocNum"", ""U_Status"") VALUES (962, 962, 'O');
+                INSERT INTO ""@CT_PF_POR1"" (""DocEntry"", ""LineId"", ""U_LineNum"", ""U_ItemCode"", ""U_PlannedQty"", ""U_SrcWhsCode"") VALUES (962, 1, 1, 'SG62-B', 5, 'SG62');");
+            var conn = TestDatabase.OpenConnection();
+            var su = CylaLia.WebAPI.LicensePlates.LicensePlateManager.GetNewLicensePlate(conn, true, "CT_WMS_OSTU", "", "", "SG62");
+            var content = new SubBusinessItemContainer();
+            content["ItemCode"] = "SG62-B"; content["Quantity"] = 3d; content["WhsCode"] = "SG62"; content["ManageType"] = "B";
+            var batch = new SubBusinessItemContainer();
+            batch["ItemCode"] = "SG62-B"; batch["DistNumber"] = "SG62-L1"; batch["Quantity"] = 3d; batch["ManageType"] = "B";
+            content.SubLines.Add(batch);
+            su.Childs[0].Properties.Add(content);
+            new CylaLia.Base.SU.SUManager(conn).SaveSU(su);
+            string suCode = su["SUCode"];
+            // The WMS service posts in a session of its own on the company, on the server the configuration gives it.
+            var company = new CylaLia.Configuration.CompanyConfig { ServerName = TestDatabase.Server, DatabaseName = TestDatabase.Name };
+            CylaLia.ConfigurationWMS.WMSConfiguration.Manager.Companies.Add(company);
+            try
+            {
+                using (var client = ServiceHost.Client(ServiceHost.Register()))
+                {
+                    HttpResponseMessage Submit(double qty) => client.PostAsync($"api/SUPickAndPack?suCode={suCode}&lineId=962001&itemCode=SG62-B&batchNumber=SG62-L1&quantity={qty}", new StringContent("")).Result;
+                    var answer = Submit(2);
+                    string text = answer.Content.ReadAsStringAsync().Result;
+                    Assert.True(HttpStatusCode.OK == answer.StatusCode, text);
+                    Assert.Equal("1", (string)JObject.Parse(text)["LineId"]);
+                    Assert.Equal("2.000000|SG62-L1|2.000000", TestDatabase.Scalar(@"SELECT L.""U_PickedQty"" || '|' || P.""U_BnDistNumber"" || '|' || P.""U_Quantity""
+                        FROM ""@CT_PF_POR1"" L JOIN ""@CT_PF_POR2"" P ON P.""DocEntry"" = L.""DocEntry"" AND P.""U_ReqItmLn"" = L.""LineId"" WHERE L.""DocEntry"" = 962"));
+
+                    // More than the line plans is refused, and nothing more is picked.
+                    var refused = Submit(4);
+                    Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
+                    Assert.Contains("more than planned", refused.Content.ReadAsStringAsync().Result);
+                    Assert.Equal(2m, TestDatabase.Scalar(@"SELECT ""U_PickedQty"" FROM ""@CT_PF_POR1"" WHERE ""DocEntry"" = 962"));
+                }
+            }
+            finally
+            {
+                CylaLia.ConfigurationWMS.WMSConfiguration.Manager.Companies.Remove(company);
+            }
+        }
+
+        [Fact]
+        public void A63_AGoodsIssueIsPostedAndItsContentIsReadBackByItsLines()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('SG63', 'SG63') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('SG63-A', 'Item A'), ('SG63-B', 'Item B') ON CONFLICT DO NOTHING;
+                DELETE FROM ""OITW"" WHERE ""WhsCode"" = 'SG63';
+                INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('SG63-A', 'SG63', 10);
+                DELETE FROM ""OIGE"" WHERE ""DocEntry"" = 96301; DELETE FROM ""IGE1"" WHERE ""DocEntry"" = 96301; DELETE FROM ""OINC"" WHERE ""DocEntry"" = 96301;
+                INSERT INTO ""OIGE"" (""DocEntry"", ""DocNum"", ""ObjType"") VALUES (96301, 96301, 60);
+                INSERT INTO ""IGE1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""Dscription"", ""WhsCode"", ""Quantity"", ""OpenQty"") VALUES
+                    (96301, 0, 'SG63-A', 'Item A', 'SG63', 4, 3), (96301, 1, 'SG63-B', 'Item B', 'SG63', 2, 0);");
+            var doc = new BusinessItem();
+            doc["Series"] = 0; doc["Remarks"] = "SG63 issue";
+            var line = new SubBusinessItemContainer();
+            line["ItemCode"] = "SG63-A"; line["WhsCode"] = "SG63"; line["Quantity"] = 4d; line["UoM"] = "";
+            var sub = new SubBusinessItemContainer();
+            sub["Quantity"] = 4d;
+            line.SubLines.Add(sub);
+            doc.Childs.Add(new SubBusinessItem { Id = "Items", Properties = { line } });
+            var token = ServiceHost.Register();
+            using (var client = ServiceHost.Client(token))
+            {
+                var posted = client.PostAsync("api/GoodsIssue", new StringContent(JsonConvert.SerializeObject(doc), Encoding.UTF8, "application/json")).Result;
+                Assert.True(HttpStatusCode.Created == posted.StatusCode, posted.Content.ReadAsStringAsync().Result);
+                Assert.Equal("SG63-A|4.000000", TestDatabase.Scalar(@"SELECT L.""ItemCode"" || '|' || L.""InvQty"" FROM ""IGE1"" L WHERE L.""DocEntry"" = (SELECT MAX(""DocEntry"") FROM ""OIGE"" WHERE ""Comments"" = 'SG63 issue')"));
+                Assert.Equal(6m, TestDatabase.Scalar(@"SELECT ""OnHand"" FROM ""OITW"" WHERE ""ItemCode"" = 'SG63-A' AND ""WhsCode"" = 'SG63'"));
+
+                // A goods issue's content: a line with nothing open is neither highlighted nor selectable.
+                var request = new BusinessItem { WMSInstance = token };
+                request["DocEntry"] = 96301;
+                var content = client.PostAsync("GoodsIssue/GetContent", new StringContent(JsonConvert.SerializeObject(request), Encoding.UTF8, "application/json")).Result;
+                string text = content.Content.ReadAsStringAsync().Result;
+                Assert.True(HttpStatusCode.OK == content.StatusCode, text);
+                var lines = JObject.Parse(text).SelectToken("Childs[0].Properties").ToList();
+                Assert.Equal(new[] { "SG63-A|3/4|", "SG63-B|0/2|False" }, lines.Select(l => Prop(l, "ItemCode") + "|" + Prop(l, "DisplayQty") + "|" + (l["Properties"].Any(p => (string)p["Name"] == "Selectable") ? Prop(l, "Selectable") : "")).ToArray());
+            }
+        }
+
+        [Fact]
+        public void A63_ABinActionMovesTheMarkedLinesIntoTheBinOfItsOwnWarehouseOnly()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"", ""BinActivat"") VALUES ('SG63W', 'SG63W', 'Y'), ('SG63X', 'SG63X', 'Y') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OBIN"" (""AbsEntry"", ""BinCode"", ""WhsCode"") VALUES (96311, 'SG63W-A', 'SG63W'), (96312, 'SG63W-T', 'SG63W'), (96313, 'SG63X-A', 'SG63X') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('SG63-C', 'Item C') ON CONFLICT DO NOTHING;
+                DELETE FROM ""OITW"" WHERE ""ItemCode"" = 'SG63-C'; DELETE FROM ""OIBQ"" WHERE ""ItemCode"" = 'SG63-C';
+                INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('SG63-C', 'SG63W', 5);
+                INSERT INTO ""OIBQ"" (""ItemCode"", ""BinAbs"", ""WhsCode"", ""OnHandQty"") VALUES ('SG63-C', 96311, 'SG63W', 5);");
+            var token = ServiceHost.Register();
+            SubBusinessItemContainer Line(int n, double qty)
+            {
+                var line = new SubBusinessItemContainer();
+                line["WMSLineNum"] = n; line["ItemCode"] = "SG63-C"; line["WhsCode"] = "SG63W"; line["Quantity"] = qty;
+                return line;
+            }
+            var marked = Line(0, 2);
+            marked["Marked"] = true;
+            var from = new SubBusinessItemContainer();
+            from["BinAbsEntry"] = 96311; from["Quantity"] = 2d;
+            marked.BinAllocations.Add(from);
+            var content = new BusinessItem { WMSInstance = token };
+            content.Childs.Add(new SubBusinessItem { Id = "Items", Properties = { marked, Line(1, 3) } });
+            string Action(int bin)
+            {
+                content["BinAbsEntry"] = bin;
+                return JsonConvert.SerializeObject(new { Release = false, IsPartial = true, Content = content });
+            }
+            object BinQty(int bin) => TestDatabase.Scalar($@"SELECT ""OnHandQty"" FROM ""OIBQ"" WHERE ""ItemCode"" = 'SG63-C' AND ""BinAbs"" = {bin}");
+            using (var client = ServiceHost.Client(token))
+            {
+                JObject Do(int bin) => JObject.Parse(client.PostAsync("GoodsIssue/DoAction", new StringContent(Action(bin), Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
+
+                // A bin of another warehouse is refused and nothing moves.
+                var refused = Do(96313);
+                Assert.False((bool)refused["Result"]);
+                Assert.Equal(5m, BinQty(96311));
+                // Only the marked line's quantity moves, from its bin into the action's bin.
+                Assert.True((bool)Do(96312)["Result"]);
+                Assert.Equal(3m, BinQty(96311));
+                Assert.Equal(2m, BinQty(96312));
+            }
+        }
+    }
+}
