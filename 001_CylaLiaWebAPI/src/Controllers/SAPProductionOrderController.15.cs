@@ -15,7 +15,6 @@ using System.Web.Http;
 namespace CylaLia.WebAPI.Controllers
 {
     [TimeActionFilter]
-    [Route("api/productionorders")]
     public partial class SAPProductionOrderController : BaseController
     {
         /// <summary>

@@ -8,11 +8,12 @@ using SAPbobsCOM;
 namespace CylaLia
 {
     /// The web API providers for one company.
-    public class CtApiProcessManager
+    public partial class CtApiProcessManager
     {
         public CtApiProcessManager(Company company)
         {
             ManufacturingOrderAPIProvider = new PF_WEB_API_R.ManufacturingOrderAPIProvider(company);
+            WMSAPIProvider = new WMSAPIProvider(company);
         }
 
         public PF_WEB_API_R.ManufacturingOrderAPIProvider ManufacturingOrderAPIProvider { get; }

@@ -1,0 +1,8 @@
+namespace CylaLia.Base
+{
+    /// An error that is only its message.
+    public class SimpleException : System.Exception
+    {
+        public SimpleException(string message) : base(message) { }
+    }
+}
