@@ -129,5 +129,8 @@ namespace CylaLia.WebAPI.Tools
             response.Headers.Add("WMSContentType", kind);
             return response;
         }
+
+        /// The value as JSON with the given status, as GetResponse(object, status) answers.
+        public static HttpResponseMessage GetResponse<T>(T value, HttpStatusCode status) => GetResponse((object)value, status);
     }
 }

@@ -2,6 +2,9 @@ using System.Linq;
 using System.Collections.Generic;
 using CylaLia.WebAPI.Model.BusinessItem.Base;
 using Newtonsoft.Json;
+using System;
+using CylaLia.Base;
+using CylaLia.Base.SU;
 
 namespace CylaLia.WebAPI.Model.BusinessItem
 {
@@ -136,5 +139,38 @@ namespace CylaLia.WebAPI.Model.BusinessItem
         public double GetSelectedBatchQty(string itemCode, string distNumber) =>
             Childs.Count == 0 ? 0 : Childs[0].Properties.Where(l => string.Equals(l.GetValue<string>("ItemCode"), itemCode, System.StringComparison.InvariantCultureIgnoreCase))
                 .SelectMany(l => l.SubLines).Where(s => s.GetValue<string>("DistNumber") == distNumber).Sum(s => s.GetValue<double>("Quantity"));
+
+        /// The name of the business object the item is of (its definition's Id).
+        [Newtonsoft.Json.JsonIgnore] public string BusinessObjectName => BusinessObject?.Id;
+
+        /// The first item this one depends on (SubElements) that is of the business object name and asks for the action actionType
+        /// (its header ActionType, as number); null when there is none.
+        public BusinessItem GetDependedObject(string name, string actionType) => SubElements.FirstOrDefault(e =>
+            string.Equals(e.BusinessObjectName, name, StringComparison.InvariantCultureIgnoreCase) && e.Header.ContainsKey("ActionType")
+            && Convert.ToString(e.Header.GetValueObject("ActionType") is Enum a ? Convert.ToInt32(a) : e.Header.GetValueObject("ActionType")) == actionType);
+
+        /// Saves the unit as a storage unit over the item's connection (else the served request's); an error is given back, with what
+        /// was written rolled back.
+        public UpdateResult Add(LicensePlate lp)
+        {
+            var connection = ConnectionContext ?? BOManager.Instance.Connection;
+            try
+            {
+                new SUManager(connection).SaveSU(lp);
+                return new UpdateResult { Status = UpdateResult.ActionResult.Success };
+            }
+            catch (Exception e)
+            {
+                if (connection.InTransaction) connection.EndTransaction(SAPbobsCOM.BoWfTransOpt.wf_RollBack);
+                return new UpdateResult { Status = UpdateResult.ActionResult.Error, MLV1 = new MLV(new SimpleException(e.Message), MLV.MLVType.Errored) };
+            }
+        }
+
+        /// The WMS instance the item is read and acted on in: the token of its connection.
+        [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
+        public string WMSInstance { get; set; }
+
+        /// The item as JSON.
+        public string ToJSON() => JsonConvert.SerializeObject(this);
     }
 }

@@ -2,6 +2,8 @@ using System;
 using System.Linq;
 using Force.DeepCloner;
 using Newtonsoft.Json;
+using CylaLia.Configuration;
+using System.Collections.Generic;
 
 namespace CylaLia.WebAPI.Model.BusinessItem
 {
@@ -75,5 +77,38 @@ namespace CylaLia.WebAPI.Model.BusinessItem
 
         /// A deep copy of the unit.
         public LicensePlate Clone() => this.DeepClone();
+
+        /// A unit of a storage unit header item (its values shared): its code is the item's UnitNum when it has no SUCode.
+        public LicensePlate(BusinessItem source, IConfigurationService configurationService) : this(source)
+        {
+            ConfigurationService = configurationService;
+            if (string.IsNullOrEmpty(SUCode) && !string.IsNullOrEmpty(source.GetValue<string>("UnitNum"))) SUCode = source.GetValue<string>("UnitNum");
+        }
+
+        [JsonIgnore] public IConfigurationService ConfigurationService { get; }
+
+        /// The unit's named groups of line data (e.g. its pick order lines), found by name.
+        public SubItemCollection SubBusinessItems { get; } = new SubItemCollection(new SubBusinessItem[0]);
+
+        /// The unit's content lines.
+        [JsonIgnore]
+        public List<SubBusinessItemContainer> Items => Lines;
+
+        /// The unit's key (DocEntry).
+        [JsonIgnore]
+        public int ObjectKey => GetValue("DocEntry", 0);
+
+        /// The units inside the unit.
+        [JsonIgnore]
+        public List<LicensePlate> SubLicensePlates => LicensePlates;
+
+        /// Whether the unit's data is out of date (to be read again).
+        [JsonIgnore]
+        public bool Invalidated { get; private set; }
+
+        public void Invalidate() => Invalidated = true;
+
+        /// The lines of the group of that name, none when there is no such group.
+        public List<SubBusinessItemContainer> GetSubBusinessItemsContainer(string name) => SubBusinessItems[name] ?? new List<SubBusinessItemContainer>();
     }
 }

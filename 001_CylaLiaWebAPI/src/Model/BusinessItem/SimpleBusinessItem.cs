@@ -1,3 +1,6 @@
+using System.Collections.Generic;
+using System.Linq;
+
 namespace CylaLia.WebAPI.Model.BusinessItem
 {
     /// A flat row of named values (list entries, query results).
@@ -22,5 +25,9 @@ namespace CylaLia.WebAPI.Model.BusinessItem
 
         /// A row taken as a line (sharing its values).
         public static implicit operator SubBusinessItemContainer(SimpleBusinessItem row) => row == null ? null : new SubBusinessItemContainer { Properties = row.Header };
+
+        /// The lines under the row, all groups of SubBusinessItems taken together.
+        [Newtonsoft.Json.JsonIgnore]
+        public IEnumerable<SubBusinessItemContainer> SubLines => SubBusinessItems?.SelectMany(group => group) ?? Enumerable.Empty<SubBusinessItemContainer>();
     }
 }

@@ -32,5 +32,17 @@ namespace CylaLia.WebAPI.Model.BusinessItem
 
         /// The group taken as its first line.
         public static implicit operator SubBusinessItemContainer(SubBusinessItem group) => group?.Properties.FirstOrDefault();
+
+        /// The group's position among its parent's groups.
+        [Newtonsoft.Json.JsonIgnore]
+        public int Line { get; set; }
+
+        /// The group's lines (Properties).
+        [Newtonsoft.Json.JsonIgnore]
+        public List<SubBusinessItemContainer> Childs => Properties;
+
+        /// The group's lines (Properties).
+        [Newtonsoft.Json.JsonIgnore]
+        public List<SubBusinessItemContainer> SubBusinessItemContainerLines => Properties;
     }
 }

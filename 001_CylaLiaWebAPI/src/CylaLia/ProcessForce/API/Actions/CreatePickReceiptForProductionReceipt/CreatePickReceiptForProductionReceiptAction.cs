@@ -2,6 +2,10 @@ using System.Collections.Generic;
 using CylaLia.Connection;
 using CylaLia.ProcessForce.API.Documents.ManufacturingOrder;
 using CylaLia.ProcessForce.API.Documents.PickReceipt;
+using System;
+using System.Threading.Tasks;
+using CylaLia.ProcessForce.API.Errors;
+using ProductionReceiptToPick = CylaLia.WebAPI.Model.ProcessForce.CreatePickReceiptForProductionReceipt;
 
 namespace CylaLia.ProcessForce.API.Actions.CreatePickReceiptForProductionReceipt
 {
@@ -43,6 +47,29 @@ namespace CylaLia.ProcessForce.API.Actions.CreatePickReceiptForProductionReceipt
                 lines.U_BaseEntry = docEntry;
                 lines.U_WhsCode = order.U_Warehouse;
                 lines.U_PlannedQty = order.U_PlannedQty;
+            }
+        }
+
+        public ProductionReceiptToPick ProductionReceipt { get; set; }
+
+        public event EventHandler<ProcessErrorEventArgs> OnErrorOccured;
+
+        public Task<bool> ProcessAsync(out ProductionReceiptToPick result)
+        {
+            result = ProductionReceipt;
+            try
+            {
+                foreach (int docEntry in ProductionReceipt.ManufacturingOrders)
+                    AddManufacturingOrderDocEntry(docEntry);
+                DoAction(out object newDocEntry);
+                result.DocEntry = Convert.ToInt32(newDocEntry);
+                result.DocNum = conn.ExecuteScalar<int>("SELECT \"DocNum\" FROM \"@CT_PF_OPRE\" WHERE \"DocEntry\" = @p0", WMSConnection.Args(result.DocEntry));
+                return Task.FromResult(true);
+            }
+            catch (Exception e)
+            {
+                OnErrorOccured?.Invoke(this, new ProcessErrorEventArgs(ErrorType.Validation, -1, e.Message));
+                return Task.FromResult(false);
             }
         }
     }
