@@ -75,7 +75,7 @@ namespace CylaLia.WebAPI.Controllers
                     whsCode = lines.WarehouseCode;
                 var itemCode = lines.ItemCode;
                 var warehouseCode = lines.WarehouseCode;
-                var itemType = Core.DI.Tools.ItemUtils.GetItemManageType(Connection.Token, itemCode);
+                var itemType = CylaLia.Core.DI.Tools.ItemUtils.GetItemManageType(Connection.Token, itemCode);
                 var baseDocEnntry = lines.BaseEntry;
 
                 // Purchase units apply only when the setting is on and the item's manage type is

@@ -41,12 +41,12 @@ namespace CylaLia.WebAPI.Controllers
             nbi["BaseDocType"] = "PackagingSalesOrder";
             nbi["DocType"] = 1;
             var containerCode = Connection.ExecuteScalar<string>(string.Format("SELECT \"U_ContainerId\" FROM \"@CT_WMS_OPKI\" WHERE \"Code\" = '{0}'", packInstructionCode));
-            nbi["DisplayQty"] = Core.DI.Tools.ItemUtils.GetItemName(Connection.Token, containerCode);
+            nbi["DisplayQty"] = CylaLia.Core.DI.Tools.ItemUtils.GetItemName(Connection.Token, containerCode);
             // The first three packing-instruction rows are read by position, so the query must
             // return at least three rows, in the order the levels are meant.
             nbi["UoM"] = packCodes[0].Header["U_Count"];
             nbi["BoxesOnLayer"] = packCodes[1].Header["U_Count"];
-            string packContainerCode = Core.DI.Tools.ItemUtils.GetItemName(base.Connection.Token, packCodes[1].Header["U_ContainerId"]);
+            string packContainerCode = CylaLia.Core.DI.Tools.ItemUtils.GetItemName(base.Connection.Token, packCodes[1].Header["U_ContainerId"]);
             // A null container name is stored as an empty string.
             nbi["BoxType"] = string.IsNullOrEmpty(packContainerCode) ? "" : packContainerCode;
             // Total boxes is row 0's count times row 1's count; for example, 4 × 6 gives 24.

@@ -24,7 +24,7 @@ namespace CylaLia.WebAPI.Tools
             public void FillLineDetails(WMSConnection conn, ICustomConfigReaderDB config, Document_Lines lines,
                                             SubBusinessItemContainer container, int docEntry)
             {
-                string itemManageType = Core.DI.Tools.ItemUtils.GetItemManageType(conn.Token, lines.ItemCode);
+                string itemManageType = CylaLia.Core.DI.Tools.ItemUtils.GetItemManageType(conn.Token, lines.ItemCode);
                 string itemCode = lines.ItemCode;
                 bool bin = conn.BinEnabled(lines.WarehouseCode);
                 int lineId = 0;
