@@ -1,3 +1,4 @@
+using CylaLia.Base;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.HttpTools;
 using CylaLia.WebAPI.Model;
@@ -21,12 +22,6 @@ namespace CylaLia.WebAPI.Controllers
     public partial class InventoryTransfersController : BaseController
     {
         #region Get
-        public InventoryTransfersController()
-            : base(new BusinessItemCreatePostExecution(), new BusinessItemPatchExecution(),
-                  new BusinessItemCreatePatchExecution(), new BusinessItemByKeyPatchExecution(),
-                  new BusinessItemGetEmptyExecution(), new BusinessItemByKeyGetExecution())
-        { }
-
         [HttpGet]
         public virtual BusinessItem GetWithDocumentNumber(string docNum, string orderBy = "", [ModelBinder(typeof(BinFormatModelBinder))] List<object> bins = null)
         {
