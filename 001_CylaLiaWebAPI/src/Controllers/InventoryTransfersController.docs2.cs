@@ -25,15 +25,15 @@ namespace CylaLia.WebAPI.Controllers
         public WMSConnection ConnectionSession => Connection;
 
         /// Runs the work on the company of the bag's session.
-        public T Execute<T>(SAPbobsCOM.Company company, ExecuteMetaDataBag<T> bag) => bag.Function(company);
+        protected T Execute<T>(SAPbobsCOM.Company company, ExecuteMetaDataBag<T> bag) => bag.Function(company);
 
-        public OrderBy GetOrderByRulers(string orderBy) => OrderBy.Parse(orderBy);
+        protected OrderBy GetOrderByRulers(string orderBy) => OrderBy.Parse(orderBy);
 
         private BinResolver sucCodeResolver => new BinResolver(ConnectionSession);
         private BinResolver BinResolver => sucCodeResolver;
 
         /// The DocEntry of the stock transfer with that DocNum.
-        public string GetDocEntryForDocNum(string docNum)
+        protected string GetDocEntryForDocNum(string docNum)
         {
             int.TryParse(docNum, out int number);
             var docEntry = ConnectionSession.ExecuteScalar<int>("SELECT \"DocEntry\" FROM \"OWTR\" WHERE \"DocNum\" = @p0", WMSConnection.Args(number));
@@ -43,7 +43,7 @@ namespace CylaLia.WebAPI.Controllers
         }
 
         /// Sets the header values of the request's item on the stock transfer (those that are its columns), then reads it back.
-        public async Task<BusinessItem> PatchByKey(string docEntry)
+        protected async Task<BusinessItem> PatchByKey(string docEntry)
         {
             var value = await Request.Content.ReadAsAsync<BusinessItem>();
             var columns = ConnectionSession.ExecuteList("SELECT * FROM \"OWTR\" WHERE \"DocEntry\" = @p0", WMSConnection.Args(int.Parse(docEntry)), out int count)
@@ -61,7 +61,7 @@ namespace CylaLia.WebAPI.Controllers
 
         /// The stock transfers that meet the search (DueDate is the transfer's DocDueDate), each with its lines, in the order of
         /// the query ("orderby=...") or of the search.
-        public BusinessItemDataContainer GetItems(object fields, string query, object paging, InventoryTransferSearchArguments search)
+        protected BusinessItemDataContainer GetItems(object fields, string query, object paging, InventoryTransferSearchArguments search)
         {
             var order = OrderBy.Parse(query);
             var sql = "SELECT * FROM (SELECT h.*, h.\"DocDueDate\" AS \"DueDate\" FROM \"OWTR\" h) t WHERE " + search.Condition
