@@ -350,22 +350,6 @@ namespace CylaLia.WebAPI.Controllers
             }
         }
 
-        #region Printing storage units
-        private void PrintSU(BusinessItem item, string printerName)
-        {
-            string documentLabel = CustomConfiguration.ReadValue("DocumentLabelSU");
-            if (string.IsNullOrEmpty(documentLabel))
-            {
-                documentLabel = "GoodsReceiptPOSU";
-            }
-            BarcodeTools tools = new BarcodeTools();
-            item["Codepage"] = Codepages.Unicode;
-            string b = tools.PrepareDocument(documentLabel, item);
-            item["LabelFile"] = tools.GenerateTextFile(CustomConfiguration.ReadValue("SULabel"), new List<string>() { b });
-            if (!string.IsNullOrEmpty(printerName))
-                tools.Print(printerName, item);
-        }
-        #endregion
 
 
         IHttpActionResult ManageWaits(BusinessItem item)

@@ -9,7 +9,7 @@ using CylaLia.WebAPI.Model.BusinessItem;
 namespace CylaLia.WebAPI.LicensePlates
 {
     /// Storage units (licence plates) as the controllers ask for them: by scanned barcode, code or SSCC.
-    public static class LicensePlateManager
+    public static partial class LicensePlateManager
     {
         /// Status of a storage unit (U_Status): O open, C closed, CR created and not yet on a document, PR picked/reserved.
         public const string Open = "O", Closed = "C";

@@ -17,7 +17,7 @@ using System.IO;
 
 namespace CylaLia.WebAPI.Model.Printer
 {
-    public class Printer : Interface.IPrinter
+    public partial class Printer : Interface.IPrinter
     {
         //Pole
         //Write is private because return value get is which set is false and setting inside class
