@@ -80,7 +80,7 @@ namespace CylaLia.WebAPI.Tools
                     if (lines.Count == 0) item.AddMessage(BusinessItem.ErrorsGroup, "The document has no lines");
                     foreach (var line in lines) CheckLine(line);
                     double target = item.GetValue<double>("TargetSum", 0);
-                    double total = lines.Sum(l => ToDouble(l["Qty"]));
+                    double total = lines.Sum(l => ToDouble((object)l["Qty"]));
                     if (target > 0 && Math.Abs(target - total) > 0.000001)
                         item.AddMessage(BusinessItem.ErrorsGroup, $"The quantity received ({Format(total)}) is not the storage units' target ({Format(target)})");
                     return item;
@@ -90,7 +90,7 @@ namespace CylaLia.WebAPI.Tools
                 {
                     int lineNum = Convert.ToInt32(line["WMSLineNum"] ?? -1);
                     string itemCode = Convert.ToString(line["ItemCode"]);
-                    double quantity = ToDouble(line["Qty"]);
+                    double quantity = ToDouble((object)line["Qty"]);
                     var master = connection.ExecuteMultiFieldQuery("SELECT \"PrchseItem\", \"ManBtchNum\", \"ManSerNum\" FROM \"OITM\" WHERE \"ItemCode\" = @p0", WMSConnection.Args(itemCode ?? ""));
                     if (master.Header.Count == 0)
                     {

@@ -1,0 +1,55 @@
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Text;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Backend.Tests
+{
+    /// <summary>A67-A71: the goods receipt PO document API, the return-to-supplier store API, serial numbers and WMS drafts.</summary>
+    public class A67A71DocumentApiTests
+    {
+        public A67A71DocumentApiTests() => TestDatabase.EnsureCreated();
+
+        private static HttpResponseMessage Post(HttpClient client, string route, string json) =>
+            client.PostAsync(route, new StringContent(json, Encoding.UTF8, "application/json")).Result;
+
+        private static string Line(params (string Name, object Value)[] values) => ServiceHost.Header(values).Replace("\"Header\"", "\"Properties\"");
+
+        private static string Receipt(string lines, params (string Name, object Value)[] header) =>
+            ServiceHost.Header(header).TrimEnd('}') + ",\"Childs\":[{\"Id\":\"WMSItemList\",\"Properties\":[" + lines + "]}]}";
+
+        private static string Value(JToken item, string name) => (string)item["Header"].FirstOrDefault(p => (string)p["Name"] == name)?["Value"];
+
+        [Fact]
+        public void A67_GoodsReceiptPODocumentIsValidatedAgainstItsOrderAndGetsItsSUAndGS1Lines()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('GR67', 'Receipts 67') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OCRD"" (""CardCode"", ""CardName"", ""CardType"") VALUES ('V67', 'Vendor 67', 'S') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""CodeBars"") VALUES ('GR67-A', 'Received 67', '09506000134352') ON CONFLICT DO NOTHING;
+                DELETE FROM ""OPOR"" WHERE ""DocEntry"" = 96701; DELETE FROM ""POR1"" WHERE ""DocEntry"" = 96701;
+                DELETE FROM ""@CT_WMS_STU1"" WHERE ""Code"" IN (SELECT ""Code"" FROM ""@CT_WMS_OSTU"" WHERE ""U_WhsCode"" = 'GR67');
+                DELETE FROM ""@CT_WMS_OSTU"" WHERE ""U_WhsCode"" = 'GR67';
+                INSERT INTO ""OPOR"" (""DocEntry"", ""DocNum"", ""CardCode"") VALUES (96701, 96701, 'V67');
+                INSERT INTO ""POR1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""Quantity"", ""OpenQty"", ""WhsCode"") VALUES (96701, 0, 'GR67-A', 5, 5, 'GR67');");
+            string Body(double qty) => Receipt(Line(("WMSLineNum", 0), ("ItemCode", "GR67-A"), ("Qty", qty), ("WhsCode", "GR67"), ("BaseEntry", 96701), ("BaseLine", 0)), ("CardCode", "V67"));
+            using (var client = ServiceHost.Client(ServiceHost.Register()))
+            {
+                var valid = Post(client, "Document/GoodsReceiptPO/Validate", Body(5));
+                Assert.True(valid.StatusCode == HttpStatusCode.OK, valid.Content.ReadAsStringAsync().Result);
+                // More than the order line's open quantity: refused with the reason.
+                var refused = Post(client, "Document/GoodsReceiptPO/Validate", Body(6));
+                Assert.Equal(HttpStatusCode.Conflict, refused.StatusCode);
+                Assert.Contains("open quantity 5", (string)JToken.Parse(refused.Content.ReadAsStringAsync().Result)["Exception"]);
+
+                var su = JToken.Parse(Post(client, "Document/GoodsReceiptPO/CreateSU", ServiceHost.Header(("WhsCode", "GR67"), ("CardCode", "V67"))).Content.ReadAsStringAsync().Result);
+                Assert.Equal("CR|V67", TestDatabase.Scalar(@"SELECT ""U_Status"" || '|' || ""U_CardCode"" FROM ""@CT_WMS_OSTU"" WHERE ""U_Code"" = '" + Value(su, "SUCode") + "'"));
+
+                var gs1 = JToken.Parse(Post(client, "Document/GoodsReceiptPO/GetInformationFromGS1", Receipt("", ("U_GS1", "(01)09506000134352(10)L67(30)3"))).Content.ReadAsStringAsync().Result);
+                var line = gs1["Childs"].First(c => (string)c["Id"] == "WMSItemList")["Properties"].Single()["Properties"];
+                Assert.Equal("GR67-A|L67|3", string.Join("|", new[] { "ItemCode", "DistNumber", "Qty" }.Select(n => (string)line.First(p => (string)p["Name"] == n)["Value"])));
+            }
+        }
+    }
+}
