@@ -297,7 +297,7 @@ namespace CylaLia.WebAPI.Controllers
                         x["QuantityCatchWeight"] = 1.0;
                         x["OpenQuantity"] = item.Header["OnHandQty"];
                         x["Location"] = binEnabled ? conn.BinCode(item.Header.GetValue<int>("BinAbsEntry")) : whsCode;
-                        x["DisplayQty"] = $"{x["OpenQuantity"].ToString(Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyNumberFormatInfo)}/0";
+                        x["DisplayQty"] = $"{x["OpenQuantity"].ToString(CylaLia.Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyNumberFormatInfo)}/0";
                         x["LineId"] = binRefLineId = value.Container.SubLines.Count;
                         x["Highlighted"] = false;
                         x["InDb"] = true;
@@ -638,7 +638,7 @@ namespace CylaLia.WebAPI.Controllers
                                 subLineContainer["Quantity"] = 0.0;
                                 subLineContainer["OpenQuantity"] = openQty;
                                 subLineContainer["Location"] = activeBinLocations.HasValue && activeBinLocations.Value ? conn.BinCode(subLineContainer.GetValue<int>("BinAbs")) : whsCode;
-                                subLineContainer["DisplayQty"] = $"{openQty.ToString(Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyNumberFormatInfo)}/0";
+                                subLineContainer["DisplayQty"] = $"{openQty.ToString(CylaLia.Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyNumberFormatInfo)}/0";
 
                                 return subLineContainer;
                             }).Where(x =>

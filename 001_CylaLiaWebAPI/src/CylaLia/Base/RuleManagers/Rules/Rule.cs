@@ -14,14 +14,14 @@ namespace CylaLia.Base.RuleManagers.Rules
         public string Field { get; }
         public object Value { get; }
 
-        /// The SQL condition, its value added to the parameters (@p0, @p1 ...).
+        /// The SQL condition, its value added to the parameters (@p0, @p1 ...; kept under p0, p1 ...).
         public abstract string ToSql(IDictionary<string, object> parameters);
 
         protected string AddParameter(IDictionary<string, object> parameters)
         {
-            string name = "@p" + parameters.Count;
+            string name = "p" + parameters.Count;
             parameters[name] = Value;
-            return name;
+            return "@" + name;
         }
     }
 }

@@ -1,0 +1,50 @@
+using System.Collections.Generic;
+using System.Linq;
+using Newtonsoft.Json;
+
+namespace CylaLia.WebAPI.Model.BusinessItem
+{
+    /// A document being built on a terminal: its header, its lines (SubLines) and the bin allocations of the lines (by LineId).
+    public class BusinessItemContainer
+    {
+        public BusinessHeader Header { get; set; } = new BusinessHeader();
+        public ContainerLines SubLines { get; set; } = new ContainerLines();
+        public List<SubBusinessItemContainer> BinAllocations { get; set; } = new List<SubBusinessItemContainer>();
+
+        [JsonIgnore]
+        public BusinessValue this[string name]
+        {
+            get => Header[name];
+            set => Header[name] = value;
+        }
+
+        public T GetValue<T>(string name) => Header.GetValue<T>(name);
+
+        /// The container kept as the named value (one sent as JSON is read and kept as a container).
+        public static BusinessItemContainer Of(BusinessProperties values, string name)
+        {
+            var value = values.GetValueObject(name);
+            if (value is Newtonsoft.Json.Linq.JObject json) values.SetValue(name, value = json.ToObject<BusinessItemContainer>());
+            return value as BusinessItemContainer;
+        }
+
+        /// Drops the bin allocations that were added without quantity and are not saved (InDB not true).
+        public void DeleteBinAllocationForCurrentItem() =>
+            BinAllocations.RemoveAll(b => b.GetValue<double>("Quantity") == 0 && !b.GetValue<bool>("InDB"));
+
+        /// A new, not saved line like the one with that LineId, without quantity, under the next LineId.
+        public ContainerLine CopyLine(int lineId)
+        {
+            var source = SubLines.First(l => l.GetValue<int>("LineId") == lineId);
+            var copy = source.Clone<ContainerLine>();
+            copy["LineId"] = SubLines.Select(l => l.GetValue<int>("LineId")).DefaultIfEmpty(-1).Max() + 1;
+            copy["Quantity"] = 0.0;
+            copy["InDB"] = false;
+            return copy;
+        }
+
+        /// Whether a line of the item is on the document.
+        public bool CheckIfItemAlreadyAdded(string itemCode) =>
+            SubLines.Any(l => string.Equals(l.GetValue<string>("ItemCode"), itemCode, System.StringComparison.InvariantCultureIgnoreCase));
+    }
+}
