@@ -51,5 +51,36 @@ namespace Backend.Tests
                 Assert.Equal("GR67-A|L67|3", string.Join("|", new[] { "ItemCode", "DistNumber", "Qty" }.Select(n => (string)line.First(p => (string)p["Name"] == n)["Value"])));
             }
         }
+    
+
+        [Fact]
+        public void A68_ReturnToSupplierValidatesTheWarehouseAndTakesALicencePlatesContent()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('RP68', 'Returns 68') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OCRD"" (""CardCode"", ""CardName"", ""CardType"") VALUES ('V68', 'Vendor 68', 'S') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManBtchNum"") VALUES ('RP68-A', 'Returned 68', 'Y') ON CONFLICT DO NOTHING;
+                DELETE FROM ""@CT_WMS_STU1"" WHERE ""Code"" = 'SU68'; DELETE FROM ""@CT_WMS_OSTU"" WHERE ""Code"" = 'SU68';
+                INSERT INTO ""@CT_WMS_OSTU"" (""Code"", ""DocEntry"", ""U_Code"", ""U_Status"", ""U_WhsCode"", ""U_BinAbs"") VALUES ('SU68', 96801, 'SU68', 'O', 'RP68', 0);
+                INSERT INTO ""@CT_WMS_STU1"" (""Code"", ""LineId"", ""U_ItemCode"", ""U_Quantity"", ""U_ItemType"", ""U_DistNumber"") VALUES ('SU68', 1, 'RP68-A', 4, 'IT', 'B68');");
+            using (var client = ServiceHost.Client(ServiceHost.Register()))
+            {
+                HttpResponseMessage Put(string route, string json) => client.PutAsync(route, new StringContent(json, Encoding.UTF8, "application/json")).Result;
+
+                var valid = Put("STORE/ReturnPO/ValidateWhsCode/RP68/T68", "{}");
+                Assert.Equal(HttpStatusCode.OK, valid.StatusCode);
+                var container = JToken.Parse(valid.Content.ReadAsStringAsync().Result)["Object"];
+                Assert.Equal("RP68", Value(container, "WhsCode"));
+                // An unknown warehouse is refused with the validator's message.
+                var unknown = Put("STORE/ReturnPO/ValidateWhsCode/XX68/T68", "{}");
+                Assert.Equal(HttpStatusCode.Conflict, unknown.StatusCode);
+                Assert.Equal("ErrInvalidWhsCode", (string)JToken.Parse(unknown.Content.ReadAsStringAsync().Result)["ErrorMessages"]["ErrorMessageText"]);
+
+                string body = "{\"Container\":" + ServiceHost.Header(("WhsCode", "RP68"), ("VendorRef", "V68"), ("BPLID", 0)) + "}";
+                var taken = Put("STORE/ReturnPO/AddLicPlt/su68/T68", body);
+                Assert.True(taken.StatusCode == HttpStatusCode.OK, taken.Content.ReadAsStringAsync().Result);
+                var line = JToken.Parse(taken.Content.ReadAsStringAsync().Result)["Object"]["Container"]["SubLines"].Single()["Properties"];
+                Assert.Equal("B68|4", string.Join("|", new[] { "DistNumber", "OpenQuantity" }.Select(n => (string)line.First(p => (string)p["Name"] == n)["Value"])));
+            }
+        }
     }
 }
