@@ -49,6 +49,17 @@ namespace Backend.Tests
                 var gs1 = JToken.Parse(Post(client, "Document/GoodsReceiptPO/GetInformationFromGS1", Receipt("", ("U_GS1", "(01)09506000134352(10)L67(30)3"))).Content.ReadAsStringAsync().Result);
                 var line = gs1["Childs"].First(c => (string)c["Id"] == "WMSItemList")["Properties"].Single()["Properties"];
                 Assert.Equal("GR67-A|L67|3", string.Join("|", new[] { "ItemCode", "DistNumber", "Qty" }.Select(n => (string)line.First(p => (string)p["Name"] == n)["Value"])));
+
+                // Without a printer the received line's labels are only written to the label file the answer names.
+                string printBody = ServiceHost.Header(("CardCode", "V67")).TrimEnd('}') + ",\"Childs\":[{\"Id\":\"WMSItemList\",\"Properties\":[" +
+                    Line(("WMSLineNum", 0), ("ItemCode", "GR67-A"), ("Qty", 2)) + "]},{\"Id\":\"WMSSuccesses\",\"Properties\":[" +
+                    Line(("WMSLineNum", 0), ("ItemCode", "GR67-A"), ("Copies", 2)) + "]}]}";
+                var printAnswer = Post(client, "Document/GoodsReceiptPO/Print?printerName=", printBody);
+                Assert.True(printAnswer.IsSuccessStatusCode, printAnswer.StatusCode + printAnswer.Content.ReadAsStringAsync().Result);
+                var printed = JToken.Parse(printAnswer.Content.ReadAsStringAsync().Result);
+                var labels = System.IO.File.ReadAllLines(Value(printed, "LabelFile"));
+                Assert.Equal(3, labels.Length);
+                Assert.Contains("ItemCode=GR67-A", labels[1]);
             }
         }
     
