@@ -17,9 +17,11 @@ namespace CylaLia.WebAPI.Model.BusinessItem
 
         /// The document being built (header, lines, bin allocations).
         public BusinessItemContainer Container { get; set; }
+        public bool ShouldSerializeContainer() => Container != null;
 
         /// The storage unit contents the document may take, one row a unit's batch/serial in a bin (its lines in Container).
         public List<SimpleBusinessItem> SUComponents { get; set; } = new List<SimpleBusinessItem>();
+        public bool ShouldSerializeSUComponents() => SUComponents?.Count > 0;
 
         /// The container's change queue; none without a container.
         [JsonIgnore]
