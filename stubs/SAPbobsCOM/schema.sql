@@ -127,7 +127,7 @@ CREATE TABLE "OINC" ("DocEntry" int PRIMARY KEY, "DocNum" int, "Series" int, "Co
     "CountType" int DEFAULT 1, "Taker1Type" int DEFAULT 12, "Taker1Id" int, "UserSign" int, "CreateDate" date);
 CREATE TABLE "INC1" ("DocEntry" int, "LineNum" int, "ItemCode" varchar(50), "ItemDesc" varchar(200), "WhsCode" varchar(8), "BinEntry" int,
     "InWhsQty" numeric(19,6) DEFAULT 0, "Counted" char(1) DEFAULT 'N', "CountQty" numeric(19,6) DEFAULT 0, "UomCode" varchar(20), "UgpEntry" int,
-    "UomCntQty" numeric(19,6), "BarCode" varchar(254), "Difference" numeric(19,6), PRIMARY KEY ("DocEntry", "LineNum"));
+    "UomQty" numeric(19,6), "BarCode" varchar(254), "Difference" numeric(19,6), PRIMARY KEY ("DocEntry", "LineNum"));
 CREATE TABLE "INC2" ("DocEntry" int, "LineNum" int, "LogInstanc" int, "DistNumber" varchar(36), "MnfSerial" varchar(36), "Quantity" numeric(19,6));
 CREATE TABLE "INC3" (LIKE "INC2");
 
@@ -155,7 +155,7 @@ ALTER TABLE "OITM" ADD COLUMN IF NOT EXISTS "U_CTCatchWeight" char(1) DEFAULT 'N
 ALTER TABLE "OITW" ADD COLUMN IF NOT EXISTS "DftBinAbs" int;
 CREATE TABLE "ONNM" ("ObjectCode" varchar(20) PRIMARY KEY, "DfltSeries" int);
 CREATE TABLE "NNM2" ("ObjectCode" varchar(20), "Series" int, "UserSign" int, PRIMARY KEY ("ObjectCode", "UserSign"));
-ALTER TABLE "OADM" ADD COLUMN IF NOT EXISTS "BlockNegInv" char(1) DEFAULT 'N', ADD COLUMN IF NOT EXISTS "AllowPickListEmptyBin" char(1) DEFAULT 'N';
+ALTER TABLE "OADM" ADD COLUMN IF NOT EXISTS "BlockNegInv" char(1) DEFAULT 'Y', ADD COLUMN IF NOT EXISTS "AllowPickListEmptyBin" char(1) DEFAULT 'N';
 
 -- grpo: the columns the goods receipt PO and return queries read.
 ALTER TABLE "POR1" ADD COLUMN IF NOT EXISTS "U_UpQty" numeric(19,6);
@@ -254,4 +254,20 @@ ALTER TABLE "OWHS" ADD COLUMN IF NOT EXISTS "U_CardCode" varchar(15);
 -- The ship-to address of a sales order and the customer a sales order line is for (sales order packaging).
 ALTER TABLE "ORDR" ADD COLUMN IF NOT EXISTS "ShipToCode" varchar(50);
 ALTER TABLE "RDR1" ADD COLUMN IF NOT EXISTS "BaseCard" varchar(15);
+-- erp
+-- The company's display formats: quantity decimals, decimal and thousands separators, date format (0..6, 1 dd/MM/yyyy), date separator,
+-- time format (0 24-hour, 1 12-hour).
+ALTER TABLE "OADM" ADD COLUMN IF NOT EXISTS "QtyDec" int DEFAULT 2, ADD COLUMN IF NOT EXISTS "DecSep" varchar(1) DEFAULT '.',
+    ADD COLUMN IF NOT EXISTS "ThousSep" varchar(1) DEFAULT ',', ADD COLUMN IF NOT EXISTS "DateFormat" int DEFAULT 1, ADD COLUMN IF NOT EXISTS "DateSep" varchar(1) DEFAULT '.',
+    ADD COLUMN IF NOT EXISTS "TimeFormat" int DEFAULT 0;
+-- Whether a counting line is counted in the item's inventory unit (InvUoM Y/N).
+ALTER TABLE "INC1" ADD COLUMN IF NOT EXISTS "InvUoM" char(1) DEFAULT 'Y';
+-- Addresses of business partners (AdresType S ship-to, B bill-to).
+CREATE TABLE IF NOT EXISTS "CRD1" ("CardCode" varchar(15), "Address" varchar(50), "AdresType" char(1) DEFAULT 'S', PRIMARY KEY ("CardCode", "Address", "AdresType"));
+-- Document numbering series of an object type (GroupCode the series group 1..10).
+CREATE TABLE IF NOT EXISTS "NNM1" ("Series" int PRIMARY KEY, "ObjectCode" varchar(20), "SeriesName" varchar(8), "InitialNum" int DEFAULT 1, "NextNumber" int DEFAULT 1,
+    "LastNum" int, "GroupCode" int DEFAULT 1, "Locked" char(1) DEFAULT 'N', "Indicator" varchar(10) DEFAULT 'Default');
+-- User fields of the WMS on draft lines: the total quantity of a saved line without bins (without bin rows nothing else holds it),
+-- and the line's UpQty, as on purchase order lines.
+ALTER TABLE "DRF1" ADD COLUMN IF NOT EXISTS "U_NoItmQtyDrf" numeric(19,6), ADD COLUMN IF NOT EXISTS "U_UpQty" numeric(19,6);
 SELECT hana_names();

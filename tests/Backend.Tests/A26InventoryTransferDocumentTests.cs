@@ -30,6 +30,7 @@ namespace Backend.Tests
             var r = Post("Documents/InventoryTransfer/CreateInventoryTransfer", Transfer("A26-I1", "A26-A", "A26-B", 4, false));
             var message = r.Content.ReadAsStringAsync().Result;
             Assert.True(r.StatusCode == HttpStatusCode.OK, message);
+            Assert.Contains("Inventory transfer created - ", message);
             var docEntry = Convert.ToInt32(TestDatabase.Scalar(@"SELECT MAX(""DocEntry"") FROM ""WTR1"" WHERE ""ItemCode"" = 'A26-I1'"));
             Assert.EndsWith(" - " + docEntry + "\"", message);
             Assert.Equal("A26-A|A26-B|4", (string)TestDatabase.Scalar($@"SELECT ""FromWhsCod"" || '|' || ""WhsCode"" || '|' || CAST(""Quantity"" AS int) FROM ""WTR1"" WHERE ""DocEntry"" = {docEntry}"));
@@ -58,6 +59,10 @@ namespace Backend.Tests
             var docEntry = r.Content.ReadAsStringAsync().Result;
             Assert.True(r.StatusCode == HttpStatusCode.OK, docEntry);
             Assert.Equal("A26-E|A26-F|3", (string)TestDatabase.Scalar($@"SELECT ""FromWhsCod"" || '|' || ""WhsCode"" || '|' || CAST(""Quantity"" AS int) FROM ""WTR1"" WHERE ""DocEntry"" = {docEntry} AND ""ItemCode"" = 'A26-I3'"));
+            Assert.Equal((7d, 3d), (OnHand("A26-I3", "A26-E"), OnHand("A26-I3", "A26-F")));
+            // The ERP refuses what would leave the warehouse's stock below zero (the company blocks negative stock).
+            r = Post("api/InventoryTransfers/AddDocument", @"{""FromWarehouse"":""A26-E"",""ToWarehouse"":""A26-F"",""Lines"":{""ItemCode"":""A26-I3"",""Quantity"":500,""FromWarehouseCode"":""A26-E"",""WarehouseCode"":""A26-F""}}");
+            Assert.Contains("Quantity falls into negative inventory", r.Content.ReadAsStringAsync().Result);
             Assert.Equal((7d, 3d), (OnHand("A26-I3", "A26-E"), OnHand("A26-I3", "A26-F")));
         }
 
