@@ -23,6 +23,13 @@ namespace CylaLia.WebAPI.Model.BusinessItem
         public List<SimpleBusinessItem> SUComponents { get; set; } = new List<SimpleBusinessItem>();
         public bool ShouldSerializeSUComponents() => SUComponents?.Count > 0;
 
+        /// The storage unit contents sent as JSON keep their Container as a line again.
+        [System.Runtime.Serialization.OnDeserialized]
+        internal void KeepSUComponentContainers(System.Runtime.Serialization.StreamingContext context)
+        {
+            foreach (var component in SUComponents ?? new List<SimpleBusinessItem>()) BusinessItemContainer.Of(component.Header, "Container");
+        }
+
         /// The container's change queue; none without a container.
         [JsonIgnore]
         public ContainerLogicsManager LogicsManagerPeekContainer => Container == null ? null : logicsManager ?? (logicsManager = new ContainerLogicsManager());

@@ -7,12 +7,12 @@ namespace CylaLia.WebAPI.Model.BusinessItem
     /// The store API's view of a line (ReturnPOController.20): its container (a storage unit content's lines) and its storage unit row.
     public partial class SubBusinessItemContainer
     {
-        /// The lines held under the line's Container value.
+        /// The lines the line's Container value (a line) holds.
         [Newtonsoft.Json.JsonIgnore]
         public BusinessItemContainer Container
         {
             get => BusinessItemContainer.Of(Properties, "Container");
-            set => this["Container"] = value;
+            set => BusinessItemContainer.Keep(Properties, "Container", value);
         }
 
         public void Set(string name, object value) => SetValue(name, value);
@@ -31,8 +31,9 @@ namespace CylaLia.WebAPI.Model.BusinessItem
             row.Header.SetValue("Location", GetValue<string>("BinCode", GetValue<string>("WhsCode")) ?? "");
             var line = new SubBusinessItemContainer { Properties = new BusinessProperties(row.Header.Select(p => new BusinessProperty(p.Name, (object)p.Value))) };
             line["Quantity"] = 0.0;
-            row.Container = new BusinessItemContainer();
-            row.Container.SubLines.Add(line);
+            var holder = new SubBusinessItemContainer();
+            holder.SubLines.Add(line);
+            row.Header.SetValue("Container", holder);
             return row;
         }
 
