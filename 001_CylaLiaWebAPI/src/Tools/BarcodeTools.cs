@@ -18,7 +18,7 @@ namespace CylaLia.WebAPI.Tools
         public string PrepareDocument(string documentLabel, BusinessItemGroup item) => PrepareDocument(documentLabel, item.Properties);
 
         /// One label: its layout name, then Name=Value of each value (invariant culture), tab separated.
-        public string PrepareDocument(string documentLabel, BusinessProperties values) =>
+        private static string PrepareDocument(string documentLabel, BusinessProperties values) =>
             string.Join("\t", new[] { documentLabel }.Concat(values.Where(p => p.Value != null && !(p.Value is SubBusinessItemContainer))
                 .Select(p => p.Name + "=" + Convert.ToString((object)p.Value, CultureInfo.InvariantCulture).Replace("\t", " ").Replace("\r", " ").Replace("\n", " "))));
 
@@ -36,7 +36,7 @@ namespace CylaLia.WebAPI.Tools
         public void Print(string printerName, BusinessItemGroup item) => Print(printerName, item.Properties);
 
         /// Sends the label file (LabelFile) to the printer as raw data, once (Copies is the number of labels in the file).
-        public void Print(string printerName, BusinessProperties values)
+        private static void Print(string printerName, BusinessProperties values)
         {
             string file = values.GetValue<string>("LabelFile");
             if (string.IsNullOrEmpty(file) || !File.Exists(file)) throw new FileNotFoundException("No label file to print", file);

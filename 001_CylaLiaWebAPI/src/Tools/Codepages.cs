@@ -4,7 +4,6 @@ namespace CylaLia.WebAPI.Tools
     public enum Codepages
     {
         Default = 0,
-        Unicode = 1200,
-        UTF8 = 65001
+        Unicode = 1200
     }
 }

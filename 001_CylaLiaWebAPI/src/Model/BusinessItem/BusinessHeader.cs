@@ -9,8 +9,6 @@ namespace CylaLia.WebAPI.Model.BusinessItem
             set => SetValue(name, value.Value);
         }
 
-        public void Add(string name, object value) => SetValue(name, value);
-
         /// The values as a header (a copy).
         public static BusinessHeader From(BusinessProperties values)
         {

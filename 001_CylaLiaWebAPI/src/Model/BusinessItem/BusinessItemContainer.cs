@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Newtonsoft.Json;
 
 namespace CylaLia.WebAPI.Model.BusinessItem
 {
@@ -35,13 +34,6 @@ namespace CylaLia.WebAPI.Model.BusinessItem
             }
         }
         public List<SubBusinessItemContainer> BinAllocations { get; set; } = new List<SubBusinessItemContainer>();
-
-        [JsonIgnore]
-        public BusinessValue this[string name]
-        {
-            get => Header[name];
-            set => Header[name] = value;
-        }
 
         public T GetValue<T>(string name) => Header.GetValue<T>(name);
 

@@ -19,16 +19,12 @@ namespace CylaLia.WebAPI.Model.BusinessItem
         public static implicit operator int(BusinessValue v) => v.As<int>();
         public static implicit operator int?(BusinessValue v) => v.As<int?>();
         public static implicit operator double(BusinessValue v) => v.As<double>();
-        public static implicit operator decimal(BusinessValue v) => v.As<decimal>();
-        public static implicit operator bool(BusinessValue v) => v.As<bool>();
         public static implicit operator DateTime(BusinessValue v) => v.As<DateTime>();
 
         public static implicit operator BusinessValue(string v) => new BusinessValue(v);
         public static implicit operator BusinessValue(int v) => new BusinessValue(v);
         public static implicit operator BusinessValue(int? v) => new BusinessValue(v);
         public static implicit operator BusinessValue(double v) => new BusinessValue(v);
-        public static implicit operator BusinessValue(decimal v) => new BusinessValue(v);
-        public static implicit operator BusinessValue(bool v) => new BusinessValue(v);
         public static implicit operator BusinessValue(DateTime v) => new BusinessValue(v);
 
         public override string ToString() => Convert.ToString(Value, CultureInfo.InvariantCulture);
