@@ -29,5 +29,13 @@ namespace CylaLia.WebAPI.Model.BusinessItem
         /// The lines under the row, all groups of SubBusinessItems taken together.
         [Newtonsoft.Json.JsonIgnore]
         public IEnumerable<SubBusinessItemContainer> SubLines => SubBusinessItems?.SelectMany(group => group) ?? Enumerable.Empty<SubBusinessItemContainer>();
+
+        /// The lines the row's Container value (a line) holds: a storage unit content row's lines.
+        [Newtonsoft.Json.JsonIgnore]
+        public BusinessItemContainer Container
+        {
+            get => BusinessItemContainer.Of(Header, "Container");
+            set => BusinessItemContainer.Keep(Header, "Container", value);
+        }
     }
 }
