@@ -271,3 +271,8 @@ CREATE TABLE IF NOT EXISTS "NNM1" ("Series" int PRIMARY KEY, "ObjectCode" varcha
 -- and the line's UpQty, as on purchase order lines.
 ALTER TABLE "DRF1" ADD COLUMN IF NOT EXISTS "U_NoItmQtyDrf" numeric(19,6), ADD COLUMN IF NOT EXISTS "U_UpQty" numeric(19,6);
 SELECT hana_names();
+-- queries
+-- The manufacturing add-on's substitutes of a material (U_ItemCode) in the bill of materials of a product (U_BomItemCode, revision U_BomRevision):
+-- the substitute item U_SItemCode, its revision U_SRevision and U_Ratio, its quantity per quantity of the material.
+CREATE TABLE IF NOT EXISTS "@CT_PF_BOMSUB" ("Code" varchar(50) PRIMARY KEY, "U_BomItemCode" varchar(50), "U_BomRevision" varchar(20), "U_ItemCode" varchar(50),
+    "U_SItemCode" varchar(50), "U_SRevision" varchar(20), "U_Ratio" numeric(19,6) DEFAULT 1);

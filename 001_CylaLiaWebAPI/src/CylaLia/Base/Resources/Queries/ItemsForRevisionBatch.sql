@@ -1,0 +1,1 @@
+SELECT DISTINCT T0."ItemCode", T0."ItemName", T0."ManBtchNum", T0."ManSerNum" FROM "OITM" T0 INNER JOIN "@CT_PF_IDT1" T1 ON T1."U_ParentItemCode" = T0."ItemCode" WHERE T0."ManBtchNum" = 'Y' ORDER BY T0."ItemCode"

@@ -1,0 +1,1 @@
+SELECT T0."U_SItemCode" FROM "@CT_PF_BOMSUB" T0 INNER JOIN "@CT_PF_OMOR" T1 ON T1."U_ItemCode" = T0."U_BomItemCode" AND COALESCE(T1."U_Revision", '') = COALESCE(T0."U_BomRevision", '') WHERE T1."DocEntry" = @MorDocEntry AND T0."U_ItemCode" = '@ItemCode'
