@@ -54,6 +54,18 @@ namespace Backend.Tests
             // An item without substitutes in the bill lists none.
             Assert.Empty(Put("api/Items/GetListSubstitutesItem?pageSize=100", "{\"BusinessItems\":[" + order + "," + step.Replace("QF-M", "QF-C") + "]}", token));
 
+            // The line's item step (the business object's pickitem) offers the substitutes when the company enables them (read at the login).
+            TestDatabase.Execute(@"DELETE FROM ""@CT_WMS_OCCT"" WHERE ""Code"" = 'PFPickOrderEnableSubstitutesItem';
+                INSERT INTO ""@CT_WMS_OCCT"" (""Code"", ""Name"", ""U_Value"") VALUES ('PFPickOrderEnableSubstitutesItem', 'A49', 'True')");
+            try
+            {
+                var item = Put("api/pickorders/workflow/issueitem?itemCode=QF-M&whsCode=QFW&wmsLineNum=0&openQty=4", order);
+                var header = item["DataBinding"]["Object"]["Header"];
+                Assert.Equal("Material", (string)Value(header, "ItemName"));
+                Assert.True((bool)Value(header, "ShowSubstitute"));
+            }
+            finally { TestDatabase.Execute(@"DELETE FROM ""@CT_WMS_OCCT"" WHERE ""Code"" = 'PFPickOrderEnableSubstitutesItem'"); }
+
             // Scanning a substitute puts it in place of the untouched line, its revision and the required quantity taken.
             CylaLia.WebAPI.Tools.IdentityTools.Manager.RegisterBarCodeScanner(new HttpRequestMessage(), CylaLia.Connection.ConnectionManager.Manager.GetConnection(token), token);
             var scanned = Put("api/PickOrder/Scanner/SubstituteItem", "{\"PlaceHolder\":{\"BusinessItems\":[" + order + "," + step + "]},\"ScannerData\":{\"RawData\":\"QF-S1\"}}", token);
