@@ -11,9 +11,9 @@ namespace Backend.Tests
     /// made and undone, the batches and serials of a production order.
     /// </summary>
     [Collection("003")] // marks the manufacturing add-on installed (OUTB) while it runs, as PickReceiptTests does
-    public class A64A66AddOnTests
+    public class A64A65AddOnTests
     {
-        public A64A66AddOnTests() => TestDatabase.EnsureCreated();
+        public A64A65AddOnTests() => TestDatabase.EnsureCreated();
 
         private static string Send(HttpMethod method, string url, string json, string token = null)
         {

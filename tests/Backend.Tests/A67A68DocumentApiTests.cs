@@ -8,9 +8,9 @@ using Xunit;
 namespace Backend.Tests
 {
     /// <summary>A67-A71: the goods receipt PO document API, the return-to-supplier store API, serial numbers and WMS drafts.</summary>
-    public class A67A71DocumentApiTests
+    public class A67A68DocumentApiTests
     {
-        public A67A71DocumentApiTests() => TestDatabase.EnsureCreated();
+        public A67A68DocumentApiTests() => TestDatabase.EnsureCreated();
 
         private static HttpResponseMessage Post(HttpClient client, string route, string json) =>
             client.PostAsync(route, new StringContent(json, Encoding.UTF8, "application/json")).Result;
