@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Connection;
+using CylaLia.WebAPI.Tools.Extensions;
 using CylaLia.WebAPI.Model.DTO.SAPStaging;
 
 namespace CylaLia.WebAPI.Model.BusinessSource
@@ -28,11 +30,10 @@ namespace CylaLia.WebAPI.Model.BusinessSource
             foreach (var line in issue?.Lines ?? new List<BusinessItem.SubBusinessItemContainer>())
             {
                 string itemCode = line.GetValue<string>("ItemCode");
-                bool serialItem = conn.ExecuteScalar<string>("SELECT \"ManSerNum\" FROM \"OITM\" WHERE \"ItemCode\" = @p0", WMSConnection.Args(itemCode)) == "Y";
+                bool serialItem = conn.IsSerializedItem(itemCode);
                 foreach (var sub in line.SubLines.Where(s => !string.IsNullOrEmpty(s.DistNumber)))
                 {
-                    int absEntry = conn.ExecuteScalar<int>($"SELECT \"AbsEntry\" FROM \"{(serialItem ? "OSRN" : "OBTN")}\" WHERE \"ItemCode\" = @p0 AND \"DistNumber\" = @p1",
-                        WMSConnection.Args(itemCode, sub.DistNumber));
+                    int absEntry = serialItem ? conn.SerialAbs(itemCode, sub.DistNumber) : conn.BatchAbs(itemCode, sub.DistNumber);
                     StagedPick pick = serialItem ? new StagedSerial { SerialNumber = sub.DistNumber } : (StagedPick)new StagedBatch { BatchNumber = sub.DistNumber };
                     pick.ItemCode = itemCode;
                     pick.BaseEntry = absEntry;
