@@ -36,6 +36,12 @@ namespace Backend.Tests
             var locations = Put(client, "api/BatchSerialInfo/GetBatchSerialLocationsWithQty", Header(("TransactionWMS", 0), ("Type", "BN"), ("AbsEntry", 914101)));
             Assert.Equal(new[] { "A14V/", "A14W/A14W-01", "A14W/A14W-02" }, locations.Select(r => Column(new JArray(r), "WhsCode")[0] + "/" + Column(new JArray(r), "BinCode")[0]).ToArray());
 
+            // Details: the number's fields, each non-empty one a row, then its quantities per warehouse.
+            string Details(string type, int abs) => string.Join("|", Column(Put(client, "api/BatchSerialInfo/GetBatchSerialListDetails", Header(("TransactionWMS", 0), ("Type", type), ("AbsEntry", abs))), "Field1"));
+            Assert.Equal("A14-B|A14-L1|Admission date: 02.01.2026|Status: 0|Quantities|A14V: 2.00|A14W: 7.00", Details("BN", 914101));
+            Assert.Equal("A14-S|A14-L1|Status: 0", Details("SN", 914201));
+            Assert.Equal("", Details("BN", 914199));
+
             var shared = Put(client, "api/BatchSerialInfo/GetBatchAndSerialList?pageSize=50", Header(("TransactionWMS", 0), ("DistNumber", "A14-L1")));
             Assert.Equal(new[] { "A14-B/BN", "A14-C/BN", "A14-S/SN" }, shared.Select(r => Column(new JArray(r), "ItemCode")[0] + "/" + Column(new JArray(r), "Type")[0]).OrderBy(x => x).ToArray());
 
