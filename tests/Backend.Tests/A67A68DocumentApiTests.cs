@@ -27,7 +27,7 @@ namespace Backend.Tests
         {
             TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('GR67', 'Receipts 67') ON CONFLICT DO NOTHING;
                 INSERT INTO ""OCRD"" (""CardCode"", ""CardName"", ""CardType"") VALUES ('V67', 'Vendor 67', 'S') ON CONFLICT DO NOTHING;
-                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""CodeBars"") VALUES ('GR67-A', 'Received 67', '09506000134352') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""CodeBars"") VALUES ('GR67-A', 'Received 67', '09506000134352'), ('GR67-N', 'No bar code 67', '') ON CONFLICT DO NOTHING;
                 DELETE FROM ""OPOR"" WHERE ""DocEntry"" = 96701; DELETE FROM ""POR1"" WHERE ""DocEntry"" = 96701;
                 DELETE FROM ""@CT_WMS_STU1"" WHERE ""Code"" IN (SELECT ""Code"" FROM ""@CT_WMS_OSTU"" WHERE ""U_WhsCode"" = 'GR67');
                 DELETE FROM ""@CT_WMS_OSTU"" WHERE ""U_WhsCode"" = 'GR67';
@@ -46,9 +46,13 @@ namespace Backend.Tests
                 var su = JToken.Parse(Post(client, "Document/GoodsReceiptPO/CreateSU", ServiceHost.Header(("WhsCode", "GR67"), ("CardCode", "V67"))).Content.ReadAsStringAsync().Result);
                 Assert.Equal("CR|V67", TestDatabase.Scalar(@"SELECT ""U_Status"" || '|' || ""U_CardCode"" FROM ""@CT_WMS_OSTU"" WHERE ""U_Code"" = '" + Value(su, "SUCode") + "'"));
 
-                var gs1 = JToken.Parse(Post(client, "Document/GoodsReceiptPO/GetInformationFromGS1", Receipt("", ("U_GS1", "(01)09506000134352(10)L67(30)3"))).Content.ReadAsStringAsync().Result);
-                var line = gs1["Childs"].First(c => (string)c["Id"] == "WMSItemList")["Properties"].Single()["Properties"];
+                JToken Gs1(string gtin) => JToken.Parse(Post(client, "Document/GoodsReceiptPO/GetInformationFromGS1", Receipt("", ("U_GS1", "(01)" + gtin + "(10)L67(30)3"))).Content.ReadAsStringAsync().Result);
+                var line = Gs1("09506000134352")["Childs"].First(c => (string)c["Id"] == "WMSItemList")["Properties"].Single()["Properties"];
                 Assert.Equal("GR67-A|L67|3", string.Join("|", new[] { "ItemCode", "DistNumber", "Qty" }.Select(n => (string)line.First(p => (string)p["Name"] == n)["Value"])));
+                // An unknown GTIN is no item's, not even one without a bar code.
+                var unknownGtin = Gs1("00000000000000");
+                Assert.Contains("No item has the bar code 00000000000000", unknownGtin.ToString());
+                Assert.Empty(unknownGtin["Childs"].First(c => (string)c["Id"] == "WMSItemList")["Properties"]);
 
                 // Without a printer the received line's labels are only written to the label file the answer names.
                 string printBody = ServiceHost.Header(("CardCode", "V67")).TrimEnd('}') + ",\"Childs\":[{\"Id\":\"WMSItemList\",\"Properties\":[" +

@@ -36,7 +36,7 @@ namespace CylaLia.WebAPI.Tools
             var found = connection.ExecuteMultiFieldQuery(
                 "SELECT T0.\"ItemCode\", T0.\"ItemName\" FROM \"OITM\" T0 WHERE T0.\"CodeBars\" = @p0 OR T0.\"CodeBars\" = @p1 " +
                 "OR T0.\"ItemCode\" IN (SELECT B.\"ItemCode\" FROM \"OBCD\" B WHERE B.\"BcdCode\" = @p0 OR B.\"BcdCode\" = @p1) ORDER BY T0.\"ItemCode\"",
-                WMSConnection.Args(gtin, gtin.TrimStart('0')));
+                WMSConnection.Args(gtin, gtin.TrimStart('0') == "" ? gtin : gtin.TrimStart('0')));
             string itemCode = found?.GetValue<string>("ItemCode");
             if (string.IsNullOrEmpty(itemCode))
             {
