@@ -73,10 +73,11 @@ namespace Backend.Tests
         {
             TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('RP68', 'Returns 68') ON CONFLICT DO NOTHING;
                 INSERT INTO ""OCRD"" (""CardCode"", ""CardName"", ""CardType"") VALUES ('V68', 'Vendor 68', 'S') ON CONFLICT DO NOTHING;
-                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManBtchNum"") VALUES ('RP68-A', 'Returned 68', 'Y') ON CONFLICT DO NOTHING;
-                DELETE FROM ""@CT_WMS_STU1"" WHERE ""Code"" = 'SU68'; DELETE FROM ""@CT_WMS_OSTU"" WHERE ""Code"" = 'SU68';
-                INSERT INTO ""@CT_WMS_OSTU"" (""Code"", ""DocEntry"", ""U_Code"", ""U_Status"", ""U_WhsCode"", ""U_BinAbs"") VALUES ('SU68', 96801, 'SU68', 'O', 'RP68', 0);
-                INSERT INTO ""@CT_WMS_STU1"" (""Code"", ""LineId"", ""U_ItemCode"", ""U_Quantity"", ""U_ItemType"", ""U_DistNumber"") VALUES ('SU68', 1, 'RP68-A', 4, 'IT', 'B68');");
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManBtchNum"") VALUES ('RP68-A', 'Returned 68', 'Y'), ('RP68-B', 'Returned 68 B', 'Y') ON CONFLICT DO NOTHING;
+                DELETE FROM ""@CT_WMS_STU1"" WHERE ""Code"" IN ('SU68', 'SU70'); DELETE FROM ""@CT_WMS_OSTU"" WHERE ""Code"" IN ('SU68', 'SU70');
+                INSERT INTO ""@CT_WMS_OSTU"" (""Code"", ""DocEntry"", ""U_Code"", ""U_Status"", ""U_WhsCode"", ""U_BinAbs"") VALUES ('SU68', 96801, 'SU68', 'O', 'RP68', 0), ('SU70', 96802, 'SU70', 'O', 'RP68', 0);
+                INSERT INTO ""@CT_WMS_STU1"" (""Code"", ""LineId"", ""U_ItemCode"", ""U_Quantity"", ""U_ItemType"", ""U_DistNumber"") VALUES ('SU68', 1, 'RP68-A', 4, 'IT', 'B68'),
+                    ('SU70', 1, 'RP68-A', 4, 'IT', 'B68'), ('SU70', 2, 'RP68-B', 6, 'IT', 'S68');");
             using (var client = ServiceHost.Client(ServiceHost.Register()))
             {
                 HttpResponseMessage Put(string route, string json) => client.PutAsync(route, new StringContent(json, Encoding.UTF8, "application/json")).Result;
@@ -93,8 +94,14 @@ namespace Backend.Tests
                 string body = "{\"Container\":" + ServiceHost.Header(("WhsCode", "RP68"), ("VendorRef", "V68"), ("BPLID", 0)) + "}";
                 var taken = Put("STORE/ReturnPO/AddLicPlt/su68/T68", body);
                 Assert.True(taken.StatusCode == HttpStatusCode.OK, taken.Content.ReadAsStringAsync().Result);
-                var line = JToken.Parse(taken.Content.ReadAsStringAsync().Result)["Object"]["Container"]["SubLines"].Single()["Properties"];
-                Assert.Equal("B68|4", string.Join("|", new[] { "DistNumber", "OpenQuantity" }.Select(n => (string)line.First(p => (string)p["Name"] == n)["Value"])));
+                string Taken(JToken line) => string.Join("|", new[] { "DistNumber", "OpenQuantity" }.Select(n => (string)line["Properties"].First(p => (string)p["Name"] == n)["Value"]));
+                Assert.Equal("B68|4", Taken(JToken.Parse(taken.Content.ReadAsStringAsync().Result)["Object"]["Container"]["SubLines"].Single()));
+
+                // A unit of two lines answers too, and the return takes both.
+                var two = System.Threading.Tasks.Task.Run(() => Put("STORE/ReturnPO/AddLicPlt/su70/T68", body));
+                Assert.True(two.Wait(30000), "no answer within 30 s");
+                var lines = JToken.Parse(two.Result.Content.ReadAsStringAsync().Result)["Object"]["Container"]["SubLines"];
+                Assert.Equal(new[] { "B68|4", "S68|6" }, lines.Select(Taken).Distinct().OrderBy(l => l));
             }
         }
     }

@@ -148,6 +148,7 @@ namespace CylaLia.WebAPI.Model.BusinessItem
         {
             var row = new SimpleBusinessItem { Header = new BusinessProperties(Properties.Where(p => !string.Equals(p.Name, "Container", StringComparison.InvariantCultureIgnoreCase))) };
             row.Header.SetValue("BinAbs", GetValue<int>("BinAbsEntry", GetValue<int>("BinAbs")));
+            row.Header.SetValue("Quantity", 0.0);
             row.Header.SetValue("OpenQuantity", (double)quantity);
             row.Header.SetValue("OnHandQty", (double)quantity);
             row.Header.SetValue("Location", GetValue<string>("BinCode", GetValue<string>("WhsCode")) ?? "");
