@@ -59,5 +59,20 @@ namespace Backend.Tests
             Assert.Equal(69002, (int)lines[1]["SubLines"].Single()["Properties"].First(p => (string)p["Name"] == "BinAbsEntry")["Value"]);
             Assert.Empty(lines[0]["SubLines"]);
         }
+
+        [Fact]
+        public void AnITRNumberReadsTheTransferOfTheWarehouseItIsConfiguredForAndAnUnknownOneIsNotFound()
+        {
+            Transfer();
+            TestDatabase.Execute(@"DELETE FROM ""OIGT""; DELETE FROM ""@CT_PF_CFG1"";
+                INSERT INTO ""OIGT"" (""DocEntry"", ""FromWhsCod"") VALUES (69001, 'A69-W');
+                INSERT INTO ""@CT_PF_CFG1"" (""U_CT_WHSC"", ""U_CT_DOCTP"", ""U_CT_DOCNUM"") VALUES ('A69-W', 67, 'ITR-69');");
+            Assert.Equal(new[] { "A69-I1", "A69-I2" }, Get("api/InventoryTransfers/1?docNum=ITR-69")["Childs"][0]["Properties"].Select(l => (string)Value(l["Properties"], "ItemCode")));
+            using (var client = ServiceHost.Client(ServiceHost.Register()))
+            {
+                var r = client.GetAsync("api/InventoryTransfers/1?docNum=ITR-404").Result;
+                Assert.Equal("InternalServerError Object not found: Inventory transfer with docnum=ITR-404", r.StatusCode + " " + r.Content.ReadAsStringAsync().Result);
+            }
+        }
     }
 }
