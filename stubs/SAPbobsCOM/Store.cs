@@ -413,7 +413,7 @@ namespace SAPbobsCOM
 
         private static string Str(Row r, string col) => r.V.TryGetValue(col, out var v) ? Convert.ToString(v, CultureInfo.InvariantCulture) : null;
 
-        /// <summary>Fills what the ERP derives when a document is added: status, dates, creator, open and inventory quantities.</summary>
+        /// <summary>Fills what the ERP derives when a document is added: status, dates, creator, open and inventory quantities, the lines' object type.</summary>
         private static void PrepareDocument(BusinessObject bo)
         {
             var v = bo.R.V;
@@ -460,6 +460,7 @@ namespace SAPbobsCOM
                     line.V["LineTotal"] = qty * Num(line, "Price");
                 line.V["OpenInvQty"] = line.V["InvQty"];
                 line.V["LineStatus"] = "O";
+                line.V["ObjType"] = v.TryGetValue("ObjType", out var objType) ? objType : null;
                 if (!line.V.ContainsKey("WhsCode") && v.ContainsKey("ToWhsCode"))
                     line.V["WhsCode"] = v["ToWhsCode"];
                 if (!line.V.ContainsKey("FromWhsCod") && v.ContainsKey("Filler"))

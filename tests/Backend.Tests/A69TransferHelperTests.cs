@@ -1,5 +1,7 @@
 using System.Linq;
 using System.Net;
+using System.Net.Http;
+using System.Text;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -73,6 +75,19 @@ namespace Backend.Tests
                 var r = client.GetAsync("api/InventoryTransfers/1?docNum=ITR-404").Result;
                 Assert.Equal("InternalServerError Object not found: Inventory transfer with docnum=ITR-404", r.StatusCode + " " + r.Content.ReadAsStringAsync().Result);
             }
+        }
+
+        /// A transfer posted through A26's route reads back with its lines of its object type (67).
+        [Fact]
+        public void APostedTransferReadsBackWithItsObjectTypeOnItsLines()
+        {
+            InventoryTransferTests.Stock("A69-I3", "A69-P", "A69-Q", 4);
+            using (var client = ServiceHost.Client(ServiceHost.Register()))
+                Assert.Equal(HttpStatusCode.OK, client.PostAsync("Documents/InventoryTransfer/CreateInventoryTransfer", new StringContent(@"{""Interactive"":false,""Warehouse"":""A69-Q"",""Lines"":[{""ItemCode"":""A69-I3"",
+                    ""Warehouse"":""A69-P"",""Uom"":""pcs"",""ManagedBy"":""Bin"",""Uoms"":[{""UomCode"":""pcs""}],""Details"":[{""ItemCode"":""A69-I3"",""Warehouse"":""A69-P"",""Uom"":""pcs"",""FromUoM"":""pcs"",""Quantity"":4,""DistNumber"":""""}]}]}",
+                    Encoding.UTF8, "application/json")).Result.StatusCode);
+            var line = Get("api/InventoryTransfers/1?docEntry=" + TestDatabase.Scalar(@"SELECT MAX(""DocEntry"") FROM ""WTR1"" WHERE ""ItemCode"" = 'A69-I3'"))["Childs"][0]["Properties"].Single();
+            Assert.Equal(67, (int)Value(line["Properties"], "ObjType"));
         }
     }
 }
