@@ -339,6 +339,12 @@ namespace SAPbobsCOM
             var c = bo.Company;
             if (!bo.R.V.TryGetValue(key, out var keyValue) || Select(c, table, Keys((key, keyValue)), null).Count == 0)
                 throw new StoreException(-2028, "No matching records found");
+            if (bo is Documents || bo is StockTransfer)
+            {
+                var stored = Select(c, table.Substring(1) + "1", Keys((key, keyValue)), null).Select(r => new Row { V = r }).ToList();
+                foreach (var line in DocLines(bo))
+                    FillQuantity(c, line, stored.FirstOrDefault(r => Str(r, "LineNum") == Str(line, "LineNum")));
+            }
             Delete(c, table, Keys((key, keyValue)));
             DeleteKids(bo, table, key, keyValue);
             if (bo is PickLists)
@@ -440,18 +446,7 @@ namespace SAPbobsCOM
             }
             foreach (var line in DocLines(bo))
             {
-                string item = Str(line, "ItemCode");
-                var itm = Read(c, @"SELECT ""UgpEntry"" FROM ""OITM"" WHERE ""ItemCode"" = @i", ("i", item)).FirstOrDefault();
-                if (itm == null)
-                    throw new StoreException(-10, $"Item {item} not found");
-                // The unit's quantity in inventory units: given, else the item's unit group's (UGP1) for the line's unit.
-                if (Num(line, "NumPerMsr") <= 0 && Num(line, "UomEntry") > 0)
-                    line.V["NumPerMsr"] = Scalar(c, @"SELECT ""BaseQty"" / ""AltQty"" FROM ""UGP1"" WHERE ""UgpEntry"" = @g AND ""UomEntry"" = @u",
-                        ("g", itm["UgpEntry"]), ("u", (int)Num(line, "UomEntry"))) ?? 1.0;
-                double perUnit = Str(line, "UseBaseUn") == "Y" || Num(line, "NumPerMsr") <= 0 ? 1 : Num(line, "NumPerMsr");
-                // The ERP fills the quantity from the inventory quantity and the unit when only the latter is given.
-                if (Num(line, "Quantity") == 0 && Num(line, "InvQty") != 0)
-                    line.V["Quantity"] = Num(line, "InvQty") / perUnit;
+                double perUnit = FillQuantity(c, line);
                 double qty = Num(line, "Quantity");
                 if (!line.V.ContainsKey("InvQty"))
                     line.V["InvQty"] = qty * perUnit;
@@ -466,6 +461,24 @@ namespace SAPbobsCOM
                 if (!line.V.ContainsKey("FromWhsCod") && v.ContainsKey("Filler"))
                     line.V["FromWhsCod"] = v["Filler"];
             }
+        }
+
+        /// <summary>Fills a line's quantity as the ERP does on add and on update (stored: the line as it was); gives the line's unit in inventory units.</summary>
+        private static double FillQuantity(Company c, Row line, Row stored = null)
+        {
+            string item = Str(line, "ItemCode");
+            var itm = Read(c, @"SELECT ""UgpEntry"" FROM ""OITM"" WHERE ""ItemCode"" = @i", ("i", item)).FirstOrDefault();
+            if (itm == null)
+                throw new StoreException(-10, $"Item {item} not found");
+            // The unit's quantity in inventory units: given, else the item's unit group's (UGP1) for the line's unit.
+            if (Num(line, "NumPerMsr") <= 0 && Num(line, "UomEntry") > 0)
+                line.V["NumPerMsr"] = Scalar(c, @"SELECT ""BaseQty"" / ""AltQty"" FROM ""UGP1"" WHERE ""UgpEntry"" = @g AND ""UomEntry"" = @u",
+                    ("g", itm["UgpEntry"]), ("u", (int)Num(line, "UomEntry"))) ?? 1.0;
+            double perUnit = Str(line, "UseBaseUn") == "Y" || Num(line, "NumPerMsr") <= 0 ? 1 : Num(line, "NumPerMsr");
+            // The ERP fills the quantity from the inventory quantity and the unit when only the latter is given (on update: only the latter changed).
+            if (Num(line, "InvQty") != 0 && (Num(line, "Quantity") == 0 || stored != null && Num(line, "InvQty") != Num(stored, "InvQty") && Num(line, "Quantity") == Num(stored, "Quantity")))
+                line.V["Quantity"] = Num(line, "InvQty") / perUnit;
+            return perUnit;
         }
 
         private static void PreparePickList(BusinessObject bo)

@@ -29,12 +29,12 @@ namespace Backend.Tests
             var client = Client(Token.Value);
             TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('A52W', 'A52');
                 INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""frozenFor"") VALUES ('A52-I1', 'A52 one', 'N'), ('A52-I2', 'A52 two', 'N'), ('A52-OFF', 'A52 off', 'Y')");
-            string Line(string item, int qty) => "{\"Properties\":[{\"Name\":\"ItemCode\",\"Value\":\"" + item + "\"},{\"Name\":\"UoM\",\"Value\":\"\"},{\"Name\":\"Quantity\",\"Value\":" + qty
+            string Line(string item, int qty, int docLine = -1) => "{\"Properties\":[{\"Name\":\"ItemCode\",\"Value\":\"" + item + "\"},{\"Name\":\"UoM\",\"Value\":\"\"},{\"Name\":\"Quantity\",\"Value\":" + qty + (docLine < 0 ? "" : "},{\"Name\":\"DocLineNum\",\"Value\":" + docLine + "},{\"Name\":\"WMSLineNum\",\"Value\":" + docLine)
                 + "},{\"Name\":\"WhsCode\",\"Value\":\"A52W\"}],\"SubLines\":[{\"Properties\":[{\"Name\":\"Quantity\",\"Value\":" + qty + "}]}]}";
-            string Save(params string[] lines) => client.PostAsync("api/drafts/59", new StringContent(Header(("UseDrafts", true), ("DraftDocEntry", ""), ("Series", -1), ("Remarks", "A52-D"), ("TransactionWMS", 0)).TrimEnd('}')
+            string Save(string draft, params string[] lines) => client.PostAsync("api/drafts/59", new StringContent(Header(("UseDrafts", true), ("DraftDocEntry", draft), ("Series", -1), ("Remarks", "A52-D"), ("TransactionWMS", 0)).TrimEnd('}')
                 + ",\"Childs\":[{\"Id\":\"Items\",\"Properties\":[" + string.Join(",", lines) + "]}]}", Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
-            Assert.Contains("Item A52-OFF is inactive", Save(Line("A52-OFF", 1)));
-            Assert.Contains("Draft Document successfully created", Save(Line("A52-I1", 2), Line("A52-I2", 3)));
+            Assert.Contains("Item A52-OFF is inactive", Save("", Line("A52-OFF", 1)));
+            Assert.Contains("Draft Document successfully created", Save("", Line("A52-I1", 2), Line("A52-I2", 3)));
             Assert.Equal("59 A52-I1 2 A52W;59 A52-I2 3 A52W", CylaLia.Connection.ConnectionManager.Manager.GetConnection(Token.Value).ExecuteScalar<string>(@"SELECT STRING_AGG(D.""ObjType"" || ' ' || L.""ItemCode"" || ' '
                 || CAST(CAST(L.""Quantity"" AS int) AS varchar) || ' ' || L.""WhsCode"", ';' ORDER BY L.""ItemCode"") FROM ""ODRF"" D JOIN ""DRF1"" L ON L.""DocEntry"" = D.""DocEntry"" WHERE L.""ItemCode"" LIKE 'A52-%'"));
             // Reopened, the draft gives back its lines with their quantities.
@@ -42,6 +42,11 @@ namespace Backend.Tests
             var reopened = client.PutAsync("api/drafts/" + docEntry, new StringContent(Header(("TransactionWMS", 0)).TrimEnd('}') + ",\"WorkflowID\":\"GoodsReceipt\"}", Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
             Assert.Equal("A52-I1 2;A52-I2 3", string.Join(";", Newtonsoft.Json.Linq.JObject.Parse(reopened)["Childs"][0]["Properties"].Select(l => string.Join(" ",
                 new[] { "ItemCode", "Quantity" }.Select(n => (string)l["Properties"].First(p => (string)p["Name"] == n)["Value"])))));
+            // Saved again with 40 of A52-I1 (its unit holds 2) and 5 of A52-I2, each line's quantity follows the inventory quantity the save sets.
+            TestDatabase.Execute($@"UPDATE ""DRF1"" SET ""NumPerMsr"" = 2 WHERE ""DocEntry"" = {docEntry} AND ""ItemCode"" = 'A52-I1'");
+            Assert.Contains("Draft Document successfully created", Save(docEntry.ToString(), Line("A52-I1", 40, 0), Line("A52-I2", 5, 1)));
+            Assert.Equal("A52-I1 20 40;A52-I2 5 5", TestDatabase.Scalar($@"SELECT STRING_AGG(""ItemCode"" || ' ' || CAST(""Quantity"" AS int) || ' ' || CAST(""InvQty"" AS int), ';' ORDER BY ""LineNum"")
+                FROM ""DRF1"" WHERE ""DocEntry"" = {docEntry}"));
         }
     }
 }
