@@ -111,28 +111,28 @@ namespace Backend.Tests
         {
             var token = Login();
             Stock("ITR-I2", "ITR-C", "ITR-D", 4);
+            Stock("ITR-I3", "ITR-C", "ITR-D", 4);
             using (var client = ServiceHost.Client(token))
             {
-                var doc = new BusinessItem();
-                doc["TransactionWMS"] = (int)TransactionWMS.InventoryTransferRequest;
-                doc["WhsCode"] = "ITR-C";
-                for (int i = 0; i < 2; i++)
-                    doc = Newtonsoft.Json.JsonConvert.DeserializeObject<BusinessItem>(client.PutAsJsonAsync("api/InventoryTransferRequest/AddNewItem?itemCode=ITR-I2&uom=pcs", doc).Result.Content.ReadAsStringAsync().Result);
-                var line = doc.Childs[0].Properties.Single();
-                Assert.Equal("ITR-I2", (string)line["ItemCode"]);
-                Assert.Equal("ITR-C", (string)line["WhsCode"]);
+                // The request starts from the header the shipped view gives (its MorDocEntry -1: no order).
+                var doc = Newtonsoft.Json.Linq.JObject.Parse(client.GetAsync("api/workflows/NewTransferRequest?subMenuName=TransferRequestSubMenu").Result.Content.ReadAsStringAsync().Result)["DataBinding"]["Object"].ToObject<BusinessItem>();
+                doc["WhsCode"] = "ITR-C"; doc["Series"] = "-1"; // the warehouse and series picked on the form
+                foreach (var item in new[] { "ITR-I2", "ITR-I2", "ITR-I3" })
+                    doc = Newtonsoft.Json.JsonConvert.DeserializeObject<BusinessItem>(client.PutAsJsonAsync("api/InventoryTransferRequest/AddNewItem?itemCode=" + item + "&uom=pcs", doc).Result.Content.ReadAsStringAsync().Result);
+                var lines = doc.Childs[0].Properties;
+                Assert.Equal(new[] { "ITR-I2|ITR-C", "ITR-I3|ITR-C" }, lines.Select(l => (string)l["ItemCode"] + "|" + (string)l["WhsCode"]).ToArray());
                 var scan = client.PutAsync("api/InventoryTransferRequest/Scanner", new StringContent("{\"ScannerData\":{\"RawData\":\"ITR-NONE\",\"ScannerValue\":\"ITR-NONE\"},\"BusinessItem\":"
                     + ServiceHost.Header(("TransactionWMS", (int)TransactionWMS.InventoryTransferRequest)) + "}", System.Text.Encoding.UTF8, "application/json")).Result;
                 Assert.Equal("Invalid barCode", scan.Content.ReadAsStringAsync().Result);
-                line["ToWhsCode"] = "ITR-D"; line["Quantity"] = 3d; line["UoM"] = "pcs";
-                doc["MorDocEntry"] = "-1"; doc["Series"] = "-1";
-                Assert.Equal(HttpStatusCode.Created, client.PostAsJsonAsync("api/InventoryTransferRequest", doc).Result.StatusCode);
-                line["ItemCode"] = "ITR-UNKNOWN";
+                for (int i = 0; i < 2; i++) { lines[i]["ToWhsCode"] = "ITR-D"; lines[i]["Quantity"] = 3d - i; lines[i]["UoM"] = "pcs"; }
+                var posted = client.PostAsJsonAsync("api/InventoryTransferRequest", doc).Result;
+                Assert.True(HttpStatusCode.Created == posted.StatusCode, posted.Content.ReadAsStringAsync().Result);
+                lines[0]["ItemCode"] = "ITR-UNKNOWN";
                 Assert.Contains("Item ITR-UNKNOWN not found", client.PostAsJsonAsync("api/InventoryTransferRequest", doc).Result.Content.ReadAsStringAsync().Result);
             }
             Assert.Equal(0L, TestDatabase.Scalar(@"SELECT COUNT(*) FROM ""WTQ1"" WHERE ""ItemCode"" = 'ITR-UNKNOWN'"));
-            Assert.Equal(3m, TestDatabase.Scalar(@"SELECT T1.""Quantity"" FROM ""OWTQ"" T0 JOIN ""WTQ1"" T1 ON T1.""DocEntry"" = T0.""DocEntry""
-                WHERE T1.""ItemCode"" = 'ITR-I2' AND T1.""FromWhsCod"" = 'ITR-C' AND T1.""WhsCode"" = 'ITR-D' ORDER BY T0.""DocEntry"" DESC LIMIT 1"));
+            Assert.Equal("ITR-I2 3.000000, ITR-I3 2.000000", TestDatabase.Scalar(@"SELECT STRING_AGG(""ItemCode"" || ' ' || ""Quantity"", ', ' ORDER BY ""LineNum"") FROM ""WTQ1""
+                WHERE ""FromWhsCod"" = 'ITR-C' AND ""WhsCode"" = 'ITR-D' AND ""DocEntry"" = (SELECT MAX(""DocEntry"") FROM ""WTQ1"" WHERE ""ItemCode"" = 'ITR-I3')"));
         }
 
         [Fact]
