@@ -60,6 +60,16 @@ namespace Backend.Tests
                 // A scanned item of the document opens its line's item step.
                 var step = JObject.Parse(scanned).SelectToken("DataBinding.Object");
                 Assert.Equal("SG61-A|5", Prop(step["Header"], "ItemCode", true) + "|" + Prop(step["Header"], "OpenQuantity", true));
+
+                // A scanned open unit of the document's warehouse offers its content (the shipped partial-content view past its first two steps).
+                TestDatabase.Execute(@"DELETE FROM ""@CT_WMS_STU1"" WHERE ""Code"" = 'SG61-SU'; DELETE FROM ""@CT_WMS_OSTU"" WHERE ""Code"" = 'SG61-SU';
+                    INSERT INTO ""@CT_WMS_OSTU"" (""Code"", ""DocEntry"", ""U_Code"", ""U_Status"", ""U_WhsCode"") VALUES ('SG61-SU', 96101, 'SG61-SU', 'O', 'SG61');
+                    INSERT INTO ""@CT_WMS_STU1"" (""Code"", ""LineId"", ""U_ItemCode"", ""U_Quantity"", ""U_ItemType"", ""U_ManageType"", ""U_DistNumber"") VALUES
+                        ('SG61-SU', 1, 'SG61-A', 2, 'IT', 'N', ''), ('SG61-SU', 2, 'SG61-B', 1, 'IT', 'N', '');");
+                var suScan = Put(client, "api/supickandpack/scanner/docdetails?biUid=SG61-WF", "{\"ScannerData\":{\"RawData\":\"SG61-SU\"},\"BusinessItem\":" + shown + "}");
+                var offered = JObject.Parse(suScan.Content.ReadAsStringAsync().Result);
+                Assert.Equal("addlicenseplatePartialContent", (string)offered["Steps"].Single()["Name"]);
+                Assert.Equal(new[] { "SG61-A|2", "SG61-B|1" }, offered.SelectToken("DataBinding.Object.Childs[0].Properties").Select(l => Prop(l, "ItemCode") + "|" + Prop(l, "SelectedQty")).ToArray());
             }
         }
 
