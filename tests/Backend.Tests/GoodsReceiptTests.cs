@@ -253,6 +253,26 @@ namespace Backend.Tests
             Assert.Equal(2m, System.Convert.ToDecimal(TestDatabase.Scalar(@"SELECT ""OnHand"" FROM ""OITW"" WHERE ""ItemCode"" = 'RT9871A' AND ""WhsCode"" = 'RT01'")));
         }
 
+        /// A37: a scanned item of a delivery line (no batches) opens its return item, as does an item a new return takes without a delivery; an unknown code is refused.
+        [Fact]
+        public void A37_AScannedItemOpensItsReturnItem()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('RT9891A', 'Plain A'), ('RT9891B', 'Plain B');
+                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('RT01', 'Returns') ON CONFLICT DO NOTHING;
+                INSERT INTO ""ODLN"" (""DocEntry"", ""DocNum"", ""CardCode"") VALUES (9891, 9891, 'C-RT91');
+                INSERT INTO ""DLN1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""Quantity"", ""InvQty"", ""OpenQty"", ""WhsCode"") VALUES (9891, 0, 'RT9891A', 4, 4, 4, 'RT01'), (9891, 1, 'RT9891B', 3, 3, 3, 'RT01');");
+            string header = ServiceHost.Header(("TransactionWMS", (int)CylaLia.Tools.Documents.TransactionWMS.Return), ("WhsCode", "RT01"));
+            var delivery = Put("api/Return/GetDeliveryItemListLine/9891", header).Content.ReadAsStringAsync().Result;
+            using (var client = ServiceHost.Client(TokenWithDecoder()))
+            {
+                string Scan(string code, string doc) => client.PutAsync("api/Return/Scanner", new StringContent("{\"ScannerData\":{\"RawData\":\"" + code + "\",\"ScannerValue\":\"" + code + "\"},\"BusinessItem\":" + doc + "}", Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
+                string[] Taken(string answer) => new[] { "ItemCode", "Type", "OpenQuantity" }.Select(n => (string)JObject.Parse(answer)["DataBinding"]["Object"]["Header"].First(p => (string)p["Name"] == n)["Value"]).ToArray();
+                Assert.Equal(new[] { "RT9891B", "None", "3" }, Taken(Scan("RT9891B", delivery)));
+                Assert.Equal(new[] { "RT9891A", "None", "0" }, Taken(Scan("RT9891A", header)));
+                Assert.Contains("Invalid barcode", Scan("RT-NONE", delivery));
+            }
+        }
+
         /// A37: a returned batch quantity may not exceed what the customer holds; a quantity must be given.
         [Fact]
         public void A37_AReturnedBatchQuantityIsCheckedAgainstTheStock()
@@ -277,6 +297,16 @@ namespace Backend.Tests
             Assert.Equal("RP9861A", Value(lines.Single(), "ItemCode"));
             Assert.Equal(6, double.Parse(Value(lines.Single(), "OpenQuantity")));
             Assert.Equal("List is empty. Items are not available", Put("api/ReturnPO/GetGRPOItemListLine/9862").Content.ReadAsStringAsync().Result);
+
+            // A scanned item of a receipt line opens its return item, which takes its first quantity (api/ReturnPO/DoAddNone).
+            var doc = Put("api/ReturnPO/GetGRPOItemListLine/9861", ServiceHost.Header(("TransactionWMS", (int)CylaLia.Tools.Documents.TransactionWMS.ReturnPO))).Content.ReadAsStringAsync().Result;
+            using (var client = ServiceHost.Client(TokenWithDecoder()))
+            {
+                string Send(string route, string body) => client.PutAsync(route, new StringContent(body, Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
+                var item = JObject.Parse(Send("api/ReturnPO/Scanner", "{\"ScannerData\":{\"RawData\":\"RP9861A\",\"ScannerValue\":\"RP9861A\"},\"BusinessItem\":" + doc + "}"))["DataBinding"]["Object"];
+                var taken = JObject.Parse(Send("api/ReturnPO/DoAddNone", item.ToString()));
+                Assert.Equal(new[] { "RP9861A", "6", "False" }, new[] { "ItemCode", "OpenQuantity", "EditNoneQty" }.Select(n => (string)taken["Header"].First(p => (string)p["Name"] == n)["Value"]).ToArray());
+            }
 
             // A batch line: what is still open is what its received batches hold in the warehouse.
             TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManBtchNum"") VALUES ('RP9863B', 'Batch', 'Y');
