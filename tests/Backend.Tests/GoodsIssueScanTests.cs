@@ -42,6 +42,19 @@ namespace Backend.Tests
 
             var unknown = Send(HttpMethod.Put, "api/goodsissue/pickitemscan", Scan("NO-SUCH"));
             Assert.Contains("There is no such batch 'NO-SUCH' on warehouse 'GI2' for item 'GI-B2'", unknown.Content.ReadAsStringAsync().Result);
+
+            TestDatabase.Execute(@"DELETE FROM ""@CT_WMS_STU1"" WHERE ""Code"" = 'GI-SU1'; DELETE FROM ""@CT_WMS_OSTU"" WHERE ""Code"" = 'GI-SU1';
+                INSERT INTO ""@CT_WMS_OSTU"" (""Code"", ""DocEntry"", ""U_Code"", ""U_Status"", ""U_WhsCode"", ""U_Parent"") VALUES ('GI-SU1', 9612, 'GI-SU1', 'O', 'GI2', 'GI-SU0');
+                INSERT INTO ""@CT_WMS_STU1"" (""Code"", ""LineId"", ""U_ItemCode"", ""U_Quantity"", ""U_ItemType"", ""U_ManageType"", ""U_DistNumber"") VALUES
+                    ('GI-SU1', 1, 'GI-SU-A', 2, 'IT', 'N', ''), ('GI-SU1', 2, 'GI-SU-B', 1, 'IT', 'N', '');");
+            // A unit inside another is not taken whole: the partial-content view past its first two steps offers its rows.
+            using (var client = ServiceHost.Client(InventoryTransferTests.Login()))
+            {
+                var offered = JObject.Parse(client.PutAsync("api/goodsissue/scanner?scannerValue=GI-SU1", new StringContent("{\"WorkflowID\":\"gi-su\",\"Header\":[" + P("WhsCode", "GI2") + "]}",
+                    System.Text.Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
+                Assert.Equal("addlicenseplatePartialContent", (string)offered["Steps"].Single()["Name"]);
+                Assert.Equal(new[] { "GI-SU-A|2", "GI-SU-B|1" }, offered.SelectToken("DataBinding.Object.Childs[0].Properties").Select(l => (string)l["Properties"].First(p => (string)p["Name"] == "ItemCode")["Value"] + "|" + (double)l["Properties"].First(p => (string)p["Name"] == "Quantity")["Value"]).ToArray());
+            }
         }
     }
 }
