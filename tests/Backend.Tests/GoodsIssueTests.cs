@@ -150,6 +150,16 @@ namespace Backend.Tests
             // For a goods receipt PO, the line a receipt already took in full is not listed.
             Assert.Single(Lines(CylaLia.Tools.Documents.TransactionWMS.GRPO));
 
+            // A unit not yet on the order, scanned on it, offers its content (the partial-content view past its first two steps).
+            TestDatabase.Execute(@"DELETE FROM ""@CT_WMS_STU1"" WHERE ""Code"" = 'GI-PO-SU'; DELETE FROM ""@CT_WMS_OSTU"" WHERE ""Code"" = 'GI-PO-SU';
+                INSERT INTO ""@CT_WMS_OSTU"" (""Code"", ""DocEntry"", ""U_Code"", ""U_Status"", ""U_WhsCode"") VALUES ('GI-PO-SU', 9523, 'GI-PO-SU', 'O', 'GIPO');
+                INSERT INTO ""@CT_WMS_STU1"" (""Code"", ""LineId"", ""U_ItemCode"", ""U_Quantity"", ""U_ItemType"", ""U_ManageType"", ""U_DistNumber"") VALUES
+                    ('GI-PO-SU', 1, 'GI-PO-C1', 2, 'IT', 'N', ''), ('GI-PO-SU', 2, 'GI-PO-C2', 1, 'IT', 'N', '');");
+            string order = Send(HttpMethod.Put, "api/PickOrder/ScannerPickOrder", Scan(CylaLia.Tools.Documents.TransactionWMS.PickOrder, "9521")).Content.ReadAsStringAsync().Result;
+            var offered = JObject.Parse(Send(HttpMethod.Put, "api/pickorders/scanner?scannerValue=GI-PO-SU", order).Content.ReadAsStringAsync().Result);
+            Assert.Equal("addlicenseplatePartialContent", (string)offered["Steps"].Single()["Name"]);
+            Assert.Equal(new[] { "GI-PO-C1|2", "GI-PO-C2|1" }, offered.SelectToken("DataBinding.Object.Childs[0].Properties").Select(l => l["Properties"]).Select(l => (string)l.First(p => (string)p["Name"] == "ItemCode")["Value"] + "|" + Value(l, "SelectedQty")));
+
             // A closed order is not found: the scan comes back as text to filter the order list by, with no lines.
             var closed = JObject.Parse(Send(HttpMethod.Put, "api/PickOrder/ScannerPickOrder", Scan(CylaLia.Tools.Documents.TransactionWMS.PickOrder, "9522")).Content.ReadAsStringAsync().Result);
             Assert.Empty(closed["Childs"]);
