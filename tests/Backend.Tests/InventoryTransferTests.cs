@@ -112,11 +112,12 @@ namespace Backend.Tests
             var token = Login();
             Stock("ITR-I2", "ITR-C", "ITR-D", 4);
             Stock("ITR-I3", "ITR-C", "ITR-D", 4);
+            TestDatabase.Execute(@"DELETE FROM ""ONNM"" WHERE ""ObjectCode"" = '1250000001'; INSERT INTO ""ONNM"" (""ObjectCode"", ""DfltSeries"") VALUES ('1250000001', 990021);");
             using (var client = ServiceHost.Client(token))
             {
-                // The request starts from the header the shipped view gives (its MorDocEntry -1: no order).
+                // The request starts from the header the shipped view gives (its MorDocEntry -1: no order; its Series the request's default, a number).
                 var doc = Newtonsoft.Json.Linq.JObject.Parse(client.GetAsync("api/workflows/NewTransferRequest?subMenuName=TransferRequestSubMenu").Result.Content.ReadAsStringAsync().Result)["DataBinding"]["Object"].ToObject<BusinessItem>();
-                doc["WhsCode"] = "ITR-C"; doc["Series"] = "-1"; // the warehouse and series picked on the form
+                doc["WhsCode"] = "ITR-C"; // the warehouse picked on the form
                 foreach (var item in new[] { "ITR-I2", "ITR-I2", "ITR-I3" })
                     doc = Newtonsoft.Json.JsonConvert.DeserializeObject<BusinessItem>(client.PutAsJsonAsync("api/InventoryTransferRequest/AddNewItem?itemCode=" + item + "&uom=pcs", doc).Result.Content.ReadAsStringAsync().Result);
                 var lines = doc.Childs[0].Properties;
@@ -133,6 +134,7 @@ namespace Backend.Tests
             Assert.Equal(0L, TestDatabase.Scalar(@"SELECT COUNT(*) FROM ""WTQ1"" WHERE ""ItemCode"" = 'ITR-UNKNOWN'"));
             Assert.Equal("ITR-I2 3.000000, ITR-I3 2.000000", TestDatabase.Scalar(@"SELECT STRING_AGG(""ItemCode"" || ' ' || ""Quantity"", ', ' ORDER BY ""LineNum"") FROM ""WTQ1""
                 WHERE ""FromWhsCod"" = 'ITR-C' AND ""WhsCode"" = 'ITR-D' AND ""DocEntry"" = (SELECT MAX(""DocEntry"") FROM ""WTQ1"" WHERE ""ItemCode"" = 'ITR-I3')"));
+            Assert.Equal(990021, TestDatabase.Scalar(@"SELECT ""Series"" FROM ""OWTQ"" WHERE ""DocEntry"" = (SELECT MAX(""DocEntry"") FROM ""WTQ1"" WHERE ""ItemCode"" = 'ITR-I3')"));
         }
 
         [Fact]

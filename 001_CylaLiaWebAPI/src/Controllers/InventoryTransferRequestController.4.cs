@@ -75,7 +75,7 @@ namespace CylaLia.WebAPI.Controllers
             CheckPointValidationManager.Manager.ExecuteValidation(connection, base.Request, transactionWMS, CheckPointTypeEnum.STR_inventory, value, null, null, ((BusinessItemBase)value).UserFields);
             SignatureDocumentManager.Manager.CheckRequiredSignature(connection, value);
             StockTransfer stockTransferRequest = (StockTransfer)connection.Company.GetBusinessObject(BoObjectTypes.oInventoryTransferRequest);
-            DocumentsTools.SetDocumentSeries(value["Series"], stockTransferRequest);
+            DocumentsTools.SetDocumentSeries(value["Series"].ToString(), stockTransferRequest);
             // Header warehouses come from the first line only; each line still sets its own From
             // and To warehouse below.
             stockTransferRequest.FromWarehouse = value.Childs[0].Properties.First().Properties["WhsCode"];
