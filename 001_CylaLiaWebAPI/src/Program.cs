@@ -10,7 +10,11 @@ namespace CylaLia.Service.Host
     /// <summary>Starts the WMS server on the port from the service settings and runs until stopped.</summary>
     public static class Program
     {
-        public static int Main()
+        // The process ends here, whatever background threads remain: returning from Main, Mono aborts them and waits,
+        // and Hangfire's ASP.NET shutdown detector thread can swallow that abort and sleep on for ever.
+        public static void Main() => Environment.Exit(Run());
+
+        private static int Run()
         {
             var stop = new ManualResetEvent(false);
             Console.CancelKeyPress += (s, e) => { e.Cancel = true; stop.Set(); };

@@ -33,7 +33,21 @@ namespace Microsoft.Owin.Hosting
             foreach (var url in options.Urls) listener.Prefixes.Add(url.EndsWith("/") ? url : url + "/");
             listener.Start();
             Task.Run(() => Serve(listener, app));
-            return listener;
+            return new Host(listener, app);
+        }
+
+        /// The host's disposal (OWIN's host.OnAppDisposing): stops listening, then what the pipeline started (Hangfire's server).
+        private sealed class Host : IDisposable
+        {
+            private readonly HttpListener listener;
+            private readonly AppBuilder app;
+            public Host(HttpListener listener, AppBuilder app) { this.listener = listener; this.app = app; }
+
+            public void Dispose()
+            {
+                listener.Close();
+                foreach (var started in app.Properties.Values.OfType<IDisposable>()) started.Dispose();
+            }
         }
 
         private static async Task Serve(HttpListener listener, AppBuilder app)
