@@ -11,17 +11,20 @@ namespace Backend.Tests
         [Fact]
         public void ServiceStartsLoadsItsModulesAndStopsAtTheLicenceApproval()
         {
-            var dir = AppDomain.CurrentDomain.BaseDirectory;
+            // The service's own build folder, as scripts/start.sh runs it.
+            var dir = AppDomain.CurrentDomain.BaseDirectory.Replace(Path.Combine("tests", "Backend.Tests"), "001_CylaLiaWebAPI");
             var info = new ProcessStartInfo("mono", "CylaLia.Service.Host.exe") { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
             using (var process = Process.Start(info))
             {
                 var output = process.StandardOutput.ReadToEndAsync();
-                var error = process.StandardError.ReadToEnd();
-                Assert.True(process.WaitForExit(60000));
+                var error = process.StandardError.ReadToEndAsync();
+                var exited = process.WaitForExit(60000);
+                if (!exited) process.Kill();
+                Assert.True(exited);
                 Assert.Equal(1, process.ExitCode);
                 Assert.Contains("Module loaded: PrilaVex", output.Result);
-                Assert.Contains("did not start", error);
-                Assert.Contains("licence", error);
+                Assert.Contains("did not start", error.Result);
+                Assert.Contains("licence", error.Result);
             }
         }
 
