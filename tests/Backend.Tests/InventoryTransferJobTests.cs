@@ -90,9 +90,9 @@ namespace Backend.Tests
                 Assert.Contains("From and To Bin Location can not be the same.", Text(client.PutAsJsonAsync("api/InventoryTransfers/DoPutAway", doc).Result));
                 doc["ToBinAbs"] = -1;
                 doc = Read(client.PutAsJsonAsync("api/InventoryTransfers/DoPutAway", doc).Result);
-                var put = new BusinessItem();
-                put["Completed"] = true; put["ItemCode"] = "ITP-I1"; put["WMSLineNum"] = 0; put["Type"] = "None"; put["Quantity"] = 3d; put["ToWhsCode"] = "ITP-B";
-                put["FromBinEnabled"] = false; put["ToBinEnabled"] = false; put["PutAwaySelectedBinAbs"] = ""; put["QuantityCatchWeight"] = 0d;
+                // The put-away step (Workflows/InventoryTransfer/PutAwayItem.xml bound to BOInventoryTransfer.xml's PutAwayItem) gives the item the user completes with its quantity.
+                var put = Newtonsoft.Json.Linq.JObject.Parse(Text(client.PutAsJsonAsync("api/Inventorytransfers/Workflow/PutAwayItem?itemCode=ITP-I1&wmsLineNum=0&toWhsCode=ITP-B&quantity=3&openQty=3", doc).Result))["DataBinding"]["Object"].ToObject<BusinessItem>();
+                put["Completed"] = true; put["Quantity"] = 3d;
                 var items = new BusinessItemPlaceholder();
                 items.BusinessItems.AddRange(new[] { doc, put });
                 var line = client.PutAsJsonAsync("api/InventoryTransfers/processPutAway?itemCode=ITP-I1", items).Result.Content.ReadAsAsync<BusinessItem>().Result.Childs[1].Properties.Single();
