@@ -43,12 +43,11 @@ namespace Backend.Tests
             return client.PutAsJsonAsync("api/inventoryTransfers/scan/processworkflow", scan).Result;
         }
 
-        /// An empty transfer from warehouse whs whose form knows the put-away step.
-        private static BusinessItem NewTransfer(string whs)
+        /// An empty transfer from warehouse whs, as the view of a new transfer gives it (its TransactionWMS, EnableArea false).
+        private static BusinessItem NewTransfer(HttpClient client, string whs)
         {
-            var doc = new BusinessItem { BusinessObject = new BusinessObject() };
-            doc.BusinessObject.Childs.Add(new SubBusinessObject { Name = "PutAwayItem" });
-            doc["WhsCode"] = whs; doc["EnableArea"] = false; doc["TransactionWMS"] = (int)TransactionWMS.InventoryTransfer;
+            var doc = Newtonsoft.Json.Linq.JObject.Parse(Text(client.GetAsync("api/workflows/NewInventoryTransfer?subMenuName=InventoryTransferSubMenu").Result))["DataBinding"]["Object"].ToObject<BusinessItem>();
+            doc["WhsCode"] = whs;
             return doc;
         }
 
@@ -62,12 +61,12 @@ namespace Backend.Tests
             using (var client = ServiceHost.Client(InventoryTransferTests.Login()))
             {
                 // A scanned known item opens its item step (Workflows/InventoryTransfer/TransferItem.xml bound to BOInventoryTransfer.xml's TransferItem).
-                var step = client.PutAsJsonAsync("api/inventorytransfer/scanner?scannerValue=ITS-I2", NewTransfer("ITS-C")).Result;
+                var step = client.PutAsJsonAsync("api/inventorytransfer/scanner?scannerValue=ITS-I2", NewTransfer(client, "ITS-C")).Result;
                 Assert.Equal(HttpStatusCode.OK, step.StatusCode);
                 var bound = Newtonsoft.Json.Linq.JObject.Parse(Text(step))["DataBinding"]["Object"]["Header"];
                 Assert.Equal(4d, (double)bound.Single(p => (string)p["Name"] == "StockQuantity")["Value"]);
 
-                var doc = NewTransfer("ITS-A");
+                var doc = NewTransfer(client, "ITS-A");
                 Assert.Contains("Incorrect SU Code or SSCC", Text(client.PutAsJsonAsync("api/inventorytransfer/scanner?scannerValue=ITS-NONE", doc).Result));
                 Assert.Contains("Invalid Item Code", Text(Pick(client, doc, "ITS-NONE", 1, 5)));
                 Assert.Contains("Not enough stock quantity", Text(Pick(client, doc, "ITS-I1", 9, 5)));
@@ -85,7 +84,7 @@ namespace Backend.Tests
             InventoryTransferTests.Stock("ITP-I1", "ITP-A", "ITP-B", 5);
             using (var client = ServiceHost.Client(InventoryTransferTests.Login()))
             {
-                var doc = Read(Pick(client, NewTransfer("ITP-A"), "ITP-I1", 3, 5, 990023));
+                var doc = Read(Pick(client, NewTransfer(client, "ITP-A"), "ITP-I1", 3, 5, 990023));
                 doc["ToWhsCode"] = "ITP-B"; doc["ToBinAbs"] = 990023; doc["PutAwaySelectedBinAbs"] = "";
                 Assert.Contains("From and To Bin Location can not be the same.", Text(client.PutAsJsonAsync("api/InventoryTransfers/DoPutAway", doc).Result));
                 doc["ToBinAbs"] = -1;
