@@ -31,6 +31,9 @@ namespace Backend.Tests
             var lines = CylaLia.Connection.ConnectionManager.Manager.GetConnection(token).ExecuteScalar<string>(@"SELECT STRING_AGG(""U_ItemType"" || ' ' || ""U_ItemCode"" || ' ' || ""U_DistNumber"" || ' '
                 || ""U_SUCode"" || ' ' || ""U_MasterSU"" || ' ' || CAST(CAST(""U_Quantity"" AS int) AS varchar) || ' ' || ""U_BinAbs"", ';' ORDER BY ""LineId"") FROM ""@CT_WMS_SCH1"" WHERE ""U_Code"" = '946001'");
             Assert.Equal("SU A46-SU1  A46-SU1  0 946101;IT A46-I  A46-SU1  4 946101;IT A46-B A46-L1 A46-SU1  2 946101;SU A46-SU2  A46-SU2 A46-SU1 0 946101;IT A46-I  A46-SU2  1 946101", lines);
+            // The counting's details open with the header the StockCounting view gives (its TransactionWMS): the counted items.
+            var view = Newtonsoft.Json.Linq.JObject.Parse(Client(token).GetAsync("api/workflows/StockCounting").Result.Content.ReadAsStringAsync().Result)["DataBinding"]["Object"].ToString();
+            Assert.Equal(new[] { "A46-I", "A46-B", "A46-I" }, Column(Put(Client(token), "api/stockcountingwms/details/946001", view), "ItemCode"));
             Assert.Contains("This SU already exists on the list", Add("946001"));
             Assert.Contains("This SU already exists in another open stock counting", Add("946002"));
 
