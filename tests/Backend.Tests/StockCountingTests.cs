@@ -17,8 +17,15 @@ namespace Backend.Tests
         [Fact]
         public void CountingListShowsOpenCountingsOnly()
         {
-            TestDatabase.Execute(@"INSERT INTO ""OINC"" (""DocEntry"", ""DocNum"", ""Remarks"", ""Status"") VALUES (945001, 945001, 'A45 open', 'O'), (945002, 945002, 'A45 closed', 'C')");
-            var rows = Put(Client(Token.Value), "api/stockcounting/list?pageSize=1000", Header(("TransactionWMS", 0)));
+            TestDatabase.Execute(@"INSERT INTO ""OINC"" (""DocEntry"", ""DocNum"", ""Remarks"", ""Status"") VALUES (945001, 945001, 'A45 open', 'O'), (945002, 945002, 'A45 closed', 'C');
+                INSERT INTO ""@CT_WMS_OCCT"" (""Code"", ""Name"", ""U_Value"") VALUES ('StockCountingUseOldStockCounting', 'A45', 'true') ON CONFLICT (""Code"") DO UPDATE SET ""U_Value"" = 'true'");
+            var conn = CylaLia.Connection.ConnectionManager.Manager.GetConnection(Token.Value);
+            CylaLia.Base.CustomConfig.CustomConfigurationManager.RemoveCustomConfigurationReader(conn);
+            // The list is asked with the header the (ERP) StockCounting view gives.
+            var view = Newtonsoft.Json.Linq.JObject.Parse(Client(Token.Value).GetAsync("api/workflows/StockCounting").Result.Content.ReadAsStringAsync().Result)["DataBinding"]["Object"].ToString();
+            TestDatabase.Execute(@"DELETE FROM ""@CT_WMS_OCCT"" WHERE ""Code"" = 'StockCountingUseOldStockCounting'");
+            CylaLia.Base.CustomConfig.CustomConfigurationManager.RemoveCustomConfigurationReader(conn);
+            var rows = Put(Client(Token.Value), "api/stockcounting/list?pageSize=1000", view);
             var remarks = Column(rows, "Remarks").Where(r => r != null && r.StartsWith("A45")).ToArray();
             Assert.Equal(new[] { "A45 open" }, remarks);
         }
