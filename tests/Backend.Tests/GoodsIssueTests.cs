@@ -59,6 +59,20 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void A36_IssueItemStepOfALineGivesItsStockAndManagement()
+        {
+            GoodsIssueStock();
+            string Line(int n, string item) => "{\"Properties\":[" + P("ItemCode", item) + "," + P("WhsCode", "GI1") + "," + P("WMSLineNum", n) + "," + P("UoM", "Manual") + "," + P("DisplayQty", "0") + "],\"SubLines\":[]}";
+            string doc = "{\"Header\":[" + P("WhsCode", "GI1") + "],\"Childs\":[{\"Properties\":[" + Line(0, "GI-I1") + "," + Line(1, "GI-B1") + "]}]}";
+            JToken Step(string query) => JObject.Parse(Send(HttpMethod.Put, "api/goodsissue/Workflow/issueitem?whsCode=GI1&" + query, doc).Content.ReadAsStringAsync().Result)["DataBinding"]["Object"]["BusinessObject"]["Header"];
+            string V(JToken header, string name) => (string)header.First(p => (string)p["Name"] == name)["DefaultValue"];
+            var plain = Step("wmsLineNum=0&itemCode=GI-I1");
+            Assert.Equal(new[] { "None", "10" }, new[] { V(plain, "Type"), V(plain, "StockQuantity") });
+            var batch = Step("wmsLineNum=1&itemCode=GI-B1&distNumber=GI-L1");
+            Assert.Equal(new[] { "BN", "3", "GI-L1" }, new[] { V(batch, "Type"), V(batch, "StockQuantity"), V(batch, "DistNumber") });
+        }
+
+        [Fact]
         public void A36_MoreThanTheBatchHoldsIsRefusedAndNothingIsIssued()
         {
             GoodsIssueStock();
