@@ -59,17 +59,24 @@ namespace Backend.Tests
         }
 
         [Fact]
-        public void A36_IssueItemStepOfALineGivesItsStockAndManagement()
+        public void A36_IssueItemStepOfALineGivesItsStockAndItsQuantityIsTakenOntoTheLine()
         {
             GoodsIssueStock();
-            string Line(int n, string item) => "{\"Properties\":[" + P("ItemCode", item) + "," + P("WhsCode", "GI1") + "," + P("WMSLineNum", n) + "," + P("UoM", "Manual") + "," + P("DisplayQty", "0") + "],\"SubLines\":[]}";
-            string doc = "{\"Header\":[" + P("WhsCode", "GI1") + "],\"Childs\":[{\"Properties\":[" + Line(0, "GI-I1") + "," + Line(1, "GI-B1") + "]}]}";
-            JToken Step(string query) => JObject.Parse(Send(HttpMethod.Put, "api/goodsissue/Workflow/issueitem?whsCode=GI1&" + query, doc).Content.ReadAsStringAsync().Result)["DataBinding"]["Object"]["BusinessObject"]["Header"];
-            string V(JToken header, string name) => (string)header.First(p => (string)p["Name"] == name)["DefaultValue"];
-            var plain = Step("wmsLineNum=0&itemCode=GI-I1");
-            Assert.Equal(new[] { "None", "10" }, new[] { V(plain, "Type"), V(plain, "StockQuantity") });
-            var batch = Step("wmsLineNum=1&itemCode=GI-B1&distNumber=GI-L1");
-            Assert.Equal(new[] { "BN", "3", "GI-L1" }, new[] { V(batch, "Type"), V(batch, "StockQuantity"), V(batch, "DistNumber") });
+            string Line(int n, string item) => "{\"Properties\":[" + P("ItemCode", item) + "," + P("WhsCode", "GI1") + "," + P("WMSLineNum", n) + "," + P("UoM", "Manual") + "," + P("DisplayQty", "0") + "," + P("Quantity", 0) + "," + P("OpenQuantity", 0) + "],\"SubLines\":[]}";
+            string doc = "{\"Header\":[" + P("WhsCode", "GI1") + "," + P("TransactionWMS", (int)CylaLia.Tools.Documents.TransactionWMS.GoodsIssue) + "],\"Childs\":[{\"Properties\":[" + Line(0, "GI-I1") + "," + Line(1, "GI-B1") + "]}]}";
+            JObject Step(string query, double qty)
+            {
+                var item = (JObject)JObject.Parse(Send(HttpMethod.Put, "api/goodsissue/Workflow/issueitem?whsCode=GI1&" + query, doc).Content.ReadAsStringAsync().Result)["DataBinding"]["Object"];
+                item["Header"].First(p => (string)p["Name"] == "Quantity")["Value"] = qty; // the quantity the user enters
+                return item;
+            }
+            string V(JToken item, string name) => (string)item["Header"].First(p => (string)p["Name"] == name)["Value"];
+            var plain = Step("wmsLineNum=0&itemCode=GI-I1", 4);
+            var batch = Step("wmsLineNum=1&itemCode=GI-B1&distNumber=GI-L1", 2);
+            Assert.Equal(new[] { "None", "10", "BN", "3", "GI-L1" }, new[] { V(plain, "Type"), V(plain, "StockQuantity"), V(batch, "Type"), V(batch, "StockQuantity"), V(batch, "DistNumber") });
+            foreach (var item in new[] { plain, batch })
+                doc = Send(HttpMethod.Put, "api/goodsissue/processworkflow", "{\"BusinessItems\":[" + doc + "," + item + "]}").Content.ReadAsStringAsync().Result;
+            Assert.Equal(new[] { "GI-I1|4", "GI-B1|2" }, JObject.Parse(doc)["Childs"][0]["Properties"].Select(l => l["Properties"]).Select(l => (string)l.First(p => (string)p["Name"] == "ItemCode")["Value"] + "|" + (double)l.First(p => (string)p["Name"] == "Quantity")["Value"]));
         }
 
         [Fact]
