@@ -113,8 +113,10 @@ namespace Backend.Tests
             TestDatabase.Execute(@"DELETE FROM ""@CT_WMS_OCCT"" WHERE ""Code"" = 'UDFManagerRequired_DispatchIssue'; -- no user field required on the issue
                 INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('GI1', 'Goods issue') ON CONFLICT DO NOTHING;
                 DELETE FROM ""OITW"" WHERE ""ItemCode"" = 'GI-PO-C1'; INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('GI-PO-C1', 'GI1', 10);");
-            string pick = "{\"Header\":[" + P("ItemCode", "GI-PO-C1") + "," + P("Quantity", 2) + "," + P("BaseDocEntry", 9701) + "," + P("LineNum", 0) + "," + P("Type", "None") + ","
-                + P("WhsCode", "GI1") + "," + P("StockQuantity", 10) + "," + P("WMSLineNum", 0) + "," + P("QuantityCatchWeight", 0) + "," + P("DistNumber", "") + "]}";
+            // The issue-item step of the first component (3 open), two of it entered.
+            var pick = (JObject)JObject.Parse(Send(HttpMethod.Put, "api/productionorders/Workflow/issueitem?itemCode=GI-PO-C1&whsCode=GI1&openQty=3&baseDocEntry=9701&lineId=0&wmsLineNum=0",
+                found.Content.ReadAsStringAsync().Result).Content.ReadAsStringAsync().Result)["DataBinding"]["Object"];
+            pick["Header"].First(p => (string)p["Name"] == "Quantity")["Value"] = 2;
             var picked = Send(HttpMethod.Put, "api/productionorders/processworkflow", "{\"BusinessItems\":[" + found.Content.ReadAsStringAsync().Result + "," + pick + "]}");
             var order = JObject.Parse(picked.Content.ReadAsStringAsync().Result);
             Assert.True(picked.StatusCode == HttpStatusCode.OK, order.ToString());
