@@ -98,6 +98,13 @@ namespace Backend.Tests
             var scan = client.PutAsync("api/whsinfo/scan/item", new StringContent("{\"ScannerData\":{\"RawData\":\"A12-NONE\"},\"BusinessItem\":{\"Header\":[]}}", Encoding.UTF8, "application/json")).Result;
             Assert.False(scan.IsSuccessStatusCode);
             Assert.Contains("Invalid Item Code", scan.ReasonPhrase + scan.Content.ReadAsStringAsync().Result);
+
+            // A batch and a serial item's location step: the batches or serials view with the item and warehouse.
+            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManBtchNum"", ""ManSerNum"") VALUES ('A12-B', 'A12 batch', 'Y', 'N'), ('A12-S', 'A12 serial', 'N', 'Y');");
+            string Step(string item) { var w = JObject.Parse(client.GetStringAsync("api/warehouses/Workflow/route?itemCode=" + item + "&whsCode=A12B").Result);
+                return (string)w["Name"] + "|" + string.Join("|", Column(new JArray(w["DataBinding"]["Object"]), "ItemCode").Concat(Column(new JArray(w["DataBinding"]["Object"]), "WhsCode"))); }
+            Assert.Equal("WarehouseInfoBatches|A12-B|A12B", Step("A12-B"));
+            Assert.Equal("WarehouseInfoSerials|A12-S|A12B", Step("A12-S"));
         }
     }
 }
