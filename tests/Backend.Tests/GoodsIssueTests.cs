@@ -59,6 +59,27 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void A36_IssueItemStepOfALineGivesItsStockAndItsQuantityIsTakenOntoTheLine()
+        {
+            GoodsIssueStock();
+            string Line(int n, string item) => "{\"Properties\":[" + P("ItemCode", item) + "," + P("WhsCode", "GI1") + "," + P("WMSLineNum", n) + "," + P("UoM", "Manual") + "," + P("DisplayQty", "0") + "," + P("Quantity", 0) + "," + P("OpenQuantity", 0) + "],\"SubLines\":[]}";
+            string doc = "{\"Header\":[" + P("WhsCode", "GI1") + "," + P("TransactionWMS", (int)CylaLia.Tools.Documents.TransactionWMS.GoodsIssue) + "],\"Childs\":[{\"Properties\":[" + Line(0, "GI-I1") + "," + Line(1, "GI-B1") + "]}]}";
+            JObject Step(string query, double qty)
+            {
+                var item = (JObject)JObject.Parse(Send(HttpMethod.Put, "api/goodsissue/Workflow/issueitem?whsCode=GI1&" + query, doc).Content.ReadAsStringAsync().Result)["DataBinding"]["Object"];
+                item["Header"].First(p => (string)p["Name"] == "Quantity")["Value"] = qty; // the quantity the user enters
+                return item;
+            }
+            string V(JToken item, string name) => (string)item["Header"].First(p => (string)p["Name"] == name)["Value"];
+            var plain = Step("wmsLineNum=0&itemCode=GI-I1", 4);
+            var batch = Step("wmsLineNum=1&itemCode=GI-B1&distNumber=GI-L1", 2);
+            Assert.Equal(new[] { "None", "10", "BN", "3", "GI-L1" }, new[] { V(plain, "Type"), V(plain, "StockQuantity"), V(batch, "Type"), V(batch, "StockQuantity"), V(batch, "DistNumber") });
+            foreach (var item in new[] { plain, batch })
+                doc = Send(HttpMethod.Put, "api/goodsissue/processworkflow", "{\"BusinessItems\":[" + doc + "," + item + "]}").Content.ReadAsStringAsync().Result;
+            Assert.Equal(new[] { "GI-I1|4", "GI-B1|2" }, JObject.Parse(doc)["Childs"][0]["Properties"].Select(l => l["Properties"]).Select(l => (string)l.First(p => (string)p["Name"] == "ItemCode")["Value"] + "|" + (double)l.First(p => (string)p["Name"] == "Quantity")["Value"]));
+        }
+
+        [Fact]
         public void A36_MoreThanTheBatchHoldsIsRefusedAndNothingIsIssued()
         {
             GoodsIssueStock();
@@ -92,8 +113,10 @@ namespace Backend.Tests
             TestDatabase.Execute(@"DELETE FROM ""@CT_WMS_OCCT"" WHERE ""Code"" = 'UDFManagerRequired_DispatchIssue'; -- no user field required on the issue
                 INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('GI1', 'Goods issue') ON CONFLICT DO NOTHING;
                 DELETE FROM ""OITW"" WHERE ""ItemCode"" = 'GI-PO-C1'; INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('GI-PO-C1', 'GI1', 10);");
-            string pick = "{\"Header\":[" + P("ItemCode", "GI-PO-C1") + "," + P("Quantity", 2) + "," + P("BaseDocEntry", 9701) + "," + P("LineNum", 0) + "," + P("Type", "None") + ","
-                + P("WhsCode", "GI1") + "," + P("StockQuantity", 10) + "," + P("WMSLineNum", 0) + "," + P("QuantityCatchWeight", 0) + "," + P("DistNumber", "") + "]}";
+            // The issue-item step of the first component (3 open), two of it entered.
+            var pick = (JObject)JObject.Parse(Send(HttpMethod.Put, "api/productionorders/Workflow/issueitem?itemCode=GI-PO-C1&whsCode=GI1&openQty=3&baseDocEntry=9701&lineId=0&wmsLineNum=0",
+                found.Content.ReadAsStringAsync().Result).Content.ReadAsStringAsync().Result)["DataBinding"]["Object"];
+            pick["Header"].First(p => (string)p["Name"] == "Quantity")["Value"] = 2;
             var picked = Send(HttpMethod.Put, "api/productionorders/processworkflow", "{\"BusinessItems\":[" + found.Content.ReadAsStringAsync().Result + "," + pick + "]}");
             var order = JObject.Parse(picked.Content.ReadAsStringAsync().Result);
             Assert.True(picked.StatusCode == HttpStatusCode.OK, order.ToString());
