@@ -31,6 +31,11 @@ namespace Backend.Tests
             Assert.True(HttpStatusCode.OK == details.StatusCode, details.Content.ReadAsStringAsync().Result);
             Assert.Contains("PPJW1-A1", JObject.Parse(details.Content.ReadAsStringAsync().Result).SelectToken("Childs[0].Properties[0]").ToString());
 
+            // The pick list scanned by its number; the transaction type comes back from the client as a number.
+            var scanned = Send("api/PickAndPAck/ScanPickList", "{\"ScannerData\":{\"RawData\":\"" + abs + "\"},\"BusinessItem\":" + Header(("TransactionWMS", (int)TransactionWMS.PickAndPack)) + "}");
+            Assert.True(HttpStatusCode.OK == scanned.StatusCode, scanned.Content.ReadAsStringAsync().Result);
+            Assert.Contains("PPJW1-A1", JObject.Parse(scanned.Content.ReadAsStringAsync().Result).SelectToken("Childs[0].Properties[0]").ToString());
+
             var none = Send("api/PickAndPack/picklists/all", Header(("TransactionWMS", (int)TransactionWMS.PickAndPack), ("CardCode", "PPJ-NOBODY")));
             Assert.NotEqual(HttpStatusCode.OK, none.StatusCode);
             Assert.Contains("Pick List is empty", none.Content.ReadAsStringAsync().Result);

@@ -7,8 +7,9 @@ namespace CylaLia.WebAPI.Model.BusinessItem
     public class BusinessProperty
     {
         public string Name { get; set; }
-        /// A whole number that fits into Int32 is kept as int (JSON bodies give long), as the callers read it.
-        public dynamic Value { get => value; set => this.value = value is long l && l >= int.MinValue && l <= int.MaxValue ? (int)l : value; }
+        /// A whole number that fits into Int32 is kept as int (JSON bodies give long), as the callers read it; the
+        /// transaction type is read as its enum (`TransactionWMS t = bi["TransactionWMS"]`), whatever number it was given as.
+        public dynamic Value { get => Name == "TransactionWMS" && value is int number ? (CylaLia.Tools.Documents.TransactionWMS)number : value; set => this.value = value is long l && l >= int.MinValue && l <= int.MaxValue ? (int)l : value; }
         private dynamic value;
         public PropertyDataType DataType { get; set; }
         public string FormatString { get; set; }
