@@ -176,6 +176,22 @@ namespace Backend.Tests
             Assert.Equal("5", Value(line["SubLines"].Single(), "Quantity"));
         }
 
+        /// A20: the item step a scanned item opens, filled with its quantity only, is taken onto the receipt (the view gives QuantityCatchWeight 0).
+        [Fact]
+        public void A20_AScannedItemsStepIsTakenWithItsQuantity()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('GRN-I1', 'Plain') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('GRN1', 'In') ON CONFLICT DO NOTHING;");
+            var doc = ServiceHost.Header(("TransactionWMS", (int)CylaLia.Tools.Documents.TransactionWMS.GoodsReceipt), ("WhsCode", "GRN1"));
+            using (var client = ServiceHost.Client(TokenWithDecoder()))
+            {
+                var item = JObject.Parse(client.PutAsync("api/GoodsReceipt/Scanner", new StringContent("{\"ScannerData\":{\"RawData\":\"GRN-I1\"},\"BusinessItem\":" + doc + "}", Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result)["DataBinding"]["Object"];
+                item["Header"].First(p => (string)p["Name"] == "Quantity")["Value"] = 3;
+                var line = Lines(client.PutAsync("api/GoodsReceipt/ProcessWorkflow", new StringContent("{\"BusinessItems\":[" + doc + "," + item + "]}", Encoding.UTF8, "application/json")).Result).Single();
+                Assert.Equal(new[] { "GRN-I1", "3" }, new[] { Value(line, "ItemCode"), Value(line, "Quantity") });
+            }
+        }
+
         /// A20: a receipt without base document takes scanned batches only with a batch number and a quantity.
         [Fact]
         public void A20_AReceivedItemNeedsABatchNumberAndAQuantity()
