@@ -269,7 +269,7 @@ namespace Backend.Tests
             Assert.Equal(2m, System.Convert.ToDecimal(TestDatabase.Scalar(@"SELECT ""OnHand"" FROM ""OITW"" WHERE ""ItemCode"" = 'RT9871A' AND ""WhsCode"" = 'RT01'")));
         }
 
-        /// A37: a scanned item of a delivery line (no batches) opens its return item, as does an item a new return takes without a delivery; an unknown code is refused.
+        /// A37: a scanned item of a delivery line (no batches) opens its return item, which takes its quantity onto the line, as does an item a new return takes without a delivery; an unknown code is refused.
         [Fact]
         public void A37_AScannedItemOpensItsReturnItem()
         {
@@ -283,7 +283,13 @@ namespace Backend.Tests
             {
                 string Scan(string code, string doc) => client.PutAsync("api/Return/Scanner", new StringContent("{\"ScannerData\":{\"RawData\":\"" + code + "\",\"ScannerValue\":\"" + code + "\"},\"BusinessItem\":" + doc + "}", Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
                 string[] Taken(string answer) => new[] { "ItemCode", "Type", "OpenQuantity" }.Select(n => (string)JObject.Parse(answer)["DataBinding"]["Object"]["Header"].First(p => (string)p["Name"] == n)["Value"]).ToArray();
-                Assert.Equal(new[] { "RT9891B", "None", "3" }, Taken(Scan("RT9891B", delivery)));
+                var scanned = Scan("RT9891B", delivery);
+                Assert.Equal(new[] { "RT9891B", "None", "3" }, Taken(scanned));
+                // The item step, filled with its quantity, is taken onto the delivery's line (the view gives StockQuantity 0).
+                var item = JObject.Parse(scanned)["DataBinding"]["Object"];
+                item["Header"].First(p => (string)p["Name"] == "Quantity")["Value"] = 2;
+                var taken = Lines(client.PutAsync("api/Return/ProcessWorkflow", new StringContent("{\"BusinessItems\":[" + delivery + "," + item + "]}", Encoding.UTF8, "application/json")).Result);
+                Assert.Equal("2", Value(taken.Single(l => Value(l, "ItemCode") == "RT9891B"), "Quantity"));
                 Assert.Equal(new[] { "RT9891A", "None", "0" }, Taken(Scan("RT9891A", header)));
                 Assert.Contains("Invalid barcode", Scan("RT-NONE", delivery));
             }
