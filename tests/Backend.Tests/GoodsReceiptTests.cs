@@ -320,7 +320,7 @@ namespace Backend.Tests
             Assert.Equal(6, double.Parse(Value(lines.Single(), "OpenQuantity")));
             Assert.Equal("List is empty. Items are not available", Put("api/ReturnPO/GetGRPOItemListLine/9862").Content.ReadAsStringAsync().Result);
 
-            // A scanned item of a receipt line opens its return item, which takes its first quantity (api/ReturnPO/DoAddNone).
+            // A scanned item of a receipt line opens its return item, which takes its first quantity (api/ReturnPO/DoAddNone) and then the quantity given.
             var doc = Put("api/ReturnPO/GetGRPOItemListLine/9861", ServiceHost.Header(("TransactionWMS", (int)CylaLia.Tools.Documents.TransactionWMS.ReturnPO))).Content.ReadAsStringAsync().Result;
             using (var client = ServiceHost.Client(TokenWithDecoder()))
             {
@@ -328,6 +328,9 @@ namespace Backend.Tests
                 var item = JObject.Parse(Send("api/ReturnPO/Scanner", "{\"ScannerData\":{\"RawData\":\"RP9861A\",\"ScannerValue\":\"RP9861A\"},\"BusinessItem\":" + doc + "}"))["DataBinding"]["Object"];
                 var taken = JObject.Parse(Send("api/ReturnPO/DoAddNone", item.ToString()));
                 Assert.Equal(new[] { "RP9861A", "6", "False" }, new[] { "ItemCode", "OpenQuantity", "EditNoneQty" }.Select(n => (string)taken["Header"].First(p => (string)p["Name"] == n)["Value"]).ToArray());
+                // Filled with its quantity, it is taken onto the receipt's line (the view gives StockQuantity and QuantityCatchWeight 0).
+                taken["Header"].First(p => (string)p["Name"] == "Quantity")["Value"] = 2;
+                Assert.Equal("2", Value(Lines(client.PutAsync("api/ReturnPO/ProcessWorkflow", new StringContent("{\"BusinessItems\":[" + doc + "," + taken + "]}", Encoding.UTF8, "application/json")).Result).Single(), "Quantity"));
             }
 
             // A batch line: what is still open is what its received batches hold in the warehouse.
