@@ -131,6 +131,24 @@ namespace Backend.Tests
             Assert.Equal("\"Invalid barcode\"", Scan("api/GoodsReceiptPO/Scanner", "GR-NOSUCH").Content.ReadAsStringAsync().Result);
         }
 
+        /// A18 without an order: the new receipt the workflow gives takes a scanned item's step with its quantity (the view gives BaseDocumentType 0, which the step casts to int).
+        [Fact]
+        public void A18_ANewReceiptTakesAScannedItem()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('GR-NEW1', 'Plain') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('GR01', 'Receipt') ON CONFLICT DO NOTHING;");
+            using (var client = ServiceHost.Client(TokenWithDecoder()))
+            {
+                string Send(string route, string body) => client.PutAsync(route, new StringContent(body, Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
+                var doc = JObject.Parse(client.GetAsync("api/workflows/NewGRPO?subMenuName=GoodsReceiptPOSubMenu").Result.Content.ReadAsStringAsync().Result)["DataBinding"]["Object"];
+                ((JArray)doc["Header"]).Add(JObject.FromObject(new { Name = "WhsCode", Value = "GR01" }));
+                var item = JObject.Parse(Send("api/GoodsReceiptPO/Scanner", "{\"ScannerData\":{\"RawData\":\"GR-NEW1\"},\"BusinessItem\":" + doc + "}"))["DataBinding"]["Object"];
+                item["Header"].First(p => (string)p["Name"] == "Quantity")["Value"] = 2;
+                doc = JObject.Parse(Send("api/GoodsReceiptPO/ProcessWorkflow", "{\"BusinessItems\":[" + doc + "," + item + "]}"));
+                Assert.Equal(new[] { "GR-NEW1", "2" }, new[] { "ItemCode", "Quantity" }.Select(n => Value(doc["Childs"][0]["Properties"].Single(), n)).ToArray());
+            }
+        }
+
         [Fact]
         public void A19_AutomaticStorageUnitsNeedTheSettingAWarehouseAndABinWhereBinsAreManaged()
         {
