@@ -131,7 +131,7 @@ namespace Backend.Tests
             Assert.Equal("\"Invalid barcode\"", Scan("api/GoodsReceiptPO/Scanner", "GR-NOSUCH").Content.ReadAsStringAsync().Result);
         }
 
-        /// A18 without an order: the new receipt the workflow gives takes a scanned item's step with its quantity (the view gives BaseDocumentType 0, which the step casts to int).
+        /// A18 without an order: the new receipt the workflow gives takes a scanned item's step with its quantity (the view gives BaseDocumentType 0, which the step casts to int); A19's wizard opens on it.
         [Fact]
         public void A18_ANewReceiptTakesAScannedItem()
         {
@@ -146,6 +146,8 @@ namespace Backend.Tests
                 item["Header"].First(p => (string)p["Name"] == "Quantity")["Value"] = 2;
                 doc = JObject.Parse(Send("api/GoodsReceiptPO/ProcessWorkflow", "{\"BusinessItems\":[" + doc + "," + item + "]}"));
                 Assert.Equal(new[] { "GR-NEW1", "2" }, new[] { "ItemCode", "Quantity" }.Select(n => Value(doc["Childs"][0]["Properties"].Single(), n)).ToArray());
+                // A19: the storage unit wizard opens on the receipt's lines of its warehouse.
+                Assert.Equal("SUWIZARD", (string)JObject.Parse(Send("api/su/newsu?selectedOption=1", doc.ToString()))["Uid"]);
             }
         }
 

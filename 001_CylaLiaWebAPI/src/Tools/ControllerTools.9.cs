@@ -27,7 +27,7 @@ namespace CylaLia.WebAPI.Tools
                 {
                     // Only base lines whose WhsCode matches the target warehouse are kept,
                     // ignoring case. A missing WhsCode key on a line will throw.
-                    foreach (SubBusinessItemContainer subBusinessItemContainer in Enumerable.Where<SubBusinessItemContainer>((IEnumerable<SubBusinessItemContainer>)((List<SubBusinessItem>)baseValue.Childs)[0].Properties, (Func<SubBusinessItemContainer, bool>)(prp => prp.Properties["WhsCode"].Equals((object)toValue["WhsCode"], StringComparison.InvariantCultureIgnoreCase))))
+                    foreach (SubBusinessItemContainer subBusinessItemContainer in Enumerable.Where<SubBusinessItemContainer>((IEnumerable<SubBusinessItemContainer>)((List<SubBusinessItem>)baseValue.Childs)[0].Properties, (Func<SubBusinessItemContainer, bool>)(prp => prp.Properties["WhsCode"].Equals(toValue["WhsCode"], StringComparison.InvariantCultureIgnoreCase))))
                     {
                         // Lines that are completed ("1") or whose item is not an inventory item
                         // are left out of the list.
