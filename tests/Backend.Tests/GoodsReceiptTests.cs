@@ -131,6 +131,26 @@ namespace Backend.Tests
             Assert.Equal("\"Invalid barcode\"", Scan("api/GoodsReceiptPO/Scanner", "GR-NOSUCH").Content.ReadAsStringAsync().Result);
         }
 
+        /// A18 without an order: the new receipt the workflow gives takes a scanned item's step with its quantity (the view gives BaseDocumentType 0, which the step casts to int); A19's wizard opens on it.
+        [Fact]
+        public void A18_ANewReceiptTakesAScannedItem()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('GR-NEW1', 'Plain') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('GR01', 'Receipt') ON CONFLICT DO NOTHING;");
+            using (var client = ServiceHost.Client(TokenWithDecoder()))
+            {
+                string Send(string route, string body) => client.PutAsync(route, new StringContent(body, Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
+                var doc = JObject.Parse(client.GetAsync("api/workflows/NewGRPO?subMenuName=GoodsReceiptPOSubMenu").Result.Content.ReadAsStringAsync().Result)["DataBinding"]["Object"];
+                ((JArray)doc["Header"]).Add(JObject.FromObject(new { Name = "WhsCode", Value = "GR01" }));
+                var item = JObject.Parse(Send("api/GoodsReceiptPO/Scanner", "{\"ScannerData\":{\"RawData\":\"GR-NEW1\"},\"BusinessItem\":" + doc + "}"))["DataBinding"]["Object"];
+                item["Header"].First(p => (string)p["Name"] == "Quantity")["Value"] = 2;
+                doc = JObject.Parse(Send("api/GoodsReceiptPO/ProcessWorkflow", "{\"BusinessItems\":[" + doc + "," + item + "]}"));
+                Assert.Equal(new[] { "GR-NEW1", "2" }, new[] { "ItemCode", "Quantity" }.Select(n => Value(doc["Childs"][0]["Properties"].Single(), n)).ToArray());
+                // A19: the storage unit wizard opens on the receipt's lines of its warehouse.
+                Assert.Equal("SUWIZARD", (string)JObject.Parse(Send("api/su/newsu?selectedOption=1", doc.ToString()))["Uid"]);
+            }
+        }
+
         [Fact]
         public void A19_AutomaticStorageUnitsNeedTheSettingAWarehouseAndABinWhereBinsAreManaged()
         {
@@ -174,6 +194,22 @@ namespace Backend.Tests
             var line = Lines(Put("api/GoodsReceipt/ProcessWorkflow", "{\"BusinessItems\":[" + placeholder + "," + Item("GRN-B1", 2) + "]}")).Single();
             Assert.Equal(5, double.Parse(Value(line, "Quantity")));
             Assert.Equal("5", Value(line["SubLines"].Single(), "Quantity"));
+        }
+
+        /// A20: the item step a scanned item opens, filled with its quantity only, is taken onto the receipt (the view gives QuantityCatchWeight 0).
+        [Fact]
+        public void A20_AScannedItemsStepIsTakenWithItsQuantity()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('GRN-I1', 'Plain') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('GRN1', 'In') ON CONFLICT DO NOTHING;");
+            var doc = ServiceHost.Header(("TransactionWMS", (int)CylaLia.Tools.Documents.TransactionWMS.GoodsReceipt), ("WhsCode", "GRN1"));
+            using (var client = ServiceHost.Client(TokenWithDecoder()))
+            {
+                var item = JObject.Parse(client.PutAsync("api/GoodsReceipt/Scanner", new StringContent("{\"ScannerData\":{\"RawData\":\"GRN-I1\"},\"BusinessItem\":" + doc + "}", Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result)["DataBinding"]["Object"];
+                item["Header"].First(p => (string)p["Name"] == "Quantity")["Value"] = 3;
+                var line = Lines(client.PutAsync("api/GoodsReceipt/ProcessWorkflow", new StringContent("{\"BusinessItems\":[" + doc + "," + item + "]}", Encoding.UTF8, "application/json")).Result).Single();
+                Assert.Equal(new[] { "GRN-I1", "3" }, new[] { Value(line, "ItemCode"), Value(line, "Quantity") });
+            }
         }
 
         /// A20: a receipt without base document takes scanned batches only with a batch number and a quantity.
@@ -253,7 +289,7 @@ namespace Backend.Tests
             Assert.Equal(2m, System.Convert.ToDecimal(TestDatabase.Scalar(@"SELECT ""OnHand"" FROM ""OITW"" WHERE ""ItemCode"" = 'RT9871A' AND ""WhsCode"" = 'RT01'")));
         }
 
-        /// A37: a scanned item of a delivery line (no batches) opens its return item, as does an item a new return takes without a delivery; an unknown code is refused.
+        /// A37: a scanned item of a delivery line (no batches) opens its return item, which takes its quantity onto the line, as does an item a new return takes without a delivery; an unknown code is refused.
         [Fact]
         public void A37_AScannedItemOpensItsReturnItem()
         {
@@ -267,7 +303,13 @@ namespace Backend.Tests
             {
                 string Scan(string code, string doc) => client.PutAsync("api/Return/Scanner", new StringContent("{\"ScannerData\":{\"RawData\":\"" + code + "\",\"ScannerValue\":\"" + code + "\"},\"BusinessItem\":" + doc + "}", Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
                 string[] Taken(string answer) => new[] { "ItemCode", "Type", "OpenQuantity" }.Select(n => (string)JObject.Parse(answer)["DataBinding"]["Object"]["Header"].First(p => (string)p["Name"] == n)["Value"]).ToArray();
-                Assert.Equal(new[] { "RT9891B", "None", "3" }, Taken(Scan("RT9891B", delivery)));
+                var scanned = Scan("RT9891B", delivery);
+                Assert.Equal(new[] { "RT9891B", "None", "3" }, Taken(scanned));
+                // The item step, filled with its quantity, is taken onto the delivery's line (the view gives StockQuantity 0).
+                var item = JObject.Parse(scanned)["DataBinding"]["Object"];
+                item["Header"].First(p => (string)p["Name"] == "Quantity")["Value"] = 2;
+                var taken = Lines(client.PutAsync("api/Return/ProcessWorkflow", new StringContent("{\"BusinessItems\":[" + delivery + "," + item + "]}", Encoding.UTF8, "application/json")).Result);
+                Assert.Equal("2", Value(taken.Single(l => Value(l, "ItemCode") == "RT9891B"), "Quantity"));
                 Assert.Equal(new[] { "RT9891A", "None", "0" }, Taken(Scan("RT9891A", header)));
                 Assert.Contains("Invalid barcode", Scan("RT-NONE", delivery));
             }
@@ -298,7 +340,7 @@ namespace Backend.Tests
             Assert.Equal(6, double.Parse(Value(lines.Single(), "OpenQuantity")));
             Assert.Equal("List is empty. Items are not available", Put("api/ReturnPO/GetGRPOItemListLine/9862").Content.ReadAsStringAsync().Result);
 
-            // A scanned item of a receipt line opens its return item, which takes its first quantity (api/ReturnPO/DoAddNone).
+            // A scanned item of a receipt line opens its return item, which takes its first quantity (api/ReturnPO/DoAddNone) and then the quantity given.
             var doc = Put("api/ReturnPO/GetGRPOItemListLine/9861", ServiceHost.Header(("TransactionWMS", (int)CylaLia.Tools.Documents.TransactionWMS.ReturnPO))).Content.ReadAsStringAsync().Result;
             using (var client = ServiceHost.Client(TokenWithDecoder()))
             {
@@ -306,6 +348,9 @@ namespace Backend.Tests
                 var item = JObject.Parse(Send("api/ReturnPO/Scanner", "{\"ScannerData\":{\"RawData\":\"RP9861A\",\"ScannerValue\":\"RP9861A\"},\"BusinessItem\":" + doc + "}"))["DataBinding"]["Object"];
                 var taken = JObject.Parse(Send("api/ReturnPO/DoAddNone", item.ToString()));
                 Assert.Equal(new[] { "RP9861A", "6", "False" }, new[] { "ItemCode", "OpenQuantity", "EditNoneQty" }.Select(n => (string)taken["Header"].First(p => (string)p["Name"] == n)["Value"]).ToArray());
+                // Filled with its quantity, it is taken onto the receipt's line (the view gives StockQuantity and QuantityCatchWeight 0).
+                taken["Header"].First(p => (string)p["Name"] == "Quantity")["Value"] = 2;
+                Assert.Equal("2", Value(Lines(client.PutAsync("api/ReturnPO/ProcessWorkflow", new StringContent("{\"BusinessItems\":[" + doc + "," + taken + "]}", Encoding.UTF8, "application/json")).Result).Single(), "Quantity"));
             }
 
             // A batch line: what is still open is what its received batches hold in the warehouse.
