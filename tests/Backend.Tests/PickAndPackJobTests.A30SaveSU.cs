@@ -9,11 +9,17 @@ namespace Backend.Tests
         public void A30_SaveSURecordsTheNewUnitOnThePickListAndRefusesOneWithoutCode()
         {
             int abs = PickAndPackTests.PickList("PPJ-I30", "PPJW30");
+            TestDatabase.Execute($@"INSERT INTO ""ORDR"" (""DocEntry"", ""DocNum"", ""ObjType"", ""CardCode"") VALUES ({abs}, {abs}, 17, 'PPJ-C30');
+                INSERT INTO ""RDR1"" (""DocEntry"", ""LineNum"", ""ObjType"", ""ItemCode"", ""Quantity"", ""OpenQty"", ""OpenInvQty"", ""WhsCode"") VALUES ({abs}, 0, 17, 'PPJ-I30', 5, 5, 5, 'PPJW30');
+                INSERT INTO ""PKL2"" (""AbsEntry"", ""PickEntry"", ""Pkl2LinNum"", ""ItemCode"", ""BinAbs"", ""RelQtty"") VALUES ({abs}, 0, 0, 'PPJ-I30', 0, 5);
+                INSERT INTO ""@CT_WMS_OSTU"" (""Code"", ""DocEntry"", ""U_Code"", ""U_WhsCode"", ""U_Status"") VALUES ('PPJ-S30', 930, 'PPJ-S30', 'PPJW30', 'O');");
             string Save(string suCode) => Send("api/pickandpack/savesu?printerName=", "{\"BusinessItems\":[" + Header(("BaseDocEntry", abs), ("BaseDocumentType", 17), ("PickAbsEntry", abs))
                 + "," + Header(("SUCode", suCode), ("SSCC", ""), ("CardCode", "PPJ-C30"), ("NetWgt", 0), ("GrossWgt", 0)) + "]}").Content.ReadAsStringAsync().Result;
 
             Assert.Contains("PPJ-S30", Save("PPJ-S30"));
             Assert.Equal(abs, TestDatabase.Scalar(@"SELECT ""U_TrnEntry"" FROM ""@CT_WMS_OSUA"" WHERE ""U_SUCode"" = 'PPJ-S30'"));
+            var list = Send($"api/pickandpack/picklists/details/{abs}", Header(("TransactionWMS", (int)CylaLia.Tools.Documents.TransactionWMS.PickAndPack)));
+            Assert.Contains("\"PPJ-S30\"", list.Content.ReadAsStringAsync().Result);
             Assert.Contains("Storage unit code is missing", Save(""));
         }
     }

@@ -74,7 +74,7 @@ namespace CylaLia.WMS.API.Services.SUAction
                     BaseDocumentType = g.Key.BaseDocumentType, PickAndPackLineNum = g.Key.PickAndPackLineNum, WhsCode = g.Key.WhsCode, SSCC = g.First().SSCC,
                     QuantityBaseUnit = g.Sum(a => a.QuantityBaseUnit), MaxQuantityBaseUnit = g.Max(a => a.MaxQuantityBaseUnit)
                 })
-                .Where(a => a.QuantityBaseUnit != 0 || a.ActionType == SuActionType.Create || a.ActionType == SuActionType.NewSU).ToList();
+                .Where(a => a.QuantityBaseUnit != 0 || a.ActionType == SuActionType.Create || a.ActionType == SuActionType.CreateNewSU).ToList();
 
         public void Cancel(StorageUnitAction action, WMSConnection conn) =>
             conn.ExecuteQuery(string.Format(CultureInfo.InvariantCulture, "UPDATE \"@CT_WMS_OSUA\" SET \"U_Status\" = 'C' WHERE \"Code\" = {0}", action.Code));
