@@ -1,3 +1,5 @@
+using System.Linq;
+using Newtonsoft.Json.Linq;
 using Xunit;
 using static Backend.Tests.ServiceHost;
 
@@ -11,8 +13,7 @@ namespace Backend.Tests
             int abs = PickAndPackTests.PickList("PPJ-I30", "PPJW30");
             TestDatabase.Execute($@"INSERT INTO ""ORDR"" (""DocEntry"", ""DocNum"", ""ObjType"", ""CardCode"") VALUES ({abs}, {abs}, 17, 'PPJ-C30');
                 INSERT INTO ""RDR1"" (""DocEntry"", ""LineNum"", ""ObjType"", ""ItemCode"", ""Quantity"", ""OpenQty"", ""OpenInvQty"", ""WhsCode"") VALUES ({abs}, 0, 17, 'PPJ-I30', 5, 5, 5, 'PPJW30');
-                INSERT INTO ""PKL2"" (""AbsEntry"", ""PickEntry"", ""Pkl2LinNum"", ""ItemCode"", ""BinAbs"", ""RelQtty"") VALUES ({abs}, 0, 0, 'PPJ-I30', 0, 5);
-                INSERT INTO ""@CT_WMS_OSTU"" (""Code"", ""DocEntry"", ""U_Code"", ""U_WhsCode"", ""U_Status"") VALUES ('PPJ-S30', 930, 'PPJ-S30', 'PPJW30', 'O');");
+                INSERT INTO ""PKL2"" (""AbsEntry"", ""PickEntry"", ""Pkl2LinNum"", ""ItemCode"", ""BinAbs"", ""RelQtty"") VALUES ({abs}, 0, 0, 'PPJ-I30', 0, 5)");
             string Save(string suCode) => Send("api/pickandpack/savesu?printerName=", "{\"BusinessItems\":[" + Header(("BaseDocEntry", abs), ("BaseDocumentType", 17), ("PickAbsEntry", abs))
                 + "," + Header(("SUCode", suCode), ("SSCC", ""), ("CardCode", "PPJ-C30"), ("NetWgt", 0), ("GrossWgt", 0)) + "]}").Content.ReadAsStringAsync().Result;
 
@@ -20,6 +21,13 @@ namespace Backend.Tests
             Assert.Equal(abs, TestDatabase.Scalar(@"SELECT ""U_TrnEntry"" FROM ""@CT_WMS_OSUA"" WHERE ""U_SUCode"" = 'PPJ-S30'"));
             var list = Send($"api/pickandpack/picklists/details/{abs}", Header(("TransactionWMS", (int)CylaLia.Tools.Documents.TransactionWMS.PickAndPack)));
             Assert.Contains("\"PPJ-S30\"", list.Content.ReadAsStringAsync().Result);
+            Assert.Equal("PPJ-C30", TestDatabase.Scalar(@"SELECT ""U_CardCode"" FROM ""@CT_WMS_OSTU"" WHERE ""U_Code"" = 'PPJ-S30'"));
+            var doc = JObject.Parse(list.Content.ReadAsStringAsync().Result);
+            doc["Header"] = JArray.FromObject(doc["Header"].Where(p => (string)p["Name"] != "EnableAreaCode").Append(JObject.FromObject(new { Name = "EnableAreaCode", Value = "PPJ-S30" })));
+            var line = JObject.Parse(Header(("ItemCode", "PPJ-I30"), ("WhsCode", "PPJW30"), ("WMSLineNum", 0), ("Type", "None"), ("Quantity", 2d), ("PreviousQuantity", 0d), ("DistNumber", ""), ("BinEnabled", false), ("BinAbsEntry", -1), ("StockQuantity", 10d)));
+            var scan = Send("api/pickandpack/updatepicklist", new JObject { ["BusinessItems"] = new JArray(doc, line) }.ToString());
+            Assert.True(scan.IsSuccessStatusCode, scan.Content.ReadAsStringAsync().Result);
+            Assert.Equal(2m, TestDatabase.Scalar(@"SELECT ""U_Quantity"" FROM ""@CT_WMS_OSUA"" WHERE ""U_SUCode"" = 'PPJ-S30' AND ""U_ItemCode"" = 'PPJ-I30'"));
             Assert.Contains("Storage unit code is missing", Save(""));
         }
     }

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using CylaLia.Base.SU;
 using CylaLia.Connection;
+using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WMS.API.Services.SUAction;
 using CylaLia.WMS.API.Services.SUAction.Options;
 using SAPbobsCOM;
@@ -47,6 +49,13 @@ namespace CylaLia.WMS.API.Services.PickAndPack
                     if (delta.PickAndPackEntry > 0 && delta.DeltaQuantity != 0)
                         PickAndPackFactory.GetPickAndPackDocumentService(conn, delta.PickAndPackEntry, options?.Translator)
                             .PushDelta(delta, conn, options?.DocumentsTools, options?.AllowPickListWithEmptyBinLocation ?? false);
+                    if (options is CreateSUOptions create)
+                    {
+                        var su = new LicensePlate();
+                        su["SUCode"] = delta.SUCode; su["SSCC"] = create.SSCC ?? ""; su["CardCode"] = create.CardCode ?? ""; su["WhsCode"] = delta.WhsCode ?? "";
+                        su["NetWgt"] = create.NetWgt; su["GrossWgt"] = create.GrossWgt;
+                        new SUManager(conn).SaveSU(su);
+                    }
                     var action = storageUnitActionTypeService.Add(ToAction(delta, ActionTypeOf(delta, options)), conn);
                     done.Add(new PickAndPackActivity { Delta = delta, StorageUnitActions = { action } });
                 }
