@@ -281,3 +281,5 @@ CREATE TABLE IF NOT EXISTS "@CT_PF_BOMSUB" ("Code" varchar(50) PRIMARY KEY, "U_B
 -- manufacturing add-on's configuration lines that give a warehouse (U_CT_WHSC) its document number (U_CT_DOCNUM) of an object type (U_CT_DOCTP).
 CREATE TABLE IF NOT EXISTS "OIGT" ("DocEntry" int, "FromWhsCod" varchar(8));
 CREATE TABLE IF NOT EXISTS "@CT_PF_CFG1" ("U_CT_WHSC" varchar(8), "U_CT_DOCTP" int, "U_CT_DOCNUM" varchar(50));
+-- The partner catalogue numbers (Substitute) of an item for a business partner, as the VDA part-number checks read them.
+CREATE TABLE IF NOT EXISTS "OSCN" ("ItemCode" varchar(50), "CardCode" varchar(15), "Substitute" varchar(50));

@@ -85,6 +85,11 @@ namespace Backend.Tests
             var saved = Send("api/VDA/savesuvda?suCode=PPJ-SU4", "{\"Header\":[{\"Name\":\"VDA1\",\"Value\":\"PPJ-L4\"}],\"LicensePlates\":[" + Header(("SUCode", "PPJ-SU4")) + "]}");
             var unit = JObject.Parse(saved.Content.ReadAsStringAsync().Result).SelectToken("LicensePlates[0]").ToString();
             Assert.Contains("PPJ-L4", unit);
+
+            TestDatabase.Execute(@"INSERT INTO ""OSCN"" (""ItemCode"", ""CardCode"", ""Substitute"") VALUES ('PPJ-I5', 'PPJ-C3', 'PPJ-P5')");
+            string Part(string vda) => Send("api/VDA/SUVDAValidationFirstItemCode", Header(("MnfCatalogNo1", vda), ("MnfCatalogNo2", vda), ("FirsItemCode", "PPJ-I5"), ("CardCode", "PPJ-C3"))).Content.ReadAsStringAsync().Result;
+            Assert.Contains("PPJ-P5", Part("PPJ-P5"));
+            Assert.Contains("VDA Part number doesn't match to the item", Part("PPJ-P6"));
         }
     }
 }
