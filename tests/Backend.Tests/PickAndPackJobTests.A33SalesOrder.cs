@@ -1,3 +1,6 @@
+using System.Linq;
+using CylaLia.WebAPI.Model.BusinessItem;
+using Newtonsoft.Json;
 using System.Net;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -18,6 +21,25 @@ namespace Backend.Tests
             Assert.True(HttpStatusCode.OK == res.StatusCode, text);
             Assert.Equal(new[] { "PSO-C1" }, Column(new JArray(JObject.Parse(text)), "CardCode"));
             Assert.Equal(new[] { "" }, Column(new JArray(JObject.Parse(text)), "IRCode"));
+        }
+
+        [Fact]
+        public void A33_TakingBoxesOffAPalletMovesTheirQuantityByItsPackInstruction()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""@CT_WMS_PKI1"" (""Code"", ""U_Count"", ""U_ContainerId"") VALUES ('PSO-PK2', 1, 'PSO-PAL'), ('PSO-PK2', 4, 'PSO-BOX'), ('PSO-PK2', 6, '')");
+            var row = new SubBusinessItemContainer();
+            row["SUCode"] = "PSO-SU2"; row["FullBoxesQty"] = 5; row["ItemCode"] = "PSO-I1";
+            var pallet = new LicensePlate();
+            pallet["SUCode"] = "PSO-SU2"; pallet["Attr1"] = "PSO-PK2";
+            var content = row.Clone() as SubBusinessItemContainer;
+            content["Quantity"] = 30d;
+            content.SubLines.Add(new SubBusinessItemContainer { Properties = { new BusinessProperty { Name = "Quantity", Value = 30d } } });
+            pallet.Childs.Add(new SubBusinessItem { Id = "Content", Properties = { content } });
+            var bi = new BusinessItem { WorkflowID = "PSO-WF2", Childs = { new SubBusinessItem { Id = "Items", Properties = { row } } }, LicensePlates = { pallet } };
+            var split = Send("api/packaging/rowAction/split?row=0&type=0&NumBoxes=2", JsonConvert.SerializeObject(bi));
+            string text = split.Content.ReadAsStringAsync().Result;
+            Assert.True(HttpStatusCode.OK == split.StatusCode, text);
+            Assert.Equal(new[] { 18d, 12d }, JObject.Parse(text).SelectTokens("LicensePlates[*].Childs[0].Properties[0].Properties[?(@.Name=='Quantity')].Value").Select(v => (double)v));
         }
     }
 }

@@ -12,6 +12,8 @@ CREATE TABLE IF NOT EXISTS "@CT_WMS_OCCT" (
 -- Packaging rules (003's packaging tab; the service reads the pack of a customer, ship-to and item).
 CREATE TABLE IF NOT EXISTS "@CT_WMS_OPCR" ("Code" varchar(50) PRIMARY KEY, "Name" varchar(100), "U_CardCode" varchar(15), "U_CardLocation" varchar(50),
     "U_ItemCode" varchar(50), "U_PackId" varchar(50), "U_LogBoxes" varchar(254));
+-- Packaging instructions' levels (Code the instruction): how many of the level below each holds, in which container.
+CREATE TABLE IF NOT EXISTS "@CT_WMS_PKI1" ("Code" varchar(50), "U_Count" numeric(19,6), "U_ContainerId" varchar(50));
 -- Barcode decoders (definition as the decoder editor saves it) and their assignments to users.
 CREATE TABLE IF NOT EXISTS "@CT_WMS_OBDC" ("Code" varchar(50) PRIMARY KEY, "Name" varchar(100), "U_Definition" text);
 CREATE TABLE IF NOT EXISTS "@CT_WMS_BDC1" ("Code" varchar(50) PRIMARY KEY, "Name" varchar(100), "U_DecoderCode" varchar(50), "U_UserCode" varchar(50));
