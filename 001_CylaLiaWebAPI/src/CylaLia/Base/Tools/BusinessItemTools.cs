@@ -234,6 +234,7 @@ namespace CylaLia.Base.Tools
                 "SystemBinPickDescriptor", "IntegralQuantity", "ManageType", "LineParentId", "LinePosition", "SelectionParentId", "Barcode", "DefaultMeasureUnitEnabled", "FullConversion" };
             for (int i = 0; i < names.Length; i++)
                 line[names[i]] = values[i];
+            line["OpenQuantity"] = 0d;
             c.Properties.Add(line);
             return line;
         }
