@@ -56,5 +56,34 @@ namespace Backend.Tests
                 Assert.Equal(new[] { "GI-SU-A|2", "GI-SU-B|1" }, offered.SelectToken("DataBinding.Object.Childs[0].Properties").Select(l => (string)l["Properties"].First(p => (string)p["Name"] == "ItemCode")["Value"] + "|" + (double)l["Properties"].First(p => (string)p["Name"] == "Quantity")["Value"]).ToArray());
             }
         }
+
+        [Fact]
+        public void A36_ScannedItemsNotYetOnTheIssueBecomeItsLinesAndAreIssuedWithABatchScannedWithItsQuantity()
+        {
+            TestDatabase.Execute(@"DELETE FROM ""OWHS"" WHERE ""WhsCode"" = 'GI3'; DELETE FROM ""OITM"" WHERE ""ItemCode"" IN ('GI-S1', 'GI-SB1'); DELETE FROM ""OITW"" WHERE ""WhsCode"" = 'GI3';
+                DELETE FROM ""OBTN"" WHERE ""ItemCode"" = 'GI-SB1'; DELETE FROM ""OBTQ"" WHERE ""ItemCode"" = 'GI-SB1';
+                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('GI3', 'Goods issue scans');
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManBtchNum"", ""CodeBars"") VALUES ('GI-S1', 'Plain item', 'N', NULL), ('GI-SB1', 'Batch item', 'Y', '09990000096015');
+                INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('GI-S1', 'GI3', 10), ('GI-SB1', 'GI3', 3);
+                INSERT INTO ""OBTN"" (""AbsEntry"", ""ItemCode"", ""SysNumber"", ""DistNumber"") VALUES (9631, 'GI-SB1', 1, 'GI-L3');
+                INSERT INTO ""OBTQ"" (""ItemCode"", ""SysNumber"", ""WhsCode"", ""MdAbsEntry"", ""Quantity"") VALUES ('GI-SB1', 1, 'GI3', 9631, 3);");
+            string doc = "{\"Header\":[" + P("WhsCode", "GI3") + "," + P("TransactionWMS", (int)CylaLia.Tools.Documents.TransactionWMS.GoodsIssue) + "," + P("Series", 60) + "],\"Childs\":[{\"Properties\":[]}]}";
+            using (var client = ServiceHost.Client(InventoryTransferTests.Login()))
+            {
+                JObject Put(string url, string body) => JObject.Parse(client.PutAsync(url, new StringContent(body, System.Text.Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
+                string V(JToken props, string name) => (string)props.First(p => (string)p["Name"] == name)["Value"];
+                // The plain item, scanned without a quantity, opens its issue-item step; the quantity entered there makes its line.
+                var step = (JObject)Put("api/goodsissue/scanner?scannerValue=GI-S1", doc)["DataBinding"]["Object"];
+                Assert.Equal("GI-S1|0", V(step["Header"], "ItemCode") + "|" + V(step["Header"], "WMSLineNum"));
+                step["Header"].First(p => (string)p["Name"] == "Quantity")["Value"] = 4;
+                doc = Put("api/goodsissue/processworkflow", "{\"BusinessItems\":[" + doc + "," + step + "]}").ToString();
+                // The batch item's GS1 code brings its batch and quantity: it is taken as a line at once.
+                var scanned = Put("api/goodsissue/scanner?scannerValue=" + System.Uri.EscapeDataString("]C10109990000096015302\u001d10GI-L3"), doc);
+                Assert.Equal(new[] { "GI-S1|4", "GI-SB1|2" }, scanned["Childs"][0]["Properties"].Select(l => V(l["Properties"], "ItemCode") + "|" + V(l["Properties"], "Quantity")));
+                Assert.Equal(HttpStatusCode.Created, client.PostAsync("api/goodsissue", new StringContent(scanned.ToString(), System.Text.Encoding.UTF8, "application/json")).Result.StatusCode);
+            }
+            Assert.Equal("GI-S1|4.000000,GI-SB1|2.000000", TestDatabase.Scalar(@"SELECT string_agg(""ItemCode"" || '|' || ""Quantity"", ',' ORDER BY ""ItemCode"") FROM ""IGE1"" WHERE ""WhsCode"" = 'GI3' AND ""DocEntry"" = (SELECT MAX(""DocEntry"") FROM ""IGE1"" WHERE ""WhsCode"" = 'GI3')"));
+            Assert.Equal(1m, TestDatabase.Scalar(@"SELECT ""Quantity"" FROM ""OBTQ"" WHERE ""ItemCode"" = 'GI-SB1'"));
+        }
     }
 }

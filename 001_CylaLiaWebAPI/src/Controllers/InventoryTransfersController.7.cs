@@ -118,11 +118,12 @@ namespace CylaLia.WebAPI.Controllers
             int binAbs = item.GetValue("FromBinEnabled", false) ? item.GetValue("BinAbs", -1) : -1;
             double numPerMsr = line.GetValue("NumPerMsr", 1d);
             var transaction = BusinessItemTools.GetTransactionWMS(value);
+            double lineQty = line.GetValue("Quantity", 0d);
             if (serials != null)
                 serials.ForEach(serial => transaction.AddSubLineFromScan(conn, line, "", 1, binAbs, serial));
             else if (!transaction.AddSubLineFromScan(conn, line, item.GetValue("DistNumber", ""), qty, binAbs) && binAbs > 0)
                 BusinessItemTools.ModifyLineBinAllocations(line, qty, binAbs, -1);
-            line["Quantity"] = line.GetValue("Quantity", 0d) + qty;
+            line["Quantity"] = lineQty + qty;
             line["QuantityBaseUnits"] = line.GetValue("QuantityBaseUnits", 0d) + qty * numPerMsr;
             line.SetPickNumer(qty, qty);
             new HelperQty(value, line.Properties, conn, itemCode, wmsLineNum, value.LicensePlates).SetQuantityProperty();

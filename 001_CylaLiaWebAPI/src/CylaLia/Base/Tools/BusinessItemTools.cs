@@ -170,12 +170,13 @@ namespace CylaLia.Base.Tools
             line["StockStatus"] = stock >= quantity ? 1 : 0;
         }
 
-        /// Adds the scanned batch (or serial) quantity to the line's sub line and, in a bin, to its bin allocation; false without a batch or serial.
+        /// Adds the scanned batch (or serial) quantity to the line's sub line and its Quantity and, in a bin, to its bin allocation; false without a batch or serial.
         public static bool AddSubLineFromScan(this TransactionWMS transactionWMS, WMSConnection conn, SubBusinessItemContainer line, string distNumber, double qty, int binAbs,
             string serial = "", double uomFactor = 1, params object[] more)
         {
             string number = string.IsNullOrEmpty(distNumber) ? serial : distNumber;
             if (!AddSubLineFromScanForReceipt(conn, line, number, qty)) return false;
+            line["Quantity"] = line.GetValue("Quantity", 0d) + qty;
             if (binAbs > 0)
             {
                 var sub = line.SubLines.First(s => string.Equals(s.GetValue<string>("DistNumber"), number, System.StringComparison.InvariantCultureIgnoreCase));
