@@ -26,7 +26,7 @@ namespace Microsoft.Owin.Hosting
             catch
             {
                 // A failed start stops what the pipeline already started (Hangfire's server), as the host's disposal would.
-                foreach (var started in app.Properties.Values.OfType<IDisposable>()) started.Dispose();
+                StopStarted(app);
                 throw;
             }
             var listener = new HttpListener();
@@ -46,8 +46,14 @@ namespace Microsoft.Owin.Hosting
             public void Dispose()
             {
                 listener.Close();
-                foreach (var started in app.Properties.Values.OfType<IDisposable>()) started.Dispose();
+                StopStarted(app);
             }
+        }
+
+        /// Stops what the pipeline started (Hangfire's server).
+        private static void StopStarted(AppBuilder app)
+        {
+            foreach (var started in app.Properties.Values.OfType<IDisposable>()) started.Dispose();
         }
 
         private static async Task Serve(HttpListener listener, AppBuilder app)
