@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using CylaLia.Base.SU;
 using CylaLia.Connection;
-using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WMS.API.Services.SUAction;
 using CylaLia.WMS.API.Services.SUAction.Options;
 using SAPbobsCOM;
@@ -51,7 +50,7 @@ namespace CylaLia.WMS.API.Services.PickAndPack
                             .PushDelta(delta, conn, options?.DocumentsTools, options?.AllowPickListWithEmptyBinLocation ?? false);
                     if (options is CreateSUOptions create)
                     {
-                        var su = new LicensePlate();
+                        var su = SUTools.GetEmptyStorageUnit();
                         su["SUCode"] = delta.SUCode; su["SSCC"] = create.SSCC ?? ""; su["CardCode"] = create.CardCode ?? ""; su["WhsCode"] = delta.WhsCode ?? "";
                         su["NetWgt"] = create.NetWgt; su["GrossWgt"] = create.GrossWgt;
                         new SUManager(conn).SaveSU(su);
