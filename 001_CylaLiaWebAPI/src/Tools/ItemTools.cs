@@ -33,10 +33,12 @@ namespace CylaLia.WebAPI.Tools
                 item.AddMessage(BusinessItem.ErrorsGroup, "No item (GTIN) in the GS1 barcode " + scan);
                 return item;
             }
+            // The GTIN also without its leading zeros, unless it is only zeros.
+            string shortGtin = gtin.TrimStart('0');
             var found = connection.ExecuteMultiFieldQuery(
                 "SELECT T0.\"ItemCode\", T0.\"ItemName\" FROM \"OITM\" T0 WHERE T0.\"CodeBars\" = @p0 OR T0.\"CodeBars\" = @p1 " +
                 "OR T0.\"ItemCode\" IN (SELECT B.\"ItemCode\" FROM \"OBCD\" B WHERE B.\"BcdCode\" = @p0 OR B.\"BcdCode\" = @p1) ORDER BY T0.\"ItemCode\"",
-                WMSConnection.Args(gtin, gtin.TrimStart('0') == "" ? gtin : gtin.TrimStart('0')));
+                WMSConnection.Args(gtin, shortGtin.Length > 0 ? shortGtin : gtin));
             string itemCode = found?.GetValue<string>("ItemCode");
             if (string.IsNullOrEmpty(itemCode))
             {
