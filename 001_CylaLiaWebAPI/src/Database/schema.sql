@@ -80,6 +80,10 @@ CREATE TABLE IF NOT EXISTS "@CT_SR_OSDO" ("DocEntry" integer PRIMARY KEY, "DocNu
 CREATE TABLE IF NOT EXISTS "@CT_SR_OSDB" ("Code" varchar(50) PRIMARY KEY, "Name" varchar(100), "U_BaseEntry" integer, "U_ItemCode" varchar(50), "U_DistNumber" varchar(100), "U_Quantity" numeric(19,6));
 CREATE TABLE IF NOT EXISTS "@CT_SR_OSMD" ("Code" varchar(50) PRIMARY KEY, "Name" varchar(100), "U_SN" varchar(100), "U_ItemCode" varchar(50), "U_DistNumber" varchar(100),
     "U_LStatus" integer, "U_WhsCode" varchar(8), "U_BinCode" varchar(228), "U_SSCC" varchar(50));
+-- Its transactions (a posted document's serials, U_ObjType/U_DocEntry the document), as its Service Layer resource SerializationTransactions keeps them.
+CREATE TABLE IF NOT EXISTS "@CT_SR_OSTR" ("DocEntry" serial PRIMARY KEY, "U_DocEntry" integer, "U_ObjType" varchar(20), "U_UserSign" integer);
+CREATE TABLE IF NOT EXISTS "@CT_SR_STR1" ("DocEntry" integer, "LineId" integer, "U_LineNum" integer, "U_ItemCode" varchar(50), "U_WhsCode" varchar(8), "U_SN" varchar(100),
+    PRIMARY KEY ("DocEntry", "LineId"));
 -- it
 -- Rows selected for a bin-to-bin move of storage units (U_CT_WMS_Selected 'S'): item ("Object"), unit (U_CT_WMS_AbsEntry), batch/serial, quantity, bins.
 CREATE TABLE IF NOT EXISTS "@CT_WMS_OWSP" ("Code" varchar(50) PRIMARY KEY, "Name" varchar(100), "Object" varchar(50), "U_CT_WMS_AbsEntry" integer,

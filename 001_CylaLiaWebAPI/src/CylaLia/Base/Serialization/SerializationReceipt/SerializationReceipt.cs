@@ -4,6 +4,8 @@ using System.Linq;
 using CylaLia.Barcode.Decoder;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Extensions.Warehouse;
+using CylaLia.Base.Serialization.Extensions;
+using CylaLia.Base.ServiceLayer;
 using CylaLia.Base.Serialization.SerializationVerification;
 using CylaLia.Base.Session;
 using CylaLia.BaseLayer.DI;
@@ -141,6 +143,13 @@ namespace CylaLia.Base.Serialization.SerializationReceipt
                 if (conn.InTransaction) conn.EndTransaction(BoWfTransOpt.wf_RollBack);
                 throw;
             }
+            // The serials of the received batches, from the add-on's master data, are posted as the receipt's serialization transaction.
+            int receiptEntry = int.Parse(conn.Company.GetNewObjectKey());
+            var sl = ServiceLayerConnection.GetSericeLayerConnection(conn, session);
+            var serials = batches.SelectMany(b => SerializationExtensions.Manager.SerializationDataForItem(sl, b.GetValue<string>("ItemCode"), "", new Dictionary<string, string> { ["10"] = b.GetValue<string>("DistNumber") }))
+                .Select(s => new SimpleBusinessItem { ["ItemCode"] = s.U_ItemCode, ["WhsCode"] = whsCode, ["SerialNumber"] = s.Code }).ToList();
+            SerializationExtensions.Manager.PostSerializationData(sl, new BusinessItem(), serials, receiptEntry, ((int)(goodsReceipt ? BoObjectTypes.oInventoryGenEntry : BoObjectTypes.oPurchaseDeliveryNotes)).ToString(),
+                conn.ExecuteScalar<int>("SELECT \"USERID\" FROM \"OUSR\" WHERE \"USER_CODE\" = @p0", Args(conn.UserName)));
         }
     }
 }
