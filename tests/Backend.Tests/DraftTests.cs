@@ -24,6 +24,22 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void DraftListOfTheReceiptViewsShowsTheirDocumentsDrafts()
+        {
+            TestDatabase.Execute(@"DELETE FROM ""ODRF"" WHERE ""DocEntry"" IN (952011, 952012);
+                INSERT INTO ""ODRF"" (""DocEntry"", ""DocNum"", ""ObjType"", ""DocStatus"", ""CardCode"") VALUES (952011, 952011, 20, 'O', 'A52-R'), (952012, 952012, 59, 'O', 'A52-R')");
+            var client = Client(Token.Value);
+            string[] Drafts(string view, string subMenu)
+            {
+                var item = Newtonsoft.Json.Linq.JObject.Parse(client.GetAsync("api/workflows/" + view + "?subMenuName=" + subMenu).Result.Content.ReadAsStringAsync().Result)["DataBinding"]["Object"];
+                var rows = Put(client, "api/Drafts/GetDraftList?pageSize=1000", item.ToString());
+                return Column(rows, "DocEntry").Zip(Column(rows, "CardCode"), (e, c) => c == "A52-R" ? e : null).Where(e => e != null).ToArray();
+            }
+            Assert.Equal(new[] { "952011" }, Drafts("DraftGRPO", "GoodsReceiptPOSubMenu"));
+            Assert.Equal(new[] { "952012" }, Drafts("GoodsReceiptFromDraft", "GoodsReceiptSubMenu"));
+        }
+
+        [Fact]
         public void DraftOfAGoodsReceiptIsSavedWithItsLinesAndAnInactiveItemIsRefused()
         {
             var client = Client(Token.Value);

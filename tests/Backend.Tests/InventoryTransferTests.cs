@@ -107,6 +107,24 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void A24_TheRequestViewListsTheOpenRequestsTheTransferDraftsAndTheTransferSeries()
+        {
+            TestDatabase.Execute(@"DELETE FROM ""OWTQ"" WHERE ""DocEntry"" IN (9601, 9602, 9603); DELETE FROM ""ODRF"" WHERE ""DocEntry"" IN (9601, 9602); DELETE FROM ""NNM1"" WHERE ""Series"" = 9601;
+                INSERT INTO ""OWTQ"" (""DocEntry"", ""DocNum"", ""ObjType"", ""DocStatus"", ""Filler"", ""ToWhsCode"") VALUES (9601, 9601, 1250000001, 'O', 'RQA', 'RQB'), (9602, 9602, 1250000001, 'O', 'RQA', 'RQB'), (9603, 9603, 1250000001, 'C', 'RQA', 'RQB');
+                INSERT INTO ""ODRF"" (""DocEntry"", ""DocNum"", ""ObjType"", ""DocStatus"", ""Filler"") VALUES (9601, 9601, 67, 'O', 'RQA'), (9602, 9602, 59, 'O', 'RQA');
+                INSERT INTO ""USR3"" (""UserLink"", ""PermId"", ""Permission"") VALUES (1, '218', '1') ON CONFLICT DO NOTHING;
+                INSERT INTO ""NNM1"" (""Series"", ""ObjectCode"", ""SeriesName"", ""GroupCode"", ""Locked"") VALUES (9601, '67', 'RQ-67', 1, 'N');");
+            using (var client = ServiceHost.Client(ServiceHost.Register()))
+            {
+                string view = Newtonsoft.Json.Linq.JObject.Parse(client.GetAsync("api/workflows/FromTransferRequest?subMenuName=InventoryTransferSubMenu").Result.Content.ReadAsStringAsync().Result)["DataBinding"]["Object"].ToString();
+                string[] List(string route, string name) => ServiceHost.Column(ServiceHost.Put(client, route + "?pageSize=1000", view), name);
+                Assert.Equal(new[] { "9601", "9602" }, List("api/Inventorytransfers/ListTransferRequests", "DocEntry").Where(e => e.StartsWith("960")).ToArray());
+                Assert.Equal(new[] { "9601" }, List("api/Drafts/GetDraftList", "DocEntry").Where(e => e.StartsWith("960")).ToArray());
+                Assert.Contains("RQ-67", List("api/documentseries/GetDocumentSeries", "SeriesName"));
+            }
+        }
+
+        [Fact]
         public void A21_ARequestIsBuiltLineByLineAndWrittenToOWTQ()
         {
             var token = Login();

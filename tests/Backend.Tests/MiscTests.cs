@@ -150,6 +150,23 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void DocumentSeriesOfTheReceiptViewsAreTheirDocumentsSeries()
+        {
+            var client = ServiceHost.Client(Token.Value);
+            TestDatabase.Execute(@"DELETE FROM ""NNM1"" WHERE ""Series"" IN (954001, 954002);
+                INSERT INTO ""USR3"" (""UserLink"", ""PermId"", ""Permission"") VALUES (1, '218', '1') ON CONFLICT DO NOTHING;
+                INSERT INTO ""NNM1"" (""Series"", ""ObjectCode"", ""SeriesName"", ""GroupCode"", ""Locked"") VALUES (954001, '59', 'A54-GR', 1, 'N'), (954002, '20', 'A54-GRPO', 1, 'N');");
+            string[] Series(string view, string subMenu)
+            {
+                var item = JObject.Parse(client.GetAsync("api/workflows/" + view + "?subMenuName=" + subMenu).Result.Content.ReadAsStringAsync().Result)["DataBinding"]["Object"];
+                var rows = JArray.Parse(client.PutAsync("api/documentseries/GetDocumentSeries?pageSize=1000", new StringContent(item.ToString(), Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
+                return ServiceHost.Column(rows, "SeriesName").Where(n => n.StartsWith("A54-")).ToArray();
+            }
+            Assert.Equal(new[] { "A54-GR" }, Series("NewGoodsReceipt", "GoodsReceiptSubMenu"));
+            Assert.Equal(new[] { "A54-GRPO" }, Series("NewGRPO", "GoodsReceiptPOSubMenu"));
+        }
+
+        [Fact]
         public void DimensionListsValidActiveCentresAndSaveCopiesTheChosenOnesIntoTheDocument()
         {
             var client = ServiceHost.Client(Token.Value);

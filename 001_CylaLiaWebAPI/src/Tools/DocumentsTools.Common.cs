@@ -22,6 +22,7 @@ namespace CylaLia.WebAPI.Tools
                 switch (transactionWMS)
                 {
                     case TransactionWMS.StandardDocument:
+                    case TransactionWMS.GoodsReceiptPO:
                         return ((int)BoObjectTypes.oPurchaseDeliveryNotes).ToString();
                     case TransactionWMS.ARInvoiceCorrection:
                         return ((int)BoObjectTypes.oReturns).ToString();
@@ -29,6 +30,7 @@ namespace CylaLia.WebAPI.Tools
                         return ((int)BoObjectTypes.oPurchaseReturns).ToString();
                     
                     case TransactionWMS.DeliveryNotes:
+                    case TransactionWMS.InventoryTransfer:
                         return ((int)BoObjectTypes.oStockTransfer).ToString();
                     
                     case TransactionWMS.PurchaseDeliveryNote:
@@ -43,6 +45,7 @@ namespace CylaLia.WebAPI.Tools
                     case TransactionWMS.TransferDraft:
                     case TransactionWMS.StockTransfer:
                     case TransactionWMS.StandardDocumentCancellation:
+                    case TransactionWMS.GoodsReceipt:
                         return ((int)BoObjectTypes.oInventoryGenEntry).ToString();
                     
                     case TransactionWMS.ReceiptFromProduction:
