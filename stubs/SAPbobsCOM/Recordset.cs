@@ -25,11 +25,27 @@ namespace SAPbobsCOM
             Rows.AddRange(rows);
         }
 
-        public void DoQuery(string QueryStr) => company.Query(() => Run(LimitForTop(QueryStr)));
+        public void DoQuery(string QueryStr) => company.Query(() => Run(ResultSetCall(LimitForTop(QueryStr))));
 
         /// <summary>The stand-in's form for values as parameters: @name in the SQL, the value under name.</summary>
         public void DoQuery(string QueryStr, IDictionary<string, object> parameters) =>
             company.Query(() => Run(LimitForTop(QueryStr), System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(parameters ?? new Dictionary<string, object>(), p => (p.Key, p.Value)))));
+
+        private static readonly Regex call = new Regex(@"^\s*CALL\s+(""([^""]+)""|(\w+))\s*\((.*)\)\s*;?\s*$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+
+        /// <summary>A CALL of a procedure that gives a result set, as the database has it: PostgreSQL's form of such a procedure is a
+        /// set-returning function (its CALL gives at most one row), whose rows a SELECT gives.</summary>
+        private string ResultSetCall(string sql)
+        {
+            var m = call.Match(sql);
+            if (!m.Success)
+                return sql;
+            string name = m.Groups[2].Success ? m.Groups[2].Value : m.Groups[3].Value.ToLowerInvariant();
+            using (var cmd = company.Command(@"SELECT COUNT(*) FROM pg_proc WHERE proname = @n AND proretset", ("n", name)))
+                if (Convert.ToInt64(cmd.ExecuteScalar()) == 0)
+                    return sql;
+            return "SELECT * FROM " + m.Groups[1].Value + "(" + m.Groups[4].Value + ")";
+        }
 
         private static readonly Regex top = new Regex(@"\bSELECT(\s+DISTINCT)?\s+TOP\s*\(?\s*(\d+)\s*\)?\s", RegexOptions.IgnoreCase);
 

@@ -181,6 +181,8 @@ CREATE TABLE IF NOT EXISTS "@CT_PF_IDT1" ("Code" varchar(50), "LineId" int, "U_P
 -- it
 -- Source and target bins of transfer-request lines (read when a transfer takes the request's lines).
 ALTER TABLE "WTQ1" ADD COLUMN IF NOT EXISTS "U_FromBinCode" varchar(228), ADD COLUMN IF NOT EXISTS "U_ToBinCode" varchar(228);
+-- The manufacturing order (U_DocEntry) and its line (U_LineNum) a transfer-request line was made for (a request from an order fills them).
+ALTER TABLE "WTQ1" ADD COLUMN IF NOT EXISTS "U_DocEntry" int, ADD COLUMN IF NOT EXISTS "U_LineNum" int;
 -- misc
 -- Employees (their ERP user) and the user's label printer (a user field).
 CREATE TABLE IF NOT EXISTS "OHEM" ("empID" int PRIMARY KEY, "userId" int, "firstName" varchar(50), "lastName" varchar(50));

@@ -156,6 +156,43 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void A21_ARequestFromAManufacturingOrderTakesTheOrdersLinesWithAndWithoutTheAddOn()
+        {
+            Stock("MR-LEG", "MRS", "MRP", 30);
+            Stock("MR-TOP", "MRS", "MRP", 30);
+            TestDatabase.Execute(@"DELETE FROM ""OWOR"" WHERE ""DocEntry"" = 8101; DELETE FROM ""WOR1"" WHERE ""DocEntry"" = 8101;
+                DELETE FROM ""@CT_PF_OMOR"" WHERE ""DocEntry"" = 8101; DELETE FROM ""@CT_PF_MOR1"" WHERE ""DocEntry"" = 8101;
+                INSERT INTO ""OWOR"" (""DocEntry"", ""DocNum"", ""Status"", ""ItemCode"", ""PlannedQty"") VALUES (8101, 8101, 'R', 'MR-TABLE', 5);
+                INSERT INTO ""WOR1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""PlannedQty"", ""wareHouse"") VALUES (8101, 0, 'MR-LEG', 20, 'MRP'), (8101, 1, 'MR-TOP', 5, 'MRP');
+                INSERT INTO ""@CT_PF_OMOR"" (""DocEntry"", ""DocNum"", ""U_Status"", ""U_ItemCode"", ""U_PlannedQty"") VALUES (8101, 8101, 'RL', 'MR-TABLE', 5);
+                INSERT INTO ""@CT_PF_MOR1"" (""DocEntry"", ""LineId"", ""U_LineNum"", ""U_ItemCode"", ""U_WhsCode"", ""U_PlannedQty"") VALUES (8101, 1, 0, 'MR-LEG', 'MRP', 20), (8101, 2, 1, 'MR-TOP', 'MRP', 5);");
+            void RequestFromOrder()
+            {
+                using (var client = ServiceHost.Client(Login()))
+                {
+                    string Scan(string route, string code, string item) => client.PutAsync(route, new StringContent("{\"ScannerData\":{\"RawData\":\"" + code + "\",\"ScannerValue\":\"" + code + "\"},\"BusinessItem\":"
+                        + item + "}", System.Text.Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
+                    var view = Newtonsoft.Json.Linq.JObject.Parse(client.GetAsync("api/workflows/TransferRequestFromMor?subMenuName=TransferRequestSubMenu").Result.Content.ReadAsStringAsync().Result)["DataBinding"]["Object"];
+                    var doc = Scan("api/InventoryTransferRequest/ScannerMor", "8101", view.ToString());
+                    string V(Newtonsoft.Json.Linq.JToken line, string name) => (string)line["Properties"].First(p => (string)p["Name"] == name)["Value"];
+                    Assert.Equal(new[] { "MR-LEG 20 MRP", "MR-TOP 5 MRP" }, Newtonsoft.Json.Linq.JObject.Parse(doc)["Childs"][0]["Properties"].Select(l => V(l, "ItemCode") + " " + V(l, "Quantity") + " " + V(l, "ToWhsCode")).ToArray());
+                    var picked = Newtonsoft.Json.Linq.JObject.Parse(doc);
+                    ((Newtonsoft.Json.Linq.JArray)picked["Header"]).Add(Newtonsoft.Json.Linq.JObject.FromObject(new { Name = "WhsCode", Value = "MRS" })); // the warehouse picked on the form
+                    doc = client.PutAsync("api/InventoryTransferRequest/SelectFromWhs", new StringContent(picked.ToString(), System.Text.Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
+                    var posted = client.PostAsync("api/InventoryTransferRequest", new StringContent(doc, System.Text.Encoding.UTF8, "application/json")).Result;
+                    Assert.True(HttpStatusCode.Created == posted.StatusCode, posted.Content.ReadAsStringAsync().Result);
+                }
+                Assert.Equal("MR-LEG 20.000000 MRS MRP, MR-TOP 5.000000 MRS MRP", TestDatabase.Scalar(@"SELECT STRING_AGG(""ItemCode"" || ' ' || ""Quantity"" || ' ' || ""FromWhsCod"" || ' ' || ""WhsCode"", ', ' ORDER BY ""LineNum"")
+                    FROM ""WTQ1"" WHERE ""DocEntry"" = (SELECT MAX(""DocEntry"") FROM ""WTQ1"" WHERE ""ItemCode"" = 'MR-TOP')"));
+            }
+            RequestFromOrder();
+            // With the manufacturing add-on its order's lines.
+            TestDatabase.Execute(@"INSERT INTO ""OUTB"" (""TableName"") VALUES ('CT_PF_OMOR') ON CONFLICT DO NOTHING; UPDATE ""WOR1"" SET ""ItemCode"" = 'MR-NONE' WHERE ""DocEntry"" = 8101");
+            try { RequestFromOrder(); }
+            finally { TestDatabase.Execute(@"DELETE FROM ""OUTB"" WHERE ""TableName"" = 'CT_PF_OMOR'"); }
+        }
+
+        [Fact]
         public void ExistingSUAddedToATransferBringsItsSelectedLinesAndRefusesNoneSelected()
         {
             ServiceHost.Register();

@@ -89,3 +89,19 @@ CREATE TABLE IF NOT EXISTS "@CT_WMS_OWSP" ("Code" varchar(50) PRIMARY KEY, "Name
 -- addon
 -- The add-on's web API configuration that the process manager's query reads (ValuesController).
 CREATE TABLE IF NOT EXISTS "@CT_NG_CONFIG" ("Code" varchar(50) PRIMARY KEY, "Name" varchar(100));
+-- xfer
+-- The lines of a production order (CT_WMS_RequestFromMorSAP) or of the add-on's manufacturing order (CT_WMS_RequestFromMorPF) that no
+-- transfer-request line was made for yet, to request to their warehouse (WhsCode); called as CALL "..."(DocEntry), they give rows, so
+-- PostgreSQL has them as set-returning functions.
+CREATE OR REPLACE FUNCTION "CT_WMS_RequestFromMorSAP"(integer) RETURNS TABLE ("ItemCode" varchar, "ItemName" varchar, "Quantity" numeric,
+    "WhsCode" varchar, "MorLineNum" integer, "UoM" varchar, "WMSLineNum" integer) LANGUAGE sql AS $$
+    SELECT L."ItemCode", I."ItemName", L."PlannedQty", L."wareHouse", L."LineNum", I."InvntryUom", L."LineNum"
+    FROM "WOR1" L JOIN "OITM" I ON I."ItemCode" = L."ItemCode"
+    WHERE L."DocEntry" = $1 AND NOT EXISTS (SELECT 1 FROM "WTQ1" R WHERE R."U_DocEntry" = $1 AND R."U_LineNum" = L."LineNum")
+    ORDER BY L."LineNum" $$;
+CREATE OR REPLACE FUNCTION "CT_WMS_RequestFromMorPF"(integer) RETURNS TABLE ("ItemCode" varchar, "ItemName" varchar, "Quantity" numeric,
+    "WhsCode" varchar, "MorLineNum" integer, "UoM" varchar, "WMSLineNum" integer) LANGUAGE sql AS $$
+    SELECT L."U_ItemCode", I."ItemName", L."U_PlannedQty", L."U_WhsCode", L."U_LineNum", I."InvntryUom", L."U_LineNum"
+    FROM "@CT_PF_MOR1" L JOIN "OITM" I ON I."ItemCode" = L."U_ItemCode"
+    WHERE L."DocEntry" = $1 AND NOT EXISTS (SELECT 1 FROM "WTQ1" R WHERE R."U_DocEntry" = $1 AND R."U_LineNum" = L."U_LineNum")
+    ORDER BY L."U_LineNum" $$;
