@@ -323,6 +323,9 @@ namespace SAPbobsCOM
             bool isDoc = bo is Documents || bo is StockTransfer;
             if (isDoc)
                 PrepareDocument(bo);
+            // The ERP adds no document without lines.
+            if (isDoc && !(bo.R.Kids.TryGetValue("Lines", out var lines) && ((Lines)lines).All.Any(r => !r.IsEmpty)))
+                throw new StoreException(-5002, "Document must contain at least one line");
             Write(bo, table, key);
             if (isDoc && StockMoving(bo))
                 MoveStock(bo);

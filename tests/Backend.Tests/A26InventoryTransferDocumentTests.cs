@@ -27,6 +27,11 @@ namespace Backend.Tests
         public void CreateInventoryTransferPostsANonInteractiveStockTransferAndMovesTheStock()
         {
             InventoryTransferTests.Stock("A26-I1", "A26-A", "A26-B", 10);
+            // A detail without a DistNumber adds no line: the ERP refuses a transfer without lines, and nothing is written.
+            var last = TestDatabase.Scalar(@"SELECT MAX(""DocEntry"") FROM ""OWTR""");
+            var refused = Post("Documents/InventoryTransfer/CreateInventoryTransfer", Transfer("A26-I1", "A26-A", "A26-B", 4, false).Replace(@",""DistNumber"":""""", ""));
+            Assert.Contains("Document must contain at least one line", refused.Content.ReadAsStringAsync().Result);
+            Assert.Equal(last, TestDatabase.Scalar(@"SELECT MAX(""DocEntry"") FROM ""OWTR"""));
             var r = Post("Documents/InventoryTransfer/CreateInventoryTransfer", Transfer("A26-I1", "A26-A", "A26-B", 4, false));
             var message = r.Content.ReadAsStringAsync().Result;
             Assert.True(r.StatusCode == HttpStatusCode.OK, message);
