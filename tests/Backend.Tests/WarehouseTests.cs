@@ -105,6 +105,22 @@ namespace Backend.Tests
                 return (string)w["Name"] + "|" + string.Join("|", Column(new JArray(w["DataBinding"]["Object"]), "ItemCode").Concat(Column(new JArray(w["DataBinding"]["Object"]), "WhsCode"))); }
             Assert.Equal("WarehouseInfoBatches|A12-B|A12B", Step("A12-B"));
             Assert.Equal("WarehouseInfoSerials|A12-S|A12B", Step("A12-S"));
+
+            // The item's details step, then a bin or a warehouse scanned on it: redirected to the location step, which shows item, warehouse and bin.
+            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManBtchNum"") VALUES ('A12-BB', 'A12 bolt', 'Y');
+                INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('A12-BB', 'A12A', 4), ('A12-BB', 'A12B', 1);
+                INSERT INTO ""OIBQ"" (""ItemCode"", ""BinAbs"", ""WhsCode"", ""OnHandQty"") VALUES ('A12-BB', 912001, 'A12A', 4);");
+            var details = JObject.Parse(client.PutAsync("api/whsinfo/scan/item", new StringContent("{\"ScannerData\":{\"RawData\":\"A12-BB\"},\"BusinessItem\":{\"Header\":[]}}", Encoding.UTF8, "application/json")).Result
+                .Content.ReadAsStringAsync().Result)["DataBinding"]["Object"].ToString();
+            string Location(string code)
+            {
+                var redirect = client.PutAsync("api/whsinfo/itemdetails/scan/binorwhs", new StringContent("{\"ScannerData\":{\"RawData\":\"" + code + "\"},\"BusinessItem\":" + details + "}", Encoding.UTF8, "application/json")).Result;
+                Assert.Equal(System.Net.HttpStatusCode.Redirect, redirect.StatusCode);
+                var step = new JArray(JObject.Parse(client.GetStringAsync(redirect.Headers.Location).Result)["DataBinding"]["Object"]);
+                return string.Join("|", new[] { "ItemCode", "WhsCode", "BinAbsEntry" }.Select(n => Column(step, n)[0]));
+            }
+            Assert.Equal("A12-BB|A12A|912001", Location("A12A-01"));
+            Assert.Equal("A12-BB|A12B|0", Location("A12B"));
         }
     }
 }

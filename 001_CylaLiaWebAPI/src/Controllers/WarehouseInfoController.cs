@@ -216,7 +216,7 @@ namespace CylaLia.WebAPI.Controllers
             string binCode = "";
             int absEntry = 0;
             // For a bin, the warehouse comes from the bin and absEntry identifies it; for a
-            // warehouse, absEntry stays 0, which the redirect passes as Bin.
+            // warehouse, absEntry stays 0, which the redirect passes as binAbs.
             if (isBin)
             {
                 absEntry = WarehouseExtensions.BinAbsEntry(Connection, code, "");
@@ -233,7 +233,7 @@ namespace CylaLia.WebAPI.Controllers
 
             // The target is looked up by route name, so renaming the warehousesworkflow route
             // breaks this redirect.
-            var result = RedirectToRoute("warehousesworkflow", new { TransactionWMS = "route", ItemCode = d["ItemCode"], Whs = whsCode, Bin = absEntry });
+            var result = RedirectToRoute("warehousesworkflow", new { id = "route", ItemCode = d["ItemCode"], whsCode = whsCode, binAbs = absEntry });
 
             return result;
         }
