@@ -107,6 +107,24 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void A24_TheRequestViewListsTheOpenRequestsTheTransferDraftsAndTheTransferSeries()
+        {
+            TestDatabase.Execute(@"DELETE FROM ""OWTQ"" WHERE ""DocEntry"" IN (9601, 9602, 9603); DELETE FROM ""ODRF"" WHERE ""DocEntry"" IN (9601, 9602); DELETE FROM ""NNM1"" WHERE ""Series"" = 9601;
+                INSERT INTO ""OWTQ"" (""DocEntry"", ""DocNum"", ""ObjType"", ""DocStatus"", ""Filler"", ""ToWhsCode"") VALUES (9601, 9601, 1250000001, 'O', 'RQA', 'RQB'), (9602, 9602, 1250000001, 'O', 'RQA', 'RQB'), (9603, 9603, 1250000001, 'C', 'RQA', 'RQB');
+                INSERT INTO ""ODRF"" (""DocEntry"", ""DocNum"", ""ObjType"", ""DocStatus"", ""Filler"") VALUES (9601, 9601, 67, 'O', 'RQA'), (9602, 9602, 59, 'O', 'RQA');
+                INSERT INTO ""USR3"" (""UserLink"", ""PermId"", ""Permission"") VALUES (1, '218', '1') ON CONFLICT DO NOTHING;
+                INSERT INTO ""NNM1"" (""Series"", ""ObjectCode"", ""SeriesName"", ""GroupCode"", ""Locked"") VALUES (9601, '67', 'RQ-67', 1, 'N');");
+            using (var client = ServiceHost.Client(ServiceHost.Register()))
+            {
+                string view = Newtonsoft.Json.Linq.JObject.Parse(client.GetAsync("api/workflows/FromTransferRequest?subMenuName=InventoryTransferSubMenu").Result.Content.ReadAsStringAsync().Result)["DataBinding"]["Object"].ToString();
+                string[] List(string route, string name) => ServiceHost.Column(ServiceHost.Put(client, route + "?pageSize=1000", view), name);
+                Assert.Equal(new[] { "9601", "9602" }, List("api/Inventorytransfers/ListTransferRequests", "DocEntry").Where(e => e.StartsWith("960")).ToArray());
+                Assert.Equal(new[] { "9601" }, List("api/Drafts/GetDraftList", "DocEntry").Where(e => e.StartsWith("960")).ToArray());
+                Assert.Contains("RQ-67", List("api/documentseries/GetDocumentSeries", "SeriesName"));
+            }
+        }
+
+        [Fact]
         public void A21_ARequestIsBuiltLineByLineAndWrittenToOWTQ()
         {
             var token = Login();
@@ -135,6 +153,43 @@ namespace Backend.Tests
             Assert.Equal("ITR-I2 3.000000, ITR-I3 2.000000", TestDatabase.Scalar(@"SELECT STRING_AGG(""ItemCode"" || ' ' || ""Quantity"", ', ' ORDER BY ""LineNum"") FROM ""WTQ1""
                 WHERE ""FromWhsCod"" = 'ITR-C' AND ""WhsCode"" = 'ITR-D' AND ""DocEntry"" = (SELECT MAX(""DocEntry"") FROM ""WTQ1"" WHERE ""ItemCode"" = 'ITR-I3')"));
             Assert.Equal(990021, TestDatabase.Scalar(@"SELECT ""Series"" FROM ""OWTQ"" WHERE ""DocEntry"" = (SELECT MAX(""DocEntry"") FROM ""WTQ1"" WHERE ""ItemCode"" = 'ITR-I3')"));
+        }
+
+        [Fact]
+        public void A21_ARequestFromAManufacturingOrderTakesTheOrdersLinesWithAndWithoutTheAddOn()
+        {
+            Stock("MR-LEG", "MRS", "MRP", 30);
+            Stock("MR-TOP", "MRS", "MRP", 30);
+            TestDatabase.Execute(@"DELETE FROM ""OWOR"" WHERE ""DocEntry"" = 8101; DELETE FROM ""WOR1"" WHERE ""DocEntry"" = 8101;
+                DELETE FROM ""@CT_PF_OMOR"" WHERE ""DocEntry"" = 8101; DELETE FROM ""@CT_PF_MOR1"" WHERE ""DocEntry"" = 8101;
+                INSERT INTO ""OWOR"" (""DocEntry"", ""DocNum"", ""Status"", ""ItemCode"", ""PlannedQty"") VALUES (8101, 8101, 'R', 'MR-TABLE', 5);
+                INSERT INTO ""WOR1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""PlannedQty"", ""wareHouse"") VALUES (8101, 0, 'MR-LEG', 20, 'MRP'), (8101, 1, 'MR-TOP', 5, 'MRP');
+                INSERT INTO ""@CT_PF_OMOR"" (""DocEntry"", ""DocNum"", ""U_Status"", ""U_ItemCode"", ""U_PlannedQty"") VALUES (8101, 8101, 'RL', 'MR-TABLE', 5);
+                INSERT INTO ""@CT_PF_MOR1"" (""DocEntry"", ""LineId"", ""U_LineNum"", ""U_ItemCode"", ""U_WhsCode"", ""U_PlannedQty"") VALUES (8101, 1, 0, 'MR-LEG', 'MRP', 20), (8101, 2, 1, 'MR-TOP', 'MRP', 5);");
+            void RequestFromOrder()
+            {
+                using (var client = ServiceHost.Client(Login()))
+                {
+                    string Scan(string route, string code, string item) => client.PutAsync(route, new StringContent("{\"ScannerData\":{\"RawData\":\"" + code + "\",\"ScannerValue\":\"" + code + "\"},\"BusinessItem\":"
+                        + item + "}", System.Text.Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
+                    var view = Newtonsoft.Json.Linq.JObject.Parse(client.GetAsync("api/workflows/TransferRequestFromMor?subMenuName=TransferRequestSubMenu").Result.Content.ReadAsStringAsync().Result)["DataBinding"]["Object"];
+                    var doc = Scan("api/InventoryTransferRequest/ScannerMor", "8101", view.ToString());
+                    string V(Newtonsoft.Json.Linq.JToken line, string name) => (string)line["Properties"].First(p => (string)p["Name"] == name)["Value"];
+                    Assert.Equal(new[] { "MR-LEG 20 MRP", "MR-TOP 5 MRP" }, Newtonsoft.Json.Linq.JObject.Parse(doc)["Childs"][0]["Properties"].Select(l => V(l, "ItemCode") + " " + V(l, "Quantity") + " " + V(l, "ToWhsCode")).ToArray());
+                    var picked = Newtonsoft.Json.Linq.JObject.Parse(doc);
+                    ((Newtonsoft.Json.Linq.JArray)picked["Header"]).Add(Newtonsoft.Json.Linq.JObject.FromObject(new { Name = "WhsCode", Value = "MRS" })); // the warehouse picked on the form
+                    doc = client.PutAsync("api/InventoryTransferRequest/SelectFromWhs", new StringContent(picked.ToString(), System.Text.Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
+                    var posted = client.PostAsync("api/InventoryTransferRequest", new StringContent(doc, System.Text.Encoding.UTF8, "application/json")).Result;
+                    Assert.True(HttpStatusCode.Created == posted.StatusCode, posted.Content.ReadAsStringAsync().Result);
+                }
+                Assert.Equal("MR-LEG 20.000000 MRS MRP, MR-TOP 5.000000 MRS MRP", TestDatabase.Scalar(@"SELECT STRING_AGG(""ItemCode"" || ' ' || ""Quantity"" || ' ' || ""FromWhsCod"" || ' ' || ""WhsCode"", ', ' ORDER BY ""LineNum"")
+                    FROM ""WTQ1"" WHERE ""DocEntry"" = (SELECT MAX(""DocEntry"") FROM ""WTQ1"" WHERE ""ItemCode"" = 'MR-TOP')"));
+            }
+            RequestFromOrder();
+            // With the manufacturing add-on its order's lines.
+            TestDatabase.Execute(@"INSERT INTO ""OUTB"" (""TableName"") VALUES ('CT_PF_OMOR') ON CONFLICT DO NOTHING; UPDATE ""WOR1"" SET ""ItemCode"" = 'MR-NONE' WHERE ""DocEntry"" = 8101");
+            try { RequestFromOrder(); }
+            finally { TestDatabase.Execute(@"DELETE FROM ""OUTB"" WHERE ""TableName"" = 'CT_PF_OMOR'"); }
         }
 
         [Fact]
