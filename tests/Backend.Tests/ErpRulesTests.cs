@@ -48,5 +48,42 @@ namespace Backend.Tests
             Assert.Equal(4m, TestDatabase.Scalar(@"SELECT ""OnHand"" FROM ""OITW"" WHERE ""ItemCode"" = 'ERP-FG' AND ""WhsCode"" = 'ERP-W'"));
             Assert.Equal(5m, TestDatabase.Scalar(@"SELECT ""CmpltQty"" FROM ""OWOR"" WHERE ""DocEntry"" = 94901"));
         }
+
+        /// A48 as the hand-held client runs it: the scanned order's line opens its item step, a scanned batch and a typed bin fill it, the step puts it on the line and the document is posted.
+        [Fact]
+        public void A48_AScannedOrdersBatchIsReceivedIntoABin()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"", ""BinActivat"") VALUES ('PRW9', 'Production receipts', 'Y') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OBIN"" (""AbsEntry"", ""BinCode"", ""WhsCode"") VALUES (8911, 'PRW9-IN1', 'PRW9'), (8912, 'PRW9-IN2', 'PRW9') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""CodeBars"", ""ManBtchNum"", ""InvntryUom"") VALUES ('PRC-CHAIR', 'Chair', '04000000089016', 'Y', 'pcs') ON CONFLICT DO NOTHING;
+                DELETE FROM ""OWOR"" WHERE ""DocEntry"" = 8901;
+                INSERT INTO ""OWOR"" (""DocEntry"", ""DocNum"", ""ItemCode"", ""PlannedQty"", ""CmpltQty"", ""Status"", ""Warehouse"") VALUES (8901, 8901, 'PRC-CHAIR', 6, 0, 'R', 'PRW9');");
+            string token = Register();
+            CylaLia.WebAPI.Tools.IdentityTools.Manager.RegisterBarCodeScanner(new HttpRequestMessage(), CylaLia.Connection.ConnectionManager.Manager.GetConnection(token), token);
+            using (var client = Client(token))
+            {
+                string Send(HttpMethod method, string route, string body)
+                {
+                    var r = client.SendAsync(new HttpRequestMessage(method, route) { Content = new StringContent(body, Encoding.UTF8, "application/json") }).Result;
+                    string text = r.Content.ReadAsStringAsync().Result;
+                    Assert.True(r.IsSuccessStatusCode, route + ": " + text);
+                    return text;
+                }
+                string Scan(JToken item, string raw) => "{\"BusinessItem\":" + item + ",\"ScannerData\":{\"RawData\":" + Newtonsoft.Json.JsonConvert.SerializeObject(raw) + "}}";
+                var view = JObject.Parse(client.GetStringAsync("api/workflows/SAPProductionReceipt").Result)["DataBinding"]["Object"];
+                var doc = JObject.Parse(Send(HttpMethod.Put, "api/SAPProductionReceipt/Scanner/ProductionOrder", Scan(view, "8901")));
+                var line = doc["Childs"][0]["Properties"].Single()["Properties"];
+                var item = JObject.Parse(Send(HttpMethod.Put, "api/SAPProductionReceipt/Workflow/SAPProductionReceiptItem?wmsLineNum=" + line.First(p => (string)p["Name"] == "WMSLineNum")["Value"], doc.ToString()))["DataBinding"]["Object"];
+                item = JObject.Parse(Send(HttpMethod.Put, "api/SAPProductionReceipt/Scanner/StorageInfo", "{\"PlaceHolder\":{\"BusinessItems\":[" + doc + "," + item + "]},\"ScannerData\":{\"RawData\":"
+                    + Newtonsoft.Json.JsonConvert.SerializeObject("]C1010400000008901617281130303\u001d10CH-B2") + "}}"));
+                item["Header"].First(p => (string)p["Name"] == "BinCode")["Value"] = "PRW9-IN1";
+                doc = JObject.Parse(Send(HttpMethod.Put, "api/SAPProductionReceipt/ProcessWorkflow", "{\"BusinessItems\":[" + doc + "," + item + "]}"));
+                Send(HttpMethod.Post, "api/SAPProductionReceipt", doc.ToString());
+            }
+            Assert.Equal("PRC-CHAIR|PRW9|3|CH-B2|8911", TestDatabase.Scalar(@"SELECT L.""ItemCode"" || '|' || L.""WhsCode"" || '|' || CAST(L.""Quantity"" AS int) || '|' || B.""BatchNum"" || '|' || Q.""BinAbs""
+                FROM ""IGN1"" L JOIN ""IBT1"" B ON B.""DocEntry"" = L.""DocEntry"" AND B.""BaseType"" = 59 JOIN ""OBTN"" N ON N.""DistNumber"" = B.""BatchNum"" AND N.""ItemCode"" = L.""ItemCode""
+                JOIN ""OBBQ"" Q ON Q.""SnBMDAbs"" = N.""AbsEntry"" WHERE L.""BaseType"" = 202 AND L.""BaseEntry"" = 8901"));
+            Assert.Equal(3m, TestDatabase.Scalar(@"SELECT ""CmpltQty"" FROM ""OWOR"" WHERE ""DocEntry"" = 8901"));
+        }
     }
 }

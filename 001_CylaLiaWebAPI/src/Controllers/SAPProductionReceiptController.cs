@@ -283,6 +283,9 @@ WHERE T0.""DocEntry"" = {orderDocEntry} ";
                 ins.Properties.Add(item);
                 var transaction = WarehouseExtensions.GetStockTransferType(ins);
                 var receiptedQty = item.GetValue<double>("ReceiptedQty");
+                // Nothing is taken on the line yet; open is planned minus received, floored at zero.
+                item["Quantity"] = 0;
+                item["OpenQuantity"] = Math.Max(item.GetValue<double>("PlannedQty") - receiptedQty, 0);
 
                 // A row is struck through when no stock transfer type can be derived or anything
                 // has already been received against the order; the open-quantity check below may
