@@ -220,6 +220,8 @@ CREATE TABLE IF NOT EXISTS "@CT_PF_PRE2" ("DocEntry" int, "LineId" int, "U_LineN
 CREATE TABLE IF NOT EXISTS "@CT_PF_PRE3" ("DocEntry" int, "LineId" int, "U_LineNum" int, "U_BinAbsEntry" int, "U_SnAndBnLine" int, "U_Quantity" numeric(19,6),
     PRIMARY KEY ("DocEntry", "LineId"));
 CREATE TABLE IF NOT EXISTS "@CT_PF_PRE4" ("DocEntry" int, "LineId" int, "U_LineNum" int, "U_ReqItemLineNo" int, "U_PickItemLineNo" int, PRIMARY KEY ("DocEntry", "LineId"));
+-- The item line and received line a PRE3 row is for, which the scan of a pick receipt's batch joins on.
+ALTER TABLE "@CT_PF_PRE3" ADD COLUMN IF NOT EXISTS "U_ReqItemLineNo" int, ADD COLUMN IF NOT EXISTS "U_PickItemLineNo" int;
 -- The lines of manufacturing orders (@CT_PF_MOR1): materials (U_IssueType M manual, B backflush), U_Locked Y once their product is being received.
 CREATE TABLE IF NOT EXISTS "@CT_PF_MOR1" ("DocEntry" int, "LineId" int, "U_LineNum" int, "U_ItemCode" varchar(50), "U_IssueType" char(1) DEFAULT 'M',
     "U_Locked" char(1) DEFAULT 'N', "U_WhsCode" varchar(8), "U_PlannedQty" numeric(19,6), PRIMARY KEY ("DocEntry", "LineId"));

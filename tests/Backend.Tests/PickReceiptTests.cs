@@ -51,6 +51,63 @@ namespace Backend.Tests
             Assert.Contains("Not valid Pick Receipt number scanned", Put("api/PFPickReceipts/Scanner/SelectPickReceipt", Scan("9532"), token));
         }
 
+        /// As the hand-held client runs it: each line's pick step, filled with what the user types, is saved on the scanned pick receipt; an item scanned on it opens its line.
+        [Fact]
+        public void A50_PickedLinesAreSavedOnTheScannedPickReceipt()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('PFW2', 'Pick receipts') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""CodeBars"", ""ManBtchNum"", ""InvntryUom"") VALUES ('PFR-BREAD', 'Bread', '04000000067014', 'N', 'pcs'), ('PFR-ROLL', 'Roll', '04000000067021', 'Y', 'pcs') ON CONFLICT DO NOTHING;
+                DELETE FROM ""@CT_PF_OMOR"" WHERE ""DocEntry"" IN (6701, 6702); DELETE FROM ""@CT_PF_OPRE"" WHERE ""DocEntry"" = 6710;
+                DELETE FROM ""@CT_PF_PRE1"" WHERE ""DocEntry"" = 6710; DELETE FROM ""@CT_PF_PRE2"" WHERE ""DocEntry"" = 6710;
+                INSERT INTO ""@CT_PF_OMOR"" (""DocEntry"", ""DocNum"", ""U_Status"", ""U_ItemCode"", ""U_PlannedQty"") VALUES (6701, 6701, 'RL', 'PFR-BREAD', 20), (6702, 6702, 'RL', 'PFR-ROLL', 50);
+                INSERT INTO ""@CT_PF_OPRE"" (""DocEntry"", ""DocNum"", ""U_Status"") VALUES (6710, 6710, 'O');
+                INSERT INTO ""@CT_PF_PRE1"" (""DocEntry"", ""LineId"", ""U_LineNum"", ""U_BaseEntry"", ""U_BaseLineNo"", ""U_ItemCode"", ""U_WhsCode"", ""U_PlannedQty"")
+                    VALUES (6710, 1, 0, 6701, 0, 'PFR-BREAD', 'PFW2', 20), (6710, 2, 1, 6702, 0, 'PFR-ROLL', 'PFW2', 50);");
+            TestDatabase.Execute(@"INSERT INTO ""OUTB"" (""TableName"") VALUES ('CT_PF_OMOR')");
+            try
+            {
+                string token = ServiceHost.Register();
+                CylaLia.WebAPI.Tools.IdentityTools.Manager.RegisterBarCodeScanner(new HttpRequestMessage(), CylaLia.Connection.ConnectionManager.Manager.GetConnection(token), token);
+                string Send(string url, string json)
+                {
+                    using (var client = ServiceHost.Client(token))
+                    {
+                        var r = client.PutAsync(url, new StringContent(json, Encoding.UTF8, "application/json")).Result;
+                        string text = r.Content.ReadAsStringAsync().Result;
+                        Assert.True(r.IsSuccessStatusCode, url + ": " + text);
+                        return text;
+                    }
+                }
+                string Scan(JToken item, string raw) => "{\"BusinessItem\":" + item + ",\"ScannerData\":{\"RawData\":" + Newtonsoft.Json.JsonConvert.SerializeObject(raw) + "}}";
+                JToken Prop(JToken props, string name) => props.First(p => (string)p["Name"] == name);
+                JToken Lines(JToken doc) => doc["Childs"][0]["Properties"];
+
+                JToken doc;
+                using (var client = ServiceHost.Client(token))
+                {
+                    var r = client.GetAsync("api/workflows/PickReceiptFromPickReceipt?subMenuName=PFPickReceiptSubMenu").Result;
+                    Assert.True(r.IsSuccessStatusCode, r.Content.ReadAsStringAsync().Result);
+                    doc = JObject.Parse(r.Content.ReadAsStringAsync().Result)["DataBinding"]["Object"];
+                }
+                doc = JObject.Parse(Send("api/PFPickReceipts/Scanner/SelectPickReceipt", Scan(doc, "6710")));
+                // Line 0 (plain) takes 4, line 1 (batch) takes 3 of batch RL-88: each step's result is the document the next one gets.
+                foreach (var (line, qty, batch) in new[] { (0, 4, ""), (1, 3, "RL-88") })
+                {
+                    var item = JObject.Parse(Send("api/PickReceipts/Workflow/PickItem?wmsLineNum=" + Prop(Lines(doc)[line]["Properties"], "WMSLineNum")["Value"], doc.ToString()))["DataBinding"]["Object"];
+                    Prop(item["Header"], "Quantity")["Value"] = qty;
+                    if (batch != "") Prop(item["Header"], "DistNumber")["Value"] = batch;
+                    doc = JObject.Parse(Send("api/PickReceipts/ProcessItemWorkflow", "{\"BusinessItems\":[" + doc + "," + item + "]}"));
+                }
+                Assert.Equal("4|3", TestDatabase.Scalar(@"SELECT string_agg(CAST(""U_PickedQty"" AS int)::text, '|' ORDER BY ""U_LineNum"") FROM ""@CT_PF_PRE1"" WHERE ""DocEntry"" = 6710"));
+                Assert.Equal(3m, TestDatabase.Scalar(@"SELECT ""U_Quantity"" FROM ""@CT_PF_PRE2"" WHERE ""DocEntry"" = 6710 AND ""U_BnDistNumber"" = 'RL-88'"));
+
+                // The bread's GS1 code scanned on the document opens the bread's line.
+                var opened = JObject.Parse(Send("api/PFPickReceipts/Scanner/DocDetail", Scan(doc, "]C10104000000067014")))["DataBinding"]["Object"];
+                Assert.Equal("PFR-BREAD", (string)Prop(opened["Header"], "ItemCode")["Value"]);
+            }
+            finally { TestDatabase.Execute(@"DELETE FROM ""OUTB"" WHERE ""TableName"" = 'CT_PF_OMOR'"); }
+        }
+
         [Fact]
         public void A50_PostedPickReceiptBecomesAGoodsReceiptOfItsReceivedBatch()
         {

@@ -74,10 +74,13 @@ namespace CylaLia.WebAPI.Tools
                 }
             }
 
-            /// One received batch or serial (distNumber, type "BN"/"SN") put on the storage unit of the request: HandleSUActions for the line's last picked row.
+            /// One received batch or serial (distNumber, type "BN"/"SN") put on the storage unit of the request: HandleSUActions for the line's last picked row,
+            /// when the step has a storage unit action (as its callers do the unit work only then).
             public void HandleStorageUnit(IPickReceipt pick, BusinessItem value, WMSConnection connection, SubBusinessItemContainer line, double pickedQuantity,
                 string distNumber, string type, int absEntry, string printerName)
             {
+                if (string.IsNullOrEmpty(value.GetValue<string>("SUAction")))
+                    return;
                 var subItem = new SubBusinessItemContainer();
                 subItem["DistNumber"] = distNumber;
                 subItem["Quantity"] = pickedQuantity;
