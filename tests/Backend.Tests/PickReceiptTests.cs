@@ -101,6 +101,13 @@ namespace Backend.Tests
                 Assert.Equal("4|3", TestDatabase.Scalar(@"SELECT string_agg(CAST(""U_PickedQty"" AS int)::text, '|' ORDER BY ""U_LineNum"") FROM ""@CT_PF_PRE1"" WHERE ""DocEntry"" = 6710"));
                 Assert.Equal(3m, TestDatabase.Scalar(@"SELECT ""U_Quantity"" FROM ""@CT_PF_PRE2"" WHERE ""DocEntry"" = 6710 AND ""U_BnDistNumber"" = 'RL-88'"));
 
+                // A step whose user chose a new unit for the pick puts the picked 2 on a unit registered for the pick receipt.
+                var suItem = JObject.Parse(Send("api/PickReceipts/Workflow/PickItem?wmsLineNum=" + Prop(Lines(doc)[0]["Properties"], "WMSLineNum")["Value"], doc.ToString()))["DataBinding"]["Object"];
+                suItem = JObject.Parse(Send("api/PickReceipts/CheckPFSettingsForSUAvailability?suAction=NewSUForEachPick", "{\"BusinessItems\":[" + doc + "," + suItem + "]}"));
+                Prop(suItem["Header"], "Quantity")["Value"] = 2;
+                doc = JObject.Parse(Send("api/PickReceipts/ProcessItemWorkflow", "{\"BusinessItems\":[" + doc + "," + suItem + "]}"));
+                Assert.Equal(2m, TestDatabase.Scalar(@"SELECT L.""U_Quantity"" FROM ""@CT_WMS_OIRG"" R JOIN ""@CT_WMS_IRG1"" L ON L.""Code"" = R.""Code"" WHERE R.""U_TrgDocEnt"" = 6710 AND R.""U_TrgDocType"" = -3 AND L.""U_ItemCode"" = 'PFR-BREAD'"));
+
                 // The bread's GS1 code scanned on the document opens the bread's line.
                 var opened = JObject.Parse(Send("api/PFPickReceipts/Scanner/DocDetail", Scan(doc, "]C10104000000067014")))["DataBinding"]["Object"];
                 Assert.Equal("PFR-BREAD", (string)Prop(opened["Header"], "ItemCode")["Value"]);
