@@ -151,6 +151,50 @@ namespace Backend.Tests
             }
         }
 
+        /// A18/A19 on a loaded order: the item GetDetailsDocFromPO returns for the view's receipt is sent on as each route returns it (its lines carry UoM, Quantity,
+        /// OpenQuantity, the order line and DisplayQty; its header the vendor): a scanned item's step with its quantity, the receipt posted on the order line; the SU wizard's routes.
+        [Fact]
+        public void A18_A19_AnOrderLoadedOnTheViewsReceiptGoesIntoUnitsAndIsPosted()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('RCP-PEN', 'Pen'), ('RCP-INK', 'Ink');
+                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('RCW1', 'Receipt') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OPOR"" (""DocEntry"", ""DocNum"", ""CardCode"", ""DocDueDate"") VALUES (4410, 74410, 'S-ACME', CURRENT_DATE);
+                INSERT INTO ""POR1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""Dscription"", ""Quantity"", ""OpenQty"", ""InvQty"", ""OpenInvQty"", ""WhsCode"")
+                VALUES (4410, 0, 'RCP-PEN', 'Pen', 12, 12, 12, 12, 'RCW1'), (4410, 1, 'RCP-INK', 'Ink', 7, 7, 7, 7, 'RCW1');
+                INSERT INTO ""NNM1"" (""Series"", ""ObjectCode"", ""SeriesName"") VALUES (2001, '20', 'GRPO');");
+            using (var client = ServiceHost.Client(TokenWithDecoder()))
+            {
+                string Send(string route, object body) => client.PutAsync(route, new StringContent(body.ToString(), Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
+                var view = JObject.Parse(client.GetAsync("api/workflows/NewGRPO?subMenuName=GoodsReceiptPOSubMenu").Result.Content.ReadAsStringAsync().Result)["DataBinding"]["Object"];
+                var doc = JObject.Parse(Send("api/GoodsReceiptPO/GetDetailsDocFromPO?ordersIds=4410", view));
+                // A19 on the loaded order, in the warehouse the user picks: a new unit; the wizard on the order's lines, one unit of 4 RCP-PEN, finished onto the receipt.
+                ((JArray)doc["Header"]).Add(JObject.FromObject(new { Name = "WhsCode", Value = "RCW1" }));
+                Assert.Single(JObject.Parse(Send("api/GoodsReceiptPO/AddNewItemSU?itemCode=RCP-PEN&whsCode=RCW1", doc))["LicensePlates"]);
+                var wizard = JObject.Parse(Send("api/su/newsu?selectedOption=1", doc))["DataBinding"]["Object"];
+                var picked = wizard["Childs"][0]["Properties"].Single(l => Value(l, "ItemCode") == "RCP-PEN");
+                picked["Properties"].First(p => (string)p["Name"] == "Quantity")["Value"] = 4;
+                wizard["Childs"][0]["Properties"] = new JArray(picked);
+                wizard["Header"].First(p => (string)p["Name"] == "SUCount")["Value"] = 1;
+                var units = JObject.Parse(Send("api/su/SUWizard/Execute", wizard));
+                var finished = JObject.Parse(Send("api/su/SUWizard/FromGRPOFinish", "{\"BusinessItems\":[" + doc + "," + units + "]}"));
+                var unit = (string)units["LicensePlates"][0]["Header"].First(p => (string)p["Name"] == "SUCode")["Value"];
+                Assert.Contains(finished["Childs"][0]["Properties"], l => Value(l, "ItemCode") == unit && Value(l, "UoM") == "STU");
+                Assert.Equal("RCP-PEN 4", TestDatabase.Scalar($@"SELECT string_agg(T1.""U_ItemCode"" || ' ' || T1.""U_Quantity""::int, ';') FROM ""@CT_WMS_OSTU"" T0 JOIN ""@CT_WMS_STU1"" T1 ON T1.""Code"" = T0.""Code"" WHERE T0.""U_Code"" = '{unit}'"));
+
+                // A18 on the same order: RCP-INK scanned, its step given 5, posted with the series the user picks (Save, not as a draft).
+                var item = JObject.Parse(Send("api/GoodsReceiptPO/Scanner", "{\"ScannerData\":{\"RawData\":\"RCP-INK\"},\"BusinessItem\":" + doc + "}"))["DataBinding"]["Object"];
+                item["Header"].First(p => (string)p["Name"] == "Quantity")["Value"] = 5;
+                var taken = JObject.Parse(Send("api/GoodsReceiptPO/ProcessWorkflow", "{\"BusinessItems\":[" + doc + "," + item + "]}"));
+                taken["Header"].First(p => (string)p["Name"] == "Series")["Value"] = 2001;
+                ((JArray)taken["Header"]).Add(JObject.FromObject(new { Name = "UseDrafts", Value = false }));
+                var posted = client.PostAsync("api/GoodsReceiptPO", new StringContent(taken.ToString(), Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
+                Assert.Matches("Goods Receipt PO [0-9]+ successfully created", posted);
+                Assert.Equal("S-ACME RCP-INK 5 4410/1 22", TestDatabase.Scalar(@"SELECT d.""CardCode"" || ' ' || l.""ItemCode"" || ' ' || l.""Quantity""::int || ' ' || l.""BaseEntry"" || '/' || l.""BaseLine"" || ' ' || l.""BaseType""
+                    FROM ""PDN1"" l JOIN ""OPDN"" d ON d.""DocEntry"" = l.""DocEntry"" WHERE d.""Series"" = 2001"));
+                Assert.Equal(2m, System.Convert.ToDecimal(TestDatabase.Scalar(@"SELECT ""OpenQty"" FROM ""POR1"" WHERE ""DocEntry"" = 4410 AND ""LineNum"" = 1")));
+            }
+        }
+
         [Fact]
         public void A19_AutomaticStorageUnitsNeedTheSettingAWarehouseAndABinWhereBinsAreManaged()
         {

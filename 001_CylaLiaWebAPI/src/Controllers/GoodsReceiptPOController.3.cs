@@ -222,23 +222,38 @@ WHERE
             var GRPOUsePurchaseUoMFromBaseDocument = this.CustomConfiguration.ReadBoolValue("GRPOUsePurchaseUoMFromBaseDocument");
 
             var wmsLineNum = 0;
+            var lineBuilder = new ClosedOrderLineBuilder { controller = this, value = value, transactionWMS = transactionWMS, binEnabledCached = binEnabledCached };
             res.ForEach(line =>
             {
+                // The first line fixes the supplier (set on the header at once, as the line
+                // builder copies the header's CardCode onto each line); any later line whose
+                // CardCode differs, ignoring case, aborts the whole receipt. Only the first
+                // non-empty NumAtCard is kept as the vendor reference.
+                if (string.IsNullOrEmpty(cardCode))
+                    value["CardCode"] = cardCode = line.Header["CardCode"];
+                else if (!cardCode.Equals(line.Header["CardCode"], StringComparison.InvariantCultureIgnoreCase))
+                    throw new Exception(Translator.Translate("Can not create Goods Receipt PO for various Supplier"));
+                if (String.IsNullOrEmpty(vendorRefNo))
+                    vendorRefNo = line.Header["NumAtCard"];
+
                 SubBusinessItem sbs = new SubBusinessItem();
                 sbs.Id = line["LineNum"].ToString();
-                sbs.Properties.Add(line);
+                // The line is built from the order row (UoM, Quantity, OpenQuantity, base
+                // document line, DisplayQty, ...); OpenQty below is read from the row itself.
+                lineBuilder.c = sbs;
+                lineBuilder.AddLine(line);
 
                 // WMSLineNum is assigned before the open-quantity check, so numbering counts every
                 // returned row and can have gaps where lines are skipped. ChangeLineWhs looks
                 // lines up by this number.
                 sbs["WMSLineNum"] = ++wmsLineNum;
-                sbs["WMSOpenQty"] = sbs["OpenQty"];
+                sbs["WMSOpenQty"] = line["OpenQty"];
                 // Returning here skips only this line inside ForEach; lines with zero or negative
                 // open quantity are left out of the Items list.
                 if (sbs["WMSOpenQty"] <= 0)
                     return;
 
-                sbs["SAPExpiredQty"] = sbs["OpenQty"];
+                sbs["SAPExpiredQty"] = line["OpenQty"];
 
                 // For Delivery transactions, the committed/reserved maximum is calculated only
                 // when the stock transfer skip setting is off; otherwise SAPMaxQty is not set.
@@ -250,7 +265,7 @@ WHERE
                     if (result != null)
                         sbs["SAPMaxQty"] = result;
                     else
-                        sbs["SAPMaxQty"] = sbs["OpenQty"];
+                        sbs["SAPMaxQty"] = line["OpenQty"];
                 }
 
                 if (managerExtraFieldSQLInMainListItemOnTransaction)
@@ -268,8 +283,7 @@ WHERE
             ((List<SubBusinessItem>)value.Childs).Add(c);
 
             // The cleaned, comma-separated order list is stored as the base document reference.
-            // cardCode and vendorRefNo are never filled from the query results, so both are sent
-            // as empty strings.
+            // cardCode and vendorRefNo are those of the first line (empty when no line is loaded).
             value["BaseDocEntry"] = ordersIds;
             value["BaseDocumentType"] = 22;
             value["CardCode"] = cardCode;
