@@ -434,6 +434,48 @@ namespace Backend.Tests
             Assert.Equal(2m, System.Convert.ToDecimal(TestDatabase.Scalar(@"SELECT ""OnHand"" FROM ""OITW"" WHERE ""ItemCode"" = 'RP9881A' AND ""WhsCode"" = 'RT01'")));
         }
 
+        /// A38 on the view's return: a receipt's batch line sent on as each route returns it (its batch sub-lines in the shape of the plain line's sub-line):
+        /// the scanned item's step, a batch scanned into it with the quantity typed, taken onto the line and posted; a serial line's item opens the same way.
+        [Fact]
+        public void A38_AReceiptsBatchLineIsScannedAndReturned()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManBtchNum"", ""ManSerNum"") VALUES ('RPS-VALVE', 'Valve', 'N', 'N'), ('RPS-SEAL', 'Seal', 'Y', 'N'), ('RPS-PUMP', 'Pump', 'N', 'Y');
+                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('RPW7', 'Returns') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('RPS-VALVE', 'RPW7', 10), ('RPS-SEAL', 'RPW7', 6), ('RPS-PUMP', 'RPW7', 1);
+                INSERT INTO ""OPDN"" (""DocEntry"", ""DocNum"", ""CardCode"") VALUES (7710, 87710, 'V-PIPE');
+                INSERT INTO ""PDN1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""Quantity"", ""OpenQty"", ""InvQty"", ""OpenInvQty"", ""WhsCode"") VALUES
+                (7710, 0, 'RPS-VALVE', 10, 10, 10, 10, 'RPW7'), (7710, 1, 'RPS-SEAL', 6, 6, 6, 6, 'RPW7'), (7710, 2, 'RPS-PUMP', 1, 1, 1, 1, 'RPW7');
+                INSERT INTO ""OBTN"" (""AbsEntry"", ""ItemCode"", ""SysNumber"", ""DistNumber"") VALUES (77101, 'RPS-SEAL', 1, 'SL-501'), (77102, 'RPS-SEAL', 2, 'SL-502');
+                INSERT INTO ""OBTQ"" (""ItemCode"", ""SysNumber"", ""WhsCode"", ""MdAbsEntry"", ""Quantity"") VALUES ('RPS-SEAL', 1, 'RPW7', 77101, 4), ('RPS-SEAL', 2, 'RPW7', 77102, 2);
+                INSERT INTO ""IBT1"" (""BaseType"", ""DocEntry"", ""LineNum"", ""LogInstanc"", ""ItemCode"", ""WhsCode"", ""BatchNum"", ""Quantity"") VALUES
+                (20, 7710, 1, 0, 'RPS-SEAL', 'RPW7', 'SL-501', 4), (20, 7710, 1, 1, 'RPS-SEAL', 'RPW7', 'SL-502', 2);
+                INSERT INTO ""OSRN"" (""AbsEntry"", ""ItemCode"", ""SysNumber"", ""DistNumber"") VALUES (77103, 'RPS-PUMP', 1, 'PM-901');
+                INSERT INTO ""OSRQ"" (""ItemCode"", ""SysNumber"", ""WhsCode"", ""MdAbsEntry"", ""Quantity"") VALUES ('RPS-PUMP', 1, 'RPW7', 77103, 1);
+                INSERT INTO ""OITL"" (""LogEntry"", ""ItemCode"", ""DocEntry"", ""DocLine"", ""DocType"") VALUES (77101, 'RPS-SEAL', 7710, 1, 20), (77103, 'RPS-PUMP', 7710, 2, 20);
+                INSERT INTO ""ITL1"" (""LogEntry"", ""ItemCode"", ""SysNumber"", ""MdAbsEntry"", ""Quantity"") VALUES (77101, 'RPS-SEAL', 1, 77101, 4), (77101, 'RPS-SEAL', 2, 77102, 2), (77103, 'RPS-PUMP', 1, 77103, 1);
+                INSERT INTO ""NNM1"" (""Series"", ""ObjectCode"", ""SeriesName"") VALUES (2101, '21', 'RETPO');
+                DELETE FROM ""ONNM"" WHERE ""ObjectCode"" = '21'; INSERT INTO ""ONNM"" (""ObjectCode"", ""DfltSeries"") VALUES ('21', 2101);");
+            using (var client = ServiceHost.Client(TokenWithDecoder()))
+            {
+                string Send(string route, object body) => client.PutAsync(route, new StringContent(body.ToString(), Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
+                string Scan(string route, string code, object body) => Send(route, "{\"ScannerData\":{\"RawData\":\"" + code + "\",\"ScannerValue\":\"" + code + "\"}," + body + "}");
+                var view = JObject.Parse(client.GetAsync("api/workflows/ReturnFromPO?subMenuName=ReturnPOSubMenu").Result.Content.ReadAsStringAsync().Result)["DataBinding"]["Object"];
+                var doc = JObject.Parse(Send("api/ReturnPO/GetGRPOItemListLine/7710", view));
+                var serial = JObject.Parse(Scan("api/ReturnPO/Scanner", "RPS-PUMP", "\"BusinessItem\":" + doc))["DataBinding"]["Object"];
+                Assert.Equal("PM-901", Value(serial["Childs"][0]["Properties"].Single(), "DistNumber"));
+                var item = JObject.Parse(Scan("api/ReturnPO/Scanner", "RPS-SEAL", "\"BusinessItem\":" + doc))["DataBinding"]["Object"];
+                item = JObject.Parse(Scan("api/ReturnPO/Scanner/BatchInfo", "SL-501", "\"PlaceHolder\":{\"BusinessItems\":[" + doc + "," + item + "]}"));
+                item["Header"].First(p => (string)p["Name"] == "Quantity")["Value"] = 3;
+                var taken = JObject.Parse(Send("api/ReturnPO/ProcessWorkflow", "{\"BusinessItems\":[" + doc + "," + item + "]}"));
+                ((JArray)taken["Header"]).Add(JObject.FromObject(new { Name = "UseDrafts", Value = false })); // Save, not as a draft
+                var posted = client.PostAsync("api/ReturnPO", new StringContent(taken.ToString(), Encoding.UTF8, "application/json")).Result;
+                Assert.True(posted.IsSuccessStatusCode, posted.Content.ReadAsStringAsync().Result);
+            }
+            Assert.Equal("V-PIPE RPS-SEAL 3 7710/1 20", TestDatabase.Scalar(@"SELECT d.""CardCode"" || ' ' || l.""ItemCode"" || ' ' || l.""Quantity""::int || ' ' || l.""BaseEntry"" || '/' || l.""BaseLine"" || ' ' || l.""BaseType""
+                FROM ""RPD1"" l JOIN ""ORPD"" d ON d.""DocEntry"" = l.""DocEntry"" WHERE d.""Series"" = 2101"));
+            Assert.Equal(1m, System.Convert.ToDecimal(TestDatabase.Scalar(@"SELECT ""Quantity"" FROM ""OBTQ"" WHERE ""MdAbsEntry"" = 77101 AND ""WhsCode"" = 'RPW7'")));
+        }
+
         /// A38 batch scan: a scanned batch in stock is offered with its stock quantity; a batch without stock is refused.
         [Fact]
         public void A38_AScannedBatchIsOfferedWithItsStock()

@@ -164,13 +164,15 @@ namespace CylaLia.WebAPI.Controllers
                     Name = "Revision",
                     Value = lines.UserFields.Fields.Item("U_Revision").Value
                 });
-                bAll.ForEach(b => { b.Header["OpenQuantity"] = b.Header["OnHandQty"]; container.SubLines.Add(b);});
+                // Each batch (and each serial below) becomes a sub-line in the plain line's shape,
+                // its stock being the open quantity.
+                bAll.ForEach(b => { b.Header["OpenQuantity"] = b.Header["OnHandQty"]; container.SubLines.Add(PreparingSubLine(conn, b.Header["DistNumber"], b.Header["BinAbsEntry"], b.Header["OpenQuantity"], binEnabled, whsCode, container.SubLines.Count));});
             }
             else if (manageType.Equals("S", StringComparison.InvariantCultureIgnoreCase))
             {
                 var bAll = Manager.GetListSerialForDocumentAndLineFromGRPO(conn,
                     docEntry, lineNum, whsCode, binEnabled);
-                bAll.ForEach(b => { container.SubLines.Add(b);});
+                bAll.ForEach(b => { container.SubLines.Add(PreparingSubLine(conn, b.Header["DistNumber"], b.Header["BinAbsEntry"], b.Header["OnHandQty"], binEnabled, whsCode, container.SubLines.Count));});
             }
             else
             {
