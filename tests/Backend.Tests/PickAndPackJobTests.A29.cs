@@ -5,6 +5,8 @@ using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Model.BusinessItem;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using CylaLia.Connection;
+using OpenNETCF.IoC;
 using Xunit;
 using static Backend.Tests.ServiceHost;
 
@@ -81,6 +83,46 @@ namespace Backend.Tests
             line["PreviousQuantity"] = 2d; line["Quantity"] = 14d; line["BinEnabled"] = true;
             Assert.Contains("Cannot pick more than 10", Update());
             Assert.Equal(2m, TestDatabase.Scalar($@"SELECT ""PickQtty"" FROM ""PKL1"" WHERE ""AbsEntry"" = {abs}"));
+        }
+            [Fact]
+        public void A29_TheScannedOrListedPickListIsPostedAsReturned()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('PK-BOLT', 'Bolt'), ('PK-NUT', 'Nut') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('WPK', 'W WPK') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('PK-BOLT', 'WPK', 50), ('PK-NUT', 'WPK', 40);
+                INSERT INTO ""ORDR"" (""DocEntry"", ""DocNum"", ""ObjType"", ""CardCode"") VALUES (92901, 92901, 17, 'CUST-ALFA');
+                INSERT INTO ""RDR1"" (""DocEntry"", ""LineNum"", ""ObjType"", ""ItemCode"", ""Quantity"", ""OpenQty"", ""OpenInvQty"", ""WhsCode"") VALUES
+                    (92901, 0, 17, 'PK-BOLT', 12, 12, 12, 'WPK'), (92901, 1, 17, 'PK-NUT', 7, 7, 7, 'WPK');
+                INSERT INTO ""OPKL"" (""AbsEntry"", ""Name"", ""Status"") VALUES (92901, '', 'R');
+                INSERT INTO ""PKL1"" (""AbsEntry"", ""PickEntry"", ""OrderEntry"", ""OrderLine"", ""BaseObject"", ""RelQtty"") VALUES (92901, 0, 92901, 0, 17, 12), (92901, 1, 92901, 1, 17, 7);");
+            // A token whose session has the terminal's barcode decoder, as the login sets it.
+            var token = ServiceHost.Register();
+            var conn = ConnectionManager.Manager.GetConnection(token);
+            RootWorkItem.Items.Get<CylaLia.Base.Session.SessionManager>("SessionManager_" + conn.ServerName + "_" + conn.DatabaseName).CreateSession(token)
+                .Set("BarcodeDecoder", CylaLia.Barcode.Decoder.BarcodeFactory.CreateDecoder(CylaLia.ConfigurationWMS.WMSConfiguration.Manager.DecoderType, "", "", ""));
+            var client = ServiceHost.Client(token);
+            string Answer(HttpResponseMessage res, HttpStatusCode status)
+            {
+                string text = res.Content.ReadAsStringAsync().Result;
+                Assert.True(status == res.StatusCode, text);
+                return text;
+            }
+            string Posted(string item, double bolt, double nut)
+            {
+                var doc = JObject.Parse(item);
+                foreach (var line in doc.SelectToken("Childs[0].Properties"))
+                    line["SubLines"] = JArray.Parse("[{\"Properties\":[{\"Name\":\"Quantity\",\"Value\":" + ((string)line.SelectToken("Properties[?(@.Name=='ItemCode')].Value") == "PK-BOLT" ? bolt : nut) + ".0}]}]");
+                Answer(client.PostAsync("api/PickAndPack", new StringContent("{\"BusinessItems\":[" + doc.ToString(Formatting.None) + "]}", Encoding.UTF8, "application/json")).Result, HttpStatusCode.Created);
+                return (string)TestDatabase.Scalar(@"SELECT string_agg(""PickQtty""::int::text, ',' ORDER BY ""PickEntry"") FROM ""PKL1"" WHERE ""AbsEntry"" = 92901");
+            }
+            HttpResponseMessage Put(string route, string json) => client.PutAsync(route, new StringContent(json, Encoding.UTF8, "application/json")).Result;
+
+            string scanned = Answer(Put("api/PickAndPAck/ScanPickList", "{\"ScannerData\":{\"RawData\":\"92901\"},\"BusinessItem\":" + Header(("TransactionWMS", (int)TransactionWMS.PickAndPack)) + "}"), HttpStatusCode.OK);
+            Answer(Put("api/pickandpack/scanner", "{\"ScannerData\":{\"RawData\":\"PK-NUT\"},\"BusinessItem\":" + scanned + "}"), HttpStatusCode.OK);
+            Assert.Equal("5,7", Posted(scanned, 5, 7));
+
+            string listed = Answer(Put("api/pickandpack/picklists/details/92901", Header(("TransactionWMS", (int)TransactionWMS.PickAndPack))), HttpStatusCode.OK);
+            Assert.Equal("4,6", Posted(listed, 4, 6));
         }
     }
 }

@@ -340,6 +340,8 @@ WHERE
             value.Header["BaseDocEntry"] = lines.Properties.First().Properties["BaseDocEntry"];
             value.Header["BaseDocumentType"] = lines.Properties.First().Properties["BaseDocumentType"];
             value.Header["PickAbsEntry"] = lines.Properties.First().Properties["PickAbsEntry"];
+            // DocEntry is the pick list's number as text, as the scanner and the posting read it.
+            value.Header["DocEntry"] = pickListNum.ToString();
 
 
             // CardCode is read from the first query row. It is null when the query returned no
