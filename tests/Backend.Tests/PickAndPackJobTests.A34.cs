@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Net;
+using System.Net.Http;
 using CylaLia.Tools.Documents;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -41,6 +42,42 @@ namespace Backend.Tests
             Assert.Equal("PPD-PK1", TestDatabase.Scalar($@"SELECT ""U_BPPackageNo"" FROM ""@CT_WMS_OSTU"" WHERE ""U_Code"" = '{suCode}'"));
             var other = Send("api/dispatchcontrol/PostSU", Post(("PackageNumber1", "PPD-PK2")));
             Assert.Contains("This SU has already assigned different Package Number", other.Content.ReadAsStringAsync().Result);
+        }
+            [Fact]
+        public void A34_TheScannedDeliveryIsCheckedByUnitAndByItemAsReturned()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('DC-CHAIR', 'Chair'), ('DC-TABLE', 'Table') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('WDC', 'W WDC') ON CONFLICT DO NOTHING;
+                INSERT INTO ""ODLN"" (""DocEntry"", ""DocNum"", ""ObjType"", ""DocStatus"", ""CardCode"") VALUES (93402, 93402, 15, 'O', 'DC-C1');
+                INSERT INTO ""DLN1"" (""DocEntry"", ""LineNum"", ""ObjType"", ""ItemCode"", ""Quantity"", ""WhsCode"") VALUES (93402, 0, 15, 'DC-CHAIR', 4, 'WDC'), (93402, 1, 15, 'DC-TABLE', 1, 'WDC');");
+            var conn = TestDatabase.OpenConnection();
+            var su = CylaLia.WebAPI.LicensePlates.LicensePlateManager.GetNewLicensePlate(conn, true, "CT_WMS_OSTU", "", "", "WDC");
+            var content = new CylaLia.WebAPI.Model.BusinessItem.SubBusinessItemContainer();
+            content["ItemCode"] = "DC-CHAIR"; content["Quantity"] = 4d; content["WhsCode"] = "WDC";
+            su.Childs[0].Properties.Add(content);
+            new CylaLia.Base.SU.SUManager(conn).SaveSU(su);
+            string suCode = su["SUCode"];
+            TestDatabase.Execute($@"INSERT INTO ""@CT_WMS_OIRG"" (""Code"", ""U_TrgDocEnt"", ""U_TrgDocType"", ""U_Status"") VALUES ('DC-IR-93402', 93402, 15, 'O');
+                INSERT INTO ""@CT_WMS_IRG1"" (""Code"", ""LineId"", ""U_LplCode"", ""U_ItemCode"") VALUES ('DC-IR-93402', 1, '{suCode}', 'DC-CHAIR');");
+            string Answer(HttpResponseMessage res)
+            {
+                string text = res.Content.ReadAsStringAsync().Result;
+                Assert.True(HttpStatusCode.OK == res.StatusCode, text);
+                return text;
+            }
+            string Scan(string raw, string item) => "{\"ScannerData\":{\"RawData\":\"" + raw + "\",\"ScannerValue\":\"" + raw + "\"},\"BusinessItem\":" + item + "}";
+            string Checks() => (string)TestDatabase.Scalar(@"SELECT string_agg(""U_Type"" || ' ' || ""U_Header"", ',' ORDER BY ""U_Type"", ""U_Header"") FROM ""@CT_WMS_OVDA"" WHERE ""U_DocBaseEntry"" = '93402'");
+
+            string delivery = Answer(Send("api/dispatchcontrol/ScannerDelivery", Scan("93402", Header(("TransactionWMS", (int)TransactionWMS.DispatchControl)))));
+            string unit = Answer(Send("api/dispatchcontrol/scanner", Scan(suCode, delivery)));
+            string checkedUnit = Answer(Send("api/dispatchcontrol/PostSU", unit));
+            Assert.Equal("SU N", Checks());
+
+            var table = JObject.Parse(Answer(Send("api/dispatchcontrol/scanner", Scan("DC-TABLE", checkedUnit)))).SelectToken("DataBinding.Object");
+            table.SelectToken("Header[?(@.Name=='CheckQuantity')]")["Value"] = 1;
+            Answer(Send("api/dispatchcontrol/Post", "{\"BusinessItems\":[" + checkedUnit + "," + table.ToString(Newtonsoft.Json.Formatting.None) + "]}"));
+            // The unit took the chair line, so checking the table completes the delivery.
+            Assert.Equal("Line N,Line Y,N N,SU N", Checks());
         }
     }
 }

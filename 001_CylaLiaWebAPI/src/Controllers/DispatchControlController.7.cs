@@ -169,7 +169,7 @@ namespace CylaLia.WebAPI.Controllers
 			if (documentDeliveryEntry != default(int) 
 				&& CustomQueryManager.Manager.ValidScannerValue(documentDeliveryEntry.ToString(), connection, Request, transaction, CylaLia.Tools.CustomQuery.Configuration.QueryTypeEnum.DispatchOutgoingGoods_DeliveryDocNum, businessItem, null, null, businessItem.UserFields, false))
 			{
-				businessItem["DocEntry"] = documentDeliveryEntry;
+				businessItem["DocEntry"] = documentDeliveryEntry.ToString();
 				return GetDeliveryDetails(businessItem, documentDeliveryEntry);
 			}
 			else
