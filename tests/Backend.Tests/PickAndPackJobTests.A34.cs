@@ -57,8 +57,8 @@ namespace Backend.Tests
             su.Childs[0].Properties.Add(content);
             new CylaLia.Base.SU.SUManager(conn).SaveSU(su);
             string suCode = su["SUCode"];
-            TestDatabase.Execute($@"INSERT INTO ""@CT_WMS_OIRG"" (""Code"", ""U_TrgDocEnt"", ""U_TrgDocType"", ""U_Status"") VALUES ('DC-IR-93402', 93402, 15, 'O');
-                INSERT INTO ""@CT_WMS_IRG1"" (""Code"", ""LineId"", ""U_LplCode"", ""U_ItemCode"") VALUES ('DC-IR-93402', 1, '{suCode}', 'DC-CHAIR');");
+            TestDatabase.Execute($@"INSERT INTO ""@CT_WMS_OIRG"" (""Code"", ""U_TrgDocEnt"", ""U_TrgDocType"", ""U_Status"") VALUES ('93402', 93402, 15, 'O');
+                INSERT INTO ""@CT_WMS_IRG1"" (""Code"", ""LineId"", ""U_LplCode"", ""U_ItemCode"") VALUES ('93402', 1, '{suCode}', 'DC-CHAIR');");
             string Answer(HttpResponseMessage res)
             {
                 string text = res.Content.ReadAsStringAsync().Result;
