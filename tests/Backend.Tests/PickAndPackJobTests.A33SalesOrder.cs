@@ -2,6 +2,7 @@ using System.Linq;
 using CylaLia.WebAPI.Model.BusinessItem;
 using Newtonsoft.Json;
 using System.Net;
+using System.Net.Http;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using static Backend.Tests.ServiceHost;
@@ -40,6 +41,49 @@ namespace Backend.Tests
             string text = split.Content.ReadAsStringAsync().Result;
             Assert.True(HttpStatusCode.OK == split.StatusCode, text);
             Assert.Equal(new[] { 18d, 12d }, JObject.Parse(text).SelectTokens("LicensePlates[*].Childs[0].Properties[0].Properties[?(@.Name=='Quantity')].Value").Select(v => (double)v));
+        }
+            [Fact]
+        public void A33_SavedPalletsOfASalesOrderAreShownWhenItIsOpenedAgain()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('PG-TILE', 'Tile'), ('PG-PAL', 'Pallet'), ('PG-BOX', 'Carton of 5') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('WPG', 'W WPG') ON CONFLICT DO NOTHING;
+                INSERT INTO ""ORDR"" (""DocEntry"", ""DocNum"", ""ObjType"", ""CardCode"", ""ShipToCode"") VALUES (970002, 970002, 17, 'CUST-PG', 'SHIP-PG');
+                INSERT INTO ""RDR1"" (""DocEntry"", ""LineNum"", ""ObjType"", ""ItemCode"", ""Quantity"", ""OpenQty"", ""OpenInvQty"", ""WhsCode"", ""BaseCard"") VALUES (970002, 0, 17, 'PG-TILE', 40, 40, 40, 'WPG', 'CUST-PG');
+                INSERT INTO ""@CT_WMS_OPCR"" (""Code"", ""U_CardCode"", ""U_CardLocation"", ""U_PackId"", ""U_LogBoxes"") VALUES ('PG-R1', 'CUST-PG', 'SHIP-PG', 'PG-PI-8x5', 'Y');
+                INSERT INTO ""@CT_WMS_PKI1"" (""Code"", ""U_Count"", ""U_ContainerId"") VALUES ('PG-PI-8x5', 1, 'PG-PAL'), ('PG-PI-8x5', 8, 'PG-BOX'), ('PG-PI-8x5', 5, '');");
+            // A pallet of the order as the packaging builds it: the pack instruction, full boxes and last box on the unit, its row finished.
+            var conn = TestDatabase.OpenConnection();
+            var pallet = new CylaLia.Base.SU.SUManager(conn).NewSU();
+            pallet["WhsCode"] = "WPG"; pallet["Attr1"] = "PG-PI-8x5"; pallet["Attr2"] = 8; pallet["Attr3"] = 0d;
+            var row = new SubBusinessItemContainer();
+            row["SUCode"] = pallet["SUCode"]; row["ItemCode"] = "PG-TILE"; row["Quantity"] = 40d; row["PackInstruction"] = "PG-PI-8x5"; row["FullBoxesQty"] = 8; row["Highlighted"] = "finished";
+            var content = row.Clone() as SubBusinessItemContainer;
+            content["Highlighted"] = "standard";
+            content.SubLines.Add(new SubBusinessItemContainer { Properties = { new BusinessProperty { Name = "Quantity", Value = 40d } } });
+            pallet.Childs[0].Properties.Add(content);
+            var bi = new BusinessItem { WorkflowID = "PG-WF1", Childs = { new SubBusinessItem { Id = "Items", Properties = { row } } }, LicensePlates = { pallet } };
+            bi["DocEntry"] = 970002;
+            var client = ServiceHost.Client(ServiceHost.Register());
+            HttpResponseMessage Put(string route, string json) => client.PutAsync(route, new System.Net.Http.StringContent(json, System.Text.Encoding.UTF8, "application/json")).Result;
+            string Opened()
+            {
+                var res = Put("api/packaging/salesorder/970002", Header(("TransactionWMS", 0), ("DocEntry", 970002)).TrimEnd('}') + ",\"WorkflowID\":\"PG-WF2\",\"Childs\":[]}");
+                string text = res.Content.ReadAsStringAsync().Result;
+                Assert.True(HttpStatusCode.OK == res.StatusCode, text);
+                return text;
+            }
+            string Registers() => (string)TestDatabase.Scalar(@"SELECT string_agg(""U_Status"", ',') FROM ""@CT_WMS_OIRG"" WHERE ""U_TrgDocEnt"" = 970002 AND ""U_TrgDocType"" = -6");
+
+            Assert.Equal(HttpStatusCode.NoContent, Put("api/packaging/savelist", JsonConvert.SerializeObject(bi)).StatusCode);
+            var line = JObject.Parse(Opened()).SelectToken("Childs[0].Properties[0].Properties");
+            string Prop(string name) => (string)line.First(p => (string)p["Name"] == name)["Value"];
+            Assert.Equal(new[] { "PG-PI-8x5", "8", "Carton of 5" }, new[] { Prop("PackInstruction"), Prop("FullBoxesQty"), Prop("BoxType") });
+            Assert.Equal("O", Registers());
+
+            // Saved again from the reopened order: its register is written anew, still one and open.
+            Assert.Equal(HttpStatusCode.NoContent, Put("api/packaging/savelist", "{\"WorkflowID\":\"PG-WF2\",\"Header\":[]}").StatusCode);
+            Assert.Equal("O", Registers());
+            Assert.Contains("PG-PI-8x5", Opened());
         }
     }
 }

@@ -132,7 +132,7 @@ namespace CylaLia.WebAPI.Controllers
                     // written next replaces them instead of being added to them.
                     base.Connection.ExecuteQuery($"DELETE FROM \"@CT_WMS_IRG1\" WHERE \"Code\" = '{irCode?.Replace("'", "''")}'");
 
-                    irDocNum = ir.SaveInventoryRegister(suQueue, bi.Header.GetValue<int>("DocEntry"), DocumentTypeID.Picking23);
+                    irDocNum = ir.SaveInventoryRegister(suQueue, bi.Header.GetValue<int>("DocEntry"), DocumentTypeID.Picking23, false, irCode);
                 }
             }
 

@@ -25,10 +25,12 @@ CREATE TABLE IF NOT EXISTS "@CT_WMS_OSTU" (
     "Code" varchar(50) PRIMARY KEY, "Name" varchar(100), "DocEntry" integer, "U_Code" varchar(50), "U_SSCC" varchar(50),
     "U_Status" varchar(5), "U_WhsCode" varchar(8), "U_BinAbs" integer, "U_BinCode" varchar(228), "U_Parent" varchar(50),
     "U_CardCode" varchar(15), "U_Type" varchar(50), "U_NetWgt" numeric(19,6), "U_GrossWgt" numeric(19,6), "U_BPPackageNo" varchar(50),
+    "U_Attr1" varchar(50), "U_Attr2" varchar(50), "U_Attr3" varchar(50),
     "CreateDate" timestamp, "CreateTime" integer
 );
 CREATE TABLE IF NOT EXISTS "@CT_WMS_STU1" (
     "Code" varchar(50), "LineId" integer, "U_ItemCode" varchar(50), "U_Quantity" numeric(19,6), "U_ItemType" varchar(5),
+    "U_Highlighted" varchar(50),
     "U_ManageType" varchar(1), "U_DistNumber" varchar(100), "U_SnOrBtnAbs" integer, "U_UoM" varchar(100)
 );
 -- Inventory register: what a document (U_TrgDocEnt/U_TrgDocType) did to storage units.

@@ -23,6 +23,7 @@ namespace CylaLia.Base.SU
             new[] { "SUCode", "U_Code" }, new[] { "SSCC", "U_SSCC" }, new[] { "Status", "U_Status" }, new[] { "WhsCode", "U_WhsCode" },
             new[] { "BinAbs", "U_BinAbs" }, new[] { "BinCode", "U_BinCode" }, new[] { "Parent", "U_Parent" }, new[] { "CardCode", "U_CardCode" },
             new[] { "Type", "U_Type" }, new[] { "NetWgt", "U_NetWgt" }, new[] { "GrossWgt", "U_GrossWgt" },
+            new[] { "Attr1", "U_Attr1" }, new[] { "Attr2", "U_Attr2" }, new[] { "Attr3", "U_Attr3" },
             new[] { "BPPackageNo", "U_BPPackageNo" }
         };
 
@@ -30,6 +31,7 @@ namespace CylaLia.Base.SU
         private static readonly string[][] LineColumns =
         {
             new[] { "ItemCode", "U_ItemCode" }, new[] { "Quantity", "U_Quantity" }, new[] { "ItemType", "U_ItemType" },
+            new[] { "Highlighted", "U_Highlighted" },
             new[] { "ManageType", "U_ManageType" }, new[] { "DistNumber", "U_DistNumber" }, new[] { "SnOrBtnAbs", "U_SnOrBtnAbs" }, new[] { "UoM", "U_UoM" }
         };
 
@@ -105,7 +107,7 @@ namespace CylaLia.Base.SU
                 if (line == null)
                 {
                     line = new SubBusinessItemContainer();
-                    foreach (var c in new[] { "ItemCode", "ItemType", "ManageType", "UoM" }) line[c] = r[c];
+                    foreach (var c in new[] { "ItemCode", "ItemType", "ManageType", "UoM", "Highlighted" }) line[c] = r[c];
                     line["Quantity"] = 0d;
                     line["WhsCode"] = su["WhsCode"];
                     line["WMSLineNum"] = content.Properties.Count + 1;
@@ -169,6 +171,7 @@ namespace CylaLia.Base.SU
         {
             var su = new LicensePlate();
             su["SUCode"] = NewSUCode(Connection);
+            su["Code"] = su["SUCode"]; // the code its row is saved under, as the packaging's register lines read it
             su["SSCC"] = generateSSCC ? new SSCCTools().GenerateSSCC(Connection, Table, baseDocEntry ?? "", "", whsCode ?? "") : "";
             su["Status"] = "O";
             su["WhsCode"] = whsCode ?? "";
