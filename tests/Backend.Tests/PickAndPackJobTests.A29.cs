@@ -84,7 +84,8 @@ namespace Backend.Tests
             Assert.Contains("Cannot pick more than 10", Update());
             Assert.Equal(2m, TestDatabase.Scalar($@"SELECT ""PickQtty"" FROM ""PKL1"" WHERE ""AbsEntry"" = {abs}"));
         }
-            [Fact]
+
+        [Fact]
         public void A29_TheScannedOrListedPickListIsPostedAsReturned()
         {
             TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('PK-BOLT', 'Bolt'), ('PK-NUT', 'Nut') ON CONFLICT DO NOTHING;

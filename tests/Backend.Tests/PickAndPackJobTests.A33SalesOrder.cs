@@ -42,7 +42,8 @@ namespace Backend.Tests
             Assert.True(HttpStatusCode.OK == split.StatusCode, text);
             Assert.Equal(new[] { 18d, 12d }, JObject.Parse(text).SelectTokens("LicensePlates[*].Childs[0].Properties[0].Properties[?(@.Name=='Quantity')].Value").Select(v => (double)v));
         }
-            [Fact]
+
+        [Fact]
         public void A33_SavedPalletsOfASalesOrderAreShownWhenItIsOpenedAgain()
         {
             TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('PG-TILE', 'Tile'), ('PG-PAL', 'Pallet'), ('PG-BOX', 'Carton of 5') ON CONFLICT DO NOTHING;
@@ -64,7 +65,7 @@ namespace Backend.Tests
             var bi = new BusinessItem { WorkflowID = "PG-WF1", Childs = { new SubBusinessItem { Id = "Items", Properties = { row } } }, LicensePlates = { pallet } };
             bi["DocEntry"] = 970002;
             var client = ServiceHost.Client(ServiceHost.Register());
-            HttpResponseMessage Put(string route, string json) => client.PutAsync(route, new System.Net.Http.StringContent(json, System.Text.Encoding.UTF8, "application/json")).Result;
+            HttpResponseMessage Put(string route, string json) => client.PutAsync(route, new StringContent(json, System.Text.Encoding.UTF8, "application/json")).Result;
             string Opened()
             {
                 var res = Put("api/packaging/salesorder/970002", Header(("TransactionWMS", 0), ("DocEntry", 970002)).TrimEnd('}') + ",\"WorkflowID\":\"PG-WF2\",\"Childs\":[]}");
@@ -72,17 +73,18 @@ namespace Backend.Tests
                 Assert.True(HttpStatusCode.OK == res.StatusCode, text);
                 return text;
             }
-            string Registers() => (string)TestDatabase.Scalar(@"SELECT string_agg(""U_Status"", ',') FROM ""@CT_WMS_OIRG"" WHERE ""U_TrgDocEnt"" = 970002 AND ""U_TrgDocType"" = -6");
+            // The order's registers, each as its status and number of lines.
+            string Registers() => (string)TestDatabase.Scalar(@"SELECT string_agg(T0.""U_Status"" || (SELECT COUNT(*) FROM ""@CT_WMS_IRG1"" T1 WHERE T1.""Code"" = T0.""Code""), ',') FROM ""@CT_WMS_OIRG"" T0 WHERE T0.""U_TrgDocEnt"" = 970002 AND T0.""U_TrgDocType"" = -6");
 
             Assert.Equal(HttpStatusCode.NoContent, Put("api/packaging/savelist", JsonConvert.SerializeObject(bi)).StatusCode);
             var line = JObject.Parse(Opened()).SelectToken("Childs[0].Properties[0].Properties");
             string Prop(string name) => (string)line.First(p => (string)p["Name"] == name)["Value"];
             Assert.Equal(new[] { "PG-PI-8x5", "8", "Carton of 5" }, new[] { Prop("PackInstruction"), Prop("FullBoxesQty"), Prop("BoxType") });
-            Assert.Equal("O", Registers());
+            Assert.Equal("O1", Registers());
 
-            // Saved again from the reopened order: its register is written anew, still one and open.
+            // Saved again from the reopened order: the order's register gets its lines anew and stays the one open register.
             Assert.Equal(HttpStatusCode.NoContent, Put("api/packaging/savelist", "{\"WorkflowID\":\"PG-WF2\",\"Header\":[]}").StatusCode);
-            Assert.Equal("O", Registers());
+            Assert.Equal("O1", Registers());
             Assert.Contains("PG-PI-8x5", Opened());
         }
     }

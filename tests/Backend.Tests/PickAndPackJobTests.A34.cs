@@ -43,7 +43,8 @@ namespace Backend.Tests
             var other = Send("api/dispatchcontrol/PostSU", Post(("PackageNumber1", "PPD-PK2")));
             Assert.Contains("This SU has already assigned different Package Number", other.Content.ReadAsStringAsync().Result);
         }
-            [Fact]
+
+        [Fact]
         public void A34_TheScannedDeliveryIsCheckedByUnitAndByItemAsReturned()
         {
             TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('DC-CHAIR', 'Chair'), ('DC-TABLE', 'Table') ON CONFLICT DO NOTHING;
