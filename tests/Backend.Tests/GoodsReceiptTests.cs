@@ -247,6 +247,33 @@ namespace Backend.Tests
             Assert.Equal(3m, System.Convert.ToDecimal(TestDatabase.Scalar(@"SELECT ""OnHand"" FROM ""OITW"" WHERE ""ItemCode"" = 'GRN20A' AND ""WhsCode"" = 'GRN1'")));
         }
 
+        /// A20 from the view: a new receipt without base document, a plain item and a batch scanned and taken through their item steps, is posted with the returned document (the view gives UseDrafts false).
+        [Fact]
+        public void A20_ANewReceiptFromTheViewIsPostedWithItsScannedItems()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManBtchNum"") VALUES ('R2G-SOAP', 'Soap', 'N'), ('R2G-OIL', 'Oil', 'Y');
+                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('R2W1', 'In') ON CONFLICT DO NOTHING;");
+            using (var client = ServiceHost.Client(TokenWithDecoder()))
+            {
+                string Send(string route, string body) => client.PutAsync(route, new StringContent(body, Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
+                var doc = JObject.Parse(client.GetAsync("api/workflows/NewGoodsReceipt?subMenuName=GoodsReceiptSubMenu").Result.Content.ReadAsStringAsync().Result)["DataBinding"]["Object"];
+                ((JArray)doc["Header"]).Add(JObject.FromObject(new { Name = "WhsCode", Value = "R2W1" }));
+                foreach (var (code, qty, batch) in new[] { ("R2G-SOAP", 3.0, null), ("R2G-OIL", 2.5, "OIL-R2A") })
+                {
+                    var answer = Send("api/GoodsReceipt/Scanner", "{\"ScannerData\":{\"RawData\":\"" + code + "\"},\"BusinessItem\":" + doc + "}");
+                    var item = JObject.Parse(answer)["DataBinding"]["Object"];
+                    item["Header"].First(p => (string)p["Name"] == "Quantity")["Value"] = qty;
+                    if (batch != null) item["Header"].First(p => (string)p["Name"] == "DistNumber")["Value"] = batch;
+                    var next = Send("api/GoodsReceipt/ProcessWorkflow", "{\"BusinessItems\":[" + doc + "," + item + "]}");
+                    doc = JObject.Parse(next);
+                }
+                ((JArray)doc["Header"]).Add(JObject.FromObject(new { Name = "Remarks", Value = "R2G" }));
+                var posted = client.PostAsync("api/GoodsReceipt", new StringContent(doc.ToString(), Encoding.UTF8, "application/json")).Result;
+                Assert.True(posted.StatusCode == HttpStatusCode.Created, posted.Content.ReadAsStringAsync().Result);
+            }
+            Assert.Equal("R2G-OIL 2.5;R2G-SOAP 3", TestDatabase.Scalar(@"SELECT STRING_AGG(l.""ItemCode"" || ' ' || CAST(l.""Quantity"" AS float8), ';' ORDER BY l.""ItemCode"") FROM ""IGN1"" l JOIN ""OIGN"" d ON d.""DocEntry"" = l.""DocEntry"" WHERE d.""Comments"" = 'R2G'"));
+            Assert.Equal(2.5m, System.Convert.ToDecimal(TestDatabase.Scalar(@"SELECT SUM(""Quantity"") FROM ""IBT1"" WHERE ""BatchNum"" = 'OIL-R2A' AND ""ItemCode"" = 'R2G-OIL'")));
+        }
         /// A37: a delivery's lines for the customer return; a serial the customer already returned is not offered again.
         [Fact]
         public void A37_DeliveryLinesOfferWhatTheCustomerStillHolds()
@@ -287,6 +314,40 @@ namespace Backend.Tests
             Assert.Matches("Return [0-9]+ successfully created", Post("1"));
             Assert.Equal(1L, System.Convert.ToInt64(TestDatabase.Scalar(@"SELECT COUNT(*) FROM ""ORDN"" WHERE ""CardCode"" = 'C-RT71'")));
             Assert.Equal(2m, System.Convert.ToDecimal(TestDatabase.Scalar(@"SELECT ""OnHand"" FROM ""OITW"" WHERE ""ItemCode"" = 'RT9871A' AND ""WhsCode"" = 'RT01'")));
+        }
+
+        /// A37 from the view: the delivery's lines, a plain item and a batch scanned and taken through their steps, are posted as a return with the returned document (the view gives UseDrafts false).
+        [Fact]
+        public void A37_AReturnFromTheViewIsPostedOnTheDeliverysLines()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManBtchNum"") VALUES ('R2R-LAMP', 'Lamp', 'N'), ('R2R-BULB', 'Bulb', 'Y');
+                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('R2RW', 'Returns') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OBTN"" (""AbsEntry"", ""ItemCode"", ""SysNumber"", ""DistNumber"") VALUES (990101, 'R2R-BULB', 1, 'BU-R2');
+                INSERT INTO ""OBTQ"" (""ItemCode"", ""SysNumber"", ""WhsCode"", ""MdAbsEntry"", ""Quantity"") VALUES ('R2R-BULB', 1, 'R2RW', 990101, 1);
+                INSERT INTO ""ODLN"" (""DocEntry"", ""DocNum"", ""CardCode"") VALUES (9901, 9901, 'C-R2');
+                INSERT INTO ""DLN1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""Quantity"", ""InvQty"", ""OpenQty"", ""OpenInvQty"", ""WhsCode"") VALUES (9901, 0, 'R2R-LAMP', 4, 4, 4, 4, 'R2RW'), (9901, 1, 'R2R-BULB', 5, 5, 5, 5, 'R2RW');
+                INSERT INTO ""IBT1"" (""BaseType"", ""DocEntry"", ""LineNum"", ""ItemCode"", ""WhsCode"", ""BatchNum"", ""Quantity"") VALUES (15, 9901, 1, 'R2R-BULB', 'R2RW', 'BU-R2', 5);");
+            using (var client = ServiceHost.Client(TokenWithDecoder()))
+            {
+                string Send(string route, string body) => client.PutAsync(route, new StringContent(body, Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
+                string Scan(string route, string code, string body) => Send(route, "{\"ScannerData\":{\"RawData\":\"" + code + "\",\"ScannerValue\":\"" + code + "\"}," + body + "}");
+                var view = JObject.Parse(client.GetAsync("api/workflows/ReturnFromDelivery?subMenuName=ReturnDeliverySubMenu").Result.Content.ReadAsStringAsync().Result)["DataBinding"]["Object"];
+                var doc = JObject.Parse(Send("api/Return/GetDeliveryItemListLine/9901", view.ToString()));
+                foreach (var (code, qty, batch) in new[] { ("R2R-LAMP", 2, null), ("R2R-BULB", 3, "BU-R2") })
+                {
+                    var answer = Scan("api/Return/Scanner", code, "\"BusinessItem\":" + doc);
+                    var item = JObject.Parse(answer)["DataBinding"]["Object"];
+                    if (batch != null) item = JObject.Parse(answer = Scan("api/Return/Scanner/BatchInfo", batch, "\"PlaceHolder\":{\"BusinessItems\":[" + doc + "," + item + "]}"));
+                    Assert.True(item["Header"] != null, answer);
+                    item["Header"].First(p => (string)p["Name"] == "Quantity")["Value"] = qty;
+                    doc = JObject.Parse(answer = Send("api/Return/ProcessWorkflow", "{\"BusinessItems\":[" + doc + "," + item + "]}"));
+                    Assert.True(doc["Childs"] != null, answer);
+                }
+                var posted = client.PostAsync("api/Return", new StringContent(doc.ToString(), Encoding.UTF8, "application/json")).Result;
+                Assert.True(posted.StatusCode == HttpStatusCode.Created, posted.Content.ReadAsStringAsync().Result);
+            }
+            Assert.Equal("R2R-BULB 3 9901 1;R2R-LAMP 2 9901 0", TestDatabase.Scalar(@"SELECT STRING_AGG(l.""ItemCode"" || ' ' || CAST(l.""Quantity"" AS float8) || ' ' || l.""BaseEntry"" || ' ' || l.""BaseLine"", ';' ORDER BY l.""ItemCode"") FROM ""RDN1"" l JOIN ""ORDN"" d ON d.""DocEntry"" = l.""DocEntry"" WHERE d.""CardCode"" = 'C-R2'"));
+            Assert.Equal(4m, System.Convert.ToDecimal(TestDatabase.Scalar(@"SELECT ""Quantity"" FROM ""OBTQ"" WHERE ""MdAbsEntry"" = 990101 AND ""WhsCode"" = 'R2RW'")));
         }
 
         /// A37: a scanned item of a delivery line (no batches) opens its return item, which takes its quantity onto the line, as does an item a new return takes without a delivery; an unknown code is refused.
