@@ -41,6 +41,48 @@ namespace Backend.Tests
             finally { TestDatabase.Execute(@"DELETE FROM ""OUTB"" WHERE ""TableName"" = 'CT_PF_OMOR'"); }
         }
 
+        /// A49 from the view: a pick order opened by its number, a plain item and a batch picked through their pick-item steps, is posted as the goods issue of exactly what was picked.
+        [Fact]
+        public void A49_APickOrderFromTheViewIssuesWhatWasPicked()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('R2FW', 'Production');
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManBtchNum"") VALUES ('R2F-SUGAR', 'Sugar', 'N'), ('R2F-FLOUR', 'Flour', 'Y');
+                INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('R2F-SUGAR', 'R2FW', 10), ('R2F-FLOUR', 'R2FW', 12);
+                INSERT INTO ""OBTN"" (""AbsEntry"", ""ItemCode"", ""SysNumber"", ""DistNumber"") VALUES (962001, 'R2F-FLOUR', 1, 'FL-R2');
+                INSERT INTO ""OBTQ"" (""ItemCode"", ""SysNumber"", ""WhsCode"", ""MdAbsEntry"", ""Quantity"") VALUES ('R2F-FLOUR', 1, 'R2FW', 962001, 12);
+                INSERT INTO ""@CT_PF_OMOR"" (""DocEntry"", ""DocNum"", ""U_Status"", ""U_ItemCode"", ""U_PlannedQty"", ""U_Warehouse"") VALUES (9601, 9601, 'RL', 'R2F-SUGAR', 1, 'R2FW');
+                INSERT INTO ""@CT_PF_MOR1"" (""DocEntry"", ""LineId"", ""U_LineNum"", ""U_ItemCode"", ""U_WhsCode"", ""U_PlannedQty"") VALUES (9601, 1, 0, 'R2F-SUGAR', 'R2FW', 5), (9601, 2, 1, 'R2F-FLOUR', 'R2FW', 5);
+                INSERT INTO ""@CT_PF_OPOR"" (""DocEntry"", ""DocNum"") VALUES (9620, 9620);
+                INSERT INTO ""@CT_PF_POR1"" (""DocEntry"", ""LineId"", ""U_LineNum"", ""U_BaseEntry"", ""U_BaseLineNo"", ""U_ItemCode"", ""U_PlannedQty"", ""U_SrcWhsCode"")
+                VALUES (9620, 1, 96201, 9601, 0, 'R2F-SUGAR', 5, 'R2FW'), (9620, 2, 96202, 9601, 1, 'R2F-FLOUR', 5, 'R2FW');
+                INSERT INTO ""ONNM"" (""ObjectCode"", ""DfltSeries"") VALUES ('60', 1), ('30', 1) ON CONFLICT DO NOTHING;
+                INSERT INTO ""OUTB"" (""TableName"") VALUES ('CT_PF_OMOR') ON CONFLICT DO NOTHING");
+            try
+            {
+                using (var client = ServiceHost.Client(ServiceHost.Register()))
+                {
+                    string Send(string route, string body) => client.PutAsync(route, new StringContent(body, Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
+                    JObject Parsed(string answer) { try { return JObject.Parse(answer); } catch { throw new Xunit.Sdk.XunitException(answer); } }
+                    var doc = Parsed(client.GetAsync("api/workflows/PickOrderFromPickOrder?subMenuName=PFPickOrderSubMenu").Result.Content.ReadAsStringAsync().Result)["DataBinding"]["Object"];
+                    doc = Parsed(Send("api/PickOrder/ScannerPickOrder", "{\"ScannerData\":{\"RawData\":\"9620\"},\"BusinessItem\":" + doc + "}"));
+                    foreach (var (code, qty, batch) in new[] { ("R2F-SUGAR", 4, null), ("R2F-FLOUR", 3, "FL-R2") })
+                    {
+                        var answer = Send("api/pickorders/scanner2", "{\"ScannerData\":{\"RawData\":\"" + code + "\"},\"BusinessItem\":" + doc + "}");
+                        var item = Parsed(answer)["DataBinding"]?["Object"] ?? throw new Xunit.Sdk.XunitException(answer);
+                        item["Header"].First(p => (string)p["Name"] == "Quantity")["Value"] = qty;
+                        if (batch != null) item["Header"].First(p => (string)p["Name"] == "DistNumber")["Value"] = batch;
+                        doc = Parsed(Send("api/pickorders/processworkflow", "{\"BusinessItems\":[" + doc + "," + item + "]}"));
+                    }
+                    var posted = client.PostAsync("api/PickOrders", new StringContent(doc.ToString(), Encoding.UTF8, "application/json")).Result;
+                    Assert.True(posted.StatusCode == HttpStatusCode.Created, posted.Content.ReadAsStringAsync().Result);
+                }
+                Assert.Equal("R2F-FLOUR 3;R2F-SUGAR 4", TestDatabase.Scalar(@"SELECT STRING_AGG(""ItemCode"" || ' ' || CAST(""Quantity"" AS float8), ';' ORDER BY ""ItemCode"") FROM ""IGE1"" WHERE ""ItemCode"" LIKE 'R2F-%'"));
+                Assert.Equal(3m, TestDatabase.Scalar(@"SELECT SUM(""Quantity"") FROM ""IBT1"" WHERE ""BatchNum"" = 'FL-R2'"));
+                Assert.Equal(9m, TestDatabase.Scalar(@"SELECT ""Quantity"" FROM ""OBTQ"" WHERE ""MdAbsEntry"" = 962001"));
+            }
+            finally { TestDatabase.Execute(@"DELETE FROM ""OUTB"" WHERE ""TableName"" = 'CT_PF_OMOR'"); }
+        }
+
         private static void PostPickOrder(string token)
         {
             var made = JObject.Parse(Send(HttpMethod.Put, "api/pickorders/addnewmor?morDocEntry=9531", "{\"WorkflowID\":\"gi-po-post\",\"Header\":[" + P("DocEntry", "") + "," +

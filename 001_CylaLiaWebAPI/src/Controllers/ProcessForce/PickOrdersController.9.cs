@@ -40,7 +40,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
             var conn = this.Request.GetWMSConnection(true);            
 
             // A missing or 0 issue series stops the request before anything is changed.
-            if (string.IsNullOrEmpty(((dynamic)value.Header["Series"]).ToString()) || ((dynamic)value.Header["Series"]) == "0")
+            if (string.IsNullOrEmpty(((dynamic)value.Header["Series"]).ToString()) || ((dynamic)value.Header["Series"]).ToString() == "0")
             {
                 HttpResponseMessage errorResponse = ResponseTools.GetErrorResponse(base.Translator.Translate("User does not have set Issue series."));
                 return errorResponse;
@@ -48,7 +48,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
 
             // The same rule applies to the journal entry series; both are parsed as integers for
             // the goods issue.
-            if (string.IsNullOrEmpty(((dynamic)value.Header["JESeries"]).ToString()) || ((dynamic)value.Header["JESeries"]) == "0")
+            if (string.IsNullOrEmpty(((dynamic)value.Header["JESeries"]).ToString()) || ((dynamic)value.Header["JESeries"]).ToString() == "0")
             {
                 HttpResponseMessage errorResponse = ResponseTools.GetErrorResponse(base.Translator.Translate("User does not have set Journal Entry series."));
                 return errorResponse;
@@ -230,13 +230,14 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
                             batch = clonedItem.SubLines[j].Properties["DistNumber"].ToString();
                             int binRef = -1;
 
-                            // Quantities of a batch that is already picked on the order are added
-                            // to its existing picked row.
+                            // A batch already picked on the order (an earlier save of the same
+                            // item, e.g. the process workflow's) takes the item's batch quantity in
+                            // its existing picked row, as the line takes its picked quantity.
                             var pickedItm = pick.PickedItems.FirstOrDefault(x => x.U_BnDistNumber.Equals(batch));
                             if (pickedItm != null)
                             {
                                 binRef = pickedItm.U_LineNum;
-                                pickedItm.U_Quantity += quantity;
+                                pickedItm.U_Quantity = quantity;
                             }
                             else
                             {
