@@ -1,4 +1,5 @@
 using System.Linq;
+using Newtonsoft.Json.Linq;
 using System.Net;
 using System.Net.Http;
 using CylaLia.Base.Session;
@@ -269,6 +270,31 @@ namespace Backend.Tests
             Assert.Contains("SU is closed", Scan("SUJ42C"));
             Assert.Contains("Incorrect SU Code or SSCC", Scan("SUJ42-NONE"));
             Assert.Contains("\"SUScan\"", Scan("SUJ42"));
+        }
+
+        /// A42 from the transfer: Existing SU, the scanned unit's line selected whole, AddSU takes the unit, and the transfer posts its content to the target, the unit standing there.
+        [Fact]
+        public void A42_AnExistingUnitSelectedWholeIsAddedToTheTransferAndPosted()
+        {
+            InventoryTransferTests.Stock("EX-ROPE", "WEX", "WEX2", 5);
+            TestDatabase.Execute(@"INSERT INTO ""@CT_WMS_OSTU"" (""Code"", ""DocEntry"", ""U_Code"", ""U_SSCC"", ""U_Status"", ""U_WhsCode"", ""U_BinAbs"", ""U_Parent"", ""CreateDate"", ""CreateTime"")
+                VALUES ('EX-SU-1', (SELECT COALESCE(MAX(""DocEntry""), 0) + 1 FROM ""@CT_WMS_OSTU""), 'EX-SU-1', '', 'O', 'WEX', 0, '', now(), 1200),
+                ('EX-SU-2', (SELECT COALESCE(MAX(""DocEntry""), 0) + 2 FROM ""@CT_WMS_OSTU""), 'EX-SU-2', '', 'O', 'WEX', 0, '', now(), 1200);
+                INSERT INTO ""@CT_WMS_STU1"" (""Code"", ""LineId"", ""U_ItemCode"", ""U_Quantity"", ""U_ItemType"", ""U_ManageType"", ""U_DistNumber"", ""U_SnOrBtnAbs"") VALUES ('EX-SU-1', 0, 'EX-ROPE', 5, 'IT', 'N', '', 0);");
+            using (var client = ServiceHost.Client(InventoryTransferTests.Login()))
+            {
+                string Send(string route, string body) => client.PutAsync(route, new StringContent(body, System.Text.Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
+                var doc = JObject.Parse(client.GetAsync("api/workflows/NewInventoryTransfer?subMenuName=InventoryTransferSubMenu").Result.Content.ReadAsStringAsync().Result)["DataBinding"]["Object"];
+                ((JArray)doc["Header"]).Add(JObject.FromObject(new { Name = "WhsCode", Value = "WEX" }));
+                Assert.Contains("Existing SU", Send("api/Inventorytransfers/newoutsu", doc.ToString()));
+                var su = JObject.Parse(Send("api/Inventorytransfers/newoutsu?selectedOption=1", doc.ToString()))["DataBinding"]["Object"];
+                su = JObject.Parse(Send("api/existingsu/scannersulist?scannerValue=EX-SU-1", "{\"ScannerData\":{\"RawData\":\"EX-SU-1\"},\"BusinessItem\":" + su + "}"));
+                su = JObject.Parse(Send("api/su/ExistingSUSelectAllInLine?WMSLineNum=1&MasterSuCode=EX-SU-1", su.ToString()));
+                Assert.Equal(5d, (double)su["Childs"][0]["Properties"][0]["Properties"].First(p => (string)p["Name"] == "SelectedQty")["Value"]);
+                var added = Send("api/su/ExistingSUSetSUAction?action=AddSU", su.ToString());
+                var transfer = JObject.Parse(Send("api/su/ExistingSUDetailsAction?action=AddSU", added));
+                Assert.Equal("EX-SU-1", (string)transfer["Childs"][0]["Properties"][1]["Properties"].First(p => (string)p["Name"] == "ItemCode")["Value"]);
+            }
         }
 
         [Fact]
