@@ -70,6 +70,20 @@ namespace Backend.Tests
             Assert.Equal(new byte[] { 137, 80, 78, 71 }, png.Take(4).ToArray());
         }
 
+        /// A3: every button of the start screen opens its view by its Url as given, bound to a business object; dispatch control answers
+        /// its own refusal while none of its verification settings is on.
+        [Fact]
+        public void A3_EveryStartButtonOpensAViewBoundToABusinessObject()
+        {
+            var client = ServiceHost.Client(Token.Value);
+            var start = JArray.Parse(Text(client.GetAsync("api/Initializations").Result))[0];
+            var urls = start["Forms"][0]["Items"].SelectMany(i => i.SelectTokens("Specyfic.Actions[*].Url")).Select(u => (string)u).ToArray();
+            Assert.Equal(20, urls.Length);
+            var refused = urls.Select(url => (url, r: client.GetAsync(url).Result)).Where(u => u.r.StatusCode != HttpStatusCode.OK
+                || string.IsNullOrEmpty((string)JObject.Parse(Text(u.r))["DataBinding"]?["Object"]?["BusinessObject"]?["Id"])).Select(u => u.url + " " + Text(u.r));
+            Assert.Equal(new[] { "api/Workflows/DispatchControl \"To enable Dispatch Control please check proper settings in Custom Configuration\"" }, refused.ToArray());
+        }
+
         [Fact]
         public void ItemStepsAreBoundToTheScannedItemsData()
         {
