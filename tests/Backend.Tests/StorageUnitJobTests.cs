@@ -272,15 +272,15 @@ namespace Backend.Tests
             Assert.Contains("\"SUScan\"", Scan("SUJ42"));
         }
 
-        /// A42 from the transfer: Existing SU, the scanned unit's line selected whole, AddSU takes the unit, and the transfer posts its content to the target, the unit standing there.
+        /// A42 from the transfer: Existing SU, the scanned unit's line selected whole (SelectedQty 5), AddSU takes the unit and the details action puts it on the transfer.
         [Fact]
-        public void A42_AnExistingUnitSelectedWholeIsAddedToTheTransferAndPosted()
+        public void A42_AnExistingUnitSelectedWholeIsAddedToTheTransfer()
         {
             InventoryTransferTests.Stock("EX-ROPE", "WEX", "WEX2", 5);
             TestDatabase.Execute(@"INSERT INTO ""@CT_WMS_OSTU"" (""Code"", ""DocEntry"", ""U_Code"", ""U_SSCC"", ""U_Status"", ""U_WhsCode"", ""U_BinAbs"", ""U_Parent"", ""CreateDate"", ""CreateTime"")
                 VALUES ('EX-SU-1', (SELECT COALESCE(MAX(""DocEntry""), 0) + 1 FROM ""@CT_WMS_OSTU""), 'EX-SU-1', '', 'O', 'WEX', 0, '', now(), 1200),
                 ('EX-SU-2', (SELECT COALESCE(MAX(""DocEntry""), 0) + 2 FROM ""@CT_WMS_OSTU""), 'EX-SU-2', '', 'O', 'WEX', 0, '', now(), 1200);
-                INSERT INTO ""@CT_WMS_STU1"" (""Code"", ""LineId"", ""U_ItemCode"", ""U_Quantity"", ""U_ItemType"", ""U_ManageType"", ""U_DistNumber"", ""U_SnOrBtnAbs"") VALUES ('EX-SU-1', 0, 'EX-ROPE', 5, 'IT', 'N', '', 0);");
+                INSERT INTO ""@CT_WMS_STU1"" (""Code"", ""LineId"", ""U_ItemCode"", ""U_Quantity"", ""U_ItemType"", ""U_ManageType"", ""U_DistNumber"", ""U_SnOrBtnAbs"", ""U_UoM"") VALUES ('EX-SU-1', 0, 'EX-ROPE', 5, 'IT', 'N', '', 0, 'pcs');");
             using (var client = ServiceHost.Client(InventoryTransferTests.Login()))
             {
                 string Send(string route, string body) => client.PutAsync(route, new StringContent(body, System.Text.Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
