@@ -186,7 +186,6 @@ namespace Backend.Tests
                 item["Header"].First(p => (string)p["Name"] == "Quantity")["Value"] = 5;
                 var taken = JObject.Parse(Send("api/GoodsReceiptPO/ProcessWorkflow", "{\"BusinessItems\":[" + doc + "," + item + "]}"));
                 taken["Header"].First(p => (string)p["Name"] == "Series")["Value"] = 2001;
-                ((JArray)taken["Header"]).Add(JObject.FromObject(new { Name = "UseDrafts", Value = false }));
                 var posted = client.PostAsync("api/GoodsReceiptPO", new StringContent(taken.ToString(), Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
                 Assert.Matches("Goods Receipt PO [0-9]+ successfully created", posted);
                 Assert.Equal("S-ACME RCP-INK 5 4410/1 22", TestDatabase.Scalar(@"SELECT d.""CardCode"" || ' ' || l.""ItemCode"" || ' ' || l.""Quantity""::int || ' ' || l.""BaseEntry"" || '/' || l.""BaseLine"" || ' ' || l.""BaseType""
@@ -528,7 +527,6 @@ namespace Backend.Tests
                 item = JObject.Parse(Scan("api/ReturnPO/Scanner/BatchInfo", "SL-501", "\"PlaceHolder\":{\"BusinessItems\":[" + doc + "," + item + "]}"));
                 item["Header"].First(p => (string)p["Name"] == "Quantity")["Value"] = 3;
                 var taken = JObject.Parse(Send("api/ReturnPO/ProcessWorkflow", "{\"BusinessItems\":[" + doc + "," + item + "]}"));
-                ((JArray)taken["Header"]).Add(JObject.FromObject(new { Name = "UseDrafts", Value = false })); // Save, not as a draft
                 var posted = client.PostAsync("api/ReturnPO", new StringContent(taken.ToString(), Encoding.UTF8, "application/json")).Result;
                 Assert.True(posted.IsSuccessStatusCode, posted.Content.ReadAsStringAsync().Result);
             }
