@@ -44,7 +44,7 @@ namespace Backend.Tests
         }
 
         /// An empty transfer from warehouse whs, as the view of a new transfer gives it (its TransactionWMS, EnableArea false).
-        private static BusinessItem NewTransfer(HttpClient client, string whs)
+        internal static BusinessItem NewTransfer(HttpClient client, string whs)
         {
             var doc = Newtonsoft.Json.Linq.JObject.Parse(Text(client.GetAsync("api/workflows/NewInventoryTransfer?subMenuName=InventoryTransferSubMenu").Result))["DataBinding"]["Object"].ToObject<BusinessItem>();
             doc["WhsCode"] = whs;
@@ -99,6 +99,77 @@ namespace Backend.Tests
                 Assert.Equal(3d, (double)line["PutQuantity"]);
                 Assert.Equal("1", (string)line["Completed"]);
             }
+        }
+
+        /// The view's item of a step (its DataBinding's object) or the document a route returned.
+        internal static BusinessItem Item(HttpResponseMessage r)
+        {
+            var json = Newtonsoft.Json.Linq.JObject.Parse(Text(r));
+            return (json["DataBinding"]?["Object"] ?? json).ToObject<BusinessItem>();
+        }
+
+        /// Rows of A22/A23/A25 (p "TF": warehouses TFA with bins b+1 TFA-S1, b+2 TFA-S2 and TFB with bin b+101 TFB-K1, bins on;
+        /// TF-HAMMER (pcs) 7 in b+1, TF-NAILS (box) 30 in b+2).
+        internal static void TransferRows(string p, int b) => TestDatabase.Execute($@"
+            INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"", ""BinActivat"") VALUES ('{p}A', '{p}A', 'Y'), ('{p}B', '{p}B', 'Y');
+            INSERT INTO ""OBIN"" (""AbsEntry"", ""BinCode"", ""WhsCode"") VALUES ({b + 1}, '{p}A-S1', '{p}A'), ({b + 2}, '{p}A-S2', '{p}A'), ({b + 101}, '{p}B-K1', '{p}B');
+            INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""InvntryUom"") VALUES ('{p}-HAMMER', 'Hammer', 'pcs'), ('{p}-NAILS', 'Nails', 'box');
+            INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('{p}-HAMMER', '{p}A', 7), ('{p}-HAMMER', '{p}B', 0), ('{p}-NAILS', '{p}A', 30), ('{p}-NAILS', '{p}B', 0);
+            INSERT INTO ""OIBQ"" (""ItemCode"", ""BinAbs"", ""WhsCode"", ""OnHandQty"") VALUES ('{p}-HAMMER', {b + 1}, '{p}A', 7), ('{p}-NAILS', {b + 2}, '{p}A', 30);
+            INSERT INTO ""OUOM"" (""UomEntry"", ""UomCode"", ""UomName"") SELECT 936000 + n, u, u FROM (VALUES (1, 'pcs'), (2, 'box')) v (n, u)
+                WHERE NOT EXISTS (SELECT 1 FROM ""OUOM"" WHERE ""UomCode"" = u) ON CONFLICT DO NOTHING;");
+
+        /// p-HAMMER 4 from bin b+1 and p-NAILS 12 from b+2 scanned onto the view's new transfer from pA and put away to pB bin b+101,
+        /// each route fed the item the previous one returned.
+        internal static BusinessItem ScannedAndPutAway(HttpClient client, string p, int b)
+        {
+            var doc = NewTransfer(client, p + "A");
+            foreach (var (code, qty, bin) in new[] { (p + "-HAMMER", 4d, b + 1), (p + "-NAILS", 12d, b + 2) })
+            {
+                var r = client.PutAsJsonAsync("api/inventorytransfer/scanner?scannerValue=" + code, doc).Result;
+                Assert.True(r.IsSuccessStatusCode, Text(r));
+                var item = Item(r);  // the item step
+                item["Quantity"] = qty; item["BinAbs"] = bin;
+                var scan = new ScannerPlaceholder();
+                scan.PlaceHolder.BusinessItems.AddRange(new[] { doc, item });
+                r = client.PutAsJsonAsync("api/inventoryTransfers/scan/processworkflow", scan).Result;
+                Assert.True(r.IsSuccessStatusCode, Text(r));
+                doc = Item(r);
+            }
+            doc["ToWhsCode"] = p + "B"; doc["ToBinAbs"] = b + 101;
+            var put = client.PutAsJsonAsync("api/InventoryTransfers/DoPutAway", doc).Result;
+            Assert.True(put.IsSuccessStatusCode, Text(put));
+            doc = Item(put);
+            // Each line's put-away step, its quantity scanned, completes the line and gives the document.
+            foreach (var line in doc.Childs[1].Properties.ToList())
+            {
+                var r = client.PutAsJsonAsync($"api/Inventorytransfers/Workflow/PutAwayItem?itemCode={line["ItemCode"]}&wmsLineNum={line["WMSLineNum"]}&toWhsCode={p}B"
+                    + $"&quantity={line["Quantity"]}&openQty={line["PutQuantity"]}&scanQuantity={line["Quantity"]}", doc).Result;
+                Assert.True(r.IsSuccessStatusCode, Text(r));
+                doc = Item(r);
+            }
+            return doc;
+        }
+
+        /// The posted transfer of ScannedAndPutAway: its lines and the bins' stock after it.
+        internal static void AssertPosted(string p, int b)
+        {
+            Assert.Equal($"{p}-HAMMER 4 {p}A {p}B;{p}-NAILS 12 {p}A {p}B", TestDatabase.Scalar($@"SELECT STRING_AGG(""ItemCode"" || ' ' || CAST(""Quantity"" AS int) || ' ' || ""FromWhsCod"" || ' ' || ""WhsCode"", ';'
+                ORDER BY ""ItemCode"") FROM ""WTR1"" WHERE ""ItemCode"" LIKE '{p}-%'"));
+            Assert.Equal($"{b + 1} 3;{b + 2} 18;{b + 101} 4;{b + 101} 12", TestDatabase.Scalar($@"SELECT STRING_AGG(""BinAbs"" || ' ' || CAST(""OnHandQty"" AS int), ';' ORDER BY ""BinAbs"", ""OnHandQty"")
+                FROM ""OIBQ"" WHERE ""ItemCode"" LIKE '{p}-%'"));
+        }
+
+        [Fact]
+        public void A22_A23_TheViewsTransferPutAwayIsPosted()
+        {
+            TransferRows("TF", 936100);
+            using (var client = ServiceHost.Client(InventoryTransferTests.Login()))
+            {
+                var r = client.PostAsJsonAsync("API/InventoryTransfers", ScannedAndPutAway(client, "TF", 936100)).Result;
+                Assert.True(HttpStatusCode.Created == r.StatusCode, Text(r));
+            }
+            AssertPosted("TF", 936100);
         }
 
         [Fact]

@@ -78,6 +78,27 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void A25_TheViewsTransferSavedAsDraftAndLoadedIsPosted()
+        {
+            InventoryTransferJobTests.TransferRows("TD", 936300);
+            using (var client = ServiceHost.Client(Login()))
+            {
+                var saved = client.PutAsJsonAsync("api/inventorytransfer/SaveDraft", InventoryTransferJobTests.ScannedAndPutAway(client, "TD", 936300)).Result;
+                Assert.Equal(HttpStatusCode.Created, saved.StatusCode);
+                string file = saved.Content.ReadAsStringAsync().Result.Split(' ').First(w => w.EndsWith(".json"));
+                // The draft picked from the list is loaded onto the view's new transfer.
+                var doc = InventoryTransferJobTests.NewTransfer(client, "");
+                doc["WMSDraftFullFilePath"] = client.PutAsJsonAsync("api/inventorytransfer/GetDraftsList?page=0&pageSize=1000", doc).Result.Content.ReadAsAsync<SimpleBusinessItem[]>().Result
+                    .Select(d => (string)d.Header.GetValue<string>("FullFilePath")).Single(f => f.EndsWith(file));
+                var loaded = client.PutAsJsonAsync("api/inventorytransfer/LoadDraft", doc).Result;
+                Assert.Equal(HttpStatusCode.OK, loaded.StatusCode);
+                var posted = client.PostAsJsonAsync("API/InventoryTransfers", InventoryTransferJobTests.Item(loaded)).Result;
+                Assert.True(HttpStatusCode.Created == posted.StatusCode, posted.Content.ReadAsStringAsync().Result);
+            }
+            InventoryTransferJobTests.AssertPosted("TD", 936300);
+        }
+
+        [Fact]
         public void A24_TransferTakesTheOpenLinesOfARequestOrPickList()
         {
             var token = ServiceHost.Register();

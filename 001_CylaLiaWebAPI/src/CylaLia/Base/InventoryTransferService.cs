@@ -21,7 +21,7 @@ namespace CylaLia.Base
         }
 
         /// Adds the stock transfer (OWTR/WTR1 with bin allocations) and returns its DocEntry. Each pick line is a transfer line from
-        /// its FromWhsCode (else WhsCode) and bin to the warehouse and bins of the put-away lines of its item (else its ToWhsCode);
+        /// its FromWhsCode (else WhsCode) and bin to the warehouse and bins (ToBinAbs, else their "to" bin allocations) of the put-away lines of its item (else its ToWhsCode);
         /// without pick lines each put-away line is a transfer line of its own.
         public int SaveDocument(BusinessItem document)
         {
@@ -54,6 +54,9 @@ namespace CylaLia.Base
                         lines.BinAllocations.AddBin(BinActionTypeEnum.batFromWarehouse, bin, qty);
                     foreach (var target in targets.Where(p => p.GetValue("ToBinAbs", 0) > 0))
                         lines.BinAllocations.AddBin(BinActionTypeEnum.batToWarehouse, target.GetValue<int>("ToBinAbs"), target.GetValue("Quantity", quantity));
+                    // A put-away line of the scan workflow keeps its to-bins in its bin allocations (BinAction "to").
+                    foreach (var bin in targets.Where(p => p.GetValue("ToBinAbs", 0) <= 0).SelectMany(p => p.BinAllocations).Where(b => b.GetValue("BinAction", "") == "to"))
+                        lines.BinAllocations.AddBin(BinActionTypeEnum.batToWarehouse, bin.GetValue<int>("BinAbsEntry"), bin.GetValue("Quantity", quantity));
                     lines.Add();
                 }
                 if (transfer.Add() != 0)
