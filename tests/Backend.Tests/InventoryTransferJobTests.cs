@@ -173,6 +173,38 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void A28_TheStartScreensQuickTransferPostsTheScannedUnitToTheScannedBin()
+        {
+            TestDatabase.Execute(@"
+                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"", ""BinActivat"") VALUES ('QSA', 'QSA', 'Y'), ('QSB', 'QSB', 'Y');
+                INSERT INTO ""OBIN"" (""AbsEntry"", ""BinCode"", ""WhsCode"") VALUES (936901, 'QSA-01', 'QSA'), (936902, 'QSA-02', 'QSA'), (936951, 'QSB-01', 'QSB');
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""InvntryUom"") VALUES ('QS-PAINT', 'Paint', 'pcs'), ('QS-ROLLER', 'Roller', 'pcs');
+                INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('QS-PAINT', 'QSA', 8), ('QS-PAINT', 'QSB', 0), ('QS-ROLLER', 'QSA', 2), ('QS-ROLLER', 'QSB', 0);
+                INSERT INTO ""OIBQ"" (""ItemCode"", ""BinAbs"", ""WhsCode"", ""OnHandQty"") VALUES ('QS-PAINT', 936901, 'QSA', 8), ('QS-ROLLER', 936901, 'QSA', 2);
+                INSERT INTO ""@CT_WMS_OSTU"" (""Code"", ""DocEntry"", ""U_Code"", ""U_SSCC"", ""U_Status"", ""U_WhsCode"", ""U_BinAbs"", ""U_Parent"", ""CreateDate"", ""CreateTime"")
+                    VALUES ('QSU-77', (SELECT COALESCE(MAX(""DocEntry""), 0) + 1 FROM ""@CT_WMS_OSTU""), 'QSU-77', '', 'O', 'QSA', 936901, '', now(), 1200);
+                INSERT INTO ""@CT_WMS_STU1"" (""Code"", ""LineId"", ""U_ItemCode"", ""U_Quantity"", ""U_ItemType"", ""U_ManageType"", ""U_DistNumber"", ""U_SnOrBtnAbs"")
+                    VALUES ('QSU-77', 0, 'QS-PAINT', 8, 'IT', 'N', '', 0), ('QSU-77', 1, 'QS-ROLLER', 2, 'IT', 'N', '', 0);");
+            using (var client = ServiceHost.Client(InventoryTransferTests.Login()))
+            {
+                var doc = Item(client.GetAsync("api/workflows/SUQuickTransfer").Result);
+                // The unit scanned on the start screen, then its target bin.
+                foreach (var (value, action) in new[] { ("QSU-77", "SUList"), ("QSB-01", "ToWhs") })
+                {
+                    var scan = new ScannerPlaceholder { BusinessItem = doc };
+                    var r = client.PutAsJsonAsync($"api/suquicktransfer/Scanner?scannerValue={value}&ScannerAction={action}", scan).Result;
+                    Assert.True(r.IsSuccessStatusCode, Text(r));
+                    doc = Item(r);
+                }
+                var posted = client.PostAsJsonAsync("api/suquicktransfer", doc).Result;
+                Assert.True(HttpStatusCode.Created == posted.StatusCode, posted.Content?.ReadAsStringAsync().Result);
+            }
+            Assert.Equal("QS-PAINT 8 QSA QSB;QS-ROLLER 2 QSA QSB", TestDatabase.Scalar(@"SELECT STRING_AGG(""ItemCode"" || ' ' || CAST(""Quantity"" AS int) || ' ' || ""FromWhsCod"" || ' ' || ""WhsCode"", ';'
+                ORDER BY ""ItemCode"") FROM ""WTR1"" WHERE ""ItemCode"" LIKE 'QS-%'"));
+            Assert.Equal("QSB 936951", TestDatabase.Scalar(@"SELECT ""U_WhsCode"" || ' ' || ""U_BinAbs"" FROM ""@CT_WMS_OSTU"" WHERE ""U_Code"" = 'QSU-77'"));
+        }
+
+        [Fact]
         public void A28_QuickTransferMovesTheWholeUnitAndItsStock()
         {
             InventoryTransferTests.Stock("ITU-I1", "ITU-A", "ITU-B", 6);
