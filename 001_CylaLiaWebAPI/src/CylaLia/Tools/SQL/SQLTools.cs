@@ -18,7 +18,7 @@ namespace CylaLia.Tools.SQL
         public string GetSQLQueryWithEmptyParameters(WMSConnection conn, string sql) =>
             string.IsNullOrEmpty(sql) ? sql : Regex.Replace(sql, @"(?<![""\w'@#])[@#]\w+", "''");
 
-        /// The SQL with its placeholders filled from the first source holding a value of that name (business items, lines, user fields,
+        /// The SQL with its placeholders filled from the first source holding a non-empty value of that name (else an empty one) (business items, lines, user fields,
         /// dictionaries; then the connection's users): '@Name' gets the text with quotes doubled, a bare @Name the value as it is.
         public string GetSQLQuery(WMSConnection conn, string query, params object[] sources)
         {
@@ -36,6 +36,7 @@ namespace CylaLia.Tools.SQL
 
         private static object Find(WMSConnection conn, string name, object[] sources)
         {
+            BusinessProperty first = null;
             foreach (var source in sources ?? new object[0])
             {
                 BusinessProperty p = null;
@@ -46,8 +47,10 @@ namespace CylaLia.Tools.SQL
                     case BusinessProperties properties: p = properties.GetProperty(name); break;
                     case IDictionary<string, object> values: if (values.TryGetValue(name, out var v)) return v; break;
                 }
-                if (p != null) return (object)p.Value;
+                if (p != null && Text(p.Value) != "") return (object)p.Value;
+                first = first ?? p;
             }
+            if (first != null) return (object)first.Value;
             if (name.Equals("UserNameSAP", StringComparison.OrdinalIgnoreCase)) return conn.UserName;
             if (name.Equals("UserNameWMS", StringComparison.OrdinalIgnoreCase)) return conn.WMSUserName;
             return null;
