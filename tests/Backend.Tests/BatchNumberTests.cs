@@ -2,6 +2,8 @@ using System;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
+using CylaLia.WebAPI.Model.BusinessItem;
+using CylaLia.WebAPI.Model.Placeholders;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using static Backend.Tests.ServiceHost;
@@ -40,6 +42,39 @@ namespace Backend.Tests
             TestDatabase.Execute(@"CREATE OR REPLACE PROCEDURE ""CT_WMS_BatchGenerator""(INOUT ""Batch"" text DEFAULT NULL) LANGUAGE plpgsql AS $$ BEGIN ""Batch"" := NULL; END $$;");
             item = Put(client, "api/BatchNumbers/Generate", Header(("ItemCode", "A15-I")));
             Assert.Equal(System.DateTime.Now.ToString("yyyy-MM-dd"), (string)item["Header"].First(p => (string)p["Name"] == "BatchNumber")["Value"]);
+        }
+
+        [Fact]
+        public void ABatchPickedFromTheTransfersBatchListIsPostedWithTheTransfer()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"", ""BinActivat"") VALUES ('TBN', 'TBN', 'N'), ('TBM', 'TBM', 'Y');
+                INSERT INTO ""OBIN"" (""AbsEntry"", ""BinCode"", ""WhsCode"") VALUES (936451, 'TBM-01', 'TBM');
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""InvntryUom"", ""ManBtchNum"") VALUES ('TRB-1', 'TRB batch item', 'pcs', 'Y');
+                INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('TRB-1', 'TBN', 5), ('TRB-1', 'TBM', 0);
+                INSERT INTO ""OBTN"" (""AbsEntry"", ""ItemCode"", ""SysNumber"", ""DistNumber"", ""InDate"") VALUES (936411, 'TRB-1', 1, 'PC-2024-A', '2026-01-02'), (936412, 'TRB-1', 2, 'PC-2024-B', '2026-01-03');
+                INSERT INTO ""OBTQ"" (""ItemCode"", ""SysNumber"", ""WhsCode"", ""MdAbsEntry"", ""Quantity"") VALUES ('TRB-1', 1, 'TBN', 936411, 3), ('TRB-1', 2, 'TBN', 936412, 2);
+                INSERT INTO ""OUOM"" (""UomEntry"", ""UomCode"", ""UomName"") SELECT 936001, 'pcs', 'pcs' WHERE NOT EXISTS (SELECT 1 FROM ""OUOM"" WHERE ""UomCode"" = 'pcs') ON CONFLICT DO NOTHING;");
+            var client = ServiceHost.Client(InventoryTransferTests.Login());
+            HttpResponseMessage Ok(HttpResponseMessage r) { Assert.True(r.IsSuccessStatusCode, r.Content.ReadAsStringAsync().Result); return r; }
+            var doc = InventoryTransferJobTests.NewTransfer(client, "TBN");
+            var item = InventoryTransferJobTests.Item(Ok(client.PutAsJsonAsync("api/inventorytransfer/scanner?scannerValue=TRB-1", doc).Result));
+            // The item step's batch list; the user picks PC-2024-B and types 2.
+            var places = new BusinessItemPlaceholder();
+            places.BusinessItems.AddRange(new[] { doc, item });
+            var batches = Ok(client.PutAsJsonAsync("api/BatchNumbers/GetBatchListForWhsAndItem", places).Result).Content.ReadAsAsync<SimpleBusinessItem[]>().Result;
+            Assert.Equal(new[] { "PC-2024-A", "PC-2024-B" }, batches.Select(b => (string)b.Header.GetValue<string>("DistNumber")).OrderBy(b => b).ToArray());
+            item["DistNumber"] = "PC-2024-B"; item["Quantity"] = 2d;
+            var scan = new ScannerPlaceholder();
+            scan.PlaceHolder.BusinessItems.AddRange(new[] { doc, item });
+            doc = InventoryTransferJobTests.Item(Ok(client.PutAsJsonAsync("api/inventoryTransfers/scan/processworkflow", scan).Result));
+            doc["ToWhsCode"] = "TBM"; doc["ToBinAbs"] = 936451;
+            doc = InventoryTransferJobTests.Item(Ok(client.PutAsJsonAsync("api/InventoryTransfers/DoPutAway", doc).Result));
+            var line = doc.Childs[1].Properties.Single();
+            doc = InventoryTransferJobTests.Item(Ok(client.PutAsJsonAsync($"api/Inventorytransfers/Workflow/PutAwayItem?itemCode=TRB-1&wmsLineNum={line["WMSLineNum"]}&toWhsCode=TBM"
+                + "&quantity=2&openQty=0&scanQuantity=2&distNumber=PC-2024-B", doc).Result));
+            Assert.Equal(System.Net.HttpStatusCode.Created, Ok(client.PostAsJsonAsync("API/InventoryTransfers", doc).Result).StatusCode);
+            Assert.Equal("PC-2024-B 2", TestDatabase.Scalar(@"SELECT STRING_AGG(""BatchNum"" || ' ' || CAST(""Quantity"" AS int), ';') FROM ""IBT1"" WHERE ""ItemCode"" = 'TRB-1' AND ""BaseType"" = 67"));
+            Assert.Equal(2m, TestDatabase.Scalar(@"SELECT ""Quantity"" FROM ""OBTQ"" WHERE ""ItemCode"" = 'TRB-1' AND ""WhsCode"" = 'TBM'"));
         }
 
         [Fact]

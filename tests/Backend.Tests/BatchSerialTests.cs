@@ -2,6 +2,8 @@ using System;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
+using CylaLia.WebAPI.Model.BusinessItem;
+using CylaLia.WebAPI.Model.Placeholders;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using static Backend.Tests.ServiceHost;
@@ -78,6 +80,41 @@ namespace Backend.Tests
 
             var selected = Put(client, "api/serialnumbers/accept", "{\"BusinessItems\":[" + Header(("ItemCode", "A16-I")) + "," + Header(("ItemCode", "A16-X")) + "]}");
             Assert.Equal("A16-I", (string)selected["Header"][0]["Value"]);
+        }
+
+        [Fact]
+        public void ASerialPickedFromTheTransfersSerialListIsPostedWithTheTransfer()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('SR1', 'SR1'), ('SR2', 'SR2');
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""InvntryUom"", ""ManSerNum"") VALUES ('SCAN-X5', 'X5 serial item', 'pcs', 'Y');
+                INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('SCAN-X5', 'SR1', 3), ('SCAN-X5', 'SR2', 0);
+                INSERT INTO ""OSRN"" (""AbsEntry"", ""ItemCode"", ""SysNumber"", ""DistNumber"") VALUES (936501, 'SCAN-X5', 1, 'X5-0001'), (936502, 'SCAN-X5', 2, 'X5-0002'), (936503, 'SCAN-X5', 3, 'X5-0003');
+                INSERT INTO ""OSRQ"" (""ItemCode"", ""SysNumber"", ""WhsCode"", ""MdAbsEntry"", ""Quantity"") VALUES ('SCAN-X5', 1, 'SR1', 936501, 1), ('SCAN-X5', 2, 'SR1', 936502, 1), ('SCAN-X5', 3, 'SR1', 936503, 1);
+                INSERT INTO ""OUOM"" (""UomEntry"", ""UomCode"", ""UomName"") SELECT 936001, 'pcs', 'pcs' WHERE NOT EXISTS (SELECT 1 FROM ""OUOM"" WHERE ""UomCode"" = 'pcs') ON CONFLICT DO NOTHING;");
+            var client = ServiceHost.Client(InventoryTransferTests.Login());
+            HttpResponseMessage Ok(HttpResponseMessage r) { Assert.True(r.IsSuccessStatusCode, r.Content.ReadAsStringAsync().Result); return r; }
+            var doc = InventoryTransferJobTests.NewTransfer(client, "SR1");
+            var item = InventoryTransferJobTests.Item(Ok(client.PutAsJsonAsync("api/inventorytransfer/scanner?scannerValue=SCAN-X5", doc).Result));
+            // The item step's serial list; the user picks X5-0002 and accepts it.
+            var places = new BusinessItemPlaceholder();
+            places.BusinessItems.AddRange(new[] { doc, item });
+            var serials = Ok(client.PutAsJsonAsync("api/SerialNumbers/GetSerialListForWhsAndItem", places).Result).Content.ReadAsAsync<SimpleBusinessItem[]>().Result;
+            Assert.Equal(new[] { "X5-0001", "X5-0002", "X5-0003" }, serials.Select(b => (string)b.Header.GetValue<string>("DistNumber")).OrderBy(b => b).ToArray());
+            item["DistNumber"] = "X5-0002";
+            places = new BusinessItemPlaceholder();
+            places.BusinessItems.AddRange(new[] { item, doc });
+            item = InventoryTransferJobTests.Item(Ok(client.PutAsJsonAsync("api/serialnumbers/accept", places).Result));
+            var scan = new ScannerPlaceholder();
+            scan.PlaceHolder.BusinessItems.AddRange(new[] { doc, item });
+            doc = InventoryTransferJobTests.Item(Ok(client.PutAsJsonAsync("api/inventoryTransfers/scan/processworkflow", scan).Result));
+            doc["ToWhsCode"] = "SR2";
+            doc = InventoryTransferJobTests.Item(Ok(client.PutAsJsonAsync("api/InventoryTransfers/DoPutAway", doc).Result));
+            var line = doc.Childs[1].Properties.Single();
+            doc = InventoryTransferJobTests.Item(Ok(client.PutAsJsonAsync($"api/Inventorytransfers/Workflow/PutAwayItem?itemCode=SCAN-X5&wmsLineNum={line["WMSLineNum"]}&toWhsCode=SR2"
+                + "&quantity=1&openQty=0&scanQuantity=1&distNumber=X5-0002&serialNumber=X5-0002", doc).Result));
+            Assert.Equal(System.Net.HttpStatusCode.Created, Ok(client.PostAsJsonAsync("API/InventoryTransfers", doc).Result).StatusCode);
+            Assert.Equal("X5-0002", TestDatabase.Scalar(@"SELECT STRING_AGG(""IntrSerial"", ';') FROM ""SRI1"" WHERE ""ItemCode"" = 'SCAN-X5' AND ""BaseType"" = 67"));
+            Assert.Equal("SR2", TestDatabase.Scalar(@"SELECT ""WhsCode"" FROM ""OSRQ"" WHERE ""MdAbsEntry"" = 936502 AND ""Quantity"" > 0"));
         }
     }
 }

@@ -29,6 +29,9 @@ namespace CylaLia.WebAPI.Controllers
         {
             try
             {
+                // The lines come back with the sub lines (batches, serial numbers) the cached document holds.
+                BusinessItem = OpenNETCF.IoC.RootWorkItem.Services.Get<CylaLia.WMS.API.BOCache.IBOCacheService>().GetCachedBO(BusinessItem);
+
                 // At least one of the two sections must be present; a document with neither is
                 // rejected with 400 before anything is changed or saved.
                 if (!(BusinessItem.SubItems.Exists(k => k.Id.EqualsICIC(ContainerItems.PutAwayItems)) || BusinessItem.SubItems.Exists(k => k.Id.EqualsICIC(ContainerItems.PickItems))))

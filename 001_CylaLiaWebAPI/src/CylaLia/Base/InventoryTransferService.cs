@@ -20,7 +20,7 @@ namespace CylaLia.Base
             this.conn = conn;
         }
 
-        /// Adds the stock transfer (OWTR/WTR1 with bin allocations) and returns its DocEntry. Each pick line is a transfer line from
+        /// Adds the stock transfer (OWTR/WTR1 with batches, serial numbers and bin allocations) and returns its DocEntry. Each pick line is a transfer line from
         /// its FromWhsCode (else WhsCode) and bin to the warehouse and bins (ToBinAbs, else their "to" bin allocations) of the put-away lines of its item (else its ToWhsCode);
         /// without pick lines each put-away line is a transfer line of its own.
         public int SaveDocument(BusinessItem document)
@@ -45,18 +45,42 @@ namespace CylaLia.Base
                     if (string.IsNullOrEmpty(transfer.FromWarehouse)) transfer.FromWarehouse = lines.FromWarehouseCode;
                     if (string.IsNullOrEmpty(transfer.ToWarehouse)) transfer.ToWarehouse = lines.WarehouseCode;
 
+                    // The line's batches or serial numbers: its sub lines with a DistNumber. A bin allocation of such an item goes with the row
+                    // of its sub line (LineId), found by number.
+                    var numbers = line.SubLines.Where(s => !string.IsNullOrEmpty(s.GetValue<string>("DistNumber"))).ToList();
+                    foreach (var sub in numbers)
+                    {
+                        if (line.GetValue("ManageType", "").EqualsICIC("S"))
+                        {
+                            lines.SerialNumbers.InternalSerialNumber = sub.GetValue<string>("DistNumber");
+                            lines.SerialNumbers.Add();
+                        }
+                        else
+                        {
+                            lines.BatchNumbers.BatchNumber = sub.GetValue<string>("DistNumber");
+                            lines.BatchNumbers.Quantity = sub.GetValue("Quantity", 0d);
+                            lines.BatchNumbers.Add();
+                        }
+                    }
+                    int Row(SubBusinessItemContainer owner, SubBusinessItemContainer bin)
+                    {
+                        var sub = owner.SubLines.FirstOrDefault(s => s.Exists("LineId") && bin.Exists("LineId") && s.GetValue<int>("LineId") == bin.GetValue<int>("LineId"));
+                        return sub == null ? -1 : numbers.FindIndex(n => n.GetValue<string>("DistNumber").EqualsICIC(sub.GetValue("DistNumber", sub.GetValue<string>("SerialNumber"))));
+                    }
+
                     // Source bins: the line's BinAllocation ({"BinAbsEntry", "Quantity"}), else its bin allocations, else its BinAbs.
                     var allocation = line.GetValue<JObject>("BinAllocation");
-                    var fromBins = allocation?["BinAbsEntry"] != null ? new List<(int, double)> { ((int)allocation["BinAbsEntry"], (double?)allocation["Quantity"] ?? quantity) }
-                        : line.BinAllocations.Select(b => (b.GetValue<int>("BinAbsEntry"), b.GetValue("Quantity", quantity))).ToList();
-                    if (fromBins.Count == 0) fromBins.Add((line.GetValue("BinAbs", 0), quantity));
-                    foreach (var (bin, qty) in fromBins.Where(b => b.Item1 > 0))
-                        lines.BinAllocations.AddBin(BinActionTypeEnum.batFromWarehouse, bin, qty);
+                    var fromBins = allocation?["BinAbsEntry"] != null ? new List<(int, double, int)> { ((int)allocation["BinAbsEntry"], (double?)allocation["Quantity"] ?? quantity, -1) }
+                        : line.BinAllocations.Select(b => (b.GetValue<int>("BinAbsEntry"), b.GetValue("Quantity", quantity), Row(line, b))).ToList();
+                    if (fromBins.Count == 0) fromBins.Add((line.GetValue("BinAbs", 0), quantity, -1));
+                    foreach (var (bin, qty, row) in fromBins.Where(b => b.Item1 > 0))
+                        lines.BinAllocations.AddBin(BinActionTypeEnum.batFromWarehouse, bin, qty, row);
                     foreach (var target in targets.Where(p => p.GetValue("ToBinAbs", 0) > 0))
                         lines.BinAllocations.AddBin(BinActionTypeEnum.batToWarehouse, target.GetValue<int>("ToBinAbs"), target.GetValue("Quantity", quantity));
                     // A put-away line of the scan workflow keeps its to-bins in its bin allocations (BinAction "to").
-                    foreach (var bin in targets.Where(p => p.GetValue("ToBinAbs", 0) <= 0).SelectMany(p => p.BinAllocations).Where(b => b.GetValue("BinAction", "") == "to"))
-                        lines.BinAllocations.AddBin(BinActionTypeEnum.batToWarehouse, bin.GetValue<int>("BinAbsEntry"), bin.GetValue("Quantity", quantity));
+                    foreach (var target in targets.Where(p => p.GetValue("ToBinAbs", 0) <= 0))
+                        foreach (var bin in target.BinAllocations.Where(b => b.GetValue("BinAction", "") == "to"))
+                            lines.BinAllocations.AddBin(BinActionTypeEnum.batToWarehouse, bin.GetValue<int>("BinAbsEntry"), bin.GetValue("Quantity", quantity), Row(target, bin));
                     lines.Add();
                 }
                 if (transfer.Add() != 0)

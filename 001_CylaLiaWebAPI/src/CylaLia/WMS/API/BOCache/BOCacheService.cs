@@ -10,6 +10,7 @@ namespace CylaLia.WMS.API.BOCache
     {
         private const string KeyName = "BOCacheKey";
         private readonly IBOCacheRepository repository;
+        private readonly System.Runtime.CompilerServices.ConditionalWeakTable<BusinessItem, object> thinCopies = new System.Runtime.CompilerServices.ConditionalWeakTable<BusinessItem, object>();
 
         public BOCacheService(IBOCacheRepository repository) { this.repository = repository; }
 
@@ -38,6 +39,8 @@ namespace CylaLia.WMS.API.BOCache
         public void UpdateBO(BusinessItem bo)
         {
             if (bo == null) return;
+            // A thin copy stored back (as the put-away step stores what the put-away gave it) keeps the sub lines it was given without.
+            if (thinCopies.TryGetValue(bo, out _)) bo = GetCachedBO(bo);
             if (string.IsNullOrEmpty(bo.Header.GetValue<string>(KeyName))) bo.Header.SetValue(KeyName, Guid.NewGuid().ToString());
             repository.Set(bo.Header.GetValue<string>(KeyName), bo.DeepClone());
         }
@@ -47,6 +50,7 @@ namespace CylaLia.WMS.API.BOCache
             if (bo == null) return null;
             var thin = bo.DeepClone();
             foreach (var line in thin.Childs.SelectMany(c => c.Properties)) line.SubLines.Clear();
+            thinCopies.Add(thin, null);
             return thin;
         }
     }
