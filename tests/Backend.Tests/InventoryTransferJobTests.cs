@@ -44,7 +44,7 @@ namespace Backend.Tests
         }
 
         /// An empty transfer from warehouse whs, as the view of a new transfer gives it (its TransactionWMS, EnableArea false).
-        private static BusinessItem NewTransfer(HttpClient client, string whs)
+        internal static BusinessItem NewTransfer(HttpClient client, string whs)
         {
             var doc = Newtonsoft.Json.Linq.JObject.Parse(Text(client.GetAsync("api/workflows/NewInventoryTransfer?subMenuName=InventoryTransferSubMenu").Result))["DataBinding"]["Object"].ToObject<BusinessItem>();
             doc["WhsCode"] = whs;
@@ -99,6 +99,109 @@ namespace Backend.Tests
                 Assert.Equal(3d, (double)line["PutQuantity"]);
                 Assert.Equal("1", (string)line["Completed"]);
             }
+        }
+
+        /// The view's item of a step (its DataBinding's object) or the document a route returned.
+        internal static BusinessItem Item(HttpResponseMessage r)
+        {
+            var json = Newtonsoft.Json.Linq.JObject.Parse(Text(r));
+            return (json["DataBinding"]?["Object"] ?? json).ToObject<BusinessItem>();
+        }
+
+        /// Rows of A22/A23/A25 (p "TF": warehouses TFA with bins b+1 TFA-S1, b+2 TFA-S2 and TFB with bin b+101 TFB-K1, bins on;
+        /// TF-HAMMER (pcs) 7 in b+1, TF-NAILS (box) 30 in b+2).
+        internal static void TransferRows(string p, int b) => TestDatabase.Execute($@"
+            INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"", ""BinActivat"") VALUES ('{p}A', '{p}A', 'Y'), ('{p}B', '{p}B', 'Y');
+            INSERT INTO ""OBIN"" (""AbsEntry"", ""BinCode"", ""WhsCode"") VALUES ({b + 1}, '{p}A-S1', '{p}A'), ({b + 2}, '{p}A-S2', '{p}A'), ({b + 101}, '{p}B-K1', '{p}B');
+            INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""InvntryUom"") VALUES ('{p}-HAMMER', 'Hammer', 'pcs'), ('{p}-NAILS', 'Nails', 'box');
+            INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('{p}-HAMMER', '{p}A', 7), ('{p}-HAMMER', '{p}B', 0), ('{p}-NAILS', '{p}A', 30), ('{p}-NAILS', '{p}B', 0);
+            INSERT INTO ""OIBQ"" (""ItemCode"", ""BinAbs"", ""WhsCode"", ""OnHandQty"") VALUES ('{p}-HAMMER', {b + 1}, '{p}A', 7), ('{p}-NAILS', {b + 2}, '{p}A', 30);
+            INSERT INTO ""OUOM"" (""UomEntry"", ""UomCode"", ""UomName"") SELECT 936000 + n, u, u FROM (VALUES (1, 'pcs'), (2, 'box')) v (n, u)
+                WHERE NOT EXISTS (SELECT 1 FROM ""OUOM"" WHERE ""UomCode"" = u) ON CONFLICT DO NOTHING;");
+
+        /// p-HAMMER 4 from bin b+1 and p-NAILS 12 from b+2 scanned onto the view's new transfer from pA and put away to pB bin b+101,
+        /// each route fed the item the previous one returned.
+        internal static BusinessItem ScannedAndPutAway(HttpClient client, string p, int b)
+        {
+            var doc = NewTransfer(client, p + "A");
+            foreach (var (code, qty, bin) in new[] { (p + "-HAMMER", 4d, b + 1), (p + "-NAILS", 12d, b + 2) })
+            {
+                var r = client.PutAsJsonAsync("api/inventorytransfer/scanner?scannerValue=" + code, doc).Result;
+                Assert.True(r.IsSuccessStatusCode, Text(r));
+                var item = Item(r);  // the item step
+                item["Quantity"] = qty; item["BinAbs"] = bin;
+                var scan = new ScannerPlaceholder();
+                scan.PlaceHolder.BusinessItems.AddRange(new[] { doc, item });
+                r = client.PutAsJsonAsync("api/inventoryTransfers/scan/processworkflow", scan).Result;
+                Assert.True(r.IsSuccessStatusCode, Text(r));
+                doc = Item(r);
+            }
+            doc["ToWhsCode"] = p + "B"; doc["ToBinAbs"] = b + 101;
+            var put = client.PutAsJsonAsync("api/InventoryTransfers/DoPutAway", doc).Result;
+            Assert.True(put.IsSuccessStatusCode, Text(put));
+            doc = Item(put);
+            // Each line's put-away step, its quantity scanned, completes the line and gives the document.
+            foreach (var line in doc.Childs[1].Properties.ToList())
+            {
+                var r = client.PutAsJsonAsync($"api/Inventorytransfers/Workflow/PutAwayItem?itemCode={line["ItemCode"]}&wmsLineNum={line["WMSLineNum"]}&toWhsCode={p}B"
+                    + $"&quantity={line["Quantity"]}&openQty={line["PutQuantity"]}&scanQuantity={line["Quantity"]}", doc).Result;
+                Assert.True(r.IsSuccessStatusCode, Text(r));
+                doc = Item(r);
+            }
+            return doc;
+        }
+
+        /// The posted transfer of ScannedAndPutAway: its lines and the bins' stock after it.
+        internal static void AssertPosted(string p, int b)
+        {
+            Assert.Equal($"{p}-HAMMER 4 {p}A {p}B;{p}-NAILS 12 {p}A {p}B", TestDatabase.Scalar($@"SELECT STRING_AGG(""ItemCode"" || ' ' || CAST(""Quantity"" AS int) || ' ' || ""FromWhsCod"" || ' ' || ""WhsCode"", ';'
+                ORDER BY ""ItemCode"") FROM ""WTR1"" WHERE ""ItemCode"" LIKE '{p}-%'"));
+            Assert.Equal($"{b + 1} 3;{b + 2} 18;{b + 101} 4;{b + 101} 12", TestDatabase.Scalar($@"SELECT STRING_AGG(""BinAbs"" || ' ' || CAST(""OnHandQty"" AS int), ';' ORDER BY ""BinAbs"", ""OnHandQty"")
+                FROM ""OIBQ"" WHERE ""ItemCode"" LIKE '{p}-%'"));
+        }
+
+        [Fact]
+        public void A22_A23_TheViewsTransferPutAwayIsPosted()
+        {
+            TransferRows("TF", 936100);
+            using (var client = ServiceHost.Client(InventoryTransferTests.Login()))
+            {
+                var r = client.PostAsJsonAsync("API/InventoryTransfers", ScannedAndPutAway(client, "TF", 936100)).Result;
+                Assert.True(HttpStatusCode.Created == r.StatusCode, Text(r));
+            }
+            AssertPosted("TF", 936100);
+        }
+
+        [Fact]
+        public void A28_TheStartScreensQuickTransferPostsTheScannedUnitToTheScannedBin()
+        {
+            TestDatabase.Execute(@"
+                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"", ""BinActivat"") VALUES ('QSA', 'QSA', 'Y'), ('QSB', 'QSB', 'Y');
+                INSERT INTO ""OBIN"" (""AbsEntry"", ""BinCode"", ""WhsCode"") VALUES (936901, 'QSA-01', 'QSA'), (936902, 'QSA-02', 'QSA'), (936951, 'QSB-01', 'QSB');
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""InvntryUom"") VALUES ('QS-PAINT', 'Paint', 'pcs'), ('QS-ROLLER', 'Roller', 'pcs');
+                INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('QS-PAINT', 'QSA', 8), ('QS-PAINT', 'QSB', 0), ('QS-ROLLER', 'QSA', 2), ('QS-ROLLER', 'QSB', 0);
+                INSERT INTO ""OIBQ"" (""ItemCode"", ""BinAbs"", ""WhsCode"", ""OnHandQty"") VALUES ('QS-PAINT', 936901, 'QSA', 8), ('QS-ROLLER', 936901, 'QSA', 2);
+                INSERT INTO ""@CT_WMS_OSTU"" (""Code"", ""DocEntry"", ""U_Code"", ""U_SSCC"", ""U_Status"", ""U_WhsCode"", ""U_BinAbs"", ""U_Parent"", ""CreateDate"", ""CreateTime"")
+                    VALUES ('QSU-77', (SELECT COALESCE(MAX(""DocEntry""), 0) + 1 FROM ""@CT_WMS_OSTU""), 'QSU-77', '', 'O', 'QSA', 936901, '', now(), 1200);
+                INSERT INTO ""@CT_WMS_STU1"" (""Code"", ""LineId"", ""U_ItemCode"", ""U_Quantity"", ""U_ItemType"", ""U_ManageType"", ""U_DistNumber"", ""U_SnOrBtnAbs"")
+                    VALUES ('QSU-77', 0, 'QS-PAINT', 8, 'IT', 'N', '', 0), ('QSU-77', 1, 'QS-ROLLER', 2, 'IT', 'N', '', 0);");
+            using (var client = ServiceHost.Client(InventoryTransferTests.Login()))
+            {
+                var doc = Item(client.GetAsync("api/workflows/SUQuickTransfer").Result);
+                // The unit scanned on the start screen, then its target bin.
+                foreach (var (value, action) in new[] { ("QSU-77", "SUList"), ("QSB-01", "ToWhs") })
+                {
+                    var scan = new ScannerPlaceholder { BusinessItem = doc };
+                    var r = client.PutAsJsonAsync($"api/suquicktransfer/Scanner?scannerValue={value}&ScannerAction={action}", scan).Result;
+                    Assert.True(r.IsSuccessStatusCode, Text(r));
+                    doc = Item(r);
+                }
+                var posted = client.PostAsJsonAsync("api/suquicktransfer", doc).Result;
+                Assert.True(HttpStatusCode.Created == posted.StatusCode, posted.Content?.ReadAsStringAsync().Result);
+            }
+            Assert.Equal("QS-PAINT 8 QSA QSB;QS-ROLLER 2 QSA QSB", TestDatabase.Scalar(@"SELECT STRING_AGG(""ItemCode"" || ' ' || CAST(""Quantity"" AS int) || ' ' || ""FromWhsCod"" || ' ' || ""WhsCode"", ';'
+                ORDER BY ""ItemCode"") FROM ""WTR1"" WHERE ""ItemCode"" LIKE 'QS-%'"));
+            Assert.Equal("QSB 936951", TestDatabase.Scalar(@"SELECT ""U_WhsCode"" || ' ' || ""U_BinAbs"" FROM ""@CT_WMS_OSTU"" WHERE ""U_Code"" = 'QSU-77'"));
         }
 
         [Fact]

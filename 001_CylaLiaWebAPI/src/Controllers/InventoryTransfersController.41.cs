@@ -29,6 +29,9 @@ namespace CylaLia.WebAPI.Controllers
         {
             try
             {
+                // The lines come back with the sub lines (batches, serial numbers) the cached document holds.
+                BusinessItem = OpenNETCF.IoC.RootWorkItem.Services.Get<CylaLia.WMS.API.BOCache.IBOCacheService>().GetCachedBO(BusinessItem);
+
                 // At least one of the two sections must be present; a document with neither is
                 // rejected with 400 before anything is changed or saved.
                 if (!(BusinessItem.SubItems.Exists(k => k.Id.EqualsICIC(ContainerItems.PutAwayItems)) || BusinessItem.SubItems.Exists(k => k.Id.EqualsICIC(ContainerItems.PickItems))))
@@ -44,13 +47,13 @@ namespace CylaLia.WebAPI.Controllers
                         // ItemType is "IT". The last test sits outside the existence check, so an
                         // "IT" line without ToWhsCode still indexes that property.
                         string toWhsCode = PI.Properties.Exists(pr => pr.Name.Equals(Properties.GetPropertyName<IContainer.PutAwayItems>(o => o.ToWhsCode), StringComparison.InvariantCultureIgnoreCase)) &&
-                            (!string.IsNullOrEmpty(Convert.ToString(PI.Properties[Properties.GetPropertyName<IContainer.PutAwayItems>(o => o.ToWhsCode)])) || (PI.Properties.Exists(k => k.Name.EqualsICIC(Properties.GetPropertyName<IContainer.PutAwayItems>(o => o.ItemsOutOfSU))) && PI.Properties.GetValue<bool>(Properties.GetPropertyName<IContainer.PutAwayItems>(o => o.ItemsOutOfSU)))) || (PI["ItemType"].Equals("IT")) ? PI.Properties[Properties.GetPropertyName<IContainer.PutAwayItems>(o => o.ToWhsCode)].ToString() : "";
+                            (!string.IsNullOrEmpty(Convert.ToString(PI.Properties[Properties.GetPropertyName<IContainer.PutAwayItems>(o => o.ToWhsCode)])) || (PI.Properties.Exists(k => k.Name.EqualsICIC(Properties.GetPropertyName<IContainer.PutAwayItems>(o => o.ItemsOutOfSU))) && PI.Properties.GetValue<bool>(Properties.GetPropertyName<IContainer.PutAwayItems>(o => o.ItemsOutOfSU)))) || (PI.GetValue<string>("ItemType") == "IT") ? PI.Properties[Properties.GetPropertyName<IContainer.PutAwayItems>(o => o.ToWhsCode)].ToString() : "";
 
                         string toBinCode = PI.Properties.Exists(pr => pr.Name.Equals(Properties.GetPropertyName<IContainer.PutAwayItems>(o => o.ToBinCode), StringComparison.InvariantCultureIgnoreCase)) &&
-                            (!string.IsNullOrEmpty(Convert.ToString(PI.Properties[Properties.GetPropertyName<IContainer.PutAwayItems>(o => o.ToBinCode)])) || (PI.Properties.Exists(k => k.Name.EqualsICIC(Properties.GetPropertyName<IContainer.PutAwayItems>(o => o.ItemsOutOfSU))) && PI.Properties.GetValue<bool>(Properties.GetPropertyName<IContainer.PutAwayItems>(o => o.ItemsOutOfSU)))) || (PI["ItemType"].Equals("IT")) ? PI.Properties[Properties.GetPropertyName<IContainer.PutAwayItems>(o => o.ToBinCode)].ToString() : "";
+                            (!string.IsNullOrEmpty(Convert.ToString(PI.Properties[Properties.GetPropertyName<IContainer.PutAwayItems>(o => o.ToBinCode)])) || (PI.Properties.Exists(k => k.Name.EqualsICIC(Properties.GetPropertyName<IContainer.PutAwayItems>(o => o.ItemsOutOfSU))) && PI.Properties.GetValue<bool>(Properties.GetPropertyName<IContainer.PutAwayItems>(o => o.ItemsOutOfSU)))) || (PI.GetValue<string>("ItemType") == "IT") ? PI.Properties[Properties.GetPropertyName<IContainer.PutAwayItems>(o => o.ToBinCode)].ToString() : "";
 
                         string toBinAbsEntry = PI.Properties.Exists(pr => pr.Name.Equals(Properties.GetPropertyName<IContainer.PutAwayItems>(o => o.ToBinAbs), StringComparison.InvariantCultureIgnoreCase)) &&
-                            (!string.IsNullOrEmpty(Convert.ToString(PI.Properties[Properties.GetPropertyName<IContainer.PutAwayItems>(o => o.ToBinAbs)])) || (PI.Properties.Exists(k => k.Name.EqualsICIC(Properties.GetPropertyName<IContainer.PutAwayItems>(o => o.ItemsOutOfSU))) && PI.Properties.GetValue<bool>(Properties.GetPropertyName<IContainer.PutAwayItems>(o => o.ItemsOutOfSU)))) || (PI["ItemType"].Equals("IT")) ? PI.Properties[Properties.GetPropertyName<IContainer.PutAwayItems>(o => o.ToBinAbs)].ToString() : "";
+                            (!string.IsNullOrEmpty(Convert.ToString(PI.Properties[Properties.GetPropertyName<IContainer.PutAwayItems>(o => o.ToBinAbs)])) || (PI.Properties.Exists(k => k.Name.EqualsICIC(Properties.GetPropertyName<IContainer.PutAwayItems>(o => o.ItemsOutOfSU))) && PI.Properties.GetValue<bool>(Properties.GetPropertyName<IContainer.PutAwayItems>(o => o.ItemsOutOfSU)))) || (PI.GetValue<string>("ItemType") == "IT") ? PI.Properties[Properties.GetPropertyName<IContainer.PutAwayItems>(o => o.ToBinAbs)].ToString() : "";
                     }
                 }
 
