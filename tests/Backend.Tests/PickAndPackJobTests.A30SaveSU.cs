@@ -28,6 +28,13 @@ namespace Backend.Tests
             var scan = Send("api/pickandpack/updatepicklist", new JObject { ["BusinessItems"] = new JArray(doc, line) }.ToString());
             Assert.True(scan.IsSuccessStatusCode, scan.Content.ReadAsStringAsync().Result);
             Assert.Equal(2m, TestDatabase.Scalar(@"SELECT ""U_Quantity"" FROM ""@CT_WMS_OSUA"" WHERE ""U_SUCode"" = 'PPJ-S30' AND ""U_ItemCode"" = 'PPJ-I30'"));
+            // The pick list with its saved unit is posted as the scan answered it.
+            using (var client = Client(Register()))
+            {
+                var posted = client.PostAsync("api/PickAndPack", new System.Net.Http.StringContent("{\"BusinessItems\":[" + scan.Content.ReadAsStringAsync().Result + "]}", System.Text.Encoding.UTF8, "application/json")).Result;
+                Assert.True(System.Net.HttpStatusCode.Created == posted.StatusCode, posted.Content.ReadAsStringAsync().Result);
+            }
+            Assert.Equal(2m, TestDatabase.Scalar($@"SELECT ""PickQtty"" FROM ""PKL1"" WHERE ""AbsEntry"" = {abs}"));
             Assert.Contains("Storage unit code is missing", Save(""));
         }
     }

@@ -68,12 +68,13 @@ namespace CylaLia.WebAPI.Controllers
 
                     var inventoryLines = new SubBusinessItemContainers();
                     // Lines whose Type is "None" go straight onto the pick list. Any other Type
-                    // also updates the base document. A line with no Type value would throw on
-                    // Equals.
-                    inventoryLines.AddRange(businessItem.Childs[0].Properties.Where(prp => prp.Properties.GetValue<string>("Type").Equals("None")).ToList());
+                    // also updates the base document. The line of a unit (ItemType "SU", no Type)
+                    // is no pick list line and is left out, as the pick-and-pack push leaves it out.
+                    var pickLines = businessItem.Childs[0].Properties.Where(k => !"SU".Equals(k.GetValue<string>("ItemType"), StringComparison.InvariantCultureIgnoreCase));
+                    inventoryLines.AddRange(pickLines.Where(prp => prp.Properties.GetValue<string>("Type").Equals("None")).ToList());
 
                     var nonInventoryLines = new SubBusinessItemContainers();
-                    nonInventoryLines.AddRange(businessItem.Childs[0].Properties.Where(prp => !prp.Properties.GetValue<string>("Type").Equals("None")).ToList());
+                    nonInventoryLines.AddRange(pickLines.Where(prp => !prp.Properties.GetValue<string>("Type").Equals("None")).ToList());
                     if(inventoryLines.Count > 0)
                     {
                         Manager.UpdatePickList(conn, pickListLines, inventoryLines);
