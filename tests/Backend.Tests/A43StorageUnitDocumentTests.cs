@@ -30,5 +30,15 @@ namespace Backend.Tests
             Assert.Equal("C", TestDatabase.Scalar(@"SELECT ""U_Status"" FROM ""@CT_WMS_OSTU"" WHERE ""Code"" = 'A43-LP'"));
             Assert.Equal("Could not find Container/License Plate A43-NONE", Post("ChangeStatus", @"{""SSCC"":""A43-NONE"",""Status"":""C""}"));
         }
+
+        [Fact]
+        public void A43_APostedUnitIsWrittenAndReadBackByItsDocEntry()
+        {
+            TestDatabase.Execute(@"DELETE FROM ""@CT_WMS_STU1"" WHERE ""Code"" = 'A43-N1'; DELETE FROM ""@CT_WMS_OSTU"" WHERE ""Code"" = 'A43-N1';");
+            var created = Newtonsoft.Json.Linq.JObject.Parse(Post("api/StorageUnits", ServiceHost.Header(("Code", "A43-N1"), ("SUCode", "A43-N1"), ("SSCC", "A43-SSCC-N1"), ("Status", "O"), ("WhsCode", "A43W"))));
+            Assert.Equal("A43-SSCC-N1", TestDatabase.Scalar(@"SELECT ""U_SSCC"" FROM ""@CT_WMS_OSTU"" WHERE ""U_Code"" = 'A43-N1' AND ""U_WhsCode"" = 'A43W' AND ""U_Status"" = 'O'"));
+            var read = ServiceHost.Client(ServiceHost.Register()).GetAsync("api/StorageUnits/" + created["DocEntry"]).Result;
+            Assert.Contains(@"""Value"":""A43-SSCC-N1""", read.Content.ReadAsStringAsync().Result);
+        }
     }
 }

@@ -17,7 +17,7 @@ namespace CylaLia.WebAPI.Controllers
 {
     public partial class StorageUnitsController : BaseController
     {
-        
+        [NonAction] // a helper of the SU info save, no action of api/StorageUnits
         public List<SimpleBusinessItem> TransferSuInfoEdit(BusinessItem suToSave)
         {
             // Requests sharing the same lock object are serialized, so their transfers and

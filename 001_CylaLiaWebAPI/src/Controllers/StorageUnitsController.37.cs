@@ -137,7 +137,7 @@ namespace CylaLia.WebAPI.Controllers
             return Request.CreateResponse(HttpStatusCode.OK, storageUnit.ToBusinessItem());
         }
 
-        [HttpGet]
+        [HttpGet, NonAction] // api/StorageUnits/{id} answers Get(int id)
         [ResponseType(typeof(BusinessItem))]
         public HttpResponseMessage GetBySU(string id)
         {
@@ -150,7 +150,7 @@ namespace CylaLia.WebAPI.Controllers
             return Request.CreateResponse(HttpStatusCode.OK, storageUnit.ToBusinessItem());
         }
 
-        [HttpGet]
+        [HttpGet, NonAction] // api/StorageUnits/{id} answers Get(int id)
         [ResponseType(typeof(BusinessItem))]
         public HttpResponseMessage GetByBIN(int id)
         {

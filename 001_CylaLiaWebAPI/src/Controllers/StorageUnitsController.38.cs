@@ -90,6 +90,7 @@ namespace CylaLia.WebAPI.Controllers
 				}
 			}
 		}
+		[System.Web.Http.NonAction] // a helper of the SU save, no action of api/StorageUnits
 		public void SaveSUTransfer(CylaLia.WebAPI.Model.BusinessItem.BusinessItem bi, List<CylaLia.WebAPI.Model.BusinessItem.LicensePlate> licensePlates,
 			List<CylaLia.WebAPI.Model.BusinessItem.SimpleBusinessItem> irLines,
 			List<CylaLia.WebAPI.Model.BusinessItem.SimpleBusinessItem> irTransfered)
