@@ -271,18 +271,18 @@ namespace Backend.Tests
             Assert.Contains("\"SUScan\"", Scan("SUJ42"));
         }
 
-        [Fact]
+        [Fact] // A44: from the StockCounting view's item with the warehouse picked; a listed unit left out by suCodes
         public void A44_SULocationsListShowsTheOpenUnitsOfTheWarehouse()
         {
-            Unit("SUJ44", "O", "SUJW", 1);
-            Unit("SUJ44C", "C", "SUJW", 1);
-            var filter = new BusinessItem();
-            filter["WhsCode"] = "SUJW";
-            filter["SpecificMORQuery"] = "";
-            filter["ExcludeSUCodes"] = "";
-            var codes = Put("api/su/GetSULocationsList?pageSize=100&suCodes=SUJ41", filter).Content.ReadAsAsync<SimpleBusinessItem[]>().Result.Select(l => (string)l["SUCode"]).ToList();
-            Assert.Contains("SUJ44", codes);
-            Assert.DoesNotContain("SUJ44C", codes);
+            Unit("LO-SU-1", "O", "WLO", 1);
+            Unit("LO-SU-2", "O", "WLO", 1);
+            Unit("LO-SU-3", "C", "WLO", 1);
+            var client = ServiceHost.Client(ServiceHost.Register());
+            var view = Newtonsoft.Json.Linq.JObject.Parse(Text(client.GetAsync("api/workflows/StockCounting").Result))["DataBinding"]["Object"].ToObject<BusinessItem>();
+            view["WhsCode"] = "WLO";
+            string[] Codes(string route) => client.PutAsJsonAsync(route, view).Result.Content.ReadAsAsync<SimpleBusinessItem[]>().Result.Select(l => (string)l["SUCode"]).ToArray();
+            Assert.Equal(new[] { "LO-SU-1", "LO-SU-2" }, Codes("api/su/GetSULocationsList?pageSize=50"));
+            Assert.Equal(new[] { "LO-SU-2" }, Codes("api/su/GetSULocationsList?pageSize=50&suCodes=LO-SU-1"));
         }
 
         [Fact]

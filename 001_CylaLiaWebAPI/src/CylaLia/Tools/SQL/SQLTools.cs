@@ -19,7 +19,7 @@ namespace CylaLia.Tools.SQL
             string.IsNullOrEmpty(sql) ? sql : Regex.Replace(sql, @"(?<![""\w'@#])[@#]\w+", "''");
 
         /// The SQL with its placeholders filled from the first source holding a value of that name (business items, lines, user fields,
-        /// dictionaries; then the connection's users): '@Name' gets the text with quotes doubled, a bare @Name the value as it is.
+        /// dictionaries; then the connection's users): '@Name' gets the text with quotes doubled, a bare @Name the value as it is (nothing when no source holds it).
         public string GetSQLQuery(WMSConnection conn, string query, params object[] sources)
         {
             if (string.IsNullOrEmpty(query)) return query;
@@ -28,7 +28,7 @@ namespace CylaLia.Tools.SQL
                 bool quoted = m.Groups[1].Success;
                 var value = Find(conn, (quoted ? m.Groups[1].Value : m.Groups[2].Value).Substring(1), sources);
                 if (quoted) return "'" + Text(value).Replace("'", "''") + "'";
-                return value == null ? m.Value : Text(value);
+                return Text(value);
             });
         }
 
