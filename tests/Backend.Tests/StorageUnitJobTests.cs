@@ -58,6 +58,31 @@ namespace Backend.Tests
             Assert.Contains("New SU", Text(r));
         }
 
+        [Fact] // A39: the creator view from the SU menu's item; the unit typed into it (warehouse, two items) is stored
+        public void A39_TheCreatorViewStoresTheUnitWithItsItems()
+        {
+            TestDatabase.Execute(@"DELETE FROM ""OITM"" WHERE ""ItemCode"" IN ('AS-BRICK', 'AS-MORTAR');
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""InvntryUom"") VALUES ('AS-BRICK', 'Brick', 'pcs'), ('AS-MORTAR', 'Mortar', 'bag');");
+            var client = ServiceHost.Client(ServiceHost.Register());
+            var menu = Text(client.GetAsync("api/workflows/SUSubMenu?subMenuName=SUSubMenu").Result);
+            var item = Newtonsoft.Json.Linq.JObject.Parse(menu)["DataBinding"]["Object"].ToObject<BusinessItem>();
+            var standalone = client.PutAsJsonAsync("api/su/newsu?selectedOption=0&creatorType=standalone", item).Result;
+            Assert.True(standalone.IsSuccessStatusCode, Text(standalone));
+            var creator = client.PutAsJsonAsync("api/su/workflow/sucreator", item).Result;
+            Assert.True(creator.IsSuccessStatusCode, Text(creator));
+            var su = Newtonsoft.Json.Linq.JObject.Parse(Text(creator))["DataBinding"]["Object"].ToObject<BusinessItem>();
+            su["WhsCode"] = "WAS";
+            foreach (var (code, qty) in new[] { ("AS-BRICK", 240d), ("AS-MORTAR", 4d) })
+            {
+                var line = Line(qty);
+                line["ItemCode"] = code;
+                su.Childs[0].Properties.Add(line);
+            }
+            Assert.Equal(HttpStatusCode.Created, client.PostAsJsonAsync("api/su/NewSU/Finish", su).Result.StatusCode);
+            Assert.Equal("AS-BRICK 240,AS-MORTAR 4", TestDatabase.Scalar($@"SELECT string_agg(T1.""U_ItemCode"" || ' ' || CAST(T1.""U_Quantity"" AS integer), ',' ORDER BY T1.""U_ItemCode"")
+                FROM ""@CT_WMS_OSTU"" T0 JOIN ""@CT_WMS_STU1"" T1 ON T1.""Code"" = T0.""Code"" WHERE T0.""U_Code"" = '{su["SUCode"]}' AND T0.""U_WhsCode"" = 'WAS'"));
+        }
+
         [Fact]
         public void A39_AssemblySaveStoresTheUnitAndMarksItCompleted()
         {
