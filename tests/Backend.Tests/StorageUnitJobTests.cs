@@ -192,6 +192,54 @@ namespace Backend.Tests
             Assert.Equal(new[] { 4d, 6d, 4d }, new[] { line.GetValue<double>("Quantity"), line.GetValue<double>("OriginalQty"), line.SubLines[0].GetValue<double>("Quantity") });
         }
 
+        /// Units in warehouse WSI (stock SI-PEN 20, SI-INK 10), each with its item lines; the SUInfo view's item and a client on a new token.
+        private static (System.Net.Http.HttpClient Client, BusinessItem View) SUInfo(params (string Code, string Item, int Qty)[] rows)
+        {
+            TestDatabase.Execute(@"DELETE FROM ""@CT_WMS_STU1"" WHERE ""Code"" LIKE 'SI-SU-%'; DELETE FROM ""@CT_WMS_OSTU"" WHERE ""Code"" LIKE 'SI-SU-%';
+                DELETE FROM ""OITM"" WHERE ""ItemCode"" IN ('SI-PEN', 'SI-INK'); DELETE FROM ""OITW"" WHERE ""WhsCode"" = 'WSI';
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""InvntryUom"") VALUES ('SI-PEN', 'Pen', 'pcs'), ('SI-INK', 'Ink', 'pcs');
+                INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('SI-PEN', 'WSI', 20), ('SI-INK', 'WSI', 10);" + string.Concat(rows.Select(r => r.Code).Distinct().Select(c => $@"
+                INSERT INTO ""@CT_WMS_OSTU"" (""Code"", ""DocEntry"", ""U_Code"", ""U_SSCC"", ""U_Status"", ""U_WhsCode"", ""U_BinAbs"", ""U_Parent"", ""CreateDate"", ""CreateTime"")
+                    VALUES ('{c}', (SELECT COALESCE(MAX(""DocEntry""), 0) + 1 FROM ""@CT_WMS_OSTU""), '{c}', '', 'O', 'WSI', 0, '', now(), 1200);"))
+                + string.Concat(rows.Select((r, i) => $@"INSERT INTO ""@CT_WMS_STU1"" (""Code"", ""LineId"", ""U_ItemCode"", ""U_Quantity"", ""U_ItemType"", ""U_ManageType"", ""U_DistNumber"", ""U_SnOrBtnAbs"")
+                    VALUES ('{r.Code}', {i}, '{r.Item}', {r.Qty}, 'IT', 'N', '', 0);")));
+            var client = ServiceHost.Client(ServiceHost.Register());
+            return (client, Newtonsoft.Json.Linq.JObject.Parse(Text(client.GetAsync("api/workflows/SUInfo").Result))["DataBinding"]["Object"].ToObject<BusinessItem>());
+        }
+
+        private static string Contents(string code) => (string)TestDatabase.Scalar($@"SELECT T0.""U_Status"" || ' ' || T0.""U_Parent"" || ':' || COALESCE(string_agg(T1.""U_ItemCode"" || ' ' || CAST(T1.""U_Quantity"" AS integer), ',' ORDER BY T1.""LineId""), '')
+            FROM ""@CT_WMS_OSTU"" T0 LEFT JOIN ""@CT_WMS_STU1"" T1 ON T1.""Code"" = T0.""Code"" WHERE T0.""Code"" = '{code}' GROUP BY T0.""U_Status"", T0.""U_Parent""");
+
+        [Fact] // A40: both lines of a unit edited in SU info (quantity moved from one to the other) and saved
+        public void A40_AUnitEditedInSUInfoStaysOpenWithItsNewQuantities()
+        {
+            var (client, view) = SUInfo(("SI-SU-1", "SI-PEN", 6), ("SI-SU-1", "SI-INK", 3));
+            view["SUCode"] = "SI-SU-1";
+            var su = Newtonsoft.Json.Linq.JObject.Parse(Text(client.PutAsJsonAsync("api/su/workflow/sudetails", view).Result))["DataBinding"]["Object"].ToObject<BusinessItem>();
+            foreach (var (lineNum, qty) in new[] { (1, 4d), (2, 5d) })
+            {
+                var edit = client.PutAsJsonAsync($"api/su/workflow/sudetails?wmsLineNum={lineNum}", su).Result.Content.ReadAsAsync<BusinessItem>().Result;
+                edit["Quantity"] = qty;
+                su = client.PutAsJsonAsync("api/su/suinfo/saveeditqty", edit).Result.Content.ReadAsAsync<BusinessItem>().Result;
+            }
+            Assert.Equal(HttpStatusCode.OK, client.PostAsJsonAsync("api/su/suinfo/savesu?printerName=&ignoreQuestion=true", su).Result.StatusCode);
+            Assert.Equal("O :SI-PEN 4,SI-INK 5", Contents("SI-SU-1"));
+            Assert.Equal("-2,2", TestDatabase.Scalar(@"SELECT string_agg(CAST(T1.""U_Quantity"" AS integer)::text, ',' ORDER BY T1.""U_Quantity"") FROM ""@CT_WMS_IRG1"" T1 WHERE T1.""U_LplCode"" = 'SI-SU-1'"));
+        }
+
+        [Fact] // A40: a whole unit added in SU info into another (its details, addsu) and saved stands once, as the other's sub-unit
+        public void A40_AUnitAddedWholeIntoAnotherStandsOnceAsItsSubUnit()
+        {
+            var (client, view) = SUInfo(("SI-SU-2", "SI-PEN", 6), ("SI-SU-3", "SI-INK", 2));
+            view["SUCode"] = "SI-SU-2";
+            var su = Newtonsoft.Json.Linq.JObject.Parse(Text(client.PutAsJsonAsync("api/su/workflow/sudetails", view).Result))["DataBinding"]["Object"].ToObject<BusinessItem>();
+            Assert.True(client.PutAsJsonAsync("api/supickandpack/sudetails?suCode=SI-SU-3&biUid=SI-SU-3-info", su).Result.IsSuccessStatusCode);
+            su = client.PutAsJsonAsync("api/su/suinfo/addsu?biUid=SI-SU-3-info&entireSU=true", su).Result.Content.ReadAsAsync<BusinessItem>().Result;
+            Assert.Equal(HttpStatusCode.OK, client.PostAsJsonAsync("api/su/suinfo/savesu?printerName=&ignoreQuestion=true", su).Result.StatusCode);
+            Assert.Equal("O :SI-PEN 6,SI-SU-3 1", Contents("SI-SU-2"));
+            Assert.Equal("O SI-SU-2:SI-INK 2", Contents("SI-SU-3"));
+        }
+
         [Fact]
         public void A40_AddSUPutsTheSelectedPartOfTheUnitOnTheDocument()
         {

@@ -188,8 +188,10 @@ namespace CylaLia.WebAPI.Controllers
                     // rolls back an open transfer.
                     CheckPointValidationManager.Manager.ExecuteValidation(Connection, Request, TransactionWMS.OSTU, CheckPointTypeEnum.Edit, suToSave);
 
-                    // The unit itself is closed when the saved lines total zero quantity.
-                    if (changedSU.Sum(k => k.Header.GetValue<double>("SULineQty")) == 0)
+                    // The unit itself is closed when it holds nothing after the save, as a child unit
+                    // above (the saved lines are the register's changes, which total zero for an
+                    // edit that moves quantity from one line to another).
+                    if (!suManager.GetSU(suToSave.GetValue<string>("SUCode")).Childs[0].Properties.Any())
                     {
                         suManager.CloseSU(suToSave);
                     }
