@@ -344,9 +344,10 @@ namespace Backend.Tests
             Assert.Contains("\"SUScan\"", Scan("SUJ42"));
         }
 
-        [Fact] // A44: from the StockCounting view's item with the warehouse picked; a listed unit left out by suCodes
+        [Fact]
         public void A44_SULocationsListShowsTheOpenUnitsOfTheWarehouse()
         {
+            // From the StockCounting view's item with the warehouse picked; a listed unit left out by suCodes.
             Unit("LO-SU-1", "O", "WLO", 1);
             Unit("LO-SU-2", "O", "WLO", 1);
             Unit("LO-SU-3", "C", "WLO", 1);

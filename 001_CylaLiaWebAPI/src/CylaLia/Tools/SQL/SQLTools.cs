@@ -19,7 +19,7 @@ namespace CylaLia.Tools.SQL
             string.IsNullOrEmpty(sql) ? sql : Regex.Replace(sql, @"(?<![""\w'@#])[@#]\w+", "''");
 
         /// The SQL with its placeholders filled from the first source holding a value of that name (business items, lines, user fields,
-        /// dictionaries; then the connection's users): '@Name' gets the text with quotes doubled, a bare @Name the value as it is (nothing when no source holds it).
+        /// dictionaries; then the connection's users): '@Name' gets the text with quotes doubled, a bare @Name the value as it is.
         public string GetSQLQuery(WMSConnection conn, string query, params object[] sources)
         {
             if (string.IsNullOrEmpty(query)) return query;
