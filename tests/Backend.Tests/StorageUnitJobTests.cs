@@ -59,6 +59,31 @@ namespace Backend.Tests
             Assert.Contains("New SU", Text(r));
         }
 
+        [Fact] // A39: the creator view from the SU menu's item; the unit typed into it (warehouse, two items) is stored
+        public void A39_TheCreatorViewStoresTheUnitWithItsItems()
+        {
+            TestDatabase.Execute(@"DELETE FROM ""OITM"" WHERE ""ItemCode"" IN ('AS-BRICK', 'AS-MORTAR');
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""InvntryUom"") VALUES ('AS-BRICK', 'Brick', 'pcs'), ('AS-MORTAR', 'Mortar', 'bag');");
+            var client = ServiceHost.Client(ServiceHost.Register());
+            var menu = Text(client.GetAsync("api/workflows/SUSubMenu?subMenuName=SUSubMenu").Result);
+            var item = Newtonsoft.Json.Linq.JObject.Parse(menu)["DataBinding"]["Object"].ToObject<BusinessItem>();
+            var standalone = client.PutAsJsonAsync("api/su/newsu?selectedOption=0&creatorType=standalone", item).Result;
+            Assert.True(standalone.IsSuccessStatusCode, Text(standalone));
+            var creator = client.PutAsJsonAsync("api/su/workflow/sucreator", item).Result;
+            Assert.True(creator.IsSuccessStatusCode, Text(creator));
+            var su = Newtonsoft.Json.Linq.JObject.Parse(Text(creator))["DataBinding"]["Object"].ToObject<BusinessItem>();
+            su["WhsCode"] = "WAS";
+            foreach (var (code, qty) in new[] { ("AS-BRICK", 240d), ("AS-MORTAR", 4d) })
+            {
+                var line = Line(qty);
+                line["ItemCode"] = code;
+                su.Childs[0].Properties.Add(line);
+            }
+            Assert.Equal(HttpStatusCode.Created, client.PostAsJsonAsync("api/su/NewSU/Finish", su).Result.StatusCode);
+            Assert.Equal("AS-BRICK 240,AS-MORTAR 4", TestDatabase.Scalar($@"SELECT string_agg(T1.""U_ItemCode"" || ' ' || CAST(T1.""U_Quantity"" AS integer), ',' ORDER BY T1.""U_ItemCode"")
+                FROM ""@CT_WMS_OSTU"" T0 JOIN ""@CT_WMS_STU1"" T1 ON T1.""Code"" = T0.""Code"" WHERE T0.""U_Code"" = '{su["SUCode"]}' AND T0.""U_WhsCode"" = 'WAS'"));
+        }
+
         [Fact]
         public void A39_AssemblySaveStoresTheUnitAndMarksItCompleted()
         {
@@ -166,6 +191,54 @@ namespace Backend.Tests
             info["Quantity"] = 4d;
             var line = Put("api/su/suinfo/saveeditqty", info).Content.ReadAsAsync<BusinessItem>().Result.Childs[0].Properties.Single();
             Assert.Equal(new[] { 4d, 6d, 4d }, new[] { line.GetValue<double>("Quantity"), line.GetValue<double>("OriginalQty"), line.SubLines[0].GetValue<double>("Quantity") });
+        }
+
+        /// Units in warehouse WSI (stock SI-PEN 20, SI-INK 10), each with its item lines; the SUInfo view's item and a client on a new token.
+        private static (System.Net.Http.HttpClient Client, BusinessItem View) SUInfo(params (string Code, string Item, int Qty)[] rows)
+        {
+            TestDatabase.Execute(@"DELETE FROM ""@CT_WMS_STU1"" WHERE ""Code"" LIKE 'SI-SU-%'; DELETE FROM ""@CT_WMS_OSTU"" WHERE ""Code"" LIKE 'SI-SU-%';
+                DELETE FROM ""OITM"" WHERE ""ItemCode"" IN ('SI-PEN', 'SI-INK'); DELETE FROM ""OITW"" WHERE ""WhsCode"" = 'WSI';
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""InvntryUom"") VALUES ('SI-PEN', 'Pen', 'pcs'), ('SI-INK', 'Ink', 'pcs');
+                INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('SI-PEN', 'WSI', 20), ('SI-INK', 'WSI', 10);" + string.Concat(rows.Select(r => r.Code).Distinct().Select(c => $@"
+                INSERT INTO ""@CT_WMS_OSTU"" (""Code"", ""DocEntry"", ""U_Code"", ""U_SSCC"", ""U_Status"", ""U_WhsCode"", ""U_BinAbs"", ""U_Parent"", ""CreateDate"", ""CreateTime"")
+                    VALUES ('{c}', (SELECT COALESCE(MAX(""DocEntry""), 0) + 1 FROM ""@CT_WMS_OSTU""), '{c}', '', 'O', 'WSI', 0, '', now(), 1200);"))
+                + string.Concat(rows.Select((r, i) => $@"INSERT INTO ""@CT_WMS_STU1"" (""Code"", ""LineId"", ""U_ItemCode"", ""U_Quantity"", ""U_ItemType"", ""U_ManageType"", ""U_DistNumber"", ""U_SnOrBtnAbs"")
+                    VALUES ('{r.Code}', {i}, '{r.Item}', {r.Qty}, 'IT', 'N', '', 0);")));
+            var client = ServiceHost.Client(ServiceHost.Register());
+            return (client, Newtonsoft.Json.Linq.JObject.Parse(Text(client.GetAsync("api/workflows/SUInfo").Result))["DataBinding"]["Object"].ToObject<BusinessItem>());
+        }
+
+        private static string Contents(string code) => (string)TestDatabase.Scalar($@"SELECT T0.""U_Status"" || ' ' || T0.""U_Parent"" || ':' || COALESCE(string_agg(T1.""U_ItemCode"" || ' ' || CAST(T1.""U_Quantity"" AS integer), ',' ORDER BY T1.""LineId""), '')
+            FROM ""@CT_WMS_OSTU"" T0 LEFT JOIN ""@CT_WMS_STU1"" T1 ON T1.""Code"" = T0.""Code"" WHERE T0.""Code"" = '{code}' GROUP BY T0.""U_Status"", T0.""U_Parent""");
+
+        [Fact] // A40: both lines of a unit edited in SU info (quantity moved from one to the other) and saved
+        public void A40_AUnitEditedInSUInfoStaysOpenWithItsNewQuantities()
+        {
+            var (client, view) = SUInfo(("SI-SU-1", "SI-PEN", 6), ("SI-SU-1", "SI-INK", 3));
+            view["SUCode"] = "SI-SU-1";
+            var su = Newtonsoft.Json.Linq.JObject.Parse(Text(client.PutAsJsonAsync("api/su/workflow/sudetails", view).Result))["DataBinding"]["Object"].ToObject<BusinessItem>();
+            foreach (var (lineNum, qty) in new[] { (1, 4d), (2, 5d) })
+            {
+                var edit = client.PutAsJsonAsync($"api/su/workflow/sudetails?wmsLineNum={lineNum}", su).Result.Content.ReadAsAsync<BusinessItem>().Result;
+                edit["Quantity"] = qty;
+                su = client.PutAsJsonAsync("api/su/suinfo/saveeditqty", edit).Result.Content.ReadAsAsync<BusinessItem>().Result;
+            }
+            Assert.Equal(HttpStatusCode.OK, client.PostAsJsonAsync("api/su/suinfo/savesu?printerName=&ignoreQuestion=true", su).Result.StatusCode);
+            Assert.Equal("O :SI-PEN 4,SI-INK 5", Contents("SI-SU-1"));
+            Assert.Equal("-2,2", TestDatabase.Scalar(@"SELECT string_agg(CAST(T1.""U_Quantity"" AS integer)::text, ',' ORDER BY T1.""U_Quantity"") FROM ""@CT_WMS_IRG1"" T1 WHERE T1.""U_LplCode"" = 'SI-SU-1'"));
+        }
+
+        [Fact] // A40: a whole unit added in SU info into another (its details, addsu) and saved stands once, as the other's sub-unit
+        public void A40_AUnitAddedWholeIntoAnotherStandsOnceAsItsSubUnit()
+        {
+            var (client, view) = SUInfo(("SI-SU-2", "SI-PEN", 6), ("SI-SU-3", "SI-INK", 2));
+            view["SUCode"] = "SI-SU-2";
+            var su = Newtonsoft.Json.Linq.JObject.Parse(Text(client.PutAsJsonAsync("api/su/workflow/sudetails", view).Result))["DataBinding"]["Object"].ToObject<BusinessItem>();
+            Assert.True(client.PutAsJsonAsync("api/supickandpack/sudetails?suCode=SI-SU-3&biUid=SI-SU-3-info", su).Result.IsSuccessStatusCode);
+            su = client.PutAsJsonAsync("api/su/suinfo/addsu?biUid=SI-SU-3-info&entireSU=true", su).Result.Content.ReadAsAsync<BusinessItem>().Result;
+            Assert.Equal(HttpStatusCode.OK, client.PostAsJsonAsync("api/su/suinfo/savesu?printerName=&ignoreQuestion=true", su).Result.StatusCode);
+            Assert.Equal("O :SI-PEN 6,SI-SU-3 1", Contents("SI-SU-2"));
+            Assert.Equal("O SI-SU-2:SI-INK 2", Contents("SI-SU-3"));
         }
 
         [Fact]
@@ -300,15 +373,16 @@ namespace Backend.Tests
         [Fact]
         public void A44_SULocationsListShowsTheOpenUnitsOfTheWarehouse()
         {
-            Unit("SUJ44", "O", "SUJW", 1);
-            Unit("SUJ44C", "C", "SUJW", 1);
-            var filter = new BusinessItem();
-            filter["WhsCode"] = "SUJW";
-            filter["SpecificMORQuery"] = "";
-            filter["ExcludeSUCodes"] = "";
-            var codes = Put("api/su/GetSULocationsList?pageSize=100&suCodes=SUJ41", filter).Content.ReadAsAsync<SimpleBusinessItem[]>().Result.Select(l => (string)l["SUCode"]).ToList();
-            Assert.Contains("SUJ44", codes);
-            Assert.DoesNotContain("SUJ44C", codes);
+            // From the StockCounting view's item with the warehouse picked; a listed unit left out by suCodes.
+            Unit("LO-SU-1", "O", "WLO", 1);
+            Unit("LO-SU-2", "O", "WLO", 1);
+            Unit("LO-SU-3", "C", "WLO", 1);
+            var client = ServiceHost.Client(ServiceHost.Register());
+            var view = Newtonsoft.Json.Linq.JObject.Parse(Text(client.GetAsync("api/workflows/StockCounting").Result))["DataBinding"]["Object"].ToObject<BusinessItem>();
+            view["WhsCode"] = "WLO";
+            string[] Codes(string route) => client.PutAsJsonAsync(route, view).Result.Content.ReadAsAsync<SimpleBusinessItem[]>().Result.Select(l => (string)l["SUCode"]).ToArray();
+            Assert.Equal(new[] { "LO-SU-1", "LO-SU-2" }, Codes("api/su/GetSULocationsList?pageSize=50"));
+            Assert.Equal(new[] { "LO-SU-2" }, Codes("api/su/GetSULocationsList?pageSize=50&suCodes=LO-SU-1"));
         }
 
         [Fact]

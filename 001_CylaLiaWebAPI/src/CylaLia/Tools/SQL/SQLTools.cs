@@ -28,7 +28,7 @@ namespace CylaLia.Tools.SQL
                 bool quoted = m.Groups[1].Success;
                 var value = Find(conn, (quoted ? m.Groups[1].Value : m.Groups[2].Value).Substring(1), sources);
                 if (quoted) return "'" + Text(value).Replace("'", "''") + "'";
-                return value == null ? m.Value : Text(value);
+                return Text(value);
             });
         }
 
