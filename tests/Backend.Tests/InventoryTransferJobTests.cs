@@ -38,7 +38,7 @@ namespace Backend.Tests
             var it = new BusinessItem();
             it["ItemCode"] = item; it["WMSLineNum"] = -1; it["Type"] = "None"; it["Quantity"] = qty; it["StockQuantity"] = stock;
             it["FromBinEnabled"] = binAbs > 0; it["BinAbs"] = binAbs;
-            var scan = new ScannerPlaceholder();
+            var scan = new ScannerPlaceholder { PlaceHolder = new BusinessItemPlaceholder() };
             scan.PlaceHolder.BusinessItems.AddRange(new[] { doc, it });
             return client.PutAsJsonAsync("api/inventoryTransfers/scan/processworkflow", scan).Result;
         }

@@ -176,9 +176,7 @@ namespace Backend.Tests
                     var doc = Scan("api/InventoryTransferRequest/ScannerMor", "8101", view.ToString());
                     string V(Newtonsoft.Json.Linq.JToken line, string name) => (string)line["Properties"].First(p => (string)p["Name"] == name)["Value"];
                     Assert.Equal(new[] { "MR-LEG 20 MRP", "MR-TOP 5 MRP" }, Newtonsoft.Json.Linq.JObject.Parse(doc)["Childs"][0]["Properties"].Select(l => V(l, "ItemCode") + " " + V(l, "Quantity") + " " + V(l, "ToWhsCode")).ToArray());
-                    var picked = Newtonsoft.Json.Linq.JObject.Parse(doc);
-                    ((Newtonsoft.Json.Linq.JArray)picked["Header"]).Add(Newtonsoft.Json.Linq.JObject.FromObject(new { Name = "WhsCode", Value = "MRS" })); // the warehouse picked on the form
-                    doc = client.PutAsync("api/InventoryTransferRequest/SelectFromWhs", new StringContent(picked.ToString(), System.Text.Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
+                    doc = Scan("api/InventoryTransferRequest/ScannerWhsCode?id=FromWhsDoc", "MRS", doc); // the warehouse scanned on the form
                     var posted = client.PostAsync("api/InventoryTransferRequest", new StringContent(doc, System.Text.Encoding.UTF8, "application/json")).Result;
                     Assert.True(HttpStatusCode.Created == posted.StatusCode, posted.Content.ReadAsStringAsync().Result);
                 }

@@ -4,12 +4,12 @@ using Newtonsoft.Json;
 
 namespace CylaLia.WebAPI.Model.Placeholders
 {
-    /// A scan as the clients send it: the scanned data with the current BusinessItem and placeholder.
+    /// A scan as the clients send it: the scanned data with the current BusinessItem and, when the client sends one, the placeholder.
     public class ScannerPlaceholder
     {
         public ScannerData ScannerData { get; set; } = new ScannerData();
         public BI.BusinessItem BusinessItem { get; set; } = new BI.BusinessItem();
-        public BusinessItemPlaceholder PlaceHolder { get; set; } = new BusinessItemPlaceholder();
+        public BusinessItemPlaceholder PlaceHolder { get; set; }
 
         [JsonIgnore]
         public List<BI.BusinessItem> BusinessItems => PlaceHolder?.BusinessItems;
