@@ -17,6 +17,10 @@ namespace SAPbobsCOM
     {
         internal Row R = new Row();
 
+        /// <summary>The object or collection this collection of rows was taken from, and its name there (what its table is found by).</summary>
+        internal RowData Parent;
+        internal string KidName;
+
         private const string TreeTypes = "NASPTI";
 
         internal static object ToValue(Type t, object v)
@@ -57,6 +61,11 @@ namespace SAPbobsCOM
         {
             if (!R.Kids.TryGetValue(name, out var k))
                 R.Kids[name] = k = new T();
+            if (k is RowData kid)
+            {
+                kid.Parent = this;
+                kid.KidName = name;
+            }
             return (T)k;
         }
 

@@ -174,6 +174,18 @@ namespace SAPbobsCOM
             return null;
         }
 
+        /// <summary>The user fields (U_ columns) of the table a row is kept in; null when the row is of no object's table.</summary>
+        internal static List<string> UserColumns(RowData row)
+        {
+            var names = new List<string>();
+            for (; row.Parent != null; row = row.Parent)
+                names.Add(row.KidName);
+            if (!(row is BusinessObject bo))
+                return null;
+            string table = names.Count == 0 ? Meta(bo).Table : KidTable(Meta(bo).Table, names[0], names.Count);
+            return table == null ? null : Columns(bo.Company, table).Keys.Where(k => k.StartsWith("U_", StringComparison.OrdinalIgnoreCase)).ToList();
+        }
+
         private static string Ordinal(Company c, string table, int level)
         {
             var cols = Columns(c, table);

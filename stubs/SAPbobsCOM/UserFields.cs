@@ -1,4 +1,4 @@
-// Stand-in for the ERP's DI API (SAPbobsCOM), backed by PostgreSQL: the user-defined fields (U_*) of a row.
+// Stand-in for the ERP's DI API (SAPbobsCOM), backed by PostgreSQL: the user-defined fields (U_*) of a row: every U_ column of its table.
 using System.Linq;
 
 namespace SAPbobsCOM

@@ -166,8 +166,10 @@ namespace Backend.Tests
                 INSERT INTO ""WOR1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""PlannedQty"", ""wareHouse"") VALUES (8101, 0, 'MR-LEG', 20, 'MRP'), (8101, 1, 'MR-TOP', 5, 'MRP');
                 INSERT INTO ""@CT_PF_OMOR"" (""DocEntry"", ""DocNum"", ""U_Status"", ""U_ItemCode"", ""U_PlannedQty"") VALUES (8101, 8101, 'RL', 'MR-TABLE', 5);
                 INSERT INTO ""@CT_PF_MOR1"" (""DocEntry"", ""LineId"", ""U_LineNum"", ""U_ItemCode"", ""U_WhsCode"", ""U_PlannedQty"") VALUES (8101, 1, 0, 'MR-LEG', 'MRP', 20), (8101, 2, 1, 'MR-TOP', 'MRP', 5);");
-            void RequestFromOrder()
+            // Posts a request from the order's lines and scans the order again (its answer returned).
+            string RequestFromOrder()
             {
+                string again;
                 using (var client = ServiceHost.Client(Login()))
                 {
                     string Scan(string route, string code, string item) => client.PutAsync(route, new StringContent("{\"ScannerData\":{\"RawData\":\"" + code + "\",\"ScannerValue\":\"" + code + "\"},\"BusinessItem\":"
@@ -179,14 +181,21 @@ namespace Backend.Tests
                     doc = Scan("api/InventoryTransferRequest/ScannerWhsCode?id=FromWhsDoc", "MRS", doc); // the warehouse scanned on the form
                     var posted = client.PostAsync("api/InventoryTransferRequest", new StringContent(doc, System.Text.Encoding.UTF8, "application/json")).Result;
                     Assert.True(HttpStatusCode.Created == posted.StatusCode, posted.Content.ReadAsStringAsync().Result);
+                    again = Scan("api/InventoryTransferRequest/ScannerMor", "8101", view.ToString());
                 }
                 Assert.Equal("MR-LEG 20.000000 MRS MRP, MR-TOP 5.000000 MRS MRP", TestDatabase.Scalar(@"SELECT STRING_AGG(""ItemCode"" || ' ' || ""Quantity"" || ' ' || ""FromWhsCod"" || ' ' || ""WhsCode"", ', ' ORDER BY ""LineNum"")
                     FROM ""WTQ1"" WHERE ""DocEntry"" = (SELECT MAX(""DocEntry"") FROM ""WTQ1"" WHERE ""ItemCode"" = 'MR-TOP')"));
+                return again;
             }
             RequestFromOrder();
-            // With the manufacturing add-on its order's lines.
+            // With the manufacturing add-on its order's lines; the request's lines name them (U_DocEntry, U_LineNum), so the order has none left to request.
             TestDatabase.Execute(@"INSERT INTO ""OUTB"" (""TableName"") VALUES ('CT_PF_OMOR') ON CONFLICT DO NOTHING; UPDATE ""WOR1"" SET ""ItemCode"" = 'MR-NONE' WHERE ""DocEntry"" = 8101");
-            try { RequestFromOrder(); }
+            try
+            {
+                Assert.Contains("Manufacturing order has already created requests", RequestFromOrder());
+                Assert.Equal("8101 0, 8101 1", TestDatabase.Scalar(@"SELECT STRING_AGG(""U_DocEntry"" || ' ' || ""U_LineNum"", ', ' ORDER BY ""LineNum"") FROM ""WTQ1""
+                    WHERE ""DocEntry"" = (SELECT MAX(""DocEntry"") FROM ""WTQ1"" WHERE ""ItemCode"" = 'MR-TOP')"));
+            }
             finally { TestDatabase.Execute(@"DELETE FROM ""OUTB"" WHERE ""TableName"" = 'CT_PF_OMOR'"); }
         }
 
