@@ -64,7 +64,7 @@ namespace Backend.Tests
             var batches = Ok(client.PutAsJsonAsync("api/BatchNumbers/GetBatchListForWhsAndItem", places).Result).Content.ReadAsAsync<SimpleBusinessItem[]>().Result;
             Assert.Equal(new[] { "PC-2024-A", "PC-2024-B" }, batches.Select(b => (string)b.Header.GetValue<string>("DistNumber")).OrderBy(b => b).ToArray());
             item["DistNumber"] = "PC-2024-B"; item["Quantity"] = 2d;
-            var scan = new ScannerPlaceholder();
+            var scan = new ScannerPlaceholder { PlaceHolder = new BusinessItemPlaceholder() };
             scan.PlaceHolder.BusinessItems.AddRange(new[] { doc, item });
             doc = InventoryTransferJobTests.Item(Ok(client.PutAsJsonAsync("api/inventoryTransfers/scan/processworkflow", scan).Result));
             doc["ToWhsCode"] = "TBM"; doc["ToBinAbs"] = 936451;

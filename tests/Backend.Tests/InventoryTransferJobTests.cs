@@ -130,7 +130,7 @@ namespace Backend.Tests
                 Assert.True(r.IsSuccessStatusCode, Text(r));
                 var item = Item(r);  // the item step
                 item["Quantity"] = qty; item["BinAbs"] = bin;
-                var scan = new ScannerPlaceholder();
+                var scan = new ScannerPlaceholder { PlaceHolder = new BusinessItemPlaceholder() };
                 scan.PlaceHolder.BusinessItems.AddRange(new[] { doc, item });
                 r = client.PutAsJsonAsync("api/inventoryTransfers/scan/processworkflow", scan).Result;
                 Assert.True(r.IsSuccessStatusCode, Text(r));
