@@ -3,6 +3,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text;
+using Newtonsoft.Json.Linq;
 using Xunit;
 using static Backend.Tests.ServiceHost;
 
@@ -28,6 +29,42 @@ namespace Backend.Tests
             var rows = Put(Client(Token.Value), "api/stockcounting/list?pageSize=1000", view);
             var remarks = Column(rows, "Remarks").Where(r => r != null && r.StartsWith("A45")).ToArray();
             Assert.Equal(new[] { "A45 open" }, remarks);
+        }
+
+        /// From the (ERP) StockCounting view: list, details, an item's bar code scanned, its warehouse scanned, the line opened and 11 counted on it.
+        [Fact]
+        public void AScannedItemOpenedFromTheViewIsCountedOnItsLine()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('A45K', 'A45');
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""CodeBars"") VALUES ('A45-PEAR', 'A45 pear', '4500945000011'), ('A45-APPLE', 'A45 apple', '4500945000028');
+                INSERT INTO ""OINC"" (""DocEntry"", ""DocNum"", ""Remarks"", ""Status"") VALUES (945101, 945101, 'A45 view', 'O');
+                INSERT INTO ""INC1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""ItemDesc"", ""WhsCode"", ""InvUoM"") VALUES (945101, 0, 'A45-APPLE', 'A45 apple', 'A45K', 'Y'), (945101, 1, 'A45-PEAR', 'A45 pear', 'A45K', 'Y');
+                INSERT INTO ""@CT_WMS_OCCT"" (""Code"", ""Name"", ""U_Value"") VALUES ('StockCountingUseOldStockCounting', 'A45', 'true') ON CONFLICT (""Code"") DO UPDATE SET ""U_Value"" = 'true'");
+            var token = ServiceHost.Register();
+            var conn = CylaLia.Connection.ConnectionManager.Manager.GetConnection(token);
+            CylaLia.WebAPI.Tools.IdentityTools.Manager.RegisterBarCodeScanner(new HttpRequestMessage(), conn, token);
+            CylaLia.Base.CustomConfig.CustomConfigurationManager.RemoveCustomConfigurationReader(conn);
+            var client = Client(token);
+            string Send(HttpMethod method, string route, string body)
+            {
+                var response = client.SendAsync(new HttpRequestMessage(method, route) { Content = new StringContent(body, Encoding.UTF8, "application/json") }).Result;
+                var text = response.Content.ReadAsStringAsync().Result;
+                Assert.True(response.IsSuccessStatusCode, route + " " + response.StatusCode + " " + text);
+                return text;
+            }
+            JObject Step(string text) => (JObject)JObject.Parse(text)["DataBinding"]["Object"];
+            var view = Step(client.GetAsync("api/workflows/StockCounting").Result.Content.ReadAsStringAsync().Result);
+            TestDatabase.Execute(@"DELETE FROM ""@CT_WMS_OCCT"" WHERE ""Code"" = 'StockCountingUseOldStockCounting'");
+            CylaLia.Base.CustomConfig.CustomConfigurationManager.RemoveCustomConfigurationReader(conn);
+            var counting = JArray.Parse(Send(HttpMethod.Put, "api/stockcounting/list?pageSize=1000", view.ToString())).First(r => (string)r["Header"].First(p => (string)p["Name"] == "Remarks")["Value"] == "A45 view");
+            ((JArray)view["Header"]).Add(counting["Header"].First(p => (string)p["Name"] == "DocEntry"));
+            Assert.Equal(new[] { "A45-APPLE", "A45-PEAR" }, Column(JArray.Parse(Send(HttpMethod.Put, "api/stockcounting/details/945101", view.ToString())), "ItemCode"));
+            var step = Step(Send(HttpMethod.Put, "api/stockcounting/scanner", "{\"ScannerData\":{\"RawData\":\"4500945000011\"},\"BusinessItem\":" + view + "}"));
+            var item = JObject.Parse(Send(HttpMethod.Put, "api/stockcounting/scanwhsaction", "{\"ScannerData\":{\"RawData\":\"A45K\"},\"BusinessItem\":" + step + "}"));
+            step = Step(Send(HttpMethod.Post, "api/stockcounting?docEntry=945101&itemCode=A45-PEAR&whsCode=A45K", item.ToString()));
+            step["Header"].First(p => (string)p["Name"] == "Quantity")["Value"] = 11;
+            Send(HttpMethod.Put, "api/stockcounting/945101/1/setqty", step.ToString());
+            Assert.Equal(11.0, Convert.ToDouble(TestDatabase.Scalar(@"SELECT ""CountQty"" FROM ""INC1"" WHERE ""DocEntry"" = 945101 AND ""LineNum"" = 1")));
         }
 
         [Fact]
