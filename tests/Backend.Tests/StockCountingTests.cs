@@ -37,7 +37,7 @@ namespace Backend.Tests
         {
             TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('A45K', 'A45');
                 INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""CodeBars"") VALUES ('A45-PEAR', 'A45 pear', '4500945000011'), ('A45-APPLE', 'A45 apple', '4500945000028');
-                INSERT INTO ""OINC"" (""DocEntry"", ""DocNum"", ""Remarks"", ""Status"") VALUES (945101, 945101, 'A45 view', 'O');
+                INSERT INTO ""OINC"" (""DocEntry"", ""DocNum"", ""Remarks"", ""Status"") VALUES (945101, 945101, 'Counting 945101', 'O');
                 INSERT INTO ""INC1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""ItemDesc"", ""WhsCode"", ""InvUoM"") VALUES (945101, 0, 'A45-APPLE', 'A45 apple', 'A45K', 'Y'), (945101, 1, 'A45-PEAR', 'A45 pear', 'A45K', 'Y');
                 INSERT INTO ""@CT_WMS_OCCT"" (""Code"", ""Name"", ""U_Value"") VALUES ('StockCountingUseOldStockCounting', 'A45', 'true') ON CONFLICT (""Code"") DO UPDATE SET ""U_Value"" = 'true'");
             var token = ServiceHost.Register();
@@ -56,7 +56,7 @@ namespace Backend.Tests
             var view = Step(client.GetAsync("api/workflows/StockCounting").Result.Content.ReadAsStringAsync().Result);
             TestDatabase.Execute(@"DELETE FROM ""@CT_WMS_OCCT"" WHERE ""Code"" = 'StockCountingUseOldStockCounting'");
             CylaLia.Base.CustomConfig.CustomConfigurationManager.RemoveCustomConfigurationReader(conn);
-            var counting = JArray.Parse(Send(HttpMethod.Put, "api/stockcounting/list?pageSize=1000", view.ToString())).First(r => (string)r["Header"].First(p => (string)p["Name"] == "Remarks")["Value"] == "A45 view");
+            var counting = JArray.Parse(Send(HttpMethod.Put, "api/stockcounting/list?pageSize=1000", view.ToString())).First(r => (string)r["Header"].First(p => (string)p["Name"] == "Remarks")["Value"] == "Counting 945101");
             ((JArray)view["Header"]).Add(counting["Header"].First(p => (string)p["Name"] == "DocEntry"));
             Assert.Equal(new[] { "A45-APPLE", "A45-PEAR" }, Column(JArray.Parse(Send(HttpMethod.Put, "api/stockcounting/details/945101", view.ToString())), "ItemCode"));
             var step = Step(Send(HttpMethod.Put, "api/stockcounting/scanner", "{\"ScannerData\":{\"RawData\":\"4500945000011\"},\"BusinessItem\":" + view + "}"));
