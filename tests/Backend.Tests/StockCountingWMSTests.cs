@@ -1,6 +1,8 @@
 using System;
 using System.Net.Http;
 using System.Text;
+using System.Linq;
+using Newtonsoft.Json.Linq;
 using Xunit;
 using static Backend.Tests.ServiceHost;
 
@@ -43,6 +45,41 @@ namespace Backend.Tests
                 || ' ' || COALESCE(B.""DistNumber"", '') || ' ' || COALESCE(CAST(CAST(B.""Quantity"" AS int) AS varchar), ''), ';' ORDER BY L.""ItemCode"") FROM ""OINC"" D JOIN ""INC1"" L ON L.""DocEntry"" = D.""DocEntry""
                 LEFT JOIN ""INC3"" B ON B.""DocEntry"" = L.""DocEntry"" AND B.""LineNum"" = L.""LineNum"" WHERE D.""Remarks"" = 'A46-C1' AND L.""BinEntry"" = 946101"));
             Assert.Contains("This Stock Counting is closed in SAP", Save());
+        }
+
+        /// From the (WMS) StockCounting view: a new counting added and listed, opened, a bin and an item scanned, 10 counted on the item's step and saved to the ERP.
+        [Fact]
+        public void AnItemScannedInABinFromTheViewIsCountedAndSavedToTheErp()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"", ""BinActivat"") VALUES ('A46K', 'A46', 'Y');
+                INSERT INTO ""OBIN"" (""AbsEntry"", ""BinCode"", ""WhsCode"") VALUES (946201, 'A46K-01', 'A46K');
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('A46-PLAIN', 'A46 plain')");
+            var token = Register();
+            var conn = CylaLia.Connection.ConnectionManager.Manager.GetConnection(token);
+            CylaLia.WebAPI.Tools.IdentityTools.Manager.RegisterBarCodeScanner(new HttpRequestMessage(), conn, token);
+            var client = Client(token);
+            string Send(HttpMethod method, string route, string body)
+            {
+                var response = client.SendAsync(new HttpRequestMessage(method, route) { Content = new StringContent(body, Encoding.UTF8, "application/json") }).Result;
+                var text = response.Content?.ReadAsStringAsync().Result;
+                Assert.True(response.IsSuccessStatusCode, route + " " + response.StatusCode + " " + text);
+                return text;
+            }
+            string Scan(string raw, JToken item) => Send(HttpMethod.Put, "api/stockcountingwms/scanner?scannerValue=" + raw, "{\"ScannerData\":{\"RawData\":\"" + raw + "\"},\"BusinessItem\":" + item + "}");
+            var view = (JObject)JObject.Parse(client.GetAsync("api/workflows/StockCounting").Result.Content.ReadAsStringAsync().Result)["DataBinding"]["Object"];
+            Send(HttpMethod.Post, "api/stockcountingwms/addheader?headerName=A46-VIEW", view.ToString());
+            var counting = JArray.Parse(Send(HttpMethod.Put, "api/stockcountingwms/list?pageSize=1000", view.ToString())).First(r => (string)r["Header"].First(p => (string)p["Name"] == "Name")["Value"] == "A46-VIEW");
+            var code = (string)counting["Header"].First(p => (string)p["Name"] == "Code")["Value"];
+            view["Header"].First(p => (string)p["Name"] == "Code")["Value"] = code;
+            var screen = JObject.Parse(Send(HttpMethod.Put, "api/stockcountingwms/setwhsonenterdocument", view.ToString()));
+            Assert.Empty(JArray.Parse(Send(HttpMethod.Put, "api/stockcountingwms/details/" + code, screen.ToString())));
+            screen = JObject.Parse(Scan("A46K-01", screen));
+            var step = (JObject)JObject.Parse(Scan("A46-PLAIN", screen))["DataBinding"]["Object"];
+            step["Header"].First(p => (string)p["Name"] == "Quantity")["Value"] = 10;
+            Send(HttpMethod.Put, "api/stockcountingwms/" + code + "/setqtynon", "{\"BusinessItems\":[" + screen + "," + step + "]}");
+            Assert.Equal("A46-PLAIN 10 946201", conn.ExecuteScalar<string>($@"SELECT ""U_ItemCode"" || ' ' || CAST(CAST(""U_Quantity"" AS int) AS varchar) || ' ' || ""U_BinAbs"" FROM ""@CT_WMS_SCH1"" WHERE ""U_Code"" = '{code}'"));
+            Send(HttpMethod.Put, "api/stockcountingwms/savetosap?code=" + code + "&ignoreQuestion=true", screen.ToString());
+            Assert.Equal(10.0, Convert.ToDouble(TestDatabase.Scalar(@"SELECT L.""CountQty"" FROM ""OINC"" D JOIN ""INC1"" L ON L.""DocEntry"" = D.""DocEntry"" WHERE D.""Remarks"" = 'A46-VIEW' AND L.""ItemCode"" = 'A46-PLAIN' AND L.""BinEntry"" = 946201")));
         }
     }
 }
