@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
+using Newtonsoft.Json.Linq;
 using Xunit;
 using static Backend.Tests.ServiceHost;
 
@@ -47,6 +48,35 @@ namespace Backend.Tests
             Assert.Contains("Draft Document successfully created", Save(docEntry.ToString(), Line("A52-I1", 40, 0), Line("A52-I2", 5, 1)));
             Assert.Equal("A52-I1 20 40;A52-I2 5 5", TestDatabase.Scalar($@"SELECT STRING_AGG(""ItemCode"" || ' ' || CAST(""Quantity"" AS int) || ' ' || CAST(""InvQty"" AS int), ';' ORDER BY ""LineNum"")
                 FROM ""DRF1"" WHERE ""DocEntry"" = {docEntry}"));
+        }
+
+        /// From the DraftGRPO view: an item scanned onto the receipt is saved as a new draft, which the draft list shows and which opens by its key.
+        [Fact]
+        public void ADraftOfAReceiptSavedFromTheViewIsListedAndOpens()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('D52G', 'A52');
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('D52-G1', 'D52 received')");
+            var token = Register();
+            CylaLia.WebAPI.Tools.IdentityTools.Manager.RegisterBarCodeScanner(new HttpRequestMessage(), CylaLia.Connection.ConnectionManager.Manager.GetConnection(token), token);
+            var client = Client(token);
+            string Send(HttpMethod method, string route, string body)
+            {
+                var response = client.SendAsync(new HttpRequestMessage(method, route) { Content = new StringContent(body, Encoding.UTF8, "application/json") }).Result;
+                var text = response.Content?.ReadAsStringAsync().Result;
+                Assert.True(response.IsSuccessStatusCode, route + " " + response.StatusCode + " " + text);
+                return text;
+            }
+            var view = JObject.Parse(client.GetAsync("api/workflows/DraftGRPO?subMenuName=GoodsReceiptPOSubMenu").Result.Content.ReadAsStringAsync().Result)["DataBinding"]["Object"];
+            ((JArray)view["Header"]).Add(JObject.FromObject(new { Name = "WhsCode", Value = "D52G" }));
+            var item = JObject.Parse(Send(HttpMethod.Put, "api/GoodsReceiptPO/Scanner", "{\"ScannerData\":{\"RawData\":\"D52-G1\"},\"BusinessItem\":" + view + "}"))["DataBinding"]["Object"];
+            item["Header"].First(p => (string)p["Name"] == "Quantity")["Value"] = 4;
+            var doc = Send(HttpMethod.Put, "api/GoodsReceiptPO/ProcessWorkflow", "{\"BusinessItems\":[" + view + "," + item + "]}");
+            Assert.Contains("Draft Document successfully created", Send(HttpMethod.Post, "api/drafts/20", doc));
+            var docEntry = TestDatabase.Scalar(@"SELECT MAX(""DocEntry"") FROM ""DRF1"" WHERE ""ItemCode"" = 'D52-G1'").ToString();
+            Assert.Contains(docEntry, Column(JArray.Parse(Send(HttpMethod.Put, "api/Drafts/GetDraftList?pageSize=1000", view.ToString())), "DocEntry"));
+            var opened = JObject.Parse(Send(HttpMethod.Put, "api/drafts/" + docEntry, view.ToString()));
+            Assert.Equal("D52-G1 4", string.Join(";", opened["Childs"][0]["Properties"].Select(l => string.Join(" ",
+                new[] { "ItemCode", "Quantity" }.Select(n => (string)l["Properties"].First(p => (string)p["Name"] == n)["Value"])))));
         }
     }
 }
