@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Net.Http;
 using System.Text;
+using System.Linq;
+using Newtonsoft.Json.Linq;
 using Xunit;
 using static Backend.Tests.ServiceHost;
 
@@ -33,6 +35,29 @@ namespace Backend.Tests
             Assert.Contains("Value 'MAYBE' is not valid for field U_A53Note", Save("MAYBE"));
             Assert.Contains("\"UserFields\":[{\"Name\":\"U_A53Note\",\"Value\":\"OK\"", Save("OK"));
             Assert.Equal("OK", CylaLia.Connection.ConnectionManager.Manager.GetConnection(Token.Value).ExecuteScalar<string>(@"SELECT ""U_A53Note"" FROM ""OPKL"" WHERE ""AbsEntry"" = 953001"));
+        }
+
+        /// From the pick list's UDF step (its fields in the header, marked as user fields): a value not among the field's valid values is refused, a valid one is saved.
+        [Fact]
+        public void TheUdfStepsHeaderFieldsAreCheckedAgainstTheirValidValues()
+        {
+            var client = Client(Token.Value);
+            TestDatabase.Execute(@"ALTER TABLE ""OPKL"" ADD COLUMN IF NOT EXISTS ""U_DockDoor"" varchar(10);
+                INSERT INTO ""OPKL"" (""AbsEntry"", ""Name"", ""U_DockDoor"") VALUES (953101, 'A53 dock', 'D1');
+                INSERT INTO ""CUFD"" (""TableID"", ""FieldID"", ""AliasID"", ""Descr"", ""TypeID"") VALUES ('OPKL', 954, 'DockDoor', 'Dock door', 'A');
+                INSERT INTO ""UFD1"" (""TableID"", ""FieldID"", ""IndexID"", ""FldValue"", ""Descr"") VALUES ('OPKL', 954, 0, 'D1', 'Door 1'), ('OPKL', 954, 1, 'D2', 'Door 2'), ('OPKL', 954, 2, 'D3', 'Door 3')");
+            var owner = Header(("TransactionWMS", 0), ("PickAbsEntry", 953101));
+            var step = (JObject)JObject.Parse(client.PutAsync("api/udf/PickHdr?table=OPKL&objectCode=", new StringContent(owner, Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result)["DataBinding"]["Object"];
+            string Save(string value)
+            {
+                step["Header"].First(p => (string)p["Name"] == "U_DockDoor")["Value"] = value;
+                return client.PutAsync("api/udf/save", new StringContent("{\"BusinessItems\":[" + owner + "," + step + "]}", Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
+            }
+            string Stored() => CylaLia.Connection.ConnectionManager.Manager.GetConnection(Token.Value).ExecuteScalar<string>(@"SELECT ""U_DockDoor"" FROM ""OPKL"" WHERE ""AbsEntry"" = 953101");
+            Assert.Contains("Value 'D9' is not valid for field U_DockDoor", Save("D9"));
+            Assert.Equal("D1", Stored());
+            Save("D2");
+            Assert.Equal("D2", Stored());
         }
     }
 }

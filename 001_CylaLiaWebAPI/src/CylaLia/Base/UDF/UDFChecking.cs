@@ -12,8 +12,9 @@ namespace CylaLia.Base.UDF
     {
         public static UDFChecking Manager { get; } = new UDFChecking();
 
-        /// Checks the user fields of an item being saved.
-        public void CheckingValidData(WMSConnection conn, BusinessItemBase item) => ValidatingUDFData(conn, default(UDFConfigReader.ConfigTransactionType), item.UserFields);
+        /// Checks the user fields of an item being saved: its UserFields and the header values its business object marks as user fields (a UDF step's).
+        public void CheckingValidData(WMSConnection conn, BusinessItemBase item) => ValidatingUDFData(conn, default(UDFConfigReader.ConfigTransactionType), new BusinessProperties(item.UserFields.Concat(item.Header.Where(pr =>
+            (item as BusinessItem)?.BusinessObject?.Header.Any(boP => boP.Name.Equals(pr.Name, StringComparison.InvariantCultureIgnoreCase) && boP.IsUdf) == true))));
 
         /// Throws for the first filled field whose value is not one of its field's valid values (fields without a list take any value).
         public void ValidatingUDFData(WMSConnection conn, UDFConfigReader.ConfigTransactionType type, BusinessProperties userFields)
