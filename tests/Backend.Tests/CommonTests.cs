@@ -59,5 +59,29 @@ namespace Backend.Tests
             Assert.Equal("A57-A", Value(line["Properties"], "ItemCode"));
             Assert.Equal("3", Value(line["SubLines"][0]["Properties"], "Quantity"));
         }
+
+        /// The add-item step (items/workflow/additem) with the item picked and its quantity typed: additem puts it on the document, processworkflow takes it onto its line.
+        [Fact]
+        public void TheAddItemStepsItemIsAddedAndProcessedOntoTheDocument()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('A57-N', 'A57 new');
+                INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('A57-N', 'A57V', 9);");
+            var client = Client(Token.Value);
+            string Send(string route, string body)
+            {
+                var response = client.PutAsync(route, new StringContent(body, Encoding.UTF8, "application/json")).Result;
+                var text = response.Content.ReadAsStringAsync().Result;
+                Assert.True(response.IsSuccessStatusCode, route + " " + response.StatusCode + " " + text);
+                return text;
+            }
+            var doc = Header(("TransactionWMS", 0));
+            var step = JObject.Parse(Send("api/items/workflow/additem?whsCode=A57V&showQuantity=true", doc))["DataBinding"]["Object"];
+            step["Header"].First(p => (string)p["Name"] == "ItemCode")["Value"] = "A57-N";
+            step["Header"].First(p => (string)p["Name"] == "Quantity")["Value"] = 3;
+            doc = Send("api/common/additem", "{\"BusinessItems\":[" + doc + "," + step + "]}");
+            Assert.Equal("A57-N", Value(JToken.Parse(doc)["Childs"][0]["Properties"][0]["Properties"], "ItemCode"));
+            var line = JToken.Parse(Send("api/general/processworkflow", "{\"BusinessItems\":[" + doc + "," + step + "]}"))["Childs"][0]["Properties"][0];
+            Assert.Equal(new[] { "A57-N", "3" }, new[] { Value(line["Properties"], "ItemCode"), Value(line["SubLines"].Last()["Properties"], "Quantity") });
+        }
     }
 }
