@@ -126,5 +126,44 @@ namespace Backend.Tests
                 + ServiceHost.Header(("ItemCode", "V18-B"), ("WhsCode", "V18A"), ("BinAbs", 0)) + "]}")));
             Assert.Equal(new[] { "V18-B1/5" }, batches.Select(b => ServiceHost.Column(new JArray(b), "DistNumber")[0] + "/" + double.Parse(ServiceHost.Column(new JArray(b), "OnHandQty")[0])).ToArray());
         }
+
+        /// A54: from the new receipt's view, two items scanned and the dimensions step saved on it (OcrCode1 only); the receipt, in a series the series list gives, posts both lines.
+        [Fact]
+        public void AReceiptWithDimensionsSetPostsBothLines()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('V54-A', 'V54 a'), ('V54-B', 'V54 b');
+                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('V54W', 'V54');
+                INSERT INTO ""ODIM"" (""DimCode"", ""DimName"", ""DimDesc"", ""DimActive"") VALUES (1, 'Dimension 1', 'Dimension 1', 'Y') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OOCR"" (""OcrCode"", ""OcrName"", ""DimCode"", ""Active"") VALUES ('V54-CC', 'V54 centre', 1, 'Y');
+                INSERT INTO ""USR3"" (""UserLink"", ""PermId"", ""Permission"") VALUES (1, '218', '1') ON CONFLICT DO NOTHING;
+                INSERT INTO ""NNM1"" (""Series"", ""ObjectCode"", ""SeriesName"", ""GroupCode"", ""Locked"") VALUES (954001, '20', 'V54S', 1, 'N');");
+            var token = ServiceHost.Register();
+            CylaLia.WebAPI.Tools.IdentityTools.Manager.RegisterBarCodeScanner(new HttpRequestMessage(), CylaLia.Connection.ConnectionManager.Manager.GetConnection(token), token);
+            var client = ServiceHost.Client(token);
+            string Send(HttpMethod method, string route, string body)
+            {
+                var response = client.SendAsync(new HttpRequestMessage(method, route) { Content = new StringContent(body, Encoding.UTF8, "application/json") }).Result;
+                Assert.True(response.IsSuccessStatusCode, route + " " + response.StatusCode + " " + Text(response));
+                return Text(response);
+            }
+            JToken Header(JToken item, string name) => item["Header"].First(p => (string)p["Name"] == name);
+            var doc = JObject.Parse(Text(client.GetAsync("api/workflows/NewGRPO?subMenuName=GoodsReceiptPOSubMenu").Result))["DataBinding"]["Object"];
+            foreach (var typed in new[] { ("WhsCode", "V54W"), ("CardCode", "V54C"), ("Remarks", "V54") })
+                ((JArray)doc["Header"]).Add(JObject.FromObject(new { Name = typed.Item1, Value = typed.Item2 }));
+            foreach (var code in new[] { "V54-A", "V54-B" })
+            {
+                var item = JObject.Parse(Send(HttpMethod.Put, "api/GoodsReceiptPO/Scanner", "{\"ScannerData\":{\"RawData\":\"" + code + "\"},\"BusinessItem\":" + doc + "}"))["DataBinding"]["Object"];
+                Header(item, "Quantity")["Value"] = 2;
+                doc = JObject.Parse(Send(HttpMethod.Put, "api/GoodsReceiptPO/ProcessWorkflow", "{\"BusinessItems\":[" + doc + "," + item + "]}"));
+            }
+            var dimensions = JObject.Parse(Send(HttpMethod.Put, "api/dimensions", doc.ToString()))["DataBinding"]["Object"];
+            Header(dimensions, "OcrCode1")["Value"] = "V54-CC";
+            doc = JObject.Parse(Send(HttpMethod.Put, "api/dimensions/save", "{\"BusinessItems\":[" + doc + "," + dimensions + "]}"));
+            var series = JArray.Parse(Send(HttpMethod.Put, "api/documentseries/GetDocumentSeries", doc.ToString())).First(s => ServiceHost.Column(new JArray(s), "SeriesName")[0] == "V54S");
+            Header(doc, "Series")["Value"] = series["Header"].First(p => (string)p["Name"] == "Series")["Value"];
+            Assert.Matches("Goods Receipt PO [0-9]+ successfully created", Send(HttpMethod.Post, "api/GoodsReceiptPO", doc.ToString()));
+            Assert.Equal("V54-A 2;V54-B 2", TestDatabase.Scalar(@"SELECT string_agg(l.""ItemCode"" || ' ' || l.""Quantity""::int, ';' ORDER BY l.""ItemCode"")
+                FROM ""PDN1"" l JOIN ""OPDN"" d ON d.""DocEntry"" = l.""DocEntry"" WHERE d.""Comments"" LIKE '%V54'"));
+        }
     }
 }

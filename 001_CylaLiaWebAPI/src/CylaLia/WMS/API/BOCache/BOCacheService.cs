@@ -5,7 +5,7 @@ using Force.DeepCloner;
 
 namespace CylaLia.WMS.API.BOCache
 {
-    /// Keeps the full form of documents on the server (key in header "BOCacheKey"): clients get a thinner copy without the lines' sub lines and send it back.
+    /// Keeps the full form of documents on the server (key in header "BOCacheKey"): clients get a copy and send it back; lines sent without sub lines regain the cached ones.
     public class BOCacheService : IBOCacheService
     {
         private const string KeyName = "BOCacheKey";
@@ -45,9 +45,8 @@ namespace CylaLia.WMS.API.BOCache
         public BusinessItem ThinnerBO(BusinessItem bo)
         {
             if (bo == null) return null;
-            var thin = bo.DeepClone();
-            foreach (var line in thin.Childs.SelectMany(c => c.Properties)) line.SubLines.Clear();
-            return thin;
+            // The copy keeps the lines' sub lines: routes that never read the cache (a receipt's posting after api/dimensions/save) take them from the document sent.
+            return bo.DeepClone();
         }
     }
 }
