@@ -83,5 +83,28 @@ namespace Backend.Tests
             var line = JToken.Parse(Send("api/general/processworkflow", "{\"BusinessItems\":[" + doc + "," + step + "]}"))["Childs"][0]["Properties"][0];
             Assert.Equal(new[] { "A57-N", "3" }, new[] { Value(line["Properties"], "ItemCode"), Value(line["SubLines"].Last()["Properties"], "Quantity") });
         }
+
+        /// The common add-inventory-item step (common/workflows/addinventoryitemtolist) of a document without a bin: the item set on it, its quantity typed, additem puts it on the document.
+        [Fact]
+        public void TheCommonAddInventoryItemStepsItemIsAddedToTheDocument()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('A57-C', 'A57 common');
+                INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('A57-C', 'A57U', 5);");
+            var client = Client(Token.Value);
+            string Send(string route, string body)
+            {
+                var response = client.PutAsync(route, new StringContent(body, Encoding.UTF8, "application/json")).Result;
+                var text = response.Content.ReadAsStringAsync().Result;
+                Assert.True(response.IsSuccessStatusCode, route + " " + response.StatusCode + " " + text);
+                return text;
+            }
+            var doc = Header(("TransactionWMS", 0), ("WhsCode", "A57U"));
+            var step = JObject.Parse(Send("api/common/workflows/addinventoryitemtolist", doc))["DataBinding"]["Object"];
+            step["Header"].First(p => (string)p["Name"] == "ItemCode")["Value"] = "A57-C";
+            step = JObject.Parse(Send("api/common/setadditemdata?itemCode=A57-C", step.ToString()));
+            step["Header"].First(p => (string)p["Name"] == "Quantity")["Value"] = 2;
+            var line = JToken.Parse(Send("api/common/additem", "{\"BusinessItems\":[" + doc + "," + step + "]}"))["Childs"][0]["Properties"][0];
+            Assert.Equal(new[] { "A57-C", "2" }, new[] { Value(line["Properties"], "ItemCode"), Value(line["SubLines"][0]["Properties"], "Quantity") });
+        }
     }
 }
