@@ -5,12 +5,11 @@ using Force.DeepCloner;
 
 namespace CylaLia.WMS.API.BOCache
 {
-    /// Keeps the full form of documents on the server (key in header "BOCacheKey"): clients get a thinner copy without the lines' sub lines and send it back.
+    /// Keeps the full form of documents on the server (key in header "BOCacheKey"): clients get a copy and send it back; lines sent without sub lines regain the cached ones.
     public class BOCacheService : IBOCacheService
     {
         private const string KeyName = "BOCacheKey";
         private readonly IBOCacheRepository repository;
-        private readonly System.Runtime.CompilerServices.ConditionalWeakTable<BusinessItem, object> thinCopies = new System.Runtime.CompilerServices.ConditionalWeakTable<BusinessItem, object>();
 
         public BOCacheService(IBOCacheRepository repository) { this.repository = repository; }
 
@@ -39,8 +38,6 @@ namespace CylaLia.WMS.API.BOCache
         public void UpdateBO(BusinessItem bo)
         {
             if (bo == null) return;
-            // A thin copy stored back (as the put-away step stores what the put-away gave it) keeps the sub lines it was given without.
-            if (thinCopies.TryGetValue(bo, out _)) bo = GetCachedBO(bo);
             if (string.IsNullOrEmpty(bo.Header.GetValue<string>(KeyName))) bo.Header.SetValue(KeyName, Guid.NewGuid().ToString());
             repository.Set(bo.Header.GetValue<string>(KeyName), bo.DeepClone());
         }
@@ -48,10 +45,8 @@ namespace CylaLia.WMS.API.BOCache
         public BusinessItem ThinnerBO(BusinessItem bo)
         {
             if (bo == null) return null;
-            var thin = bo.DeepClone();
-            foreach (var line in thin.Childs.SelectMany(c => c.Properties)) line.SubLines.Clear();
-            thinCopies.Add(thin, null);
-            return thin;
+            // The copy keeps the lines' sub lines: routes that never read the cache (a receipt's posting after api/dimensions/save) take them from the document sent.
+            return bo.DeepClone();
         }
     }
 }
