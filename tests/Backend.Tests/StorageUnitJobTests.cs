@@ -345,7 +345,8 @@ namespace Backend.Tests
             Assert.Contains("\"SUScan\"", Scan("SUJ42"));
         }
 
-        /// A42 from the transfer: Existing SU, the scanned unit's line selected whole (SelectedQty 5), AddSU takes the unit and the details action puts it on the transfer.
+        /// A42 from the transfer: Existing SU, the scanned unit's line selected whole (SelectedQty 5), AddSU takes the unit and the details action puts it on the transfer;
+        /// put away and posted, the unit's content is moved to the target and the unit stands there.
         [Fact]
         public void A42_AnExistingUnitSelectedWholeIsAddedToTheTransfer()
         {
@@ -367,7 +368,22 @@ namespace Backend.Tests
                 var added = Send("api/su/ExistingSUSetSUAction?action=AddSU", su.ToString());
                 var transfer = JObject.Parse(Send("api/su/ExistingSUDetailsAction?action=AddSU", added));
                 Assert.Equal("EX-SU-1", (string)transfer["Childs"][0]["Properties"][1]["Properties"].First(p => (string)p["Name"] == "ItemCode")["Value"]);
+                // Put away to WEX2: the unit's put-away step asks only the warehouse (given); validated, it completes the line, and the transfer is posted.
+                HttpResponseMessage Ok(HttpResponseMessage r) { Assert.True(r.IsSuccessStatusCode, Text(r)); return r; }
+                var it = transfer.ToObject<BusinessItem>();
+                it["ToWhsCode"] = "WEX2";
+                it = InventoryTransferJobTests.Item(Ok(client.PutAsJsonAsync("api/InventoryTransfers/DoPutAway", it).Result));
+                var line = it.Childs[1].Properties.Single();
+                var items = new BusinessItemPlaceholder();
+                items.BusinessItems.AddRange(new[] { it, InventoryTransferJobTests.Item(Ok(client.PutAsJsonAsync($"api/Inventorytransfers/Workflow/PutAwayItem?itemCode={line["ItemCode"]}"
+                    + $"&wmsLineNum={line["WMSLineNum"]}&toWhsCode=WEX2&quantity={line["Quantity"]}&openQty={line["PutQuantity"]}", it).Result)) });
+                items.BusinessItems[1] = InventoryTransferJobTests.Item(Ok(client.PutAsJsonAsync("api/InventoryTransfers/validatePutAway?itemCode=EX-SU-1&type=whs", items).Result));
+                it = InventoryTransferJobTests.Item(Ok(client.PutAsJsonAsync("api/InventoryTransfers/processPutAway?itemCode=EX-SU-1", items).Result));
+                Assert.Equal(HttpStatusCode.Created, Ok(client.PostAsJsonAsync("API/InventoryTransfers", it).Result).StatusCode);
             }
+            Assert.Equal("EX-ROPE 5 WEX WEX2", TestDatabase.Scalar(@"SELECT STRING_AGG(""ItemCode"" || ' ' || CAST(""Quantity"" AS int) || ' ' || ""FromWhsCod"" || ' ' || ""WhsCode"", ';') FROM ""WTR1"" WHERE ""ItemCode"" = 'EX-ROPE'"));
+            Assert.Equal(5m, TestDatabase.Scalar(@"SELECT ""OnHand"" FROM ""OITW"" WHERE ""ItemCode"" = 'EX-ROPE' AND ""WhsCode"" = 'WEX2'"));
+            Assert.Equal("WEX2 O", TestDatabase.Scalar(@"SELECT ""U_WhsCode"" || ' ' || ""U_Status"" FROM ""@CT_WMS_OSTU"" WHERE ""U_Code"" = 'EX-SU-1'"));
         }
 
         [Fact]

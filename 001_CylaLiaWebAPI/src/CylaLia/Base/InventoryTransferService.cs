@@ -31,7 +31,11 @@ namespace CylaLia.Base
             try
             {
                 transfer.Series = DocumentSeriesTool.DefaultSeriesForUer(conn, ((int)BoObjectTypes.oStockTransfer).ToString());
-                foreach (var line in picks ?? putAways)
+                // A unit taken whole (AddSU) and put away (its ToWhsCode) goes as its content lines, from its warehouse and bin to where it was put;
+                // the unit's own line (ItemType SU) and what of an item only the units hold (Quantity 0, the rest in QtyInSU) are no lines of their own.
+                var units = document.LicensePlates.Where(u => u.GetValue("ActionAtTransactionEnd", "") == "AddSU" && !string.IsNullOrEmpty(u.GetValue<string>("ToWhsCode"))).ToList();
+                var unitLines = units.SelectMany(u => u.Childs[0].Properties.Where(l => l.GetValue("ItemType", "IT") != "SU").Select(l => (u, l)));
+                foreach (var line in (picks ?? putAways).Where(l => l.GetValue("ItemType", "IT") != "SU" && l.GetValue<double>("Quantity") > 0))
                 {
                     var itemCode = line.GetValue<string>("ItemCode");
                     var quantity = line.GetValue<double>("Quantity");
@@ -83,9 +87,27 @@ namespace CylaLia.Base
                             lines.BinAllocations.AddBin(BinActionTypeEnum.batToWarehouse, bin.GetValue<int>("BinAbsEntry"), bin.GetValue("Quantity", quantity), Row(target, bin));
                     lines.Add();
                 }
+                foreach (var (unit, content) in unitLines)
+                {
+                    var lines = transfer.Lines;
+                    lines.ItemCode = content.GetValue<string>("ItemCode");
+                    lines.Quantity = content.GetValue<double>("Quantity");
+                    lines.FromWarehouseCode = unit.GetValue<string>("WhsCode");
+                    lines.WarehouseCode = unit.GetValue<string>("ToWhsCode");
+                    if (string.IsNullOrEmpty(transfer.FromWarehouse)) transfer.FromWarehouse = lines.FromWarehouseCode;
+                    if (string.IsNullOrEmpty(transfer.ToWarehouse)) transfer.ToWarehouse = lines.WarehouseCode;
+                    if (unit.GetValue("BinAbs", 0) > 0) lines.BinAllocations.AddBin(BinActionTypeEnum.batFromWarehouse, unit.GetValue<int>("BinAbs"), lines.Quantity);
+                    if (unit.GetValue("ToBinAbs", 0) > 0) lines.BinAllocations.AddBin(BinActionTypeEnum.batToWarehouse, unit.GetValue<int>("ToBinAbs"), lines.Quantity);
+                    lines.Add();
+                }
                 if (transfer.Add() != 0)
                     throw new Exception(conn.Company.GetLastErrorDescription());
-                return int.Parse(conn.Company.GetNewObjectKey());
+                var docEntry = int.Parse(conn.Company.GetNewObjectKey());
+                // The units stand where they were put, as the quick transfer leaves its unit (SUQuickTranferController's Post).
+                var suManager = new SU.SUManager(conn);
+                var irLines = units.SelectMany(u => suManager.TransferSU(u, u.GetValue<string>("ToWhsCode"), u.GetValue("ToBinAbs", 0), u.GetValue("ToBinCode", ""))).ToList();
+                if (irLines.Count > 0) new SU.IRManager(conn).SaveInventoryRegister(irLines, docEntry, (int)BoObjectTypes.oStockTransfer);
+                return docEntry;
             }
             finally
             {

@@ -108,6 +108,7 @@ namespace CylaLia.Base.SU
                 {
                     line = new SubBusinessItemContainer();
                     foreach (var c in new[] { "ItemCode", "ItemType", "ManageType", "UoM", "Highlighted" }) line[c] = r[c];
+                    line["ItemName"] = Connection.ExecuteScalar<string>("SELECT \"ItemName\" FROM \"OITM\" WHERE \"ItemCode\" = @p0", WMSConnection.Args(r.GetValue<string>("ItemCode")));
                     line["Quantity"] = 0d;
                     line["WhsCode"] = su["WhsCode"];
                     line["WMSLineNum"] = content.Properties.Count + 1;
