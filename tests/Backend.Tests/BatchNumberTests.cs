@@ -49,10 +49,11 @@ namespace Backend.Tests
         {
             TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"", ""BinActivat"") VALUES ('TBN', 'TBN', 'N'), ('TBM', 'TBM', 'Y');
                 INSERT INTO ""OBIN"" (""AbsEntry"", ""BinCode"", ""WhsCode"") VALUES (936451, 'TBM-01', 'TBM');
-                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""InvntryUom"", ""ManBtchNum"") VALUES ('TRB-1', 'TRB batch item', 'pcs', 'Y');
-                INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('TRB-1', 'TBN', 5), ('TRB-1', 'TBM', 0);
-                INSERT INTO ""OBTN"" (""AbsEntry"", ""ItemCode"", ""SysNumber"", ""DistNumber"", ""InDate"") VALUES (936411, 'TRB-1', 1, 'PC-2024-A', '2026-01-02'), (936412, 'TRB-1', 2, 'PC-2024-B', '2026-01-03');
-                INSERT INTO ""OBTQ"" (""ItemCode"", ""SysNumber"", ""WhsCode"", ""MdAbsEntry"", ""Quantity"") VALUES ('TRB-1', 1, 'TBN', 936411, 3), ('TRB-1', 2, 'TBN', 936412, 2);
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""InvntryUom"", ""ManBtchNum"") VALUES ('TRB-1', 'TRB batch item', 'pcs', 'Y'), ('TRB-2', 'TRB scanned batch item', 'pcs', 'Y');
+                INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('TRB-1', 'TBN', 5), ('TRB-1', 'TBM', 0), ('TRB-2', 'TBN', 4), ('TRB-2', 'TBM', 0);
+                INSERT INTO ""OBTN"" (""AbsEntry"", ""ItemCode"", ""SysNumber"", ""DistNumber"", ""InDate"") VALUES (936411, 'TRB-1', 1, 'PC-2024-A', '2026-01-02'), (936412, 'TRB-1', 2, 'PC-2024-B', '2026-01-03'),
+                    (936413, 'TRB-2', 1, 'RS-77', '2026-01-04');
+                INSERT INTO ""OBTQ"" (""ItemCode"", ""SysNumber"", ""WhsCode"", ""MdAbsEntry"", ""Quantity"") VALUES ('TRB-1', 1, 'TBN', 936411, 3), ('TRB-1', 2, 'TBN', 936412, 2), ('TRB-2', 1, 'TBN', 936413, 4);
                 INSERT INTO ""OUOM"" (""UomEntry"", ""UomCode"", ""UomName"") SELECT 936001, 'pcs', 'pcs' WHERE NOT EXISTS (SELECT 1 FROM ""OUOM"" WHERE ""UomCode"" = 'pcs') ON CONFLICT DO NOTHING;");
             var client = ServiceHost.Client(InventoryTransferTests.Login());
             HttpResponseMessage Ok(HttpResponseMessage r) { Assert.True(r.IsSuccessStatusCode, r.Content.ReadAsStringAsync().Result); return r; }
@@ -67,14 +68,23 @@ namespace Backend.Tests
             var scan = new ScannerPlaceholder();
             scan.PlaceHolder.BusinessItems.AddRange(new[] { doc, item });
             doc = InventoryTransferJobTests.Item(Ok(client.PutAsJsonAsync("api/inventoryTransfers/scan/processworkflow", scan).Result));
+            // TRB-2's batch RS-77 scanned in the item step (Scanner/BatchWithBin), 4 typed.
+            item = InventoryTransferJobTests.Item(Ok(client.PutAsJsonAsync("api/inventorytransfer/scanner?scannerValue=TRB-2", doc).Result));
+            scan = new ScannerPlaceholder { ScannerData = new ScannerData { RawData = "RS-77".ToCharArray() } };
+            scan.PlaceHolder.BusinessItems.AddRange(new[] { doc, item });
+            item = InventoryTransferJobTests.Item(Ok(client.PutAsJsonAsync("api/BatchNumbers/Scanner/BatchWithBin", scan).Result));
+            item["Quantity"] = 4d;
+            scan = new ScannerPlaceholder();
+            scan.PlaceHolder.BusinessItems.AddRange(new[] { doc, item });
+            doc = InventoryTransferJobTests.Item(Ok(client.PutAsJsonAsync("api/inventoryTransfers/scan/processworkflow", scan).Result));
             doc["ToWhsCode"] = "TBM"; doc["ToBinAbs"] = 936451;
             doc = InventoryTransferJobTests.Item(Ok(client.PutAsJsonAsync("api/InventoryTransfers/DoPutAway", doc).Result));
-            var line = doc.Childs[1].Properties.Single();
-            doc = InventoryTransferJobTests.Item(Ok(client.PutAsJsonAsync($"api/Inventorytransfers/Workflow/PutAwayItem?itemCode=TRB-1&wmsLineNum={line["WMSLineNum"]}&toWhsCode=TBM"
-                + "&quantity=2&openQty=0&scanQuantity=2&distNumber=PC-2024-B", doc).Result));
+            foreach (var (code, qty, batch) in new[] { ("TRB-1", 2, "PC-2024-B"), ("TRB-2", 4, "RS-77") })
+                doc = InventoryTransferJobTests.Item(Ok(client.PutAsJsonAsync($"api/Inventorytransfers/Workflow/PutAwayItem?itemCode={code}&wmsLineNum={doc.Childs[1].Properties.Single(l => l["ItemCode"] == code)["WMSLineNum"]}"
+                    + $"&toWhsCode=TBM&quantity={qty}&openQty=0&scanQuantity={qty}&distNumber={batch}", doc).Result));
             Assert.Equal(System.Net.HttpStatusCode.Created, Ok(client.PostAsJsonAsync("API/InventoryTransfers", doc).Result).StatusCode);
-            Assert.Equal("PC-2024-B 2", TestDatabase.Scalar(@"SELECT STRING_AGG(""BatchNum"" || ' ' || CAST(""Quantity"" AS int), ';') FROM ""IBT1"" WHERE ""ItemCode"" = 'TRB-1' AND ""BaseType"" = 67"));
-            Assert.Equal(2m, TestDatabase.Scalar(@"SELECT ""Quantity"" FROM ""OBTQ"" WHERE ""ItemCode"" = 'TRB-1' AND ""WhsCode"" = 'TBM'"));
+            Assert.Equal("PC-2024-B 2;RS-77 4", TestDatabase.Scalar(@"SELECT STRING_AGG(""BatchNum"" || ' ' || CAST(""Quantity"" AS int), ';' ORDER BY ""BatchNum"") FROM ""IBT1"" WHERE ""ItemCode"" LIKE 'TRB-%' AND ""BaseType"" = 67"));
+            Assert.Equal("2;4", TestDatabase.Scalar(@"SELECT STRING_AGG(CAST(""Quantity"" AS int)::text, ';' ORDER BY ""ItemCode"") FROM ""OBTQ"" WHERE ""ItemCode"" LIKE 'TRB-%' AND ""WhsCode"" = 'TBM'"));
         }
 
         [Fact]

@@ -86,10 +86,12 @@ namespace Backend.Tests
         public void ASerialPickedFromTheTransfersSerialListIsPostedWithTheTransfer()
         {
             TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('SR1', 'SR1'), ('SR2', 'SR2');
-                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""InvntryUom"", ""ManSerNum"") VALUES ('SCAN-X5', 'X5 serial item', 'pcs', 'Y');
-                INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('SCAN-X5', 'SR1', 3), ('SCAN-X5', 'SR2', 0);
-                INSERT INTO ""OSRN"" (""AbsEntry"", ""ItemCode"", ""SysNumber"", ""DistNumber"") VALUES (936501, 'SCAN-X5', 1, 'X5-0001'), (936502, 'SCAN-X5', 2, 'X5-0002'), (936503, 'SCAN-X5', 3, 'X5-0003');
-                INSERT INTO ""OSRQ"" (""ItemCode"", ""SysNumber"", ""WhsCode"", ""MdAbsEntry"", ""Quantity"") VALUES ('SCAN-X5', 1, 'SR1', 936501, 1), ('SCAN-X5', 2, 'SR1', 936502, 1), ('SCAN-X5', 3, 'SR1', 936503, 1);
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""InvntryUom"", ""ManSerNum"") VALUES ('SCAN-X5', 'X5 serial item', 'pcs', 'Y'), ('SCAN-Y2', 'Y2 serial item', 'pcs', 'Y');
+                INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('SCAN-X5', 'SR1', 3), ('SCAN-X5', 'SR2', 0), ('SCAN-Y2', 'SR1', 1), ('SCAN-Y2', 'SR2', 0);
+                INSERT INTO ""OSRN"" (""AbsEntry"", ""ItemCode"", ""SysNumber"", ""DistNumber"") VALUES (936501, 'SCAN-X5', 1, 'X5-0001'), (936502, 'SCAN-X5', 2, 'X5-0002'), (936503, 'SCAN-X5', 3, 'X5-0003'),
+                    (936504, 'SCAN-Y2', 1, 'Y2-0001');
+                INSERT INTO ""OSRQ"" (""ItemCode"", ""SysNumber"", ""WhsCode"", ""MdAbsEntry"", ""Quantity"") VALUES ('SCAN-X5', 1, 'SR1', 936501, 1), ('SCAN-X5', 2, 'SR1', 936502, 1), ('SCAN-X5', 3, 'SR1', 936503, 1),
+                    ('SCAN-Y2', 1, 'SR1', 936504, 1);
                 INSERT INTO ""OUOM"" (""UomEntry"", ""UomCode"", ""UomName"") SELECT 936001, 'pcs', 'pcs' WHERE NOT EXISTS (SELECT 1 FROM ""OUOM"" WHERE ""UomCode"" = 'pcs') ON CONFLICT DO NOTHING;");
             var client = ServiceHost.Client(InventoryTransferTests.Login());
             HttpResponseMessage Ok(HttpResponseMessage r) { Assert.True(r.IsSuccessStatusCode, r.Content.ReadAsStringAsync().Result); return r; }
@@ -107,14 +109,31 @@ namespace Backend.Tests
             var scan = new ScannerPlaceholder();
             scan.PlaceHolder.BusinessItems.AddRange(new[] { doc, item });
             doc = InventoryTransferJobTests.Item(Ok(client.PutAsJsonAsync("api/inventoryTransfers/scan/processworkflow", scan).Result));
+            // SCAN-Y2's serial Y2-0001 typed in the item step and accepted.
+            item = InventoryTransferJobTests.Item(Ok(client.PutAsJsonAsync("api/inventorytransfer/scanner?scannerValue=SCAN-Y2", doc).Result));
+            item["DistNumber"] = "Y2-0001";
+            places = new BusinessItemPlaceholder();
+            places.BusinessItems.AddRange(new[] { item, doc });
+            item = InventoryTransferJobTests.Item(Ok(client.PutAsJsonAsync("api/serialnumbers/accept", places).Result));
+            scan = new ScannerPlaceholder();
+            scan.PlaceHolder.BusinessItems.AddRange(new[] { doc, item });
+            doc = InventoryTransferJobTests.Item(Ok(client.PutAsJsonAsync("api/inventoryTransfers/scan/processworkflow", scan).Result));
             doc["ToWhsCode"] = "SR2";
             doc = InventoryTransferJobTests.Item(Ok(client.PutAsJsonAsync("api/InventoryTransfers/DoPutAway", doc).Result));
-            var line = doc.Childs[1].Properties.Single();
-            doc = InventoryTransferJobTests.Item(Ok(client.PutAsJsonAsync($"api/Inventorytransfers/Workflow/PutAwayItem?itemCode=SCAN-X5&wmsLineNum={line["WMSLineNum"]}&toWhsCode=SR2"
+            int LineNum(string code) => doc.Childs[1].Properties.Single(l => l["ItemCode"] == code)["WMSLineNum"];
+            doc = InventoryTransferJobTests.Item(Ok(client.PutAsJsonAsync($"api/Inventorytransfers/Workflow/PutAwayItem?itemCode=SCAN-X5&wmsLineNum={LineNum("SCAN-X5")}&toWhsCode=SR2"
                 + "&quantity=1&openQty=0&scanQuantity=1&distNumber=X5-0002&serialNumber=X5-0002", doc).Result));
+            // SCAN-Y2 put away through its put-away step: its serial scanned, the warehouse validated, processPutAway.
+            var put = InventoryTransferJobTests.Item(Ok(client.PutAsJsonAsync($"api/Inventorytransfers/Workflow/PutAwayItem?itemCode=SCAN-Y2&wmsLineNum={LineNum("SCAN-Y2")}&toWhsCode=SR2&quantity=1&openQty=0", doc).Result));
+            put["DistNumber"] = "Y2-0001";
+            places = new BusinessItemPlaceholder();
+            places.BusinessItems.AddRange(new[] { doc, put });
+            places.BusinessItems[1] = InventoryTransferJobTests.Item(Ok(client.PutAsJsonAsync("api/InventoryTransfers/validatePutAway?itemCode=SCAN-Y2&type=whs", places).Result));
+            doc = InventoryTransferJobTests.Item(Ok(client.PutAsJsonAsync("api/InventoryTransfers/processPutAway?itemCode=SCAN-Y2", places).Result));
+            Assert.Equal("1", (string)doc.Childs[1].Properties.Single(l => l["ItemCode"] == "SCAN-Y2")["Completed"]);
             Assert.Equal(System.Net.HttpStatusCode.Created, Ok(client.PostAsJsonAsync("API/InventoryTransfers", doc).Result).StatusCode);
-            Assert.Equal("X5-0002", TestDatabase.Scalar(@"SELECT STRING_AGG(""IntrSerial"", ';') FROM ""SRI1"" WHERE ""ItemCode"" = 'SCAN-X5' AND ""BaseType"" = 67"));
-            Assert.Equal("SR2", TestDatabase.Scalar(@"SELECT ""WhsCode"" FROM ""OSRQ"" WHERE ""MdAbsEntry"" = 936502 AND ""Quantity"" > 0"));
+            Assert.Equal("X5-0002;Y2-0001", TestDatabase.Scalar(@"SELECT STRING_AGG(""IntrSerial"", ';' ORDER BY ""IntrSerial"") FROM ""SRI1"" WHERE ""ItemCode"" LIKE 'SCAN-%' AND ""BaseType"" = 67"));
+            Assert.Equal("SR2;SR2", TestDatabase.Scalar(@"SELECT STRING_AGG(""WhsCode"", ';') FROM ""OSRQ"" WHERE ""MdAbsEntry"" IN (936502, 936504) AND ""Quantity"" > 0"));
         }
     }
 }
