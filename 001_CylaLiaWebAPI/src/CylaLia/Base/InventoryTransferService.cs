@@ -22,7 +22,7 @@ namespace CylaLia.Base
 
         /// Adds the stock transfer (OWTR/WTR1 with batches, serial numbers and bin allocations) and returns its DocEntry. Each pick line is a transfer line from
         /// its FromWhsCode (else WhsCode) and bin to the warehouse and bins (ToBinAbs, else their "to" bin allocations) of the put-away lines of its item (else its ToWhsCode);
-        /// without pick lines each put-away line is a transfer line of its own.
+        /// without pick lines each put-away line is a transfer line of its own. A unit taken whole and put away goes as its content lines and stands where it was put.
         public int SaveDocument(BusinessItem document)
         {
             var picks = document.SubItems[ContainerItems.PickItems];
