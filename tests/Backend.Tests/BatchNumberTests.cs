@@ -70,11 +70,11 @@ namespace Backend.Tests
             doc = InventoryTransferJobTests.Item(Ok(client.PutAsJsonAsync("api/inventoryTransfers/scan/processworkflow", scan).Result));
             // TRB-2's batch RS-77 scanned in the item step (Scanner/BatchWithBin), 4 typed.
             item = InventoryTransferJobTests.Item(Ok(client.PutAsJsonAsync("api/inventorytransfer/scanner?scannerValue=TRB-2", doc).Result));
-            scan = new ScannerPlaceholder { ScannerData = new ScannerData { RawData = "RS-77".ToCharArray() } };
+            scan = new ScannerPlaceholder { ScannerData = new ScannerData { RawData = "RS-77".ToCharArray() }, PlaceHolder = new BusinessItemPlaceholder() };
             scan.PlaceHolder.BusinessItems.AddRange(new[] { doc, item });
             item = InventoryTransferJobTests.Item(Ok(client.PutAsJsonAsync("api/BatchNumbers/Scanner/BatchWithBin", scan).Result));
             item["Quantity"] = 4d;
-            scan = new ScannerPlaceholder();
+            scan = new ScannerPlaceholder { PlaceHolder = new BusinessItemPlaceholder() };
             scan.PlaceHolder.BusinessItems.AddRange(new[] { doc, item });
             doc = InventoryTransferJobTests.Item(Ok(client.PutAsJsonAsync("api/inventoryTransfers/scan/processworkflow", scan).Result));
             doc["ToWhsCode"] = "TBM"; doc["ToBinAbs"] = 936451;

@@ -115,7 +115,7 @@ namespace Backend.Tests
             places = new BusinessItemPlaceholder();
             places.BusinessItems.AddRange(new[] { item, doc });
             item = InventoryTransferJobTests.Item(Ok(client.PutAsJsonAsync("api/serialnumbers/accept", places).Result));
-            scan = new ScannerPlaceholder();
+            scan = new ScannerPlaceholder { PlaceHolder = new BusinessItemPlaceholder() };
             scan.PlaceHolder.BusinessItems.AddRange(new[] { doc, item });
             doc = InventoryTransferJobTests.Item(Ok(client.PutAsJsonAsync("api/inventoryTransfers/scan/processworkflow", scan).Result));
             doc["ToWhsCode"] = "SR2";
