@@ -150,7 +150,7 @@ namespace Backend.Tests
                 INSERT INTO ""ODIM"" (""DimCode"", ""DimName"", ""DimDesc"", ""DimActive"") VALUES (1, 'Dimension 1', 'Dimension 1', 'Y') ON CONFLICT DO NOTHING;
                 INSERT INTO ""OOCR"" (""OcrCode"", ""OcrName"", ""DimCode"", ""Active"") VALUES ('V54-CC', 'V54 centre', 1, 'Y');
                 INSERT INTO ""USR3"" (""UserLink"", ""PermId"", ""Permission"") VALUES (1, '218', '1') ON CONFLICT DO NOTHING;
-                INSERT INTO ""NNM1"" (""Series"", ""ObjectCode"", ""SeriesName"", ""GroupCode"", ""Locked"") VALUES (954001, '20', 'V54S', 1, 'N');");
+                INSERT INTO ""NNM1"" (""Series"", ""ObjectCode"", ""SeriesName"", ""GroupCode"", ""Locked"") VALUES (954101, '20', 'V54S', 1, 'N');");
             var token = ServiceHost.Register();
             CylaLia.WebAPI.Tools.IdentityTools.Manager.RegisterBarCodeScanner(new HttpRequestMessage(), CylaLia.Connection.ConnectionManager.Manager.GetConnection(token), token);
             var client = ServiceHost.Client(token);
