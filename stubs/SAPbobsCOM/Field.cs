@@ -36,7 +36,12 @@ namespace SAPbobsCOM
             {
                 if (records != null)
                     return records.ValueAt(index);
-                return user.Item1.R.V.TryGetValue(user.Item2, out var v) && !(v is DBNull) ? v : "";
+                if (user.Item1.R.V.TryGetValue(user.Item2, out var v) && !(v is DBNull))
+                    return v;
+                // A user field with no value reads as the ERP gives it: 0 for a numeric column, else "".
+                string type = null;
+                Store.RowColumns(user.Item1)?.TryGetValue(user.Item2, out type);
+                return type == "numeric" || type == "double precision" || type == "real" ? 0.0 : type == "integer" || type == "smallint" || type == "bigint" ? (object)0 : "";
             }
             set
             {

@@ -175,7 +175,10 @@ namespace SAPbobsCOM
         }
 
         /// <summary>The user fields (U_ columns) of the table a row is kept in; null when the row is of no object's table.</summary>
-        internal static List<string> UserColumns(RowData row)
+        internal static List<string> UserColumns(RowData row) => RowColumns(row)?.Keys.Where(k => k.StartsWith("U_", StringComparison.OrdinalIgnoreCase)).ToList();
+
+        /// <summary>The columns (name, data type) of the table a row is kept in; null when the row is of no object's table.</summary>
+        internal static Dictionary<string, string> RowColumns(RowData row)
         {
             var names = new List<string>();
             for (; row.Parent != null; row = row.Parent)
@@ -183,7 +186,7 @@ namespace SAPbobsCOM
             if (!(row is BusinessObject bo))
                 return null;
             string table = names.Count == 0 ? Meta(bo).Table : KidTable(Meta(bo).Table, names[0], names.Count);
-            return table == null ? null : Columns(bo.Company, table).Keys.Where(k => k.StartsWith("U_", StringComparison.OrdinalIgnoreCase)).ToList();
+            return table == null ? null : Columns(bo.Company, table);
         }
 
         private static string Ordinal(Company c, string table, int level)

@@ -90,9 +90,11 @@ namespace Backend.Tests
             Assert.Contains("Draft Document successfully created", Send(HttpMethod.Post, "api/drafts/20", doc));
             var docEntry = TestDatabase.Scalar(@"SELECT MAX(""DocEntry"") FROM ""DRF1"" WHERE ""ItemCode"" = 'D52-G1'").ToString();
             Assert.Contains(docEntry, Column(JArray.Parse(Send(HttpMethod.Put, "api/Drafts/GetDraftList?pageSize=1000", view.ToString())), "DocEntry"));
-            var opened = JObject.Parse(Send(HttpMethod.Put, "api/drafts/" + docEntry, view.ToString()));
-            Assert.Equal("D52-G1 4", string.Join(";", opened["Childs"][0]["Properties"].Select(l => string.Join(" ",
-                new[] { "ItemCode", "Quantity" }.Select(n => (string)l["Properties"].First(p => (string)p["Name"] == n)["Value"])))));
+            string Lines(string id) => string.Join(";", JObject.Parse(Send(HttpMethod.Put, "api/drafts/" + id, view.ToString()))["Childs"][0]["Properties"].Select(l => string.Join(" ",
+                new[] { "ItemCode", "Quantity" }.Select(n => (string)l["Properties"].First(p => (string)p["Name"] == n)["Value"]))));
+            Assert.Equal("D52-G1 4", Lines(docEntry));
+            // An unknown draft opens as the ERP's empty document: one line without an item.
+            Assert.Equal(" 0", Lines("952999"));
         }
     }
 }
