@@ -59,25 +59,31 @@ namespace Backend.Tests
             Assert.Contains("New SU", Text(r));
         }
 
-        [Fact] // A39: the creator view from the SU menu's item; the unit typed into it (warehouse, two items) is stored
+        [Fact] // A39: the creator view from the SU menu's item; two items added to the new unit (WAS) as the SU info's add-item steps do, and the unit stored
         public void A39_TheCreatorViewStoresTheUnitWithItsItems()
         {
-            TestDatabase.Execute(@"DELETE FROM ""OITM"" WHERE ""ItemCode"" IN ('AS-BRICK', 'AS-MORTAR');
-                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""InvntryUom"") VALUES ('AS-BRICK', 'Brick', 'pcs'), ('AS-MORTAR', 'Mortar', 'bag');");
+            TestDatabase.Execute(@"DELETE FROM ""OITM"" WHERE ""ItemCode"" IN ('AS-BRICK', 'AS-MORTAR'); DELETE FROM ""OITW"" WHERE ""ItemCode"" IN ('AS-BRICK', 'AS-MORTAR');
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""InvntryUom"") VALUES ('AS-BRICK', 'Brick', 'pcs'), ('AS-MORTAR', 'Mortar', 'bag');
+                INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('AS-BRICK', 'WAS', 500), ('AS-MORTAR', 'WAS', 10);");
             var client = ServiceHost.Client(ServiceHost.Register());
-            var menu = Text(client.GetAsync("api/workflows/SUSubMenu?subMenuName=SUSubMenu").Result);
-            var item = Newtonsoft.Json.Linq.JObject.Parse(menu)["DataBinding"]["Object"].ToObject<BusinessItem>();
+            BusinessItem Object(HttpResponseMessage r, bool workflow = true)
+            {
+                Assert.True(r.IsSuccessStatusCode, Text(r));
+                var json = Newtonsoft.Json.Linq.JObject.Parse(Text(r));
+                return (workflow ? json["DataBinding"]["Object"] : json).ToObject<BusinessItem>();
+            }
+            var item = Object(client.GetAsync("api/workflows/SUSubMenu?subMenuName=SUSubMenu").Result);
             var standalone = client.PutAsJsonAsync("api/su/newsu?selectedOption=0&creatorType=standalone", item).Result;
             Assert.True(standalone.IsSuccessStatusCode, Text(standalone));
-            var creator = client.PutAsJsonAsync("api/su/workflow/sucreator", item).Result;
-            Assert.True(creator.IsSuccessStatusCode, Text(creator));
-            var su = Newtonsoft.Json.Linq.JObject.Parse(Text(creator))["DataBinding"]["Object"].ToObject<BusinessItem>();
+            var su = Object(client.PutAsJsonAsync("api/su/workflow/sucreator", item).Result);
             su["WhsCode"] = "WAS";
             foreach (var (code, qty) in new[] { ("AS-BRICK", 240d), ("AS-MORTAR", 4d) })
             {
-                var line = Line(qty);
-                line["ItemCode"] = code;
-                su.Childs[0].Properties.Add(line);
+                var step = Object(client.PutAsJsonAsync("api/su/workflow/suinfoadditem", su).Result);
+                step["ItemCode"] = code;
+                var add = Object(client.PutAsJsonAsync("api/su/suinfo/setadditemdata?itemCode=" + code, new BusinessItemPlaceholder { BusinessItems = { su, step } }).Result, false);
+                add["Quantity"] = qty;
+                su = Object(client.PutAsJsonAsync("api/su/suinfo/additem?binAbs=" + su.GetValue<int>("BinAbs"), new BusinessItemPlaceholder { BusinessItems = { su, add } }).Result, false);
             }
             Assert.Equal(HttpStatusCode.Created, client.PostAsJsonAsync("api/su/NewSU/Finish", su).Result.StatusCode);
             Assert.Equal("AS-BRICK 240,AS-MORTAR 4", TestDatabase.Scalar($@"SELECT string_agg(T1.""U_ItemCode"" || ' ' || CAST(T1.""U_Quantity"" AS integer), ',' ORDER BY T1.""U_ItemCode"")

@@ -44,8 +44,8 @@ namespace CylaLia.WebAPI.Controllers
             string itemCode = ProcessDocument.Header["ItemCode"];
 
             // New lines continue numbering after the highest existing WMSLineNum. Existing lines
-            // 1, 2 and 5 give 6, 7 and so on. Max throws if the line has no entries yet.
-            var maxWMSLineNum = ((List<SubBusinessItemContainer>)line.Properties).Max(ln => ln.GetValue<int>("WMSLineNum")) + 1;
+            // 1, 2 and 5 give 6, 7 and so on; on a unit without lines yet (a new one) the first gets 0.
+            var maxWMSLineNum = ((List<SubBusinessItemContainer>)line.Properties).Select(ln => ln.GetValue<int>("WMSLineNum")).DefaultIfEmpty(-1).Max() + 1;
             // Every line added here shares LineId -2 on both the line and its subline.
             var maxLineId = -2;
             var absEntryInd = 0;
