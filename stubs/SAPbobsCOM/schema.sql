@@ -6,6 +6,9 @@ CREATE FUNCTION ifnull(anycompatible, anycompatible) RETURNS anycompatible AS 'S
 CREATE FUNCTION isnull(anycompatible, anycompatible) RETURNS anycompatible AS 'SELECT COALESCE($1, $2)' LANGUAGE sql IMMUTABLE;
 CREATE FUNCTION to_varchar(anyelement) RETURNS varchar AS 'SELECT $1::varchar' LANGUAGE sql IMMUTABLE;
 CREATE FUNCTION to_date(text) RETURNS date AS 'SELECT $1::date' LANGUAGE sql IMMUTABLE;
+-- HANA compares a string with a number as numbers (the project's SQL compares text user fields with an integer).
+CREATE FUNCTION text_eq_int(text, integer) RETURNS boolean AS 'SELECT $1::numeric = $2' LANGUAGE sql IMMUTABLE;
+CREATE OPERATOR = (LEFTARG = text, RIGHTARG = integer, FUNCTION = text_eq_int);
 CREATE VIEW "DUMMY" AS SELECT 'X'::varchar AS "DUMMY";
 
 -- Company, users, user-defined tables and fields.

@@ -80,5 +80,40 @@ namespace Backend.Tests
             // The unit took the chair line, so checking the table completes the delivery.
             Assert.Equal("Line N,Line Y,N N,SU N", Checks());
         }
+            [Fact]
+        public void A34_ABatchItemOfTheScannedDeliveryIsCheckedByItsBatchAsReturned()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManBtchNum"") VALUES ('DC-BOLT', 'Bolt', 'Y') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('WDC', 'W WDC') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OBTN"" (""AbsEntry"", ""ItemCode"", ""SysNumber"", ""DistNumber"") VALUES (93403, 'DC-BOLT', 1, 'DCB-01');
+                INSERT INTO ""OBTQ"" (""ItemCode"", ""SysNumber"", ""WhsCode"", ""MdAbsEntry"", ""Quantity"") VALUES ('DC-BOLT', 1, 'WDC', 93403, 3);
+                INSERT INTO ""ODLN"" (""DocEntry"", ""DocNum"", ""ObjType"", ""DocStatus"", ""CardCode"") VALUES (93403, 93403, 15, 'O', 'DC-C1');
+                INSERT INTO ""DLN1"" (""DocEntry"", ""LineNum"", ""ObjType"", ""ItemCode"", ""Quantity"", ""WhsCode"") VALUES (93403, 0, 15, 'DC-BOLT', 3, 'WDC');
+                INSERT INTO ""IBT1"" (""BaseType"", ""DocEntry"", ""LineNum"", ""LogInstanc"", ""ItemCode"", ""WhsCode"", ""BatchNum"", ""Quantity"") VALUES (15, 93403, 0, 0, 'DC-BOLT', 'WDC', 'DCB-01', 3);");
+            // A token whose session has the terminal's barcode decoder, as the login sets it.
+            var token = ServiceHost.Register();
+            var conn = CylaLia.Connection.ConnectionManager.Manager.GetConnection(token);
+            OpenNETCF.IoC.RootWorkItem.Items.Get<CylaLia.Base.Session.SessionManager>("SessionManager_" + conn.ServerName + "_" + conn.DatabaseName).CreateSession(token)
+                .Set("BarcodeDecoder", CylaLia.Barcode.Decoder.BarcodeFactory.CreateDecoder(CylaLia.ConfigurationWMS.WMSConfiguration.Manager.DecoderType, "", "", ""));
+            var client = ServiceHost.Client(token);
+            string Answer(string route, string json)
+            {
+                var res = client.PutAsync(route, new StringContent(json, System.Text.Encoding.UTF8, "application/json")).Result;
+                string text = res.Content.ReadAsStringAsync().Result;
+                Assert.True(HttpStatusCode.OK == res.StatusCode, text);
+                return text;
+            }
+            string Scan(string raw, string item) => "{\"ScannerData\":{\"RawData\":\"" + raw + "\",\"ScannerValue\":\"" + raw + "\"},\"BusinessItem\":" + item + "}";
+
+            string delivery = Answer("api/dispatchcontrol/ScannerDelivery", Scan("93403", Header(("TransactionWMS", (int)TransactionWMS.DispatchControl))));
+            string step = JObject.Parse(Answer("api/dispatchcontrol/scanner", Scan("DC-BOLT", delivery))).SelectToken("DataBinding.Object").ToString(Newtonsoft.Json.Formatting.None);
+            // The batch step's list of the line's batches, then the batch scanned on it.
+            string batches = Answer("api/dispatchcontrol/refreshItemData", "{\"BusinessItems\":[" + delivery + "," + step + "]}");
+            var bolt = JObject.Parse(Answer("api/dispatchcontrol/ScannerBatchList", Scan("DCB-01", batches)));
+            bolt.SelectToken("Header[?(@.Name=='CheckQuantity')]")["Value"] = 3;
+            Answer("api/dispatchcontrol/Post", "{\"BusinessItems\":[" + delivery + "," + bolt.ToString(Newtonsoft.Json.Formatting.None) + "]}");
+            // The batch's record, its line done and, with no line left, the delivery's.
+            Assert.Equal("B N DCB-01,Line N DCB-01,Line Y DCB-01", (string)TestDatabase.Scalar(@"SELECT string_agg(""U_Type"" || ' ' || ""U_Header"" || ' ' || ""U_DistNumber"", ',' ORDER BY ""U_Type"", ""U_Header"") FROM ""@CT_WMS_OVDA"" WHERE ""U_DocBaseEntry"" = '93403'"));
+        }
     }
 }
