@@ -21,10 +21,7 @@ namespace Backend.Tests
         /// A token whose session has the terminal's barcode decoder, as the login sets it.
         private static string TokenWithDecoder()
         {
-            var token = ServiceHost.Register();
-            var conn = CylaLia.Connection.ConnectionManager.Manager.GetConnection(token);
-            OpenNETCF.IoC.RootWorkItem.Items.Get<CylaLia.Base.Session.SessionManager>("SessionManager_" + conn.ServerName + "_" + conn.DatabaseName).CreateSession(token)
-                .Set("BarcodeDecoder", CylaLia.Barcode.Decoder.BarcodeFactory.CreateDecoder(CylaLia.ConfigurationWMS.WMSConfiguration.Manager.DecoderType, "", "", ""));
+            var token = ServiceHost.RegisterWithScanner();
             return token;
         }
 

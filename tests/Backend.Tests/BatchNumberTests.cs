@@ -97,8 +97,7 @@ namespace Backend.Tests
                 INSERT INTO ""OBBQ"" (""ItemCode"", ""SnBMDAbs"", ""BinAbs"", ""WhsCode"", ""OnHandQty"") VALUES ('A15-BI', 915101, 915001, 'A15W', 5);
                 INSERT INTO ""@CT_WMS_OCCT"" (""Code"", ""Name"", ""U_Value"") VALUES ('WorkflowStep_ARInvoiceCorrection_ItemDetailsBatchWorkflow', 'A15', 'Mixed');");
             // The settings are read when the connection opens.
-            var token = ServiceHost.Register();
-            CylaLia.WebAPI.Tools.IdentityTools.Manager.RegisterBarCodeScanner(new HttpRequestMessage(), CylaLia.Connection.ConnectionManager.Manager.GetConnection(token), token);
+            var token = ServiceHost.RegisterWithScanner();
             JToken Scan(string raw) => Put(ServiceHost.Client(token), "api/BatchNumbers/Scanner/BatchWithBin", "{\"ScannerData\":{\"RawData\":\"" + raw + "\"},\"PlaceHolder\":{\"BusinessItems\":["
                 + Header(("TransactionWMS", (int)CylaLia.Tools.Documents.TransactionWMS.ARInvoiceCorrection)) + "," + Header(("ItemCode", "A15-BI"), ("WhsCode", "A15W"), ("BinAbsEntry", 0)) + "]}}");
             var item = Scan("A15-LOT");

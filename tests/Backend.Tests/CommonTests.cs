@@ -60,15 +60,6 @@ namespace Backend.Tests
             Assert.Equal("3", Value(line["SubLines"][0]["Properties"], "Quantity"));
         }
 
-        /// A route's answer to a PUT of the body; it must succeed.
-        private static string Sent(System.Net.Http.HttpClient client, string route, string body)
-        {
-            var response = client.PutAsync(route, new StringContent(body, Encoding.UTF8, "application/json")).Result;
-            var text = response.Content.ReadAsStringAsync().Result;
-            Assert.True(response.IsSuccessStatusCode, route + " " + response.StatusCode + " " + text);
-            return text;
-        }
-
         /// The add-item step (items/workflow/additem) with the item picked and its quantity typed: additem puts it on the document, processworkflow takes it onto its line.
         [Fact]
         public void TheAddItemStepsItemIsAddedAndProcessedOntoTheDocument()
@@ -76,7 +67,7 @@ namespace Backend.Tests
             TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('A57-N', 'A57 new');
                 INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('A57-N', 'A57V', 9);");
             var client = Client(Token.Value);
-            string Send(string route, string body) => Sent(client, route, body);
+            string Send(string route, string body) => Sent(client, System.Net.Http.HttpMethod.Put, route, body);
             var doc = Header(("TransactionWMS", 0));
             var step = JObject.Parse(Send("api/items/workflow/additem?whsCode=A57V&showQuantity=true", doc))["DataBinding"]["Object"];
             step["Header"].First(p => (string)p["Name"] == "ItemCode")["Value"] = "A57-N";
@@ -94,7 +85,7 @@ namespace Backend.Tests
             TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('A57-C', 'A57 common');
                 INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('A57-C', 'A57U', 5);");
             var client = Client(Token.Value);
-            string Send(string route, string body) => Sent(client, route, body);
+            string Send(string route, string body) => Sent(client, System.Net.Http.HttpMethod.Put, route, body);
             var doc = Header(("TransactionWMS", 0), ("WhsCode", "A57U"));
             var step = JObject.Parse(Send("api/common/workflows/addinventoryitemtolist", doc))["DataBinding"]["Object"];
             step["Header"].First(p => (string)p["Name"] == "ItemCode")["Value"] = "A57-C";

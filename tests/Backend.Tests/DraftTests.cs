@@ -72,16 +72,9 @@ namespace Backend.Tests
         {
             TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('D52G', 'A52');
                 INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('D52-G1', 'D52 received')");
-            var token = Register();
-            CylaLia.WebAPI.Tools.IdentityTools.Manager.RegisterBarCodeScanner(new HttpRequestMessage(), CylaLia.Connection.ConnectionManager.Manager.GetConnection(token), token);
+            var token = ServiceHost.RegisterWithScanner();
             var client = Client(token);
-            string Send(HttpMethod method, string route, string body)
-            {
-                var response = client.SendAsync(new HttpRequestMessage(method, route) { Content = new StringContent(body, Encoding.UTF8, "application/json") }).Result;
-                var text = response.Content?.ReadAsStringAsync().Result;
-                Assert.True(response.IsSuccessStatusCode, route + " " + response.StatusCode + " " + text);
-                return text;
-            }
+            string Send(HttpMethod method, string route, string body) => ServiceHost.Sent(client, method, route, body);
             var view = JObject.Parse(client.GetAsync("api/workflows/DraftGRPO?subMenuName=GoodsReceiptPOSubMenu").Result.Content.ReadAsStringAsync().Result)["DataBinding"]["Object"];
             ((JArray)view["Header"]).Add(JObject.FromObject(new { Name = "WhsCode", Value = "D52G" }));
             var item = JObject.Parse(Send(HttpMethod.Put, "api/GoodsReceiptPO/Scanner", "{\"ScannerData\":{\"RawData\":\"D52-G1\"},\"BusinessItem\":" + view + "}"))["DataBinding"]["Object"];

@@ -58,17 +58,10 @@ namespace Backend.Tests
                 INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""CodeBars"", ""ManBtchNum"", ""InvntryUom"") VALUES ('PRC-CHAIR', 'Chair', '04000000089016', 'Y', 'pcs') ON CONFLICT DO NOTHING;
                 DELETE FROM ""OWOR"" WHERE ""DocEntry"" = 8901;
                 INSERT INTO ""OWOR"" (""DocEntry"", ""DocNum"", ""ItemCode"", ""PlannedQty"", ""CmpltQty"", ""Status"", ""Warehouse"") VALUES (8901, 8901, 'PRC-CHAIR', 6, 0, 'R', 'PRW9');");
-            string token = Register();
-            CylaLia.WebAPI.Tools.IdentityTools.Manager.RegisterBarCodeScanner(new HttpRequestMessage(), CylaLia.Connection.ConnectionManager.Manager.GetConnection(token), token);
+            string token = ServiceHost.RegisterWithScanner();
             using (var client = Client(token))
             {
-                string Send(HttpMethod method, string route, string body)
-                {
-                    var r = client.SendAsync(new HttpRequestMessage(method, route) { Content = new StringContent(body, Encoding.UTF8, "application/json") }).Result;
-                    string text = r.Content.ReadAsStringAsync().Result;
-                    Assert.True(r.IsSuccessStatusCode, route + ": " + text);
-                    return text;
-                }
+                string Send(HttpMethod method, string route, string body) => ServiceHost.Sent(client, method, route, body);
                 string Scan(JToken item, string raw) => "{\"BusinessItem\":" + item + ",\"ScannerData\":{\"RawData\":" + Newtonsoft.Json.JsonConvert.SerializeObject(raw) + "}}";
                 var view = JObject.Parse(client.GetStringAsync("api/workflows/SAPProductionReceipt").Result)["DataBinding"]["Object"];
                 var doc = JObject.Parse(Send(HttpMethod.Put, "api/SAPProductionReceipt/Scanner/ProductionOrder", Scan(view, "8901")));

@@ -137,8 +137,7 @@ namespace Backend.Tests
             ((JArray)order["Childs"][0]["Properties"][0]["Properties"]).Add(JObject.Parse(P("OpenQuantity", 5))); // the open quantity the scan counts the line against (HelperQty reads OpenQuantity)
             string Scan(string gtin) => "{\"BusinessItem\":" + order.ToString(Newtonsoft.Json.Formatting.None) + ",\"ScannerData\":{\"RawData\":" + Newtonsoft.Json.JsonConvert.SerializeObject("]C101" + gtin + "302\u001d10GI-RB1") + "}}";
 
-            string token = ServiceHost.Register();
-            CylaLia.WebAPI.Tools.IdentityTools.Manager.RegisterBarCodeScanner(new HttpRequestMessage(), CylaLia.Connection.ConnectionManager.Manager.GetConnection(token), token);
+            string token = ServiceHost.RegisterWithScanner();
             var scanned = Send(HttpMethod.Put, "api/productionorders/receipt/scandetails", Scan("09990000097111"), token);
             Assert.Equal(HttpStatusCode.OK, scanned.StatusCode);
             var batch = JObject.Parse(scanned.Content.ReadAsStringAsync().Result)["Childs"][0]["Properties"][0]["SubLines"][0]["Properties"];
@@ -198,8 +197,7 @@ namespace Backend.Tests
                 P("LineId", 1) + "," + P("DistNumber", "GI-RB7") + "," + P("Quantity", 1) + "]}]}]}";
             string Scan(string gtin, string batch) => "{\"PlaceHolder\":{\"BusinessItems\":[{\"Header\":[" + P("TransactionWMS", (int)CylaLia.Tools.Documents.TransactionWMS.SAPProductionReceipt) + "]}," + line +
                 "]},\"ScannerData\":{\"RawData\":" + Newtonsoft.Json.JsonConvert.SerializeObject("]C101" + gtin + "17271231302\u001d10" + batch) + "}}";
-            string token = ServiceHost.Register();
-            CylaLia.WebAPI.Tools.IdentityTools.Manager.RegisterBarCodeScanner(new HttpRequestMessage(), CylaLia.Connection.ConnectionManager.Manager.GetConnection(token), token);
+            string token = ServiceHost.RegisterWithScanner();
             string Put(string body) => Send(HttpMethod.Put, "api/SAPProductionReceipt/Scanner/StorageInfo", body, token).Content.ReadAsStringAsync().Result;
 
             var header = JObject.Parse(Put(Scan("09990000097210", "GI-RB9")))["Header"];

@@ -30,10 +30,7 @@ namespace Backend.Tests
         /// A registered token whose session holds the terminal's barcode decoder, as the login sets it.
         internal static string Login()
         {
-            var token = ServiceHost.Register();
-            var conn = ConnectionManager.Manager.GetConnection(token);
-            RootWorkItem.Items.Get<CylaLia.Base.Session.SessionManager>("SessionManager_" + conn.ServerName + "_" + conn.DatabaseName).CreateSession(token)
-                .Set("BarcodeDecoder", CylaLia.Barcode.Decoder.BarcodeFactory.CreateDecoder(CylaLia.ConfigurationWMS.WMSConfiguration.Manager.DecoderType, "", "", ""));
+            var token = ServiceHost.RegisterWithScanner();
             return token;
         }
 

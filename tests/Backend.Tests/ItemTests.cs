@@ -13,8 +13,7 @@ namespace Backend.Tests
         [Fact]
         public void InventoryItemListGivesTheWarehouseStockAndAddItemRefusesCatchWeightOnUnits()
         {
-            var token = ServiceHost.Register();
-            CylaLia.WebAPI.Tools.IdentityTools.Manager.RegisterBarCodeScanner(new HttpRequestMessage(), CylaLia.Connection.ConnectionManager.Manager.GetConnection(token), token);
+            var token = ServiceHost.RegisterWithScanner();
             TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManBtchNum"", ""U_CTCatchWeight"") VALUES ('A13-I1', 'A13 one', 'N', 'N'), ('A13-CW', 'A13 weighed', 'Y', 'Y');
                 INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('A13-I1', 'A13W', 6);");
             var rows = Put(ServiceHost.Client(token), "api/Items/GetListInventoryItems?pageSize=5000", "{\"BusinessItems\":[" + Header(("TransactionWMS", 0)) + "," + Header(("WhsCode", "A13W"), ("FilterText", "a13-i")) + "]}");

@@ -97,10 +97,7 @@ namespace Backend.Tests
                 INSERT INTO ""OPKL"" (""AbsEntry"", ""Name"", ""Status"") VALUES (92901, '', 'R');
                 INSERT INTO ""PKL1"" (""AbsEntry"", ""PickEntry"", ""OrderEntry"", ""OrderLine"", ""BaseObject"", ""RelQtty"") VALUES (92901, 0, 92901, 0, 17, 12), (92901, 1, 92901, 1, 17, 7);");
             // A token whose session has the terminal's barcode decoder, as the login sets it.
-            var token = ServiceHost.Register();
-            var conn = ConnectionManager.Manager.GetConnection(token);
-            RootWorkItem.Items.Get<CylaLia.Base.Session.SessionManager>("SessionManager_" + conn.ServerName + "_" + conn.DatabaseName).CreateSession(token)
-                .Set("BarcodeDecoder", CylaLia.Barcode.Decoder.BarcodeFactory.CreateDecoder(CylaLia.ConfigurationWMS.WMSConfiguration.Manager.DecoderType, "", "", ""));
+            var token = ServiceHost.RegisterWithScanner();
             var client = ServiceHost.Client(token);
             string Answer(HttpResponseMessage res, HttpStatusCode status)
             {

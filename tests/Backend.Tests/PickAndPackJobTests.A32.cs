@@ -17,10 +17,15 @@ namespace Backend.Tests
         {
             TestDatabase.Execute($@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('PPS-I{n}', 'Item PPS-I{n}') ON CONFLICT DO NOTHING;
                 INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('PPSW{n}', 'W PPSW{n}') ON CONFLICT DO NOTHING;");
-            var conn = TestDatabase.OpenConnection();
-            var su = CylaLia.WebAPI.LicensePlates.LicensePlateManager.GetNewLicensePlate(conn, true, "CT_WMS_OSTU", "", "", "PPSW" + n);
+            return SavedUnit(TestDatabase.OpenConnection(), "PPSW" + n, "PPS-I" + n, qty);
+        }
+
+        /// A new storage unit in the warehouse holding qty of the item, saved.
+        private static LicensePlate SavedUnit(CylaLia.Connection.WMSConnection conn, string whsCode, string itemCode, double qty)
+        {
+            var su = CylaLia.WebAPI.LicensePlates.LicensePlateManager.GetNewLicensePlate(conn, true, "CT_WMS_OSTU", "", "", whsCode);
             var content = new SubBusinessItemContainer();
-            content["ItemCode"] = "PPS-I" + n; content["Quantity"] = qty; content["WhsCode"] = "PPSW" + n;
+            content["ItemCode"] = itemCode; content["Quantity"] = qty; content["WhsCode"] = whsCode;
             su.Childs[0].Properties.Add(content);
             new CylaLia.Base.SU.SUManager(conn).SaveSU(su);
             return su;

@@ -26,13 +26,7 @@ namespace Backend.Tests
             Assert.Contains("PPD-I1", line.ToString());
             Assert.Contains("Delivery not found", Send("api/dispatchcontrol/ScannerDelivery", Scan("93499")).Content.ReadAsStringAsync().Result);
 
-            var conn = TestDatabase.OpenConnection();
-            var su = CylaLia.WebAPI.LicensePlates.LicensePlateManager.GetNewLicensePlate(conn, true, "CT_WMS_OSTU", "", "", "PPDW1");
-            var content = new CylaLia.WebAPI.Model.BusinessItem.SubBusinessItemContainer();
-            content["ItemCode"] = "PPD-I1"; content["Quantity"] = 6d; content["WhsCode"] = "PPDW1";
-            su.Childs[0].Properties.Add(content);
-            new CylaLia.Base.SU.SUManager(conn).SaveSU(su);
-            string suCode = su["SUCode"];
+            string suCode = SavedUnit(TestDatabase.OpenConnection(), "PPDW1", "PPD-I1", 6d)["SUCode"];
             string Post(params (string, object)[] package) => Header(new[] { ("DocEntry", (object)"93401"), ("SUCode", suCode) }.Concat(package).ToArray()).TrimEnd('}') +
                 ",\"Childs\":[{\"Id\":\"Items\",\"Properties\":[" + line.ToString(Newtonsoft.Json.Formatting.None) + "]}]}";
 
@@ -51,13 +45,7 @@ namespace Backend.Tests
                 INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('WDC', 'W WDC') ON CONFLICT DO NOTHING;
                 INSERT INTO ""ODLN"" (""DocEntry"", ""DocNum"", ""ObjType"", ""DocStatus"", ""CardCode"") VALUES (93402, 93402, 15, 'O', 'DC-C1');
                 INSERT INTO ""DLN1"" (""DocEntry"", ""LineNum"", ""ObjType"", ""ItemCode"", ""Quantity"", ""WhsCode"") VALUES (93402, 0, 15, 'DC-CHAIR', 4, 'WDC'), (93402, 1, 15, 'DC-TABLE', 1, 'WDC');");
-            var conn = TestDatabase.OpenConnection();
-            var su = CylaLia.WebAPI.LicensePlates.LicensePlateManager.GetNewLicensePlate(conn, true, "CT_WMS_OSTU", "", "", "WDC");
-            var content = new CylaLia.WebAPI.Model.BusinessItem.SubBusinessItemContainer();
-            content["ItemCode"] = "DC-CHAIR"; content["Quantity"] = 4d; content["WhsCode"] = "WDC";
-            su.Childs[0].Properties.Add(content);
-            new CylaLia.Base.SU.SUManager(conn).SaveSU(su);
-            string suCode = su["SUCode"];
+            string suCode = SavedUnit(TestDatabase.OpenConnection(), "WDC", "DC-CHAIR", 4d)["SUCode"];
             TestDatabase.Execute($@"INSERT INTO ""@CT_WMS_OIRG"" (""Code"", ""U_TrgDocEnt"", ""U_TrgDocType"", ""U_Status"") VALUES ('93402', 93402, 15, 'O');
                 INSERT INTO ""@CT_WMS_IRG1"" (""Code"", ""LineId"", ""U_LplCode"", ""U_ItemCode"") VALUES ('93402', 1, '{suCode}', 'DC-CHAIR');");
             string Answer(HttpResponseMessage res)
@@ -91,10 +79,7 @@ namespace Backend.Tests
                 INSERT INTO ""DLN1"" (""DocEntry"", ""LineNum"", ""ObjType"", ""ItemCode"", ""Quantity"", ""WhsCode"") VALUES (93403, 0, 15, 'DC-BOLT', 3, 'WDC');
                 INSERT INTO ""IBT1"" (""BaseType"", ""DocEntry"", ""LineNum"", ""LogInstanc"", ""ItemCode"", ""WhsCode"", ""BatchNum"", ""Quantity"") VALUES (15, 93403, 0, 0, 'DC-BOLT', 'WDC', 'DCB-01', 3);");
             // A token whose session has the terminal's barcode decoder, as the login sets it.
-            var token = ServiceHost.Register();
-            var conn = CylaLia.Connection.ConnectionManager.Manager.GetConnection(token);
-            OpenNETCF.IoC.RootWorkItem.Items.Get<CylaLia.Base.Session.SessionManager>("SessionManager_" + conn.ServerName + "_" + conn.DatabaseName).CreateSession(token)
-                .Set("BarcodeDecoder", CylaLia.Barcode.Decoder.BarcodeFactory.CreateDecoder(CylaLia.ConfigurationWMS.WMSConfiguration.Manager.DecoderType, "", "", ""));
+            var token = ServiceHost.RegisterWithScanner();
             var client = ServiceHost.Client(token);
             string Answer(string route, string json)
             {

@@ -66,8 +66,7 @@ namespace Backend.Tests
             TestDatabase.Execute(@"INSERT INTO ""OUTB"" (""TableName"") VALUES ('CT_PF_OMOR')");
             try
             {
-                string token = ServiceHost.Register();
-                CylaLia.WebAPI.Tools.IdentityTools.Manager.RegisterBarCodeScanner(new HttpRequestMessage(), CylaLia.Connection.ConnectionManager.Manager.GetConnection(token), token);
+                string token = ServiceHost.RegisterWithScanner();
                 string Send(string url, string json)
                 {
                     using (var client = ServiceHost.Client(token))

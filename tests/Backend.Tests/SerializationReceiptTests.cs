@@ -15,14 +15,7 @@ namespace Backend.Tests
     public class SerializationReceiptTests
     {
         /// Registered with its scanner's decoder, as the login gives it.
-        private static readonly Lazy<string> Token = new Lazy<string>(ScannerToken);
-
-        private static string ScannerToken()
-        {
-            var token = Register();
-            CylaLia.WebAPI.Tools.IdentityTools.Manager.RegisterBarCodeScanner(new HttpRequestMessage(), CylaLia.Connection.ConnectionManager.Manager.GetConnection(token), token);
-            return token;
-        }
+        private static readonly Lazy<string> Token = new Lazy<string>(RegisterWithScanner);
 
         [Fact]
         public void ScannedBinThenReceiptPostsTheBatchesAgainstTheOrderAndClosesTheDocumentUnlessTheOrderDoesNotFit()
@@ -62,7 +55,7 @@ namespace Backend.Tests
             listener.Stop();
             var manager = CylaLia.ConfigurationWMS.WMSConfiguration.Manager;
             var before = manager.ServiceLayerAddress;
-            var token = ScannerToken();
+            var token = RegisterWithScanner();
             var connection = CylaLia.Connection.ConnectionManager.Manager.GetConnection(token);
             TestDatabase.Execute(@"INSERT INTO ""@CT_WMS_OCCT"" (""Code"", ""Name"", ""U_Value"") VALUES ('SerializationEnabled', 'A17', 'true') ON CONFLICT (""Code"") DO UPDATE SET ""U_Value"" = 'true';
                 INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('A17S', 'A17 serials');

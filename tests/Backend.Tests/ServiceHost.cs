@@ -53,6 +53,23 @@ namespace Backend.Tests
             return token;
         }
 
+        /// Register, with the session's bar-code decoder that the login sets (the scan routes read it).
+        public static string RegisterWithScanner()
+        {
+            var token = Register();
+            CylaLia.WebAPI.Tools.IdentityTools.Manager.RegisterBarCodeScanner(new HttpRequestMessage(), ConnectionManager.Manager.GetConnection(token), token);
+            return token;
+        }
+
+        /// A route's answer to the JSON body sent with the method; the route must succeed.
+        public static string Sent(HttpClient client, HttpMethod method, string route, string body)
+        {
+            var response = client.SendAsync(new HttpRequestMessage(method, route) { Content = new StringContent(body, Encoding.UTF8, "application/json") }).Result;
+            var text = response.Content?.ReadAsStringAsync().Result;
+            Xunit.Assert.True(response.IsSuccessStatusCode, route + " " + response.StatusCode + " " + text);
+            return text;
+        }
+
         /// A route's JSON answer to a PUT of the given JSON body.
         public static JToken Put(HttpClient client, string route, string json) =>
             JToken.Parse(client.PutAsync(route, new StringContent(json, Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);

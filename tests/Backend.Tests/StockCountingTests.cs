@@ -40,18 +40,11 @@ namespace Backend.Tests
                 INSERT INTO ""OINC"" (""DocEntry"", ""DocNum"", ""Remarks"", ""Status"") VALUES (945101, 945101, 'Counting 945101', 'O');
                 INSERT INTO ""INC1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""ItemDesc"", ""WhsCode"", ""InvUoM"") VALUES (945101, 0, 'A45-APPLE', 'A45 apple', 'A45K', 'Y'), (945101, 1, 'A45-PEAR', 'A45 pear', 'A45K', 'Y');
                 INSERT INTO ""@CT_WMS_OCCT"" (""Code"", ""Name"", ""U_Value"") VALUES ('StockCountingUseOldStockCounting', 'A45', 'true') ON CONFLICT (""Code"") DO UPDATE SET ""U_Value"" = 'true'");
-            var token = ServiceHost.Register();
+            var token = ServiceHost.RegisterWithScanner();
             var conn = CylaLia.Connection.ConnectionManager.Manager.GetConnection(token);
-            CylaLia.WebAPI.Tools.IdentityTools.Manager.RegisterBarCodeScanner(new HttpRequestMessage(), conn, token);
             CylaLia.Base.CustomConfig.CustomConfigurationManager.RemoveCustomConfigurationReader(conn);
             var client = Client(token);
-            string Send(HttpMethod method, string route, string body)
-            {
-                var response = client.SendAsync(new HttpRequestMessage(method, route) { Content = new StringContent(body, Encoding.UTF8, "application/json") }).Result;
-                var text = response.Content.ReadAsStringAsync().Result;
-                Assert.True(response.IsSuccessStatusCode, route + " " + response.StatusCode + " " + text);
-                return text;
-            }
+            string Send(HttpMethod method, string route, string body) => ServiceHost.Sent(client, method, route, body);
             JObject Step(string text) => (JObject)JObject.Parse(text)["DataBinding"]["Object"];
             var view = Step(client.GetAsync("api/workflows/StockCounting").Result.Content.ReadAsStringAsync().Result);
             TestDatabase.Execute(@"DELETE FROM ""@CT_WMS_OCCT"" WHERE ""Code"" = 'StockCountingUseOldStockCounting'");
@@ -99,8 +92,7 @@ namespace Backend.Tests
                 INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""CodeBars"") VALUES ('A45-S', 'A45 scanned', '09450000000019');
                 INSERT INTO ""OINC"" (""DocEntry"", ""DocNum"", ""Status"") VALUES (945020, 945020, 'O');
                 INSERT INTO ""INC1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""WhsCode"") VALUES (945020, 0, 'A45-J', 'A45V');");
-            var token = ServiceHost.Register();
-            CylaLia.WebAPI.Tools.IdentityTools.Manager.RegisterBarCodeScanner(new HttpRequestMessage(), CylaLia.Connection.ConnectionManager.Manager.GetConnection(token), token);
+            var token = ServiceHost.RegisterWithScanner();
             string Scan(string raw, string whs) => Client(token).PutAsync("api/stockcounting/scanner", new StringContent("{\"ScannerData\":{\"RawData\":\"" + raw + "\"},\"BusinessItem\":{\"WorkflowID\":\"StockCounting\","
                 + Header(("DocEntry", 945020), ("WhsCode", whs), ("InvUoM", "Y"), ("DistNumber", "")).Substring(1) + "}", Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
             Assert.Contains("\"ScanAction\"", Scan("(01)09450000000019(30)2", "A45V"));

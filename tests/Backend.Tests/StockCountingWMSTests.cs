@@ -54,17 +54,10 @@ namespace Backend.Tests
             TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"", ""BinActivat"") VALUES ('A46K', 'A46', 'Y');
                 INSERT INTO ""OBIN"" (""AbsEntry"", ""BinCode"", ""WhsCode"") VALUES (946201, 'A46K-01', 'A46K');
                 INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('A46-PLAIN', 'A46 plain')");
-            var token = Register();
+            var token = ServiceHost.RegisterWithScanner();
             var conn = CylaLia.Connection.ConnectionManager.Manager.GetConnection(token);
-            CylaLia.WebAPI.Tools.IdentityTools.Manager.RegisterBarCodeScanner(new HttpRequestMessage(), conn, token);
             var client = Client(token);
-            string Send(HttpMethod method, string route, string body)
-            {
-                var response = client.SendAsync(new HttpRequestMessage(method, route) { Content = new StringContent(body, Encoding.UTF8, "application/json") }).Result;
-                var text = response.Content?.ReadAsStringAsync().Result;
-                Assert.True(response.IsSuccessStatusCode, route + " " + response.StatusCode + " " + text);
-                return text;
-            }
+            string Send(HttpMethod method, string route, string body) => ServiceHost.Sent(client, method, route, body);
             string Scan(string raw, JToken item) => Send(HttpMethod.Put, "api/stockcountingwms/scanner?scannerValue=" + raw, "{\"ScannerData\":{\"RawData\":\"" + raw + "\"},\"BusinessItem\":" + item + "}");
             var view = (JObject)JObject.Parse(client.GetAsync("api/workflows/StockCounting").Result.Content.ReadAsStringAsync().Result)["DataBinding"]["Object"];
             Send(HttpMethod.Post, "api/stockcountingwms/addheader?headerName=A46-VIEW", view.ToString());

@@ -151,15 +151,9 @@ namespace Backend.Tests
                 INSERT INTO ""OOCR"" (""OcrCode"", ""OcrName"", ""DimCode"", ""Active"") VALUES ('V54-CC', 'V54 centre', 1, 'Y');
                 INSERT INTO ""USR3"" (""UserLink"", ""PermId"", ""Permission"") VALUES (1, '218', '1') ON CONFLICT DO NOTHING;
                 INSERT INTO ""NNM1"" (""Series"", ""ObjectCode"", ""SeriesName"", ""GroupCode"", ""Locked"") VALUES (954101, '20', 'V54S', 1, 'N');");
-            var token = ServiceHost.Register();
-            CylaLia.WebAPI.Tools.IdentityTools.Manager.RegisterBarCodeScanner(new HttpRequestMessage(), CylaLia.Connection.ConnectionManager.Manager.GetConnection(token), token);
+            var token = ServiceHost.RegisterWithScanner();
             var client = ServiceHost.Client(token);
-            string Send(HttpMethod method, string route, string body)
-            {
-                var response = client.SendAsync(new HttpRequestMessage(method, route) { Content = new StringContent(body, Encoding.UTF8, "application/json") }).Result;
-                Assert.True(response.IsSuccessStatusCode, route + " " + response.StatusCode + " " + Text(response));
-                return Text(response);
-            }
+            string Send(HttpMethod method, string route, string body) => ServiceHost.Sent(client, method, route, body);
             JToken Header(JToken item, string name) => item["Header"].First(p => (string)p["Name"] == name);
             var doc = JObject.Parse(Text(client.GetAsync("api/workflows/NewGRPO?subMenuName=GoodsReceiptPOSubMenu").Result))["DataBinding"]["Object"];
             foreach (var typed in new[] { ("WhsCode", "V54W"), ("CardCode", "V54C"), ("Remarks", "V54") })
