@@ -32,7 +32,7 @@ namespace CylaLia.WebAPI.Controllers
             var conn = Connection;
             int.TryParse(conn.Company.GetNewObjectKey(), out var docEntry);
             var lines = conn.ExecuteList("SELECT \"ItemCode\", \"WhsCode\", \"IntrSerial\" AS \"SerialNumber\" FROM \"SRI1\" WHERE \"BaseType\" = 60 AND \"DocEntry\" = @p0", Args(docEntry), out int count);
-            var userId = conn.ExecuteScalar<int>("SELECT \"USERID\" FROM \"OUSR\" WHERE \"USER_CODE\" = @p0", Args(conn.UserName));
+            var userId = conn.Company.UserSignature;
             SerializationExtensions.Manager.PostSerializationData(ServiceLayerConnection.GetSericeLayerConnection(conn, Session), new BusinessItem(), lines, docEntry,
                 ((int)BaseLayer.DI.BoObjectTypes.oInventoryGenExit).ToString(), userId);
         }

@@ -16,7 +16,7 @@ namespace CylaLia.WebAPI.Tools
         {
             var sl = ServiceLayerConnection.GetSericeLayerConnection(conn, null);
             int.TryParse(conn.Company.GetNewObjectKey(), out var docEntry);
-            var userId = conn.ExecuteScalar<int>("SELECT \"USERID\" FROM \"OUSR\" WHERE \"USER_CODE\" = @p0", Args(conn.UserName));
+            var userId = conn.Company.UserSignature;
             if (stockTransfer)
                 SerializationExtensions.Manager.PostSerializationDataForST(sl, value, new List<SimpleBusinessItem>(), docEntry, conn.Company.GetNewObjectType(), userId, 0);
             else

@@ -148,8 +148,7 @@ namespace CylaLia.Base.Serialization.SerializationReceipt
             var sl = ServiceLayerConnection.GetSericeLayerConnection(conn, session);
             var serials = batches.SelectMany(b => SerializationExtensions.Manager.SerializationDataForItem(sl, b.GetValue<string>("ItemCode"), "", new Dictionary<string, string> { ["10"] = b.GetValue<string>("DistNumber") }))
                 .Select(s => new SimpleBusinessItem { ["ItemCode"] = s.U_ItemCode, ["WhsCode"] = whsCode, ["SerialNumber"] = s.Code }).ToList();
-            SerializationExtensions.Manager.PostSerializationData(sl, new BusinessItem(), serials, receiptEntry, ((int)(goodsReceipt ? BoObjectTypes.oInventoryGenEntry : BoObjectTypes.oPurchaseDeliveryNotes)).ToString(),
-                conn.ExecuteScalar<int>("SELECT \"USERID\" FROM \"OUSR\" WHERE \"USER_CODE\" = @p0", Args(conn.UserName)));
+            SerializationExtensions.Manager.PostSerializationData(sl, new BusinessItem(), serials, receiptEntry, ((int)(goodsReceipt ? BoObjectTypes.oInventoryGenEntry : BoObjectTypes.oPurchaseDeliveryNotes)).ToString(), conn.Company.UserSignature);
         }
     }
 }
