@@ -411,7 +411,7 @@ namespace SAPbobsCOM
             foreach (var k in new[] { "DocEntry", "DocNum", "DocStatus" })
                 doc.R.V.Remove(k);
             Add(doc);
-            Exec(c, @"UPDATE ""ODRF"" SET ""DocStatus"" = 'C' WHERE ""DocEntry"" = @k", ("k", draft.R.V["DocEntry"]));
+            Exec(c, @"UPDATE ""ODRF"" SET ""DocStatus"" = 'C' WHERE ""DocEntry"" = @k", ("k", Convert.ToInt32(draft.R.V["DocEntry"], CultureInfo.InvariantCulture)));
             return 0;
         }
 

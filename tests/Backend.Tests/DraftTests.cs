@@ -88,6 +88,31 @@ namespace Backend.Tests
             Assert.Equal("D52-G1 4", Lines(docEntry));
             // An unknown draft opens as the ERP's empty document: one line without an item.
             Assert.Equal(" 0", Lines("952999"));
+            // The draft picked from the list (DraftDocEntry) and opened, posted as it came back, becomes the receipt and is closed.
+            ((JArray)view["Header"]).Add(JObject.FromObject(new { Name = "DraftDocEntry", Value = docEntry }));
+            Assert.Matches("Goods Receipt PO [0-9]+ successfully created", Send(HttpMethod.Post, "api/GoodsReceiptPO", Send(HttpMethod.Put, "api/drafts/" + docEntry, view.ToString())));
+            Assert.Equal("C 4", TestDatabase.Scalar($@"SELECT D.""DocStatus"" || ' ' || CAST(L.""Quantity"" AS int) FROM ""ODRF"" D, ""PDN1"" L WHERE D.""DocEntry"" = {docEntry} AND L.""ItemCode"" = 'D52-G1'"));
+        }
+
+        /// From the NewGoodsReceipt view: two items scanned onto the receipt are saved as a draft of a goods receipt (59) with both lines.
+        [Fact]
+        public void ADraftOfAGoodsReceiptSavedFromTheViewHasBothLines()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('D59W', 'A52');
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('D59-STRAP', 'D59 strap'), ('D59-FOIL', 'D59 foil')");
+            var client = Client(ServiceHost.RegisterWithScanner());
+            string Send(HttpMethod method, string route, string body) => ServiceHost.Sent(client, method, route, body);
+            var doc = JObject.Parse(client.GetAsync("api/workflows/NewGoodsReceipt?subMenuName=GoodsReceiptSubMenu").Result.Content.ReadAsStringAsync().Result)["DataBinding"]["Object"];
+            ((JArray)doc["Header"]).Add(JObject.FromObject(new { Name = "WhsCode", Value = "D59W" }));
+            foreach (var (code, qty) in new[] { ("D59-STRAP", 4), ("D59-FOIL", 1) })
+            {
+                var item = JObject.Parse(Send(HttpMethod.Put, "api/GoodsReceipt/Scanner", "{\"ScannerData\":{\"RawData\":\"" + code + "\"},\"BusinessItem\":" + doc + "}"))["DataBinding"]["Object"];
+                item["Header"].First(p => (string)p["Name"] == "Quantity")["Value"] = qty;
+                doc = JObject.Parse(Send(HttpMethod.Put, "api/GoodsReceipt/ProcessWorkflow", "{\"BusinessItems\":[" + doc + "," + item + "]}"));
+            }
+            Assert.Contains("Draft Document successfully created", Send(HttpMethod.Post, "api/drafts/59", doc.ToString()));
+            Assert.Equal("59 D59-FOIL 1;59 D59-STRAP 4", TestDatabase.Scalar(@"SELECT STRING_AGG(D.""ObjType"" || ' ' || L.""ItemCode"" || ' ' || CAST(L.""Quantity"" AS int), ';' ORDER BY L.""ItemCode"")
+                FROM ""ODRF"" D JOIN ""DRF1"" L ON L.""DocEntry"" = D.""DocEntry"" WHERE L.""ItemCode"" LIKE 'D59-%'"));
         }
     }
 }
