@@ -60,7 +60,7 @@ namespace Backend.Tests
             Assert.Equal("3", Value(line["SubLines"][0]["Properties"], "Quantity"));
         }
 
-        /// The add-item step (items/workflow/additem) with the item picked and its quantity typed: additem puts it on the document, processworkflow takes it onto its line.
+        /// From the transfer request view, the add-item step (items/workflow/additem) with the item picked and 4 typed: additem puts a line of 4 on the document, processworkflow takes 4 more onto it (8).
         [Fact]
         public void TheAddItemStepsItemIsAddedAndProcessedOntoTheDocument()
         {
@@ -68,14 +68,14 @@ namespace Backend.Tests
                 INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('A57-N', 'A57V', 9);");
             var client = Client(Token.Value);
             string Send(string route, string body) => Sent(client, System.Net.Http.HttpMethod.Put, route, body);
-            var doc = Header(("TransactionWMS", 0));
+            var doc = JObject.Parse(client.GetAsync("api/workflows/NewTransferRequest?subMenuName=TransferRequestSubMenu").Result.Content.ReadAsStringAsync().Result)["DataBinding"]["Object"].ToString();
             var step = JObject.Parse(Send("api/items/workflow/additem?whsCode=A57V&showQuantity=true", doc))["DataBinding"]["Object"];
             step["Header"].First(p => (string)p["Name"] == "ItemCode")["Value"] = "A57-N";
-            step["Header"].First(p => (string)p["Name"] == "Quantity")["Value"] = 3;
+            step["Header"].First(p => (string)p["Name"] == "Quantity")["Value"] = 4;
             doc = Send("api/common/additem", "{\"BusinessItems\":[" + doc + "," + step + "]}");
-            Assert.Equal("A57-N", Value(JToken.Parse(doc)["Childs"][0]["Properties"][0]["Properties"], "ItemCode"));
+            Assert.Equal(new[] { "A57-N", "4" }, new[] { "ItemCode", "Quantity" }.Select(n => Value(JToken.Parse(doc)["Childs"][0]["Properties"][0]["Properties"], n)));
             var line = JToken.Parse(Send("api/general/processworkflow", "{\"BusinessItems\":[" + doc + "," + step + "]}"))["Childs"][0]["Properties"][0];
-            Assert.Equal(new[] { "A57-N", "3" }, new[] { Value(line["Properties"], "ItemCode"), Value(line["SubLines"].Last()["Properties"], "Quantity") });
+            Assert.Equal(new[] { "8", "4" }, new[] { Value(line["Properties"], "Quantity"), Value(line["SubLines"].Last()["Properties"], "Quantity") });
         }
 
         /// The common add-inventory-item step (common/workflows/addinventoryitemtolist) of a document without a bin: the item set on it, its quantity typed, additem puts it on the document.

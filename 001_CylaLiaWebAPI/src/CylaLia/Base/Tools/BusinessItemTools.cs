@@ -273,7 +273,8 @@ namespace CylaLia.Base.Tools
             line["ItemType"] = itemType;
             line["BaseDocEntry"] = (int)baseDocEntry;
             line["BaseDocLineNum"] = (int)baseDocLineNum;
-            line["Quantity"] = quantity;
+            // A quantity of -1 (none given, as by the callers that pass -1, -1, -1, -1 and the item's quantity) takes the quantity in base units.
+            line["Quantity"] = quantity == -1 ? quantityBaseUnits : quantity;
             line["OpenQuantity"] = openQuantity;
             line["QuantityBaseUnits"] = quantityBaseUnits;
             line["DisplayPackQty"] = displayPackQty ?? "";
