@@ -44,48 +44,43 @@ namespace Backend.Tests
         }
 
         [Fact]
-        public void A33_SavedPalletsOfASalesOrderAreShownWhenItIsOpenedAgain()
+        public void A33_ASalesOrderIsPackedIntoPalletsByItsPackInstructionAndReopenedWithThem()
         {
-            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('PG-TILE', 'Tile'), ('PG-PAL', 'Pallet'), ('PG-BOX', 'Carton of 5') ON CONFLICT DO NOTHING;
-                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('WPG', 'W WPG') ON CONFLICT DO NOTHING;
+            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManBtchNum"") VALUES ('PG-TILE', 'Tile', 'Y'), ('PG-GROUT', 'Grout', 'Y'), ('PG-PAL', 'Pallet', 'N'), ('PG-BOX', 'Carton of 5', 'N');
+                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('WPG', 'W WPG');
+                INSERT INTO ""OBTN"" (""AbsEntry"", ""ItemCode"", ""SysNumber"", ""DistNumber"", ""InDate"") VALUES (970201, 'PG-TILE', 1, 'PG-T-OLD', '2024-01-01'), (970202, 'PG-TILE', 2, 'PG-T-NEW', '2024-02-01'), (970203, 'PG-GROUT', 1, 'PG-G1', '2024-01-01');
+                INSERT INTO ""OBTQ"" (""ItemCode"", ""SysNumber"", ""WhsCode"", ""MdAbsEntry"", ""Quantity"") VALUES ('PG-TILE', 2, 'WPG', 970202, 30), ('PG-TILE', 1, 'WPG', 970201, 50), ('PG-GROUT', 1, 'WPG', 970203, 20);
                 INSERT INTO ""ORDR"" (""DocEntry"", ""DocNum"", ""ObjType"", ""CardCode"", ""ShipToCode"") VALUES (970002, 970002, 17, 'CUST-PG', 'SHIP-PG');
-                INSERT INTO ""RDR1"" (""DocEntry"", ""LineNum"", ""ObjType"", ""ItemCode"", ""Quantity"", ""OpenQty"", ""OpenInvQty"", ""WhsCode"", ""BaseCard"") VALUES (970002, 0, 17, 'PG-TILE', 40, 40, 40, 'WPG', 'CUST-PG');
-                INSERT INTO ""@CT_WMS_OPCR"" (""Code"", ""U_CardCode"", ""U_CardLocation"", ""U_PackId"", ""U_LogBoxes"") VALUES ('PG-R1', 'CUST-PG', 'SHIP-PG', 'PG-PI-8x5', 'Y');
+                INSERT INTO ""RDR1"" (""DocEntry"", ""LineNum"", ""ObjType"", ""ItemCode"", ""Quantity"", ""OpenQty"", ""OpenInvQty"", ""WhsCode"", ""BaseCard"") VALUES (970002, 0, 17, 'PG-TILE', 60, 60, 60, 'WPG', 'CUST-PG'), (970002, 1, 17, 'PG-GROUT', 12, 12, 12, 'WPG', 'CUST-PG');
+                INSERT INTO ""@CT_WMS_OPCR"" (""Code"", ""U_CardCode"", ""U_CardLocation"", ""U_PackId"", ""U_LogBoxes"") VALUES ('PG-R1', 'CUST-PG', 'SHIP-PG', 'PG-PI-8x5', 'N');
                 INSERT INTO ""@CT_WMS_PKI1"" (""Code"", ""U_Count"", ""U_ContainerId"") VALUES ('PG-PI-8x5', 1, 'PG-PAL'), ('PG-PI-8x5', 8, 'PG-BOX'), ('PG-PI-8x5', 5, '');");
-            // A pallet of the order as the packaging builds it: the pack instruction, full boxes and last box on the unit, its row finished.
-            var conn = TestDatabase.OpenConnection();
-            var pallet = new CylaLia.Base.SU.SUManager(conn).NewSU();
-            pallet["WhsCode"] = "WPG"; pallet["Attr1"] = "PG-PI-8x5"; pallet["Attr2"] = 8; pallet["Attr3"] = 0d;
-            var row = new SubBusinessItemContainer();
-            row["SUCode"] = pallet["SUCode"]; row["ItemCode"] = "PG-TILE"; row["Quantity"] = 40d; row["PackInstruction"] = "PG-PI-8x5"; row["FullBoxesQty"] = 8; row["Highlighted"] = "finished";
-            var content = row.Clone() as SubBusinessItemContainer;
-            content["Highlighted"] = "standard";
-            content.SubLines.Add(new SubBusinessItemContainer { Properties = { new BusinessProperty { Name = "Quantity", Value = 40d } } });
-            pallet.Childs[0].Properties.Add(content);
-            var bi = new BusinessItem { WorkflowID = "PG-WF1", Childs = { new SubBusinessItem { Id = "Items", Properties = { row } } }, LicensePlates = { pallet } };
-            bi["DocEntry"] = 970002;
             var client = ServiceHost.Client(ServiceHost.Register());
-            HttpResponseMessage Put(string route, string json) => client.PutAsync(route, new StringContent(json, System.Text.Encoding.UTF8, "application/json")).Result;
-            string Opened()
-            {
-                var res = Put("api/packaging/salesorder/970002", Header(("TransactionWMS", 0), ("DocEntry", 970002)).TrimEnd('}') + ",\"WorkflowID\":\"PG-WF2\",\"Childs\":[]}");
-                string text = res.Content.ReadAsStringAsync().Result;
-                Assert.True(HttpStatusCode.OK == res.StatusCode, text);
-                return text;
-            }
+            var view = JObject.Parse(Sent(client, HttpMethod.Get, "api/packaging/workflow/salesorder", "{}"))["DataBinding"]["Object"].ToObject<BusinessItem>();
+            view["DocEntry"] = 970002;
+            string Opened() => Sent(client, HttpMethod.Put, "api/packaging/salesorder/970002", JsonConvert.SerializeObject(view));
+            // The answered rows, each as the named values.
+            string[] Rows(string json, params string[] names) => JObject.Parse(json).SelectTokens("Childs[0].Properties[*].Properties")
+                .Select(line => string.Join(" ", names.Select(n => (string)line.First(p => (string)p["Name"] == n)["Value"]))).OrderBy(r => r).ToArray();
             // The order's registers, each as its status and number of lines.
             string Registers() => (string)TestDatabase.Scalar(@"SELECT string_agg(T0.""U_Status"" || (SELECT COUNT(*) FROM ""@CT_WMS_IRG1"" T1 WHERE T1.""Code"" = T0.""Code""), ',') FROM ""@CT_WMS_OIRG"" T0 WHERE T0.""U_TrgDocEnt"" = 970002 AND T0.""U_TrgDocType"" = -6");
+            string[] pallet = { "SUCode", "ItemCode", "Quantity", "FullBoxesQty", "PackInstruction", "BoxType" };
 
-            Assert.Equal(HttpStatusCode.NoContent, Put("api/packaging/savelist", JsonConvert.SerializeObject(bi)).StatusCode);
-            var line = JObject.Parse(Opened()).SelectToken("Childs[0].Properties[0].Properties");
-            string Prop(string name) => (string)line.First(p => (string)p["Name"] == name)["Value"];
-            Assert.Equal(new[] { "PG-PI-8x5", "8", "Carton of 5" }, new[] { Prop("PackInstruction"), Prop("FullBoxesQty"), Prop("BoxType") });
-            Assert.Equal("O1", Registers());
+            // 60 tiles, 40 a pallet (8 boxes of 5), from the older batch first and a new pallet where a batch runs out; 12 grout make 3 boxes, the last of 2.
+            string packed = Opened();
+            Assert.Equal(new[] { "PG-GROUT PG-G1 12 3", "PG-TILE PG-T-NEW 10 2", "PG-TILE PG-T-OLD 10 2", "PG-TILE PG-T-OLD 40 8" }, Rows(packed, "ItemCode", "DistNumber", "Quantity", "FullBoxesQty"));
+            string suCodes = string.Join(",", Rows(packed, "SUCode").Select(c => "'" + c + "'"));
+            Assert.Equal("O PG-PI-8x5 2 0,O PG-PI-8x5 2 0,O PG-PI-8x5 3 2,O PG-PI-8x5 8 0", TestDatabase.Scalar($@"SELECT string_agg(""U_Status"" || ' ' || ""U_Attr1"" || ' ' || ""U_Attr2"" || ' ' || ""U_Attr3"", ',' ORDER BY ""U_Attr2"", ""U_Attr3"") FROM ""@CT_WMS_OSTU"" WHERE ""U_Code"" IN ({suCodes})"));
+
+            // The first opening has put the pallets on the order's register; savelist keeps it the one open register.
+            Sent(client, HttpMethod.Put, "api/packaging/savelist", packed);
+            Assert.Equal("O4", Registers());
+            string reopened = Opened();
+            Assert.Equal(Rows(packed, pallet), Rows(reopened, pallet));
 
             // Saved again from the reopened order: the order's register gets its lines anew and stays the one open register.
-            Assert.Equal(HttpStatusCode.NoContent, Put("api/packaging/savelist", "{\"WorkflowID\":\"PG-WF2\",\"Header\":[]}").StatusCode);
-            Assert.Equal("O1", Registers());
-            Assert.Contains("PG-PI-8x5", Opened());
+            Sent(client, HttpMethod.Put, "api/packaging/savelist", reopened);
+            Assert.Equal("O4", Registers());
+            Assert.Equal(Rows(packed, pallet), Rows(Opened(), pallet));
         }
     }
 }

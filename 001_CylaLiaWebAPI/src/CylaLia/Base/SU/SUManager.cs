@@ -167,13 +167,13 @@ namespace CylaLia.Base.SU
 
         public LicensePlate GetShortSU(string suCode, TransactionWMS transaction) => GetSU(suCode, false);
 
-        /// A new, not yet saved storage unit with a fresh code (and a new SSCC when asked).
-        public LicensePlate NewSU(bool generateSSCC = false, string transaction = "", string baseDocEntry = "", string whsCode = "")
+        /// A new, not yet saved storage unit with a fresh code (and a new SSCC when asked, for the partner).
+        public LicensePlate NewSU(bool generateSSCC = false, string transaction = "", string baseDocEntry = "", string whsCode = "", string cardCode = "")
         {
             var su = new LicensePlate();
             su["SUCode"] = NewSUCode(Connection);
             su["Code"] = su["SUCode"]; // the code its row is saved under, as the packaging's register lines read it
-            su["SSCC"] = generateSSCC ? new SSCCTools().GenerateSSCC(Connection, Table, baseDocEntry ?? "", "", whsCode ?? "") : "";
+            su["SSCC"] = generateSSCC ? new SSCCTools().GenerateSSCC(Connection, Table, baseDocEntry ?? "", cardCode ?? "", whsCode ?? "") : "";
             su["Status"] = "O";
             su["WhsCode"] = whsCode ?? "";
             su["Transaction"] = transaction ?? "";

@@ -27,6 +27,11 @@ namespace CylaLia.Base.Tools
                 conn.ExecuteScalar<int>("SELECT T0.\"BinAbs\" FROM \"OBBQ\" T0 INNER JOIN \"OBTN\" T1 ON T1.\"AbsEntry\" = T0.\"SnBMDAbs\" INNER JOIN \"OBIN\" T2 ON T2.\"AbsEntry\" = T0.\"BinAbs\" "
                     + "WHERE T1.\"ItemCode\" = @p0 AND T1.\"DistNumber\" = @p1 AND T0.\"WhsCode\" = @p2 AND T0.\"OnHandQty\" > 0 ORDER BY T2.\"BinCode\"", Args(itemCode, distNumber, whsCode));
 
+            /// The item's batches in stock in the warehouse (DistNumber, OnHandQty), in the batch queue's order.
+            public List<SimpleBusinessItem> PreparelistBatchQueueWhs(TransactionWMS transactionWMS, WMSConnection conn, string itemCode, string whsCode) =>
+                conn.ExecuteList("SELECT T1.\"DistNumber\", T0.\"Quantity\" AS \"OnHandQty\" FROM \"OBTQ\" T0 INNER JOIN \"OBTN\" T1 ON T1.\"AbsEntry\" = T0.\"MdAbsEntry\" "
+                    + "WHERE T1.\"ItemCode\" = @p0 AND T0.\"WhsCode\" = @p1 AND T0.\"Quantity\" > 0" + BatchTools.Manager.GetOrderByQueryBatchQueue(conn, itemCode, "T1"), Args(itemCode, whsCode), out _);
+
             /// Each batch row's quantity columns become the batch's real stock in the bin.
             public void PrepareListBatchForBinRealAvailableQty(TransactionWMS transactionWMS, WMSConnection conn, List<SimpleBusinessItem> list, string itemCode, string whsCode, int binAbs,
                 BusinessItem doc, int lineNum, string x, ItemDetailsBatchWorkflowEnum details) =>
