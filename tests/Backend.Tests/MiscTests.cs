@@ -67,10 +67,15 @@ namespace Backend.Tests
             CylaLia.WebAPI.Tools.IdentityTools.Manager.RegisterBarCodeScanner(new HttpRequestMessage(), CylaLia.Connection.ConnectionManager.Manager.GetConnection(token), token);
             var client = ServiceHost.Client(token);
             TestDatabase.Execute(@"INSERT INTO ""OPRJ"" (""PrjCode"", ""PrjName"", ""Active"", ""ValidTo"") VALUES ('A54-P1', 'A54 one', 'Y', NULL), ('A54-P2', 'A54 off', 'N', NULL), ('A54-P3', 'A54 old', 'Y', '2000-01-01')");
-            var projects = JArray.Parse(client.PutAsync("api/projects/active?pageSize=500", new StringContent("{\"Header\":[{\"Name\":\"TransactionWMS\",\"Value\":0}]}", Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
+            // The goods receipt's view lists the projects and takes a scanned one.
+            var view = JObject.Parse(client.GetAsync("api/workflows/NewGoodsReceipt?subMenuName=GoodsReceiptSubMenu").Result.Content.ReadAsStringAsync().Result)["DataBinding"]["Object"];
+            var projects = JArray.Parse(client.PutAsync("api/projects/active?pageSize=500", new StringContent(view.ToString(), Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
             var codes = projects.Select(p => (string)p["Header"].First(h => (string)h["Name"] == "PrjCode")["Value"]).Where(c => c.StartsWith("A54")).ToArray();
             Assert.Equal(new[] { "A54-P1" }, codes);
-            var item = JObject.Parse(client.PutAsync("api/projects/scanner/SelectProject", new StringContent("{\"ScannerData\":{\"RawData\":\"A54-P1\"},\"BusinessItem\":{\"Header\":[{\"Name\":\"TransactionWMS\",\"Value\":0}]}}", Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
+            string Scan(string code) => client.PutAsync("api/projects/scanner/SelectProject", new StringContent("{\"ScannerData\":{\"RawData\":\"" + code + "\"},\"BusinessItem\":" + view + "}", Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
+            // An inactive project, not in the list, is refused.
+            Assert.Contains("Incorrect Project Code", Scan("A54-P2"));
+            var item = JObject.Parse(Scan("A54-P1"));
             Assert.Contains(item["Header"], h => (string)h["Name"] == "PrjCode" && (string)h["Value"] == "A54-P1");
         }
 

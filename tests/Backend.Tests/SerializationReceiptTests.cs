@@ -74,6 +74,8 @@ namespace Backend.Tests
                     const string screen = "api/Workflows/SerializationReceiptDoc?subMenuName=SerializationInputDocSubMenu";
                     var view = JObject.Parse(client.GetAsync(screen).Result.Content.ReadAsStringAsync().Result);
                     JToken Scan(string route, JToken item, string raw) => Put(client, route, "{\"ScannerData\":{\"RawData\":\"" + raw + "\"},\"BusinessItem\":" + item + "}");
+                    // A number no listed document has is refused; the listed document opens.
+                    Assert.Contains("Document not found", Scan("api/SerializationReceipt/Scanner/SerializationDoc", view["DataBinding"]["Object"], "8599").ToString());
                     var item = Scan("api/SerializationReceipt/Scanner/SerializationDoc", view["DataBinding"]["Object"], "97018");
                     item = Put(client, "api/serialization/setdefaultvendor", item.ToString());
                     foreach (var batch in new[] { "A17-BA", "A17-BB" })

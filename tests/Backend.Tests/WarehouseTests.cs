@@ -112,15 +112,19 @@ namespace Backend.Tests
                 INSERT INTO ""OIBQ"" (""ItemCode"", ""BinAbs"", ""WhsCode"", ""OnHandQty"") VALUES ('A12-BB', 912001, 'A12A', 4);");
             var details = JObject.Parse(client.PutAsync("api/whsinfo/scan/item", new StringContent("{\"ScannerData\":{\"RawData\":\"A12-BB\"},\"BusinessItem\":{\"Header\":[]}}", Encoding.UTF8, "application/json")).Result
                 .Content.ReadAsStringAsync().Result)["DataBinding"]["Object"].ToString();
+            HttpResponseMessage LocationScan(string code) => client.PutAsync("api/whsinfo/itemdetails/scan/binorwhs", new StringContent("{\"ScannerData\":{\"RawData\":\"" + code + "\"},\"BusinessItem\":" + details + "}", Encoding.UTF8, "application/json")).Result;
             string Location(string code)
             {
-                var redirect = client.PutAsync("api/whsinfo/itemdetails/scan/binorwhs", new StringContent("{\"ScannerData\":{\"RawData\":\"" + code + "\"},\"BusinessItem\":" + details + "}", Encoding.UTF8, "application/json")).Result;
+                var redirect = LocationScan(code);
                 Assert.Equal(System.Net.HttpStatusCode.Redirect, redirect.StatusCode);
                 var step = new JArray(JObject.Parse(client.GetStringAsync(redirect.Headers.Location).Result)["DataBinding"]["Object"]);
                 return string.Join("|", new[] { "ItemCode", "WhsCode", "BinAbsEntry" }.Select(n => Column(step, n)[0]));
             }
             Assert.Equal("A12-BB|A12A|912001", Location("A12A-01"));
             Assert.Equal("A12-BB|A12B|0", Location("A12B"));
+            // A location the item's list does not hold is refused, not redirected.
+            var unknown = LocationScan("A12-LOST");
+            Assert.Contains("Invalid Location Code", unknown.ReasonPhrase + unknown.Content.ReadAsStringAsync().Result);
         }
     }
 }

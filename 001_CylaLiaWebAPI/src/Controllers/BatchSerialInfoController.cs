@@ -347,14 +347,14 @@ namespace CylaLia.WebAPI.Controllers
                     else if (Type.Equals("SN", StringComparison.InvariantCultureIgnoreCase))
                         AbsEntry = connection.SerialAbs(ItemCode, DistNumber);
 
-                    // The entry must also appear in the list query's results. Otherwise an
-                    // exception is thrown rather than an error response.
+                    // The entry must also appear in the list query's results for the scanned number.
+                    // Otherwise an exception is thrown rather than an error response.
+                    businessItem["DistNumber"] = DistNumber;
                     if (!CustomQueryManager.Manager.ValidScannerValue(AbsEntry.ToString(), connection, Request, TransactionWMS.BatchSerialInfo, QueryTypeEnum.BatchAndSerialList, businessItem, null, null, null, true))
                         throw new Exception(Translator.Translate(@"Not valid batch/serial"));
                     businessItem["ShowSingleBatch"] = true;
                     businessItem["ShowMultiBatch"] = false;
                     businessItem["AbsEntry"] = AbsEntry;
-                    businessItem["DistNumber"] = DistNumber;
                     businessItem["Type"] = Type;
 
                     // The returned response is ignored. The call is made for the fields it writes

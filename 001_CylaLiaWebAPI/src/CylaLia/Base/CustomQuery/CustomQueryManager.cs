@@ -26,22 +26,39 @@ namespace CylaLia.Base.CustomQuery
             object line = null, BusinessProperties userFields = null, bool isList = false, BusinessProperties CustomQueryCustomParametersContainer = null,
             object pBusinessItem = null, BusinessProperties pUserFields = null)
         {
-            var sql = IsCustomQuery(connection, documentType, queryType) ? CustomQueryConfigReader.Manager.ReadValueSQL(connection, documentType, queryType) : QueryResourceManager.GetResource(queryType.ToString());
-            return SQLTools.Manager.GetSQLQuery(connection, sql, header ?? pBusinessItem, lines, line, userFields ?? CustomQueryCustomParametersContainer ?? pUserFields);
+            return SQLTools.Manager.GetSQLQuery(connection, QueryText(connection, documentType, queryType), header ?? pBusinessItem, lines, line, userFields ?? CustomQueryCustomParametersContainer ?? pUserFields);
         }
 
-        /// With a custom query set, whether the scanned value (@ScannerValue) is in the bind field of one of its rows; without one every value passes.
+        private string QueryText(WMSConnection connection, TransactionWMS documentType, QueryTypeEnum queryType) =>
+            IsCustomQuery(connection, documentType, queryType) ? CustomQueryConfigReader.Manager.ReadValueSQL(connection, documentType, queryType) : QueryResourceManager.GetResource(queryType.ToString());
+
+        /// Whether the scanned value (@ScannerValue) is in the bind field of one of the rows of the query GetQuery lists (custom or own); a row without a value there
+        /// (a warehouse without bins in WarehousesInfo) is read in its first column. Where the service has no own query of that type every value passes.
         public bool ValidScannerValue(string value, WMSConnection connection, HttpRequestMessage request, TransactionWMS documentType, QueryTypeEnum queryType, object header = null,
             object lines = null, object line = null, BusinessProperties userFields = null, bool isList = false)
         {
-            if (!IsCustomQuery(connection, documentType, queryType)) return true;
-            var sql = SQLTools.Manager.GetSQLQuery(connection, CustomQueryConfigReader.Manager.ReadValueSQL(connection, documentType, queryType),
-                new Dictionary<string, object> { { "ScannerValue", value } }, header, lines, line, userFields);
+            var query = QueryText(connection, documentType, queryType);
+            if (query.Trim().Length == 0) return true;
+            var sql = SQLTools.Manager.GetSQLQuery(connection, query, new Dictionary<string, object> { { "ScannerValue", value } }, header, lines, line, userFields);
             var bindField = GetBindFieldName(connection, documentType, queryType);
-            return connection.ExecuteList(sql, out int count).Any(row => string.Equals(Convert.ToString((object)(row.Header.GetProperty(bindField) ?? row.Header.FirstOrDefault())?.Value), value, StringComparison.OrdinalIgnoreCase));
+            foreach (var row in connection.ExecuteList(sql, out int count))
+            {
+                var bound = Convert.ToString((object)row.Header.GetProperty(bindField)?.Value);
+                if (string.IsNullOrEmpty(bound)) bound = Convert.ToString((object)row.Header.FirstOrDefault()?.Value);
+                if (string.Equals(bound, value, StringComparison.OrdinalIgnoreCase)) return true;
+            }
+            return false;
         }
 
-        /// The column of a custom query's rows that holds the value the transaction takes.
-        public string GetBindFieldName(WMSConnection connection, TransactionWMS documentType, QueryTypeEnum queryType) => "Code";
+        /// The columns of the service's own queries that hold the value the transaction takes; a custom query of the type returns it in the same column.
+        private static readonly Dictionary<QueryTypeEnum, string> BindFields = new Dictionary<QueryTypeEnum, string>
+        {
+            { QueryTypeEnum.BatchAndSerialList, "AbsEntry" }, { QueryTypeEnum.BatchSerialInfoInventoryLocationsBN, "AbsEntry" }, { QueryTypeEnum.BatchSerialInfoInventoryLocationsSN, "AbsEntry" },
+            { QueryTypeEnum.ProductionOrder, "DocEntry" }, { QueryTypeEnum.ReceiptSerialization, "DocEntry" }, { QueryTypeEnum.ProjectSetting, "PrjCode" }, { QueryTypeEnum.WarehousesInfo, "BinCode" },
+            { QueryTypeEnum.SerialNumber, "DistNumber" }, { QueryTypeEnum.ScanningItem, "U_SItemCode" }, { QueryTypeEnum.OPWZ_ItemWithQuantity, "ItemCode" }, { QueryTypeEnum.OWMS_ItemWithQuantity, "ItemCode" }
+        };
+
+        /// The column of the query's rows that holds the value the transaction takes ("Code" where the service has no own query of the type).
+        public string GetBindFieldName(WMSConnection connection, TransactionWMS documentType, QueryTypeEnum queryType) => BindFields.TryGetValue(queryType, out var bindField) ? bindField : "Code";
     }
 }

@@ -40,8 +40,8 @@ namespace CylaLia.Base.CustomQuery.Configuration
         {
             TransactionWMS = transaction,
             QueryTypeEnum = type,
-            BindField = "Code",
-            RequiredFields = new[] { new KeyValuePair<string, string>("Code", "The value taken by the transaction") },
+            BindField = CustomQueryManager.Manager.GetBindFieldName(conn, transaction, type),
+            RequiredFields = new[] { new KeyValuePair<string, string>(CustomQueryManager.Manager.GetBindFieldName(conn, transaction, type), "The value taken by the transaction") },
             AvailableParameters = new[] { Parameters.ItemCode, Parameters.WhsCode, Parameters.CardCode, Parameters.BaseDocEntry, Parameters.BaseDocLineNum, Parameters.UserNameSAP, Parameters.TransactionWMS },
             CountAvailableFields = 6,
             ResourceName = type.ToString(),
