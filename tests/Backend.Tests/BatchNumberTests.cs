@@ -87,6 +87,32 @@ namespace Backend.Tests
             Assert.Equal("2;4", TestDatabase.Scalar(@"SELECT STRING_AGG(CAST(""Quantity"" AS int)::text, ';' ORDER BY ""ItemCode"") FROM ""OBTQ"" WHERE ""ItemCode"" LIKE 'TRB-%' AND ""WhsCode"" = 'TBM'"));
         }
 
+        [Fact] // A15 on the goods issue: from its view, GBT-1 scanned, its step's batch list, GB-B picked from it with 2 typed, the issue posted
+        public void ABatchPickedFromTheGoodsIssuesBatchListIsIssued()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"", ""BinActivat"") VALUES ('GB1', 'GB1', 'Y');
+                INSERT INTO ""OBIN"" (""AbsEntry"", ""BinCode"", ""WhsCode"") VALUES (936701, 'GB1-01', 'GB1');
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""InvntryUom"", ""ManBtchNum"") VALUES ('GBT-1', 'GBT batch item', 'pcs', 'Y');
+                INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('GBT-1', 'GB1', 5);
+                INSERT INTO ""OIBQ"" (""ItemCode"", ""BinAbs"", ""WhsCode"", ""OnHandQty"") VALUES ('GBT-1', 936701, 'GB1', 5);
+                INSERT INTO ""OBTN"" (""AbsEntry"", ""ItemCode"", ""SysNumber"", ""DistNumber"", ""InDate"") VALUES (936711, 'GBT-1', 1, 'GB-A', '2026-01-02'), (936712, 'GBT-1', 2, 'GB-B', '2026-01-03');
+                INSERT INTO ""OBTQ"" (""ItemCode"", ""SysNumber"", ""WhsCode"", ""MdAbsEntry"", ""Quantity"") VALUES ('GBT-1', 1, 'GB1', 936711, 3), ('GBT-1', 2, 'GB1', 936712, 2);
+                INSERT INTO ""OBBQ"" (""ItemCode"", ""SnBMDAbs"", ""BinAbs"", ""WhsCode"", ""OnHandQty"") VALUES ('GBT-1', 936711, 936701, 'GB1', 3), ('GBT-1', 936712, 936701, 'GB1', 2);");
+            var client = ServiceHost.Client(InventoryTransferTests.Login());
+            var doc = JObject.Parse(Sent(client, HttpMethod.Get, "api/workflows/GoodsIssue", ""))["DataBinding"]["Object"];
+            doc["Header"].First(p => (string)p["Name"] == "WhsCode")["Value"] = "GB1";
+            var step = JObject.Parse(Sent(client, HttpMethod.Put, "api/goodsissue/scanner?scannerValue=GBT-1", doc.ToString()))["DataBinding"]["Object"];
+            var batches = JArray.Parse(Sent(client, HttpMethod.Put, "api/BatchNumbers/GetBatchListForWhsAndItem", "{\"BusinessItems\":[" + doc + "," + step + "]}"));
+            Assert.Equal(new[] { "GB-A", "GB-B" }, Column(batches, "DistNumber").OrderBy(b => b));
+            var picked = batches.Single(b => Column(new JArray(b), "DistNumber")[0] == "GB-B")["Header"];
+            foreach (var (name, value) in new (string, JToken)[] { ("DistNumber", "GB-B"), ("BinAbsEntry", picked.First(p => (string)p["Name"] == "BinAbs")["Value"]), ("Quantity", 2) })
+                step["Header"].First(p => (string)p["Name"] == name)["Value"] = value;
+            var issue = Sent(client, HttpMethod.Put, "api/goodsissue/processworkflow", "{\"BusinessItems\":[" + doc + "," + step + "]}");
+            Sent(client, HttpMethod.Post, "api/goodsissue", issue);
+            Assert.Equal("GB-B 2", TestDatabase.Scalar(@"SELECT STRING_AGG(""BatchNum"" || ' ' || CAST(""Quantity"" AS int), ';') FROM ""IBT1"" WHERE ""ItemCode"" = 'GBT-1'"));
+            Assert.Equal("3;0", TestDatabase.Scalar(@"SELECT STRING_AGG(CAST(""Quantity"" AS int)::text, ';' ORDER BY ""MdAbsEntry"") FROM ""OBTQ"" WHERE ""ItemCode"" = 'GBT-1'"));
+        }
+
         [Fact]
         public void BatchScanWithBinTakesTheBatchesFirstBinOrRefusesAnUnknownBatch()
         {

@@ -6,7 +6,9 @@ namespace CylaLia.WebAPI.Model.BusinessItem
     /// A named group of lines of a BusinessItem (Childs[0] holds the document lines).
     public partial class SubBusinessItem
     {
-        public string Id { get; set; }
+        /// The group's Id ("" when none was given, as a new group or a view's group without one: its readers compare it as text).
+        public string Id { get => id ?? ""; set => id = value; }
+        private string id;
         public string Name { get; set; }
         public List<SubBusinessItemContainer> Properties { get; set; } = new SubBusinessItemContainers();
 
