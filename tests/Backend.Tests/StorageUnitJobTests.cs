@@ -247,6 +247,25 @@ namespace Backend.Tests
             Assert.Equal("O SI-SU-2:SI-INK 2", Contents("SI-SU-3"));
         }
 
+        [Fact] // A40: part of a unit added in SU info into another (its details, 2 typed in its first line's edit step, addsu) and saved
+        public void A40_APartOfAUnitAddedIntoAnotherMovesTheTypedQuantityOnce()
+        {
+            var (client, view) = SUInfo(("SI-SU-5", "SI-PEN", 6), ("SI-SU-4", "SI-PEN", 5), ("SI-SU-4", "SI-INK", 4));
+            view["SUCode"] = "SI-SU-5";
+            var su = Newtonsoft.Json.Linq.JObject.Parse(Text(client.PutAsJsonAsync("api/su/workflow/sudetails", view).Result))["DataBinding"]["Object"].ToObject<BusinessItem>();
+            BusinessItem Ok(HttpResponseMessage r) { Assert.True(r.IsSuccessStatusCode, Text(r)); return r.Content.ReadAsAsync<BusinessItem>().Result; }
+            var other = Ok(client.PutAsJsonAsync("api/supickandpack/sudetails?suCode=SI-SU-4&biUid=SI-SU-4-info", su).Result);
+            var edit = Ok(client.PutAsJsonAsync("api/supickandpack/partialsu/seteditqty?biUID=SI-SU-4-info&wmsLineNum=0", new BusinessItemPlaceholder { BusinessItems = { su, other } }).Result);
+            Ok(client.PutAsJsonAsync("api/supickandpack/partialsu/saveeditqty?biUID=SI-SU-4-info&qty=2", new BusinessItemPlaceholder { BusinessItems = { su, edit } }).Result);
+            su = Ok(client.PutAsJsonAsync("api/su/suinfo/addsu?biUid=SI-SU-4-info", su).Result);
+            Ok(client.PostAsJsonAsync("api/su/suinfo/savesu?printerName=&ignoreQuestion=true", su).Result);
+            // 2 of SI-PEN typed, SI-INK as the details preselect it (whole): both moved once, SI-SU-4 stays open where it is with the rest
+            Assert.Equal("O :SI-PEN 6,SI-PEN 2,SI-INK 4", Contents("SI-SU-5"));
+            Assert.Equal("O :SI-PEN 3", Contents("SI-SU-4"));
+            Assert.Equal("SI-SU-4 SI-INK -4,SI-SU-4 SI-PEN -2,SI-SU-5 SI-INK 4,SI-SU-5 SI-PEN 2", TestDatabase.Scalar(@"SELECT string_agg(""U_LplCode"" || ' ' || ""U_ItemCode"" || ' ' || CAST(""U_Quantity"" AS integer), ','
+                ORDER BY ""U_LplCode"", ""U_ItemCode"") FROM ""@CT_WMS_IRG1"" WHERE ""U_LplCode"" IN ('SI-SU-4', 'SI-SU-5')"));
+        }
+
         [Fact]
         public void A40_AddSUPutsTheSelectedPartOfTheUnitOnTheDocument()
         {

@@ -200,7 +200,7 @@ namespace CylaLia.Base.SU
             var irLines = new List<SimpleBusinessItem>();
             string code = su.GetValue<string>("SUCode");
             if (string.IsNullOrEmpty(code)) su["SUCode"] = code = NewSUCode(Connection);
-            foreach (var sub in su.LicensePlates)
+            foreach (var sub in su.LicensePlates.Where(s => !IsPartialTake(s)))
             {
                 sub["Parent"] = code;
                 if (string.IsNullOrEmpty(sub.GetValue<string>("WhsCode"))) sub["WhsCode"] = su["WhsCode"];
@@ -209,7 +209,7 @@ namespace CylaLia.Base.SU
             }
             var row = Load(code);
             var old = row == null ? new List<SubBusinessItemContainer>() : Rows(GetSU(code, false).Childs[0].Properties);
-            var lines = su.Childs.Count > 0 ? Rows(su.Childs[0].Properties) : old;
+            var lines = su.Childs.Count > 0 ? Rows(IsPartialTake(su) ? Rest(su.Childs[0].Properties) : su.Childs[0].Properties) : old;
             bool isNew = row == null;
             if (isNew)
             {
@@ -249,6 +249,18 @@ namespace CylaLia.Base.SU
                 r["ManType"] = l["ManType"];
                 return r;
             }).ToArray()).Where(r => r.GetValue<double>("Quantity") != 0 || r.GetValue<string>("ItemType") == "SU").ToList();
+
+        /// Whether part of the unit was taken onto a document (SUAction 3, OutSUAction.PartialSUTakeContentFromSU, as addsu and the SU pick and
+        /// pack set it): the unit stays where it is and keeps the rest of its content.
+        private static bool IsPartialTake(BusinessItem su) => su.Header.GetValue<string>("SUAction") == ((int)OutSUAction.PartialSUTakeContentFromSU).ToString();
+
+        /// Copies of the content lines less what was taken from them (the SelectedQty of each line and sub line).
+        private static List<SubBusinessItemContainer> Rest(List<SubBusinessItemContainer> lines) => lines.Select(l =>
+        {
+            var rest = l.Clone<SubBusinessItemContainer>();
+            foreach (var part in rest.SubLines.Append(rest)) part["Quantity"] = part.GetValue<double>("Quantity") - part.GetValue<double>("SelectedQty");
+            return rest;
+        }).ToList();
 
         public List<SimpleBusinessItem> SaveSU(BusinessItem su, List<LicensePlate> subSUs)
         {
