@@ -119,11 +119,11 @@ namespace Backend.Tests
             INSERT INTO ""OUOM"" (""UomEntry"", ""UomCode"", ""UomName"") SELECT 936000 + n, u, u FROM (VALUES (1, 'pcs'), (2, 'box')) v (n, u)
                 WHERE NOT EXISTS (SELECT 1 FROM ""OUOM"" WHERE ""UomCode"" = u) ON CONFLICT DO NOTHING;");
 
-        /// p-HAMMER 4 from bin b+1 and p-NAILS 12 from b+2 scanned onto the view's new transfer from pA and put away to pB bin b+101,
-        /// each route fed the item the previous one returned.
-        internal static BusinessItem ScannedAndPutAway(HttpClient client, string p, int b)
+        /// p-HAMMER 4 from bin b+1 and p-NAILS 12 from b+2 scanned onto the view's new transfer from pA (or the transfer doc) and put away
+        /// to pB bin b+101, line by line (or all at once), each route fed the item the previous one returned.
+        internal static BusinessItem ScannedAndPutAway(HttpClient client, string p, int b, BusinessItem doc = null, bool all = false)
         {
-            var doc = NewTransfer(client, p + "A");
+            doc = doc ?? NewTransfer(client, p + "A");
             foreach (var (code, qty, bin) in new[] { (p + "-HAMMER", 4d, b + 1), (p + "-NAILS", 12d, b + 2) })
             {
                 var r = client.PutAsJsonAsync("api/inventorytransfer/scanner?scannerValue=" + code, doc).Result;
@@ -140,6 +140,12 @@ namespace Backend.Tests
             var put = client.PutAsJsonAsync("api/InventoryTransfers/DoPutAway", doc).Result;
             Assert.True(put.IsSuccessStatusCode, Text(put));
             doc = Item(put);
+            if (all)
+            {
+                put = client.PutAsJsonAsync("api/inventorytransfers/putawayall", doc).Result;
+                Assert.True(put.IsSuccessStatusCode, Text(put));
+                return Item(put);
+            }
             // Each line's put-away step, its quantity scanned, completes the line and gives the document.
             foreach (var line in doc.Childs[1].Properties.ToList())
             {
@@ -163,13 +169,17 @@ namespace Backend.Tests
         [Fact]
         public void A22_A23_TheViewsTransferPutAwayIsPosted()
         {
-            TransferRows("TF", 936100);
-            using (var client = ServiceHost.Client(InventoryTransferTests.Login()))
+            // Put away line by line, and all at once (putawayall).
+            foreach (var (p, b, all) in new[] { ("TF", 936100, false), ("TW", 937300, true) })
             {
-                var r = client.PostAsJsonAsync("API/InventoryTransfers", ScannedAndPutAway(client, "TF", 936100)).Result;
-                Assert.True(HttpStatusCode.Created == r.StatusCode, Text(r));
+                TransferRows(p, b);
+                using (var client = ServiceHost.Client(InventoryTransferTests.Login()))
+                {
+                    var r = client.PostAsJsonAsync("API/InventoryTransfers", ScannedAndPutAway(client, p, b, all: all)).Result;
+                    Assert.True(HttpStatusCode.Created == r.StatusCode, Text(r));
+                }
+                AssertPosted(p, b);
             }
-            AssertPosted("TF", 936100);
         }
 
         [Fact]

@@ -143,6 +143,32 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void A24_TheViewsTransferFromARequestPostsTheTakenLinesAgainstTheRequest()
+        {
+            // Requests b of p-HAMMER 4 and p-NAILS (12: all of it is taken, 20: the rest stays open) from pA to pB.
+            foreach (var (p, b, nails) in new[] { ("QR", 936700, 12), ("QP", 937000, 20) })
+            {
+                InventoryTransferJobTests.TransferRows(p, b);
+                TestDatabase.Execute($@"INSERT INTO ""OWTQ"" (""DocEntry"", ""DocNum"", ""ObjType"", ""DocStatus"", ""Filler"", ""ToWhsCode"") VALUES ({b}, {b}, 1250000001, 'O', '{p}A', '{p}B');
+                    INSERT INTO ""WTQ1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""Quantity"", ""OpenQty"", ""OpenInvQty"", ""FromWhsCod"", ""WhsCode"", ""unitMsr"")
+                        VALUES ({b}, 0, '{p}-HAMMER', 4, 4, 4, '{p}A', '{p}B', 'pcs'), ({b}, 1, '{p}-NAILS', {nails}, {nails}, {nails}, '{p}A', '{p}B', 'box');");
+                using (var client = ServiceHost.Client(Login()))
+                {
+                    var view = InventoryTransferJobTests.Item(client.GetAsync("api/workflows/FromTransferRequest?subMenuName=InventoryTransferSubMenu").Result);
+                    Assert.Contains(b.ToString(), ServiceHost.Column(ServiceHost.Put(client, "api/Inventorytransfers/ListTransferRequests?pageSize=1000", Newtonsoft.Json.JsonConvert.SerializeObject(view)), "DocEntry"));
+                    var doc = InventoryTransferJobTests.Item(client.PutAsJsonAsync($"api/inventorytransfers/GetDetailsDocFromRequest/{b}?ignoreQuestion=false", view).Result);
+                    var r = client.PostAsJsonAsync("API/InventoryTransfers", InventoryTransferJobTests.ScannedAndPutAway(client, p, b, doc)).Result;
+                    Assert.True(HttpStatusCode.Created == r.StatusCode, r.Content.ReadAsStringAsync().Result);
+                }
+                InventoryTransferJobTests.AssertPosted(p, b);
+                Assert.Equal($"1250000001 {b} 0;1250000001 {b} 1", TestDatabase.Scalar($@"SELECT STRING_AGG(""BaseType"" || ' ' || ""BaseEntry"" || ' ' || ""BaseLine"", ';' ORDER BY ""BaseLine"")
+                    FROM ""WTR1"" WHERE ""ItemCode"" LIKE '{p}-%'"));
+                Assert.Equal(nails == 12 ? "C C 0 C 0" : "O C 0 O 8", TestDatabase.Scalar($@"SELECT MAX(T0.""DocStatus"") || ' ' || STRING_AGG(T1.""LineStatus"" || ' ' || CAST(T1.""OpenQty"" AS int), ' ' ORDER BY T1.""LineNum"")
+                    FROM ""OWTQ"" T0 JOIN ""WTQ1"" T1 ON T1.""DocEntry"" = T0.""DocEntry"" WHERE T0.""DocEntry"" = {b}"));
+            }
+        }
+
+        [Fact]
         public void A21_ARequestIsBuiltLineByLineAndWrittenToOWTQ()
         {
             var token = Login();

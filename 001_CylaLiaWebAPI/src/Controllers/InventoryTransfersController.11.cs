@@ -77,7 +77,7 @@ namespace CylaLia.WebAPI.Controllers
                 }
                 var putAwayLine = putAwayItems.Properties.FirstOrDefault(it => it["WMSLineNum"] == itm["WMSLineNum"]);
                 double putAwayDefaultQty = 0;
-                // A new put-away line copies every property of the transfer line. Quantity and
+                // A new put-away line copies every property and bin allocation of the transfer line. Quantity and
                 // QuantityBaseUnits are therefore refreshed only on existing lines, because new
                 // ones already carry them.
                 if (putAwayLine == null)
@@ -88,6 +88,7 @@ namespace CylaLia.WebAPI.Controllers
                         var newProperty = new BusinessProperty() { DataType = prp.DataType, Name = prp.Name, Required = prp.Required, Value = prp.Value };
                         putAwayLine.Properties.Add(newProperty);
                     }
+                    putAwayLine.BinAllocations.AddRange(itm.BinAllocations.Select(bin => (SubBusinessItemContainer)bin.Clone()));
                     putAwayLine.Properties["ItemCode"] = ((string)putAwayLine.Properties.GetValue<string>("ItemCode")).TrimStart();
                     putAwayLine.Properties["ItemName"] = ((string)putAwayLine.Properties.GetValue<string>("ItemName")).TrimStart();
                     putAwayLine.Properties["Completed"] = "0";

@@ -10,7 +10,7 @@ using Newtonsoft.Json.Linq;
 
 namespace CylaLia.Base
 {
-    /// Saves a posted inventory transfer (groups PickItems and PutAwayItems) as the ERP's stock transfer.
+    /// Saves a posted inventory transfer (groups PickItems, or Items on a transfer from a request or pick list, and PutAwayItems) as the ERP's stock transfer.
     public class InventoryTransferService
     {
         private readonly WMSConnection conn;
@@ -25,7 +25,7 @@ namespace CylaLia.Base
         /// without pick lines each put-away line is a transfer line of its own. A unit taken whole and put away goes as its content lines and stands where it was put.
         public int SaveDocument(BusinessItem document)
         {
-            var picks = document.SubItems[ContainerItems.PickItems];
+            var picks = document.SubItems[ContainerItems.PickItems] ?? document.SubItems["Items"];
             var putAways = document.SubItems[ContainerItems.PutAwayItems] ?? new List<SubBusinessItemContainer>();
             var transfer = (StockTransfer)conn.Company.GetBusinessObject(BoObjectTypes.oStockTransfer);
             try
@@ -48,6 +48,13 @@ namespace CylaLia.Base
                     lines.WarehouseCode = targets.Select(p => p.GetValue<string>("ToWhsCode")).FirstOrDefault(w => !string.IsNullOrEmpty(w)) ?? line.GetValue<string>("ToWhsCode");
                     if (string.IsNullOrEmpty(transfer.FromWarehouse)) transfer.FromWarehouse = lines.FromWarehouseCode;
                     if (string.IsNullOrEmpty(transfer.ToWarehouse)) transfer.ToWarehouse = lines.WarehouseCode;
+                    // A line taken from a transfer request (its BaseDocEntry and BaseDocLineNum) is based on the request's line.
+                    if (line.GetValue("BaseDocEntry", 0) > 0 && line.GetValue("BaseDocType", (int)BoObjectTypes.oInventoryTransferRequest) == (int)BoObjectTypes.oInventoryTransferRequest)
+                    {
+                        lines.BaseType = (int)BoObjectTypes.oInventoryTransferRequest;
+                        lines.BaseEntry = line.GetValue<int>("BaseDocEntry");
+                        lines.BaseLine = line.GetValue<int>("BaseDocLineNum");
+                    }
 
                     // The line's batches or serial numbers: its sub lines with a DistNumber. A bin allocation of such an item goes with the row
                     // of its sub line (LineId), found by number.
