@@ -68,6 +68,53 @@ namespace Backend.Tests
             Assert.Equal((string)su["SUCode"], (string)TestDatabase.Scalar($@"SELECT MAX(""U_LplCode"") FROM ""@CT_WMS_IRG1"" WHERE ""Code"" = '{ir}'"));
         }
 
+        /// Order 9320{n} (PPS-L{n} 6, PPS-B{n} 10) opened in SU pick and pack, and its unit PPS-PAL{n} (2 lamps, 5 bulbs) shown to take from.
+        private static (JObject Doc, JObject Unit) OrderAndUnitShown(HttpClient client, int n)
+        {
+            TestDatabase.Execute($@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('PPSW{n}', 'W PPSW{n}') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('PPS-L{n}', 'Lamp'), ('PPS-B{n}', 'Bulb') ON CONFLICT DO NOTHING;
+                INSERT INTO ""ORDR"" (""DocEntry"", ""DocNum"", ""ObjType"", ""CardCode"") VALUES (9320{n}, 9320{n}, 17, 'PPS-C');
+                INSERT INTO ""RDR1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""Quantity"", ""OpenInvQty"", ""WhsCode"", ""BaseCard"") VALUES
+                    (9320{n}, 0, 'PPS-L{n}', 6, 6, 'PPSW{n}', 'PPS-C'), (9320{n}, 1, 'PPS-B{n}', 10, 10, 'PPSW{n}', 'PPS-C');
+                INSERT INTO ""@CT_WMS_OSTU"" (""Code"", ""DocEntry"", ""U_Code"", ""U_Status"", ""U_WhsCode"") VALUES ('PPS-PAL{n}', 9320{n}, 'PPS-PAL{n}', 'O', 'PPSW{n}');
+                INSERT INTO ""@CT_WMS_STU1"" (""Code"", ""LineId"", ""U_ItemCode"", ""U_Quantity"", ""U_ItemType"", ""U_ManageType"") VALUES
+                    ('PPS-PAL{n}', 1, 'PPS-L{n}', 2, 'IT', 'N'), ('PPS-PAL{n}', 2, 'PPS-B{n}', 5, 'IT', 'N');");
+            string order = Header(("TransactionWMS", (int)TransactionWMS.SUPicking), ("WhsCode", "PPSW" + n), ("DocEntry", 93200 + n), ("BaseDocType", "SUPickAndPack")).TrimEnd('}') + ",\"WorkflowID\":\"PPS-WF" + n + "\"}";
+            var doc = JObject.Parse(Sent(client, HttpMethod.Put, $"api/supickandpack/basedocumentdetails/1?ordersIds=9320{n}", order));
+            var unit = JObject.Parse(Sent(client, HttpMethod.Put, $"api/supickandpack/sudetails?suCode=PPS-PAL{n}&biUid=sudetails&parentUid={doc["WorkflowID"]}&suAction=3", doc.ToString()));
+            return (doc, unit);
+        }
+
+        /// The order's register lines (unit|item|quantity).
+        private static object OrderRegister(int docEntry) => TestDatabase.Scalar($@"SELECT string_agg(L.""U_LplCode"" || '|' || L.""U_ItemCode"" || '|' || L.""U_Quantity"", ';' ORDER BY L.""U_ItemCode"")
+            FROM ""@CT_WMS_IRG1"" L JOIN ""@CT_WMS_OIRG"" H ON H.""Code"" = L.""Code"" WHERE H.""U_TrgDocEnt"" = {docEntry}");
+
+        [Fact]
+        public void A32_AUnitSavedOnTheOrderIsRegisteredForIt()
+        {
+            using (var client = Client(RegisterWithScanner()))
+            {
+                var (doc, unit) = OrderAndUnitShown(client, 4);
+                string saved = Sent(client, HttpMethod.Put, $"api/supickandpack/savecontent?parentUid={doc["WorkflowID"]}&biUid={unit["WorkflowID"]}", unit.ToString());
+                Assert.Contains("SU Pick And Pack successfully saved", Sent(client, HttpMethod.Put, "api/supickandpack/save?printerName=", saved));
+                Assert.Equal("PPS-PAL4||1.000000", OrderRegister(93204));
+            }
+        }
+
+        [Fact]
+        public void A32_APartOfAUnitTakenForTheOrderIsRegisteredAndTheUnitKeepsTheRest()
+        {
+            using (var client = Client(RegisterWithScanner()))
+            {
+                var (doc, unit) = OrderAndUnitShown(client, 5);
+                // The user takes 3 of the unit's 5 bulbs.
+                unit.SelectToken("Childs[0].Properties[1].Properties").First(p => (string)p["Name"] == "SelectedQty")["Value"] = 3;
+                string taken = Sent(client, HttpMethod.Put, "api/supickandpack/savepartialsu", "{\"BusinessItems\":[" + doc + "," + unit + "]}");
+                Assert.Contains("SU Pick And Pack successfully saved", Sent(client, HttpMethod.Put, "api/supickandpack/save?printerName=", taken));
+                Assert.Equal("|PPS-B5|3.000000;|PPS-L5|2.000000", OrderRegister(93205));
+            }
+        }
+
         [Fact]
         public void A32_AUnitIsValidatedAgainstTheStockOnHand()
         {

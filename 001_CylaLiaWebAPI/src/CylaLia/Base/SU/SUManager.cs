@@ -86,6 +86,7 @@ namespace CylaLia.Base.SU
             foreach (var c in HeaderColumns) su[c[0]] = Value((object)row.GetProperty(c[1]));
             su["BPPackageNo"] = su.GetValue<string>("BPPackageNo") ?? ""; // the ERP gives "" for an empty alpha field
             su["InDb"] = true;
+            su["DocumentType"] = "SU";
             var content = new SubBusinessItem { Id = "Content" };
             su.Childs.Add(content);
             var rows = row.Child(LinesTable);

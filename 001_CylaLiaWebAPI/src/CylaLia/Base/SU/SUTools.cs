@@ -92,15 +92,17 @@ namespace CylaLia.Base.SU
             value.LicensePlates.SelectMany(s => new[] { s.GetValue<string>("SUCode") }.Concat(GetSuCodesFromSu(s))).ToList();
 
         /// Adds the unit's items to the document's lines (Childs[0]): the quantity goes to the line of the same item and unit,
-        /// or to a new line; each line remembers the unit in a sub line (SUCode, Quantity).
+        /// or to a new line; each line remembers the unit in a sub line (SUCode, Quantity). Of a unit partly taken (SUAction "3") only
+        /// what is selected (SelectedQty) goes.
         public void AddSUContentToDocument(LicensePlate su, BusinessItem document, string cardCode = "", int wmsLineNum = -1, string uom = "", WMSSession session = null)
         {
             if (document.Childs.Count == 0) document.Childs.Add(new SubBusinessItem());
             var lines = document.Childs[0].Properties;
+            string quantity = su.GetValue<string>("SUAction") == "3" ? "SelectedQty" : "Quantity";
             foreach (var l in ItemLines(su))
             {
                 string itemCode = l.GetValue<string>("ItemCode"), lineUoM = string.IsNullOrEmpty(uom) ? l.GetValue<string>("UoM") ?? "" : uom;
-                double qty = l.GetValue<double>("Quantity");
+                double qty = l.GetValue<double>(quantity);
                 var line = lines.FirstOrDefault(d => d.GetValue<string>("ItemCode").EqualsICIC(itemCode) && (d.GetValue<string>("UoM") ?? "").EqualsICIC(lineUoM)
                     && (wmsLineNum < 0 || d.GetValue<int>("WMSLineNum") == wmsLineNum));
                 if (line == null)
@@ -119,7 +121,7 @@ namespace CylaLia.Base.SU
                 {
                     var sub = new SubBusinessItemContainer();
                     sub["SUCode"] = su["SUCode"];
-                    sub["Quantity"] = part.GetValue<double>("Quantity");
+                    sub["Quantity"] = part.GetValue<double>(quantity);
                     sub["DistNumber"] = part.GetValue<string>("DistNumber") ?? "";
                     sub["BinAbs"] = su["BinAbs"];
                     line.SubLines.Add(sub);
