@@ -31,7 +31,7 @@ namespace Backend.Tests
         public void A61_ASalesOrdersOpenLinesBecomeTheDeliverysLinesAndAScannedItemOpensItsLine()
         {
             TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('SG61', 'SG61') ON CONFLICT DO NOTHING;
-                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""InvntryUom"") VALUES ('SG61-A', 'Item A', 'pcs'), ('SG61-B', 'Item B', 'pcs') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""InvntryUom"") VALUES ('SG61-A', 'Item A', 'pcs'), ('SG61-B', 'Item B', 'pcs'), ('SG61-X', 'Item X', 'pcs') ON CONFLICT DO NOTHING;
                 DELETE FROM ""ORDR"" WHERE ""DocEntry"" = 96101; DELETE FROM ""RDR1"" WHERE ""DocEntry"" = 96101;
                 INSERT INTO ""ORDR"" (""DocEntry"", ""DocNum"", ""ObjType"", ""CardCode"") VALUES (96101, 96101, 17, 'SG61-C');
                 INSERT INTO ""RDR1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""Quantity"", ""OpenInvQty"", ""WhsCode"", ""BaseCard"") VALUES
@@ -49,14 +49,18 @@ namespace Backend.Tests
                 Assert.All(lines, l => Assert.Equal("0", Prop(l, "Completed")));
 
                 var shown = JObject.Parse(text);
-                foreach (JObject l in shown.SelectToken("Childs[0].Properties"))
-                    ((JArray)l["Properties"]).Add(new JObject { ["Name"] = "sAbsID", ["Value"] = 1 }); // the terminal's own line field
                 var scan = Put(client, "api/supickandpack/scanner/docdetails?biUid=SG61-WF", "{\"ScannerData\":{\"RawData\":\"SG61-A\"},\"BusinessItem\":" + shown + "}");
                 string scanned = scan.Content.ReadAsStringAsync().Result;
                 Assert.True(HttpStatusCode.OK == scan.StatusCode, scanned);
                 // A scanned item of the document opens its line's item step.
                 var step = JObject.Parse(scanned).SelectToken("DataBinding.Object");
                 Assert.Equal("SG61-A|5", Prop(step["Header"], "ItemCode", true) + "|" + Prop(step["Header"], "OpenQuantity", true));
+                // An item not on the orders gets a line of its own, the next one, and opens its item step.
+                var extra = Put(client, "api/supickandpack/scanner/docdetails?biUid=SG61-WF", "{\"ScannerData\":{\"RawData\":\"SG61-X\"},\"BusinessItem\":" + shown + "}");
+                string added = extra.Content.ReadAsStringAsync().Result;
+                Assert.True(HttpStatusCode.OK == extra.StatusCode, added);
+                var newLine = JObject.Parse(added).SelectToken("DataBinding.Object.Header");
+                Assert.Equal("SG61-X|0|2", Prop(newLine, "ItemCode", true) + "|" + Prop(newLine, "OpenQuantity", true) + "|" + Prop(newLine, "WMSLineNum", true));
 
                 // A scanned open unit of the document's warehouse offers its content (the shipped partial-content view past its first two steps).
                 TestDatabase.Execute(@"DELETE FROM ""@CT_WMS_STU1"" WHERE ""Code"" = 'SG61-SU'; DELETE FROM ""@CT_WMS_OSTU"" WHERE ""Code"" = 'SG61-SU';

@@ -100,6 +100,7 @@ namespace CylaLia.WebAPI.Controllers
                     newItemProps.Add(new BusinessProperty() { Name = "BaseDocLineNum", Value = -1 });
                     newItemProps.Add(new BusinessProperty() { Name = "PickAbsEntry", Value = -1 });
                     newItemProps.Add(new BusinessProperty() { Name = "PickLineNum", Value = -1 });
+                    newItemProps.Add(new BusinessProperty() { Name = "sAbsID", Value = 0 });
                     newItemProps.Add(new BusinessProperty() { Name = "CardCode", Value = cardCode });
                     // The line number is one past the highest WMSLineNum on the unit, not the line
                     // count. For example, lines numbered 0, 1 and 5 give 6, and an empty unit

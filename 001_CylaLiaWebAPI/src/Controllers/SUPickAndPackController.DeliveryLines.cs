@@ -29,7 +29,8 @@ namespace CylaLia.WebAPI.Controllers
         /// The company of this request's connection.
         private CylaLia.BaseLayer.DI.Company SBOCompany => Connection.Company;
 
-        /// A line of the delivery from a sales order line's row, added to root with the next WMSLineNum.
+        /// A line of the delivery from a sales order line's row, added to root with the next WMSLineNum; its sAbsID is its order's DocEntry
+        /// (the scan, scanner/docdetails, takes a line with sAbsID 0, one not from the orders, for an item not on them).
         private SubBusinessItemContainer CreateSO(WMSConnection conn, BusinessItem document, SubBusinessItem root, IParametersHelper<LineParameters> fn, LineParameters parameter)
         {
             value = document;
@@ -38,6 +39,7 @@ namespace CylaLia.WebAPI.Controllers
             AddBatchLinesFromSubBusinessItem(parameter.Row, root);
             var line = root.Properties.Last();
             line["ManageType"] = parameter.ManageType;
+            line["sAbsID"] = line["BaseDocEntry"];
             return line;
         }
 
