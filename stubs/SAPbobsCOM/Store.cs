@@ -357,19 +357,23 @@ namespace SAPbobsCOM
             var c = bo.Company;
             if (!bo.R.V.TryGetValue(key, out var keyValue) || Select(c, table, Keys((key, keyValue)), null).Count == 0)
                 throw new StoreException(-2028, "No matching records found");
+            var stored = bo is Documents || bo is StockTransfer || bo is PickLists
+                ? Select(c, table.Substring(1) + "1", Keys((key, keyValue)), null).Select(r => new Row { V = r }).ToList() : null;
             if (bo is Documents || bo is StockTransfer)
             {
-                var stored = Select(c, table.Substring(1) + "1", Keys((key, keyValue)), null).Select(r => new Row { V = r }).ToList();
                 foreach (var line in DocLines(bo))
                     FillQuantity(c, line, stored.FirstOrDefault(r => Str(r, "LineNum") == Str(line, "LineNum")));
             }
             Delete(c, table, Keys((key, keyValue)));
             DeleteKids(bo, table, key, keyValue);
             if (bo is PickLists)
-                PreparePickList(bo);
+                PreparePickList(bo, stored);
             Write(bo, table, key);
             if (bo is PickLists)
+            {
                 BookPicked(bo);
+                LogPicked(bo);
+            }
             return 0;
         }
 
@@ -499,11 +503,52 @@ namespace SAPbobsCOM
             return perUnit;
         }
 
-        private static void PreparePickList(BusinessObject bo)
+        /// <summary>Takes what is picked on a pick list's lines off their released quantity (stored: the lines as they were), sets their status and gives the item and warehouse of the order line released to their batches and serials.</summary>
+        private static void PreparePickList(BusinessObject bo, List<Row> stored)
         {
+            var c = bo.Company;
             foreach (var line in bo.R.Kids.TryGetValue("Lines", out var l) ? ((Lines)l).All : new List<Row>())
+            {
+                var was = stored.FirstOrDefault(r => Str(r, "PickEntry") == Str(line, "PickEntry"));
+                if (was != null && Num(line, "RelQtty") == Num(was, "RelQtty"))
+                    line.V["RelQtty"] = Num(was, "RelQtty") - (Num(line, "PickQtty") - Num(was, "PickQtty"));
                 if (line.V.ContainsKey("PickQtty"))
-                    line.V["PickStatus"] = Num(line, "PickQtty") <= 0 ? "R" : Num(line, "PickQtty") < Num(line, "RelQtty") ? "P" : "Y";
+                    line.V["PickStatus"] = Num(line, "PickQtty") <= 0 ? "R" : Num(line, "RelQtty") > 0 ? "P" : "Y";
+                int baseType = (int)Num(line, "BaseObject");
+                var order = baseType == 202
+                    ? Read(c, @"SELECT ""ItemCode"", ""wareHouse"" AS ""WhsCode"" FROM ""WOR1"" WHERE ""DocEntry"" = @e AND ""LineNum"" = @l", ("e", (int)Num(line, "OrderEntry")), ("l", (int)Num(line, "OrderLine"))).FirstOrDefault()
+                    : DocTables.TryGetValue(baseType, out var head)
+                        ? Read(c, $@"SELECT ""ItemCode"", ""WhsCode"" FROM {Q(head.Substring(1) + "1")} WHERE ""DocEntry"" = @e AND ""LineNum"" = @l", ("e", (int)Num(line, "OrderEntry")), ("l", (int)Num(line, "OrderLine"))).FirstOrDefault()
+                        : null;
+                if (order != null)
+                    foreach (var k in new[] { "ItemCode", "WhsCode" })
+                        line.V[k] = order[k];
+            }
+        }
+
+        /// <summary>Logs the batches and serial numbers picked on a pick list's lines (OITL/ITL1 of its object type 156: their picked quantity, no stock moved), in place of its earlier log.</summary>
+        private static void LogPicked(BusinessObject bo)
+        {
+            var c = bo.Company;
+            var abs = bo.R.V["AbsEntry"];
+            Exec(c, @"DELETE FROM ""ITL1"" WHERE ""LogEntry"" IN (SELECT ""LogEntry"" FROM ""OITL"" WHERE ""DocEntry"" = @a AND ""DocType"" = 156)", ("a", abs));
+            Exec(c, @"DELETE FROM ""OITL"" WHERE ""DocEntry"" = @a AND ""DocType"" = 156", ("a", abs));
+            foreach (var line in bo.R.Kids.TryGetValue("Lines", out var l) ? ((Lines)l).All : new List<Row>())
+                foreach (var (kid, column, master, managedBy) in new[] { ("BatchNumbers", "BatchNum", "OBTN", 10000044), ("SerialNumbers", "IntrSerial", "OSRN", 10000045) })
+                {
+                    var rows = line.Kids.TryGetValue(kid, out var x) ? ((Lines)x).All.Where(r => !r.IsEmpty).ToList() : new List<Row>();
+                    if (rows.Count == 0)
+                        continue;
+                    string item = Str(line, "ItemCode");
+                    int log = (int)NewNumber(c, "OITL", "LogEntry");
+                    Insert(c, "OITL", Keys(("LogEntry", log), ("ItemCode", item), ("DocEntry", abs), ("DocLine", line.V["PickEntry"]), ("DocType", 156), ("DocNum", abs),
+                        ("LocCode", Str(line, "WhsCode")), ("StockEff", 0), ("DocQty", rows.Sum(r => Num(r, "Quantity"))), ("ManagedBy", managedBy)));
+                    foreach (var r in rows)
+                    {
+                        var found = Read(c, $@"SELECT ""AbsEntry"", ""SysNumber"" FROM {Q(master)} WHERE ""ItemCode"" = @i AND ""DistNumber"" = @d", ("i", item), ("d", Str(r, column) ?? "")).FirstOrDefault();
+                        Insert(c, "ITL1", Keys(("LogEntry", log), ("ItemCode", item), ("MdAbsEntry", found?["AbsEntry"]), ("SysNumber", found?["SysNumber"]), ("Quantity", 0), ("PickedQty", Num(r, "Quantity"))));
+                    }
+                }
         }
 
         /// <summary>Books the picked quantities of a pick list's bin allocations on its released allocations (PKL2).</summary>

@@ -107,7 +107,7 @@ namespace Backend.Tests
                 DELETE FROM ""PKL1"" WHERE ""AbsEntry"" = 990024; DELETE FROM ""OPKL"" WHERE ""AbsEntry"" = 990024;
                 INSERT INTO ""OPKL"" (""AbsEntry"", ""Name"") VALUES (990024, 'ITQ');
                 INSERT INTO ""PKL1"" (""AbsEntry"", ""PickEntry"", ""OrderEntry"", ""OrderLine"", ""BaseObject"", ""RelQtty"", ""PickQtty"")
-                    VALUES (990024, 0, 990024, 0, 1250000001, 3, 1), (990024, 1, 990024, 1, 1250000001, 2, 2);");
+                    VALUES (990024, 0, 990024, 0, 1250000001, 1, 2), (990024, 1, 990024, 1, 1250000001, 0, 2);");
             using (var client = ServiceHost.Client(token))
             {
                 var doc = new BusinessItem();
@@ -120,7 +120,7 @@ namespace Backend.Tests
                 Assert.Single(bi.Childs.Single(c => c.Id == "Items").Properties);
                 Assert.Equal(HttpStatusCode.NoContent, client.PutAsJsonAsync("api/inventorytransfers/GetDetailsDocFromRequest/0", doc).Result.StatusCode);
                 var line = client.PutAsJsonAsync("api/inventorytransfers/GetDetailsDocFromPickList/990024", doc).Result.Content.ReadAsAsync<BusinessItem>().Result.Childs.Single().Properties.Single();
-                Assert.Equal(("ITQ-A", "ITQ-B", 2d), ((string)line["WhsCode"], (string)line["ToWhsCode"], (double)line["OpenQuantity"]));
+                Assert.Equal(("ITQ-A", "ITQ-B", 1d), ((string)line["WhsCode"], (string)line["ToWhsCode"], (double)line["OpenQuantity"]));
             }
         }
 

@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text;
@@ -121,6 +122,57 @@ namespace Backend.Tests
 
             string listed = Answer(Put("api/pickandpack/picklists/details/92901", Header(("TransactionWMS", (int)TransactionWMS.PickAndPack))), HttpStatusCode.OK);
             Assert.Equal("4,6", Posted(listed, 4, 6));
+        }
+
+        /// A released pick list (abs) on an order of a plain item (12) and a batch item (7, its batch abs with 20 in stock) in a warehouse without bins.
+        internal static void BatchPickList(int abs, string plain, string batchItem, string whs)
+        {
+            TestDatabase.Execute($@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManBtchNum"") VALUES ('{plain}', 'Plain', 'N'), ('{batchItem}', 'Batch', 'Y');
+                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('{whs}', 'W {whs}');
+                INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('{plain}', '{whs}', 50), ('{batchItem}', '{whs}', 20);
+                INSERT INTO ""OBTN"" (""AbsEntry"", ""ItemCode"", ""SysNumber"", ""DistNumber"") VALUES ({abs}, '{batchItem}', 1, '{batchItem}-A1');
+                INSERT INTO ""OBTQ"" (""ItemCode"", ""SysNumber"", ""WhsCode"", ""MdAbsEntry"", ""Quantity"") VALUES ('{batchItem}', 1, '{whs}', {abs}, 20);
+                INSERT INTO ""ORDR"" (""DocEntry"", ""DocNum"", ""ObjType"", ""CardCode"") VALUES ({abs}, {abs}, 17, 'PPJ-C{abs}');
+                INSERT INTO ""RDR1"" (""DocEntry"", ""LineNum"", ""ObjType"", ""ItemCode"", ""Quantity"", ""OpenQty"", ""OpenInvQty"", ""WhsCode"") VALUES
+                    ({abs}, 0, 17, '{plain}', 12, 12, 12, '{whs}'), ({abs}, 1, 17, '{batchItem}', 7, 7, 7, '{whs}');
+                INSERT INTO ""OPKL"" (""AbsEntry"", ""Name"", ""Status"") VALUES ({abs}, '', 'R');
+                INSERT INTO ""PKL1"" (""AbsEntry"", ""PickEntry"", ""OrderEntry"", ""OrderLine"", ""BaseObject"", ""RelQtty"") VALUES ({abs}, 0, {abs}, 0, 17, 12), ({abs}, 1, {abs}, 1, 17, 7);");
+        }
+
+        internal static string Scan(string raw, string item) => "{\"ScannerData\":{\"RawData\":\"" + raw + "\",\"ScannerValue\":\"" + raw + "\"},\"BusinessItem\":" + item + "}";
+
+        /// The list after the user picks 5 of the plain item (scanner, its step, 5 typed) and 7 of the batch item by its batch, as each route answers.
+        internal static string PickPlainAndBatch(HttpClient client, string list, string plain, string batchItem)
+        {
+            string Two(string first, string second) => "{\"BusinessItems\":[" + first + "," + second + "]}";
+            string Typed(string item, double quantity)
+            {
+                var typed = JObject.Parse(item);
+                typed.SelectToken("Header[?(@.Name=='Quantity')]")["Value"] = quantity;
+                return typed.ToString(Formatting.None);
+            }
+            string Step(string scanned) => JObject.Parse(Sent(client, HttpMethod.Put, "api/pickandpack/scanner", Scan(scanned, list))).SelectToken("DataBinding.Object").ToString(Formatting.None);
+            list = Sent(client, HttpMethod.Put, "api/pickandpack/updatepicklist", Two(list, Typed(Step(plain), 5)));
+            string batch = Sent(client, HttpMethod.Put, "api/pickandpack/pickbatchscan", "{\"ScannerData\":{\"RawData\":\"" + batchItem + "-A1\",\"ScannerValue\":\"" + batchItem + "-A1\"},\"PlaceHolder\":" + Two(list, Step(batchItem)) + "}");
+            return Sent(client, HttpMethod.Put, "api/pickandpack/updatepicklist", Two(list, Typed(batch, 7)));
+        }
+
+        [Fact]
+        public void A29_ABatchLinePickedByItsBatchIsPostedWithItAsReturned()
+        {
+            BatchPickList(92911, "P29-BOLT", "P29-LOT", "W29B");
+            var client = Client(RegisterWithScanner());
+            string Pkl1() => (string)TestDatabase.Scalar(@"SELECT string_agg(""PickQtty""::int || ' ' || ""PickStatus"", ',' ORDER BY ""PickEntry"") FROM ""PKL1"" WHERE ""AbsEntry"" = 92911");
+
+            string list = Sent(client, HttpMethod.Put, "api/PickAndPAck/ScanPickList", Scan("92911", Header(("TransactionWMS", (int)TransactionWMS.PickAndPack))));
+            list = PickPlainAndBatch(client, list, "P29-BOLT", "P29-LOT");
+            Assert.Equal("5 P,7 Y", Pkl1());
+            Sent(client, HttpMethod.Post, "api/PickAndPack", "{\"BusinessItems\":[" + list + "]}");
+            Assert.Equal("5 P,7 Y", Pkl1());
+            Assert.Equal("P29-LOT W29B P29-LOT-A1 7", TestDatabase.Scalar(@"SELECT ""ItemCode"" || ' ' || ""WhsCode"" || ' ' || ""BatchNum"" || ' ' || ""Quantity""::int FROM ""IBT1"" WHERE ""BaseType"" = 156 AND ""DocEntry"" = 92911"));
+            // Reopened, each line reads what is picked of what was released.
+            var reopened = JObject.Parse(Sent(client, HttpMethod.Put, "api/pickandpack/picklists/details/92911", Header(("TransactionWMS", (int)TransactionWMS.PickAndPack))));
+            Assert.Equal(new[] { "5/12", "7/7" }, reopened.SelectTokens("Childs[0].Properties[*].Properties[?(@.Name=='DisplayQty')].Value").Select(v => (string)v).OrderBy(v => v));
         }
     }
 }

@@ -96,6 +96,8 @@ namespace CylaLia.WebAPI.Controllers
                     subLine.Properties.Add(new BusinessProperty { Name = "Type", Value = type });
                     subLine.Properties.Add(new BusinessProperty { Name = "MngMethod", Value = line.Header["MngMethod"] });
                     subLine.Properties.Add(new BusinessProperty { Name = "IssuePriBy", Value = line.Header["IssuePriBy"] });
+                    // The pick list has allocated its batches and serials on the base document line, as its posting's base document update reads it.
+                    subLine.Properties.Add(new BusinessProperty { Name = "PreAllocated", Value = true });
 
                     int pkL2BinAbs = line.Header["PKL2BinAbs"];
                     subLine.Properties.Add(new BusinessProperty { Name = "PKL2BinAbs", Value = pkL2BinAbs });

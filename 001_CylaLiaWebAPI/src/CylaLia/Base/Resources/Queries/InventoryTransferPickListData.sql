@@ -3,7 +3,7 @@ SELECT T0."AbsEntry" AS "PickListAbsEntry", T1."PickEntry", T1."BaseObject" AS "
     COALESCE(T3."FromWhsCod", T5."WhsCode", T7."wareHouse") AS "WhsCode", COALESCE(T3."WhsCode", '') AS "ToWhsCode",
     COALESCE(T3."unitMsr", T5."unitMsr", T8."InvntryUom") AS "UoM", COALESCE(T3."NumPerMsr", T5."NumPerMsr", 1) AS "NumPerMsr",
     CASE WHEN T8."ManBtchNum" = 'Y' THEN 'B' WHEN T8."ManSerNum" = 'Y' THEN 'S' ELSE 'N' END AS "ManageType", 0.0 AS "Quantity", 0.0 AS "QuantityBaseUnits",
-    (T1."RelQtty" - T1."PickQtty") / COALESCE(T3."NumPerMsr", T5."NumPerMsr", 1) AS "OpenQuantity", T1."RelQtty" - T1."PickQtty" AS "OpenQuantityBaseUnits"
+    T1."RelQtty" / COALESCE(T3."NumPerMsr", T5."NumPerMsr", 1) AS "OpenQuantity", T1."RelQtty" AS "OpenQuantityBaseUnits"
     ADDITIONAL_PF_COLUMNS
 FROM "OPKL" T0
 INNER JOIN "PKL1" T1 ON T1."AbsEntry" = T0."AbsEntry"
@@ -14,5 +14,5 @@ LEFT JOIN "RDR1" T5 ON T5."DocEntry" = T4."DocEntry" AND T5."LineNum" = T1."Orde
 LEFT JOIN "OWOR" T6 ON T1."BaseObject" = 202 AND T6."DocEntry" = T1."OrderEntry"
 LEFT JOIN "WOR1" T7 ON T7."DocEntry" = T6."DocEntry" AND T7."LineNum" = T1."OrderLine"
 INNER JOIN "OITM" T8 ON T8."ItemCode" = COALESCE(T3."ItemCode", T5."ItemCode", T7."ItemCode")
-WHERE T0."AbsEntry" = @PickListAbsEntry AND T1."RelQtty" - T1."PickQtty" > 0
+WHERE T0."AbsEntry" = @PickListAbsEntry AND T1."RelQtty" > 0
 ORDER BY T1."PickEntry"

@@ -10,7 +10,8 @@ using SAPbobsCOM;
 namespace CylaLia.WMS.API.Services.PickAndPack
 {
     /// Books picked quantities on a pick list (OPKL/PKL1) through the DI API: the line's picked quantity and its
-    /// batch/serial and bin allocations; a line can't be picked beyond its released quantity.
+    /// batch/serial and bin allocations; a line can't be picked beyond its released quantity (what the ERP has
+    /// released and not yet picked).
     public class PickListDocumentService : IPickAndPackDocumentService
     {
         private readonly int absEntry;
@@ -38,8 +39,8 @@ namespace CylaLia.WMS.API.Services.PickAndPack
                 if (lines.LineNumber != delta.PickAndPackLineNum)
                     throw new Exception(string.Format(translator.Translate("Pick list line {0} not found"), delta.PickAndPackLineNum));
                 double picked = Math.Round(lines.PickedQuantity + delta.DeltaQuantity, 6);
-                if (picked > lines.ReleasedQuantity + 0.000001)
-                    throw new Exception(string.Format(translator.Translate("Cannot pick more than {0}"), lines.ReleasedQuantity - lines.PickedQuantity));
+                if (picked - lines.PickedQuantity > lines.ReleasedQuantity + 0.000001)
+                    throw new Exception(string.Format(translator.Translate("Cannot pick more than {0}"), lines.ReleasedQuantity));
                 if (picked < -0.000001)
                     throw new Exception(string.Format(translator.Translate("Cannot unpick more than {0}"), lines.PickedQuantity));
                 lines.PickedQuantity = Math.Max(picked, 0);
