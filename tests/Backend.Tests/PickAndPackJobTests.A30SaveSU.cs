@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Net.Http;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using static Backend.Tests.ServiceHost;
@@ -36,6 +37,27 @@ namespace Backend.Tests
             }
             Assert.Equal(2m, TestDatabase.Scalar($@"SELECT ""PickQtty"" FROM ""PKL1"" WHERE ""AbsEntry"" = {abs}"));
             Assert.Contains("Storage unit code is missing", Save(""));
+        }
+
+        [Fact]
+        public void A30_ANewUnitScannedOnThePickListIsPackedWithThePicksAsReturned()
+        {
+            BatchPickList(93011, "P30-BOLT", "P30-LOT", "W30B");
+            var client = Client(RegisterWithScanner());
+            string list = Sent(client, HttpMethod.Put, "api/PickAndPAck/ScanPickList", Scan("93011", Header(("TransactionWMS", (int)CylaLia.Tools.Documents.TransactionWMS.PickAndPack))));
+            var unit = JObject.Parse(Sent(client, HttpMethod.Put, "api/PickAndPack/newsu", list)).SelectToken("DataBinding.Object");
+            foreach (var (name, value) in new (string, object)[] { ("SUCode", "P30-SU1"), ("NetWgt", 2.5), ("GrossWgt", 3.0) })
+                unit.SelectToken("Header[?(@.Name=='" + name + "')]")["Value"] = JToken.FromObject(value);
+            Sent(client, HttpMethod.Put, "api/pickandpack/savesu?printerName=", "{\"BusinessItems\":[" + list + "," + unit.ToString(Newtonsoft.Json.Formatting.None) + "]}");
+
+            // The list with its new unit; scanning the unit opens the packing area on it.
+            list = Sent(client, HttpMethod.Put, "api/pickandpack/picklists/details/93011", Header(("TransactionWMS", (int)CylaLia.Tools.Documents.TransactionWMS.PickAndPack)));
+            list = Sent(client, HttpMethod.Put, "api/pickandpack/scanner", Scan("P30-SU1", list));
+            list = PickPlainAndBatch(client, list, "P30-BOLT", "P30-LOT");
+            Assert.Equal("W30B: P30-BOLT 5,P30-LOT P30-LOT-A1 7", TestDatabase.Scalar(@"SELECT MIN(T0.""U_WhsCode"") || ': ' || string_agg(T1.""U_ItemCode"" || COALESCE(' ' || NULLIF(T1.""U_DistNumber"", ''), '') || ' ' || T1.""U_Quantity""::int, ',' ORDER BY T1.""LineId"")
+                FROM ""@CT_WMS_OSTU"" T0 JOIN ""@CT_WMS_STU1"" T1 ON T1.""Code"" = T0.""Code"" WHERE T0.""U_Code"" = 'P30-SU1'"));
+            Sent(client, HttpMethod.Post, "api/PickAndPack", "{\"BusinessItems\":[" + list + "]}");
+            Assert.Equal("5,7", TestDatabase.Scalar(@"SELECT string_agg(""PickQtty""::int::text, ',' ORDER BY ""PickEntry"") FROM ""PKL1"" WHERE ""AbsEntry"" = 93011"));
         }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using CylaLia.Base.SU;
 using CylaLia.Connection;
+using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WMS.API.Services.SUAction;
 using CylaLia.WMS.API.Services.SUAction.Options;
 using SAPbobsCOM;
@@ -9,7 +10,8 @@ using SAPbobsCOM;
 namespace CylaLia.WMS.API.Services.PickAndPack
 {
     /// Pushes pick-and-pack deltas that touch storage units: books the picked quantity on the pick list and records
-    /// the storage-unit action of each delta, all in one transaction.
+    /// the storage-unit action of each delta, all in one transaction. A new unit is saved as made on the pick list (CR:
+    /// not yet available for other operations); what is packed into it is put into its content, at the warehouse picked from.
     public class PickAndPackActivityPushService : IActivityPushService<PickAndPackDelta>
     {
         private readonly IActivityValidator<PickAndPackDelta> validator;
@@ -53,8 +55,10 @@ namespace CylaLia.WMS.API.Services.PickAndPack
                         var su = SUTools.GetEmptyStorageUnit();
                         su["SUCode"] = delta.SUCode; su["SSCC"] = create.SSCC ?? ""; su["CardCode"] = create.CardCode ?? ""; su["WhsCode"] = delta.WhsCode ?? "";
                         su["NetWgt"] = create.NetWgt; su["GrossWgt"] = create.GrossWgt;
-                        new SUManager(conn).SaveSU(su);
+                        new SUManager(conn).SaveSU(su, status: "CR");
                     }
+                    if (options is AddItemToSUOptions && delta.DeltaQuantity != 0)
+                        AddToContent(conn, delta);
                     var action = storageUnitActionTypeService.Add(ToAction(delta, ActionTypeOf(delta, options)), conn);
                     done.Add(new PickAndPackActivity { Delta = delta, StorageUnitActions = { action } });
                 }
@@ -66,6 +70,24 @@ namespace CylaLia.WMS.API.Services.PickAndPack
                 if (own && conn.InTransaction) conn.EndTransaction(BoWfTransOpt.wf_RollBack);
                 return ActivityResult<List<PickAndPackActivity>>.Error(ex.Message);
             }
+        }
+
+        /// Puts the delta's item (its batch or serial) into the unit's content; the unit takes the warehouse picked from when it has none.
+        private static void AddToContent(WMSConnection conn, PickAndPackDelta delta)
+        {
+            var manager = new SUManager(conn);
+            var su = manager.GetSU(delta.SUCode, false) ?? throw new InvalidOperationException("SU " + delta.SUCode + " does not exist");
+            if (string.IsNullOrEmpty(su.GetValue<string>("WhsCode")))
+                su["WhsCode"] = delta.WhsCode;
+            var row = new SubBusinessItemContainer();
+            row["ItemCode"] = delta.ItemCode; row["ItemType"] = "IT"; row["ManageType"] = delta.MngMethod; row["UoM"] = delta.UoMCode;
+            row["DistNumber"] = string.IsNullOrEmpty(delta.BatchNumber) ? delta.SerialNumber : delta.BatchNumber; row["SnOrBtnAbs"] = delta.AbsEntry;
+            row["Quantity"] = delta.DeltaQuantityBaseUnit;
+            var line = new SubBusinessItemContainer();
+            line["ItemCode"] = delta.ItemCode; line["ItemType"] = "IT";
+            line.SubLines.Add(row);
+            su.Childs[0].Properties.Add(line);
+            manager.SaveSU(su);
         }
 
         private static SuActionType ActionTypeOf(PickAndPackDelta delta, SUActionOptions options)
