@@ -91,13 +91,13 @@ namespace Backend.Tests
         public void ABatchPickedFromTheGoodsIssuesBatchListIsIssued()
         {
             TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"", ""BinActivat"") VALUES ('GB1', 'GB1', 'Y');
-                INSERT INTO ""OBIN"" (""AbsEntry"", ""BinCode"", ""WhsCode"") VALUES (936701, 'GB1-01', 'GB1');
+                INSERT INTO ""OBIN"" (""AbsEntry"", ""BinCode"", ""WhsCode"") VALUES (938701, 'GB1-01', 'GB1');
                 INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""InvntryUom"", ""ManBtchNum"") VALUES ('GBT-1', 'GBT batch item', 'pcs', 'Y');
                 INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('GBT-1', 'GB1', 5);
-                INSERT INTO ""OIBQ"" (""ItemCode"", ""BinAbs"", ""WhsCode"", ""OnHandQty"") VALUES ('GBT-1', 936701, 'GB1', 5);
-                INSERT INTO ""OBTN"" (""AbsEntry"", ""ItemCode"", ""SysNumber"", ""DistNumber"", ""InDate"") VALUES (936711, 'GBT-1', 1, 'GB-A', '2026-01-02'), (936712, 'GBT-1', 2, 'GB-B', '2026-01-03');
-                INSERT INTO ""OBTQ"" (""ItemCode"", ""SysNumber"", ""WhsCode"", ""MdAbsEntry"", ""Quantity"") VALUES ('GBT-1', 1, 'GB1', 936711, 3), ('GBT-1', 2, 'GB1', 936712, 2);
-                INSERT INTO ""OBBQ"" (""ItemCode"", ""SnBMDAbs"", ""BinAbs"", ""WhsCode"", ""OnHandQty"") VALUES ('GBT-1', 936711, 936701, 'GB1', 3), ('GBT-1', 936712, 936701, 'GB1', 2);");
+                INSERT INTO ""OIBQ"" (""ItemCode"", ""BinAbs"", ""WhsCode"", ""OnHandQty"") VALUES ('GBT-1', 938701, 'GB1', 5);
+                INSERT INTO ""OBTN"" (""AbsEntry"", ""ItemCode"", ""SysNumber"", ""DistNumber"", ""InDate"") VALUES (938711, 'GBT-1', 1, 'GB-A', '2026-01-02'), (938712, 'GBT-1', 2, 'GB-B', '2026-01-03');
+                INSERT INTO ""OBTQ"" (""ItemCode"", ""SysNumber"", ""WhsCode"", ""MdAbsEntry"", ""Quantity"") VALUES ('GBT-1', 1, 'GB1', 938711, 3), ('GBT-1', 2, 'GB1', 938712, 2);
+                INSERT INTO ""OBBQ"" (""ItemCode"", ""SnBMDAbs"", ""BinAbs"", ""WhsCode"", ""OnHandQty"") VALUES ('GBT-1', 938711, 938701, 'GB1', 3), ('GBT-1', 938712, 938701, 'GB1', 2);");
             var client = ServiceHost.Client(InventoryTransferTests.Login());
             var doc = JObject.Parse(Sent(client, HttpMethod.Get, "api/workflows/GoodsIssue", ""))["DataBinding"]["Object"];
             doc["Header"].First(p => (string)p["Name"] == "WhsCode")["Value"] = "GB1";

@@ -251,9 +251,9 @@ namespace CylaLia.Base.SU
                 return r;
             }).ToArray()).Where(r => r.GetValue<double>("Quantity") != 0 || r.GetValue<string>("ItemType") == "SU").ToList();
 
-        /// Whether part of the unit was taken onto a document (SUAction 3, OutSUAction.PartialSUTakeContentFromSU, as addsu and the SU pick and
-        /// pack set it): the unit stays where it is and keeps the rest of its content.
-        private static bool IsPartialTake(BusinessItem su) => su.Header.GetValue<string>("SUAction") == ((int)OutSUAction.PartialSUTakeContentFromSU).ToString();
+        /// Whether part of the unit was taken onto a document (SUAction 3, OutSUAction.PartialSUTakeContentFromSU, and attached as not taken whole,
+        /// EntireSU false, as BusinessItemTools.AddSUToParent marks it): the unit stays where it is and keeps the rest of its content.
+        private static bool IsPartialTake(BusinessItem su) => su.Header.GetValue<string>("SUAction") == ((int)OutSUAction.PartialSUTakeContentFromSU).ToString() && !su.Header.GetValue("EntireSU", true);
 
         /// Copies of the content lines less what was taken from them (the SelectedQty of each line and sub line).
         private static List<SubBusinessItemContainer> Rest(List<SubBusinessItemContainer> lines) => lines.Select(l =>
