@@ -191,6 +191,51 @@ namespace Backend.Tests
             }
         }
 
+        /// A19 on a loaded order, each route fed the item the previous one returned: the wizard's three units of 10 BOLT, then a new unit
+        /// opened on the receipt (AddNewItemSU) and 20 NUT scanned into it, its area closed; the receipt posts both on the order and the new unit
+        /// is stored with its NUT.
+        [Fact]
+        public void A19_TheWizardsUnitsAndANewUnitFilledOnTheReceiptArePosted()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('A44-BOLT', 'Bolt'), ('A44-NUT', 'Nut');
+                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('A44W', 'Receipt');
+                INSERT INTO ""OPOR"" (""DocEntry"", ""DocNum"", ""CardCode"", ""DocDueDate"") VALUES (4451, 4451, 'S-A44', CURRENT_DATE);
+                INSERT INTO ""POR1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""Dscription"", ""Quantity"", ""OpenQty"", ""InvQty"", ""OpenInvQty"", ""WhsCode"")
+                VALUES (4451, 0, 'A44-BOLT', 'Bolt', 40, 40, 40, 40, 'A44W'), (4451, 1, 'A44-NUT', 'Nut', 25, 25, 25, 25, 'A44W');
+                INSERT INTO ""NNM1"" (""Series"", ""ObjectCode"", ""SeriesName"") VALUES (4452, '20', 'GRPO A44');");
+            using (var client = ServiceHost.Client(TokenWithDecoder()))
+            {
+                JObject Send(string route, object body)
+                {
+                    var answer = client.PutAsync(route, new StringContent(body.ToString(), Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
+                    try { return JObject.Parse(answer); } catch { throw new Xunit.Sdk.XunitException(route + ": " + answer); }
+                }
+                JToken Prop(JToken item, string name) => item["Header"].First(p => (string)p["Name"] == name);
+                var view = JObject.Parse(client.GetAsync("api/workflows/PurchaseOrderGRPO?subMenuName=GoodsReceiptPOSubMenu").Result.Content.ReadAsStringAsync().Result)["DataBinding"]["Object"];
+                var doc = Send("api/GoodsReceiptPO/GetDetailsDocFromPO?ordersIds=4451", view);
+                ((JArray)doc["Header"]).Add(JObject.FromObject(new { Name = "WhsCode", Value = "A44W" }));
+                var wizard = Send("api/su/newsu?selectedOption=1", doc)["DataBinding"]["Object"];
+                var bolt = wizard["Childs"][0]["Properties"].Single(l => Value(l, "ItemCode") == "A44-BOLT");
+                bolt["Properties"].First(p => (string)p["Name"] == "Quantity")["Value"] = 10;
+                wizard["Childs"][0]["Properties"] = new JArray(bolt);
+                Prop(wizard, "SUCount")["Value"] = 3;
+                doc = Send("api/su/SUWizard/FromGRPOFinish", "{\"BusinessItems\":[" + doc + "," + Send("api/su/SUWizard/Execute", wizard) + "]}");
+
+                doc = Send("api/GoodsReceiptPO/AddNewItemSU?itemCode=A44-NUT&whsCode=A44W", doc);
+                var unit = (string)doc["LicensePlates"].Last["Header"].First(p => (string)p["Name"] == "SUCode")["Value"];
+                var item = Send("api/GoodsReceiptPO/Scanner", "{\"ScannerData\":{\"RawData\":\"A44-NUT\"},\"BusinessItem\":" + doc + "}")["DataBinding"]["Object"];
+                Prop(item, "Quantity")["Value"] = 20;
+                doc = Send("api/GoodsReceiptPO/ProcessWorkflow", "{\"BusinessItems\":[" + doc + "," + item + "]}");
+                doc = Send("api/GoodsReceiptPO/CloseArea", doc);
+                Prop(doc, "Series")["Value"] = 4452;
+                var posted = client.PostAsync("api/GoodsReceiptPO", new StringContent(doc.ToString(), Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
+                Assert.Matches("Goods Receipt PO [0-9]+ successfully created", posted);
+                Assert.Equal("A44-BOLT 30 4451/0;A44-NUT 20 4451/1", TestDatabase.Scalar(@"SELECT string_agg(l.""ItemCode"" || ' ' || l.""Quantity""::int || ' ' || l.""BaseEntry"" || '/' || l.""BaseLine"", ';' ORDER BY l.""ItemCode"")
+                    FROM ""PDN1"" l JOIN ""OPDN"" d ON d.""DocEntry"" = l.""DocEntry"" WHERE d.""Series"" = 4452 AND l.""BaseType"" = 22"));
+                Assert.Equal("A44-NUT 20", TestDatabase.Scalar($@"SELECT string_agg(T1.""U_ItemCode"" || ' ' || T1.""U_Quantity""::int, ';') FROM ""@CT_WMS_OSTU"" T0 JOIN ""@CT_WMS_STU1"" T1 ON T1.""Code"" = T0.""Code"" WHERE T0.""U_Code"" = '{unit}'"));
+            }
+        }
+
         [Fact]
         public void A19_AutomaticStorageUnitsNeedTheSettingAWarehouseAndABinWhereBinsAreManaged()
         {

@@ -42,9 +42,9 @@ namespace CylaLia.WebAPI.Controllers
             {
                 var lplCode = lpl["SUCode"];
                 LicensePlate su = suManager.GetSU(lplCode);
-                // A unit with no children, or whose first child has no properties, has nothing to
-                // copy, so the method returns before touching any ref argument.
-                if (su.Childs.Count == 0 || (su.Childs.Count > 0 && su.Childs[0].Properties.Count == 0)) return;
+                // A unit not stored yet (a new one), with no children, or whose first child has no
+                // properties, has nothing to copy, so the method returns before touching any ref argument.
+                if (su == null || su.Childs.Count == 0 || (su.Childs.Count > 0 && su.Childs[0].Properties.Count == 0)) return;
 
                 // First pass collects the matching plate from the incoming document by code. If
                 // none matches, FirstOrDefault yields null and null is what gets added.

@@ -178,6 +178,7 @@ namespace CylaLia.Base.SU
             su["WhsCode"] = whsCode ?? "";
             su["Transaction"] = transaction ?? "";
             su["BaseDocEntry"] = baseDocEntry ?? "";
+            su["InDB"] = false; // not stored yet, as the documents' readers of InDB take a new unit
             su.Childs.Add(new SubBusinessItem { Id = "Content" });
             return su;
         }
