@@ -256,11 +256,15 @@ namespace SAPbobsCOM
             }
         }
 
-        /// <summary>Like Run, but a failure throws as the DI API's services and DoQuery do.</summary>
+        /// <summary>Like Run, but a failure throws as the DI API's services and DoQuery do; one that succeeds leaves the last error as it was
+        /// (an operation that returns a code sets it).</summary>
         internal void Service(Func<int> op, string failText = null)
         {
+            int code = errorCode;
+            string text = errorText;
             if (Run(op, failText) != 0)
                 throw new COMException(errorText, errorCode);
+            SetError(code, text);
         }
 
         internal void Query(Action op) => Service(() => { op(); return 0; });

@@ -59,28 +59,82 @@ namespace Backend.Tests
                 INSERT INTO ""OUTB"" (""TableName"") VALUES ('CT_PF_OMOR') ON CONFLICT DO NOTHING");
             try
             {
-                using (var client = ServiceHost.Client(ServiceHost.Register()))
-                {
-                    string Send(string route, string body) => client.PutAsync(route, new StringContent(body, Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
-                    JObject Parsed(string answer) { try { return JObject.Parse(answer); } catch { throw new Xunit.Sdk.XunitException(answer); } }
-                    var doc = Parsed(client.GetAsync("api/workflows/PickOrderFromPickOrder?subMenuName=PFPickOrderSubMenu").Result.Content.ReadAsStringAsync().Result)["DataBinding"]["Object"];
-                    doc = Parsed(Send("api/PickOrder/ScannerPickOrder", "{\"ScannerData\":{\"RawData\":\"9620\"},\"BusinessItem\":" + doc + "}"));
-                    foreach (var (code, qty, batch) in new[] { ("R2F-SUGAR", 4, null), ("R2F-FLOUR", 3, "FL-R2") })
-                    {
-                        var answer = Send("api/pickorders/scanner2", "{\"ScannerData\":{\"RawData\":\"" + code + "\"},\"BusinessItem\":" + doc + "}");
-                        var item = Parsed(answer)["DataBinding"]?["Object"] ?? throw new Xunit.Sdk.XunitException(answer);
-                        item["Header"].First(p => (string)p["Name"] == "Quantity")["Value"] = qty;
-                        if (batch != null) item["Header"].First(p => (string)p["Name"] == "DistNumber")["Value"] = batch;
-                        doc = Parsed(Send("api/pickorders/processworkflow", "{\"BusinessItems\":[" + doc + "," + item + "]}"));
-                    }
-                    var posted = client.PostAsync("api/PickOrders", new StringContent(doc.ToString(), Encoding.UTF8, "application/json")).Result;
-                    Assert.True(posted.StatusCode == HttpStatusCode.Created, posted.Content.ReadAsStringAsync().Result);
-                }
+                var posted = Post(Picked(9620, ("R2F-SUGAR", 4, null), ("R2F-FLOUR", 3, "FL-R2")));
+                Assert.True(posted.StatusCode == HttpStatusCode.Created, posted.Content.ReadAsStringAsync().Result);
                 Assert.Equal("R2F-FLOUR 3;R2F-SUGAR 4", TestDatabase.Scalar(@"SELECT STRING_AGG(""ItemCode"" || ' ' || CAST(""Quantity"" AS float8), ';' ORDER BY ""ItemCode"") FROM ""IGE1"" WHERE ""ItemCode"" LIKE 'R2F-%'"));
                 Assert.Equal(3m, TestDatabase.Scalar(@"SELECT SUM(""Quantity"") FROM ""IBT1"" WHERE ""BatchNum"" = 'FL-R2'"));
                 Assert.Equal(9m, TestDatabase.Scalar(@"SELECT ""Quantity"" FROM ""OBTQ"" WHERE ""MdAbsEntry"" = 962001"));
             }
             finally { TestDatabase.Execute(@"DELETE FROM ""OUTB"" WHERE ""TableName"" = 'CT_PF_OMOR'"); }
+        }
+
+        /// A49 with bins: the same chain in a warehouse with bins (each item in one bin, which its step gives); while the stock the user picked
+        /// is taken from its bin by someone else, the ERP refuses the issue and the client gets its error; with the stock back, the post issues the
+        /// picked quantities from their bins (the interim save's bin rows taken as they are, not added again).
+        [Fact]
+        public void A49_APickOrderWithBinsIssuesFromTheBinsAndAnErpRefusalIsAnError()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"", ""BinActivat"") VALUES ('P44W', 'Production bins', 'Y');
+                INSERT INTO ""OBIN"" (""AbsEntry"", ""BinCode"", ""WhsCode"") VALUES (944101, 'P44W-S', 'P44W'), (944102, 'P44W-F', 'P44W');
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManBtchNum"") VALUES ('P44-SUGAR', 'Sugar', 'N'), ('P44-FLOUR', 'Flour', 'Y');
+                INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('P44-SUGAR', 'P44W', 12), ('P44-FLOUR', 'P44W', 20);
+                INSERT INTO ""OIBQ"" (""ItemCode"", ""BinAbs"", ""WhsCode"", ""OnHandQty"") VALUES ('P44-SUGAR', 944101, 'P44W', 12), ('P44-FLOUR', 944102, 'P44W', 20);
+                INSERT INTO ""OBTN"" (""AbsEntry"", ""ItemCode"", ""SysNumber"", ""DistNumber"") VALUES (944103, 'P44-FLOUR', 1, 'FL-P44');
+                INSERT INTO ""OBTQ"" (""ItemCode"", ""SysNumber"", ""WhsCode"", ""MdAbsEntry"", ""Quantity"") VALUES ('P44-FLOUR', 1, 'P44W', 944103, 20);
+                INSERT INTO ""OBBQ"" (""ItemCode"", ""SnBMDAbs"", ""BinAbs"", ""WhsCode"", ""OnHandQty"") VALUES ('P44-FLOUR', 944103, 944102, 'P44W', 20);
+                INSERT INTO ""@CT_PF_OMOR"" (""DocEntry"", ""DocNum"", ""U_Status"", ""U_ItemCode"", ""U_PlannedQty"", ""U_Warehouse"") VALUES (9441, 9441, 'RL', 'P44-SUGAR', 1, 'P44W');
+                INSERT INTO ""@CT_PF_MOR1"" (""DocEntry"", ""LineId"", ""U_LineNum"", ""U_ItemCode"", ""U_WhsCode"", ""U_PlannedQty"") VALUES (9441, 1, 0, 'P44-SUGAR', 'P44W', 5), (9441, 2, 1, 'P44-FLOUR', 'P44W', 5);
+                INSERT INTO ""@CT_PF_OPOR"" (""DocEntry"", ""DocNum"") VALUES (9442, 9442);
+                INSERT INTO ""@CT_PF_POR1"" (""DocEntry"", ""LineId"", ""U_LineNum"", ""U_BaseEntry"", ""U_BaseLineNo"", ""U_ItemCode"", ""U_PlannedQty"", ""U_SrcWhsCode"")
+                VALUES (9442, 1, 94421, 9441, 0, 'P44-SUGAR', 5, 'P44W'), (9442, 2, 94422, 9441, 1, 'P44-FLOUR', 5, 'P44W');
+                INSERT INTO ""ONNM"" (""ObjectCode"", ""DfltSeries"") VALUES ('60', 1), ('30', 1) ON CONFLICT DO NOTHING;
+                INSERT INTO ""OUTB"" (""TableName"") VALUES ('CT_PF_OMOR') ON CONFLICT DO NOTHING");
+            try
+            {
+                var doc = Picked(9442, ("P44-SUGAR", 4, null), ("P44-FLOUR", 3, "FL-P44"));
+                TestDatabase.Execute(@"UPDATE ""OIBQ"" SET ""OnHandQty"" = 2 WHERE ""ItemCode"" = 'P44-SUGAR'");
+                var refused = Post(doc);
+                Assert.Equal(HttpStatusCode.InternalServerError, refused.StatusCode);
+                Assert.Contains("negative inventory", refused.Content.ReadAsStringAsync().Result);
+                Assert.Equal(0L, TestDatabase.Scalar(@"SELECT COUNT(*) FROM ""IGE1"" WHERE ""ItemCode"" LIKE 'P44-%'"));
+
+                TestDatabase.Execute(@"UPDATE ""OIBQ"" SET ""OnHandQty"" = 12 WHERE ""ItemCode"" = 'P44-SUGAR'");
+                var posted = Post(doc);
+                Assert.True(posted.StatusCode == HttpStatusCode.Created, posted.Content.ReadAsStringAsync().Result);
+                Assert.Equal("P44-FLOUR 3;P44-SUGAR 4", TestDatabase.Scalar(@"SELECT STRING_AGG(""ItemCode"" || ' ' || CAST(""Quantity"" AS float8), ';' ORDER BY ""ItemCode"") FROM ""IGE1"" WHERE ""ItemCode"" LIKE 'P44-%'"));
+                Assert.Equal("P44-FLOUR 17;P44-SUGAR 8", TestDatabase.Scalar(@"SELECT STRING_AGG(""ItemCode"" || ' ' || CAST(""OnHand"" AS float8), ';' ORDER BY ""ItemCode"") FROM ""OITW"" WHERE ""WhsCode"" = 'P44W'"));
+                Assert.Equal("944101 P44-SUGAR 8;944102 P44-FLOUR 17", TestDatabase.Scalar(@"SELECT STRING_AGG(""BinAbs"" || ' ' || ""ItemCode"" || ' ' || CAST(""OnHandQty"" AS float8), ';' ORDER BY ""BinAbs"") FROM ""OIBQ"" WHERE ""WhsCode"" = 'P44W'"));
+                Assert.Equal(17m, TestDatabase.Scalar(@"SELECT ""OnHandQty"" FROM ""OBBQ"" WHERE ""SnBMDAbs"" = 944103"));
+            }
+            finally { TestDatabase.Execute(@"DELETE FROM ""OUTB"" WHERE ""TableName"" = 'CT_PF_OMOR'"); }
+        }
+
+        /// The pick order opened from its view by its number, each item scanned and its step given the typed quantity (and batch), saved by the
+        /// process workflow: the document it returns.
+        private static string Picked(int pickOrder, params (string Code, int Qty, string Batch)[] picks)
+        {
+            using (var client = ServiceHost.Client(ServiceHost.Register()))
+            {
+                string Send(string route, string body) => client.PutAsync(route, new StringContent(body, Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
+                JObject Parsed(string answer) { try { return JObject.Parse(answer); } catch { throw new Xunit.Sdk.XunitException(answer); } }
+                var doc = Parsed(client.GetAsync("api/workflows/PickOrderFromPickOrder?subMenuName=PFPickOrderSubMenu").Result.Content.ReadAsStringAsync().Result)["DataBinding"]["Object"];
+                doc = Parsed(Send("api/PickOrder/ScannerPickOrder", "{\"ScannerData\":{\"RawData\":\"" + pickOrder + "\"},\"BusinessItem\":" + doc + "}"));
+                foreach (var (code, qty, batch) in picks)
+                {
+                    var answer = Send("api/pickorders/scanner2", "{\"ScannerData\":{\"RawData\":\"" + code + "\"},\"BusinessItem\":" + doc + "}");
+                    var item = Parsed(answer)["DataBinding"]?["Object"] ?? throw new Xunit.Sdk.XunitException(answer);
+                    item["Header"].First(p => (string)p["Name"] == "Quantity")["Value"] = qty;
+                    if (batch != null) item["Header"].First(p => (string)p["Name"] == "DistNumber")["Value"] = batch;
+                    doc = Parsed(Send("api/pickorders/processworkflow", "{\"BusinessItems\":[" + doc + "," + item + "]}"));
+                }
+                return doc.ToString();
+            }
+        }
+
+        private static HttpResponseMessage Post(string doc)
+        {
+            using (var client = ServiceHost.Client(ServiceHost.Register()))
+                return client.PostAsync("api/PickOrders", new StringContent(doc, Encoding.UTF8, "application/json")).Result;
         }
 
         private static void PostPickOrder(string token)

@@ -284,12 +284,13 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
                                     }
 
                                     var bnAbs = bin.GetValue<int>("BinAbsEntry");
-                                    // Bin rows are matched on bin and picked row, so repeated
-                                    // batches add to one allocation.
+                                    // Bin rows are matched on bin and picked row; a batch saved
+                                    // again (e.g. after the process workflow's save) takes its bin
+                                    // quantity in its existing row, as its picked row does.
                                     var binaItem = pick.BinAllocations.FirstOrDefault(x => x.U_BinAbsEntry == bnAbs && x.U_SnAndBnLine == binRef);
                                     if (binaItem != null)
                                     {
-                                        binaItem.U_Quantity += qty;
+                                        binaItem.U_Quantity = qty;
                                     }
                                     else
                                     {
