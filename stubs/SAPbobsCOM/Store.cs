@@ -534,9 +534,12 @@ namespace SAPbobsCOM
             foreach (var line in DocLines(bo))
             {
                 int baseType = (int)Num(line, "BaseType");
-                // A receipt from production adds its quantity to the order's completed quantity.
+                // A receipt from production adds its quantity to the order's completed quantity, an issue for production to its component line's issued quantity.
                 if (baseType == 202 && bo.ObjectType == BoObjectTypes.oInventoryGenEntry)
                     Exec(c, @"UPDATE ""OWOR"" SET ""CmpltQty"" = COALESCE(""CmpltQty"", 0) + @q WHERE ""DocEntry"" = @e", ("q", (decimal)Num(line, "InvQty")), ("e", (int)Num(line, "BaseEntry")));
+                if (baseType == 202 && bo.ObjectType == BoObjectTypes.oInventoryGenExit)
+                    Exec(c, @"UPDATE ""WOR1"" SET ""IssuedQty"" = COALESCE(""IssuedQty"", 0) + @q WHERE ""DocEntry"" = @e AND ""LineNum"" = @l",
+                        ("q", (decimal)Num(line, "InvQty")), ("e", (int)Num(line, "BaseEntry")), ("l", (int)Num(line, "BaseLine")));
                 if (baseType <= 0 || !DocTables.TryGetValue(baseType, out var head) || Num(line, "BaseEntry") <= 0)
                     continue;
                 string lines = head.Substring(1) + "1";

@@ -124,6 +124,8 @@ namespace Backend.Tests
             var issued = Send(HttpMethod.Post, "api/productionorders", order.ToString());
             Assert.True(issued.StatusCode == HttpStatusCode.Created, issued.Content.ReadAsStringAsync().Result);
             Assert.Equal("GI-PO-C1|2.000000|9701|0|202|GI1", TestDatabase.Scalar(@"SELECT string_agg(""ItemCode"" || '|' || ""Quantity"" || '|' || ""BaseEntry"" || '|' || ""BaseLine"" || '|' || ""BaseType"" || '|' || ""WhsCode"", ',') FROM ""IGE1"" WHERE ""BaseEntry"" = 9701"));
+            // The ERP counts the issue into the component line's issued quantity (1 before).
+            Assert.Equal(3m, TestDatabase.Scalar(@"SELECT ""IssuedQty"" FROM ""WOR1"" WHERE ""DocEntry"" = 9701 AND ""LineNum"" = 0"));
         }
 
         [Fact]
