@@ -16,32 +16,35 @@ namespace Backend.Tests
         /// One registered connection for the class: the test company allows few connections.
         private static readonly Lazy<string> Token = new Lazy<string>(ServiceHost.Register);
 
+        /// D2 on the company the project's schema makes: its CT_WMS_BatchGenerator gives a new number each call; a configured procedure
+        /// is called instead, and one that gives no number leaves the date.
         [Fact]
         public void GenerateTakesTheBatchFromThePluginsProcedureTheConfiguredOneElseTheDate()
         {
             var client = ServiceHost.Client(Token.Value);
-            TestDatabase.Execute(@"CREATE OR REPLACE PROCEDURE ""CT_WMS_BatchGenerator""(INOUT ""Batch"" text DEFAULT NULL) LANGUAGE plpgsql AS $$ BEGIN ""Batch"" := 'A15-STD'; END $$;
-                CREATE OR REPLACE PROCEDURE ""A15_Generator""(INOUT ""Batch"" text DEFAULT NULL) LANGUAGE plpgsql AS $$ BEGIN ""Batch"" := 'A15-OWN'; END $$;");
-            var item = Put(client, "api/BatchNumbers/Generate", Header(("ItemCode", "A15-I"), ("DistNumber", "")));
-            Assert.Equal(new[] { "A15-STD", "A15-STD" }, new[] { "BatchNumber", "DistNumber" }.Select(n => (string)item["Header"].First(p => (string)p["Name"] == n)["Value"]));
+            string Generated() => (string)Put(client, "api/BatchNumbers/Generate", Header(("ItemCode", "A15-I"), ("DistNumber", "")))["Header"].First(p => (string)p["Name"] == "DistNumber")["Value"];
+            var first = Generated();
+            Assert.Matches("^[0-9]+$", first);
+            Assert.NotEqual(first, Generated());
 
-            TestDatabase.Execute(@"INSERT INTO ""@CT_WMS_OCCT"" (""Code"", ""Name"", ""U_Value"") VALUES ('BatchGeneratorSP', 'BatchGeneratorSP', 'A15_Generator')");
+            TestDatabase.Execute(@"CREATE OR REPLACE PROCEDURE ""A15_Generator""(INOUT ""Batch"" text DEFAULT NULL) LANGUAGE plpgsql AS $$ BEGIN ""Batch"" := 'A15-OWN'; END $$;
+                INSERT INTO ""@CT_WMS_OCCT"" (""Code"", ""Name"", ""U_Value"") VALUES ('BatchGeneratorSP', 'BatchGeneratorSP', 'A15_Generator')");
             var connection = CylaLia.Connection.ConnectionManager.Manager.GetConnection(client.DefaultRequestHeaders.GetValues("token").First());
             CylaLia.Base.CustomConfig.CustomConfigurationManager.RemoveCustomConfigurationReader(connection);
             try
             {
-                item = Put(client, "api/BatchNumbers/Generate", Header(("ItemCode", "A15-I")));
+                var item = Put(client, "api/BatchNumbers/Generate", Header(("ItemCode", "A15-I")));
                 Assert.Equal("A15-OWN", (string)item["Header"].First(p => (string)p["Name"] == "BatchNumber")["Value"]);
+                // A procedure that gives no number leaves the date.
+                TestDatabase.Execute(@"CREATE OR REPLACE PROCEDURE ""A15_Generator""(INOUT ""Batch"" text DEFAULT NULL) LANGUAGE plpgsql AS $$ BEGIN ""Batch"" := NULL; END $$;");
+                item = Put(client, "api/BatchNumbers/Generate", Header(("ItemCode", "A15-I")));
+                Assert.Equal(System.DateTime.Now.ToString("yyyy-MM-dd"), (string)item["Header"].First(p => (string)p["Name"] == "BatchNumber")["Value"]);
             }
             finally
             {
                 TestDatabase.Execute(@"DELETE FROM ""@CT_WMS_OCCT"" WHERE ""Code"" = 'BatchGeneratorSP'");
                 CylaLia.Base.CustomConfig.CustomConfigurationManager.RemoveCustomConfigurationReader(connection);
             }
-            // A procedure that gives no number leaves the date.
-            TestDatabase.Execute(@"CREATE OR REPLACE PROCEDURE ""CT_WMS_BatchGenerator""(INOUT ""Batch"" text DEFAULT NULL) LANGUAGE plpgsql AS $$ BEGIN ""Batch"" := NULL; END $$;");
-            item = Put(client, "api/BatchNumbers/Generate", Header(("ItemCode", "A15-I")));
-            Assert.Equal(System.DateTime.Now.ToString("yyyy-MM-dd"), (string)item["Header"].First(p => (string)p["Name"] == "BatchNumber")["Value"]);
         }
 
         [Fact]

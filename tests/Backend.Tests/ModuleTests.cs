@@ -21,13 +21,15 @@ namespace Backend.Tests
         }
 
         /// D2 (batch numbers) runs through A15's route in BatchNumberTests.
+        /// On the company the project's schema makes, its CT_WMS_SerialGenerator gives a new number each call.
         [Fact]
         public void SerialNumberComesFromTheStoredProcedure()
         {
             var generator = Generator();
-            TestDatabase.Execute(@"CREATE OR REPLACE PROCEDURE ""CT_WMS_SerialGenerator""(INOUT ""Serial"" text DEFAULT NULL) LANGUAGE plpgsql AS $$ BEGIN ""Serial"" := 'SN-001'; END $$;");
             generator.Connection = TestDatabase.OpenConnection();
-            Assert.Equal("SN-001", generator.GenerateSerialNumber("A1"));
+            var first = generator.GenerateSerialNumber("A1");
+            Assert.Matches("^[0-9]+$", first);
+            Assert.NotEqual(first, generator.GenerateSerialNumber("A1"));
         }
     }
 }
