@@ -111,7 +111,6 @@ CREATE OR REPLACE FUNCTION "CT_WMS_RequestFromMorPF"(integer) RETURNS TABLE ("It
     FROM "@CT_PF_MOR1" L JOIN "OITM" I ON I."ItemCode" = L."U_ItemCode"
     WHERE L."DocEntry" = $1 AND NOT EXISTS (SELECT 1 FROM "WTQ1" R WHERE R."U_DocEntry" = $1 AND R."U_LineNum" = L."U_LineNum")
     ORDER BY L."U_LineNum" $$;
--- gen
 -- The batch and serial number generators (004's CylaLiaGenerator, called as CALL "..." without arguments; its number is the one value
 -- the call gives, so PostgreSQL has them as procedures with one INOUT parameter): each call gives the next number of its own sequence.
 CREATE SEQUENCE IF NOT EXISTS "CT_WMS_BatchNumber";
