@@ -63,7 +63,7 @@ namespace Backend.Tests
                 .Select(line => string.Join(" ", names.Select(n => (string)line.First(p => (string)p["Name"] == n)["Value"]))).OrderBy(r => r).ToArray();
             // The order's registers, each as its status and number of lines.
             string Registers() => (string)TestDatabase.Scalar(@"SELECT string_agg(T0.""U_Status"" || (SELECT COUNT(*) FROM ""@CT_WMS_IRG1"" T1 WHERE T1.""Code"" = T0.""Code""), ',') FROM ""@CT_WMS_OIRG"" T0 WHERE T0.""U_TrgDocEnt"" = 970002 AND T0.""U_TrgDocType"" = -6");
-            string[] pallet = { "SUCode", "ItemCode", "Quantity", "FullBoxesQty", "PackInstruction", "BoxType" };
+            string[] pallet = { "SUCode", "ItemCode", "DistNumber", "FirstLocation", "Quantity", "FullBoxesQty", "PackInstruction", "BoxType" };
 
             // 60 tiles, 40 a pallet (8 boxes of 5), from the older batch first and a new pallet where a batch runs out; 12 grout make 3 boxes, the last of 2.
             string packed = Opened();

@@ -74,7 +74,8 @@ namespace CylaLia.Base.SU
 
         public bool SUExists(string suCode) => Load(suCode) != null;
 
-        /// The storage unit with its content (Childs[0]) and, when withSubSUs, the units inside it (LicensePlates);
+        /// The storage unit with its content (Childs[0]: a line per item and UoM, its batch/serial rows as sub lines, the line's DistNumber
+        /// while they all hold one) and, when withSubSUs, the units inside it (LicensePlates);
         /// null when no unit has that code, or when onlyOpen and the unit is closed.
         public LicensePlate GetSU(string suCode, bool withSubSUs = true, bool onlyOpen = false)
         {
@@ -108,7 +109,7 @@ namespace CylaLia.Base.SU
                 if (line == null)
                 {
                     line = new SubBusinessItemContainer();
-                    foreach (var c in new[] { "ItemCode", "ItemType", "ManageType", "UoM", "Highlighted" }) line[c] = r[c];
+                    foreach (var c in new[] { "ItemCode", "ItemType", "ManageType", "UoM", "Highlighted", "DistNumber" }) line[c] = r[c];
                     line["ItemName"] = Connection.ExecuteScalar<string>("SELECT \"ItemName\" FROM \"OITM\" WHERE \"ItemCode\" = @p0", WMSConnection.Args(r.GetValue<string>("ItemCode")));
                     line["Quantity"] = 0d;
                     line["WhsCode"] = su["WhsCode"];
@@ -116,6 +117,7 @@ namespace CylaLia.Base.SU
                     content.Properties.Add(line);
                 }
                 line["Quantity"] = line.GetValue<double>("Quantity") + r.GetValue<double>("Quantity");
+                if (line.GetValue<string>("DistNumber") != r.GetValue<string>("DistNumber")) line.Properties.RemoveAll(p => p.Name == "DistNumber");
                 r["WMSLineNum"] = line["WMSLineNum"];
                 r["BinAbs"] = su["BinAbs"];
                 r["SUCode"] = su["SUCode"];
