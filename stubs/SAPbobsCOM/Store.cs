@@ -344,7 +344,8 @@ namespace SAPbobsCOM
             Write(bo, table, key);
             if (isDoc && StockMoving(bo))
                 MoveStock(bo);
-            if (isDoc)
+            // A draft leaves its base document's lines open.
+            if (isDoc && table != "ODRF")
                 CloseBaseLines(bo);
             c.NewKey = Convert.ToString(v[key], CultureInfo.InvariantCulture);
             c.NewType = bo.ObjectType == BoObjectTypes.oStockTransferDraft ? "112" : ((int)bo.ObjectType).ToString(CultureInfo.InvariantCulture);

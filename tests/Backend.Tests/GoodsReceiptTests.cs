@@ -383,6 +383,9 @@ namespace Backend.Tests
                     doc = JObject.Parse(answer = Send("api/Return/ProcessWorkflow", "{\"BusinessItems\":[" + doc + "," + item + "]}"));
                     Assert.True(doc["Childs"] != null, answer);
                 }
+                // A52: saved as a draft of a return (16) first, which leaves the delivery's lines open.
+                var draft = client.PostAsync("api/drafts/16", new StringContent(doc.ToString(), Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
+                Assert.Contains("Draft Document successfully created", draft);
                 var posted = client.PostAsync("api/Return", new StringContent(doc.ToString(), Encoding.UTF8, "application/json")).Result;
                 Assert.True(posted.StatusCode == HttpStatusCode.Created, posted.Content.ReadAsStringAsync().Result);
             }
@@ -390,7 +393,7 @@ namespace Backend.Tests
             Assert.Equal(4m, System.Convert.ToDecimal(TestDatabase.Scalar(@"SELECT ""Quantity"" FROM ""OBTQ"" WHERE ""MdAbsEntry"" = 990101 AND ""WhsCode"" = 'R2RW'")));
         }
 
-        /// A37: a scanned item of a delivery line (no batches) opens its return item, which takes its quantity onto the line, as does an item a new return takes without a delivery; an unknown code is refused.
+        /// A37: a scanned item of a delivery line (no batches) opens its return item, which takes its quantity onto the line, as does an item a new return takes without a delivery (from its view, saved as a draft); an unknown code is refused.
         [Fact]
         public void A37_AScannedItemOpensItsReturnItem()
         {
@@ -411,7 +414,15 @@ namespace Backend.Tests
                 item["Header"].First(p => (string)p["Name"] == "Quantity")["Value"] = 2;
                 var taken = Lines(client.PutAsync("api/Return/ProcessWorkflow", new StringContent("{\"BusinessItems\":[" + delivery + "," + item + "]}", Encoding.UTF8, "application/json")).Result);
                 Assert.Equal("2", Value(taken.Single(l => Value(l, "ItemCode") == "RT9891B"), "Quantity"));
-                Assert.Equal(new[] { "RT9891A", "None", "0" }, Taken(Scan("RT9891A", header)));
+                // A52: a new return from its view (customer and warehouse chosen), the item taken with 1, saved as a draft of a return (16).
+                var view = JObject.Parse(client.GetAsync("api/workflows/NewReturnFromDelivery?subMenuName=ReturnDeliverySubMenu").Result.Content.ReadAsStringAsync().Result)["DataBinding"]["Object"];
+                foreach (var (name, value) in new[] { ("WhsCode", "RT01"), ("CardCode", "C-RT91") }) ((JArray)view["Header"]).Add(JObject.FromObject(new { Name = name, Value = value }));
+                scanned = Scan("RT9891A", view.ToString());
+                Assert.Equal(new[] { "RT9891A", "None", "0" }, Taken(scanned));
+                item = JObject.Parse(scanned)["DataBinding"]["Object"];
+                item["Header"].First(p => (string)p["Name"] == "Quantity")["Value"] = 1;
+                var doc = client.PutAsync("api/Return/ProcessWorkflow", new StringContent("{\"BusinessItems\":[" + view + "," + item + "]}", Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
+                Assert.Contains("Draft Document successfully created", client.PostAsync("api/drafts/16", new StringContent(doc, Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
                 Assert.Contains("Invalid barcode", Scan("RT-NONE", delivery));
             }
         }
