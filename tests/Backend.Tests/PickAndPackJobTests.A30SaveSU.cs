@@ -56,8 +56,16 @@ namespace Backend.Tests
             list = PickPlainAndBatch(client, list, "P30-BOLT", "P30-LOT");
             Assert.Equal("W30B: P30-BOLT 5,P30-LOT P30-LOT-A1 7", TestDatabase.Scalar(@"SELECT MIN(T0.""U_WhsCode"") || ': ' || string_agg(T1.""U_ItemCode"" || COALESCE(' ' || NULLIF(T1.""U_DistNumber"", ''), '') || ' ' || T1.""U_Quantity""::int, ',' ORDER BY T1.""LineId"")
                 FROM ""@CT_WMS_OSTU"" T0 JOIN ""@CT_WMS_STU1"" T1 ON T1.""Code"" = T0.""Code"" WHERE T0.""U_Code"" = 'P30-SU1'"));
+            string Picked() => (string)TestDatabase.Scalar(@"SELECT string_agg(""PickQtty""::int::text, ',' ORDER BY ""PickEntry"") FROM ""PKL1"" WHERE ""AbsEntry"" = 93011");
             Sent(client, HttpMethod.Post, "api/PickAndPack", "{\"BusinessItems\":[" + list + "]}");
-            Assert.Equal("5,7", TestDatabase.Scalar(@"SELECT string_agg(""PickQtty""::int::text, ',' ORDER BY ""PickEntry"") FROM ""PKL1"" WHERE ""AbsEntry"" = 93011"));
+            Assert.Equal("5,7", Picked());
+
+            // Reopened, each line reads what is picked (what went into the unit once) and the unit holds each line's content; posted as reopened, the list keeps it.
+            list = Sent(client, HttpMethod.Put, "api/pickandpack/picklists/details/93011", Header(("TransactionWMS", (int)CylaLia.Tools.Documents.TransactionWMS.PickAndPack)));
+            var reopened = JObject.Parse(list);
+            Assert.Equal(new[] { "1", "5/12", "7/7" }, reopened.SelectTokens("Childs[0].Properties[*].Properties[?(@.Name=='DisplayQty')].Value").Select(v => (string)v).OrderBy(v => v));
+            Sent(client, HttpMethod.Post, "api/PickAndPack", "{\"BusinessItems\":[" + list + "]}");
+            Assert.Equal("5,7", Picked());
         }
     }
 }

@@ -113,7 +113,9 @@ namespace CylaLia.WMS.API.Services.PickAndPack
             BatchNumber = delta.BatchNumber,
             SerialNumber = delta.SerialNumber,
             AbsEntry = delta.AbsEntry,
-            BinAbs = delta.BinAbs,
+            // What is packed into a new unit from no bin takes BinAbs -1, as the pick list's sub lines without a bin have it
+            // (FillLineDetails), so the pick-and-pack updater takes the packed quantity off the sub line it was picked on.
+            BinAbs = type == SuActionType.InsertToNewSU && delta.BinAbs <= 0 ? -1 : delta.BinAbs,
             WhsCode = delta.WhsCode,
             QuantityBaseUnit = delta.DeltaQuantityBaseUnit
         };
