@@ -64,6 +64,7 @@ namespace Backend.Tests
             list = Sent(client, HttpMethod.Put, "api/pickandpack/picklists/details/93011", Header(("TransactionWMS", (int)CylaLia.Tools.Documents.TransactionWMS.PickAndPack)));
             var reopened = JObject.Parse(list);
             Assert.Equal(new[] { "1", "5/12", "7/7" }, reopened.SelectTokens("Childs[0].Properties[*].Properties[?(@.Name=='DisplayQty')].Value").Select(v => (string)v).OrderBy(v => v));
+            Assert.Equal(new[] { 5d, 7d }, reopened.SelectTokens("LicensePlates[0].Childs[0].Properties[*].Properties[?(@.Name=='Quantity')].Value").Select(v => (double)v));
             Sent(client, HttpMethod.Post, "api/PickAndPack", "{\"BusinessItems\":[" + list + "]}");
             Assert.Equal("5,7", Picked());
         }

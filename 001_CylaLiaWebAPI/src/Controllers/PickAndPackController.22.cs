@@ -321,6 +321,10 @@ WHERE
             // the list object.
             lines.Properties.Clear();
             lines.Properties.AddRange(tmpSchema);
+            // Each line takes its place as its WMSLineNum, as the answer numbers the lines, before the storage units
+            // below are put on the lines by it (each line's content in the unit under its own line).
+            for (int wmsLineNum = 0; wmsLineNum < lines.Properties.Count; wmsLineNum++)
+                lines.Properties[wmsLineNum]["WMSLineNum"] = wmsLineNum;
 
 
             value.Childs.Clear();
