@@ -459,13 +459,13 @@ namespace SAPbobsCOM
             foreach (var line in bo.R.Kids.TryGetValue("Lines", out var l) ? ((Lines)l).All.Where(r => !r.IsEmpty && (int)Num(r, "BaseType") == 202 && string.IsNullOrEmpty(Str(r, "ItemCode"))) : Enumerable.Empty<Row>())
             {
                 var order = Num(line, "BaseLine") >= 0 && bo.ObjectType != BoObjectTypes.oInventoryGenEntry
-                    ? Read(c, @"SELECT ""ItemCode"", ""wareHouse"" AS ""Warehouse"" FROM ""WOR1"" WHERE ""DocEntry"" = @e AND ""LineNum"" = @l", ("e", (int)Num(line, "BaseEntry")), ("l", (int)Num(line, "BaseLine"))).FirstOrDefault()
-                    : Read(c, @"SELECT ""ItemCode"", ""Warehouse"" FROM ""OWOR"" WHERE ""DocEntry"" = @e", ("e", (int)Num(line, "BaseEntry"))).FirstOrDefault();
+                    ? BaseLineItem(c, 202, (int)Num(line, "BaseEntry"), (int)Num(line, "BaseLine"))
+                    : Read(c, @"SELECT ""ItemCode"", ""Warehouse"" AS ""WhsCode"" FROM ""OWOR"" WHERE ""DocEntry"" = @e", ("e", (int)Num(line, "BaseEntry"))).FirstOrDefault();
                 if (order == null)
                     throw new StoreException(-2028, $"Base document not found (202, {(int)Num(line, "BaseEntry")})");
                 line.V["ItemCode"] = order["ItemCode"];
                 if (string.IsNullOrEmpty(Str(line, "WhsCode")))
-                    line.V["WhsCode"] = order["Warehouse"];
+                    line.V["WhsCode"] = order["WhsCode"];
             }
             foreach (var line in DocLines(bo))
             {
@@ -515,17 +515,20 @@ namespace SAPbobsCOM
                     line.V["RelQtty"] = Num(was, "RelQtty") - (Num(line, "PickQtty") - Num(was, "PickQtty"));
                 if (line.V.ContainsKey("PickQtty"))
                     line.V["PickStatus"] = Num(line, "PickQtty") <= 0 ? "R" : Num(line, "RelQtty") > 0 ? "P" : "Y";
-                int baseType = (int)Num(line, "BaseObject");
-                var order = baseType == 202
-                    ? Read(c, @"SELECT ""ItemCode"", ""wareHouse"" AS ""WhsCode"" FROM ""WOR1"" WHERE ""DocEntry"" = @e AND ""LineNum"" = @l", ("e", (int)Num(line, "OrderEntry")), ("l", (int)Num(line, "OrderLine"))).FirstOrDefault()
-                    : DocTables.TryGetValue(baseType, out var head)
-                        ? Read(c, $@"SELECT ""ItemCode"", ""WhsCode"" FROM {Q(head.Substring(1) + "1")} WHERE ""DocEntry"" = @e AND ""LineNum"" = @l", ("e", (int)Num(line, "OrderEntry")), ("l", (int)Num(line, "OrderLine"))).FirstOrDefault()
-                        : null;
+                var order = BaseLineItem(c, (int)Num(line, "BaseObject"), (int)Num(line, "OrderEntry"), (int)Num(line, "OrderLine"));
                 if (order != null)
                     foreach (var k in new[] { "ItemCode", "WhsCode" })
                         line.V[k] = order[k];
             }
         }
+
+        /// <summary>The item and warehouse (ItemCode, WhsCode) of a base document's line: a production order's component (202) or a document line; null when there is none.</summary>
+        private static Dictionary<string, object> BaseLineItem(Company c, int baseType, int entry, int lineNum) =>
+            baseType == 202
+                ? Read(c, @"SELECT ""ItemCode"", ""wareHouse"" AS ""WhsCode"" FROM ""WOR1"" WHERE ""DocEntry"" = @e AND ""LineNum"" = @l", ("e", entry), ("l", lineNum)).FirstOrDefault()
+                : DocTables.TryGetValue(baseType, out var head)
+                    ? Read(c, $@"SELECT ""ItemCode"", ""WhsCode"" FROM {Q(head.Substring(1) + "1")} WHERE ""DocEntry"" = @e AND ""LineNum"" = @l", ("e", entry), ("l", lineNum)).FirstOrDefault()
+                    : null;
 
         /// <summary>Logs the batches and serial numbers picked on a pick list's lines (OITL/ITL1 of its object type 156: their picked quantity, no stock moved), in place of its earlier log.</summary>
         private static void LogPicked(BusinessObject bo)
