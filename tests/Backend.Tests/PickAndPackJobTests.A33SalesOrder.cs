@@ -56,13 +56,12 @@ namespace Backend.Tests
                 INSERT INTO ""@CT_WMS_PKI1"" (""Code"", ""U_Count"", ""U_ContainerId"") VALUES ('PG-PI-8x5', 1, 'PG-PAL'), ('PG-PI-8x5', 8, 'PG-BOX'), ('PG-PI-8x5', 5, '');");
             var client = ServiceHost.Client(ServiceHost.Register());
             var view = JObject.Parse(Sent(client, HttpMethod.Get, "api/packaging/workflow/salesorder", "{}"))["DataBinding"]["Object"].ToObject<BusinessItem>();
-            view["DocEntry"] = 970002;
             string Opened() => Sent(client, HttpMethod.Put, "api/packaging/salesorder/970002", JsonConvert.SerializeObject(view));
             // The answered rows, each as the named values.
             string[] Rows(string json, params string[] names) => JObject.Parse(json).SelectTokens("Childs[0].Properties[*].Properties")
                 .Select(line => string.Join(" ", names.Select(n => (string)line.First(p => (string)p["Name"] == n)["Value"]))).OrderBy(r => r).ToArray();
             // The order's registers, each as its status and number of lines.
-            string Registers() => (string)TestDatabase.Scalar(@"SELECT string_agg(T0.""U_Status"" || (SELECT COUNT(*) FROM ""@CT_WMS_IRG1"" T1 WHERE T1.""Code"" = T0.""Code""), ',') FROM ""@CT_WMS_OIRG"" T0 WHERE T0.""U_TrgDocEnt"" = 970002 AND T0.""U_TrgDocType"" = -6");
+            string Registers() => TestDatabase.Scalar(@"SELECT string_agg(T0.""U_Status"" || (SELECT COUNT(*) FROM ""@CT_WMS_IRG1"" T1 WHERE T1.""Code"" = T0.""Code""), ',') FROM ""@CT_WMS_OIRG"" T0 WHERE T0.""U_TrgDocEnt"" = 970002 AND T0.""U_TrgDocType"" = -6") as string;
             string[] pallet = { "SUCode", "ItemCode", "DistNumber", "FirstLocation", "Quantity", "FullBoxesQty", "PackInstruction", "BoxType" };
 
             // 60 tiles, 40 a pallet (8 boxes of 5), from the older batch first and a new pallet where a batch runs out; 12 grout make 3 boxes, the last of 2.
@@ -72,10 +71,12 @@ namespace Backend.Tests
             Assert.Equal("O PG-PI-8x5 2 0,O PG-PI-8x5 2 0,O PG-PI-8x5 3 2,O PG-PI-8x5 8 0", TestDatabase.Scalar($@"SELECT string_agg(""U_Status"" || ' ' || ""U_Attr1"" || ' ' || ""U_Attr2"" || ' ' || ""U_Attr3"", ',' ORDER BY ""U_Attr2"", ""U_Attr3"") FROM ""@CT_WMS_OSTU"" WHERE ""U_Code"" IN ({suCodes})"));
 
             // The first opening has put the pallets on the order's register; savelist keeps it the one open register.
+            Assert.Equal("O4", Registers());
             Sent(client, HttpMethod.Put, "api/packaging/savelist", packed);
             Assert.Equal("O4", Registers());
             string reopened = Opened();
             Assert.Equal(Rows(packed, pallet), Rows(reopened, pallet));
+            Assert.Equal(4L, TestDatabase.Scalar(@"SELECT COUNT(*) FROM ""@CT_WMS_OSTU"" WHERE ""U_Attr1"" = 'PG-PI-8x5'"));
 
             // Saved again from the reopened order: the order's register gets its lines anew and stays the one open register.
             Sent(client, HttpMethod.Put, "api/packaging/savelist", reopened);

@@ -46,6 +46,7 @@ namespace CylaLia.WebAPI.Controllers
             string cardCode = singleSO.Header["CardCode"];
             string shipTo = singleSO.Header["ShipToCode"];
             value["CardCode"] = cardCode;
+            value["DocEntry"] = docEntry;
             var irMgr = new CylaLia.Base.SU.IRManager(conn);
             var suMgr = new CylaLia.Base.SU.SUManager(Connection);
             int palleteNum = 1;
