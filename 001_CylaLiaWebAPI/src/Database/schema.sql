@@ -119,3 +119,5 @@ CREATE OR REPLACE PROCEDURE "CT_WMS_BatchGenerator"(INOUT "BatchNumber" text DEF
     SELECT nextval('"CT_WMS_BatchNumber"')::text $$;
 CREATE OR REPLACE PROCEDURE "CT_WMS_SerialGenerator"(INOUT "SerialNumber" text DEFAULT NULL) LANGUAGE sql AS $$
     SELECT nextval('"CT_WMS_SerialNumber"')::text $$;
+-- The serials of the storage units' SSCCs (SSCCTools.GenerateSSCC): each call takes the next one, moved on past the highest stored.
+CREATE SEQUENCE IF NOT EXISTS "CT_WMS_SSCCSerial";
