@@ -75,6 +75,29 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void A61_ASerialInStockInAWarehouseWithoutBinsIsTakenOntoItsOrderLine()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"", ""BinActivat"") VALUES ('SG53', 'SG53', 'N') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManSerNum"", ""CodeBars"") VALUES ('SG53-S', 'Serial item', 'Y', '09990000961531') ON CONFLICT DO NOTHING;
+                DELETE FROM ""OSRQ"" WHERE ""MdAbsEntry"" = 961531; DELETE FROM ""OSRN"" WHERE ""AbsEntry"" = 961531; DELETE FROM ""RDR1"" WHERE ""DocEntry"" = 96153; DELETE FROM ""ORDR"" WHERE ""DocEntry"" = 96153;
+                INSERT INTO ""OSRN"" (""AbsEntry"", ""ItemCode"", ""SysNumber"", ""DistNumber"") VALUES (961531, 'SG53-S', 1, 'SG53-SN1');
+                INSERT INTO ""OSRQ"" (""ItemCode"", ""SysNumber"", ""WhsCode"", ""MdAbsEntry"", ""Quantity"") VALUES ('SG53-S', 1, 'SG53', 961531, 1);
+                INSERT INTO ""ORDR"" (""DocEntry"", ""DocNum"", ""ObjType"", ""CardCode"") VALUES (96153, 96153, 17, 'SG53-C');
+                INSERT INTO ""RDR1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""Quantity"", ""OpenInvQty"", ""WhsCode"", ""BaseCard"") VALUES (96153, 0, 'SG53-S', 1, 1, 'SG53', 'SG53-C');");
+            var doc = new BusinessItem { WorkflowID = "SG53-WF" };
+            doc["TransactionWMS"] = (int)TransactionWMS.SUPicking; doc["WhsCode"] = "SG53"; doc["DocEntry"] = 96153; doc["BaseDocType"] = "SUPickAndPack";
+            using (var client = ServiceHost.Client(TokenWithDecoder()))
+            {
+                var shown = Put(client, "api/supickandpack/basedocumentdetails/1?ordersIds=96153;x", JsonConvert.SerializeObject(doc)).Content.ReadAsStringAsync().Result;
+                var scan = Put(client, "api/supickandpack/scanner/docdetails?biUid=SG53-WF", "{\"ScannerData\":{\"RawData\":" + JsonConvert.SerializeObject("]C10109990000961531\u001d21SG53-SN1") + "},\"BusinessItem\":" + shown + "}");
+                string scanned = scan.Content.ReadAsStringAsync().Result;
+                Assert.True(HttpStatusCode.OK == scan.StatusCode, scanned);
+                // The scanned serial (item barcode and serial) is taken onto the order's line.
+                Assert.Equal("SG53-SN1", Prop(JObject.Parse(scanned).SelectToken("Childs[0].Properties[0].SubLines[0]"), "DistNumber"));
+            }
+        }
+
+        [Fact]
         public void A62_ABatchPickedFromAUnitIsCheckedOnItsPickOrderLine()
         {
             TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('SG62', 'SG62') ON CONFLICT DO NOTHING;

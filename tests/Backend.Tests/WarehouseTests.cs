@@ -122,6 +122,9 @@ namespace Backend.Tests
             }
             Assert.Equal("A12-BB|A12A|912001", Location("A12A-01"));
             Assert.Equal("A12-BB|A12B|0", Location("A12B"));
+            // A warehouse with bins that the details' list holds (in its bin) is taken as the warehouse.
+            Assert.Contains("A12A", Column(Put(client, "api/whsinfo/GetItemInfoLocationsListWithQty", details, out _), "WhsCode"));
+            Assert.Equal("A12-BB|A12A|0", Location("A12A"));
             // A location the item's list does not hold is refused, not redirected.
             var unknown = LocationScan("A12-LOST");
             Assert.Contains("Invalid Location Code", unknown.ReasonPhrase + unknown.Content.ReadAsStringAsync().Result);

@@ -33,7 +33,8 @@ namespace CylaLia.Base.CustomQuery
             IsCustomQuery(connection, documentType, queryType) ? CustomQueryConfigReader.Manager.ReadValueSQL(connection, documentType, queryType) : QueryResourceManager.GetResource(queryType.ToString());
 
         /// Whether the scanned value (@ScannerValue) is in the bind field of one of the rows of the query GetQuery lists (custom or own); a row without a value there
-        /// (a warehouse without bins in WarehousesInfo) is read in its first column. Where the service has no own query of that type every value passes.
+        /// (a warehouse without bins in WarehousesInfo) is read in its first column, a WarehousesInfo row in both (its warehouse's code passes as well as its bin's).
+        /// Where the service has no own query of that type every value passes.
         public bool ValidScannerValue(string value, WMSConnection connection, HttpRequestMessage request, TransactionWMS documentType, QueryTypeEnum queryType, object header = null,
             object lines = null, object line = null, BusinessProperties userFields = null, bool isList = false)
         {
@@ -46,6 +47,7 @@ namespace CylaLia.Base.CustomQuery
                 var bound = Convert.ToString((object)row.Header.GetProperty(bindField)?.Value);
                 if (string.IsNullOrEmpty(bound)) bound = Convert.ToString((object)row.Header.FirstOrDefault()?.Value);
                 if (string.Equals(bound, value, StringComparison.OrdinalIgnoreCase)) return true;
+                if (queryType == QueryTypeEnum.WarehousesInfo && string.Equals(Convert.ToString((object)row.Header.FirstOrDefault()?.Value), value, StringComparison.OrdinalIgnoreCase)) return true;
             }
             return false;
         }
