@@ -204,14 +204,16 @@ namespace Backend.Tests
         {
             Stock("MR-LEG", "MRS", "MRP", 30);
             Stock("MR-TOP", "MRS", "MRP", 30);
+            Stock("MR-BOLT", "MRS", "MRP", 30);
             TestDatabase.Execute(@"DELETE FROM ""OWOR"" WHERE ""DocEntry"" = 8101; DELETE FROM ""WOR1"" WHERE ""DocEntry"" = 8101;
-                DELETE FROM ""@CT_PF_OMOR"" WHERE ""DocEntry"" = 8101; DELETE FROM ""@CT_PF_MOR1"" WHERE ""DocEntry"" = 8101;
+                DELETE FROM ""@CT_PF_OMOR"" WHERE ""DocEntry"" IN (8101, 8102, 8103); DELETE FROM ""@CT_PF_MOR1"" WHERE ""DocEntry"" IN (8101, 8102);
                 INSERT INTO ""OWOR"" (""DocEntry"", ""DocNum"", ""Status"", ""ItemCode"", ""PlannedQty"") VALUES (8101, 8101, 'R', 'MR-TABLE', 5);
                 INSERT INTO ""WOR1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""PlannedQty"", ""wareHouse"") VALUES (8101, 0, 'MR-LEG', 20, 'MRP'), (8101, 1, 'MR-TOP', 5, 'MRP');
-                INSERT INTO ""@CT_PF_OMOR"" (""DocEntry"", ""DocNum"", ""U_Status"", ""U_ItemCode"", ""U_PlannedQty"") VALUES (8101, 8101, 'RL', 'MR-TABLE', 5);
-                INSERT INTO ""@CT_PF_MOR1"" (""DocEntry"", ""LineId"", ""U_LineNum"", ""U_ItemCode"", ""U_WhsCode"", ""U_PlannedQty"") VALUES (8101, 1, 0, 'MR-LEG', 'MRP', 20), (8101, 2, 1, 'MR-TOP', 'MRP', 5);");
-            // Posts a request from the order's lines and scans the order again (its answer returned).
-            string RequestFromOrder()
+                INSERT INTO ""@CT_PF_OMOR"" (""DocEntry"", ""DocNum"", ""U_Status"", ""U_ItemCode"", ""U_PlannedQty"") VALUES (8101, 8101, 'RL', 'MR-TABLE', 5), (8102, 8102, 'RL', 'MR-TABLE', 2), (8103, 8103, 'PL', 'MR-TABLE', 1);
+                INSERT INTO ""@CT_PF_MOR1"" (""DocEntry"", ""LineId"", ""U_LineNum"", ""U_ItemCode"", ""U_WhsCode"", ""U_PlannedQty"") VALUES (8101, 1, 0, 'MR-LEG', 'MRP', 20), (8101, 2, 1, 'MR-TOP', 'MRP', 5),
+                    (8102, 1, 0, 'MR-BOLT', 'MRP', 16), (8102, 2, 1, 'MR-TOP', 'MRP', 2);");
+            // Posts a request from the lines (ItemCode Quantity ToWhsCode) of the order the screen's list lists, then scans order rescan (its answer returned).
+            string RequestFromOrder(string order, string rescan, params string[] lines)
             {
                 string again;
                 using (var client = ServiceHost.Client(Login()))
@@ -219,25 +221,28 @@ namespace Backend.Tests
                     string Scan(string route, string code, string item) => client.PutAsync(route, new StringContent("{\"ScannerData\":{\"RawData\":\"" + code + "\",\"ScannerValue\":\"" + code + "\"},\"BusinessItem\":"
                         + item + "}", System.Text.Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
                     var view = Newtonsoft.Json.Linq.JObject.Parse(client.GetAsync("api/workflows/TransferRequestFromMor?subMenuName=TransferRequestSubMenu").Result.Content.ReadAsStringAsync().Result)["DataBinding"]["Object"];
-                    var doc = Scan("api/InventoryTransferRequest/ScannerMor", "8101", view.ToString());
+                    Assert.Contains(order, ServiceHost.Column(ServiceHost.Put(client, "api/InventoryTransferRequest/GetProductionOrderList?pageSize=1000", view.ToString()), "DocEntry"));
+                    var doc = Scan("api/InventoryTransferRequest/ScannerMor", order, view.ToString());
                     string V(Newtonsoft.Json.Linq.JToken line, string name) => (string)line["Properties"].First(p => (string)p["Name"] == name)["Value"];
-                    Assert.Equal(new[] { "MR-LEG 20 MRP", "MR-TOP 5 MRP" }, Newtonsoft.Json.Linq.JObject.Parse(doc)["Childs"][0]["Properties"].Select(l => V(l, "ItemCode") + " " + V(l, "Quantity") + " " + V(l, "ToWhsCode")).ToArray());
+                    Assert.Equal(lines, Newtonsoft.Json.Linq.JObject.Parse(doc)["Childs"][0]["Properties"].Select(l => V(l, "ItemCode") + " " + V(l, "Quantity") + " " + V(l, "ToWhsCode")).ToArray());
                     doc = Scan("api/InventoryTransferRequest/ScannerWhsCode?id=FromWhsDoc", "MRS", doc); // the warehouse scanned on the form
                     var posted = client.PostAsync("api/InventoryTransferRequest", new StringContent(doc, System.Text.Encoding.UTF8, "application/json")).Result;
                     Assert.True(HttpStatusCode.Created == posted.StatusCode, posted.Content.ReadAsStringAsync().Result);
-                    again = Scan("api/InventoryTransferRequest/ScannerMor", "8101", view.ToString());
+                    again = Scan("api/InventoryTransferRequest/ScannerMor", rescan, view.ToString());
                 }
-                Assert.Equal("MR-LEG 20.000000 MRS MRP, MR-TOP 5.000000 MRS MRP", TestDatabase.Scalar(@"SELECT STRING_AGG(""ItemCode"" || ' ' || ""Quantity"" || ' ' || ""FromWhsCod"" || ' ' || ""WhsCode"", ', ' ORDER BY ""LineNum"")
+                Assert.Equal(string.Join(", ", lines.Select(l => l + " MRS")), TestDatabase.Scalar(@"SELECT STRING_AGG(""ItemCode"" || ' ' || CAST(""Quantity"" AS int) || ' ' || ""WhsCode"" || ' ' || ""FromWhsCod"", ', ' ORDER BY ""LineNum"")
                     FROM ""WTQ1"" WHERE ""DocEntry"" = (SELECT MAX(""DocEntry"") FROM ""WTQ1"" WHERE ""ItemCode"" = 'MR-TOP')"));
                 return again;
             }
-            RequestFromOrder();
+            RequestFromOrder("8101", "8101", "MR-LEG 20 MRP", "MR-TOP 5 MRP");
             // With the manufacturing add-on its order's lines; the request's lines name them (U_DocEntry, U_LineNum), so the order has none left to request.
             TestDatabase.Execute(@"INSERT INTO ""OUTB"" (""TableName"") VALUES ('CT_PF_OMOR') ON CONFLICT DO NOTHING; UPDATE ""WOR1"" SET ""ItemCode"" = 'MR-NONE' WHERE ""DocEntry"" = 8101");
             try
             {
-                Assert.Contains("Manufacturing order has already created requests", RequestFromOrder());
-                Assert.Equal("8101 0, 8101 1", TestDatabase.Scalar(@"SELECT STRING_AGG(""U_DocEntry"" || ' ' || ""U_LineNum"", ', ' ORDER BY ""LineNum"") FROM ""WTQ1""
+                Assert.Contains("Manufacturing order has already created requests", RequestFromOrder("8101", "8101", "MR-LEG 20 MRP", "MR-TOP 5 MRP"));
+                // An order of the add-on's only, as its list gives it; then one not released (PL) is refused.
+                Assert.Equal("Manufacturing Order was not found", RequestFromOrder("8102", "8103", "MR-BOLT 16 MRP", "MR-TOP 2 MRP"));
+                Assert.Equal("8102 0, 8102 1", TestDatabase.Scalar(@"SELECT STRING_AGG(""U_DocEntry"" || ' ' || ""U_LineNum"", ', ' ORDER BY ""LineNum"") FROM ""WTQ1""
                     WHERE ""DocEntry"" = (SELECT MAX(""DocEntry"") FROM ""WTQ1"" WHERE ""ItemCode"" = 'MR-TOP')"));
             }
             finally { TestDatabase.Execute(@"DELETE FROM ""OUTB"" WHERE ""TableName"" = 'CT_PF_OMOR'"); }

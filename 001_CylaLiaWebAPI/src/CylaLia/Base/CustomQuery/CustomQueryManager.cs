@@ -29,15 +29,16 @@ namespace CylaLia.Base.CustomQuery
             return SQLTools.Manager.GetSQLQuery(connection, QueryText(connection, documentType, queryType), header ?? pBusinessItem, lines, line, userFields ?? CustomQueryCustomParametersContainer ?? pUserFields);
         }
 
-        private string QueryText(WMSConnection connection, TransactionWMS documentType, QueryTypeEnum queryType) =>
-            IsCustomQuery(connection, documentType, queryType) ? CustomQueryConfigReader.Manager.ReadValueSQL(connection, documentType, queryType) : QueryResourceManager.GetResource(queryType.ToString());
+        private string QueryText(WMSConnection connection, TransactionWMS documentType, QueryTypeEnum queryType, QueryTypeEnum? ownType = null) =>
+            IsCustomQuery(connection, documentType, queryType) ? CustomQueryConfigReader.Manager.ReadValueSQL(connection, documentType, queryType) : QueryResourceManager.GetResource((ownType ?? queryType).ToString());
 
-        /// Whether the scanned value (@ScannerValue) is in the bind field of one of the rows of the query GetQuery lists (custom or own); a row without a value there
+        /// Whether the scanned value (@ScannerValue) is in the bind field of one of the rows of the query GetQuery lists (custom or own; with the manufacturing add-on the own of
+        /// ProductionOrder is the add-on's released and started orders, WtrInventoryTransferRequestGetProductionOrder_PF, not GetQuery's ERP ones); a row without a value there
         /// (a warehouse without bins in WarehousesInfo) is read in its first column. Where the service has no own query of that type every value passes.
         public bool ValidScannerValue(string value, WMSConnection connection, HttpRequestMessage request, TransactionWMS documentType, QueryTypeEnum queryType, object header = null,
             object lines = null, object line = null, BusinessProperties userFields = null, bool isList = false)
         {
-            var query = QueryText(connection, documentType, queryType);
+            var query = QueryText(connection, documentType, queryType, connection.IsPFInstalled && queryType == QueryTypeEnum.ProductionOrder ? QueryTypeEnum.WtrInventoryTransferRequestGetProductionOrder_PF : queryType);
             if (query.Trim().Length == 0) return true;
             var sql = SQLTools.Manager.GetSQLQuery(connection, query, new Dictionary<string, object> { { "ScannerValue", value } }, header, lines, line, userFields);
             var bindField = GetBindFieldName(connection, documentType, queryType);
