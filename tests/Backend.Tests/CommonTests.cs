@@ -60,7 +60,7 @@ namespace Backend.Tests
             Assert.Equal("3", Value(line["SubLines"][0]["Properties"], "Quantity"));
         }
 
-        /// From the transfer request view, the add-item step (items/workflow/additem) with the item picked and 4 typed: additem puts a line of 4 on the document, processworkflow takes 4 more onto it (8).
+        /// From the transfer request view, the add-item step (items/workflow/additem) with the item picked and 4 typed: additem puts a line of 4 on the document, processworkflow takes 4 more onto it (8, nothing open: "8/0").
         [Fact]
         public void TheAddItemStepsItemIsAddedAndProcessedOntoTheDocument()
         {
@@ -75,7 +75,7 @@ namespace Backend.Tests
             doc = Send("api/common/additem", "{\"BusinessItems\":[" + doc + "," + step + "]}");
             Assert.Equal(new[] { "A57-N", "4" }, new[] { "ItemCode", "Quantity" }.Select(n => Value(JToken.Parse(doc)["Childs"][0]["Properties"][0]["Properties"], n)));
             var line = JToken.Parse(Send("api/general/processworkflow", "{\"BusinessItems\":[" + doc + "," + step + "]}"))["Childs"][0]["Properties"][0];
-            Assert.Equal(new[] { "8", "4" }, new[] { Value(line["Properties"], "Quantity"), Value(line["SubLines"].Last()["Properties"], "Quantity") });
+            Assert.Equal(new[] { "8", "4", "8/0" }, new[] { Value(line["Properties"], "Quantity"), Value(line["SubLines"].Last()["Properties"], "Quantity"), Value(line["Properties"], "DisplayQty") });
         }
 
         /// The common add-inventory-item step (common/workflows/addinventoryitemtolist) of a document without a bin: the item set on it, its quantity typed, additem puts it on the document.

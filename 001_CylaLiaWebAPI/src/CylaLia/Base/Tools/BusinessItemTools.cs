@@ -273,9 +273,10 @@ namespace CylaLia.Base.Tools
             line["ItemType"] = itemType;
             line["BaseDocEntry"] = (int)baseDocEntry;
             line["BaseDocLineNum"] = (int)baseDocLineNum;
-            // A quantity of -1 (none given, as by the callers that pass -1, -1, -1, -1 and the item's quantity) takes the quantity in base units.
+            // A quantity of -1 (none given, as by the callers that pass -1, -1, -1, -1 and the item's quantity) takes the quantity in base units,
+            // and nothing is open on such a line (no base document), as on the line api/common/additemwithsession adds.
             line["Quantity"] = quantity == -1 ? quantityBaseUnits : quantity;
-            line["OpenQuantity"] = openQuantity;
+            line["OpenQuantity"] = quantity == -1 ? 0d : openQuantity;
             line["QuantityBaseUnits"] = quantityBaseUnits;
             line["DisplayPackQty"] = displayPackQty ?? "";
             line["Completed"] = completed;
