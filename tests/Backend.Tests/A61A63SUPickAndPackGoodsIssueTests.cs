@@ -75,6 +75,34 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void A61_AnItemScannedAfterAUnitsContentWasTakenOntoTheDocumentOpensItsLine()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('SH61', 'SH61') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""InvntryUom"") VALUES ('SH61-A', 'Item A', 'pcs'), ('SH61-C', 'Item C', 'pcs') ON CONFLICT DO NOTHING;
+                DELETE FROM ""ORDR"" WHERE ""DocEntry"" = 96111; DELETE FROM ""RDR1"" WHERE ""DocEntry"" = 96111;
+                INSERT INTO ""ORDR"" (""DocEntry"", ""DocNum"", ""ObjType"", ""CardCode"") VALUES (96111, 96111, 17, 'SH61-K');
+                INSERT INTO ""RDR1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""Quantity"", ""OpenInvQty"", ""WhsCode"", ""BaseCard"") VALUES (96111, 0, 'SH61-A', 5, 5, 'SH61', 'SH61-K');
+                DELETE FROM ""@CT_WMS_STU1"" WHERE ""Code"" = 'SH61-SU'; DELETE FROM ""@CT_WMS_OSTU"" WHERE ""Code"" = 'SH61-SU';
+                INSERT INTO ""@CT_WMS_OSTU"" (""Code"", ""DocEntry"", ""U_Code"", ""U_Status"", ""U_WhsCode"") VALUES ('SH61-SU', 96119, 'SH61-SU', 'O', 'SH61');
+                INSERT INTO ""@CT_WMS_STU1"" (""Code"", ""LineId"", ""U_ItemCode"", ""U_Quantity"", ""U_ItemType"", ""U_ManageType"", ""U_DistNumber"") VALUES ('SH61-SU', 1, 'SH61-A', 2, 'IT', 'N', ''), ('SH61-SU', 2, 'SH61-C', 1, 'IT', 'N', '');");
+            var doc = new BusinessItem { WorkflowID = "SH61-WF" };
+            doc["TransactionWMS"] = (int)TransactionWMS.SUPicking; doc["WhsCode"] = "SH61"; doc["DocEntry"] = 96111; doc["BaseDocType"] = "SUPickAndPack";
+            using (var client = ServiceHost.Client(TokenWithDecoder()))
+            {
+                string Send(string url, string json) { var r = Put(client, url, json); string t = r.Content.ReadAsStringAsync().Result; Assert.True(HttpStatusCode.OK == r.StatusCode, r.StatusCode + " " + t); return t; }
+                string Scan(string raw, string shown) => Send("api/supickandpack/scanner/docdetails?biUid=SH61-WF", "{\"ScannerData\":{\"RawData\":\"" + raw + "\"},\"BusinessItem\":" + shown + "}");
+                string Step(string raw, string shown) { var h = JObject.Parse(Scan(raw, shown)).SelectToken("DataBinding.Object.Header"); return Prop(h, "ItemCode", true) + "|" + Prop(h, "WMSLineNum", true); }
+                string shown = Send("api/supickandpack/basedocumentdetails/1?ordersIds=96111", JsonConvert.SerializeObject(doc));
+                // The scanned unit's offered content is taken whole onto the document (its line follows the order's).
+                var su = JObject.Parse(Scan("SH61-SU", shown)).SelectToken("DataBinding.Object");
+                shown = Send("api/supickandpack/savepartialsu", "{\"BusinessItems\":[" + shown + "," + su + "]}");
+                // An item of the order still opens its line, and one not on the document gets a line of its own after the unit's.
+                Assert.Equal("SH61-A|0", Step("SH61-A", shown));
+                Assert.Equal("SH61-C|2", Step("SH61-C", shown));
+            }
+        }
+
+        [Fact]
         public void A62_ABatchPickedFromAUnitIsCheckedOnItsPickOrderLine()
         {
             TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('SG62', 'SG62') ON CONFLICT DO NOTHING;
