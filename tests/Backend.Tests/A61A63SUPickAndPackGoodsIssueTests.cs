@@ -115,13 +115,20 @@ namespace Backend.Tests
                 string Send(string url, string json) { var r = Put(client, url, json); string t = r.Content.ReadAsStringAsync().Result; Assert.True(HttpStatusCode.OK == r.StatusCode, r.StatusCode + " " + t); return t; }
                 string Scan(string raw, string shown) => Send("api/supickandpack/scanner/docdetails?biUid=SH61-WF", "{\"ScannerData\":{\"RawData\":\"" + raw + "\"},\"BusinessItem\":" + shown + "}");
                 string Step(string raw, string shown) { var h = JObject.Parse(Scan(raw, shown)).SelectToken("DataBinding.Object.Header"); return Prop(h, "ItemCode", true) + "|" + Prop(h, "WMSLineNum", true); }
-                string shown = Send("api/supickandpack/basedocumentdetails/1?ordersIds=96111", JsonConvert.SerializeObject(doc));
+                string shown = Send("api/supickandpack/basedocumentdetails/1?ordersIds=96111", JsonConvert.SerializeObject(doc)), open = shown;
                 // The scanned unit's offered content is taken whole onto the document (its line follows the order's).
                 var su = JObject.Parse(Scan("SH61-SU", shown)).SelectToken("DataBinding.Object");
                 shown = Send("api/supickandpack/savepartialsu", "{\"BusinessItems\":[" + shown + "," + su + "]}");
                 // An item of the order still opens its line, and one not on the document gets a line of its own after the unit's.
                 Assert.Equal("SH61-A|0", Step("SH61-A", shown));
                 Assert.Equal("SH61-C|2", Step("SH61-C", shown));
+                // The user lowers A's selected quantity in the unit's step to 1: only that part goes onto the order's line, C gets a line not from
+                // the order (nothing ordered), the unit is kept as partly taken, and C's scan opens its line.
+                su.SelectToken("Childs[0].Properties[0].Properties").First(p => (string)p["Name"] == "SelectedQty")["Value"] = 1;
+                var partial = JObject.Parse(Send("api/supickandpack/savepartialsu", "{\"BusinessItems\":[" + open + "," + su + "]}"));
+                Assert.Equal(new[] { "SH61-A|1|1/5", "SH61-C|1|1/0" }, partial.SelectToken("Childs[0].Properties").Select(l => Prop(l, "ItemCode") + "|" + Prop(l, "Quantity") + "|" + Prop(l, "DisplayQty")).ToArray());
+                Assert.Equal("3", Prop(partial.SelectToken("LicensePlates[0].Header"), "SUAction", true));
+                Assert.Equal("SH61-C|1", Step("SH61-C", partial.ToString()));
             }
         }
 

@@ -92,8 +92,8 @@ namespace CylaLia.Base.SU
             value.LicensePlates.SelectMany(s => new[] { s.GetValue<string>("SUCode") }.Concat(GetSuCodesFromSu(s))).ToList();
 
         /// Adds the unit's items to the document's lines (Childs[0]): the quantity goes to the line of the same item and unit,
-        /// or to a new line; each line remembers the unit in a sub line (SUCode, Quantity). Of a unit partly taken (SUAction "3") only
-        /// what is selected (SelectedQty) goes.
+        /// or to a new line (from no order: nothing Ordered, as HelperQty reads it); each line remembers the unit in a sub line (SUCode, Quantity).
+        /// Of a unit partly taken (SUAction "3") only what is selected (SelectedQty) goes.
         public void AddSUContentToDocument(LicensePlate su, BusinessItem document, string cardCode = "", int wmsLineNum = -1, string uom = "", WMSSession session = null)
         {
             if (document.Childs.Count == 0) document.Childs.Add(new SubBusinessItem());
@@ -111,6 +111,7 @@ namespace CylaLia.Base.SU
                     line["ItemCode"] = itemCode;
                     line["UoM"] = lineUoM;
                     line["Quantity"] = 0d;
+                    line["Ordered"] = 0d;
                     line["WhsCode"] = su["WhsCode"];
                     line["WMSLineNum"] = wmsLineNum >= 0 ? wmsLineNum : lines.Count == 0 ? 1 : lines.Max(d => d.GetValue<int>("WMSLineNum")) + 1;
                     if (!string.IsNullOrEmpty(cardCode)) line["CardCode"] = cardCode;
