@@ -129,6 +129,9 @@ namespace Backend.Tests
                 Assert.Equal(new[] { "SH61-A|1|1/5", "SH61-C|1|1/0" }, partial.SelectToken("Childs[0].Properties").Select(l => Prop(l, "ItemCode") + "|" + Prop(l, "Quantity") + "|" + Prop(l, "DisplayQty")).ToArray());
                 Assert.Equal("3", Prop(partial.SelectToken("LicensePlates[0].Header"), "SUAction", true));
                 Assert.Equal("SH61-C|1", Step("SH61-C", partial.ToString()));
+                // The document is saved (A62) and reopened from its view item: what was taken comes back from its register, and C's scan opens its line.
+                Assert.Contains("successfully saved", Send("api/supickandpack/save?printerName=", partial.ToString()));
+                Assert.Equal("SH61-C|1", Step("SH61-C", Send("api/supickandpack/basedocumentdetails/1?ordersIds=96111", JsonConvert.SerializeObject(doc))));
             }
         }
 

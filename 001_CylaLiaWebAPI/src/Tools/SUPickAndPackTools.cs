@@ -148,6 +148,9 @@ if (lineParent == null)
  RemoveUnnecessaryItemsFromSU(itemsToInclude, licensePlate);
  }
  } public void LoadSUsToDelivery(global::CylaLia.WebAPI.Model.BusinessItem.BusinessItem bi, int docEntry, bool hideSuOnList,int docType = 1) { var irManager = new IRManager(Connection); var suManager = new SUManager(Connection); var tools = new SUTools { Connection = this.Connection }; if (docEntry <= 0) return; var IRCode = irManager.GetIRCode(docEntry,docType); if (!string.IsNullOrEmpty(IRCode)) {/// get SU lines from IR; 
+ // The lines made here (a unit's STU line or content, loose lines filling no line) carry the document's DocEntry as sAbsID, as the order's lines do,
+ // so the item scan (scanner/docdetails) neither fails on them nor takes them for the line of an item not on the orders (sAbsID 0).
+ var made = bi.Childs[0].Properties.Count;
  // Every SU from the IR is marked as already stored, and all of its quantities are fully selected.
  // The SU either shows as a single STU line or has its items expanded into the document.
  var suCodes = irManager.GetSUCodesFromIR(IRCode); foreach (var suCode in suCodes) { var su = suManager.GetSU(suCode, false); su["InDb"] = true; su["CardCode"] = bi["CardCode"]; su["BaseDocEntry"] = docEntry; su.Childs[0].Properties.ForEach(k =>
@@ -176,7 +179,7 @@ if (lineParent == null)
  // the same LineId to point back to it. Lines not taken from a bin get BinAbs -1.
  foundLine.SubLines.Add(suLine); suLine["LineId"] = (foundLine.SubLines.Count - 1); if (isBin) { var suLineBin = new SubBusinessItemContainer(); suLineBin["BinAbsEntry"] = WarehouseExtensions.BinAbsEntry(Connection, whsCode, docWhsCode); suLineBin["BinCode"] = WarehouseExtensions.BinCode(this.Connection, suLineBin.GetValue<int>("BinAbsEntry")); suLineBin["Quantity"] = qty; suLineBin["QuantityBaseUnits"] = qty; suLineBin["LineId"] = suLine["LineId"]; foundLine.BinAllocations.Add(suLineBin); suLine["BinAbs"] = suLineBin["BinAbsEntry"]; } else { suLine["BinAbs"] = -1;
  }
- } } }
+ } bi.Childs[0].Properties.Skip(made).ToList().ForEach(l => l["sAbsID"] = docEntry); } }
  /// <summary>
  /// Document type -4 selects the IR of a picking transfer; closing sets its status to C.
  /// </summary>
