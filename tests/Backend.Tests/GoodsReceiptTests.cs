@@ -231,7 +231,7 @@ namespace Backend.Tests
                 var response = client.PostAsync("api/GoodsReceiptPO", new StringContent(doc.ToString(), Encoding.UTF8, "application/json")).Result;
                 Assert.Equal(HttpStatusCode.Created, response.StatusCode);
                 Assert.Matches("Goods Receipt PO [0-9]+ successfully created", response.Content.ReadAsStringAsync().Result);
-                // issue 55: the wizard's three units and the later one each take their own SSCC, each with a valid check digit.
+                // The wizard's three units and the later one each take their own SSCC, each with a valid check digit.
                 var ssccs = ((string)TestDatabase.Scalar(@"SELECT string_agg(""U_SSCC"", ';') FROM ""@CT_WMS_OSTU"" WHERE ""U_WhsCode"" = 'A44W'")).Split(';');
                 Assert.Equal(4, ssccs.Distinct().Count(s => s.Length == 18 && CylaLia.Base.Tools.SSCC.SSCCTools.CheckDigit(s.Substring(0, 17)) == s[17] - '0'));
                 Assert.Equal("A44-BOLT 30 4451/0;A44-NUT 20 4451/1", TestDatabase.Scalar(@"SELECT string_agg(l.""ItemCode"" || ' ' || l.""Quantity""::int || ' ' || l.""BaseEntry"" || '/' || l.""BaseLine"", ';' ORDER BY l.""ItemCode"")
