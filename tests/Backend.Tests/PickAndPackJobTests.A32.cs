@@ -116,6 +116,19 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void A32_AUnitTakenWholeOnItsPartialScreenIsRegisteredForTheOrder()
+        {
+            using (var client = Client(RegisterWithScanner()))
+            {
+                var (doc, unit) = OrderAndUnitShown(client, 6);
+                // The user keeps every line of the unit selected whole, so the whole unit is taken.
+                string taken = Sent(client, HttpMethod.Put, "api/supickandpack/savepartialsu", "{\"BusinessItems\":[" + doc + "," + unit + "]}");
+                Assert.Contains("SU Pick And Pack successfully saved", Sent(client, HttpMethod.Post, "api/supickandpack/save?printerName=", taken));
+                Assert.Equal("PPS-PAL6||1.000000", OrderRegister(93206));
+            }
+        }
+
+        [Fact]
         public void A32_AUnitIsValidatedAgainstTheStockOnHand()
         {
             TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('PPS-I3', 'Item PPS-I3') ON CONFLICT DO NOTHING;

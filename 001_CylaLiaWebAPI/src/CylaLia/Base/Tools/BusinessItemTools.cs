@@ -248,7 +248,7 @@ namespace CylaLia.Base.Tools
         /// Adds a document line (item "IT" or storage unit "SU") with the next WMSLineNum and returns it.
         /// The line of a storage unit scanned onto a document (quantity 1, completed; BinAbs when given). The other options are taken and change nothing here.
         public static SubBusinessItemContainer AddLineToBusinessItem(SubBusinessItem c, string suCode, string itemCode, string whsCode, string toWhsCode, string cardCode, string displayQty,
-            string uom, string itemType, bool QtyWithoutReservationOrAssigned, int averageFunds = 0, int BinAbs = 0, bool WITChild = false, bool highlighted = false,
+            string uom, string itemType, bool QtyWithoutReservationOrAssigned = false, int averageFunds = 0, int BinAbs = 0, bool WITChild = false, bool highlighted = false,
             CylaLia.WebAPI.Model.Helper.DeliverySUMaterialReservationLevel reservationLevel = CylaLia.WebAPI.Model.Helper.DeliverySUMaterialReservationLevel.Default,
             bool delayBinAbsLoad = false, bool headerBinAbs = false, bool callDocumentDeliveryStatAgentDuringSUScan = false)
         {
@@ -257,8 +257,9 @@ namespace CylaLia.Base.Tools
             return line;
         }
 
+        /// baseDocEntry has no default, so a call of nine arguments (a unit's line, as savepartialsu adds a whole unit) takes the overload above.
         public static SubBusinessItemContainer AddLineToBusinessItem(this SubBusinessItem c, string itemCode, string itemName, string whsCode, string toWhsCode, string cardCode,
-            string displayQty, string uom, string itemType, double baseDocEntry = 0, double baseDocLineNum = 0, double quantity = 0, double openQuantity = 0, double quantityBaseUnits = 0,
+            string displayQty, string uom, string itemType, double baseDocEntry, double baseDocLineNum = 0, double quantity = 0, double openQuantity = 0, double quantityBaseUnits = 0,
             object displayPackQty = null, string completed = "0", string manageType = "", string highlighted = null, bool isExistingSU = false)
         {
             var line = new SubBusinessItemContainer();
