@@ -114,6 +114,7 @@ namespace CylaLia.Base.SU
                     line["Quantity"] = 0d;
                     line["WhsCode"] = su["WhsCode"];
                     line["WMSLineNum"] = content.Properties.Count + 1;
+                    line["sAbsID"] = 0; // a unit's content is on no document (SU pick and pack's serial scan takes the unit's line with sAbsID 0)
                     content.Properties.Add(line);
                 }
                 line["Quantity"] = line.GetValue<double>("Quantity") + r.GetValue<double>("Quantity");
