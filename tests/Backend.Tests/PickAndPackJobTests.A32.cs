@@ -68,8 +68,9 @@ namespace Backend.Tests
             Assert.Equal((string)su["SUCode"], (string)TestDatabase.Scalar($@"SELECT MAX(""U_LplCode"") FROM ""@CT_WMS_IRG1"" WHERE ""Code"" = '{ir}'"));
         }
 
-        /// Order 9320{n} (PPS-L{n} 6, PPS-B{n} 10) opened in SU pick and pack, and its unit PPS-PAL{n} (2 lamps, 5 bulbs) shown to take from.
-        private static (JObject Doc, JObject Unit) OrderAndUnitShown(HttpClient client, int n)
+        /// Order 9320{n} (PPS-L{n} 6, PPS-B{n} 10) opened in SU pick and pack, and its unit PPS-PAL{n} (2 lamps, 5 bulbs; with batches,
+        /// the bulbs as batches PPS-B{n}-1 of 3 and PPS-B{n}-2 of 2) shown to take from.
+        private static (JObject Doc, JObject Unit) OrderAndUnitShown(HttpClient client, int n, bool batches = false)
         {
             TestDatabase.Execute($@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('PPSW{n}', 'W PPSW{n}') ON CONFLICT DO NOTHING;
                 INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('PPS-L{n}', 'Lamp'), ('PPS-B{n}', 'Bulb') ON CONFLICT DO NOTHING;
@@ -77,8 +78,9 @@ namespace Backend.Tests
                 INSERT INTO ""RDR1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""Quantity"", ""OpenInvQty"", ""WhsCode"", ""BaseCard"") VALUES
                     (9320{n}, 0, 'PPS-L{n}', 6, 6, 'PPSW{n}', 'PPS-C'), (9320{n}, 1, 'PPS-B{n}', 10, 10, 'PPSW{n}', 'PPS-C');
                 INSERT INTO ""@CT_WMS_OSTU"" (""Code"", ""DocEntry"", ""U_Code"", ""U_Status"", ""U_WhsCode"") VALUES ('PPS-PAL{n}', 9320{n}, 'PPS-PAL{n}', 'O', 'PPSW{n}');
-                INSERT INTO ""@CT_WMS_STU1"" (""Code"", ""LineId"", ""U_ItemCode"", ""U_Quantity"", ""U_ItemType"", ""U_ManageType"") VALUES
-                    ('PPS-PAL{n}', 1, 'PPS-L{n}', 2, 'IT', 'N'), ('PPS-PAL{n}', 2, 'PPS-B{n}', 5, 'IT', 'N');");
+                INSERT INTO ""@CT_WMS_STU1"" (""Code"", ""LineId"", ""U_ItemCode"", ""U_Quantity"", ""U_ItemType"", ""U_ManageType"", ""U_DistNumber"") VALUES
+                    ('PPS-PAL{n}', 1, 'PPS-L{n}', 2, 'IT', 'N', NULL), " + (batches ? $"('PPS-PAL{n}', 2, 'PPS-B{n}', 3, 'IT', 'B', 'PPS-B{n}-1'), ('PPS-PAL{n}', 3, 'PPS-B{n}', 2, 'IT', 'B', 'PPS-B{n}-2');"
+                    : $"('PPS-PAL{n}', 2, 'PPS-B{n}', 5, 'IT', 'N', NULL);"));
             string order = Header(("TransactionWMS", (int)TransactionWMS.SUPicking), ("WhsCode", "PPSW" + n), ("DocEntry", 93200 + n), ("BaseDocType", "SUPickAndPack")).TrimEnd('}') + ",\"WorkflowID\":\"PPS-WF" + n + "\"}";
             var doc = JObject.Parse(Sent(client, HttpMethod.Put, $"api/supickandpack/basedocumentdetails/1?ordersIds=9320{n}", order));
             var unit = JObject.Parse(Sent(client, HttpMethod.Put, $"api/supickandpack/sudetails?suCode=PPS-PAL{n}&biUid=sudetails&parentUid={doc["WorkflowID"]}&suAction=3", doc.ToString()));
@@ -125,6 +127,25 @@ namespace Backend.Tests
                 string taken = Sent(client, HttpMethod.Put, "api/supickandpack/savepartialsu", "{\"BusinessItems\":[" + doc + "," + unit + "]}");
                 Assert.Contains("SU Pick And Pack successfully saved", Sent(client, HttpMethod.Post, "api/supickandpack/save?printerName=", taken));
                 Assert.Equal("PPS-PAL6||1.000000", OrderRegister(93206));
+            }
+        }
+
+        [Fact]
+        public void A32_EachBatchOfAUnitIsOfferedWithItsQuantityAndTakenOnItsOwn()
+        {
+            using (var client = Client(RegisterWithScanner()))
+            {
+                var (doc, unit) = OrderAndUnitShown(client, 7, batches: true);
+                var lines = unit.SelectToken("Childs[0].Properties");
+                string Prop(JToken line, string name) => (string)line["Properties"].First(p => (string)p["Name"] == name)["Value"];
+                Assert.Equal("|2;PPS-B7-1|3;PPS-B7-2|2", string.Join(";", lines.Select(l => Prop(l, "DistNumber") + "|" + Prop(l, "SelectedQty"))));
+                // The user takes 1 of batch PPS-B7-1's 3 bulbs.
+                lines[1]["Properties"].First(p => (string)p["Name"] == "SelectedQty")["Value"] = 1;
+                string taken = Sent(client, HttpMethod.Put, "api/supickandpack/savepartialsu", "{\"BusinessItems\":[" + doc + "," + unit + "]}");
+                Assert.Contains("SU Pick And Pack successfully saved", Sent(client, HttpMethod.Post, "api/supickandpack/save?printerName=", taken));
+                Assert.Equal("PPS-B7|PPS-B7-1|1.000000;PPS-B7|PPS-B7-2|2.000000;PPS-L7||2.000000", TestDatabase.Scalar(@"SELECT string_agg(L.""U_ItemCode"" || '|' || COALESCE(L.""U_DistNumber"", '') || '|' || L.""U_Quantity"", ';' ORDER BY L.""U_ItemCode"", L.""U_DistNumber"")
+                    FROM ""@CT_WMS_IRG1"" L JOIN ""@CT_WMS_OIRG"" H ON H.""Code"" = L.""Code"" WHERE H.""U_TrgDocEnt"" = 93207"));
+                Assert.Equal("PPS-B7-1|2.000000", TestDatabase.Scalar(@"SELECT string_agg(""U_DistNumber"" || '|' || ""U_Quantity"", ';') FROM ""@CT_WMS_STU1"" WHERE ""Code"" = 'PPS-PAL7'"));
             }
         }
 

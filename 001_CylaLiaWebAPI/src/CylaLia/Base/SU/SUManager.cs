@@ -74,8 +74,8 @@ namespace CylaLia.Base.SU
 
         public bool SUExists(string suCode) => Load(suCode) != null;
 
-        /// The storage unit with its content (Childs[0]: a line per item and UoM, its batch/serial rows as sub lines, the line's DistNumber
-        /// while they all hold one) and, when withSubSUs, the units inside it (LicensePlates);
+        /// The storage unit with its content (Childs[0]: a line per item, UoM and batch/serial (DistNumber), its rows as sub lines: a line's
+        /// Quantity is its batch's, as the unit's details screen offers it) and, when withSubSUs, the units inside it (LicensePlates);
         /// null when no unit has that code, or when onlyOpen and the unit is closed.
         public LicensePlate GetSU(string suCode, bool withSubSUs = true, bool onlyOpen = false)
         {
@@ -105,7 +105,7 @@ namespace CylaLia.Base.SU
                     continue;
                 }
                 var line = content.Properties.FirstOrDefault(l => l.GetValue<string>("ItemType") == "IT" && l.GetValue<string>("ItemCode") == r.GetValue<string>("ItemCode")
-                    && l.GetValue<string>("UoM") == r.GetValue<string>("UoM"));
+                    && l.GetValue<string>("UoM") == r.GetValue<string>("UoM") && l.GetValue<string>("DistNumber") == r.GetValue<string>("DistNumber"));
                 if (line == null)
                 {
                     line = new SubBusinessItemContainer();
@@ -118,7 +118,6 @@ namespace CylaLia.Base.SU
                     content.Properties.Add(line);
                 }
                 line["Quantity"] = line.GetValue<double>("Quantity") + r.GetValue<double>("Quantity");
-                if (line.GetValue<string>("DistNumber") != r.GetValue<string>("DistNumber")) line.Properties.RemoveAll(p => p.Name == "DistNumber");
                 r["WMSLineNum"] = line["WMSLineNum"];
                 r["BinAbs"] = su["BinAbs"];
                 r["SUCode"] = su["SUCode"];
