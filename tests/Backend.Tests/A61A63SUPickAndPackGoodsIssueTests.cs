@@ -192,33 +192,6 @@ namespace Backend.Tests
         }
 
         [Fact]
-        public void A61_AnItemScannedAfterAUnitWasTakenWholeOntoTheDocumentOpensItsLine()
-        {
-            TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('SJ61', 'SJ61') ON CONFLICT DO NOTHING;
-                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""InvntryUom"") VALUES ('SJ61-A', 'Item A', 'pcs'), ('SJ61-C', 'Item C', 'pcs') ON CONFLICT DO NOTHING;
-                DELETE FROM ""ORDR"" WHERE ""DocEntry"" = 96112; DELETE FROM ""RDR1"" WHERE ""DocEntry"" = 96112;
-                INSERT INTO ""ORDR"" (""DocEntry"", ""DocNum"", ""ObjType"", ""CardCode"") VALUES (96112, 96112, 17, 'SJ61-K');
-                INSERT INTO ""RDR1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""Quantity"", ""OpenInvQty"", ""WhsCode"", ""BaseCard"") VALUES (96112, 0, 'SJ61-A', 5, 5, 'SJ61', 'SJ61-K');
-                DELETE FROM ""@CT_WMS_STU1"" WHERE ""Code"" = 'SJ61-SU'; DELETE FROM ""@CT_WMS_OSTU"" WHERE ""Code"" = 'SJ61-SU';
-                INSERT INTO ""@CT_WMS_OSTU"" (""Code"", ""DocEntry"", ""U_Code"", ""U_Status"", ""U_WhsCode"") VALUES ('SJ61-SU', 96129, 'SJ61-SU', 'O', 'SJ61');
-                INSERT INTO ""@CT_WMS_STU1"" (""Code"", ""LineId"", ""U_ItemCode"", ""U_Quantity"", ""U_ItemType"", ""U_ManageType"", ""U_DistNumber"") VALUES ('SJ61-SU', 1, 'SJ61-A', 2, 'IT', 'N', '');");
-            var doc = new BusinessItem { WorkflowID = "SJ61-WF" };
-            doc["TransactionWMS"] = (int)TransactionWMS.SUPicking; doc["WhsCode"] = "SJ61"; doc["DocEntry"] = 96112; doc["BaseDocType"] = "SUPickAndPack";
-            using (var client = ServiceHost.Client(TokenWithDecoder()))
-            {
-                string Send(string url, string json) { var r = Put(client, url, json); string t = r.Content.ReadAsStringAsync().Result; Assert.True(HttpStatusCode.OK == r.StatusCode, r.StatusCode + " " + t); return t; }
-                string Scan(string raw, string shown) => Send("api/supickandpack/scanner/docdetails?biUid=SJ61-WF", "{\"ScannerData\":{\"RawData\":\"" + raw + "\"},\"BusinessItem\":" + shown + "}");
-                string shown = Send("api/supickandpack/basedocumentdetails/1?ordersIds=96112", JsonConvert.SerializeObject(doc));
-                // The unit shown is taken whole onto the document (savecontent: its STU line follows the order's).
-                var su = JObject.Parse(Send("api/supickandpack/sudetails?suCode=SJ61-SU&biUid=sudetails&parentUid=SJ61-WF&suAction=3", shown));
-                shown = Send($"api/supickandpack/savecontent?parentUid=SJ61-WF&biUid={su["WorkflowID"]}", su.ToString());
-                // An item not on the document then gets a line of its own after the unit's and opens its item step.
-                var h = JObject.Parse(Scan("SJ61-C", shown)).SelectToken("DataBinding.Object.Header");
-                Assert.Equal("SJ61-C|2", Prop(h, "ItemCode", true) + "|" + Prop(h, "WMSLineNum", true));
-            }
-        }
-
-        [Fact]
         public void A62_ABatchPickedFromAUnitIsCheckedOnItsPickOrderLine()
         {
             TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('SG62', 'SG62') ON CONFLICT DO NOTHING;

@@ -98,6 +98,9 @@ namespace Backend.Tests
             {
                 var (doc, unit) = OrderAndUnitShown(client, 4);
                 string saved = Sent(client, HttpMethod.Put, $"api/supickandpack/savecontent?parentUid={doc["WorkflowID"]}&biUid={unit["WorkflowID"]}", unit.ToString());
+                // An item of the order scanned on the document as returned (the unit's STU line after the order's) opens its line.
+                var step = JObject.Parse(Sent(client, HttpMethod.Put, $"api/supickandpack/scanner/docdetails?biUid={doc["WorkflowID"]}", "{\"ScannerData\":{\"RawData\":\"PPS-B4\"},\"BusinessItem\":" + saved + "}"));
+                Assert.Equal("PPS-B4", (string)step.SelectToken("DataBinding.Object.Header").First(p => (string)p["Name"] == "ItemCode")["Value"]);
                 Assert.Contains("SU Pick And Pack successfully saved", Sent(client, HttpMethod.Put, "api/supickandpack/save?printerName=", saved));
                 Assert.Equal("PPS-PAL4||1.000000", OrderRegister(93204));
             }
