@@ -120,9 +120,7 @@ namespace CylaLia.WebAPI.Controllers
                     CheckPointValidationManager.Manager.ExecuteValidation(this.Connection, this.Request, (CylaLia.Tools.Documents.TransactionWMS)sourceDocument["TransactionWMS"], CheckPointTypeEnum.AfterSourceDocumentLineUpdated, sourceDocument, su);
 
                 }
-                // The unit's new lines (its STU line, or content lines filling no order line) carry the order's DocEntry as sAbsID, as the
-                // order's lines do, so the item scan (scanner/docdetails) neither fails on them nor takes them for the line of an item not on the orders (sAbsID 0).
-                sourceDocument.Childs[0].Properties.Where(l => !l.Properties.Exists(p => p.Name.EqualsICIC("sAbsID"))).ToList().ForEach(l => l["sAbsID"] = sourceDocument.Header.GetValue<int>("DocEntry"));
+                SUPickAndPackTools.SetUnitLinesAbsID(sourceDocument, sourceDocument.Header.GetValue<int>("DocEntry"));
             }
 
             List<ItemIndex> items2 = new List<ItemIndex>();

@@ -53,8 +53,7 @@ namespace CylaLia.WebAPI.Controllers
 
                     CylaLia.Base.Tools.BusinessItemTools.AddLineToBusinessItem(firstSubBusinessItem, childBusinessItem["SUCode"], childBusinessItem.Childs[0].Properties[0]["ItemCode"], childBusinessItem["WhsCode"], childBusinessItem["WhsCode"],
                                  cardCode, "1", "STU", "SU", -1, -1, 1, -1, 1, "0", "1");
-                    // The unit's STU line carries the document's DocEntry as sAbsID, as the order's lines do, so the item scan (scanner/docdetails) does not fail on it.
-                    firstSubBusinessItem.Properties.Last()["sAbsID"] = parentBusinessItem.Header.GetValue<int>("DocEntry");
+                    SUPickAndPackTools.SetUnitLinesAbsID(parentBusinessItem, parentBusinessItem.Header.GetValue<int>("DocEntry"));
 
                 }
                 else

@@ -148,9 +148,6 @@ if (lineParent == null)
  RemoveUnnecessaryItemsFromSU(itemsToInclude, licensePlate);
  }
  } public void LoadSUsToDelivery(global::CylaLia.WebAPI.Model.BusinessItem.BusinessItem bi, int docEntry, bool hideSuOnList,int docType = 1) { var irManager = new IRManager(Connection); var suManager = new SUManager(Connection); var tools = new SUTools { Connection = this.Connection }; if (docEntry <= 0) return; var IRCode = irManager.GetIRCode(docEntry,docType); if (!string.IsNullOrEmpty(IRCode)) {/// get SU lines from IR; 
- // The lines made here (a unit's STU line or content, loose lines filling no line) carry the document's DocEntry as sAbsID, as the order's lines do,
- // so the item scan (scanner/docdetails) neither fails on them nor takes them for the line of an item not on the orders (sAbsID 0).
- var made = bi.Childs[0].Properties.Count;
  // Every SU from the IR is marked as already stored, and all of its quantities are fully selected.
  // The SU either shows as a single STU line or has its items expanded into the document.
  var suCodes = irManager.GetSUCodesFromIR(IRCode); foreach (var suCode in suCodes) { var su = suManager.GetSU(suCode, false); su["InDb"] = true; su["CardCode"] = bi["CardCode"]; su["BaseDocEntry"] = docEntry; su.Childs[0].Properties.ForEach(k =>
@@ -179,7 +176,7 @@ if (lineParent == null)
  // the same LineId to point back to it. Lines not taken from a bin get BinAbs -1.
  foundLine.SubLines.Add(suLine); suLine["LineId"] = (foundLine.SubLines.Count - 1); if (isBin) { var suLineBin = new SubBusinessItemContainer(); suLineBin["BinAbsEntry"] = WarehouseExtensions.BinAbsEntry(Connection, whsCode, docWhsCode); suLineBin["BinCode"] = WarehouseExtensions.BinCode(this.Connection, suLineBin.GetValue<int>("BinAbsEntry")); suLineBin["Quantity"] = qty; suLineBin["QuantityBaseUnits"] = qty; suLineBin["LineId"] = suLine["LineId"]; foundLine.BinAllocations.Add(suLineBin); suLine["BinAbs"] = suLineBin["BinAbsEntry"]; } else { suLine["BinAbs"] = -1;
  }
- } bi.Childs[0].Properties.Skip(made).ToList().ForEach(l => l["sAbsID"] = docEntry); } }
+ } SetUnitLinesAbsID(bi, docEntry); } }
  /// <summary>
  /// Document type -4 selects the IR of a picking transfer; closing sets its status to C.
  /// </summary>
@@ -187,6 +184,10 @@ if (lineParent == null)
  if (!string.IsNullOrEmpty(IRCode)) {
  Connection.ExecuteQuery($"UPDATE \"@CT_WMS_OIRG\" SET \"U_Status\" ='C' WHERE \"Code\" = '{IRCode.Replace("'", "''")}'");
  }}
+ /// Gives the document's lines without sAbsID (those a unit adds: its STU line, or content lines filling no order line) the document's DocEntry,
+ /// as the order's lines carry theirs, so the item scan (scanner/docdetails) neither fails on them nor takes them for the line of an item not on the orders (sAbsID 0).
+ public static void SetUnitLinesAbsID(BusinessItem document, int docEntry) =>
+     document.Childs[0].Properties.Where(l => !l.Properties.Exists(p => p.Name.EqualsICIC("sAbsID"))).ToList().ForEach(l => l["sAbsID"] = docEntry);
  public static BusinessItem GetDisplayData(Model.BusinessItem.BusinessItem parent, WMSConnection connection = null) { var transactionWMS = BusinessItemTools.GetTransactionWMS(parent);
  var sentBI = new Model.BusinessItem.BusinessItem();
  sentBI.Childs.Add(new SubBusinessItem());
