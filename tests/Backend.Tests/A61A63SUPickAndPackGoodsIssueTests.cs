@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Text;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Model.BusinessItem;
@@ -101,17 +100,9 @@ namespace Backend.Tests
         [Fact]
         public void A61_ASerialTheSerializationAddOnPlacesInAUnitTakesItFromTheUnit()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var address = $"http://localhost:{((IPEndPoint)listener.LocalEndpoint).Port}/";
-            listener.Stop();
-            var manager = CylaLia.ConfigurationWMS.WMSConfiguration.Manager;
-            var before = manager.ServiceLayerAddress;
             var token = TokenWithDecoder();
-            var connection = CylaLia.Connection.ConnectionManager.Manager.GetConnection(token);
             // The add-on serializes SK61-S (batches in SAP); its master data places serial SK61-SN1, of the batch of that number, in unit SK61-SU, which holds 3 of it.
-            TestDatabase.Execute(@"INSERT INTO ""@CT_WMS_OCCT"" (""Code"", ""Name"", ""U_Value"") VALUES ('SerializationEnabled', 'SK61', 'true') ON CONFLICT (""Code"") DO UPDATE SET ""U_Value"" = 'true';
-                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('SK61', 'SK61') ON CONFLICT DO NOTHING;
+            TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('SK61', 'SK61') ON CONFLICT DO NOTHING;
                 INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManBtchNum"", ""U_CTSRSerialization"") VALUES ('SK61-S', 'Serialized item', 'Y', 'Y') ON CONFLICT DO NOTHING;
                 DELETE FROM ""OBTN"" WHERE ""ItemCode"" = 'SK61-S'; DELETE FROM ""@CT_SR_OSMD"" WHERE ""Code"" = 'SK61-SN1';
                 INSERT INTO ""OBTN"" (""AbsEntry"", ""ItemCode"", ""SysNumber"", ""DistNumber"") VALUES (961611, 'SK61-S', 1, 'SK61-SN1'), (961612, 'SK61-S', 2, 'SK61-SN9');
@@ -122,14 +113,11 @@ namespace Backend.Tests
                 DELETE FROM ""@CT_WMS_STU1"" WHERE ""Code"" = 'SK61-SU'; DELETE FROM ""@CT_WMS_OSTU"" WHERE ""Code"" = 'SK61-SU';
                 INSERT INTO ""@CT_WMS_OSTU"" (""Code"", ""DocEntry"", ""U_Code"", ""U_Status"", ""U_WhsCode"") VALUES ('SK61-SU', 96169, 'SK61-SU', 'O', 'SK61');
                 INSERT INTO ""@CT_WMS_STU1"" (""Code"", ""LineId"", ""U_ItemCode"", ""U_Quantity"", ""U_ItemType"", ""U_ManageType"", ""U_DistNumber"") VALUES ('SK61-SU', 1, 'SK61-S', 3, 'IT', 'B', 'SK61-SN1');");
-            CylaLia.Base.CustomConfig.CustomConfigurationManager.RemoveCustomConfigurationReader(connection);
             var doc = new BusinessItem { WorkflowID = "SK61-WF" };
             doc["TransactionWMS"] = (int)TransactionWMS.SUPicking; doc["WhsCode"] = "SK61"; doc["DocEntry"] = 96161; doc["BaseDocType"] = "SUPickAndPack";
-            using (new ServiceLayer.ServiceLayerServer(address, TestDatabase.Server))
             using (var client = ServiceHost.Client(token))
-                try
+                ServiceHost.WithSerializationAddOn(token, () =>
                 {
-                    manager.ServiceLayerAddress = address;
                     var shown = Put(client, "api/supickandpack/basedocumentdetails/1?ordersIds=96161", JsonConvert.SerializeObject(doc)).Content.ReadAsStringAsync().Result;
                     var scan = Put(client, "api/supickandpack/scanner/docdetails?biUid=SK61-WF", "{\"ScannerData\":{\"RawData\":\"]C121SK61-SN1\"},\"BusinessItem\":" + shown + "}");
                     string scanned = scan.Content.ReadAsStringAsync().Result;
@@ -144,13 +132,7 @@ namespace Backend.Tests
                         + string.Join(";", unit.SelectToken("Childs[0].Properties").Select(l => Prop(l, "ItemCode") + "|" + Prop(l, "SelectedQty"))));
                     // A serial of the item that no master data knows finds no unit and no item, as before (204).
                     Assert.Equal(HttpStatusCode.NoContent, Put(client, "api/supickandpack/scanner/docdetails?biUid=SK61-WF", "{\"ScannerData\":{\"RawData\":\"]C121SK61-SN9\"},\"BusinessItem\":" + shown + "}").StatusCode);
-                }
-                finally
-                {
-                    manager.ServiceLayerAddress = before;
-                    TestDatabase.Execute(@"DELETE FROM ""@CT_WMS_OCCT"" WHERE ""Code"" = 'SerializationEnabled'");
-                    CylaLia.Base.CustomConfig.CustomConfigurationManager.RemoveCustomConfigurationReader(connection);
-                }
+                });
         }
 
         [Fact]

@@ -1,7 +1,5 @@
 using System;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using CylaLia.LabelPrinting.Server;
 using Newtonsoft.Json.Linq;
@@ -18,10 +16,7 @@ namespace Backend.Tests
         [Fact]
         public void PrintersComeFromTheLabelServerAndAPrintRequestGoesToItWhenPrintAlwaysOrTriggered()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var address = $"http://localhost:{((IPEndPoint)listener.LocalEndpoint).Port}/";
-            listener.Stop();
+            var address = LocalAddress();
             var token = Token.Value;
             var client = Client(token);
             var connection = CylaLia.Connection.ConnectionManager.Manager.GetConnection(token);

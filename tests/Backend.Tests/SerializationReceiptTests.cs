@@ -1,11 +1,8 @@
 using System;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Net.Http;
 using System.Text;
 using Newtonsoft.Json.Linq;
-using ServiceLayer;
 using Xunit;
 using static Backend.Tests.ServiceHost;
 
@@ -49,27 +46,16 @@ namespace Backend.Tests
         [Fact]
         public void TheScreenOpensOnTheServiceLayerAndTheReceiptPostsItsSerialsAsTheAddOnsTransaction()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var address = $"http://localhost:{((IPEndPoint)listener.LocalEndpoint).Port}/";
-            listener.Stop();
-            var manager = CylaLia.ConfigurationWMS.WMSConfiguration.Manager;
-            var before = manager.ServiceLayerAddress;
             var token = RegisterWithScanner();
-            var connection = CylaLia.Connection.ConnectionManager.Manager.GetConnection(token);
-            TestDatabase.Execute(@"INSERT INTO ""@CT_WMS_OCCT"" (""Code"", ""Name"", ""U_Value"") VALUES ('SerializationEnabled', 'A17', 'true') ON CONFLICT (""Code"") DO UPDATE SET ""U_Value"" = 'true';
-                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('A17S', 'A17 serials');
+            TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('A17S', 'A17 serials');
                 INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManBtchNum"") VALUES ('A17-SA', 'A17 serialized A', 'Y'), ('A17-SB', 'A17 serialized B', 'Y');
                 INSERT INTO ""OCRD"" (""CardCode"", ""CardName"", ""CardType"") VALUES ('A17-SV', 'A17 serials vendor', 'S');
                 INSERT INTO ""@CT_SR_OSDO"" (""DocEntry"", ""DocNum"", ""U_Status"", ""U_CardCode"", ""U_BaseType"", ""U_BaseEntry"") VALUES (97018, 2, 'AC', 'A17-SV', '20', 0);
                 INSERT INTO ""@CT_SR_OSDB"" (""Code"", ""U_BaseEntry"", ""U_ItemCode"", ""U_DistNumber"", ""U_Quantity"") VALUES ('A17-3', 97018, 'A17-SA', 'A17-BA', 2), ('A17-4', 97018, 'A17-SB', 'A17-BB', 1);
                 INSERT INTO ""@CT_SR_OSMD"" (""Code"", ""U_ItemCode"", ""U_DistNumber"", ""U_LStatus"") VALUES ('A17-SA1', 'A17-SA', 'A17-BA', 1), ('A17-SA2', 'A17-SA', 'A17-BA', 1), ('A17-SB1', 'A17-SB', 'A17-BB', 1);
                 INSERT INTO ""OUSR"" (""USERID"", ""USER_CODE"", ""U_NAME"", ""PASSWORD"") VALUES (97017, 'a17-clerk', 'A17 clerk', 'a17')");
-            CylaLia.Base.CustomConfig.CustomConfigurationManager.RemoveCustomConfigurationReader(connection);
-            using (new ServiceLayerServer(address, TestDatabase.Server))
-                try
+            WithSerializationAddOn(token, () =>
                 {
-                    manager.ServiceLayerAddress = address;
                     var client = Client(token);
                     const string screen = "api/Workflows/SerializationReceiptDoc?subMenuName=SerializationInputDocSubMenu";
                     var view = JObject.Parse(client.GetAsync(screen).Result.Content.ReadAsStringAsync().Result);
@@ -96,13 +82,7 @@ namespace Backend.Tests
                     CylaLia.Connection.ConnectionManager.Manager.Register(clerk, new CylaLia.Connection.WMSConnection(CylaLia.WMS.API.BusinessObjects.WMSBaseInfo.Manager, "a17-clerk", "a17", TestDatabase.Server, TestDatabase.Name, "", true), "a17-clerk");
                     TestDatabase.Execute(@"UPDATE ""OUSR"" SET ""PASSWORD"" = 'changed' WHERE ""USER_CODE"" = 'a17-clerk'");
                     Assert.Contains("Cannot connect to CylaLia AppEngine", Client(clerk).GetAsync(screen).Result.Content.ReadAsStringAsync().Result);
-                }
-                finally
-                {
-                    manager.ServiceLayerAddress = before;
-                    TestDatabase.Execute(@"DELETE FROM ""@CT_WMS_OCCT"" WHERE ""Code"" = 'SerializationEnabled'");
-                    CylaLia.Base.CustomConfig.CustomConfigurationManager.RemoveCustomConfigurationReader(connection);
-                }
+                });
         }
     }
 }

@@ -61,6 +61,40 @@ namespace Backend.Tests
             return token;
         }
 
+        /// An address on this machine on a port that is free now, for a stand-in server the tests start.
+        public static string LocalAddress()
+        {
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            var address = $"http://localhost:{((System.Net.IPEndPoint)listener.LocalEndpoint).Port}/";
+            listener.Stop();
+            return address;
+        }
+
+        /// Runs body with the serialization add-on on (SerializationEnabled) and the Service Layer stand-in on a local port as the
+        /// service's Service Layer; both are undone after.
+        public static void WithSerializationAddOn(string token, Action body)
+        {
+            var address = LocalAddress();
+            var manager = CylaLia.ConfigurationWMS.WMSConfiguration.Manager;
+            var before = manager.ServiceLayerAddress;
+            var connection = ConnectionManager.Manager.GetConnection(token);
+            TestDatabase.Execute(@"INSERT INTO ""@CT_WMS_OCCT"" (""Code"", ""Name"", ""U_Value"") VALUES ('SerializationEnabled', 'Tests', 'true') ON CONFLICT (""Code"") DO UPDATE SET ""U_Value"" = 'true'");
+            CylaLia.Base.CustomConfig.CustomConfigurationManager.RemoveCustomConfigurationReader(connection);
+            using (new ServiceLayer.ServiceLayerServer(address, TestDatabase.Server))
+                try
+                {
+                    manager.ServiceLayerAddress = address;
+                    body();
+                }
+                finally
+                {
+                    manager.ServiceLayerAddress = before;
+                    TestDatabase.Execute(@"DELETE FROM ""@CT_WMS_OCCT"" WHERE ""Code"" = 'SerializationEnabled'");
+                    CylaLia.Base.CustomConfig.CustomConfigurationManager.RemoveCustomConfigurationReader(connection);
+                }
+        }
+
         /// A route's answer to the JSON body sent with the method; the route must succeed.
         public static string Sent(HttpClient client, HttpMethod method, string route, string body)
         {
