@@ -45,10 +45,11 @@ namespace CylaLia.Base.CustomQuery
             var bindField = GetBindFieldName(connection, documentType, queryType);
             foreach (var row in connection.ExecuteList(sql, out int count))
             {
+                var first = Convert.ToString((object)row.Header.FirstOrDefault()?.Value);
                 var bound = Convert.ToString((object)row.Header.GetProperty(bindField)?.Value);
-                if (string.IsNullOrEmpty(bound)) bound = Convert.ToString((object)row.Header.FirstOrDefault()?.Value);
+                if (string.IsNullOrEmpty(bound)) bound = first;
                 if (string.Equals(bound, value, StringComparison.OrdinalIgnoreCase)) return true;
-                if (queryType == QueryTypeEnum.WarehousesInfo && string.Equals(Convert.ToString((object)row.Header.FirstOrDefault()?.Value), value, StringComparison.OrdinalIgnoreCase)) return true;
+                if (queryType == QueryTypeEnum.WarehousesInfo && string.Equals(first, value, StringComparison.OrdinalIgnoreCase)) return true;
             }
             return false;
         }
