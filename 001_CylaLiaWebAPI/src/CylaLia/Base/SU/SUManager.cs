@@ -98,7 +98,7 @@ namespace CylaLia.Base.SU
                 r["ItemType"] = r.GetValue("ItemType", "IT");
                 if (r.GetValue<string>("ItemType") == "SU")
                 {
-                    r["WMSLineNum"] = content.Properties.Count + 1;
+                    r["WMSLineNum"] = content.Properties.Count;
                     content.Properties.Add(r);
                     var sub = withSubSUs ? GetSU(r.GetValue<string>("ItemCode"), true) : null;
                     if (sub != null) su.LicensePlates.Add(sub);
@@ -113,7 +113,7 @@ namespace CylaLia.Base.SU
                     line["ItemName"] = Connection.ExecuteScalar<string>("SELECT \"ItemName\" FROM \"OITM\" WHERE \"ItemCode\" = @p0", WMSConnection.Args(r.GetValue<string>("ItemCode")));
                     line["Quantity"] = 0d;
                     line["WhsCode"] = su["WhsCode"];
-                    line["WMSLineNum"] = content.Properties.Count + 1;
+                    line["WMSLineNum"] = content.Properties.Count;
                     line["sAbsID"] = 0; // a unit's content is on no document (SU pick and pack's serial scan takes the unit's line with sAbsID 0)
                     content.Properties.Add(line);
                 }

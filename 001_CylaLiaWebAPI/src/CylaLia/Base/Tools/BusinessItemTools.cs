@@ -213,11 +213,17 @@ namespace CylaLia.Base.Tools
         }
 
         /// Attaches the storage unit to the document (in place of an attached unit of the same SUCode); entireSU tells whether the whole unit was taken.
+        /// A part taken from a unit already attached adds to what was taken before (the unit's screen offers what that left): the attached
+        /// unit's SelectedQty of each content line and sub line is added to the same line of the new one.
         public static void AddSUToParent(BusinessItem parent, BusinessItem su, bool entireSU = true)
         {
             var plate = su as LicensePlate ?? new LicensePlate { Header = su.Header, UserFields = su.UserFields, Childs = su.Childs, LicensePlates = su.LicensePlates, WorkflowID = su.WorkflowID };
             plate["EntireSU"] = entireSU;
             string code = plate.GetValue<string>("SUCode");
+            var earlier = parent.LicensePlates.FirstOrDefault(lp => lp != plate && !string.IsNullOrEmpty(code) && lp.GetValue<string>("SUCode") == code);
+            if (!entireSU && earlier != null && earlier.Childs.Count > 0 && plate.Childs.Count > 0)
+                earlier.Childs[0].Properties.SelectMany(l => l.SubLines.Prepend(l)).Zip(plate.Childs[0].Properties.SelectMany(l => l.SubLines.Prepend(l)),
+                    (before, now) => now["SelectedQty"] = now.GetValue<double>("SelectedQty") + before.GetValue<double>("SelectedQty")).ToList();
             parent.LicensePlates.RemoveAll(lp => lp != plate && !string.IsNullOrEmpty(code) && lp.GetValue<string>("SUCode") == code);
             if (!parent.LicensePlates.Contains(plate)) parent.LicensePlates.Add(plate);
         }
