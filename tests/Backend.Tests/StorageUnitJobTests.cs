@@ -191,7 +191,7 @@ namespace Backend.Tests
             Unit("SUJ40", "O", "SUJW", 6);
             var info = new CylaLia.Base.SU.SUManager(TestDatabase.OpenConnection()).GetSU("SUJ40");
             info["StockQuantity"] = 8d;
-            info["WMSLineNum"] = 1;
+            info["WMSLineNum"] = info.Childs[0].Properties.Single(l => l["ItemCode"] == "SUJ-I1")["WMSLineNum"];
             info["Quantity"] = 9d;
             Assert.Contains("Cannot pick more than 8", Text(Put("api/su/suinfo/saveeditqty", info)));
             info["Quantity"] = 4d;
@@ -223,9 +223,9 @@ namespace Backend.Tests
             var (client, view) = SUInfo(("SI-SU-1", "SI-PEN", 6), ("SI-SU-1", "SI-INK", 3));
             view["SUCode"] = "SI-SU-1";
             var su = Newtonsoft.Json.Linq.JObject.Parse(Text(client.PutAsJsonAsync("api/su/workflow/sudetails", view).Result))["DataBinding"]["Object"].ToObject<BusinessItem>();
-            foreach (var (lineNum, qty) in new[] { (1, 4d), (2, 5d) })
+            foreach (var (itemCode, qty) in new[] { ("SI-PEN", 4d), ("SI-INK", 5d) })
             {
-                var edit = client.PutAsJsonAsync($"api/su/workflow/sudetails?wmsLineNum={lineNum}", su).Result.Content.ReadAsAsync<BusinessItem>().Result;
+                var edit = client.PutAsJsonAsync($"api/su/workflow/sudetails?wmsLineNum={su.Childs[0].Properties.First(l => l["ItemCode"] == itemCode)["WMSLineNum"]}", su).Result.Content.ReadAsAsync<BusinessItem>().Result;
                 edit["Quantity"] = qty;
                 su = client.PutAsJsonAsync("api/su/suinfo/saveeditqty", edit).Result.Content.ReadAsAsync<BusinessItem>().Result;
             }
@@ -388,7 +388,7 @@ namespace Backend.Tests
                 Assert.Contains("Existing SU", Send("api/Inventorytransfers/newoutsu", doc.ToString()));
                 var su = JObject.Parse(Send("api/Inventorytransfers/newoutsu?selectedOption=1", doc.ToString()))["DataBinding"]["Object"];
                 su = JObject.Parse(Send("api/existingsu/scannersulist?scannerValue=EX-SU-1", "{\"ScannerData\":{\"RawData\":\"EX-SU-1\"},\"BusinessItem\":" + su + "}"));
-                su = JObject.Parse(Send("api/su/ExistingSUSelectAllInLine?WMSLineNum=1&MasterSuCode=EX-SU-1", su.ToString()));
+                su = JObject.Parse(Send($"api/su/ExistingSUSelectAllInLine?WMSLineNum={su.ToObject<BusinessItem>().Childs[0].Properties.First(l => l["ItemCode"] == "EX-ROPE")["WMSLineNum"]}&MasterSuCode=EX-SU-1", su.ToString()));
                 Assert.Equal(5d, (double)su["Childs"][0]["Properties"][0]["Properties"].First(p => (string)p["Name"] == "SelectedQty")["Value"]);
                 var added = Send("api/su/ExistingSUSetSUAction?action=AddSU", su.ToString());
                 var transfer = JObject.Parse(Send("api/su/ExistingSUDetailsAction?action=AddSU", added));
