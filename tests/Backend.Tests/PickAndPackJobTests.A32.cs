@@ -70,7 +70,7 @@ namespace Backend.Tests
 
         /// Order 9320{n} (PPS-L{n} 6, PPS-B{n} 10) opened in SU pick and pack, and its unit PPS-PAL{n} (2 lamps, 5 bulbs; with batches,
         /// the bulbs as batches PPS-B{n}-1 of 3 and PPS-B{n}-2 of 2) shown to take from.
-        private static (JObject Doc, JObject Unit) OrderAndUnitShown(HttpClient client, int n, bool batches = false)
+        private static (JObject Doc, JObject Unit) OrderAndUnitShown(HttpClient client, int n, bool batches = false, TransactionWMS transaction = TransactionWMS.SUPicking)
         {
             TestDatabase.Execute($@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('PPSW{n}', 'W PPSW{n}') ON CONFLICT DO NOTHING;
                 INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('PPS-L{n}', 'Lamp'), ('PPS-B{n}', 'Bulb') ON CONFLICT DO NOTHING;
@@ -81,7 +81,7 @@ namespace Backend.Tests
                 INSERT INTO ""@CT_WMS_STU1"" (""Code"", ""LineId"", ""U_ItemCode"", ""U_Quantity"", ""U_ItemType"", ""U_ManageType"", ""U_DistNumber"") VALUES
                     ('PPS-PAL{n}', 1, 'PPS-L{n}', 2, 'IT', 'N', NULL), " + (batches ? $"('PPS-PAL{n}', 2, 'PPS-B{n}', 3, 'IT', 'B', 'PPS-B{n}-1'), ('PPS-PAL{n}', 3, 'PPS-B{n}', 2, 'IT', 'B', 'PPS-B{n}-2');"
                     : $"('PPS-PAL{n}', 2, 'PPS-B{n}', 5, 'IT', 'N', NULL);"));
-            string order = Header(("TransactionWMS", (int)TransactionWMS.SUPicking), ("WhsCode", "PPSW" + n), ("DocEntry", 93200 + n), ("BaseDocType", "SUPickAndPack")).TrimEnd('}') + ",\"WorkflowID\":\"PPS-WF" + n + "\"}";
+            string order = Header(("TransactionWMS", (int)transaction), ("WhsCode", "PPSW" + n), ("DocEntry", 93200 + n), ("BaseDocType", "SUPickAndPack")).TrimEnd('}') + ",\"WorkflowID\":\"PPS-WF" + n + "\"}";
             var doc = JObject.Parse(Sent(client, HttpMethod.Put, $"api/supickandpack/basedocumentdetails/1?ordersIds=9320{n}", order));
             var unit = JObject.Parse(Sent(client, HttpMethod.Put, $"api/supickandpack/sudetails?suCode=PPS-PAL{n}&biUid=sudetails&parentUid={doc["WorkflowID"]}&suAction=3", doc.ToString()));
             return (doc, unit);
@@ -117,6 +117,32 @@ namespace Backend.Tests
                 string taken = Sent(client, HttpMethod.Put, "api/supickandpack/savepartialsu", "{\"BusinessItems\":[" + doc + "," + unit + "]}");
                 Assert.Contains("SU Pick And Pack successfully saved", Sent(client, HttpMethod.Put, "api/supickandpack/save?printerName=", taken));
                 Assert.Equal("|PPS-B5|3.000000;|PPS-L5|2.000000", OrderRegister(93205));
+            }
+        }
+
+        [Theory]
+        [InlineData(8, TransactionWMS.SUPickAndPack)]
+        [InlineData(9, TransactionWMS.SUPicking)]
+        public void A32_TwoTakesFromOneUnitAreRegisteredTogetherAndTheUnitKeepsTheRest(int n, TransactionWMS transaction)
+        {
+            using (var client = Client(RegisterWithScanner()))
+            {
+                var (doc, unit) = OrderAndUnitShown(client, n, transaction: transaction);
+                JToken Qty(JToken line) => line["Properties"].First(p => (string)p["Name"] == "SelectedQty");
+                // The user takes 1 of the unit's 2 lamps, then opens the unit again on the document as returned: 1 lamp and 5 bulbs are free.
+                Qty(unit["Childs"][0]["Properties"][0])["Value"] = 1; Qty(unit["Childs"][0]["Properties"][1])["Value"] = 0;
+                var taken = JObject.Parse(Sent(client, HttpMethod.Put, "api/supickandpack/savepartialsu", "{\"BusinessItems\":[" + doc + "," + unit + "]}"));
+                unit = JObject.Parse(Sent(client, HttpMethod.Put, $"api/supickandpack/sudetails?suCode=PPS-PAL{n}&biUid=sudetails&parentUid={taken["WorkflowID"]}&suAction=3", taken.ToString()));
+                var lines = unit["Childs"][0]["Properties"];
+                Assert.Equal("1|5", string.Join("|", lines.Select(l => (string)Qty(l)["Value"])));
+                // The user takes 1 lamp and 2 bulbs more.
+                Qty(lines[1])["Value"] = 2;
+                string saved = Sent(client, HttpMethod.Put, "api/supickandpack/savepartialsu", "{\"BusinessItems\":[" + taken + "," + unit + "]}");
+                Assert.Contains("SU Pick And Pack successfully saved", Sent(client, HttpMethod.Put, "api/supickandpack/save?printerName=", saved));
+                Assert.Equal($"PPS-B{n}|3.000000", TestDatabase.Scalar($@"SELECT string_agg(""U_ItemCode"" || '|' || ""U_Quantity"", ';') FROM ""@CT_WMS_STU1"" WHERE ""Code"" = 'PPS-PAL{n}'"));
+                // The register holds each take's lines: 2 lamps and 2 bulbs in all.
+                Assert.Equal($"PPS-B{n}|2.000000;PPS-L{n}|2.000000", TestDatabase.Scalar($@"SELECT string_agg(""I"" || '|' || ""Q"", ';' ORDER BY ""I"") FROM (SELECT L.""U_ItemCode"" AS ""I"", SUM(L.""U_Quantity"") AS ""Q""
+                    FROM ""@CT_WMS_IRG1"" L JOIN ""@CT_WMS_OIRG"" H ON H.""Code"" = L.""Code"" WHERE H.""U_TrgDocEnt"" = {93200 + n} GROUP BY L.""U_ItemCode"") T"));
             }
         }
 
