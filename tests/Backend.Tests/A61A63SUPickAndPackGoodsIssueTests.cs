@@ -101,12 +101,12 @@ namespace Backend.Tests
         public void A61_ASerialTheSerializationAddOnPlacesInAUnitTakesItFromTheUnit()
         {
             var token = TokenWithDecoder();
-            // The add-on serializes SK61-S (batches in SAP); its master data places serial SK61-SN1, of the batch of that number, in unit SK61-SU, which holds 3 of it.
+            // The add-on serializes SK61-S (batches in SAP); its master data places serials SK61-SN1 and SK61-SN2, of the batch SK61-SN1, in unit SK61-SU, which holds 3 of it.
             TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('SK61', 'SK61') ON CONFLICT DO NOTHING;
                 INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManBtchNum"", ""U_CTSRSerialization"") VALUES ('SK61-S', 'Serialized item', 'Y', 'Y') ON CONFLICT DO NOTHING;
-                DELETE FROM ""OBTN"" WHERE ""ItemCode"" = 'SK61-S'; DELETE FROM ""@CT_SR_OSMD"" WHERE ""Code"" = 'SK61-SN1';
+                DELETE FROM ""OBTN"" WHERE ""ItemCode"" = 'SK61-S'; DELETE FROM ""@CT_SR_OSMD"" WHERE ""Code"" IN ('SK61-SN1', 'SK61-SN2');
                 INSERT INTO ""OBTN"" (""AbsEntry"", ""ItemCode"", ""SysNumber"", ""DistNumber"") VALUES (961611, 'SK61-S', 1, 'SK61-SN1'), (961612, 'SK61-S', 2, 'SK61-SN9');
-                INSERT INTO ""@CT_SR_OSMD"" (""Code"", ""U_SSCC"", ""U_ItemCode"", ""U_DistNumber"", ""U_WhsCode"", ""U_LStatus"") VALUES ('SK61-SN1', 'SK61-SU', 'SK61-S', 'SK61-SN1', 'SK61', 5);
+                INSERT INTO ""@CT_SR_OSMD"" (""Code"", ""U_SSCC"", ""U_ItemCode"", ""U_DistNumber"", ""U_WhsCode"", ""U_LStatus"") VALUES ('SK61-SN1', 'SK61-SU', 'SK61-S', 'SK61-SN1', 'SK61', 5), ('SK61-SN2', 'SK61-SU', 'SK61-S', 'SK61-SN1', 'SK61', 5);
                 DELETE FROM ""ORDR"" WHERE ""DocEntry"" = 96161; DELETE FROM ""RDR1"" WHERE ""DocEntry"" = 96161;
                 INSERT INTO ""ORDR"" (""DocEntry"", ""DocNum"", ""ObjType"", ""CardCode"") VALUES (96161, 96161, 17, 'SK61-C');
                 INSERT INTO ""RDR1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""Quantity"", ""OpenInvQty"", ""WhsCode"", ""BaseCard"") VALUES (96161, 0, 'SK61-S', 2, 2, 'SK61', 'SK61-C');
@@ -114,7 +114,7 @@ namespace Backend.Tests
                 INSERT INTO ""@CT_WMS_OSTU"" (""Code"", ""DocEntry"", ""U_Code"", ""U_Status"", ""U_WhsCode"") VALUES ('SK61-SU', 96169, 'SK61-SU', 'O', 'SK61');
                 INSERT INTO ""@CT_WMS_STU1"" (""Code"", ""LineId"", ""U_ItemCode"", ""U_Quantity"", ""U_ItemType"", ""U_ManageType"", ""U_DistNumber"") VALUES ('SK61-SU', 1, 'SK61-S', 3, 'IT', 'B', 'SK61-SN1');");
             var doc = new BusinessItem { WorkflowID = "SK61-WF" };
-            doc["TransactionWMS"] = (int)TransactionWMS.SUPicking; doc["WhsCode"] = "SK61"; doc["DocEntry"] = 96161; doc["BaseDocType"] = "SUPickAndPack";
+            doc["TransactionWMS"] = (int)TransactionWMS.SUPickAndPack; doc["WhsCode"] = "SK61"; doc["DocEntry"] = 96161; doc["BaseDocType"] = "SUPickAndPack";
             using (var client = ServiceHost.Client(token))
                 ServiceHost.WithSerializationAddOn(token, () =>
                 {
@@ -132,6 +132,16 @@ namespace Backend.Tests
                         + string.Join(";", unit.SelectToken("Childs[0].Properties").Select(l => Prop(l, "ItemCode") + "|" + Prop(l, "SelectedQty"))));
                     // A serial of the item that no master data knows finds no unit and no item, as before (204).
                     Assert.Equal(HttpStatusCode.NoContent, Put(client, "api/supickandpack/scanner/docdetails?biUid=SK61-WF", "{\"ScannerData\":{\"RawData\":\"]C121SK61-SN9\"},\"BusinessItem\":" + shown + "}").StatusCode);
+                    // The second serial of the unit, scanned on the returned document (the batch serialization answer), is taken in addition to the first:
+                    // the order's line holds 2 from the unit, and after the save the unit keeps 1 of its 3.
+                    var second = Put(client, "api/supickandpack/scanner/docdetails?biUid=SK61-WF&serialType=BatchSerial", "{\"ScannerData\":{\"RawData\":\"]C121SK61-SN2\"},\"BusinessItem\":" + scanned + "}");
+                    string both = second.Content.ReadAsStringAsync().Result;
+                    Assert.True(HttpStatusCode.OK == second.StatusCode, second.StatusCode + " " + both);
+                    line = JObject.Parse(both).SelectToken("Childs[0].Properties").Single();
+                    Assert.Equal("SK61-S|2|SK61-SU|1|SK61-SN1;SK61-SU|1|SK61-SN1", Prop(line, "ItemCode") + "|" + Prop(line, "Quantity") + "|" + string.Join(";", line["SubLines"].Select(l => Prop(l, "SUCode") + "|" + Prop(l, "Quantity") + "|" + Prop(l, "DistNumber"))));
+                    var saved = Put(client, "api/supickandpack/save?printerName=", both);
+                    Assert.True(HttpStatusCode.OK == saved.StatusCode, saved.StatusCode + " " + saved.Content.ReadAsStringAsync().Result);
+                    Assert.Equal(1m, TestDatabase.Scalar(@"SELECT SUM(""U_Quantity"") FROM ""@CT_WMS_STU1"" WHERE ""Code"" = 'SK61-SU' AND ""U_DistNumber"" = 'SK61-SN1'"));
                 });
         }
 
