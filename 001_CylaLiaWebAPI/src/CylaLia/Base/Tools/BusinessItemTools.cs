@@ -220,11 +220,12 @@ namespace CylaLia.Base.Tools
             var plate = su as LicensePlate ?? new LicensePlate { Header = su.Header, UserFields = su.UserFields, Childs = su.Childs, LicensePlates = su.LicensePlates, WorkflowID = su.WorkflowID };
             plate["EntireSU"] = entireSU;
             string code = plate.GetValue<string>("SUCode");
-            var earlier = parent.LicensePlates.FirstOrDefault(lp => lp != plate && !string.IsNullOrEmpty(code) && lp.GetValue<string>("SUCode") == code);
+            bool SameUnit(LicensePlate lp) => lp != plate && !string.IsNullOrEmpty(code) && lp.GetValue<string>("SUCode") == code;
+            var earlier = parent.LicensePlates.FirstOrDefault(SameUnit);
             if (!entireSU && earlier != null && earlier.Childs.Count > 0 && plate.Childs.Count > 0)
                 earlier.Childs[0].Properties.SelectMany(l => l.SubLines.Prepend(l)).Zip(plate.Childs[0].Properties.SelectMany(l => l.SubLines.Prepend(l)),
                     (before, now) => now["SelectedQty"] = now.GetValue<double>("SelectedQty") + before.GetValue<double>("SelectedQty")).ToList();
-            parent.LicensePlates.RemoveAll(lp => lp != plate && !string.IsNullOrEmpty(code) && lp.GetValue<string>("SUCode") == code);
+            parent.LicensePlates.RemoveAll(SameUnit);
             if (!parent.LicensePlates.Contains(plate)) parent.LicensePlates.Add(plate);
         }
 
