@@ -98,7 +98,7 @@ namespace CylaLia.WebAPI.Controllers
                         {
                             var query = "SELECT \"U_BatchCreate\" FROM \"@CT_PF_CONFIG\"";
                             var result = conn.ExecuteScalar<string>(query);
-                            if (result.Equals("Y", StringComparison.InvariantCultureIgnoreCase))
+                            if ("Y".Equals(result, StringComparison.InvariantCultureIgnoreCase))
                             {
                                 query = $"SELECT \"U_DistNumber\" FROM \"@CT_PF_OMOR\" WHERE \"DocEntry\" = {ToSqlKey(MorDocEntry)}";
                                 string docDistNumber = conn.ExecuteScalar<string>(query);
