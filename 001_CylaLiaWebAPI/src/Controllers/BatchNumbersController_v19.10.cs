@@ -257,11 +257,11 @@ namespace CylaLia.WebAPI.Controllers {
                         var itemBatchQty = ret.FirstOrDefault(sbi => sbi.Header.GetValue<string>("DistNumber").Equals(batch.Header.GetValue<string>("DistNumber"), StringComparison.InvariantCultureIgnoreCase) && sbi.Header.GetValue<string>("Loc").Equals(batch.Header.GetValue<string>("Loc"), StringComparison.InvariantCultureIgnoreCase));
                         if (itemBatchQty != null)
                         {
-                            // The amount to subtract starts as Quantity when
-                            // SalesUoMFromBaseDocument is set and as QuantityCatchWeight
+                            // The amount to subtract starts as QuantityCatchWeight when
+                            // SalesUoMFromBaseDocument is set and as Quantity
                             // otherwise. Lines 225-226 then replace it with the base-unit quantity
                             // for transfers, or whenever a non-zero base-unit quantity exists.
-                            var rap = batch.Header.GetValue<double>(salesUoMFromBaseDocument ? "Quantity" : "QuantityCatchWeight");
+                            var rap = batch.Header.GetValue<double>(salesUoMFromBaseDocument ? "QuantityCatchWeight" : "Quantity");
                             var rapbuom = batch.Header.GetValue<double>("QuantityBaseUnits");
 
                             if (transactionWMS == TransactionWMS.Transfers || rapbuom != 0)
