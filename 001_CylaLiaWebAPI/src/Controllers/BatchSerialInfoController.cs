@@ -401,9 +401,9 @@ namespace CylaLia.WebAPI.Controllers
                 query = CustomQueryManager.Manager.GetQuery(connection, Request, tr, QueryTypeEnum.BatchSerialLocationsWithQtySN, value);
             int total, grandTotal;
             var list = Connection.ExecuteList(query, out total, out grandTotal, page * pageSize, pageSize);
-            // The route name used for links differs from this route's Name of
+            // The route name used for links matches this route's Name of
             // BatchSerialLocationsWithQty.
-            response.Headers.Add("X-Pagination", ResponseTools.GetPaginationHeaderString(Request, "GetBatchSerialLocationsWithQty", page, pageSize, grandTotal, total));
+            response.Headers.Add("X-Pagination", ResponseTools.GetPaginationHeaderString(Request, "BatchSerialLocationsWithQty", page, pageSize, grandTotal, total));
             response.Content = new ObjectContent(typeof(SimpleBusinessItem[]), list.ToArray(), new System.Net.Http.Formatting.JsonMediaTypeFormatter());
             return response;
         }
