@@ -224,9 +224,9 @@ namespace CylaLia.WebAPI.Controllers
                                         "", "", "", item["UoM"],
                                         "IT",
                                         -1, -1, -1, -1, item["Quantity"], 0);
-            // The line is found again by item code, so if the list already holds the same item
-            // code, the first such line gets the new sub line, not necessarily the one just added.
-            var subLine = bi.Childs[0].Properties.FirstOrDefault(it => it.Properties["ItemCode"].Equals(item["ItemCode"], StringComparison.InvariantCultureIgnoreCase));
+            // The new line is taken as the last one, which relies on AddLineToBusinessItem
+            // appending.
+            var subLine = bi.Childs[0].Properties.Last();
 
             var props = new SubBusinessItemContainer();
             props["DistNumber"] = item["DistNumber"];
@@ -240,10 +240,8 @@ namespace CylaLia.WebAPI.Controllers
 
             if (binAbs != 0)
             {
-                // This match skips allocations whose LineId equals the new sub line's index, so
-                // the quantity is merged into an allocation of an earlier sub line in the same
-                // bin.
-                var binSc = subLine.BinAllocations.FirstOrDefault(bn => bn.Properties["BinAbsEntry"] == binAbs && !(bn.Properties["LineId"] == binRefId));
+                // Only an allocation for the same bin and the same new sub line index is merged.
+                var binSc = subLine.BinAllocations.FirstOrDefault(bn => bn.Properties["BinAbsEntry"] == binAbs && bn.Properties["LineId"] == binRefId);
 
                 if (binSc != null)
                 {
@@ -360,7 +358,7 @@ namespace CylaLia.WebAPI.Controllers
 
             if (binAbs != 0)
             {
-                // Unlike AddItem, only an allocation for the same bin and the same new sub line
+                // As in AddItem, only an allocation for the same bin and the same new sub line
                 // index is merged; since that index was just created, a match needs an existing
                 // allocation with that LineId.
                 var binSc = subLine.BinAllocations.FirstOrDefault(bn => bn.Properties["BinAbsEntry"] == binAbs && bn.Properties["LineId"] == binRefId);
@@ -499,10 +497,8 @@ namespace CylaLia.WebAPI.Controllers
             {
                 lineWms = CylaLia.WebAPI.Tools.ControllerTools.GoodsReceiptPO.Manager.AddNewItem(Request, bi, item.Header["ItemCode"], item.Header["WhsCode"],
                    connection, out WMSLineNum);
-                // The line is looked up again by the requested WMSLineNum, not by the number
-                // AddNewItem returns, so the lookup finds the new line only when those numbers are
-                // the same.
-                lineWms = (SubBusinessItemContainer)bi.Childs[0].Properties.FirstOrDefault(prp => prp["WMSLineNum"] == item["WMSLineNum"]);
+                // The line is looked up again by the number AddNewItem returns.
+                lineWms = (SubBusinessItemContainer)bi.Childs[0].Properties.FirstOrDefault(prp => prp["WMSLineNum"] == WMSLineNum);
             }
 
             // Lines without sub lines get one with LineId 1 and no batch or serial number, which
@@ -724,7 +720,10 @@ namespace CylaLia.WebAPI.Controllers
                                    && bi.Header["ParentWorkflowID"] == nameof(TransactionWMS.GOODSRECEIPTPO);
 
             if (isParentWorkflow)
+            {
+                bItems.BusinessItems[0] = bi;
                 return UpdateWhs1(bItems);
+            }
 
             businessCache.UpdateBO(bi);
             bi = businessCache.ThinnerBO(bi);
