@@ -99,7 +99,7 @@ namespace CylaLia.WebAPI.Controllers
 
                 for (int i = 0; i < dims.Count; i++)
                 {
-                    item.Add(new Model.UI.AppDescription.Item { Enabled = 1, FontSize = fontsize, Height = 18, Left = odstep, Top = top, Type = 15, Uid = $"lblDim{i}", Width = 110, BackgroundColor = "255;255;255;", ForeColor = 0, Specyfic = new Specific { Title = dims[i].Header["DimDesc"] } });
+                    item.Add(new Model.UI.AppDescription.Item { Enabled = 1, FontSize = fontsize, Height = 18, Left = odstep, Top = top, Type = 15, Uid = $"lblDimcogs{i}", Width = 110, BackgroundColor = "255;255;255;", ForeColor = 0, Specyfic = new Specific { Title = dims[i].Header["DimDesc"] } });
 
                     var propertyInfo = new Model.BO.PropertyInfo();
                     dimensions.BusinessObject.Header.Add(propertyInfo);
