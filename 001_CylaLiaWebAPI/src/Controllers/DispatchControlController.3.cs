@@ -74,12 +74,12 @@ namespace CylaLia.WebAPI.Controllers
                     batch.Properties.Add(new BusinessProperty
                     {
                         Name = "BinAbsEntry",
-                        Value = additionBin["BinAbsEntry"]
+                        Value = additionBin != null ? additionBin["BinAbsEntry"] : -1
                     });
                     batch.Properties.Add(new BusinessProperty
                     {
                         Name = "Location",
-                        Value = WarehouseExtensions.BinCode(this.Connection, additionBin.GetValue<int>("BinAbsEntry"))
+                        Value = additionBin != null ? WarehouseExtensions.BinCode(this.Connection, additionBin.GetValue<int>("BinAbsEntry")) : whsCode
                     });
                     batch.Properties.Add(new BusinessProperty
                     {
