@@ -70,6 +70,8 @@ namespace CylaLia.WebAPI.Controllers
 
 					DispatchControl.Manager.SaveExtraField(busObj, value);
 					int result = busObj.Add();
+					if (result != 0)
+						throw new InvalidOperationException("Adding the SU record failed with code " + result + ".");
 
 					// The header record below is added after the commit, so it is not part of the
 					// rollback.
