@@ -44,10 +44,10 @@ namespace CylaLia.WebAPI.Controllers
 
             #endregion
 
-            // Only a property that already holds a value and whose name is among the scan-position
-            // names is overwritten. When no such property exists, the scan goes to the extra
+            // Only a property that is still empty and whose name is among the scan-position
+            // names is filled. When no such property exists, the scan goes to the extra
             // field.
-            BusinessProperty prop = busPack.Header.FirstOrDefault(pr => vdaPropsNames.Contains(pr.Name) && !string.IsNullOrEmpty(busPack.Header[pr.Name]));
+            BusinessProperty prop = busPack.Header.FirstOrDefault(pr => vdaPropsNames.Contains(pr.Name) && string.IsNullOrEmpty(busPack.Header[pr.Name]));
 
             if (prop != null)
                 prop.Value = val;
