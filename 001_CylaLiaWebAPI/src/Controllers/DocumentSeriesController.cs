@@ -85,7 +85,8 @@ namespace CylaLia.WebAPI.Controllers
 		[Route("api/documentseries", Name = "DocumentSeries")]
 		public HttpResponseMessage GetSeries(BusinessItem value)
 		{
-			var page = 0;
+			int page;
+			int.TryParse(this.Request.GetQueryNameValuePairs().FirstOrDefault(prp => prp.Key == "page").Value, out page);
 			var pageSize = 10;
 
 			HttpResponseMessage response;
@@ -140,6 +141,9 @@ namespace CylaLia.WebAPI.Controllers
 		[Route("api/documentseries/GetDocumentSeries", Name = "DocumentSeriesList")]
 		public HttpResponseMessage GetDocumentSeries(BusinessItem value, int page = 0, int pageSize = 10)
 		{
+			if (value == null)
+				return Request.CreateResponse(HttpStatusCode.BadRequest);
+
 			var response = new HttpResponseMessage(HttpStatusCode.OK);
 			var conn = Request.GetWMSConnection();
 
