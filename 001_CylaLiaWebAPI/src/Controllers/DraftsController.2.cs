@@ -81,9 +81,11 @@ namespace CylaLia.WebAPI.Controllers
                 // Purchase units apply only when the setting is on and the item's manage type is
                 // not "S".
                 var useSUOM = useOnlyPurchaseUom && !itemType.Equals("S");
-                // numAtCard stays an empty string when the base sales order has no reference or
+                // numAtCard stays an empty string when the base order has no reference or
                 // does not exist.
-                var numAtCard = Connection.ExecuteScalar<string>(string.Format("SELECT \"NumAtCard\" FROM \"ORDR\" WHERE \"DocEntry\" = {0}", baseDocEnntry));
+                var baseOrderTable = (transactionWMS == TransactionWMS.GoodsReceiptPO ||
+                                      transactionWMS == TransactionWMS.AP_Reserve_Invoice) ? "OPOR" : "ORDR";
+                var numAtCard = Connection.ExecuteScalar<string>(string.Format("SELECT \"NumAtCard\" FROM \"{1}\" WHERE \"DocEntry\" = {0}", baseDocEnntry, baseOrderTable));
                 if (numAtCard == null)
                 {
                     numAtCard = "";
@@ -203,9 +205,9 @@ namespace CylaLia.WebAPI.Controllers
                             itsi = itemsSubItem.Properties.FirstOrDefault(l =>
                                 l["ItemCode"].Equals(iCode, StringComparison.InvariantCultureIgnoreCase));
 
-                        // itsi is read here before the null check below, so a storage unit item
-                        // with no matching draft line fails on this transaction.
-                        if (transactionWMS == TransactionWMS.AP_Reserve_Invoice)
+                        // For this transaction the quantity is converted by the matching draft
+                        // line's units per measure, when such a line exists.
+                        if (transactionWMS == TransactionWMS.AP_Reserve_Invoice && itsi != null)
                             lpli["Quantity"] /= itsi["NumPerMsr"];
 
                         var distNubmer = lpli["DistNumber"];
