@@ -370,8 +370,8 @@ namespace CylaLia.WebAPI.Controllers
 						// rollbacks.
 						if (base.Connection.InTransaction)
 							base.Connection.EndTransaction(BoWfTransOpt.wf_Commit);
-						// On success, the reply uses the key of the last added object.
-						responseMessage.Content = new StringContent(string.Format(Translator.Translate("Draft Document successfully created"), base.Connection.Company.GetNewObjectKey()));
+						// On success, the reply uses the key of the draft.
+						responseMessage.Content = new StringContent(string.Format(Translator.Translate("Draft Document successfully created"), draftDocEntry));
 					}
 					else
 					{
