@@ -243,11 +243,10 @@ namespace CylaLia.WebAPI.Controllers
                 }
 
                 if (payload.TransactionWMS.Draft != null)
-                    WMSOwnLogger.AddUDOLog(ModeOfOperation.Draft, payload.TransactionWMS.Motive.Description, true, DocumentType.WMSDraft, payload.TransactionWMS.Draft.DocEntry);
-                // This reads Motive without a null check. When Motive is null, the
-                // NullReferenceException is handled by the catch below and is returned as an error
-                // response, even though the draft was already saved.
-                if (responseDraft.TransactionWMS.Motive.MotiveSubType == Motives.WarehouseTransfer)
+                    WMSOwnLogger.AddUDOLog(ModeOfOperation.Draft, payload.TransactionWMS.Motive != null ? payload.TransactionWMS.Motive.Description : "", true, DocumentType.WMSDraft, payload.TransactionWMS.Draft.DocEntry);
+                // When Motive is null, the draft is treated as not being a warehouse transfer and
+                // the saved payload is returned.
+                if (responseDraft.TransactionWMS.Motive != null && responseDraft.TransactionWMS.Motive.MotiveSubType == Motives.WarehouseTransfer)
                 {
                     if (bResult)
                     {
@@ -386,13 +385,16 @@ namespace CylaLia.WebAPI.Controllers
                         // text, whereas Add checks MotiveSubType.
                         if (payload.TransactionWMS.Motive.Description.Contains("Warehouse Transfer"))
                         {
+                            // A payload built from the request is stored first; a pick list's
+                            // draft is already stored.
+                            if (!(dm is ILPsDraftManager))
+                                pldm2.AddDraft(payload);
                             PostingResult postingResult = pldm2.CreateWarehouseTransferFromDraft(GetBusinessDependencies(), payload);
                             if (postingResult.Success == false)
                             {
                                 savingResult.Success = false;
-                                // savingResult is reused across the loop, so only the result of
-                                // the last item decides the response. An error on an earlier item
-                                // is overwritten when a later item succeeds.
+                                // savingResult is reused across the loop. Once an item fails, the
+                                // error is kept and later items do not replace it.
                                 savingResult.SaveError();
                                 dm.SetDraftError("1", postingResult.ErrorDescription, payload);
                                 WMSOwnLogger.AddUDOLog(ModeOfOperation.Posting, payload.TransactionWMS.Motive.Description, false, DocumentType.InventoryTransferReq, payload.TransactionWMS.Draft.DocEntry, "Draft " + payload.TransactionWMS.Draft.DocNum + " has not been Posted. DocType" + bItem.Header.Properties["DocType"] + ". " + postingResult.ErrorDescription);
@@ -408,7 +410,9 @@ namespace CylaLia.WebAPI.Controllers
                             // A draft that is not a warehouse transfer is saved first.
                             // tryPostWarehouseTransfer then posts it only if its subtype is "WT"
                             // and otherwise reports success.
-                            savingResult = tryPostWarehouseTransfer(payload);
+                            SavingResult itemResult = tryPostWarehouseTransfer(payload);
+                            if (savingResult.Success)
+                                savingResult = itemResult;
                         }
                         payloads.Add(payload);
                         pos++;
@@ -488,10 +492,8 @@ namespace CylaLia.WebAPI.Controllers
 
         public static bool IsItemOrCWItem(SubBusinessItemContainer s, int docLineNum)
         {
-            // Equals compares the stored object with a boxed int. A WMSLineNum stored with another
-            // type, such as a string, therefore never matches, and the item counts as catch
-            // weight.
-            if (s["WMSLineNum"].Equals(docLineNum))
+            // WMSLineNum is read as a number, as DocLineNum is, whatever type it is stored with.
+            if (s.GetValue<int>("WMSLineNum") == docLineNum)
                 return false;
             else
                 return true;
