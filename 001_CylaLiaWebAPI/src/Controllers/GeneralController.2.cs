@@ -86,7 +86,7 @@ namespace CylaLia.WebAPI.Controllers
                     lqty = lqty + 1;
                     subDistNumber = (string)externalBusinessItem.Header["DistNumber"];
                     qty = 1;
-                    qtyDiff = -1;
+                    qtyDiff = 1;
                 }
                 sub["Quantity"] = qty;
                 sub["DistNumber"] = subDistNumber;
