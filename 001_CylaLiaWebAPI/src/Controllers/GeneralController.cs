@@ -88,7 +88,7 @@ namespace CylaLia.WebAPI.Controllers
                     batch["Quantity"] = qty;
                     batch["DistNumber"] = "";
                     batch["AbsEntry"] = 0;
-                    lineId = targetLine.SubLines.Count - 1;
+                    lineId = -1;
                 }
                 else if (sbi.Header["Type"].ToString().Equals("BN", System.StringComparison.InvariantCultureIgnoreCase))
                 {
