@@ -56,13 +56,12 @@ namespace CylaLia.WebAPI.Controllers
                 {
                     // lineId is a running count over every subline of every unit line and is
                     // matched against WMSLineNum. For example, lines with 2 and 1 sublines use ids
-                    // 0, 1 and 2. The lookup happens once per line, with the id of that line's
-                    // first subline.
-                    SubBusinessItemContainer childLine = child.Childs[0].Properties.FirstOrDefault(sbi => sbi.GetValue<int>("WMSLineNum") == lineId);
-                    double? pickQty = childLine?.Properties.GetValue<double>("SelectedQty");
+                    // 0, 1 and 2. The lookup happens once per subline, with that subline's id.
                     foreach (var wmsSubLine in line.SubLines)
                     {
-                        wmsSubLine["SelectedQty"] = pickQty.Value;
+                        SubBusinessItemContainer childLine = child.Childs[0].Properties.FirstOrDefault(sbi => sbi.GetValue<int>("WMSLineNum") == lineId);
+                        double? pickQty = childLine?.Properties.GetValue<double>("SelectedQty");
+                        wmsSubLine["SelectedQty"] = pickQty ?? 0;
                         if (childLine != null)
                         {
                             wmsSubLine.SerialNumbers.AddRange(childLine.SerialNumbers);
@@ -164,7 +163,7 @@ namespace CylaLia.WebAPI.Controllers
 						{
 							var bin = new SubBusinessItemContainer();
 							bin["BinAbsEntry"] = su["BinAbs"];
-							bin["Quantity"] = ln["SelectedQty"];
+							bin["Quantity"] = ln["Quantity"];
 							bin["LineId"] = lineNum;
 							existingLine.BinAllocations.Add(bin);
 						}
