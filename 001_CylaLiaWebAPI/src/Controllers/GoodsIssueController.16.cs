@@ -34,7 +34,7 @@ namespace CylaLia.WebAPI.Controllers
             {
                 foreach (var subLine in line.SubLines)
                 {
-                    var toAdd = new SubBusinessItemContainer() { Properties = line.Properties };
+                    var toAdd = new SubBusinessItemContainer() { Properties = new BusinessProperties(line.Properties.Select(p => new BusinessProperty() { Name = p.Name, Value = p.Value, DataType = p.DataType, FormatString = p.FormatString, Required = p.Required })) };
                     newBi.Childs[0].Properties.Add(toAdd);
                     toAdd.Properties.Add(new BusinessProperty() { Name = "DistNumber", Value = subLine.Properties["DistNumber"] });
                     toAdd.Properties.Add(new BusinessProperty() { Name = "Highlighted", Value = false });
