@@ -62,10 +62,11 @@ namespace CylaLia.WebAPI.Controllers
                 else
                 {
                     BusinessItemTools.ModifyExistingSubLineQuantity(toBinLine, qty, false, 1, 0);
+                    newLineId = toBinLine["LineId"];
                 }
 
 
-                // When an existing sub line was merged, newLineId is still 0 here.
+                // When an existing sub line was merged, newLineId holds that sub line's LineId here.
                 if (fromBinEnabled && binAbsEntry > 0)
                 {
                     BusinessItemTools.ModifyLineBinAllocations(toline, qty, binAbsEntry, newLineId, 0, null, null);
