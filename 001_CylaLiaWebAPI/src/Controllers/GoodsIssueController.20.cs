@@ -170,7 +170,7 @@ namespace CylaLia.WebAPI.Controllers
             // once per request.
             var dict = new Dictionary<string, string>();
 
-                var lines = goodsIssueForm.GetContainers();
+                var lines = goodsIssueForm.GetContainers().ToList();
                 // New sub-lines are numbered after the highest WMSLineNum on the form;
                 // DefaultIfEmpty keeps Max from throwing on a form with no lines. With lines 1, 2
                 // and 5, the first added sub-line gets 6.
