@@ -125,9 +125,8 @@ namespace CylaLia.WebAPI.Controllers
                                 openQty.ToString(FormattingSapSettings.Manager.QtyNumberFormatInfo));
                 d["UoM"] = itemDetails.Header["UoM"];
                 d["PreviousQuantity"] = quantity;
-                // This takes the WMSLineNum of the first child line with this item code. With the
-                // same item on several lines, it may differ from the wmsLineNum parameter.
-                d["WMSLineNum"] = value.Childs[0].Properties.FirstOrDefault(prp => prp.Properties["ItemCode"].Equals(itemCode, StringComparison.InvariantCultureIgnoreCase)).Properties["WMSLineNum"];
+                // This takes the WMSLineNum of the child line matched by the wmsLineNum parameter.
+                d["WMSLineNum"] = item["WMSLineNum"];
                 d["ShowUDF"] = showUDF;
                 d["ShowCostDimensions"] = showCostDimensions;
                 d["ShowToolTip"] = showUDF || showCostDimensions;
