@@ -113,7 +113,7 @@ namespace CylaLia.WebAPI.Controllers
                                 .ToList()
                                 .ForEach(prop =>
                                 {
-                                    var p = subLine.SubLines.SelectMany(l => l.SubLines).FirstOrDefault(s => s.Properties.GetValue<int>("WMSLineNum").Equals(wmsLineNum));
+                                    var p = subLine.SubLines.FirstOrDefault(s => s.Properties.GetValue<int>("WMSLineNum").Equals(wmsLineNum));
                                     // This DistNumber check is case sensitive, unlike the lookup
                                     // above, so a match that differs only in case is found but
                                     // gets nothing copied.
@@ -179,10 +179,11 @@ namespace CylaLia.WebAPI.Controllers
                             value["BatchNumber"] = batchNumber;
                     }
                 }
-                // This lookup by DocNum always runs and replaces any DocEntry taken from the
-                // request. When no row matches it falls back to "0", so the later steps run
+                // This lookup by DocNum runs only when the request gave no usable DocEntry.
+                // When no row matches it falls back to "0", so the later steps run
                 // against DocEntry 0.
-                goodsReceitpDocEntry = Connection.ExecuteSqlForObject<string>("SELECT DocEntry FROM OIGN WITH (NOLOCK) WHERE DocNum = " + Convert.ToInt32(value["DocNum"]), 0, System.Data.CommandType.Text);
+                if (string.IsNullOrEmpty(goodsReceitpDocEntry) || goodsReceitpDocEntry == "0")
+                    goodsReceitpDocEntry = Connection.ExecuteSqlForObject<string>("SELECT DocEntry FROM OIGN WITH (NOLOCK) WHERE DocNum = " + Convert.ToInt32(value["DocNum"]), 0, System.Data.CommandType.Text);
                 if (string.IsNullOrEmpty(goodsReceitpDocEntry))
                     goodsReceitpDocEntry = "0";
                 _log.Debug("goodsReceitpDocEntry: " + goodsReceitpDocEntry);
