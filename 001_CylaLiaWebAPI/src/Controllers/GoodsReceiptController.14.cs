@@ -210,7 +210,7 @@ namespace CylaLia.WebAPI.Controllers
         {
             var header = pickListContainer.GetValue<int>("DocKey");
             var itemCode = pickListContainer.GetValue<string>("ItemCode");
-            var grpoLines = from p in GetGRPOLines(header)
+            var grpoLines = (from p in GetGRPOLines(header)
                 where p.GetValue<string>("ItemCode").Equals(itemCode, System.StringComparison.InvariantCultureIgnoreCase)
                 select new SubBusinessItemContainer(p.Rs, "ItemCode", "Name",
                         new Dictionary<string, object>
@@ -221,7 +221,7 @@ namespace CylaLia.WebAPI.Controllers
                         })
                     .AddDescriptorProperty("Name")
                     .Add("ItemGroup", "ItemGroup")
-                    .Add("Quantity", "OpenQty", LineType.Document);
+                    .Add("Quantity", "OpenQty", LineType.Document)).ToList();
 
             // Only lines with an open quantity above zero qualify at this first step. Fully
             // received lines fall through to the later queries.
@@ -473,7 +473,7 @@ namespace CylaLia.WebAPI.Controllers
 
         /// <summary>
         /// Three validators are built, for a serial repeated in the transaction, a serial already
-        /// on the list, and an item without serial handling. None of them is run before AddSerial.
+        /// on the list, and an item without serial handling. All of them are run before AddSerial.
         /// </summary>
         [CylaLiaAction(Name = "ValidateSerial")]
         public SubBusinessItemContainer ValidateSerial(SubBusinessItemContainer pickListContainer)
@@ -500,6 +500,7 @@ namespace CylaLia.WebAPI.Controllers
                 serialNotOnList,
                 itemHasSerial
             };
+            ValidatorContainer.Validate(validators).ThrowExceptionFromErrorList();
 
             // DocLine is read as a string and converted to an int. A missing or non-numeric value
             // fails inside Convert.ToInt32 before the null check.
@@ -875,7 +876,7 @@ and N.ItmsGrpCod = '{1}'", docKey.ToString(),itmsGroupCod);
 
         /// <summary>
         /// The receipt is found through the DocKey of the transaction line with this lineId. In the
-        /// second block the serial and batch quantity columns are fixed to 1 rather than counted.
+        /// second block the serial and batch quantity columns are counted, as in the first.
         /// </summary>
         private Recordset GetGRPOLine(int lineId)
         {
@@ -941,9 +942,9 @@ N.DocKey, N.""DocEntry"" as ""GRP_DocEntry"",
 N.""LineNum"" as ""GRP_LineNum"",
 N.""ItemCode"" as ""GRP_ItemCode"",
 	N.""Dscription"" as ""GRP_Dscription"",
-	(Select 1--COUNT(SN.""LogInstanc"")
+	(Select COUNT(SN.""LogInstanc"")
 	 from SRI1 SN Where SN.""ItemCode"" = N.""ItemCode"" and SN.""DocEntry"" = N.""DocEntry"" and SN.""LineNum"" = N.""LineNum"") as ""GRP_SerialQty"",
-	(select 1--SUM(SN.""Quantity"")  
+	(select SUM(SN.""Quantity"")  
 	from IBT1 SN Where SN.""ItemCode"" = N.""ItemCode"" and SN.""DocEntry"" = N.""DocEntry"" and SN.""LineNum"" = N.""LineNum"") as ""GRP_BatchQty"",
 	N.""SalUnitMsr"" as ""GRP_SalUnitMsr"",
 	N.""GroupName"" as ""GRP_GroupName"",
