@@ -87,11 +87,11 @@ namespace CylaLia.WebAPI.Controllers
             if (useDrafts && !string.IsNullOrEmpty(draftDocEntry))
             {
                 Document = (Documents)conn.Company.GetBusinessObject(BoObjectTypes.oDrafts);
-                DocumentsTools.SetDocumentProject(conn, Document, value, "GRPODefaultProject");
                 // A draft that has been deleted since it was loaded fails here, and the request
                 // throws before any transaction starts.
                 if (Document.GetByKey(int.Parse(draftDocEntry)))
                 {
+                    DocumentsTools.SetDocumentProject(conn, Document, value, "GRPODefaultProject");
                     var DocumentLine = Document.Lines;
                     DocumentsTools.Draft.Manager.UpdateDocumentLines(CylaLia.Tools.Documents.TransactionWMS.GoodsReceiptPO, value, Connection, DocumentLine, true, usePurchaseUoMFromBaseDocument, false);
                 }
@@ -258,38 +258,52 @@ namespace CylaLia.WebAPI.Controllers
                 }
             }
 
-            // The negative-inventory check runs after the response is built and is not awaited.
-            // Its failures never reach the caller, and it uses the same connection after the lock
-            // has been released.
-            Task.Run(() =>
-            {
-                var workEnv = ControllerTools.Common.Manager.GetWorkSpaceConfigurationObject(conn, true);
-                // Workspaces with the check disabled exit without running anything.
-                if (!NegativeInventoryCheckManager.Manager.GetForWorkSpace(conn, workEnv.FromWarehouse, workEnv.ToWarehouse))
-                    return;
-
-                NegativeInventoryCheckManager.Manager.Execute(
-                    tryNumber: NegativeInventoryCheckManager.Manager.GetCountByWorkSpace(conn, workEnv.FromWarehouse, workEnv.ToWarehouse),
-                    delayMs: NegativeInventoryCheckManager.Manager.GetDelayByWorkSpace(conn, workEnv.FromWarehouse, workEnv.ToWarehouse)
-                );
-
-                if (NegativeInventoryCheckManager.Manager.GetCheckBinLocationByWorkSpace(conn, workEnv.FromWarehouse, workEnv.ToWarehouse))
-                    NegativeInventoryCheckManager.Manager.ExecuteBinLocations();
-
-                if (NegativeInventoryCheckManager.Manager.GetCheckInventoryByWorkSpace(conn, workEnv.FromWarehouse, workEnv.ToWarehouse))
-                    NegativeInventoryCheckManager.Manager.ExecuteInventory();
-
-                // Shared manager state is reset after every run so the next request starts from
-                // defaults.
-                NegativeInventoryCheckManager.Manager.SetDefaults();
-            });
-
             // When a draft update fails, goodsReceiptDocEntry stays empty. The method has already
             // returned at that point, so this query always receives a real entry.
             string sqlQuery = string.Format("SELECT \"DocNum\" FROM \"OPDN\" WHERE \"DocEntry\" = {0}", goodsReceiptDocEntry);
 
             result.Content = new StringContent(string.Format(Translator.Translate("Goods Receipt PO {0} successfully created"), conn.ExecuteScalar<int>(sqlQuery)));
+
+            // The negative-inventory check runs after the response is built and is not awaited.
+            // Its failures are logged, and it takes the posting lock before using the connection.
+            var postingLock = LockObject(Request);
+            Task.Run(() =>
+            {
+                try
+                {
+                    lock (postingLock)
+                    lock (_negativeInventoryCheckLock)
+                    {
+                        var workEnv = ControllerTools.Common.Manager.GetWorkSpaceConfigurationObject(conn, true);
+                        // Workspaces with the check disabled exit without running anything.
+                        if (!NegativeInventoryCheckManager.Manager.GetForWorkSpace(conn, workEnv.FromWarehouse, workEnv.ToWarehouse))
+                            return;
+
+                        NegativeInventoryCheckManager.Manager.Execute(
+                            tryNumber: NegativeInventoryCheckManager.Manager.GetCountByWorkSpace(conn, workEnv.FromWarehouse, workEnv.ToWarehouse),
+                            delayMs: NegativeInventoryCheckManager.Manager.GetDelayByWorkSpace(conn, workEnv.FromWarehouse, workEnv.ToWarehouse)
+                        );
+
+                        if (NegativeInventoryCheckManager.Manager.GetCheckBinLocationByWorkSpace(conn, workEnv.FromWarehouse, workEnv.ToWarehouse))
+                            NegativeInventoryCheckManager.Manager.ExecuteBinLocations();
+
+                        if (NegativeInventoryCheckManager.Manager.GetCheckInventoryByWorkSpace(conn, workEnv.FromWarehouse, workEnv.ToWarehouse))
+                            NegativeInventoryCheckManager.Manager.ExecuteInventory();
+
+                        // Shared manager state is reset after every run so the next request starts from
+                        // defaults.
+                        NegativeInventoryCheckManager.Manager.SetDefaults();
+                    }
+                }
+                catch (Exception ex)
+                {
+                    _log.Error(ex, "Error during negative inventory check after goods receipt PO.");
+                }
+            });
+
             return result;
         }
+
+        private static readonly object _negativeInventoryCheckLock = new object();
     }
 }
