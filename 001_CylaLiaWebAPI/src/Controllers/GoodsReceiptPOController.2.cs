@@ -346,7 +346,7 @@ namespace CylaLia.WebAPI.Controllers
                     defaultValues["GRPOForceManualQty"] = CustomConfiguration.ReadBoolValue("GRPOForceManualQty");
 
                     if (showStorageInfo)
-                        defaultValues["EnableAreaCode"] = value["EnableArea"];
+                        defaultValues["EnableAreaCode"] = value.GetValue<String>("EnableAreaCode", (string)null);
 
                     defaultValues["ShowUDF"] = UDFConfigReader.ShowUDFButton(con, UDFConfigReader.ConfigTransactionType.DocumentLine);
                     if (line.Properties.Exists(k => k.Name.EqualsICIC("Revision")))
