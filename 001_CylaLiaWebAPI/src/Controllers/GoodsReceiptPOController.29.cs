@@ -166,11 +166,11 @@ namespace CylaLia.WebAPI.Controllers
 
 
 
-                                    subLines[0]["WMSPallet"] = (string)childBinAllocations["WMSPallet"];
-                                    subLines[0]["PalletCode"] = (string)childBinAllocations["U_ISC_Pallet"];
+                                    subLines[0]["WMSPallet"] = (string)childItem["WMSPallet"];
+                                    subLines[0]["PalletCode"] = (string)childItem["PalletCode"];
                                     // Quantities accumulate on the existing entry: 5 already
                                     // booked plus an allocation of 3 gives 8.
-                                    subLines[0]["BatchQuantity"] = (decimal)subLines[0]["BatchQuantity"] + (decimal)childBinAllocations["Quantity"];
+                                    subLines[0]["BatchQuantity"] = (decimal)subLines[0]["BatchQuantity"] + (decimal)childItem["Quantity"];
                                     subLines[0]["AddFlag"] = 0;
                                     subLines[0]["ItemCode"] = itemCode;
                                     subLines[0]["WMSLineNum"] = wmsLineNum;
