@@ -116,7 +116,7 @@ namespace CylaLia.WebAPI.Controllers
                                     if (suItem.Main.Exists == ExistsEnum.EXISTS)
                                     {
                                         PrinterItemLabel(printerName, success, (int)suItem.Main["DocEntry"]);
-                                        return new JsonResult(item, new Newtonsoft.Json.JsonSerializerSettings() { ReferenceLoopHandling = ReferenceLoopHandling.Ignore }, System.Text.Encoding.UTF8, this);
+                                        continue;
                                     }
                                 }
                             }
@@ -125,7 +125,7 @@ namespace CylaLia.WebAPI.Controllers
                         {
                         }
                         PrinterItemLabel(printerName, success);
-                        return new JsonResult(item, new Newtonsoft.Json.JsonSerializerSettings() { ReferenceLoopHandling = ReferenceLoopHandling.Ignore }, System.Text.Encoding.UTF8, this);
+                        continue;
                     }
                 }
                 foreach (var suSU in item.SubBusinessItemContainers("SU"))
@@ -192,7 +192,7 @@ namespace CylaLia.WebAPI.Controllers
                                         if (suItem.Main.Exists == ExistsEnum.EXISTS)
                                         {
                                             PrinterItemLabel(printerName, success, (int)suItem.Main["DocEntry"]);
-                                            return Ok(item);
+                                            continue;
                                         }
                                     }
                                 }
