@@ -72,7 +72,7 @@ namespace CylaLia.WebAPI.Controllers
             // added to the line total further down.
             double addQty = newQty - subLine["Quantity"];
 
-            bool isInSU = businessItem.GetValue<string>("BinCode", null).TrimStart().StartsWith("In SU:");
+            bool isInSU = (businessItem.GetValue<string>("BinCode", null) ?? string.Empty).TrimStart().StartsWith("In SU:");
 
             // A zero quantity first returns a confirmation. The deletion only goes ahead when the
             // client sends the request again with ignoreQuestion set to true.
