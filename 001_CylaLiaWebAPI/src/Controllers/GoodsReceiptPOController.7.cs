@@ -47,10 +47,13 @@ namespace CylaLia.WebAPI.Controllers
 
                             // The bin allocation is paired with the sub-line through the same
                             // LineId.
-                            childSubLine = itm.SubLines.FirstOrDefault(prp => prp.GetValue<string>("DistNumber").EqualsICIC(distNumber));
+                            childSubLine = itm?.SubLines.FirstOrDefault(prp => prp.GetValue<string>("DistNumber").EqualsICIC(distNumber));
 
-                            var lineId = childSubLine["LineId"];
-                            childBinAllocations = itm.BinAllocations.FirstOrDefault(prp => prp["LineId"] == lineId);
+                            if (childSubLine != null)
+                            {
+                                var lineId = childSubLine["LineId"];
+                                childBinAllocations = itm.BinAllocations.FirstOrDefault(prp => prp["LineId"] == lineId);
+                            }
                         }
                     }
                 }
