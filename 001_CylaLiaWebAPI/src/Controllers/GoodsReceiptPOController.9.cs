@@ -347,7 +347,7 @@ namespace CylaLia.WebAPI.Controllers
             if (!string.IsNullOrEmpty(UoM))
                 itm.Properties["UoM"] = UoM;
 
-            documentLine.SetPickNumer(quantity, quantity - oldqty);
+            documentLine.SetPickNumer(quantity, (double)itm.Properties["Quantity"] - oldqty);
             // When itm is the SU line, it mirrors the pick counters of the document line.
             if (!documentLine.Equals(itm))
             {
