@@ -97,7 +97,8 @@ namespace CylaLia.WebAPI.Controllers
                 string inventoryUoM = connection.GetInventoryUoM(itemCode);
                 stockTransferRequestLines.ItemCode = itemCode;
                 stockTransferRequestLines.Quantity = quantity;
-                stockTransferRequestLines.InventoryQuantity = inventoryQuantity;
+                if (uoM.Equals(inventoryUoM, StringComparison.InvariantCultureIgnoreCase))
+                    stockTransferRequestLines.InventoryQuantity = inventoryQuantity;
                 stockTransferRequestLines.UoMEntry = connection.GetUomEntryByUomCode(uoM);
                 // When the line unit differs from the item's inventory unit (case-insensitive),
                 // UseBaseUnits is set to tNO so Quantity is taken in the given UoM.
