@@ -156,9 +156,8 @@ namespace CylaLia.WebAPI.Controllers
                 {
                     headerWM["WhsCode"] = warehouse.WhsCode;
                     headerWM["WhsDisplay"] = warehouse.WhsName;
-                    // FromWhsDoc writes to headerWM but passes scannerData.BusinessItem; the two
-                    // are the same object only when no placeholder is sent.
-                    return SelectFromWhs(scannerData.BusinessItem);
+                    // FromWhsDoc writes to headerWM and passes the same object on.
+                    return SelectFromWhs(headerWM);
                 }
                 else if (id.Equals("FromWhsLine", StringComparison.InvariantCultureIgnoreCase))
                 {
@@ -199,8 +198,8 @@ namespace CylaLia.WebAPI.Controllers
         public HttpResponseMessage Scanner(ScannerPlaceholder scannerData, string scannerAdditionalInfo = "")
         {
             var bo = scannerData.BusinessItem;
-            HelperScanner scanner = new HelperScanner(Decoder, Connection);
             var barcoder = BarcoderSelector.SelectBarcoder(Decoder, scannerData, Connection.Token, Connection.IsHana);
+            HelperScanner scanner = new HelperScanner(barcoder, Connection);
             bool parseResult = barcoder.Parse(scannerData.ScannerData.ScannerValue);
             var itemCode = scanner.GetItemCode(scannerData.ScannerData.RawDataString);
             // Catch-weight items are refused when the document has EnableArea set; this check runs
