@@ -123,10 +123,25 @@ namespace CylaLia.WebAPI.Controllers
 
                         createLineWithMassMode(item, 0, document, lines, runNumber);
                     }
+
+                    if (massCreationData.numberOfEachItem > 0)
+                    {
+                        document.Finalize();
+                        if (document.TransactionsWMS._TransactionSource.Count > 0 && document.TransactionsWMS._TransactionSource[0] != null)
+                            document.TransactionsWMS._TransactionSource[0]._Transaction.Comments = this._construcCommentLog();
+                        document.Save();
+                        if (document.HasErrors)
+                        {
+                            item.RaiseException(document.ErrorMessage);
+                            item.ID = 0;
+                            return item;
+                        }
+                    }
                 
-                // The reported count is the line count divided by newDocumentEvery, rounded up.
-                // For example, 7 lines with newDocumentEvery 3 gives 3.
-                item.RaiseMessage(string.Format(Translator.Translate("{0} Documents created"), Math.Ceiling((double)item.LinesCount / (double)massCreationData.newDocumentEvery)));
+                // The reported count is the pass count divided by newDocumentEvery, rounded up;
+                // without newDocumentEvery all passes share one document.
+                // For example, 7 passes with newDocumentEvery 3 gives 3.
+                item.RaiseMessage(string.Format(Translator.Translate("{0} Documents created"), Math.Ceiling((double)(massCreationData.numberOfEachItem ?? 0) / (double)(massCreationData.newDocumentEvery ?? Math.Max(massCreationData.numberOfEachItem ?? 0, 1)))));
                 item.PostMessage();
             }
             else
