@@ -47,6 +47,7 @@ namespace CylaLia.WebAPI.Controllers
             item.Header["ShowToBinSelection"] = false;
             var warehouseOnItem = (string)item.Header["ToWhsCode"];
             var toBinAbs = item.GetValue<int>("ToBinAbs");
+            var headerToBinAbs = toBinAbs;
             SubBusinessItem putAwayItems = null;
             // Childs[1] is taken to be the put-away collection once two children exist. Otherwise
             // it is created here, so item.Childs[1] further down always refers to it.
@@ -69,6 +70,7 @@ namespace CylaLia.WebAPI.Controllers
 
             foreach (var itm in items)
             {
+                toBinAbs = headerToBinAbs;
                 // A negative toBinAbs means no header bin was chosen, so the same-bin check only
                 // applies once a bin is set.
                 if (toBinAbs >= 0 && itm.BinAllocations.Any(k => (int)k["BinAbsEntry"] == toBinAbs))
