@@ -215,7 +215,7 @@ namespace CylaLia.WebAPI.Controllers
                     {
                         // The header's destination warehouse is preferred, and otherwise the first
                         // line that has one is used.
-                        string ToWhsCode = !string.IsNullOrEmpty(item.GetValue<string>("ToWhsCode", null)) ? item["ToWhsCode"] : item.Childs[0].Properties.Where(pr => !string.IsNullOrEmpty(pr.GetValue<string>("ToWhsCode"))).FirstOrDefault().GetValue<string>("ToWhsCode");
+                        string ToWhsCode = !string.IsNullOrEmpty(item.GetValue<string>("ToWhsCode", null)) ? item["ToWhsCode"] : item.Childs[0].Properties.Where(pr => !string.IsNullOrEmpty(pr.GetValue<string>("ToWhsCode"))).Select(pr => pr.GetValue<string>("ToWhsCode")).FirstOrDefault();
                         int ToBinAbs = item.GetValue<int>("ToBinAbs", 0);
                         if (!string.IsNullOrEmpty(ToWhsCode) && conn.BinEnabled(ToWhsCode))
                         {
