@@ -60,7 +60,8 @@ namespace CylaLia.WebAPI.Controllers
                     showEntry = false;
                     // This branch only runs when toWhsCode is empty, so whsCode can be null here
                     // if the line has no ToWhsCode field.
-                    whsCode.Value = "";
+                    if (whsCode != null)
+                        whsCode.Value = "";
                     objLine["ShowWhsEntry"] = true;
                 }
                 else
@@ -88,7 +89,8 @@ namespace CylaLia.WebAPI.Controllers
                 if(string.IsNullOrEmpty(toWhsCode))
                 {
                     showEntry = false;
-                    whsCode.Value = "";
+                    if (whsCode != null)
+                        whsCode.Value = "";
                 }
                 else if (WMSConnection.BinEnabled(toWhsCode))
                 {
