@@ -192,10 +192,11 @@ namespace CylaLia.WebAPI.Controllers
                         var serials = tiItem.GetValue<string>("DistNumber").Split(';');
                         foreach (var serial in serials)
                         {
-                            // Each serial counts as one unit, but only PutQuantity grows here.
-                            // PutQuantityBaseUnits stays unchanged for serial scans, even though
-                            // the sublines carry QuantityBaseUnits of 1.
+                            // Each serial counts as one unit, so PutQuantity and
+                            // PutQuantityBaseUnits both grow by one, matching the sublines'
+                            // QuantityBaseUnits of 1.
                             putQuantity++;
+                            putQuantityBaseUnits++;
                             var newContainer = new SubBusinessItemContainer()
                             {
                                 ["SerialNumber"] = serial,
@@ -242,9 +243,9 @@ namespace CylaLia.WebAPI.Controllers
                 // The bin code is shown only when a storage unit was put into a target bin.
                 if (setBinCode)
                     line["DisplayField4"] = $"{binCode} {line["UoM"]}";
-                // Completion needs an exact double match between PutQuantity and Quantity, so a
-                // put total that overshoots or lands off by a rounding step never sets Completed.
-                if (putQuantity == line.Properties.GetValue<double>("Quantity"))
+                // Completion needs PutQuantity and Quantity to match at the configured quantity
+                // precision, so a put total that overshoots never sets Completed.
+                if (Math.Round(putQuantity, CylaLia.Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyPrecision, MidpointRounding.AwayFromZero) == Math.Round(line.Properties.GetValue<double>("Quantity"), CylaLia.Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyPrecision, MidpointRounding.AwayFromZero))
                     line["Completed"] = "1";
                 foreach (var udf in udfs)
                     line.Properties[udf] = tiItem.Header[udf];
