@@ -82,6 +82,7 @@ namespace CylaLia.WebAPI.Controllers
         public HttpResponseMessage ScannerCustom(ScannerPlaceholder scannerData, string scannerValue = "", string whsCode = "", string itmCode = "", bool ignoreQuestion = false, string steps = "", string scannerAdditionalInfo = "", string printerName = "")
         {
             IBOCacheService documentsCacheService = OpenNETCF.IoC.RootWorkItem.Services.Get<IBOCacheService>();
+            scannerData.BusinessItem = documentsCacheService.GetCachedBO(scannerData.BusinessItem);
             BarcodeDecoder barcoder = BarcoderSelector.SelectBarcoder(Decoder, scannerData, Connection.Token, Connection.IsHana);
             // The scanner's raw characters are the default value; a non-empty scannerValue query
             // argument replaces them.
