@@ -342,7 +342,7 @@ namespace CylaLia.WebAPI.Controllers
                     // was scanned, or when it matches the database server name. Otherwise its SKU
                     // must match the request item, or the call fails with the item codes named.
                     if ((lpl[0].PrintableCode == (string)item["SUCode"] || (string)item["SUCode"] == null || ((WMSConnection)Connection).Connection.Database.Server == lpl[0].PrintableCode))
-                        sus.AddRange(lpl.ToList());
+                        sus.AddRange(lpl.Where(p => !sus.Contains(p)).ToList());
                     else
                     {
                         if (lpl[0].SKU == item["SKU"])
@@ -378,15 +378,16 @@ namespace CylaLia.WebAPI.Controllers
                 var movements = (List<SubBusinessItemContainer>)lpl.Header["Movements"];
                 var fastObject = InventoryEntryContainerGenerator.CreateFastObject(lpl.AbsEntry, movements, lpl.PrintableCode);
 
-                SubBusinessItemContainer subSuContainer = su;
+                SubBusinessItemContainer subSuContainer = lpl;
 
                 // Movements are applied once per plate. The header entry is removed and the
                 // matching SU line is recalculated.
-                su.Header.RemoveAll(hbp => hbp.Name.EqualsICIC("Movements"));
-                var line = su.SubSUDetail.FindAll(k => k.Header.GetValue<int>("WMSLineNum") == fastObject.WMSLineNum).FirstOrDefault();
-                su.SubSUDetail.Remove(line);
+                lpl.Header.RemoveAll(hbp => hbp.Name.EqualsICIC("Movements"));
+                var line = lpl.SubSUDetail.FindAll(k => k.Header.GetValue<int>("WMSLineNum") == fastObject.WMSLineNum).FirstOrDefault();
+                lpl.SubSUDetail.Remove(line);
                 CreateSbo_ServiceInventoryTransfer(fastObject, subSuContainer);
-                line = suManager.AddCalculatedProperties(line, subSuContainer, Convert.ToDouble(line.Header.GetValue<double>("SULineQty")));
+                if (line != null)
+                    line = suManager.AddCalculatedProperties(line, subSuContainer, Convert.ToDouble(line.Header.GetValue<double>("SULineQty")));
 
                 lpl["CustomData"] = null;
             });
@@ -497,7 +498,7 @@ namespace CylaLia.WebAPI.Controllers
         /// a notification is returned.
         /// </summary>
         [HttpGet]
-        [Route("inventoryTransfers/BinToBinFromSU/{ToBin}")]
+        [Route("inventoryTransfers/BinToBinFromSU/{toBinAbs}")]
         public APIResponseMessage BinToBinFromSUNew(int toBinAbs = 0)
         {
             using (Connection.Lock())
@@ -713,14 +714,13 @@ namespace CylaLia.WebAPI.Controllers
         [Route("wmsinventorytransfer/CreateBinToBinInventoryTransferGLRAsynch")]
         public APIResponseMessage CreateBinToBinInventoryTransferGLRAsynch()
         {
-            // ExecRes's return value is ignored. result stays 0, so the answer is OK unless an
-            // exception is thrown.
+            // result is set from ExecRes, so the answer is BadRequest when the check fails.
             using (Connection.Lock())
             {
                 var result = 0;
                 try
                 {
-                    ExecRes();
+                    if (!ExecRes()) result = 1;
                     
                     return new APIResponseMessage(result == 0 ? HTTPStatusCode.OK : HTTPStatusCode.BadRequest, true);
                 }
