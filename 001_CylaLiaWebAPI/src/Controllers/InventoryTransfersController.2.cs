@@ -151,7 +151,9 @@ namespace CylaLia.WebAPI.Controllers
                     // Quantities already placed in storage units for this line count as picked.
                     // This has to happen before OpenQuantity is derived, so the remaining open
                     // amount excludes them.
-                    quantity += storageInfo.Properties.Sum(k => k.GetValue<double>("Quantity"));
+                    double storageUnitQuantity = storageInfo.Properties.Sum(k => k.GetValue<double>("Quantity"));
+                    quantity += storageUnitQuantity;
+                    quantityBaseUnits += storageUnitQuantity * num;
                     values["TransactionWMS"] = (int)TransactionWMS.InventoryTransfer;
                     values["WhsCode"] = whsCode;
                     values["ItemCode"] = itemCode;
