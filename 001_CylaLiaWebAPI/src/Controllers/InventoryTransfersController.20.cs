@@ -288,12 +288,13 @@ where T0.""DistNumber"" = '{0}' and T1.""Quantity"" > 0", serialNumber.Replace("
                     serialNumber = list[0].Code;
                     binabs = connection.BinAbsEntry(list[0].U_BinCode, whsCode);
                     batchNumber = list[0].U_DistNumber;
+                    batchSerialOrSerial = batchNumber;
                     confirmQty = false;
                     quantity = 1;
                 }
             }
 
-            var subssc = base.Decoder.GetSUSSCC();
+            var subssc = decoder.GetSUSSCC();
 
             // A storage unit from the serialization record takes priority. Otherwise, a storage
             // unit already on the document whose SSCC matches the scanned SSCC is used.
