@@ -116,6 +116,7 @@ namespace CylaLia.WebAPI.Controllers
             }
             else
             {
+                result.StatusCode = HttpStatusCode.InternalServerError;
                 result.Content = new StringContent(Translator.Translate("Invalid Transfer request number"));
             }
             return result;
