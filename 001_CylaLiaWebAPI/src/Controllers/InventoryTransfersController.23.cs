@@ -144,7 +144,7 @@ namespace CylaLia.WebAPI.Controllers
             // whole warehouse.
             if (companyConnection.BinEnabled(whsCode))
             {
-                binAbsEntry = selectionItem.Header.GetValue<int>("BinAbs");
+                binAbsEntry = selectionItem.Header.Exists(prp => prp.Name.EqualsICIC("BinAbsEntry")) ? selectionItem.Header.GetValue<int>("BinAbsEntry") : selectionItem.Header.GetValue<int>("BinAbs");
                 batchQty = companyConnection.BatchOnHandQuantityForBin(TransactionWMS, batchNumber, itemCode, binAbsEntry, 1, baseDocEntry, true, checkBatchOpen, baseDocEntry, baseDocType, true);
             }
             else
