@@ -73,14 +73,15 @@ namespace CylaLia.WebAPI.Controllers
                 if (string.IsNullOrEmpty(tmpBinCode))
                 {
                     // When no default bin is set, the scan is resolved against every line with
-                    // this WMSLineNum; tmpLine is taken before filtering, so First() throws if no
-                    // line has that number.
+                    // this WMSLineNum; First() throws if no line has that number, and the working
+                    // line is taken again from the lines left after filtering.
                     var tmpFindLines = value.Childs[0].Properties.Where(pr => pr["WMSLineNum"] == wmsLineNum).ToList();
                     tmpLine = tmpFindLines.First();
                     // Removes non-matching lines from tmpFindLines and throws with the scanner's
                     // result text when none match, so the header warehouse is only replaced by a
                     // line's warehouse after a successful match.
                     tmpBatchItem = HandleScanBatchItem(conn, decoder, scannerValue, tmpFindLines);
+                    tmpLine = tmpFindLines.First();
                     tmpWhsCode = tmpBatchItem.Header["WhsCode"];
                     if (tmpBatchItem.Header.Exists(pr => pr.Name.Equals("BinAbsEntry", StringComparison.InvariantCultureIgnoreCase)))
                     {
@@ -136,17 +137,23 @@ namespace CylaLia.WebAPI.Controllers
             var tmpBatchItem = new BusinessItem();
             var tmpLinesToRemove = new List<SubBusinessItemContainer>();
             string tmpResult = "";
+            bool tmpMatched = false;
             for (int i = 0; i < findLines.Count(); i++)
             {
                 var tmpLine = findLines[i];
-                // The same tmpBatchItem is reused for each line, so the returned header holds
-                // whatever the last line's scan wrote into it, not necessarily a matching line's
-                // values.
-                tmpBatchItem.Header["ItemCode"] = tmpLine["ItemCode"];
-                tmpBatchItem.Header["WhsCode"] = tmpLine["WhsCode"];
-                tmpResult = tmpScanner.HandleScanBatchItem(new BusinessItem(), tmpBatchItem, scannerValue);
+                // Each line is scanned into its own item, and the item of the first matching
+                // line is the one returned.
+                var tmpLineItem = new BusinessItem();
+                tmpLineItem.Header["ItemCode"] = tmpLine["ItemCode"];
+                tmpLineItem.Header["WhsCode"] = tmpLine["WhsCode"];
+                tmpResult = tmpScanner.HandleScanBatchItem(new BusinessItem(), tmpLineItem, scannerValue);
                 if (tmpResult != "OK")
                     tmpLinesToRemove.Add(tmpLine);
+                else if (!tmpMatched)
+                {
+                    tmpBatchItem = tmpLineItem;
+                    tmpMatched = true;
+                }
             }
             // Removal is deferred to a second loop because the list cannot change while it is
             // being indexed above.
