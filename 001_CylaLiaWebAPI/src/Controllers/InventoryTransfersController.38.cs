@@ -203,11 +203,11 @@ namespace CylaLia.WebAPI.Controllers
                                         subLine2["OutFromSU"] = true;
                                         subLine2["BinAbsEntry"] = binAbs;
                                         subLine2["BinCode"] = conn.BinCode(binAbs);
-                                        // The bin allocation takes the running addedQuantity, not
-                                        // this subline's own quantity, so with two sublines of 3
-                                        // and 2 the bin rows get 3 and then 5.
-                                        subLine2["Quantity"] = addedQuantity;
-                                        subLine2["QuantityBaseUnits"] = addedQuantity * numPerMsr;
+                                        // The bin allocation takes this subline's own quantity,
+                                        // so with two sublines of 3 and 2 the bin rows get 3
+                                        // and 2.
+                                        subLine2["Quantity"] = subLine["Quantity"];
+                                        subLine2["QuantityBaseUnits"] = subLine["Quantity"] * numPerMsr;
                                         subLine2["DistNumber"] = subLine["DistNumber"];
                                         subLine2["LineId"] = binAbsEnable;
                                         item.BinAllocations.Add(subLine2);
