@@ -181,8 +181,9 @@ namespace CylaLia.WebAPI.Controllers
                 // The header is replaced with a fresh one. The area code is then copied from the
                 // first line that has one onto the first line, before the lines are reloaded.
                 CurrentBusinessItem.Header = newBusinessItem.Header;
-                string btnVal = CurrentBusinessItem.LinesList.Where(k => k.Properties.Any(p => p.Name.Equals("EnableAreaCode"))).Select(l => l.Properties).FirstOrDefault().Where(k => k.Name.EqualsICIC("EnableAreaCode")).Select(k => k.Value).FirstOrDefault();
-                CurrentBusinessItem.LinesList.First().Properties.Where(p => p.Name.Equals("EnableAreaCode")).First().Value = btnVal;
+                string btnVal = CurrentBusinessItem.LinesList.Where(k => k.Properties.Any(p => p.Name.Equals("EnableAreaCode"))).Select(l => l.Properties).FirstOrDefault()?.Where(k => k.Name.EqualsICIC("EnableAreaCode")).Select(k => k.Value).FirstOrDefault();
+                if (CurrentBusinessItem.LinesList.Any(k => k.Properties.Any(p => p.Name.Equals("EnableAreaCode"))))
+                    CurrentBusinessItem.LinesList.First().Properties.Where(p => p.Name.Equals("EnableAreaCode")).First().Value = btnVal;
 
 
                 // ToArray forces the lazy Select to run, which is what applies the warehouse
