@@ -34,13 +34,13 @@ namespace CylaLia.WebAPI.Controllers
         }
 
         /// <summary>
-        /// This is static, so every controller instance and every request shares it. It holds the
-        /// session id from whichever request last called userSessionCheck.
+        /// This belongs to the controller instance, so each request keeps its own value. It holds the
+        /// session id from the last call to userSessionCheck on this instance.
         /// </summary>
-        private static int _cachedTransfersSessionId = -1;
+        private int _cachedTransfersSessionId = -1;
 
         /// <summary>
-        /// Stores the current WMS session id in the shared static field so that userSessionCheckRet
+        /// Stores the current WMS session id in the instance field so that userSessionCheckRet
         /// can put it back later.
         /// </summary>
         private void userSessionCheck()
@@ -49,8 +49,8 @@ namespace CylaLia.WebAPI.Controllers
         }
 
         /// <summary>
-        /// Writes the shared session id back onto WMSCompany. If another request has called
-        /// userSessionCheck in between, this is that request's id.
+        /// Writes the stored session id back onto WMSCompany. This is the id recorded by the last
+        /// userSessionCheck call on this controller instance.
         /// </summary>
         private void userSessionCheckRet()
         {
