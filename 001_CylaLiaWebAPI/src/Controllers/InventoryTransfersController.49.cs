@@ -337,7 +337,7 @@ namespace CylaLia.WebAPI.Controllers
                          }
 
                          string batch = string.Empty;
-                         batch = grouping.Where(g => !string.IsNullOrEmpty(batch)).FirstOrDefault().GetValue<object>("BatchNumber").ToString();
+                         batch = grouping.Where(g => !string.IsNullOrEmpty(g.GetValue<object>("BatchNumber")?.ToString())).FirstOrDefault().GetValue<object>("BatchNumber").ToString();
 
                          int BinAbsEntry = BinResolver.GetBinAbsEntries(new List<string>() { batch }).FirstOrDefault();
 
