@@ -81,7 +81,7 @@ namespace CylaLia.WebAPI.Controllers
                 subBusinessItem.Properties["FirstLocation"] = properties["FromBinCode"];
             else
             {
-                KeyValuePair<ItemWhsManage, string> fifoBin = itemFIFOBinsWitnOnHandQty.FirstOrDefault(k => k.Key.ItemCode.EqualsICIC(item.Header.GetValue<string>("ItemCode")) && k.Key.WhsCode.EqualsICIC(item.Header.GetValue<string>("WhsCode")));
+                KeyValuePair<ItemWhsManage, string> fifoBin = itemFIFOBinsWitnOnHandQty.FirstOrDefault(k => k.Key.ItemCode.EqualsICIC(item.Header.GetValue<string>("ItemCode")) && k.Key.WhsCode.EqualsICIC(item.Header.GetValue<string>("FromWarehouseCode")));
                 // FirstOrDefault on a dictionary yields a default pair with a null key when
                 // nothing matches, so the key is what signals a hit.
                 if (fifoBin.Key != null)
