@@ -341,9 +341,8 @@ namespace CylaLia.WebAPI.Controllers
                         #region PickList
                         if (!string.IsNullOrEmpty(SUCode))
                         {
-                            // Bin allocation codes are built only when StorageInfo has no rows
-                            // yet.
-                            if (line2.SubBusinessItems.FirstOrDefault(k => k.Id == "StorageInfo").Properties.Count == 0)
+                            // Bin allocation codes are built only when StorageInfo has rows.
+                            if (line2.SubBusinessItems.FirstOrDefault(k => k.Id == "StorageInfo").Properties.Count > 0)
                             {
                                 foreach (BinAllocation line1 in line.BinAllocations)
                                 {
