@@ -23,7 +23,7 @@ namespace CylaLia.WebAPI.Controllers
         {
             // Skips the whole expansion when a line already carries this storage unit's SU code,
             // so repeated scans add nothing.
-            var exists = parent.Childs[0].Properties.Any(k => k.GetValue<string>("ItemCode").EqualsICIC(((BusinessItem)lpl).GetValue<string>("SUCode", null)));
+            var exists = parent.Childs[0].Properties.Any(k => k.GetValue<string>("ItemCode")?.Trim().EqualsICIC(((BusinessItem)lpl).GetValue<string>("SUCode", null)) == true);
             if (exists)
                 return;
             var suChild = parent.Childs[0].Properties.FirstOrDefault(k => k.GetValue<string>("ItemCode").EqualsICIC(suCode));
@@ -96,8 +96,8 @@ namespace CylaLia.WebAPI.Controllers
 
                         newBinLine["BinAbsEntry"] = binAbs;
                         newBinLine["BinCode"] = WarehouseExtensions.BinCode(conn, binAbs);
-                        newBinLine["Quantity"] = addedQuantity;
-                        newBinLine["QuantityBaseUnits"] = addedQuantity * childNumPerMsr;
+                        newBinLine["Quantity"] = clone["Quantity"];
+                        newBinLine["QuantityBaseUnits"] = clone["Quantity"] * childNumPerMsr;
                         newBinLine["DistNumber"] = clone["DistNumber"];
                         newBinLine["LineId"] = LineId;
                         item.BinAllocations.Add(newBinLine);
