@@ -40,12 +40,11 @@ namespace CylaLia.WebAPI.Controllers
                 // the same item and manage type are summed together.
                 string distNumber = pickRow.SubLines.FirstOrDefault()?["DistNumber"] ?? "";
 
-                // The match reads "DistNumber" from the row itself, while the pick row's batch
-                // comes from its first sub-line, so a merge happens only when the cloned row
-                // carries that value at row level.
+                // The match reads "DistNumber" from each row's first sub-line, the same way the
+                // pick row's batch is read, so rows of the same batch are merged.
                 var rowToMerge = newSu.Childs[0].Properties.Where(x => x.GetValue<string>("ItemCode").EqualsICIC(itemCode)
                                                                        && x.GetValue<string>("ManageType").EqualsICIC(manageType)
-                                                                       && x.GetValue<string>("DistNumber").EqualsICIC(distNumber)).FirstOrDefault();
+                                                                       && ((string)(x.SubLines.FirstOrDefault()?["DistNumber"] ?? "")).EqualsICIC(distNumber)).FirstOrDefault();
 
                 if (rowToMerge == null)
                 {
@@ -55,12 +54,13 @@ namespace CylaLia.WebAPI.Controllers
                 else
                 {
                     double qtyToAdd = pickRow["Quantity"];
-                    // The quantity is added both to the row and to its first sub-line, keeping
+                    // The quantity is added both to the row and to its first sub-line, if any, keeping
                     // them equal for a single batch. Example: rows of 3 and 2 for the same batch
                     // give 5 on both.
                     rowToMerge["Quantity"] += qtyToAdd;
-                    var rowToMergeLine = rowToMerge.SubLines.First();
-                    rowToMergeLine["Quantity"] += qtyToAdd;
+                    var rowToMergeLine = rowToMerge.SubLines.FirstOrDefault();
+                    if (rowToMergeLine != null)
+                        rowToMergeLine["Quantity"] += qtyToAdd;
                 }
             }
 
