@@ -63,7 +63,8 @@ namespace CylaLia.WebAPI.Controllers
                 var displayItemList = false;
                 bool.TryParse(showQuantity, out displayItemList);
                 var itemList = true;
-                bool.TryParse(showItemList, out itemList);
+                if (!bool.TryParse(showItemList, out itemList))
+                    itemList = true;
 
                 router["ShowWarehouses"] = string.IsNullOrEmpty(whsCode);
                 router["ShowQuantity"] = displayItemList;
@@ -455,7 +456,7 @@ namespace CylaLia.WebAPI.Controllers
             var queryStartTime = DateTime.Now;
 
             var response = new HttpResponseMessage();
-            var query = "SELECT DISTINCT T0.\"U_ItemCode\" AS \"ItemCode\", T0.\"U_Description\" AS \"ItemName\" FROM \"@CT_PF_MOR3\" T0 INNER JOIN \"@CT_PF_OMOR\" T1 ON T0.\"DocEntry\" = T1.\"DocEntry\" WHERE (T1.\"U_Status\" = 'RL' OR T1.U_Status = 'ST')";
+            var query = "SELECT DISTINCT T0.\"U_ItemCode\" AS \"ItemCode\", T0.\"U_Description\" AS \"ItemName\" FROM \"@CT_PF_MOR3\" T0 INNER JOIN \"@CT_PF_OMOR\" T1 ON T0.\"DocEntry\" = T1.\"DocEntry\" WHERE (T1.\"U_Status\" = 'RL' OR T1.\"U_Status\" = 'ST')";
 
             var whereClause = RequestTools.ComposeWhereQuery(this.Request, "T0");
             if (!string.IsNullOrEmpty(whereClause))
