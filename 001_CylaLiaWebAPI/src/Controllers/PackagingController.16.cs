@@ -39,7 +39,7 @@ namespace CylaLia.WebAPI.Controllers
                 var batch = mappedChildLines.Where(x => x.SubBusinessItems.Any(y => y.Id.Equals("Batches"))).Select(mc => mc.SubBusinessItems.FirstOrDefault(y => y.Id.Equals("Batches")).SubBusinessItems);
                 var fullBatchSU = batch.Where(b => b.Any(y => y["Selected"] == true)); ;
 
-                var batchSelection = mappedChildLines.Where(mc => mc.SubBusinessItems.FirstOrDefault(y => y.Id.Equals("Batches")).SubBusinessItems.Any(y => y["Selected"] == true)).Select(mc => mc.SubBusinessItems.FirstOrDefault(y => y.Id.Equals("Batches")).SubBusinessItems);
+                var batchSelection = mappedChildLines.Where(mc => mc.SubBusinessItems.Any(y => y.Id.Equals("Batches")) && mc.SubBusinessItems.FirstOrDefault(y => y.Id.Equals("Batches")).SubBusinessItems.Any(y => y["Selected"] == true)).Select(mc => mc.SubBusinessItems.FirstOrDefault(y => y.Id.Equals("Batches")).SubBusinessItems);
 
                 //if batch items aren't selected
                 if (batchSelection.Count() == 0)
@@ -91,8 +91,8 @@ namespace CylaLia.WebAPI.Controllers
                     if (childLines.Count > 0)
                     {
                         // Child lines are matched to pack instructions by position, so the j-th
-                        // pack instruction pairs with the j-th child line.
-                        childLine = childLines.ElementAtOrDefault(j) != null ? new SubBusinessItem[] { childLines.ElementAtOrDefault(j) } : new SubBusinessItem[] { };
+                        // pack instruction pairs with the j-th layer-1 child line.
+                        childLine = mappedChildLines.ElementAtOrDefault(j) != null ? new SubBusinessItem[] { mappedChildLines.ElementAtOrDefault(j) } : new SubBusinessItem[] { };
                     }
 
                     // Batch sources in order of precedence: the first selected-batch group's first
@@ -100,7 +100,8 @@ namespace CylaLia.WebAPI.Controllers
                     // of the j-th mapped line.
                     if (fullBatchSU.Count() > 0)
                     {
-                        batches = new SubBusinessItem[] { fullBatchSU.ElementAtOrDefault(j).FirstOrDefault() };
+                        var fullBatch = fullBatchSU.ElementAtOrDefault(j);
+                        batches = fullBatch != null ? new SubBusinessItem[] { fullBatch.FirstOrDefault() } : new SubBusinessItem[] { };
                     }
                     else
                     {
@@ -177,13 +178,16 @@ namespace CylaLia.WebAPI.Controllers
                         // The chunks are grouped again by floor(manual quantity / step). For
                         // example, a step of 3 and a quantity of 7 give groups of 2 chunks, each
                         // holding 3 entries.
-                        var splitBy1 = batchQty1.Thru(x => x.SubBusinessItems).Cast<SubBusinessItem>().Chunk(step).Chunk((int)Math.Floor((double)overdeliveryFixBatchQty / step));
+                        var splitBy1 = batchQty1.Thru(x => x.SubBusinessItems).Cast<SubBusinessItem>().Chunk(step).Chunk(Math.Max(1, (int)Math.Floor((double)overdeliveryFixBatchQty / step)));
 
                         var splitBy = splitBy1.ToArray().ToList();
 
                         // The group is chosen by the outer item index i, so the i-th item receives
                         // the i-th group of chunks.
-                        rows.Add(new RowData() { mergedSU = splitBy.ElementAtOrDefault(i).FirstOrDefault() });
+                        if (splitBy.ElementAtOrDefault(i) != null)
+                        {
+                            rows.Add(new RowData() { mergedSU = splitBy.ElementAtOrDefault(i).FirstOrDefault() });
+                        }
                     }
                 }
                 item.SubBusinessItems = rows.ToArray();
