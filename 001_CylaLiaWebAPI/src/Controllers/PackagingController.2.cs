@@ -37,6 +37,8 @@ namespace CylaLia.WebAPI.Controllers
             // A freshly created child becomes the only child of the item.
             if (createdChild)
             {
+                if (value.Childs == null)
+                    value.Childs = new List<SubBusinessItem>();
                 value.Childs.Clear();
                 value.Childs.Add(rows);
             }
