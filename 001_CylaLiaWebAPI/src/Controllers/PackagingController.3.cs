@@ -31,7 +31,7 @@ namespace CylaLia.WebAPI.Controllers
             barCode = Connection.GetItemCode(barCode, "");
             string distNumber = Decoder.GetBatch();
 
-            SubBusinessItemContainer containter = businessItem2.Childs[0].Properties.FirstOrDefault(o => (int)o["DocEntry"] == (int)businessItem.Childs[0].Properties[(businessItem2 as BusinessItemBase).Header.GetValue<int>("WMSLineNum")]["ItemCode"] && (int)o["Completed"] != 1);
+            SubBusinessItemContainer containter = businessItem2.Childs[0].Properties.FirstOrDefault(o => (int)o["DocEntry"] == (int)businessItem.Childs[0].Properties[(businessItem2 as BusinessItemBase).Header.GetValue<int>("WMSLineNum")]["DocEntry"] && (int)o["Completed"] != 1);
             // Throws before anything is changed, so a rejected scan leaves every entry untouched.
             if (containter == null || barCode != (string)businessItem.Childs[0].Properties[(businessItem2 as BusinessItemBase).Header.GetValue<int>("WMSLineNum")]["ItemCode"]) throw new Exception("Wrong barcode");
             // Once marked completed, the entry fails the Completed != 1 filter, so a repeated scan
