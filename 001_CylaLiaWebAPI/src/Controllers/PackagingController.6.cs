@@ -161,10 +161,10 @@ namespace CylaLia.WebAPI.Controllers
                     throw new Exception("Please select a row to split");
                 SUManager sm = new SUManager(Connection);
                 object mergeId = ((SubBusinessItem)bi.Childs[0]).Properties[row]["MergeId"];
-                // Rows are compared to the selected row's MergeId object with ==, which is
-                // reference equality on object; rows without a MergeId property are skipped first,
+                // Rows are compared to the selected row's MergeId by value with object.Equals;
+                // rows without a MergeId property are skipped first,
                 // so the indexer is never asked for a missing name.
-                var rows = ((SubBusinessItem)bi.Childs[0]).Properties.Where(pr => pr.Properties.Count(p => p.Name == "MergeId") > 0 && pr["MergeId"] == mergeId);
+                var rows = ((SubBusinessItem)bi.Childs[0]).Properties.Where(pr => pr.Properties.Count(p => p.Name == "MergeId") > 0 && object.Equals(pr["MergeId"], mergeId));
                 foreach (SubBusinessItemContainer rw in rows)
                 {
                     // MergeId is removed while the query is still being enumerated lazily; each
