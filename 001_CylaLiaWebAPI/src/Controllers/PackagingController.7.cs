@@ -39,8 +39,8 @@ namespace CylaLia.WebAPI.Controllers
                 var instructionsIdsQuoted = groupedByInstructionsSameItem.Select(g => $"'{(g.Key ?? string.Empty).Replace("'", "''")}'");
                 int instructionsCount = 0;
                 var piInstructions = Connection.ExecuteList($"SELECT * FROM \"@CT_WMS_PKI1\" WHERE \"Code\" IN  ({string.Join(",", instructionsIdsQuoted.ToArray())})", ref instructionsCount);
-                var piBasedOnLayer1 = piInstructions.Where(l => l.Header.GetValue<int>("U_Layer") == 1).Select(s => s.Header.GetValue<int>("U_Layer"));
-                var piBasedOnLayer2 = piInstructions.Where(l => l.Header.GetValue<int>("U_Layer") == 2).Select(s => s.Header.GetValue<int>("U_Layer"));
+                var piBasedOnLayer1 = piInstructions.Where(l => l.Header.GetValue<int>("U_Layer") == 1).Select(s => s.Header.GetValue<double>("U_Count"));
+                var piBasedOnLayer2 = piInstructions.Where(l => l.Header.GetValue<int>("U_Layer") == 2).Select(s => s.Header.GetValue<double>("U_Count"));
                 // Different instructions may still merge when the rows for layer 1 and layer 2
                 // each agree across all of them.
                 if (piBasedOnLayer1.Distinct().Count() == 1 && piBasedOnLayer2.Distinct().Count() == 1)
