@@ -96,6 +96,11 @@ namespace CylaLia.WebAPI.Controllers
             }
             else //NOT CATCH WEIGHT
             {
+                if (selectedLine == null)
+                {
+                    result.Content = new ObjectContent<BusinessItem>(item2, new System.Net.Http.Formatting.JsonMediaTypeFormatter());
+                    return result;
+                }
                 // A scan reduces stock and open quantity only by the difference since the previous
                 // quantity, so repeated scans of the same line are not counted twice.
                 if (scanned)
