@@ -70,7 +70,7 @@ namespace CylaLia.WebAPI.Controllers
 
                 // Each new box takes the highest existing LineId plus one, so ids stay unique even
                 // as boxes are added in this loop.
-                var m = (from k in itm.SubLines select k["LineId"]).Max();
+                var m = itm.SubLines.Count == 0 ? 0 : (from k in itm.SubLines select k["LineId"]).Max();
                 xyz["LineId"] = m + 1;
                 (itm as SubBusinessItemContainer).SubLines.Add(xyz);
             }
