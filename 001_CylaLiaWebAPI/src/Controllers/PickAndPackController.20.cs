@@ -59,10 +59,12 @@ namespace CylaLia.WebAPI.Controllers
       var addPlaceholder = new BusinessItemPlaceholder();
       addPlaceholder.BusinessItems.Add(scanTemplate);
       addPlaceholder.BusinessItems.Add(businessItem);
-      // The DoAddSerial response is not checked here, so a full pick list does not stop the scan.
+      // An error response from DoAddSerial, such as for a full pick list, stops the scan.
       // That call also sets Quantity and PreviousQuantity to 0 and clears DistNumber on
       // businessItem before the scan fills them.
-      DoAddSerial(addPlaceholder);
+      var addResponse = DoAddSerial(addPlaceholder);
+      if (!addResponse.IsSuccessStatusCode)
+        return addResponse;
 
       string serialNumber = "";
       string itemCode = (string)businessItem["ItemCode"];
