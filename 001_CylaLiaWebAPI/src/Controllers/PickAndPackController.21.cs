@@ -100,7 +100,7 @@ WHERE
             if (!string.IsNullOrEmpty(whsCode))
             {
                 whsCode = whsCode.Replace("'", "''");
-                selectCommand2 += $@" AND (T3.""WhsCode"" = N'{whsCode}' OR T5.""WhsCode"" = N'{whsCode}' OR T7.""WhsCode"" = N'{whsCode}' OR T9.""wareHouse"" = N'{whsCode}')";
+                selectCommand2 += $@" AND (T3.""WhsCode"" = N'{whsCode}' OR T5.""WhsCode"" = N'{whsCode}' OR T7.""FromWhsCod"" = N'{whsCode}' OR T9.""wareHouse"" = N'{whsCode}')";
             }
 
             if (!string.IsNullOrEmpty(date))
