@@ -154,6 +154,10 @@ namespace CylaLia.WebAPI.Controllers
                     var exResponse = (HttpResponseMessage)this.StartExistingSUWorkflow(bi, null, bi["WhsCode"]);
                     return exResponse;
                 }
+                else
+                {
+                    return response;
+                }
 
                 lP["DocumentLastBatch"] = "";
 
