@@ -57,7 +57,7 @@ namespace CylaLia.WebAPI.Controllers
             }
 
             string binAbsEntrySql = string.Format(
-                "SELECT \"AbsEntry\" FROM \"OBIN\" T0 WHERE T0.\"BinCode\" = '{0}' OR T0.\"BarCode\" = '{0}'", sqlBarcode);
+                "SELECT \"AbsEntry\" FROM \"OBIN\" T0 WHERE (T0.\"BinCode\" = '{0}' OR T0.\"BarCode\" = '{0}')", sqlBarcode);
             if (!string.IsNullOrEmpty(whsCode))
             {
                 binAbsEntrySql += string.Format(" AND T0.\"WhsCode\" = '{0}'", whsCode.Replace("'", "''"));
