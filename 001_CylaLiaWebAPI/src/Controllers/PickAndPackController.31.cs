@@ -47,7 +47,7 @@ namespace CylaLia.WebAPI.Controllers
             {
                 double previousePicked = 0;
                 if (valueItemWorkflow.Childs[0] != null && !dontSubstractPicked)
-                    previousePicked = valueItemWorkflow.Childs[0].Properties.Where(prp => (prp.Properties.Exists(k => k.Name.EqualsICIC("BinAbs")) && prp["BinAbs"] == binAbs) && (prp.Properties.Exists(k => k.Name.EqualsICIC("BinAbsEntry")) && prp["BinAbsEntry"] == binAbs) && prp["DistNumber"].Equals(serialCode, StringComparison.InvariantCultureIgnoreCase)).Sum(prp => (double)prp.Properties["Quantity"] - (prp.Properties.Exists(k => k.Name.EqualsICIC("DbQty")) ? (double)prp.Properties["DbQty"] : 0.0));
+                    previousePicked = valueItemWorkflow.Childs[0].Properties.Where(prp => ((prp.Properties.Exists(k => k.Name.EqualsICIC("BinAbs")) && prp["BinAbs"] == binAbs) || (prp.Properties.Exists(k => k.Name.EqualsICIC("BinAbsEntry")) && prp["BinAbsEntry"] == binAbs)) && prp["DistNumber"].Equals(serialCode, StringComparison.InvariantCultureIgnoreCase)).Sum(prp => (double)prp.Properties["Quantity"] - (prp.Properties.Exists(k => k.Name.EqualsICIC("DbQty")) ? (double)prp.Properties["DbQty"] : 0.0));
 
                 // Available stock = batch on hand in the bin divided by NumPerMsr, minus what is
                 // picked but not yet saved. Example: 24 units on hand, NumPerMsr 12, 0.5 picked
