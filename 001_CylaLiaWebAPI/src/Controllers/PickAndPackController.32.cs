@@ -74,10 +74,10 @@ namespace CylaLia.WebAPI.Controllers
                     {
                         string key = "ItemCode";
                         // The match key falls back to DistNumber only when the line has sub-lines
-                        // and none of them equals "ItemCode".
+                        // and none of them has an "ItemCode" value.
                         if (line.SubLines.Count > 0)
                         {
-                            if (!line.SubLines.Exists(prp => prp.Equals("ItemCode")))
+                            if (!line.SubLines.Exists(prp => !string.IsNullOrEmpty(prp.GetValue<string>("ItemCode"))))
                                 key = "DistNumber";
                         }
                         var withMatchItem = line.SubLines.Where(k => k.GetValue<string>(key).Equals(itemCode, StringComparison.InvariantCultureIgnoreCase)).FirstOrDefault();
