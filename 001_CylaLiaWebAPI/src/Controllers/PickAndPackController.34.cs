@@ -174,7 +174,8 @@ namespace CylaLia.WebAPI.Controllers
 							papDeltaFromSA.DeltaQuantity = papDeltaFromSA.DeltaQuantity * (-1);
 							paPDeltaFromSAList.Add(papDeltaFromSA);
 						}
-						foreach (PickAndPackDelta newItem in pickAndPackDeltaCollection)
+						foreach (PickAndPackDelta newItem in pickAndPackDeltaCollection.Where(d => d.PickAndPackEntry == actionTransactionNum
+							|| (actionTransactionNum == pickAbsEntryList.First() && !pickAbsEntryList.Any(e => e == d.PickAndPackEntry))))
 						{
 							// A new delta merges into an existing one only when all ten keys
 							// match. Any difference, such as another batch or action type, is kept
