@@ -131,6 +131,7 @@ namespace CylaLia.WebAPI.Controllers
             IStorageUnitActionTypeService storageUnitActionTypeService = StorageUnitActionServiceFactory.GetStorageUnitActionTypeService(Connection);
             IActivityValidator<PickAndPackDelta> validator = new NewSUPickAndPackDeltaValidator();
             IActivityPushService<PickAndPackDelta> service = new PickAndPackActivityPushService(validator, storageUnitActionTypeService);
+            bool suSaved = false;
             try
             {
                 int baseDocEntry = package.GetValue<int>("BaseDocEntry");
@@ -171,13 +172,14 @@ namespace CylaLia.WebAPI.Controllers
                 {
                     return ResponseTools.GetErrorResponse(newSUDelta.ErrorMessage);
                 }
+                suSaved = true;
 
                 // The storage unit actions produced by the push are recorded on the Pick and Pack
                 // document.
                 SUActionControllerTools.AddSUActionToBusinessObject(Connection, CylaLia.Tools.Documents.TransactionWMS.ProcessStorageUnit, newSUDelta.Item.StorageUnitActions, package);
 
-                // The print runs in the background and is not awaited, so the response goes back
-                // before printing ends. Print failures are only logged and never reach the caller.
+                // The print runs on a background task that is awaited, so the response goes back
+                // after printing ends. Print failures are only logged and never reach the caller.
                 var printTask = Task.Run(() =>
                 {
                     try
@@ -192,13 +194,17 @@ namespace CylaLia.WebAPI.Controllers
                         Log.Error("Printer Messsage log || PrinterItemLabel - " + e.Message);
                     }
                 });
+                printTask.Wait();
 
             }
             catch (Exception ex)
             {
-                // Any exception here is only logged. Execution then falls through to the 200
-                // response with the SU item, so the caller gets OK even when the save failed.
+                // Any exception before the SU is saved is logged and returned to the caller as an
+                // error response. Once the SU is saved, it is only logged and the caller gets the
+                // saved SU item.
                 Log.Error(ex, ex.Message);
+                if (!suSaved)
+                    return ResponseTools.GetErrorResponse(ex.Message);
             }
 
             
