@@ -641,10 +641,10 @@ namespace CylaLia.WebAPI.Controllers
                         continue;
                     if (((List<BusinessProperty>)itm.Properties).Exists(k => k.Name.EqualsICIC("SuActionType")) == false)
                         continue;
-                    if (((List<BusinessProperty>)itm.Properties).Exists(k => k.Name.EqualsICIC("SysNumber")) == true)
+                    if (((List<BusinessProperty>)itm.Properties).Exists(k => k.Name.EqualsICIC("SysNumber") && k.Value != null) == true)
                         continue;
 
-                    ((List<BusinessProperty>)itm.Properties).Add(new BusinessProperty() { Name = "SysNumber", Value = itm.Properties.GetValue<int>("Pkl2LinNum") });
+                    ((List<BusinessProperty>)itm.Properties).First(q => q.Name.EqualsICIC("SysNumber")).Value = itm.Properties.GetValue<int>("Pkl2LinNum");
                 }
             }
         }
