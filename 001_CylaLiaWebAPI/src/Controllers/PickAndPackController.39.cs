@@ -94,7 +94,7 @@ namespace CylaLia.WebAPI.Controllers
                 });
 
                 // Sets a first Completed flag from the header's exact equality of Quantity and
-                // Ordered; a second Completed property is added later, after catch-weight
+                // Ordered; the Completed property is updated later, after catch-weight
                 // handling.
                 itemContainer.Properties.Add(
                     new BusinessProperty
@@ -154,14 +154,9 @@ namespace CylaLia.WebAPI.Controllers
                      itemContainer.Properties["Ordered"].ToString(FormattingSapSettings.Manager.QtyNumberFormatInfo)
                  );
 
-                // Adds another property also named Completed, so the line then carries two; this
-                // one uses >= on the recomputed quantity, so over-picking also counts as complete.
-                itemContainer.Properties.Add(
-                    new BusinessProperty
-                    {
-                        Name = "Completed",
-                        Value = (quantity >= line.Header["Ordered"]) ? "1" : "0"
-                    });
+                // Updates the existing Completed property; this uses >= on the recomputed
+                // quantity, so over-picking also counts as complete.
+                itemContainer.Properties["Completed"] = (quantity >= line.Header["Ordered"]) ? "1" : "0";
 
                 lines.Properties.Add(itemContainer);
             }
