@@ -461,10 +461,10 @@ namespace CylaLia.WebAPI.Controllers
                         CatchWeightProcess(connection, line, fromQty, mngMethod, line2, subLine["DistNumber"]);
                     }
 
-                    // pickQuantity is in base units for non-catch-weight items, so it is converted
-                    // back to line UoM. For catch-weight items, the delta is instead turned from
+                    // pickQuantity is in base units when the sales UoM conversion applies, so it is
+                    // converted back to line UoM. For catch-weight items, the delta is instead turned from
                     // weight into units before the line totals are updated.
-                    if (!isCatchWeightItem)
+                    if (!isCatchWeightItem && useSalesUoMFromBaseDocument)
                         pickQuantity = Math.Round(pickQuantity / numPerMsr, FormattingSapSettings.Manager.QtyPrecision,
                             MidpointRounding.AwayFromZero);
 
@@ -521,7 +521,7 @@ namespace CylaLia.WebAPI.Controllers
                     // ordered quantity on top of the open quantity.
                     double overPicking = CustomConfiguration.ReadBoolValue("PickAndPackEnableOverPickingToBaseDocumentOpenQuantity") ? line2["OrderedBaseDoc"] : 0;
 
-                    if (Math.Round((decimal)fromQty, FormattingSapSettings.Manager.QtyPrecision) >
+                    if (Math.Round((decimal)(isCatchWeightItem ? fromQty : fromQty * numPerMsr), FormattingSapSettings.Manager.QtyPrecision) >
                         Math.Round((decimal)openQuantityBase + (decimal)overPicking, FormattingSapSettings.Manager.QtyPrecision))
                         throw new Exception(string.Format(Translator.Translate("Cannot pick more than {0}"),
                             (openQuantityBase + overPicking).ToString()));
