@@ -126,10 +126,9 @@ namespace CylaLia.WebAPI.Controllers
                     // is the sum of the weighed sub-line quantities, not the line quantity.
                     var sumManegeSapQtyDeliverySAP = (deliveryUseSalesUoMFromBaseDocument && isCatchWeightItem) ? subLine.SubLines.Sum(x => x.Properties.GetValue<double>("QuantityCatchWeight")) : subLine.Properties["Quantity"];
                     subLine.Properties["DisplayQty"] = string.Format("{0}/{1}", sumManegeSapQtyDeliverySAP.ToString(FormattingSapSettings.Manager.QtyNumberFormatInfo), subLine.Properties["Ordered"].ToString(FormattingSapSettings.Manager.QtyNumberFormatInfo));
-                    // Completed is compared against the header's Ordered value, which is never
-                    // converted to sales units. A sales-unit line is therefore compared against
-                    // the base-unit order.
-                    subLine.Properties.Add(new BusinessProperty() { Name = "Completed", Value = (sumManegeSapQtyDeliverySAP >= line.Header["Ordered"] ? "1" : "0") });
+                    // Completed is compared against the Ordered value converted to the same
+                    // units as the line quantity.
+                    subLine.Properties.Add(new BusinessProperty() { Name = "Completed", Value = (sumManegeSapQtyDeliverySAP >= ordered ? "1" : "0") });
 
                     lines.Properties.Add(subLine);
                 }
