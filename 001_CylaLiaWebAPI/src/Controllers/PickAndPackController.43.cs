@@ -252,8 +252,9 @@ namespace CylaLia.WebAPI.Controllers
                 }
                 numericCode = numericCode.TrimStart('0');
                 // A tail with no digits, or with only zeros, trims to an empty string and becomes
-                // 1. The result is padded back to ten digits, so 42 becomes "0000000042".
-                int suID = numericCode.Equals(string.Empty) ? 1 : int.Parse(numericCode);
+                // 1. Otherwise the number is raised by one and padded back to ten digits, so 42
+                // becomes "0000000043".
+                int suID = numericCode.Equals(string.Empty) ? 1 : int.Parse(numericCode) + 1;
                 suToAdd.Code = suToAdd.Code.Substring(0, suToAdd.Code.Length - 10) + suID.ToString("D10");
             }
             return Consts.JSONService.Execute(this,
@@ -275,8 +276,7 @@ namespace CylaLia.WebAPI.Controllers
             var itemCode = row.ItemCode;
             UnitsOfMeasurementService unitsOfMeasurementService = UserSessionInstances.GetService<UnitsOfMeasurementService>(this.GetSessionUser());
             bool checkLocationReason;
-            if (!Tools.Extensions.ItemsExtensions.IsCatchWeightItem(Connection.BaseServerDi, row.ItemCode))
-                row.Quantity = unitsOfMeasurementService.ConvertAmountToBaseAmount(row.ItemCode, unitsOfMeasurementService.GetSalesUoMBaseDocConfigValue(Connection.BaseCompany, Connection.Connection.Metadata), row.UnitOfMeasure, row.Quantity);
+            // The caller has already converted row.Quantity to the base unit.
 
             var response = WMSTools.IsReasonRequiredForPackDocument(wmsLinenum, DocEnum.Packing_Document, row.Quantity, unitsOfMeasurementService);
 
