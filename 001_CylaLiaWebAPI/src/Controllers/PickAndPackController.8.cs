@@ -138,10 +138,10 @@ namespace CylaLia.WebAPI.Controllers
             if (useSUoM)
                 OnHandQty = Math.Round(OnHandQty / UoMFactor, CylaLia.Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyPrecision, MidpointRounding.AwayFromZero);
 
-            // In the sales UoM branch the released quantity is scaled by the factor. In the other
+            // In the sales UoM branch the released quantity is added as it is. In the other
             // branch only the SU quantity is scaled, so the two formulas treat units differently.
             if (useSUoM)
-                newItem["StockQuantity"] = OnHandQty + (double)row["RelQtty"] * UoMFactor;
+                newItem["StockQuantity"] = OnHandQty + (double)row["RelQtty"];
             else
                 newItem["StockQuantity"] = OnHandQty + (double)row["RelQtty"] - (row.GetValue<double>("QuantityInSu", 0)) * UoMFactor;
             // A nonzero scanner quantity takes precedence. Otherwise the picked quantity is used,
