@@ -85,6 +85,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
                         _log.Error(ex.Message, ex);
                         if (wmsConnection.InTransaction)
                             wmsConnection.EndTransaction(BoWfTransOpt.wf_RollBack);
+                        return CylaLia.WebAPI.Tools.ResponseTools.GetErrorResponse(ex.Message);
                     }
                 }
             }
