@@ -63,10 +63,9 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
                     // lineId runs across the sublines of every SU line in order. It is compared
                     // with the display lines' WMSLineNum, so both lists must be numbered the same
                     // way, starting at zero.
-                    var selected = suDisp.Childs[0].Properties.FirstOrDefault(sbi => sbi.GetValue<int>("WMSLineNum") == lineId)?.Properties.GetValue<double>("SelectedQty");
-
                     foreach (var _line in line.SubLines)
                     {
+                        double? selected = suDisp.Childs[0].Properties.FirstOrDefault(sbi => sbi.GetValue<int>("WMSLineNum") == lineId)?.Properties.GetValue<double>("SelectedQty") ?? 0;
                         // A repeated add accumulates. For example, 3 already picked plus 2 now
                         // gives 5. A first add simply sets the value.
                         if (isDiffSU)
@@ -261,7 +260,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
                         {
                             var binAllocation = new SubBusinessItemContainer();
                             binAllocation["BinAbsEntry"] = su["BinAbs"];
-                            binAllocation["Quantity"] = line["SelectedQty"];
+                            binAllocation["Quantity"] = line["Quantity"];
                             binAllocation["LineId"] = lineNum;
                             refLine.BinAllocations.Add(binAllocation);
                         }
