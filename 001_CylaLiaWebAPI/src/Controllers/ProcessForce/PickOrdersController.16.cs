@@ -33,7 +33,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
             //sprAwdzam czy nie ma juz takiego substitute w pickliscie
             var existingPLSubstitute = pickList.Childs[0].Properties.FirstOrDefault(prp => prp["WMSLineNum"] == receiptLine["WMSLineNum"]);
 
-            var defaultRevision = string.IsNullOrEmpty(substituteRevision) ? ItemDetails.GetDefaultRevision(Connection.Token, existingPLSubstitute.Properties["ItemCode"]).Code : substituteRevision;
+            var defaultRevision = string.IsNullOrEmpty(substituteRevision) ? ItemDetails.GetDefaultRevision(Connection.Token, substituteItem).Code : substituteRevision;
 
             // A line with nothing picked or issued is replaced in place. Once any quantity is
             // picked or issued, the original line is kept and a new substitute line is appended
