@@ -97,6 +97,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
                         // Each matching record overwrites Quantity and DisplayQty, so after the
                         // loop they hold the last record's U_PickedQty, not a sum.
                         ctrlDetails.Properties["Quantity"] = o_qty;
+                        ctrlDetails.Properties["Completed"] = (ctrlDetails.Properties["Quantity"] >= ctrlDetails.Properties["OpenQuantity"] ? "1" : "0");
                         ctrlDetails.Properties["DisplayQty"] = $"{Math.Round((double)ctrlDetails.Properties["Quantity"], FormattingSapSettings.Manager.QtyPrecision).ToString(FormattingSapSettings.Manager.QtyNumberFormatInfo)}/{Math.Round((double)ctrlDetails.Properties["OpenQuantity"], FormattingSapSettings.Manager.QtyPrecision).ToString(FormattingSapSettings.Manager.QtyNumberFormatInfo)}";
                         // ManBy chooses the sub line shape: None and BN keep the record quantity,
                         // SN always counts one unit per serial.
