@@ -232,7 +232,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
             }
             if (from.Header["ManageByBins"] == null || from.Header["ManageByBins"].ToString() == "tYES")
             {
-                var binItemsQty = conn.BinItemsQty((int)from.Header["ManageByBins"], from.Header.GetValue<int>("BinAbs"), from.Header.GetValue<string>("ItemCode"), (int?)from.Header.GetValue<int>("WMSLineNum"));
+                var binItemsQty = conn.BinItemsQty(usedWHS, from.Header.GetValue<int>("BinAbs"), from.Header.GetValue<string>("ItemCode"), (int?)from.Header.GetValue<int>("WMSLineNum"));
                 if (from.Details.Any() && !from.Header.Properties.Exists(h => h.Name.EqualsICIC("RemQuantity")))
                 {
                     from.Header["RemQuantity"] = binItemsQty <= 0 ? 0 : binItemsQty;
@@ -375,9 +375,9 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
             from.ToSAPBusinessObject(Model.BO.ManagerBO.MainBO).GetByKey();
             from.Details.ForEach(itm =>
             {
-                from.Header.SetValue("Highlighted", (bool)from["Highlighted"]);
-                from.ToSAPBusinessObject(Model.BO.ManagerBO.MainBO).Update();
+                itm.Properties["Highlighted"] = (bool)from["Highlighted"];
             });
+            from.ToSAPBusinessObject(Model.BO.ManagerBO.MainBO).Update();
 
             return new ResultStatus() { Status = ResultStatus.StatusResult.Success, Message = "" };
         }
