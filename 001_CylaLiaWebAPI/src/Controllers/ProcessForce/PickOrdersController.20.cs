@@ -192,12 +192,11 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
                     var col = (IPickOrderRequiredItems)item2;
                     var oldBinAbsEntry = col.U_BinAbsEntry;
                     col.U_BinAbsEntry = newBin;
-                    // Every allocation on the old bin is moved, including ones that belong to
-                    // lines not selected.
+                    // Only allocations on the old bin for this line's item are moved.
                     foreach (var item1 in pickOrder.BinAllocations.ToList())
                     {
                         var alloc = (IPickOrderBinAllocations)item1;
-                        if (alloc.U_BinAbsEntry == oldBinAbsEntry)
+                        if (alloc.U_BinAbsEntry == oldBinAbsEntry && alloc.U_ItemCode == col.U_ItemCode)
                             alloc.U_BinAbsEntry = newBin;
                     }
                 }
@@ -659,6 +658,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
             catch (Exception e)
             {
                 this._log.Error(e, e.Message);
+                throw;
             }
             finally
             {
@@ -675,10 +675,11 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
         {
             public static UniqueColl Create(CylaLia.Core.DI.Database.ISelectCommandConditionCollection mainDataCollection, string mainFieldName, string hostFieldName, CylaLia.ProcessForce.API.Core.IResultRecord record, Func<int, string, CylaLia.ProcessForce.API.Core.IResultRecord> lineResultRecordFactory, CylaLia.Core.DI.Database.ISelectCommandConditionCollection customConditions, string docNum, IEnumerable<BusinessProperty> numerals)
             {
-                // HostTable is static and built only on the first call; later calls reuse it
-                // whatever hostFieldName they pass.
-                if (HostTable == null)
-                    HostTable = lineResultRecordFactory(CylaLia.ProcessForce.API.Constants.Tables.ManufacturingOrder, hostFieldName);
+                lock (LinesColumns)
+                {
+                // HostTable is static and rebuilt on every call for the hostFieldName passed;
+                // the lock keeps concurrent calls from refilling it or LinesColumns mid-build.
+                HostTable = lineResultRecordFactory(CylaLia.ProcessForce.API.Constants.Tables.ManufacturingOrder, hostFieldName);
                 LinesColumns.Clear();
                 LinesColumns.AddRange(new string[] { CylaLia.ProcessForce.API.Documents.ManufacturingOrder.ManufacturingOrderItems.Columns.DocEntry,
                     CylaLia.ProcessForce.API.Documents.ManufacturingOrder.ManufacturingOrderItems.Columns.LineNum,
@@ -697,6 +698,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
                 var mainTable = mainDataCollection.GetFrom(record, transformation, 0, customConditions, docNum);
                 var catalogTable = new OwpfProductGroupsCollection().GetFrom(lineResultRecordFactory(CylaLia.ProcessForce.API.Catalogs.ProductGroups.ObjectName, mainFieldName));
                 return new UniqueColl() { MainTable = mainTable, HostTable = HostTable, LinesColumns = LinesColumns, CatalogTable = catalogTable, SortConditionCollection = sortConditionCollection };
+                }
             }
         }
 
@@ -817,7 +819,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
                                     // Only the first sub line whose MORNum matches the next
                                     // filtered order is removed, and that order is consumed from
                                     // the queue.
-                                    if (k.Properties["MORNum"].Value == filteredManufacturingOrders[0])
+                                    if (filteredManufacturingOrders.Count > 0 && k.Properties["MORNum"].Value == filteredManufacturingOrders[0])
                                     {
                                         filteredMor = j;
                                         filteredManufacturingOrders.RemoveAt(0);
@@ -939,6 +941,8 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
 
         private Model.BusinessItem.SubBusinessItemContainer PickOrderRequestedManufacturingOrders(IGridModel gridMainRow)
         {
+            if (gridMainRow == null)
+                return new Model.BusinessItem.SubBusinessItemContainer();
             var pickOrder = pfCompanyService.GetPickOrderService().GetByKey(Int32.Parse(gridMainRow.GetProperty("DocEntry").Value));
 
             var linesAdapter = new RequestedPickOrderItemListAdapter(pfCompanyService, pickOrder, RequestorHelper.IS_PICKABLE_ON_UI, string.Empty, false);
@@ -1046,12 +1050,12 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
             {
                 var pickOrder = pfCompanyService.GetPickOrderService().GetByKey(item.Header.GetValue<int>("DocEntry"));
 
-                foreach (var itm in pickOrder.RequestedManufacturingOrders.ToList())
+                foreach (var itm in pickOrder.RequestedManufacturingOrders.ToList().AsEnumerable().Reverse())
                 {
-                    // Every requested manufacturing order row is deleted, using its line number as
-                    // the position, before the rows from the request are added again.
+                    // Every requested manufacturing order row is deleted by its row position, from
+                    // the last back, before the rows from the request are added again.
                     var ma = itm as IPickOrderRequestedManufacturingOrders;
-                    ((IUDOChildBean)pickOrder.RequestedManufacturingOrders).DelRowAtPos(ma.U_LineNum);
+                    ((IUDOChildBean)pickOrder.RequestedManufacturingOrders).DelRowAtPos(((IUDOChildBean)itm).Pos);
                 }
 
                 var totransfer = 0.0;
@@ -1074,7 +1078,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
                     var allocated = GetAllocatedQuantity(orderItm, pickOrder.ProdOrdersColl.Get(itm.U_MfrPnid).ManufacturingOrderEntry, ((IPickOrderRequiredItems)itmCode).U_ItemCode);
                     itm.U_MOPlannedQuantity = allocated;
                     itm.U_MOIssuedQuantity = pickOrder.ProdOrdersColl.Get(itm.U_MfrPnid).LoadFormattedValue<double>(IManufacturingOrder.UniqueColl.IssuedQuantity);
-                    var gr = item.Lines.GroupBy(k => k.GetValue<int>("MorDocLineNum")).ToList();
+                    var gr = item.Lines.Where(k => k == itm1).GroupBy(k => k.GetValue<int>("MorDocLineNum")).ToList();
 
                     foreach (var dpk in gr)
                     {
@@ -1160,14 +1164,17 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
                                             }
 
                                         }
+                                        var merged = new System.Dynamic.ExpandoObject();
                                         foreach (var kw in dmil)
                                         {
-                                            // Only indexes 1 to 20 are applied, and each one
-                                            // replaces CustomFields, so the last valid index in
-                                            // the dictionary wins.
+                                            // Only indexes 1 to 20 are applied, and all of them
+                                            // are stored together in CustomFields.
                                             if (kw.Key > 0 && kw.Key <= 20)
-                                                x.CustomFields = kw.Value;
+                                                foreach (var f in (IDictionary<string, object>)kw.Value)
+                                                    ((IDictionary<string, object>)merged)[f.Key] = f.Value;
                                         }
+                                        if (((IDictionary<string, object>)merged).Count > 0)
+                                            x.CustomFields = merged;
                                     }
                                 }
                             }
