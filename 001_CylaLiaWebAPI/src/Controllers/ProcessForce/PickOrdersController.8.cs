@@ -302,10 +302,10 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
                                         kvp["DistNumber"] = batch;
                                         kvp["Quantity"] = quantity;
                                         kvp["QuantityCatchWeight"] = (double)fromItem["QuantityCatchWeight"];
+                                        // A new subline's LineId is one above the highest LineId
+                                        // in SubLines. It is also the key for its bin allocation below.
+                                        lineID = itm.SubLines.Select(s => s.GetValue<int>("LineId")).DefaultIfEmpty(-1).Max() + 1;
                                         itm.SubLines.Add(kvp);
-                                        // A new subline's LineId is its position in SubLines. That
-                                        // position is also the key for its bin allocation below.
-                                        lineID = itm.SubLines.Count - 1;
                                         kvp["LineId"] = lineID;
                                     }
 
@@ -351,17 +351,17 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
                                             // The single quotes in the serial are doubled before
                                             // it is placed into the SQL text.
                                             m_line1["SnSysNum"] = connection.ExecuteScalar<int>(string.Format("SELECT \"SysNumber\" FROM \"OSRN\" WHERE \"DistNumber\" = '{0}'", sn.Replace("'", "''")));
+                                            // The LineId is one above the highest LineId in
+                                            // SubLines, and the bin row uses the same id.
+                                            int snLineId = itm.SubLines.Select(s => s.GetValue<int>("LineId")).DefaultIfEmpty(-1).Max() + 1;
                                             itm.SubLines.Add(m_line1);
-                                            // The LineId is set after the Add call, so it equals
-                                            // the new row's index, and the bin row uses the same
-                                            // index.
-                                            m_line1["LineId"] = itm.SubLines.Count - 1;
+                                            m_line1["LineId"] = snLineId;
                                             if (isLocationEnabled)
                                             {
                                                 CylaLia.WebAPI.Model.BusinessItem.SubBusinessItemContainer mm = new SubBusinessItemContainer();
                                                 mm["BinAbsEntry"] = fromItem.Header["BinAbsEntry"];
                                                 mm["Quantity"] = (double)1;
-                                                mm["LineId"] = itm.SubLines.Count - 1;
+                                                mm["LineId"] = snLineId;
                                                 itm.BinAllocations.Add(mm);
                                             }
                                         }
