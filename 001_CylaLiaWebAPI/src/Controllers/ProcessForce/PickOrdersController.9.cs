@@ -120,7 +120,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
                     // line copied from the manufacturing order line. SubstituteAdded and the new
                     // LineNum are written back to the item so the same substitute is not added
                     // twice.
-                    if (((dynamic)itm.Properties["Substitutes"]) && ((dynamic)itm.Properties["SubstituteSourceWMSLineNum"]) > -1 && !itm.GetValue<bool>("SubstituteAdded", false))
+                    if (pickLine != null && ((dynamic)itm.Properties["Substitutes"]) && ((dynamic)itm.Properties["SubstituteSourceWMSLineNum"]) > -1 && !itm.GetValue<bool>("SubstituteAdded", false))
                     {
                         var manufacturingOrder = PFCompany.CreatePFObject(ObjectTypes.ManufacturingOrder) as IManufacturingOrder;
                         int docEntryMor = (int)itm.GetValue<int>("MorDocEntry");
@@ -162,7 +162,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
                         itm.Properties["SubstituteAdded"] = true;
                         itm.Properties["LineNum"] = baseLineNum;
                     }
-                    else if ((dynamic)itm.Properties["Substitutes"])
+                    else if (pickLine != null && (dynamic)itm.Properties["Substitutes"])
                     {
                         pickLine.U_ItemCode = (string)(itm["Itemcode"]);
                         pickLine.U_Revision = (string)(itm["Revision"]);
@@ -233,7 +233,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
                             // A batch already picked on the order (an earlier save of the same
                             // item, e.g. the process workflow's) takes the item's batch quantity in
                             // its existing picked row, as the line takes its picked quantity.
-                            var pickedItm = pick.PickedItems.FirstOrDefault(x => x.U_BnDistNumber.Equals(batch));
+                            var pickedItm = pick.PickedItems.FirstOrDefault(x => x.U_BnDistNumber.Equals(batch) && x.U_ItemCode == pickLine.U_ItemCode);
                             if (pickedItm != null)
                             {
                                 binRef = pickedItm.U_LineNum;
@@ -324,7 +324,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
                         for (var j = 0; j < itm.SubLines.Count; j++)
                         {                            
                             string distNumber = itm.SubLines[j].Properties["DistNumber"].ToString();
-                            int sysNumber = conn.ExecuteScalar<int>($"SELECT \"SysNumber\" FROM \"OSRN\" WHERE \"DistNumber\" = '{(distNumber ?? string.Empty).Replace("'", "''")}'");
+                            int sysNumber = conn.ExecuteScalar<int>($"SELECT \"SysNumber\" FROM \"OSRN\" WHERE \"DistNumber\" = '{(distNumber ?? string.Empty).Replace("'", "''")}' AND \"ItemCode\" = @p0", CylaLia.Connection.WMSConnection.Args(pickLine.U_ItemCode));
 
                             // Sub lines without a serial number are skipped.
                             if (string.IsNullOrEmpty(distNumber))
@@ -558,10 +558,12 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
 
                             irManager.SaveInventoryRegister(deltasToUpdate, int.Parse(result.ToString()), 15, true, "", "");
                         }
-                        // From here the outcome is taken from the last error code of the company
-                        // connection.
-                        isSapOk = conn.Company.GetLastErrorCode() == 0;
+                        // The outcome also requires the last error code of the company
+                        // connection to be 0.
+                        isSapOk = isSapOk && conn.Company.GetLastErrorCode() == 0;
                     }
+                    else
+                        isSapOk = false;
 
                     if (!isSapOk)
                     {
