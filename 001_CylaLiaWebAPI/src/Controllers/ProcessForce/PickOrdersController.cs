@@ -202,7 +202,7 @@ WHERE T0.""DocEntry"" = {docEntry} ORDER BY T0.""U_LineNum""";
 
                             foreach (var bin in bins)
                             {
-                                var itemSubItem = BusinessItemTools.AddLineToBusinessItem(mainSubBusinessItem, item["SUCode"], mainSubBusinessItem["ItemCode"].FirstOrDefault()?.GetValue<string>("ItemCode"), item["WhsCode"], item["WhsCode"], item["CardCode"], "1", "STU", "SU", -1, -1, 0, 0, 0, "", "1");
+                                var itemSubItem = BusinessItemTools.AddLineToBusinessItem(mainSubBusinessItem, item["SUCode"], itemCode, item["WhsCode"], item["WhsCode"], item["CardCode"], "1", "STU", "SU", -1, -1, 0, 0, 0, "", "1");
                                 var prop = itemSubItem.Properties.FirstOrDefault();
                                 prop.Add("BinCode", bin.BinCode);
                                 prop.Add("BatchQty", bin.BOSQuantity);
