@@ -338,11 +338,6 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
                         line.SubLines.RemoveAt(line.SubLines.Count - 1);
                 }
 
-                // One more sub-line is removed after the loop, whatever numOfCreates is, so at
-                // least one trailing sub-line is dropped whenever any remain.
-                if (line.SubLines.Count > 0)
-                    line.SubLines.RemoveAt(line.SubLines.Count - 1);
-
                 // Any failure here is swallowed, such as a missing, null or unparsable QtyWithSU
                 // value, so the undo above still stands and the display text is just left
                 // unchanged.
