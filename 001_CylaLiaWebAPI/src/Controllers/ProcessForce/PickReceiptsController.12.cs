@@ -306,11 +306,13 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
             {
                 return ProcessItemWorkflow(scannerData.PlaceHolder, ignoreQuestion, printerName);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Any failure is returned as an error response with an empty message, so the
-                // scanner gets no detail about the cause.
-                var response = ResponseTools.GetErrorResponse("");
+                // Any open transaction is rolled back and the failure is returned as an error
+                // response carrying the exception message.
+                if (Connection.InTransaction)
+                    Connection.EndTransaction(BoWfTransOpt.wf_RollBack);
+                var response = ResponseTools.GetErrorResponse(ex.Message);
                 return response;
             }
         }
