@@ -231,10 +231,8 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
                         throw new Exception("Error when updating pick");
                     }
 
-                    // The catch-weight split runs on a background task and is not awaited. It can
-                    // still be running after the transaction below is committed and the lock is
-                    // released, and its exceptions are only logged.
-                    System.Threading.Tasks.Task.Run(() =>
+                    // The catch-weight split runs inside the transaction and under the lock,
+                    // before the transaction below is committed, and its exceptions are only logged.
                     {
                         try
                         {
@@ -244,7 +242,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
                         {
                             _log.Error(ex, ex.Message);
                         }
-                    });
+                    }
 
                     if (res != 0)
                     {
