@@ -56,7 +56,11 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
                         // since the lines were already updated on each pick.
                         bool dontUpdateEveryPick = CustomConfiguration.ReadBoolValue("PFPickReceiptDontUpdatePickListEachTimeWhenItemIsPicked");
                         if (dontUpdateEveryPick)
-                            UpdatePickReceipt(value, createLock: false, printerName: printerName);
+                        {
+                            var updateResponse = UpdatePickReceipt(value, createLock: false, printerName: printerName);
+                            // A failed update rolls back the shared transaction, so its reply is returned.
+                            if (!company.InTransaction) return updateResponse;
+                        }
                         else UpdateUDFForPickReceiptDocument(value);
 
                         string docEntry = value.GetValue<string>("DocEntry");
@@ -193,7 +197,8 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
             object locker = createLock ? LockObject(this.Request) : new object();
             lock (locker)
             {
-                if (!company.InTransaction) company.StartTransaction();
+                bool ownsTransaction = !company.InTransaction;
+                if (ownsTransaction) company.StartTransaction();
 
                 try
                 {
@@ -236,7 +241,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
                         if (company.InTransaction) company.EndTransaction(BoWfTransOpt.wf_RollBack);
                         return ResponseTools.GetErrorResponse(Translator.Translate("Error when updating pick"));
                     }
-                    if (company.InTransaction) company.EndTransaction(BoWfTransOpt.wf_Commit);
+                    if (ownsTransaction && company.InTransaction) company.EndTransaction(BoWfTransOpt.wf_Commit);
                     // Labels are printed only when a single DocEntry was sent. With a LastDocEntry
                     // list, docEntryAfterCommit stays 0 and nothing is printed.
                     int docEntryAfterCommit; int.TryParse(docEntry, out docEntryAfterCommit);
