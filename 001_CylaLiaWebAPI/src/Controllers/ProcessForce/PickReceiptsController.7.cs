@@ -138,9 +138,9 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
 
             // ***** STORAGE UNITS *****
             bool suActionIsEmpty = !string.IsNullOrEmpty(value.GetValue<string>("SUAction"));
-            bool notCleanAfterPick = !CustomConfiguration.ReadBoolValue("PFPickReceiptCleanBatchSerialAndQuantityAfterPick");
+            bool cleanAfterPick = CustomConfiguration.ReadBoolValue("PFPickReceiptCleanBatchSerialAndQuantityAfterPick");
             bool doNotSaveAfterScan = CustomConfiguration.ReadBoolValue("PFPickReceiptDoNotSaveAfterScan");
-            bool cleanSerialBatch = notCleanAfterPick;
+            bool cleanSerialBatch = cleanAfterPick;
 
             // ***** BIN LOCATIONS *****
             bool keepBin = true;
@@ -175,7 +175,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
             // calls were handled above and keep batch, quantity and bin.
             if ((doNotSaveAfterScan && !callFromScanner) && refreshAfterSave)
             {
-                if (notCleanAfterPick)
+                if (cleanAfterPick)
                     cleanSerialBatch = true;
                 else
                     cleanSerialBatch = false;
