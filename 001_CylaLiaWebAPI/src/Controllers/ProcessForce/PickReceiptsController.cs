@@ -115,9 +115,11 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
                 // steps run.
                 if (!scanerResponse.IsSuccessStatusCode)
                     return scanerResponse;
-                // Finds the posted line whose WMSLineNum matches; if none matches, line is null
-                // and the calls below receive null.
+                // Finds the posted line whose WMSLineNum matches; if none matches, the request
+                // is answered with a bad request.
                 SubBusinessItemContainer line = value.Childs[0].Properties.FirstOrDefault(p=>p.GetValue<int>("WMSLineNum") == wmsLineNum);
+                if (line == null)
+                    return new HttpResponseMessage(System.Net.HttpStatusCode.BadRequest);
                 CylaLia.WebAPI.Tools.UDF.UDFControllerTools.MapUserFieldToMain(connection, ConfigTransactionType.PF_PickReceipt, userFields, line);
                 wf.DataBinding.Object.Header.AddRange(userFields);
                 // Auto-select of user fields runs only while the line has no sublines yet, so
