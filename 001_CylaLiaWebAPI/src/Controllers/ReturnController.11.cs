@@ -135,7 +135,7 @@ namespace CylaLia.WebAPI.Controllers
                 }
                 // This runs for every non-draft return, after the base lines, so lines without a
                 // base document are added to the same document.
-                documentsTools.AddDocumentLinesWithoutBaseDocumentNew(TransactionWMS.ReturnRequest, value, conn, documentLine, DocumentOperationType.Sales, false);
+                documentsTools.AddDocumentLinesWithoutBaseDocumentNew(TransactionWMS.Return, value, conn, documentLine, DocumentOperationType.Sales, false);
             }
             newDocument.CardCode = value.Header["CardCode"];
             // The due date is always today, including when a draft is turned into a document.
