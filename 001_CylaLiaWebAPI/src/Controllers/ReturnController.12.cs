@@ -141,7 +141,8 @@ namespace CylaLia.WebAPI.Controllers
                                 var anyElement = (bi.Childs as List<SubBusinessItem>)[0].Properties.Where(p => p.Properties.GetValue<string>("ItemCode").Equals(snSerializationData[0].U_ItemCode, StringComparison.InvariantCultureIgnoreCase));
                                 if(anyElement.Count() > 0)
                                 {
-                                    if (!string.IsNullOrEmpty(batchNumber) && anyElement.Where(pr => ((List<SubBusinessItemContainer>)pr.SubLines).Exists(prp => prp.Properties.GetValue<string>("DistNumber").Equals(batchNumber, StringComparison.InvariantCultureIgnoreCase))).Count() == 0)
+                                    var baseBatch = string.IsNullOrEmpty(batchNumber) ? snSerializationData[0].U_DistNumber : batchNumber;
+                                    if (!string.IsNullOrEmpty(baseBatch) && anyElement.Where(pr => ((List<SubBusinessItemContainer>)pr.SubLines).Exists(prp => prp.Properties.GetValue<string>("DistNumber").Equals(baseBatch, StringComparison.InvariantCultureIgnoreCase))).Count() == 0)
                                     {
                                         throw new Exception(Translator.Translate("Serial don't exist on base document"));
                                     }
@@ -195,6 +196,8 @@ where T0.""DistNumber"" = '{sn.Replace("'", "''")}' and T1.""Quantity"" > 0");
             }
 
             #endregion SERIALIZATION
+
+            preferedSerial = string.IsNullOrEmpty(batchNumber) ? sn : batchNumber;
 
             if (!string.IsNullOrEmpty(itemCode))
             {
