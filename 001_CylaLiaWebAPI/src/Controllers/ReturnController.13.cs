@@ -115,7 +115,7 @@ namespace CylaLia.WebAPI.Controllers
             // Returnable quantity is the customer's on-hand quantity for the batch minus what
             // lines in this document already hold. For example, 10 on hand with 4 already on lines
             // gives 6.
-            var stockQuantity = (double)conn.ReturnAvailableBatchOnHandQTy(itemCode, cardCode1, distNumber) - batches.Sum(prp => (double)prp.Properties["Quantity"]);
+            var stockQuantity = (double)conn.ReturnAvailableBatchOnHandQTy(itemCode, cardCode1, distNumber) - ((List<SubBusinessItem>) lineBI.Childs)[0].Properties.Where(buq => buq.Properties.GetValue<string>("DistNumber").Equals(distNumber, System.StringComparison.InvariantCultureIgnoreCase)).Sum(prp => (double)prp.Properties["Quantity"]);
 
             // Zero or negative means nothing more of this batch can be returned, so no line is
             // added.
