@@ -51,8 +51,8 @@ namespace CylaLia.WebAPI.Controllers
                     if (string.IsNullOrEmpty(batches.BatchNumber))
                         continue;
 
-                    // Taken before any sub-line is added for this batch, so all sub-lines for one
-                    // batch share the same number.
+                    // Taken before any sub-line is added for this batch; the allocation loop
+                    // below takes it again for each sub-line it adds.
                     lineNumber = container.SubLines.Count;
 
                     if (binEnabled && abateResource)
@@ -76,6 +76,7 @@ namespace CylaLia.WebAPI.Controllers
                             // no bin allocation.
                             if (qty <= 0)
                                 continue;
+                            lineNumber = container.SubLines.Count;
                             // preparing subLine
                             var subline = PreparingSubLine(conn, batches.BatchNumber, binAbs, qty, binEnabled, whsCode, lineNumber);
 
