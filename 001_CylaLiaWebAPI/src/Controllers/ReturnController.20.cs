@@ -42,8 +42,9 @@ namespace CylaLia.WebAPI.Controllers
                                 case 5:
                                     // Each type 5 sub line gets one extra child per batch that the
                                     // procedure returns for the same item and WMS line.
+                                    var ownerLine = value.DocumentLinesList.First(v => v.SubLines.Contains(bt));
                                     otherDistNumbers = ServiceCommon.SqlCaller.DoQuery("SP_WEBAPI_GETSIMILARDISTNUMBERS", ("@BatchID", bt.GetProperties().GetValue<string>("DistNumber")),
-                                        ("@ItemCode", value.Properties.GetValue<string>("ItemCode")), ("@WmsLineNum", value.Properties.GetValue<string>("WMSLineNum")));
+                                        ("@ItemCode", ownerLine.Properties.GetValue<string>("ItemCode")), ("@WmsLineNum", ownerLine.Properties.GetValue<string>("WMSLineNum")));
                                     while (!otherDistNumbers.EoF)
                                     {
                                         SubBusinessItem subItem = new SubBusinessItem()
