@@ -104,7 +104,7 @@ namespace CylaLia.WebAPI.Controllers
                 }
             }
             else
-                subPickLine = parameters.Childs[0].Properties.FirstOrDefault(p => p.Properties.GetValue<string>("DistNumber").Equals(itmCode, StringComparison.InvariantCultureIgnoreCase));
+                subPickLine = parameters.Childs[0].Properties.FirstOrDefault(p => p.Properties.GetValue<string>("DistNumber").Equals(BinItem.Header.GetValue<string>("DistNumber"), StringComparison.InvariantCultureIgnoreCase));
 
             // This branch runs only for batch scans that need serialization data which has not
             // been chosen yet. It returns the serialization workflow, and no quantity is booked on
@@ -151,7 +151,7 @@ namespace CylaLia.WebAPI.Controllers
                     var targetQty = subPickLine.GetValue<double>("OpenQuantity") - subPickLine.GetValue<double>("Quantity");
                     // The comparison is done in decimal so that double rounding does not reject an
                     // exact remaining amount.
-                    if ((decimal)fQty > (decimal)targetQty)
+                    if ((decimal)(bittype.Equals("SN") ? distNumbersList.Count : fQty) > (decimal)targetQty)
                         throw new Exception(string.Format(Translator.Translate("Cannot pick more than {0}"), targetQty));
                 }
 
