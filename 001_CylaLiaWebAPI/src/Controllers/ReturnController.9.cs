@@ -199,10 +199,10 @@ namespace CylaLia.WebAPI.Controllers
                     // old quantity, so the total drops by the removed amount.
                     wmsLine["Quantity"] += qtyDifference;
                     // Validation runs after the line and totals are updated, so it sees the new
-                    // state. It is typed as a transfer, not a return.
+                    // state. It is typed as a return.
                     CheckPointValidationManager.Manager.ExecuteValidation(company,
                        Request,
-                       TransactionWMS.Transfer,
+                       TransactionWMS.Return,
                        CheckPointValidationManager.Manager.GetCheckPointPickedType(allocationType),
                        sapDoc,
                        item,
