@@ -56,10 +56,10 @@ using CylaLia.Base.Extensions;
                 // match.
                 var batches = line.Childs[0].Properties.Where(bt => bt.Properties.GetValue<string>("DistNumber").Equals(distNumber, StringComparison.InvariantCultureIgnoreCase));
                 line["WMSSettingQueueByBatch"] = BatchTools.Manager.GetOrderByQueryBatchQueue(service, itemCode, "T0");
-                line["StatusBatchForTransaction"] = BatchManager.Manager.BatchQuery.PreparingQueryShowBatchWithStatus(service, TransactionWMS.ProductionReceive, "T0");
+                line["StatusBatchForTransaction"] = BatchManager.Manager.BatchQuery.PreparingQueryShowBatchWithStatus(service, transaction, "T0");
                 // Validation runs before any branching, so an edit of an existing line also needs
                 // a batch value that passes the custom query check.
-                if (!CustomQueryManager.Manager.ValidScannerValue(distNumber, service, base.Request, TransactionWMS.ProductionReceive, mdtId,
+                if (!CustomQueryManager.Manager.ValidScannerValue(distNumber, service, base.Request, transaction, mdtId,
                         transactionDocument, line,line: null, userFields: line.UserFields))
                     throw new Exception(Translator.Translate("Incorrect BatchNumber"));
                 
