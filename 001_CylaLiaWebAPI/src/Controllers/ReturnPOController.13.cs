@@ -43,7 +43,7 @@ namespace CylaLia.WebAPI.Controllers
             var header = scannerData.PlaceHolder.BusinessItems[0];
             var businessItem = scannerData.PlaceHolder.BusinessItems[1];
             var trans = header.GetTransactionWMS();
-            var queryType = connection.IsPFInstalled ? QueryTypeEnum.ReturnPOInBatchesNoPF : QueryTypeEnum.ReturnPOInBatches;
+            var queryType = connection.IsPFInstalled ? QueryTypeEnum.ReturnPOInBatches : QueryTypeEnum.ReturnPOInBatchesNoPF;
             string itemCode = businessItem["ItemCode"];
             string cardCode = businessItem["CardCode"];
             int binAbs = businessItem["BinAbsEntry"];
