@@ -106,9 +106,10 @@ namespace CylaLia.WebAPI.Controllers
             if (item.BusinessProperties.Exists(prp => prp.Name.Equals("AutoLoadSU")))
                 autoloadSU = item.BusinessProperties.Where(prp => prp.Name.Equals("AutoLoadSU")).First().Value.ToString();
             // A line counts only when its open quantity does not exceed its entered quantity and,
-            // unless AutoLoadSU is "2", it is not shown in "STU". The sum is kept in a local and
-            // is not written back to the item.
+            // unless AutoLoadSU is "2", it is not shown in "STU". The sum is written to the
+            // item's Quantity property.
             totalQuantity = item.SubBusinesItems.SelectMany(i => i.Items).Where(prp => prp.GetValue<double>("OpenQuantity") <= prp.Properties["Quantity"] && ( autoloadSU == "2" || prp.GetValue<string>("DisplayQty","") != "STU") ) .Select(pr => (double)pr.Properties["Quantity"]).Sum();
+            item.BusinessProperties.Where(pr => pr.Name.Equals("Quantity")).ToList().ForEach(p => p.Value = totalQuantity);
             // Refreshes every property whose name starts with OcrCode from the item's OcrCode
             // value under that same name, so each call of UpdateQty re-syncs them.
             item.BusinessProperties.Where(pr => pr.Name.StartsWith("OcrCode")).ToList().ForEach(p => p.Value = item.GetValue<string>("OcrCode", p.Name));
@@ -250,7 +251,7 @@ namespace CylaLia.WebAPI.Controllers
 
                                                 // Skips the serial when no property of the BinData
                                                 // entry has a value equal to its bin entry.
-                                                if (!gg.Properties.Exists(prp => Convert.ToInt32(prp.Value) == binAbs))
+                                                if (!gg.Properties.Exists(prp => prp.Value is string s ? (int.TryParse(s, out int v) && v == binAbs) : Convert.ToInt32(prp.Value) == binAbs))
                                                     continue;
 
                                                 double addQty = 0;
@@ -354,12 +355,12 @@ namespace CylaLia.WebAPI.Controllers
 
                                                     // Commits the BinData entry on its own whenever the
                                                     // bin is only partly selected.
-                                                    this.CommitItem(gg);
+                                                    var binRes = this.CommitItem(gg);
 
                                                     // A commit that asks for the base document list
                                                     // stops all further processing and returns an empty
                                                     // list.
-                                                    if (gg.Properties.Exists(p => p.Name.Equals("ShowListBaseDocRequest")))
+                                                    if (binRes.Exists(p => p.Name.Equals("ShowListBaseDocRequest")))
                                                         return new List<BusinessProperty>();
                                                 }
                                             }
