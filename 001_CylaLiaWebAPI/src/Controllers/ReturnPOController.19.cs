@@ -510,6 +510,7 @@ namespace CylaLia.WebAPI.Controllers
 
             doc1.Comments = businessItem.CustomProperties.GetValue<string>("Comments");
 
+            int lineIndex = 0;
             foreach (var line in businessItem.Lines)
             {
                     // Every invoice line is copied from a document of object type 21, and
@@ -587,9 +588,9 @@ namespace CylaLia.WebAPI.Controllers
                     // skipped here.
                     if (subline.Properties["LineId"] == null)
                     {
-                        // Each batch row is tied to the base line of the current invoice line, so
-                        // it must be set after BaseLine on that line.
-                        doc1.Lines.BatchNumbers.BaseLineNumber = doc1.Lines.BaseLine;
+                        // Each batch row is tied to the current invoice line by that line's
+                        // index in this document.
+                        doc1.Lines.BatchNumbers.BaseLineNumber = lineIndex;
                         doc1.Lines.BatchNumbers.Quantity = subline.Properties.GetValue<double>("Quantity");
                         doc1.Lines.BatchNumbers.BatchNumber = subline.Properties.GetValue<string>("DistNumber");
                         // A missing admission or expiry date is sent as default(DateTime) rather
@@ -607,6 +608,7 @@ namespace CylaLia.WebAPI.Controllers
                 // Closes the current line; the DI API then fills the next line, so all line fields
                 // above must be set before this call.
                 doc1.Lines.Add();
+                lineIndex++;
 
             }
 
@@ -656,8 +658,8 @@ namespace CylaLia.WebAPI.Controllers
 
 
 
-                            // Runs after the invoice is already added and the response may already
-                            // be built; any failure inside is only logged, so the caller never
+                            // Runs after the invoice is already added and is waited for before the
+                            // response is built; any failure inside is only logged, so the caller never
                             // sees errors from the stock transfer or serialization save.
                             System.Threading.Tasks.Task.Run(() =>
                         {
@@ -676,9 +678,9 @@ namespace CylaLia.WebAPI.Controllers
                                    
                                     int DocKey_ = wmsst.Add();
                                     // The serialization save runs only when the connection reports
-                                    // a requested rollback; otherwise the transaction opened above
+                                    // no requested rollback; otherwise the transaction opened above
                                     // is left to the outer code.
-                                    if(conn.Database.RollbackRequested)
+                                    if(!conn.Database.RollbackRequested)
                                         { 
                                         #region SNSeriesDataSave
 
@@ -813,13 +815,13 @@ namespace CylaLia.WebAPI.Controllers
                                                         }
                                                         catch (System.Exception e)
                                                         {
-                                                            // Failures of the background serialization save are
-                                                            // logged at Info level and are not rethrown, because
-                                                            // no request is waiting for them.
+                                                            // Failures of the serialization save are logged at
+                                                            // Info level and are not rethrown, so they do not
+                                                            // fail the invoice request.
                                                             _log.Info($"Exception occurred with message : {e.Message}\n {Newtonsoft.Json.JsonConvert.SerializeObject(e.StackTrace)}");
                                                         }
                                                     }
-                                                });
+                                                }).Wait();
                                             }
                                         #endregion SNSeriesDataSave
 }
@@ -832,7 +834,7 @@ namespace CylaLia.WebAPI.Controllers
                             {
                                 _log.Error(e, e.Message);
                             }
-                        });
+                        }).Wait();
                             // Copies the new invoice key into locals before it is handed to the
                             // serialization posting below, which uses it as the document key with
                             // object type "21".
@@ -841,6 +843,8 @@ namespace CylaLia.WebAPI.Controllers
                        
                             if(!conn.Database.InTransaction)
                             conn.StartTransaction();
+                            try
+                            {
 
 
                             CylaLia.Base.ServiceLayer.ServiceLayerConnection slc = CylaLia.Base.ServiceLayer.ServiceLayerConnection.GetSericeLayerConnection(conn, Session);
@@ -853,6 +857,15 @@ namespace CylaLia.WebAPI.Controllers
                             SerializationExtensions.Manager.PostSerializationDataForST(slc, businessItem, irLines, docKey, "21", uid,irLines[0].No);
 
                         conn.Commit();
+                            }
+                            catch (System.Exception)
+                            {
+                                if (conn.Database.InTransaction)
+                                {
+                                    conn.Rollback();
+                                }
+                                throw;
+                            }
                         }                        
                     
               
@@ -906,7 +919,7 @@ namespace CylaLia.WebAPI.Controllers
         {
             ChangesDatabaseConnection();
            
-            return null;
+            return Request.CreateResponse();
         }
         #endregion
         #endregion
