@@ -133,7 +133,7 @@ namespace CylaLia.WebAPI.Controllers
                 ReturnPOQueries queries = new ReturnPOQueries(IsHana);
                 // Storage units are looked up by the goods receipt entry itself.
                 var suList = queries.GetListOfSUFormBaseDoc(Connection.Token, docEntry);
-                if (suList.Any())
+                if (suList != null && suList.Any())
                 {
                     foreach (var su in suList)
                         AddSUFromBaseDocToDocument(value, su);
