@@ -377,7 +377,7 @@ namespace CylaLia.WebAPI.Controllers
 
                                 processedLine = false;
                                 returnProcess(newLine);
-                                if (components.Find(x => { double qty1 = x.GetValue<double>("Quantity"); double qty2 = x.GetValue<double>("DueQuantity"); return (Math.Abs(qty1 - qty2) < .00001); }) != null)
+                                if (Math.Abs(newLine.GetValue<double>("Quantity") - newLine.GetValue<double>("DueQuantity")) < .00001)
                                 {
                                     break;
                                 }
@@ -652,7 +652,7 @@ namespace CylaLia.WebAPI.Controllers
                         #endregion
 
                         #region value.SUComponents
-                        value.Container.SubLines.AddRange(
+                        var projectedSubLines = (
                                     value.SUComponents
                                     .Select(x => x["Container"]).OfType<SubBusinessItemContainer>().SelectMany(y => y.SubLines)
                                     .Select(subLineContainer =>
@@ -686,7 +686,7 @@ namespace CylaLia.WebAPI.Controllers
                             var container = new SubBusinessItemContainer();
                             container.Properties = lst["Container"];
                             value.Container.SubLines.AddRange(container.SubLines);
-                            foreach (SubBusinessItemContainer ln in value.SUComponents)
+                            foreach (SubBusinessItemContainer ln in new[] { lst })
                             {
                                 foreach (SubBusinessItemContainer ol in ln.Container.SubLines)
                                 {
@@ -848,6 +848,7 @@ namespace CylaLia.WebAPI.Controllers
                             {
                                 var old = candidates[index];
                                 this.conn.DeleteLine(value.Container.Header.GetValue<int>("DocType"), value.Container.Header.GetValue<int>("DocEntry"), old.GetValue<int>("LineId"));
+                                value.Container.SubLines.Remove(old);
                                 #region for_each_subLine
                                 foreach (var _subLine in subLineContainers)
                                 {
@@ -864,6 +865,7 @@ namespace CylaLia.WebAPI.Controllers
                             {
                                 var old = value.Container.SubLines.LastOrDefault();
                                 this.conn.DeleteLine(value.Container.Header.GetValue<int>("DocType"), value.Container.Header.GetValue<int>("DocEntry"), old.GetValue<int>("LineId"));
+                                value.Container.SubLines.Remove(old);
                                 #region for_each_subLine_backup
                                 foreach (var _subLine in subLineContainers)
                                 {
@@ -893,7 +895,7 @@ namespace CylaLia.WebAPI.Controllers
                             {
                                 #region Get Bin Code
                                 Console.WriteLine($"{itemCode} | BinEnabled: {value.BinEnabled} | value.BinAbs: {BinAbs}");
-                                var binAbs = value.Container.Header.GetValue<int>("BinAbs");
+                                var binAbs = BinAbs;
                                 var binCode = conn.BinCode(binAbs);
                                 #endregion
                                 value.Container.BinAllocations.Add(new SubBusinessItemContainer()
