@@ -74,13 +74,17 @@ namespace CylaLia.WebAPI.Controllers
                             // LineId. The bin still receives the quantity either way.
                             var bins = value.BinAllocations.Where(z => lineId < 0 ? z.GetValue<int>("BinAbsEntry") == binAbs : z["LineId"] == lineId).FirstOrDefault();
                             if (bins != null)
+                            {
                                 bins["Quantity"] += (!isCatchWeightItem) ? quantity : quantityCatchweight;
+                                if (subTarget == null)
+                                    addedQuantity += !isCatchWeightItem ? quantity : quantityCatchweight;
+                            }
                         }
                     });
                     value["Quantity"] += addedQuantity;
-                    // Exact equality is required, so any overshoot or floating-point drift leaves
-                    // the line open.
-                    if (value["Quantity"] == value["OpenQuantity"])
+                    // The line is completed once its quantity reaches or passes the open quantity
+                    // (within a rounding margin).
+                    if (value["Quantity"] >= value["OpenQuantity"] - .00001)
                         value["Completed"] = "1";
                 }
             });
