@@ -73,8 +73,8 @@ namespace CylaLia.WebAPI.Controllers
          }
          else if (type.Equals("SN", StringComparison.InvariantCultureIgnoreCase) == false && quantity <= 0)
             return ResponseTools.GetErrorResponse("Quantity must be greater than zero");
-         // poLine can stay null if no line matches the item code. The code after the if block then
-         // dereferences it unconditionally.
+         // poLine can stay null if no line matches the item code. The scan is then rejected after
+         // the if block.
          SubBusinessItemContainer poLine = null;
          // A non-negative WMSLineNum targets a specific document line. A negative one falls back
          // to matching by item code.
@@ -93,7 +93,7 @@ namespace CylaLia.WebAPI.Controllers
                poLine = whStateItem.Childs[0].Properties.FirstOrDefault(p => p.Properties[Fields.WMSLineNum] == wmsLineNum);
             }
          }
-         else
+         else if (whStateItem.Childs.Count > 0)
             poLine = whStateItem.Childs[0].Properties.FirstOrDefault(p => p.Properties.GetValue<string>(BusinessObjectInfo.prpItemCode).Equals(header.Header[BusinessObjectInfo.prpItemCode], StringComparison.InvariantCultureIgnoreCase));
 
          // For batches that need serialization data that hasn't been entered yet, this returns a
@@ -286,10 +286,12 @@ namespace CylaLia.WebAPI.Controllers
 
          }
 
+         if (poLine == null)
+            return ResponseTools.GetErrorResponse("Item not found in document");
          var props = poLine.Properties;
-         // The line total rises by the code count for serials and by the quantity otherwise. For
-         // example, three serial codes add 3.
-         props[Constants.Fields.Quantity] += type.Equals("SN") ? codes.Count : quantity;
+         // The line total rises by the quantity for each code. For example, three serial codes
+         // add 3.
+         props[Constants.Fields.Quantity] += codes.Count * quantity;
          BusinessItemTools.CopyDimensions(poLine, header.Header.Where((prp) => prp.Name.StartsWith(BusinessObjectInfo.prpOcrCode)));
          // Recomputes the line's derived quantity fields from the updated totals before the state
          // is returned.
