@@ -185,6 +185,7 @@ namespace CylaLia.WebAPI.Controllers
                     var al = Manager.GetListAlocatedBinsFromGRPO(conn, docEntry,
                         lineNum, whsCode, binEnabled);
                     al.ForEach(b => {container.BinAllocations.Add(b); container.SubLines.Add(b); });
+                    binLocation = false;
                 }
 
                 if (binEnabled && binLocation)
@@ -208,8 +209,8 @@ namespace CylaLia.WebAPI.Controllers
                         var prpObj = PreparingSubLine(conn, itemCode, binAbsEntry,
                             binQty, binEnabled, whsCode, binRefLineId);
 
-                        // The bin line's quantity comes from the sub-line's OpenQuantity, which is
-                        // the receipt's bin quantity.
+                        // The bin line's quantity comes from the sub-line's Quantity, which starts
+                        // at 0; scanned quantities are added to it later.
                         var binObj = PrepatingBinLine(conn, prpObj["Quantity"],
                             binAbsEntry, binRefLineId);
 
@@ -220,7 +221,7 @@ namespace CylaLia.WebAPI.Controllers
                         container.SubLines.Add(prpObj);
                     }
                 }
-                else
+                else if (binLocation)
                 {
                     // A single sub-line holds the whole open quantity. With bins enabled its
                     // Location is left empty, so a bin has to be chosen later.
