@@ -63,6 +63,7 @@ namespace CylaLia.WebAPI.Controllers
                         INNER JOIN ""OBTQ"" T1 ON T0.""AbsEntry"" = T1.""MdAbsEntry""
                         WHERE T0.""ItemCode"" = N'{0}' AND T0.""DistNumber"" = N'{1}'", escapedItemCode, escapedBatchNumber);
                         whsCode = Connection.ExecuteScalar<string>(sql);
+                        scannedProdItem["WhsCode"] = whsCode;
                     }
                     else
                     {
@@ -71,7 +72,7 @@ namespace CylaLia.WebAPI.Controllers
                         scannedProdItem["ShowQty"] = true;
                     }
                 }
-                else if (!String.IsNullOrEmpty(whsCode))
+                if (!String.IsNullOrEmpty(whsCode))
                 {
                     var qtyOnStock = Connection.BatchOnHandQuantityForWhs(trans, batchNumber, itemCode, whsCode);
                     if (qtyOnStock > 0)
