@@ -56,8 +56,9 @@ namespace CylaLia.WebAPI.Controllers
                 if (manageType.Equals("S", StringComparison.InvariantCultureIgnoreCase) && quantity > 1) return ResponseTools.GetErrorResponse("Quantity cannot be bigger from 1");
                 if (this.CustomConfiguration.ReadBoolValue("SAPProductionIssueBlockIssueMoreThanOnOrder"))
                 {
-                    // Room left on the order, e.g. open 10 with 7 already picked gives 3.
-                    var availableByOrder = sourceProdLine.GetValue<Double>("OpenQuantity") - sourceProdLine.GetValue<Double>("Quantity");
+                    // Room left on the order for this sub-line, e.g. open 10 with 7 already picked,
+                    // 2 of them on this sub-line, gives 5.
+                    var availableByOrder = sourceProdLine.GetValue<Double>("OpenQuantity") - sourceProdLine.GetValue<Double>("Quantity") + (Double)sourceBatch["Quantity"];
                     // Compared as Decimal so that floating-point noise in doubles does not block
                     // an exact match.
                     if ((Decimal)quantity > (Decimal)availableByOrder) return ResponseTools.GetErrorResponse(string.Format(Translator.Translate("Cannot pick more than {0}"), availableByOrder));
