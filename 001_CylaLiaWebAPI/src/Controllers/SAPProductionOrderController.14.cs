@@ -374,6 +374,8 @@ namespace CylaLia.WebAPI.Controllers
         return errorMessage;
       }
 
+      productionOrderID = Convert.ToInt32(productionOrderID).ToString();
+
       var pickedLines = new List<int>();
       var goodsReceiptLines = new List<int>();
       var goodsIssueLines = new List<int>();
@@ -436,11 +438,15 @@ namespace CylaLia.WebAPI.Controllers
 
       if (conditions.Count > 0)
       {
-        string queryValue = " WHERE (" + fullQuery + ")";
+        string queryValue = fullQuery;
 
         try
         {
-          this.Connection.ExecuteNonquery(queryValue);
+          foreach (var condition in conditions)
+          {
+            queryValue = condition;
+            this.Connection.ExecuteNonquery(queryValue);
+          }
           // Do not trigger OnInsert as business log is going to be invalid
         }
         catch (Exception ex)
@@ -547,13 +553,14 @@ namespace CylaLia.WebAPI.Controllers
 
           if (files.Count > 0)
           {
-            savedOrders.Clear();
+            var loadedOrders = new Dictionary<int, BusinessItem>();
             foreach (var fineInfo in files)
             {
               var orders = JsonConvert.DeserializeObject<BusinessItem[]>(System.IO.File.ReadAllText(fineInfo.FullName));
               foreach (var order in orders)
-                savedOrders.Add(Convert.ToInt32(order.Header["DocEntry"]), order);
+                loadedOrders.Add(Convert.ToInt32(order.Header["DocEntry"]), order);
             }
+            savedOrders = loadedOrders;
           }
         }
         if (savedOrders.Count > 0)
@@ -567,7 +574,7 @@ namespace CylaLia.WebAPI.Controllers
           var fromLocalCache = savedOrders.Values.ToList().Where(o =>
           {
             var val = Convert.ToInt32(o.Header["DisplayID"]);
-            return val.ToString().IndexOf(productionOrderID) >= 0;
+            return val.ToString().IndexOf(productionOrderID ?? string.Empty) >= 0;
           });
 
           itemsToReturn.AddRange(fromLocalCache);
