@@ -55,7 +55,7 @@ namespace CylaLia.WebAPI.Controllers
                 if (CustomConfiguration.ReadBoolValue("SAPProductionIssueBlockIssueMoreThanOnOrder"))
                 {
                     var dCurrentQTY = nav.GetValue<double>("Quantity");
-                    if ((decimal)(catchWeight - dCurrentQTY) > (decimal)dOpenQuantity)
+                    if ((decimal)(catchWeight + dCurrentQTY) > (decimal)dOpenQuantity)
                         return ResponseTools.GetErrorResponse(String.Format(Translator.Translate("Cannot pick more than {0}"), dOpenQuantity));
 
                     if ((dataItem.Header["Type"]).ToString().Equals("SN", StringComparison.InvariantCultureIgnoreCase))
