@@ -222,6 +222,9 @@ namespace CylaLia.WebAPI.Controllers
             // another booking that uses the same lock.
             lock (LockObject(Request))
             {
+                bool startedTransaction = !wmsSetup.Company.InTransaction;
+                if (startedTransaction)
+                    wmsSetup.Company.StartTransaction();
                 var returnCode = doc.Add();
                 // The document object is released right after Add. From here on, results come only
                 // from Company (the last error and the new object key).
@@ -247,6 +250,8 @@ namespace CylaLia.WebAPI.Controllers
                     return response;
                 }
                 var igeDocEntry = wmsSetup.Company.GetNewObjectKey();
+                if (startedTransaction && wmsSetup.Company.InTransaction)
+                    wmsSetup.Company.EndTransaction(BoWfTransOpt.wf_Commit);
                 if (value.LicensePlates.Any())
                 {
                     SUManager sUManager = new SUManager(Request.GetWMSConnection());
