@@ -306,7 +306,7 @@ namespace CylaLia.WebAPI.Controllers
                             if (CustomConfiguration.ReadBoolValue("SAPProductionIssueBlockIssueMoreThanOnOrder"))
                             {
                                 var remaining = prerequisiteItem.GetValue<double>("OpenQuantity") - prerequisiteItem.GetValue<double>("Quantity");
-                                if ((decimal)qty > (decimal)remaining)
+                                if ((decimal)toAdd > (decimal)remaining)
                                 {
                                     ret = ResponseTools.GetErrorResponse(string.Format(Translator.Translate("Cannot pick more than {0}"), remaining));
                                     return ret;
