@@ -46,20 +46,35 @@ namespace CylaLia.WebAPI.Controllers
                 return response;
             }
 
-            // Semicolons become commas, but the whole string is then parsed as one integer. For
-            // "12;15", parsing fails, the entry stays 0 and the query asks for DocEntry 0.
+            // Semicolons become commas, and each comma-separated part is parsed as one DocEntry.
             prodOrders = prodOrders.Replace(';', ',');
 
-            int prodOrderEntry;
-            // A value that does not parse leaves prodOrderEntry at 0. The query then runs with
-            // that 0, and no error is returned.
-            int.TryParse(prodOrders, out prodOrderEntry);
+            var prodOrderEntries = new List<int>();
+            // A part that does not parse returns an error instead of running the query.
+            foreach (var part in prodOrders.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                int prodOrderEntry;
+                if (!int.TryParse(part.Trim(), out prodOrderEntry))
+                {
+                    response.StatusCode = HttpStatusCode.InternalServerError;
+                    response.Content = new StringContent("Invalid Production Order.");
+                    return response;
+                }
+                prodOrderEntries.Add(prodOrderEntry);
+            }
+            if (prodOrderEntries.Count == 0)
+            {
+                response.StatusCode = HttpStatusCode.InternalServerError;
+                response.Content = new StringContent("Any Production Order must be set.");
+                return response;
+            }
+            string prodOrderList = string.Join(",", prodOrderEntries);
 
             string query = $@"SELECT T0.""ItemCode"", T2.""ItemName"", T0.""PlannedQty"", T0.""DocEntry"", T0.""PlannedQty"" AS ""OpenQty"", T2.""InvntryUom"" AS ""UoM""
 , T0.""Warehouse"" AS ""WhsCode"", T0.""CardCode"", T0.""CmpltQty"" AS ""ReceiptedQty"", T0.""DocEntry""  FROM ""OWOR"" T0 
 INNER JOIN ""OITM"" T2 ON T0.""ItemCode"" = T2.""ItemCode"" 
 
-WHERE T0.""DocEntry"" = {prodOrderEntry} ";
+WHERE T0.""DocEntry"" IN ({prodOrderList}) ";
             int recordCount = 0;
 
             SubBusinessItem container = new SubBusinessItem();
