@@ -70,8 +70,11 @@ namespace CylaLia.WebAPI.Controllers
             else
                 subLine = header.Childs[0].Properties.FirstOrDefault(p => p.Properties.GetValue<string>("DistNumber").Equals(itmCode, StringComparison.InvariantCultureIgnoreCase));
 
-            // When no line matches, the steps below are skipped, but the checkpoint validation and
-            // quantity update after this block still read subLine.
+            // When no line matches, an error response is returned and nothing is changed.
+            if (subLine == null)
+            {
+                return ResponseTools.GetErrorResponse(Translator.Translate("Line not found"));
+            }
             if (subLine != null)
             {
                 // The whole pending amount is checked, not only the new scan. Example: NoOfCreate
