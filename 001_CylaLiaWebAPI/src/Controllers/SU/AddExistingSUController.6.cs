@@ -37,18 +37,20 @@ namespace CylaLia.WebAPI.Controllers.SU
                     // A non-SU line whose SubLines is null is skipped and counts as selected.
                     if (currentItem.SubLines != null)
                     {
-                        // Only the first sub line is compared; further sub lines of the same item
-                        // are not looked at here.
-                        var subLine = currentItem.SubLines.First() as SubBusinessItemContainer;
-                        // A sub line that has no SelectedQty property at all counts as not
-                        // selected, so the whole check returns false.
-                        if (subLine.Properties.Exists(x => x.Name.EqualsICIC("SelectedQty")))
+                        // Every sub line of the item is compared.
+                        foreach (var currentSubLine in currentItem.SubLines)
                         {
-                            if (subLine["SelectedQty"] != subLine["Quantity"])
+                            var subLine = currentSubLine as SubBusinessItemContainer;
+                            // A sub line that has no SelectedQty property at all counts as not
+                            // selected, so the whole check returns false.
+                            if (subLine.Properties.Exists(x => x.Name.EqualsICIC("SelectedQty")))
+                            {
+                                if (subLine["SelectedQty"] != subLine["Quantity"])
+                                    return false;
+                            }
+                            else
                                 return false;
                         }
-                        else
-                            return false;
                     }
                 }
                 else
