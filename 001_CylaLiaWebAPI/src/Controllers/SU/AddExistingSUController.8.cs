@@ -98,7 +98,7 @@ namespace CylaLia.WebAPI.Controllers.SU
             {
                 // find particular bin line and subline
                 var subSubLine = !string.IsNullOrEmpty(distNumber)
-                   ? subline.SubLines.Where(k => k.GetValue("DistNumber", String.Empty).EqualsICIC(distNumber)).First()
+                   ? subline.SubLines.Where(k => k.GetValue("DistNumber", String.Empty).EqualsICIC(distNumber)).FirstOrDefault()
                    : subline.SubLines.First();
 
                 if(subSubLine == null)
