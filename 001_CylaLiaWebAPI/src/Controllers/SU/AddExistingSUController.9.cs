@@ -51,14 +51,16 @@ namespace CylaLia.WebAPI.Controllers.SU
 
             if (!string.IsNullOrEmpty(selectedSerials))
             {
-                // Serials arrive as one ';'-separated string; a trailing ';' yields an empty
-                // entry, which still marks a row but skips the serial-specific parent lookup.
+                // Serials arrive as one ';'-separated string; an entry that matches no row, such
+                // as the empty one a trailing ';' yields, is skipped.
                 var serialsList = selectedSerials.Split(';');
                 SubBusinessItemContainer parentLine = null;
                 foreach (var serial in serialsList)
                 {
                     //find serial row
                     var row = tbl.SubLines.Where(prp => prp["DistNumber"].ToString().Equals(serial, StringComparison.InvariantCultureIgnoreCase)).FirstOrDefault();
+                    if (row == null)
+                        continue;
                     // Each serial counts as exactly one unit, so a row is marked 1 rather than
                     // incremented.
                     row["SelectedQty"] = 1f;
