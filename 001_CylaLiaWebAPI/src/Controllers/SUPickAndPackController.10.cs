@@ -78,6 +78,7 @@ namespace CylaLia.WebAPI.Controllers
 
 
             var notEnoughtMaterial = new Dictionary<string, double>();
+            var requestedTotals = new Dictionary<(string, string), double>();
 
             foreach (var it in scannedContentPositions)
             {
@@ -99,15 +100,20 @@ namespace CylaLia.WebAPI.Controllers
                         sapqty = Connection.ItemSAPOnHandQuantityForWhs(it.itemcode, warehouse);
                 }
 
-                // Each position is compared with on-hand stock on its own, and only the shortfall
-                // is stored. When several positions share an item code, their shortfalls add up
-                // under that code. Example: two lines of 5 against on-hand 3 give a total of 4.
-                if (it.quantity > sapqty)
+                // Positions sharing the same stock (item, and batch for batch items) are summed
+                // before comparison with on-hand stock. Shortfalls add up under the item code.
+                // Example: two lines of 5 against on-hand 3 give a total of 7.
+                (string, string) stockKey = (it.itemcode, it.manType.Equals("B", StringComparison.InvariantCultureIgnoreCase) ? it.disNum : null);
+                requestedTotals.TryGetValue(stockKey, out double requestedBefore);
+                double requestedAfter = requestedBefore + it.quantity;
+                requestedTotals[stockKey] = requestedAfter;
+                double shortfall = Math.Max(0d, requestedAfter - sapqty) - Math.Max(0d, requestedBefore - sapqty);
+                if (shortfall > 0)
                 {
                     if (notEnoughtMaterial.ContainsKey(it.itemcode))
-                        notEnoughtMaterial[it.itemcode] += it.quantity - sapqty;
+                        notEnoughtMaterial[it.itemcode] += shortfall;
                     else
-                        notEnoughtMaterial[it.itemcode] = it.quantity - sapqty;
+                        notEnoughtMaterial[it.itemcode] = shortfall;
                 }
             }
 
@@ -182,8 +188,8 @@ namespace CylaLia.WebAPI.Controllers
             {
                 string inventoryUoM = this.Connection.GetInventoryUoM(itemCode);
 
-                // A new line starts with suQty. The increment further down adds suQty again, so
-                // the line ends at twice this amount.
+                // A new line shows suQty but starts with Quantity 0. The increment further down
+                // adds suQty, so the line ends at this amount.
                 suLine = BusinessItemTools.AddLineToBusinessItem(suItemsInfo, itemCode,
                                                                                         ItemUtils.GetItemName(this.Connection.Token, itemCode),
                                                                                         suInfo["WhsCode"],
