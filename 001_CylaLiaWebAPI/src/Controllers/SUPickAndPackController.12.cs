@@ -105,7 +105,7 @@ namespace CylaLia.WebAPI.Controllers
             // first and only then as a batch. The batch is tried only when an item code was found.
             if (string.IsNullOrEmpty(itemCode) && this.Connection.ItemExists(scannerData.ScannerData.ScannerValue))
                 itemCode = scannerData.ScannerData.ScannerValue;
-            else if (string.IsNullOrEmpty(batchNumber) && this.Connection.BatchAbs(batchNumber, scannerData.ScannerData.ScannerValue) > 0)
+            else if (string.IsNullOrEmpty(batchNumber) && this.Connection.BatchAbs(itemCode, scannerData.ScannerData.ScannerValue) > 0)
                 batchNumber = scannerData.ScannerData.ScannerValue;
 
             // -1 means the request carried no wmsLineNum, so the line must be found from the scan.
