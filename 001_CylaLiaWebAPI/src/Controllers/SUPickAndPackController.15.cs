@@ -130,10 +130,8 @@ namespace CylaLia.WebAPI.Controllers
                         foreach (var b in it.Batches)
                         {
                             transferReq.Lines.BatchNumbers.BatchNumber = b.GetValue<string>("BatchNumber");
-                            // Each batch line carries the full line quantity, not a per-batch
-                            // share. An item with two batches and quantity 5 therefore lists 5
-                            // under each batch.
-                            transferReq.Lines.BatchNumbers.Quantity = transferReq.Lines.Quantity;
+                            // Each batch line carries that batch's own quantity.
+                            transferReq.Lines.BatchNumbers.Quantity = b.GetValue<double>("Quantity");
                             transferReq.Lines.BatchNumbers.Add();
                         }
                     }
@@ -209,8 +207,8 @@ namespace CylaLia.WebAPI.Controllers
 
                 double plannedQuantity;
                 // The unit-of-measure kind picks which query value is the quantity: 0 takes
-                // integerQuantity and 1 takes decimalQuantity. Any other value takes binAbsEntry
-                // as the quantity.
+                // integerQuantity and 1 takes decimalQuantity. Any other value takes
+                // decimalQuantity as the quantity.
                 switch (SystemHelper.GetUnitOfMeasure(this.SULDHelper, itemCode.Itemcode))
                 {
                     case 0:
@@ -220,7 +218,7 @@ namespace CylaLia.WebAPI.Controllers
                         plannedQuantity = decimalQuantity;
                         break;
                     default:
-                        plannedQuantity = binAbsEntry;
+                        plannedQuantity = decimalQuantity;
                         break;
                 }
 
@@ -245,11 +243,9 @@ namespace CylaLia.WebAPI.Controllers
                 ResultSubmitType result;
                 result = this.EvaluateTransactions(su, suCode, pickOrder, binAbs, itemCode, lineId, plannedQuantity, integerQuantity, decimalQuantity);
 
-                // This tests pickOrder, not the returned result, so an error from
-                // EvaluateTransactions still continues to the OK response with the error in
-                // Result.
-                if (pickOrder.Result == ResultType.Error)
-                    return new HttpResponseMessage(HttpStatusCode.Forbidden) { Content = new StringContent(pickOrder.Error) };
+                // An error from EvaluateTransactions stops here, before any bin transfer.
+                if (result.Result == ResultType.Error)
+                    return new HttpResponseMessage(HttpStatusCode.Forbidden) { Content = new StringContent(result.Error) };
 
                 // The cached SU is invalidated and reloaded so the extra-plate and bin checks see
                 // the state after posting.
@@ -302,7 +298,7 @@ namespace CylaLia.WebAPI.Controllers
                         plannedQuantity = decimalQuantity;
                         break;
                     default:
-                        plannedQuantity = binAbsEntry;
+                        plannedQuantity = decimalQuantity;
                         break;
                 }
 
@@ -327,8 +323,8 @@ namespace CylaLia.WebAPI.Controllers
                 ResultSubmitType result;
                 result = this.EvaluateTransactions(su, suCode, pickOrder, binAbs, itemCode, lineId, plannedQuantity, integerQuantity, decimalQuantity);
 
-                if (pickOrder.Result == ResultType.Error)
-                    return new HttpResponseMessage(HttpStatusCode.Forbidden) { Content = new StringContent(pickOrder.Error) };
+                if (result.Result == ResultType.Error)
+                    return new HttpResponseMessage(HttpStatusCode.Forbidden) { Content = new StringContent(result.Error) };
 
                 su.Invalidate();
                 su = this.SULDHelper.Find(suCode, predicate: this.FindPredicate(suCode));
@@ -362,9 +358,11 @@ namespace CylaLia.WebAPI.Controllers
                     return new HttpResponseMessage(HttpStatusCode.NotFound);
 
                 var pickOrderLine = su.SubBusinessItems["PickOrderLines"].FirstOrDefault(ln => ln.GetValue<string>("ItemCode").EqualsICIC(itemCode) && ln.GetValue<string>("DistNumber").EqualsICIC(batchNumber));
-                // Without bin management the fallback is 1, so EvaluateBatchNumbersTransactions
-                // never sees 0 from this endpoint and sends 1 as the bin entry.
-                var binAbs = su.GetValue<bool>("ToBinManaged") ? su.GetValue<int>("ToBinAbs") : 1;
+                if (pickOrderLine == null)
+                    return new HttpResponseMessage(HttpStatusCode.NotFound);
+                // Without bin management the bin is 0, so EvaluateBatchNumbersTransactions
+                // sends no bin entry.
+                var binAbs = su.GetValue<bool>("ToBinManaged") ? su.GetValue<int>("ToBinAbs") : 0;
 
                 ResultSubmitType result;
                 result = this.EvaluateBatchNumbersTransactions(su, suCode, itemCode, lineId, quantity, binAbs, batchNumber);
@@ -415,7 +413,7 @@ namespace CylaLia.WebAPI.Controllers
             int wmsId = this.ReadPickOrder(pickOrder.Response);
 
             var binAbs = binAbsEntry;
-            if (binAbs == 0)
+            if (binAbs == 0 && su.GetValue<bool>("ToBinManaged"))
             {
                 binAbs = su.GetValue<int>("ToBinAbs");
 
@@ -541,9 +539,8 @@ namespace CylaLia.WebAPI.Controllers
                     sel.First().Quantity
                 });
 
-                // One transaction is posted per bin, each with the full plannedQuantity. So an
-                // item spread over two bins is checked twice. A failure stops the loop, leaving
-                // earlier bins posted.
+                // A single transaction with the full plannedQuantity is posted, against the first
+                // bin when no bin is given.
                 foreach (var bin in bins)
                 {
                     var transaction = new TransactionPost
@@ -587,6 +584,7 @@ namespace CylaLia.WebAPI.Controllers
                     this.SULDHelper.Evaluate(suCode, su.ObjectKey);
 
                     su.Invalidate();
+                    break;
                 }
                 return new ResultSubmitType() { Result = ResultType.OK };
             }
@@ -693,8 +691,8 @@ namespace CylaLia.WebAPI.Controllers
 
             var lines = swms.GetSubBusinessItemsContainer("PickOrderLines");
 
-            // Returns the first pick line of the found object, not one matched by line number.
-            return lines.FirstOrDefault();
+            // Returns the pick line of the found object that matches the line number.
+            return lines.FirstOrDefault(x => x.GetValue<int>("WMSLineNum") == lineNumber);
         }
         private ICollection<SubBusinessItemContainer> GetWmsItemsById(string strLine)
         {
