@@ -107,8 +107,8 @@ namespace CylaLia.WebAPI.Controllers
 
 
                 // The picked quantity is filled in only for picking. This cast and the
-                // TransactionWMS fallback below both read parentBusinessItem without a null check.
-                if (((BusinessItem)parentBusinessItem).GetValue<TransactionWMS>("TransactionWMS") == TransactionWMS.Picking)
+                // TransactionWMS fallback below both read parentBusinessItem only when it is not null.
+                if (parentBusinessItem != null && ((BusinessItem)parentBusinessItem).GetValue<TransactionWMS>("TransactionWMS") == TransactionWMS.Picking)
                 {
                     BusinessProperties hprop = new BusinessProperties();
                     hprop.Add(new BusinessProperty() { Name = "PickOrderDocEntry", Value = parentBusinessItem.GetValue<int>("DocEntry") });
@@ -131,7 +131,7 @@ namespace CylaLia.WebAPI.Controllers
                 }
                 // Defaults are applied only when the client did not send the value, so values that
                 // came in with the request are kept.
-                if (!((BusinessItemBase)biSU).Header.Any(prp => prp.Name.Equals("TransactionWMS")))
+                if (parentBusinessItem != null && !((BusinessItemBase)biSU).Header.Any(prp => prp.Name.Equals("TransactionWMS")))
                     biSU["TransactionWMS"] = parentBusinessItem["TransactionWMS"];
                 if (!((BusinessItemBase)biSU).Header.Any(prp => prp.Name.Equals("BlockChangeQtyManual")))
                     biSU["BlockChangeQtyManual"] = false;
