@@ -56,7 +56,7 @@ namespace CylaLia.WebAPI.Controllers
         public HttpResponseMessage SaveEditSUPartialLineQty([System.Web.Http.FromBody]BusinessItemPlaceholder items, [FromUri]string biUID, [FromUri]double qty)
         {
             BusinessItem bi = items.BusinessItems[0];
-            BusinessItem currentBI = items.BusinessItems[1] ?? Session.Get<BusinessItem>(biUID);
+            BusinessItem currentBI = items.BusinessItems.ElementAtOrDefault(1) ?? Session.Get<BusinessItem>(biUID);
             int wmsLineNum = currentBI["WMSLineNum"];
 
             SubBusinessItemContainer subBusinessItem
