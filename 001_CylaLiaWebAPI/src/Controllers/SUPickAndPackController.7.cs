@@ -137,8 +137,12 @@ namespace CylaLia.WebAPI.Controllers
                                     // The line quantity is the sum of its batch rows. For example,
                                     // batches of 3 and 5 give a line quantity of 8.
                                     stl.Quantity = line.SubLines.Sum(bt => bt.GetValue<double>("Quantity"));
+                                    bool firstBatch = true;
                                     foreach (SubBusinessItemContainer btcnt in line.SubLines)
                                     {
+                                        if (!firstBatch)
+                                            btns.Add();
+                                        firstBatch = false;
                                         DI.BatchNumbers nbtcnt = btns;
                                         {
                                             nbtcnt.BatchNumber = btcnt["DistNumber"];
@@ -185,6 +189,8 @@ namespace CylaLia.WebAPI.Controllers
 
                                 int result = stockTransfer.Add();
                                 string resultString = Connection.Company.GetLastErrorDescription();
+                                if (result != 0)
+                                    throw new Exception(resultString);
                             }
 
 
