@@ -210,7 +210,8 @@ where T0.""DistNumber"" = '{barCodierSN.Replace("'", "''")}' and T1.""Quantity""
 
             var wmsLineNum = -1;
           
-            scannedItemCode = helperScanner.GetItemCode(scannerDataString);
+            if (string.IsNullOrEmpty(scannedItemCode))
+                scannedItemCode = helperScanner.GetItemCode(scannerDataString);
             if (string.IsNullOrEmpty(scannedItemCode))
             {
                 //if not found in bacode = try by itemcode identifier
@@ -221,7 +222,8 @@ where T0.""DistNumber"" = '{barCodierSN.Replace("'", "''")}' and T1.""Quantity""
             var biSession = Session.Get<BusinessItem>(biUid);
             TransactionWMS transactionWMS = biSession != null ? biSession.GetTransactionWMS() : TransactionWMS.Warehousing;
 
-            batchNumber = helperScanner.GetBatchNumber(scannerDataString);
+            if (string.IsNullOrEmpty(batchNumber))
+                batchNumber = helperScanner.GetBatchNumber(scannerDataString);
             string serial = helperScanner.GetSerialNumber(scannerDataString);
             if (businessItem.Childs == null || !(businessItem.Childs.Count > 0))
             {
