@@ -704,6 +704,7 @@ namespace CylaLia.WebAPI.Controllers
             var su = value.LicensePlates.FirstOrDefault();
             qst = prepareStockTransferForSU(qst, su, fromWhsCode, toWhsCode, fromBinAbs, toBinAbs, Series);
             List<SimpleBusinessItem> irLines = new List<SimpleBusinessItem>();
+            List<SimpleBusinessItem> postedIrLines = new List<SimpleBusinessItem>();
             var irManager = new IRManager(conn);
             var companyService = conn.Company.GetCompanyService();
             var ostu = companyService.GetGeneralService("CT_WMS_OSTU");
@@ -726,6 +727,7 @@ namespace CylaLia.WebAPI.Controllers
                         irLines.AddRange(suManager.SaveSU(su));
                         irLines.AddRange(suManager.TransferSU(su, toWhsCode, toBinAbs, toBinCode));
                         irManager.SaveInventoryRegister(irLines, id, (int)BoObjectTypes.oStockTransfer);
+                        postedIrLines.AddRange(irLines);
                         irLines.Clear();
                         ret = conn.Company.GetLastErrorCode();
                     }
@@ -757,7 +759,7 @@ namespace CylaLia.WebAPI.Controllers
                             {
                                 var spc = ServiceLayerConnection.GetSericeLayerConnection(conn, Session);
                                 int userId = conn.ExecuteScalar<int>($"SELECT \"USERID\" FROM \"OUSR\" WHERE \"USER_CODE\" = {ParamBuilder.ParseParameter(conn.UserName)}");
-                                SerializationExtensions.Manager.PostSerializationDataForST(spc, value, irLines, docKey, ((int)BoObjectTypes.oStockTransfer).ToString(), userId, 0);
+                                SerializationExtensions.Manager.PostSerializationDataForST(spc, value, postedIrLines, docKey, ((int)BoObjectTypes.oStockTransfer).ToString(), userId, 0);
                             }
                             catch (Exception exc)
                             {
@@ -785,11 +787,21 @@ namespace CylaLia.WebAPI.Controllers
                 {
                     var printer = new Printer("StockTransfer", conn, printerName);
                     printer.PrintAfterAddDoc(docKey);
-                    SemaphorTools.Manager.DecelerateSemaphorForUserAndDevId(conn, RequestTools.GetAddressIPv4(Request), RequestTools.GetUserNameWMS(Request));
                 }
                 catch (Exception exc)
                 {
                     _log.Error(exc, exc.Message);
+                }
+                finally
+                {
+                    try
+                    {
+                        SemaphorTools.Manager.DecelerateSemaphorForUserAndDevId(conn, RequestTools.GetAddressIPv4(Request), RequestTools.GetUserNameWMS(Request));
+                    }
+                    catch (Exception exc)
+                    {
+                        _log.Error(exc, exc.Message);
+                    }
                 }
             });
             response = new HttpResponseMessage(HttpStatusCode.Created);
