@@ -59,11 +59,11 @@ namespace CylaLia.WebAPI.Controllers
             var storedBusinessObject = Session.Get<BusinessItem>(processed.WorkflowID);
             if (storedBusinessObject != null)
                 processed = storedBusinessObject;
-            // The first selected child is appended, but the blanking below is applied to the first
-            // child of the processed item.
+            // The first selected child is appended, and the blanking below is applied to that
+            // appended child.
             processed.Childs.Add(selected.Childs[0]);
             // Blanking DistNumber marks these rows as selected without a specific serial.
-            processed.Childs[0].Properties.ForEach(k => k["DistNumber"] = string.Empty);
+            processed.Childs[processed.Childs.Count - 1].Properties.ForEach(k => k["DistNumber"] = string.Empty);
             SetInfoEmptySerials(processed);
 
 
