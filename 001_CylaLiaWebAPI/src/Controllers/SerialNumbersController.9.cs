@@ -856,7 +856,7 @@ namespace CylaLia.WebAPI.Controllers
                 });
                 var distNumber = subBusinessItem.SubLines.Find(delegate (SubBusinessItemContainer k)
                 {
-                    return subBusinessItem.Properties.Exists(delegate (BusinessProperty h)
+                    return k.Properties.Exists(delegate (BusinessProperty h)
                     {
                         return h.Name.Equals("BinAbsEntry");
                     });
@@ -883,7 +883,7 @@ namespace CylaLia.WebAPI.Controllers
         [HttpPost]
         public bool CheckIfSerialBatchExists(string itemCode, SubBusinessItemContainer serialBatch, int? binAbsEntry = null)
         {
-            return this.GetImplicitReleasedSerials(itemCode).Find(k =>
+            return ServiceManager.CompanyService.GetSerials(itemCode, SapB1.BoItemSerialType.bost_AvailableItems, true).Find(k =>
                 k.SubItems.Find(v =>
                     v.SubLines.Find(w => w["BinAbsEntry"].Equals(binAbsEntry ?? 0) &&
                     w["DistNumber"].Equals(serialBatch["DistNumber"])
