@@ -200,10 +200,10 @@ namespace CylaLia.WebAPI.Controllers
                                     {
                                     var itemToUpdate = resList.Where(w=>w.Header["AbsEntry"] == item).FirstOrDefault();
                                     if (itemToUpdate != null){
-                                        // Each matching row goes down by the total number of
-                                        // edited empty-serial entries, not by one per match. With
-                                        // 3 such entries, a matched row with 5 becomes 2.
-                                        itemToUpdate.Header["OnHandQty"] -= lstEmptySerialEditedName.Count;
+                                        // Each edited empty-serial entry lowers its matching row
+                                        // by one. With 3 such entries on the same row, a row with
+                                        // 5 becomes 2.
+                                        itemToUpdate.Header["OnHandQty"] -= 1;
                                         itemToUpdate.Header["Field2"] = itemToUpdate.Header["OnHandQty"];
                                     }
                                 }
