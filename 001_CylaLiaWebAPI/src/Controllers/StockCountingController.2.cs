@@ -253,18 +253,17 @@ WHERE T0.""DocEntry"" = '{docEntry}' and T0.""LineNum"" = '{lineNum}' ";
             if (BinEnabled)
             {
                 binAbsEntry = bi.Header.GetValue<int>("BinAbsEntry");
-                query = $"SELECT \"LineNum\" FROM \"INC1\" {noLockForResults} WHERE \"DocEntry\" = '{docEntry}' AND \"ItemCode\" = N'{itemCode?.Replace("'", "''")}' AND \"WhsCode\" = N'{whsCode?.Replace("'", "''")}' AND \"BinEntry\" = {binAbsEntry}";
+                query = $"SELECT COALESCE(MIN(\"LineNum\"), -1) FROM \"INC1\" {noLockForResults} WHERE \"DocEntry\" = '{docEntry}' AND \"ItemCode\" = N'{itemCode?.Replace("'", "''")}' AND \"WhsCode\" = N'{whsCode?.Replace("'", "''")}' AND \"BinEntry\" = {binAbsEntry}";
             }
             else
             {
-                query = $"SELECT \"LineNum\" FROM \"INC1\" {noLockForResults} WHERE \"DocEntry\" = '{docEntry}' AND \"ItemCode\" = N'{itemCode?.Replace("'", "''")}' AND \"WhsCode\" = N'{whsCode?.Replace("'", "''")}'";
+                query = $"SELECT COALESCE(MIN(\"LineNum\"), -1) FROM \"INC1\" {noLockForResults} WHERE \"DocEntry\" = '{docEntry}' AND \"ItemCode\" = N'{itemCode?.Replace("'", "''")}' AND \"WhsCode\" = N'{whsCode?.Replace("'", "''")}'";
             };
 
             int lineNum = Connection.ExecuteScalar<int>(query);
-            // A found line, not 0, counts as "already in the count": the existing line is opened
-            // instead of adding a duplicate. A line numbered 0 can't be told apart from "no match"
-            // by ExecuteScalar<int>, so an item sitting on line 0 gets added again.
-            if (lineNum > 0)
+            // A found line, including line 0, counts as "already in the count": the existing line
+            // is opened instead of adding a duplicate. The lookup yields -1 when no line matches.
+            if (lineNum >= 0)
             {
                 //If its an edit op clean the WhsCode Values for being in the response
                 bi["WhsCode"] = "";
@@ -308,7 +307,7 @@ WHERE T0.""DocEntry"" = '{docEntry}' and T0.""LineNum"" = '{lineNum}' ";
                     documentService.Update(document);
                 }
                 // Recursion re-runs the line lookup, which should now find the added line and go
-                // down the edit path; if the lookup can still return 0 after the update, this call
+                // down the edit path; if the lookup can still find no line after the update, this call
                 // keeps adding lines.
                 return AddNewItem(bi, docEntry, itemCode, whsCode);
             }
