@@ -365,6 +365,7 @@ namespace CylaLia.WebAPI.Controllers
 							}
 
 						}
+						bool newSerial = serial == null;
 						if (serial == null)
 						{
 							serial = serials.Add();
@@ -381,9 +382,10 @@ namespace CylaLia.WebAPI.Controllers
 						if (!string.IsNullOrEmpty(itemUoM) && this.Connection.GetItemUomGroupEntry(bi.GetValue<string>("ItemCode", null)) > -1)
 							docLine.UoMCode = itemUoM;
 
-						// The counted quantity always grows by 1, even when an existing serial row
-						// is renamed.
-						docLine.CountedQuantity += 1;
+						// The counted quantity grows by 1 only when a new serial row is added, not
+						// when an existing serial row is renamed.
+						if (newSerial)
+							docLine.CountedQuantity += 1;
 						serial.MultipleCounterRole = MultipleCounterRoleEnum.mcrRole1;
 
 						if (CustomConfiguration.ReadBoolValue("StockCountingAfterUpdateLineMarkAsCounted"))
