@@ -40,21 +40,23 @@ namespace CylaLia.WebAPI.Controllers
                 else
                     odistNumberForWhsScan = scannerValue;
                 withNoLock = Connection.GetWithNoLock();
+                string itemCodeForWhsScan = bi.Header.GetValue<string>("ItemCode");
+                string itemFilterForWhsScan = string.IsNullOrEmpty(itemCodeForWhsScan) ? "" : @" AND T0.""ItemCode"" = @p0";
                 var sqlWhsScan = $@"SELECT T2.""BinCode"", 0 AS ""BinAbs"", T1.""WhsCode"" FROM ""OBTN"" T0 {withNoLock}
 INNER JOIN ""OBTQ"" T1 {withNoLock} ON T1.""MdAbsEntry"" = T0.""AbsEntry""
 INNER JOIN ""OWHS"" T3 {withNoLock} ON T1.""WhsCode"" = T3.""WhsCode"" and T3.""BinActivat"" = 'N'
 LEFT OUTER JOIN ""OBIN"" T2 {withNoLock} ON T2.""AbsEntry"" = T1.""MdAbsEntry"" 
-WHERE T0.""DistNumber"" = '{EscapeSqlValue(odistNumberForWhsScan)}' 
+WHERE T0.""DistNumber"" = '{EscapeSqlValue(odistNumberForWhsScan)}'{itemFilterForWhsScan} 
     AND T1.""Quantity"" > 0 
 UNION ALL
 SELECT T2.""BinCode"", T1.""BinAbs"", T1.""WhsCode"" FROM ""OBTN"" T0 {withNoLock}
 INNER JOIN ""OBBQ"" T1 {withNoLock} ON T1.""SnBMDAbs"" = T0.""AbsEntry""
 INNER JOIN ""OWHS"" T3 {withNoLock} ON T1.""WhsCode"" = T3.""WhsCode"" and T3.""BinActivat"" = 'Y'
 LEFT OUTER JOIN ""OBIN"" T2 {withNoLock} ON T2.""AbsEntry"" = T1.""BinAbs""
-WHERE T0.""DistNumber"" = '{EscapeSqlValue(odistNumberForWhsScan)}' AND T1.""OnHandQty"" > 0
+WHERE T0.""DistNumber"" = '{EscapeSqlValue(odistNumberForWhsScan)}'{itemFilterForWhsScan} AND T1.""OnHandQty"" > 0
 ";
                 int numRows = 0;
-                List<SimpleBusinessItem> binCodes = Connection.ExecuteList(sqlWhsScan, ref numRows);
+                List<SimpleBusinessItem> binCodes = Connection.ExecuteList(sqlWhsScan, WMSConnection.Args(itemCodeForWhsScan), out numRows);
                 if (numRows == 1)
                 {
                     bi.Header["WhsCode"] = binCodes[0].Header["WhsCode"];
