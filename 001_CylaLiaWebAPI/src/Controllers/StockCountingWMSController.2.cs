@@ -184,7 +184,7 @@ namespace CylaLia.WebAPI.Controllers
 
             BusinessItem newBI = new BusinessItem(itemDetailsBOObject);
             CylaLia.WebAPI.Model.UI.Workflows.Workflow itemDetailsWorkflowObject = GetWorkflow(itemDetailsWorkflow, newBI);
-            WorkflowBuilder wb = new WorkflowBuilder(itemDetailsWorkflowObject, TransactionWMS.MonitoringInternalWarehouseTransfer, connection);
+            WorkflowBuilder wb = new WorkflowBuilder(itemDetailsWorkflowObject, transationType, connection);
             wb.Execute();
             response = ResponseTools.GetWorkflowResponse(itemDetailsWorkflowObject);
             return response;
