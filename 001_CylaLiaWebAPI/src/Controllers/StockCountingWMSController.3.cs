@@ -47,8 +47,8 @@ namespace CylaLia.WebAPI.Controllers
             int binAbsEntry = (int)bi["BinAbsEntry"];
             string binAbsEntryStr = binAbsEntry <= 0 ? string.Empty : binAbsEntry.ToString();
             InventoryCountingSerivice cService = InventoryCountingServiceManager.GetInventoryCountingSerivice(code, conn);
-            // sbis is dereferenced by ToArray below even when the null check above leaves the
-            // count at zero.
+            // sbis may be null, in which case the count stays at zero and an empty array is
+            // returned.
             List<SimpleBusinessItem> sbis = cService.GetItemBatches(itemCode, whsCode, binAbsEntryStr);
             int sbisCount = 0;
             if (sbis != null)
@@ -56,7 +56,7 @@ namespace CylaLia.WebAPI.Controllers
             // The whole list is returned as one page, so pageSize and pageNum have no effect on
             // the result.
             ResponseTools.AddPaginationHeader(response, ResponseTools.GetPaginationHeaderString(Request, "StockCountingWMSBatches", 0, sbisCount, 1, sbisCount));
-            response.Content = new ObjectContent<SimpleBusinessItem[]>(sbis.ToArray(), new System.Net.Http.Formatting.JsonMediaTypeFormatter());
+            response.Content = new ObjectContent<SimpleBusinessItem[]>(sbis?.ToArray() ?? new SimpleBusinessItem[0], new System.Net.Http.Formatting.JsonMediaTypeFormatter());
             return response;
         }
 
@@ -148,7 +148,7 @@ namespace CylaLia.WebAPI.Controllers
             // As with batches, every serial is returned in a single page regardless of paging
             // parameters.
             ResponseTools.AddPaginationHeader(response, ResponseTools.GetPaginationHeaderString(Request, "StockCountingWMSSerials", 0, sbisCount, 1, sbisCount));
-            response.Content = new ObjectContent<SimpleBusinessItem[]>(sbis.ToArray(), new System.Net.Http.Formatting.JsonMediaTypeFormatter());
+            response.Content = new ObjectContent<SimpleBusinessItem[]>(sbis?.ToArray() ?? new SimpleBusinessItem[0], new System.Net.Http.Formatting.JsonMediaTypeFormatter());
             return response;
         }
 
