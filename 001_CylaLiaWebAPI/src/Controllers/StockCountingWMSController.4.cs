@@ -242,7 +242,8 @@ namespace CylaLia.WebAPI.Controllers
 
 			// The message is read from the posted item, so the client must send back the item that
 			// SetMessageAfterAddBatch returned.
-			result.Content = new StringContent(value["SpecificMessage"]);
+			string message = value["SpecificMessage"];
+			result.Content = new StringContent(message ?? string.Empty);
 			return result;
 		}
 	}
