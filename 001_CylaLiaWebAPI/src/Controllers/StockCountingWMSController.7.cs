@@ -206,7 +206,7 @@ namespace CylaLia.WebAPI.Controllers
             int recordCount = 0;
 
             // The service returns the full filtered list. Only the count goes into the pagination
-            // header, and the whole list is written to the body.
+            // header, and only the requested page is written to the body.
             recordCount = sulist.Count;
 
             // Worked example: 23 records with a page size of 10 give Math.Ceiling(2.3) = 3 pages.
@@ -221,7 +221,7 @@ namespace CylaLia.WebAPI.Controllers
             // links cannot be built.
             ResponseTools.AddPaginationHeader(response, ResponseTools.GetPaginationHeaderString(Request, "stockcountwmssulist", prevParams, nextParams, pageCount, recordCount));
 
-            response.Content = new ObjectContent<SimpleBusinessItem[]>(sulist.ToArray(), new System.Net.Http.Formatting.JsonMediaTypeFormatter());
+            response.Content = new ObjectContent<SimpleBusinessItem[]>(sulist.Skip(page * pageSize).Take(pageSize).ToArray(), new System.Net.Http.Formatting.JsonMediaTypeFormatter());
 
             return response;
         }
