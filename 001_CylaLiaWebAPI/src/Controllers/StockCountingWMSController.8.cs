@@ -142,14 +142,14 @@ namespace CylaLia.WebAPI.Controllers
             InventoryCountingSerivice service = InventoryCountingServiceManager.GetInventoryCountingSerivice(documentCode, connection);
             List<SimpleBusinessItem> list = service.GetItemSerialsSU(suCode, itemCode, whsCode, binCode);
             int totalItems = 0;
-            // The count falls back to zero on a null list, but the body below still calls ToArray
-            // on the same list.
+            // The count falls back to zero on a null list, and the body below is then an empty
+            // array.
             if (list != null)
                 totalItems = list.Count();
             // Serial lists are unpaged: the whole result is reported as one page of totalItems
             // entries.
             ResponseTools.AddPaginationHeader(msg, ResponseTools.GetPaginationHeaderString(Request, "StockCountingWMSSerialsSU", 0, totalItems, 1, totalItems));
-            msg.Content = new ObjectContent<SimpleBusinessItem[]>(list.ToArray(), new System.Net.Http.Formatting.JsonMediaTypeFormatter());
+            msg.Content = new ObjectContent<SimpleBusinessItem[]>((list ?? new List<SimpleBusinessItem>()).ToArray(), new System.Net.Http.Formatting.JsonMediaTypeFormatter());
             return msg;
         }
 
@@ -172,7 +172,7 @@ namespace CylaLia.WebAPI.Controllers
                 totalItems = list.Count();
             // Batch lists follow the same single-page header as serials.
             ResponseTools.AddPaginationHeader(msg, ResponseTools.GetPaginationHeaderString(Request, "StockCountingWMSBatchesSU", 0, totalItems, 1, totalItems));
-            msg.Content = new ObjectContent<SimpleBusinessItem[]>(list.ToArray(), new System.Net.Http.Formatting.JsonMediaTypeFormatter());
+            msg.Content = new ObjectContent<SimpleBusinessItem[]>((list ?? new List<SimpleBusinessItem>()).ToArray(), new System.Net.Http.Formatting.JsonMediaTypeFormatter());
             return msg;
         }
     }
