@@ -283,7 +283,7 @@ namespace CylaLia.WebAPI.Controllers
 
         /// <summary>
         /// Returns one page of the count lines for the count given by Code. It accepts both PUT and
-        /// GET, but bi must still carry TransactionWMS.
+        /// GET; a GET carries no bi, and the stock counting transaction is then used.
         /// </summary>
         [HttpPut]
         [HttpGet]
@@ -292,7 +292,7 @@ namespace CylaLia.WebAPI.Controllers
         {
             var response = new HttpResponseMessage();
             var Connection = this.Connection;
-            var transaction = (TransactionWMS)bi["TransactionWMS"];
+            var transaction = bi == null ? TransactionWMS.StockCounting : (TransactionWMS)bi["TransactionWMS"];
             // Zero quantity lines are filtered out unless the batch allocation setting for this
             // transaction is switched on.
             var filterHideZero = !BatchExtensions.DisplayBatchAllocatedFromPFPickOrderQuery(Connection, transaction);
