@@ -68,7 +68,7 @@ namespace CylaLia.WebAPI.Controllers
                         // take the child's value and unknown ones are appended.
                         child.UserFields.ForEach(c =>
                         {
-                            var f = su.UserFields.FirstOrDefault(k => k.Name.EqualsICIC(c.Name));
+                            var f = su.UserFields?.FirstOrDefault(k => k.Name.EqualsICIC(c.Name));
                             if (f != null)
                                 f.Value = c.Value;
                             else
