@@ -33,9 +33,8 @@ namespace CylaLia.WebAPI.Controllers {
             // below throws.
             SubBusinessItemContainer sourceLine = businessItemSource.Childs[0].Properties.FirstOrDefault(lne => lne["WMSLineNum"] == baseLineNum);
             double Quantity = businessItemTarget.Header.GetValue<double>("Quantity");
-            // Only exactly zero is rejected here; a negative quantity passes both checks and moves
-            // stock back from target to source.
-            if (Quantity == 0) {
+            // Zero and negative quantities are rejected here.
+            if (Quantity <= 0) {
                 response = ResponseTools.GetErrorResponse("Quantity must be greater than zero");                    
             } else {
                 double sourceQuantity = sourceLine.GetValue<double>("Quantity");
