@@ -54,9 +54,9 @@ namespace CylaLia.WebAPI.Controllers
 
             int iwmsLineNum = -1;
 
-            // A value that does not parse leaves iwmsLineNum at 0, not -1, because TryParse sets
-            // the out value to 0 on failure. Line 0 is then picked without any scan.
-            Int32.TryParse(wmsLineNum, out iwmsLineNum);
+            // A value that does not parse is treated as -1, so the scan is matched as usual.
+            if (!Int32.TryParse(wmsLineNum, out iwmsLineNum))
+                iwmsLineNum = -1;
             // The option chosen from a previous multi-match response comes back here as wmsLineNum
             // and skips parsing the scan.
             if (iwmsLineNum > -1)
@@ -172,8 +172,11 @@ namespace CylaLia.WebAPI.Controllers
 
             bool closeParent = true;
 
-            // Only "1" (No) turns off closeParent. Any other value, including "-1" (Cancel) or an
-            // empty option, closes with closeParent = true.
+            // "-1" (Cancel) stops the close. Only "1" (No) turns off closeParent. Any other value,
+            // including an empty option, closes with closeParent = true.
+            if (selectedOption.Equals("-1", StringComparison.InvariantCultureIgnoreCase))
+                return ResponseTools.GetErrorResponse(Translator.Translate("Operation cancelled"));
+
             if (selectedOption.Equals("1", StringComparison.InvariantCultureIgnoreCase))
                 closeParent = false;
 
