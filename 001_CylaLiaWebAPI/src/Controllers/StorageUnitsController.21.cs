@@ -52,6 +52,10 @@ namespace CylaLia.WebAPI.Controllers
                     BusinessItemTools.AddLineToBusinessItem(tempSuLine, itemCode, "", suBusiness["WhsCode"], suBusiness["WhsCode"], "", "0", "", "IT", -1, -1, -1, -1, item.GetValue<double>("Quantity"), "0", "1", manageType);
                     tempSUItem = tempSuLine.Properties.Last();
                 }
+                else
+                {
+                    tempSUItem["Quantity"] = tempSUItem.GetValue<double>("Quantity") + item.GetValue<double>("Quantity");
+                }
                 if (manageType.Equals("B", StringComparison.InvariantCultureIgnoreCase))
                 {
                     foreach (var bNumber in item.SubLines)
