@@ -85,7 +85,10 @@ namespace CylaLia.WebAPI.Controllers
             // Items are matched case-insensitively, so adding the same item again extends its
             // existing line instead of creating a second one.
             if (parent.Properties.Count(pp => pp.Properties["ItemCode"].Equals(itemCode, StringComparison.InvariantCultureIgnoreCase)) > 0) 
+            {
                 lineItem = parent.Properties.FirstOrDefault(prp => prp.Properties["ItemCode"].Equals(itemCode, StringComparison.InvariantCultureIgnoreCase));
+                wmsLineNum = lineItem["WMSLineNum"];
+            }
             else
             {
                 BusinessProperties itemProperties = new BusinessProperties();
