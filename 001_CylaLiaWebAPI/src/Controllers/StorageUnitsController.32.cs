@@ -51,11 +51,13 @@ namespace CylaLia.WebAPI.Controllers
                     // by its WMSLineNum against that running subline index. For example, if the
                     // first SU line has two sublines, they read the document lines numbered 0 and
                     // 1, and the next SU line starts at 2. Each index must have a matching
-                    // document line, or docQty.Value throws. Every subline of one SU line gets the
-                    // same docQty.
-                    var docQty = mainBi.Childs[0].Properties.FirstOrDefault(sbi => sbi.GetValue<int>("WMSLineNum") == lineId)?.Properties.GetValue<double>("SelectedQty");
+                    // document line, or docQty.Value throws. Each subline gets the docQty of its
+                    // own document line.
                     foreach (var sl in line.SubLines)
-                    { sl["SelectedQty"] = docQty.Value; lineId++; }
+                    {
+                        var docQty = mainBi.Childs[0].Properties.FirstOrDefault(sbi => sbi.GetValue<int>("WMSLineNum") == lineId)?.Properties.GetValue<double>("SelectedQty");
+                        sl["SelectedQty"] = docQty.Value; lineId++;
+                    }
                     // The line's selected quantity is the sum of its sublines, e.g. sublines of 3
                     // and 2 give 5.
                     line["SelectedQty"] = line.SubLines.Sum(ln => ln.GetValue<double>("SelectedQty"));
