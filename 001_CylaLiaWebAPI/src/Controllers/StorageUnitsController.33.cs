@@ -144,7 +144,7 @@ namespace CylaLia.WebAPI.Controllers
                     string distNumber = row["DistNumber"];
                     // Lines whose parent is the removed plate's parent line have their batch
                     // quantities taken off directly.
-                    var delLines = bi.Childs[0].Properties.Where(l => l.GetValue<int>("ParentWMSLineNum") == parentWMSLineNum).ToList();
+                    var delLines = bi.Childs[0].Properties.Where(l => parentWMSLineNum != -1 && l.GetValue<int>("ParentWMSLineNum") == parentWMSLineNum).ToList();
                     if (delLines.Count > 0)
                     {
                         foreach (var line in delLines)
