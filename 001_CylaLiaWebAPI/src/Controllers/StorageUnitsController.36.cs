@@ -77,9 +77,9 @@ namespace CylaLia.WebAPI.Controllers
                 documentType = pr.Properties.Where(k => k.Name.EqualsICIC("DocumentType")).First().Value as string;
             }
             string documentTypeFilter = documentType == "SU" ? 
-                " And T.\"U_ItemType\" = 'SU'"
+                " And A.\"U_ItemType\" = 'SU'"
                                                              :
-                " And T.\"U_ItemType\" <> 'SU'";
+                " And A.\"U_ItemType\" <> 'SU'";
 
             if (!pr.Properties.Exists(k => k.Name.EqualsICIC("DocumentType")))
             {
@@ -97,9 +97,9 @@ namespace CylaLia.WebAPI.Controllers
                 sbTemplate = string.Format(sbTemplate,
                                            "WMS_DOCUMENT",
                                            "WMS_EXECUTION",
-                                           (pr.Properties.Where(k => k.Name.EqualsICIC("BaseDocEntry")).First().Value as string)?.Replace("]", "]]"),
+                                           "DocEntry",
                                            "Status = 'N'",
-                                           "0", documentTypeFilter);
+                                           Convert.ToInt32(pr.Properties.Where(k => k.Name.EqualsICIC("BaseDocEntry")).First().Value as string), documentTypeFilter);
             }
             else
             {
@@ -200,7 +200,7 @@ namespace CylaLia.WebAPI.Controllers
         {
             string sbTemplate =
             @"Select * FROM STORAGEUNITS" +
-            @" Where {6}" +
+            @" Where {0}" +
             @" And (""BINABS"" = """" Or ""BINABS"" = '-1' Or ""BINABS"" IS NULL)" +
             @" And(""WhsFilter"" = '' OR (Select Top 1 Y0.""U_WhsCode"" From" +
             " " +
@@ -222,7 +222,7 @@ namespace CylaLia.WebAPI.Controllers
                 @", A.""ItemCode"", A.""ItemType"", A.""ItemName"", A.""BaseQty"", A.""BaseDocEntry"", A.""WhsCode"", A.""WMSLineNum"",A.""DocumentType"", A.""Status"", A.""DocumentStatus"", A.""BinCode"" ,A.""WhsFilter"", ""ManageType"", ""OriginalSSCC"",""SBItemCode"" FROM STORAGEUNITS A" +
                 @" Left Join WMS_DOCUMENT B on A.""BaseDocEntry"" = CAST(B.""DocEntry"" as int)" +
                 @" Left Join WMS_EXECUTION C on C.""AbsEntry"" = B.""AbsEntry"" And CAST(C.""BaseLine"" as int) = A.""WMSLineNum""" +
-                @" Where {6}" +
+                @" Where {0}" +
                 @" And (""BINABS"" = """" Or ""BINABS"" = '-1' Or ""BINABS"" IS NULL)" +
                 @" And (""WhsFilter"" = '' OR (Select Top 1 Y0.""U_WhsCode"" From" +
                 @" [@CT_WMS_OMTT] Y0" +
@@ -680,7 +680,7 @@ namespace CylaLia.WebAPI.Controllers
                                         {
                                             return false;
                                         }
-                                        return Convert.ToDecimal(lpl.BatchReservations.Result.Sum(bt => double.Parse(bt.GetValue<string>("OnHandQty")))) != declaredSumQty;
+                                        return Convert.ToDecimal(rdl.BatchReservations.Result.Sum(bt => double.Parse(bt.GetValue<string>("OnHandQty")))) != declaredSumQty;
                                     }))
                                     {
                                         throw new DeclaredBatchesAreMismatchedException("declared batch quantity does not match to quantity declarationin storage unit");
@@ -816,7 +816,7 @@ namespace CylaLia.WebAPI.Controllers
                         action = action + " And U_ItemType = 'SU'";
                     }
 
-                    var daResults = StaticRecordsetHlp.GetRecordset(string.Format(action, "CT_WMS_PLDT", EscapeSqlLiteral(structure.Properties.Where(k => k.Name.EqualsICIC("Code")).First().Value as String), EscapeSqlLiteral(structure.Properties.Where(k => k.Name.EqualsICIC("SUSSCC")).First().Value as String), EscapeSqlLiteral(structure.Properties.Where(k => k.Name.EqualsICIC("ItemCode")).First().Value as String)));
+                    var daResults = StaticRecordsetHlp.GetRecordset(string.Format(action, "CT_WMS_PLDT", EscapeSqlLiteral(structure.Properties.Where(k => k.Name.EqualsICIC("Code")).First().Value as String), EscapeSqlLiteral(structure.Properties.Where(k => k.Name.EqualsICIC("SUSSCC")).First().Value as String), EscapeSqlLiteral(structure.Properties.Where(k => k.Name.EqualsICIC("ItemCode")).First().Value as String), EscapeSqlLiteral(structure.Properties.Where(k => k.Name.EqualsICIC("BaseLine")).Select(k => k.Value as String).FirstOrDefault())));
 
                     if (Settings.IDCarrier == "1")
                         StaticRecordsetHlp.GetRecordset(string.Format(action, "CT_WMS_SUTB", EscapeSqlLiteral(structure.Properties.Where(k => k.Name.EqualsICIC("BaseHeaderDocEntry")).First().Value as String), EscapeSqlLiteral(structure.Properties.Where(k => k.Name.EqualsICIC("SUSSCC")).First().Value as String), EscapeSqlLiteral(structure.Properties.Where(k => k.Name.EqualsICIC("ItemCode")).First().Value as String), EscapeSqlLiteral(structure.Properties.Where(k => k.Name.EqualsICIC("BaseLine")).First().Value as String)));
@@ -829,7 +829,7 @@ namespace CylaLia.WebAPI.Controllers
             {
                 if (Settings.IDCarrier == "1")
                 {
-                    var daResultsOSTD = StaticRecordsetHlp.GetRecordset(String.Format(sbQuery.Replace(" on T0.U_SUSSCC = T1.U_SSCC", " on T0.U_SUSSCC = T1.U_SSCC and T0.U_SUCode = T1.U_SSCCCode") + " and T0.U_LineNum = T1.U_LineNum", EscapeSqlLiteral(structure.Properties.Where(k => k.Name.EqualsICIC("SUSSCC")).First().Value as string)));
+                    var daResultsOSTD = StaticRecordsetHlp.GetRecordset(String.Format(sbQuery.Replace(" on T0.U_SUSSCC = T1.U_SSCC", " on T0.U_SUSSCC = T1.U_SSCC and T0.U_SUCode = T1.U_SSCCCode and T0.U_LineNum = T1.U_LineNum"), EscapeSqlLiteral(structure.Properties.Where(k => k.Name.EqualsICIC("SUSSCC")).First().Value as string)));
 
                     var progressedItemsList = daResultsOSTD.Result.Where(k => (k.Properties.Where(m => m.Name.EqualsICIC("Status")).First().Value as string == "A" || k.Properties.Where(m => m.Name.EqualsICIC("Status")).First().Value as string == "P")
                                     &&
