@@ -36,7 +36,7 @@ namespace CylaLia.WebAPI.Controllers
             HashSet<TransactionWMS> tr = SUCatchWeightItemValidationTools.WMSTransactionCatchWeightSU();
             // The catch-weight check applies to the listed transactions and to the GRPO workflow.
             bool checkCatchWeight = tr.Contains(transactionWMS) || (bi.WorkflowID.Equals("SUWizardGRPO", StringComparison.InvariantCultureIgnoreCase));
-            String[] wmsLineNums = (bi.Header.Any(p => p.Name.Equals("WMSLineNum", StringComparison.CurrentCultureIgnoreCase))? bi.Header["WMSLineNum"].ToString().Split(';'): "");
+            String[] wmsLineNums = (bi.Header.Any(p => p.Name.Equals("WMSLineNum", StringComparison.CurrentCultureIgnoreCase))? bi.Header["WMSLineNum"].ToString().Split(';'): new String[0]);
             foreach (string item in wmsLineNums)
             {
                 if (checkCatchWeight){
