@@ -131,8 +131,8 @@ namespace CylaLia.WebAPI.Controllers
             string mySSCC = "";
             // The SSCC is read only from the GS1 AI 00 value; a barcode without it is rejected as
             // invalid.
-            if(barcoder.HasValue(SupportedApplicationIdentifier.GS1AI09))
-                mySSCC = barcoder.GetValue(SupportedApplicationIdentifier.GS1AI09);
+            if(barcoder.HasValue(SupportedApplicationIdentifier.AI_00))
+                mySSCC = barcoder.GetValue(SupportedApplicationIdentifier.AI_00);
             else
                 return ResponseTools.GetErrorResponse(Translator.Translate("Invalid barcode"));
 

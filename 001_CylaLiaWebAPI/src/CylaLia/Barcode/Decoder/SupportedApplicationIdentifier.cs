@@ -6,7 +6,6 @@ namespace CylaLia.Barcode.Decoder
         GS1_128 = -1,
         AI_00 = 0, SSCC = 0, SerialShippingContainerCode = 0, SU = 0, SUCode = 0, USCODE = 0, PalletID = 0,
         GTIN14 = 1, ItemCode = 1,
-        GS1AI09 = 9,
         AI_10 = 10, Batch = 10, BatchNumber = 10, BatchNumbers = 10, BatchNum = 10, LotNumber = 10, BattchSerial = 10,
         ProductionDate = 11, ProdDate = 11, ApiManufacturingDate = 11,
         BestBeforeDate = 15, BestBefore = 15,
