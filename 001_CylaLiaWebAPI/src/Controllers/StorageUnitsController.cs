@@ -139,7 +139,8 @@ namespace CylaLia.WebAPI.Controllers
             var filterValues = CylaLia.Base.Tools.Http.RequestTools.GetFilterValues(Request);
             if (filterValues.Count > 0 && !String.IsNullOrEmpty(filterValues.First().Value))
             {
-                where += $" OR UPPER(T2.\"U_ItemCode\") like UPPER(N'%{filterValues.First().Value.Replace("'", "''")}%') OR UPPER(T2.\"U_DistNumber\") like UPPER(N'%{filterValues.First().Value.Replace("'", "''")}%')";
+                var searchWhere = $"UPPER(T2.\"U_ItemCode\") like UPPER(N'%{filterValues.First().Value.Replace("'", "''")}%') OR UPPER(T2.\"U_DistNumber\") like UPPER(N'%{filterValues.First().Value.Replace("'", "''")}%')";
+                where = string.IsNullOrEmpty(where) ? $"({searchWhere})" : $"({where} OR {searchWhere})";
             }
 
             if (!string.IsNullOrEmpty(status))
