@@ -159,6 +159,7 @@ namespace CylaLia.WebAPI.Controllers
                     var snDetailsService = (SAPbobsCOM.SerialNumberDetailsService)oCompany.GetCompanyService().GetBusinessService(SAPbobsCOM.ServiceTypes.SerialNumberDetailsService);
                     var snParams = (SAPbobsCOM.SerialNumberDetailParams)snDetailsService.GetDataInterface(SAPbobsCOM.SerialNumberDetailsServiceDataInterfaces.sndsSerialNumberDetailParams);
                     snParams.DocEntry = businessItem.GetValue("AbsEntry", 0);
+                    wmsAbsEntry = snParams.DocEntry;
                     var snDetails = snDetailsService.Get(snParams);
                     for (var i = 0; i < snDetails.UserFields.Count; i++)
                     {
@@ -166,11 +167,11 @@ namespace CylaLia.WebAPI.Controllers
                         // header property named "Color".
                         var fieldName = snDetails.UserFields.Item(i).Name.Substring(2);
                         var prp = tmp.Header.Where(p => p.Name.EqualsICIC(fieldName)).FirstOrDefault();
-                        if (prp != null)
+                        if (prp != null && prp.Value != null)
                         {
                             var field = snDetails.UserFields.Item(i);
                             // Only fields that have a matching property are written. All values
-                            // are sent as strings, and a null value would throw here.
+                            // are sent as strings, and a null value is skipped.
                             field.Value = prp.Value.ToString();
                         }
                     }
@@ -189,6 +190,7 @@ namespace CylaLia.WebAPI.Controllers
                     var batchDetailsService = (SAPbobsCOM.BatchNumberDetailsService)oCompany.GetCompanyService().GetBusinessService(SAPbobsCOM.ServiceTypes.BatchNumberDetailsService);
                     var batchParams = (SAPbobsCOM.BatchNumberDetailParams)batchDetailsService.GetDataInterface(SAPbobsCOM.BatchNumberDetailsServiceDataInterfaces.bndsBatchNumberDetailParams);
                     batchParams.DocEntry = businessItem.GetValue("AbsEntry", 0);
+                    wmsAbsEntry = batchParams.DocEntry;
                     var batchDetails = batchDetailsService.Get(batchParams);
                     for (var i = 0; i < batchDetails.UserFields.Count; i++)
                     {
@@ -196,7 +198,7 @@ namespace CylaLia.WebAPI.Controllers
                         // paths match header names alike.
                         var fieldName = batchDetails.UserFields.Item(i).Name.Substring(2);
                         var prp = tmp.Header.Where(p => p.Name.EqualsICIC(fieldName)).FirstOrDefault();
-                        if (prp != null)
+                        if (prp != null && prp.Value != null)
                         {
                             var field = batchDetails.UserFields.Item(i);
                             field.Value = prp.Value.ToString();
