@@ -113,7 +113,7 @@ namespace CylaLia.WebAPI.Tools
             var batchCreate = conn.ExecuteScalar<string>(query);
             // A batch number is returned only when the configuration value is "Y", compared
             // without regard to case. Any other value gives an empty string.
-            if (batchCreate.Equals("Y", System.StringComparison.InvariantCultureIgnoreCase))
+            if ("Y".Equals(batchCreate, System.StringComparison.InvariantCultureIgnoreCase))
             {
                 query = $"SELECT \"U_DistNumber\" FROM \"@CT_PF_OMOR\" WHERE \"DocEntry\" = {morDocEntry}";
                 var batchNumer = conn.ExecuteScalar<string>(query);
