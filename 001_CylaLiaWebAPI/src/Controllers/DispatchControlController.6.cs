@@ -76,7 +76,8 @@ namespace CylaLia.WebAPI.Controllers
 
 
                     Tools.ControllerTools.DispatchControl.Manager.SaveExtraField(dcObj, bi);
-                    dcObj.Add();
+                    if (dcObj.Add() != 0)
+                        throw new InvalidOperationException("Adding the dispatch control record failed with code " + wmsCn.Company.GetLastErrorCode() + ".");
 
 
                     // Drops the checked sub-line from the header line so the returned header lists
@@ -123,7 +124,8 @@ namespace CylaLia.WebAPI.Controllers
 
                     Tools.ControllerTools.DispatchControl.Manager.SaveExtraField(dcObj, bi);
 
-                    dcObj.Add();
+                    if (dcObj.Add() != 0)
+                        throw new InvalidOperationException("Adding the dispatch control record failed with code " + wmsCn.Company.GetLastErrorCode() + ".");
 
                     itemProperties.SubLines.RemoveAll(
                         prp => prp.Properties["LineId"] == itemProperty.Properties["LineId"]);
