@@ -60,6 +60,32 @@ namespace Backend.Tests
             Assert.Equal("3", Value(line["SubLines"][0]["Properties"], "Quantity"));
         }
 
+        /// The same item added twice (the document additem returned sent back with it): each line carries its own sub line.
+        [Fact]
+        public void TheSameItemAddedTwiceGetsItsSubLineOnItsOwnLine()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('A57-T', 'A57 twice');
+                INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('A57-T', 'A57W', 10);");
+            string Add(string doc, double qty) => Sent(Client(Token.Value), HttpMethod.Put, "api/common/additem", "{\"BusinessItems\":[" + doc + ","
+                + Header(("ItemCode", "A57-T"), ("ItemName", "A57 twice"), ("WhsCode", "A57W"), ("Quantity", qty), ("ManageType", "N"), ("DistNumber", ""), ("BinAbs", 0), ("UoM", "")) + "]}");
+            var lines = JToken.Parse(Add(Add(Header(("TransactionWMS", 0)), 2), 3))["Childs"][0]["Properties"];
+            Assert.Equal(new[] { "2", "3" }, lines.Select(l => string.Join("|", l["SubLines"].Select(s => Value(s["Properties"], "Quantity")))).ToArray());
+        }
+
+        /// A serial scanned onto an order line of 10 (api/general/selectExistingItem): one more on the line, one less open.
+        [Fact]
+        public void ASerialSelectedOntoItsLineLowersTheOpenQuantity()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('A57-S', 'A57 serial');
+                INSERT INTO ""OSRN"" (""AbsEntry"", ""ItemCode"", ""SysNumber"", ""DistNumber"") VALUES (957001, 'A57-S', 1, 'A57-SN1');
+                INSERT INTO ""OSRQ"" (""ItemCode"", ""SysNumber"", ""WhsCode"", ""MdAbsEntry"", ""Quantity"") VALUES ('A57-S', 1, 'A57W', 957001, 1);");
+            var line = JToken.Parse(Sent(Client(Token.Value), HttpMethod.Put, "api/general/selectExistingItem", "{\"BusinessItems\":["
+                + "{\"Header\":[{\"Name\":\"TransactionWMS\",\"Value\":0}],\"Childs\":[{\"Id\":\"Items\",\"Properties\":[{\"Properties\":[{\"Name\":\"WMSLineNum\",\"Value\":0},"
+                + "{\"Name\":\"ItemCode\",\"Value\":\"A57-S\"},{\"Name\":\"Quantity\",\"Value\":0.0},{\"Name\":\"OpenQuantity\",\"Value\":10.0},{\"Name\":\"Ordered\",\"Value\":10.0}]}]}]},"
+                + Header(("Type", "S"), ("ItemCode", "A57-S"), ("WhsCode", "A57W"), ("Quantity", 1.0), ("PreviousQuantity", 0.0), ("DistNumber", "A57-SN1"), ("WMSLineNum", 0)) + "]}"))["Childs"][0]["Properties"][0]["Properties"];
+            Assert.Equal(new[] { "1", "9" }, new[] { Value(line, "Quantity"), Value(line, "OpenQuantity") });
+        }
+
         /// From the transfer request view, the add-item step (items/workflow/additem) with the item picked and 4 typed: additem puts a line of 4 on the document, processworkflow takes 4 more onto it (8, nothing open: "8/0").
         [Fact]
         public void TheAddItemStepsItemIsAddedAndProcessedOntoTheDocument()
