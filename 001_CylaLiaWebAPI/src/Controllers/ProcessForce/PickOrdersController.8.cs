@@ -350,7 +350,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
                                             m_line1["Quantity"] = (double)1;
                                             // The single quotes in the serial are doubled before
                                             // it is placed into the SQL text.
-                                            m_line1["SnSysNum"] = connection.ExecuteScalar<int>(string.Format("SELECT \"SysNumber\" FROM \"OSRN\" WHERE \"DistNumber\" = '{0}'", sn.Replace("'", "''")));
+                                            m_line1["SnSysNum"] = connection.ExecuteScalar<int>(string.Format("SELECT \"SysNumber\" FROM \"OSRN\" WHERE \"DistNumber\" = '{0}' AND \"ItemCode\" = @p0", sn.Replace("'", "''")), CylaLia.Connection.WMSConnection.Args(itemCode));
                                             // The LineId is one above the highest LineId in
                                             // SubLines, and the bin row uses the same id.
                                             int snLineId = itm.SubLines.Select(s => s.GetValue<int>("LineId")).DefaultIfEmpty(-1).Max() + 1;
