@@ -127,7 +127,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
                             {
                                 ["SerialNumber"] = snDistNumber, 
                                 ["DistNumber"] = snDistNumber, 
-                                ["SnAbs"] = conn.ExecuteScalar<int>(string.Format("SELECT \"AbsEntry\" FROM \"OSRN\" WHERE \"DistNumber\" = '{0}' AND \"SysNumber\" = '{1}'", (snDistNumber ?? string.Empty).Replace("'", "''"), snSysNumber)),
+                                ["SnAbs"] = conn.ExecuteScalar<int>(string.Format("SELECT \"AbsEntry\" FROM \"OSRN\" WHERE \"DistNumber\" = '{0}' AND \"SysNumber\" = '{1}' AND \"ItemCode\" = @p0", (snDistNumber ?? string.Empty).Replace("'", "''"), snSysNumber), CylaLia.Connection.WMSConnection.Args((string)item.Header["ItemCode"])),
                                 ["Quantity"] = 1d
                                 , ["SnSysNum"] = snSysNumber
                                 , ["LineId"] = ctrlDetails.SubLines.Count
