@@ -68,6 +68,32 @@ namespace Backend.Tests
             finally { TestDatabase.Execute(@"DELETE FROM ""OUTB"" WHERE ""TableName"" = 'CT_PF_OMOR'"); }
         }
 
+        /// A49: two items picked with the same batch number each keep their own picked quantity, and the goods issue takes each from its own batch.
+        [Fact]
+        public void A49_TwoItemsWithTheSameBatchNumberAreIssuedEachWithItsOwnQuantity()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('P2BW', 'Production');
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManBtchNum"") VALUES ('P2B-FLOUR', 'Flour', 'Y'), ('P2B-SALT', 'Salt', 'Y');
+                INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('P2B-FLOUR', 'P2BW', 10), ('P2B-SALT', 'P2BW', 10);
+                INSERT INTO ""OBTN"" (""AbsEntry"", ""ItemCode"", ""SysNumber"", ""DistNumber"") VALUES (975001, 'P2B-FLOUR', 1, 'P2B-SAME'), (975002, 'P2B-SALT', 1, 'P2B-SAME');
+                INSERT INTO ""OBTQ"" (""ItemCode"", ""SysNumber"", ""WhsCode"", ""MdAbsEntry"", ""Quantity"") VALUES ('P2B-FLOUR', 1, 'P2BW', 975001, 10), ('P2B-SALT', 1, 'P2BW', 975002, 10);
+                INSERT INTO ""@CT_PF_OMOR"" (""DocEntry"", ""DocNum"", ""U_Status"", ""U_ItemCode"", ""U_PlannedQty"", ""U_Warehouse"") VALUES (9751, 9751, 'RL', 'P2B-FLOUR', 1, 'P2BW');
+                INSERT INTO ""@CT_PF_MOR1"" (""DocEntry"", ""LineId"", ""U_LineNum"", ""U_ItemCode"", ""U_WhsCode"", ""U_PlannedQty"") VALUES (9751, 1, 0, 'P2B-FLOUR', 'P2BW', 5), (9751, 2, 1, 'P2B-SALT', 'P2BW', 5);
+                INSERT INTO ""@CT_PF_OPOR"" (""DocEntry"", ""DocNum"") VALUES (9752, 9752);
+                INSERT INTO ""@CT_PF_POR1"" (""DocEntry"", ""LineId"", ""U_LineNum"", ""U_BaseEntry"", ""U_BaseLineNo"", ""U_ItemCode"", ""U_PlannedQty"", ""U_SrcWhsCode"")
+                VALUES (9752, 1, 97521, 9751, 0, 'P2B-FLOUR', 5, 'P2BW'), (9752, 2, 97522, 9751, 1, 'P2B-SALT', 5, 'P2BW');
+                INSERT INTO ""ONNM"" (""ObjectCode"", ""DfltSeries"") VALUES ('60', 1), ('30', 1) ON CONFLICT DO NOTHING;
+                INSERT INTO ""OUTB"" (""TableName"") VALUES ('CT_PF_OMOR') ON CONFLICT DO NOTHING");
+            try
+            {
+                var posted = Post(Picked(9752, ("P2B-FLOUR", 3, "P2B-SAME"), ("P2B-SALT", 2, "P2B-SAME")));
+                Assert.True(posted.StatusCode == HttpStatusCode.Created, posted.Content.ReadAsStringAsync().Result);
+                Assert.Equal("P2B-FLOUR 3;P2B-SALT 2", TestDatabase.Scalar(@"SELECT STRING_AGG(""ItemCode"" || ' ' || CAST(""Quantity"" AS float8), ';' ORDER BY ""ItemCode"") FROM ""IGE1"" WHERE ""ItemCode"" LIKE 'P2B-%'"));
+                Assert.Equal("975001 7;975002 8", TestDatabase.Scalar(@"SELECT STRING_AGG(""MdAbsEntry"" || ' ' || CAST(""Quantity"" AS float8), ';' ORDER BY ""MdAbsEntry"") FROM ""OBTQ"" WHERE ""ItemCode"" LIKE 'P2B-%'"));
+            }
+            finally { TestDatabase.Execute(@"DELETE FROM ""OUTB"" WHERE ""TableName"" = 'CT_PF_OMOR'"); }
+        }
+
         /// A49 with bins: the same chain in a warehouse with bins (each item in one bin, which its step gives); while the stock the user picked
         /// is taken from its bin by someone else, the ERP refuses the issue and the client gets its error; with the stock back, the post issues the
         /// picked quantities from their bins (the interim save's bin rows taken as they are, not added again).
