@@ -128,6 +128,34 @@ namespace Backend.Tests
             Assert.Equal(3m, TestDatabase.Scalar(@"SELECT ""IssuedQty"" FROM ""WOR1"" WHERE ""DocEntry"" = 9701 AND ""LineNum"" = 0"));
         }
 
+        /// A47 with over-issue blocked: a second pick of a component that takes its line beyond the open quantity is refused.
+        [Fact]
+        public void A47_ASecondPickBeyondTheComponentsOpenQuantityIsRefusedWhenOverIssueIsBlocked()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('GI1', 'Goods issue') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('GI-OV-P', 'Product'), ('GI-OV-C', 'Component') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('GI-OV-C', 'GI1', 10);
+                INSERT INTO ""OWOR"" (""DocEntry"", ""DocNum"", ""ItemCode"", ""PlannedQty"", ""Status"", ""Warehouse"") VALUES (9761, 9761, 'GI-OV-P', 2, 'R', 'GI1');
+                INSERT INTO ""WOR1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""PlannedQty"", ""IssuedQty"", ""IssueType"", ""wareHouse"") VALUES (9761, 0, 'GI-OV-C', 4, 1, 'M', 'GI1');
+                INSERT INTO ""@CT_WMS_OCCT"" (""Code"", ""Name"", ""U_Value"") VALUES ('SAPProductionIssueBlockIssueMoreThanOnOrder', 'A47', 'Y') ON CONFLICT (""Code"") DO UPDATE SET ""U_Value"" = 'Y';");
+            try
+            {
+                string Scan(string code) => "{\"BusinessItem\":{\"Header\":[" + P("TransactionWMS", (int)CylaLia.Tools.Documents.TransactionWMS.ProductionIssue) + "]},\"ScannerData\":{\"RawData\":\"" + code + "\"}}";
+                // The component's issue-item step (3 open), two of it entered, put on the order's line.
+                HttpResponseMessage Pick(string order)
+                {
+                    var pick = (JObject)JObject.Parse(Send(HttpMethod.Put, "api/productionorders/Workflow/issueitem?itemCode=GI-OV-C&whsCode=GI1&openQty=3&baseDocEntry=9761&lineId=0&wmsLineNum=0",
+                        order).Content.ReadAsStringAsync().Result)["DataBinding"]["Object"];
+                    pick["Header"].First(p => (string)p["Name"] == "Quantity")["Value"] = 2;
+                    return Send(HttpMethod.Put, "api/productionorders/processworkflow", "{\"BusinessItems\":[" + order + "," + pick + "]}");
+                }
+                var picked = Pick(Send(HttpMethod.Put, "api/productionorders/issue/scanpo", Scan("9761")).Content.ReadAsStringAsync().Result);
+                Assert.True(picked.StatusCode == HttpStatusCode.OK, picked.Content.ReadAsStringAsync().Result);
+                Assert.Contains("Cannot pick more than 3", Pick(picked.Content.ReadAsStringAsync().Result).Content.ReadAsStringAsync().Result);
+            }
+            finally { TestDatabase.Execute(@"DELETE FROM ""@CT_WMS_OCCT"" WHERE ""Code"" = 'SAPProductionIssueBlockIssueMoreThanOnOrder'"); }
+        }
+
         [Fact]
         public void A48_ScannedProductOfAProductionOrderIsAddedToItsReceiptLineAsABatch()
         {
