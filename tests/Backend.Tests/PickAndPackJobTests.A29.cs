@@ -174,5 +174,37 @@ namespace Backend.Tests
             var reopened = JObject.Parse(Sent(client, HttpMethod.Put, "api/pickandpack/picklists/details/92911", Header(("TransactionWMS", (int)TransactionWMS.PickAndPack))));
             Assert.Equal(new[] { "5/12", "7/7" }, reopened.SelectTokens("Childs[0].Properties[*].Properties[?(@.Name=='DisplayQty')].Value").Select(v => (string)v).OrderBy(v => v));
         }
+
+        [Fact]
+        public void A29_ALineInSalesUnitsOfSixIsNotPickedBeyondItsOpenUnits()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""InvntryUom"") VALUES ('P29-BOX', 'Box of six', 'Pc');
+                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('W29X', 'W W29X');
+                INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('P29-BOX', 'W29X', 60);
+                INSERT INTO ""ORDR"" (""DocEntry"", ""DocNum"", ""ObjType"", ""CardCode"") VALUES (92921, 92921, 17, 'PPJ-C92921');
+                INSERT INTO ""RDR1"" (""DocEntry"", ""LineNum"", ""ObjType"", ""ItemCode"", ""Quantity"", ""OpenQty"", ""OpenInvQty"", ""WhsCode"", ""NumPerMsr"", ""unitMsr"", ""UseBaseUn"")
+                    VALUES (92921, 0, 17, 'P29-BOX', 2, 2, 12, 'W29X', 6, 'Box', 'N');
+                INSERT INTO ""OPKL"" (""AbsEntry"", ""Name"", ""Status"") VALUES (92921, '', 'R');
+                INSERT INTO ""PKL1"" (""AbsEntry"", ""PickEntry"", ""OrderEntry"", ""OrderLine"", ""BaseObject"", ""RelQtty"") VALUES (92921, 0, 92921, 0, 17, 12);
+                INSERT INTO ""@CT_WMS_OCCT"" (""Code"", ""Name"", ""U_Value"") VALUES ('DeliveryUseSalesUoMFromBaseDocument', 'DeliveryUseSalesUoMFromBaseDocument', 'Y');");
+            var client = Client(RegisterWithScanner());
+            var connection = CylaLia.Connection.ConnectionManager.Manager.GetConnection(client.DefaultRequestHeaders.GetValues("token").First());
+            CylaLia.Base.CustomConfig.CustomConfigurationManager.RemoveCustomConfigurationReader(connection);
+            try
+            {
+                // The list in boxes of six (2 open), the box scanned, and 3 boxes typed.
+                string list = Sent(client, HttpMethod.Put, "api/PickAndPAck/ScanPickList", Scan("92921", Header(("TransactionWMS", (int)TransactionWMS.PickAndPack))));
+                var line = JObject.Parse(Sent(client, HttpMethod.Put, "api/pickandpack/scanner", Scan("P29-BOX", list))).SelectToken("DataBinding.Object");
+                line.SelectToken("Header[?(@.Name=='Quantity')]")["Value"] = 3d;
+                var picked = client.PutAsync("api/pickandpack/updatepicklist", new StringContent("{\"BusinessItems\":[" + list + "," + line.ToString(Formatting.None) + "]}", Encoding.UTF8, "application/json")).Result;
+                Assert.Contains("Cannot pick more than", picked.Content.ReadAsStringAsync().Result);
+                Assert.Equal(0m, TestDatabase.Scalar(@"SELECT ""PickQtty"" FROM ""PKL1"" WHERE ""AbsEntry"" = 92921"));
+            }
+            finally
+            {
+                TestDatabase.Execute(@"DELETE FROM ""@CT_WMS_OCCT"" WHERE ""Code"" = 'DeliveryUseSalesUoMFromBaseDocument'");
+                CylaLia.Base.CustomConfig.CustomConfigurationManager.RemoveCustomConfigurationReader(connection);
+            }
+        }
     }
 }
