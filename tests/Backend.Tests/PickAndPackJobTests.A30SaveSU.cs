@@ -40,6 +40,15 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void A30_CancelOfferedForTheUnitChoiceIsAnsweredWithoutAnError()
+        {
+            string list = Header(("CardCode", "PPJ-C31"), ("WhsCode", "PPJW31"), ("TransactionWMS", (int)CylaLia.Tools.Documents.TransactionWMS.PickAndPack));
+            Assert.Contains("Cancel", Send("api/PickAndPack/newoutsu", list).Content.ReadAsStringAsync().Result);
+            var cancelled = Send("api/PickAndPack/newoutsu?selectedOption=-1", list);
+            Assert.True(cancelled.IsSuccessStatusCode, cancelled.Content?.ReadAsStringAsync().Result);
+        }
+
+        [Fact]
         public void A30_ANewUnitScannedOnThePickListIsPackedWithThePicksAsReturned()
         {
             BatchPickList(93011, "P30-BOLT", "P30-LOT", "W30B");
