@@ -158,11 +158,12 @@ namespace CylaLia.WebAPI.Controllers
                             newLicensePlate["ToWhsCode"] = bi.Childs[0].Properties.Where(z => z.Properties.Exists(e => e.Name.EqualsICIC("ToWhsCode")) && !string.IsNullOrEmpty(z.GetValue<string>("ToWhsCode"))).Select(k => k.GetValue<string>("ToWhsCode")).Select(z => z).Distinct().ToList().FirstOrDefault();
                 }
                 else if (selectedOption.Equals("1", StringComparison.InvariantCultureIgnoreCase)) return StartExistingSUWorkflow(bi, null, bi["WhsCode"]);
+                // Any option other than "0" or "1", such as "-1" for Cancel, returns an empty
+                // response.
+                else return response;
                 
 
 
-                // Any option other than "0" or "1", such as "-1" for Cancel, reaches this point
-                // with newLicensePlate still null.
                 newLicensePlate["DocumentLastBatch"] = "";
                 Workflow workflowr = GetWorkflow(newSUPath, newLicensePlate);
 
