@@ -115,12 +115,11 @@ namespace CylaLia.WebAPI.Controllers.SU
                     else mlineTmp["SelectedQty"] = 0f;
                     if (mlineTmp.SubLines != null)
                     {
-                        // Only the first subline of each unit row is set; further sublines keep
-                        // their previous SelectedQty.
-                        var mSubLine = mlineTmp.SubLines.First();
-                        if (mode == LineSelectionModeEnum.SelectAll)
-                            mSubLine["SelectedQty"] = mSubLine["Quantity"];
-                        else mSubLine["SelectedQty"] = 0f;
+                        // Every subline of each unit row is set.
+                        foreach (var mSubLine in mlineTmp.SubLines)
+                            if (mode == LineSelectionModeEnum.SelectAll)
+                                mSubLine["SelectedQty"] = mSubLine["Quantity"];
+                            else mSubLine["SelectedQty"] = 0f;
                     }
                 }
             }
@@ -160,10 +159,10 @@ namespace CylaLia.WebAPI.Controllers.SU
                 {
                     if (mline.SubLines != null)
                     {
-                        var mSubLine = mline.SubLines.First();
-                        if (mode == LineSelectionModeEnum.SelectAll)
-                            mSubLine["SelectedQty"] = mSubLine["Quantity"];
-                        else mSubLine["SelectedQty"] = 0f;
+                        foreach (var mSubLine in mline.SubLines)
+                            if (mode == LineSelectionModeEnum.SelectAll)
+                                mSubLine["SelectedQty"] = mSubLine["Quantity"];
+                            else mSubLine["SelectedQty"] = 0f;
                     }
                 }
 
