@@ -221,6 +221,11 @@ namespace Backend.Tests
                     Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
                     Assert.Contains("more than planned", refused.Content.ReadAsStringAsync().Result);
                     Assert.Equal(2m, TestDatabase.Scalar(@"SELECT ""U_PickedQty"" FROM ""@CT_PF_POR1"" WHERE ""DocEntry"" = 962"));
+
+                    // A batch on no line of the pick order is refused before anything is posted.
+                    var unknown = client.PostAsync($"api/SUPickAndPack?suCode={suCode}&lineId=962001&itemCode=SG62-B&batchNumber=SG62-L2&quantity=1", new StringContent("")).Result;
+                    Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
+                    Assert.Equal(2m, TestDatabase.Scalar(@"SELECT ""U_PickedQty"" FROM ""@CT_PF_POR1"" WHERE ""DocEntry"" = 962"));
                 }
             }
             finally
