@@ -196,6 +196,12 @@ namespace Backend.Tests
             Assert.Equal(HttpStatusCode.NoContent, Validate().StatusCode);
             line["Quantity"] = 5d;
             Assert.Contains("Not enough stock quantity for Item PPS-I3 in quantity 2", Validate().Content.ReadAsStringAsync().Result);
+            // Two positions of 2 each fit the 3 on hand alone, but not together.
+            line["Quantity"] = 2d;
+            var second = new SubBusinessItemContainer();
+            second["ItemCode"] = "PPS-I3"; second["Quantity"] = 2d; second["ManageType"] = "N";
+            content.Childs[0].Properties.Add(second);
+            Assert.Contains("Not enough stock quantity for Item PPS-I3 in quantity 1", Validate().Content.ReadAsStringAsync().Result);
         }
     }
 }
