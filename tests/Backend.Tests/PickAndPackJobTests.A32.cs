@@ -68,6 +68,38 @@ namespace Backend.Tests
             Assert.Equal((string)su["SUCode"], (string)TestDatabase.Scalar($@"SELECT MAX(""U_LplCode"") FROM ""@CT_WMS_IRG1"" WHERE ""Code"" = '{ir}'"));
         }
 
+        [Fact]
+        public void A32_AUnitsLineFromAnotherWarehouseIsMovedWithEachOfItsBatches()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('PPSW11', 'W PPSW11'), ('PPSW11S', 'W PPSW11S') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManBtchNum"") VALUES ('PPS-I11', 'Item PPS-I11', 'Y') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('PPS-I11', 'PPSW11S', 5), ('PPS-I11', 'PPSW11', 0) ON CONFLICT DO NOTHING;
+                INSERT INTO ""OBTN"" (""AbsEntry"", ""ItemCode"", ""SysNumber"", ""DistNumber"") VALUES (932111, 'PPS-I11', 1, 'PPS-I11-1'), (932112, 'PPS-I11', 2, 'PPS-I11-2') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OBTQ"" (""ItemCode"", ""SysNumber"", ""WhsCode"", ""MdAbsEntry"", ""Quantity"") VALUES ('PPS-I11', 1, 'PPSW11S', 932111, 2), ('PPS-I11', 2, 'PPSW11S', 932112, 3);");
+            var conn = TestDatabase.OpenConnection();
+            // A new unit in PPSW11 packed with 5 of PPS-I11 taken from PPSW11S: 2 of batch PPS-I11-1 and 3 of PPS-I11-2.
+            var su = CylaLia.WebAPI.LicensePlates.LicensePlateManager.GetNewLicensePlate(conn, true, "CT_WMS_OSTU", "", "", "PPSW11");
+            var content = new SubBusinessItemContainer();
+            content["ItemCode"] = "PPS-I11"; content["Quantity"] = 5d; content["WhsCode"] = "PPSW11S"; content["ManageType"] = "B";
+            foreach (var (batch, qty) in new[] { ("PPS-I11-1", 2d), ("PPS-I11-2", 3d) })
+            {
+                var sub = new SubBusinessItemContainer();
+                sub["ItemCode"] = "PPS-I11"; sub["DistNumber"] = batch; sub["Quantity"] = qty; sub["ManageType"] = "B";
+                content.SubLines.Add(sub);
+            }
+            su.Childs[0].Properties.Add(content);
+            su["Save"] = true;
+            var doc = new BusinessItem();
+            doc["TransactionWMS"] = (int)TransactionWMS.SUPicking; doc["DocEntry"] = 93211; doc["DocType"] = 1;
+            var line = new SubBusinessItemContainer();
+            line["ItemCode"] = "PPS-I11"; line["Quantity"] = 5d; line["WhsCode"] = "PPSW11";
+            doc.Childs.Add(new SubBusinessItem { Id = "Items", Properties = { line } });
+            doc.LicensePlates.Add(su);
+
+            Assert.Contains("SU Pick And Pack successfully saved", Send("api/supickandpack/save?printerName=", JsonConvert.SerializeObject(doc)).Content.ReadAsStringAsync().Result);
+            Assert.Equal("PPS-I11-1 2;PPS-I11-2 3", TestDatabase.Scalar(@"SELECT STRING_AGG(""BatchNum"" || ' ' || CAST(""Quantity"" AS int), ';' ORDER BY ""BatchNum"") FROM ""IBT1"" WHERE ""ItemCode"" = 'PPS-I11' AND ""BaseType"" = 67"));
+        }
+
         /// Order 9320{n} (PPS-L{n} 6, PPS-B{n} 10) opened in SU pick and pack, and its unit PPS-PAL{n} (2 lamps, 5 bulbs; with batches,
         /// the bulbs as batches PPS-B{n}-1 of 3 and PPS-B{n}-2 of 2) shown to take from.
         private static (JObject Doc, JObject Unit) OrderAndUnitShown(HttpClient client, int n, bool batches = false, TransactionWMS transaction = TransactionWMS.SUPicking)
