@@ -47,6 +47,23 @@ namespace Backend.Tests
             Assert.Contains("This Stock Counting is closed in SAP", Save());
         }
 
+        /// The counting's details read page by page: the next page the first page's X-Pagination gives is fetched by GET, as its route allows, without a body.
+        [Fact]
+        public void TheNextPageOfTheCountingsDetailsIsGivenToAGet()
+        {
+            var token = Token.Value;
+            TestDatabase.Execute(@"INSERT INTO ""@CT_WMS_OSCH"" (""Code"", ""Name"", ""U_Status"") VALUES ('946301', 'A46-C3', 'I');
+                INSERT INTO ""@CT_WMS_SCH1"" (""Code"", ""U_Code"", ""LineId"", ""U_ItemCode"", ""U_Quantity"", ""U_ItemType"", ""U_WhsCode"") VALUES ('A46-P-1', '946301', 1, 'A46-P1', 3, 'IT', 'A46W'), ('A46-P-2', '946301', 2, 'A46-P2', 4, 'IT', 'A46W')");
+            var client = Client(token);
+            var view = JObject.Parse(client.GetAsync("api/workflows/StockCounting").Result.Content.ReadAsStringAsync().Result)["DataBinding"]["Object"].ToString();
+            var first = client.PutAsync("api/stockcountingwms/details/946301?pageSize=1", new StringContent(view, Encoding.UTF8, "application/json")).Result;
+            Assert.Equal(new[] { "A46-P1" }, Column(JArray.Parse(first.Content.ReadAsStringAsync().Result), "ItemCode"));
+            var next = JObject.Parse(first.Headers.GetValues("X-Pagination").Single())["NextPage"];
+            var second = client.GetAsync("api/stockcountingwms/details/946301?page=" + next["page"] + "&pageSize=" + next["pageSize"]).Result;
+            Assert.True(second.IsSuccessStatusCode, Text(second));
+            Assert.Equal(new[] { "A46-P2" }, Column(JArray.Parse(second.Content.ReadAsStringAsync().Result), "ItemCode"));
+        }
+
         /// From the (WMS) StockCounting view: a new counting added and listed, opened, a bin and an item scanned, 10 counted on the item's step and saved to the ERP.
         [Fact]
         public void AnItemScannedInABinFromTheViewIsCountedAndSavedToTheErp()
