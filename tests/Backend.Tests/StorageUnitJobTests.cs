@@ -129,6 +129,29 @@ namespace Backend.Tests
             Assert.Matches("^[0-9]{18}$", (string)TestDatabase.Scalar(@"SELECT ""U_SSCC"" FROM ""@CT_WMS_OSTU"" WHERE ""U_Code"" = 'SUJ19'"));
         }
 
+        [Fact] // A19: a unit of the SU wizard gets the SSCC of a scanned GS1 SSCC barcode (AI 00)
+        public void A19_WizardScanOfAnSSCCBarcodeSetsTheUnitsSSCC()
+        {
+            var su = NewUnit("SUJ19S", 1);
+            su["SSCC"] = "";
+            var wizard = new BusinessItem();
+            wizard["ExistSSCC"] = "";
+            wizard.Childs.Add(new SubBusinessItem());
+            wizard.Childs.Add(new SubBusinessItem());
+            wizard.Childs[1].Properties.Add(new SubBusinessItemContainer());
+            wizard.Childs[1].Properties[0]["SUCode"] = "SUJ19S";
+            wizard.Childs[1].Properties[0]["WMSLineNum"] = 0;
+            wizard.Childs[1].Properties[0]["SSCC"] = "";
+            wizard.LicensePlates.Add(su);
+            var transfer = new BusinessItem();
+            transfer["WMSLineNum"] = 0;
+            var r = Put("api/su/SUWizard/ScanSetSSCCForSU", new ScannerPlaceholder { ScannerData = new ScannerData { RawData = "(00)190000000000000017".ToCharArray() }, PlaceHolder = new BusinessItemPlaceholder { BusinessItems = { wizard, transfer } } });
+            Assert.True(r.IsSuccessStatusCode, Text(r));
+            var answer = r.Content.ReadAsAsync<BusinessItem>().Result;
+            Assert.Equal("190000000000000017", answer.Childs[1].Properties[0].GetValue<string>("SSCC"));
+            Assert.Equal("190000000000000017", answer.LicensePlates.Single().GetValue<string>("SSCC"));
+        }
+
         [Fact] // A19: a new unit asked for on the receipt comes back as the receipt's new-SU step
         public void A19_AddNewItemSUAnswersTheNewUnitStep()
         {
