@@ -46,22 +46,24 @@ namespace CylaLia.WebAPI.Controllers
                     batch = scannerValue;
 
                 batch = batch?.Replace("'", "''");
+                string itemCode = bi.Header.GetValue<string>("ItemCode");
+                string itemFilter = string.IsNullOrEmpty(itemCode) ? "" : @" AND T0.""ItemCode"" = @p0";
 
                 query = $@"SELECT T2.""BinCode"", 0 AS ""BinAbs"", T1.""WhsCode"" FROM ""OBTN"" T0
 INNER JOIN ""OBTQ"" T1 ON T1.""MdAbsEntry"" = T0.""AbsEntry""
 INNER JOIN ""OWHS"" T3 ON T1.""WhsCode"" = T3.""WhsCode"" and T3.""BinActivat"" = 'N'
 LEFT OUTER JOIN ""OBIN"" T2 ON T2.""AbsEntry"" = T1.""MdAbsEntry"" 
-WHERE T0.""DistNumber"" = '{batch}' 
+WHERE T0.""DistNumber"" = '{batch}'{itemFilter} 
     AND T1.""Quantity"" > 0 
 UNION ALL
 SELECT T2.""BinCode"", T1.""BinAbs"", T1.""WhsCode"" FROM ""OBTN"" T0
 INNER JOIN ""OBBQ"" T1 ON T1.""SnBMDAbs"" = T0.""AbsEntry""
 INNER JOIN ""OWHS"" T3 ON T1.""WhsCode"" = T3.""WhsCode"" and T3.""BinActivat"" = 'Y'
 LEFT OUTER JOIN ""OBIN"" T2 ON T2.""AbsEntry"" = T1.""BinAbs""
-WHERE T0.""DistNumber"" = '{batch}' AND T1.""OnHandQty"" > 0
+WHERE T0.""DistNumber"" = '{batch}'{itemFilter} AND T1.""OnHandQty"" > 0
 ";
                 var count = 0;
-                List<SimpleBusinessItem> resList = Connection.ExecuteList(query, ref count);
+                List<SimpleBusinessItem> resList = Connection.ExecuteList(query, WMSConnection.Args(itemCode), out count);
                 if (count == 1)
                 {
                     bi.Header["WhsCode"] = resList[0].Header["WhsCode"];
