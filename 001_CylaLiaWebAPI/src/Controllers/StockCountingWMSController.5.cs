@@ -116,10 +116,10 @@ namespace CylaLia.WebAPI.Controllers
             var SUCode = ((BusinessItemBase)businessItem).Header.Exists(prp => prp.Name.Equals("SUCode")) ? $"{businessItem["SUCode"]}" : null;
             if (!string.IsNullOrEmpty(itemCode))
             {
+                businessItem["ItemCode"] = itemCode;  // ---> New Item form to open
                 if (checkAutomaticallyChooseBinForBatch) ScanWhs(businessItem, scannerData.ScannerData.RawDataString, objectFromSegmentDecoder);
 
 
-                businessItem["ItemCode"] = itemCode;  // ---> New Item form to open
                 businessItem["ScanAction"] = true;
                 whsCode = selectedWhsBin["WhsCode"];
 
