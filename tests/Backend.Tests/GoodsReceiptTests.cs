@@ -476,6 +476,25 @@ namespace Backend.Tests
             }
         }
 
+        /// A37: serial numbers taken together onto a delivery's line count one each against its open quantity.
+        [Fact]
+        public void A37_SerialsTakenTogetherMayNotExceedTheLinesOpenQuantity()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManSerNum"") VALUES ('RT9911S', 'Serial', 'Y');
+                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('RT01', 'Returns') ON CONFLICT DO NOTHING;
+                INSERT INTO ""ODLN"" (""DocEntry"", ""DocNum"", ""CardCode"") VALUES (9911, 9911, 'C-RT11');
+                INSERT INTO ""DLN1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""Quantity"", ""InvQty"", ""OpenQty"", ""WhsCode"") VALUES (9911, 0, 'RT9911S', 1, 1, 1, 'RT01');
+                INSERT INTO ""SRI1"" (""BaseType"", ""DocEntry"", ""LineNum"", ""ItemCode"", ""IntrSerial"", ""Quantity"") VALUES (15, 9911, 0, 'RT9911S', 'RT11-S1', 1);");
+            var delivery = Put("api/Return/GetDeliveryItemListLine/9911").Content.ReadAsStringAsync().Result;
+            Assert.Equal("1", Value(JObject.Parse(delivery)["Childs"][0]["Properties"].Single(), "OpenQuantity"));
+            // The serial step sends the serials chosen on the line's item, separated by ';'.
+            string Take(string serials) => Put("api/Return/ProcessWorkflow", "{\"BusinessItems\":[" + delivery + ",{\"Header\":[{\"Name\":\"ItemCode\",\"Value\":\"RT9911S\"},"
+                + "{\"Name\":\"WhsCode\",\"Value\":\"RT01\"},{\"Name\":\"WMSLineNum\",\"Value\":0},{\"Name\":\"Type\",\"Value\":\"SN\"},{\"Name\":\"DistNumber\",\"Value\":\"" + serials + "\"},"
+                + "{\"Name\":\"Quantity\",\"Value\":1},{\"Name\":\"StockQuantity\",\"Value\":1},{\"Name\":\"BinEnabled\",\"Value\":false},{\"Name\":\"BinAbsEntry\",\"Value\":0}]}]}").Content.ReadAsStringAsync().Result;
+            Assert.Contains("Cannot pick more than 1", Take("RT11-S1;RT11-S2"));
+            Assert.Equal("1", Value(JObject.Parse(Take("RT11-S1"))["Childs"][0]["Properties"].Single(), "Quantity"));
+        }
+
         /// A37: a returned batch quantity may not exceed what the customer holds; a quantity must be given.
         [Fact]
         public void A37_AReturnedBatchQuantityIsCheckedAgainstTheStock()
@@ -590,6 +609,39 @@ namespace Backend.Tests
             Assert.Equal("V-PIPE RPS-SEAL 3 7710/1 20", TestDatabase.Scalar(@"SELECT d.""CardCode"" || ' ' || l.""ItemCode"" || ' ' || l.""Quantity""::int || ' ' || l.""BaseEntry"" || '/' || l.""BaseLine"" || ' ' || l.""BaseType""
                 FROM ""RPD1"" l JOIN ""ORPD"" d ON d.""DocEntry"" = l.""DocEntry"" WHERE d.""Series"" = 2101"));
             Assert.Equal(1m, System.Convert.ToDecimal(TestDatabase.Scalar(@"SELECT ""Quantity"" FROM ""OBTQ"" WHERE ""MdAbsEntry"" = 77101 AND ""WhsCode"" = 'RPW7'")));
+        }
+
+        /// A38: two batches taken together in one step each add the quantity to the receipt's line, which is posted with both.
+        [Fact]
+        public void A38_BatchesTakenTogetherEachAddToTheLine()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManBtchNum"") VALUES ('RPT-CAP', 'Cap', 'Y');
+                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('RPW8', 'Returns') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('RPT-CAP', 'RPW8', 6);
+                INSERT INTO ""OPDN"" (""DocEntry"", ""DocNum"", ""CardCode"") VALUES (7720, 87720, 'V-CAP');
+                INSERT INTO ""PDN1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""Quantity"", ""OpenQty"", ""InvQty"", ""OpenInvQty"", ""WhsCode"") VALUES (7720, 0, 'RPT-CAP', 6, 6, 6, 6, 'RPW8');
+                INSERT INTO ""OBTN"" (""AbsEntry"", ""ItemCode"", ""SysNumber"", ""DistNumber"") VALUES (77201, 'RPT-CAP', 1, 'CP-1'), (77202, 'RPT-CAP', 2, 'CP-2');
+                INSERT INTO ""OBTQ"" (""ItemCode"", ""SysNumber"", ""WhsCode"", ""MdAbsEntry"", ""Quantity"") VALUES ('RPT-CAP', 1, 'RPW8', 77201, 3), ('RPT-CAP', 2, 'RPW8', 77202, 3);
+                INSERT INTO ""IBT1"" (""BaseType"", ""DocEntry"", ""LineNum"", ""LogInstanc"", ""ItemCode"", ""WhsCode"", ""BatchNum"", ""Quantity"") VALUES
+                (20, 7720, 0, 0, 'RPT-CAP', 'RPW8', 'CP-1', 3), (20, 7720, 0, 1, 'RPT-CAP', 'RPW8', 'CP-2', 3);
+                INSERT INTO ""OITL"" (""LogEntry"", ""ItemCode"", ""DocEntry"", ""DocLine"", ""DocType"") VALUES (77201, 'RPT-CAP', 7720, 0, 20);
+                INSERT INTO ""ITL1"" (""LogEntry"", ""ItemCode"", ""SysNumber"", ""MdAbsEntry"", ""Quantity"") VALUES (77201, 'RPT-CAP', 1, 77201, 3), (77201, 'RPT-CAP', 2, 77202, 3);");
+            using (var client = ServiceHost.Client(TokenWithDecoder()))
+            {
+                string Send(string route, object body) => client.PutAsync(route, new StringContent(body.ToString(), Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
+                string Scan(string route, string code, object body) => Send(route, "{\"ScannerData\":{\"RawData\":\"" + code + "\",\"ScannerValue\":\"" + code + "\"}," + body + "}");
+                var view = JObject.Parse(client.GetAsync("api/workflows/ReturnFromPO?subMenuName=ReturnPOSubMenu").Result.Content.ReadAsStringAsync().Result)["DataBinding"]["Object"];
+                var doc = JObject.Parse(Send("api/ReturnPO/GetGRPOItemListLine/7720", view));
+                var item = JObject.Parse(Scan("api/ReturnPO/Scanner", "RPT-CAP", "\"BusinessItem\":" + doc))["DataBinding"]["Object"];
+                item = JObject.Parse(Scan("api/ReturnPO/Scanner/BatchInfo", "CP-1", "\"PlaceHolder\":{\"BusinessItems\":[" + doc + "," + item + "]}"));
+                item["Header"].First(p => (string)p["Name"] == "DistNumber")["Value"] = "CP-1;CP-2";
+                item["Header"].First(p => (string)p["Name"] == "Quantity")["Value"] = 1;
+                var taken = JObject.Parse(Send("api/ReturnPO/ProcessWorkflow", "{\"BusinessItems\":[" + doc + "," + item + "]}"));
+                Assert.Equal("2", Value(taken["Childs"][0]["Properties"].Single(), "Quantity"));
+                var posted = client.PostAsync("api/ReturnPO", new StringContent(taken.ToString(), Encoding.UTF8, "application/json")).Result;
+                Assert.True(posted.IsSuccessStatusCode, posted.Content.ReadAsStringAsync().Result);
+            }
+            Assert.Equal(4m, System.Convert.ToDecimal(TestDatabase.Scalar(@"SELECT SUM(""Quantity"") FROM ""OBTQ"" WHERE ""ItemCode"" = 'RPT-CAP' AND ""WhsCode"" = 'RPW8'")));
         }
 
         /// A38 batch scan: a scanned batch in stock is offered with its stock quantity; a batch without stock is refused.
