@@ -281,10 +281,9 @@ namespace CylaLia.WebAPI.Controllers
                 }
                 #region update pick line
                 {
-                    // For serial scans, the line grows by the number of serials scanned, because
-                    // fQty is fixed at 1. For other scans, it grows by the entered quantity once,
-                    // not once per number.
-                    subPickLine.Properties["Quantity"] += bittype.Equals("SN") ? distNumbersList.Count : fQty;
+                    // The line grows by the quantity for each number; fQty is fixed at 1 for
+                    // serial scans, so they add the number of serials scanned.
+                    subPickLine.Properties["Quantity"] += distNumbersList.Count * fQty;
 
                     BusinessItemTools.CopyDimensions(subPickLine, BinItem.Header.Where(pr => pr.Name.StartsWith("OcrCode")));
                     // HelperQty recomputes the line's quantity properties from the new total. It
