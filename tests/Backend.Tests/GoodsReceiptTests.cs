@@ -476,23 +476,27 @@ namespace Backend.Tests
             }
         }
 
-        /// A37: serial numbers taken together onto a delivery's line count one each against its open quantity.
+        /// A37: serials or batches taken together in one step onto a delivery's line: serials count one each against its open quantity, batches each add the quantity.
         [Fact]
-        public void A37_SerialsTakenTogetherMayNotExceedTheLinesOpenQuantity()
+        public void A37_SerialsOrBatchesTakenTogetherEachCountOnTheLine()
         {
-            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManSerNum"") VALUES ('RT9911S', 'Serial', 'Y');
+            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManSerNum"", ""ManBtchNum"") VALUES ('RT9911S', 'Serial', 'Y', 'N'), ('RT9921B', 'Batch', 'N', 'Y');
                 INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('RT01', 'Returns') ON CONFLICT DO NOTHING;
-                INSERT INTO ""ODLN"" (""DocEntry"", ""DocNum"", ""CardCode"") VALUES (9911, 9911, 'C-RT11');
-                INSERT INTO ""DLN1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""Quantity"", ""InvQty"", ""OpenQty"", ""WhsCode"") VALUES (9911, 0, 'RT9911S', 1, 1, 1, 'RT01');
-                INSERT INTO ""SRI1"" (""BaseType"", ""DocEntry"", ""LineNum"", ""ItemCode"", ""IntrSerial"", ""Quantity"") VALUES (15, 9911, 0, 'RT9911S', 'RT11-S1', 1);");
-            var delivery = Put("api/Return/GetDeliveryItemListLine/9911").Content.ReadAsStringAsync().Result;
-            Assert.Equal("1", Value(JObject.Parse(delivery)["Childs"][0]["Properties"].Single(), "OpenQuantity"));
-            // The serial step sends the serials chosen on the line's item, separated by ';'.
-            string Take(string serials) => Put("api/Return/ProcessWorkflow", "{\"BusinessItems\":[" + delivery + ",{\"Header\":[{\"Name\":\"ItemCode\",\"Value\":\"RT9911S\"},"
-                + "{\"Name\":\"WhsCode\",\"Value\":\"RT01\"},{\"Name\":\"WMSLineNum\",\"Value\":0},{\"Name\":\"Type\",\"Value\":\"SN\"},{\"Name\":\"DistNumber\",\"Value\":\"" + serials + "\"},"
-                + "{\"Name\":\"Quantity\",\"Value\":1},{\"Name\":\"StockQuantity\",\"Value\":1},{\"Name\":\"BinEnabled\",\"Value\":false},{\"Name\":\"BinAbsEntry\",\"Value\":0}]}]}").Content.ReadAsStringAsync().Result;
-            Assert.Contains("Cannot pick more than 1", Take("RT11-S1;RT11-S2"));
-            Assert.Equal("1", Value(JObject.Parse(Take("RT11-S1"))["Childs"][0]["Properties"].Single(), "Quantity"));
+                INSERT INTO ""ODLN"" (""DocEntry"", ""DocNum"", ""CardCode"") VALUES (9911, 9911, 'C-RT11'), (9921, 9921, 'C-RT21');
+                INSERT INTO ""DLN1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""Quantity"", ""InvQty"", ""OpenQty"", ""WhsCode"") VALUES (9911, 0, 'RT9911S', 1, 1, 1, 'RT01'), (9921, 0, 'RT9921B', 4, 4, 4, 'RT01');
+                INSERT INTO ""SRI1"" (""BaseType"", ""DocEntry"", ""LineNum"", ""ItemCode"", ""IntrSerial"", ""Quantity"") VALUES (15, 9911, 0, 'RT9911S', 'RT11-S1', 1);
+                INSERT INTO ""IBT1"" (""BaseType"", ""DocEntry"", ""LineNum"", ""LogInstanc"", ""ItemCode"", ""WhsCode"", ""BatchNum"", ""Quantity"") VALUES
+                (15, 9921, 0, 0, 'RT9921B', 'RT01', 'RT21-B1', 2), (15, 9921, 0, 1, 'RT9921B', 'RT01', 'RT21-B2', 2);");
+            // The serial or batch step sends the codes chosen on the line's item, separated by ';'.
+            string Take(string delivery, string itemCode, string type, string codes, int stockQuantity) => Put("api/Return/ProcessWorkflow", "{\"BusinessItems\":[" + delivery + ",{\"Header\":[{\"Name\":\"ItemCode\",\"Value\":\"" + itemCode + "\"},"
+                + "{\"Name\":\"WhsCode\",\"Value\":\"RT01\"},{\"Name\":\"WMSLineNum\",\"Value\":0},{\"Name\":\"Type\",\"Value\":\"" + type + "\"},{\"Name\":\"DistNumber\",\"Value\":\"" + codes + "\"},"
+                + "{\"Name\":\"Quantity\",\"Value\":1},{\"Name\":\"StockQuantity\",\"Value\":" + stockQuantity + "},{\"Name\":\"BinEnabled\",\"Value\":false},{\"Name\":\"BinAbsEntry\",\"Value\":0}]}]}").Content.ReadAsStringAsync().Result;
+            string Quantity(string document) => Value(JObject.Parse(document)["Childs"][0]["Properties"].Single(), "Quantity");
+            var serials = Put("api/Return/GetDeliveryItemListLine/9911").Content.ReadAsStringAsync().Result;
+            Assert.Contains("Cannot pick more than 1", Take(serials, "RT9911S", "SN", "RT11-S1;RT11-S2", 1));
+            Assert.Equal("1", Quantity(Take(serials, "RT9911S", "SN", "RT11-S1", 1)));
+            var batches = Put("api/Return/GetDeliveryItemListLine/9921").Content.ReadAsStringAsync().Result;
+            Assert.Equal("2", Quantity(Take(batches, "RT9921B", "BN", "RT21-B1;RT21-B2", 2)));
         }
 
         /// A37: a returned batch quantity may not exceed what the customer holds; a quantity must be given.
