@@ -200,6 +200,28 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void A21_ALineInAnotherUnitThanTheItemsIsRequestedInItsInventoryQuantity()
+        {
+            var token = Login();
+            Stock("ITR-U1", "ITR-E", "ITR-F", 48);
+            TestDatabase.Execute(@"INSERT INTO ""OUOM"" (""UomEntry"", ""UomCode"", ""UomName"") SELECT 936002, 'box', 'box' WHERE NOT EXISTS (SELECT 1 FROM ""OUOM"" WHERE ""UomCode"" = 'box') ON CONFLICT DO NOTHING;
+                DELETE FROM ""UGP1"" WHERE ""UgpEntry"" = 990041; INSERT INTO ""UGP1"" (""UgpEntry"", ""UomEntry"", ""AltQty"", ""BaseQty"") SELECT 990041, ""UomEntry"", 1, 12 FROM ""OUOM"" WHERE ""UomCode"" = 'box';
+                UPDATE ""OITM"" SET ""UgpEntry"" = 990041 WHERE ""ItemCode"" = 'ITR-U1';");
+            using (var client = ServiceHost.Client(token))
+            {
+                var doc = Newtonsoft.Json.Linq.JObject.Parse(client.GetAsync("api/workflows/NewTransferRequest?subMenuName=TransferRequestSubMenu").Result.Content.ReadAsStringAsync().Result)["DataBinding"]["Object"].ToObject<BusinessItem>();
+                doc["WhsCode"] = "ITR-E";
+                doc = Newtonsoft.Json.JsonConvert.DeserializeObject<BusinessItem>(client.PutAsJsonAsync("api/InventoryTransferRequest/AddNewItem?itemCode=ITR-U1&uom=box", doc).Result.Content.ReadAsStringAsync().Result);
+                var line = doc.Childs[0].Properties[0];
+                line["ToWhsCode"] = "ITR-F"; line["Quantity"] = 2d; line["UoM"] = "box"; // 2 boxes of 12 pcs
+                var posted = client.PostAsJsonAsync("api/InventoryTransferRequest", doc).Result;
+                Assert.True(HttpStatusCode.Created == posted.StatusCode, posted.Content.ReadAsStringAsync().Result);
+            }
+            Assert.Equal("2 24", TestDatabase.Scalar(@"SELECT CAST(""Quantity"" AS int) || ' ' || CAST(""InvQty"" AS int) FROM ""WTQ1""
+                WHERE ""DocEntry"" = (SELECT MAX(""DocEntry"") FROM ""WTQ1"" WHERE ""ItemCode"" = 'ITR-U1') AND ""ItemCode"" = 'ITR-U1'"));
+        }
+
+        [Fact]
         public void A21_ARequestFromAManufacturingOrderTakesTheOrdersLinesWithAndWithoutTheAddOn()
         {
             Stock("MR-LEG", "MRS", "MRP", 30);
