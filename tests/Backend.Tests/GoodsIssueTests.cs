@@ -80,6 +80,16 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void A36_AFormWithNothingSelectedPostedToTheUnitRouteSendsItsFirstLineWithQuantityZero()
+        {
+            GoodsIssueStock();
+            var checkedForm = Send(HttpMethod.Post, "api/GI/WithSU/gi-test-su/true", Form(2));
+            Assert.Equal(HttpStatusCode.OK, checkedForm.StatusCode);
+            var lines = JObject.Parse(checkedForm.Content.ReadAsStringAsync().Result)["Containers"].Select(l => l["Properties"]);
+            Assert.Equal(new[] { "GI-I1|0" }, lines.Select(l => (string)l.First(p => (string)p["Name"] == "ItemCode")["Value"] + "|" + (double)l.First(p => (string)p["Name"] == "Quantity")["Value"]));
+        }
+
+        [Fact]
         public void A36_MoreThanTheBatchHoldsIsRefusedAndNothingIsIssued()
         {
             GoodsIssueStock();
