@@ -90,6 +90,31 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void A36_AnItemScannedAgainFromABinItIsAlreadyTakenFromIsAllocatedToThatBinsSubLine()
+        {
+            TestDatabase.Execute(@"DELETE FROM ""OWHS"" WHERE ""WhsCode"" = 'GI4'; DELETE FROM ""OBIN"" WHERE ""AbsEntry"" IN (9631, 9632); DELETE FROM ""OITM"" WHERE ""ItemCode"" = 'GI-P4';
+                DELETE FROM ""OITW"" WHERE ""ItemCode"" = 'GI-P4'; DELETE FROM ""OIBQ"" WHERE ""ItemCode"" = 'GI-P4';
+                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"", ""BinActivat"") VALUES ('GI4', 'Goods issue from bins', 'Y');
+                INSERT INTO ""OBIN"" (""AbsEntry"", ""BinCode"", ""WhsCode"") VALUES (9631, 'GI4-A', 'GI4'), (9632, 'GI4-B', 'GI4');
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManBtchNum"") VALUES ('GI-P4', 'Plain item in bins', 'N');
+                INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('GI-P4', 'GI4', 10);
+                INSERT INTO ""OIBQ"" (""ItemCode"", ""BinAbs"", ""WhsCode"", ""OnHandQty"") VALUES ('GI-P4', 9631, 'GI4', 5), ('GI-P4', 9632, 'GI4', 5);");
+            string doc = "{\"Header\":[" + P("WhsCode", "GI4") + "," + P("TransactionWMS", (int)CylaLia.Tools.Documents.TransactionWMS.GoodsIssue) + "],\"Childs\":[{\"Properties\":[{\"Properties\":[" +
+                P("ItemCode", "GI-P4") + "," + P("WhsCode", "GI4") + "," + P("WMSLineNum", 0) + "," + P("UoM", "Manual") + "," + P("DisplayQty", "0") + "," + P("Quantity", 0) + "," + P("OpenQuantity", 0) + "],\"SubLines\":[]}]}]}";
+            // Each item step (its bin scanned, its quantity entered) goes onto the document the previous step returned.
+            foreach (var (bin, qty) in new[] { (9631, 2d), (9632, 2d), (9632, 1d) })
+            {
+                var item = (JObject)JObject.Parse(Send(HttpMethod.Put, "api/goodsissue/Workflow/issueitem?whsCode=GI4&wmsLineNum=0&itemCode=GI-P4&binAbsFromScan=" + bin, doc).Content.ReadAsStringAsync().Result)["DataBinding"]["Object"];
+                item["Header"].First(p => (string)p["Name"] == "Quantity")["Value"] = qty;
+                var added = Send(HttpMethod.Put, "api/goodsissue/processworkflow", "{\"BusinessItems\":[" + doc + "," + item + "]}");
+                Assert.Equal(HttpStatusCode.OK, added.StatusCode);
+                doc = added.Content.ReadAsStringAsync().Result;
+            }
+            string V(JToken c, string name) => (string)c["Properties"].First(p => (string)p["Name"] == name)["Value"];
+            Assert.Equal(new[] { "9631|0|2", "9632|1|3" }, JObject.Parse(doc)["Childs"][0]["Properties"][0]["BinAllocations"].Select(b => V(b, "BinAbsEntry") + "|" + V(b, "LineId") + "|" + (double)b["Properties"].First(p => (string)p["Name"] == "Quantity")["Value"]));
+        }
+
+        [Fact]
         public void A36_MoreThanTheBatchHoldsIsRefusedAndNothingIsIssued()
         {
             GoodsIssueStock();
