@@ -227,8 +227,12 @@ namespace CylaLia.WebAPI.Controllers
             // The header ItemCode is cleared before the document is returned.
             documentPlaceholder.Header["ItemCode"] = "";
             SubBusinessItemContainer documentLine = null;
+            // The line the item step was opened for (its WMSLineNum) is taken first, else the
+            // first line with the item.
             if (documentPlaceholder.Childs != null && documentPlaceholder.Childs.Count > 0)
                 documentLine = documentPlaceholder.Childs[0].Properties.FirstOrDefault(
+                    p => p.Properties["ItemCode"].Equals(item.Header["ItemCode"], StringComparison.InvariantCultureIgnoreCase) && p.GetValue<int>("WMSLineNum") == item.Header.GetValue<int>("WMSLineNum", -1))
+                    ?? documentPlaceholder.Childs[0].Properties.FirstOrDefault(
                     p => p.Properties["ItemCode"].Equals(item.Header["ItemCode"], StringComparison.InvariantCultureIgnoreCase));
             // With no line for the item, one is added and then looked up again by item code.
             if (documentLine == null)
