@@ -32,9 +32,8 @@ namespace CylaLia.WebAPI.Controllers
             if (from.Header["Type"].ToString().Equals("None", StringComparison.InvariantCultureIgnoreCase))
             {
 
-                // Plain items merge into the first line of `to` with the same ItemCode, compared
-                // without regard to case.
-                var toline = to.Childs[0].Properties.FirstOrDefault(ln => ln["ItemCode"].Equals(from["ItemCode"], StringComparison.InvariantCultureIgnoreCase));
+                // Plain items merge into the line `itm` they are added to.
+                var toline = itm;
 
                 SubBusinessItemContainer toBinLine = null;
 
