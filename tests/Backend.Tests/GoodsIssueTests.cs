@@ -115,6 +115,24 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void A36_TheIssueItemStepOfTheSecondLineOfAnItemTakesItsQuantityOntoThatLine()
+        {
+            GoodsIssueStock();
+            string Line(int n) => "{\"Properties\":[" + P("ItemCode", "GI-I1") + "," + P("WhsCode", "GI1") + "," + P("WMSLineNum", n) + "," + P("UoM", "Manual") + "," + P("DisplayQty", "0") + "," + P("Quantity", 0) + "," + P("OpenQuantity", 0) + "],\"SubLines\":[]}";
+            string doc = "{\"Header\":[" + P("WhsCode", "GI1") + "," + P("TransactionWMS", (int)CylaLia.Tools.Documents.TransactionWMS.GoodsIssue) + "],\"Childs\":[{\"Properties\":[" + Line(0) + "," + Line(1) + "]}]}";
+            // Each line's item step, its quantity entered, goes onto the document the previous step returned.
+            foreach (var (line, qty) in new[] { (0, 2d), (1, 4d) })
+            {
+                var item = (JObject)JObject.Parse(Send(HttpMethod.Put, "api/goodsissue/Workflow/issueitem?whsCode=GI1&itemCode=GI-I1&wmsLineNum=" + line, doc).Content.ReadAsStringAsync().Result)["DataBinding"]["Object"];
+                item["Header"].First(p => (string)p["Name"] == "Quantity")["Value"] = qty;
+                doc = Send(HttpMethod.Put, "api/goodsissue/processworkflow", "{\"BusinessItems\":[" + doc + "," + item + "]}").Content.ReadAsStringAsync().Result;
+            }
+            var lines = JObject.Parse(doc)["Childs"][0]["Properties"];
+            double Sum(JToken l) => l["SubLines"].Sum(s => (double)s["Properties"].First(p => (string)p["Name"] == "Quantity")["Value"]);
+            Assert.Equal(new[] { "0|2|2", "1|4|4" }, lines.Select(l => (int)l["Properties"].First(p => (string)p["Name"] == "WMSLineNum")["Value"] + "|" + (double)l["Properties"].First(p => (string)p["Name"] == "Quantity")["Value"] + "|" + Sum(l)));
+        }
+
+        [Fact]
         public void A36_MoreThanTheBatchHoldsIsRefusedAndNothingIsIssued()
         {
             GoodsIssueStock();
