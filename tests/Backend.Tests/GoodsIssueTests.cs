@@ -80,6 +80,59 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void A36_AFormWithNothingSelectedPostedToTheUnitRouteSendsItsFirstLineWithQuantityZero()
+        {
+            GoodsIssueStock();
+            var checkedForm = Send(HttpMethod.Post, "api/GI/WithSU/gi-test-su/true", Form(2));
+            Assert.Equal(HttpStatusCode.OK, checkedForm.StatusCode);
+            var lines = JObject.Parse(checkedForm.Content.ReadAsStringAsync().Result)["Containers"].Select(l => l["Properties"]);
+            Assert.Equal(new[] { "GI-I1|0" }, lines.Select(l => (string)l.First(p => (string)p["Name"] == "ItemCode")["Value"] + "|" + (double)l.First(p => (string)p["Name"] == "Quantity")["Value"]));
+        }
+
+        [Fact]
+        public void A36_AnItemScannedAgainFromABinItIsAlreadyTakenFromIsAllocatedToThatBinsSubLine()
+        {
+            TestDatabase.Execute(@"DELETE FROM ""OWHS"" WHERE ""WhsCode"" = 'GI4'; DELETE FROM ""OBIN"" WHERE ""AbsEntry"" IN (9631, 9632); DELETE FROM ""OITM"" WHERE ""ItemCode"" = 'GI-P4';
+                DELETE FROM ""OITW"" WHERE ""ItemCode"" = 'GI-P4'; DELETE FROM ""OIBQ"" WHERE ""ItemCode"" = 'GI-P4';
+                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"", ""BinActivat"") VALUES ('GI4', 'Goods issue from bins', 'Y');
+                INSERT INTO ""OBIN"" (""AbsEntry"", ""BinCode"", ""WhsCode"") VALUES (9631, 'GI4-A', 'GI4'), (9632, 'GI4-B', 'GI4');
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManBtchNum"") VALUES ('GI-P4', 'Plain item in bins', 'N');
+                INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('GI-P4', 'GI4', 10);
+                INSERT INTO ""OIBQ"" (""ItemCode"", ""BinAbs"", ""WhsCode"", ""OnHandQty"") VALUES ('GI-P4', 9631, 'GI4', 5), ('GI-P4', 9632, 'GI4', 5);");
+            string doc = "{\"Header\":[" + P("WhsCode", "GI4") + "," + P("TransactionWMS", (int)CylaLia.Tools.Documents.TransactionWMS.GoodsIssue) + "],\"Childs\":[{\"Properties\":[{\"Properties\":[" +
+                P("ItemCode", "GI-P4") + "," + P("WhsCode", "GI4") + "," + P("WMSLineNum", 0) + "," + P("UoM", "Manual") + "," + P("DisplayQty", "0") + "," + P("Quantity", 0) + "," + P("OpenQuantity", 0) + "],\"SubLines\":[]}]}]}";
+            // Each item step (its bin scanned, its quantity entered) goes onto the document the previous step returned.
+            foreach (var (bin, qty) in new[] { (9631, 2d), (9632, 2d), (9632, 1d) })
+            {
+                var item = (JObject)JObject.Parse(Send(HttpMethod.Put, "api/goodsissue/Workflow/issueitem?whsCode=GI4&wmsLineNum=0&itemCode=GI-P4&binAbsFromScan=" + bin, doc).Content.ReadAsStringAsync().Result)["DataBinding"]["Object"];
+                item["Header"].First(p => (string)p["Name"] == "Quantity")["Value"] = qty;
+                var added = Send(HttpMethod.Put, "api/goodsissue/processworkflow", "{\"BusinessItems\":[" + doc + "," + item + "]}");
+                Assert.Equal(HttpStatusCode.OK, added.StatusCode);
+                doc = added.Content.ReadAsStringAsync().Result;
+            }
+            string V(JToken c, string name) => (string)c["Properties"].First(p => (string)p["Name"] == name)["Value"];
+            Assert.Equal(new[] { "9631|0|2", "9632|1|3" }, JObject.Parse(doc)["Childs"][0]["Properties"][0]["BinAllocations"].Select(b => V(b, "BinAbsEntry") + "|" + V(b, "LineId") + "|" + (double)b["Properties"].First(p => (string)p["Name"] == "Quantity")["Value"]));
+        }
+
+        [Fact]
+        public void A36_TheIssueItemStepOfTheSecondLineOfAnItemTakesItsQuantityOntoThatLine()
+        {
+            GoodsIssueStock();
+            string Line(int n) => "{\"Properties\":[" + P("ItemCode", "GI-I1") + "," + P("WhsCode", "GI1") + "," + P("WMSLineNum", n) + "," + P("UoM", "Manual") + "," + P("DisplayQty", "0") + "," + P("Quantity", 0) + "," + P("OpenQuantity", 0) + "],\"SubLines\":[]}";
+            string doc = "{\"Header\":[" + P("WhsCode", "GI1") + "," + P("TransactionWMS", (int)CylaLia.Tools.Documents.TransactionWMS.GoodsIssue) + "],\"Childs\":[{\"Properties\":[" + Line(0) + "," + Line(1) + "]}]}";
+            // Each line's item step, its quantity entered, goes onto the document the previous step returned.
+            foreach (var (line, qty) in new[] { (0, 2d), (1, 4d) })
+            {
+                var item = (JObject)JObject.Parse(Send(HttpMethod.Put, "api/goodsissue/Workflow/issueitem?whsCode=GI1&itemCode=GI-I1&wmsLineNum=" + line, doc).Content.ReadAsStringAsync().Result)["DataBinding"]["Object"];
+                item["Header"].First(p => (string)p["Name"] == "Quantity")["Value"] = qty;
+                doc = Send(HttpMethod.Put, "api/goodsissue/processworkflow", "{\"BusinessItems\":[" + doc + "," + item + "]}").Content.ReadAsStringAsync().Result;
+            }
+            var lines = JObject.Parse(doc)["Childs"][0]["Properties"];
+            double Sum(JToken l) => l["SubLines"].Sum(s => (double)s["Properties"].First(p => (string)p["Name"] == "Quantity")["Value"]);
+            Assert.Equal(new[] { "0|2|2", "1|4|4" }, lines.Select(l => (int)l["Properties"].First(p => (string)p["Name"] == "WMSLineNum")["Value"] + "|" + (double)l["Properties"].First(p => (string)p["Name"] == "Quantity")["Value"] + "|" + Sum(l)));
+        }
+
+        [Fact]
         public void A36_MoreThanTheBatchHoldsIsRefusedAndNothingIsIssued()
         {
             GoodsIssueStock();
@@ -126,6 +179,34 @@ namespace Backend.Tests
             Assert.Equal("GI-PO-C1|2.000000|9701|0|202|GI1", TestDatabase.Scalar(@"SELECT string_agg(""ItemCode"" || '|' || ""Quantity"" || '|' || ""BaseEntry"" || '|' || ""BaseLine"" || '|' || ""BaseType"" || '|' || ""WhsCode"", ',') FROM ""IGE1"" WHERE ""BaseEntry"" = 9701"));
             // The ERP counts the issue into the component line's issued quantity (1 before).
             Assert.Equal(3m, TestDatabase.Scalar(@"SELECT ""IssuedQty"" FROM ""WOR1"" WHERE ""DocEntry"" = 9701 AND ""LineNum"" = 0"));
+        }
+
+        /// A47 with over-issue blocked: a second pick of a component that takes its line beyond the open quantity is refused.
+        [Fact]
+        public void A47_ASecondPickBeyondTheComponentsOpenQuantityIsRefusedWhenOverIssueIsBlocked()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('GI1', 'Goods issue') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('GI-OV-P', 'Product'), ('GI-OV-C', 'Component') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('GI-OV-C', 'GI1', 10);
+                INSERT INTO ""OWOR"" (""DocEntry"", ""DocNum"", ""ItemCode"", ""PlannedQty"", ""Status"", ""Warehouse"") VALUES (9761, 9761, 'GI-OV-P', 2, 'R', 'GI1');
+                INSERT INTO ""WOR1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""PlannedQty"", ""IssuedQty"", ""IssueType"", ""wareHouse"") VALUES (9761, 0, 'GI-OV-C', 4, 1, 'M', 'GI1');
+                INSERT INTO ""@CT_WMS_OCCT"" (""Code"", ""Name"", ""U_Value"") VALUES ('SAPProductionIssueBlockIssueMoreThanOnOrder', 'A47', 'Y') ON CONFLICT (""Code"") DO UPDATE SET ""U_Value"" = 'Y';");
+            try
+            {
+                string Scan(string code) => "{\"BusinessItem\":{\"Header\":[" + P("TransactionWMS", (int)CylaLia.Tools.Documents.TransactionWMS.ProductionIssue) + "]},\"ScannerData\":{\"RawData\":\"" + code + "\"}}";
+                // The component's issue-item step (3 open), two of it entered, put on the order's line.
+                HttpResponseMessage Pick(string order)
+                {
+                    var pick = (JObject)JObject.Parse(Send(HttpMethod.Put, "api/productionorders/Workflow/issueitem?itemCode=GI-OV-C&whsCode=GI1&openQty=3&baseDocEntry=9761&lineId=0&wmsLineNum=0",
+                        order).Content.ReadAsStringAsync().Result)["DataBinding"]["Object"];
+                    pick["Header"].First(p => (string)p["Name"] == "Quantity")["Value"] = 2;
+                    return Send(HttpMethod.Put, "api/productionorders/processworkflow", "{\"BusinessItems\":[" + order + "," + pick + "]}");
+                }
+                var picked = Pick(Send(HttpMethod.Put, "api/productionorders/issue/scanpo", Scan("9761")).Content.ReadAsStringAsync().Result);
+                Assert.True(picked.StatusCode == HttpStatusCode.OK, picked.Content.ReadAsStringAsync().Result);
+                Assert.Contains("Cannot pick more than 3", Pick(picked.Content.ReadAsStringAsync().Result).Content.ReadAsStringAsync().Result);
+            }
+            finally { TestDatabase.Execute(@"DELETE FROM ""@CT_WMS_OCCT"" WHERE ""Code"" = 'SAPProductionIssueBlockIssueMoreThanOnOrder'"); }
         }
 
         [Fact]

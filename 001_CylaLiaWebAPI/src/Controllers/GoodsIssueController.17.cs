@@ -32,9 +32,8 @@ namespace CylaLia.WebAPI.Controllers
             if (from.Header["Type"].ToString().Equals("None", StringComparison.InvariantCultureIgnoreCase))
             {
 
-                // Plain items merge into the first line of `to` with the same ItemCode, compared
-                // without regard to case.
-                var toline = to.Childs[0].Properties.FirstOrDefault(ln => ln["ItemCode"].Equals(from["ItemCode"], StringComparison.InvariantCultureIgnoreCase));
+                // Plain items merge into the line `itm` they are added to.
+                var toline = itm;
 
                 SubBusinessItemContainer toBinLine = null;
 
@@ -62,10 +61,11 @@ namespace CylaLia.WebAPI.Controllers
                 else
                 {
                     BusinessItemTools.ModifyExistingSubLineQuantity(toBinLine, qty, false, 1, 0);
+                    newLineId = toBinLine["LineId"];
                 }
 
 
-                // When an existing sub line was merged, newLineId is still 0 here.
+                // When an existing sub line was merged, newLineId holds that sub line's LineId here.
                 if (fromBinEnabled && binAbsEntry > 0)
                 {
                     BusinessItemTools.ModifyLineBinAllocations(toline, qty, binAbsEntry, newLineId, 0, null, null);

@@ -104,7 +104,7 @@ namespace CylaLia.WebAPI.Controllers
                 }
             }
             else
-                subPickLine = parameters.Childs[0].Properties.FirstOrDefault(p => p.Properties.GetValue<string>("DistNumber").Equals(itmCode, StringComparison.InvariantCultureIgnoreCase));
+                subPickLine = parameters.Childs[0].Properties.FirstOrDefault(p => p.Properties.GetValue<string>("DistNumber").Equals(BinItem.Header.GetValue<string>("DistNumber"), StringComparison.InvariantCultureIgnoreCase));
 
             // This branch runs only for batch scans that need serialization data which has not
             // been chosen yet. It returns the serialization workflow, and no quantity is booked on
@@ -151,7 +151,7 @@ namespace CylaLia.WebAPI.Controllers
                     var targetQty = subPickLine.GetValue<double>("OpenQuantity") - subPickLine.GetValue<double>("Quantity");
                     // The comparison is done in decimal so that double rounding does not reject an
                     // exact remaining amount.
-                    if ((decimal)fQty > (decimal)targetQty)
+                    if ((decimal)(bittype.Equals("SN") ? distNumbersList.Count : fQty) > (decimal)targetQty)
                         throw new Exception(string.Format(Translator.Translate("Cannot pick more than {0}"), targetQty));
                 }
 
@@ -281,10 +281,9 @@ namespace CylaLia.WebAPI.Controllers
                 }
                 #region update pick line
                 {
-                    // For serial scans, the line grows by the number of serials scanned, because
-                    // fQty is fixed at 1. For other scans, it grows by the entered quantity once,
-                    // not once per number.
-                    subPickLine.Properties["Quantity"] += bittype.Equals("SN") ? distNumbersList.Count : fQty;
+                    // The line grows by the quantity for each number; fQty is fixed at 1 for
+                    // serial scans, so they add the number of serials scanned.
+                    subPickLine.Properties["Quantity"] += distNumbersList.Count * fQty;
 
                     BusinessItemTools.CopyDimensions(subPickLine, BinItem.Header.Where(pr => pr.Name.StartsWith("OcrCode")));
                     // HelperQty recomputes the line's quantity properties from the new total. It
