@@ -76,10 +76,10 @@ namespace CylaLia.WebAPI.Tools.Extensions
         public static double GetQtyPerPackadeForItem(this WMSConnection conn, string itemCode) =>
             conn.ExecuteScalar<double>("SELECT \"SalPackUn\" FROM \"OITM\" WHERE \"ItemCode\" = @p0", Args(itemCode));
 
-        /// The item's master data; UoM (inventory unit), RealSalesUoM, SerializationEnabled (the serialization add-on's flag) and ManageType (B batch, S serial, N none) as the lines name them.
+        /// The item's master data; UoM (its inventory unit's code, '' for an item in no unit group, as the lines name it), RealSalesUoM, SerializationEnabled (the serialization add-on's flag) and ManageType (B batch, S serial, N none) as the lines name them.
         public static SimpleBusinessItem GetItemDetails(this WMSConnection conn, string itemCode) =>
-            conn.ExecuteMultiFieldQuery("SELECT \"ItemCode\", \"ItemName\", \"CodeBars\", \"InvntryUom\", \"InvntryUom\" AS \"UoM\", \"SalUnitMsr\" AS \"RealSalesUoM\", \"UgpEntry\", \"ManBtchNum\", \"ManSerNum\", \"InvntItem\", "
-            + "COALESCE(\"U_CTSRSerialization\", 'N') AS \"SerializationEnabled\", CASE WHEN \"ManBtchNum\" = 'Y' THEN 'B' WHEN \"ManSerNum\" = 'Y' THEN 'S' ELSE 'N' END AS \"ManageType\" FROM \"OITM\" WHERE \"ItemCode\" = @p0", Args(itemCode));
+            conn.ExecuteMultiFieldQuery("SELECT \"ItemCode\", \"ItemName\", \"CodeBars\", \"InvntryUom\", CASE WHEN iuom.\"UomEntry\" != -1 THEN iuom.\"UomCode\" ELSE '' END AS \"UoM\", \"SalUnitMsr\" AS \"RealSalesUoM\", \"UgpEntry\", \"ManBtchNum\", \"ManSerNum\", \"InvntItem\", "
+            + "COALESCE(\"U_CTSRSerialization\", 'N') AS \"SerializationEnabled\", CASE WHEN \"ManBtchNum\" = 'Y' THEN 'B' WHEN \"ManSerNum\" = 'Y' THEN 'S' ELSE 'N' END AS \"ManageType\" FROM \"OITM\" LEFT JOIN \"OUOM\" iuom ON iuom.\"UomEntry\" = \"IUoMEntry\" WHERE \"ItemCode\" = @p0", Args(itemCode));
 
         /// The minimum stock level of the item and whether it is kept by warehouse / blocks going below it (MinLevel, ByWh, BlockZeroQ).
         public static SimpleBusinessItem GetMinimumStockAttributes(this WMSConnection conn, string itemCode) =>
