@@ -78,13 +78,13 @@ namespace Backend.Tests
             }
         }
 
-        /// A22 with the serialization add-on: a scanned serial of a batch serialization record (an item without an inventory
-        /// unit) goes on the transfer as one of the record's batch.
+        /// A22 with the serialization add-on: a scanned serial of a batch serialization record (an item with an inventory
+        /// unit, pcs) goes on the transfer as one of the record's batch.
         [Fact]
         public void A22_AScannedBatchSerializedUnitGoesOnTheTransferAsItsBatch()
         {
             InventoryTransferTests.Stock("ITZ-I", "ITZ-A", "ITZ-B", 1);
-            TestDatabase.Execute(@"UPDATE ""OITM"" SET ""ManBtchNum"" = 'Y', ""InvntryUom"" = NULL WHERE ""ItemCode"" = 'ITZ-I';
+            TestDatabase.Execute(@"UPDATE ""OITM"" SET ""ManBtchNum"" = 'Y' WHERE ""ItemCode"" = 'ITZ-I';
                 INSERT INTO ""OBTN"" (""AbsEntry"", ""ItemCode"", ""SysNumber"", ""DistNumber"") VALUES (990229, 'ITZ-I', 1, 'ITZ-B1');
                 INSERT INTO ""OBTQ"" (""ItemCode"", ""SysNumber"", ""WhsCode"", ""MdAbsEntry"", ""Quantity"") VALUES ('ITZ-I', 1, 'ITZ-A', 990229, 1);
                 INSERT INTO ""@CT_SR_OSMD"" (""Code"", ""U_ItemCode"", ""U_DistNumber"", ""U_WhsCode"", ""U_LStatus"") VALUES ('ITZ-S1', 'ITZ-I', 'ITZ-B1', 'ITZ-A', 5);");
