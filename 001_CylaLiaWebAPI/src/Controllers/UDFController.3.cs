@@ -132,9 +132,9 @@ namespace CylaLia.WebAPI.Controllers
             if (wmsLineNum != -1)
                 line = HelperUDF.Manager.GetLineFromParent(Request, parent, conn, wmsLineNum, child["ItemCode"], child["WhsCode"], Session);
 
-            // The lookup may return null, so in that case the parent's custom fields fill the
+            // For line -1, or when the lookup returns null, the parent's custom fields fill the
             // query.
-            BusinessProperties userFields = line == null ? parent.UserFields : line.UserFields;
+            BusinessProperties userFields = (wmsLineNum == -1 || line == null) ? parent.UserFields : line.UserFields;
             string query = CustomConfigurationManager.GetReader(conn).ReadValue(UDFConfigReader.Manager.GetConfigUDFTypeSQL(transactionType, name));
             int count = 0;
             // The configured query text is filled from the parent, line and custom field values
