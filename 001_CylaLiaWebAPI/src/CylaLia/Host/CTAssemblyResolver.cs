@@ -16,8 +16,9 @@ namespace CylaLia.Host
             ICollection<Assembly> originalAssemblies = base.GetAssemblies();
             var returnedAssemblyList = new List<Assembly>(originalAssemblies);
             string assemblyLocation = System.IO.Path.GetDirectoryName(Assembly.GetEntryAssembly().GetModules()[0].FullyQualifiedName);
-            // Directory.GetFiles throws here, outside the try, if the Plugins folder is missing,
-            // so startup resolution fails rather than logging.
+            // Without a Plugins folder only the original assemblies are returned.
+            if (!System.IO.Directory.Exists(System.IO.Path.Combine(assemblyLocation, "Plugins")))
+                return returnedAssemblyList;
             string[] files = System.IO.Directory.GetFiles(System.IO.Path.Combine(assemblyLocation, "Plugins"), "CylaLia.WebAPI.dll");
 
             // A failing load is only logged; assemblies added before the failure stay in the
