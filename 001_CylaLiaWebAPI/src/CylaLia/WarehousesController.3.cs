@@ -79,9 +79,8 @@ namespace CylaLia
             if (!allowFIFO)
                 query = ModifyQueryToNonBlockNegativeInventory(query);
             int originalRecordCount = 0, effectiveRecordCount = 0;
-            // Pages are fetched until one yields at least one bin after filtering, or the page
-            // index reaches effectiveRecordCount; the page sent in the pagination header is the
-            // one that finally produced results.
+            // Pages are fetched until one yields at least one bin after filtering, or no further
+            // page remains; the page sent in the pagination header is the last one fetched.
             do
             {
                 items = conn.ExecuteList(query, ref originalRecordCount, ref effectiveRecordCount, page * pageSize, pageSize);
@@ -141,6 +140,7 @@ namespace CylaLia
                     // In PickAndPack, quantities already stored in the database for a line are
                     // taken off its allocation, so stock already committed is not subtracted a
                     // second time.
+                    var dbQtyDeduction = new Dictionary<object, double>();
                     if (businessItem.WorkflowID.Equals("PickAndPack", StringComparison.InvariantCultureIgnoreCase))
                     {
                         var parentSerials = businessItem.Childs[0].Properties
@@ -155,7 +155,7 @@ namespace CylaLia
                             var line = childBinAllocations.FirstOrDefault(prp => prp.Properties["LineId"] == subLine["LineId"]);
                             if (line != null)
                             {
-                                line["Quantity"] -= subLine.Properties.Exists(x => x.Name.EqualsICIC("DbQty")) ? subLine["DbQty"] : 0;
+                                dbQtyDeduction[line] = (dbQtyDeduction.ContainsKey(line) ? dbQtyDeduction[line] : 0) + (subLine.Properties.Exists(x => x.Name.EqualsICIC("DbQty")) ? (double)subLine["DbQty"] : 0);
                             }
                         }
                     }
@@ -178,7 +178,7 @@ namespace CylaLia
                         // document quantity, scaled to inventory units when the sales UoM from the
                         // base document is in use.
                         if (type != TransactionWMS.Inventory)
-                            quantity = onBin.Sum(gsbi => (double)gsbi["Quantity"]) * (salesUoMFromBaseDocument ? numPerMsr : 1.0);
+                            quantity = onBin.Sum(gsbi => (double)gsbi["Quantity"] - (dbQtyDeduction.ContainsKey(gsbi) ? dbQtyDeduction[gsbi] : 0)) * (salesUoMFromBaseDocument ? numPerMsr : 1.0);
                         else
                             quantity = onBin.Sum(gsbi => (double)gsbi["QuantityBaseUnits"]);
 
@@ -225,7 +225,7 @@ namespace CylaLia
 
                 }
             }
-            while (items.Count == 0 && page++ < effectiveRecordCount);
+            while (items.Count == 0 && page + 1 < effectiveRecordCount && ++page > 0);
 
             //need to load available quantity only on UoM, if SalesUoMFromBaseDocument enabled
             var availableItemCodesForUoM = ListFieldsNameToChangeQty(items);
