@@ -29,7 +29,7 @@ namespace CylaLia
 
 		[HttpPut]
 		[Route("api/Warehouses/Scanner/BinCode")]
-		[SupportedScanningSegments(new string[] { "BinOrWns" })]
+		[SupportedScanningSegments(new string[] { "BinOrWhs" })]
 		public HttpResponseMessage ScannerBinCode(ScannerPlaceholder scannerData)
 		{
 			HttpResponseMessage response = new HttpResponseMessage(HttpStatusCode.OK);
