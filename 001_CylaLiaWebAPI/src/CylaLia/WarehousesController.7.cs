@@ -173,9 +173,8 @@ namespace CylaLia
                 TransactionWMS transactionType = bi["TransactionWMS"];
 
                 int binAbsEntry = bi["BinAbsEntry"];
-                // An item that fails the stock query is still looked up below; the error message
-                // set here is never sent, because this branch always returns the workflow
-                // response.
+                // An item that fails the stock query is not looked up below; the error message
+                // set here is sent instead of the workflow response.
                 var valid = CustomQueryManager.Manager.ValidScannerValue(itemCode, connection, Request, transactionType, QueryTypeEnum.ItemOnHand, bi, null, null, null, false);
                 if (!valid)
                 {
@@ -193,6 +192,13 @@ namespace CylaLia
                     }
                 }
 
+
+                if (error)
+                {
+                    _responseMessage.Content = new StringContent(errorMessage);
+                    _responseMessage.StatusCode = HttpStatusCode.InternalServerError;
+                    return _responseMessage;
+                }
 
                 // The workflow gets the bin entry from the header as text; a NoContent reply means
                 // it had nothing to show, so the item is returned with Filter set to the scanned
