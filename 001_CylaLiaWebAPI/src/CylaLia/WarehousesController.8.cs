@@ -57,8 +57,9 @@ namespace CylaLia
 
 
                     // Dates are cleared on the zeroed rows so they no longer carry batch data.
-                    for (var i = 1; i < nbr; i++)
+                    for (var i = 0; i < nbr; i++)
                     {
+                        if (ReferenceEquals(gsbis[i], notEmptySBI)) continue;
                         gsbis[i].Properties["Quantity"] = 0;
                         gsbis[i].Properties["QuantityBaseUnits"] = 0;
                         gsbis[i].Properties["AdmissionDate"] = null;
@@ -96,7 +97,7 @@ namespace CylaLia
                 {
                     // Lines without any positive allocated quantity get no per-bin copies.
                     if (!subLine.BinAllocations.Any(n => n.GetValue<double>("Quantity", 0) > 0)) continue;
-                    foreach (var prp in value.Properties.OfType<SimpleBusinessItem>().Where(prp => prp.Properties["LineId"] == subLine["LineId"]))
+                    foreach (var prp in value.Properties.OfType<SimpleBusinessItem>().Where(prp => prp.Properties["LineId"] == subLine["LineId"]).ToList())
                     {
                         // A missing factor counts as 1, so quantities stay in the allocation's own
                         // unit.
@@ -119,9 +120,9 @@ namespace CylaLia
                             }
 
                             value.Childs.Add(new_subLine);
-                            if (value.Type.EqualsICIC("AltUom"))
-                                ((List<SubBusinessObject>)value.Properties).Add(prp);
                         }
+                        if (value.Type.EqualsICIC("AltUom") && prp.BinAllocations.Any())
+                            ((List<SubBusinessObject>)value.Properties).Add(prp);
                     }
 
                     if(value.Type.EqualsICIC("AltUom"))
@@ -151,7 +152,7 @@ namespace CylaLia
                     .Select(f => (int)(f.Properties["AbsEntry"]));
                 var bins = value.BinAllocations.Where(pr => allLineIds.Contains((int)pr.Properties["LineId"])).GroupBy(k => (int)k["AbsEntry"]);
 
-                foreach (SimpleBusinessItem sbi in value.Childs)
+                foreach (SimpleBusinessItem sbi in new[] { value.Childs[i] })
                 {
                     if (!allbinAbs.Contains((int)sbi.Header["AbsEntry"])) continue;
 
