@@ -112,7 +112,7 @@ namespace CylaLia
                 "QuantityInOrder",
                 "TransactionQty"
             };
-            foreach (var i in sbi.SubBusinessItems[subbusdef].Items.Where(item => allbinAbs.Contains((int)item.Header["AbsEntry"])))
+            foreach (var i in sbi.SubBusinessItems[subbusdef].Items.Where(item => bins.Any(b => b.Key == (int)item.Header["AbsEntry"])))
             {
                 var binabs = (int)i.Header["AbsEntry"];
                 var binGroup = bins.First(b => b.Key == binabs);
