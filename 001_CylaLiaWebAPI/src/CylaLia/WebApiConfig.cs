@@ -52,11 +52,9 @@ namespace CylaLia
                     controller = "Barcode",
                     action = "GetBarcode"
                 });
-            // The literal text in this template, including its spacing, must match the request
-            // path exactly for this route to apply.
             config.Routes.MapHttpRoute(
                 name: "ServiceLayer",
-                routeTemplate: "api/ServiceLayer/ {Options}",
+                routeTemplate: "api/ServiceLayer/{Options}",
                 defaults: new
                 {
                     controller = "ServiceLayer",
@@ -144,7 +142,8 @@ namespace CylaLia
                  {
                      controller = "ProductionOrderPackages",
                      action = "GetProductionOrderPackages"
-                 });
+                 },
+                 constraints: new { options = @"^(?!Validation$).*$" });
             config.Routes.MapHttpRoute(
               name: "DocumentLog",
                routeTemplate: "api/DocumentLog/{Source}/{Entry}",
