@@ -26,7 +26,7 @@ namespace CylaLia.WebAPI.Model.Helper
                 if (udf.Value == 0)
                     iscorrect = false;
             }
-            else if (string.IsNullOrEmpty(udf.Value.ToString()))
+            else if (udf.Value == null || string.IsNullOrEmpty(udf.Value.ToString()))
             {
                 iscorrect = false;
             }
