@@ -183,6 +183,7 @@ namespace CylaLia.WebAPI.Model.Printer
         {
             if (StatusConnect)
             {
+                string printerName = PrinterName;
                 return Task.Run(() =>
                 {
                     try
@@ -190,7 +191,7 @@ namespace CylaLia.WebAPI.Model.Printer
                         // Exceptions are logged and not rethrown, so the returned task never
                         // faults.
                         if (!string.IsNullOrEmpty(Template) && Template != "None") lista.Add(new DictionaryKeyValue { ParameterKey = "Template", ParameterType = "String", ParameterValue = Template });
-                        _printingClient.InsertARequest(UserPrinter.CompanyName, PrinterName, DocumentType, Requester, UserPrinter.EmployeeId, UserPrinter.UserId, documentType, docKey, subDocKey, cardCode, distNumber, header, itemCode, quantity, UoM, weight, "", "C", lista);
+                        _printingClient.InsertARequest(UserPrinter.CompanyName, printerName, DocumentType, Requester, UserPrinter.EmployeeId, UserPrinter.UserId, documentType, docKey, subDocKey, cardCode, distNumber, header, itemCode, quantity, UoM, weight, "", "C", lista);
                     }
                     catch (Exception e)
                     {
@@ -286,7 +287,7 @@ namespace CylaLia.WebAPI.Model.Printer
 
                                 foreach(var item in ConfirmActivity_Param)
                                 {
-                                    File.AppendAllText(@"C:\test.txt", item.ParameterValue + " - " + item.ParameterKey);
+                                    _log.Trace(item.ParameterValue + " - " + item.ParameterKey);
                                 }
 
                                 // One print request is made per returned row. The tasks run in
