@@ -28,8 +28,7 @@ namespace CylaLia.WebAPI.Model
         {
             get
             {
-                PropertyInfo prop = this.FirstOrDefault(p => p.Name.Equals("ItemCode", StringComparison.InvariantCultureIgnoreCase));
-                return prop != null && prop.Value != null ? prop.Value.ToString() : null;
+                return base[key];
             }
             set
             {
