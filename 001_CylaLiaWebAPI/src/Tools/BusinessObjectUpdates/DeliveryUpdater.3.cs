@@ -81,19 +81,19 @@ namespace CylaLia.WebAPI.Tools.BusinessObjectUpdates
 				if (suBIParentLine.Properties.Exists(x => x.Name.EqualsICIC("SelectedQty")))
 				{
 					suBIParentLine["SelectedQty"] += quantityM2;
-					suBIParentLine["Quantity"] = suactionLine.MaxQuantityBaseUnit;
+					suBIParentLine["Quantity"] = maxQuantityM2;
 					var su = suBIParentLine.SubLines.FirstOrDefault();
 					su["SelectedQty"] += quantityM2;
-					su["Quantity"] = suactionLine.MaxQuantityBaseUnit;
+					su["Quantity"] = maxQuantityM2;
 					su["BinAbsEntry"] = suactionLine.BinAbs;
 				}
 				else
 				{
 					suBIParentLine["SelectedQty"] = quantityM2;
-					suBIParentLine["Quantity"] = suactionLine.MaxQuantityBaseUnit;
+					suBIParentLine["Quantity"] = maxQuantityM2;
 					var su = suBIParentLine.SubLines.FirstOrDefault();
 					su["SelectedQty"] = quantityM2;
-					su["Quantity"] = suactionLine.MaxQuantityBaseUnit;
+					su["Quantity"] = maxQuantityM2;
 					su["BinAbsEntry"] = suactionLine.BinAbs;
 				}
 				// Links the SU line to the delivery line so the pick can be matched back to it
