@@ -98,8 +98,8 @@ namespace CylaLia.WebAPI.Tools.BusinessObjectUpdates
                 {
                     // Storage-unit actions are matched to delivery lines by position: the counter
                     // must equal some line's WMSLineNum, otherwise the whole update stops with
-                    // CannotUpdateObjectException. The counter only advances for actions that
-                    // reach the end of the loop body.
+                    // CannotUpdateObjectException. The counter advances for every action that
+                    // has a bin.
                     var lineParent = businessObject.Lines.LastOrDefault(x => x["WMSLineNum"] == lineCounter);
                     if (lineParent == null)
                         throw new CannotUpdateObjectException("Internal assignement Error, skipping ");
@@ -141,6 +141,7 @@ namespace CylaLia.WebAPI.Tools.BusinessObjectUpdates
                                     subline["BinAbsEntry"] = item.Find(x => x.GetValue<int>("LineId") == subline.GetValue<int>("LineId"))["BinAbs"].ToString() == suactionLine.BinAbs ? suactionLine.BinAbs : item.Find(x => x.GetValue<int>("LineId") == subline.GetValue<int>("LineId"))["BinAbs"];
 
                                 });
+                                lineCounter++;
                                 continue;
                             }
                         }
