@@ -226,7 +226,8 @@ namespace CylaLia.WebAPI.Tools.BusinessObjectUpdates
                                 secLine.AddUserMember("RelQtty", 0.00, BoDataInterfaceType.dit_Quantity);
                                 secLine.AddUserMember("Pkl2LinNum", -1, BoDataInterfaceType.dit_Numeric);
 
-                                businessItem.SubBusinessItemContainerCollection["INVENTORYTRANSFERROWS"].Insert(businessItem.SubBusinessItemContainerCollection["INVENTORYTRANSFERROWS"].IndexOf(Line), secLine);
+                                businessItem.SubBusinessItemContainerCollection["INVENTORYTRANSFERROWS"].Insert(businessItem.SubBusinessItemContainerCollection["INVENTORYTRANSFERROWS"].IndexOf(lineParent) + 1, secLine);
+                                lineParent = secLine;
                             }
                             //push the correct record to SAP without pick entry
                             businessItem.SubBusinessItemContainerCollection["INVENTORYTRANSFERROWS"].Insert(businessItem.SubBusinessItemContainerCollection["INVENTORYTRANSFERROWS"].IndexOf(lineParent) + 1, Line);
