@@ -32,7 +32,7 @@ namespace CylaLia.WebAPI.Tools.BusinessObjectUpdates
                     .FirstOrDefault(CylaLia.WMS.API.Tools.SUActionTools.FindLineInParent(suactionLine));
 
             SubBusinessItemContainer lineToUpdate = ((BusinessItem)licensePlate).Childs[0].Properties.Where(k =>
-                k["WMSLineNum"] == lineParent["WMSLineNum"]
+                lineParent != null && k["WMSLineNum"] == lineParent["WMSLineNum"]
             ).FirstOrDefault();
 
             // A batch number takes precedence; a serial is used only when the batch is null or
@@ -123,7 +123,7 @@ namespace CylaLia.WebAPI.Tools.BusinessObjectUpdates
                 batchSerial["BinAbsEntry"] = suactionLine.BinAbs;
                 batchSerial["Pkl2LinNum"] = subLineParent != null && subLineParent.Properties.Exists(k => k.Name.EqualsICIC("Pkl2LinNum")) ? subLineParent["Pkl2LinNum"] : (-1);
                 if (isThereSubLineParent)
-                    batchSerial["DisplayQty"] = string.Format("{0}/{1}", batchSerial["Quantity"], batchSerial["RelQtty"].ToString(FormattingSapSettings.Manager.QtyNumberFormatInfo));
+                    batchSerial["DisplayQty"] = string.Format("{0}/{1}", batchSerial["Quantity"], GetTotal(serialOrBatchAcknowledgment, subLineParent).ToString(FormattingSapSettings.Manager.QtyNumberFormatInfo));
                 else
                     batchSerial["DisplayQty"] = string.Format("{0}", batchSerial["Quantity"]);
                 batchSerial["Location"] = manageWMSbyBinLocation ? conn.BinCode(batchSerial.GetValue<int>("BinAbsEntry")) : lineToUpdate["WhsCode"];
