@@ -137,7 +137,7 @@ namespace CylaLia.WebAPI.Tools
                     if (selectedOption.Equals("2") &&
                         bi.Header.Exists(k =>k.Name.EqualsICIC("EnableArea")) && (bool)bi["EnableArea"])
                         controlPlate["Parent"] =
-                            bi.GetValue<string>("EnableAreaCode", null).Trim();
+                            bi.GetValue<string>("EnableAreaCode", null)?.Trim();
                     // A parent unit takes precedence: its warehouse and bin overwrite the defaults
                     // chosen above.
                     if (controlPlate.Header.Exists(k => k.Name.EqualsICIC("Parent")) 
@@ -228,9 +228,10 @@ namespace CylaLia.WebAPI.Tools
                     controlBusinessItem["ShowBinSelection"] =binEnabled;
                     controlBusinessItem["CardCode"] = bi["CardCode"];
                     controlBusinessItem["SUCount"] = 0;
-                    // Overwrites the BinAbsEntry resolved from DefaultBinCode a few lines above,
-                    // so the wizard always starts at 0.
-                    controlBusinessItem["BinAbsEntry"] = 0;
+                    // Without a BinAbsEntry resolved from DefaultBinCode a few lines above,
+                    // the wizard starts at 0.
+                    if (!controlBusinessItem.Header.Exists(prp => prp.Name.Equals("BinAbsEntry")))
+                        controlBusinessItem["BinAbsEntry"] = 0;
                     controlBusinessItem["DocumentLastBatch"] = bi["DocumentLastBatch"];
                     controlBusinessItem["AllowAddNewItem"] = true;
                     controlBusinessItem["EnableAddItem"] = bi["EnableAddItem"];
