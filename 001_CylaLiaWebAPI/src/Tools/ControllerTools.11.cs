@@ -42,7 +42,7 @@ namespace CylaLia.WebAPI.Tools
 
                     // With SU picking and no parent line, the earlier selection is matched by
                     // position; otherwise it is matched by its WMSLineNum.
-                    var item = (transactionWMS == TransactionWMS.SUPicking && parentWMSLineNum == -1) ? (itemPlateSource?.Childs[0].Properties.ElementAtOrDefault(LinNum).GetValue<double>("SelectedQty") ?? 0) : (itemPlateSource?.Childs[0].Properties.FirstOrDefault(p => p.GetValue<int>("WMSLineNum") == LinNum).GetValue<double>("SelectedQty") ?? 0);
+                    var item = (transactionWMS == TransactionWMS.SUPicking && parentWMSLineNum == -1) ? (itemPlateSource?.Childs[0].Properties.ElementAtOrDefault(LinNum)?.GetValue<double>("SelectedQty") ?? 0) : (itemPlateSource?.Childs[0].Properties.FirstOrDefault(p => p.GetValue<int>("WMSLineNum") == LinNum)?.GetValue<double>("SelectedQty") ?? 0);
 
                     // The earlier selection is subtracted from the bin quantity, so a bin of 10
                     // with 4 already selected shows 6 as free.
