@@ -393,9 +393,8 @@ namespace CylaLia.WebAPI.Tools
                 SUToDocTransfer(parameters);
             }
             /// <summary>
-            /// The target type string is "Invoice", not "SalesInvoice". SUToDocTransfer has no
-            /// "SalesOrder" to "Invoice" branch; its SalesOrder case moves to the first outbound
-            /// delivery.
+            /// The target type string is "Invoice", not "SalesInvoice". For this target,
+            /// SUToDocTransfer's SalesOrder case moves to the first linked invoice.
             /// </summary>
             public static void SalesOrderToSalesInvoiuceForSU(BusinessItem _Document)
             {
@@ -557,13 +556,26 @@ namespace CylaLia.WebAPI.Tools
                     {
                         #region SO
                         case "SalesOrder":
-                            // Sales orders move the SU to the first outbound delivery whatever the
-                            // target type says.
-                            if (Document.OutDeliveryIterator != null)
+                            // Sales orders move the SU to the first invoice when the target is
+                            // "Invoice", and to the first outbound delivery otherwise.
+                            switch (parameters.TargetDocumentType)
                             {
-                                Document.OutDeliveryIterator.MoveToFirst();
-                                SUManager.SUDocumentTransfer3(Document.Header.GetValue<string>("SUCode"), Document.DocEntry, -1,
-                                 parameters.suCode, parameters.suCode, Document.OutDeliveryIterator.DocEntry, manager);
+                                case "Invoice":
+                                    if (Document.InvoiceIterator != null)
+                                    {
+                                        Document.InvoiceIterator.MoveToFirst();
+                                        SUManager.SUDocumentTransfer3(Document.Header.GetValue<string>("SUCode"), Document.DocEntry, -1,
+                                         parameters.suCode, parameters.suCode, Document.InvoiceIterator.DocEntry, manager);
+                                    }
+                                    break;
+                                default:
+                                    if (Document.OutDeliveryIterator != null)
+                                    {
+                                        Document.OutDeliveryIterator.MoveToFirst();
+                                        SUManager.SUDocumentTransfer3(Document.Header.GetValue<string>("SUCode"), Document.DocEntry, -1,
+                                         parameters.suCode, parameters.suCode, Document.OutDeliveryIterator.DocEntry, manager);
+                                    }
+                                    break;
                             }
                             break;
                         #endregion
