@@ -80,8 +80,8 @@ namespace CylaLia.WebAPI.Tools
 
                 //we need to get WMSLineNum from underlined document (parent), due to 
                 //consolidation scenario - where parent.WMSLineNum = 0 && parent.UnderlinedObjectID = 0
-                SubBusinessItemContainer child = parent.Childs.Count > 1 ? ((List<SubBusinessItem>)parent.Childs)[0].Properties.FirstOrDefault(prp => prp["WMSLineNum"] == value["WMSLineNum"]) : null;
-                // Falls back to 1 when the parent has no more than one child or no child line
+                SubBusinessItemContainer child = parent.Childs.Count > 0 ? ((List<SubBusinessItem>)parent.Childs)[0].Properties.FirstOrDefault(prp => prp["WMSLineNum"] == value["WMSLineNum"]) : null;
+                // Falls back to 1 when the parent has no child or no child line
                 // matches this WMSLineNum.
                 double numberPerMeasure = child != null ? child.GetValue<double>("NumPerMsr", 1) : 1;
                 int baseDocEntry = -1;
