@@ -55,12 +55,12 @@ namespace CylaLia.WebAPI.Tools
 
                         // Splits the remainder into package-sized sub-lines. For example, 25 with
                         // a package of 10 gives 10, 10 and 5. A package quantity of zero or less
-                        // would keep this loop from ending.
+                        // makes the whole remainder a single sub-line.
                         for (; subLinesBatchQty > 0; subLinesBatchQty -= quantityPerPackageBatch)
                         {
                             // Shrinks the last chunk to what is left, so the sub-line quantities
                             // add up to exactly the remainder.
-                            if (subLinesBatchQty < quantityPerPackageBatch) quantityPerPackageBatch = subLinesBatchQty; 
+                            if (quantityPerPackageBatch <= 0 || subLinesBatchQty < quantityPerPackageBatch) quantityPerPackageBatch = subLinesBatchQty; 
 
                             SubBusinessItemContainer subLineBatch = new SubBusinessItemContainer();
                             subLineBatch["DistNumber"] = batchNumbers.BatchNumber;
@@ -97,9 +97,9 @@ namespace CylaLia.WebAPI.Tools
                                             container.BinAllocations.Add(subLineBatchBin);
                                         }
                                     }
-                                    else
+                                    else if (binAllocations.SerialAndBatchNumbersBaseLine == iBatch)
                                     {
-                                        // This branch covers bin rows that are tied to a batch
+                                        // This branch covers bin rows that are tied to this batch
                                         // row. Every such row is added for each sub-line, using
                                         // the chunk quantity and not the bin quantity.
                                         SubBusinessItemContainer subLineBatchBin = new SubBusinessItemContainer();
@@ -158,11 +158,12 @@ namespace CylaLia.WebAPI.Tools
                 {
                     // For items with no batch or serial management, the line quantity is split the
                     // same way. This path does not subtract quantities already checked or packed.
-                    // The loop ends only when quantityOut reaches exactly 0; a zero step, or a
-                    // remainder that never lands exactly on 0, keeps it running.
+                    // The loop ends only when quantityOut reaches exactly 0; a step of zero or less
+                    // is replaced by the remainder, but a remainder that never lands exactly on 0
+                    // keeps it running.
                     for (double quantityOut = lines.Quantity, quantityPerPackage = config.ReadBoolValue("DispatchControlCheckItemViaQuantityPerPackage") ? conn.GetQtyPerPackadeForItem(itemCode) : quantityOut; quantityOut != 0; quantityOut -= quantityPerPackage)
                     {
-                        if (quantityOut < quantityPerPackage) quantityPerPackage = quantityOut; 
+                        if (quantityPerPackage <= 0 || quantityOut < quantityPerPackage) quantityPerPackage = quantityOut; 
 
                         SubBusinessItemContainer subLine = new SubBusinessItemContainer();
                         subLine["Quantity"] = quantityPerPackage;
