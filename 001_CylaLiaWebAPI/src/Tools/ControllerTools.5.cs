@@ -17,8 +17,7 @@ namespace CylaLia.WebAPI.Tools
         public partial class InventoryTransfer
         {
             /// <summary>
-            /// Builds transfer lines for one storage unit, but childsToAdd is never attached to
-            /// parent and nothing is returned, so the built lines stay local to this method.
+            /// Builds transfer lines for one storage unit and attaches them to parent's lines.
             /// </summary>
             public static void AddLp(Connection.WMSConnection conn, SubBusinessItem parent, LicensePlate lp, DataTable dt, string itemCode, bool useWMSLineNum, int wmsLineNum, bool fromWhsBinEnabled)
             {
@@ -77,6 +76,8 @@ namespace CylaLia.WebAPI.Tools
                             childsToAdd.Properties.AddRange(newItem.Properties);
                         }
                     }
+
+                    parent.Childs.AddRange(childsToAdd.Properties);
                 }
             }
 
