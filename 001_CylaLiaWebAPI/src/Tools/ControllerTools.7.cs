@@ -53,7 +53,6 @@ namespace CylaLia.WebAPI.Tools
                     quantity += decimal.Parse((string)subLine.Properties["Quantity"]);
                     targetWeight = decimal.Parse((string)subLine.Properties["TargetWeight"]);
                     weight = decimal.Parse((string)subLine.Properties["Weight"]);
-                    weight = 1;
 
                     itemCode = subLine.GetValue<string>("ItemCode");
                     itemDescription = subLine.GetValue<string>("ItemDescription");
