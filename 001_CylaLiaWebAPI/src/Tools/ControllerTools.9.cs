@@ -36,7 +36,7 @@ namespace CylaLia.WebAPI.Tools
                             string[] strArray = subBusinessItemContainer.Properties["DisplayQty"].Split('/');
                             // The part before the first '/' in DisplayQty is the quantity already
                             // taken; for example "3/10" gives 3.
-                            subBusinessItemContainer.Properties["Quantity"] = (object)double.Parse(strArray[0]);
+                            subBusinessItemContainer.Properties["Quantity"] = (object)double.Parse(strArray[0], FormattingSapSettings.Manager.QtyNumberFormatInfo);
                             // The taken amount is subtracted from OpenQuantity before Quantity is
                             // zeroed, so for "3/10" with an open quantity of 10 the line stays
                             // open for 7 and shows "0/7". This order must be kept.
