@@ -97,15 +97,15 @@ namespace CylaLia.WebAPI.Tools
 
             }
             /// <summary>
-            /// Removes the most recently added subline and its first bin allocation, and returns
+            /// Removes the most recently added subline and its bin allocations, and returns
             /// that subline's whole quantity. If the batch was picked several times, all of those
             /// picks are undone together.
             /// </summary>
             public void UndoLastAddedBatch(WMSConnection connection, BusinessItem value, SubBusinessItemContainer line, out double lastPickedQuantity)
             {
-                // This reads "BinEnabled", not the "ShowBinSelection" key that AddItemToLine
+                // This reads "BinEnabled" as well as the "ShowBinSelection" key that AddItemToLine
                 // checks.
-                bool showBinSelectionEnabled = value.GetValue<bool>("BinEnabled", false);
+                bool showBinSelectionEnabled = value.GetValue<bool>("BinEnabled", false) || value.GetValue<bool>("ShowBinSelection", false);
                 if (line.SubLines.Count == 0 || (showBinSelectionEnabled && line.BinAllocations.Count == 0)) throw new Exception(connection.Translator().Translate("Can not undo pick"));
                 var lastLine = line.SubLines.Last();
                 lastPickedQuantity = lastLine.GetValue<double>("Quantity");
@@ -113,8 +113,9 @@ namespace CylaLia.WebAPI.Tools
                 if (showBinSelectionEnabled)
                 {
                     int lineId = lastLine["LineId"];
-                    var bin = line.BinAllocations.FirstOrDefault(prp => prp.Properties["LineId"] == lineId);
-                    line.BinAllocations.Remove(bin);
+                    var bins = line.BinAllocations.Where(prp => prp.Properties["LineId"] == lineId).ToList();
+                    foreach (var bin in bins)
+                        line.BinAllocations.Remove(bin);
                 }
 
                 line.SubLines.Remove(lastLine);
