@@ -54,7 +54,7 @@ namespace CylaLia.WebAPI.Tools
                     SubBusinessItemContainer businesItemData = isReceipt ? businessItem.Childs[0].Properties.FirstOrDefault(k => k["WMSLineNum"] == suItem["WMSLineNum"]) : null;
 
                     bool IsUnitSetToBase = (businesItemData?.Properties?.Any(p => p.Name.Equals("UseBaseUn")) ?? false)
-                                                ? (businesItemData.Properties.GetValue<string>("UseBaseUn").EqualsICIC("N"))
+                                                ? (businesItemData.Properties.GetValue<string>("UseBaseUn").EqualsICIC("Y"))
                                                 : false;
 
                     var subLines = suItem.SubLines;
