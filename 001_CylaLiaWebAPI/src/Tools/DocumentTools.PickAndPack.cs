@@ -310,9 +310,11 @@ namespace CylaLia.WebAPI.Tools
                         else
                             batches.SetCurrentLine(position);
 
-                        // Quantity is added to what the row already holds; on a reused blank row
-                        // this starts from that row's quantity.
-                        batches.Quantity += quantity;
+                        // When the line has room, quantity is added to what the row already holds;
+                        // on a reused blank row this starts from that row's quantity. Otherwise the
+                        // batch already covers the pick and is left as it is.
+                        if (allQuantity - quantityAdded >= quantity)
+                            batches.Quantity += quantity;
                         batches.BatchNumber = distNumber;
                     }
                     else if (manageType.Equals("S", StringComparison.InvariantCultureIgnoreCase))
