@@ -216,15 +216,15 @@ namespace CylaLia.WebAPI.Tools
         }
 
         /// <summary>
-        /// Keeps the number when it already is a target line number. A value of -1 goes before the
+        /// Maps a copied base line number to its target line number. A value of -1 goes before the
         /// smallest target line. Anything else goes after the largest target line. For example,
         /// with target values {2,5}, -1 becomes 1 and 7 becomes 5. Min and Max throw on an empty
         /// map.
         /// </summary>
         private int GetAfterLineNumberForSpecialLine(int afterLineNumberBase, Dictionary<int, int> listBaseLineNumWithTargetLineNum)
         {
-            return listBaseLineNumWithTargetLineNum.ContainsValue(afterLineNumberBase)
-                    ? afterLineNumberBase : afterLineNumberBase == -1 ? listBaseLineNumWithTargetLineNum.Min(prp => prp.Value) - 1 : listBaseLineNumWithTargetLineNum.Max(prp => prp.Value);
+            return listBaseLineNumWithTargetLineNum.ContainsKey(afterLineNumberBase)
+                    ? listBaseLineNumWithTargetLineNum[afterLineNumberBase] : afterLineNumberBase == -1 ? listBaseLineNumWithTargetLineNum.Min(prp => prp.Value) - 1 : listBaseLineNumWithTargetLineNum.Max(prp => prp.Value);
         }
 
         private static void UpdateBatchesSerialsToDocumentLine(WMSConnection conn, Document_Lines lines, SubBusinessItemContainer itm, string itemCode, string whsCode)
