@@ -209,7 +209,8 @@ namespace CylaLia.WebAPI.Tools
                         // count and the weight per piece becomes the units per line unit. 3 pieces
                         // totalling 7.5 give 2.5 per piece.
                         lines.Quantity = documentItem.SubLines.Count;
-                        lines.UnitPrice = (double)((decimal)tempRemainingOpenQty / (decimal)lines.Quantity);
+                        lines.UnitPrice = (baseDocumentLines.UnitPrice / baseDocumentLines.UnitsOfMeasurment) *
+                                          (double)((decimal)tempRemainingOpenQty / (decimal)lines.Quantity);
                         lines.InventoryQuantity = tempRemainingOpenQty;
                         lines.UnitsOfMeasurment = (double)((decimal)tempRemainingOpenQty / (decimal)lines.Quantity);
                         FixCWPrecision(CatchWeightQuantityDifferenceCorrectionEnum.UnitPrice, lines, documentItem);
