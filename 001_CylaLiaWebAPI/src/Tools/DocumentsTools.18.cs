@@ -26,8 +26,8 @@ namespace CylaLia.WebAPI.Tools
             var newDocumentItemContainer = new SubBusinessItemContainer();
             foreach (var item in grouppedDocumentLine)
             {
-                // Finds the group being iterated, matching the batch number case-insensitively.
-                var group = grouppedDocumentLine.FirstOrDefault(b => b.Key.BinAbs == item.Key.BinAbs && b.Key.DistNumber.Equals(item.Key.DistNumber,StringComparison.InvariantCultureIgnoreCase));
+                // Finds the group being iterated, matching the batch number exactly as it was grouped.
+                var group = grouppedDocumentLine.FirstOrDefault(b => b.Key.BinAbs == item.Key.BinAbs && b.Key.DistNumber.Equals(item.Key.DistNumber,StringComparison.Ordinal));
                 if (group != null)
                 {
 
