@@ -9,10 +9,10 @@ namespace CylaLia.WebAPI.Tools
     {
         public void RecalculationUoMForItemInSU(LicensePlate su, bool addAllowNoBase = false)
         {
-            // Only the first child's item properties are read, so an empty Childs list throws
-            // here.
+            // Only the first child's item properties are read, so an empty Childs list yields
+            // none here.
             var itemPropertiesInUoMFalse =
-                              su.Childs[0].Properties.Where(pr =>
+                              su.Childs.Take(1).SelectMany(child => child.Properties).Where(pr =>
                               {
                                   var numPerMsr = pr.Properties.GetValue<double>("NumPerMsr");
                                   // A factor of 1 changes nothing, and a factor of 0 would wipe
