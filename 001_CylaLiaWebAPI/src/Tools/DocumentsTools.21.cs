@@ -41,7 +41,9 @@ namespace CylaLia.WebAPI.Tools
             attLines.FileExtension = Path.GetExtension(docPath).Substring(1);
             attLines.SourcePath = Path.GetDirectoryName(docPath);
             attLines.Override = BoYesNoEnum.tYES;                      
-            if (att.Add() == 0 && doc.AttachmentEntry == 0)
+            if (doc.AttachmentEntry > 0)
+                att.Update();
+            else if (att.Add() == 0 && doc.AttachmentEntry == 0)
             {
                 int res = int.Parse(conn.Company.GetNewObjectKey());
                 doc.AttachmentEntry = res;
