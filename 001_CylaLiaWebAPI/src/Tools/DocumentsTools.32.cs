@@ -58,7 +58,7 @@ namespace CylaLia.WebAPI.Tools
                         line["SelectedQty2"] = line["SelectedQty2"] * numPerMsr;
                     if (line.Properties.Exists(p => p.Name.EqualsICIC("SelectedQty")))
                         line["SelectedQty"] = line["SelectedQty"] * numPerMsr;
-                    line["NumPerMsr"] = numPerMsr;
+                    line["NumPerMsr"] = 1d;
                     line.SubLines.ForEach(
                         sub =>
                         {
