@@ -42,10 +42,9 @@ namespace CylaLia.WebAPI.Tools {
           var releaseMethod = line.Properties.Exists(z => z.Name.EqualsICIC("MngMethod")) && line.Properties["MngMethod"].Equals("R");
 
           double quantityInDocument = line.SubLines.Sum(prp => (double)prp.Properties["Quantity"]);
-          double quantityInBringedDoc = line.GetValue("NumPerMsr", 1d);
-          // With the sales unit in use, the summed inventory quantity is divided back into that
-          // unit, e.g. 24 picked with NumPerMsr 12 gives 2.
-          var qty = GetSAPRounded(quantityInDocument / (useUoM ? quantityInBringedDoc : 1));
+          // The summed quantity is in the unit of the line; like the batch and bin quantities it
+          // is converted with multiplyUoM, e.g. 2 picked with NumPerMsr 12 gives 24.
+          var qty = GetSAPRounded(quantityInDocument * multiplyUoM);
           pickListLines.PickedQuantity = qty;
 
           if (type.Equals("BN", StringComparison.InvariantCultureIgnoreCase)) {
