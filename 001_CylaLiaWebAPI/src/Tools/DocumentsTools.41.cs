@@ -49,9 +49,9 @@ namespace CylaLia.WebAPI.Tools
                 }
                 else
                 {
-                    // The second figure is never converted by numPerMsr, so the two sides can be
-                    // in different units.
-                    _line.Properties.Add(new BusinessProperty() { Name = "DisplayQty", Value = $"{Math.Round(quantity * (useSalesUoMFromBaseDocument ? numPerMsr : 1), FormattingSapSettings.Manager.QtyPrecision).ToString(FormattingSapSettings.Manager.QtyNumberFormatInfo)}/{Math.Round(relQtty + quantity, FormattingSapSettings.Manager.QtyPrecision).ToString(FormattingSapSettings.Manager.QtyNumberFormatInfo)}" });
+                    // Both figures are converted by numPerMsr, so the two sides are in the same
+                    // unit.
+                    _line.Properties.Add(new BusinessProperty() { Name = "DisplayQty", Value = $"{Math.Round(quantity * (useSalesUoMFromBaseDocument ? numPerMsr : 1), FormattingSapSettings.Manager.QtyPrecision).ToString(FormattingSapSettings.Manager.QtyNumberFormatInfo)}/{Math.Round((relQtty + quantity) * (useSalesUoMFromBaseDocument ? numPerMsr : 1), FormattingSapSettings.Manager.QtyPrecision).ToString(FormattingSapSettings.Manager.QtyNumberFormatInfo)}" });
                 }
                 _line.Properties.Add(new BusinessProperty() { Name = "Quantity", Value = quantity, DataType = PropertyDataType.Float });
                 if (isCatchWeight)
