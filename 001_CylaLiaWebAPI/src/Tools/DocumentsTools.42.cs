@@ -385,10 +385,10 @@ namespace CylaLia.WebAPI.Tools
                     // rows change.
                     if (!manageMethod.Equals("S", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        // PickedQuantity is read and written in the line's unit of measure, while
-                        // quantity arrives in inventory units, so the sum is divided by NumPerMsr.
-                        // Example: PickedQuantity 2, quantity 12, NumPerMsr 6 gives (2 + 12) / 6.
-                        var quantityInUoM = (lines.PickedQuantity + quantity) / numPerMsr;
+                        // PickedQuantity is kept in inventory units, the unit quantity arrives in,
+                        // so the two are added as they are.
+                        // Example: PickedQuantity 12, quantity 12, NumPerMsr 6 gives 24.
+                        var quantityInUoM = lines.PickedQuantity + quantity;
 
                         // Rounding up keeps the stored quantity from falling short of what was
                         // picked once it is cut to six decimals.
