@@ -44,9 +44,9 @@ namespace CylaLia.WebAPI.Tools
                 LicensePlate storageUnit = (LicensePlate)null;
                 string str1 = value.GetValue<string>("SUAction", (string)null);
                 string str2 = string.Empty;
-                // The SUAction value is dereferenced without a null guard, so a request with no
-                // SUAction fails here whenever an open register exists.
-                if (irManager.ExistsOpenedIR(pick.DocEntry, -3) && !str1.Equals("NewSUForEachPick", StringComparison.InvariantCultureIgnoreCase))
+                // A request with no SUAction reuses the unit from an open register, like any
+                // action other than NewSUForEachPick.
+                if (irManager.ExistsOpenedIR(pick.DocEntry, -3) && !string.Equals(str1, "NewSUForEachPick", StringComparison.InvariantCultureIgnoreCase))
                 {
                     str2 = irManager.GetLastSUCodeForPickReceipt(pick.DocEntry, -3, "CR");
                     if (!string.IsNullOrEmpty(str2))
