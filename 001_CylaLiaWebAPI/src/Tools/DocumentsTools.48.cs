@@ -87,7 +87,8 @@ namespace CylaLia.WebAPI.Tools
                 if (pick.BinAllocations.U_BinAbsEntry > 0)
                     pick.BinAllocations.Add();
 
-                binAbsEntry = connection.BinAbsEntry(value.GetValue<string>("BinCode", null), "");
+                if (binAbsEntry <= 0)
+                    binAbsEntry = connection.BinAbsEntry(value.GetValue<string>("BinCode", null), "");
                 pick.BinAllocations.U_BinAbsEntry = binAbsEntry;
                 pick.BinAllocations.U_Quantity = quantity;
                 // An explicit binRefLineId (anything but -1) wins; otherwise the allocation points
@@ -290,10 +291,13 @@ namespace CylaLia.WebAPI.Tools
 
                     if (pallet != null)
                     {
-                        // The last property of that pallet's first child is removed once, however
-                        // many picks were undone.
-                        int v = pallet.Childs[0].Properties.Count - 1;
-                        pallet.Childs[0].Properties.RemoveAt(v);
+                        // The last property of that pallet's first child is removed once per
+                        // undone pick, while any remain.
+                        for (int i = 0; i < numOfCreates && pallet.Childs[0].Properties.Count > 0; i++)
+                        {
+                            int v = pallet.Childs[0].Properties.Count - 1;
+                            pallet.Childs[0].Properties.RemoveAt(v);
+                        }
                     }
                 }
                 // The parent keeps the DocEntry of the receipt that was just updated.
