@@ -163,7 +163,7 @@ WHERE T0.""AbsEntry"" = {0}
                                 // Rounding to four places keeps a tiny floating-point remainder
                                 // from producing an extra sub-line.
                                 if (Math.Round(pickedQuantity, 4, System.MidpointRounding.AwayFromZero) > 0)
-                                    AddSubLine(conn, line, itm, pickedQuantity, Math.Abs(releasedQuantity - pickedQuantity - alreadyAdded) / numPerMsr, (releasedQuantity - alreadyAdded) / numPerMsr, numPerMsr);
+                                    AddSubLine(conn, line, itm, pickedQuantity / numPerMsr, Math.Abs(releasedQuantity - pickedQuantity - alreadyAdded) / numPerMsr, (releasedQuantity - alreadyAdded) / numPerMsr, numPerMsr);
                                 // When the sales unit comes from the base document, every sub-line
                                 // of the line is marked with a catch-weight quantity of 1.
                                 if (line.Properties.Exists(k => k.Name.EqualsICIC("SalesUoMFromBaseDocument") && (bool)line["SalesUoMFromBaseDocument"]))
@@ -171,7 +171,7 @@ WHERE T0.""AbsEntry"" = {0}
                             }
                             else
                             {
-                                AddSubLine(conn, line, itm, pickedQuantity / numPerMsr / numPerMsr, Math.Abs(releasedQuantity - pickedQuantity) / numPerMsr, releasedQuantity / numPerMsr, numPerMsr);
+                                AddSubLine(conn, line, itm, pickedQuantity / numPerMsr, Math.Abs(releasedQuantity - pickedQuantity) / numPerMsr, releasedQuantity / numPerMsr, numPerMsr);
                             }
                         }
                         else
@@ -237,13 +237,13 @@ WHERE T0.""AbsEntry"" = {0}
                                         }
                                         else
                                         {
-                                            AddSubLine(line, whsCode, binSysNo, batchNumber, alreadyPicked, Math.Abs(released - alreadyPicked - alreadyAdded), (released - alreadyAdded), numPerMsr);
+                                            AddSubLine(line, whsCode, binSysNo, batchNumber, alreadyPicked / numPerMsr, Math.Abs(released - (alreadyPicked + alreadyAdded) / numPerMsr), (released - alreadyAdded / numPerMsr), numPerMsr);
                                             alreadyPicked = 0;
                                         }
 
                                     }
                                     if (Math.Round(alreadyPicked, 4, System.MidpointRounding.AwayFromZero) > 0)
-                                        AddSubLine(line, whsCode, binSysNo, batchNumber, alreadyPicked, Math.Abs(released - alreadyPicked - alreadyAdded), (released - alreadyAdded), numPerMsr);
+                                        AddSubLine(line, whsCode, binSysNo, batchNumber, alreadyPicked / numPerMsr, Math.Abs(released - (alreadyPicked + alreadyAdded) / numPerMsr), (released - alreadyAdded / numPerMsr), numPerMsr);
                                     if (line.Properties.Exists(k => k.Name.EqualsICIC("SalesUoMFromBaseDocument") && (bool)line["SalesUoMFromBaseDocument"]))
                                         line.SubLines.ForEach(k => k["QuantityCatchWeight"] = 1);
                                 }
@@ -283,7 +283,7 @@ WHERE T0.""AbsEntry"" = {0}
                     else
                     {
                         double alreadyPicked = (copyPickedItemsFromPickList ? PKL2.PickedQuantity / numPerMsr : 0);
-                        double released = PKL2.ReleasedQuantity + PKL2.PickedQuantity / numPerMsr;
+                        double released = (PKL2.ReleasedQuantity + PKL2.PickedQuantity) / numPerMsr;
                         AddSubLine(line, whsCode, binSysNo, itemCode, alreadyPicked, Math.Abs(released - alreadyPicked), (released), numPerMsr);
                         docObj.Dispose();
                     }
