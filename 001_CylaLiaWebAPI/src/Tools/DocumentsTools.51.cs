@@ -74,7 +74,7 @@ from ""OITL"" T0 {with}
 	inner join ""OBBQ"" T3 {with} on T1.""MdAbsEntry"" = T3.""SnBMDAbs"" and T3.""OnHandQty"">0
     inner join ""OBIN"" T4 {with} on T3.""BinAbs"" = T4.""AbsEntry"" and T4.""WhsCode"" = '{sqlWarehouse}'
 
-where ((""DocEntry""={baseEntry} and ""DocType"" in ('17')) or (""BaseEntry""={baseEntry} and ""BaseType"" in ('17'))) and T1.""ItemCode""='{sqlItemCode}'
+where ((""DocEntry""={baseEntry} and ""DocLine""=@p0 and ""DocType"" in ('17')) or (""BaseEntry""={baseEntry} and ""BaseLine""=@p0 and ""BaseType"" in ('17'))) and T1.""ItemCode""='{sqlItemCode}'
 
 group by T2.""DistNumber"",T4.""AbsEntry"" ";
                         }
@@ -93,7 +93,7 @@ from ""OITL"" T0 {with}
 	inner join ""OSRN"" T2 {with} on T1.""MdAbsEntry""=T2.""AbsEntry"" 
 	LEFT JOIN ""OSBQ"" T3 {with} ON T3.""SnBMDAbs"" = T2.""AbsEntry"" 
 	LEFT JOIN ""OBIN"" T4 {with} ON T4.""AbsEntry"" = T3.""BinAbs"" and T4.""WhsCode"" = '{sqlWarehouse}'
-where ""DocEntry""={baseEntry} and T1.""ItemCode""='{sqlItemCode}' and ""DocType"" in ('17') AND T3.""OnHandQty"" > 0
+where ""DocEntry""={baseEntry} and ""DocLine""=@p0 and T1.""ItemCode""='{sqlItemCode}' and ""DocType"" in ('17') AND T3.""OnHandQty"" > 0
 group by T2.""DistNumber"",T4.""AbsEntry"" ";
                         }
                         // Only batch ("B") and serial ("S") managed items are filled. Any other
@@ -105,7 +105,7 @@ group by T2.""DistNumber"",T4.""AbsEntry"" ";
                         query += " ORDER BY max(T1.\"ReleaseQty\") DESC";
 
                         var rc = 0;
-                        List<Model.BusinessItem.SimpleBusinessItem> fromDbase = conn.ExecuteList(query, ref rc);
+                        List<Model.BusinessItem.SimpleBusinessItem> fromDbase = conn.ExecuteList(query, CylaLia.Connection.WMSConnection.Args(baseLine), out rc);
 
                         double quantittyPices = 0;
                         int CWboxes = 0;
