@@ -84,6 +84,7 @@ namespace CylaLia.WebAPI.Tools
                     // For catch-weight lines, the header PickQtty is overwritten with the item
                     // quantity before it is read as the requested quantity further down.
                     itm.Header["IsCatchWeight"] = true;
+                    catchWeight = true;
                     var org = itm.GetValue<double>("Quantity");
                     itm.Header.SetValue("PickQtty", org);
                 }
@@ -178,7 +179,7 @@ namespace CylaLia.WebAPI.Tools
                         // Rounding to four decimals keeps leftover floating-point noise from the
                         // repeated subtractions, such as 1e-12, from producing an extra sub-line.
                         if (Math.Round(reqQuantity, 4, MidpointRounding.AwayFromZero) > 0)
-                            AddSubLine(conn, line, itm, reqQuantity,
+                            AddSubLine(conn, line, itm, reqQuantity / itm.GetValue<double>("NumPerMsr"),
                                        Math.Abs(relQtty - reqQuantity - pickedQuantity) /
                                        itm.GetValue<double>("NumPerMsr"),
                                        (relQtty - pickedQuantity) /
@@ -193,7 +194,7 @@ namespace CylaLia.WebAPI.Tools
                     }
                     else
                     {
-                        AddSubLine(conn, line, itm, reqQuantity / itm.GetValue<double>("NumPerMsr") / itm.GetValue<double>("NumPerMsr"),
+                        AddSubLine(conn, line, itm, reqQuantity / itm.GetValue<double>("NumPerMsr"),
                                    Math.Abs(relQtty - reqQuantity) / itm.GetValue<double>("NumPerMsr"),
                                    relQtty / itm.GetValue<double>("NumPerMsr"),
                                    itm.GetValue<double>("NumPerMsr"));
