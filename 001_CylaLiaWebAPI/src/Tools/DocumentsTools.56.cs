@@ -116,7 +116,7 @@ namespace CylaLia.WebAPI.Tools
                         // Catch-weight AR invoices just before posting take Quantity from the
                         // catch-weight sum and InventoryQuantity from the scanned sum, instead of
                         // the picked total.
-                        if (transactionWMS == TransactionWMS.InvoiceAR & beforePostDocuemnt && conn.IsCatchWeightItem(itemCode))
+                        if (transactionWMS == TransactionWMS.InvoiceAR & beforePostDocuemnt && conn.IsCatchWeightItem(itemCode) && itm.SubLines.Sum(k => k.GetValue<double>("QuantityCatchWeight")) != 0)
                         {
                             var openQty = itm.SubLines.Sum(k => k.GetValue<double>("Quantity"));
                             totalQuantity = itm.SubLines.Sum(k => k.GetValue<double>("QuantityCatchWeight"));
@@ -124,7 +124,7 @@ namespace CylaLia.WebAPI.Tools
                             lines.InventoryQuantity = openQty;
                             // The unit factor is derived from the two totals, e.g. 50 inventory
                             // units over 20 catch-weight units gives 2.5. A zero catch-weight sum
-                            // makes Quantity zero, so this division would throw.
+                            // takes the picked-total path instead, so Quantity is never zero here.
                             lines.UnitsOfMeasurment = (double)((decimal)lines.InventoryQuantity / (decimal)lines.Quantity);
                             var unitPrice = lines.UnitPrice / lines.UnitsOfMeasurment;
                             lines.UnitPrice = unitPrice * lines.UnitsOfMeasurment;
