@@ -198,7 +198,7 @@ namespace CylaLia.WebAPI.Tools
                                     allocations.SetCurrentLine(allocationLine);
 
                                     // -1 means the allocation is not tied to a batch row. Any
-                                    // other value is matched against this sub-line's index.
+                                    // other value is matched against this batch's row index.
                                     int var = allocations.SerialAndBatchNumbersBaseLine;
                                     switch (var)
                                     {
@@ -230,12 +230,11 @@ namespace CylaLia.WebAPI.Tools
                                             }
                                         default:
                                             {
-                                                // lineId is this sub-line's index in the container,
-                                                // which matches the draft's batch row index only
-                                                // while sub-lines are added in the same order as the
-                                                // rows. A skipped empty batch row, or sub-lines
-                                                // already in the container, shifts the two apart.
-                                                if (var == lineId)
+                                                // The allocation refers to the draft's batch row
+                                                // index, so it is matched against i, while the
+                                                // allocation itself points at this sub-line's
+                                                // index in the container through lineId.
+                                                if (var == i)
                                                 {
                                                     double binAllocatedQty = Math.Round(allocations.Quantity / uomValue, FormattingSapSettings.Manager.QtyPrecision,
                                                                                         MidpointRounding.AwayFromZero);
