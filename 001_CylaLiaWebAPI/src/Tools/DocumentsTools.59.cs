@@ -128,6 +128,7 @@ namespace CylaLia.WebAPI.Tools
                        Properties = new BusinessProperties()
                         {
                            new BusinessProperty{Value = c1.Key.BinAbsEntry, Name = "BinAbsEntry" },
+                           new BusinessProperty{Value = c1.Key.DistNumber, Name = "DistNumber" },
                            new BusinessProperty{Value = c1.Sum(s => (double)s["Quantity"]), Name = "Quantity" },
                            new BusinessProperty{Value = c1.FirstOrDefault().GetValue<int>("LineId"), Name = "LineId" },
                         }
