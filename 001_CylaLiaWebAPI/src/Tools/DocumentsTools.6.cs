@@ -48,9 +48,10 @@ namespace CylaLia.WebAPI.Tools
                         string.Format(conn.Translator().Translate("Item {0} is inactive"), itemCode));
                 double quantity = 0;
                 // The line quantity is the sum of the sub-line quantities. A line with no
-                // sub-lines sums to zero and is skipped below.
+                // sub-lines uses its own quantity.
                 quantity = line.SubLines.Sum(ln => ln.GetValue<double>("Quantity"));
-                Model.NumberParser.ParseToDouble(line["Quantity"].ToString());
+                if (!line.SubLines.Any())
+                    quantity = Model.NumberParser.ParseToDouble(line["Quantity"].ToString());
                 if (quantity == 0)
                     continue;
                 // A line is appended only when the current line already holds an item. This lets
