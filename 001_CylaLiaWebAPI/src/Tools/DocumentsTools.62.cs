@@ -268,11 +268,10 @@ WHERE T0.""AbsEntry"" = {absEntry}
                             // no sub-line and take no LineId.
                             if (string.IsNullOrEmpty(SAPBatches.BatchNumber) == true)
                                 continue;
-                            // Here qty is not rounded and qtyBase is the quantity multiplied by
-                            // NumPerMsr, unlike the bin branch, which keeps the raw value as base
-                            // units.
+                            // Here qty is not rounded, and qtyBase keeps the raw value as base
+                            // units, as in the bin branch.
                             double qty = (double)SAPBatches.Quantity / numPerMsr;
-                            double qtyBase = Math.Round((double)SAPBatches.Quantity * numPerMsr, FormattingSapSettings.Manager.QtyPrecision, MidpointRounding.AwayFromZero);
+                            double qtyBase = (double)SAPBatches.Quantity;
 
                             SubBusinessItemContainer subLine = new SubBusinessItemContainer();
                             subLine.Properties.Add(new BusinessProperty { Name = "DistNumber", Value = SAPBatches.BatchNumber });
