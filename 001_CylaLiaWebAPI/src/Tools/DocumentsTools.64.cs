@@ -76,9 +76,9 @@ namespace CylaLia.WebAPI.Tools
                 if (!isInbound)
                 {
                     var blocked_fields = new[] { "ItemCode", "Bin", "WhsCode", "U_PTFVenCode" };
-                    // Each blocked field is passed in turn as the one name to exclude. The
-                    // restricted-field pass therefore runs once per blocked field.
-                    foreach (var blockedField in blocked_fields) RemovedRestrainedHeadersFields(item, prjCodeProp, blockedField);
+                    // All blocked fields are passed together as a comma-separated exclusion list,
+                    // so a single restricted-field pass leaves every one of them in place.
+                    RemovedRestrainedHeadersFields(item, prjCodeProp, string.Join(",", blocked_fields));
                     if (prjCodeProp != null)
                         RemoveRestrainedLinesFields((LicensePlatesBaseDocItem)item, new[] { prjCodeProp.Name });
                 }
@@ -298,7 +298,7 @@ namespace CylaLia.WebAPI.Tools
                     if (Convert.ToBoolean(ln.GetValue("display")) == true)
                     {
                         var removePaths = new List<string>();
-                        ln.GetLines().Where(f=>f.GetValue("name").Equals(excludedProperty)==false)
+                        ln.GetLines().Where(f=>excludedProperty.Split(',').Contains(f.GetValue("name", ""))==false)
                         .ForEach(k =>
                         {
                             // The ternary returns false when _documentType equals the AR_Invoice
@@ -484,12 +484,12 @@ namespace CylaLia.WebAPI.Tools
                     {
                         // Entries grouped under one project code add up their open quantities.
                         // Project codes from other lines are appended with ';' and skipped if
-                        // already listed. A null PrjCode on the other entry contributes nothing at
-                        // all.
+                        // already listed. A null PrjCode on the other entry adds only its open
+                        // quantity.
                         if (first.LineNum != oth.LineNum)
                             if (!first.PrjCode.ParseToListString().Contains(oth.PrjCode)) first.PrjCode += ($";{oth.PrjCode}");
-                        first.OpenQty += oth.OpenQty;
                     }
+                    first.OpenQty += oth.OpenQty;
                     return first;
                 });
 
