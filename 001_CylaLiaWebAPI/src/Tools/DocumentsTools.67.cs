@@ -54,7 +54,6 @@ namespace CylaLia.WebAPI.Tools
                     subline["UoM"] = subline["UoMEntry"];
                     subline["BaseQty"] = subline["Qty"];
                     subline["SelectedQty"] = subline["Qty"];
-                    subline["NumPerMsr"] = 1.0;
                     if (k.Name == "InventoryCountings")
                     {
                         subline["NumPerMsr"] = 1.0;
@@ -177,8 +176,7 @@ namespace CylaLia.WebAPI.Tools
         {
             // Each document and type key holds one copy per user session, keyed by SessionId. The
             // key joins the number and the enum value with no separator.
-            var documentData = new ConcurrentDictionary<string, BusinessItem>();
-            DocumentsDataStorage.DocumentsData.AddOrUpdate($"{DocumentNumber}{(int)DocumentType}", documentData, (s, concurrentDictionary) => documentData);
+            var documentData = DocumentsDataStorage.DocumentsData.GetOrAdd($"{DocumentNumber}{(int)DocumentType}", s => new ConcurrentDictionary<string, BusinessItem>());
 
             // A clone is stored, so later changes to the caller's document do not reach the stored
             // copy.
