@@ -84,8 +84,8 @@ namespace CylaLia.WebAPI.Tools
                 var nonZeroSubLines = itm.SubLines.Where(k => k["Quantity"] > 0).ToArray();
 
                 // If bins are on but any sub-line has an explicit BinAbs of zero or less, the bin
-                // join is not used for picking serials and all non-zero sub-lines are passed as
-                // they are.
+                // join is not used for picking serials and all non-zero sub-lines are passed, those
+                // with bin rows first so serial positions match the bin rows.
                 var filterOut = bBinEnabled && nonZeroSubLines.Any(k => k.Properties.Exists(z => z.Name.EqualsICIC("BinAbs")) && k.GetValue<int>("BinAbs") <= 0);
 
                 // Inner join on LineId: a serial sub-line with no bin allocation drops out of this
@@ -98,7 +98,7 @@ namespace CylaLia.WebAPI.Tools
                     (s, b) => new DataAggregator<SubBusinessItemContainer>(s, b));
 
                 var serialsForLine = AddSerialsToLine(conn, itemCode, serials,
-                        !bBinEnabled || filterOut ? nonZeroSubLines : serialsWithBins.Select(p => p.Key), binOrSerialOnRelease);
+                        !bBinEnabled ? nonZeroSubLines : filterOut ? serialsWithBins.Select(p => p.Key).Concat(nonZeroSubLines.Except(serialsWithBins.Select(p => p.Key))) : serialsWithBins.Select(p => p.Key), binOrSerialOnRelease);
 
                 if (bBinEnabled)
                     AddBinsEntryOnDocument(lines, serialsForLine, serialsWithBins, bFromPickList);
@@ -155,6 +155,7 @@ namespace CylaLia.WebAPI.Tools
                     {
                         int lastLine = binAllocations.Count - 1;
                         bool wasBinFoundOnDoc = false;
+                        distinctBinsToBeRemoved = 0;
                         // Scan runs backwards from the row before the last one, which is taken to
                         // be the empty row left by the previous Add().
                         for (int i = lastLine - 1; i >= 0; i--)
