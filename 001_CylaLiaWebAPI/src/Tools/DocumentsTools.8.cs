@@ -76,7 +76,7 @@ namespace CylaLia.WebAPI.Tools
                             int batchLine = AddBatchToLine(conn, batchNumbers, childLine);
                             // Bin allocations are tied to each batch or serial line only when the
                             // unit has a bin (BinAbs above zero).
-                            if (binAbs > 0)
+                            if (binAbs > 0 && batchLine >= 0)
                                 AddBinEntryOnDocument(lines, binAbs, childLine["Quantity"], batchLine);
                         }
                     }
