@@ -215,12 +215,12 @@ namespace CylaLia.WebAPI.Tools
                         // If parsing fails, createDateTime stays at DateTime.MinValue, and that
                         // value is what the list shows.
                         DateTime.TryParseExact(createDateTimeStr, format, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out createDateTime);
-                        string wmsUserName = parts[7];
+                        string wmsUserName = parts.Length == 9 ? parts[8] : parts[7];
                         string extraProps = string.Empty;
                         // A ninth name part is optional. When it is absent, Field4 is an empty
                         // string.
                         if (parts.Length == 9)
-                            extraProps = parts[8];
+                            extraProps = parts[7];
 
 
                         SimpleBusinessItem bo = new SimpleBusinessItem();
@@ -382,11 +382,11 @@ namespace CylaLia.WebAPI.Tools
                     if (!baseDocEntry.Equals("00000", StringComparison.InvariantCultureIgnoreCase))
                     {
                         string directoryName = FileTools.DraftDataFolder;
-                        // Every other file in the data folder whose name ends in the same
-                        // five-digit base entry is deleted as well. For example, "_00042.json"
+                        // Every other file in the data folder whose name carries the same
+                        // five-digit base entry is deleted as well. For example, "_00042_"
                         // removes all saved drafts for base entry 42, whichever user or time they
                         // carry.
-                        string[] files = System.IO.Directory.GetFiles(directoryName, "*_" + baseDocEntry + ".json");
+                        string[] files = System.IO.Directory.GetFiles(directoryName, "*_" + baseDocEntry + "_*.json");
                         foreach (var item in files)
                         {
                             System.IO.File.Delete(item);
