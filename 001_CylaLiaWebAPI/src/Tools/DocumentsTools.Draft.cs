@@ -103,10 +103,10 @@ namespace CylaLia.WebAPI.Tools
                         if (diff != 0)
                         {
                             var lastSubline = row.SubLines.Last();
-                            lastSubline["Quantity"] += diff;
+                            lastSubline["Quantity"] += (decimal)diff;
                             var allocation = row.BinAllocations.FirstOrDefault(prp => prp["LineId"] == lastSubline["LineId"]);
                             if (allocation != null)
-                                allocation["Quantity"] += diff;
+                                allocation["Quantity"] += (decimal)diff;
                         }
                     }
                     // With only-picked saving on, a line with nothing picked is left out of the
