@@ -138,9 +138,8 @@ namespace CylaLia.WebAPI.Tools
                 else
                     wmsLineNum = existing.GetValue<int>("WMSLineNum");
 
-                // For a reused item, quantities go to the last row of the collection, which is not
-                // always the matched row.
-                var helper = new HelperQty(value, addedItemRow != null ? addedItemRow.Properties : items.Properties.Last().Properties, conn, itemCode, wmsLineNum);
+                // For a reused item, quantities go to the matched row.
+                var helper = new HelperQty(value, addedItemRow != null ? addedItemRow.Properties : existing.Properties, conn, itemCode, wmsLineNum);
                 helper.SetQuantityProperty();
 
                 // prevent the same item code to be added repeatedly
