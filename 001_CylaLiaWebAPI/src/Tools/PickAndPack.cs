@@ -329,9 +329,9 @@ AND T1.""PickEntry"" = {pickLineNum}
                             // A row is kept when it has either a serial number or a positive
                             // system number. Only rows with neither are dropped.
                             if (String.IsNullOrEmpty(serialCode) && systemSerialNum <= 0) continue;
-                            // Serial quantities are not divided by numPerMsr, unlike the batch
+                            // Serial quantities are divided by numPerMsr, like the batch
                             // branch.
-                            double pickedQty = item.Header["PickedQty"];
+                            double pickedQty = item.Header["PickedQty"] / numPerMsr;
 
                             var sli = new SubBusinessItemContainer();
                             sli.Properties.Add(new BusinessProperty() { Name = "DistNumber", Value = serialCode });
