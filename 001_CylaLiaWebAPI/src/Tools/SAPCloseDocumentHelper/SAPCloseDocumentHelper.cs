@@ -113,7 +113,7 @@ WHERE T2.""LineStatus"" <> 'C'
             {
                 // When the query fails, the error is logged and an empty or partial list is
                 // returned, so the caller closes nothing or only some lines.
-                Log.Error($"Error while getting list with query - {query}");
+                Log.Error().Message($"Error while getting list with query - {query}").Write();
             }
 
             return return_list;
@@ -129,10 +129,13 @@ WHERE T2.""LineStatus"" <> 'C'
                 return false;
             }
 
-            foreach (var line in linesToClose)
+            for (int i = 0; i < oSalesOrder.Lines.Count; i++)
             {
-                oSalesOrder.Lines.SetCurrentLine(line.LineNum);
-                oSalesOrder.Lines.LineStatus = BoStatus.bost_Close;
+                oSalesOrder.Lines.SetCurrentLine(i);
+                if (linesToClose.Any(l => l.LineNum == oSalesOrder.Lines.LineNum))
+                {
+                    oSalesOrder.Lines.LineStatus = BoStatus.bost_Close;
+                }
             }
 
             // Every line change for the order is saved in this single Update call. A non-zero
@@ -141,7 +144,7 @@ WHERE T2.""LineStatus"" <> 'C'
 
             if (result != 0)
             {
-                Log.Error($"Sales Order Error closing lines: {conn.Company.GetLastErrorDescription()}");
+                Log.Error().Message($"Sales Order Error closing lines: {conn.Company.GetLastErrorDescription()}").Write();
                 return false;
             }
 
