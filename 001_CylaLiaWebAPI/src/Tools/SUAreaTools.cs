@@ -232,7 +232,7 @@ namespace CylaLia.WebAPI.Tools
                 }
             }
             // A warehouse is derived from the lines only when none came from the list.
-            if (string.IsNullOrEmpty(whsCode) && value.Childs.Any())
+            if (string.IsNullOrEmpty(whsCode) && value.Childs.Any() && value.Childs[0].Properties.Any())
             {
                 var firstRow = value.Childs[0].Properties.FirstOrDefault();
                 var firstWhsCode = firstRow.GetValue<string>("WhsCode");
