@@ -61,9 +61,11 @@ if (lineParent == null)
 
 
 
- // The distribution sub-line must match the batch, serial or item code, and when it carries BinAbs
- // that must equal the action's bin too. If nothing matches, the next lines dereference null.
+ // The distribution sub-line must match the batch, serial or item code; a sub-line whose BinAbs
+ // equals the action's bin is preferred. If nothing matches, the next lines dereference null.
  var dSubLineParent = lineParent.SubLines.FirstOrDefault(k => k.GetValue<string>("DistNumber").EqualsICIC(batchOrSerial) && (k.Properties.Exists(w => w.Name.EqualsICIC("BinAbs")) ? k.GetValue<int>("BinAbs") == suactionLine.BinAbs : true));
+ if (dSubLineParent == null)
+ dSubLineParent = lineParent.SubLines.FirstOrDefault(k => k.GetValue<string>("DistNumber").EqualsICIC(batchOrSerial));
 
  // A NumPerMsr of zero is treated as 1 so the division below cannot divide by zero. For example,
  // 12 base units with NumPerMsr 6 removes 2 document units.
