@@ -28,7 +28,7 @@ namespace CylaLia.WebAPI.Tools.SerializationDocument
         {
             var itemCode = value.Header.GetValue<string>("ItemCode");
 
-            if (!string.IsNullOrEmpty(itemCode))
+            if (string.IsNullOrEmpty(itemCode))
             {
                 throw new Exception("ItemCode can not be empty");
             }
@@ -52,14 +52,14 @@ namespace CylaLia.WebAPI.Tools.SerializationDocument
         {
             var itemCode = value.Header.GetValue<string>("ItemCode");
 
-            if (!string.IsNullOrEmpty(itemCode))
+            if (string.IsNullOrEmpty(itemCode))
             {
                 throw new Exception("ItemCode can not be empty");
             }
 
-            itemCode = value.Header.GetValue<string>("ItemCode");
+            var revision = value.Header.GetValue<string>("Revision");
 
-            if (!string.IsNullOrEmpty(itemCode))
+            if (string.IsNullOrEmpty(revision))
             {
                 throw new Exception("Revision can not be empty");
             }
