@@ -37,6 +37,12 @@ namespace CylaLia.ServiceManager.WebApiSettings.Forms
 
             // The company entry is matched on both server name and database name, as in LoadData.
             var companyConfig = CylaLia.ConfigurationWMS.WMSConfiguration.Manager.Companies.FirstOrDefault(prp => prp.ServerName.Equals(_companyModel.ServerName) && prp.DatabaseName.Equals(_companyModel.DatabaseName));
+            // Without loaded rows (LoadData failed) there is nothing to save.
+            if (viewModel == null)
+                return;
+            // A company with no saved entry yet gets one, as SettingHelper adds for a listed company.
+            if (companyConfig == null)
+                CylaLia.ConfigurationWMS.WMSConfiguration.Manager.Companies.Add(companyConfig = new Configuration.CompanyConfig() { ServerName = _companyModel.ServerName, DatabaseName = _companyModel.DatabaseName });
             // Clearing before re-adding makes the saved list exactly the grid rows. A previously
             // saved user the license server no longer returns is dropped.
             companyConfig.Users.Clear();
