@@ -164,8 +164,8 @@ namespace CylaLia.ServiceManager.WebApiSettings.Forms
                 MetroWindow mainWindow = Application.Current.MainWindow as MetroWindow;
                 WMSSettingViewModel _Model = MainGrid.DataContext as WMSSettingViewModel;
                 string message = "";
-                // Here result is set to false and then to true, and message is filled, but neither
-                // is shown to the user after the import.
+                // Here result is set to false and then to the outcome of the save, and message is
+                // filled; both are shown to the user after the import.
                 result = false;
                 try
                 {
@@ -179,15 +179,19 @@ namespace CylaLia.ServiceManager.WebApiSettings.Forms
                     MainGrid.DataContext = _Model;
                     CompanyGrid.ItemsSource = null;
                     CompanyGrid.ItemsSource = _Model.ListCompanyModel;
-                    SettingHelper.Manager.SaveSetting(_Model, out message);
+                    bool saved = SettingHelper.Manager.SaveSetting(_Model, out message);
                     SettingHelper.Manager.RestartWMSService();
-                    result = true;
+                    result = saved;
                 }
                 catch (Exception ex)
                 {
                     ErrorLogger.LogEx(ex, "");
                     message = ex.Message;
                 }
+                if (result)
+                    await mainWindow.ShowMessageAsync("Successfully", message);
+                else
+                    await mainWindow.ShowMessageAsync("Error", message);
             }
         }
 
@@ -613,6 +617,8 @@ namespace CylaLia.ServiceManager.WebApiSettings.Forms
                 if (w.Connection != null)
                 {
                     customConfigSettings = await GetCustomConfigSettings(mainWindow, service, w.Connection);
+                    if (customConfigSettings == null)
+                        return;
                     result = false;
                     string messageBoxResult = "";
                     try
@@ -657,6 +663,8 @@ namespace CylaLia.ServiceManager.WebApiSettings.Forms
                 if (w.Connection != null)
                 {
                     decoderSettings = await GetDecoderSettings(mainWindow, service, w.Connection);
+                    if (decoderSettings == null)
+                        return;
                     result = false;
                     string messageBoxResult = "";
                     try
@@ -703,14 +711,28 @@ namespace CylaLia.ServiceManager.WebApiSettings.Forms
                     w.ShowDialog();
                     if (w.Connection != null)
                     {
-                        using (StreamReader streamReader = new StreamReader(openFileDialog.OpenFile()))
+                        CustomConfigSettings customConfigSettings = null;
+                        bool loaded = false;
+                        string importError = "";
+                        try
                         {
-                            sLine = streamReader.ReadToEnd();
+                            using (StreamReader streamReader = new StreamReader(openFileDialog.OpenFile()))
+                            {
+                                sLine = streamReader.ReadToEnd();
+                            }
+                            // Invalid JSON throws here and is reported to the user below.
+                            customConfigSettings = Newtonsoft.Json.JsonConvert.DeserializeObject<CustomConfigSettings>(sLine);
+                            loaded = true;
                         }
-                        // Invalid JSON throws here, outside any try block, and the exception
-                        // escapes this async void handler.
-                        var customConfigSettings = Newtonsoft.Json.JsonConvert.DeserializeObject<CustomConfigSettings>(sLine);
-                        SaveCustomConfigSettings(mainWindow, service, customConfigSettings, w.Connection);
+                        catch (Exception ex)
+                        {
+                            ErrorLogger.LogEx(ex, "");
+                            importError = ex.Message;
+                        }
+                        if (loaded)
+                            SaveCustomConfigSettings(mainWindow, service, customConfigSettings, w.Connection);
+                        else
+                            await mainWindow.ShowMessageAsync("Error", importError);
                     }
                 }
             }
@@ -738,12 +760,27 @@ namespace CylaLia.ServiceManager.WebApiSettings.Forms
                     w.ShowDialog();
                     if (w.Connection != null)
                     {
-                        using (StreamReader streamReader = new StreamReader(openFileDialog.OpenFile()))
+                        BarcodeDecoderCCSettings decoderSettings = null;
+                        bool loaded = false;
+                        string importError = "";
+                        try
                         {
-                            sLine = streamReader.ReadToEnd();
+                            using (StreamReader streamReader = new StreamReader(openFileDialog.OpenFile()))
+                            {
+                                sLine = streamReader.ReadToEnd();
+                            }
+                            decoderSettings = Newtonsoft.Json.JsonConvert.DeserializeObject<BarcodeDecoderCCSettings>(sLine);
+                            loaded = true;
                         }
-                        var decoderSettings = Newtonsoft.Json.JsonConvert.DeserializeObject<BarcodeDecoderCCSettings>(sLine);
-                        SaveDecoderSettings(mainWindow, service, decoderSettings, w.Connection);
+                        catch (Exception ex)
+                        {
+                            ErrorLogger.LogEx(ex, "");
+                            importError = ex.Message;
+                        }
+                        if (loaded)
+                            SaveDecoderSettings(mainWindow, service, decoderSettings, w.Connection);
+                        else
+                            await mainWindow.ShowMessageAsync("Error", importError);
                     }
                 }
             }
@@ -825,7 +862,7 @@ namespace CylaLia.ServiceManager.WebApiSettings.Forms
                     // An empty source ends the copy silently, with no message. Settings and
                     // WorkflowSettings are dereferenced here before the null test on the next
                     // branch, so a null list throws at this point.
-                    if (customConfigSettings.Settings.Count == 0 && customConfigSettings.WorkflowSettings.Count == 0)
+                    if (customConfigSettings == null || customConfigSettings.Settings.Count == 0 && customConfigSettings.WorkflowSettings.Count == 0)
                         return;
                     else if (customConfigSettings.Settings != null || customConfigSettings.WorkflowSettings != null)
                     {
@@ -865,15 +902,14 @@ namespace CylaLia.ServiceManager.WebApiSettings.Forms
                 {
                     statusResult = false;
                     ErrorLogger.LogEx(ex, "");
-                    // Rethrowing inside Task.Run faults the awaited task, so the exception reaches
-                    // the caller's await and the error message below is not shown.
-                    throw;
+                    // The failure is recorded in statusResult, so the error message below is shown
+                    // and null is returned.
                 }
             });
             await progressBar.CloseAsync();
             if (!statusResult)
                 await mainWindow.ShowMessageAsync("Error", "Error when copying Custom Configuration settings. Please check logs for details");
-            return settings;
+            return statusResult ? settings : null;
         }
 
         private async System.Threading.Tasks.Task<BarcodeDecoderCCSettings> GetDecoderSettings(MetroWindow mainWindow, CustomConfigSettingsService service, CylaLia.Connection.WMSConnection connection)
@@ -894,15 +930,14 @@ namespace CylaLia.ServiceManager.WebApiSettings.Forms
                 {
                     statusResult = false;
                     ErrorLogger.LogEx(ex, "");
-                    // As in GetCustomConfigSettings, the rethrow faults the task and the caller's
-                    // await receives the exception, so the message below is skipped.
-                    throw;
+                    // As in GetCustomConfigSettings, the failure is recorded in statusResult, the
+                    // message below is shown and null is returned.
                 }
             });
             await progressBar.CloseAsync();
             if (!statusResult)
                 await mainWindow.ShowMessageAsync("Error", "Error when copying Custom Decoder settings. Please check logs for details");
-            return settings;
+            return statusResult ? settings : null;
         }
 
 
