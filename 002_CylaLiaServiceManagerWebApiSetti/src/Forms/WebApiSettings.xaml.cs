@@ -100,8 +100,14 @@ namespace CylaLia.ServiceManager.WebApiSettings.Forms
 
                 System.Configuration.Configuration configx = System.Configuration.ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap() { ExeConfigFilename = wmsServerConfigPath }, ConfigurationUserLevel.None);
 
-                FillConnectionTextBoxes(configx);
-                StartEvents();
+                try
+                {
+                    FillConnectionTextBoxes(configx);
+                }
+                finally
+                {
+                    StartEvents();
+                }
             }
             catch (Exception ex)
             {
@@ -280,7 +286,6 @@ namespace CylaLia.ServiceManager.WebApiSettings.Forms
             // Only refreshes the cached appSettings of this process; the service reads the file
             // itself.
             ConfigurationManager.RefreshSection("appSettings");
-            UpdateEnable = false;
         }
 
         private static string GetServiceInstallPath(string serviceName)
@@ -308,6 +313,7 @@ namespace CylaLia.ServiceManager.WebApiSettings.Forms
         /// <param name="config">Configuration file</param>
         private void FillConnectionTextBoxes(System.Configuration.Configuration config)
         {
+            SapException companyListError = null;
             try
             {
                 tbPortNumber.Text = config.AppSettings.Settings["port"].Value;
@@ -326,7 +332,14 @@ namespace CylaLia.ServiceManager.WebApiSettings.Forms
 
                 // The company list must be loaded before "Database" is applied at the end,
                 // otherwise SelectedValue has nothing to match.
-                FillCompanyList();
+                try
+                {
+                    FillCompanyList();
+                }
+                catch (SapException sapEx)
+                {
+                    companyListError = sapEx;
+                }
 
                 // Older files may not have BarcodeDecoder; the first decoder is then the default.
                 // A stored value matching no item leaves the selection empty.
@@ -386,6 +399,9 @@ namespace CylaLia.ServiceManager.WebApiSettings.Forms
             {
                 throw new CylaLia.ServiceManager.Core.LanguageSetting(ex, "An error occured while reading language setting");
             }
+
+            if (companyListError != null)
+                throw companyListError;
         }
 
         /// <summary>
@@ -422,26 +438,32 @@ namespace CylaLia.ServiceManager.WebApiSettings.Forms
                 config.AppSettings.Settings["Server"].Value = tbServerAddress.Text;
                 config.AppSettings.Settings["Database"].Value = comboCompany.SelectedValue.ToString();
 
-                // DatabaseName is added when absent, since older files lack it; the other keys
-                // must already exist or the indexer returns null and the save falls into the
-                // catch.
+                // DatabaseName and BarcodeDecoder are added when absent, since older files lack
+                // them; the other keys must already exist or the indexer returns null and the save
+                // falls into the catch.
                 if (!config.AppSettings.Settings.AllKeys.Contains("DatabaseName"))
                     config.AppSettings.Settings.Add("DatabaseName", comboCompany.Text.Substring(comboCompany.Text.IndexOf(" - ") + 3));
                 else
                     config.AppSettings.Settings["DatabaseName"].Value = comboCompany.Text.Substring(comboCompany.Text.IndexOf(" - ") + 3);
                 config.AppSettings.Settings["Language"].Value = comboLanguage.SelectedValue.ToString();
-                config.AppSettings.Settings["BarcodeDecoder"].Value = (cbxBarcodeDecoder.SelectedItem as ComboBoxItem).Content.ToString(); 
+                string barcodeDecoder = (cbxBarcodeDecoder.SelectedItem as ComboBoxItem).Content.ToString();
+                if (config.AppSettings.Settings["BarcodeDecoder"] == null)
+                    config.AppSettings.Settings.Add("BarcodeDecoder", barcodeDecoder);
+                else
+                    config.AppSettings.Settings["BarcodeDecoder"].Value = barcodeDecoder;
 
                 config.Save();
                 config.Save(ConfigurationSaveMode.Modified);
+                UpdateEnable = false;
             }
             catch (Exception ex)
             {
-                // On any failure the file is overwritten with the service's exe configuration,
-                // discarding the user's changes and any previous edits.
+                // On failure the user's changes are not saved; the file is recreated from the
+                // service's exe configuration only when it is missing.
                 var path = GetServiceInstallPath(serviceName).Substring(1);
                 var path2 = path.Remove(path.Length - 1, 1);
-                ConfigurationManager.OpenExeConfiguration(@path2).SaveAs(wmsServerConfigPath);
+                if (!System.IO.File.Exists(wmsServerConfigPath))
+                    ConfigurationManager.OpenExeConfiguration(@path2).SaveAs(wmsServerConfigPath);
                 MessageBox.Show("There was an error while updating WMS settings. " + ex.Message + " Please try again.");
                 ErrorLogger.LogEx(ex, "");
             }
