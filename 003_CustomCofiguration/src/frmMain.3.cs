@@ -19,18 +19,27 @@ namespace CustomCofiguration
         /// <summary>
         /// Order matters. Queued settings are copied into the writer first, then Update runs off
         /// the UI thread so the window stays responsive. SettingsToSave is cleared only after
-        /// Update returns. If Update throws, the await rethrows, so the message and the Clear are
-        /// skipped and the queued values stay.
+        /// Update returns. If Update throws, its message is shown instead and the queued values
+        /// stay.
         /// </summary>
         private async void btnSave_Click(object sender, EventArgs e)
         {
             PrepareConfigWriterDataToSave();
             ProgressBarForm pbf = new ProgressBarForm();
             pbf.Show(this);
-            await Task.Run(() => 
+            try
             {
-                _configWriter.Update();
-            });
+                await Task.Run(() => 
+                {
+                    _configWriter.Update();
+                });
+            }
+            catch (Exception ex)
+            {
+                pbf.Hide();
+                MessageBox.Show(this, ex.Message);
+                return;
+            }
             pbf.Hide();
             MessageBox.Show(this, "Save successfully");
             SettingsToSave.Clear();
