@@ -159,7 +159,7 @@ namespace CylaLia
 
         [HttpPut]
         [Route("api/warehouses/ScannerCheckWhsHasBinLocations")]
-        [SupportedScanningSegments(new string[] { "BinOrWns" })]
+        [SupportedScanningSegments(new string[] { "BinOrWhs" })]
         public HttpResponseMessage ScannerCheckWhsHasBinLocations(ScannerPlaceholder scannerData)
         {
             var connection = Request.GetWMSConnection(true);
