@@ -56,6 +56,14 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void A18_AnOrderWithNoOpenLineLoadsWithoutLines()
+        {
+            Document("POR", 9802);
+            TestDatabase.Execute(@"UPDATE ""POR1"" SET ""OpenQty"" = 0 WHERE ""DocEntry"" = 9802;");
+            Assert.Empty(Lines(Put("api/GoodsReceiptPO/GetDetailsDocFromPO?ordersIds=9802")));
+        }
+
+        [Fact]
         public void A18_WithoutAnOrderTheCodeAsksForOne()
         {
             var response = Put("api/GoodsReceiptPO/GetDetailsDocFromPO?ordersIds=-1");
