@@ -70,10 +70,10 @@ namespace CylaLia.WebAPI.Tools.BusinessObjectUpdates
                 if (subLine.Properties.Exists(x => x.Name.EqualsICIC("SelectedQty")))
                 {
                     subLine["SelectedQty"] += quantity;
-                    subLine["Quantity"] = suactionLine.MaxQuantityBaseUnit;
+                    subLine["Quantity"] = maxQuantity;
                     var subLine2 = subLine.SubLines.FirstOrDefault();
                     subLine2["SelectedQty"] += quantity;
-                    subLine2["Quantity"] = suactionLine.MaxQuantityBaseUnit;
+                    subLine2["Quantity"] = maxQuantity;
                     // OutFromSU is removed and set again only for a dismantle, so a later
                     // non-dismantle action clears an earlier flag.
                     BusinessProperty toRemove = subLine2.Properties.Where(z => z.Name.EqualsICIC("OutFromSU")).FirstOrDefault();
@@ -86,10 +86,10 @@ namespace CylaLia.WebAPI.Tools.BusinessObjectUpdates
                 else
                 {
                     subLine["SelectedQty"] = quantity;
-                    subLine["Quantity"] = suactionLine.MaxQuantityBaseUnit;
+                    subLine["Quantity"] = maxQuantity;
                     var subLine2 = subLine.SubLines.FirstOrDefault();
                     subLine2["SelectedQty"] = quantity;
-                    subLine2["Quantity"] = suactionLine.MaxQuantityBaseUnit;
+                    subLine2["Quantity"] = maxQuantity;
 
                     BusinessProperty toRemove = subLine2.Properties.Where(z => z.Name.EqualsICIC("OutFromSU")).FirstOrDefault();
                     if (toRemove != null)
