@@ -140,9 +140,10 @@ namespace CylaLia.WebAPI.Tools
                     newItemSubBusinessItem["CardCode"] = bi["CardCode"];
 
                      newItemSubBusinessItem["SUCount"] = 0;
-                    // This overwrites any BinAbsEntry resolved from the default bin above, so the
-                    // wizard always starts with 0. DefaultBinCode is still kept.
-                    newItemSubBusinessItem["BinAbsEntry"] = 0;
+                    // Without a BinAbsEntry resolved from the default bin above, the wizard starts
+                    // with 0.
+                    if (!newItemSubBusinessItem.Header.Exists(prp => prp.Name.Equals("BinAbsEntry")))
+                        newItemSubBusinessItem["BinAbsEntry"] = 0;
                     newItemSubBusinessItem["DocumentLastBatch"] = bi["DocumentLastBatch"];
                     newItemSubBusinessItem["AllowAddNewItem"] = true;
                     newItemSubBusinessItem["EnableAddItem"] = bi["EnableAddItem"];
