@@ -68,6 +68,28 @@ namespace Backend.Tests
             // The unit took the chair line, so checking the table completes the delivery.
             Assert.Equal("Line N,Line Y,N N,SU N", Checks());
         }
+        /// A34: a delivery line of two batches, each taken from its own bin, lists each batch with its own bin only.
+        [Fact]
+        public void A34_EachBatchOfAScannedDeliveryLineKeepsOnlyItsOwnBin()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManBtchNum"") VALUES ('DC-NUT', 'Nut', 'Y') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"", ""BinActivat"") VALUES ('WDCB', 'W WDCB', 'Y') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OBIN"" (""AbsEntry"", ""BinCode"", ""WhsCode"") VALUES (93461, 'WDCB-A', 'WDCB'), (93462, 'WDCB-B', 'WDCB');
+                INSERT INTO ""ODLN"" (""DocEntry"", ""DocNum"", ""ObjType"", ""DocStatus"", ""CardCode"") VALUES (93404, 93404, 15, 'O', 'DC-C1');
+                INSERT INTO ""DLN1"" (""DocEntry"", ""LineNum"", ""ObjType"", ""ItemCode"", ""Quantity"", ""WhsCode"") VALUES (93404, 0, 15, 'DC-NUT', 5, 'WDCB');
+                INSERT INTO ""IBT1"" (""BaseType"", ""DocEntry"", ""LineNum"", ""LogInstanc"", ""ItemCode"", ""WhsCode"", ""BatchNum"", ""Quantity"")
+                    VALUES (15, 93404, 0, 0, 'DC-NUT', 'WDCB', 'DCN-01', 2), (15, 93404, 0, 1, 'DC-NUT', 'WDCB', 'DCN-02', 3);
+                INSERT INTO ""OBTL"" (""BaseType"", ""DocEntry"", ""LineNum"", ""LogInstanc"", ""ItemCode"", ""WhsCode"", ""BinAbs"", ""Quantity"", ""SnBLine"")
+                    VALUES (15, 93404, 0, 0, 'DC-NUT', 'WDCB', 93461, 2, 0), (15, 93404, 0, 1, 'DC-NUT', 'WDCB', 93462, 3, 1);");
+            var scan = Send("api/dispatchcontrol/ScannerDelivery", "{\"ScannerData\":{\"RawData\":\"93404\",\"ScannerValue\":\"93404\"},\"BusinessItem\":" + Header(("TransactionWMS", (int)TransactionWMS.DispatchControl)) + "}");
+            string text = scan.Content.ReadAsStringAsync().Result;
+            Assert.True(HttpStatusCode.OK == scan.StatusCode, text);
+            var line = JObject.Parse(text).SelectToken("Childs[0].Properties[0]");
+            string P(JToken row, string name) => (string)row["Properties"].First(p => (string)p["Name"] == name)["Value"];
+            Assert.Equal("0 DCN-01 2,1 DCN-02 3", string.Join(",", line["SubLines"].Select(s => P(s, "LineId") + " " + P(s, "DistNumber") + " " + P(s, "Quantity"))));
+            Assert.Equal("0 93461 2,1 93462 3", string.Join(",", line["BinAllocations"].Select(b => P(b, "LineId") + " " + P(b, "BinAbsEntry") + " " + P(b, "Quantity"))));
+        }
+
             [Fact]
         public void A34_ABatchItemOfTheScannedDeliveryIsCheckedByItsBatchAsReturned()
         {
