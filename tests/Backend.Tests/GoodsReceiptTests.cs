@@ -248,6 +248,31 @@ namespace Backend.Tests
             }
         }
 
+        /// A19: the SU wizard opened on a receipt with a default bin keeps that bin, so its units go into it.
+        [Fact]
+        public void A19_TheWizardOnAReceiptWithADefaultBinPutsItsUnitsIntoThatBin()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('A19-DB', 'Default bin item') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"", ""BinActivat"") VALUES ('A19B', 'Bins', 'Y') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OBIN"" (""AbsEntry"", ""BinCode"", ""WhsCode"") VALUES (9191, 'A19B-R1', 'A19B') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OPOR"" (""DocEntry"", ""DocNum"", ""CardCode"", ""DocDueDate"") VALUES (9190, 9190, 'S-A19', CURRENT_DATE);
+                INSERT INTO ""POR1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""Dscription"", ""Quantity"", ""OpenQty"", ""InvQty"", ""OpenInvQty"", ""WhsCode"")
+                VALUES (9190, 0, 'A19-DB', 'Default bin item', 6, 6, 6, 6, 'A19B');");
+            using (var client = ServiceHost.Client(TokenWithDecoder()))
+            {
+                JObject Send(string route, object body) => JObject.Parse(client.PutAsync(route, new StringContent(body.ToString(), Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
+                JToken Prop(JToken item, string name) => item["Header"].First(p => (string)p["Name"] == name);
+                var view = JObject.Parse(client.GetAsync("api/workflows/PurchaseOrderGRPO?subMenuName=GoodsReceiptPOSubMenu").Result.Content.ReadAsStringAsync().Result)["DataBinding"]["Object"];
+                var doc = Send("api/GoodsReceiptPO/GetDetailsDocFromPO?ordersIds=9190", view);
+                ((JArray)doc["Header"]).Add(JObject.FromObject(new { Name = "WhsCode", Value = "A19B" }));
+                ((JArray)doc["Header"]).Add(JObject.FromObject(new { Name = "DefaultBinCode", Value = "A19B-R1" }));
+                var wizard = Send("api/su/CreateNewSUINSUWitchCreatorSU?transactionType=itWMS_TR_GRPO&selectedOption=1", doc)["DataBinding"]["Object"];
+                Prop(wizard, "SUCount")["Value"] = 1;
+                var units = Send("api/su/SUWizard/Execute", wizard);
+                Assert.Equal("A19B-R1", (string)Prop(units["LicensePlates"].Single(), "BinCode")["Value"]);
+            }
+        }
+
         [Fact]
         public void A19_AutomaticStorageUnitsNeedTheSettingAWarehouseAndABinWhereBinsAreManaged()
         {
