@@ -60,6 +60,26 @@ namespace Backend.Tests
             Assert.Equal(1L, TestDatabase.Scalar(@"SELECT COUNT(*) FROM ""@CT_PF_PRE2"" WHERE ""DocEntry"" = 9651"));
             Assert.Equal(3m, TestDatabase.Scalar(@"SELECT ""U_PickedQty"" FROM ""@CT_PF_PRE1"" WHERE ""DocEntry"" = 9651"));
         }
+        /// A65: undoing the last batch of a line whose picks chose their bins (ShowBinSelection; BinEnabled false where receipts go to
+        /// the default bin) takes the batch off with every bin row it was picked into.
+        [Fact]
+        public void A65_UndoingTheLastBatchTakesItsBinRowsOffTheLine()
+        {
+            string Row(params (string, object)[] values) => "{\"Properties\":" + Props(values) + "}";
+            string line = "{\"Properties\":" + Props(("ItemCode", "A65-UB"), ("MorDocEntry", 9670), ("MorLineNum", 0), ("Quantity", 5d), ("OpenQuantity", 10d))
+                + ",\"SubLines\":[" + Row(("DistNumber", "A65-UB1"), ("Quantity", 5d), ("LineId", 0)) + "]"
+                + ",\"BinAllocations\":[" + Row(("BinAbsEntry", 9671), ("Quantity", 2d), ("LineId", 0)) + "," + Row(("BinAbsEntry", 9672), ("Quantity", 3d), ("LineId", 0)) + "]}";
+            string body = "{\"BusinessItems\":[{\"Header\":" + Props(("AllowLastEntryDelete", true)) + ",\"Childs\":[{\"Id\":\"Items\",\"Properties\":[" + line + "]}]},"
+                + "{\"Header\":" + Props(("UpdatePickListLastWorkflow", true), ("Type", "BN"), ("MorDocEntry", 9670), ("MorLineNum", 0), ("ShowBinSelection", true), ("BinEnabled", false)) + "}]}";
+            WithAddOnInstalled(() =>
+            {
+                var undone = JObject.Parse(Send(HttpMethod.Put, "api/PickReceipts/UndoLastPick", body))["Childs"][0]["Properties"][0];
+                Assert.Equal(0d, (double)Value(undone["Properties"], "Quantity"));
+                Assert.Empty(undone["SubLines"]);
+                Assert.Empty(undone["BinAllocations"]);
+            });
+        }
+
         [Fact]
         public void A65_PickReceiptCreatedForAProductionOrderIsReadBack()
         {
