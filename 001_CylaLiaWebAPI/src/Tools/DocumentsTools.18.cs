@@ -151,9 +151,10 @@ namespace CylaLia.WebAPI.Tools
         public void RecalculationUoMForItemInSU(LicensePlate su, SubBusinessItemContainer lineBaseDoc, double unitsOfMeasurment, bool addAllowNoBase = false)
         {
             // Because && binds tighter than ||, addAllowNoBase true selects every property
-            // regardless of base-document fields. Only the first child is searched.
-            var lpqList = su.Childs[0]
-                .Properties.Where(pr => addAllowNoBase || pr.Properties.Exists(z => z.Name.EqualsICIC("BaseDocEntry")) && pr.Properties.Exists(z => z.Name.EqualsICIC("BaseDocLineNum")) &&
+            // regardless of base-document fields. Only the first child is searched; a unit
+            // without one (only sub-units) yields none.
+            var lpqList = su.Childs.Take(1)
+                .SelectMany(child => child.Properties).Where(pr => addAllowNoBase || pr.Properties.Exists(z => z.Name.EqualsICIC("BaseDocEntry")) && pr.Properties.Exists(z => z.Name.EqualsICIC("BaseDocLineNum")) &&
                                         pr["BaseDocEntry"] == lineBaseDoc["BaseDocEntry"] &&
                                         pr["BaseDocLineNum"] == lineBaseDoc["BaseDocLineNum"]);
 
