@@ -15,8 +15,8 @@ namespace CylaLia.WebAPI.Tools
             /// </summary>
             private void RecalculationUoMForItemInSU(LicensePlate su, SubBusinessItemContainer lineBaseDoc, double unitsOfMeasurment)
             {
-                // Only the first child container is scanned; it must exist or indexing throws.
-                var childs = su.Childs[0].Properties.Where(pr =>
+                // Only the first child container is scanned; a unit without one yields none.
+                var childs = su.Childs.Take(1).SelectMany(child => child.Properties).Where(pr =>
                 {
                     // Both keys are checked for presence before being read, so lines without
                     // base-document links are skipped.
