@@ -87,9 +87,11 @@ namespace CylaLia.WebAPI.Tools
                         else
                             batchNumbers.SetCurrentLine(index);
 
-                        // Quantity is added to any amount already on the row, so repeated picks of
-                        // the same batch accumulate.
-                        batchNumbers.Quantity = batchNumbers.Quantity + quantity;
+                        // When the line has room, quantity is added to any amount already on the
+                        // row, so repeated picks of the same batch accumulate. Otherwise the batch
+                        // already covers the pick and is left as it is.
+                        if (lineQuantity - currentQuantityOnDoc >= quantity)
+                            batchNumbers.Quantity = batchNumbers.Quantity + quantity;
                         batchNumbers.BatchNumber = distNumber;
                     }
                     else if (manageMethod.Equals("S", StringComparison.InvariantCultureIgnoreCase))
