@@ -49,6 +49,24 @@ namespace Backend.Tests
             Assert.Equal(5m, TestDatabase.Scalar(@"SELECT ""CmpltQty"" FROM ""OWOR"" WHERE ""DocEntry"" = 94901"));
         }
 
+        /// A48's posting of a plain item: a line without batch or serial sub lines is received with its own quantity.
+        [Fact]
+        public void AProductionReceiptOfAPlainItemTakesTheLinesQuantity()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('ERP-W', 'Production') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('ERP-PL', 'Plain good');
+                INSERT INTO ""OWOR"" (""DocEntry"", ""DocNum"", ""ItemCode"", ""PlannedQty"", ""CmpltQty"", ""Status"", ""Warehouse"") VALUES (94902, 94902, 'ERP-PL', 10, 0, 'R', 'ERP-W');");
+            string body = "{\"Header\":[{\"Name\":\"DocEntry\",\"Value\":94902},{\"Name\":\"Series\",\"Value\":-1},{\"Name\":\"Remarks\",\"Value\":\"\"},{\"Name\":\"Ref2\",\"Value\":\"\"}],"
+                + "\"Childs\":[{\"Id\":\"Items\",\"Properties\":[{\"Properties\":[{\"Name\":\"ItemCode\",\"Value\":\"ERP-PL\"},{\"Name\":\"UoM\",\"Value\":\"\"},{\"Name\":\"Quantity\",\"Value\":3},"
+                + "{\"Name\":\"WhsCode\",\"Value\":\"ERP-W\"}],\"SubLines\":[]}]}]}";
+            using (var client = Client(Register()))
+            {
+                var r = client.PostAsync("api/SAPProductionReceipt", new StringContent(body, Encoding.UTF8, "application/json")).Result;
+                Assert.True(r.StatusCode == HttpStatusCode.Created, r.Content.ReadAsStringAsync().Result);
+            }
+            Assert.Equal(3m, TestDatabase.Scalar(@"SELECT ""CmpltQty"" FROM ""OWOR"" WHERE ""DocEntry"" = 94902"));
+        }
+
         /// A48 as the hand-held client runs it: the scanned order's line opens its item step, a scanned batch and a typed bin fill it, the step puts it on the line and the document is posted.
         [Fact]
         public void A48_AScannedOrdersBatchIsReceivedIntoABin()
