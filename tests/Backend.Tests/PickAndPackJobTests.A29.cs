@@ -206,5 +206,39 @@ namespace Backend.Tests
                 CylaLia.Base.CustomConfig.CustomConfigurationManager.RemoveCustomConfigurationReader(connection);
             }
         }
+
+        [Fact]
+        public void A29_ALineInSalesUnitsOfSixIsPostedWithThePickedQuantityAsBooked()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""InvntryUom"") VALUES ('P29-CASE', 'Case of six', 'Pc');
+                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('W29Y', 'W W29Y');
+                INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('P29-CASE', 'W29Y', 60);
+                INSERT INTO ""ORDR"" (""DocEntry"", ""DocNum"", ""ObjType"", ""CardCode"") VALUES (92922, 92922, 17, 'PPJ-C92922');
+                INSERT INTO ""RDR1"" (""DocEntry"", ""LineNum"", ""ObjType"", ""ItemCode"", ""Quantity"", ""OpenQty"", ""OpenInvQty"", ""WhsCode"", ""NumPerMsr"", ""unitMsr"", ""UseBaseUn"")
+                    VALUES (92922, 0, 17, 'P29-CASE', 2, 2, 12, 'W29Y', 6, 'Case', 'N');
+                INSERT INTO ""OPKL"" (""AbsEntry"", ""Name"", ""Status"") VALUES (92922, '', 'R');
+                INSERT INTO ""PKL1"" (""AbsEntry"", ""PickEntry"", ""OrderEntry"", ""OrderLine"", ""BaseObject"", ""RelQtty"") VALUES (92922, 0, 92922, 0, 17, 12);
+                INSERT INTO ""@CT_WMS_OCCT"" (""Code"", ""Name"", ""U_Value"") VALUES ('DeliveryUseSalesUoMFromBaseDocument', 'DeliveryUseSalesUoMFromBaseDocument', 'Y');");
+            var client = Client(RegisterWithScanner());
+            var connection = CylaLia.Connection.ConnectionManager.Manager.GetConnection(client.DefaultRequestHeaders.GetValues("token").First());
+            CylaLia.Base.CustomConfig.CustomConfigurationManager.RemoveCustomConfigurationReader(connection);
+            object Picked() => TestDatabase.Scalar(@"SELECT ""PickQtty"" FROM ""PKL1"" WHERE ""AbsEntry"" = 92922");
+            try
+            {
+                // One case picked, and the list as the pick answers it posted: the pick list keeps what the pick booked.
+                string list = Sent(client, HttpMethod.Put, "api/PickAndPAck/ScanPickList", Scan("92922", Header(("TransactionWMS", (int)TransactionWMS.PickAndPack))));
+                var line = JObject.Parse(Sent(client, HttpMethod.Put, "api/pickandpack/scanner", Scan("P29-CASE", list))).SelectToken("DataBinding.Object");
+                line.SelectToken("Header[?(@.Name=='Quantity')]")["Value"] = 1d;
+                list = Sent(client, HttpMethod.Put, "api/pickandpack/updatepicklist", "{\"BusinessItems\":[" + list + "," + line.ToString(Formatting.None) + "]}");
+                var booked = Picked();
+                Sent(client, HttpMethod.Post, "api/PickAndPack", "{\"BusinessItems\":[" + list + "]}");
+                Assert.Equal(booked, Picked());
+            }
+            finally
+            {
+                TestDatabase.Execute(@"DELETE FROM ""@CT_WMS_OCCT"" WHERE ""Code"" = 'DeliveryUseSalesUoMFromBaseDocument'");
+                CylaLia.Base.CustomConfig.CustomConfigurationManager.RemoveCustomConfigurationReader(connection);
+            }
+        }
     }
 }
