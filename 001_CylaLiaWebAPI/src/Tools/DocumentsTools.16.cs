@@ -181,14 +181,14 @@ namespace CylaLia.WebAPI.Tools
                         if (diff != 0)
                         {
                             var lastSubline = documentItem.SubLines.Last();
-                            lastSubline["Quantity"] += diff;
+                            lastSubline["Quantity"] += (decimal)diff;
                             var documentPckLine = documentItem.BinAllocations.FirstOrDefault(prp =>
                                prp["LineId"] == lastSubline["LineId"]
                                );
                             if (documentPckLine != null)
                             {
                                 lastSubline = documentPckLine;
-                                lastSubline["Quantity"] += diff;
+                                lastSubline["Quantity"] += (decimal)diff;
                             }
                         }
 
