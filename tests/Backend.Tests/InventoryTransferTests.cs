@@ -74,6 +74,23 @@ namespace Backend.Tests
             }
         }
 
+        /// The draft list shows the user who saved the draft (the last part of its name), not its base entry.
+        [Fact]
+        public void A25_TheDraftListShowsTheUserWhoSavedTheDraft()
+        {
+            using (var client = ServiceHost.Client(ServiceHost.Register()))
+            {
+                var doc = new BusinessItem();
+                doc["TransactionWMS"] = (int)TransactionWMS.InventoryTransfer;
+                doc["BaseDocEntry"] = 42026;
+                doc["WhsCode"] = "ITD-A";
+                string file = client.PutAsJsonAsync("api/inventorytransfer/SaveDraft", doc).Result.Content.ReadAsStringAsync().Result.Split(' ').First(w => w.EndsWith(".json"));
+                var draft = client.PutAsJsonAsync("api/inventorytransfer/GetDraftsList?page=0&pageSize=1000", doc).Result.Content.ReadAsAsync<SimpleBusinessItem[]>().Result
+                    .Single(d => ((string)d.Header.GetValue<string>("FullFilePath")).EndsWith(file));
+                Assert.Equal(TestDatabase.User, draft.Header.GetValue<string>("Field2"));
+            }
+        }
+
         [Fact]
         public void A25_TheViewsTransferSavedAsDraftAndLoadedIsPosted()
         {
