@@ -158,9 +158,6 @@ namespace CylaLia.ServiceManager.WebApiSettings.Forms
             var result = openFileDialog.ShowDialog().Value;
             if (result && !string.IsNullOrWhiteSpace(openFileDialog.FileName))
             {
-                // The JSON file is loaded before the try block, so parse errors are not caught by
-                // the handler below.
-                WMSConfiguration configuration = WMSConfiguration.Manager.LoadFromJson(openFileDialog.FileName);
                 MetroWindow mainWindow = Application.Current.MainWindow as MetroWindow;
                 WMSSettingViewModel _Model = MainGrid.DataContext as WMSSettingViewModel;
                 string message = "";
@@ -171,7 +168,8 @@ namespace CylaLia.ServiceManager.WebApiSettings.Forms
                 {
                     // The order matters: the configuration is reloaded first, then the view model
                     // is rebuilt from it, then the bindings are reset, then the result is saved
-                    // and the service restarted.
+                    // and the service restarted. Invalid JSON throws here and is reported below.
+                    WMSConfiguration configuration = WMSConfiguration.Manager.LoadFromJson(openFileDialog.FileName);
                     WMSConfiguration.Manager.ReloadConfiguration(configuration);
                     SettingHelper.Manager.PreparingSettingViewModel(_Model);
                     //Need to refresh content
