@@ -56,6 +56,14 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void A18_AnOrderWithNoOpenLineLoadsWithoutLines()
+        {
+            Document("POR", 9802);
+            TestDatabase.Execute(@"UPDATE ""POR1"" SET ""OpenQty"" = 0 WHERE ""DocEntry"" = 9802;");
+            Assert.Empty(Lines(Put("api/GoodsReceiptPO/GetDetailsDocFromPO?ordersIds=9802")));
+        }
+
+        [Fact]
         public void A18_WithoutAnOrderTheCodeAsksForOne()
         {
             var response = Put("api/GoodsReceiptPO/GetDetailsDocFromPO?ordersIds=-1");
@@ -237,6 +245,31 @@ namespace Backend.Tests
                 Assert.Equal("A44-BOLT 30 4451/0;A44-NUT 20 4451/1", TestDatabase.Scalar(@"SELECT string_agg(l.""ItemCode"" || ' ' || l.""Quantity""::int || ' ' || l.""BaseEntry"" || '/' || l.""BaseLine"", ';' ORDER BY l.""ItemCode"")
                     FROM ""PDN1"" l JOIN ""OPDN"" d ON d.""DocEntry"" = l.""DocEntry"" WHERE d.""Series"" = 4452 AND l.""BaseType"" = 22"));
                 Assert.Equal("A44-NUT 20", TestDatabase.Scalar($@"SELECT string_agg(T1.""U_ItemCode"" || ' ' || T1.""U_Quantity""::int, ';') FROM ""@CT_WMS_OSTU"" T0 JOIN ""@CT_WMS_STU1"" T1 ON T1.""Code"" = T0.""Code"" WHERE T0.""U_Code"" = '{unit}'"));
+            }
+        }
+
+        /// A19: the SU wizard opened on a receipt with a default bin keeps that bin, so its units go into it.
+        [Fact]
+        public void A19_TheWizardOnAReceiptWithADefaultBinPutsItsUnitsIntoThatBin()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('A19-DB', 'Default bin item') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"", ""BinActivat"") VALUES ('A19B', 'Bins', 'Y') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OBIN"" (""AbsEntry"", ""BinCode"", ""WhsCode"") VALUES (9191, 'A19B-R1', 'A19B') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OPOR"" (""DocEntry"", ""DocNum"", ""CardCode"", ""DocDueDate"") VALUES (9190, 9190, 'S-A19', CURRENT_DATE);
+                INSERT INTO ""POR1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""Dscription"", ""Quantity"", ""OpenQty"", ""InvQty"", ""OpenInvQty"", ""WhsCode"")
+                VALUES (9190, 0, 'A19-DB', 'Default bin item', 6, 6, 6, 6, 'A19B');");
+            using (var client = ServiceHost.Client(TokenWithDecoder()))
+            {
+                JObject Send(string route, object body) => JObject.Parse(client.PutAsync(route, new StringContent(body.ToString(), Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
+                JToken Prop(JToken item, string name) => item["Header"].First(p => (string)p["Name"] == name);
+                var view = JObject.Parse(client.GetAsync("api/workflows/PurchaseOrderGRPO?subMenuName=GoodsReceiptPOSubMenu").Result.Content.ReadAsStringAsync().Result)["DataBinding"]["Object"];
+                var doc = Send("api/GoodsReceiptPO/GetDetailsDocFromPO?ordersIds=9190", view);
+                ((JArray)doc["Header"]).Add(JObject.FromObject(new { Name = "WhsCode", Value = "A19B" }));
+                ((JArray)doc["Header"]).Add(JObject.FromObject(new { Name = "DefaultBinCode", Value = "A19B-R1" }));
+                var wizard = Send("api/su/CreateNewSUINSUWitchCreatorSU?transactionType=itWMS_TR_GRPO&selectedOption=1", doc)["DataBinding"]["Object"];
+                Prop(wizard, "SUCount")["Value"] = 1;
+                var units = Send("api/su/SUWizard/Execute", wizard);
+                Assert.Equal("A19B-R1", (string)Prop(units["LicensePlates"].Single(), "BinCode")["Value"]);
             }
         }
 

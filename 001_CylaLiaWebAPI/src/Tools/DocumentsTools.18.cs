@@ -26,8 +26,8 @@ namespace CylaLia.WebAPI.Tools
             var newDocumentItemContainer = new SubBusinessItemContainer();
             foreach (var item in grouppedDocumentLine)
             {
-                // Finds the group being iterated, matching the batch number case-insensitively.
-                var group = grouppedDocumentLine.FirstOrDefault(b => b.Key.BinAbs == item.Key.BinAbs && b.Key.DistNumber.Equals(item.Key.DistNumber,StringComparison.InvariantCultureIgnoreCase));
+                // Finds the group being iterated, matching the batch number exactly as it was grouped.
+                var group = grouppedDocumentLine.FirstOrDefault(b => b.Key.BinAbs == item.Key.BinAbs && b.Key.DistNumber.Equals(item.Key.DistNumber,StringComparison.Ordinal));
                 if (group != null)
                 {
 
@@ -151,9 +151,10 @@ namespace CylaLia.WebAPI.Tools
         public void RecalculationUoMForItemInSU(LicensePlate su, SubBusinessItemContainer lineBaseDoc, double unitsOfMeasurment, bool addAllowNoBase = false)
         {
             // Because && binds tighter than ||, addAllowNoBase true selects every property
-            // regardless of base-document fields. Only the first child is searched.
-            var lpqList = su.Childs[0]
-                .Properties.Where(pr => addAllowNoBase || pr.Properties.Exists(z => z.Name.EqualsICIC("BaseDocEntry")) && pr.Properties.Exists(z => z.Name.EqualsICIC("BaseDocLineNum")) &&
+            // regardless of base-document fields. Only the first child is searched; a unit
+            // without one (only sub-units) yields none.
+            var lpqList = su.Childs.Take(1)
+                .SelectMany(child => child.Properties).Where(pr => addAllowNoBase || pr.Properties.Exists(z => z.Name.EqualsICIC("BaseDocEntry")) && pr.Properties.Exists(z => z.Name.EqualsICIC("BaseDocLineNum")) &&
                                         pr["BaseDocEntry"] == lineBaseDoc["BaseDocEntry"] &&
                                         pr["BaseDocLineNum"] == lineBaseDoc["BaseDocLineNum"]);
 

@@ -87,9 +87,11 @@ namespace CylaLia.WebAPI.Tools
                         else
                             batchNumbers.SetCurrentLine(index);
 
-                        // Quantity is added to any amount already on the row, so repeated picks of
-                        // the same batch accumulate.
-                        batchNumbers.Quantity = batchNumbers.Quantity + quantity;
+                        // When the line has room, quantity is added to any amount already on the
+                        // row, so repeated picks of the same batch accumulate. Otherwise the batch
+                        // already covers the pick and is left as it is.
+                        if (lineQuantity - currentQuantityOnDoc >= quantity)
+                            batchNumbers.Quantity = batchNumbers.Quantity + quantity;
                         batchNumbers.BatchNumber = distNumber;
                     }
                     else if (manageMethod.Equals("S", StringComparison.InvariantCultureIgnoreCase))
@@ -385,10 +387,10 @@ namespace CylaLia.WebAPI.Tools
                     // rows change.
                     if (!manageMethod.Equals("S", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        // PickedQuantity is read and written in the line's unit of measure, while
-                        // quantity arrives in inventory units, so the sum is divided by NumPerMsr.
-                        // Example: PickedQuantity 2, quantity 12, NumPerMsr 6 gives (2 + 12) / 6.
-                        var quantityInUoM = (lines.PickedQuantity + quantity) / numPerMsr;
+                        // PickedQuantity is kept in inventory units, the unit quantity arrives in,
+                        // so the two are added as they are.
+                        // Example: PickedQuantity 12, quantity 12, NumPerMsr 6 gives 24.
+                        var quantityInUoM = lines.PickedQuantity + quantity;
 
                         // Rounding up keeps the stored quantity from falling short of what was
                         // picked once it is cut to six decimals.
