@@ -28,6 +28,16 @@ namespace Backend.Tests
             }
         }
 
+        /// A48's posting route: the receipt is created (201).
+        private static void PostProductionReceipt(string body)
+        {
+            using (var client = Client(Register()))
+            {
+                var r = client.PostAsync("api/SAPProductionReceipt", new StringContent(body, Encoding.UTF8, "application/json")).Result;
+                Assert.True(r.StatusCode == HttpStatusCode.Created, r.Content.ReadAsStringAsync().Result);
+            }
+        }
+
         /// A48's posting: the receipt line of a production order gets the order's item, its batch and stock, and the order's completed quantity grows.
         [Fact]
         public void AProductionReceiptTakesTheOrdersItemAndCompletesTheOrder()
@@ -38,11 +48,7 @@ namespace Backend.Tests
             string body = "{\"Header\":[{\"Name\":\"DocEntry\",\"Value\":94901},{\"Name\":\"Series\",\"Value\":-1},{\"Name\":\"Remarks\",\"Value\":\"ERP48\"},{\"Name\":\"Ref2\",\"Value\":\"\"}],"
                 + "\"Childs\":[{\"Id\":\"Items\",\"Properties\":[{\"Properties\":[{\"Name\":\"ItemCode\",\"Value\":\"ERP-FG\"},{\"Name\":\"UoM\",\"Value\":\"\"},{\"Name\":\"Quantity\",\"Value\":4},"
                 + "{\"Name\":\"WhsCode\",\"Value\":\"ERP-W\"}],\"SubLines\":[{\"Properties\":[{\"Name\":\"LineId\",\"Value\":0},{\"Name\":\"DistNumber\",\"Value\":\"ERP-LOT\"},{\"Name\":\"Quantity\",\"Value\":4}]}]}]}]}";
-            using (var client = Client(Register()))
-            {
-                var r = client.PostAsync("api/SAPProductionReceipt", new StringContent(body, Encoding.UTF8, "application/json")).Result;
-                Assert.True(r.StatusCode == HttpStatusCode.Created, r.Content.ReadAsStringAsync().Result);
-            }
+            PostProductionReceipt(body);
             Assert.Equal("ERP-FG|ERP-W|4|ERP-LOT", TestDatabase.Scalar(@"SELECT L.""ItemCode"" || '|' || L.""WhsCode"" || '|' || CAST(L.""Quantity"" AS int) || '|' || B.""BatchNum""
                 FROM ""IGN1"" L JOIN ""IBT1"" B ON B.""DocEntry"" = L.""DocEntry"" AND B.""BaseType"" = 59 WHERE L.""BaseType"" = 202 AND L.""BaseEntry"" = 94901"));
             Assert.Equal(4m, TestDatabase.Scalar(@"SELECT ""OnHand"" FROM ""OITW"" WHERE ""ItemCode"" = 'ERP-FG' AND ""WhsCode"" = 'ERP-W'"));
@@ -59,11 +65,7 @@ namespace Backend.Tests
             string body = "{\"Header\":[{\"Name\":\"DocEntry\",\"Value\":94902},{\"Name\":\"Series\",\"Value\":-1},{\"Name\":\"Remarks\",\"Value\":\"\"},{\"Name\":\"Ref2\",\"Value\":\"\"}],"
                 + "\"Childs\":[{\"Id\":\"Items\",\"Properties\":[{\"Properties\":[{\"Name\":\"ItemCode\",\"Value\":\"ERP-PL\"},{\"Name\":\"UoM\",\"Value\":\"\"},{\"Name\":\"Quantity\",\"Value\":3},"
                 + "{\"Name\":\"WhsCode\",\"Value\":\"ERP-W\"}],\"SubLines\":[]}]}]}";
-            using (var client = Client(Register()))
-            {
-                var r = client.PostAsync("api/SAPProductionReceipt", new StringContent(body, Encoding.UTF8, "application/json")).Result;
-                Assert.True(r.StatusCode == HttpStatusCode.Created, r.Content.ReadAsStringAsync().Result);
-            }
+            PostProductionReceipt(body);
             Assert.Equal(3m, TestDatabase.Scalar(@"SELECT ""CmpltQty"" FROM ""OWOR"" WHERE ""DocEntry"" = 94902"));
         }
 

@@ -175,30 +175,30 @@ namespace Backend.Tests
             Assert.Equal(new[] { "5/12", "7/7" }, reopened.SelectTokens("Childs[0].Properties[*].Properties[?(@.Name=='DisplayQty')].Value").Select(v => (string)v).OrderBy(v => v));
         }
 
-        [Fact]
-        public void A29_ALineInSalesUnitsOfSixIsNotPickedBeyondItsOpenUnits()
+        /// <summary>
+        /// A pick list of one order line in boxes of six (2 open, 12 released) with DeliveryUseSalesUoMFromBaseDocument on: the
+        /// list is scanned, then the box, and the quantity typed; run gets the client, the list and that line.
+        /// </summary>
+        private void InSalesUnitsOfSix(int entry, string itemCode, string whsCode, double typed, System.Action<HttpClient, string, JToken> run)
         {
-            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""InvntryUom"") VALUES ('P29-BOX', 'Box of six', 'Pc');
-                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('W29X', 'W W29X');
-                INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('P29-BOX', 'W29X', 60);
-                INSERT INTO ""ORDR"" (""DocEntry"", ""DocNum"", ""ObjType"", ""CardCode"") VALUES (92921, 92921, 17, 'PPJ-C92921');
+            TestDatabase.Execute($@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""InvntryUom"") VALUES ('{itemCode}', 'Box of six', 'Pc');
+                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('{whsCode}', 'W {whsCode}');
+                INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('{itemCode}', '{whsCode}', 60);
+                INSERT INTO ""ORDR"" (""DocEntry"", ""DocNum"", ""ObjType"", ""CardCode"") VALUES ({entry}, {entry}, 17, 'PPJ-C{entry}');
                 INSERT INTO ""RDR1"" (""DocEntry"", ""LineNum"", ""ObjType"", ""ItemCode"", ""Quantity"", ""OpenQty"", ""OpenInvQty"", ""WhsCode"", ""NumPerMsr"", ""unitMsr"", ""UseBaseUn"")
-                    VALUES (92921, 0, 17, 'P29-BOX', 2, 2, 12, 'W29X', 6, 'Box', 'N');
-                INSERT INTO ""OPKL"" (""AbsEntry"", ""Name"", ""Status"") VALUES (92921, '', 'R');
-                INSERT INTO ""PKL1"" (""AbsEntry"", ""PickEntry"", ""OrderEntry"", ""OrderLine"", ""BaseObject"", ""RelQtty"") VALUES (92921, 0, 92921, 0, 17, 12);
+                    VALUES ({entry}, 0, 17, '{itemCode}', 2, 2, 12, '{whsCode}', 6, 'Box', 'N');
+                INSERT INTO ""OPKL"" (""AbsEntry"", ""Name"", ""Status"") VALUES ({entry}, '', 'R');
+                INSERT INTO ""PKL1"" (""AbsEntry"", ""PickEntry"", ""OrderEntry"", ""OrderLine"", ""BaseObject"", ""RelQtty"") VALUES ({entry}, 0, {entry}, 0, 17, 12);
                 INSERT INTO ""@CT_WMS_OCCT"" (""Code"", ""Name"", ""U_Value"") VALUES ('DeliveryUseSalesUoMFromBaseDocument', 'DeliveryUseSalesUoMFromBaseDocument', 'Y');");
             var client = Client(RegisterWithScanner());
             var connection = CylaLia.Connection.ConnectionManager.Manager.GetConnection(client.DefaultRequestHeaders.GetValues("token").First());
             CylaLia.Base.CustomConfig.CustomConfigurationManager.RemoveCustomConfigurationReader(connection);
             try
             {
-                // The list in boxes of six (2 open), the box scanned, and 3 boxes typed.
-                string list = Sent(client, HttpMethod.Put, "api/PickAndPAck/ScanPickList", Scan("92921", Header(("TransactionWMS", (int)TransactionWMS.PickAndPack))));
-                var line = JObject.Parse(Sent(client, HttpMethod.Put, "api/pickandpack/scanner", Scan("P29-BOX", list))).SelectToken("DataBinding.Object");
-                line.SelectToken("Header[?(@.Name=='Quantity')]")["Value"] = 3d;
-                var picked = client.PutAsync("api/pickandpack/updatepicklist", new StringContent("{\"BusinessItems\":[" + list + "," + line.ToString(Formatting.None) + "]}", Encoding.UTF8, "application/json")).Result;
-                Assert.Contains("Cannot pick more than", picked.Content.ReadAsStringAsync().Result);
-                Assert.Equal(0m, TestDatabase.Scalar(@"SELECT ""PickQtty"" FROM ""PKL1"" WHERE ""AbsEntry"" = 92921"));
+                string list = Sent(client, HttpMethod.Put, "api/PickAndPAck/ScanPickList", Scan(entry.ToString(), Header(("TransactionWMS", (int)TransactionWMS.PickAndPack))));
+                var line = JObject.Parse(Sent(client, HttpMethod.Put, "api/pickandpack/scanner", Scan(itemCode, list))).SelectToken("DataBinding.Object");
+                line.SelectToken("Header[?(@.Name=='Quantity')]")["Value"] = typed;
+                run(client, list, line);
             }
             finally
             {
@@ -208,37 +208,29 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void A29_ALineInSalesUnitsOfSixIsNotPickedBeyondItsOpenUnits()
+        {
+            // The list in boxes of six (2 open), the box scanned, and 3 boxes typed.
+            InSalesUnitsOfSix(92921, "P29-BOX", "W29X", 3d, (client, list, line) =>
+            {
+                var picked = client.PutAsync("api/pickandpack/updatepicklist", new StringContent("{\"BusinessItems\":[" + list + "," + line.ToString(Formatting.None) + "]}", Encoding.UTF8, "application/json")).Result;
+                Assert.Contains("Cannot pick more than", picked.Content.ReadAsStringAsync().Result);
+                Assert.Equal(0m, TestDatabase.Scalar(@"SELECT ""PickQtty"" FROM ""PKL1"" WHERE ""AbsEntry"" = 92921"));
+            });
+        }
+
+        [Fact]
         public void A29_ALineInSalesUnitsOfSixIsPostedWithThePickedQuantityAsBooked()
         {
-            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""InvntryUom"") VALUES ('P29-CASE', 'Case of six', 'Pc');
-                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('W29Y', 'W W29Y');
-                INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('P29-CASE', 'W29Y', 60);
-                INSERT INTO ""ORDR"" (""DocEntry"", ""DocNum"", ""ObjType"", ""CardCode"") VALUES (92922, 92922, 17, 'PPJ-C92922');
-                INSERT INTO ""RDR1"" (""DocEntry"", ""LineNum"", ""ObjType"", ""ItemCode"", ""Quantity"", ""OpenQty"", ""OpenInvQty"", ""WhsCode"", ""NumPerMsr"", ""unitMsr"", ""UseBaseUn"")
-                    VALUES (92922, 0, 17, 'P29-CASE', 2, 2, 12, 'W29Y', 6, 'Case', 'N');
-                INSERT INTO ""OPKL"" (""AbsEntry"", ""Name"", ""Status"") VALUES (92922, '', 'R');
-                INSERT INTO ""PKL1"" (""AbsEntry"", ""PickEntry"", ""OrderEntry"", ""OrderLine"", ""BaseObject"", ""RelQtty"") VALUES (92922, 0, 92922, 0, 17, 12);
-                INSERT INTO ""@CT_WMS_OCCT"" (""Code"", ""Name"", ""U_Value"") VALUES ('DeliveryUseSalesUoMFromBaseDocument', 'DeliveryUseSalesUoMFromBaseDocument', 'Y');");
-            var client = Client(RegisterWithScanner());
-            var connection = CylaLia.Connection.ConnectionManager.Manager.GetConnection(client.DefaultRequestHeaders.GetValues("token").First());
-            CylaLia.Base.CustomConfig.CustomConfigurationManager.RemoveCustomConfigurationReader(connection);
             object Picked() => TestDatabase.Scalar(@"SELECT ""PickQtty"" FROM ""PKL1"" WHERE ""AbsEntry"" = 92922");
-            try
+            // One case picked, and the list as the pick answers it posted: the pick list keeps what the pick booked.
+            InSalesUnitsOfSix(92922, "P29-CASE", "W29Y", 1d, (client, list, line) =>
             {
-                // One case picked, and the list as the pick answers it posted: the pick list keeps what the pick booked.
-                string list = Sent(client, HttpMethod.Put, "api/PickAndPAck/ScanPickList", Scan("92922", Header(("TransactionWMS", (int)TransactionWMS.PickAndPack))));
-                var line = JObject.Parse(Sent(client, HttpMethod.Put, "api/pickandpack/scanner", Scan("P29-CASE", list))).SelectToken("DataBinding.Object");
-                line.SelectToken("Header[?(@.Name=='Quantity')]")["Value"] = 1d;
                 list = Sent(client, HttpMethod.Put, "api/pickandpack/updatepicklist", "{\"BusinessItems\":[" + list + "," + line.ToString(Formatting.None) + "]}");
                 var booked = Picked();
                 Sent(client, HttpMethod.Post, "api/PickAndPack", "{\"BusinessItems\":[" + list + "]}");
                 Assert.Equal(booked, Picked());
-            }
-            finally
-            {
-                TestDatabase.Execute(@"DELETE FROM ""@CT_WMS_OCCT"" WHERE ""Code"" = 'DeliveryUseSalesUoMFromBaseDocument'");
-                CylaLia.Base.CustomConfig.CustomConfigurationManager.RemoveCustomConfigurationReader(connection);
-            }
+            });
         }
     }
 }
