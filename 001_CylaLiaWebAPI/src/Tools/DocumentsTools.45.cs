@@ -41,22 +41,22 @@ namespace CylaLia.WebAPI.Tools
             {
                 IRManager irManager = new IRManager(connection);
                 SUManager suManager = new SUManager(connection);
-                LicensePlate storageUnit = (LicensePlate)null;
-                string str1 = value.GetValue<string>("SUAction", (string)null);
-                string str2 = string.Empty;
+                LicensePlate storageUnit = null;
+                string suAction = value.GetValue<string>("SUAction", null);
+                string suCode = string.Empty;
                 // A request with no SUAction reuses the unit from an open register, like any
                 // action other than NewSUForEachPick.
-                if (irManager.ExistsOpenedIR(pick.DocEntry, -3) && !string.Equals(str1, "NewSUForEachPick", StringComparison.InvariantCultureIgnoreCase))
+                if (irManager.ExistsOpenedIR(pick.DocEntry, -3) && !string.Equals(suAction, "NewSUForEachPick", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    str2 = irManager.GetLastSUCodeForPickReceipt(pick.DocEntry, -3, "CR");
-                    if (!string.IsNullOrEmpty(str2))
+                    suCode = irManager.GetLastSUCodeForPickReceipt(pick.DocEntry, -3, "CR");
+                    if (!string.IsNullOrEmpty(suCode))
                     {
-                        storageUnit = suManager.GetSU(str2, false, false);
+                        storageUnit = suManager.GetSU(suCode, false, false);
                         // The saved unit does not carry the SSCC the client sent for the same
                         // SUCode. It is copied over so the client's code wins over the stored one.
-                        LicensePlate licensePlate = value.LicensePlates.Where<LicensePlate>((Func<LicensePlate, bool>)(k => k.GetValue<string>("SUCode", (string)null).Equals(storageUnit.GetValue<string>("SUCode", (string)null)))).FirstOrDefault<LicensePlate>();
-                        if (licensePlate != null && !string.IsNullOrEmpty(licensePlate.GetValue<string>("SSCC", (string)null)))
-                            storageUnit["SSCC"] = (object)licensePlate.GetValue<string>("SSCC", (string)null);
+                        LicensePlate licensePlate = value.LicensePlates.Where<LicensePlate>(k => k.GetValue<string>("SUCode", null).Equals(storageUnit.GetValue<string>("SUCode", null))).FirstOrDefault<LicensePlate>();
+                        if (licensePlate != null && !string.IsNullOrEmpty(licensePlate.GetValue<string>("SSCC", null)))
+                            storageUnit["SSCC"] = (object)licensePlate.GetValue<string>("SSCC", null);
                     }
                 }
                 if (storageUnit == null)
@@ -64,52 +64,52 @@ namespace CylaLia.WebAPI.Tools
                     // value.LicensePlates must hold at least one plate, because First throws on an
                     // empty list. The same first plate also supplies the weights further down.
                     storageUnit = value.LicensePlates.First<LicensePlate>();
-                    if (string.IsNullOrEmpty(storageUnit.GetValue<string>("SSCC", (string)null)))
+                    if (string.IsNullOrEmpty(storageUnit.GetValue<string>("SSCC", null)))
                         storageUnit["SSCC"] = (object)new SSCCTools().GenerateSSCC(connection, "", "", "", "");
-                    SubBusinessItemContainer businessItemContainer1 = ((IEnumerable<SubBusinessItem>)storageUnit.Childs).First<SubBusinessItem>().Properties.Where<SubBusinessItemContainer>((Func<SubBusinessItemContainer, bool>)(ll => ll["ItemCode"].Equals(itemCode, StringComparison.InvariantCultureIgnoreCase))).FirstOrDefault<SubBusinessItemContainer>();
-                    if (businessItemContainer1 != null)
+                    SubBusinessItemContainer itemLine = ((IEnumerable<SubBusinessItem>)storageUnit.Childs).First<SubBusinessItem>().Properties.Where<SubBusinessItemContainer>(ll => ll["ItemCode"].Equals(itemCode, StringComparison.InvariantCultureIgnoreCase)).FirstOrDefault<SubBusinessItemContainer>();
+                    if (itemLine != null)
                     {
                         string distNumber = subItem.GetValue<string>("DistNumber");
                         int absoluteDocEntry = subItem.GetValue<int>("AbsEntry");
-                        SubBusinessItemContainer businessItemContainer2 = businessItemContainer1.SubLines.Where<SubBusinessItemContainer>((Func<SubBusinessItemContainer, bool>)(ll => ll.GetValue<string>("DistNumber").Equals(distNumber, StringComparison.InvariantCultureIgnoreCase))).FirstOrDefault<SubBusinessItemContainer>();
+                        SubBusinessItemContainer distNumberLine = itemLine.SubLines.Where<SubBusinessItemContainer>(ll => ll.GetValue<string>("DistNumber").Equals(distNumber, StringComparison.InvariantCultureIgnoreCase)).FirstOrDefault<SubBusinessItemContainer>();
                         // A zero AbsEntry means the batch or serial has no entry yet. Only a real
                         // entry is written back onto the matching DistNumber subline.
-                        if (businessItemContainer2 != null && absoluteDocEntry != 0)
-                            businessItemContainer2["AbsEntry"] = (object)absoluteDocEntry;
+                        if (distNumberLine != null && absoluteDocEntry != 0)
+                            distNumberLine["AbsEntry"] = (object)absoluteDocEntry;
                     }
                 }
                 else
                 {
-                    SubBusinessItemContainer businessItemContainer1 = ((IEnumerable<SubBusinessItem>)storageUnit.Childs).First<SubBusinessItem>().Properties.Where<SubBusinessItemContainer>((Func<SubBusinessItemContainer, bool>)(ll => ll["ItemCode"].Equals(itemCode, StringComparison.InvariantCultureIgnoreCase))).FirstOrDefault<SubBusinessItemContainer>();
-                    if (businessItemContainer1 == null)
+                    SubBusinessItemContainer itemLine = ((IEnumerable<SubBusinessItem>)storageUnit.Childs).First<SubBusinessItem>().Properties.Where<SubBusinessItemContainer>(ll => ll["ItemCode"].Equals(itemCode, StringComparison.InvariantCultureIgnoreCase)).FirstOrDefault<SubBusinessItemContainer>();
+                    if (itemLine == null)
                     {
                         // The item is not on the reused unit yet, so a line is added with the pick
                         // quantity. It is then looked up again so the subline can be attached.
                         BusinessItemTools.AddLineToBusinessItem(((IEnumerable<SubBusinessItem>)storageUnit.Childs).First<SubBusinessItem>(), line["ItemCode"], line["ItemName"], storageUnit["WhsCode"], storageUnit["WhsCode"], "", "0/0", line["UoM"], "IT", -1, -1, -1, -1, fromQty, 0, "1", manageType);
-                        businessItemContainer1 = ((IEnumerable<SubBusinessItem>)storageUnit.Childs).First<SubBusinessItem>().Properties.Where<SubBusinessItemContainer>((Func<SubBusinessItemContainer, bool>)(ll => ll["ItemCode"].Equals(itemCode, StringComparison.InvariantCultureIgnoreCase))).FirstOrDefault<SubBusinessItemContainer>();
+                        itemLine = ((IEnumerable<SubBusinessItem>)storageUnit.Childs).First<SubBusinessItem>().Properties.Where<SubBusinessItemContainer>(ll => ll["ItemCode"].Equals(itemCode, StringComparison.InvariantCultureIgnoreCase)).FirstOrDefault<SubBusinessItemContainer>();
                     }
                     else
-                        businessItemContainer1["Quantity"] += fromQty;
-                    businessItemContainer1.SubLines.Add(subItem);
+                        itemLine["Quantity"] += fromQty;
+                    itemLine.SubLines.Add(subItem);
                 }
-                LicensePlate licensePlate1 = value.LicensePlates.First<LicensePlate>();
+                LicensePlate firstPlate = value.LicensePlates.First<LicensePlate>();
                 // Weights always come from the request's first plate, even when an existing unit
                 // is reused.
-                storageUnit["GrossWgt"] = licensePlate1["GrossWgt"];
-                storageUnit["NetWgt"] = licensePlate1["NetWgt"];
-                bool flag = false;
-                List<SimpleBusinessItem> source = (List<SimpleBusinessItem>)null;
+                storageUnit["GrossWgt"] = firstPlate["GrossWgt"];
+                storageUnit["NetWgt"] = firstPlate["NetWgt"];
+                bool closed = false;
+                List<SimpleBusinessItem> savedUnits = null;
                 // With auto-receipt the unit is saved open ("O") and the register is flagged as
                 // received. Without it the unit stays in "CR" status.
                 if (ControllerTools.PFPickReceipt.Manager.AutoReceiptEnabled(connection))
                 {
-                    flag = true;
+                    closed = true;
                     storageUnit["Status"] = (object)"O";
-                    source = suManager.SaveSU(storageUnit, false, false, false, (WMSSession)null, false, true, "O");
+                    savedUnits = suManager.SaveSU(storageUnit, false, false, false, null, false, true, "O");
                 }
                 else
-                    source = suManager.SaveSU(storageUnit, false, false, false, (WMSSession)null, false, true, "CR");
-                irManager.SaveInventoryRegister(source, pick.DocEntry, -3, flag, "", str1);
+                    savedUnits = suManager.SaveSU(storageUnit, false, false, false, null, false, true, "CR");
+                irManager.SaveInventoryRegister(savedUnits, pick.DocEntry, -3, closed, "", suAction);
                 // The label printer needs the table DocEntry, which is read back after the save.
                 // Quotes in the code are doubled to keep the literal intact.
                 int docEntry = connection.ExecuteScalar<int>(string.Format("SELECT \"DocEntry\" FROM \"@CT_WMS_OSTU\" WHERE \"U_Code\" = '{0}' ", (object)Convert.ToString((object)storageUnit["suCode"]).Replace("'", "''")));
