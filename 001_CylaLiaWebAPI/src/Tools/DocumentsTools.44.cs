@@ -102,13 +102,13 @@ namespace CylaLia.WebAPI.Tools
                     {
                         // Lines are matched by ItemCode, ignoring case, on the first child only. A
                         // match has its quantity increased, for example 5 + 3 = 8.
-                        var line1 = licensePlate.Childs[0].Properties.FirstOrDefault(ll =>
+                        var itemLine = licensePlate.Childs[0].Properties.FirstOrDefault(ll =>
                             ll["ItemCode"].Equals(
                                 itemCode,
                                 System.StringComparison.InvariantCultureIgnoreCase
                             )
                         );
-                        if (line1 == null)
+                        if (itemLine == null)
                         {
                             // The new line takes ItemCode, ItemName and UoM from line, not from
                             // pickReceipt. Its warehouse comes from the plate.
@@ -133,7 +133,7 @@ namespace CylaLia.WebAPI.Tools
                             );
                             // The line is looked up again so that the batch or serial subline
                             // below is attached to the line just created.
-                            line1 = licensePlate.Childs[0].Properties.FirstOrDefault(ll =>
+                            itemLine = licensePlate.Childs[0].Properties.FirstOrDefault(ll =>
                                 ll["ItemCode"].Equals(
                                     itemCode,
                                     System.StringComparison.InvariantCultureIgnoreCase
@@ -141,13 +141,13 @@ namespace CylaLia.WebAPI.Tools
                             );
                         }
                         else
-                            line1["Quantity"] += quantity;
+                            itemLine["Quantity"] += quantity;
 
                         var subLine = new SubBusinessItemContainer();
                         subLine["Quantity"] = pickReceipt["Quantity"];
                         subLine["DistNumber"] = pickReceipt["DistNumber"];
                         subLine["AbsEntry"] = pickReceipt["AbsEntry"];
-                        line1.SubLines.Add(subLine);
+                        itemLine.SubLines.Add(subLine);
                     }
 
                     var su = value.LicensePlates.First();
