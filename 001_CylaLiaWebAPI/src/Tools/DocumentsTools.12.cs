@@ -61,13 +61,13 @@ namespace CylaLia.WebAPI.Tools
                     batches.Quantity = CylaLia.WebAPI.Model.NumberParser.ParseToDouble((object)batchEntry["Quantity"].ToString());
                     if (
                         (from p in batchEntry.Properties
-                        where ((CylaLia.WebAPI.Model.BusinessItem.BusinessProperty)p).Name.Equals("MnfSerial", StringComparison.InvariantCultureIgnoreCase)
+                        where p.Name.Equals("MnfSerial", StringComparison.InvariantCultureIgnoreCase)
                         select p).Count<CylaLia.WebAPI.Model.BusinessItem.BusinessProperty>() > 0
                         )
                         batches.ManufacturerSerialNumber = (string)batchEntry.Properties["MnfSerial"].ToString();
                     if (
                         (from p in batchEntry.Properties
-                        where ((CylaLia.WebAPI.Model.BusinessItem.BusinessProperty)p).Name.Equals("LotNumber", StringComparison.InvariantCultureIgnoreCase)
+                        where p.Name.Equals("LotNumber", StringComparison.InvariantCultureIgnoreCase)
                         select p).Count<CylaLia.WebAPI.Model.BusinessItem.BusinessProperty>() > 0
                         )
                         batches.InternalSerialNumber = (string)batchEntry.Properties["LotNumber"].ToString();
@@ -81,50 +81,50 @@ namespace CylaLia.WebAPI.Tools
                     // dropping the earlier value.
                     if (
                         (from p in batchEntry.Properties
-                        where ((CylaLia.WebAPI.Model.BusinessItem.BusinessProperty)p).Name.Equals("VendorMnfDate", StringComparison.InvariantCultureIgnoreCase)
+                        where p.Name.Equals("VendorMnfDate", StringComparison.InvariantCultureIgnoreCase)
                         select p).Count<CylaLia.WebAPI.Model.BusinessItem.BusinessProperty>() > 0
                         )
                     {
-                        object obj = batchEntry.Properties["VendorMnfDate"].ToString();
-                        DateTime.TryParse((string)obj, out manufacturingDate);
+                        string dateText = batchEntry.Properties["VendorMnfDate"].ToString();
+                        DateTime.TryParse(dateText, out manufacturingDate);
                     }
                     if (
                         (from p in batchEntry.Properties
-                        where ((CylaLia.WebAPI.Model.BusinessItem.BusinessProperty)p).Name.Equals("MnfDate", StringComparison.InvariantCultureIgnoreCase)
+                        where p.Name.Equals("MnfDate", StringComparison.InvariantCultureIgnoreCase)
                         select p).Count<CylaLia.WebAPI.Model.BusinessItem.BusinessProperty>() > 0
                         )
                     {
-                        object obj = batchEntry.Properties["MnfDate"].ToString();
-                        DateTime.TryParse((string)obj, out manufacturingDate);
+                        string dateText = batchEntry.Properties["MnfDate"].ToString();
+                        DateTime.TryParse(dateText, out manufacturingDate);
                     }
                     if (
                         (from p in batchEntry.Properties
-                        where ((CylaLia.WebAPI.Model.BusinessItem.BusinessProperty)p).Name.Equals("ExpiryDate", StringComparison.InvariantCultureIgnoreCase)
+                        where p.Name.Equals("ExpiryDate", StringComparison.InvariantCultureIgnoreCase)
                         select p).Count<CylaLia.WebAPI.Model.BusinessItem.BusinessProperty>() > 0
                         )
                     {
-                        object obj = batchEntry.Properties["ExpiryDate"].ToString();
-                        DateTime.TryParse((string)obj, out expiryDate);
+                        string dateText = batchEntry.Properties["ExpiryDate"].ToString();
+                        DateTime.TryParse(dateText, out expiryDate);
                     }
                     // ExpDate overrides ExpiryDate in the same way, including resetting the date
                     // to MinValue when it fails to parse.
                     if (
                         (from p in batchEntry.Properties
-                        where ((CylaLia.WebAPI.Model.BusinessItem.BusinessProperty)p).Name.Equals("ExpDate", StringComparison.InvariantCultureIgnoreCase)
+                        where p.Name.Equals("ExpDate", StringComparison.InvariantCultureIgnoreCase)
                         select p).Count<CylaLia.WebAPI.Model.BusinessItem.BusinessProperty>() > 0
                         )
                     {
-                        object obj = batchEntry.Properties["ExpDate"].ToString();
-                        DateTime.TryParse((string)obj, out expiryDate);
+                        string dateText = batchEntry.Properties["ExpDate"].ToString();
+                        DateTime.TryParse(dateText, out expiryDate);
                     }
                     if (
                         (from p in batchEntry.Properties
-                        where ((CylaLia.WebAPI.Model.BusinessItem.BusinessProperty)p).Name.Equals("InDateSAP", StringComparison.InvariantCultureIgnoreCase)
+                        where p.Name.Equals("InDateSAP", StringComparison.InvariantCultureIgnoreCase)
                         select p).Count<CylaLia.WebAPI.Model.BusinessItem.BusinessProperty>() > 0
                         )
                     {
-                        object obj = batchEntry.Properties["InDateSAP"].ToString();
-                        DateTime.TryParse((string)obj, out addmissionDate);
+                        string dateText = batchEntry.Properties["InDateSAP"].ToString();
+                        DateTime.TryParse(dateText, out addmissionDate);
                     }
                     batches.ManufacturingDate = manufacturingDate;
                     batches.ExpiryDate = expiryDate;
@@ -157,14 +157,14 @@ namespace CylaLia.WebAPI.Tools
                                         {
                                             string strHour = ((object)userField.Value).ToString().Substring(0, 2);
                                             string strMinute = ((object)userField.Value).ToString().Substring(2, 2);
-                                            double result1;
-                                            double.TryParse(strHour, out result1);
-                                            double result2;
-                                            double.TryParse(strMinute, out result2);
+                                            double hours;
+                                            double.TryParse(strHour, out hours);
+                                            double minutes;
+                                            double.TryParse(strMinute, out minutes);
                                             DateTime ExpDate = new DateTime();
-                                            ExpDate = ExpDate.AddHours(result1);
-                                            ExpDate = ExpDate.AddMinutes(result2);
-                                            batches.UserFields.Fields.Item((object)("U_" + userField.Name)).Value = (object)ExpDate;
+                                            ExpDate = ExpDate.AddHours(hours);
+                                            ExpDate = ExpDate.AddMinutes(minutes);
+                                            batches.UserFields.Fields.Item("U_" + userField.Name).Value = (object)ExpDate;
                                         }
                                     }
                                     else if (userField.Name.Equals("QCStatus", StringComparison.InvariantCultureIgnoreCase))
@@ -172,12 +172,12 @@ namespace CylaLia.WebAPI.Tools
                                         // This cast assumes the value already holds a QCStatus.
                                         // Any other type throws, and the error is logged below.
                                         if (!string.IsNullOrEmpty(userField.Value.ToString()))
-                                            batches.UserFields.Fields.Item((object)("U_" + userField.Name)).Value = (object)DocumentsTools.GetQCStatusString((CylaLia.ProcessForce.API.Documents._Other_.AdditionalBatchDetails.QCStatus)userField.Value);
+                                            batches.UserFields.Fields.Item("U_" + userField.Name).Value = (object)DocumentsTools.GetQCStatusString((CylaLia.ProcessForce.API.Documents._Other_.AdditionalBatchDetails.QCStatus)userField.Value);
                                     }
                                     else if (userField.Name.Equals("Status", StringComparison.InvariantCultureIgnoreCase))
-                                        batches.UserFields.Fields.Item((object)("U_" + "WMSStatus")).Value = (object)userField.Value.ToString();
+                                        batches.UserFields.Fields.Item("U_" + "WMSStatus").Value = (object)userField.Value.ToString();
                                     else
-                                        batches.UserFields.Fields.Item((object)("U_" + userField.Name)).Value = (object)userField.Value;
+                                        batches.UserFields.Fields.Item("U_" + userField.Name).Value = (object)userField.Value;
                                 }
                                 catch (Exception ex)
                                 {
