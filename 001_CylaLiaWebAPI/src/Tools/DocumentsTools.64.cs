@@ -347,25 +347,23 @@ namespace CylaLia.WebAPI.Tools
         {
             item.BusinessProperties.RemoveAllWhere(p => p.Name.Equals("ForDropDown", StringComparison.InvariantCultureIgnoreCase) && p.Value.Equals("PrjCode", StringComparison.InvariantCultureIgnoreCase), i =>
             {
-                var item1 = item;
-                var prjCodeProps1 = prjCodeProps;
                 // Take(i+1).Reverse() searches backwards from the current index, falling back to
                 // the first Sequence in the list.
-                var pos = item1.BusinessProperties.Take(i + 1).Reverse().FirstOrDefault(k => k.Name.Equals("Sequence")) as Model.BusinessItem.BusinessProperty;
-                pos = pos ?? item1.BusinessProperties.FirstOrDefault(k => k.Name.Equals("Sequence"));
+                var pos = item.BusinessProperties.Take(i + 1).Reverse().FirstOrDefault(k => k.Name.Equals("Sequence")) as Model.BusinessItem.BusinessProperty;
+                pos = pos ?? item.BusinessProperties.FirstOrDefault(k => k.Name.Equals("Sequence"));
                 if (pos != null && pos.Activated)
                 {
                     int srt = 0;
                     if (int.TryParse(pos.Value, out srt))
                     {
-                        var tblNm = item1.BusinessProperties.Take(i + 1).Reverse().FirstOrDefault(k => k.Name.Equals("TableName")) as Model.BusinessItem.BusinessProperty;
-                        var tbl = item1.BusinessProperties.Skip(i + 1).FirstOrDefault(k => k.Name.Equals("TableName")) as Model.BusinessItem.BusinessProperty;
+                        var tblNm = item.BusinessProperties.Take(i + 1).Reverse().FirstOrDefault(k => k.Name.Equals("TableName")) as Model.BusinessItem.BusinessProperty;
+                        var tbl = item.BusinessProperties.Skip(i + 1).FirstOrDefault(k => k.Name.Equals("TableName")) as Model.BusinessItem.BusinessProperty;
                         // The nearest preceding TableName is preferred when it is active. When no
                         // TableName follows, tbl stays null.
                         if (tbl != null) tbl = tblNm != null && tblNm.Activated ? tblNm : tbl;
-                        if(item1.BusinessProperties.Where(j=> j.GetValue("Sequence",int.MinValue) == (srt + 1) &&  j.GetValue("TableName","").Equals(tbl.GetValue("TableName"))).Count(k => prjCodeProps1.Contains(k.GetValue("ForDropDown", null))) > 1)
+                        if(item.BusinessProperties.Where(j=> j.GetValue("Sequence",int.MinValue) == (srt + 1) &&  j.GetValue("TableName","").Equals(tbl.GetValue("TableName"))).Count(k => prjCodeProps.Contains(k.GetValue("ForDropDown", null))) > 1)
                         {
-                            (item1.BusinessProperties.FirstOrDefault(k => k.GetValue("Sequence", -1) == srt + 1 && k.GetValue("TableName", "").Equals(tbl.GetValue("TableName"))) as Model.BusinessItem.BusinessProperty).Activated = p.Activated = true;
+                            (item.BusinessProperties.FirstOrDefault(k => k.GetValue("Sequence", -1) == srt + 1 && k.GetValue("TableName", "").Equals(tbl.GetValue("TableName"))) as Model.BusinessItem.BusinessProperty).Activated = p.Activated = true;
                         }
                     }
                 }
