@@ -83,19 +83,19 @@ namespace CylaLia.WebAPI.Tools
                         double quantittyPices = QuantityPices;
                         int CWboxes = 0;
                         string distNumber = suItem["DistNumber"];
-                        double num1 = copyPickedItemsFromPickList ? QuantityPices : 0.0;
+                        double pickedQty = copyPickedItemsFromPickList ? QuantityPices : 0.0;
                         // The picked pieces are converted to the line's unit before they are added
                         // to Quantity. For example, 24 pieces with NumPerMsr 12 add 2. If
                         // NumPerMsr is 0, the double division yields infinity or NaN rather than
                         // throwing.
                         line["Quantity"] += copyPickedItemsFromPickList ? QuantityPices / numPerMsr : 0.0;
-                        double relQtty1 = BusinessItemExtensions.GetValue<Double>(suItem, "RelQtty", 0.0);
-                        if (relQtty1 != 0.0 || num1 != 0.0)
+                        double releasedQty = BusinessItemExtensions.GetValue<Double>(suItem, "RelQtty", 0.0);
+                        if (releasedQty != 0.0 || pickedQty != 0.0)
                         {
                             // The arguments are picked quantity, the absolute gap between released
                             // and picked, and released quantity, each divided by NumPerMsr. For
                             // example, released 10 and picked 6 with NumPerMsr 2 pass 3, 2 and 5.
-                            AddSubLine(conn, line, suItem, num1 / numPerMsr, Math.Abs(relQtty1 - num1) / numPerMsr, relQtty1 / numPerMsr, numPerMsr);
+                            AddSubLine(conn, line, suItem, pickedQty / numPerMsr, Math.Abs(releasedQty - pickedQty) / numPerMsr, releasedQty / numPerMsr, numPerMsr);
                             // This relies on AddSubLine having appended the new sub-line at the
                             // end of line.SubLines.
                             SubBusinessItemContainer lastSubLine = line.SubLines.LastOrDefault<SubBusinessItemContainer>();
