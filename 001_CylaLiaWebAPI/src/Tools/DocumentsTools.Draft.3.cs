@@ -169,8 +169,7 @@ namespace CylaLia.WebAPI.Tools
                 // The name is built as transaction_yyyy_MM_dd_HH_mm_ss_NNNNN_user.json. For
                 // example, base entry 42 becomes "00042". The underscore positions are what
                 // GetDraftListFromFiles and RemoveDraftFile split on.
-                string res = transaction.ToString() + "_" + dateTime + "_" + baseDocEntry.ToString("D5") + "_" + wmsUserName + ".json"; ;
-                return res;
+                return transaction.ToString() + "_" + dateTime + "_" + baseDocEntry.ToString("D5") + "_" + wmsUserName + ".json";
 
             }
 
