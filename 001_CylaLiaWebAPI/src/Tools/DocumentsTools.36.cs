@@ -15,7 +15,7 @@ namespace CylaLia.WebAPI.Tools
     {
         public static Dictionary<string, int> RebuildSUBins(BusinessItem parent, BusinessItem bi, List<LicensePlate> lpls)
         {
-            var StatusBinLockRestLidical = new Dictionary<string, int>();
+            var result = new Dictionary<string, int>();
 
             var binAbs = bi["BinAbs"];
 
@@ -30,20 +30,20 @@ namespace CylaLia.WebAPI.Tools
                             // BinAllocations was cleared above, so this lookup finds only
                             // allocations added for earlier sublines of the same item. A duplicate
                             // LineId keeps the first subline's quantity.
-                            var _BinAlloction = item.BinAllocations.FirstOrDefault(b => b["LineId"] == k["LineId"]);
+                            var binAllocation = item.BinAllocations.FirstOrDefault(b => b["LineId"] == k["LineId"]);
                             // BinAlloction is not exists in PPDocument childrens
-                            if (_BinAlloction == null)
+                            if (binAllocation == null)
                             {
-                                _BinAlloction = new SubBusinessItemContainer();
-                                _BinAlloction["LineId"] = k["LineId"];
+                                binAllocation = new SubBusinessItemContainer();
+                                binAllocation["LineId"] = k["LineId"];
                                 // Every allocation takes the bin from the parent item's "BinAbs",
                                 // whatever bin the subline came from.
-                                _BinAlloction["BinAbsEntry"] = binAbs;
-                                _BinAlloction["Quantity"] = k["Quantity"];
+                                binAllocation["BinAbsEntry"] = binAbs;
+                                binAllocation["Quantity"] = k["Quantity"];
                                 // Base-unit quantity is set equal to the entered quantity, with no
                                 // unit conversion.
-                                _BinAlloction["QuantityBaseUnits"] = k["Quantity"];
-                                item.BinAllocations.Add(_BinAlloction);
+                                binAllocation["QuantityBaseUnits"] = k["Quantity"];
+                                item.BinAllocations.Add(binAllocation);
                                 // BinAlloction item has the same LineId like SubBin LineId 
                             }
                         });
@@ -53,12 +53,12 @@ namespace CylaLia.WebAPI.Tools
                     return false;
                 }).ToList();
 
-            return StatusBinLockRestLidical;
+            return result;
         }
 
         public static Dictionary<string, int> SumSublistSU(BusinessItem parent, BusinessItem bi, List<LicensePlate> lpls)
         {
-            var StatusBinLockRestLidical = new Dictionary<string, int>();
+            var result = new Dictionary<string, int>();
 
             var binAbs = bi["BinAbs"];
 
@@ -75,12 +75,12 @@ namespace CylaLia.WebAPI.Tools
                     return false;
                 }).ToList();
 
-            return StatusBinLockRestLidical;
+            return result;
         }
 
         public static Dictionary<string, int> ExecuteFunctionOverSUs(BusinessItem parent, BusinessItem bi, List<LicensePlate> lpls,Action<LicensePlate> sumFunction)
         {
-            var StatusBinLockRestLidical = new Dictionary<string, int>();
+            var result = new Dictionary<string, int>();
 
             var binAbs = bi["BinAbs"];
 
@@ -93,7 +93,7 @@ namespace CylaLia.WebAPI.Tools
                     return false;
                 }).ToList();
 
-            return StatusBinLockRestLidical;
+            return result;
         }
 
         public void PickAndpackUpdateBaseDocument(WMSConnection conn, SubBusinessItemContainers listItemBatchAndSerial)
