@@ -24,8 +24,8 @@ namespace CylaLia.WebAPI.Tools
     {
         public void AddDocumentLinesForBaseDocumentWithQueries(TransactionWMS transactionWMS, BusinessItem value, WMSConnection conn, Documents doc, Document_Lines lines, int baseDocEntry, BoObjectTypes documentType)
         {
-            BaseDocumentsQueries b = new BaseDocumentsQueries(conn.IsHana);
-            var b1 = b.GetBaseDocData(baseDocEntry, documentType, conn.IsPFInstalled, conn.Token);
+            BaseDocumentsQueries baseDocumentsQueries = new BaseDocumentsQueries(conn.IsHana);
+            var baseDocData = baseDocumentsQueries.GetBaseDocData(baseDocEntry, documentType, conn.IsPFInstalled, conn.Token);
 
             // Sub-items with UoM "STU" are left out of line matching.
             var documentSubItems = value.Childs[0].Properties.Where(pr1 => pr1.GetValue<int>("BaseDocEntry") == baseDocEntry && pr1.GetValue<string>("UoM") != "STU");
@@ -43,7 +43,7 @@ namespace CylaLia.WebAPI.Tools
             if (isPickListDocument)
                 GRPOCatchWeightQuantityDifferenceCorrection = CatchWeightQuantityDifferenceCorrectionEnum
                     .CorrectionByWeightedQuantity;
-            var orderedBaseDocumentLines = b1.Lines.OrderBy(k => k.LineNum);
+            var orderedBaseDocumentLines = baseDocData.Lines.OrderBy(k => k.LineNum);
             foreach (var baseDocumentLines in orderedBaseDocumentLines)
             {
                 string itemCode = baseDocumentLines.ItemCode;
@@ -67,12 +67,12 @@ namespace CylaLia.WebAPI.Tools
                 if (baseDocumentLines.TreeType == BoItemTreeTypes.iParentItemTree)
                 {
                     int wmsLineNum = documentItem.Properties.GetValue<int>("WMSLineNum");
-                    IEnumerable<SubBusinessItemContainer> C = documentSubItems.Where(pr =>
+                    IEnumerable<SubBusinessItemContainer> componentItems = documentSubItems.Where(pr =>
                         pr["BaseDocEntry"] == baseDocEntry && pr["ParentBOMWMSLineNum"] == wmsLineNum);
                     double baseDocQty = baseDocumentLines.Quantity;
                     double totalSubDocumentQty = 0;
                     double totalOpenBaseDocumentlineQty = 0;
-                    foreach (var c in C)
+                    foreach (var c in componentItems)
                     {
                         double subDocTotalQty = (double)c.SubLines.Sum(ln => ln.GetValue<decimal>("Quantity"));
                         double openBaseDocLineQty = c["OpenQuantity"];
@@ -94,7 +94,7 @@ namespace CylaLia.WebAPI.Tools
                     lines.ItemCode = itemCode;
                     lines.Quantity = finalQty;
                     lines.WarehouseCode = baseDocumentLines.WarehouseCode;
-                    lines.BaseEntry = b1.DocEntry;
+                    lines.BaseEntry = baseDocData.DocEntry;
                     lines.BaseLine = lineNumToMatch;
                     lines.BaseType = (int)documentType;
                     lines.SalesPersonCode = baseDocumentLines.SlpCode;
@@ -137,7 +137,7 @@ namespace CylaLia.WebAPI.Tools
 
                 lines.ItemCode = itemCode;
                 lines.WarehouseCode = documentItemWarehouse;
-                lines.BaseEntry = b1.DocEntry;
+                lines.BaseEntry = baseDocData.DocEntry;
                 lines.BaseLine = baseDocumentLines.LineNum;
                 lines.BaseType = (int)documentType;
                 lines.Currency = baseDocumentLines.Currency;
@@ -312,12 +312,12 @@ namespace CylaLia.WebAPI.Tools
 
 
             }
-            AddDocumentSpeacialLinesForBaseDocument(conn, doc.SpecialLines, b1.SpecialLines, documentType, documentLineMatching);
+            AddDocumentSpeacialLinesForBaseDocument(conn, doc.SpecialLines, baseDocData.SpecialLines, documentType, documentLineMatching);
 
             //Document Expenses
 
             DocumentsAdditionalExpenses docExpenses = doc.Expenses;
-            var baseDocExpeses = b1.DocExpenses;
+            var baseDocExpeses = baseDocData.DocExpenses;
             var deliveryFreightType =
                 CylaLia.Base.CustomConfig.CustomConfigurationManager.GetReader(conn).ReadEnumValue<DeliveryFreightEnum>(
                     "DeliveryFreightType");
