@@ -20,11 +20,11 @@ namespace CylaLia.WebAPI.Tools
             item.LicensePlates.Add(su);
             List<LicensePlate> plates = null;
 
-            var su1 = IterateActionOverItemsLicencePlates(item, plates, stu =>
+            IterateActionOverItemsLicencePlates(item, plates, stu =>
             {
-                var el = stu.Childs[0].Properties.ToList();
+                var itemLines = stu.Childs[0].Properties.ToList();
                 var suCode = stu["SUCode"];
-                el.ForEach(child =>
+                itemLines.ForEach(child =>
                 {
                     if (child.Properties.Exists(m => m.Name.EqualsICIC("SelectedQty")))
                         child["SelectedQty"] = child["Quantity"] - child["SelectedQty"];
@@ -46,11 +46,11 @@ namespace CylaLia.WebAPI.Tools
             item.LicensePlates.Add(su);
             List<LicensePlate> plates = null;
             bool hasPartial = false;
-            var su1 = IterateActionOverItemsLicencePlates(item, plates, stu =>
+            IterateActionOverItemsLicencePlates(item, plates, stu =>
             {
-                var el = stu.Childs[0].Properties.ToList();
+                var itemLines = stu.Childs[0].Properties.ToList();
                 var suCode = stu["SUCode"];
-                el.ForEach(child =>
+                itemLines.ForEach(child =>
                 {
                     if (child.Properties.Exists(m => m.Name.EqualsICIC("SelectedQty")))
                         if (child["SelectedQty"] != 0)
@@ -69,11 +69,11 @@ namespace CylaLia.WebAPI.Tools
         public static Dictionary<string, int> ChangeSUWMSLineToDocument(BusinessItem parent, BusinessItem bi, List<LicensePlate> lpls, int preferredWMSLineNum = -1)
         {
             Dictionary<string, int> items = new Dictionary<string, int>();
-            var su1 = IterateActionOverItemsLicencePlates(bi, lpls, stu =>
+            IterateActionOverItemsLicencePlates(bi, lpls, stu =>
             {
-                var el = stu.Childs[0].Properties.ToList();
+                var itemLines = stu.Childs[0].Properties.ToList();
                 var suCode = stu["SUCode"];
-                el.ForEach(child =>
+                itemLines.ForEach(child =>
                 {
                     SubBusinessItemContainer toCompare = null;
                     // A preferred line number applies only when a line with that number has the
@@ -116,11 +116,11 @@ namespace CylaLia.WebAPI.Tools
             Dictionary<string, int> items = new Dictionary<string, int>();
             int WMSLineNum = 0;
 
-            var su1 = IterateActionOverItemsLicencePlates(bi, lpls, stu =>
+            IterateActionOverItemsLicencePlates(bi, lpls, stu =>
             {
-                var el = stu.Childs[0].Properties.Where(it => it.GetValue<String>("ItemType", string.Empty).EqualsICIC("SU")).ToList();
+                var suLines = stu.Childs[0].Properties.Where(it => it.GetValue<String>("ItemType", string.Empty).EqualsICIC("SU")).ToList();
                 var suCode = stu["SUCode"];
-                el.ForEach(child =>
+                suLines.ForEach(child =>
                   {
                       // Pre-decrement, so the first SU line gets -1, the next -2.
                       child["WMSLineNumSU"] = --WMSLineNum;
