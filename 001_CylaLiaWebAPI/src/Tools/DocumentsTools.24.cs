@@ -23,14 +23,14 @@ namespace CylaLia.WebAPI.Tools
             // themselves.
             var SumFromSU = lines.SelectMany(k => k.SubLines).Where(w => w.Properties.Exists(pr => pr.Name.EqualsICIC("FromSUCode")) && !string.IsNullOrEmpty(w.GetValue<string>("FromSUCode"))).Sum(e => (double)e.Properties["Quantity"]);
             sumQuanity -= SumFromSU;
-            var va = new BusinessItem();
+            var platesItem = new BusinessItem();
 
             // The plates are copied into a fresh item so the walk below starts from the plates
             // only, not the document's own lines.
-            va.LicensePlates.AddRange(value.LicensePlates);
+            platesItem.LicensePlates.AddRange(value.LicensePlates);
 
             List<LicensePlate> array = null;
-            array = IterateActionOverItemsLicencePlates(va, array, (LicensePlate stu) =>
+            array = IterateActionOverItemsLicencePlates(platesItem, array, (LicensePlate stu) =>
             {
                 var previouslines = ((List<SubBusinessItem>)stu.Childs)[0].Properties.Where(k => { return (k.Properties.Exists(z => z.Name.EqualsICIC("ItemType")) && k["ItemType"] == "IT"); })?.ToList();
 
@@ -63,9 +63,9 @@ namespace CylaLia.WebAPI.Tools
         public static bool IsEmptySu(BusinessItem item)
         {
             List<LicensePlate> licplates = null;
-            var va = new BusinessItem();
-            va.LicensePlates.AddRange(item.LicensePlates);
-            licplates = IterateActionOverItemsLicencePlates(va, licplates, (LicensePlate stu) =>
+            var platesItem = new BusinessItem();
+            platesItem.LicensePlates.AddRange(item.LicensePlates);
+            licplates = IterateActionOverItemsLicencePlates(platesItem, licplates, (LicensePlate stu) =>
             {
                 var containsLicPlate = stu.LicensePlates.Count > 0;
                 // A unit counts as empty if a child plate has no lines, or if it has child plates
@@ -82,15 +82,15 @@ namespace CylaLia.WebAPI.Tools
         public static List<string> GetLicensePlatesCodesByItemCode(List<LicensePlate> licensePlates, string itemCode)
         {
             var SUCodes = new List<string>();
-            var va = new BusinessItem();
+            var platesItem = new BusinessItem();
 
             foreach (var item in licensePlates)
             {
                 // The holder is reused, so it is cleared so each plate is walked alone.
-                va.LicensePlates.Clear();
-                va.LicensePlates.Add(item);
+                platesItem.LicensePlates.Clear();
+                platesItem.LicensePlates.Add(item);
                 List<LicensePlate> licplates = null;
-                var allsubsu = IterateActionOverItemsLicencePlates(va, licplates, (LicensePlate kk) =>
+                var allsubsu = IterateActionOverItemsLicencePlates(platesItem, licplates, (LicensePlate kk) =>
                 {
                     return kk.Childs.Any(z => z.Properties.Any(p => p.GetValue<string>("ItemCode").EqualsICIC(itemCode)));
                 })?.ToList();
