@@ -34,8 +34,8 @@ namespace CylaLia.WebAPI.Tools
             {
                 // Items are grouped per source document. The document type is read from the first
                 // item of each group, so all items in a group must share that type.
-                var dlnst = listItemBatchAndSerial.GroupBy(pr1 => pr1.GetValue<int>("BaseDocEntry"));
-                foreach (var subItemsPerEntryID in dlnst)
+                var linesByBaseDocEntry = listItemBatchAndSerial.GroupBy(pr1 => pr1.GetValue<int>("BaseDocEntry"));
+                foreach (var subItemsPerEntryID in linesByBaseDocEntry)
                 {
                     int baseDocEntry = subItemsPerEntryID.Key;
                     var baseDocumentType = (BoObjectTypes)subItemsPerEntryID.First().Properties["BaseDocumentType"];
