@@ -22,9 +22,9 @@ namespace CylaLia.WebAPI.Tools
             /// </summary>
             public void UpdateBaseProductionOrder(WMSConnection conn, SubBusinessItemContainers listItemBatchAndSerial)
             {
-                var vGroped = listItemBatchAndSerial.GroupBy(pr1 => pr1.GetValue<Int32>("BaseDocEntry"));
+                var linesByBaseDocEntry = listItemBatchAndSerial.GroupBy(pr1 => pr1.GetValue<Int32>("BaseDocEntry"));
 
-                foreach (var v in vGroped)
+                foreach (var v in linesByBaseDocEntry)
                 {
                     Int32 BaseDocEntry = v.Key;
                     BoObjectTypes objType = (BoObjectTypes)v.First().Properties["BaseDocumentType"];
