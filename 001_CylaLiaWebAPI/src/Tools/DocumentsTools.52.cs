@@ -29,43 +29,43 @@ namespace CylaLia.WebAPI.Tools
             /// </summary>
             private void AddSubLine(SubBusinessItemContainer line, string whsCode, int wmsLineNum, string distNumber, double picked, double openQty, double relQty, double numPerMsr, int SystemSerialNumber = -1, int absEntry = -1)
             {
-                var bic = new SubBusinessItemContainer();
-                bic.Properties.Add(new BusinessProperty() { Name = "DistNumber", Value = distNumber });
-                bic.Properties.Add(new BusinessProperty() { Name = "Quantity", Value = picked });
-                bic.Properties.Add(new BusinessProperty() { Name = "QuantityCatchWeight", Value = picked * numPerMsr });
-                bic.Properties.Add(new BusinessProperty() { Name = "OpenQuantity", Value = openQty });
-                bic.Properties.Add(new BusinessProperty() { Name = "PickQtty", Value = picked });
-                bic.Properties.Add(new BusinessProperty() { Name = "RelQtty", Value = relQty });
+                var batchSubLine = new SubBusinessItemContainer();
+                batchSubLine.Properties.Add(new BusinessProperty() { Name = "DistNumber", Value = distNumber });
+                batchSubLine.Properties.Add(new BusinessProperty() { Name = "Quantity", Value = picked });
+                batchSubLine.Properties.Add(new BusinessProperty() { Name = "QuantityCatchWeight", Value = picked * numPerMsr });
+                batchSubLine.Properties.Add(new BusinessProperty() { Name = "OpenQuantity", Value = openQty });
+                batchSubLine.Properties.Add(new BusinessProperty() { Name = "PickQtty", Value = picked });
+                batchSubLine.Properties.Add(new BusinessProperty() { Name = "RelQtty", Value = relQty });
                 // When a release quantity exists, both sides are shown as "picked/released". If
                 // sales units come from the base document, both are scaled by numPerMsr. For
                 // example, 2 picked of 5 released with 12 per unit shows "24/60".
-                if (relQty > 0) bic.Properties.Add(new BusinessProperty() { Name = "DisplayQty", Value = string.Format("{0}/{1}", 
+                if (relQty > 0) batchSubLine.Properties.Add(new BusinessProperty() { Name = "DisplayQty", Value = string.Format("{0}/{1}", 
                         (picked * (IsSalesUoMFromBaseDoc(line) ? numPerMsr : 1))
                         .ToString(FormattingSapSettings.Manager.QtyNumberFormatInfo),
                         (relQty * (IsSalesUoMFromBaseDoc(line) ? numPerMsr : 1))
                         .ToString(FormattingSapSettings.Manager.QtyNumberFormatInfo)) });
                 else
-                    bic.Properties.Add(new BusinessProperty() { Name = "DisplayQty", Value = string.Format("{0}", 
+                    batchSubLine.Properties.Add(new BusinessProperty() { Name = "DisplayQty", Value = string.Format("{0}", 
                         (picked * (IsSalesUoMFromBaseDoc(line) ? numPerMsr : 1))
                             .ToString(FormattingSapSettings.Manager.QtyNumberFormatInfo)) });
-                bic.Properties.Add(new BusinessProperty() { Name = "BinAbs", Value = -1 });
+                batchSubLine.Properties.Add(new BusinessProperty() { Name = "BinAbs", Value = -1 });
 
-                bic.Properties.Add(new BusinessProperty() { Name = "Highlighted", Value = true });
-                bic.Properties.Add(new BusinessProperty() { Name = "Location", Value = whsCode });
-                bic.Properties.Add(new BusinessProperty() { Name = "WMSLineNum", Value = line.SubLines.Count });
-                bic.Properties.Add(new BusinessProperty() { Name = "LineId", Value = line.SubLines.Count });
-                bic.Properties.Add(new BusinessProperty() { Name = "InDb", Value = true });
+                batchSubLine.Properties.Add(new BusinessProperty() { Name = "Highlighted", Value = true });
+                batchSubLine.Properties.Add(new BusinessProperty() { Name = "Location", Value = whsCode });
+                batchSubLine.Properties.Add(new BusinessProperty() { Name = "WMSLineNum", Value = line.SubLines.Count });
+                batchSubLine.Properties.Add(new BusinessProperty() { Name = "LineId", Value = line.SubLines.Count });
+                batchSubLine.Properties.Add(new BusinessProperty() { Name = "InDb", Value = true });
                 // A subline is marked as preselected whenever the picked quantity differs from the
                 // released quantity.
-                if (picked != relQty) bic.Properties.Add(new BusinessProperty() { Name = "Preselected", Value = true });
+                if (picked != relQty) batchSubLine.Properties.Add(new BusinessProperty() { Name = "Preselected", Value = true });
                 // Serial and bin references are added only for a positive system number. The
                 // default of -1 leaves them out.
                 if (SystemSerialNumber > 0)
                 {
-                    bic.Properties.Add(new BusinessProperty() { Name = "SysNumber", Value = SystemSerialNumber });
-                    bic.Properties.Add(new BusinessProperty() { Name = "AbsEntry", Value = absEntry});
+                    batchSubLine.Properties.Add(new BusinessProperty() { Name = "SysNumber", Value = SystemSerialNumber });
+                    batchSubLine.Properties.Add(new BusinessProperty() { Name = "AbsEntry", Value = absEntry});
                 }
-                line.SubLines.Add(bic);
+                line.SubLines.Add(batchSubLine);
             }
 
             /// <summary>
@@ -75,37 +75,37 @@ namespace CylaLia.WebAPI.Tools
             /// </summary>
             private void AddSubLine(CylaLia.Connection.WMSConnection conn, SubBusinessItemContainer line, SimpleBusinessItem itm, double picked, double openQty, double relQtty, double numPerMsr)
             {
-                var bic = new SubBusinessItemContainer();
-                bic.Properties.AddRange(itm.Header);
+                var batchSubLine = new SubBusinessItemContainer();
+                batchSubLine.Properties.AddRange(itm.Header);
                 
-                bic.Properties.Add(new BusinessProperty() { Name = "Quantity", Value = picked });
-                bic.Properties.Add(new BusinessProperty() { Name = "QuantityCatchWeight", Value = picked * numPerMsr});
-                bic.Properties.Add(new BusinessProperty() { Name = "OpenQuantity", Value = openQty});
-                if (relQtty > 0) bic.Properties.Add(new BusinessProperty() { Name = "DisplayQty", Value = string.Format("{0}/{1}", 
+                batchSubLine.Properties.Add(new BusinessProperty() { Name = "Quantity", Value = picked });
+                batchSubLine.Properties.Add(new BusinessProperty() { Name = "QuantityCatchWeight", Value = picked * numPerMsr});
+                batchSubLine.Properties.Add(new BusinessProperty() { Name = "OpenQuantity", Value = openQty});
+                if (relQtty > 0) batchSubLine.Properties.Add(new BusinessProperty() { Name = "DisplayQty", Value = string.Format("{0}/{1}", 
                         (picked * (IsSalesUoMFromBaseDoc(line) ? numPerMsr : 1))
                         .ToString(FormattingSapSettings.Manager.QtyNumberFormatInfo),
                         (Math.Round((relQtty * (IsSalesUoMFromBaseDoc(line) ? numPerMsr : 1)), FormattingSapSettings.Manager.QtyPrecision, MidpointRounding.AwayFromZero))
                         .ToString(FormattingSapSettings.Manager.QtyNumberFormatInfo)) });
-                else bic.Properties.Add(new BusinessProperty() { Name = "DisplayQty", Value = string.Format("{0}", 
+                else batchSubLine.Properties.Add(new BusinessProperty() { Name = "DisplayQty", Value = string.Format("{0}", 
                         (picked * (IsSalesUoMFromBaseDoc(line) ? numPerMsr : 1))
                         .ToString(FormattingSapSettings.Manager.QtyNumberFormatInfo)) });
-                bic.Properties.Add(new BusinessProperty() { Name = "LineId", Value = line.SubLines.Count });
-                bic.Properties.Add(new BusinessProperty() { Name = "InDb", Value = true });
+                batchSubLine.Properties.Add(new BusinessProperty() { Name = "LineId", Value = line.SubLines.Count });
+                batchSubLine.Properties.Add(new BusinessProperty() { Name = "InDb", Value = true });
 
                 if (itm.Header.Exists(k => k.Name.EqualsICIC("AbsEntry")))
-                    bic.Properties.Add(new BusinessProperty() { Name = "AbsEntry", Value = itm.Header["AbsEntry"] });
+                    batchSubLine.Properties.Add(new BusinessProperty() { Name = "AbsEntry", Value = itm.Header["AbsEntry"] });
 
                 // Serial-managed items have their system number looked up from the item code and
                 // distribution number.
-                if (line["ManageType"].Equals("SN")) bic.Properties.Add(new BusinessProperty() { Name = "SysNumber", Value = conn.SysNumberForSerialNumber(line.Properties.GetValue<string>("ItemCode"), itm.Header.GetValue<string>("DistNumber"))});
-                if (line["ManageType"].Equals("None")) bic.Properties.Add(new BusinessProperty() { Name = "Text", Value = conn.Translator().Translate("Quantity") });
-                bic["PickQtty"] = picked;
-                bic["RelQtty"] = relQtty;
+                if (line["ManageType"].Equals("SN")) batchSubLine.Properties.Add(new BusinessProperty() { Name = "SysNumber", Value = conn.SysNumberForSerialNumber(line.Properties.GetValue<string>("ItemCode"), itm.Header.GetValue<string>("DistNumber"))});
+                if (line["ManageType"].Equals("None")) batchSubLine.Properties.Add(new BusinessProperty() { Name = "Text", Value = conn.Translator().Translate("Quantity") });
+                batchSubLine["PickQtty"] = picked;
+                batchSubLine["RelQtty"] = relQtty;
                 var cc = new SubBusinessItemContainer();
                 cc.Properties.Add(new BusinessProperty() { Name = "BinAbsEntry", Value = itm.Header["BinAbs"] });
                 cc.Properties.Add(new BusinessProperty() { Name = "Quantity", Value = picked });
                 cc.Properties.Add(new BusinessProperty() { Name = "LineId", Value = line.SubLines.Count });
-                line.SubLines.Add(bic);
+                line.SubLines.Add(batchSubLine);
                 line.BinAllocations.Add(cc);
             }
 
