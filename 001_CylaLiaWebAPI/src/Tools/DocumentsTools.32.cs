@@ -28,8 +28,8 @@ namespace CylaLia.WebAPI.Tools
             // included.
             suLines = IterateActionOverItemsLicencePlates(suContainer, suLines, kk => kk["ItemType"] != "SU" && (!checkSelected || checkSelected && (!kk.Properties.Exists(h => h.Name.EqualsICIC("SelectedQty")) || kk["SelectedQty"] != 0f)));
             List<CylaLia.Base.SU.ItemIndex> subBusinessItemContainers = new List<CylaLia.Base.SU.ItemIndex>();
-            var TOOLS = new CylaLia.Base.SU.SUTools();
-            TOOLS.ListItemInSU(suToAdd, subBusinessItemContainers);
+            var suTools = new CylaLia.Base.SU.SUTools();
+            suTools.ListItemInSU(suToAdd, subBusinessItemContainers);
             // Lines whose NumPerMsr is already 1 are left unchanged, so calling this again on
             // converted lines does not scale them a second time.
             suLines.Where(k => k.Properties.Exists(e=>e.Name.Equals("NumPerMsr")) && k["NumPerMsr"]!=1f).ToList().ForEach(
