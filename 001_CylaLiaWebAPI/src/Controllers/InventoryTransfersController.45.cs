@@ -13,9 +13,9 @@ namespace CylaLia.WebAPI.Controllers
 {
     public partial class InventoryTransfersController : BaseController
     {
-        private sealed partial class ary
+        private sealed partial class BinLineFilter
         {
-            public dynamic riy;
+            public dynamic binRef;
             public int binRefLineId;
 
             internal bool MatchesFromBinLine(SubBusinessItemContainer x)
@@ -23,7 +23,7 @@ namespace CylaLia.WebAPI.Controllers
                 // The Exists check comes before the BinAction indexer, and && stops at the first
                 // false, so a row with no BinAction property is rejected without being read.
                 // BinAction is matched case-insensitively, so "FROM" and "From" also count.
-                return x["BinAbsEntry"] == riy.binAbs
+                return x["BinAbsEntry"] == binRef.binAbs
                     && x.Properties.Exists(w => w.Name.EqualsICIC("BinAction"))
                     && x["BinAction"].ToString().Equals("from", StringComparison.InvariantCultureIgnoreCase)
                     && x["LineId"] == binRefLineId;
@@ -35,7 +35,7 @@ namespace CylaLia.WebAPI.Controllers
             /// </summary>
             internal bool MatchesToBinLine(SubBusinessItemContainer x)
             {
-                return x["BinAbsEntry"] == riy.binAbs
+                return x["BinAbsEntry"] == binRef.binAbs
                     && x.Properties.Exists(w => w.Name.EqualsICIC("BinAction"))
                     && x["BinAction"].ToString().Equals("to", StringComparison.InvariantCultureIgnoreCase)
                     && x["LineId"] == binRefLineId;
