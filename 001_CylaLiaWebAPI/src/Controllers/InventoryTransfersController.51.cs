@@ -9,7 +9,7 @@ namespace CylaLia.WebAPI.Controllers
 {
     public partial class InventoryTransfersController : CylaLia.Base.BaseController
     {
-        private sealed partial class aui
+        private sealed partial class ItemUoMFilter
         {
             internal bool MatchesItemAndUoM(ag<CylaLia.WebAPI.Model.BusinessItem.SubBusinessItemContainer, int> ln)
             {
