@@ -11,7 +11,7 @@ namespace CylaLia.WebAPI.Controllers
     {
         private sealed partial class ItemUoMFilter
         {
-            internal bool MatchesItemAndUoM(ag<CylaLia.WebAPI.Model.BusinessItem.SubBusinessItemContainer, int> ln)
+            internal bool MatchesItemAndUoM(IndexedItem<CylaLia.WebAPI.Model.BusinessItem.SubBusinessItemContainer, int> ln)
             {
                 // Both the item code and the unit of measure must match, ignoring case under the
                 // invariant culture.
@@ -57,7 +57,7 @@ namespace CylaLia.WebAPI.Controllers
             /// <summary>
             /// Same test as IsLine, applied to the item of an indexed pair instead of a bare line.
             /// </summary>
-            internal bool IsIndexedLine(ag<CylaLia.WebAPI.Model.BusinessItem.SubBusinessItemContainer, int> ln)
+            internal bool IsIndexedLine(IndexedItem<CylaLia.WebAPI.Model.BusinessItem.SubBusinessItemContainer, int> ln)
             {
                 return ln.Item["WMSLineNum"] == this.wmsLineNum;
             }

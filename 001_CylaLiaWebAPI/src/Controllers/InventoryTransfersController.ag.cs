@@ -3,9 +3,9 @@ namespace CylaLia.WebAPI.Controllers
     public partial class InventoryTransfersController
     {
         /// An item paired with its position, as the line filters take it.
-        private sealed class ag<TItem, TIndex>
+        private sealed class IndexedItem<TItem, TIndex>
         {
-            public ag(TItem item, TIndex index)
+            public IndexedItem(TItem item, TIndex index)
             {
                 Item = item;
                 Index = index;
