@@ -153,7 +153,7 @@ namespace CylaLia.WebAPI.Controllers
             public SubBusinessItem from;
         }
 
-        private sealed partial class aux
+        private sealed partial class FifoBinsState
         {
             public int i;
 
