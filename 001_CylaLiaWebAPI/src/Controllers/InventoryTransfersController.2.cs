@@ -494,7 +494,7 @@ namespace CylaLia.WebAPI.Controllers
                 workflow = (CylaLia.WebAPI.Model.UI.Workflows.Workflow)serWorkflow.Deserialize(reader);
                 // Source-bin handling is applied only when a steps value was supplied. The second
                 // argument says whether a pick list is attached.
-                if (!string.IsNullOrEmpty(steps)) CheckFromBin2(ret, value.GetValue<int>("PickAbsEntry", -1) > 0);
+                if (!string.IsNullOrEmpty(steps)) CheckFromBinStock(ret, value.GetValue<int>("PickAbsEntry", -1) > 0);
                 workflow.DataBinding.Object = ret;
             }
             // Only the item-transfer screen is adjusted by the configured step settings.

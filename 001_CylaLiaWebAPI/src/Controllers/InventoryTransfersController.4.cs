@@ -18,7 +18,7 @@ namespace CylaLia.WebAPI.Controllers
     [SemaphorFilterActions]
     public partial class InventoryTransfersController : BaseController
     {
-        private void CheckFromBin2([FromBody]BusinessItem item, bool fromPickAndPack = false)
+        private void CheckFromBinStock([FromBody]BusinessItem item, bool fromPickAndPack = false)
         {
             var oCompany = Request.GetWMSConnection();
             string whsCode = (string)item.Header["WhsCode"];
