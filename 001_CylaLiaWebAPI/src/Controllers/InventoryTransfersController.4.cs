@@ -67,7 +67,7 @@ WHERE T1.""U_DistNumber"" = '{binEntry?.Replace("'", "''")}' AND T1.""U_Quantity
                     {
                         qtyInBin = oCompany.ItemOnHandQuantityForBin(binAbs, itemCode, numPerMsr, true);
                         // For pick-and-pack items with manage type "N", the picked quantity
-                        // becomes the existing quantity, so line 84 takes it off the on-hand
+                        // becomes the existing quantity, so the subtraction below takes it off the on-hand
                         // figure.
                         item.Header["ExistItemQuantity"] =item.Header["PickedQuantity"];
                     }
