@@ -213,7 +213,7 @@ namespace CylaLia.WebAPI.Controllers
                     if (baseDocEntry > 0 && CustomConfiguration.ReadBoolValue("StockTransferAutoPopulateQtyFromBaseDoc"))
                         forceAutoPopulate = true;
 
-                    if (((string)itemDetails.Header.GetValue<string>("ManageType")).Equals("B", StringComparison.InvariantCultureIgnoreCase))
+                    if (itemDetails.Header.GetValue<string>("ManageType").Equals("B", StringComparison.InvariantCultureIgnoreCase))
                     {
                         // A batch item with no batch scanned yet gets the configured batch-details
                         // workflow instead of TransferItem.xml.
@@ -225,7 +225,7 @@ namespace CylaLia.WebAPI.Controllers
                         CylaLia.Base.CatchWeight.CatchWeightManager.Manager.PrepareWorkflowObject(connection, values, itemCode);
                         subLine = Tools.ControllerTools.InventoryTransfer.Manager.AddStorageInfoForBatch(connection, line, binEnabled);
                     }
-                    else if (((string)itemDetails.Header.GetValue<string>("ManageType")).Equals("S", StringComparison.InvariantCultureIgnoreCase))
+                    else if (itemDetails.Header.GetValue<string>("ManageType").Equals("S", StringComparison.InvariantCultureIgnoreCase))
                     {
                         values["Type"] = "SN";
                         values["ShowDistNumberSelection"] = false;
