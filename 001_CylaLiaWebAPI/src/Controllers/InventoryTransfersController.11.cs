@@ -91,8 +91,8 @@ namespace CylaLia.WebAPI.Controllers
                         putAwayLine.Properties.Add(newProperty);
                     }
                     putAwayLine.BinAllocations.AddRange(itm.BinAllocations.Select(bin => (SubBusinessItemContainer)bin.Clone()));
-                    putAwayLine.Properties["ItemCode"] = ((string)putAwayLine.Properties.GetValue<string>("ItemCode")).TrimStart();
-                    putAwayLine.Properties["ItemName"] = ((string)putAwayLine.Properties.GetValue<string>("ItemName")).TrimStart();
+                    putAwayLine.Properties["ItemCode"] = putAwayLine.Properties.GetValue<string>("ItemCode").TrimStart();
+                    putAwayLine.Properties["ItemName"] = putAwayLine.Properties.GetValue<string>("ItemName").TrimStart();
                     putAwayLine.Properties["Completed"] = "0";
                     putAwayItems.Properties.Add(putAwayLine);
                 }
@@ -199,7 +199,7 @@ namespace CylaLia.WebAPI.Controllers
                 putAwayLine["PutQuantity"] = putAwayDefaultQty + putAwayLine.SubLines.Sum(prp => (double)prp.Properties["Quantity"]);
                 putAwayLine["PutQuantityBaseUnits"] = putAwayDefaultQty + putAwayLine.SubLines.Sum(prp => (double)prp.Properties["QuantityBaseUnits"]);
 
-                if (itm.Properties.Count(pr => pr.Name.Equals("ToWhsCode", StringComparison.InvariantCultureIgnoreCase)) > 0 && !string.IsNullOrEmpty((string)itm.Properties.GetValue<string>("ToWhsCode")))
+                if (itm.Properties.Count(pr => pr.Name.Equals("ToWhsCode", StringComparison.InvariantCultureIgnoreCase)) > 0 && !string.IsNullOrEmpty(itm.Properties.GetValue<string>("ToWhsCode")))
                 {
                     var itemToWhsCode = itm.Properties.GetValue<string>("ToWhsCode");
                     // If the warehouse is not enabled for the item, WhsCode is cleared unless the
@@ -220,7 +220,7 @@ namespace CylaLia.WebAPI.Controllers
             }
             // Lines with zero quantity, and storage units whose items were taken out, are dropped
             // after every line has been processed.
-            putAwayItems.Properties.RemoveAll(prp => (double)prp.Properties.GetValue<double>("Quantity") == 0 || (bool)prp.Properties.GetValue<bool>("ItemsOutOfSU"));
+            putAwayItems.Properties.RemoveAll(prp => prp.Properties.GetValue<double>("Quantity") == 0 || prp.Properties.GetValue<bool>("ItemsOutOfSU"));
 
             // Reads the header bin after the loop, so a bin set by the skip-selection branch is
             // included.
