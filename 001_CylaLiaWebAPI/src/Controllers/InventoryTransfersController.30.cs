@@ -98,8 +98,7 @@ namespace CylaLia.WebAPI.Controllers
             }
             else
             {
-                var responseText = new System.Net.Http.HttpResponseMessage(System.Net.HttpStatusCode.NoContent);
-                return responseText;
+                return new System.Net.Http.HttpResponseMessage(System.Net.HttpStatusCode.NoContent);
             }
 
             // The recalculated object is neither written back with UpdateBO nor thinned, unlike
