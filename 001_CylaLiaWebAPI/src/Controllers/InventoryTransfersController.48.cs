@@ -53,7 +53,7 @@ namespace CylaLia.WebAPI.Controllers
                                         throw new APIException(1,
                                             $"Object {selToBinByBatch.Key}: selected objects quantity have to be more than 0")
                                         {
-                                            HttpStatusCode = 400,
+                                            HttpStatusCode = (int)HTTPStatusCode.BadRequest,
                                             ErrorDescription = $@"
 Expected more than 0
 Detected {selToBinByBatchItemQty}",
@@ -81,7 +81,7 @@ Detected {selToBinByBatchItemQty}",
                     // itself.
                     if (!MathExtension.IsSameRounded(qty, (double)atLNumGrKvp.First()["Qty"], decimalPlaces))
                         throw new APIException(1,
-                            $"Inventory Line: {atLNumGrKvp.Key}: To-SU don't sum to From-SU"){ HttpStatusCode = 400,
+                            $"Inventory Line: {atLNumGrKvp.Key}: To-SU don't sum to From-SU"){ HttpStatusCode = (int)HTTPStatusCode.BadRequest,
                             ErrorDescription =$@"WMSLineNum: {atLNumGrKvp.Key}
 Expected (to-SU): {atLNumGrKvp.First()["Qty"]}
 Detected: {qty}
@@ -93,7 +93,7 @@ Detected: {qty}
         }
         private List<SubBusinessItemContainer> GetSelectedTransferToBinItemRecord()
         {
-            var records = ((BaseController)this).Connection.GetRecordset(@"SELECT
+            var records = this.Connection.GetRecordset(@"SELECT
 ""Object"" as ""ItemCode"", 
 ""U_CT_WMS_AbsEntry"" as ""WMSLineNum"",
 ""U_CT_WMS_BatchNumber"" as ""BatchNumber"",
@@ -256,22 +256,19 @@ FROM ""@CT_WMS_OWSP"" WHERE ""U_CT_WMS_Selected""='S'");
                 {
                     // Each exception type is returned as an error response instead of being
                     // rethrown. Only the generic catch forces status 500.
-                    var response = new APIResponseMessage(ex.Message, true, ex.HttpStatusCode, ex, ((WMSConnection)this.Connection).Company);
-                    return response;
+                    return new APIResponseMessage(ex.Message, true, ex.HttpStatusCode, ex, this.Connection.Company);
                 }
                 catch (APIException ex)
                 {
-                    var response = new APIResponseMessage(ex.Message, true, ex.HttpStatusCode, ex, ((WMSConnection)this.Connection).Company);
-                    return response;
+                    return new APIResponseMessage(ex.Message, true, ex.HttpStatusCode, ex, this.Connection.Company);
                 }
                 catch (ProcessForceException ex)
                 {
-                    return new APIResponseMessage(ex.Message, true, ex.HttpStatusCode ?? (int)HTTPStatusCode.BadRequest, ex, ((BaseController)this).Connection.Company);
+                    return new APIResponseMessage(ex.Message, true, ex.HttpStatusCode ?? (int)HTTPStatusCode.BadRequest, ex, this.Connection.Company);
                 }
                 catch (Exception ex)
                 {
-                    var response = new APIResponseMessage(ex.Message, true, 500, ex, ((BaseController)this).Connection.Company);
-                    return response;
+                    return new APIResponseMessage(ex.Message, true, (int)HTTPStatusCode.InternalServerError, ex, this.Connection.Company);
                 }
             }
         }
