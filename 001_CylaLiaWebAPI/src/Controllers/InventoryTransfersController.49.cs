@@ -202,9 +202,7 @@ namespace CylaLia.WebAPI.Controllers
             searchCriteria.Add("FROMDATE", DateTime.Now.AddDays(-14).ToString(@"yyyy-MM-dd"));
             searchCriteria.Add("TODATE", DateTime.Now.AddDays(14).ToString(@"yyyy-MM-dd"));
 
-            List<string> documentNumbers = GetParticularData(this.GetItems(null, "orderby=DocDate desc", null, searchCriteria), "ENTRY").ToList();
-
-            return documentNumbers;
+            return GetParticularData(this.GetItems(null, "orderby=DocDate desc", null, searchCriteria), "ENTRY").ToList();
         }
 
         private List<string> GetParticularData(BusinessItemDataContainer container, string element)
@@ -267,9 +265,7 @@ namespace CylaLia.WebAPI.Controllers
             searchCriteria.Add("FROMDATE", DateTime.Now.AddDays(-14).ToString(@"yyyy-MM-dd"));
             searchCriteria.Add("TODATE", DateTime.Now.AddDays(14).ToString(@"yyyy-MM-dd"));
 
-            List<string> documentNumbers = GetParticularData(this.GetItems(null, "orderby=DocDate desc", null, searchCriteria), "ENTRY").ToList();
-
-            return documentNumbers;
+            return GetParticularData(this.GetItems(null, "orderby=DocDate desc", null, searchCriteria), "ENTRY").ToList();
         }
 
         [HttpPatch]
@@ -464,9 +460,7 @@ namespace CylaLia.WebAPI.Controllers
                 docEntry = this.GetDocEntryForDocNum(docNum);
             }
 
-            BusinessItem result = await this.PatchByKey(docEntry);
-
-            return result;
+            return await this.PatchByKey(docEntry);
         }
 
         #endregion
