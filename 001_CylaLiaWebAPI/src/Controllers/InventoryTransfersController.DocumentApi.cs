@@ -10,7 +10,7 @@ using Newtonsoft.Json;
 
 namespace CylaLia.WebAPI.Controllers
 {
-    /// What the inventory transfer document API (part .44) works with: its session, posting facade and error replies.
+    /// What the inventory transfer document API (InventoryTransfersController.DocumentRoutes) works with: its session, posting facade and error replies.
     public partial class InventoryTransfersController
     {
         private TransferFacade transferFacade;

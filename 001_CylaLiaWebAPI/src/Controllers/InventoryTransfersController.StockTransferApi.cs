@@ -9,7 +9,7 @@ using NLog;
 
 namespace CylaLia.WebAPI.Controllers
 {
-    /// What the stock transfer document's convention routes (part .40) work with: the request's company, API session and warehouse configuration.
+    /// What the stock transfer document's convention routes (InventoryTransfersController.StockTransferRoutes) work with: the request's company, API session and warehouse configuration.
     public partial class InventoryTransfersController
     {
         private StockTransferBusinessLogic businessLogic;

@@ -12,7 +12,7 @@ using CylaLia.WebAPI.Model.ValueObjects;
 
 namespace CylaLia.WebAPI.Controllers
 {
-    /// What the transfer helper actions of InventoryTransfersController.49 run on: the caller's connection as the session,
+    /// What the transfer helper actions of InventoryTransfersController.TransferByNumber run on: the caller's connection as the session,
     /// work on its ERP company, the sort order asked for, bin codes, transfer numbers, the transfer search and a patch by key.
     public partial class InventoryTransfersController
     {
