@@ -583,8 +583,8 @@ where T0.""DistNumber"" = '{0}' and T1.""Quantity"" > 0", serialNumber.Replace("
 
                             if (!confirmQty && BusinessItemTools.AddSubLineFromScan(transaction, connection, currLine, batchSerialOrSerial, quantity, binabs, serialNumber, 1, null, qtyUnit))
                             {
-                                var qty2 = currLine.GetValue<double>("Quantity");
-                                var diff = qty2 - qtyInit;
+                                var qtyAfterScan = currLine.GetValue<double>("Quantity");
+                                var diff = qtyAfterScan - qtyInit;
                                 qtyCurr += diff;
                                 var bdLineNum = sourcelineSu.GetValue<double>("BaseDocLineNum");
                                 // With the blocking setting on, a line tied to a requested line
