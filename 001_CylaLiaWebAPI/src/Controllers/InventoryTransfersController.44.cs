@@ -1093,12 +1093,12 @@ namespace CylaLia.WebAPI.Controllers
 
                             // The subtree is cloned so the header fields set below don't change
                             // the request's container.
-                            var container04 = sub.SubBusinessItemContainer.CloneTree();
+                            var containerCopy = sub.SubBusinessItemContainer.CloneTree();
 
                             // DocumentLine "-1" ties the container to the document instead of one
                             // line. Both ObjectType and DocEntry go through int.Parse and throw on
                             // non-numeric text.
-                            container04.SetValue(MetadataContainerProps.Code, container.HeaderCode)
+                            containerCopy.SetValue(MetadataContainerProps.Code, container.HeaderCode)
                                 .SetValue(MetadataContainerProps.ObjectType, int.Parse(container.Object))
                                 .SetValue(MetadataContainerProps.DocumentEntry, int.Parse(TransferFacade.DocEntry.ToString()))
                                 .SetValue(MetadataContainerProps.DocumentLine, "-1")
@@ -1107,7 +1107,7 @@ namespace CylaLia.WebAPI.Controllers
 
                             // The field and container value go onto the last record added, so they
                             // follow whatever row was added most recently.
-                            TransferFacade.AddFieldValueToLastRecord("CylaLia-Logistics-Container", container04);
+                            TransferFacade.AddFieldValueToLastRecord("CylaLia-Logistics-Container", containerCopy);
                             TransferFacade.AddContainerValueToLastRecord("CylaLia-Logistics-Container", container.DistNumber);
                         }
 
