@@ -116,8 +116,8 @@ WHERE
             var binEnabledCached = new BinEnabledCached();
             var deliveryUseSalesUoMFromBaseDocument = base.CustomConfiguration.ReadBoolValue("DeliveryUseSalesUoMFromBaseDocument");
             var distinctPickListLines = new List<PickLineInfo>();
-            resultSet.ForEach(new bbn { uyh = this, conn = conn, bi = bi, lines = lines, transactionWMS = transactionWMS, IsPFInstalled = IsPFInstalled, allowPickListWithEmptyBinLocations = allowPickListWithEmptyBinLocations,
-                deliveryUseSalesUoMFromBaseDocument = deliveryUseSalesUoMFromBaseDocument, binEnabledCached = binEnabledCached, distinctPickListLines = distinctPickListLines }.uyi);
+            resultSet.ForEach(new OneListLineBuilder { controller = this, conn = conn, bi = bi, lines = lines, transactionWMS = transactionWMS, IsPFInstalled = IsPFInstalled, allowPickListWithEmptyBinLocations = allowPickListWithEmptyBinLocations,
+                deliveryUseSalesUoMFromBaseDocument = deliveryUseSalesUoMFromBaseDocument, binEnabledCached = binEnabledCached, distinctPickListLines = distinctPickListLines }.AddLine);
             if (lines.Properties.Count == 0)
             {
                 throw new Exception(Translator.Translate("Pick List is empty"));

@@ -21,9 +21,9 @@ namespace CylaLia.WebAPI.Controllers
     /// </summary>
     public partial class PickAndPackController : BaseController
     {
-        private sealed partial class bbn
+        private sealed partial class OneListLineBuilder
         {
-            internal PickAndPackController uyh;
+            internal PickAndPackController controller;
             internal CylaLia.Connection.WMSConnection conn;
             internal BusinessItem bi;
             internal SubBusinessItem lines;
@@ -36,7 +36,7 @@ namespace CylaLia.WebAPI.Controllers
             /// Builds the full line for a picking candidate.
             /// </summary>
             /// <param name="line">The picking candidate.</param>
-            internal void uyi(SimpleBusinessItem line)
+            internal void AddLine(SimpleBusinessItem line)
             {
                 var itemCode = line.Header.GetValue<string>("ItemCode");
                 var uoM = line.Header.GetValue<string>("UoM");
@@ -135,7 +135,7 @@ namespace CylaLia.WebAPI.Controllers
 
                 PickAndPack.Manager.FillLineDetails(conn, itemContainer, addSaleUoMToQueryString, allowPickListWithEmptyBinLocations, out double quantityCW);
 
-                BusinessItemTools.AddFirstLocationProperty(transactionWMS, itemContainer, uyh.Connection, line.Header["ItemCode"], line.Header["WhsCode"], binEnabledCached.BinEnabled(conn, line.Header["WhsCode"]));
+                BusinessItemTools.AddFirstLocationProperty(transactionWMS, itemContainer, controller.Connection, line.Header["ItemCode"], line.Header["WhsCode"], binEnabledCached.BinEnabled(conn, line.Header["WhsCode"]));
 
                 ExtraFieldConfigReader.LoadExtraFieldsValueToLine(TransactionWMS.TransactionDocument, bi, itemContainer, conn);
 
