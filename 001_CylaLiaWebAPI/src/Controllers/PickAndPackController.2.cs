@@ -43,19 +43,19 @@ namespace CylaLia.WebAPI.Controllers
             HttpResponseMessage responseMessage = new HttpResponseMessage(HttpStatusCode.OK);
             var conn = Request.GetWMSConnection();
             var myWorkflow = new Model.UI.Workflows.Workflow();
-            string str1 = FileTools.GetApplicationDirectory();
+            string applicationDirectory = FileTools.GetApplicationDirectory();
             ICustomConfigReaderDB customConfiguration = this.CustomConfiguration;
-            string str2 = "";
-            string str3 = "";
+            string workflowPath = "";
+            string businessObjectPath = "";
             id = id.ToLower(CultureInfo.InvariantCulture);
-            var properties1 = new Dictionary<string, object>();
-            properties1["TransactionWMS"] = TransactionWMS.PickList;
+            var properties = new Dictionary<string, object>();
+            properties["TransactionWMS"] = TransactionWMS.PickList;
             var subBusinessItem = new SubBusinessItem();
             subBusinessItem.Id = "BinData";
             if (id.Equals("addlicenseplateworkflow", StringComparison.InvariantCultureIgnoreCase))
             {
-                str2 = System.IO.Path.Combine(FileTools.GetWorkflowFolder(10, 10), "pickandpack\\addlicenseplate.xml");
-                str3 = System.IO.Path.Combine(FileTools.GetBusinessObjectsFolder(), "pickandpack\\BOAddLicensePlate.xml");
+                workflowPath = System.IO.Path.Combine(FileTools.GetWorkflowFolder(10, 10), "pickandpack\\addlicenseplate.xml");
+                businessObjectPath = System.IO.Path.Combine(FileTools.GetBusinessObjectsFolder(), "pickandpack\\BOAddLicensePlate.xml");
             }
             else if (id.Equals("pickitem", StringComparison.InvariantCultureIgnoreCase))
             {
@@ -84,7 +84,7 @@ namespace CylaLia.WebAPI.Controllers
                     var suCode = (string)selectedLine["ItemCode"];
                     if (!existingSU)
                     {
-                        str2 = WorkflowStepSettings.Manager.GetFileWorkflowStepsNewHUWithBin(conn, TransactionWMS.PickList, out stepsNewHuWorkflowWithBinEnum);
+                        workflowPath = WorkflowStepSettings.Manager.GetFileWorkflowStepsNewHUWithBin(conn, TransactionWMS.PickList, out stepsNewHuWorkflowWithBinEnum);
                         // The license plate with the matching SUCode must exist, otherwise the
                         // property writes below fail.
                         var licensePlate = value.LicensePlates.FirstOrDefault(prp => prp["SUCode"].Equals(suCode, StringComparison.InvariantCultureIgnoreCase));
@@ -105,7 +105,7 @@ namespace CylaLia.WebAPI.Controllers
                         // The menu list is shown only when areas are not used.
                         licensePlate["ShowMenuList"] = !licensePlate["UseArea"];
 
-                        myWorkflow = GetWorkflow(str2, licensePlate);
+                        myWorkflow = GetWorkflow(workflowPath, licensePlate);
                         myWorkflow.Uid = CylaLia.Base.Tools.Utils.RandomString(20);
 
                         var manager = new SUMainUdfManager(conn, TransactionWMS.PickList);
@@ -136,53 +136,53 @@ namespace CylaLia.WebAPI.Controllers
                 {
                     return CylaLia.WebAPI.Tools.ResponseTools.GetNoContentResponse();
                 }
-                str2 = System.IO.Path.Combine(FileTools.GetWorkflowFolder(10, 10), "pickandpack\\PickItem.xml");
-                properties1["WhsCode"] = whsCode;
-                properties1["SaveAllContent"] = false;
-                properties1["WorkflowFromSU"] = workflowFromSU;
+                workflowPath = System.IO.Path.Combine(FileTools.GetWorkflowFolder(10, 10), "pickandpack\\PickItem.xml");
+                properties["WhsCode"] = whsCode;
+                properties["SaveAllContent"] = false;
+                properties["WorkflowFromSU"] = workflowFromSU;
                 try
                 {
-                    properties1["ItemCode"] = itemCode;
-                    properties1["ItemName"] = selectedLine["ItemName"];
-                    properties1["WhsCode"] = whsCode;
-                    properties1["BinEnabled"] = false;
-                    properties1["Quantity"] = quantity;
-                    properties1["OpenQuantity"] = openQuantity;
-                    properties1["OrderedBaseDoc"] = orderedBaseDoc;
-                    properties1["DisplayQty"] = selectedLine["DisplayQty"];
-                    properties1["DisplayQtyTotal"] = selectedLine.Properties.Exists(p => p.Name.EqualsICIC("DisplayQtyTotal")) ? selectedLine["DisplayQtyTotal"] : properties1["DisplayQty"];
-                    properties1["PreviousQuantity"] = selectedLine.Properties["Quantity"];
-                    properties1["UoM"] = selectedLine["UoM"];
-                    properties1["WMSLineNum"] = wmsLineNum;
-                    properties1["AllowAddNewBatches"] = !customConfiguration.ReadBoolValue("DeliveryPickOnlyPreSelectedBatchesAndSerials");
-                    properties1["Type"] = manageType;
+                    properties["ItemCode"] = itemCode;
+                    properties["ItemName"] = selectedLine["ItemName"];
+                    properties["WhsCode"] = whsCode;
+                    properties["BinEnabled"] = false;
+                    properties["Quantity"] = quantity;
+                    properties["OpenQuantity"] = openQuantity;
+                    properties["OrderedBaseDoc"] = orderedBaseDoc;
+                    properties["DisplayQty"] = selectedLine["DisplayQty"];
+                    properties["DisplayQtyTotal"] = selectedLine.Properties.Exists(p => p.Name.EqualsICIC("DisplayQtyTotal")) ? selectedLine["DisplayQtyTotal"] : properties["DisplayQty"];
+                    properties["PreviousQuantity"] = selectedLine.Properties["Quantity"];
+                    properties["UoM"] = selectedLine["UoM"];
+                    properties["WMSLineNum"] = wmsLineNum;
+                    properties["AllowAddNewBatches"] = !customConfiguration.ReadBoolValue("DeliveryPickOnlyPreSelectedBatchesAndSerials");
+                    properties["Type"] = manageType;
                     // This assignment overwrites the value set from
                     // DeliveryPickOnlyPreSelectedBatchesAndSerials two lines above, and both are
                     // replaced again further down, so the later assignment decides
                     // AllowAddNewBatches.
-                    properties1["PickOnlyScan"] = properties1["AllowAddNewBatches"] = !customConfiguration.ReadBoolValue("PickAndPackPickItemOnlyUseScanner");
-                    properties1["NumPerMsr"] = selectedLine["NumPerMsr"];
-                    properties1["BaseDocEntry"] = selectedLine["BaseDocEntry"];
-                    properties1["BaseDocLineNum"] = selectedLine["BaseDocLineNum"];
-                    properties1["BaseDocumentType"] = selectedLine["BaseDocumentType"];
-                    properties1["MngMethod"] = selectedLine["MngMethod"];
-                    properties1["IssuePriBy"] = selectedLine["IssuePriBy"];
-                    properties1["HideSU"] = value.Header.Exists(k => k.Name.EqualsICIC("HideSU")) ? value["HideSU"] : false;
-                    properties1["PickAbsEntry"] = selectedLine["PickAbsEntry"];
-                    properties1["PickLineNum"] = selectedLine["PickLineNum"];
+                    properties["PickOnlyScan"] = properties["AllowAddNewBatches"] = !customConfiguration.ReadBoolValue("PickAndPackPickItemOnlyUseScanner");
+                    properties["NumPerMsr"] = selectedLine["NumPerMsr"];
+                    properties["BaseDocEntry"] = selectedLine["BaseDocEntry"];
+                    properties["BaseDocLineNum"] = selectedLine["BaseDocLineNum"];
+                    properties["BaseDocumentType"] = selectedLine["BaseDocumentType"];
+                    properties["MngMethod"] = selectedLine["MngMethod"];
+                    properties["IssuePriBy"] = selectedLine["IssuePriBy"];
+                    properties["HideSU"] = value.Header.Exists(k => k.Name.EqualsICIC("HideSU")) ? value["HideSU"] : false;
+                    properties["PickAbsEntry"] = selectedLine["PickAbsEntry"];
+                    properties["PickLineNum"] = selectedLine["PickLineNum"];
                     // Sales UoM from the base document applies only to catch weight items whose
                     // line unit differs from the inventory unit.
-                    properties1["SalesUoMFromBaseDocument"] = this.CustomConfiguration.ReadBoolValue("DeliveryUseSalesUoMFromBaseDocument") && this.Connection.IsCatchWeightItem(itemCode) && !((string)properties1["UoM"]).EqualsICIC(conn.GetInventoryUoM(itemCode));
-                    WorkflowStepSettings.Manager.SetOptionBlockManualQty(conn, properties1, value, this.Request);
+                    properties["SalesUoMFromBaseDocument"] = this.CustomConfiguration.ReadBoolValue("DeliveryUseSalesUoMFromBaseDocument") && this.Connection.IsCatchWeightItem(itemCode) && !((string)properties["UoM"]).EqualsICIC(conn.GetInventoryUoM(itemCode));
+                    WorkflowStepSettings.Manager.SetOptionBlockManualQty(conn, properties, value, this.Request);
                     if (manageType.Equals("BN", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        properties1["ShowBatchQueue"] = false;
-                        properties1["ShowBatchInfo"] = true;
-                        CatchWeightManager.Manager.PrepareWorkflowObject(conn, properties1, itemCode);
+                        properties["ShowBatchQueue"] = false;
+                        properties["ShowBatchInfo"] = true;
+                        CatchWeightManager.Manager.PrepareWorkflowObject(conn, properties, itemCode);
                     }
                     else if (manageType.Equals("SN", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        properties1["ShowSerialInfo"] = true;
+                        properties["ShowSerialInfo"] = true;
                     }
                     else
                     {
@@ -204,25 +204,25 @@ namespace CylaLia.WebAPI.Controllers
                                 pooled = calc < 0 ? calc*-1 : calc;
                             }
                         }
-                        properties1["StockQuantity"] = pooled;
-                        properties1["DistNumber"] = itemCode;
+                        properties["StockQuantity"] = pooled;
+                        properties["DistNumber"] = itemCode;
                     }
 
-                    var option4 = this.CustomConfiguration.ReadBoolValue("PickAndPackEnableAddBatchWhenWarehouseWithBinLocation");
+                    var enableAddBatchWithBinLocation = this.CustomConfiguration.ReadBoolValue("PickAndPackEnableAddBatchWhenWarehouseWithBinLocation");
                     var pickOnlyScan = this.CustomConfiguration.ReadBoolValue("PickAndPackPickItemOnlyUseScanner");
 
                     // Final value of AllowAddNewBatches: it depends only on
                     // PickAndPackPickItemOnlyUseScanner.
-                    properties1["AllowAddNewBatches"] = !pickOnlyScan;
-                    properties1["BinEnabled"] = binEnabled;
-                    properties1["ShowBinSelection"] = binEnabled;
+                    properties["AllowAddNewBatches"] = !pickOnlyScan;
+                    properties["BinEnabled"] = binEnabled;
+                    properties["ShowBinSelection"] = binEnabled;
 
                     if (manageType.Equals("None", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        properties1["ShowNoneInfo"] = true;
+                        properties["ShowNoneInfo"] = true;
                         // This assignment repeats the value set above and changes nothing.
-                        if (option4)
-                            properties1["ShowBinSelection"] = binEnabled;
+                        if (enableAddBatchWithBinLocation)
+                            properties["ShowBinSelection"] = binEnabled;
                     }
                     subBusinessItem.Properties.AddRange(selectedLine.SubLines);
 
@@ -248,8 +248,8 @@ namespace CylaLia.WebAPI.Controllers
                             subBusinessItem.Properties.Where(
                                 prp => prp.Properties["InDb"] == true && (prp["RelQtty"] == 0)).Count();
                         double notDoneCount = subBusinessItem.Properties.Where(prp => prp.Properties["InDb"] == false).Count();
-                        properties1["DisplayPackQty"] = string.Format("{0}/{1}", doneCount + notDoneCount, packCount);
-                        properties1["DisplayQty"] = selectedLine["DisplayQty"];
+                        properties["DisplayPackQty"] = string.Format("{0}/{1}", doneCount + notDoneCount, packCount);
+                        properties["DisplayQty"] = selectedLine["DisplayQty"];
                     }
                     // For serial items, lines present only in a storage unit with no own quantity
                     // are dropped.
@@ -273,7 +273,7 @@ namespace CylaLia.WebAPI.Controllers
 
                     if (value.Header.Exists(k => k.Name.EqualsICIC("SUCode")))
                     {
-                        properties1["EnableAreaCode"] = value["SUCode"];
+                        properties["EnableAreaCode"] = value["SUCode"];
                     }
                 }
                 finally
@@ -281,13 +281,13 @@ namespace CylaLia.WebAPI.Controllers
                 }
             }
             string path = Path.Combine(FileTools.GetBusinessObjectsFolder(), "BOPickList.xml");
-            var businessObjectFromfile = GetBusinessObject(path, properties1, "pickitem");
+            var businessObjectFromfile = GetBusinessObject(path, properties, "pickitem");
             var bizItem = new BusinessItem(businessObjectFromfile);
             // For the license plate workflow this adds an empty BinData child, since sub lines are
             // filled only for pickitem.
             if (subBusinessItem != null)
                 bizItem.Childs.Add(subBusinessItem);
-            myWorkflow = GetWorkflow(str2, bizItem);
+            myWorkflow = GetWorkflow(workflowPath, bizItem);
             WorkflowTranslator.TranslateWorkflow(myWorkflow, Translator);
             if (id.Equals("pickitem", StringComparison.InvariantCultureIgnoreCase))
             {
