@@ -32,8 +32,8 @@ namespace CylaLia.WebAPI.Controllers
             string sortBy = " ORDER BY T0.\"AbsEntry\", T1.\"PickEntry\"";
 
             string userName = conn.Company.UserName?.Replace("'", "''");
-            string selectCommand2 = "";
-            selectCommand2 = $@"SELECT DISTINCT T0.""AbsEntry"" AS ""PickAbsEntry"", 
+            string selectCommand = "";
+            selectCommand = $@"SELECT DISTINCT T0.""AbsEntry"" AS ""PickAbsEntry"", 
 T0.""PickDate"", 
 T0.""OwnerCode"", 
 T0.""Name"",
@@ -94,22 +94,22 @@ WHERE
             if (!string.IsNullOrEmpty(cardCode))
             {
                 cardCode = cardCode.Replace("'", "''");
-                selectCommand2 += $@"AND (T2.""CardCode"" = N'{cardCode}' OR T4.""CardCode"" = N'{cardCode}' OR T6.""CardCode"" = N'{cardCode}' OR T8.""CardCode"" = N'{cardCode}')";
+                selectCommand += $@"AND (T2.""CardCode"" = N'{cardCode}' OR T4.""CardCode"" = N'{cardCode}' OR T6.""CardCode"" = N'{cardCode}' OR T8.""CardCode"" = N'{cardCode}')";
             }
 
             if (!string.IsNullOrEmpty(whsCode))
             {
                 whsCode = whsCode.Replace("'", "''");
-                selectCommand2 += $@" AND (T3.""WhsCode"" = N'{whsCode}' OR T5.""WhsCode"" = N'{whsCode}' OR T7.""FromWhsCod"" = N'{whsCode}' OR T9.""wareHouse"" = N'{whsCode}')";
+                selectCommand += $@" AND (T3.""WhsCode"" = N'{whsCode}' OR T5.""WhsCode"" = N'{whsCode}' OR T7.""FromWhsCod"" = N'{whsCode}' OR T9.""wareHouse"" = N'{whsCode}')";
             }
 
             if (!string.IsNullOrEmpty(date))
-                selectCommand2 += $@" AND T0.""PickDate"" = '{date.Replace("'", "''")}'";
+                selectCommand += $@" AND T0.""PickDate"" = '{date.Replace("'", "''")}'";
 
-            selectCommand2 += sortBy;
+            selectCommand += sortBy;
 
             int rCount = 0;
-            var resultSet = conn.ExecuteList(selectCommand2, ref rCount);
+            var resultSet = conn.ExecuteList(selectCommand, ref rCount);
 
             var lines = new SubBusinessItem() { Id = "Items" };
 
