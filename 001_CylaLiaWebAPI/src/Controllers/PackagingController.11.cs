@@ -105,19 +105,19 @@ namespace CylaLia.WebAPI.Controllers
 
                 SimpleBusinessItem item = new SimpleBusinessItem();
 
-                item.Header.Add(new BusinessProperty() { Name = (string)"ItemCode", Value = (object)"" });
-                item.Header.Add(new BusinessProperty() { Name = (string)"WhsCode", Value = (object)su.Header.GetValue<string>("WhsCode") });
-                item.Header.Add(new BusinessProperty() { Name = (string)"SUCode", Value = (object)su.Header.GetValue<string>("Code") });
+                item.Header.Add(new BusinessProperty() { Name = "ItemCode", Value = (object)"" });
+                item.Header.Add(new BusinessProperty() { Name = "WhsCode", Value = (object)su.Header.GetValue<string>("WhsCode") });
+                item.Header.Add(new BusinessProperty() { Name = "SUCode", Value = (object)su.Header.GetValue<string>("Code") });
                 // -1 here and below marks a movement of the whole unit rather than of one of its
                 // lines.
-                item.Header.Add(new BusinessProperty() { Name = (string)"SULine", Value = (int)-1 });
-                item.Header.Add(new BusinessProperty() { Name = (string)"SULineQty", Value = (object)1 });
-                item.Header.Add(new BusinessProperty() { Name = (string)"Direction", Value = (object)"OUT" });
-                item.Header.Add(new BusinessProperty() { Name = (string)"DocLineNum", Value = (object)-1 });
-                item.Header.Add(new BusinessProperty() { Name = (string) "OriginalSU", Value = (object)"" });
+                item.Header.Add(new BusinessProperty() { Name = "SULine", Value = -1 });
+                item.Header.Add(new BusinessProperty() { Name = "SULineQty", Value = (object)1 });
+                item.Header.Add(new BusinessProperty() { Name = "Direction", Value = (object)"OUT" });
+                item.Header.Add(new BusinessProperty() { Name = "DocLineNum", Value = (object)-1 });
+                item.Header.Add(new BusinessProperty() { Name = "OriginalSU", Value = (object)"" });
                 item.Header.Add(new BusinessProperty() { Name = "OriginalSULn", Value = (object)-1 });
                 item.Header.Add(new BusinessProperty() { Name = "OriginalSUQty", Value = (object)-1 });
-                item.Header.Add(new BusinessProperty() { Name = (string)"DistNumber", Value = (object)"" });
+                item.Header.Add(new BusinessProperty() { Name = "DistNumber", Value = (object)"" });
                 suQueue.Add(item);
 
                 IRManager ir = new IRManager(Connection);
