@@ -193,7 +193,7 @@ namespace CylaLia.WebAPI.Controllers
 
                         // Attr3 is the last-box quantity; a positive value also feeds
                         // ExtraFieldTwo, e.g. 12 with UoM "kg" gives "12 kg".
-                        var firstUoM = (double)existingSu.Header.GetValue<double>("Attr3");
+                        var firstUoM = existingSu.Header.GetValue<double>("Attr3");
                         if (firstUoM > 0)
                         {
 
