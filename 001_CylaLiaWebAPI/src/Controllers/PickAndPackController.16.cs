@@ -38,7 +38,7 @@ namespace CylaLia.WebAPI.Controllers
         private void SplitIntoBoxex(BusinessItem from, double numPerMsr, double fromQty, SubBusinessItemContainer itm, SubBusinessItemContainer btn, bool displayMultiply = true)
         {
             var n = (double)(from["QuantityCatchWeight"]);
-            var quantity = (double)fromQty;
+            var quantity = fromQty;
 
             // A positive RelQtty on the template line marks every generated box line as CW_info.
             var isCWInFO = btn.Properties.GetValue<double>("RelQtty") > 0.0;
@@ -56,7 +56,7 @@ namespace CylaLia.WebAPI.Controllers
                 xyz["PickQtty"] = 0;
                 // The last box gets what is left, so the box quantities always add up to fromQty.
                 if (n - 1 == i)
-                    xyz["Quantity"] = (double)fromQty - (n - 1) * (qtyPerBox / numPerMsr);
+                    xyz["Quantity"] = fromQty - (n - 1) * (qtyPerBox / numPerMsr);
                 else
                     xyz["Quantity"] = qtyPerBox / numPerMsr;
 
