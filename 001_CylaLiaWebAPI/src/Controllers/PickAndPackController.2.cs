@@ -300,7 +300,7 @@ namespace CylaLia.WebAPI.Controllers
             {
                 // With no preferred decoder the controller's own Decoder is used; Parse must run
                 // before any GetBatch, GetSerial or GetQuantity call reads from it.
-                BarcodeDecoder decoder = ((object)preferredDecoder == null ? (BarcodeDecoder)this.Decoder : preferredDecoder);
+                BarcodeDecoder decoder = (preferredDecoder == null ? this.Decoder : preferredDecoder);
                 decoder.Parse(scanValueRawData);
                 BusinessItemPlaceholder placeHolder = new BusinessItemPlaceholder();
                 // The placeholder carries the incoming pick list first and the newly bound line
