@@ -96,7 +96,7 @@ namespace CylaLia.WebAPI.Controllers
           // Location. If several rows match, the first one wins; if none match, the scan fails
           // below.
           var serialByScan = businessItem.Childs[0].Properties
-            .Where(bt => ((string)bt.GetValue<string>("Location")).ToString().Equals(binCode, StringComparison.InvariantCultureIgnoreCase))
+            .Where(bt => bt.GetValue<string>("Location").ToString().Equals(binCode, StringComparison.InvariantCultureIgnoreCase))
             .FirstOrDefault();
           if (serialByScan != null)
           {
