@@ -140,7 +140,7 @@ namespace CylaLia.WebAPI.Controllers
                         // ToWhsCode is prefilled only when the item has a base document and every
                         // child line with a non-empty ToWhsCode names the same warehouse. If lines
                         // give "W1" and "W2", or none gives a value, it stays empty.
-                        if (bi.Header.Exists((CylaLia.WebAPI.Model.BusinessItem.BusinessProperty k) => k.Name.EqualsICIC("BaseDocType")) && ((bool)bi.Header.Exists((CylaLia.WebAPI.Model.BusinessItem.BusinessProperty k) => k.Name.EqualsICIC("BaseDocEntry"))) && string.IsNullOrEmpty((string)bi["BaseDocType"]) == false && ((int)bi["BaseDocEntry"]) > 0)
+                        if (bi.Header.Exists((CylaLia.WebAPI.Model.BusinessItem.BusinessProperty k) => k.Name.EqualsICIC("BaseDocType")) && (bi.Header.Exists((CylaLia.WebAPI.Model.BusinessItem.BusinessProperty k) => k.Name.EqualsICIC("BaseDocEntry"))) && string.IsNullOrEmpty((string)bi["BaseDocType"]) == false && ((int)bi["BaseDocEntry"]) > 0)
                         {
                             var tmp = bi.Childs[0].Properties.Where(z => z.Properties.Exists(e => e.Name.EqualsICIC("ToWhsCode"))).Where(z => string.IsNullOrEmpty(z.GetValue<string>("ToWhsCode")) == false).Select(k => k.GetValue<string>("ToWhsCode")).GroupBy(z => z).ToList();
                             if (tmp.Count == 1)
