@@ -155,8 +155,7 @@ namespace CylaLia.WebAPI.Controllers
             {
                 addExistingSUWorkflow.Caption = Translator.Translate("Reference SU");
             }
-            HttpResponseMessage response = ResponseTools.GetWorkflowResponse(workflow);
-            return response;
+            return ResponseTools.GetWorkflowResponse(workflow);
         }
         #endregion StartSU
 
