@@ -45,8 +45,7 @@ namespace CylaLia.WebAPI.Controllers
 
             if (count == 0)
             {
-                var errorResponse = ResponseTools.GetErrorResponse(Translator.Translate("Invalid Bin Code or barcode"));
-                return errorResponse;
+                return ResponseTools.GetErrorResponse(Translator.Translate("Invalid Bin Code or barcode"));
             }
             else if (count > 1)
             {
