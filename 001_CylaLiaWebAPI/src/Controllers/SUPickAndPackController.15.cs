@@ -670,9 +670,7 @@ namespace CylaLia.WebAPI.Controllers
 
             var swms = this.SULDHelper.Find(code,
                 predicate: s => s.Header["Code"].Equals(code, StringComparison.InvariantCultureIgnoreCase));
-            var result = swms.GetSubBusinessItemsContainer("PickOrderLines").FirstOrDefault(x => x.GetValue<int>("LineNum") == lineNumber);
-
-            return result;
+            return swms.GetSubBusinessItemsContainer("PickOrderLines").FirstOrDefault(x => x.GetValue<int>("LineNum") == lineNumber);
         }
 
         private SubBusinessItemContainer GetWmsLineById(string strLine)
@@ -704,9 +702,7 @@ namespace CylaLia.WebAPI.Controllers
 
             var swms = this.SULDHelper.Find(" ", null, new List<MSIWhereConditions>() { new MSIWhereConditions { ColumnName = "WMSLineNum", Value = lineNumber } });
 
-            var lines = swms.SubBusinessItems["PickOrderDetails"];
-
-            return lines;
+            return swms.SubBusinessItems["PickOrderDetails"];
         }
     }
 }
