@@ -20,18 +20,18 @@ namespace CylaLia.WebAPI.Controllers
             {
                 // Boxes are built on an emptied deep copy and appended at the end, so existing
                 // sub-lines are left untouched while splitting.
-                var itmOrg = (itm as SubBusinessItemContainer).DeepClone();
+                var itmOrg = itm.DeepClone();
                 (itmOrg as SubBusinessItemContainer).SubLines.Clear();
 
                 // The template's picked quantity is reset before it is cloned into the boxes.
                 btn["PickQtty"] = 0.0;
-                (itm as SubBusinessItemContainer).SubLines.ForEach(k => k["InDB"] = true);
+                itm.SubLines.ForEach(k => k["InDB"] = true);
                 btn["InDB"] = false;
 
                 this.SplitIntoBoxex(from, numPerMsr, quantityOrg, itmOrg, btn, false);
                 this.CatchWeightProcess(conn, from, fromQty, manageType, itmOrg, btn["DistNumber"]);
 
-                (itm as SubBusinessItemContainer).SubLines.AddRange((itmOrg as SubBusinessItemContainer).SubLines);
+                itm.SubLines.AddRange((itmOrg as SubBusinessItemContainer).SubLines);
             }
         }
 
@@ -50,29 +50,29 @@ namespace CylaLia.WebAPI.Controllers
 
             for (int i = 0; i < (int)n; i++)
             {
-                var xyz = btn.Clone() as SubBusinessItemContainer;
-                xyz["QuantityCatchWeight"] = 1;
-                xyz["RelQtty"] = 0;
-                xyz["PickQtty"] = 0;
+                var boxLine = btn.Clone() as SubBusinessItemContainer;
+                boxLine["QuantityCatchWeight"] = 1;
+                boxLine["RelQtty"] = 0;
+                boxLine["PickQtty"] = 0;
                 // The last box gets what is left, so the box quantities always add up to fromQty.
                 if (n - 1 == i)
-                    xyz["Quantity"] = fromQty - (n - 1) * (qtyPerBox / numPerMsr);
+                    boxLine["Quantity"] = fromQty - (n - 1) * (qtyPerBox / numPerMsr);
                 else
-                    xyz["Quantity"] = qtyPerBox / numPerMsr;
+                    boxLine["Quantity"] = qtyPerBox / numPerMsr;
 
                 if (isCWInFO)
-                    xyz["LineType"] = "CW_info";
+                    boxLine["LineType"] = "CW_info";
 
-                xyz["InDB"] = false;
-                xyz["DbQty"] = xyz["Quantity"];
+                boxLine["InDB"] = false;
+                boxLine["DbQty"] = boxLine["Quantity"];
                 // The display value is scaled by numPerMsr only when displayMultiply is set.
-                xyz["DisplayQty"] = string.Format("{0}", (double)Math.Round(xyz["Quantity"] * (displayMultiply ? numPerMsr : 1.0), CylaLia.Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyPrecision)).ToString(CylaLia.Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyNumberFormatInfo);
+                boxLine["DisplayQty"] = string.Format("{0}", (double)Math.Round(boxLine["Quantity"] * (displayMultiply ? numPerMsr : 1.0), CylaLia.Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyPrecision)).ToString(CylaLia.Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyNumberFormatInfo);
 
                 // Each new box takes the highest existing LineId plus one, so ids stay unique even
                 // as boxes are added in this loop.
-                var m = itm.SubLines.Count == 0 ? 0 : (from k in itm.SubLines select k["LineId"]).Max();
-                xyz["LineId"] = m + 1;
-                (itm as SubBusinessItemContainer).SubLines.Add(xyz);
+                var maxLineId = itm.SubLines.Count == 0 ? 0 : (from k in itm.SubLines select k["LineId"]).Max();
+                boxLine["LineId"] = maxLineId + 1;
+                itm.SubLines.Add(boxLine);
             }
         }
     }
