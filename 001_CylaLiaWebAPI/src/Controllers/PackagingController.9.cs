@@ -28,10 +28,10 @@ namespace CylaLia.WebAPI.Controllers
             // between calls.
             bi = GetBusinessItemFromSession(bi);
             var highlitedValue = bi.Childs[0].Properties[row]["Highlighted"];
-            dynamic x = bi.Childs[0].Properties[row]["Highlighted"] == "manco";
+            dynamic isManco = bi.Childs[0].Properties[row]["Highlighted"] == "manco";
             // Manco rows and rows whose marker starts with "finished" cannot be selected; they
             // return 204 and the session is not saved.
-            if (x || highlitedValue.StartsWith("finished"))
+            if (isManco || highlitedValue.StartsWith("finished"))
                 return StatusCode(HttpStatusCode.NoContent);
             if (highlitedValue == "mergedSU")
             {
