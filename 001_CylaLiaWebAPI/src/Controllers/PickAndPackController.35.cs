@@ -79,10 +79,10 @@ namespace CylaLia.WebAPI.Controllers
                     pickAndPackBusinessItem.LicensePlates.Remove(licensePlate);
                 }
 
-                SubBusinessItemContainer items2 = pickAndPackBusinessItem.Childs[0].Properties.Where(l => string.Equals(l["SUCode"], suCode, StringComparison.InvariantCultureIgnoreCase)).FirstOrDefault();
+                SubBusinessItemContainer suLine = pickAndPackBusinessItem.Childs[0].Properties.Where(l => string.Equals(l["SUCode"], suCode, StringComparison.InvariantCultureIgnoreCase)).FirstOrDefault();
 
-                if (items2 != null)
-                    pickAndPackBusinessItem.Childs[0].Properties.Remove(items2);
+                if (suLine != null)
+                    pickAndPackBusinessItem.Childs[0].Properties.Remove(suLine);
 
                 pickAndPackBusinessItem.Header["EnableArea"] = false;
                 pickAndPackBusinessItem.Header["AreaInfo"] = string.Empty;
