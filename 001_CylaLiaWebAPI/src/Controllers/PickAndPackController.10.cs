@@ -84,7 +84,7 @@ namespace CylaLia.WebAPI.Controllers
                 tmpQty = Convert.ToInt32(binData.GetValue<double>("RelQtty") + overpick - binData.GetValue<double>("QuantityInSu", 0d));
             }
             string itemCode = plScrWithoutSUs["ItemCode"];
-            string ope = plScrWithoutSUs["WhsCode"];
+            string whsCode = plScrWithoutSUs["WhsCode"];
 
             if (binData.Properties.Exists(k => k.Name.EqualsICIC("SysNumber")))
                 plScrWithoutSUs["SysNumber"] = binData["SysNumber"];
