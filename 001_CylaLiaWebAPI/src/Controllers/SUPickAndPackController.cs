@@ -101,7 +101,7 @@ namespace CylaLia.WebAPI.Controllers
                 }
 
                 // Marks the session as based on a sales order.
-                value["BaseDocumentType"] = 17;
+                value["BaseDocumentType"] = (int)BoObjectTypes.oOrders;
                 string wfType = value.Header["BaseDocType"];
                 // The document is locked for this client address and user, keyed by workflow type
                 // and DocEntry, so parallel edits of the same document are refused.
