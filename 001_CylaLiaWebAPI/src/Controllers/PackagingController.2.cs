@@ -429,7 +429,7 @@ namespace CylaLia.WebAPI.Controllers
                 IRCode = SaveSUListToDB(value);
             }
 
-            value["BaseDocumentType"] = 17;
+            value["BaseDocumentType"] = (int)CylaLia.BaseLayer.DI.BoObjectTypes.oOrders;
             value["IRCode"] = IRCode;
             // get display values
             RecalculatePallets(value);
