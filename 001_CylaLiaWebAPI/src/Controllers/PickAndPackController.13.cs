@@ -36,9 +36,9 @@ namespace CylaLia.WebAPI.Controllers
             // Splitting on ';' counts empty entries too, so "A;B;" yields a quantity of 3. If
             // DistNumber is empty and MngMethod is "R", the check above lets it through and the
             // split gives one empty entry, so the quantity is 1.
-            var del = bi.GetValue<string>("DistNumber").Split(new char[] { ';' }).ToList();
-            bi["Quantity"] = del.Count;
-            bi["StockQuantity"] = del.Count;
+            var distNumbers = bi.GetValue<string>("DistNumber").Split(new char[] { ';' }).ToList();
+            bi["Quantity"] = distNumbers.Count;
+            bi["StockQuantity"] = distNumbers.Count;
             // PreviousQuantity is reset, so the new count replaces any earlier pick instead of
             // adding to it.
             bi["PreviousQuantity"] = 0;
