@@ -125,23 +125,23 @@ namespace CylaLia.WebAPI.Controllers
                 // handling.
                 if (!suAvailable)
                 {
-                    var su1 = DocumentsTools.FindLicencePlate(businessItem, sscc);
-                    if (su1 != null)
+                    var scannedSU = DocumentsTools.FindLicencePlate(businessItem, sscc);
+                    if (scannedSU != null)
                     {
                         // Makes this SU the active area and clears its weights and UDF display
                         // before the header defaults are loaded.
                         businessItem["EnableArea"] = true;
                         businessItem["UseArea"] = true;
                         businessItem["EnableAreaCode"] = sscc;
-                        su1["ShowUDF"] = false;
-                        su1["NetWgt"] = 0f;
-                        su1["GrossWgt"] = 0f;
+                        scannedSU["ShowUDF"] = false;
+                        scannedSU["NetWgt"] = 0f;
+                        scannedSU["GrossWgt"] = 0f;
 
                         SubBusinessItemContainer properties = new SubBusinessItemContainer();
-                        properties.Properties.AddRange(su1.Header);
+                        properties.Properties.AddRange(scannedSU.Header);
 
                         var transaction = (TransactionWMS)businessItem.Header.GetValue<int>("TransactionWMS");
-                        NewSUHeaderConfigReader.LoadNewSUHeaderValueToHeader(transaction, businessItem, properties, Connection, su1.UserFields);
+                        NewSUHeaderConfigReader.LoadNewSUHeaderValueToHeader(transaction, businessItem, properties, Connection, scannedSU.UserFields);
                         // Keeps any AreaInfo the header config has set. It only falls back to "SU:
                         // <code>" when it is empty.
                         if (string.IsNullOrEmpty((string)businessItem["AreaInfo"]))
