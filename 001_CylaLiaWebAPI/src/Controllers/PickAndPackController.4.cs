@@ -117,21 +117,21 @@ namespace CylaLia.WebAPI.Controllers
 
             bool binEnabled = line["BinEnabled"];
             var binAbsEntry = line.GetValue<int>("BinAbsEntry");
-            // line2 is the document's own copy of the line, and all later state changes apply to
+            // documentLine is the document's own copy of the line, and all later state changes apply to
             // it. Its WMSLineNum replaces the client's, so the ERP push and the returned document
             // agree on the line.
-            var line2 = GetAddLineFromParent(connection, bip, binEnabled, binAbsEntry, fromWMSLineNum);
+            var documentLine = GetAddLineFromParent(connection, bip, binEnabled, binAbsEntry, fromWMSLineNum);
 
-            fromWMSLineNum = line2.GetValue<int>("WMSLineNum");
+            fromWMSLineNum = documentLine.GetValue<int>("WMSLineNum");
             bip["OverriteWMSLineNum"] = fromWMSLineNum;
 
-            double numPerMsr = line2["NumPerMsr"];
+            double numPerMsr = documentLine["NumPerMsr"];
 
             var qty = fromQty;
             var pickAbsEntry = bip.GetValue<int>("DocEntry");
 
             var stockQuantity = line["StockQuantity"];
-            var itemCode = line2?.GetValue<string>("ItemCode");
+            var itemCode = documentLine?.GetValue<string>("ItemCode");
             var isCatchWeightItem = connection.IsCatchWeightItem(itemCode);
 
             // For catch-weight items the delta is in weight. Dividing by NumPerMsr gives units to
@@ -171,14 +171,14 @@ namespace CylaLia.WebAPI.Controllers
             }
 
 
-            if (line2 != null)
+            if (documentLine != null)
             {
-                var pickAbs = line2.GetValue<int>("PickAbsEntry");
-                var pickLine = line2.GetValue<int>("PickLineNum");
-                var baseDocEntry = line2.GetValue<int>("BaseDocEntry");
-                var baseDocLineNum = line2.GetValue<int>("BaseDocLineNum");
-                var baseDocumentType = line2.GetValue<int>("BaseDocumentType");
-                string whsCode = line2.GetValue<string>("WhsCode");
+                var pickAbs = documentLine.GetValue<int>("PickAbsEntry");
+                var pickLine = documentLine.GetValue<int>("PickLineNum");
+                var baseDocEntry = documentLine.GetValue<int>("BaseDocEntry");
+                var baseDocLineNum = documentLine.GetValue<int>("BaseDocLineNum");
+                var baseDocumentType = documentLine.GetValue<int>("BaseDocumentType");
+                string whsCode = documentLine.GetValue<string>("WhsCode");
 
                 var itemDetails = Connection.GetItemDetails(itemCode);
 
@@ -189,7 +189,7 @@ namespace CylaLia.WebAPI.Controllers
                 // NumPerMsr, so 3 boxes of 12 gives 36.
                 var useSalesUoM = CustomConfigurationManager.GetReader(connection).ReadBoolValue("DeliveryUseSalesUoMFromBaseDocument");
                 var useSalesUoMFromBaseDocument = useSalesUoM && !isCatchWeightItem
-                    && !((string)line2["UoM"]).EqualsICIC(connection.GetInventoryUoM((string)line2.Properties["ItemCode"]));
+                    && !((string)documentLine["UoM"]).EqualsICIC(connection.GetInventoryUoM((string)documentLine.Properties["ItemCode"]));
 
                 if (useSalesUoMFromBaseDocument)
                     qty = fromQty * numPerMsr;
@@ -202,11 +202,11 @@ namespace CylaLia.WebAPI.Controllers
 
                 // OpenQuantity is held in line UoM. This converts it to base units for the
                 // over-pick check on the non-bin path.
-                double openQuantityBase = line2["OpenQuantity"] * numPerMsr;
+                double openQuantityBase = documentLine["OpenQuantity"] * numPerMsr;
 
                 // Custom checkpoint validations run before any sub-line or ERP change. A failure
                 // here leaves the document untouched.
-                CheckPointValidationManager.Manager.ExecuteValidation(connection, this.Request, TransactionWMS.PickList, CheckPointValidationManager.Manager.GetCheckPointPickedType(mngMethod), bip, line, line2, line2.UserFields);
+                CheckPointValidationManager.Manager.ExecuteValidation(connection, this.Request, TransactionWMS.PickList, CheckPointValidationManager.Manager.GetCheckPointPickedType(mngMethod), bip, line, documentLine, documentLine.UserFields);
 
                 string distNumber = string.Empty;
                 string batchNumber = string.Empty;
@@ -240,17 +240,17 @@ namespace CylaLia.WebAPI.Controllers
                 }
 
                 // On the bin-enabled path the document is changed in memory first, then the delta
-                // is pushed. A failed push therefore throws after line2 has already been changed.
+                // is pushed. A failed push therefore throws after documentLine has already been changed.
                 if (Connection.BinEnabled(whsCode))
                 {
                     int pkl2LineNum = line.Header.GetValue<int>("Pkl2LinNum");
                     // Sub-lines that lack a Pkl2LinNum are given one from the database, so the
                     // lookup by Pkl2LinNum below can find them.
-                    if (pkl2LineNum != -1 && !line2.SubLines.Any(k => k.Properties.Exists(e => e.Name.EqualsICIC("Pkl2LinNum")) && k.GetValue<int>("Pkl2LinNum") == pkl2LineNum))
+                    if (pkl2LineNum != -1 && !documentLine.SubLines.Any(k => k.Properties.Exists(e => e.Name.EqualsICIC("Pkl2LinNum")) && k.GetValue<int>("Pkl2LinNum") == pkl2LineNum))
                     {
-                        int pickLineNum = line2.GetValue<int>("PickLineNum");
+                        int pickLineNum = documentLine.GetValue<int>("PickLineNum");
                         int snBEntry = mngMethod.EqualsICIC("N") ? 0 : mngMethod.EqualsICIC("B") ? connection.BatchAbs(itemCode, batchNumber) : connection.SerialAbs(itemCode, distNumber);
-                        line2.SubLines.Where(k => !k.Properties.Exists(q => q.Name.EqualsICIC("Pkl2LinNum"))).ToList().ForEach(item =>
+                        documentLine.SubLines.Where(k => !k.Properties.Exists(q => q.Name.EqualsICIC("Pkl2LinNum"))).ToList().ForEach(item =>
                         {
                             item["Pkl2LinNum"] = connection.GetPkl2LinNum(pickAbsEntry, pickLineNum, itemCode, snBEntry, binAbsEntry);
                         });
@@ -263,12 +263,12 @@ namespace CylaLia.WebAPI.Controllers
                     // number. Serials and catch-weight batches always get a new sub-line.
                     SubBusinessItemContainer subLine = null;
                     if (pkl2LineNum != -1 && isInsideSU)
-                        subLine = line2.SubLines.FirstOrDefault(prp => !prp.Properties.Exists(k => k.Name.EqualsICIC("SUCode")) && prp.Properties["Pkl2LinNum"] == pkl2LineNum);
+                        subLine = documentLine.SubLines.FirstOrDefault(prp => !prp.Properties.Exists(k => k.Name.EqualsICIC("SUCode")) && prp.Properties["Pkl2LinNum"] == pkl2LineNum);
                     else if (pkl2LineNum != -1 && !hasSu)
-                        subLine = line2.SubLines.FirstOrDefault(prp => prp.Properties["Pkl2LinNum"] == pkl2LineNum);
+                        subLine = documentLine.SubLines.FirstOrDefault(prp => prp.Properties["Pkl2LinNum"] == pkl2LineNum);
                     else if (mngMethod.EqualsICIC("N"))
                     {
-                        subLine = line2.SubLines.Where(k => !k.Properties.Exists(w => w.Name.EqualsICIC("SuActionType")))
+                        subLine = documentLine.SubLines.Where(k => !k.Properties.Exists(w => w.Name.EqualsICIC("SuActionType")))
                             .FirstOrDefault(prp => prp.Properties["DistNumber"] == itemCode && prp["BinAbs"] == binAbsEntry);
                         // For non-managed items the item code serves as the DistNumber, so the new
                         // sub-line and the release lookup are keyed the same way.
@@ -276,7 +276,7 @@ namespace CylaLia.WebAPI.Controllers
                     }
                     else if (mngMethod.EqualsICIC("B") && !isCatchWeightItem)
                     {
-                        subLine = line2.SubLines.FirstOrDefault(prp => prp.Properties["DistNumber"] == batchNumber);
+                        subLine = documentLine.SubLines.FirstOrDefault(prp => prp.Properties["DistNumber"] == batchNumber);
                     }
 
                     double pickedOnSubLine = subLine == null ? 0d : subLine["PickQtty"] * (useSalesUoMFromBaseDocument ? numPerMsr : 1d);
@@ -334,8 +334,8 @@ namespace CylaLia.WebAPI.Controllers
                             // LineId is the sub-line's index at the time it is added. The bin
                             // allocation shares this LineId, which links the two when quantities
                             // change later.
-                            newLine["LineId"] = line2.SubLines.Count;
-                            line2.SubLines.Add(newLine);
+                            newLine["LineId"] = documentLine.SubLines.Count;
+                            documentLine.SubLines.Add(newLine);
 
                             if (binEnabled)
                             {
@@ -343,7 +343,7 @@ namespace CylaLia.WebAPI.Controllers
                                 binAllocation["BinAbsEntry"] = binAbsEntry;
                                 binAllocation["Quantity"] = newLineQty;
                                 binAllocation["LineId"] = newLine["LineId"];
-                                line2.BinAllocations.Add(binAllocation);
+                                documentLine.BinAllocations.Add(binAllocation);
                             }
 
                             // After several serials, subLine refers to the last one created. Later
@@ -356,7 +356,7 @@ namespace CylaLia.WebAPI.Controllers
                         // An existing sub-line is increased by the line quantity, and its bin
                         // allocation is kept in step.
                         subLine["Quantity"] += newLineQty;
-                        var binAllocation = line2.BinAllocations.FirstOrDefault(k => k["LineId"] == subLine["LineId"]);
+                        var binAllocation = documentLine.BinAllocations.FirstOrDefault(k => k["LineId"] == subLine["LineId"]);
                         if (binAllocation != null)
                             binAllocation["Quantity"] += newLineQty;
                     }
@@ -377,7 +377,7 @@ namespace CylaLia.WebAPI.Controllers
                         MngMethod = mngMethod,
                         BinAbs = binAbsEntry,
                         WhsCode = whsCode,
-                        UoMCode = (string)line2["UoM"],
+                        UoMCode = (string)documentLine["UoM"],
                         NumPerMsr = numPerMsr,
                         BatchNumber = batchNumber,
                         SerialNumber = distNumber,
@@ -452,13 +452,13 @@ namespace CylaLia.WebAPI.Controllers
                         var subLineExists = subLine.Properties.GetValue<double>("RelQtty") > 0;
 
                         if (!subLineExists)
-                            line2.SubLines.Remove(subLine);
+                            documentLine.SubLines.Remove(subLine);
 
-                        line2.SubLines.ForEach(k => k["InDB"] = true);
+                        documentLine.SubLines.ForEach(k => k["InDB"] = true);
 
-                        SplitIntoBoxex(line, numPerMsr, newLineQty, line2, subLine, false);
+                        SplitIntoBoxex(line, numPerMsr, newLineQty, documentLine, subLine, false);
 
-                        CatchWeightProcess(connection, line, fromQty, mngMethod, line2, subLine["DistNumber"]);
+                        CatchWeightProcess(connection, line, fromQty, mngMethod, documentLine, subLine["DistNumber"]);
                     }
 
                     // pickQuantity is in base units when the sales UoM conversion applies, so it is
@@ -472,7 +472,7 @@ namespace CylaLia.WebAPI.Controllers
                         fromQty = Math.Round(fromQty / numPerMsr, FormattingSapSettings.Manager.QtyPrecision,
                             MidpointRounding.AwayFromZero);
 
-                    DoChangeDistNumber(connection, bip, line2, subLine, deltas);
+                    DoChangeDistNumber(connection, bip, documentLine, subLine, deltas);
 
 
                     // Inside an SU, and for split serials, the sub-line quantities were already
@@ -495,15 +495,15 @@ namespace CylaLia.WebAPI.Controllers
 
                     }
 
-                    line2["Quantity"] += fromQty;
+                    documentLine["Quantity"] += fromQty;
 
-                    line2["OpenQuantity"] -= fromQty;
+                    documentLine["OpenQuantity"] -= fromQty;
 
-                    line2["DisplayQty"] = $"{Math.Round((double)line2["Quantity"], FormattingSapSettings.Manager.QtyPrecision).ToString(FormattingSapSettings.Manager.QtyNumberFormatInfo)}/{Math.Round((double)line2["Ordered"], FormattingSapSettings.Manager.QtyPrecision).ToString(FormattingSapSettings.Manager.QtyNumberFormatInfo)}";
+                    documentLine["DisplayQty"] = $"{Math.Round((double)documentLine["Quantity"], FormattingSapSettings.Manager.QtyPrecision).ToString(FormattingSapSettings.Manager.QtyNumberFormatInfo)}/{Math.Round((double)documentLine["Ordered"], FormattingSapSettings.Manager.QtyPrecision).ToString(FormattingSapSettings.Manager.QtyNumberFormatInfo)}";
                     // Exact double equality decides whether the line counts as completed.
-                    line2.Properties["Completed"] = (line2["Quantity"] == line2.Properties["Ordered"]) ? "1" : "0";
+                    documentLine.Properties["Completed"] = (documentLine["Quantity"] == documentLine.Properties["Ordered"]) ? "1" : "0";
 
-                    ExtraFieldConfigReader.LoadExtraFieldsValueToLine(TransactionWMS.PickList, bip, line2, connection);
+                    ExtraFieldConfigReader.LoadExtraFieldsValueToLine(TransactionWMS.PickList, bip, documentLine, connection);
 
                     CylaLia.WebAPI.Tools.PickAndPackUnassignedManager.AddOrRemoveUnasignedLineForDocument(bip, pickAbs, pickLine);
 
@@ -519,7 +519,7 @@ namespace CylaLia.WebAPI.Controllers
                 {
                     // When the setting is on, over-picking may go up to the base document's
                     // ordered quantity on top of the open quantity.
-                    double overPicking = CustomConfiguration.ReadBoolValue("PickAndPackEnableOverPickingToBaseDocumentOpenQuantity") ? line2["OrderedBaseDoc"] : 0;
+                    double overPicking = CustomConfiguration.ReadBoolValue("PickAndPackEnableOverPickingToBaseDocumentOpenQuantity") ? documentLine["OrderedBaseDoc"] : 0;
 
                     if (Math.Round((decimal)(isCatchWeightItem ? fromQty : fromQty * numPerMsr), FormattingSapSettings.Manager.QtyPrecision) >
                         Math.Round((decimal)openQuantityBase + (decimal)overPicking, FormattingSapSettings.Manager.QtyPrecision))
@@ -547,7 +547,7 @@ namespace CylaLia.WebAPI.Controllers
                             {
                                 PickAndPackEntry = pickAbs,
                                 PickAndPackLineNum = pickLine,
-                                BaseDocumentType = (int)line2["BaseDocumentType"],
+                                BaseDocumentType = (int)documentLine["BaseDocumentType"],
                                 BaseDocLineNum = baseDocLineNum,
                                 BaseDocEntry = baseDocEntry,
                                 DeltaQuantity = fromQty,
@@ -557,7 +557,7 @@ namespace CylaLia.WebAPI.Controllers
                                 MngMethod = mngMethod,
                                 BinAbs = binAbsEntry,
                                 WhsCode = whsCode,
-                                UoMCode = (string)line2["UoM"],
+                                UoMCode = (string)documentLine["UoM"],
                                 NumPerMsr = numPerMsr,
                                 BatchNumber = batchNumber,
                                 SerialNumber = distNumber,
@@ -625,15 +625,15 @@ namespace CylaLia.WebAPI.Controllers
                             return ProcessItemWorkflow(_items, printerName, "");
                         }
 
-                        line2["Quantity"] += fromQty;
-                        line2["OpenQuantity"] -= fromQty;
+                        documentLine["Quantity"] += fromQty;
+                        documentLine["OpenQuantity"] -= fromQty;
 
-                        line2["DisplayQty"] = $"{Math.Round((double)line2["Quantity"], FormattingSapSettings.Manager.QtyPrecision).ToString(FormattingSapSettings.Manager.QtyNumberFormatInfo)}/{Math.Round((double)line2["Ordered"], FormattingSapSettings.Manager.QtyPrecision).ToString(FormattingSapSettings.Manager.QtyNumberFormatInfo)}";
+                        documentLine["DisplayQty"] = $"{Math.Round((double)documentLine["Quantity"], FormattingSapSettings.Manager.QtyPrecision).ToString(FormattingSapSettings.Manager.QtyNumberFormatInfo)}/{Math.Round((double)documentLine["Ordered"], FormattingSapSettings.Manager.QtyPrecision).ToString(FormattingSapSettings.Manager.QtyNumberFormatInfo)}";
 
-                        line2.Properties["Completed"] = (line2["Quantity"] == line2.Properties["Ordered"]) ? "1" : "0";
+                        documentLine.Properties["Completed"] = (documentLine["Quantity"] == documentLine.Properties["Ordered"]) ? "1" : "0";
 
 
-                        ExtraFieldConfigReader.LoadExtraFieldsValueToLine(TransactionWMS.PickList, bip, line2, connection);
+                        ExtraFieldConfigReader.LoadExtraFieldsValueToLine(TransactionWMS.PickList, bip, documentLine, connection);
 
                         var orderedLines = bip.Childs[0].Properties.OrderBy(k => k.Properties.Exists(w => w.Name.EqualsICIC("ItemType")) && k["ItemType"] == "SU").ThenBy(prp => prp.Properties["Completed"]).ThenBy(prp => prp.Properties["FirstLocation"]).ToList();
                         bip.Childs[0].Properties.Clear();
