@@ -142,9 +142,9 @@ namespace CylaLia.WebAPI.Controllers
                         // give "W1" and "W2", or none gives a value, it stays empty.
                         if (bi.Header.Exists((CylaLia.WebAPI.Model.BusinessItem.BusinessProperty k) => k.Name.EqualsICIC("BaseDocType")) && (bi.Header.Exists((CylaLia.WebAPI.Model.BusinessItem.BusinessProperty k) => k.Name.EqualsICIC("BaseDocEntry"))) && string.IsNullOrEmpty((string)bi["BaseDocType"]) == false && ((int)bi["BaseDocEntry"]) > 0)
                         {
-                            var tmp = bi.Childs[0].Properties.Where(z => z.Properties.Exists(e => e.Name.EqualsICIC("ToWhsCode"))).Where(z => string.IsNullOrEmpty(z.GetValue<string>("ToWhsCode")) == false).Select(k => k.GetValue<string>("ToWhsCode")).GroupBy(z => z).ToList();
-                            if (tmp.Count == 1)
-                                lP["ToWhsCode"] = tmp.FirstOrDefault().Key;
+                            var toWhsCodes = bi.Childs[0].Properties.Where(z => z.Properties.Exists(e => e.Name.EqualsICIC("ToWhsCode"))).Where(z => string.IsNullOrEmpty(z.GetValue<string>("ToWhsCode")) == false).Select(k => k.GetValue<string>("ToWhsCode")).GroupBy(z => z).ToList();
+                            if (toWhsCodes.Count == 1)
+                                lP["ToWhsCode"] = toWhsCodes.FirstOrDefault().Key;
                         }
                 }
                 else if (selectedOption.Equals("1", StringComparison.InvariantCultureIgnoreCase))
@@ -163,12 +163,12 @@ namespace CylaLia.WebAPI.Controllers
 
                 // The SUArea workflow is filled from the plate's properties, so every key set
                 // above is visible to the screen definition.
-                var wkf = GetWorkflow(SUWorkflowPath, lP);
+                var workflow = GetWorkflow(SUWorkflowPath, lP);
 
                 // A fresh 20-character Uid is assigned on every response, so two requests for the
                 // same unit never share a workflow id.
-                wkf.Uid = Utils.RandomString(20);
-                response.Content = new ObjectContent<Workflow>(wkf, new System.Net.Http.Formatting.JsonMediaTypeFormatter());
+                workflow.Uid = Utils.RandomString(20);
+                response.Content = new ObjectContent<Workflow>(workflow, new System.Net.Http.Formatting.JsonMediaTypeFormatter());
 
                 // The client reads this header to treat the body as a workflow rather than plain
                 // data.
