@@ -27,7 +27,7 @@ namespace CylaLia.WebAPI.Controllers
         public System.Net.Http.HttpResponseMessage SetStockQtyOnBinLocation([FromBody]BusinessItemPlaceholder items)
         {
             System.Net.Http.HttpResponseMessage response = new System.Net.Http.HttpResponseMessage(System.Net.HttpStatusCode.OK);
-            BusinessItem wh = items.BusinessItems[0];
+            BusinessItem parent = items.BusinessItems[0];
             BusinessItem item = items.BusinessItems[1];
 
             int binAbs = item.Header["BinAbsEntry"];
@@ -51,19 +51,19 @@ namespace CylaLia.WebAPI.Controllers
             }
             else if (type.Equals("None"))
             {
-                double orderedQuantity = PickAndPackUnassignedManager.GetOrderedForLine(wh, pickAbsEntry, pickListLineNum);
-                double relQty = PickAndPackUnassignedManager.GetRelQuantityForLine(wh, pickAbsEntry, pickListLineNum);
+                double orderedQuantity = PickAndPackUnassignedManager.GetOrderedForLine(parent, pickAbsEntry, pickListLineNum);
+                double relQty = PickAndPackUnassignedManager.GetRelQuantityForLine(parent, pickAbsEntry, pickListLineNum);
                 double relQtyBin = 0;
                 if (binAbs > 0)
-                    relQtyBin = PickAndPackUnassignedManager.GetRelQuantityForLineAndBin(wh, pickAbsEntry, pickListLineNum, binAbs);
-                double pickedQty = PickAndPackUnassignedManager.GetPickedQuantityForLine(wh, pickAbsEntry, pickListLineNum);
+                    relQtyBin = PickAndPackUnassignedManager.GetRelQuantityForLineAndBin(parent, pickAbsEntry, pickListLineNum, binAbs);
+                double pickedQty = PickAndPackUnassignedManager.GetPickedQuantityForLine(parent, pickAbsEntry, pickListLineNum);
                 double numPerMsr = item.GetValue<double>("NumPerMsr");               
                 
                 item.Header["StockQuantity"] = 
                     WarehouseExtensions.ItemOnHandQuantityForBin(Connection, binAbs, itemCode, numPerMsr);
                     // Selected quantities of unmanaged items on license plates in this bin are
                     // added back onto the on-hand figure.
-                    double fullSelectedQty = wh.LicensePlates.Where(whs => whs["BinAbs"] == binAbs)
+                    double fullSelectedQty = parent.LicensePlates.Where(whs => whs["BinAbs"] == binAbs)
                                         .SelectMany(w => w.Childs).SelectMany(e => e.Properties)
                                         .Where(w => w.GetValue<string>("ManageType").EqualsICIC("N"))
                                         .Sum(it => it.GetValue<double>("SelectedQty"));
@@ -79,7 +79,7 @@ namespace CylaLia.WebAPI.Controllers
             }
             // Finds a line already entered for this item, bin and pick line, so the client sees
             // that quantity as both current and previous.
-            SubBusinessItemContainer subline = wh.Childs[0].Properties
+            SubBusinessItemContainer subline = parent.Childs[0].Properties
             .FirstOrDefault(line => line.Properties["ItemCode"] == itemCode && 
                                                     line["PKL2BinAbs"] == binAbs && 
                                                     line.Properties["PickAbsEntry"] == pickAbsEntry && 
