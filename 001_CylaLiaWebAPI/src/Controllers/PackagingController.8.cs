@@ -24,7 +24,7 @@ namespace CylaLia.WebAPI.Controllers
             var query = Request.GetQueryNameValuePairs();
             string templateFilePath = Path.Combine(FileTools.GetBusinessObjectsFolder(), "packaging/BOPackagingdetails.xml");
             var bo = GetBusinessObject(templateFilePath, parameters);
-            BusinessItem nbi = new BusinessItem(bo);
+            BusinessItem detailsItem = new BusinessItem(bo);
 
             string workflowTemplateFilepath = Path.Combine(FileTools.GetWorkflowFolder(), "packaging/packagingdetails.xml");
 
@@ -38,22 +38,22 @@ namespace CylaLia.WebAPI.Controllers
             string packInstructionCode = System.Convert.ToString(packInstruction).Replace("'", "''");
             int count = 0;
             var packCodes = Connection.ExecuteList(string.Format("SELECT * FROM \"@CT_WMS_PKI1\" WHERE \"Code\" = '{0}'", packInstructionCode), ref count);
-            nbi["BaseDocType"] = "PackagingSalesOrder";
-            nbi["DocType"] = 1;
+            detailsItem["BaseDocType"] = "PackagingSalesOrder";
+            detailsItem["DocType"] = 1;
             var containerCode = Connection.ExecuteScalar<string>(string.Format("SELECT \"U_ContainerId\" FROM \"@CT_WMS_OPKI\" WHERE \"Code\" = '{0}'", packInstructionCode));
-            nbi["DisplayQty"] = CylaLia.Core.DI.Tools.ItemUtils.GetItemName(Connection.Token, containerCode);
+            detailsItem["DisplayQty"] = CylaLia.Core.DI.Tools.ItemUtils.GetItemName(Connection.Token, containerCode);
             // The first three packing-instruction rows are read by position, so the query must
             // return at least three rows, in the order the levels are meant.
-            nbi["UoM"] = packCodes[0].Header["U_Count"];
-            nbi["BoxesOnLayer"] = packCodes[1].Header["U_Count"];
+            detailsItem["UoM"] = packCodes[0].Header["U_Count"];
+            detailsItem["BoxesOnLayer"] = packCodes[1].Header["U_Count"];
             string packContainerCode = CylaLia.Core.DI.Tools.ItemUtils.GetItemName(base.Connection.Token, packCodes[1].Header["U_ContainerId"]);
             // A null container name is stored as an empty string.
-            nbi["BoxType"] = string.IsNullOrEmpty(packContainerCode) ? "" : packContainerCode;
+            detailsItem["BoxType"] = string.IsNullOrEmpty(packContainerCode) ? "" : packContainerCode;
             // Total boxes is row 0's count times row 1's count; for example, 4 × 6 gives 24.
-            nbi["BoxQty"] = packCodes[0].Header["U_Count"] * packCodes[1].Header["U_Count"];
-            nbi["SUCode"] = currentCalculationLine["SUCode"];
-            nbi["InBoxQty"] = packCodes[2].Header["U_Count"];
-            nbi["WMSLineNum"] = row;
+            detailsItem["BoxQty"] = packCodes[0].Header["U_Count"] * packCodes[1].Header["U_Count"];
+            detailsItem["SUCode"] = currentCalculationLine["SUCode"];
+            detailsItem["InBoxQty"] = packCodes[2].Header["U_Count"];
+            detailsItem["WMSLineNum"] = row;
 
             SubBusinessItem lines = new SubBusinessItem()
             {
@@ -79,8 +79,8 @@ namespace CylaLia.WebAPI.Controllers
                     lines.Properties.Add(sbi);
                 }
             }
-            nbi.Childs.Add(lines);
-            var wf = GetWorkflow(workflowTemplateFilepath, nbi);
+            detailsItem.Childs.Add(lines);
+            var wf = GetWorkflow(workflowTemplateFilepath, detailsItem);
             return ResponseMessage(ResponseTools.GetWorkflowResponse(wf));
         }
         #endregion
