@@ -258,9 +258,9 @@ namespace CylaLia.WebAPI.Controllers
 
 
                 // pickOrderLine is not null-checked above; a missing line surfaces here as a 500.
-                var obj = new { SU = su, LineId = pickOrderLine.GetValue<int>("ID"), Quantity = plannedQuantity, Result = result };
+                var responseBody = new { SU = su, LineId = pickOrderLine.GetValue<int>("ID"), Quantity = plannedQuantity, Result = result };
 
-                return this.Request.CreateResponse(HttpStatusCode.OK, obj);
+                return this.Request.CreateResponse(HttpStatusCode.OK, responseBody);
             }
             catch (Exception e)
             {
@@ -334,9 +334,9 @@ namespace CylaLia.WebAPI.Controllers
                 this.TransferToCurrentBin(su, binAbs);
 
 
-                var obj = new { SU = su, LineId = pickOrderLine.GetValue<int>("ID"), Quantity = plannedQuantity, Result = result };
+                var responseBody = new { SU = su, LineId = pickOrderLine.GetValue<int>("ID"), Quantity = plannedQuantity, Result = result };
 
-                return this.Request.CreateResponse(HttpStatusCode.OK, obj);
+                return this.Request.CreateResponse(HttpStatusCode.OK, responseBody);
             }
             catch (Exception e)
             {
@@ -376,9 +376,9 @@ namespace CylaLia.WebAPI.Controllers
                 su = this.SULDHelper.Find(suCode, predicate: this.FindPredicate(suCode));
                 if (su.SubLicensePlates.Count > 1)
                     this.RemoveExtraLP(su);
-                var obj = new { SU = su, LineId = pickOrderLine.GetValue<int>("ID"), Result = result };
+                var responseBody = new { SU = su, LineId = pickOrderLine.GetValue<int>("ID"), Result = result };
 
-                return this.Request.CreateResponse(HttpStatusCode.OK, obj);
+                return this.Request.CreateResponse(HttpStatusCode.OK, responseBody);
             }
             catch (Exception e)
             {
@@ -462,12 +462,12 @@ namespace CylaLia.WebAPI.Controllers
                 });
             }
 
-            var s2 = new Post()
+            var post = new Post()
                             .WithService(new WMS())
                             .WithArguments(this.SBOCompany.CompanyDB, this.SBOCompany.UserName, this.SBOCompany.Password);
 
 
-            var siteResult = s2.Execute("Add", new object[] { transaction });
+            var siteResult = post.Execute("Add", new object[] { transaction });
             var result = new ResultSubmitType();
             result.Response = siteResult.Response;
             // The null check comes after siteResult.Response has already been read, so a null
@@ -504,8 +504,8 @@ namespace CylaLia.WebAPI.Controllers
         {
             try
             {
-                var js = ((Newtonsoft.Json.Linq.JObject)responseObject).GetValue("Code").ToString();
-                return Convert.ToInt32(js);
+                var code = ((Newtonsoft.Json.Linq.JObject)responseObject).GetValue("Code").ToString();
+                return Convert.ToInt32(code);
             }
             catch
             {
@@ -565,12 +565,12 @@ namespace CylaLia.WebAPI.Controllers
                         WhsCode = su.GetValue<string>("WhsCode"),
                     });
 
-                    var s2 = new Post()
+                    var post = new Post()
                         .WithService(new WMS())
                         .WithArguments(this.SBOCompany.CompanyDB, this.SBOCompany.UserName, this.SBOCompany.Password);
 
 
-                    var siteResult = s2.Execute("Add", new object[] { transaction });
+                    var siteResult = post.Execute("Add", new object[] { transaction });
                     var result = new ResultSubmitType();
                     result.Response = siteResult.Response;
                     if (siteResult == null || (siteResult.Result == ResultType.Error || siteResult.Result != ResultType.OK))
