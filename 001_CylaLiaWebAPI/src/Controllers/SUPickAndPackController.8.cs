@@ -247,7 +247,7 @@ where T0.""DistNumber"" = '{barCodierSN.Replace("'", "''")}' and T1.""Quantity""
                 line = businessItem.Childs[0].Properties.FirstOrDefault(x => (int)x["WMSLineNum"] == wmsLineNum);
             if (!string.IsNullOrEmpty(scannedItemCode))
             {
-                bool commonConfirmQtyWhenScanData1 = this.CustomConfiguration.ReadBoolValue("CommonConfirmQtyWhenScanData");
+                bool configuredConfirmQtyWhenScanData = this.CustomConfiguration.ReadBoolValue("CommonConfirmQtyWhenScanData");
                 if (line != null)
                 {
                     var bin = "";
@@ -274,7 +274,7 @@ where T0.""DistNumber"" = '{barCodierSN.Replace("'", "''")}' and T1.""Quantity""
                         double qtyToDeliveryWithoutId = line.GetValue<double>("Ordered") - line.GetValue<double>("Quantity");
                         if ((decimal)quantity > (decimal)qtyToDeliveryWithoutId) return CylaLia.WebAPI.Tools.ResponseTools.GetErrorResponse(String.Format(Translator.Translate("Cannot pick more than {0}"), line.GetValue<double>("Ordered")));
                     }
-                    if (commonConfirmQtyWhenScanData1 || !Base.Tools.BusinessItemTools.AddSubLineFromScan(
+                    if (configuredConfirmQtyWhenScanData || !Base.Tools.BusinessItemTools.AddSubLineFromScan(
                         transactionWMS,
                         Connection,
                         line,
@@ -286,10 +286,10 @@ where T0.""DistNumber"" = '{barCodierSN.Replace("'", "''")}' and T1.""Quantity""
                         CheckPointValidationManager.Manager.ExecuteValidation(Connection, Request, TransactionWMS.Warehousing, CheckPointTypeEnum.AfterPickSUDetails, businessItem, null, line, businessItem.UserFields);
                         var response = Workflow(businessItem, "deliveritem", line.GetValue<int>("WMSLineNum"));
 
-                        var o = response.Content as ObjectContent<Workflow>;
-                        if (o != null)
+                        var workflowContent = response.Content as ObjectContent<Workflow>;
+                        if (workflowContent != null)
                         {
-                            Workflow oValue = o.Value as Workflow;
+                            Workflow oValue = workflowContent.Value as Workflow;
                             if (!string.IsNullOrEmpty(bin))
                             {
                                 List<Step> steps = oValue.Steps.ToList();
