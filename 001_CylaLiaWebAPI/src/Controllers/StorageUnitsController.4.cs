@@ -6,7 +6,6 @@ using System.Net.Http;
 using C = CylaLia.WebAPI.Model.BusinessItem;
 using UDF = CylaLia.WebAPI.Tools.UDF;
 using ExtensionsTool = CylaLia.WebAPI.Tools.Extensions;
-using C2 = CylaLia.WebAPI.Model.BusinessItem.BusinessItem;
 using System.Web.Http;
 using System.Web;
 using System.IO;
@@ -34,7 +33,7 @@ namespace CylaLia.WebAPI.Controllers
     {
         [System.Web.Http.HttpPut]
         [System.Web.Http.Route("api/su/CreateNewSUINSUWitchCreatorSU")]
-        public HttpResponseMessage CreateNewSUINSUWitchSUWizard(C2 bi, WMSDocuments.TransactionWMS transactionType, string selectedOption = "", string creatorType = "", string startUpMode = "", bool wizardEnbled = true)
+        public HttpResponseMessage CreateNewSUINSUWitchSUWizard(BusinessItem bi, WMSDocuments.TransactionWMS transactionType, string selectedOption = "", string creatorType = "", string startUpMode = "", bool wizardEnbled = true)
         {
             HttpResponseMessage resp = new HttpResponseMessage();
             var connection = this.Connection;
@@ -97,7 +96,7 @@ namespace CylaLia.WebAPI.Controllers
                     string boAddPath = Path.Combine(CylaLia.Tools.FileTools.GetBusinessObjectsFolder(), "Delivery\\BOAddLicensePlate.xml");
                     
                     var bo = GetBusinessObject(boAddPath);
-                    var innerbi = new C2(bo);
+                    var innerbi = new BusinessItem(bo);
                     innerbi["WhsCode"] = bi["WhsCode"];
                     innerbi["ItemCode"] = "";
                     innerbi["ShowLocInfo"] = false;
@@ -154,7 +153,7 @@ namespace CylaLia.WebAPI.Controllers
 
         [System.Web.Http.HttpPut]
         [System.Web.Http.Route("api/su/validate/CatchWeightItemSu", Name = "catchweightitemsu")]
-        public HttpResponseMessage isChatchWeightItem(C2 bi)
+        public HttpResponseMessage isChatchWeightItem(BusinessItem bi)
         {
             HttpResponseMessage respo = new HttpResponseMessage(HttpStatusCode.OK);
             string ItemCode = bi.Header.GetValue<string>("ItemCode");
@@ -166,7 +165,7 @@ namespace CylaLia.WebAPI.Controllers
             }
             else
             {
-                respo.Content = new ObjectContent<C2>(bi, new System.Net.Http.Formatting.JsonMediaTypeFormatter());
+                respo.Content = new ObjectContent<BusinessItem>(bi, new System.Net.Http.Formatting.JsonMediaTypeFormatter());
                 return respo;
             }
         }
@@ -189,16 +188,16 @@ namespace CylaLia.WebAPI.Controllers
             // The placeholder must hold at least two business items. The first is the base receipt
             // source and is swapped for its cached business object. The second is the target that
             // the manager fills and that is returned.
-            C2 supo = bi.BusinessItems[0];
+            BusinessItem supo = bi.BusinessItems[0];
             var servi = RootWorkItem.Services;
             var cacheS = servi.Get<IBOCacheService>();
             supo = cacheS.GetCachedBO(supo);
 
-            C2 result = bi.BusinessItems[1];
+            BusinessItem result = bi.BusinessItems[1];
             CTQ.Manager.PrepareListItemFromBaseDocGoodsReceiptPO(connection, supo, result);
 
 
-            resp.Content = new ObjectContent<C2>(result, new System.Net.Http.Formatting.JsonMediaTypeFormatter());
+            resp.Content = new ObjectContent<BusinessItem>(result, new System.Net.Http.Formatting.JsonMediaTypeFormatter());
             return resp;
         }
     }
