@@ -7,7 +7,7 @@ namespace CylaLia.WebAPI.Controllers
 {
     public partial class StorageUnitsController : BaseController
     {
-        private sealed partial class btt
+        private sealed partial class SuToSaveFilter
         {
             internal BusinessItem suToSave;
 
@@ -43,7 +43,7 @@ namespace CylaLia.WebAPI.Controllers
             internal bool MatchesItem(SubBusinessItemContainer x) => x.GetValue<string>("ItemCode").EqualsICIC(this.itemCode) && x.Properties.Exists(prp => prp.Name.EqualsICIC("AddedInSuInfo")) && x.GetValue<bool>("AddedInSuInfo");
         }
 
-        private sealed partial class btx
+        private sealed partial class SuInfoBatchFilter
         {
             public string itemCode;
             public string distNumber;
