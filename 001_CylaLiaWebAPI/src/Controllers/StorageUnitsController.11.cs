@@ -189,13 +189,13 @@ namespace CylaLia.WebAPI.Controllers
 
                 // Looked up again after the add or replace, so the header is taken from the plate
                 // now held in the document.
-                var es = DocumentsTools.FindLicencePlate(doc, child.GetValue<string>("SUCode"));
-                SubBusinessItemContainer sld = new SubBusinessItemContainer();
+                var docLicensePlate = DocumentsTools.FindLicencePlate(doc, child.GetValue<string>("SUCode"));
+                SubBusinessItemContainer headerContainer = new SubBusinessItemContainer();
 
-                sld.Properties.AddRange(es.Header);
+                headerContainer.Properties.AddRange(docLicensePlate.Header);
 
-                var aaa = (TransactionWMS)doc.Header.GetValue<int>("TransactionWMS");
-                NewSUHeaderConfigReader.LoadNewSUHeaderValueToHeader(aaa, doc, sld, Connection, es.UserFields);
+                var transactionType = (TransactionWMS)doc.Header.GetValue<int>("TransactionWMS");
+                NewSUHeaderConfigReader.LoadNewSUHeaderValueToHeader(transactionType, doc, headerContainer, Connection, docLicensePlate.UserFields);
             }
 
             var deliveryNeed = false;
@@ -225,12 +225,12 @@ namespace CylaLia.WebAPI.Controllers
                     }
                     else
                     {
-                        bool udf = item.Properties.Exists(k => k.Name.EqualsICIC("WMSLineNum"));
+                        bool hasWMSLineNum = item.Properties.Exists(k => k.Name.EqualsICIC("WMSLineNum"));
                         // A WMSLineNum of zero or more selects the document line by line number; a
                         // negative or absent value falls back to the first line with the same
                         // ItemCode.
-                        var duh = udf && item.Properties["WMSLineNum"] >= 0;
-                        if (duh)
+                        var byLineNum = hasWMSLineNum && item.Properties["WMSLineNum"] >= 0;
+                        if (byLineNum)
                             bisContainer = doc.Childs[0].Properties.FirstOrDefault(prp =>
                         {
                             var b = prp.Properties["WMSLineNum"] == item.Properties["WMSLineNum"];
