@@ -132,27 +132,27 @@ namespace CylaLia.WebAPI.Controllers
                     addLicFile = Path.Combine(FileTools.GetWorkflowFolder(WorkflowTypes.Delivery, 10), @"Delivery\addlicenseplate.xml");
                     string businessObjectPath = Path.Combine(FileTools.GetBusinessObjectsFolder(), @"Delivery\BOAddLicensePlate.xml");
                     BusinessObject bo = this.GetBusinessObject(businessObjectPath);
-                    BusinessItem bus = new BusinessItem(bo);
-                    bus["WhsCode"] = bi["WhsCode"];
-                    bus["ItemCode"] = defaultItemCode;
+                    BusinessItem addPlateItem = new BusinessItem(bo);
+                    addPlateItem["WhsCode"] = bi["WhsCode"];
+                    addPlateItem["ItemCode"] = defaultItemCode;
                     // Location info can only be shown when the warehouse uses bins; otherwise the
                     // setting is ignored.
                     if (Connection.BinEnabled(bi.Header.GetValue<string>("WhsCode")))
                     {
-                        bus["ShowLocInfo"] = config.ReadBoolValue("SUShowLocationInfoOnDelivery");
+                        addPlateItem["ShowLocInfo"] = config.ReadBoolValue("SUShowLocationInfoOnDelivery");
                     }
                     else
-                        bus["ShowLocInfo"] = false;
-                    bus["QuantityBaseUnits"] = 1;
+                        addPlateItem["ShowLocInfo"] = false;
+                    addPlateItem["QuantityBaseUnits"] = 1;
                     if (bi.Header.Exists(hp => hp.Name.Equals("BaseDocEntry", StringComparison.InvariantCultureIgnoreCase)))
-                        bus["BaseDocEntry"] = bi["BaseDocEntry"];
+                        addPlateItem["BaseDocEntry"] = bi["BaseDocEntry"];
                     // -1 marks "no pick list", so it is not copied even when the property exists.
                     if (bi.Header.Exists(hp => hp.Name.Equals("PickAbsEntry", StringComparison.InvariantCultureIgnoreCase)) && bi["PickAbsEntry"] != -1
                         )
-                        bus["PickAbsEntry"] = bi["PickAbsEntry"];
-                    bus["TransactionWMS"] = transactionWMS;
+                        addPlateItem["PickAbsEntry"] = bi["PickAbsEntry"];
+                    addPlateItem["TransactionWMS"] = transactionWMS;
                     // Returns straight away; the label tail below applies only to new units.
-                    return ResponseTools.GetWorkflowResponse(GetWorkflow(addLicFile, bus));
+                    return ResponseTools.GetWorkflowResponse(GetWorkflow(addLicFile, addPlateItem));
                 }
 
                 // Reset so a new unit never carries over a last batch value.
