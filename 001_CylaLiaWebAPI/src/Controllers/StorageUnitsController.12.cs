@@ -101,12 +101,12 @@ namespace CylaLia.WebAPI.Controllers
         {
             HttpResponseMessage rsp = new HttpResponseMessage(System.Net.HttpStatusCode.OK);
             WMSConnection con = Connection;
-            var sumu = new SUMainUdfManager(con, CylaLia.Tools.Documents.TransactionWMS.pick_and_pack);
+            var udfManager = new SUMainUdfManager(con, CylaLia.Tools.Documents.TransactionWMS.pick_and_pack);
             // When no main UDFs are configured for pick and pack, the unit is returned unchanged.
-            if (sumu.GetMainUdfCount() > 0)
+            if (udfManager.GetMainUdfCount() > 0)
             {
-                sumu.CreateUdfFields(su);
-                sumu.MapMainValuesToUdfs(su);
+                udfManager.CreateUdfFields(su);
+                udfManager.MapMainValuesToUdfs(su);
             }
 
             rsp.Content = new ObjectContent<BusinessItem>(su, new System.Net.Http.Formatting.JsonMediaTypeFormatter());
