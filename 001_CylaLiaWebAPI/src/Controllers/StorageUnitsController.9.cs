@@ -99,10 +99,10 @@ namespace CylaLia.WebAPI.Controllers
         private bool ValidationSSCC(WMSConnection conn, Model.BusinessItem.BusinessItem value, string sscc)
         {
             bool error = false;
-            string Ess = value["ExistSSCC"];
+            string existSSCCText = value["ExistSSCC"];
             // ExistSSCC holds codes separated by ';'. Outer separators are trimmed and empty
             // entries dropped, so "A;;B;" yields ["A", "B"]. A missing value makes Trim throw.
-            List<string> ExistSSCC = Ess.Trim(new char[] { ';' }).Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries).ToList();
+            List<string> ExistSSCC = existSSCCText.Trim(new char[] { ';' }).Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries).ToList();
             if ((value.LicensePlates.
                 FirstOrDefault(bb => (bb["SSCC"]).Equals(sscc, StringComparison.InvariantCultureIgnoreCase))) == null
                 && !ExistSSCC.Exists(prp => prp.Equals(sscc, StringComparison.InvariantCultureIgnoreCase)))
