@@ -237,14 +237,14 @@ namespace CylaLia.WebAPI.Controllers
                     // The first open plate (Status "O") is reused. A new plate is created only
                     // when none is open, so all scans pack onto it until it is closed.
                     LicensePlate lp = cbi.LicensePlates.FirstOrDefault(bb => bb["Status"].ToString().Equals("O", System.StringComparison.InvariantCultureIgnoreCase));
-                    bool sscnpl = false;
+                    bool generateSSCC = false;
                     if (lp == null)
                     {
                         // An SSCC-based plate is requested only when the scan both has an SSCC
                         // property and that value is non-empty.
-                        sscnpl = sbi.Header.Count(p => p.Name.Equals("SSCC", System.StringComparison.InvariantCultureIgnoreCase)) > 0;
-                        sscnpl = sscnpl && !string.IsNullOrEmpty(sbi["SSCC"].ToString());
-                        lp = LicensePlateManager.GetNewLicensePlate(Connection, sscnpl, "CT_WMS_OSTU", whsCode: sbi["WhsCode"]);
+                        generateSSCC = sbi.Header.Count(p => p.Name.Equals("SSCC", System.StringComparison.InvariantCultureIgnoreCase)) > 0;
+                        generateSSCC = generateSSCC && !string.IsNullOrEmpty(sbi["SSCC"].ToString());
+                        lp = LicensePlateManager.GetNewLicensePlate(Connection, generateSSCC, "CT_WMS_OSTU", whsCode: sbi["WhsCode"]);
                         lp["WhsCode"] = sbi["WhsCode"];
                         lp["BinAbs"] = sbi["BinAbsEntry"];
                         lp["BinCode"] = Connection.BinCode(sbi.Header.GetValue<int>("BinAbsEntry"));
@@ -258,19 +258,19 @@ namespace CylaLia.WebAPI.Controllers
 
                     // Plate lines are grouped per item code. ManType is taken from the first scan
                     // that creates the line.
-                    var mr = lp.Childs[0].Properties.FirstOrDefault(ll => ll["ItemCode"].Equals(itemCode, System.StringComparison.InvariantCultureIgnoreCase));
-                    if (mr == null)
+                    var plateLine = lp.Childs[0].Properties.FirstOrDefault(ll => ll["ItemCode"].Equals(itemCode, System.StringComparison.InvariantCultureIgnoreCase));
+                    if (plateLine == null)
                     {
-                        mr = new SubBusinessItemContainer();
-                        mr["ItemCode"] = targetLine["ItemCode"];
-                        mr["Quantity"] = 0;
-                        mr["ManType"] = sbi.Header["Type"];
-                        lp.Childs[0].Properties.Add(mr);
+                        plateLine = new SubBusinessItemContainer();
+                        plateLine["ItemCode"] = targetLine["ItemCode"];
+                        plateLine["Quantity"] = 0;
+                        plateLine["ManType"] = sbi.Header["Type"];
+                        lp.Childs[0].Properties.Add(plateLine);
                     }
-                    mr["Quantity"] += qty;
+                    plateLine["Quantity"] += qty;
                     // The scanned entry goes either onto the plate line or onto the document line,
                     // never both.
-                    mr.SubLines.Add(batch);
+                    plateLine.SubLines.Add(batch);
                 }
                 else
                 {
