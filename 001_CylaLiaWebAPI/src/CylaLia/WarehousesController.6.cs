@@ -37,14 +37,14 @@ namespace CylaLia
 			var decoder = BarcoderSelector.SelectBarcoder(Decoder, scannerData, connection.Token, connection.IsHana);
 			decoder.Parse(scannerData.ScannerData.RawDataString);
 
-			var BusinessItem = scannerData.PlaceHolder.BusinessItems[0];
+			var document = scannerData.PlaceHolder.BusinessItems[0];
 
 			IBOCacheService IBOCacheService = RootWorkItem.Services.Get<IBOCacheService>();
-			BusinessItem = IBOCacheService.GetCachedBO(BusinessItem);
+			document = IBOCacheService.GetCachedBO(document);
 
-			var BusinessItem2 = scannerData.PlaceHolder.BusinessItems[1];
-			TransactionWMS transactionType = (TransactionWMS)BusinessItem["TransactionWMS"];
-			string whsCode = (string)BusinessItem2["WhsCode"];
+			var binItem = scannerData.PlaceHolder.BusinessItems[1];
+			TransactionWMS transactionType = (TransactionWMS)document["TransactionWMS"];
+			string whsCode = (string)binItem["WhsCode"];
 			var binAbsEntry = 0;
 			string binCode = "";
 
@@ -62,24 +62,24 @@ namespace CylaLia
 
 			if (binOk)
 			{
-				BusinessItem2["BinAbs"] = binAbsEntry;
-				BusinessItem2["BinAbsEntry"] = binAbsEntry;
-				string type = BusinessItem2.GetValue<string>("Type", string.Empty);
+				binItem["BinAbs"] = binAbsEntry;
+				binItem["BinAbsEntry"] = binAbsEntry;
+				string type = binItem.GetValue<string>("Type", string.Empty);
 
 				ItemDetailsBatchWorkflowEnum batchWorkflow = WorkflowStepSettings.Manager.GetValue<ItemDetailsBatchWorkflowEnum>(connection, transactionType, "ItemDetailsBatchWorkflow");
 				if (transactionType != TransactionWMS.KindOfWarehouseOperation && (batchWorkflow == ItemDetailsBatchWorkflowEnum.ItemDetails || batchWorkflow == ItemDetailsBatchWorkflowEnum.BinOrWarehouse))
 				{
-					string itemcode = BusinessItem2.GetValue<string>("itemCode", null);
+					string itemcode = binItem.GetValue<string>("itemCode", null);
 					string batchNr = string.Empty;
 
-					double numPerMsr = (BusinessItem2 != null ? BusinessItem2.GetValue("NumPerMsr", 1.0) : 1.0);
+					double numPerMsr = (binItem != null ? binItem.GetValue("NumPerMsr", 1.0) : 1.0);
 
 					double sum = 0;
 					if (type.EqualsICIC("None"))
 					{
 						var planned =
-							BusinessItem2.Childs.Any()
-								? BusinessItem2.Childs[0].Properties
+							binItem.Childs.Any()
+								? binItem.Childs[0].Properties
 									.Where(
 										prp =>
 											prp.Properties.Any(pr => pr.Name.Equals("BinAbs", StringComparison.InvariantCultureIgnoreCase)) && prp.Properties["BinAbs"] == binAbsEntry)
@@ -92,29 +92,29 @@ namespace CylaLia
 					else if (!string.IsNullOrEmpty(type))
 					{
 
-						if (BusinessItem2.Header.Exists(k => k.Name.EqualsICIC("DistNumber")))
-							batchNr = BusinessItem2.GetValue<string>("DistNumber", null);
-						else if (BusinessItem2.Header.Exists(k => k.Name.EqualsICIC("SerialNumber")))
-							batchNr = BusinessItem2.GetValue<string>("SerialNumber", null);
+						if (binItem.Header.Exists(k => k.Name.EqualsICIC("DistNumber")))
+							batchNr = binItem.GetValue<string>("DistNumber", null);
+						else if (binItem.Header.Exists(k => k.Name.EqualsICIC("SerialNumber")))
+							batchNr = binItem.GetValue<string>("SerialNumber", null);
 						sum = connection.BatchOnHandQuantityForBin(transactionType, batchNr, itemcode, binAbs: binAbsEntry,
 							itemNumPerMsr: numPerMsr, ignoreCurrentDocument: true);
 
 						bool ignoreReleease = transactionType == TransactionWMS.KindOfBatchRelease;
-						sum -= BatchTools.Manager.BatchQtyExistInLines(BusinessItem, itemcode, whsCode, batchNr, binAbsEntry, ignoreReleease);
+						sum -= BatchTools.Manager.BatchQtyExistInLines(document, itemcode, whsCode, batchNr, binAbsEntry, ignoreReleease);
 
 						if (ignoreReleease)
 						{
 							var parent =
-							BusinessItem2.Childs[0].Properties.FirstOrDefault(k => k.GetValue("BinAbs", 0) == binAbsEntry);
+							binItem.Childs[0].Properties.FirstOrDefault(k => k.GetValue("BinAbs", 0) == binAbsEntry);
 							if (parent != null && parent.GetValue("RelQtty", 0.0) > 0)
 							{
-								BusinessItem2["OpenQuantity"] = parent.GetValue("RelQtty", 0.0);
-								BusinessItem2["PreviousQuantity"] = parent.GetValue("Quantity", 0.0);
+								binItem["OpenQuantity"] = parent.GetValue("RelQtty", 0.0);
+								binItem["PreviousQuantity"] = parent.GetValue("Quantity", 0.0);
 							}
 						}
 					}
 
-					BusinessItem2["StockQuantity"] = sum;
+					binItem["StockQuantity"] = sum;
 				}
 
 				QueryTypeEnum queryType;
@@ -128,7 +128,7 @@ namespace CylaLia
 						queryType = QueryTypeEnum.BinAbsEntrySelection;
 				}
 				else if (
-					BusinessItem2.Header.Exists(prp => prp.Name.Equals("Type", StringComparison.InvariantCultureIgnoreCase))
+					binItem.Header.Exists(prp => prp.Name.Equals("Type", StringComparison.InvariantCultureIgnoreCase))
 					&& transactionType != TransactionWMS.KindOfWarehouseOperation
 					&& transactionType != TransactionWMS.KindOfPFAllocation
 					)
@@ -140,7 +140,7 @@ namespace CylaLia
 					else
 						queryType = QueryTypeEnum.BinAbsEntrySelection;
 
-					BusinessItem2["IncludePickAlloc"] = !connection.DisplayBatchAllocatedFromPFPickOrderQuery(transactionType);
+					binItem["IncludePickAlloc"] = !connection.DisplayBatchAllocatedFromPFPickOrderQuery(transactionType);
 				}
 				else
 				{
@@ -153,9 +153,9 @@ namespace CylaLia
 					Request,
 					transactionType,
 					queryType,
-					BusinessItem,
-					BusinessItem2,
-					null, BusinessItem2.UserFields))
+					document,
+					binItem,
+					null, binItem.UserFields))
 					throw new Exception(Translator.Translate("Incorrect BinCode"));
 			}
 			else
@@ -165,7 +165,7 @@ namespace CylaLia
 				return response;
 			}
 
-			response.Content = new ObjectContent<BusinessItem>(BusinessItem2, new JsonMediaTypeFormatter());
+			response.Content = new ObjectContent<BusinessItem>(binItem, new JsonMediaTypeFormatter());
 			return response;
 		}
 
@@ -179,10 +179,10 @@ namespace CylaLia
 			var decoder = BarcoderSelector.SelectBarcoder(Decoder, scannerData, connection.Token, connection.IsHana);
 			decoder.Parse(scannerData.ScannerData.RawDataString);
 
-			var BusinessItem = scannerData.PlaceHolder.BusinessItems[0];
-			var BusinessItem2 = scannerData.PlaceHolder.BusinessItems[1];
-			TransactionWMS transactionType = (TransactionWMS)BusinessItem["TransactionWMS"];
-			string whsCode = (string)BusinessItem2["WhsCode"];
+			var document = scannerData.PlaceHolder.BusinessItems[0];
+			var binItem = scannerData.PlaceHolder.BusinessItems[1];
+			TransactionWMS transactionType = (TransactionWMS)document["TransactionWMS"];
+			string whsCode = (string)binItem["WhsCode"];
 			string binCode = "";
 
 			if (decoder.HasValue(SupportedApplicationIdentifier.BIN))
@@ -193,21 +193,21 @@ namespace CylaLia
 
 			if (connection.IsBin(binCode))
 			{
-				BusinessItem2["BinCode"] = connection.BinCode(binCode, whsCode);
+				binItem["BinCode"] = connection.BinCode(binCode, whsCode);
 				QueryTypeEnum queryType = QueryTypeEnum.ZNOTUSED_WhsCodeSelection;
 				string queryValue;
 				string bindField = CustomQueryManager.Manager.GetBindFieldName(connection, transactionType, queryType);
 				if (bindField.Equals("AbsEntry", StringComparison.InvariantCultureIgnoreCase))
 				{
-					BusinessItem2["AbsEntry"] = connection.BinAbsEntry((string)BusinessItem2["BinCode"], whsCode);
-					queryValue = ((int)BusinessItem2["AbsEntry"]).ToString();
+					binItem["AbsEntry"] = connection.BinAbsEntry((string)binItem["BinCode"], whsCode);
+					queryValue = ((int)binItem["AbsEntry"]).ToString();
 				}
 				else
 				{
-					queryValue = (string)BusinessItem2["BinCode"];
+					queryValue = (string)binItem["BinCode"];
 				}
-				if (!CustomQueryManager.Manager.ValidScannerValue(queryValue, connection, Request, transactionType, queryType, BusinessItem,
-					BusinessItem2, null, BusinessItem2.UserFields)
+				if (!CustomQueryManager.Manager.ValidScannerValue(queryValue, connection, Request, transactionType, queryType, document,
+					binItem, null, binItem.UserFields)
 					)
 					throw new Exception(Translator.Translate("Incorrect BinCode"));
 			}
@@ -218,7 +218,7 @@ namespace CylaLia
 				return response;
 			}
 
-			response.Content = new ObjectContent<BusinessItem>(BusinessItem2, new JsonMediaTypeFormatter());
+			response.Content = new ObjectContent<BusinessItem>(binItem, new JsonMediaTypeFormatter());
 			return response;
 		}
 
