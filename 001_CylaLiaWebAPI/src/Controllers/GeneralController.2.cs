@@ -57,9 +57,9 @@ namespace CylaLia.WebAPI.Controllers
             var child = localBusinessItem.Childs[0].Properties.FirstOrDefault(p => p.Properties["WMSLineNum"] == externalBusinessItem.Header["WMSLineNum"]);
             if (child != null)
             {
-                double lqty = child.Properties["Quantity"];
+                double lineQty = child.Properties["Quantity"];
                 double qtyDiff = 0;
-                double pqty = externalBusinessItem.Header["PreviousQuantity"];
+                double previousQty = externalBusinessItem.Header["PreviousQuantity"];
                 var subDistNumber = "";
 
                 SubBusinessItemContainer sub = new SubBusinessItemContainer();
@@ -68,22 +68,22 @@ namespace CylaLia.WebAPI.Controllers
                     qty = externalBusinessItem.Header["Quantity"];
                     // Non-managed items replace the line quantity outright, so the scanned
                     // quantity becomes the new line total.
-                    qtyDiff = qty - pqty;
-                    lqty = qty;
+                    qtyDiff = qty - previousQty;
+                    lineQty = qty;
                 }
                 else if (externalBusinessItem.Header["Type"].ToString().Equals("B", StringComparison.InvariantCultureIgnoreCase))
                 {
                     qty = externalBusinessItem.Header["Quantity"];
                     // Batch scans add only the change since the last scan. For example, line 10,
                     // previous 3 and new 5 gives a change of 2 and a line total of 12.
-                    qtyDiff = qty - pqty;
-                    lqty = lqty + qtyDiff;
+                    qtyDiff = qty - previousQty;
+                    lineQty = lineQty + qtyDiff;
                     subDistNumber = (string)externalBusinessItem.Header["DistNumber"];
                 }
                 else if (externalBusinessItem.Header["Type"].ToString().Equals("S", StringComparison.InvariantCultureIgnoreCase))
                 {
                     // Each serial scan counts as exactly one unit.
-                    lqty = lqty + 1;
+                    lineQty = lineQty + 1;
                     subDistNumber = (string)externalBusinessItem.Header["DistNumber"];
                     qty = 1;
                     qtyDiff = 1;
@@ -93,7 +93,7 @@ namespace CylaLia.WebAPI.Controllers
                 // AbsEntry 0 marks the sub-line as new.
                 sub["AbsEntry"] = 0;
                 child.SubLines.Add(sub);
-                child.Properties["Quantity"] = lqty;
+                child.Properties["Quantity"] = lineQty;
                 // Subtracting the change keeps the open quantity in step with what was scanned.
                 // For example, open 8 and a change of 2 leaves 6.
                 child.Properties["OpenQuantity"] -= qtyDiff;
@@ -102,7 +102,7 @@ namespace CylaLia.WebAPI.Controllers
                     child.Properties["OpenQuantity"] = 0;
                 // This shows picked over ordered, for example "12/20".
                 child.Properties["DisplayQty"] = string.Format("{0}/{1}",
-                        lqty.ToString(FormattingSapSettings.Manager.QtyNumberFormatInfo),
+                        lineQty.ToString(FormattingSapSettings.Manager.QtyNumberFormatInfo),
                         child.Properties["Ordered"].ToString(FormattingSapSettings.Manager.QtyNumberFormatInfo));
                 child.Properties["WhsCode"] = externalBusinessItem.Header["WhsCode"];
                 child["ItemType"] = "IT";
