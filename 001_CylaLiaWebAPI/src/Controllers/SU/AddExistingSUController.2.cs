@@ -51,15 +51,15 @@ namespace CylaLia.WebAPI.Controllers.SU
                 // For example, 3 picked of 10 shows as "3/10".
                 item["DisplayQty"] = $"{item["SelectedQty"]}/{item["Quantity"]}";
                 SetRowVisualTemplate(item);
-                var er = item.SubLines.FirstOrDefault();
-                if (er != null)
+                var firstSubLine = item.SubLines.FirstOrDefault();
+                if (firstSubLine != null)
                 {
-                    if (er.Properties.Count(pr => pr.Name.Equals("SelectedQty", StringComparison.InvariantCultureIgnoreCase)) == 0) er["SelectedQty"] = 0f;
+                    if (firstSubLine.Properties.Count(pr => pr.Name.Equals("SelectedQty", StringComparison.InvariantCultureIgnoreCase)) == 0) firstSubLine["SelectedQty"] = 0f;
 
                     // The first row of an item keeps LineId 0; when merged, LineId becomes the
                     // sublines count of the existing row before appending, e.g. 2 when it already
                     // holds two.
-                    er["LineId"] = 0;
+                    firstSubLine["LineId"] = 0;
 
                     var tmpSu = subItem.Properties
                         .Where(x => x["ItemCode"].ToString().Equals(item["ItemCode"], StringComparison.InvariantCultureIgnoreCase))
@@ -86,7 +86,7 @@ namespace CylaLia.WebAPI.Controllers.SU
                         // Quantities add up, e.g. 4 + 6 gives a row showing x/10.
                         tmpSu["Quantity"] += item["Quantity"];
 
-                        er["LineId"] = tmpSu.SubLines.Count;
+                        firstSubLine["LineId"] = tmpSu.SubLines.Count;
 
                         tmpSu.SubLines.AddRange(item.SubLines.Clone() as SubBusinessItemContainers);
                         // Recomputed from all sublines so the row reflects the merged lines rather
