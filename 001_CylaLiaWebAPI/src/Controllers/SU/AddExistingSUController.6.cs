@@ -76,7 +76,7 @@ namespace CylaLia.WebAPI.Controllers.SU
             // The line is matched on both WMSLineNum and MasterSuCode, so the same line number can
             // appear under different master units. If no line matches, selectedContainer is null
             // and the indexer reads below throw.
-            var selectedContainer = ((value.Childs[0] as SubBusinessItem).Properties as List<SubBusinessItemContainer>).FirstOrDefault(pr => (pr.Properties["WMSLineNum"] == WMSLineNum && (pr.Properties["MasterSuCode"].Equals(MasterSuCode, StringComparison.InvariantCultureIgnoreCase))));
+            var selectedContainer = value.Childs[0].Properties.FirstOrDefault(pr => (pr.Properties["WMSLineNum"] == WMSLineNum && (pr.Properties["MasterSuCode"].Equals(MasterSuCode, StringComparison.InvariantCultureIgnoreCase))));
             var storageInfoChild = value.Childs.Where(x => x.Id.Equals("StorageInfo", StringComparison.InvariantCultureIgnoreCase)).FirstOrDefault();
             if (storageInfoChild == null)
             {
@@ -120,7 +120,7 @@ namespace CylaLia.WebAPI.Controllers.SU
                         // SubLineId keeps the sub line's LineId so a later selection can be mapped
                         // back to it.
                         subLineBatch.Properties.Add(new BusinessProperty() { Name = "SubLineId", Value = currentSubLine["LineId"] });
-                        (storageInfoChild.Properties as List<SubBusinessItemContainer>).Add(subLineBatch);
+                        storageInfoChild.Properties.Add(subLineBatch);
                     }
                     value["ShowBatches"] = true;
                 }
@@ -137,7 +137,7 @@ namespace CylaLia.WebAPI.Controllers.SU
                         subLineSerial.Properties.Add(new BusinessProperty() { Name = "Location", Value = string.Empty });
                         subLineSerial.Properties.Add(new BusinessProperty() { Name = "WMSLineNum", Value = WMSLineNum });
                         subLineSerial.Properties.Add(new BusinessProperty() { Name = "SubLineId", Value = currentSubLine["LineId"] });
-                        (storageInfoChild.Properties as List<SubBusinessItemContainer>).Add(subLineSerial);
+                        storageInfoChild.Properties.Add(subLineSerial);
                     }
                     value["CurrentItemDistNumber"] = string.Empty;
                     value["CurrentItemItemCode"] = currentItemCode;
