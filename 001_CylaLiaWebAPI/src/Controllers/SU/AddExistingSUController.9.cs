@@ -35,9 +35,9 @@ namespace CylaLia.WebAPI.Controllers.SU
             string itemCode = header["CurrentItemItemCode"];
             // The document line is matched on both WMS line number and master unit code, since one
             // line number can appear under several master units.
-            var tbl = ((List<SubBusinessItem>)header.Childs)[0].Properties.FirstOrDefault(prp => prp.Properties["WMSLineNum"] == WMSLineNum && prp.Properties["MasterSuCode"].Equals(MasterSuCode, StringComparison.InvariantCultureIgnoreCase));
+            var documentLine = header.Childs[0].Properties.FirstOrDefault(prp => prp.Properties["WMSLineNum"] == WMSLineNum && prp.Properties["MasterSuCode"].Equals(MasterSuCode, StringComparison.InvariantCultureIgnoreCase));
 
-            foreach (var line in tbl.SubLines)
+            foreach (var line in documentLine.SubLines)
                 line["SelectedQty"] = 0f;
 
             var licencePlate = DocumentsTools.FindLicencePlate(header, MasterSuCode);
@@ -58,7 +58,7 @@ namespace CylaLia.WebAPI.Controllers.SU
                 foreach (var serial in serialsList)
                 {
                     //find serial row
-                    var row = tbl.SubLines.Where(prp => prp["DistNumber"].ToString().Equals(serial, StringComparison.InvariantCultureIgnoreCase)).FirstOrDefault();
+                    var row = documentLine.SubLines.Where(prp => prp["DistNumber"].ToString().Equals(serial, StringComparison.InvariantCultureIgnoreCase)).FirstOrDefault();
                     if (row == null)
                         continue;
                     // Each serial counts as exactly one unit, so a row is marked 1 rather than
@@ -88,10 +88,10 @@ namespace CylaLia.WebAPI.Controllers.SU
             }
             // Line total is recomputed from the rows, e.g. three serials of quantity 5 give
             // SelectedQty 3 and DisplayQty "3/5".
-            tbl["SelectedQty"] = tbl.SubLines.Sum(ln => ln.GetValue<double>("SelectedQty"));
-            tbl["DisplayQty"] = string.Format("{0}/{1}", tbl["SelectedQty"], tbl["Quantity"]);
+            documentLine["SelectedQty"] = documentLine.SubLines.Sum(ln => ln.GetValue<double>("SelectedQty"));
+            documentLine["DisplayQty"] = string.Format("{0}/{1}", documentLine["SelectedQty"], documentLine["Quantity"]);
 
-            SetRowVisualTemplate(tbl);
+            SetRowVisualTemplate(documentLine);
 
             response.Content = new ObjectContent<BusinessItem>(header, new System.Net.Http.Formatting.JsonMediaTypeFormatter());
             return response;
