@@ -93,11 +93,11 @@ namespace CylaLia.WebAPI.Controllers
                 var itemType = ItemUtils.GetItemManageType(Connection.Token, sbi["ItemCode"]);
 
                 var businessObject = GetBusinessObject(bo, dict, "pickitem");
-                var binf = new BusinessItem(businessObject);
+                var formItem = new BusinessItem(businessObject);
                 // The line number is set after the business object is built so the workflow can
                 // post the result back against the same line.
-                binf["WMSLineNum"] = wmsLineNum;
-                var wrkf = GetWorkflow(wf, binf);
+                formItem["WMSLineNum"] = wmsLineNum;
+                var wrkf = GetWorkflow(wf, formItem);
 
                 res = ResponseTools.GetWorkflowResponse(wrkf);
             }
@@ -109,12 +109,12 @@ namespace CylaLia.WebAPI.Controllers
                 var dict = new Dictionary<string, object>();
 
                 var businessObject = GetBusinessObject(bo, dict);
-                var binf = new BusinessItem(businessObject);
-                binf["ShowUDF"] = UDFConfigReader.ShowUDFButton(con, SUTools.GetUDFConfigTransactionTypeForSUHeader(TransactionWMS.SUAssemblyWizard));
+                var formItem = new BusinessItem(businessObject);
+                formItem["ShowUDF"] = UDFConfigReader.ShowUDFButton(con, SUTools.GetUDFConfigTransactionTypeForSUHeader(TransactionWMS.SUAssemblyWizard));
 
-                WorkflowStepSettings.Manager.SetOptionBlockManualQty(con, binf, bi, Request);
+                WorkflowStepSettings.Manager.SetOptionBlockManualQty(con, formItem, bi, Request);
 
-                var wrkf = GetWorkflow(wf, binf);
+                var wrkf = GetWorkflow(wf, formItem);
 
                 res = ResponseTools.GetWorkflowResponse(wrkf);
             }
@@ -126,9 +126,9 @@ namespace CylaLia.WebAPI.Controllers
                 var dict = new Dictionary<string, object>();
 
                 var businessObject = GetBusinessObject(bo, dict);
-                var binf = new BusinessItem(businessObject);
+                var formItem = new BusinessItem(businessObject);
 
-                var wrkf = GetWorkflow(wf, binf);
+                var wrkf = GetWorkflow(wf, formItem);
 
                 res = ResponseTools.GetWorkflowResponse(wrkf);
             }
@@ -153,7 +153,7 @@ namespace CylaLia.WebAPI.Controllers
                 dict["OnHandOnly"] = onHandOnly;
                 dict["SUCount"] = currentSuQuantity;
                 var businessObject = GetBusinessObject(bo, dict, "additem");
-                var binf = new BusinessItem(businessObject);
+                var formItem = new BusinessItem(businessObject);
 
 
                 // A given line number opens the add-item step preset to that line's item and
@@ -162,18 +162,18 @@ namespace CylaLia.WebAPI.Controllers
                 if (wmsLineNum != -1)
                 {
                     var sbi = bi.Childs[0].Properties.FirstOrDefault(prp => prp.Properties["WMSLineNum"] == wmsLineNum);
-                    binf["ItemCode"] = sbi.Properties["ItemCode"];
-                    binf["WhsCode"] = sbi.Properties["WhsCode"];
-                    binf["ShowItemList"] = false;
+                    formItem["ItemCode"] = sbi.Properties["ItemCode"];
+                    formItem["WhsCode"] = sbi.Properties["WhsCode"];
+                    formItem["ShowItemList"] = false;
 
-                    SetItemManageTypeforWizard(binf);
+                    SetItemManageTypeforWizard(formItem);
                 }
 
                 // Runs after the preset values are written, so it works on the business item that
                 // is already filled in.
-                WorkflowStepSettings.Manager.SetOptionBlockManualQty(con, binf, bi, Request);
+                WorkflowStepSettings.Manager.SetOptionBlockManualQty(con, formItem, bi, Request);
 
-                var wrkf = GetWorkflow(wf, binf);
+                var wrkf = GetWorkflow(wf, formItem);
 
                 res = ResponseTools.GetWorkflowResponse(wrkf);
             }
@@ -222,18 +222,18 @@ namespace CylaLia.WebAPI.Controllers
                 // The business item comes from the license plate whose SUCode equals the line's
                 // item code, not from the dictionary built above. All three entry flags are reset
                 // to false, so the dictionary flags reach only the business object. A missing
-                // plate leaves binf null.
-                var binf = bi.LicensePlates.FirstOrDefault(lp => lp["SUCode"].Equals(itemCode, StringComparison.InvariantCultureIgnoreCase));
-                binf["ShowBatchEntry"] = false;
-                binf["ShowQuantityEntry"] = false;
-                binf["ShowSerialEntry"] = false;
-                binf["TransactionWMS"] = bi["TransactionWMS"];
-                binf["WMSLineNum"] = wmsLineNum;
-                binf["ShowUDF"] = UDFConfigReader.ShowUDFButton(con, SUTools.GetUDFConfigTransactionTypeForSUHeader(TransactionWMS.SUAssemblyWizardItemDetails));
+                // plate leaves formItem null.
+                var formItem = bi.LicensePlates.FirstOrDefault(lp => lp["SUCode"].Equals(itemCode, StringComparison.InvariantCultureIgnoreCase));
+                formItem["ShowBatchEntry"] = false;
+                formItem["ShowQuantityEntry"] = false;
+                formItem["ShowSerialEntry"] = false;
+                formItem["TransactionWMS"] = bi["TransactionWMS"];
+                formItem["WMSLineNum"] = wmsLineNum;
+                formItem["ShowUDF"] = UDFConfigReader.ShowUDFButton(con, SUTools.GetUDFConfigTransactionTypeForSUHeader(TransactionWMS.SUAssemblyWizardItemDetails));
 
-                WorkflowStepSettings.Manager.SetOptionBlockManualQty(con, binf, bi, Request);
+                WorkflowStepSettings.Manager.SetOptionBlockManualQty(con, formItem, bi, Request);
 
-                var wrkf = GetWorkflow(wf, binf);
+                var wrkf = GetWorkflow(wf, formItem);
 
                 res = ResponseTools.GetWorkflowResponse(wrkf);
             }
@@ -360,8 +360,8 @@ namespace CylaLia.WebAPI.Controllers
                         }
 
                         // Throws if the line has no ManageType property.
-                        var mt = sbi.Properties.Where(k => k.Name == "ManageType").FirstOrDefault().Value;
-                        var displayQty = ItemQuantityManager.Manager.GetItemQuantity(Request, whsCode, bi["DistNumber"], bi["ItemCode"], mt, TransactionWMS.SUDisassembly, binAbsEntry);
+                        var lineManageType = sbi.Properties.Where(k => k.Name == "ManageType").FirstOrDefault().Value;
+                        var displayQty = ItemQuantityManager.Manager.GetItemQuantity(Request, whsCode, bi["DistNumber"], bi["ItemCode"], lineManageType, TransactionWMS.SUDisassembly, binAbsEntry);
 
                         var row = sbi["Quantity"];
                         // The quantity already on the line is added back to what is available, so
@@ -430,19 +430,19 @@ namespace CylaLia.WebAPI.Controllers
                 var wf = Path.Combine(FileTools.GetWorkflowFolder(0, 0), "su/suinfo/addInventoryItemToList.xml");
                 var bo = Path.Combine(FileTools.GetBusinessObjectsFolder(), "BOSUInfo.xml");
                 var businessObject = GetBusinessObject(bo, null, "additem");
-                var binf = new BusinessItem(businessObject);
+                var formItem = new BusinessItem(businessObject);
 
                 string whsCode = bi.Header.GetValue<string>("WhsCode");
-                binf["WhsCode"] = whsCode;
+                formItem["WhsCode"] = whsCode;
                 bool binEnabled = WarehouseExtensions.BinEnabled(Connection, whsCode);
-                binf["ShowBinSelection"] = binEnabled;
+                formItem["ShowBinSelection"] = binEnabled;
                 // -1 marks a warehouse without bins, so the next step does not ask for a bin.
                 if (!binEnabled)
-                    binf["BinAbsEntry"] = -1;
+                    formItem["BinAbsEntry"] = -1;
 
-                WorkflowStepSettings.Manager.SetOptionBlockManualQty(con, binf, bi, Request);
+                WorkflowStepSettings.Manager.SetOptionBlockManualQty(con, formItem, bi, Request);
 
-                var workFlow = GetWorkflow(wf, binf);
+                var workFlow = GetWorkflow(wf, formItem);
                 workFlow.Uid = Utils.RandomString(20);
                 res = ResponseTools.GetWorkflowResponse(workFlow);
             }
@@ -451,9 +451,9 @@ namespace CylaLia.WebAPI.Controllers
                 var wf = Path.Combine(FileTools.GetWorkflowFolder(0, 0), "su/suclose/sucloselist.xml");
                 var bo = Path.Combine(FileTools.GetBusinessObjectsFolder(), "BOSUInfo.xml");
                 var businessObject = GetBusinessObject(bo);
-                var binf = new BusinessItem(businessObject);
+                var formItem = new BusinessItem(businessObject);
 
-                var workFlow = GetWorkflow(wf, binf);
+                var workFlow = GetWorkflow(wf, formItem);
                 workFlow.Uid = Utils.RandomString(20);
                 res = ResponseTools.GetWorkflowResponse(workFlow);
             }
