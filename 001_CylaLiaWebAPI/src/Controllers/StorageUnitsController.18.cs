@@ -71,66 +71,66 @@ namespace CylaLia.WebAPI.Controllers
                 var itemCode = barcoder.GetValue(SupportedApplicationIdentifier.ItemCode);
                 // Only the first child's lines are searched, so Childs must hold at least one
                 // entry. Matching ignores case.
-                var selectedList1 = businessItem.Childs[0].Properties.Where(pr => pr.GetValue<string>(ApplicationIdentifierFieldsNamingsConstants.ItemCode).Equals(itemCode, StringComparison.InvariantCultureIgnoreCase)).ToList();
-                var selectedCount1 = selectedList1.Count();
+                var matchingLines = businessItem.Childs[0].Properties.Where(pr => pr.GetValue<string>(ApplicationIdentifierFieldsNamingsConstants.ItemCode).Equals(itemCode, StringComparison.InvariantCultureIgnoreCase)).ToList();
+                var matchCount = matchingLines.Count();
 
-                if (selectedCount1 == 0)
+                if (matchCount == 0)
                     return ResponseTools.GetErrorResponse(string.Format(Translator.Translate("Item '{0}' not found on the list"), itemCode));
-                else if (selectedCount1 == 1)
-                    return SUWorkflow(businessItem, "pickitem", selectedList1.First()[ApplicationIdentifierFieldsNamingsConstants.WMSLineNum]);
+                else if (matchCount == 1)
+                    return SUWorkflow(businessItem, "pickitem", matchingLines.First()[ApplicationIdentifierFieldsNamingsConstants.WMSLineNum]);
 
-                var options1 = new List<KeyValuePair<string, string>>();
+                var lineOptions = new List<KeyValuePair<string, string>>();
 
-                foreach (var selectedItem in selectedList1)
+                foreach (var selectedItem in matchingLines)
                 {
                     var value = selectedItem.GetValue<int>(ApplicationIdentifierFieldsNamingsConstants.WMSLineNum);
                     // The key is the zero-based line number sent back as wmsLineNum. The label
                     // shown is one-based, so line 3 is offered as "4".
-                    options1.Add(new KeyValuePair<string, string>(value.ToString(), (value + 1).ToString()));
+                    lineOptions.Add(new KeyValuePair<string, string>(value.ToString(), (value + 1).ToString()));
                 }
 
-                return ResponseTools.GetOptionsResponse("Select line to pick", "wmsLineNum", options1.ToArray());
+                return ResponseTools.GetOptionsResponse("Select line to pick", "wmsLineNum", lineOptions.ToArray());
             }
             else if (barcoder.HasValue(SupportedApplicationIdentifier.Batch))
             {
                 var batch = barcoder.GetBatch();
-                var selectedList2 = businessItem.Childs[0].Properties.Where(pr => pr.GetValue<string>(ApplicationIdentifierFieldsNamingsConstants.DistNumber).Equals(batch, StringComparison.InvariantCultureIgnoreCase)).ToList();
-                var selectedCount2 = selectedList2.Count();
-                if (selectedCount2 == 0)
+                var matchingLines = businessItem.Childs[0].Properties.Where(pr => pr.GetValue<string>(ApplicationIdentifierFieldsNamingsConstants.DistNumber).Equals(batch, StringComparison.InvariantCultureIgnoreCase)).ToList();
+                var matchCount = matchingLines.Count();
+                if (matchCount == 0)
                     return ResponseTools.GetErrorResponse(string.Format(Translator.Translate("Batch '{0}' not found on the list"), batch));
-                else if (selectedCount2 == 1)
-                    return SUWorkflow(businessItem, "pickitem", selectedList2.First()[ApplicationIdentifierFieldsNamingsConstants.WMSLineNum]);
+                else if (matchCount == 1)
+                    return SUWorkflow(businessItem, "pickitem", matchingLines.First()[ApplicationIdentifierFieldsNamingsConstants.WMSLineNum]);
 
-                var options2 = new List<KeyValuePair<string, string>>();
-                foreach (var selectedItem in selectedList2)
+                var lineOptions = new List<KeyValuePair<string, string>>();
+                foreach (var selectedItem in matchingLines)
                 {
                     var value = selectedItem.GetValue<int>(ApplicationIdentifierFieldsNamingsConstants.WMSLineNum);
-                    options2.Add(new KeyValuePair<string, string>(value.ToString(), (value + 1).ToString()));
+                    lineOptions.Add(new KeyValuePair<string, string>(value.ToString(), (value + 1).ToString()));
                 }
 
-                return ResponseTools.GetOptionsResponse("Select line to pick", "wmsLineNum", options2.ToArray());
+                return ResponseTools.GetOptionsResponse("Select line to pick", "wmsLineNum", lineOptions.ToArray());
             }
             else
             {
                 // No item code or batch segment was found, so the whole scanned value is resolved
                 // to an item code through the connection.
                 var itemCode = Connection.GetItemCode(scannerValue);
-                var selectedList3 = businessItem.Childs[0].Properties.Where(pr => pr.GetValue<string>(ApplicationIdentifierFieldsNamingsConstants.ItemCode).Equals(itemCode, StringComparison.InvariantCultureIgnoreCase)).ToList();
-                var selectedCount3 = selectedList3.Count();
+                var matchingLines = businessItem.Childs[0].Properties.Where(pr => pr.GetValue<string>(ApplicationIdentifierFieldsNamingsConstants.ItemCode).Equals(itemCode, StringComparison.InvariantCultureIgnoreCase)).ToList();
+                var matchCount = matchingLines.Count();
 
-                if (selectedCount3 == 0)
+                if (matchCount == 0)
                     return ResponseTools.GetErrorResponse(string.Format(Translator.Translate("Item '{0}' not found on the list"), itemCode));
-                else if (selectedCount3 == 1)
-                    return SUWorkflow(businessItem, "pickitem", selectedList3.First()[ApplicationIdentifierFieldsNamingsConstants.WMSLineNum]);
+                else if (matchCount == 1)
+                    return SUWorkflow(businessItem, "pickitem", matchingLines.First()[ApplicationIdentifierFieldsNamingsConstants.WMSLineNum]);
 
-                var options3 = new List<KeyValuePair<string, string>>();
-                foreach (var selectedItem in selectedList3)
+                var lineOptions = new List<KeyValuePair<string, string>>();
+                foreach (var selectedItem in matchingLines)
                 {
                     var value = selectedItem.GetValue<int>(ApplicationIdentifierFieldsNamingsConstants.WMSLineNum);
-                    options3.Add(new KeyValuePair<string, string>(value.ToString(), (value + 1).ToString()));
+                    lineOptions.Add(new KeyValuePair<string, string>(value.ToString(), (value + 1).ToString()));
                 }
 
-                return ResponseTools.GetOptionsResponse("Select line to pick", "wmsLineNum", options3.ToArray());
+                return ResponseTools.GetOptionsResponse("Select line to pick", "wmsLineNum", lineOptions.ToArray());
             }
         }
 
