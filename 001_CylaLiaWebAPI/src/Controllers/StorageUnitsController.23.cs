@@ -116,8 +116,7 @@ namespace CylaLia.WebAPI.Controllers
             }
             if (lineItem != null)
             {
-                var li = lineItem;
-                li["Quantity"] += qty;
+                lineItem["Quantity"] += qty;
 
                 if(manageType.Equals("B", StringComparison.InvariantCultureIgnoreCase))
                 {
