@@ -19,10 +19,10 @@ namespace CylaLia.WebAPI.Controllers
         public HttpResponseMessage ValidateSUCreator(BusinessItem bi,string selectedOption="")
         {
             HttpResponseMessage response = new HttpResponseMessage();
-            // Reads the second child's Properties, so bi.Childs must be a List<SubBusinessItem>
-            // holding at least two entries; otherwise the cast or index throws. A unit counts as
+            // Reads the second child's Properties, so bi.Childs must hold
+            // at least two entries; otherwise the index throws. A unit counts as
             // unfilled when its "Completed" value equals 0.
-            var subitem = (from prp in ((List<SubBusinessItem>)bi.Childs)[1].Properties where prp.Properties["Completed"] == 0 select prp).FirstOrDefault();
+            var subitem = (from prp in bi.Childs[1].Properties where prp.Properties["Completed"] == 0 select prp).FirstOrDefault();
             // The question is asked only while selectedOption is empty. Once the client sends any
             // answer, "1" or "-1", the item goes back unchanged. A "No" answer is not treated
             // differently here.
