@@ -98,12 +98,12 @@ namespace CylaLia.WebAPI.Controllers
                 else
                     stackItem["StockQuantity"] = Connection.ItemOnHandQuantityForWhs(wms, itemCode, whsCode, false, 1);
 
-                var subwms = parameters.Childs[0]; // will be always 0 since there is only 1 - SU1
+                var suLines = parameters.Childs[0]; // will be always 0 since there is only 1 - SU1
                 double subQuantity = 0;
                 if (binAbs > 0)
-                    subQuantity = subwms.Properties.Where(x => x.GetValue<string>("ItemCode").EqualsICIC(itemCode) && x.Properties.Exists(prp => prp.Name.EqualsICIC("BinAbsEntry")) && x.GetValue<int>("BinAbsEntry") == binAbs && x.Properties.Exists(prp => prp.Name.EqualsICIC("AddedInSuInfo")) ? x.GetValue<bool>("AddedInSuInfo") : false).Sum(x => x.GetValue<double>("Quantity")); // Key value, because can be multiples
+                    subQuantity = suLines.Properties.Where(x => x.GetValue<string>("ItemCode").EqualsICIC(itemCode) && x.Properties.Exists(prp => prp.Name.EqualsICIC("BinAbsEntry")) && x.GetValue<int>("BinAbsEntry") == binAbs && x.Properties.Exists(prp => prp.Name.EqualsICIC("AddedInSuInfo")) ? x.GetValue<bool>("AddedInSuInfo") : false).Sum(x => x.GetValue<double>("Quantity")); // Key value, because can be multiples
                 else
-                    subQuantity = subwms.Properties.Where(x => x.GetValue<string>("ItemCode").EqualsICIC(itemCode) && x.Properties.Exists(prp => prp.Name.EqualsICIC("AddedInSuInfo")) ? x.GetValue<bool>("AddedInSuInfo") : false).Sum(x => x.GetValue<double>("Quantity")); // Key value, because can be multiples
+                    subQuantity = suLines.Properties.Where(x => x.GetValue<string>("ItemCode").EqualsICIC(itemCode) && x.Properties.Exists(prp => prp.Name.EqualsICIC("AddedInSuInfo")) ? x.GetValue<bool>("AddedInSuInfo") : false).Sum(x => x.GetValue<double>("Quantity")); // Key value, because can be multiples
 
                 // The reported stock is free stock minus what this unit already took in the same
                 // session. For example, 10 on hand minus lines of 3 and 2 gives 5. The result may
@@ -131,7 +131,7 @@ namespace CylaLia.WebAPI.Controllers
             string itemCode = batchItem.Header["ItemCode"];
             string distNumber = batchItem["DistNumber"];
 
-            var num = batchItem.GetValue<double>("NumPerMsr", 1.0);
+            var numPerMsr = batchItem.GetValue<double>("NumPerMsr", 1.0);
 
             var isBinEnabled = c.BinEnabled(whsCode);
             var isCatchItemm = batchItem.Header.Exists(k => k.Name.EqualsICIC("CatchWeightItem")) ? batchItem["CatchWeightItem"] : false;
@@ -163,7 +163,7 @@ namespace CylaLia.WebAPI.Controllers
             }
 
             if (!isCatchItemm)
-                stockQuantity = Math.Round(stockQuantity / num, FormattingSapSettings.Manager.QtyPrecision, MidpointRounding.AwayFromZero);
+                stockQuantity = Math.Round(stockQuantity / numPerMsr, FormattingSapSettings.Manager.QtyPrecision, MidpointRounding.AwayFromZero);
 
             var parentLinkedSubBusinessItemContainers = parameters.Childs[0];
 
