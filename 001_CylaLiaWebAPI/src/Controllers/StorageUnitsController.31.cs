@@ -45,7 +45,7 @@ namespace CylaLia.WebAPI.Controllers
 
             // New lines continue numbering after the highest existing WMSLineNum. Existing lines
             // 1, 2 and 5 give 6, 7 and so on; on a unit without lines yet (a new one) the first gets 0.
-            var maxWMSLineNum = ((List<SubBusinessItemContainer>)line.Properties).Select(ln => ln.GetValue<int>("WMSLineNum")).DefaultIfEmpty(-1).Max() + 1;
+            var maxWMSLineNum = line.Properties.Select(ln => ln.GetValue<int>("WMSLineNum")).DefaultIfEmpty(-1).Max() + 1;
             // Every line added here shares LineId -2 on both the line and its subline.
             var maxLineId = -2;
             var absEntryInd = 0;
@@ -108,7 +108,7 @@ namespace CylaLia.WebAPI.Controllers
                 subSubLine["AbsEntryToSU"] = subLine["AbsEntryToSU"];
                 subLine.SubLines.Add(subSubLine);
 
-                ((List<SubBusinessItemContainer>)line.Properties).Add(subLine);
+                line.Properties.Add(subLine);
                 // The generic picked check runs first, then the check for this manage type. Both
                 // see the line already added to the document.
                 CheckPointValidationManager.Manager.ExecuteValidation(Connection, Request, (TransactionWMS)doc["TransactionWMS"], CheckPointTypeEnum.Picked, doc, ProcessDocument, subLine, null);
