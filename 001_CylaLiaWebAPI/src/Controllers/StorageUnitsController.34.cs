@@ -27,7 +27,7 @@ namespace CylaLia.WebAPI.Controllers
         {
             foreach(LicensePlate suToT in susToTransfer)
             {
-                (suToT.Childs[0].Properties as List<SubBusinessItemContainer>).ForEach(pr => pr["BinAbsEntry"] = suToT["BinAbs"]);
+                suToT.Childs[0].Properties.ForEach(pr => pr["BinAbsEntry"] = suToT["BinAbs"]);
                 // The warehouse codes are compared exactly, with case counted.
                 if(!suToT.GetValue<string>("WhsCode").Equals(suToSave["WhsCode"]))
                 {
@@ -54,11 +54,11 @@ namespace CylaLia.WebAPI.Controllers
                 // then the line becomes 0 because its first sub-line Quantity is 5.
                 if(suToT["SUFullyPicked"])
                 {
-                    (suToT.Childs[0].Properties as List<SubBusinessItemContainer>).ForEach(line =>
+                    suToT.Childs[0].Properties.ForEach(line =>
                     {
                         (line.SubLines as List<SubBusinessItemContainer>).Where(prp => (decimal)prp.Properties["Quantity"] == (decimal)line.Properties["SelectedQty"]).ToList().ForEach(subLine => subLine.Properties["SelectedQty"] = 0);
                     });
-                    (suToT.Childs[0].Properties as List<SubBusinessItemContainer>).ForEach(line =>
+                    suToT.Childs[0].Properties.ForEach(line =>
                     {
                         // This reads SubLines[0], so every line here needs at least one sub-line.
                         if ((decimal)line.Properties["SelectedQty"] == (decimal)(line.SubLines as List<SubBusinessItemContainer>)[0].Properties["Quantity"])
