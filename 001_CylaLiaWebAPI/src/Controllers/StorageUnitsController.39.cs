@@ -133,7 +133,7 @@ namespace CylaLia.WebAPI.Controllers
 
                     // Each add runs inside its own scope and is committed before the next item; a
                     // failure throws and leaves earlier items added.
-                    using (NoPostDateScope scope = new NoPostDateScope(ouc))
+                    using (NoPostDateScope scope = new NoPostDateScope(UserConnection))
                     {
                         su.Header["ActionType"] = ActionType.bo_ADD;
                         UpdateResult r;

@@ -17,7 +17,7 @@ namespace CylaLia.WebAPI.Controllers
         private static readonly object lockObject = new object();
 
         /// The user's company connection.
-        private WMSConnection ouc => Connection;
+        private WMSConnection UserConnection => Connection;
 
         /// Refuses the request when the storage unit of the number was not found.
         private static void DeclareExceptionIfSUNotExist(object su, string unitNum)
