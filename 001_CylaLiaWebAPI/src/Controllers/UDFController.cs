@@ -818,18 +818,18 @@ namespace CylaLia.WebAPI.Controllers
             {
                 foreach (var itm in workflowUDF.DataBinding.Object.Header)
                 {
-                    var suo = parent.UserFields.FirstOrDefault(udf => udf.Name.Equals(itm.Name, StringComparison.InvariantCultureIgnoreCase));
-                    if (suo != null) itm.Value = suo.Value;
+                    var matchingField = parent.UserFields.FirstOrDefault(udf => udf.Name.Equals(itm.Name, StringComparison.InvariantCultureIgnoreCase));
+                    if (matchingField != null) itm.Value = matchingField.Value;
                 }
             }
             else if (udfObject.Count > 0)
             {
                 foreach (var itm in workflowUDF.DataBinding.Object.Header)
                 {
-                    BusinessProperty suo = null;
+                    BusinessProperty matchingField = null;
 
-                    suo = udfObject.FirstOrDefault(udf => udf.Name.Equals(itm.Name, StringComparison.InvariantCultureIgnoreCase));
-                    if (suo != null) itm.Value = suo.Value;
+                    matchingField = udfObject.FirstOrDefault(udf => udf.Name.Equals(itm.Name, StringComparison.InvariantCultureIgnoreCase));
+                    if (matchingField != null) itm.Value = matchingField.Value;
                     else
                     {
                         if (table.Equals("@CT_PF_PRE2", StringComparison.InvariantCultureIgnoreCase) && !string.IsNullOrEmpty(objectCode) && objectCode.Equals("PFPickReceipt", StringComparison.InvariantCultureIgnoreCase))//Additional properties are as udf
@@ -837,8 +837,8 @@ namespace CylaLia.WebAPI.Controllers
                             // Fallback for pick receipt additional fields: a header property such
                             // as "BnStatus" is matched against the user field named without "Bn",
                             // here "Status".
-                            suo = udfObject.FirstOrDefault(udf => udf.Name.Equals(itm.Name.Replace("Bn", ""), StringComparison.InvariantCultureIgnoreCase));
-                            if (suo != null) itm.Value = suo.Value;
+                            matchingField = udfObject.FirstOrDefault(udf => udf.Name.Equals(itm.Name.Replace("Bn", ""), StringComparison.InvariantCultureIgnoreCase));
+                            if (matchingField != null) itm.Value = matchingField.Value;
                         }
                     }
                 }
