@@ -108,16 +108,16 @@ namespace CylaLia
 
             if (transactionHeader != null && transactionHeader.Childs.Count > 0)
             {
-                var glines = transactionHeader.Childs[0].Properties.Where(pr => pr.GetValue<string>("ItemCode").Equals(itemCode, StringComparison.InvariantCultureIgnoreCase)).SelectMany(pr => pr.BinAllocations);
+                var itemBinAllocations = transactionHeader.Childs[0].Properties.Where(pr => pr.GetValue<string>("ItemCode").Equals(itemCode, StringComparison.InvariantCultureIgnoreCase)).SelectMany(pr => pr.BinAllocations);
                 if (!string.IsNullOrEmpty(distNumber))
                 {
                     var distLines = transactionHeader.Childs[0].Properties.Where(pr => ((string)pr.Properties["ItemCode"]).Equals(itemCode, StringComparison.InvariantCultureIgnoreCase))
                         .SelectMany(pr => pr.SubLines.Where(prp => ((string)prp.Properties["DistNumber"]).Equals(distNumber, StringComparison.InvariantCultureIgnoreCase)));
                     var allLineIds = distLines.GroupBy(pr => (int)pr.Properties["LineId"]).Select(pr => pr.Key);
-                    glines = glines.Where(pr => allLineIds.Contains((int)pr.Properties["LineId"]));
+                    itemBinAllocations = itemBinAllocations.Where(pr => allLineIds.Contains((int)pr.Properties["LineId"]));
                 }
 
-                var bins = glines.GroupBy(gsbi => (int)gsbi["BinAbsEntry"]);
+                var bins = itemBinAllocations.GroupBy(gsbi => (int)gsbi["BinAbsEntry"]);
 
                 var allbinAbs = bins.Select(b => b.Key);
 
@@ -179,23 +179,23 @@ namespace CylaLia
 
             if (!string.IsNullOrEmpty(whsCode = connection.WhsCodeFromBinOrBarOrWhsCode(binOrWhsCode)))
             {
-                var tr = scannerData.BusinessItem;
-                tr["WhsCode"] = whsCode;
+                var scannedItem = scannerData.BusinessItem;
+                scannedItem["WhsCode"] = whsCode;
                 if (connection.IsBin(binOrWhsCode))
                 {
 
-                    tr["BinAbsEntry"] = connection.BinAbsEntry(binOrWhsCode, whsCode);
-                    tr["BinAbsEntryScanner"] = tr["BinAbsEntry"];
-                    tr["BinCode"] = connection.BinCode((int)tr["BinAbsEntry"]);
-                    tr["ShowBinEntry"] = (TransactionWMS)tr["TransactionWMS"] == TransactionWMS.Receipt_Factory;
+                    scannedItem["BinAbsEntry"] = connection.BinAbsEntry(binOrWhsCode, whsCode);
+                    scannedItem["BinAbsEntryScanner"] = scannedItem["BinAbsEntry"];
+                    scannedItem["BinCode"] = connection.BinCode((int)scannedItem["BinAbsEntry"]);
+                    scannedItem["ShowBinEntry"] = (TransactionWMS)scannedItem["TransactionWMS"] == TransactionWMS.Receipt_Factory;
 
                     var response = new HttpResponseMessage(HttpStatusCode.OK);
-                    response.Content = new StringContent(JsonConvert.SerializeObject(tr));
+                    response.Content = new StringContent(JsonConvert.SerializeObject(scannedItem));
                     return response;
                 }
                 else
                 {
-                    return CheckWhsHasBinLocations(tr);
+                    return CheckWhsHasBinLocations(scannedItem);
                 }
 
             }
