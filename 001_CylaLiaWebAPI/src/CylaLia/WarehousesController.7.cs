@@ -240,9 +240,9 @@ namespace CylaLia
             var decoder = this.Decoder;
             // If the barcode parses and holds a warehouse identifier, that value is resolved into
             // a warehouse code; otherwise the plain scanned value is used as is.
-            var rc = decoder.Parse(scannerData.ScannerData.RawDataString);
+            var parsed = decoder.Parse(scannerData.ScannerData.RawDataString);
             string whsCode = "";
-            if (rc && decoder.HasValue(SupportedApplicationIdentifier.Warehouse))
+            if (parsed && decoder.HasValue(SupportedApplicationIdentifier.Warehouse))
                 whsCode = connection.WhsCodeFromBinOrBarOrWhsCode(decoder.GetValue(SupportedApplicationIdentifier.Warehouse));
             else whsCode = scannerData.ScannerData.ScannerValue;
 
