@@ -76,9 +76,7 @@ namespace CylaLia.WebAPI.Controllers.SU
             transaction.LicensePlates.AddRange( item.LicensePlates);
             transaction.IsDelete = false;       
 
-            var response = siSuService.Complete(suTransactionGUID, connection, Translator, CustomConfiguration);
-
-            return response;
+            return siSuService.Complete(suTransactionGUID, connection, Translator, CustomConfiguration);
         }
         /// <summary>
         /// Two-step delete: the first call, with ignoreQuestion false, only returns a Yes/No
@@ -125,9 +123,7 @@ namespace CylaLia.WebAPI.Controllers.SU
             // Unlike the details action, this completion runs with IsDelete set.
             transaction.IsDelete = true;       
 
-            var response = siSuService.Complete(suTransactionGUID, connection, Translator, CustomConfiguration);
-
-            return response;
+            return siSuService.Complete(suTransactionGUID, connection, Translator, CustomConfiguration);
         }
 
         /// <summary>
