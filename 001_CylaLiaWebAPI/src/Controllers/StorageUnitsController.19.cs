@@ -24,8 +24,7 @@ namespace CylaLia.WebAPI.Controllers
 			//validation	
 			if (bi.Childs.Count == 0 || bi.Childs[0].Properties.Count == 0)
 			{
-				HttpResponseMessage httpResponse = ResponseTools.GetErrorResponse("Please pick any item");
-				return httpResponse;
+				return ResponseTools.GetErrorResponse("Please pick any item");
 			}
 
 			var transactionWMS = BusinessItemTools.GetTransactionWMS(bi);
