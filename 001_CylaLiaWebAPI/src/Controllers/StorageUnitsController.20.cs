@@ -74,8 +74,7 @@ namespace CylaLia.WebAPI.Controllers {
 			// Only the serial branch sets Quantity. A non-serial item that is not rejected as
 			// catch weight therefore always ends here with the zero-quantity error.
 			if (Quantity == 0) {
-				var errorMsg = ResponseTools.GetErrorResponse("Quanity must be greater than zero");
-				return errorMsg;
+				return ResponseTools.GetErrorResponse("Quanity must be greater than zero");
 			}
 
 			// This check runs before the over-quantity check. A line that overshoots is marked
@@ -85,8 +84,7 @@ namespace CylaLia.WebAPI.Controllers {
 			}
 
 			if (quantity > openQuantity) {
-				var errorMsg = ResponseTools.GetErrorResponse(Translator.Translate("Quantity cannot be greater than") + ": " + maxLeft.ToString());
-				return errorMsg;
+				return ResponseTools.GetErrorResponse(Translator.Translate("Quantity cannot be greater than") + ": " + maxLeft.ToString());
 			}
 			else {
 
@@ -165,14 +163,12 @@ namespace CylaLia.WebAPI.Controllers {
 			// Quantity holds only the amount entered in this request, not the line total. A zero
 			// entry is rejected even if the line already has quantity.
 			if (Quantity == 0) {
-				var errorMsg = ResponseTools.GetErrorResponse("Quanity must be greater than zero");
-				return errorMsg;
+				return ResponseTools.GetErrorResponse("Quanity must be greater than zero");
 			}
 			// The total may reach the open quantity but not exceed it. With 3 of 5 already done,
 			// an entry of 2 is accepted and completes the line, while 3 is rejected.
 			if (quantity > openQuantity) {
-				var errorMsg = ResponseTools.GetErrorResponse(Translator.Translate("Quantity cannot be greater than") + ": " + maxLeft.ToString());
-				return errorMsg;
+				return ResponseTools.GetErrorResponse(Translator.Translate("Quantity cannot be greater than") + ": " + maxLeft.ToString());
 			}
 			else {
 				if (quantity >= openQuantity) itemSettingsDataRow["Completed"] = 1;
