@@ -236,8 +236,7 @@ namespace CylaLia.WebAPI.Controllers
                 editor.Edit();
             }
 
-            var response = ResponseTools.GetWorkflowResponse(actualWorkFlow);
-            return response;
+            return ResponseTools.GetWorkflowResponse(actualWorkFlow);
         }
     }
 }
