@@ -194,8 +194,7 @@ namespace CylaLia.WebAPI.Controllers
             lp["TransactionWMS"] = value["TransactionWMS"];
             var path = System.IO.Path.Combine(FileTools.GetWorkflowFolder(), $"SU/wizard/SUHeader.xml");
             Workflow wf = GetWorkflow(path, lp);
-            var resp = ResponseTools.GetWorkflowResponse(wf);
-            return resp;
+            return ResponseTools.GetWorkflowResponse(wf);
         }
 
         [HttpPut]
