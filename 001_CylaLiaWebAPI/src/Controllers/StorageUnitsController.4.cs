@@ -55,8 +55,7 @@ namespace CylaLia.WebAPI.Controllers
                     options.RemoveAll(k => k.Key == "1");
                 if (bi.Header["EnableArea"])
                     options.Insert(0, new KeyValuePair<string, string>("2", this.Translator.Translate(String.Format("New SU in {0}", bi.Header["EnableAreaCode"]))));
-                var pickerOptions = ResponseTools.GetOptionsResponse(this.Translator.Translate("SU Options"), "selectedOption", options.ToArray());
-                return pickerOptions;
+                return ResponseTools.GetOptionsResponse(this.Translator.Translate("SU Options"), "selectedOption", options.ToArray());
 
             }
             else
@@ -72,8 +71,7 @@ namespace CylaLia.WebAPI.Controllers
                     new KeyValuePair<string, string>("-1", this.Translator.Translate("Cancel"))});
                     if (bi.Header["EnableArea"])
                         options.Insert(0, new KeyValuePair<string, string>("2", this.Translator.Translate(String.Format("New SU in {0}", bi.Header["EnableAreaCode"]))));
-                    var pickerOptions = ResponseTools.GetOptionsResponse(this.Translator.Translate("SU Options"), "selectedOption", options.ToArray());
-                    return pickerOptions;
+                    return ResponseTools.GetOptionsResponse(this.Translator.Translate("SU Options"), "selectedOption", options.ToArray());
                 }
                 // In fast mode without an area, the picker is skipped and "New SU" (0) is chosen
                 // automatically. This has to run before the "3" comparison, because selectedOption
@@ -120,8 +118,7 @@ namespace CylaLia.WebAPI.Controllers
                     }
                     var wrkf = GetWorkflow(LP, innerbi);
 
-                    var wfrespose = ResponseTools.GetWorkflowResponse(wrkf);
-                    return wfrespose;
+                    return ResponseTools.GetWorkflowResponse(wrkf);
                 }
                 var wf = CTQ.Manager.PrepareWorkFlowCreateNewSUINSUWitchSUWizard(connection, bi, GetWorkflow, selectedOption, creatorType);
                 // Custom fields are added only for non-wizard options on purchase stock transfers
