@@ -27,8 +27,7 @@ namespace CylaLia.WebAPI.Controllers
 
             if (bi.Childs.Count == 0 || bi.Childs[0].Properties.Count == 0)
             {
-                var resp = ResponseTools.GetErrorResponse("Please pick any item");
-                return resp;
+                return ResponseTools.GetErrorResponse("Please pick any item");
             }
 
             int SUCount = bi.Header.GetValue<int>("SUCount");
