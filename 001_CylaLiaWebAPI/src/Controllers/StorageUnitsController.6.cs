@@ -50,24 +50,24 @@ namespace CylaLia.WebAPI.Controllers
                     }
                 }
             }
-            string wmsln = bi["WMSLineNum"];
-            string[] wmsLineNumss = wmsln.Trim(';').Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
+            string wmsLineNumText = bi["WMSLineNum"];
+            string[] requestedLineNums = wmsLineNumText.Trim(';').Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
             // When this setting is true, the selection must leave exactly one line, and adding
             // items is then disabled.
             var multipleItemsAllowed = base.CustomConfiguration.ReadBoolValue("GRPOPickOnlyOneItemWhenUseSUCreatorFromBaseDocument");
 
             // Keep only the lines whose WMSLineNum was selected. With no selection, all lines are
             // dropped, which leaves a count of zero for the one-item check below.
-            if (wmsLineNumss.Count() > 0)
-                bi.Childs[0].Properties.RemoveAll(prp => !wmsLineNumss.Contains((string)prp.Properties["WMSLineNum"].ToString()));
+            if (requestedLineNums.Count() > 0)
+                bi.Childs[0].Properties.RemoveAll(prp => !requestedLineNums.Contains((string)prp.Properties["WMSLineNum"].ToString()));
             else if (bi.Childs.Count > 0)
                 bi.Childs[0].Properties.Clear();
 
             // With no WMS transaction and a single selected line, the header ItemCode is taken
             // from that line.
-            if (transactionWMS == TransactionWMS.None && wmsLineNumss.Count() == 1)
+            if (transactionWMS == TransactionWMS.None && requestedLineNums.Count() == 1)
             {
-                var startOrderLine = bi.Childs[0].Properties.FirstOrDefault(prp => wmsLineNumss.Contains((string)prp.Properties["WMSLineNum"].ToString()));
+                var startOrderLine = bi.Childs[0].Properties.FirstOrDefault(prp => requestedLineNums.Contains((string)prp.Properties["WMSLineNum"].ToString()));
                 if (startOrderLine != null)
                     bi["ItemCode"] = startOrderLine["ItemCode"];
             }
