@@ -42,10 +42,10 @@ namespace CylaLia.WebAPI.Controllers
         public HttpResponseMessage ScanItemManageTypeForWizard(ScannerPlaceholder scanner)
         {
             BarcodeDecoder decoder = BarcoderSelector.SelectBarcoder(Decoder, scanner, Connection.Token, Connection.IsHana);
-            var HS = new HelperScanner(decoder, Connection);
+            var helperScanner = new HelperScanner(decoder, Connection);
             // An empty or null result means the barcode held no item code, and the request stops
             // here with an error response instead of an exception.
-            var itemCode = HS.GetItemCode(scanner.ScannerData.RawDataString, "");
+            var itemCode = helperScanner.GetItemCode(scanner.ScannerData.RawDataString, "");
             var bi = scanner.BusinessItem;
             if (!string.IsNullOrEmpty(itemCode))
                 bi["ItemCode"] = itemCode;
