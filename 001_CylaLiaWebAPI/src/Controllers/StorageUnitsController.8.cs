@@ -111,8 +111,8 @@ namespace CylaLia.WebAPI.Controllers
                 // quantities recalculated.
                 if (!line["UoM"].ToString().Equals("STU", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    var hq = new HelperQty(result, line.Properties, connection, line.Properties["ItemCode"], line.Properties["WMSLineNum"], uom: line.Properties["UoM"], useWMSLineNumInSU: true);
-                    hq.SetQuantityProperty();
+                    var helperQty = new HelperQty(result, line.Properties, connection, line.Properties["ItemCode"], line.Properties["WMSLineNum"], uom: line.Properties["UoM"], useWMSLineNumInSU: true);
+                    helperQty.SetQuantityProperty();
                 }
             }
             CylaLia.WebAPI.Tools.DocumentsTools.SetTitleInfo(result);
