@@ -57,12 +57,12 @@ namespace CylaLia.WebAPI.Controllers
             WMSConnection conn = this.Request.GetWMSConnection(true);
             BarcodeDecoder decoder = preferredDecoder == null ? this.Decoder : preferredDecoder;
 
-            Model.UI.Workflows.Workflow wf = new Model.UI.Workflows.Workflow();
+            Model.UI.Workflows.Workflow workflow = new Model.UI.Workflows.Workflow();
             // Ids are lower-cased here, and the comparisons below also ignore case, so any casing
             // of the route id is accepted.
             id = id.ToLower(CultureInfo.InvariantCulture);
 
-            BusinessObject bob = null;
+            BusinessObject businessObject = null;
             string wfPath = "";
             string boPath = "";
             Dictionary<string, object> propertiesToSet = new Dictionary<string, object>();
@@ -101,7 +101,7 @@ namespace CylaLia.WebAPI.Controllers
 
                 // This assumes the first child holds the receipt lines. If no line has this
                 // WMSLineNum, prop is null and the reads below throw.
-                SubBusinessItemContainer prop = ((List<SubBusinessItem>)value.Childs)[0].Properties.FirstOrDefault(prp => prp["WMSLineNum"] == wmsLineNum);
+                SubBusinessItemContainer prop = value.Childs[0].Properties.FirstOrDefault(prp => prp["WMSLineNum"] == wmsLineNum);
 
                 string itemCodeExport = prop["ItemCode"];
                 string whsCodeExport = prop["WhsCode"];
@@ -190,14 +190,14 @@ namespace CylaLia.WebAPI.Controllers
             // The business object must be loaded before defaults are applied, and the workflow is
             // bound to it afterwards, so this order has to stay as it is.
             using (XmlReader reader = XmlReader.Create(boPath))
-                bob = serializerBusinessobject.Deserialize(reader) as BusinessObject;
+                businessObject = serializerBusinessobject.Deserialize(reader) as BusinessObject;
 
             // Only keys that match a header property of the loaded business object, ignoring case,
             // take effect; keys with no matching property are dropped without notice.
             if (propertiesToSet.Count > 0)
                 foreach (var item in propertiesToSet)
                 {
-                    Model.BO.PropertyInfo p = bob.Header.FirstOrDefault(pp => pp.Name.Equals(item.Key, StringComparison.InvariantCultureIgnoreCase));
+                    Model.BO.PropertyInfo p = businessObject.Header.FirstOrDefault(pp => pp.Name.Equals(item.Key, StringComparison.InvariantCultureIgnoreCase));
                     if (p != null)
                         p.DefaultValue = item.Value;
                 }
@@ -205,13 +205,13 @@ namespace CylaLia.WebAPI.Controllers
 
             using (XmlReader reader = XmlReader.Create(wfPath))
             {
-                wf = (Model.UI.Workflows.Workflow)(serializerWorkflow.Deserialize(reader));
+                workflow = (Model.UI.Workflows.Workflow)(serializerWorkflow.Deserialize(reader));
 
-                var bObject = new BusinessItem(bob);
+                var bObject = new BusinessItem(businessObject);
 
                 // A null bins value is skipped, so the workflow then has no BinData child.
-                if (bins != null) ((List<SubBusinessItem>)bObject.Childs).Add(bins);
-                wf.DataBinding.Object = bObject;
+                if (bins != null) bObject.Childs.Add(bins);
+                workflow.DataBinding.Object = bObject;
             }
 
             if (id.Equals("goodsreceiptitem", StringComparison.InvariantCultureIgnoreCase))
@@ -219,7 +219,7 @@ namespace CylaLia.WebAPI.Controllers
 
                 // The maintenance pass runs first. The search pass for serialized items below runs
                 // only after serialization data has been loaded into the same workflow.
-                WorkflowBuilder builder = new WorkflowBuilder(wf, TransactionWMS.MaintenanceTransaction, conn);
+                WorkflowBuilder builder = new WorkflowBuilder(workflow, TransactionWMS.MaintenanceTransaction, conn);
                 builder.Execute();
                 // The check is "<= 0", not "< 0": the route text must appear after the start of
                 // the URI, so any match counts as the Workflow route, and only requests arriving
@@ -227,23 +227,23 @@ namespace CylaLia.WebAPI.Controllers
                 if (this.Request.RequestUri.AbsoluteUri.IndexOf("api/GoodsReceipt/Workflow", StringComparison.InvariantCultureIgnoreCase) <= 0)
                 {
 
-                    ((BusinessItemBase)wf.DataBinding.Object).Header["ShowStorageInfo"] = false;
+                    ((BusinessItemBase)workflow.DataBinding.Object).Header["ShowStorageInfo"] = false;
                     if (!string.IsNullOrEmpty(scanValueRawData))
                     {
                         // Both the request item and the new line item go into the placeholder so
                         // the storage info scan can read the source document and write to the
                         // line.
-                        BusinessItemPlaceholder ph = new BusinessItemPlaceholder();
-                        ph.BusinessItems.Add(value);
-                        ph.BusinessItems.Add(wf.DataBinding.Object);
-                        ScannnerStorageInfo(new ScannerPlaceholder { PlaceHolder = ph, ScannerData = new ScannerData { RawData = scanValueRawData.ToCharArray() } }, decoder, "AddNew");
+                        BusinessItemPlaceholder placeholder = new BusinessItemPlaceholder();
+                        placeholder.BusinessItems.Add(value);
+                        placeholder.BusinessItems.Add(workflow.DataBinding.Object);
+                        ScannnerStorageInfo(new ScannerPlaceholder { PlaceHolder = placeholder, ScannerData = new ScannerData { RawData = scanValueRawData.ToCharArray() } }, decoder, "AddNew");
                     }
 
                 }
 
                 // The item code is read back from the built workflow, because the builder and the
                 // scan above may have changed it.
-                string itemCode = (string)((BusinessItemBase)wf.DataBinding.Object).Header["ItemCode"];
+                string itemCode = (string)((BusinessItemBase)workflow.DataBinding.Object).Header["ItemCode"];
 
                 if (conn.IsSerializationInstalled && ItemsExtensions.IsSerializedItem(conn, itemCode))
                 {
@@ -257,21 +257,21 @@ namespace CylaLia.WebAPI.Controllers
 
 
 
-                    SerializationDocument.Manager.LoadDetailsLineGoodsReceipt(conn, value, wf.DataBinding.Object);
+                    SerializationDocument.Manager.LoadDetailsLineGoodsReceipt(conn, value, workflow.DataBinding.Object);
 
                     // The client token is stored on the bound object so the search pass below can
                     // use the caller's session.
-                    wf.DataBinding.Object["ClientToken"] = (RequestTools.GetToken(this.Request));
+                    workflow.DataBinding.Object["ClientToken"] = (RequestTools.GetToken(this.Request));
 
-                    WorkflowBuilder detailsBuilder = new WorkflowBuilder(wf, TransactionWMS.SearchTransaction, conn);
+                    WorkflowBuilder detailsBuilder = new WorkflowBuilder(workflow, TransactionWMS.SearchTransaction, conn);
                     detailsBuilder.Execute();
                 }
             }
 
 
             // Translation runs last so every step added by the builders above is translated.
-            WorkflowTranslator.TranslateWorkflow(wf, this.Translator);
-            result.Content = new ObjectContent<Model.UI.Workflows.Workflow>(wf, new JsonMediaTypeFormatter());
+            WorkflowTranslator.TranslateWorkflow(workflow, this.Translator);
+            result.Content = new ObjectContent<Model.UI.Workflows.Workflow>(workflow, new JsonMediaTypeFormatter());
 
             return result;
 
@@ -290,7 +290,7 @@ namespace CylaLia.WebAPI.Controllers
             // The manager returns the updated item and the number of the line it added. First()
             // below then throws if that line is missing from the first child.
             value = ControllerTools.GoodsReceipt.Manager.AddNewItem(this.Request, value, itemCode, whsCode, this.Connection, out wmsLineNum);
-            SubBusinessItemContainer prop = ((List<SubBusinessItem>)value.Childs)[0].Properties.First(prp => prp.Properties["WMSLineNum"] == wmsLineNum);
+            SubBusinessItemContainer prop = value.Childs[0].Properties.First(prp => prp.Properties["WMSLineNum"] == wmsLineNum);
             return this.ActionDoWithLine(value, prop, preferredDecoder, scanValueRawData, printerName);
 
         }
