@@ -91,18 +91,18 @@ namespace CylaLia.WebAPI.Controllers
             {
                 // Lines are kept in the first child; it is created empty so the lookup below has a
                 // list to search.
-                if (((List<SubBusinessItem>)placeHolder.Childs).Count == 0)
-                    ((List<SubBusinessItem>)placeHolder.Childs).Add(new SubBusinessItem() { });
-                existingLinePH = ((List<SubBusinessItem>)placeHolder.Childs)[0].Properties.FirstOrDefault(p => p.Properties["WMSLineNum"] == wmsLineNum);
+                if (placeHolder.Childs.Count == 0)
+                    placeHolder.Childs.Add(new SubBusinessItem() { });
+                existingLinePH = placeHolder.Childs[0].Properties.FirstOrDefault(p => p.Properties["WMSLineNum"] == wmsLineNum);
                 if (existingLinePH == null)
                 {
                     placeHolder = ControllerTools.GoodsReceipt.Manager.AddNewItem(Request, placeHolder, docItem.Header["ItemCode"], docItem.Header["WhsCode"], connection, out wmsLineNum);
-                    existingLinePH = ((List<SubBusinessItem>)placeHolder.Childs)[0].Properties.FirstOrDefault(p => p.Properties["WMSLineNum"] == wmsLineNum);
+                    existingLinePH = placeHolder.Childs[0].Properties.FirstOrDefault(p => p.Properties["WMSLineNum"] == wmsLineNum);
                 }
 
             }
             else
-                existingLinePH = ((List<SubBusinessItem>)placeHolder.Childs)[0].Properties.FirstOrDefault(p => p.Properties.GetValue<string>("DistNumber").Equals(itmCode, StringComparison.InvariantCultureIgnoreCase));
+                existingLinePH = placeHolder.Childs[0].Properties.FirstOrDefault(p => p.Properties.GetValue<string>("DistNumber").Equals(itmCode, StringComparison.InvariantCultureIgnoreCase));
 
             // Extra fields, auto-selected UDFs and UDF checks run on the line before the quantity
             // changes, so a failing check leaves the quantities as they were.
