@@ -33,25 +33,25 @@ namespace CylaLia.WebAPI.Controllers
         public HttpResponseMessage GetSerializationSerials(BusinessItem value, int page = 0, int pageSize = 10)
         {
             HttpResponseMessage message = new HttpResponseMessage();
-            var cmp = Connection;
+            var connection = Connection;
             int pages, count;
             List<SimpleBusinessItem> bis = new List<SimpleBusinessItem>();
-            List<SimpleBusinessItem> ldi = new List<SimpleBusinessItem>();
+            List<SimpleBusinessItem> serialItems = new List<SimpleBusinessItem>();
             // Serials come only from the first property of the first child with Id "BinData"; if
             // that child or property is absent, FirstOrDefault yields null and this line throws.
             List<string> serialNumbers = value.Childs.Where(k => k.Id.EqualsIC("BinData")).FirstOrDefault().Properties.FirstOrDefault().SubLines.Select(z => z.GetValue<string>("SerialNumber")).ToList();
-            foreach (var sn1 in serialNumbers)
+            foreach (var serialNumber in serialNumbers)
             {
-                SimpleBusinessItem sbi1 = new SimpleBusinessItem();
-                sbi1.Header.Add(new BusinessProperty { Name = "Field1", Value = sn1 });
-                ldi.Add(sbi1);
+                SimpleBusinessItem serialItem = new SimpleBusinessItem();
+                serialItem.Header.Add(new BusinessProperty { Name = "Field1", Value = serialNumber });
+                serialItems.Add(serialItem);
             }
 
             // Every serial is returned in one response, so pages is fixed at 1 and count is the
             // full list; page and pageSize only feed the pagination header.
             pages = 1;
-            count = ldi.Count;
-            bis.AddRange(ldi);
+            count = serialItems.Count;
+            bis.AddRange(serialItems);
             message.Headers.Add("X-Pagination", ResponseTools.GetPaginationHeaderString(Request, "serializationdetails", page, pageSize, pages, count));
             message.Content = new ObjectContent(bis.ToArray().GetType(), bis.ToArray(), new JsonMediaTypeFormatter());
             return message;
@@ -62,7 +62,7 @@ namespace CylaLia.WebAPI.Controllers
         public HttpResponseMessage RefreshItemData(BusinessItemPlaceholder bItems)
         {
             HttpResponseMessage message = new HttpResponseMessage(HttpStatusCode.OK);
-            var cmp = Connection;
+            var connection = Connection;
 
             BusinessItem wmsLine = bItems.BusinessItems[0];
             BusinessItem result = bItems.BusinessItems[1];
@@ -83,7 +83,7 @@ namespace CylaLia.WebAPI.Controllers
             var binData = attributesLines?.Clone();
             result.Childs.Clear();
             // The pallet line always ends up first in Childs and the attribute list second.
-            result.Childs.Add(GetChildsLine(cmp, pallet));
+            result.Childs.Add(GetChildsLine(connection, pallet));
             if (binData != null)
                 result.Childs.Add(binData);
             message.Content = new ObjectContent<BusinessItem>(result, new System.Net.Http.Formatting.JsonMediaTypeFormatter());
@@ -96,7 +96,7 @@ namespace CylaLia.WebAPI.Controllers
             // No content is returned on success; a failed check is reported only through the
             // thrown exception.
             HttpResponseMessage message = new HttpResponseMessage(HttpStatusCode.NoContent);
-            var cmp = Connection;
+            var connection = Connection;
             // Type selects the rule: "BN" blocks on a filled DistNumber, remaining Quantity or
             // open NoOfCreate; "SN" ignores Quantity; "None" blocks only on remaining Quantity.
             // The comparison is case-sensitive, and any other type passes.
@@ -136,9 +136,9 @@ namespace CylaLia.WebAPI.Controllers
         public HttpResponseMessage ShowBtnGoToNewSubLine(BusinessItem value)
         {
             HttpResponseMessage message = new HttpResponseMessage(HttpStatusCode.OK);
-            var cmp = Connection;
+            var connection = Connection;
 
-            bool updateQty = cmp.IsCatchWeightItem(value.GetValue<string>("ItemCode", ""));
+            bool updateQty = connection.IsCatchWeightItem(value.GetValue<string>("ItemCode", ""));
             // Clearing DistNumber lets ValidateClickNextNewSubLine treat the last batch as not
             // filled.
             value.Header["DistNumber"] = "";
