@@ -29,15 +29,15 @@ namespace CylaLia.WebAPI.Controllers
         /// </summary>
         private SubBusinessItem GetChildsLine(WMSConnection conn, SubBusinessItemContainer line)
         {
-            var bd = new SubBusinessItem
+            var binData = new SubBusinessItem
             {
                 Id = "BinData",
             };
             // The sub-line objects themselves are added, so the properties appended below change
             // the entries in line.SubLines too.
-            bd.Properties.AddRange(line.SubLines);
+            binData.Properties.AddRange(line.SubLines);
 
-            bd.Properties.ForEach(itm =>
+            binData.Properties.ForEach(itm =>
             {
                 // Missing flags are filled in only when absent, so values already on a sub-line
                 // survive repeated calls.
@@ -73,7 +73,7 @@ namespace CylaLia.WebAPI.Controllers
                 }
             });
 
-            return bd;
+            return binData;
         }
 
         /// <summary>
