@@ -176,20 +176,20 @@ namespace CylaLia.WebAPI.Controllers
             var cn = Connection;
             decoder.Parse(scannerData.ScannerData.RawData);
             BusinessItem businessItem = null;
-            BusinessItem businessItem2 = null;
+            BusinessItem lineItem = null;
             // With three business items the sub-line container is the last one; otherwise it is
             // expected at index 1.
             if (scannerData.PlaceHolder.BusinessItems.Count() == 3)
             {
                 businessItem = scannerData.PlaceHolder.BusinessItems[0];
-                businessItem2 = scannerData.PlaceHolder.BusinessItems[2];
+                lineItem = scannerData.PlaceHolder.BusinessItems[2];
             }
             else
             {
                 businessItem = scannerData.PlaceHolder.BusinessItems[0];
-                businessItem2 = scannerData.PlaceHolder.BusinessItems[1];
+                lineItem = scannerData.PlaceHolder.BusinessItems[1];
             }
-            string itemIdentifierType = businessItem2["Type"];
+            string itemIdentifierType = lineItem["Type"];
             string distNumber = "";
             // BN items take the batch from the scan, SN items the serial, and any other type uses
             // the raw scanner value as the distribution number.
@@ -199,13 +199,13 @@ namespace CylaLia.WebAPI.Controllers
                 distNumber = decoder.GetSerial();
             else
                 distNumber = scannerData.ScannerData.ScannerValue;
-            string checkItemCode = businessItem2["ItemCode"];
+            string checkItemCode = lineItem["ItemCode"];
             // A scan that is just the item code carries no distribution number, so matching below
             // looks for sub-lines with an empty DistNumber.
             if (!string.IsNullOrEmpty(checkItemCode) && checkItemCode.EqualsICIC(decoder.RawData))
                 distNumber = string.Empty;
 
-            var editableLines = businessItem2.Childs[0].Properties.Where(bt => bt.Properties.GetValue<string>("DistNumber").Equals(distNumber, StringComparison.InvariantCultureIgnoreCase));
+            var editableLines = lineItem.Childs[0].Properties.Where(bt => bt.Properties.GetValue<string>("DistNumber").Equals(distNumber, StringComparison.InvariantCultureIgnoreCase));
             bool addNew = scannerAdditionalInfo.Equals("AddNew");
 
             // An empty scannerAdditionalInfo means the first pass: any existing sub-line with this
@@ -230,19 +230,19 @@ namespace CylaLia.WebAPI.Controllers
             else if(!addNew)
             {
                 int lineId = int.Parse(scannerAdditionalInfo);
-                return SetEditLineQty(businessItem2, lineId);
+                return SetEditLineQty(lineItem, lineId);
             }
 
             // Runs before HandleScan so the new sub-line exists before scanned values are written
             // into it.
-            this.BeforeAddNewSubLine(businessItem2);
+            this.BeforeAddNewSubLine(lineItem);
 
             // addNew is passed as ignoreError, so an unknown bin location does not abort a
             // sub-line the user explicitly chose to add.
-            HandleScan(cn, decoder, businessItem, businessItem2, addNew);
+            HandleScan(cn, decoder, businessItem, lineItem, addNew);
 
             httpResponseMessage.Content = new
-                ObjectContent(typeof(BusinessItem), businessItem2, new JsonMediaTypeFormatter());
+                ObjectContent(typeof(BusinessItem), lineItem, new JsonMediaTypeFormatter());
             return httpResponseMessage;
 
         }
