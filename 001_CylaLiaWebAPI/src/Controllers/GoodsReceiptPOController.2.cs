@@ -138,23 +138,23 @@ namespace CylaLia.WebAPI.Controllers
 
                 // The business object is loaded only as a holder for the three values set below.
                 // defaultValues is still empty here, so no defaults are applied to it.
-                BusinessObject businessObject1 = GetBusinessObject(xmlBoPath, defaultValues, "additem");
-                BusinessItem businessItem = new BusinessItem(businessObject1);
+                BusinessObject whsBusinessObject = GetBusinessObject(xmlBoPath, defaultValues, "additem");
+                BusinessItem businessItem = new BusinessItem(whsBusinessObject);
 
-                var fistOrDefault = value.UserFields.Where(k => k.Name.EqualsICIC("CTSPWhsCode")).FirstOrDefault();
+                var whsCodeField = value.UserFields.Where(k => k.Name.EqualsICIC("CTSPWhsCode")).FirstOrDefault();
                 // A CTSPWhsCode user field wins over the header warehouse. A missing
                 // CTSPBinAbsEntry falls back to an empty string.
-                var cTspWhsCode = fistOrDefault?.Value ?? value["WhsCode"];
+                var cTspWhsCode = whsCodeField?.Value ?? value["WhsCode"];
 
-                var fistOrDefault1 = value.UserFields.Where(k => k.Name.EqualsICIC("CTSPBinAbsEntry")).FirstOrDefault();
-                var binabs = fistOrDefault1?.Value ?? String.Empty;
+                var binAbsEntryField = value.UserFields.Where(k => k.Name.EqualsICIC("CTSPBinAbsEntry")).FirstOrDefault();
+                var binabs = binAbsEntryField?.Value ?? String.Empty;
                 businessItem["TransactionWMS"] = value["TransactionWMS"];
                 businessItem["WhsCode"] = cTspWhsCode;
                 businessItem["BinAbsEntry"] = binabs;
 
-                Workflow workflow1 = GetWorkflow(xmlPath, businessItem);
-                WorkflowTranslator.TranslateWorkflow(workflow1, Translator);
-                response.Content = new ObjectContent<Workflow>(workflow1, new JsonMediaTypeFormatter());
+                Workflow whsWorkflow = GetWorkflow(xmlPath, businessItem);
+                WorkflowTranslator.TranslateWorkflow(whsWorkflow, Translator);
+                response.Content = new ObjectContent<Workflow>(whsWorkflow, new JsonMediaTypeFormatter());
                 return response;
             }
             else if (id.Equals("changelinewhs", StringComparison.InvariantCultureIgnoreCase))
@@ -165,8 +165,8 @@ namespace CylaLia.WebAPI.Controllers
                 xmlPath = Path.Combine(FileTools.GetWorkflowFolder(WorkflowStep.Current, WorkflowStep.Current), @"GoodsReceiptPO\ChangeLineWhs.xml");
 
 
-                BusinessObject businessObject1 = GetBusinessObject(xmlBoPath, defaultValues, "additem");
-                BusinessItem businessItem = new BusinessItem(businessObject1);
+                BusinessObject whsBusinessObject = GetBusinessObject(xmlBoPath, defaultValues, "additem");
+                BusinessItem businessItem = new BusinessItem(whsBusinessObject);
 
                 businessItem["TransactionWMS"] = value["TransactionWMS"];
                 businessItem["WhsCode"] = value["WhsCode"];
@@ -174,9 +174,9 @@ namespace CylaLia.WebAPI.Controllers
                 businessItem["BaseDocLineNum"] = value["BaseDocLineNum"];
                 businessItem["WMSLineNum"] = value["WMSLineNum"];
 
-                Workflow workflow1 = GetWorkflow(xmlPath, businessItem);
-                WorkflowTranslator.TranslateWorkflow(workflow1, Translator);
-                response.Content = new ObjectContent<Workflow>(workflow1, new JsonMediaTypeFormatter());
+                Workflow whsWorkflow = GetWorkflow(xmlPath, businessItem);
+                WorkflowTranslator.TranslateWorkflow(whsWorkflow, Translator);
+                response.Content = new ObjectContent<Workflow>(whsWorkflow, new JsonMediaTypeFormatter());
                 return response;
             }
             else if (id.Equals("GoodsReceiptPOItem", StringComparison.InvariantCultureIgnoreCase))
@@ -264,8 +264,8 @@ namespace CylaLia.WebAPI.Controllers
                 // code when above 0, and otherwise empty.
                 string binCode = value.Header.Exists(prp => prp.Name.Equals("DefaultBinCode")) && con.BinCodeBelongWhs(value.Header.GetValue<String>("DefaultBinCode"), whsCode) ? value["DefaultBinCode"] :
                     value.Header.Exists(prp => prp.Name.Equals("BinCode")) && con.BinCodeBelongWhs(value.Header.GetValue<String>("BinCode"), whsCode) ? value["BinCode"] :
-                    value.Header.Exists(prp => prp.Name.Equals("BinAbs")) && (int)value.Header.GetValue<int>("BinAbs") > 0
-                        ? con.BinCode((int)value.Header.GetValue<int>("BinAbs"))
+                    value.Header.Exists(prp => prp.Name.Equals("BinAbs")) && value.Header.GetValue<int>("BinAbs") > 0
+                        ? con.BinCode(value.Header.GetValue<int>("BinAbs"))
                         : "";
 
                 // An open area root storage unit overrides both warehouse and bin. Failing that,
