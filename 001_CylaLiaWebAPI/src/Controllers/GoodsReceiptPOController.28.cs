@@ -21,7 +21,7 @@ namespace CylaLia.WebAPI.Controllers
             public GoodsReceiptPOController controller;
             public int counter;
             public BusinessItem value;
-            public SubBusinessItem c;
+            public SubBusinessItem receiptLine;
             public TransactionWMS transactionWMS;
             public BinEnabledCached binEnabledCached;
 
@@ -206,7 +206,7 @@ namespace CylaLia.WebAPI.Controllers
                 // The container is attached to the sub-item before extra fields, first location
                 // and quantity settings are applied, and those steps all write into this same
                 // container.
-                c.Properties.Add(subBusinessItemContainer);
+                receiptLine.Properties.Add(subBusinessItemContainer);
                 ExtraFieldConfigReader.LoadExtraFieldsValueToLine(TransactionWMS.GRPO, value, subBusinessItemContainer, controller.conn);
                 BusinessItemTools.AddFirstLocationProperty(transactionWMS,
                     subBusinessItemContainer, controller.Connection, itemCode, whsCode, binEnabledCached.BinEnabled(controller.Connection, whsCode));

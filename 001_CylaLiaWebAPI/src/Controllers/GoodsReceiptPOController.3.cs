@@ -236,51 +236,51 @@ WHERE
                 if (String.IsNullOrEmpty(vendorRefNo))
                     vendorRefNo = line.Header["NumAtCard"];
 
-                SubBusinessItem sbs = new SubBusinessItem();
-                sbs.Id = line["LineNum"].ToString();
+                SubBusinessItem receiptLine = new SubBusinessItem();
+                receiptLine.Id = line["LineNum"].ToString();
                 // The line is built from the order row (UoM, Quantity, OpenQuantity, base
                 // document line, DisplayQty, ...); OpenQty below is read from the row itself.
-                lineBuilder.c = sbs;
+                lineBuilder.receiptLine = receiptLine;
                 lineBuilder.AddLine(line);
 
                 // WMSLineNum is assigned before the open-quantity check, so numbering counts every
                 // returned row and can have gaps where lines are skipped. ChangeLineWhs looks
                 // lines up by this number.
-                sbs["WMSLineNum"] = ++wmsLineNum;
-                sbs["WMSOpenQty"] = line["OpenQty"];
+                receiptLine["WMSLineNum"] = ++wmsLineNum;
+                receiptLine["WMSOpenQty"] = line["OpenQty"];
                 // Returning here skips only this line inside ForEach; lines with zero or negative
                 // open quantity are left out of the Items list.
-                if (sbs["WMSOpenQty"] <= 0)
+                if (receiptLine["WMSOpenQty"] <= 0)
                     return;
 
-                sbs["SAPExpiredQty"] = line["OpenQty"];
+                receiptLine["SAPExpiredQty"] = line["OpenQty"];
 
                 // For Delivery transactions, the committed/reserved maximum is calculated only
                 // when the stock transfer skip setting is off; otherwise SAPMaxQty is not set.
                 // When the calculation returns null, the open quantity is used as the maximum.
                 if (transactionWMS != TransactionWMS.Delivery || (transactionWMS == TransactionWMS.Delivery && !stockTransferSkipSAPAllocationQuantity))
                 {
-                    var result = CommitedQuantitiesAndReservedTools.SetMaximumAndOpenQty(sbs, conn, transactionWMS);
+                    var result = CommitedQuantitiesAndReservedTools.SetMaximumAndOpenQty(receiptLine, conn, transactionWMS);
 
                     if (result != null)
-                        sbs["SAPMaxQty"] = result;
+                        receiptLine["SAPMaxQty"] = result;
                     else
-                        sbs["SAPMaxQty"] = line["OpenQty"];
+                        receiptLine["SAPMaxQty"] = line["OpenQty"];
                 }
 
                 if (managerExtraFieldSQLInMainListItemOnTransaction)
                 {
-                    conn.SetManagerExtraFields(sbs, sbs, (string)sbs["ItemCode"], transactionWMS);
+                    conn.SetManagerExtraFields(receiptLine, receiptLine, (string)receiptLine["ItemCode"], transactionWMS);
                 }
 
                 if (hideSUOptions)
-                    sbs["IsManaged"] = "N";
-                sbs["ItemDescription"] = $"{sbs["ItemCode"]} {sbs["ItemName"]}";
+                    receiptLine["IsManaged"] = "N";
+                receiptLine["ItemDescription"] = $"{receiptLine["ItemCode"]} {receiptLine["ItemName"]}";
 
-                c.Properties.Add(sbs);
+                c.Properties.Add(receiptLine);
             });
 
-            ((List<SubBusinessItem>)value.Childs).Add(c);
+            value.Childs.Add(c);
 
             // The cleaned, comma-separated order list is stored as the base document reference.
             // cardCode and vendorRefNo are those of the first line (empty when no line is loaded).
