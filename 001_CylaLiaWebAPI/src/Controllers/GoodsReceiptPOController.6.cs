@@ -79,9 +79,9 @@ namespace CylaLia.WebAPI.Controllers
             if (newQty == 0 && !ignoreQuestion)
             {
                 string message = businessItem.GetValue<string>("Type", null).EqualsICIC("None") ? Translator.Translate(string.Format("Are you sure to delete '{0}' from the list ?", businessItem["DistNumber"])) : Translator.Translate(string.Format("Are you sure to delete batch '{0}' from the list ?", businessItem["DistNumber"]));
-                var message2 = Translator.Translate("No");
-                var message3 = Translator.Translate("yes");
-                return ResponseTools.GetConfirmationResponse(message, message3, message2);
+                var no = Translator.Translate("No");
+                var yes = Translator.Translate("yes");
+                return ResponseTools.GetConfirmationResponse(message, yes, no);
             }
             else
             {
