@@ -44,9 +44,9 @@ namespace CylaLia.WebAPI.Controllers
 			if (!ignoreQuestion)
 			{
 				string Question = this.Translator.Translate(string.Format("Are you sure to delete Serial '{0}' from the list ?",item["DistNumber"]));
-				string btn1 = Translator.Translate("No");
-				string btn2 = Translator.Translate("Yes");
-				return Tools.ResponseTools.GetConfirmationResponse(Question, btn2, btn1, "");
+				string no = Translator.Translate("No");
+				string yes = Translator.Translate("Yes");
+				return Tools.ResponseTools.GetConfirmationResponse(Question, yes, no, "");
 			}
 			else
 			{
