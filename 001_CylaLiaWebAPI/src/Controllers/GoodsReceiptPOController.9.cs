@@ -94,8 +94,8 @@ namespace CylaLia.WebAPI.Controllers
                 {
                     return ResponseTools.GetErrorResponse(string.Format(Translator.Translate("Partial Inventory Unit invalid. Please enter a whole-number in the {0} field"), lineBusinessItem[type ? "UoM" : "UoMCatchWeight"]));
                 }
-                string nameQty2 = type ? "QuantityCatchWeight" : "Quantity";
-                if (((BusinessItemBase)lineBusinessItem).Header[nameQty2] == 0)
+                string nameNonZeroQty = type ? "QuantityCatchWeight" : "Quantity";
+                if (((BusinessItemBase)lineBusinessItem).Header[nameNonZeroQty] == 0)
                 {
                     return ResponseTools.GetErrorResponse(Translator.Translate("Quantity must be diffrent than zero"));
                 }
@@ -390,8 +390,8 @@ namespace CylaLia.WebAPI.Controllers
             hp.SetQuantityInSU();
             // The SU line's extra fields are saved here. After they are copied onto the document
             // line, the saved values are put back on the SU line.
-            var ef1 = itm.Properties.Exists(k => k.Name.EqualsICIC("ExtraFieldOne")) ? itm.Properties["ExtraFieldOne"] : string.Empty;
-            var ef2 = itm.Properties.Exists(k => k.Name.EqualsICIC("ExtraFieldTwo")) ? itm.Properties["ExtraFieldTwo"] : string.Empty;
+            var suExtraFieldOne = itm.Properties.Exists(k => k.Name.EqualsICIC("ExtraFieldOne")) ? itm.Properties["ExtraFieldOne"] : string.Empty;
+            var suExtraFieldTwo = itm.Properties.Exists(k => k.Name.EqualsICIC("ExtraFieldTwo")) ? itm.Properties["ExtraFieldTwo"] : string.Empty;
             if (!isComleted && documentLine.Properties["Completed"] == "1")
             {
                 DocumentsTools.MoveItemToBottom(documentBusinessItem, documentLine);
@@ -400,8 +400,8 @@ namespace CylaLia.WebAPI.Controllers
             {
                 documentLine.Properties["ExtraFieldOne"] = itm.Properties["ExtraFieldOne"];
                 documentLine.Properties["ExtraFieldTwo"] = itm.Properties["ExtraFieldTwo"];
-                itm.Properties["ExtraFieldOne"] = ef1;
-                itm.Properties["ExtraFieldTwo"] = ef2;
+                itm.Properties["ExtraFieldOne"] = suExtraFieldOne;
+                itm.Properties["ExtraFieldTwo"] = suExtraFieldTwo;
                 var sel = lineBusinessItem.GetValue("SUCode", string.Empty);
 
                 if (string.IsNullOrEmpty(sel) && ((BusinessItemBase)documentBusinessItem).Header.Exists(k => k.Name.EqualsICIC("EnableAreaCode")))
