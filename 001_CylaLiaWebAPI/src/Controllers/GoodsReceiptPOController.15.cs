@@ -107,7 +107,7 @@ namespace CylaLia.WebAPI.Controllers
                 DocumentsTools.SetDocumentProject(conn, Document, value, "GRPODefaultProject");
                 // Lines are grouped by their base document, so each purchase order or invoice is
                 // added once however many lines reference it.
-                var groupedItems = value.Childs[0].Properties.GroupBy(pr1 => pr1.GetValue<int>("BaseDocEntry"));
+                var groupedItems = value.Childs[0].Properties.GroupBy(docLine => docLine.GetValue<int>("BaseDocEntry"));
                 foreach (var item in groupedItems)
                 {
                     // Keys -1 and 0 mark lines with no base document. These lines are skipped here
@@ -186,8 +186,8 @@ namespace CylaLia.WebAPI.Controllers
                     // inventory register below needs the new document entry.
                     if (RetVal == 0 && value.LicensePlates.Count > 0)
                     {
-                        var du = new SUManager(conn);
-                        var ir = new IRManager(conn);
+                        var suManager = new SUManager(conn);
+                        var irManager = new IRManager(conn);
 
                         var items = new List<SimpleBusinessItem>();
                         List<int> used = new List<int>();
@@ -207,15 +207,15 @@ namespace CylaLia.WebAPI.Controllers
                             var hasFromWizzard = licensePlates.Header.Exists(k => k.Name.EqualsICIC("FromWizzard")) && licensePlates.Header.GetValue<bool>("FromWizzard");
 
                             if (!useDrafts && !hasFromWizzard)
-                                SynchronizeInDB(value, du, licensePlates, ref businessItem, ref iteratedLicensePlates, ref licensePlateBusinessObject);
+                                SynchronizeInDB(value, suManager, licensePlates, ref businessItem, ref iteratedLicensePlates, ref licensePlateBusinessObject);
 
 
-                            items.AddRange(du.SaveSU(licensePlateBusinessObject));
+                            items.AddRange(suManager.SaveSU(licensePlateBusinessObject));
                         }
 
                         // The register is always written against the receipt object type,
                         // including when the source was a draft.
-                        ir.SaveInventoryRegister(items, int.Parse(goodsReceiptDocEntry), (int)BoObjectTypes.oPurchaseDeliveryNotes, false);
+                        irManager.SaveInventoryRegister(items, int.Parse(goodsReceiptDocEntry), (int)BoObjectTypes.oPurchaseDeliveryNotes, false);
                     }
 
                     // The last error code is read again here, instead of reusing RetVal, so that
