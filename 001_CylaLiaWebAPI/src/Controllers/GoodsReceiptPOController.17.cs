@@ -155,13 +155,13 @@ namespace CylaLia.WebAPI.Controllers
             }
             else
             {
-                var whsCode1 = bC.GetValue<string>("WhsCode");
+                var headerWhsCode = bC.GetValue<string>("WhsCode");
 
                 // The CTSPWhsCode user field is the fallback when the document header has no
                 // warehouse.
-                if (string.IsNullOrEmpty(whsCode1) && bC.UserFields.Exists(k => k.Name.EqualsICIC("CTSPWhsCode")))
+                if (string.IsNullOrEmpty(headerWhsCode) && bC.UserFields.Exists(k => k.Name.EqualsICIC("CTSPWhsCode")))
                 {
-                    whsCode1 = (string)bC.UserFields["CTSPWhsCode"];
+                    headerWhsCode = (string)bC.UserFields["CTSPWhsCode"];
                 }
                 var bPUseAreaProperty = bC.Header.Exists(k => k.Name.EqualsICIC("UseArea"));
                 var bPUseArea = bPUseAreaProperty && bC.Header["UseArea"];
@@ -178,7 +178,7 @@ namespace CylaLia.WebAPI.Controllers
                         var bc = DocumentsTools.FindLicencePlateRoot(bC, enableAreaCode);
                         if (bc != null)
                         {
-                            whsCode1 = (string)((BusinessItem.BusinessItem)bc)["WhsCode"];
+                            headerWhsCode = (string)((BusinessItem.BusinessItem)bc)["WhsCode"];
                         }
                     }
                 }
@@ -195,7 +195,7 @@ namespace CylaLia.WebAPI.Controllers
                         // or int.Parse throws.
                         if (string.IsNullOrEmpty(scannerAdditionalInfo))
                         {
-                            var matchingLines = bC.Childs[0].Properties.Where(p => p.Properties.GetValue<string>("ItemCode").Equals(itemCode, StringComparison.InvariantCultureIgnoreCase) && p.Properties.GetValue<string>("WhsCode").Equals(whsCode1, StringComparison.InvariantCultureIgnoreCase));
+                            var matchingLines = bC.Childs[0].Properties.Where(p => p.Properties.GetValue<string>("ItemCode").Equals(itemCode, StringComparison.InvariantCultureIgnoreCase) && p.Properties.GetValue<string>("WhsCode").Equals(headerWhsCode, StringComparison.InvariantCultureIgnoreCase));
                             if (!string.IsNullOrEmpty(uomGroup) && matchingLines.Any())
                             {
                                 var matchingLinesUoM = matchingLines.Where(k => k.GetValue<string>("UoM").EqualsICIC(uomGroup));
@@ -259,7 +259,7 @@ namespace CylaLia.WebAPI.Controllers
                         }
                         // Default pick is the first line matching item, warehouse and, when known,
                         // unit; an explicit WMSLineNum chosen above overrides it.
-                        matchingLine = bC.Childs[0].Properties.FirstOrDefault(pr => pr.Properties.GetValue<string>("ItemCode").Equals(itemCode, StringComparison.InvariantCultureIgnoreCase) && pr.Properties.GetValue<string>("WhsCode").Equals(whsCode1, StringComparison.InvariantCultureIgnoreCase)&&(String.IsNullOrEmpty(uomGroup) || pr.Properties.GetValue<string>("UoM").Equals(uomGroup, StringComparison.InvariantCultureIgnoreCase)));
+                        matchingLine = bC.Childs[0].Properties.FirstOrDefault(pr => pr.Properties.GetValue<string>("ItemCode").Equals(itemCode, StringComparison.InvariantCultureIgnoreCase) && pr.Properties.GetValue<string>("WhsCode").Equals(headerWhsCode, StringComparison.InvariantCultureIgnoreCase)&&(String.IsNullOrEmpty(uomGroup) || pr.Properties.GetValue<string>("UoM").Equals(uomGroup, StringComparison.InvariantCultureIgnoreCase)));
                         if (wmslinenum > -1)
                             matchingLine = bC.Childs[0].Properties.FirstOrDefault(p => p.Properties["WMSLineNum"] == wmslinenum);
 
@@ -316,7 +316,7 @@ namespace CylaLia.WebAPI.Controllers
                             return result.MessageReturn;
                         }
                     }
-                    string whscode = !string.IsNullOrEmpty(whsCode1) ? whsCode1 : bC["WhsCode"];
+                    string whscode = !string.IsNullOrEmpty(headerWhsCode) ? headerWhsCode : bC["WhsCode"];
                     // Without a warehouse, or when adding items from another warehouse is allowed,
                     // the add-item workflow lets the user choose; otherwise the item is added
                     // directly to the resolved warehouse.
