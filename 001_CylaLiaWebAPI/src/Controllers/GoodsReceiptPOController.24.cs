@@ -61,34 +61,34 @@ namespace CylaLia.WebAPI.Controllers
 		{
 			HttpResponseMessage wrappedContent = new HttpResponseMessage();
 			// Expects at least two items. The second is read but never used in this method.
-			BusinessItem itq = value.BusinessItems[0];
+			BusinessItem item = value.BusinessItems[0];
 			BusinessItem iswms = value.BusinessItems[1];
-			string aux = Path.Combine(FileTools.GetBusinessObjectsFolder(), "BOStockCounting.xml");
+			string boPath = Path.Combine(FileTools.GetBusinessObjectsFolder(), "BOStockCounting.xml");
 			string wfpath = Path.Combine(FileTools.GetWorkflowFolder(), "GoodsReceipt/SelectWhs.xml");
 			Dictionary<string, object> toUpdate = new Dictionary<string, object>();
-			BusinessObject bo = GetBusinessObject(aux, toUpdate, "additem");
+			BusinessObject bo = GetBusinessObject(boPath, toUpdate, "additem");
 			BusinessItem businessItems = new BusinessItem(bo);
-			string fromWhsCode = itq["WhsCode"];
-			string text = itq["ItemCode"];
+			string fromWhsCode = item["WhsCode"];
+			string itemCode = item["ItemCode"];
 			// -1 marks the item as not tied to an existing document.
 			businessItems["DocEntry"] = -1;
-			businessItems["ItemCode"] = text;
+			businessItems["ItemCode"] = itemCode;
 			businessItems["DistNumber"] = "";
-			businessItems["TransactionWMS"] = itq["TransactionWMS"];
+			businessItems["TransactionWMS"] = item["TransactionWMS"];
 			// Only batch-managed items ("B") carry the scanned DistNumber. For other items, or
 			// when none was sent, it stays empty.
-			if (ItemsExtensions.GetManageType(base.Connection, text).Equals("B", StringComparison.InvariantCultureIgnoreCase) && ((BusinessItemBase)itq).Header.Exists((BusinessProperty prp) => prp.Name.Equals("DistNumber")))
+			if (ItemsExtensions.GetManageType(base.Connection, itemCode).Equals("B", StringComparison.InvariantCultureIgnoreCase) && ((BusinessItemBase)item).Header.Exists((BusinessProperty prp) => prp.Name.Equals("DistNumber")))
 			{
-				businessItems["DistNumber"] = itq["DistNumber"];
+				businessItems["DistNumber"] = item["DistNumber"];
 			}
 			businessItems["ShowWarehouses"] = true;
-			if (((BusinessItemBase)itq).Header.Exists((BusinessProperty prp) => prp.Name.Equals("UoM")))
+			if (((BusinessItemBase)item).Header.Exists((BusinessProperty prp) => prp.Name.Equals("UoM")))
 			{
-				businessItems["UoM"] = itq["UoM"];
+				businessItems["UoM"] = item["UoM"];
             }
-            if (((BusinessItemBase)itq).Header.Exists((BusinessProperty prp) => prp.Name.Equals("BarCode")))
+            if (((BusinessItemBase)item).Header.Exists((BusinessProperty prp) => prp.Name.Equals("BarCode")))
             {
-                businessItems["BarCode"] = itq["BarCode"];
+                businessItems["BarCode"] = item["BarCode"];
             }
             // With no source warehouse, no WhsCode is set and bin selection is never offered.
             if (!string.IsNullOrEmpty(fromWhsCode))
