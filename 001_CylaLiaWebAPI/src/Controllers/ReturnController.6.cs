@@ -228,7 +228,7 @@ namespace CylaLia.WebAPI.Controllers
 
                         subPickBin = new SubBusinessItemContainer();
                         subPickBin["Quantity"] = (double)fQty;
-                        subPickBin["QuantityCatchWeight"] = (double)BinItem.GetValue<double>("QuantityCatchWeight", 0);
+                        subPickBin["QuantityCatchWeight"] = BinItem.GetValue<double>("QuantityCatchWeight", 0);
                         subPickBin["OpenQuantity"] = 0;
                         subPickBin["DisplayQty"] = subPickBin["Quantity"].ToString(FormattingSapSettings.Manager.QtyNumberFormatInfo);
                         subPickBin["DistNumber"] = distNumber;
