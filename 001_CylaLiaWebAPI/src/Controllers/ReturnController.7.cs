@@ -25,40 +25,40 @@ namespace CylaLia.WebAPI.Controllers
             HttpResponseMessage httpResponseMessage = new HttpResponseMessage(HttpStatusCode.OK);
             WMSConnection connection = Connection;
             BusinessItem businessItem = bItems.BusinessItems[0];
-            BusinessItem businessItem2 = bItems.BusinessItems[1];
-            int wmsLineNum = businessItem2["WMSLineNum"];
+            BusinessItem lineItem = bItems.BusinessItems[1];
+            int wmsLineNum = lineItem["WMSLineNum"];
             // Takes the first child of the header and matches it by WMSLineNum. If none matches,
             // the container is null and the reads of Quantity, DisplayQty and SubLines below
             // throw.
             SubBusinessItemContainer subBusinessItemContainer = businessItem.Childs[0].Properties.FirstOrDefault((SubBusinessItemContainer l) => l["WMSLineNum"] == wmsLineNum);
-            string itemCode = businessItem2["ItemCode"];
+            string itemCode = lineItem["ItemCode"];
             if (ItemsExtensions.IsCatchWeightItem(connection, itemCode))
             {
                 // Catch-weight lines move the scanned Quantity out of stock and open quantity into
                 // PreviousQuantity. For example, stock 10, open 4 and quantity 6 give stock 4,
                 // open -2 clamped to 0, previous plus 6.
-                businessItem2["StockQuantity"] -= businessItem2["Quantity"];
-                businessItem2["PreviousQuantity"] += businessItem2["Quantity"];
-                businessItem2["OpenQuantity"] -= businessItem2["Quantity"];
-                if ((decimal)businessItem2["OpenQuantity"] < 0m)
+                lineItem["StockQuantity"] -= lineItem["Quantity"];
+                lineItem["PreviousQuantity"] += lineItem["Quantity"];
+                lineItem["OpenQuantity"] -= lineItem["Quantity"];
+                if ((decimal)lineItem["OpenQuantity"] < 0m)
                 {
-                    businessItem2["OpenQuantity"] = 0.0;
+                    lineItem["OpenQuantity"] = 0.0;
                 }
-                businessItem2["Quantity"] = 0;
-                businessItem2["DisplayQty"] = subBusinessItemContainer["DisplayQty"];
-                businessItem2["QuantityCatchWeight"] = 1.0;
+                lineItem["Quantity"] = 0;
+                lineItem["DisplayQty"] = subBusinessItemContainer["DisplayQty"];
+                lineItem["QuantityCatchWeight"] = 1.0;
             }
             else
             {
                 // Non-catch-weight lines are reset to the source line's quantity, with the batch
                 // number and previous quantity cleared and the bin set to the default return bin.
-                businessItem2["DistNumber"] = "";
-                businessItem2["EditQty"] = false;
-                businessItem2["PreviousQuantity"] = 0.0;
-                businessItem2["Quantity"] = subBusinessItemContainer["Quantity"];
-                businessItem2["QuantityCatchWeight"] = 1.0;
-                businessItem2["DisplayQty"] = subBusinessItemContainer["DisplayQty"];
-                businessItem2["BinAbsEntry"] = Return.Manager.GetDefaultBinAbsToReturn(connection, businessItem2["WhsCode"], businessItem2["ItemCode"]);
+                lineItem["DistNumber"] = "";
+                lineItem["EditQty"] = false;
+                lineItem["PreviousQuantity"] = 0.0;
+                lineItem["Quantity"] = subBusinessItemContainer["Quantity"];
+                lineItem["QuantityCatchWeight"] = 1.0;
+                lineItem["DisplayQty"] = subBusinessItemContainer["DisplayQty"];
+                lineItem["BinAbsEntry"] = Return.Manager.GetDefaultBinAbsToReturn(connection, lineItem["WhsCode"], lineItem["ItemCode"]);
             }
             SubBusinessItem subBusinessItem = new SubBusinessItem
             {
@@ -78,21 +78,21 @@ namespace CylaLia.WebAPI.Controllers
                     });
                 }
             });
-            businessItem2.Childs.Clear();
-            businessItem2.Childs.Add(subBusinessItem);
+            lineItem.Childs.Clear();
+            lineItem.Childs.Add(subBusinessItem);
             // Lines whose DisplayQty is "STU" are left out of both counts. DisplayPackQty reads
             // done/total, where done means OpenQuantity is not above Quantity, for example "2/3".
             IEnumerable<SubBusinessItemContainer> queryable = from prp in subBusinessItem.Properties
                                 where prp.Properties["DisplayQty"] != "STU"
                                 select prp;
-            double num = queryable.Count();
-            double num2 = (from prp in subBusinessItem.Properties
+            double lineCount = queryable.Count();
+            double doneCount = (from prp in subBusinessItem.Properties
                            where prp.Properties["OpenQuantity"] <= prp.Properties["Quantity"] && prp.Properties["DisplayQty"] != "STU"
                            select prp).Count();
-            businessItem2["DisplayPackQty"] = string.Format("{0}/{1}", num2, num);
+            lineItem["DisplayPackQty"] = string.Format("{0}/{1}", doneCount, lineCount);
             // The response body is only the refreshed line; the header item is read for its bin
             // sub-lines but never returned.
-            httpResponseMessage.Content = new ObjectContent<BusinessItem>(businessItem2, new JsonMediaTypeFormatter());
+            httpResponseMessage.Content = new ObjectContent<BusinessItem>(lineItem, new JsonMediaTypeFormatter());
             return httpResponseMessage;
         }
     }
