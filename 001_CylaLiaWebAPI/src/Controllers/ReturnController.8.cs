@@ -30,7 +30,7 @@ namespace CylaLia.WebAPI.Controllers
             var warehouseconnection = this.Request.GetWMSConnection(true);
             // Only the first child holds the sub-lines. When no sub-line has this LineId,
             // subcontainer is null and the indexers below throw.
-            SubBusinessItemContainer subcontainer = ((List<SubBusinessItem>)item.Childs)[0].Properties.FirstOrDefault(prp => prp.Properties["LineId"] == subLineNum);
+            SubBusinessItemContainer subcontainer = item.Childs[0].Properties.FirstOrDefault(prp => prp.Properties["LineId"] == subLineNum);
 
             // A line copied from a base document is refused once its open quantity equals its
             // quantity.
@@ -45,7 +45,7 @@ namespace CylaLia.WebAPI.Controllers
             double openQty = subcontainer["OpenQuantity"];
             // Adds up every sub-line on the same batch, ignoring case, including the line being
             // edited. A sub-line with a null DistNumber would throw here.
-            double sumQty = ((List<SubBusinessItem>)item.Childs)[0].Properties.Where(prp => prp.Properties.GetValue<string>("DistNumber").Equals(distNumber, StringComparison.InvariantCultureIgnoreCase)).Sum(pr => (double)pr.Properties["Quantity"]);
+            double sumQty = item.Childs[0].Properties.Where(prp => prp.Properties.GetValue<string>("DistNumber").Equals(distNumber, StringComparison.InvariantCultureIgnoreCase)).Sum(pr => (double)pr.Properties["Quantity"]);
 
             // Bin selection is offered only for bin-managed items whose line has no location yet.
             if (item["BinEnabled"] && string.IsNullOrEmpty(subcontainer["Location"])) item["ShowBinSelection"] = true; else item["ShowBinSelection"] = false;
