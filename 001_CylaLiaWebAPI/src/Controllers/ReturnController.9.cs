@@ -140,7 +140,7 @@ namespace CylaLia.WebAPI.Controllers
                         HelperUDF.Manager.CheckRequiredUDF(company, UDFConfigReader.ConfigTransactionType.Return, wmsLine);
 
                         linePropertiesItem["Quantity"] = quantity;
-                        linePropertiesItem["QuantityCatchWeight"] = (double)item.GetValue<double>("QuantityCatchWeight");
+                        linePropertiesItem["QuantityCatchWeight"] = item.GetValue<double>("QuantityCatchWeight");
                         if (allocationType.Equals("BN", StringComparison.InvariantCultureIgnoreCase))
                         {
                             if (SerializationTool.VerifySerializationData(linePropertiesItem, item))
