@@ -105,8 +105,8 @@ namespace CylaLia.WebAPI.Controllers
                 documentLine = newDocument.Lines;
                 // Lines are grouped by base document so each delivery or request is added once,
                 // whatever the number of its scanned lines.
-                var childs = from pr1 in value.Childs[0].Properties
-                             group pr1 by pr1.GetValue<int>("BaseDocEntry") into g
+                var childs = from docLine in value.Childs[0].Properties
+                             group docLine by docLine.GetValue<int>("BaseDocEntry") into g
                              select g;
                 foreach (var item in childs)
                 {
