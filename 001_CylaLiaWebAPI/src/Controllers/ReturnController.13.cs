@@ -81,8 +81,8 @@ namespace CylaLia.WebAPI.Controllers
             // Existing lines are matched on batch, ignoring case, and also on bin when a bin is
             // known. An empty distNumber matches only lines whose DistNumber is empty.
             IEnumerable<SubBusinessItemContainer> batches = (binEnabled && binAbsEntry != 0)
-                ? ((List<SubBusinessItem>) lineBI.Childs)[0].Properties.Where(buq => buq.Properties.GetValue<string>("DistNumber").Equals(distNumber, System.StringComparison.InvariantCultureIgnoreCase) && (binEnabled && buq.Properties.GetValue<int>("BinAbsEntry") == binAbsEntry))
-                : ((List<SubBusinessItem>) lineBI.Childs)[0].Properties.Where(buq => buq.Properties.GetValue<string>("DistNumber").Equals(distNumber, System.StringComparison.InvariantCultureIgnoreCase));
+                ? lineBI.Childs[0].Properties.Where(buq => buq.Properties.GetValue<string>("DistNumber").Equals(distNumber, System.StringComparison.InvariantCultureIgnoreCase) && (binEnabled && buq.Properties.GetValue<int>("BinAbsEntry") == binAbsEntry))
+                : lineBI.Childs[0].Properties.Where(buq => buq.Properties.GetValue<string>("DistNumber").Equals(distNumber, System.StringComparison.InvariantCultureIgnoreCase));
             if (string.IsNullOrEmpty(scannerAdditionalInfo))
             {
                 bool multipleLinesZero = false;
@@ -108,14 +108,14 @@ namespace CylaLia.WebAPI.Controllers
             }
 
 
-            string cardCode1 = lineBI["CardCode"];
+            string cardCode = lineBI["CardCode"];
             // PreviousQuantity reports how much of this batch is already on lines, so the client
             // can show it.
             var totalQuantityInWorkflow = batches.Sum(prp => (double)prp.Properties["Quantity"]);
             // Returnable quantity is the customer's on-hand quantity for the batch minus what
             // lines in this document already hold. For example, 10 on hand with 4 already on lines
             // gives 6.
-            var stockQuantity = (double)conn.ReturnAvailableBatchOnHandQTy(itemCode, cardCode1, distNumber) - ((List<SubBusinessItem>) lineBI.Childs)[0].Properties.Where(buq => buq.Properties.GetValue<string>("DistNumber").Equals(distNumber, System.StringComparison.InvariantCultureIgnoreCase)).Sum(prp => (double)prp.Properties["Quantity"]);
+            var stockQuantity = (double)conn.ReturnAvailableBatchOnHandQTy(itemCode, cardCode, distNumber) - lineBI.Childs[0].Properties.Where(buq => buq.Properties.GetValue<string>("DistNumber").Equals(distNumber, System.StringComparison.InvariantCultureIgnoreCase)).Sum(prp => (double)prp.Properties["Quantity"]);
 
             // Zero or negative means nothing more of this batch can be returned, so no line is
             // added.
@@ -173,7 +173,7 @@ namespace CylaLia.WebAPI.Controllers
 
             // Unlike the batch info scan, these matches ignore bins, so quantities on every bin
             // count against the returnable amount.
-            var batches = ((List<SubBusinessItem>)lineBI.Childs)[0].Properties.Where(buq => buq.Properties.GetValue<string>("DistNumber").Equals(distNumber,System.StringComparison.InvariantCultureIgnoreCase));
+            var batches = lineBI.Childs[0].Properties.Where(buq => buq.Properties.GetValue<string>("DistNumber").Equals(distNumber,System.StringComparison.InvariantCultureIgnoreCase));
             var stockQuantity = (double)conn.ReturnAvailableBatchOnHandQTy(itemCode, cardCode, distNumber) - batches.Sum(prp => (double)prp.Properties["Quantity"]);
 
             if (stockQuantity <= 0)
