@@ -141,11 +141,11 @@ namespace CylaLia.WebAPI.Controllers
                                             if (!string.IsNullOrEmpty(batchSerial))
                                             {
                                                 List<string> serials = new List<string>() { batchSerial };
-                                                var Quantity1 = item.Header.GetValue<int>("Quantity");
-                                                var OpenQty1 = item.Header.GetValue<int>("OpenQuantity");
+                                                var headerQuantity = item.Header.GetValue<int>("Quantity");
+                                                var headerOpenQty = item.Header.GetValue<int>("OpenQuantity");
                                                 // Rejects the scan when the header already shows
                                                 // zero open quantity and the quantity equals it.
-                                                if (OpenQty1 == 0 && Quantity1 == OpenQty1)
+                                                if (headerOpenQty == 0 && headerQuantity == headerOpenQty)
                                                     throw new Exception("Aready selected all serials");
                                                 // The "Serials" child is created once and reused, so
                                                 // repeated scans append to the same list.
