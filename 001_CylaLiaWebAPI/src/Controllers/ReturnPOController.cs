@@ -183,14 +183,14 @@ namespace CylaLia.WebAPI.Controllers
                         itm.Properties.Add(new BusinessProperty { Name = "WMSLineNum", Value = itm.Properties.GetValue<int>("LineId") });
                 });
 
-                // Both counts leave out "STU" rows. cnt2 counts rows whose OpenQuantity (0 when
+                // Both counts leave out "STU" rows. doneCount counts rows whose OpenQuantity (0 when
                 // missing) is already covered by Quantity. For example, 4 pack rows with 3 fully
                 // counted give "3/4".
-                double cnt = binData.Properties.Where(prp => prp["DisplayQty"].ToString() != "STU").Count();
-                double cnt2 = binData.Properties.Where(prp => prp.GetValue<double>("OpenQuantity", 0) <= prp.Properties["Quantity"] 
+                double lineCount = binData.Properties.Where(prp => prp["DisplayQty"].ToString() != "STU").Count();
+                double doneCount = binData.Properties.Where(prp => prp.GetValue<double>("OpenQuantity", 0) <= prp.Properties["Quantity"] 
                 && prp["DisplayQty"].ToString() != "STU").Count();
 
-                defaultValues["DisplayPackQty"] = string.Format("{0}/{1}", cnt2, cnt);
+                defaultValues["DisplayPackQty"] = string.Format("{0}/{1}", doneCount, lineCount);
                 #endregion container
             }
             else if (id.Equals("OpenSUList", StringComparison.InvariantCultureIgnoreCase))
