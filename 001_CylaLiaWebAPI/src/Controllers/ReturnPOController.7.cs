@@ -33,7 +33,7 @@ namespace CylaLia.WebAPI.Controllers
             CylaLia.Connection.WMSConnection wmsConnection = Request.GetWMSConnection(true);
             // Only the first child is searched. The result is used without a null check, so a
             // subLineNum with no matching LineId fails at the DistNumber read.
-            var subBusinessLine = ((List<SubBusinessItem>)item.Childs)[0].Properties.Where(prp => prp.Properties["LineId"] == subLineNum).FirstOrDefault();
+            var subBusinessLine = item.Childs[0].Properties.Where(prp => prp.Properties["LineId"] == subLineNum).FirstOrDefault();
             var transaction = item.GetTransactionWMS();
 
             if (item["FromBaseDoc"] && (item["OpenQuantity"] == item["Quantity"]))
