@@ -44,7 +44,7 @@ namespace CylaLia.WebAPI.Controllers
             var response = new HttpResponseMessage(HttpStatusCode.OK);
             // Only the first child collection is searched. An empty child list means nothing is
             // removed and the item comes back unchanged.
-            var toRemove = ((List<SubBusinessItem>)value.Childs).Count > 0 ? ((List<SubBusinessItem>)value.Childs)[0].Properties.FirstOrDefault(l => l["WMSLineNum"] == wmsLineNum) : null;
+            var toRemove = value.Childs.Count > 0 ? value.Childs[0].Properties.FirstOrDefault(l => l["WMSLineNum"] == wmsLineNum) : null;
             if (toRemove != null)
             {
                 string itenCode = toRemove["ItemCode"];
@@ -59,7 +59,7 @@ namespace CylaLia.WebAPI.Controllers
                 }
                 else
                 {
-                    ((List<SubBusinessItemContainer>)((List<SubBusinessItem>)value.Childs)[0].Properties).Remove(toRemove);
+                    value.Childs[0].Properties.Remove(toRemove);
                 }
             }
 
@@ -125,7 +125,7 @@ namespace CylaLia.WebAPI.Controllers
                 documentLines = document.Lines;
                 // Lines are grouped by base document entry, so each distinct base document is
                 // copied into the return once, however many scanned lines point at it.
-                var groupedLines = ((List<SubBusinessItem>)value.Childs)[0].Properties.GroupBy(pr1 => pr1.GetValue<int>("BaseDocEntry"));
+                var groupedLines = value.Childs[0].Properties.GroupBy(docLine => docLine.GetValue<int>("BaseDocEntry"));
                 foreach (var gl in groupedLines)
                 {
                     // Entries of 0 or -1 mark lines with no base document. They are skipped here
