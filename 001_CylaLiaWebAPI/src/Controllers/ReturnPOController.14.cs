@@ -70,7 +70,7 @@ namespace CylaLia.WebAPI.Controllers
                     binAbsEntry, true);
             else
                 stockQuantity = ManageSerial.Manager.GetRealAvailableQtyForSerialAndWhs(connection, itemCode, serialNumber,
-                    (string) childBusinessItem.Header.GetValue<string>("WhsCode"), true);
+                    childBusinessItem.Header.GetValue<string>("WhsCode"), true);
             
 
             // Zero or negative availability rejects the scan before the line is changed.
