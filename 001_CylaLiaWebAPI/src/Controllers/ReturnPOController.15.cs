@@ -150,10 +150,10 @@ namespace CylaLia.WebAPI.Controllers
                                             serials.Add(batchSerial);
                                             foreach (string s in serials.ToArray())
                                             {
-                                                var line2 = new SubBusinessItemContainer();
-                                                line2["SN"] = s;
-                                                line2["SNCode"] = "";
-                                                sbi.Properties.Add(line2);
+                                                var serialLine = new SubBusinessItemContainer();
+                                                serialLine["SN"] = s;
+                                                serialLine["SNCode"] = "";
+                                                sbi.Properties.Add(serialLine);
                                                 // Each added serial raises the local Quantity. Only
                                                 // serials passed in batchSerial are recorded, one
                                                 // per call.
