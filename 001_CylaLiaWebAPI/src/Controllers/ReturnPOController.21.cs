@@ -31,13 +31,13 @@ namespace CylaLia.WebAPI.Controllers
                 // Prefers an open line with the same item and unit of measure. Without that match
                 // it falls back to any open line for the item, so quantities can land on a line
                 // with a different unit.
-                var value = ((List<SubBusinessItem>)deliveryLines.Childs)[0].Properties.Where(z =>
+                var value = deliveryLines.Childs[0].Properties.Where(z =>
                      (z.GetValue<string>("ItemCode")).EqualsICIC(child.GetValue<string>("ItemCode")) &&
                      (z.GetValue<string>("UoM")).EqualsICIC(child.GetValue<string>("UoM")) &&
                      (z.GetValue<string>("Completed")).EqualsICIC("0")
                 ).FirstOrDefault();
                 if (value == null)
-                    value = ((List<SubBusinessItem>)deliveryLines.Childs)[0].Properties.Where(z =>
+                    value = deliveryLines.Childs[0].Properties.Where(z =>
                       (z.GetValue<string>("ItemCode")).EqualsICIC(child.GetValue<string>("ItemCode")) &&
                       (z.GetValue<string>("Completed")).EqualsICIC("0")
                  ).FirstOrDefault();
