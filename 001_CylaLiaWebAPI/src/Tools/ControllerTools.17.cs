@@ -60,26 +60,26 @@ namespace CylaLia.WebAPI.Tools
                 // check and the line match.
                 if (string.IsNullOrEmpty(whsCode))
                     whsCode = (string)value["WhsCode"];
-                SubBusinessItem subBusinessItem1 = value.Childs[0];
+                SubBusinessItem lines = value.Childs[0];
                 wmsLineNum = 0;
-                BusinessItem businessItem1 = new BusinessItem();
-                businessItem1.Header["WhsCode"] = (object)whsCode;
+                BusinessItem warehouseItem = new BusinessItem();
+                warehouseItem.Header["WhsCode"] = (object)whsCode;
                 // The lookup query depends on the connection, so the same scan can be checked by a
                 // different query on another installation.
                 QueryTypeEnum wmsType = conn.IsPFInstalled ? QueryTypeEnum.PFGetItem : QueryTypeEnum.ProductionGetItem;
                 // The scanned code is checked before any line is touched, so a rejected scan
-                // throws without changing the document; businessItem1 only carries the warehouse
+                // throws without changing the document; warehouseItem only carries the warehouse
                 // into the check.
-                if (!CustomQueryManager.Manager.ValidScannerValue(itemCode, conn, request, TransactionWMS.ProductionGoodsReceipt, wmsType, value, businessItem1, (SubBusinessItemContainer)null, (BusinessProperties)value.UserFields, false))
+                if (!CustomQueryManager.Manager.ValidScannerValue(itemCode, conn, request, TransactionWMS.ProductionGoodsReceipt, wmsType, value, warehouseItem, (SubBusinessItemContainer)null, (BusinessProperties)value.UserFields, false))
                     throw new Exception(conn.Translator().Translate("Incorrect Item Code"));
                 // An existing line matches on both item and warehouse, compared
                 // case-insensitively, so the same item scanned into another warehouse gets its own
                 // line.
-                SubBusinessItemContainer businessItemContainer = subBusinessItem1.Properties.FirstOrDefault<SubBusinessItemContainer>((Func<SubBusinessItemContainer, bool>)(prp => prp.Properties["ItemCode"].Equals(itemCode, StringComparison.InvariantCultureIgnoreCase) && prp.Properties["WhsCode"].Equals(whsCode, StringComparison.InvariantCultureIgnoreCase)));
-                if (businessItemContainer == null)
+                SubBusinessItemContainer existingLine = lines.Properties.FirstOrDefault<SubBusinessItemContainer>((Func<SubBusinessItemContainer, bool>)(prp => prp.Properties["ItemCode"].Equals(itemCode, StringComparison.InvariantCultureIgnoreCase) && prp.Properties["WhsCode"].Equals(whsCode, StringComparison.InvariantCultureIgnoreCase)));
+                if (existingLine == null)
                 {
                     SimpleBusinessItem itemDetails = conn.GetItemDetails(itemCode);
-                    bool flag = conn.BinEnabled(whsCode);
+                    bool binEnabled = conn.BinEnabled(whsCode);
                     BusinessProperties businessProperties = new BusinessProperties();
                     businessProperties.Add(new BusinessProperty()
                     {
@@ -114,7 +114,7 @@ namespace CylaLia.WebAPI.Tools
                     businessProperties.Add(new BusinessProperty()
                     {
                         Name = "BinEnabled",
-                        Value = (object)flag
+                        Value = (object)binEnabled
                     });
                     businessProperties.Add(new BusinessProperty()
                     {
@@ -145,12 +145,12 @@ namespace CylaLia.WebAPI.Tools
                     });
                     // With no lines yet the number stays 0, so the first line is always numbered
                     // 0.
-                    if (subBusinessItem1.Properties.Count > 0)
+                    if (lines.Properties.Count > 0)
                     {
                         // The new line number is one above the highest number in use, not the line
                         // count, so numbers stay unique after lines are removed; for lines
                         // numbered 0, 1 and 4 the new line gets 5.
-                        wmsLineNum = subBusinessItem1.Properties.Max<SubBusinessItemContainer>((Func<SubBusinessItemContainer, int>)(p => p.GetValue<int>("WMSLineNum")));
+                        wmsLineNum = lines.Properties.Max<SubBusinessItemContainer>((Func<SubBusinessItemContainer, int>)(p => p.GetValue<int>("WMSLineNum")));
                         ++wmsLineNum;
                     }
                     businessProperties.Add(new BusinessProperty()
@@ -168,23 +168,23 @@ namespace CylaLia.WebAPI.Tools
                         Name = "ManageType",
                         Value = itemDetails.Header["ManageType"]
                     });
-                    SubBusinessItemContainer businessItemContainer1 = new SubBusinessItemContainer()
+                    SubBusinessItemContainer newLine = new SubBusinessItemContainer()
                     {
                         Properties = businessProperties
                     };
                     // The line is attached before quantities, validation and extra fields run,
                     // because the validation call reads it back as the last container.
-                    subBusinessItem1.Properties.Add(businessItemContainer1);
+                    lines.Properties.Add(newLine);
                     new HelperQty(value, businessProperties, conn, itemCode, wmsLineNum, (System.Collections.Generic.List<LicensePlate>)null, -1, false, "", false, false, true, false, new bool?(), false).SetQuantityProperty();
                     // Last() is the container added just above, provided nothing in the quantity
                     // helper appends another line.
-                    CheckPointValidationManager.Manager.ExecuteValidation(conn, request, TransactionWMS.ProductionGoodsReceipt, CheckPointTypeEnum.OnSubBusinessItemModification, value, (BusinessItem)null, subBusinessItem1.Properties.Last<SubBusinessItemContainer>(), (BusinessProperties)null);
+                    CheckPointValidationManager.Manager.ExecuteValidation(conn, request, TransactionWMS.ProductionGoodsReceipt, CheckPointTypeEnum.OnSubBusinessItemModification, value, (BusinessItem)null, lines.Properties.Last<SubBusinessItemContainer>(), (BusinessProperties)null);
                     // Extra fields are loaded using the plain goods receipt configuration, not the
                     // production one used for the scan check and validation.
-                    ExtraFieldConfigReader.LoadExtraFieldsValueToLine(TransactionWMS.GoodsReceipt, value, businessItemContainer1, conn, (BusinessProperties)null, new bool?(), "", "");
+                    ExtraFieldConfigReader.LoadExtraFieldsValueToLine(TransactionWMS.GoodsReceipt, value, newLine, conn, (BusinessProperties)null, new bool?(), "", "");
                 }
                 else
-                    wmsLineNum = businessItemContainer.GetValue<int>("WMSLineNum");
+                    wmsLineNum = existingLine.GetValue<int>("WMSLineNum");
                 // The scanned item code is cleared on the document before it is returned, whether
                 // a line was added or reused.
                 value["ItemCode"] = (object)"";
