@@ -393,11 +393,11 @@ namespace CylaLia.WebAPI.Tools
             var binCode = su["BinCode"];
             var binAbs = su["BinAbs"];
 
-            var temp = new BusinessItem();
-            temp.LicensePlates.Add(su);
+            var suWrapper = new BusinessItem();
+            suWrapper.LicensePlates.Add(su);
             List<LicensePlate> lpIterativeList = null;
 
-            lpIterativeList = DocumentsTools.IterateActionOverItemsLicencePlates(temp, lpIterativeList,
+            lpIterativeList = DocumentsTools.IterateActionOverItemsLicencePlates(suWrapper, lpIterativeList,
                 stu =>
                 {
                     stu["WhsCode"] = whsCode;
