@@ -85,8 +85,8 @@ namespace CylaLia.WebAPI.Tools
                     // res[0] fails after the new unit is already saved.
                     string dt = res[0].Header["CreateDate"].ToString("yyyy-MM-dd HH:mm:ss");
                     int tm = res[0].Header["CreateTime"];
-                    string ql = String.Format(@"UPDATE ""@CT_WMS_OSTU"" SET ""CreateDate"" = '{0}', ""CreateTime"" = '{1}' WHERE ""U_Code"" = '{2}' ", dt, tm, Convert.ToString((object)nItem.Header["SUCode"]).Replace("'", "''"));
-                    conn.ExecuteQuery(ql);
+                    string updateQuery = String.Format(@"UPDATE ""@CT_WMS_OSTU"" SET ""CreateDate"" = '{0}', ""CreateTime"" = '{1}' WHERE ""U_Code"" = '{2}' ", dt, tm, Convert.ToString((object)nItem.Header["SUCode"]).Replace("'", "''"));
+                    conn.ExecuteQuery(updateQuery);
                 }
                 else if (bi.Header.GetValue<bool>("ReleaseToStock"))
                 {
@@ -108,9 +108,9 @@ namespace CylaLia.WebAPI.Tools
                 // The unit is closed and written off only after its emptied contents are saved.
                 if (pallet)
                 {
-                    var SUid = suManager.GetSU(item["SUCode"]);
-                    var SUid2 = suManager.CloseSU(SUid);
-                    irManager.SaveInventoryRegister(SUid2, -2, -2);
+                    var su = suManager.GetSU(item["SUCode"]);
+                    var closedSU = suManager.CloseSU(su);
+                    irManager.SaveInventoryRegister(closedSU, -2, -2);
                 }
                 return true;
             }
