@@ -344,9 +344,9 @@ namespace CylaLia.WebAPI.Controllers
                         string scanlicensePlatePath = Path.Combine(FileTools.GetWorkflowFolder(10, 10), "goodsissue/addlicenseplatePartialContent.xml");
                         string boaddlicensePlatePath = Path.Combine(FileTools.GetBusinessObjectsFolder(), "goodsissue/BOAddLicensePlatePartialContent.xml");
 
-                        BusinessObject bo1 = GetBusinessObject(boaddlicensePlatePath, null);
+                        BusinessObject partialContentObject = GetBusinessObject(boaddlicensePlatePath, null);
 
-                        BusinessItem bi = new BusinessItem(bo1);
+                        BusinessItem bi = new BusinessItem(partialContentObject);
                         bi["WhsCode"] = value["WhsCode"];
                         bi["ItemCode"] = "";
                         bi["ShowLocInfo"] = false;
