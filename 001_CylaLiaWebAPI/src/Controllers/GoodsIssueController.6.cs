@@ -39,9 +39,9 @@ namespace CylaLia.WebAPI.Controllers
             // empty body before anything on the item is changed.
             if (container["DisplayQty"].ToString().Equals("STU", System.StringComparison.InvariantCultureIgnoreCase))
             {
-                HttpResponseMessage response1 = new HttpResponseMessage(HttpStatusCode.InternalServerError);
-                response1.Content = new StringContent("");
-                return response1;
+                HttpResponseMessage errorResponse = new HttpResponseMessage(HttpStatusCode.InternalServerError);
+                errorResponse.Content = new StringContent("");
+                return errorResponse;
             }
             var discountProd = "";
             if (bi.Header.Count(pr => pr.Name == "Type") > 0)
