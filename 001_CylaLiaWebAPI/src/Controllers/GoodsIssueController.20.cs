@@ -289,10 +289,10 @@ namespace CylaLia.WebAPI.Controllers
             // their own, keeping the expanded units in the order they were numbered above.
             goodsIssueForm.GetContainers().Sort((x, y) =>
             {
-                var wmslinenum1 = x.Containers.Find(s => s.Properties.Exists(p => p.Name.Equals("SUCode", StringComparison.InvariantCultureIgnoreCase))) != null ? x.Containers.Find(s => s.Properties.Exists(p => p.Name.Equals("SUCode", StringComparison.InvariantCultureIgnoreCase)))["WMSLineNum"] : x.GetValue<int>("WMSLineNum");
-                var wmslinenum2 = y.Containers.Find(s => s.Properties.Exists(p => p.Name.Equals("SUCode", StringComparison.InvariantCultureIgnoreCase))) != null ? y.Containers.Find(s => s.Properties.Exists(p => p.Name.Equals("SUCode", StringComparison.InvariantCultureIgnoreCase)))["WMSLineNum"] : y.GetValue<int>("WMSLineNum");
+                var xLineNum = x.Containers.Find(s => s.Properties.Exists(p => p.Name.Equals("SUCode", StringComparison.InvariantCultureIgnoreCase))) != null ? x.Containers.Find(s => s.Properties.Exists(p => p.Name.Equals("SUCode", StringComparison.InvariantCultureIgnoreCase)))["WMSLineNum"] : x.GetValue<int>("WMSLineNum");
+                var yLineNum = y.Containers.Find(s => s.Properties.Exists(p => p.Name.Equals("SUCode", StringComparison.InvariantCultureIgnoreCase))) != null ? y.Containers.Find(s => s.Properties.Exists(p => p.Name.Equals("SUCode", StringComparison.InvariantCultureIgnoreCase)))["WMSLineNum"] : y.GetValue<int>("WMSLineNum");
                 // Both keys must be of the same comparable type, or CompareTo throws.
-                return ((IComparable)wmslinenum1).CompareTo(wmslinenum2);
+                return ((IComparable)xLineNum).CompareTo(yLineNum);
             });
             
         }
