@@ -154,9 +154,9 @@ namespace CylaLia.WebAPI.Controllers
                 var helper = new HelperQty(navigationItem, nav.Properties, connection, nav["ItemCode"], dataItem.Header["WMSLineNum"]);
                 helper.SetQuantityProperty();
                 var st = navigationItem.Childs[0];
-                var items1 = st.Properties.OrderBy(prp => prp.Properties["Completed"]).ThenBy(prp => prp.Properties["FirstLocation"]).ToList();
+                var sortedLines = st.Properties.OrderBy(prp => prp.Properties["Completed"]).ThenBy(prp => prp.Properties["FirstLocation"]).ToList();
                 st.Properties.Clear();
-                st.Properties.AddRange(items1);
+                st.Properties.AddRange(sortedLines);
             }
 
             var response = new HttpResponseMessage(HttpStatusCode.OK);
