@@ -267,29 +267,29 @@ namespace CylaLia.WebAPI.Controllers
                     igr.SaveInventoryRegister(sbis, int.Parse(igeDocEntry), (int)BoObjectTypes.oProductionOrders, true, "", "");
 
                 }
-                var response1 = new HttpResponseMessage(HttpStatusCode.Created);
+                var createdResponse = new HttpResponseMessage(HttpStatusCode.Created);
                 // GetNewObjectKey returns the DocEntry. The user-facing DocNum has to be read from
                 // OIGE.
-                var doc1 = $"SELECT \"DocNum\" FROM \"OIGE\" WHERE \"DocEntry\" = {igeDocEntry}";
-                var docNum = wmsSetup.ExecuteScalar<int>(doc1);
+                var docNumQuery = $"SELECT \"DocNum\" FROM \"OIGE\" WHERE \"DocEntry\" = {igeDocEntry}";
+                var docNum = wmsSetup.ExecuteScalar<int>(docNumQuery);
 
-                response1.Content = new StringContent(string.Format(Translator.Translate("Production issue {0} successfully created"), docNum));
+                createdResponse.Content = new StringContent(string.Format(Translator.Translate("Production issue {0} successfully created"), docNum));
 
 
                 var fileCachePath = Path.Combine(CylaLia.Tools.FileTools.DataFolder, "SAPProductionOrder");
                 // The cached order data is deleted only after a successful booking, one file per
                 // production order line. The same DocEntry can occur more than once, so the
                 // File.Exists check keeps a repeated delete from failing.
-                foreach (var doce in docEntryList)//remove cache files .data for each doc entry compliting process.
+                foreach (var orderDocEntry in docEntryList)//remove cache files .data for each doc entry compliting process.
                 {
-                    var djf = Path.Combine(fileCachePath, $"{doce}.data");
-                    if (File.Exists(djf))
+                    var cacheFile = Path.Combine(fileCachePath, $"{orderDocEntry}.data");
+                    if (File.Exists(cacheFile))
                     {
-                        File.Delete(djf);
+                        File.Delete(cacheFile);
                     }
 
                 }
-                return response1;
+                return createdResponse;
             }
 
         }
