@@ -407,14 +407,14 @@ namespace CylaLia.WebAPI.Controllers
 
                 // This re-sort also runs when no plate was found, so an unknown SU still returns
                 // 200 with the order unchanged apart from the line order.
-                var detailGroup2 = busItem.Childs[0];
+                var lineGroup = busItem.Childs[0];
 
 
-                var orderedList2 = detailGroup2.Properties.OrderBy(prp => prp.Properties["Completed"])
+                var sortedLines = lineGroup.Properties.OrderBy(prp => prp.Properties["Completed"])
                     .ThenBy(prp => prp.Properties["FirstLocation"]).ToList();
 
-                detailGroup2.Properties.Clear();
-                detailGroup2.Properties.AddRange(orderedList2);
+                lineGroup.Properties.Clear();
+                lineGroup.Properties.AddRange(sortedLines);
                 ret.Content = new ObjectContent<Model.BusinessItem.BusinessItem>(busItem, new JsonMediaTypeFormatter());
 
             }
