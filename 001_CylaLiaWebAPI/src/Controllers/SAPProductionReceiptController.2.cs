@@ -53,7 +53,7 @@ namespace CylaLia.WebAPI.Controllers
 
             var subLine = businessItem.Childs[0].Properties.FirstOrDefault(prp => prp["WMSLineNum"] == pickListItem["WMSLineNum"]);
 
-            var subLine2 = businessItem.Childs[0].Properties.FirstOrDefault(prp => prp["WMSLineNum"] == pickListItem["WMSLineNum"])
+            var childLine = businessItem.Childs[0].Properties.FirstOrDefault(prp => prp["WMSLineNum"] == pickListItem["WMSLineNum"])
                         .SubLines.FirstOrDefault(prp => prp["LineId"] == subLineNum);
 
             var binAllocation = businessItem.Childs[0].Properties.FirstOrDefault(prp => prp["WMSLineNum"] == pickListItem["WMSLineNum"])
@@ -66,7 +66,7 @@ namespace CylaLia.WebAPI.Controllers
             // Despite its name, this is the change in quantity, not the previous value. For
             // example, a sub-line holding 3 that is set to 5 gives 2, and setting it to 0 gives
             // -3.
-            double oldQty = qty - subLine2["Quantity"];
+            double oldQty = qty - childLine["Quantity"];
 
             // A zero quantity first returns a yes/no question; the client repeats the call with
             // ignoreQuestion set to remove the sub-line.
@@ -98,14 +98,14 @@ namespace CylaLia.WebAPI.Controllers
                 if (isCatchWeightItem)
                 {
                     subLine.BinAllocations.Remove(binAllocation);
-                    subLine.SubLines.Remove(subLine2);
+                    subLine.SubLines.Remove(childLine);
 
                     CatchWeightManager.Manager.AddSubLineReceiptTransaction(conn, businessItem, pickListItem, subLine, AddNewSubLine, printerName, Translator);
                 }
                 else
                 {
-                    subLine2["Quantity"] = qty;
-                    subLine2["DisplayQty"] = qty.ToString(FormattingSapSettings.Manager.QtyNumberFormatInfo);
+                    childLine["Quantity"] = qty;
+                    childLine["DisplayQty"] = qty.ToString(FormattingSapSettings.Manager.QtyNumberFormatInfo);
 
                     var binCode = pickListItem["BinEnabled"] && !String.IsNullOrEmpty(pickListItem["BinCode"]);
 
@@ -120,8 +120,8 @@ namespace CylaLia.WebAPI.Controllers
                             binAllocation["Quantity"] = qty;
                             binAllocation["BinAbsEntry"] = binAbsEntry;
                             binAllocation["BinCode"] = pickListItem["BinCode"];
-                            subLine2["Location"] = pickListItem["BinCode"];
-                            subLine2["BinAbsEntry"] = binAbsEntry;
+                            childLine["Location"] = pickListItem["BinCode"];
+                            childLine["BinAbsEntry"] = binAbsEntry;
                         }
                         else
                         {
@@ -129,14 +129,14 @@ namespace CylaLia.WebAPI.Controllers
                             // otherwise the sub-line keeps no bin allocation.
                             if (pickListItem["ShowBinSelection"])
                             {
-                                var binAllocation1 = new SubBusinessItemContainer();
-                                binAllocation1["Quantity"] = qty;
-                                binAllocation1["LineId"] = subLineNum;
-                                binAllocation1["BinAbsEntry"] = binAbsEntry;
-                                binAllocation1["BinCode"] = pickListItem["BinCode"];
+                                var newBinAllocation = new SubBusinessItemContainer();
+                                newBinAllocation["Quantity"] = qty;
+                                newBinAllocation["LineId"] = subLineNum;
+                                newBinAllocation["BinAbsEntry"] = binAbsEntry;
+                                newBinAllocation["BinCode"] = pickListItem["BinCode"];
 
-                                subLine.BinAllocations.Add(binAllocation1);
-                                subLine2["Location"] = binAllocation1["BinCode"];
+                                subLine.BinAllocations.Add(newBinAllocation);
+                                childLine["Location"] = newBinAllocation["BinCode"];
                             }
 
                         }
@@ -148,7 +148,7 @@ namespace CylaLia.WebAPI.Controllers
                 // Reached for a confirmed zero, and also for any quantity below zero. The sub-line
                 // and its allocation are removed together.
                 subLine.BinAllocations.Remove(binAllocation);
-                subLine.SubLines.Remove(subLine2);
+                subLine.SubLines.Remove(childLine);
             }
 
 
@@ -160,14 +160,14 @@ namespace CylaLia.WebAPI.Controllers
                 CylaLia.Base.WorkflowStepSettings.CustomFieldWorkflow.CustomFieldWorkflowReader cfw = new CylaLia.Base.WorkflowStepSettings.CustomFieldWorkflow.CustomFieldWorkflowReader(conn, CylaLia.Tools.Documents.TransactionWMS.TPT1, CylaLia.Tools.Documents.Enums.CustomFieldItemTypeEnum.BatchTransactions);
 
                 cfw.CheckRequiredFields(pickListItem);
-                cfw.UpdateSubLine(conn, subLine2, pickListItem);
+                cfw.UpdateSubLine(conn, childLine, pickListItem);
             }
             else if (type.Equals("SN"))
             {
-                CylaLia.Base.WorkflowStepSettings.CustomFieldWorkflow.CustomFieldWorkflowReader cfw1 = new CylaLia.Base.WorkflowStepSettings.CustomFieldWorkflow.CustomFieldWorkflowReader(conn, CylaLia.Tools.Documents.TransactionWMS.TPT1, CylaLia.Tools.Documents.Enums.CustomFieldItemTypeEnum.SerialTransactions);
+                CylaLia.Base.WorkflowStepSettings.CustomFieldWorkflow.CustomFieldWorkflowReader cfw = new CylaLia.Base.WorkflowStepSettings.CustomFieldWorkflow.CustomFieldWorkflowReader(conn, CylaLia.Tools.Documents.TransactionWMS.TPT1, CylaLia.Tools.Documents.Enums.CustomFieldItemTypeEnum.SerialTransactions);
 
-                cfw1.CheckRequiredFields(pickListItem);
-                cfw1.UpdateSubLine(conn, subLine2, pickListItem);
+                cfw.CheckRequiredFields(pickListItem);
+                cfw.UpdateSubLine(conn, childLine, pickListItem);
             }
 
             // Add real value
