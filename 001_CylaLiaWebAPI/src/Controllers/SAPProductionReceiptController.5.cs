@@ -66,15 +66,15 @@ namespace CylaLia.WebAPI.Controllers
 
             // Each flag marks something still pending on the current sub-line. BN refuses to move
             // on if any is set, SN ignores the header quantity, and None checks only the quantity.
-            bool error0 = !string.IsNullOrEmpty(value["DistNumber"]);
-            bool error1 = value.Header["Quantity"] > 0;
-            bool error2 = value.Header["NoOfCreate"] > 0;
+            bool hasDistNumber = !string.IsNullOrEmpty(value["DistNumber"]);
+            bool hasQuantity = value.Header["Quantity"] > 0;
+            bool hasNoOfCreate = value.Header["NoOfCreate"] > 0;
 
-            if (itemType.Equals("BN") && (error0 || error1 || error2))
+            if (itemType.Equals("BN") && (hasDistNumber || hasQuantity || hasNoOfCreate))
                 throw new Exception(Translator.Translate("You must pick last Item"));
-            if ((itemType.Equals("SN") && (error0 || error2)))
+            if ((itemType.Equals("SN") && (hasDistNumber || hasNoOfCreate)))
                 throw new Exception(Translator.Translate("You must pick last Item"));
-            if ((itemType.Equals("None") && (error1)))
+            if ((itemType.Equals("None") && (hasQuantity)))
                 throw new Exception(Translator.Translate("You must pick last Item"));
 
             return response;
