@@ -59,11 +59,10 @@ namespace CylaLia.WebAPI.Controllers
                 // DisplayQty is added on every call without an existence check, so each call
                 // appends another DisplayQty property to the same sub-line.
                 item.Name = "DisplayQty";
-                BusinessProperty item1 = item;
-                dynamic obj = itm.Properties["Quantity"];
+                dynamic quantity = itm.Properties["Quantity"];
                 // Quantity is dynamic, so ToString with the SAP quantity format resolves at
                 // runtime to the numeric overload.
-                item1.Value = obj.ToString(FormattingSapSettings.Manager.QtyNumberFormatInfo);
+                item.Value = quantity.ToString(FormattingSapSettings.Manager.QtyNumberFormatInfo);
                 ((List<BusinessProperty>)properties).Add(item);
 
                 if (!itm.Properties.Exists(prp => prp.Name.Equals("Location")))
@@ -72,16 +71,16 @@ namespace CylaLia.WebAPI.Controllers
                     // Location; without one, the line's warehouse code is used.
                     if (line.BinAllocations.Exists(prp =>
                     {
-                        dynamic obj1 = prp.Properties["LineId"];
+                        dynamic allocationLineId = prp.Properties["LineId"];
                         // Both sides are dynamic, so == compares the runtime values rather than
                         // object references.
-                        return obj1 == itm.Properties["LineId"];
+                        return allocationLineId == itm.Properties["LineId"];
                     }))
                     {
                         var binAbsEntry = line.BinAllocations.FirstOrDefault(prp =>
                         {
-                            dynamic obj2 = prp.Properties["LineId"];
-                            return obj2 == itm.Properties["LineId"];
+                            dynamic allocationLineId = prp.Properties["LineId"];
+                            return allocationLineId == itm.Properties["LineId"];
                         });
                         itm.Properties.Add(new BusinessProperty { Name = "Location", Value = conn.BinCode(binAbsEntry.GetValue<int>("BinAbsEntry")) });
                     }
