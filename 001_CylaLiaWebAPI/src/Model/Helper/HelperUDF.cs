@@ -173,18 +173,18 @@ namespace CylaLia.WebAPI.Model.Helper
             // BnQCStatus and BnStatus are kept out of the query set, so they keep the values udf
             // already had and are not read from @CT_PF_OABT.
             var lst = new List<string>() { "BnQCStatus", "BnStatus" };
-            var udf2 = new BusinessItem.BusinessItem();
+            var querySet = new BusinessItem.BusinessItem();
             // Only the first entry of each name is copied, so a duplicate name in udf contributes
             // its first value to the query set.
             udf.Where(k => !lst.Contains(k.Name)).ToList().ForEach(z =>
             {
-                if (!udf2.Header.Any(pr => pr.Name.Equals(z.Name)))
-                    udf2[z.Name] = z.Value;
+                if (!querySet.Header.Any(pr => pr.Name.Equals(z.Name)))
+                    querySet[z.Name] = z.Value;
             });
-            LoadDataUDF(conn, value, udf2.Header, query, "@CT_PF_OABT");
+            LoadDataUDF(conn, value, querySet.Header, query, "@CT_PF_OABT");
             // Writes every value from the query set back into udf by name, so fields filled from
             // the row replace the caller's values.
-            udf2.Header.ForEach(z => udf[z.Name] = z.Value);
+            querySet.Header.ForEach(z => udf[z.Name] = z.Value);
         }
 
         private static string EscapeSqlLiteral(object literal)
