@@ -36,7 +36,7 @@ namespace CylaLia.WebAPI.Model.Helper
             // it is only used for SAPDisplayQty.
             double qtyWithSUOnlyField = (double)(qtyTotal / NumInSaleWork);
             string Completed = "0";
-            string value1 = string.Format("{0} {1}", Math.Round(qtyWithoutSU, FormattingSapSettings.Manager.QtyPrecision).ToString(FormattingSapSettings.Manager.QtyNumberFormatInfo), _translator.Translate("without SU"));
+            string qtyWithoutSUText = string.Format("{0} {1}", Math.Round(qtyWithoutSU, FormattingSapSettings.Manager.QtyPrecision).ToString(FormattingSapSettings.Manager.QtyNumberFormatInfo), _translator.Translate("without SU"));
             string value2 = string.Format("{0} {1}", Math.Round(qtyInSU, FormattingSapSettings.Manager.QtyPrecision).ToString(FormattingSapSettings.Manager.QtyNumberFormatInfo), _translator.Translate("with SU"));
             string qtyShowSU = "";
             // True only when the property exists and is set; the catch-weight quantity then
@@ -46,7 +46,7 @@ namespace CylaLia.WebAPI.Model.Helper
             switch (mainListOption)
             {
                 case CylaLia.Tools.Documents.OptionSUQtyShowOnTheList.WithoutSU:
-                    qtyShowSU = value1;
+                    qtyShowSU = qtyWithoutSUText;
                     break;
 
                 case CylaLia.Tools.Documents.OptionSUQtyShowOnTheList.WithSU:
@@ -109,7 +109,7 @@ namespace CylaLia.WebAPI.Model.Helper
                 DiffQty = Value;
             }
             dprop = new Dictionary<string, object>();
-            dprop.Add("QtyWithoutSU", value1);
+            dprop.Add("QtyWithoutSU", qtyWithoutSUText);
             dprop.Add("QtyWithSU", value2);
             dprop.Add("QtyShowSU", qtyShowSU);
             dprop.Add("DisplayQty", DisplayQty);
