@@ -79,9 +79,9 @@ namespace CylaLia.WebAPI.Model.Helper
 
             foreach (var licPlate in listQueue)
             {
-                dynamic value1 = licPlate.Header.Exists(k => k.Name.EqualsICIC("SUAction")) && !string.IsNullOrEmpty(licPlate["SUAction"]) && Convert.ToInt32(licPlate["SUAction"]) > 1;
-                if (!value1 && licPlate.Header.Exists(k => k.Name.EqualsICIC("TakeOut")) && licPlate["TakeOut"])
-                    value1 = true;
+                dynamic isAddOnlyItems = licPlate.Header.Exists(k => k.Name.EqualsICIC("SUAction")) && !string.IsNullOrEmpty(licPlate["SUAction"]) && Convert.ToInt32(licPlate["SUAction"]) > 1;
+                if (!isAddOnlyItems && licPlate.Header.Exists(k => k.Name.EqualsICIC("TakeOut")) && licPlate["TakeOut"])
+                    isAddOnlyItems = true;
 
                 if (licPlate.Childs.Count > 0)
                 {
@@ -129,7 +129,7 @@ namespace CylaLia.WebAPI.Model.Helper
 
                             quantity += qty ?? Convert.ToDouble(container.Properties["Quantity"]);
 
-                            if (value1)
+                            if (isAddOnlyItems)
                                 quantityAddOnlyItems += qty ?? Convert.ToDouble(container.Properties["Quantity"]);
 
                             if (container.Properties.Exists(k => k.Name.EqualsICIC("NewSUParent")))
