@@ -71,39 +71,39 @@ namespace CylaLia.WebAPI.Tools.BusinessObjectUpdates
                 {
                     subLine["SelectedQty"] += quantity;
                     subLine["Quantity"] = maxQuantity;
-                    var subLine2 = subLine.SubLines.FirstOrDefault();
-                    subLine2["SelectedQty"] += quantity;
-                    subLine2["Quantity"] = maxQuantity;
+                    var firstSubLine = subLine.SubLines.FirstOrDefault();
+                    firstSubLine["SelectedQty"] += quantity;
+                    firstSubLine["Quantity"] = maxQuantity;
                     // OutFromSU is removed and set again only for a dismantle, so a later
                     // non-dismantle action clears an earlier flag.
-                    BusinessProperty toRemove = subLine2.Properties.Where(z => z.Name.EqualsICIC("OutFromSU")).FirstOrDefault();
+                    BusinessProperty toRemove = firstSubLine.Properties.Where(z => z.Name.EqualsICIC("OutFromSU")).FirstOrDefault();
                     if (toRemove != null)
-                        subLine2.Properties.Remove(toRemove);
+                        firstSubLine.Properties.Remove(toRemove);
 
                     if (suactionLine.ActionType == SuActionType.IODismantSU)
-                        subLine2["OutFromSU"] = true;
+                        firstSubLine["OutFromSU"] = true;
                 }
                 else
                 {
                     subLine["SelectedQty"] = quantity;
                     subLine["Quantity"] = maxQuantity;
-                    var subLine2 = subLine.SubLines.FirstOrDefault();
-                    subLine2["SelectedQty"] = quantity;
-                    subLine2["Quantity"] = maxQuantity;
+                    var firstSubLine = subLine.SubLines.FirstOrDefault();
+                    firstSubLine["SelectedQty"] = quantity;
+                    firstSubLine["Quantity"] = maxQuantity;
 
-                    BusinessProperty toRemove = subLine2.Properties.Where(z => z.Name.EqualsICIC("OutFromSU")).FirstOrDefault();
+                    BusinessProperty toRemove = firstSubLine.Properties.Where(z => z.Name.EqualsICIC("OutFromSU")).FirstOrDefault();
                     if (toRemove != null)
-                        subLine2.Properties.Remove(toRemove);
+                        firstSubLine.Properties.Remove(toRemove);
 
                     if (suactionLine.ActionType == SuActionType.IODismantSU)
-                        subLine2["OutFromSU"] = true;
+                        firstSubLine["OutFromSU"] = true;
 
                 }
                 // NewSUParent follows the same rule: cleared first, then set only for a dismantle,
                 // with "None" when no new master SU is given.
-                BusinessProperty toRemove1 = subLine.Properties.Where(z => z.Name.EqualsICIC("NewSUParent")).FirstOrDefault();
-                if (toRemove1 != null)
-                    subLine.Properties.Remove(toRemove1);
+                BusinessProperty newSUParent = subLine.Properties.Where(z => z.Name.EqualsICIC("NewSUParent")).FirstOrDefault();
+                if (newSUParent != null)
+                    subLine.Properties.Remove(newSUParent);
                 if (suactionLine.ActionType == SuActionType.IODismantSU)
                     subLine["NewSUParent"] = string.IsNullOrEmpty(suactionLine.NewSUMaster) ? "None" : suactionLine.NewSUMaster;
             }
@@ -121,44 +121,44 @@ namespace CylaLia.WebAPI.Tools.BusinessObjectUpdates
             {
                 // A dismantle adds quantity to one detail line per distribution number and source
                 // SU, so repeated actions from the same SU accumulate.
-                SubBusinessItemContainer subLine2 = c.SubLines.Where(k =>
+                SubBusinessItemContainer itemDetailsLine = c.SubLines.Where(k =>
                 {
                     bool isTrue = k.Properties.Exists(q => q.Name.EqualsICIC("FromSUCode")) && k["DistNumber"] == batchOrSerial && k["FromSUCode"] == suactionLine.SUCode;
                     return isTrue;
                 }).FirstOrDefault();
                 int itemDetailsLineId = -1;
 
-                if (subLine2 == null) //nowa transakcja
+                if (itemDetailsLine == null) //nowa transakcja
                 {
-                    subLine2 = new SubBusinessItemContainer();
+                    itemDetailsLine = new SubBusinessItemContainer();
                     // The new line gets the next LineId after the highest existing one, e.g. 0,1,4
                     // gives 5; with no detail lines it gets -1.
                     itemDetailsLineId = c != null && c.SubLines.Any() ? c.SubLines.Max(k => (int)k["LineId"]) + 1 : -1;
-                    subLine2.Properties.Add(new BusinessProperty() { Name = "LineId", Value = itemDetailsLineId });
-                    subLine2.Properties.Add(new BusinessProperty { Name = "DistNumber", Value = batchOrSerial });
-                    subLine2.Properties.Add(new BusinessProperty { Name = "Quantity", Value = quantity });
-                    subLine2.Properties.Add(new BusinessProperty { Name = "SelectedQty", Value = quantity });
-                    subLine2.Properties.Add(new BusinessProperty { Name = "QuantityBaseUnits", Value = suactionLine.QuantityBaseUnit });
-                    subLine2.Properties.Add(new BusinessProperty { Name = "AbsEntry", Value = suactionLine.AbsEntry });
-                    subLine2.Properties.Add(new BusinessProperty { Name = "FromSUCode", Value = suactionLine.SUCode });
+                    itemDetailsLine.Properties.Add(new BusinessProperty() { Name = "LineId", Value = itemDetailsLineId });
+                    itemDetailsLine.Properties.Add(new BusinessProperty { Name = "DistNumber", Value = batchOrSerial });
+                    itemDetailsLine.Properties.Add(new BusinessProperty { Name = "Quantity", Value = quantity });
+                    itemDetailsLine.Properties.Add(new BusinessProperty { Name = "SelectedQty", Value = quantity });
+                    itemDetailsLine.Properties.Add(new BusinessProperty { Name = "QuantityBaseUnits", Value = suactionLine.QuantityBaseUnit });
+                    itemDetailsLine.Properties.Add(new BusinessProperty { Name = "AbsEntry", Value = suactionLine.AbsEntry });
+                    itemDetailsLine.Properties.Add(new BusinessProperty { Name = "FromSUCode", Value = suactionLine.SUCode });
 
                     if (!string.IsNullOrEmpty(suactionLine.SerialNumber))
-                        subLine2.Properties.Add(new BusinessProperty { Name = "SerialNumber", Value = batchOrSerial });
+                        itemDetailsLine.Properties.Add(new BusinessProperty { Name = "SerialNumber", Value = batchOrSerial });
                     // Placing the new line just after its parent keeps lines taken from an SU next
                     // to the line they came from.
                     int position = subLineParent != null ? c.SubLines.IndexOf(subLineParent) : -1;
                     if (position >= 0)
-                        c.SubLines.Insert(position + 1, subLine2);
+                        c.SubLines.Insert(position + 1, itemDetailsLine);
                     else
-                        c.SubLines.Add(subLine2);
+                        c.SubLines.Add(itemDetailsLine);
 
                 }
                 else // będzie aktualizacja
                 {
-                    itemDetailsLineId = subLine2["LineId"];
-                    subLine2["Quantity"] += quantity;
-                    subLine2["SelectedQty"] += quantity;
-                    subLine2["QuantityBaseUnits"] += suactionLine.QuantityBaseUnit;
+                    itemDetailsLineId = itemDetailsLine["LineId"];
+                    itemDetailsLine["Quantity"] += quantity;
+                    itemDetailsLine["SelectedQty"] += quantity;
+                    itemDetailsLine["QuantityBaseUnits"] += suactionLine.QuantityBaseUnit;
                 }
                 //update
                 c["Quantity"] += quantity;
