@@ -72,7 +72,7 @@ namespace CylaLia.WebAPI.Tools.BusinessObjectUpdates
                             (!k.Properties.Exists(w => w.Name.EqualsICIC("AbsEntry")) || k.Properties.Exists(w => w.Name.EqualsICIC("AbsEntry") && k.GetValue<int>("AbsEntry") == suactionLine.AbsEntry)) : true
                        )
                 );
-            var lineParentOrdered = lineParent != null ? (double)lineParent.GetValue<double>("Ordered", 0) : (double)0;
+            var lineParentOrdered = lineParent != null ? lineParent.GetValue<double>("Ordered", 0) : (double)0;
             // A zero NumPerMsr is treated as 1, so the division never hits zero. Example: 24 base
             // units at 12 per measure gives quantity 2.
             var numPerMsr = lineParent["NumPerMsr"] != 0 ? lineParent["NumPerMsr"] : 1;
