@@ -58,20 +58,20 @@ namespace CylaLia.WebAPI.Controllers
     /// </summary>
     public IEnumerable<Model.UI.Workflows.Workflow> Get()
     {
-      Model.UI.Workflows.Workflow bnn = new Model.UI.Workflows.Workflow();
-      return new Model.UI.Workflows.Workflow[] { bnn };
+      Model.UI.Workflows.Workflow workflow = new Model.UI.Workflows.Workflow();
+      return new Model.UI.Workflows.Workflow[] { workflow };
     }
 
     [HttpGet]
     public HttpResponseMessage Get(string id, string itemCode = "", double quantity = 0, string cardCode = "", string whsCode = "", string printerName = "", string containerName = "", string subMenuName = "")
     {
-      HttpResponseMessage bnr = new HttpResponseMessage(HttpStatusCode.OK);
+      HttpResponseMessage response = new HttpResponseMessage(HttpStatusCode.OK);
       Dictionary<string, object> defaultBValues = new Dictionary<string, object>();
       CylaLia.Connection.WMSConnection connection = Connection;
 
       IEnumerable<KeyValuePair<string, string>> queryNameValuePairs = Request.GetQueryNameValuePairs();
 
-      Workflow wrk = null;
+      Workflow workflow = null;
 
       string resFolder = FileTools.GetApplicationDirectory();
       string workflowPath = "";
@@ -86,10 +86,10 @@ namespace CylaLia.WebAPI.Controllers
       // The database version is checked first. No setting or file is read if it does not match.
       if (!Request.GetWMSConnection(true).IfCurrentDbWMSVer())
       {
-        bnr.StatusCode = HttpStatusCode.InternalServerError;
+        response.StatusCode = HttpStatusCode.InternalServerError;
 
-        bnr.Content = new StringContent(Translator.Translate("WMS database is not installed. Please make sure all prerequisities are met."));
-        return bnr;
+        response.Content = new StringContent(Translator.Translate("WMS database is not installed. Please make sure all prerequisities are met."));
+        return response;
       }
 
       #region PrinterForAllUsers
@@ -104,9 +104,9 @@ namespace CylaLia.WebAPI.Controllers
           {
             if (string.IsNullOrEmpty(printerName) || printerName.Equals("0", StringComparison.InvariantCultureIgnoreCase))
             {
-              bnr.StatusCode = HttpStatusCode.InternalServerError;
-              bnr.Content = new StringContent(Translator.Translate("Printer is required. Please select printer in options"));
-              return bnr;
+              response.StatusCode = HttpStatusCode.InternalServerError;
+              response.Content = new StringContent(Translator.Translate("Printer is required. Please select printer in options"));
+              return response;
             }
           }
         }
@@ -189,7 +189,7 @@ namespace CylaLia.WebAPI.Controllers
             setSerie = true;
 
             defaultBValues["TransactionWMS"] = (int)WMSTransactionTypeEnum.ttGoodsReceipt;
-            defaultBValues["SemaphorEnabled"] = (bool)CustomConfiguration.ReadBoolValue("ManagerSemaphorEnable");
+            defaultBValues["SemaphorEnabled"] = CustomConfiguration.ReadBoolValue("ManagerSemaphorEnable");
 
 
             defaultBValues["Series"] =
@@ -360,7 +360,7 @@ namespace CylaLia.WebAPI.Controllers
 
             setSerie = true;
             defaultBValues["TransactionWMS"] = (int)WMSTransactionTypeEnum.ttInventoryTransfer;
-            defaultBValues["SemaphorEnabled"] = (bool)CustomConfiguration.ReadBoolValue("ManagerSemaphorEnable");
+            defaultBValues["SemaphorEnabled"] = CustomConfiguration.ReadBoolValue("ManagerSemaphorEnable");
             defaultBValues["Series"] =
               DocumentSeriesTool.DefaultSeriesForUer(Request.GetWMSConnection(true), ((int)WMSObjectTypeEnum.otInventoryTransfer).ToString());
             defaultBValues["HideSU"] = CustomConfiguration.ReadBoolValue("StockTransferHideSU");
@@ -949,7 +949,7 @@ namespace CylaLia.WebAPI.Controllers
           // The container flow is built from the user's template and the requested container, so
           // no flow file path is set.
           string templateName = Base.Managers.WorkflowTemplateManager.Manager.GetTemplateNameForUser(Connection);
-          wrk = Base.Managers.WorkflowTemplateManager.Manager.GetContainer(connection, templateName, containerName);
+          workflow = Base.Managers.WorkflowTemplateManager.Manager.GetContainer(connection, templateName, containerName);
           busObjectPath = Path.Combine(FileTools.GetBusinessObjectsFolder(), "BOContainer.xml");
         }
         else
@@ -969,8 +969,7 @@ namespace CylaLia.WebAPI.Controllers
         // A flow with lowerLevelWhsQuery set never fails here, even with no default warehouse.
         if (!(lowerLevelWhsQuery) && (!(t.Item2) && string.IsNullOrEmpty(t.Item1)))
         {
-          HttpResponseMessage rb = Tools.ResponseTools.GetErrorResponse(Translator.Translate("Default warehouse code must be set if using option for hiding warehouse selection"));
-          return rb;
+          return Tools.ResponseTools.GetErrorResponse(Translator.Translate("Default warehouse code must be set if using option for hiding warehouse selection"));
         }
       }
 
@@ -997,25 +996,25 @@ namespace CylaLia.WebAPI.Controllers
       }
       // For the container id the flow comes from the user's template rather than from a file, so
       // the file read here runs only when no flow was set earlier.
-      if (wrk == null)
+      if (workflow == null)
       {
         using (XmlReader reader = XmlReader.Create(workflowPath))
         {
-          wrk = (Workflow)serWorkflow.Deserialize(reader);
+          workflow = (Workflow)serWorkflow.Deserialize(reader);
         }
       }
 
       // The flow is bound to the form only after the defaults are written, so the bound item sees
       // the filled-in values.
       BusinessItem businessItemObject = new BusinessItem(bOneObject);
-      wrk.DataBinding.Object = businessItemObject;
+      workflow.DataBinding.Object = businessItemObject;
 
 
       // Series settings are applied after binding because they act on the loaded flow. setSerie is
       // set only by branches that also pick a document type, or by SUQuickTransfer.
       if (setSerie)
       {
-        WorkflowTools.Manager.SetSeriesDocumentSetting(connection, wrk, CustomConfiguration.ReadBoolValue("CommonSetDocumentSeriesOnFirstScreen"));
+        WorkflowTools.Manager.SetSeriesDocumentSetting(connection, workflow, CustomConfiguration.ReadBoolValue("CommonSetDocumentSeriesOnFirstScreen"));
       }
 
 
@@ -1026,25 +1025,25 @@ namespace CylaLia.WebAPI.Controllers
       if (id.Equals("DispatchControl", StringComparison.InvariantCultureIgnoreCase))
       {
         if (CustomConfiguration.ReadBoolValue("DispatchControlVerifyBPPartNumberForFirstItemInSU"))
-          VDATool.SetVDAFields(CustomConfiguration, wrk.Steps.FirstOrDefault(prp => prp.Name.Equals("FirstItemVDA", StringComparison.InvariantCultureIgnoreCase)), wrk.DataBinding.Object, id);
+          VDATool.SetVDAFields(CustomConfiguration, workflow.Steps.FirstOrDefault(prp => prp.Name.Equals("FirstItemVDA", StringComparison.InvariantCultureIgnoreCase)), workflow.DataBinding.Object, id);
 
-        VDATool.SetPackageNumberFields(connection, CustomConfiguration, wrk);
+        VDATool.SetPackageNumberFields(connection, CustomConfiguration, workflow);
       }
       // Multi-select by scanning changes the scanner action of the sales order flow.
       if (id.Equals("SalesOrderDelivery", StringComparison.InvariantCultureIgnoreCase) && CustomConfiguration.ReadBoolValue("ScanningGeneralMultiSelectOrderByScanning"))
       {
-        WorkflowTools.Manager.ChangeSalesOrderScannerAction(wrk);
+        WorkflowTools.Manager.ChangeSalesOrderScannerAction(workflow);
       }
 
       if (lowerLevelWhsQuery && (id.Equals("PickOrderFromPickOrder",StringComparison.InvariantCultureIgnoreCase)
         || id.Equals("PickOrderFromManufactureOrder",StringComparison.InvariantCultureIgnoreCase)))
       {
-        WorkflowTools.Manager.ReplaceDraftAndSaveButtons(wrk);
+        WorkflowTools.Manager.ReplaceDraftAndSaveButtons(workflow);
       }
       #endregion WMSPacking
 
       #region WMSSignature
-      SignatureDocumentManager.Manager.LoadDocumentManagerSettings(connection, wrk.DataBinding.Object);
+      SignatureDocumentManager.Manager.LoadDocumentManagerSettings(connection, workflow.DataBinding.Object);
       #endregion WMSSignature
 
       #region CacheId
@@ -1057,19 +1056,19 @@ namespace CylaLia.WebAPI.Controllers
         {
           string guidstr = Guid.NewGuid().ToString();
           IBOCacheService bOCacheService = OpenNETCF.IoC.RootWorkItem.Services.Get<IBOCacheService>();
-          ((BusinessItemBase)wrk.DataBinding.Object).Header["CacheId"] = guidstr;
-          bOCacheService.UpdateBO(wrk.DataBinding.Object);
+          ((BusinessItemBase)workflow.DataBinding.Object).Header["CacheId"] = guidstr;
+          bOCacheService.UpdateBO(workflow.DataBinding.Object);
         }
       }
       #endregion CacheID
 
       // Translation runs last, so texts added or changed by the steps above are translated as
       // well.
-      WorkflowTranslator.TranslateWorkflow(wrk, this.Translator);
+      WorkflowTranslator.TranslateWorkflow(workflow, this.Translator);
 
       // The flow is returned as JSON even though it is read from XML.
-      bnr.Content = new ObjectContent<Workflow>(wrk, new JsonMediaTypeFormatter());
-      return bnr;
+      response.Content = new ObjectContent<Workflow>(workflow, new JsonMediaTypeFormatter());
+      return response;
     }
     /// <summary>
     /// Fills in the warehouse from a bin, barcode or warehouse code. If the code resolves to a
