@@ -27,13 +27,13 @@ namespace CylaLia.WebAPI.Tools
         private Boolean HasSUAnyItemWithQuality(BusinessItem suInBI)
         {
 
-            List<LicensePlate> lplss = null;
-            lplss = DocumentsTools.IterateActionOverItemsLicencePlates(suInBI, lplss, (stu) =>
+            List<LicensePlate> unitsWithQuantity = null;
+            unitsWithQuantity = DocumentsTools.IterateActionOverItemsLicencePlates(suInBI, unitsWithQuantity, (stu) =>
             {
                  return stu.Childs[0].Properties.Any(it => it["ItemType"] != "SU" && it["Quantity"] != 0.0f);
             });
             // True when at least one unit holds a non-SU line with a non-zero quantity.
-            return lplss.Count > 0;
+            return unitsWithQuantity.Count > 0;
 
         }
         public ReturnDecomp GetDecompose(BusinessItem bi)
@@ -41,22 +41,22 @@ namespace CylaLia.WebAPI.Tools
            
             // All work is done on a deep clone, so the caller's item stays unchanged.
             BusinessItem susDecom = bi.DeepClone();
-            var tt = Manager;
-            List<SubBusinessItemContainer> lsd = null;
+            var manager = Manager;
+            List<SubBusinessItemContainer> changedLines = null;
             // The result of this scan is never used; only its predicate runs.
-            lsd = DocumentsTools.IterateActionOverItemsLicencePlates(susDecom, lsd, (kk) =>
+            changedLines = DocumentsTools.IterateActionOverItemsLicencePlates(susDecom, changedLines, (line) =>
             {/// SelectedQty
-                return kk.Properties.Exists(k => k.Name.EqualsICIC("SelectedQty")) && kk.GetValue<double>("Quantity") != kk.GetValue<double>("SelectedQty");
+                return line.Properties.Exists(k => k.Name.EqualsICIC("SelectedQty")) && line.GetValue<double>("Quantity") != line.GetValue<double>("SelectedQty");
             });
 
             // Order matters: selected quantities are applied first, so SelectedQty2 exists when
             // items are moved and when the detach list is built.
-            tt.UpdateSUContentOverActionsAtTransactionEnd(susDecom);
-            tt.MoveItemsWhenChangedSU(susDecom);
+            manager.UpdateSUContentOverActionsAtTransactionEnd(susDecom);
+            manager.MoveItemsWhenChangedSU(susDecom);
             List<String> lstNamesSUToDetach  = Manager.GetListToDetach(susDecom);
 
             if (lstNamesSUToDetach.Count > 0)
-                return tt.DoDecompose(susDecom, lstNamesSUToDetach);
+                return manager.DoDecompose(susDecom, lstNamesSUToDetach);
             else
                 return new ReturnDecomp() { susDecomposed = susDecom };
         }
@@ -64,11 +64,11 @@ namespace CylaLia.WebAPI.Tools
         {
             // When nothing was found to detach, the result holds only the decomposed item, so the
             // first unit code still comes back when one exists.
-            ReturnDecomp aa = GetDecompose(bi);
-            if (aa == null)
+            ReturnDecomp decomposition = GetDecompose(bi);
+            if (decomposition == null)
                 return String.Empty;
-            else if (aa.susDecomposed.LicensePlates.Count > 0)
-                return aa.susDecomposed.LicensePlates[0].Header["SUCode"];
+            else if (decomposition.susDecomposed.LicensePlates.Count > 0)
+                return decomposition.susDecomposed.LicensePlates[0].Header["SUCode"];
             else
                 return String.Empty;
         }
@@ -79,9 +79,9 @@ namespace CylaLia.WebAPI.Tools
             dataCopy.AddKeyData(new List<string>() { "WhsCode", "BinCode", "BinAbs", "CardCode" });
             dataCopy.AddCustomData("SUCodeDetachedFrom", susDecompl.LicensePlates.FirstOrDefault()["SUCode"]);
 
-            // cp keeps the state before detaching; removing every code left in the decomposed item
+            // detached keeps the state before detaching; removing every code left in the decomposed item
             // from it leaves just the detached units.
-            BusinessItem cp = susDecompl.DeepClone();
+            BusinessItem detached = susDecompl.DeepClone();
             // su keeps an untouched copy of the input for the caller.
             var su = susDecompl.DeepClone();
 
@@ -92,8 +92,8 @@ namespace CylaLia.WebAPI.Tools
             // plus the code they were detached from.
             if (susDecompl.LicensePlates.Count > 0 && !((string)dataCopy.GetData("SUCodeDetachedFrom")).EqualsICIC(susDecompl.LicensePlates.FirstOrDefault().GetValue<string>("SUCode")))
                 susDecompl.LicensePlates.ForEach(k => { dataCopy.CopyDataTo(k); });
-            DecomposeSU(cp, GetAllSUCodes(susDecompl));
-            return new ReturnDecomp() { susDecomposed = susDecompl, susDetached = cp, su = su };
+            DecomposeSU(detached, GetAllSUCodes(susDecompl));
+            return new ReturnDecomp() { susDecomposed = susDecompl, susDetached = detached, su = su };
         }
 
         public void SaveSUDecomposedAndCloseWhenEmpty(SUManager suManager, List<SimpleBusinessItem> irLines, string headSUCodeName, ReturnDecomp returnDecomp)
@@ -105,8 +105,8 @@ namespace CylaLia.WebAPI.Tools
         }
         private List<string> GetAllSUCodes(BusinessItem su)
         {
-            List<LicensePlate> suss = null;
-            return DocumentsTools.IterateActionOverItemsLicencePlates(su, suss, (kk) => { return true; }).Select(sel => (string)sel["SUCode"]).ToList();
+            List<LicensePlate> licensePlates = null;
+            return DocumentsTools.IterateActionOverItemsLicencePlates(su, licensePlates, (unit) => { return true; }).Select(sel => (string)sel["SUCode"]).ToList();
         }
         public void CloseDetatchedIfEmpty(SUManager suManager, BusinessItem susDetatched)
         {
@@ -122,7 +122,7 @@ namespace CylaLia.WebAPI.Tools
         }
         public void SaveSUDecomposed(SUManager suManager, List<SimpleBusinessItem> irLines, string headSUCodeName, BusinessItem suInBI, BusinessItem susDetatched)
         {
-            List<LicensePlate> lplss2 = null;
+            List<LicensePlate> licensePlates = null;
             if (suInBI.LicensePlates.Count > 0)
                 suInBI.LicensePlates.ForEach(lpl =>
                 {
@@ -138,7 +138,7 @@ namespace CylaLia.WebAPI.Tools
                 lpl["ToBinCode"] = lpl["BinCode"];
                 lpl["ToBinAbs"] = lpl["BinAbs"];
 
-                DocumentsTools.IterateActionOverItemsLicencePlates(lpl, lplss2, (stu) =>
+                DocumentsTools.IterateActionOverItemsLicencePlates(lpl, licensePlates, (stu) =>
                 {
 
                    
@@ -147,24 +147,24 @@ namespace CylaLia.WebAPI.Tools
                         // (QuantityFromSU).
                         var propName = stu["ActionAtTransactionEnd"] != "AddOnlyItems" ? "QuantityFromSU" : "QuantityDiff";
 
-                        stu.Childs[0].Properties.ForEach(ss =>
+                        stu.Childs[0].Properties.ForEach(line =>
                         {
-                            if (ss.Properties.Exists(k => k.Name.EqualsICIC(propName)))
+                            if (line.Properties.Exists(k => k.Name.EqualsICIC(propName)))
                             {
-                                var numPerMsr = ss.GetValue<double>("NumPerMsr", 1);
-                                var hasSub = ss.SubLines.Count > 0;
+                                var numPerMsr = line.GetValue<double>("NumPerMsr", 1);
+                                var hasSub = line.SubLines.Count > 0;
                                 // The stored quantity is multiplied by NumPerMsr, defaulting to 1,
                                 // e.g. 3 of a 12-per-unit measure gives 36.
-                                ss.Properties["Quantity"] = ss.Properties[propName] * numPerMsr;
+                                line.Properties["Quantity"] = line.Properties[propName] * numPerMsr;
                                 if (hasSub)
-                                    ss.SubLines.ForEach(k =>
+                                    line.SubLines.ForEach(k =>
                                     {
                                         k.Properties["Quantity"] = k.Properties[propName] * numPerMsr;
                                     });
-                                ss.Properties.Remove(ss.Properties.Where(w => w.Name.EqualsICIC(propName)).FirstOrDefault());
+                                line.Properties.Remove(line.Properties.Where(w => w.Name.EqualsICIC(propName)).FirstOrDefault());
                                 if (hasSub)
                                 {
-                                    ss.SubLines.ForEach(k =>
+                                    line.SubLines.ForEach(k =>
                                     {
                                         k.Properties.RemoveAll(w => w.Name.EqualsICIC(propName));
                                     });
@@ -207,9 +207,9 @@ namespace CylaLia.WebAPI.Tools
                         parentSU.LicensePlates.Remove(suToDetach);
 
 
-                        var lplss = lplToDetach.LicensePlates.DeepClone();
-                        lplss.ForEach(k => k["Parent"] = parentSU["SUCode"]);
-                        parentSU.LicensePlates.AddRange(lplss);
+                        var children = lplToDetach.LicensePlates.DeepClone();
+                        children.ForEach(k => k["Parent"] = parentSU["SUCode"]);
+                        parentSU.LicensePlates.AddRange(children);
 
 
 
@@ -228,12 +228,12 @@ namespace CylaLia.WebAPI.Tools
                         detatchedSus.Add(lplToDetach);
 
                         //copy children to parent
-                        var stus = detatchedSus.LastOrDefault().LicensePlates;
-                        stus.ForEach(k => k["Parent"] = string.Empty);
+                        var children = detatchedSus.LastOrDefault().LicensePlates;
+                        children.ForEach(k => k["Parent"] = string.Empty);
                         // A top-level unit to detach is assumed to sit at index 0; its children
                         // become top-level units with an empty Parent.
                         suInBI.LicensePlates.RemoveAt(0);
-                        suInBI.LicensePlates.AddRange(stus);
+                        suInBI.LicensePlates.AddRange(children);
                     }
                 }
             });
@@ -242,14 +242,14 @@ namespace CylaLia.WebAPI.Tools
 
         public List<string> GetListToDetach(BusinessItem suInBI)
         {
-            List<LicensePlate> stddss = null;
-            stddss = DocumentsTools.IterateActionOverItemsLicencePlates(suInBI, stddss, (stu) =>
+            List<LicensePlate> unitsToDetach = null;
+            unitsToDetach = DocumentsTools.IterateActionOverItemsLicencePlates(suInBI, unitsToDetach, (stu) =>
             {
                 // Only units already stored (InDB) are candidates for detaching.
                 if (!(stu is not null && stu["InDB"] == true))
                     return false;
-                var all0 = stu.Childs[0].Properties.Where(it => it["ItemType"] != "SU").ToList();
-                if (all0 is null)
+                var itemLines = stu.Childs[0].Properties.Where(it => it["ItemType"] != "SU").ToList();
+                if (itemLines is null)
                     return false;
                 var actAtTr = stu.GetValue<string>("ActionAtTransactionEnd");
                 // When ActionAtTransactionEnd is empty, UserSetAction from the header stands in
@@ -260,11 +260,11 @@ namespace CylaLia.WebAPI.Tools
                 var areEqualsOnlyItems = actAtTr.EqualsICIC("AddOnlyItems");
                 // An AddSU unit is detached only when it holds at least one non-SU line and every
                 // such line has SelectedQty2 of zero; AddOnlyItems or no action always detaches.
-                var allself2 = areEqualsAdd && all0.Count > 0 && all0.All(k => k.GetValue<double>("SelectedQty2") == 0);
-                var r3 = (areEqualsOnlyItems || string.IsNullOrEmpty(actAtTr));
-                return  allself2 || r3;
+                var addSUNothingSelected = areEqualsAdd && itemLines.Count > 0 && itemLines.All(k => k.GetValue<double>("SelectedQty2") == 0);
+                var onlyItemsOrNoAction = (areEqualsOnlyItems || string.IsNullOrEmpty(actAtTr));
+                return  addSUNothingSelected || onlyItemsOrNoAction;
             });
-            var toBeDetached = stddss.Select(k => (string)k["SUCode"]).ToList();
+            var toBeDetached = unitsToDetach.Select(k => (string)k["SUCode"]).ToList();
             // The list is reversed, so units found later in the walk, such as nested ones, are
             // detached before those found earlier.
             toBeDetached.Reverse();
@@ -275,19 +275,19 @@ namespace CylaLia.WebAPI.Tools
             if (suInBI.LicensePlates.Count == 0)
                 return;
             string masterSUCode = suInBI.LicensePlates[0]["SUCode"];
-            List<LicensePlate> stdsss = null;
-            stdsss = DocumentsTools.IterateActionOverItemsLicencePlates(suInBI, stdsss, (stu) =>
+            List<LicensePlate> unitsWithMovedLines = null;
+            unitsWithMovedLines = DocumentsTools.IterateActionOverItemsLicencePlates(suInBI, unitsWithMovedLines, (stu) =>
             {
                 if (!(stu is not null &&
                     stu["InDB"] == true)) return false;
-                var sslls = stu.Childs[0].Properties
+                var movedLineCount = stu.Childs[0].Properties
                         .Where(it => it["ItemType"] != "SU" && it.Properties.Exists(pr => pr.Name.EqualsICIC("NewSUParent")) && !string.IsNullOrEmpty(it.Properties["NewSUParent"]) && !it.Properties.GetValue<string>("NewSUParent").EqualsICIC("None"))
                         .Count();
-                return sslls > 0;
+                return movedLineCount > 0;
             });
-            if (stdsss.Count == 0) return;
+            if (unitsWithMovedLines.Count == 0) return;
             List<SubBusinessItemContainer> itemsToClone = new List<SubBusinessItemContainer>();
-            stdsss.ForEach(item =>
+            unitsWithMovedLines.ForEach(item =>
             {
                 // Unlike the filter above, lines with NewSUParent "None" are kept here and
                 // SelectedQty2 must be positive; "None" later sends the line to the first
@@ -323,50 +323,50 @@ namespace CylaLia.WebAPI.Tools
             });
             // Target codes resolve "None" to the first top-level unit; the same rule is repeated
             // in the filter below and must stay in step.
-            var lstNamesNesSU = itemsToClone.Select(z => !z.GetValue<string>("NewSUParent").EqualsICIC("None") ? z.GetValue<string>("NewSUParent") : masterSUCode).ToList();
-            List<LicensePlate> stddss = null;
-            stddss = DocumentsTools.IterateActionOverItemsLicencePlates(suInBI, stddss, (stu) =>
+            var targetSUCodes = itemsToClone.Select(z => !z.GetValue<string>("NewSUParent").EqualsICIC("None") ? z.GetValue<string>("NewSUParent") : masterSUCode).ToList();
+            List<LicensePlate> licensePlates = null;
+            licensePlates = DocumentsTools.IterateActionOverItemsLicencePlates(suInBI, licensePlates, (stu) =>
             {
 
                 if (stu is not null &&
-                    stu["InDB"] == true && lstNamesNesSU.Contains((string)stu["SUCode"]))
+                    stu["InDB"] == true && targetSUCodes.Contains((string)stu["SUCode"]))
                 {
 
                     List<SubBusinessItemContainer> suContainers = itemsToClone.Where(z => (!z.GetValue<string>("NewSUParent").EqualsICIC("None") ? z.GetValue<string>("NewSUParent") : masterSUCode) == stu["SUCode"])
                     .ToList();
-                    suContainers.ForEach(itc =>
+                    suContainers.ForEach(movedLine =>
                     {
                         // A matching line in the target unit is sought by item code and UoM first,
                         // then by item code alone.
-                        var newSelf = stu.Childs[0].Properties.Where(k => k["ItemCode"] == itc["ItemCode"] && k["UoM"] == itc["UoM"]).FirstOrDefault();
+                        var newSelf = stu.Childs[0].Properties.Where(k => k["ItemCode"] == movedLine["ItemCode"] && k["UoM"] == movedLine["UoM"]).FirstOrDefault();
                         if (newSelf == null)
-                            newSelf = stu.Childs[0].Properties.Where(k => k["ItemCode"] == itc["ItemCode"]).FirstOrDefault();
+                            newSelf = stu.Childs[0].Properties.Where(k => k["ItemCode"] == movedLine["ItemCode"]).FirstOrDefault();
                         // Serial-managed lines (S), or lines with no match, are inserted at the
                         // top as new lines marked MovedFromSU; other types add their quantities to
                         // the matching line.
-                        if (!itc.GetValue<string>("ManageType").EqualsICIC("S") && newSelf != null)
+                        if (!movedLine.GetValue<string>("ManageType").EqualsICIC("S") && newSelf != null)
                         {/// N or None
-                            newSelf["Quantity"] += itc["Quantity"];
-                            newSelf["QuantityBaseUnits"] += itc["QuantityBaseUnits"];
-                            if (itc.GetValue<string>("ManageType").EqualsICIC("N"))
+                            newSelf["Quantity"] += movedLine["Quantity"];
+                            newSelf["QuantityBaseUnits"] += movedLine["QuantityBaseUnits"];
+                            if (movedLine.GetValue<string>("ManageType").EqualsICIC("N"))
                             {
                                 // N items merge into the first sub-line when both sides have one;
                                 // otherwise the sub-lines are appended.
-                                var toDet1 = itc.SubLines.FirstOrDefault();
-                                var newSelf1 = newSelf.SubLines.FirstOrDefault();
-                                if (toDet1 != null && newSelf1 != null)
+                                var movedSubLine = movedLine.SubLines.FirstOrDefault();
+                                var targetSubLine = newSelf.SubLines.FirstOrDefault();
+                                if (movedSubLine != null && targetSubLine != null)
                                 {
-                                    newSelf1["QuantityBaseUnits"] += toDet1["QuantityBaseUnits"];
-                                    newSelf1["SelectedQty2"] += toDet1["SelectedQty2"];
-                                    newSelf1["Quantity"] += toDet1["Quantity"];
+                                    targetSubLine["QuantityBaseUnits"] += movedSubLine["QuantityBaseUnits"];
+                                    targetSubLine["SelectedQty2"] += movedSubLine["SelectedQty2"];
+                                    targetSubLine["Quantity"] += movedSubLine["Quantity"];
                                 }
                                 else
-                                    newSelf.SubLines.AddRange(itc.SubLines);
+                                    newSelf.SubLines.AddRange(movedLine.SubLines);
                             }
                             else
                             {
-                                newSelf.SubLines.AddRange(itc.SubLines);
-                                newSelf.BinAllocations.AddRange(itc.BinAllocations);
+                                newSelf.SubLines.AddRange(movedLine.SubLines);
+                                newSelf.BinAllocations.AddRange(movedLine.BinAllocations);
                                 // Appended sub-lines and allocations are renumbered so line
                                 // numbers stay unique.
                                 DocumentsTools.RenumerateLines(newSelf.SubLines);
@@ -375,8 +375,8 @@ namespace CylaLia.WebAPI.Tools
                         }
                         else
                         {
-                            itc["MovedFromSU"] = true;
-                            stu.Childs[0].Properties.Insert(0, itc);
+                            movedLine["MovedFromSU"] = true;
+                            stu.Childs[0].Properties.Insert(0, movedLine);
                             DocumentsTools.RenumerateLines(stu.Childs[0].Properties);
                         }
                     });
@@ -387,37 +387,37 @@ namespace CylaLia.WebAPI.Tools
 
         }
 
-        public void UpdateSUContentOverActionsAtTransactionEnd(BusinessItem bi_)
+        public void UpdateSUContentOverActionsAtTransactionEnd(BusinessItem bi)
         {
-            List<LicensePlate> stddw = null;
-            var releaseToStockLoc = bi_.LicensePlates[0].Header.Exists(k => k.Name.EqualsICIC("ActionAtTransactionEnd"))
-                && bi_.LicensePlates[0].Header.GetValue<string>("ActionAtTransactionEnd").EqualsICIC("AddOnlyItems");
+            List<LicensePlate> licensePlates = null;
+            var releaseToStockLoc = bi.LicensePlates[0].Header.Exists(k => k.Name.EqualsICIC("ActionAtTransactionEnd"))
+                && bi.LicensePlates[0].Header.GetValue<string>("ActionAtTransactionEnd").EqualsICIC("AddOnlyItems");
             // The flag computed above is overwritten here, so the else branch below (Quantity
             // minus SelectedQty) never runs; every line is set to its selected quantity.
             releaseToStockLoc = false;
-            stddw = DocumentsTools.IterateActionOverItemsLicencePlates(bi_, stddw, (stu) =>
+            licensePlates = DocumentsTools.IterateActionOverItemsLicencePlates(bi, licensePlates, (stu) =>
             {
-                var all0 = stu.Childs[0].Properties.Where(w => !w.GetValue<string>("ItemType").EqualsICIC("SU")).ToList();
-                all0.ForEach(ss =>
+                var itemLines = stu.Childs[0].Properties.Where(w => !w.GetValue<string>("ItemType").EqualsICIC("SU")).ToList();
+                itemLines.ForEach(line =>
                 {
-                    if (ss.Properties.Exists(k => k.Name.EqualsICIC("SelectedQty")))
+                    if (line.Properties.Exists(k => k.Name.EqualsICIC("SelectedQty")))
                     {
-                        var hasSub = ss.SubLines.Count > 0;
+                        var hasSub = line.SubLines.Count > 0;
                         if (!releaseToStockLoc)
                         {
-                            // kb-260-2 - update content SU, to selected values
-                            ss.Properties["QuantityFromSU"] = ss.Properties["Quantity"];
+                            // update content SU, to selected values
+                            line.Properties["QuantityFromSU"] = line.Properties["Quantity"];
                             // QuantityFromSU keeps the pre-selection quantity and QuantityDiff the
                             // part not taken, e.g. Quantity 10 and SelectedQty 4 give
                             // QuantityFromSU 10, QuantityDiff 6, Quantity 4.
-                            ss.Properties["QuantityDiff"] = ss.Properties["Quantity"] - ss.GetValue<double>("SelectedQty");
+                            line.Properties["QuantityDiff"] = line.Properties["Quantity"] - line.GetValue<double>("SelectedQty");
 
-                            ss.Properties["Quantity"] = ss.Properties["SelectedQty"];
-                            ss.Properties["SelectedQty2"] = ss.Properties["SelectedQty"];
+                            line.Properties["Quantity"] = line.Properties["SelectedQty"];
+                            line.Properties["SelectedQty2"] = line.Properties["SelectedQty"];
 
                             if (hasSub)
                             {
-                                ss.SubLines.ForEach(sub =>
+                                line.SubLines.ForEach(sub =>
                                 {
                                     sub.Properties["QuantityFromSU"] = sub.Properties["Quantity"];
                                     // Sub-lines get QuantityFromSU and QuantityDiff even without a
@@ -436,14 +436,14 @@ namespace CylaLia.WebAPI.Tools
                         }
                         else
                         {
-                            ss.Properties["QuantityFromSU"] = ss.Properties["Quantity"];
-                            ss.Properties["QuantityDiff"] = ss.Properties["Quantity"] - ss.GetValue<double>("SelectedQty");
+                            line.Properties["QuantityFromSU"] = line.Properties["Quantity"];
+                            line.Properties["QuantityDiff"] = line.Properties["Quantity"] - line.GetValue<double>("SelectedQty");
 
-                            ss.Properties["Quantity"] = ss.Properties["Quantity"] - ss.GetValue<double>("SelectedQty");
-                            ss.Properties["SelectedQty2"] = ss.Properties["SelectedQty"];
+                            line.Properties["Quantity"] = line.Properties["Quantity"] - line.GetValue<double>("SelectedQty");
+                            line.Properties["SelectedQty2"] = line.Properties["SelectedQty"];
                             if (hasSub)
                             {
-                                ss.SubLines.ForEach(sub =>
+                                line.SubLines.ForEach(sub =>
                                 {
                                     sub.Properties["QuantityFromSU"] = sub.Properties["Quantity"];
                                     sub.Properties["QuantityDiff"] = sub.Properties["Quantity"] - sub.GetValue<double>("SelectedQty");
@@ -457,9 +457,9 @@ namespace CylaLia.WebAPI.Tools
                         }
 
                         /// needs to be removed
-                        ss.Properties.Remove(ss.Properties.Where(w => w.Name.EqualsICIC("SelectedQty")).FirstOrDefault());
+                        line.Properties.Remove(line.Properties.Where(w => w.Name.EqualsICIC("SelectedQty")).FirstOrDefault());
                         if (hasSub)
-                            ss.SubLines.ForEach(subl =>
+                            line.SubLines.ForEach(subl =>
                             {
                                 subl.Properties.Remove(subl.Properties.Where(w => w.Name.EqualsICIC("SelectedQty")).FirstOrDefault());
                             });
