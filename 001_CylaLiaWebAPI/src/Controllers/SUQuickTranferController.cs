@@ -89,19 +89,19 @@ namespace CylaLia.WebAPI.Controllers
                             property.DefaultValue = item.Value;
                     }
                 }
-                var item2 = new CylaLia.WebAPI.Model.BusinessItem.BusinessItem(businessObj);
+                var workflowItem = new CylaLia.WebAPI.Model.BusinessItem.BusinessItem(businessObj);
                 if (bi != null)
                 {
-                    item2["WhsCode"] = bi.Header.Any(p => p.Name.Equals("WhsCode")) ? bi["WhsCode"] : string.Empty;
-                    item2["BinCode"] = bi.Header.Any(p => p.Name.Equals("BinCode")) ? bi["BinCode"] : string.Empty;
-                    item2["BinAbs"] = bi.Header.Any(p => p.Name.Equals("BinAbs")) ? bi["BinAbs"] : -1;
-                    item2["BinAbsEntry"] = bi.Header.Any(p => p.Name.Equals("BinAbsEntry")) ? bi["BinAbsEntry"] : -1;
-                    item2["AbsEntry"] = bi.Header.Any(p => p.Name.Equals("AbsEntry")) ? bi["AbsEntry"] : -1;
-                    item2["EnableArea"] = false;
-                    item2["AreaInfoStatus"] = true;
-                    item2["AreaInfo"] = bi.Header.Any(p => p.Name.Equals("AreaInfoWhs")) ? bi["AreaInfoWhs"] : string.Empty;
+                    workflowItem["WhsCode"] = bi.Header.Any(p => p.Name.Equals("WhsCode")) ? bi["WhsCode"] : string.Empty;
+                    workflowItem["BinCode"] = bi.Header.Any(p => p.Name.Equals("BinCode")) ? bi["BinCode"] : string.Empty;
+                    workflowItem["BinAbs"] = bi.Header.Any(p => p.Name.Equals("BinAbs")) ? bi["BinAbs"] : -1;
+                    workflowItem["BinAbsEntry"] = bi.Header.Any(p => p.Name.Equals("BinAbsEntry")) ? bi["BinAbsEntry"] : -1;
+                    workflowItem["AbsEntry"] = bi.Header.Any(p => p.Name.Equals("AbsEntry")) ? bi["AbsEntry"] : -1;
+                    workflowItem["EnableArea"] = false;
+                    workflowItem["AreaInfoStatus"] = true;
+                    workflowItem["AreaInfo"] = bi.Header.Any(p => p.Name.Equals("AreaInfoWhs")) ? bi["AreaInfoWhs"] : string.Empty;
                 }
-                var wf = GetWorkflow(workflowPath, item2);
+                var wf = GetWorkflow(workflowPath, workflowItem);
                 wf.Uid = "QuickSUTransfer";
                 response = ResponseTools.GetWorkflowResponse(wf);
             }
@@ -604,32 +604,32 @@ namespace CylaLia.WebAPI.Controllers
 
                     }
                 }
-                var oBomWarehousesLine = qst.Lines;
-                var oBomWarehousesLinesBatches = oBomWarehousesLine.BatchNumbers;
-                var oBomWarehousesLinesSerials = oBomWarehousesLine.SerialNumbers;
-                var binAllocations = oBomWarehousesLine.BinAllocations;
+                var transferLine = qst.Lines;
+                var lineBatches = transferLine.BatchNumbers;
+                var lineSerials = transferLine.SerialNumbers;
+                var binAllocations = transferLine.BinAllocations;
                 var fromBinCode = fromBinAbs != 0 ? connection.BinCode(fromBinAbs) : "";
                 var toBinCode = toBinAbs != 0 ? connection.BinCode(toBinAbs) : "";
                 var lineQuantity = line.Sum(prp => (double)prp.Properties["Quantity"]);
-                oBomWarehousesLine.ItemCode = itemCode;
-                oBomWarehousesLine.Quantity = lineQuantity;
-                oBomWarehousesLine.FromWarehouseCode = fromWhsCode;
-                oBomWarehousesLine.WarehouseCode = toWhsCode;
+                transferLine.ItemCode = itemCode;
+                transferLine.Quantity = lineQuantity;
+                transferLine.FromWarehouseCode = fromWhsCode;
+                transferLine.WarehouseCode = toWhsCode;
                 if (!string.IsNullOrEmpty(toBinCode))
-                    oBomWarehousesLine.UserFields.Fields.Item("U_ToBinCode").Value = toBinCode;
+                    transferLine.UserFields.Fields.Item("U_ToBinCode").Value = toBinCode;
 
                 if (manageType.Equals("B", StringComparison.InvariantCultureIgnoreCase))
                 {
                     var subContent = line.SelectMany(s => s.SubLines.Select(p => p.Properties));
                     foreach (var batch in subContent)
                     {
-                        var dn = $"{(batch.Any(b => b.Name.Equals("DistNumber", StringComparison.InvariantCultureIgnoreCase)) ? batch.FirstOrDefault(p => p.Name.Equals("DistNumber", StringComparison.InvariantCultureIgnoreCase)).Value : "")}";
+                        var distNumber = $"{(batch.Any(b => b.Name.Equals("DistNumber", StringComparison.InvariantCultureIgnoreCase)) ? batch.FirstOrDefault(p => p.Name.Equals("DistNumber", StringComparison.InvariantCultureIgnoreCase)).Value : "")}";
                         var quantity = (double)(batch.Any(b => b.Name.Equals("Quantity", StringComparison.InvariantCultureIgnoreCase)) ? batch.FirstOrDefault(p => p.Name.Equals("Quantity", StringComparison.InvariantCultureIgnoreCase)).Value : 0);
 
-                        oBomWarehousesLinesBatches.BatchNumber = dn;
-                        oBomWarehousesLinesBatches.Quantity = quantity;
-                        AllocateBins(binAllocations, quantity, toBinAbs, fromBinAbs, oBomWarehousesLine.BatchNumbers.Count, fromWhsBinEnabled, toWhsBinEnabled, -1);
-                        oBomWarehousesLinesBatches.Add();
+                        lineBatches.BatchNumber = distNumber;
+                        lineBatches.Quantity = quantity;
+                        AllocateBins(binAllocations, quantity, toBinAbs, fromBinAbs, transferLine.BatchNumbers.Count, fromWhsBinEnabled, toWhsBinEnabled, -1);
+                        lineBatches.Add();
                     }
                 }
                 else if (manageType.Equals("S", StringComparison.InvariantCultureIgnoreCase))
@@ -637,22 +637,22 @@ namespace CylaLia.WebAPI.Controllers
                     var subContent = line.SelectMany(s => s.SubLines.Select(p => p.Properties));
                     foreach (var batch in subContent)
                     {
-                        var dn = $"{(batch.Any(s => s.Name.Equals("DistNumber", StringComparison.InvariantCultureIgnoreCase)) ? batch.FirstOrDefault(p => p.Name.Equals("DistNumber", StringComparison.InvariantCultureIgnoreCase)).Value : "")}";
+                        var distNumber = $"{(batch.Any(s => s.Name.Equals("DistNumber", StringComparison.InvariantCultureIgnoreCase)) ? batch.FirstOrDefault(p => p.Name.Equals("DistNumber", StringComparison.InvariantCultureIgnoreCase)).Value : "")}";
                         var quantity = (double)(batch.Any(s => s.Name.Equals("Quantity", StringComparison.InvariantCultureIgnoreCase)) ? batch.FirstOrDefault(p => p.Name.Equals("Quantity", StringComparison.InvariantCultureIgnoreCase)).Value : 0);
 
-                        oBomWarehousesLinesSerials.BaseLineNumber = oBomWarehousesLine.LineNum;
-                        oBomWarehousesLinesSerials.SystemSerialNumber = WarehouseExtensions.SysNumberForSerialNumber(connection, itemCode, dn);
-                        oBomWarehousesLinesSerials.InternalSerialNumber = dn;
+                        lineSerials.BaseLineNumber = transferLine.LineNum;
+                        lineSerials.SystemSerialNumber = WarehouseExtensions.SysNumberForSerialNumber(connection, itemCode, distNumber);
+                        lineSerials.InternalSerialNumber = distNumber;
 
-                        AllocateBins(binAllocations, quantity, toBinAbs, fromBinAbs, oBomWarehousesLine.SerialNumbers.Count, fromWhsBinEnabled, toWhsBinEnabled, oBomWarehousesLine.LineNum);
-                        oBomWarehousesLinesSerials.Add();
+                        AllocateBins(binAllocations, quantity, toBinAbs, fromBinAbs, transferLine.SerialNumbers.Count, fromWhsBinEnabled, toWhsBinEnabled, transferLine.LineNum);
+                        lineSerials.Add();
                     }
                 }
                 else
                 {
-                    AllocateBins(binAllocations, lineQuantity, toBinAbs, fromBinAbs, oBomWarehousesLine.BatchNumbers.Count, fromWhsBinEnabled, toWhsBinEnabled, -1);
+                    AllocateBins(binAllocations, lineQuantity, toBinAbs, fromBinAbs, transferLine.BatchNumbers.Count, fromWhsBinEnabled, toWhsBinEnabled, -1);
                 }
-                oBomWarehousesLine.Add();
+                transferLine.Add();
             }
             return qst;
         }
@@ -757,9 +757,9 @@ namespace CylaLia.WebAPI.Controllers
                         {
                             try
                             {
-                                var spc = ServiceLayerConnection.GetSericeLayerConnection(conn, Session);
+                                var serviceLayer = ServiceLayerConnection.GetSericeLayerConnection(conn, Session);
                                 int userId = conn.ExecuteScalar<int>($"SELECT \"USERID\" FROM \"OUSR\" WHERE \"USER_CODE\" = {ParamBuilder.ParseParameter(conn.UserName)}");
-                                SerializationExtensions.Manager.PostSerializationDataForST(spc, value, postedIrLines, docKey, ((int)BoObjectTypes.oStockTransfer).ToString(), userId, 0);
+                                SerializationExtensions.Manager.PostSerializationDataForST(serviceLayer, value, postedIrLines, docKey, ((int)BoObjectTypes.oStockTransfer).ToString(), userId, 0);
                             }
                             catch (Exception exc)
                             {
