@@ -25,21 +25,21 @@ namespace CylaLia.Service.Host.Configuration
             _log.Error("Error occured with mesage: {0}", actionExecutedContext.Exception.Message);
             _log.Info("{0} {1}", actionExecutedContext.Request.Method, actionExecutedContext.Request.RequestUri);
             _log.Fatal(actionExecutedContext.Exception, "Error details");
-            var rea = "Critical Exception";
+            var reasonPhrase = "Critical Exception";
             // The message "SAPConnectionError" becomes the reason phrase; any other exception is
             // reported as "Critical Exception" after its HRESULT is checked.
             if (actionExecutedContext.Exception.Message.Equals("SAPConnectionError", StringComparison.InvariantCultureIgnoreCase))
-                rea = actionExecutedContext.Exception.Message;
+                reasonPhrase = actionExecutedContext.Exception.Message;
             else
                 ExceptionConnectionManager.Manager.CheckException_HRESULT(actionExecutedContext.Request.GetWMSConnection(),actionExecutedContext.Exception);
             // The translator comes from the request's connection, so the reply text follows that
             // connection's language.
-            Translator T = actionExecutedContext.Request.GetWMSConnection().Translator();
+            Translator translator = actionExecutedContext.Request.GetWMSConnection().Translator();
             // Throwing HttpResponseException from the filter replaces the response with this 500.
             throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError)
             {
-                Content = new StringContent(T.Translate(actionExecutedContext.Exception.Message)),
-                ReasonPhrase = rea
+                Content = new StringContent(translator.Translate(actionExecutedContext.Exception.Message)),
+                ReasonPhrase = reasonPhrase
             });
         }
     }
