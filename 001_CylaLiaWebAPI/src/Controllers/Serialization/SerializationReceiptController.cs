@@ -166,8 +166,8 @@ namespace CylaLia.WebAPI.Controllers.Serialization
             else
             {
                 bi["CardCode"] = String.Empty;
-                string btc = ((int)bi["BaseDocumentType"]).ToString();
-                bi["Series"] = DocumentSeriesTool.DefaultSeriesForUer(connection, btc);
+                string baseObjectType = ((int)bi["BaseDocumentType"]).ToString();
+                bi["Series"] = DocumentSeriesTool.DefaultSeriesForUer(connection, baseObjectType);
             }
 
             response.Content = new ObjectContent<BusinessItem>(bi, new JsonMediaTypeFormatter());
