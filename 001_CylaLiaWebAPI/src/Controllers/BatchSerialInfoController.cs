@@ -414,19 +414,19 @@ namespace CylaLia.WebAPI.Controllers
         {
             // Fixed list of three statuses returned as one page of three rows. The text is
             // translated, and no code values are included.
-            SimpleBusinessItem sbi1 = new SimpleBusinessItem();
-            SimpleBusinessItem sbi2 = new SimpleBusinessItem();
-            SimpleBusinessItem sbi3 = new SimpleBusinessItem();
+            SimpleBusinessItem released = new SimpleBusinessItem();
+            SimpleBusinessItem notAccessible = new SimpleBusinessItem();
+            SimpleBusinessItem locked = new SimpleBusinessItem();
             List<SimpleBusinessItem> list = new List<SimpleBusinessItem>();
 
-            sbi1.Header.Add(new BusinessProperty() { Name = "StatusName", Value = Translator.Translate("Released") });
-            list.Add(sbi1);
+            released.Header.Add(new BusinessProperty() { Name = "StatusName", Value = Translator.Translate("Released") });
+            list.Add(released);
 
-            sbi2.Header.Add(new BusinessProperty() { Name = "StatusName", Value = Translator.Translate("NotAccesible") });
-            list.Add(sbi2);
+            notAccessible.Header.Add(new BusinessProperty() { Name = "StatusName", Value = Translator.Translate("NotAccesible") });
+            list.Add(notAccessible);
 
-            sbi3.Header.Add(new BusinessProperty() { Name = "StatusName", Value = Translator.Translate("Locked") });
-            list.Add(sbi3);
+            locked.Header.Add(new BusinessProperty() { Name = "StatusName", Value = Translator.Translate("Locked") });
+            list.Add(locked);
 
             var response = new HttpResponseMessage(HttpStatusCode.OK);
             response.Content = new ObjectContent<List<SimpleBusinessItem>>(list, new System.Net.Http.Formatting.JsonMediaTypeFormatter());
@@ -439,28 +439,27 @@ namespace CylaLia.WebAPI.Controllers
         public HttpResponseMessage GetListQCStatus()
         {
             // Fixed list of quality-check statuses, translated and without code values.
-            SimpleBusinessItem sbi1 = new SimpleBusinessItem();
-            SimpleBusinessItem sbi2 = new SimpleBusinessItem();
-            SimpleBusinessItem sbi3 = new SimpleBusinessItem();
-            SimpleBusinessItem sbi4 = new SimpleBusinessItem();
-            SimpleBusinessItem sbi5 = new SimpleBusinessItem();
-            SimpleBusinessItem sbi6 = new SimpleBusinessItem();
+            SimpleBusinessItem failed = new SimpleBusinessItem();
+            SimpleBusinessItem inspection = new SimpleBusinessItem();
+            SimpleBusinessItem onHold = new SimpleBusinessItem();
+            SimpleBusinessItem passed = new SimpleBusinessItem();
+            SimpleBusinessItem qcTesting = new SimpleBusinessItem();
             List<SimpleBusinessItem> list = new List<SimpleBusinessItem>();
 
-            sbi1.Header.Add(new BusinessProperty() { Name = "BnQCStatus", Value = Translator.Translate("Failed") });
-            list.Add(sbi1);
+            failed.Header.Add(new BusinessProperty() { Name = "BnQCStatus", Value = Translator.Translate("Failed") });
+            list.Add(failed);
 
-            sbi2.Header.Add(new BusinessProperty() { Name = "BnQCStatus", Value = Translator.Translate("Inspection") });
-            list.Add(sbi2);
+            inspection.Header.Add(new BusinessProperty() { Name = "BnQCStatus", Value = Translator.Translate("Inspection") });
+            list.Add(inspection);
 
-            sbi3.Header.Add(new BusinessProperty() { Name = "BnQCStatus", Value = Translator.Translate("OnHold") });
-            list.Add(sbi3);
+            onHold.Header.Add(new BusinessProperty() { Name = "BnQCStatus", Value = Translator.Translate("OnHold") });
+            list.Add(onHold);
 
-            sbi4.Header.Add(new BusinessProperty() { Name = "BnQCStatus", Value = Translator.Translate("Passed") });
-            list.Add(sbi4);
+            passed.Header.Add(new BusinessProperty() { Name = "BnQCStatus", Value = Translator.Translate("Passed") });
+            list.Add(passed);
 
-            sbi5.Header.Add(new BusinessProperty() { Name = "BnQCStatus", Value = Translator.Translate("QCTesting") });
-            list.Add(sbi5);
+            qcTesting.Header.Add(new BusinessProperty() { Name = "BnQCStatus", Value = Translator.Translate("QCTesting") });
+            list.Add(qcTesting);
 
             var response = new HttpResponseMessage(HttpStatusCode.OK);
             response.Content = new ObjectContent<List<SimpleBusinessItem>>(list, new System.Net.Http.Formatting.JsonMediaTypeFormatter());
@@ -473,22 +472,22 @@ namespace CylaLia.WebAPI.Controllers
         public HttpResponseMessage GetListStatusPickReceipt()
         {
             // Status list with numeric codes. Released is 1, NotAccesible is 2 and Locked is 3.
-            SimpleBusinessItem sbi1 = new SimpleBusinessItem();
-            SimpleBusinessItem sbi2 = new SimpleBusinessItem();
-            SimpleBusinessItem sbi3 = new SimpleBusinessItem();
+            SimpleBusinessItem released = new SimpleBusinessItem();
+            SimpleBusinessItem notAccessible = new SimpleBusinessItem();
+            SimpleBusinessItem locked = new SimpleBusinessItem();
             List<SimpleBusinessItem> list = new List<SimpleBusinessItem>();
 
-            sbi1.Header.Add(new BusinessProperty() { Name = "BnStatus", Value = Translator.Translate("Released") });
-            sbi1.Header.Add(new BusinessProperty() { Name = "BnStatusValue", Value = 1 });
-            list.Add(sbi1);
+            released.Header.Add(new BusinessProperty() { Name = "BnStatus", Value = Translator.Translate("Released") });
+            released.Header.Add(new BusinessProperty() { Name = "BnStatusValue", Value = 1 });
+            list.Add(released);
 
-            sbi2.Header.Add(new BusinessProperty() { Name = "BnStatus", Value = Translator.Translate("NotAccesible") });
-            sbi2.Header.Add(new BusinessProperty() { Name = "BnStatusValue", Value = 2 });
-            list.Add(sbi2);
+            notAccessible.Header.Add(new BusinessProperty() { Name = "BnStatus", Value = Translator.Translate("NotAccesible") });
+            notAccessible.Header.Add(new BusinessProperty() { Name = "BnStatusValue", Value = 2 });
+            list.Add(notAccessible);
 
-            sbi3.Header.Add(new BusinessProperty() { Name = "BnStatus", Value = Translator.Translate("Locked") });
-            sbi3.Header.Add(new BusinessProperty() { Name = "BnStatusValue", Value = 3 });
-            list.Add(sbi3);
+            locked.Header.Add(new BusinessProperty() { Name = "BnStatus", Value = Translator.Translate("Locked") });
+            locked.Header.Add(new BusinessProperty() { Name = "BnStatusValue", Value = 3 });
+            list.Add(locked);
 
             var response = new HttpResponseMessage(HttpStatusCode.OK);
             response.Content = new ObjectContent<List<SimpleBusinessItem>>(list, new System.Net.Http.Formatting.JsonMediaTypeFormatter());
@@ -500,35 +499,34 @@ namespace CylaLia.WebAPI.Controllers
         [Route("api/batchserialinfo/GetListQCStatusPickReceipt", Name = "GetListQCStatusPickReceipt")]
         public HttpResponseMessage GetListQCStatusPickReceipt()
         {
-            SimpleBusinessItem sbi1 = new SimpleBusinessItem();
-            SimpleBusinessItem sbi2 = new SimpleBusinessItem();
-            SimpleBusinessItem sbi3 = new SimpleBusinessItem();
-            SimpleBusinessItem sbi4 = new SimpleBusinessItem();
-            SimpleBusinessItem sbi5 = new SimpleBusinessItem();
-            SimpleBusinessItem sbi6 = new SimpleBusinessItem();
+            SimpleBusinessItem failed = new SimpleBusinessItem();
+            SimpleBusinessItem inspection = new SimpleBusinessItem();
+            SimpleBusinessItem onHold = new SimpleBusinessItem();
+            SimpleBusinessItem passed = new SimpleBusinessItem();
+            SimpleBusinessItem qcTesting = new SimpleBusinessItem();
             List<SimpleBusinessItem> list = new List<SimpleBusinessItem>();
 
             // The codes do not follow list order: Inspection is 3 and OnHold is 2. The client must
             // select by QCStatueValue, not by position.
-            sbi1.Header.Add(new BusinessProperty() { Name = "BnQCStatus", Value = Translator.Translate("Failed") });
-            sbi1.Header.Add(new BusinessProperty() { Name = "QCStatueValue", Value = 1 });
-            list.Add(sbi1);
+            failed.Header.Add(new BusinessProperty() { Name = "BnQCStatus", Value = Translator.Translate("Failed") });
+            failed.Header.Add(new BusinessProperty() { Name = "QCStatueValue", Value = 1 });
+            list.Add(failed);
 
-            sbi2.Header.Add(new BusinessProperty() { Name = "BnQCStatus", Value = Translator.Translate("Inspection") });
-            sbi2.Header.Add(new BusinessProperty() { Name = "QCStatueValue", Value = 3 });
-            list.Add(sbi2);
+            inspection.Header.Add(new BusinessProperty() { Name = "BnQCStatus", Value = Translator.Translate("Inspection") });
+            inspection.Header.Add(new BusinessProperty() { Name = "QCStatueValue", Value = 3 });
+            list.Add(inspection);
 
-            sbi3.Header.Add(new BusinessProperty() { Name = "BnQCStatus", Value = Translator.Translate("OnHold") });
-            sbi3.Header.Add(new BusinessProperty() { Name = "QCStatueValue", Value = 2 });
-            list.Add(sbi3);
+            onHold.Header.Add(new BusinessProperty() { Name = "BnQCStatus", Value = Translator.Translate("OnHold") });
+            onHold.Header.Add(new BusinessProperty() { Name = "QCStatueValue", Value = 2 });
+            list.Add(onHold);
 
-            sbi4.Header.Add(new BusinessProperty() { Name = "BnQCStatus", Value = Translator.Translate("Passed") });
-            sbi4.Header.Add(new BusinessProperty() { Name = "QCStatueValue", Value = 4 });
-            list.Add(sbi4);
+            passed.Header.Add(new BusinessProperty() { Name = "BnQCStatus", Value = Translator.Translate("Passed") });
+            passed.Header.Add(new BusinessProperty() { Name = "QCStatueValue", Value = 4 });
+            list.Add(passed);
 
-            sbi5.Header.Add(new BusinessProperty() { Name = "BnQCStatus", Value = Translator.Translate("QCTesting") });
-            sbi5.Header.Add(new BusinessProperty() { Name = "QCStatueValue", Value = 5 });
-            list.Add(sbi5);
+            qcTesting.Header.Add(new BusinessProperty() { Name = "BnQCStatus", Value = Translator.Translate("QCTesting") });
+            qcTesting.Header.Add(new BusinessProperty() { Name = "QCStatueValue", Value = 5 });
+            list.Add(qcTesting);
 
             var response = new HttpResponseMessage(HttpStatusCode.OK);
             response.Content = new ObjectContent<List<SimpleBusinessItem>>(list, new System.Net.Http.Formatting.JsonMediaTypeFormatter());
