@@ -152,15 +152,15 @@ namespace CylaLia.WebAPI.Controllers
                 excludeInvalidUse = excludeInvalidDataBase;
             }
 
-            var dta = Connection.ExecuteList($@"SELECT T0.""OcrCode"", T0.""OcrName"" FROM ""OOCR"" T0 LEFT JOIN ""OCR1"" T1 ON T0.""OcrCode"" = T1.""OcrCode"" WHERE T0.""DimCode"" = {id} AND T0.""Active"" = 'Y' AND {excludeInvalidUse}");
+            var rows = Connection.ExecuteList($@"SELECT T0.""OcrCode"", T0.""OcrName"" FROM ""OOCR"" T0 LEFT JOIN ""OCR1"" T1 ON T0.""OcrCode"" = T1.""OcrCode"" WHERE T0.""DimCode"" = {id} AND T0.""Active"" = 'Y' AND {excludeInvalidUse}");
             var result = new HttpResponseMessage(HttpStatusCode.OK);
             string paginationHeaderValue =
-               ResponseTools.GetPaginationHeaderString(Request, "validvaluesforudf", 0, dta.Count, 1, dta.Count);
+               ResponseTools.GetPaginationHeaderString(Request, "validvaluesforudf", 0, rows.Count, 1, rows.Count);
 
             ResponseTools.AddPaginationHeader(result, paginationHeaderValue);
 
             result.Content = new ObjectContent<SimpleBusinessItem[]>(
-                dta.ToArray(), new System.Net.Http.Formatting.JsonMediaTypeFormatter());
+                rows.ToArray(), new System.Net.Http.Formatting.JsonMediaTypeFormatter());
             return ResponseMessage(result);
         }
 
@@ -171,26 +171,26 @@ namespace CylaLia.WebAPI.Controllers
         {
             // The first item only identifies the cached document, and the cached copy is what gets
             // changed.
-            BusinessItem oitm = items.BusinessItems[0];
+            BusinessItem document = items.BusinessItems[0];
             var cache = RootWorkItem.Services.Get<IBOCacheService>();
-            oitm = cache.GetCachedBO(oitm);
+            document = cache.GetCachedBO(document);
             // The second item holds the chosen field values.
-            BusinessItem nbi = (BusinessItem)items.BusinessItems[1];
+            BusinessItem chosenValues = items.BusinessItems[1];
 
-            foreach (BusinessProperty o in nbi.Header)
+            foreach (BusinessProperty property in chosenValues.Header)
             {
                 // A null value is stored as an empty string, so clearing a selector overwrites the
                 // earlier choice instead of leaving it.
-                if (o.Value != null)
-                    oitm[o.Name] = o.Value;
+                if (property.Value != null)
+                    document[property.Name] = property.Value;
                 else
-                    oitm[o.Name] = "";
+                    document[property.Name] = "";
             }
             // The full document is written back to the cache before being reduced, and only the
             // reduced form is returned.
-            cache.UpdateBO(oitm);
-            oitm = cache.ThinnerBO(oitm);
-            return Content(HttpStatusCode.OK, oitm);
+            cache.UpdateBO(document);
+            document = cache.ThinnerBO(document);
+            return Content(HttpStatusCode.OK, document);
         }
     }
 }
