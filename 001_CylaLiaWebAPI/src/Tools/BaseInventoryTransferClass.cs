@@ -34,22 +34,22 @@ namespace CylaLia.WebAPI.Tools
                 line.ItemCode = row.GetValue<string>("ItemCode");
                 line.Quantity = qty;
                 line.FromWarehouseCode = line.WarehouseCode = row.GetValue<string>("WhsCode");
-                int snb = -1;
+                int baseLine = -1;
                 if (!string.IsNullOrEmpty(row.GetValue<string>("BatchNumber")))
                 {
                     line.BatchNumbers.BatchNumber = row.GetValue<string>("BatchNumber");
                     line.BatchNumbers.Quantity = qty;
                     line.BatchNumbers.Add();
-                    snb = 0;
+                    baseLine = 0;
                 }
                 else if (row.GetValue<int>("SysNumber") > 0)
                 {
                     line.SerialNumbers.SystemSerialNumber = row.GetValue<int>("SysNumber");
                     line.SerialNumbers.Add();
-                    snb = 0;
+                    baseLine = 0;
                 }
-                line.BinAllocations.AddBin(BinActionTypeEnum.batToWarehouse, row.GetValue<int>("ToBin"), qty, snb);
-                line.BinAllocations.AddBin(BinActionTypeEnum.batFromWarehouse, row.GetValue<int>("FromBin"), qty, snb);
+                line.BinAllocations.AddBin(BinActionTypeEnum.batToWarehouse, row.GetValue<int>("ToBin"), qty, baseLine);
+                line.BinAllocations.AddBin(BinActionTypeEnum.batFromWarehouse, row.GetValue<int>("FromBin"), qty, baseLine);
                 line.Add();
             }
             if (transfer.Add() != 0) return;
