@@ -60,8 +60,7 @@ namespace CylaLia.WebAPI.Configuration
                 if (File.Exists(cfgFileName))
                 {
                     var cfgContent = File.ReadAllText(cfgFileName);
-                    var appCfg = JsonConvert.DeserializeObject<AppConfiguration>(cfgContent);
-                    return appCfg;
+                    return JsonConvert.DeserializeObject<AppConfiguration>(cfgContent);
                 }
             }
             catch
