@@ -62,13 +62,11 @@ namespace CylaLia.WebAPI.Controllers
 
             if (binCount == 0)
             {
-                HttpResponseMessage resp = ResponseTools.GetErrorResponse(Translator.Translate("Invalid Bin Code or barcode"));
-                return resp;
+                return ResponseTools.GetErrorResponse(Translator.Translate("Invalid Bin Code or barcode"));
             }
             else if (binCount > 1)
             {
-                HttpResponseMessage resp = ResponseTools.GetErrorResponse(string.Format(Translator.Translate("This barcode({0}) is attached to more than one bin location."), raw));
-                return resp;
+                return ResponseTools.GetErrorResponse(string.Format(Translator.Translate("This barcode({0}) is attached to more than one bin location."), raw));
             }
             else
             {
