@@ -36,8 +36,7 @@ namespace CylaLia.WebAPI.Controllers
 			var status = HandleGS1(value.BusinessItem, value.ScannerData.RawDataString, decoder);
 			if (!status.Equals("OK", StringComparison.InvariantCultureIgnoreCase))
 			{
-				var er = ResponseTools.GetErrorResponse(status);
-				return er;
+				return ResponseTools.GetErrorResponse(status);
 			}
 
 			response.Content = new ObjectContent<BusinessItem>(value.BusinessItem, new JsonMediaTypeFormatter());
