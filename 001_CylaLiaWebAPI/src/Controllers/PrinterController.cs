@@ -242,8 +242,7 @@ namespace CylaLia.WebAPI.Controllers
                 printer.PrintAfterAddDoc(CylaLia.Base.Serialization.SerializationDocument.Manager.GetStorageUnitOutDocEntry(Connection, sscc), itemInfoCode: "", numberOfCopies: 1, dontConsiderSettings: true);
 
             });
-            var response = new HttpResponseMessage() { StatusCode = HttpStatusCode.NoContent };
-            return response;
+            return new HttpResponseMessage() { StatusCode = HttpStatusCode.NoContent };
         }
 
         [System.Web.Http.HttpPut]
@@ -368,8 +367,7 @@ namespace CylaLia.WebAPI.Controllers
 
             CylaLia.Base.WorkflowStepSettings.Tools.Transaction.PrintingOptions.PrintingOptionsWorkflowEditor workflowEditor = new Base.WorkflowStepSettings.Tools.Transaction.PrintingOptions.PrintingOptionsWorkflowEditor(workflow, url, parameters);
             workflowEditor.Edit();
-            HttpResponseMessage workflowResponse = workflow.GetWorkflowResponse();
-            return workflowResponse;
+            return workflow.GetWorkflowResponse();
         }
 
         [HttpPut]
@@ -440,8 +438,7 @@ namespace CylaLia.WebAPI.Controllers
 
             CylaLia.Base.WorkflowStepSettings.Tools.Transaction.PrintingOptions.PrintingOptionsWorkflowEditor workflowEditor = new Base.WorkflowStepSettings.Tools.Transaction.PrintingOptions.PrintingOptionsWorkflowEditor(workflow, url, parameters);
             workflowEditor.Edit();
-            HttpResponseMessage workflowResponse = workflow.GetWorkflowResponse();
-            return workflowResponse;
+            return workflow.GetWorkflowResponse();
         }
 
         [HttpGet][HttpPut]
