@@ -18,8 +18,7 @@ namespace CylaLia.WebAPI.Controllers
         {
             // The id is passed to GetImagePath along with the "png" extension.
             string path = FileTools.GetImagePath(id, "png");
-            string base64 = FileTools.GetFileAsBase64(path);
-            return base64;
+            return FileTools.GetFileAsBase64(path);
         }
 
     }
