@@ -226,8 +226,7 @@ namespace CylaLia.WebAPI.Controllers
                 }
             }
 
-            var retJson = Content(System.Net.HttpStatusCode.OK, receiptItem);
-            return retJson;
+            return Content(System.Net.HttpStatusCode.OK, receiptItem);
         }
 
     }
