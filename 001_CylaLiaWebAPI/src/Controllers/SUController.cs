@@ -283,13 +283,11 @@ namespace CylaLia.WebAPI.Controllers
 
             if (step == 0)
             {
-                HttpResponseMessage err = Tools.ResponseTools.GetErrorResponse("Quanity must be greater than zero");
-                return err;
+                return Tools.ResponseTools.GetErrorResponse("Quanity must be greater than zero");
             }
             else if (quantity > openQuantity)
             {
-                HttpResponseMessage err = Tools.ResponseTools.GetErrorResponse(Translator.Translate("Quantity cannot be greater than") + ": " + canAddQty);
-                return err;
+                return Tools.ResponseTools.GetErrorResponse(Translator.Translate("Quantity cannot be greater than") + ": " + canAddQty);
             }
 
             subBiContainer["Quantity"] = quantity;
