@@ -194,7 +194,7 @@ namespace CylaLia.WebAPI.Controllers
 			try
 			{
 				oSAPDIAPICompany.SLDServer = CylaLia.ConfigurationWMS.WMSConfiguration.Manager.SLDServerSAP;
-				oSAPDIAPICompany.DbServerType = (BoDataServerTypes)(int)CylaLia.ConfigurationWMS.WMSConfiguration.Manager.DbServerType;
+				oSAPDIAPICompany.DbServerType = (BoDataServerTypes)CylaLia.ConfigurationWMS.WMSConfiguration.Manager.DbServerType;
 
 				oSAPDIAPICompany.UserName = ident.UserNameSAP;
 				oSAPDIAPICompany.Password = ident.PasswordSAP;
