@@ -72,7 +72,7 @@ namespace CylaLia.WebAPI.Controllers
                 router["WhsCode"] = whsCode;
                 router["TransactionWMS"] = (TransactionWMS)value["TransactionWMS"];
                 router["ItemCode"] = value["ItemCode"];
-                router["ShowItemList"] = (bool)itemList;
+                router["ShowItemList"] = itemList;
 
                 WorkflowStepSettings.Manager.SetOptionBlockManualQty(connection, router, value, this.Request);
 
