@@ -95,7 +95,7 @@ namespace CylaLia.WebAPI.Controllers
                         // converts it to the line's unit of measure, e.g. 24 with NumPerMsr 12
                         // gives 2, rounded half away from zero to the configured quantity
                         // precision.
-                        quantity = Math.Round((double)(quantity / numPerMsr), FormattingSapSettings.Manager.QtyPrecision, MidpointRounding.AwayFromZero);
+                        quantity = Math.Round(quantity / numPerMsr, FormattingSapSettings.Manager.QtyPrecision, MidpointRounding.AwayFromZero);
                     }
 
                     // Caps the scanned quantity at the stock on hand sent with the line, so a unit
