@@ -300,7 +300,7 @@ namespace CylaLia.WebAPI.Tools
                             // A scan that is not a bin yields only a warehouse. The bin entry
                             // stays 0 and the bin code empty.
                             whsCode = conn.WhsCodeFromBinOrBarOrWhsCode(binOrWhsCode);
-                            //# LIVE#589, [BarcodeScan] product barcode cannot be used to determine warehouse
+                            // A product barcode cannot be used to determine the warehouse.
                             binAbsEntry = 0;
                         }
 
