@@ -138,9 +138,9 @@ namespace CylaLia.WebAPI.Controllers
         {
             string code;
             string type;
-            // RDR60 fills code and type only when it returns true. When it returns false the
+            // TryGetStockTransfer fills code and type only when it returns true. When it returns false the
             // request fails with a CoreException rather than an empty result.
-            if (SL_SU.RDR60(MyCompany, codeForSearch, out code, out type))
+            if (SL_SU.TryGetStockTransfer(MyCompany, codeForSearch, out code, out type))
             {
                 //CpD-2045
                 var comp = CompanyAccessHelper.GetFreshStaticCompany();

@@ -14,7 +14,7 @@ namespace CylaLia.WebAPI.Model
         private const int TransferType = 67;
 
         /// The stock transfer of that DocEntry: code its DocNum, type its object type; false when there is none.
-        public static bool RDR60(WMSConnection company, int docEntry, out string code, out string type)
+        public static bool TryGetStockTransfer(WMSConnection company, int docEntry, out string code, out string type)
         {
             int docNum = company.ExecuteScalar<int>("SELECT \"DocNum\" FROM \"OWTR\" WHERE \"DocEntry\" = @p0", WMSConnection.Args(docEntry));
             code = docNum > 0 ? docNum.ToString() : null;
