@@ -91,18 +91,18 @@ namespace CylaLia.ServiceManager.WebApiSettings.Forms
                 path = path.Substring(1);
                 path = path.Remove(path.Length - 1, 1);
 
-                var path4 = GetServiceInstallPath(serviceName).Substring(1);
-                var path44 = path4.Remove(path4.Length - 1, 1);
+                var quotedExePath = GetServiceInstallPath(serviceName).Substring(1);
+                var exePath = quotedExePath.Remove(quotedExePath.Length - 1, 1);
                 // On first run the service's own exe configuration is copied to the shared path,
                 // so there is always a file to open below.
                 if (!System.IO.File.Exists(wmsServerConfigPath))
-                    ConfigurationManager.OpenExeConfiguration(path44).SaveAs(wmsServerConfigPath);
+                    ConfigurationManager.OpenExeConfiguration(exePath).SaveAs(wmsServerConfigPath);
 
-                System.Configuration.Configuration configx = System.Configuration.ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap() { ExeConfigFilename = wmsServerConfigPath }, ConfigurationUserLevel.None);
+                System.Configuration.Configuration config = System.Configuration.ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap() { ExeConfigFilename = wmsServerConfigPath }, ConfigurationUserLevel.None);
 
                 try
                 {
-                    FillConnectionTextBoxes(configx);
+                    FillConnectionTextBoxes(config);
                 }
                 finally
                 {
@@ -277,10 +277,10 @@ namespace CylaLia.ServiceManager.WebApiSettings.Forms
         private void UpdateServer_Click(object sender, RoutedEventArgs e)
         {
             var path = GetServiceInstallPath(serviceName).Substring(1);
-            var path2 = path.Remove(path.Length - 1, 1);
+            var exePath = path.Remove(path.Length - 1, 1);
             if (!System.IO.File.Exists(wmsServerConfigPath))
 
-                ConfigurationManager.OpenExeConfiguration(path2).SaveAs(wmsServerConfigPath);
+                ConfigurationManager.OpenExeConfiguration(exePath).SaveAs(wmsServerConfigPath);
 
             ModifyConfigSetting(ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap() { ExeConfigFilename = wmsServerConfigPath }, ConfigurationUserLevel.None));
             // Only refreshes the cached appSettings of this process; the service reads the file
@@ -461,9 +461,9 @@ namespace CylaLia.ServiceManager.WebApiSettings.Forms
                 // On failure the user's changes are not saved; the file is recreated from the
                 // service's exe configuration only when it is missing.
                 var path = GetServiceInstallPath(serviceName).Substring(1);
-                var path2 = path.Remove(path.Length - 1, 1);
+                var exePath = path.Remove(path.Length - 1, 1);
                 if (!System.IO.File.Exists(wmsServerConfigPath))
-                    ConfigurationManager.OpenExeConfiguration(@path2).SaveAs(wmsServerConfigPath);
+                    ConfigurationManager.OpenExeConfiguration(exePath).SaveAs(wmsServerConfigPath);
                 MessageBox.Show("There was an error while updating WMS settings. " + ex.Message + " Please try again.");
                 ErrorLogger.LogEx(ex, "");
             }
