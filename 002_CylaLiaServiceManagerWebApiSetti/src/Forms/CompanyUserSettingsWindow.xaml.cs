@@ -107,11 +107,11 @@ namespace CylaLia.ServiceManager.WebApiSettings.Forms
                     userSettings.Name = user.EmployeeName;
                     // The name match is case-sensitive. A missing company or user list leaves the
                     // defaults.
-                    var user1 = companyConfig?.Users?.FirstOrDefault(prp => prp.Name.Equals(user.EmployeeName));
-                    if (user1 != null)
+                    var savedUser = companyConfig?.Users?.FirstOrDefault(prp => prp.Name.Equals(user.EmployeeName));
+                    if (savedUser != null)
                     {
-                        userSettings.Language = user1.Language;
-                        userSettings.Enable = user1.Enable;
+                        userSettings.Language = savedUser.Language;
+                        userSettings.Enable = savedUser.Enable;
                     }
 
                     model.ListUsers.Add(userSettings);
