@@ -217,13 +217,13 @@ if (lineParent == null)
  /// SelectedQty; with no SUAction header the list is empty. The bin code is used as the location
  /// when present, otherwise the warehouse.
  /// </summary>
- public static List<SimpleBusinessItem> RecalculatePartialSU(Model.BusinessItem.BusinessItem su) { var out1 = new List<SimpleBusinessItem>(); if (su.Header.Count(pr => pr.Name.Equals("SUAction", StringComparison.InvariantCultureIgnoreCase)) == 0) return out1; var suAction = (OutSUAction)su.Header.GetValue<int>("SUAction"); switch (suAction) { case OutSUAction.PartialSUTakeContentFromSU: foreach (var itm in su.Childs[0].Properties) { foreach (var ln in itm.SubLines) { var qty = ln.GetValue<double>("SelectedQty"); var totQty = ln.GetValue<double>("Quantity"); if (qty > 0) { string whsCode = su.Header.GetValue<string>("BinCode"); if (string.IsNullOrEmpty(whsCode)) whsCode = su.Header.GetValue<string>("WhsCode");
+ public static List<SimpleBusinessItem> RecalculatePartialSU(Model.BusinessItem.BusinessItem su) { var takenLines = new List<SimpleBusinessItem>(); if (su.Header.Count(pr => pr.Name.Equals("SUAction", StringComparison.InvariantCultureIgnoreCase)) == 0) return takenLines; var suAction = (OutSUAction)su.Header.GetValue<int>("SUAction"); switch (suAction) { case OutSUAction.PartialSUTakeContentFromSU: foreach (var itm in su.Childs[0].Properties) { foreach (var ln in itm.SubLines) { var qty = ln.GetValue<double>("SelectedQty"); var totQty = ln.GetValue<double>("Quantity"); if (qty > 0) { string whsCode = su.Header.GetValue<string>("BinCode"); if (string.IsNullOrEmpty(whsCode)) whsCode = su.Header.GetValue<string>("WhsCode");
  var lineData = new SimpleBusinessItem(); lineData.Header.Add(new BusinessProperty { Name = "ItemCode", Value = itm.GetValue<string>("ItemCode") }); lineData.Header.Add(new BusinessProperty { Name = "WhsCode", Value = whsCode }); lineData.Header.Add(new BusinessProperty { Name = "SUCode", Value = "" }); lineData.Header.Add(new BusinessProperty { Name = "SULine", Value = "" }); lineData.Header.Add(new BusinessProperty { Name = "SULineQty", Value = qty }); lineData.Header.Add(new BusinessProperty { Name = "Direction", Value = "OUT" }); lineData.Header.Add(new BusinessProperty { Name = "DocLineNum", Value = -1 });
  lineData.Header.Add(new BusinessProperty { Name = "OriginalSU", Value = su.Header.GetValue<string>("Code") }); lineData.Header.Add(new BusinessProperty { Name = "OriginalSULn", Value = itm.GetValue<int>("WMSLineNum") }); lineData.Header.Add(new BusinessProperty { Name = "OriginalSUQty", Value = ln.GetValue<double>("Quantity") }); lineData.Header.Add(new BusinessProperty { Name = "DistNumber", Value = ln.GetValue<string>("DistNumber") });
- out1.Add(lineData); } } } break;
+ takenLines.Add(lineData); } } } break;
  }
 
- return out1; }
+ return takenLines; }
  /// <summary>
  /// SU lines are numbered after the highest item line number, so items keep their numbers. For
  /// example, with items 1 to 3, two SU lines become 4 and 5.
