@@ -218,10 +218,10 @@ namespace SAPbobsCOM
             int objType = (int)bo.ObjectType;
             foreach (var kid in bo.R.Kids)
             {
-                string kt = KidTable(table, kid.Key, 1);
-                if (kt == null || Columns(c, kt).Count == 0)
+                string kidTable = KidTable(table, kid.Key, 1);
+                if (kidTable == null || Columns(c, kidTable).Count == 0)
                     continue;
-                string ord = Ordinal(c, kt, 1);
+                string lineColumn = Ordinal(c, kidTable, 1);
                 var rows = RowsOf(kid.Value);
                 for (int i = 0; i < rows.Count; i++)
                 {
@@ -229,31 +229,31 @@ namespace SAPbobsCOM
                     if (row.IsEmpty)
                         continue;
                     row.V[key] = keyValue;
-                    if (ord != null && !row.V.ContainsKey(ord))
-                        row.V[ord] = kt == "INC1" ? i + 1 : i; // the ERP numbers inventory counting lines from 1
-                    Insert(c, kt, row.V);
+                    if (lineColumn != null && !row.V.ContainsKey(lineColumn))
+                        row.V[lineColumn] = kidTable == "INC1" ? i + 1 : i; // the ERP numbers inventory counting lines from 1
+                    Insert(c, kidTable, row.V);
                     foreach (var sub in row.Kids)
                     {
-                        string st = KidTable(table, sub.Key, 2);
-                        if (st == null || Columns(c, st).Count == 0)
+                        string subTable = KidTable(table, sub.Key, 2);
+                        if (subTable == null || Columns(c, subTable).Count == 0)
                             continue;
-                        string sord = Ordinal(c, st, 2);
+                        string subLineColumn = Ordinal(c, subTable, 2);
                         var subRows = RowsOf(sub.Value);
                         for (int j = 0; j < subRows.Count; j++)
                         {
-                            var sr = subRows[j];
-                            if (sr.IsEmpty)
+                            var subRow = subRows[j];
+                            if (subRow.IsEmpty)
                                 continue;
-                            var values = new Dictionary<string, object>(sr.V, StringComparer.OrdinalIgnoreCase)
+                            var values = new Dictionary<string, object>(subRow.V, StringComparer.OrdinalIgnoreCase)
                             {
-                                ["DocEntry"] = keyValue, ["LineNum"] = ord != null ? row.V[ord] : i, ["BaseType"] = objType
+                                ["DocEntry"] = keyValue, ["LineNum"] = lineColumn != null ? row.V[lineColumn] : i, ["BaseType"] = objType
                             };
-                            if (sord != null)
-                                values[sord] = j;
+                            if (subLineColumn != null)
+                                values[subLineColumn] = j;
                             foreach (var k in new[] { "ItemCode", "WhsCode" })
                                 if (!values.ContainsKey(k) && row.V.ContainsKey(k))
                                     values[k] = row.V[k];
-                            Insert(c, st, values);
+                            Insert(c, subTable, values);
                         }
                     }
                 }
@@ -266,16 +266,16 @@ namespace SAPbobsCOM
             var c = bo.Company;
             foreach (var name in KidNames(bo).Concat(bo.R.Kids.Keys.Where(k => k.StartsWith("@"))).Distinct())
             {
-                string kt = KidTable(table, name, 1);
-                if (kt == null || Columns(c, kt).Count == 0)
+                string kidTable = KidTable(table, name, 1);
+                if (kidTable == null || Columns(c, kidTable).Count == 0)
                     continue;
                 foreach (var sub in KidNames(RowType(NewKid(bo, name))))
                 {
-                    string st = KidTable(table, sub, 2);
-                    if (st != null && Columns(c, st).Count > 0)
-                        Delete(c, st, Keys(("DocEntry", keyValue), ("BaseType", (int)bo.ObjectType)));
+                    string subTable = KidTable(table, sub, 2);
+                    if (subTable != null && Columns(c, subTable).Count > 0)
+                        Delete(c, subTable, Keys(("DocEntry", keyValue), ("BaseType", (int)bo.ObjectType)));
                 }
-                Delete(c, kt, Keys((key, keyValue)));
+                Delete(c, kidTable, Keys((key, keyValue)));
             }
         }
 
@@ -296,22 +296,22 @@ namespace SAPbobsCOM
         {
             var c = bo.Company;
             var (_, key) = Meta(bo);
-            string kt = KidTable(table, name, 1);
-            if (kt == null || Columns(c, kt).Count == 0)
+            string kidTable = KidTable(table, name, 1);
+            if (kidTable == null || Columns(c, kidTable).Count == 0)
                 return;
-            string ord = Ordinal(c, kt, 1);
+            string lineColumn = Ordinal(c, kidTable, 1);
             var kid = NewKid(bo, name);
-            var rows = Select(c, kt, Keys((key, bo.R.V[key])), ord).Select(r => new Row { V = r }).ToList();
+            var rows = Select(c, kidTable, Keys((key, bo.R.V[key])), lineColumn).Select(r => new Row { V = r }).ToList();
             var probe = RowType(kid);
             foreach (var row in rows)
             {
                 foreach (var sub in KidNames(probe))
                 {
-                    string st = KidTable(table, sub, 2);
-                    if (st == null || Columns(c, st).Count == 0)
+                    string subTable = KidTable(table, sub, 2);
+                    if (subTable == null || Columns(c, subTable).Count == 0)
                         continue;
                     var subKid = (RowList)Activator.CreateInstance(probe.GetType().GetProperty(sub).PropertyType);
-                    subKid.LoadRows(Select(c, st, Keys(("DocEntry", bo.R.V[key]), ("LineNum", ord != null ? row.V[ord] : 0), ("BaseType", (int)bo.ObjectType)), Ordinal(c, st, 2))
+                    subKid.LoadRows(Select(c, subTable, Keys(("DocEntry", bo.R.V[key]), ("LineNum", lineColumn != null ? row.V[lineColumn] : 0), ("BaseType", (int)bo.ObjectType)), Ordinal(c, subTable, 2))
                         .Select(r => new Row { V = r }).ToList());
                     row.Kids[sub] = subKid;
                 }
