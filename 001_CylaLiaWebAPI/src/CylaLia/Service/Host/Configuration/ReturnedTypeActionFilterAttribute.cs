@@ -135,20 +135,20 @@ namespace CylaLia.Service.Host.Configuration
                             // Each group numbers its rows from 0 on its own, so rows 0, 1, 2 in
                             // one group restart at 0 in the next.
                             IEnumerable<SubBusinessItem> groups = bi.Childs.Where(c => c.Properties.Count > 0);
-                            foreach (SubBusinessItem gr in groups)
+                            foreach (SubBusinessItem group in groups)
                             {
                                 int wmsLineNum = 0;
-                                gr.Properties.ForEach((SubBusinessItemContainer sbp) =>
+                                group.Properties.ForEach((SubBusinessItemContainer line) =>
                                 {
-                                    if (sbp.Properties.Count(pr => pr.Name.Equals("Highlighted", StringComparison.InvariantCultureIgnoreCase)) == 0)
+                                    if (line.Properties.Count(pr => pr.Name.Equals("Highlighted", StringComparison.InvariantCultureIgnoreCase)) == 0)
                                     {
-                                        sbp.Properties.Add(new BusinessProperty() { DataType = PropertyDataType.pdtBool, Name = "Highlighted", Value = false });
+                                        line.Properties.Add(new BusinessProperty() { DataType = PropertyDataType.pdtBool, Name = "Highlighted", Value = false });
                                     }
                                     // An existing WMSLineNum is kept but still counted, so later
                                     // rows keep their position index.
-                                    if (sbp.Properties.Count(pr => pr.Name.Equals("WMSLineNum", StringComparison.InvariantCultureIgnoreCase)) == 0)
+                                    if (line.Properties.Count(pr => pr.Name.Equals("WMSLineNum", StringComparison.InvariantCultureIgnoreCase)) == 0)
                                     {
-                                        sbp.Properties.Add(new BusinessProperty() { DataType = PropertyDataType.pdtLong, Name = "WMSLineNum", Value = wmsLineNum });
+                                        line.Properties.Add(new BusinessProperty() { DataType = PropertyDataType.pdtLong, Name = "WMSLineNum", Value = wmsLineNum });
                                     }
 
                                     wmsLineNum++;
@@ -158,12 +158,12 @@ namespace CylaLia.Service.Host.Configuration
                     }
                     else if (responseObject.Value is List<SimpleBusinessItem>)
                     {
-                        List<SimpleBusinessItem> sbi = responseObject.Value as List<SimpleBusinessItem>;
-                        sbi.ForEach((SimpleBusinessItem sbt) =>
+                        List<SimpleBusinessItem> rows = responseObject.Value as List<SimpleBusinessItem>;
+                        rows.ForEach((SimpleBusinessItem row) =>
                         {
-                            if (sbt.Header.Count(pr => pr.Name.Equals("Highlighted", StringComparison.InvariantCultureIgnoreCase)) == 0)
+                            if (row.Header.Count(pr => pr.Name.Equals("Highlighted", StringComparison.InvariantCultureIgnoreCase)) == 0)
                             {
-                                sbt.Header.Add(new BusinessProperty() { DataType = PropertyDataType.pdtBool, Name = "Highlighted", Value = false });
+                                row.Header.Add(new BusinessProperty() { DataType = PropertyDataType.pdtBool, Name = "Highlighted", Value = false });
                             }
                         });
                     }
