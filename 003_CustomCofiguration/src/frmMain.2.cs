@@ -72,13 +72,13 @@ public partial class frmMain : Form
 		chbDeliveryWorkflowType.DataSource = descriptionsWithValues;
 		// This value is read as raw text instead of through ReadEnumValue. When the text is empty,
 		// the combo keeps the first bound entry.
-		string text = _configReader.ReadValue("DeliveryWorkflowType");
-		if (!string.IsNullOrEmpty(text))
+		string deliveryWorkflowTypeText = _configReader.ReadValue("DeliveryWorkflowType");
+		if (!string.IsNullOrEmpty(deliveryWorkflowTypeText))
 		{
 			// When the text does not parse, TryParse leaves the result at 0, so the entry with
 			// value 0 is selected, if there is one.
-			int.TryParse(text, out var result);
-			chbDeliveryWorkflowType.SelectedValue = result;
+			int.TryParse(deliveryWorkflowTypeText, out var deliveryWorkflowType);
+			chbDeliveryWorkflowType.SelectedValue = deliveryWorkflowType;
 		}
 		chbDeliveryBlockIssueMoreThanOnOrder.Checked = _configReader.ReadBoolValue("DeliveryBlockIssueMoreThanOnOrder");
 		List<KeyValuePair<string, int>> descriptionsWithValues2 = CylaLia.Tools.EnumUtils<DeliverySUValidation>.GetDescriptionsWithValues<DeliverySUValidation>();
@@ -149,39 +149,39 @@ public partial class frmMain : Form
 		// parse falls back to 1. A number that parses is assigned as it is, and NumericUpDown
 		// throws ArgumentOutOfRangeException if that number is outside the control's Minimum and
 		// Maximum.
-		string text2 = _configReader.ReadValue("CommonVDANumberOfScan");
-		if (!string.IsNullOrEmpty(text2))
+		string vdaNumberOfScanText = _configReader.ReadValue("CommonVDANumberOfScan");
+		if (!string.IsNullOrEmpty(vdaNumberOfScanText))
 		{
 			// This starting value is overwritten by TryParse in every case, so the fallback inside
 			// the if is what actually yields 1.
-			int value = 1;
-			if (!int.TryParse(text2, out value))
+			int vdaNumberOfScan = 1;
+			if (!int.TryParse(vdaNumberOfScanText, out vdaNumberOfScan))
 			{
-				value = 1;
+				vdaNumberOfScan = 1;
 			}
-			numCommonVDANumberOfScan.Value = value;
+			numCommonVDANumberOfScan.Value = vdaNumberOfScan;
 		}
 		// Same rule as above: empty keeps the designer value, and unparsable text becomes 1.
-		string text3 = _configReader.ReadValue("CommonReleaseConnectionIdleTime");
-		if (!string.IsNullOrEmpty(text3))
+		string idleTimeText = _configReader.ReadValue("CommonReleaseConnectionIdleTime");
+		if (!string.IsNullOrEmpty(idleTimeText))
 		{
-			int value2 = 1;
-			if (!int.TryParse(text3, out value2))
+			int idleTime = 1;
+			if (!int.TryParse(idleTimeText, out idleTime))
 			{
-				value2 = 1;
+				idleTime = 1;
 			}
-			numCommonReleaseConnectionIdleTime.Value = value2;
+			numCommonReleaseConnectionIdleTime.Value = idleTime;
 		}
 		// Same parse rule: empty text is skipped and unparsable text becomes 1.
-		string text4 = _configReader.ReadValue("CommonReleaseConnectionCleanupTimespan");
-		if (!string.IsNullOrEmpty(text4))
+		string cleanupTimespanText = _configReader.ReadValue("CommonReleaseConnectionCleanupTimespan");
+		if (!string.IsNullOrEmpty(cleanupTimespanText))
 		{
-			int value3 = 1;
-			if (!int.TryParse(text4, out value3))
+			int cleanupTimespan = 1;
+			if (!int.TryParse(cleanupTimespanText, out cleanupTimespan))
 			{
-				value3 = 1;
+				cleanupTimespan = 1;
 			}
-			numCommonConnectionPoolCleanupPeriod.Value = value3;
+			numCommonConnectionPoolCleanupPeriod.Value = cleanupTimespan;
 		}
 		chbScanningGeneralCheckBatchAndSerialWhenScanItem.Checked = _configReader.ReadBoolValue("CommonCheckBatchOrSerialWhenScanItem");
 		chbScanningGeneralConfirmQtyWhenScanData.Checked = _configReader.ReadBoolValue("CommonConfirmQtyWhenScanData");
@@ -196,14 +196,14 @@ public partial class frmMain : Form
 		// TryParse writes 0 when it fails, which replaces the initial 20, so the range check is
 		// what restores the default. For example, a missing value or "abc" gives 0 and then 20,
 		// "25" stays 25, and "31" becomes 20.
-		string text5 = _configReader.ReadValue("SUCodeLength");
-		int result2 = 20;
-		int.TryParse(text5, out result2);
-		if (result2 < 20 || result2 > 30)
+		string suCodeLengthText = _configReader.ReadValue("SUCodeLength");
+		int suCodeLength = 20;
+		int.TryParse(suCodeLengthText, out suCodeLength);
+		if (suCodeLength < 20 || suCodeLength > 30)
 		{
-			result2 = 20;
+			suCodeLength = 20;
 		}
-		numSUCodeLength.Value = result2;
+		numSUCodeLength.Value = suCodeLength;
 		chbSUEnableShowAndEditUDFinSUInFo.Checked = _configReader.ReadBoolValue("SUEnableShowAndEditUDFinSUInFo");
 		chbSUShowLocationInfoOnDelivery.Checked = _configReader.ReadBoolValue("SUShowLocationInfoOnDelivery");
 		chbSUEnableAndSetCustomBarCodeToExtraFieldInScanSUInfo.Checked = _configReader.ReadBoolValue("chbSUEnableAndSetCustomBarCodeToExtraFieldInScanSUInfo");
@@ -257,26 +257,26 @@ public partial class frmMain : Form
 		chbDispatchControlCheckQuantity.Checked = _configReader.ReadBoolValue("DispatchControlCheckQuantity");
 		// Dispatch scan counts follow the same rule: an empty value keeps the designer value, and
 		// unparsable text becomes 1.
-		string text6 = _configReader.ReadValue("DispatchControlVDANumberOfScan");
-		if (!string.IsNullOrEmpty(text6))
+		string dispatchVdaNumberOfScanText = _configReader.ReadValue("DispatchControlVDANumberOfScan");
+		if (!string.IsNullOrEmpty(dispatchVdaNumberOfScanText))
 		{
-			int value4 = 1;
-			if (!int.TryParse(text6, out value4))
+			int dispatchVdaNumberOfScan = 1;
+			if (!int.TryParse(dispatchVdaNumberOfScanText, out dispatchVdaNumberOfScan))
 			{
-				value4 = 1;
+				dispatchVdaNumberOfScan = 1;
 			}
-			numDispatchControlVDANumberOfScan.Value = value4;
+			numDispatchControlVDANumberOfScan.Value = dispatchVdaNumberOfScan;
 		}
 		// Same rule for the package code scan count.
-		string text7 = _configReader.ReadValue("DispatchControlPackageCodeNumberOfScan");
-		if (!string.IsNullOrEmpty(text7))
+		string packageCodeNumberOfScanText = _configReader.ReadValue("DispatchControlPackageCodeNumberOfScan");
+		if (!string.IsNullOrEmpty(packageCodeNumberOfScanText))
 		{
-			int value5 = 1;
-			if (!int.TryParse(text7, out value5))
+			int packageCodeNumberOfScan = 1;
+			if (!int.TryParse(packageCodeNumberOfScanText, out packageCodeNumberOfScan))
 			{
-				value5 = 1;
+				packageCodeNumberOfScan = 1;
 			}
-			numDispatchControlPackageCodeNumberOfScan.Value = value5;
+			numDispatchControlPackageCodeNumberOfScan.Value = packageCodeNumberOfScan;
 		}
 		chbDispatchControlBPVerifyPackageNumber.Checked = _configReader.ReadBoolValue("DispatchControlBPVerifyPackageNumber");
 		tbxDispatchControlVerifyPackageNumberBPs.Text = _configReader.ReadValue("DispatchControlVerifyPackageNumbersCardCodes");
@@ -320,14 +320,14 @@ public partial class frmMain : Form
 		// The semaphore wait time is limited to 1 through 30, and 5 is the fallback. A failed
 		// parse writes 0, which is then caught by the <= 0 test. For example, an empty value gives
 		// 0 and then 5, "0" gives 5, "12" stays 12, and "45" gives 5.
-		string text8 = _configReader.ReadValue("ManagerSemaphorWaitTimeValue");
-		int result3 = 5;
-		int.TryParse(text8, out result3);
-		if (result3 <= 0 || result3 > 30)
+		string semaphorWaitTimeText = _configReader.ReadValue("ManagerSemaphorWaitTimeValue");
+		int semaphorWaitTime = 5;
+		int.TryParse(semaphorWaitTimeText, out semaphorWaitTime);
+		if (semaphorWaitTime <= 0 || semaphorWaitTime > 30)
 		{
-			result3 = 5;
+			semaphorWaitTime = 5;
 		}
-		numManagerSemaphorWaitTime.Value = result3;
+		numManagerSemaphorWaitTime.Value = semaphorWaitTime;
 		chbManagerSemaphorhowOnlyFirstFreeInventoryTransferRequest.Checked = _configReader.ReadBoolValue("ManagerSemaphorhowOnlyFirstFreeInventoryTransferRequest");
 		// This state comes from the line fields manager, which queries through the open
 		// connection, not from the config reader. It therefore needs a live connection at this
