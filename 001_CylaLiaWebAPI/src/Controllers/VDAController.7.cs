@@ -115,7 +115,7 @@ namespace CylaLia.WebAPI.Controllers
             var bi = scannerData.BusinessItem;
             BarcodeDecoder decoder = this.Decoder;
             string str = scannerValue;
-            bool flag1 = decoder.Parse(scannerData.ScannerData.RawData);
+            decoder.Parse(scannerData.ScannerData.RawData);
            
             int numOfScan = 0;
             int.TryParse(CustomConfiguration.ReadValue("CommonVDANumberOfScan"), out numOfScan);
