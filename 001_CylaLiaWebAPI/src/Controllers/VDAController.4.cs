@@ -79,9 +79,9 @@ namespace CylaLia.WebAPI.Controllers
             List<SimpleBusinessItem> ret = new List<SimpleBusinessItem>();
             foreach (var lpl in lpls)
             {
-                var bii = new SimpleBusinessItem();
-                bii.Header.Add(new BusinessProperty() { Name = "SUCode", Value = lpl["SUCode"] });
-                ret.Add(bii);
+                var suItem = new SimpleBusinessItem();
+                suItem.Header.Add(new BusinessProperty() { Name = "SUCode", Value = lpl["SUCode"] });
+                ret.Add(suItem);
             }
 
             // All units go back in one page, so the page number is 1 and the page size equals the
