@@ -24,10 +24,10 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
         {
             WMSConnection conn = base.Connection;
             BusinessItem bi = items.BusinessItems[0];
-            BusinessItem bim = items.BusinessItems[1];
+            BusinessItem pickedItem = items.BusinessItems[1];
 
             var AllowLastEntryDelete = bi.GetValue<bool>("AllowLastEntryDelete");
-            var isNotLastWorkflow = !bim.GetValue<bool>("UpdatePickListLastWorkflow");
+            var isNotLastWorkflow = !pickedItem.GetValue<bool>("UpdatePickListLastWorkflow");
 
             if (!AllowLastEntryDelete && isNotLastWorkflow)
             {
@@ -37,20 +37,20 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
             // Match the receipt line on both MorDocEntry and MorLineNum from the second item's
             // header. If nothing matches, no undo runs and only the reset flags below are
             // returned.
-            SubBusinessItemContainer _lineItem = bi.Childs[0].Properties.FirstOrDefault(p => p.Properties["MorDocEntry"] == bim.Header["MorDocEntry"] && p.Properties["MorLineNum"] == bim.Header["MorLineNum"]);
+            SubBusinessItemContainer _lineItem = bi.Childs[0].Properties.FirstOrDefault(p => p.Properties["MorDocEntry"] == pickedItem.Header["MorDocEntry"] && p.Properties["MorLineNum"] == pickedItem.Header["MorLineNum"]);
             if (_lineItem != null)
             {
                 double deletedQty = 0;
                 double totalPickedQty = _lineItem.GetValue<double>("Quantity");
                 // Only serial-number items undo as many entries as were created at once
                 // (NoOfCreated, when positive). Every other type undoes a single entry.
-                int noOfCreatedSerialsBatches = bim.GetValue<string>("Type").ToString().Equals("SN", StringComparison.InvariantCultureIgnoreCase) && bi.GetValue<int>("NoOfCreated") > 0 ? bi.GetValue<int>("NoOfCreated") : 1;
+                int noOfCreatedSerialsBatches = pickedItem.GetValue<string>("Type").ToString().Equals("SN", StringComparison.InvariantCultureIgnoreCase) && bi.GetValue<int>("NoOfCreated") > 0 ? bi.GetValue<int>("NoOfCreated") : 1;
                 // On the last workflow step of a batch-managed item, only the last added batch is
                 // removed, not the whole last pick.
-                if (!isNotLastWorkflow && bim.GetValue<string>("Type").ToString().Equals("BN", StringComparison.InvariantCultureIgnoreCase))
-                    CylaLia.WebAPI.Tools.ControllerTools.PFPickReceipt.Manager.UndoLastAddedBatch(conn, bim, _lineItem, out deletedQty);
+                if (!isNotLastWorkflow && pickedItem.GetValue<string>("Type").ToString().Equals("BN", StringComparison.InvariantCultureIgnoreCase))
+                    CylaLia.WebAPI.Tools.ControllerTools.PFPickReceipt.Manager.UndoLastAddedBatch(conn, pickedItem, _lineItem, out deletedQty);
                 else
-                    DocumentsTools.PFPickReceipt.Manager.UndoLastPick(conn, bi, bim, _lineItem, noOfCreatedSerialsBatches, out deletedQty);
+                    DocumentsTools.PFPickReceipt.Manager.UndoLastPick(conn, bi, pickedItem, _lineItem, noOfCreatedSerialsBatches, out deletedQty);
 
                 // The line's quantities are adjusted only when something was actually deleted. A
                 // zero or negative result leaves the line untouched.
@@ -91,7 +91,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
 
                 // Storage-unit bookkeeping is undone only when LPL is enabled. It reuses the same
                 // count and deleted quantity, even when deletedQty is zero.
-                if (bim.GetValue<bool>("LplEnabled"))
+                if (pickedItem.GetValue<bool>("LplEnabled"))
                     UndoLastPickOnStorageUnit(items, noOfCreatedSerialsBatches, deletedQty);
             }
 
@@ -106,12 +106,12 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
         [Route("api/PickReceipts/SetPickDataForLineReceipt", Name = "SetPickDataForLineReceipt")]
         public HttpResponseMessage SetPickDataForLineReceipt(BusinessItemPlaceholder items)
         {
-            BusinessItem bim = items.BusinessItems[1];
+            BusinessItem pickedItem = items.BusinessItems[1];
 
             // With this setting on, a line that still holds a picked quantity blocks new pick data
             // until the last item is picked.
             if (base.CustomConfiguration.ReadBoolValue("PFPickReceiptCleanBatchSerialAndQuantityAfterPick") &&
-                bim["Quantity"] > 0)
+                pickedItem["Quantity"] > 0)
             {
                 return ResponseTools.GetErrorResponse(base.Translator.Translate("You must pick last Item"));
             }
@@ -120,10 +120,10 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
 
             // The line is dereferenced without a null check, so GetExistingLineFromDocument must
             // return a line.
-            bim["DocEntry"] = existingLine.GetValue<int>("DocEntry");
-            bim["Series"] = GetSeries(bim);
+            pickedItem["DocEntry"] = existingLine.GetValue<int>("DocEntry");
+            pickedItem["Series"] = GetSeries(pickedItem);
 
-            return ResponseTools.GetResponse<BusinessItem>(bim, HttpStatusCode.OK);
+            return ResponseTools.GetResponse<BusinessItem>(pickedItem, HttpStatusCode.OK);
         }
 
         [HttpPut]
