@@ -139,8 +139,8 @@ namespace CylaLia.WebAPI.Controllers {
 
                     var allocations = businessItem.Childs.FirstOrDefault(c => c.Id.Equals("Items", StringComparison.InvariantCultureIgnoreCase) || string.IsNullOrEmpty(c.Id));
                     if (allocations == null) continue;
-                    var ani = allocations.Properties.Where(prp => prp["ItemCode"].Equals(itemCode, StringComparison.InvariantCultureIgnoreCase) && prp.SubLines.Count > 0);
-                    if (ani.Count() == 0)
+                    var itemLines = allocations.Properties.Where(prp => prp["ItemCode"].Equals(itemCode, StringComparison.InvariantCultureIgnoreCase) && prp.SubLines.Count > 0);
+                    if (itemLines.Count() == 0)
                     {
                         continue;
                     }
@@ -148,7 +148,7 @@ namespace CylaLia.WebAPI.Controllers {
                     List<SimpleBusinessItem> batchesToChange = new List<SimpleBusinessItem>();
                     List<SimpleBusinessItem> batchesWithZeroOnHand = new List<SimpleBusinessItem>();
 
-                    foreach (var subLineNode in ani)
+                    foreach (var subLineNode in itemLines)
                     {
                         // For every transaction except Issue, sublines are merged per DistNumber.
                         // Quantities are summed, and InDb, DbQty and LineId come from the first
@@ -261,14 +261,14 @@ namespace CylaLia.WebAPI.Controllers {
                             // SalesUoMFromBaseDocument is set and as Quantity
                             // otherwise. Lines 225-226 then replace it with the base-unit quantity
                             // for transfers, or whenever a non-zero base-unit quantity exists.
-                            var rap = batch.Header.GetValue<double>(salesUoMFromBaseDocument ? "QuantityCatchWeight" : "Quantity");
-                            var rapbuom = batch.Header.GetValue<double>("QuantityBaseUnits");
+                            var quantityToSubtract = batch.Header.GetValue<double>(salesUoMFromBaseDocument ? "QuantityCatchWeight" : "Quantity");
+                            var baseUnitsToSubtract = batch.Header.GetValue<double>("QuantityBaseUnits");
 
-                            if (transactionWMS == TransactionWMS.Transfers || rapbuom != 0)
-                                rap = rapbuom;
+                            if (transactionWMS == TransactionWMS.Transfers || baseUnitsToSubtract != 0)
+                                quantityToSubtract = baseUnitsToSubtract;
 
                             var onHandQty = itemBatchQty.Header.GetValue<double>("OnHandQty");
-                            var newCalculatedQty = onHandQty - rap;
+                            var newCalculatedQty = onHandQty - quantityToSubtract;
 
                             itemBatchQty.Header["OnHandQty"] = newCalculatedQty;
 
@@ -286,8 +286,8 @@ namespace CylaLia.WebAPI.Controllers {
                             // value uses base units for transfers or a non-zero base quantity, and
                             // Quantity otherwise. So the catch-weight figure only decides whether
                             // the batch is dropped.
-                            if (transactionWMS == TransactionWMS.Transfers || rapbuom != 0)
-                                newCalculatedQty = onHandQty - rapbuom;
+                            if (transactionWMS == TransactionWMS.Transfers || baseUnitsToSubtract != 0)
+                                newCalculatedQty = onHandQty - baseUnitsToSubtract;
                             else
                                 newCalculatedQty = onHandQty - batch.Header.GetValue<double>("Quantity");
 
