@@ -143,22 +143,22 @@ namespace CylaLia.WebAPI.Controllers
                 {
                     return ResponseTools.GetErrorResponse(Translator.Translate("Not enough stock quantity"));
                 }
-                var bxci = new List<SubBusinessItemContainer>();
+                var newSerials = new List<SubBusinessItemContainer>();
 
-                var binSerBXCI = objectCollection.Childs.Where(k => k.Id.EqualsICIC("BinData")).FirstOrDefault();
+                var binData = objectCollection.Childs.Where(k => k.Id.EqualsICIC("BinData")).FirstOrDefault();
                 // With no BinData child, a detached SubBusinessItem is used. Containers added to
                 // it are not attached to objectCollection; only DistNumber on the header reflects
                 // them.
-                binSerBXCI = binSerBXCI == null ? new SubBusinessItem() : binSerBXCI;
+                binData = binData == null ? new SubBusinessItem() : binData;
                 if (inputData.Header.Exists(k => k.Name.EqualsICIC("InDB")) && inputData.Header.Exists(k => k.Name.EqualsICIC("AbsEntry")))
                 {
 
                     int absEntry = (int)inputData["AbsEntry"];
-                    var bcc = binSerBXCI.Properties.Where(w => ((int)w["AbsEntry"]).Equals(absEntry)).FirstOrDefault();
-                    if (bcc == null)
+                    var serialContainer = binData.Properties.Where(w => ((int)w["AbsEntry"]).Equals(absEntry)).FirstOrDefault();
+                    if (serialContainer == null)
                         throw new Exception($"Can not find existing absentry {absEntry}");
 
-                    bcc["DistNumber"] = $"{EmptySerialManager.EmptySerialName}{absEntry}";
+                    serialContainer["DistNumber"] = $"{EmptySerialManager.EmptySerialName}{absEntry}";
 
                 }
                 else
@@ -167,9 +167,9 @@ namespace CylaLia.WebAPI.Controllers
                     // A comma-separated list of AbsEntry values to exclude. Any entry that is not
                     // an integer, including one left empty by a trailing comma, makes
                     // Convert.ToInt32 throw.
-                    if (inputData.GetValue<string>("ExcludeFromLicensePlates", "") is string sss && string.IsNullOrEmpty(sss) == false && sss.Split(',').Count() >0)
+                    if (inputData.GetValue<string>("ExcludeFromLicensePlates", "") is string excludedAbsEntries && string.IsNullOrEmpty(excludedAbsEntries) == false && excludedAbsEntries.Split(',').Count() >0)
                     {
-                        filterByAbs = sss.Split(',').Select(k=> Convert.ToInt32(k)).ToArray();
+                        filterByAbs = excludedAbsEntries.Split(',').Select(k=> Convert.ToInt32(k)).ToArray();
                     }
                     else
                     {
@@ -179,7 +179,7 @@ namespace CylaLia.WebAPI.Controllers
                     // AbsEntries already on the line are combined with the excluded ones, so the
                     // pool never hands out a serial twice or one the caller excluded. Union also
                     // removes duplicates.
-                    var emptySerialAbsArray = EmptySerialManager.Manager.GetListEmptySerialAbs(connection,Request,trans,inputData,objectCollection, binSerBXCI.Properties.Where(q => q.Properties.Exists(w => w.Name.EqualsICIC("AbsEntry"))).Select(k => (int)k.Properties["AbsEntry"]).ToArray().Union(filterByAbs).ToList(),quantity);
+                    var emptySerialAbsArray = EmptySerialManager.Manager.GetListEmptySerialAbs(connection,Request,trans,inputData,objectCollection, binData.Properties.Where(q => q.Properties.Exists(w => w.Name.EqualsICIC("AbsEntry"))).Select(k => (int)k.Properties["AbsEntry"]).ToArray().Union(filterByAbs).ToList(),quantity);
                     if (emptySerialAbsArray.Count < quantity)
                     {
                         return ResponseTools.GetErrorResponse(Translator.Translate("Not enough stock quantity Empty Serials"));
@@ -194,39 +194,39 @@ namespace CylaLia.WebAPI.Controllers
                         int lineId = inputData.GetValue<int>("WMSLineNumChild",-1);
                         int emptySerialAbs = emptySerialAbsArray.ElementAt(i);
 
-                        var bcc = new SubBusinessItemContainer();
+                        var serialContainer = new SubBusinessItemContainer();
                         string distributionNumber = $"{EmptySerialManager.EmptySerialName}{emptySerialAbs}";
 
-                        bcc["Quantity"] = 1.0;
-                        bcc["OpenQuantity"] = 0;
-                        bcc["DisplayQty"] = (1.0).ToString(CylaLia.Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyNumberFormatInfo);
-                        bcc["DistNumber"] = distributionNumber;
-                        bcc["AbsEntry"] = emptySerialAbs;
-                        bcc["BinAbs"] = inputData["BinAbsEntry"];
+                        serialContainer["Quantity"] = 1.0;
+                        serialContainer["OpenQuantity"] = 0;
+                        serialContainer["DisplayQty"] = (1.0).ToString(CylaLia.Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyNumberFormatInfo);
+                        serialContainer["DistNumber"] = distributionNumber;
+                        serialContainer["AbsEntry"] = emptySerialAbs;
+                        serialContainer["BinAbs"] = inputData["BinAbsEntry"];
                         // The location is the bin code when bins are enabled, otherwise the
                         // warehouse code.
-                        bcc["Location"] = isBinEnabled ? connection.BinCode(inputData.Header.GetValue<int>("BinAbsEntry")) : inputData["WhsCode"];
-                        bxci.Add(bcc);
+                        serialContainer["Location"] = isBinEnabled ? connection.BinCode(inputData.Header.GetValue<int>("BinAbsEntry")) : inputData["WhsCode"];
+                        newSerials.Add(serialContainer);
                         ++newNumberCount;
                     }
 
-                    int newlineId1 = 0;
-                    foreach (var subBusinessItemContainer in bxci)
+                    int newLineId = 0;
+                    foreach (var subBusinessItemContainer in newSerials)
                     {
-                        binSerBXCI.Properties.Add(subBusinessItemContainer);
+                        binData.Properties.Add(subBusinessItemContainer);
 
                         // LineId equals the container's index after it is appended. With 4
                         // existing containers, new ones get 4, 5, and so on.
-                        newlineId1 = binSerBXCI.Properties.Count - 1;
+                        newLineId = binData.Properties.Count - 1;
 
-                        subBusinessItemContainer["LineId"] = newlineId1;
+                        subBusinessItemContainer["LineId"] = newLineId;
 
                     }
 
 
                     // Only the serials created in this call are joined into DistNumber, separated
                     // by ';'.
-                    objectCollection["DistNumber"] = string.Join(";", bxci.Select<dynamic, string>(k => k.Properties["DistNumber"]).ToArray());
+                    objectCollection["DistNumber"] = string.Join(";", newSerials.Select<dynamic, string>(k => k.Properties["DistNumber"]).ToArray());
                 }
                 retVal.Content = new ObjectContent<BusinessItem>(objectCollection, new System.Net.Http.Formatting.JsonMediaTypeFormatter());
                 return retVal;
