@@ -55,10 +55,10 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce {
         [HttpPut]
         [Route("api/pickorders/setMaxBatchQty")]
         public HttpResponseMessage setMaxBatchQty(BusinessItem bi, string qty = "") {
-            var cpl = CustomConfiguration.ReadBoolValue("PFCopyAvailableQuantitiesPickOrder");
+            var copyAvailableQuantities = CustomConfiguration.ReadBoolValue("PFCopyAvailableQuantitiesPickOrder");
             // The cap applies only when PFCopyAvailableQuantitiesPickOrder is enabled and a qty
             // was sent. Otherwise the item is returned unchanged.
-            if (!string.IsNullOrEmpty(qty) && cpl) {
+            if (!string.IsNullOrEmpty(qty) && copyAvailableQuantities) {
                 double biDblQty = bi["Quantity"];
                 double biPickQty = NumberParser.ParseToDouble(qty);
                 if (biDblQty > biPickQty)
@@ -83,7 +83,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce {
             string itemCode = posBusinessItem.Header["ItemCode"];
             string whsCode = posBusinessItem.Header["WhsCode"];
             string type = posBusinessItem.Header["Type"];
-            double botherAlloc = 0d;
+            double otherAllocatedQty = 0d;
             // The pick line is matched by WMSLineNum. When no line matches, no other allocations
             // are subtracted and the full on-hand quantity is returned.
             var pickLinesForStockCalc = orderBusinessItem.Childs[0].Properties.FirstOrDefault(prp => prp.Properties["WMSLineNum"] == wmsLineNum);
@@ -93,13 +93,13 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce {
                 if (binAbs != 0) {
                     // Allocations already made on this line for the same bin are subtracted. For
                     // example, 10 on hand with allocations of 3 and 2 gives a StockQuantity of 5.
-                    if (pickLinesForStockCalc != null) botherAlloc = pickLinesForStockCalc.BinAllocations.Where(prp => prp.Properties["BinAbsEntry"] == binAbs).Sum(prp => (double)prp.Properties["Quantity"]);
-                    posBusinessItem.Header["StockQuantity"] = WarehouseExtensions.ItemOnHandQuantityForBin(Connection, binAbs, itemCode, 1, false) - botherAlloc;
+                    if (pickLinesForStockCalc != null) otherAllocatedQty = pickLinesForStockCalc.BinAllocations.Where(prp => prp.Properties["BinAbsEntry"] == binAbs).Sum(prp => (double)prp.Properties["Quantity"]);
+                    posBusinessItem.Header["StockQuantity"] = WarehouseExtensions.ItemOnHandQuantityForBin(Connection, binAbs, itemCode, 1, false) - otherAllocatedQty;
                 } else {
                     // Without a bin, every sub-line quantity on the pick line counts as already
                     // allocated in the warehouse.
-                    if (pickLinesForStockCalc != null) botherAlloc = pickLinesForStockCalc.SubLines.Sum(prp => (double)prp.Properties["Quantity"]);
-                    posBusinessItem.Header["StockQuantity"] = WarehouseExtensions.ItemOnHandQuantityForWhs(Connection, tr, itemCode, whsCode, false, 1, false) - botherAlloc;
+                    if (pickLinesForStockCalc != null) otherAllocatedQty = pickLinesForStockCalc.SubLines.Sum(prp => (double)prp.Properties["Quantity"]);
+                    posBusinessItem.Header["StockQuantity"] = WarehouseExtensions.ItemOnHandQuantityForWhs(Connection, tr, itemCode, whsCode, false, 1, false) - otherAllocatedQty;
                 }
             } else if (type.Equals("BN", StringComparison.InvariantCultureIgnoreCase)) {
                 string distNumber = posBusinessItem.Header["DistNumber"];
@@ -109,8 +109,8 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce {
                     if (binAbs > 0) {
                         // Only allocations for the same bin and the same batch are subtracted.
                         // Batch numbers are compared case-insensitively.
-                        if (pickLinesForStockCalc != null) botherAlloc = pickLinesForStockCalc.BinAllocations.Where(prp => prp["BinAbsEntry"] == binAbs && prp.GetValue("DistNumber", string.Empty).EqualsICIC(distNumber)).Sum(prp => (double)prp.Properties["Quantity"]);
-                        posBusinessItem.Header["StockQuantity"] = WarehouseExtensions.BatchOnHandQuantityForBin(Connection, tr, distNumber, itemCode, binAbs, 1, -1, true, true, -1, "", true) - botherAlloc;
+                        if (pickLinesForStockCalc != null) otherAllocatedQty = pickLinesForStockCalc.BinAllocations.Where(prp => prp["BinAbsEntry"] == binAbs && prp.GetValue("DistNumber", string.Empty).EqualsICIC(distNumber)).Sum(prp => (double)prp.Properties["Quantity"]);
+                        posBusinessItem.Header["StockQuantity"] = WarehouseExtensions.BatchOnHandQuantityForBin(Connection, tr, distNumber, itemCode, binAbs, 1, -1, true, true, -1, "", true) - otherAllocatedQty;
                     } else
                         posBusinessItem.Header["StockQuantity"] = WarehouseExtensions.BatchOnHandQuantityForWhs(Connection, tr, distNumber, itemCode, whsCode, 1, -1, "");
                 }
