@@ -287,11 +287,11 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
                     {
                         throw new Exception(Translator.Translate("Selected SU could not be used on this pick order"));
                     }
-                    var adds = su.Childs[0].Properties.Select(l => l.GetValue<string>("ItemCode")).ToList();
-                    var sadds = pOrder.Childs[0].Properties.Select(l => l.GetValue<string>("ItemCode")).ToList();
+                    var suItemCodes = su.Childs[0].Properties.Select(l => l.GetValue<string>("ItemCode")).ToList();
+                    var orderItemCodes = pOrder.Childs[0].Properties.Select(l => l.GetValue<string>("ItemCode")).ToList();
                     // Every distinct item code in the SU must appear on the order. Otherwise the
                     // whole add is rejected, before any line is touched.
-                    if (adds.Distinct().Intersect(sadds.Distinct()).Count() != adds.Distinct().Count()) throw new Exception(Translator.Translate("Selected SU could not be used on this pick order"));
+                    if (suItemCodes.Distinct().Intersect(orderItemCodes.Distinct()).Count() != suItemCodes.Distinct().Count()) throw new Exception(Translator.Translate("Selected SU could not be used on this pick order"));
                         
                     var itemCodes = new List<ItemIndex>();
                     // ListItemInSU fills itemCodes, and each of those items must then map to an
