@@ -62,13 +62,13 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
                 else
                     line["Quantity"] = quantity;
 
-                var sbl = line.SubLines.Where(k => k.GetValue<string>("DistNumber").EqualsICIC(batchNumber)).FirstOrDefault();
-                if (sbl != null)
+                var existingSubLine = line.SubLines.Where(k => k.GetValue<string>("DistNumber").EqualsICIC(batchNumber)).FirstOrDefault();
+                if (existingSubLine != null)
                 {
                     if(!overwriteBinAllocations)
-                        sbl["Quantity"] += quantity;
+                        existingSubLine["Quantity"] += quantity;
                     else
-                        sbl["Quantity"] = quantity;
+                        existingSubLine["Quantity"] = quantity;
                 }
                 // Shown as picked over open, e.g. picked 4 of open 10 gives "4/10", formatted with
                 // the configured quantity format.
@@ -81,7 +81,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
                 return;
             }
 
-            var mrv = (long)line.Properties["MorDocNum"];
+            var morDocNum = (long)line.Properties["MorDocNum"];
             var revision = line.GetValue("Revision", "");
             var revisionName = line.GetValue<string>("RevisionName");
             var docNum = (long)line.Properties["DocNum"];
@@ -102,14 +102,14 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
             // switched off; with it switched off an empty batch number goes on as is.
             if (!doNotGenBatchNumber && string.IsNullOrEmpty(batchNumber))
             {
-                BatchNumberGeneratedResults result = DocumentsTools.GenBatchNumber(connection, itemCode, classif, revision, revisionName, false, mrv.ToString(), docNum.ToString());
+                BatchNumberGeneratedResults result = DocumentsTools.GenBatchNumber(connection, itemCode, classif, revision, revisionName, false, morDocNum.ToString(), docNum.ToString());
                 batchNumber = result.DistNumber;
                 value["DistNumber"] = batchNumber;
             }
             // Generator property details are read even when the batch number was reused or
             // supplied.
             Dictionary<string, Object> details = ProcessForceTools.Manager.GetBatchGeneratorPropertyDetails(
-                connection.Token, itemCode, classif, revision, revisionName, mrv.ToString(), docNum.ToString());
+                connection.Token, itemCode, classif, revision, revisionName, morDocNum.ToString(), docNum.ToString());
 
             DocumentsTools.PFPickReceipt.Manager.AddBatchToPickReceipt(pick, requiredLine.U_LineNum, details, itemCode, batchNumber, quantity,
                 new DateTime?(value.GetValue("VendorMnfDate", default(DateTime))));
