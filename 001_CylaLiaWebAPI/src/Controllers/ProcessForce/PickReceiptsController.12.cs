@@ -247,8 +247,8 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
         {
             HelperQty qty = new HelperQty(parent, line.Properties, Connection, line["ItemCode"], value.Header["WMSLineNum"], new List<LicensePlate>());
             qty.SetQuantityProperty();
-            var sls = line.SubLines.Where(sl => sl.Properties.GetValue<bool>("SUContent"));
-            double suQty = sls.Sum(sl => sl.Properties.GetValue<double>("Quantity"));
+            var suContentLines = line.SubLines.Where(sl => sl.Properties.GetValue<bool>("SUContent"));
+            double suQty = suContentLines.Sum(sl => sl.Properties.GetValue<double>("Quantity"));
             // The quantity without SU is the line total minus the sum of sublines flagged as SU
             // content, e.g. 10 in total with 4 in SUs gives 6 without SU.
             double pickBaseQty = line.GetValue<double>("Quantity") - suQty;
