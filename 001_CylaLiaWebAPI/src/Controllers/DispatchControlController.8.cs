@@ -123,8 +123,7 @@ namespace CylaLia.WebAPI.Controllers
                 }
             }
 
-            var result = GetErrorResponse(Translator.Translate("Item not found"));
-            return result;
+            return GetErrorResponse(Translator.Translate("Item not found"));
         }
 
         [HttpPut]
@@ -148,8 +147,7 @@ namespace CylaLia.WebAPI.Controllers
             var editableLine = businessItem.Childs[0].Properties.FirstOrDefault<SubBusinessItemContainer>((prp) => { return prp.Properties["DistNumber"].Equals(batchNumber, StringComparison.InvariantCultureIgnoreCase); });
             if (editableLine == null)
             {
-                var result = GetErrorResponse(Translator.Translate("Batch not found"));
-                return result;
+                return GetErrorResponse(Translator.Translate("Batch not found"));
             }
             else
             {
