@@ -42,16 +42,14 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
             // A missing or 0 issue series stops the request before anything is changed.
             if (string.IsNullOrEmpty(((dynamic)value.Header["Series"]).ToString()) || ((dynamic)value.Header["Series"]).ToString() == "0")
             {
-                HttpResponseMessage errorResponse = ResponseTools.GetErrorResponse(base.Translator.Translate("User does not have set Issue series."));
-                return errorResponse;
+                return ResponseTools.GetErrorResponse(base.Translator.Translate("User does not have set Issue series."));
             }
 
             // The same rule applies to the journal entry series; both are parsed as integers for
             // the goods issue.
             if (string.IsNullOrEmpty(((dynamic)value.Header["JESeries"]).ToString()) || ((dynamic)value.Header["JESeries"]).ToString() == "0")
             {
-                HttpResponseMessage errorResponse = ResponseTools.GetErrorResponse(base.Translator.Translate("User does not have set Journal Entry series."));
-                return errorResponse;
+                return ResponseTools.GetErrorResponse(base.Translator.Translate("User does not have set Journal Entry series."));
             }
 
             docEntry = ((dynamic)value.Header["DocEntry"]).ToString();
