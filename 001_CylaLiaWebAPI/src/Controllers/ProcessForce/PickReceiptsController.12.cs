@@ -312,8 +312,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
                 // response carrying the exception message.
                 if (Connection.InTransaction)
                     Connection.EndTransaction(BoWfTransOpt.wf_RollBack);
-                var response = ResponseTools.GetErrorResponse(ex.Message);
-                return response;
+                return ResponseTools.GetErrorResponse(ex.Message);
             }
         }
         #endregion
