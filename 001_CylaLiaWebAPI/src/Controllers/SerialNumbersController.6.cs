@@ -31,8 +31,7 @@ namespace CylaLia.WebAPI.Controllers
             else
                 selectedSN = (int)bi["Quantity"];
 
-            var selectedElement = itmsContainers.ElementAt(itmsContainers.Count - selectedSN + (int)bi["Position"]);
-            return selectedElement;
+            return itmsContainers.ElementAt(itmsContainers.Count - selectedSN + (int)bi["Position"]);
         }
 
         private static void UpdateEmptyList(WMSConnection conn, BusinessItem bi)
