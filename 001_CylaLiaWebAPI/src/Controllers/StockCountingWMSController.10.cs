@@ -209,8 +209,7 @@ namespace CylaLia.WebAPI.Controllers
             var conn = Connection;
             if (string.IsNullOrEmpty(suCodeOrSSCC))
             {
-                var badResponse = CylaLia.WebAPI.Tools.ResponseTools.GetErrorResponse("Not valid SU code");
-                return badResponse;
+                return CylaLia.WebAPI.Tools.ResponseTools.GetErrorResponse("Not valid SU code");
             }
 
             var preferredDecoder = BarcoderSelector.SelectBarcoder(Decoder, scannerData, Connection.Token, Connection.IsHana);
