@@ -83,8 +83,7 @@ namespace CylaLia.WebAPI.Controllers
             // duplicate rows are both rejected.
             if (vdaGood != 1)
             {
-                HttpResponseMessage resp = ResponseTools.GetErrorResponse("VDA Part number doesn't match to the item");
-                return resp;
+                return ResponseTools.GetErrorResponse("VDA Part number doesn't match to the item");
             }
 
             response.Content = new ObjectContent<BusinessItem>(su, new System.Net.Http.Formatting.JsonMediaTypeFormatter());
