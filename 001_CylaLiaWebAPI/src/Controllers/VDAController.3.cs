@@ -30,8 +30,7 @@ namespace CylaLia.WebAPI.Controllers
 
             if ((!string.IsNullOrEmpty(VDA1) && !string.IsNullOrEmpty(VDA2)))
             {                
-                HttpResponseMessage errorResponse = ResponseTools.GetErrorResponse($"VDA numbers are already filled");
-                return errorResponse;
+                return ResponseTools.GetErrorResponse($"VDA numbers are already filled");
             }
             else
             {
@@ -60,8 +59,7 @@ namespace CylaLia.WebAPI.Controllers
             if ((!string.IsNullOrEmpty(VDAFirstItem) && !string.IsNullOrEmpty(VDASecondItem)))
             {
                 // The message names VDA numbers although these are the catalog-number fields.
-                HttpResponseMessage errorResponse = ResponseTools.GetErrorResponse($"VDA numbers are already filled");
-                return errorResponse;
+                return ResponseTools.GetErrorResponse($"VDA numbers are already filled");
             }
             else
             {
