@@ -82,8 +82,7 @@ namespace CylaLia.WebAPI.Controllers
                 }
                 else
                 {
-                    HttpResponseMessage response = ResponseTools.GetErrorResponse("Both Catalog No. are already filled");
-                    return response;
+                    return ResponseTools.GetErrorResponse("Both Catalog No. are already filled");
                 }
             }
 
@@ -153,8 +152,7 @@ namespace CylaLia.WebAPI.Controllers
             // passes. Otherwise the caller gets an error response with an empty message.
             if (ifCatFilled && ifExFldPresent) return CatalognoValidation(scannerData.PlaceHolder);
 
-            HttpResponseMessage response = ResponseTools.GetErrorResponse("");
-            return response;
+            return ResponseTools.GetErrorResponse("");
         }
 
     }
