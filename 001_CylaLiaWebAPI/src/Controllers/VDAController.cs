@@ -36,8 +36,7 @@ namespace CylaLia.WebAPI.Controllers
             }
             else
             {
-                var errorResponse = Tools.ResponseTools.GetErrorResponse(valResult);
-                return errorResponse;
+                return Tools.ResponseTools.GetErrorResponse(valResult);
             }
             response.Content = new ObjectContent<BusinessItem>(su, new JsonMediaTypeFormatter());
             return response;
@@ -66,8 +65,7 @@ namespace CylaLia.WebAPI.Controllers
                 bi["BPPackageNo"] = VDA1;
             else
             {
-                var errorResponse = Tools.ResponseTools.GetErrorResponse(valResult);
-                return errorResponse;
+                return Tools.ResponseTools.GetErrorResponse(valResult);
             }
             response.Content = new ObjectContent<BusinessItem>(bi, new JsonMediaTypeFormatter());
             return response;
@@ -89,8 +87,7 @@ namespace CylaLia.WebAPI.Controllers
                 su["BPPackageNo"] = VDA1;
             else
             {
-                var errorResponse = Tools.ResponseTools.GetErrorResponse(valResult);
-                return errorResponse;
+                return Tools.ResponseTools.GetErrorResponse(valResult);
             }
             response.Content = new ObjectContent<BusinessItem>(su, new JsonMediaTypeFormatter());
             return response;
@@ -113,8 +110,7 @@ namespace CylaLia.WebAPI.Controllers
             // case.
             if (valResult != "OK")
             {
-                var errorResponse = Tools.ResponseTools.GetErrorResponse(valResult);
-                return errorResponse;
+                return Tools.ResponseTools.GetErrorResponse(valResult);
             }
             else
             {
