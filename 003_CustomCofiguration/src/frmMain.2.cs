@@ -351,12 +351,12 @@ public partial class frmMain : Form
 		// The constant layer count is limited to 1 through 15, and 1 is the fallback. A missing or
 		// unparsable value parses to 0, which falls below 1 and becomes 1. For example, "7" stays
 		// 7 and "20" becomes 1.
-		int.TryParse(_configReader.ReadValue("ManagerPackageInstructionContantCountLayerValue"), out var result4);
-		if (result4 < 1 || result4 > 15)
+		int.TryParse(_configReader.ReadValue("ManagerPackageInstructionContantCountLayerValue"), out var layerCount);
+		if (layerCount < 1 || layerCount > 15)
 		{
-			result4 = 1;
+			layerCount = 1;
 		}
-		numManagerPackageInstructionConstanCountLayer.Value = result4;
+		numManagerPackageInstructionConstanCountLayer.Value = layerCount;
 		// The stock counting, return and return PO combos each get their own list of
 		// ReturnWorkflowEnum. Binding one list instance to several combo boxes would share a
 		// single currency manager between them, so selecting in one would move the others.
