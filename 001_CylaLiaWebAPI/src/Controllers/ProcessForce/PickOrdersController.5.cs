@@ -32,11 +32,11 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
             var transaction = bi.GetTransactionWMS();
             var wmsConn = this.Connection;
 
-            var result1 = bi.Childs[0].Properties.FirstOrDefault(l => l.GetValue<int>("WMSLineNum") == wmsLineNum);
+            var editedLine = bi.Childs[0].Properties.FirstOrDefault(l => l.GetValue<int>("WMSLineNum") == wmsLineNum);
 
             // Lines tied to storage units are refused with an empty 500 response before any
             // quantity is worked out.
-            var hasSU = result1.Properties.Exists(k => k.Name.EqualsICIC("SUCode"));
+            var hasSU = editedLine.Properties.Exists(k => k.Name.EqualsICIC("SUCode"));
             if (hasSU)
             {
                 return new HttpResponseMessage(HttpStatusCode.InternalServerError)
@@ -53,7 +53,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
             {
                 // With base-document units, only lines already stored may be saved, and deletion
                 // is allowed exactly when saving is not.
-                bi["AllowSave"] = result1.GetValue<bool>("InDb", false);
+                bi["AllowSave"] = editedLine.GetValue<bool>("InDb", false);
                 bi["AllowDelete"] = !bi["AllowSave"];
             }
             else
@@ -63,11 +63,11 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
             }      
             var itemCode = (string)bi["ItemCode"];
             var whsCode = (string)bi["WhsCode"];
-            string distNumber = (string)result1["DistNumber"];
+            string distNumber = (string)editedLine["DistNumber"];
             // BinAbs takes precedence over BinAbsEntry; -1 means no bin, so on-hand is read for
             // the whole warehouse.
-            var binAbsEntry = result1.Properties.Exists(k => k.Name.EqualsICIC("BinAbs")) ? result1.GetValue<int>("BinAbs") : result1.GetValue<int>("BinAbsEntry", -1);
-            double stockQty = result1["Quantity"];
+            var binAbsEntry = editedLine.Properties.Exists(k => k.Name.EqualsICIC("BinAbs")) ? editedLine.GetValue<int>("BinAbs") : editedLine.GetValue<int>("BinAbsEntry", -1);
+            double stockQty = editedLine["Quantity"];
 
             double onHandQty = 0;
             if (binAbsEntry > 0)
@@ -83,14 +83,14 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
 
             // A line not marked highlighted already counts in on-hand, so its quantity is
             // subtracted to leave only what remains free for this batch.
-            if (result1["Highlighted"].ToString().Equals("false", StringComparison.InvariantCultureIgnoreCase))
+            if (editedLine["Highlighted"].ToString().Equals("false", StringComparison.InvariantCultureIgnoreCase))
             {
-                onHandQty -= result1["Quantity"];
+                onHandQty -= editedLine["Quantity"];
             }
             bi["StockQuantity"] = onHandQty;
-            if (result1.Properties.Exists(prp => prp.Name.Equals("OpenQuantity", StringComparison.InvariantCultureIgnoreCase)))
+            if (editedLine.Properties.Exists(prp => prp.Name.Equals("OpenQuantity", StringComparison.InvariantCultureIgnoreCase)))
             {
-                bi["OpenQuantity"] = result1.Properties["OpenQuantity"];
+                bi["OpenQuantity"] = editedLine.Properties["OpenQuantity"];
                 // When the line carries an open quantity, the line's own stock quantity is added
                 // back, so the editable maximum includes what this line already holds.
                 bi["StockQuantity"] += stockQty;
@@ -104,15 +104,15 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
             bi["Quantity"] = stockQty * (sbiIsFromBaseDocument ? bi["NumPerMsr"] : 1d);
             // A missing catch-weight factor defaults to 1 and a stored zero is also replaced by 1,
             // so the value sent back is never zero.
-            bi["QuantityCatchWeight"] = (result1.GetValue<double>("QuantityCatchWeight", 1) != 0 ? (result1.GetValue<double>("QuantityCatchWeight", 1)) : 1);
+            bi["QuantityCatchWeight"] = (editedLine.GetValue<double>("QuantityCatchWeight", 1) != 0 ? (editedLine.GetValue<double>("QuantityCatchWeight", 1)) : 1);
             // The unconverted line quantity is kept so the later save can compare the new amount
             // against it.
             bi["PreviousQuantity"] = stockQty;
             bi["EditBatchQty"] = true;
             // -1 marks a line with no system number or entry; the serial-selection flag below
             // tests for exactly that value.
-            bi["SysNumber"] = result1.Properties.Exists(k => k.Name.EqualsICIC("SysNumber")) ? result1.Properties["SysNumber"] : -1;
-            bi["AbsEntry"] = result1.Properties.Exists(k => k.Name.EqualsICIC("AbsEntry")) ? result1.Properties["AbsEntry"] : -1;
+            bi["SysNumber"] = editedLine.Properties.Exists(k => k.Name.EqualsICIC("SysNumber")) ? editedLine.Properties["SysNumber"] : -1;
+            bi["AbsEntry"] = editedLine.Properties.Exists(k => k.Name.EqualsICIC("AbsEntry")) ? editedLine.Properties["AbsEntry"] : -1;
             //ShowSerialSelectionBase indicates, whether SerialSelection was performed on previous pickorder (bug 27050)
             bi["ShowSerialSelectionBase"] = bi["SysNumber"] == -1 && conn.GetManageSerialMethodOnReleaseOnly(itemCode);
 
