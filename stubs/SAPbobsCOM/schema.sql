@@ -284,7 +284,7 @@ SELECT hana_names();
 CREATE TABLE IF NOT EXISTS "@CT_PF_BOMSUB" ("Code" varchar(50) PRIMARY KEY, "U_BomItemCode" varchar(50), "U_BomRevision" varchar(20), "U_ItemCode" varchar(50),
     "U_SItemCode" varchar(50), "U_SRevision" varchar(20), "U_Ratio" numeric(19,6) DEFAULT 1);
 -- erp
--- What the look-up of a transfer by an "ITR" number reads (InventoryTransfersController.49): a DocEntry of OIGT by its from-warehouse, and the
+-- What the look-up of a transfer by an "ITR" number reads (InventoryTransfersController.TransferByNumber): a DocEntry of OIGT by its from-warehouse, and the
 -- manufacturing add-on's configuration lines that give a warehouse (U_CT_WHSC) its document number (U_CT_DOCNUM) of an object type (U_CT_DOCTP).
 CREATE TABLE IF NOT EXISTS "OIGT" ("DocEntry" int, "FromWhsCod" varchar(8));
 CREATE TABLE IF NOT EXISTS "@CT_PF_CFG1" ("U_CT_WHSC" varchar(8), "U_CT_DOCTP" int, "U_CT_DOCNUM" varchar(50));

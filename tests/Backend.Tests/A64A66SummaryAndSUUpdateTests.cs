@@ -8,8 +8,8 @@ using Xunit;
 namespace Backend.Tests
 {
     /// <summary>
-    /// A66's batch summaries of a production order's bin (SAPProductionOrderController.15) and A64's storage units added and updated
-    /// through StorageUnitsController.39.
+    /// A66's batch summaries of a production order's bin (SAPProductionOrderController.BatchesAndSerials) and A64's storage units added and updated
+    /// through StorageUnitsController.PostFromDocument.
     /// </summary>
     public class A64A66SummaryAndSUUpdateTests
     {

@@ -7,9 +7,9 @@ using Xunit;
 
 namespace Backend.Tests
 {
-    /// <summary>Job A69: the transfer helper routes of InventoryTransfersController.49 read a stock transfer with its bin allocations
+    /// <summary>Job A69: the transfer helper routes of InventoryTransfersController.TransferByNumber read a stock transfer with its bin allocations
     /// (GET api/InventoryTransfers/{id}?docEntry=... or ?docNum=...; api/InventoryTransfers itself is A22's POST route).
-    /// A71 (DraftsController.5) stays out of the build, so it has no test.</summary>
+    /// A71 (DraftsController.UdoDrafts) stays out of the build, so it has no test.</summary>
     public class A69TransferHelperTests
     {
         /// A stock transfer (DocEntry 69001) of two lines from A69-W to A69-X: line 0 allocated to bin A69-B1, line 1 without bins.

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Backend.Tests
 {
-    /// <summary>A36's scan step (PUT api/goodsissue/pickitemscan), in once GoodsIssueController.3/.6/.12/.13/.17 compile.</summary>
+    /// <summary>A36's scan step (PUT api/goodsissue/pickitemscan), in once GoodsIssueController.ProcessItemWorkflow/.EditNone/.ScanSteps/.BatchSerialScan/.AddNewSubLine compile.</summary>
     public class GoodsIssueScanTests
     {
         public GoodsIssueScanTests() => TestDatabase.EnsureCreated();

@@ -239,7 +239,7 @@ WHERE T0.""DocEntry"" = {docEntry} ORDER BY T0.""U_LineNum""";
                 // Defaults the line to storage unit handling, not batch managed, one unit per
                 // storage unit.
                 subItem["SUQty"] = "1";
-                // As the pick order lines loader (PickOrdersController.18) builds a line: open is
+                // As the pick order lines loader (PickOrdersController.PickOrderLinesLoader) builds a line: open is
                 // planned less issued, never below zero, in the quantity format; no substitute.
                 double openQty = Math.Max(0, item.GetValue<double>("PlannedQty") - item.GetValue<double>("Issued"));
                 subItem["OpenQuantity"] = double.Parse(openQty.ToString(CylaLia.Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyNumberFormatInfo), CylaLia.Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyNumberFormatInfo);

@@ -1,8 +1,0 @@
-using CylaLia.Base;
-
-namespace CylaLia.WebAPI.Controllers
-{
-    public partial class VDAController : BaseController
-    {
-    }
-}

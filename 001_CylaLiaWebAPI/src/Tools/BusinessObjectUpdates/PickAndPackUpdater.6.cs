@@ -1,8 +1,0 @@
-namespace CylaLia.WebAPI.Tools.BusinessObjectUpdates
-{
-    using CylaLia.WebAPI.Model.BusinessItem;
-
-    public partial class PickAndPackUpdater : BusinessObjectUpdater
-    {
-    }
-}

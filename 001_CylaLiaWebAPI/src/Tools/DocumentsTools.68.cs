@@ -1,8 +1,0 @@
-using CylaLia.WMS.API.Tools;
-
-namespace CylaLia.WebAPI.Tools
-{
-    internal partial class DocumentsTools : IPickAndPackDocumentsTools
-    {
-    }
-}
