@@ -31,8 +31,8 @@ namespace CylaLia.WebAPI
             RootWorkItem.Services.Add(typeof(IBOCacheService), bOCacheService);
 
             // The data layers the inventory transfer document API resolves (IoC).
-            RootWorkItem.Services.Add(typeof(DataModel.InventoryTransfer.Interfaces.IL), new DataModel.InventoryTransfer.Implementation.L.L());
-            RootWorkItem.Services.Add(typeof(DataModel.Launchpad.Interfaces.IL), new DataModel.Launchpad.Implementation.L.L());
+            RootWorkItem.Services.Add(typeof(DataModel.InventoryTransfer.Interfaces.IDataLayer), new DataModel.InventoryTransfer.Implementation.DataLayer());
+            RootWorkItem.Services.Add(typeof(DataModel.Launchpad.Interfaces.IDataLayer), new DataModel.Launchpad.Implementation.DataLayer());
         }
     }
 }

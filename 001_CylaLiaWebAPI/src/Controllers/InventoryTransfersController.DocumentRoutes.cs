@@ -107,8 +107,8 @@ namespace CylaLia.WebAPI.Controllers
                     // below works on a copy, separate from the object the validator saw.
                     inventoryTransferBLLValidator.Validate(model, copyModel: true);
                     model = model.Clone();
-                    var dlTransaction = (DataModel.InventoryTransfer.Implementation.L.L)IoC.Instance.Resolve<DataModel.InventoryTransfer.Interfaces.IL>();
-                    var dlLaunchpad = (DataModel.Launchpad.Implementation.L.L)IoC.Instance.Resolve<DataModel.Launchpad.Interfaces.IL>();
+                    var dlTransaction = (DataModel.InventoryTransfer.Implementation.DataLayer)IoC.Instance.Resolve<DataModel.InventoryTransfer.Interfaces.IDataLayer>();
+                    var dlLaunchpad = (DataModel.Launchpad.Implementation.DataLayer)IoC.Instance.Resolve<DataModel.Launchpad.Interfaces.IDataLayer>();
                     // A non-interactive request always posts with today's date from the server
                     // clock. Only an interactive request keeps its own DocumentDate.
                     CreateInventoryTransfer(model.BusinessPartner != null ? model.BusinessPartner.Code : null, model.Interactive ? model.DocumentDate : CylaLia.WebAPI.Helpers.SystemClock.Instance.Today(CylaLiaBaseServer), model.DocumentTime, model.SUCode, model.Remarks, model.Warehouse, model.Lines, model.MetaDataContainers, model, true);
@@ -295,8 +295,8 @@ namespace CylaLia.WebAPI.Controllers
                 {
                     SetManagers();
                     LogDocument(model, Documents.Base.Enums.Documents.InventoryTransfer);
-                    var dlTransaction = (DataModel.InventoryTransfer.Implementation.L.L)IoC.Instance.Resolve<DataModel.InventoryTransfer.Interfaces.IL>();
-                    var dlLaunchpad = (DataModel.Launchpad.Implementation.L.L)IoC.Instance.Resolve<DataModel.Launchpad.Interfaces.IL>();
+                    var dlTransaction = (DataModel.InventoryTransfer.Implementation.DataLayer)IoC.Instance.Resolve<DataModel.InventoryTransfer.Interfaces.IDataLayer>();
+                    var dlLaunchpad = (DataModel.Launchpad.Implementation.DataLayer)IoC.Instance.Resolve<DataModel.Launchpad.Interfaces.IDataLayer>();
                     // Same date rule as ValidateAndCreate: non-interactive requests post with
                     // today's server date.
                     CreateInventoryTransfer_v2(null, model.Interactive ? model.DocumentDate : CylaLia.WebAPI.Helpers.SystemClock.Instance.Today(CylaLiaBaseServer), model.DocumentTime, model.SUCode, model.Remarks, model.Warehouse, model.Lines, model.AdditionalCancellationItems, model.MetaDataContainers, model, true);
@@ -382,8 +382,8 @@ namespace CylaLia.WebAPI.Controllers
         /// </summary>
         private HttpResponseMessage CreateInventoryTran(InventoryTransfer model)
         {
-            var dlTransaction = (DataModel.InventoryTransfer.Implementation.L.L)IoC.Instance.Resolve<DataModel.InventoryTransfer.Interfaces.IL>();
-            var dlLaunchpad = (DataModel.Launchpad.Implementation.L.L)IoC.Instance.Resolve<DataModel.Launchpad.Interfaces.IL>();
+            var dlTransaction = (DataModel.InventoryTransfer.Implementation.DataLayer)IoC.Instance.Resolve<DataModel.InventoryTransfer.Interfaces.IDataLayer>();
+            var dlLaunchpad = (DataModel.Launchpad.Implementation.DataLayer)IoC.Instance.Resolve<DataModel.Launchpad.Interfaces.IDataLayer>();
 
             // Zero lines means "let the server choose the movements". The query result replaces
             // the model, so the validator sees the generated lines.
@@ -669,8 +669,8 @@ namespace CylaLia.WebAPI.Controllers
                     // cloned, and posting uses the clone.
                     iv.Validate(model, copyModel: true);
                     model = model.Clone();
-                    var dlTransaction = (DataModel.InventoryTransfer.Implementation.L.L)IoC.Instance.Resolve<DataModel.InventoryTransfer.Interfaces.IL>();
-                    var dlLaunchpad = (DataModel.Launchpad.Implementation.L.L)IoC.Instance.Resolve<DataModel.Launchpad.Interfaces.IL>();
+                    var dlTransaction = (DataModel.InventoryTransfer.Implementation.DataLayer)IoC.Instance.Resolve<DataModel.InventoryTransfer.Interfaces.IDataLayer>();
+                    var dlLaunchpad = (DataModel.Launchpad.Implementation.DataLayer)IoC.Instance.Resolve<DataModel.Launchpad.Interfaces.IDataLayer>();
                     CreateInventoryTransfer_v2(model.BusinessPartner != null ? model.BusinessPartner.Code : null, model.Interactive ? model.DocumentDate : CylaLia.WebAPI.Helpers.SystemClock.Instance.Today(CylaLiaBaseServer), model.DocumentTime, model.SUCode, model.Remarks, model.Warehouse, model.Lines, model.AdditionalCancellationItems, model.MetaDataContainers, model, true);
 
                     var message = !SessionManager.IsSAP

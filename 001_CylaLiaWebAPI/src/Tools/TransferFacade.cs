@@ -151,7 +151,7 @@ namespace CylaLia.WebAPI.Tools
             if (transfer.Add() != 0)
                 throw new ValidationException(company.Company.GetLastErrorDescription());
             DocEntry = int.Parse(company.Company.GetNewObjectKey());
-            ((DataModel.InventoryTransfer.Implementation.L.L)IoC.Instance.Resolve<DataModel.InventoryTransfer.Interfaces.IL>()).Recorded(company, DocEntry);
+            ((DataModel.InventoryTransfer.Implementation.DataLayer)IoC.Instance.Resolve<DataModel.InventoryTransfer.Interfaces.IDataLayer>()).Recorded(company, DocEntry);
         }
 
         /// The from and to bin of a quantity, in the warehouses that keep bins.

@@ -1,7 +1,7 @@
 namespace CylaLia.WebAPI.DataModel.InventoryTransfer.Interfaces
 {
     /// The data layer of posted inventory transfers.
-    public interface IL
+    public interface IDataLayer
     {
         CylaLia.Core.InventoryTransfer GetInventoryTransfer();
     }

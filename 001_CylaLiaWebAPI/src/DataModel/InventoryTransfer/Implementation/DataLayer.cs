@@ -1,10 +1,10 @@
 using System;
 using CylaLia.Connection;
 
-namespace CylaLia.WebAPI.DataModel.InventoryTransfer.Implementation.L
+namespace CylaLia.WebAPI.DataModel.InventoryTransfer.Implementation
 {
     /// Posted inventory transfers: the one this request's thread posted last (TransferFacade records it), read back from OWTR.
-    public class L : Interfaces.IL
+    public class DataLayer : Interfaces.IDataLayer
     {
         [ThreadStatic] private static WMSConnection recordedCompany;
         [ThreadStatic] private static int recordedDocEntry;
