@@ -21,7 +21,7 @@ namespace CylaLia.WebAPI.Controllers
     [TimeActionFilter]
     public partial class GoodsIssueController : BaseController
     {
-        string logI = "";
+        string lastErrorLog = "";
 
         [HttpPost]
         [Route("GoodsIssue/GetContent")]
@@ -29,15 +29,15 @@ namespace CylaLia.WebAPI.Controllers
         {
             try
             {
-                SLGoodsIssue c = new SLGoodsIssue();
-                SLInventoryCounting ct = new SLInventoryCounting();
+                SLGoodsIssue goodsIssue = new SLGoodsIssue();
+                SLInventoryCounting inventoryCounting = new SLInventoryCounting();
                 BusinessItem resp = null;
 
                 // An inventory count is tried first. Only an empty line list falls through to
                 // goods issue, so a document that matches both is treated as a count.
-                resp = ct.GetDataForInventoryCounting(request);
+                resp = inventoryCounting.GetDataForInventoryCounting(request);
                 if (resp.Lines.Count == 0)
-                    resp = c.GetDataForGoodsIssue(request);
+                    resp = goodsIssue.GetDataForGoodsIssue(request);
 
                 resp.WMSInstance = request.WMSInstance;
 
@@ -58,7 +58,7 @@ namespace CylaLia.WebAPI.Controllers
             catch (Exception e)
             {
                 // The "GI1" to "GI4" prefixes tell apart which endpoint failed.
-                logI = "GI1 " + GetCallerString() + " " + e.Message;
+                lastErrorLog = "GI1 " + GetCallerString() + " " + e.Message;
                 throw;
             }
 
@@ -69,12 +69,12 @@ namespace CylaLia.WebAPI.Controllers
         public BusinessItem GetSubContent(BusinessItem request)
         {
 
-            SLInventoryCounting c = new SLInventoryCounting();
-            SLGoodsIssue lr = new SLGoodsIssue();
-            BusinessItem resp = c.GetDataForInventoryCounting(request);
+            SLInventoryCounting inventoryCounting = new SLInventoryCounting();
+            SLGoodsIssue goodsIssue = new SLGoodsIssue();
+            BusinessItem resp = inventoryCounting.GetDataForInventoryCounting(request);
 
             if (resp.Lines.Count == 0)
-                resp = lr.GetDataForGoodsIssue(request);
+                resp = goodsIssue.GetDataForGoodsIssue(request);
 
             try
             {
@@ -97,7 +97,7 @@ namespace CylaLia.WebAPI.Controllers
             }
             catch (Exception e)
             {
-                logI = "GI2 " + GetCallerString() + " " + e.Message;
+                lastErrorLog = "GI2 " + GetCallerString() + " " + e.Message;
                 throw;
             }
 
@@ -110,38 +110,38 @@ namespace CylaLia.WebAPI.Controllers
         {
             try
             {
-                SLInventoryCounting c = new SLInventoryCounting();
+                SLInventoryCounting inventoryCounting = new SLInventoryCounting();
                 var raw = request.Content;
                 var primaryKeys = request.Pk;
 
                 // The counting lookup replaces the request content, so the raw lines and keys are
                 // saved first. If no counting lines come back, the raw lines are restored before
                 // the goods issue lookup.
-                request.Content = c.GetDataForInventoryCounting(request.Content);
+                request.Content = inventoryCounting.GetDataForInventoryCounting(request.Content);
                 if (request.Content.Lines.Count == 0)
                 {
                     request.Content.Lines = raw.Lines;
-                    SLGoodsIssue lr = new SLGoodsIssue();
-                    request.Content = lr.GetDataForGoodsIssue(request.Content);
+                    SLGoodsIssue goodsIssue = new SLGoodsIssue();
+                    request.Content = goodsIssue.GetDataForGoodsIssue(request.Content);
                 }
                 // The key list is put back in case either lookup changed it on the request.
                 request.Pk = primaryKeys;
 
                 request.Content.WMSInstance = request.WMSInstance;
 
-                ContentArranger ca = new ContentArranger(request.Content);
-                var sr = ca.Perform();
+                ContentArranger arranger = new ContentArranger(request.Content);
+                var arrangeResult = arranger.Perform();
 
                 // A failed arrangement is reported through the shared last error text, not through
                 // the result.
-                if (sr.Result == false)
+                if (arrangeResult.Result == false)
                     throw new Exception(CylaLia.Core.CoreBaseClass.LastError.DiString);
 
-                return ca.Content.ToJSON();
+                return arranger.Content.ToJSON();
             }
             catch (Exception ex)
             {
-                logI = "GI3 " + GetCallerString() + " " + ex.Message;
+                lastErrorLog = "GI3 " + GetCallerString() + " " + ex.Message;
                 throw;
             }
 
@@ -164,7 +164,7 @@ namespace CylaLia.WebAPI.Controllers
             }
             catch (Exception ex)
             {
-                logI = "GI4 " + GetCallerString() + " " + ex.Message;
+                lastErrorLog = "GI4 " + GetCallerString() + " " + ex.Message;
                 // Rethrowing as a new exception keeps only the message and drops the original type
                 // and stack trace.
                 throw new Exception(ex.Message);
