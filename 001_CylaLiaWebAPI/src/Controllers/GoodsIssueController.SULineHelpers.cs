@@ -70,18 +70,18 @@ namespace CylaLia.WebAPI.Controllers
         /// </summary>
         private static void RemoveSULines(SubBusinessItemContainer it, string suCode)
         {
-            var addl = it.SubLines.Where(k => k.Properties.Exists(e => e.Name.EqualsICIC("SUCode")) && k.GetValue<string>("SUCode").EqualsICIC(suCode)).ToList();
+            var suSubLines = it.SubLines.Where(k => k.Properties.Exists(e => e.Name.EqualsICIC("SUCode")) && k.GetValue<string>("SUCode").EqualsICIC(suCode)).ToList();
 
             // Only the first bin allocation with each sub line's LineId is removed; further
             // allocations with that LineId remain.
-            foreach (var sbitm in addl)
+            foreach (var subLine in suSubLines)
             {
-                var lineId = sbitm["LineId"];
-                var bouf = it.BinAllocations.FirstOrDefault(k => k.GetValue<int>("LineId") == lineId);
-                if (bouf != null)
-                    it.BinAllocations.Remove(bouf);
+                var lineId = subLine["LineId"];
+                var binAllocation = it.BinAllocations.FirstOrDefault(k => k.GetValue<int>("LineId") == lineId);
+                if (binAllocation != null)
+                    it.BinAllocations.Remove(binAllocation);
             }
-            addl.ForEach(k => it.SubLines.Remove(k));
+            suSubLines.ForEach(k => it.SubLines.Remove(k));
         }
 
         private void SetQuantities(BusinessItem to, SUTools suTools, int wmslinenum)
