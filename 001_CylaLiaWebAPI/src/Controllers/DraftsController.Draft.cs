@@ -182,14 +182,14 @@ namespace CylaLia.WebAPI.Controllers
             {
                 foreach (var su in sus)
                 {
-                    var lpl = suManager.GetSU(su, false, false);
-                    lpl["OnDocument"] = true;
-                    lpl["CardCode"] = value["CardCode"];
-                    value.LicensePlates.Add(lpl);
-                    foreach (var lpli in lpl.Childs[0].Properties)
+                    var licensePlate = suManager.GetSU(su, false, false);
+                    licensePlate["OnDocument"] = true;
+                    licensePlate["CardCode"] = value["CardCode"];
+                    value.LicensePlates.Add(licensePlate);
+                    foreach (var suLine in licensePlate.Childs[0].Properties)
                     {
-                        string iCode = lpli["ItemCode"];
-                        var lineType = lpli.GetValue<string>("ItemType", string.Empty);
+                        string iCode = suLine["ItemCode"];
+                        var lineType = suLine.GetValue<string>("ItemType", string.Empty);
                         double numPerMsr = 1;
                         if (lineType.EqualsICIC("SU"))
                             continue;
@@ -197,42 +197,42 @@ namespace CylaLia.WebAPI.Controllers
                         // A storage unit line is matched first by item code and draft line number,
                         // then by item code alone when no line number matches, so it links to the
                         // first line for that item.
-                        var itsi = itemsSubItem.Properties
+                        var draftLine = itemsSubItem.Properties
                             .FirstOrDefault(l => l["ItemCode"].Equals(iCode, StringComparison.InvariantCultureIgnoreCase)
-                                                 && l["WMSLineNum"] == lpli["DraftLineNum"]);
+                                                 && l["WMSLineNum"] == suLine["DraftLineNum"]);
 
-                        if (itsi == null)
-                            itsi = itemsSubItem.Properties.FirstOrDefault(l =>
+                        if (draftLine == null)
+                            draftLine = itemsSubItem.Properties.FirstOrDefault(l =>
                                 l["ItemCode"].Equals(iCode, StringComparison.InvariantCultureIgnoreCase));
 
                         // For this transaction the quantity is converted by the matching draft
                         // line's units per measure, when such a line exists.
-                        if (transactionWMS == TransactionWMS.AP_Reserve_Invoice && itsi != null)
-                            lpli["Quantity"] /= itsi["NumPerMsr"];
+                        if (transactionWMS == TransactionWMS.AP_Reserve_Invoice && draftLine != null)
+                            suLine["Quantity"] /= draftLine["NumPerMsr"];
 
-                        var distNubmer = lpli["DistNumber"];
+                        var distNumber = suLine["DistNumber"];
 
-                        var qty = (double)lpli["Quantity"];
+                        var qty = (double)suLine["Quantity"];
 
-                        if (itsi != null)
+                        if (draftLine != null)
                         {
-                            lpli["LinkedWMSLineNum"] = itsi["WMSLineNum"];
-                            if (itsi.Properties.Exists(prp => prp.Name.EqualsICIC("DocEntry")))
-                                lpli["DocEntry"] = itsi["DocEntry"];
-                            if (itsi.Properties.Exists(prp => prp.Name.EqualsICIC("DocLineNum")))
-                                lpli["LineNum"] = itsi["DocLineNum"];
-                            if (itsi.Properties.Exists(prp => prp.Name.EqualsICIC("BaseDocEntry")))
-                                lpli["BaseDocEntry"] = itsi["BaseDocEntry"];
-                            if (itsi.Properties.Exists(prp => prp.Name.EqualsICIC("BaseDocLineNum")))
-                                lpli["BaseDocLineNum"] = itsi["BaseDocLineNum"];
-                            if (itsi.Properties.Exists(prp => prp.Name.EqualsICIC("UoM")))
-                                lpli["UoM"] = itsi["UoM"];
-                            if (itsi.Properties.Exists(prp => prp.Name.EqualsICIC("numPerMsr")))
-                                numPerMsr = itsi["numPerMsr"];
-                            if (itsi.Properties.Exists(prp => prp.Name.EqualsICIC("OnDocument")))
+                            suLine["LinkedWMSLineNum"] = draftLine["WMSLineNum"];
+                            if (draftLine.Properties.Exists(prp => prp.Name.EqualsICIC("DocEntry")))
+                                suLine["DocEntry"] = draftLine["DocEntry"];
+                            if (draftLine.Properties.Exists(prp => prp.Name.EqualsICIC("DocLineNum")))
+                                suLine["LineNum"] = draftLine["DocLineNum"];
+                            if (draftLine.Properties.Exists(prp => prp.Name.EqualsICIC("BaseDocEntry")))
+                                suLine["BaseDocEntry"] = draftLine["BaseDocEntry"];
+                            if (draftLine.Properties.Exists(prp => prp.Name.EqualsICIC("BaseDocLineNum")))
+                                suLine["BaseDocLineNum"] = draftLine["BaseDocLineNum"];
+                            if (draftLine.Properties.Exists(prp => prp.Name.EqualsICIC("UoM")))
+                                suLine["UoM"] = draftLine["UoM"];
+                            if (draftLine.Properties.Exists(prp => prp.Name.EqualsICIC("numPerMsr")))
+                                numPerMsr = draftLine["numPerMsr"];
+                            if (draftLine.Properties.Exists(prp => prp.Name.EqualsICIC("OnDocument")))
                             {
-                                lpli["OnDocument"] = itsi["OnDocument"];
-                                lpli.SubLines.ForEach(k =>
+                                suLine["OnDocument"] = draftLine["OnDocument"];
+                                suLine.SubLines.ForEach(k =>
                                 {
                                     k["DocQuantity"] = k.GetValue<double>("Quantity");
                                     k["OnDocument"] = true;
@@ -240,7 +240,7 @@ namespace CylaLia.WebAPI.Controllers
                             }
 
                             if (transactionWMS == TransactionWMS.GoodsReceiptPO && useOnlyPurchaseUom
-                                && itsi["ManageType"] != "S")
+                                && draftLine["ManageType"] != "S")
                             {
 
                                 // Storage unit contents are held in inventory units, while this
@@ -249,37 +249,37 @@ namespace CylaLia.WebAPI.Controllers
                                 qty = Math.Round(qty / numPerMsr, FormattingSapSettings.Manager.QtyPrecision,
                                     MidpointRounding.AwayFromZero);
 
-                                lpli["Quantity"] = qty;
-                                var sl = lpli.SubLines.FirstOrDefault();
-                                sl["Quantity"] = qty;
+                                suLine["Quantity"] = qty;
+                                var subLine = suLine.SubLines.FirstOrDefault();
+                                subLine["Quantity"] = qty;
                             }
 
                             // Quantity already packed in this storage unit is taken off the loose
                             // batch line and its bin allocation, so the same stock is not counted
                             // both loose and inside the unit. Lines and allocations that reach
                             // zero or below are removed.
-                            var bFound = itsi.SubLines.FirstOrDefault(line =>
-                                line["DistNumber"].Equals(distNubmer, StringComparison.InvariantCultureIgnoreCase));
+                            var bFound = draftLine.SubLines.FirstOrDefault(line =>
+                                line["DistNumber"].Equals(distNumber, StringComparison.InvariantCultureIgnoreCase));
                             if (bFound != null)
                             {
                                 bFound["Quantity"] -= qty;
-                                var BinLine = itsi.BinAllocations.FirstOrDefault(b => b["LineId"] == bFound["LineId"]);
+                                var BinLine = draftLine.BinAllocations.FirstOrDefault(b => b["LineId"] == bFound["LineId"]);
                                 if (BinLine != null)
                                 {
                                     BinLine["Quantity"] -= qty;
                                     if (BinLine["Quantity"] <= 0)
-                                        itsi.BinAllocations.Remove(BinLine);
+                                        draftLine.BinAllocations.Remove(BinLine);
                                 }
 
                                 if (bFound["Quantity"] <= 0)
-                                    itsi.SubLines.Remove(bFound);
+                                    draftLine.SubLines.Remove(bFound);
                             }
                         }
                     }
 
                     // The storage unit's own type is also a document line item; each unit on the
                     // document consumes one of it from the first batch line and its bin.
-                    string suType = lpl["Type"];
+                    string suType = licensePlate["Type"];
                     if (!string.IsNullOrEmpty(suType))
                     {
                         var suItem = itemsSubItem.Properties.FirstOrDefault(l =>
@@ -333,14 +333,14 @@ namespace CylaLia.WebAPI.Controllers
 
             value.Childs.Add(itemsSubItem);
 
-            foreach (var ps in value.Childs[0].Properties)
+            foreach (var itemLine in value.Childs[0].Properties)
             {
                 // Sublines and bin allocations are renumbered because entries were removed above
                 // and may leave gaps.
-                DocumentsTools.RenumerateLines(ps.SubLines);
-                DocumentsTools.RenumerateLines(ps.BinAllocations);
+                DocumentsTools.RenumerateLines(itemLine.SubLines);
+                DocumentsTools.RenumerateLines(itemLine.BinAllocations);
 
-                new HelperQty(value, ps.Properties, wmsConnection, ps.Properties["ItemCode"], ps.Properties["WMSLineNum"]).SetQuantityProperty();
+                new HelperQty(value, itemLine.Properties, wmsConnection, itemLine.Properties["ItemCode"], itemLine.Properties["WMSLineNum"]).SetQuantityProperty();
             }
 
             // For deliveries the storage units are reloaded from their root units, so nested units
@@ -396,11 +396,11 @@ namespace CylaLia.WebAPI.Controllers
 
                 // Quantities are set again with the storage units passed in, so line and unit
                 // quantities agree after the rebuild.
-                foreach (var ps in value.Childs[0].Properties)
+                foreach (var itemLine in value.Childs[0].Properties)
                 {
-                    var row = new HelperQty(value, ps.Properties, wmsConnection, ps.Properties["ItemCode"], ps.Properties["WMSLineNum"], value.LicensePlates);
-                    row.SetQuantityProperty();
-                    row.SetQuantityInSU();
+                    var qtyHelper = new HelperQty(value, itemLine.Properties, wmsConnection, itemLine.Properties["ItemCode"], itemLine.Properties["WMSLineNum"], value.LicensePlates);
+                    qtyHelper.SetQuantityProperty();
+                    qtyHelper.SetQuantityInSU();
                 }
             }
 
