@@ -43,9 +43,8 @@ namespace CylaLia.WebAPI.Controllers
 
 				CylaLia.Base.Managers.SignatureDocumentManager.Manager.CheckRequiredSignature(conn, value);
 
-				SUTools ser = new SUTools();
-				ser.Connection = conn;
-				SUTools su = ser;
+				SUTools su = new SUTools();
+				su.Connection = conn;
 				SUManager suManager = new SUManager(conn);
 
 				// For deliveries, storage units with a partial selection are marked to be saved
@@ -80,7 +79,7 @@ namespace CylaLia.WebAPI.Controllers
 
 				try
 				{
-					string page = (string)value.Header["Remarks"];
+					string remarks = (string)value.Header["Remarks"];
 
 					if (isDraft && !string.IsNullOrEmpty(draftDocEntry))
 					{
@@ -104,8 +103,8 @@ namespace CylaLia.WebAPI.Controllers
 							bool usePurchaseUoMFromBaseDocument = CustomConfigurationManager.GetReader(conn).ReadBoolValue("GRPOUsePurchaseUoMFromBaseDocument");
 							// On update the remarks get a leading space before SetDocumentRemarks
 							// is called with them.
-							page = " " + page;
-							DocumentsTools.SetDocumentRemarks(page, documents);
+							remarks = " " + remarks;
+							DocumentsTools.SetDocumentRemarks(remarks, documents);
 							if (docType == (int)BoObjectTypes.oDeliveryNotes)
 							{
 								CalculateSublinesToInvetory(value);
@@ -199,77 +198,77 @@ namespace CylaLia.WebAPI.Controllers
 							switch ((BoObjectTypes)baseDocumentTypeId)
 							{
 								case BoObjectTypes.oPurchaseOrders:
-									page = Translator.Translate("Based On Purchase Order")
+									remarks = Translator.Translate("Based On Purchase Order")
 										+ " "
 										+ string.Join(", ", orders)
 										+ " "
-										+ page;
+										+ remarks;
 									break;
 								case BoObjectTypes.oPurchaseInvoices:
-									string recomment = conn.ExecuteScalar<string>($@"SELECT ""Comments"" FROM ""OPCH"" WHERE ""DocNum"" = {orders.First()}");
-									page = recomment
+									string purchaseInvoiceComment = conn.ExecuteScalar<string>($@"SELECT ""Comments"" FROM ""OPCH"" WHERE ""DocNum"" = {orders.First()}");
+									remarks = purchaseInvoiceComment
 										+ " "
 										+ Translator.Translate("Based On A/P Invoices")
 										+ " "
 										+ string.Join(", ", (orders))
 										+ " "
-										+ page;
+										+ remarks;
 									break;
 								case BoObjectTypes.oOrders:
-									page = Translator.Translate("Based on Sales Orders")
+									remarks = Translator.Translate("Based on Sales Orders")
 										+ " "
 										+ string.Join(", ", (orders))
 										+ " "
-										+ page;
+										+ remarks;
 									break;
 								case BoObjectTypes.oInvoices:
 									string comment = conn.ExecuteScalar<string>($@"SELECT ""Comments"" FROM ""OINV"" WHERE ""DocNum"" = {orders.First()}");
-									page = comment
+									remarks = comment
 										+ " "
 										+ Translator.Translate("Based On A/R Invoices")
 										+ " "
 										+ string.Join(", ", orders)
 										+ " "
-										+ page;
+										+ remarks;
 									break;
 								case BoObjectTypes.oGoodsReturnRequest:
-									string pre1 = conn.ExecuteScalar<string>($@"SELECT ""Comments"" FROM ""OPRR"" WHERE ""DocNum"" = {orders.First()}");
-									page = pre1
+									string goodsReturnRequestComment = conn.ExecuteScalar<string>($@"SELECT ""Comments"" FROM ""OPRR"" WHERE ""DocNum"" = {orders.First()}");
+									remarks = goodsReturnRequestComment
 										+ " "
 										+ Translator.Translate("Based On Goods Return Request")
 										+ " "
 										+ string.Join(", ", orders)
 										+ " "
-										+ page;
+										+ remarks;
 									break;
 								case BoObjectTypes.oPurchaseDeliveryNotes:
 									string poComment = conn.ExecuteScalar<string>($@"SELECT ""Comments"" FROM ""OPDN"" WHERE ""DocNum"" = {orders.First()}");
-									page = poComment
+									remarks = poComment
 										+ " "
 										+ Translator.Translate("Based on Goods Receipt PO")
 										+ " "
 										+ string.Join(", ", (orders))
 										+ " "
-										+ page;
+										+ remarks;
 									break;
 								case BoObjectTypes.oReturnRequest:
-									string pre2 = conn.ExecuteScalar<string>($@"SELECT ""Comments"" FROM ""ORRR"" WHERE ""DocNum"" = {orders.First()}");
-									page = pre2
+									string returnRequestComment = conn.ExecuteScalar<string>($@"SELECT ""Comments"" FROM ""ORRR"" WHERE ""DocNum"" = {orders.First()}");
+									remarks = returnRequestComment
 										+ " "
 										+ Translator.Translate("Based on Goods Receipt PO")
 										+ " "
 										+ string.Join(", ", orders)
 										+ " "
-										+ page;
+										+ remarks;
 									break;
 								case BoObjectTypes.oDeliveryNotes:
-									string retoDeliv = conn.ExecuteScalar<string>($@"SELECT ""Comments"" FROM ""ODLN"" WHERE ""DocNum"" = {orders.First()}");
-									page = retoDeliv + " "
+									string deliveryComment = conn.ExecuteScalar<string>($@"SELECT ""Comments"" FROM ""ODLN"" WHERE ""DocNum"" = {orders.First()}");
+									remarks = deliveryComment + " "
 										+ Translator.Translate("Based on Goods Receipt PO")
 										+ " "
 										+ string.Join(", ", orders)
 										+ " "
-										+ page;
+										+ remarks;
 									break;
 
 							}
@@ -280,7 +279,7 @@ namespace CylaLia.WebAPI.Controllers
 								base.Connection,
 								documents.Lines, documentOperation, true);
 
-						DocumentsTools.SetDocumentRemarks(page, documents);
+						DocumentsTools.SetDocumentRemarks(remarks, documents);
 					}
 					// Delivery units have their UoM recalculated after lines are built, on both
 					// the create and update paths.
