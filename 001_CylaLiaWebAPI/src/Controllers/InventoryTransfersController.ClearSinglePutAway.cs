@@ -41,30 +41,30 @@ namespace CylaLia.WebAPI.Controllers
             string suCode = header["ItemCode"];
             // The line is matched on both item code (case-insensitive) and WMSLineNum, because the
             // same item can sit on several lines.
-            var sl = bo.Childs[1].Properties.FirstOrDefault(p => (p.Properties["ItemCode"].Equals(header.Header["ItemCode"], StringComparison.InvariantCultureIgnoreCase)) && (p.Properties["WMSLineNum"] == header.Header["WMSLineNum"]));
-            var sl2 = bo.Childs[0].Properties.FirstOrDefault(p => (p.Properties["ItemCode"].Equals(header.Header["ItemCode"], StringComparison.InvariantCultureIgnoreCase)) && (p.Properties["WMSLineNum"] == header.Header["WMSLineNum"]));
+            var putAwayLine = bo.Childs[1].Properties.FirstOrDefault(p => (p.Properties["ItemCode"].Equals(header.Header["ItemCode"], StringComparison.InvariantCultureIgnoreCase)) && (p.Properties["WMSLineNum"] == header.Header["WMSLineNum"]));
+            var fromLine = bo.Childs[0].Properties.FirstOrDefault(p => (p.Properties["ItemCode"].Equals(header.Header["ItemCode"], StringComparison.InvariantCultureIgnoreCase)) && (p.Properties["WMSLineNum"] == header.Header["WMSLineNum"]));
             // If no line matches, nothing is changed but the cached document is still saved and
             // returned with status OK.
-            if (sl != null)
+            if (putAwayLine != null)
             {
-                sl.BinAllocations.Clear();
-                sl.SubLines.Clear();
-                sl["DisplayField4"] = $"{sl["UoM"]}";
-                sl["Completed"] = "0";
+                putAwayLine.BinAllocations.Clear();
+                putAwayLine.SubLines.Clear();
+                putAwayLine["DisplayField4"] = $"{putAwayLine["UoM"]}";
+                putAwayLine["Completed"] = "0";
                 // Progress is reset to zero out of one.
-                sl["DisplayQty"] = "0/1";
-                var l = bo.LicensePlates.Where(x => x["SUCode"] == suCode).FirstOrDefault();
-                if (l != null)
+                putAwayLine["DisplayQty"] = "0/1";
+                var licensePlate = bo.LicensePlates.Where(x => x["SUCode"] == suCode).FirstOrDefault();
+                if (licensePlate != null)
                 {
                     // -1 with an empty code marks the plate as having no target bin.
-                    l["ToBinAbs"] = -1;
-                    l["ToBinCode"] = string.Empty;
+                    licensePlate["ToBinAbs"] = -1;
+                    licensePlate["ToBinCode"] = string.Empty;
                 }
-                string put = bo["PutAwaySelectedBinAbs"];
+                string selectedBinAbs = bo["PutAwaySelectedBinAbs"];
                 // The selected-bin list is rebuilt from the lines and plates after the plate was
                 // reset, so the cleared bin drops out.
-                var newPut = this.UpdatePutAwaySelectedBinAbs(bo.Childs[1].Properties, bo.LicensePlates, put, -1);
-                bo["PutAwaySelectedBinAbs"] = newPut;
+                var newSelectedBinAbs = this.UpdatePutAwaySelectedBinAbs(bo.Childs[1].Properties, bo.LicensePlates, selectedBinAbs, -1);
+                bo["PutAwaySelectedBinAbs"] = newSelectedBinAbs;
             }
 
 
