@@ -34,8 +34,8 @@ namespace CylaLia.WebAPI.Controllers
             // The body must carry at least two items: the document first, the data record second.
             BusinessItem bid = items.BusinessItems[0];
             BusinessItem biBridgeInventoryTransferWmsCacheData = items.BusinessItems[1];
-            var cachedBO = RootWorkItem.Services.Get<IBOCacheService>();
-            bid = cachedBO.GetCachedBO(bid);
+            var boCacheService = RootWorkItem.Services.Get<IBOCacheService>();
+            bid = boCacheService.GetCachedBO(bid);
             // -1 means no temporary line was named, so nothing is removed.
             int tmpItemWmsLineNum = -1;
             if (biBridgeInventoryTransferWmsCacheData.Header.Exists(k => k.Name.EqualsICIC("TmpItemWmsLineNum")))
@@ -46,16 +46,16 @@ namespace CylaLia.WebAPI.Controllers
             {
                 // Only the first line with a matching WMSLineNum is removed; if none matches, the
                 // document is saved unchanged.
-                SubBusinessItemContainer sbi = bid.Childs[0].Properties.FirstOrDefault(p => p.Properties["WMSLineNum"] == tmpItemWmsLineNum);
+                SubBusinessItemContainer tmpLine = bid.Childs[0].Properties.FirstOrDefault(p => p.Properties["WMSLineNum"] == tmpItemWmsLineNum);
 
-                if (sbi != null) bid.Childs[0].Properties.Remove(sbi);
+                if (tmpLine != null) bid.Childs[0].Properties.Remove(tmpLine);
 
             }
 
             // The update is saved before trimming, so the cache keeps the full document and only
             // the response is trimmed.
-            cachedBO.UpdateBO(bid);
-            bid = cachedBO.ThinnerBO(bid);
+            boCacheService.UpdateBO(bid);
+            bid = boCacheService.ThinnerBO(bid);
             response.Content = new ObjectContent<BusinessItem>(bid, new System.Net.Http.Formatting.JsonMediaTypeFormatter());
             return response;
         }
