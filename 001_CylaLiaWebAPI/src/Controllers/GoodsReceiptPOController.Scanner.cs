@@ -55,21 +55,21 @@ namespace CylaLia.WebAPI.Controllers
             var wConnection = Connection;
             var decoder = CylaLia.WMS.API.Services.Barcoder.BarcoderSelector.SelectBarcoder(Decoder, scannerData, wConnection.Token, wConnection.IsHana);
             var helper = new HelperScanner(decoder, wConnection);
-            var bC = scannerData.BusinessItem;
+            var document = scannerData.BusinessItem;
 
             // A document whose DocumentType is "SU" is returned unchanged; no item, batch or
             // storage-unit handling is applied to it.
-            if (bC.Header.Exists(k => k.Name.EqualsICIC("DocumentType")) && bC["DocumentType"] == "SU")
+            if (document.Header.Exists(k => k.Name.EqualsICIC("DocumentType")) && document["DocumentType"] == "SU")
             {
-                response.Content = new ObjectContent<BusinessItem.BusinessItem>(bC, new JsonMediaTypeFormatter());
+                response.Content = new ObjectContent<BusinessItem.BusinessItem>(document, new JsonMediaTypeFormatter());
                 return response;
             }
 
-            var bPCardCode = (string)bC["CardCode"];
+            var bPCardCode = (string)document["CardCode"];
             string itemCode = helper.GetItemCode(scannerData.ScannerData.RawDataString, bPCardCode);
 
             string batchNumber = decoder.GetBatch();
-            bool isBasedOn = Tools.ControllerTools.Common.Manager.IsBasedOn(bC);
+            bool isBasedOn = Tools.ControllerTools.Common.Manager.IsBasedOn(document);
             // The unit of measure is taken from the barcode only for documents based on another
             // document; otherwise it stays empty and line matching ignores the unit.
             string uomGroup = isBasedOn ? Connection.GetItemUomCodeFromBarCode(scannerData.ScannerData.ScannerValue): string.Empty;
@@ -89,7 +89,7 @@ namespace CylaLia.WebAPI.Controllers
 
             // A catch-weight item is rejected while EnableArea is set on the header, before any
             // storage-unit or line work is done.
-            if (!string.IsNullOrEmpty(itemCode) && wConnection.IsCatchWeightItem(itemCode) && bC.Header.GetValue<bool>("EnableArea"))
+            if (!string.IsNullOrEmpty(itemCode) && wConnection.IsCatchWeightItem(itemCode) && document.Header.GetValue<bool>("EnableArea"))
             {
                 return ResponseTools.GetErrorResponse(Translator.Translate("Adding Catch Weight item to SU is forbidden"));
             }
@@ -98,7 +98,7 @@ namespace CylaLia.WebAPI.Controllers
             // If the scanned SSCC belongs to a storage unit already on the document, its SUCode
             // replaces the code read from the scanner, so the lookups below use the document's own
             // storage unit.
-            var existingSU = bC.LicensePlates.Where(s => ((BusinessItem.BusinessItem)s)["SSCC"].Equals(susSSCC, StringComparison.InvariantCultureIgnoreCase)).FirstOrDefault();
+            var existingSU = document.LicensePlates.Where(s => ((BusinessItem.BusinessItem)s)["SSCC"].Equals(susSSCC, StringComparison.InvariantCultureIgnoreCase)).FirstOrDefault();
             {
                 if (existingSU != null)
                 {
@@ -109,9 +109,9 @@ namespace CylaLia.WebAPI.Controllers
             // AddSUFromScan can return a finished response (for example a question or error),
             // which ends the scan.
             if (!string.IsNullOrEmpty(SUSSCCCode) && LicensePlateManager.SUExists(wConnection, SUSSCCCode, true, true, false) &&
-                DocumentsTools.FindLicencePlate(bC, SUSSCCCode) == null)
+                DocumentsTools.FindLicencePlate(document, SUSSCCCode) == null)
             {
-                var addSuResult = AddSUFromScan(bC, SUSSCCCode, InsBin, (string)bC["CardCode"], scannerAdditionalInfo);
+                var addSuResult = AddSUFromScan(document, SUSSCCCode, InsBin, (string)document["CardCode"], scannerAdditionalInfo);
 
                 if (addSuResult.ContentType == AddSUReturnTypeContentType.Response)
                 {
@@ -119,25 +119,25 @@ namespace CylaLia.WebAPI.Controllers
                 }
                 else
                 {
-                    bC = addSuResult.Content;
+                    document = addSuResult.Content;
                 }
-                HighlightExistingSU(bC, SUSSCCCode);
+                HighlightExistingSU(document, SUSSCCCode);
             }
             whsCode = decoder.GetBinOrWhsCode();
             #endregion
             // Runs before the storage-unit lookup below; its result decides whether a scan with
             // neither item nor SSCC still counts as successful.
-            bool assignSUToLine = SUAreaTools.SetDefaultWhsBinAfterScan(wConnection, bC, itemCode, whsCode);
+            bool assignSUToLine = SUAreaTools.SetDefaultWhsBinAfterScan(wConnection, document, itemCode, whsCode);
 
             #region find whcode on SU
-            var su = DocumentsTools.FindLicencePlate(bC, SUSSCCCode);
+            var su = DocumentsTools.FindLicencePlate(document, SUSSCCCode);
             // Once the scanned storage unit is on the document, it becomes the active area and the
             // document is returned without processing any item from the same scan.
             if (su != null)
             {
-                bC["EnableArea"] = true;
-                bC["UseArea"] = true;
-                bC["EnableAreaCode"] = SUSSCCCode;
+                document["EnableArea"] = true;
+                document["UseArea"] = true;
+                document["EnableAreaCode"] = SUSSCCCode;
                 ((CylaLia.WebAPI.Model.BusinessItem.BusinessItem)su)["ShowUDF"] = false;
                 ((CylaLia.WebAPI.Model.BusinessItem.BusinessItem)su)["NetWgt"] = 0f;
                 ((CylaLia.WebAPI.Model.BusinessItem.BusinessItem)su)["GrossWgt"] = 0f;
@@ -145,40 +145,40 @@ namespace CylaLia.WebAPI.Controllers
                 // configuration can be loaded onto the document for the current transaction type.
                 var subheader = new SubBusinessItemContainer();
                 subheader.Properties.AddRange(su.Header);
-                var transactionWMS = (TransactionWMS)((BusinessItem.BusinessItem)bC).Header.GetValue<int>("TransactionWMS");
-                Base.Managers.NewSUHeaderConfigReader.LoadNewSUHeaderValueToHeader(transactionWMS, bC, subheader, wConnection, su.UserFields);
+                var transactionWMS = (TransactionWMS)document.Header.GetValue<int>("TransactionWMS");
+                Base.Managers.NewSUHeaderConfigReader.LoadNewSUHeaderValueToHeader(transactionWMS, document, subheader, wConnection, su.UserFields);
                 // AreaInfo is filled only when empty, so a value set earlier is kept.
-                if (String.IsNullOrEmpty(bC["AreaInfo"]))
-                    bC["AreaInfo"] = String.Format("SU: {0}", SUSSCCCode);
-                response.Content = new ObjectContent<BusinessItem.BusinessItem>(bC, new JsonMediaTypeFormatter());
+                if (String.IsNullOrEmpty(document["AreaInfo"]))
+                    document["AreaInfo"] = String.Format("SU: {0}", SUSSCCCode);
+                response.Content = new ObjectContent<BusinessItem.BusinessItem>(document, new JsonMediaTypeFormatter());
                 return response;
             }
             else
             {
-                var headerWhsCode = bC.GetValue<string>("WhsCode");
+                var headerWhsCode = document.GetValue<string>("WhsCode");
 
                 // The CTSPWhsCode user field is the fallback when the document header has no
                 // warehouse.
-                if (string.IsNullOrEmpty(headerWhsCode) && bC.UserFields.Exists(k => k.Name.EqualsICIC("CTSPWhsCode")))
+                if (string.IsNullOrEmpty(headerWhsCode) && document.UserFields.Exists(k => k.Name.EqualsICIC("CTSPWhsCode")))
                 {
-                    headerWhsCode = (string)bC.UserFields["CTSPWhsCode"];
+                    headerWhsCode = (string)document.UserFields["CTSPWhsCode"];
                 }
-                var bPUseAreaProperty = bC.Header.Exists(k => k.Name.EqualsICIC("UseArea"));
-                var bPUseArea = bPUseAreaProperty && bC.Header["UseArea"];
-                var bPEnableArea = bPUseArea && bC.Header["EnableArea"];
+                var bPUseAreaProperty = document.Header.Exists(k => k.Name.EqualsICIC("UseArea"));
+                var bPUseArea = bPUseAreaProperty && document.Header["UseArea"];
+                var bPEnableArea = bPUseArea && document.Header["EnableArea"];
 
                 // While an area is active, the warehouse of the root storage unit for
                 // EnableAreaCode takes precedence over the warehouse found above.
                 if (bPEnableArea)
                 {
-                    var enableAreaCode = bC.GetValue<string>("EnableAreaCode");
+                    var enableAreaCode = document.GetValue<string>("EnableAreaCode");
 
                     if (!string.IsNullOrEmpty(enableAreaCode))
                     {
-                        var bc = DocumentsTools.FindLicencePlateRoot(bC, enableAreaCode);
-                        if (bc != null)
+                        var areaLicensePlate = DocumentsTools.FindLicencePlateRoot(document, enableAreaCode);
+                        if (areaLicensePlate != null)
                         {
-                            headerWhsCode = (string)((BusinessItem.BusinessItem)bc)["WhsCode"];
+                            headerWhsCode = (string)((BusinessItem.BusinessItem)areaLicensePlate)["WhsCode"];
                         }
                     }
                 }
@@ -186,7 +186,7 @@ namespace CylaLia.WebAPI.Controllers
                 #region Add new Item
                 if (!string.IsNullOrEmpty(itemCode))
                 {
-                    if (bC.Childs != null && bC.Childs.Count > 0)
+                    if (document.Childs != null && document.Childs.Count > 0)
                     {
                         var wmslinenum = -1;
                         SubBusinessItemContainer matchingLine;
@@ -195,7 +195,7 @@ namespace CylaLia.WebAPI.Controllers
                         // or int.Parse throws.
                         if (string.IsNullOrEmpty(scannerAdditionalInfo))
                         {
-                            var matchingLines = bC.Childs[0].Properties.Where(p => p.Properties.GetValue<string>("ItemCode").Equals(itemCode, StringComparison.InvariantCultureIgnoreCase) && p.Properties.GetValue<string>("WhsCode").Equals(headerWhsCode, StringComparison.InvariantCultureIgnoreCase));
+                            var matchingLines = document.Childs[0].Properties.Where(p => p.Properties.GetValue<string>("ItemCode").Equals(itemCode, StringComparison.InvariantCultureIgnoreCase) && p.Properties.GetValue<string>("WhsCode").Equals(headerWhsCode, StringComparison.InvariantCultureIgnoreCase));
                             if (!string.IsNullOrEmpty(uomGroup) && matchingLines.Any())
                             {
                                 var matchingLinesUoM = matchingLines.Where(k => k.GetValue<string>("UoM").EqualsICIC(uomGroup));
@@ -259,34 +259,34 @@ namespace CylaLia.WebAPI.Controllers
                         }
                         // Default pick is the first line matching item, warehouse and, when known,
                         // unit; an explicit WMSLineNum chosen above overrides it.
-                        matchingLine = bC.Childs[0].Properties.FirstOrDefault(pr => pr.Properties.GetValue<string>("ItemCode").Equals(itemCode, StringComparison.InvariantCultureIgnoreCase) && pr.Properties.GetValue<string>("WhsCode").Equals(headerWhsCode, StringComparison.InvariantCultureIgnoreCase)&&(String.IsNullOrEmpty(uomGroup) || pr.Properties.GetValue<string>("UoM").Equals(uomGroup, StringComparison.InvariantCultureIgnoreCase)));
+                        matchingLine = document.Childs[0].Properties.FirstOrDefault(pr => pr.Properties.GetValue<string>("ItemCode").Equals(itemCode, StringComparison.InvariantCultureIgnoreCase) && pr.Properties.GetValue<string>("WhsCode").Equals(headerWhsCode, StringComparison.InvariantCultureIgnoreCase)&&(String.IsNullOrEmpty(uomGroup) || pr.Properties.GetValue<string>("UoM").Equals(uomGroup, StringComparison.InvariantCultureIgnoreCase)));
                         if (wmslinenum > -1)
-                            matchingLine = bC.Childs[0].Properties.FirstOrDefault(p => p.Properties["WMSLineNum"] == wmslinenum);
+                            matchingLine = document.Childs[0].Properties.FirstOrDefault(p => p.Properties["WMSLineNum"] == wmslinenum);
 
                         // For based-on documents in an active area with no matching line, a line
                         // of the item is taken whose warehouse is to be changed.
                         if (matchingLine == null && isBasedOn && bPEnableArea)
                         {
-                            matchingLine = GetLineToChangeWhs(bC, itemCode, uomGroup);
+                            matchingLine = GetLineToChangeWhs(document, itemCode, uomGroup);
                         }
 
                         ///Gdy ustawiona kontrola wymiaru SU mozliwosc blokowania dodawania nowych linii pozycji to wybranego SU
-                        var bPEnableAreaProperty = matchingLine != null && bC.Header.Exists(k => k.Name.EqualsICIC("EnableArea"));
+                        var bPEnableAreaProperty = matchingLine != null && document.Header.Exists(k => k.Name.EqualsICIC("EnableArea"));
                         // With an active storage unit code, the line is replaced by an empty line
                         // for that storage unit (selected or added); serialized items are refused
                         // here when serialization is installed.
-                        if (bPEnableAreaProperty && bC.Header["EnableArea"])
+                        if (bPEnableAreaProperty && document.Header["EnableArea"])
                         {
 
-                            var bPEnableAreaCodeProperty = bC.Header.Exists(k => k.Name.EqualsICIC("EnableAreaCode"));
-                            var bPEnableAreaCode = bPEnableAreaCodeProperty && !string.IsNullOrEmpty(bC.Header["EnableAreaCode"]);
+                            var bPEnableAreaCodeProperty = document.Header.Exists(k => k.Name.EqualsICIC("EnableAreaCode"));
+                            var bPEnableAreaCode = bPEnableAreaCodeProperty && !string.IsNullOrEmpty(document.Header["EnableAreaCode"]);
 
                             if (bPEnableAreaCode)
                             {
                                 if (wConnection.IsSerializationInstalled && wConnection.IsSerializedItem(itemCode))
                                     return ResponseTools.GetErrorResponse(Translator.Translate("Serialization item is not supported in New SU"));
 
-                                matchingLine = SelectOrAddEmptyItemFromSU(bC, null, matchingLine, SUCodeFromItem: bC.Header["EnableAreaCode"]);
+                                matchingLine = SelectOrAddEmptyItemFromSU(document, null, matchingLine, SUCodeFromItem: document.Header["EnableAreaCode"]);
 
                             }
                         }
@@ -295,20 +295,20 @@ namespace CylaLia.WebAPI.Controllers
                         {
                             CheckPointValidationManager.Manager.ExecuteValidation(Connection,
                                                             Request,
-                                                            (TransactionWMS)bC["TransactionWMS"],
+                                                            (TransactionWMS)document["TransactionWMS"],
                                                             CheckPointTypeEnum.Items,
-                                                            bC,
+                                                            document,
                                                             null,
                                                             matchingLine,
-                                                            bC.UserFields);
-                            return ActionDoWithLine(bC, matchingLine, scannerData.ScannerData.RawDataString, ignoreQuestion, "", decoder);
+                                                            document.UserFields);
+                            return ActionDoWithLine(document, matchingLine, scannerData.ScannerData.RawDataString, ignoreQuestion, "", decoder);
                         }
                     }
 
 
                     // Adding an item that is not on the base document may require confirmation;
                     // when the pop-up is not accepted its message is returned.
-                    if (bC["BaseDocumentType"] > 0)
+                    if (document["BaseDocumentType"] > 0)
                     {
                         PopUpOptionsMessage result = PopUpAction.Manager.AddingNewItemWhenUsingBaseDocument(Connection, 0, ignoreQuestion);
                         if (!result.StatusOK)
@@ -316,18 +316,18 @@ namespace CylaLia.WebAPI.Controllers
                             return result.MessageReturn;
                         }
                     }
-                    string whscode = !string.IsNullOrEmpty(headerWhsCode) ? headerWhsCode : bC["WhsCode"];
+                    string whscode = !string.IsNullOrEmpty(headerWhsCode) ? headerWhsCode : document["WhsCode"];
                     // Without a warehouse, or when adding items from another warehouse is allowed,
                     // the add-item workflow lets the user choose; otherwise the item is added
                     // directly to the resolved warehouse.
                     if (string.IsNullOrEmpty(whscode) || CustomConfiguration.ReadBoolValue("GRPOEnableAddingItemDifferentWarehouse"))
                     {
-                        bC["ItemCode"] = itemCode;
-                        return Workflow(bC, "AddDocumentItemWorkflow", decoder, -1, scannerData.ScannerData.RawDataString, true);
+                        document["ItemCode"] = itemCode;
+                        return Workflow(document, "AddDocumentItemWorkflow", decoder, -1, scannerData.ScannerData.RawDataString, true);
                     }
                     else
                     {
-                        return AddNewItem(bC, itemCode, whscode, scannerData.ScannerData.RawDataString, printerName, decoder, uomGroup);
+                        return AddNewItem(document, itemCode, whscode, scannerData.ScannerData.RawDataString, printerName, decoder, uomGroup);
                     }
                 }
                 else
@@ -341,19 +341,19 @@ namespace CylaLia.WebAPI.Controllers
                     // rejected, and a new one creates a storage unit.
                     if (!string.IsNullOrEmpty(sscc))
                     {
-                        var scannedSU = bC.LicensePlates.FirstOrDefault(prp => prp.Header["SSCC"].Equals(sscc, StringComparison.InvariantCultureIgnoreCase));
+                        var scannedSU = document.LicensePlates.FirstOrDefault(prp => prp.Header["SSCC"].Equals(sscc, StringComparison.InvariantCultureIgnoreCase));
                         if(scannedSU != null)
                         {
-                            var item = bC.Childs[0].Properties.FirstOrDefault( prp => prp.Properties["ItemCode"].Equals(( (BusinessItem.BusinessItem)scannedSU)["SUCode"], StringComparison.InvariantCultureIgnoreCase) );
+                            var item = document.Childs[0].Properties.FirstOrDefault( prp => prp.Properties["ItemCode"].Equals(( (BusinessItem.BusinessItem)scannedSU)["SUCode"], StringComparison.InvariantCultureIgnoreCase) );
                             CheckPointValidationManager.Manager.ExecuteValidation(Connection,
                                                             Request,
-                                                            (TransactionWMS)bC["TransactionWMS"],
+                                                            (TransactionWMS)document["TransactionWMS"],
                                                             CheckPointTypeEnum.Items,
-                                                            bC,
+                                                            document,
                                                             null,
                                                             item,
-                                                            bC.UserFields);
-                            return Workflow(bC, "GoodsReceiptPOItem", decoder, item.GetValue<int>("WMSLineNum"), "", false);
+                                                            document.UserFields);
+                            return Workflow(document, "GoodsReceiptPOItem", decoder, item.GetValue<int>("WMSLineNum"), "", false);
                         }
                         if (wConnection.SSCCCodeExist(sscc))
                         {
@@ -368,7 +368,7 @@ namespace CylaLia.WebAPI.Controllers
                         // is filled; otherwise the storage unit wizard is shown.
                         if (skipDetails)
                         {
-                            var whsCode_User = bC.UserFields.Exists(k => k.Name.EqualsICIC("CTSPWhsCode")) ? bC.UserFields.GetValue<string>("CTSPWhsCode") : string.Empty;
+                            var whsCode_User = document.UserFields.Exists(k => k.Name.EqualsICIC("CTSPWhsCode")) ? document.UserFields.GetValue<string>("CTSPWhsCode") : string.Empty;
 
                             if (string.IsNullOrEmpty(whsCode_User))
                             {
@@ -377,8 +377,8 @@ namespace CylaLia.WebAPI.Controllers
                             else 
                             {
                                 if (wConnection.BinEnabled(whsCode_User) &&
-                                    bC.UserFields.Exists(k => k.Name.EqualsICIC("CTSPBinCode")) &&
-                                     string.IsNullOrEmpty(bC.UserFields.GetValue<string>("CTSPBinCode"))
+                                    document.UserFields.Exists(k => k.Name.EqualsICIC("CTSPBinCode")) &&
+                                     string.IsNullOrEmpty(document.UserFields.GetValue<string>("CTSPBinCode"))
                                    )
                                 {
                                     checkWhsCode = false;
@@ -387,7 +387,7 @@ namespace CylaLia.WebAPI.Controllers
                         }
                         if (!skipDetails || !checkWhsCode)
                         {
-                            var workflow = StorageUnit.Manager.PrepareWorkFlowCreateNewSUINSUWitchSUWizard(wConnection, bC, GetWorkflow, "0", "", sscc);
+                            var workflow = StorageUnit.Manager.PrepareWorkFlowCreateNewSUINSUWitchSUWizard(wConnection, document, GetWorkflow, "0", "", sscc);
                             response.Content = new ObjectContent<Workflow>(workflow, new JsonMediaTypeFormatter());
                             response.Headers.Add("WMSContentType", "Workflow");
                             return response;
@@ -395,11 +395,11 @@ namespace CylaLia.WebAPI.Controllers
 
                         // When AddNewItemSU returns no content, handling continues to the check
                         // below.
-                        var responseAddNewItemSU = AddNewItemSU(bC, "", "", sscc, "", "");
+                        var responseAddNewItemSU = AddNewItemSU(document, "", "", sscc, "", "");
                         if(responseAddNewItemSU != null && responseAddNewItemSU.Content != null)
                         {
-                            bC = (BusinessItem.BusinessItem)((ObjectContent)responseAddNewItemSU.Content).Value;
-                            response.Content = new ObjectContent<BusinessItem.BusinessItem>(bC, new JsonMediaTypeFormatter());
+                            document = (BusinessItem.BusinessItem)((ObjectContent)responseAddNewItemSU.Content).Value;
+                            response.Content = new ObjectContent<BusinessItem.BusinessItem>(document, new JsonMediaTypeFormatter());
                             return response;
                         }
                     }
@@ -408,7 +408,7 @@ namespace CylaLia.WebAPI.Controllers
                     // invalid barcode.
                     if (assignSUToLine)
                     {
-                        response.Content = new ObjectContent<BusinessItem.BusinessItem>(bC, new JsonMediaTypeFormatter());
+                        response.Content = new ObjectContent<BusinessItem.BusinessItem>(document, new JsonMediaTypeFormatter());
                         return response;
                     }
                     else
