@@ -37,9 +37,9 @@ namespace CylaLia.WebAPI.Controllers
             var found = false;
             // Only the first child collection is checked. An empty or null ToWhsCode on any line
             // rejects the whole put-away.
-            foreach (var item2 in (List<SubBusinessItemContainer>)value.Childs[0].Properties)
+            foreach (var line in value.Childs[0].Properties)
             {
-                if (string.IsNullOrEmpty(item2["ToWhsCode"]))
+                if (string.IsNullOrEmpty(line["ToWhsCode"]))
                 {
                     found = true;
                     break;
@@ -84,16 +84,16 @@ namespace CylaLia.WebAPI.Controllers
             DocumentsTools.SetDocumentUdfs(((BusinessItemBase)value).UserFields, stockTransferRequest);
             DocumentsTools.SetDocumentRemarks(value.Header["Remarks"], stockTransferRequest);
             DocumentsTools.AddDocumentSignature(base.Connection, stockTransferRequest, value);
-            foreach (var item2 in (List<SubBusinessItemContainer>)value.Childs[0].Properties)
+            foreach (var line in value.Childs[0].Properties)
             {
-                DocumentsTools.SetLineUdfs(item2.UserFields, stockTransferRequestLines);
+                DocumentsTools.SetLineUdfs(line.UserFields, stockTransferRequestLines);
 
-                double quantity = NumberParser.ParseToDouble(item2["Quantity"].ToString());
-                double inventoryQuantity = item2["Quantity"];
-                string itemCode = item2["ItemCode"];
-                string warehouseCode = item2["WhsCode"];
-                string toWhsCode = item2["ToWhsCode"];
-                string uoM = item2["UoM"];
+                double quantity = NumberParser.ParseToDouble(line["Quantity"].ToString());
+                double inventoryQuantity = line["Quantity"];
+                string itemCode = line["ItemCode"];
+                string warehouseCode = line["WhsCode"];
+                string toWhsCode = line["ToWhsCode"];
+                string uoM = line["UoM"];
                 string inventoryUoM = connection.GetInventoryUoM(itemCode);
                 stockTransferRequestLines.ItemCode = itemCode;
                 stockTransferRequestLines.Quantity = quantity;
@@ -110,13 +110,13 @@ namespace CylaLia.WebAPI.Controllers
                 // "-1" and IsPFInstalled is true.
                 if (!morDocEntry.Equals("-1", StringComparison.InvariantCultureIgnoreCase) && connection.IsPFInstalled)
                 {
-                    var ufc = stockTransferRequestLines.UserFields.Fields.Count;
-                    for (var i = 0; i < ufc; i++)
+                    var userFieldCount = stockTransferRequestLines.UserFields.Fields.Count;
+                    for (var i = 0; i < userFieldCount; i++)
                     {
                         if (stockTransferRequestLines.UserFields.Fields.Item(i).Name.Equals("U_DocEntry"))
                             stockTransferRequestLines.UserFields.Fields.Item(i).Value = morDocEntry;
                         else if (stockTransferRequestLines.UserFields.Fields.Item(i).Name.Equals("U_LineNum"))
-                            stockTransferRequestLines.UserFields.Fields.Item(i).Value = item2.Properties["MorLineNum"].ToString();
+                            stockTransferRequestLines.UserFields.Fields.Item(i).Value = line.Properties["MorLineNum"].ToString();
                     }
                 }
                 // Add on the lines collection closes the current line and moves to a new one, so
