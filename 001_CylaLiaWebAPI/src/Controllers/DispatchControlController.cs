@@ -151,12 +151,12 @@ namespace CylaLia.WebAPI.Controllers
                 // value; keys with no matching property are dropped.
                 if (dynamicProperties.Count > 0)
                 {
-                    foreach (var item1 in dynamicProperties)
+                    foreach (var defaultValue in dynamicProperties)
                     {
-                        PropertyInfo property = boWiz.Header.FirstOrDefault(pp => pp.Name.Equals(item1.Key, StringComparison.InvariantCultureIgnoreCase));
+                        PropertyInfo property = boWiz.Header.FirstOrDefault(pp => pp.Name.Equals(defaultValue.Key, StringComparison.InvariantCultureIgnoreCase));
                         if (property != null)
                         {
-                            property.DefaultValue = item1.Value;
+                            property.DefaultValue = defaultValue.Value;
                         }
                     }
                 }
@@ -182,9 +182,9 @@ namespace CylaLia.WebAPI.Controllers
 
                 // The step conditioned on ShowCatalogNo must exist in the workflow file; First
                 // throws otherwise, and the VDA fields are added to that step.
-                var selection0 = steps.First(st => st.Condition != null && st.Condition.Field.Equals("ShowCatalogNo", StringComparison.InvariantCultureIgnoreCase));
-                VDATool.SetVDAFields(CustomConfiguration, selection0, wf.DataBinding.Object, "DispatchControlItem");
-                VDATool.SetVDAExtraFieldScan(CustomConfiguration, selection0, wf.DataBinding.Object);
+                var catalogNoStep = steps.First(st => st.Condition != null && st.Condition.Field.Equals("ShowCatalogNo", StringComparison.InvariantCultureIgnoreCase));
+                VDATool.SetVDAFields(CustomConfiguration, catalogNoStep, wf.DataBinding.Object, "DispatchControlItem");
+                VDATool.SetVDAExtraFieldScan(CustomConfiguration, catalogNoStep, wf.DataBinding.Object);
 
                 // Translation runs last so that captions added by the VDA setup are also
                 // translated.
