@@ -46,12 +46,12 @@ namespace CylaLia.WebAPI.Controllers
                 {
                     string itemCode = from?["ItemCode"] ?? itm["ItemCode"];
                     long wmslinenum = from?["WMSLineNum"] ?? itm["WMSLineNum"];
-                    var itm1 = licensePlate.Childs[0].Properties
+                    var suLine = licensePlate.Childs[0].Properties
                         .Where(k => k.GetValue<int>("WMSLineNum") == wmslinenum &&
                                     k.GetValue<string>("ItemCode").EqualsICIC(itemCode)).FirstOrDefault();
-                    if (itm1 != null)
+                    if (suLine != null)
                     {
-                        itm = itm1;
+                        itm = suLine;
                         // Marks the line as found inside the storage unit rather than newly added.
                         itm["ItemFromSU"] = true;
                     }
