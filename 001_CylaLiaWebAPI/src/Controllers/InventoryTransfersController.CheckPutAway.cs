@@ -142,14 +142,14 @@ namespace CylaLia.WebAPI.Controllers
 
                                                                                                 			// This runs after the removal above, so Childs[0] is
                                                                                                 			// whatever child now comes first.
-                                                                                                			foreach (var item3 in item.Childs[0].Properties)
+                                                                                                			foreach (var line in item.Childs[0].Properties)
                                                                                                 			{
                                                                                                 				// Destinations are cleared at three levels: the
                                                                                                 				// lines here, then the license plates, then the
                                                                                                 				// header, so no level keeps an old target.
-                                                                                                				item3["ToBinAbs"] = string.Empty;
-                                                                                                				item3["ToBinCode"] = string.Empty;
-                                                                                                				item3["ToWhsCode"] = string.Empty;
+                                                                                                				line["ToBinAbs"] = string.Empty;
+                                                                                                				line["ToBinCode"] = string.Empty;
+                                                                                                				line["ToWhsCode"] = string.Empty;
                                                                                                 			}
 
                                                                                                 			// The license plates get the same destination fields
