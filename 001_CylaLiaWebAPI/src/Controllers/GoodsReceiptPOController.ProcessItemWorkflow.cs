@@ -381,18 +381,18 @@ namespace CylaLia.WebAPI.Controllers
             ExtraFieldConfigReader.LoadExtraFieldsValueToLine(TransactionWMS.PDN, documentBusinessItem, itm, wmsConnection);
             // Completed is read before the quantities are recalculated, so a line that has just
             // become complete is moved to the bottom once.
-            var isComleted = documentLine.Properties["Completed"] == "1";
+            var isCompleted = documentLine.Properties["Completed"] == "1";
             var SUtoolsLocal = new CylaLia.Base.SU.SUTools();
 
-            HelperQty hp = new HelperQty(documentBusinessItem, documentLine.Properties, Connection, lineBusinessItem["ItemCode"], wmsLineNum, documentBusinessItem.LicensePlates,
+            HelperQty qtyHelper = new HelperQty(documentBusinessItem, documentLine.Properties, Connection, lineBusinessItem["ItemCode"], wmsLineNum, documentBusinessItem.LicensePlates,
                 uom: UoM, useWMSLineNumInSU: true, allowNegativeQuantity: enableNegativeQuantity, doNotUseSelected: true);
-            hp.SetQuantityProperty();
-            hp.SetQuantityInSU();
+            qtyHelper.SetQuantityProperty();
+            qtyHelper.SetQuantityInSU();
             // The SU line's extra fields are saved here. After they are copied onto the document
             // line, the saved values are put back on the SU line.
             var suExtraFieldOne = itm.Properties.Exists(k => k.Name.EqualsICIC("ExtraFieldOne")) ? itm.Properties["ExtraFieldOne"] : string.Empty;
             var suExtraFieldTwo = itm.Properties.Exists(k => k.Name.EqualsICIC("ExtraFieldTwo")) ? itm.Properties["ExtraFieldTwo"] : string.Empty;
-            if (!isComleted && documentLine.Properties["Completed"] == "1")
+            if (!isCompleted && documentLine.Properties["Completed"] == "1")
             {
                 DocumentsTools.MoveItemToBottom(documentBusinessItem, documentLine);
             }
@@ -419,9 +419,9 @@ namespace CylaLia.WebAPI.Controllers
 
                 ((BusinessItem)QuantityInUpdateLicPlate.FirstOrDefault()).LicensePlates.Clear();
 
-                hp = new HelperQty(documentBusinessItem, itm.Properties, Connection, lineBusinessItem["ItemCode"], wmsLineNum, SUtoolsLocal.GetLicensePlateFromShortValue(Connection, QuantityInUpdateLicPlate, true),
+                qtyHelper = new HelperQty(documentBusinessItem, itm.Properties, Connection, lineBusinessItem["ItemCode"], wmsLineNum, SUtoolsLocal.GetLicensePlateFromShortValue(Connection, QuantityInUpdateLicPlate, true),
                     uom: UoM, doNotUseQtyWithoutSU: true, useWMSLineNumInSU: true, allowNegativeQuantity: enableNegativeQuantity, doNotUseSelected: true);
-                hp.SetQuantityProperty();
+                qtyHelper.SetQuantityProperty();
             }
             DocumentsTools.SetTitleInfo(documentBusinessItem);
             var response = new HttpResponseMessage(HttpStatusCode.OK);
