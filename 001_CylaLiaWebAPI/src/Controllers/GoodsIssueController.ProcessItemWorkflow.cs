@@ -360,8 +360,8 @@ namespace CylaLia.WebAPI.Controllers
                 // total.
                 CatchWeightManager.Manager.PrintingCatchWeightLabel(wmsCompany, "60_CatchWeight", printerName, itmCode, item["Quantity"], item["QuantityCatchWeight"], item["DistNumber"]);
                 // Line quantity properties are recalculated after every change above.
-                var itm = new HelperQty(documentPlaceholder, documentLine.Properties, this.Connection, item["ItemCode"]);
-                itm.SetQuantityProperty();
+                var qtyHelper = new HelperQty(documentPlaceholder, documentLine.Properties, this.Connection, item["ItemCode"]);
+                qtyHelper.SetQuantityProperty();
             }
             var response = new HttpResponseMessage(HttpStatusCode.OK);
             response.Content = new ObjectContent<CylaLia.WebAPI.Model.BusinessItem.BusinessItem>(documentPlaceholder,
