@@ -196,21 +196,21 @@ namespace CylaLia.WebAPI.Controllers
                                     item.SubLines.Add(subLine);
 
                                     // add added quantities to bins
-                                    object binAbsEnable = subLine["LineId"];
+                                    object lineId = subLine["LineId"];
                                     if (binEnabled)
                                     {
-                                        SubBusinessItemContainer subLine2 = new SubBusinessItemContainer();
-                                        subLine2["OutFromSU"] = true;
-                                        subLine2["BinAbsEntry"] = binAbs;
-                                        subLine2["BinCode"] = conn.BinCode(binAbs);
+                                        SubBusinessItemContainer binAllocation = new SubBusinessItemContainer();
+                                        binAllocation["OutFromSU"] = true;
+                                        binAllocation["BinAbsEntry"] = binAbs;
+                                        binAllocation["BinCode"] = conn.BinCode(binAbs);
                                         // The bin allocation takes this subline's own quantity,
                                         // so with two sublines of 3 and 2 the bin rows get 3
                                         // and 2.
-                                        subLine2["Quantity"] = subLine["Quantity"];
-                                        subLine2["QuantityBaseUnits"] = subLine["Quantity"] * numPerMsr;
-                                        subLine2["DistNumber"] = subLine["DistNumber"];
-                                        subLine2["LineId"] = binAbsEnable;
-                                        item.BinAllocations.Add(subLine2);
+                                        binAllocation["Quantity"] = subLine["Quantity"];
+                                        binAllocation["QuantityBaseUnits"] = subLine["Quantity"] * numPerMsr;
+                                        binAllocation["DistNumber"] = subLine["DistNumber"];
+                                        binAllocation["LineId"] = lineId;
+                                        item.BinAllocations.Add(binAllocation);
                                     }
                                 }
                              );
@@ -275,33 +275,33 @@ namespace CylaLia.WebAPI.Controllers
                 // one itself.
                 if (decompose.susDecomposed.LicensePlates.Count > 0 && decompose.susDecomposed.LicensePlates.Any(k => k["SUCode"] != suCode))
                 {
-                    decompose.susDecomposed.LicensePlates.ForEach(lpl =>
+                    decompose.susDecomposed.LicensePlates.ForEach(decomposedPlate =>
                     {
-                        var f = parent.Childs[0].Properties.Any(k => k.GetValue<string>("ItemCode").EqualsICIC((lpl as BusinessItem.BusinessItem).GetValue<string>("SUCode")));
-                        if (!f)
+                        var alreadyListed = parent.Childs[0].Properties.Any(k => k.GetValue<string>("ItemCode").EqualsICIC((decomposedPlate as BusinessItem.BusinessItem).GetValue<string>("SUCode")));
+                        if (!alreadyListed)
                         {
                             var existingSubBI = parent.Childs[0].Properties.Where(k => k.GetValue<string>("ItemCode").EqualsICIC(suCode)).FirstOrDefault();
-                            var cs = childWithSU.DeepClone();
-                            cs["ClonedFromSU"] = cs["ItemCode"];
+                            var suClone = childWithSU.DeepClone();
+                            suClone["ClonedFromSU"] = suClone["ItemCode"];
                             // The leading spaces in ItemCode and ItemName set the cloned sub-SU
                             // rows apart from the master SU row, and ClonedFromSU links them back
                             // so the RemoveAll above can drop them on the next call.
-                            cs["ItemCode"] = "   " + (lpl as BusinessItem.BusinessItem)["SUCode"];
-                            cs["ItemName"] = "   " + (lpl as BusinessItem.BusinessItem)["SSCC"];
-                            cs["FirstLocation"] = string.Empty;
+                            suClone["ItemCode"] = "   " + (decomposedPlate as BusinessItem.BusinessItem)["SUCode"];
+                            suClone["ItemName"] = "   " + (decomposedPlate as BusinessItem.BusinessItem)["SSCC"];
+                            suClone["FirstLocation"] = string.Empty;
                             // The clone gets a WMSLineNum one above the current highest on the
                             // document, so line numbers stay unique.
                             var number = parent.Childs[0].Properties.Max(k => Convert.ToInt32(k["WMSLineNum"]));
-                            cs["WMSLineNum"] = ++number;
+                            suClone["WMSLineNum"] = ++number;
 
                             // The clone goes directly after the master SU row when one exists,
                             // otherwise at the end of the lines.
                             if (existingSubBI != null)
                             {
                                 int i = parent.Childs[0].Properties.IndexOf(existingSubBI);
-                                parent.Childs[0].Properties.Insert(i + 1, cs);
+                                parent.Childs[0].Properties.Insert(i + 1, suClone);
                             }
-                            else parent.Childs[0].Properties.Add(cs);
+                            else parent.Childs[0].Properties.Add(suClone);
                         }
                     });
                     childWithSU["SUOutFromSU"] = true;
