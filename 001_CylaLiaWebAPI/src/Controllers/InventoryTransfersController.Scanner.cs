@@ -412,12 +412,12 @@ where T0.""DistNumber"" = '{0}' and T1.""Quantity"" > 0", serialNumber.Replace("
                             // Save WmsLineNum to LicensePlate Items
                             DocumentsTools.ChangeWmsLineNumToSU(lp);
 
-                            List<SubBusinessItemContainer> result2 = null;
+                            List<SubBusinessItemContainer> suItemLines = null;
                             // Only non storage unit entries are collected. Each one, including its
                             // sublines, is fully selected with its stored quantity.
-                            result2 = DocumentsTools.IterateActionOverItemsLicencePlates(addToSu, result2, kk => kk["ItemType"] != "SU");
+                            suItemLines = DocumentsTools.IterateActionOverItemsLicencePlates(addToSu, suItemLines, kk => kk["ItemType"] != "SU");
 
-                            result2.ForEach(item =>
+                            suItemLines.ForEach(item =>
                             {
                                 item.Properties["SelectedQty"] = item.Properties["Quantity"];
 
