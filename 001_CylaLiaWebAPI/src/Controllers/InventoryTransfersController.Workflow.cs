@@ -37,7 +37,7 @@ namespace CylaLia.WebAPI.Controllers
         private HttpResponseMessage Workflow(BusinessItem value, string id, string itemCode = "", double quantity = 0, double quantityBaseUnits = 0, string cardCode = "", string whsCode = "",
           string toWhsCode = "", double openQty = 0, double openQtyBaseUnits = 0, string binCode = "", string distNumber = "", double scanQuantity = 0, int wmsLineNum = -1, string steps = "", string serialNumber = "", bool scannerSource = false)
         {
-            StepsNewHUWorkflowWithBinEnum step1 = default(StepsNewHUWorkflowWithBinEnum);
+            StepsNewHUWorkflowWithBinEnum newHUSteps = default(StepsNewHUWorkflowWithBinEnum);
             HttpResponseMessage response = new HttpResponseMessage(System.Net.HttpStatusCode.OK);
             CylaLia.WebAPI.Model.UI.Workflows.Workflow workflow = new CylaLia.WebAPI.Model.UI.Workflows.Workflow();
             WMS.API.BOCache.IBOCacheService cacheService = OpenNETCF.IoC.RootWorkItem.Services.Get<WMS.API.BOCache.IBOCacheService>();
@@ -93,7 +93,7 @@ namespace CylaLia.WebAPI.Controllers
                 // document is written back to the cache before returning.
                 if (uom.Equals("STU", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    _fileToLoad = WorkflowStepSettings.Manager.GetFileWorkflowStepsNewHUWithBin(connection, TransactionWMS.InventoryTransfer, out step1);
+                    _fileToLoad = WorkflowStepSettings.Manager.GetFileWorkflowStepsNewHUWithBin(connection, TransactionWMS.InventoryTransfer, out newHUSteps);
                     LicensePlate lp = value.LicensePlates.FirstOrDefault(prp => ((string)prp["SUCode"]).Equals((string)line["ItemCode"], StringComparison.InvariantCultureIgnoreCase));
                     lp["ShowWarehouses"] = false;
                     lp["ShowBinEntry"] = false;
