@@ -33,17 +33,17 @@ namespace CylaLia.WebAPI.Controllers
 			{
 				// The shared connection is torn down only when no other registered session still
 				// uses the same user, server, database and WMS user.
-				var cd = manager.UnRegister(token);
-				if (cd != null)
+				var connectionData = manager.UnRegister(token);
+				if (connectionData != null)
 				{
-					if (manager.GetByUserName(cd.UserName, cd.ServerName, cd.DatabaseName, cd.WMSUserName) == null)
+					if (manager.GetByUserName(connectionData.UserName, connectionData.ServerName, connectionData.DatabaseName, connectionData.WMSUserName) == null)
 					{
-						CylaLia.Base.CustomConfig.CustomConfigurationManager.RemoveCustomConfigurationReader(cd.Connection);
-						cd.Connection.Disconnect();
+						CylaLia.Base.CustomConfig.CustomConfigurationManager.RemoveCustomConfigurationReader(connectionData.Connection);
+						connectionData.Connection.Disconnect();
 					}
 					// The session manager is looked up per server and database, so the key must
 					// match the one used when the session was registered.
-					var sessionmanager = RootWorkItem.Items.Get<SessionManager>($"SessionManager_{cd.ServerName}_{cd.DatabaseName}");
+					var sessionmanager = RootWorkItem.Items.Get<SessionManager>($"SessionManager_{connectionData.ServerName}_{connectionData.DatabaseName}");
 					sessionmanager.RemoveSession(token);
 				}
 			}
