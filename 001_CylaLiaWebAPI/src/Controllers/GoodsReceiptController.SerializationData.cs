@@ -28,11 +28,11 @@ namespace CylaLia.WebAPI.Controllers
                 dynamic SN = GoodsReceipt.Manager.ValidateSerialAndGetCode(conn, from, subItem, from["SerialNumber"]);
                 if (string.IsNullOrEmpty(SN))
                 { throw new Exception(conn.Translator().Translate("Serial number not found")); }
-                var vres = CylaLia.Base.Serialization.SerializationDocument.Manager.ValidateBatchSerialization(conn, session, from);
+                var validationResult = CylaLia.Base.Serialization.SerializationDocument.Manager.ValidateBatchSerialization(conn, session, from);
                 // Any reply other than "OK", in any letter case, is the error text and is thrown
                 // as given.
-                if (!vres.EqualsICIC("OK"))
-                    throw new Exception(vres);
+                if (!validationResult.EqualsICIC("OK"))
+                    throw new Exception(validationResult);
                 var baseDocEntry = GetBaseDocEntry(conn, from);
                 // Both zero and -1 (no batch at all) are rejected, so only a positive entry
                 // reaches the receipt line.
