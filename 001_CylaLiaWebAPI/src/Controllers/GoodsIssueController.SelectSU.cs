@@ -58,18 +58,18 @@ namespace CylaLia.WebAPI.Controllers
                     foreach (var item in lp.Childs[0].Properties)
                     {
                         // The match ignores case, so "abc" and "ABC" count as the same item line.
-                        var sbi = value.Childs[0].Properties.FirstOrDefault(p => p.Properties["ItemCode"].Equals(item["ItemCode"], StringComparison.InvariantCultureIgnoreCase));
-                        if (sbi == null)
+                        var documentLine = value.Childs[0].Properties.FirstOrDefault(p => p.Properties["ItemCode"].Equals(item["ItemCode"], StringComparison.InvariantCultureIgnoreCase));
+                        if (documentLine == null)
                         {
                             // An item not yet on the issue gets a new line in the unit's
                             // warehouse. The search is repeated because addnewitem returns the
                             // document rather than the line.
                             value = addnewitem(value, (string)(item["ItemCode"]), targetWarehouseCode);
-                            sbi = value.Childs[0].Properties.FirstOrDefault(p => p.Properties["ItemCode"].Equals(item["ItemCode"], StringComparison.InvariantCultureIgnoreCase));
+                            documentLine = value.Childs[0].Properties.FirstOrDefault(p => p.Properties["ItemCode"].Equals(item["ItemCode"], StringComparison.InvariantCultureIgnoreCase));
                         }
-                        if (sbi != null)
+                        if (documentLine != null)
                         {
-                            string warehouseCode = sbi["WhsCode"];
+                            string warehouseCode = documentLine["WhsCode"];
                             // An empty warehouse on the line is accepted and overwritten below. A
                             // different one rejects the whole scan. Lines already updated in this
                             // loop keep their changes, but the error response does not carry them
@@ -77,10 +77,10 @@ namespace CylaLia.WebAPI.Controllers
                             if (!string.IsNullOrEmpty(warehouseCode) && (!warehouseCode.Equals(targetWarehouseCode, StringComparison.InvariantCultureIgnoreCase)))
                             {
                                 result = new HttpResponseMessage(HttpStatusCode.InternalServerError);
-                                result.Content = new StringContent("Selected license plate warehouse do not match warehouse for item: " + sbi["ItemCode"]);
+                                result.Content = new StringContent("Selected license plate warehouse do not match warehouse for item: " + documentLine["ItemCode"]);
                                 return result;
                             }
-                            double quant = sbi.Properties["Quantity"];
+                            double quant = documentLine.Properties["Quantity"];
                             quantity = item["Quantity"];
                             // ManType selects the tracking mode: N plain, B batch, S serial. Any
                             // other value adds nothing and only stamps the warehouse.
@@ -89,34 +89,34 @@ namespace CylaLia.WebAPI.Controllers
                                 quant += quantity;
                                 if (binAbsEntry != 0)
                                 {
-                                    var batchsbi = new SubBusinessItemContainer();
-                                    batchsbi["BinAbsEntry"] = binAbsEntry;
-                                    batchsbi["Quantity"] = quantity;
-                                    sbi.BinAllocations.Add(batchsbi);
+                                    var binAllocation = new SubBusinessItemContainer();
+                                    binAllocation["BinAbsEntry"] = binAbsEntry;
+                                    binAllocation["Quantity"] = quantity;
+                                    documentLine.BinAllocations.Add(binAllocation);
                                 }
                             }
                             else if ((item["ManType"].ToString().Equals("B", StringComparison.InvariantCultureIgnoreCase)))
                             {
                                 quant += quantity;
                                 int batchAbsEntry = item["ManByAbs"];
-                                string dist = CylaLia.Base.Extensions.Warehouse.WarehouseExtensions.BatchDistNumber(connection, batchAbsEntry);
+                                string distNumber = CylaLia.Base.Extensions.Warehouse.WarehouseExtensions.BatchDistNumber(connection, batchAbsEntry);
 
-                                var batchsbi = new SubBusinessItemContainer();
-                                batchsbi["DistNumber"] = dist;
-                                batchsbi["Quantity"] = quantity;
-                                sbi.SubLines.Add(batchsbi);
+                                var batchLine = new SubBusinessItemContainer();
+                                batchLine["DistNumber"] = distNumber;
+                                batchLine["Quantity"] = quantity;
+                                documentLine.SubLines.Add(batchLine);
                                 // LineId is set after Add, so it is the zero-based index of this
                                 // entry in SubLines. The bin allocation below reuses the same
                                 // index to tie the bin to the entry.
-                                batchsbi["LineId"] = sbi.SubLines.Count - 1;
+                                batchLine["LineId"] = documentLine.SubLines.Count - 1;
 
                                 if (binAbsEntry != 0)
                                 {
-                                    var batchsbin = new SubBusinessItemContainer();
-                                    batchsbin["BinAbsEntry"] = binAbsEntry;
-                                    batchsbin["Quantity"] = quantity;
-                                    batchsbin["LineId"] = sbi.SubLines.Count - 1;
-                                    sbi.BinAllocations.Add(batchsbin);
+                                    var binAllocation = new SubBusinessItemContainer();
+                                    binAllocation["BinAbsEntry"] = binAbsEntry;
+                                    binAllocation["Quantity"] = quantity;
+                                    binAllocation["LineId"] = documentLine.SubLines.Count - 1;
+                                    documentLine.BinAllocations.Add(binAllocation);
                                 }
                             }
                             else if ((item["ManType"].ToString().Equals("S", StringComparison.InvariantCultureIgnoreCase)))
@@ -125,28 +125,28 @@ namespace CylaLia.WebAPI.Controllers
                                 // line holds.
                                 quant += 1;
                                 int serialAbsEntry = item["ManByAbs"];
-                                string dist = CylaLia.Base.Extensions.Warehouse.WarehouseExtensions.SerialNumber(connection, serialAbsEntry);
+                                string serialNumber = CylaLia.Base.Extensions.Warehouse.WarehouseExtensions.SerialNumber(connection, serialAbsEntry);
 
-                                var sr = new SubBusinessItemContainer();
-                                sr["SerialNumber"] = dist;
-                                sbi.SubLines.Add(sr);
-                                sr["LineId"] = sbi.SubLines.Count - 1;
+                                var serialLine = new SubBusinessItemContainer();
+                                serialLine["SerialNumber"] = serialNumber;
+                                documentLine.SubLines.Add(serialLine);
+                                serialLine["LineId"] = documentLine.SubLines.Count - 1;
                                 if (binAbsEntry != 0)
                                 {
-                                    var batchsbi = new SubBusinessItemContainer();
-                                    batchsbi["BinAbsEntry"] = binAbsEntry;
-                                    batchsbi["Quantity"] = 1;
-                                    batchsbi["LineId"] = sbi.SubLines.Count - 1;
-                                    sbi.BinAllocations.Add(batchsbi);
+                                    var binAllocation = new SubBusinessItemContainer();
+                                    binAllocation["BinAbsEntry"] = binAbsEntry;
+                                    binAllocation["Quantity"] = 1;
+                                    binAllocation["LineId"] = documentLine.SubLines.Count - 1;
+                                    documentLine.BinAllocations.Add(binAllocation);
                                 }
                             }
 
-                            sbi.Properties["Quantity"] = quant;
+                            documentLine.Properties["Quantity"] = quant;
 
                             // The display string shows picked against open quantity, for example
                             // 12/20 with the SAP quantity format.
-                            sbi.Properties["DisplayQty"] = string.Format("{0}/{1}", quant.ToString(FormattingSapSettings.Manager.QtyNumberFormatInfo), sbi.Properties["OpenQuantity"].ToString(FormattingSapSettings.Manager.QtyNumberFormatInfo));
-                            sbi.Properties["WhsCode"] = targetWarehouseCode;
+                            documentLine.Properties["DisplayQty"] = string.Format("{0}/{1}", quant.ToString(FormattingSapSettings.Manager.QtyNumberFormatInfo), documentLine.Properties["OpenQuantity"].ToString(FormattingSapSettings.Manager.QtyNumberFormatInfo));
+                            documentLine.Properties["WhsCode"] = targetWarehouseCode;
                         }
                     }
 
