@@ -36,16 +36,16 @@ namespace CylaLia.WebAPI.Controllers
         {
             // The body must hold at least two business items: the document first and the scanned
             // item second.
-            var cbi = items.BusinessItems[0];
-            var sbi = items.BusinessItems[1];
-            var canSave = sbi["CanSave"];
+            var document = items.BusinessItems[0];
+            var scannedItem = items.BusinessItems[1];
+            var canSave = scannedItem["CanSave"];
             // When saving is not allowed, the document goes back untouched with status 200, so the
             // client gets no error.
             if (canSave == false)
-                return new HttpResponseMessage(HttpStatusCode.OK) { Content = new ObjectContent<BusinessItem>(cbi, new JsonMediaTypeFormatter()) };
+                return new HttpResponseMessage(HttpStatusCode.OK) { Content = new ObjectContent<BusinessItem>(document, new JsonMediaTypeFormatter()) };
 
-            var itemCode = (string)sbi["ItemCode"];
-            if (sbi.Header.GetValue<bool>("LplEnabled"))
+            var itemCode = (string)scannedItem["ItemCode"];
+            if (scannedItem.Header.GetValue<bool>("LplEnabled"))
             {
                 if (!CylaLia.WebAPI.Tools.Extensions.ItemsExtensions.IsWarehouseItem(this.Connection, itemCode))
                 {
@@ -54,26 +54,26 @@ namespace CylaLia.WebAPI.Controllers
             }
             // The document header item code is cleared before matching, so every response after
             // this point carries it empty, even when no line matches.
-            cbi.Header["ItemCode"] = "";
+            document.Header["ItemCode"] = "";
             IEnumerable<string> udfProperties = null;
             // UDF names come from the first child definition of the business object. With no child
             // definition, no UDFs are copied.
-            if (cbi.BusinessObject.Childs.Count > 0)
-                udfProperties = cbi.BusinessObject.Childs[0].Properties.Where(pi => pi.IsUdf).Select(pi => pi.Name);
-            var wmsLineNum = (int)sbi["WMSLineNum"];
+            if (document.BusinessObject.Childs.Count > 0)
+                udfProperties = document.BusinessObject.Childs[0].Properties.Where(pi => pi.IsUdf).Select(pi => pi.Name);
+            var wmsLineNum = (int)scannedItem["WMSLineNum"];
             SubBusinessItemContainer targetLine = null;
             // A WMSLineNum of -1 means no specific line was chosen, so the first line with the
             // same item code is used, ignoring case.
             if (wmsLineNum == -1)
-                targetLine = cbi.Childs[0].Properties.FirstOrDefault(p => p.Properties["ItemCode"].Equals(sbi.Header["ItemCode"], System.StringComparison.InvariantCultureIgnoreCase));
+                targetLine = document.Childs[0].Properties.FirstOrDefault(p => p.Properties["ItemCode"].Equals(scannedItem.Header["ItemCode"], System.StringComparison.InvariantCultureIgnoreCase));
             else
-                targetLine = cbi.Childs[0].Properties.FirstOrDefault(p => p.Properties["WMSLineNum"] == wmsLineNum);
+                targetLine = document.Childs[0].Properties.FirstOrDefault(p => p.Properties["WMSLineNum"] == wmsLineNum);
 
             // When no line matches, the document is returned with status 200 and nothing added.
             if (targetLine != null)
             {
                 double docQty = targetLine.Properties["Quantity"];
-                bool binEnabled = sbi.Header["BinEnabled"];
+                bool binEnabled = scannedItem.Header["BinEnabled"];
                 double qty = 0;
                 string distNum = "";
                 int lineId = 0;
@@ -81,56 +81,56 @@ namespace CylaLia.WebAPI.Controllers
                 // With an unrecognised Type, this empty container is still attached, qty stays 0
                 // and the quantities do not change.
                 SubBusinessItemContainer batch = new SubBusinessItemContainer();
-                if (sbi.Header["Type"].ToString().Equals("None", System.StringComparison.InvariantCultureIgnoreCase))
+                if (scannedItem.Header["Type"].ToString().Equals("None", System.StringComparison.InvariantCultureIgnoreCase))
                 {
-                    qty = sbi.Header["Quantity"];
+                    qty = scannedItem.Header["Quantity"];
                     docQty += qty;
                     batch["Quantity"] = qty;
                     batch["DistNumber"] = "";
                     batch["AbsEntry"] = 0;
                     lineId = -1;
                 }
-                else if (sbi.Header["Type"].ToString().Equals("BN", System.StringComparison.InvariantCultureIgnoreCase))
+                else if (scannedItem.Header["Type"].ToString().Equals("BN", System.StringComparison.InvariantCultureIgnoreCase))
                 {
-                    qty = sbi.Header["Quantity"];
+                    qty = scannedItem.Header["Quantity"];
                     docQty += qty;
-                    string batchn = (string)sbi.Header["BatchNumber"];
-                    cbi["DocumentLastBatch"] = batchn;
-                    string supplierBatch = sbi["SupplierBatch"];
-                    var vdate = sbi["VendorMnfDate"];
-                    distNum = batchn;
+                    string batchNumber = (string)scannedItem.Header["BatchNumber"];
+                    document["DocumentLastBatch"] = batchNumber;
+                    string supplierBatch = scannedItem["SupplierBatch"];
+                    var vendorMnfDate = scannedItem["VendorMnfDate"];
+                    distNum = batchNumber;
                     batch = new SubBusinessItemContainer();
-                    batch["DistNumber"] = batchn;
+                    batch["DistNumber"] = batchNumber;
                     batch["Quantity"] = qty;
                     batch["SupplierBatch"] = supplierBatch;
-                    batch["VendorMnfDate"] = vdate;
+                    batch["VendorMnfDate"] = vendorMnfDate;
 
                     // The extended batch fields are copied only when PF is installed and the scan
                     // actually sends a ConsumeDate property.
-                    if (Connection.IsPFInstalled && sbi.Header.Count(p => p.Name.Equals("ConsumeDate", System.StringComparison.InvariantCultureIgnoreCase)) > 0)
+                    if (Connection.IsPFInstalled && scannedItem.Header.Count(p => p.Name.Equals("ConsumeDate", System.StringComparison.InvariantCultureIgnoreCase)) > 0)
                     {
                         batch["ExtendedBatches"] = true;
-                        batch["ConsumeDate"] = sbi["ConsumeDate"];
-                        batch["ExpiryDate"] = sbi["ExpiryDate"];
-                        batch["ExpiryTime"] = sbi["ExpiryTime"];
-                        batch["InspectionDate"] = sbi["InspectionDate"];
-                        batch["LastInspectionDate"] = sbi["LastInspectionDate"];
-                        batch["NextInspectionDate"] = sbi["NextInspectionDate"];
-                        batch["QCStatus"] = sbi["QCStatus"];
-                        batch["QCStatusStr"] = sbi["QCStatusStr"];
-                        batch["Revision"] = sbi["Revision"];
-                        batch["RevisionDscription"] = sbi["RevisionDscription"];
-                        batch["SAPStatus"] = sbi["SAPStatus"];
-                        batch["Status"] = sbi["Status"];
-                        batch["StatusStr"] = sbi["StatusStr"];
-                        batch["WarningConsumeDate"] = sbi["WarningConsumeDate"];
-                        batch["WarningExpiryDate"] = sbi["WarningExpiryDate"];
+                        batch["ConsumeDate"] = scannedItem["ConsumeDate"];
+                        batch["ExpiryDate"] = scannedItem["ExpiryDate"];
+                        batch["ExpiryTime"] = scannedItem["ExpiryTime"];
+                        batch["InspectionDate"] = scannedItem["InspectionDate"];
+                        batch["LastInspectionDate"] = scannedItem["LastInspectionDate"];
+                        batch["NextInspectionDate"] = scannedItem["NextInspectionDate"];
+                        batch["QCStatus"] = scannedItem["QCStatus"];
+                        batch["QCStatusStr"] = scannedItem["QCStatusStr"];
+                        batch["Revision"] = scannedItem["Revision"];
+                        batch["RevisionDscription"] = scannedItem["RevisionDscription"];
+                        batch["SAPStatus"] = scannedItem["SAPStatus"];
+                        batch["Status"] = scannedItem["Status"];
+                        batch["StatusStr"] = scannedItem["StatusStr"];
+                        batch["WarningConsumeDate"] = scannedItem["WarningConsumeDate"];
+                        batch["WarningExpiryDate"] = scannedItem["WarningExpiryDate"];
                     }
                     lineId = targetLine.SubLines.Count - 1;
                     batch["LineId"] = lineId;
 
                     SubBusinessItemContainer currentBatch =
-                                        targetLine.BatchNumbers.FirstOrDefault(b => b["DistNumber"].Equals(batchn, System.StringComparison.InvariantCultureIgnoreCase));
+                                        targetLine.BatchNumbers.FirstOrDefault(b => b["DistNumber"].Equals(batchNumber, System.StringComparison.InvariantCultureIgnoreCase));
                     // Rescanning a known batch adds to its quantity and reuses its LineId, so bin
                     // and plate entries point at the same batch row.
                     if (currentBatch != null)
@@ -143,28 +143,28 @@ namespace CylaLia.WebAPI.Controllers
                     else
                     {
                         SubBusinessItemContainer newBatchCont = new SubBusinessItemContainer();
-                        newBatchCont["DistNumber"] = batchn;
+                        newBatchCont["DistNumber"] = batchNumber;
                         newBatchCont["Quantity"] = qty;
                         newBatchCont["SupplierBatch"] = supplierBatch;
-                        newBatchCont["VendorMnfDate"] = vdate;
-                        if (Connection.IsPFInstalled && sbi.Header.Count(p => p.Name.Equals("ConsumeDate", System.StringComparison.InvariantCultureIgnoreCase)) > 0)
+                        newBatchCont["VendorMnfDate"] = vendorMnfDate;
+                        if (Connection.IsPFInstalled && scannedItem.Header.Count(p => p.Name.Equals("ConsumeDate", System.StringComparison.InvariantCultureIgnoreCase)) > 0)
                         {
                             newBatchCont["ExtendedBatches"] = true;
-                            newBatchCont["ConsumeDate"] = sbi["ConsumeDate"];
-                            newBatchCont["ExpiryDate"] = sbi["ExpiryDate"];
-                            newBatchCont["ExpiryTime"] = sbi["ExpiryTime"];
-                            newBatchCont["InspectionDate"] = sbi["InspectionDate"];
-                            newBatchCont["LastInspectionDate"] = sbi["LastInspectionDate"];
-                            newBatchCont["NextInspectionDate"] = sbi["NextInspectionDate"];
-                            newBatchCont["QCStatus"] = sbi["QCStatus"];
-                            newBatchCont["QCStatusStr"] = sbi["QCStatusStr"];
-                            newBatchCont["Revision"] = sbi["Revision"];
-                            newBatchCont["RevisionDscription"] = sbi["RevisionDscription"];
-                            newBatchCont["SAPStatus"] = sbi["SAPStatus"];
-                            newBatchCont["Status"] = sbi["Status"];
-                            newBatchCont["StatusStr"] = sbi["StatusStr"];
-                            newBatchCont["WarningConsumeDate"] = sbi["WarningConsumeDate"];
-                            newBatchCont["WarningExpiryDate"] = sbi["WarningExpiryDate"];
+                            newBatchCont["ConsumeDate"] = scannedItem["ConsumeDate"];
+                            newBatchCont["ExpiryDate"] = scannedItem["ExpiryDate"];
+                            newBatchCont["ExpiryTime"] = scannedItem["ExpiryTime"];
+                            newBatchCont["InspectionDate"] = scannedItem["InspectionDate"];
+                            newBatchCont["LastInspectionDate"] = scannedItem["LastInspectionDate"];
+                            newBatchCont["NextInspectionDate"] = scannedItem["NextInspectionDate"];
+                            newBatchCont["QCStatus"] = scannedItem["QCStatus"];
+                            newBatchCont["QCStatusStr"] = scannedItem["QCStatusStr"];
+                            newBatchCont["Revision"] = scannedItem["Revision"];
+                            newBatchCont["RevisionDscription"] = scannedItem["RevisionDscription"];
+                            newBatchCont["SAPStatus"] = scannedItem["SAPStatus"];
+                            newBatchCont["Status"] = scannedItem["Status"];
+                            newBatchCont["StatusStr"] = scannedItem["StatusStr"];
+                            newBatchCont["WarningConsumeDate"] = scannedItem["WarningConsumeDate"];
+                            newBatchCont["WarningExpiryDate"] = scannedItem["WarningExpiryDate"];
                         }
                         targetLine.BatchNumbers.Add(newBatchCont);
                         // LineId is the batch's index after adding, so a third batch gets LineId
@@ -173,13 +173,13 @@ namespace CylaLia.WebAPI.Controllers
                         newBatchCont["LineId"] = lineId;
                     }
                 }
-                else if (sbi.Header["Type"].ToString().Equals("SN", System.StringComparison.InvariantCultureIgnoreCase))
+                else if (scannedItem.Header["Type"].ToString().Equals("SN", System.StringComparison.InvariantCultureIgnoreCase))
                 {
                     // A serial number always counts as exactly one unit, whatever quantity was
                     // sent.
                     docQty += 1;
                     qty = 1;
-                    var serial = (string)sbi.Header["SerialNumber"];
+                    var serial = (string)scannedItem.Header["SerialNumber"];
                     distNum = serial;
                     SubBusinessItemContainer serialNumber = new SubBusinessItemContainer();
                     serialNumber["SerialNumber"] = serial;
@@ -201,8 +201,8 @@ namespace CylaLia.WebAPI.Controllers
 
                 if (binEnabled)
                 {
-                    var receivingBinEnabled = CylaLia.Base.Extensions.Warehouse.WarehouseExtensions.ReceivingBinEnabled(Connection, (string)sbi["WhsCode"]);
-                    var binAbs = sbi.Header.GetValue<int>("BinAbsEntry");
+                    var receivingBinEnabled = CylaLia.Base.Extensions.Warehouse.WarehouseExtensions.ReceivingBinEnabled(Connection, (string)scannedItem["WhsCode"]);
+                    var binAbs = scannedItem.Header.GetValue<int>("BinAbsEntry");
                     // A bin allocation is recorded when the warehouse has no receiving bin, or
                     // when the scan names a bin explicitly.
                     if (!receivingBinEnabled || binAbs > 0)
@@ -220,14 +220,14 @@ namespace CylaLia.WebAPI.Controllers
                         else
                         {
                             var batchC = new SubBusinessItemContainer();
-                            batchC["BinAbsEntry"] = sbi.Header["BinAbsEntry"];
+                            batchC["BinAbsEntry"] = scannedItem.Header["BinAbsEntry"];
                             batchC["Quantity"] = qty;
                             batchC["LineId"] = lineId;
                             targetLine.BinAllocations.Add(batchC);
                         }
                     }
                 }
-                var onSu = sbi.Header.GetValue<bool>("LplEnabled");
+                var onSu = scannedItem.Header.GetValue<bool>("LplEnabled");
                 if (onSu)
                 {
                     if (!CylaLia.WebAPI.Tools.Extensions.ItemsExtensions.IsWarehouseItem(this.Connection, itemCode))
@@ -236,24 +236,24 @@ namespace CylaLia.WebAPI.Controllers
                     }
                     // The first open plate (Status "O") is reused. A new plate is created only
                     // when none is open, so all scans pack onto it until it is closed.
-                    LicensePlate lp = cbi.LicensePlates.FirstOrDefault(bb => bb["Status"].ToString().Equals("O", System.StringComparison.InvariantCultureIgnoreCase));
+                    LicensePlate lp = document.LicensePlates.FirstOrDefault(bb => bb["Status"].ToString().Equals("O", System.StringComparison.InvariantCultureIgnoreCase));
                     bool generateSSCC = false;
                     if (lp == null)
                     {
                         // An SSCC-based plate is requested only when the scan both has an SSCC
                         // property and that value is non-empty.
-                        generateSSCC = sbi.Header.Count(p => p.Name.Equals("SSCC", System.StringComparison.InvariantCultureIgnoreCase)) > 0;
-                        generateSSCC = generateSSCC && !string.IsNullOrEmpty(sbi["SSCC"].ToString());
-                        lp = LicensePlateManager.GetNewLicensePlate(Connection, generateSSCC, "CT_WMS_OSTU", whsCode: sbi["WhsCode"]);
-                        lp["WhsCode"] = sbi["WhsCode"];
-                        lp["BinAbs"] = sbi["BinAbsEntry"];
-                        lp["BinCode"] = Connection.BinCode(sbi.Header.GetValue<int>("BinAbsEntry"));
+                        generateSSCC = scannedItem.Header.Count(p => p.Name.Equals("SSCC", System.StringComparison.InvariantCultureIgnoreCase)) > 0;
+                        generateSSCC = generateSSCC && !string.IsNullOrEmpty(scannedItem["SSCC"].ToString());
+                        lp = LicensePlateManager.GetNewLicensePlate(Connection, generateSSCC, "CT_WMS_OSTU", whsCode: scannedItem["WhsCode"]);
+                        lp["WhsCode"] = scannedItem["WhsCode"];
+                        lp["BinAbs"] = scannedItem["BinAbsEntry"];
+                        lp["BinCode"] = Connection.BinCode(scannedItem.Header.GetValue<int>("BinAbsEntry"));
                         // Each new plate gets a random file name so that plates created in the
                         // same document do not share one.
                         lp["FileName"] = System.IO.Path.GetRandomFileName();
-                        if (sbi.Header.Count(p => p.Name.Equals("SSCC", System.StringComparison.InvariantCultureIgnoreCase)) > 0 && !string.IsNullOrEmpty(sbi["SSCC"].ToString()))
-                            lp["SSCC"] = sbi["SSCC"];
-                        cbi.LicensePlates.Add(lp);
+                        if (scannedItem.Header.Count(p => p.Name.Equals("SSCC", System.StringComparison.InvariantCultureIgnoreCase)) > 0 && !string.IsNullOrEmpty(scannedItem["SSCC"].ToString()))
+                            lp["SSCC"] = scannedItem["SSCC"];
+                        document.LicensePlates.Add(lp);
                     }
 
                     // Plate lines are grouped per item code. ManType is taken from the first scan
@@ -264,7 +264,7 @@ namespace CylaLia.WebAPI.Controllers
                         plateLine = new SubBusinessItemContainer();
                         plateLine["ItemCode"] = targetLine["ItemCode"];
                         plateLine["Quantity"] = 0;
-                        plateLine["ManType"] = sbi.Header["Type"];
+                        plateLine["ManType"] = scannedItem.Header["Type"];
                         lp.Childs[0].Properties.Add(plateLine);
                     }
                     plateLine["Quantity"] += qty;
@@ -285,11 +285,11 @@ namespace CylaLia.WebAPI.Controllers
                 if (udfProperties != null)
                 {
                     foreach (var pName in udfProperties)
-                        targetLine.Properties[pName] = sbi.Header[pName];
+                        targetLine.Properties[pName] = scannedItem.Header[pName];
                 }
             }
 
-            return new HttpResponseMessage(HttpStatusCode.OK) { Content = new ObjectContent<BusinessItem>(cbi, new JsonMediaTypeFormatter()) };
+            return new HttpResponseMessage(HttpStatusCode.OK) { Content = new ObjectContent<BusinessItem>(document, new JsonMediaTypeFormatter()) };
         }
     }
 }
