@@ -57,9 +57,9 @@ namespace CylaLia.WebAPI.Controllers
                 value["BinAbsCondition"] = "";
             // TransactionWMS must be present in the request item, since the cast fails when it is
             // absent.
-            var tr = (TransactionWMS)value["TransactionWMS"];
+            var transactionWMS = (TransactionWMS)value["TransactionWMS"];
 
-            string query = CustomQueryManager.Manager.GetQuery(connection, Request, tr, QueryTypeEnum.PlannedOrReleasedBatches, value);
+            string query = CustomQueryManager.Manager.GetQuery(connection, Request, transactionWMS, QueryTypeEnum.PlannedOrReleasedBatches, value);
             int total, grandtotal;
             // Rows skipped are page * pageSize, so page 2 with pageSize 10 skips 20 rows and
             // returns rows 21 to 30. Pages are zero-based.
@@ -84,9 +84,9 @@ namespace CylaLia.WebAPI.Controllers
                 value["BinAbsCondition"] = @"AND T1.""BinAbs"" = " + ParamBuilder.ParseParameter(absEntry);
             else
                 value["BinAbsCondition"] = "";
-            var tr = (TransactionWMS)value["TransactionWMS"];
+            var transactionWMS = (TransactionWMS)value["TransactionWMS"];
 
-            string query = CustomQueryManager.Manager.GetQuery(connection, Request, tr, QueryTypeEnum.PlannedOrReleasedSerials, value);
+            string query = CustomQueryManager.Manager.GetQuery(connection, Request, transactionWMS, QueryTypeEnum.PlannedOrReleasedSerials, value);
             int total, grandtotal;
             var list = Connection.ExecuteList(query, out total, out grandtotal, page * pageSize, pageSize);
             response.Headers.Add("X-Pagination", ResponseTools.GetPaginationHeaderString(Request, "WhsInfoSerialList", page, pageSize, grandtotal, total));
@@ -107,9 +107,9 @@ namespace CylaLia.WebAPI.Controllers
             value["TypeTranslateSerial"] = Translator.Translate(@"Serial");
             value["TypeBatch"] = @"BN";
             value["TypeSerial"] = @"SN";
-            var tr = (TransactionWMS)value["TransactionWMS"];
+            var transactionWMS = (TransactionWMS)value["TransactionWMS"];
 
-            string query = CustomQueryManager.Manager.GetQuery(connection, Request, tr, QueryTypeEnum.BatchAndSerialList, value);
+            string query = CustomQueryManager.Manager.GetQuery(connection, Request, transactionWMS, QueryTypeEnum.BatchAndSerialList, value);
             int total, grandtotal;
             var list = Connection.ExecuteList(query, out total, out grandtotal, page * pageSize, pageSize);
             response.Headers.Add("X-Pagination", ResponseTools.GetPaginationHeaderString(Request, "BatchAndSerialList", page, pageSize, grandtotal, total));
@@ -173,15 +173,15 @@ namespace CylaLia.WebAPI.Controllers
             HttpResponseMessage response = new HttpResponseMessage();
             WMSConnection connection = Connection;
             List<SimpleBusinessItem> _list = new List<SimpleBusinessItem>();
-            var tr = (TransactionWMS)value["TransactionWMS"];
+            var transactionWMS = (TransactionWMS)value["TransactionWMS"];
             string type = value["Type"];
             string query = "";
 
             // Any type other than BN selects the serial queries.
             if (type.Equals("BN", StringComparison.InvariantCultureIgnoreCase))
-                query = CustomQueryManager.Manager.GetQuery(connection, Request, tr, QueryTypeEnum.BatchSerialInfoBatchDetailsList, value);
+                query = CustomQueryManager.Manager.GetQuery(connection, Request, transactionWMS, QueryTypeEnum.BatchSerialInfoBatchDetailsList, value);
             else
-                query = CustomQueryManager.Manager.GetQuery(connection, Request, tr, QueryTypeEnum.BatchSerialInfoSerialDetailsList, value);
+                query = CustomQueryManager.Manager.GetQuery(connection, Request, transactionWMS, QueryTypeEnum.BatchSerialInfoSerialDetailsList, value);
 
             int total, grandTotal;
             var list = Connection.ExecuteList(query, out total, out grandTotal, page * pageSize, pageSize);
@@ -243,9 +243,9 @@ namespace CylaLia.WebAPI.Controllers
                     // order.
                     if (!string.IsNullOrEmpty((string)bp.Value))
                     {
-                        SimpleBusinessItem sbi = new SimpleBusinessItem();
-                        sbi.Header.Add(new BusinessProperty() { Name = "Field1", Value = bp.Value });
-                        _list.Add(sbi);
+                        SimpleBusinessItem labelRow = new SimpleBusinessItem();
+                        labelRow.Header.Add(new BusinessProperty() { Name = "Field1", Value = bp.Value });
+                        _list.Add(labelRow);
                     }
                 });
 
@@ -255,18 +255,18 @@ namespace CylaLia.WebAPI.Controllers
                 value["DecimalSeparator"] = FormattingSapSettings.Manager.DecSeparator;
 
                 if (type.Equals("BN", StringComparison.InvariantCultureIgnoreCase))
-                    query = CustomQueryManager.Manager.GetQuery(connection, Request, tr, QueryTypeEnum.BatchSerialInfoBatchDetailsList2, value);
+                    query = CustomQueryManager.Manager.GetQuery(connection, Request, transactionWMS, QueryTypeEnum.BatchSerialInfoBatchDetailsList2, value);
                 else
-                    query = CustomQueryManager.Manager.GetQuery(connection, Request, tr, QueryTypeEnum.BatchSerialInfoSerialDetailsList2, value);
+                    query = CustomQueryManager.Manager.GetQuery(connection, Request, transactionWMS, QueryTypeEnum.BatchSerialInfoSerialDetailsList2, value);
                 // The quantity query is not paged, so all of its rows are appended.
                 list = Connection.ExecuteList(query, out total);
                 // The "Quantities" heading is added only when there are quantity rows to follow
                 // it.
                 if (list.Count > 0)
                 {
-                    SimpleBusinessItem sbi = new SimpleBusinessItem();
-                    sbi.Header.Add(new BusinessProperty() { Name = "Field1", Value = Translator.Translate("Quantities") });
-                    _list.Add(sbi);
+                    SimpleBusinessItem labelRow = new SimpleBusinessItem();
+                    labelRow.Header.Add(new BusinessProperty() { Name = "Field1", Value = Translator.Translate("Quantities") });
+                    _list.Add(labelRow);
 
                     _list.AddRange(list);
                 }
@@ -391,14 +391,14 @@ namespace CylaLia.WebAPI.Controllers
             HttpResponseMessage response = new HttpResponseMessage();
             WMSConnection connection = Connection;
 
-            var tr = (TransactionWMS)value["TransactionWMS"];
+            var transactionWMS = (TransactionWMS)value["TransactionWMS"];
             string type = value["Type"];
             string query = "";
 
             if (type.Equals("BN", StringComparison.InvariantCultureIgnoreCase))
-                query = CustomQueryManager.Manager.GetQuery(connection, Request, tr, QueryTypeEnum.BatchSerialLocationsWithQtyBN, value);
+                query = CustomQueryManager.Manager.GetQuery(connection, Request, transactionWMS, QueryTypeEnum.BatchSerialLocationsWithQtyBN, value);
             else
-                query = CustomQueryManager.Manager.GetQuery(connection, Request, tr, QueryTypeEnum.BatchSerialLocationsWithQtySN, value);
+                query = CustomQueryManager.Manager.GetQuery(connection, Request, transactionWMS, QueryTypeEnum.BatchSerialLocationsWithQtySN, value);
             int total, grandTotal;
             var list = Connection.ExecuteList(query, out total, out grandTotal, page * pageSize, pageSize);
             // The route name used for links matches this route's Name of
@@ -590,13 +590,13 @@ namespace CylaLia.WebAPI.Controllers
             HttpResponseMessage response = new HttpResponseMessage();
             WMSConnection connection = Connection;
 
-            var tr = (TransactionWMS)value["TransactionWMS"];
+            var transactionWMS = (TransactionWMS)value["TransactionWMS"];
             string type = value["Type"];
             string query = "";
             if (type.Equals("BN", StringComparison.InvariantCultureIgnoreCase))
-                query = CustomQueryManager.Manager.GetQuery(connection, Request, tr, QueryTypeEnum.BatchSerialInfoInventoryLocationsBN, value);
+                query = CustomQueryManager.Manager.GetQuery(connection, Request, transactionWMS, QueryTypeEnum.BatchSerialInfoInventoryLocationsBN, value);
             else
-                query = CustomQueryManager.Manager.GetQuery(connection, Request, tr, QueryTypeEnum.BatchSerialInfoInventoryLocationsSN, value);
+                query = CustomQueryManager.Manager.GetQuery(connection, Request, transactionWMS, QueryTypeEnum.BatchSerialInfoInventoryLocationsSN, value);
 
             int total, grandTotal;
             var list = Connection.ExecuteList(query, out total, out grandTotal, page * pageSize, pageSize);
@@ -616,9 +616,9 @@ namespace CylaLia.WebAPI.Controllers
 
             WMSConnection connection = Connection;
 
-            TransactionWMS tr = (TransactionWMS)value["TransactionWMS"];
+            TransactionWMS transactionWMS = (TransactionWMS)value["TransactionWMS"];
 
-            string query = CustomQueryManager.Manager.GetQuery(connection, Request, tr, QueryTypeEnum.BatchCatchWeightBox, value);
+            string query = CustomQueryManager.Manager.GetQuery(connection, Request, transactionWMS, QueryTypeEnum.BatchCatchWeightBox, value);
             int grandtotal, total;
             var list = Connection.ExecuteList(query, out total, out grandtotal, page * pageSize, pageSize);
             response.Headers.Add("X-Pagination", ResponseTools.GetPaginationHeaderString(Request, "GetBatchCatchWeightBox", page, pageSize, grandtotal, total));
