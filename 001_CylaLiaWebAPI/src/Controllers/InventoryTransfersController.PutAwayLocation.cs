@@ -126,18 +126,18 @@ namespace CylaLia.WebAPI.Controllers
             // contents are deleted per line afterwards.
             var licensePlateWithSuCode = toBusinessItem.LicensePlates.Where(
                 a => a.Childs[0].Properties.Where(k => k.GetValue<string>("ItemCode") == suCode).ToList().Count > 0).FirstOrDefault();
-            List<int> bincodes = new List<int>();
+            List<int> suLineNums = new List<int>();
             if (licensePlateWithSuCode != null)
             {
-                bincodes.AddRange(licensePlateWithSuCode.Childs[0].Properties.Select(k => k.GetValue<int>("WMSLineNum")).ToList());
+                suLineNums.AddRange(licensePlateWithSuCode.Childs[0].Properties.Select(k => k.GetValue<int>("WMSLineNum")).ToList());
                 toBusinessItem.LicensePlates.Remove(licensePlateWithSuCode);
                 
             }
-            var ssc = toBusinessItem.Childs[0].Properties
+            var suLine = toBusinessItem.Childs[0].Properties
                             .Where(w => w.GetValue<string>("ItemCode") == suCode).FirstOrDefault();
-            if (ssc != null)
+            if (suLine != null)
             {
-                toBusinessItem.Childs[0].Properties.Remove(ssc);
+                toBusinessItem.Childs[0].Properties.Remove(suLine);
             }
             // The area selection is reset after an SU is removed.
             toBusinessItem.Header["EnableArea"] = false;
@@ -145,7 +145,7 @@ namespace CylaLia.WebAPI.Controllers
             SUTools suTools = new SUTools();
             // Runs only for lines found on the removed plate. With no matching plate, no stored
             // contents are deleted.
-            bincodes.ForEach(lineid => suTools.DeleteSUContents(toBusinessItem.BaseDocumentId, lineid, true));
+            suLineNums.ForEach(lineid => suTools.DeleteSUContents(toBusinessItem.BaseDocumentId, lineid, true));
 
 
             // Clears every remaining SU line with this code, case-insensitively. The earlier
@@ -169,29 +169,29 @@ namespace CylaLia.WebAPI.Controllers
             // plates of the given item.
             var copyTo = new BusinessItem();
             copyTo.LicensePlates.AddRange(to.LicensePlates);
-            var lpl = DocumentsTools.GetLicensePlateBySUCode(copyTo, itemCode);
-            if (lpl != null)
+            var licensePlate = DocumentsTools.GetLicensePlateBySUCode(copyTo, itemCode);
+            if (licensePlate != null)
             {
                 // A bin target is checked only when bins are in use. The warehouse is always set,
                 // while bin fields are left as they are when bins are off.
                 if (toBinEnabled)
-                    ValidateFromSameLocation(to, toBinAbs, translator, lpl);
-                lpl["ToWhsCode"] = toWhsCode;
+                    ValidateFromSameLocation(to, toBinAbs, translator, licensePlate);
+                licensePlate["ToWhsCode"] = toWhsCode;
                 if (toBinEnabled)
                 {
-                    lpl["ToBinAbs"] = toBinAbs;
-                    lpl["ToBinCode"] = toBinCode;
+                    licensePlate["ToBinAbs"] = toBinAbs;
+                    licensePlate["ToBinCode"] = toBinCode;
                 }
 
             }
             
         }
 
-        private static void ValidateFromSameLocation(BusinessItem to, int toBinAbs, Translator translator, LicensePlate lpl)
+        private static void ValidateFromSameLocation(BusinessItem to, int toBinAbs, Translator translator, LicensePlate licensePlate)
         {
             // Looks only at the plate's first child. If any line is already allocated from the
             // target bin, the move is refused, because source and target would be the same.
-            var SUcontainSameBinCode = lpl.Childs?.FirstOrDefault().Properties
+            var SUcontainSameBinCode = licensePlate.Childs?.FirstOrDefault().Properties
                 .FirstOrDefault(w => w.BinAllocations.Any(bin => bin["BinAbsEntry"] == toBinAbs));
 
             if (SUcontainSameBinCode != null)
