@@ -70,18 +70,18 @@ namespace CylaLia.WebAPI.Controllers
             }
             else
             {
-                var lpM = new SUManager(this.Connection);
+                var suManager = new SUManager(this.Connection);
                 var suTools = new SUTools
                 {
                     Connection = Connection
                 };
                 ClientType client = this.Request.GetClientType();
 
-                var su = lpM.GetSU(lplCode, false, false);
+                var su = suManager.GetSU(lplCode, false, false);
                 // The short SU is read with goodsIssue as its transaction type whatever the
                 // document's own TransactionWMS is; it supplies the customer used by the checks
                 // below and may become the SU object placed on the document.
-                var shortSu = lpM.GetShortSU(lplCode, TransactionWMS.goodsIssue);
+                var shortSu = suManager.GetShortSU(lplCode, TransactionWMS.goodsIssue);
                 TransactionWMS transaction = (TransactionWMS)objValue["TransactionWMS"];
                 // OnSuScan checkpoint validation runs before the warehouse, bin and delivery rule
                 // checks, so a checkpoint failure stops the scan first.
