@@ -56,8 +56,8 @@ namespace CylaLia.WebAPI.Controllers
                     // Otherwise it shows the line's warehouse code.
                     if (line.BinAllocations.Exists(prp => prp.Properties["LineId"] == itm.Properties["LineId"]))
                     {
-                        SubBusinessItemContainer st = line.BinAllocations.FirstOrDefault(prp => prp.Properties["LineId"] == itm.Properties["LineId"]);
-                        itm.Properties.Add(new BusinessProperty { Name = "Location", Value = conn.BinCode(st.GetValue<int>("BinAbsEntry")) });
+                        SubBusinessItemContainer binAllocation = line.BinAllocations.FirstOrDefault(prp => prp.Properties["LineId"] == itm.Properties["LineId"]);
+                        itm.Properties.Add(new BusinessProperty { Name = "Location", Value = conn.BinCode(binAllocation.GetValue<int>("BinAbsEntry")) });
                     }
                     else
                     {
