@@ -226,8 +226,8 @@ namespace CylaLia.WebAPI.Controllers
                                 item["ToWhsDisplay"] = conn.BinCode(ToBinAbs);
                             else
                             {
-                                var sb = item.Childs[0].Properties.Where(pr => !string.IsNullOrEmpty(pr.GetValue<string>("ToBinCode"))).FirstOrDefault();
-                                item["ToWhsDisplay"] = sb != null ? sb.GetValue<string>("ToBinCode") : string.Empty;
+                                var lineWithToBin = item.Childs[0].Properties.Where(pr => !string.IsNullOrEmpty(pr.GetValue<string>("ToBinCode"))).FirstOrDefault();
+                                item["ToWhsDisplay"] = lineWithToBin != null ? lineWithToBin.GetValue<string>("ToBinCode") : string.Empty;
                             }
                         }
                     }
