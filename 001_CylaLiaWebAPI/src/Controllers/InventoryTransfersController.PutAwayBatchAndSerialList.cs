@@ -48,33 +48,32 @@ namespace CylaLia.WebAPI.Controllers
       var lineTo = value.Childs[1].Properties.FirstOrDefault((p) => p.Properties.GetValue<int>("WMSLineNum") == wmsLineNum);
 
       var filters = RequestTools.GetFilterValues(Request);
-      var itemCodeFilterValue = filters.ContainsKey("DistNumber") ? filters["DistNumber"] : "";
-      if (!string.IsNullOrEmpty(itemCodeFilterValue))
+      var distNumberFilterValue = filters.ContainsKey("DistNumber") ? filters["DistNumber"] : "";
+      if (!string.IsNullOrEmpty(distNumberFilterValue))
       {
         // The filter runs before grouping, so only matching batches are totalled. It is a
         // case-insensitive substring match.
-        var newData = lineFrom.SubLines.Where((btn) => btn.Properties.GetValue<string>("DistNumber").IndexOf(itemCodeFilterValue, StringComparison.InvariantCultureIgnoreCase) >= 0);
+        var newData = lineFrom.SubLines.Where((btn) => btn.Properties.GetValue<string>("DistNumber").IndexOf(distNumberFilterValue, StringComparison.InvariantCultureIgnoreCase) >= 0);
         var newList = new SubBusinessItemContainers();
         newList.AddRange(newData);
         lineFrom.SubLines = newList;
       }
       // A batch can appear on several sublines, so quantities are grouped by DistNumber and
       // summed.
-      var groupedDistNumber = lineFrom.SubLines.Select((btn) =>
+      var groupedDistNumber = lineFrom.SubLines.Select((subLine) =>
                 {
-                  var ss_ = new SimpleBusinessItem();
-                  ss_.Header.Add(new BusinessProperty() { Name = "DistNumber", Value = btn.Properties.GetValue<string>("DistNumber") });
-                  ss_.Header.Add(new BusinessProperty() { Name = "Quantity", Value = btn.Properties.GetValue<double>("Quantity") });
-                  return ss_;
+                  var subLineRow = new SimpleBusinessItem();
+                  subLineRow.Header.Add(new BusinessProperty() { Name = "DistNumber", Value = subLine.Properties.GetValue<string>("DistNumber") });
+                  subLineRow.Header.Add(new BusinessProperty() { Name = "Quantity", Value = subLine.Properties.GetValue<double>("Quantity") });
+                  return subLineRow;
                 })
                 .GroupBy((ss) => ss.Header.GetValue<string>("DistNumber"));
       foreach (var item in groupedDistNumber)
       {
-        var ss = new SimpleBusinessItem();
-        ss.Header.Add(new BusinessProperty() { Name = "DistNumber", Value = item.Key });
+        var batchRow = new SimpleBusinessItem();
+        batchRow.Header.Add(new BusinessProperty() { Name = "DistNumber", Value = item.Key });
 
-        var max__Qty = item.Sum((s) => s.Header.GetValue<double>("Quantity"));
-        var max_Qty = max__Qty;
+        var remainingQty = item.Sum((s) => s.Header.GetValue<double>("Quantity"));
 
         // Placed quantity is matched by batch case-insensitively and subtracted from the source
         // total. For example, sublines of 5 and 3 for batch B1 give 8; with 6 already placed, 2 is
@@ -83,13 +82,13 @@ namespace CylaLia.WebAPI.Controllers
         if (alreadySent != null)
         {
           var usedQty = alreadySent.Sum((ssbi) => ssbi.Properties.GetValue<double>("Quantity"));
-          max_Qty -= usedQty;
+          remainingQty -= usedQty;
         }
         // Batches with nothing left, or more placed than listed, are left out of the result.
-        if (max_Qty > 0)
+        if (remainingQty > 0)
         {
-          ss.Header.Add(new BusinessProperty() { Name = "Quantity", Value = max_Qty });
-          data.Add(ss);
+          batchRow.Header.Add(new BusinessProperty() { Name = "Quantity", Value = remainingQty });
+          data.Add(batchRow);
         }
       }
       // The whole result goes out as a single page, with the total and page size both set to the
@@ -158,18 +157,18 @@ namespace CylaLia.WebAPI.Controllers
       SubBusinessItemContainer lineTo = value.Childs[1].Properties.FirstOrDefault(p => p.Properties.GetValue<int>("WMSLineNum") == wmsLineNum);
       var remaining = lineFrom.SubLines.Where(prp => !lineTo.SubLines.Exists(pr => prp.Properties.GetValue<string>("SerialNumber").Equals(pr.Properties.GetValue<string>("SerialNumber"))));
       var filters = RequestTools.GetFilterValues(Request);
-      var itemCodeFilterValue = filters.ContainsKey("DistNumber") ? filters["DistNumber"] : "";
-      if (!string.IsNullOrEmpty(itemCodeFilterValue))
+      var distNumberFilterValue = filters.ContainsKey("DistNumber") ? filters["DistNumber"] : "";
+      if (!string.IsNullOrEmpty(distNumberFilterValue))
       {
         // The DistNumber filter is matched against SerialNumber as a case-insensitive substring.
-        remaining = remaining.Where(prp => prp.Properties.GetValue<string>("SerialNumber").IndexOf(itemCodeFilterValue, StringComparison.InvariantCultureIgnoreCase) >= 0);
+        remaining = remaining.Where(prp => prp.Properties.GetValue<string>("SerialNumber").IndexOf(distNumberFilterValue, StringComparison.InvariantCultureIgnoreCase) >= 0);
       }
-      var newData = remaining.Select((btn) =>
+      var newData = remaining.Select((serialLine) =>
       {
-        var ss = new SimpleBusinessItem();
+        var serialRow = new SimpleBusinessItem();
         // The serial is returned under the DistNumber name, the same name the batch list uses.
-        ss.Header.Add(new BusinessProperty() { Name = "DistNumber", Value = btn.Properties.GetValue<string>("SerialNumber") });
-        return ss;
+        serialRow.Header.Add(new BusinessProperty() { Name = "DistNumber", Value = serialLine.Properties.GetValue<string>("SerialNumber") });
+        return serialRow;
       });
       data.AddRange(newData);
 
