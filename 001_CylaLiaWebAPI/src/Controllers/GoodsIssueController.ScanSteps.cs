@@ -61,10 +61,10 @@ namespace CylaLia.WebAPI.Controllers
             BusinessItem formParams = items.BusinessItems[1];
             WMSConnection connection = Request.GetWMSConnection(true);
 
-            LicensePlate lpl = quicklook.LicensePlates.FirstOrDefault(l => l["Status"].ToString().Equals("CR", StringComparison.InvariantCultureIgnoreCase));
-            lpl["Status"] = "O";
-            lpl["GrossWgt"] = formParams["GrossWgt"]; // Gross Weight
-            lpl["NetWgt"] = formParams["NetWgt"]; // Net Weight
+            LicensePlate licensePlate = quicklook.LicensePlates.FirstOrDefault(l => l["Status"].ToString().Equals("CR", StringComparison.InvariantCultureIgnoreCase));
+            licensePlate["Status"] = "O";
+            licensePlate["GrossWgt"] = formParams["GrossWgt"]; // Gross Weight
+            licensePlate["NetWgt"] = formParams["NetWgt"]; // Net Weight
             quicklook["LplEnabled"] = false;
 
             HttpResponseMessage response = new HttpResponseMessage();
