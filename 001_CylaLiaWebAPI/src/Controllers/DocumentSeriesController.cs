@@ -44,8 +44,8 @@ namespace CylaLia.WebAPI.Controllers
 
 			foreach (var seriesGroupPrp in seriesGroups)
 			{
-				var rs = seriesBo.GetSystemPermission(conn.Company.UserName, seriesGroupPrp.Key);
-				var fields = rs.Fields;
+				var permission = seriesBo.GetSystemPermission(conn.Company.UserName, seriesGroupPrp.Key);
+				var fields = permission.Fields;
 				var field = fields.Item(0);
 
 				string value = field.Value;
