@@ -51,7 +51,7 @@ namespace CylaLia.WebAPI.Controllers
 			}
 
 			SUManager SUM = new SUManager(this.Connection);
-			SUTools st = new SUTools() { Connection = this.Connection };
+			SUTools suTools = new SUTools() { Connection = this.Connection };
 			CylaLia.Base.Extensions.Http.HttpRequestMessageExtensions.ClientType type = Request.GetClientType();
 
 
@@ -90,7 +90,7 @@ namespace CylaLia.WebAPI.Controllers
 
 			bool subSummarized = CustomConfiguration.ReadBoolValue("DeliverySUHideScannedOnItemList");
 			var suValidation = CustomConfiguration.ReadEnumValue<DeliverySUValidation>("DeliverySUValidationRule");
-			st.ValidateSuForDelivery(su, value, suValidation);
+			suTools.ValidateSuForDelivery(su, value, suValidation);
 			if (!manualSelection)
 			{
 				bool showAsMuchScreensAsPossible = false;
@@ -261,7 +261,7 @@ namespace CylaLia.WebAPI.Controllers
 			}
 			else
 			{
-				st.AddSUItemsToDocument(su, value);
+				suTools.AddSUItemsToDocument(su, value);
 			}
 			// If the SU type matches a document item in the same warehouse, that line holds the
 			// packaging master, and its quantity is recalculated from the document's SUs.
@@ -285,7 +285,7 @@ namespace CylaLia.WebAPI.Controllers
 						|| !value.WorkflowID.Equals("DELIVERY");
 					if (loadFromShortValue && !value.WorkflowID.Equals("GOODSRECEIPTPO"))
 					{
-						licenseForItemMaster = st.GetLicensePlateFromShortValue(this.Connection, licenseForItemMaster);
+						licenseForItemMaster = suTools.GetLicensePlateFromShortValue(this.Connection, licenseForItemMaster);
 					}
 
                     var reservationLevel = DeliverySUMaterialReservationLevel.Default;
@@ -303,7 +303,7 @@ namespace CylaLia.WebAPI.Controllers
 			// Each item in the SU updates the first matching document line in the SU's warehouse.
 			// Items with no matching line are skipped without error.
 			List<ItemIndex> items = new List<ItemIndex>();
-			st.ListItemInSU(su, items);
+			suTools.ListItemInSU(su, items);
 			foreach (ItemIndex itemCode in items)
 			{
 				var foundLines = value.Childs[0].Properties.Where(pp =>
@@ -320,7 +320,7 @@ namespace CylaLia.WebAPI.Controllers
 
 					if (loadFromShortValue && !value.WorkflowID.Equals("GOODSRECEIPTPO"))
 					{
-						suLicensePlate = st.GetLicensePlateFromShortValue(this.Connection, suLicensePlate);
+						suLicensePlate = suTools.GetLicensePlateFromShortValue(this.Connection, suLicensePlate);
 					}
 
 					// The line takes the SU code of the first plate in the list, which may not be
