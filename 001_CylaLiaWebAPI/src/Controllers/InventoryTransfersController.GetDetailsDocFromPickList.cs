@@ -112,8 +112,8 @@ namespace CylaLia.WebAPI.Controllers
 
             value["ShowDismiss"] = CustomConfiguration.ReadBoolValue("DismissInventoryTransferRequestBeforeCloseDocument");
             value["EnableAddItem"] = !CustomConfiguration.ReadBoolValue("StockTransferBlockedAddingNewItemWhenUseBaseDocument");
-            SUActionControllerTools sut = new SUActionControllerTools(Connection);
-            sut.LoadSUsToDocument(value, TransactionWMS.InventoryTransferRequest, docEntry, false, true);
+            SUActionControllerTools suActionTools = new SUActionControllerTools(Connection);
+            suActionTools.LoadSUsToDocument(value, TransactionWMS.InventoryTransferRequest, docEntry, false, true);
 
 
 
