@@ -173,8 +173,8 @@ ORDER BY T1.""LineNum"" ", isPFInstalledAdd, dbName, dbName, dbName, dbName, dbN
             // document's own DocEntry with pick list type -5.
             if (directDocument)
             {
-                var sup = new SUPickAndPackTools(this.Connection);
-                sup.LoadSUsToDelivery(value, value.Header.GetValue<int>("DocEntry"), CustomConfiguration.ReadBoolValue("DeliverySUHideScannedOnItemList"), -5);
+                var suPickAndPackTools = new SUPickAndPackTools(this.Connection);
+                suPickAndPackTools.LoadSUsToDelivery(value, value.Header.GetValue<int>("DocEntry"), CustomConfiguration.ReadBoolValue("DeliverySUHideScannedOnItemList"), -5);
                 DocumentsTools.ChangeUoMsToExisting(conn, value, value.LicensePlates.FirstOrDefault());
                 value["SUPickAndPackLoaded"] = true;
             }
