@@ -105,8 +105,8 @@ namespace CylaLia.WebAPI.Controllers
 
             // With update=false the document goes through Author instead of Update. The default is
             // true, so callers that omit the flag get Update.
-            var rs = update ? BusinessLogic.Update(bi) : BusinessLogic.Author(bi);
-            return await WrappedResultActionAsync(rs);
+            var result = update ? BusinessLogic.Update(bi) : BusinessLogic.Author(bi);
+            return await WrappedResultActionAsync(result);
         }
 
         [HttpPost]
