@@ -144,9 +144,9 @@ ORDER BY T1.""LineNum"" ", isPFInstalledAdd, dbName, dbName, dbName, dbName, dbN
 
                 data.ForEach(l =>
                     {
-                        var dl = l.Header;
+                        var lineHeader = l.Header;
 
-                        if (dl["ManageType"] == "B")
+                        if (lineHeader["ManageType"] == "B")
                         {
                         }
                         AddTransferLine(l, ref i, itemFIFOBinsWitnOnHandQty, value, from, conn, docEntry, isPFInstalled, transactionWMS, StockTransferSkipSAPAllocationQuantity, DeliverySkipSAPAllocationQuantity, managerExtraFieldSQLInMainListItemOnTransaction, sqlQueryOne, sqlQueryTwo);
