@@ -36,7 +36,7 @@ namespace CylaLia.WebAPI.Controllers
         public HttpResponseMessage batchScan([FromBody] ScannerPlaceholder scannerData, string scannerValue = "",
             bool ignoreQuestion = false)
         {
-            var rm = new HttpResponseMessage(HttpStatusCode.OK);
+            var response = new HttpResponseMessage(HttpStatusCode.OK);
             var connection = Request.GetWMSConnection();
 
             var mainObject = scannerData.PlaceHolder.BusinessItems[0];
@@ -122,9 +122,9 @@ namespace CylaLia.WebAPI.Controllers
                 }
             }
             
-            rm.Content = new ObjectContent<Model.BusinessItem.BusinessItem>(detailObject, new System.Net.Http.Formatting.JsonMediaTypeFormatter());
+            response.Content = new ObjectContent<Model.BusinessItem.BusinessItem>(detailObject, new System.Net.Http.Formatting.JsonMediaTypeFormatter());
 
-            return rm;
+            return response;
         }
 
         [HttpPut]
@@ -177,10 +177,10 @@ namespace CylaLia.WebAPI.Controllers
                 return ResponseTools.GetErrorResponse(this.Translator.Translate("This Serial already picked"));
 
             detailObject["DistNumber"] = serial;
-            var ph = new BusinessItemPlaceholder();
-            ph.BusinessItems = new List<Model.BusinessItem.BusinessItem>() {mainObject, detailObject};
+            var placeholder = new BusinessItemPlaceholder();
+            placeholder.BusinessItems = new List<Model.BusinessItem.BusinessItem>() {mainObject, detailObject};
 
-           return ProcessItemWorkflow(ph);
+           return ProcessItemWorkflow(placeholder);
         }
 
 
@@ -275,9 +275,9 @@ namespace CylaLia.WebAPI.Controllers
                
             }
 
-            var rm = new HttpResponseMessage(HttpStatusCode.OK);
-            rm.Content = new ObjectContent<Model.BusinessItem.BusinessItem>(mainObject, new System.Net.Http.Formatting.JsonMediaTypeFormatter());
-            return rm;
+            var response = new HttpResponseMessage(HttpStatusCode.OK);
+            response.Content = new ObjectContent<Model.BusinessItem.BusinessItem>(mainObject, new System.Net.Http.Formatting.JsonMediaTypeFormatter());
+            return response;
         }
 
         private static string EscapeSqlValue(string value)
