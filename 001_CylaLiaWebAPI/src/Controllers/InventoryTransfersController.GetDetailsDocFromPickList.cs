@@ -152,15 +152,15 @@ namespace CylaLia.WebAPI.Controllers
         Route("api/inventorytransfers/lplquicklook", Name = "itLplQL")]
         public HttpResponseMessage Workflow2([FromUri] string id, [FromBody] BusinessItem value)
         {
-            HttpResponseMessage rm = new HttpResponseMessage();
+            HttpResponseMessage response = new HttpResponseMessage();
 
             // Only plates with status CR, compared case-insensitively, count as newly created;
             // with none the caller gets 204 and no form.
             var qty_cr = value.LicensePlates.Count(l => l["Status"].ToString().Equals("CR", StringComparison.InvariantCultureIgnoreCase));
             if (qty_cr == 0)
             {
-                rm.StatusCode = HttpStatusCode.NoContent;
-                return rm;
+                response.StatusCode = HttpStatusCode.NoContent;
+                return response;
             }
 
 
@@ -180,9 +180,9 @@ namespace CylaLia.WebAPI.Controllers
                 workflow.DataBinding.Object = value.LicensePlates.FirstOrDefault(l => l["Status"].ToString().Equals("CR", StringComparison.InvariantCultureIgnoreCase));
             }
             WorkflowTranslator.TranslateWorkflow(workflow, this.Translator);
-            rm.StatusCode = HttpStatusCode.OK;
-            rm.Content = new ObjectContent<Workflow>(workflow, new System.Net.Http.Formatting.JsonMediaTypeFormatter());
-            return rm;
+            response.StatusCode = HttpStatusCode.OK;
+            response.Content = new ObjectContent<Workflow>(workflow, new System.Net.Http.Formatting.JsonMediaTypeFormatter());
+            return response;
         }
     }
 }
