@@ -123,12 +123,12 @@ namespace CylaLia.WebAPI.Controllers
                             if (binEnabled)
                             {
                                 var lineId = altItm["LineId"];
-                                foreach (var subb in item.BinAllocations.Where(b => b["LineId"] == lineId))
+                                foreach (var binAllocation in item.BinAllocations.Where(b => b["LineId"] == lineId))
                                 {
                                     var batch = new SimpleBusinessItem();
                                     batch.Header["DistNumber"] = altItm["DistNumber"];
-                                    batch.Header["Quantity"] = subb["Quantity"];
-                                    batch.Header["Loc"] = connection.BinCode(subb.GetValue<int>("BinAbsEntry"));
+                                    batch.Header["Quantity"] = binAllocation["Quantity"];
+                                    batch.Header["Loc"] = connection.BinCode(binAllocation.GetValue<int>("BinAbsEntry"));
                                     batches.Add(batch);
                                 }
                             }
