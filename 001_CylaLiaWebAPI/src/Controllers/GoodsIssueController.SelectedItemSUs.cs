@@ -38,9 +38,9 @@ namespace CylaLia.WebAPI.Controllers
                 // be enumerated exactly once, which AddRange below does.
                 var listSubBusinessItemContainer = listSU.Select(su =>
                 {
-                    var sbic = new SubBusinessItemContainer();
-                    sbic.Properties.Add(new BusinessProperty() { Name = "DistNumber", Value = su["SUCode"] });
-                    sbic.Properties.Add(new BusinessProperty() { Name = "DisplayQty", Value = "STU" });
+                    var suRow = new SubBusinessItemContainer();
+                    suRow.Properties.Add(new BusinessProperty() { Name = "DistNumber", Value = su["SUCode"] });
+                    suRow.Properties.Add(new BusinessProperty() { Name = "DisplayQty", Value = "STU" });
                     // A stored bin code wins; the bin is looked up by its absolute entry only when
                     // the code is empty and the entry is non-zero, otherwise Location stays empty.
                     var whscode = su["BinCode"];
@@ -51,10 +51,10 @@ namespace CylaLia.WebAPI.Controllers
                             whscode = conn.BinCode((su.Header.GetValue<int>("BinAbs")));
                         }
                     }
-                    sbic.Properties.Add(new BusinessProperty() { Name = "Location", Value = whscode });
-                    sbic.Properties.Add(new BusinessProperty() { Name = "Highlighted", Value = "False" });
+                    suRow.Properties.Add(new BusinessProperty() { Name = "Location", Value = whscode });
+                    suRow.Properties.Add(new BusinessProperty() { Name = "Highlighted", Value = "False" });
                     maxWmsLineNum++;
-                    sbic.Properties.Add(new BusinessProperty() { Name = "WMSLineNum", Value = maxWmsLineNum });
+                    suRow.Properties.Add(new BusinessProperty() { Name = "WMSLineNum", Value = maxWmsLineNum });
                     string sutype = su["Type"];
                     if (!string.IsNullOrEmpty(sutype))
                     {
@@ -74,12 +74,12 @@ namespace CylaLia.WebAPI.Controllers
                             sutype = dict[sutype];
                         }
                     }
-                    sbic.Properties.Add(new BusinessProperty() { Name = "SUType", Value = sutype });
+                    suRow.Properties.Add(new BusinessProperty() { Name = "SUType", Value = sutype });
 
-                    sbic.Properties.Add(new BusinessProperty() { Name = "Quantity", Value = 1d });
-                    sbic.Properties.Add(new BusinessProperty() { Name = "OpenQuantity", Value = 0d });
+                    suRow.Properties.Add(new BusinessProperty() { Name = "Quantity", Value = 1d });
+                    suRow.Properties.Add(new BusinessProperty() { Name = "OpenQuantity", Value = 0d });
 
-                    return sbic;
+                    return suRow;
                 });
 
                 childToAdd.Properties.AddRange(listSubBusinessItemContainer);
