@@ -30,8 +30,8 @@ namespace CylaLia.WebAPI.Controllers
             string scanCode = value.Header["UoM"];
             string cardCode = value.Header["CardCode"];
             
-            HelperScanner hs = new HelperScanner(decoder, conn);
-            string codeReadByReader = hs.GetItemCode(rawDataString, cardCode );
+            HelperScanner scanHelper = new HelperScanner(decoder, conn);
+            string codeReadByReader = scanHelper.GetItemCode(rawDataString, cardCode );
             string serial = "";
 
             if (!string.IsNullOrEmpty(codeReadByReader))
