@@ -26,7 +26,7 @@ namespace CylaLia.WebAPI.Controllers
         [Route("api/GoodsReceiptPO/RefreshItemData")]
         public HttpResponseMessage RefreshItemData(BusinessItemPlaceholder bItems)
         {
-            HttpResponseMessage hrm = new HttpResponseMessage(HttpStatusCode.OK);
+            HttpResponseMessage response = new HttpResponseMessage(HttpStatusCode.OK);
 
             WMSConnection connection = this.Connection;
             // Index 0 holds the header with the current document lines, index 1 the line being
@@ -65,8 +65,8 @@ namespace CylaLia.WebAPI.Controllers
 
             Tools.ControllerTools.InventoryTransfer.Manager.AddSUStorageInfoForItem(header, WMSLineNum, ItemCode, WhsCode, lines.Childs.FirstOrDefault(), connection, isBinEnabled);
 
-            hrm.Content = new ObjectContent<Model.BusinessItem.BusinessItem>(lines, new JsonMediaTypeFormatter());
-            return hrm;
+            response.Content = new ObjectContent<Model.BusinessItem.BusinessItem>(lines, new JsonMediaTypeFormatter());
+            return response;
         }
 
 
