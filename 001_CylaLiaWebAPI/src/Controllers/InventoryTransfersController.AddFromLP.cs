@@ -43,8 +43,8 @@ namespace CylaLia.WebAPI.Controllers
             {
                 // Inserting right after the matching line keeps the expanded unit directly below
                 // it. With no match, it goes at the end.
-                var ind = parent.Childs[0].Properties.IndexOf(suChild);
-                parent.Childs[0].Properties.Insert(ind + 1, newChild);
+                var suChildIndex = parent.Childs[0].Properties.IndexOf(suChild);
+                parent.Childs[0].Properties.Insert(suChildIndex + 1, newChild);
             }
             else
             {
