@@ -91,12 +91,12 @@ namespace CylaLia.WebAPI.Controllers
                                 var identifier = decoder.GetItemCodeIdentifier();
                                 if (String.IsNullOrEmpty(identifier))
                                     identifier = decoder.RawData;
-                                var igId = this.Connection.GetItemUomGroupEntry(itemCode);
+                                var uomGroupEntry = this.Connection.GetItemUomGroupEntry(itemCode);
                                 // -1 or less means the item has no UoM group, so the form's
                                 // quantity is left as it is.
-                                if (igId > -1)
+                                if (uomGroupEntry > -1)
                                 {
-                                    row["Quantity"] = this.Connection.GetItemDefaultQtyFromUomBarcode(itemCode, identifier, igId);
+                                    row["Quantity"] = this.Connection.GetItemDefaultQtyFromUomBarcode(itemCode, identifier, uomGroupEntry);
                                 }
                             }
                         }
