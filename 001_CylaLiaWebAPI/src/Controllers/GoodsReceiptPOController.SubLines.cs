@@ -88,11 +88,11 @@ namespace CylaLia.WebAPI.Controllers
             string batch = ((BusinessItemBase)from).Header["DistNumber"];
             // An item counts as catch weight here only when it is entered in a UoM other than its
             // inventory UoM. Only then is the catch-weight quantity displayed.
-            bool iscw = conn.IsCatchWeightItem(itemcode) && !from["UoM"].Equals(conn.GetInventoryUoM(itemcode), StringComparison.InvariantCultureIgnoreCase);
+            bool isCatchWeight = conn.IsCatchWeightItem(itemcode) && !from["UoM"].Equals(conn.GetInventoryUoM(itemcode), StringComparison.InvariantCultureIgnoreCase);
             res["Quantity"] = qty;
             res["QuantityCatchWeight"] = qtyCatch;
             res["OpenQuantity"] = 0;
-            res["DisplayQty"] = res[iscw ? "QuantityCatchWeight" : "Quantity"].ToString(CylaLia.Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyNumberFormatInfo);
+            res["DisplayQty"] = res[isCatchWeight ? "QuantityCatchWeight" : "Quantity"].ToString(CylaLia.Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyNumberFormatInfo);
             res["DistNumber"] = batch;
             res["BinAbs"] = binAbs;
             res["Location"] = binEnab ? from["BinCode"] : whs;
