@@ -30,11 +30,11 @@ namespace CylaLia.WebAPI.Controllers
         {
             HttpResponseMessage response = new HttpResponseMessage();
 
-            IBOCacheService cm = RootWorkItem.Services.Get<IBOCacheService>();
+            IBOCacheService boCacheService = RootWorkItem.Services.Get<IBOCacheService>();
 
             // The incoming item is replaced by its cached counterpart, so every field read below
             // comes from the cached copy rather than from the request body.
-            bi = cm.GetCachedBO(bi);
+            bi = boCacheService.GetCachedBO(bi);
 
             string BOPath = Path.Combine(FileTools.GetBusinessObjectsFolder(), "BOStockCounting.xml");
             string worflowsPath = Path.Combine(FileTools.GetWorkflowFolder(), "Common/SelectWhs.xml");
