@@ -34,13 +34,13 @@ namespace CylaLia.WebAPI.Controllers
         {
             HttpResponseMessage httpResponse = new HttpResponseMessage(HttpStatusCode.OK);
             var wmsConnection = Request.GetWMSConnection();
-            var bd = Decoder;
-            bd.Parse(new string(scannerData.ScannerData.RawData));
+            var decoder = Decoder;
+            decoder.Parse(new string(scannerData.ScannerData.RawData));
             var serverPlaceholder = scannerData.PlaceHolder;
             var loadedData = serverPlaceholder.BusinessItems[0];
             var screenData = serverPlaceholder.BusinessItems[1];
             var transactionWMS = (TransactionWMS)loadedData["TransactionWMS"];
-            var batch = bd.GetBatch();
+            var batch = decoder.GetBatch();
             string itemCode = screenData["ItemCode"];
             string currentWhs = screenData["WhsCode"];
             int selectedBinAbsEntry = 0;
@@ -51,7 +51,7 @@ namespace CylaLia.WebAPI.Controllers
             screenData["BinEnabled"] = binEnable;
             // If the decoder finds no batch part, the whole raw scan is tried as the batch number.
             if (string.IsNullOrEmpty(batch))
-                batch = bd.RawData;
+                batch = decoder.RawData;
 
             if (!wmsConnection.IsBatchNumber(batch))
             {
@@ -79,7 +79,7 @@ namespace CylaLia.WebAPI.Controllers
 
             if (binEnable)
             {
-                var binCode = bd.GetBinOrWhsCode();
+                var binCode = decoder.GetBinOrWhsCode();
                 if (!string.IsNullOrEmpty(binCode))
                     selectedBinAbsEntry = wmsConnection.BinAbsEntry(binCode, currentWhs);
             }
