@@ -240,7 +240,7 @@ FROM ""@CT_WMS_OWSP"" WHERE ""U_CT_WMS_Selected""='S'");
 
                     };
 
-                    BaseInventoryTransferClass ibt = new BaseInventoryTransferClass
+                    BaseInventoryTransferClass transfer = new BaseInventoryTransferClass
                     {
                         CylaLia_WMS_InventoryMoveType = InventoryMoveTypes.InventoryTransfer,
                         CylaLia_WMS_InventoryItems = WMSObjectTypes.SerialAndBatch
@@ -248,7 +248,7 @@ FROM ""@CT_WMS_OWSP"" WHERE ""U_CT_WMS_Selected""='S'");
 
                     // Generates the transfer document after all groups are processed. Its error
                     // code decides between OK and BadRequest.
-                    ibt.InogenerateMode_InventoryTransferBase(Connection, InventoryMoveTypes.InventoryTransfer);
+                    transfer.InogenerateMode_InventoryTransferBase(Connection, InventoryMoveTypes.InventoryTransfer);
                     result = Connection.Company.GetLastErrorCode();
                     return new APIResponseMessage(result == 0 ? HTTPStatusCode.OK : HTTPStatusCode.BadRequest, string.Empty, string.Empty, string.Empty, "This action had no response!");
                 }
