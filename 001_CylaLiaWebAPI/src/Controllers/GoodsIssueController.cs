@@ -311,9 +311,9 @@ namespace CylaLia.WebAPI.Controllers
             {
                 foreach (var item in d)
                 {
-                    var bp = bo.Header.FirstOrDefault(pp => pp.Name.Equals(item.Key, StringComparison.InvariantCultureIgnoreCase));
-                    if (bp != null)
-                        bp.DefaultValue = item.Value;
+                    var property = bo.Header.FirstOrDefault(pp => pp.Name.Equals(item.Key, StringComparison.InvariantCultureIgnoreCase));
+                    if (property != null)
+                        property.DefaultValue = item.Value;
                 }
             }
 
