@@ -191,8 +191,8 @@ namespace CylaLia.WebAPI.Controllers
             {
                 // Only list[0] is reshaped. Any other rows from the paged query are dropped.
                 FormattingSapSettings formattingSettings = new FormattingSapSettings(connection);
-                int indx = list[0].Header.FindIndex(bp => bp.Name.Equals("InDate", StringComparison.InvariantCultureIgnoreCase));
-                if (indx > -1)
+                int fieldIndex = list[0].Header.FindIndex(bp => bp.Name.Equals("InDate", StringComparison.InvariantCultureIgnoreCase));
+                if (fieldIndex > -1)
                 {
                     // A date on or before 1900-01-01 counts as empty, and its field is removed so
                     // no label row is produced. Later dates become a translated label in the
@@ -201,41 +201,41 @@ namespace CylaLia.WebAPI.Controllers
                         list[0].Header["InDate"] = string.Format(Translator.Translate("Admission date: {0}"), list[0].Header["InDate"].ToString(formattingSettings.DateFormat));
                     else
                     {
-                        if (indx > -1)
-                            list[0].Header.RemoveAt(indx);
+                        if (fieldIndex > -1)
+                            list[0].Header.RemoveAt(fieldIndex);
                     }
                 }
-                indx = list[0].Header.FindIndex(bp => bp.Name.Equals("MnfDate", StringComparison.InvariantCultureIgnoreCase));
-                if (indx > -1)
+                fieldIndex = list[0].Header.FindIndex(bp => bp.Name.Equals("MnfDate", StringComparison.InvariantCultureIgnoreCase));
+                if (fieldIndex > -1)
                 {
 
                     if (list[0].Header["MnfDate"] > new DateTime(1900, 1, 1))
                         list[0].Header["MnfDate"] = string.Format(Translator.Translate("Manufacturing date: {0}"), list[0].Header["MnfDate"].ToString(formattingSettings.DateFormat));
                     else
                     {
-                        if (indx > -1)
-                            list[0].Header.RemoveAt(indx);
+                        if (fieldIndex > -1)
+                            list[0].Header.RemoveAt(fieldIndex);
                     }
                 }
-                indx = list[0].Header.FindIndex(bp => bp.Name.Equals("ExpDate", StringComparison.InvariantCultureIgnoreCase));
-                if (indx > -1)
+                fieldIndex = list[0].Header.FindIndex(bp => bp.Name.Equals("ExpDate", StringComparison.InvariantCultureIgnoreCase));
+                if (fieldIndex > -1)
                 {
                     if (list[0].Header["ExpDate"] > new DateTime(1900, 1, 1))
                         list[0].Header["ExpDate"] = string.Format(Translator.Translate("Expiry date: {0}"), list[0].Header["ExpDate"].ToString(formattingSettings.DateFormat));
                     else
                     {
-                        if (indx > -1)
-                            list[0].Header.RemoveAt(indx);
+                        if (fieldIndex > -1)
+                            list[0].Header.RemoveAt(fieldIndex);
                     }
                 }
-                indx = list[0].Header.FindIndex(bp => bp.Name.Equals("Status", StringComparison.InvariantCultureIgnoreCase));
-                if (indx > -1)
+                fieldIndex = list[0].Header.FindIndex(bp => bp.Name.Equals("Status", StringComparison.InvariantCultureIgnoreCase));
+                if (fieldIndex > -1)
                     list[0].Header["Status"] = string.Format(Translator.Translate("Status: {0}"), Translator.Translate(list[0].Header["Status"]));
 
                 // WMSLineNum is internal and is removed so it does not become a visible row.
-                indx = list[0].Header.FindIndex(bp => bp.Name.Equals("WMSLineNum", StringComparison.InvariantCultureIgnoreCase));
-                if (indx > -1)
-                    list[0].Header.RemoveAt(indx);
+                fieldIndex = list[0].Header.FindIndex(bp => bp.Name.Equals("WMSLineNum", StringComparison.InvariantCultureIgnoreCase));
+                if (fieldIndex > -1)
+                    list[0].Header.RemoveAt(fieldIndex);
 
                 list[0].Header.ForEach(bp =>
                 {
