@@ -372,7 +372,7 @@ namespace CylaLia.WebAPI.Controllers
             // catch blocks.
             inventoryTransferBLLInventoryMovements.Validate(model);
 
-            var im = inventoryTransferBLLInventoryMovements.CreateDocument(model);
+            inventoryTransferBLLInventoryMovements.CreateDocument(model);
             return Request.CreateResponse(HttpStatusCode.OK, SessionManager.Localize("MainGenerateInventoryMovementsFinished"));
         }
 
