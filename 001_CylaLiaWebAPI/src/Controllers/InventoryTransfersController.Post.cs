@@ -108,7 +108,7 @@ namespace CylaLia.WebAPI.Controllers
 
                 // Saving happens only after the pick lines are filled in and pruned, so the
                 // business system receives the adjusted document.
-                var ds = new InventoryTransferService(Connection).SaveDocument(BusinessItem);
+                new InventoryTransferService(Connection).SaveDocument(BusinessItem);
 
                 // The echoed body is the request document as modified above, not a copy returned
                 // by the save.
