@@ -69,9 +69,9 @@ namespace CylaLia.WebAPI.Controllers
             }
             else
             {
-                HttpResponseMessage response1 = new HttpResponseMessage(HttpStatusCode.InternalServerError);
-                response1.Content = new StringContent(this.Translator.Translate("Invalid barCode"));
-                return response1;
+                HttpResponseMessage response = new HttpResponseMessage(HttpStatusCode.InternalServerError);
+                response.Content = new StringContent(this.Translator.Translate("Invalid barCode"));
+                return response;
             }
         }
 
