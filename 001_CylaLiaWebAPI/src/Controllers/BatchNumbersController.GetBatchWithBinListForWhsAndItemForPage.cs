@@ -40,7 +40,7 @@ namespace CylaLia.WebAPI.Controllers
                         objects.BusinessItems[i] = sessionObject;
                 }
             }
-            HttpResponseMessage response2 = new HttpResponseMessage();
+            HttpResponseMessage response = new HttpResponseMessage();
             var connection = Connection;
             var document = objects.BusinessItems[0];
             var CahceService = RootWorkItem.Services.Get<IBOCacheService>();
