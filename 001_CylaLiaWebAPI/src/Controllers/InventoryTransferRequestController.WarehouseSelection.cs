@@ -104,8 +104,8 @@ namespace CylaLia.WebAPI.Controllers
             var company = Request.GetWMSConnection();
             var value = items.BusinessItems[0];
             var valuefrom = items.BusinessItems[1];
-            var prop = ((SubBusinessItem)value.Childs[0]).Properties.First(prp => prp.Properties["WMSLineNum"] == valuefrom["WMSLineNum"]);
-            string fromWhsCode = prop["WhsCode"] as string;
+            var line = ((SubBusinessItem)value.Childs[0]).Properties.First(prp => prp.Properties["WMSLineNum"] == valuefrom["WMSLineNum"]);
+            string fromWhsCode = line["WhsCode"] as string;
             string toWhsCode = valuefrom["ToWhsCode"] as string;
             if (!company.BinEnabled(fromWhsCode)
                 && fromWhsCode.Equals(toWhsCode, StringComparison.InvariantCultureIgnoreCase))
@@ -115,8 +115,8 @@ namespace CylaLia.WebAPI.Controllers
                 return errorMessage;
             }
 
-            prop["ToWhsCode"] = valuefrom["ToWhsCode"];
-            prop["DisplayToWhs"] = string.Format("{0} {1}", Translator.Translate("To Whs:"), valuefrom["ToWhsCode"]);
+            line["ToWhsCode"] = valuefrom["ToWhsCode"];
+            line["DisplayToWhs"] = string.Format("{0} {1}", Translator.Translate("To Whs:"), valuefrom["ToWhsCode"]);
             resp.Content = new ObjectContent<BusinessItem>(value, new System.Net.Http.Formatting.JsonMediaTypeFormatter());
             return resp;
         }
@@ -128,12 +128,12 @@ namespace CylaLia.WebAPI.Controllers
             HttpResponseMessage resp = new HttpResponseMessage(HttpStatusCode.OK);
             var company = Request.GetWMSConnection();
             string toWhsCode = value["ToWhsCode"] as string;
-            var prop = value.Childs[0].Properties;
-            foreach (var prp in prop)
+            var lines = value.Childs[0].Properties;
+            foreach (var line in lines)
             {
-                string fromWhsCode = prp["WhsCode"] as string;
-                string itemCode = prp["ItemCode"] as string;
-                if (!String.IsNullOrEmpty(prp["ToWhsCode"]))
+                string fromWhsCode = line["WhsCode"] as string;
+                string itemCode = line["ItemCode"] as string;
+                if (!String.IsNullOrEmpty(line["ToWhsCode"]))
                     continue;
                 if (!company.BinEnabled(fromWhsCode) &&
                     fromWhsCode.Equals(toWhsCode, StringComparison.InvariantCultureIgnoreCase))
@@ -144,8 +144,8 @@ namespace CylaLia.WebAPI.Controllers
                 {
                     continue;
                 }
-                prp["ToWhsCode"] = toWhsCode;
-                prp["DisplayToWhs"] = string.Format("{0} {1}", Translator.Translate("To Whs:"), toWhsCode);
+                line["ToWhsCode"] = toWhsCode;
+                line["DisplayToWhs"] = string.Format("{0} {1}", Translator.Translate("To Whs:"), toWhsCode);
             }
             resp.Content = new ObjectContent<BusinessItem>(value, new System.Net.Http.Formatting.JsonMediaTypeFormatter());
             return resp;
