@@ -290,28 +290,28 @@ namespace CylaLia.WebAPI.Controllers
                     #region Temporary object for filtering items which after a transfer don't have a quantity
                     void temporaryObjectProcessing(SimpleBusinessItem item)
                     {
-                        var x = new SubBusinessItemContainer();
-                        x["DistNumber"] = item.Header["DistNumber"];
-                        x["BinAbs"] = item.Header.GetValue<int>("BinAbsEntry");
-                        x["Quantity"] = 0.0;
-                        x["QuantityCatchWeight"] = 1.0;
-                        x["OpenQuantity"] = item.Header["OnHandQty"];
-                        x["Location"] = binEnabled ? conn.BinCode(item.Header.GetValue<int>("BinAbsEntry")) : whsCode;
-                        x["DisplayQty"] = $"{x["OpenQuantity"].ToString(CylaLia.Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyNumberFormatInfo)}/0";
-                        x["LineId"] = binRefLineId = value.Container.SubLines.Count;
-                        x["Highlighted"] = false;
-                        x["InDb"] = true;
-                        x["LineType"] = "item";
-                        value.Container.SubLines.Add(x);
+                        var subLine = new SubBusinessItemContainer();
+                        subLine["DistNumber"] = item.Header["DistNumber"];
+                        subLine["BinAbs"] = item.Header.GetValue<int>("BinAbsEntry");
+                        subLine["Quantity"] = 0.0;
+                        subLine["QuantityCatchWeight"] = 1.0;
+                        subLine["OpenQuantity"] = item.Header["OnHandQty"];
+                        subLine["Location"] = binEnabled ? conn.BinCode(item.Header.GetValue<int>("BinAbsEntry")) : whsCode;
+                        subLine["DisplayQty"] = $"{subLine["OpenQuantity"].ToString(CylaLia.Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyNumberFormatInfo)}/0";
+                        subLine["LineId"] = binRefLineId = value.Container.SubLines.Count;
+                        subLine["Highlighted"] = false;
+                        subLine["InDb"] = true;
+                        subLine["LineType"] = "item";
+                        value.Container.SubLines.Add(subLine);
                         if (binEnabled)
                         {
-                            SubBusinessItemContainer t = new SubBusinessItemContainer();
-                            t["BinAbsEntry"] = x["BinAbs"];
-                            t["BinCode"] = x["Location"];
-                            t["Quantity"] = x["Quantity"];
-                            t["LineId"] = binRefLineId;
-                            x["Location"] = t["BinCode"];
-                            value.Container.BinAllocations.Add(t);
+                            SubBusinessItemContainer binAllocation = new SubBusinessItemContainer();
+                            binAllocation["BinAbsEntry"] = subLine["BinAbs"];
+                            binAllocation["BinCode"] = subLine["Location"];
+                            binAllocation["Quantity"] = subLine["Quantity"];
+                            binAllocation["LineId"] = binRefLineId;
+                            subLine["Location"] = binAllocation["BinCode"];
+                            value.Container.BinAllocations.Add(binAllocation);
                         }
                     }
                     #endregion
@@ -319,9 +319,9 @@ namespace CylaLia.WebAPI.Controllers
                     var suComponents = value.SUComponents.FindAll(x => { return x.Header["SUCode"].Equals(suCode, StringComparison.InvariantCultureIgnoreCase); });
                     if (suComponents.Count == 0)
                         throw new BusinessLogicException($"{Localizers.L("ErrLPNotInWarehouse")}: {lplCode}");
-                    foreach (var Item in suComponents)
+                    foreach (var suComponent in suComponents)
                     {
-                        temporaryObjectProcessing(Item);
+                        temporaryObjectProcessing(suComponent);
                     }
                     #endregion
                     #endregion
@@ -332,16 +332,16 @@ namespace CylaLia.WebAPI.Controllers
                     #region Remove added bin allocations with zero quantity, and those which are not saved (InDB is not true)
                     value.Container.DeleteBinAllocationForCurrentItem();
                     #region Return process
-                    Action<CylaLia.WebAPI.Model.BusinessItem.SubBusinessItemContainer> returnProcess = delegate (CylaLia.WebAPI.Model.BusinessItem.SubBusinessItemContainer l)
+                    Action<CylaLia.WebAPI.Model.BusinessItem.SubBusinessItemContainer> returnProcess = delegate (CylaLia.WebAPI.Model.BusinessItem.SubBusinessItemContainer subLine)
                     {
-                        l["DueQuantity"] = conn.OpenPurchaseOrderItemQuantity(value.Container.Header.GetValue<string>("VendorRef"), l.GetValue<string>("ItemCode"));
-                        if (l.GetValue<double>("Quantity") == 0)
-                            l["Quantity"] = conn.OpenPurchaseOrderItemQuantity(value.Container.Header.GetValue<string>("VendorRef"), l.GetValue<string>("ItemCode"));
-                        var FirstBinAlloc = value.Container.BinAllocations.FindLast(x => { return ((SubBusinessItemContainer)x).GetValue<int>("LineId") == l.GetValue<int>("LineId"); });
-                        if (FirstBinAlloc != null)
+                        subLine["DueQuantity"] = conn.OpenPurchaseOrderItemQuantity(value.Container.Header.GetValue<string>("VendorRef"), subLine.GetValue<string>("ItemCode"));
+                        if (subLine.GetValue<double>("Quantity") == 0)
+                            subLine["Quantity"] = conn.OpenPurchaseOrderItemQuantity(value.Container.Header.GetValue<string>("VendorRef"), subLine.GetValue<string>("ItemCode"));
+                        var lastBinAllocation = value.Container.BinAllocations.FindLast(x => { return ((SubBusinessItemContainer)x).GetValue<int>("LineId") == subLine.GetValue<int>("LineId"); });
+                        if (lastBinAllocation != null)
                         {
-                            l["DistNumber"] = FirstBinAlloc.GetValue<string>("DistNumber");
-                            l["Quantity"] = FirstBinAlloc.GetValue<Double>("Quantity");
+                            subLine["DistNumber"] = lastBinAllocation.GetValue<string>("DistNumber");
+                            subLine["Quantity"] = lastBinAllocation.GetValue<Double>("Quantity");
                         }
                     };
                     #endregion
@@ -357,16 +357,16 @@ namespace CylaLia.WebAPI.Controllers
                             var components = new List<SubBusinessItemContainer>();
                             components.Add(suComponent);
                             bool processedLine = false;
-                            foreach (SubBusinessItemContainer ol in value.Container.SubLines )
+                            foreach (SubBusinessItemContainer subLine in value.Container.SubLines )
                             {
                                 processedLine = false;
-                                if (components.Find(x => { return x.GetValue<int>("LineId") == ol.GetValue<int>("LineId"); }) == null)
+                                if (components.Find(x => { return x.GetValue<int>("LineId") == subLine.GetValue<int>("LineId"); }) == null)
                                 {
                                     processedLine = true;
                                 }
                                 if (!processedLine)
                                 {
-                                    returnProcess(ol);
+                                    returnProcess(subLine);
                                 }
                             }
                             while (true)
@@ -588,7 +588,7 @@ namespace CylaLia.WebAPI.Controllers
                                 suComponent.Container.SubLines = conn.DISerialNumbers()
                                     .ByItemCode(itemCode)
                                     .ByWarehouse(whsCode)
-                                    .WithFilter(y =>
+                                    .WithFilter(filter =>
                                         {
                                             if (
                                                 (
@@ -606,12 +606,12 @@ namespace CylaLia.WebAPI.Controllers
                                                 ||
                                                 (value.Container.Header.GetValue<String>("DocRef") == "Y")
                                                  )
-                                                y.Array(x => conn.HasQuantityForItemBinCombination(itemCode, x.GetValue<String>("DistNumber"), x.GetValue<Int32>("BinAbs")), true);
-                                            y.Custom(z => { return z.GetValue<Double>("Quantity") > 0; });
+                                                filter.Array(x => conn.HasQuantityForItemBinCombination(itemCode, x.GetValue<String>("DistNumber"), x.GetValue<Int32>("BinAbs")), true);
+                                            filter.Custom(z => { return z.GetValue<Double>("Quantity") > 0; });
                                             if (!string.IsNullOrWhiteSpace(distNumberFilter))
-                                                y.ByDistNumber(distNumberFilter);
+                                                filter.ByDistNumber(distNumberFilter);
                                             if (!(string.IsNullOrWhiteSpace(binCodeFilter) || Convert.ToInt32(binCodeFilter) == -1))
-                                                y.ByBin(Convert.ToInt32(binCodeFilter));
+                                                filter.ByBin(Convert.ToInt32(binCodeFilter));
 
                                         }
                                     ).FindBusinessItems()
@@ -622,10 +622,10 @@ namespace CylaLia.WebAPI.Controllers
                             #region value.SUComponents.First().Container.SubLines = filtered object batches by itemcode and wscode (SQL Query)
                             else
                             {
-                                suComponent.Container.SubLines = conn.DIBatches().ByItemCode(itemCode).ByWarehouse(whsCode).ByDistNumber(suComponent.Header.GetValue<String>("DistNumber")).WithFilter(y =>
+                                suComponent.Container.SubLines = conn.DIBatches().ByItemCode(itemCode).ByWarehouse(whsCode).ByDistNumber(suComponent.Header.GetValue<String>("DistNumber")).WithFilter(filter =>
                                 {
                                     if (!(string.IsNullOrWhiteSpace(binCodeFilter) || Convert.ToInt32(binCodeFilter) == -1))
-                                        y.ByBin(Convert.ToInt32(binCodeFilter));
+                                        filter.ByBin(Convert.ToInt32(binCodeFilter));
 
 
                                 }).FindBusinessItems();
@@ -675,57 +675,57 @@ namespace CylaLia.WebAPI.Controllers
                     else
                     {
                         bool binEnabled = conn.UseBinLocations();
-                        Action<CylaLia.WebAPI.Model.BusinessItem.SubBusinessItemContainer> choiceProcess = delegate (CylaLia.WebAPI.Model.BusinessItem.SubBusinessItemContainer l)
+                        Action<CylaLia.WebAPI.Model.BusinessItem.SubBusinessItemContainer> choiceProcess = delegate (CylaLia.WebAPI.Model.BusinessItem.SubBusinessItemContainer subLine)
                         {
-                            l["DueQuantity"] = conn.OpenPurchaseOrderItemQuantity(value.Container.Header.GetValue<string>("VendorRef"), l.GetValue<string>("ItemCode"));
-                            if (l.GetValue<double>("Quantity") == 0)
-                                l["Quantity"] = Math.Min(l.GetValue<double>("DueQuantity"), l.GetValue<double>("OpenQuantity"));
+                            subLine["DueQuantity"] = conn.OpenPurchaseOrderItemQuantity(value.Container.Header.GetValue<string>("VendorRef"), subLine.GetValue<string>("ItemCode"));
+                            if (subLine.GetValue<double>("Quantity") == 0)
+                                subLine["Quantity"] = Math.Min(subLine.GetValue<double>("DueQuantity"), subLine.GetValue<double>("OpenQuantity"));
                         };
-                        foreach (var lst in value.SUComponents)
+                        foreach (var suComponent in value.SUComponents)
                         {
                             var container = new SubBusinessItemContainer();
-                            container.Properties = lst["Container"];
+                            container.Properties = suComponent["Container"];
                             value.Container.SubLines.AddRange(container.SubLines);
-                            foreach (SubBusinessItemContainer ln in new[] { lst })
+                            foreach (SubBusinessItemContainer ln in new[] { suComponent })
                             {
-                                foreach (SubBusinessItemContainer ol in ln.Container.SubLines)
+                                foreach (SubBusinessItemContainer subLine in ln.Container.SubLines)
                                 {
                                     var lastItem = value.Container.SubLines.FindLast(x => x.GetValue<Boolean>("Highlighted"));
                                     if (lastItem != null)
                                         lastItem["Highlighted"] = false;
-                                    ol["Highlighted"] = true;
-                                    ol["UomCode"] = value.UomCode;
-                                    ol["ConvFactor"] = value.UomConvFactor;
-                                    ol["InDB"] = false;
-                                    ol["LineType"] = "item";
-                                    ol["QuantityCatchWeight"] = 1.0;
-                                    ol["ItemCode"] = itemCode;
-                                    var location = ol["Location"];
-                                    choiceProcess(ol);
-                                    if (ol.GetValue<Double>("Quantity") == 0)
-                                        value.Container.SubLines.Add(ol);
+                                    subLine["Highlighted"] = true;
+                                    subLine["UomCode"] = value.UomCode;
+                                    subLine["ConvFactor"] = value.UomConvFactor;
+                                    subLine["InDB"] = false;
+                                    subLine["LineType"] = "item";
+                                    subLine["QuantityCatchWeight"] = 1.0;
+                                    subLine["ItemCode"] = itemCode;
+                                    var location = subLine["Location"];
+                                    choiceProcess(subLine);
+                                    if (subLine.GetValue<Double>("Quantity") == 0)
+                                        value.Container.SubLines.Add(subLine);
                                     else
                                     {
                                         var lastLine = value.Container.SubLines.Max((SubBusinessItemContainer x) =>
                                         {
-                                            if (x.GetValue<int>("LineId") <= ol.GetValue<int>("LineId"))
+                                            if (x.GetValue<int>("LineId") <= subLine.GetValue<int>("LineId"))
                                                 return x.GetValue<int>("LineId");
                                             return -1;
                                         });
                                         if (lastLine == -1)
                                         {
                                             lastLine = value.Container.SubLines.Count;
-                                            ol["LineId"] = lastLine;
+                                            subLine["LineId"] = lastLine;
                                             value.Container.BinAllocations.Add(new SubBusinessItemContainer()
                                             {
-                                                ["LineId"] = ol["LineId"],
-                                                ["Quantity"] = ol["Quantity"],
-                                                ["BinAbsEntry"] = ol["BinAbs"],
+                                                ["LineId"] = subLine["LineId"],
+                                                ["Quantity"] = subLine["Quantity"],
+                                                ["BinAbsEntry"] = subLine["BinAbs"],
                                                 ["BinCode"] = location
                                             });
                                             if (binEnabled)
-                                                ol["Location"] = location;
-                                            value.Container.SubLines.Add(ol);
+                                                subLine["Location"] = location;
+                                            value.Container.SubLines.Add(subLine);
                                         }
                                     }
                                 }
@@ -749,10 +749,10 @@ namespace CylaLia.WebAPI.Controllers
                                 qty -= catchQty;
                                 var newSl = sl.Clone<SubBusinessItemContainer>();
                                 newSl.Set("InDB", false);
-                                foreach (var bal in value.Container.BinAllocations)
+                                foreach (var binAllocation in value.Container.BinAllocations)
                                 {
-                                    if (newSl.GetValue<string>("DistNumber") == bal.GetValue<string>("DistNumber") && newSl.GetValue<int>("ItemCode") == bal.GetValue<int>("ItemCode") && newSl.GetValue<int>("UoMAbsEntry") == bal.GetValue<int>("UoMAbsEntry") && newSl.GetValue<int>("ConvFactor") == bal.GetValue<int>("ConvFactor"))
-                                        bal.Set("Quantity", bal.GetValue<double>("Quantity") - catchQty);
+                                    if (newSl.GetValue<string>("DistNumber") == binAllocation.GetValue<string>("DistNumber") && newSl.GetValue<int>("ItemCode") == binAllocation.GetValue<int>("ItemCode") && newSl.GetValue<int>("UoMAbsEntry") == binAllocation.GetValue<int>("UoMAbsEntry") && newSl.GetValue<int>("ConvFactor") == binAllocation.GetValue<int>("ConvFactor"))
+                                        binAllocation.Set("Quantity", binAllocation.GetValue<double>("Quantity") - catchQty);
                                 }
                                 newSl.Set("Quantity", catchQty);
                                 newSubLines.Add(newSl);
