@@ -108,7 +108,7 @@ namespace CylaLia.WebAPI.Controllers
         /// </summary>
         private void AddLineToBusinessItem(SubBusinessItem c, string itemCode, string itemName, string whsCode, bool binEnabled, string uom, string manageType, double quantity, double openQuantity, int baseDocEntry, int baseDocLineNum, double numPerMsr = 1)
         {
-            var sp = new BusinessProperties
+            var lineProperties = new BusinessProperties
             {
                 new BusinessProperty{Name = "Completed", Value = "0"},
                 new BusinessProperty{Name = "ItemCode", Value = itemCode},
@@ -132,8 +132,8 @@ namespace CylaLia.WebAPI.Controllers
             if (c.Properties.Count > 0)
                 wmsLineId = c.Properties.Max(pr => pr.Properties.GetValue<int>("WMSLineNum")) + 1;
 
-            sp.Add(new BusinessProperty { Name = "WMSLineNum", Value = wmsLineId, DataType = PropertyDataType.Integer });
-            c.Properties.Add(new SubBusinessItemContainer { Properties = sp });
+            lineProperties.Add(new BusinessProperty { Name = "WMSLineNum", Value = wmsLineId, DataType = PropertyDataType.Integer });
+            c.Properties.Add(new SubBusinessItemContainer { Properties = lineProperties });
         }
 
         /// <summary>
@@ -154,7 +154,7 @@ namespace CylaLia.WebAPI.Controllers
             container.Properties["UnitPrice"] = unitPrice;
             if (manageType.Equals("B", StringComparison.InvariantCultureIgnoreCase))
             {
-                var bAll = Manager.GetListBatchForDocumentAndLineFromGRPO(
+                var batches = Manager.GetListBatchForDocumentAndLineFromGRPO(
                     TransactionWMS.PurchaseReturns, conn, docEntry,
                     lineNum, whsCode, binEnabled);
                 // Revision is read only when conn.IsPFInstalled is set, because U_Revision is read
@@ -166,13 +166,13 @@ namespace CylaLia.WebAPI.Controllers
                 });
                 // Each batch (and each serial below) becomes a sub-line in the plain line's shape,
                 // its stock being the open quantity.
-                bAll.ForEach(b => { b.Header["OpenQuantity"] = b.Header["OnHandQty"]; container.SubLines.Add(PreparingSubLine(conn, b.Header["DistNumber"], b.Header["BinAbsEntry"], b.Header["OpenQuantity"], binEnabled, whsCode, container.SubLines.Count));});
+                batches.ForEach(batch => { batch.Header["OpenQuantity"] = batch.Header["OnHandQty"]; container.SubLines.Add(PreparingSubLine(conn, batch.Header["DistNumber"], batch.Header["BinAbsEntry"], batch.Header["OpenQuantity"], binEnabled, whsCode, container.SubLines.Count));});
             }
             else if (manageType.Equals("S", StringComparison.InvariantCultureIgnoreCase))
             {
-                var bAll = Manager.GetListSerialForDocumentAndLineFromGRPO(conn,
+                var serials = Manager.GetListSerialForDocumentAndLineFromGRPO(conn,
                     docEntry, lineNum, whsCode, binEnabled);
-                bAll.ForEach(b => { container.SubLines.Add(PreparingSubLine(conn, b.Header["DistNumber"], b.Header["BinAbsEntry"], b.Header["OnHandQty"], binEnabled, whsCode, container.SubLines.Count));});
+                serials.ForEach(serial => { container.SubLines.Add(PreparingSubLine(conn, serial.Header["DistNumber"], serial.Header["BinAbsEntry"], serial.Header["OnHandQty"], binEnabled, whsCode, container.SubLines.Count));});
             }
             else
             {
@@ -182,9 +182,9 @@ namespace CylaLia.WebAPI.Controllers
                 // added, to both BinAllocations and SubLines.
                 if (isReq & binEnabled)
                 {
-                    var al = Manager.GetListAlocatedBinsFromGRPO(conn, docEntry,
+                    var allocatedBins = Manager.GetListAlocatedBinsFromGRPO(conn, docEntry,
                         lineNum, whsCode, binEnabled);
-                    al.ForEach(b => {container.BinAllocations.Add(b); container.SubLines.Add(b); });
+                    allocatedBins.ForEach(binAllocation => {container.BinAllocations.Add(binAllocation); container.SubLines.Add(binAllocation); });
                     binLocation = false;
                 }
 
