@@ -154,10 +154,10 @@ namespace CylaLia.WebAPI.Controllers
                                                 var childelemnt = item.Childs.FirstOrDefault(c => c.Id.Equals("Serials", StringComparison.InvariantCultureIgnoreCase));
                                                 foreach (string serial in serials)
                                                 {
-                                                    SubBusinessItemContainer sbt = new SubBusinessItemContainer();
-                                                    sbt["SN"] = serial;
-                                                    sbt["SNCode"] = "";
-                                                    childelemnt.Properties.Add(sbt);
+                                                    SubBusinessItemContainer serialLine = new SubBusinessItemContainer();
+                                                    serialLine["SN"] = serial;
+                                                    serialLine["SNCode"] = "";
+                                                    childelemnt.Properties.Add(serialLine);
                                                     // Each added serial raises the local Quantity by
                                                     // one; the preview's Quantity was already set above.
                                                     Quantity++;
@@ -180,10 +180,10 @@ namespace CylaLia.WebAPI.Controllers
                                     ProcessItemWorkflow(new BusinessItemPlaceholder() { BusinessItems = new List<BusinessItem>() { parent, item } }, printerName);
 
                                     //Refresh binding
-                                    HelperQty hq = new HelperQty(parent, line.Properties, Connection, ItemCode, item["WMSLineNum"]);
+                                    HelperQty helperQty = new HelperQty(parent, line.Properties, Connection, ItemCode, item["WMSLineNum"]);
                                     // Recomputes the line's quantity properties after booking so
                                     // the returned parent shows the new totals.
-                                    hq.SetQuantityProperty();
+                                    helperQty.SetQuantityProperty();
 
 
                                     HttpResponseMessage response = new HttpResponseMessage(HttpStatusCode.OK);
