@@ -234,11 +234,7 @@ WHERE T0.""Status"" <> 'C'
             string itemCode = to["ItemCode"];
             if (ItemsExtensions.IsCatchWeightItem(Connection, itemCode))
             {
-                BusinessItem businessItem = to;
-                BusinessItem businessItem2 = businessItem;
-                string key = "OpenQuantity";
-
-                businessItem2[key] -= to["Quantity"];
+                to["OpenQuantity"] -= to["Quantity"];
                 to["Quantity"] = 0;
                 to["QuantityCatchWeight"] = 1d;
             }
