@@ -23,23 +23,23 @@ namespace CylaLia.WebAPI.Controllers
         {
             // The placeholder must carry at least two business items; the first supplies the
             // packing lines and the second the header line number and entries.
-            BusinessItem businessItem = GetBusinessItemFromSession(scanner.PlaceHolder.BusinessItems[0]);
-            BusinessItem businessItem2 = GetBusinessItemFromSession(scanner.PlaceHolder.BusinessItems[1]);
+            BusinessItem packingLinesItem = GetBusinessItemFromSession(scanner.PlaceHolder.BusinessItems[0]);
+            BusinessItem detailsItem = GetBusinessItemFromSession(scanner.PlaceHolder.BusinessItems[1]);
             // Parse must run before the getters below, which read from the decoded scan.
             Decoder.Parse(scanner.ScannerData.RawData);
             string barCode = Decoder.GetItemCodeIdentifier();
             barCode = Connection.GetItemCode(barCode, "");
             string distNumber = Decoder.GetBatch();
 
-            SubBusinessItemContainer containter = businessItem2.Childs[0].Properties.FirstOrDefault(o => (int)o["DocEntry"] == (int)businessItem.Childs[0].Properties[(businessItem2 as BusinessItemBase).Header.GetValue<int>("WMSLineNum")]["DocEntry"] && (int)o["Completed"] != 1);
+            SubBusinessItemContainer entry = detailsItem.Childs[0].Properties.FirstOrDefault(o => (int)o["DocEntry"] == (int)packingLinesItem.Childs[0].Properties[(detailsItem as BusinessItemBase).Header.GetValue<int>("WMSLineNum")]["DocEntry"] && (int)o["Completed"] != 1);
             // Throws before anything is changed, so a rejected scan leaves every entry untouched.
-            if (containter == null || barCode != (string)businessItem.Childs[0].Properties[(businessItem2 as BusinessItemBase).Header.GetValue<int>("WMSLineNum")]["ItemCode"]) throw new Exception("Wrong barcode");
+            if (entry == null || barCode != (string)packingLinesItem.Childs[0].Properties[(detailsItem as BusinessItemBase).Header.GetValue<int>("WMSLineNum")]["ItemCode"]) throw new Exception("Wrong barcode");
             // Once marked completed, the entry fails the Completed != 1 filter, so a repeated scan
             // moves on to the next open entry or is rejected.
-            containter["Completed"] = 1;
-            containter["Highlighted"] = "true";
+            entry["Completed"] = 1;
+            entry["Highlighted"] = "true";
             // Returns the second business item with the updated entry.
-            return Content(HttpStatusCode.OK, businessItem2);
+            return Content(HttpStatusCode.OK, detailsItem);
         }
         [HttpPut]
         [Route("api/packaging/savefinishedsu")]
