@@ -51,7 +51,7 @@ namespace CylaLia.WebAPI.Controllers
                     sUTools.Connection = Connection;
                     SUManager suManager = new SUManager(Connection);
                     List<SimpleBusinessItem> sus = new List<SimpleBusinessItem>();
-                    List<SimpleBusinessItem> nsus = new List<SimpleBusinessItem>();
+                    List<SimpleBusinessItem> newSUs = new List<SimpleBusinessItem>();
                     foreach (var su in bi.LicensePlates)
                     {
                         // This runs once for every license plate, but it always receives the
@@ -68,8 +68,8 @@ namespace CylaLia.WebAPI.Controllers
                                 // Plates that come back with a recalculated partial content are
                                 // saved as their own units. They are then removed from su so they
                                 // are neither transferred nor saved again as part of it.
-                                List<SimpleBusinessItem> lSus1 = SUPickAndPackTools.RecalculatePartialSU(lp);
-                                if (lSus1.Count > 0)
+                                List<SimpleBusinessItem> plateContent = SUPickAndPackTools.RecalculatePartialSU(lp);
+                                if (plateContent.Count > 0)
                                 {
                                     lps.Add(lp);
                                     suManager.SaveSU(lp);
@@ -118,41 +118,33 @@ namespace CylaLia.WebAPI.Controllers
                                     .AddRange(lnsToTransfer);
                                 
                                 DI.StockTransfer stockTransfer = Connection.Company.GetBusinessObject(DI.BoObjectTypes.oStockTransfer);
-                                DI.StockTransfer_Lines stl = stockTransfer.Lines;
+                                DI.StockTransfer_Lines transferLines = stockTransfer.Lines;
                                 // The DI line, batch and bin objects are cursors. Setting fields
                                 // fills the current row, and Add() finishes that row and starts
                                 // the next one.
                                 foreach (SubBusinessItemContainer line in strBi.Childs[0].Properties)
                                 {
-                                    DI.StockTransfer_Lines lne = stl;
-                                    lne.ItemCode = line["ItemCode"]; 
-                                    DI.StockTransfer_Lines lpl = stl;
-                                    lpl.FromWarehouseCode =  line["WhsCode"];
+                                    transferLines.ItemCode = line["ItemCode"]; 
+                                    transferLines.FromWarehouseCode =  line["WhsCode"];
                                     // Every line moves into the unit's warehouse, whatever its
                                     // source warehouse is.
-                                    stl.WarehouseCode = suWhsCode;
+                                    transferLines.WarehouseCode = suWhsCode;
 
 
-                                    DI.BatchNumbers btns = stl.BatchNumbers;
+                                    DI.BatchNumbers batchNumbers = transferLines.BatchNumbers;
                                     // The line quantity is the sum of its batch rows. For example,
                                     // batches of 3 and 5 give a line quantity of 8.
-                                    stl.Quantity = line.SubLines.Sum(bt => bt.GetValue<double>("Quantity"));
+                                    transferLines.Quantity = line.SubLines.Sum(bt => bt.GetValue<double>("Quantity"));
                                     bool firstBatch = true;
-                                    foreach (SubBusinessItemContainer btcnt in line.SubLines)
+                                    foreach (SubBusinessItemContainer batchLine in line.SubLines)
                                     {
                                         if (!firstBatch)
-                                            btns.Add();
+                                            batchNumbers.Add();
                                         firstBatch = false;
-                                        DI.BatchNumbers nbtcnt = btns;
-                                        {
-                                            nbtcnt.BatchNumber = btcnt["DistNumber"];
-                                        }
-                                        DI.BatchNumbers nnew = btns;
-                                        {
-                                            nnew.Quantity = btcnt["Quantity"];
-                                        }
+                                        batchNumbers.BatchNumber = batchLine["DistNumber"];
+                                        batchNumbers.Quantity = batchLine["Quantity"];
                                     }
-                                    DI.StockTransferLinesBinAllocations stBins = stl.BinAllocations;
+                                    DI.StockTransferLinesBinAllocations stBins = transferLines.BinAllocations;
                                     if (line.BinAllocations.Count() > 0)
                                     {
                                         line.BinAllocations.ForEach(bin =>
@@ -163,8 +155,8 @@ namespace CylaLia.WebAPI.Controllers
                                                 nb.Quantity = bin["Quantity"];
                                                 nb.BinActionType = DI.BinActionTypeEnum.batFromWarehouse;
                                                 // The allocation is tied to the batch row at index
-                                                // btns.Count - 1 of the current line.
-                                                nb.SerialAndBatchNumbersBaseLine = btns.Count - 1;
+                                                // batchNumbers.Count - 1 of the current line.
+                                                nb.SerialAndBatchNumbersBaseLine = batchNumbers.Count - 1;
                                             }
                                             stBins.Add();
                                             // A matching to-bin allocation with the same quantity
@@ -175,15 +167,15 @@ namespace CylaLia.WebAPI.Controllers
                                                 nb.BinAbsEntry = suBinAbs;
                                                 nb.Quantity = bin["Quantity"];
                                                 nb.BinActionType = DI.BinActionTypeEnum.batToWarehouse;
-                                                nb.SerialAndBatchNumbersBaseLine = btns.Count - 1;
+                                                nb.SerialAndBatchNumbersBaseLine = batchNumbers.Count - 1;
                                                 stBins.Add();
                                             }
 
                                         });
                                     }
-                                    btns.Add();
+                                    batchNumbers.Add();
 
-                                    stl.Add();
+                                    transferLines.Add();
                                 }
 
 
@@ -194,16 +186,16 @@ namespace CylaLia.WebAPI.Controllers
                             }
 
 
-                            // Units created by this save are kept in nsus so they can be
+                            // Units created by this save are kept in newSUs so they can be
                             // registered against the document's register below.
-                            nsus.AddRange(suManager.SaveSU(su));
+                            newSUs.AddRange(suManager.SaveSU(su));
                         }
 
                         // Every unit is recalculated again, including units with no Save flag. A
                         // non-empty result means it still holds content and is saved. An empty
                         // result means the whole unit leaves.
-                        List<SimpleBusinessItem> sLus = SUPickAndPackTools.RecalculatePartialSU(su);
-                        if(sLus.Count > 0)
+                        List<SimpleBusinessItem> remainingContent = SUPickAndPackTools.RecalculatePartialSU(su);
+                        if(remainingContent.Count > 0)
                         {
                             suManager.SaveSU(su);
 
@@ -287,8 +279,8 @@ namespace CylaLia.WebAPI.Controllers
                         // doubled for the SQL literal.
                         Connection.ExecuteQuery("DELETE FROM \"@CT_WMS_IRG1\" WHERE \"Code\" = '" + (irCode ?? string.Empty).Replace("'", "''") + "'");
                         string irCodeResult = irManager.SaveInventoryRegister(sus, ((BusinessItem)bi).Header.GetValue<int>("DocEntry"), docTypeToSearch, false, "","");
-                        if (nsus.Count > 0)
-                            irManager.SaveInventoryRegister(nsus, -1, -1, true, irCodeResult);
+                        if (newSUs.Count > 0)
+                            irManager.SaveInventoryRegister(newSUs, -1, -1, true, irCodeResult);
                     }
                     Connection.EndTransaction(DI.BoWfTransOpt.wf_Commit);
                     // Printing happens after the commit. If printing fails, the catch block finds
