@@ -59,14 +59,14 @@ namespace CylaLia.WebAPI.Controllers
             {
                 #region Data
 
-                var csrv = Connection.Company.GetCompanyService();
-                var sc = (InventoryCountingsService)csrv.GetBusinessService(ServiceTypes.InventoryCountingsService);
+                var companyService = Connection.Company.GetCompanyService();
+                var countingService = (InventoryCountingsService)companyService.GetBusinessService(ServiceTypes.InventoryCountingsService);
 
-                var siParams = (InventoryCountingParams)sc.GetDataInterface(InventoryCountingsServiceDataInterfaces.scsiInventoryCountingParams);
-                siParams.DocumentEntry = docEntry;
-                var si = sc.Get(siParams);
+                var countingParams = (InventoryCountingParams)countingService.GetDataInterface(InventoryCountingsServiceDataInterfaces.scsiInventoryCountingParams);
+                countingParams.DocumentEntry = docEntry;
+                var counting = countingService.Get(countingParams);
 
-                var subLines = si.InventoryCountingLines;
+                var subLines = counting.InventoryCountingLines;
 
                 //Get Item code
                 var ItemCode = Connection.ExecuteScalar<string>(string.Format("SELECT \"U_Type\" FROM \"@CT_WMS_OSTU\" WHERE \"U_Code\" = N'{0}'", safeSuCode));
@@ -153,24 +153,24 @@ namespace CylaLia.WebAPI.Controllers
                         int batchNumberInternalKey = int.Parse(subLineProperty["ManByAbs"].ToString());
                         var batchNumber = WarehouseExtensions.BatchDistNumber(Connection, batchNumberInternalKey);
 
-                        BaseLayer.DI.InventoryCountingBatchNumbers ibns = ln.InventoryCountingBatchNumbers;
+                        BaseLayer.DI.InventoryCountingBatchNumbers batchNumbers = ln.InventoryCountingBatchNumbers;
                         bool batchFound = false;
                         // continue instead of break means every batch entry with the same number
                         // receives the quantity, not only the first.
-                        for (int i = 0; i < ibns.Count; i++)
+                        for (int i = 0; i < batchNumbers.Count; i++)
                         {
-                            if (ibns.Item(i).BatchNumber.Equals(batchNumber, System.StringComparison.InvariantCultureIgnoreCase))
+                            if (batchNumbers.Item(i).BatchNumber.Equals(batchNumber, System.StringComparison.InvariantCultureIgnoreCase))
                             {
-                                ibns.Item(i).Quantity += quantity;
+                                batchNumbers.Item(i).Quantity += quantity;
                                 batchFound = true;
                                 continue;
                             }
                         }
                         if (!batchFound)
                         {
-                            InventoryCountingBatchNumber ibn = ibns.Add();
-                            ibn.BatchNumber = CylaLia.Base.Extensions.Warehouse.WarehouseExtensions.BatchDistNumber(Connection, batchNumberInternalKey);
-                            ibn.Quantity = quantity;
+                            InventoryCountingBatchNumber newBatch = batchNumbers.Add();
+                            newBatch.BatchNumber = CylaLia.Base.Extensions.Warehouse.WarehouseExtensions.BatchDistNumber(Connection, batchNumberInternalKey);
+                            newBatch.Quantity = quantity;
                         }
                     }
                     else if (manType.Equals("S", System.StringComparison.InvariantCultureIgnoreCase))
@@ -180,23 +180,23 @@ namespace CylaLia.WebAPI.Controllers
                         // checked for duplicates.
                         int serialNumberInternalKey = int.Parse(subLineProperty["ManByAbs"].ToString());
 
-                        InventoryCountingSerialNumbers isns = ln.InventoryCountingSerialNumbers;
-                        InventoryCountingSerialNumber isn = isns.Add();
-                        isn.InternalSerialNumber = CylaLia.Base.Extensions.Warehouse.WarehouseExtensions.SerialNumber(Connection, serialNumberInternalKey);
-                        isn.Quantity = 1;
+                        InventoryCountingSerialNumbers serialNumbers = ln.InventoryCountingSerialNumbers;
+                        InventoryCountingSerialNumber newSerial = serialNumbers.Add();
+                        newSerial.InternalSerialNumber = CylaLia.Base.Extensions.Warehouse.WarehouseExtensions.SerialNumber(Connection, serialNumberInternalKey);
+                        newSerial.Quantity = 1;
                     }
                 }
                 
 
                 // The document is only changed in the ERP here. Any exception earlier in the loop
                 // leaves the document and the register untouched.
-                sc.Update(si);
+                countingService.Update(counting);
 
                 // The register is written only after a successful update, so a failed update does
                 // not mark the unit as counted.
                 StockCountingTool.SaveSUInventoryRegister(Connection, licensePlate, docEntry, 1470000065, transaction);
 
-                csrv.Dispose();
+                companyService.Dispose();
             }
 
             return result;
