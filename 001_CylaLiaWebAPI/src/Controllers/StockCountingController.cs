@@ -150,8 +150,8 @@ WHERE
 				}
 
             var businessObject = GetBusinessObject(boPath, launchData, "itemdetails");
-            var bi1 = new BusinessItem(businessObject);
-            Workflow workflow = GetWorkflow(wfDetailPath, bi1);
+            var detailItem = new BusinessItem(businessObject);
+            Workflow workflow = GetWorkflow(wfDetailPath, detailItem);
             CylaLia.Base.WorkflowStepSettings.Tools.WorkflowBuilder builder = new CylaLia.Base.WorkflowStepSettings.Tools.WorkflowBuilder(workflow, CylaLia.Tools.Documents.TransactionWMS.StockCountingUnknown, Connection);
             builder.Execute();
                 response = ResponseTools.GetWorkflowResponse(workflow);
@@ -164,9 +164,9 @@ WHERE
 
                 Dictionary<string, object> launchData = new Dictionary<string, object>();
                 var businessObject = GetBusinessObject(boPath, launchData, "addsu");
-                var bi1 = new BusinessItem(businessObject);
-                bi1["DocEntry"] = bi["DocEntry"];
-                Workflow workflow = GetWorkflow(wfDetailPath, bi1);
+                var detailItem = new BusinessItem(businessObject);
+                detailItem["DocEntry"] = bi["DocEntry"];
+                Workflow workflow = GetWorkflow(wfDetailPath, detailItem);
 
                 response = ResponseTools.GetWorkflowResponse(workflow);
             }
@@ -178,9 +178,9 @@ WHERE
 
                 Dictionary<string, object> launchData = new Dictionary<string, object>();
                 var businessObject = GetBusinessObject(boPath, launchData, "countedsu");
-                var bi1 = new BusinessItem(businessObject);
-                bi1["DocEntry"] = bi["DocEntry"];
-                Workflow workflow = GetWorkflow(wfDetailPath, bi1);
+                var detailItem = new BusinessItem(businessObject);
+                detailItem["DocEntry"] = bi["DocEntry"];
+                Workflow workflow = GetWorkflow(wfDetailPath, detailItem);
 
                 response = ResponseTools.GetWorkflowResponse(workflow);
             }
@@ -193,31 +193,31 @@ WHERE
                 Dictionary<string, object> launchData = new Dictionary<string, object>();
                 var businessObject = GetBusinessObject(boPath, launchData, "additem");
 				
-                var bi1 = new BusinessItem(businessObject);
+                var detailItem = new BusinessItem(businessObject);
 				string whsCode = bi["WhsCode"];
 
-                bi1["WhsCode"] = whsCode;
-                bi1["Quantity"] = bi["Quantity"];
-                bi1["ShowWarehouses"] = String.IsNullOrEmpty(whsCode);
-                bi1["DocEntry"] = bi["DocEntry"];
+                detailItem["WhsCode"] = whsCode;
+                detailItem["Quantity"] = bi["Quantity"];
+                detailItem["ShowWarehouses"] = String.IsNullOrEmpty(whsCode);
+                detailItem["DocEntry"] = bi["DocEntry"];
 
                 if (CylaLia.Base.Extensions.Warehouse.WarehouseExtensions.BinEnabled(this.Connection, whsCode))
                 {
                     int binAbsEntry = bi.Header.GetValue<int>("BinAbsEntry");
                     if (binAbsEntry != 0)
                     {
-                        bi1["BinAbsEntry"] = binAbsEntry;
-                        bi1["ShowBinEntry"] = false;
+                        detailItem["BinAbsEntry"] = binAbsEntry;
+                        detailItem["ShowBinEntry"] = false;
                     }
                     else
                     {
-                        bi1["ShowBinEntry"] = true;
+                        detailItem["ShowBinEntry"] = true;
                     }
                 }
                 
-                bi1["TransactionWMS"] = bi["TransactionWMS"];
+                detailItem["TransactionWMS"] = bi["TransactionWMS"];
 
-                Workflow workflow = GetWorkflow(wfDetailPath, bi1);
+                Workflow workflow = GetWorkflow(wfDetailPath, detailItem);
 
                 response = ResponseTools.GetWorkflowResponse(workflow);
             }
@@ -230,33 +230,33 @@ WHERE
                 Dictionary<string, object> launchData = new Dictionary<string, object>();
                 var businessObject = GetBusinessObject(boPath, launchData, "additem");
 
-                var bi1 = new BusinessItem(businessObject);
+                var detailItem = new BusinessItem(businessObject);
 				
                 string whsCode = bi["WhsCode"];
 				string itemCode = bi["ItemCode"];
 				
-                bi1["DocEntry"] = bi["DocEntry"];
-                bi1["ItemCode"] = itemCode;
-                bi1["DistNumber"] = "";
-                bi1["Quantity"] = bi["Quantity"];
-                bi1["ScanAction"] = bi["ScanAction"];
-                bi1["TransactionWMS"] = bi["TransactionWMS"];
+                detailItem["DocEntry"] = bi["DocEntry"];
+                detailItem["ItemCode"] = itemCode;
+                detailItem["DistNumber"] = "";
+                detailItem["Quantity"] = bi["Quantity"];
+                detailItem["ScanAction"] = bi["ScanAction"];
+                detailItem["TransactionWMS"] = bi["TransactionWMS"];
 
-                if (Connection.GetManageType(itemCode).Equals("B", StringComparison.InvariantCultureIgnoreCase)) bi1["DistNumber"] = bi["DistNumber"];
+                if (Connection.GetManageType(itemCode).Equals("B", StringComparison.InvariantCultureIgnoreCase)) detailItem["DistNumber"] = bi["DistNumber"];
 
-                bi1["ShowWarehouses"] = String.IsNullOrEmpty(whsCode);
-                if (bi.Header.Exists(prp => prp.Name.Equals("UoM"))) bi1["UoM"] = bi["UoM"];
-                if (bi.Header.Exists(prp => prp.Name.Equals("BarCode"))) bi1["BarCode"] = bi["BarCode"];
+                detailItem["ShowWarehouses"] = String.IsNullOrEmpty(whsCode);
+                if (bi.Header.Exists(prp => prp.Name.Equals("UoM"))) detailItem["UoM"] = bi["UoM"];
+                if (bi.Header.Exists(prp => prp.Name.Equals("BarCode"))) detailItem["BarCode"] = bi["BarCode"];
 
                 if (!String.IsNullOrEmpty(whsCode))
                 {
-                    bi1["WhsCode"] = whsCode;
+                    detailItem["WhsCode"] = whsCode;
 
                     if (CylaLia.Base.Extensions.Warehouse.WarehouseExtensions.BinEnabled(this.Connection, whsCode))
-                        bi1["ShowBinEntry"] = true;
+                        detailItem["ShowBinEntry"] = true;
                 }
                 
-                Workflow workflow = GetWorkflow(wfDetailPath, bi1);
+                Workflow workflow = GetWorkflow(wfDetailPath, detailItem);
 
                 response = ResponseTools.GetWorkflowResponse(workflow);
             }
