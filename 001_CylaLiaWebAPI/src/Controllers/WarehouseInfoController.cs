@@ -84,11 +84,11 @@ namespace CylaLia.WebAPI.Controllers
                 }
 
                 var bo = GetBusinessObject(boPath, dictionary, "iteminfoitemdetails");
-                var bi1 = new Model.BusinessItem.BusinessItem(bo);
-                bi1["TransactionWMS"] = TransactionWMS.ItemInfo;
+                var itemDetails = new Model.BusinessItem.BusinessItem(bo);
+                itemDetails["TransactionWMS"] = TransactionWMS.ItemInfo;
                 var workflowPath = System.IO.Path.Combine(CylaLia.Tools.FileTools.GetWorkflowFolder(-1, -1, ""), "WarehouseInfo/iteminfoitemdetails.xml");
-                var w1 = GetWorkflow(workflowPath, bi1);
-                return ResponseTools.GetWorkflowResponse(w1);
+                var workflow = GetWorkflow(workflowPath, itemDetails);
+                return ResponseTools.GetWorkflowResponse(workflow);
 
             }
             else if (id.Equals("serializationinfo", StringComparison.InvariantCultureIgnoreCase))
