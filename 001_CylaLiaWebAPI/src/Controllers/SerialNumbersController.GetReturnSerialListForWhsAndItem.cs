@@ -39,7 +39,7 @@ namespace CylaLia.WebAPI.Controllers
         public IHttpActionResult AcceptSerializationSelection(BusinessItemPlaceholder placeholder, bool ignoreQuestion = false, string printerName = "")
         {
             var bi = placeholder.BusinessItems[0]; // selected
-            var bi2 = placeholder.BusinessItems[1]; // processed
+            var processedItem = placeholder.BusinessItems[1]; // processed
 
             // The copy kept in the session for this workflow, when present, replaces the one sent
             // by the client.
