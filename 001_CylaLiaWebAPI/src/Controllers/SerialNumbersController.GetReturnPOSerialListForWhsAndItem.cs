@@ -76,39 +76,39 @@ namespace CylaLia.WebAPI.Controllers
                     // Each business item starts with fresh lists, so only its own selections are
                     // subtracted in this pass. The reduced quantities stay on listOfLines for the
                     // next pass.
-                    var batch = new List<SimpleBusinessItem>();
+                    var selectedBatches = new List<SimpleBusinessItem>();
                     var batchesToRemove = new List<SimpleBusinessItem>();
                     foreach (var item in items)
                     {
                         // Only document lines in the requested warehouse reduce stock, since the
                         // query rows are for that warehouse.
                         if (item.Properties["WhsCode"] != whsCode) continue;
-                        foreach (SubBusinessItemContainer bi2 in item.SubLines)
+                        foreach (SubBusinessItemContainer subLine in item.SubLines)
                         {
-                            var bn = new SimpleBusinessItem();
-                            bn.Header["DistNumber"] = bi2["DistNumber"];
-                            bn.Header["Quantity"] = bi2["Quantity"];
-                            batch.Add(bn);
+                            var selectedBatch = new SimpleBusinessItem();
+                            selectedBatch.Header["DistNumber"] = subLine["DistNumber"];
+                            selectedBatch.Header["Quantity"] = subLine["Quantity"];
+                            selectedBatches.Add(selectedBatch);
 
                         }
 
                     }
 
-                    foreach (var batch1 in batch)
+                    foreach (var selectedBatch in selectedBatches)
                     {
                         // Matching on DistNumber is an exact, case-sensitive comparison. Selected
                         // serials that are not among the queried rows are ignored.
-                        var batch2 = listOfLines.FirstOrDefault(sbi =>
-                            sbi.Header.GetValue<string>("DistNumber").Equals(batch1.Header.GetValue<string>("DistNumber")));
-                        if (batch2 != null)
+                        var listedBatch = listOfLines.FirstOrDefault(sbi =>
+                            sbi.Header.GetValue<string>("DistNumber").Equals(selectedBatch.Header.GetValue<string>("DistNumber")));
+                        if (listedBatch != null)
                         {
-                            var addQty = batch1.Header.GetValue<double>("Quantity");
-                            double onHandQty = batch2.Header["OnHandQty"];
+                            var addQty = selectedBatch.Header.GetValue<double>("Quantity");
+                            double onHandQty = listedBatch.Header["OnHandQty"];
                             var onHandRest = onHandQty - addQty;
-                            batch2.Header["OnHandQty"] = onHandRest;
+                            listedBatch.Header["OnHandQty"] = onHandRest;
                             // A serial is dropped only when the remainder is exactly zero; any
                             // other remainder stays in the list with the reduced OnHandQty.
-                            if (onHandRest == 0) batchesToRemove.Add(batch2);
+                            if (onHandRest == 0) batchesToRemove.Add(listedBatch);
                         }
                     }
 
