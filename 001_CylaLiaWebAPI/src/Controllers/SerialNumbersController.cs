@@ -100,11 +100,11 @@ namespace CylaLia.WebAPI.Controllers
                     // with the business items themselves.
                     objects.BusinessItems.ForEach(businessItem => licensePlates.AddRange(DocumentsTools.GetLicensePlatesByItemCode(businessItem.LicensePlates.ToList(), itemCode)));
 
-                    foreach (var bi2 in licensePlates)
+                    foreach (var licensePlate in licensePlates)
                     {
-                        if (bi2.Childs.Count > 0 && bi2.Childs[0].Properties.Count > 0)
+                        if (licensePlate.Childs.Count > 0 && licensePlate.Childs[0].Properties.Count > 0)
                         {
-                            var props = bi2.Childs[0].Properties.Where(prp => prp.Properties.Exists(pr => pr.Name.Equals("ItemCode")) && prp.Properties["ItemCode"].Equals(itemCode, StringComparison.InvariantCultureIgnoreCase));
+                            var props = licensePlate.Childs[0].Properties.Where(prp => prp.Properties.Exists(pr => pr.Name.Equals("ItemCode")) && prp.Properties["ItemCode"].Equals(itemCode, StringComparison.InvariantCultureIgnoreCase));
                             var lineSubLines = props.SelectMany(prp => prp.SubLines);
                             if (!lineSubLines.Any() && line != null && line.Childs.Count > 0)
                             {
