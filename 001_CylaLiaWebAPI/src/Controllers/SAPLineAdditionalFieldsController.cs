@@ -29,11 +29,11 @@ namespace CylaLia.WebAPI.Controllers
         [HttpGet, HttpPut, Route("api/SAPLineAdditionalFields", Name = "SAPLineAdditionalFieldsControllerWorkflow")]
         public IHttpActionResult GetSAPLineAdditionaFields(WebAPI.Model.BusinessItem.BusinessItem owner, string key, int wmsLineNum = -1)
         {
-            var p = new CylaLia.WebAPI.Model.BusinessItem.BusinessItem();
-            p.Header.Add(new BusinessProperty() { Name = "WMSLineNum", Value = wmsLineNum, DataType = PropertyDataType.ndtInt32 });
+            var fieldsItem = new CylaLia.WebAPI.Model.BusinessItem.BusinessItem();
+            fieldsItem.Header.Add(new BusinessProperty() { Name = "WMSLineNum", Value = wmsLineNum, DataType = PropertyDataType.ndtInt32 });
 
             var path = "SAPDocumentAdditionalFields/SAPAdditionalFields.xml";
-            var workflow = GetWorkflow(path, p);
+            var workflow = GetWorkflow(path, fieldsItem);
 
             var seTop = 55;
             var seHeight = 20;
@@ -44,16 +44,16 @@ namespace CylaLia.WebAPI.Controllers
             var vspace = 8;
             var fontSize = Convert.ToSingle(8);
 
-            var si = owner.Childs[0].Properties.FirstOrDefault(l => l.GetValue<int>("WMSLineNum") == wmsLineNum);
+            var ownerLine = owner.Childs[0].Properties.FirstOrDefault(l => l.GetValue<int>("WMSLineNum") == wmsLineNum);
 
             int currentTop = seTop;
             var step = workflow.Steps[0];
             List<Item> items = new List<Item>(step.Items);
-            SAPLineFieldsManager t = new SAPLineFieldsManager();
+            SAPLineFieldsManager fieldsManager = new SAPLineFieldsManager();
 
-            var fiels = t.GetFields(this.Connection, key);
+            var fields = fieldsManager.GetFields(this.Connection, key);
 
-            for (var item = 0; item < fiels.Count(); item++)
+            for (var fieldIndex = 0; fieldIndex < fields.Count(); fieldIndex++)
             {
                 var labelitem = new Item()
                 {
@@ -63,22 +63,22 @@ namespace CylaLia.WebAPI.Controllers
                     Left = labelLeftShrink,
                     Top = currentTop,
                     Type = 15,
-                    Uid = $"lblSAP{item}",
+                    Uid = $"lblSAP{fieldIndex}",
                     Width = 100,
                     BackgroundColor = "255;255;255;",
                     ForeColor = 0,
                     Specyfic = new Specific()
                     {
-                        Title = fiels.ElementAt(item),
+                        Title = fields.ElementAt(fieldIndex),
                     }
                 };
                 items.Add(labelitem);
 
                 var prop = new CylaLia.WebAPI.Model.BO.PropertyInfo();
 
-                p.BusinessObject.Header.Add(prop);
+                fieldsItem.BusinessObject.Header.Add(prop);
 
-                var name = $"{fiels.ElementAt(item)}";
+                var name = $"{fields.ElementAt(fieldIndex)}";
                 Item edit;
 
                 if (name.EqualsIC("ShipToCode"))
@@ -91,7 +91,7 @@ namespace CylaLia.WebAPI.Controllers
                         Left = labelLeft,
                         Top = currentTop,
                         Type = 17,
-                        Uid = $"ShipToCode{item}",
+                        Uid = $"ShipToCode{fieldIndex}",
                         Width = labelWidth,
                         BackgroundColor = "255;255;255;",
                         ForeColor = 0,
@@ -121,7 +121,7 @@ namespace CylaLia.WebAPI.Controllers
                     };
                     edit.Specyfic.Databind.ValueMember = "ShipToCode";
 
-                    edit.Specyfic.Databind.Url = string.Format("api/SAPLineAdditionalFields/{0}", si is null?  string.Empty: si["CardCode"] );
+                    edit.Specyfic.Databind.Url = string.Format("api/SAPLineAdditionalFields/{0}", ownerLine is null?  string.Empty: ownerLine["CardCode"] );
                     edit.Specyfic.Databind.DatasourceId = "Header";
                     edit.Specyfic.Databind.Type = "remote";
                     edit.Specyfic.RowHeight = seHeight;
@@ -137,7 +137,7 @@ namespace CylaLia.WebAPI.Controllers
                         Left = labelLeft,
                         Top = currentTop,
                         Type = (int)ControlType.ttEdit,
-                        Uid = $"eSAP{item}",
+                        Uid = $"eSAP{fieldIndex}",
                         Width = labelWidth,
                         BackgroundColor = "255;255;255;",
                         ForeColor = 0,
@@ -156,10 +156,10 @@ namespace CylaLia.WebAPI.Controllers
                 }
 
                 var bp = new BusinessProperty() { Name = name, DataType = prop.DataType };
-                if (si != null && si.Properties.Any(ln => ln.Name.Equals(bp.Name, StringComparison.InvariantCultureIgnoreCase))) bp.Value = si[bp.Name];
+                if (ownerLine != null && ownerLine.Properties.Any(ln => ln.Name.Equals(bp.Name, StringComparison.InvariantCultureIgnoreCase))) bp.Value = ownerLine[bp.Name];
                 else bp.Value = "";
 
-                p.Header.Add(bp);
+                fieldsItem.Header.Add(bp);
 
                 currentTop += seHeight + vspace;
             }
@@ -191,37 +191,37 @@ namespace CylaLia.WebAPI.Controllers
             BusinessItem receiptItem = items.BusinessItems[0];
             BusinessItem lineItem = items.BusinessItems[1];
 
-            SubBusinessItemContainer sb;
-            sb = receiptItem.Childs[0].Properties.FirstOrDefault(l => l.GetValue<int>("WMSLineNum") == wmsLineNum);
+            SubBusinessItemContainer receiptLine;
+            receiptLine = receiptItem.Childs[0].Properties.FirstOrDefault(l => l.GetValue<int>("WMSLineNum") == wmsLineNum);
 
-            if (sb is object)
+            if (receiptLine is object)
             {
 
-                foreach (var k in lineItem.Header)
+                foreach (var headerProperty in lineItem.Header)
                 {
 
-                    if ( k.Value is object)
+                    if ( headerProperty.Value is object)
                     {
-                        sb[k.Name] = k.Value;
+                        receiptLine[headerProperty.Name] = headerProperty.Value;
                     }
                     else
                     {
-                        sb[k.Name] = "";
+                        receiptLine[headerProperty.Name] = "";
                     }
                 }
             }
             else
             {
-                foreach (var k in lineItem.Header)
+                foreach (var headerProperty in lineItem.Header)
                 {
 
-                    if (k.Value is object)
+                    if (headerProperty.Value is object)
                     {
-                        receiptItem[k.Name] = k.Value;
+                        receiptItem[headerProperty.Name] = headerProperty.Value;
                     }
                     else
                     {
-                        receiptItem[k.Name] = "";
+                        receiptItem[headerProperty.Name] = "";
                     }
                 }
             }
