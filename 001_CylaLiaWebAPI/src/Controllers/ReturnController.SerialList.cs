@@ -29,7 +29,7 @@ namespace CylaLia.WebAPI.Controllers
         /// </summary>
         HttpResponseMessage ScannnerSerialInfo(ScannerPlaceholder scannerData, BarcodeDecoder preferredDecoder)
         {
-            HttpResponseMessage hrsp = new HttpResponseMessage(HttpStatusCode.OK);
+            HttpResponseMessage response = new HttpResponseMessage(HttpStatusCode.OK);
 
             // A null preferred decoder falls back to the controller's default Decoder.
             BarcodeDecoder decoder = preferredDecoder == null ? Decoder : preferredDecoder;
@@ -40,7 +40,7 @@ namespace CylaLia.WebAPI.Controllers
             BusinessItem mainBusinessItem = scannerData.PlaceHolder.BusinessItems[0];
             BusinessItem receiveCTRBusinessItem = scannerData.PlaceHolder.BusinessItems[1];
 
-            var cti = (TransactionWMS)mainBusinessItem["TransactionWMS"];
+            var transaction = (TransactionWMS)mainBusinessItem["TransactionWMS"];
             var itemCode = (string)receiveCTRBusinessItem["ItemCode"];
             var cardCode = (string)receiveCTRBusinessItem["CardCode"];
             string serialNumber = "";
@@ -86,9 +86,9 @@ namespace CylaLia.WebAPI.Controllers
                 receiveCTRBusinessItem["StockQuantity"] = 1;
                 receiveCTRBusinessItem["Quantity"] = 1;
 
-                hrsp.Content = new ObjectContent<BusinessItem>(receiveCTRBusinessItem, new System.Net.Http.Formatting.JsonMediaTypeFormatter());
+                response.Content = new ObjectContent<BusinessItem>(receiveCTRBusinessItem, new System.Net.Http.Formatting.JsonMediaTypeFormatter());
             }
-            return hrsp;
+            return response;
         }
 
 
@@ -101,7 +101,7 @@ namespace CylaLia.WebAPI.Controllers
         [SupportedScanningSegments("SerialNumber")]
         public HttpResponseMessage ScannnerSerialList(ScannerPlaceholder scannerData)
         {
-            HttpResponseMessage hrsp = new HttpResponseMessage(HttpStatusCode.OK);
+            HttpResponseMessage response = new HttpResponseMessage(HttpStatusCode.OK);
 
             // The decoder is chosen per scan from the scanner data, the token and the database
             // type.
@@ -114,7 +114,7 @@ namespace CylaLia.WebAPI.Controllers
             BusinessItem mainBusinessItem = scannerData.PlaceHolder.BusinessItems[0];
             BusinessItem receiveCTRBusinessItem = scannerData.PlaceHolder.BusinessItems[1];
 
-            var cti = (TransactionWMS)mainBusinessItem["TransactionWMS"];
+            var transaction = (TransactionWMS)mainBusinessItem["TransactionWMS"];
             var itemCode = (string)receiveCTRBusinessItem["ItemCode"];
             var cardCode = (string)receiveCTRBusinessItem["CardCode"];
             string serialNumber = "";
@@ -153,8 +153,8 @@ namespace CylaLia.WebAPI.Controllers
                 else
                     receiveCTRBusinessItem["Quantity"] = 0;
             }
-            hrsp.Content = new ObjectContent<BusinessItem>(receiveCTRBusinessItem, new System.Net.Http.Formatting.JsonMediaTypeFormatter());
-            return hrsp;
+            response.Content = new ObjectContent<BusinessItem>(receiveCTRBusinessItem, new System.Net.Http.Formatting.JsonMediaTypeFormatter());
+            return response;
         }
 
         [HttpPut]
@@ -176,21 +176,21 @@ namespace CylaLia.WebAPI.Controllers
         /// </summary>
         void AddLineToBusinessItem(SubBusinessItem subBusinessItem, string itemCode, string itemName, string whsCode, bool binEnabled, string uom, string manageType, double quantity, double openQuantity, int baseDocEntry, int baseDocLineNum, string revision)
         {
-            BusinessProperties bprs = new BusinessProperties();
-            bprs.Add(new BusinessProperty() { Name = "Completed", Value = "0" });
-            bprs.Add(new BusinessProperty() { Name = "ItemCode", Value = itemCode });
-            bprs.Add(new BusinessProperty() { Name = "ItemName", Value = itemName });
-            bprs.Add(new BusinessProperty() { Name = "Quantity", Value = quantity });
-            bprs.Add(new BusinessProperty() { Name = "OpenQuantity", Value = openQuantity });
-            bprs.Add(new BusinessProperty() { Name = "WhsCode", Value = whsCode });
-            bprs.Add(new BusinessProperty() { Name = "BinEnabled", Value = binEnabled });
-            bprs.Add(new BusinessProperty() { Name = "UoM", Value = uom });
-            bprs.Add(new BusinessProperty() { Name = "BaseDocEntry", Value = baseDocEntry });
-            bprs.Add(new BusinessProperty() { Name = "BaseDocLineNum", Value = baseDocLineNum });
-            bprs.Add(new BusinessProperty() { Name = "ManageType", Value = manageType });
-            bprs.Add(new BusinessProperty() { Name = "Highlighted", Value = false });
-            bprs.Add(new BusinessProperty() { Name = "FirstLocation", Value = whsCode });
-            bprs.Add(new BusinessProperty() { Name = "Revision", Value = revision });
+            BusinessProperties lineProperties = new BusinessProperties();
+            lineProperties.Add(new BusinessProperty() { Name = "Completed", Value = "0" });
+            lineProperties.Add(new BusinessProperty() { Name = "ItemCode", Value = itemCode });
+            lineProperties.Add(new BusinessProperty() { Name = "ItemName", Value = itemName });
+            lineProperties.Add(new BusinessProperty() { Name = "Quantity", Value = quantity });
+            lineProperties.Add(new BusinessProperty() { Name = "OpenQuantity", Value = openQuantity });
+            lineProperties.Add(new BusinessProperty() { Name = "WhsCode", Value = whsCode });
+            lineProperties.Add(new BusinessProperty() { Name = "BinEnabled", Value = binEnabled });
+            lineProperties.Add(new BusinessProperty() { Name = "UoM", Value = uom });
+            lineProperties.Add(new BusinessProperty() { Name = "BaseDocEntry", Value = baseDocEntry });
+            lineProperties.Add(new BusinessProperty() { Name = "BaseDocLineNum", Value = baseDocLineNum });
+            lineProperties.Add(new BusinessProperty() { Name = "ManageType", Value = manageType });
+            lineProperties.Add(new BusinessProperty() { Name = "Highlighted", Value = false });
+            lineProperties.Add(new BusinessProperty() { Name = "FirstLocation", Value = whsCode });
+            lineProperties.Add(new BusinessProperty() { Name = "Revision", Value = revision });
             // WMSLineNum is one more than the highest existing value, so the first line gets 0 and
             // numbers stay unique even after lines in the middle are removed.
             int key = 0;
@@ -198,8 +198,8 @@ namespace CylaLia.WebAPI.Controllers
             {
                 key = subBusinessItem.Properties.Max(pr => pr.Properties.GetValue<int>("WMSLineNum")) + 1;
             }
-            bprs.Add(new BusinessProperty() { Name = "WMSLineNum", Value = key, DataType = PropertyDataType.Int });
-            subBusinessItem.Properties.Add(new SubBusinessItemContainer() { Properties = bprs });
+            lineProperties.Add(new BusinessProperty() { Name = "WMSLineNum", Value = key, DataType = PropertyDataType.Int });
+            subBusinessItem.Properties.Add(new SubBusinessItemContainer() { Properties = lineProperties });
         }
     }
 }
