@@ -142,7 +142,7 @@ WHERE T0.""DistNumber"" = '{batch}'{itemFilter} AND T1.""OnHandQty"" > 0
         [SupportedScanningSegments("BatchNumber")]
         public HttpResponseMessage ScanBatchEntry(ScannerPlaceholder scannerData, string scannerValue)
         {
-            HttpResponseMessage hrm = new HttpResponseMessage();
+            HttpResponseMessage response = new HttpResponseMessage();
             WMSConnection oConnection = this.Connection;
 
             BusinessItem scannedBusinessItem = scannerData.BusinessItem;
@@ -174,9 +174,9 @@ WHERE T0.""DistNumber"" = '{batch}'{itemFilter} AND T1.""OnHandQty"" > 0
 
             scannedBusinessItem["Type"] = "";
 
-            hrm.Content = new ObjectContent<BusinessItem>(scannedBusinessItem, new JsonMediaTypeFormatter());
+            response.Content = new ObjectContent<BusinessItem>(scannedBusinessItem, new JsonMediaTypeFormatter());
 
-            return hrm;
+            return response;
         }
 
         [HttpPut]
@@ -184,7 +184,7 @@ WHERE T0.""DistNumber"" = '{batch}'{itemFilter} AND T1.""OnHandQty"" > 0
         [SupportedScanningSegments("ItemCode", "Quantity")]
         public HttpResponseMessage ScanNonEntry(ScannerPlaceholder scannerData, string scannerValue)
         {
-            HttpResponseMessage hrm = new HttpResponseMessage();
+            HttpResponseMessage response = new HttpResponseMessage();
             WMSConnection oConnection = this.Connection;
 
             BusinessItem scannedBusinessItem = scannerData.BusinessItem;
@@ -206,9 +206,9 @@ WHERE T0.""DistNumber"" = '{batch}'{itemFilter} AND T1.""OnHandQty"" > 0
             scannedBusinessItem["Quantity"] = quantityFromBarcode;
             scannedBusinessItem["Type"] = "";
 
-            hrm.Content = new ObjectContent<BusinessItem>(scannedBusinessItem, new JsonMediaTypeFormatter());
+            response.Content = new ObjectContent<BusinessItem>(scannedBusinessItem, new JsonMediaTypeFormatter());
 
-            return hrm;
+            return response;
         }
 
         [HttpPut]
@@ -216,7 +216,7 @@ WHERE T0.""DistNumber"" = '{batch}'{itemFilter} AND T1.""OnHandQty"" > 0
         [SupportedScanningSegments("SerialNumber")]
         public HttpResponseMessage ScanSerialEntry(ScannerPlaceholder scannerData,string scannerValue)
         {
-            HttpResponseMessage hrp = new HttpResponseMessage();
+            HttpResponseMessage response = new HttpResponseMessage();
             WMSConnection oConnection = this.Connection;
 
             BusinessItem item = scannerData.BusinessItem;
@@ -239,9 +239,9 @@ WHERE T0.""DistNumber"" = '{batch}'{itemFilter} AND T1.""OnHandQty"" > 0
             string binAbs = binAbsEntry <= 0 ? string.Empty : binAbsEntry.ToString();
             
 
-            var icServ = InventoryCountingServiceManager.GetInventoryCountingSerivice(code, oConnection);
+            var countingService = InventoryCountingServiceManager.GetInventoryCountingSerivice(code, oConnection);
 
-            int count = icServ.GetSerialCount(serial, sUCode, itemCode, whsCode, binAbs);
+            int count = countingService.GetSerialCount(serial, sUCode, itemCode, whsCode, binAbs);
 
             item["SerialNumber"] = serial;
             item["Quantity"] = 1;
@@ -256,8 +256,8 @@ WHERE T0.""DistNumber"" = '{batch}'{itemFilter} AND T1.""OnHandQty"" > 0
                 item["Type"] = "EDIT";
             }
 
-            hrp.Content = new ObjectContent<BusinessItem>(item, new JsonMediaTypeFormatter());
-            return hrp;
+            response.Content = new ObjectContent<BusinessItem>(item, new JsonMediaTypeFormatter());
+            return response;
         }
 
         #region SCANNER methods
