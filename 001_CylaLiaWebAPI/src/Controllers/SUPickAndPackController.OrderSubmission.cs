@@ -602,8 +602,8 @@ namespace CylaLia.WebAPI.Controllers
         {
             // read content
 
-            var idxc = ((string)refreshText).IndexOf("Code");
-            var firstIndex = ((string)refreshText).IndexOf("[", idxc);
+            var codeIndex = ((string)refreshText).IndexOf("Code");
+            var firstIndex = ((string)refreshText).IndexOf("[", codeIndex);
             var lastIndex = ((string)refreshText).IndexOf("]", firstIndex) + 1;
 
             string json = ((string)refreshText).Substring(firstIndex, lastIndex - firstIndex);
@@ -668,9 +668,9 @@ namespace CylaLia.WebAPI.Controllers
             var renumeration = int.Parse(splStr[1]);
             var lineNumber = int.Parse(splStr[2]);
 
-            var swms = this.SULDHelper.Find(code,
+            var pickOrder = this.SULDHelper.Find(code,
                 predicate: s => s.Header["Code"].Equals(code, StringComparison.InvariantCultureIgnoreCase));
-            return swms.GetSubBusinessItemsContainer("PickOrderLines").FirstOrDefault(x => x.GetValue<int>("LineNum") == lineNumber);
+            return pickOrder.GetSubBusinessItemsContainer("PickOrderLines").FirstOrDefault(x => x.GetValue<int>("LineNum") == lineNumber);
         }
 
         private SubBusinessItemContainer GetWmsLineById(string strLine)
@@ -685,9 +685,9 @@ namespace CylaLia.WebAPI.Controllers
 
             // The code argument is a single space, so the lookup relies on the WMSLineNum
             // condition alone.
-            var swms = this.SULDHelper.Find(" ", null, new List<MSIWhereConditions>() { new MSIWhereConditions { ColumnName = "WMSLineNum", Value = lineNumber } });
+            var pickOrder = this.SULDHelper.Find(" ", null, new List<MSIWhereConditions>() { new MSIWhereConditions { ColumnName = "WMSLineNum", Value = lineNumber } });
 
-            var lines = swms.GetSubBusinessItemsContainer("PickOrderLines");
+            var lines = pickOrder.GetSubBusinessItemsContainer("PickOrderLines");
 
             // Returns the pick line of the found object that matches the line number.
             return lines.FirstOrDefault(x => x.GetValue<int>("WMSLineNum") == lineNumber);
@@ -700,9 +700,9 @@ namespace CylaLia.WebAPI.Controllers
             if (!int.TryParse(splStr[0], out lineNumber))
                 return null;
 
-            var swms = this.SULDHelper.Find(" ", null, new List<MSIWhereConditions>() { new MSIWhereConditions { ColumnName = "WMSLineNum", Value = lineNumber } });
+            var pickOrder = this.SULDHelper.Find(" ", null, new List<MSIWhereConditions>() { new MSIWhereConditions { ColumnName = "WMSLineNum", Value = lineNumber } });
 
-            return swms.SubBusinessItems["PickOrderDetails"];
+            return pickOrder.SubBusinessItems["PickOrderDetails"];
         }
     }
 }
