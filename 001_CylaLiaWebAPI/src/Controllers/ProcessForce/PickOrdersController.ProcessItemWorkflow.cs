@@ -337,10 +337,10 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
                                         // DistNumber may hold several serials separated by ';'.
                                         // Each one adds 1 to the quantity and gets its own subline
                                         // and bin row.
-                                        var sts = ((string)fromItem.Header["DistNumber"]).Split(';');
+                                        var distNumbers = ((string)fromItem.Header["DistNumber"]).Split(';');
 
                                         var snabs = (int)fromItem.Header["SnAbs"];
-                                        foreach (var sn in sts)
+                                        foreach (var sn in distNumbers)
                                         {
                                             quantityToChange++;
                                             SubBusinessItemContainer m_line1 = new SubBusinessItemContainer();
