@@ -235,7 +235,7 @@ namespace CylaLia.WebAPI.Controllers
                             if (!useDrafts && poBases.Contains(baseObjectType) && value.LicensePlates.Any())
                             {
                                 SUManager suMng = new SUManager(base.Connection);
-                                IRManager irMng = new IRManager(base.Connection);
+                                IRManager irManager = new IRManager(base.Connection);
                                 foreach (BusinessItem item in value.LicensePlates)
                                 {
                                     var suData = suMng.GetSU(item["SUCode"]);
@@ -243,7 +243,7 @@ namespace CylaLia.WebAPI.Controllers
                                 }
                                 // 21 is the object type code used for this return, as also passed
                                 // to the catch-weight and serialization calls.
-                                irMng.SaveInventoryRegister(irLines, docKey, 21, true, "", "");
+                                irManager.SaveInventoryRegister(irLines, docKey, 21, true, "", "");
                             }
                             // Serialization runs in the background with its own error logging. Its
                             // failures never change the response.
