@@ -256,7 +256,7 @@ namespace CylaLia.WebAPI.Controllers
                 {
                     SUManager sUManager = new SUManager(Request.GetWMSConnection());
                     List<SimpleBusinessItem> sbis = new List<SimpleBusinessItem>();
-                    var igr = new IRManager(wmsSetup);
+                    var irManager = new IRManager(wmsSetup);
                     foreach (var lp in value.LicensePlates)
                     {
                         LicensePlate kvp = sUManager.GetSU(lp["SUCode"]);
@@ -264,7 +264,7 @@ namespace CylaLia.WebAPI.Controllers
                         // gathered so they can be registered together against the new issue.
                         sbis.AddRange(sUManager.CloseSU(kvp, true));
                     }
-                    igr.SaveInventoryRegister(sbis, int.Parse(igeDocEntry), (int)BoObjectTypes.oProductionOrders, true, "", "");
+                    irManager.SaveInventoryRegister(sbis, int.Parse(igeDocEntry), (int)BoObjectTypes.oProductionOrders, true, "", "");
 
                 }
                 var createdResponse = new HttpResponseMessage(HttpStatusCode.Created);
