@@ -97,10 +97,10 @@ namespace CylaLia.WebAPI.Controllers
                         var businessItemWorkflow = SerializationTool.GetDynamicSerializationWorkflow(this, ItemCode, distributionNumber, parent["WhsCode"], "", "", (TransactionWMS)parent["TransactionWMS"]);
                         return ResponseTools.GetWorkflowResponse(businessItemWorkflow);
                     }
-                    var wr = Workflow(parent, "ReturnItem", decoder, WMSLineNum, scanValueRawData);
+                    var workflowResult = Workflow(parent, "ReturnItem", decoder, WMSLineNum, scanValueRawData);
                     // Only an ObjectContent<Workflow> response can be completed here; any other
                     // response leads to a second call to the ReturnItem workflow at the end.
-                    if (wr.Content is System.Net.Http.ObjectContent<Workflow> response)
+                    if (workflowResult.Content is System.Net.Http.ObjectContent<Workflow> response)
                     {
                         BusinessItem workflowValue = (response.Value as Workflow).DataBinding.Object;
                         workflowValue["Quantity"] = Quantity;
