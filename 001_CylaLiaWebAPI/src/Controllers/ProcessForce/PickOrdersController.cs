@@ -190,10 +190,10 @@ WHERE T0.""DocEntry"" = {docEntry} ORDER BY T0.""U_LineNum""";
                         // requires production issue.
                         if (transactionWMS == TransactionWMS.ProductionIssue)
                         {
-                            ProductionIssueBuilder pib = new ProductionIssueBuilder();
-                            pib = pib.WhsCode(sCode).MORLineNum(lineNum);
+                            ProductionIssueBuilder issueBuilder = new ProductionIssueBuilder();
+                            issueBuilder = issueBuilder.WhsCode(sCode).MORLineNum(lineNum);
 
-                            List<CylaLia.Core2.DI.Inventory.BinLocationInfo> bins = pib.GetBins(base.Connection.SBODataBase.SboConnection.DiServerConnection, itemCode);
+                            List<CylaLia.Core2.DI.Inventory.BinLocationInfo> bins = issueBuilder.GetBins(base.Connection.SBODataBase.SboConnection.DiServerConnection, itemCode);
 
                             // Bins already recorded for this order line are merged into the list
                             // before lines are built.
@@ -273,10 +273,10 @@ WHERE T0.""DocEntry"" = {docEntry} ORDER BY T0.""U_LineNum""";
                     }
                     else if (transactionWMS == TransactionWMS.ProductionIssue)
                     {
-                        ProductionIssueBuilder pib = new ProductionIssueBuilder();
-                        pib = pib.WhsCode(sCode).MORLineNum(lineNum);
+                        ProductionIssueBuilder issueBuilder = new ProductionIssueBuilder();
+                        issueBuilder = issueBuilder.WhsCode(sCode).MORLineNum(lineNum);
 
-                        List<CylaLia.Core2.DI.Inventory.BinLocationInfo> bins = pib.GetBins(base.Connection.SBODataBase.SboConnection.DiServerConnection, itemCode);
+                        List<CylaLia.Core2.DI.Inventory.BinLocationInfo> bins = issueBuilder.GetBins(base.Connection.SBODataBase.SboConnection.DiServerConnection, itemCode);
 
                         if (itemExisting != null)
                             bins = AddExistingBos(bins, existingBinsDetails, morDocEntry, morDocEntry, morDocEntry, lineNum, sCode);
