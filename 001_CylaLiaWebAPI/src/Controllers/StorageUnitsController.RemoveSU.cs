@@ -131,9 +131,9 @@ namespace CylaLia.WebAPI.Controllers
             {
                 foreach (var row in bi.Childs[0].Properties)
                 {
-                    HelperQty qh = new HelperQty(bi, row.Properties, Connection, row.GetValue<string>("ItemCode"), row.GetValue<int>("WMSLineNum"),
+                    HelperQty helperQty = new HelperQty(bi, row.Properties, Connection, row.GetValue<string>("ItemCode"), row.GetValue<int>("WMSLineNum"),
                                             bi.LicensePlates, -1);
-                    qh.SetQuantityProperty();
+                    helperQty.SetQuantityProperty();
                 }
             }
             else
@@ -173,9 +173,9 @@ namespace CylaLia.WebAPI.Controllers
                             // Only plates without an SU code feed the quantity recalculation, so
                             // the removed unit's content is not counted again.
                             var licensePlates = bi.LicensePlates.Where(l => string.IsNullOrEmpty(l.GetValue<string>("SUCode"))).ToList() ?? bi.LicensePlates;
-                            HelperQty qh = new HelperQty(bi, itemsBusinessItemLine.Properties, Connection, iCode, -1,
+                            HelperQty helperQty = new HelperQty(bi, itemsBusinessItemLine.Properties, Connection, iCode, -1,
                                             licensePlates, -1);
-                            qh.SetQuantityProperty();
+                            helperQty.SetQuantityProperty();
                         }
                     }
                 }
