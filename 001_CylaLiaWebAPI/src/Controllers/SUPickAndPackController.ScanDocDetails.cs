@@ -89,10 +89,10 @@ namespace CylaLia.WebAPI.Controllers
                     isSrialExists = Connection.IsSerialNumber(barCodierSN);
                     if (!string.IsNullOrEmpty(barCodierSN) && this.CustomConfiguration.ReadBoolValue("SerializationEnabled") && Tools.Extensions.ItemsExtensions.IsSerializedItemByDistNumber(Connection, barCodierSN))
                     {
-                        ServiceLayerConnection scl = ServiceLayerConnection.GetSericeLayerConnection(Connection, Session);
+                        ServiceLayerConnection serviceLayer = ServiceLayerConnection.GetSericeLayerConnection(Connection, Session);
                         Dictionary<string, string> attributesValues = new Dictionary<string, string>();
                         attributesValues["21"] = barCodierSN;
-                        serializationMasterDatas = SerializationExtensions.Manager.SerializationDataForItem(scl, "", "", attributesValues);
+                        serializationMasterDatas = SerializationExtensions.Manager.SerializationDataForItem(serviceLayer, "", "", attributesValues);
                     }
                     isSerializedSystemNumberExists = serializationMasterDatas.Count > 0;
                 }
@@ -102,10 +102,10 @@ namespace CylaLia.WebAPI.Controllers
                         isSrialExists = true;
                     else if (serialType.Equals("BatchSerial", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        ServiceLayerConnection scl = ServiceLayerConnection.GetSericeLayerConnection(Connection, Session);
+                        ServiceLayerConnection serviceLayer = ServiceLayerConnection.GetSericeLayerConnection(Connection, Session);
                         Dictionary<string, string> attributesValues = new Dictionary<string, string>();
                         attributesValues["21"] = barCodierSN;
-                        serializationMasterDatas = SerializationExtensions.Manager.SerializationDataForItem(scl, "", "", attributesValues);
+                        serializationMasterDatas = SerializationExtensions.Manager.SerializationDataForItem(serviceLayer, "", "", attributesValues);
                         if (serializationMasterDatas.Count > 0) isSerializedSystemNumberExists = true;
                     }
                     else return new HttpResponseMessage(HttpStatusCode.NoContent);
