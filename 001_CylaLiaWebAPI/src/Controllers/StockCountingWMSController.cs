@@ -61,8 +61,8 @@ namespace CylaLia.WebAPI.Controllers
                 // The header form is built only from the business object; nothing from the
                 // incoming item is copied into it.
                 var bo = GetBusinessObject(businessObjectPath, parameters, "addheader");
-                var obi = new BusinessItem(bo);
-                var wf = GetWorkflow(wfPath, obi);
+                var workflowItem = new BusinessItem(bo);
+                var wf = GetWorkflow(wfPath, workflowItem);
                 response = ResponseTools.GetWorkflowResponse(wf);
             }
             else if (id.Equals("additem", StringComparison.InvariantCultureIgnoreCase))
@@ -70,23 +70,23 @@ namespace CylaLia.WebAPI.Controllers
                 var businessObjectPath = Path.Combine(FileTools.GetBusinessObjectsFolder(), "BOStockCountingWMS.xml");
                 var wfPath = Path.Combine(FileTools.GetWorkflowFolder(0, 0), "StockCountingWMS/AddItem.xml");
                 var bo = GetBusinessObject(businessObjectPath, parameters, "additem");
-                var obi = new BusinessItem(bo);
+                var workflowItem = new BusinessItem(bo);
                 // An empty or missing warehouse makes the form show the warehouse picker; once a
                 // warehouse is known the picker is hidden.
                 string whsCode = bi["WhsCode"];
                 if (String.IsNullOrEmpty(whsCode))
-                    obi["ShowWarehouses"] = true;
+                    workflowItem["ShowWarehouses"] = true;
                 else
-                    obi["ShowWarehouses"] = false;
-                obi["TransactionWMS"] = bi["TransactionWMS"];
-                obi["Code"] = bi["Code"];
-                obi["WhsCode"] = whsCode;
-                obi["BinAbsEntry"] = bi["BinAbsEntry"];
+                    workflowItem["ShowWarehouses"] = false;
+                workflowItem["TransactionWMS"] = bi["TransactionWMS"];
+                workflowItem["Code"] = bi["Code"];
+                workflowItem["WhsCode"] = whsCode;
+                workflowItem["BinAbsEntry"] = bi["BinAbsEntry"];
                 // The cast to int throws if BinAbsEntry is absent or not numeric, so callers must
                 // always send it, even as -1 after clearBinCode.
-                obi["BinCode"] = Connection.BinCode((int)bi["BinAbsEntry"]);
-                obi["ShowUDFLine"] = bi["ShowUDFLine"];
-                var wf = GetWorkflow(wfPath, obi);
+                workflowItem["BinCode"] = Connection.BinCode((int)bi["BinAbsEntry"]);
+                workflowItem["ShowUDFLine"] = bi["ShowUDFLine"];
+                var wf = GetWorkflow(wfPath, workflowItem);
                 response = ResponseTools.GetWorkflowResponse(wf);
             }
             else if (id.Equals("scannerwhs", StringComparison.InvariantCultureIgnoreCase))
@@ -96,24 +96,24 @@ namespace CylaLia.WebAPI.Controllers
                 // Reuses the "additem" business object definition; only the workflow file differs
                 // from the plain add item form.
                 var bo = GetBusinessObject(businessObjectPath, parameters, "additem");
-                var obi = new BusinessItem(bo);
+                var workflowItem = new BusinessItem(bo);
                 // The scanner warehouse form always shows the warehouse list, unlike additem which
                 // hides it when a warehouse is set.
-                obi["ShowWarehouses"] = true;
-                obi["TransactionWMS"] = bi["TransactionWMS"];
-                obi["Code"] = bi["Code"];
-                obi["WhsCode"] = bi["WhsCode"];
-                obi["BinAbsEntry"] = bi["BinAbsEntry"];
-                obi["BinCode"] = Connection.BinCode((int)bi["BinAbsEntry"]);
-                obi["ItemCode"] = bi["ItemCode"];
-                obi["DistNumber"] = bi["DistNumber"];
-                obi["Quantity"] = bi["Quantity"];
+                workflowItem["ShowWarehouses"] = true;
+                workflowItem["TransactionWMS"] = bi["TransactionWMS"];
+                workflowItem["Code"] = bi["Code"];
+                workflowItem["WhsCode"] = bi["WhsCode"];
+                workflowItem["BinAbsEntry"] = bi["BinAbsEntry"];
+                workflowItem["BinCode"] = Connection.BinCode((int)bi["BinAbsEntry"]);
+                workflowItem["ItemCode"] = bi["ItemCode"];
+                workflowItem["DistNumber"] = bi["DistNumber"];
+                workflowItem["Quantity"] = bi["Quantity"];
                 // SUCode is optional in the request header here; reading it only when present
                 // avoids failing on scans outside a storage unit.
-                obi["SUCode"] = bi.Header.Exists(prp => prp.Name.Equals("SUCode")) ? bi["SUCode"] : null;
-                obi["ScanAction"] = bi["ScanAction"];
-                obi["ShowUDFLine"] = bi["ShowUDFLine"];
-                var wf = GetWorkflow(wfPath, obi);
+                workflowItem["SUCode"] = bi.Header.Exists(prp => prp.Name.Equals("SUCode")) ? bi["SUCode"] : null;
+                workflowItem["ScanAction"] = bi["ScanAction"];
+                workflowItem["ShowUDFLine"] = bi["ShowUDFLine"];
+                var wf = GetWorkflow(wfPath, workflowItem);
                 response = ResponseTools.GetWorkflowResponse(wf);
             }
             #region SU
@@ -126,33 +126,33 @@ namespace CylaLia.WebAPI.Controllers
                 else
                     wfName = Path.Combine(FileTools.GetWorkflowFolder(0, 0), "StockCountingWMS/AddSUToSU.xml");
                 var bo = GetBusinessObject(businessObjectPath, parameters, "addsu");
-                var obi = new BusinessItem(bo);
-                obi["Code"] = bi["Code"];
-                obi["TransactionWMS"] = bi["TransactionWMS"];
-                obi["ShowAddSU"] = true;
+                var workflowItem = new BusinessItem(bo);
+                workflowItem["Code"] = bi["Code"];
+                workflowItem["TransactionWMS"] = bi["TransactionWMS"];
+                workflowItem["ShowAddSU"] = true;
                 // When the client already scanned an SU code or SSCC it is carried over and the
                 // add SU prompt is hidden, so the user is not asked for it again.
                 var suCodeorsscc = bi.GetValue("SUCodeOrSSCC", (string)null);
                 if (!String.IsNullOrEmpty(suCodeorsscc))
                 {
-                    obi["SUCodeOrSSCC"] = suCodeorsscc;
-                    obi["ShowAddSU"] = false;
+                    workflowItem["SUCodeOrSSCC"] = suCodeorsscc;
+                    workflowItem["ShowAddSU"] = false;
                 }
                 string whsCode = bi["WhsCode"];
                 if (String.IsNullOrEmpty(whsCode))
-                    obi["ShowWarehouses"] = true;
+                    workflowItem["ShowWarehouses"] = true;
                 else
-                    obi["ShowWarehouses"] = false;
-                obi["WhsCode"] = whsCode;
-                obi["BinAbsEntry"] = bi["BinAbsEntry"];
-                obi["BinCode"] = Connection.BinCode((int)bi["BinAbsEntry"]);
+                    workflowItem["ShowWarehouses"] = false;
+                workflowItem["WhsCode"] = whsCode;
+                workflowItem["BinAbsEntry"] = bi["BinAbsEntry"];
+                workflowItem["BinCode"] = Connection.BinCode((int)bi["BinAbsEntry"]);
                 // A top level SU has no master; when adding an SU into an SU, the current SUCode
                 // becomes the master of the new one.
                 if (id.Equals("addsu", StringComparison.InvariantCultureIgnoreCase))
-                    obi["MasterSUCode"] = null;
+                    workflowItem["MasterSUCode"] = null;
                 else
-                    obi["MasterSUCode"] = bi["SUCode"];
-                var wf = GetWorkflow(wfName, obi);
+                    workflowItem["MasterSUCode"] = bi["SUCode"];
+                var wf = GetWorkflow(wfName, workflowItem);
                 response = ResponseTools.GetWorkflowResponse(wf);
             }
             else if (id.Equals("sulist", StringComparison.InvariantCultureIgnoreCase))
@@ -160,14 +160,14 @@ namespace CylaLia.WebAPI.Controllers
                 var businessObjectPath = Path.Combine(FileTools.GetBusinessObjectsFolder(), "BOStockCountingWMS.xml");
                 var wfPath = Path.Combine(FileTools.GetWorkflowFolder(0, 0), "StockCountingWMS/SUList.xml");
                 var bo = GetBusinessObject(businessObjectPath, parameters, "sulist");
-                var obi = new BusinessItem(bo);
-                obi["Code"] = bi["Code"];
-                obi["TransactionWMS"] = bi["TransactionWMS"];
-                obi["WhsCode"] = bi["WhsCode"];
-                obi["BinAbsEntry"] = bi["BinAbsEntry"];
-                obi["BinCode"] = Connection.BinCode((int)bi["BinAbsEntry"]);
-                obi["ShowUDFLine"] = bi["ShowUDFLine"];
-                var wf = GetWorkflow(wfPath, obi);
+                var workflowItem = new BusinessItem(bo);
+                workflowItem["Code"] = bi["Code"];
+                workflowItem["TransactionWMS"] = bi["TransactionWMS"];
+                workflowItem["WhsCode"] = bi["WhsCode"];
+                workflowItem["BinAbsEntry"] = bi["BinAbsEntry"];
+                workflowItem["BinCode"] = Connection.BinCode((int)bi["BinAbsEntry"]);
+                workflowItem["ShowUDFLine"] = bi["ShowUDFLine"];
+                var wf = GetWorkflow(wfPath, workflowItem);
                 response = ResponseTools.GetWorkflowResponse(wf);
             }
             else if (id.Equals("additemtosu", StringComparison.InvariantCultureIgnoreCase))
@@ -177,16 +177,16 @@ namespace CylaLia.WebAPI.Controllers
                 // Uses the "additem" business object with the warehouse list always shown; SUCode
                 // ties the new line to the selected storage unit.
                 var bo = GetBusinessObject(businessObjectPath, parameters, "additem");
-                var obi = new BusinessItem(bo);
-                obi["ShowWarehouses"] = true;
-                obi["TransactionWMS"] = bi["TransactionWMS"];
-                obi["Code"] = bi["Code"];
-                obi["SUCode"] = bi["SUCode"];
-                obi["WhsCode"] = bi["WhsCode"];
-                obi["BinAbsEntry"] = bi["BinAbsEntry"];
-                obi["BinCode"] = Connection.BinCode((int)bi["BinAbsEntry"]);
-                obi["ShowUDFLine"] = bi["ShowUDFLine"];
-                var wf = GetWorkflow(wfPath, obi);
+                var workflowItem = new BusinessItem(bo);
+                workflowItem["ShowWarehouses"] = true;
+                workflowItem["TransactionWMS"] = bi["TransactionWMS"];
+                workflowItem["Code"] = bi["Code"];
+                workflowItem["SUCode"] = bi["SUCode"];
+                workflowItem["WhsCode"] = bi["WhsCode"];
+                workflowItem["BinAbsEntry"] = bi["BinAbsEntry"];
+                workflowItem["BinCode"] = Connection.BinCode((int)bi["BinAbsEntry"]);
+                workflowItem["ShowUDFLine"] = bi["ShowUDFLine"];
+                var wf = GetWorkflow(wfPath, workflowItem);
                 response = ResponseTools.GetWorkflowResponse(wf);
             }
             #endregion
@@ -198,14 +198,14 @@ namespace CylaLia.WebAPI.Controllers
                 // Changing warehouse for an SU reuses the "sulist" business object, while plain
                 // changewhs reuses "additem".
                 var bo = GetBusinessObject(businessObjectPath, parameters, "sulist");
-                var obi = new BusinessItem(bo);
-                obi["TransactionWMS"] = bi["TransactionWMS"];
-                obi["Code"] = bi["Code"];
-                obi["SUCode"] = bi["SUCode"];
-                obi["WhsCode"] = bi["WhsCode"];
-                obi["BinAbsEntry"] = bi["BinAbsEntry"];
-                obi["BinCode"] = Connection.BinCode((int)bi["BinAbsEntry"]);
-                var wf = GetWorkflow(wfPath, obi);
+                var workflowItem = new BusinessItem(bo);
+                workflowItem["TransactionWMS"] = bi["TransactionWMS"];
+                workflowItem["Code"] = bi["Code"];
+                workflowItem["SUCode"] = bi["SUCode"];
+                workflowItem["WhsCode"] = bi["WhsCode"];
+                workflowItem["BinAbsEntry"] = bi["BinAbsEntry"];
+                workflowItem["BinCode"] = Connection.BinCode((int)bi["BinAbsEntry"]);
+                var wf = GetWorkflow(wfPath, workflowItem);
                 response = ResponseTools.GetWorkflowResponse(wf);
             }
             else if (id.Equals("changewhs", StringComparison.InvariantCultureIgnoreCase))
@@ -213,13 +213,13 @@ namespace CylaLia.WebAPI.Controllers
                 var businessObjectPath = Path.Combine(FileTools.GetBusinessObjectsFolder(), "BOStockCountingWMS.xml");
                 var wfPath = Path.Combine(FileTools.GetWorkflowFolder(0, 0), "StockCountingWMS/ChangeWhs.xml");
                 var bo = GetBusinessObject(businessObjectPath, parameters, "additem");
-                var obi = new BusinessItem(bo);
-                obi["TransactionWMS"] = bi["TransactionWMS"];
-                obi["Code"] = bi["Code"];
-                obi["WhsCode"] = bi["WhsCode"];
-                obi["BinAbsEntry"] = bi["BinAbsEntry"];
-                obi["BinCode"] = Connection.BinCode((int)bi["BinAbsEntry"]);
-                var wf = GetWorkflow(wfPath, obi);
+                var workflowItem = new BusinessItem(bo);
+                workflowItem["TransactionWMS"] = bi["TransactionWMS"];
+                workflowItem["Code"] = bi["Code"];
+                workflowItem["WhsCode"] = bi["WhsCode"];
+                workflowItem["BinAbsEntry"] = bi["BinAbsEntry"];
+                workflowItem["BinCode"] = Connection.BinCode((int)bi["BinAbsEntry"]);
+                var wf = GetWorkflow(wfPath, workflowItem);
                 response = ResponseTools.GetWorkflowResponse(wf);
             }
             #endregion
