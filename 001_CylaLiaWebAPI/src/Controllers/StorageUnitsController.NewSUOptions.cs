@@ -116,9 +116,9 @@ namespace CylaLia.WebAPI.Controllers
                             innerbi["BaseDocEntries"] = basedocsSTR;
                         }
                     }
-                    var wrkf = GetWorkflow(LP, innerbi);
+                    var workflow = GetWorkflow(LP, innerbi);
 
-                    return ResponseTools.GetWorkflowResponse(wrkf);
+                    return ResponseTools.GetWorkflowResponse(workflow);
                 }
                 var wf = CTQ.Manager.PrepareWorkFlowCreateNewSUINSUWitchSUWizard(connection, bi, GetWorkflow, selectedOption, creatorType);
                 // Custom fields are added only for non-wizard options on purchase stock transfers
@@ -185,13 +185,13 @@ namespace CylaLia.WebAPI.Controllers
             // The placeholder must hold at least two business items. The first is the base receipt
             // source and is swapped for its cached business object. The second is the target that
             // the manager fills and that is returned.
-            BusinessItem supo = bi.BusinessItems[0];
-            var servi = RootWorkItem.Services;
-            var cacheS = servi.Get<IBOCacheService>();
-            supo = cacheS.GetCachedBO(supo);
+            BusinessItem baseReceipt = bi.BusinessItems[0];
+            var services = RootWorkItem.Services;
+            var cacheService = services.Get<IBOCacheService>();
+            baseReceipt = cacheService.GetCachedBO(baseReceipt);
 
             BusinessItem result = bi.BusinessItems[1];
-            CTQ.Manager.PrepareListItemFromBaseDocGoodsReceiptPO(connection, supo, result);
+            CTQ.Manager.PrepareListItemFromBaseDocGoodsReceiptPO(connection, baseReceipt, result);
 
 
             resp.Content = new ObjectContent<BusinessItem>(result, new System.Net.Http.Formatting.JsonMediaTypeFormatter());
