@@ -97,9 +97,9 @@ namespace CylaLia.WebAPI.Controllers
                 // The line number is set after the business object is built so the workflow can
                 // post the result back against the same line.
                 formItem["WMSLineNum"] = wmsLineNum;
-                var wrkf = GetWorkflow(wf, formItem);
+                var workflow = GetWorkflow(wf, formItem);
 
-                res = ResponseTools.GetWorkflowResponse(wrkf);
+                res = ResponseTools.GetWorkflowResponse(workflow);
             }
             else if (id.Equals("suassemblywizard", StringComparison.InvariantCultureIgnoreCase))
             {
@@ -114,9 +114,9 @@ namespace CylaLia.WebAPI.Controllers
 
                 WorkflowStepSettings.Manager.SetOptionBlockManualQty(con, formItem, bi, Request);
 
-                var wrkf = GetWorkflow(wf, formItem);
+                var workflow = GetWorkflow(wf, formItem);
 
-                res = ResponseTools.GetWorkflowResponse(wrkf);
+                res = ResponseTools.GetWorkflowResponse(workflow);
             }
             else if (id.Equals("suassemblywizardold", StringComparison.InvariantCultureIgnoreCase))
             {
@@ -128,9 +128,9 @@ namespace CylaLia.WebAPI.Controllers
                 var businessObject = GetBusinessObject(bo, dict);
                 var formItem = new BusinessItem(businessObject);
 
-                var wrkf = GetWorkflow(wf, formItem);
+                var workflow = GetWorkflow(wf, formItem);
 
-                res = ResponseTools.GetWorkflowResponse(wrkf);
+                res = ResponseTools.GetWorkflowResponse(workflow);
             }
             else if (id.Equals("suassemblywizardadditem", StringComparison.InvariantCultureIgnoreCase))
             {
@@ -173,9 +173,9 @@ namespace CylaLia.WebAPI.Controllers
                 // is already filled in.
                 WorkflowStepSettings.Manager.SetOptionBlockManualQty(con, formItem, bi, Request);
 
-                var wrkf = GetWorkflow(wf, formItem);
+                var workflow = GetWorkflow(wf, formItem);
 
-                res = ResponseTools.GetWorkflowResponse(wrkf);
+                res = ResponseTools.GetWorkflowResponse(workflow);
             }
             else if (id.Equals("assemblyitemdetails", StringComparison.InvariantCultureIgnoreCase))
             {
@@ -233,9 +233,9 @@ namespace CylaLia.WebAPI.Controllers
 
                 WorkflowStepSettings.Manager.SetOptionBlockManualQty(con, formItem, bi, Request);
 
-                var wrkf = GetWorkflow(wf, formItem);
+                var workflow = GetWorkflow(wf, formItem);
 
-                res = ResponseTools.GetWorkflowResponse(wrkf);
+                res = ResponseTools.GetWorkflowResponse(workflow);
             }
             else if (id.Equals("sucreator", StringComparison.InvariantCultureIgnoreCase))
             {
