@@ -157,17 +157,17 @@ namespace CylaLia.WebAPI.Controllers
             // this step.
             if (type.Equals("BN"))
             {
-                CylaLia.Base.WorkflowStepSettings.CustomFieldWorkflow.CustomFieldWorkflowReader cfw = new CylaLia.Base.WorkflowStepSettings.CustomFieldWorkflow.CustomFieldWorkflowReader(conn, CylaLia.Tools.Documents.TransactionWMS.TPT1, CylaLia.Tools.Documents.Enums.CustomFieldItemTypeEnum.BatchTransactions);
+                CylaLia.Base.WorkflowStepSettings.CustomFieldWorkflow.CustomFieldWorkflowReader customFieldReader = new CylaLia.Base.WorkflowStepSettings.CustomFieldWorkflow.CustomFieldWorkflowReader(conn, CylaLia.Tools.Documents.TransactionWMS.TPT1, CylaLia.Tools.Documents.Enums.CustomFieldItemTypeEnum.BatchTransactions);
 
-                cfw.CheckRequiredFields(pickListItem);
-                cfw.UpdateSubLine(conn, childLine, pickListItem);
+                customFieldReader.CheckRequiredFields(pickListItem);
+                customFieldReader.UpdateSubLine(conn, childLine, pickListItem);
             }
             else if (type.Equals("SN"))
             {
-                CylaLia.Base.WorkflowStepSettings.CustomFieldWorkflow.CustomFieldWorkflowReader cfw = new CylaLia.Base.WorkflowStepSettings.CustomFieldWorkflow.CustomFieldWorkflowReader(conn, CylaLia.Tools.Documents.TransactionWMS.TPT1, CylaLia.Tools.Documents.Enums.CustomFieldItemTypeEnum.SerialTransactions);
+                CylaLia.Base.WorkflowStepSettings.CustomFieldWorkflow.CustomFieldWorkflowReader customFieldReader = new CylaLia.Base.WorkflowStepSettings.CustomFieldWorkflow.CustomFieldWorkflowReader(conn, CylaLia.Tools.Documents.TransactionWMS.TPT1, CylaLia.Tools.Documents.Enums.CustomFieldItemTypeEnum.SerialTransactions);
 
-                cfw.CheckRequiredFields(pickListItem);
-                cfw.UpdateSubLine(conn, childLine, pickListItem);
+                customFieldReader.CheckRequiredFields(pickListItem);
+                customFieldReader.UpdateSubLine(conn, childLine, pickListItem);
             }
 
             // Add real value
