@@ -104,7 +104,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
                 fileName = System.IO.Path.Combine(FileTools.GetWorkflowFolder(10, 10, ""), "PFPickOrder\\PFPickOrderItem.xml");
                 boFileName = System.IO.Path.Combine(FileTools.GetBusinessObjectsFolder(), "BOPFPickOrder.xml");
 
-                var wmsC = this.Request.GetWMSConnection(true);
+                var wmsConnection = this.Request.GetWMSConnection(true);
                 TransactionWMS transactionWMS = parent.GetTransactionWMS();
                 // Finds the order line by WMSLineNum, comparing the boxed value with Equals. The
                 // stored value must be a boxed int for this to match. If no line matches, childs
@@ -118,7 +118,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
                     return ResponseTools.GetNoContentResponse();
 
                 SimpleBusinessItem item = ItemsExtensions.GetItemDetails(Connection, itemCode);
-                bool fromBinEnabled = wmsC.BinEnabled(whsCode);
+                bool fromBinEnabled = wmsConnection.BinEnabled(whsCode);
                 var setQty = CustomConfiguration.ReadBoolValue("PFCopyAvailableQuantitiesPickOrder");
 
                 string manageType = item.Header["ManageType"];
@@ -130,8 +130,8 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
                 keyValuePairs["MorDocLineNum"] = childs["MorDocLineNum"];
                 // Neither query has a WHERE clause, so the BOM values come from whichever
                 // @CT_PF_OMOR row the database returns first, not necessarily the order in childs.
-                keyValuePairs["BomItemCode"] = wmsC.ExecuteScalar<string>("SELECT \"U_ItemCode\" FROM \"@CT_PF_OMOR\"");
-                keyValuePairs["BomRevCode"] = wmsC.ExecuteScalar<string>("SELECT \"U_Revision\" FROM \"@CT_PF_OMOR\"");
+                keyValuePairs["BomItemCode"] = wmsConnection.ExecuteScalar<string>("SELECT \"U_ItemCode\" FROM \"@CT_PF_OMOR\"");
+                keyValuePairs["BomRevCode"] = wmsConnection.ExecuteScalar<string>("SELECT \"U_Revision\" FROM \"@CT_PF_OMOR\"");
                 keyValuePairs["WhsCode"] = whsCode;
                 keyValuePairs["FromBinEnabled"] = false;
                 keyValuePairs["Type"] = "None";
@@ -146,11 +146,11 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
                 keyValuePairs["LineNum"] = lineId;
                 keyValuePairs["UoM"] = string.IsNullOrEmpty(item.Header["UoM"]) ? childs.GetValue<string>("UoM") : item.Header["UoM"];
                 keyValuePairs["WMSLineNum"] = wmsLineNum;
-                keyValuePairs["ShowUDF"] = UDFConfigReader.ShowUDFButton(wmsC, UDFConfigReader.ConfigTransactionType.PickOrder);
-                keyValuePairs["ShowBatchStatus"] = WorkflowStepSettings.Manager.GetValueShowBatchStatus(wmsC, TransactionWMS.PickOrder);
+                keyValuePairs["ShowUDF"] = UDFConfigReader.ShowUDFButton(wmsConnection, UDFConfigReader.ConfigTransactionType.PickOrder);
+                keyValuePairs["ShowBatchStatus"] = WorkflowStepSettings.Manager.GetValueShowBatchStatus(wmsConnection, TransactionWMS.PickOrder);
                 keyValuePairs["TimeStampCheckPoint"] = DateTime.Now;
                 keyValuePairs["ShowSubstitute"] = CustomConfiguration.ReadBoolValue("PFPickOrderEnableSubstitutesItem");
-                string autoIssue = wmsC.ExecuteScalar<string>(@"SELECT ""U_AutoIssue"" FROM ""@CT_PF_CONFIG""");
+                string autoIssue = wmsConnection.ExecuteScalar<string>(@"SELECT ""U_AutoIssue"" FROM ""@CT_PF_CONFIG""");
                 // Scanned entries already identify the item, so the substitute and SU options are
                 // hidden. This runs after ShowSubstitute is read from configuration so that it
                 // overrides that value.
@@ -161,16 +161,16 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
                 }
                 // Bin selection is enabled only while nothing has been picked on this line yet.
                 keyValuePairs["FromWhsBinEnabled"] = childs["Quantity"] == 0;
-                WorkflowStepSettings.Manager.SetOptionBlockManualQty(wmsC, keyValuePairs, parent, Request);
+                WorkflowStepSettings.Manager.SetOptionBlockManualQty(wmsConnection, keyValuePairs, parent, Request);
 
                 if (manageType.Equals("B", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    fileName = WorkflowStepSettings.Manager.GetFileWorkflowItemDetailsBatch(wmsC, TransactionWMS.PickOrder);
+                    fileName = WorkflowStepSettings.Manager.GetFileWorkflowItemDetailsBatch(wmsConnection, TransactionWMS.PickOrder);
                     keyValuePairs["Type"] = "BN";
                     keyValuePairs["ShowBatchQueueOption"] = true;
                     keyValuePairs["ShowBatchInfo"] = !fromScan && !(autoIssue == "Y");
                     keyValuePairs["ShowSelectedBatches"] = true;
-                    CatchWeightManager.Manager.PrepareWorkflowObject(wmsC, keyValuePairs, itemCode);
+                    CatchWeightManager.Manager.PrepareWorkflowObject(wmsConnection, keyValuePairs, itemCode);
                     
                 }
                 else if (manageType.Equals("S", StringComparison.InvariantCultureIgnoreCase))
@@ -184,7 +184,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
                     keyValuePairs["ShowBatchQueueOption"] = false;
                     // Warehouse stock minus what this session already picked. The bin branch below
                     // may replace this value with bin or batch stock.
-                    keyValuePairs["StockQuantity"] = wmsC.ItemOnHandQuantityForWhs(TransactionWMS.PickOrder, itemCode, whsCode) - quantity;
+                    keyValuePairs["StockQuantity"] = wmsConnection.ItemOnHandQuantityForWhs(TransactionWMS.PickOrder, itemCode, whsCode) - quantity;
                     keyValuePairs["ShowNoneInfo"] = !fromScan && !(autoIssue == "Y");
                 }
                 if (!string.IsNullOrEmpty(distNumber))
@@ -211,9 +211,9 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
                         else
                         {
                             if (!string.IsNullOrEmpty(distNumber))
-                                binAbs = wmsC.GetIsOneBinAbsBatchNumber(itemCode, distNumber, whsCode);
+                                binAbs = wmsConnection.GetIsOneBinAbsBatchNumber(itemCode, distNumber, whsCode);
                             else
-                                binAbs = ItemsExtensions.GetBinAbsItem(wmsC, itemCode, whsCode);
+                                binAbs = ItemsExtensions.GetBinAbsItem(wmsConnection, itemCode, whsCode);
                         }
                         // A positive bin hides the selector only in this branch; the check on -1
                         // below hides it for all item types.
@@ -223,19 +223,19 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
                     else
                     {
                         if (!string.IsNullOrEmpty(distNumber))
-                            binAbs = wmsC.GetIsOneBinAbsBatchNumber(itemCode, distNumber, whsCode);
+                            binAbs = wmsConnection.GetIsOneBinAbsBatchNumber(itemCode, distNumber, whsCode);
                         else
-                            binAbs = ItemsExtensions.GetBinAbsItem(wmsC, itemCode, whsCode);
+                            binAbs = ItemsExtensions.GetBinAbsItem(wmsConnection, itemCode, whsCode);
                     }
                     if (binAbs != -1)
                     {
                         keyValuePairs["BinAbsEntry"] = binAbs;
-                        keyValuePairs["BinCode"] = wmsC.BinCode(binAbs);
+                        keyValuePairs["BinCode"] = wmsConnection.BinCode(binAbs);
                         keyValuePairs["ShowBinSelection"] = false;
                         if (!string.IsNullOrEmpty(distNumber))
-                            keyValuePairs["StockQuantity"] = wmsC.BatchOnHandQuantityForBin(transactionWMS, distNumber, itemCode, binAbs);
+                            keyValuePairs["StockQuantity"] = wmsConnection.BatchOnHandQuantityForBin(transactionWMS, distNumber, itemCode, binAbs);
                         else
-                            keyValuePairs["StockQuantity"] = wmsC.ItemOnHandQuantityForBin(binAbs, itemCode);
+                            keyValuePairs["StockQuantity"] = wmsConnection.ItemOnHandQuantityForBin(binAbs, itemCode);
 
                         // For unmanaged items, quantity already allocated to this bin on the
                         // current line is subtracted. Example: 20 on hand with 5 allocated shows
@@ -266,13 +266,13 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
                 }
                 else if (!string.IsNullOrEmpty(distNumber))
                 {
-                    keyValuePairs["StockQuantity"] = wmsC.BatchOnHandQuantityForWhs(transactionWMS, distNumber, itemCode, whsCode);
+                    keyValuePairs["StockQuantity"] = wmsConnection.BatchOnHandQuantityForWhs(transactionWMS, distNumber, itemCode, whsCode);
                 }
                 if (manageType.Equals("B", StringComparison.InvariantCultureIgnoreCase))
                 {
                     if (fromScan && !string.IsNullOrEmpty(distNumber))
                     {
-                        ItemDetailsBatchWorkflowEnum detailsBatchWorkflowEnum = WorkflowStepSettings.Manager.GetItemDetailsBatchWorkflowEnum(wmsC, TransactionWMS.PickOrder);
+                        ItemDetailsBatchWorkflowEnum detailsBatchWorkflowEnum = WorkflowStepSettings.Manager.GetItemDetailsBatchWorkflowEnum(wmsConnection, TransactionWMS.PickOrder);
                         if (fromBinEnabled)
                         {
                             // When bins are enabled, batch selection is hidden only for the
@@ -289,7 +289,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
                 }
                 // The line's bin data is attached as a child of the bound object. This replaces
                 // the empty "BinData" placeholder.
-                sBi = GetChildsLine(wmsC, childs);
+                sBi = GetChildsLine(wmsConnection, childs);
                 using (var xReader = System.Xml.XmlReader.Create(boFileName))
                 {
                     tmpBO = serBusinessobject.Deserialize(xReader) as Model.BO.BusinessObject;
