@@ -25,7 +25,7 @@ namespace CylaLia.WebAPI.Controllers
 
             var response = new HttpResponseMessage(HttpStatusCode.OK);
 
-            WMSConnection wmsC = Connection;
+            WMSConnection wmsConnection = Connection;
             bi["ShowBatchQueue"] = true;
             bi["QuantityCatchWeight"] = 1;
             bi["EditBatchQty"] = false;
@@ -33,7 +33,7 @@ namespace CylaLia.WebAPI.Controllers
             bi["ShowBatchQueue"] = true;
             // Bin selection is shown only when bins are enabled and the lookup returns 0 for this
             // warehouse and item; otherwise the flag is left as the client sent it.
-            if (bi["BinEnabled"] && Return.Manager.GetDefaultBinAbsToReturn(wmsC, bi["WhsCode"], bi["ItemCode"]) == 0)
+            if (bi["BinEnabled"] && Return.Manager.GetDefaultBinAbsToReturn(wmsConnection, bi["WhsCode"], bi["ItemCode"]) == 0)
                 bi["ShowBinSelection"] = true;
 
             // The line is rejected only when it comes from a base document and OpenQuantity equals
@@ -60,10 +60,10 @@ namespace CylaLia.WebAPI.Controllers
 
             var response = new HttpResponseMessage(HttpStatusCode.OK);
 
-            WMSConnection wmsC = Connection;
+            WMSConnection wmsConnection = Connection;
             bi["EditSerialQty"] = false;
             bi["DistNumber"] = "";
-            if (bi["BinEnabled"] && Return.Manager.GetDefaultBinAbsToReturn(wmsC, bi["WhsCode"], bi["ItemCode"]) == 0)
+            if (bi["BinEnabled"] && Return.Manager.GetDefaultBinAbsToReturn(wmsConnection, bi["WhsCode"], bi["ItemCode"]) == 0)
                 bi["ShowBinSelection"] = true;
 
             if (bi["FromBaseDoc"] && (bi["OpenQuantity"] == bi["Quantity"]))
