@@ -29,7 +29,7 @@ namespace CylaLia.WebAPI.Controllers
         {
             var whsCode = bi["WhsCode"];
             var binAbs = bi["BinAbs"];
-            var tWMS = Base.Tools.BusinessItemTools.GetTransactionWMS(bi);
+            var transactionWMS = Base.Tools.BusinessItemTools.GetTransactionWMS(bi);
             string binAbsText = Convert.ToString(binAbs);
             int binAbsEntry;
             // If BinAbs is not a whole number, parsing fails silently and every query below runs
@@ -70,7 +70,7 @@ namespace CylaLia.WebAPI.Controllers
                 }
                 // Each batch becomes its own sub-line with its own on-hand quantity. The raw
                 // BinAbs value from the request is passed here, not the parsed integer.
-                Base.Tools.BusinessItemTools.AddSubLineFromScan(tWMS, Connection, line, item.Header["DistNumber"], qty, binAbs);
+                Base.Tools.BusinessItemTools.AddSubLineFromScan(transactionWMS, Connection, line, item.Header["DistNumber"], qty, binAbs);
             }
             // Serial pass. It mirrors the batch pass, with one sub-line per serial number.
             selectCommand = @"SELECT T0.""ItemCode"", T2.""DistNumber"", T0.""OnHandQty"", T1.""WhsCode"", T1.""BinCode"", T1.""AbsEntry""" +
@@ -89,7 +89,7 @@ namespace CylaLia.WebAPI.Controllers
                         itemData.Header.GetValue<string>("ItemName"),
                         whsCode, "", "", string.Format("{0}/{0}", qty), itemData.Header["UoM"], "IT", -1, -1, 0, 0, 0, "", "1", itemData.Header["ManageType"]);
                 }
-                Base.Tools.BusinessItemTools.AddSubLineFromScan(tWMS, Connection, line, item.Header["DistNumber"], qty, binAbs);
+                Base.Tools.BusinessItemTools.AddSubLineFromScan(transactionWMS, Connection, line, item.Header["DistNumber"], qty, binAbs);
             }
             // Only items managed neither by batch nor by serial are read here. Those items are
             // already covered by the two passes above, so reading them again would add their stock
@@ -109,7 +109,7 @@ namespace CylaLia.WebAPI.Controllers
                         itemData.Header.GetValue<string>("ItemName"),
                         whsCode, "", "", string.Format("{0}/{0}", qty), itemData.Header["UoM"], "IT", -1, -1, 0, 0, 0, "", "1", itemData.Header["ManageType"]);
                 }
-                Base.Tools.BusinessItemTools.AddSubLineFromScan(tWMS, Connection, line, item.Header["DistNumber"], qty, binAbs);
+                Base.Tools.BusinessItemTools.AddSubLineFromScan(transactionWMS, Connection, line, item.Header["DistNumber"], qty, binAbs);
             }
             var response = new HttpResponseMessage(HttpStatusCode.OK);
             response.Content = new ObjectContent<BusinessItem>(bi, new System.Net.Http.Formatting.JsonMediaTypeFormatter());
