@@ -203,11 +203,11 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
 
             // if continued SU has different warehouse
             var warehouse = value.GetValue<string>("WhsCode");
-            var suWh = storageUnit.GetValue<string>("WhsCode");
+            var suWhsCode = storageUnit.GetValue<string>("WhsCode");
             // A continued unit must stay in its warehouse. A mismatch throws before any quantity
             // is added.
-            if (!warehouse.Equals(suWh, StringComparison.InvariantCultureIgnoreCase))
-                throw new Exception(Translator.Translate($"Warehouse for Storage Unit cannot be changed from {suWh} to {warehouse}"));
+            if (!warehouse.Equals(suWhsCode, StringComparison.InvariantCultureIgnoreCase))
+                throw new Exception(Translator.Translate($"Warehouse for Storage Unit cannot be changed from {suWhsCode} to {warehouse}"));
 
             // if bin is different
             if (value.GetValue<bool>("ShowBinSelection", false))
