@@ -30,11 +30,11 @@ namespace CylaLia.WebAPI.Controllers
             if (lpl != null)
             {
                 var cardCode = (string)bi["CardCode"];
-                var cc = CustomConfiguration.ReadValue("CommonSUVerifySuLabelsCardCodes");
+                var cardCodesSetting = CustomConfiguration.ReadValue("CommonSUVerifySuLabelsCardCodes");
                 // The setting holds customer codes separated by semicolons; empty entries are
                 // dropped, so "C1;;C2;" gives two codes.
-                var ccs = cc.Split(new[] { ';' }, System.StringSplitOptions.RemoveEmptyEntries);
-                if (ccs.Contains(cardCode, System.StringComparer.InvariantCultureIgnoreCase))
+                var cardCodes = cardCodesSetting.Split(new[] { ';' }, System.StringSplitOptions.RemoveEmptyEntries);
+                if (cardCodes.Contains(cardCode, System.StringComparer.InvariantCultureIgnoreCase))
                     bi["ShowVDA"] = true;
                 else
                     bi["ShowVDA"] = false;
@@ -57,9 +57,9 @@ namespace CylaLia.WebAPI.Controllers
             {
                 var cardCode = (string)bi["CardCode"];
                 var show = CustomConfiguration.ReadBoolValue("CommonSUVerifySULabels");
-                var cc = CustomConfiguration.ReadValue("CommonSUVerifySuLabelsCardCodes");
-                var ccs = cc.Split(new[] { ';' }, System.StringSplitOptions.RemoveEmptyEntries);
-                if (show && ccs.Contains(cardCode, System.StringComparer.InvariantCultureIgnoreCase))
+                var cardCodesSetting = CustomConfiguration.ReadValue("CommonSUVerifySuLabelsCardCodes");
+                var cardCodes = cardCodesSetting.Split(new[] { ';' }, System.StringSplitOptions.RemoveEmptyEntries);
+                if (show && cardCodes.Contains(cardCode, System.StringComparer.InvariantCultureIgnoreCase))
                     bi["ShowVDASUs"] = true;
                 else
                     bi["ShowVDASUs"] = false;
