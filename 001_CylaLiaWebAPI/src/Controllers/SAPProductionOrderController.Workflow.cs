@@ -168,8 +168,8 @@ namespace CylaLia.WebAPI.Controllers
             // remain. The extra fields are then set on the bound object.
             if (id.Equals("issueitem", StringComparison.InvariantCultureIgnoreCase))
             {
-                var wfb = new CylaLia.Base.WorkflowStepSettings.Tools.WorkflowBuilder(workflow, TransactionWMS.ProductionIssue, Connection, 0);
-                wfb.Execute();
+                var builder = new CylaLia.Base.WorkflowStepSettings.Tools.WorkflowBuilder(workflow, TransactionWMS.ProductionIssue, Connection, 0);
+                builder.Execute();
                 SetExtraFieldOnQtyScreen(value, workflow.DataBinding.Object);
             }
 
