@@ -140,9 +140,9 @@ namespace CylaLia.WebAPI.Controllers
             var SU1 = su.Childs[0].Properties.FirstOrDefault(prp => prp.Properties["ItemType"] != "SU");
             if (SU1 == null)
             {
-                foreach (LicensePlate sups in su.LicensePlates)
+                foreach (LicensePlate childPlate in su.LicensePlates)
                 {
-                    _result = FindFirstItemInSU(sups);
+                    _result = FindFirstItemInSU(childPlate);
                     if (!string.IsNullOrEmpty(_result))
                     {
                         break;
