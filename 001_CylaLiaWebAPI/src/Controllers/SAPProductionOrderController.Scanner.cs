@@ -207,8 +207,8 @@ namespace CylaLia.WebAPI.Controllers
                             quantity, 1, manVal, "");
 
 
-                        HelperQty hp = new HelperQty(busItem, prerequsiitesContainer.Properties, Connection, itemCode);
-                        hp.SetQuantityProperty();
+                        HelperQty helperQty = new HelperQty(busItem, prerequsiitesContainer.Properties, Connection, itemCode);
+                        helperQty.SetQuantityProperty();
 
                         var detailGroup = busItem.Childs[0];
 
@@ -387,9 +387,9 @@ namespace CylaLia.WebAPI.Controllers
                             // DisplayQty shows issued over open in the quantity format; for
                             // example, 7 issued against 10 open shows "7/10".
                             prerequisiteItem.Properties["DisplayQty"] = $"{qty.ToString(FormattingSapSettings.Manager.QtyNumberFormatInfo)}/{prerequisiteItem.Properties["OpenQuantity"].ToString(FormattingSapSettings.Manager.QtyNumberFormatInfo)}";
-                            var hp = new HelperQty(busItem, prerequisiteItem.Properties, Connection,
+                            var helperQty = new HelperQty(busItem, prerequisiteItem.Properties, Connection,
                                 item.GetValue<string>("ItemCode"));
-                            hp.SetQuantityProperty();
+                            helperQty.SetQuantityProperty();
                         }
                     }
 
