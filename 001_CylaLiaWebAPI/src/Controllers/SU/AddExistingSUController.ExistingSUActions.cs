@@ -114,8 +114,8 @@ namespace CylaLia.WebAPI.Controllers.SU
 
             // Every line in the item's first child is selected before completing, so the whole SU
             // is taken in the delete; Childs must hold at least one entry.
-            foreach (var riLine in item.Childs[0].Properties)
-                SelectAllInLine(item, riLine, LineSelectionModeEnum.Line);
+            foreach (var contentLine in item.Childs[0].Properties)
+                SelectAllInLine(item, contentLine, LineSelectionModeEnum.Line);
              
 
             transaction.LicensePlates.Clear();
@@ -230,9 +230,9 @@ namespace CylaLia.WebAPI.Controllers.SU
         private void SetNewParentSU(string parent, LicensePlate lp, string action)
         {
 
-            foreach (var riLine in lp.Childs[0].Properties)
+            foreach (var contentLine in lp.Childs[0].Properties)
             {
-                riLine["NewSUParent"] = parent;
+                contentLine["NewSUParent"] = parent;
             }
             foreach (var child in lp.LicensePlates)
             {
