@@ -49,17 +49,17 @@ namespace CylaLia.WebAPI.Controllers
             string shipTo = singleSO.Header["ShipToCode"];
             value["CardCode"] = cardCode;
             value["DocEntry"] = docEntry;
-            var irMgr = new CylaLia.Base.SU.IRManager(conn);
+            var irManager = new CylaLia.Base.SU.IRManager(conn);
             var suMgr = new CylaLia.Base.SU.SUManager(Connection);
             int palleteNum = 1;
             string IRCode = "";
             int rowCount = 0;
             // The same -6 goes to all three IR calls so the check, the code and the pallet list
             // refer to one IR.
-            if (irMgr.ExistsOpenedIR(docEntry, -6))
+            if (irManager.ExistsOpenedIR(docEntry, -6))
             {
-                IRCode = irMgr.GetIRCode(docEntry, -6);
-                var existingSUs = irMgr.GetSUCodesForReceipt(docEntry, -6);
+                IRCode = irManager.GetIRCode(docEntry, -6);
+                var existingSUs = irManager.GetSUCodesForReceipt(docEntry, -6);
                 int lineId = 0;
                 foreach (string existingSU in existingSUs)
                 {
