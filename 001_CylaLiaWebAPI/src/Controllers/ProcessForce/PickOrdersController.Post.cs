@@ -525,7 +525,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
                                 UseSalesUoMFromBaseDocument = false
                             };
 
-                            var result1 = pickAndPackActivityPushService.Push(deltaToAdd, base.Connection, options);
+                            pickAndPackActivityPushService.Push(deltaToAdd, base.Connection, options);
                         }
                     }
 
