@@ -44,15 +44,15 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
             // An existing open picked line counts only if it is not yet receipted and matches both
             // the item code and the batch number, compared case-insensitively; a match takes the
             // update path and returns early.
-            var line2 = pick.PickedItems.FirstOrDefault(pl => pl.U_ReqItmLn == requiredLine.U_LineNum && !pl.U_Receipted.Equals("Y", StringComparison.InvariantCultureIgnoreCase) && pl.U_ItemCode.Equals(value["ItemCode"], StringComparison.InvariantCultureIgnoreCase) && pl.U_BnDistNumber.Equals(batchNumber, StringComparison.InvariantCultureIgnoreCase));
+            var pickedLine = pick.PickedItems.FirstOrDefault(pl => pl.U_ReqItmLn == requiredLine.U_LineNum && !pl.U_Receipted.Equals("Y", StringComparison.InvariantCultureIgnoreCase) && pl.U_ItemCode.Equals(value["ItemCode"], StringComparison.InvariantCultureIgnoreCase) && pl.U_BnDistNumber.Equals(batchNumber, StringComparison.InvariantCultureIgnoreCase));
             var doNotGenBatchNumber = CustomConfiguration.ReadBoolValue("DoNotGenBatchOnPickReceiptOnSave");
             var overwriteBinAllocations = CustomConfiguration.ReadBoolValue("PFPickReceiptOverwriteAlreadyPickedBatchesBinAllocations");
             subLineId = -1;
-            if (line2 != null)
+            if (pickedLine != null)
             {
-                subLineId = line2.U_LineNum;
+                subLineId = pickedLine.U_LineNum;
                 var documentQuantity = line.GetValue<double>("Quantity");
-                DocumentsTools.PFPickReceipt.Manager.SetQuantityAndBatchNumberForPickedAndRequiredLine(line2, requiredLine, quantity, batchNumber, overwriteBinAllocations);
+                DocumentsTools.PFPickReceipt.Manager.SetQuantityAndBatchNumberForPickedAndRequiredLine(pickedLine, requiredLine, quantity, batchNumber, overwriteBinAllocations);
                 DocumentsTools.PFPickReceipt.Manager.HandleBinAllocations(connection, pick, value, quantity, subLineId, overwriteBinAllocations);
                 // With overwrite allocations on, the sent quantity replaces the line total instead
                 // of adding to it, so a repeat send of the same batch does not double the
