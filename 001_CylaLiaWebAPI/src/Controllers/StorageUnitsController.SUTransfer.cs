@@ -129,8 +129,8 @@ namespace CylaLia.WebAPI.Controllers
 				suToSave.Header["SUType"] = string.Empty.PadLeft(20);
 				suToSave.Lines.Clear();
 				suToSave.LicensePlates.Clear();
-				var lp2 = (LicensePlate)lp.DeepClone();
-				suToSave.LicensePlates.Add(lp2);
+				var plateCopy = (LicensePlate)lp.DeepClone();
+				suToSave.LicensePlates.Add(plateCopy);
 				suToSave.ValidateData();
 			});
 		}
