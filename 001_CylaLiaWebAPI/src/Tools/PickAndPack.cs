@@ -115,16 +115,16 @@ WHERE T0.""AbsEntry"" = {pickAbsEntry}
                     decimal splittedTotalQty = 0;
                     itemList.ForEach(itm =>
                     {
-                        string dn = itm.Header["DistNumber"];
+                        string distNumber = itm.Header["DistNumber"];
                         double pickQty = itm.Header["PickQtty"] / numPerMsr;
-                        double pickQty2 = itm.Header["RelQtty"] / numPerMsr;
+                        double releasedQty = itm.Header["RelQtty"] / numPerMsr;
                         splitedQty += (decimal)pickQty;
-                        splittedTotalQty += (decimal)pickQty2;
+                        splittedTotalQty += (decimal)releasedQty;
                         splitedQtySum += (decimal)pickQty;
                         // The row is overwritten with the converted quantities before AddSubline
                         // reads it, so the sublines carry sales units, not base units.
                         itm.Header["PickQtty"] = pickQty;
-                        itm.Header["RelQtty"] = pickQty2;
+                        itm.Header["RelQtty"] = releasedQty;
 
 
                         
@@ -132,28 +132,28 @@ WHERE T0.""AbsEntry"" = {pickAbsEntry}
                         // for this batch, serial or item number.
                         if (pickQty > 0 && catchWeight)
                         {
-                            var cwItems = CylaLia.Base.CatchWeight.CatchWeightManager.Manager.GetPickedBoxForPickAndPack(conn, pickAbsEntry, pickLineNum, dn);
+                            var cwItems = CylaLia.Base.CatchWeight.CatchWeightManager.Manager.GetPickedBoxForPickAndPack(conn, pickAbsEntry, pickLineNum, distNumber);
                             if (cwItems.Count > 0)
                             {
                                 // When some quantity is still released but not picked, a plain
                                 // Item subline is kept next to the per-box CW_info sublines.
-                                if (pickQty2 > 0)
-                                    AddSubline(conn, line, itm, ManageType, numPerMsr, dn, pickQty, pickQty2, 0, "Item");
+                                if (releasedQty > 0)
+                                    AddSubline(conn, line, itm, ManageType, numPerMsr, distNumber, pickQty, releasedQty, 0, "Item");
                                 foreach (var cwItem in cwItems)
                                 {
                                     // Each picked box becomes its own CW_info subline carrying the
                                     // box quantity in sales units.
-                                    AddSubline(conn, line, itm, ManageType, numPerMsr, dn, cwItem.Header["Quantity"] / numPerMsr, 0, 1, "CW_info");
+                                    AddSubline(conn, line, itm, ManageType, numPerMsr, distNumber, cwItem.Header["Quantity"] / numPerMsr, 0, 1, "CW_info");
                                 }
                             }
                             else
                             {
-                                AddSubline(conn, line, itm, ManageType, numPerMsr, dn, pickQty, pickQty2, 0, "Item");
+                                AddSubline(conn, line, itm, ManageType, numPerMsr, distNumber, pickQty, releasedQty, 0, "Item");
                             }
                         }
                         else
                         {
-                            AddSubline(conn, line, itm, ManageType, numPerMsr, dn, pickQty, pickQty2, 0, "Item");
+                            AddSubline(conn, line, itm, ManageType, numPerMsr, distNumber, pickQty, releasedQty, 0, "Item");
                         }
 
                     });
@@ -333,29 +333,29 @@ AND T1.""PickEntry"" = {pickLineNum}
                             // branch.
                             double pickedQty = item.Header["PickedQty"] / numPerMsr;
 
-                            var sli = new SubBusinessItemContainer();
-                            sli.Properties.Add(new BusinessProperty() { Name = "DistNumber", Value = serialCode });
-                            sli.Properties.Add(new BusinessProperty() { Name = "Quantity", Value = pickedQty, DataType = PropertyDataType.Double });
-                            sli.Properties.Add(new BusinessProperty() { Name = "PickQtty", Value = pickedQty, DataType = PropertyDataType.Double });
+                            var subline = new SubBusinessItemContainer();
+                            subline.Properties.Add(new BusinessProperty() { Name = "DistNumber", Value = serialCode });
+                            subline.Properties.Add(new BusinessProperty() { Name = "Quantity", Value = pickedQty, DataType = PropertyDataType.Double });
+                            subline.Properties.Add(new BusinessProperty() { Name = "PickQtty", Value = pickedQty, DataType = PropertyDataType.Double });
                             // RelQtty is 0 because the log gives only the picked quantity.
-                            sli.Properties.Add(new BusinessProperty() { Name = "RelQtty", Value = 0, DataType = PropertyDataType.Double });
-                            sli.Properties.Add(new BusinessProperty() { Name = "DisplayQty", Value = $"{pickedQty.ToString(CylaLia.Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyNumberFormatInfo)}" });
+                            subline.Properties.Add(new BusinessProperty() { Name = "RelQtty", Value = 0, DataType = PropertyDataType.Double });
+                            subline.Properties.Add(new BusinessProperty() { Name = "DisplayQty", Value = $"{pickedQty.ToString(CylaLia.Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyNumberFormatInfo)}" });
                             // BinAbs -1 together with Location set to the warehouse code marks a
                             // subline that has no bin.
-                            sli.Properties.Add(new BusinessProperty() { Name = "BinAbs", Value = -1 });
-                            sli.Properties.Add(new BusinessProperty() { Name = "Highlighted", Value = true });
-                            sli.Properties.Add(new BusinessProperty() { Name = "Location", Value = whsCode });
-                            sli.Properties.Add(new BusinessProperty() { Name = "WMSLineNum", Value = code });
+                            subline.Properties.Add(new BusinessProperty() { Name = "BinAbs", Value = -1 });
+                            subline.Properties.Add(new BusinessProperty() { Name = "Highlighted", Value = true });
+                            subline.Properties.Add(new BusinessProperty() { Name = "Location", Value = whsCode });
+                            subline.Properties.Add(new BusinessProperty() { Name = "WMSLineNum", Value = code });
                             // LineId is the subline's position at the moment it is added, so it
                             // numbers the sublines from 0 in insertion order.
-                            sli.Properties.Add(new BusinessProperty() { Name = "LineId", Value = line.SubLines.Count });
-                            sli.Properties.Add(new BusinessProperty() { Name = "InDb", Value = true });
-                            sli.Properties.Add(new BusinessProperty() { Name = "LineType", Value = "Item", DataType = PropertyDataType.String });
+                            subline.Properties.Add(new BusinessProperty() { Name = "LineId", Value = line.SubLines.Count });
+                            subline.Properties.Add(new BusinessProperty() { Name = "InDb", Value = true });
+                            subline.Properties.Add(new BusinessProperty() { Name = "LineType", Value = "Item", DataType = PropertyDataType.String });
                             // When the serial number is empty, AbsEntry is the only key that
                             // identifies the serial.
                             if (String.IsNullOrEmpty(serialCode) && systemSerialNum > 0)
-                                sli.Properties.Add(new BusinessProperty() { Name = "AbsEntry", Value = serialAbs });
-                            line.SubLines.Add(sli);
+                                subline.Properties.Add(new BusinessProperty() { Name = "AbsEntry", Value = serialAbs });
+                            line.SubLines.Add(subline);
                         }
                     }
                     else //Items
@@ -366,23 +366,20 @@ AND T1.""PickEntry"" = {pickLineNum}
                         double pickedQty = line.Properties["Quantity"];
                         double openQuantity = line.Properties["OpenQuantity"];
 
-                        double pickedQtyNumPerMsr = pickedQty;
-                        double pickedQtyNumPerMsr1 = openQuantity;
-
-                        var sli = new SubBusinessItemContainer();
-                        sli.Properties.Add(new BusinessProperty() { Name = "DistNumber", Value = line.Properties["ItemCode"] });
-                        sli.Properties.Add(new BusinessProperty() { Name = "Quantity", Value = pickedQtyNumPerMsr, DataType = PropertyDataType.Double });
-                        sli.Properties.Add(new BusinessProperty() { Name = "PickQtty", Value = pickedQtyNumPerMsr, DataType = PropertyDataType.Double });
-                        sli.Properties.Add(new BusinessProperty() { Name = "RelQtty", Value = pickedQtyNumPerMsr1 });
-                        sli.Properties.Add(new BusinessProperty() { Name = "DisplayQty", Value = $"{pickedQtyNumPerMsr.ToString(CylaLia.Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyNumberFormatInfo)}" });
-                        sli.Properties.Add(new BusinessProperty() { Name = "BinAbs", Value = -1 });
-                        sli.Properties.Add(new BusinessProperty() { Name = "Highlighted", Value = true });
-                        sli.Properties.Add(new BusinessProperty() { Name = "Location", Value = whsCode });
-                        sli.Properties.Add(new BusinessProperty() { Name = "WMSLineNum", Value = code });
-                        sli.Properties.Add(new BusinessProperty() { Name = "LineId", Value = line.SubLines.Count });
-                        sli.Properties.Add(new BusinessProperty() { Name = "InDb", Value = true });
-                        sli.Properties.Add(new BusinessProperty() { Name = "LineType", Value = "Item", DataType = PropertyDataType.String });
-                        line.SubLines.Add(sli);
+                        var subline = new SubBusinessItemContainer();
+                        subline.Properties.Add(new BusinessProperty() { Name = "DistNumber", Value = line.Properties["ItemCode"] });
+                        subline.Properties.Add(new BusinessProperty() { Name = "Quantity", Value = pickedQty, DataType = PropertyDataType.Double });
+                        subline.Properties.Add(new BusinessProperty() { Name = "PickQtty", Value = pickedQty, DataType = PropertyDataType.Double });
+                        subline.Properties.Add(new BusinessProperty() { Name = "RelQtty", Value = openQuantity });
+                        subline.Properties.Add(new BusinessProperty() { Name = "DisplayQty", Value = $"{pickedQty.ToString(CylaLia.Tools.WMSConfiguration.FormattingSapSettings.Manager.QtyNumberFormatInfo)}" });
+                        subline.Properties.Add(new BusinessProperty() { Name = "BinAbs", Value = -1 });
+                        subline.Properties.Add(new BusinessProperty() { Name = "Highlighted", Value = true });
+                        subline.Properties.Add(new BusinessProperty() { Name = "Location", Value = whsCode });
+                        subline.Properties.Add(new BusinessProperty() { Name = "WMSLineNum", Value = code });
+                        subline.Properties.Add(new BusinessProperty() { Name = "LineId", Value = line.SubLines.Count });
+                        subline.Properties.Add(new BusinessProperty() { Name = "InDb", Value = true });
+                        subline.Properties.Add(new BusinessProperty() { Name = "LineType", Value = "Item", DataType = PropertyDataType.String });
+                        line.SubLines.Add(subline);
                     }
                 }
             }
