@@ -44,12 +44,12 @@ namespace CylaLia.WebAPI.Tools
                     // header of their own. Only the units themselves are packed.
                     if (!(stu.Header.Exists(k => k.Name.EqualsICIC("ActionAtTransactionEnd")) && stu["ActionAtTransactionEnd"] == "AddOnlyItems"))
                     {
-                        PackingSlipHeader localPsh = new PackingSlipHeader();
-                        localPsh.Number = suId;
-                        localPsh.Type = packageType;
-                        localPsh.U_CTSUCode = suCode;
-                        localPsh.U_CTSUParent = suParent;
-                        packingSlipData.Headers.Add(localPsh);
+                        PackingSlipHeader packingSlipHeader = new PackingSlipHeader();
+                        packingSlipHeader.Number = suId;
+                        packingSlipHeader.Type = packageType;
+                        packingSlipHeader.U_CTSUCode = suCode;
+                        packingSlipHeader.U_CTSUParent = suParent;
+                        packingSlipData.Headers.Add(packingSlipHeader);
                     }
                     return false;
                 }).ToList();
