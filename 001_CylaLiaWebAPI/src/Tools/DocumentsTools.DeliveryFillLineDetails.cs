@@ -130,11 +130,11 @@ WHERE T0.""AbsEntry"" = {0}
 
                         if (catchWeight && manageType.Equals("B"))
                         {
-                            List<SimpleBusinessItem> items1 = CylaLia.Base.CatchWeight.CatchWeightManager.Manager.GetPickedBoxForPickAndPack(conn, pickAbsEntry, pickLineNum, serial);
-                            if (pickedQuantity > 0 && items1.Count > 0)
+                            List<SimpleBusinessItem> pickedBoxes = CylaLia.Base.CatchWeight.CatchWeightManager.Manager.GetPickedBoxForPickAndPack(conn, pickAbsEntry, pickLineNum, serial);
+                            if (pickedQuantity > 0 && pickedBoxes.Count > 0)
                             {
                                 double alreadyAdded = 0;
-                                foreach (SimpleBusinessItem item in items1)
+                                foreach (SimpleBusinessItem item in pickedBoxes)
                                 {
                                     // Each packed box is taken whole while the remaining picked
                                     // quantity still covers it. The comparison is done in decimal
