@@ -79,27 +79,27 @@ namespace CylaLia.WebAPI.Tools
                 }
 
 
-                DateTime tmpDate1 = DateTime.MinValue;
-                DateTime tmpDate2 = DateTime.MinValue;
-                DateTime tmpDate3 = DateTime.MinValue;
-                // VendorMnfDate and MnfDate both feed tmpDate1, so MnfDate wins when both are
+                DateTime manufactureDate = DateTime.MinValue;
+                DateTime expiryDate = DateTime.MinValue;
+                DateTime receptionDate = DateTime.MinValue;
+                // VendorMnfDate and MnfDate both feed manufactureDate, so MnfDate wins when both are
                 // sent; ExpDate likewise overrides ExpiryDate.
                 if (srn.Properties.Count(p => p.Name.Equals("VendorMnfDate", StringComparison.InvariantCultureIgnoreCase)) > 0)
-                { DateTime.TryParse(srn.Properties["VendorMnfDate"].ToString(), out tmpDate1); }
+                { DateTime.TryParse(srn.Properties["VendorMnfDate"].ToString(), out manufactureDate); }
                 if (srn.Properties.Count(p => p.Name.Equals("MnfDate", StringComparison.InvariantCultureIgnoreCase)) > 0)
-                { DateTime.TryParse(srn.Properties["MnfDate"].ToString(), out tmpDate1); }
+                { DateTime.TryParse(srn.Properties["MnfDate"].ToString(), out manufactureDate); }
                 if (srn.Properties.Count(p => p.Name.Equals("ExpiryDate", StringComparison.InvariantCultureIgnoreCase)) > 0)
-                { DateTime.TryParse(srn.Properties["ExpiryDate"].ToString(), out tmpDate2); }
+                { DateTime.TryParse(srn.Properties["ExpiryDate"].ToString(), out expiryDate); }
                 if (srn.Properties.Count(p => p.Name.Equals("ExpDate", StringComparison.InvariantCultureIgnoreCase)) > 0)
-                { DateTime.TryParse(srn.Properties["ExpDate"].ToString(), out tmpDate2); }
+                { DateTime.TryParse(srn.Properties["ExpDate"].ToString(), out expiryDate); }
                 if (srn.Properties.Count(p => p.Name.Equals("InDate", StringComparison.InvariantCultureIgnoreCase)) > 0)
-                { DateTime.TryParse(srn.Properties["InDate"].ToString(), out tmpDate3); }
+                { DateTime.TryParse(srn.Properties["InDate"].ToString(), out receptionDate); }
 
                 // Dates not sent or not parsable are written as DateTime.MinValue, replacing any
                 // value already on the line.
-                serials.ManufactureDate = tmpDate1;
-                serials.ExpiryDate = tmpDate2;
-                serials.ReceptionDate = tmpDate3;
+                serials.ManufactureDate = manufactureDate;
+                serials.ExpiryDate = expiryDate;
+                serials.ReceptionDate = receptionDate;
 
 
                 foreach (BusinessProperty bp in srn.UserFields)
