@@ -40,11 +40,11 @@ namespace CylaLia.WebAPI.Tools
                     // a scanned SSCC is kept and only an empty one is replaced.
                     if (!isInDB)
                     {
-                        LicensePlate LP = manager.NewSU(transaction: "CT_PF_PickReceipt", baseDocEntry: pickReceiptDocEntry.ToString(), whsCode: value["WhsCode"]);
+                        LicensePlate newSU = manager.NewSU(transaction: "CT_PF_PickReceipt", baseDocEntry: pickReceiptDocEntry.ToString(), whsCode: value["WhsCode"]);
                         string sscc = licensePlate.GetValue<string>("SSCC");
-                        string code = LP.GetValue<string>("Code");
+                        string code = newSU.GetValue<string>("Code");
                         if (String.IsNullOrEmpty(sscc))
-                            licensePlate["SSCC"] = LP.GetValue<string>("SSCC");
+                            licensePlate["SSCC"] = newSU.GetValue<string>("SSCC");
                         licensePlate["Code"] = code;
                         licensePlate["U_Code"] = code;
                         licensePlate["SUCode"] = code;
@@ -54,16 +54,16 @@ namespace CylaLia.WebAPI.Tools
                     }
                     // Captured before saving so the background print looks up the unit by the same
                     // code the save used, including the code just assigned to a new unit.
-                    Object SU_Code_Print = licensePlate["SUCode"];
+                    Object suCodeForPrint = licensePlate["SUCode"];
                     // Inventory registers are not recalculated here; they are written explicitly
                     // on the next line.
                     var suList = manager.SaveSU(licensePlate, enableAutoReceipt, enableRecalculateInventoryRegisters: false);
                     irManager.SaveInventoryRegister(suList, pickReceiptDocEntry, (int)BaseDocumentTypeEnum.PFPickReceipt, false, "", documentType);
                     /*print*/
                     System.Threading.Tasks.Task.Run(() => {
-                        var so_docentry = connection.ExecuteScalar<int>(String.Format("SELECT \"DocEntry\" FROM \"@CT_WMS_OSTU\" WHERE \"U_Code\" = '{0}' ", Convert.ToString(SU_Code_Print).Replace("'", "''")));
+                        var suDocEntry = connection.ExecuteScalar<int>(String.Format("SELECT \"DocEntry\" FROM \"@CT_WMS_OSTU\" WHERE \"U_Code\" = '{0}' ", Convert.ToString(suCodeForPrint).Replace("'", "''")));
                         Printer printer = new Printer(DocumentType.StorageUnit, connection, printerName);
-                        printer.PrintAfterAddDoc(so_docentry);                       
+                        printer.PrintAfterAddDoc(suDocEntry);                       
                     });
                 }
             }
@@ -78,12 +78,12 @@ namespace CylaLia.WebAPI.Tools
                 var irManager = new CylaLia.Base.SU.IRManager(connection);
                 var manager = new CylaLia.Base.SU.SUManager(connection);
                 var SUCodesForReceipt = irManager.GetSUCodesForReceipt(pickEntry, (int)BaseDocumentTypeEnum.PFPickReceipt);
-                List<LicensePlate> LP = new List<LicensePlate>();
+                List<LicensePlate> licensePlates = new List<LicensePlate>();
                 foreach (string SUCode in SUCodesForReceipt)
                 {
-                    LP.Add(manager.GetSU(SUCode));
+                    licensePlates.Add(manager.GetSU(SUCode));
                 }
-                foreach (LicensePlate licensePlate in LP)
+                foreach (LicensePlate licensePlate in licensePlates)
                 {
                     // now manage batch base records
                     foreach (SubBusinessItemContainer subLine in licensePlate.Childs[0].Properties)
