@@ -271,16 +271,16 @@ namespace CylaLia.WebAPI.Tools
                         var count = batches.Count;
                         var exists = false;
                         var position = 0;
-                        for (var ibatche = 0; ibatche < count; ibatche++)
+                        for (var batchIndex = 0; batchIndex < count; batchIndex++)
                         {
 
-                            batches.SetCurrentLine(ibatche);
+                            batches.SetCurrentLine(batchIndex);
                             quantityAdded += batches.Quantity;
                             if (batches.BatchNumber.Equals(distNumber))
                             {
                                 exists = true;
                                 addedQuantity = batches.Quantity;
-                                position = ibatche;
+                                position = batchIndex;
                             }
                         }
 
