@@ -26,7 +26,7 @@ namespace CylaLia.WebAPI.Tools
                       // Counts only sublines with no OutFromSU flag whose FromSUCode is present
                       // and absent from suCodes. Sublines lacking FromSUCode are never subtracted.
                       var newQty = k.SubLines.Where(s => !s.Properties.Exists(q => q.Name.EqualsICIC("OutFromSU")) && (s.Properties.Exists(q => q.Name.EqualsICIC("FromSUCode")) && !suCodes.Contains(s.Properties["FromSUCode"]))).Sum(w => w.GetValue<double>("Quantity"));
-                      var newQty2 = k.SubLines.Where(s => !s.Properties.Exists(q => q.Name.EqualsICIC("OutFromSU")) && (s.Properties.Exists(q => q.Name.EqualsICIC("FromSUCode")) && !suCodes.Contains(s.Properties["FromSUCode"]))).Sum(w => w.GetValue<double>("QuantityBaseUnits"));
+                      var newQtyBaseUnits = k.SubLines.Where(s => !s.Properties.Exists(q => q.Name.EqualsICIC("OutFromSU")) && (s.Properties.Exists(q => q.Name.EqualsICIC("FromSUCode")) && !suCodes.Contains(s.Properties["FromSUCode"]))).Sum(w => w.GetValue<double>("QuantityBaseUnits"));
 
                       // Marks a subline for removal only when OutFromSU is set and FromSUCode is
                       // missing or listed in suCodes.
@@ -44,7 +44,7 @@ namespace CylaLia.WebAPI.Tools
                       // does not change them.
                       k["Quantity"] -= newQty;
                       if (k.Properties.Exists(w => w.Name.EqualsICIC("QuantityBaseUnits")))
-                          k["QuantityBaseUnits"] -= newQty2;
+                          k["QuantityBaseUnits"] -= newQtyBaseUnits;
                   });
         }
 
