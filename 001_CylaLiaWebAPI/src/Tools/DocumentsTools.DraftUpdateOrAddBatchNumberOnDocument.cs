@@ -33,14 +33,14 @@ namespace CylaLia.WebAPI.Tools
             int emptyLineToSet = -1;
             int emptyLinesCount = 0;
             int batchesCount = batches.Count;
-            for (int I = 0; I < batchesCount; I++)
+            for (int batchIndex = 0; batchIndex < batchesCount; batchIndex++)
             {
-                batches.SetCurrentLine(I);
+                batches.SetCurrentLine(batchIndex);
                 // An empty row is only remembered; scanning goes on in case a later row already
                 // holds this batch number.
                 if (String.IsNullOrEmpty(batches.BatchNumber))
                 {
-                    emptyLineToSet = I;
+                    emptyLineToSet = batchIndex;
                     // A single row that is empty is the collection's default row, so it is not
                     // counted as extra.
                     if (batchesCount > 1)
@@ -50,7 +50,7 @@ namespace CylaLia.WebAPI.Tools
                 {
                     batchFound = true;
                     // A matching row wins over any empty row found earlier.
-                    emptyLineToSet = I; // Do not use empty line
+                    emptyLineToSet = batchIndex; // Do not use empty line
                     break;
                 }
             }
