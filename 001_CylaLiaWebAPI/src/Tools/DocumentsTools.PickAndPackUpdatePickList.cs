@@ -76,8 +76,8 @@ namespace CylaLia.WebAPI.Tools {
             }
           } else {
             // Items managed by neither batch nor serial only carry bin allocations.
-            foreach (var ba in line.BinAllocations) {
-              AddOrUpdateBinEntryForNoneItemOnDocument(pickListLines, ba.GetValue<int>("BinAbsEntry"), ba.GetValue<double>("Quantity") * multiplyUoM);
+            foreach (var binAllocation in line.BinAllocations) {
+              AddOrUpdateBinEntryForNoneItemOnDocument(pickListLines, binAllocation.GetValue<int>("BinAbsEntry"), binAllocation.GetValue<double>("Quantity") * multiplyUoM);
             }
           }
 
