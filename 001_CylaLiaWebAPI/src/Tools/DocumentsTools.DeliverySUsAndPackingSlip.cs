@@ -101,12 +101,12 @@ namespace CylaLia.WebAPI.Tools
                 if (line["ManageType"].Equals("None")) batchSubLine.Properties.Add(new BusinessProperty() { Name = "Text", Value = conn.Translator().Translate("Quantity") });
                 batchSubLine["PickQtty"] = picked;
                 batchSubLine["RelQtty"] = relQtty;
-                var cc = new SubBusinessItemContainer();
-                cc.Properties.Add(new BusinessProperty() { Name = "BinAbsEntry", Value = itm.Header["BinAbs"] });
-                cc.Properties.Add(new BusinessProperty() { Name = "Quantity", Value = picked });
-                cc.Properties.Add(new BusinessProperty() { Name = "LineId", Value = line.SubLines.Count });
+                var binAllocation = new SubBusinessItemContainer();
+                binAllocation.Properties.Add(new BusinessProperty() { Name = "BinAbsEntry", Value = itm.Header["BinAbs"] });
+                binAllocation.Properties.Add(new BusinessProperty() { Name = "Quantity", Value = picked });
+                binAllocation.Properties.Add(new BusinessProperty() { Name = "LineId", Value = line.SubLines.Count });
                 line.SubLines.Add(batchSubLine);
-                line.BinAllocations.Add(cc);
+                line.BinAllocations.Add(binAllocation);
             }
 
             public void SURemoveSelected(LicensePlate lpl)
