@@ -26,15 +26,15 @@ namespace CylaLia.WebAPI.Tools
         {
             if (suToAdd == null || suToAdd.Childs.Count == 0)
                 return;
-            var dd = new BusinessItem();
-            dd.LicensePlates.Add(suToAdd);
+            var wrapperItem = new BusinessItem();
+            wrapperItem.LicensePlates.Add(suToAdd);
             // Wraps the plate in a temporary BusinessItem so the iterator collects only this
             // plate's item lines, skipping nested SU entries and lines whose SelectedQty is
             // explicitly zero.
-            var regenList = IterateActionOverItemsLicencePlates(dd, (List<SubBusinessItemContainer>)null, kk => (kk["ItemType"] != "SU") &&
-                                                                                (!kk.Properties.Exists(h =>
+            var regenList = IterateActionOverItemsLicencePlates(wrapperItem, (List<SubBusinessItemContainer>)null, suLine => (suLine["ItemType"] != "SU") &&
+                                                                                (!suLine.Properties.Exists(h =>
                                                                                     h.Name.EqualsICIC("SelectedQty")) ||
-                                                                                 kk["SelectedQty"] != 0f));
+                                                                                 suLine["SelectedQty"] != 0f));
             var list = new List<ItemIndex>();
             var suTools = new CylaLia.Base.SU.SUTools();
             suTools.Connection = conn;
