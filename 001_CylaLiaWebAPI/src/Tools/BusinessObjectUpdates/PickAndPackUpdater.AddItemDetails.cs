@@ -212,9 +212,9 @@ namespace CylaLia.WebAPI.Tools.BusinessObjectUpdates
                 line.Properties.Add(new BusinessProperty { Name = "Pkl2LinNum", Value = subLineParent != null ? subLineParent.GetValue<int>("Pkl2LinNum", -1) : 0, DataType = PropertyDataType.Int });
                 line.Properties.Add(new BusinessProperty { Name = "LineType", Value = "SU" });
                 var maxWMSLineNum = 0;
-                var kk = lineParent.SubLines.Where(f => f.Properties.Exists(k => k.Name.EqualsICIC("WMSLineNum"))).Select(k => (int)k.GetValue<int>("WMSLineNum"));
-                if (kk.Any())
-                    maxWMSLineNum = kk.Max();
+                var wmsLineNums = lineParent.SubLines.Where(f => f.Properties.Exists(k => k.Name.EqualsICIC("WMSLineNum"))).Select(k => k.GetValue<int>("WMSLineNum"));
+                if (wmsLineNums.Any())
+                    maxWMSLineNum = wmsLineNums.Max();
                 line.Properties.Add(new BusinessProperty { Name = "WMSLineNum", Value = maxWMSLineNum + 1, DataType = PropertyDataType.Int });
                 // The detail line goes directly below the sub-line it came from, so the two show
                 // side by side; it is appended when there is no such sub-line.
