@@ -42,9 +42,9 @@ namespace CylaLia.WebAPI.Tools
 
                 List<LicensePlate> toRemove = null;
 
-                List<LicensePlate> piearwood = DocumentsTools.IterateActionOverItemsLicencePlates(valueCopy, toRemove, kk => kk.Childs.Any(z => z.Properties.Any(p => p.GetValue<string>("ItemCode").EqualsICIC(itemCode)))).ToList();
+                List<LicensePlate> platesWithItem = DocumentsTools.IterateActionOverItemsLicencePlates(valueCopy, toRemove, kk => kk.Childs.Any(z => z.Properties.Any(p => p.GetValue<string>("ItemCode").EqualsICIC(itemCode)))).ToList();
 
-                piearwood.ForEach(lp =>
+                platesWithItem.ForEach(lp =>
                 {
                     // Only the first child is read. A line is kept when SelectedQty, if present,
                     // or else Quantity is non-zero, and when its WMSLineNum matches unless
