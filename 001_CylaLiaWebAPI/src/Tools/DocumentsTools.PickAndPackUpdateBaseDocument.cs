@@ -106,13 +106,13 @@ namespace CylaLia.WebAPI.Tools
                                 // The "R" management method is applied only when the MngMethod
                                 // property is present and equals "R". A missing property counts as
                                 // false.
-                                var mngm = bMngMethod && relatedBinContainers.Properties["MngMethod"].Equals("R");
+                                var manageMethodOnReleaseOnly = bMngMethod && relatedBinContainers.Properties["MngMethod"].Equals("R");
 
                                 // Serials are not grouped or converted. Each sub-line goes to the
                                 // helper on its own.
-                                foreach (var sc in relatedBinContainers.SubLines)
+                                foreach (var serialEntry in relatedBinContainers.SubLines)
                                 {
-                                    AddOrUpdateSerialToLine(conn, (string)relatedBinContainers["ItemCode"], serials, sc, mngm, preAllocated: relatedBinContainers["PreAllocated"]);
+                                    AddOrUpdateSerialToLine(conn, (string)relatedBinContainers["ItemCode"], serials, serialEntry, manageMethodOnReleaseOnly, preAllocated: relatedBinContainers["PreAllocated"]);
                                 }
                             }
                         }
