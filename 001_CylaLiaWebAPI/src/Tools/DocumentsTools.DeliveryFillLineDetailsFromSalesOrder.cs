@@ -104,8 +104,8 @@ group by T2.""DistNumber"",T4.""AbsEntry"" ";
                         // of the sub lines.
                         query += " ORDER BY max(T1.\"ReleaseQty\") DESC";
 
-                        var rc = 0;
-                        List<Model.BusinessItem.SimpleBusinessItem> fromDbase = conn.ExecuteList(query, CylaLia.Connection.WMSConnection.Args(baseLine), out rc);
+                        var fetchedCount = 0;
+                        List<Model.BusinessItem.SimpleBusinessItem> fromDbase = conn.ExecuteList(query, CylaLia.Connection.WMSConnection.Args(baseLine), out fetchedCount);
 
                         double quantittyPices = 0;
                         int CWboxes = 0;
