@@ -85,8 +85,8 @@ namespace CylaLia.WebAPI.Tools
                     // quantity before it is read as the requested quantity further down.
                     itm.Header["IsCatchWeight"] = true;
                     catchWeight = true;
-                    var org = itm.GetValue<double>("Quantity");
-                    itm.Header.SetValue("PickQtty", org);
+                    var itemQuantity = itm.GetValue<double>("Quantity");
+                    itm.Header.SetValue("PickQtty", itemQuantity);
                 }
 
                 if (line.Properties.Exists(k => k.Name.EqualsICIC("MngMethod")))
