@@ -148,9 +148,9 @@ namespace CylaLia.WebAPI.Tools
                         var line = itm.SubLines.FirstOrDefault(k => k["LineId"] == bin["LineId"]);
                         if (line is null)
                         {
-                            var lin = itm.SubLines.FirstOrDefault(k => k.GetValue<string>("DistNumber").EqualsICIC(bin.GetValue<string>("DistNumber")));
-                            if (lin != null)
-                                bin["LineId"] = lin["LineId"];
+                            var sameBatchLine = itm.SubLines.FirstOrDefault(k => k.GetValue<string>("DistNumber").EqualsICIC(bin.GetValue<string>("DistNumber")));
+                            if (sameBatchLine != null)
+                                bin["LineId"] = sameBatchLine["LineId"];
                         }
                     }
                 }
