@@ -20,8 +20,8 @@ namespace CylaLia.WebAPI.Tools
                 businessItem.LicensePlates.Clear();
                 businessItem.LicensePlates.Add(licensePlate);
 
-                var curr = IterateActionOverItemsLicencePlates(businessItem, null, kk => ((BusinessItem)kk).Childs.Any(z => z.Properties.Any(p => p.GetValue<string>("ItemCode").EqualsICIC(itemCode))));
-                retLicensePlates.AddRange(curr);
+                var platesWithItem = IterateActionOverItemsLicencePlates(businessItem, null, kk => ((BusinessItem)kk).Childs.Any(z => z.Properties.Any(p => p.GetValue<string>("ItemCode").EqualsICIC(itemCode))));
+                retLicensePlates.AddRange(platesWithItem);
             }
 
             return retLicensePlates;
