@@ -191,7 +191,7 @@ namespace CylaLia.WebAPI.Tools
                     {
                         // Uses only the first sub-item. First throws if bi has no SubBusinessItem
                         // child.
-                        var wbi = bi.Childs.OfType<Model.BusinessItem.SubBusinessItem>().First().Properties.Where(
+                        var toWhsCodeGroups = bi.Childs.OfType<Model.BusinessItem.SubBusinessItem>().First().Properties.Where(
                                 z => z.Properties.Exists(e => e.Name.EqualsICIC("ToWhsCode")) 
                                      && !String.IsNullOrEmpty(z.GetValue<string>("ToWhsCode"))
                                 )
@@ -199,8 +199,8 @@ namespace CylaLia.WebAPI.Tools
                                 .GroupBy(z => z).ToList();
                         // A target warehouse is copied only when all lines agree on one; with
                         // mixed or missing targets the source warehouse stays.
-                        if(wbi.Count==1)
-                            controlPlate[nameof(controlPlate.ToWhsCode)] = wbi.FirstOrDefault().Key;
+                        if(toWhsCodeGroups.Count==1)
+                            controlPlate[nameof(controlPlate.ToWhsCode)] = toWhsCodeGroups.FirstOrDefault().Key;
                     }
                 }
                 else if (selectedOption.Equals("1"))
