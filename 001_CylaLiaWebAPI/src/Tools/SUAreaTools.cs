@@ -215,8 +215,7 @@ namespace CylaLia.WebAPI.Tools
                                 value.UserFields["CTSPBinAbsEntry"] = binAbs;
                                 if (string.IsNullOrEmpty(whsCode))
                                 {
-                                    var whsX = conn.WhsCodeFromBin(binAbs);
-                                    whsCode = whsX;
+                                    whsCode = conn.WhsCodeFromBin(binAbs);
                                     value.UserFields["CTSPWhsCode"] = whsCode;
                                 }
                             }
