@@ -133,10 +133,10 @@ namespace CylaLia.WebAPI.Model.Helper
         private static void LoadDataUDFPickAndPackDoc(Connection.WMSConnection conn, BusinessItem.BusinessItem value, BusinessProperties udf)
         {
             // Throws when PickAbsEntry is missing or not a boxed int.
-            var pAE = (int)value.Header["PickAbsEntry"];
+            var pickAbsEntry = (int)value.Header["PickAbsEntry"];
             // The query text starts at FROM; the overload taking the table name supplies the
             // selected columns.
-            string query = $@" FROM ""OPKL"" WHERE ""AbsEntry"" = {pAE}";
+            string query = $@" FROM ""OPKL"" WHERE ""AbsEntry"" = {pickAbsEntry}";
             LoadDataUDF(conn, value, udf, query, "OPKL");
         }
 
@@ -172,11 +172,11 @@ namespace CylaLia.WebAPI.Model.Helper
             string query = $@" FROM ""@CT_PF_OABT"" WHERE ""U_ItemCode"" = '{EscapeSqlLiteral((object)value.Header["ItemCode"])}' AND ""U_DistNumber"" = '{EscapeSqlLiteral(DistNumber)}' ";
             // BnQCStatus and BnStatus are kept out of the query set, so they keep the values udf
             // already had and are not read from @CT_PF_OABT.
-            var lst = new List<string>() { "BnQCStatus", "BnStatus" };
+            var keptStatusFields = new List<string>() { "BnQCStatus", "BnStatus" };
             var querySet = new BusinessItem.BusinessItem();
             // Only the first entry of each name is copied, so a duplicate name in udf contributes
             // its first value to the query set.
-            udf.Where(k => !lst.Contains(k.Name)).ToList().ForEach(z =>
+            udf.Where(k => !keptStatusFields.Contains(k.Name)).ToList().ForEach(z =>
             {
                 if (!querySet.Header.Any(pr => pr.Name.Equals(z.Name)))
                     querySet[z.Name] = z.Value;
