@@ -118,17 +118,17 @@ namespace CylaLia.WebAPI.Tools
 
         public static List<string> GetSUsWithAllSubSU(BusinessItem suInBI)
         {
-            var lst = new List<string>();
+            var suCodes = new List<string>();
             List<LicensePlate> lplates = null;
 
             lplates = IterateActionOverItemsLicencePlates
                 (suInBI, lplates, stu =>
             {
                 var suName = (stu)["SUCode"];
-                if (!lst.Contains(suName)) lst.Add(suName);
+                if (!suCodes.Contains(suName)) suCodes.Add(suName);
                 return false;
             });
-            return lst;
+            return suCodes;
         }
         public static void SynchronizeSUExistingItemWithNewAdded(
             BusinessItem to, int wmsLineNum, object itemCode)
