@@ -109,8 +109,8 @@ namespace CylaLia.WebAPI.Tools
                     // A unit code that is passed in but not found (entry -1) is cleared to empty.
                     // It is not replaced with the item's default unit, because the other branch is
                     // skipped.
-                    var iId = CylaLia.WMS.API.Queries.Items.ItemsQueries.GetUomEntryFromUomCode(conn.Token, conn.IsHana, itemUom);
-                    if (iId == -1)
+                    var uomEntry = CylaLia.WMS.API.Queries.Items.ItemsQueries.GetUomEntryFromUomCode(conn.Token, conn.IsHana, itemUom);
+                    if (uomEntry == -1)
                         itemUom = string.Empty;
                 }
                 else if (string.IsNullOrEmpty(itemUom) && details!=null)
