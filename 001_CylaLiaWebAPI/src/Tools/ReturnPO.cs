@@ -223,11 +223,11 @@ ORDER BY MAX(T0.""CreateDate"") ASC
 
 
                 int fetched = 0;
-                var lst = conn.ExecuteList(query, ref fetched);
+                var batches = conn.ExecuteList(query, ref fetched);
 
                 // OnHandQty from the query is replaced by the quantity from the SU-aware helpers,
                 // so the SQL sum only pre-filters rows.
-                lst.ForEach(item =>
+                batches.ForEach(item =>
                 {
                     if (binEnabled)
                         item.Header["OnHandQty"] = conn.BatchOnHandQuantityForBinsWithSU(transactionWMS, item.Header.GetValue<string>("DistNumber"), item.Header.GetValue<string>("ItemCode"), item.Header.GetValue<int>("BinAbsEntry"));
@@ -237,8 +237,8 @@ ORDER BY MAX(T0.""CreateDate"") ASC
 
                 // A second filter is needed because the replaced quantity can be zero or negative
                 // even when the SQL sum was above zero.
-                lst.RemoveAll(prp => prp.Header["OnHandQty"] <= 0);
-                return lst;
+                batches.RemoveAll(prp => prp.Header["OnHandQty"] <= 0);
+                return batches;
             }
         }
     }
