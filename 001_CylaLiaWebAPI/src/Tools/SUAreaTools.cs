@@ -105,12 +105,12 @@ namespace CylaLia.WebAPI.Tools
                     // Only the first child collection of the storage unit is searched. A line
                     // matches when both WMSLineNum and ItemCode agree, with ItemCode compared
                     // case-insensitively. If nothing matches, a new empty line is added below.
-                    var nxtitm = masterSU.Childs[0].Properties
+                    var lineInMasterSU = masterSU.Childs[0].Properties
                         .Where(k => k.GetValue<int>("WMSLineNum") == wmslinenum && k.GetValue<string>("ItemCode").EqualsICIC(itemCode)).FirstOrDefault();
 
-                    if (nxtitm != null)
+                    if (lineInMasterSU != null)
                     {
-                        itm = nxtitm;
+                        itm = lineInMasterSU;
                         itm["ItemFromSU"] = true;
 
 
