@@ -153,12 +153,12 @@ namespace CylaLia.WebAPI.Tools
             // Because && binds tighter than ||, addAllowNoBase true selects every property
             // regardless of base-document fields. Only the first child is searched; a unit
             // without one (only sub-units) yields none.
-            var lpqList = su.Childs.Take(1)
+            var matchingLines = su.Childs.Take(1)
                 .SelectMany(child => child.Properties).Where(pr => addAllowNoBase || pr.Properties.Exists(z => z.Name.EqualsICIC("BaseDocEntry")) && pr.Properties.Exists(z => z.Name.EqualsICIC("BaseDocLineNum")) &&
                                         pr["BaseDocEntry"] == lineBaseDoc["BaseDocEntry"] &&
                                         pr["BaseDocLineNum"] == lineBaseDoc["BaseDocLineNum"]);
 
-            foreach (var item in lpqList)
+            foreach (var item in matchingLines)
             {
                 // Quantities are scaled in place, so calling this twice multiplies twice.
                 item.SubLines.ForEach(subLine => subLine["Quantity"] *= unitsOfMeasurment);
