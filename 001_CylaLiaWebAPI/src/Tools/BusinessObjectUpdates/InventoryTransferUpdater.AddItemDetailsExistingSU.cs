@@ -173,15 +173,15 @@ namespace CylaLia.WebAPI.Tools.BusinessObjectUpdates
                     var alloc = c.BinAllocations.Where(x => x.Properties.Exists(prp => prp.Name.EqualsICIC("OutFromSU")) && x.GetValue<bool>("OutFromSU") && x.GetValue<int>("LineId") == itemDetailsLineId).FirstOrDefault();
                     if (alloc == null)
                     {
-                        SubBusinessItemContainer cont = new SubBusinessItemContainer();
-                        cont.Properties.Add(new BusinessProperty { Name = "OutFromSU", Value = true });
-                        cont.Properties.Add(new BusinessProperty { Name = "BinAbsEntry", Value = suactionLine.BinAbs, DataType = PropertyDataType.Integer });
-                        cont.Properties.Add(new BusinessProperty { Name = "BinCode", Value = conn.BinCode(suactionLine.BinAbs) });
-                        cont.Properties.Add(new BusinessProperty { Name = "Quantity", Value = quantity });
-                        cont.Properties.Add(new BusinessProperty { Name = "QuantityBaseUnits", Value = suactionLine.QuantityBaseUnit });
-                        cont.Properties.Add(new BusinessProperty { Name = "DistNumber", Value = batchOrSerial });
-                        cont.Properties.Add(new BusinessProperty { Name = "LineId", Value = itemDetailsLineId });
-                        c.BinAllocations.Add(cont);
+                        SubBusinessItemContainer newAllocation = new SubBusinessItemContainer();
+                        newAllocation.Properties.Add(new BusinessProperty { Name = "OutFromSU", Value = true });
+                        newAllocation.Properties.Add(new BusinessProperty { Name = "BinAbsEntry", Value = suactionLine.BinAbs, DataType = PropertyDataType.Integer });
+                        newAllocation.Properties.Add(new BusinessProperty { Name = "BinCode", Value = conn.BinCode(suactionLine.BinAbs) });
+                        newAllocation.Properties.Add(new BusinessProperty { Name = "Quantity", Value = quantity });
+                        newAllocation.Properties.Add(new BusinessProperty { Name = "QuantityBaseUnits", Value = suactionLine.QuantityBaseUnit });
+                        newAllocation.Properties.Add(new BusinessProperty { Name = "DistNumber", Value = batchOrSerial });
+                        newAllocation.Properties.Add(new BusinessProperty { Name = "LineId", Value = itemDetailsLineId });
+                        c.BinAllocations.Add(newAllocation);
                     }
                     else
                     {
