@@ -22,16 +22,16 @@ namespace CylaLia.WebAPI.Tools
 
             public bool BinEnabled(WMSConnection conn, string whsCode)
             {
-                bool fnd;
+                bool binEnabled;
                 if (binEnabledDict.ContainsKey(whsCode))
                 {
-                    binEnabledDict.TryGetValue(whsCode, out fnd);
-                    return fnd;
+                    binEnabledDict.TryGetValue(whsCode, out binEnabled);
+                    return binEnabled;
                 }
 
-                fnd = conn.BinEnabled(whsCode);
-                binEnabledDict.Add(whsCode, fnd);
-                return fnd;
+                binEnabled = conn.BinEnabled(whsCode);
+                binEnabledDict.Add(whsCode, binEnabled);
+                return binEnabled;
 
             }
 
