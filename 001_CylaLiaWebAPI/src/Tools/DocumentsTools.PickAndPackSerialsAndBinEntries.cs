@@ -329,9 +329,9 @@ namespace CylaLia.WebAPI.Tools
                             addedQuantity = 0;
                             var exists = false;
                             var sysSerialNumber = conn.SysNumberForSerialNumber(itemCode, sn);
-                            for (var iserial = 0; iserial < serials.Count; iserial++)
+                            for (var serialIndex = 0; serialIndex < serials.Count; serialIndex++)
                             {
-                                serials.SetCurrentLine(iserial);
+                                serials.SetCurrentLine(serialIndex);
                                 if (serials.SystemSerialNumber > 0)
                                 {
                                     quantityAdded += serials.Quantity;
