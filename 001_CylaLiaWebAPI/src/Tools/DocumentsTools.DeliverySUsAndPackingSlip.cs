@@ -213,7 +213,7 @@ namespace CylaLia.WebAPI.Tools
                 {
                     int doc_packNbr = header.Number;
                     string doc_packType = header.Type;
-                    bool seeked = false;
+                    bool packageFound = false;
                     int x = -1;
 
                     // Each header gets a separate search from line 0. The loop has no upper bound,
@@ -222,8 +222,8 @@ namespace CylaLia.WebAPI.Tools
                     do
                     {
                         doc.Packages.SetCurrentLine(++x);
-                        seeked = doc.Packages.Number == doc_packNbr && doc.Packages.Type.EqualsICIC(doc_packType);
-                    } while (!seeked);
+                        packageFound = doc.Packages.Number == doc_packNbr && doc.Packages.Type.EqualsICIC(doc_packType);
+                    } while (!packageFound);
 
                     for (int i = 0; i < header.Items.Count; i++)
                     {
