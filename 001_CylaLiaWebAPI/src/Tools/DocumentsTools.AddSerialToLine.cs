@@ -51,29 +51,29 @@ namespace CylaLia.WebAPI.Tools
             if (srn.Properties.Count(p => p.Name.Equals("LotNumber", StringComparison.InvariantCultureIgnoreCase)) > 0)
                 serials.BatchID = srn.Properties["LotNumber"].ToString();
 
-            DateTime manD = DateTime.MinValue;
-            DateTime expD = DateTime.MinValue;
-            DateTime inD = DateTime.MinValue;
+            DateTime manufactureDate = DateTime.MinValue;
+            DateTime expiryDate = DateTime.MinValue;
+            DateTime receptionDate = DateTime.MinValue;
             // Later aliases win: MnfDate overrides VendorMnfDate and ExpDate overrides ExpiryDate
             // when both are sent. A value that fails to parse leaves DateTime.MinValue.
             if (srn.Properties.Count(p => p.Name.Equals("VendorMnfDate", StringComparison.InvariantCultureIgnoreCase)) > 0)
-                DateTime.TryParse(srn.Properties["VendorMnfDate"].ToString(), out manD);
+                DateTime.TryParse(srn.Properties["VendorMnfDate"].ToString(), out manufactureDate);
 
             if (srn.Properties.Count(p => p.Name.Equals("MnfDate", StringComparison.InvariantCultureIgnoreCase)) > 0)
-                DateTime.TryParse(srn.Properties["MnfDate"].ToString(), out manD);
+                DateTime.TryParse(srn.Properties["MnfDate"].ToString(), out manufactureDate);
 
             if (srn.Properties.Count(p => p.Name.Equals("ExpiryDate", StringComparison.InvariantCultureIgnoreCase)) > 0)
-                DateTime.TryParse(srn.Properties["ExpiryDate"].ToString(), out expD);
+                DateTime.TryParse(srn.Properties["ExpiryDate"].ToString(), out expiryDate);
 
             if (srn.Properties.Count(p => p.Name.Equals("ExpDate", StringComparison.InvariantCultureIgnoreCase)) > 0)
-                DateTime.TryParse(srn.Properties["ExpDate"].ToString(), out expD);
+                DateTime.TryParse(srn.Properties["ExpDate"].ToString(), out expiryDate);
 
             if (srn.Properties.Count(p => p.Name.Equals("InDate", StringComparison.InvariantCultureIgnoreCase)) > 0)
-                DateTime.TryParse(srn.Properties["InDate"].ToString(), out inD);
+                DateTime.TryParse(srn.Properties["InDate"].ToString(), out receptionDate);
 
-            serials.ManufactureDate = manD;
-            serials.ExpiryDate = expD;
-            serials.ReceptionDate = inD;
+            serials.ManufactureDate = manufactureDate;
+            serials.ExpiryDate = expiryDate;
+            serials.ReceptionDate = receptionDate;
 
             Fields fields = serials.UserFields.Fields;
             // Each user field maps to "U_" plus its name. Null values are skipped, and a failing
