@@ -28,10 +28,10 @@ namespace CylaLia.WebAPI.Tools
                 if (subItem.SubLines.Any(w => w.GetValue<string>("SerialNumber").Equals(serialNumber)))
                     throw new Exception(conn.Translator().Translate("This serial number entry already exists"));
 
-                QueryManager qM = new QueryManager();
-                qM.CommandText = @"select ""Code"",""U_LStatus"",""U_WhsCode"",""U_BinCode"" from ""@CT_SR_OSMD"" where ""U_SN"" = @SerialNumber";
-                qM.AddParameter("SerialNumber", serialNumber);
-                using (var recordSet = qM.Execute(conn.Token))
+                QueryManager queryManager = new QueryManager();
+                queryManager.CommandText = @"select ""Code"",""U_LStatus"",""U_WhsCode"",""U_BinCode"" from ""@CT_SR_OSMD"" where ""U_SN"" = @SerialNumber";
+                queryManager.AddParameter("SerialNumber", serialNumber);
+                using (var recordSet = queryManager.Execute(conn.Token))
                 {
                     if (recordSet.RecordCount > 0)
                     {
@@ -57,11 +57,11 @@ namespace CylaLia.WebAPI.Tools
             }
             public void ValidateSerialAndBatch(WMSConnection conn, string serialNumber, string distNumber)
             {
-                QueryManager qM = new QueryManager();
-                qM.CommandText = @"select ""Code"",""U_LStatus"",""U_WhsCode"",""U_BinCode"" from ""@CT_SR_OSMD"" where ""U_SN"" = @SerialNumber and ""U_DistNumber"" = @DistNumber";
-                qM.AddParameter("SerialNumber", serialNumber);
-                qM.AddParameter("DistNumber", distNumber);
-                using (var recordSet = qM.Execute(conn.Token))
+                QueryManager queryManager = new QueryManager();
+                queryManager.CommandText = @"select ""Code"",""U_LStatus"",""U_WhsCode"",""U_BinCode"" from ""@CT_SR_OSMD"" where ""U_SN"" = @SerialNumber and ""U_DistNumber"" = @DistNumber";
+                queryManager.AddParameter("SerialNumber", serialNumber);
+                queryManager.AddParameter("DistNumber", distNumber);
+                using (var recordSet = queryManager.Execute(conn.Token))
                 {
                     // Only existence is tested; status, warehouse and bin of the matching serial
                     // are not checked here.
@@ -73,21 +73,21 @@ namespace CylaLia.WebAPI.Tools
             }
             public int GetExistingOpenBatch(WMSConnection conn, string distNumber)
             {
-                QueryManager qM = new QueryManager();
+                QueryManager queryManager = new QueryManager();
                 string withNolock = conn.GetWithNoLock();
-                qM.CommandText = $@"select ""T0"".""U_BaseEntry"" from ""@CT_SR_OSDB"" ""T0"" {withNolock}"
+                queryManager.CommandText = $@"select ""T0"".""U_BaseEntry"" from ""@CT_SR_OSDB"" ""T0"" {withNolock}"
                     + $@" join ""@CT_SR_OSDO"" ""T1"" {withNolock} on ""T0"".""U_BaseEntry""=""T1"".""DocEntry"" "
                     + $@"where ""U_DistNumber"" = @distNumber and ""T1"".""U_Status"" != 'CL'";
-                qM.AddParameter("distNumber", distNumber);
-                using (var rs = qM.Execute(conn.Token))
+                queryManager.AddParameter("distNumber", distNumber);
+                using (var recordSet = queryManager.Execute(conn.Token))
                 {
                     // At most one open document may hold a batch number; two or more open ones
                     // raise an error instead of picking one.
-                    if (rs.RecordCount == 1)
+                    if (recordSet.RecordCount == 1)
                     {
-                        return (int)rs.Fields.Item(0).Value;
+                        return (int)recordSet.Fields.Item(0).Value;
                     }
-                    else if (rs.RecordCount > 1)
+                    else if (recordSet.RecordCount > 1)
                         throw new Exception(conn.Translator().Translate(string.Format("Multi Open DistNumber is not allowed")));
                 }
                 // -1 means no open document holds this batch number, whether none exist or all are
@@ -96,19 +96,19 @@ namespace CylaLia.WebAPI.Tools
             }
             public int GetExistingBatch(WMSConnection conn, string distNumber)
             {
-                QueryManager qM = new QueryManager();
+                QueryManager queryManager = new QueryManager();
                 string withNolock = conn.GetWithNoLock();
-                qM.CommandText = $@"select ""T0"".""U_BaseEntry"",""T1"".""U_Status"" from ""@CT_SR_OSDB"" ""T0"" {withNolock}"
+                queryManager.CommandText = $@"select ""T0"".""U_BaseEntry"",""T1"".""U_Status"" from ""@CT_SR_OSDB"" ""T0"" {withNolock}"
                     + $@" join ""@CT_SR_OSDO"" ""T1"" {withNolock} on ""T0"".""U_BaseEntry""=""T1"".""DocEntry"" "
                     + $@"where ""U_DistNumber"" = @distNumber";
-                qM.AddParameter("distNumber", distNumber);
-                using (var rs = qM.Execute(conn.Token))
+                queryManager.AddParameter("distNumber", distNumber);
+                using (var recordSet = queryManager.Execute(conn.Token))
                 {
-                    if (rs.RecordCount > 0)
+                    if (recordSet.RecordCount > 0)
                     {
                         // Closed documents count here too, and with several matches the first
                         // row's U_BaseEntry is returned, so the order is not fixed.
-                        return (int)rs.Fields.Item(0).Value;
+                        return (int)recordSet.Fields.Item(0).Value;
                     }
                 }
                 return -1;
