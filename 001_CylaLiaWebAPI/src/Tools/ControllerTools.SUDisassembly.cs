@@ -83,9 +83,9 @@ namespace CylaLia.WebAPI.Tools
                     var res = conn.ExecuteList(qry, ref errno);
                     // This expects exactly one row for the original SUCode. If no row is found,
                     // res[0] fails after the new unit is already saved.
-                    string dt = res[0].Header["CreateDate"].ToString("yyyy-MM-dd HH:mm:ss");
-                    int tm = res[0].Header["CreateTime"];
-                    string updateQuery = String.Format(@"UPDATE ""@CT_WMS_OSTU"" SET ""CreateDate"" = '{0}', ""CreateTime"" = '{1}' WHERE ""U_Code"" = '{2}' ", dt, tm, Convert.ToString((object)nItem.Header["SUCode"]).Replace("'", "''"));
+                    string createDate = res[0].Header["CreateDate"].ToString("yyyy-MM-dd HH:mm:ss");
+                    int createTime = res[0].Header["CreateTime"];
+                    string updateQuery = String.Format(@"UPDATE ""@CT_WMS_OSTU"" SET ""CreateDate"" = '{0}', ""CreateTime"" = '{1}' WHERE ""U_Code"" = '{2}' ", createDate, createTime, Convert.ToString((object)nItem.Header["SUCode"]).Replace("'", "''"));
                     conn.ExecuteQuery(updateQuery);
                 }
                 else if (bi.Header.GetValue<bool>("ReleaseToStock"))
