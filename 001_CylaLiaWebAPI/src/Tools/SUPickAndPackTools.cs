@@ -88,7 +88,7 @@ if (lineParent == null)
  /// catch-weight and the line's UoM differs from the item's inventory UoM.
  /// </summary>
  private static PickAndPackDelta GetRevDelta(WMSConnection conn, string suCode,SubBusinessItemContainer lineParent, string lineManageTypeWms, SubBusinessItemContainer subLineParent, dynamic numPerMsr, dynamic quantity) { var useSalesUoM = CustomConfigurationManager.GetReader(conn).ReadBoolValue("DeliveryUseSalesUoMFromBaseDocument") && !ItemsExtensions.IsCatchWeightItem(conn, (string)lineParent.Properties["ItemCode"]) && !((string)lineParent["UoM"]).EqualsICIC(ItemsExtensions.GetInventoryUoM(conn, (string)lineParent.Properties["ItemCode"]));
- int p = Convert.ToInt32(lineParent["WMSLineNum"]); var pabse = lineParent.GetValue<int>("PickAbsEntry"); var pline = lineParent.GetValue<int>("PickLineNum");
+ int p = Convert.ToInt32(lineParent["WMSLineNum"]); var pickAbsEntry = lineParent.GetValue<int>("PickAbsEntry"); var pickLineNum = lineParent.GetValue<int>("PickLineNum");
  var baseDocEntry = lineParent.GetValue<int>("BaseDocEntry");
  var baseDocNum = lineParent.GetValue<int>("BaseDocLineNum");
  var baseDocType = lineParent.GetValue<int>("BaseDocumentType");
@@ -106,8 +106,8 @@ if (lineParent == null)
  var extendedInfo = new PickAndPackDelta
  {
  ActionType=SuActionType.Create,
- PickAndPackEntry = pabse,
- PickAndPackLineNum = pline,
+ PickAndPackEntry = pickAbsEntry,
+ PickAndPackLineNum = pickLineNum,
  BaseDocumentType = baseDocType,
  BaseDocLineNum = baseDocNum,
  BaseDocEntry = baseDocEntry,
@@ -239,7 +239,7 @@ if (lineParent == null)
  // WMSLineNum plus one, or 0 for an empty parent.
  if (parentSU != null) { bi.LicensePlates.Remove(fatherSU); if (!parentSU.LicensePlates.Exists(k => k.Equals(child))) { parentSU.LicensePlates.Add(new LicensePlate(child)); var suLine = new SubBusinessItemContainer(); suLine.Properties.Add(new BusinessProperty { Name = "ItemType", Value = "SU" }); suLine.Properties.Add(new BusinessProperty { Name = "ItemCode", Value = child["Code"] });
  suLine.Properties.Add(new BusinessProperty { Name = "UoM", Value = "STU" }); suLine.Properties.Add(new BusinessProperty { Name = "Quantity", Value = "1" });
- int Wml = 0; if (parentSU.Childs[0].Properties.Count > 0) { Wml = parentSU.Childs[0].Properties.Max(p => p.GetValue<int>("WMSLineNum")); Wml++; } suLine.Properties.Add(new BusinessProperty { Name = "wmsLineNum", Value = Wml });
+ int nextWMSLineNum = 0; if (parentSU.Childs[0].Properties.Count > 0) { nextWMSLineNum = parentSU.Childs[0].Properties.Max(p => p.GetValue<int>("WMSLineNum")); nextWMSLineNum++; } suLine.Properties.Add(new BusinessProperty { Name = "wmsLineNum", Value = nextWMSLineNum });
 
  parentSU.Childs[0].Properties.Add(suLine);
  lvl = 0; LicensePlate subLvlSU = (LicensePlate)DocumentsTools.GetStageLicencePlate(bi, child["Code"], ref lvl);
