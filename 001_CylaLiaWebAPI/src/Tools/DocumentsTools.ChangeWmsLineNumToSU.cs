@@ -27,11 +27,11 @@ namespace CylaLia.WebAPI.Tools
                 items: (System.Collections.Generic.List<LicensePlate>)null,
                 funcTest: (stu) =>
                 {
-                    var bits = stu.Childs[0].Properties
+                    var itemLines = stu.Childs[0].Properties
         .ToList();
                     var suCode = stu["SUCode"];
 
-                    bits.ForEach(child =>
+                    itemLines.ForEach(child =>
                     {
                         // Lines lacking the property are skipped, so no value is overwritten with
                         // a missing one.
