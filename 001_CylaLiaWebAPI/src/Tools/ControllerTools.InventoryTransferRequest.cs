@@ -55,7 +55,7 @@ namespace CylaLia.WebAPI.Tools
             {
                 string itemUom;
 
-                Translator tran = conn.Translator(); //Task 52280
+                Translator translator = conn.Translator(); //Task 52280
 
                 // An empty item code leaves the request as it is.
                 if (string.IsNullOrEmpty(itemCode))
@@ -98,7 +98,7 @@ namespace CylaLia.WebAPI.Tools
                 // rejected, a translated error is thrown and no line is added.
                 if (!CustomQueryManager.Manager.ValidScannerValue(itemCode, conn, request, t, type, value, lineHeader, (SubBusinessItemContainer)null, value.UserFields, true))
                 {
-                    throw new Exception(tran.Translate("Incorrect Item Code"));
+                    throw new Exception(translator.Translate("Incorrect Item Code"));
                 }
 
                 SimpleBusinessItem details = conn.GetItemDetails(itemCode);
@@ -147,11 +147,11 @@ namespace CylaLia.WebAPI.Tools
                 line.Properties.Add(new BusinessProperty { Name = "Quantity", Value = 0d });
                 line.Properties.Add(new BusinessProperty { Name = "QuantityBaseUnits", Value = 0d });
                 line.Properties.Add(new BusinessProperty { Name = "WhsCode", Value = whsCode }); //Task 46593
-                line.Properties.Add(new BusinessProperty { Name = "DisplayFromWhs", Value = $"{tran.Translate("From Whs:")} {whsCode}" }); //Task 52278
+                line.Properties.Add(new BusinessProperty { Name = "DisplayFromWhs", Value = $"{translator.Translate("From Whs:")} {whsCode}" }); //Task 52278
                 // The target warehouse starts blank, and its display text is only the translated
                 // label.
                 line.Properties.Add(new BusinessProperty { Name = "ToWhsCode", Value = "" }); //Task 46593
-                line.Properties.Add(new BusinessProperty { Name = "DisplayToWhs", Value = $"{tran.Translate("To Whs:")} {""}" }); //Task 52278
+                line.Properties.Add(new BusinessProperty { Name = "DisplayToWhs", Value = $"{translator.Translate("To Whs:")} {""}" }); //Task 52278
                 line.Properties.Add(new BusinessProperty { Name = "UoM", Value = itemUom });
 
                 // The base quantity per unit is looked up with the resolved unit, which may be
