@@ -93,12 +93,12 @@ namespace CylaLia.WebAPI.Tools
                         {
                             if (serialEntry.Properties.Exists(k => k.Name.EqualsICIC("SysNumber")))
                             {
-                                var sys = serialEntry["SysNumber"];
+                                var sysNumber = serialEntry["SysNumber"];
                                 // A null system number on the entry is looked up from the AbsEntry
                                 // before comparing.
-                                if (sys == null)
-                                    sys = conn.SysNumberForSerialAbsEntry(itemCode, (Int32)serialEntry["AbsEntry"]);
-                                if (serials.SystemSerialNumber == sys)
+                                if (sysNumber == null)
+                                    sysNumber = conn.SysNumberForSerialAbsEntry(itemCode, (Int32)serialEntry["AbsEntry"]);
+                                if (serials.SystemSerialNumber == sysNumber)
                                 {
                                     found = true;
                                     position = i;
