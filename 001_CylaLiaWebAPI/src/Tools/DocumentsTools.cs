@@ -105,8 +105,8 @@ namespace CylaLia.WebAPI.Tools
         public static bool DraftsExistsForObjType(WMSConnection connection, int objType)
         {
             // objType is an int, so the formatted query can only hold digits.
-            int cnt = connection.ExecuteScalar<int>(string.Format("SELECT COUNT(*) FROM \"ODRF\" WHERE \"ObjType\" = {0}", objType));
-            return cnt > 0;
+            int draftCount = connection.ExecuteScalar<int>(string.Format("SELECT COUNT(*) FROM \"ODRF\" WHERE \"ObjType\" = {0}", objType));
+            return draftCount > 0;
         }
         public static BatchNumberGeneratedResults GenBatchNumber(WMSConnection conn, string itemCode, string classification, string revcode, string revName, bool SapDocument, string morDocNum, string pickDocNum)
         {
@@ -123,8 +123,8 @@ namespace CylaLia.WebAPI.Tools
                     {
                         // Assumes at least six parameters; the first six are filled in the same
                         // order for either overload shape.
-                        var prms = method.GetParameters().Length;
-                        var invokeparams = new object[prms];
+                        var parameterCount = method.GetParameters().Length;
+                        var invokeparams = new object[parameterCount];
                         invokeparams[0] = conn.Token;
                         invokeparams[1] = itemCode;
                         invokeparams[2] = classification;
@@ -133,7 +133,7 @@ namespace CylaLia.WebAPI.Tools
                         invokeparams[5] = SapDocument;
                         // Only the eight-parameter shape receives the document numbers; for six
                         // they are dropped.
-                        if (prms == 8)
+                        if (parameterCount == 8)
                         {
                             invokeparams[6] = morDocNum;
                             invokeparams[7] = pickDocNum;
