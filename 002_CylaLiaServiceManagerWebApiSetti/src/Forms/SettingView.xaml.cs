@@ -704,7 +704,7 @@ namespace CylaLia.ServiceManager.WebApiSettings.Forms
                 }
                 else
                 {
-                    string sLine = "";
+                    string json = "";
                     LoginWindow w = new LoginWindow(companyModel, tbxSAPUserName.Text, tbxSAPPassword.Password);
                     w.ShowDialog();
                     if (w.Connection != null)
@@ -716,10 +716,10 @@ namespace CylaLia.ServiceManager.WebApiSettings.Forms
                         {
                             using (StreamReader streamReader = new StreamReader(openFileDialog.OpenFile()))
                             {
-                                sLine = streamReader.ReadToEnd();
+                                json = streamReader.ReadToEnd();
                             }
                             // Invalid JSON throws here and is reported to the user below.
-                            customConfigSettings = Newtonsoft.Json.JsonConvert.DeserializeObject<CustomConfigSettings>(sLine);
+                            customConfigSettings = Newtonsoft.Json.JsonConvert.DeserializeObject<CustomConfigSettings>(json);
                             loaded = true;
                         }
                         catch (Exception ex)
@@ -753,7 +753,7 @@ namespace CylaLia.ServiceManager.WebApiSettings.Forms
                 }
                 else
                 {
-                    string sLine = "";
+                    string json = "";
                     LoginWindow w = new LoginWindow(companyModel, tbxSAPUserName.Text, tbxSAPPassword.Password);
                     w.ShowDialog();
                     if (w.Connection != null)
@@ -765,9 +765,9 @@ namespace CylaLia.ServiceManager.WebApiSettings.Forms
                         {
                             using (StreamReader streamReader = new StreamReader(openFileDialog.OpenFile()))
                             {
-                                sLine = streamReader.ReadToEnd();
+                                json = streamReader.ReadToEnd();
                             }
-                            decoderSettings = Newtonsoft.Json.JsonConvert.DeserializeObject<BarcodeDecoderCCSettings>(sLine);
+                            decoderSettings = Newtonsoft.Json.JsonConvert.DeserializeObject<BarcodeDecoderCCSettings>(json);
                             loaded = true;
                         }
                         catch (Exception ex)
