@@ -142,10 +142,10 @@ namespace CylaLia.ServiceManager.WebApiSettings.Forms
 
                 if (comboServerType.SelectedIndex == -1)
                     return;
-                var x = (DatabaseEnum)comboServerType.SelectedValue;
+                var serverType = (DatabaseEnum)comboServerType.SelectedValue;
                 // Relies on DatabaseEnum values matching BoDataServerTypes numerically; the cast
                 // does no mapping.
-                oCompany.DbServerType = (SAPbobsCOM.BoDataServerTypes)((int)x);
+                oCompany.DbServerType = (SAPbobsCOM.BoDataServerTypes)((int)serverType);
 
                 oCompany.LicenseServer = tbLicenseServer.Text;
                 oCompany.Server = tbServerAddress.Text;
@@ -377,7 +377,6 @@ namespace CylaLia.ServiceManager.WebApiSettings.Forms
             {
                 #region comboLanguage
                 comboLanguage.Items.Clear();
-	            var k = System.Enum.GetNames(typeof(SAPbobsCOM.BoSuppLangs));
                 List<KeyValuePair<string, string>> comboxitems = new List<KeyValuePair<string, string>>();
                 foreach (var item in System.Enum.GetNames(typeof(SAPbobsCOM.BoSuppLangs)))
                 {
