@@ -33,19 +33,19 @@ namespace CustomCofiguration.Dimensions {
         private void Init() {
            
 
-            int a = 5;
+            int top = 5;
             // Each pass fills the last row and then appends a new one, so the table always ends
             // with an empty row; with three enum values RowCount goes from 1 to 4.
-            foreach (DimensionsTypeEnum s in Enum.GetValues(typeof(DimensionsTypeEnum)))
+            foreach (DimensionsTypeEnum dimensionType in Enum.GetValues(typeof(DimensionsTypeEnum)))
             {
-                pnlControl.Controls.Add(PreparingLabelControl(15, a, EnumUtils<DimensionsTypeEnum>.GetDescription(s)), 0, pnlControl.RowCount - 1);
+                pnlControl.Controls.Add(PreparingLabelControl(15, top, EnumUtils<DimensionsTypeEnum>.GetDescription(dimensionType)), 0, pnlControl.RowCount - 1);
                // The button name is the enum member name; btnLoadSQL turns it back into the type,
                // so it must stay unchanged.
-               pnlControl.Controls.Add(PreparingButtonControl(189,a-3, s.ToString(), "Open SQL", btnLoadSQL),1,pnlControl.RowCount -1);
+               pnlControl.Controls.Add(PreparingButtonControl(189,top-3, dimensionType.ToString(), "Open SQL", btnLoadSQL),1,pnlControl.RowCount -1);
 
                 pnlControl.RowCount++;
                 pnlControl.RowStyles.Add(new RowStyle(SizeType.AutoSize, 24f));
-                a += 25;
+                top += 25;
             }
             btnSave.Top = btnCancel.Top = pnlControl.Top + pnlControl.PreferredSize.Height + 8;
 
