@@ -24,8 +24,8 @@ namespace CylaLia.Base.DocumentExpansion.Managers
         {
             this.conn = conn;
             warehouses = new[] { fromWhs, toWhs }.Where(w => !string.IsNullOrEmpty(w)).Distinct().ToArray();
-            var v = Read(conn, "");
-            return v == "Y" || v == "1" || v.ToLower() == "true";
+            var setting = Read(conn, "");
+            return setting == "Y" || setting == "1" || setting.ToLower() == "true";
         }
 
         public int GetCountByWorkSpace(WMSConnection conn, string fromWhs, string toWhs) => int.TryParse(Read(conn, "Count"), out var n) && n > 0 ? n : 1;
