@@ -76,15 +76,13 @@ namespace CylaLia.Service.Host.Configuration
                     // fills it when absent.
                     if (!workflow.DataBinding.Object.Header.Exists(prp => prp.Name.Equals("ShowSUOptions", StringComparison.InvariantCultureIgnoreCase)))
                     {
-                        var r = !customconfigreader.ReadBoolValue("HideSUOptions");
-                        workflow.DataBinding.Object["ShowSUOptions"] = r;
+                        workflow.DataBinding.Object["ShowSUOptions"] = !customconfigreader.ReadBoolValue("HideSUOptions");
                     }
                     // Unlike ShowSUOptions, ShowPrintButton is only overwritten when the workflow
                     // already declares it.
                     if (workflow.DataBinding.Object.Header.Exists(prp => prp.Name.Equals("ShowPrintButton", StringComparison.InvariantCultureIgnoreCase)))
                     {
-                        var r = customconfigreader.ReadBoolValue("CommonShowPrintngButtons");
-                        workflow.DataBinding.Object["ShowPrintButton"] = r;
+                        workflow.DataBinding.Object["ShowPrintButton"] = customconfigreader.ReadBoolValue("CommonShowPrintngButtons");
                     }
                     // The query value is parsed leniently: any text other than true or false, in
                     // any case, gives false.
