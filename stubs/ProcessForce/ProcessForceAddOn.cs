@@ -56,13 +56,13 @@ namespace CylaLia.ProcessForce.AddOn
             issue.TaxDate = taxDate;
             issue.Comments = memo;
             issue.JournalMemo = journalMemo;
-            int n = 0;
+            int addedLines = 0;
             foreach (var material in materials)
             {
                 var lines = Rows(picked).Where(p => Int(p, "U_ReqItmLn") == Int(material, "U_LineNum") && Num(p, "U_Quantity") > 0).ToList();
                 foreach (var p in lines.Count > 0 ? lines : new List<GeneralData> { null })
                 {
-                    if (n++ > 0) issue.Lines.Add();
+                    if (addedLines++ > 0) issue.Lines.Add();
                     issue.Lines.ItemCode = Text(material, "U_ItemCode");
                     issue.Lines.Quantity = p == null ? Num(material, "U_PickedQty") : Num(p, "U_Quantity");
                     issue.Lines.WarehouseCode = Text(material, "U_SrcWhsCode");
@@ -81,10 +81,10 @@ namespace CylaLia.ProcessForce.AddOn
                         issue.Lines.SerialNumbers.InternalSerialNumber = Text(p, "U_SnDistNumber");
                         issue.Lines.SerialNumbers.Quantity = 1;
                     }
-                    int b = 0;
+                    int addedBins = 0;
                     foreach (var bin in Rows(bins).Where(x => Int(x, "U_SnAndBnLine") == Int(p, "U_LineNum") && Int(x, "U_BinAbsEntry") > 0))
                     {
-                        if (b++ > 0) issue.Lines.BinAllocations.Add();
+                        if (addedBins++ > 0) issue.Lines.BinAllocations.Add();
                         issue.Lines.BinAllocations.BinAbsEntry = Int(bin, "U_BinAbsEntry");
                         issue.Lines.BinAllocations.Quantity = Num(bin, "U_Quantity");
                         issue.Lines.BinAllocations.SerialAndBatchNumbersBaseLine = 0;
