@@ -51,26 +51,26 @@ namespace CylaLia
 
             // The parent must carry a TransactionWMS value that converts to the enum; it decides
             // which custom query is built.
-            var qType = (TransactionWMS)(dynamic)parent["TransactionWMS"];
+            var transaction = (TransactionWMS)(dynamic)parent["TransactionWMS"];
 
             // For warehouse transfer drafts, the last item is always used as the main item,
             // overriding the choice made by count above.
-            if (qType == TransactionWMS.WarehouseTransferDraft && objects.BusinessItems.Count() > 0)
+            if (transaction == TransactionWMS.WarehouseTransferDraft && objects.BusinessItems.Count() > 0)
                 mainBusinessItem = objects.BusinessItems[objects.BusinessItems.Count() - 1];
 
             // The main item's user fields are passed only when a main item exists; otherwise null
             // is passed.
-            var query = CustomQueryManager.Manager.GetQuery(connection, Request, qType, CylaLia.Tools.CustomQuery.Configuration.QueryTypeEnum.PlainSql, parent, mainBusinessItem, null, mainBusinessItem != null ? mainBusinessItem.UserFields : null, false);
+            var query = CustomQueryManager.Manager.GetQuery(connection, Request, transaction, CylaLia.Tools.CustomQuery.Configuration.QueryTypeEnum.PlainSql, parent, mainBusinessItem, null, mainBusinessItem != null ? mainBusinessItem.UserFields : null, false);
 
-            var parsedP = 0;
-            var pagesQuantity = 0;
+            var totalPages = 0;
+            var totalRows = 0;
             // The rows to skip are page * pageSize, with page counted from 0; for example, page 2
             // with pageSize 10 skips 20 rows and returns up to 10. The two ref values come back
             // filled for the pagination header.
-            var content = Connection.ExecuteList(query, ref pagesQuantity, ref parsedP, page * pageSize, pageSize);
+            var content = Connection.ExecuteList(query, ref totalRows, ref totalPages, page * pageSize, pageSize);
             // The route name here must match a registered route so that the header can build its
             // page links.
-            response.Headers.Add("X-Pagination", ResponseTools.GetPaginationHeaderString(Request, "BinLocationListForWarehouseSC", page, pageSize, parsedP, pagesQuantity));
+            response.Headers.Add("X-Pagination", ResponseTools.GetPaginationHeaderString(Request, "BinLocationListForWarehouseSC", page, pageSize, totalPages, totalRows));
             response.Content = new ObjectContent(typeof(WebAPI.Model.BusinessItem.SimpleBusinessItem[]), content.ToArray(), new JsonMediaTypeFormatter());
 
             return response;
@@ -101,17 +101,17 @@ namespace CylaLia
             else
                 parent = objects.BusinessItems[0];
 
-            var qType = (TransactionWMS)(dynamic)parent["TransactionWMS"];
+            var transaction = (TransactionWMS)(dynamic)parent["TransactionWMS"];
 
-            if (qType == TransactionWMS.WarehouseTransferDraft && objects.BusinessItems.Count() > 0)
+            if (transaction == TransactionWMS.WarehouseTransferDraft && objects.BusinessItems.Count() > 0)
                 mainBusinessItem = objects.BusinessItems[objects.BusinessItems.Count() - 1];
 
-            var query = CustomQueryManager.Manager.GetQuery(connection, Request, qType, CylaLia.Tools.CustomQuery.Configuration.QueryTypeEnum.PlainSql, parent, mainBusinessItem, null, mainBusinessItem != null ? mainBusinessItem.UserFields : null, false);
-            var parsedP = 0;
-            var pagesQuantity = 0;
+            var query = CustomQueryManager.Manager.GetQuery(connection, Request, transaction, CylaLia.Tools.CustomQuery.Configuration.QueryTypeEnum.PlainSql, parent, mainBusinessItem, null, mainBusinessItem != null ? mainBusinessItem.UserFields : null, false);
+            var totalPages = 0;
+            var totalRows = 0;
             // Paging is applied before the placeholder entry is added, so each page returned can
             // hold up to pageSize + 1 entries.
-            var content = Connection.ExecuteList(query, ref pagesQuantity, ref parsedP, page * pageSize, pageSize);
+            var content = Connection.ExecuteList(query, ref totalRows, ref totalPages, page * pageSize, pageSize);
 
             // This placeholder stands for "no bin". AbsEntry 0 and an empty BinCode mark it, and
             // WMSLineNum -1 keeps it apart from real rows.
@@ -127,10 +127,10 @@ namespace CylaLia
             // Inserted at index 0 on every page, not only the first, so clients always see it at
             // the top.
             content.Insert(0, noneBin);
-            // The page count passed to the header is one higher than the count the query returned,
+            // The row count passed to the header is one higher than the count the query returned,
             // to account for the added entry. This still uses the plain variant's route name for
             // the page links.
-            response.Headers.Add("X-Pagination", ResponseTools.GetPaginationHeaderString(Request, "BinLocationListForWarehouseSC", page, pageSize, parsedP, ++pagesQuantity));
+            response.Headers.Add("X-Pagination", ResponseTools.GetPaginationHeaderString(Request, "BinLocationListForWarehouseSC", page, pageSize, totalPages, ++totalRows));
             response.Content = new ObjectContent(typeof(WebAPI.Model.BusinessItem.SimpleBusinessItem[]), content.ToArray(), new JsonMediaTypeFormatter());
 
             return response;
