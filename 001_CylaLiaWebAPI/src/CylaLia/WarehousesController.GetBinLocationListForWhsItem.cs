@@ -78,12 +78,12 @@ namespace CylaLia
             // available stock.
             if (!allowFIFO)
                 query = ModifyQueryToNonBlockNegativeInventory(query);
-            int originalRecordCount = 0, effectiveRecordCount = 0;
+            int totalRows = 0, totalPages = 0;
             // Pages are fetched until one yields at least one bin after filtering, or no further
             // page remains; the page sent in the pagination header is the last one fetched.
             do
             {
-                items = conn.ExecuteList(query, ref originalRecordCount, ref effectiveRecordCount, page * pageSize, pageSize);
+                items = conn.ExecuteList(query, ref totalRows, ref totalPages, page * pageSize, pageSize);
 
                 var binEnabled = issuePriorityOnRelease && ((mainItem.Header.Exists(k => k.Name.EqualsICIC("BinEnabled")) && mainItem["BinEnabled"])
                     || (mainItem.Header.Exists(k => k.Name.EqualsICIC("FromBinEnabled")) && mainItem["FromBinEnabled"]));
@@ -113,7 +113,7 @@ namespace CylaLia
                 {
                     items.Clear();
                     FillDefaultBin(conn, itemCode, warehouseCode, items);
-                    originalRecordCount = 1;
+                    totalRows = 1;
                 }
 
                 // Allocations are ignored for receipts, since incoming stock does not reduce what
@@ -182,12 +182,12 @@ namespace CylaLia
                         else
                             quantity = onBin.Sum(gsbi => (double)gsbi["QuantityBaseUnits"]);
 
-                        double relqty = sbi.Header["OnHandQty"];
+                        double onHand = sbi.Header["OnHandQty"];
                         // Catch-weight deliveries hold quantity per measure unit, so it is scaled
                         // by NumPerMsr before comparing with on hand.
                         if (isCatchWeight && type == TransactionWMS.Delivery)
                             quantity = quantity * numPerMsr;
-                        double realOnHand = relqty - quantity;
+                        double realOnHand = onHand - quantity;
                         SubBusinessItemContainer onthatBin = null;
                         if (binabs > 0 && mainItem.Childs.Any())
                         {
@@ -225,7 +225,7 @@ namespace CylaLia
 
                 }
             }
-            while (items.Count == 0 && page + 1 < effectiveRecordCount && ++page > 0);
+            while (items.Count == 0 && page + 1 < totalPages && ++page > 0);
 
             //need to load available quantity only on UoM, if SalesUoMFromBaseDocument enabled
             var availableItemCodesForUoM = ListFieldsNameToChangeQty(items);
@@ -244,7 +244,7 @@ namespace CylaLia
                     }
                 });
             }
-            result.Headers.Add("X-Pagination", CylaLia.WebAPI.Tools.ResponseTools.GetPaginationHeaderString(Request, "BinLocationListForWhsItem", page, pageSize, effectiveRecordCount, originalRecordCount));
+            result.Headers.Add("X-Pagination", CylaLia.WebAPI.Tools.ResponseTools.GetPaginationHeaderString(Request, "BinLocationListForWhsItem", page, pageSize, totalPages, totalRows));
             result.Content = new ObjectContent(typeof(SimpleBusinessItem[]), items.ToArray(), new JsonMediaTypeFormatter());
             return result;
         }
