@@ -103,8 +103,8 @@ namespace CylaLia
             query = CustomQueryManager.Manager.GetQuery(conn, Request, transaction, queryType, (BusinessItem)transactionHeader, (BusinessItem)transationHeader,null, transationHeader.UserFields, false);
 
 
-            int total = 0, totalAvailable = 0;
-            var list = Connection.ExecuteList(query, ref totalAvailable, ref total, page * pageSize, pageSize);
+            int totalPages = 0, totalRows = 0;
+            var list = Connection.ExecuteList(query, ref totalRows, ref totalPages, page * pageSize, pageSize);
 
             if (transactionHeader != null && transactionHeader.Childs.Count > 0)
             {
@@ -150,7 +150,7 @@ namespace CylaLia
             }
             
             resp.Headers.Add("X-Pagination",
-                ResponseTools.GetPaginationHeaderString(Request, "ReturnPOBinLocationListForWhsItem", page, pageSize, total, totalAvailable));
+                ResponseTools.GetPaginationHeaderString(Request, "ReturnPOBinLocationListForWhsItem", page, pageSize, totalPages, totalRows));
             resp.Content = new ObjectContent(typeof(SimpleBusinessItem[]), list.ToArray(), new JsonMediaTypeFormatter());
             
             return resp;
