@@ -65,27 +65,27 @@ namespace CylaLia.Base.SU
             su["Item"] = new ItemIndex(content.Select(l => l.GetValue<string>("ItemCode")).FirstOrDefault(), whsCode);
             su["ToBinManaged"] = Connection.BinEnabled(whsCode);
             su["ToBinAbs"] = binAbs;
-            var packages = content.Select(l =>
+            var packages = content.Select(contentLine =>
             {
                 var item = new SubBusinessItemContainer();
-                item["Item"] = l.GetValue<string>("ItemCode");
-                item["Quantity"] = l.GetValue<double>("Quantity");
+                item["Item"] = contentLine.GetValue<string>("ItemCode");
+                item["Quantity"] = contentLine.GetValue<double>("Quantity");
                 var bin = new SubBusinessItemContainer();
                 bin["BinAbsEntry"] = binAbs;
-                bin["Quantity"] = l.GetValue<double>("Quantity");
+                bin["Quantity"] = contentLine.GetValue<double>("Quantity");
                 item.BinAllocations.Add(bin);
                 return item;
             }).ToList();
             var pickLines = content.SelectMany(l => PickOrderLines(l.GetValue<string>("ItemCode"), whsCode,
                 l.SubLines.Select(b => b.GetValue("DistNumber", "")).FirstOrDefault(b => b != ""))).ToList();
-            var productionLines = pickLines.Select(l =>
+            var productionLines = pickLines.Select(pickLine =>
             {
                 var line = new SubBusinessItemContainer();
-                line["WMSLineNum"] = l["WMSLineNum"];
-                line["ParentWMSLineNum"] = l["WMSLineNum"];
-                line["ID"] = l["ID"];
-                line["DocEntry"] = l["BaseEntry"];
-                line["LineNum"] = l["BaseLine"];
+                line["WMSLineNum"] = pickLine["WMSLineNum"];
+                line["ParentWMSLineNum"] = pickLine["WMSLineNum"];
+                line["ID"] = pickLine["ID"];
+                line["DocEntry"] = pickLine["BaseEntry"];
+                line["LineNum"] = pickLine["BaseLine"];
                 return line;
             }).ToList();
             su.SubBusinessItems.Add(new SubBusinessItem { Id = "ItemsInPackages", Properties = packages });
@@ -99,21 +99,21 @@ namespace CylaLia.Base.SU
             Connection.ExecuteList("SELECT L.\"DocEntry\", L.\"LineId\", L.\"U_LineNum\", L.\"U_ItemCode\", L.\"U_SrcWhsCode\", L.\"U_PlannedQty\", L.\"U_PickedQty\", L.\"U_BaseEntry\", L.\"U_BaseLineNo\" "
                 + "FROM \"@CT_PF_POR1\" L JOIN \"@CT_PF_OPOR\" H ON H.\"DocEntry\" = L.\"DocEntry\" WHERE H.\"U_Status\" = 'O' AND (@p0 = '' OR L.\"U_ItemCode\" = @p0) "
                 + "AND (@p1 = '' OR L.\"U_SrcWhsCode\" = @p1) ORDER BY L.\"DocEntry\", L.\"LineId\"", Args(itemCode, whsCode), out int count)
-            .Select(r =>
+            .Select(row =>
             {
                 var line = new SubBusinessItemContainer();
-                int key = PickLineKey(r.GetValue<int>("DocEntry"), r.GetValue<int>("LineId"));
+                int key = PickLineKey(row.GetValue<int>("DocEntry"), row.GetValue<int>("LineId"));
                 line["WMSLineNum"] = key;
                 line["LineId"] = key;
-                line["ID"] = r.GetValue<int>("LineId");
-                line["LineNum"] = r.GetValue<int>("U_LineNum");
-                line["DocEntry"] = r.GetValue<int>("DocEntry");
-                line["ItemCode"] = r.GetValue<string>("U_ItemCode");
-                line["WhsCode"] = r.GetValue<string>("U_SrcWhsCode");
-                line["PlannedQty"] = r.GetValue<double>("U_PlannedQty");
-                line["PickedQty"] = r.GetValue<double>("U_PickedQty");
-                line["BaseEntry"] = r.GetValue<int>("U_BaseEntry");
-                line["BaseLine"] = r.GetValue<int>("U_BaseLineNo");
+                line["ID"] = row.GetValue<int>("LineId");
+                line["LineNum"] = row.GetValue<int>("U_LineNum");
+                line["DocEntry"] = row.GetValue<int>("DocEntry");
+                line["ItemCode"] = row.GetValue<string>("U_ItemCode");
+                line["WhsCode"] = row.GetValue<string>("U_SrcWhsCode");
+                line["PlannedQty"] = row.GetValue<double>("U_PlannedQty");
+                line["PickedQty"] = row.GetValue<double>("U_PickedQty");
+                line["BaseEntry"] = row.GetValue<int>("U_BaseEntry");
+                line["BaseLine"] = row.GetValue<int>("U_BaseLineNo");
                 line["DistNumber"] = distNumber ?? "";
                 var bin = new SubBusinessItemContainer();
                 bin["WMSLineNum"] = key;
