@@ -284,21 +284,21 @@ namespace CustomCofiguration
             }
             if (displayColumns != null && displayColumns.Length != 0)
             {
-                form.DataColumns.ForEach(a =>
+                form.DataColumns.ForEach(column =>
                 {
-                    if(displayColumns.Contains(a.Name))
+                    if(displayColumns.Contains(column.Name))
                     {
-                        a.Display = true;
+                        column.Display = true;
                     }
                 });
             }
             if (searchColumns != null && searchColumns.Length != 0)
             {
-                form.DataColumns.ForEach(a =>
+                form.DataColumns.ForEach(column =>
                 {
-                    if (searchColumns.Contains(a.Name))
+                    if (searchColumns.Contains(column.Name))
                     {
-                        a.Search = true;
+                        column.Search = true;
                     }
                 });
             }
