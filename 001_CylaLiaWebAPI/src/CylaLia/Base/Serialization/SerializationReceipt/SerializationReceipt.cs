@@ -145,10 +145,10 @@ namespace CylaLia.Base.Serialization.SerializationReceipt
             }
             // The serials of the received batches, from the add-on's master data, are posted as the receipt's serialization transaction.
             int receiptEntry = int.Parse(conn.Company.GetNewObjectKey());
-            var sl = ServiceLayerConnection.GetSericeLayerConnection(conn, session);
-            var serials = batches.SelectMany(b => SerializationExtensions.Manager.SerializationDataForItem(sl, b.GetValue<string>("ItemCode"), "", new Dictionary<string, string> { ["10"] = b.GetValue<string>("DistNumber") }))
+            var serviceLayer = ServiceLayerConnection.GetSericeLayerConnection(conn, session);
+            var serials = batches.SelectMany(b => SerializationExtensions.Manager.SerializationDataForItem(serviceLayer, b.GetValue<string>("ItemCode"), "", new Dictionary<string, string> { ["10"] = b.GetValue<string>("DistNumber") }))
                 .Select(s => new SimpleBusinessItem { ["ItemCode"] = s.U_ItemCode, ["WhsCode"] = whsCode, ["SerialNumber"] = s.Code }).ToList();
-            SerializationExtensions.Manager.PostSerializationData(sl, new BusinessItem(), serials, receiptEntry, ((int)(goodsReceipt ? BoObjectTypes.oInventoryGenEntry : BoObjectTypes.oPurchaseDeliveryNotes)).ToString(), conn.Company.UserSignature);
+            SerializationExtensions.Manager.PostSerializationData(serviceLayer, new BusinessItem(), serials, receiptEntry, ((int)(goodsReceipt ? BoObjectTypes.oInventoryGenEntry : BoObjectTypes.oPurchaseDeliveryNotes)).ToString(), conn.Company.UserSignature);
         }
     }
 }
