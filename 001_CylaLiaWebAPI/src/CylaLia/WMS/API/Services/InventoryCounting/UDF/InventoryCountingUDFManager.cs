@@ -39,8 +39,8 @@ namespace CylaLia.WMS.API.Services.InventoryCounting.UDF
         private static SimpleBusinessItem Udfs(SimpleBusinessItem row)
         {
             var udfs = new SimpleBusinessItem();
-            foreach (var prp in row.Header.Where(p => p.Name.StartsWith("U_")))
-                udfs[prp.Name.Substring(2)] = prp.Value;
+            foreach (var property in row.Header.Where(p => p.Name.StartsWith("U_")))
+                udfs[property.Name.Substring(2)] = property.Value;
             return udfs;
         }
 
