@@ -562,14 +562,14 @@ namespace SAPbobsCOM
             {
                 if (!line.Kids.TryGetValue("BinAllocations", out var a))
                     continue;
-                var snb = new[] { ("BatchNumbers", "BatchNum"), ("SerialNumbers", "IntrSerial") }
+                var distNumbers = new[] { ("BatchNumbers", "BatchNum"), ("SerialNumbers", "IntrSerial") }
                     .SelectMany(k => line.Kids.TryGetValue(k.Item1, out var x) ? ((Lines)x).All.Where(r => !r.IsEmpty).Select(r => Str(r, k.Item2)) : Enumerable.Empty<string>()).ToList();
                 foreach (var alloc in ((Lines)a).All.Where(r => !r.IsEmpty))
                 {
                     int i = alloc.V.ContainsKey("SnBLine") ? (int)Num(alloc, "SnBLine") : -1;
                     Exec(bo.Company, @"UPDATE ""PKL2"" SET ""PickQtty"" = @q WHERE ""AbsEntry"" = @a AND ""PickEntry"" = @p AND ""BinAbs"" = @b AND (CAST(@d AS varchar) IS NULL
                         OR ""SnBEntry"" IN (SELECT ""AbsEntry"" FROM ""OBTN"" WHERE ""DistNumber"" = CAST(@d AS varchar) UNION SELECT ""AbsEntry"" FROM ""OSRN"" WHERE ""DistNumber"" = CAST(@d AS varchar)))",
-                        ("q", (decimal)Num(alloc, "Quantity")), ("a", bo.R.V["AbsEntry"]), ("p", line.V["PickEntry"]), ("b", (int)Num(alloc, "BinAbs")), ("d", i >= 0 && i < snb.Count ? snb[i] : null));
+                        ("q", (decimal)Num(alloc, "Quantity")), ("a", bo.R.V["AbsEntry"]), ("p", line.V["PickEntry"]), ("b", (int)Num(alloc, "BinAbs")), ("d", i >= 0 && i < distNumbers.Count ? distNumbers[i] : null));
                 }
             }
         }
@@ -659,17 +659,17 @@ namespace SAPbobsCOM
                     foreach (var alloc in mine)
                     {
                         int bin = (int)Num(alloc, "BinAbs");
-                        double q = side.Sign * Num(alloc, "Quantity");
+                        double signedQty = side.Sign * Num(alloc, "Quantity");
                         if (Scalar(c, @"SELECT 1 FROM ""OBIN"" WHERE ""AbsEntry"" = @b AND ""WhsCode"" = @w", ("b", bin), ("w", side.Whs)) == null)
                             throw new StoreException(-10, $"Bin {bin} does not belong to warehouse {side.Whs}");
-                        Upsert(c, "OIBQ", Keys(("ItemCode", item), ("BinAbs", bin), ("WhsCode", side.Whs)), "OnHandQty", q, true);
-                        int snb = alloc.V.ContainsKey("SnBLine") ? (int)Num(alloc, "SnBLine") : -1;
+                        Upsert(c, "OIBQ", Keys(("ItemCode", item), ("BinAbs", bin), ("WhsCode", side.Whs)), "OnHandQty", signedQty, true);
+                        int snbLine = alloc.V.ContainsKey("SnBLine") ? (int)Num(alloc, "SnBLine") : -1;
                         if (batchItem || serialItem)
                         {
                             var list = batchItem ? batchAbs : serialAbs;
-                            if (snb < 0 || snb >= list.Count)
+                            if (snbLine < 0 || snbLine >= list.Count)
                                 throw new StoreException(-10, $"Line {Str(line, "LineNum")}: bin allocation without a valid batch/serial line");
-                            Upsert(c, batchItem ? "OBBQ" : "OSBQ", Keys(("ItemCode", item), ("BinAbs", bin), ("SnBMDAbs", list[snb]), ("WhsCode", side.Whs)), "OnHandQty", q, true);
+                            Upsert(c, batchItem ? "OBBQ" : "OSBQ", Keys(("ItemCode", item), ("BinAbs", bin), ("SnBMDAbs", list[snbLine]), ("WhsCode", side.Whs)), "OnHandQty", signedQty, true);
                         }
                     }
                 }
@@ -716,8 +716,7 @@ namespace SAPbobsCOM
 
         internal static string ToXml(BusinessObject bo)
         {
-            var x = new System.Xml.Linq.XElement("BO", Element(bo.GetType().Name, bo.R));
-            return x.ToString();
+            return new System.Xml.Linq.XElement("BO", Element(bo.GetType().Name, bo.R)).ToString();
         }
 
         internal static void FromXml(BusinessObject bo, string xml) => bo.R = FromElement(bo, System.Xml.Linq.XElement.Parse(xml).Elements().First());
