@@ -277,9 +277,9 @@ namespace CylaLia.ServiceManager.WebApiSettings.Models
                 var filteredLanguages = new List<KeyValuePair<string, string>>();
                 foreach (var language in availableLanguages)
                 {
-                    var matchedLn = Languages.FirstOrDefault(ln => ln.Substring(3).Equals(language, StringComparison.InvariantCultureIgnoreCase));
-                    if (!string.IsNullOrEmpty(matchedLn))
-                        filteredLanguages.Add(new KeyValuePair<string, string>(matchedLn, matchedLn.Substring(3)));
+                    var matchedLanguage = Languages.FirstOrDefault(ln => ln.Substring(3).Equals(language, StringComparison.InvariantCultureIgnoreCase));
+                    if (!string.IsNullOrEmpty(matchedLanguage))
+                        filteredLanguages.Add(new KeyValuePair<string, string>(matchedLanguage, matchedLanguage.Substring(3)));
                 }
                 return filteredLanguages;
             }
@@ -299,8 +299,8 @@ namespace CylaLia.ServiceManager.WebApiSettings.Models
         private static List<string> GetAvailableLanguages()
         {
             var languages = new List<string>();
-            string sAppPath = Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().GetModules()[0].FullyQualifiedName);
-            string translationsPath = Path.Combine(sAppPath, @"Translations\");
+            string appPath = Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().GetModules()[0].FullyQualifiedName);
+            string translationsPath = Path.Combine(appPath, @"Translations\");
             DirectoryInfo directoryInfo = new DirectoryInfo(translationsPath);
             FileInfo[] files = directoryInfo.GetFiles("*.translations");
             foreach (var file in files)
