@@ -42,9 +42,9 @@ namespace CylaLia.WebAPI.Managers
             DistNumberAbs absNum = new DistNumberAbs();
             if (IsSerialEmpty(serial))
             {
-                string strAbsEntry = serial.Substring(EmptySerialName.Length);
-                int.TryParse(strAbsEntry, out int AbsEntryInt);
-                absNum.AbsEntry = AbsEntryInt;
+                string absEntryText = serial.Substring(EmptySerialName.Length);
+                int.TryParse(absEntryText, out int absEntry);
+                absNum.AbsEntry = absEntry;
                 absNum.DistNumber = string.Empty;
             }
 
