@@ -75,9 +75,9 @@ namespace CylaLia.ServiceManager.WebApiSettings.Forms
                }
                else
                {
-                   var riseResult = wMSConnection.GetAuthenticateUserResults();
+                   var authenticationResult = wMSConnection.GetAuthenticateUserResults();
 
-                   errorMessage = "AuthenticateUser - " + riseResult.ToString().Replace("atur", "");
+                   errorMessage = "AuthenticateUser - " + authenticationResult.ToString().Replace("atur", "");
 
                }
 
