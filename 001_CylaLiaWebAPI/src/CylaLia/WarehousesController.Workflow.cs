@@ -58,8 +58,8 @@ namespace CylaLia
                 // The display field is set to the bare code here. SelectWhs builds the "code:
                 // name" form instead.
                 item["WhsDisplay"] = whsCode;
-                var bLayerConnection = Request.GetWMSConnection();
-                if (bLayerConnection.BinEnabled(whsCode))
+                var connection = Request.GetWMSConnection();
+                if (connection.BinEnabled(whsCode))
                     item.Header["ShowBinEntry"] = true;
                 else
                     item.Header["ShowBinEntry"] = false;
