@@ -106,12 +106,12 @@ namespace CylaLia.Service.Host.Configuration
                 {
                     if (responseObject.Value is SimpleBusinessItem[])
                     {
-                        SimpleBusinessItem[] sbi = responseObject.Value as SimpleBusinessItem[];
-                        foreach (var sbiIterator in sbi)
+                        SimpleBusinessItem[] rows = responseObject.Value as SimpleBusinessItem[];
+                        foreach (var row in rows)
                         {
-                            if (sbiIterator.Header.Count(prp => prp.Name.Equals("Highlighted", StringComparison.InvariantCultureIgnoreCase)) == 0)
+                            if (row.Header.Count(prp => prp.Name.Equals("Highlighted", StringComparison.InvariantCultureIgnoreCase)) == 0)
                             {
-                                sbiIterator.Header.Add(new BusinessProperty() { DataType = PropertyDataType.pdtBool, Name = "Highlighted", Value = "false" });
+                                row.Header.Add(new BusinessProperty() { DataType = PropertyDataType.pdtBool, Name = "Highlighted", Value = "false" });
                             }
                         }
                     }
