@@ -22,22 +22,22 @@ namespace PrilaVex
             bool WMSgenerator = true;
             if (Connection != null)
             {
-                string SP = "CT_WMS_BatchGenerator";
-                string config_SP = CustomConfigurationManager.GetReader(Connection).ReadValue("BatchGeneratorSP");
-                if (!string.IsNullOrEmpty(config_SP)) { SP = config_SP; }
+                string procedure = "CT_WMS_BatchGenerator";
+                string configuredProcedure = CustomConfigurationManager.GetReader(Connection).ReadValue("BatchGeneratorSP");
+                if (!string.IsNullOrEmpty(configuredProcedure)) { procedure = configuredProcedure; }
                 // Doubling embedded double quotes keeps a configured name inside one quoted
                 // identifier, so it cannot close the quotes early.
-                SP = SP.Replace("\"", "\"\"");
+                procedure = procedure.Replace("\"", "\"\"");
 
                 // HANA invokes procedures with CALL, other servers with EXEC; the name stays
                 // quoted, so its case is kept.
-                string command = Connection.IsHana ? "CALL \"" + SP + "\"" : "EXEC \"" + SP + "\"";
-                string strBatch = Connection.ExecuteScalar<string>(command);
+                string command = Connection.IsHana ? "CALL \"" + procedure + "\"" : "EXEC \"" + procedure + "\"";
+                string batchNumber = Connection.ExecuteScalar<string>(command);
                 // A null or empty result falls through to the date value below, so the header is
                 // always set.
-                if (!string.IsNullOrEmpty(strBatch))
+                if (!string.IsNullOrEmpty(batchNumber))
                 {
-                    bi.Header["BatchNumber"] = strBatch;
+                    bi.Header["BatchNumber"] = batchNumber;
                     WMSgenerator = false;
                 }
             }
@@ -56,27 +56,27 @@ namespace PrilaVex
             {
                 if (_connection.IsPFInstalled)
                 {
-                    string ID = ""; string ERR = "";
+                    string id = ""; string error = "";
                     // With the manufacturing add-on installed, its generator is used and the
                     // returned ID and error are discarded.
-                    return (_connection.PFCompany as IProcessForceCompany).GenerateSerial(itemCode, classification, out ID, out ERR);
+                    return (_connection.PFCompany as IProcessForceCompany).GenerateSerial(itemCode, classification, out id, out error);
                 }
                 else
                 {
-                    string SP = "CT_WMS_SerialGenerator";
-                    string config_SP = CustomConfigurationManager.GetReader(_connection).ReadValue("SerialGeneratorSP");
-                    if (!string.IsNullOrEmpty(config_SP)) { SP = config_SP; }
-                    SP = SP.Replace("\"", "\"\"");
+                    string procedure = "CT_WMS_SerialGenerator";
+                    string configuredProcedure = CustomConfigurationManager.GetReader(_connection).ReadValue("SerialGeneratorSP");
+                    if (!string.IsNullOrEmpty(configuredProcedure)) { procedure = configuredProcedure; }
+                    procedure = procedure.Replace("\"", "\"\"");
 
                     if (_connection.IsHana)
                     {
                         // Unlike batches, there is no date fallback here; a null or empty result
                         // is returned as is.
-                        return _connection.ExecuteScalar<string>("CALL \"" + SP + "\"");
+                        return _connection.ExecuteScalar<string>("CALL \"" + procedure + "\"");
                     }
                     else
                     {
-                        return _connection.ExecuteScalar<string>("EXEC \"" + SP + "\"");
+                        return _connection.ExecuteScalar<string>("EXEC \"" + procedure + "\"");
                     }
                 }
             }
