@@ -62,23 +62,23 @@ namespace CylaLia
             var conn = Connection;
 
             BusinessItem transactionHeader = null;
-            BusinessItem transationHeader = null;
+            BusinessItem mainItem = null;
             if (objects.BusinessItems.Count() == 3)
             {
                 transactionHeader = objects.BusinessItems[0];
-                transationHeader = objects.BusinessItems[2];
+                mainItem = objects.BusinessItems[2];
             }
             else
             {
                 transactionHeader = objects.BusinessItems[0];
-                transationHeader = objects.BusinessItems[1];
+                mainItem = objects.BusinessItems[1];
             }
 
 
-            string itemCode = transationHeader["ItemCode"];
-            string distNumber = transationHeader["DistNumber"];
+            string itemCode = mainItem["ItemCode"];
+            string distNumber = mainItem["DistNumber"];
        
-            string type = transationHeader["Type"];
+            string type = mainItem["Type"];
             string query = "";
 
             QueryTypeEnum queryType;
@@ -93,14 +93,14 @@ namespace CylaLia
            var delivery = CustomConfiguration.ReadEnumValue<DisplayDeliveryBatches>("ReturnPODisplayBatches");
             if (delivery == DisplayDeliveryBatches.Vendor)
             {
-                transationHeader["DisplayDeliveryBatches"] = $"AND T0.\"CardCode\" = '{((string)transationHeader["CardCode"])?.Replace("'", "''")}'";
+                mainItem["DisplayDeliveryBatches"] = $"AND T0.\"CardCode\" = '{((string)mainItem["CardCode"])?.Replace("'", "''")}'";
             }
             else
             {
-                transationHeader["DisplayDeliveryBatches"]  = "";
+                mainItem["DisplayDeliveryBatches"]  = "";
             }
 
-            query = CustomQueryManager.Manager.GetQuery(conn, Request, transaction, queryType, (BusinessItem)transactionHeader, (BusinessItem)transationHeader,null, transationHeader.UserFields, false);
+            query = CustomQueryManager.Manager.GetQuery(conn, Request, transaction, queryType, transactionHeader, mainItem,null, mainItem.UserFields, false);
 
 
             int totalPages = 0, totalRows = 0;
@@ -129,8 +129,8 @@ namespace CylaLia
                 itemsOnHandQtyList.ForEach(sbi =>
                 {
                     int binabs = sbi.Header["AbsEntry"];
-                    var onWhse = bins.First(b => b.Key == binabs);
-                    double alreadyTaken = onWhse.Sum(gsbi => (double)gsbi["Quantity"]);
+                    var onBin = bins.First(b => b.Key == binabs);
+                    double alreadyTaken = onBin.Sum(gsbi => (double)gsbi["Quantity"]);
 
                     double onHand = sbi.Header["OnHandQty"];
                     double newQty = onHand - alreadyTaken;
