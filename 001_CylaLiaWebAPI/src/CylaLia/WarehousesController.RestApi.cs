@@ -466,11 +466,11 @@ namespace CylaLia
         /// Adds an empty line list for a new pallet entry; an entry already present keeps its
         /// lines.
         /// </summary>
-        public void UpdatePPBLEntries(int ppbl)
+        public void UpdatePPBLEntries(int palletEntry)
         {
-            if (!PalletEntriesToPutAwayModelmapping.Keys.Contains(ppbl))
+            if (!PalletEntriesToPutAwayModelmapping.Keys.Contains(palletEntry))
             {
-                PalletEntriesToPutAwayModelmapping.Add(ppbl, new List<PutAwayModelLine>());
+                PalletEntriesToPutAwayModelmapping.Add(palletEntry, new List<PutAwayModelLine>());
             }
         }
 
@@ -484,13 +484,13 @@ namespace CylaLia
         /// </summary>
         public int NumberOfPutAwayLines()
         {
-            int cnt = 0;
+            int count = 0;
             foreach (var key in PalletEntriesToPutAwayModelmapping.Keys)
             {
-                cnt += PalletEntriesToPutAwayModelmapping[key].Count();
+                count += PalletEntriesToPutAwayModelmapping[key].Count();
             }
 
-            return cnt;
+            return count;
         }
     }
 
