@@ -116,15 +116,15 @@ namespace CylaLia.Service.Host
 
         public void CleanupConnections()
         {
-            var cm = OpenNETCF.IoC.RootWorkItem.Services.GetOrCreate<CylaLia.Connection.ConnectionManager>();
+            var connectionManager = OpenNETCF.IoC.RootWorkItem.Services.GetOrCreate<CylaLia.Connection.ConnectionManager>();
             // Frees connections idle longer than the configured idle time.
-            cm.FreeUnusedConnection(ConfigurationWMS.WMSConfiguration.Manager.ConnectionCleanupIdleTime);
+            connectionManager.FreeUnusedConnection(ConfigurationWMS.WMSConfiguration.Manager.ConnectionCleanupIdleTime);
         }
 
         public void CleanupTransactions()
         {
-            var suSVC = OpenNETCF.IoC.RootWorkItem.Services.GetOrCreate<WMS.API.Services.SU.ISUTransactionService>();
-            suSVC.FreeUnusedTransactions(ConfigurationWMS.WMSConfiguration.Manager.ConnectionCleanupIdleTime);
+            var transactionService = OpenNETCF.IoC.RootWorkItem.Services.GetOrCreate<WMS.API.Services.SU.ISUTransactionService>();
+            transactionService.FreeUnusedTransactions(ConfigurationWMS.WMSConfiguration.Manager.ConnectionCleanupIdleTime);
         }
     }
 }
