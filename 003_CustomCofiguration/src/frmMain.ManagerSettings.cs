@@ -543,19 +543,19 @@ namespace CustomCofiguration
         private bool ConnectCTWeightService(string adress)
         {
             adress = adress.StartsWith("http", StringComparison.InvariantCultureIgnoreCase) ? adress : "http://" + adress;
-            var cnn = new HubConnection(adress);
+            var hubConnection = new HubConnection(adress);
             // The hub proxy is created before Start because the SignalR client does not allow
             // adding hub proxies once the connection has started.
-            var proxy = cnn.CreateHubProxy("WeightHub");
-            cnn.Start();
+            var proxy = hubConnection.CreateHubProxy("WeightHub");
+            hubConnection.Start();
             Stopwatch stopWatch = new Stopwatch();
             stopWatch.Start();
             // Start is not awaited. This loop polls State without sleeping, so the UI thread stays
             // blocked until the state becomes Connected, falls to Disconnected, or ten seconds
             // pass.
-            while (cnn.State != ConnectionState.Connected)
+            while (hubConnection.State != ConnectionState.Connected)
             {
-                if (cnn.State == ConnectionState.Disconnected)
+                if (hubConnection.State == ConnectionState.Disconnected)
                 {
                     return false;
                 }
@@ -570,8 +570,8 @@ namespace CustomCofiguration
                 }
             }
             stopWatch.Stop();
-            cnn.Stop();
-            cnn.Dispose();
+            hubConnection.Stop();
+            hubConnection.Dispose();
 
             return true;
         }
