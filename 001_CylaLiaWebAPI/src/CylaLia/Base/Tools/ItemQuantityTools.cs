@@ -34,12 +34,12 @@ namespace CylaLia.Base.Tools
 
             /// Each batch row's quantity columns become the batch's real stock in the bin.
             public void PrepareListBatchForBinRealAvailableQty(TransactionWMS transactionWMS, WMSConnection conn, List<SimpleBusinessItem> list, string itemCode, string whsCode, int binAbs,
-                BusinessItem doc, int lineNum, string x, ItemDetailsBatchWorkflowEnum details) =>
+                BusinessItem doc, int baseDocEntry, string baseDocType, ItemDetailsBatchWorkflowEnum details) =>
                 SetQty(list, row => conn.BatchOnHandQuantityForBin(transactionWMS, row.GetValue<string>("DistNumber"), itemCode, binAbs));
 
             /// Each batch row's quantity columns become the batch's real stock in the warehouse.
             public void PrepareListBatchForWhsRealAvailableQty(TransactionWMS transactionWMS, WMSConnection conn, List<SimpleBusinessItem> list, string itemCode, string whsCode,
-                BusinessItem doc = null, int lineNum = -1, string x = "") =>
+                BusinessItem doc = null, int baseDocEntry = -1, string baseDocType = "") =>
                 SetQty(list, row => conn.BatchOnHandQuantityForWhs(transactionWMS, row.GetValue<string>("DistNumber"), itemCode, whsCode));
 
             /// The item's rows get the item's real stock in the warehouse in their quantity columns.
