@@ -112,8 +112,8 @@ namespace CylaLia.WebAPI.Controllers
 
             value["ShowDismiss"] = CustomConfiguration.ReadBoolValue("DismissInventoryTransferRequestBeforeCloseDocument");
             value["EnableAddItem"] = !CustomConfiguration.ReadBoolValue("StockTransferBlockedAddingNewItemWhenUseBaseDocument");
-            SUActionControllerTools sut = new SUActionControllerTools(Connection);
-            sut.LoadSUsToDocument(value, TransactionWMS.InventoryTransferRequest, docEntry, false, true);
+            SUActionControllerTools suActionTools = new SUActionControllerTools(Connection);
+            suActionTools.LoadSUsToDocument(value, TransactionWMS.InventoryTransferRequest, docEntry, false, true);
 
 
 
@@ -152,15 +152,15 @@ namespace CylaLia.WebAPI.Controllers
         Route("api/inventorytransfers/lplquicklook", Name = "itLplQL")]
         public HttpResponseMessage Workflow2([FromUri] string id, [FromBody] BusinessItem value)
         {
-            HttpResponseMessage rm = new HttpResponseMessage();
+            HttpResponseMessage response = new HttpResponseMessage();
 
             // Only plates with status CR, compared case-insensitively, count as newly created;
             // with none the caller gets 204 and no form.
             var qty_cr = value.LicensePlates.Count(l => l["Status"].ToString().Equals("CR", StringComparison.InvariantCultureIgnoreCase));
             if (qty_cr == 0)
             {
-                rm.StatusCode = HttpStatusCode.NoContent;
-                return rm;
+                response.StatusCode = HttpStatusCode.NoContent;
+                return response;
             }
 
 
@@ -180,9 +180,9 @@ namespace CylaLia.WebAPI.Controllers
                 workflow.DataBinding.Object = value.LicensePlates.FirstOrDefault(l => l["Status"].ToString().Equals("CR", StringComparison.InvariantCultureIgnoreCase));
             }
             WorkflowTranslator.TranslateWorkflow(workflow, this.Translator);
-            rm.StatusCode = HttpStatusCode.OK;
-            rm.Content = new ObjectContent<Workflow>(workflow, new System.Net.Http.Formatting.JsonMediaTypeFormatter());
-            return rm;
+            response.StatusCode = HttpStatusCode.OK;
+            response.Content = new ObjectContent<Workflow>(workflow, new System.Net.Http.Formatting.JsonMediaTypeFormatter());
+            return response;
         }
     }
 }

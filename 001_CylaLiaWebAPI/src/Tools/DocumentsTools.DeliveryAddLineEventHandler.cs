@@ -44,12 +44,12 @@ namespace CylaLia.WebAPI.Tools
                     // header of their own. Only the units themselves are packed.
                     if (!(stu.Header.Exists(k => k.Name.EqualsICIC("ActionAtTransactionEnd")) && stu["ActionAtTransactionEnd"] == "AddOnlyItems"))
                     {
-                        PackingSlipHeader localPsh = new PackingSlipHeader();
-                        localPsh.Number = suId;
-                        localPsh.Type = packageType;
-                        localPsh.U_CTSUCode = suCode;
-                        localPsh.U_CTSUParent = suParent;
-                        packingSlipData.Headers.Add(localPsh);
+                        PackingSlipHeader packingSlipHeader = new PackingSlipHeader();
+                        packingSlipHeader.Number = suId;
+                        packingSlipHeader.Type = packageType;
+                        packingSlipHeader.U_CTSUCode = suCode;
+                        packingSlipHeader.U_CTSUParent = suParent;
+                        packingSlipData.Headers.Add(packingSlipHeader);
                     }
                     return false;
                 }).ToList();
@@ -85,8 +85,8 @@ namespace CylaLia.WebAPI.Tools
                     // quantity before it is read as the requested quantity further down.
                     itm.Header["IsCatchWeight"] = true;
                     catchWeight = true;
-                    var org = itm.GetValue<double>("Quantity");
-                    itm.Header.SetValue("PickQtty", org);
+                    var itemQuantity = itm.GetValue<double>("Quantity");
+                    itm.Header.SetValue("PickQtty", itemQuantity);
                 }
 
                 if (line.Properties.Exists(k => k.Name.EqualsICIC("MngMethod")))

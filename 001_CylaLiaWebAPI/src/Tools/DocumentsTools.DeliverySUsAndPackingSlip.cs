@@ -101,12 +101,12 @@ namespace CylaLia.WebAPI.Tools
                 if (line["ManageType"].Equals("None")) batchSubLine.Properties.Add(new BusinessProperty() { Name = "Text", Value = conn.Translator().Translate("Quantity") });
                 batchSubLine["PickQtty"] = picked;
                 batchSubLine["RelQtty"] = relQtty;
-                var cc = new SubBusinessItemContainer();
-                cc.Properties.Add(new BusinessProperty() { Name = "BinAbsEntry", Value = itm.Header["BinAbs"] });
-                cc.Properties.Add(new BusinessProperty() { Name = "Quantity", Value = picked });
-                cc.Properties.Add(new BusinessProperty() { Name = "LineId", Value = line.SubLines.Count });
+                var binAllocation = new SubBusinessItemContainer();
+                binAllocation.Properties.Add(new BusinessProperty() { Name = "BinAbsEntry", Value = itm.Header["BinAbs"] });
+                binAllocation.Properties.Add(new BusinessProperty() { Name = "Quantity", Value = picked });
+                binAllocation.Properties.Add(new BusinessProperty() { Name = "LineId", Value = line.SubLines.Count });
                 line.SubLines.Add(batchSubLine);
-                line.BinAllocations.Add(cc);
+                line.BinAllocations.Add(binAllocation);
             }
 
             public void SURemoveSelected(LicensePlate lpl)
@@ -213,7 +213,7 @@ namespace CylaLia.WebAPI.Tools
                 {
                     int doc_packNbr = header.Number;
                     string doc_packType = header.Type;
-                    bool seeked = false;
+                    bool packageFound = false;
                     int x = -1;
 
                     // Each header gets a separate search from line 0. The loop has no upper bound,
@@ -222,8 +222,8 @@ namespace CylaLia.WebAPI.Tools
                     do
                     {
                         doc.Packages.SetCurrentLine(++x);
-                        seeked = doc.Packages.Number == doc_packNbr && doc.Packages.Type.EqualsICIC(doc_packType);
-                    } while (!seeked);
+                        packageFound = doc.Packages.Number == doc_packNbr && doc.Packages.Type.EqualsICIC(doc_packType);
+                    } while (!packageFound);
 
                     for (int i = 0; i < header.Items.Count; i++)
                     {

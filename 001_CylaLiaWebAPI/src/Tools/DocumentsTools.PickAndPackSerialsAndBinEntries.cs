@@ -93,12 +93,12 @@ namespace CylaLia.WebAPI.Tools
                         {
                             if (serialEntry.Properties.Exists(k => k.Name.EqualsICIC("SysNumber")))
                             {
-                                var sys = serialEntry["SysNumber"];
+                                var sysNumber = serialEntry["SysNumber"];
                                 // A null system number on the entry is looked up from the AbsEntry
                                 // before comparing.
-                                if (sys == null)
-                                    sys = conn.SysNumberForSerialAbsEntry(itemCode, (Int32)serialEntry["AbsEntry"]);
-                                if (serials.SystemSerialNumber == sys)
+                                if (sysNumber == null)
+                                    sysNumber = conn.SysNumberForSerialAbsEntry(itemCode, (Int32)serialEntry["AbsEntry"]);
+                                if (serials.SystemSerialNumber == sysNumber)
                                 {
                                     found = true;
                                     position = i;
@@ -271,16 +271,16 @@ namespace CylaLia.WebAPI.Tools
                         var count = batches.Count;
                         var exists = false;
                         var position = 0;
-                        for (var ibatche = 0; ibatche < count; ibatche++)
+                        for (var batchIndex = 0; batchIndex < count; batchIndex++)
                         {
 
-                            batches.SetCurrentLine(ibatche);
+                            batches.SetCurrentLine(batchIndex);
                             quantityAdded += batches.Quantity;
                             if (batches.BatchNumber.Equals(distNumber))
                             {
                                 exists = true;
                                 addedQuantity = batches.Quantity;
-                                position = ibatche;
+                                position = batchIndex;
                             }
                         }
 
@@ -329,9 +329,9 @@ namespace CylaLia.WebAPI.Tools
                             addedQuantity = 0;
                             var exists = false;
                             var sysSerialNumber = conn.SysNumberForSerialNumber(itemCode, sn);
-                            for (var iserial = 0; iserial < serials.Count; iserial++)
+                            for (var serialIndex = 0; serialIndex < serials.Count; serialIndex++)
                             {
-                                serials.SetCurrentLine(iserial);
+                                serials.SetCurrentLine(serialIndex);
                                 if (serials.SystemSerialNumber > 0)
                                 {
                                     quantityAdded += serials.Quantity;

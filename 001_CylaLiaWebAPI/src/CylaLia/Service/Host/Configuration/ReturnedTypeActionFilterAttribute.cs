@@ -76,15 +76,13 @@ namespace CylaLia.Service.Host.Configuration
                     // fills it when absent.
                     if (!workflow.DataBinding.Object.Header.Exists(prp => prp.Name.Equals("ShowSUOptions", StringComparison.InvariantCultureIgnoreCase)))
                     {
-                        var r = !customconfigreader.ReadBoolValue("HideSUOptions");
-                        workflow.DataBinding.Object["ShowSUOptions"] = r;
+                        workflow.DataBinding.Object["ShowSUOptions"] = !customconfigreader.ReadBoolValue("HideSUOptions");
                     }
                     // Unlike ShowSUOptions, ShowPrintButton is only overwritten when the workflow
                     // already declares it.
                     if (workflow.DataBinding.Object.Header.Exists(prp => prp.Name.Equals("ShowPrintButton", StringComparison.InvariantCultureIgnoreCase)))
                     {
-                        var r = customconfigreader.ReadBoolValue("CommonShowPrintngButtons");
-                        workflow.DataBinding.Object["ShowPrintButton"] = r;
+                        workflow.DataBinding.Object["ShowPrintButton"] = customconfigreader.ReadBoolValue("CommonShowPrintngButtons");
                     }
                     // The query value is parsed leniently: any text other than true or false, in
                     // any case, gives false.
@@ -108,12 +106,12 @@ namespace CylaLia.Service.Host.Configuration
                 {
                     if (responseObject.Value is SimpleBusinessItem[])
                     {
-                        SimpleBusinessItem[] sbi = responseObject.Value as SimpleBusinessItem[];
-                        foreach (var sbiIterator in sbi)
+                        SimpleBusinessItem[] rows = responseObject.Value as SimpleBusinessItem[];
+                        foreach (var row in rows)
                         {
-                            if (sbiIterator.Header.Count(prp => prp.Name.Equals("Highlighted", StringComparison.InvariantCultureIgnoreCase)) == 0)
+                            if (row.Header.Count(prp => prp.Name.Equals("Highlighted", StringComparison.InvariantCultureIgnoreCase)) == 0)
                             {
-                                sbiIterator.Header.Add(new BusinessProperty() { DataType = PropertyDataType.pdtBool, Name = "Highlighted", Value = "false" });
+                                row.Header.Add(new BusinessProperty() { DataType = PropertyDataType.pdtBool, Name = "Highlighted", Value = "false" });
                             }
                         }
                     }
