@@ -7,9 +7,9 @@ cd "$(dirname "$0")/.."
 bash scripts/setup.sh || exit 1
 export MONO_IOMAP=all PGUSER=wms PGPASSWORD=wms PGHOST=127.0.0.1
 db="${WMS_TEST_DB:-wms_test_company}"
-dotnet build 003_CustomCofiguration/Example/Example.csproj -v q -clp:NoSummary || exit 1
+dotnet build CustomCofiguration/Example/Example.csproj -v q -clp:NoSummary || exit 1
 if ! psql -d "$db" -tAc 'SELECT 1 FROM "OADM"' >/dev/null 2>&1; then
-  createdb "$db" && psql -q -d "$db" -f stubs/SAPbobsCOM/schema.sql && psql -q -d "$db" -f 001_CylaLiaWebAPI/src/Database/schema.sql &&
+  createdb "$db" && psql -q -d "$db" -f stubs/SAPbobsCOM/schema.sql && psql -q -d "$db" -f CylaLia.WebAPI/src/Database/schema.sql &&
   psql -q -d "$db" -c "INSERT INTO \"OADM\" (\"CompnyName\", \"Version\", \"LawsSet\", \"MainCurncy\") VALUES ('Test company', 1000190, 'PL', 'PLN');
     INSERT INTO \"OUSR\" (\"USERID\", \"USER_CODE\", \"U_NAME\", \"PASSWORD\", \"SUPERUSER\") VALUES (1, '$PGUSER', 'Test manager', '$PGPASSWORD', 'Y');" || exit 1
 fi
@@ -19,4 +19,4 @@ if [ -z "${DISPLAY:-}" ]; then
   export DISPLAY=:91
   sleep 1
 fi
-mono 003_CustomCofiguration/Example/bin/Debug/net48/CustomCofiguration.Example.exe 127.0.0.1 "$db" "$PGUSER" "$PGPASSWORD" "$@"
+mono CustomCofiguration/Example/bin/Debug/net48/CustomCofiguration.Example.exe 127.0.0.1 "$db" "$PGUSER" "$PGPASSWORD" "$@"

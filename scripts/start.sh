@@ -17,4 +17,4 @@ if [ ! -f "$settings" ]; then
   "DbServerType": 9, "ConnectionCleanupPeriod": 30, "ConnectionCleanupIdleTime": 60 }
 JSON
 fi
-exec mono 001_CylaLiaWebAPI/bin/Debug/net48/CylaLia.Service.Host.exe
+exec mono CylaLia.WebAPI/bin/Debug/net48/CylaLia.Service.Host.exe

@@ -12,7 +12,7 @@ namespace Backend.Tests
         public void ServiceStartsLoadsItsModulesAndStopsAtTheLicenceApproval()
         {
             // The service's own build folder, as scripts/start.sh runs it.
-            var dir = AppDomain.CurrentDomain.BaseDirectory.Replace(Path.Combine("tests", "Backend.Tests"), "001_CylaLiaWebAPI");
+            var dir = AppDomain.CurrentDomain.BaseDirectory.Replace(Path.Combine("tests", "Backend.Tests"), "CylaLia.WebAPI");
             var info = new ProcessStartInfo("mono", "CylaLia.Service.Host.exe") { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
             using (var process = Process.Start(info))
             {
