@@ -85,5 +85,42 @@ namespace Backend.Tests
             Assert.Equal("GI-S1|4.000000,GI-SB1|2.000000", TestDatabase.Scalar(@"SELECT string_agg(""ItemCode"" || '|' || ""Quantity"", ',' ORDER BY ""ItemCode"") FROM ""IGE1"" WHERE ""WhsCode"" = 'GI3' AND ""DocEntry"" = (SELECT MAX(""DocEntry"") FROM ""IGE1"" WHERE ""WhsCode"" = 'GI3')"));
             Assert.Equal(1m, TestDatabase.Scalar(@"SELECT ""Quantity"" FROM ""OBTQ"" WHERE ""ItemCode"" = 'GI-SB1'"));
         }
+
+        [Fact]
+        public void A36_PostingAGoodsIssueRunsTheCheckPointAndDimensionsSetForGoodsIssues()
+        {
+            TestDatabase.Execute(@"DELETE FROM ""OWHS"" WHERE ""WhsCode"" = 'GI5'; DELETE FROM ""OITM"" WHERE ""ItemCode"" = 'GI-S5'; DELETE FROM ""OITW"" WHERE ""WhsCode"" = 'GI5'; DELETE FROM ""IGE1"" WHERE ""WhsCode"" = 'GI5';
+                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('GI5', 'Goods issue checks');
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManBtchNum"") VALUES ('GI-S5', 'Plain item', 'N');
+                INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('GI-S5', 'GI5', 10);
+                INSERT INTO ""@CT_WMS_OCCT"" (""Code"", ""Name"", ""U_Value"") VALUES ('ManagerCheckPointValidationEnabled', 'A36', 'true'), ('ManagerEnableDimensionsSQL', 'A36', 'true'),
+                    ('CheckPoint_GoodsIssue_BeforeDocumentCompletion_Use', 'A36', 'true'), ('CheckPoint_GoodsIssue_BeforeDocumentCompletion_Compare', 'A36', 'OK'),
+                    ('CheckPoint_GoodsIssue_BeforeDocumentCompletion_SQL', 'A36', 'SELECT CASE WHEN ''@Remarks'' = ''Closed'' THEN ''NO'' ELSE ''OK'' END, ''Goods issues are closed'''),
+                    ('Dimensions_GoodsIssue_Dimension1', 'A36', 'SELECT ''GI5-D1''')
+                    ON CONFLICT (""Code"") DO UPDATE SET ""U_Value"" = EXCLUDED.""U_Value"";");
+            string doc = "{\"Header\":[" + P("WhsCode", "GI5") + "," + P("TransactionWMS", (int)CylaLia.Tools.Documents.TransactionWMS.GoodsIssue) + "," + P("Series", 60) + "," + P("Remarks", "Closed") + "],\"Childs\":[{\"Properties\":[]}]}";
+            try
+            {
+                using (var client = ServiceHost.Client(InventoryTransferTests.Login()))
+                {
+                    JObject Put(string url, string body) => JObject.Parse(client.PutAsync(url, new StringContent(body, System.Text.Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
+                    HttpResponseMessage Post(JObject issue) => client.PostAsync("api/goodsissue", new StringContent(issue.ToString(), System.Text.Encoding.UTF8, "application/json")).Result;
+                    var step = (JObject)Put("api/goodsissue/scanner?scannerValue=GI-S5", doc)["DataBinding"]["Object"];
+                    step["Header"].First(p => (string)p["Name"] == "Quantity")["Value"] = 4;
+                    var issue = Put("api/goodsissue/processworkflow", "{\"BusinessItems\":[" + doc + "," + step + "]}");
+                    // The goods issue's own check refuses it while its remarks say it is closed.
+                    var refused = Post(issue);
+                    Assert.Contains("Goods issues are closed", refused.ReasonPhrase + refused.Content.ReadAsStringAsync().Result);
+                    Assert.Equal(0L, TestDatabase.Scalar(@"SELECT COUNT(*) FROM ""IGE1"" WHERE ""WhsCode"" = 'GI5'"));
+                    issue["Header"].First(p => (string)p["Name"] == "Remarks")["Value"] = "Open";
+                    Assert.Equal(HttpStatusCode.Created, Post(issue).StatusCode);
+                }
+                Assert.Equal("GI-S5|4.000000|GI5-D1", TestDatabase.Scalar(@"SELECT string_agg(""ItemCode"" || '|' || ""Quantity"" || '|' || ""OcrCode"", ',') FROM ""IGE1"" WHERE ""WhsCode"" = 'GI5'"));
+            }
+            finally
+            {
+                TestDatabase.Execute(@"DELETE FROM ""@CT_WMS_OCCT"" WHERE ""Name"" = 'A36' AND (""Code"" LIKE 'CheckPoint_GoodsIssue_%' OR ""Code"" LIKE 'Dimensions_GoodsIssue_%' OR ""Code"" = 'ManagerEnableDimensionsSQL');");
+            }
+        }
     }
 }

@@ -48,7 +48,7 @@ namespace CylaLia.WebAPI.Controllers
             HelperUDF.Manager.CheckRequiredUDF(_conn, UDFConfigReader.ConfigTransactionType.IssueGoodsDocument, null, value.UserFields);
             UDFChecking.Manager.ValidatingUDFData(_conn, UDFConfigReader.ConfigTransactionType.IssueGoodsDocument,value.UserFields);
             //Validate Checkpoint
-            CheckPointValidationManager.Manager.ExecuteValidation(_conn, Request, TransactionWMS.CompleteGoodsReceipt, CheckPointTypeEnum.BeforeDocumentCompletion, value, null, null, value.UserFields);
+            CheckPointValidationManager.Manager.ExecuteValidation(_conn, Request, TransactionWMS.GoodsIssue, CheckPointTypeEnum.BeforeDocumentCompletion, value, null, null, value.UserFields);
             //signature
             SignatureDocumentManager.Manager.CheckRequiredSignature(_conn, value);
 
@@ -88,7 +88,7 @@ namespace CylaLia.WebAPI.Controllers
                 suTools.AddSUContentToDocument(lp, value, "", -1, "", Session);
             }
 
-            documentsTools.AddDocumentLinesWithoutBaseDocumentNew(TransactionWMS.CompleteGoodsReceipt, value, _conn, docLine, CylaLia.WMS.API.BusinessObjects.BaseDocuments.DocumentOperationType.Sales,
+            documentsTools.AddDocumentLinesWithoutBaseDocumentNew(TransactionWMS.GoodsIssue, value, _conn, docLine, CylaLia.WMS.API.BusinessObjects.BaseDocuments.DocumentOperationType.Sales,
                 false);
             List<CylaLia.WebAPI.Model.BusinessItem.SimpleBusinessItem> suIrData = new List<SimpleBusinessItem>();
 
