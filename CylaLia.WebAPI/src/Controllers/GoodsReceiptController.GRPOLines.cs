@@ -1202,10 +1202,9 @@ LEFT OUTER JOIN ""@WADD_ODLN"" as DOD on DOD.""LogInstanc"" = A.line
 LEFT OUTER JOIN CylaLia_BinAllocations AS cbl ON cbl.LineID = DOD.LogInstanc
 
 WHERE DOD.""LogInstanc"" IN (SELECT ""TransId"" FROM ""OIBT"" WHERE ""OIBT"".""ItemCode"" = '{1}' AND ""OIBT"".""BatchNum"" = '{2}')";
-            // The placeholders take lineId, then the batch, then lineId again. The item code
-            // placeholder {1} is filled with the encoded batch value, and the batch placeholder
-            // {2} with lineId.
-            return conn.Query(query, lineId, batch.EncodeStringForSQLQuery(), lineId);
+            // The placeholders take lineId as the DocKey, then the encoded item code and batch,
+            // as in GetGRPOLineSerial.
+            return conn.Query(query, lineId, itemCode.EncodeStringForSQLQuery(), batch.EncodeStringForSQLQuery());
         }
         #endregion
 
