@@ -156,7 +156,7 @@ namespace CylaLia.WebAPI.Controllers
           if (!decodedValues.PickLineId.HasValue && decodedValues.PickEntry.HasValue)
             decodedValues.PickLineId = decodedValues.PickLineNum;
         }
-        PickAndPackRequestValidator.GetPickAndPackRequestExecution(GuiEngine, pickAndPackRequest).Execute();
+        PickAndPackRequestValidator.GetPickAndPackRequestExecution(GuiEngine, pickAndPackRequest, decodedValues).Execute();
       }));
     }
 
