@@ -257,6 +257,32 @@ namespace Backend.Tests
             Assert.Equal("-2,2", TestDatabase.Scalar(@"SELECT string_agg(CAST(T1.""U_Quantity"" AS integer)::text, ',' ORDER BY T1.""U_Quantity"") FROM ""@CT_WMS_IRG1"" T1 WHERE T1.""U_LplCode"" = 'SI-SU-1'"));
         }
 
+        [Fact] // A40: the same edit saved while the unit's edit check point refuses it: the unit keeps its quantities and the register stays empty
+        public void A40_AUnitEditedInSUInfoWhoseSaveIsRefusedStaysAsItWas()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""@CT_WMS_OCCT"" (""Code"", ""Name"", ""U_Value"") VALUES ('ManagerCheckPointValidationEnabled', 'A40', 'true'),
+                ('CheckPoint_OSTU_Edit_Use', 'A40', 'true'), ('CheckPoint_OSTU_Edit_Compare', 'A40', 'OK'),
+                ('CheckPoint_OSTU_Edit_SQL', 'A40', 'SELECT CASE WHEN ''@SUCode'' = ''SI-SU-6'' THEN ''NO'' ELSE ''OK'' END, ''Unit @SUCode is locked''')
+                ON CONFLICT (""Code"") DO UPDATE SET ""U_Value"" = EXCLUDED.""U_Value""");
+            try
+            {
+                var (client, view) = SUInfo(("SI-SU-6", "SI-PEN", 6), ("SI-SU-6", "SI-INK", 3));
+                view["SUCode"] = "SI-SU-6";
+                var su = Newtonsoft.Json.Linq.JObject.Parse(Text(client.PutAsJsonAsync("api/su/workflow/sudetails", view).Result))["DataBinding"]["Object"].ToObject<BusinessItem>();
+                foreach (var (itemCode, qty) in new[] { ("SI-PEN", 4d), ("SI-INK", 5d) })
+                {
+                    var edit = client.PutAsJsonAsync($"api/su/workflow/sudetails?wmsLineNum={su.Childs[0].Properties.First(l => l["ItemCode"] == itemCode)["WMSLineNum"]}", su).Result.Content.ReadAsAsync<BusinessItem>().Result;
+                    edit["Quantity"] = qty;
+                    su = client.PutAsJsonAsync("api/su/suinfo/saveeditqty", edit).Result.Content.ReadAsAsync<BusinessItem>().Result;
+                }
+                var refused = client.PostAsJsonAsync("api/su/suinfo/savesu?printerName=&ignoreQuestion=true", su).Result;
+                Assert.Contains("Unit SI-SU-6 is locked", refused.ReasonPhrase + Text(refused));
+                Assert.Equal("O :SI-PEN 6,SI-INK 3", Contents("SI-SU-6"));
+                Assert.Equal(0L, TestDatabase.Scalar(@"SELECT COUNT(*) FROM ""@CT_WMS_IRG1"" WHERE ""U_LplCode"" = 'SI-SU-6'"));
+            }
+            finally { TestDatabase.Execute(@"DELETE FROM ""@CT_WMS_OCCT"" WHERE ""Code"" LIKE 'CheckPoint_OSTU_Edit_%'"); }
+        }
+
         [Fact] // A40: a whole unit added in SU info into another (its details, addsu) and saved stands once, as the other's sub-unit
         public void A40_AUnitAddedWholeIntoAnotherStandsOnceAsItsSubUnit()
         {

@@ -70,6 +70,9 @@ namespace CylaLia.WebAPI.Controllers
                     // in a different warehouse or bin trigger a transfer.
                     var importedSUs = suToSave.LicensePlates.Where(su => su.Header.GetValue<int>("SUAction") == (int)SUActionsEnum.AddExistingSU && (!su.GetValue<string>("WhsCode").Equals(suToSave["WhsCode"], StringComparison.InvariantCultureIgnoreCase) || su["BinAbs"] != suToSave["BinAbs"]));
                    
+                    // One transaction holds the transfer, if any, and every unit and register
+                    // change below, so a failure rolls them all back.
+                    Connection.StartTransaction();
                     if (suLines.Count() > 0 ||  importedSUs.Count() > 0)
                     {
                         var _items = suLines.ToList();
@@ -144,10 +147,6 @@ namespace CylaLia.WebAPI.Controllers
                             }
                             line.Add();
                         }
-                        // The transaction starts only when a transfer is posted. Otherwise the
-                        // unit updates below run without a transaction, and the commit and
-                        // rollback checks on InTransaction are skipped.
-                        Connection.StartTransaction();
                         var ret = st.Add();
                         // Any non-zero result from Add is a failure. It is rethrown with the
                         // company's last error text so the catch block rolls back.
@@ -185,7 +184,7 @@ namespace CylaLia.WebAPI.Controllers
                     irManager.SaveInventoryRegister(createIRLog, (int)IRDocumentTypes.SUEditDoc, (int)IRDocumentTypes.SUEditDoc, true, masterIRHeader);
 
                     // Validation runs inside the lock before the commit, so an exception here
-                    // rolls back an open transfer.
+                    // rolls back the transfer and the unit changes.
                     CheckPointValidationManager.Manager.ExecuteValidation(Connection, Request, TransactionWMS.OSTU, CheckPointTypeEnum.Edit, suToSave);
 
                     // The unit itself is closed when it holds nothing after the save, as a child unit
