@@ -100,6 +100,13 @@ namespace Backend.Tests
                 Assert.Equal("4|3", TestDatabase.Scalar(@"SELECT string_agg(CAST(""U_PickedQty"" AS int)::text, '|' ORDER BY ""U_LineNum"") FROM ""@CT_PF_PRE1"" WHERE ""DocEntry"" = 6710"));
                 Assert.Equal(3m, TestDatabase.Scalar(@"SELECT ""U_Quantity"" FROM ""@CT_PF_PRE2"" WHERE ""DocEntry"" = 6710 AND ""U_BnDistNumber"" = 'RL-88'"));
 
+                // A step whose line the document does not hold (its WMSLineNum matches no line) gives the document back unchanged.
+                var stray = JObject.Parse(Send("api/PickReceipts/Workflow/PickItem?wmsLineNum=" + Prop(Lines(doc)[0]["Properties"], "WMSLineNum")["Value"], doc.ToString()))["DataBinding"]["Object"];
+                Prop(stray["Header"], "Quantity")["Value"] = 1;
+                Prop(stray["Header"], "WMSLineNum")["Value"] = 999;
+                doc = JObject.Parse(Send("api/PickReceipts/ProcessItemWorkflow", "{\"BusinessItems\":[" + doc + "," + stray + "]}"));
+                Assert.Equal("4|3", TestDatabase.Scalar(@"SELECT string_agg(CAST(""U_PickedQty"" AS int)::text, '|' ORDER BY ""U_LineNum"") FROM ""@CT_PF_PRE1"" WHERE ""DocEntry"" = 6710"));
+
                 // A step whose user chose a new unit for the pick puts the picked 2 on a unit registered for the pick receipt.
                 var suItem = JObject.Parse(Send("api/PickReceipts/Workflow/PickItem?wmsLineNum=" + Prop(Lines(doc)[0]["Properties"], "WMSLineNum")["Value"], doc.ToString()))["DataBinding"]["Object"];
                 suItem = JObject.Parse(Send("api/PickReceipts/CheckPFSettingsForSUAvailability?suAction=NewSUForEachPick", "{\"BusinessItems\":[" + doc + "," + suItem + "]}"));

@@ -118,10 +118,10 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
                     CreatePFObject(CylaLia.ProcessForce.API.Core.ObjectTypes.PickReceipt) as
                 IPickReceipt;
 
-            string key = existingSubLine["DocEntry"].ToString();
-            pickReceipt.GetByKey(key);
             if (existingSubLine != null)
             {
+                string key = existingSubLine["DocEntry"].ToString();
+                pickReceipt.GetByKey(key);
                 string uniqueDistNumber = value.GetValue<string>("DistNumber");
                 string itemCode = value.GetValue<string>("ItemCode");
                 if (string.IsNullOrEmpty(uniqueDistNumber))
