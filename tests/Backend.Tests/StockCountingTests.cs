@@ -85,6 +85,21 @@ namespace Backend.Tests
             Assert.Equal(2.0, Convert.ToDouble(TestDatabase.Scalar(@"SELECT ""CountQty"" FROM ""INC1"" WHERE ""DocEntry"" = 945010 AND ""ItemCode"" = 'A45-I'")));
         }
 
+        /// A batch item's line opened with a quantity but no batch goes to its details step (batch entry) and counts nothing yet.
+        [Fact]
+        public void ABatchItemAddedWithoutItsBatchOpensItsDetailsAndCountsNothing()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('A45B', 'A45');
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManBtchNum"", ""InvntryUom"") VALUES ('A45-B', 'A45 batch item', 'Y', 'pcs');
+                INSERT INTO ""OINC"" (""DocEntry"", ""DocNum"", ""Status"") VALUES (945030, 945030, 'O');
+                INSERT INTO ""INC1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""ItemDesc"", ""WhsCode"", ""InvUoM"") VALUES (945030, 0, 'A45-B', 'A45 batch item', 'A45B', 'Y');");
+            var response = Client(Token.Value).PostAsync("api/stockcounting?docEntry=945030&itemCode=A45-B&whsCode=A45B", new StringContent("{\"WorkflowID\":\"StockCounting\"," + Header(("ItemCode", "A45-B"), ("DocEntry", 945030),
+                ("Quantity", 2.0), ("InvUoM", "Y"), ("DistNumber", "")).Substring(1), Encoding.UTF8, "application/json")).Result;
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Contains("\"ShowBatchEntry\"", response.Content.ReadAsStringAsync().Result);
+            Assert.Equal(0L, TestDatabase.Scalar(@"SELECT COUNT(*) FROM ""INC3"" WHERE ""DocEntry"" = 945030"));
+        }
+
         [Fact]
         public void ScanningAnItemCountsItOnItsLineAndAnUnknownCodeChangesNothing()
         {
