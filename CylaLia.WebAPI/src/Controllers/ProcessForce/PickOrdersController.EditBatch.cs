@@ -100,8 +100,9 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
             bi["WMSLineNumChild"] = wmsLineNum;
             bi["DistNumber"] = distNumber;
             bi["BinAbsEntry"] = binAbsEntry;
-            //the quantity depends on T0 line if it is loaded from BaseDocument (Bug 23380)
-            bi["Quantity"] = stockQty * (sbiIsFromBaseDocument ? bi["NumPerMsr"] : 1d);
+            // The quantity stays in the line's unit, the unit StockQuantity and PreviousQuantity are
+            // in, so the save compares and subtracts like with like.
+            bi["Quantity"] = stockQty;
             // A missing catch-weight factor defaults to 1 and a stored zero is also replaced by 1,
             // so the value sent back is never zero.
             bi["QuantityCatchWeight"] = (editedLine.GetValue<double>("QuantityCatchWeight", 1) != 0 ? (editedLine.GetValue<double>("QuantityCatchWeight", 1)) : 1);
