@@ -13,8 +13,8 @@ namespace CylaLia.WebAPI.Tools
         {
             /// <summary>
             /// Builds the create-storage-unit workflow. Options "0" and "2" open the single-unit
-            /// area, "1" opens the multi-unit wizard; any other value reaches the common tail with
-            /// no plate and no file name.
+            /// area, "1" opens the multi-unit wizard, and any other value returns an empty Workflow
+            /// with no Uid.
             /// </summary>
             public Workflow PrepareWorkFlowCreateNewSUINSUWitchSUWizard(
                 CylaLia.Connection.WMSConnection conn,
@@ -246,8 +246,9 @@ namespace CylaLia.WebAPI.Tools
                         PrepareListItemFromBaseDocGoodsReceiptPO(conn:conn, bi, controlBusinessItem);
                     return GetWorkflow(filename, controlBusinessItem);
                 }
-                // Reached only for options "0" and "2" in practice; for other options controlPlate
-                // is null and this line throws.
+                else
+                    return new Workflow();
+                // Reached only for options "0" and "2".
                 controlPlate["DocumentLastBatch"] = "";
                 var w =GetWorkflow(filename, controlPlate);
                 // A fresh random 20-character Uid separates this screen instance from others built
