@@ -315,6 +315,19 @@ namespace Backend.Tests
                 ORDER BY ""U_LplCode"", ""U_ItemCode"") FROM ""@CT_WMS_IRG1"" WHERE ""U_LplCode"" IN ('SI-SU-4', 'SI-SU-5')"));
         }
 
+        [Fact] // A40: a unit holding one item in two rows (as a part added into it leaves it): its details give each row its own line
+        public void A40_TheDetailsOfAUnitGiveEachRowOfAnItemItsOwnLine()
+        {
+            var (client, view) = SUInfo(("SI-SU-6", "SI-PEN", 6), ("SI-SU-6", "SI-PEN", 2));
+            view["SUCode"] = "SI-SU-6";
+            var su = Newtonsoft.Json.Linq.JObject.Parse(Text(client.PutAsJsonAsync("api/su/workflow/sudetails", view).Result))["DataBinding"]["Object"].ToObject<BusinessItem>();
+            var details = client.PutAsJsonAsync("api/supickandpack/sudetails?suCode=SI-SU-6&biUid=SI-SU-6-info", su).Result;
+            Assert.True(details.IsSuccessStatusCode, Text(details));
+            var rows = details.Content.ReadAsAsync<BusinessItem>().Result.Childs[0].Properties;
+            Assert.Equal(new[] { 0, 1 }, rows.Select(l => l.GetValue<int>("WMSLineNum")));
+            Assert.All(rows, l => Assert.Single(l.Properties, p => p.Name == "SelectedQty"));
+        }
+
         [Fact]
         public void A40_AddSUPutsTheSelectedPartOfTheUnitOnTheDocument()
         {

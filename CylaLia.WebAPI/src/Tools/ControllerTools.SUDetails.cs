@@ -69,7 +69,7 @@ namespace CylaLia.WebAPI.Tools
                     {//Batch
                         var subItem = new SubBusinessItemContainer()
                         {
-                            Properties = itemBin.Properties
+                            Properties = new BusinessProperties(itemBin.Properties.Select(p => new BusinessProperty() { Name = p.Name, Value = p.Value, DataType = p.DataType, FormatString = p.FormatString, Required = p.Required }))
                         };
                         toValue.Childs[0].Properties.Add(subItem);
 
