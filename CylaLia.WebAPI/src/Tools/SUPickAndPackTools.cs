@@ -100,9 +100,9 @@ if (lineParent == null)
  // both empty. Pkl2LinNum is -1 when the sub-line has no such property, and the bin comes from
  // BinAbs, falling back to BinAbsEntry.
  var batchNumber = string.Empty; if (lineManageTypeWms.EqualsICIC("SN")) serialNumber = subLineParent["DistNumber"]; if (lineManageTypeWms.EqualsICIC("BN")) batchNumber = subLineParent["DistNumber"]; var pkl2LinNum = subLineParent.Properties.Exists(k => k.Name.EqualsICIC("Pkl2LinNum")) ? subLineParent.GetValue<int>("Pkl2LinNum") : -1; int binAbsEntry = (int)(subLineParent.Properties.Exists(k => k.Name.EqualsICIC("BinAbs")) ? subLineParent["BinAbs"] : subLineParent["BinAbsEntry"]);
- // The delta is a negative Create: both quantity fields carry minus the removed line quantity, so
- // pushing it takes that amount back off the pick. For example, 10 base units with NumPerMsr 5
- // gives DeltaQuantity -2.
+ // The delta is a negative Create: both quantity fields carry minus the removed line quantity, in
+ // document and in base units, so pushing it takes that amount back off the pick. For example, 10
+ // base units with NumPerMsr 5 gives DeltaQuantity -2 and DeltaQuantityBaseUnit -10.
  var extendedInfo = new PickAndPackDelta
  {
  ActionType=SuActionType.Create,
@@ -112,7 +112,7 @@ if (lineParent == null)
  BaseDocLineNum = baseDocNum,
  BaseDocEntry = baseDocEntry,
  DeltaQuantity = -1 * quantity,
- DeltaQuantityBaseUnit = -1 * quantity,
+ DeltaQuantityBaseUnit = -1 * quantity * numPerMsr,
  ItemCode = itemCode,
  Pkl2LinNum = pkl2LinNum,
  MngMethod = manageType,
