@@ -57,6 +57,10 @@ namespace Backend.Tests
             var r = Put("api/su/newsu", new BusinessItem());
             Assert.Contains("selectedOption", Text(r));
             Assert.Contains("New SU", Text(r));
+            // the Cancel it offers closes the choice with an empty workflow
+            var cancel = JObject.Parse(Text(r))["Header"].First(p => (string)p["Name"] == "Options")["Value"].Single(o => o["Header"].Any(p => (string)p["Value"] == "Cancel"));
+            var cancelled = Put("api/su/newsu?selectedOption=" + (string)cancel["Header"][0]["Value"], new BusinessItem());
+            Assert.Equal(HttpStatusCode.OK, cancelled.StatusCode);
         }
 
         [Fact] // A39: the creator view from the SU menu's item; two items added to the new unit (WAS) as the SU info's add-item steps do, and the unit stored

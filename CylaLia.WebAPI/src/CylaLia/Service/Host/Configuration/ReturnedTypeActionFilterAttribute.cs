@@ -53,7 +53,7 @@ namespace CylaLia.Service.Host.Configuration
                     Workflow workflow = ((ObjectContent)workflowObject).Value as Workflow;
                     // Upper-casing first means the binding object and the WorkflowID property
                     // below get the same normalised Uid.
-                    workflow.Uid = workflow.Uid.ToUpperInvariant();
+                    workflow.Uid = workflow.Uid?.ToUpperInvariant();
                     workflow.DataBinding.Object.WorkflowID = workflow.Uid;
                     var conn = actionExecutedContext.Request.GetWMSConnection(true);
                     string lang = CylaLia.Configuration.WMSConfigurationHelper.Manager.GetUserLanguager(conn.ServerName, conn.DatabaseName, conn.WMSUserName);
