@@ -39,6 +39,11 @@ namespace Backend.Tests
                 TestDatabase.Execute(@"CREATE OR REPLACE PROCEDURE ""A15_Generator""(INOUT ""Batch"" text DEFAULT NULL) LANGUAGE plpgsql AS $$ BEGIN ""Batch"" := NULL; END $$;");
                 item = Put(client, "api/BatchNumbers/Generate", Header(("ItemCode", "A15-I")));
                 Assert.Equal(System.DateTime.Now.ToString("yyyy-MM-dd"), (string)item["Header"].First(p => (string)p["Name"] == "BatchNumber")["Value"]);
+                // A procedure that fails: the user settings' generation reports it, as Generate does, not a 200 without a number.
+                TestDatabase.Execute(@"CREATE OR REPLACE PROCEDURE ""A15_Generator""(INOUT ""Batch"" text DEFAULT NULL) LANGUAGE plpgsql AS $$ BEGIN RAISE EXCEPTION 'A15 generator failed'; END $$;");
+                var failed = client.PutAsync("api/BatchNumbers/GenerateNewUserSettings", new StringContent(Header(("ItemCode", "A15-I"), ("DistNumber", "")), Encoding.UTF8, "application/json")).Result;
+                Assert.False(failed.IsSuccessStatusCode, failed.Content.ReadAsStringAsync().Result);
+                Assert.Contains("A15 generator failed", failed.Content.ReadAsStringAsync().Result);
             }
             finally
             {

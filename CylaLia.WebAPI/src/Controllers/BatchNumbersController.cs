@@ -177,9 +177,10 @@ namespace CylaLia.WebAPI.Controllers
             }
             catch (Exception ex)
             {
-                // A failed generation is only logged; the item still goes back with status 200 in
-                // whatever state it reached.
+                // A failed generation is logged and rethrown, so the caller gets the error as from
+                // the other generate routes.
                 Log.Error(ex, "Error GenerateBatchNumber");
+                throw;
             }
             var content = new ObjectContent<WCF.BusinessItem.BusinessItem>(bi, new System.Net.Http.Formatting.JsonMediaTypeFormatter());
 
