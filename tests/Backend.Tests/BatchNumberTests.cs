@@ -52,6 +52,31 @@ namespace Backend.Tests
             }
         }
 
+        /// A37's return batch list, asked from the item step of a delivery's batch line that already took 1 of RX-A: RX-A shows what is left to return.
+        [Fact]
+        public void TheReturnBatchListLowersADeliveredBatchByWhatTheReturnAlreadyTook()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManBtchNum"") VALUES ('RBX-1', 'RBX batch item', 'Y');
+                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('RBXW', 'Returns') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OBTN"" (""AbsEntry"", ""ItemCode"", ""SysNumber"", ""DistNumber"") VALUES (937201, 'RBX-1', 1, 'RX-A'), (937202, 'RBX-1', 2, 'RX-B');
+                INSERT INTO ""ODLN"" (""DocEntry"", ""DocNum"", ""ObjType"", ""CardCode"") VALUES (93721, 93721, 15, 'RBX-C1'), (93722, 93722, 15, 'RBX-C2');
+                INSERT INTO ""DLN1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""Quantity"", ""InvQty"", ""OpenQty"", ""OpenInvQty"", ""WhsCode"") VALUES (93721, 0, 'RBX-1', 3, 3, 3, 3, 'RBXW'), (93722, 0, 'RBX-1', 2, 2, 2, 2, 'RBXW');
+                INSERT INTO ""IBT1"" (""BaseType"", ""DocEntry"", ""LineNum"", ""ItemCode"", ""WhsCode"", ""BatchNum"", ""Quantity"") VALUES (15, 93721, 0, 'RBX-1', 'RBXW', 'RX-A', 3), (15, 93722, 0, 'RBX-1', 'RBXW', 'RX-B', 2);
+                INSERT INTO ""OITL"" (""LogEntry"", ""ItemCode"", ""DocEntry"", ""DocLine"", ""DocType"") VALUES (937211, 'RBX-1', 93721, 0, 15), (937212, 'RBX-1', 93722, 0, 15);
+                INSERT INTO ""ITL1"" (""LogEntry"", ""ItemCode"", ""SysNumber"", ""MdAbsEntry"", ""Quantity"") VALUES (937211, 'RBX-1', 1, 937201, -3), (937212, 'RBX-1', 2, 937202, -2);");
+            var client = ServiceHost.Client(ServiceHost.RegisterWithScanner());
+            string Scan(string route, string code, string body) => Sent(client, HttpMethod.Put, route, "{\"ScannerData\":{\"RawData\":\"" + code + "\",\"ScannerValue\":\"" + code + "\"}," + body + "}");
+            var view = JObject.Parse(Sent(client, HttpMethod.Get, "api/workflows/ReturnFromDelivery?subMenuName=ReturnDeliverySubMenu", ""))["DataBinding"]["Object"];
+            var doc = JObject.Parse(Sent(client, HttpMethod.Put, "api/Return/GetDeliveryItemListLine/93721", view.ToString()));
+            var item = JObject.Parse(Scan("api/Return/Scanner", "RBX-1", "\"BusinessItem\":" + doc))["DataBinding"]["Object"];
+            item = JObject.Parse(Scan("api/Return/Scanner/BatchInfo", "RX-A", "\"PlaceHolder\":{\"BusinessItems\":[" + doc + "," + item + "]}"));
+            item["Header"].First(p => (string)p["Name"] == "Quantity")["Value"] = 1;
+            doc = JObject.Parse(Sent(client, HttpMethod.Put, "api/Return/ProcessWorkflow", "{\"BusinessItems\":[" + doc + "," + item + "]}"));
+            item = JObject.Parse(Scan("api/Return/Scanner", "RBX-1", "\"BusinessItem\":" + doc))["DataBinding"]["Object"];
+            var batches = JArray.Parse(Sent(client, HttpMethod.Put, "api/batchnumbers/GetReturnBatchListForWhsAndItem", "{\"BusinessItems\":[" + doc + "," + item + "]}"));
+            Assert.Equal("2", Column(new JArray(batches.Single(b => Column(new JArray(b), "DistNumber")[0] == "RX-A")), "Quantity")[0]);
+        }
+
         [Fact]
         public void ABatchPickedFromTheTransfersBatchListIsPostedWithTheTransfer()
         {
