@@ -52,7 +52,8 @@ namespace Backend.Tests
             }
         }
 
-        /// A37's return batch list, asked from the item step of a delivery's batch line that already took 1 of RX-A: RX-A shows what is left to return.
+        /// A37's return batch list, asked from the item step of a delivery's batch line that already took 1 of RX-A: RX-A shows what is left to return;
+        /// every customer's delivered batches are listed, only the document customer's with ReturnDisplayBatches OnlyFromBPLSelected.
         [Fact]
         public void TheReturnBatchListLowersADeliveredBatchByWhatTheReturnAlreadyTook()
         {
@@ -73,8 +74,22 @@ namespace Backend.Tests
             item["Header"].First(p => (string)p["Name"] == "Quantity")["Value"] = 1;
             doc = JObject.Parse(Sent(client, HttpMethod.Put, "api/Return/ProcessWorkflow", "{\"BusinessItems\":[" + doc + "," + item + "]}"));
             item = JObject.Parse(Scan("api/Return/Scanner", "RBX-1", "\"BusinessItem\":" + doc))["DataBinding"]["Object"];
-            var batches = JArray.Parse(Sent(client, HttpMethod.Put, "api/batchnumbers/GetReturnBatchListForWhsAndItem", "{\"BusinessItems\":[" + doc + "," + item + "]}"));
+            JArray Listed() => JArray.Parse(Sent(client, HttpMethod.Put, "api/batchnumbers/GetReturnBatchListForWhsAndItem", "{\"BusinessItems\":[" + doc + "," + item + "]}"));
+            var batches = Listed();
             Assert.Equal("2", Column(new JArray(batches.Single(b => Column(new JArray(b), "DistNumber")[0] == "RX-A")), "Quantity")[0]);
+            Assert.Equal(new[] { "RX-A", "RX-B" }, Column(batches, "DistNumber").OrderBy(b => b));
+            TestDatabase.Execute(@"INSERT INTO ""@CT_WMS_OCCT"" (""Code"", ""Name"", ""U_Value"") VALUES ('ReturnDisplayBatches', 'ReturnDisplayBatches', 'OnlyFromBPLSelected')");
+            var connection = CylaLia.Connection.ConnectionManager.Manager.GetConnection(client.DefaultRequestHeaders.GetValues("token").First());
+            CylaLia.Base.CustomConfig.CustomConfigurationManager.RemoveCustomConfigurationReader(connection);
+            try
+            {
+                Assert.Equal(new[] { "RX-A" }, Column(Listed(), "DistNumber"));
+            }
+            finally
+            {
+                TestDatabase.Execute(@"DELETE FROM ""@CT_WMS_OCCT"" WHERE ""Code"" = 'ReturnDisplayBatches'");
+                CylaLia.Base.CustomConfig.CustomConfigurationManager.RemoveCustomConfigurationReader(connection);
+            }
         }
 
         [Fact]

@@ -70,7 +70,7 @@ namespace CylaLia.WebAPI.Controllers
 
       switch (CustomConfiguration.ReadEnumValue<DisplayDeliveryBatches>("ReturnDisplayBatches"))
       {
-        case DisplayDeliveryBatches.All:
+        case DisplayDeliveryBatches.OnlyFromBPLSelected:
           // Single quotes are doubled so the card code stays inside its SQL string literal.
           documentHeader["DisplayDeliveryBatches"] = string.Format(@"AND T0.""CardCode"" = '{0}'", Convert.ToString((object)documentHeader["CardCode"]).Replace("'", "''"));
           break;
