@@ -116,6 +116,11 @@ namespace Backend.Tests
             string step = JObject.Parse(Answer("api/dispatchcontrol/scanner", Scan("DC-BOLT", delivery))).SelectToken("DataBinding.Object").ToString(Newtonsoft.Json.Formatting.None);
             // The batch step's list of the line's batches, then the batch scanned on it.
             string batches = Answer("api/dispatchcontrol/refreshItemData", "{\"BusinessItems\":[" + delivery + "," + step + "]}");
+            // A batch the line does not hold is refused, not answered with a server error.
+            var other = JObject.Parse(batches);
+            ((JArray)other["Header"]).Add(JObject.FromObject(new { Name = "DistNumber", Value = "DCB-99" }));
+            var refused = client.PutAsync("api/dispatchcontrol/setquantity", new StringContent(other.ToString(), System.Text.Encoding.UTF8, "application/json")).Result;
+            Assert.Contains("Batch not found", refused.Content.ReadAsStringAsync().Result);
             var bolt = JObject.Parse(Answer("api/dispatchcontrol/ScannerBatchList", Scan("DCB-01", batches)));
             bolt.SelectToken("Header[?(@.Name=='CheckQuantity')]")["Value"] = 3;
             Answer("api/dispatchcontrol/Post", "{\"BusinessItems\":[" + delivery + "," + bolt.ToString(Newtonsoft.Json.Formatting.None) + "]}");

@@ -11,6 +11,7 @@ using CylaLia.Base.Extensions.Warehouse;
 using CylaLia.Tools.WMSConfiguration;
 using CylaLia.WebAPI.Model.BusinessItem;
 using CylaLia.WebAPI.Model.Placeholders;
+using CylaLia.WebAPI.Tools;
 
 namespace CylaLia.WebAPI.Controllers
 {
@@ -190,9 +191,11 @@ namespace CylaLia.WebAPI.Controllers
         {
             var responseMessage = new HttpResponseMessage(HttpStatusCode.OK);
 
-            // The batch is matched to the header's DistNumber ignoring case; FirstOrDefault gives
-            // null when nothing matches.
+            // The batch is matched to the header's DistNumber ignoring case; when nothing matches
+            // the answer is "Batch not found", as from ScannerBatchList.
             SubBusinessItemContainer first = item.Childs[0].Properties.FirstOrDefault(prp => prp.Properties["DistNumber"].Equals(item.Header["DistNumber"], StringComparison.InvariantCultureIgnoreCase));
+            if (first == null)
+                return ResponseTools.GetErrorResponse(base.Translator.Translate("Batch not found"));
             // The label is translated and the quantity formatted with the configured quantity
             // format, e.g. "Quantity: 12".
             item.Header["DisplayQty"] = string.Format("{0}: {1}", base.Translator.Translate("Quantity"), first["Quantity"].ToString(FormattingSapSettings.Manager.QtyNumberFormatInfo));
