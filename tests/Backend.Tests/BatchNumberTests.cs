@@ -39,10 +39,55 @@ namespace Backend.Tests
                 TestDatabase.Execute(@"CREATE OR REPLACE PROCEDURE ""A15_Generator""(INOUT ""Batch"" text DEFAULT NULL) LANGUAGE plpgsql AS $$ BEGIN ""Batch"" := NULL; END $$;");
                 item = Put(client, "api/BatchNumbers/Generate", Header(("ItemCode", "A15-I")));
                 Assert.Equal(System.DateTime.Now.ToString("yyyy-MM-dd"), (string)item["Header"].First(p => (string)p["Name"] == "BatchNumber")["Value"]);
+                // A procedure that fails: the user settings' generation reports it, as Generate does, not a 200 without a number.
+                TestDatabase.Execute(@"CREATE OR REPLACE PROCEDURE ""A15_Generator""(INOUT ""Batch"" text DEFAULT NULL) LANGUAGE plpgsql AS $$ BEGIN RAISE EXCEPTION 'A15 generator failed'; END $$;");
+                var failed = client.PutAsync("api/BatchNumbers/GenerateNewUserSettings", new StringContent(Header(("ItemCode", "A15-I"), ("DistNumber", "")), Encoding.UTF8, "application/json")).Result;
+                Assert.False(failed.IsSuccessStatusCode, failed.Content.ReadAsStringAsync().Result);
+                Assert.Contains("A15 generator failed", failed.Content.ReadAsStringAsync().Result);
             }
             finally
             {
                 TestDatabase.Execute(@"DELETE FROM ""@CT_WMS_OCCT"" WHERE ""Code"" = 'BatchGeneratorSP'");
+                CylaLia.Base.CustomConfig.CustomConfigurationManager.RemoveCustomConfigurationReader(connection);
+            }
+        }
+
+        /// A37's return batch list, asked from the item step of a delivery's batch line that already took 1 of RX-A: RX-A shows what is left to return;
+        /// every customer's delivered batches are listed, only the document customer's with ReturnDisplayBatches OnlyFromBPLSelected.
+        [Fact]
+        public void TheReturnBatchListLowersADeliveredBatchByWhatTheReturnAlreadyTook()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManBtchNum"") VALUES ('RBX-1', 'RBX batch item', 'Y');
+                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('RBXW', 'Returns') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OBTN"" (""AbsEntry"", ""ItemCode"", ""SysNumber"", ""DistNumber"") VALUES (937201, 'RBX-1', 1, 'RX-A'), (937202, 'RBX-1', 2, 'RX-B');
+                INSERT INTO ""ODLN"" (""DocEntry"", ""DocNum"", ""ObjType"", ""CardCode"") VALUES (93721, 93721, 15, 'RBX-C1'), (93722, 93722, 15, 'RBX-C2');
+                INSERT INTO ""DLN1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""Quantity"", ""InvQty"", ""OpenQty"", ""OpenInvQty"", ""WhsCode"") VALUES (93721, 0, 'RBX-1', 3, 3, 3, 3, 'RBXW'), (93722, 0, 'RBX-1', 2, 2, 2, 2, 'RBXW');
+                INSERT INTO ""IBT1"" (""BaseType"", ""DocEntry"", ""LineNum"", ""ItemCode"", ""WhsCode"", ""BatchNum"", ""Quantity"") VALUES (15, 93721, 0, 'RBX-1', 'RBXW', 'RX-A', 3), (15, 93722, 0, 'RBX-1', 'RBXW', 'RX-B', 2);
+                INSERT INTO ""OITL"" (""LogEntry"", ""ItemCode"", ""DocEntry"", ""DocLine"", ""DocType"") VALUES (937211, 'RBX-1', 93721, 0, 15), (937212, 'RBX-1', 93722, 0, 15);
+                INSERT INTO ""ITL1"" (""LogEntry"", ""ItemCode"", ""SysNumber"", ""MdAbsEntry"", ""Quantity"") VALUES (937211, 'RBX-1', 1, 937201, -3), (937212, 'RBX-1', 2, 937202, -2);");
+            var client = ServiceHost.Client(ServiceHost.RegisterWithScanner());
+            string Scan(string route, string code, string body) => Sent(client, HttpMethod.Put, route, "{\"ScannerData\":{\"RawData\":\"" + code + "\",\"ScannerValue\":\"" + code + "\"}," + body + "}");
+            var view = JObject.Parse(Sent(client, HttpMethod.Get, "api/workflows/ReturnFromDelivery?subMenuName=ReturnDeliverySubMenu", ""))["DataBinding"]["Object"];
+            var doc = JObject.Parse(Sent(client, HttpMethod.Put, "api/Return/GetDeliveryItemListLine/93721", view.ToString()));
+            var item = JObject.Parse(Scan("api/Return/Scanner", "RBX-1", "\"BusinessItem\":" + doc))["DataBinding"]["Object"];
+            item = JObject.Parse(Scan("api/Return/Scanner/BatchInfo", "RX-A", "\"PlaceHolder\":{\"BusinessItems\":[" + doc + "," + item + "]}"));
+            item["Header"].First(p => (string)p["Name"] == "Quantity")["Value"] = 1;
+            doc = JObject.Parse(Sent(client, HttpMethod.Put, "api/Return/ProcessWorkflow", "{\"BusinessItems\":[" + doc + "," + item + "]}"));
+            item = JObject.Parse(Scan("api/Return/Scanner", "RBX-1", "\"BusinessItem\":" + doc))["DataBinding"]["Object"];
+            JArray Listed() => JArray.Parse(Sent(client, HttpMethod.Put, "api/batchnumbers/GetReturnBatchListForWhsAndItem", "{\"BusinessItems\":[" + doc + "," + item + "]}"));
+            var batches = Listed();
+            Assert.Equal("2", Column(new JArray(batches.Single(b => Column(new JArray(b), "DistNumber")[0] == "RX-A")), "Quantity")[0]);
+            Assert.Equal(new[] { "RX-A", "RX-B" }, Column(batches, "DistNumber").OrderBy(b => b));
+            TestDatabase.Execute(@"INSERT INTO ""@CT_WMS_OCCT"" (""Code"", ""Name"", ""U_Value"") VALUES ('ReturnDisplayBatches', 'ReturnDisplayBatches', 'OnlyFromBPLSelected')");
+            var connection = CylaLia.Connection.ConnectionManager.Manager.GetConnection(client.DefaultRequestHeaders.GetValues("token").First());
+            CylaLia.Base.CustomConfig.CustomConfigurationManager.RemoveCustomConfigurationReader(connection);
+            try
+            {
+                Assert.Equal(new[] { "RX-A" }, Column(Listed(), "DistNumber"));
+            }
+            finally
+            {
+                TestDatabase.Execute(@"DELETE FROM ""@CT_WMS_OCCT"" WHERE ""Code"" = 'ReturnDisplayBatches'");
                 CylaLia.Base.CustomConfig.CustomConfigurationManager.RemoveCustomConfigurationReader(connection);
             }
         }

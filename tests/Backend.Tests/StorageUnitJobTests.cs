@@ -57,6 +57,10 @@ namespace Backend.Tests
             var r = Put("api/su/newsu", new BusinessItem());
             Assert.Contains("selectedOption", Text(r));
             Assert.Contains("New SU", Text(r));
+            // the Cancel it offers closes the choice with an empty workflow
+            var cancel = JObject.Parse(Text(r))["Header"].First(p => (string)p["Name"] == "Options")["Value"].Single(o => o["Header"].Any(p => (string)p["Value"] == "Cancel"));
+            var cancelled = Put("api/su/newsu?selectedOption=" + (string)cancel["Header"][0]["Value"], new BusinessItem());
+            Assert.Equal(HttpStatusCode.OK, cancelled.StatusCode);
         }
 
         [Fact] // A39: the creator view from the SU menu's item; two items added to the new unit (WAS) as the SU info's add-item steps do, and the unit stored
@@ -257,6 +261,32 @@ namespace Backend.Tests
             Assert.Equal("-2,2", TestDatabase.Scalar(@"SELECT string_agg(CAST(T1.""U_Quantity"" AS integer)::text, ',' ORDER BY T1.""U_Quantity"") FROM ""@CT_WMS_IRG1"" T1 WHERE T1.""U_LplCode"" = 'SI-SU-1'"));
         }
 
+        [Fact] // A40: the same edit saved while the unit's edit check point refuses it: the unit keeps its quantities and the register stays empty
+        public void A40_AUnitEditedInSUInfoWhoseSaveIsRefusedStaysAsItWas()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""@CT_WMS_OCCT"" (""Code"", ""Name"", ""U_Value"") VALUES ('ManagerCheckPointValidationEnabled', 'A40', 'true'),
+                ('CheckPoint_OSTU_Edit_Use', 'A40', 'true'), ('CheckPoint_OSTU_Edit_Compare', 'A40', 'OK'),
+                ('CheckPoint_OSTU_Edit_SQL', 'A40', 'SELECT CASE WHEN ''@SUCode'' = ''SI-SU-6'' THEN ''NO'' ELSE ''OK'' END, ''Unit @SUCode is locked''')
+                ON CONFLICT (""Code"") DO UPDATE SET ""U_Value"" = EXCLUDED.""U_Value""");
+            try
+            {
+                var (client, view) = SUInfo(("SI-SU-6", "SI-PEN", 6), ("SI-SU-6", "SI-INK", 3));
+                view["SUCode"] = "SI-SU-6";
+                var su = Newtonsoft.Json.Linq.JObject.Parse(Text(client.PutAsJsonAsync("api/su/workflow/sudetails", view).Result))["DataBinding"]["Object"].ToObject<BusinessItem>();
+                foreach (var (itemCode, qty) in new[] { ("SI-PEN", 4d), ("SI-INK", 5d) })
+                {
+                    var edit = client.PutAsJsonAsync($"api/su/workflow/sudetails?wmsLineNum={su.Childs[0].Properties.First(l => l["ItemCode"] == itemCode)["WMSLineNum"]}", su).Result.Content.ReadAsAsync<BusinessItem>().Result;
+                    edit["Quantity"] = qty;
+                    su = client.PutAsJsonAsync("api/su/suinfo/saveeditqty", edit).Result.Content.ReadAsAsync<BusinessItem>().Result;
+                }
+                var refused = client.PostAsJsonAsync("api/su/suinfo/savesu?printerName=&ignoreQuestion=true", su).Result;
+                Assert.Contains("Unit SI-SU-6 is locked", refused.ReasonPhrase + Text(refused));
+                Assert.Equal("O :SI-PEN 6,SI-INK 3", Contents("SI-SU-6"));
+                Assert.Equal(0L, TestDatabase.Scalar(@"SELECT COUNT(*) FROM ""@CT_WMS_IRG1"" WHERE ""U_LplCode"" = 'SI-SU-6'"));
+            }
+            finally { TestDatabase.Execute(@"DELETE FROM ""@CT_WMS_OCCT"" WHERE ""Code"" LIKE 'CheckPoint_OSTU_Edit_%'"); }
+        }
+
         [Fact] // A40: a whole unit added in SU info into another (its details, addsu) and saved stands once, as the other's sub-unit
         public void A40_AUnitAddedWholeIntoAnotherStandsOnceAsItsSubUnit()
         {
@@ -287,6 +317,19 @@ namespace Backend.Tests
             Assert.Equal("O :SI-PEN 3", Contents("SI-SU-4"));
             Assert.Equal("SI-SU-4 SI-INK -4,SI-SU-4 SI-PEN -2,SI-SU-5 SI-INK 4,SI-SU-5 SI-PEN 2", TestDatabase.Scalar(@"SELECT string_agg(""U_LplCode"" || ' ' || ""U_ItemCode"" || ' ' || CAST(""U_Quantity"" AS integer), ','
                 ORDER BY ""U_LplCode"", ""U_ItemCode"") FROM ""@CT_WMS_IRG1"" WHERE ""U_LplCode"" IN ('SI-SU-4', 'SI-SU-5')"));
+        }
+
+        [Fact] // A40: a unit holding one item in two rows (as a part added into it leaves it): its details give each row its own line
+        public void A40_TheDetailsOfAUnitGiveEachRowOfAnItemItsOwnLine()
+        {
+            var (client, view) = SUInfo(("SI-SU-6", "SI-PEN", 6), ("SI-SU-6", "SI-PEN", 2));
+            view["SUCode"] = "SI-SU-6";
+            var su = Newtonsoft.Json.Linq.JObject.Parse(Text(client.PutAsJsonAsync("api/su/workflow/sudetails", view).Result))["DataBinding"]["Object"].ToObject<BusinessItem>();
+            var details = client.PutAsJsonAsync("api/supickandpack/sudetails?suCode=SI-SU-6&biUid=SI-SU-6-info", su).Result;
+            Assert.True(details.IsSuccessStatusCode, Text(details));
+            var rows = details.Content.ReadAsAsync<BusinessItem>().Result.Childs[0].Properties;
+            Assert.Equal(new[] { 0, 1 }, rows.Select(l => l.GetValue<int>("WMSLineNum")));
+            Assert.All(rows, l => Assert.Single(l.Properties, p => p.Name == "SelectedQty"));
         }
 
         [Fact]
