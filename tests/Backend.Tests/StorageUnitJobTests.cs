@@ -244,11 +244,11 @@ namespace Backend.Tests
         private static string Contents(string code) => (string)TestDatabase.Scalar($@"SELECT T0.""U_Status"" || ' ' || T0.""U_Parent"" || ':' || COALESCE(string_agg(T1.""U_ItemCode"" || ' ' || CAST(T1.""U_Quantity"" AS integer), ',' ORDER BY T1.""LineId""), '')
             FROM ""@CT_WMS_OSTU"" T0 LEFT JOIN ""@CT_WMS_STU1"" T1 ON T1.""Code"" = T0.""Code"" WHERE T0.""Code"" = '{code}' GROUP BY T0.""U_Status"", T0.""U_Parent""");
 
-        [Fact] // A40: both lines of a unit edited in SU info (quantity moved from one to the other) and saved
-        public void A40_AUnitEditedInSUInfoStaysOpenWithItsNewQuantities()
+        /// A unit of SI-PEN 6 and SI-INK 3 opened in SU info, its lines edited to 4 and 5 as the details' edit steps do.
+        private static (HttpClient, BusinessItem) EditedInSUInfo(string code)
         {
-            var (client, view) = SUInfo(("SI-SU-1", "SI-PEN", 6), ("SI-SU-1", "SI-INK", 3));
-            view["SUCode"] = "SI-SU-1";
+            var (client, view) = SUInfo((code, "SI-PEN", 6), (code, "SI-INK", 3));
+            view["SUCode"] = code;
             var su = Newtonsoft.Json.Linq.JObject.Parse(Text(client.PutAsJsonAsync("api/su/workflow/sudetails", view).Result))["DataBinding"]["Object"].ToObject<BusinessItem>();
             foreach (var (itemCode, qty) in new[] { ("SI-PEN", 4d), ("SI-INK", 5d) })
             {
@@ -256,6 +256,13 @@ namespace Backend.Tests
                 edit["Quantity"] = qty;
                 su = client.PutAsJsonAsync("api/su/suinfo/saveeditqty", edit).Result.Content.ReadAsAsync<BusinessItem>().Result;
             }
+            return (client, su);
+        }
+
+        [Fact] // A40: both lines of a unit edited in SU info (quantity moved from one to the other) and saved
+        public void A40_AUnitEditedInSUInfoStaysOpenWithItsNewQuantities()
+        {
+            var (client, su) = EditedInSUInfo("SI-SU-1");
             Assert.Equal(HttpStatusCode.OK, client.PostAsJsonAsync("api/su/suinfo/savesu?printerName=&ignoreQuestion=true", su).Result.StatusCode);
             Assert.Equal("O :SI-PEN 4,SI-INK 5", Contents("SI-SU-1"));
             Assert.Equal("-2,2", TestDatabase.Scalar(@"SELECT string_agg(CAST(T1.""U_Quantity"" AS integer)::text, ',' ORDER BY T1.""U_Quantity"") FROM ""@CT_WMS_IRG1"" T1 WHERE T1.""U_LplCode"" = 'SI-SU-1'"));
@@ -270,15 +277,7 @@ namespace Backend.Tests
                 ON CONFLICT (""Code"") DO UPDATE SET ""U_Value"" = EXCLUDED.""U_Value""");
             try
             {
-                var (client, view) = SUInfo(("SI-SU-6", "SI-PEN", 6), ("SI-SU-6", "SI-INK", 3));
-                view["SUCode"] = "SI-SU-6";
-                var su = Newtonsoft.Json.Linq.JObject.Parse(Text(client.PutAsJsonAsync("api/su/workflow/sudetails", view).Result))["DataBinding"]["Object"].ToObject<BusinessItem>();
-                foreach (var (itemCode, qty) in new[] { ("SI-PEN", 4d), ("SI-INK", 5d) })
-                {
-                    var edit = client.PutAsJsonAsync($"api/su/workflow/sudetails?wmsLineNum={su.Childs[0].Properties.First(l => l["ItemCode"] == itemCode)["WMSLineNum"]}", su).Result.Content.ReadAsAsync<BusinessItem>().Result;
-                    edit["Quantity"] = qty;
-                    su = client.PutAsJsonAsync("api/su/suinfo/saveeditqty", edit).Result.Content.ReadAsAsync<BusinessItem>().Result;
-                }
+                var (client, su) = EditedInSUInfo("SI-SU-6");
                 var refused = client.PostAsJsonAsync("api/su/suinfo/savesu?printerName=&ignoreQuestion=true", su).Result;
                 Assert.Contains("Unit SI-SU-6 is locked", refused.ReasonPhrase + Text(refused));
                 Assert.Equal("O :SI-PEN 6,SI-INK 3", Contents("SI-SU-6"));
