@@ -49,5 +49,23 @@ namespace Backend.Tests
             Assert.Equal(2m, TestDatabase.Scalar(@"SELECT ""OnHandQty"" FROM ""OIBQ"" WHERE ""ItemCode"" = 'ITG-I1' AND ""BinAbs"" = 922001"));
             Assert.Equal(3m, TestDatabase.Scalar(@"SELECT ""OnHandQty"" FROM ""OIBQ"" WHERE ""ItemCode"" = 'ITG-I1' AND ""BinAbs"" = 922002"));
         }
+
+        [Fact]
+        public void A22_ItemsOutOfSUWithoutTheDocumentsToWarehouseStampsTheLineEmptyAndPuttingAwayWithoutBinsSaves()
+        {
+            InventoryTransferTests.Stock("ITG-I4", "ITG-C", "ITG-D", 2);
+            using (var client = ServiceHost.Client(InventoryTransferTests.Login()))
+            {
+                var doc = new BusinessItem();
+                doc["FromWhsCode"] = "itg-c"; doc["ToWhsCode"] = null; doc["ItemsOutOfSU"] = true;
+                doc.Childs.Add(Group(ContainerItems.PickItems, new SubBusinessItemContainer { ["ItemCode"] = "ITG-I4", ["Quantity"] = 2d }));
+                doc.Childs.Add(Group(ContainerItems.PutAwayItems, new SubBusinessItemContainer { ["ItemCode"] = "ITG-I4", ["Quantity"] = 2d, ["ItemType"] = "IT", ["ToWhsCode"] = "ITG-D" }));
+                var r = client.PostAsJsonAsync("API/InventoryTransfers", doc).Result;
+                Assert.True(r.StatusCode == HttpStatusCode.Created, r.Content.ReadAsStringAsync().Result);
+                Assert.Equal("", (string)Assert.Single(r.Content.ReadAsAsync<BusinessItem>().Result.SubItems[ContainerItems.PickItems])["ToWhsCode"]);
+            }
+            Assert.Equal("ITG-C ITG-D 2.000000", TestDatabase.Scalar(@"SELECT T1.""FromWhsCod"" || ' ' || T1.""WhsCode"" || ' ' || T1.""Quantity"" FROM ""WTR1"" T1
+                WHERE T1.""ItemCode"" = 'ITG-I4' ORDER BY T1.""DocEntry"" DESC LIMIT 1"));
+        }
     }
 }
