@@ -102,9 +102,9 @@ namespace CylaLia.WebAPI.Controllers
                                 BusinessItemHelper.SetLineBinAllocation(header, line, bin);
                             }
                         }
-                        // Points the line's allocation property at the header's allocation value,
-                        // so the pruning further down compares against that header list.
-                        line[IDBusinessObjctSwitcher.GetTransferObjcts().GetBinAllocationLineProperty()] = header[IDBusinessObjctSwitcher.GetTransferObjcts().GetBinAllocationProperty()];
+                        // Points the line's allocation property at its own rows of the header's
+                        // allocation list, so the pruning further down compares against that header list.
+                        line[IDBusinessObjctSwitcher.GetTransferObjcts().GetBinAllocationLineProperty()] = ((List<SubBusinessItemContainer>)header[IDBusinessObjctSwitcher.GetTransferObjcts().GetBinAllocationProperty()]).FindAll(allocation => allocation.GetValue<int>("WMSLineNum") == line.GetValue<int>("WMSLineNum"));
                     }
                     foreach (SubBusinessItemContainer line in lines)
                     {
