@@ -56,7 +56,8 @@ namespace Backend.Tests
         public void TheTransferReadByDocNumForBinsAllocatesTheLinesWithoutABinThereAndDropsTheOtherBins()
         {
             Transfer();
-            var lines = Get("api/InventoryTransfers/1?docNum=69001&bins=A69-Wx69002")["Childs"][0]["Properties"];
+            TestDatabase.Execute(@"UPDATE ""OWTR"" SET ""DocNum"" = 69101 WHERE ""DocEntry"" = 69001");
+            var lines = Get("api/InventoryTransfers/1?docNum=69101&bins=A69-Wx69002")["Childs"][0]["Properties"];
             // Line 1 had no bin: it is allocated to the requested bin; line 0's own bin A69-B1 was not requested and is dropped.
             Assert.Equal(69002, (int)lines[1]["SubLines"].Single()["Properties"].First(p => (string)p["Name"] == "BinAbsEntry")["Value"]);
             // Each line's bin allocations are its own, not those of every line.

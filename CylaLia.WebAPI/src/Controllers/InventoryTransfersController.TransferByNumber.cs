@@ -26,8 +26,8 @@ namespace CylaLia.WebAPI.Controllers
         public virtual BusinessItem GetWithDocumentNumber(string docNum, string orderBy = "", [ModelBinder(typeof(BinFormatModelBinder))] List<object> bins = null)
         {
             // Numbers starting with "ITR" are looked up through the configuration table as a
-            // transfer document number. Anything else is passed on as the DocEntry itself and must
-            // parse as an integer.
+            // transfer document number. Anything else is the transfer's DocNum, resolved to its
+            // DocEntry.
             if (docNum.StartsWith("ITR"))
             {
                 string docEntryGeneration = this.Execute(ConnectionResolver.GetCompanyService(), ExecuteMetaDataBag<string>.Create(new Func<SAPbobsCOM.Company, string>((comp) =>
@@ -54,7 +54,7 @@ namespace CylaLia.WebAPI.Controllers
                 }), this.ConnectionSession));
                 return GetWhitDocEntry(docEntryGeneration, orderBy, bins);
             }
-            return GetWhitDocEntry(docNum, orderBy, bins);
+            return GetWhitDocEntry(GetDocEntryForDocNum(docNum), orderBy, bins);
         }
 
 
