@@ -61,9 +61,8 @@ Detected {selToBinByBatchItemQty}",
                                         };
                                 }));
 
-            // The second grouping is by WMSLineNum, which is the from-SU line. The callers use the
-            // key of these inner groups as a bin AbsEntry when they compare it with the target
-            // bin.
+            // The second grouping is by WMSLineNum, which is the from-SU line (the unit's entry),
+            // not a bin.
             var groupedBySelObj = groupedSelToBinItemsList.ToDictionary(groupsBySelToBin => groupsBySelToBin.Key, groupsBySelToBin => groupsBySelToBin.GroupBy(selToBin => (int)selToBin["WMSLineNum"]).ToList());
 
             // The second rule: the to-SU rows of a line must add up to the Qty of the first row in
@@ -172,9 +171,9 @@ FROM ""@CT_WMS_OWSP"" WHERE ""U_CT_WMS_Selected""='S'");
                     // created fresh for each group.
                     foreach (var singleDocument in selToBinFromSorted)
                     {
-                        // True only when every line-group key of this item equals the target bin.
+                        // True only when every selected row of this item has the target bin as its bin.
                         // This flag controls how non-main SUs are split.
-                        bool toBinFullSUTransfer = singleDocument.Value.All(k => Convert.ToInt32(k.Key) == toBinAbs);
+                        bool toBinFullSUTransfer = singleDocument.Value.All(k => k.All(selToBin => Convert.ToInt32(selToBin["BinAbsEntry"]) == toBinAbs));
                         List<SimpleBusinessItem> irLines = new List<SimpleBusinessItem>();
                         SUManager suManager = new SUManager(Connection);
 
