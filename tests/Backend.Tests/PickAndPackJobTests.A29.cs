@@ -232,5 +232,16 @@ namespace Backend.Tests
                 Assert.Equal(booked, Picked());
             });
         }
+
+        [Fact]
+        public void A29_ALineInSalesUnitsOfSixEditedShowsItsStockInBoxes()
+        {
+            // 60 on hand are 10 boxes; with the 2 boxes released on the line, 12 boxes can be picked.
+            InSalesUnitsOfSix(92923, "P29-CRATE", "W29Z", 1d, (client, list, line) =>
+            {
+                var edited = JObject.Parse(Sent(client, HttpMethod.Put, "api/pickandpack/EditPickListsNone?wmsLineNum=0", "{\"BusinessItems\":[" + list + "," + line.ToString(Formatting.None) + "]}"));
+                Assert.Equal(12d, (double)edited.SelectToken("Header[?(@.Name=='StockQuantity')].Value"));
+            });
+        }
     }
 }

@@ -112,7 +112,7 @@ namespace CylaLia.WebAPI.Controllers
             // this line can still be picked while editing it.
             if (salesUoM)
             {
-                item["StockQuantity"] = stockQuantity + bin["RelQtty"] * numPerMsr;
+                item["StockQuantity"] = stockQuantity + bin["RelQtty"];
             }
             else
             {
