@@ -49,6 +49,16 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void A30_ANewUnitOfADeliveryIsMadeForTheDeliveryDocument()
+        {
+            string Made(CylaLia.Tools.Documents.TransactionWMS transaction) => (string)JObject.Parse(Send("api/PickAndPack/newoutsu?selectedOption=0",
+                Header(("CardCode", "PPJ-C32"), ("WhsCode", "PPJW32"), ("TransactionWMS", (int)transaction), ("Transaction", transaction.ToString()))).Content.ReadAsStringAsync().Result)
+                .SelectToken("DataBinding.Object.Header[?(@.Name=='Transaction')].Value");
+            Assert.Equal("15", Made(CylaLia.Tools.Documents.TransactionWMS.Delivery));
+            Assert.Equal("CT_WMS_OSTU", Made(CylaLia.Tools.Documents.TransactionWMS.InventoryTransfer));
+        }
+
+        [Fact]
         public void A30_ANewUnitScannedOnThePickListIsPackedWithThePicksAsReturned()
         {
             BatchPickList(93011, "P30-BOLT", "P30-LOT", "W30B");

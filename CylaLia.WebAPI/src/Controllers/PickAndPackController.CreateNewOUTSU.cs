@@ -94,9 +94,9 @@ namespace CylaLia.WebAPI.Controllers
                     if (bi.Header.Exists((CylaLia.WebAPI.Model.BusinessItem.BusinessProperty prp) => prp.Name.Equals("Transaction", StringComparison.InvariantCultureIgnoreCase)))
                     {
                         // docType is set only when the header has a "Transaction" property.
-                        // Inventory transfers map to "15" and all other transactions to
+                        // Deliveries map to "15" and all other transactions to
                         // "CT_WMS_OSTU". Without that property an empty document type is passed.
-                        docType = ((TransactionWMS)bi["TransactionWMS"] == TransactionWMS.InventoryTransfer) ? "15" : "CT_WMS_OSTU";
+                        docType = ((TransactionWMS)bi["TransactionWMS"] == TransactionWMS.Delivery) ? "15" : "CT_WMS_OSTU";
                     }
                         string currentDocEntry = "";
                         if (bi.Header.Exists((CylaLia.WebAPI.Model.BusinessItem.BusinessProperty prp) => prp.Name.Equals("DocEntry", StringComparison.InvariantCultureIgnoreCase)))
