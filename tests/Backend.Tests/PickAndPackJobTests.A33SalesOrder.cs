@@ -85,19 +85,19 @@ namespace Backend.Tests
         }
 
         [Fact]
-        public void A33_AnItemWhosePackInstructionHasALevelOfNoneGetsNoPallets()
+        public void A33_ItemsWhosePackInstructionsHaveALevelOfNoneOrTooFewLevelsGetNoPallets()
         {
-            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManBtchNum"") VALUES ('PZ-TILE', 'Tile', 'Y');
+            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManBtchNum"") VALUES ('PZ-TILE', 'Tile', 'Y'), ('PZ-GROUT', 'Grout', 'Y');
                 INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('WPZ', 'W WPZ');
-                INSERT INTO ""OBTN"" (""AbsEntry"", ""ItemCode"", ""SysNumber"", ""DistNumber"", ""InDate"") VALUES (970301, 'PZ-TILE', 1, 'PZ-T1', '2024-01-01');
-                INSERT INTO ""OBTQ"" (""ItemCode"", ""SysNumber"", ""WhsCode"", ""MdAbsEntry"", ""Quantity"") VALUES ('PZ-TILE', 1, 'WPZ', 970301, 30);
+                INSERT INTO ""OBTN"" (""AbsEntry"", ""ItemCode"", ""SysNumber"", ""DistNumber"", ""InDate"") VALUES (970301, 'PZ-TILE', 1, 'PZ-T1', '2024-01-01'), (970302, 'PZ-GROUT', 1, 'PZ-G1', '2024-01-01');
+                INSERT INTO ""OBTQ"" (""ItemCode"", ""SysNumber"", ""WhsCode"", ""MdAbsEntry"", ""Quantity"") VALUES ('PZ-TILE', 1, 'WPZ', 970301, 30), ('PZ-GROUT', 1, 'WPZ', 970302, 30);
                 INSERT INTO ""ORDR"" (""DocEntry"", ""DocNum"", ""ObjType"", ""CardCode"", ""ShipToCode"") VALUES (970003, 970003, 17, 'CUST-PZ', 'SHIP-PZ');
-                INSERT INTO ""RDR1"" (""DocEntry"", ""LineNum"", ""ObjType"", ""ItemCode"", ""Quantity"", ""OpenQty"", ""OpenInvQty"", ""WhsCode"", ""BaseCard"") VALUES (970003, 0, 17, 'PZ-TILE', 20, 20, 20, 'WPZ', 'CUST-PZ');
-                INSERT INTO ""@CT_WMS_OPCR"" (""Code"", ""U_CardCode"", ""U_CardLocation"", ""U_ItemCode"", ""U_PackId"", ""U_LogBoxes"") VALUES ('PZ-R1', 'CUST-PZ', 'SHIP-PZ', 'PZ-TILE', 'PZ-PI-0', 'N');
-                INSERT INTO ""@CT_WMS_PKI1"" (""Code"", ""U_Count"", ""U_ContainerId"") VALUES ('PZ-PI-0', 1, 'PG-PAL'), ('PZ-PI-0', 8, 'PG-BOX'), ('PZ-PI-0', 0, '');");
+                INSERT INTO ""RDR1"" (""DocEntry"", ""LineNum"", ""ObjType"", ""ItemCode"", ""Quantity"", ""OpenQty"", ""OpenInvQty"", ""WhsCode"", ""BaseCard"") VALUES (970003, 0, 17, 'PZ-TILE', 20, 20, 20, 'WPZ', 'CUST-PZ'), (970003, 1, 17, 'PZ-GROUT', 20, 20, 20, 'WPZ', 'CUST-PZ');
+                INSERT INTO ""@CT_WMS_OPCR"" (""Code"", ""U_CardCode"", ""U_CardLocation"", ""U_ItemCode"", ""U_PackId"", ""U_LogBoxes"") VALUES ('PZ-R1', 'CUST-PZ', 'SHIP-PZ', 'PZ-TILE', 'PZ-PI-0', 'N'), ('PZ-R2', 'CUST-PZ', 'SHIP-PZ', 'PZ-GROUT', 'PZ-PI-2', 'N');
+                INSERT INTO ""@CT_WMS_PKI1"" (""Code"", ""U_Count"", ""U_ContainerId"") VALUES ('PZ-PI-0', 1, 'PG-PAL'), ('PZ-PI-0', 8, 'PG-BOX'), ('PZ-PI-0', 0, ''), ('PZ-PI-2', 1, 'PG-PAL'), ('PZ-PI-2', 8, 'PG-BOX');");
             var client = ServiceHost.Client(ServiceHost.Register());
             var view = JObject.Parse(Sent(client, HttpMethod.Get, "api/packaging/workflow/salesorder", "{}"))["DataBinding"]["Object"].ToObject<BusinessItem>();
-            // A count of none is a broken instruction, as one of more than three levels is: the order opens without pallets for the item.
+            // A count of none, or two levels only, is a broken instruction, as one of more than three levels is: the order opens without pallets for the items.
             var opened = JObject.Parse(Sent(client, HttpMethod.Put, "api/packaging/salesorder/970003", JsonConvert.SerializeObject(view)));
             Assert.Empty(opened.SelectTokens("Childs[0].Properties[*]"));
         }

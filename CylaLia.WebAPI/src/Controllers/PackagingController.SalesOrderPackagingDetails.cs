@@ -285,18 +285,16 @@ namespace CylaLia.WebAPI.Controllers
                     {
                         List<SimpleBusinessItem> res = null;
                         res = Connection.ExecuteList(String.Format(@"SELECT ""U_Count"", ""U_ContainerId"" FROM ""@CT_WMS_PKI1"" WHERE ""Code"" = '{0}'", SqlLiteral(packInstr)), out _);
-                        // More than three levels, or a level with a count of zero, counts as broken.
-                        // Fewer than three passes this check, but the code below reads res[1] and
-                        // res[2] directly.
-                        if (res.Count > 3 || res.Any(cc => cc.Header.GetValue<double>("U_Count") == 0))
+                        // Any number of levels other than three, or a level with a count of zero,
+                        // counts as broken, as the code below reads res[1] and res[2] directly.
+                        if (res.Count != 3 || res.Any(cc => cc.Header.GetValue<double>("U_Count") == 0))
                         {
                             Log.Info(String.Format("Broken packaging instruction set for card: {0}, location: {1} and item {2}", cardCode, shipTo, itemCode));
                         }
                         else
                         {
                             // The pallet capacity is the product of U_Count over every instruction
-                            // level, starting from 1.0. An instruction with no levels therefore gives
-                            // 1.
+                            // level, starting from 1.0.
                             var product = res.Select(cc => cc.Header.GetValue<double>("U_Count")).Aggregate(1.0, (double subtotal, double next) => subtotal * next);
                             var mainItem = CylaLia.Core.DI.Tools.ItemUtils.GetItemManageType(Connection.Token, itemCode);
                             // Only batch-managed items ("B") are split into pallets. Serial-managed
