@@ -98,16 +98,18 @@ namespace CylaLia.WebAPI.Tools.BusinessObjectUpdates
                 {
                     // Storage-unit actions are matched to delivery lines by position: the counter
                     // must equal some line's WMSLineNum, otherwise the whole update stops with
-                    // CannotUpdateObjectException. The counter advances for every action that
-                    // has a bin.
+                    // CannotUpdateObjectException. The counter advances for every action.
                     var lineParent = businessObject.Lines.LastOrDefault(x => x["WMSLineNum"] == lineCounter);
                     if (lineParent == null)
                         throw new CannotUpdateObjectException("Internal assignement Error, skipping ");
 
-                    // Actions with no bin (BinAbs 0) have nothing to copy and are skipped without
-                    // advancing the counter.
+                    // Actions with no bin (BinAbs 0) have nothing to copy; their line is passed
+                    // over.
                     if (suactionLine.BinAbs == 0)
+                    {
+                        lineCounter++;
                         continue;
+                    }
 
                     if (!string.IsNullOrEmpty(suactionLine.DistNumber))
                     {
