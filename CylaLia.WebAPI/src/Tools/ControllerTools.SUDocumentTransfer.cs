@@ -408,8 +408,8 @@ namespace CylaLia.WebAPI.Tools
                 SUToDocTransfer(parameters);
             }
             /// <summary>
-            /// The source type string is "Invoice", which no SUToDocTransfer case matches, so
-            /// nothing is transferred.
+            /// The source type string is "SalesInvoice", as in SalesInvoiceToDeliveryForSU. As for
+            /// a delivery back to its order, the target is the invoice's own entry, with -1 as the line.
             /// </summary>
             public static void SalesInvoiuceToSalesOrderForSU(BusinessItem _Document)
             {
@@ -417,7 +417,7 @@ namespace CylaLia.WebAPI.Tools
                 SuDocumentTransferParams parameters = new SuDocumentTransferParams()
                 {
                     TargetDocumentType = "SalesOrder",
-                    SourceDocumentType = "Invoice",
+                    SourceDocumentType = "SalesInvoice",
                     _Document = _Document
                 };
                 SUToDocTransfer(parameters);
@@ -615,6 +615,10 @@ namespace CylaLia.WebAPI.Tools
                                         SUManager.SUDocumentTransfer3(Document.Header.GetValue<string>("SUCode"), Document.DocEntry, -1,
                                          parameters.suCode, parameters.suCode, Document.DeliveryIterator.DocEntry, manager);
                                     }
+                                    break;
+                                case "SalesOrder":
+                                    SUManager.SUDocumentTransfer3(Document.Header.GetValue<string>("SUCode"), Document.DocEntry, -1,
+                                        parameters.suCode, parameters.suCode, Document.DocEntry, -1, manager);
                                     break;
                             }
                             break;
