@@ -63,10 +63,13 @@ namespace CylaLia.WebAPI.Tools
 
                     subline["U_CT_WMS_SHTL"] = subline["USShippingType"];
 
+                    // A base-unit subline takes the item's unit of type "B" from the query result.
                     if (subline.GetValue<string>("UoM").EqualsIC("baseUnit"))
                     {
                         subline["UoMType"] = "I";
-                        subline["UoM"] = subline.GetValue<int>("BaseQty");
+                        subline["UoM"] = itemInUoM?.Where(u =>
+                            u.ItemCode.EqualsIC(subline.GetValue<string>("ItemCode")) &&
+                            u.UoMType == "B").Select(u => u.UoMId).FirstOrDefault();
                     }
                     else
                     {
