@@ -1067,7 +1067,7 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
                     itm.U_MfrPnid = itm1.GetValue<int>(CylaLia.ProcessForce.API.Documents.PickOrder.PickOrderRequestedManufacturingOrders.Columns.MfrPnid);
                     itm.U_MfrPnum = itm1.GetValue<int>(CylaLia.ProcessForce.API.Documents.PickOrder.PickOrderRequestedManufacturingOrders.Columns.MfrPnum);
                     itm.U_TransferOut = itm1.GetValue<string>(CylaLia.ProcessForce.API.Documents.PickOrder.PickOrderRequestedManufacturingOrders.Columns.TransferOut) == "Y";
-                    itm.U_TransferOutQty = itm1.GetValue<double>(CylaLia.ProcessForce.API.Documents.PickOrder.PickOrderRequestedManufacturingOrders.Columns.TransferOutQty);
+                    itm.U_TransferOutQty = totransfer = itm1.GetValue<double>(CylaLia.ProcessForce.API.Documents.PickOrder.PickOrderRequestedManufacturingOrders.Columns.TransferOutQty);
                     itm.U_TransferDueDate = itm1.GetValue<DateTime>(CylaLia.ProcessForce.API.Documents.PickOrder.PickOrderRequestedManufacturingOrders.Columns.TransferDueDate);
                     itm.U_TransferWhsCode = itm1.GetValue<string>(CylaLia.ProcessForce.API.Documents.PickOrder.PickOrderRequestedManufacturingOrders.Columns.TransferWhsCode);
                     itm.U_AutoPick = "UI";
@@ -1181,8 +1181,8 @@ namespace CylaLia.WebAPI.Controllers.ProcessForce
                         }
                     }
 
-                    // totransfer is never changed after it is set to 0.0, so every requested row
-                    // ends with U_TransferOutQty 0.
+                    // totransfer holds the row's transfer-out quantity from the request, so the
+                    // row keeps it.
                     itm.U_TransferOutQty = totransfer;
                     itm.U_PickOrder = pickOrder.DocNum;
                 }
