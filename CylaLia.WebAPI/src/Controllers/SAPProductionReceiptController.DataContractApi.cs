@@ -185,12 +185,12 @@ namespace CylaLia.WebAPI.Controllers
             }
 
             // A removed sub-line with a positive quantity was the first parent in its batch and
-            // bin chains. Its related batch and bin sub-lines are promoted to first parent so
-            // those chains keep a head.
+            // bin chains. Its related batch and bin sub-lines, where one is left, are promoted
+            // to first parent so those chains keep a head.
             if (tempSublines.Properties.GetValue<decimal>("Quantity") > 0)
             {
-                line.SubLines[line.SubLines.FindIndex(sline => sline.Properties["BatchPath"] == tempSublines.Properties.GetValue<string>("RelatedBatchPath"))].SetAsFirstParent("RelatedBatchPath");
-                line.SubLines[line.SubLines.FindIndex(sline => sline.Properties["BinPath"] == tempSublines.Properties.GetValue<string>("RelatedBinPath"))].SetAsFirstParent("BinCode");
+                line.SubLines.FirstOrDefault(sline => sline.Properties["BatchPath"] == tempSublines.Properties.GetValue<string>("RelatedBatchPath"))?.SetAsFirstParent("RelatedBatchPath");
+                line.SubLines.FirstOrDefault(sline => sline.Properties["BinPath"] == tempSublines.Properties.GetValue<string>("RelatedBinPath"))?.SetAsFirstParent("BinCode");
             }
 
             // After a removal the whole line is set back to not highlighted.
