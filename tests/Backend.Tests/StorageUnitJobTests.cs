@@ -63,6 +63,21 @@ namespace Backend.Tests
             Assert.Equal(HttpStatusCode.OK, cancelled.StatusCode);
         }
 
+        [Fact] // A39: the creator's check of unfilled units; its No stops the operation
+        public void A39_TheCreatorsNoToUnfilledUnitsStopsTheOperation()
+        {
+            var item = new BusinessItem();
+            item.Childs.Add(new SubBusinessItem());
+            item.Childs.Add(new SubBusinessItem());
+            var unit = new SubBusinessItemContainer();
+            unit["Completed"] = 0;
+            item.Childs[1].Properties.Add(unit);
+            var r = Put("api/su/validatesucreator", item);
+            var no = JObject.Parse(Text(r))["Header"].First(p => (string)p["Name"] == "Options")["Value"].Single(o => o["Header"].Any(p => (string)p["Value"] == "No"));
+            var answered = Put("api/su/validatesucreator?selectedOption=" + (string)no["Header"][0]["Value"], item);
+            Assert.Equal(HttpStatusCode.BadRequest, answered.StatusCode);
+        }
+
         [Fact] // A39: the creator view from the SU menu's item; two items added to the new unit (WAS) as the SU info's add-item steps do, and the unit stored
         public void A39_TheCreatorViewStoresTheUnitWithItsItems()
         {

@@ -23,9 +23,8 @@ namespace CylaLia.WebAPI.Controllers
             // at least two entries; otherwise the index throws. A unit counts as
             // unfilled when its "Completed" value equals 0.
             var subitem = (from prp in bi.Childs[1].Properties where prp.Properties["Completed"] == 0 select prp).FirstOrDefault();
-            // The question is asked only while selectedOption is empty. Once the client sends any
-            // answer, "1" or "-1", the item goes back unchanged. A "No" answer is not treated
-            // differently here.
+            // The question is asked only while selectedOption is empty. A "Yes" answer ("1") sends
+            // the item back unchanged; a "No" answer ("-1") stops the operation.
             if (string.IsNullOrEmpty(selectedOption) && subitem!=null)
             {
                // The client must send the chosen key back in a parameter named "selectedOption" so
@@ -34,6 +33,8 @@ namespace CylaLia.WebAPI.Controllers
                     "selectedOption",new KeyValuePair<string,string>("1","Yes"),new KeyValuePair<string, string>("-1","No"));
                 return response;
             }
+            if (selectedOption == "-1")
+                return ResponseTools.GetErrorResponse(Translator.Translate("Operation cancelled"));
             response = new HttpResponseMessage(HttpStatusCode.OK);
             response.Content = new ObjectContent<BusinessItem>(bi, new JsonMediaTypeFormatter());
             return response;
