@@ -64,6 +64,23 @@ namespace Backend.Tests
             Assert.Equal(new[] { "A46-P2" }, Column(JArray.Parse(second.Content.ReadAsStringAsync().Result), "ItemCode"));
         }
 
+        /// A counted unit's details opened and read page by page: the next page the first page's X-Pagination gives holds the rest of its content.
+        [Fact]
+        public void TheNextPageOfACountedUnitsDetailsHoldsTheRestOfItsContent()
+        {
+            var token = Token.Value;
+            TestDatabase.Execute(@"INSERT INTO ""@CT_WMS_OSCH"" (""Code"", ""Name"", ""U_Status"") VALUES ('946401', 'A46-C4', 'I');
+                INSERT INTO ""@CT_WMS_SCH1"" (""Code"", ""U_Code"", ""LineId"", ""U_ItemCode"", ""U_SUCode"", ""U_Quantity"", ""U_ItemType"", ""U_WhsCode"") VALUES
+                    ('A46-S-0', '946401', 1, '', 'A46-SU4', 0, 'SU', 'A46W'), ('A46-S-1', '946401', 2, 'A46-S1', 'A46-SU4', 3, 'IT', 'A46W'), ('A46-S-2', '946401', 3, 'A46-S2', 'A46-SU4', 4, 'IT', 'A46W')");
+            var client = Client(token);
+            var su = Put(client, "api/stockcountingwms/showsudetails?whsCode=A46W&binAbs=0", Header(("Code", "946401"), ("SUCode", "A46-SU4"), ("TransactionWMS", 9)))["DataBinding"]["Object"].ToString();
+            var first = client.PutAsync("api/stockcountingwms/sudetails/946401?pageSize=1", new StringContent(su, Encoding.UTF8, "application/json")).Result;
+            Assert.Equal(new[] { "A46-S1" }, Column(JArray.Parse(first.Content.ReadAsStringAsync().Result), "ItemCode"));
+            var next = JObject.Parse(first.Headers.GetValues("X-Pagination").Single())["NextPage"];
+            var second = client.PutAsync("api/stockcountingwms/sudetails/946401?page=" + next["page"] + "&pageSize=" + next["pageSize"], new StringContent(su, Encoding.UTF8, "application/json")).Result;
+            Assert.Equal(new[] { "A46-S2" }, Column(JArray.Parse(second.Content.ReadAsStringAsync().Result), "ItemCode"));
+        }
+
         /// From the (WMS) StockCounting view: a new counting added and listed, opened, a bin and an item scanned, 10 counted on the item's step and saved to the ERP.
         [Fact]
         public void AnItemScannedInABinFromTheViewIsCountedAndSavedToTheErp()

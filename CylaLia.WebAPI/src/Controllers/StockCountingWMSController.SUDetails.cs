@@ -44,15 +44,15 @@ namespace CylaLia.WebAPI.Controllers
             int totalPages = 0;
             int totalItems = 0;
             totalItems = list.Count();
-            // Page count rounds up: 23 items at a page size of 10 gives 3 pages. The whole list is
-            // still serialised below; page and pageSize only shape the pagination header.
+            // Page count rounds up: 23 items at a page size of 10 gives 3 pages. Only the requested
+            // page of the list is serialised below.
             totalPages = (int)Math.Ceiling((double)totalItems / pageSize);
 
             Dictionary<string, object> prevParams = ResponseTools.GetPrevParams(page, pageSize);
             Dictionary<string, object> nextParams = ResponseTools.GetNextParams(page, pageSize, totalPages);
             ResponseTools.AddPaginationHeader(msg, ResponseTools.GetPaginationHeaderString(Request, "stockcountwmssudetails", prevParams, nextParams, totalPages, totalItems));
 
-            msg.Content = new ObjectContent<SimpleBusinessItem[]>(list.ToArray(), new System.Net.Http.Formatting.JsonMediaTypeFormatter());
+            msg.Content = new ObjectContent<SimpleBusinessItem[]>(list.Skip(page * pageSize).Take(pageSize).ToArray(), new System.Net.Http.Formatting.JsonMediaTypeFormatter());
             return msg;
         }
 
