@@ -141,6 +141,25 @@ namespace Backend.Tests
             }
         }
 
+        /// A request whose storage units are already on an open pick list (register -5): Cancel of the question loads nothing.
+        [Fact]
+        public void A24_TheRequestsUnitPickListIsAskedForAndCancelLoadsNothing()
+        {
+            Stock("ITU-I1", "ITU-A", "ITU-B", 8);
+            TestDatabase.Execute(@"INSERT INTO ""OWTQ"" (""DocEntry"", ""DocNum"", ""ObjType"", ""Filler"", ""ToWhsCode"") VALUES (990025, 990025, 1250000001, 'ITU-A', 'ITU-B');
+                INSERT INTO ""WTQ1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""Quantity"", ""OpenQty"", ""OpenInvQty"", ""FromWhsCod"", ""WhsCode"", ""unitMsr"")
+                    VALUES (990025, 0, 'ITU-I1', 3, 3, 3, 'ITU-A', 'ITU-B', 'pcs');
+                INSERT INTO ""@CT_WMS_OIRG"" (""Code"", ""U_TrgDocEnt"", ""U_TrgDocType"", ""U_Status"") VALUES ('990025', 990025, -5, 'O');");
+            using (var client = ServiceHost.Client(Login()))
+            {
+                var view = InventoryTransferJobTests.Item(client.GetAsync("api/workflows/FromTransferRequest?subMenuName=InventoryTransferSubMenu").Result);
+                string question = client.PutAsJsonAsync("api/inventorytransfers/GetDetailsDocFromRequest/990025", view).Result.Content.ReadAsStringAsync().Result;
+                Assert.Contains("SU Pick List exists", question);
+                var cancel = Newtonsoft.Json.Linq.JObject.Parse(question)["Header"].First(p => (string)p["Name"] == "Options")["Value"].Single(o => o["Header"].Any(p => (string)p["Value"] == "Cancel"));
+                Assert.Equal(HttpStatusCode.NoContent, client.PutAsJsonAsync("api/inventorytransfers/GetDetailsDocFromRequest/990025?ignoreQuestion=" + (string)cancel["Header"][0]["Value"], view).Result.StatusCode);
+            }
+        }
+
         [Fact]
         public void A24_TheRequestViewListsTheOpenRequestsTheTransferDraftsAndTheTransferSeries()
         {

@@ -63,6 +63,10 @@ namespace CylaLia.WebAPI.Controllers
                     new KeyValuePair<string, string>("false", Translator.Translate("No")),
                     new KeyValuePair<string, string>("-1", Translator.Translate("Cancel")));
             }
+            else if (questionQuery == "-1")
+            {
+                return new HttpResponseMessage(HttpStatusCode.NoContent);
+            }
             else if (!bool.TryParse(questionQuery, out directDocument))
             {
                 directDocument = false;
