@@ -141,15 +141,21 @@ namespace Backend.Tests
             }
         }
 
-        /// A request whose storage units are already on an open pick list (register -5): Cancel of the question loads nothing.
+        /// A request whose storage unit is already on an open pick list (register -5): Cancel of the question loads nothing, Yes loads the unit.
         [Fact]
-        public void A24_TheRequestsUnitPickListIsAskedForAndCancelLoadsNothing()
+        public void A24_TheRequestsUnitPickListIsLoadedOnYesAndNothingOnCancel()
         {
             Stock("ITU-I1", "ITU-A", "ITU-B", 8);
+            var su = CylaLia.WebAPI.LicensePlates.LicensePlateManager.GetNewLicensePlate(TestDatabase.OpenConnection(), true, "CT_WMS_OSTU", "", "", "ITU-A");
+            var content = new SubBusinessItemContainer();
+            content["ItemCode"] = "ITU-I1"; content["Quantity"] = 3d; content["WhsCode"] = "ITU-A";
+            su.Childs[0].Properties.Add(content);
+            new SUManager(TestDatabase.OpenConnection()).SaveSU(su);
             TestDatabase.Execute(@"INSERT INTO ""OWTQ"" (""DocEntry"", ""DocNum"", ""ObjType"", ""Filler"", ""ToWhsCode"") VALUES (990025, 990025, 1250000001, 'ITU-A', 'ITU-B');
                 INSERT INTO ""WTQ1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""Quantity"", ""OpenQty"", ""OpenInvQty"", ""FromWhsCod"", ""WhsCode"", ""unitMsr"")
                     VALUES (990025, 0, 'ITU-I1', 3, 3, 3, 'ITU-A', 'ITU-B', 'pcs');
-                INSERT INTO ""@CT_WMS_OIRG"" (""Code"", ""U_TrgDocEnt"", ""U_TrgDocType"", ""U_Status"") VALUES ('990025', 990025, -5, 'O');");
+                INSERT INTO ""@CT_WMS_OIRG"" (""Code"", ""U_TrgDocEnt"", ""U_TrgDocType"", ""U_Status"") VALUES ('990025', 990025, -5, 'O');
+                INSERT INTO ""@CT_WMS_IRG1"" (""Code"", ""LineId"", ""U_LplCode"", ""U_ItemCode"") VALUES ('990025', 1, '" + (string)su["SUCode"] + "', 'ITU-I1');");
             using (var client = ServiceHost.Client(Login()))
             {
                 var view = InventoryTransferJobTests.Item(client.GetAsync("api/workflows/FromTransferRequest?subMenuName=InventoryTransferSubMenu").Result);
@@ -157,6 +163,8 @@ namespace Backend.Tests
                 Assert.Contains("SU Pick List exists", question);
                 var cancel = Newtonsoft.Json.Linq.JObject.Parse(question)["Header"].First(p => (string)p["Name"] == "Options")["Value"].Single(o => o["Header"].Any(p => (string)p["Value"] == "Cancel"));
                 Assert.Equal(HttpStatusCode.NoContent, client.PutAsJsonAsync("api/inventorytransfers/GetDetailsDocFromRequest/990025?ignoreQuestion=" + (string)cancel["Header"][0]["Value"], view).Result.StatusCode);
+                var doc = InventoryTransferJobTests.Item(client.PutAsJsonAsync("api/inventorytransfers/GetDetailsDocFromRequest/990025?ignoreQuestion=true", view).Result);
+                Assert.Equal((string)su["SUCode"], (string)doc.LicensePlates.Single()["SUCode"]);
             }
         }
 

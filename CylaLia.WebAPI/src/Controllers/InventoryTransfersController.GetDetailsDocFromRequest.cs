@@ -174,11 +174,11 @@ ORDER BY T1.""LineNum"" ", isPFInstalledAdd, dbName, dbName, dbName, dbName, dbN
             value["ShowPrintButtonBatch"] = CustomConfiguration.ReadBoolValue("CommonShowPrintngButtons");
 
             // Storage units are loaded only after "Items" has been added, and they use the
-            // document's own DocEntry with pick list type -5.
+            // request's DocEntry with pick list type -5.
             if (directDocument)
             {
                 var suPickAndPackTools = new SUPickAndPackTools(this.Connection);
-                suPickAndPackTools.LoadSUsToDelivery(value, value.Header.GetValue<int>("DocEntry"), CustomConfiguration.ReadBoolValue("DeliverySUHideScannedOnItemList"), -5);
+                suPickAndPackTools.LoadSUsToDelivery(value, docEntry, CustomConfiguration.ReadBoolValue("DeliverySUHideScannedOnItemList"), -5);
                 DocumentsTools.ChangeUoMsToExisting(conn, value, value.LicensePlates.FirstOrDefault());
                 value["SUPickAndPackLoaded"] = true;
             }
