@@ -87,17 +87,16 @@ namespace CylaLia.WebAPI.Controllers
             foreach (var line in itd.Lines)
             {
                 // The sum covers every line with the same source, including this one. For example,
-                // two lines from DocEntry 5, line 1, with 3 and 4 in code UoM, give 7. Against a
-                // selection quantity of 6, that throws.
+                // two lines from DocEntry 5, line 1, with 3 and 4 in inventory UoM, give 7.
+                // Against a selection quantity of 6, that throws.
                 var qSum = itd
                     .Lines
                     .Where(l => l.FromDocEntry.Equals(line.FromDocEntry) && l.FromLineNum.Equals(line.FromLineNum))
-                    .Sum(l => l.Quantity.QuantityInCodeUoM);
+                    .Sum(l => l.Quantity.QuantityInInventoryUoM);
 
                 if (string.IsNullOrEmpty(line.FromCode))
                     throw new MasterDataException($"From Code cannot be empty.");
-                // This compares a sum in code UoM against a quantity in inventory UoM. When the
-                // two UoMs differ, the numbers are compared as they are, with no conversion.
+                // Both the sum and the selection quantity are in inventory UoM.
                 if (qSum > line.QuantityInInventoryUoM)
                     throw new MasterDataException($"Quantity ({qSum.ToString()}) of Item: {line.ItemCode} from DocEntry: {line.FromDocEntry} exceeds selection quantity ({line.QuantityInInventoryUoM.ToString()})");
             }
