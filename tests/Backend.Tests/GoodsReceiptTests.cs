@@ -509,6 +509,37 @@ namespace Backend.Tests
             }
         }
 
+        /// A37 with the serialization add-on: a delivered serial, which holds no stock any more, scanned with its item is taken onto the delivery's line.
+        [Fact]
+        public void A37_ADeliveredSerialScannedWithItsItemIsTakenOntoTheDeliverysLine()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManSerNum"", ""CodeBars"") VALUES ('RT9931S', 'Serial', 'Y', '09931000000017');
+                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('RT01', 'Returns') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OSRN"" (""AbsEntry"", ""ItemCode"", ""SysNumber"", ""DistNumber"") VALUES (993101, 'RT9931S', 1, 'RT31-S1');
+                INSERT INTO ""OSRQ"" (""ItemCode"", ""SysNumber"", ""WhsCode"", ""MdAbsEntry"", ""Quantity"") VALUES ('RT9931S', 1, 'RT01', 993101, 0);
+                INSERT INTO ""ODLN"" (""DocEntry"", ""DocNum"", ""CardCode"") VALUES (9931, 9931, 'C-RT31');
+                INSERT INTO ""DLN1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""Quantity"", ""InvQty"", ""OpenQty"", ""WhsCode"") VALUES (9931, 0, 'RT9931S', 1, 1, 1, 'RT01');
+                INSERT INTO ""SRI1"" (""BaseType"", ""DocEntry"", ""LineNum"", ""ItemCode"", ""IntrSerial"", ""Quantity"") VALUES (15, 9931, 0, 'RT9931S', 'RT31-S1', 1);");
+            var delivery = Put("api/Return/GetDeliveryItemListLine/9931", ServiceHost.Header(("TransactionWMS", (int)CylaLia.Tools.Documents.TransactionWMS.Return), ("WhsCode", "RT01"))).Content.ReadAsStringAsync().Result;
+            // The add-on is marked installed (OUTB) for this test's own new session only.
+            TestDatabase.Execute(@"INSERT INTO ""OUTB"" (""TableName"") VALUES ('CT_SR_OSDO') ON CONFLICT DO NOTHING");
+            try
+            {
+                var token = TokenWithDecoder();
+                ServiceHost.WithSerializationAddOn(token, () =>
+                {
+                    using (var client = ServiceHost.Client(token))
+                    {
+                        const string code = "]C10109931000000017" + "21RT31-S1";
+                        var scanned = client.PutAsync("api/Return/Scanner", new StringContent("{\"ScannerData\":{\"RawData\":\"" + code + "\",\"ScannerValue\":\"" + code + "\"},\"BusinessItem\":" + delivery + "}", Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
+                        Assert.DoesNotContain("Invalid barcode", scanned);
+                        Assert.Equal("1", Value(JObject.Parse(scanned)["Childs"][0]["Properties"].Single(), "Quantity"));
+                    }
+                });
+            }
+            finally { TestDatabase.Execute(@"DELETE FROM ""OUTB"" WHERE ""TableName"" = 'CT_SR_OSDO'"); }
+        }
+
         /// A37: serials or batches taken together in one step onto a delivery's line: serials count one each against its open quantity, batches each add the quantity.
         [Fact]
         public void A37_SerialsOrBatchesTakenTogetherEachCountOnTheLine()

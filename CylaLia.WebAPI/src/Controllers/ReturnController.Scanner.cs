@@ -172,8 +172,10 @@ namespace CylaLia.WebAPI.Controllers
 INNER JOIN ""OSRQ"" T1 ON T0.""ItemCode"" = T1.""ItemCode"" AND T0.""SysNumber"" = T1.""SysNumber""
 where T0.""DistNumber"" = '{sn.Replace("'", "''")}' and T1.""Quantity"" > 0");
 
-                        // If several rows match, only the header row's values are used.
-                        itemCode = snBusinessData.Header.GetValue<string>("ItemCode");
+                        // If several rows match, only the header row's values are used. A
+                        // delivered serial has no stock, so no row matches and the scanned item
+                        // code stays.
+                        itemCode = snBusinessData.Header.GetValue("ItemCode", itemCode);
                         whsCode = snBusinessData.Header.GetValue<string>("WhsCode");
                         batchNumber = sn;
                         forceManualQty = false;
