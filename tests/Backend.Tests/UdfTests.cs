@@ -37,6 +37,32 @@ namespace Backend.Tests
             Assert.Equal("OK", CylaLia.Connection.ConnectionManager.Manager.GetConnection(Token.Value).ExecuteScalar<string>(@"SELECT ""U_A53Note"" FROM ""OPKL"" WHERE ""AbsEntry"" = 953001"));
         }
 
+        /// A sales return's line UDFs (RDR1 form) are read from the delivery line the return line came from: a delivery line with nothing
+        /// left to return is not listed, so the return's line 0 is the delivery's line 1.
+        [Fact]
+        public void AReturnLinesUdfsAreReadFromItsDeliveryLine()
+        {
+            var client = Client(Token.Value);
+            TestDatabase.Execute(@"ALTER TABLE ""DLN1"" ADD COLUMN IF NOT EXISTS ""U_A53Lot"" varchar(20);
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('A53-R1', 'A53 returned'), ('A53-R2', 'A53 kept');
+                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('A53R', 'A53 returns');
+                INSERT INTO ""ODLN"" (""DocEntry"", ""DocNum"", ""CardCode"") VALUES (953201, 953201, 'C-A53');
+                INSERT INTO ""DLN1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""Quantity"", ""InvQty"", ""OpenQty"", ""WhsCode"", ""U_A53Lot"") VALUES
+                    (953201, 0, 'A53-R1', 2, 0, 0, 'A53R', 'LINE-0'), (953201, 1, 'A53-R2', 3, 3, 3, 'A53R', 'LINE-1');
+                INSERT INTO ""CUFD"" (""TableID"", ""FieldID"", ""AliasID"", ""Descr"", ""TypeID"") VALUES ('RDR1', 955, 'A53Lot', 'A53 lot', 'A')");
+            try
+            {
+                // The return's view, as a sales return (the RDR1 form's transaction), takes the delivery's lines.
+                var view = JObject.Parse(client.GetAsync("api/workflows/ReturnFromDelivery?subMenuName=ReturnDeliverySubMenu").Result.Content.ReadAsStringAsync().Result)["DataBinding"]["Object"];
+                view["Header"].First(p => (string)p["Name"] == "TransactionWMS")["Value"] = (int)CylaLia.Tools.Documents.TransactionWMS.SalesReturn;
+                var owner = client.PutAsync("api/Return/GetDeliveryItemListLine/953201", new StringContent(view.ToString(), Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
+                Assert.Equal("A53-R2", (string)JObject.Parse(owner)["Childs"][0]["Properties"].Single()["Properties"].First(p => (string)p["Name"] == "ItemCode")["Value"]);
+                var form = JObject.Parse(client.PutAsync("api/udf/A53R?table=RDR1&objectCode=&wmsLineNum=0", new StringContent(owner, Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
+                Assert.Equal("LINE-1", (string)form["DataBinding"]["Object"]["Header"].First(p => (string)p["Name"] == "U_A53Lot")["Value"]);
+            }
+            finally { TestDatabase.Execute(@"DELETE FROM ""CUFD"" WHERE ""TableID"" = 'RDR1' AND ""FieldID"" = 955"); }
+        }
+
         /// From the pick list's UDF step (its fields in the header, marked as user fields): a value not among the field's valid values is refused, a valid one is saved.
         [Fact]
         public void TheUdfStepsHeaderFieldsAreCheckedAgainstTheirValidValues()

@@ -29,10 +29,10 @@ namespace CylaLia.WebAPI.Model.Helper
             var ln = value.Childs[0].Properties.FirstOrDefault(line => line["WMSLineNum"] == udf["WMSLineNum"]);
             if (ln != null)
             {
-                // A return is looked up in DLN1 by BaseDocEntry and WMSLineNum, unlike the sales
-                // order and invoice loaders, which use BaseDocLineNum.
+                // A return is looked up in DLN1 by BaseDocEntry and BaseDocLineNum, as the sales
+                // order and invoice loaders are.
                 var docEntry = ln.GetValue<int>("BaseDocEntry");
-                var lineNum = ln.GetValue<int>("WMSLineNum");
+                var lineNum = ln.GetValue<int>("BaseDocLineNum");
                 var queryDocEntry = Parameters.ParseParameter(docEntry);
                 var queryLineNum = Parameters.ParseParameter(lineNum);
                 var query = $" FROM \"DLN1\" WHERE \"DocEntry\" = {queryDocEntry} AND \"LineNum\" = {queryLineNum}";
@@ -44,8 +44,7 @@ namespace CylaLia.WebAPI.Model.Helper
             BusinessProperties udf)
         {
 
-            // Same lookup as for returns, but the base line number is taken from BaseDocLineNum
-            // and the source table is RDR1.
+            // Same lookup as for returns, but the source table is RDR1.
             var ln = value.Childs[0].Properties.FirstOrDefault(line => line["WMSLineNum"] == udf["WMSLineNum"]);
             if (ln != null)
             {
