@@ -614,6 +614,39 @@ namespace Backend.Tests
             Assert.Equal(new[] { "RP9863-L1", "RP9863-L2" }, batchLine["SubLines"].Select(b => (string)b["Properties"].First(p => (string)p["Name"] == "DistNumber")["Value"]).OrderBy(d => d).ToArray());
         }
 
+        /// A38: the unit list of a return request's two goods receipts (its query set up as a custom query) is paged over the rows of both:
+        /// each page holds its share of them and the pagination header counts them all.
+        [Fact]
+        public void A38_TheUnitListOfARequestsReceiptsIsPagedOverBoth()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('RP9951A', 'A'), ('RP9951B', 'B'), ('RP9952A', 'C'), ('RP9952B', 'D');
+                INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('RT01', 'Returns') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OPDN"" (""DocEntry"", ""DocNum"", ""CardCode"") VALUES (9951, 9951, 'V-RQ'), (9952, 9952, 'V-RQ');
+                INSERT INTO ""PDN1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""Quantity"", ""OpenQty"", ""InvQty"", ""WhsCode"") VALUES
+                (9951, 0, 'RP9951A', 1, 1, 1, 'RT01'), (9951, 1, 'RP9951B', 1, 1, 1, 'RT01'), (9952, 0, 'RP9952A', 1, 1, 1, 'RT01'), (9952, 1, 'RP9952B', 1, 1, 1, 'RT01');
+                INSERT INTO ""OPRR"" (""DocEntry"", ""DocNum"", ""CardCode"") VALUES (9953, 9953, 'V-RQ');
+                INSERT INTO ""PRR1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""Quantity"", ""OpenQty"", ""InvQty"", ""OpenInvQty"", ""WhsCode"", ""BaseType"", ""BaseEntry"", ""BaseLine"") VALUES
+                (9953, 0, 'RP9951A', 1, 1, 1, 1, 'RT01', 20, 9951, 0), (9953, 1, 'RP9952A', 1, 1, 1, 1, 'RT01', 20, 9952, 0);
+                INSERT INTO ""@CT_WMS_OCCT"" (""Code"", ""Name"", ""U_Value"") VALUES ('ManagerCustomQueryEnabled', 'A38', 'true'), ('CustomQuery_Return_GetSUForIssueDoc_Use', 'A38', 'true'),
+                    ('CustomQuery_Return_GetSUForIssueDoc_SQL', 'A38', 'SELECT ""ItemCode"" FROM ""PDN1"" WHERE ""DocEntry"" = @BaseDocEntry')
+                ON CONFLICT (""Code"") DO UPDATE SET ""U_Value"" = EXCLUDED.""U_Value"";");
+            try
+            {
+                var doc = JObject.Parse(Put("api/ReturnPO/GetRequestItemListLine/9953", ServiceHost.Header(("TransactionWMS", (int)CylaLia.Tools.Documents.TransactionWMS.ReturnPO))).Content.ReadAsStringAsync().Result);
+                ((JArray)doc["Header"]).Add(JObject.FromObject(new { Name = "ShowListBaseDocRequest", Value = true }));
+                HttpResponseMessage Page(int page) => Put("api/ReturnPO/GetSUListForBaseDoc?page=" + page + "&pageSize=3", doc.ToString());
+                var first = Page(0);
+                var firstRows = JArray.Parse(first.Content.ReadAsStringAsync().Result);
+                Assert.Equal(new[] { 3, 4 }, new[] { firstRows.Count, (int)JObject.Parse(first.Headers.GetValues("X-Pagination").Single())["TotalCount"] });
+                var items = firstRows.Concat(JArray.Parse(Page(1).Content.ReadAsStringAsync().Result)).Select(r => (string)r["Header"].First(p => (string)p["Name"] == "ItemCode")["Value"]);
+                Assert.Equal(new[] { "RP9951A", "RP9951B", "RP9952A", "RP9952B" }, items.OrderBy(i => i));
+            }
+            finally
+            {
+                TestDatabase.Execute(@"DELETE FROM ""@CT_WMS_OCCT"" WHERE ""Code"" LIKE 'CustomQuery_Return_GetSUForIssueDoc_%'");
+            }
+        }
+
         /// A38: the return to the supplier posted on the goods receipt's lines: a purchase return document and the stock leaves the warehouse.
         [Fact]
         public void A38_TheReturnToTheSupplierIsPostedAndTheStockLeaves()

@@ -80,18 +80,16 @@ namespace CylaLia.WebAPI.Controllers
                         value["BaseDocEntry"] = baseDocEntry;
                         value["BaseDocumentType"] = item.Header.GetValue<int>("BaseType");
                         query = CustomQueryManager.Manager.GetQuery(connection, Request, tran, type, value, null, null, value.UserFields);
-                        // Every base document query reuses the same page offset and size, and
-                        // total and recordCount keep only the last query's counts, so the
-                        // pagination header reflects one query while the body may combine rows
-                        // from several.
-                        var tmpList = Connection.ExecuteList(query,
-                            ref recordCount,
-                            ref total,
-                            page * pageSize, pageSize);
+                        // Every base document query is read whole; the page is cut below from
+                        // the rows of all of them, which the pagination header counts.
+                        var tmpList = Connection.ExecuteList(query, ref recordCount);
                         if (tmpList != null) resultBusinessItem.AddRange(tmpList);
                     }
 
                 }
+                recordCount = resultBusinessItem.Count;
+                total = pageSize > 0 ? (recordCount + pageSize - 1) / pageSize : 1;
+                resultBusinessItem = resultBusinessItem.Skip(page * pageSize).Take(pageSize > 0 ? pageSize : recordCount).ToList();
             }
             else
             {
