@@ -2,6 +2,8 @@ using CylaLia.Base.Tools;
 using CylaLia.Connection;
 using CylaLia.Tools.Documents;
 using CylaLia.WebAPI.Model.BusinessItem;
+using CylaLia.WebAPI.Tools.Extensions;
+using System;
 using System.Collections.Generic;
 
 
@@ -106,8 +108,8 @@ ORDER BY MAX(T0.""CreateDate"") ASC
 
             /// <summary>
             /// Batch rows for one line of an open return request. The quantity is the summed
-            /// AllocQty from the transaction log, not warehouse stock. Unlike the serial lists,
-            /// rows are returned as queried, with no recheck.
+            /// AllocQty from the transaction log, not warehouse stock; with bins it is shared out
+            /// over the batch's bins, each up to its stock there.
             /// </summary>
             public List<SimpleBusinessItem> GetListBatchForDocumentAndLineFromRequest(TransactionWMS transactionWMS, WMSConnection conn, int docEntry, int lineNum, string whsCode, bool binEnabled)
             {
@@ -172,6 +174,18 @@ ORDER BY MAX(T0.""CreateDate"") ASC
                 int recordCount;
                 var serialList = conn.ExecuteList(sqlBatchWhs, out recordCount);
 
+                // The bin join repeats the batch's whole allocated quantity on each of its bins, so
+                // it is shared out over them instead, each bin taking no more than it holds.
+                var allocatedLeft = new Dictionary<string, double>();
+                if (binEnabled)
+                    serialList.ForEach(item =>
+                    {
+                        var distNumber = item.Header.GetValue<string>("DistNumber");
+                        var left = allocatedLeft.ContainsKey(distNumber) ? allocatedLeft[distNumber] : item.Header.GetValue<double>("OnHandQty");
+                        item.Header["OnHandQty"] = Math.Min(left, conn.BatchOnHandQuantityForBinsWithSU(transactionWMS, distNumber, item.Header.GetValue<string>("ItemCode"), item.Header.GetValue<int>("BinAbsEntry")));
+                        allocatedLeft[distNumber] = left - item.Header.GetValue<double>("OnHandQty");
+                    });
+                serialList.RemoveAll(prp => prp.Header["OnHandQty"] <= 0);
 
                 return serialList;
             }
