@@ -1,3 +1,4 @@
+using CylaLia.Connection;
 using CylaLia.Base.Extensions;
 using CylaLia.Base.Managers;
 using CylaLia.WebAPI.LicensePlates;
@@ -87,9 +88,7 @@ namespace CylaLia.WebAPI.Controllers
                     }
 
                 }
-                recordCount = resultBusinessItem.Count;
-                total = pageSize > 0 ? (recordCount + pageSize - 1) / pageSize : 1;
-                resultBusinessItem = resultBusinessItem.Skip(page * pageSize).Take(pageSize > 0 ? pageSize : recordCount).ToList();
+                resultBusinessItem = WMSConnection.Page(resultBusinessItem, out recordCount, out total, page * pageSize, pageSize);
             }
             else
             {

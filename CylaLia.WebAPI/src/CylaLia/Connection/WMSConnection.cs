@@ -214,11 +214,14 @@ namespace CylaLia.Connection
         }
 
         /// One page of the rows: skip startRow rows, then at most pageSize rows (all when pageSize is 0); gives the row count and page count of the whole result.
-        public List<SimpleBusinessItem> ExecuteList(string sql, out int totalRows, out int totalPages, int startRow, int pageSize)
+        public List<SimpleBusinessItem> ExecuteList(string sql, out int totalRows, out int totalPages, int startRow, int pageSize) =>
+            Page(ExecuteList(sql), out totalRows, out totalPages, startRow, pageSize);
+
+        /// The same page of rows already read.
+        public static List<SimpleBusinessItem> Page(List<SimpleBusinessItem> all, out int totalRows, out int totalPages, int startRow, int pageSize)
         {
-            var all = ExecuteList(sql, out int count);
-            totalRows = count;
-            totalPages = pageSize > 0 ? (count + pageSize - 1) / pageSize : 1;
+            totalRows = all.Count;
+            totalPages = pageSize > 0 ? (all.Count + pageSize - 1) / pageSize : 1;
             if (startRow < 0) startRow = 0;
             if (startRow >= all.Count) return new List<SimpleBusinessItem>();
             return all.GetRange(startRow, pageSize > 0 ? Math.Min(pageSize, all.Count - startRow) : all.Count - startRow);
