@@ -301,9 +301,9 @@ namespace CylaLia.WebAPI.Tools
                         ln.GetLines().Where(f=>excludedProperty.Split(',').Contains(f.GetValue("name", ""))==false)
                         .ForEach(k =>
                         {
-                            // The ternary returns false when _documentType equals the AR_Invoice
-                            // document-type constant, so no field is collected in that case.
-                            if(_documentType!=CylaLia.WMS.API.Constants.WMSDocumentTypes.AR_Invoice?CylaLia.WMS.API.BusinessObjects.ItemLocationRestriction.CanEditItemTransactional(k,(prjCodeProp!=null)?prjCodeProp.Value:null):false)
+                            // The ternary returns false when the item's base document type is
+                            // an AR invoice, so no field is collected in that case.
+                            if(item.GetValue<int>("BaseDocType", 0)!=CylaLia.WMS.API.Constants.WMSDocumentTypes.AR_Invoice?CylaLia.WMS.API.BusinessObjects.ItemLocationRestriction.CanEditItemTransactional(k,(prjCodeProp!=null)?prjCodeProp.Value:null):false)
                             {
                                 // Each entry is stored as "parentPath:name=fieldName" and split
                                 // again at ':' below. A path that itself contains ':' would be
