@@ -685,8 +685,8 @@ namespace CylaLia.WebAPI.Controllers
                 try
                 {
                     // The expiry date defaults to the SAP date from GetSAPDateTime and is sent as
-                    // MM/dd/yyyy in the invariant culture. Any exception from the add is
-                    // swallowed.
+                    // MM/dd/yyyy in the invariant culture. An exception from the add, or its error
+                    // flag, ends the request with an exception, as a failed bin allocation does.
                     document.AddLineWithSerialTypeNotInBatch<bool>(
                             item.Header.GetValue<string>("ItemCode"),
                             item.Header.GetValue<double>("MaxAllocatableQuantity"),
@@ -701,8 +701,10 @@ namespace CylaLia.WebAPI.Controllers
                             binAbsEntry,
                             emptySerialEdit
                         );
+                    if (errorDuringAdd)
+                        throw new Exception("Item allocation fault.");
                 }
-                catch { }
+                catch { throw; }
             }
             // An existing InDB line with an AbsEntry gets its quantity raised, capped by OnHandQty
             // as in the batch path.
