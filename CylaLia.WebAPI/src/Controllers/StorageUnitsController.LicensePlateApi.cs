@@ -499,7 +499,7 @@ namespace CylaLia.WebAPI.Controllers
         [HttpGet]
         public List<Boolean> GetPickListStatus(string objectID,string DocEntry)
         {
-            if ("2".Equals(Settings.WMSPickAndPackVersion))
+            if (!(Settings.WMSPickAndPackVersion >= "2.0"))
             {
                 string sb = "select U_PickStatus from [@WMS_PICKHEADER] where U_DocType = {0} and  U_DocEntry = {1}";
 
