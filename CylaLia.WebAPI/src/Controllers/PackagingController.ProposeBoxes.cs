@@ -62,10 +62,10 @@ namespace CylaLia.WebAPI.Controllers
                         if (hl.SubBusinessItems.First(x => x.Id == "Batches").SubBusinessItems.Count() > 0)
                         {
                             var bachesQty = hl.SubBusinessItems.First(x => x.Id == "Batches").SubBusinessItems.Select(x => x.GetValue<double>("Quantity")).Sum();
-                            // If the batches of a header line already add up to the whole header
+                            // If the batches of a header line already add up to that line's own
                             // quantity, their quantities are cleared. This check is repeated on
                             // every pass of the loop.
-                            if (bachesQty >= fullHLqty)
+                            if (bachesQty >= hl.GetValue<double>("Quantity"))
                             {
                                 hl.SubBusinessItems.First(x => x.Id == "Batches").SubBusinessItems.ToList().ForEach(x => x.Header.SetValue("Quantity", 0));
                             }
