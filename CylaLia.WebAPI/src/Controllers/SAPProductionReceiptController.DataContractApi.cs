@@ -230,6 +230,8 @@ namespace CylaLia.WebAPI.Controllers
                 if (document.DecoderType == BarcodeTypeEnum.Code39Full || document.DecoderType == BarcodeTypeEnum.Code39Normal)
                     document.DecoderType = new Barcode.Decoder.Data.BarcodeDecoderRepository(ApplicationConfiguration.Manager.DatabaseSettings.DBServerConnectionString, ApplicationConfiguration.Manager.DatabaseSettings.DatabaseOwner).GetDecoders().Find(decoder => decoder.Name == "Default Decoder").Id;
 
+                itemToPick.GetByKey(document.SAPProductionReceiptDocEntry);
+
                 // Lines whose TreeType reads "2" are left alone. Every other line gets all its
                 // items picked into sub-lines. The test compares the stored property with the
                 // string "2", not a number.
