@@ -693,7 +693,7 @@ namespace CylaLia.WebAPI.Controllers
         var s = Highlight2(subRec.Header.GetValue<string>("ItemCode"),
           Convert.ToDouble(subRec.Header["Quantity"]), Convert.ToDouble(subRec.Header["OpenQty"]),
           subRec.Header.GetValue<double>("PickListQty"),
-          subRec.Header.GetValue<int>("Warehouse"),
+          subRec.Header.GetValue<string>("Warehouse"),
           (row["BackFlush"] == "Y"),
           subRec.Header.GetValue<string>("UoM"),
           transactionMode,
