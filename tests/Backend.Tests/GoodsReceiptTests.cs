@@ -764,6 +764,26 @@ namespace Backend.Tests
             Assert.Equal("Not enough stock quantity", Scan("RP98B-0"));
         }
 
+        /// A38 store item: a batch item asked for with a bin code as its bin filter is offered in that bin only.
+        [Fact]
+        public void A38_AStoreItemFilteredByABinCodeIsOfferedInThatBin()
+        {
+            TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"", ""BinActivat"") VALUES ('RP54', 'Returns 54', 'Y') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""ManBtchNum"") VALUES ('RP54-B', 'Batch 54', 'Y') ON CONFLICT DO NOTHING;
+                INSERT INTO ""OITW"" (""ItemCode"", ""WhsCode"", ""OnHand"") VALUES ('RP54-B', 'RP54', 5) ON CONFLICT DO NOTHING;
+                INSERT INTO ""OBIN"" (""AbsEntry"", ""BinCode"", ""WhsCode"") VALUES (95401, 'RP54-A1', 'RP54'), (95402, 'RP54-A2', 'RP54') ON CONFLICT DO NOTHING;
+                DELETE FROM ""OBTN"" WHERE ""ItemCode"" = 'RP54-B'; DELETE FROM ""OBTQ"" WHERE ""ItemCode"" = 'RP54-B'; DELETE FROM ""OBBQ"" WHERE ""ItemCode"" = 'RP54-B';
+                INSERT INTO ""OBTN"" (""AbsEntry"", ""ItemCode"", ""SysNumber"", ""DistNumber"") VALUES (95401, 'RP54-B', 1, 'RP54-L1');
+                INSERT INTO ""OBTQ"" (""ItemCode"", ""SysNumber"", ""WhsCode"", ""MdAbsEntry"", ""Quantity"") VALUES ('RP54-B', 1, 'RP54', 95401, 5);
+                INSERT INTO ""OBBQ"" (""ItemCode"", ""SnBMDAbs"", ""BinAbs"", ""WhsCode"", ""OnHandQty"") VALUES ('RP54-B', 95401, 95401, 'RP54', 3), ('RP54-B', 95401, 95402, 'RP54', 2);");
+            var answer = Put("STORE/ReturnPO/ValidateItem/RP54-B/RP54/T54?binCodeFilter=RP54-A1&distNumberFilter=",
+                "{\"Container\":" + ServiceHost.Header(("WhsCode", "RP54"), ("VendorRef", "V54"), ("BPLID", 0)) + "}");
+            var text = answer.Content.ReadAsStringAsync().Result;
+            Assert.True(answer.StatusCode == HttpStatusCode.OK, text);
+            var subLines = JObject.Parse(text)["Object"]["Container"]["SubLines"];
+            Assert.Equal(new[] { "RP54-L1|RP54-A1" }, subLines.Select(l => Value(l, "DistNumber") + "|" + Value(l, "Location")).Distinct().ToArray());
+        }
+
         /// Serials selected in the serialization workflow go to the batch line once; the selection must match the quantity.
         [Fact]
         public void SelectedSerialsAreCopiedOnceAndMustMatchTheQuantity()

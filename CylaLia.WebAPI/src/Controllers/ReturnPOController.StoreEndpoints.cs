@@ -599,7 +599,7 @@ namespace CylaLia.WebAPI.Controllers
                                                 (
                                                     !(
                                                         !string.IsNullOrWhiteSpace(distNumberFilter)
-                                                        || !(string.IsNullOrWhiteSpace(binCodeFilter) || Convert.ToInt32(binCodeFilter) == -1)
+                                                        || !(string.IsNullOrWhiteSpace(binCodeFilter) || binCodeFilter == "-1")
                                                      )
                                                  )
                                              )
@@ -610,8 +610,12 @@ namespace CylaLia.WebAPI.Controllers
                                             filter.Custom(z => { return z.GetValue<Double>("Quantity") > 0; });
                                             if (!string.IsNullOrWhiteSpace(distNumberFilter))
                                                 filter.ByDistNumber(distNumberFilter);
-                                            if (!(string.IsNullOrWhiteSpace(binCodeFilter) || Convert.ToInt32(binCodeFilter) == -1))
-                                                filter.ByBin(Convert.ToInt32(binCodeFilter));
+                                            if (!(string.IsNullOrWhiteSpace(binCodeFilter) || binCodeFilter == "-1"))
+                                            {
+                                                var news = conn.Locations().ByBinCode(binCodeFilter).FindBusinessItem();
+                                                if (news != null)
+                                                    filter.ByBin(news.Header.GetValue<int>("AbsEntry"));
+                                            }
 
                                         }
                                     ).FindBusinessItems()
@@ -624,8 +628,12 @@ namespace CylaLia.WebAPI.Controllers
                             {
                                 suComponent.Container.SubLines = conn.DIBatches().ByItemCode(itemCode).ByWarehouse(whsCode).ByDistNumber(suComponent.Header.GetValue<String>("DistNumber")).WithFilter(filter =>
                                 {
-                                    if (!(string.IsNullOrWhiteSpace(binCodeFilter) || Convert.ToInt32(binCodeFilter) == -1))
-                                        filter.ByBin(Convert.ToInt32(binCodeFilter));
+                                    if (!(string.IsNullOrWhiteSpace(binCodeFilter) || binCodeFilter == "-1"))
+                                    {
+                                        var news = conn.Locations().ByBinCode(binCodeFilter).FindBusinessItem();
+                                        if (news != null)
+                                            filter.ByBin(news.Header.GetValue<int>("AbsEntry"));
+                                    }
 
 
                                 }).FindBusinessItems();
