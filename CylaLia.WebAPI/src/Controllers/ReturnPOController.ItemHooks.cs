@@ -259,7 +259,10 @@ namespace CylaLia.WebAPI.Controllers
                                                 if (!serialItem.Properties.GetValue<string>("DistNumber").Equals(distNumber, StringComparison.InvariantCultureIgnoreCase) || serialItem.Properties.GetValue<Int32>("BinAbs") != binAbs)
                                                     continue;
 
-                                                if (gg.Properties.GetValue<int>("AbsEntry") == Convert.ToInt32(bin))
+                                                // The bin row is the line's bin when its bin code is the
+                                                // line's; a row without one, when the generic bin's entry
+                                                // is the line's entry.
+                                                if (bic.GetValue<string>("BinCode") == "" ? gg.Properties.GetValue<int>("AbsEntry") == Convert.ToInt32(bin) : gg.GetValue<string>("BinCode") == bin)
                                                 {
                                                     // A negative SelectedQty is added to the remainder,
                                                     // which makes it smaller. Example: Quantity 10,
