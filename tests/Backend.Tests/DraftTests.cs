@@ -94,6 +94,27 @@ namespace Backend.Tests
             Assert.Equal("C 4", TestDatabase.Scalar($@"SELECT D.""DocStatus"" || ' ' || CAST(L.""Quantity"" AS int) FROM ""ODRF"" D, ""PDN1"" L WHERE D.""DocEntry"" = {docEntry} AND L.""ItemCode"" = 'D52-G1'"));
         }
 
+        /// An AP reserve invoice draft opened with nested units on its register (A52UB and A52UD in A52UA, A52UC in A52UB, each unit naming
+        /// its parent): each unit comes back as a line indented by its depth, in descending order of its path from the root, so A52UC follows A52UD.
+        [Fact]
+        public void ADraftOfAReserveInvoiceListsItsNestedUnitsByTheirPathsFromTheRoot()
+        {
+            string Unit(string code, string parent) => $@"INSERT INTO ""@CT_WMS_OSTU"" (""Code"", ""DocEntry"", ""U_Code"", ""U_Status"", ""U_WhsCode"", ""U_BinAbs"", ""U_Parent"")
+                VALUES ('{code}', (SELECT COALESCE(MAX(""DocEntry""), 0) + 1 FROM ""@CT_WMS_OSTU""), '{code}', 'O', 'A52V', 0, '{parent}');
+                INSERT INTO ""@CT_WMS_STU1"" (""Code"", ""LineId"", ""U_ItemCode"", ""U_Quantity"", ""U_ItemType"", ""U_ManageType"", ""U_DistNumber"") VALUES ('{code}', 1, 'R52-U', 1, 'IT', 'N', '');
+                INSERT INTO ""@CT_WMS_IRG1"" (""Code"", ""LineId"", ""U_LplCode"", ""U_ItemCode"", ""U_Quantity"", ""U_WhsCode"", ""U_BinAbs"") VALUES ('952021', (SELECT COUNT(*) + 1 FROM ""@CT_WMS_IRG1"" WHERE ""Code"" = '952021'), '{code}', 'R52-U', 1, 'A52V', 0);";
+            TestDatabase.Execute(@"INSERT INTO ""OWHS"" (""WhsCode"", ""WhsName"") VALUES ('A52V', 'A52');
+                INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"") VALUES ('R52-I', 'A52 reserved'), ('R52-U', 'A52 packed');
+                INSERT INTO ""ODRF"" (""DocEntry"", ""DocNum"", ""ObjType"", ""DocStatus"", ""CardCode"") VALUES (952021, 952021, 18, 'O', 'A52-V');
+                INSERT INTO ""DRF1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""Quantity"", ""InvQty"", ""NumPerMsr"", ""WhsCode"", ""U_NoItmQtyDrf"") VALUES (952021, 0, 'R52-I', 4, 4, 1, 'A52V', 4);
+                INSERT INTO ""@CT_WMS_OIRG"" (""Code"", ""U_TrgDocEnt"", ""U_TrgDocType"", ""U_Status"") VALUES ('952021', 952021, 112, 'O');"
+                + Unit("A52UA", "") + Unit("A52UB", "A52UA") + Unit("A52UC", "A52UB") + Unit("A52UD", "A52UA"));
+            var draft = JObject.Parse(ServiceHost.Sent(Client(Token.Value), HttpMethod.Put, "api/drafts/952021",
+                Header(("TransactionWMS", (int)CylaLia.Tools.Documents.TransactionWMS.AP_Reserve_Invoice)).TrimEnd('}') + ",\"WorkflowID\":\"GoodsReceiptPO\"}"));
+            Assert.Equal("  A52UD;    A52UC;  A52UB;A52UA", string.Join(";", draft["Childs"][0]["Properties"].Select(l => l["Properties"])
+                .Where(p => (string)p.First(n => (string)n["Name"] == "ItemType")["Value"] == "SU").Select(p => (string)p.First(n => (string)n["Name"] == "ItemCode")["Value"])));
+        }
+
         /// From the NewGoodsReceipt view: two items scanned onto the receipt are saved as a draft of a goods receipt (59) with both lines.
         [Fact]
         public void ADraftOfAGoodsReceiptSavedFromTheViewHasBothLines()

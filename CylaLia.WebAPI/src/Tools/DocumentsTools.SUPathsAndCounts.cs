@@ -42,8 +42,8 @@ namespace CylaLia.WebAPI.Tools
             return suFullPathSUS;
         }
         /// <summary>
-        /// The path is built leaf-first up the parents, then the code itself is appended, so the
-        /// result is not root-first unless the unit has at most one parent level.
+        /// The path from the root unit down to the unit itself: each parent found going up is put
+        /// in front, then the code itself is appended, e.g. "A", "B", "C" for C inside B inside A.
         /// </summary>
         private static List<string> GetPathSU(BusinessItem value, string suCode)
         {
@@ -59,13 +59,13 @@ namespace CylaLia.WebAPI.Tools
                 hasParrentSU = !string.IsNullOrEmpty(parrent);
                 if (hasParrentSU)
                 {
-                    suPath.Add(parrent);
+                    suPath.Insert(0, parrent);
                     _suCode = parrent;
                 }
 
             }
             while (hasParrentSU);
-            // The starting code goes last, after all its ancestors.
+            // The starting code goes last, after all its ancestors from the root down.
             suPath.Add(suCode);
 
             return suPath;
