@@ -184,9 +184,9 @@ namespace CylaLia.WebAPI.Tools.BusinessObjectUpdates
 
                     var suactions = _WMService.SUActionService.GetByOPKL2Id(lineD.GetValue<int>("Id"));
 
-                    // Enumerable.All is true on an empty list, so a line with no storage-unit
-                    // moves also refuses a bin change; null skips the check.
-                    if (suactions != null && suactions.All(x => x.Status == SUAction.Enum.Status.InProgress || x.Status == SUAction.Enum.Status.Released))
+                    // A bin change is refused only when the line has storage-unit moves and all of
+                    // them are in progress or released; a line with no moves (or null) passes.
+                    if (suactions != null && suactions.Any() && suactions.All(x => x.Status == SUAction.Enum.Status.InProgress || x.Status == SUAction.Enum.Status.Released))
                     {
                         throw new Exception("Modifying the Bin location of a Used SU is not possible. The SU request status: In Progress or Released");
                     }
@@ -217,7 +217,7 @@ namespace CylaLia.WebAPI.Tools.BusinessObjectUpdates
                     {
                         throw new Exception("Updating SBO Picking List line for SU with In Process status is not possible!");
                     }
-                    else if (suactions != null && suactions.All(x => x.Status == SUAction.Enum.Status.InProgress || x.Status == SUAction.Enum.Status.Released) && lineD.GetValue<double>("Quantity") < (k.GetValue<double>("PickQtty") + k.GetValue<double>("RelQtty")))
+                    else if (suactions != null && suactions.Any() && suactions.All(x => x.Status == SUAction.Enum.Status.InProgress || x.Status == SUAction.Enum.Status.Released) && lineD.GetValue<double>("Quantity") < (k.GetValue<double>("PickQtty") + k.GetValue<double>("RelQtty")))
                     {
                         throw new Exception("Updating SBO Picking List line for SU with In Process status is not possible!");
                     }
