@@ -138,13 +138,13 @@ namespace CylaLia.WebAPI.Controllers
             // step.
             if (itemType.Equals("BN"))
             {
-                var reader = new CustomFieldWorkflowReader(connection, TransactionWMS.goodsReceipt, CustomFieldItemTypeEnum.Batch);
+                var reader = new CustomFieldWorkflowReader(connection, TransactionWMS.GoodsReceipt, CustomFieldItemTypeEnum.Batch);
                 reader.CheckRequiredFields(item);
                 reader.UpdateSubLine(connection, serialSubLine, item);
             }
             else if (itemType.Equals("SN"))
             {
-                var reader = new CustomFieldWorkflowReader(connection, TransactionWMS.goodsReceipt, CustomFieldItemTypeEnum.Serial);
+                var reader = new CustomFieldWorkflowReader(connection, TransactionWMS.GoodsReceipt, CustomFieldItemTypeEnum.Serial);
                 reader.CheckRequiredFields(item);
                 reader.UpdateSubLine(connection, serialSubLine, item);
             }
