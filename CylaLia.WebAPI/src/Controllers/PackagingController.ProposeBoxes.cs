@@ -51,7 +51,6 @@ namespace CylaLia.WebAPI.Controllers
                 }
 
                 var expLiqId = mappedChildLines.Select(r => r.GetValue<string>("PackInstruction"));
-                var fullHLqty = headerLines.Sum(x => x.GetValue<double>("Quantity"));
 
                 List<RowData> rows = new List<RowData>();
 
